@@ -1,0 +1,1 @@
+namespace Renvolia.Injection;[AttributeUsage(AttributeTargets.Class)]public sealed class ServiceModuleAttribute : Attribute{public string Name { get; }public string[]? Imports { get; set; }public ServiceModuleAttribute(string name){this.Name = name;}public ServiceModuleAttribute(string name, params string[] imports){this.Name = name;this.Imports = imports;}}

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Renvolia.Runtime
+{
+	/// <summary>Helper class to build <see cref="ITypeFinder{T}"/> instances</summary>
+	public static class TypeFinder
+	{
+
+		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the assemblies of the <see cref="AppDomain.CurrentDomain"/></summary>
+		public static Func<IEnumerable<Assembly>> FromAppDomain()
+		{
+			// The assembly list is read each time the returned function runs, so assemblies loaded
+			// later are included.
+			return () => AppDomain.CurrentDomain.GetAssemblies();
+		}
+
+		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the assemblies of the <see cref="Assembly.GetEntryAssembly"/></summary>
+		public static Func<IEnumerable<Assembly>> FromEntryAssembly()
+		{
+			return () => new [] { Assembly.GetEntryAssembly() };
+		}
+
+		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the assemblies of the <see cref="Assembly.GetExecutingAssembly"/></summary>
+		public static Func<IEnumerable<Assembly>> FromExecutingAssembly()
+		{
+			// Inside this lambda the executing assembly is the one containing TypeFinder, not the
+			// caller's.
+			return () => new[] { Assembly.GetExecutingAssembly() };
+		}
+
+		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the several assemblies</summary>
+		public static Func<IEnumerable<Assembly>> FromAssemblies(params Assembly[] assemblies)
+		{
+			// The array itself is captured, so later edits to its elements are visible.
+			return () => assemblies;
+		}
+		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the several assemblies</summary>
+		public static Func<IEnumerable<Assembly>> FromAssemblies(IEnumerable<Assembly> assemblies)
+		{
+			// The sequence is materialized now; later changes to it are not seen.
+			return TypeFinder.FromAssemblies(assemblies.ToArray());
+		}
+
+	}
+
+	public sealed class TypeFinder<T> : ITypeFinder<T>
+	{
+
+		public TypeFinder(Func<IEnumerable<Assembly>> assemblies)
+		{
+			// Types are reloaded on every GetDerivedTypes call. GetTypes throws
+			// ReflectionTypeLoadException when any type in an assembly cannot be loaded.
+			this.Source = () => assemblies().SelectMany(ass => ass.GetTypes());
+		}
+
+		public TypeFinder(Func<IEnumerable<Type>> types)
+		{
+			this.Source = types;
+		}
+
+		private Func<IEnumerable<Type>> Source { get; }
+
+		public IEnumerable<Type> GetDerivedTypes()
+		{
+			foreach(var type in this.Source())
+			{
+				// Also matches T itself, interfaces and abstract types, not only concrete
+				// subclasses.
+				if (typeof(T).IsAssignableFrom(type))
+				{
+					yield return type;
+				}
+			}
+		}
+	}
+
+}

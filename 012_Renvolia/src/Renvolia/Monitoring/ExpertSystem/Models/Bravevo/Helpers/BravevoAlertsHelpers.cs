@@ -1,0 +1,48 @@
+#region Using
+
+using System;
+using System.Collections.Generic;
+using AgentAndBackendCommons.Shared.Enums;
+using Renvolia.Networking.Snmp.MIB;
+
+#endregion
+
+namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
+{
+
+	public static class BravevoAlertsHelpers
+	{
+		/// <summary>
+		/// Null and 0 both become null. Any other value is cast by its number, e.g. 3 stays 3, so
+		/// old and new members must share values.
+		/// </summary>
+		public static PrtAlertCodeTc? ConvertOldAlertCodeTc(PrtAlertCodeTC? oldAlertCode)
+		{
+			return !oldAlertCode.HasValue ? null : (oldAlertCode == 0 ? (PrtAlertCodeTc?)null : (PrtAlertCodeTc?)oldAlertCode);
+		}
+
+		/// <summary>
+		/// Same null-and-zero rule as the alert code.
+		/// </summary>
+		public static PrtAlertSeverityLevelTc? ConvertOldAlertSeverityLevelTc(PrtAlertSeverityLevelTC? oldAlertSeverity)
+		{
+			return !oldAlertSeverity.HasValue ? null : (oldAlertSeverity == 0 ? (PrtAlertSeverityLevelTc?)null : (PrtAlertSeverityLevelTc?)oldAlertSeverity);
+		}
+
+		public static PrtAlertGroupTc? ConvertOldAlertGroupTc(PrtAlertGroupTC? oldAlertGroup)
+		{
+			return !oldAlertGroup.HasValue ? null : (oldAlertGroup == 0 ? (PrtAlertGroupTc?)null : (PrtAlertGroupTc?)oldAlertGroup);
+		}
+
+		public static PrtAlertTrainingLevelTc? ConvertOldAlertTrainingLevelTc(PrtAlertTrainingLevelTC? oldAlertTrainingLevel)
+		{
+			return !oldAlertTrainingLevel.HasValue ? null : (oldAlertTrainingLevel == 0 ? (PrtAlertTrainingLevelTc?)null : (PrtAlertTrainingLevelTc?)oldAlertTrainingLevel);
+		}
+
+
+		/// <summary>
+		/// Whole-string, case-insensitive match: "SLEEP" is found, "Sleep mode" is not.
+		/// </summary>
+		public static readonly HashSet<string> PowerSaveInAllLanguage = new HashSet<string>(new[] { "Veille", "Sleep", "Slaapstand", "Low Power", "Power Saver" }, StringComparer.OrdinalIgnoreCase);
+	}
+}

@@ -1,0 +1,184 @@
+using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
+using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom;
+using Renvolia.Monitoring.ExpertSystem.Rules;
+using Renvolia.Networking.Snmp;
+using Renvolia.Diagnostics.Contracts;
+
+namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counters
+{
+	/// <summary>
+	/// Maps the printer accounting table. Each OidIndex names the table column a property is read
+	/// from, and GetPropertyFromPdu converts that column's raw value.
+	/// </summary>
+	public class HpPrinterAccounting
+	{
+		[OidIndex(2, false)]
+		public double? UsagePrinterTotalCharge { get; set; }
+
+		[OidIndex(3, false)]
+		public double? UsageAverageTonerCoverage { get; set; }
+
+		[OidIndex(4, false)]
+		public int? UsageStapleCount { get; set; }
+
+		[OidIndex(5, false)]
+		public string UsageInstructionsLine1 { get; set; }
+
+		[OidIndex(6, false)]
+		public string UsageInstructionsLine2 { get; set; }
+
+		[OidIndex(7, false)]
+		public string UsageInstructionsLine3 { get; set; }
+
+		[OidIndex(8, false)]
+		public string UsageInstructionsLine4 { get; set; }
+
+		[OidIndex(9, false)]
+		public int? PrintedModesUsageTotal { get; set; }
+
+		[OidIndex(10, false)]
+		public int? SourceTrayUsageTotal { get; set; }
+
+		[OidIndex(11, false)]
+		public int? DestinationBinUsageTotal { get; set; }
+
+		[OidIndex(12, false)]
+		public double? UsagePrinterMonoTotalCharge { get; set; }
+
+		[OidIndex(13, false)]
+		public double? UsagePrinterColorTotalCharge { get; set; }
+
+		[OidIndex(15, false)]
+		public int? UsagePrinterMonoSimplexTotal { get; set; }
+
+		[OidIndex(16, false)]
+		public int? UsagePrinterMonoDuplexTotal { get; set; }
+
+		[OidIndex(17, false)]
+		public int? UsagePrinterMonoDimplexTotal { get; set; }
+
+		/// <summary>
+		/// Returns null when the name is unknown or the value cannot be read as the expected type.
+		/// Case labels must match property names exactly, or the renamed property silently reads as
+		/// null.
+		/// </summary>
+		public static object GetPropertyFromPdu(ISnmpDataBlock pdu, string property, EncodingTable encodings)
+		{
+			// These checks run before the switch, so a missing default encoding throws even for
+			// numeric properties.
+			Contract.NotNull(encodings, "encodings");
+			ISnmpEncoding encoding = encodings.Default;
+			Contract.NotNull(encoding, "encoding");
+
+			switch (property)
+			{
+			case "UsagePrinterTotalCharge":
+				{
+					// Charges pass through HpHelpers.GetValueOrNull, while counts below are
+					// returned as parsed.
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
+					return null;
+				}
+
+			case "UsageAverageTonerCoverage":
+				{
+					double? result2;
+					if (pdu.TryGetValueAsDouble(out result2))
+						return HpHelpers.GetValueOrNull(result2);
+					return null;
+				}
+
+			case "UsageStapleCount":
+				{
+					int? result3;
+					// A value that is not a 32-bit integer gives null, which keeps an unread
+					// counter apart from a real zero.
+					if (pdu.TryGetValueAsInt32(out result3))
+						return result3;
+					return null;
+				}
+
+			case "UsageInstructionsLine1":
+				return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
+
+			case "UsageInstructionsLine2":
+				return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
+
+			case "UsageInstructionsLine3":
+				return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
+
+			case "UsageInstructionsLine4":
+				return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
+
+			case "PrintedModesUsageTotal":
+				{
+					int? result4;
+					if (pdu.TryGetValueAsInt32(out result4))
+						return result4;
+					return null;
+				}
+
+			case "SourceTrayUsageTotal":
+				{
+					int? result5;
+					if (pdu.TryGetValueAsInt32(out result5))
+						return result5;
+					return null;
+				}
+
+			case "DestinationBinUsageTotal":
+				{
+					int? result6;
+					if (pdu.TryGetValueAsInt32(out result6))
+						return result6;
+					return null;
+				}
+
+			case "UsagePrinterMonoTotalCharge":
+				{
+					double? result7;
+					if (pdu.TryGetValueAsDouble(out result7))
+						return HpHelpers.GetValueOrNull(result7);
+					return null;
+				}
+
+			case "UsagePrinterColorTotalCharge":
+				{
+					double? result8;
+					if (pdu.TryGetValueAsDouble(out result8))
+						return HpHelpers.GetValueOrNull(result8);
+					return null;
+				}
+
+			case "UsagePrinterMonoSimplexTotal":
+				{
+					int? result9;
+					if (pdu.TryGetValueAsInt32(out result9))
+						return result9;
+					return null;
+				}
+
+			case "UsagePrinterMonoDuplexTotal":
+				{
+					int? result10;
+					if (pdu.TryGetValueAsInt32(out result10))
+						return result10;
+					return null;
+				}
+
+			case "UsagePrinterMonoDimplexTotal":
+				{
+					int? result11;
+					if (pdu.TryGetValueAsInt32(out result11))
+						return result11;
+					return null;
+				}
+
+			default:
+				return null;
+			}
+		}
+	}
+}

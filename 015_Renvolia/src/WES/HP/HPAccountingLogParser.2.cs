@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using Renvolia.Watchdoc.Spooling.CustomLogParser;
+using Renvolia.Watchdoc.HAL;
+using Renvolia.Diagnostics;
+using Renvolia.Web.Soap;
+using System.Xml.XPath;
+using Renvolia.Watchdoc.Language;
+using System.Dynamic;
+using Renvolia.Watchdoc.Spooling;
+using Renvolia.Watchdoc.SpoolMonitor;
+
+namespace Renvolia.WES.HP
+{ 
+    public static partial class HPAccountingLogParser
+    {
+        /// <summary>
+        /// An empty table yields an empty list, never null.
+        /// </summary>
+        public static IEnumerable<HALLogEntry> ParseJobAccountingTable(WatchdocContext context, SoapMessage soapMessage, HPSessionHandler session = null)
+        {
+
+            List<HALLogEntry> entries = new List<HALLogEntry>();
+            int d2 = 0;
+
+            foreach (var data in soapMessage.Body.JobAccountingTable.JobAccountingData)
+            {
+                // Counted before parsing, so the logged total also includes records dropped below.
+                d2++;
+                var entry = HPAccountingLogParser.ParseJobAccountingData(context, data, session);
+                // Null marks an unreadable record; it is skipped and the loop goes on.
+                if (entry != null)
+                    entries.Add(entry);
+
+            }
+
+            if (Sioux.IsVerbose)
+            {
+                Sioux.Verbose("There are " + d2 + " job accounting data in soapMessage.");
+            }
+
+            return entries;
+        }
+    }
+
+}

@@ -1,0 +1,9 @@
+using Renvolia.Serialization.Soap;
+using Renvolia.WES.HP.SoapManagement;
+
+namespace Renvolia.WES.HP.SoapManagement
+{
+	public static partial class HPSoapMessageParser
+	{
+	}
+}

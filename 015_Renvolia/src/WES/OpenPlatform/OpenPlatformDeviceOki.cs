@@ -1,0 +1,20 @@
+using Renvolia.Diagnostics.Contracts;
+using Renvolia.Logging.Tracing;
+using Renvolia.Web.Soap;
+using Renvolia.WES.OpenPlatform.SoapManagement;
+using Renvolia.WES.SoapAPI.App;
+using Renvolia.Web.Soap.Interop;
+
+namespace Renvolia.WES.OpenPlatform
+{
+	/// <summary>
+	/// Oki device whose SOAP messages use the OkiV1 dialect.
+	/// </summary>
+	public sealed class OpenPlatformDeviceOki : OpenPlatformDevice
+	{
+		public OpenPlatformDeviceOki(OpenPlatformSessionHandlerOki session)
+			: base(session, OpenPlatformSoapMessageBuilder.OkiV1)
+		{
+		}
+	}
+}

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using Renvolia.Web.Soap;
+
+namespace Renvolia.WES.OpenPlatform.SoapManagement
+{
+    public partial class OpenPlatformSoapMessageParser
+    {
+        /// <summary>
+        /// Extrait la configuration des applications de watchdoc
+        /// </summary>
+        /// <param name="getApplicationEnvironmentSettingRequest"></param>
+        /// <returns></returns>
+        public ApplicationEnvironmentSetting GetApplicationEnvironmentSetting(SoapRequest getApplicationEnvironmentSettingRequest)
+        {
+            ApplicationEnvironmentSetting applicationEnvironmentSetting = new ApplicationEnvironmentSetting();
+            applicationEnvironmentSetting.URLList = new List<ApplicationNameAddress>();
+            var producePrintingInsights = getApplicationEnvironmentSettingRequest.ResultMessage;
+            // Without a reply message the caller gets null, not a partly filled setting.
+            if (producePrintingInsights == null)
+                return null;
+            // Only ResultMessage is null-checked. A reply lacking Method or any nested element
+            // below it throws here or further down instead of returning null.
+            applicationEnvironmentSetting.HomePage = producePrintingInsights.Method.ApplicationEnvironmentSetting.HomePage;
+            applicationEnvironmentSetting.EnableEWBHistory =
+                producePrintingInsights.Method.ApplicationEnvironmentSetting.EnableEWBHistory;
+            applicationEnvironmentSetting.ProxyPacEnable =
+                producePrintingInsights.Method.ApplicationEnvironmentSetting.ProxyPac.Enable;
+            applicationEnvironmentSetting.BootupURL =
+                producePrintingInsights.Method.ApplicationEnvironmentSetting.MDS.BootUpURL;
+
+            // The trusted servers are copied into a new list of their own, in reply order.
+            List<string> trustedServerList = new List<string>();
+            foreach (var servers in producePrintingInsights.Method.ApplicationEnvironmentSetting.TrustedServerList.Item)
+                trustedServerList.Add(servers);
+            applicationEnvironmentSetting.TrustedServerList = trustedServerList;
+
+            // Entries keep the reply's order, and duplicate IDs are all kept.
+            foreach (var application in producePrintingInsights.Method.ApplicationEnvironmentSetting.URLList.URL)
+            {
+                ApplicationNameAddress applicationTour;
+                
+                ApplicationNameAddress app = new ApplicationNameAddress()
+                {
+                    Id = application.ID,
+                    Name = application.Name,
+                    Address = application.Address,
+                    HardKey = Parse(application.HardKey, HardKeys.None)
+                };
+
+                applicationTour = app;
+                applicationEnvironmentSetting.URLList.Add(applicationTour);
+
+
+            }
+
+            return applicationEnvironmentSetting;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace Renvolia.WES.OpenPlatform.ViewModels
+{
+	using Authentication;
+	using SoapManagement;
+	using static WES_OpenPlatform.WebServices.Contracts;
+
+	/// <summary>
+	/// Page data for job selection, holding the token and a job count.
+	/// </summary>
+	public class ChoiceViewModel
+	{
+		public Token Token { get; set; }
+
+		public int NbJobs { get; set; }
+	}
+}

@@ -1,0 +1,16 @@
+namespace Renvolia.WES.Sharp.OSA
+{
+	using System.Web;
+	using Renvolia;
+	using Renvolia.Serialization;
+	using Renvolia.Web.Mvc.Soap;
+	using Renvolia.Sharp;
+	using Renvolia.Sharp.LOM;
+	using Renvolia.Sharp.SOM;
+	using Renvolia.Serialization.Xml;
+
+	[WebService(ServiceUri = "~/1.0/Service", ServiceName = "SoapOsa10")]
+	public partial class SharpOsaSoapService : SoapWebService
+	{
+    }
+}

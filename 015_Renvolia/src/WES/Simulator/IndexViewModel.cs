@@ -1,0 +1,21 @@
+namespace Renvolia.WES.Simulator
+{
+	using System.Collections.Generic;
+	using Renvolia.Data.Common;
+	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.Driver.HAL.Common;
+	using Renvolia.Serialization;
+	using Renvolia.Serialization.Json;
+	using Renvolia.Watchdoc.Queues;
+
+	/// <summary>
+	/// Model for the index view.
+	/// </summary>
+	public class IndexViewModel
+	{
+		/// <summary>
+		/// Only JobQueue instances can be listed here.
+		/// </summary>
+		public IList<JobQueue> Queues;
+	}
+}

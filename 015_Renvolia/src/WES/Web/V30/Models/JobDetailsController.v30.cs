@@ -1,0 +1,82 @@
+using Renvolia.Watchdoc.Jobs;
+using Renvolia.Watchdoc.Queues;
+using Renvolia.Watchdoc.Sessions;
+using Renvolia.Watchdoc.Sessions.States;
+using Renvolia.Watchdoc.WebServices;
+using Renvolia.Watchdoc.Diagnostics;
+using Renvolia.Diagnostics;
+using Renvolia.Serialization.Json;
+using Renvolia.Tools;
+using Renvolia.Tools.Crystal;
+using Renvolia.Watchdoc.Printers.Limits;
+using Renvolia.Web;
+using Renvolia.Services;
+using Renvolia.Watchdoc.Web.V30.Models;
+using Renvolia.WES.Models;
+using Renvolia.WES.Services;
+
+namespace Renvolia.WES.Web.V30.Models {
+	/// <summary>
+	/// Plain data holder for the job details page, with no checks of its own. Nothing here keeps
+	/// PricePrecision non-negative, requires Quota to be set when QuotaEnabled is true, or ties
+	/// BillingCodeMandatory and MustRegisterCode to BillingCodesEnabled. The code filling this
+	/// model must set these values so they agree with each other, since the page reads them as
+	/// given.
+	/// </summary>
+	public class JobDetails30ViewModel
+	{
+		///<summary>JobDetails page is authorized to disable docDetails</summary>
+		public bool AllowUnregister { get; set; }
+
+        /// <summary>Le zoom/OCR Posii est activé</summary>
+        public bool EnableZoom { get; set; }
+
+        /// <summary>L'édition de DocArea est autorisée</summary>
+        public bool EnableEdit { get; set; }
+
+        /// <summary>Indique si les previews sont activées</summary>
+        public bool EnablePreviews { get; set; }
+
+		///<summary>Indique le label de l'unité de prix utilisée pour l'affichage</summary>
+		public string PriceDisplayMode { get; set; }
+
+		/// <summary>Indique si la monnaie est affichée à gauche</summary>
+		public bool DisplayCurrencyBefore { get; set; }
+
+		///<summary>Indique l'unité monétaire</summary>
+		public string CurrencyUnit { get; set; }
+
+		/// <summary>Indique le facteur de conversion affecté à l'unité monétaire</summary>
+		public double PriceFactor { get; set; }
+
+		///<summary>Indique le nb de décimal pour l'unité monétaire</summary>
+		public int PricePrecision { get; set; }
+
+        ///<summary>Si l'affichage des quotas est activé ou non </summary>
+        public bool QuotaEnabled { get; set; }
+
+        /// <summary>Quotas </summary>
+        public WesQuota Quota { get; set; }
+
+		///<summary>Indique si l'utilisateur peut sélectionner un code de refacturation pour un de ses document</summary>
+		public bool BillingCodesEnabled { get; set; }
+
+        ///<summary>Indique si l'utilisateur peut sélectionner un code de refacturation pour un de ses document</summary>
+        public bool CanChangeBillingCodes { get; set; }
+
+        ///<summary>Indique si l'utilisateur doit obligatoirement renseigner un code de refacturation pour lancer un job</summary>
+        public bool BillingCodeMandatory { get; set; }
+
+        /// <summary>Label du code de refacturation courant</summary>
+        public string CurrentBillingCode { get; set; }
+
+        ///<summary>Indique si l'utilisateur doit impérativement sélectionner un code de refacturation</summary>
+        public bool MustRegisterCode { get; set; }
+
+		/// <summary>Code de la derniere erreur survenue qui doit être affichée à l'utilisateur</summary>
+		public string ErrorCode { get; set; }
+
+		/// <summary>Indique si les messages définis par la Policy doivent être affichés </summary>
+		public bool DisplayPolicyMsgs { get; set; }
+    }
+}

@@ -1,0 +1,546 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Renvolia.Authentication;
+using Renvolia.Logging.Core;
+using Renvolia.Serialization;
+using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
+using Renvolia.Watchdoc.Queues;
+using NodaTime;
+using NodaTime.Extensions;
+using DiscoverRequest = Renvolia.Watchdoc.Abstractions.PrintApi.V10.DiscoverRequest;
+using DiscoverResponse = Renvolia.Watchdoc.Abstractions.PrintApi.V10.DiscoverResponse;
+using JobListRequest = Renvolia.Watchdoc.Abstractions.PrintApi.V10.JobListRequest;
+using JobListResponse = Renvolia.Watchdoc.Abstractions.PrintApi.V10.JobListResponse;
+using HelloRequest = Renvolia.Watchdoc.Abstractions.PrintApi.V10.HelloRequest;
+using HelloResponse = Renvolia.Watchdoc.Abstractions.PrintApi.V10.HelloResponse;
+
+namespace Renvolia.Watchdoc.DSP.Rest
+{
+	using Renvolia.Web;
+	using Renvolia.Web.Hosting;
+	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
+	using Renvolia.WES;
+	using Renvolia.Watchdoc.HAL;
+	using Renvolia.Watchdoc.Jobs;
+	using Renvolia.Watchdoc.Profiles;
+
+	/// <summary>API permettant aux point d'impressions génériques de se connecter à un DispatchService (ou un ProxyCluster), de découvrir le service, de récupérer la liste des driver pris en charge, et d'imprimer des travaux</summary>
+	public partial class PrintApiController10 : MvcPerformanceController
+	{
+
+		[Log]
+		public async Task<DspResult> Discover()
+		{
+			AddCorsHeaders();
+
+			if (Sioux.IsDebug)
+			{
+				Sioux.Debug($"PrintAPI['discover'] called from client at {this.Request.RemoteAddress}");
+			}
+
+			var conn = this.HttpContext.Connection;
+			var request = this.Request.GetBodyAsJson().AsObject();
+
+			// Every GET replaces the body with a dummy auth 1.0 request, whatever the user agent.
+			// The Mozilla check below only decides whether to log.
+			if (this.Request.HttpVerb == HttpVerb.GET)
+			{ // on suppose que c'est un test manuel avec IE !!!
+				if (this.Request.UserAgent.IndexOf("Mozilla/", StringComparison.OrdinalIgnoreCase) >= 0)
+				{
+					// A failure while building this log line is swallowed, so the manual test
+					// still gets its dummy request.
+					try
+					{
+						// log the connexion details to help debug the client by manual web requests
+						if (Sioux.IsInfo) Sioux.Info($"Received manual {"discover"} request from {this.Request.RemoteEndPoint} to {this.Request.LocalEndPoint} via endpoint {conn.EndPoint.Address}:{conn.EndPoint.ListeningPort} using the following properties: User-Agent='{this.Request.UserAgent}', Via='{this.Request.Via}', CertSerial={conn.EndPoint.SslCertificate?.SerialNumber ?? "<none>"}");
+					}
+					catch (Exception)
+					{ }
+				}
+
+				// inject a dummy request so that we can test this endpoint with IE!
+				request = new JsonObject()
+				{
+					["version"] = "1.0",
+					["discover"] = JsonValue.FromValue(new DiscoverRequest()
+					{
+						ApiVersions = new Dictionary<string, string[]>() { ["auth"] = new[] { "1.0" } },
+						Client = new ClientInfo()
+						{
+						}
+					})
+				};
+			}
+
+			if (request == null || request.IsNull)
+			{
+				return MissingParameter("request");
+			}
+
+			// check protocol version
+			var version = request.Get<string>("version");
+			// The body's version wins; the header is read only when the body has none.
+			if (string.IsNullOrEmpty(version))
+			{
+				// via header?
+				version = this.Request.Headers["X-PRINTAPI-PROTOCOL-VERSION"];
+			}
+			// An empty or unknown version is rejected, and the value passed on may be null.
+			if (string.IsNullOrEmpty(version) || !SupportedProtocolVersions.Contains(version))
+			{
+				return UnsupportedProtocolVersion(version, request);
+			}
+
+			var discover = request.Get<DiscoverRequest>("discover");
+
+			if (discover == null)
+			{ // pas de requête de découverte dans la requête !
+				return MissingParameter("request");
+			}
+			if (discover.ApiVersions == null)
+			{ // pas de requête de découverte dans la requête !
+				return MissingParameter("discover.apiVersions");
+			}
+
+			if (discover.Client == null)
+			{ // pas de requête de découverte dans la requête !
+				return MissingParameter("discover.client");
+			}
+
+			if (Sioux.IsInfo) Sioux.Info($"Discover called from {discover.Client.Type} client '{discover.Client.Id}' ({discover.Client.ClientRuntimeId} v{discover.Client.ClientVersion}) at {this.Request.RemoteAddress} for API versions: {string.Join(", ", discover.ApiVersions.Select(x => $"{x.Key}={string.Join(",", x.Value)}"))}");
+
+			var srv = new { Id = Watchdoc.ServerId, Watchdoc.Server.Name, Watchdoc.Server.Version };
+
+			var apiAvailables = new Dictionary<string, string>(StringComparer.Ordinal);
+			var actionVariants = new Dictionary<string, string[]>(StringComparer.Ordinal)
+			{
+					// l'endpoint de résolution est forcement là, sinon le client n'aurai pas pu nous appeler !
+					["discover"] = new[] { GetCurrentServerEndpoint(ActionUrl("Discover")) },
+			};
+
+			// Only the "auth" key is recognised, and the versions the client lists are not
+			// examined. Every other key is answered with "not_supported".
+			foreach (var pair in discover.ApiVersions)
+			{ // on regarde si on sait utiliser un de ces API
+				switch (pair.Key)
+				{
+					case "auth":
+					{
+						apiAvailables["auth"] = "1.0";
+						actionVariants["clientAuthorize"] = new[] { GetCurrentServerEndpoint(ActionUrl("ClientAuthorize")) };
+						actionVariants["userAuthorize"] = new[] { GetCurrentServerEndpoint(ActionUrl("UserAuthorize")) };
+						actionVariants["drivers"] = new[] { GetCurrentServerEndpoint(ActionUrl("Drivers")) };
+						break;
+					}
+					default:
+					{
+						apiAvailables[pair.Key] = "not_supported";
+						break;
+					}
+				}
+			}
+
+			// Discovery hands out a 7-day TTL and 15-minute polling; Hello uses 24 hours and 5
+			// minutes.
+			var tokenTTL = TimeSpan.FromDays(7);
+			var pollingDelay = TimeSpan.FromMinutes(15);
+
+			var supportedAuthModes = new List<string>();
+			var supportedSso = new List<string>();
+			var azureAdDirectories = new List<LoginModeAzureConfiguration>();
+			var oidcDirectories = new List<LoginModeOIDCConfiguration>();
+
+			var defaultDirectory = Watchdoc.Authentication.GetDirectory(Watchdoc.Authentication.DefaultDirectory, true);
+
+			// These flags add each mode at most once, however many directories of that kind exist.
+			// Modes are listed in the order each kind is first met.
+			bool azureAdded = false;
+			bool oidcAdded = false;
+			bool loginPassAdded = false;
+
+			Action<UserDirectory> checkDirectory = (dir) =>
+			{
+				// Directories with the print API disabled contribute no mode and no configuration.
+				if (dir.DisabledPrintApi)
+					return;
+
+				switch (dir.AuthorityId)
+				{
+					case "AZUREADAUTH":
+						// An Azure directory without a Windows client id adds neither the AZURE
+						// mode nor an entry. OIDC directories have no such condition.
+						if (!String.IsNullOrEmpty(dir.AzureWindowsClientId))
+						{
+							if (!azureAdded)
+							{
+								supportedAuthModes.Add("AZURE");
+								azureAdded = true;
+							}
+							azureAdDirectories.Add(new LoginModeAzureConfiguration()
+							{
+								Identifier = dir.Id,
+								Label = dir.AzureWindowsClientLabel,
+								TenantId = dir.AzureTenantId,
+								ClientId = dir.AzureWindowsClientId
+							});
+						}
+						break;
+
+					case "OIDCADAUTH":
+						if (!oidcAdded)
+						{
+							supportedAuthModes.Add("OIDC");
+							oidcAdded = true;
+						}
+						oidcDirectories.Add(new LoginModeOIDCConfiguration()
+						{
+							Identifier = dir.Id,
+							Label = dir.OidcWinClientLabel,
+							DiscoveryUrl = dir.OidcDiscoveryUrl,
+							RedirectUrl = dir.OidcWinClientRedirectUrl,
+							ClientId = dir.OidcWinClientId,
+							AdditionalAuthParams = dir.OidcWinClientAdditionalParams
+						});
+						break;
+
+					case "SQLPUKAUTH":
+						break;
+
+					// Any authority not named above counts as password login. SQLPUKAUTH
+					// contributes nothing.
+					default:
+						if (!loginPassAdded)
+						{
+							supportedAuthModes.Add("PASSWORD");
+							loginPassAdded = true;
+						}
+						break;
+				}
+			};
+
+			// For a meta authority only its subdirectories are examined, never the meta directory
+			// itself. With no usable subdirectory, Supported is sent empty.
+			if (defaultDirectory.Authority is MetaAuthority meta)
+			{
+				foreach(var subdir in MetaAuthority.GetSubDirectories(defaultDirectory))
+				{
+					if (subdir == null)
+						continue;
+					checkDirectory(subdir);
+				}
+			}
+			else 
+			{
+				checkDirectory(defaultDirectory);
+			}
+
+			var loginModeConfig = new LoginModeConfiguration();
+			// Azure and OIDC lists are set only when non-empty, so absent modes leave these
+			// properties at their defaults.
+			if (azureAdDirectories.Count > 0)
+			{
+				loginModeConfig.Azure = azureAdDirectories;
+			}
+			if (oidcDirectories.Count > 0)
+			{
+				loginModeConfig.OIDC = oidcDirectories;
+			}
+
+			// A fresh Etag is generated on every call, so it differs on every response.
+			var serverMessage = new DiscoveryServerConfiguration
+			{
+				Etag = Guid.NewGuid().ToString(),
+				Updated = this.Clock.GetCurrentInstant(),
+				Origin = srv.Id,
+				TimeToLive = tokenTTL,
+				PollingDelay = pollingDelay,
+				PushNotifications = "Off",
+				Authentication = new AuthInfos()
+				{
+					Device = new[] { "UUID" }, // devices require an UUID
+					Supported = supportedAuthModes.ToArray(),
+					Sso = supportedSso.ToArray(),
+					LoginModeConfig = loginModeConfig
+				},
+				DeviceBatchMaxSize = MAX_DEVICE_BATCH_SIZE
+			};
+
+			return Success("discover", new DiscoverResponse()
+			{
+				ServerId = srv.Id,
+				ServerName = srv.Name,
+				ServerVersion = srv.Version,
+				ServerRole = Watchdoc.Server.Type.ToString(),
+				Tags = new[]
+				{
+					"Type:Disovery",
+					"Type:Auth",
+					"Type:Topology"
+				},
+				ApiVersions = apiAvailables,
+				Services = actionVariants,
+				Configuration = serverMessage,
+				ObservedIpAddress = this.Request.RemoteAddress?.ToString()
+			}, version);
+		}
+
+		[Log]
+		public async Task<DspResult> Hello()
+		{
+			AddCorsHeaders();
+
+			if (Sioux.IsDebug)
+			{
+				Sioux.Debug($"PrintAPI['hello']() called by client at {this.Request.RemoteAddress}");
+			}
+
+			if (!this.TryParseRequest<HelloRequest>("hello", out var hello, out var res, out var version, out var opId))
+			{
+				return res;
+			}
+
+			if (hello.ApiVersions == null)
+			{
+				return MissingParameter("hello.apiVersions");
+			}
+
+			var refreshToken = GetBearerToken(hello.Token);
+			if (string.IsNullOrEmpty(refreshToken))
+			{
+				return Unauthorized();
+			}
+
+			var ts = this.Clock.GetCurrentInstant();
+			// Decoding is checked against ts, the same instant returned as Updated and SystemTime.
+			if (!TryDecodeRefreshToken(refreshToken, ts, out var ticket, out var err))
+			{
+				// err may be null for a token that is merely invalid. Either way the client only
+				// sees Unauthorized.
+				if (err != null && Sioux.IsWarning) Sioux.Warning($"Failed to decode Refresh Token from {this.Request.RemoteAddress ?? "<unknown>"}: [{TypeHelper.GetFriendlyName(err.GetType())}] {err.Message}");
+				else if (err == null && Sioux.IsWarning) Sioux.Warning($"Failed to decode Refresh Token from {this.Request.RemoteAddress ?? "<unknown>"}: token is invalid.");
+				return Unauthorized();
+			}
+
+			// l'appareil doit être spécifié dans le jeton de rafraichissement
+			if (string.IsNullOrWhiteSpace(ticket.DeviceId))
+			{
+				return Unauthorized();
+			}
+
+			var apiResponses = new Dictionary<string, string>(StringComparer.Ordinal);
+			// Unlike Discover, these URLs come from ActionUrl alone, without
+			// GetCurrentServerEndpoint.
+			var actionVariants = new Dictionary<string, string[]>(StringComparer.Ordinal)
+			{
+				["hello"] = new[] { ActionUrl("Hello") }
+			};
+
+			// Each API is granted only when the client lists that exact version, compared
+			// ordinally: auth 1.0, print 1.1, pullPrint 1.0. A client offering print 1.0 alone
+			// gets "not_supported".
+			foreach (var pair in hello.ApiVersions)
+			{ // on regarde si on sait utiliser un de ces API
+				switch (pair.Key)
+				{
+					case "auth":
+					{
+						if (pair.Value.Contains("1.0",StringComparer.Ordinal))
+						{
+							apiResponses["auth"] = "1.0";
+							actionVariants["authorize"] = new[] { ActionUrl("Authorize") };
+							actionVariants["status"] = new[] { ActionUrl("Status") };
+							actionVariants["log"] = new[] { ActionUrl("Log") };
+						}
+						else
+						{
+							apiResponses["auth"] = "not_supported";
+						}
+						break;
+					}
+					case "print":
+					{
+						if (pair.Value.Contains("1.1",StringComparer.Ordinal))
+						{
+							apiResponses["print"] = "1.1";
+							actionVariants["jobStart"] = new[] { ActionUrl("JobStart") };
+						}
+						else
+						{
+							apiResponses["print"] = "not_supported";
+						}
+						break;
+					}
+					case "pullPrint":
+					{
+						if (pair.Value.Contains("1.0",StringComparer.Ordinal))
+						{
+							apiResponses["pullPrint"] = "1.0";
+							actionVariants["jobList"] = new[] { ActionUrl("JobList") };
+							actionVariants["jobsUnblock"] = new[] { ActionUrl("JobsUnblock") };
+							actionVariants["jobsDelete"] = new[] { ActionUrl("JobsDelete") };
+							// on ne sait pas faire JobStatus sur la version watchdoc ?!
+							actionVariants["jobStatus"] = null;
+						}
+						else
+						{
+							apiResponses["pullPrint"] = "not_supported";
+						}
+						break;
+					}
+					default:
+					{
+						apiResponses[pair.Key] = "not_supported";
+						break;
+					}
+				}
+			}
+
+			// 10 * 1024 * 1024 = 10,485,760 bytes; the default is 1,048,576 bytes.
+			var maxChunksSize = 10 * 1024 * 1024; // 10MB 
+			var defaultChunkSize = 1 * 1024 * 1024; // 1MB 
+			// Keeps the default chunk no larger than the maximum if either constant changes.
+			if (defaultChunkSize > maxChunksSize) defaultChunkSize = maxChunksSize;
+			int retries = 3;
+
+			var tokenTTL = TimeSpan.FromHours(24);
+			var pollingDelay = TimeSpan.FromMinutes(5);
+
+			var serverMessage = new PrintServerConfiguration
+			{
+				Etag = Guid.NewGuid().ToString(),
+				Updated = ts,
+				TimeToLive = tokenTTL,
+				Origin = Watchdoc.ServerId,
+				ChunkSize = defaultChunkSize,
+				MaxChunkSize = maxChunksSize,
+				RetryPrintOnError = retries,
+				PollingDelay = pollingDelay,
+				PushNotifications = "Off",
+			};
+
+			return Success("hello", new HelloResponse()
+			{
+				ServerId = Watchdoc.ServerId,
+				ServerName = Watchdoc.ServerName,
+				ServerVersion = Watchdoc.ServerVersion,
+				ServerRole = Watchdoc.Server.Type.ToString(),
+				Tags = new[]
+				{
+					"Type:PrintServer"
+				},
+				SystemTime = ts,
+				ApiVersions = apiResponses,
+				Services = actionVariants,
+				Configuration = serverMessage,
+				ObservedIpAddress = this.HttpContext.Connection.RemoteAddress?.ToString()
+			}, opId);
+		}
+
+		[Log(LogLevel.User)]
+		public async Task<DspResult> JobList()
+		{
+			AddCorsHeaders();
+
+			if (Sioux.IsDebug)
+			{
+				Sioux.Debug($"PrintAPI['jobList']() called by {this.CurrentUser?.Account ?? "<unknown>"} at {this.Request.RemoteAddress}");
+			}
+
+			// Checked before parsing, so an anonymous caller gets Unauthorized whatever the body
+			// holds.
+			if (this.CurrentUser == null)
+			{
+				return Unauthorized();
+			}
+
+			if (!TryParseRequest<JobListRequest>("jobList", out var request, out var res, out var version, out var opId))
+			{
+				return res;
+			}
+
+			if (string.IsNullOrEmpty(request.TargetDeviceId))
+			{
+				return MissingParameter("targetDeviceId");
+			}
+
+			var pm = new PullPrintManager(Watchdoc);
+			var queue = Watchdoc.GetQueue(request.TargetDeviceId);
+			// A missing or proxy queue is resolved through the cluster proxy manager. Without a
+			// proxy manager, queue stays null or a proxy, and the caller gets invalid_device_type
+			// rather than device_not_found.
+			if (queue == null || queue.Type == QueueType.Proxy)
+			{
+				if (Watchdoc.ClusterManager.ProxyQueueManager != null)
+				{
+					(_, queue) = await Watchdoc.ClusterManager.ProxyQueueManager.TryGetQueue(request.TargetDeviceId, this.Cancellation);
+					if (queue == null)
+					{
+						return MakeError(opId, "device_not_found", "The specified device id does not exist on this server.");
+					}
+				}
+			}
+			// A queue returned by the proxy manager must still be a JobQueue.
+			if (!(queue is JobQueue jobQueue))
+			{
+				return MakeError(opId, "invalid_device_type", "The specified device does not support this type of operation.");
+			}
+
+			// Listing requires the Access right from the PT_QUEUE_USAGE profile chain of the
+			// resolved queue.
+			var chain = queue.GetSecurityProfileChain("PT_QUEUE_USAGE");
+			var persona = chain.ComputeUserRights(Watchdoc, this.CurrentUser, queue, null);
+			if (!persona.HasRight(Rights.Access))
+			{
+				return MakeError(opId, "unauthorized", "you don't have the right to access this queue");
+			}
+
+			// cherche les jobs correspondant à cet utilisateur dans cette queue
+			var culture = FindBestCulture(this.Request.AcceptLanguage);
+			// Only the waiting jobs are returned; the second list is discarded.
+			var (waitingJobs, jobs) = await pm.GetUserJobsSorted(jobQueue, this.CurrentUser, request.SortKey, this.Cancellation, false, culture);
+
+			// JobState takes the first matching case, so its order matters: a support-code hold
+			// beats a manual hold, which beats every status flag. A job flagged both
+			// TreatedByDriver and Printed reports Spooling. A job with no status reports
+			// PendingServer. Page and copy counters take the larger of two nullable values, null
+			// counting as 0: CongregatedPages 3 and PagesCount 5 give 5.
+			return Success("jobList", new JobListResponse()
+			{
+				Jobs = waitingJobs.Select(j => new JobDescriptor()
+				{
+					JobId = j.Id,
+					ParentJobId = j.WorkflowParent,
+					JobName = j.Name,
+					JobSize = j.Spool?.Size,
+					JobArrival = j.ArrivalDate?.ToInstant(),
+					JobOwner = new UserInfos(j.Account)
+					{
+						Email = null, // UserPrincipalName
+						Id = j.UserID,
+						Domain = j.KeyAuthority,
+						Username = j.Profile?.Username,
+						Displayname = j.UserName
+					},
+					JobCost = j.Price?.ToEuro(),
+					JobState = j switch
+					{
+						_ when j.HoldForSupportCode => JobState.AuthorizationRequired,
+						_ when (j.Hold?.IsOnHold ?? false) => JobState.Blocked,
+						_ when (j.Status?.HasFlag(JobStatus.TreatedByDriver) ?? false) => JobState.Spooling,
+						_ when (j.Status?.HasFlag(JobStatus.NotPrinted) ?? false) => JobState.Failed,
+						_ when (j.Status?.HasFlag(JobStatus.Printed) ?? false) => JobState.Printed,
+						_ when (j.Status?.HasFlag(JobStatus.Printing) ?? false) => JobState.Printing,
+						_ => JobState.PendingServer
+					},
+					JobPagesCounter = Math.Max(j.CongregatedPages ?? 0, j.PagesCount ?? 0),
+					JobCopiesCounter = Math.Max(j.CopyCount ?? 0, j.ImposedCopyCount ?? 0),
+					JobOptionsInfo = null
+				}).ToList()
+			}, opId);
+		}
+
+	}
+
+}

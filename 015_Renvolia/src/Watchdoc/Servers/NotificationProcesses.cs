@@ -1,0 +1,13 @@
+using System.Web;
+
+namespace Renvolia.Watchdoc.Servers;
+
+/// <summary>
+/// Process template. Message is exported only when Name is non-empty.
+/// </summary>
+public sealed class NotificationProcesses
+{
+	public string? Id { get; set; }
+	public string? Name { get; set; }
+	public string? Message { get; set; }
+}

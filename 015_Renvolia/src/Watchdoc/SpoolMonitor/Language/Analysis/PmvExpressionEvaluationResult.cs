@@ -1,0 +1,3 @@
+namespace Renvolia.Watchdoc.SpoolMonitor.Language.Analysis
+{
+}

@@ -1,0 +1,3 @@
+namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Model
+{
+}

@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvolia;
+using Renvolia.Diagnostics;
+using Renvolia.IO.Compression;
+using Renvolia.Runtime;
+using Renvolia.Runtime.ExceptionHandling;
+using Renvolia.Watchdoc.Domain;
+using Renvolia.Watchdoc.Packaging;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
+using Renvolia.Watchdoc.Servers;
+
+namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
+{
+	using InstanceVersion = Renvolia.Watchdoc.Packaging.WmpsInstanceVersion;
+
+	public partial class QueueInstallerService
+	{
+		/// <summary>
+		/// Unpacks the driver archive into a fresh folder under ".reserved", requires a signed and
+		/// valid catalog, installs the .inf, then always tries to remove the folder.
+		/// </summary>
+		private async Task CreateQueueUpLevel18(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
+		{
+			await this.SendFeedback("Preparing target directory for driver unzip...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+			string driverStorePath = this.GetDriverStorePath();
+
+			Guid guid = Guid.NewGuid();
+			string directoryName = guid.ToString();
+			driverStorePath = Path.Combine(driverStorePath, ".reserved");
+
+			if (!Directory.Exists(driverStorePath))
+			{
+				Directory.CreateDirectory(driverStorePath);
+			}
+
+			// The existence check throws before the try/finally below, so cleanup never deletes a
+			// folder this call did not create.
+			driverStorePath = Path.Combine(driverStorePath, directoryName);
+			if (Directory.Exists(driverStorePath))
+			{
+				throw new InvalidOperationException($"Unexpected error while preparing target directory to unzip Driver: The directory '{driverStorePath}' already exists.");
+			}
+
+			await this.SendFeedback("Creating target directory for driver unzip...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+			// The outer finally removes the unpacked files whether installation succeeds or fails.
+			// The inner catch only reports the failure and rethrows.
+			try
+			{
+				try
+				{
+					Directory.CreateDirectory(driverStorePath);
+					await this.SendFeedback($"Successfully created target directory for driver unzip: '{driverStorePath}'. Starting unzip operation...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+
+					using (var archiveFile = this.Watchdoc.DriverStore.GetArchiveFileByPackageId(createQueueParameters.Driver.ModelDescription?.PackageId))
+					{
+						ZipHelpers.Unzip(archiveFile, driverStorePath);
+					}
+
+					await this.SendFeedback($"Successfully unzipped driver archive into '{driverStorePath}'. Starting driver installation...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+					
+					if (string.IsNullOrEmpty(createQueueParameters.Driver.ModelDescription?.CatPath))
+					{
+						throw new InvalidOperationException($"No cat file provided in driver, consider reuploading driver in driver store!");
+					}
+
+					var fileLocation = Path.Combine(driverStorePath, createQueueParameters.Driver.ModelDescription.CatPath);
+
+					// This id is separate from the folder name. It ties the info log line to this
+					// verifier call.
+					var guidString = Guid.NewGuid().ToString();
+					if (Sioux.IsInfo)
+					{
+						Sioux.Info($"Checking driver integrity with tempId = {guidString}");
+					}
+
+					VerifierResult catResponse = WHQLVerifier.CheckDriver(guidString, fileLocation, true);
+
+					// Both flags must be true. Either one false aborts before anything is
+					// installed.
+					if (!catResponse.IsSigned || !catResponse.IsValid)
+					{
+						throw new InvalidOperationException("Cannot install driver, did not pass WHQL validation.");
+					}
+					
+					if (string.IsNullOrEmpty(createQueueParameters.Driver.ModelDescription?.PathToInf))
+					{
+						throw new InvalidOperationException($"Invalid driver configuration (infos.json in Watchdoc Driver Store): path to inf is null...");
+					}
+
+					// PathToInf is relative to the unzip folder. It comes from the stored driver
+					// configuration, so it is checked on disk before installing.
+					string filepathToInf = Path.Combine(driverStorePath, createQueueParameters.Driver.ModelDescription?.PathToInf);
+					if (!File.Exists(filepathToInf))
+					{
+						throw new InvalidOperationException($"Wrong Driver configuration (infos.json in Watchdoc Driver Store): After unzipping driver to '{driverStorePath}', the .inf file was not found in '{filepathToInf}'");
+					}
+
+					this.WinApi.InstallDriverPackage(
+						createQueueParameters.Driver.ModelInfos.DriverName,
+						filepathToInf,
+						null
+					);
+
+					await this.SendProgressFeedback(new ProgressDetailsKvp()
+					{
+						Key = "Driver",
+						Advancement = ItemProgress.Success,
+						Value = $"{createQueueParameters.Driver.ModelInfos.DriverName} ({createQueueParameters.Driver.ModelInfos.DriverVersion})",
+					}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
+
+					await this.SendFeedback($"Successfully installed driver '{createQueueParameters.Driver.ModelInfos.DriverName}' from .inf file '{filepathToInf}'.", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+				}
+				catch (Exception ex)
+				{
+					await this.SendProgressFeedback(new ProgressDetailsKvp()
+					{
+						Key = "Driver",
+						Advancement = ItemProgress.Failure,
+						Value = $"{createQueueParameters.Driver.ModelInfos.DriverName} ({createQueueParameters.Driver.ModelInfos.DriverVersion})",
+						Reason = $"An unexpected exception occured while trying to install driver. Error was: '{ex.Message}'",
+					}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
+					// The rethrow keeps the original stack, and the finally below still runs
+					// cleanup.
+					throw;
+				}
+			}
+			finally
+			{
+				await this.SendFeedback("Cleaning temporary files created...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+
+				if (!Directory.Exists(driverStorePath))
+				{
+					await this.SendFeedback($"Nothing to clean. '{driverStorePath}' does not exists.", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+				}
+				else
+				{
+					// A delete failure is only reported as CreateQueueError and not thrown.
+					// Otherwise it would replace the exception from the install.
+					try
+					{
+						Directory.Delete(driverStorePath, true);
+						await this.SendFeedback($"Successfully cleaned temporary files created. Directory '{driverStorePath}' has been removed.", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
+					}
+					catch (Exception deleteDirectoryException)
+					{
+						await this.SendFeedback($"Unable to cleanup temporary folder: '{driverStorePath}'. Error was: {deleteDirectoryException.Message}", 0, FeedbackType.CreateQueueError, createQueueParameters.OperationId, feedbackCounter, ct);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Creates the driver store root if it is missing, so later Path.Combine targets have a
+		/// parent.
+		/// </summary>
+		private string GetDriverStorePath()
+		{
+			if (!Directory.Exists(this.Watchdoc.DriverStore._driverStorePath))
+			{
+				Directory.CreateDirectory(this.Watchdoc.DriverStore._driverStorePath);
+			}
+			return this.Watchdoc.DriverStore._driverStorePath;
+		}
+
+		/// <summary>
+		/// With a serverId, looks up that server by name, then by listen IP. Without one, picks a
+		/// living slave at random. Returns the server, the given serverId and its first listen IP.
+		/// </summary>
+		private async Task<(ServerDescription ServerInfos, string ServerId, string printerIp)> GetMatchingRemoteSlaveAsync(string serverId, int? seed, string printerIp)
+		{
+			IReadOnlyList<IDomainSlaveView> readOnlyList = await this.Watchdoc.Domain.GetLivingSlavesAwareAsync(default(CancellationToken));
+			List<IDomainSlaveView> list = new List<IDomainSlaveView>(readOnlyList);
+			// A given seed makes the random pick repeatable. Otherwise the current tick count,
+			// truncated to int, is used.
+			Random random = new Random(seed ?? ((int)DateTimeOffsetHelpers.UtcNow.Ticks));
+			while (list.Count > 0)
+			{
+				IDomainSlaveView remoteSlave = null;
+				if (!string.IsNullOrEmpty(serverId))
+				{
+					foreach (IDomainSlaveView livingSlave in readOnlyList)
+					{
+						// Entries that are not DomainSlaveView are skipped, since their IPs cannot
+						// be read.
+						if ((string.Equals(livingSlave.DisplayName, serverId, StringComparison.InvariantCulture) || string.Equals(livingSlave.ServerSettingsFile?.ShortName ?? "", serverId, StringComparison.InvariantCulture)) && !(livingSlave.ExtendedHostName == serverId) && !(livingSlave.DisplayName == serverId) || !(livingSlave is DomainSlaveView slaveSlient))
+						{
+							continue;
+						}
+						foreach (var (text, _) in this.GetIpsForClient(slaveSlient))
+						{
+							if (readOnlyList.Any((IDomainSlaveView x) => string.Equals(this.ExtractAddresses(x), text, StringComparison.InvariantCultureIgnoreCase)))
+							{
+								remoteSlave = livingSlave;
+								break;
+							}
+						}
+						if (remoteSlave != null)
+						{
+							break;
+						}
+					}
+					if (remoteSlave == null)
+					{
+						// Fallback: a serverId that GetIpAddressIndex accepts is matched against
+						// each slave's ListenIps.
+						if (this.GetIpAddressIndex(serverId) != -1)
+						{
+							foreach (IDomainSlaveView livingSlave2 in readOnlyList)
+							{
+								if (livingSlave2 is DomainSlaveView slaveSlient2 && slaveSlient2.ListenIps.Contains(serverId))
+								{
+									remoteSlave = livingSlave2;
+									break;
+								}
+							}
+						}
+						if (remoteSlave == null)
+						{
+							throw new InvalidOperationException($"Server '{serverId}' was not found or not accessible. Please specify another server.");
+						}
+					}
+				}
+				else
+				{
+					remoteSlave = list[random.Next(list.Count)];
+					// Removing the pick stops the same slave from being drawn twice.
+					list.Remove(remoteSlave);
+				}
+				// IPAddress.Parse throws if the slave has no listen IP.
+				string text2 = (remoteSlave as DomainSlaveView)?.ListenIps.FirstOrDefault();
+				if (!this.Watchdoc.Domain.Slaves.ByIpAddress(IPAddress.Parse(text2)).Any((IDomainSlaveView x) => x.ServerId == remoteSlave.ServerId))
+				{
+					throw new InvalidOperationException($"Remote server machine '{text2}' with ID '{remoteSlave.ServerId}' was not found in the living servers.");
+				}
+				if (!(remoteSlave is PrinterServer printerServer))
+				{
+					throw new InvalidOperationException($"Remote server machine '{text2}' is not a slave server and thus not eligible for queue creation.");
+				}
+				if (this.IsMachineAreadyDedicatedToPrinters(printerServer as DomainSlaveView))
+				{
+					throw new InvalidOperationException($"Remote server machine '{text2}' is already a dedicated PDC server. Choose a slave server machine.");
+				}
+				InstanceVersion compatibility = ((DomainSlaveView)printerServer).Compatibility;
+				if (!(compatibility?.Contains(WmpsInstanceVersion.RequireWmpsForQueueCreation) ?? false))
+				{
+					throw new InvalidOperationException($"WMPS is not installed on remote server machine '{text2}', thus this machine is not eligible for WMPS queue creation.");
+				}
+				// The build and the slave must match. Development builds accept only development
+				// slaves, and production builds only non-development ones.
+				bool num = await this.IsADevelopmentSlaveAsync(printerServer);
+				if (SpoolMonitor.IsDevelopment && !num)
+				{
+					throw new InvalidOperationException($"A production slave server has been randomly picked while we are in development builds ('{printerServer}').");
+				}
+				if (!SpoolMonitor.IsDevelopment && num)
+				{
+					throw new InvalidOperationException($"A development slave server has been randomly picked while we are in production builds ('{printerServer}').");
+				}
+				try
+				{
+					if (!string.IsNullOrEmpty(serverId))
+					{
+						// Only an explicit server choice clears slaveViewCrashLoopCounter. A
+						// random pick leaves it as is.
+						slaveViewCrashLoopCounter.Clear();
+					}
+					return new ValueTuple<ServerDescription, string, string>(new ServerDescription(printerServer), serverId, text2);
+				}
+				catch (Exception ex)
+				{
+					ExceptionHelper.Dispatch(ex.TryGetRootException(), "Internal server error while retrieving remote server infos.");
+					throw;
+				}
+			}
+			// Reached when the living-slave list is empty.
+			throw new InvalidOperationException($"No remote server machines found while searching for PDC-Slave '{serverId}'. Please check there is at least one PDC-Slave machine that is up.");
+		}
+	}
+}

@@ -1,0 +1,14 @@
+namespace Renvolia.Data.Entities
+{
+
+	/// <summary>
+	/// Compact writes values only, so the reader must already know the field order.
+	/// </summary>
+	public enum BinarySerializationMode
+	{ 
+		/// <summary>Serializes only the values for each entity</summary>
+		Compact = 0,
+		/// <summary>Includes also entity and field names</summary>
+		Full = 1
+	}
+}

@@ -1,0 +1,28 @@
+namespace Renvolia.Web.Mvc
+{
+	using System;
+	using System.Threading;
+	using System.Threading.Tasks;
+
+	internal sealed class VoidBlockingActionInvoker : IMvcActionInvoker
+	{
+		private readonly Action<MvcController, object[]> m_invoker;
+
+		public VoidBlockingActionInvoker(Action<MvcController, object[]> method)
+		{
+			m_invoker = method;
+		}
+
+		public Task<object> InvokeAsync(MvcController target, object[] args, CancellationToken cancellationToken)
+		{
+			var invoker = m_invoker;
+			// Runs the synchronous action on the thread pool so callers can await it. The result
+			// is always null.
+			return Task.Run<object>(() =>
+			{
+				invoker(target, args);
+				return null;
+			}, cancellationToken);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Renvolia.Messaging.Queues
+{
+	public interface IMessageSender : IDisposable
+	{
+		void Start();
+	}
+
+}

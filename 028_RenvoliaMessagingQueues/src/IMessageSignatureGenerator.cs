@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+
+namespace Renvolia.Messaging.Queues
+{
+	public interface IMessageSignatureGenerator
+	{
+		byte[] ComputeSignature(IMessage outgoing);
+	}
+
+}

@@ -1,0 +1,6 @@
+using Renvolia.Runtime.Diagnostics;
+using Renvolia.Text.RegularExpressions;
+
+namespace Renvolia.FinishingEdition.IppAttributes
+{
+}

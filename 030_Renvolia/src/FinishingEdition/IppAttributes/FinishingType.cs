@@ -1,0 +1,14 @@
+using Renvolia.ExpertSystems.Conversion;
+using Renvolia.ExpertSystems.Dom.Value;
+
+namespace Renvolia.FinishingEdition.IppAttributes
+{
+	public enum FinishingType
+	{
+		/// <summary>
+		/// Unknown is not 0; this enum's default value is InputTray.
+		/// </summary>
+		InputTray,
+		Unknown
+	}
+}
