@@ -439,21 +439,29 @@ namespace Renvolia.Tools
 			return string.Join(" ", words.Select(w => char.ToUpperInvariant(w[0]) + w.Substring(1).ToLowerInvariant()));
 		}
 
-		/// <summary>Reversible scrambling that keeps a secret out of plain sight in the configuration (not a cipher)</summary>
+		/// <summary>Reversible scrambling that keeps a secret out of plain sight in the configuration (not a cipher). Printable ASCII stays printable, other characters are kept.</summary>
 		public static string BakaEncrypt(string value)
 		{
 			var chars = value.ToCharArray();
 			Array.Reverse(chars);
-			for (int i = 0; i < chars.Length; i++) chars[i] = (char) (chars[i] ^ (0x5A + (i % 7)));
+			for (int i = 0; i < chars.Length; i++) chars[i] = BakaShift(chars[i], i, 1);
 			return new string(chars);
 		}
 
 		public static string BakaDecrypt(string value)
 		{
 			var chars = value.ToCharArray();
-			for (int i = 0; i < chars.Length; i++) chars[i] = (char) (chars[i] ^ (0x5A + (i % 7)));
+			for (int i = 0; i < chars.Length; i++) chars[i] = BakaShift(chars[i], i, -1);
 			Array.Reverse(chars);
 			return new string(chars);
+		}
+
+		private static char BakaShift(char c, int index, int direction)
+		{
+			// rotates within '!'..'~' (94 characters), by an amount that depends on the position
+			if (c < '!' || c > '~') return c;
+			int shift = (index * 7 + 13) % 94;
+			return (char) ('!' + ((c - '!' + direction * shift + 94) % 94));
 		}
 
 		#endregion
