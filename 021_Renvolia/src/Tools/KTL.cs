@@ -29,24 +29,29 @@ namespace Renvolia.Tools
 			return ns == null ? node?.SelectSingleNode(xpath) : node?.SelectSingleNode(xpath, ns);
 		}
 
-		public static bool NodeExists(XmlNode node, string xpath)
+		public static bool NodeExists(this XmlNode node, string xpath)
 		{
 			return SelectSingleNode(node, xpath) != null;
 		}
 
-		public static IEnumerable<XmlNode> AsNodes(XmlNodeList list)
+		public static IEnumerable<XmlNode> AsNodes(this XmlNodeList list)
 		{
 			return list == null ? Enumerable.Empty<XmlNode>() : list.Cast<XmlNode>();
 		}
 
+		public static IEnumerable<XmlElement> AsElements(this XmlNodeList list)
+		{
+			return AsNodes(list).OfType<XmlElement>();
+		}
+
 		/// <summary>Values of the nodes (elements or attributes) that the xpath selects</summary>
-		public static IEnumerable<string> SelectText(XmlNode node, string xpath)
+		public static IEnumerable<string> SelectText(this XmlNode node, string xpath)
 		{
 			return AsNodes(node?.SelectNodes(xpath)).Select(x => x.Value ?? x.InnerText);
 		}
 
 		/// <summary>Text of each node of the list; a node with no text gives emptyValue when one is given</summary>
-		public static string[] XmlNodeListToArray(XmlNodeList list, string emptyValue = null)
+		public static string[] XmlNodeListToArray(this XmlNodeList list, string emptyValue = null)
 		{
 			return AsNodes(list).Select(x => x.Value ?? x.InnerText).Select(s => s.Length == 0 && emptyValue != null ? emptyValue : s).ToArray();
 		}
@@ -76,7 +81,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Creates, under node, every element of a path such as "a/b/c" that is missing, and returns the last one</summary>
-		public static XmlNode CreateNodePath(XmlNode node, string path)
+		public static XmlNode CreateNodePath(this XmlNode node, string path)
 		{
 			var doc = node as XmlDocument ?? node.OwnerDocument;
 			foreach (var name in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
@@ -93,7 +98,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Creates the element at path with the given text if it does not exist yet; an existing element keeps its text</summary>
-		public static XmlNode CreateNodeIfMissing(XmlNode node, string path, string value = null)
+		public static XmlNode CreateNodeIfMissing(this XmlNode node, string path, string value = null)
 		{
 			var child = node.SelectSingleNode(path);
 			if (child != null) return child;
@@ -103,7 +108,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Appends a new child element, even if one with the same name exists</summary>
-		public static XmlNode AddNode(XmlNode node, string name, string value = null)
+		public static XmlNode AddNode(this XmlNode node, string name, string value = null)
 		{
 			var doc = node as XmlDocument ?? node.OwnerDocument;
 			var child = doc.CreateElement(name);
@@ -112,13 +117,13 @@ namespace Renvolia.Tools
 			return child;
 		}
 
-		public static XmlNode AddNode(XmlNode node, string name, DateTime value)
+		public static XmlNode AddNode(this XmlNode node, string name, DateTime value)
 		{
 			return AddNode(node, name, FormatXmlDate(value));
 		}
 
 		/// <summary>Removes every node that the xpath selects, and returns true if one was found</summary>
-		public static bool RemoveNodeIfFound(XmlNode node, string xpath)
+		public static bool RemoveNodeIfFound(this XmlNode node, string xpath)
 		{
 			bool found = false;
 			foreach (var child in AsNodes(node?.SelectNodes(xpath)).ToList())
@@ -165,123 +170,150 @@ namespace Renvolia.Tools
 
 		#region XML Values...
 
-		public static string GetTag(XmlNode node, string xpath, string defaultValue = null)
+		public static string GetTag(this XmlNode node, string xpath, string defaultValue = null)
 		{
 			var child = SelectSingleNode(node, xpath);
 			return child == null ? defaultValue : child.InnerText;
 		}
 
-		public static string GetTag(XmlNode node, XmlNamespaceManager ns, string xpath, string defaultValue)
+		public static string GetTag(this XmlNode node, XmlNamespaceManager ns, string xpath, string defaultValue = null)
 		{
 			var child = SelectSingleNode(node, ns, xpath);
 			return child == null ? defaultValue : child.InnerText;
 		}
 
-		public static bool GetTagBool(XmlNode node, string xpath, bool defaultValue = false)
+		/// <summary>Text of the node that the xpath selects, converted to T with the invariant culture; defaultValue if missing or unreadable</summary>
+		public static T GetTag<T>(this XmlNode node, string xpath, T defaultValue = default)
 		{
-			return ParseBool(GetTag(node, xpath), defaultValue);
+			return ConvertText(GetTag(node, xpath), defaultValue);
 		}
 
-		public static bool GetTagBool(XmlNode node, XmlNamespaceManager ns, string xpath, bool defaultValue)
+		public static bool GetTagBool(this XmlNode node, string xpath, bool defaultValue = false)
 		{
-			return ParseBool(GetTag(node, ns, xpath, null), defaultValue);
+			return ParseBool(GetTag(node, xpath)) ?? defaultValue;
 		}
 
-		public static int GetTagInt(XmlNode node, string xpath, int defaultValue = 0)
+		public static bool GetTagBool(this XmlNode node, XmlNamespaceManager ns, string xpath, bool defaultValue = false)
+		{
+			return ParseBool(GetTag(node, ns, xpath, null)) ?? defaultValue;
+		}
+
+		public static int GetTagInt(this XmlNode node, string xpath, int defaultValue = 0)
 		{
 			return int.TryParse(GetTag(node, xpath)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static int GetTagInt(XmlNode node, XmlNamespaceManager ns, string xpath, int defaultValue)
+		public static int GetTagInt(this XmlNode node, XmlNamespaceManager ns, string xpath, int defaultValue = 0)
 		{
 			return int.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static long GetTagLong(XmlNode node, string xpath, long defaultValue = 0)
+		public static long GetTagLong(this XmlNode node, string xpath, long defaultValue = 0)
 		{
 			return long.TryParse(GetTag(node, xpath)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static long GetTagLong(XmlNode node, XmlNamespaceManager ns, string xpath, long defaultValue)
+		public static long GetTagLong(this XmlNode node, XmlNamespaceManager ns, string xpath, long defaultValue = 0)
 		{
 			return long.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static double GetTagDouble(XmlNode node, XmlNamespaceManager ns, string xpath, double defaultValue)
+		public static double GetTagDouble(this XmlNode node, XmlNamespaceManager ns, string xpath, double defaultValue = 0)
 		{
 			return double.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static Guid GetTagGuid(XmlNode node, XmlNamespaceManager ns, string xpath, Guid defaultValue)
+		public static Guid GetTagGuid(this XmlNode node, XmlNamespaceManager ns, string xpath, Guid defaultValue)
 		{
 			return Guid.TryParse(GetTag(node, ns, xpath, null)?.Trim(), out var value) ? value : defaultValue;
 		}
 
-		public static TEnum GetTagEnum<TEnum>(XmlNode node, string xpath, TEnum defaultValue) where TEnum : struct
+		public static TEnum GetTagEnum<TEnum>(this XmlNode node, string xpath, TEnum defaultValue) where TEnum : struct
 		{
 			return Enum.TryParse(GetTag(node, xpath)?.Trim(), true, out TEnum value) ? value : defaultValue;
 		}
 
-		public static TEnum GetTagEnum<TEnum>(XmlNode node, XmlNamespaceManager ns, string xpath, TEnum defaultValue) where TEnum : struct
+		public static TEnum GetTagEnum<TEnum>(this XmlNode node, XmlNamespaceManager ns, string xpath, TEnum defaultValue) where TEnum : struct
 		{
 			return Enum.TryParse(GetTag(node, ns, xpath, null)?.Trim(), true, out TEnum value) ? value : defaultValue;
 		}
 
-		public static string GetAttribute(XmlNode node, string name, string defaultValue = null)
+		public static string GetAttribute(this XmlNode node, string name, string defaultValue = null)
 		{
 			return node?.Attributes?[name]?.Value ?? defaultValue;
 		}
 
-		public static bool GetAttributeBool(XmlNode node, string name, bool defaultValue = false)
+		public static T GetAttribute<T>(this XmlNode node, string name, T defaultValue = default)
 		{
-			return ParseBool(GetAttribute(node, name), defaultValue);
+			return ConvertText(GetAttribute(node, name), defaultValue);
 		}
 
-		public static int GetAttributeInt(XmlNode node, string name, int defaultValue = 0)
+		private static T ConvertText<T>(string text, T defaultValue)
+		{
+			if (text == null) return defaultValue;
+			try
+			{
+				var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+				if (type == typeof(bool)) return ParseBool(text) is bool b ? (T) (object) b : defaultValue;
+				if (type.IsEnum) return (T) Enum.Parse(type, text.Trim(), true);
+				return (T) Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+			}
+			catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
+			{
+				return defaultValue;
+			}
+		}
+
+		public static bool GetAttributeBool(this XmlNode node, string name, bool defaultValue = false)
+		{
+			return ParseBool(GetAttribute(node, name)) ?? defaultValue;
+		}
+
+		public static int GetAttributeInt(this XmlNode node, string name, int defaultValue = 0)
 		{
 			return int.TryParse(GetAttribute(node, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static long GetAttributeLong(XmlNode node, string name, long defaultValue = 0)
+		public static long GetAttributeLong(this XmlNode node, string name, long defaultValue = 0)
 		{
 			return long.TryParse(GetAttribute(node, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
-		public static Guid GetAttributeGuid(XmlNode node, string name, Guid defaultValue)
+		public static Guid GetAttributeGuid(this XmlNode node, string name, Guid defaultValue)
 		{
 			return Guid.TryParse(GetAttribute(node, name), out var value) ? value : defaultValue;
 		}
 
 		/// <summary>Reads a date written by SetAttribute (ISO 8601, with its kind)</summary>
-		public static DateTime GetAttributeDate(XmlNode node, string name, DateTime defaultValue = default)
+		public static DateTime GetAttributeDate(this XmlNode node, string name, DateTime defaultValue = default)
 		{
 			return DateTime.TryParse(GetAttribute(node, name), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value) ? value : defaultValue;
 		}
 
 		/// <summary>Sets an attribute of an element; a null value removes it</summary>
-		public static void SetAttribute(XmlNode node, string name, string value)
+		public static void SetAttribute(this XmlNode node, string name, string value)
 		{
 			var element = (XmlElement) node;
 			if (value == null) element.RemoveAttribute(name);
 			else element.SetAttribute(name, value);
 		}
 
-		public static void SetAttribute(XmlNode node, string name, bool value)
+		public static void SetAttribute(this XmlNode node, string name, bool value)
 		{
 			SetAttribute(node, name, value ? "true" : "false");
 		}
 
-		public static void SetAttribute(XmlNode node, string name, long value)
+		public static void SetAttribute(this XmlNode node, string name, long value)
 		{
 			SetAttribute(node, name, value.ToString(CultureInfo.InvariantCulture));
 		}
 
-		public static void SetAttribute(XmlNode node, string name, DateTime value)
+		public static void SetAttribute(this XmlNode node, string name, DateTime value)
 		{
 			SetAttribute(node, name, FormatXmlDate(value));
 		}
 
-		public static void SetAttribute(XmlNode node, string name, Guid value)
+		public static void SetAttribute(this XmlNode node, string name, Guid value)
 		{
 			SetAttribute(node, name, value.ToString());
 		}
@@ -291,13 +323,13 @@ namespace Renvolia.Tools
 			return value.ToString("o", CultureInfo.InvariantCulture);
 		}
 
-		private static bool ParseBool(string text, bool defaultValue)
+		private static bool? ParseBool(string text)
 		{
 			switch (text?.Trim().ToLowerInvariant())
 			{
 				case "true": case "1": case "yes": case "on": return true;
 				case "false": case "0": case "no": case "off": return false;
-				default: return defaultValue;
+				default: return null;
 			}
 		}
 
