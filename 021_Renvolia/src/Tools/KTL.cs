@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
+using Renvolia.Serialization;
 
 namespace Renvolia.Tools
 {
@@ -784,7 +785,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>
-		/// Resolves the bounds of a date filter. dateFrom and dateTo are dates (read with the invariant culture), or dateFrom is
+		/// Resolves the bounds of a date filter. dateFrom and dateTo are dates (read by StringConverters.ParseDateTime), or dateFrom is
 		/// a period of DatePeriod2FromTo, or "last" with dateTo a length ("7d", "2w", "1M", "1y", "12h") or a period unit ("week", "month").
 		/// An empty bound gives DateTime.MinValue or DateTime.MaxValue when replaceEvenEmpty is set, now otherwise. An unreadable date throws.
 		/// </summary>
@@ -809,8 +810,8 @@ namespace Renvolia.Tools
 			}
 			if (string.IsNullOrWhiteSpace(dateTo) && DatePeriod2FromTo(dateFrom, now, true, out from, out to)) return;
 
-			from = string.IsNullOrWhiteSpace(dateFrom) ? (replaceEvenEmpty ? DateTime.MinValue : now) : DateTime.Parse(dateFrom, CultureInfo.InvariantCulture);
-			to = string.IsNullOrWhiteSpace(dateTo) ? (replaceEvenEmpty ? DateTime.MaxValue : now) : DateTime.Parse(dateTo, CultureInfo.InvariantCulture);
+			from = string.IsNullOrWhiteSpace(dateFrom) ? (replaceEvenEmpty ? DateTime.MinValue : now) : StringConverters.ParseDateTime(dateFrom);
+			to = string.IsNullOrWhiteSpace(dateTo) ? (replaceEvenEmpty ? DateTime.MaxValue : now) : StringConverters.ParseDateTime(dateTo);
 		}
 
 		#endregion
