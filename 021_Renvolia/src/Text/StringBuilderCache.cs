@@ -35,7 +35,7 @@ namespace Renvolia.Text
 		}
 
 		/// <summary>Returns the text of the builder, and gives the builder back to the cache</summary>
-		public static string GetStringAndRelease(StringBuilder sb)
+		public static string GetStringAndRelease(this StringBuilder sb)
 		{
 			string result = sb.ToString();
 			Release(sb);

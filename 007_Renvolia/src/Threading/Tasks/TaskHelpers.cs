@@ -15,6 +15,15 @@ namespace Renvolia.Threading.Tasks
 
 		#region Completed tasks...
 
+		/// <summary>Task already completed with true</summary>
+		public static readonly Task<bool> True = Task.FromResult(true);
+
+		/// <summary>Task already completed with false</summary>
+		public static readonly Task<bool> False = Task.FromResult(false);
+
+		/// <summary>Task already completed with 1</summary>
+		public static readonly Task<int> One = Task.FromResult(1);
+
 		public static Task<T> FromResult<T>(T result) => Task.FromResult(result);
 
 		/// <summary>Task already completed with the default value of T</summary>
