@@ -31,6 +31,17 @@ namespace System.Runtime.CompilerServices
 	{ }
 
 	/// <summary>
+	/// Gives a parameter the source text of another argument of the same call. .NET Framework 4.8 does not provide it.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false, Inherited = false)]
+	internal sealed class CallerArgumentExpressionAttribute : Attribute
+	{
+		public CallerArgumentExpressionAttribute(string parameterName) { this.ParameterName = parameterName; }
+
+		public string ParameterName { get; }
+	}
+
+	/// <summary>
 	/// Names a compiler feature that a consumer must understand. .NET Framework 4.8 does not provide it.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
@@ -69,7 +80,8 @@ namespace System.Diagnostics.CodeAnalysis
 	internal sealed class MaybeNullAttribute : Attribute
 	{ }
 
-	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.ReturnValue, Inherited = false)]
+	/// <summary>Also valid on methods, since the files that import this namespace put [NotNull] on methods for their return value.</summary>
+	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.ReturnValue | AttributeTargets.Method, Inherited = false)]
 	internal sealed class NotNullAttribute : Attribute
 	{ }
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using Renvolia;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Contracts.Exceptions;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.WES.Scan

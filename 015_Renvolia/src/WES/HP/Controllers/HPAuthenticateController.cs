@@ -2,8 +2,6 @@ using Renvolia;
 using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Contracts.Exceptions;
-using Renvolia.Diagnostics.Contracts.Internal.StorageLocation;
 using Renvolia.Diagnostics.Eventing;
 using Renvolia.Diagnostics.Eventing.Hijacking;
 using Renvolia.Diagnostics.Logging;

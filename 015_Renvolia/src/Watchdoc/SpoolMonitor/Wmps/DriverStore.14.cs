@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
         public async Task<Guid> UpdatePrinterModelAsync(string user, string id, ModelConfig printerModel, CancellationToken ct)
         {
             Contract.NotNull(printerModel, "printerModel");
-            Contract.NotNullOrWhitespace(id, "id");
+            Contract.NotNullOrWhiteSpace(id, "id");
             ct.ThrowIfCancellationRequested();
             var actionId = Guid.NewGuid();
             await this.Watchdoc.WmpsOperationService.CreateOperationAsync(

@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using Renvolia;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Contracts.Annotations;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
 using Renvolia.Linq;
