@@ -38,6 +38,7 @@ using Renvolia.Integration.EventBus;
 
 using Diagnostics = System.Diagnostics;
 using Collections = System.Collections;
+using Contract = Renvolia.Diagnostics.Contracts.Contract;
 
 #endregion
 

@@ -19,7 +19,8 @@ namespace Renvolia.Diagnostics.Contracts
 
 		#region Null and empty...
 
-		public static void NotNull<TValue>(TValue value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
+		/// <remarks>Also called as an extension method: <c>value.NotNull(nameof(value))</c>.</remarks>
+		public static void NotNull<TValue>(this TValue value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
 			where TValue : class
 		{
 			if (value == null) throw FailArgumentNull(parameterName, message);

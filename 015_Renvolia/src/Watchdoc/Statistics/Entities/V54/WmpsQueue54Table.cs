@@ -15,6 +15,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
         using Renvolia.Data;
         using Renvolia.Diagnostics.Contracts;
         using Renvolia.Data.Entities;
+        using Contract = Renvolia.Diagnostics.Contracts.Contract;
 
 #pragma warning restore 1591
 
