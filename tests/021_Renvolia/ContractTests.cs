@@ -4,6 +4,7 @@ using System.IO;
 using Renvolia.Collections;
 using Renvolia.Crypto;
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.IO;
 using Renvolia.Networking;
 using Xunit;
 
@@ -94,6 +95,23 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("createdAt", Assert.IsType<ArgumentException>(Contract.FailArgumentForbidden("createdAt", default(DateTime))).ParamName);
 			Assert.Equal("secretBytes", Assert.IsType<ArgumentNullException>(Contract.FailArgumentNull("secretBytes")).ParamName);
 			Assert.Equal(nameof(MemoryStream), Assert.IsType<ObjectDisposedException>(Contract.ObjectDisposedException(new MemoryStream())).ObjectName);
+
+			// ThrowHelper takes the parameter name first, and formats a message that has arguments.
+			var arg = ThrowHelper.ArgumentException("id", "The required Filter 'X' was not found.");
+			Assert.Equal("id", arg.ParamName);
+			Assert.StartsWith("The required Filter 'X' was not found.", arg.Message);
+			Assert.Equal("Invalid state Closed", ThrowHelper.InvalidOperationException("Invalid state {0}", "Closed").Message);
+			Assert.Equal("No {0} here", ThrowHelper.InvalidOperationException("No {0} here").Message);
+			Assert.StartsWith("Data store A already disposed", Assert.Throws<ObjectDisposedException>(() => ThrowHelper.ThrowObjectDisposedException(this, "Data store {0} already disposed", "A")).Message);
+		}
+
+		[Fact]
+		public void A_Disposed_Stream_Throws_ObjectDisposedException_Naming_Its_Type()
+		{
+			var stream = new PartialRealOnlyStream(new MemoryStream(new byte[8]), 2, 4);
+			Assert.Equal(4, stream.Read(new byte[8], 0, 8));
+			stream.Dispose();
+			Assert.Equal(nameof(PartialRealOnlyStream), Assert.Throws<ObjectDisposedException>(() => stream.Read(new byte[8], 0, 8)).ObjectName);
 		}
 
 	}
