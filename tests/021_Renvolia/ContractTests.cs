@@ -45,13 +45,14 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("port", ex.ParamName);
 			Assert.StartsWith("Port must be greater than zero", ex.Message);
 
-			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(0, "count"));
-			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(TimeSpan.Zero, "delay"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(-1, "count"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(TimeSpan.FromTicks(-1), "delay"));
 			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.LessThan(5, 5, "begin"));
 			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Between(11, 0, 10, "level"));
 			Assert.Throws<ArgumentException>(() => Contract.NotEqualTo(Guid.Empty, Guid.Empty, "id"));
 
-			// Equal values pass the inclusive checks.
+			// Zero is positive enough (an empty count or offset), and equal values pass the inclusive checks.
+			Contract.Positive(0, "count");
 			Contract.LessOrEqual(5, 5, "size");
 			Contract.GreaterOrEqual(1, 1, "workers");
 			Contract.Between(10, 0, 10, "level");

@@ -72,11 +72,11 @@ namespace Renvolia.Diagnostics.Contracts
 
 		#region Ranges...
 
-		/// <summary>Checks that the value is greater than zero (the type's default value).</summary>
+		/// <summary>Checks that the value is not negative: zero (the type's default value) passes, as callers that accept an empty count or offset expect.</summary>
 		public static void Positive<TValue>(TValue value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
 			where TValue : IComparable<TValue>
 		{
-			if (value.CompareTo(default(TValue)) <= 0) throw FailArgumentOutOfRange(parameterName, value, message ?? "Value must be greater than zero.");
+			if (value.CompareTo(default(TValue)) < 0) throw FailArgumentOutOfRange(parameterName, value, message ?? "Value cannot be negative.");
 		}
 
 		public static void LessThan<TValue>(TValue value, TValue threshold, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
