@@ -14,7 +14,7 @@ namespace Renvolia.Diagnostics.Contracts
 	public static class Contract
 	{
 
-		/// <summary>True only under unit tests. No start, setting or test turns it on, so the checks that read it stay in force.</summary>
+		/// <summary>Whether the code runs under unit tests. Always false: the licence check that reads it stays in force under tests too, and nothing may turn it on.</summary>
 		public static bool IsUnitTesting => false;
 
 		#region Null and empty...
