@@ -317,7 +317,7 @@ namespace Renvolia.Diagnostics
 			EventLog(message, null, type, 0, 0);
 		}
 
-		public static void EventLog(string message, Exception e, SD.EventLogEntryType type, int eventId, short category)
+		public static void EventLog(string message, Exception e, SD.EventLogEntryType type, int eventId, short category = 0)
 		{
 			// Without a log set through SetEventLog, nothing is written and nothing throws.
 			if (s_eventLog == null) return;
@@ -401,7 +401,7 @@ namespace Renvolia.Diagnostics
 		#region InternalTrace...
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void InternalTrace(LogLevel level, [NotNull] string code, string module, string message, string suffix)
+		internal static void InternalTrace(LogLevel level, [NotNull] string code, string module, string message, string suffix = null)
 		{
 			try
 			{

@@ -22,6 +22,9 @@ namespace Renvolia.Diagnostics.Logging
 	[DebuggerDisplay("{m_level}")]
 	public sealed class LogLevelContainer
 	{
+		/// <summary>Level of the profile messages, below Debug.</summary>
+		public const LogLevel LEVEL_PROFILE = LogLevel.Profile;
+
 		private PaddedInt32 m_level;
 
 		public LogLevelContainer(LogLevel level)
