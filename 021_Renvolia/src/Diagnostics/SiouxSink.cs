@@ -78,6 +78,12 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
 		}
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void DebugInvariantFormat(string msg)
+		{
+			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, msg);
+		}
+
 		#endregion
 
 		#region Verbose...
@@ -100,6 +106,13 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isVerbose) SiouxLog.InternalTrace(LogLevel.Trace, "  TRACE", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
 		}
 
+		/// <summary>The format is only built, then filled with the invariant culture, when the level is enabled.</summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void VerboseC(Func<string> format, params object[] args)
+		{
+			if (SiouxLog.s_isVerbose) SiouxLog.InternalTrace(LogLevel.Trace, "  TRACE", m_prefix, string.Format(CultureInfo.InvariantCulture, format(), args));
+		}
+
 		#endregion
 
 		#region Info...
@@ -120,6 +133,12 @@ namespace Renvolia.Diagnostics
 		public void Info(string msg, params object[] args)
 		{
 			if (SiouxLog.s_isInfo) SiouxLog.InternalTrace(LogLevel.Information, "  INFO ", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void InfoC(Func<string> format, params object[] args)
+		{
+			if (SiouxLog.s_isInfo) SiouxLog.InternalTrace(LogLevel.Information, "  INFO ", m_prefix, string.Format(CultureInfo.InvariantCulture, format(), args));
 		}
 
 		#endregion
