@@ -212,6 +212,12 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isError) SiouxLog.Error(m_prefix, msg, e, writeToEventLog);
 		}
 
+		[Obsolete("Use string interpolation!")]
+		public void Error(string msg, params object[] args)
+		{
+			if (SiouxLog.s_isError) SiouxLog.Error(m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args), null, false);
+		}
+
 		#endregion
 
 		#region Fatal...
@@ -298,7 +304,7 @@ namespace Renvolia.Diagnostics
 		#region Audit...
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Audit(string msg, bool failure)
+		public void Audit(string msg, bool failure = false)
 		{
 			// The failure flag only selects the text prefix, for example "FAILURE: disk full". The
 			// audit level check still gates the call.
