@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Renvolia.Diagnostics;
+using Renvolia.Diagnostics.Logging;
+using Xunit;
+
+namespace Renvolia.Tests.Diagnostics
+{
+	/// <summary>Level filtering and outputs of the Sioux sinks, as the classes that declare one rely on.</summary>
+	public sealed class SiouxTests : IDisposable
+	{
+		private static readonly string LogPath = Path.Combine(Path.GetTempPath(), "sioux-tests-" + Guid.NewGuid().ToString("N") + ".log");
+
+		static SiouxTests()
+		{
+			// the first traced line creates the file tracer: it must already point here
+			SiouxLog.NoHeaders = true;
+			SiouxTrace.DefaultLogPath = LogPath;
+		}
+
+		private readonly List<SiouxLogEvent> m_events = new List<SiouxLogEvent>();
+		private readonly IDisposable m_subscription;
+		private readonly TextWriter m_stdout = Console.Out;
+		private readonly StringWriter m_console = new StringWriter();
+
+		public SiouxTests()
+		{
+			m_subscription = SiouxTrace.Instance.Subscribe(new AnonymousSiouxSubscriber(evt => m_events.Add(evt)));
+			Console.SetOut(m_console);
+			SiouxLog.TraceConsole = true;
+		}
+
+		public void Dispose()
+		{
+			SiouxLog.TraceConsole = false;
+			Console.SetOut(m_stdout);
+			m_subscription.Dispose();
+			SiouxLog.TraceLevel = SiouxLevel.Info;
+		}
+
+		[Fact]
+		public void A_Sink_Writes_The_Lines_At_Or_Above_The_Level_To_Console_File_And_Subscribers()
+		{
+			SiouxLog.TraceLevel = SiouxLevel.Info;
+			var sioux = new SiouxSink("TEST", "SiouxTests");
+
+			Assert.False(sioux.IsDebug);
+			Assert.True(sioux.IsInfo);
+			sioux.Debug("hidden debug");
+			sioux.Verbose($"hidden {"verbose"}");
+			sioux.Info($"shown {42}");
+			sioux.Warning("careful", new InvalidOperationException("boom"));
+			sioux.InfoC(() => "{0} by {1}", "export", "admin");
+
+			Assert.Equal(3, m_events.Count);
+			Assert.Equal(LogLevel.Info, m_events[0].Level);
+			Assert.Equal("TEST|SiouxTests ", m_events[0].Module);
+			Assert.Equal("shown 42", m_events[0].Message);
+			Assert.Equal(LogLevel.Warning, m_events[1].Level);
+			Assert.Contains("boom", m_events[1].Suffix);
+			Assert.Equal("export by admin", m_events[2].Message);
+
+			string console = m_console.ToString();
+			Assert.Contains("  INFO ", console);
+			Assert.Contains("TEST|SiouxTests  ", console);
+			Assert.Contains("\"shown 42\"", console);
+			Assert.Contains("! WARN ", console);
+			Assert.DoesNotContain("hidden", console);
+
+			using (var file = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				string text = new StreamReader(file).ReadToEnd();
+				Assert.Contains("\"shown 42\"", text);
+				Assert.DoesNotContain("hidden", text);
+			}
+		}
+
+		[Fact]
+		public void The_Trace_Level_Sets_Every_Flag_And_Audit_Goes_Out_Whatever_The_Level()
+		{
+			var sioux = new SiouxSink("TEST", "Levels");
+			// the "traceLevel" setting and the admin service hand the level as an integer from -1 to 6
+			for (int i = -1; i <= 6; i++)
+			{
+				var level = (SiouxLevel) i;
+				SiouxLog.TraceLevel = level;
+				Assert.Equal(level, SiouxLog.TraceLevel);
+				Assert.Equal(level <= SiouxLevel.Profile, sioux.IsProfile);
+				Assert.Equal(level <= SiouxLevel.Debug, sioux.IsDebug);
+				Assert.Equal(level <= SiouxLevel.Verbose, sioux.IsVerbose);
+				Assert.Equal(level <= SiouxLevel.Info, sioux.IsInfo);
+				Assert.Equal(level <= SiouxLevel.Warning, sioux.IsWarning);
+				Assert.Equal(level <= SiouxLevel.Error, sioux.IsError);
+				Assert.Equal(level <= SiouxLevel.Fatal, sioux.IsFatal);
+			}
+			Assert.Throws<ArgumentOutOfRangeException>(() => SiouxLog.MapLogLevel((SiouxLevel) 7));
+
+			SiouxLog.TraceLevel = SiouxLevel.Error;
+			sioux.Warning("dropped");
+			sioux.Audit("login of bob");
+			sioux.Audit("login of eve", failure: true);
+			SiouxLog.TraceLevel = SiouxLevel.Profile;
+			sioux.Profile($"took {5}ms");
+
+			Assert.Equal(3, m_events.Count);
+			Assert.Equal("? AUDIT", m_events[0].LevelPrefix);
+			Assert.Equal("SUCCESS: login of bob", m_events[0].Message);
+			Assert.Equal("FAILURE: login of eve", m_events[1].Message);
+			Assert.Equal(LogLevel.Profile, m_events[2].Level);
+			Assert.Equal("took 5ms", m_events[2].Message);
+		}
+
+		[Fact]
+		public void Loggers_Of_The_Sioux_Provider_Follow_The_Global_Level()
+		{
+			SiouxLog.TraceLevel = SiouxLevel.Warning;
+			var logger = SiouxLog.Provider.CreateLogger("Db:Pool");
+
+			Assert.False(logger.IsInfo);
+			logger.Info("dropped");
+			logger.Error("failed", new TimeoutException("late"));
+			SiouxLog.TraceLevel = SiouxLevel.Debug;
+			Assert.True(logger.IsDebug);
+
+			var evt = Assert.Single(m_events);
+			Assert.Equal("Pool|Db", evt.Module);
+			Assert.Equal("* ERROR", evt.LevelPrefix);
+			Assert.Contains("late", evt.Suffix);
+		}
+	}
+}
