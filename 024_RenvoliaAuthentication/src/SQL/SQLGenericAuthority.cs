@@ -8,6 +8,7 @@ namespace Renvolia.Authentication.SQL
 	using Renvolia.Authentication.LDAP;
 	using Renvolia.Configuration;
 	using Renvolia.Data;
+	using Renvolia.Diagnostics;
 
 	public class SQLGenericAuthority : IAuthority, IPukSearchableAuthority, IEmailSearchableAuthority, IMultiParamSearchableAuthority
 	{

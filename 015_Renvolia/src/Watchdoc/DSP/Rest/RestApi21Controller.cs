@@ -6,6 +6,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Linq;
 	using System.Web;
 	using Renvolia.Authentication;
+	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Serialization.Json;
