@@ -52,14 +52,17 @@ namespace Renvolia.Tests.Diagnostics
 			sioux.Info($"shown {42}");
 			sioux.Warning("careful", new InvalidOperationException("boom"));
 			sioux.InfoC(() => "{0} by {1}", "export", "admin");
+			sioux.Error($"corrupted {"dump"}", stackTrace: true);
 
-			Assert.Equal(3, m_events.Count);
+			Assert.Equal(4, m_events.Count);
 			Assert.Equal(LogLevel.Info, m_events[0].Level);
 			Assert.Equal("TEST|SiouxTests ", m_events[0].Module);
 			Assert.Equal("shown 42", m_events[0].Message);
 			Assert.Equal(LogLevel.Warning, m_events[1].Level);
 			Assert.Contains("boom", m_events[1].Suffix);
 			Assert.Equal("export by admin", m_events[2].Message);
+			Assert.Equal("corrupted dump", m_events[3].Message);
+			Assert.Contains(nameof(A_Sink_Writes_The_Lines_At_Or_Above_The_Level_To_Console_File_And_Subscribers), m_events[3].Suffix);
 
 			string console = m_console.ToString();
 			Assert.Contains("  INFO ", console);

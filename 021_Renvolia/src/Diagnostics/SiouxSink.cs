@@ -177,6 +177,13 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isWarning) SiouxLog.Warning(m_prefix, msg, e, writeToEventLog);
 		}
 
+		/// <summary>With <paramref name="stackTrace"/>, the caller's stack follows the message, so that the code path shows in the log.</summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Warning(FormattableString msg, Exception e = null, bool stackTrace = false)
+		{
+			if (SiouxLog.s_isWarning) SiouxLog.InternalTrace(LogLevel.Warning, SiouxLog.PREFIX_WARN, m_prefix, msg.ToString(CultureInfo.InvariantCulture), FormatSuffix(e, stackTrace ? new StackTrace(1, false) : null));
+		}
+
 		#endregion
 
 		#region Error...
@@ -216,6 +223,20 @@ namespace Renvolia.Diagnostics
 		public void Error(string msg, params object[] args)
 		{
 			if (SiouxLog.s_isError) SiouxLog.Error(m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args), null, false);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Error(FormattableString msg, Exception e = null, bool stackTrace = false)
+		{
+			if (SiouxLog.s_isError) SiouxLog.InternalTrace(LogLevel.Error, SiouxLog.PREFIX_ERROR, m_prefix, msg.ToString(CultureInfo.InvariantCulture), FormatSuffix(e, stackTrace ? new StackTrace(1, false) : null));
+		}
+
+		private static string FormatSuffix(Exception e, StackTrace caller)
+		{
+			string suffix = SiouxLog.FormatExceptionStackTrace(e);
+			if (caller == null) return suffix;
+			// same "> " continuation lines as an exception's stack
+			return suffix + "\r\n# Stack trace:" + SiouxLog.EXCEPTION_NEWLINE + caller.ToString().TrimEnd().Replace(Environment.NewLine, SiouxLog.EXCEPTION_NEWLINE);
 		}
 
 		#endregion
