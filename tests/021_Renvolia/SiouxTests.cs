@@ -26,7 +26,11 @@ namespace Renvolia.Tests.Diagnostics
 
 		public SiouxTests()
 		{
-			m_subscription = SiouxTrace.Instance.Subscribe(new AnonymousSiouxSubscriber(evt => m_events.Add(evt)));
+			// only the lines of these tests' sinks and logger are kept
+			m_subscription = SiouxTrace.Instance.Subscribe(new AnonymousSiouxSubscriber(evt =>
+			{
+				if (evt.Module != null && (evt.Module.StartsWith("TEST|") || evt.Module == "Pool|Db")) m_events.Add(evt);
+			}));
 			Console.SetOut(m_console);
 			SiouxLog.TraceConsole = true;
 		}
@@ -71,7 +75,7 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Contains("! WARN ", console);
 			Assert.DoesNotContain("hidden", console);
 
-			using (var file = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using (var file = new FileStream(SiouxTrace.Instance.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				string text = new StreamReader(file).ReadToEnd();
 				Assert.Contains("\"shown 42\"", text);
