@@ -1,0 +1,19 @@
+namespace System
+{
+
+	/// <summary>Helpers that create slices from other types</summary>
+	public static class SliceExtensions
+	{
+
+		/// <summary>Returns a slice over the whole array, without copying (null gives <see cref="Slice.Nil"/>)</summary>
+		public static Slice AsSlice(this byte[] bytes) => bytes == null ? Slice.Nil : Slice.CreateUnsafe(bytes, 0, bytes.Length);
+
+		/// <summary>Returns a slice over a section of the array, without copying</summary>
+		public static Slice AsSlice(this byte[] bytes, int offset, int count) => Slice.CreateUnsafe(bytes, offset, count).EnsureSliceIsValid();
+
+		/// <summary>Returns a slice over the segment, without copying</summary>
+		public static Slice AsSlice(this ArraySegment<byte> segment) => segment;
+
+	}
+
+}
