@@ -1,0 +1,131 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+
+namespace Renvolia.Serialization.Json
+{
+	/// <summary>Entry points to write CLR values as JSON text and to read JSON text into <see cref="JsonValue"/>s or CLR values</summary>
+	public static class CrystalJson
+	{
+		/// <summary>Resolver used when a caller gives none</summary>
+		public static readonly CrystalJsonTypeResolver DefaultResolver = new CrystalJsonTypeResolver();
+
+		#region Serialization...
+
+		/// <summary>Writes a value as JSON text</summary>
+		public static string Serialize<T>(T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			return Serialize(value, typeof(T), settings, resolver);
+		}
+
+		/// <summary>Writes a value, declared as <paramref name="declaredType"/>, as JSON text</summary>
+		public static string Serialize(object value, Type declaredType, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			var sw = new StringWriter(CultureInfo.InvariantCulture);
+			SerializeTo(sw, value, declaredType, settings, resolver);
+			return sw.ToString();
+		}
+
+		/// <summary>Writes a value as JSON text to a text writer</summary>
+		public static void SerializeTo<T>(TextWriter output, T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			SerializeTo(output, value, typeof(T), settings, resolver);
+		}
+
+		private static void SerializeTo(TextWriter output, object value, Type declaredType, CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver)
+		{
+			CrystalJsonVisitor.VisitValue(value, declaredType, new CrystalJsonWriter(output, settings, resolver));
+		}
+
+		/// <summary>Writes a value as UTF-8 JSON text to a stream, which is left open</summary>
+		public static void SerializeTo<T>(Stream output, T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			using (var sw = new StreamWriter(output, new UTF8Encoding(false), 4096, leaveOpen: true))
+			{
+				SerializeTo(sw, value, typeof(T), settings, resolver);
+			}
+		}
+
+		/// <summary>Writes a value as UTF-8 JSON text to a file, replacing it</summary>
+		public static void SaveTo<T>(string path, T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			using (var file = File.Create(path))
+			{
+				SerializeTo(file, value, settings, resolver);
+			}
+		}
+
+		/// <summary>Writes a value as indented JSON, to be read by a human</summary>
+		public static string Dump(object value) => Serialize(value, CrystalJsonSettings.JsonIndented);
+
+		#endregion
+
+		#region Parsing...
+
+		/// <summary>Reads JSON text; an empty text gives <see cref="JsonNull.Missing"/></summary>
+		/// <exception cref="JsonSyntaxException">If the text is not well-formed JSON</exception>
+		public static JsonValue Parse(string jsonText, CrystalJsonSettings settings = null) => CrystalJsonParser.Parse(jsonText, settings);
+
+		/// <summary>Reads UTF-8 JSON text</summary>
+		public static JsonValue Parse(byte[] jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes == null ? null : Encoding.UTF8.GetString(jsonBytes), settings);
+
+		/// <summary>Reads a JSON object; null if the text is empty or null</summary>
+		public static JsonObject ParseObject(string jsonText, CrystalJsonSettings settings = null) => Parse(jsonText, settings).AsObject();
+
+		/// <summary>Reads a UTF-8 JSON object; null if the text is empty or null</summary>
+		public static JsonObject ParseObject(byte[] jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes, settings).AsObject();
+
+		/// <summary>Reads a JSON array; null if the text is empty or null</summary>
+		public static JsonArray ParseArray(string jsonText, CrystalJsonSettings settings = null) => Parse(jsonText, settings).AsArray();
+
+		/// <summary>Reads a UTF-8 JSON array; null if the text is empty or null</summary>
+		public static JsonArray ParseArray(byte[] jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes, settings).AsArray();
+
+		/// <summary>Reads a JSON file</summary>
+		public static JsonValue ParseFrom(string path, CrystalJsonSettings settings = null) => Parse(File.ReadAllText(path, Encoding.UTF8), settings);
+
+		/// <summary>Reads a JSON object from a file</summary>
+		/// <param name="required">If true, an empty file or a null raises a <see cref="JsonBindingException"/></param>
+		public static JsonObject ParseObjectFrom(string path, CrystalJsonSettings settings = null, bool required = false) => ParseFrom(path, settings).AsObject(required);
+
+		/// <summary>Reads a JSON object from a stream, which is left open</summary>
+		/// <param name="required">If true, an empty stream or a null raises a <see cref="JsonBindingException"/></param>
+		public static JsonObject ParseObjectFrom(Stream input, CrystalJsonSettings settings = null, bool required = false)
+		{
+			using (var reader = new StreamReader(input, Encoding.UTF8, true, 4096, leaveOpen: true))
+			{
+				return Parse(reader.ReadToEnd(), settings).AsObject(required);
+			}
+		}
+
+		/// <summary>True if the bytes look like the start of a JSON object or array (after blanks and a UTF-8 byte order mark)</summary>
+		public static bool MaybeJsonDocument(ArraySegment<byte> bytes)
+		{
+			int end = bytes.Offset + bytes.Count;
+			int pos = bytes.Offset;
+			if (bytes.Count >= 3 && bytes.Array[pos] == 0xEF && bytes.Array[pos + 1] == 0xBB && bytes.Array[pos + 2] == 0xBF) pos += 3;
+			while (pos < end && (bytes.Array[pos] == ' ' || bytes.Array[pos] == '\t' || bytes.Array[pos] == '\r' || bytes.Array[pos] == '\n')) pos++;
+			return pos < end && (bytes.Array[pos] == '{' || bytes.Array[pos] == '[');
+		}
+
+		#endregion
+
+		#region Deserialization...
+
+		/// <summary>Reads JSON text into an instance of <typeparamref name="T"/></summary>
+		public static T Deserialize<T>(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			return Parse(jsonText, settings).As<T>(resolver);
+		}
+
+		/// <summary>Reads a JSON file into an instance of <typeparamref name="T"/></summary>
+		public static T LoadFrom<T>(string path, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			return ParseFrom(path, settings).As<T>(resolver);
+		}
+
+		#endregion
+
+	}
+}

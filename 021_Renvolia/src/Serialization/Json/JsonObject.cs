@@ -1,0 +1,166 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Renvolia.Serialization.Json
+{
+	/// <summary>A JSON object: fields in the order they were added</summary>
+	public sealed class JsonObject : JsonValue, IDictionary<string, JsonValue>
+	{
+		private readonly Dictionary<string, JsonValue> m_items;
+
+		public JsonObject()
+			: this(StringComparer.Ordinal)
+		{ }
+
+		public JsonObject(IEqualityComparer<string> comparer)
+		{
+			m_items = new Dictionary<string, JsonValue>(comparer ?? StringComparer.Ordinal);
+		}
+
+		/// <summary>Returns a new empty object</summary>
+		public static JsonObject Empty => new JsonObject();
+
+		public override JsonType Type => JsonType.Object;
+
+		#region Factories...
+
+		public static JsonObject Create(string key, JsonValue value) => new JsonObject { [key] = value };
+
+		public static JsonObject Create(string key1, JsonValue value1, string key2, JsonValue value2) => new JsonObject { [key1] = value1, [key2] = value2 };
+
+		public static JsonObject Create(string key1, JsonValue value1, string key2, JsonValue value2, string key3, JsonValue value3) => new JsonObject { [key1] = value1, [key2] = value2, [key3] = value3 };
+
+		/// <summary>Converts the public fields and properties of an object (or the entries of a dictionary) into a JSON object</summary>
+		public static JsonObject FromObject<T>(T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		{
+			return FromValue(value, value?.GetType() ?? typeof(T), settings, resolver).AsObject();
+		}
+
+		/// <summary>Converts the entries of a dictionary into a JSON object</summary>
+		public static JsonObject FromDictionary<TValue>(IDictionary<string, TValue> items)
+		{
+			var obj = new JsonObject();
+			foreach (var kv in items) obj[kv.Key] = FromValue(kv.Value);
+			return obj;
+		}
+
+		#endregion
+
+		#region Dictionary...
+
+		/// <summary>Value of a field; <see cref="JsonNull.Missing"/> if there is no such field</summary>
+		public JsonValue this[string key]
+		{
+			get => m_items.TryGetValue(key, out var value) ? value : JsonNull.Missing;
+			set => m_items[key] = value ?? JsonNull.Null;
+		}
+
+		public int Count => m_items.Count;
+
+		public ICollection<string> Keys => m_items.Keys;
+
+		public ICollection<JsonValue> Values => m_items.Values;
+
+		bool ICollection<KeyValuePair<string, JsonValue>>.IsReadOnly => false;
+
+		public void Add(string key, JsonValue value) => m_items.Add(key, value ?? JsonNull.Null);
+
+		void ICollection<KeyValuePair<string, JsonValue>>.Add(KeyValuePair<string, JsonValue> item) => Add(item.Key, item.Value);
+
+		public bool ContainsKey(string key) => m_items.ContainsKey(key);
+
+		bool ICollection<KeyValuePair<string, JsonValue>>.Contains(KeyValuePair<string, JsonValue> item) => ((ICollection<KeyValuePair<string, JsonValue>>) m_items).Contains(item);
+
+		public bool Remove(string key) => m_items.Remove(key);
+
+		bool ICollection<KeyValuePair<string, JsonValue>>.Remove(KeyValuePair<string, JsonValue> item) => ((ICollection<KeyValuePair<string, JsonValue>>) m_items).Remove(item);
+
+		public bool TryGetValue(string key, out JsonValue value) => m_items.TryGetValue(key, out value);
+
+		public void Clear() => m_items.Clear();
+
+		void ICollection<KeyValuePair<string, JsonValue>>.CopyTo(KeyValuePair<string, JsonValue>[] array, int arrayIndex) => ((ICollection<KeyValuePair<string, JsonValue>>) m_items).CopyTo(array, arrayIndex);
+
+		public IEnumerator<KeyValuePair<string, JsonValue>> GetEnumerator() => m_items.GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+		/// <summary>Sets a field, and returns this object so that calls can be chained</summary>
+		public JsonObject Set<T>(string key, T value)
+		{
+			this[key] = FromValue(value);
+			return this;
+		}
+
+		#endregion
+
+		#region Typed getters...
+
+		/// <summary>Value of a field converted into <typeparamref name="T"/>, or the default of <typeparamref name="T"/> if the field is missing or null</summary>
+		public T Get<T>(string key) => this[key].As<T>();
+
+		/// <summary>Value of a field converted into <typeparamref name="T"/></summary>
+		/// <param name="required">If true, a missing or null field raises a <see cref="JsonBindingException"/></param>
+		public T Get<T>(string key, bool required)
+		{
+			var value = this[key];
+			if (required && value.IsNull) throw new JsonBindingException($"Required field '{key}' was null or missing");
+			return value.As<T>();
+		}
+
+		/// <summary>Value of a field converted into <typeparamref name="T"/>, or <paramref name="defaultValue"/> if the field is missing or null</summary>
+		public T Get<T>(string key, T defaultValue)
+		{
+			var value = this[key];
+			return value.IsNull ? defaultValue : value.As<T>();
+		}
+
+		/// <summary>Value of a field converted into <typeparamref name="T"/> through <paramref name="resolver"/></summary>
+		public T Get<T>(string key, ICrystalJsonTypeResolver resolver) => this[key].As<T>(resolver);
+
+		/// <summary>Reads a field if it is there and not null</summary>
+		public bool TryGet<T>(string key, out T value)
+		{
+			if (m_items.TryGetValue(key, out var json) && !json.IsNull)
+			{
+				value = json.As<T>();
+				return true;
+			}
+			value = default(T);
+			return false;
+		}
+
+		/// <summary>A field that holds an object, or null if it is missing or null</summary>
+		public JsonObject GetObject(string key, bool required = false) => Get<JsonValue>(key, required)?.AsObject() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonObject) null);
+
+		/// <summary>A field that holds an array, or null if it is missing or null</summary>
+		public JsonArray GetArray(string key, bool required = false) => Get<JsonValue>(key, required)?.AsArray() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonArray) null);
+
+		#endregion
+
+		public override void JsonSerialize(CrystalJsonWriter writer)
+		{
+			writer.BeginObject();
+			foreach (var kv in m_items)
+			{
+				if (kv.Value.IsNull && writer.Settings.HideNullMembers) continue;
+				writer.WriteName(kv.Key);
+				kv.Value.JsonSerialize(writer);
+			}
+			writer.EndObject();
+		}
+
+		public override bool Equals(JsonValue other)
+		{
+			if (!(other is JsonObject obj) || obj.Count != this.Count) return false;
+			foreach (var kv in m_items)
+			{
+				if (!obj.m_items.TryGetValue(kv.Key, out var value) || !kv.Value.Equals(value)) return false;
+			}
+			return true;
+		}
+
+		public override int GetHashCode() => m_items.Count;
+	}
+}
