@@ -10,7 +10,6 @@ using Renvolia.Injection;
 using Renvolia.Memory;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
-using Renvolia.Serialization.Json.Composition;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Templating.Razor;
 using NodaTime;

@@ -9,7 +9,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Integration;
 using Renvolia.Serialization.Json;
-using Renvolia.Serialization.JsonBinding;
 using Renvolia.Time;
 using Renvolia.Tools;
 

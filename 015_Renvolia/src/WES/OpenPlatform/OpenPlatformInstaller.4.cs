@@ -14,7 +14,6 @@ using Renvolia.WES.Spooling.Edit;
 using Renvolia.WES.Spooling.Soap;
 using Renvolia.Monitoring.Watchdog.HAL;
 using Renvolia.Runtime;
-using Renvolia.Serialization.Json.Layout;
 using Renvolia.Monitoring.Watchdog.Server;
 using Renvolia.WES.Reporting;
 using System.Collections.Immutable;

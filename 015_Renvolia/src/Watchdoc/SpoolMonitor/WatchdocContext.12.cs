@@ -101,7 +101,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Runtime.Scheduling;
 	using Renvolia.Runtime.Settings;
 	using Renvolia.Serialization.Compression;
-	using Renvolia.Serialization.Json.Converters;
 	using Renvolia.Serialization.Streams.Streamers;
 	using Renvolia.Web.Assets;
 	using Renvolia.Web.Hosting;
@@ -115,7 +114,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Printing.Ipp.HttpServer.Rest;
 	using Renvolia.Printing.Ipp.HttpServer.Wes;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Json.Serializers;
 	using Renvolia.Networking.Printing;
 	using Renvolia.Monitoring.ExpertSystem.Targets;
 	using Renvolia.Monitoring.ExpertSystem.Executors;

@@ -99,6 +99,9 @@ namespace Renvolia.Serialization.Json
 			}
 		}
 
+		/// <summary>Reads JSON text into a dynamic value (see <see cref="JsonValue.ToDynamic"/>)</summary>
+		public static object ParseDynamic(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null) => Parse(jsonText, settings).ToDynamic(resolver);
+
 		/// <summary>True if the bytes look like the start of a JSON object or array (after blanks and a UTF-8 byte order mark)</summary>
 		public static bool MaybeJsonDocument(ArraySegment<byte> bytes)
 		{

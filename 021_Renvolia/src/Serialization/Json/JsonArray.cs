@@ -40,7 +40,7 @@ namespace Renvolia.Serialization.Json
 		#region List...
 
 		/// <summary>Item at <paramref name="index"/>; <see cref="JsonNull.Missing"/> past the end</summary>
-		public JsonValue this[int index]
+		public override JsonValue this[int index]
 		{
 			get => index >= 0 && index < m_items.Count ? m_items[index] : JsonNull.Missing;
 			set => m_items[index] = value ?? JsonNull.Null;

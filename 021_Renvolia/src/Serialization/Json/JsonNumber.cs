@@ -6,6 +6,8 @@ namespace Renvolia.Serialization.Json
 	/// <summary>A JSON number, kept as its literal text so that no precision is lost</summary>
 	public sealed class JsonNumber : JsonValue
 	{
+		public static readonly JsonNumber Zero = new JsonNumber("0");
+
 		private readonly string m_literal;
 
 		private JsonNumber(string literal)

@@ -18,6 +18,18 @@ namespace Renvolia.Serialization.Json
 			m_items = new Dictionary<string, JsonValue>(comparer ?? StringComparer.Ordinal);
 		}
 
+		public JsonObject(int capacity)
+		{
+			m_items = new Dictionary<string, JsonValue>(capacity, StringComparer.Ordinal);
+		}
+
+		/// <summary>Copies fields; a repeated key keeps its last value</summary>
+		public JsonObject(IEnumerable<KeyValuePair<string, JsonValue>> items)
+			: this(items is JsonObject obj ? obj.m_items.Comparer : StringComparer.Ordinal)
+		{
+			foreach (var kv in items) this[kv.Key] = kv.Value;
+		}
+
 		/// <summary>Returns a new empty object</summary>
 		public static JsonObject Empty => new JsonObject();
 
@@ -50,7 +62,7 @@ namespace Renvolia.Serialization.Json
 		#region Dictionary...
 
 		/// <summary>Value of a field; <see cref="JsonNull.Missing"/> if there is no such field</summary>
-		public JsonValue this[string key]
+		public override JsonValue this[string key]
 		{
 			get => m_items.TryGetValue(key, out var value) ? value : JsonNull.Missing;
 			set => m_items[key] = value ?? JsonNull.Null;
@@ -69,6 +81,9 @@ namespace Renvolia.Serialization.Json
 		void ICollection<KeyValuePair<string, JsonValue>>.Add(KeyValuePair<string, JsonValue> item) => Add(item.Key, item.Value);
 
 		public bool ContainsKey(string key) => m_items.ContainsKey(key);
+
+		/// <summary>True if the object has this field, even null</summary>
+		public bool Has(string key) => m_items.ContainsKey(key);
 
 		bool ICollection<KeyValuePair<string, JsonValue>>.Contains(KeyValuePair<string, JsonValue> item) => ((ICollection<KeyValuePair<string, JsonValue>>) m_items).Contains(item);
 

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Dynamic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace Renvolia.Serialization.Json
 {
@@ -19,6 +22,20 @@ namespace Renvolia.Serialization.Json
 
 		/// <summary>True if this is a JSON array</summary>
 		public bool IsArray => this.Type == JsonType.Array;
+
+		/// <summary>Field of an object; <see cref="JsonNull.Missing"/> for other values</summary>
+		public virtual JsonValue this[string key]
+		{
+			get => JsonNull.Missing;
+			set => throw new NotSupportedException($"Cannot set a field of a JSON {this.Type}");
+		}
+
+		/// <summary>Item of an array; <see cref="JsonNull.Missing"/> for other values</summary>
+		public virtual JsonValue this[int index]
+		{
+			get => JsonNull.Missing;
+			set => throw new NotSupportedException($"Cannot set an item of a JSON {this.Type}");
+		}
 
 		#region Conversions...
 
@@ -102,6 +119,22 @@ namespace Renvolia.Serialization.Json
 		public virtual DateTime ToDateTime() => As<DateTime>();
 
 		public virtual Guid ToGuid() => As<Guid>();
+
+		/// <summary>Converts into a dynamic value: objects become <see cref="ExpandoObject"/>s, arrays lists, and other values their CLR value</summary>
+		public object ToDynamic(ICrystalJsonTypeResolver resolver = null)
+		{
+			switch (this)
+			{
+				case JsonObject obj:
+				{
+					IDictionary<string, object> expando = new ExpandoObject();
+					foreach (var kv in obj) expando[kv.Key] = kv.Value.ToDynamic(resolver);
+					return expando;
+				}
+				case JsonArray array: return array.Select(x => x.ToDynamic(resolver)).ToList();
+				default: return Bind(typeof(object), resolver);
+			}
+		}
 
 		/// <summary>Returns the text of a string, the JSON text of other values, and null for null</summary>
 		public virtual string ToStringOrDefault() => this.IsNull ? null : ToJson();

@@ -35,7 +35,6 @@ using Renvolia.Diagnostics.Contracts;
 using System.Diagnostics.CodeAnalysis;
 using Renvolia.Diagnostics.Text;
 using Renvolia.Serialization.Encoders.Ini;
-using Renvolia.Serialization.Json.Converters;
 
 namespace Renvolia.Watchdoc.DSP.Rest
 {

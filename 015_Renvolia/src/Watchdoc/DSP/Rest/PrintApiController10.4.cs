@@ -38,7 +38,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
     using Renvolia.Web;
     using Renvolia.Esf;
     using Renvolia.Schema.Document;
-    using Renvolia.Serialization.Json.SGTypes;
     using System.IO.Compression;
 
 	public partial class PrintApiController10 : SpoolMonitor.API.MvcPerformance.MvcPerformanceController

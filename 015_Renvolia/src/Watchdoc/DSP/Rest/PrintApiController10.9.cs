@@ -35,7 +35,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Watchdoc.Sites;
 	using Renvolia.Watchdoc.UserSettings;
 	using Sioux = Renvolia.Web.Mvc.MvcTools;
-	using Renvolia.Serialization.Json.Composition;
 	using Renvolia.Security.Certificates;
 	using Renvolia.Topologies;
 	using Renvolia.Watchdoc.DSP.Frontend;

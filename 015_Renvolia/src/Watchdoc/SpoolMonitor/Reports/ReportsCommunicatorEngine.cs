@@ -25,7 +25,6 @@ using Renvolia.Scheduling.TaskStore;
 using Renvolia.Security.AuthManager;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
-using Renvolia.Serialization.Json.Converters;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.SpoolMonitor.Reports.Models;
 using Renvolia.Watchdoc.Database;
