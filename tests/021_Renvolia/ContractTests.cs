@@ -33,6 +33,8 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("smtpServer", Assert.Throws<ArgumentException>(() => MailSettings.Create("")).ParamName);
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(new int[0], "items"));
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(new List<int>(), "items"));
+			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(Slice.Empty, "compressed"));
+			Assert.Throws<ArgumentNullException>(() => Contract.NotNullOrEmpty(Slice.Nil, "compressed"));
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrWhiteSpace(" \t", "id"));
 			Assert.Throws<ArgumentNullException>(() => Contract.NotNullOrWhiteSpace(null, "id"));
 			Contract.NotNullOrWhiteSpace(" a ", "id");

@@ -62,6 +62,12 @@ namespace Renvolia.Diagnostics.Contracts
 			if (value.Count == 0) throw FailArgumentEmpty(parameterName, message);
 		}
 
+		public static void NotNullOrEmpty(Slice value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
+		{
+			if (value.IsNull) throw FailArgumentNull(parameterName, message);
+			if (value.Count == 0) throw FailArgumentEmpty(parameterName, message);
+		}
+
 		public static void NotNullOrWhiteSpace(string value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
 		{
 			if (value == null) throw FailArgumentNull(parameterName, message);
