@@ -78,6 +78,12 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
 		}
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void DebugInvariantFormat(string msg)
+		{
+			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, msg);
+		}
+
 		#endregion
 
 		#region Verbose...
@@ -100,6 +106,13 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isVerbose) SiouxLog.InternalTrace(LogLevel.Trace, "  TRACE", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
 		}
 
+		/// <summary>The format is only built, then filled with the invariant culture, when the level is enabled.</summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void VerboseC(Func<string> format, params object[] args)
+		{
+			if (SiouxLog.s_isVerbose) SiouxLog.InternalTrace(LogLevel.Trace, "  TRACE", m_prefix, string.Format(CultureInfo.InvariantCulture, format(), args));
+		}
+
 		#endregion
 
 		#region Info...
@@ -120,6 +133,12 @@ namespace Renvolia.Diagnostics
 		public void Info(string msg, params object[] args)
 		{
 			if (SiouxLog.s_isInfo) SiouxLog.InternalTrace(LogLevel.Information, "  INFO ", m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void InfoC(Func<string> format, params object[] args)
+		{
+			if (SiouxLog.s_isInfo) SiouxLog.InternalTrace(LogLevel.Information, "  INFO ", m_prefix, string.Format(CultureInfo.InvariantCulture, format(), args));
 		}
 
 		#endregion
@@ -158,6 +177,13 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isWarning) SiouxLog.Warning(m_prefix, msg, e, writeToEventLog);
 		}
 
+		/// <summary>With <paramref name="stackTrace"/>, the caller's stack follows the message, so that the code path shows in the log.</summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Warning(FormattableString msg, Exception e = null, bool stackTrace = false)
+		{
+			if (SiouxLog.s_isWarning) SiouxLog.InternalTrace(LogLevel.Warning, SiouxLog.PREFIX_WARN, m_prefix, msg.ToString(CultureInfo.InvariantCulture), FormatSuffix(e, stackTrace ? new StackTrace(1, false) : null));
+		}
+
 		#endregion
 
 		#region Error...
@@ -191,6 +217,26 @@ namespace Renvolia.Diagnostics
 		public void Error(string msg, Exception e, bool writeToEventLog)
 		{
 			if (SiouxLog.s_isError) SiouxLog.Error(m_prefix, msg, e, writeToEventLog);
+		}
+
+		[Obsolete("Use string interpolation!")]
+		public void Error(string msg, params object[] args)
+		{
+			if (SiouxLog.s_isError) SiouxLog.Error(m_prefix, string.Format(CultureInfo.InvariantCulture, msg, args), null, false);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Error(FormattableString msg, Exception e = null, bool stackTrace = false)
+		{
+			if (SiouxLog.s_isError) SiouxLog.InternalTrace(LogLevel.Error, SiouxLog.PREFIX_ERROR, m_prefix, msg.ToString(CultureInfo.InvariantCulture), FormatSuffix(e, stackTrace ? new StackTrace(1, false) : null));
+		}
+
+		private static string FormatSuffix(Exception e, StackTrace caller)
+		{
+			string suffix = SiouxLog.FormatExceptionStackTrace(e);
+			if (caller == null) return suffix;
+			// same "> " continuation lines as an exception's stack
+			return suffix + "\r\n# Stack trace:" + SiouxLog.EXCEPTION_NEWLINE + caller.ToString().TrimEnd().Replace(Environment.NewLine, SiouxLog.EXCEPTION_NEWLINE);
 		}
 
 		#endregion
@@ -279,7 +325,7 @@ namespace Renvolia.Diagnostics
 		#region Audit...
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Audit(string msg, bool failure)
+		public void Audit(string msg, bool failure = false)
 		{
 			// The failure flag only selects the text prefix, for example "FAILURE: disk full". The
 			// audit level check still gates the call.
