@@ -294,7 +294,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static int ToInt(string value)
 		{
-			return StringConverters.ToInt32(value);
+			return StringConverters.ToInt32(value, 0);
 		}
 
 		/// <summary>Convert a string into an optional 32-bit signed integer</summary>

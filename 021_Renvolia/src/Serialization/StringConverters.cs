@@ -55,17 +55,16 @@ namespace Renvolia.Serialization
 
 		public static int ToInt32(this string value, int defaultValue) => ToInt32(value) ?? defaultValue;
 
-		public static long? ToInt64(this string value)
+		/// <summary>Reads an integer; 0 if the text is empty or not a number</summary>
+		public static long ToInt64(this string value) => ToInt64(value, 0L);
+
+		public static long ToInt64(this string value, long defaultValue)
 		{
-			return long.TryParse(value?.Trim(), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out long result) ? result : (long?) null;
+			return long.TryParse(value?.Trim(), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out long result) ? result : defaultValue;
 		}
 
-		public static long ToInt64(this string value, long defaultValue) => ToInt64(value) ?? defaultValue;
-
-		public static double? ToDouble(this string value)
-		{
-			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, NumberFormatInfo.InvariantInfo, out double result) ? result : (double?) null;
-		}
+		/// <summary>Reads a number; 0 if the text is empty or not a number</summary>
+		public static double ToDouble(this string value) => ToDouble(value, 0d);
 
 		/// <summary>Reads a number with the given format (the invariant one if null)</summary>
 		public static double ToDouble(this string value, double defaultValue, IFormatProvider provider = null)
@@ -73,28 +72,26 @@ namespace Renvolia.Serialization
 			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out double result) ? result : defaultValue;
 		}
 
-		public static float? ToSingle(this string value)
-		{
-			return float.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, NumberFormatInfo.InvariantInfo, out float result) ? result : (float?) null;
-		}
+		/// <summary>Reads a number; 0 if the text is empty or not a number</summary>
+		public static float ToSingle(this string value) => ToSingle(value, 0f);
 
 		public static float ToSingle(this string value, float defaultValue, IFormatProvider provider = null)
 		{
 			return float.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out float result) ? result : defaultValue;
 		}
 
-		/// <summary>Reads "true"/"false", "1"/"0", "yes"/"no" or "on"/"off" (any case); null for anything else</summary>
-		public static bool? ToBoolean(this string value)
+		/// <summary>Reads "true"/"false", "1"/"0", "yes"/"no" or "on"/"off" (any case); false for anything else</summary>
+		public static bool ToBoolean(this string value) => ToBoolean(value, false);
+
+		public static bool ToBoolean(this string value, bool defaultValue)
 		{
 			switch (value?.Trim().ToLowerInvariant())
 			{
 				case "true": case "1": case "yes": case "on": return true;
 				case "false": case "0": case "no": case "off": return false;
-				default: return null;
+				default: return defaultValue;
 			}
 		}
-
-		public static bool ToBoolean(this string value, bool defaultValue) => ToBoolean(value) ?? defaultValue;
 
 		public static Guid? ToGuid(this string value)
 		{
