@@ -25,7 +25,7 @@ namespace Renvolia.Spooling
 		/// </summary>
 		public const int DEFAULT_BUFFER_SIZE = 1024 * 256;
 
-		public override SendSpoolProtocol Protocol => SendSpoolProtocol.RAW;
+		public override SendSpoolProtocol Protocol => SendSpoolProtocol.Raw;
 		#region Configuration...
 
 		public string HostName { get; private set; } //NOTE: updated in INIT

@@ -171,7 +171,7 @@ namespace Renvolia.Spooling.CoreTypes
 
 						var dumper = new SpoolDumper(queueId, Path.Combine(this.BasePath, DUMP_SPL_DIR), dsCfg);
 						// A missing "@paused" attribute starts the queue as Ok.
-						tasks.Add(queue.Init(dumper, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.Ok, ct));
+						tasks.Add(queue.Init(dumper, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.OK, ct));
 					}
 				}
 				catch (Exception e) when (!e.IsFatalError())
@@ -197,7 +197,7 @@ namespace Renvolia.Spooling.CoreTypes
 			Contract.NotNull(config, nameof(config));
 
 			// We don't want to update the config if the printer uri is missing, in iRez that will result in bad paths
-			var ipps = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.IppS);
+			var ipps = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.Ipps);
 			var ipp = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.Ipp);
 			if ((ipp == null && ipps == null) || (string.IsNullOrEmpty(ipp?.PrinterUri) && string.IsNullOrEmpty(ipps?.PrinterUri)))
 				return;
@@ -253,7 +253,7 @@ namespace Renvolia.Spooling.CoreTypes
 				var queueCfg = this.ConfigProvider.GetConfigNode($"queues/queue[@id='{queueId}']");
 				// The queue is initialised before it is published, so other callers never get it
 				// from Queues half-built.
-				await queue.Init(null, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.Ok, ct, this.SendersGenerators).ConfigureAwait(false);
+				await queue.Init(null, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.OK, ct, this.SendersGenerators).ConfigureAwait(false);
 
 				// On a lost race the queue built here is dropped. The winning queue receives this
 				// config instead.
@@ -310,7 +310,7 @@ namespace Renvolia.Spooling.CoreTypes
 
 					//This queue has just been created, we need to create its directory to dump the spools also if needed:
 					var dumper = new SpoolDumper(queueId, Path.Combine(this.BasePath, DUMP_SPL_DIR), dumpSpoolConfig);
-					await queue.Init(dumper, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.Ok, ct, this.SendersGenerators).ConfigureAwait(false);
+					await queue.Init(dumper, queueCfg.GetBoolean("@paused", false) ? SpoolerQueueStatus.Paused : SpoolerQueueStatus.OK, ct, this.SendersGenerators).ConfigureAwait(false);
 
 					if (!this.Queues.TryAdd(queueId, queue))
 					{

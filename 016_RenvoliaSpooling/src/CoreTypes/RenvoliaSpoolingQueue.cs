@@ -408,7 +408,7 @@ namespace Renvolia.Spooling.CoreTypes
 				case SendSpoolProtocol.Raw:
 					// RAW
 					return new RawSenderProvider { ProfileTimeouts = this.ProfileTimeouts };
-				case SendSpoolProtocol.Null:
+				case SendSpoolProtocol.None:
 					return new NullSenderProvider();
 				default:
 					throw new InvalidOperationException($"Unknown sender type {method}");

@@ -34,7 +34,7 @@ namespace Renvolia.Spooling.SpoolSenders
 
 		public TimeSpan CnxTimeout { get; }
 
-		public override SendSpoolProtocol Protocol => this.IsSecure ? SendSpoolProtocol.IPPS : SendSpoolProtocol.IPP;
+		public override SendSpoolProtocol Protocol => this.IsSecure ? SendSpoolProtocol.Ipps : SendSpoolProtocol.Ipp;
 
 		public override SenderStatus Status => this.m_status;
 
@@ -72,8 +72,8 @@ namespace Renvolia.Spooling.SpoolSenders
 				// A URI is kept only when it is absolute and its scheme matches this sender's
 				// protocol. IPPS needs https or ipps, and IPP accepts any other scheme.
 				if (!Uri.TryCreate(cnxInfos.PrinterUri, UriKind.Absolute, out var uri)
-					|| (this.Protocol == SendSpoolProtocol.IPPS && !IsSecureProtocol(uri.Scheme))
-					|| (this.Protocol == SendSpoolProtocol.IPP && IsSecureProtocol(uri.Scheme)))
+					|| (this.Protocol == SendSpoolProtocol.Ipps && !IsSecureProtocol(uri.Scheme))
+					|| (this.Protocol == SendSpoolProtocol.Ipp && IsSecureProtocol(uri.Scheme)))
 				{
 					// Not a supported IPP/IPPS URL
 					cnxInfos.PrinterUri = null;
@@ -82,7 +82,7 @@ namespace Renvolia.Spooling.SpoolSenders
 
 			// If the factory returns null, Init fails here instead of leaving Client null for
 			// SendSpool.
-			this.Client = await this.Factory.GetIppClient(config, isSecure: this.Protocol == SendSpoolProtocol.IPPS, ct) ?? throw new InvalidOperationException($"Queue[{config.Name}] could not retrieve IPP client...");
+			this.Client = await this.Factory.GetIppClient(config, isSecure: this.Protocol == SendSpoolProtocol.Ipps, ct) ?? throw new InvalidOperationException($"Queue[{config.Name}] could not retrieve IPP client...");
 		}
 
 		public override async Task SendSpool(SpoolTicket ticket, TimeSpan sendTimeout, CancellationToken ct, Func<SpoolStatus, long, long, string, Task> reportProgress = null, bool isRetry = false)

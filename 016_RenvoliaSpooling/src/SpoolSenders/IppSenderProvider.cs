@@ -14,7 +14,7 @@ namespace Renvolia.Spooling.SpoolSenders
 		public async Task<SpoolSender> CreateSender(SendSpoolProtocol protocol, TimeSpan sendTimeout, SpoolingQueueConfig config, CancellationToken ct)
 		{
 			// Only IPPS gives a secure sender; every other protocol value gives a plain one.
-			var sender = new IppSender(protocol == SendSpoolProtocol.IPPS, sendTimeout, this.Factory);
+			var sender = new IppSender(protocol == SendSpoolProtocol.Ipps, sendTimeout, this.Factory);
 			await sender.Init(config, ct);
 			// This is set after Init, once the configuration is applied.
 			sender.ProfileSending = this.ProfileTimeouts;

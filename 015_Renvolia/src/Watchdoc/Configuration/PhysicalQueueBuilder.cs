@@ -312,28 +312,28 @@ namespace Renvolia.Watchdoc.Configuration
 			builder.WriteField("default-protocol", config.DefaultProtocol.ToString());
 			builder.WriteField("printer-address", config.PrinterAddress);
 			{
-				var ipp = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.IPP);
+				var ipp = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.Ipp);
 				builder.BeginElement("ipp");
 				builder.WriteField("enabled", ipp != null);
 				builder.WriteField("printer-uri", ipp?.PrinterUri);
 				builder.EndElement("ipp");
 			}
 			{
-				var ipp = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.IPPS);
+				var ipp = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.Ipps);
 				builder.BeginElement("ipps");
 				builder.WriteField("enabled", ipp != null);
 				builder.WriteField("printer-uri", ipp?.PrinterUri);
 				builder.EndElement("ipps");
 			}
 			{
-				var raw = config.GetConfigForProtocol<RawConfig>(SendSpoolProtocol.RAW);
+				var raw = config.GetConfigForProtocol<RawConfig>(SendSpoolProtocol.Raw);
 				builder.BeginElement("raw");
 				builder.WriteField("enabled", raw != null);
 				builder.WriteFieldMaybe("port", raw?.Port);
 				builder.EndElement("raw");
 			}
 			{
-				var lpr = config.GetConfigForProtocol<LprConfig>(SendSpoolProtocol.LPR);
+				var lpr = config.GetConfigForProtocol<LprConfig>(SendSpoolProtocol.Lpr);
 				builder.BeginElement("lpr");
 				builder.WriteField("enabled", lpr != null);
 				builder.WriteFieldMaybe("port", lpr?.Port);
@@ -357,7 +357,7 @@ namespace Renvolia.Watchdoc.Configuration
 			{
 				// A null useSsl means plain IPP; true selects the IPPS entry.
 				this.Config.SpecificConfigs.Add(
-					useSsl ?? false ? SendSpoolProtocol.IPPS : SendSpoolProtocol.IPP, 
+					useSsl ?? false ? SendSpoolProtocol.Ipps : SendSpoolProtocol.Ipp, 
 					new IppConfig() { PrinterUri = printerUri, IsSecure = useSsl ?? false });
 			}
 
@@ -372,7 +372,7 @@ namespace Renvolia.Watchdoc.Configuration
 			}
 			else
 			{
-				this.Config.SpecificConfigs.Add(SendSpoolProtocol.LPR, new LprConfig() { QueueName = queueName, Port = port });
+				this.Config.SpecificConfigs.Add(SendSpoolProtocol.Lpr, new LprConfig() { QueueName = queueName, Port = port });
 			}
 			return this;
 		}
@@ -385,7 +385,7 @@ namespace Renvolia.Watchdoc.Configuration
 			}
 			else
 			{
-				this.Config.SpecificConfigs[SendSpoolProtocol.RAW] = new RawConfig() { Port = port };
+				this.Config.SpecificConfigs[SendSpoolProtocol.Raw] = new RawConfig() { Port = port };
 			}
 			return this;
 		}

@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			String message = null;
 
-			// Ready, Processing and unknown states leave the message null, which clears any
+			// OK, Busy and unknown states leave the message null, which clears any
 			// earlier message.
 			switch (newStatus)
 			{
@@ -100,11 +100,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					m_deviceStatus = HALDeviceStatus.Error;
 					message = SpoolingQueue.ErrorMessage;
 					break;
-				case SpoolerQueueStatus.Ready:
+				case SpoolerQueueStatus.OK:
 					m_deviceStatus = HALDeviceStatus.Ready;
 					break;
 				// A queue that needs init is reported as a device error.
-				case SpoolerQueueStatus.Missing:
+				case SpoolerQueueStatus.NotInitialized:
 					m_deviceStatus = HALDeviceStatus.Error;
 					message = "Spooling queue needs init...";
 					break;
@@ -112,7 +112,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					m_deviceStatus = HALDeviceStatus.Paused;
 					message = "Spooling queue is paused...";
 					break;
-				case SpoolerQueueStatus.Processing:
+				case SpoolerQueueStatus.Busy:
 					m_deviceStatus = HALDeviceStatus.Busy;
 					break;
 				default:
@@ -290,13 +290,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				case SpoolerQueueStatus.Error:
 					this.Queue.OnPrinterError(this, HALDeviceStatus.Error);
 					break;
-				case SpoolerQueueStatus.Ready:
+				case SpoolerQueueStatus.OK:
 					this.Queue.OnPrinterReady(this);
 					break;
 				case SpoolerQueueStatus.Paused:
 					this.Queue.OnPrinterPaused(this);
 					break;
-				case SpoolerQueueStatus.Processing:
+				case SpoolerQueueStatus.Busy:
 					this.Queue.OnPrinterProcessing(this);
 					break;
 			}

@@ -53,16 +53,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10.Protocol
 				// DefaultMode follows DefaultProtocol alone, so it can name a mode whose options
 				// stay null when that protocol is disabled.
 				case SendSpoolProtocol.Ipp: defaultMode = "ipp"; break;
-				case SendSpoolProtocol.IppS: defaultMode = "ipp"; break;
+				case SendSpoolProtocol.Ipps: defaultMode = "ipp"; break;
 				default: defaultMode = "unknown"; break;
 			}
 
 			IppPrintingOptions ipp = null;
 			// IPPS is tested first, so when both are enabled only the secure printer URI is
 			// described.
-			if (config.IsProtocolEnabled(SendSpoolProtocol.IppS))
+			if (config.IsProtocolEnabled(SendSpoolProtocol.Ipps))
 			{
-				var cfg = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.IppS);
+				var cfg = config.GetConfigForProtocol<IppConfig>(SendSpoolProtocol.Ipps);
 				ipp = new IppPrintingOptions()
 				{
 					Secure = true,
