@@ -3,9 +3,13 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using System.Net;
 using Renvolia.IO;
+using Renvolia.Networking;
+using Renvolia.Serialization;
 using Renvolia.Text;
 using Renvolia.Tools;
+using Renvolia.Web;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using Xunit;
 
@@ -169,6 +173,43 @@ namespace Renvolia.Tests.Tools
 			Assert.True(new NullReferenceException().IsLikelyBug());
 			Assert.False(new IOException().IsLikelyBug());
 			Assert.IsType<TimeoutException>(new AggregateException(new TimeoutException()).Unwrap());
+		}
+		[Fact]
+		public void Config_Texts_Convert_Back_To_Their_Values()
+		{
+			var date = new DateTime(2024, 2, 29, 13, 45, 7);
+			Assert.Equal("20240229134507", date.ToDateTimeString());
+			Assert.Equal(date, StringConverters.ParseDateTime(date.ToDateTimeString()));
+			Assert.Equal(new DateTime(2024, 2, 1), StringConverters.ParseDateTime("20240201", DateTime.MaxValue));
+			Assert.Equal(DateTime.MaxValue, StringConverters.ParseDateTime("2024XX01", DateTime.MaxValue));
+			Assert.Throws<FormatException>(() => StringConverters.ParseDateTime("soon"));
+
+			Assert.Null(" x".ToInt32());
+			Assert.Equal(-1, StringConverters.ToInt32("12a", -1));
+			Assert.True("Yes".ToBoolean(false));
+			Assert.True("maybe".ToBoolean(true));
+			Assert.Equal(1.5, StringConverters.ToDouble("1.5"));
+
+			Assert.Equal(Path.Combine(PathEnv.ApplicationPath, "data", "x.json"), PathEnv.MapPath("%data%/x.json"));
+		}
+
+		[Fact]
+		public void Urls_And_Addresses_Are_Encoded_And_Matched()
+		{
+			Assert.Equal("a%20b%26c%3Dd%2F%C3%A9", UrlEncoding.EncodeData("a b&c=d/\u00e9"));
+			Assert.Equal("a b&c=d/\u00e9", UrlEncoding.Decode("a+b%26c%3Dd%2F%C3%A9"));
+			Assert.Equal("x%2Fy", UrlEncoding.EncodePath("x/y"));
+			var args = UrlEncoding.ParseQueryString("?Ref=CMD%2042&Auto=XXX");
+			Assert.Equal("CMD 42", args["ref"]);
+
+			IPAddressHelpers.DecodeIPRange("192.168.1.0/24", out var from, out var to, nonExclusiveAddresses: false);
+			Assert.Equal(IPAddress.Parse("192.168.1.1"), from);
+			Assert.Equal(IPAddress.Parse("192.168.1.254"), to);
+			Assert.Equal(254, IPAddressHelpers.GetHostCountBetween(from, to));
+			Assert.True(IPAddressHelpers.IPMatchRange("10.0.3.7", "192.168.0.0/16;10.0.*.*"));
+			Assert.False(IPAddressHelpers.IPMatchRange("10.1.3.7", "10.0.0.1-10.0.255.255"));
+			Assert.False(IPAddressHelpers.IsValidIP("10.1"));
+			Assert.Equal("00-1A-2B-3C-4D-5E", IPAddressHelpers.MACAddressToString(IPAddressHelpers.StringToMACAddress("00:1a:2b:3c:4d:5e")));
 		}
 	}
 }
