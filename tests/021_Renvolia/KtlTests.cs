@@ -174,6 +174,7 @@ namespace Renvolia.Tests.Tools
 			Assert.False(new IOException().IsLikelyBug());
 			Assert.IsType<TimeoutException>(new AggregateException(new TimeoutException()).Unwrap());
 		}
+
 		[Fact]
 		public void Config_Texts_Convert_Back_To_Their_Values()
 		{
