@@ -66,10 +66,21 @@ namespace Renvolia.Serialization
 		/// <summary>Reads a number; 0 if the text is empty or not a number</summary>
 		public static double ToDouble(this string value) => ToDouble(value, 0d);
 
+		/// <summary>Reads a number with the given format (the invariant one if null); null if the text is empty or not a number</summary>
+		public static double? ToDouble(this string value, IFormatProvider provider)
+		{
+			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out double result) ? result : (double?) null;
+		}
+
 		/// <summary>Reads a number with the given format (the invariant one if null)</summary>
 		public static double ToDouble(this string value, double defaultValue, IFormatProvider provider = null)
 		{
 			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out double result) ? result : defaultValue;
+		}
+
+		public static decimal ToDecimal(this string value, decimal defaultValue, IFormatProvider provider = null)
+		{
+			return decimal.TryParse(value?.Trim(), NumberStyles.Number, provider ?? NumberFormatInfo.InvariantInfo, out decimal result) ? result : defaultValue;
 		}
 
 		/// <summary>Reads a number; 0 if the text is empty or not a number</summary>
@@ -116,9 +127,9 @@ namespace Renvolia.Serialization
 		public static DateTime ToDateTime(this string value, DateTime defaultValue) => ToDateTime(value) ?? defaultValue;
 
 		/// <summary>Reads an instant written by ToDateTimeString (UTC)</summary>
-		public static Instant ToInstant(this string value, Instant defaultValue)
+		public static Instant ToInstant(this string value, Instant defaultValue, IFormatProvider provider = null)
 		{
-			return TryParseDateTime(value, out var result) ? Instant.FromDateTimeUtc(DateTime.SpecifyKind(result.Kind == DateTimeKind.Local ? result.ToUniversalTime() : result, DateTimeKind.Utc)) : defaultValue;
+			return TryParseDateTime(value, out var result, provider) ? Instant.FromDateTimeUtc(DateTime.SpecifyKind(result.Kind == DateTimeKind.Local ? result.ToUniversalTime() : result, DateTimeKind.Utc)) : defaultValue;
 		}
 
 		/// <summary>Reads a date in the compact form ("yyyyMMdd", "yyyyMMddHHmm" or "yyyyMMddHHmmss") or in any form of the invariant culture (ISO 8601 included)</summary>
@@ -134,7 +145,7 @@ namespace Renvolia.Serialization
 			return TryParseDateTime(value, out var result) ? result : defaultValue;
 		}
 
-		private static bool TryParseDateTime(string value, out DateTime result)
+		private static bool TryParseDateTime(string value, out DateTime result, IFormatProvider provider = null)
 		{
 			value = value?.Trim();
 			if (string.IsNullOrEmpty(value))
@@ -143,7 +154,7 @@ namespace Renvolia.Serialization
 				return false;
 			}
 			return DateTime.TryParseExact(value, s_compactFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out result)
-				|| DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result);
+				|| DateTime.TryParse(value, provider ?? CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result);
 		}
 
 		/// <summary>Today at the time of day given as "HH:mm", "HH:mm:ss", "HHmm" or "8h30"</summary>
