@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Renvolia.Collections
+{
+	/// <summary>Conversions of collections</summary>
+	public static class CollectionExtensions
+	{
+
+		/// <summary>Array of the results of the selector, one per item (sized once when the count is known)</summary>
+		public static TResult[] ToArray<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+		{
+			if (items is ICollection<T> collection)
+			{
+				var result = new TResult[collection.Count];
+				int i = 0;
+				foreach (var item in collection) result[i++] = selector(item);
+				return result;
+			}
+			return ToList(items, selector).ToArray();
+		}
+
+		/// <summary>List of the results of the selector, one per item</summary>
+		public static List<TResult> ToList<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+		{
+			var result = items is ICollection<T> collection ? new List<TResult>(collection.Count) : new List<TResult>();
+			foreach (var item in items) result.Add(selector(item));
+			return result;
+		}
+
+		/// <summary>Read-only view of the dictionary (changes to the dictionary show through)</summary>
+		public static ReadOnlyDictionary<TKey, TValue> AsReadOnly<TKey, TValue>(this IDictionary<TKey, TValue> dictionary)
+		{
+			return new ReadOnlyDictionary<TKey, TValue>(dictionary);
+		}
+
+	}
+}
