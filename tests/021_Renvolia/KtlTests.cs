@@ -89,6 +89,7 @@ namespace Renvolia.Tests.Tools
 			Assert.True(KTL.WildcardMatch("REPORT.PDF", "*.pdf", true));
 			Assert.False(KTL.WildcardMatch("REPORT.PDF", "*.pdf", false));
 			Assert.True(KTL.LikeAny(new[] { "users", "admins" }, "adm?ns", true));
+			Assert.True(KTL.LikeAny(new[] { "CN=Print Admins,OU=Groups" }, "%admins%", true));
 
 			Assert.False(KTL.TimeIsInRange(new DateTime(2024, 1, 1, 7, 59, 0), "8h-20h"));
 			Assert.True(KTL.TimeIsInRange(new DateTime(2024, 1, 1, 8, 0, 0), "8-22"));

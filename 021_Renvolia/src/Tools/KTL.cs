@@ -369,11 +369,11 @@ namespace Renvolia.Tools
 			return string.Format(CultureInfo.InvariantCulture, format, args);
 		}
 
-		/// <summary>Matches a text against a pattern where '*' stands for any run of characters and '?' for one</summary>
+		/// <summary>Matches a text against a pattern where '*' (or '%', as in SQL) stands for any run of characters and '?' for one</summary>
 		public static bool Like(string value, string pattern, bool ignoreCase = false)
 		{
 			if (value == null || pattern == null) return false;
-			var regex = "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+			var regex = "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("%", ".*").Replace("\\?", ".") + "$";
 			return Regex.IsMatch(value, regex, RegexOptions.Singleline | (ignoreCase ? RegexOptions.IgnoreCase | RegexOptions.CultureInvariant : RegexOptions.None));
 		}
 
