@@ -4,10 +4,12 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Net;
+using Renvolia.Collections.Caching;
 using Renvolia.IO;
 using Renvolia.Networking;
 using Renvolia.Serialization;
 using Renvolia.Text;
+using Renvolia.Time.Testing;
 using Renvolia.Tools;
 using Renvolia.Web;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
@@ -212,6 +214,31 @@ namespace Renvolia.Tests.Tools
 			Assert.False(IPAddressHelpers.IPMatchRange("10.1.3.7", "10.0.0.1-10.0.255.255"));
 			Assert.False(IPAddressHelpers.IsValidIP("10.1"));
 			Assert.Equal("00-1A-2B-3C-4D-5E", IPAddressHelpers.MACAddressToString(IPAddressHelpers.StringToMACAddress("00:1a:2b:3c:4d:5e")));
+		}
+
+		[Fact]
+		public void Dns_Cache_Keeps_Names_Until_They_Expire_Or_Are_Forgotten()
+		{
+			var dns = new DnsCache(TimeSpan.FromMinutes(30), TimeSpan.FromMinutes(5));
+			dns.UpdateDnsToIp("Printer1", "10.0.0.5", false);
+			Assert.True(dns.TryLookupDns("printer1", false, out var ip));
+			Assert.Equal("10.0.0.5", ip);
+			dns.ForgetAbout("PRINTER1");
+			Assert.False(dns.TryLookupDns("printer1", false, out _));
+
+			var clock = new ManualTimeProvider(new DateTime(2024, 1, 1, 8, 0, 0));
+			var cache = new DynamicCache<string>(TimeSpan.FromMinutes(10), DynamicCacheOptions.SlidingExpiration | DynamicCacheOptions.DataRetention, null, clock);
+			cache.Set("a", "1");
+			cache.Set("b", "2", TimeSpan.FromMinutes(1));
+			clock.Advance(TimeSpan.FromMinutes(8));
+			Assert.True(cache.Check("a", out _));
+			clock.Advance(TimeSpan.FromMinutes(8));
+			Assert.Equal("1", cache.Get("a"));
+			Assert.False(cache.IsValid("b"));
+			Assert.Equal("2", cache.Peek("b"));
+			Assert.Equal(new[] { "b" }, cache.GetExpiredKeys());
+			Assert.Equal(1, cache.Scrape());
+			Assert.Null(cache.Peek("b"));
 		}
 	}
 }
