@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using NodaTime;
+using NodaTime.Text;
 
 namespace Renvolia.Serialization.Json
 {
@@ -144,7 +146,7 @@ namespace Renvolia.Serialization.Json
 				}
 				return BindScalar(type, value);
 			}
-			catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException || e is ArgumentException)
+			catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException || e is ArgumentException || e is UnparsableValueException || e is NodaTime.TimeZones.DateTimeZoneNotFoundException)
 			{
 				throw new JsonBindingException($"Cannot convert JSON {value.Type} into {type.Name}: {e.Message}", e);
 			}
@@ -166,7 +168,7 @@ namespace Renvolia.Serialization.Json
 			if (definition.CustomBinder != null) return definition.CustomBinder(value, type, this);
 			if (typeof(IJsonBindable).IsAssignableFrom(type)) return Unpack(definition, value);
 
-			var text = (value as JsonString)?.Value;
+			var text = value.Type == JsonType.String || value.Type == JsonType.DateTime ? value.ToStringOrDefault() : null;
 			if (type == typeof(string)) return text ?? value.ToJson();
 			if (type.IsEnum) return text != null ? Enum.Parse(type, text, ignoreCase: true) : Enum.ToObject(type, value.ToInt64());
 			if (text != null)
@@ -176,6 +178,10 @@ namespace Renvolia.Serialization.Json
 				if (type == typeof(TimeSpan)) return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
 				if (type == typeof(Guid)) return Guid.Parse(text);
 				if (type == typeof(byte[])) return Convert.FromBase64String(text);
+				if (type == typeof(Instant)) return InstantPattern.ExtendedIso.Parse(text).GetValueOrThrow();
+				if (type == typeof(OffsetDateTime)) return OffsetDateTimePattern.ExtendedIso.Parse(text).GetValueOrThrow();
+				if (type == typeof(Duration)) return DurationPattern.Roundtrip.Parse(text).GetValueOrThrow();
+				if (type == typeof(DateTimeZone)) return DateTimeZoneProviders.Tzdb[text];
 				if (type == typeof(bool)) return bool.Parse(text);
 				if (type == typeof(char)) return text.Length == 1 ? text[0] : throw new FormatException("Expected a string of one character");
 				if (type.IsPrimitive || type == typeof(decimal)) return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using NodaTime;
+using NodaTime.Text;
 
 namespace Renvolia.Serialization.Json
 {
@@ -38,6 +40,10 @@ namespace Renvolia.Serialization.Json
 				case TimeSpan t: writer.WriteValue(t.ToString("c", CultureInfo.InvariantCulture)); return;
 				case Guid g: writer.WriteValue(g); return;
 				case byte[] bytes: writer.WriteValue(Convert.ToBase64String(bytes)); return;
+				case Instant i: writer.WriteValue(InstantPattern.ExtendedIso.Format(i)); return;
+				case OffsetDateTime o: writer.WriteValue(OffsetDateTimePattern.ExtendedIso.Format(o)); return;
+				case Duration d: writer.WriteValue(DurationPattern.Roundtrip.Format(d)); return;
+				case DateTimeZone z: writer.WriteValue(z.Id); return;
 				case IDictionary dictionary: VisitDictionary(dictionary, writer); return;
 				case IEnumerable enumerable: VisitEnumerable(enumerable, null, writer); return;
 			}

@@ -15,6 +15,11 @@ namespace Renvolia.Serialization.Json
 			m_items = new List<JsonValue>();
 		}
 
+		public JsonArray(int capacity)
+		{
+			m_items = new List<JsonValue>(capacity);
+		}
+
 		public JsonArray(IEnumerable<JsonValue> items)
 		{
 			m_items = new List<JsonValue>(items.Select(x => x ?? JsonNull.Null));
@@ -32,8 +37,16 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Converts each item into a JSON value</summary>
 		public static JsonArray FromValues<T>(IEnumerable<T> values) => new JsonArray(values.Select(x => FromValue(x)));
 
-		/// <summary>Copies the items of another array</summary>
-		public static JsonArray CopyFrom(IEnumerable<JsonValue> values) => new JsonArray(values);
+		/// <summary>Copies a span of values</summary>
+		public static JsonArray CopyFrom(ReadOnlySpan<JsonValue> values) => new JsonArray(values.ToArray());
+
+		/// <summary>Converts every item of an array into <typeparamref name="T"/></summary>
+		/// <param name="required">If true, a null array raises a <see cref="JsonBindingException"/>; else it gives null</param>
+		public static T[] BindArray<T>(JsonValue value, ICrystalJsonTypeResolver resolver = null, bool required = false) => value.AsArray(required)?.ToArray<T>(resolver);
+
+		/// <summary>Converts every item of an array into <typeparamref name="T"/></summary>
+		/// <param name="required">If true, a null array raises a <see cref="JsonBindingException"/>; else it gives null</param>
+		public static List<T> BindList<T>(JsonValue value, ICrystalJsonTypeResolver resolver = null, bool required = false) => value.AsArray(required)?.ToList<T>(resolver);
 
 		#endregion
 
@@ -51,6 +64,11 @@ namespace Renvolia.Serialization.Json
 		bool ICollection<JsonValue>.IsReadOnly => false;
 
 		public void Add(JsonValue value) => m_items.Add(value ?? JsonNull.Null);
+
+		public void AddRange(IEnumerable<JsonValue> values) => m_items.AddRange(values.Select(x => x ?? JsonNull.Null));
+
+		/// <summary>Removes the items that match, and returns how many were removed</summary>
+		public int RemoveAll(Predicate<JsonValue> match) => m_items.RemoveAll(match);
 
 		public void Insert(int index, JsonValue value) => m_items.Insert(index, value ?? JsonNull.Null);
 
@@ -77,6 +95,36 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Item at <paramref name="index"/> converted into <typeparamref name="T"/></summary>
 		public T Get<T>(int index) => this[index].As<T>();
 
+		/// <summary>Item at <paramref name="index"/> as an object, or null</summary>
+		public JsonObject GetObject(int index) => this[index].AsObject();
+
+		/// <summary>Reads an item if it is there and not null</summary>
+		public bool TryGet<T>(int index, out T value)
+		{
+			var json = this[index];
+			value = json.IsNull ? default(T) : json.As<T>();
+			return !json.IsNull;
+		}
+
+		/// <summary>Items as objects</summary>
+		/// <param name="nullIfMissing">If true, a null item gives null; else it raises a <see cref="JsonBindingException"/></param>
+		public IEnumerable<JsonObject> AsObjects(bool nullIfMissing = false) => m_items.Select(x => x.AsObject(required: !nullIfMissing));
+
+		/// <summary>Adds an entry to <paramref name="target"/> for each item, whose key and value are selected from the item</summary>
+		/// <param name="expectedType">Kind of every item; another kind raises a <see cref="JsonBindingException"/></param>
+		/// <param name="overwrite">If false, a key that is already there raises an <see cref="ArgumentException"/></param>
+		public void MapTo<TKey, TValue>(IDictionary<TKey, TValue> target, JsonType expectedType, Func<JsonValue, JsonValue> keySelector, Func<JsonValue, JsonValue> valueSelector, ICrystalJsonTypeResolver resolver, bool overwrite)
+		{
+			foreach (var item in m_items)
+			{
+				if (item.Type != expectedType) throw new JsonBindingException($"Expected JSON {expectedType} but got {item.Type}");
+				var key = keySelector(item).As<TKey>(resolver);
+				var value = valueSelector(item).As<TValue>(resolver);
+				if (overwrite) target[key] = value;
+				else target.Add(key, value);
+			}
+		}
+
 		/// <summary>Converts every item into <typeparamref name="T"/></summary>
 		public T[] ToArray<T>(ICrystalJsonTypeResolver resolver = null) => m_items.Select(x => x.As<T>(resolver)).ToArray();
 
@@ -84,6 +132,8 @@ namespace Renvolia.Serialization.Json
 		public List<T> ToList<T>(ICrystalJsonTypeResolver resolver = null) => m_items.Select(x => x.As<T>(resolver)).ToList();
 
 		#endregion
+
+		public override JsonValue Copy(bool deep = false) => new JsonArray(deep ? m_items.Select(x => x.Copy(true)) : m_items);
 
 		public override void JsonSerialize(CrystalJsonWriter writer)
 		{

@@ -11,6 +11,9 @@ namespace Renvolia.Serialization.Json
 		/// <summary>A value that is not there</summary>
 		public static readonly JsonNull Missing = new JsonNull();
 
+		/// <summary>A value that could not be read</summary>
+		public static readonly JsonNull Error = new JsonNull();
+
 		private JsonNull()
 		{ }
 

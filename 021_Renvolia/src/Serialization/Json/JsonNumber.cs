@@ -8,6 +8,12 @@ namespace Renvolia.Serialization.Json
 	{
 		public static readonly JsonNumber Zero = new JsonNumber("0");
 
+		public static readonly JsonNumber One = new JsonNumber("1");
+
+		public static readonly JsonNumber DecimalZero = new JsonNumber("0.0");
+
+		public static readonly JsonNumber DecimalOne = new JsonNumber("1.0");
+
 		private readonly string m_literal;
 
 		private JsonNumber(string literal)
@@ -53,6 +59,9 @@ namespace Renvolia.Serialization.Json
 		}
 
 		public override JsonType Type => JsonType.Number;
+
+		/// <summary>The number as written in JSON</summary>
+		public string Literal => m_literal;
 
 		/// <summary>True if the literal has no fraction nor exponent</summary>
 		public bool IsInteger => m_literal.IndexOfAny(new[] { '.', 'e', 'E' }) < 0;

@@ -18,9 +18,9 @@ namespace Renvolia.Serialization.Json
 			m_items = new Dictionary<string, JsonValue>(comparer ?? StringComparer.Ordinal);
 		}
 
-		public JsonObject(int capacity)
+		public JsonObject(int capacity, IEqualityComparer<string> comparer = null)
 		{
-			m_items = new Dictionary<string, JsonValue>(capacity, StringComparer.Ordinal);
+			m_items = new Dictionary<string, JsonValue>(capacity, comparer ?? StringComparer.Ordinal);
 		}
 
 		/// <summary>Copies fields; a repeated key keeps its last value</summary>
@@ -42,6 +42,8 @@ namespace Renvolia.Serialization.Json
 		public static JsonObject Create(string key1, JsonValue value1, string key2, JsonValue value2) => new JsonObject { [key1] = value1, [key2] = value2 };
 
 		public static JsonObject Create(string key1, JsonValue value1, string key2, JsonValue value2, string key3, JsonValue value3) => new JsonObject { [key1] = value1, [key2] = value2, [key3] = value3 };
+
+		public static JsonObject Create(string key1, JsonValue value1, string key2, JsonValue value2, string key3, JsonValue value3, string key4, JsonValue value4) => new JsonObject { [key1] = value1, [key2] = value2, [key3] = value3, [key4] = value4 };
 
 		/// <summary>Converts the public fields and properties of an object (or the entries of a dictionary) into a JSON object</summary>
 		public static JsonObject FromObject<T>(T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
@@ -78,12 +80,18 @@ namespace Renvolia.Serialization.Json
 
 		public void Add(string key, JsonValue value) => m_items.Add(key, value ?? JsonNull.Null);
 
-		void ICollection<KeyValuePair<string, JsonValue>>.Add(KeyValuePair<string, JsonValue> item) => Add(item.Key, item.Value);
+		public void Add(KeyValuePair<string, JsonValue> item) => Add(item.Key, item.Value);
 
 		public bool ContainsKey(string key) => m_items.ContainsKey(key);
 
 		/// <summary>True if the object has this field, even null</summary>
 		public bool Has(string key) => m_items.ContainsKey(key);
+
+		/// <summary>True if the object has at least one field</summary>
+		public bool HasValues => m_items.Count > 0;
+
+		/// <summary>Value of a field; <see cref="JsonNull.Missing"/> if there is no such field</summary>
+		public JsonValue GetValue(string key) => this[key];
 
 		bool ICollection<KeyValuePair<string, JsonValue>>.Contains(KeyValuePair<string, JsonValue> item) => ((ICollection<KeyValuePair<string, JsonValue>>) m_items).Contains(item);
 
@@ -108,12 +116,19 @@ namespace Renvolia.Serialization.Json
 			return this;
 		}
 
+		/// <summary>Sets a field, and returns this object so that calls can be chained</summary>
+		public JsonObject Set(string key, JsonValue value)
+		{
+			this[key] = value;
+			return this;
+		}
+
+		/// <summary>Sets the "_class" field that tells the type of the object when it is bound</summary>
+		public JsonObject SetClassId<T>(ICrystalJsonTypeResolver resolver = null) => Set(CrystalJsonTypeResolver.ClassIdField, (resolver ?? CrystalJson.DefaultResolver).GetClassId(typeof(T)));
+
 		#endregion
 
 		#region Typed getters...
-
-		/// <summary>Value of a field converted into <typeparamref name="T"/>, or the default of <typeparamref name="T"/> if the field is missing or null</summary>
-		public T Get<T>(string key) => this[key].As<T>();
 
 		/// <summary>Value of a field converted into <typeparamref name="T"/></summary>
 		/// <param name="required">If true, a missing or null field raises a <see cref="JsonBindingException"/></param>
@@ -134,25 +149,60 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Value of a field converted into <typeparamref name="T"/> through <paramref name="resolver"/></summary>
 		public T Get<T>(string key, ICrystalJsonTypeResolver resolver) => this[key].As<T>(resolver);
 
-		/// <summary>Reads a field if it is there and not null</summary>
-		public bool TryGet<T>(string key, out T value)
+		/// <summary>Reads a field that holds an object, if it is there and not null</summary>
+		public bool TryGetObject(string key, out JsonObject value) => TryGet(key, out value);
+
+		/// <summary>Reads a field that holds an array, if it is there and not null</summary>
+		public bool TryGetArray(string key, out JsonArray value) => TryGet(key, out value);
+
+		/// <summary>A field that holds an object, added empty if it is missing or null</summary>
+		public JsonObject GetOrCreateObject(string key)
 		{
-			if (m_items.TryGetValue(key, out var json) && !json.IsNull)
-			{
-				value = json.As<T>();
-				return true;
-			}
-			value = default(T);
-			return false;
+			if (!TryGetObject(key, out var value)) this[key] = value = new JsonObject();
+			return value;
+		}
+
+		/// <summary>A field that holds an array, added empty if it is missing or null</summary>
+		public JsonArray GetOrCreateArray(string key)
+		{
+			if (!TryGetArray(key, out var value)) this[key] = value = new JsonArray();
+			return value;
+		}
+
+		/// <summary>Value at a path of field names separated by dots ("a.b.c"), converted into <typeparamref name="T"/></summary>
+		/// <param name="required">If true, a missing or null value raises a <see cref="JsonBindingException"/></param>
+		public T GetPath<T>(string path, bool required = false)
+		{
+			JsonValue current = this;
+			foreach (var name in path.Split('.')) current = current[name];
+			if (required && current.IsNull) throw new JsonBindingException($"Required path '{path}' was null or missing");
+			return current.As<T>();
+		}
+
+		/// <summary>Sets the value at a path of field names separated by dots ("a.b.c"), adding the objects on the way</summary>
+		public JsonObject SetPath<T>(string path, T value)
+		{
+			var names = path.Split('.');
+			var current = this;
+			for (int i = 0; i < names.Length - 1; i++) current = current.GetOrCreateObject(names[i]);
+			current.Set(names[names.Length - 1], value);
+			return this;
 		}
 
 		/// <summary>A field that holds an object, or null if it is missing or null</summary>
-		public JsonObject GetObject(string key, bool required = false) => Get<JsonValue>(key, required)?.AsObject() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonObject) null);
+		public JsonObject GetObject(string key, bool required = false) => Get<JsonValue>(key, required).AsObject() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonObject) null);
 
 		/// <summary>A field that holds an array, or null if it is missing or null</summary>
-		public JsonArray GetArray(string key, bool required = false) => Get<JsonValue>(key, required)?.AsArray() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonArray) null);
+		public JsonArray GetArray(string key, bool required = false) => Get<JsonValue>(key, required).AsArray() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonArray) null);
 
 		#endregion
+
+		public override JsonValue Copy(bool deep = false)
+		{
+			var copy = new JsonObject(m_items.Count, m_items.Comparer);
+			foreach (var kv in m_items) copy.m_items[kv.Key] = deep ? kv.Value.Copy(true) : kv.Value;
+			return copy;
+		}
 
 		public override void JsonSerialize(CrystalJsonWriter writer)
 		{

@@ -19,6 +19,8 @@ namespace Renvolia.Serialization.Json
 
 		public override JsonType Type => JsonType.String;
 
+		public bool StartsWith(string value) => this.Value.StartsWith(value, StringComparison.Ordinal);
+
 		public override string ToStringOrDefault() => this.Value;
 
 		/// <summary>The text of the string, not quoted</summary>

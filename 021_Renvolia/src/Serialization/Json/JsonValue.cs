@@ -4,6 +4,8 @@ using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using NodaTime;
+using NodaTime.Text;
 
 namespace Renvolia.Serialization.Json
 {
@@ -40,10 +42,7 @@ namespace Renvolia.Serialization.Json
 		#region Conversions...
 
 		/// <summary>Converts a CLR value into a JSON value</summary>
-		public static JsonValue FromValue<T>(T value) => FromValue(value, typeof(T), null, null);
-
-		/// <summary>Converts a CLR value into a JSON value</summary>
-		public static JsonValue FromValue(object value) => FromValue(value, value?.GetType() ?? typeof(object), null, null);
+		public static JsonValue FromValue<T>(T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null) => FromValue(value, typeof(T), settings, resolver);
 
 		/// <summary>Converts a CLR value into a JSON value</summary>
 		public static JsonValue FromValue(object value, Type declaredType, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
@@ -54,6 +53,8 @@ namespace Renvolia.Serialization.Json
 				case JsonValue json: return json;
 				case string s: return JsonString.Return(s);
 				case bool b: return JsonBoolean.Return(b);
+				case DateTime d: return new JsonDateTime(d);
+				case DateTimeOffset d: return new JsonDateTime(d);
 				case IJsonPackable packable: return packable.JsonPack(settings ?? CrystalJsonSettings.Json, resolver ?? CrystalJson.DefaultResolver) ?? JsonNull.Null;
 			}
 			if (JsonNumber.IsNumber(value)) return JsonNumber.Return(value);
@@ -74,6 +75,9 @@ namespace Renvolia.Serialization.Json
 			return result == null ? default(T) : (T) result;
 		}
 
+		/// <summary>Converts this value into an instance of <typeparamref name="T"/>, or returns <paramref name="defaultValue"/> for null</summary>
+		public T As<T>(T defaultValue, ICrystalJsonTypeResolver resolver = null) => this.IsNull ? defaultValue : As<T>(resolver);
+
 		/// <summary>Converts this value into an instance of <typeparamref name="T"/></summary>
 		/// <param name="required">If true, a null value raises a <see cref="JsonBindingException"/></param>
 		public T As<T>(bool required, ICrystalJsonTypeResolver resolver = null)
@@ -81,6 +85,23 @@ namespace Renvolia.Serialization.Json
 			if (required && this.IsNull) throw new JsonBindingException($"Required JSON value of type {typeof(T).Name} was null or missing");
 			return As<T>(resolver);
 		}
+
+		/// <summary>Field of an object converted into <typeparamref name="T"/>, or the default of <typeparamref name="T"/> if the field is missing or null</summary>
+		public T Get<T>(string key) => this[key].As<T>();
+
+		/// <summary>Reads a field of an object if it is there and not null</summary>
+		public bool TryGet<T>(string key, out T value)
+		{
+			var json = this[key];
+			value = json.IsNull ? default(T) : json.As<T>();
+			return !json.IsNull;
+		}
+
+		/// <summary>Returns this value as a JSON number, or raises a <see cref="JsonBindingException"/></summary>
+		public JsonNumber AsNumber() => this as JsonNumber ?? throw new JsonBindingException($"Expected JSON Number but got {this.Type}");
+
+		/// <summary>Returns this value as a JSON number, or null if it is not a number</summary>
+		public JsonNumber AsNumberOrDefault() => this as JsonNumber;
 
 		/// <summary>Returns this value as a JSON object, or null if it is null</summary>
 		/// <param name="required">If true, a null value raises a <see cref="JsonBindingException"/></param>
@@ -120,6 +141,14 @@ namespace Renvolia.Serialization.Json
 
 		public virtual Guid ToGuid() => As<Guid>();
 
+		public uint ToUInt32() => As<uint>();
+
+		public Instant ToInstant() => As<Instant>();
+
+		/// <summary>Returns this value, or a copy of it if it can be changed (an object or an array)</summary>
+		/// <param name="deep">If true, the objects and arrays inside are copied too</param>
+		public virtual JsonValue Copy(bool deep = false) => this;
+
 		/// <summary>Converts into a dynamic value: objects become <see cref="ExpandoObject"/>s, arrays lists, and other values their CLR value</summary>
 		public object ToDynamic(ICrystalJsonTypeResolver resolver = null)
 		{
@@ -154,12 +183,42 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Writes this value to a JSON writer</summary>
 		public abstract void JsonSerialize(CrystalJsonWriter writer);
 
+		/// <summary>Writes this value as indented JSON text</summary>
+		public string ToJsonIndented() => ToJson(CrystalJsonSettings.JsonIndented);
+
 		/// <summary>Returns the JSON text of this value</summary>
 		public override string ToString() => ToJson();
 
 		#endregion
 
-		#region Equality...
+		#region Equality and order...
+
+		/// <summary>Orders null first, then booleans, numbers (by value), and strings and dates (by ordinal text)</summary>
+		public int CompareTo(JsonValue other)
+		{
+			if (other is null || other.IsNull) return this.IsNull ? 0 : 1;
+			if (this.IsNull) return -1;
+			if (this is JsonNumber && other is JsonNumber) return ToDecimal().CompareTo(other.ToDecimal());
+			if (this is JsonBoolean && other is JsonBoolean) return ToBoolean().CompareTo(other.ToBoolean());
+			if (this.Type != other.Type && !(this is JsonString || other is JsonString)) return this.Type.CompareTo(other.Type);
+			return string.CompareOrdinal(ToStringOrDefault(), other.ToStringOrDefault());
+		}
+
+		public static bool operator <(JsonValue left, JsonValue right) => (left ?? JsonNull.Null).CompareTo(right) < 0;
+
+		public static bool operator >(JsonValue left, JsonValue right) => (left ?? JsonNull.Null).CompareTo(right) > 0;
+
+		public static bool operator <=(JsonValue left, JsonValue right) => (left ?? JsonNull.Null).CompareTo(right) <= 0;
+
+		public static bool operator >=(JsonValue left, JsonValue right) => (left ?? JsonNull.Null).CompareTo(right) >= 0;
+
+		public static bool operator true(JsonValue value) => !(value is null) && value.ToBoolean();
+
+		public static bool operator false(JsonValue value) => value is null || !value.ToBoolean();
+
+		public static JsonValue operator &(JsonValue left, JsonValue right) => JsonBoolean.Return(left.ToBoolean() && right.ToBoolean());
+
+		public static JsonValue operator |(JsonValue left, JsonValue right) => JsonBoolean.Return(left.ToBoolean() || right.ToBoolean());
 
 		public abstract bool Equals(JsonValue other);
 
@@ -184,6 +243,30 @@ namespace Renvolia.Serialization.Json
 		public static implicit operator JsonValue(long value) => JsonNumber.Return(value);
 
 		public static implicit operator JsonValue(double value) => JsonNumber.Return(value);
+
+		public static implicit operator JsonValue(DateTime value) => new JsonDateTime(value);
+
+		public static implicit operator JsonValue(DateTimeOffset value) => new JsonDateTime(value);
+
+		public static implicit operator JsonValue(Guid value) => JsonString.Return(value.ToString());
+
+		public static implicit operator JsonValue(Instant value) => JsonString.Return(InstantPattern.ExtendedIso.Format(value));
+
+		public static implicit operator JsonValue(string[] values) => values == null ? (JsonValue) JsonNull.Null : JsonArray.FromValues(values);
+
+		public static explicit operator bool(JsonValue value) => value.ToBoolean();
+
+		public static explicit operator int(JsonValue value) => value.ToInt32();
+
+		public static explicit operator long(JsonValue value) => value.ToInt64();
+
+		public static explicit operator double(JsonValue value) => value.ToDouble();
+
+		public static explicit operator string(JsonValue value) => value?.ToStringOrDefault();
+
+		public static explicit operator Guid(JsonValue value) => value.ToGuid();
+
+		public static explicit operator DateTime(JsonValue value) => value.ToDateTime();
 
 		#endregion
 
