@@ -65,7 +65,8 @@ namespace Renvolia.Serialization.Json
 
 		public void Add(JsonValue value) => m_items.Add(value ?? JsonNull.Null);
 
-		public void AddRange(IEnumerable<JsonValue> values) => m_items.AddRange(values.Select(x => x ?? JsonNull.Null));
+		/// <summary>Adds each value, converted into a JSON value</summary>
+		public void AddRange<T>(IEnumerable<T> values) => m_items.AddRange(values.Select(x => FromValue(x)));
 
 		/// <summary>Removes the items that match, and returns how many were removed</summary>
 		public int RemoveAll(Predicate<JsonValue> match) => m_items.RemoveAll(match);
@@ -131,9 +132,14 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Converts every item into <typeparamref name="T"/></summary>
 		public List<T> ToList<T>(ICrystalJsonTypeResolver resolver = null) => m_items.Select(x => x.As<T>(resolver)).ToList();
 
+		/// <summary>Converts every item into <typeparamref name="T"/> with <paramref name="selector"/></summary>
+		public List<T> ToList<T>(Func<JsonValue, T> selector) => m_items.Select(selector).ToList();
+
 		#endregion
 
-		public override JsonValue Copy(bool deep = false) => new JsonArray(deep ? m_items.Select(x => x.Copy(true)) : m_items);
+		/// <summary>A new array with the same items</summary>
+		/// <param name="deep">If true, the objects and arrays inside are copied too</param>
+		public new JsonArray Copy(bool deep = false) => new JsonArray(deep ? m_items.Select(x => x.Copy(true)) : m_items);
 
 		public override void JsonSerialize(CrystalJsonWriter writer)
 		{

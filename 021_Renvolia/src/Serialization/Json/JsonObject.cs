@@ -197,7 +197,22 @@ namespace Renvolia.Serialization.Json
 
 		#endregion
 
-		public override JsonValue Copy(bool deep = false)
+		/// <summary>A new object with only the given fields</summary>
+		/// <param name="keepMissing">If true, a field that this object lacks is added as null</param>
+		public JsonObject Pick(IEnumerable<string> fields, bool keepMissing = false)
+		{
+			var result = new JsonObject(m_items.Comparer);
+			foreach (var field in fields)
+			{
+				if (m_items.TryGetValue(field, out var value)) result[field] = value;
+				else if (keepMissing) result[field] = JsonNull.Null;
+			}
+			return result;
+		}
+
+		/// <summary>A new object with the same fields</summary>
+		/// <param name="deep">If true, the objects and arrays inside are copied too</param>
+		public new JsonObject Copy(bool deep = false)
 		{
 			var copy = new JsonObject(m_items.Count, m_items.Comparer);
 			foreach (var kv in m_items) copy.m_items[kv.Key] = deep ? kv.Value.Copy(true) : kv.Value;

@@ -147,7 +147,10 @@ namespace Renvolia.Serialization.Json
 
 		/// <summary>Returns this value, or a copy of it if it can be changed (an object or an array)</summary>
 		/// <param name="deep">If true, the objects and arrays inside are copied too</param>
-		public virtual JsonValue Copy(bool deep = false) => this;
+		public JsonValue Copy(bool deep = false) => this is JsonObject obj ? obj.Copy(deep) : this is JsonArray array ? array.Copy(deep) : this;
+
+		/// <summary>Converts into a dynamic value: objects become <see cref="ExpandoObject"/>s, arrays lists, and other values their CLR value</summary>
+		public object ToDynamicObject() => ToDynamic();
 
 		/// <summary>Converts into a dynamic value: objects become <see cref="ExpandoObject"/>s, arrays lists, and other values their CLR value</summary>
 		public object ToDynamic(ICrystalJsonTypeResolver resolver = null)
