@@ -44,17 +44,17 @@ namespace Renvolia.Serialization.Json
 			return new CrystalJsonTypeDefinition(type, attribute?.BaseType, attribute?.ClassId, GetStaticBinder(type), ctor, GetMembersFromReflection(type));
 		}
 
-		/// <summary>Binder that calls the static JsonDeserialize(JsonValue, ICrystalJsonTypeResolver) method of the type, if it has one</summary>
+		/// <summary>Binder that calls the static JsonDeserialize(JsonValue, ICrystalJsonTypeResolver) method of the type (the one whose first parameter takes the value), if it has one</summary>
 		private static CrystalJsonTypeBinder GetStaticBinder(Type type)
 		{
-			var method = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m =>
+			var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(m =>
 				m.Name == "JsonDeserialize" && type.IsAssignableFrom(m.ReturnType) && m.GetParameters().Length == 2
-				&& typeof(JsonValue).IsAssignableFrom(m.GetParameters()[0].ParameterType) && m.GetParameters()[1].ParameterType == typeof(ICrystalJsonTypeResolver));
-			if (method == null) return null;
-			var jsonType = method.GetParameters()[0].ParameterType;
+				&& typeof(JsonValue).IsAssignableFrom(m.GetParameters()[0].ParameterType) && m.GetParameters()[1].ParameterType == typeof(ICrystalJsonTypeResolver)).ToArray();
+			if (methods.Length == 0) return null;
 			return (value, _, resolver) =>
 			{
-				if (!jsonType.IsInstanceOfType(value)) throw new JsonBindingException($"Expected JSON {jsonType.Name} but got {value.Type} while deserializing {type.Name}");
+				var method = methods.FirstOrDefault(m => m.GetParameters()[0].ParameterType.IsInstanceOfType(value))
+					?? throw new JsonBindingException($"Expected JSON {methods[0].GetParameters()[0].ParameterType.Name} but got {value.Type} while deserializing {type.Name}");
 				try
 				{
 					return method.Invoke(null, new object[] { value, resolver });

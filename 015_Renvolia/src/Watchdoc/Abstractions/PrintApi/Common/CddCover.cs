@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Contains information about a printer's cover. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#cover"><code>cover</code> field from the Cloud Device Description</a>.</summary>

@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>The printer's input tray feed. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#input_tray_unit"><code>input_tray_unit</code> field from the Cloud Device Description</a>.</summary>

@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Localized string. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#locstring">CDD: LocalizedString</a>.</summary>

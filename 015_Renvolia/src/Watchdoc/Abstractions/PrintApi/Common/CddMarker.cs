@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Contains information about a printer's marker region. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#marker"><code>marker</code> field from the Cloud Device Description</a>.</summary>

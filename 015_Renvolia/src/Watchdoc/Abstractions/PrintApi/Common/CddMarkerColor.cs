@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Color of a printer's marker. Represents the <code>color</code> field of a <a href="https://developers.google.com/cloud-print/docs/cdd#marker"><code>marker</code> from the Cloud Device Description</a>.</summary>

@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Describes a portion of the printer that performs a common function, such as feeding or stacking paper.</summary>

@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Parameters of an output bin in the printer. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#output_bin_unit"><code>output_bin_unit</code> field from the Cloud Device Description</a>.</summary>

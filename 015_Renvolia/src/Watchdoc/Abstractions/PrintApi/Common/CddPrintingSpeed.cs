@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>The printer's printing speed in pages per minute. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#printing_speed"><code>printing_speed</code> field from the Cloud Device Description</a>.</summary>

@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>Options and parameters for the printer's printing speed. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#cdd_printing_speed"><code>printing_speed</code> field from the Cloud Device Description</a>.</summary>

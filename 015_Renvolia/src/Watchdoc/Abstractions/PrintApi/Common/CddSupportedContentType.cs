@@ -1,3 +1,5 @@
+using Renvolia.Serialization.Json;
+
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 /// <summary>The printer's supported <a href="https://developers.google.com/cloud-print/docs/cdd#content-type">content type</a>. Represents <a href="https://developers.google.com/cloud-print/docs/cdd#supported_content_type"><code>supported_content_type</code> field from the Cloud Device Description</a>.</summary>
