@@ -87,6 +87,28 @@ namespace Renvolia.Tests.Serialization
 			Assert.Equal("1", CrystalJson.ParseObject("{\"ID\": 1}", CrystalJsonSettings.Json.WithoutCaseOnFields()).Get<string>("id"));
 		}
 
+		public interface IShape { }
+
+		public sealed class Circle : IShape { public double Radius; }
+
+		[JsonType(BaseType = typeof(IShape), ClassId = "square")]
+		public sealed class Square : IShape { public double Side { get; set; } }
+
+		[Fact]
+		public void Items_Declared_Under_An_Interface_Carry_Their_Class_Id()
+		{
+			var shapes = new List<IShape> { new Circle { Radius = 1.5 }, new Square { Side = 2 } };
+
+			var json = CrystalJson.Serialize(shapes, CrystalJsonSettings.JsonCompact);
+			Assert.Equal("[{\"_class\":\"" + typeof(Circle).FullName + "\",\"Radius\":1.5},{\"_class\":\"square\",\"Side\":2}]", json);
+
+			var back = CrystalJson.Deserialize<List<IShape>>(json);
+			Assert.Equal(1.5, Assert.IsType<Circle>(back[0]).Radius);
+			Assert.Equal(2, Assert.IsType<Square>(back[1]).Side);
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Deserialize<IShape>("{\"Radius\":1}"));
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Deserialize<IShape>("{\"_class\":\"nothing\"}"));
+		}
+
 		[Fact]
 		public void Pack_And_Bind_Hooks_Of_A_Type_Are_Used()
 		{

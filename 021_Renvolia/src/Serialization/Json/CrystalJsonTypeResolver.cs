@@ -78,7 +78,16 @@ namespace Renvolia.Serialization.Json
 				type = assembly.GetType(classId);
 				if (type != null) return type;
 			}
-			return typeof(CrystalJsonTypeResolver).Assembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<JsonTypeAttribute>(false)?.ClassId == classId);
+			Type[] types;
+			try
+			{
+				types = typeof(CrystalJsonTypeResolver).Assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{ // types that need an assembly that is not there are left out
+				types = e.Types.Where(t => t != null).ToArray();
+			}
+			return types.FirstOrDefault(t => t.GetCustomAttribute<JsonTypeAttribute>(false)?.ClassId == classId);
 		}
 
 		/// <summary>Public instance fields and readable properties of a type, named by <see cref="JsonPropertyAttribute"/> if they have one</summary>

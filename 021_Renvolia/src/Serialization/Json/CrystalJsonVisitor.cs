@@ -44,21 +44,30 @@ namespace Renvolia.Serialization.Json
 				case OffsetDateTime o: writer.WriteValue(OffsetDateTimePattern.ExtendedIso.Format(o)); return;
 				case Duration d: writer.WriteValue(DurationPattern.Roundtrip.Format(d)); return;
 				case DateTimeZone z: writer.WriteValue(z.Id); return;
-				case IDictionary dictionary: VisitDictionary(dictionary, writer); return;
-				case IEnumerable enumerable: VisitEnumerable(enumerable, null, writer); return;
+				case IDictionary dictionary: VisitDictionary(dictionary, GetItemType(declaredType, typeof(IDictionary<,>), 1), writer); return;
+				case IEnumerable enumerable: VisitEnumerable(enumerable, GetItemType(declaredType, typeof(IEnumerable<>), 0), writer); return;
 			}
 			if (JsonNumber.IsNumber(value)) JsonNumber.Return(value).JsonSerialize(writer);
 			else VisitCustomClassOrStruct(value, declaredType, value.GetType(), writer);
 		}
 
-		private static void VisitDictionary(IDictionary dictionary, CrystalJsonWriter writer)
+		// declared type of the items of a collection (the generic argument at 'index' of 'collectionType'), or null
+		private static Type GetItemType(Type declaredType, Type collectionType, int index)
+		{
+			if (declaredType == null) return null;
+			var collection = declaredType.IsGenericType && declaredType.GetGenericTypeDefinition() == collectionType ? declaredType
+				: declaredType.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == collectionType);
+			return collection?.GetGenericArguments()[index];
+		}
+
+		private static void VisitDictionary(IDictionary dictionary, Type valueType, CrystalJsonWriter writer)
 		{
 			var state = writer.BeginObject();
 			foreach (DictionaryEntry entry in dictionary)
 			{
 				if (entry.Value == null && writer.Settings.HideNullMembers) continue;
 				writer.WriteName(entry.Key as string ?? Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
-				VisitValue(entry.Value, typeof(object), writer);
+				VisitValue(entry.Value, valueType ?? typeof(object), writer);
 			}
 			writer.EndObject(state);
 		}
