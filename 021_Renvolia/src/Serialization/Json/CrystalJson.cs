@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -56,6 +57,23 @@ namespace Renvolia.Serialization.Json
 			}
 		}
 
+		/// <summary>Writes a value as UTF-8 JSON text</summary>
+		/// <param name="pool">If given, the bytes are in an array rented from it, that the caller gives back</param>
+		public static Slice ToBuffer<T>(T value, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, ArrayPool<byte> pool = null)
+		{
+			return ToBuffer(value, typeof(T), settings, resolver, pool);
+		}
+
+		/// <summary>Writes a value, declared as <paramref name="declaredType"/>, as UTF-8 JSON text</summary>
+		/// <param name="pool">If given, the bytes are in an array rented from it, that the caller gives back</param>
+		public static Slice ToBuffer(object value, Type declaredType, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, ArrayPool<byte> pool = null)
+		{
+			var text = Serialize(value, declaredType, settings, resolver);
+			if (pool == null) return Slice.FromStringUtf8(text);
+			var buffer = pool.Rent(Encoding.UTF8.GetMaxByteCount(text.Length));
+			return Slice.CreateUnsafe(buffer, 0, Encoding.UTF8.GetBytes(text, 0, text.Length, buffer, 0));
+		}
+
 		/// <summary>Writes a value as indented JSON, to be read by a human</summary>
 		public static string Dump(object value) => Serialize(value, CrystalJsonSettings.JsonIndented);
 
@@ -69,6 +87,12 @@ namespace Renvolia.Serialization.Json
 
 		/// <summary>Reads UTF-8 JSON text</summary>
 		public static JsonValue Parse(byte[] jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes == null ? null : Encoding.UTF8.GetString(jsonBytes), settings);
+
+		/// <summary>Reads UTF-8 JSON text</summary>
+		public static JsonValue Parse(Slice jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes.ToStringUtf8(), settings);
+
+		/// <summary>Reads a UTF-8 JSON object; null if the text is empty or null</summary>
+		public static JsonObject ParseObject(Slice jsonBytes, CrystalJsonSettings settings = null) => Parse(jsonBytes, settings).AsObject();
 
 		/// <summary>Reads a JSON object; null if the text is empty or null</summary>
 		public static JsonObject ParseObject(string jsonText, CrystalJsonSettings settings = null) => Parse(jsonText, settings).AsObject();
@@ -103,13 +127,13 @@ namespace Renvolia.Serialization.Json
 		public static object ParseDynamic(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null) => Parse(jsonText, settings).ToDynamic(resolver);
 
 		/// <summary>True if the bytes look like the start of a JSON object or array (after blanks and a UTF-8 byte order mark)</summary>
-		public static bool MaybeJsonDocument(ArraySegment<byte> bytes)
+		public static bool MaybeJsonDocument(Slice bytes)
 		{
-			int end = bytes.Offset + bytes.Count;
-			int pos = bytes.Offset;
-			if (bytes.Count >= 3 && bytes.Array[pos] == 0xEF && bytes.Array[pos + 1] == 0xBB && bytes.Array[pos + 2] == 0xBF) pos += 3;
-			while (pos < end && (bytes.Array[pos] == ' ' || bytes.Array[pos] == '\t' || bytes.Array[pos] == '\r' || bytes.Array[pos] == '\n')) pos++;
-			return pos < end && (bytes.Array[pos] == '{' || bytes.Array[pos] == '[');
+			var span = bytes.Span;
+			if (span.Length >= 3 && span[0] == 0xEF && span[1] == 0xBB && span[2] == 0xBF) span = span.Slice(3);
+			int pos = 0;
+			while (pos < span.Length && (span[pos] == ' ' || span[pos] == '\t' || span[pos] == '\r' || span[pos] == '\n')) pos++;
+			return pos < span.Length && (span[pos] == '{' || span[pos] == '[');
 		}
 
 		#endregion

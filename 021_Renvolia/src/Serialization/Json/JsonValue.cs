@@ -186,6 +186,12 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Writes this value to a JSON writer</summary>
 		public abstract void JsonSerialize(CrystalJsonWriter writer);
 
+		/// <summary>Writes this value as UTF-8 JSON text</summary>
+		public Slice ToJsonBuffer(CrystalJsonSettings settings = null) => Slice.FromStringUtf8(ToJson(settings));
+
+		/// <summary>Reads a UTF-8 JSON object; null if the text is empty</summary>
+		public static JsonObject ParseObject(Slice jsonBytes) => CrystalJson.ParseObject(jsonBytes);
+
 		/// <summary>Writes this value as indented JSON text</summary>
 		public string ToJsonIndented() => ToJson(CrystalJsonSettings.JsonIndented);
 
