@@ -141,15 +141,33 @@ namespace Renvolia.Serialization.Json
 		#region Deserialization...
 
 		/// <summary>Reads JSON text into an instance of <typeparamref name="T"/></summary>
-		public static T Deserialize<T>(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		/// <param name="autoBind">If false, the class id of the document is not used to choose the type: it is bound as <typeparamref name="T"/></param>
+		public static T Deserialize<T>(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, bool autoBind = true)
 		{
-			return Parse(jsonText, settings).As<T>(resolver);
+			return Bind<T>(Parse(jsonText, settings), resolver, autoBind);
 		}
 
 		/// <summary>Reads a JSON file into an instance of <typeparamref name="T"/></summary>
-		public static T LoadFrom<T>(string path, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null)
+		/// <param name="autoBind">If false, the class id of the document is not used to choose the type: it is bound as <typeparamref name="T"/></param>
+		public static T LoadFrom<T>(string path, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, bool autoBind = true)
 		{
-			return ParseFrom(path, settings).As<T>(resolver);
+			using (var reader = new StreamReader(path, Encoding.UTF8))
+			{
+				return LoadFrom<T>(reader, settings, resolver, autoBind);
+			}
+		}
+
+		/// <summary>Reads JSON text from a reader into an instance of <typeparamref name="T"/></summary>
+		/// <param name="autoBind">If false, the class id of the document is not used to choose the type: it is bound as <typeparamref name="T"/></param>
+		public static T LoadFrom<T>(TextReader source, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, bool autoBind = true)
+		{
+			return Bind<T>(Parse(source.ReadToEnd(), settings), resolver, autoBind);
+		}
+
+		private static T Bind<T>(JsonValue value, ICrystalJsonTypeResolver resolver, bool autoBind)
+		{
+			if (!autoBind && value is JsonObject obj) obj.Remove(CrystalJsonTypeResolver.ClassIdField);
+			return value.As<T>(resolver);
 		}
 
 		#endregion

@@ -257,6 +257,8 @@ namespace Renvolia.Serialization.Json
 
 		public static implicit operator JsonValue(DateTimeOffset value) => new JsonDateTime(value);
 
+		public static implicit operator JsonValue(TimeSpan value) => FromValue(value);
+
 		public static implicit operator JsonValue(Guid value) => JsonString.Return(value.ToString());
 
 		public static implicit operator JsonValue(Instant value) => JsonString.Return(InstantPattern.ExtendedIso.Format(value));
