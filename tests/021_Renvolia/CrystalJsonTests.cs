@@ -1,5 +1,7 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
+using System.IO;
 using AgentAndBackendCommons.Shared.Enums;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
@@ -85,6 +87,32 @@ namespace Renvolia.Tests.Serialization
 			Assert.Equal("{\"Day\":\"Friday\",\"At\":\"2020-01-02T03:04:05.0000000Z\"}", CrystalJson.Serialize(value, CrystalJsonSettings.JsonCompact.WithEnumAsStrings()));
 			Assert.Equal("{day:'Friday'}", CrystalJson.Serialize(new { Day = DayOfWeek.Friday }, CrystalJsonSettings.JavaScriptIndented.WithEnumAsStrings().CamelCased()).Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", ""));
 			Assert.Equal("1", CrystalJson.ParseObject("{\"ID\": 1}", CrystalJsonSettings.Json.WithoutCaseOnFields()).Get<string>("id"));
+		}
+
+		[Fact]
+		public void Values_Go_To_Files_Streams_And_Buffers_And_Back()
+		{
+			var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+			try
+			{
+				CrystalJson.SaveTo(path, new Dictionary<string, int[]> { ["a"] = new[] { 1, 2 } }, CrystalJsonSettings.JsonIndented);
+				Assert.Equal(new[] { 1, 2 }, CrystalJson.LoadFrom<Dictionary<string, int[]>>(path)["a"]);
+				Assert.Equal(2, CrystalJson.ParseObjectFrom(path).GetArray("a").Count);
+				File.WriteAllText(path, "");
+				Assert.Null(CrystalJson.ParseObjectFrom(path));
+				Assert.Throws<JsonBindingException>(() => CrystalJson.ParseObjectFrom(path, null, true));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+
+			var pool = ArrayPool<byte>.Shared;
+			var buffer = CrystalJson.ToBuffer(new[] { "é" }, CrystalJsonSettings.JsonCompact, null, pool);
+			Assert.Equal("[\"é\"]", buffer.ToStringUtf8());
+			Assert.True(CrystalJson.MaybeJsonDocument(buffer));
+			Assert.Equal("é", CrystalJson.Parse(buffer).AsArray().Get<string>(0));
+			pool.Return(buffer.Array);
 		}
 
 		public interface IShape { }

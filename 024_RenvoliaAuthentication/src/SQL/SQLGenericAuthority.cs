@@ -9,6 +9,7 @@ namespace Renvolia.Authentication.SQL
 	using Renvolia.Configuration;
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
+	using Renvolia.Serialization.Json;
 
 	public class SQLGenericAuthority : IAuthority, IPukSearchableAuthority, IEmailSearchableAuthority, IMultiParamSearchableAuthority
 	{
