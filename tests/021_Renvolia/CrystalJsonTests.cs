@@ -57,6 +57,8 @@ namespace Renvolia.Tests.Serialization
 			Assert.Throws<JsonBindingException>(() => obj.Get<string>("null", required: true));
 			Assert.Throws<JsonBindingException>(() => obj.Get<int>("when"));
 			Assert.Throws<JsonBindingException>(() => obj["count"].AsObject());
+			Assert.Equal(1.0, CrystalJson.Parse("true").ToDouble());
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Parse("{}").ToInt32());
 		}
 
 		[Fact]

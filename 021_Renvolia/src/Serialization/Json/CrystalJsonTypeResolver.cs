@@ -150,8 +150,8 @@ namespace Renvolia.Serialization.Json
 			{
 				switch (value)
 				{
-					case JsonObject obj when type != typeof(string) && type != typeof(object): return BindObject(type, obj);
-					case JsonArray array when type != typeof(string) && type != typeof(object): return BindArray(type, array);
+					case JsonObject obj when !IsScalar(type): return BindObject(type, obj);
+					case JsonArray array when !IsScalar(type): return BindArray(type, array);
 				}
 				return BindScalar(type, value);
 			}
@@ -160,6 +160,9 @@ namespace Renvolia.Serialization.Json
 				throw new JsonBindingException($"Cannot convert JSON {value.Type} into {type.Name}: {e.Message}", e);
 			}
 		}
+
+		// types that an object or an array cannot be bound to (but a string can, from their text)
+		private static bool IsScalar(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(object) || type == typeof(decimal);
 
 		private object BindScalar(Type type, JsonValue value)
 		{
@@ -195,18 +198,23 @@ namespace Renvolia.Serialization.Json
 				if (type == typeof(char)) return text.Length == 1 ? text[0] : throw new FormatException("Expected a string of one character");
 				if (type.IsPrimitive || type == typeof(decimal)) return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 			}
-			switch (Type.GetTypeCode(type))
+			// numbers (and booleans, as 1 or 0) are left; anything else cannot be converted
+			var number = value as JsonNumber ?? (value is JsonBoolean flag ? (flag.Value ? JsonNumber.One : JsonNumber.Zero) : null);
+			if (number != null)
 			{
-				case TypeCode.Boolean: return value.ToBoolean();
-				case TypeCode.Double: return value.ToDouble();
-				case TypeCode.Single: return (float) value.ToDouble();
-				case TypeCode.Decimal: return value.ToDecimal();
-				case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
-				case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
-					return Convert.ChangeType(value.ToInt64(), type, CultureInfo.InvariantCulture);
-				case TypeCode.UInt64: return Convert.ToUInt64(value.ToDecimal());
+				switch (Type.GetTypeCode(type))
+				{
+					case TypeCode.Boolean: return number.ToBoolean();
+					case TypeCode.Double: return number.ToDouble();
+					case TypeCode.Single: return (float) number.ToDouble();
+					case TypeCode.Decimal: return number.ToDecimal();
+					case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
+					case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
+						return Convert.ChangeType(number.ToInt64(), type, CultureInfo.InvariantCulture);
+					case TypeCode.UInt64: return Convert.ToUInt64(number.ToDecimal());
+				}
+				if (type == typeof(TimeSpan)) return TimeSpan.FromSeconds(number.ToDouble());
 			}
-			if (type == typeof(TimeSpan)) return TimeSpan.FromSeconds(value.ToDouble());
 			throw new JsonBindingException($"Cannot convert JSON {value.Type} into {type.Name}");
 		}
 
