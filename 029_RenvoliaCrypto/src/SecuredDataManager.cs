@@ -10,7 +10,7 @@ namespace Renvolia.Crypto
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.HAL.FileAccess;
-	using Doxense.Memory;
+	using Renvolia.Memory;
 	using Renvolia.Security.Cryptography;
 	using Renvolia.Serialization;
 	using Renvolia.Spooling.FileAccess;

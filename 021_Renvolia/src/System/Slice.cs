@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Renvolia.Memory;
 
 namespace System
 {
@@ -211,6 +212,12 @@ namespace System
 			return new Slice(this.Array, this.Offset + offset, count);
 		}
 
+		/// <summary>Returns the offset of the first <paramref name="value"/> in the slice, or -1</summary>
+		public int IndexOf(byte value) => this.Span.IndexOf(value);
+
+		/// <summary>Returns the offset of the first occurrence of <paramref name="value"/> in the slice, or -1</summary>
+		public int IndexOf(Slice value) => this.Span.IndexOf(value.Span);
+
 		/// <summary>True if the slice starts with the bytes of <paramref name="prefix"/></summary>
 		public bool StartsWith(Slice prefix) => this.Span.StartsWith(prefix.Span);
 
@@ -239,14 +246,23 @@ namespace System
 			return ptr + this.Count;
 		}
 
-		/// <summary>Returns a read-only stream over the bytes</summary>
-		public MemoryStream ToStream() => new MemoryStream(this.Array ?? System.Array.Empty<byte>(), this.Offset, this.Count, writable: false, publiclyVisible: true);
+		/// <summary>Returns a reader positioned at the start of the slice</summary>
+		public SliceReader ToSliceReader() => new SliceReader(this);
 
 		/// <summary>Returns a read-only stream over the bytes</summary>
-		public Stream ToSliceStream() => ToStream();
+		public MemoryStream ToStream() => new SliceStream(this);
+
+		/// <summary>Returns a read-only stream over the bytes</summary>
+		public Stream ToSliceStream() => new SliceStream(this);
 
 		/// <summary>Decodes the bytes as UTF-8 (null for <see cref="Nil"/>)</summary>
 		public string ToStringUtf8() => this.Array == null ? null : Encoding.UTF8.GetString(this.Array, this.Offset, this.Count);
+
+		/// <summary>Decodes the bytes as ASCII (null for <see cref="Nil"/>)</summary>
+		public string ToStringAscii() => this.Array == null ? null : Encoding.ASCII.GetString(this.Array, this.Offset, this.Count);
+
+		/// <summary>Returns the bytes in Base64 (null for <see cref="Nil"/>)</summary>
+		public string ToBase64() => this.Array == null ? null : Convert.ToBase64String(this.Array, this.Offset, this.Count);
 
 		/// <summary>Returns the bytes in lowercase hexadecimal (null for <see cref="Nil"/>)</summary>
 		public string ToHexaString()
@@ -298,6 +314,12 @@ namespace System
 
 		/// <summary>Decodes a little-endian 32-bit unsigned integer of <paramref name="bytes"/> bytes at <paramref name="offset"/></summary>
 		public uint ReadUInt32(int offset, int bytes) => (uint) ReadLittleEndian(offset, bytes, 4);
+
+		/// <summary>Decodes a big-endian 16-bit integer of 2 bytes</summary>
+		public short ToInt16BE() => BinaryPrimitives.ReadInt16BigEndian(ExactBytes(2));
+
+		/// <summary>Decodes a big-endian 16-bit unsigned integer of 2 bytes</summary>
+		public ushort ToUInt16BE() => BinaryPrimitives.ReadUInt16BigEndian(ExactBytes(2));
 
 		/// <summary>Decodes a big-endian 32-bit integer of 4 bytes</summary>
 		public int ToInt32BE() => BinaryPrimitives.ReadInt32BigEndian(ExactBytes(4));

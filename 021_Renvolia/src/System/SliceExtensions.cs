@@ -1,3 +1,7 @@
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace System
 {
 
@@ -13,6 +17,15 @@ namespace System
 
 		/// <summary>Returns a slice over the segment, without copying</summary>
 		public static Slice AsSlice(this ArraySegment<byte> segment) => segment;
+
+		/// <summary>Reads what remains of a stream into a new slice</summary>
+		public static async Task<Slice> ReadAllSliceAsync(this Stream stream, CancellationToken ct)
+		{
+			if (stream == null) throw new ArgumentNullException(nameof(stream));
+			var ms = new MemoryStream();
+			await stream.CopyToAsync(ms, 81920, ct).ConfigureAwait(false);
+			return Slice.CreateUnsafe(ms.GetBuffer(), 0, checked((int) ms.Length));
+		}
 
 	}
 
