@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Text;
+using Renvolia.Memory.Text;
 
 namespace Renvolia.Memory
 {
@@ -120,9 +121,11 @@ namespace Renvolia.Memory
 
 		public void WriteFixed16(ushort value) => BinaryPrimitives.WriteUInt16LittleEndian(Next(2), value);
 
-		public void WriteFixed16BE(short value) => BinaryPrimitives.WriteInt16BigEndian(Next(2), value);
+		/// <summary>Writes the low 16 bits of <paramref name="value"/>, big-endian</summary>
+		public void WriteFixed16BE(int value) => BinaryPrimitives.WriteUInt16BigEndian(Next(2), unchecked((ushort) value));
 
-		public void WriteFixed16BE(ushort value) => BinaryPrimitives.WriteUInt16BigEndian(Next(2), value);
+		/// <summary>Writes the low 16 bits of <paramref name="value"/>, big-endian</summary>
+		public void WriteFixed16BE(uint value) => BinaryPrimitives.WriteUInt16BigEndian(Next(2), unchecked((ushort) value));
 
 		public void WriteFixed32(int value) => BinaryPrimitives.WriteInt32LittleEndian(Next(4), value);
 
@@ -159,6 +162,9 @@ namespace Renvolia.Memory
 		/// <summary>Overwrites 4 bytes already written at <paramref name="position"/>, little-endian</summary>
 		public void PatchInt32(int position, int value) => BinaryPrimitives.WriteInt32LittleEndian(Written(position, 4), value);
 
+		/// <summary>Overwrites 8 bytes already written at <paramref name="position"/>, little-endian</summary>
+		public void PatchInt64(int position, long value) => BinaryPrimitives.WriteInt64LittleEndian(Written(position, 8), value);
+
 		private Span<byte> Written(int position, int count)
 		{
 			if (position < 0 || position > this.Position - count) throw new ArgumentOutOfRangeException(nameof(position), "Cannot patch bytes that were not written yet.");
@@ -180,6 +186,14 @@ namespace Renvolia.Memory
 			int count = encoding.GetByteCount(value);
 			var target = Allocate(count);
 			return encoding.GetBytes(value, 0, value.Length, target.Array, target.Offset);
+		}
+
+		/// <summary>Writes the bytes of an ASCII string, without its length, and returns their number</summary>
+		public int WriteString(AsciiString value)
+		{
+			var bytes = value.GetBytes() ?? Array.Empty<byte>();
+			WriteBytes(bytes);
+			return bytes.Length;
 		}
 
 		/// <summary>Writes a string in UTF-8, without its length</summary>
