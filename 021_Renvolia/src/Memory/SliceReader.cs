@@ -1,6 +1,6 @@
 using System;
 using System.Buffers.Binary;
-using System.Text;
+using Renvolia.Memory.Text;
 
 namespace Renvolia.Memory
 {
@@ -141,6 +141,9 @@ namespace Renvolia.Memory
 
 		/// <summary>Reads a string written by <see cref="SliceWriter.WriteVarStringUtf8"/></summary>
 		public string ReadVarString() => ReadVarBytes().ToStringUtf8();
+
+		/// <summary>Reads a string written by <see cref="SliceWriter.WriteVarStringUtf8"/>, without decoding it</summary>
+		public Utf8String ReadVarStringUtf8() => Utf8String.FromBuffer(ReadVarBytes());
 
 		/// <summary>Reads an identifier written by <see cref="SliceWriter.WriteUuid128"/></summary>
 		public Uuid128 ReadUuid128() => Uuid128.Read(Next(16));

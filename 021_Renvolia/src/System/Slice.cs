@@ -277,14 +277,21 @@ namespace System
 
 		#region Integers...
 
-		// Little-endian readers accept 0 to N bytes (missing high bytes are 0); big-endian readers need exactly N bytes.
+		// Integer decoders accept 0 to N bytes (missing high bytes are 0); the floating point ones need exactly N bytes.
 
-		private ulong ReadLittleEndian(int offset, int bytes, int max)
+		internal static ulong DecodeLittleEndian(ReadOnlySpan<byte> bytes, int max)
 		{
-			if (bytes < 0 || bytes > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes} bytes.");
-			var span = Substring(offset, bytes).Span;
+			if (bytes.Length > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes.Length} bytes.");
 			ulong value = 0;
-			for (int i = bytes - 1; i >= 0; i--) value = (value << 8) | span[i];
+			for (int i = bytes.Length - 1; i >= 0; i--) value = (value << 8) | bytes[i];
+			return value;
+		}
+
+		internal static ulong DecodeBigEndian(ReadOnlySpan<byte> bytes, int max)
+		{
+			if (bytes.Length > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes.Length} bytes.");
+			ulong value = 0;
+			for (int i = 0; i < bytes.Length; i++) value = (value << 8) | bytes[i];
 			return value;
 		}
 
@@ -295,37 +302,37 @@ namespace System
 		}
 
 		/// <summary>Decodes a little-endian 16-bit integer of 0 to 2 bytes</summary>
-		public short ToInt16() => unchecked((short) ReadLittleEndian(0, this.Count, 2));
+		public short ToInt16() => unchecked((short) DecodeLittleEndian(this.Span, 2));
 
 		/// <summary>Decodes a little-endian 24-bit unsigned integer of 0 to 3 bytes</summary>
-		public uint ToUInt24() => (uint) ReadLittleEndian(0, this.Count, 3);
+		public uint ToUInt24() => (uint) DecodeLittleEndian(this.Span, 3);
 
 		/// <summary>Decodes a little-endian 32-bit integer of 0 to 4 bytes</summary>
-		public int ToInt32() => unchecked((int) ReadLittleEndian(0, this.Count, 4));
+		public int ToInt32() => unchecked((int) DecodeLittleEndian(this.Span, 4));
 
 		/// <summary>Decodes a little-endian 64-bit integer of 0 to 8 bytes</summary>
-		public long ToInt64() => unchecked((long) ReadLittleEndian(0, this.Count, 8));
+		public long ToInt64() => unchecked((long) DecodeLittleEndian(this.Span, 8));
 
 		/// <summary>Decodes a little-endian 64-bit unsigned integer of 0 to 8 bytes</summary>
-		public ulong ToUInt64() => ReadLittleEndian(0, this.Count, 8);
+		public ulong ToUInt64() => DecodeLittleEndian(this.Span, 8);
 
 		/// <summary>Decodes a little-endian 16-bit unsigned integer of <paramref name="bytes"/> bytes at <paramref name="offset"/></summary>
-		public ushort ReadUInt16(int offset, int bytes) => (ushort) ReadLittleEndian(offset, bytes, 2);
+		public ushort ReadUInt16(int offset, int bytes) => (ushort) DecodeLittleEndian(Substring(offset, bytes).Span, 2);
 
 		/// <summary>Decodes a little-endian 32-bit unsigned integer of <paramref name="bytes"/> bytes at <paramref name="offset"/></summary>
-		public uint ReadUInt32(int offset, int bytes) => (uint) ReadLittleEndian(offset, bytes, 4);
+		public uint ReadUInt32(int offset, int bytes) => (uint) DecodeLittleEndian(Substring(offset, bytes).Span, 4);
 
-		/// <summary>Decodes a big-endian 16-bit integer of 2 bytes</summary>
-		public short ToInt16BE() => BinaryPrimitives.ReadInt16BigEndian(ExactBytes(2));
+		/// <summary>Decodes a big-endian 16-bit integer of 0 to 2 bytes</summary>
+		public short ToInt16BE() => unchecked((short) DecodeBigEndian(this.Span, 2));
 
-		/// <summary>Decodes a big-endian 16-bit unsigned integer of 2 bytes</summary>
-		public ushort ToUInt16BE() => BinaryPrimitives.ReadUInt16BigEndian(ExactBytes(2));
+		/// <summary>Decodes a big-endian 16-bit unsigned integer of 0 to 2 bytes</summary>
+		public ushort ToUInt16BE() => (ushort) DecodeBigEndian(this.Span, 2);
 
-		/// <summary>Decodes a big-endian 32-bit integer of 4 bytes</summary>
-		public int ToInt32BE() => BinaryPrimitives.ReadInt32BigEndian(ExactBytes(4));
+		/// <summary>Decodes a big-endian 32-bit integer of 0 to 4 bytes</summary>
+		public int ToInt32BE() => unchecked((int) DecodeBigEndian(this.Span, 4));
 
-		/// <summary>Decodes a big-endian 64-bit integer of 8 bytes</summary>
-		public long ToInt64BE() => BinaryPrimitives.ReadInt64BigEndian(ExactBytes(8));
+		/// <summary>Decodes a big-endian 64-bit integer of 0 to 8 bytes</summary>
+		public long ToInt64BE() => unchecked((long) DecodeBigEndian(this.Span, 8));
 
 		/// <summary>Decodes a big-endian IEEE 754 single of 4 bytes</summary>
 		public float ToSingleBE()

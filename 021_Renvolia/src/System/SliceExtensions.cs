@@ -18,6 +18,15 @@ namespace System
 		/// <summary>Returns a slice over the segment, without copying</summary>
 		public static Slice AsSlice(this ArraySegment<byte> segment) => segment;
 
+		/// <summary>Decodes a little-endian 32-bit unsigned integer of 0 to 4 bytes, as <see cref="Slice.ToInt32"/></summary>
+		public static uint ToUInt32(this ReadOnlySpan<byte> bytes) => (uint) Slice.DecodeLittleEndian(bytes, 4);
+
+		/// <summary>Decodes a big-endian 32-bit integer of 0 to 4 bytes, as <see cref="Slice.ToInt32BE"/></summary>
+		public static int ToInt32BE(this ReadOnlySpan<byte> bytes) => unchecked((int) Slice.DecodeBigEndian(bytes, 4));
+
+		/// <summary>Decodes a big-endian 64-bit integer of 0 to 8 bytes, as <see cref="Slice.ToInt64BE"/></summary>
+		public static long ToInt64BE(this ReadOnlySpan<byte> bytes) => unchecked((long) Slice.DecodeBigEndian(bytes, 8));
+
 		/// <summary>Reads what remains of a stream into a new slice</summary>
 		public static async Task<Slice> ReadAllSliceAsync(this Stream stream, CancellationToken ct)
 		{
