@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.InteropServices;
-using Renvolia.Memory.Scanners;
 using Renvolia.Monitoring.ExpertSystem.Models;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Persistence;
