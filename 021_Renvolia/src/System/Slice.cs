@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -91,7 +90,7 @@ namespace System
 		}
 
 		/// <summary>Encodes a 32-bit integer in 4 bytes, little-endian</summary>
-		public static Slice FromFixed32(int value)
+		private static Slice FromFixed32(int value)
 		{
 			var bytes = new byte[4];
 			BinaryPrimitives.WriteInt32LittleEndian(bytes, value);
