@@ -103,7 +103,7 @@ namespace Renvolia.Serialization.Json
 			foreach (var member in definition.Members)
 			{
 				var item = member.Getter(value);
-				if (item == null ? writer.Settings.HideNullMembers : writer.Settings.HideDefaultValues && item.Equals(member.DefaultValue)) continue;
+				if (item == null || item is JsonValue json && json.IsNull ? writer.Settings.HideNullMembers : writer.Settings.HideDefaultValues && item.Equals(member.DefaultValue)) continue;
 				writer.WriteName(member.Name);
 				(member.Visitor ?? GetVisitorForType(member.Type))(item, member.Type, item?.GetType(), writer);
 			}

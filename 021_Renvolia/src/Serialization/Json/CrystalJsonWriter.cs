@@ -170,7 +170,7 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Writes a field of the current object; a null value is left out if the settings hide null members</summary>
 		public void WriteField<T>(string name, T value)
 		{
-			if (value == null && this.Settings.HideNullMembers) return;
+			if ((value == null || value is JsonValue json && json.IsNull) && this.Settings.HideNullMembers) return;
 			WriteName(name);
 			CrystalJsonVisitor.VisitValue(value, typeof(T), this);
 		}
