@@ -1,10 +1,10 @@
 using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Renvolia.Memory;
 
 namespace System
 {
@@ -90,7 +90,7 @@ namespace System
 		}
 
 		/// <summary>Encodes a 32-bit integer in 4 bytes, little-endian</summary>
-		public static Slice FromFixed32(int value)
+		private static Slice FromFixed32(int value)
 		{
 			var bytes = new byte[4];
 			BinaryPrimitives.WriteInt32LittleEndian(bytes, value);
@@ -211,6 +211,12 @@ namespace System
 			return new Slice(this.Array, this.Offset + offset, count);
 		}
 
+		/// <summary>Returns the offset of the first <paramref name="value"/> in the slice, or -1</summary>
+		public int IndexOf(byte value) => this.Span.IndexOf(value);
+
+		/// <summary>Returns the offset of the first occurrence of <paramref name="value"/> in the slice, or -1</summary>
+		public int IndexOf(Slice value) => this.Span.IndexOf(value.Span);
+
 		/// <summary>True if the slice starts with the bytes of <paramref name="prefix"/></summary>
 		public bool StartsWith(Slice prefix) => this.Span.StartsWith(prefix.Span);
 
@@ -239,14 +245,23 @@ namespace System
 			return ptr + this.Count;
 		}
 
-		/// <summary>Returns a read-only stream over the bytes</summary>
-		public MemoryStream ToStream() => new MemoryStream(this.Array ?? System.Array.Empty<byte>(), this.Offset, this.Count, writable: false, publiclyVisible: true);
+		/// <summary>Returns a reader positioned at the start of the slice</summary>
+		public SliceReader ToSliceReader() => new SliceReader(this);
 
 		/// <summary>Returns a read-only stream over the bytes</summary>
-		public Stream ToSliceStream() => ToStream();
+		public MemoryStream ToStream() => new SliceStream(this);
+
+		/// <summary>Returns a read-only stream over the bytes</summary>
+		public Stream ToSliceStream() => new SliceStream(this);
 
 		/// <summary>Decodes the bytes as UTF-8 (null for <see cref="Nil"/>)</summary>
 		public string ToStringUtf8() => this.Array == null ? null : Encoding.UTF8.GetString(this.Array, this.Offset, this.Count);
+
+		/// <summary>Decodes the bytes as ASCII (null for <see cref="Nil"/>)</summary>
+		public string ToStringAscii() => this.Array == null ? null : Encoding.ASCII.GetString(this.Array, this.Offset, this.Count);
+
+		/// <summary>Returns the bytes in Base64 (null for <see cref="Nil"/>)</summary>
+		public string ToBase64() => this.Array == null ? null : Convert.ToBase64String(this.Array, this.Offset, this.Count);
 
 		/// <summary>Returns the bytes in lowercase hexadecimal (null for <see cref="Nil"/>)</summary>
 		public string ToHexaString()
@@ -261,14 +276,21 @@ namespace System
 
 		#region Integers...
 
-		// Little-endian readers accept 0 to N bytes (missing high bytes are 0); big-endian readers need exactly N bytes.
+		// Integer decoders accept 0 to N bytes (missing high bytes are 0); the floating point ones need exactly N bytes.
 
-		private ulong ReadLittleEndian(int offset, int bytes, int max)
+		internal static ulong DecodeLittleEndian(ReadOnlySpan<byte> bytes, int max)
 		{
-			if (bytes < 0 || bytes > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes} bytes.");
-			var span = Substring(offset, bytes).Span;
+			if (bytes.Length > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes.Length} bytes.");
 			ulong value = 0;
-			for (int i = bytes - 1; i >= 0; i--) value = (value << 8) | span[i];
+			for (int i = bytes.Length - 1; i >= 0; i--) value = (value << 8) | bytes[i];
+			return value;
+		}
+
+		internal static ulong DecodeBigEndian(ReadOnlySpan<byte> bytes, int max)
+		{
+			if (bytes.Length > max) throw new FormatException($"Cannot decode an integer of {max} bytes or less from {bytes.Length} bytes.");
+			ulong value = 0;
+			for (int i = 0; i < bytes.Length; i++) value = (value << 8) | bytes[i];
 			return value;
 		}
 
@@ -279,31 +301,37 @@ namespace System
 		}
 
 		/// <summary>Decodes a little-endian 16-bit integer of 0 to 2 bytes</summary>
-		public short ToInt16() => unchecked((short) ReadLittleEndian(0, this.Count, 2));
+		public short ToInt16() => unchecked((short) DecodeLittleEndian(this.Span, 2));
 
 		/// <summary>Decodes a little-endian 24-bit unsigned integer of 0 to 3 bytes</summary>
-		public uint ToUInt24() => (uint) ReadLittleEndian(0, this.Count, 3);
+		public uint ToUInt24() => (uint) DecodeLittleEndian(this.Span, 3);
 
 		/// <summary>Decodes a little-endian 32-bit integer of 0 to 4 bytes</summary>
-		public int ToInt32() => unchecked((int) ReadLittleEndian(0, this.Count, 4));
+		public int ToInt32() => unchecked((int) DecodeLittleEndian(this.Span, 4));
 
 		/// <summary>Decodes a little-endian 64-bit integer of 0 to 8 bytes</summary>
-		public long ToInt64() => unchecked((long) ReadLittleEndian(0, this.Count, 8));
+		public long ToInt64() => unchecked((long) DecodeLittleEndian(this.Span, 8));
 
 		/// <summary>Decodes a little-endian 64-bit unsigned integer of 0 to 8 bytes</summary>
-		public ulong ToUInt64() => ReadLittleEndian(0, this.Count, 8);
+		public ulong ToUInt64() => DecodeLittleEndian(this.Span, 8);
 
 		/// <summary>Decodes a little-endian 16-bit unsigned integer of <paramref name="bytes"/> bytes at <paramref name="offset"/></summary>
-		public ushort ReadUInt16(int offset, int bytes) => (ushort) ReadLittleEndian(offset, bytes, 2);
+		public ushort ReadUInt16(int offset, int bytes) => (ushort) DecodeLittleEndian(Substring(offset, bytes).Span, 2);
 
 		/// <summary>Decodes a little-endian 32-bit unsigned integer of <paramref name="bytes"/> bytes at <paramref name="offset"/></summary>
-		public uint ReadUInt32(int offset, int bytes) => (uint) ReadLittleEndian(offset, bytes, 4);
+		public uint ReadUInt32(int offset, int bytes) => (uint) DecodeLittleEndian(Substring(offset, bytes).Span, 4);
 
-		/// <summary>Decodes a big-endian 32-bit integer of 4 bytes</summary>
-		public int ToInt32BE() => BinaryPrimitives.ReadInt32BigEndian(ExactBytes(4));
+		/// <summary>Decodes a big-endian 16-bit integer of 0 to 2 bytes</summary>
+		public short ToInt16BE() => unchecked((short) DecodeBigEndian(this.Span, 2));
 
-		/// <summary>Decodes a big-endian 64-bit integer of 8 bytes</summary>
-		public long ToInt64BE() => BinaryPrimitives.ReadInt64BigEndian(ExactBytes(8));
+		/// <summary>Decodes a big-endian 16-bit unsigned integer of 0 to 2 bytes</summary>
+		public ushort ToUInt16BE() => (ushort) DecodeBigEndian(this.Span, 2);
+
+		/// <summary>Decodes a big-endian 32-bit integer of 0 to 4 bytes</summary>
+		public int ToInt32BE() => unchecked((int) DecodeBigEndian(this.Span, 4));
+
+		/// <summary>Decodes a big-endian 64-bit integer of 0 to 8 bytes</summary>
+		public long ToInt64BE() => unchecked((long) DecodeBigEndian(this.Span, 8));
 
 		/// <summary>Decodes a big-endian IEEE 754 single of 4 bytes</summary>
 		public float ToSingleBE()

@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using NodaTime;
+using NodaTime.Text;
 
 namespace Renvolia.Serialization.Json
 {
@@ -42,17 +44,17 @@ namespace Renvolia.Serialization.Json
 			return new CrystalJsonTypeDefinition(type, attribute?.BaseType, attribute?.ClassId, GetStaticBinder(type), ctor, GetMembersFromReflection(type));
 		}
 
-		/// <summary>Binder that calls the static JsonDeserialize(JsonValue, ICrystalJsonTypeResolver) method of the type, if it has one</summary>
+		/// <summary>Binder that calls the static JsonDeserialize(JsonValue, ICrystalJsonTypeResolver) method of the type (the one whose first parameter takes the value), if it has one</summary>
 		private static CrystalJsonTypeBinder GetStaticBinder(Type type)
 		{
-			var method = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m =>
+			var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(m =>
 				m.Name == "JsonDeserialize" && type.IsAssignableFrom(m.ReturnType) && m.GetParameters().Length == 2
-				&& typeof(JsonValue).IsAssignableFrom(m.GetParameters()[0].ParameterType) && m.GetParameters()[1].ParameterType == typeof(ICrystalJsonTypeResolver));
-			if (method == null) return null;
-			var jsonType = method.GetParameters()[0].ParameterType;
+				&& typeof(JsonValue).IsAssignableFrom(m.GetParameters()[0].ParameterType) && m.GetParameters()[1].ParameterType == typeof(ICrystalJsonTypeResolver)).ToArray();
+			if (methods.Length == 0) return null;
 			return (value, _, resolver) =>
 			{
-				if (!jsonType.IsInstanceOfType(value)) throw new JsonBindingException($"Expected JSON {jsonType.Name} but got {value.Type} while deserializing {type.Name}");
+				var method = methods.FirstOrDefault(m => m.GetParameters()[0].ParameterType.IsInstanceOfType(value))
+					?? throw new JsonBindingException($"Expected JSON {methods[0].GetParameters()[0].ParameterType.Name} but got {value.Type} while deserializing {type.Name}");
 				try
 				{
 					return method.Invoke(null, new object[] { value, resolver });
@@ -76,7 +78,16 @@ namespace Renvolia.Serialization.Json
 				type = assembly.GetType(classId);
 				if (type != null) return type;
 			}
-			return typeof(CrystalJsonTypeResolver).Assembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<JsonTypeAttribute>(false)?.ClassId == classId);
+			Type[] types;
+			try
+			{
+				types = typeof(CrystalJsonTypeResolver).Assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{ // types that need an assembly that is not there are left out
+				types = e.Types.Where(t => t != null).ToArray();
+			}
+			return types.FirstOrDefault(t => t.GetCustomAttribute<JsonTypeAttribute>(false)?.ClassId == classId);
 		}
 
 		/// <summary>Public instance fields and readable properties of a type, named by <see cref="JsonPropertyAttribute"/> if they have one</summary>
@@ -139,16 +150,19 @@ namespace Renvolia.Serialization.Json
 			{
 				switch (value)
 				{
-					case JsonObject obj when type != typeof(string) && type != typeof(object): return BindObject(type, obj);
-					case JsonArray array when type != typeof(string) && type != typeof(object): return BindArray(type, array);
+					case JsonObject obj when !IsScalar(type): return BindObject(type, obj);
+					case JsonArray array when !IsScalar(type): return BindArray(type, array);
 				}
 				return BindScalar(type, value);
 			}
-			catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException || e is ArgumentException)
+			catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException || e is ArgumentException || e is UnparsableValueException || e is NodaTime.TimeZones.DateTimeZoneNotFoundException)
 			{
 				throw new JsonBindingException($"Cannot convert JSON {value.Type} into {type.Name}: {e.Message}", e);
 			}
 		}
+
+		// types that an object or an array cannot be bound to (but a string can, from their text)
+		private static bool IsScalar(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(object) || type == typeof(decimal);
 
 		private object BindScalar(Type type, JsonValue value)
 		{
@@ -166,7 +180,7 @@ namespace Renvolia.Serialization.Json
 			if (definition.CustomBinder != null) return definition.CustomBinder(value, type, this);
 			if (typeof(IJsonBindable).IsAssignableFrom(type)) return Unpack(definition, value);
 
-			var text = (value as JsonString)?.Value;
+			var text = value.Type == JsonType.String || value.Type == JsonType.DateTime ? value.ToStringOrDefault() : null;
 			if (type == typeof(string)) return text ?? value.ToJson();
 			if (type.IsEnum) return text != null ? Enum.Parse(type, text, ignoreCase: true) : Enum.ToObject(type, value.ToInt64());
 			if (text != null)
@@ -176,22 +190,31 @@ namespace Renvolia.Serialization.Json
 				if (type == typeof(TimeSpan)) return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
 				if (type == typeof(Guid)) return Guid.Parse(text);
 				if (type == typeof(byte[])) return Convert.FromBase64String(text);
+				if (type == typeof(Instant)) return InstantPattern.ExtendedIso.Parse(text).GetValueOrThrow();
+				if (type == typeof(OffsetDateTime)) return OffsetDateTimePattern.ExtendedIso.Parse(text).GetValueOrThrow();
+				if (type == typeof(Duration)) return DurationPattern.Roundtrip.Parse(text).GetValueOrThrow();
+				if (type == typeof(DateTimeZone)) return DateTimeZoneProviders.Tzdb[text];
 				if (type == typeof(bool)) return bool.Parse(text);
 				if (type == typeof(char)) return text.Length == 1 ? text[0] : throw new FormatException("Expected a string of one character");
 				if (type.IsPrimitive || type == typeof(decimal)) return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 			}
-			switch (Type.GetTypeCode(type))
+			// numbers (and booleans, as 1 or 0) are left; anything else cannot be converted
+			var number = value as JsonNumber ?? (value is JsonBoolean flag ? (flag.Value ? JsonNumber.One : JsonNumber.Zero) : null);
+			if (number != null)
 			{
-				case TypeCode.Boolean: return value.ToBoolean();
-				case TypeCode.Double: return value.ToDouble();
-				case TypeCode.Single: return (float) value.ToDouble();
-				case TypeCode.Decimal: return value.ToDecimal();
-				case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
-				case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
-					return Convert.ChangeType(value.ToInt64(), type, CultureInfo.InvariantCulture);
-				case TypeCode.UInt64: return Convert.ToUInt64(value.ToDecimal());
+				switch (Type.GetTypeCode(type))
+				{
+					case TypeCode.Boolean: return number.ToBoolean();
+					case TypeCode.Double: return number.ToDouble();
+					case TypeCode.Single: return (float) number.ToDouble();
+					case TypeCode.Decimal: return number.ToDecimal();
+					case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
+					case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
+						return Convert.ChangeType(number.ToInt64(), type, CultureInfo.InvariantCulture);
+					case TypeCode.UInt64: return Convert.ToUInt64(number.ToDecimal());
+				}
+				if (type == typeof(TimeSpan)) return TimeSpan.FromSeconds(number.ToDouble());
 			}
-			if (type == typeof(TimeSpan)) return TimeSpan.FromSeconds(value.ToDouble());
 			throw new JsonBindingException($"Cannot convert JSON {value.Type} into {type.Name}");
 		}
 
