@@ -44,16 +44,6 @@ namespace Renvolia.Tools
 			return e;
 		}
 
-		private static readonly MethodInfo s_prepForRemoting = typeof(Exception).GetMethod("PrepForRemoting", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-
-		/// <summary>Keeps the stack trace of an exception that was caught elsewhere, so that throwing it again does not lose where it came from</summary>
-		public static Exception PrepForRemoting(this Exception e)
-		{
-			// the runtime keeps the current stack trace as the "remote" part of the next one
-			s_prepForRemoting?.Invoke(e, null);
-			return e;
-		}
-
 		/// <summary>Returns the exception that an AggregateException (with a single inner exception) or a TargetInvocationException wraps</summary>
 		public static Exception Unwrap(this Exception e)
 		{
@@ -63,6 +53,16 @@ namespace Renvolia.Tools
 				if (inner == null || ReferenceEquals(inner, e)) return e;
 				e = inner;
 			}
+		}
+
+		/// <summary>The runtime's own Exception.PrepForRemoting, when it has one</summary>
+		private static readonly MethodInfo s_prepForRemoting = typeof(Exception).GetMethod("PrepForRemoting", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+
+		/// <summary>Keeps the stack trace of an exception caught elsewhere, so that throwing it again does not lose where it was first thrown; returns the same exception</summary>
+		public static Exception PrepForRemoting(this Exception e)
+		{
+			s_prepForRemoting?.Invoke(e, null);
+			return e;
 		}
 
 	}
