@@ -118,11 +118,6 @@ namespace Renvolia.Tools
 			return child;
 		}
 
-		public static XmlNode AddNode(this XmlNode node, string name, DateTime value)
-		{
-			return AddNode(node, name, FormatXmlDate(value));
-		}
-
 		/// <summary>Removes every node that the xpath selects, and returns true if one was found</summary>
 		public static bool RemoveNodeIfFound(this XmlNode node, string xpath)
 		{
