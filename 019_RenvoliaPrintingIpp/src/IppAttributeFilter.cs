@@ -1,5 +1,6 @@
 namespace Renvolia.Printing.Ipp
 {
+	using System.Diagnostics;
 
 	/// <summary>Filter for a list of attribute names to include in a response</summary>
 	[DebuggerDisplay("Count={Count}")]

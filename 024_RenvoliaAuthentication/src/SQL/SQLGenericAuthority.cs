@@ -2,6 +2,7 @@
 
 namespace Renvolia.Authentication.SQL
 {
+	using System.Diagnostics;
 	using System.IO.Compression;
 	using System.Security;
 	using Renvolia.Authentification;

@@ -1,5 +1,6 @@
 namespace Renvolia.Watchdoc.BusinessLogic;
 
+using System.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using NodaTime;
