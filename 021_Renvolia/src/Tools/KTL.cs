@@ -280,10 +280,10 @@ namespace Renvolia.Tools
 			return Guid.TryParse(GetAttribute(node, name), out var value) ? value : defaultValue;
 		}
 
-		/// <summary>Reads a date written by SetAttribute (ISO 8601, with its kind)</summary>
+		/// <summary>Reads a date written by SetAttribute, or by Config in the same form (see StringConverters.ParseDateTime)</summary>
 		public static DateTime GetAttributeDate(this XmlNode node, string name, DateTime defaultValue = default)
 		{
-			return DateTime.TryParse(GetAttribute(node, name), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value) ? value : defaultValue;
+			return StringConverters.ParseDateTime(GetAttribute(node, name), defaultValue);
 		}
 
 		/// <summary>Sets an attribute of an element; a null value removes it</summary>
@@ -304,19 +304,15 @@ namespace Renvolia.Tools
 			SetAttribute(node, name, value.ToString(CultureInfo.InvariantCulture));
 		}
 
+		/// <summary>Writes a date as Config does ("yyyyMMddHHmmss"), so that both read the same attributes</summary>
 		public static void SetAttribute(this XmlNode node, string name, DateTime value)
 		{
-			SetAttribute(node, name, FormatXmlDate(value));
+			SetAttribute(node, name, value.ToDateTimeString());
 		}
 
 		public static void SetAttribute(this XmlNode node, string name, Guid value)
 		{
 			SetAttribute(node, name, value.ToString());
-		}
-
-		private static string FormatXmlDate(DateTime value)
-		{
-			return value.ToString("o", CultureInfo.InvariantCulture);
 		}
 
 		private static bool? ParseBool(string text)
