@@ -78,6 +78,24 @@ namespace Renvolia.IO
 			this.Position += bytes.Length;
 		}
 
+		public void UnsafeWriteBytes(Slice bytes)
+		{
+			UnsafeWriteBytes(bytes, bytes.Count);
+		}
+
+		/// <summary>Writes the first count bytes of the slice</summary>
+		public void UnsafeWriteBytes(Slice bytes, int count)
+		{
+			if (count > 0) System.Buffer.BlockCopy(bytes.Array, bytes.Offset, this.Buffer, this.Position, count);
+			this.Position += count;
+		}
+
+		/// <summary>The bytes written so far, in the array of the buffer (not copied)</summary>
+		public Slice ToSlice()
+		{
+			return this.Buffer.AsSlice(0, this.Position);
+		}
+
 		public void WriteByte(byte value)
 		{
 			EnsureBytes(1);

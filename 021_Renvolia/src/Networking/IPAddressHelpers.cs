@@ -60,6 +60,11 @@ namespace Renvolia.Networking
 			return mac == null || mac.Length == 0 ? null : string.Join("-", mac.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
 		}
 
+		public static string MACAddressToString(Slice mac)
+		{
+			return mac.Count == 0 ? null : MACAddressToString(mac.GetBytes());
+		}
+
 		/// <summary>Reads a MAC address written with '-', ':' or '.' between its bytes, or with none</summary>
 		public static byte[] StringToMACAddress(string mac)
 		{
