@@ -5,6 +5,7 @@ using System.Text;
 using NodaTime;
 using Renvolia.Serialization.Json;
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.Text;
 
 namespace Renvolia.ExpertSystem
 {
