@@ -140,6 +140,7 @@ namespace Renvolia.Tests.Tools
 			Assert.Equal(10L * 1024 * 1024, KTL.ToSize("10 MB", 0));
 			Assert.Equal("Jean Dupond", KTL.FullNamize(@"ACME\jean.dupond"));
 			Assert.Equal(3, KTL.LowestNotZero(0, 3));
+			Assert.Null(KTL.LowestNotZero(null, 0));
 			Assert.Equal("00012", KTL.Pad(12, 5));
 			Assert.Equal(0x3412, KTL.Swap16(0x1234));
 		}

@@ -29,6 +29,18 @@ namespace Renvolia.Collections
 			return result;
 		}
 
+		/// <summary>Number of items, if the sequence knows it without being enumerated</summary>
+		public static int? TryGuessCount<T>(this IEnumerable<T> items)
+		{
+			switch (items)
+			{
+				case ICollection<T> collection: return collection.Count;
+				case IReadOnlyCollection<T> readOnly: return readOnly.Count;
+				case System.Collections.ICollection legacy: return legacy.Count;
+				default: return null;
+			}
+		}
+
 		/// <summary>Read-only view of the dictionary (changes to the dictionary show through)</summary>
 		public static ReadOnlyDictionary<TKey, TValue> AsReadOnly<TKey, TValue>(this IDictionary<TKey, TValue> dictionary)
 		{

@@ -21,6 +21,8 @@ namespace Renvolia.Serialization
 
 		public static byte[] FromBase64String(string value) => Convert.FromBase64String(value);
 
+		public static byte[] FromBase64String(ReadOnlySpan<char> value) => Convert.FromBase64String(value.ToString());
+
 		/// <summary>Decodes the URL-safe form; the padding may be there or not</summary>
 		public static byte[] FromBase64UrlString(string value)
 		{

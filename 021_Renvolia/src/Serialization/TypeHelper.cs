@@ -42,7 +42,7 @@ namespace Renvolia.Serialization
 		}
 
 		/// <summary>Returns true if type is a closed form of the generic definition, e.g. List&lt;int&gt; of List&lt;&gt;</summary>
-		public static bool IsGenericInstanceOf(Type type, Type genericDefinition)
+		public static bool IsGenericInstanceOf(this Type type, Type genericDefinition)
 		{
 			return type.IsGenericType && type.GetGenericTypeDefinition() == genericDefinition;
 		}

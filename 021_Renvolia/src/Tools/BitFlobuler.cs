@@ -158,7 +158,7 @@ namespace Renvolia.Tools
 
 		public static ushort ToUInt16BE(byte[] buffer, int offset) => (ushort) ((buffer[offset] << 8) | buffer[offset + 1]);
 
-		public static short ToInt16BE(byte[] buffer, int offset) => (short) ToUInt16BE(buffer, offset);
+		public static short ToInt16BE(this byte[] buffer, int offset) => (short) ToUInt16BE(buffer, offset);
 
 		public static short ReadInt16BE(byte[] buffer, ref int offset)
 		{

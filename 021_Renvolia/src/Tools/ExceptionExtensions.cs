@@ -44,6 +44,19 @@ namespace Renvolia.Tools
 			return e;
 		}
 
+		/// <summary>Same as PrepForRemoting: the stack trace survives when the exception is thrown again</summary>
+		public static Exception PreserveStackTrace(this Exception e)
+		{
+			return PrepForRemoting(e);
+		}
+
+		/// <summary>First exception, among the inner exceptions of the aggregate and theirs, that is not itself an aggregate</summary>
+		public static Exception GetFirstConcreteException(this AggregateException e)
+		{
+			var inner = e.Flatten().InnerExceptions;
+			return inner.Count > 0 ? inner[0] : e;
+		}
+
 		/// <summary>Returns the exception that an AggregateException (with a single inner exception) or a TargetInvocationException wraps</summary>
 		public static Exception Unwrap(this Exception e)
 		{

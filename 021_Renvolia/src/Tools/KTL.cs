@@ -45,6 +45,12 @@ namespace Renvolia.Tools
 			return AsNodes(list).OfType<XmlElement>();
 		}
 
+		/// <summary>Values of the nodes of the list (text of the elements, value of the attributes)</summary>
+		public static IEnumerable<string> AsText(this XmlNodeList list)
+		{
+			return AsNodes(list).Select(x => x.Value ?? x.InnerText);
+		}
+
 		/// <summary>Values of the nodes (elements or attributes) that the xpath selects</summary>
 		public static IEnumerable<string> SelectText(this XmlNode node, string xpath)
 		{
@@ -69,7 +75,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Throws if the id can't be spliced into an XPath expression between quotes</summary>
-		public static void CheckIsValidXmlId(string id, string paramName = "id")
+		public static void CheckIsValidXmlId(this string id, string paramName = "id")
 		{
 			if (string.IsNullOrEmpty(id)) throw new ArgumentException("The id cannot be empty", paramName ?? "id");
 			foreach (char c in id)
@@ -116,6 +122,12 @@ namespace Renvolia.Tools
 			if (value != null) child.InnerText = value;
 			node.AppendChild(child);
 			return child;
+		}
+
+		/// <summary>Appends a new empty child element, and returns it</summary>
+		public static XmlNode CreateNode(this XmlNode node, string name)
+		{
+			return AddNode(node, name);
 		}
 
 		/// <summary>Removes every node that the xpath selects, and returns true if one was found</summary>
@@ -214,6 +226,27 @@ namespace Renvolia.Tools
 			return long.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 		}
 
+		public static double GetTagDouble(this XmlNode node, string xpath, double defaultValue = 0)
+		{
+			return GetTagDouble(node, null, xpath, defaultValue);
+		}
+
+		public static float GetTagFloat(this XmlNode node, string xpath, float defaultValue = 0)
+		{
+			return GetTagFloat(node, null, xpath, defaultValue);
+		}
+
+		public static float GetTagFloat(this XmlNode node, XmlNamespaceManager ns, string xpath, float defaultValue = 0)
+		{
+			return float.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
+		}
+
+		/// <summary>Reads a date as StringConverters.ParseDateTime does (the compact form of the configuration, or ISO 8601)</summary>
+		public static DateTime GetTagDate(this XmlNode node, string xpath, DateTime defaultValue = default)
+		{
+			return StringConverters.ParseDateTime(GetTag(node, xpath), defaultValue);
+		}
+
 		public static double GetTagDouble(this XmlNode node, XmlNamespaceManager ns, string xpath, double defaultValue = 0)
 		{
 			return double.TryParse(GetTag(node, ns, xpath, null)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
@@ -224,7 +257,7 @@ namespace Renvolia.Tools
 			return Guid.TryParse(GetTag(node, ns, xpath, null)?.Trim(), out var value) ? value : defaultValue;
 		}
 
-		public static TEnum GetTagEnum<TEnum>(this XmlNode node, string xpath, TEnum defaultValue) where TEnum : struct
+		public static TEnum GetTagEnum<TEnum>(this XmlNode node, string xpath, TEnum defaultValue = default) where TEnum : struct
 		{
 			return Enum.TryParse(GetTag(node, xpath)?.Trim(), true, out TEnum value) ? value : defaultValue;
 		}
@@ -258,6 +291,11 @@ namespace Renvolia.Tools
 			{
 				return defaultValue;
 			}
+		}
+
+		public static TEnum GetAttributeEnum<TEnum>(this XmlNode node, string name, TEnum defaultValue = default) where TEnum : struct
+		{
+			return Enum.TryParse(GetAttribute(node, name)?.Trim(), true, out TEnum value) ? value : defaultValue;
 		}
 
 		public static bool GetAttributeBool(this XmlNode node, string name, bool defaultValue = false)
@@ -308,6 +346,12 @@ namespace Renvolia.Tools
 		public static void SetAttribute(this XmlNode node, string name, DateTime value)
 		{
 			SetAttribute(node, name, value.ToDateTimeString());
+		}
+
+		/// <summary>Writes the name of an enum value</summary>
+		public static void SetAttribute<TEnum>(this XmlNode node, string name, TEnum value) where TEnum : struct, Enum
+		{
+			SetAttribute(node, name, value.ToString());
 		}
 
 		public static void SetAttribute(this XmlNode node, string name, Guid value)
@@ -373,17 +417,17 @@ namespace Renvolia.Tools
 			return values != null && values.Any(v => Like(v, pattern, ignoreCase));
 		}
 
-		public static bool WildcardMatch(string value, string pattern, bool ignoreCase)
+		public static bool WildcardMatch(this string value, string pattern, bool ignoreCase)
 		{
 			return Like(value, pattern, ignoreCase);
 		}
 
-		public static string Pad(long value, int width, char c = '0')
+		public static string Pad(this long value, int width, char c = '0')
 		{
 			return value.ToString(CultureInfo.InvariantCulture).PadLeft(width, c);
 		}
 
-		public static string Pad(string value, int width, char c = ' ')
+		public static string Pad(this string value, int width, char c = '0')
 		{
 			return (value ?? string.Empty).PadLeft(width, c);
 		}
@@ -406,7 +450,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Replaces every control character by the given one</summary>
-		public static string Sanitize(string value, char replacement = ' ')
+		public static string Sanitize(this string value, char replacement = ' ')
 		{
 			if (value == null) return null;
 			var chars = value.ToCharArray();
@@ -429,7 +473,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Cuts a text to at most maxLength characters, the last three being "..." if includeHint is set</summary>
-		public static string Truncate(string value, int maxLength, bool includeHint = true)
+		public static string Truncate(this string value, int maxLength, bool includeHint = true)
 		{
 			if (value == null || value.Length <= maxLength) return value;
 			return includeHint && maxLength > 3 ? value.Substring(0, maxLength - 3) + "..." : value.Substring(0, maxLength);
@@ -452,7 +496,7 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Makes a display name of a login: "DOMAIN\jean.dupond" or "jean.dupond@acme.com" gives "Jean Dupond"</summary>
-		public static string FullNamize(string login)
+		public static string FullNamize(this string login)
 		{
 			if (string.IsNullOrEmpty(login)) return login;
 			int p = login.LastIndexOf('\\');
@@ -498,14 +542,14 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Parses an hexadecimal number, with or without a "0x" prefix</summary>
-		public static long HexDecode(string value)
+		public static long HexDecode(this string value)
 		{
 			value = value.Trim();
 			if (value.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) value = value.Substring(2);
 			return long.Parse(value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
 		}
 
-		public static byte[] HexDecodeArray(string value)
+		public static byte[] HexDecodeArray(this string value)
 		{
 			if (value.Length % 2 != 0) throw new FormatException("An hexadecimal byte array must have an even number of digits");
 			var bytes = new byte[value.Length / 2];
@@ -516,8 +560,14 @@ namespace Renvolia.Tools
 			return bytes;
 		}
 
+		/// <summary>Writes all the bytes in hexadecimal, with no separator</summary>
+		public static string HexEncode(this byte[] data)
+		{
+			return data == null ? null : HexEncode(data, 0, data.Length);
+		}
+
 		/// <summary>Writes bytes in hexadecimal, separated by separator, starting a new line (lineSeparator) every bytesPerLine bytes if it is positive</summary>
-		public static string HexEncode(byte[] data, int offset, int count, int bytesPerLine = 0, string separator = null, string lineSeparator = null)
+		public static string HexEncode(this byte[] data, int offset, int count, int bytesPerLine = 0, string separator = null, string lineSeparator = null)
 		{
 			var sb = new StringBuilder(count * 3);
 			for (int i = 0; i < count; i++)
@@ -554,13 +604,20 @@ namespace Renvolia.Tools
 			return value < min ? min : value > max ? max : value;
 		}
 
-		/// <summary>Smallest of two values that is not zero, or zero if both are</summary>
-		public static int LowestNotZero(int a, int b)
+		public static long Clip(long value, long min, long max)
 		{
-			return a == 0 ? b : b == 0 ? a : Math.Min(a, b);
+			return value < min ? min : value > max ? max : value;
 		}
 
-		public static double Round2Dec(double value, int decimals)
+		/// <summary>Smallest of two values that is neither null nor zero, or null if there is none</summary>
+		public static int? LowestNotZero(int? a, int? b)
+		{
+			if (a == 0) a = null;
+			if (b == 0) b = null;
+			return a == null ? b : b == null ? a : Math.Min(a.Value, b.Value);
+		}
+
+		public static double Round2Dec(double value, int decimals = 2)
 		{
 			return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
 		}
@@ -633,7 +690,18 @@ namespace Renvolia.Tools
 			return a.Length == b.Length && a.SequenceEqual(b);
 		}
 
-		public static bool ColorIsGray(int red, int green, int blue)
+		public static bool ColorIsGray(this int red, int green, int blue)
+		{
+			return red == green && green == blue;
+		}
+
+		/// <summary>Same as the numeric form, for the components of a color written as text (a text that is not a number counts as 0)</summary>
+		public static bool ColorIsGray(this string red, string green, string blue)
+		{
+			return ColorIsGray(red.ToDouble(), green.ToDouble(), blue.ToDouble());
+		}
+
+		public static bool ColorIsGray(double red, double green, double blue)
 		{
 			return red == green && green == blue;
 		}
@@ -684,14 +752,27 @@ namespace Renvolia.Tools
 
 		#region Dates...
 
-		public static DateTime Time0000(DateTime date)
+		public static DateTime Time0000(this DateTime date)
 		{
 			return date.Date;
 		}
 
-		public static DateTime Time2359(DateTime date)
+		public static DateTime Time2359(this DateTime date)
 		{
 			return new DateTime(date.Year, date.Month, date.Day, 23, 59, 59, date.Kind);
+		}
+
+		/// <summary>Start of the period of length step (counted from midnight, January 1st of year 1) that holds the date</summary>
+		public static DateTime RoundTime(this DateTime date, TimeSpan step)
+		{
+			return new DateTime(date.Ticks - date.Ticks % step.Ticks, date.Kind);
+		}
+
+		/// <summary>End of the period of length step that holds the date (the date itself if it starts a period)</summary>
+		public static DateTime CeilTime(this DateTime date, TimeSpan step)
+		{
+			long rest = date.Ticks % step.Ticks;
+			return rest == 0 ? date : new DateTime(date.Ticks - rest + step.Ticks, date.Kind);
 		}
 
 		public static DateTime LastDayInMonth(DateTime date)
@@ -780,7 +861,7 @@ namespace Renvolia.Tools
 		/// a period of DatePeriod2FromTo, or "last" with dateTo a length ("7d", "2w", "1M", "1y", "12h") or a period unit ("week", "month").
 		/// An empty bound gives DateTime.MinValue or DateTime.MaxValue when replaceEvenEmpty is set, now otherwise. An unreadable date throws.
 		/// </summary>
-		public static void Date2FromTo(string dateFrom, string dateTo, DateTime now, bool replaceEvenEmpty, out DateTime from, out DateTime to)
+		public static void Date2FromTo(this string dateFrom, string dateTo, DateTime now, bool replaceEvenEmpty, out DateTime from, out DateTime to)
 		{
 			if (string.Equals(dateFrom, "last", StringComparison.OrdinalIgnoreCase))
 			{
@@ -843,8 +924,10 @@ namespace Renvolia.Tools
 			return url + (path != null && path.StartsWith("/", StringComparison.Ordinal) ? path : "/" + path);
 		}
 
-		public static string FormatHttpUrl(string host, bool ssl, int port, string path)
+		/// <summary>"http(s)://host[:port]/path"; a host that is already an URL is returned as is</summary>
+		public static string FormatHttpUrl(this string host, bool ssl = false, int port = 0, string path = null)
 		{
+			if (host.StartsWith(Uri.UriSchemeHttp + "://", StringComparison.OrdinalIgnoreCase) || host.StartsWith(Uri.UriSchemeHttps + "://", StringComparison.OrdinalIgnoreCase)) return host;
 			return FormatUri(ssl ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, host, port, path);
 		}
 

@@ -46,13 +46,13 @@ namespace Renvolia.Threading.Tasks
 		public static Task<TResult> Run<TResult>(Func<Task<TResult>> function, CancellationToken ct = default) => Task.Run(function, ct);
 
 		/// <summary>Blocks until the task completes, and throws its exception (not wrapped in an AggregateException) if it failed</summary>
-		public static void AwaitCompletion(Task task)
+		public static void AwaitCompletion(this Task task)
 		{
 			task.GetAwaiter().GetResult();
 		}
 
 		/// <summary>Blocks until the task completes, and returns its result or throws its exception (not wrapped in an AggregateException)</summary>
-		public static T AwaitResult<T>(Task<T> task)
+		public static T AwaitResult<T>(this Task<T> task)
 		{
 			return task.GetAwaiter().GetResult();
 		}
@@ -80,14 +80,14 @@ namespace Renvolia.Threading.Tasks
 		#region Continuations...
 
 		/// <summary>Task that completes with result once task has succeeded, or that fails or is canceled as task was</summary>
-		public static async Task<T> Then<T>(Task task, T result)
+		public static async Task<T> Then<T>(this Task task, T result)
 		{
 			await task.ConfigureAwait(false);
 			return result;
 		}
 
 		/// <summary>Calls onSuccess, onError or onCancel, according to how task ends</summary>
-		public static Task Then(Task task, Action onSuccess, Action<Exception> onError = null, Action onCancel = null)
+		public static Task Then(this Task task, Action onSuccess, Action<Exception> onError = null, Action onCancel = null)
 		{
 			return task.ContinueWith(t =>
 			{
@@ -99,6 +99,24 @@ namespace Renvolia.Threading.Tasks
 				}
 				else onSuccess?.Invoke();
 			}, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+		}
+
+		/// <summary>Task of the result of the selector, called on the result of task once it has succeeded</summary>
+		public static async Task<TResult> Then<T, TResult>(this Task<T> task, Func<T, TResult> selector, CancellationToken ct = default)
+		{
+			var value = await task.ConfigureAwait(false);
+			ct.ThrowIfCancellationRequested();
+			return selector(value);
+		}
+
+		/// <summary>Calls handler with the error of task if it fails; the task returned fails only if the handler throws</summary>
+		public static Task Catch(this Task task, Action<Exception> handler, CancellationToken ct = default)
+		{
+			return task.ContinueWith(t =>
+			{
+				if (t.IsCanceled) throw new TaskCanceledException(t);
+				if (t.IsFaulted) handler(t.Exception.InnerExceptions.Count == 1 ? t.Exception.InnerException : t.Exception);
+			}, ct, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
 		}
 
 		/// <summary>Completes the source with the result, exception or cancellation of the task</summary>

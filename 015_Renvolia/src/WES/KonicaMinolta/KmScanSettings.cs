@@ -1,4 +1,5 @@
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.WES.KonicaMinolta.OpenAPI;

@@ -132,6 +132,17 @@ namespace Renvolia.Collections.Caching
 			}
 		}
 
+		/// <summary>Time left before the value of the key expires (zero if it has expired or there is none)</summary>
+		public TimeSpan GetRemainingLifeTime(string key)
+		{
+			var now = this.Clock.Now;
+			lock (m_items)
+			{
+				if (!m_items.TryGetValue(key, out var entry) || entry.Expires <= now) return TimeSpan.Zero;
+				return entry.Expires == DateTime.MaxValue ? TimeSpan.MaxValue : entry.Expires - now;
+			}
+		}
+
 		/// <summary>Returns true if the key has a value that has not expired (it is not renewed)</summary>
 		public bool IsValid(string key)
 		{

@@ -689,7 +689,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 			public int GetInt(int index)
 			{
 				if (index < 0 || index >= m_count) return 0;
-				return new string(m_buffer, m_offsets[index], m_sizes[index]).ToInt32();
+				return new string(m_buffer, m_offsets[index], m_sizes[index]).ToInt32(0);
 			}
 
 			#endregion

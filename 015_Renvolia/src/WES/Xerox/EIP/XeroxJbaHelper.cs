@@ -468,7 +468,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 						try
 						{
-							var size = PageFormat.FromSize(strWidth.ToDouble().Value/10.0, strHeight.ToDouble().Value/10.0);
+							var size = PageFormat.FromSize(strWidth.ToDouble()/10.0, strHeight.ToDouble()/10.0);
 							pageSize = size.Name;
 						}
 						catch (Exception)
