@@ -11,6 +11,7 @@ namespace Renvolia.Authentication.SQL
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
 	using Renvolia.Serialization.Json;
+	using Renvolia.Tools;
 
 	public class SQLGenericAuthority : IAuthority, IPukSearchableAuthority, IEmailSearchableAuthority, IMultiParamSearchableAuthority
 	{

@@ -28,6 +28,7 @@ namespace Renvolia.Watchdoc.Servers
 	using Renvolia.Watchdoc.Servers.Domains;
 	using Renvolia.Watchdoc.Servers.Proxies;
 	using Renvolia.Watchdoc.SpoolMonitor.Audit;
+	using Renvolia.Tools;
 	using JetBrains.Annotations;
 
 	/// <summary>

@@ -63,6 +63,7 @@ using Renvolia.Globalization;
 using Renvolia.Monitoring;
 using Renvolia.Watchdoc.HAL.Wql;
 using Renvolia.Watchdoc.SpoolMonitor.Wql;
+using Renvolia.Tools;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 {
