@@ -7,6 +7,8 @@ using System.Net;
 using Renvolia.Collections.Caching;
 using Renvolia.IO;
 using Renvolia.Networking;
+using System.Threading.Tasks;
+using Renvolia.Threading.Tasks;
 using Renvolia.Serialization;
 using Renvolia.Text;
 using Renvolia.Time.Testing;
@@ -240,6 +242,19 @@ namespace Renvolia.Tests.Tools
 			Assert.Equal(new[] { "b" }, cache.GetExpiredKeys());
 			Assert.Equal(1, cache.Scrape());
 			Assert.Null(cache.Peek("b"));
+		}
+
+		[Fact]
+		public void Continuations_Hand_Failures_To_Their_Handler()
+		{
+			Exception seen = null;
+			var failed = Task.Run(new Func<int>(() => throw new InvalidOperationException("boom")));
+			failed.Catch(e => seen = e).AwaitCompletion();
+			Assert.IsType<InvalidOperationException>(seen);
+
+			Assert.Throws<InvalidOperationException>(() => failed.Then(x => x + 1).AwaitResult());
+			Assert.Equal(42, Task.FromResult(41).Then(x => x + 1).AwaitResult());
+			Assert.Throws<IOException>(() => failed.Catch(e => throw new IOException("wrapped", e)).AwaitCompletion());
 		}
 	}
 }
