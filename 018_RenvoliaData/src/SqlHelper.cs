@@ -644,7 +644,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static long GetFieldLong([NotNull] DbDataReader reader, int index, long defaultValue)
+		public static long GetFieldLong([NotNull] this DbDataReader reader, int index, long defaultValue = 0)
 		{
 			// IsDBNull is tested before GetValue, so DBNull.Value never reaches the converters.
 			return reader.IsDBNull(index) ? defaultValue : ObjectToLong(reader.GetValue(index), defaultValue);
@@ -655,7 +655,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static long? GetFieldLongNullable([NotNull] DbDataReader reader, int index, long? defaultValue = default(long?))
+		public static long? GetFieldLongNullable([NotNull] this DbDataReader reader, int index, long? defaultValue = default(long?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// long.MinValue doubles as the "could not convert" marker, so a column that really
@@ -670,7 +670,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static int GetFieldInt([NotNull] DbDataReader reader, int index, int defaultValue)
+		public static int GetFieldInt([NotNull] this DbDataReader reader, int index, int defaultValue = 0)
 		{
 			// ObjectToInt uses checked casts, so a 64-bit value outside the int range throws
 			// OverflowException here instead of returning defaultValue.
@@ -682,7 +682,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static int? GetFieldIntNullable([NotNull] DbDataReader reader, int index, int? defaultValue = default(int?))
+		public static int? GetFieldIntNullable([NotNull] this DbDataReader reader, int index, int? defaultValue = default(int?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// int.MinValue doubles as the failure marker, so a stored int.MinValue also yields
@@ -698,7 +698,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static double GetFieldDouble([NotNull] DbDataReader reader, int index, double defaultValue)
+		public static double GetFieldDouble([NotNull] this DbDataReader reader, int index, double defaultValue = 0)
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToDouble(reader.GetValue(index), defaultValue);
 		}
@@ -708,7 +708,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static double? GetFieldDoubleNullable([NotNull] DbDataReader reader, int index, double? defaultValue = default(double?))
+		public static double? GetFieldDoubleNullable([NotNull] this DbDataReader reader, int index, double? defaultValue = default(double?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// NaN marks a failed conversion, so a stored NaN also yields defaultValue.
@@ -722,7 +722,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static float GetFieldFloat([NotNull] DbDataReader reader, int index, float defaultValue)
+		public static float GetFieldFloat([NotNull] this DbDataReader reader, int index, float defaultValue)
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToFloat(reader.GetValue(index), defaultValue);
 		}
@@ -732,7 +732,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static float? GetFieldFloatNullable([NotNull] DbDataReader reader, int index, float? defaultValue = default(float?))
+		public static float? GetFieldFloatNullable([NotNull] this DbDataReader reader, int index, float? defaultValue = default(float?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// NaN marks a failed conversion, so a stored NaN also yields defaultValue.
@@ -743,15 +743,15 @@ namespace Renvolia.Data
 
 		/// <summary>Get the current record's field as a string</summary>
 		/// <param name="reader">Data Reader postionned on the current record</param>
-		/// <param name="index">field index</param>
+		/// <param name="fieldIndex">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
 		[ContractAnnotation("=>defaultValue:null")]
-		public static string GetFieldString([NotNull] DbDataReader reader, int index, [CanBeNull] string defaultValue)
+		public static string GetFieldString([NotNull] this DbDataReader reader, int fieldIndex, [CanBeNull] string defaultValue = null)
 		{
 			// Unlike the other getters, no conversion is applied. The value goes straight through
 			// the reader's GetString, so the column must be one the provider can return as text.
-			return reader.IsDBNull(index) ? defaultValue : reader.GetString(index);
+			return reader.IsDBNull(fieldIndex) ? defaultValue : reader.GetString(fieldIndex);
 		}
 
 		/// <summary>Get the current record's field as a DateTime</summary>
@@ -759,7 +759,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static DateTime GetFieldDate([NotNull] DbDataReader reader, int index, DateTime defaultValue)
+		public static DateTime GetFieldDate([NotNull] this DbDataReader reader, int index, DateTime defaultValue = default)
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToDateTime(reader.GetValue(index), defaultValue);
 		}
@@ -769,7 +769,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static DateTime? GetFieldDateNullable([NotNull] DbDataReader reader, int index, DateTime? defaultValue = default(DateTime?))
+		public static DateTime? GetFieldDateNullable([NotNull] this DbDataReader reader, int index, DateTime? defaultValue = default(DateTime?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// DateTime.MinValue marks a failed conversion, so a stored 0001-01-01 00:00:00 also
@@ -784,7 +784,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static TimeSpan GetFieldTimeSpan([NotNull] DbDataReader reader, int index, TimeSpan defaultValue)
+		public static TimeSpan GetFieldTimeSpan([NotNull] this DbDataReader reader, int index, TimeSpan defaultValue)
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToTimeSpan(reader.GetValue(index), defaultValue);
 		}
@@ -794,7 +794,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a number, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static TimeSpan? GetFieldTimeSpanNullable([NotNull] DbDataReader reader, int index, TimeSpan? defaultValue = default(TimeSpan?))
+		public static TimeSpan? GetFieldTimeSpanNullable([NotNull] this DbDataReader reader, int index, TimeSpan? defaultValue = default(TimeSpan?))
 		{
 			if (reader.IsDBNull(index)) return defaultValue;
 			// TimeSpan.MinValue marks a failed conversion, so a stored TimeSpan.MinValue also
@@ -809,7 +809,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a Bool, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static bool GetFieldBool([NotNull] DbDataReader reader, int index, bool defaultValue)
+		public static bool GetFieldBool([NotNull] this DbDataReader reader, int index, bool defaultValue = false)
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToBool(reader.GetValue(index), defaultValue);
 		}
@@ -819,7 +819,7 @@ namespace Renvolia.Data
 		/// <param name="index">field index</param>
 		/// <param name="defaultValue">Value returned if the field does not exist, is not convertible into a Bool, or is null</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or the defaultValue</returns>
-		public static bool? GetFieldBoolNullable([NotNull] DbDataReader reader, int index, bool? defaultValue = default(bool?))
+		public static bool? GetFieldBoolNullable([NotNull] this DbDataReader reader, int index, bool? defaultValue = default(bool?))
 		{
 			return reader.IsDBNull(index) ? defaultValue : ObjectToBoolNullable(reader.GetValue(index), defaultValue);
 		}
@@ -828,7 +828,7 @@ namespace Renvolia.Data
 		/// <param name="reader">Data Reader postionned on the current record</param>
 		/// <param name="index">field index</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or <see cref="Guid.Empty"/>.</returns>
-		public static Guid GetFieldGuid([NotNull] DbDataReader reader, int index)
+		public static Guid GetFieldGuid([NotNull] this DbDataReader reader, int index)
 		{
 			// For a text column, ObjectToGuid calls new Guid(string), which throws FormatException
 			// when the text is not a GUID.
@@ -839,7 +839,7 @@ namespace Renvolia.Data
 		/// <param name="reader">Data Reader postionned on the current record</param>
 		/// <param name="index">field index</param>
 		/// <returns>Value of the field if exist (and is not DBNULL), or <see cref="Guid.Empty"/>.</returns>
-		public static Guid? GetFieldGuidNullable([NotNull] DbDataReader reader, int index)
+		public static Guid? GetFieldGuidNullable([NotNull] this DbDataReader reader, int index)
 		{
 			if (reader.IsDBNull(index)) return null;
 			Guid value = ObjectToGuid(reader.GetValue(index));

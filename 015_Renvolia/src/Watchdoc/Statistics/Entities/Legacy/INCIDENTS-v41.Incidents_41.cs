@@ -893,15 +893,15 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			if (reader.FieldCount != 14) throw new ArgumentException("Expecting 14 fields (got " + reader.FieldCount + "). Check that you are reading from a Incident table, and that the Database version is correct", "reader");
 
 			var result = new Incident41Entity();
-			result.Code = SqlHelper.GetFieldInt32(reader, 0, 0);
-			result.DocId = SqlHelper.GetFieldInt64(reader, 1, -1L);
-			result.DateCreated = SqlHelper.GetFieldDateTime(reader, 2, DateTime.MinValue);
+			result.Code = SqlHelper.GetFieldInt(reader, 0, 0);
+			result.DocId = SqlHelper.GetFieldLong(reader, 1, -1L);
+			result.DateCreated = SqlHelper.GetFieldDate(reader, 2, DateTime.MinValue);
 			result.Queue = SqlHelper.GetFieldString(reader, 3, null);
 			result.Error = SqlHelper.GetFieldString(reader, 4, null);
 			result.Description = SqlHelper.GetFieldString(reader, 5, null);
-			result.IsRefund = SqlHelper.GetFieldBoolean(reader, 6, false);
-			result.IsDeleted = SqlHelper.GetFieldBoolean(reader, 7, false);
-			result.Type = SqlHelper.GetFieldInt32(reader, 8, 0);
+			result.IsRefund = SqlHelper.GetFieldBool(reader, 6, false);
+			result.IsDeleted = SqlHelper.GetFieldBool(reader, 7, false);
+			result.Type = SqlHelper.GetFieldInt(reader, 8, 0);
 			result.User = SqlHelper.GetFieldString(reader, 9, null);
 			result.Title = SqlHelper.GetFieldString(reader, 10, null);
 			result.Station = SqlHelper.GetFieldString(reader, 11, null);
