@@ -29,6 +29,12 @@ namespace Renvolia.Collections
 			return result;
 		}
 
+		/// <summary>Read-only copy of the items</summary>
+		public static ReadOnlyCollection<T> ToReadOnlyList<T>(this IEnumerable<T> items)
+		{
+			return new ReadOnlyCollection<T>(new List<T>(items));
+		}
+
 		/// <summary>Number of items, if the sequence knows it without being enumerated</summary>
 		public static int? TryGuessCount<T>(this IEnumerable<T> items)
 		{
