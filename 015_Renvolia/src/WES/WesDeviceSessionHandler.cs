@@ -2022,7 +2022,7 @@ namespace Renvolia.WES
 
 			var queue = spooler.GetLightStatus(this.QueueId);
 			// A queue the spooler does not report on counts as OK.
-			return queue == null || queue.Status is SpoolerQueueStatus.OK or SpoolerQueueStatus.Busy;
+			return queue == null || queue.Status is SpoolerQueueStatus.OK or SpoolerQueueStatus.OkLow;
 		}
 
 		public async Task DeleteSpoolAndResume(string spoolId, CancellationToken ct)

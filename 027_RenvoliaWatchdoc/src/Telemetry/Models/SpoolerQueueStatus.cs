@@ -14,6 +14,8 @@ namespace Renvolia.Watchdoc.Telemetry.Models
 		Paused,
 		/// <summary>The last sending failed</summary>
 		Error,
+		/// <summary>The queue is ready to send jobs, with a low consumable</summary>
+		OkLow,
 	}
 
 }
