@@ -80,18 +80,18 @@ namespace Renvolia.Web
 			// TRACE, which have constants here but no case.
 			switch (httpMethod)
 			{
-				case MethodGet: return HttpVerb.Get;
-				case MethodPost: return HttpVerb.Post;
-				case MethodPut: return HttpVerb.Put;
-				case MethodPatch: return HttpVerb.Patch;
-				case MethodDelete: return HttpVerb.Delete;
-				case MethodHead: return HttpVerb.Head;
-				case MethodOptions: return HttpVerb.Options;
-				case "PROPFIND": return HttpVerb.PropFind;
-				case "PROPPATCH": return HttpVerb.PropPatch;
-				case "MKCOL": return HttpVerb.MkCol;
-				case "COPY": return HttpVerb.Copy;
-				case "MOVE": return HttpVerb.Move;
+				case MethodGet: return HttpVerb.GET;
+				case MethodPost: return HttpVerb.POST;
+				case MethodPut: return HttpVerb.PUT;
+				case MethodPatch: return HttpVerb.PATCH;
+				case MethodDelete: return HttpVerb.DELETE;
+				case MethodHead: return HttpVerb.HEAD;
+				case MethodOptions: return HttpVerb.OPTIONS;
+				case "PROPFIND": return HttpVerb.PROPFIND;
+				case "PROPPATCH": return HttpVerb.PROPPATCH;
+				case "MKCOL": return HttpVerb.MKCOL;
+				case "COPY": return HttpVerb.COPY;
+				case "MOVE": return HttpVerb.MOVE;
 				default: return HttpVerb.Invalid;
 			}
 		}

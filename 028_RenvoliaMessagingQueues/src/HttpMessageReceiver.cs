@@ -40,7 +40,7 @@ namespace Renvolia.Messaging.Queues
 		private Task<DspResult> OnQueuesPostAsync(IDspWebContext context)
 		{
 			// /mq/post
-			if (context.Request.HttpVerb != HttpVerb.Post)
+			if (context.Request.HttpVerb != HttpVerb.POST)
 			{
 				return MethodNotAllowedResult;
 			}

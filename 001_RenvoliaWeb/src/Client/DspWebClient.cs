@@ -209,7 +209,7 @@ namespace Renvolia.Web.Client
 		private void ConfigureDefaultSettings()
 		{
 			this.ResponseCompressionMode = DspDynamicCompressionMode.Auto;
-			this.RequestCompressionMode = DspDynamicCompressionMode.Never;
+			this.RequestCompressionMode = DspDynamicCompressionMode.None;
 		}
 
 		public override string ToString()
@@ -2276,7 +2276,7 @@ namespace Renvolia.Web.Client
 			try
 			{
 				// Apply client side compression
-				if (query.Request.HasBody && this.RequestCompressionMode != DspDynamicCompressionMode.Never)
+				if (query.Request.HasBody && this.RequestCompressionMode != DspDynamicCompressionMode.None)
 				{
 					string? encoding = this.RequestCompressionAlgorithm ?? "gzip";
 
@@ -2338,7 +2338,7 @@ namespace Renvolia.Web.Client
 			try
 			{
 				// Apply client side compression
-				if (query.Request.HasBody && this.RequestCompressionMode != DspDynamicCompressionMode.Never)
+				if (query.Request.HasBody && this.RequestCompressionMode != DspDynamicCompressionMode.None)
 				{
 					HandleRequestCompression(query, "gzip", onlyIfSmaller: this.RequestCompressionMode == DspDynamicCompressionMode.Auto, ct);
 				}

@@ -115,14 +115,14 @@ namespace Renvolia.Web.Hosting
 		/// </summary>
 		public void ForceDebugMode(bool enabled)
 		{
-			m_debugMode = enabled ? DspDebugMode.Enabled : DspDebugMode.Disabled;
+			m_debugMode = enabled ? DspDebugMode.Forced : DspDebugMode.Disabled;
 		}
 
 		/// <summary>
 		/// Inherits counts as not in debug mode here, whatever the application or server settings
 		/// say.
 		/// </summary>
-		public bool IsDebugMode => this.DebugMode == DspDebugMode.Enabled;
+		public bool IsDebugMode => this.DebugMode == DspDebugMode.Forced;
 
 		/// <summary>Gets a random tag that is unique to a given request/response</summary>
 		/// <remarks>This tag can be reused any time HTML code needs to be uniquely identified on the page.

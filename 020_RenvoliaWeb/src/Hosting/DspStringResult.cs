@@ -499,9 +499,9 @@ namespace Renvolia.Web.Hosting
 			{
 				response.Headers.Add("Content-Disposition", "attachment; filename=" + HttpHeader.EncodeValue(this.FileName, true));
 			}
-			// The hint is set only in AutoDetect mode, so an explicit compression setting is left
+			// The hint is set only in Auto mode, so an explicit compression setting is left
 			// as configured.
-			if (response.DynamicCompression == DspDynamicCompressionMode.AutoDetect
+			if (response.DynamicCompression == DspDynamicCompressionMode.Auto
 				&& IsProbablyAlreadyCompressedContentType(response.ContentType))
 			{ // we don't expect any gain from compressing those kinds of content
 				response.HintBodyAlreadyCompressed = true;

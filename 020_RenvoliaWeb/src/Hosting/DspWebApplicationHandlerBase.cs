@@ -110,7 +110,7 @@ namespace Renvolia.Web.Hosting
 			{
 				case DspProfilingMode.Disabled:
 				{
-					profiler.Stop(safe: true);
+					profiler.Stop(allowDiscard: true);
 					break;
 				}
 				case DspProfilingMode.Enabled:
@@ -122,11 +122,11 @@ namespace Renvolia.Web.Hosting
 			}
 
 			// check if dynamic compression has been disabled for this application
-			if (this.DynamicCompressionMode == DspDynamicCompressionMode.Disabled)
+			if (this.DynamicCompressionMode == DspDynamicCompressionMode.None)
 			{
 				// Only Disabled is forced onto the response; other modes keep whatever the
 				// response already has.
-				webContext.Response.DynamicCompression = DspDynamicCompressionMode.Disabled;
+				webContext.Response.DynamicCompression = DspDynamicCompressionMode.None;
 			}
 
 			//note: fix for cases when a request has been forwarded to another application

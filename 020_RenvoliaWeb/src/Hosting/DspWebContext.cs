@@ -71,9 +71,9 @@ namespace Renvolia.Web.Hosting
 
         public DspDebugMode DebugMode => m_debugMode;
 
-        public void ForceDebugMode(bool enabled) => m_debugMode = enabled ? DspDebugMode.Debug : DspDebugMode.Release;
+        public void ForceDebugMode(bool enabled) => m_debugMode = enabled ? DspDebugMode.Forced : DspDebugMode.Disabled;
 
-        public bool IsDebugMode => m_debugMode == DspDebugMode.Debug;
+        public bool IsDebugMode => m_debugMode == DspDebugMode.Forced;
 
         public IDspWebApplication? ApplicationInstance => m_application;
 

@@ -305,7 +305,7 @@ namespace Renvolia.Web.Hosting
 			{ // informational
 				return true;
 			}
-			if (m_context.Request.HttpVerb == HttpVerb.Head)
+			if (m_context.Request.HttpVerb == HttpVerb.HEAD)
 			{ // HEAD must not return a body!
 				return true;
 			}
@@ -1024,14 +1024,14 @@ namespace Renvolia.Web.Hosting
 			}
 
 			var serverMode = m_context?.Server?.DynamicContentCompression;
-			if ((serverMode ?? DspDynamicCompressionMode.Disabled) == DspDynamicCompressionMode.Disabled)
+			if ((serverMode ?? DspDynamicCompressionMode.None) == DspDynamicCompressionMode.None)
 			{
 				return false;
 			}
 
 			switch (this.DynamicCompression)
 			{
-				case DspDynamicCompressionMode.Disabled:
+				case DspDynamicCompressionMode.None:
 					return false;
 				case DspDynamicCompressionMode.Enabled:
 					return contentLength == -1 || contentLength >= 32;

@@ -668,7 +668,7 @@ namespace Renvolia.Web.Hosting
 
 		/// <summary>Gets or sets the mode for dynamic content compression based on the <see href="RFC7932"/> algorith\</summary>
 		/// <remarks>Default is <see langword="Balanced"/></remarks>
-		public DspDynamicCompressionMode DynamicContentCompression { get; set; } = DspDynamicCompressionMode.Balanced;
+		public DspDynamicCompressionMode DynamicContentCompression { get; set; } = DspDynamicCompressionMode.Auto;
 
 		/// <summary>Gets or sets if uncompression of request content is allowed when requests are compressed</summary>
 		public bool AllowRequestDecompression { get; set; } = true;

@@ -326,7 +326,7 @@ namespace Renvolia.Web.Mvc
 			var v = (HttpVerbs) verb;
 			// OPTIONS passes this check even when it is not accepted, so the controller can answer
 			// it further down.
-			if ((this.AcceptedVerbs & v) != v && verb != HttpVerb.Options)
+			if ((this.AcceptedVerbs & v) != v && verb != HttpVerb.OPTIONS)
 			{
 				return DspResult.MethodNotAllowed;
 			}
@@ -385,7 +385,7 @@ namespace Renvolia.Web.Mvc
 
 				// For an OPTIONS request on an action that does not declare OPTIONS, the prepared
 				// controller builds the answer; a null answer falls back to 405.
-				if (verb == HttpVerb.Options && (this.AcceptedVerbs & HttpVerbs.Options) == 0)
+				if (verb == HttpVerb.OPTIONS && (this.AcceptedVerbs & HttpVerbs.OPTIONS) == 0)
 				{ // OPTIONS returns 200 OK by default instead of 405
 					var opts = controller.OnOptionsRequest();
 					// ^ controller has been prepared and should be able to return "Allow" verbs using context.

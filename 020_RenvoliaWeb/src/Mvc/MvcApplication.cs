@@ -332,7 +332,7 @@ namespace Renvolia.Web.Mvc
 			var profiler = context.Profiler;
 
 			// pas de mapping pour cette méthode ? 
-			if (context.Verb == HttpVerb.UNKNOWN)
+			if (context.Verb == HttpVerb.Invalid)
 			{ //NOT IMPLEMENTED
 
 				return DspResult.AsHttp(System.Net.HttpStatusCode.NotImplemented, "Method Not Supported");

@@ -375,12 +375,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				if (this.ConfigDsp.GetBoolean("web/allow-auto-compression", true))
 				{
-					server.DynamicContentCompression = DspDynamicCompressionMode.Automatic;
+					server.DynamicContentCompression = DspDynamicCompressionMode.Auto;
 					if (Sioux.IsDebug) Sioux.Debug("Dynamic content compression is set to '" + server.DynamicContentCompression + "' on DSP Server");
 				}
 				else
 				{
-					server.DynamicContentCompression = DspDynamicCompressionMode.Never;
+					server.DynamicContentCompression = DspDynamicCompressionMode.None;
 					if (Sioux.IsInfo) Sioux.Info("Dynamic content compression is disabled on DSP Server");
 				}
 
@@ -570,7 +570,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				server.ProfilingMode = profilerMode;
 				switch (profilerMode)
 				{
-					case DspProfilingMode.AlwaysOn:
+					case DspProfilingMode.Enabled:
 						if (Sioux.IsWarning) Sioux.Warning("Profiling is ENABLED by default on the DSP Server, and EVERY request will be monitored! Do not forget to turn this off if you don't need this anymore.");
 						break;
 
@@ -578,13 +578,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						if (Sioux.IsDebug) Sioux.Debug("Profiling is allowed on the DSP Server, and will only be enabled by applications requesting it.");
 						break;
 
-					case DspProfilingMode.AlwaysOff:
+					case DspProfilingMode.Disabled:
 						if (Sioux.IsInfo) Sioux.Info("Profiling is DISABLED on the DSP Server! If you want to profile an application, you will first need to change this setting.");
 						break;
 				}
 
-				// The web profiler is only exposed when profiling is not AlwaysOff.
-				if (profilerMode != DspProfilingMode.AlwaysOff && this.ConfigDsp.GetBoolean("web/web-profiler-enabled", false))
+				// The web profiler is only exposed when profiling is not Disabled.
+				if (profilerMode != DspProfilingMode.Disabled && this.ConfigDsp.GetBoolean("web/web-profiler-enabled", false))
 				{
 					var app = server.EnableWebProfilerApplication();
 					if (Sioux.IsDebug) Sioux.Debug($"Enabled web access to Profiler on DSP Server at {app.ApplicationPath}");

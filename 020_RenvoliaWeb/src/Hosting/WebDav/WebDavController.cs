@@ -144,7 +144,7 @@ namespace Renvolia.Web.Hosting.WebDav
 				{
 					var verb = ctx.Request.HttpVerb;
 					// An unset verb returns 501 directly, without OnAfterAction.
-					if (verb == HttpVerb.NotSet)
+					if (verb == HttpVerb.None)
 					{
 						return DspResult.AsHttp(HttpStatusCode.NotImplemented, "Method Not Supported");
 					}

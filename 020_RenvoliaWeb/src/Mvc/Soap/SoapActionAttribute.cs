@@ -11,7 +11,7 @@ namespace Renvolia.Web.Mvc.Soap
 		/// SOAP methods answer POST only, with an empty route, so that routing falls back to the
 		/// service URI.
 		/// </summary>
-		public WebMethodAttribute() : base(HttpVerbs.Post, String.Empty)
+		public WebMethodAttribute() : base(HttpVerbs.POST, String.Empty)
 		{ }
 
 		#region Metadata...

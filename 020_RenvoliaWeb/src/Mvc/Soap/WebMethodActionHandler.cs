@@ -24,7 +24,7 @@ namespace Renvolia.Web.Mvc.Soap
 		/// Web methods are always bound to POST.
 		/// </summary>
 		internal WebMethodActionHandler(Type typeOfController, IMvcControllerFactory controllerFactory, MethodInfo methodInfo, string serviceUri, string soapAction, bool routeOnSoapAction, string requestName, string resultName)
-			: base(typeOfController, controllerFactory, methodInfo, HttpVerbs.Post, ToRouteUri(serviceUri))
+			: base(typeOfController, controllerFactory, methodInfo, HttpVerbs.POST, ToRouteUri(serviceUri))
 		{
 			if (serviceUri != null)
 			{

@@ -566,7 +566,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			var discover = base.Request.GetBodyAsJson().AsObject();
 
-			if (base.Request.HttpVerb == HttpVerb.Get)
+			if (base.Request.HttpVerb == HttpVerb.GET)
 			{ // probably manual tests from a web browser, ignore body and hardcode a test payload
 
 				if (base.Request.UserAgent.IndexOf("Mozilla/", StringComparison.OrdinalIgnoreCase) >= 0)
