@@ -29,7 +29,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// "Please upgrade to this protocol !"
 			response.Headers.Set(HttpRequestHeader.Upgrade.ToString(), m_upgradeTo);
-			response.ConnectionMode = DspConnectionMode.SwitchingProtocol;
+			response.ConnectionMode = DspConnectionMode.Upgrade;
 			var upgradeCb = m_callback;
 			m_callback = null;
 			response.UpgradeCallback = upgradeCb;

@@ -1372,7 +1372,7 @@ namespace Renvolia.Web.Hosting
 
 			// On a reversed endpoint, the connection is treated as if it had just been kept alive.
 			// It waits for its first request instead of starting request execution right away.
-			if ((endPoint.Roles & DspEndPointRoles.Reversed) > 0)
+			if ((endPoint.Roles & DspEndPointRoles.ReverseHost) > 0)
 			{
 				try
 				{

@@ -498,13 +498,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						if (allowAll)
 						{
 							Sioux.Warning("Web server will trust ALL proxies by default! You should only use this mode for tests or when running in an ultra-secure environment!");
-							server.ReverseProxyingMode = DspReverseProxyMode.TrustAll;
+							server.ReverseProxyingMode = DspReverseProxyMode.TrustAlways;
 						}
 						else if (trusted.Count > 0)
 						{
 							Sioux.Info("Web Server will trust the following reverse proxy hosts: " + string.Join(", ", trusted));
 							server.VerifyProxyOrigin = GetTrustedProxyHandler(trusted);
-							server.ReverseProxyingMode = DspReverseProxyMode.TrustOnlyList;
+							server.ReverseProxyingMode = DspReverseProxyMode.OnlyForTrustedProxy;
 						}
 						else
 						{
