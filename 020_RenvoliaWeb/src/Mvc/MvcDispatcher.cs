@@ -11,7 +11,6 @@ using System.Web.Razor;
 using Renvolia;
 using Renvolia.Collections;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Mime;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Text;

@@ -9,7 +9,6 @@ using System.Linq;
 using Renvolia.Authentication;
 using Renvolia.Data.Entities;
 using Renvolia.IO;
-using Renvolia.Mime;
 using Renvolia.Net.Http;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;

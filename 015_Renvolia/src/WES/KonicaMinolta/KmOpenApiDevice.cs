@@ -14,7 +14,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Mime;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Queues;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Mime;
 using Renvolia.Serialization.Json;
 using Renvolia.Spooling.Models;
 using Renvolia.Threading.Tasks;

@@ -16,7 +16,6 @@ namespace Renvolia.Watchdoc.Servers.Domains
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Mime;
 	using Renvolia.Spooling;
 	using Renvolia.Data;
 	using Renvolia.Spooling.Enums;
