@@ -1,0 +1,10 @@
+namespace Renvolia.Injection
+{
+
+	/// <summary>Creates the scopes of the scoped services</summary>
+	public interface IServiceScopeFactory
+	{
+		IServiceScope CreateScope();
+	}
+
+}
