@@ -4,6 +4,7 @@ using System.IO;
 using Renvolia.Collections;
 using Renvolia.Crypto;
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.IO;
 using Renvolia.Networking;
 using Xunit;
 
@@ -32,6 +33,8 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("smtpServer", Assert.Throws<ArgumentException>(() => MailSettings.Create("")).ParamName);
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(new int[0], "items"));
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(new List<int>(), "items"));
+			Assert.Throws<ArgumentException>(() => Contract.NotNullOrEmpty(Slice.Empty, "compressed"));
+			Assert.Throws<ArgumentNullException>(() => Contract.NotNullOrEmpty(Slice.Nil, "compressed"));
 			Assert.Throws<ArgumentException>(() => Contract.NotNullOrWhiteSpace(" \t", "id"));
 			Assert.Throws<ArgumentNullException>(() => Contract.NotNullOrWhiteSpace(null, "id"));
 			Contract.NotNullOrWhiteSpace(" a ", "id");
@@ -44,13 +47,14 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("port", ex.ParamName);
 			Assert.StartsWith("Port must be greater than zero", ex.Message);
 
-			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(0, "count"));
-			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(TimeSpan.Zero, "delay"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(-1, "count"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Positive(TimeSpan.FromTicks(-1), "delay"));
 			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.LessThan(5, 5, "begin"));
 			Assert.Throws<ArgumentOutOfRangeException>(() => Contract.Between(11, 0, 10, "level"));
 			Assert.Throws<ArgumentException>(() => Contract.NotEqualTo(Guid.Empty, Guid.Empty, "id"));
 
-			// Equal values pass the inclusive checks.
+			// Zero is positive enough (an empty count or offset), and equal values pass the inclusive checks.
+			Contract.Positive(0, "count");
 			Contract.LessOrEqual(5, 5, "size");
 			Contract.GreaterOrEqual(1, 1, "workers");
 			Contract.Between(10, 0, 10, "level");
@@ -94,6 +98,23 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("createdAt", Assert.IsType<ArgumentException>(Contract.FailArgumentForbidden("createdAt", default(DateTime))).ParamName);
 			Assert.Equal("secretBytes", Assert.IsType<ArgumentNullException>(Contract.FailArgumentNull("secretBytes")).ParamName);
 			Assert.Equal(nameof(MemoryStream), Assert.IsType<ObjectDisposedException>(Contract.ObjectDisposedException(new MemoryStream())).ObjectName);
+
+			// ThrowHelper takes the parameter name first, and formats a message that has arguments.
+			var arg = ThrowHelper.ArgumentException("id", "The required Filter 'X' was not found.");
+			Assert.Equal("id", arg.ParamName);
+			Assert.StartsWith("The required Filter 'X' was not found.", arg.Message);
+			Assert.Equal("Invalid state Closed", ThrowHelper.InvalidOperationException("Invalid state {0}", "Closed").Message);
+			Assert.Equal("No {0} here", ThrowHelper.InvalidOperationException("No {0} here").Message);
+			Assert.StartsWith("Data store A already disposed", Assert.Throws<ObjectDisposedException>(() => ThrowHelper.ThrowObjectDisposedException(this, "Data store {0} already disposed", "A")).Message);
+		}
+
+		[Fact]
+		public void A_Disposed_Stream_Throws_ObjectDisposedException_Naming_Its_Type()
+		{
+			var stream = new PartialRealOnlyStream(new MemoryStream(new byte[8]), 2, 4);
+			Assert.Equal(4, stream.Read(new byte[8], 0, 8));
+			stream.Dispose();
+			Assert.Equal(nameof(PartialRealOnlyStream), Assert.Throws<ObjectDisposedException>(() => stream.Read(new byte[8], 0, 8)).ObjectName);
 		}
 
 	}

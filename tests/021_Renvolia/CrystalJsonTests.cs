@@ -1,5 +1,7 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
+using System.IO;
 using AgentAndBackendCommons.Shared.Enums;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
@@ -55,6 +57,8 @@ namespace Renvolia.Tests.Serialization
 			Assert.Throws<JsonBindingException>(() => obj.Get<string>("null", required: true));
 			Assert.Throws<JsonBindingException>(() => obj.Get<int>("when"));
 			Assert.Throws<JsonBindingException>(() => obj["count"].AsObject());
+			Assert.Equal(1.0, CrystalJson.Parse("true").ToDouble());
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Parse("{}").ToInt32());
 		}
 
 		[Fact]
@@ -85,6 +89,54 @@ namespace Renvolia.Tests.Serialization
 			Assert.Equal("{\"Day\":\"Friday\",\"At\":\"2020-01-02T03:04:05.0000000Z\"}", CrystalJson.Serialize(value, CrystalJsonSettings.JsonCompact.WithEnumAsStrings()));
 			Assert.Equal("{day:'Friday'}", CrystalJson.Serialize(new { Day = DayOfWeek.Friday }, CrystalJsonSettings.JavaScriptIndented.WithEnumAsStrings().CamelCased()).Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", ""));
 			Assert.Equal("1", CrystalJson.ParseObject("{\"ID\": 1}", CrystalJsonSettings.Json.WithoutCaseOnFields()).Get<string>("id"));
+		}
+
+		[Fact]
+		public void Values_Go_To_Files_Streams_And_Buffers_And_Back()
+		{
+			var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+			try
+			{
+				CrystalJson.SaveTo(path, new Dictionary<string, int[]> { ["a"] = new[] { 1, 2 } }, CrystalJsonSettings.JsonIndented);
+				Assert.Equal(new[] { 1, 2 }, CrystalJson.LoadFrom<Dictionary<string, int[]>>(path)["a"]);
+				Assert.Equal(2, CrystalJson.ParseObjectFrom(path).GetArray("a").Count);
+				File.WriteAllText(path, "");
+				Assert.Null(CrystalJson.ParseObjectFrom(path));
+				Assert.Throws<JsonBindingException>(() => CrystalJson.ParseObjectFrom(path, null, true));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+
+			var pool = ArrayPool<byte>.Shared;
+			var buffer = CrystalJson.ToBuffer(new[] { "é" }, CrystalJsonSettings.JsonCompact, null, pool);
+			Assert.Equal("[\"é\"]", buffer.ToStringUtf8());
+			Assert.True(CrystalJson.MaybeJsonDocument(buffer));
+			Assert.Equal("é", CrystalJson.Parse(buffer).AsArray().Get<string>(0));
+			pool.Return(buffer.Array);
+		}
+
+		public interface IShape { }
+
+		public sealed class Circle : IShape { public double Radius; }
+
+		[JsonType(BaseType = typeof(IShape), ClassId = "square")]
+		public sealed class Square : IShape { public double Side { get; set; } }
+
+		[Fact]
+		public void Items_Declared_Under_An_Interface_Carry_Their_Class_Id()
+		{
+			var shapes = new List<IShape> { new Circle { Radius = 1.5 }, new Square { Side = 2 } };
+
+			var json = CrystalJson.Serialize(shapes, CrystalJsonSettings.JsonCompact);
+			Assert.Equal("[{\"_class\":\"" + typeof(Circle).FullName + "\",\"Radius\":1.5},{\"_class\":\"square\",\"Side\":2}]", json);
+
+			var back = CrystalJson.Deserialize<List<IShape>>(json);
+			Assert.Equal(1.5, Assert.IsType<Circle>(back[0]).Radius);
+			Assert.Equal(2, Assert.IsType<Square>(back[1]).Side);
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Deserialize<IShape>("{\"Radius\":1}"));
+			Assert.Throws<JsonBindingException>(() => CrystalJson.Deserialize<IShape>("{\"_class\":\"nothing\"}"));
 		}
 
 		[Fact]

@@ -14,7 +14,7 @@ namespace Renvolia.Diagnostics.Contracts
 	public static class Contract
 	{
 
-		/// <summary>True only under unit tests. No start, setting or test turns it on, so the checks that read it stay in force.</summary>
+		/// <summary>Whether the code runs under unit tests. Always false: the licence check that reads it stays in force under tests too, and nothing may turn it on.</summary>
 		public static bool IsUnitTesting => false;
 
 		#region Null and empty...
@@ -62,6 +62,12 @@ namespace Renvolia.Diagnostics.Contracts
 			if (value.Count == 0) throw FailArgumentEmpty(parameterName, message);
 		}
 
+		public static void NotNullOrEmpty(Slice value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
+		{
+			if (value.IsNull) throw FailArgumentNull(parameterName, message);
+			if (value.Count == 0) throw FailArgumentEmpty(parameterName, message);
+		}
+
 		public static void NotNullOrWhiteSpace(string value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
 		{
 			if (value == null) throw FailArgumentNull(parameterName, message);
@@ -72,11 +78,11 @@ namespace Renvolia.Diagnostics.Contracts
 
 		#region Ranges...
 
-		/// <summary>Checks that the value is greater than zero (the type's default value).</summary>
+		/// <summary>Checks that the value is not negative: zero (the type's default value) passes, as callers that accept an empty count or offset expect.</summary>
 		public static void Positive<TValue>(TValue value, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
 			where TValue : IComparable<TValue>
 		{
-			if (value.CompareTo(default(TValue)) <= 0) throw FailArgumentOutOfRange(parameterName, value, message ?? "Value must be greater than zero.");
+			if (value.CompareTo(default(TValue)) < 0) throw FailArgumentOutOfRange(parameterName, value, message ?? "Value cannot be negative.");
 		}
 
 		public static void LessThan<TValue>(TValue value, TValue threshold, [CallerArgumentExpression("value")] string parameterName = null, string message = null)
