@@ -55,5 +55,15 @@ namespace Renvolia.Tools
 			}
 		}
 
+		/// <summary>The runtime's own Exception.PrepForRemoting, when it has one</summary>
+		private static readonly MethodInfo s_prepForRemoting = typeof(Exception).GetMethod("PrepForRemoting", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+
+		/// <summary>Keeps the stack trace of an exception caught elsewhere, so that throwing it again does not lose where it was first thrown; returns the same exception</summary>
+		public static Exception PrepForRemoting(this Exception e)
+		{
+			s_prepForRemoting?.Invoke(e, null);
+			return e;
+		}
+
 	}
 }
