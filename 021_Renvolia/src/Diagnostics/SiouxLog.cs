@@ -38,8 +38,8 @@ namespace Renvolia.Diagnostics
 
 		/// <summary>
 		/// Static field initializers run in textual order before the static constructor, so
-		/// LevelBox is built from the value s_traceLevel holds here, not from the one read from
-		/// settings later; s_traceLevel must stay declared above this line.
+		/// LevelBox is built from the value s_traceLevel holds here, and the static constructor
+		/// hands it the level read from settings; s_traceLevel must stay declared above this line.
 		/// </summary>
 		private static LogLevelContainer LevelBox { get; } = new LogLevelContainer(s_traceLevel);
 
@@ -70,6 +70,7 @@ namespace Renvolia.Diagnostics
 				// A setting that parses to an integer with no matching SiouxLevel makes
 				// MapLogLevel throw, and that fails the type initializer.
 				s_traceLevel = MapLogLevel((SiouxLevel) StringConverters.ToInt32(SiouxTrace.ReadConfigString("traceLevel"), 0));
+				LevelBox.SetValue(s_traceLevel);
 			}
 			// Must follow the level assignment so the Is* flags match the level read from
 			// settings.
