@@ -135,5 +135,29 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("* ERROR", evt.LevelPrefix);
 			Assert.Contains("late", evt.Suffix);
 		}
+
+		[Fact]
+		public void The_TraceLevel_Setting_Reaches_The_Loggers_Of_The_Provider()
+		{
+			// a domain of its own runs the static constructor of SiouxLog with this configuration file
+			string config = Path.ChangeExtension(LogPath, ".config");
+			File.WriteAllText(config, "<configuration><appSettings><add key=\"traceLevel\" value=\"0\" /></appSettings></configuration>");
+			var domain = AppDomain.CreateDomain("traceLevel", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+			try
+			{
+				domain.DoCallBack(ReadLevelOfALogger);
+				Assert.Equal(true, domain.GetData("IsDebug"));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+				File.Delete(config);
+			}
+		}
+
+		private static void ReadLevelOfALogger()
+		{
+			AppDomain.CurrentDomain.SetData("IsDebug", SiouxLog.Provider.CreateLogger("Db:Pool").IsDebug);
+		}
 	}
 }
