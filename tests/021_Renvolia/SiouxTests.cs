@@ -137,15 +137,17 @@ namespace Renvolia.Tests.Diagnostics
 		}
 
 		[Fact]
-		public void The_TraceLevel_Setting_Reaches_The_Loggers_Of_The_Provider()
+		public void At_Start_The_TraceLevel_Setting_Reaches_The_Loggers_And_The_First_Line_The_File()
 		{
-			// a domain of its own runs the static constructor of SiouxLog with this configuration file
+			// a domain of its own starts Sioux afresh, with this configuration file
 			string config = Path.ChangeExtension(LogPath, ".config");
+			string log = Path.ChangeExtension(LogPath, ".first.log");
 			File.WriteAllText(config, "<configuration><appSettings><add key=\"traceLevel\" value=\"0\" /></appSettings></configuration>");
 			var domain = AppDomain.CreateDomain("traceLevel", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
 			try
 			{
-				domain.DoCallBack(ReadLevelOfALogger);
+				domain.SetData("LogPath", log);
+				domain.DoCallBack(StartSioux);
 				Assert.Equal(true, domain.GetData("IsDebug"));
 			}
 			finally
@@ -153,10 +155,13 @@ namespace Renvolia.Tests.Diagnostics
 				AppDomain.Unload(domain);
 				File.Delete(config);
 			}
+			Assert.Contains("\"first line\"", File.ReadAllText(log));
 		}
 
-		private static void ReadLevelOfALogger()
+		private static void StartSioux()
 		{
+			SiouxTrace.DefaultLogPath = (string) AppDomain.CurrentDomain.GetData("LogPath");
+			new SiouxSink("TEST", "Start").Info("first line");
 			AppDomain.CurrentDomain.SetData("IsDebug", SiouxLog.Provider.CreateLogger("Db:Pool").IsDebug);
 		}
 	}

@@ -430,8 +430,9 @@ namespace Renvolia.Diagnostics
 				// Formatted once and reused for the trace, console and published outputs.
 				string txt = FormatTraceMessage(in evt);
 
-				// "trace" output
+				// "trace" output (the first line creates the file tracer, which must listen before it is traced)
 
+				var tracer = SiouxTrace.Instance;
 				SD.Trace.WriteLine(txt);
 
 				// console
@@ -442,7 +443,7 @@ namespace Renvolia.Diagnostics
 
 				// log
 
-				SiouxTrace.Instance.Publish(in evt);
+				tracer.Publish(in evt);
 			}
 			catch
 			{ // failed ? do not crash anyway
