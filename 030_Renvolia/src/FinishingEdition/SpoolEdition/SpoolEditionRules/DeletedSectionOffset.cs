@@ -1,5 +1,4 @@
 using System;
-using Renvolia.Runtime.Disposables;
 
 namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
 {
