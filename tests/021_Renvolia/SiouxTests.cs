@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Logging;
+using Renvolia.Injection;
 using Xunit;
 
 namespace Renvolia.Tests.Diagnostics
@@ -134,6 +135,15 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("Pool|Db", evt.Module);
 			Assert.Equal("* ERROR", evt.LevelPrefix);
 			Assert.Contains("late", evt.Suffix);
+		}
+
+		[Fact]
+		public void AddSioux_Hands_The_Sioux_Provider_To_The_Services()
+		{
+			var services = new ServiceCollection().AddSioux().BuildServiceProvider();
+
+			Assert.Same(SiouxLog.Provider, services.GetService(typeof(ILogProvider)));
+			Assert.Same(SiouxLog.Provider, services.Requires<ILogProvider>());
 		}
 
 		[Fact]
