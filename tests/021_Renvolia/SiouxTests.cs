@@ -138,6 +138,21 @@ namespace Renvolia.Tests.Diagnostics
 		}
 
 		[Fact]
+		public void A_Log_Over_Its_Size_Limit_Rotates_Into_Backups_Up_To_The_History_Depth()
+		{
+			string path = Path.ChangeExtension(LogPath, ".rotated.log");
+			var tracer = new SiouxTrace(path) { LogSizeLimit = 100, LogHistoryDepth = 2 };
+			tracer.Initialize(false);
+			// each line counts 62 bytes: the limit is passed every second line
+			for (int i = 1; i <= 7; i++) tracer.WriteLine("line " + i + new string('.', 54));
+
+			Assert.Contains("line 7", File.ReadAllText(path));
+			Assert.Contains("line 5", File.ReadAllText(path + ".1.bak"));
+			Assert.Contains("line 3", File.ReadAllText(path + ".2.bak"));
+			Assert.False(File.Exists(path + ".3.bak"));
+		}
+
+		[Fact]
 		public void AddSioux_Hands_The_Sioux_Provider_To_The_Services()
 		{
 			var services = new ServiceCollection().AddSioux().BuildServiceProvider();
