@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Logging;
+using Renvolia.Injection;
 using Xunit;
 
 namespace Renvolia.Tests.Diagnostics
@@ -134,6 +135,59 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal("Pool|Db", evt.Module);
 			Assert.Equal("* ERROR", evt.LevelPrefix);
 			Assert.Contains("late", evt.Suffix);
+		}
+
+		[Fact]
+		public void A_Log_Over_Its_Size_Limit_Rotates_Into_Backups_Up_To_The_History_Depth()
+		{
+			string path = Path.ChangeExtension(LogPath, ".rotated.log");
+			var tracer = new SiouxTrace(path) { LogSizeLimit = 100, LogHistoryDepth = 2 };
+			tracer.Initialize(false);
+			// each line counts 62 bytes: the limit is passed every second line
+			for (int i = 1; i <= 7; i++) tracer.WriteLine("line " + i + new string('.', 54));
+
+			Assert.Contains("line 7", File.ReadAllText(path));
+			Assert.Contains("line 5", File.ReadAllText(path + ".1.bak"));
+			Assert.Contains("line 3", File.ReadAllText(path + ".2.bak"));
+			Assert.False(File.Exists(path + ".3.bak"));
+		}
+
+		[Fact]
+		public void AddSioux_Hands_The_Sioux_Provider_To_The_Services()
+		{
+			var services = new ServiceCollection().AddSioux().BuildServiceProvider();
+
+			Assert.Same(SiouxLog.Provider, services.GetService(typeof(ILogProvider)));
+			Assert.Same(SiouxLog.Provider, services.Requires<ILogProvider>());
+		}
+
+		[Fact]
+		public void At_Start_The_TraceLevel_Setting_Reaches_The_Loggers_And_The_First_Line_The_File()
+		{
+			// a domain of its own starts Sioux afresh, with this configuration file
+			string config = Path.ChangeExtension(LogPath, ".config");
+			string log = Path.ChangeExtension(LogPath, ".first.log");
+			File.WriteAllText(config, "<configuration><appSettings><add key=\"traceLevel\" value=\"0\" /></appSettings></configuration>");
+			var domain = AppDomain.CreateDomain("traceLevel", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+			try
+			{
+				domain.SetData("LogPath", log);
+				domain.DoCallBack(StartSioux);
+				Assert.Equal(true, domain.GetData("IsDebug"));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+				File.Delete(config);
+			}
+			Assert.Contains("\"first line\"", File.ReadAllText(log));
+		}
+
+		private static void StartSioux()
+		{
+			SiouxTrace.DefaultLogPath = (string) AppDomain.CurrentDomain.GetData("LogPath");
+			new SiouxSink("TEST", "Start").Info("first line");
+			AppDomain.CurrentDomain.SetData("IsDebug", SiouxLog.Provider.CreateLogger("Db:Pool").IsDebug);
 		}
 	}
 }
