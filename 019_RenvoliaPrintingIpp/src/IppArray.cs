@@ -1,6 +1,7 @@
 namespace Renvolia.Printing.Ipp
 {
 	using System.Collections;
+	using Renvolia.Memory;
 	using Renvolia.Serialization.Json;
 
 	/// <summary>Array of non-null values</summary>
