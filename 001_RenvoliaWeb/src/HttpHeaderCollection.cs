@@ -756,7 +756,7 @@ namespace Renvolia.Web
 		/// Joins with a bare comma and no space, so values 'a' and 'b' pack to 'a,b'. Two values
 		/// are concatenated directly instead of going through String.Join.
 		/// </summary>
-		private static string Pack(Grouping<string, string> values)
+		private static string Pack(HashLookup<string, string>.Grouping values)
 		{
 			switch (values.Count)
 			{
@@ -801,10 +801,10 @@ namespace Renvolia.Web
 
 		public readonly struct TokenEnumerable : IEnumerable<string>
 		{
-			private readonly Grouping<string, string>? Headers;
+			private readonly HashLookup<string, string>.Grouping? Headers;
 			private readonly bool Reverse;
 
-			public TokenEnumerable(Grouping<string, string>? headers, bool reverse)
+			public TokenEnumerable(HashLookup<string, string>.Grouping? headers, bool reverse)
 			{
 				Headers = headers;
 				Reverse = reverse;
@@ -850,7 +850,7 @@ namespace Renvolia.Web
 
 		public struct TokenEnumerator : IEnumerator<string>
 		{
-			private readonly Grouping<string, string>? Headers;
+			private readonly HashLookup<string, string>.Grouping? Headers;
 			private int Index;
 			private int Cursor;
 			private readonly bool Reverse;
@@ -861,7 +861,7 @@ namespace Renvolia.Web
 			/// last comma found inside that value, or -1 when the next call must move to another
 			/// value. An empty value still yields one empty token.
 			/// </summary>
-			public TokenEnumerator(Grouping<string, string>? headers, bool reverse)
+			public TokenEnumerator(HashLookup<string, string>.Grouping? headers, bool reverse)
 			{
 				Headers = headers;
 				Index = reverse ? headers?.Count ?? -1 : -1;

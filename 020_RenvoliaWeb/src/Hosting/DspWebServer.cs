@@ -18,7 +18,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Diagnostics.Logging;
 using Renvolia.Diagnostics.Monitoring;
 using Renvolia.Logging;
-using Renvolia.Oem;
 using Renvolia.Reactive;
 using Renvolia.Serialization;
 using Renvolia.Tools;
