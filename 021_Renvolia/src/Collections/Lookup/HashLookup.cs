@@ -22,7 +22,26 @@ namespace Renvolia.Collections.Lookup
 
 			public int Count => m_items.Count;
 
+			public TElement this[int index] => m_items[index];
+
 			internal void Add(TElement item) => m_items.Add(item);
+
+			internal void AddRange(IEnumerable<TElement> items) => m_items.AddRange(items);
+
+			internal void Clear() => m_items.Clear();
+
+			/// <summary>First value of the group (default if it is empty)</summary>
+			public TElement Head => m_items.Count > 0 ? m_items[0] : default(TElement);
+
+			/// <summary>Last value of the group (default if it is empty)</summary>
+			public TElement Last => m_items.Count > 0 ? m_items[m_items.Count - 1] : default(TElement);
+
+			/// <summary>Replaces the last value of the group (or adds it, if the group is empty)</summary>
+			internal void UpdateLast(TElement item)
+			{
+				if (m_items.Count == 0) m_items.Add(item);
+				else m_items[m_items.Count - 1] = item;
+			}
 
 			public IEnumerator<TElement> GetEnumerator() => m_items.GetEnumerator();
 
@@ -34,6 +53,55 @@ namespace Renvolia.Collections.Lookup
 		public HashLookup(IEqualityComparer<TKey> comparer)
 		{
 			m_groupings = new Dictionary<TKey, Grouping>(comparer);
+		}
+
+		public HashLookup(int capacity, IEqualityComparer<TKey> comparer)
+		{
+			m_groupings = new Dictionary<TKey, Grouping>(capacity, comparer);
+		}
+
+		/// <summary>Copies the groups of <paramref name="source"/> (each group is a new copy)</summary>
+		public HashLookup(HashLookup<TKey, TElement> source, IEqualityComparer<TKey> comparer)
+		{
+			m_groupings = new Dictionary<TKey, Grouping>(source.Count, comparer);
+			foreach (var grouping in source.m_groupings.Values)
+			{
+				GetGrouping(grouping.Key, createIfMissing: true).AddRange(grouping);
+			}
+		}
+
+		/// <summary>Number of groups</summary>
+		public int Count => m_groupings.Count;
+
+		public ICollection<TKey> Keys => m_groupings.Keys;
+
+		public ICollection<Grouping> Values => m_groupings.Values;
+
+		public bool Contains(TKey key) => m_groupings.ContainsKey(key);
+
+		public bool Remove(TKey key) => m_groupings.Remove(key);
+
+		public void Clear() => m_groupings.Clear();
+
+		/// <summary>Returns the group of <paramref name="key"/>, created empty if there was none</summary>
+		public Grouping GetOrCreateGrouping(TKey key, out bool created)
+		{
+			created = !m_groupings.ContainsKey(key);
+			return GetGrouping(key, createIfMissing: true);
+		}
+
+		/// <summary>Adds <paramref name="item"/> at the end of the group of <paramref name="key"/>, and returns the group</summary>
+		public void AddOrUpdateGrouping(TKey key, TElement item, out Grouping grouping)
+		{
+			grouping = GetGrouping(key, createIfMissing: true);
+			grouping.Add(item);
+		}
+
+		/// <summary>Adds <paramref name="items"/> at the end of the group of <paramref name="key"/>, and returns the group</summary>
+		public void AddOrUpdateGrouping(TKey key, IEnumerable<TElement> items, out Grouping grouping)
+		{
+			grouping = GetGrouping(key, createIfMissing: true);
+			grouping.AddRange(items);
 		}
 
 		/// <summary>Adds <paramref name="item"/> at the end of the group of <paramref name="key"/></summary>
