@@ -25,8 +25,8 @@ namespace Renvolia.Memory.Text
 
 		/// <summary>Encodes a string in ASCII (null gives <see cref="Nil"/>)</summary>
 		/// <param name="value">String to encode</param>
-		/// <param name="isReadOnly">Not used: the bytes of a string are always a copy</param>
-		public static AsciiString FromString(string value, bool isReadOnly = true)
+		/// <param name="noPadding">Not used: the bytes are always an exact copy of the string, without padding</param>
+		public static AsciiString FromString(string value, bool noPadding = true)
 		{
 			return value == null ? Nil : new AsciiString(Encoding.ASCII.GetBytes(value).AsSlice());
 		}
