@@ -429,8 +429,8 @@ namespace Renvolia.Networking.Snmp
 		{
 			// An empty OID gives none, kept apart from unknown, which means an OID was given but
 			// not recognised.
-			if (oid.IsEmpty) return HrDeviceTypes.none;
-			return TryGuessHostDeviceType(oid, out var type) ? type : HrDeviceTypes.unknown;
+			if (oid.IsEmpty) return HrDeviceTypes.None;
+			return TryGuessHostDeviceType(oid, out var type) ? type : HrDeviceTypes.Unknown;
 		}
 
 		/// <summary>Try to determine the HardDevice type, from the OID of the associated node</summary>
@@ -439,7 +439,7 @@ namespace Renvolia.Networking.Snmp
 		/// <returns>True if the OID points to a node that contains a HrDeviceTypes. Otherwsie, false.</returns>
 		public static bool TryGuessHostDeviceType(Oid oid, out HrDeviceTypes type)
 		{
-			type = HrDeviceTypes.none;
+			type = HrDeviceTypes.None;
 			// Only a direct child of hrDeviceTypes (1.3.6.1.2.1.25.3.1) names a device type, and
 			// its last node is the type number.
 			if (oid.IsEmpty || !oid.IsValid || !oid.IsDirectChildOf(SnmpOids.HOST_DEVICETYPES_PREFIX)) return false;

@@ -975,15 +975,15 @@ namespace Renvolia.Networking.Snmp.Networking.SNMP
 
 		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<KeyValuePair<Oid, string>> list, CancellationToken ct = default);
 
-		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid oid, string value)> list, CancellationToken ct = default);
+		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid Oid, string Value)> list, CancellationToken ct = default);
 
 		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<KeyValuePair<Oid, int>> list, CancellationToken ct = default);
 
-		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid oid, int value)> list, CancellationToken ct = default);
+		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid Oid, int Value)> list, CancellationToken ct = default);
 
 		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<KeyValuePair<Oid, bool>> list, CancellationToken ct = default);
 
-		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid oid, bool value)> list, CancellationToken ct = default);
+		public abstract Task<ISnmpPacket> SetAsync(IEnumerable<(Oid Oid, bool Value)> list, CancellationToken ct = default);
 
 		public abstract Task<ISnmpPacket> SetAsync(SnmpDataBlock[] dataBlocks, CancellationToken ct = default);
 

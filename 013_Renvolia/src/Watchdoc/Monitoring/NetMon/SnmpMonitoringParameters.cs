@@ -29,7 +29,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 		/// <summary>
 		/// Only SNMPv3 counts as secure; v1 and v2c do not.
 		/// </summary>
-		public bool IsSecure => this.Snmp.SnmpConfig.Version == SnmpVersion.SNMPv3;
+		public bool IsSecure => this.Snmp.SnmpConfig.Version == SnmpVersion.Version3;
 
 		public SnmpSession Snmp { get; }
 

@@ -1,5 +1,4 @@
 using System;
-using Renvolia.Networking.Snmp.Networking.SNMP.SnmpV2;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.Networking.Snmp.Networking.SNMP.SnmpV3

@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				// A host counts as a printer only when the printer MIB GetNext lands inside
 				// 1.3.6.1.2.1.43 and its type is none of the rejected types. Every other
 				// responding host is listed as "other".
-				if (packet.GetOid(2).IsChildOf(new Oid("1.3.6.1.2.1.43")) && packet[2].Type != SnmpType.NO_SUCH_INSTANCE && (int) packet[2].Type != 129 && (int) packet[2].Type != 128) {
+				if (packet.GetOid(2).IsChildOf(new Oid("1.3.6.1.2.1.43")) && packet[2].Type != SnmpType.noSuchInstance && (int) packet[2].Type != 129 && (int) packet[2].Type != 128) {
 					xw.WriteLine(builder, "<printer>", 1);
 					xw.WriteTextNode(builder, "address", key, 2);
 					xw.WriteTextNode(builder, "label", packet[1].StringData, 2);
@@ -259,7 +259,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 						ISnmpPacket response = conn.Get(reqOid);
 						// When the exact Get gives a real value the oid is used as-is. Otherwise
 						// the oid is treated as a subtree and walked.
-						if (response != null && response.IsValid && response[0].Type != SnmpType.NO_SUCH_INSTANCE && (int) response[0].Type != 129 && (int) response[0].Type != 128) {
+						if (response != null && response.IsValid && response[0].Type != SnmpType.noSuchInstance && (int) response[0].Type != 129 && (int) response[0].Type != 128) {
 							bool isOk = true;
 							if (!rejectIfEmpty && string.IsNullOrEmpty(response[0].StringData)) {
 								// donc on veut pas des strings vides et la reponse est vide

@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 
 					// Reuses the packet id of the index query, so the result looks like one
 					// response.
-					pkt = SnmpPacket.CreateResponsePacket(cnx.ReadCommunity, nPktId, SnmpError.NoError, 0, packet);
+					pkt = SnmpPacket.CreateResponsePacket(cnx.ReadCommunity, nPktId, SnmpError.noError, 0, packet);
 				}
 			}
 			return pkt;

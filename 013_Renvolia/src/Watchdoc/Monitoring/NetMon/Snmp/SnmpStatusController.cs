@@ -435,7 +435,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 						// An error on varbind 5, the alert counter OID, means the device lacks
 						// that column. The query is retried without it. If the retry works, this
 						// controller stays on the v1 set; if not, pkt keeps the error reply.
-						if (!pkt.IsValid && pkt.ErrorIndex == 5 && pkt.ErrorStatus == SnmpError.NoSuchName)
+						if (!pkt.IsValid && pkt.ErrorIndex == 5 && pkt.ErrorStatus == SnmpError.noSuchName)
 						{
 							// KonicaMinolta C1060 (Bizhub) ne retourne pas full PrintMIB v2
 							if (Sioux.IsDebug) Sioux.Debug("KonicaMinolta SNMP error: retrying in 'PrintMIB v1' for " + m_monitor.IpAddress);
@@ -844,7 +844,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 								ct.ThrowIfCancellationRequested();
 
 								var gaspr = m_monitor.SnmpConnection.Get(new Oid("1.3.6.1.4.1.236.11.5.1.1.9.15.0"));
-								if (gaspr.IsValid && gaspr[0].Type == SnmpType.OctetString)
+								if (gaspr.IsValid && gaspr[0].Type == SnmpType.str)
 								{ // pas besoin de tester plus avant, HP est seul à remplir les conditions f l'octet string présent
 									// => c'est une image PJL donc un buffer qui est passé
 									string gas = gaspr[0].StringData;

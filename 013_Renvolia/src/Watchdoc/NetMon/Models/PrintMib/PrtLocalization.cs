@@ -72,7 +72,7 @@ namespace Renvolia.Watchdoc.NetMon.Models.PrintMib
 				}
 				// This guarded case must stay before the plain Charset case. A string charset name
 				// is mapped to its charset number, ignoring case.
-				case nameof(Charset) when pdu.Type == SnmpType.String:
+				case nameof(Charset) when pdu.Type == SnmpType.str:
 				{
 					var cs = pdu.GetStringValue(encoding, SnmpHelpers.TrimChars);
 

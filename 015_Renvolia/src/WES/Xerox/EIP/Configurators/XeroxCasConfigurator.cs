@@ -128,7 +128,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				// Only NoSuchName switches to the fallback OID. Any other invalid GET falls
 				// through and still attempts the string set on the first OID.
-				if (!response.IsValid && response.ErrorStatus == SnmpError.NoSuchName)
+				if (!response.IsValid && response.ErrorStatus == SnmpError.noSuchName)
 				{
 					Logger.Logger.Warning($"OID does not exist on Xerox Device at {DeviceHost}, switching to 1.3.6.1.4.1.253.8.74.6.2.1.7.6.157.120.300");
 					oid = Oid.FromOid("1.3.6.1.4.1.253.8.74.6.2.1.7.6.157.120.300");
@@ -207,7 +207,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					report.IsSuccess = false;
 					// GenErr gets a hint about the device's default password. Every other status
 					// is reported by its name alone.
-					report.Message = response.ErrorStatus == SnmpError.GenErr
+					report.Message = response.ErrorStatus == SnmpError.genErr
 						? $@"{response.ErrorStatus} : You need to change the default password of the device for this step"
 						: response.ErrorStatus.ToString();
 				}
@@ -715,7 +715,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				// NoSuchName is tested before IsValid so that a missing OID is logged separately
 				// from other errors. Both cases return false.
-				if (response.ErrorStatus == SnmpError.NoSuchName)
+				if (response.ErrorStatus == SnmpError.noSuchName)
 				{
 					if (Sioux.IsWarning) Sioux.Warning($"WS OID does not exists on Xerox Device at {DeviceHost}, please check the mfp configuration.");
                     Logger.Logger.Error("OID " + oid + " not found : service " + wsName);

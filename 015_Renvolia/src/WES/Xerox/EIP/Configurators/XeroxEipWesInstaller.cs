@@ -207,7 +207,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
                         return XeroxModels.Unknown;
                     }
                     // Only an OctetString value is accepted as the model description.
-                    if (result[0].Type != SnmpType.OctetString)
+                    if (result[0].Type != SnmpType.str)
                     {
                         if (Sioux.IsError) Sioux.Error("wrong result type while trying to get device name via snmp on device at " + DeviceIp);
                         Logger.Logger.Error($"Wrong result type {result[0].Type}");

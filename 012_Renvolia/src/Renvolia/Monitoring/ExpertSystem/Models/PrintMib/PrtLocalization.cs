@@ -67,7 +67,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 					// A string value is treated as a character set name. Listed names are matched
 					// case-insensitively and mapped to an integer code, so "Windows-1252" gives
 					// 2252. Unlisted or empty names give null.
-					if (pdu.Type == SnmpType.OctetString)
+					if (pdu.Type == SnmpType.str)
 					{
 						var charset = BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
 
