@@ -278,7 +278,7 @@ namespace Renvolia.Networking.Snmp
 				{
 					// There is one node per dot plus one, so "1.3.6" gives 3. Each parse moves
 					// start past the next separator.
-					var nodes = new uint[1 + basePtr.CountOccurences(len, '.')];
+					var nodes = new uint[1 + value.CountOccurences(0, len, '.')];
 
 					int start = 0;
 					for (int i = 0; i < nodes.Length; i++)
@@ -785,7 +785,7 @@ namespace Renvolia.Networking.Snmp
 			fixed (char* basePtr = value)
 			{
 				// count the number of nodes
-				int nodeCount = 1 + basePtr.CountOccurences(inputLength, '.');
+				int nodeCount = 1 + value.CountOccurences(0, inputLength, '.');
 				if (nodeCount < 2/*= 0, 1*/)
 				{ // il nous faut au moins les deux premiers éléments "x.y" x=[0..2],y=[0..39] !
 					throw new FormatException("The value '" + value + "' is not a valid SNMP OID");
