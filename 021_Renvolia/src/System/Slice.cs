@@ -245,6 +245,12 @@ namespace System
 			return ptr + this.Count;
 		}
 
+		/// <summary>Copies the bytes into <paramref name="buffer"/> from <paramref name="offset"/> on</summary>
+		public void CopyTo(byte[] buffer, int offset)
+		{
+			this.Span.CopyTo(new Span<byte>(buffer, offset, buffer.Length - offset));
+		}
+
 		/// <summary>Returns a reader positioned at the start of the slice</summary>
 		public SliceReader ToSliceReader() => new SliceReader(this);
 
