@@ -622,7 +622,7 @@ namespace Renvolia.Networking.Snmp
 						// 4.2.3.1.3.*
 						if (o.StartsWith("4.2.3.1.3.", StringComparison.Ordinal)) return ((VendorMib.LexmarkPaperTypeTC) value).ToString();
 						// 4.3.1.1.2.*
-						if (o.StartsWith("4.3.1.1.2.", StringComparison.Ordinal)) return ((VendorMib.LexmarkScanCountType) value).ToString();
+						if (o.StartsWith("4.3.1.1.2.", StringComparison.Ordinal)) return ((VendorMib.LexmarkBaseScanCountType) value).ToString();
 						// 4.3.1.1.3.*
 						if (o.StartsWith("4.3.1.1.3.", StringComparison.Ordinal)) return ((VendorMib.LexmarkPaperSizeTC) value).ToString();
 						// 4.4.1.1.3.*

@@ -731,7 +731,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 						status = HALDeviceStatus.Undefined;
 						break;
 
-					case HrPrinterStatus.Warmup:
+					case HrPrinterStatus.WarmUp:
 						status = HALDeviceStatus.Warmup;
 						break;
 
