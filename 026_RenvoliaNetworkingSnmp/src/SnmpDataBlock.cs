@@ -340,7 +340,7 @@ namespace Renvolia.Networking.Snmp
 
 		/// <summary>Nom de l'oid (en clair)</summary>
 		[Obsolete]
-		public string? OidName => SnmpOids.Oid2Name(m_oid, numerical: false);
+		public string? OidName => SnmpOids.Oid2Name(m_oid, false);
 
 		/// <summary>Type de la données</summary>
 		public SnmpType Type => m_dataType;

@@ -6,6 +6,7 @@ namespace Renvolia.Networking.Snmp
 	using System.Runtime.CompilerServices;
 	using System.Threading;
 	using Renvolia.Collections;
+	using Renvolia.Collections.Generic;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Asn1;
 	using Renvolia.Memory;

@@ -269,12 +269,12 @@ namespace System
 		/// <summary>Returns the bytes in Base64 (null for <see cref="Nil"/>)</summary>
 		public string ToBase64() => this.Array == null ? null : Convert.ToBase64String(this.Array, this.Offset, this.Count);
 
-		/// <summary>Returns the bytes in lowercase hexadecimal (null for <see cref="Nil"/>)</summary>
-		public string ToHexaString()
+		/// <summary>Returns the bytes in hexadecimal, lowercase unless told otherwise (null for <see cref="Nil"/>)</summary>
+		public string ToHexaString(bool useLowerCase = true)
 		{
 			if (this.Array == null) return null;
 			var sb = new StringBuilder(this.Count * 2);
-			for (int i = 0; i < this.Count; i++) sb.Append(this.Array[this.Offset + i].ToString("x2"));
+			for (int i = 0; i < this.Count; i++) sb.Append(this.Array[this.Offset + i].ToString(useLowerCase ? "x2" : "X2"));
 			return sb.ToString();
 		}
 
