@@ -1,4 +1,5 @@
 using System;
+using Renvolia.Memory;
 using Renvolia.Networking.Snmp;
 using Xunit;
 
@@ -33,5 +34,39 @@ namespace Renvolia.Tests.Networking.Snmp
 			Assert.Throws<FormatException>(() => Oid.FromOid("1.40.2"));
 		}
 
+
+		[Fact]
+		public void Data_Block_Is_Written_And_Parsed_Back_As_Ber()
+		{
+			var oid = Oid.FromOid("1.3.6.1.2.1.1.7.0");
+			var bytes = SnmpDataBlock.CreateInteger(oid, -200).Dump();
+			// OID tag, length and bytes, then INTEGER tag, length and two's complement FF 38.
+			Assert.Equal(new byte[] { 0x06, 8, 0x2B, 6, 1, 2, 1, 1, 7, 0, 0x02, 2, 0xFF, 0x38 }, bytes);
+
+			ISnmpDataBlock parsed = SnmpDataBlock.Parse(bytes.AsSlice());
+			Assert.Equal("1.3.6.1.2.1.1.7.0", parsed.Oid.Value);
+			Assert.Equal(SnmpType.integer, parsed.Type);
+			Assert.True(parsed.TryGetValueAsInt32(out int? value));
+			Assert.Equal(-200, value);
+
+			var text = SnmpDataBlock.Parse(SnmpDataBlock.CreateString(oid, "LaserJet 4").Dump().AsSlice());
+			Assert.Equal("LaserJet 4", text.GetValueAsString());
+		}
+
+		[Fact]
+		public void Data_Block_Strings_With_The_Roman8_Prefix_Decode_As_Roman8()
+		{
+			// 01 15 marks a Roman-8 string: 0xC5 is e acute there, 0xB3 the degree sign.
+			var block = new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.1.1.0"), SnmpType.str, new byte[] { 0x01, 0x15, (byte) 'C', 0xC5, 0xB3 }.AsSlice());
+			Assert.Equal("C\u00E9\u00B0", block.GetValueAsString());
+		}
+
+		[Fact]
+		public void Data_Block_Parse_Refuses_Truncated_Or_Misplaced_Bytes()
+		{
+			Assert.False(SnmpDataBlock.TryParse(new byte[] { 0x06, 8, 0x2B, 6, 1 }.AsSlice(), out _));
+			Assert.False(SnmpDataBlock.TryParse(new byte[] { 0x02, 1, 0 }.AsSlice(), out _));
+			Assert.Throws<FormatException>(() => SnmpDataBlock.Parse(new byte[] { 0x06, 1, 0x2B, 0x02, 4, 0 }.AsSlice()));
+		}
 	}
 }
