@@ -68,5 +68,14 @@ namespace Renvolia.Tests.Networking.Snmp
 			Assert.False(SnmpDataBlock.TryParse(new byte[] { 0x02, 1, 0 }.AsSlice(), out _));
 			Assert.Throws<FormatException>(() => SnmpDataBlock.Parse(new byte[] { 0x06, 1, 0x2B, 0x02, 4, 0 }.AsSlice()));
 		}
+
+		[Fact]
+		public void Scsu_Strings_Decode_Through_Windows_And_Quotes()
+		{
+			ISnmpEncoding scsu = new ScsuSnmpEncoding();
+			// Window 0 starts at U+0080; SC2 moves to Cyrillic (U+0400); SQU quotes U+20AC.
+			Assert.True(scsu.TryDecode(new byte[] { 0xD6, 0x6C, 0x20, 0x12, 0x9C, 0xBE, 0xC1, 0x0E, 0x20, 0xAC }.AsSlice(), out var text));
+			Assert.Equal("\u00D6l \u041C\u043E\u0441\u20AC", text);
+		}
 	}
 }
