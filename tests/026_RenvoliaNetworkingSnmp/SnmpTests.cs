@@ -48,6 +48,11 @@ namespace Renvolia.Tests.Networking.Snmp
 			Assert.Equal(SnmpType.integer, parsed.Type);
 			Assert.True(parsed.TryGetValueAsInt32(out int? value));
 			Assert.Equal(-200, value);
+			Assert.True(parsed.TryGetValueAsInt32(out int number) && number == -200);
+			ISnmpDataBlock nothing = new SnmpDataBlock(oid);
+			// nullobj is read as a null value, which only the nullable form can hold.
+			Assert.True(nothing.TryGetValueAsInt32(out int? none) && none == null);
+			Assert.False(nothing.TryGetValueAsInt32(out int _));
 
 			var text = SnmpDataBlock.Parse(SnmpDataBlock.CreateString(oid, "LaserJet 4").Dump().AsSlice());
 			Assert.Equal("LaserJet 4", text.GetValueAsString());
