@@ -363,9 +363,9 @@ namespace Renvolia.Networking.Snmp
 			var response = SnmpPacket.CreateResponsePacket(
 				community: packet.Community,
 				packetId: packet.PacketId,
-				error: err,
-				errorId: err == SnmpError.noError ? 0 : errIdx + 1,
-				dataBlock: blocks
+				errStatus: err,
+				errIndex: err == SnmpError.noError ? 0 : errIdx + 1,
+				blocks: blocks
 			);
 
 			// The delay blocks the calling thread after the response is built.
