@@ -245,6 +245,12 @@ namespace System
 			return ptr + this.Count;
 		}
 
+		/// <summary>Copies the bytes into <paramref name="buffer"/> from <paramref name="offset"/> on</summary>
+		public void CopyTo(byte[] buffer, int offset)
+		{
+			this.Span.CopyTo(new Span<byte>(buffer, offset, buffer.Length - offset));
+		}
+
 		/// <summary>Returns a reader positioned at the start of the slice</summary>
 		public SliceReader ToSliceReader() => new SliceReader(this);
 
@@ -263,12 +269,12 @@ namespace System
 		/// <summary>Returns the bytes in Base64 (null for <see cref="Nil"/>)</summary>
 		public string ToBase64() => this.Array == null ? null : Convert.ToBase64String(this.Array, this.Offset, this.Count);
 
-		/// <summary>Returns the bytes in lowercase hexadecimal (null for <see cref="Nil"/>)</summary>
-		public string ToHexaString()
+		/// <summary>Returns the bytes in hexadecimal, lowercase unless told otherwise (null for <see cref="Nil"/>)</summary>
+		public string ToHexaString(bool useLowerCase = true)
 		{
 			if (this.Array == null) return null;
 			var sb = new StringBuilder(this.Count * 2);
-			for (int i = 0; i < this.Count; i++) sb.Append(this.Array[this.Offset + i].ToString("x2"));
+			for (int i = 0; i < this.Count; i++) sb.Append(this.Array[this.Offset + i].ToString(useLowerCase ? "x2" : "X2"));
 			return sb.ToString();
 		}
 
