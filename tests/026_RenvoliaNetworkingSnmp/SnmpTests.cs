@@ -36,6 +36,21 @@ namespace Renvolia.Tests.Networking.Snmp
 
 
 		[Fact]
+		public void Packet_Is_Forged_And_Parsed_Back()
+		{
+			var blocks = new[] { SnmpDataBlock.CreateInteger(Oid.FromOid("1.3.6.1.2.1.1.7.0"), 72), new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.1.5.0")) };
+			var bytes = SnmpPacket.Pack(PduType.Get, "public", 1234, blocks).Forge(null);
+
+			var parsed = SnmpPacket.Parse(bytes.Array, bytes.Offset, bytes.Count);
+			Assert.Equal(PduType.Get, parsed.Request);
+			Assert.Equal("public", parsed.Community);
+			Assert.Equal(1234, parsed.PacketId);
+			Assert.Equal(new[] { "1.3.6.1.2.1.1.7.0", "1.3.6.1.2.1.1.5.0" }, Array.ConvertAll(parsed.GetOids(), o => o.Value));
+			Assert.True(parsed[0].TryGetValueAsInt32(out int value) && value == 72);
+			Assert.Throws<FormatException>(() => SnmpPacket.Parse(bytes.Array, bytes.Offset, bytes.Count - 3));
+		}
+
+		[Fact]
 		public void Data_Block_Is_Written_And_Parsed_Back_As_Ber()
 		{
 			var oid = Oid.FromOid("1.3.6.1.2.1.1.7.0");
