@@ -21,7 +21,6 @@ namespace Renvolia.Data
 	using Renvolia.Data.MsSql;
 	using System.Threading.Tasks;
 	using System.Threading;
-	using Renvolia.Sioux;
 
 	/// <summary>Base SQL API that abstracts the different database engines.</summary>
 	[PublicAPI, EditorBrowsable(EditorBrowsableState.Advanced)]

@@ -14,7 +14,6 @@ using Renvolia.Serialization.Encoders;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Npgsql;
-using Renvolia.Sioux;
 using Renvolia.Data.Entities;
 using Renvolia.Data.Replication.Sql;
 

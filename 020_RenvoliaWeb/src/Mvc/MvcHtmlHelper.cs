@@ -175,7 +175,7 @@ namespace Renvolia.Web.Mvc
 
 		/// <summary>Create a new helper instance</summary>
 		/// <param name="context">View context that will be use for this instance</param>
-		public MvcHtmlHelper([NotNull] MvcViewContext context)
+		public MvcHtmlHelper([JetBrains.Annotations.NotNull] MvcViewContext context)
 		:	base(context)
 		{ }
 
@@ -417,15 +417,15 @@ namespace Renvolia.Web.Mvc
 		/// text share one binder.
 		/// </summary>
 		private static readonly QuasiImmutableCache<Tuple<Type?, string>, UrlTemplateBinder> s_urlBinders = new(null, EqualityComparer<object>.Default, null);
-		public string Template { [NotNull] get; private set; }
+		public string Template { [JetBrains.Annotations.NotNull] get; private set; }
 		public Type? DataType { get; private set; }
 
-		public string PathTemplate { [NotNull] get; private set; }
+		public string PathTemplate { [JetBrains.Annotations.NotNull] get; private set; }
 		public Func<object?, string[]> PathBinder { [CanBeNull] get; private set; }
 		public string? ExtraTemplate { [CanBeNull] get; private set; }
 		public Func<object?, string[]> ExtraBinder { [CanBeNull] get; private set; }
 
-		public UrlTemplateBinder([NotNull] string template, Type dataType)
+		public UrlTemplateBinder([JetBrains.Annotations.NotNull] string template, Type dataType)
 		{
 			this.Template = template;
 			this.DataType = dataType;
@@ -538,7 +538,7 @@ namespace Renvolia.Web.Mvc
 			return sb.ToString();
 		}
 
-		internal static Func<object?, string[]> BuildArgumentsExtractor(IList<string> names, [NotNull] Type type, int qsIndex)
+		internal static Func<object?, string[]> BuildArgumentsExtractor(IList<string> names, [JetBrains.Annotations.NotNull] Type type, int qsIndex)
 		{
 			// data =>
 			// {

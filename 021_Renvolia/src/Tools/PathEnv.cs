@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -37,10 +38,12 @@ namespace Renvolia.Tools
 			return false;
 		}
 
-		/// <summary>Replaces the "%NAME%" variables of a path; unknown ones are left as they are</summary>
+		/// <summary>Replaces the "%NAME%" variables of a path, unknown ones being left as they are, and "$DATE" with today's date ("yyyy-MM-dd")</summary>
 		public static string ExpandPath(string path)
 		{
-			if (string.IsNullOrEmpty(path) || path.IndexOf('%') < 0) return path;
+			if (string.IsNullOrEmpty(path)) return path;
+			if (path.IndexOf("$DATE", StringComparison.Ordinal) >= 0) path = path.Replace("$DATE", DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+			if (path.IndexOf('%') < 0) return path;
 			return s_variable.Replace(path, m =>
 			{
 				var name = m.Groups[1].Value;

@@ -5,7 +5,6 @@ using System.Text;
 using Renvolia;
 using Renvolia.Collections.Caching;
 using Renvolia.Net;
-using Renvolia.Oem;
 using Renvolia.Authentication;
 using Renvolia.Authentication.AD;
 using Renvolia.Configuration;

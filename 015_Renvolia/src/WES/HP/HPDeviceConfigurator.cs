@@ -13,7 +13,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Integration;
 using Renvolia.Globalization.Wml;
-using Renvolia.Oem;
 using Renvolia.Serialization.Xml;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.HP.SoapManagement;

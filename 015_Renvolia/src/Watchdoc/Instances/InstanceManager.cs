@@ -18,7 +18,6 @@ namespace Renvolia.Watchdoc.Instances
 	using Renvolia.Printing.Ipp;
 	using Renvolia.Runtime;
 	using Renvolia.Serialization.Xml;
-	using Renvolia.Sioux;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Net.RocketEzServer;
 	using Renvolia.Watchdoc.Components.Messaging;

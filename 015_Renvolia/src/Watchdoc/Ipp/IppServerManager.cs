@@ -10,7 +10,6 @@ using Renvolia.FinishingEdition;
 using Renvolia.Printing.Ipp;
 using Renvolia.Printing.Ipp.Server;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Jobs;

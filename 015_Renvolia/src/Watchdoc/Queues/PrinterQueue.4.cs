@@ -16,7 +16,6 @@ using Renvolia.IO.Compression;
 using Renvolia.IO.Compression.StreamedZip;
 using Renvolia.Logging.Distributed;
 using Renvolia.Payment.Pmv;
-using Renvolia.Sioux;
 using Renvolia.Spooling;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10.Contracts;

@@ -15,7 +15,6 @@ using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Authentication;
-using Renvolia.Sioux;
 using System.Threading;
 using System.Diagnostics;
 using Renvolia.Diagnostics;

@@ -7,7 +7,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Diagnostics;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Net.Soap;
-	using Renvolia.Sioux;
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.CGI;
 	using Renvolia.Watchdoc.Events;

@@ -5,7 +5,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Net.Soap;
-	using Renvolia.Sioux;
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.CGI;
 	using Renvolia.Watchdoc.Events;

@@ -8,7 +8,6 @@ using Renvolia.Injection;
 using Renvolia.Monitoring;
 using Renvolia.Networking;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;

@@ -27,7 +27,6 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Monitoring.Reporting;
 	using Renvolia.Globalization.Wml.Language;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Sioux;
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.DataAccessLayer;
 	using Renvolia.Watchdoc.DataClasses;

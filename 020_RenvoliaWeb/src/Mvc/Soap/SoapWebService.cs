@@ -48,7 +48,7 @@ namespace Renvolia.Web.Mvc.Soap
 		}
 
 		/// <summary>Retourne la liste des méthodes SOAP hébergées par ce contrôleur</summary>
-		internal static IList<IMvcAction> EnumSoapActions([NotNull] IMvcSoapWebServiceFactory factory)
+		internal static IList<IMvcAction> EnumSoapActions([JetBrains.Annotations.NotNull] IMvcSoapWebServiceFactory factory)
 		{
 			Contract.NotNull(factory, nameof(factory));
 
@@ -237,7 +237,7 @@ namespace Renvolia.Web.Mvc.Soap
 		/// <summary>Wrap a simple response in a SOAP envelope</summary>
 		/// <param name="message">SOAP Message</param>
 		/// <returns>HTTP (IHttpActionResult) response with the encapsulated SOAP Message</returns>
-		protected DspSoapResult Soap([NotNull] SoapMessageBuilder message)
+		protected DspSoapResult Soap([JetBrains.Annotations.NotNull] SoapMessageBuilder message)
 		{
 			Contract.NotNull(message, nameof(message));
 
@@ -247,7 +247,7 @@ namespace Renvolia.Web.Mvc.Soap
 			return message.ToResult(SoapProtocolVersion.Soap11);
 		}
 
-		protected DspSoapResult Soap12([NotNull] SoapMessageBuilder message)
+		protected DspSoapResult Soap12([JetBrains.Annotations.NotNull] SoapMessageBuilder message)
 		{
 			Contract.NotNull(message, nameof(message));
 

@@ -176,7 +176,7 @@ namespace Renvolia.Collections.Vectors
 			set { Write(index, value); }
 		}
 
-		public int IndexOf([NotNull] T item)
+		public int IndexOf([JetBrains.Annotations.NotNull] T item)
 		{
 			var comparer = EqualityComparer<T>.Default;
 			int i = 0;
@@ -190,7 +190,7 @@ namespace Renvolia.Collections.Vectors
 			return -1;
 		}
 
-		public bool Contains([NotNull] T item)
+		public bool Contains([JetBrains.Annotations.NotNull] T item)
 		{
 			var comparer = EqualityComparer<T>.Default;
 			foreach (var t in this)
@@ -200,7 +200,7 @@ namespace Renvolia.Collections.Vectors
 			return false;
 		}
 
-		public void CopyTo([NotNull] T[] array, int arrayIndex)
+		public void CopyTo([JetBrains.Annotations.NotNull] T[] array, int arrayIndex)
 		{
 			if (arrayIndex < 0) throw ThrowHelper.ArgumentOutOfRangeNeedNonNegNum(nameof(arrayIndex));
 			// The destination needs room for all Count items from arrayIndex on.
@@ -208,7 +208,7 @@ namespace Renvolia.Collections.Vectors
 			CopyToInternal(0, array, arrayIndex, m_count);
 		}
 
-		public void CopyFrom([NotNull] T[] array, int index)
+		public void CopyFrom([JetBrains.Annotations.NotNull] T[] array, int index)
 		{
 			if (index < 0) throw ThrowHelper.ArgumentOutOfRangeNeedNonNegNum(nameof(index));
 			// This writes array.Length items starting at index. With Count 10 and index 7, at most
@@ -332,7 +332,7 @@ namespace Renvolia.Collections.Vectors
 			return Min(Comparer<T>.Default);
 		}
 
-		public virtual T Min([NotNull] IComparer<T> comparer)
+		public virtual T Min([JetBrains.Annotations.NotNull] IComparer<T> comparer)
 		{
 			Contract.NotNull(comparer, nameof(comparer));
 
@@ -443,8 +443,8 @@ namespace Renvolia.Collections.Vectors
 		/// <summary>Convertie un tableau de int16 en vecteur</summary>
 		/// <param name="values">Tableau de int16 a convertir</param>
 		/// <returns>Vecteur contenant les éléments du tableau.</returns>
-		[NotNull]
-		public static NullableInt16Vector FromInt16Array([NotNull] params short?[] values)
+		[JetBrains.Annotations.NotNull]
+		public static NullableInt16Vector FromInt16Array([JetBrains.Annotations.NotNull] params short?[] values)
 		{
 			// An entry of -32768 packs to the null pattern and comes back as null.
 			var vector = new NullableInt16Vector(values.Length);
@@ -455,8 +455,8 @@ namespace Renvolia.Collections.Vectors
 		/// <summary>Convertie un tableau de int32 en vecteur</summary>
 		/// <param name="values">Tableau de int32 a convertir</param>
 		/// <returns>Vecteur contenant les éléments du tableau.</returns>
-		[NotNull]
-		public static NullableInt32Vector FromInt32Array([NotNull] params int?[] values)
+		[JetBrains.Annotations.NotNull]
+		public static NullableInt32Vector FromInt32Array([JetBrains.Annotations.NotNull] params int?[] values)
 		{
 			// An entry of int.MinValue packs to the null pattern and comes back as null.
 			var vector = new NullableInt32Vector(values.Length);
@@ -467,8 +467,8 @@ namespace Renvolia.Collections.Vectors
 		/// <summary>Convertie un tableau de int64 en vecteur</summary>
 		/// <param name="values">Tableau de int64 a convertir</param>
 		/// <returns>Vecteur contenant les éléments du tableau.</returns>
-		[NotNull]
-		public static NullableInt64Vector FromInt64Array([NotNull] params long?[] values)
+		[JetBrains.Annotations.NotNull]
+		public static NullableInt64Vector FromInt64Array([JetBrains.Annotations.NotNull] params long?[] values)
 		{
 			var vector = new NullableInt64Vector(values.Length);
 			vector.CopyFrom(values, 0);
@@ -480,8 +480,8 @@ namespace Renvolia.Collections.Vectors
 		/// <param name="buffer">Buffer de destination</param>
 		/// <param name="count">Nombre attendu d'éléments</param>
 		/// <returns>Instance d'un vecteur nullable</returns>
-		[NotNull]
-		public static NullableVector<T> LoadNullable<T>([NotNull] Slice buffer, int count)
+		[JetBrains.Annotations.NotNull]
+		public static NullableVector<T> LoadNullable<T>([JetBrains.Annotations.NotNull] Slice buffer, int count)
 			where T : struct
 		{
 
@@ -521,7 +521,7 @@ namespace Renvolia.Collections.Vectors
 		/// <typeparam name="T">Type d'éléments stockés</typeparam>
 		/// <param name="count">Nombre attendu d'éléments</param>
 		/// <returns>Instance d'un vecteur nullable</returns>
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		public static NullableVector<T> CreateNullable<T>(int count)
 			where T : struct
 		{
@@ -560,8 +560,8 @@ namespace Renvolia.Collections.Vectors
 		/// <param name="source">Vecteur source</param>
 		/// <param name="selector">Fonction de projection</param>
 		/// <returns>Sequence avec les éléments projetés</returns>
-		[NotNull]
-		public static IEnumerable<R> Select<T, R>([NotNull] this Vector<T> source, [NotNull] Func<T, R> selector)
+		[JetBrains.Annotations.NotNull]
+		public static IEnumerable<R> Select<T, R>([JetBrains.Annotations.NotNull] this Vector<T> source, [JetBrains.Annotations.NotNull] Func<T, R> selector)
 		{
 			// These methods are iterators, so they check their arguments only when enumeration
 			// starts, not at the call.
@@ -580,8 +580,8 @@ namespace Renvolia.Collections.Vectors
 		/// <param name="source">Vecteur source</param>
 		/// <param name="selector">Fonction de projection (accepte l'index courant en paramètre)</param>
 		/// <returns>Sequence avec les éléments projetés</returns>
-		[NotNull]
-		public static IEnumerable<R> Select<T, R>([NotNull] this Vector<T> source, [NotNull] Func<T, int, R> selector)
+		[JetBrains.Annotations.NotNull]
+		public static IEnumerable<R> Select<T, R>([JetBrains.Annotations.NotNull] this Vector<T> source, [JetBrains.Annotations.NotNull] Func<T, int, R> selector)
 		{
 			Contract.NotNull(source, nameof(source));
 			Contract.NotNull(selector, nameof(selector));
@@ -594,7 +594,7 @@ namespace Renvolia.Collections.Vectors
 			}
 		}
 
-		public static IEnumerable<T> Where<T>([NotNull] this Vector<T> source, [NotNull] Func<T, bool> predicate)
+		public static IEnumerable<T> Where<T>([JetBrains.Annotations.NotNull] this Vector<T> source, [JetBrains.Annotations.NotNull] Func<T, bool> predicate)
 		{
 			Contract.NotNull(source, nameof(source));
 			Contract.NotNull(predicate, nameof(predicate));
@@ -605,7 +605,7 @@ namespace Renvolia.Collections.Vectors
 			}
 		}
 
-		public static IEnumerable<T> Where<T>([NotNull] this Vector<T> source, [NotNull] Func<T, int, bool> predicate)
+		public static IEnumerable<T> Where<T>([JetBrains.Annotations.NotNull] this Vector<T> source, [JetBrains.Annotations.NotNull] Func<T, int, bool> predicate)
 		{
 			Contract.NotNull(source, nameof(source));
 			Contract.NotNull(predicate, nameof(predicate));
@@ -618,14 +618,14 @@ namespace Renvolia.Collections.Vectors
 			}
 		}
 
-		public static int Count<T>([NotNull] this Vector<T> source)
+		public static int Count<T>([JetBrains.Annotations.NotNull] this Vector<T> source)
 		{
 			Contract.NotNull(source, nameof(source));
 			// O(1), with no enumeration.
 			return source.Count;
 		}
 
-		public static int Count<T>([NotNull] this Vector<T> source, [NotNull] Func<T, bool> predicate)
+		public static int Count<T>([JetBrains.Annotations.NotNull] this Vector<T> source, [JetBrains.Annotations.NotNull] Func<T, bool> predicate)
 		{
 			Contract.NotNull(source, nameof(source));
 			Contract.NotNull(predicate, nameof(predicate));
@@ -638,7 +638,7 @@ namespace Renvolia.Collections.Vectors
 			return count;
 		}
 
-		public static int CountNonNull<T>([NotNull] this NullableVector<T> source)
+		public static int CountNonNull<T>([JetBrains.Annotations.NotNull] this NullableVector<T> source)
 			where T : struct
 		{
 			Contract.NotNull(source, nameof(source));
@@ -651,7 +651,7 @@ namespace Renvolia.Collections.Vectors
 			return count;
 		}
 
-		public static IEnumerable<KeyValuePair<int, T>> WithIndexes<T>([NotNull] this Vector<T> source)
+		public static IEnumerable<KeyValuePair<int, T>> WithIndexes<T>([JetBrains.Annotations.NotNull] this Vector<T> source)
 		{
 			Contract.NotNull(source, nameof(source));
 
@@ -663,7 +663,7 @@ namespace Renvolia.Collections.Vectors
 			}
 		}
 
-		public static IEnumerable<KeyValuePair<int, T>> NonNullWithIndexes<T>([NotNull] this NullableVector<T> source)
+		public static IEnumerable<KeyValuePair<int, T>> NonNullWithIndexes<T>([JetBrains.Annotations.NotNull] this NullableVector<T> source)
 			where T : struct
 		{
 			Contract.NotNull(source, nameof(source));

@@ -19,7 +19,6 @@ using Renvolia.Serialization.Soap;
 using Renvolia.Serialization.Soap.Formatters;
 using Renvolia.Serialization.Xml;
 using Renvolia.Server;
-using Renvolia.Sioux;
 using Renvolia.Spooling;
 using Renvolia.Spooling.Spooler;
 using Renvolia.Spooling.Spooler.Hal;

@@ -23,7 +23,6 @@ namespace Renvolia.WES.Lexmark.eSF
     using Renvolia.Networking.Http;
     using Renvolia.Networking.Snmp;
     using Renvolia.Networking.Snmp.Networking.SNMP;
-    using Renvolia.Oem;
     using Renvolia.Serialization.Json;
     using Renvolia.Serialization.Xml;
     using Renvolia.Tools;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Renvolia.Networking.Http;
-using Renvolia.Oem;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Web;

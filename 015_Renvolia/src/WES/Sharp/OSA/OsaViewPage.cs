@@ -1,5 +1,4 @@
 using System;
-using Renvolia.Sioux;
 using Renvolia.Web.Mvc.Razor;
 using Renvolia.WES.Web.Models;
 using Renvolia.Serialization.Json;

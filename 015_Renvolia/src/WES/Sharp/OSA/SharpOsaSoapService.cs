@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Oem;
 using Renvolia.Spooling.Jobs;
 using Renvolia.Text;
 using Renvolia.Threading.Tasks;

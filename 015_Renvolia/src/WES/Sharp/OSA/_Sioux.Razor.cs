@@ -1,4 +1,3 @@
-using Renvolia.Sioux;
 
 namespace Renvolia.WES.Sharp.OSA
 {

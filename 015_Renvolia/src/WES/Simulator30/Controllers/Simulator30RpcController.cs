@@ -5,7 +5,6 @@ using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Logging;
-using Renvolia.Oem;
 using Renvolia.Serialization.Json;
 using Renvolia.Web;
 using Renvolia.Watchdoc.SpoolMonitor;

@@ -4,7 +4,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
-using Renvolia.Oem;
 using Renvolia.PMV;
 using Renvolia.PMV.Core;
 using Renvolia.WES.Security;

@@ -10,7 +10,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Networking;
 using Renvolia.Serialization.Xml;
-using Renvolia.Sioux;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;

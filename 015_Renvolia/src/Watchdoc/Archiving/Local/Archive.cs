@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Renvolia.Diagnostics;
 using Renvolia.IO.Compression;
-using Renvolia.Oem;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;

@@ -2,7 +2,6 @@ using Renvolia.AsyncTools;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Linq;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Threading.Tasks;
 using Renvolia.Threading.Tasks.Channels;
 using Renvolia.Web.Mvc;

@@ -30,7 +30,6 @@ using Renvolia.Payment.Pmv;
 using Renvolia.Printing.Translator;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
-using Renvolia.Sioux;
 using Renvolia.Threading.Scheduling;
 using Renvolia.Tools;
 using Renvolia.Tools.IdentiGen;

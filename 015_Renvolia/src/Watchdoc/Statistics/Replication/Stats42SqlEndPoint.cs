@@ -9,7 +9,6 @@ using Renvolia.Data.Replication;
 using Renvolia.Data.Replication.Sql;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
-using Renvolia.Sioux;
 using Renvolia.Watchdoc.Statistics.Entities.V42;
 using JetBrains.Annotations;
 

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Renvolia.ExpertSystem;
 using Renvolia.Mathematics.Statistics;
-using Renvolia.Sioux;
 using NodaTime;
 using Renvolia.Serialization.Json;
 using Renvolia.Networking.Http;

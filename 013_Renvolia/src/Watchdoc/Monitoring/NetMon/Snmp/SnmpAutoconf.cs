@@ -12,7 +12,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Hashing;
 using Renvolia.Networking.Snmp;
-using Renvolia.Sioux;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using Renvolia.Watchdoc.NetMon.Helpers;

@@ -16,7 +16,6 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using Renvolia.Diagnostics.Logging;
 	using Renvolia.Diagnostics.Logging.Loggers;
 	using Renvolia.Networking.Snmp.Networking.SNMP;
-	using Renvolia.Oem;
 	using Renvolia.Runtime.Xml;
 	using Renvolia.AuthManager.Models;
 	using Renvolia.Security.PKI;

@@ -9,7 +9,6 @@ using Renvolia.Configuration.Configuration.App;
 using Renvolia.Configuration.WatchdocConfiguration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Oem;
 using static Renvolia.Oem.Wes.Xerox;
 using Renvolia.Tools;
 using Renvolia.WES.Models;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 
 using Renvolia.Globalization.Wml;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Spooling;
 using Renvolia.Threading.Tasks;
 

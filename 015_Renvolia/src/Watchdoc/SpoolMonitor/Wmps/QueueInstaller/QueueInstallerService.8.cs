@@ -19,7 +19,6 @@ using Renvolia.Watchdoc.SpoolMonitor.Services;
 using Renvolia.Watchdoc.SpoolMonitor.Snmp;
 using Renvolia.Watchdoc.SpoolMonitor.Snmp.Pgp;
 using Renvolia.Watchdoc.SpoolMonitor.WpfApp;
-using Renvolia.Sioux;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {

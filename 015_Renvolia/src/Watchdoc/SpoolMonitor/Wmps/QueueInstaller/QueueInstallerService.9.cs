@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Watchdoc.Application.Jobs;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using HAL = Renvolia.Watchdoc.HAL;

@@ -18,7 +18,6 @@ using Renvolia.ComponentModel.Admin.Peering;
 using Renvolia.Runtime.ComponentModel;
 using Renvolia.Runtime.Events;
 using Renvolia.Serialization.Json;
-using Renvolia.Sioux;
 using Renvolia.Threading;
 using Renvolia.Threading.Async;
 using Renvolia.Runtime.Events.Adapters.Bus;

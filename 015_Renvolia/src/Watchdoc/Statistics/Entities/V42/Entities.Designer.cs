@@ -87,14 +87,14 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 
 		/// <summary>Create a new repository of type <see cref="Transactions42Table"/></summary>
 		/// <param name="repository">Repository that owns this instance</param>
-		public Transactions42Table([NotNull] EntitySqlRepository repository)
+		public Transactions42Table([JetBrains.Annotations.NotNull] EntitySqlRepository repository)
 			: base(repository, "trID")
 		{ }
 
 		/// <summary>Create a repository of type <see cref="Transactions42Table"/> using an existing one as a template</summary>
 		/// <param name="source">Source instance used to initialize the new repository</param>
 		/// <param name="repository">Repository that owns this instance</param>
-		internal Transactions42Table([NotNull] Transactions42Table source, [NotNull] EntitySqlRepository repository)
+		internal Transactions42Table([JetBrains.Annotations.NotNull] Transactions42Table source, [JetBrains.Annotations.NotNull] EntitySqlRepository repository)
 			: base(source, repository)
 		{ }
 
@@ -102,7 +102,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="proxy">Proxy to the database used to create the database bo initialize the query. The query can later be executed with this instance</param>
 		/// <param name="entity">Entity instance (bound or not) that contains the primary key for the row to select</param>
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
-		public override SqlSelectQuery GetSelectOneQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity)
+		public override SqlSelectQuery GetSelectOneQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity)
 		{
 			Contract.NotNull(proxy);
 			Contract.NotNull(entity);
@@ -116,7 +116,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="proxy">Proxy to the database used to create the database bo initialize the query. The query can later be executed with this instance</param>
 		/// <param name="entity">Entity containing the data and primary key to insert</param>
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
-		public override SqlInsertQuery GetInsertQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity)
+		public override SqlInsertQuery GetInsertQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity)
 		{
 			Contract.NotNull(proxy);
 			Contract.NotNull(entity);
@@ -150,7 +150,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="proxy">Proxy to the database used to create the database bo initialize the query. The query can later be executed with this instance</param>
 		/// <param name="entity">Entity containing the data to insert</param>
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
-		public override SqlInsertQuery GetInsertWithIdentityQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity)
+		public override SqlInsertQuery GetInsertWithIdentityQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity)
 		{
 			Contract.NotNull(proxy);
 			Contract.NotNull(entity);
@@ -204,7 +204,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="proxy">Proxy to the database used to create the database bo initialize the query. The query can later be executed with this instance</param>
 		/// <param name="entity">Entity containing the data and primary key to update</param>
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
-		public override SqlUpdateQuery GetUpdateAllFieldsQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity)
+		public override SqlUpdateQuery GetUpdateAllFieldsQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity)
 		{
 			return CreateUpdateQuery(proxy, entity, previousState: null);
 		}
@@ -214,7 +214,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="entity">Entity containing the data and primary key to update</param>
 		/// <param name="previousState">Previous state of the entity, to compare and detect changes</param>
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
-		public override SqlUpdateQuery GetUpdateModifiedFieldsQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity, [NotNull] Transaction42Entity previousState)
+		public override SqlUpdateQuery GetUpdateModifiedFieldsQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity, [JetBrains.Annotations.NotNull] Transaction42Entity previousState)
 		{
 			Contract.NotNull(previousState);
 			return CreateUpdateQuery(proxy, entity, previousState);
@@ -225,7 +225,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <param name="entity">Entity functioning as the "online" state</param>
 		/// <param name="before">Entity functioning as the "before" state (null to update all fields)</param>
 		/// <returns>UPDATE SQL query that needs to be initialized and executed</returns>
-		private SqlUpdateQuery CreateUpdateQuery([NotNull] SqlProxy proxy, [NotNull] Transaction42Entity entity, Transaction42Entity before)
+		private SqlUpdateQuery CreateUpdateQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity, Transaction42Entity before)
 		{
 			Contract.NotNull(proxy);
 			Contract.NotNull(entity);
@@ -378,132 +378,132 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 
 		public sealed class AttributeNames
 		{
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Id
 			{
 				get { return AttributesDefinition[0]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Domain
 			{
 				get { return AttributesDefinition[1]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition User
 			{
 				get { return AttributesDefinition[2]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition From
 			{
 				get { return AttributesDefinition[3]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition CardId
 			{
 				get { return AttributesDefinition[4]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Cost
 			{
 				get { return AttributesDefinition[5]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Before
 			{
 				get { return AttributesDefinition[6]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition After
 			{
 				get { return AttributesDefinition[7]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition To
 			{
 				get { return AttributesDefinition[8]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Date
 			{
 				get { return AttributesDefinition[9]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Code
 			{
 				get { return AttributesDefinition[10]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Ip
 			{
 				get { return AttributesDefinition[11]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Agent
 			{
 				get { return AttributesDefinition[12]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Canceled
 			{
 				get { return AttributesDefinition[13]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition IsBroken
 			{
 				get { return AttributesDefinition[14]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Error
 			{
 				get { return AttributesDefinition[15]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition Linked
 			{
 				get { return AttributesDefinition[16]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition FullName
 			{
 				get { return AttributesDefinition[17]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition MovedFlag
 			{
 				get { return AttributesDefinition[18]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public IEntityAttributeDefinition SourceId
 			{
 				get { return AttributesDefinition[19]; }
 			}
 
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public static readonly AttributeNames Instance = new AttributeNames();
 
 		}
 
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[] {
 			new EntityAttribute<long>(0, "Id", EntityAttributeProperties.PrimaryKey | EntityAttributeProperties.Numeric, 8),
 			new EntityAttribute<string>(1, "Domain", EntityAttributeProperties.Ascii, 64),
@@ -527,7 +527,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 			new EntityAttribute<System.Nullable<long>>(19, "SourceId", EntityAttributeProperties.Nullable | EntityAttributeProperties.Numeric, 8),
 		};
 
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		public AttributeNames Attributes
 		{
 			get { return AttributeNames.Instance; }
@@ -539,14 +539,14 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 
 		public sealed class RelationshipNames
 		{
-			[NotNull]
+			[JetBrains.Annotations.NotNull]
 			public static readonly RelationshipNames Instance = new RelationshipNames();
 		}
 
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[0];
 
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		public RelationshipNames Relationships
 		{
 			get { return RelationshipNames.Instance; }
@@ -554,7 +554,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 
 		#endregion
 
-		[NotNull]
+		[JetBrains.Annotations.NotNull]
 		public static readonly Transactions42Type Instance = new Transactions42Type();
 	}
 
