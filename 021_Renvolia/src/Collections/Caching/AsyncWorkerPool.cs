@@ -393,7 +393,7 @@ namespace Renvolia.Collections.Caching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void FailPoolAlreadyDisposed()
 		{
-			throw ThrowHelper.ObjectDisposedException<AsyncWorkerPool<T>>(this);
+			throw ThrowHelper.ObjectDisposedException(this);
 		}
 
 		#endregion
