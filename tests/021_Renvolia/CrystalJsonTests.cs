@@ -55,6 +55,17 @@ namespace Renvolia.Tests.Serialization
 			Assert.True(obj["missing"].IsNullOrMissing());
 			Assert.Contains("'missing'", Assert.Throws<JsonBindingException>(() => obj.Get<string>("missing", true)).Message);
 			Assert.Throws<JsonBindingException>(() => obj.Get<string>("null", required: true));
+			// the forms that callers name otherwise, over the same rule
+			Assert.Equal("12", obj.Get<string>("count", isMandatory: true));
+			Assert.Throws<JsonBindingException>(() => obj.Get<string>("missing", isMandatory: true));
+			Assert.Null(obj.Get<string>("null", allowNull: true));
+			Assert.Throws<JsonBindingException>(() => obj.Get<string>("null", allowNull: false));
+			Assert.Throws<JsonBindingException>(() => obj.Get<string>("missing", checkNotNull: true));
+			Assert.Throws<JsonBindingException>(() => CrystalJson.ParseObject("{ \"id\": \"\" }").Get<string>("id", nonEmpty: true));
+			Assert.Throws<JsonBindingException>(() => obj.GetObject("missing", isMandatory: true));
+			Assert.Null(obj.GetObject("missing", ensureCreated: false));
+			Assert.Same(obj.GetObject("sub", ensureCreated: true), obj.GetObject("sub"));
+			Assert.Throws<JsonBindingException>(() => obj["null"].AsObject(checkNotNull: true));
 			Assert.Throws<JsonBindingException>(() => obj.Get<int>("when"));
 			Assert.Throws<JsonBindingException>(() => obj["count"].AsObject());
 			Assert.Equal(1.0, CrystalJson.Parse("true").ToDouble());
