@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Async;
-using Renvolia.Collections.Tuples;
 using Renvolia.Serialization.Json;
 using JetBrains.Annotations;
 using NodaTime;
@@ -44,7 +42,7 @@ namespace Renvolia.Data.JsonDb
 		void Open(CancellationToken ct);
 
 		/// <summary>Check the connection status with the store</summary>
-		(bool Ready, string? Error) CheckConnection();
+		(bool Success, string? Error) CheckConnection();
 
 		/// <summary>Flush any internal cache</summary>
 		void Flush(CancellationToken ct);
@@ -99,7 +97,7 @@ namespace Renvolia.Data.JsonDb
 		Task OpenAsync(CancellationToken ct);
 
 		/// <summary>Check the connection status with the store</summary>
-		Task<(bool Ready, string? Error)> CheckConnectionAsync(CancellationToken ct);
+		Task<(bool Success, string? Error)> CheckConnectionAsync(CancellationToken ct);
 
 		/// <summary>
 		/// Async form of Flush.

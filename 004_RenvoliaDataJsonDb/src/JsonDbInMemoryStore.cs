@@ -65,7 +65,7 @@ namespace Renvolia.Data.JsonDb
 			// nothing to do
 		}
 
-		public (bool Success, string? Message) CheckConnection()
+		public (bool Success, string? Error) CheckConnection()
 		{
 			return (true, default);
 		}
@@ -195,7 +195,7 @@ namespace Renvolia.Data.JsonDb
 			return Task.CompletedTask;
 		}
 
-		public Task<(bool Success, string? Message)> CheckConnectionAsync(CancellationToken ct)
+		public Task<(bool Success, string? Error)> CheckConnectionAsync(CancellationToken ct)
 		{
 			if (ct.IsCancellationRequested) return Task.FromCanceled<(bool, string?)>(ct);
 			return Task.FromResult<(bool, string?)>((true, null));
@@ -217,6 +217,12 @@ namespace Renvolia.Data.JsonDb
 		{
 			if (ct.IsCancellationRequested) return Task.FromCanceled<bool>(ct);
 			return Task.FromResult(Exists(key, ct));
+		}
+
+		public Task<Slice> GetAsync(string key, CancellationToken ct)
+		{
+			if (ct.IsCancellationRequested) return Task.FromCanceled<Slice>(ct);
+			return Task.FromResult(Get(key, ct));
 		}
 
 		public Task<bool> PutAsync(string key, Slice data, CancellationToken ct)

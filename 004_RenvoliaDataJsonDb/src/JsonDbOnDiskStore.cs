@@ -98,12 +98,12 @@ namespace Renvolia.Data.JsonDb
 			return Task.CompletedTask;
 		}
 
-		public (bool Success, string? Message) CheckConnection()
+		public (bool Success, string? Error) CheckConnection()
 		{
 			return (true, default);
 		}
 
-		public Task<(bool Success, string? Message)> CheckConnectionAsync(CancellationToken ct)
+		public Task<(bool Success, string? Error)> CheckConnectionAsync(CancellationToken ct)
 		{
 			return Task.FromResult<(bool, string?)>((true, null));
 		}

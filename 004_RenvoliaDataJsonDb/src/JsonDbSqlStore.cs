@@ -884,6 +884,46 @@ namespace Renvolia.Data.JsonDb
 
 		/// <summary>Deletes entry with given <paramref name="key"/> from store and return the previously associated value.</summary>
 		/// <remarks>Returns null if key does not exist in store </remarks>
+		public Slice DeleteAndReturn(string key, CancellationToken ct)
+		{
+			ThrowIfDisposed();
+			ct.ThrowIfCancellationRequested();
+			try
+			{
+				var res = Execute<Slice>((cnx, trans) =>
+				{
+					Slice val;
+					using (var cmd = CreateCommand(cnx, trans, "SELECT jsBLOB FROM " + Configuration.TableName + " WHERE jsKEY=@Key"))
+					{
+						WithKey(cmd, key);
+						val = AsBlob(cmd.ExecuteScalar());
+						if (val.IsNull) return default;
+					}
+					using (var cmd = CreateCommand(cnx, trans, "DELETE FROM " + Configuration.TableName + " WHERE jsKEY=@Key"))
+					{
+						WithKey(cmd, key);
+						cmd.ExecuteNonQuery();
+					}
+					trans.Commit();
+					return val;
+				});
+
+				ResetFailureTimer();
+				return res;
+			}
+			catch (Exception e) when (!e.IsFatalError())
+			{
+				if (CanUseCache(e))
+				{
+					return this.Cache?.Get(key, ct) ?? default;
+				}
+
+				throw;
+			}
+		}
+
+		/// <summary>Deletes entry with given <paramref name="key"/> from store and return the previously associated value.</summary>
+		/// <remarks>Returns null if key does not exist in store </remarks>
 		public async Task<Slice> DeleteAndReturnAsync(string key, CancellationToken ct)
 		{
 			ThrowIfDisposed();

@@ -2,7 +2,6 @@ namespace Renvolia.Logging.Distributed
 {
 	using System;
 	using Renvolia.Diagnostics.Logging;
-	using Renvolia.IO.Compression.ZLib;
 	using Renvolia.Memory;
 	using NodaTime;
 	using System.Collections.Generic;

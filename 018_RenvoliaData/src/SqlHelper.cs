@@ -12,16 +12,13 @@ namespace Renvolia.Data
 	using Renvolia.Serialization;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Tools;
 	using Renvolia.Data.PostgreSql;
-	using Renvolia.Data.Annotations;
 	using Renvolia.Data.Oracle;
 	using Renvolia.Data.Sqlite;
 	using Renvolia.Data.MsSql;
 	using System.Threading.Tasks;
 	using System.Threading;
-	using Renvolia.Sioux;
 
 	/// <summary>Base SQL API that abstracts the different database engines.</summary>
 	[PublicAPI, EditorBrowsable(EditorBrowsableState.Advanced)]

@@ -6,7 +6,6 @@ using System.Reactive.Subjects;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Time;
 using Renvolia.Threading.Tasks;

@@ -22,4 +22,10 @@ namespace Renvolia.Data.JsonDb.Indexing
 
 	}
 
+	/// <summary>Definition of an index over elements of type <typeparamref name="TElement"/>, identified by keys of type <typeparamref name="TKey"/></summary>
+	public interface IIndexDefinition<TElement, TKey> : IIndexDefinition
+		where TKey : IEquatable<TKey>
+	{
+	}
+
 }

@@ -1,7 +1,6 @@
 namespace Renvolia.Logging.Distributed.Stores
 {
 	using Renvolia.Diagnostics.Logging;
-	using Renvolia.IO.Compression.ZLib;
 	using NodaTime;
 	using System.Collections.Generic;
 	using System;

@@ -1,9 +1,7 @@
 using System;
 using NodaTime;
-using Renvolia.Collections.Tuples;
 using Renvolia.Logging.Distributed;
 using Renvolia.Memory;
-using Renvolia.Serialization.Encoders;
 
 namespace Renvolia.Logging.Distributed.Stores
 {

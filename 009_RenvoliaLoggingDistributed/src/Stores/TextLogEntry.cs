@@ -7,7 +7,6 @@ using Renvolia.Diagnostics.Logging;
 using Renvolia.Logging.Distributed;
 using Renvolia.Memory;
 using Renvolia.Memory.Text;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Text;
 using NodaTime;
 

@@ -174,6 +174,13 @@ namespace Renvolia.Scheduling.TaskStore
 				.ToDictionary(kvp => kvp.Key, kvp => kvp.Value, StringComparer.Ordinal);
 		}
 
+		// Only the current state is kept, so there is no history: null, as the scheduler reads it.
+		public Task<IList<HistoryElement>> GetGlobalHistoryAsync(CancellationToken ct) => Task.FromResult<IList<HistoryElement>>(null);
+
+		public Task<IList<JsonObject>> GetTaskHistoryAsync(string id, CancellationToken ct) => Task.FromResult<IList<JsonObject>>(null);
+
+		public Task<IList<TaskMetadata>> GetTaskHistoryMetadataAsync(string id, CancellationToken ct) => Task.FromResult<IList<TaskMetadata>>(null);
+
 	}
 
 }

@@ -1,8 +1,6 @@
 namespace Renvolia.Data.Entities
 {
-    using Renvolia.Collections.Concurrent;
     using Renvolia.Diagnostics.Contracts;
-    using Renvolia.Linq;
     using Renvolia.Serialization;
     using System;
     using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Linq;
-using Renvolia.Boxing;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 

@@ -8,7 +8,6 @@ namespace Renvolia.Data.Entities
 	using System.Threading;
 	using Renvolia.Collections;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Linq;
     using Renvolia.Serialization;
     using Renvolia.Threading.Tasks;
     using Renvolia.Tools;

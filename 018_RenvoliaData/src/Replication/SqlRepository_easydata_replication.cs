@@ -9,12 +9,9 @@ using System.Threading;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Linq;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Npgsql;
-using Renvolia.Sioux;
 using Renvolia.Data.Entities;
 using Renvolia.Data.Replication.Sql;
 

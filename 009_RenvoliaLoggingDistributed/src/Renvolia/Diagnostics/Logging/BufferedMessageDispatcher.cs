@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Renvolia;
 using Renvolia.Collections.Caching;
 using Renvolia.Serialization;
-using Renvolia.Serialization.Encoders;
 using Renvolia.IO.Compression;
 using Renvolia.Logging;
 using Renvolia.Tools;
