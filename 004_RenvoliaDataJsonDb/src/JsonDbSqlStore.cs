@@ -363,7 +363,7 @@ namespace Renvolia.Data.JsonDb
 
 		/// <summary>Check if the data store should fall back on the cache when something goes wrong with the database</summary>
 		/// <param name="e">Exception caught when trying to access data store (optional)</param>
-		public bool CanUseCache(Exception? e)
+		public bool CanUseCache(Exception? e = null)
 		{
 			// Any failure breaks the current success streak, so the back-online count in
 			// ResetFailureTimer starts again from zero at the next success.

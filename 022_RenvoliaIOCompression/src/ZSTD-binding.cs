@@ -872,7 +872,7 @@ namespace Renvolia.IO.Compression
 						if (IsError(res)) throw MapToException(res);
 						// The result is a byte count. The checked cast throws OverflowException if
 						// it does not fit an int.
-						return checked((int) res.ToUInt64());
+						return checked((int) (ulong) res);
 					}
 				}
 				finally
@@ -900,7 +900,7 @@ namespace Renvolia.IO.Compression
 					// destination space included.
 					var res = Stubs.ZSTD_compress(ptrOut, checked((nuint) destination.Length), ptrIn, checked((nuint) source.Length), compressionLevel);
 					if (IsError(res)) throw MapToException(res);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -913,7 +913,7 @@ namespace Renvolia.IO.Compression
 					var res = Stubs.ZSTD_decompress(ptrOut, checked((nuint) destination.Length), ptrIn, checked((nuint) source.Length));
 					// Passing true only changes the wording of the message.
 					if (IsError(res)) throw MapToException(res, true);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -930,7 +930,7 @@ namespace Renvolia.IO.Compression
 					{
 						var res = Stubs.ZSTD_decompress_usingDict(dctx, ptrOut, checked((nuint) destination.Length), ptrIn, checked((nuint) source.Length), ptrDict, checked((nuint) dictionary.Length));
 						if (IsError(res)) throw MapToException(res, true);
-						return checked((int)res.ToUInt64());
+						return checked((int) (ulong) res);
 					}
 				}
 				finally
@@ -952,7 +952,7 @@ namespace Renvolia.IO.Compression
 				{
 					var res = Stubs.ZSTD_getDecompressedSize(ptrSource, checked((nuint)source.Length));
 					if (IsError(res)) throw MapToException(res, true);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -1029,7 +1029,7 @@ namespace Renvolia.IO.Compression
 				{
 					var res = Stubs.ZSTD_compressContinue(cctx, ptrOut, checked((nuint) destination.Length), ptrIn, checked((nuint) source.Length));
 					if (IsError(res)) throw MapToException(res);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -1041,7 +1041,7 @@ namespace Renvolia.IO.Compression
 					// written there.
 					var res = Stubs.ZSTD_compressEnd(cctx, pDst, checked((nuint)destination.Length));
 					if (IsError(res)) throw MapToException(res);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -1111,7 +1111,7 @@ namespace Renvolia.IO.Compression
 						return false;
 					}
 
-					olen = checked((int) res.ToUInt64());
+					olen = checked((int) (ulong) res);
 					return true;
 				}
 			}
@@ -1136,7 +1136,7 @@ namespace Renvolia.IO.Compression
 						return false;
 					}
 
-					olen = checked((int) res.ToUInt64());
+					olen = checked((int) (ulong) res);
 					return true;
 				}
 			}
@@ -1151,7 +1151,7 @@ namespace Renvolia.IO.Compression
 					// not exceed ZSTD_BLOCKSIZE_MAX.
 					var res = Stubs.ZSTD_compressBlock(cctx, ptrOut, checked((nuint)destination.Length), ptrIn, checked((nuint)source.Length));
 					if (IsError(res)) throw MapToException(res);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 
@@ -1165,7 +1165,7 @@ namespace Renvolia.IO.Compression
 					// number of decoded bytes.
 					var res = Stubs.ZSTD_decompressBlock(dctx, ptrOut, checked((nuint)destination.Length), ptrIn, checked((nuint)source.Length));
 					if (IsError(res)) throw MapToException(res, true);
-					return checked((int) res.ToUInt64());
+					return checked((int) (ulong) res);
 				}
 			}
 

@@ -32,7 +32,7 @@ namespace Renvolia.IO.Compression
 		public ZStdOutputStream(Stream output, int compressionLevel, int inputBufferSize = DEFAULT_BUFFER_SIZE, int outputBufferSize = DEFAULT_BUFFER_SIZE, bool leaveOpen = false)
 		{
 			Contract.NotNull(output);
-			Contract.Between(compressionLevel, Renvolia.ZStd.NativeLib.MinCompressionLevel, Renvolia.ZStd.NativeLib.MaxCompressionLevel);
+			Contract.Between(compressionLevel, ZStd.NativeLib.MinCompressionLevel, ZStd.NativeLib.MaxCompressionLevel);
 			Contract.GreaterThan(inputBufferSize, 0);
 
 			m_inner = output;
@@ -139,7 +139,7 @@ namespace Renvolia.IO.Compression
 			{ // free unmanaged resources
 				// The native context is freed even if finalizing the frame or disposing the inner
 				// stream throws.
-				Renvolia.ZStd.NativeLib.FreeBufferingCompressionContext(ref m_cctx);
+				ZStd.NativeLib.FreeBufferingCompressionContext(ref m_cctx);
 			}
 		}
 
@@ -148,7 +148,7 @@ namespace Renvolia.IO.Compression
 			bool init = false;
 			if (m_cctx == IntPtr.Zero)
 			{
-				Renvolia.ZStd.NativeLib.CreateBufferingCompressionContext(out m_cctx);
+				ZStd.NativeLib.CreateBufferingCompressionContext(out m_cctx);
 				init = true;
 			}
 
@@ -167,7 +167,7 @@ namespace Renvolia.IO.Compression
 
 				if (init)
 				{
-					Renvolia.ZStd.NativeLib.BufferingCompressInit(m_cctx, m_compressionLevel);
+					ZStd.NativeLib.BufferingCompressInit(m_cctx, m_compressionLevel);
 				}
 
 				uint ret;
@@ -184,7 +184,7 @@ namespace Renvolia.IO.Compression
 
 					uint dstLeft = (uint) (outEnd - outp);
 					uint srcLeft = (uint) (inpEnd - inp);
-					ret = Renvolia.ZStd.NativeLib.BufferingCompressContinue(
+					ret = ZStd.NativeLib.BufferingCompressContinue(
 						m_cctx,
 						outp,
 						ref dstLeft,
@@ -215,11 +215,11 @@ namespace Renvolia.IO.Compression
 						uint dstLeft = (uint) (outEnd - outp);
 						if (writeMode == WriteMode.FinalBlock)
 						{ // BufferingCompressEnd() should move the remaining data from the internal buffer to the dest and finalize the frame
-							ret = Renvolia.ZStd.NativeLib.BufferingCompressEnd(m_cctx, outp, ref dstLeft);
+							ret = ZStd.NativeLib.BufferingCompressEnd(m_cctx, outp, ref dstLeft);
 						}
 						else
 						{ // BufferingCompressFlush() should move the remaining data from the internal buffer to the dest
-							ret = Renvolia.ZStd.NativeLib.BufferingCompressFlush(m_cctx, outp, ref dstLeft);
+							ret = ZStd.NativeLib.BufferingCompressFlush(m_cctx, outp, ref dstLeft);
 						}
 						outp += dstLeft;
 

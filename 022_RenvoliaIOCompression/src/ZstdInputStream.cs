@@ -62,7 +62,7 @@ namespace Renvolia.IO.Compression
 			}
 
 			// free unmanaged resources
-			Renvolia.ZStd.NativeLib.FreeBufferingDecompressionContext(ref m_dctx);
+			ZStd.NativeLib.FreeBufferingDecompressionContext(ref m_dctx);
 		}
 
 		~ZstdInputStream()
@@ -114,8 +114,8 @@ namespace Renvolia.IO.Compression
 			// that is never read allocates nothing native.
 			if (m_dctx == IntPtr.Zero)
 			{
-				Renvolia.ZStd.NativeLib.CreateBufferingDecompressionContext(out m_dctx);
-				Renvolia.ZStd.NativeLib.BufferingDecompressInit(m_dctx);
+				ZStd.NativeLib.CreateBufferingDecompressionContext(out m_dctx);
+				ZStd.NativeLib.BufferingDecompressInit(m_dctx);
 			}
 
 			var readCount = 0;
@@ -183,7 +183,7 @@ namespace Renvolia.IO.Compression
 
 					// dstLeft and srcLeft go in as capacities and come back as the bytes produced
 					// and consumed.
-					var ret = Renvolia.ZStd.NativeLib.BufferingDecompressContinue(
+					var ret = ZStd.NativeLib.BufferingDecompressContinue(
 						m_dctx,
 						outp,
 						ref dstLeft,

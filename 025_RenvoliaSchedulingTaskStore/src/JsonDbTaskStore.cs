@@ -124,7 +124,7 @@ namespace Renvolia.Scheduling.TaskStore
 		public async Task<TaskMetadata> GetTaskMetadataAsync(string id, CancellationToken ct)
 		{
 			var obj = await this.GetTaskAsync(id, ct).ConfigureAwait(false);
-			return obj != null ? new TaskMetadata(obj) : null;
+			return obj != null ? new TaskMetadata(obj) : default;
 		}
 
 		/// <summary>Set the details of a specified task</summary>
