@@ -33,8 +33,8 @@ namespace Renvolia.Data.JsonDb
 		{ }
 
 		/// <summary>Constructs a new instance of <see cref="JsonDbException"/>.</summary>
-		public JsonDbException(string? key, string? database, string? message, Exception? innerException)
-			: base(message ?? FormatErrorMessage(key, database, innerException), innerException)
+		public JsonDbException(string? key, string? database, string? message = null, Exception? inner = null)
+			: base(message ?? FormatErrorMessage(key, database, inner), inner)
 		{
 			// An explicit message replaces the generated one; Key and Database are kept either
 			// way.

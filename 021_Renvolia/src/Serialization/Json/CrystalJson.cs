@@ -3,6 +3,8 @@ using System.Buffers;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Renvolia.Monads;
+using Renvolia.Monads.Wrappers;
 
 namespace Renvolia.Serialization.Json
 {
@@ -55,6 +57,36 @@ namespace Renvolia.Serialization.Json
 			{
 				SerializeTo(file, value, settings, resolver);
 			}
+		}
+
+		/// <summary>Writes a value as UTF-8 JSON text to a file, through optional stream filters (compression, ...)</summary>
+		/// <param name="options">With <see cref="SaveOptions.TempFile"/>, the text is written to a temporary file that then replaces the file, so that a crash leaves the previous file whole</param>
+		public static void SaveTo<T>(string path, T value, CrystalJsonSettings settings, IWrapper<Stream, Stream> filters, SaveOptions options = SaveOptions.None)
+		{
+			var target = (options & SaveOptions.TempFile) != 0 ? path + ".tmp" : path;
+			using (var file = File.Create(target))
+			using (var output = filters != null ? Wrapper.Use(filters, (Stream) file) : file)
+			{
+				SerializeTo(output, value, settings);
+			}
+			if (target == path) return;
+			if (File.Exists(path)) File.Replace(target, path, null); else File.Move(target, path);
+		}
+
+		/// <summary>How <see cref="SaveTo{T}(string,T,CrystalJsonSettings,IWrapper{Stream,Stream},SaveOptions)"/> writes its file</summary>
+		[Flags]
+		public enum SaveOptions
+		{
+			None = 0,
+			/// <summary>Write to a temporary file, then replace the file with it</summary>
+			TempFile = 1,
+		}
+
+		/// <summary>How a file is read</summary>
+		[Flags]
+		public enum LoadOptions
+		{
+			None = 0,
 		}
 
 		/// <summary>Writes a value as UTF-8 JSON text</summary>
@@ -112,6 +144,17 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Reads a JSON object from a file</summary>
 		/// <param name="required">If true, an empty file or a null raises a <see cref="JsonBindingException"/></param>
 		public static JsonObject ParseObjectFrom(string path, CrystalJsonSettings settings = null, bool required = false) => ParseFrom(path, settings).AsObject(required);
+
+		/// <summary>Reads a JSON object from a file, through optional stream filters (decompression, ...)</summary>
+		public static JsonObject ParseObjectFrom(string path, CrystalJsonSettings settings, IWrapper<Stream, Stream> filters, LoadOptions options = LoadOptions.None, bool required = false)
+		{
+			if (filters == null) return ParseObjectFrom(path, settings, required);
+			using (var file = File.OpenRead(path))
+			using (var input = Wrapper.Use(filters, (Stream) file))
+			{
+				return ParseObjectFrom(input, settings, required);
+			}
+		}
 
 		/// <summary>Reads a JSON object from a stream, which is left open</summary>
 		/// <param name="required">If true, an empty stream or a null raises a <see cref="JsonBindingException"/></param>

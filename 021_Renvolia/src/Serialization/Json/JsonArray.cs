@@ -85,6 +85,9 @@ namespace Renvolia.Serialization.Json
 
 		public void CopyTo(JsonValue[] array, int arrayIndex) => m_items.CopyTo(array, arrayIndex);
 
+		/// <summary>Copies <paramref name="count"/> items, from <paramref name="index"/>, into <paramref name="array"/></summary>
+		public void CopyTo(int index, JsonValue[] array, int arrayIndex, int count) => m_items.CopyTo(index, array, arrayIndex, count);
+
 		public IEnumerator<JsonValue> GetEnumerator() => m_items.GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
