@@ -363,7 +363,7 @@ namespace Renvolia.Data.JsonDb
 
 		/// <summary>Check if the data store should fall back on the cache when something goes wrong with the database</summary>
 		/// <param name="e">Exception caught when trying to access data store (optional)</param>
-		public bool CanUseCache(Exception? e)
+		public bool CanUseCache(Exception? e = null)
 		{
 			// Any failure breaks the current success streak, so the back-online count in
 			// ResetFailureTimer starts again from zero at the next success.
@@ -876,6 +876,46 @@ namespace Renvolia.Data.JsonDb
 				if (CanUseCache(e))
 				{
 					return cacheHit;
+				}
+
+				throw;
+			}
+		}
+
+		/// <summary>Deletes entry with given <paramref name="key"/> from store and return the previously associated value.</summary>
+		/// <remarks>Returns null if key does not exist in store </remarks>
+		public Slice DeleteAndReturn(string key, CancellationToken ct)
+		{
+			ThrowIfDisposed();
+			ct.ThrowIfCancellationRequested();
+			try
+			{
+				var res = Execute<Slice>((cnx, trans) =>
+				{
+					Slice val;
+					using (var cmd = CreateCommand(cnx, trans, "SELECT jsBLOB FROM " + Configuration.TableName + " WHERE jsKEY=@Key"))
+					{
+						WithKey(cmd, key);
+						val = AsBlob(cmd.ExecuteScalar());
+						if (val.IsNull) return default;
+					}
+					using (var cmd = CreateCommand(cnx, trans, "DELETE FROM " + Configuration.TableName + " WHERE jsKEY=@Key"))
+					{
+						WithKey(cmd, key);
+						cmd.ExecuteNonQuery();
+					}
+					trans.Commit();
+					return val;
+				});
+
+				ResetFailureTimer();
+				return res;
+			}
+			catch (Exception e) when (!e.IsFatalError())
+			{
+				if (CanUseCache(e))
+				{
+					return this.Cache?.Get(key, ct) ?? default;
 				}
 
 				throw;

@@ -12,10 +12,8 @@ namespace Renvolia.Data
 	using Renvolia.Serialization;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Tools;
 	using Renvolia.Data.PostgreSql;
-	using Renvolia.Data.Annotations;
 	using Renvolia.Data.Oracle;
 	using Renvolia.Data.Sqlite;
 	using Renvolia.Data.MsSql;

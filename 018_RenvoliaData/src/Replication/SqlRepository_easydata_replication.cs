@@ -9,8 +9,6 @@ using System.Threading;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Linq;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Npgsql;
