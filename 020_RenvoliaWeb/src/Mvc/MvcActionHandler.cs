@@ -81,7 +81,7 @@ namespace Renvolia.Web.Mvc
 		/// With null argTypes the match is by name only, so overloaded methods end up in the
 		/// ambiguity branch; both failures surface as ArgumentException.
 		/// </summary>
-		internal static MethodInfo FindMethodByName(Type controllerType, string methodName, Type[]? argTypes)
+		internal static MethodInfo FindMethodByName(Type controllerType, string methodName, Type[]? argTypes = null)
 		{
 			try
 			{

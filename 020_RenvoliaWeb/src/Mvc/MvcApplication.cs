@@ -24,6 +24,15 @@ namespace Renvolia.Web.Mvc
 
 		#endregion
 
+		/// <summary>Creates an application that routes the requests below <paramref name="appPath"/> to the actions of its controllers</summary>
+		public MvcApplication(string appName, string appPath, IDictionary<string, object> settings = null, IMvcControllerFactory controllerFactory = null, IServiceProvider resolver = null, IDspContentProvider contentProvider = null)
+			: base(appName, appPath, contentProvider, resolver)
+		{
+			m_settings = settings ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+			m_dispatcher = new MvcDispatcher();
+			if (controllerFactory != null) m_dispatcher.RegisterController(controllerFactory);
+		}
+
 		#region Public Properties...
 
 		public MvcDispatcher Dispatcher { get { return m_dispatcher; } }

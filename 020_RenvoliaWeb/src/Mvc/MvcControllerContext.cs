@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using Renvolia.Web.Hosting;
@@ -203,7 +202,7 @@ namespace Renvolia.Web.Mvc
 		}
 
 		/// <summary>Affecte les propriétés de contexte lié a une invocation d'Action</summary>
-		internal void ConfigureAction(IMvcAction action, IMvcControllerFactory factory, MvcController controller, IMvcActionInvoker invoker)
+		internal void ConfigureAction(IMvcAction action, IMvcControllerFactory factory, MvcController controller, IMvcActionInvoker invoker = null)
 		{
 			this.Action = action;
 			this.ControllerFactory = factory;

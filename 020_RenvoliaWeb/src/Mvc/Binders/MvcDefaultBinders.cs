@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
