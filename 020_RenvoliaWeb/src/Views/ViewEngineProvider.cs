@@ -9,7 +9,6 @@ namespace Renvolia.Web.Views
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Mathematics;
 	using System.Web;
-	using Renvolia.Collections.Concurrent;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Templating.Razor;

@@ -1,5 +1,6 @@
 namespace Renvolia.Web.Hosting.Authentication
 {
+	using Renvolia.Diagnostics.Contracts;
 
 	/// <summary>Authentication settings of a web application</summary>
 	public class AuthenticationManager
@@ -7,8 +8,25 @@ namespace Renvolia.Web.Hosting.Authentication
 		/// <summary>When the requests are authenticated</summary>
 		public DspAuthenticationMode AuthenticationMode { get; set; }
 
-		/// <summary>Handler that authenticates the requests, or null if there is none</summary>
-		public IAuthenticationHandler Handler { get; set; }
+		/// <summary>First plug-in of the chain that authenticates the requests, or null if there is none</summary>
+		public AuthenticationPlugin Handler { get; set; }
+
+		/// <summary>Adds a plug-in at the end of the chain</summary>
+		public AuthenticationManager Use(AuthenticationPlugin plugin)
+		{
+			Contract.NotNull(plugin, nameof(plugin));
+			if (this.Handler == null)
+			{
+				this.Handler = plugin;
+			}
+			else
+			{
+				var last = this.Handler;
+				while (last.Next != null) last = last.Next;
+				last.Next = plugin;
+			}
+			return this;
+		}
 	}
 
 }

@@ -2,14 +2,20 @@ namespace Renvolia.Web.Hosting.Authentication
 {
 	using System.Threading.Tasks;
 
-	/// <summary>Authenticates the requests of a web application</summary>
+	/// <summary>Handler of an authentication type for one request; the handlers of a request form a chain</summary>
 	public interface IAuthenticationHandler
 	{
-		/// <summary>Authenticates the request, and returns the result to send instead of the response (or null to continue)</summary>
-		Task<DspResult> InvokeAsync(IDspWebContext context);
-
-		/// <summary>Adds the authentication types that this handler supports</summary>
+		/// <summary>Adds the authentication types that this handler (and the next ones) support</summary>
 		void GetDescriptions(AuthTypeContext context);
+
+		/// <summary>Authenticates the request for the types asked by <paramref name="context"/></summary>
+		Task AuthenticateAsync(IAuthenticateContext context);
+
+		void Challenge(ChallengeContext context);
+
+		void SignIn(SignInContext context);
+
+		void SignOut(SignOutContext context);
 	}
 
 }

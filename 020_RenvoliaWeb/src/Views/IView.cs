@@ -1,0 +1,11 @@
+namespace Renvolia.Web.Views
+{
+	using System.IO;
+
+	/// <summary>View found by a view engine, that renders itself into a writer</summary>
+	public interface IView<in TViewContext>
+	{
+		void Render(TViewContext context, TextWriter output);
+	}
+
+}
