@@ -27,7 +27,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			// The element is named "anonymous", not TypeName, and the enabled flag is an attribute
 			// rather than a child field.
-			builder.BeginElementWithAttribute("anonymous", ("enabled", this.Enabled));
+			builder.BeginElementWithAttribute("anonymous", "enabled", this.Enabled);
 			builder.WriteFieldMaybe("buttonlabel", this.ButtonLabel);
 			builder.WriteFieldMaybe("redirect", this.Redirect.ToString());
 			

@@ -39,7 +39,7 @@ namespace Renvolia.Watchdoc.Configuration
 			// Card is enabled by default. The enabled flag goes out as an attribute of "card", and
 			// the child fields follow in a fixed order: domain, format, selfreg,
 			// selfreg-notification, then subclass fields.
-			builder.BeginElementWithAttribute("card", ("enabled", this.Enabled));
+			builder.BeginElementWithAttribute("card", "enabled", this.Enabled);
 
 			builder.WriteFieldMaybe("domain", this.Domain);
 			builder.WriteFieldMaybe("format", this.Format);

@@ -38,7 +38,7 @@ namespace Renvolia.Watchdoc.Configuration
 		/// </summary>
 		public void AppendXml(CrystalXmlBuilder builder)
 		{
-			builder.BeginElementWithAttribute("card", ("enabled", this.Enabled));
+			builder.BeginElementWithAttribute("card", "enabled", this.Enabled);
 
 			builder.WriteFieldMaybe("domain", this.Domain);
 			builder.WriteFieldMaybe("format", this.Format);

@@ -30,7 +30,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			// Fields follow a fixed order: domain, mode, then subclass fields. Domain goes through
 			// WriteFieldRequired, while the card sections use WriteFieldMaybe for it.
-			builder.BeginElementWithAttribute("keyb", ("enabled", this.Enabled));
+			builder.BeginElementWithAttribute("keyb", "enabled", this.Enabled);
 
 			builder.WriteFieldRequired("domain", this.Domain);
 			builder.WriteField("mode", this.Mode.ToString());
@@ -135,7 +135,7 @@ namespace Renvolia.Watchdoc.Configuration
 		/// <inheritdoc />
 		public void AppendXml(CrystalXmlBuilder builder)
 		{
-			builder.BeginElementWithAttribute("keyb", ("enabled", this.Enabled));
+			builder.BeginElementWithAttribute("keyb", "enabled", this.Enabled);
 
 			builder.WriteFieldRequired("domain", this.Domain);
 			

@@ -1667,7 +1667,7 @@ namespace Renvolia.Watchdoc.Configuration
 			/// null id throws on ToLowerInvariant. AllowDevices and UserSelectable stay null unless
 			/// passed, which Site and SitePart do.
 			/// </summary>
-			public static GeoSiteBuilder GeoSite(string parent, string id, string name, string label = null, string desc = null, GeoSiteType type = GeoSiteType.Undefined, bool? allowDevices = default, bool? userSelectable = default)
+			public static GeoSiteBuilder GeoSite(string parent, string id, string name, string label = null, string desc = null, GeoSiteType type = GeoSiteType.Unknown, bool? allowDevices = default, bool? userSelectable = default)
 			{
 				var builder = new GeoSiteBuilder()
 				{
@@ -1738,7 +1738,7 @@ namespace Renvolia.Watchdoc.Configuration
 				var builder = new GeoSiteBuilder()
 				{
 					Id = "$unknown",
-					Type = GeoSiteType.Undefined,
+					Type = GeoSiteType.Unknown,
 					Parent = "/",
 					Name = "$WML{geosites/geosite/unknown/name}",
 					Description = "$WML{geosites/geosite/unknown/desc}",

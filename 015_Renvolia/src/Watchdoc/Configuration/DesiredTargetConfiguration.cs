@@ -528,7 +528,7 @@ namespace Renvolia.Watchdoc.Configuration
 
 		public DesiredTargetConfiguration ConfigureAsSingleServer(Action<ServerBuilder> configure = null)
 		{
-			this.Server.Type = WatchdocServerType.STANDALONE;
+			this.Server.Type = WatchdocServerType.Single;
 			configure?.Invoke(this.Server);
 			return this;
 		}
@@ -541,7 +541,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			Contract.NotNull(domain);
 
-			this.Server.Type = WatchdocServerType.MASTER;
+			this.Server.Type = WatchdocServerType.Master;
 			var info = new MasterDomainBuilder() { DomainInfo = domain };
 			this.Domain = info;
 
@@ -557,7 +557,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			Contract.NotNull(domain);
 
-			this.Server.Type = WatchdocServerType.SLAVE;
+			this.Server.Type = WatchdocServerType.Slave;
 			var info = new SlaveDomainBuilder() { DomainInfo = domain };
 			this.Domain = info;
 
@@ -1576,9 +1576,9 @@ namespace Renvolia.Watchdoc.Configuration
 
 			// The master must be a MASTER with a non-empty Id, because that Id becomes ItemOwner.
 			// The target must be a SLAVE. All checks run before any item is read.
-			if (master.Server.Type != WatchdocServerType.MASTER) throw new ArgumentException("Applied configuration must be from a master server.", nameof(master));
+			if (master.Server.Type != WatchdocServerType.Master) throw new ArgumentException("Applied configuration must be from a master server.", nameof(master));
 			if (string.IsNullOrEmpty(master.Server.Id)) throw new ArgumentException("Master configuration is missing a required server id.");
-			if (this.Server.Type != WatchdocServerType.SLAVE) throw new InvalidOperationException("Can only replicate configuration onto Slave servers.");
+			if (this.Server.Type != WatchdocServerType.Slave) throw new InvalidOperationException("Can only replicate configuration onto Slave servers.");
 
 			string replicaOwner = master.Server.Id;
 
@@ -1601,9 +1601,9 @@ namespace Renvolia.Watchdoc.Configuration
 			Contract.NotNull(master);
 			if (object.ReferenceEquals(this, master)) throw new ArgumentException("Cannot apply a configuration to itself!", nameof(master));
 
-			if (master.Server.Type != WatchdocServerType.MASTER) throw new ArgumentException("Applied configuration must be from a master server.", nameof(master));
+			if (master.Server.Type != WatchdocServerType.Master) throw new ArgumentException("Applied configuration must be from a master server.", nameof(master));
 			if (string.IsNullOrEmpty(master.Server.Id)) throw new ArgumentException("Master configuration is missing a required server id.");
-			if (this.Server.Type != WatchdocServerType.SLAVE) throw new InvalidOperationException("Can only replicate configuration onto Slave servers.");
+			if (this.Server.Type != WatchdocServerType.Slave) throw new InvalidOperationException("Can only replicate configuration onto Slave servers.");
 
 			string replicaOwner = master.Server.Id;
 

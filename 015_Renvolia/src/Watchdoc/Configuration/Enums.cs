@@ -15,6 +15,7 @@ namespace Renvolia.Watchdoc.Configuration
 		ALWAYSJOBS,
 		ALWAYSHOME,
 		ALWAYSCOPY,
+		MfpJavaApp,
 	}
 
 	/// <summary>
@@ -437,7 +438,8 @@ namespace Renvolia.Watchdoc.Configuration
 	public enum WesInstanceUiVersion
 	{
 		V2,
-		V3
+		V3,
+		Prime
 	}
 
 	public enum WesSharpInstanceType

@@ -1,5 +1,4 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Integration.Configuration;
 using Renvolia.Serialization.Xml;
 
 namespace Renvolia.Watchdoc.Configuration

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Xml;
-using IConfigurationBuilder = Renvolia.Integration.Configuration.IConfigurationBuilder;
 
 namespace Renvolia.Watchdoc.Configuration
 {

@@ -1,7 +1,5 @@
-using Renvolia.Logging.Metrics;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
-using IConfigurationBuilder = Renvolia.Integration.Configuration.IConfigurationBuilder;
 
 namespace Renvolia.Watchdoc.Configuration
 {

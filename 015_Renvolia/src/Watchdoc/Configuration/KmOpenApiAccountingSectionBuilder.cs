@@ -1,5 +1,4 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Hosting;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 

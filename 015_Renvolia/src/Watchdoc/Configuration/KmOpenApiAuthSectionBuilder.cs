@@ -1,7 +1,6 @@
 using System;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Xml;
-using IConfigurationBuilder = Renvolia.Integration.Configuration.IConfigurationBuilder;
 
 namespace Renvolia.Watchdoc.Configuration
 {

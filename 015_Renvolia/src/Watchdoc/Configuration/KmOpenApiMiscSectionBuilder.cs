@@ -1,5 +1,4 @@
 using Renvolia.Serialization.Xml;
-using IConfigurationBuilder = Renvolia.Integration.Configuration.IConfigurationBuilder;
 
 namespace Renvolia.Watchdoc.Configuration
 {

@@ -4,7 +4,6 @@ namespace Renvolia.Watchdoc.Configuration
 	using System.Collections.Generic;
 	using System.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Linq;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Watchdoc.HAL;

@@ -44,7 +44,7 @@ namespace Renvolia.Watchdoc.Configuration
 		/// <summary>Domain URI in case of external transactions (default: null)</summary>
 		public string? DomainUri { get; set; }
 
-		public Watchdoc.HAL.WatchdocServerType Type { get; set; } = Watchdoc.HAL.WatchdocServerType.Standalone;
+		public Watchdoc.HAL.WatchdocServerType Type { get; set; } = Watchdoc.HAL.WatchdocServerType.Single;
 
 		public string? RemotingIpAddress { get; set; } = "0.0.0.0";
 
@@ -125,7 +125,7 @@ namespace Renvolia.Watchdoc.Configuration
 			builder.EndAttributes();
 
 			builder.WriteField("site-name", this.Name);
-			// Written upper-cased, e.g. Standalone becomes 'STANDALONE'.
+			// Written upper-cased, e.g. Single becomes 'SINGLE'.
 			builder.WriteField("site-mode", this.Type.ToString().ToUpperInvariant());
 			builder.WriteField("use-local-cluster-config", this.UseLocalClusterConfig);
 			builder.WriteField("site-description", this.Description);

@@ -34,7 +34,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			if (this.TryValidate(out string error)) throw new InvalidOperationException($"The configuration template for {this.GetType().Name} '{this.Id}' is not valid: {error}");
 
-			builder.OpenElement(this.TypeName);						//The tag is determined by the type
+			builder.OpenElement(TypeName);						//The tag is determined by the type
 			builder.WriteAttribute("id", this.Id);
 			builder.WriteAttribute("type", this.Type);
 			builder.WriteAttribute("enabled", this.Enabled);
@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.Configuration
 			builder.BeginElementWithAttribute("detail-views", "enabled", true);
 			builder.EndElement("detail-views");
 
-			builder.EndElement(this.TypeName);
+			builder.EndElement(TypeName);
 		}
 
 	}

@@ -2,7 +2,6 @@ namespace Renvolia.Watchdoc.Configuration
 {
 	using System;
 
-	using CTS = Renvolia.Watchdoc.Configuration.Localization.LocalizationWords;
 
 	using Renvolia.Serialization.Xml;
 

@@ -1,7 +1,6 @@
 namespace Renvolia.Watchdoc.Configuration
 {
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Watchdoc.Configuration.Localization;
 
 	using Renvolia.Serialization.Xml;
 

@@ -2,7 +2,6 @@ namespace Renvolia.Watchdoc.Configuration
 {
 	using System;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Watchdoc.Configuration.Localization;
 	using Renvolia.Serialization.Xml;
 
 	/// <summary>Connector of Watchdoc to Elatec equipped devices</summary>

@@ -23,7 +23,7 @@ namespace Renvolia.Watchdoc.Configuration
 		{
 			if (this.TryValidate(out string error)) throw new InvalidOperationException($"The configuration template for {this.GetType().Name} '{this.Id}' is not valid: {error}");
 
-			builder.OpenElement(this.TypeName);						//The tag is determined by the type
+			builder.OpenElement(TypeName);						//The tag is determined by the type
 			builder.WriteAttribute("id", this.Id);
 			builder.WriteAttribute("type", this.Type);
 			// Only positive versions are written; the default of -1 leaves the attribute out.
@@ -40,7 +40,7 @@ namespace Renvolia.Watchdoc.Configuration
 			// Derived fields come after the common fields and before the closing tag, so they sit
 			// inside the instance element.
 			this.AppendXmlCore(builder);
-			builder.EndElement(this.TypeName);
+			builder.EndElement(TypeName);
 		}
 
 		public TBuilder WithCulture(string langCode)

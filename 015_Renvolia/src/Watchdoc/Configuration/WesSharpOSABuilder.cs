@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations;
 using JetBrains.Annotations;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Xml;

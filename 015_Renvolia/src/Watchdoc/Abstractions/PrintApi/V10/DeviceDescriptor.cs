@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Collections.Caching;
-using Renvolia.Linq;
 using Renvolia.Runtime;
-using Renvolia.Runtime.Converters;
 using Renvolia.Serialization;
 
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10;
