@@ -61,6 +61,7 @@ namespace Renvolia.Watchdoc.Configuration
 			// WithDatabase has been called.
 			builder.WriteField("dbmtype", this.DbmType);
 			builder.WriteFieldMaybe("server", this.Server);
+			builder.WriteFieldMaybe("port", this.Port);
 			builder.WriteFieldMaybe("instance", this.Instance);
 			builder.WriteField("database", this.Database);
 			builder.WriteFieldMaybe("login", this.Login);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Renvolia.Serialization.Xml;
+using Renvolia.Watchdoc.Servers;
 
 namespace Renvolia.Watchdoc.Configuration
 {

@@ -7,7 +7,7 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 	using System.Linq;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.Common;
-	using Renvolia.Watchdoc.Statistics.StatCollector;
+	using static Renvolia.Watchdoc.Statistics.StatCollector;
 	using NodaTime;
 
 	#region Locations
