@@ -8,7 +8,6 @@ namespace Renvolia.Crypto
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.IO.Compression;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
 	using NodaTime.Extensions;

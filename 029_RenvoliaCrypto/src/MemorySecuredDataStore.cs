@@ -9,7 +9,6 @@ namespace Renvolia.Crypto
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.IO.Compression;
-	using Renvolia.Serialization.Data.Encoders;
 	using Renvolia.Threading;
 	using NodaTime;
 	using Renvolia.Threading.Tasks;

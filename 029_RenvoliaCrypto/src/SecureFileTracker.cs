@@ -3,7 +3,6 @@ namespace Renvolia.Crypto
 	using System;
 	using System.IO;
 	using Renvolia.IO.Compression;
-	using Renvolia.Serialization.Data.Encoders;
 
 	public sealed class SecureFileTracker : IDisposable
 	{

@@ -10,7 +10,6 @@ namespace Renvolia.Crypto
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Compression;
 
 	/// <summary>
 	/// Holds the root key and the keys derived from it, each with an etag. Keys are read from the

@@ -153,7 +153,7 @@ namespace Renvolia.Crypto
 				: new MappedWritableFile(path);
 		}
 
-		public async Task<(bool results, long appendLength)> AppendAsync(string id, Stream stream, CancellationToken ct)
+		public async Task<(bool success, long fileSize)> AppendAsync(string id, Stream stream, CancellationToken ct)
 		{
 			try
 			{

@@ -9,10 +9,7 @@ namespace Renvolia.Crypto.AuthTickets
 	using Renvolia.Memory;
 	using Renvolia.Memory.Text;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Encodings;
 	using Renvolia.Tools;
-	using Renvolia.Types.Collections;
-	using Renvolia.Utils;
 
 	/// <summary>Ticket d'authentification d'un utilisateur et/ou d'un poste</summary>
 	public sealed class AuthTicket

@@ -9,9 +9,7 @@ namespace Renvolia.Crypto.AuthTickets
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Memory;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Encodings;
 	using Renvolia.Tools;
-	using Renvolia.Utils;
 
 	/// <summary>
 	/// Issues tickets and turns them into protected base64url tokens. Protectors are created once
@@ -123,7 +121,7 @@ namespace Renvolia.Crypto.AuthTickets
 		/// <summary>Decode an authentification token and returns the ticket</summary>
 		public AuthTicket DecodeAuthenticationToken(string purpose, string token)
 		{
-			var reader = Base64Encoding.FromBase64UrlString(token).ToSliceReader();
+			var reader = Base64Encoding.FromBase64UrlString(token).AsSlice().ToSliceReader();
 
 			// Tokens that are too short or carry a wrong marker end in the same exception as a
 			// failed unprotect.
