@@ -5,7 +5,6 @@ namespace Renvolia.Authentication
 	using System.Security.Cryptography;
 	using Renvolia.Collections.Caching;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
 	using JetBrains.Annotations;

@@ -14,7 +14,6 @@ namespace Renvolia.Authentication.Alias
 	using Renvolia.Serialization;
 	using Renvolia.Time;
 	using Renvolia.Tools;
-	using Renvolia.Tools.LdapTools;
 	using Renvolia.Web;
 
 	/// <summary>Authority that maps users to another directory</summary>

@@ -491,7 +491,7 @@ namespace Renvolia.Authentication.LDAP
 		}
 
 		//Get something ressembling a JSON and do some parsing on it (dirty part of the code)
-		private (CodeExchangeResult, Authentification.AzureResponseModels.AzureOAuthTokenResult) HandleAuthenticationResponse(DspQuery query, CancellationToken ct)
+		private (CodeExchangeResult, AzureResponseModels.AzureOAuthTokenResult) HandleAuthenticationResponse(DspQuery query, CancellationToken ct)
 		{
 			// The checks run in order: a non-200 status first, then a non-JSON body, an unparsable
 			// body, and finally a missing access_token. Only a response passing all four returns
@@ -563,7 +563,7 @@ namespace Renvolia.Authentication.LDAP
 				}, null);
 			}
 
-			var res = jsonResult.As<Authentification.AzureResponseModels.AzureOAuthTokenResult>();
+			var res = jsonResult.As<AzureResponseModels.AzureOAuthTokenResult>();
 
 			// A 200 response without access_token is still a failure, and the whole JSON is kept
 			// in Details.

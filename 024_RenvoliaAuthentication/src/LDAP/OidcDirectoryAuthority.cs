@@ -1,8 +1,6 @@
 using System.DirectoryServices;
 using System.Net;
 using System.Security;
-using Renvolia.Authentication.Providers.Azure;
-using Renvolia.Authentication.Providers.Azure.Models;
 using Renvolia.Authentication.SQL;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics;
@@ -34,13 +32,9 @@ namespace Renvolia.Authentication.LDAP
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Diagnostics.Proxies;
 	using Renvolia.Integration;
-	using Renvolia.Runtime.Caching;
-	using Renvolia.Runtime.I18N;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Terminal;
 
 	/// <summary>Provides an authority using an Active Directory or OpenLDAP directory server</summary>
 	/// <remarks>You should only use the interface 'IAuthority' when interacting with objects of this class.

@@ -75,7 +75,7 @@ namespace Renvolia.Authentication.SQL
 		public void Shutdown(AuthManager d)
 		{ }
 
-		[SuppressMessage("ReSharper", "CommentTypo")]
+		[System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "CommentTypo")]
 		public virtual void InitDirectory(UserDirectory directory)
 		{
 			Contract.NotNull(directory, nameof(directory));
@@ -979,7 +979,7 @@ namespace Renvolia.Authentication.SQL
 				case "MINIPIN":
 				{
 					int size = (int) directory.GetLong("sqlgen/sql-pincode-size", 4L);
-					return new MiniPinCodeAlgorithm(size, domain, secret, onlyDigits: true);
+					return new MiniPinCodeAlgorithm(size, domain, secret, zeroPad: true);
 				}
 				default:
 				{
