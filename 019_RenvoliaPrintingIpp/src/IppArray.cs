@@ -1,6 +1,8 @@
 namespace Renvolia.Printing.Ipp
 {
 	using System.Collections;
+	using System.Runtime.CompilerServices;
+	using System.Text;
 	using Renvolia.Memory;
 	using Renvolia.Serialization.Json;
 

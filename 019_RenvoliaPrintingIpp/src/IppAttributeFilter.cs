@@ -1,6 +1,7 @@
 namespace Renvolia.Printing.Ipp
 {
 	using System.Diagnostics;
+	using System.Runtime.CompilerServices;
 
 	/// <summary>Filter for a list of attribute names to include in a response</summary>
 	[DebuggerDisplay("Count={Count}")]

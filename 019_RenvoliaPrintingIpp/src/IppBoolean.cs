@@ -1,5 +1,7 @@
 namespace Renvolia.Printing.Ipp
 {
+	using System.Runtime.CompilerServices;
+	using Renvolia.Memory;
 	using Renvolia.Serialization.Json;
 
 	/// <summary>IPP Value of type "Boolean"</summary>
@@ -31,6 +33,12 @@ namespace Renvolia.Printing.Ipp
 		private IppBoolean(bool value)
 		{
 			this.Value = value;
+		}
+
+		/// <inheritdoc />
+		public override void SerializeTo(ref BufferFormatter writer)
+		{
+			writer.WriteBytes(this.Value ? TokenTrue.Span : TokenFalse.Span);
 		}
 
 		#region Parsing...

@@ -9,6 +9,7 @@ namespace Renvolia.Printing.Ipp
 	using System.Runtime;
 	using System.Runtime.CompilerServices;
 	using Renvolia.Collections;
+	using Renvolia.Memory;
 	using Renvolia.Serialization.Json;
 	using NodaTime;
 
@@ -36,7 +37,7 @@ namespace Renvolia.Printing.Ipp
 
 		public IppCollection(IEnumerable<KeyValuePair<string, IppValue>> items) : base()
 		{
-			this.Members = items.ToDictionary(StringComparer.Ordinal);
+			this.Members = items.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
 		}
 
 		public IppCollection(IDictionary<string, IppValue> items) : base()
@@ -54,6 +55,13 @@ namespace Renvolia.Printing.Ipp
 		}
 
 		public override IppTag Tag => IppTag.Collection;
+
+		/// <inheritdoc />
+		public override void SerializeTo(ref BufferFormatter writer)
+		{
+			// A collection is written member by member by IppFrameWriter.RenderCollection.
+			throw new NotSupportedException("This method should not be called by serializers!");
+		}
 
 		/// <summary>
 		/// At most four names are listed. For example, six members a..f give "{a, b, c, d, ... [6]

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Renvolia.Memory;
-using Renvolia.Runtime.Converters;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.Printing.Ipp;

@@ -53,7 +53,7 @@ public abstract class IppFrame
 		if (this.OperationAttributes != null)
 		{
 			output.WriteLine($"- Operation Attributes: [{this.OperationAttributes.Count:N0}]");
-			this.OperationAttributes.PrettyPrint(output, prefix: "  ");
+			this.OperationAttributes.PrettyPrint(output, indent: "  ");
 		}
 
 		if (this.PrinterAttributes != null)
@@ -64,7 +64,7 @@ public abstract class IppFrame
 			foreach (var x in this.PrinterAttributes)
 			{
 				output.WriteLine($"  - Printer #{printer++}:");
-				x.PrettyPrint(output, prefix: "    ");
+				x.PrettyPrint(output, indent: "    ");
 			}
 		}
 
@@ -75,7 +75,7 @@ public abstract class IppFrame
 			foreach (var x in this.JobAttributes)
 			{
 				output.WriteLine($"  - Job #{job++}:");
-				x.PrettyPrint(output, prefix: "    ");
+				x.PrettyPrint(output, indent: "    ");
 			}
 		}
 

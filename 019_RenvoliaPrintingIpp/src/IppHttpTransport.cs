@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Memory;
+using Renvolia.Printing.Ipp.Server;
 using Renvolia.Web.Client;
 using JetBrains.Annotations;
 

@@ -8,7 +8,6 @@ using Renvolia.Mathematics.Statistics;
 using Renvolia.Serialization;
 using Renvolia.Web;
 using Renvolia.Text;
-using Renvolia.Types;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Runtime;
 

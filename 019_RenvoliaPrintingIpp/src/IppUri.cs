@@ -68,7 +68,7 @@ namespace Renvolia.Printing.Ipp
 
 		public override JsonValue JsonPack(CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver)
 		{
-			return JsonString.Return(this.Value);
+			return JsonString.Return(this.Value?.OriginalString);
 		}
 
 	}

@@ -4,7 +4,6 @@ namespace Renvolia.Printing.Ipp.Server
 	using System.Collections.Generic;
 	using System.Diagnostics;
 	using System.IO;
-	using System.Net;
 	using System.Net.Sockets;
 	using System.Text;
 	using System.Threading;

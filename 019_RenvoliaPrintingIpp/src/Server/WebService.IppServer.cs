@@ -13,7 +13,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Web.Hosting;
-using Renvolia.Web.Rpc;
 using NodaTime;
 
 namespace Renvolia.Printing.Ipp.Server
@@ -731,49 +730,49 @@ namespace Renvolia.Printing.Ipp.Server
 		public async Task<IppResponseMessage> ExecuteAsync(IppContext context, CancellationToken ct)
 		{
 			// Decode!
-			switch (context.Operation)
+			switch (context.Frame.OperationId)
 			{
-				case IppOperationCode.GetPrinterAttributes:
+				case IppOperationId.GetPrinterAttributes:
 				{
-					var req = IppGetPrinterAttributesRequest.Parse(context.Request);
+					var req = IppGetPrinterAttributesRequest.Parse(context.Frame);
 					var printerQueryContext = await FindAndValidateDevice(context, req.PrinterUri, ct);
 
 					var res = await OnGetPrinterAttributes(printerQueryContext, req, ct).ConfigureAwait(false);
 
 					return res;
 				}
-				case IppOperationCode.PrintJob:
+				case IppOperationId.PrintJob:
 				{
 					// we need to first read the attributes that precede the document body
-					var req = IppPrintJobRequest.Parse(context.Request);
+					var req = IppPrintJobRequest.Parse(context.Frame);
 
 					var printerQueryContext = await FindAndValidateDevice(context, req.PrinterUri, ct);
 
-					var res = await OnPrintJob(printerQueryContext, req, Slice.Nil, ct).ConfigureAwait(false);
+					var res = await OnPrintJob(printerQueryContext, req, context.Data, ct).ConfigureAwait(false);
 
 					return res;
 				}
-				case IppOperationCode.GetJobs:
+				case IppOperationId.GetJobs:
 				{
-					var req = IppGetJobsRequest.Parse(context.Request);
+					var req = IppGetJobsRequest.Parse(context.Frame);
 					var printerQueryContext = await FindAndValidateDevice(context, req.PrinterUri, ct);
 
 					var res = await OnGetJobs(printerQueryContext, req, ct).ConfigureAwait(false);
 
 					return res;
 				}
-				case IppOperationCode.GetJobAttributes:
+				case IppOperationId.GetJobAttributes:
 				{
-					var req = IppGetJobAttributesRequest.Parse(context.Request);
+					var req = IppGetJobAttributesRequest.Parse(context.Frame);
 					var jobQueryContext = await FindAndValidateJob(context, req.PrinterUri, req.JobId, req.JobUri, ct);
 
 					var res = await OnGetJobAttributes(jobQueryContext, req, ct).ConfigureAwait(false);
 
 					return res;
 				}
-				case IppOperationCode.ValidateJob:
+				case IppOperationId.ValidateJob:
 				{
-					var req = IppValidateJobRequest.Parse(context.Request);
+					var req = IppValidateJobRequest.Parse(context.Frame);
 
 					var printerQueryContext = await FindAndValidateDevice(context, req.PrinterUri, ct);
 
@@ -781,9 +780,9 @@ namespace Renvolia.Printing.Ipp.Server
 
 					return res;
 				}
-				case IppOperationCode.CancelJob:
+				case IppOperationId.CancelJob:
 				{
-					var req = IppCancelJobRequest.Parse(context.Request);
+					var req = IppCancelJobRequest.Parse(context.Frame);
 					var jobQueryContext = await FindAndValidateJob(context, req.PrinterUri, req.JobId, req.JobUri, ct);
 
 					var res = await OnCancelJob(jobQueryContext, req, ct).ConfigureAwait(false);
@@ -793,18 +792,18 @@ namespace Renvolia.Printing.Ipp.Server
 
 				// Ping is answered without FindAndValidateDevice, so it needs no printer-uri and
 				// no credentials.
-				case IppMicrosoftPingRequest.OperationCode:
+				case IppOperationId.Microsoft4000:
 				{
-					var req = IppMicrosoftPingRequest.Parse(context.Request);
+					var req = IppMicrosoftPingRequest.Parse(context.Frame);
 					var res = await OnMicrosoftPing(context, req, ct).ConfigureAwait(false);
 					return res;
 				}
 
 				default:
 				{
-					// Unknown operations get a ServerErrorOperationNotSupported response instead
-					// of an exception. The code is shown as four hex digits, for example 0x000B.
-					return context.Fail(IppStatusCode.ServerErrorOperationNotSupported, "Operation Not Supported", $"The operation '0x{context.Operation:X04}' is not supported by this server.");
+					// Unknown operations get a ServerErrorOperationNotSupported response. The code
+					// is shown as four hex digits, for example 0x000B.
+					throw new IppException(IppStatusCode.ServerErrorOperationNotSupported, "Operation Not Supported", $"The operation '0x{(ushort) context.Frame.OperationId:X04}' is not supported by this server.");
 				}
 			}
 		}
