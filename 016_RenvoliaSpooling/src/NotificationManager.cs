@@ -7,10 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Log;
 using Renvolia.Serialization.Json;
 using Renvolia.Spooling.CoreTypes;
-using Renvolia.Threading.Channels;
 using Renvolia.Watchdoc.Telemetry.Models;
 using NodaTime;
 

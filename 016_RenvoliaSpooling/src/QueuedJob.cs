@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Log;
 using Renvolia.HAL.FileAccess;
 using Renvolia.Spooling.CoreTypes;
 using Renvolia.Threading.Tasks;

@@ -9,7 +9,6 @@ namespace Renvolia.Spooling.CoreTypes
 	using System.Linq;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using Renvolia.Collections.Concurrent;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;

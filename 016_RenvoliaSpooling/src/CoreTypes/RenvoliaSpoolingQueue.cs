@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.HAL.FileAccess;
 using Renvolia.Serialization;
-using Renvolia.Spooling.Exceptions;
 using Renvolia.Spooling.FileManagement;
 using Renvolia.Spooling.IPP;
 using Renvolia.Spooling.IPP.Transport;
@@ -19,8 +18,6 @@ using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.JobStore;
-using Renvolia.Watchdoc.JobStore.Models;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Telemetry.Models;
 

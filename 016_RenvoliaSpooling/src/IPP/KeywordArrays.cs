@@ -1,6 +1,4 @@
 using Renvolia.Memory.Text;
-using Renvolia.Serialization.Hexadecimal;
-using Renvolia.Spooling.Links.Resources;
 using Renvolia.Spooling.IPP.Models;
 
 namespace Renvolia.Spooling.IPP

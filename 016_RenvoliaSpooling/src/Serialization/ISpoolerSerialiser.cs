@@ -16,7 +16,7 @@ namespace Renvolia.Spooling.Serialization
         /// <summary>
         /// Pairs each queue's info with its serializer, so no second lookup by id is needed.
         /// </summary>
-        Task<List<(QueueInfos Info, ISpoolingQueueSerializer Serializer)>> GetAllQueues(CancellationToken ct);
+        Task<List<(QueueInfos info, ISpoolingQueueSerializer serialiser)>> GetAllQueues(CancellationToken ct);
         Task UpdateQueueConfig(string id, SpoolingQueueConfig config, CancellationToken ct);
         Task<ISpoolingQueueSerializer> GetOrCreateQueueSerializer(string id, SpoolingQueueConfig config, CancellationToken ct);
         Task DeleteQueue(string id, CancellationToken ct);

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Spooler.Core;
 
 namespace Renvolia.Spooling.Serialization
 {

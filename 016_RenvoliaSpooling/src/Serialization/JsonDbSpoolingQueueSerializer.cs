@@ -1,7 +1,6 @@
 using Renvolia.Data.JsonDb;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Spooler.Core;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

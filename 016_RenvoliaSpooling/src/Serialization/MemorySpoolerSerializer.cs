@@ -1,5 +1,4 @@
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Spooler.Core;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

@@ -12,26 +12,6 @@ using NodaTime.Text;
 namespace Renvolia.Spooling.IPP.Serialisation
 {
 
-	/// <summary>
-	/// Every attribute value can write itself under a given name and describe itself for Dump.
-	/// </summary>
-	public interface IIppValue
-	{
-		/// <summary>
-		/// This functions serializes this value into the given binarywriter
-		/// </summary>
-		void Serialize<TName>(ref SliceWriter writer, TName name);
-		/// <summary>
-		/// This function ToStrings this value
-		/// </summary>
-		string Dump();
-
-		/// <summary>
-		/// Gets whether this value represents a collection of values
-		/// </summary>
-		bool IsSetOfVals { get; }
-	}
-
 	public abstract class IppValue: IIppValue, IEquatable<IppValue>
 	{
 		internal abstract void SerializeValue(ref SliceWriter writer);

@@ -11,15 +11,12 @@ using Renvolia.Collections.Caching;
 using Renvolia.Logging;
 using Renvolia.Memory;
 using Renvolia.Memory.Text;
-using Renvolia.Serialization.Hexadecimal;
 using Renvolia.Threading.Tasks;
 using Renvolia.Web.Client;
 using Renvolia.Spooling.IPP.Models;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Spooling.IPP.Serialisation;
-using Renvolia.Spooling.Links.Resources;
-using Renvolia.Spooling.Watchdoc;
 using Renvolia.Web;
 
 namespace Renvolia.Spooling.IPP.Transport

@@ -24,7 +24,6 @@ using NodaTime;
 using System.Diagnostics;
 using Renvolia.Diagnostics;
 using Renvolia.Watchdoc.Monitoring;
-using Renvolia.Watchdoc.NetMon.Helpers;
 using Renvolia.Watchdoc.Printing;
 
 namespace Renvolia.Spooling.IPP.Transport
