@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Renvolia.Printing.Ipp;
+using Xunit;
+
+namespace Renvolia.Tests.Printing.Ipp
+{
+	/// <summary>IPP frames as the client writes them and the server reads them back (RFC 8010 encoding)</summary>
+	public class IppFrameTests
+	{
+		private static byte[] Encode(IppFrame frame, byte[] document)
+		{
+			var header = IppFrameWriter.Serialize(frame).GetBytesOrEmpty();
+			return header.Concat(document).ToArray();
+		}
+
+		[Fact]
+		public void Print_Job_Arrives_With_Its_Attributes_And_Document()
+		{
+			var document = Encoding.ASCII.GetBytes("\x1B%-12345X@PJL JOB\r\nHello\f\x1B%-12345X");
+			var request = new IppPrintJobRequest
+			{
+				Version = IppVersion.Ipp11,
+				RequestId = 7,
+				PrinterUri = new Uri("ipp://127.0.0.1:631/ipp/printers/lab1"),
+				RequestingUserName = "alice",
+				JobName = "report.pcl",
+				DocumentFormat = new[] { IppMimeMediaType.Pcl },
+			};
+
+			var frame = new IppRequestFrame();
+			var data = IppFrameReader.ParseFrame(Encode(request.Serialize(), document).AsSlice(), frame, CancellationToken.None);
+
+			Assert.Equal(document, data.GetBytesOrEmpty());
+			Assert.Equal(IppOperationId.PrintJob, frame.OperationId);
+			Assert.Equal(IppVersion.Ipp11, frame.Version);
+			Assert.Equal(7u, frame.RequestId);
+			Assert.True(IppMessageParser.TryParseRequest(frame, out var message));
+			var job = Assert.IsType<IppPrintJobRequest>(message);
+			Assert.Equal("alice", job.RequestingUserName);
+			Assert.Equal("report.pcl", job.JobName);
+			Assert.Equal(new Uri("ipp://127.0.0.1:631/ipp/printers/lab1"), job.PrinterUri);
+			Assert.Equal("application/vnd.hp-PCL", job.DocumentFormat!.Single().Value);
+		}
+
+		[Fact]
+		public void A_Response_Carries_Its_Status_And_Printer_Group()
+		{
+			var response = new IppGetPrinterAttributesResponse
+			{
+				Version = IppVersion.Ipp20,
+				RequestId = 3,
+				StatusCode = IppStatusCode.SuccessfulOkIgnoredOrSubstitutedAttributes,
+				StatusMessage = "successful-ok",
+				Printer = new IppPrinterAttributes { PrinterName = "lab1", PrinterState = IppPrinterState.Idle, PrinterType = IppPrinterType.Color | IppPrinterType.Duplex },
+			};
+
+			var frame = IppFrameReader.ParseResponse(new ReadOnlyMemory<byte>(IppFrameWriter.Serialize(response.Serialize()).GetBytesOrEmpty()));
+			var parsed = IppMessageParser.ParseResponse<IppGetPrinterAttributesResponse>(frame);
+
+			Assert.Equal(IppStatusCode.SuccessfulOkIgnoredOrSubstitutedAttributes, parsed.StatusCode);
+			Assert.Equal(3u, parsed.RequestId);
+			Assert.Equal("successful-ok", parsed.StatusMessage);
+			Assert.Equal("lab1", parsed.Printer.PrinterName);
+			Assert.Equal(IppPrinterState.Idle, parsed.Printer.PrinterState);
+			Assert.Equal(IppPrinterType.Color | IppPrinterType.Duplex, parsed.Printer.PrinterType);
+		}
+
+		[Fact]
+		public void Unknown_Operations_Are_Not_Parsed_And_Truncated_Frames_Are_Refused()
+		{
+			var bytes = IppFrameWriter.Serialize(new IppRequestFrame(IppOperationId.CupsGetPrinters)
+			{
+				Version = IppVersion.Ipp11,
+				RequestId = 1,
+				OperationAttributes = new IppCollection { ["attributes-charset"] = IppCharset.Utf8, ["attributes-natural-language"] = IppNaturalLanguage.English },
+			}).GetBytesOrEmpty();
+
+			var frame = IppFrameReader.ParseRequest(new ReadOnlyMemory<byte>(bytes));
+			Assert.Equal("CUPS-Get-Printers", frame.OperationId.GetName());
+			Assert.False(IppMessageParser.TryParseRequest(frame, out var message));
+			Assert.Null(message);
+
+			// the end-of-attributes tag is missing
+			Assert.Throws<FormatException>(() => IppFrameReader.ParseRequest(new ReadOnlyMemory<byte>(bytes, 0, bytes.Length - 1)));
+			// a frame without a version cannot be written
+			Assert.Throws<ArgumentException>(() => { IppFrameWriter.Serialize(new IppRequestFrame(IppOperationId.GetJobs) { RequestId = 1 }); });
+		}
+	}
+}
