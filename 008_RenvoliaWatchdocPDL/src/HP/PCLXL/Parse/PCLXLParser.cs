@@ -14,6 +14,53 @@ using Renvolia.Tools;
 
 namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 {
+	/// <summary>Classes of the bytes of a PCL XL stream</summary>
+	public static class PCLXLParser
+	{
+
+		/// <summary>Classes of a byte that a device setting stack holds</summary>
+		public static class EventType
+		{
+			public const int Value = (int)PCLXLTag.DataValue;
+			public const int Attribute = (int)PCLXLTag.AttributeByte;
+		}
+
+		/// <summary>PCLXLTag of each byte; -1 for the bytes that no tag uses</summary>
+		public static readonly int[] HP_tagValueMap = CreateTagValueMap();
+
+		/// <summary>Name of each operator byte, for the logs</summary>
+		public static readonly string[] HP_OpValueMap = CreateOpValueMap();
+
+		private static int[] CreateTagValueMap()
+		{
+			var map = new int[256];
+			for (int i = 0; i < map.Length; i++)
+			{
+				if (i >= 0x41 && i <= 0xB9) map[i] = (int)PCLXLTag.OperatorTag;
+				else if (i >= 0xC0 && i <= 0xE7 && (i & 7) <= 5 && (i & 0x38) != 0x18) map[i] = (int)PCLXLTag.DataValue;
+				else map[i] = -1;
+			}
+			foreach (int ws in new[] { 0x00, 0x09, 0x0A, 0x0B, 0x0C, 0x0D, 0x20 }) map[ws] = (int)PCLXLTag.NothingTag;
+			map[0x1B] = (int)PCLXLTag.TagPrefix;
+			map[0x27] = map[0x28] = map[0x29] = (int)PCLXLTag.StreamBindingIDAndTypeByte;
+			map[0xF8] = (int)PCLXLTag.AttributeByte;
+			map[0xFA] = (int)PCLXLTag.EmbeddedData4Byte;
+			map[0xFB] = (int)PCLXLTag.EmbeddedData1Byte;
+			return map;
+		}
+
+		private static string[] CreateOpValueMap()
+		{
+			var map = new string[256];
+			for (int i = 0; i < map.Length; i++)
+			{
+				map[i] = Enum.IsDefined(typeof(PCLXLOperator), (byte)i) ? ((PCLXLOperator)i).ToString() : "0x" + i.ToString("X2");
+			}
+			return map;
+		}
+
+	}
+
 	internal class PCLXLCompositer
 	{
 
@@ -608,9 +655,9 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 			set { m_atttype = value; }
 		}
 
-		public PCLXLValueType Type
+		public PCLXLDataType Type
 		{
-			get { return (PCLXLValueType)m_atttype; }
+			get { return (PCLXLDataType)m_atttype; }
 			set { m_atttype = (short)value; }
 		}
 
