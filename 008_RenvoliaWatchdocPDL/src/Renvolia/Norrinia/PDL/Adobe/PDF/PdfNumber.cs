@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using Renvolia.Mathematics;
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>PDF value Number</summary>
 	public sealed class PdfNumber : PdfValue

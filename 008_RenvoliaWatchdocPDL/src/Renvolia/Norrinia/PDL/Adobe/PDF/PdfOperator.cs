@@ -1,6 +1,6 @@
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>PDF value Operator</summary>
 	public sealed class PdfOperator : PdfValue

@@ -1,6 +1,6 @@
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>Special value</summary>
 	public sealed class PdfSpecial : PdfValue

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>PDF value Stream</summary>
 	public sealed class PdfStream : PdfValue

@@ -1,7 +1,7 @@
 using System;
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>PDF value String</summary>
 	public sealed class PdfString : PdfValue

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using Renvolia.Serialization.Json;
 
-namespace Renvolia.Norrinia.PDL.Adobe.PDF
+namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 {
 	/// <summary>Base class of all PDF values</summary>
 	[DebuggerDisplay("{ToString(),nq}")]
