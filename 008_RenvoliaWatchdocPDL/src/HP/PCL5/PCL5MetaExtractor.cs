@@ -4,7 +4,6 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 	using System.Collections;
 	using System.Collections.Generic;
 	using System.Runtime.InteropServices;
-	using Renvolia.Core;
 	using Renvolia.IO;
 	using Renvolia.Serialization;
 	using Renvolia.Tools;

@@ -5,7 +5,6 @@ using System.Text;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Watchdoc.PDL.HP.PCL5.Convert;
-using Renvolia.Watchdoc.PDL.JobParser.HP.PCL5.Parse;
 
 namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 {
