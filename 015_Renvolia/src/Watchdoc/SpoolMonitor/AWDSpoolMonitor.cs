@@ -64,7 +64,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		public static WatchdocContext Context
 		{
 			// Built on first read when no context has been set.
-			get { return s_contextSingleton ?? (s_contextSingleton = new WatchdocContext(default, executionManager: default)); }
+			get { return s_contextSingleton ?? (s_contextSingleton = new WatchdocContext(default, injectServices: default)); }
 		}
 
 		[Obsolete("TEST ONLY! WILL BE REMOVED SOON!")]

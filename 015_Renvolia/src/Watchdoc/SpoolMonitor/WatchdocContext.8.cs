@@ -1027,7 +1027,5 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 		}
 
-		private static readonly SiouxSink Sioux = SiouxSinks.Get(Source.SpoolMonitor);
-
 	}
 }

@@ -1,7 +1,0 @@
-using Renvolia.Watchdoc.HAL;
-
-namespace Renvolia.Watchdoc.SpoolMonitor;
-
-public partial class WatchdocContext : IWatchdocContext
-{
-}
