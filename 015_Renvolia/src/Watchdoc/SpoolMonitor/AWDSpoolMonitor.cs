@@ -7,40 +7,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Configuration;
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
-	using Renvolia.Net.Cluster;
-	using Renvolia.Net.Ldap;
-	using Renvolia.Net.Soap;
-	using Renvolia.Scheduler;
-	using Renvolia.ServiceBus;
-	using Renvolia.ServiceDiscovery;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.ArchiverManager;
-	using Renvolia.Watchdoc.BankManager;
-	using Renvolia.Watchdoc.CheckoutManager;
-	using Renvolia.Watchdoc.Converters;
-	using Renvolia.Watchdoc.ExtendedEvents;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.ManagedQueues;
-	using Renvolia.Watchdoc.PaymentManager;
-	using Renvolia.Watchdoc.Pmv;
-	using Renvolia.Watchdoc.PreviewCacheManager;
-	using Renvolia.Watchdoc.PreviewEngineManager;
 	using Renvolia.Watchdoc.Printing.Win32;
-	using Renvolia.Watchdoc.ProfileManager;
 	using Renvolia.Watchdoc.Queues;
-	using Renvolia.Watchdoc.QuotaManager;
-	using Renvolia.Watchdoc.Rendering.Previewing.Storage;
 	using Renvolia.Watchdoc.Reporting;
-	using Renvolia.Watchdoc.SpoolGateway;
-	using Renvolia.Watchdoc.StatCollector;
-	using Renvolia.Watchdoc.TicketManager;
-	using Renvolia.Watchdoc.WinSpool;
-	using Renvolia.Web.UserManager;
 	using Mono.Security;
-	using Renvolia.UserManager.Core;
 
 	/// <summary>
 	/// AWD Spool Monitor main delegate

@@ -10,33 +10,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Configuration;
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
-	using Renvolia.Identifiers;
 	using Renvolia.Licensing;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Tasks;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Security;
-	using Renvolia.Security.AccessControl;
 	using Renvolia.Spooling.ControlApi;
 	using Renvolia.Spooling.CoreTypes;
-	using Renvolia.Spooling.PrintFormatConverter;
-	using Renvolia.Spooling.PrintFormatConverter.Delfino.Rest;
-	using Renvolia.Spooling.PrintFormatConverter.Delfino.Soap;
-	using Renvolia.Tracing;
 	using Renvolia.Watchdoc.DSP.Rest;
 	using Renvolia.Watchdoc.Ipp;
 	using Renvolia.Watchdoc.Servers;
-	using Renvolia.Watchdoc.SpoolMonitor.Attributes;
-	using Renvolia.Watchdoc.SpoolMonitor.Authentification;
 	using Renvolia.Watchdoc.SpoolMonitor.Export.Replication;
 	using Renvolia.Watchdoc.SpoolMonitor.Reports;
-	using Renvolia.Watchdoc.SpoolMonitor.Reports.NotificationEvents;
 	using Renvolia.Watchdoc.Statistics;
 	using Renvolia.Watchdoc.Statistics.Replication;
-	using Renvolia.Watchdoc.Statistics.Storage;
-	using Renvolia.Watchdoc.Win;
 	using Renvolia.Watchdoc.Wes;
 	using Renvolia.WES.Brother;
 	using Renvolia.WES.Canon.Meap;
@@ -55,7 +43,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.WES.Simulator30;
 	using Renvolia.WES.Xerox.EIP;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
-	using Renvolia.FaultHandling;
 	using Renvolia.WES;
 
 	/// <summary>Application Context</summary>

@@ -1,4 +1,3 @@
-using Renvolia.Watchdoc.StatCollector;
 
 namespace Renvolia.Watchdoc.SpoolMonitor
 {

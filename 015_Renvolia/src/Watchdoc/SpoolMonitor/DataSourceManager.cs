@@ -4,7 +4,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Logging;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
-using Renvolia.Tools.Caching;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using System;

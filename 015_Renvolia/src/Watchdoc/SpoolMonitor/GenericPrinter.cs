@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 namespace Renvolia.Watchdoc.SpoolMonitor
 {
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Watchdoc.Device;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Queues;
 	using JetBrains.Annotations;

@@ -20,14 +20,10 @@ using Renvolia.Serialization.Json;
 using Renvolia.Threading;
 using Renvolia.Threading.Scheduling;
 using Renvolia.Tools;
-using Renvolia.Tools.Linq;
-using Renvolia.Net.Wcf;
-using Renvolia.Watchdoc.Authorizations;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.Tags;
-using Renvolia.Watchdoc.WebManagementService;
 
 namespace Renvolia.Watchdoc.SpoolMonitor
 {

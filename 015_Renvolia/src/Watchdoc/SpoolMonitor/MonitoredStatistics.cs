@@ -1,7 +1,6 @@
 using Renvolia.Memory;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Logging;
-using Renvolia.Watchdoc.Resources;
 using DateTime = System.DateTime;
 using DateTimeKind = System.DateTimeKind;
 

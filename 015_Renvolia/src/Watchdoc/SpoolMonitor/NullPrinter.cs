@@ -6,15 +6,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia;
 	using Renvolia.Diagnostics;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Net.Soap;
-	using Renvolia.Sioux;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.CGI;
 	using Renvolia.Watchdoc.Events;
-	using Renvolia.Watchdoc.GenericLanguageParser;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.LanguageParser;
 	using Renvolia.Watchdoc.Queues;
 
 	/// <summary>

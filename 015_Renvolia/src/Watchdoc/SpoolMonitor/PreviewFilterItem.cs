@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Renvolia;
 using Renvolia.Tools;
 using Renvolia.Collections;
-using Renvolia.Cryptography;
 
 namespace Renvolia.Watchdoc.SpoolMonitor
 {

@@ -4,15 +4,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using System.Diagnostics;
 	using Renvolia;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Net.Soap;
-	using Renvolia.Sioux;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.CGI;
 	using Renvolia.Watchdoc.Events;
-	using Renvolia.Watchdoc.GenericLanguageParser;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.LanguageParser;
 
 	/// <summary>
 	/// Printer with no local device. Status and messages come from m_monitor, and location, speed,

@@ -81,7 +81,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							var encryptionNode = KTL.SelectSingleNode(serverActiveNode, "password-encryption");
 							KTL.SetAttribute(encryptionNode, "item-owner", this.ServerId);
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								// Only the master bumps the version, dates and etag. For example,
 								// item-version 3 becomes 4. Other servers only record item-owner.
@@ -232,7 +232,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							this.AuditConfigChanged("config/notifications was changed", token);
 							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
 
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								var notifyNode = this.ConfigNotifications;
 								KTL.SetAttribute(notifyNode.Node, "item-version", KTL.GetAttributeInt(notifyNode.Node, "item-version") + 1);
@@ -284,7 +284,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
 
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								KTL.SetAttribute(activeNode, "item-version", KTL.GetAttributeInt(activeNode, "item-version") + 1);
 								this.ConfigCheckout.SetDate("@item-modified", System.DateTime.Now);
@@ -448,7 +448,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							// item-owner is set on every server type, while version stamps are
 							// written only on the master.
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								KTL.SetAttribute(activeNode, "item-version", KTL.GetAttributeInt(activeNode, "item-version") + 1);
 								this.ConfigTelemetry.SetDate("@item-modified", System.DateTime.Now);
@@ -533,7 +533,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								KTL.SetAttribute(activeNode, "item-version", KTL.GetAttributeInt(activeNode, "item-version") + 1);
 								this.ConfigIzly.SetDate("@item-modified", System.DateTime.Now);
@@ -607,7 +607,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
-							if (this.Server.Type == WatchdocServerType.MASTER)
+							if (this.Server.Type == WatchdocServerType.Master)
 							{
 								KTL.SetAttribute(activeNode, "item-version", KTL.GetAttributeInt(activeNode, "item-version") + 1);
 								this.ConfigCluster.SetDate("@item-modified", System.DateTime.Now);

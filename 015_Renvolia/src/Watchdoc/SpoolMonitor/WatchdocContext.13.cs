@@ -23,23 +23,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Scheduling;
 	using Renvolia.Scheduling.Core;
 	using Renvolia.Scheduling.TaskStore;
-	using Renvolia.Security.ComponentModel;
-	using Renvolia.Security.Sessions;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Security;
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.Ldap;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.Statistics;
 	using Renvolia.Watchdoc.Statistics.Replication;
-	using Renvolia.Watchdoc.Timers;
 	using Renvolia.Watchdoc.Ipp;
-	using Renvolia.Watchdoc.Ipp.SpoolMonitorHandlers;
-	using Renvolia.Security.Authentication;
 	using NodaTime;
-	using static Renvolia.Configuration.ConfigHelpers;
 	using Renvolia.Injection;
 
 	public partial class WatchdocContext : IWatchdocContext

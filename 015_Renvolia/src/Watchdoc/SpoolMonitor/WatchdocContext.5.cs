@@ -11,40 +11,25 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using CliWrap;
 	using Renvolia;
 	using Renvolia.Authentication;
-	using Renvolia.AuthManager;
-	using Renvolia.AuthManager.Server;
 	using Renvolia.Collections;
 	using Renvolia.Configuration;
-	using Renvolia.Collections.Caching.Managed;
-	using Renvolia.Configuration.Symbols;
 	using Renvolia.Data;
-	using Renvolia.Data.Stores.Proxies;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Ldap.Server;
 	using Renvolia.Licensing;
-	using Renvolia.Runtime.Polyfill;
-	using Renvolia.Net.Dns;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Text;
 	using Renvolia.Threading;
-	using Renvolia.Threading.Jobs;
 	using Renvolia.Tools;
-	using Renvolia.Watchdoc.Clients;
 	using Renvolia.Watchdoc.Configuration;
-	using Renvolia.Watchdoc.Database;
-	using Renvolia.Watchdoc.Diagnostics;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor.Distributed;
-	using Renvolia.Watchdoc.SpoolMonitor.Licence;
 	using Renvolia.Watchdoc.Ticketing;
-	using Renvolia.Watchdoc.Users;
-	using Renvolia.Watchdoc.Users.Resolvers;
-	using Renvolia.Web.Hosting.Json.RestApis;
 
 	public partial class WatchdocContext : IWatchdocContext
 	{

@@ -10,36 +10,22 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using System.Linq;
 	using Renvolia.Authentication;
 	using Renvolia.Collections;
-	using Renvolia.Collections.Concurrent;
 	using Renvolia.Configuration;
-	using Renvolia.Data.Common;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Finishing.JobDescription;
 	using Renvolia.FinishingEdition;
 	using Renvolia.Licensing;
 	using Renvolia.Licensing.CBSLL;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
-	using Renvolia.Watchdoc.Billing;
-	using Renvolia.Watchdoc.Common;
-	using Renvolia.Watchdoc.Finishing;
 	using Renvolia.Watchdoc.GeoSites;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.JobTickets;
 	using Renvolia.Watchdoc.NetPod;
 	using Renvolia.Watchdoc.Queues;
-	using Renvolia.Watchdoc.Rights;
-	using Renvolia.Watchdoc.SpoolMonitor.Archivist;
 	using Renvolia.Watchdoc.SpoolMonitor.Crystal;
-	using Renvolia.Watchdoc.SpoolMonitor.Ipdel;
-	using Renvolia.Watchdoc.SpoolMonitor.Watchmen;
-	using Renvolia.Watchdoc.SpoolMonitor.Watchtower;
 	using Renvolia.WES;
 	using HAL;
-	using HAL.CPP;
-	using LanguageParser.DocumentProperties;
 	using RootKeys = Renvolia.Watchdoc.SpoolMonitor.Common.RootKeys;
 
 	/// <summary>Root context for all the application's data</summary>

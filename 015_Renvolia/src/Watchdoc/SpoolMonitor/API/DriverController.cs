@@ -1,10 +1,8 @@
-using Renvolia.Web.Collections;
 using System.IO;
 using Renvolia;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.Web.Security;
 using Sioux = Renvolia.Diagnostics.SiouxSink;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.API

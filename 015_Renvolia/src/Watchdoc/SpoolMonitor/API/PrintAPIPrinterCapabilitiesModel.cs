@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Renvolia.SpoolEditing.IppAttributes.Models;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.SpoolMonitor.API.Helpers;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.API
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Security;
 using System.Threading;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics;
 using Renvolia.Remoting;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Admin.Queues;
 using Renvolia.Watchdoc.Export;
 using Renvolia.Watchdoc.Servers;
 

@@ -5,20 +5,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	using System.Linq;
 	using System.Text;
 	using Renvolia.Authentication;
-	using Renvolia.Casting;
-	using Renvolia.Debugging;
 	using Renvolia.Diagnostics;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Security;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Crystal;
-	using Renvolia.Tools.Web;
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.Export;
-	using Renvolia.Watchdoc.ServerPackages;
-	using Renvolia.Watchdoc.SpoolMonitor.SpoolProviders;
 	using Renvolia.Watchdoc.Statistics;
-	using Renvolia.Web.Framework;
 	using Collections = System.Collections;
 
 	/// <summary>Classe regroupant des services Web (via CrystalWeb) exportés par le Serveur AWD.</summary>

@@ -14,19 +14,13 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Addressing;
 using Renvolia.Watchdoc.Crystal;
-using Renvolia.Watchdoc.Devices;
 using Renvolia.Watchdoc.Export;
-using Renvolia.Watchdoc.Identity;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Remoting;
-using Renvolia.Watchdoc.Security;
 using Renvolia.Watchdoc.Servers;
-using Renvolia.Watchdoc.Spooling;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.Watchdoc.Tags;
-using Renvolia.Watchdoc.Wdc;
 using Globals=Renvolia.Watchdoc.Crystal.Globals;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal

@@ -10,12 +10,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Globalization;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Monitoring.Licensing;
 	using Renvolia.Monitoring.Reporting;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Crystal;
-	using Renvolia.Tools.PDF.Stamps;
-	using Renvolia.Web.Authentication;
 	using Renvolia.Web.Hosting;
 	using System;
 	using System.Diagnostics.CodeAnalysis;

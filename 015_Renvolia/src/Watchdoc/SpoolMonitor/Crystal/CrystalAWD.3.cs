@@ -20,7 +20,6 @@ using Renvolia.Crypto;
 using Renvolia.Authentication;
 using Renvolia.Watchdoc.SpoolMonitor.Distributed;
 using Renvolia.Data;
-using Renvolia.Win32.DirectoryServices;
 using static Renvolia.Watchdoc.SpoolMonitor.AWDSpoolMonitor;
 using System.IO.Compression;
 

@@ -6,27 +6,17 @@ using System.Text;
 using System.Xml;
 using Renvolia.Authentication;
 using Renvolia.Diagnostics;
-using Renvolia.Diagnostics.ContinuousMonitoring;
-using Renvolia.Diagnostics.HardwareMonitoring;
 using Renvolia.Globalization.Wml;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Configurations;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.Watchdoc.Tags;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.SpoolMonitor.Configs;
-using Renvolia.Caching;
-using Renvolia.Watchdoc.SpoolMonitor.Services;
-using Renvolia.Watchdoc.SpoolMonitor.Utils;
-using Renvolia.Watchdoc.SpoolMonitor.Server;
-using Renvolia.Tools.Reflection;
 using Renvolia.WES.Ricoh.Sop;
-using Renvolia.Watchdoc.Spoolers;
 using Renvolia.WES;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal

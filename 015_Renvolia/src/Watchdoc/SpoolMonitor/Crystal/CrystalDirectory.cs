@@ -12,7 +12,6 @@ using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
-using Renvolia.Linq;
 using Renvolia.Payment.Pmv;
 using Renvolia.Security;
 using Renvolia.Serialization.Json;

@@ -472,7 +472,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (CrystalGeoSite.Sioux.IsInfo) CrystalGeoSite.Sioux.Info($"CrystalGeoSite.{nameof(this.UpdateInfo)}({id}) by {token}");
 
 				// Only Standalone and Web servers may change a geosite.
-				if (this.Context.Server.Type is not WatchdocServerType.Standalone and not WatchdocServerType.Web)
+				if (this.Context.Server.Type is not WatchdocServerType.Single and not WatchdocServerType.Web)
 				{
 					throw new InvalidOperationException("The server " + this.Context.ServerId + " cannot update the geosite " + id);
 				}

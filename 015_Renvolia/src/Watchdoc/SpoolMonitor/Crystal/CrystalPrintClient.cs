@@ -6,10 +6,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	using Renvolia;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
-	using Renvolia.Serialization.Crystal;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Crystal;
-	using Renvolia.Watchdoc.Services.ClientsConfiguration;
 
 	#region Class CrystalPrintClient
 

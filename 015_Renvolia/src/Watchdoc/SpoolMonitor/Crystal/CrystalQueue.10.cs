@@ -1,5 +1,4 @@
 using Renvolia.Globalization.Wml;
-using Renvolia.Networking.Telnet;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using PdfSharp.Pdf;

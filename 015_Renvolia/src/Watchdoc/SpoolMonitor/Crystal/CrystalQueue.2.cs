@@ -22,7 +22,6 @@ using Renvolia.Watchdoc.Ticketing;
 using System.Text;
 using System.Xml;
 using Renvolia.Networking;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Tools.Crystal;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal

@@ -8,19 +8,12 @@ using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Networking.Snmp.Networking.SNMP;
-using Renvolia.Security.Token;
-using Renvolia.Security.Token.Providers;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Csv;
 using Renvolia.Tools;
-using Renvolia.Web.Server;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Printing.Win32;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.ServerCore.Cluster.Communication;
-using Renvolia.Watchdoc.SpoolMonitor.Frames;
-using Renvolia.Watchdoc.SpoolMonitor.HelpTools;
-using Renvolia.Watchdoc.Spoolers;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 {

@@ -5,10 +5,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	using System.Xml;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
-	using Renvolia.Serialization.Crystal;
 	using Renvolia.Tools.Crystal;
 	using Renvolia.Watchdoc.DSP.Rest;
-	using Renvolia.X509;
 
 	#region Class CrystalWindowsClient
 

@@ -2,7 +2,6 @@ using Renvolia.Serialization.Json;
 using Renvolia.Security;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Tracing;
 using Renvolia.Watchdoc.Crystal;
 using Renvolia.Watchdoc.SpoolMonitor.Reports;
 using Renvolia.Watchdoc.SpoolMonitor.Reports.Models;
@@ -24,10 +23,7 @@ using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 {
-	using Renvolia.Authentication.Helpers;
-	using Renvolia.InfParser;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.Marketing;
 
 	/// <summary>CrystalLocator V_3 :</summary>
 	[DebuggerDisplay("Id={ServerId}, Dns={ServerDns}")]

@@ -1,9 +1,6 @@
 using Renvolia.Diagnostics;
-using Renvolia.Services.Tracing;
 using Renvolia.Time;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Common;
-using Renvolia.Web.Extensions;
 using System;
 using System.Collections.Generic;
 using System.IO;

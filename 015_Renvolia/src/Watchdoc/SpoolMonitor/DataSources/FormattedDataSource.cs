@@ -5,7 +5,6 @@ using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.SpoolMonitor.Common;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 {

@@ -1,9 +1,7 @@
 using System.Xml;
 using Renvolia.Configuration;
-using Renvolia.Watchdoc.Core;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Renvolia.Serialization;
-using Renvolia.Threading.Jobs;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 {

@@ -5,10 +5,8 @@ using Renvolia.Configuration;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Core;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Renvolia.Threading;
-using Renvolia.Threading.Jobs;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 {

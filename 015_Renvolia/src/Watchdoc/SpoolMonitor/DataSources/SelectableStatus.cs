@@ -1,11 +1,9 @@
-using Renvolia.Interop.Win32;
 using Renvolia.Configuration;
 using System.Xml.Serialization;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Renvolia.Collections;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps;
 using Renvolia.Serialization.Xml;
-using Renvolia.Watchdoc.SpoolMonitor.Core.Models;
 using Renvolia.Watchdoc.HAL;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources

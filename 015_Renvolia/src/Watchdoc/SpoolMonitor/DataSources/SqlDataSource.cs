@@ -9,7 +9,6 @@ using Renvolia.Configuration;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.PMV;
 using BillingCode = Renvolia.Monitoring.BillingCode;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources

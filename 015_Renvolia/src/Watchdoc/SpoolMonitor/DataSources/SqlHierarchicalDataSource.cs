@@ -15,7 +15,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Patterns;
 	using Renvolia.Tools;
 	using Renvolia.Serialization.Xml;
 

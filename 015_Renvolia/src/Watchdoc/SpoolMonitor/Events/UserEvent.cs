@@ -1,5 +1,4 @@
 #nullable enable
-using Renvolia.Authentication.External;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Events
 {

@@ -11,7 +11,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.FinishingEdition.IppAttributes;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Statistics.LogTrace;
 using Renvolia.Tools;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Renvolia.Security.Cryptography;
-using Renvolia.Spooling.Enums;
 using NodaTime;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService

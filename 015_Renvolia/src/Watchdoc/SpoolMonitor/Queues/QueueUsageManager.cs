@@ -3,7 +3,6 @@ using Renvolia.Authentication;
 using Renvolia.Data.JsonDb;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Mapping;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading;
 using Renvolia.Watchdoc.Queues;

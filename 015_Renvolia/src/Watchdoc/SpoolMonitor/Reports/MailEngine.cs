@@ -11,7 +11,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Dsp.Models;
 	using Renvolia.Injection;
 	using Renvolia.Serialization.Csv;
 	using Renvolia.Tools;

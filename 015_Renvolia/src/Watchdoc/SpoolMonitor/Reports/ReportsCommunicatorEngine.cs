@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using System.Management.Automation;
 using System.Net.Mail;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,18 +17,13 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
 using Renvolia.Integration;
 using Renvolia.Monitoring.Reporting;
-using Renvolia.Monitoring.Reporting.Charts.HighCharts;
-using Renvolia.Monitoring.Reporting.Publication;
 using Renvolia.Scheduling;
 using Renvolia.Scheduling.TaskStore;
-using Renvolia.Security.AuthManager;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.SpoolMonitor.Reports.Models;
-using Renvolia.Watchdoc.Database;
 using NodaTime;
-using Watchdoc.SpoolMonitor.Reports;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 {
