@@ -6,7 +6,6 @@ namespace Renvolia.Text
 	using System.Diagnostics.CodeAnalysis;
 	using System.Text;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.ComponentModel;
 	using Renvolia.Text;
 
 	/// <summary>

@@ -6,8 +6,6 @@ using System.Text;
 using System.Web;
 using Renvolia;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Interop;
-using Renvolia.Linq;
 using Renvolia.Serialization.Json;
 using JetBrains.Annotations;
 

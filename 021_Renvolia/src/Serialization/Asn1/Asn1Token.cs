@@ -16,7 +16,6 @@ namespace Renvolia.Serialization.Asn1
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.IO.Compression;
 	using Renvolia.Memory;
-	using Renvolia.Serialization.Base64;
 	using Mono.Security;
 
 	/// <summary>Core ASN.1 parser</summary>

@@ -6,7 +6,6 @@ namespace Renvolia.Serialization.Asn1
 	using System.Net;
 	using System.Numerics;
 	using System.Runtime.CompilerServices;
-	using Renvolia.Asn1.PKCS;
 	using Mono.Security;
 
 	/// <summary>Implements a visitor that will decode the ASN.1 encoded digital certificate (based on Mono.Security)</summary>

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Renvolia.Reflection;
 
 namespace Renvolia.Serialization.Xml
 {

@@ -6,6 +6,7 @@ using System.Text;
 namespace Renvolia.Tools.Crystal
 {
 	using System;
+	using Serialization = Renvolia.Serialization;
 	using System.Globalization;
 	using System.Runtime.CompilerServices;
 
