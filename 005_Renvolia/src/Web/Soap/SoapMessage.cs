@@ -79,7 +79,7 @@ namespace Renvolia.Web.Soap
 
 		public XmlNamespaceManager NamespaceManager { get; set; }
 
-		public bool IsValid => this.ProtocolVersion != SoapProtocolVersion.None && this.MethodNode != null;
+		public bool IsValid => this.ProtocolVersion != SoapProtocolVersion.Invalid && this.MethodNode != null;
 
 		public bool IsSoapFault => SoapHelper.IsSoapFault(this.MethodNode, this.ProtocolVersion);
 
