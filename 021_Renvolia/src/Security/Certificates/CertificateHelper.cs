@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Mono.Security;
@@ -55,6 +56,29 @@ namespace Renvolia.Security.Certificates
 				}
 				return status;
 			}
+		}
+
+		/// <summary>Hashes data with a named algorithm (see <see cref="HashNames"/>)</summary>
+		public static byte[] ComputeHash(string hashAlgorithm, byte[] buffer, int offset, int count)
+		{
+			Contract.NotNullOrEmpty(hashAlgorithm);
+			using (var algorithm = HashAlgorithm.Create(hashAlgorithm) ?? throw new ArgumentException($"Unknown hash algorithm '{hashAlgorithm}'", nameof(hashAlgorithm)))
+			{
+				return algorithm.ComputeHash(buffer, offset, count);
+			}
+		}
+
+		/// <summary>Hashes data with a named algorithm (see <see cref="HashNames"/>)</summary>
+		public static byte[] ComputeHash(string hashAlgorithm, byte[] data)
+		{
+			Contract.NotNull(data);
+			return ComputeHash(hashAlgorithm, data, 0, data.Length);
+		}
+
+		/// <summary>Hashes data with a named algorithm (see <see cref="HashNames"/>)</summary>
+		public static Slice ComputeHash(string hashAlgorithm, Slice data)
+		{
+			return ComputeHash(hashAlgorithm, data.Array ?? Array.Empty<byte>(), data.Offset, data.Count).AsSlice();
 		}
 
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;

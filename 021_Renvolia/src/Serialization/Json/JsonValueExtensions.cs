@@ -35,7 +35,8 @@ namespace Renvolia.Serialization.Json
 
 		/// <summary>This value as a JSON object, as <see cref="JsonValue.AsObject(bool)"/> returns it, for the callers that name its flag otherwise</summary>
 		/// <param name="checkNotNull">If true, a null value raises a <see cref="JsonBindingException"/></param>
-		public static JsonObject AsObject(this JsonValue value, bool checkNotNull) => value.AsObject(required: checkNotNull);
+		/// <param name="readOnly">Tells that the caller only reads the object: it is returned as is, not copied</param>
+		public static JsonObject AsObject(this JsonValue value, bool checkNotNull = false, bool readOnly = false) => value.AsObject(required: checkNotNull);
 
 		/// <summary>Converts each item into a JSON value</summary>
 		public static JsonArray ToJsonArray<T>(this IEnumerable<T> items) => JsonArray.FromValues(items);
