@@ -19,6 +19,32 @@ namespace Renvolia
 			m_hasValue = hasValue;
 			m_error = error;
 		}
+
+		/// <summary>A value</summary>
+		public Maybe(T value)
+			: this(value, true, null)
+		{ }
+
+		/// <summary>An error</summary>
+		public static Maybe<T> Failure(Exception error) => new Maybe<T>(default(T), false, ExceptionDispatchInfo.Capture(error));
+
+		public bool HasValue => m_hasValue;
+
+		/// <summary>Neither a value nor an error</summary>
+		public bool IsEmpty => !m_hasValue && m_error == null;
+
+		public bool Failed => m_error != null;
+
+		/// <summary>The value; the error is thrown again if there is one</summary>
+		public T Value
+		{
+			get
+			{
+				m_error?.Throw();
+				if (!m_hasValue) throw new InvalidOperationException("This computation gave no value");
+				return m_value;
+			}
+		}
 	}
 
 	/// <summary>Factories of <see cref="Maybe{T}"/></summary>

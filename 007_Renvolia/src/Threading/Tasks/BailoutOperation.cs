@@ -186,7 +186,7 @@ namespace Renvolia.Threading.Tasks
 				// Still default when called from the constructor; disposing a default registration
 				// does nothing.
 				m_bailoutRegistration.Dispose();
-				m_bailoutTimeout.OnComplete(continueWithOperationCompleted: true);
+				m_bailoutTimeout.OnComplete(cancel: true);
 
 				TaskHelpers.PropagateResult(m_cts, task);
 			}

@@ -38,7 +38,7 @@ namespace Renvolia.Threading.Timers
 			{
 				if (!Managers.TryGetValue(name, out var manager))
 				{
-					manager = new TimerManager(label: name);
+					manager = new TimerManager(clock: null, label: name);
 					manager.Start();
 					Managers[name] = manager;
 				}
