@@ -132,8 +132,9 @@ namespace Renvolia.Threading.Timers
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static bool TimerPending(Timeoutable timer)
 		{
-			// A timer counts as pending only while its Prev link is set.
-			return timer.Timer.Prev != null;
+			// A timer counts as pending while it is attached to a bucket (the head of a bucket has
+			// no Prev link).
+			return timer.Timer.IsAttached;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

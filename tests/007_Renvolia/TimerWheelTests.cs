@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Renvolia.Threading.Tasks;
+using Renvolia.Threading.Timers;
+using Xunit;
+
+namespace Renvolia.Tests.Threading
+{
+	public class TimerWheelTests
+	{
+		private sealed class Probe : Timeoutable
+		{
+			public readonly List<string> Log;
+			public readonly string Name;
+
+			public Probe(List<string> log, string name)
+			{
+				Log = log;
+				Name = name;
+			}
+
+			protected override void HandleExpiration() => Log.Add(Name);
+		}
+
+		[Fact]
+		public void Timers_Expire_When_The_Clock_Reaches_Them_And_Not_Before()
+		{
+			long now = 1000;
+			var wheel = new TimerWheel(() => now);
+			var log = new List<string>();
+			var soon = new Probe(log, "soon");
+			var later = new Probe(log, "later");
+			var cancelled = new Probe(log, "cancelled");
+
+			Assert.Equal(1005, wheel.AddTimer(soon, TimeSpan.FromMilliseconds(5)));
+			wheel.AddTimer(later, TimeSpan.FromSeconds(2));
+			wheel.AddTimer(cancelled, TimeSpan.FromMilliseconds(5));
+			Assert.True(wheel.RemoveTimer(cancelled));
+
+			wheel.Tick();
+			Assert.Empty(log);
+			Assert.Equal(1005, wheel.TimeOfNextEvent());
+
+			now = 1010;
+			wheel.Tick();
+			Assert.Equal(new[] { "soon" }, log);
+			Assert.False(wheel.RemoveTimer(soon));
+
+			now = 3100;
+			wheel.Tick();
+			Assert.Equal(new[] { "soon", "later" }, log);
+			Assert.Null(wheel.TimeOfNextEvent());
+		}
+
+		[Fact]
+		public async Task Countdown_Completes_Once_Every_Signal_Arrived()
+		{
+			var countdown = new AsyncCountdownEvent(2);
+			var wait = countdown.WaitAsync();
+			countdown.Signal();
+			Assert.False(wait.IsCompleted);
+			countdown.Signal();
+			await wait;
+			Assert.True(wait.IsCompleted);
+		}
+	}
+}
