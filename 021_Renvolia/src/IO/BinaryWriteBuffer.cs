@@ -72,6 +72,24 @@ namespace Renvolia.IO
 			this.Position += 2;
 		}
 
+		public void UnsafeWriteBytes(byte value1, byte value2, byte value3)
+		{
+			UnsafeWriteBytes(value1, value2);
+			UnsafeWriteByte(value3);
+		}
+
+		public void UnsafeWriteBytes(byte value1, byte value2, byte value3, byte value4)
+		{
+			UnsafeWriteBytes(value1, value2);
+			UnsafeWriteBytes(value3, value4);
+		}
+
+		public void UnsafeWriteBytes(byte value1, byte value2, byte value3, byte value4, byte value5)
+		{
+			UnsafeWriteBytes(value1, value2, value3);
+			UnsafeWriteBytes(value4, value5);
+		}
+
 		public void UnsafeWriteBytes(byte[] bytes)
 		{
 			System.Buffer.BlockCopy(bytes, 0, this.Buffer, this.Position, bytes.Length);

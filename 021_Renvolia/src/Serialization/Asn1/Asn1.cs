@@ -772,6 +772,11 @@ namespace Renvolia.Serialization.Asn1
 
 		public bool Packed { [DebuggerStepThrough] get { return m_packed; } }
 
+		public override void Explain(DebugStatementWriter writer)
+		{
+			writer.WriteLine("OCTETSTRING[{0}]{1} '{2}'", m_data.Count, m_packed ? " packed" : "", m_data.ToHexaString());
+		}
+
 		public override void SerializeTo(Asn1Writer writer)
 		{
 			writer.WriteOctetString(m_data);

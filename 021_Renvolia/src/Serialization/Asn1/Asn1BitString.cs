@@ -111,5 +111,11 @@ namespace Renvolia.Serialization.Asn1
 		{
 			return Equals(obj as Asn1BitString);
 		}
+
+		/// <summary>Same number of bits, and same bytes</summary>
+		public bool Equals(Asn1BitString other)
+		{
+			return other != null && other.m_bits == m_bits && other.m_data.Equals(m_data);
+		}
 	}
 }
