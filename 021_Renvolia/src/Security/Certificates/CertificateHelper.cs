@@ -81,6 +81,38 @@ namespace Renvolia.Security.Certificates
 			return ComputeHash(hashAlgorithm, data.Array ?? Array.Empty<byte>(), data.Offset, data.Count).AsSlice();
 		}
 
+		/// <summary>Signs data with an RSA key (PKCS #1 v1.5)</summary>
+		public static byte[] CreatePkcs1Signature(byte[] data, RSA privateKey, string hashAlgorithm)
+		{
+			Contract.NotNull(privateKey);
+			var formatter = new RSAPKCS1SignatureFormatter(privateKey);
+			formatter.SetHashAlgorithm(hashAlgorithm);
+			return formatter.CreateSignature(ComputeHash(hashAlgorithm, data));
+		}
+
+		/// <summary>Public point of an elliptic curve key: its X and Y coordinates, one after the other</summary>
+		public static ArraySegment<byte> GetECDsaPublicKey(ECDsa key)
+		{
+			Contract.NotNull(key);
+			var q = key.ExportParameters(false).Q;
+			var point = new byte[q.X.Length + q.Y.Length];
+			Buffer.BlockCopy(q.X, 0, point, 0, q.X.Length);
+			Buffer.BlockCopy(q.Y, 0, point, q.X.Length, q.Y.Length);
+			return new ArraySegment<byte>(point);
+		}
+
+		/// <summary>Appends bytes as a PEM section ("-----BEGIN label-----", base64 in lines of 64 characters, "-----END label-----")</summary>
+		public static StringBuilder AppendPemSection(StringBuilder sb, byte[] data, string label)
+		{
+			sb.Append("-----BEGIN ").Append(label).Append("-----\n");
+			var base64 = Convert.ToBase64String(data);
+			for (int i = 0; i < base64.Length; i += 64)
+			{
+				sb.Append(base64, i, Math.Min(64, base64.Length - i)).Append('\n');
+			}
+			return sb.Append("-----END ").Append(label).Append("-----\n");
+		}
+
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;
 		// a string is a UTF8String, a number a NumericString of its literal, a boolean a BOOLEAN, null a NULL.
 

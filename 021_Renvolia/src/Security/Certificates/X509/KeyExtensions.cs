@@ -294,7 +294,7 @@ namespace Renvolia.Security.Certificates.X509
 				System.Net.IPAddress ip;
 				if (System.Net.IPAddress.TryParse(name, out ip))
 				{
-					seq.Add(Asn1Object.Context(TagIpAddress, Asn1OctetString.Return(ip.GetAddressBytes(), dup: false)));
+					seq.Add(Asn1Object.Context(TagIpAddress, Asn1OctetString.Return(ip.GetAddressBytes())));
 				}
 				else if (name.IndexOf('@') >= 0)
 				{
@@ -348,7 +348,7 @@ namespace Renvolia.Security.Certificates.X509
 
 		protected override Asn1Object Encode()
 		{
-			return Asn1OctetString.Return(this.Serial, dup: false);
+			return Asn1OctetString.Return(this.Serial);
 		}
 
 	}
@@ -370,7 +370,7 @@ namespace Renvolia.Security.Certificates.X509
 		/// </summary>
 		public Asn1Object ToAsn1Object()
 		{
-			return Asn1Sequence.Compose(this);
+			return Asn1Sequence.Compose((IEnumerable<IAsn1Bindable>) this);
 		}
 
 	}
