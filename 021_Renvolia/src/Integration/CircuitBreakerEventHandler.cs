@@ -1,0 +1,5 @@
+namespace Renvolia.Integration
+{
+	/// <summary>Handler of the state changes of a <see cref="CircuitBreaker"/></summary>
+	public delegate void CircuitBreakerEventHandler(object sender, CircuitBreakerEventArgs e);
+}
