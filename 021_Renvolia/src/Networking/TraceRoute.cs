@@ -36,7 +36,7 @@ namespace Renvolia.Networking
 			int timeoutMs = (int) timeout.TotalMilliseconds;
 			var pingData = new byte[32];
 			var pingOptions = new PingOptions();
-			using (var ping = new Ping())
+			using (var ping = new System.Net.NetworkInformation.Ping())
 			{
 				bool success = false;
 				for (int i = 0; i < maxHops; i++)

@@ -141,7 +141,7 @@ namespace Renvolia.Threading.Scheduling
 			ThrowIfDisposed();
 			if (this.IsAlive) throw new InvalidOperationException("Dispatcher is already started!");
 			var stackSize = IntPtr.Size == 4 ? 128 * 1024 : 256 * 1024; // par defaut, on prends des stacks de 128 ou 256 Ko suivant bitness
-			ThreadMaster.Launch(ref m_thread, Run, m_name, m_priority, background: true, stackSize: stackSize);
+			ThreadMaster.Launch(out m_thread, Run, m_name, m_priority, isBackground: true, stackSize: stackSize);
 		}
 
 		/// <summary>Arrête le thread interne</summary>
