@@ -69,5 +69,26 @@ namespace Renvolia.Tests.Collections
 			Assert.False(cache.Remove("x"));
 			Assert.Throws<InvalidOperationException>(() => new QuasiImmutableCache<string, int>(null).GetOrAdd("a"));
 		}
+	
+
+		[Fact]
+		public void CostAwareLRUCache_Forgets_The_Least_Recently_Used_Entries_Beyond_Its_Capacity()
+		{
+			var cache = new CostAwareLRUCache<string, byte[]>(x => x.LongLength, 10, clampToMax: true);
+			cache["a"] = new byte[4];
+			cache["b"] = new byte[4];
+			Assert.True(cache.TryGetValue("a", out _));
+			cache["c"] = new byte[4];
+			// "b" was used least recently
+			Assert.False(cache.TryGetValue("b", out _));
+			Assert.True(cache.TryGetValue("a", out _));
+			Assert.Equal(8, cache.TotalCost);
+			// too big to be cached at all
+			cache["huge"] = new byte[11];
+			Assert.False(cache.TryGetValue("huge", out _));
+			Assert.Equal(2, cache.Count);
+			Assert.Equal(3, cache.GetOrAdd("d", k => new byte[3]).Length);
+			Assert.Throws<KeyNotFoundException>(() => cache["missing"]);
+		}
 	}
 }
