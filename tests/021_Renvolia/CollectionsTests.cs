@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Collections;
+using Renvolia.Collections.Bloom;
 using Renvolia.Collections.Caching;
 using Xunit;
 
@@ -89,6 +90,27 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(2, cache.Count);
 			Assert.Equal(3, cache.GetOrAdd("d", k => new byte[3]).Length);
 			Assert.Throws<KeyNotFoundException>(() => cache["missing"]);
+		}
+	
+
+		[Fact]
+		public void Bloom_Filters_Find_Their_Keys_And_Only_Counting_Ones_Remove_Them()
+		{
+			BloomHashFunction<string> md5 = key => System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+			var standard = new StandardBloomFilter<string>(100, 0.01, md5);
+			for (int i = 0; i < 100; i++) standard.Add("key" + i);
+			for (int i = 0; i < 100; i++) Assert.True(standard.Contains("key" + i));
+			int falsePositives = Enumerable.Range(0, 1000).Count(i => standard.Contains("other" + i));
+			Assert.InRange(falsePositives, 0, 50);
+			Assert.Throws<NotSupportedException>(() => standard.Remove("key1"));
+
+			var counting = new CountingBloomFilter<string>(10, 0.01, md5);
+			counting.Add("a");
+			counting.Add("b");
+			counting.Remove("a");
+			Assert.False(counting.Contains("a"));
+			Assert.True(counting.Contains("b"));
+			Assert.Equal(1, counting.Count);
 		}
 	}
 }

@@ -68,7 +68,7 @@ namespace Renvolia.Collections.Bloom
 					Array.Copy(blooms, 0, clone, 0, m_numBlooms);
 					blooms = clone;
 				}
-				return blooms.AsReadOnly();
+				return Array.AsReadOnly(blooms);
 			}
 		}
 
