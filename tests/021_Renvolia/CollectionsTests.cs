@@ -112,5 +112,24 @@ namespace Renvolia.Tests.Collections
 			Assert.True(counting.Contains("b"));
 			Assert.Equal(1, counting.Count);
 		}
+	
+
+		[Fact]
+		public void Priority_Queue_Dequeues_The_Smallest_Priority_First()
+		{
+			var queue = new ConcurrentPriorityQueue<int, string>();
+			queue.Enqueue(5, "five");
+			queue.Enqueue(new[] { new KeyValuePair<int, string>(1, "one"), new KeyValuePair<int, string>(3, "three") });
+			for (int i = 100; i < 400; i++) queue.Enqueue(i, "n");
+			Assert.Equal(new[] { 1, 3, 5 }, queue.ToArray().Take(3).Select(kv => kv.Key));
+			Assert.True(queue.TryPeek(out var first));
+			Assert.Equal("one", first.Value);
+
+			var order = new List<int>();
+			while (queue.TryDequeue(out var item)) order.Add(item.Key);
+			Assert.Equal(303, order.Count);
+			Assert.Equal(order.OrderBy(x => x), order);
+			Assert.False(queue.TryDequeue(out _));
+		}
 	}
 }

@@ -53,5 +53,11 @@ namespace Renvolia.Collections
 			return new ReadOnlyDictionary<TKey, TValue>(dictionary);
 		}
 
+		/// <summary>Calls an action on each item, with a state (so that the action needs no closure)</summary>
+		public static void Each<T, TState>(this IEnumerable<T> items, Action<T, TState> action, TState state)
+		{
+			foreach (var item in items) action(item, state);
+		}
+
 	}
 }
