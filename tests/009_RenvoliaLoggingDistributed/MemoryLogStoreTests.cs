@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using NodaTime;
+using Renvolia.Diagnostics.Logging;
+using Renvolia.Logging.Distributed;
+using Renvolia.Logging.Distributed.Stores.Memory;
+using Xunit;
+
+namespace Renvolia.Tests.Logging.Distributed
+{
+	public class MemoryLogStoreTests
+	{
+		[Fact]
+		public async System.Threading.Tasks.Task Reads_Logged_Entries_Back_By_Minute()
+		{
+			var file = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllLines(file, new[]
+				{
+					"# Log started",
+					"  INFO  03-14 09:05:07.250 [T1] SPOOL    job received",
+					"! WARN  03-14 09:05:59.999 [T1] SPOOL    queue slow",
+					"  on two lines",
+					"* ERROR 03-14 09:06:00.000 [T2] PRINT    printer offline",
+					"> at Printer.Send()",
+					"not a header",
+				});
+				var store = new MemoryLogStore();
+				store.AddSource(MemoryLogSource.FromFile("server", file));
+
+				var year = DateTime.Now.Year;
+				OffsetDateTime At(int minute, int second) => OffsetDateTime.FromDateTimeOffset(new DateTimeOffset(new DateTime(year, 3, 14, 9, minute, second)));
+
+				var buckets = await store.GetBuckets("server", At(5, 0), At(5, 30), CancellationToken.None);
+				var bucket = Assert.Single(buckets);
+				Assert.Equal(2, bucket.TotalCount);
+				Assert.Equal(1, bucket.InfoCount);
+				Assert.Equal(1, bucket.WarningCount);
+				Assert.Equal(3, (await store.GetBuckets("server", At(5, 0), At(6, 0), CancellationToken.None)).Sum(b => b.TotalCount));
+
+				var chunk = await store.GetChunkAsync("server", 1, CancellationToken.None);
+				var logs = chunk.Logs();
+				Assert.Equal(3, logs.Count);
+				Assert.Equal("queue slow" + Environment.NewLine + "  on two lines", logs[1].Message);
+				Assert.Equal(LogLevel.Error, logs[2].Level);
+				Assert.Contains("at Printer.Send()", logs[2].Exception);
+				Assert.EndsWith("not a header", logs[2].Message);
+
+				await Assert.ThrowsAsync<InvalidOperationException>(() => store.GetBuckets("other", At(5, 0), At(6, 0), CancellationToken.None));
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+	}
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using NodaTime;
+using Renvolia.Scheduling;
+using Renvolia.Scheduling.Core;
+using Renvolia.Scheduling.OccurenceCalculator;
+using Renvolia.Scheduling.TaskStore;
+using Renvolia.Serialization.Json;
+using Xunit;
+
+namespace Renvolia.Tests.Scheduling
+{
+	public class SchedulerTests
+	{
+		[Fact]
+		public void A_Cron_Rule_Gives_Its_Next_Occurrences()
+		{
+			var start = new LocalDateTime(2024, 2, 28, 23, 50);
+			Assert.Equal(
+				new[] { new LocalDateTime(2024, 2, 29, 8, 30), new LocalDateTime(2024, 3, 1, 8, 30), new LocalDateTime(2024, 3, 4, 8, 30) },
+				Scheduler.GetNextValidDates("30 8 * * 1-5", start, 3));
+			Assert.Equal(
+				new[] { new LocalDateTime(2024, 2, 29, 0, 0), new LocalDateTime(2024, 2, 29, 0, 15) },
+				Scheduler.GetValidDatesInRange("*/15 * * * *", start, new LocalDateTime(2024, 2, 29, 0, 20)));
+			Assert.False(CronTabOccurenceCalculator.IsCronValid("61 * * * *"));
+		}
+
+		[Fact]
+		public async Task A_Due_Task_Runs_From_Its_Store_And_Its_State_Is_Kept()
+		{
+			using (var store = new JsonDbTaskStore(storeTaskHistory: true, nbTaskHistory: 5, storeGlobalHistory: true, nbGlobalHistory: 10, path: null, inMemory: true))
+			using (var scheduler = new Scheduler(new EventScheduler(Duration.FromMilliseconds(100), store), store))
+			{
+				await scheduler.StartAsync(CancellationToken.None);
+				var ran = new TaskCompletionSource<JsonObject>();
+				var state = new JsonObject { ["count"] = 41 };
+				Assert.False(await scheduler.ScheduleTaskAsync("bad", state, true, null, "* * *", (s, ct) => Task.FromResult(s)));
+				Assert.True(await scheduler.ScheduleTaskAsync("purge", state, true, null, "0 3 * * *", (s, ct) =>
+				{
+					var next = new JsonObject { ["count"] = s.Get<int>("count") + 1 };
+					ran.TrySetResult(next);
+					return Task.FromResult(next);
+				}, executeRightNow: true));
+
+				var result = await ran.Task.WithTimeout(TimeSpan.FromSeconds(20));
+				Assert.Equal(42, result.Get<int>("count"));
+				Assert.Contains("purge", await scheduler.GetScheduledTaskIdsAsync());
+				Assert.False(await scheduler.Exists("bad"));
+			}
+		}
+	}
+
+	internal static class TaskTimeout
+	{
+		public static async Task<T> WithTimeout<T>(this Task<T> task, TimeSpan timeout)
+		{
+			if (await Task.WhenAny(task, Task.Delay(timeout)) != task) throw new TimeoutException();
+			return await task;
+		}
+	}
+}

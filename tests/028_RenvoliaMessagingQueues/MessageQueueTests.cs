@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Renvolia.Messaging.Queues;
+using Xunit;
+
+namespace Renvolia.Tests.Messaging.Queues
+{
+	public class MessageQueueTests
+	{
+		[Fact]
+		public void Posted_Messages_Reach_Each_Subscriber_Of_Their_Queue_In_Order()
+		{
+			using (var dispatcher = new MessageDispatcher())
+			using (var router = new MessageRouter())
+			using (dispatcher.Subscribe(System.Reactive.Observer.Create<IList<IOutgoingMessage>>(batch => { foreach (var msg in batch) router.Process(msg.Message); })))
+			{
+				var first = new List<object>();
+				var second = new List<object>();
+				var other = new List<object>();
+				var done = new CountdownEvent(9);
+				router.Subscribe("jobs", data => { lock (first) first.Add(data); done.Signal(); });
+				router.Subscribe("jobs", (data, queue) => { lock (second) second.Add(queue + ":" + data); done.Signal(); });
+				router.Subscribe("alerts", data => other.Add(data));
+				var failures = new List<Exception>();
+				router.OnUnhandledError = (msg, e) => { lock (failures) failures.Add(e); done.Signal(); };
+				router.Subscribe("*", data => { if ((int) data == 3) throw new InvalidOperationException("handler failed"); });
+
+				var queue = dispatcher.GetQueue("jobs");
+				Assert.Same(queue, dispatcher.GetQueue("jobs"));
+				for (int i = 1; i <= 4; i++) queue.Post(i);
+
+				Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+				Assert.Equal(new object[] { 1, 2, 3, 4 }, first);
+				Assert.Equal(new object[] { "jobs:1", "jobs:2", "jobs:3", "jobs:4" }, second);
+				Assert.Empty(other);
+				Assert.Equal("handler failed", Assert.Single(failures).Message);
+				Assert.Equal(4, router.TotalReceivedMessages);
+
+				dispatcher.StopSending();
+				Assert.ThrowsAny<OperationCanceledException>(() => queue.Post(5));
+			}
+		}
+	}
+}
