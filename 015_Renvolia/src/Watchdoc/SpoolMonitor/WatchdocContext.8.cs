@@ -22,47 +22,29 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Crypto;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Logging;
-	using Renvolia.Diagnostics.Logging.Targets;
 	using Renvolia.Security.Cryptography;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Http.Hosting;
 	using Renvolia.Monitoring.PdfConverter;
 	using Renvolia.Payment.Pmv;
-	using Renvolia.Serialization.Schema;
 	using Renvolia.Spooling.CoreTypes;
 	using Renvolia.Tools;
 	using Renvolia.Threading;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Threading.ThreadPools;
-	using Renvolia.Watchdoc.Alerting;
 	using Renvolia.Watchdoc.Authentication;
-	using Renvolia.Watchdoc.Documents;
-	using Renvolia.Watchdoc.Drivers;
-	using Renvolia.Watchdoc.Email;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.Logging;
-	using Renvolia.Watchdoc.Logging.Formatters;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Quotas;
 	using Renvolia.Watchdoc.Reporting;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.Scheduling;
-	using Renvolia.Watchdoc.Scanning;
 	using Renvolia.Watchdoc.Servers;
-	using Renvolia.Watchdoc.Spooling;
 	using Renvolia.Watchdoc.SpoolMonitor.Distributed;
 	using Renvolia.Watchdoc.SpoolMonitor.PrivilegedService;
-	using Renvolia.Watchdoc.SpoolMonitor.Reporting;
-	using Renvolia.Watchdoc.SpoolMonitor.Scanning.ScanPostProcessors;
-	using Renvolia.Watchdoc.SpoolMonitor.Scanning.ScanTemplates;
-	using Renvolia.Watchdoc.SpoolMonitor.Services;
-	using Renvolia.Watchdoc.SpoolMonitor.Soap.Converters;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps;
 	using Renvolia.Watchdoc.Statistics;
-	using Renvolia.Watchdoc.Triggers;
-	using Renvolia.Watchdoc.Users;
 	using global::System.Net.Http;
 	using AuthManagers = Renvolia.Watchdoc.Authentication;
 	using Net = Renvolia.Networking;
@@ -1026,8 +1008,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				StatusFlags.SpoolerIsRestarting = false;
 			}
 		}
-
-		private static readonly SiouxSink Sioux = SiouxSinks.Get(Source.SpoolMonitor);
 
 	}
 }
