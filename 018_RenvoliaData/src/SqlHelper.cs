@@ -582,19 +582,21 @@ namespace Renvolia.Data
 		/// <summary>Converts a constant value within double quotes, into a SQL value for the targeted server</summary>
 		/// <param name="value">A string surrounded with double quotes</param>
 		/// <param name="type">type of the targeted server</param>
-		/// <param name="unicode">useful when targeted server si MS SQL</param>
+		/// <param name="utf8">useful when targeted server si MS SQL</param>
+		/// <param name="specialCaseLowercaseMode">If true, the value is written in lower case (names that the server folds to lower case)</param>
 		/// <returns>Encoded SQL constant value, that can be used directly within a SQL Statement</returns>
-		public static string SQLEncode(string value, SqlServerType type, bool unicode)
+		public static string SQLEncode(string value, SqlServerType type, bool utf8 = true, bool specialCaseLowercaseMode = false)
 		{ // do we want to return "(NULL)" instead of "NULL" ?
 			// Null becomes the unquoted keyword NULL.
 			if (value == null) return "NULL";
+			if (specialCaseLowercaseMode) value = value.ToLowerInvariant();
 			switch (type.Family)
 			{
 				#region Microsoft SQL Server
 				case SqlServerFamily.MSSQL:
 				{
-					// "O'Brien" becomes N'O''Brien' when unicode is set, and 'O''Brien' otherwise.
-					return (unicode ? "N'" : "'") + (value.IndexOf('\'') >= 0 ? value.Replace("'", "''") : value) + "'";
+					// "O'Brien" becomes N'O''Brien' when utf8 is set, and 'O''Brien' otherwise.
+					return (utf8 ? "N'" : "'") + (value.IndexOf('\'') >= 0 ? value.Replace("'", "''") : value) + "'";
 				}
 				#endregion
 				#region SQLite
@@ -1031,7 +1033,7 @@ namespace Renvolia.Data
 
 		/// <summary>Convert an object (from a field in a sql query) into a string</summary>
 		[ContractAnnotation("value:null => defaultValue:null")]
-		public static string ObjectToString(object value, string defaultValue)
+		public static string ObjectToString(object value, string defaultValue = null)
 		{
 			if (value == null) return defaultValue;
 			if (value is string str) return str;
@@ -1904,10 +1906,10 @@ namespace Renvolia.Data
 		/// <summary>Execute a SQL query and does not wait for the results</summary>
 		/// <param name="cnx">Opened Database connection</param>
 		/// <param name="sql">SQL query to execute</param>
-		/// <param name="timeout">Number of second after which the query will be cancelled (note: this does'nt works with every database!)</param>
+		/// <param name="commandTimeout">Number of second after which the query will be cancelled (note: this does'nt works with every database!)</param>
 		/// <param name="transaction">Transaction in which the query will be executed</param>
 		/// <returns>Return value of ExecuteNonQuery, which is the count of records affected by the query</returns>
-		public static int ExecuteNonQuery(DbConnection cnx, string sql, int timeout, DbTransaction transaction)
+		public static int ExecuteNonQuery(DbConnection cnx, string sql, int commandTimeout, DbTransaction transaction = null)
 		{
 			Contract.NotNull(cnx, nameof(cnx));
 			Contract.NotNullOrEmpty(sql, nameof(sql));
@@ -1917,7 +1919,7 @@ namespace Renvolia.Data
 				if (cnx.State != ConnectionState.Open) cnx.Open();
 
 				// create & execute the query
-				using (var cmd = CreateCommand(cnx, sql, timeout, transaction))
+				using (var cmd = CreateCommand(cnx, sql, commandTimeout, transaction))
 				{
 					// For statements other than INSERT, UPDATE and DELETE, SqlClient reports -1
 					// instead of a row count.
@@ -1934,7 +1936,7 @@ namespace Renvolia.Data
 				cnx.Close();
 				cnx.Open();
 
-				using (var cmd = CreateCommand(cnx, sql, timeout, transaction))
+				using (var cmd = CreateCommand(cnx, sql, commandTimeout, transaction))
 				{
 					return cmd.ExecuteNonQuery();
 				}
@@ -2753,7 +2755,7 @@ namespace Renvolia.Data
 				{
 					// All three branches connect with pooling enabled and dispose the connection
 					// before returning.
-					using (var cnx = proxy.Connect(pooling: true))
+					using (var cnx = proxy.Connect(true))
 					{
 						var lst = MsSqlUtility.ListDatabases(cnx);
 						if (lst == null) return null;
@@ -2770,7 +2772,7 @@ namespace Renvolia.Data
 				{
 					//SQLite can only use a single database per connections =(
 
-					using (var cnx = proxy.Connect(pooling: true))
+					using (var cnx = proxy.Connect(true))
 					{
 						// SQLite always gets a single entry named after the connection's
 						// DataSource; showSystemDatabases has no effect.
@@ -2788,7 +2790,7 @@ namespace Renvolia.Data
 				}
 				case SqlServerFamily.PostgreSQL:
 				{
-					using (var cnx = proxy.Connect(pooling: true))
+					using (var cnx = proxy.Connect(true))
 					{
 						var lst = PgSqlUtility.ListDatabases(cnx);
 						if (lst == null) return null;

@@ -2195,8 +2195,8 @@ namespace Renvolia.Data
 		private void DetectServerSubType(Version serverVersion)
 		{
 			var subtype = GetServerSubType(m_dbmtype.Family, serverVersion);
-			// An Unknown subtype leaves the current type unchanged.
-			if (subtype != SqlServerSubType.Unknown)
+			// An Invalid subtype leaves the current type unchanged.
+			if (subtype != SqlServerSubType.Invalid)
 			{
 				// Once the type is replaced, Type returns the detected subtype without rereading
 				// config until Refresh clears it.
@@ -2259,7 +2259,7 @@ namespace Renvolia.Data
 								Sioux.Fatal("The '" + dbinfos.Name + "' database (" + this.SecuredConnectionString + ") is in state " + dbinfos.State + "! " + Oem.Watchdoc.Name + " may not be able to use the database until it goes back online.");
 							}
 
-							if (dbinfos.RecoveryModel != MsSqlUtility.MsSqlRecoveryModel.Simple && dbinfos.RecoveryModel != MsSqlUtility.MsSqlRecoveryModel.Unknown)
+							if (dbinfos.RecoveryModel != MsSqlUtility.MsSqlRecoveryModel.Simple && dbinfos.RecoveryModel != MsSqlUtility.MsSqlRecoveryModel.None)
 							{
 								Sioux.Warning($"The '{dbinfos.Name}' database ({this.SecuredConnectionString}) is configured to use the {dbinfos.RecoveryModel} recovery model! Please change the configuration to use the SIMPLE recovery model for performance reasons.");
 							}

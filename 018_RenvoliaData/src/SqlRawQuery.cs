@@ -24,7 +24,7 @@ namespace Renvolia.Data
 
 		/// <summary>Construit une commande SQL de type inconnue</summary>
 		public SqlRawQuery()
-			: this(SqlServerType.MSSQL, null, null)
+			: this(SqlServerType.MSSQL, (string) null, null)
 		{
 		}
 

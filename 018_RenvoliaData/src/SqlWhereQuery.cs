@@ -640,6 +640,14 @@ namespace Renvolia.Data
 			return AddWhere(field, Tokens.EQ, value, ascii);
 		}
 
+		/// <summary>field = value; with <paramref name="ignoreCase"/>, both sides are compared in lower case</summary>
+		public TQuery AddWhereEQ(string field, string value, bool ascii = false, bool ignoreCase = false)
+		{
+			return ignoreCase && value != null
+				? AddWhere("LOWER(" + field + ")", Tokens.EQ, value.ToLowerInvariant(), ascii)
+				: AddWhere(field, Tokens.EQ, value, ascii);
+		}
+
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public TQuery AddWhereEQ(string field, long value)
 		{

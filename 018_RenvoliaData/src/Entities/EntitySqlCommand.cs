@@ -85,7 +85,7 @@ namespace Renvolia.Data.Entities
 			{ //Note: this is UGLY !
 				// With no connection, a fresh one is opened just for this reader. It cannot join
 				// the transaction, which lives on another connection.
-				cnx = m_repository!.Proxy.Connect(TS: true)!;
+				cnx = m_repository!.Proxy.Connect(true)!;
 				trans = null; // the injected connection will not be part of the transaction
 				ownConnection = true;
 				// The caller never sees this connection, so closing the reader must be what closes
@@ -128,7 +128,7 @@ namespace Renvolia.Data.Entities
 
 			if (cnx == null)
 			{ //Note: this is UGLY !
-				cnx = await m_repository!.Proxy.ConnectAsync(TS: true, ct);
+				cnx = await m_repository!.Proxy.ConnectAsync(true, ct);
 				trans = null; // the injected connection will not be part of the transaction
 				ownConnection = true;
 				behavior |= CommandBehavior.CloseConnection; // we must close the connection when done
@@ -199,7 +199,7 @@ namespace Renvolia.Data.Entities
 					// call then pays for a connection of its own.
 					Debug.Assert(false);
 				}
-				cnx = m_repository!.Proxy.Connect(TS: true)!;
+				cnx = m_repository!.Proxy.Connect(true)!;
 				trans = null; // the temp connection will not be part of the transaction
 				ownTransaction = true;
 			}
@@ -245,7 +245,7 @@ namespace Renvolia.Data.Entities
 					Debug.WriteLine(@"WARNING, ExecuteScalar called with closed connection");
 					Debug.Assert(false);
 				}
-				cnx = await m_repository!.Proxy.ConnectAsync(TS: true, ct);
+				cnx = await m_repository!.Proxy.ConnectAsync(true, ct);
 				trans = null; // the temp connection will not be part of the transaction
 				ownTransaction = true;
 			}

@@ -114,7 +114,7 @@ namespace Renvolia.Data.Entities
 		{
 			if (m_storeConnection == null)
 			{ // open a new connection...
-				m_storeConnection = Proxy.Connect(TS: true)!;
+				m_storeConnection = Proxy.Connect(true)!;
 				m_isConnectionOwner = true;
 			}
 

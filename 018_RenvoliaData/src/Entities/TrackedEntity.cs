@@ -58,7 +58,7 @@ namespace Renvolia.Data.Entities
 		/// <summary>Retourne true si l'entité est en instance d'être sauvée dans la DB</summary>
 		public bool IsCommitScheduled
 		{
-			get { return m_commitState != TrackedCommitState.Idle; }
+			get { return m_commitState != TrackedCommitState.None; }
 		}
 
 		/// <summary>Clé permettant de tracker l'entité</summary>

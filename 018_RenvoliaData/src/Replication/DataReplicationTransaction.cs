@@ -25,7 +25,7 @@ namespace Renvolia.Data.Replication
 			m_id = Guid.NewGuid().ToString();
 		}
 
-		public void Commit(bool optimistic = false)
+		public void Commit(bool isError = false)
 		{
 			lock (this)
 			{
@@ -55,7 +55,7 @@ namespace Renvolia.Data.Replication
 					// Set before deciding whether to rethrow, so even a tolerated timeout leaves
 					// the transaction in doubt and any later Commit throws.
 					m_state = DataTransactionState.CommitFailed;
-					if (optimistic && SqlHelper.IsLocalTimeout(e))
+					if (isError && SqlHelper.IsLocalTimeout(e))
 					{ // the transaction has been aborted on the local server (wait queue timeout, lock timeout, etc...) and will be retried later => the replication manager will log the error
 						return;
 					}
@@ -65,9 +65,9 @@ namespace Renvolia.Data.Replication
 
 		}
 
-		public void Rollback(bool error)
+		public void Rollback(bool isError)
 		{
-			if (error)
+			if (isError)
 			{
 				if (Sioux.IsWarning) Sioux.Warning($"Rolling back failed transaction #{m_id} ({m_state})");
 			}
@@ -84,7 +84,7 @@ namespace Renvolia.Data.Replication
 				if (m_state != DataTransactionState.Active) return;
 				try
 				{
-					InternalRollback(error);
+					InternalRollback(isError);
 					m_state = DataTransactionState.Canceled;
 				}
 				catch

@@ -2,11 +2,11 @@ namespace Renvolia.Data.Replication
 {
 
 	/// <summary>
-	/// Pending is 0 and so the default; the failed states record which step failed.
+	/// Active is 0 and so the default; the failed states record which step failed.
 	/// </summary>
 	public enum DataTransactionState
 	{
-		Pending,
+		Active,
 		Committed,
 		Canceled,
 		CommitFailed,

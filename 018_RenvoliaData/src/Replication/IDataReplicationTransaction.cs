@@ -11,9 +11,9 @@ namespace Renvolia.Data.Replication
 
 		DataTransactionState State { get; }
 
-		void Commit(bool optimistic = false);
+		void Commit(bool isError = false);
 
-		void Rollback(bool error);
+		void Rollback(bool isError);
 
 
 		bool Source { get; }

@@ -53,5 +53,11 @@ namespace Renvolia.Collections
 			return new ReadOnlyDictionary<TKey, TValue>(dictionary);
 		}
 
+		/// <summary>Value of <paramref name="key"/>, or <paramref name="defaultValue"/> if the dictionary does not have it</summary>
+		public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default)
+		{
+			return dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+		}
+
 	}
 }
