@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using Renvolia.Data;
+using Renvolia.Data.Entities;
+using Xunit;
+
+namespace Renvolia.Tests.Data
+{
+	public class EntityStoreTests
+	{
+		/// <summary>An entity as the statistics tables declare theirs: a string key and indexed fields</summary>
+		public sealed class PrinterEntity : StringBasedEntityInfo
+		{
+			private static readonly string[] Names = { "Id", "Name", "Pages", "Color" };
+			private static readonly Type[] Types = { typeof(string), typeof(string), typeof(long), typeof(bool) };
+
+			public string Name;
+			public long Pages;
+			public bool Color;
+
+			public override int GetFieldsCount() => Names.Length;
+			public override string GetFieldName(int index) => Names[index];
+			public override Type GetFieldType(int index) => Types[index];
+			public override object GetField(int index) => index switch { 0 => Id, 1 => Name, 2 => Pages, _ => Color };
+			public override void SetField(string field, object value) => SetField(Array.IndexOf(Names, field), value);
+
+			public override void SetField(int index, object value)
+			{
+				switch (index)
+				{
+					case 0: Id = (string) value; break;
+					case 1: Name = (string) value; break;
+					case 2: Pages = Convert.ToInt64(value); break;
+					case 3: Color = Convert.ToBoolean(value); break;
+					default: throw new ArgumentOutOfRangeException(nameof(index));
+				}
+			}
+		}
+
+		private static PrinterEntity Printer(string id, string name, long pages, bool color) => new PrinterEntity { Id = id, Name = name, Pages = pages, Color = color };
+
+		[Fact]
+		public void Entities_Are_Written_And_Read_Back_By_The_Binary_And_Json_Serializers()
+		{
+			var hall = Printer("P1", "Hall", 1234, true);
+
+			foreach (var mode in new[] { BinarySerializationMode.Compact, BinarySerializationMode.Full })
+			{
+				var copy = BinaryEntitySerializer.Deserialize<PrinterEntity>(BinaryEntitySerializer.Serialize(hall, mode));
+				Assert.True(hall.Equals(copy), mode.ToString());
+				Assert.Equal(1234, copy.Pages);
+			}
+
+			var list = BinaryEntitySerializer.DeserializeArray<PrinterEntity>(BinaryEntitySerializer.Serialize(new List<IEntityInfo> { hall, Printer("P2", null, 0, false) }, BinarySerializationMode.Full));
+			Assert.Equal(new[] { "P1", "P2" }, list.ConvertAll(p => p.Id));
+			Assert.Null(list[1].Name);
+
+			var json = JsonEntitySerializer.Serialize(hall);
+			var back = JsonEntitySerializer.Deserialize<PrinterEntity>(json);
+			Assert.True(hall.Equals(back));
+			Assert.Equal(2, JsonEntitySerializer.DeserializeArray<PrinterEntity>(JsonEntitySerializer.SerializeArray(new[] { hall, hall })).Count);
+		}
+
+		[Fact]
+		public void Binary_Data_Of_Another_Entity_Or_Shape_Is_Refused()
+		{
+			var hall = Printer("P1", "Hall", 1, false);
+			var full = BinaryEntitySerializer.Serialize(hall, BinarySerializationMode.Full);
+			var other = new DynamicEntity("Queue");
+			Assert.Throws<InvalidOperationException>(() =>
+			{
+				using (var reader = new BinarySerializationReader(full))
+				{
+					reader.OpenStream();
+					BinaryEntitySerializer.DeserializeFrom(reader, other);
+				}
+			});
+		}
+
+		/// <summary>Same fields, another entity name</summary>
+		private sealed class DynamicEntity : EntityInfo
+		{
+			private readonly string m_name;
+			public DynamicEntity(string name) { m_name = name; }
+			public override string GetEntityName() => m_name;
+			public override int GetFieldsCount() => 4;
+		}
+
+		[Fact]
+		public void A_Query_On_A_Missing_Table_Fails_As_The_Proxy_Reports_It()
+		{
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			var proxy = new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+
+			var table = "missing_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var error = Assert.Throws<DataException>(() => proxy.ExecuteScalar(proxy.CreateSelectQuery("count(*)", table)));
+			Assert.StartsWith("NpgsqlException: ", error.Message);
+			Assert.Contains(table, error.Message);
+
+			using (var cnx = proxy.Connect(true))
+			{
+				Assert.Equal(SqlProxy.CheckTableResult.NotFound, proxy.CheckTable(cnx, table, new[] { "id" }, false, out _, out _, out _, null));
+			}
+			Assert.Equal(1, proxy.ExecuteScalarInt32(proxy.CreateRawQuery("select 1")));
+		}
+	}
+}
