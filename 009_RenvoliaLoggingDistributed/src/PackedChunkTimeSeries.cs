@@ -2,6 +2,7 @@ namespace Renvolia.Logging.Distributed
 {
 	using System;
 	using Renvolia.Diagnostics.Logging;
+	using static Renvolia.IO.Compression.ZLib;
 	using Renvolia.Memory;
 	using NodaTime;
 	using System.Collections.Generic;

@@ -1,6 +1,7 @@
 namespace Renvolia.Logging.Distributed.Stores
 {
 	using Renvolia.Diagnostics.Logging;
+	using static Renvolia.IO.Compression.ZLib;
 	using NodaTime;
 	using System.Collections.Generic;
 	using System;

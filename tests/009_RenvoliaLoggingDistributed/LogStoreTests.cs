@@ -5,12 +5,15 @@ using System.Threading;
 using NodaTime;
 using Renvolia.Diagnostics.Logging;
 using Renvolia.Logging.Distributed;
+using Renvolia.Logging.Distributed.Stores;
 using Renvolia.Logging.Distributed.Stores.Memory;
+using Renvolia.Memory;
+using Renvolia.Text;
 using Xunit;
 
 namespace Renvolia.Tests.Logging.Distributed
 {
-	public class MemoryLogStoreTests
+	public class LogStoreTests
 	{
 		[Fact]
 		public async System.Threading.Tasks.Task Reads_Logged_Entries_Back_By_Minute()
@@ -55,6 +58,33 @@ namespace Renvolia.Tests.Logging.Distributed
 			{
 				File.Delete(file);
 			}
+		}
+		[Fact]
+		public void Packed_Logs_Are_Read_Back_From_Their_Sequence_Number()
+		{
+			var origin = Instant.FromUtc(2024, 3, 14, 9, 5, 0);
+			var logs = new[]
+			{
+				new Log { Level = LogLevel.Info, ServerTimeStamp = origin.Plus(Duration.FromMilliseconds(1500)).WithOffset(Offset.FromHours(1)), Thread = "T1", Module = "SPOOL", Message = "job received" },
+				new Log { Level = LogLevel.Error, ServerTimeStamp = origin.Plus(Duration.FromSeconds(90)).WithOffset(Offset.Zero), Thread = "T1", Module = "SPOOL", Message = "printer offline", Exception = "at Send()" },
+			};
+			var writer = new SliceWriter(64);
+			var chunk = PackedChunk.Pack(ref writer, 1, 0, 100, origin, logs);
+
+			Assert.Equal(2, chunk.Count);
+			var table = new StringTable();
+			var read = chunk.GetLogs(table).ToList();
+			Assert.Equal(new[] { 100, 101 }, read.Select(l => l.Identifier));
+			Assert.Equal(logs[0].ServerTimeStamp, read[0].ServerTimeStamp);
+			Assert.Equal("printer offline", read[1].Message);
+			Assert.Equal("at Send()", read[1].Exception);
+			Assert.Null(read[0].Exception);
+			Assert.Same(read[0].Module, read[1].Module);
+			Assert.Equal("printer offline", Assert.Single(chunk.GetLogs(101, null)).Message);
+
+			var meta = chunk.ToChunkMetaData();
+			Assert.Equal(logs[1].ServerTimeStamp, meta.LastDate);
+			Assert.Equal(102, meta.LastLogId);
 		}
 	}
 }
