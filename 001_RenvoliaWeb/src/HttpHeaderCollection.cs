@@ -234,7 +234,7 @@ namespace Renvolia.Web
 		/// <returns>Value of the header, or the default value if it does not exist</returns>
 		/// <remarks>If you want to read the raw value, call Get() directly. This method will return values in their "packed" form (separated by comma " ," for multiple values)</remarks>
 		[Pure, ContractAnnotation("notnull => notnull; defaultValue:null => defaultValue; defaultValue:notnull => notnull; defaultValue:canbenull => canbenull")]
-		public string? GetAsString(string name, string? defaultValue)
+		public string? GetAsString(string name, string? defaultValue = null)
 		{
 			// TryGetValue never succeeds with a null value, so the default only replaces a missing
 			// or valueless header.

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Tools;
-using Renvolia.Web.Http;
 using JetBrains.Annotations;
 
 namespace Renvolia.Web.Client

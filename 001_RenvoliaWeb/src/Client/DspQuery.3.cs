@@ -49,7 +49,7 @@ public partial class DspQuery
 		this.Response = resp;
 		// Follows the client's mode unless that is Never. It can still be changed per query before
 		// PackHeaders runs.
-		this.AllowContentCompression = client.ResponseCompressionMode != DspWebClient.CompressionKind.Never;
+		this.AllowContentCompression = client.ResponseCompressionMode != DspDynamicCompressionMode.None;
 	}
 
 	public DspQueryState State
@@ -503,7 +503,7 @@ public partial class DspQuery
 
 	/// <summary>Alloue le message envoyé par le client</summary>
 	/// <remarks>Doit être appellé avant d'écrire les headers</remarks>
-	internal void PackHeaders(HttpHeadersBuilder builder, long? contentLength)
+	internal void PackHeaders(HttpHeadersBuilder builder, long? contentLength = null)
 	{
 
 		// Order of the block: request line, Host, Content-Length, Accept-Encoding, the request's

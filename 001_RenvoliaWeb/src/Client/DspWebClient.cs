@@ -1610,8 +1610,8 @@ namespace Renvolia.Web.Client
 			if (this.Upgraded) throw new InvalidOperationException("This connection has already been upgraded");
 
 			// need to add a few customer headers
-			query.Request.Headers.SetUnsafe("Connection", "Upgrade", fastPath: true);
-			query.Request.Headers.SetUnsafe("Upgrade", protocol, fastPath: true);
+			query.Request.Headers.SetUnsafe("Connection", "Upgrade", overwrite: true);
+			query.Request.Headers.SetUnsafe("Upgrade", protocol, overwrite: true);
 
 			await SendAsync(query, null, cancellationToken).ConfigureAwait(false);
 
@@ -1984,7 +1984,7 @@ namespace Renvolia.Web.Client
 
 			if (!this.KeepAlive && !requestHeaders.Has("Connection"))
 			{
-				requestHeaders.SetUnsafe("Connection", "Close", fastPath: true);
+				requestHeaders.SetUnsafe("Connection", "Close", overwrite: true);
 			}
 
 			// If-Modified-Since is added later

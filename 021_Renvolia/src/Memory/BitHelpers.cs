@@ -24,7 +24,7 @@ namespace Renvolia.Memory
 		}
 
 		/// <summary>Rounds <paramref name="size"/> up to the next multiple of <paramref name="powerOfTwo"/>, which must be a power of two, and never below it</summary>
-		public static int AlignPowerOfTwo(int size, int powerOfTwo)
+		public static int AlignPowerOfTwo(this int size, int powerOfTwo)
 		{
 			if (powerOfTwo <= 0 || (powerOfTwo & (powerOfTwo - 1)) != 0) throw new ArgumentOutOfRangeException(nameof(powerOfTwo), powerOfTwo, "The alignment must be a power of two");
 			return Math.Max(checked(size + powerOfTwo - 1) & ~(powerOfTwo - 1), powerOfTwo);

@@ -30,6 +30,7 @@ namespace Renvolia.Web.Owin.Framework
 		/// </summary>
 		protected override void Start()
 		{
+			this.Configure(this.Builder);
 			var entryPoint = (DspOwinMiddleware) this.Builder.Build(typeof(DspOwinMiddleware));
 
 			this.Handler = this.Server.AddApplication<DspOwinWebHandler>(new DspOwinWebHandler(this.AppId, this.AppPath, entryPoint));
