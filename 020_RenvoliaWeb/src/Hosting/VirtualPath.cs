@@ -44,10 +44,10 @@ namespace Renvolia.Web.Hosting
 			return m_path?.GetHashCode() ?? -1;
 		}
 
-		[Pure]
+		[System.Diagnostics.Contracts.Pure]
 		public bool IsApplicationRelative => m_appRelative;
 
-		[Pure]
+		[System.Diagnostics.Contracts.Pure]
 		public int Count => m_chunks.Length;
 
 		[CanBeNull]

@@ -52,6 +52,11 @@ namespace Renvolia.Web.Views
 
 		string IImageHelper.TagFormat { get; set; }
 
+		IHtmlString IContentRenderingHelper.RenderFormat(string tagFormat, params string[] paths)
+		{
+			return RenderExplicit(this.ContentProvider, tagFormat, paths, this.Cancellation);
+		}
+
 		IHtmlString IStylesHelper.Render(params string[] paths)
 		{
 			return RenderExplicit(this.ContentProvider, ((IStylesHelper)this).TagFormat ?? DefaultStyleTagFormat, paths, this.Cancellation);

@@ -4,7 +4,6 @@ namespace Renvolia.Web.Hosting.Authentication.Sspi
 	using Renvolia.Collections.Caching;
 	using Renvolia.Crypto;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Interop;
 	using Renvolia.Tools;
 	using Renvolia.Web;
 	using Renvolia.Web.DataProtection;
