@@ -19,6 +19,14 @@ namespace Renvolia.Web
 			[".ttf"] = "font/ttf", [".xps"] = "application/vnd.ms-xpsdocument", [".ps"] = "application/postscript",
 		};
 
+		/// <summary>Top-level type of a mime-type ("image" for "image/png"), in lowercase, or null if there is none</summary>
+		public static string GetType(string contentType)
+		{
+			if (string.IsNullOrEmpty(contentType)) return null;
+			int p = contentType.IndexOf('/');
+			return p <= 0 ? null : contentType.Substring(0, p).Trim().ToLowerInvariant();
+		}
+
 		/// <summary>Mime-type of a file extension (with or without its dot), or null if it is unknown</summary>
 		public static string GuessFromExtension(string extension)
 		{

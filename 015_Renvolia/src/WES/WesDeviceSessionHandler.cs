@@ -389,7 +389,7 @@ namespace Renvolia.WES
 			{
 				// Only the listed languages can be picked from Accept-Language. With no match, the
 				// cached culture and then the context default are used.
-				culture = request.AcceptLanguage.FindBestMatch(
+				culture = HttpLanguageTag.FindBestMatch(request.AcceptLanguage,
 					HttpLanguageTag.EnUs,
 					HttpLanguageTag.EnGb,
 					HttpLanguageTag.FrFr,

@@ -725,7 +725,7 @@ namespace Renvolia.Web.Hosting
 
 							if (application != null)
 							{ // the application can handle the specified request
-								ctx.SetApplication(application, strict: false);
+								ctx.SetApplication(application, force: true);
 								DspResult? result = null;
 								try
 								{
@@ -1046,7 +1046,7 @@ namespace Renvolia.Web.Hosting
 			IPAddress remoteEP = ctx.Connection.RemoteAddress;
 			// In OnlyForTrustedProxy mode, the forwarded headers are honoured only when
 			// VerifyProxyOrigin accepts the direct peer.
-			if (mode != DspReverseProxyMode.TrustAlways && !server!.VerifyProxyOrigin(remoteEP, ctx.Connection.IsSecure, ctx))
+			if (mode != DspReverseProxyMode.TrustAlways && !server!.VerifyProxyOrigin(remoteEP, ctx.Connection.IsSecure, ctx, 0))
 			{
 				return "PROXY_NOT_TRUSTED";
 			}

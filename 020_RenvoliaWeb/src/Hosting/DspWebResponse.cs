@@ -368,7 +368,7 @@ namespace Renvolia.Web.Hosting
 				msg.Append("\t\t<pre style=\"font-size:8pt;\">");
 				// Outside release mode the full exception text, including the stack trace, is
 				// shown. In release mode only the type and message are.
-				if (server.RuntimeMode != DspWebServer.DebugMode.Release)
+				if (server.RuntimeMode != DspRuntimeMode.Release)
 				{
 					HtmlEncoder.AppendTo(msg, exception.ToString());
 				}

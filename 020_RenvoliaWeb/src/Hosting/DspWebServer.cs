@@ -388,7 +388,7 @@ namespace Renvolia.Web.Hosting
 				uri,
 				queryString: queryString,
 				headers: (headers ?? new[] { "Content-Type: application/x-www-form-urlencoded" }).ToArray(),
-				binary: body == null ? null : Encoding.UTF8.GetBytes(body)
+				body: body == null ? null : Encoding.UTF8.GetBytes(body)
 			);
 
 			var app = FindApplicationForRequest(ctx.Request);
@@ -404,7 +404,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// This is used when the website is running "locally"
 			var connection = DspWebConnection.DummyConnection(this);
-			var ctx = connection.CreateDummyContext(HttpMethods.POST, uri, queryString: queryString, headers: headers?.ToArray(), binary: body);
+			var ctx = connection.CreateDummyContext(HttpMethods.POST, uri, queryString: queryString, headers: headers?.ToArray(), body: body);
 
 			var app = FindApplicationForRequest(ctx.Request);
 
@@ -419,7 +419,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// This is used when the website is running "locally"
 			var connection = DspWebConnection.DummyConnection(this);
-			var ctx = connection.CreateDummyContext(HttpMethods.PUT, uri, queryString: queryString, headers: headers?.ToArray(), binary: body == null ? null : Encoding.UTF8.GetBytes(body));
+			var ctx = connection.CreateDummyContext(HttpMethods.PUT, uri, queryString: queryString, headers: headers?.ToArray(), body: body == null ? null : Encoding.UTF8.GetBytes(body));
 
 			var app = FindApplicationForRequest(ctx.Request);
 
@@ -434,7 +434,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// This is used when the website is running "locally"
 			var connection = DspWebConnection.DummyConnection(this);
-			var ctx = connection.CreateDummyContext(HttpMethods.PUT, uri, queryString: queryString, headers: headers?.ToArray(), binary: body);
+			var ctx = connection.CreateDummyContext(HttpMethods.PUT, uri, queryString: queryString, headers: headers?.ToArray(), body: body);
 
 			var app = FindApplicationForRequest(ctx.Request);
 
@@ -486,7 +486,7 @@ namespace Renvolia.Web.Hosting
 				ip = address;
 			}
 
-			return KTL.FormatHttpUrl(ip, endPoint.Secure, endPoint.ListeningPort, path);
+			return KTL.FormatHttpUrl(ip.ToString(), endPoint.Secure, endPoint.ListeningPort, path);
 		}
 
 		/// <summary>Return the uri to this server, using the specified path (or an empty path)</summary>
@@ -1205,7 +1205,7 @@ namespace Renvolia.Web.Hosting
 				// Each loop iteration gets its own endPoint variable, so each subscription hands
 				// sockets to its own endpoint. Subscribing before Open means sockets accepted as
 				// soon as the endpoint opens already have a handler.
-				var observer = endPoint.Subscribe((socket) => ProcessNewClient(endPoint, socket));
+				var observer = RxMin.Subscribe(endPoint, (socket) => ProcessNewClient(endPoint, socket));
 				m_endPointObservers[endPoint] = observer;
 				if (!endPoint.Opened)
 				{

@@ -32,6 +32,9 @@ namespace Renvolia.Web.Hosting
 		/// <summary>Effective virtual path of the request</summary>
 		string VirtualUri { get; }
 
+		/// <summary>Culture code chosen for this request, or null</summary>
+		string Culture { get; }
+
 		DspDebugMode DebugMode { get; }
 
 		bool IsDebugMode { get; }

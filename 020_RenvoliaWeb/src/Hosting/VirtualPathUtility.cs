@@ -235,7 +235,7 @@ namespace Renvolia.Web.Hosting
 		/// </example>
 		/// <seealso cref="System.Web.VirtualPathUtility.ToAppRelative"/>
 		/// <seealso cref="System.Web.VirtualPathUtility.GetDirectory"/>
-		public static string ToPhysical(string path, string appPhysicalPath, string appVirtualPath)
+		public static string ToPhysical(string path, string appPhysicalPath, string appVirtualPath = null)
 		{
 			Contract.NotNullOrEmpty(path, nameof(path));
 			// A null physical root means this host cannot map to disk at all.

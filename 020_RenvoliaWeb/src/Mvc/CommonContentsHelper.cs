@@ -19,7 +19,7 @@ namespace Renvolia.Web.Mvc
 		/// "Renvolia.Web.Hosting.Mvc.Content.Common" base name.
 		/// </summary>
 		private CommonContentsProvider()
-			: base("Renvolia.Web.Hosting.Mvc.Content.Common", typeof(CommonContentsProvider).Assembly, baseVirtualPath: null, physicalRoot: null)
+			: base("Renvolia.Web.Hosting.Mvc.Content.Common", typeof(CommonContentsProvider).Assembly)
 		{ }
 
 		public string GetContentSource(string virtualPath, Encoding encoding = null)

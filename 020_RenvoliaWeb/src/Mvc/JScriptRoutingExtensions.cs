@@ -8,6 +8,7 @@ namespace Renvolia.Web.Mvc
 	using Renvolia.Collections;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
+	using Renvolia.Web.Hosting;
 	using static Renvolia.Web.Hosting.Bundles.BundleTransforms;
 	using Renvolia.Web.Templating.Henri;
 	using Renvolia.Web.Views;

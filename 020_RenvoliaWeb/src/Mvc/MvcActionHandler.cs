@@ -20,7 +20,7 @@ namespace Renvolia.Web.Mvc
 	public class MvcActionHandler : IMvcAction
 	{
 
-		internal MvcActionHandler([NotNull] Type typeOfController, [NotNull] IMvcControllerFactory controllerFactory, [NotNull] MethodInfo methodInfo, HttpVerbs acceptedVerbs, string? routeTemplate, string[] routeExtensions, MvcRouteOptions routeOptions)
+		internal MvcActionHandler([NotNull] Type typeOfController, [NotNull] IMvcControllerFactory controllerFactory, [NotNull] MethodInfo methodInfo, HttpVerbs acceptedVerbs, string? routeTemplate, string[] routeExtensions = null, MvcRouteOptions routeOptions = MvcRouteOptions.Default)
 		{
 			Contract.NotNull(typeOfController);
 			Contract.NotNull(controllerFactory);
@@ -284,7 +284,7 @@ namespace Renvolia.Web.Mvc
 				return MvcRouteMatch.BadHttpVerb;
 			}
 			// A value of All accepts any verb. ignoreVerb lets a caller match on the path alone.
-			if (!ignoreVerb && this.AcceptedVerbs != HttpVerbs.All && (this.AcceptedVerbs & verb) == 0)
+			if (!ignoreVerb && this.AcceptedVerbs != HttpVerbs.All && (this.AcceptedVerbs & (HttpVerbs) verb) == 0)
 			{
 				return MvcRouteMatch.BadHttpVerb;
 			}

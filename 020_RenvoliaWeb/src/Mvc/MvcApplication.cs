@@ -391,7 +391,7 @@ namespace Renvolia.Web.Mvc
 					// Favicon is null.
 					if (String.Equals(context.VirtualUri, "~/favicon.ico", StringComparison.OrdinalIgnoreCase))
 					{ // recherche speciale pour la favicon.ico "par defaut" (si le user ne l'a pas encore redéfinie)
-						profiler.Stop(leaveOpened: true);
+						profiler.Stop(allowDiscard: true);
 						byte[] favicon = this.Favicon ?? (this.UseDefaultFavicon ? webContext.Server.DefaultFavicon : null);
 						if (favicon != null)
 						{

@@ -1,14 +1,12 @@
 namespace Renvolia.Web.Mvc
 {
 	using System;
-	using Renvolia.Collections.Concurrent;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Hosting.Bundles;
 	using System.Collections.Concurrent;
 	using System.Collections.Generic;
 	using System.Collections.ObjectModel;
-	using Renvolia.Web.Updater;
 	using System.Linq;
 
 	/// <summary>Controller Factory that can serve content from multiple bundles</summary>

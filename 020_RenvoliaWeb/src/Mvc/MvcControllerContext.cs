@@ -247,7 +247,7 @@ namespace Renvolia.Web.Mvc
 		/// <param name="controllerName">Nom du controller a utiliser, ou null pour la Controller courant</param>
 		/// <param name="routeValues">Liste de paramètres qui seront tjr injecté comme paramètre dans la route (ambiguités)</param>
 		/// <returns>Url relative de cette action avec ce Controller</returns>
-		public string GenerateActionUrl(string actionName, string controllerName, object routeValues)
+		public string GenerateActionUrl(string actionName, string controllerName = null, object routeValues = null)
 		{
 			return GenerateActionUrl(actionName, controllerName, routeValues != null ? PropertiesIndexer.ToDictionary(routeValues, StringComparer.OrdinalIgnoreCase) : null);
 		}

@@ -18,7 +18,6 @@ using Renvolia.Web.Hosting;
 using Renvolia.Web.Hosting.Bundles;
 using Renvolia.Web.Mvc.Factories;
 using Renvolia.Web.Mvc.Soap;
-using Renvolia.Web.Templating.Jsx;
 
 namespace Renvolia.Web.Mvc
 {

@@ -4,7 +4,6 @@ using System.Text;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Templating;
 using Renvolia.Web.Mvc.Views;
-using Renvolia.Web.Templating.Bundling;
 
 namespace Renvolia.Web.Mvc
 {
@@ -23,8 +22,7 @@ namespace Renvolia.Web.Mvc
 			// not already disabled; when no boolean is read from it, the mode is left as is.
 			if (this.ControllerContext.DebugMode != DspDebugMode.Disabled)
 			{ // quick hack for supporting live debugging url parameters in local builds
-				var status = this.Request.QueryString.AsBoolean("debugStatus");
-				if (status != null) this.ControllerContext.ForceDebugMode(status.Value);
+				if (this.Request.QueryString.Get("debugStatus") != null) this.ControllerContext.ForceDebugMode(this.Request.QueryString.AsBoolean("debugStatus"));
 			}
 			return base.OnBeforeAction(args);
 		}

@@ -5,7 +5,6 @@ namespace Renvolia.Web.Templating
 	using System.Web;
 	using Renvolia;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Web.Hash;
 	using Renvolia.Serialization;
 
 	/// <summary>Methodes utilitaires pour encoder les chaines de caractères</summary>

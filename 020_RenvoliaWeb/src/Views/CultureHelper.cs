@@ -20,6 +20,22 @@ namespace Renvolia.Web.Views
 
 		public HttpLanguageTag Language => m_languageTag;
 
+		/// <summary>Culture of <see cref="Code"/>, or the invariant culture if the code is empty or unknown</summary>
+		public CultureInfo Info => m_info ??= GetCulture(this.Code);
+
+		private static CultureInfo GetCulture(string code)
+		{
+			if (string.IsNullOrWhiteSpace(code)) return CultureInfo.InvariantCulture;
+			try
+			{
+				return CultureInfo.GetCultureInfo(code.Trim());
+			}
+			catch (CultureNotFoundException)
+			{
+				return CultureInfo.InvariantCulture;
+			}
+		}
+
 		public string FormatNumber(int value)
 		{
 			// "N0" rounds to an integer and groups thousands with the culture's separator.

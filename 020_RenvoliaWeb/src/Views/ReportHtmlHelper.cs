@@ -99,7 +99,7 @@ namespace Renvolia.Web.Views
 				// Missing resources fail the whole render instead of leaving a tag out; the
 				// exception names the path.
 				if (data == null) throw new InvalidOperationException("Resource " + path + " not found");
-				string content = data.ReadAllText(cancellationToken: ct);
+				string content = data.ReadAllText(ct: ct);
 				sb.AppendFormat(CultureInfo.InvariantCulture, tagFormat, content);
 				sb.AppendLine();
 			}

@@ -49,7 +49,7 @@ namespace Renvolia.Web
 		/// <param name="formatProvider"></param>
 		/// <param name="bufferSize"></param>
 		/// <param name="converter"></param>
-		public ChunkedStringWriter(IFormatProvider formatProvider, int bufferSize, Func<object, string> converter)
+		public ChunkedStringWriter(IFormatProvider formatProvider, int bufferSize = 0, Func<object, string> converter = null)
 			: base(formatProvider, s_unicodeEncoding, bufferSize, converter)
 		{ }
 

@@ -1,10 +1,12 @@
 namespace Renvolia.Web.Hosting.Authentication
 {
+	using System.Collections;
+	using System.Collections.Generic;
 	using NodaTime;
 	using Renvolia.Serialization.Json;
 
 	/// <summary>Properties of an authentication session, kept in the ticket with the identity</summary>
-	public class AuthenticationProperties
+	public class AuthenticationProperties : IEnumerable<KeyValuePair<string, JsonValue>>
 	{
 		private const string IssuedUtcKey = ".issued";
 		private const string ExpiresUtcKey = ".expires";
@@ -43,6 +45,13 @@ namespace Renvolia.Web.Hosting.Authentication
 			get => this.Items.Get<bool>(IsPersistentKey, false);
 			set => this.Items[IsPersistentKey] = value;
 		}
+
+		/// <summary>Adds a property (so that the properties can be given as a collection initializer)</summary>
+		public void Add(string key, string value) => this.Items.Add(key, value);
+
+		public IEnumerator<KeyValuePair<string, JsonValue>> GetEnumerator() => this.Items.GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
 		private void Set(string key, Instant? value)
 		{

@@ -18,10 +18,10 @@ namespace Renvolia.Web.Hosting.Profiling
 		ProfilingSession Start();
 
 		/// <summary>Stops profiling; the session is thrown away if <paramref name="allowDiscard"/> is true, else it is closed and its report is stored</summary>
-		void Stop(bool allowDiscard);
+		void Stop(bool allowDiscard = false);
 
 		/// <summary>Begins a step that ends when the returned value is disposed (null if not profiling)</summary>
-		IDisposable Step(string label, ProfiledAction kind, object data);
+		IDisposable Step(string label, ProfiledAction kind = ProfiledAction.Info, object data = null);
 	}
 
 }

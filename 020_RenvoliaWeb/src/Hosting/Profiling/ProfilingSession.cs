@@ -66,7 +66,7 @@ namespace Renvolia.Web.Hosting.Profiling
 			return this.Clock.ElapsedTime(this.Elapsed);
 		}
 
-		internal ProfilingStep BeginStep(string label, ProfiledAction action, object data, Timestamp? start)
+		internal ProfilingStep BeginStep(string label, ProfiledAction action, object data, Timestamp? start = null)
 		{
 			var offset = Offset(start ?? this.Clock.Ticks);
 			// Ids are given in creation order, starting at 0 for the root.

@@ -10,7 +10,6 @@ namespace Renvolia.Web.Mvc.Razor
 	using Renvolia.Web.Hosting.Authentication;
 	using Renvolia.Web.Hosting.Profiling;
 	using Renvolia.Web.Mvc.Views;
-	using Renvolia.Web.Security;
 	using Renvolia.Web.Templating;
 	using Renvolia.Web.Views;
 	using Renvolia.Diagnostics.Contracts;

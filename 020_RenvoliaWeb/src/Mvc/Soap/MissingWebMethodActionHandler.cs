@@ -96,7 +96,7 @@ namespace Renvolia.Web.Mvc.Soap
 					return DspSoapFaultResult.AsClientFault("Invalid or corrupted XML SOAP Envelope", "<parseError>" + XmlEncoder.Encode(e.Message) + "</parseError>");
 				}
 
-				if (message == null || message.ProtocolVersion == SoapProtocolVersion.None)
+				if (message == null || message.ProtocolVersion == SoapProtocolVersion.Invalid)
 				{
 					return DspSoapFaultResult.AsClientFault("Invalid or corrupted SOAP message");
 				}

@@ -104,9 +104,7 @@ namespace Renvolia.Web.Mvc.Views
 						// Drops any partial view output so that the report replaces it rather than
 						// being appended to it.
 						writer.Clear();
-						// showDetails is false, so the exception details are left out of the
-						// report sent to the client.
-						writer.Write(DspWebResponse.CreateHtmlErrorReport(response.Context.Server, response.BodyEncoding, response.StatusCode, string.Format(ERROR_LABEL, this.ResolvedViewName, this.CallContext.Action.FullName), e, showDetails: false));
+						writer.Write(DspWebResponse.CreateHtmlErrorReport(response.Context.Server, response.BodyEncoding, response.StatusCode, string.Format(ERROR_LABEL, this.ResolvedViewName, this.CallContext.Action.FullName), e));
 					}
 				}
 

@@ -375,7 +375,7 @@ namespace Renvolia.Web.Templating.Razor
 			string templatePath = context.ViewPath;
 
 			// Try to grab from the compiled cache
-			using (this.m_lock.ReadLock())
+			using (this.m_lock.GetReadLock())
 			{
 				this.m_compiledCache.TryGetValue(templatePath, out template);
 			}
@@ -386,7 +386,7 @@ namespace Renvolia.Web.Templating.Razor
 				// validator gets CompileTimeUtc, which is taken before the source is read.
 				if (validator != null && !validator(name, templatePath, template.CompileTimeUtc, ct))
 				{ // no not valid anymore
-					using (m_lock.WriteLock())
+					using (m_lock.GetWriteLock())
 					{
 						this.m_compiledCache.Remove(templatePath);
 					}
@@ -431,7 +431,7 @@ namespace Renvolia.Web.Templating.Razor
 			}
 
 			// add to cache
-			using (m_lock.WriteLock())
+			using (m_lock.GetWriteLock())
 			{
 				m_compiledCache[templatePath] = template;
 			}
@@ -931,7 +931,7 @@ namespace Renvolia.Web.Templating.Razor
 				// The lock is disposed right after this, so the engine cannot be used once
 				// disposed. With ClassNameGenerator cleared, any later build would fall back to
 				// unique names.
-				using (this.m_lock.WriteLock())
+				using (this.m_lock.GetWriteLock())
 				{
 					this.m_compiledCache.Clear();
 				}

@@ -72,7 +72,7 @@ namespace Renvolia.Web.Templating.Razor
 
 		public static void WriteTo(TextWriter output, object value)
 		{
-			Renvolia.Web.HtmlUtility.WriteTo(output, value);
+			Renvolia.Web.Templating.HtmlUtility.WriteTo(output, value);
 		}
 
 		public static void WriteTo(TextWriter output, HelperResult result)

@@ -5,7 +5,6 @@ namespace Renvolia.Web.Templating.XForm
 	using System.Linq;
 	using System.Text;
 	using System.Web;
-	using Renvolia.Web.Hash;
 
 	/// <summary>
 	/// Builds form models and writes them as nested JavaScript arrays. Each node is written as [1,

@@ -52,7 +52,7 @@ namespace Renvolia.Web.Hosting.Authentication.Sspi
 		protected static void DeleteSessionState(IDspWebContext context)
 		{
 			var connection = context.Connection;
-			connection?.DetachItem(SessionSatetKey, delete: true);
+			connection?.DetachItem(SessionSatetKey, dispose: true);
 		}
 
 		/// <summary>Decode the content of the Authorization header sent by browser</summary>

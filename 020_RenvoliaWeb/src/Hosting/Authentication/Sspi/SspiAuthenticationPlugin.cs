@@ -1,5 +1,6 @@
 namespace Renvolia.Web.Hosting.Authentication.Sspi
 {
+	using System.Security.Cryptography;
 	using System.Security.Principal;
 	using Renvolia.Collections.Caching;
 	using Renvolia.Crypto;

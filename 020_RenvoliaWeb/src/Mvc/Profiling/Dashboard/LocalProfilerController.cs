@@ -24,7 +24,7 @@ namespace Renvolia.Web.Mvc.Profiling.Dashboard
 			// to the stored reports.
 			app.ProfilingMode = DspProfilingMode.Disabled;
 			app.Dispatcher.RegisterController<ProfilerController>();
-			app.Dispatcher.MapFolder("~/Content", cacheDuration: (content) => TimeSpan.FromHours(1));
+			app.Dispatcher.MapFolder("~/Content", expiration: (content) => TimeSpan.FromHours(1));
 			return app;
 		}
 
