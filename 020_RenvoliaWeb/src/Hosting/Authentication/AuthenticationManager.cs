@@ -6,7 +6,7 @@ namespace Renvolia.Web.Hosting.Authentication
 	public class AuthenticationManager
 	{
 		/// <summary>When the requests are authenticated</summary>
-		public DspAuthenticationMode AuthenticationMode { get; set; }
+		public DspAuthenticationMode AuthenticationMode { get; set; } = DspAuthenticationMode.Default;
 
 		/// <summary>First plug-in of the chain that authenticates the requests, or null if there is none</summary>
 		public AuthenticationPlugin Handler { get; set; }

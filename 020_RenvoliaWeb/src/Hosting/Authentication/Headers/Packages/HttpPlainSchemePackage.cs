@@ -1,0 +1,26 @@
+namespace Renvolia.Web.Hosting.Authentication.Headers.Packages
+{
+	using System.Security.Claims;
+
+	/// <summary>"Authorization: Plain user:password", the credentials in clear (for connections already secured)</summary>
+	public class HttpPlainSchemePackage : HttpSchemePackage
+	{
+		public HttpPlainSchemePackage()
+			: base("Plain")
+		{ }
+
+		protected override ClaimsIdentity ReadCredentials(string parameter)
+		{
+			return SplitCredentials(parameter, this.Scheme);
+		}
+
+		/// <summary>Identity of "user:password" (the password may hold ':'), or null without ':' or user</summary>
+		internal static ClaimsIdentity SplitCredentials(string credentials, string scheme)
+		{
+			int p = credentials.IndexOf(':');
+			if (p <= 0) return null;
+			return new UserNamePasswordIdentity(credentials.Substring(0, p), credentials.Substring(p + 1), scheme);
+		}
+	}
+
+}
