@@ -206,13 +206,14 @@ namespace Renvolia.Web.Hosting
 		/// The third value grows with the core count but is capped. With 8 cores it is 128 for
 		/// every pool; with 32 cores it is 256, 256 and 128.
 		/// </summary>
-		private readonly BufferPoolCollection m_bufferPools = new BufferPoolCollection(
+		private readonly BufferPoolCollection m_bufferPools = new BufferPoolCollection(new[] {
 			// 256 x N
 			new BufferPool(256, Environment.ProcessorCount, Math.Min(Environment.ProcessorCount * 16, 256), BufferPoolCleanup.Aggressive),
 			// 1024 x N
 			new BufferPool(1024, Environment.ProcessorCount, Math.Min(Environment.ProcessorCount * 16, 256), BufferPoolCleanup.Aggressive),
 			// 4096 x N
 			new BufferPool(4096, Environment.ProcessorCount, Math.Min(Environment.ProcessorCount * 16, 128), BufferPoolCleanup.Aggressive)
+		}
 		);
 
 		/// <summary>Creates an instance of the DSP server</summary>

@@ -213,7 +213,7 @@ namespace Renvolia.Web.Mvc
 		public IHtmlString Escape(string? text)
 		{
 			// No quotes are added, so the caller writes them around the result.
-			return DspHtmlString.Create(JavaScriptEncoder.Encode(text));
+			return DspHtmlString.Create(JavaScriptEncoder.Encode(text, false));
 		}
 
 		/// <summary>Jsonify a CLR value as a string literal that is safe for direct inclusion inside a script</summary>
