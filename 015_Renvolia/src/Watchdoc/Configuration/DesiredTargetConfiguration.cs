@@ -9,11 +9,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Injection;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.Config.WebSecurity;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Queues.Parameters;
-using Renvolia.Watchdoc.Spool;
-using Renvolia.Watchdoc.IzlyPayment;
 
 namespace Renvolia.Watchdoc.Configuration
 {

@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using Renvolia.Serialization.Xml;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.Servers.Domains;
-using Renvolia.Watchdoc.Servers.Settings;
 
 namespace Renvolia.Watchdoc.Configuration
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Renvolia.Serialization.Xml;
-using Renvolia.Watchdoc.Drivers.udp;
 using Renvolia.Watchdoc.Servers;
-using Renvolia.Watchdoc.Servers.Logic;
 
 namespace Renvolia.Watchdoc.Configuration
 {
