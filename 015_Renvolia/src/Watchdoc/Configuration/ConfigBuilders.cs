@@ -888,7 +888,7 @@ namespace Renvolia.Watchdoc.Configuration
 					ItemGlobal = true,
 					ItemAutoSync = true,
 
-					Type = QueueType.PrinterGroup,
+					Type = QueueType.UseServer,
 					Name = "$WML{queue-groups/group/default/group-name}",
 					Description = "$WML{queue-groups/group/default/group-description}"
 				};
@@ -910,7 +910,7 @@ namespace Renvolia.Watchdoc.Configuration
 					ItemGlobal = true,
 					ItemAutoSync = true,
 
-					Type = QueueType.RemoteGroup,
+					Type = QueueType.Remote,
 					Name = "$WML{queue-groups/group/remote/group-name}",
 					Description = "$WML{queue-groups/group/remote/group-description}"
 				};
@@ -932,7 +932,7 @@ namespace Renvolia.Watchdoc.Configuration
 					ItemGlobal = true,
 					ItemAutoSync = true,
 
-					Type = QueueType.TicketGroup,
+					Type = QueueType.External,
 					Name = "$WML{queue-groups/group/external/group-name}",
 					Description = "$WML{queue-groups/group/external/group-description}"
 				};
@@ -956,7 +956,7 @@ namespace Renvolia.Watchdoc.Configuration
 					ItemGlobal = true,
 					ItemAutoSync = true,
 
-					Type = QueueType.VirtualGroup,
+					Type = QueueType.Virtual,
 					Name = "$WML{queue-groups/group/virtual/group-name}",
 					Description = "$WML{queue-groups/group/virtual/group-description}",
 
@@ -982,7 +982,7 @@ namespace Renvolia.Watchdoc.Configuration
 					ItemGlobal = true,
 					ItemAutoSync = true,
 
-					Type = QueueType.UniversalGroup,
+					Type = QueueType.Universal,
 					Name = "$WML{queue-groups/group/universal/group-name}",
 					Description = "$WML{queue-groups/group/universal/group-description}",
 
@@ -2018,7 +2018,7 @@ namespace Renvolia.Watchdoc.Configuration
 				{
 					Id = id,
 					Name = name,
-					Type = QueueType.VirtualDevice,
+					Type = QueueType.Virtual,
 					Group = group,
 					Shared = name,
 					Vendor = brand,
@@ -2044,7 +2044,7 @@ namespace Renvolia.Watchdoc.Configuration
 					Id = id,
 					Name = name,
 					Group = group,
-					Type = type ?? QueueType.PrinterDevice,
+					Type = type ?? QueueType.UseGroup,
 					Shared = name,
 					Shadow = name + " Shadow",
 					Vendor = brand,
@@ -2078,7 +2078,7 @@ namespace Renvolia.Watchdoc.Configuration
 				{
 					Id = id,
 					Name = name,
-					Type = QueueType.UniversalDevice,
+					Type = QueueType.Universal,
 					Group = group,
 					GeoSite = "/"
 				};
@@ -2107,19 +2107,19 @@ namespace Renvolia.Watchdoc.Configuration
 			{
 				// "external" is the Id of Groups.External. These three queues differ only by id
 				// and name, so tests can tell them apart only through those.
-				return Physical("TEST.ACME", "File Acme", "external", type: QueueType.PrinterDevice, model: "europe/fr/paris");
+				return Physical("TEST.ACME", "File Acme", "external", type: QueueType.UseGroup, model: "europe/fr/paris");
 			}
 
 			/// <summary>Créer une queue pour imprimer sur l'imprimante "Foo" en France</summary>
 			public static PhysicalQueueBuilder Foo()
 			{
-				return Physical("TEST.FOO", "File Foo", "external", QueueType.PrinterDevice, model: "europe/fr/paris");
+				return Physical("TEST.FOO", "File Foo", "external", QueueType.UseGroup, model: "europe/fr/paris");
 			}
 
 			/// <summary>Créer une queue pour imprimer sur l'imprimante "Bar" en France</summary>
 			public static PhysicalQueueBuilder Bar()
 			{
-				return Physical("TEST.BAR", "File Bar", "external", QueueType.PrinterDevice, model: "europe/fr/paris");
+				return Physical("TEST.BAR", "File Bar", "external", QueueType.UseGroup, model: "europe/fr/paris");
 			}
 		}
 

@@ -1538,7 +1538,7 @@ namespace Renvolia.Watchdoc.Configuration
 					yield return item;
 			}
 
-			foreach (var item in this.Queues.Where(q => q.Type == QueueType.UNIVERSAL))
+			foreach (var item in this.Queues.Where(q => q.Type == QueueType.Universal))
 			{
 				if (item.ItemGlobal)
 					yield return item;

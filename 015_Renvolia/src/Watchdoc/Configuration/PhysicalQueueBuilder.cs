@@ -40,8 +40,8 @@ namespace Renvolia.Watchdoc.Configuration
 		public FakeNetpodSectionBuilder NetPod { get; set; }
 
 		/// <summary>
-		/// Base errors come first. Each error has the form "Field:reason", and only Shared, Virtual
-		/// and Direct types pass.
+		/// Base errors come first. Each error has the form "Field:reason", and only UseGroup, Virtual
+		/// and PassThrough types pass.
 		/// </summary>
 		public override IEnumerable<string> Validate()
 		{
@@ -50,7 +50,7 @@ namespace Renvolia.Watchdoc.Configuration
 				yield return err;
 			}
 
-			if (this.Type != QueueType.Shared && this.Type != QueueType.Virtual && this.Type != QueueType.Direct)
+			if (this.Type != QueueType.UseGroup && this.Type != QueueType.Virtual && this.Type != QueueType.PassThrough)
 			{
 				yield return "Type:invalid";
 			}

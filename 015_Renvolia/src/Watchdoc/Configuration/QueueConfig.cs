@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.Configuration
 
 		public string? Name { get; set; }
 
-		public QueueType Type { get; set; } = QueueType.Unknown;
+		public QueueType Type { get; set; } = QueueType.Invalid;
 
 		public string? Vendor { get; set; }
 

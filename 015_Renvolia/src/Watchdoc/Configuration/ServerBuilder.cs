@@ -76,7 +76,7 @@ namespace Renvolia.Watchdoc.Configuration
 		public SpoolingEventSectionBuilder? OnSpooled { get; set; }
 
 		/// <summary>Queueing strategy for jobs in this queuing system</summary>
-		public Watchdoc.HAL.QueueType QueueType { get; set; } = Watchdoc.HAL.QueueType.Balanced;
+		public Watchdoc.HAL.QueueType QueueType { get; set; } = Watchdoc.HAL.QueueType.Block;
 
 		/// <summary>Analysis to apply, once jobs are queued on this queuing system (default: no special analysis mode)</summary>
 		public AnalysisSectionBuilder Analysis { get; set; } = new AnalysisSectionBuilder();
