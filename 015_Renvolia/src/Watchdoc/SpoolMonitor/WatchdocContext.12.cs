@@ -42,7 +42,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using System.Runtime.CompilerServices;
 	using Renvolia.Networking.Snmp;
 	using Renvolia.Web.Hosting;
-	using Oem = Watchdoc.Oem.Watchdoc;
+	using Oem = Renvolia.Oem.Watchdoc;
 	using Renvolia.ExpertSystem;
 	using Renvolia.Serialization;
 	using Renvolia.Watchdoc.SpoolMonitor.Distributed;

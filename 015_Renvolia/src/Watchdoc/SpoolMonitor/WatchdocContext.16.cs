@@ -41,9 +41,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Quotas;
 	using Renvolia.Web;
-	using Others = Renvolia.Watchdoc.WatchdocClasses.SL.SchemaVersion276.Others;
-	using AddedColumns = Renvolia.Watchdoc.WatchdocClasses.SL.SchemaVersion255.AddedColumns;
-	using JobConvert = Renvolia.Watchdoc.WatchdocClasses.SL.AddedColumns.JobConvert;
 
 	public partial class WatchdocContext : IWatchdocContext
 	{

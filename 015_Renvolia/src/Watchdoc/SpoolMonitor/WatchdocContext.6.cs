@@ -26,7 +26,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 	using Renvolia.WES;
 	using HAL;
-	using RootKeys = Renvolia.Watchdoc.SpoolMonitor.Common.RootKeys;
 
 	/// <summary>Root context for all the application's data</summary>
 	public partial class WatchdocContext : IWatchdocContext

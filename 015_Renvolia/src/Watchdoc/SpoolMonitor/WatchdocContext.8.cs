@@ -48,7 +48,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using global::System.Net.Http;
 	using AuthManagers = Renvolia.Watchdoc.Authentication;
 	using Net = Renvolia.Networking;
-	using ReportRazorEngine = Renvolia.Monitoring.PdfConverter.RazorEngine;
 	using Task = System.Threading.Tasks.Task;
 
 	/// <summary>

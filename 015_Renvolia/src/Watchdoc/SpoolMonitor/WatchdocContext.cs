@@ -63,11 +63,8 @@ using System.Runtime.CompilerServices;
 using Renvolia.Watchdoc.GeoSites;
 using Renvolia.Web.Hosting;
 using Renvolia.Printing;
-using FromFile = Renvolia.Injection.FromFile;
-using IConfigProvider = Renvolia.Configuration.IConfigProvider;
 using Renvolia.Ldap.Server;
 using Renvolia.WES.Elatec.Server;
-using ConnectionMode = Renvolia.Spooling.IPP.Types.IPPConstants.ConnectionMode;
 
 namespace Renvolia.Watchdoc.SpoolMonitor
 {

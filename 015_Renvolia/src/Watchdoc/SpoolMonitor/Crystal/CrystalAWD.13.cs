@@ -21,7 +21,6 @@ using Renvolia.Watchdoc.Remoting;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.Watchdoc.Tags;
-using Globals=Renvolia.Watchdoc.Crystal.Globals;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 {

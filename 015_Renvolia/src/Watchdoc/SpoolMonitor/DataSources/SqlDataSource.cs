@@ -9,7 +9,6 @@ using Renvolia.Configuration;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using BillingCode = Renvolia.Monitoring.BillingCode;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 {
