@@ -1,0 +1,104 @@
+using System;
+using Renvolia.Authentication.LDAP;
+using Xunit;
+
+namespace Renvolia.Tests.Authentication
+{
+	public class PinPukCodeTests
+	{
+		private const string DomainSid = "S-1-5-21-539342173-2244587031-436994766";
+
+		[Fact]
+		public void Seeded_Puk_Code_Maps_Back_To_Its_User()
+		{
+			IPukCodeAlgorithm algo = new SeededPukCodeAlgorithm(123456, cryptographic: true);
+
+			string puk = algo.ToPukCode(DomainSid + "-1125", "jdoe");
+			Assert.Equal(10, puk.Length);
+			Assert.NotEqual('0', puk[0]);
+
+			Assert.Equal(DomainSid + "-1125", algo.ToUserSid(puk, DomainSid, out int control));
+			Assert.True(algo.VerifyControlValue(control, "jdoe"));
+
+			// another seed, or another domain, gives another code for the same user
+			Assert.NotEqual(puk, new SeededPukCodeAlgorithm(654321, cryptographic: true).ToPukCode(DomainSid + "-1125", "jdoe"));
+			Assert.NotEqual(puk, algo.ToPukCode("S-1-5-21-1-2-3-1125", "jdoe"));
+		}
+
+		[Fact]
+		public void Seeded_Puk_Code_Refuses_Mistyped_Or_Forged_Codes()
+		{
+			var algo = new SeededPukCodeAlgorithm(42, cryptographic: false);
+			string puk = algo.ToPukCode(DomainSid + "-1125", "jdoe");
+
+			// the last digit carries the parity of the other bits: changing it breaks the code
+			char last = puk[9] == '0' ? '1' : (char) (puk[9] - 1);
+			Assert.Null(algo.ToUserSid(puk.Substring(0, 9) + last, DomainSid, out _));
+			// a digit missing, a leading zero, letters
+			Assert.Null(algo.ToUserSid(puk.Substring(1), DomainSid, out _));
+			Assert.Null(algo.ToUserSid("0" + puk.Substring(1), DomainSid, out _));
+			Assert.Null(algo.ToUserSid("12345abcde", DomainSid, out _));
+			Assert.Null(algo.ToUserSid(puk, "", out _));
+			// RIDs above 24 bits have no code, nor SIDs without a RID
+			Assert.Null(algo.ToPukCode(DomainSid + "-16777216", "jdoe"));
+			Assert.Null(algo.ToPukCode("jdoe", "jdoe"));
+		}
+
+		[Fact]
+		public void Short_Puk_Code_Carries_A_Control_Digit_Of_The_Account()
+		{
+			IPukCodeAlgorithm algo = new ShortPukCodeAlgorithm();
+
+			string puk = algo.ToPukCode(DomainSid + "-1125", "jdoe");
+			Assert.Equal(6, puk.Length);
+			Assert.Equal(DomainSid + "-1125", algo.ToUserSid(puk, DomainSid, out int control));
+			Assert.True(algo.VerifyControlValue(control, "JDoe"));
+			Assert.Equal(ShortPukCodeAlgorithm.ComputeControlValue("jdoe"), control);
+			Assert.False(algo.VerifyControlValue((control + 1) % 9, "jdoe"));
+
+			// the legacy seed stands for a seed of 0
+			Assert.Equal(puk, new ShortPukCodeAlgorithm(9219).ToPukCode(DomainSid + "-1125", "jdoe"));
+			Assert.Null(algo.ToUserSid("x", DomainSid, out _));
+			Assert.Null(algo.ToUserSid("12a456", DomainSid, out _));
+		}
+
+		[Fact]
+		public void Pin_Code_Is_Made_From_Domain_User_And_Seeds()
+		{
+			IPinCodeAlgorithm algo = new MiniPinCodeAlgorithm(4, "CORP", "secret", zeroPad: true);
+
+			string pin = algo.GenerateCode(20261213, "JDoe", 0);
+			Assert.Matches("^[0-9]{4}$", pin);
+			// the same user gets the same code, whatever the case of his login
+			Assert.Equal(pin, algo.GenerateCode(20261213, "jdoe", 0));
+			Assert.Equal(pin, new MiniPinCodeAlgorithm(4, "CORP", "secret", zeroPad: true).GenerateCode(20261213, "jdoe", 0));
+
+			// another period, user, secret or domain changes the codes
+			Assert.NotEqual(Codes(algo, 20261213), Codes(algo, 20261214));
+			Assert.NotEqual(Codes(algo, 20261213), Codes(new MiniPinCodeAlgorithm(4, "CORP", "other"), 20261213));
+			Assert.NotEqual(Codes(algo, 20261213), Codes(new MiniPinCodeAlgorithm(4, "MAIN", "secret"), 20261213));
+
+			Assert.Throws<ArgumentOutOfRangeException>(() => new MiniPinCodeAlgorithm(0, "CORP", "secret"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => new MiniPinCodeAlgorithm(19, "CORP", "secret"));
+		}
+
+		[Fact]
+		public void Pin_Code_Folds_The_Hash_Below_The_Mask()
+		{
+			Assert.Equal(0, MiniPinCodeAlgorithm.Fold(0, 10_000));
+			Assert.Equal(1234 ^ 5678, MiniPinCodeAlgorithm.Fold(56781234, 10_000));
+			// negative hashes are folded as their complement
+			Assert.Equal(MiniPinCodeAlgorithm.Fold(56781233, 10_000), MiniPinCodeAlgorithm.Fold(-56781234, 10_000));
+			for (long x = long.MaxValue; x > 0; x /= 7)
+			{
+				Assert.InRange(MiniPinCodeAlgorithm.Fold(x, 1_000_000), 0, 999_999);
+			}
+		}
+
+		private static string Codes(IPinCodeAlgorithm algo, long seed)
+		{
+			// a 4-digit code collides for one user out of 10000: compare a few users at once
+			return string.Join(",", algo.GenerateCode(seed, "alice", 0), algo.GenerateCode(seed, "bob", 0), algo.GenerateCode(seed, "carol", 0));
+		}
+	}
+}
