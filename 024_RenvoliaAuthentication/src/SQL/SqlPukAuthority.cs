@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using Renvolia;
 using Renvolia.Collections.Caching;
+using Renvolia.Net;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Data;
