@@ -141,7 +141,7 @@ namespace Renvolia.Crypto
 				throw new InvalidOperationException($"Trying to deserialize Slice as Protector with Format {format} as {FORMAT}");
 			var masterKeyEtag = reader.ReadUuid128();
 			uint ivsLength = reader.ReadFixed32();
-			var baseIVs = reader.ReadBytes(ivsLength);
+			var baseIVs = reader.ReadBytes((int) ivsLength);
 			var masterKey = mngr.GetKeyByEtag(masterKeyEtag);
 			var baseKey = SecuredFileAesDataProtectionProvider.GetDerivedKey(masterKey, identifier, 1024, masterKey.Count);
 			return new SecuredFileAesDataProtector(masterKeyEtag, baseKey, baseIVs);
