@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Renvolia;
 using Renvolia.Collections.Caching;
-using Renvolia.Net;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Data;
