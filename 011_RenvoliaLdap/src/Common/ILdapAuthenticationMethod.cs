@@ -5,8 +5,6 @@ namespace Renvolia.Ldap.Common
 	/// <summary>Authentication choice of a <see cref="BindRequest"/> (simple or SASL)</summary>
 	public interface ILdapAuthenticationMethod
 	{
-		string MethodName { get; }
-
 		void SerializeTo(Asn1Writer writer);
 	}
 }
