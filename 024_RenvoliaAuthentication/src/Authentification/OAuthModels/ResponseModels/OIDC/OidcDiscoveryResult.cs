@@ -4,7 +4,7 @@ using Renvolia.Serialization.Json;
 namespace Renvolia.Authentification.OAuthModels.ResponseModels.OIDC
 {
 	/// <summary>Reply of the discovery document of an OpenID provider (.well-known/openid-configuration)</summary>
-	public readonly struct OidcDiscoveryResult : IJsonPackable
+	public readonly struct OidcDiscoveryResult
 	{
 		private readonly JsonObject Json;
 
@@ -12,10 +12,6 @@ namespace Renvolia.Authentification.OAuthModels.ResponseModels.OIDC
 		{
 			this.Json = json;
 		}
-
-		public JsonObject ToJson() => this.Json;
-
-		JsonValue IJsonPackable.JsonPack(CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver) => this.Json;
 
 		/// <summary>A missing reply (or a default value) counts as failed</summary>
 		public bool HasFailed() => this.Json == null || this.Json.Has("error");

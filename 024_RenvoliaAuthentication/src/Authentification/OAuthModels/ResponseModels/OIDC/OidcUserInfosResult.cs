@@ -4,7 +4,7 @@ using Renvolia.Serialization.Json;
 namespace Renvolia.Authentification.OAuthModels.ResponseModels.OIDC
 {
 	/// <summary>Claims of a user, as the userinfo endpoint of an OpenID provider returns them</summary>
-	public readonly struct OidcUserInfosResult : IJsonPackable
+	public readonly struct OidcUserInfosResult
 	{
 		private readonly JsonObject Json;
 
@@ -14,8 +14,6 @@ namespace Renvolia.Authentification.OAuthModels.ResponseModels.OIDC
 		}
 
 		public JsonObject ToJson() => this.Json;
-
-		JsonValue IJsonPackable.JsonPack(CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver) => this.Json;
 
 		public bool HasFailed() => this.Json == null || this.Json.Has("error");
 
