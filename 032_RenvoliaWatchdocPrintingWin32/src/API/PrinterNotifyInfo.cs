@@ -119,5 +119,11 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 			// read as 4 characters.
 			return Marshal.PtrToStringUni(ptr, (size >> 1) - 1);
 		}
+
+		public DateTime AsDateTime()
+		{
+			// TABLE_TIME: the buffer holds a SYSTEMTIME
+			return Marshal.PtrToStructure<SYSTEMTIME>(this.Buffer.Pointer).ToDateTime();
+		}
 	}
 }
