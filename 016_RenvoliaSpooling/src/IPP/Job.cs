@@ -55,6 +55,7 @@ namespace Renvolia.Spooling.IPP
 		TextWithLang = 0x35, // 53:textWithLanguage
 		NameWithLang = 0x36, // 54: nameWithLanguage
 		EndMembers = 0x37,
+		EndCollectionAttribute = EndMembers,
 
 		TextWithoutLang = 0x41, // 65: textWithoutLanguage
 		NameWithoutLang = 0x42, // 66: nameWithoutLanguage
@@ -65,6 +66,7 @@ namespace Renvolia.Spooling.IPP
 		NaturalLanguage = 0x48, // 72: naturalLanguage
 		MimeType = 0x49, // 73: mimeMediaType
 		MemberAttribute = 0x4A,
+		MemberAttrName = MemberAttribute,
 
 		/// <summary>
 		/// 0xFFFF lies outside the one-byte tag range, so it cannot clash with a tag read from the

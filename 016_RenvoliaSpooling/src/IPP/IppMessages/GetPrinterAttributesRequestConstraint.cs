@@ -29,7 +29,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			{
 				//Operation
 				{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(true) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(false, maxLen:255) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(false, maxLength:255) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.RequestedAttributes), IppConstraint.NameOrKeyword(false, true) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.DocFormat), IppConstraint.MimeType(false) }
 			},

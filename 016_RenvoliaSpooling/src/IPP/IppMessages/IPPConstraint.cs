@@ -123,178 +123,174 @@ namespace Renvolia.Spooling.IPP.IppMessages
 		/// Maximum lengths are character counts checked by StringConstraint: URIs 1023, MIME types
 		/// and names 255, charsets, URI schemes and language tags 63.
 		/// </summary>
-		public static IppConstraint Uri(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Uri(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Uri },
 				Required = required,
 				MaxLength = 1023,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint MimeType(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint MimeType(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.MimeType },
 				Required = required,
 				MaxLength = 255,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint Charset(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Charset(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Charset },
 				Required = required,
 				MaxLength = 63,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint UriScheme(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint UriScheme(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.UriScheme },
 				Required = required,
 				MaxLength = 63,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint LangCode(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint LangCode(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.NaturalLanguage },
 				Required = required,
 				MaxLength = 63,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint Date(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Date(bool required = false, bool range = false)
 		{
 			return new IppConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.DateTime },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
 		/// <summary>
 		/// Defaults to 1023 characters; the print-job reply passes 255 for StatusMessage.
 		/// </summary>
-		public static IppConstraint Text(bool required, int maxLen = 1023, bool canBeSetOfVals = false)
+		public static IppConstraint Text(bool required = false, int maxLength = 1023, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.TextWithLang, IppValueTags.TextWithoutLang },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals,
-				MaxLength = maxLen
+				CanBeSetOfValues = range,
+				MaxLength = maxLength
 			};
 		}
 
-		public static IppConstraint Name(bool required, bool canBeSetOfVals = false, int maxLen = 255)
+		public static IppConstraint Name(bool required = false, bool range = false, int maxLength = 255)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.NameWithLang, IppValueTags.NameWithoutLang },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals,
-				MaxLength = maxLen
+				CanBeSetOfValues = range,
+				MaxLength = maxLength
 			};
 		}
 
-		public static IppConstraint NameOrKeyword(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint NameOrKeyword(bool required = false, bool range = false)
 		{
 			return new StringConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.NameWithLang, IppValueTags.NameWithoutLang, IppValueTags.Keyword },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals,
+				CanBeSetOfValues = range,
 				MaxLength = 255
 			};
 		}
 
-		public static IppConstraint Bool(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Bool(bool required = false, bool range = false)
 		{
 			return new IppConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Boolean },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint Resolution(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Resolution(bool required = false, bool range = false)
 		{
 			return new IppConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Resolution },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
 		/// <summary>
 		/// Bounds are inclusive and default to the full int range, so Int(false) checks only the
-		/// tag. With minValue 0 and maxValue 100, 0 and 100 pass and 101 fails.
+		/// tag. With min 0 and max 100, 0 and 100 pass and 101 fails.
 		/// </summary>
-		public static IppConstraint Int(bool required, int minValue = Int32.MinValue, int maxValue = Int32.MaxValue, bool canBeSetOfVals = false)
+		public static IppConstraint Int(bool required = false, int min = Int32.MinValue, int max = Int32.MaxValue, bool range = false)
 		{
 			return new IppIntConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Integer },
 				Required = required,
-				MaxValue = maxValue,
-				MinValue = minValue,
-				CanBeSetOfValues = canBeSetOfVals
+				MaxValue = max,
+				MinValue = min,
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint IntOrKeyword(bool required, int minValue = Int32.MinValue, int maxValue = Int32.MaxValue, bool canBeSetOfVals = false)
+		public static IppConstraint IntOrKeyword(bool required = false, int min = Int32.MinValue, int max = Int32.MaxValue, bool range = false)
 		{
 			return new IppIntOrKeywordConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Integer },
 				Required = required,
-				MaxValue = maxValue,
-				MinValue = minValue,
-				CanBeSetOfValues = canBeSetOfVals
+				MaxValue = max,
+				MinValue = min,
+				CanBeSetOfValues = range
 			};
 		}
 
-		/// <summary>
-		/// No defaults here, so every caller states the bounds and whether several ranges are
-		/// allowed.
-		/// </summary>
-		public static IppConstraint RangeOfInt(bool required, int minValue, int maxValue, bool canBeSetOfVals)
+		public static IppConstraint RangeOfInt(bool required = false, int min = Int32.MinValue, int max = Int32.MaxValue, bool range = false)
 		{
 			return new RangeOfIntConstaint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.RangeOfInteger },
 				Required = required,
-				MaxValue = maxValue,
-				MinValue = minValue,
-				CanBeSetOfValues = canBeSetOfVals
+				MaxValue = max,
+				MinValue = min,
+				CanBeSetOfValues = range
 			};
 		}
 
-		public static IppConstraint Enum(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Enum(bool required = false, bool range = false)
 		{
 			return new IppConstraint
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Enum },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 
@@ -302,13 +298,13 @@ namespace Renvolia.Spooling.IPP.IppMessages
 		/// The tag must be Keyword, and the text must then pass IppKeywords.CheckIsKeyword for
 		/// TKeyword, which supplies the failure message.
 		/// </summary>
-		public static IppConstraint Keyword<TKeyword>(bool required, bool canBeSetOfVals = false)
+		public static IppConstraint Keyword<TKeyword>(bool required = false, bool range = false)
 		{
 			return new KeywordConstraint<TKeyword>
 			{
 				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Keyword },
 				Required = required,
-				CanBeSetOfValues = canBeSetOfVals
+				CanBeSetOfValues = range
 			};
 		}
 

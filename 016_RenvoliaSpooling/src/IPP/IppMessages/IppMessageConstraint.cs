@@ -52,15 +52,15 @@ namespace Renvolia.Spooling.IPP.IppMessages
 		/// <summary>
 		/// Protected, so each message kind defines its constraints in a subclass.
 		/// </summary>
-		protected IppMessageConstraint(Dictionary<AsciiString, IppConstraint> opAttributes,
-									 Dictionary<AsciiString, IppConstraint> unsupportedAttr,
-									 Dictionary<AsciiString, IppConstraint> jobAttributes,
-									 Dictionary<AsciiString, IppConstraint> prtAttributes)
+		protected IppMessageConstraint(Dictionary<AsciiString, IppConstraint> operation,
+									 Dictionary<AsciiString, IppConstraint> unsupported = null,
+									 Dictionary<AsciiString, IppConstraint> job = null,
+									 Dictionary<AsciiString, IppConstraint> printer = null)
 		{
-			this.OperationAttributeConstraints = opAttributes;
-			UnsupportedAttributesConstraints = unsupportedAttr;
-			JobAttributeConstraints = jobAttributes;
-			PrinterAttributeConstraints = prtAttributes;
+			this.OperationAttributeConstraints = operation;
+			UnsupportedAttributesConstraints = unsupported;
+			JobAttributeConstraints = job;
+			PrinterAttributeConstraints = printer;
 
 		}
 

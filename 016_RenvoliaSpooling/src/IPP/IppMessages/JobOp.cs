@@ -27,8 +27,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(required: true) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobId), IppConstraint.Int(required: true, min: 1, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobUri), IppConstraint.Uri(required: true) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.Message), IppConstraint.Text(max_chars: 127) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.Message), IppConstraint.Text(maxLength: 127) },
 				})
 		{
 		}
@@ -50,8 +50,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			: base(
 				new (AsciiString.Comparer.Ordinal)
 				{
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(max_chars: 1023) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(maxLength: 1023) },
 				},
 				new (AsciiString.Comparer.Ordinal),
 				default,
@@ -77,8 +77,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(required: true) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobId), IppConstraint.Int(required: true, min: 1, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobUri), IppConstraint.Uri(required: true) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.RequestedAttributes), IppConstraint.NameOrKeyword(multi: true) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.RequestedAttributes), IppConstraint.NameOrKeyword(range: true) },
 				})
 		{
 		}
@@ -101,8 +101,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			: base(
 				new (AsciiString.Comparer.Ordinal)
 				{
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(max_chars: 1023) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(maxLength: 1023) },
 				},
 				new (AsciiString.Comparer.Ordinal),
 				new (AsciiString.Comparer.Ordinal)
@@ -112,8 +112,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.JobSheets), IppConstraint.NameOrKeyword() },
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.MultipleDocHandling), IppConstraint.Keyword<MultipleDocHandling>() },
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Copies), IppConstraint.Int(min: 1, max: int.MaxValue) },
-					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Finishings), IppConstraint.Enum(multi: true) },
-					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.PageRanges), IppConstraint.RangeOfInt(min: 1, max: int.MaxValue, multi: true) },
+					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Finishings), IppConstraint.Enum(range: true) },
+					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.PageRanges), IppConstraint.RangeOfInt(min: 1, max: int.MaxValue, range: true) },
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Sides), IppConstraint.Keyword<Sides>() },
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.NumberUp), IppConstraint.Int(min: 1, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobTemplatesAttributes.OrientationRequested), IppConstraint.Enum() },
@@ -124,15 +124,15 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobId), IppConstraint.Int(min: 1, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobPrinterUri), IppConstraint.Uri() },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobMoreInfo), IppConstraint.Uri() },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobName), IppConstraint.Name(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobOriginatingUser), IppConstraint.Name(max_chars: 255) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobName), IppConstraint.Name(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobOriginatingUser), IppConstraint.Name(maxLength: 255) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobState), IppConstraint.Enum() },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateReason), IppConstraint.Keyword<JobStateReason>(multi:true) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateMessage), IppConstraint.Text(max_chars: 1023) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobDetailedStatusMessage), IppConstraint.Text(max_chars:1023, multi:true) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobDoucmentAccessErrors), IppConstraint.Text(max_chars:1023, multi:true) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateReason), IppConstraint.Keyword<JobStateReason>(range:true) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateMessage), IppConstraint.Text(maxLength: 1023) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobDetailedStatusMessage), IppConstraint.Text(maxLength:1023, range:true) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobDoucmentAccessErrors), IppConstraint.Text(maxLength:1023, range:true) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.NumberOfDocuments), IppConstraint.Int(min:0, max: int.MaxValue) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.OutputDeviceAssigned), IppConstraint.Name(max_chars: 127) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.OutputDeviceAssigned), IppConstraint.Name(maxLength: 127) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.TimeAtCreation), IppConstraint.Int(min: int.MinValue, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.TimeAtProcessing), IppConstraint.Int(min: int.MinValue, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.TimeAtCompleted), IppConstraint.Int(min: int.MinValue, max: int.MaxValue) },
@@ -141,7 +141,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(JobDescAttributes.DatetimeAtProcessing), IppConstraint.Date() },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.DatetimeAtCompleted), IppConstraint.Date() },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.NbInterveningJobs), IppConstraint.Int(min:0, max: int.MaxValue) },
-					{ IppKeywords.AsAsciiString(JobDescAttributes.JobMsgFromOperator), IppConstraint.Text(max_chars:127) },
+					{ IppKeywords.AsAsciiString(JobDescAttributes.JobMsgFromOperator), IppConstraint.Text(maxLength:127) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobSizeKO), IppConstraint.Int(min:0, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobImpressions), IppConstraint.Int(min:0, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(JobDescAttributes.JobMediaSheets), IppConstraint.Int(min:0, max: int.MaxValue) },
@@ -175,8 +175,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(required: true) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobId), IppConstraint.Int(required: true, min: 1, max: int.MaxValue) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobUri), IppConstraint.Uri(required: true) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.Message), IppConstraint.Text(max_chars: 127) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.Message), IppConstraint.Text(maxLength: 127) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobHoldUntil), IppConstraint.NameOrKeyword() },
 				})
 		{
@@ -197,8 +197,8 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			: base(
 				new(AsciiString.Comparer.Ordinal)
 				{
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(max_chars: 255) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(max_chars: 1023) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusMessage), IppConstraint.Text(maxLength: 255) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.StatusDetailedMessage), IppConstraint.Text(maxLength: 1023) },
 				},
 				new (AsciiString.Comparer.Ordinal),
 				default,

@@ -37,11 +37,11 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			{
 				//JobDesc
 				{ IppKeywords.AsAsciiString(JobDescAttributes.JobUri), IppConstraint.Uri(true) },
-				{ IppKeywords.AsAsciiString(JobDescAttributes.JobId), IppConstraint.Int(true, minValue: 1) },
+				{ IppKeywords.AsAsciiString(JobDescAttributes.JobId), IppConstraint.Int(true, min: 1) },
 				{ IppKeywords.AsAsciiString(JobDescAttributes.JobState), IppConstraint.Enum(true) },
 				{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateReason), IppConstraint.Keyword<JobStateReason>(true, true) },
 				{ IppKeywords.AsAsciiString(JobDescAttributes.JobStateMessage), IppConstraint.Text(true) },
-				{ IppKeywords.AsAsciiString(JobDescAttributes.NbInterveningJobs), IppConstraint.Int(false, minValue:0) },
+				{ IppKeywords.AsAsciiString(JobDescAttributes.NbInterveningJobs), IppConstraint.Int(false, min:0) },
 			},
 
 			null

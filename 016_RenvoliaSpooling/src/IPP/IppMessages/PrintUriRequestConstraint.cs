@@ -33,16 +33,16 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			{
 				//Operation
 				{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(true) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(false, maxLen:255) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.JobName), IppConstraint.Name(false, maxLen:255) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(false, maxLength:255) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.JobName), IppConstraint.Name(false, maxLength:255) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.IppAttributesFidelity), IppConstraint.Bool(false) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.DocumentName), IppConstraint.Name(false, maxLen:255) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.DocumentName), IppConstraint.Name(false, maxLength:255) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.Compression), IppConstraint.Keyword<Compression>(false) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.DocFormat), IppConstraint.MimeType(false) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.DocNaturalLanguage), IppConstraint.LangCode(false) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.JobSizeKO), IppConstraint.Int(false, minValue:0) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.JobImpressions), IppConstraint.Int(false, minValue:0) },
-				{ IppKeywords.AsAsciiString(OperationAttributes.JobMediaSheets), IppConstraint.Int(false, minValue:0) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.JobSizeKO), IppConstraint.Int(false, min:0) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.JobImpressions), IppConstraint.Int(false, min:0) },
+				{ IppKeywords.AsAsciiString(OperationAttributes.JobMediaSheets), IppConstraint.Int(false, min:0) },
 				{ IppKeywords.AsAsciiString(OperationAttributes.DocUri), IppConstraint.Uri(true) },
 			},
 
@@ -51,15 +51,15 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			new Dictionary<AsciiString, IppConstraint>(AsciiString.Comparer.Ordinal)
 			{
 				//Job Template
-				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.JobPriority), IppConstraint.Int(false, minValue:0, maxValue:100) },
+				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.JobPriority), IppConstraint.Int(false, min:0, max:100) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.JobHoldUntil), IppConstraint.NameOrKeyword(false) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.JobSheets), IppConstraint.NameOrKeyword(false) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.MultipleDocHandling), IppConstraint.Keyword<MultipleDocHandling>(false) },
-				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Copies), IppConstraint.Int(false, minValue:1) },
-				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Finishings), IppConstraint.Enum(false, canBeSetOfVals: true) },
-				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.PageRanges), IppConstraint.RangeOfInt(false, minValue:1, maxValue:Int32.MaxValue, canBeSetOfVals:true) },
+				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Copies), IppConstraint.Int(false, min:1) },
+				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Finishings), IppConstraint.Enum(false, range: true) },
+				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.PageRanges), IppConstraint.RangeOfInt(false, min:1, max:Int32.MaxValue, range:true) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Sides), IppConstraint.Keyword<Sides>(false) },
-				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.NumberUp), IppConstraint.Int(false, minValue: 1) },
+				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.NumberUp), IppConstraint.Int(false, min: 1) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.OrientationRequested), IppConstraint.Enum(false) },
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.Media), IppConstraint.NameOrKeyword(false) },	
 				{ IppKeywords.AsAsciiString(JobTemplatesAttributes.PrinterResolution), IppConstraint.Resolution(false) },

@@ -72,7 +72,7 @@ namespace Renvolia.Spooling.IPP.Models
 				case IppValueTags.CollectionAttribute:
 					// Each member's JSON is itself a stored IppSerializableValue and is rebuilt
 					// recursively. Members with null JSON are dropped by omitNulls.
-					return new IppCollection(this.Value.AsObject(omitNulls: true).Select(kvp => KeyValuePair.Create(AsciiString.FromString(kvp.Key, isReadOnly: false), kvp.Value.As<IppSerializableValue>().ToIppValue())).ToDictionary());
+					return new IppCollection(this.Value.AsObject().Where(kvp => !kvp.Value.IsNullOrMissing()).ToDictionary(kvp => AsciiString.FromString(kvp.Key, isReadOnly: false), kvp => kvp.Value.As<IppSerializableValue>().ToIppValue()));
 				default:
 					// Any tag not listed here is left to IppValue.FromValue.
 					return IppValue.FromValue(this.Value, this.Type);

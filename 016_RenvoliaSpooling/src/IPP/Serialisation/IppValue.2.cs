@@ -576,7 +576,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			if(typeof(T).IsGenericInstanceOf(typeof(Dictionary<,>)))
 			{
 				if(typeof(T).GetGenericArguments()[0] != typeof(string))
-					throw new NotImplementedException($"conversion of {nameof(IppAttributeValue)} to {typeof(T).Name} is not implemented");
+					throw new NotImplementedException($"conversion of {nameof(IppCollection)} to {typeof(T).Name} is not implemented");
 				var valsType = typeof(T).GetGenericArguments()[1];
 				if(valsType == typeof(IIppValue))
 				{
@@ -594,7 +594,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				}
 			}
 
-			throw new NotImplementedException($"conversion of {nameof(IppAttributeValue)} to {typeof(T).Name} is not implemented");
+			throw new NotImplementedException($"conversion of {nameof(IppCollection)} to {typeof(T).Name} is not implemented");
 		}
 
 		/// <inheritdoc />

@@ -53,7 +53,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				}
 				if (k == typeof(string) && v == typeof(IIppValue))
 				{
-					return (T)(object)(from kvp in this.Values select KeyValuePair.Create(kvp.Key.ToString(), (IIppValue)kvp.Value)).ToDictionary();
+					return (T)(object)this.Values.ToDictionary(kvp => kvp.Key.ToString(), kvp => (IIppValue)kvp.Value);
 				}
 			}
 			throw new NotImplementedException("conversion of SetOfLazyValues to " + typeof(T).Name + " is not implemented");
@@ -62,7 +62,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 
 		public JsonValue AsJson()
 		{
-			return new JsonObject(from kvp in this.Values select KeyValuePair.Create(kvp.Key.ToString(), kvp.Value.AsJson()));
+			return new JsonObject(from kvp in this.Values select new KeyValuePair<string, JsonValue>(kvp.Key.ToString(), kvp.Value.AsJson()));
 		}
 		public string Dump()
 		{

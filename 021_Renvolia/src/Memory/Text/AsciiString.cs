@@ -26,13 +26,14 @@ namespace Renvolia.Memory.Text
 		/// <summary>Encodes a string in ASCII (null gives <see cref="Nil"/>)</summary>
 		/// <param name="value">String to encode</param>
 		/// <param name="noPadding">Not used: the bytes are always an exact copy of the string, without padding</param>
-		public static AsciiString FromString(string value, bool noPadding = true)
+		/// <param name="isReadOnly">Not used: the bytes are always a new copy</param>
+		public static AsciiString FromString(string value, bool noPadding = true, bool isReadOnly = true)
 		{
 			return value == null ? Nil : new AsciiString(Encoding.ASCII.GetBytes(value).AsSlice());
 		}
 
 		/// <summary>Encodes each string of an array (null items give <see cref="Nil"/>)</summary>
-		public static AsciiString[] FromStrings(string[] values)
+		public static AsciiString[] FromStrings(string[] values, bool isReadOnly = true)
 		{
 			if (values == null) throw new ArgumentNullException(nameof(values));
 			var result = new AsciiString[values.Length];
