@@ -108,7 +108,7 @@ namespace Renvolia.Spooling.Serialization
 			if (existingVersion != DbVersion)
 			{
 				if (Sioux.IsWarning) Sioux.Warning($"{existingVersion} detected in base when this component uses {DbVersion}... deleting everything...");
-				await this.Database.DeleteEverythingAsync(fullWipeOut: true, ct: ct);
+				await this.Database.DeleteEverythingAsync(everyDataWillBeLostForever: true, ct: ct);
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace Renvolia.Spooling.Serialization
 			if (ct.IsCancellationRequested) ct.ThrowIfCancellationRequested();
 
 			if (Sioux.IsWarning) Sioux.Warning($"SpoolerSerializer.ClearAll called!");
-			return this.Database.DeleteEverythingAsync(fullWipeOut: true, ct: ct);
+			return this.Database.DeleteEverythingAsync(everyDataWillBeLostForever: true, ct: ct);
 		}
 
 		public async Task<ISpoolingQueueSerializer> GetOrCreateQueueSerializer(string id, SpoolingQueueConfig config, CancellationToken ct)

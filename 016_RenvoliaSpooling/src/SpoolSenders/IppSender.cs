@@ -93,9 +93,9 @@ namespace Renvolia.Spooling.SpoolSenders
 			// sends can be matched to their request.
 			var ippMessage = new IppMessage(IppMessageType.Request)
 			{
-				VersionNumber = IppVersion.IPP_1_1,
+				VersionNumber = IPPConsts.IPP11,
 				RequestId = GetNextRequestId(),
-				StatusOrOperationId = (ushort)IppOperation.PrintJob,
+				StatusOrOperationId = (ushort)IppOperationId.PrintJob,
 				Charset = "utf-8",
 				LangCode = "en-us",
 				Constraints = Renvolia.Spooling.IPP.IppMessages.PrintJobRequestConstraints.Instance,

@@ -8,7 +8,6 @@ using System.Text;
 namespace Renvolia.HAL.FileAccess
 {
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.FinishingEdition.SpoolEdition.Storage;
 	using Renvolia.IO;
 
 	public abstract class NoWriteEditableFile : IDisposable
@@ -401,7 +400,7 @@ namespace Renvolia.HAL.FileAccess
 				if (part.Data != null) {
 					long maxCount = Math.Min(part.Length - relative_begin, length - readout);
 					fixed (byte* data = part.Data) {
-						UnmanagedHelpers.CopyUnsafe(ptr, data + relative_begin + part.DataOffset, (uint)(maxCount));
+						Buffer.MemoryCopy(data + relative_begin + part.DataOffset, ptr, maxCount, maxCount);
 					}
 					readout += maxCount;
 					ptr += maxCount;
