@@ -42,7 +42,6 @@ namespace Renvolia.Tests.Spooling
 		{
 			var document = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\nshowpage\n");
 			var message = PrintJob("bob", "invoice.ps");
-			Assert.True(message.ValidateMessage(out var error), error);
 			message.SpoolData = new MemoryStream(document);
 
 			var body = new MemoryStream();
@@ -66,15 +65,25 @@ namespace Renvolia.Tests.Spooling
 		[Fact]
 		public void A_Message_Without_Charset_Or_Breaking_A_Constraint_Is_Not_Valid()
 		{
+			var copies = new Dictionary<AsciiString, IIppValue> { { IppKeywords.AsAsciiString(JobTemplatesAttributes.Copies), Renvolia.Spooling.IPP.Serialisation.IppValue.FromValue(2, IppValueTags.Integer) } };
 			var message = PrintJob("bob", "invoice.ps");
+			message.JobAttributes = new List<Dictionary<AsciiString, IIppValue>> { copies };
+			Assert.True(message.ValidateMessage(out var error), error);
+
 			message.Charset = null;
-			Assert.False(message.ValidateMessage(out var error));
+			Assert.False(message.ValidateMessage(out error));
 			Assert.Equal("IppRequest requires charset", error);
 
 			// requesting-user-name is at most 255 characters
 			message = PrintJob(new string('x', 256), "invoice.ps");
+			message.JobAttributes = new List<Dictionary<AsciiString, IIppValue>> { copies };
 			Assert.False(message.ValidateMessage(out error));
-			Assert.NotNull(error);
+			Assert.Contains("requesting-user-name", error);
+
+			// the job template group is required
+			message = PrintJob("bob", "invoice.ps");
+			Assert.False(message.ValidateMessage(out error));
+			Assert.Equal("JobAttributes is required", error);
 		}
 	}
 }
