@@ -9,7 +9,6 @@ namespace Renvolia.ExpertSystem
 	using System.Text;
 	using Renvolia.Collections;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Linq;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 

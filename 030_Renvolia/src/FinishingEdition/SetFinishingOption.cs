@@ -1,8 +1,6 @@
 // ReSharper disable InconsistentNaming
 
 using Renvolia.Collections.Generic;
-using Renvolia.Reflection;
-using Renvolia.Runtime.Logging.GelfTagging;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 

@@ -1,14 +1,9 @@
 using System;
 using Renvolia.FinishingEdition.IppAttributes.ExpertSystemTypes;
 using Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules;
-using Renvolia.Runtime.Diagnostics;
 using Renvolia.SpoolEditing;
 using Renvolia.SpoolEditing.SpoolEdition;
-using Renvolia.Text.RegularExpressions;
 using Renvolia.Watchdoc.PDL;
-using Renvolia.Watchdoc.PDL.Job;
-using Renvolia.Watchdoc.PDL.Job.Analysis;
-using Renvolia.Watchdoc.PDL.Job.Analysis.PDF;
 
 namespace Renvolia.FinishingEdition
 {

@@ -62,7 +62,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 
 		public JsonValue AsJson()
 		{
-			return new JsonObject(from kvp in this.Values select new KeyValuePair<string, JsonValue>(kvp.Key.ToString(), kvp.Value.AsJson()));
+			return new JsonObject(from kvp in this.Values select KeyValuePair.Create(kvp.Key.ToString(), kvp.Value.AsJson()));
 		}
 		public string Dump()
 		{

@@ -1,5 +1,3 @@
-using Renvolia.Runtime.Diagnostics;
-using Renvolia.Text.RegularExpressions;
 
 namespace Renvolia.FinishingEdition.IppAttributes
 {

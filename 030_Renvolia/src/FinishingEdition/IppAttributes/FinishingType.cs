@@ -1,5 +1,3 @@
-using Renvolia.ExpertSystems.Conversion;
-using Renvolia.ExpertSystems.Dom.Value;
 
 namespace Renvolia.FinishingEdition.IppAttributes
 {

@@ -16,7 +16,6 @@ using Renvolia.FinishingEdition.IppAttributes.ExpertSystemTypes;
 using Renvolia.Serialization.Json;
 using Renvolia.Spooling.IPP.Serialisation;
 using Renvolia.Spooling.IPP.Transport;
-using Renvolia.Watchdoc.ExpertSystem;
 using NodaTime;
 
 #endregion

@@ -10,8 +10,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.ExpertSystem;
 using Renvolia.FinishingEdition.SpoolEdition.ExpertSystemTypes;
 using Renvolia.HAL.FileAccess;
-using Renvolia.HAL.ServiceFactory;
-using Renvolia.HAL.ServiceFactory.Finishing;
 using Renvolia.Serialization.Json;
 using Renvolia.SpoolEditing.SpoolEdition;
 using Renvolia.Tools;

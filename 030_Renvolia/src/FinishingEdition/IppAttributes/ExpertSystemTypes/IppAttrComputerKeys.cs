@@ -1,8 +1,4 @@
 using Renvolia.Collections.Generic;
-using Renvolia.ExpertSystems;
-using Renvolia.ExpertSystems.Ruling;
-using Renvolia.Runtime.Contracts;
-using Renvolia.Watchdoc.PDL.PrintingSystems.Ipp;
 
 namespace Renvolia.FinishingEdition.IppAttributes.ExpertSystemTypes
 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
 using Renvolia.FinishingEdition.IppAttributes;
 using Renvolia.FinishingEdition.IppAttributes.ExpertSystemTypes;
-using Renvolia.FinishingEdition.IppAttributes.IppAttributeCapabilities;
+using static Renvolia.FinishingEdition.IppAttributes.IppAttributeCapabilities;
 using Renvolia.Serialization.Json;
 using Renvolia.SpoolEditing.IppAttributes.Models;
 
