@@ -547,7 +547,6 @@ namespace Renvolia.ExpertSystem
 						case LogicalOperation.Not:
 							// only the first prerequisite is negated
 							return !MatchesPrerequisites(logExp.Prerequisites[0], values);
-						case LogicalOperation.Unknown:
 						default:
 							throw ThrowHelper.NotSupportedException($"Logical expression operator {logExp.Operation} not supported!");
 					}

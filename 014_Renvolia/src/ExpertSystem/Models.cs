@@ -19,6 +19,8 @@ namespace Renvolia.ExpertSystem
 	{
 		Ready,
 		Running,
+		Created = Ready,
+		RUNNING = Running,
 	}
 
 	public enum LogicalOperation

@@ -253,7 +253,7 @@ namespace Renvolia.ExpertSystem
 					// On prend tous les éléments du précédent graphe correspondant aux prerequisites
 					var previous = schemes
 						.Where(p => !overridenKeys.Contains(p.Key))
-						.SelectMany(scheme =>
+						.SelectMany<PrerequisiteScheme, ExpertSystemGraphElement>(scheme =>
 						{
 							if (keyLookup.TryGetValue(scheme.Key, out var rs))
 								return rs;
