@@ -280,6 +280,16 @@ namespace Renvolia.Spooling
 		{
 		}
 
+		public void Restart()
+		{
+		}
+
+		/// <summary>A spooled job has no driver metadata to archive, as the other jobs that the Windows spooler did not create</summary>
+		public string SerializeMetas()
+		{
+			throw new NotImplementedException();
+		}
+
 		public void Resume()
 		{
 			// Resumes the whole queue, not just this job.

@@ -17,7 +17,6 @@ namespace Renvolia.Watchdoc.Printing.Win32
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Monitoring.NetMon;
 	using Renvolia.Watchdoc.Printing.Win32.API;
-	using Renvolia.Watchdoc.Service;
 
 #if NET8_0_OR_GREATER
 	using System.Buffers.Text;

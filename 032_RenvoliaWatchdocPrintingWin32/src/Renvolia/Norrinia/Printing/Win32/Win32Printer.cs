@@ -23,13 +23,14 @@ using Renvolia.Networking.Snmp.Networking.SNMP;
 using Renvolia.Serialization;
 using Renvolia.Threading;
 using Renvolia.Tools;
-using Renvolia.Norrinia.Archiving;
-using Renvolia.Norrinia.HAL;
-using Renvolia.Norrinia.Monitoring.NetMon;
-using Renvolia.Norrinia.Printing.Win32.API;
+using Renvolia.Watchdoc.Archiving;
+using Renvolia.Watchdoc.HAL;
+using Renvolia.Watchdoc.Monitoring.NetMon;
+using Renvolia.Watchdoc.Printing.Win32.API;
+using static Renvolia.Watchdoc.Printing.Win32.API.Spool32API;
 using Renvolia.Win32;
 
-namespace Renvolia.Norrinia.Printing.Win32
+namespace Renvolia.Watchdoc.Printing.Win32
 {
 	[DebuggerDisplay("Name={m_name}, Opened={m_opened}, Driver={m_di6.pName}")]
 	public sealed class Win32Printer : IHALDevice, IHALDeviceStatusNotifier, IDisposable
