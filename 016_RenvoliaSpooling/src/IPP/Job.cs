@@ -83,6 +83,8 @@ namespace Renvolia.Spooling.IPP
 		SuccessfullOk = 0x0000,
 		SuccessfullOkIgnoredOrSubstituetedAttr = 0x0001,
 		SuccessfullOkConflictingAttr = 0x0002,
+		SuccessfulOk = SuccessfullOk,
+		SuccessfulOkConflictingAttributes = SuccessfullOkConflictingAttr,
 
 		// These are errors from the client
 		CliErrBadReq = 0x0400, // = 1024,
