@@ -14,7 +14,6 @@ namespace Renvolia.Spooling.ControlApi
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Web.Mvc.Factories;
-	using Renvolia.Web.Globalization;
 
 	/// <summary>
 	/// CreateHandler passes the same "~/1.0/Rpc" path to the factory. Change both together.
