@@ -11,7 +11,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		bool IsEmptyElement { get; }
 		bool IsStartElement();
 		void MoveBeyondThisElement();
-		bool MoveToNextAttribute(bool skipNamespaceDeclaration);
+		/// <summary>Moves to the next attribute of the element, past the namespace declarations unless told otherwise</summary>
+		bool MoveToNextAttribute(bool moveToOwner = true);
 		bool MoveToNextElement();
 		XmlNodeType NodeType { get; }
 		string Name { get; }
@@ -20,8 +21,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		bool SkipAttachedProperty { get; }
 		XpsAttributeValue CreateAttributeValueForText();
 		XpsAttributeValue CreateAttributeValue();
-		XpsAttributeValue CreateAttributeValue(string ns, string elementName, string attributeName, bool havePrefix);
-		XpsAttributeValue CreateAttributeValue(XpsXmlNamespace ns, string elementName, string attributeName, bool havePrefix);
+		XpsAttributeValue CreateAttributeValue(string ns, string elementName, string attributeName, bool havePrefix = false);
+		XpsAttributeValue CreateAttributeValue(XpsXmlNamespace ns, string elementName, string attributeName, bool havePrefix = false);
 		void ThrowIfNotElement(string localName, string ns);
 		void ThrowIfNotElement(string localName, XpsXmlNamespace ns);
 		void ThrowIfNotEndElement(string localName, string ns);
