@@ -8,7 +8,6 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 
 	using Renvolia;
 	using Renvolia.Configuration;
-	using Renvolia.Drawing;
 	using Renvolia.Diagnostics;
 	using Renvolia.IO;
 	using Renvolia.Serialization;

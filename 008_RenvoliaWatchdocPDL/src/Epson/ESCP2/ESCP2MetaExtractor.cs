@@ -2,13 +2,13 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 {
 	using System;
 
-	using Renvolia.Drawing;
 	using Renvolia.Diagnostics;
 	using Renvolia.IO;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
 	using Watchdoc.PDL.Epson.ESCP2.Parse;
+	using Watchdoc.PDL.Epson.ESCPage;
 
 	/// <summary>Parser ESC-P2/ESCPAGE utilisé pour l'extraction des méta infos du document</summary>
 	internal sealed class ESCP2MetaExtractor : ESCP2Parser

@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 
 			if (command == ESCPageOperator.ECe)
 			{
-				stream.EnsureRemaining(65536);
+				stream.EnsureRemaining(65536, false);
 				// Looked up before the base handler skips the segment. The printed size is -1 when
 				// no trailer lies within 64KB.
 				int index = stream.SpecialFindEpsonEce(65536);

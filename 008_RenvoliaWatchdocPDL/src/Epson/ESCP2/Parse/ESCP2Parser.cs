@@ -440,7 +440,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 			else if (command == ESCPageOperator.ECe) // End of Cache, skip it
 			{
 				// if we don't find the trailer within the next 64KB, we will scan for the next 1MB. If it can't be found there, we give up
-				stream.EnsureRemaining(65536);
+				stream.EnsureRemaining(65536, false);
 				int index = stream.SpecialFindEpsonEce(65536);
 				if (index < 0)
 				{ // we didn't find the end marker !
@@ -456,7 +456,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 						stream.Seek(probePosition, SeekOrigin.Begin);
 						// Stops when the seek cannot reach the probe position, i.e. past the data.
 						if (stream.IsEof || stream.Position != probePosition) break;
-						stream.EnsureRemaining(itrStepSize);
+						stream.EnsureRemaining(itrStepSize, false);
 						index = stream.SpecialFindEpsonEce(itrStepSize);
 						if (index >= 0) break;
 						probePosition += maxStepSize;
