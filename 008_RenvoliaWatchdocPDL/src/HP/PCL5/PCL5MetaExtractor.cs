@@ -201,8 +201,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 					string[] sizes = (new string(buffer, 0, count)).Split(',');
 					if (sizes.Length == 2)
 					{
-						int paperLength = Convert.ToInt32(sizes[0]);
-						int paperWidth = Convert.ToInt32(sizes[1]);
+						int paperLength = System.Convert.ToInt32(sizes[0]);
+						int paperWidth = System.Convert.ToInt32(sizes[1]);
 						// Only these exact length,width pairs map to named formats. Any other pair
 						// goes to the computed path below.
 						if (paperLength == 10522 && paperWidth == 8003)
@@ -253,8 +253,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 								// Example: a PAPERWIDTH of 59535 gives 210. A match within
 								// tolerance 0.15 picks the named format; otherwise a custom name
 								// such as "C210X300" is built from the rounded sizes.
-								float width = (float)Convert.ToDouble(paperWidthMeta) / 283.5f;
-								float height = (float)Convert.ToDouble(paperLengthMeta) / 283.5f;
+								float width = (float)System.Convert.ToDouble(paperWidthMeta) / 283.5f;
+								float height = (float)System.Convert.ToDouble(paperLengthMeta) / 283.5f;
 								string name = PageFormat.GetNameBySize(width, height, 0.15);
 								if (name == null)
 								{
@@ -528,7 +528,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 
 		private void PageSize(string val)
 		{
-			int numVal = Convert.ToInt32(val);
+			int numVal = System.Convert.ToInt32(val);
 			// Codes not listed keep A4.
 			PageFormat format = PageFormat.A4;
 			switch (numVal)
@@ -745,7 +745,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 				// between assignments.
 				m_currentPalette = new SimplePalette();
 			}
-			int index = Convert.ToInt32(val);
+			int index = System.Convert.ToInt32(val);
 			m_currentPalette.AssignColorIndex(index, m_colorR, m_colorG, m_colorB);
 			if (m_bypassColorCheck == true)
 			{

@@ -55,9 +55,9 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
             get
             {
                 // Without a valid configuration, previews default to enabled.
-                if (!Configuration.Config.IsValid) return true;
+                if (!Renvolia.Configuration.Config.IsValid) return true;
 
-                return Configuration.Config.GetBoolean("languages/languages-config/pclxl/preview-enabled", true);
+                return Renvolia.Configuration.Config.GetBoolean("languages/languages-config/pclxl/preview-enabled", true);
             }
         }
 

@@ -1191,6 +1191,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 			return false;
 		}
 
+		public PCLXLValue GetValue(PCLXLAttribute attribute)
+		{
+			return this.GetValue((int)(byte)attribute);
+		}
+
 		public PCLXLValue GetValue(int id)
 		{
 			int len = m_length;
