@@ -9,7 +9,6 @@ namespace Renvolia.ExpertSystem
 	using System.Text;
 	using Renvolia.Collections;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Linq;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 
@@ -254,7 +253,7 @@ namespace Renvolia.ExpertSystem
 					// On prend tous les éléments du précédent graphe correspondant aux prerequisites
 					var previous = schemes
 						.Where(p => !overridenKeys.Contains(p.Key))
-						.SelectMany(scheme =>
+						.SelectMany<PrerequisiteScheme, ExpertSystemGraphElement>(scheme =>
 						{
 							if (keyLookup.TryGetValue(scheme.Key, out var rs))
 								return rs;

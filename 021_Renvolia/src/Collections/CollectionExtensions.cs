@@ -59,5 +59,11 @@ namespace Renvolia.Collections
 			foreach (var item in items) action(item, state);
 		}
 
+		/// <summary>Value of <paramref name="key"/>, or <paramref name="defaultValue"/> if the dictionary does not have it</summary>
+		public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default)
+		{
+			return dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+		}
+
 	}
 }

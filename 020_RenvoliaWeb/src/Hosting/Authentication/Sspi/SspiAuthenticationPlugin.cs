@@ -1,10 +1,10 @@
 namespace Renvolia.Web.Hosting.Authentication.Sspi
 {
+	using System.Security.Cryptography;
 	using System.Security.Principal;
 	using Renvolia.Collections.Caching;
 	using Renvolia.Crypto;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Interop;
 	using Renvolia.Tools;
 	using Renvolia.Web;
 	using Renvolia.Web.DataProtection;

@@ -1,0 +1,9 @@
+namespace Renvolia.Ldap.Common
+{
+	/// <summary>resultCode of an LDAPResult (RFC 4511, 4.1.9)</summary>
+	public enum LdapResultCode
+	{
+		Success = 0,
+		InvalidCredentials = 49,
+	}
+}
