@@ -131,5 +131,19 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(order.OrderBy(x => x), order);
 			Assert.False(queue.TryDequeue(out _));
 		}
+	
+
+		[Fact]
+		public void Flake_Ids_Write_Fixed_Base62_Strings_That_Sort_Like_The_Ids()
+		{
+			var first = new FlakeId(1000, 7, 1);
+			var second = new FlakeId(1000, 7, 2);
+			var later = new FlakeId(5000000, 1, 0);
+			Assert.Equal(22, first.ToString().Length);
+			Assert.True(string.CompareOrdinal(first.ToString(), second.ToString()) < 0);
+			Assert.True(string.CompareOrdinal(second.ToString(), later.ToString()) < 0);
+			Assert.Equal(first.ToString("z", null).ToLowerInvariant(), first.ToString("z", null));
+			Assert.Equal(25, first.ToString("z", null).Length);
+		}
 	}
 }
