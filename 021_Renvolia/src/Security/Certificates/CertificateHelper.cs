@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Mono.Security;
+using PKCS12 = Mono.Security.X509.PKCS12;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 
@@ -111,6 +112,120 @@ namespace Renvolia.Security.Certificates
 				sb.Append(base64, i, Math.Min(64, base64.Length - i)).Append('\n');
 			}
 			return sb.Append("-----END ").Append(label).Append("-----\n");
+		}
+
+		/// <summary>Opens a PKCS#12 container</summary>
+		public static PKCS12 LoadP12(byte[] p12, string password)
+		{
+			Contract.NotNull(p12);
+			return new PKCS12(p12, password);
+		}
+
+		/// <summary>Reads the certificate, its private key and its parent certificates from a PKCS#12 container</summary>
+		/// <returns>The first certificate of the container</returns>
+		public static X509Certificate2 ExtractFromP12(PKCS12 p12, out AsymmetricAlgorithm privateKey, out X509Certificate2[] parents)
+		{
+			Contract.NotNull(p12);
+			if (p12.Certificates.Count == 0) throw new CryptographicException("The container holds no certificate");
+			privateKey = p12.Keys.Count > 0 ? (AsymmetricAlgorithm) p12.Keys[0] : null!;
+			parents = new X509Certificate2[p12.Certificates.Count - 1];
+			for (int i = 1; i < p12.Certificates.Count; i++) parents[i - 1] = ToMsNetCertificate(p12.Certificates[i]);
+			return ToMsNetCertificate(p12.Certificates[0]);
+		}
+
+		/// <summary>Reads the certificate, its private key and its parent certificates from a PKCS#12 container</summary>
+		public static X509Certificate2 ExtractFromP12(byte[] p12, string password, out AsymmetricAlgorithm privateKey, out X509Certificate2[] parents)
+		{
+			return ExtractFromP12(LoadP12(p12, password), out privateKey, out parents);
+		}
+
+		/// <summary>Builds a PKCS#12 container that holds a certificate, its private key, and its parent certificates</summary>
+		public static byte[] BuildP12(string password, X509Certificate2 certificate, AsymmetricAlgorithm privateKey, X509Certificate2[]? parents = null)
+		{
+			Contract.NotNull(certificate);
+			var p12 = new PKCS12 { Password = password };
+			p12.AddCertificate(new Mono.Security.X509.X509Certificate(certificate.RawData));
+			if (parents != null)
+			{
+				foreach (var parent in parents) p12.AddCertificate(new Mono.Security.X509.X509Certificate(parent.RawData));
+			}
+			if (privateKey != null) p12.AddPkcs8ShroudedKeyBag(privateKey);
+			return p12.GetBytes();
+		}
+
+		/// <summary>Writes a PKCS#12 container again, under another password</summary>
+		public static byte[] ResignP12(PKCS12 p12, string password)
+		{
+			Contract.NotNull(p12);
+			var copy = new PKCS12 { Password = password };
+			foreach (Mono.Security.X509.X509Certificate certificate in p12.Certificates) copy.AddCertificate(certificate);
+			foreach (AsymmetricAlgorithm key in p12.Keys) copy.AddPkcs8ShroudedKeyBag(key);
+			return copy.GetBytes();
+		}
+
+		/// <summary>RSA public key of a certificate</summary>
+		public static RSA GetPublicKey(X509Certificate2 certificate)
+		{
+			Contract.NotNull(certificate);
+			return (RSA) certificate.PublicKey.Key;
+		}
+
+		/// <summary>True if <paramref name="now"/> is within the validity period of the certificate</summary>
+		public static bool CheckCertificateIsCurrent(X509Certificate2 certificate, DateTime now)
+		{
+			Contract.NotNull(certificate);
+			return certificate.NotBefore <= now && now <= certificate.NotAfter;
+		}
+
+		/// <summary>Creates a self-signed certificate authority</summary>
+		public static X509Certificate2 CreateRootCACertificate(string subject, AsymmetricAlgorithm key, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions = null, string hashName = HashNames.SHA256)
+		{
+			return CreateCertificate(subject, key, subject, key, true, notBefore, notAfter, extensions, hashName);
+		}
+
+		/// <summary>Creates a certificate signed by a certificate authority</summary>
+		public static X509Certificate2 CreateLeafServerCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions = null, string hashName = HashNames.SHA256)
+		{
+			Contract.NotNull(issuer);
+			return CreateCertificate(subject, key, issuer.Subject, issuerKey, false, notBefore, notAfter, extensions, hashName);
+		}
+
+		private static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, string issuer, AsymmetricAlgorithm issuerKey, bool authority, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions, string hashName)
+		{
+			Contract.NotNullOrEmpty(subject);
+			Contract.NotNull(key);
+			Contract.NotNull(issuerKey);
+
+			var serial = new byte[16];
+			using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(serial);
+			serial[0] &= 0x7F; // positive
+
+			var builder = new Mono.Security.X509.X509CertificateBuilder(3)
+			{
+				SerialNumber = serial,
+				IssuerName = issuer,
+				SubjectName = subject,
+				NotBefore = notBefore.ToUniversalTime(),
+				NotAfter = notAfter.ToUniversalTime(),
+				SubjectPublicKey = key,
+				Hash = hashName,
+			};
+			if (authority)
+			{
+				builder.Extensions.Add(new Mono.Security.X509.Extensions.BasicConstraintsExtension { CertificateAuthority = true });
+			}
+			if (extensions != null)
+			{
+				foreach (X509Extension extension in extensions)
+				{
+					var asn = new ASN1(TAG_SEQUENCE);
+					asn.Add(ASN1Convert.FromOid(extension.Oid.Value));
+					if (extension.Critical) asn.Add(new ASN1(TAG_BOOLEAN, new byte[] { 0xFF }));
+					asn.Add(new ASN1(0x04, extension.RawData));
+					builder.Extensions.Add(new Mono.Security.X509.X509Extension(asn));
+				}
+			}
+			return new X509Certificate2(builder.Sign(issuerKey));
 		}
 
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;
