@@ -1,6 +1,10 @@
 using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Renvolia.Licensing;
 using Renvolia.Licensing.CBSLL;
+using Renvolia.Security.Certificates;
+using Renvolia.Serialization.Json;
 using Xunit;
 
 namespace Renvolia.Tests.Licensing
@@ -47,6 +51,30 @@ namespace Renvolia.Tests.Licensing
 			// a demo date that does not parse gives no licence
 			Assert.IsType<NullLicense>(ServerLicenseProvider.GetLicense("demo", "not a date"));
 			Assert.Equal(LicenseStatusCode.InvalidFormat, Assert.Throws<LicenseException>(() => ServerLicenseProvider.GetLicense("rot13", "x")).ErrorCode);
+		}
+	
+
+		[Fact]
+		public void A_Key_Signed_Outside_The_Trusted_Roots_Is_Refused()
+		{
+			var now = DateTime.UtcNow;
+			var trustedKey = new RSACryptoServiceProvider(1024);
+			var trusted = CertificateHelper.CreateRootCACertificate("CN=Trusted Root", trustedKey, now.AddDays(-1), now.AddYears(1));
+			var foreignKey = new RSACryptoServiceProvider(1024);
+			var foreign = CertificateHelper.CreateRootCACertificate("CN=Foreign Root", foreignKey, now.AddDays(-1), now.AddYears(1));
+
+			var attributes = new JsonObject { ["Name"] = "test", ["Product"] = "watchdoc", ["Version"] = "*", ["FQDNS"] = new JsonArray { "srv1.corp.local" } };
+			var serverKey = new RSACryptoServiceProvider(1024);
+			var leaf = CertificateHelper.CreateLeafServerCertificate("CN=srv1", serverKey, foreign, foreignKey, now.AddDays(-1), now.AddMonths(1),
+				new X509ExtensionCollection { ServerLicenseAttributes.ToLicenseAttributeExtension(attributes) });
+			Assert.Equal(X509ChainStatusFlags.NoError, CertificateHelper.CheckCertificateIsValid(leaf, new X509Certificate2Collection(foreign), new X509Certificate2Collection(), now));
+
+			var context = Context();
+			context.SetMetaData("ROOT_CERTIFICATES", new X509Certificate2Collection(trusted));
+			var license = ServerLicense.ReadFromText(WLKHelper.EncodeWLK(CertificateHelper.BuildP12("<P12_PASSWORD>", leaf, serverKey, new[] { foreign }), leaf, attributes));
+			license.Validate(context, false);
+			Assert.False(license.IsValid);
+			Assert.Equal(LicenseStatusCode.InvalidOrigin, license.StatusCode);
 		}
 	}
 }
