@@ -76,5 +76,21 @@ namespace Renvolia.Tests.Licensing
 			Assert.False(license.IsValid);
 			Assert.Equal(LicenseStatusCode.InvalidOrigin, license.StatusCode);
 		}
+	
+
+		[Fact]
+		public void Self_Signed_Certificates_Carry_Their_Key_And_Check_Signatures()
+		{
+			var key = new RSACryptoServiceProvider(1024);
+			var cert = CertificateHelper.BindPrivateKeyToCertificate(CertificateHelper.CreateNewSelfSignedCertificate("CN=srv1", key, new[] { "localhost", "127.0.0.1" }), key);
+			Assert.True(CertificateHelper.CheckCertificateIsCurrent(cert, DateTime.Now));
+			Assert.False(CertificateHelper.CheckCertificateIsCurrent(cert, DateTime.Now.AddYears(2)));
+
+			var data = System.Text.Encoding.UTF8.GetBytes("amount=12");
+			var signature = CertificateHelper.CreatePkcs1Signature(data, CertificateHelper.GetPrivateKey(cert), "SHA1");
+			var publicKey = CertificateHelper.GetPublicKey(cert);
+			Assert.True(CertificateHelper.VerifyPkcs1Signature(data, signature, publicKey, "SHA1"));
+			Assert.False(CertificateHelper.VerifyPkcs1Signature(System.Text.Encoding.UTF8.GetBytes("amount=13"), signature, publicKey, "SHA1"));
+		}
 	}
 }

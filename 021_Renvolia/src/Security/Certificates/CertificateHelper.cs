@@ -228,6 +228,146 @@ namespace Renvolia.Security.Certificates
 			return new X509Certificate2(builder.Sign(issuerKey));
 		}
 
+		/// <summary>Creates a certificate signed by another one</summary>
+		/// <param name="isCA">If true, the certificate can sign other certificates</param>
+		public static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, bool isCA, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions)
+		{
+			Contract.NotNull(issuer);
+			return CreateCertificate(subject, key, issuer.Subject, issuerKey, isCA, notBefore, notAfter, extensions, HashNames.SHA256);
+		}
+
+		/// <summary>Creates a self-signed certificate for a server, valid for its names and addresses</summary>
+		public static X509Certificate2 CreateNewSelfSignedCertificate(string subject, RSA key, string[]? altNames)
+		{
+			var now = DateTime.UtcNow;
+			var extensions = new X509ExtensionCollection();
+			if (altNames != null && altNames.Length > 0)
+			{
+				var san = new Mono.Security.X509.Extensions.SubjectAltNameExtension(null, altNames.Where(n => !System.Net.IPAddress.TryParse(n, out _)).ToArray(), altNames.Where(n => System.Net.IPAddress.TryParse(n, out _)).ToArray(), null);
+				// the encoded extension is SEQUENCE { OID, [critical,] OCTET STRING value }
+				var encoded = new ASN1(san.GetBytes());
+				extensions.Add(new X509Extension(san.Oid, encoded[encoded.Count - 1].Value, san.Critical));
+			}
+			return CreateCertificate(subject, key, subject, key, false, now.AddDays(-1), now.AddYears(1), extensions, HashNames.SHA256);
+		}
+
+		/// <summary>Copy of a certificate that holds its private key</summary>
+		public static X509Certificate2 BindPrivateKeyToCertificate(X509Certificate2 certificate, RSA key)
+		{
+			Contract.NotNull(certificate);
+			// through a PKCS#12 container, since not every runtime lets a key be set on a certificate
+			return new X509Certificate2(BuildP12(string.Empty, certificate, key), string.Empty, X509KeyStorageFlags.Exportable);
+		}
+
+		/// <summary>RSA private key of a certificate</summary>
+		public static RSA GetPrivateKey(X509Certificate2 certificate)
+		{
+			Contract.NotNull(certificate);
+			return (RSA) certificate.PrivateKey;
+		}
+
+		/// <summary>Public part of an RSA key</summary>
+		public static RSA ConvertPrivateKeyToPublic(RSA key)
+		{
+			Contract.NotNull(key);
+			var publicKey = RSA.Create();
+			publicKey.ImportParameters(key.ExportParameters(false));
+			return publicKey;
+		}
+
+		/// <summary>Signs a hash already computed over <paramref name="data"/> with an RSA key (PKCS #1 v1.5)</summary>
+		public static byte[] CreatePkcs1Signature(byte[] data, byte[] hash, RSA privateKey, string hashAlgorithm)
+		{
+			Contract.NotNull(privateKey);
+			var formatter = new RSAPKCS1SignatureFormatter(privateKey);
+			formatter.SetHashAlgorithm(hashAlgorithm);
+			return formatter.CreateSignature(hash);
+		}
+
+		/// <summary>Checks an RSA signature of data (PKCS #1 v1.5)</summary>
+		public static bool VerifyPkcs1Signature(byte[] data, byte[] signature, RSA publicKey, string hashAlgorithm)
+		{
+			Contract.NotNull(publicKey);
+			var deformatter = new RSAPKCS1SignatureDeformatter(publicKey);
+			deformatter.SetHashAlgorithm(hashAlgorithm);
+			return deformatter.VerifySignature(ComputeHash(hashAlgorithm, data), signature);
+		}
+
+		/// <summary>Checker of SHA1 RSA signatures (PKCS #1 v1.5)</summary>
+		public static AsymmetricSignatureDeformatter CreateSHA1SignatureDeformatter(RSA publicKey)
+		{
+			var deformatter = new RSAPKCS1SignatureDeformatter(publicKey);
+			deformatter.SetHashAlgorithm(HashNames.SHA1);
+			return deformatter;
+		}
+
+		/// <summary>Reads an RSA public key (DER SubjectPublicKeyInfo, or PKCS #1 RSAPublicKey)</summary>
+		public static RSA LoadRsaPublicKey(byte[] der)
+		{
+			var asn = new ASN1(der);
+			// SubjectPublicKeyInfo: SEQUENCE { AlgorithmIdentifier, BIT STRING { RSAPublicKey } }
+			if (asn.Count == 2 && asn[0].Tag == TAG_SEQUENCE && asn[1].Tag == 0x03)
+			{
+				var bits = asn[1].Value;
+				asn = new ASN1(bits.Skip(1).ToArray());
+			}
+			var rsa = RSA.Create();
+			rsa.ImportParameters(new RSAParameters { Modulus = TrimInteger(asn[0].Value), Exponent = TrimInteger(asn[1].Value) });
+			return rsa;
+		}
+
+		/// <summary>Reads an RSA public key, in base64</summary>
+		public static RSA LoadRsaPublicKey(string base64) => LoadRsaPublicKey(Convert.FromBase64String(base64));
+
+		/// <summary>Reads an RSA private key (PKCS #8 PrivateKeyInfo, in base64)</summary>
+		public static RSA LoadRsaPrivateKey(string base64)
+		{
+			var info = new Mono.Security.Cryptography.PKCS8.PrivateKeyInfo(Convert.FromBase64String(base64));
+			return Mono.Security.Cryptography.PKCS8.PrivateKeyInfo.DecodeRSA(info.PrivateKey);
+		}
+
+		/// <summary>Reads an RSA private key (PKCS #1 RSAPrivateKey, or PKCS #8 PrivateKeyInfo)</summary>
+		public static RSA DecodeRsaPrivateKey(byte[] der)
+		{
+			var asn = new ASN1(der);
+			// PrivateKeyInfo: SEQUENCE { INTEGER version, AlgorithmIdentifier, OCTET STRING { RSAPrivateKey } }
+			if (asn.Count >= 3 && asn[1].Tag == TAG_SEQUENCE && asn[2].Tag == 0x04) der = asn[2].Value;
+			return Mono.Security.Cryptography.PKCS8.PrivateKeyInfo.DecodeRSA(der);
+		}
+
+		/// <summary>Sections of a PEM text ("-----BEGIN label-----" ... "-----END label-----"), with their label and their decoded bytes</summary>
+		public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, byte[]>> DecodePEMContent(string pem)
+		{
+			var sections = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, byte[]>>();
+			string? label = null;
+			var base64 = new StringBuilder();
+			foreach (var raw in pem.Split('\n'))
+			{
+				var line = raw.Trim();
+				if (line.StartsWith("-----BEGIN ", StringComparison.Ordinal) && line.EndsWith("-----", StringComparison.Ordinal))
+				{
+					label = line.Substring(11, line.Length - 16);
+					base64.Clear();
+				}
+				else if (line.StartsWith("-----END ", StringComparison.Ordinal) && label != null)
+				{
+					sections.Add(new System.Collections.Generic.KeyValuePair<string, byte[]>(label, Convert.FromBase64String(base64.ToString())));
+					label = null;
+				}
+				else if (label != null && line.IndexOf(':') < 0)
+				{
+					base64.Append(line);
+				}
+			}
+			return sections;
+		}
+
+		private static byte[] TrimInteger(byte[] value)
+		{
+			// a DER INTEGER has a leading zero when its high bit is set
+			return value.Length > 1 && value[0] == 0 ? value.Skip(1).ToArray() : value;
+		}
+
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;
 		// a string is a UTF8String, a number a NumericString of its literal, a boolean a BOOLEAN, null a NULL.
 
