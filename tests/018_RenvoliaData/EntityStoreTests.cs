@@ -25,6 +25,7 @@ namespace Renvolia.Tests.Data
 			public override Type GetFieldType(int index) => Types[index];
 			public override object GetField(int index) => index switch { 0 => Id, 1 => Name, 2 => Pages, _ => Color };
 			public override void SetField(string field, object value) => SetField(Array.IndexOf(Names, field), value);
+			public override void SetFieldFromString(int index, string value) => SetField(index, index == 2 ? XmlEntitySerializer.ToLong(value) : index == 3 ? XmlEntitySerializer.ToBool(value) : (object) value);
 
 			public override void SetField(int index, object value)
 			{
@@ -42,7 +43,7 @@ namespace Renvolia.Tests.Data
 		private static PrinterEntity Printer(string id, string name, long pages, bool color) => new PrinterEntity { Id = id, Name = name, Pages = pages, Color = color };
 
 		[Fact]
-		public void Entities_Are_Written_And_Read_Back_By_The_Binary_And_Json_Serializers()
+		public void Entities_Are_Written_And_Read_Back_By_The_Binary_Json_And_Xml_Serializers()
 		{
 			var hall = Printer("P1", "Hall", 1234, true);
 
@@ -61,6 +62,11 @@ namespace Renvolia.Tests.Data
 			var back = JsonEntitySerializer.Deserialize<PrinterEntity>(json);
 			Assert.True(hall.Equals(back));
 			Assert.Equal(2, JsonEntitySerializer.DeserializeArray<PrinterEntity>(JsonEntitySerializer.SerializeArray(new[] { hall, hall })).Count);
+
+			var xml = XmlEntitySerializer.Serialize(Printer("P3", "Café & <bar>", 7, true));
+			var fromXml = XmlEntitySerializer.Deserialize<PrinterEntity>(xml);
+			Assert.Equal("Café & <bar>", fromXml.Name);
+			Assert.True(Printer("P3", "Café & <bar>", 7, true).Equals(fromXml));
 		}
 
 		[Fact]
