@@ -94,11 +94,17 @@ namespace Renvolia.Tests.Data
 			public override int GetFieldsCount() => 4;
 		}
 
+		/// <summary>The PostgreSQL server of RENVOLIA_PGSQL, on loopback</summary>
+		private static SqlProxy PgProxy()
+		{
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			return new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+		}
+
 		[Fact]
 		public void A_Query_On_A_Missing_Table_Fails_As_The_Proxy_Reports_It()
 		{
-			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
-			var proxy = new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+			var proxy = PgProxy();
 
 			var table = "missing_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			var error = Assert.Throws<DataException>(() => proxy.ExecuteScalar(proxy.CreateSelectQuery("count(*)", table)));
@@ -110,6 +116,27 @@ namespace Renvolia.Tests.Data
 				Assert.Equal(SqlProxy.CheckTableResult.NotFound, proxy.CheckTable(cnx, table, new[] { "id" }, false, out _, out _, out _, null));
 			}
 			Assert.Equal(1, proxy.ExecuteScalarInt32(proxy.CreateRawQuery("select 1")));
+		}
+
+		[Fact]
+		public void A_Table_Is_Checked_Against_Its_Fields_Whatever_The_Case_Of_Its_Name()
+		{
+			var proxy = PgProxy();
+			var table = "printers_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE " + table + " (id serial PRIMARY KEY, name varchar(40), pages bigint)"));
+			try
+			{
+				using (var cnx = proxy.Connect(true))
+				{
+					Assert.Equal(SqlProxy.CheckTableResult.Success, proxy.CheckTable(cnx, table.ToUpperInvariant(), new[] { "id", "name", "pages" }, true, out _, out _, out _, null));
+					Assert.Equal(SqlProxy.CheckTableResult.PartialMissingFields, proxy.CheckTable(cnx, table, new[] { "id", "name", "pages", "color" }, true, out var missing, out _, out _, null));
+					Assert.Equal(new[] { "color" }, missing);
+				}
+			}
+			finally
+			{
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP TABLE " + table));
+			}
 		}
 	}
 }
