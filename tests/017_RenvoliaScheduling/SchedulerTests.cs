@@ -38,15 +38,27 @@ namespace Renvolia.Tests.Scheduling
 				Assert.False(await scheduler.ScheduleTaskAsync("bad", state, true, null, "* * *", (s, ct) => Task.FromResult(s)));
 				Assert.True(await scheduler.ScheduleTaskAsync("purge", state, true, null, "0 3 * * *", (s, ct) =>
 				{
-					var next = new JsonObject { ["count"] = s.Get<int>("count") + 1 };
-					ran.TrySetResult(next);
-					return Task.FromResult(next);
+					s["count"] = s.Get<int>("count") + 1;
+					ran.TrySetResult(s);
+					return Task.FromResult(s);
 				}, executeRightNow: true));
 
 				var result = await ran.Task.WithTimeout(TimeSpan.FromSeconds(20));
 				Assert.Equal(42, result.Get<int>("count"));
 				Assert.Contains("purge", await scheduler.GetScheduledTaskIdsAsync());
 				Assert.False(await scheduler.Exists("bad"));
+
+				// the run is recorded in the store, with the next occurrence of the rule
+				var stored = default(TaskMetadata);
+				for (int i = 0; i < 100 && (stored.Properties == null || stored.ExecInstant == default); i++)
+				{
+					await Task.Delay(100);
+					stored = await store.GetTaskMetadataAsync("purge", CancellationToken.None);
+				}
+				Assert.NotEqual(default, stored.ExecInstant);
+				Assert.True(stored.NextExec > stored.ExecInstant);
+				Assert.Equal(3, stored.NextExec.InUtc().Hour);
+				Assert.Single(await scheduler.GetLastExecutionHistoryForTaskAsync("purge", 10));
 			}
 		}
 	}
