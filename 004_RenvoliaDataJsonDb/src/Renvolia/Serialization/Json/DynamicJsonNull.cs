@@ -10,7 +10,5 @@ namespace Renvolia.Serialization.Json
 
 		private DynamicJsonNull()
 		{ }
-
-		public override string ToString() => string.Empty;
 	}
 }
