@@ -119,6 +119,27 @@ namespace Renvolia.Tests.Data
 		}
 
 		[Fact]
+		public void SQLite_Stores_Rows_Written_By_The_Insert_Query_And_Reports_A_Missing_Table()
+		{
+			var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sqlite-" + Guid.NewGuid().ToString("N"));
+			System.IO.Directory.CreateDirectory(folder);
+			try
+			{
+				System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, "stats.db"), new byte[0]); // the proxy opens existing databases only
+				var proxy = SqlProxy.NewSQLiteConnection(folder, "stats", null);
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE printers (name TEXT, pages INTEGER)"));
+				proxy.ExecuteNonQuery(proxy.CreateInsertQuery("printers").AddField("name").AddValue("O'Hall").AddField("pages").AddValue(12L));
+				Assert.Equal(12, proxy.ExecuteScalarInt32(proxy.CreateSelectQuery("pages", "printers").AddWhereEQ("name", "o'hall", ignoreCase: true)));
+				Assert.Throws<DataException>(() => proxy.ExecuteScalar(proxy.CreateSelectQuery("count(*)", "queues")));
+			}
+			finally
+			{
+				System.Data.SQLite.SQLiteConnection.ClearAllPools();
+				System.IO.Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
 		public void A_Table_Is_Checked_Against_Its_Fields_Whatever_The_Case_Of_Its_Name()
 		{
 			var proxy = PgProxy();
