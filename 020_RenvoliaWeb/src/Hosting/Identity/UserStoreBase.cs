@@ -1,6 +1,7 @@
 namespace Renvolia.Web.Hosting.Identity
 {
 	using System.Collections.Immutable;
+	using System.Globalization;
 	using System.Security.Claims;
 	using Renvolia.Collections;
 
