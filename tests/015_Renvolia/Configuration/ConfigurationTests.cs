@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Xml;
 using Renvolia.Configuration;
+using Renvolia.Watchdoc.Configuration;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Configuration
@@ -32,6 +34,11 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			return path;
 		}
 
+		private static XmlNode AppendToRoot(IConfigurationBuilder section)
+		{
+			return Config.AppendChild("", section.BuildXmlNode());
+		}
+
 		[Fact]
 		public void Shipped_File_Loads_As_A_Valid_Single_Server_On_Loopback()
 		{
@@ -43,6 +50,52 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			Assert.Equal("PGSQL", Config.GetString("stats/stats-config/statssql/dbmtype"));
 			Assert.Equal(5432, Config.GetInt("stats/stats-config/statssql/port", 0));
 			Assert.Equal("renvolia", Config.GetString("stats/stats-config/statssql/database"));
+		}
+
+		[Fact]
+		public void Typed_Section_Gives_Its_Values_And_Its_Defaults()
+		{
+			Config.LoadEmpty();
+
+			AppendToRoot(new TimeoutSectionBuilder { Session = 90 });
+			Assert.Equal(90, Config.GetInt("timeout/session", 0));
+			Assert.Equal(30, Config.GetInt("timeout/key", 0));
+			Assert.Equal(3, Config.GetInt("timeout/page", 0));
+
+			AppendToRoot(new LanguagesBuilder());
+			Assert.True(Config.GetBoolean("languages/language-autodetect", false));
+			Assert.Equal("PJL", Config.GetString("languages/language-default"));
+		}
+
+		[Fact]
+		public void Instances_Section_Names_Its_Default_And_Writes_Each_Instance()
+		{
+			var instances = new InstancesBuilder();
+			instances.Add(new WesOkiOpenPlatformBuilder { Id = "oki", Name = "Oki" }, isDefault: true);
+			instances.Add(new WesSharpOSABuilder { Id = "sharp", Name = "Sharp" });
+			Config.LoadEmpty();
+			AppendToRoot(instances);
+
+			Assert.Equal("oki", Config.GetString("instances/default-instance"));
+			Assert.Equal("WesOkiOP", Config.GetString("instances/instance[@id='oki']/@type"));
+			Assert.Equal(3, Config.GetInt("instances/instance[@id='oki']/device/session-timeout", 0));
+			Assert.Null(Config.GetString("instances/instance[@id='oki']/@wesversion"));
+			Assert.Equal(4, Config.GetInt("instances/instance[@id='sharp']/@wesversion", 0));
+
+			Assert.Throws<ArgumentException>(() => instances.Add(new WesOkiOpenPlatformBuilder { Id = "oki", Name = "Again" }));
+			Assert.Throws<ArgumentException>(() => instances.GetValue("xerox", required: true));
+			Assert.Null(instances["xerox"]);
+		}
+
+		[Fact]
+		public void Instance_Template_Without_Id_Or_Name_Is_Refused()
+		{
+			var error = Assert.Throws<InvalidOperationException>(() => new WesOkiOpenPlatformBuilder().BuildXmlConfig());
+			Assert.Contains("Id:missing;Name:missing", error.Message);
+
+			error = Assert.Throws<InvalidOperationException>(() => new WesOkiOpenPlatformBuilder { Id = "oki" }.BuildXmlConfig());
+			Assert.Contains("Name:missing", error.Message);
+			Assert.DoesNotContain("Id:missing", error.Message);
 		}
 
 		[Fact]
@@ -98,6 +151,26 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			{
 				Config.IsDeferredSaveAllowed = false;
 			}
+		}
+
+		[Fact]
+		public void Database_Section_Writes_Its_Port_And_Keeps_Default_Timeouts_Out()
+		{
+			var sql = new DatabaseConnectionSectionBuilder().PostgreSql().WithServer("127.0.0.1", 5432).WithDatabase("renvolia").WithCredentials("postgres", "renvolia");
+			var builder = new Renvolia.Serialization.Xml.CrystalXmlBuilder();
+			sql.AppendXml(builder, "statssql");
+			var doc = new XmlDocument();
+			doc.LoadXml(builder.ToString());
+
+			Assert.Equal("5432", doc.SelectSingleNode("statssql/port")?.InnerText);
+			Assert.Equal("password", doc.SelectSingleNode("statssql/password/@type")?.Value);
+			Assert.Null(doc.SelectSingleNode("statssql/cnxtimeout"));
+
+			sql.ConnectionTimeout = 10;
+			builder = new Renvolia.Serialization.Xml.CrystalXmlBuilder();
+			sql.AppendXml(builder, "statssql");
+			doc.LoadXml(builder.ToString());
+			Assert.Equal("10", doc.SelectSingleNode("statssql/cnxtimeout")?.InnerText);
 		}
 	}
 }
