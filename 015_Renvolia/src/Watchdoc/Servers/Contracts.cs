@@ -6,36 +6,26 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Renvolia;
-using Renvolia.Linq;
 using Renvolia.Monitoring;
 using Renvolia.Monitoring.Reporting;
-using Renvolia.Networking.Http.Client;
 using Renvolia.Security;
-using Renvolia.Security.Iso;
 using Renvolia.Security.Cryptography;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.IO.Compression;
-using Renvolia.PMV;
 using Renvolia.Printing.Ipp;
 using Renvolia.Serialization.Xml;
 using Renvolia.Spooling;
-using Renvolia.Web.Http;
 using Renvolia.Watchdoc.Authentication;
 using Renvolia.Watchdoc.Configuration;
 using Renvolia.Watchdoc.Export;
-using Renvolia.Watchdoc.Export.Mapping;
 using Renvolia.Watchdoc.Filters;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Notifications;
-using Renvolia.Watchdoc.Processing;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Scheduling;
-using Renvolia.WinSpool;
-using Renvolia.Spooling.API;
-using Renvolia.Watchdoc.LanguageParser;
 
 namespace Renvolia.Watchdoc.Servers
 {

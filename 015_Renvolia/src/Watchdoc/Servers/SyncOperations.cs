@@ -10,9 +10,7 @@ namespace Renvolia.Watchdoc.Servers
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Tools.Crystal;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.Printers;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox;
-	using Renvolia.Xml;
 	using Renvolia.Configuration;
 	using Renvolia.Tools;
 
@@ -717,14 +715,14 @@ namespace Renvolia.Watchdoc.Servers
 
 		public void ExportToXml(CrystalXmlWriter writer, StringBuilder sb)
 		{
-			writer.Write(sb, "<domain-info", col: 0);
+			writer.Write(sb, "<domain-info", indent: 0);
 			writer.WriteAttribute(sb, "id", this.Id);
 			writer.WriteAttribute(sb, "item-guid", this.ItemGUID);
 			writer.WriteAttribute(sb, "item-version", this.ItemVersion);
 			writer.WriteAttribute(sb, "item-modified", this.ItemLastModified);
 			writer.WriteAttribute(sb, "item-modified-utc", this.ItemLastModifiedUtc);
 			writer.WriteAttribute(sb, "item-etag", this.ItemEtag);
-			writer.WriteLine(sb, ">", col: 0);
+			writer.WriteLine(sb, ">", indent: 0);
 
 			writer.WriteTextNode(sb, "group-name", this.Name, 0);
 			writer.WriteTextNode(sb, "group-description", this.Description, 0);
@@ -743,7 +741,7 @@ namespace Renvolia.Watchdoc.Servers
 			}
 
 			writer.WriteTextNode(sb, "fallback-to-slave-geosite", this.FallbackToSlaveGeosite, 0);
-			writer.WriteLine(sb, "</domain-info>", col: 0);
+			writer.WriteLine(sb, "</domain-info>", indent: 0);
 		}
 
 		/// <summary>
@@ -751,14 +749,14 @@ namespace Renvolia.Watchdoc.Servers
 		/// </summary>
 		public static void ExportEmptyXml(CrystalXmlWriter writer, StringBuilder sb)
 		{
-			writer.Write(sb, "<domain-info", col: 0);
+			writer.Write(sb, "<domain-info", indent: 0);
 			writer.WriteAttribute(sb, "id", "");
 			writer.WriteAttribute(sb, "item-guid", "");
 			writer.WriteAttribute(sb, "item-version", "");
 			writer.WriteAttribute(sb, "item-modified", "");
 			writer.WriteAttribute(sb, "item-modified-utc", "");
 			writer.WriteAttribute(sb, "item-etag", "");
-			writer.WriteLine(sb, ">", col: 0);
+			writer.WriteLine(sb, ">", indent: 0);
 
 			writer.WriteTextNode(sb, "group-name", "", 0);
 			writer.WriteTextNode(sb, "group-description", "", 0);
@@ -768,7 +766,7 @@ namespace Renvolia.Watchdoc.Servers
 			writer.WriteTextNode(sb, "admin-phone", "", 0);
 			writer.WriteTextNode(sb, "sync-mode", "", 0);
 			writer.WriteTextNode(sb, "fallback-to-slave-geosite", "", 0);
-			writer.WriteLine(sb, "</domain-info>", col: 0);
+			writer.WriteLine(sb, "</domain-info>", indent: 0);
 		}
 
 		public void ExportToXml(CrystalXmlBuilder builder)
