@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using Renvolia.Configuration;
+using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Configuration;
 using Xunit;
 
@@ -151,6 +152,22 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			{
 				Config.IsDeferredSaveAllowed = false;
 			}
+		}
+
+		[Fact]
+		public void Physical_Queue_Template_Names_Each_Rule_It_Breaks()
+		{
+			var queue = new PhysicalQueueBuilder { Id = "q1", Group = "Default", Name = "Q1", Type = QueueType.Block };
+			queue.Tags.Add("floor 2");
+			Assert.Equal(new[] { "Id:invalid", "Group:invalid", "tags:Malformed", "Type:invalid", "Shared:missing", "Shadow:missing" }, queue.Validate());
+
+			queue.Id = "Q1";
+			queue.Group = "default";
+			queue.Tags[0] = "floor2";
+			queue.Type = QueueType.UseGroup;
+			queue.Shared = @"\\printsrv\q1";
+			queue.Shadow = "Q1";
+			Assert.Empty(queue.Validate());
 		}
 
 		[Fact]
