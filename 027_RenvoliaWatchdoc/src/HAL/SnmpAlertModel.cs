@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Renvolia.Networking.Snmp.MIB;
 
 namespace Renvolia.Watchdoc.HAL
 {
@@ -14,12 +15,12 @@ namespace Renvolia.Watchdoc.HAL
 		public int Id { get; set; }
 		public DateTimeOffset Date { get; set; }
 		public SnmpAlertCode Code { get; set; }
-		public SnmpAlertGroup Group { get; set; }
+		public PrtAlertGroupTC Group { get; set; }
 		public int GroupIndex { get; set; }
 		public int Location { get; set; }
 		public string Message { get; set; }
 		public string Description { get; set; }
-		public SnmpAlertTrainingLevel TrainingLevel { get; set; }
-		public SnmpAlertSeverityLevel ErrorSeverity { get; set; }
+		public PrtAlertTrainingLevelTC TrainingLevel { get; set; }
+		public PrtAlertSeverityLevelTC ErrorSeverity { get; set; }
 	}
 }
