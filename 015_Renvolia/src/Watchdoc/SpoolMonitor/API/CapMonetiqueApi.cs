@@ -219,7 +219,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API
 			var sc = CreateSoapClient(operation);
 			if (Sioux.IsVerbose) Sioux.Verbose("Sending SOAP Command '" + operation + "' to endpoint " + sc.Uri.Host);
 			long t = HiPerfTimer.Ticks;
-			var rq = await sc.SendAsync(soapMessage, ct: ct);
+			var rq = await sc.SendAsync(soapMessage, cancellationToken: ct);
 			t = HiPerfTimer.Ticks - t;
 			if (Sioux.IsDebug) Sioux.Debug($"Request '{operation}' on {rq.Uri} executed in {HiPerfTimer.GetDuration(t)}: {rq.Status}");
 

@@ -30,7 +30,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService.Clients
 
 		public async Task<PrivilegedWorkResult> SendFileAsync(PrivilegedWorkerNotificationManager notificationManager, Stream stream, PrivilegedWorkerTicket ticket, CancellationToken ct)
 		{
-			using (var client = new DspWebClient(this.Options.ServiceHost, this.Options.ServicePort))
+			using (var client = new DspWebClient(this.Options.ServiceHost, this.Options.ServicePort, secure: false))
 			{
 				client.ConnectionTimeout = TimeSpan.FromSeconds(this.Options.ConnectionTimeout);
 
