@@ -22,9 +22,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				return 2;
 			}
 
-			// the trace goes beside the configuration, since %TEMP% may not be set
+			// the trace goes under ./data/Logs of the working directory, as the server's other files, since %TEMP% may not be set
 			string configPath = Path.GetFullPath(args[0]);
-			SiouxTrace.DefaultLogPath = Path.Combine(Path.GetDirectoryName(configPath)!, "logs", Oem.Watchdoc.ExecutableName + ".log");
+			SiouxTrace.DefaultLogPath = Path.GetFullPath(Path.Combine("data", "Logs", Oem.Watchdoc.ExecutableName + ".log"));
 
 			if (!Config.TryLoad(configPath, out var error))
 			{

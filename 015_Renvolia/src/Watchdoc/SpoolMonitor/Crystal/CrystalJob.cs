@@ -1663,12 +1663,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (size == "THUMB")
 				{
 					previewParams = this.Context.PreviewCache.ThumbnailParams(job.IsLandscape, sizeFactor);
-					previewParams.Purpose = PageRenderingPurpose.Mosaic;
+					previewParams.Purpose = PageRenderingPurpose.Thumbnail;
 				}
 				else if (size == "LARGE")
 				{
 					previewParams = this.Context.PreviewCache.LargeParams(job.IsLandscape, sizeFactor);
-					previewParams.Purpose = PageRenderingPurpose.Preview;
+					previewParams.Purpose = PageRenderingPurpose.Browse;
 				}
 				else if (string.IsNullOrEmpty(size) || size == "CUSTOM")
 				{
@@ -1684,14 +1684,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 					if (string.IsNullOrEmpty(purpose))
 					{
-						previewParams.Purpose = (width < 128 || height < 128) ? PageRenderingPurpose.Mosaic : PageRenderingPurpose.Preview;
+						previewParams.Purpose = (width < 128 || height < 128) ? PageRenderingPurpose.Thumbnail : PageRenderingPurpose.Browse;
 					}
 					else
 					{
 						switch (purpose.ToLowerInvariant())
 						{
-							case "thumb": { previewParams.Purpose = PageRenderingPurpose.Mosaic; break; }
-							case "browse": { previewParams.Purpose = PageRenderingPurpose.Preview; break; }
+							case "thumb": { previewParams.Purpose = PageRenderingPurpose.Thumbnail; break; }
+							case "browse": { previewParams.Purpose = PageRenderingPurpose.Browse; break; }
 							case "review": { previewParams.Purpose = PageRenderingPurpose.Review; break; }
 							default: { previewParams.Purpose = PageRenderingPurpose.Review; break; }
 						}
@@ -1701,8 +1701,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						switch (previewParams.Purpose)
 						{
-							case PageRenderingPurpose.Mosaic: { previewParams.Quality = this.Context.PreviewCache.ThumbnailQuality; break; }
-							case PageRenderingPurpose.Preview: { previewParams.Quality = this.Context.PreviewCache.BrowseQuality; break; }
+							case PageRenderingPurpose.Thumbnail: { previewParams.Quality = this.Context.PreviewCache.ThumbnailQuality; break; }
+							case PageRenderingPurpose.Browse: { previewParams.Quality = this.Context.PreviewCache.BrowseQuality; break; }
 							case PageRenderingPurpose.Review: { previewParams.Quality = this.Context.PreviewCache.ReviewQuality; break; }
 							default: { previewParams.Quality = PageRenderingQuality.Best; break; }
 						}
