@@ -50,29 +50,29 @@ namespace Renvolia.Payment.Pmv.Sql
 			ts.ExtraFields = extraFields == null || extraFields.Count == 0 ? new string[0] : extraFields.ToArray();
 			ts.InvalidFields = invalidFields == null || invalidFields.Count == 0 ? new string[0] : invalidFields.ToArray();
 
-			if (ts.Status != SqlProxy.CheckTableResult.Valid)
+			if (ts.Status != SqlProxy.CheckTableResult.Success)
 			{
 				if (errors == null) errors = new List<Exception>();
 
 				Exception ex;
 				switch (ts.Status)
 				{
-					case SqlProxy.CheckTableResult.Missing:
+					case SqlProxy.CheckTableResult.NotFound:
 					{
 						ex = new DataException("The required table '" + table + "' was not found! Please check that this is the correct database and/or execute the appropriate SQL script");
 						break;
 					}
-					case SqlProxy.CheckTableResult.MissingFields:
+					case SqlProxy.CheckTableResult.PartialMissingFields:
 					{
 						ex = new DataException("The table '" + table + "' may be for an older version of  " + Oem.Watchdoc.Name + ", because it is missing the following required columns: " + string.Join(", ", ts.MissingFields));
 						break;
 					}
-					case SqlProxy.CheckTableResult.ExtraFields:
+					case SqlProxy.CheckTableResult.PartialExtraFields:
 					{
 						ex = new DataException("The table '" + table + "' may be for a newer version of  " + Oem.Watchdoc.Name + ", because it has some extra unknown columns: " + string.Join(", ", ts.ExtraFields));
 						break;
 					}
-					case SqlProxy.CheckTableResult.KeyNotIdentity:
+					case SqlProxy.CheckTableResult.MissingIdentityField:
 					{
 						// Relies on sql.CheckTable reporting the key column as the first invalid
 						// field; an empty list here would throw IndexOutOfRangeException.
@@ -84,7 +84,7 @@ namespace Renvolia.Payment.Pmv.Sql
 						ex = new DataException("The table '" + table + "' has some columns that are not properly configured: " + string.Join(", ", ts.InvalidFields));
 						break;
 					}
-					case SqlProxy.CheckTableResult.Unrelated:
+					case SqlProxy.CheckTableResult.TotallyDifferent:
 					{
 						ex = new DataException("The table '" + table + "' seems to be unrelated to " + Oem.Watchdoc.Name + "! All following columns are missing: " + string.Join(", ", ts.MissingFields) + ". Instead, the following columns where found: " + string.Join(", ", ts.ExtraFields));
 						break;

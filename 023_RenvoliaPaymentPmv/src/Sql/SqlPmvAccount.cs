@@ -236,7 +236,7 @@ namespace Renvolia.Payment.Pmv.Sql
 		public void RefreshPreAuthorizations()
 		{
 			// With an older schema, m_preAuthValue is left as it is, which is 0 on a new instance.
-			if (this.Manager.DbVersion < SqlPmvDbVersion.V5_1)
+			if (this.Manager.DbVersion < PmvDbVersion.Version51)
 			{ // DB Too old?
 				return;
 			}
@@ -1001,7 +1001,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			if (Sioux.IsDebug) Sioux.Debug($"PMV.PreAuthorize({key}, {value}) for PMV {m_id}");
 
 			// With an older schema, the hold is reported as successful but nothing is recorded.
-			if (this.Manager.DbVersion < SqlPmvDbVersion.V5_1)
+			if (this.Manager.DbVersion < PmvDbVersion.Version51)
 			{ // DB Too old?
 				return TransactionErrorCode.Success;
 			}
@@ -1093,7 +1093,7 @@ namespace Renvolia.Payment.Pmv.Sql
 		{
 			if (Sioux.IsDebug) Sioux.Debug($"PMV.AbortPreAuthorization({key}) for PMV {m_id}");
 
-			if (this.Manager.DbVersion < SqlPmvDbVersion.V5_1)
+			if (this.Manager.DbVersion < PmvDbVersion.Version51)
 			{ // DB Too old?
 				return TransactionErrorCode.Success;
 			}
@@ -1195,7 +1195,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			object value = Manager.ExecuteScalar(query);
 			if (value == null) return true;
 
-			double n = value.ObjectToDouble(double.NaN);
+			double n = SqlHelper.ObjectToDouble(value, double.NaN);
 			// A NULL or unreadable value is treated as a change, which forces a refresh.
 			if (double.IsNaN(n)) return true;
 

@@ -102,9 +102,9 @@ namespace Renvolia.Payment.Pmv.Sql
 			{
 				long ticks = HiPerfTimer.Ticks;
 
-				using (var cnx = m_sqlProxy.Connect(doRetry: true))
+				using (var cnx = m_sqlProxy.Connect(true))
 				{
-					m_serverVersion = cnx.GetServerVersion();
+					m_serverVersion = SqlHelper.GetServerVersion(cnx);
 
 					// Measures connecting plus the first version query.
 					ticks = HiPerfTimer.Ticks - ticks;
@@ -114,7 +114,7 @@ namespace Renvolia.Payment.Pmv.Sql
 					}
 
 					if (Sioux.IsInfo)
-						Sioux.Info($"Connected to Quota database {m_sqlProxy.SecuredConnectionString} version {cnx.GetServerVersion()}, using driver {cnx.GetDriver()}");
+						Sioux.Info($"Connected to Quota database {m_sqlProxy.SecuredConnectionString} version {SqlHelper.GetServerVersion(cnx)}, using driver {SqlHelper.GetDriver(cnx)}");
 
 					CheckDataBase(m_sqlProxy, cnx, out var checkStatus);
 					m_dbVersion = checkStatus.Version;
@@ -193,7 +193,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			if (errors != null && errors.Count > 0)
 			{
 				// classifier les erreurs
-				if (status.Pmv.Status != SqlProxy.CheckTableResult.Ok)
+				if (status.Pmv.Status != SqlProxy.CheckTableResult.Success)
 				{
 					// elle ne sont même pas de quotla
 					Sioux.Warning("The database " + sql.Database + " is not even a PMV version");
@@ -202,7 +202,7 @@ namespace Renvolia.Payment.Pmv.Sql
 				else
 				{
 					// si il manque la table pré-authorizations et rien d'autre, alors c'est une base en V4.5
-					if (status.PreAuthorizations.Status == SqlProxy.CheckTableResult.Missing)
+					if (status.PreAuthorizations.Status == SqlProxy.CheckTableResult.NotFound)
 					{
 						status.Version = PmvDbVersion.Version45;
 						// Clearing the list also drops the pre-authorizations table error, so a
@@ -628,11 +628,11 @@ namespace Renvolia.Payment.Pmv.Sql
 			query.AddValue(rule.InitialValue);     // valeur précédente
 			query.AddValue(0);                     // pas encore utilisé !
 			if (rule.HasQuota)
-				query.AddValue(rule.Quota!.Value);     // quota maximal
+				query.AddValue(rule.Quota);     // quota maximal
 			else
 				query.AddNULL();
 			if (rule.HasMargin)
-				query.AddValue(rule.Margin!.Value);   // marge
+				query.AddValue(rule.Margin);   // marge
 			else
 				query.AddNULL();
 			query.AddValue(now);                   // pmvLASTOPERATION = maintenant
@@ -1067,11 +1067,11 @@ namespace Renvolia.Payment.Pmv.Sql
 			var query = m_sqlProxy.CreateUpdateQuery("pmv");
 			query.AddSetValue("pmvMODE", rule.IsAccounting ? "ADD" : "SUB");
 			if (rule.HasQuota)
-				query.AddSetValue("pmvQUOTA", rule.Quota!.Value);
+				query.AddSetValue("pmvQUOTA", rule.Quota);
 			else
 				query.AddSetNULL("pmvQUOTA");
 			if (rule.HasMargin)
-				query.AddSetValue("pmvMARGE", rule.Margin!.Value);
+				query.AddSetValue("pmvMARGE", rule.Margin);
 			else
 				query.AddSetNULL("pmvMARGE");
 			query.AddWhereEQ("pmvTYPE", rule.Id);
@@ -1092,11 +1092,11 @@ namespace Renvolia.Payment.Pmv.Sql
 			query.AddSetValue("pmvTYPE", rule.Id);
 			query.AddSetValue("pmvMODE", rule.IsAccounting ? "ADD" : "SUB");
 			if (rule.HasQuota)
-				query.AddSetValue("pmvQUOTA", rule.Quota!.Value);
+				query.AddSetValue("pmvQUOTA", rule.Quota);
 			else
 				query.AddSetNULL("pmvQUOTA");
 			if (rule.HasMargin)
-				query.AddSetValue("pmvMARGE", rule.Margin!.Value);
+				query.AddSetValue("pmvMARGE", rule.Margin);
 			else
 				query.AddSetNULL("pmvMARGE");
 			query.AddWhereEQ("pmvID", id);
@@ -1117,11 +1117,11 @@ namespace Renvolia.Payment.Pmv.Sql
 			query.AddSetValue("pmvTYPE", rule.Id);
 			query.AddSetValue("pmvMODE", rule.IsAccounting ? "ADD" : "SUB");
 			if (rule.HasQuota)
-				query.AddSetValue("pmvQUOTA", rule.Quota!.Value);
+				query.AddSetValue("pmvQUOTA", rule.Quota);
 			else
 				query.AddSetNULL("pmvQUOTA");
 			if (rule.HasMargin)
-				query.AddSetValue("pmvMARGE", rule.Margin!.Value);
+				query.AddSetValue("pmvMARGE", rule.Margin);
 			else
 				query.AddSetNULL("pmvMARGE");
 			query.AddWhereEQ("pmvCODE", code);

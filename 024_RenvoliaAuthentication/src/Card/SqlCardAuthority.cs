@@ -1548,11 +1548,11 @@ namespace Renvolia.Authentication.Card
 			var result = proxy.CheckTable(cnx, TABLE_ALIASES, columns, false, out missingColumns, out extraColumns, out invalidColumns, version);
 			string firstMissing = missingColumns != null ? missingColumns.FirstOrDefault() : null;
 
-			if (result == SqlProxy.CheckTableResult.Ok)
+			if (result == SqlProxy.CheckTableResult.Success)
 			{
 				SchemaVersion = CardsSchemaVersion.Version2;
 			}
-			else if (result == SqlProxy.CheckTableResult.MissingColumns && firstMissing != null && firstMissing == "crdFULLNAME")
+			else if (result == SqlProxy.CheckTableResult.PartialMissingFields && firstMissing != null && firstMissing == "crdFULLNAME")
 			{ // the v1 schema lacks all the columns starting from crdFULLNAME
 				SchemaVersion = CardsSchemaVersion.Version1;
 			}
