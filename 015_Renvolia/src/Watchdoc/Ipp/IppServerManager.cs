@@ -128,7 +128,7 @@ public partial class IppServerManager : IppServerBase
 		return m_printerAttributesTemplate ??= ComputeDefaultPrinterAttributes();
 	}
 
-	protected override (bool Valid, IReadOnlyList<IppAuthenticationMode> Modes) ValidateAuthModeForDevice(IppContext context, IIppServerEndpoint endpoint, IppDevice device, IppAuthenticationMode authMode)
+	protected override (bool Supported, IReadOnlyList<IppAuthenticationMode> ModesEnabled) ValidateAuthModeForDevice(IppContext context, IIppServerEndpoint endpoint, IppDevice device, IppAuthenticationMode authMode)
 	{
 		return (true, this.SupportedAuthenticationModes);
 	}
