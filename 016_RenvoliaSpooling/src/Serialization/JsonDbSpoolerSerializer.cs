@@ -128,7 +128,7 @@ namespace Renvolia.Spooling.Serialization
 			if (ct.IsCancellationRequested) ct.ThrowIfCancellationRequested();
 
 			//check if the queue exists
-			if (!await this.Database.ListContainsAsync("Queues", (s) => s == id, ct: ct))
+			if (!await this.Database.ListContainsAsync<string>("Queues", (s) => s == id, ct: ct))
 			{
 				await this.Database.ListAddAsync("Queues", id, ct: ct);
 				await this.Database.SetAsync(string.Format(Tokens.QueueInfos, id), new QueueInfos() { QueueId = id, Config = config }, ct: ct);
@@ -176,7 +176,7 @@ namespace Renvolia.Spooling.Serialization
 
 			// Both branches overwrite the infos. The id is appended to "Queues" only when it is
 			// absent, so the list holds no duplicates.
-			if (!await this.Database.ListContainsAsync("Queues", (s) => s == queueId, ct: ct))
+			if (!await this.Database.ListContainsAsync<string>("Queues", (s) => s == queueId, ct: ct))
 			{
 				await this.Database.ListAddAsync("Queues", queueId, ct: ct);
 				await this.Database.SetAsync(string.Format(Tokens.QueueInfos, queueId), new QueueInfos() { QueueId = queueId, Config = config }, ct: ct);

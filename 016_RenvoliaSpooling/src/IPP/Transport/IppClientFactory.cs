@@ -24,6 +24,7 @@ using NodaTime;
 using System.Diagnostics;
 using Renvolia.Diagnostics;
 using Renvolia.Watchdoc.Monitoring;
+using Renvolia.Watchdoc.NetMon.Helpers;
 using Renvolia.Watchdoc.Printing;
 
 namespace Renvolia.Spooling.IPP.Transport
@@ -260,7 +261,7 @@ namespace Renvolia.Spooling.IPP.Transport
 				{
 					Sioux.Debug("Queue[" + config.Id + "] got printerUri, will use " + ippConfig.PrinterUri + " for the client");
 				}
-				return new IppClient(ippConfig.PrinterUri, config.SecureProtocols, autoNegociate: false);
+				return new IppClient(ippConfig.PrinterUri, config.SecureProtocols, supportsChunked: false);
 			}
 			else
 			{
@@ -301,7 +302,7 @@ namespace Renvolia.Spooling.IPP.Transport
 
 				SaveSpoolingQueueConfig(config.Id, config);
 
-				return new IppClient(uri, config.SecureProtocols, autoNegociate: false);
+				return new IppClient(uri, config.SecureProtocols, supportsChunked: false);
 			}
 		}
 
@@ -535,7 +536,7 @@ namespace Renvolia.Spooling.IPP.Transport
 				// Only ports whose name contains "ipp", in any case, are followed up.
 				if (p.IsValid && !p.IsEmpty)
 				{
-					string portName = p[0].GetValueAsString(null!) ?? string.Empty;
+					string portName = p[0].GetValueAsString() ?? string.Empty;
 					if (!string.IsNullOrEmpty(portName) && portName.ToLowerInvariant().Contains("ipp"))
 					{
 						var oid = p[0].Oid;
@@ -559,7 +560,7 @@ namespace Renvolia.Spooling.IPP.Transport
 					{
 						// Only absolute URIs with an http, https, ipp or ipps scheme are kept.
 						if (!result.IsNull
-							&& Uri.TryCreate(result.GetValueAsString(null!) ?? string.Empty, UriKind.Absolute, out var uri)
+							&& Uri.TryCreate(result.GetValueAsString() ?? string.Empty, UriKind.Absolute, out var uri)
 							&& (uri.Scheme == "http" || uri.Scheme == "https" || uri.Scheme == "ipp" || uri.Scheme == "ipps"))
 						{
 							// => we add it if it is a valid uri with an http(s) or ipp(s) scheme
@@ -661,7 +662,7 @@ namespace Renvolia.Spooling.IPP.Transport
 				// These indexes follow the order of the OIDs requested above: 0 HostSysDesc, 1
 				// SysDesc, 2 SysOid, 3 HostOid. Reordering that array changes what each index
 				// reads.
-				var desc = new[] { hostvendor.DataBlocks[0].GetValueAsString(null!), hostvendor.DataBlocks[1].GetValueAsString(null!) }
+				var desc = new[] { hostvendor.DataBlocks[0].GetValueAsString(), hostvendor.DataBlocks[1].GetValueAsString() }
 					.Select(x => string.IsNullOrEmpty(x) ? string.Empty : x!.ToLowerInvariant())
 					.ToArray();
 
@@ -672,7 +673,7 @@ namespace Renvolia.Spooling.IPP.Transport
 					vendors.Add(kvp.Value);
 				}
 
-				desc = new[] { hostvendor.DataBlocks[2].GetValueAsString(null!), hostvendor.DataBlocks[3].GetValueAsString(null!) };
+				desc = new[] { hostvendor.DataBlocks[2].GetValueAsString(), hostvendor.DataBlocks[3].GetValueAsString() };
 				if (string.IsNullOrEmpty(desc[0]))
 				{
 					desc[0] = string.Empty;
@@ -703,7 +704,7 @@ namespace Renvolia.Spooling.IPP.Transport
 			// This takes the first interface address that is six bytes long and not all zeros.
 			var mac = await cnx.WalkFirstOrDefault(CachedOids.IfPhysAddress, p => p.RawData is { IsNull: false, Count: 6 } v && (v[0] | v[1] | v[2] | v[3] | v[4] | v[5]) != 0, ct).ConfigureAwait(false);
 
-			if (mac != null && !mac.IsNull && mac.RawData.IsValidMacAddress())
+			if (mac != null && !mac.IsNull && SnmpHelpers.IsValidMacAddress(mac.RawData))
 			{
 				var strAddress = IPAddressHelpers.MACAddressToString(mac.RawData);
 				if (!string.IsNullOrEmpty(strAddress))
@@ -768,7 +769,7 @@ namespace Renvolia.Spooling.IPP.Transport
 						oid = lk[0].Oid;
 						if (oid.IsChildOf(CachedOids.OkiRoot))
 						{
-							var val = lk.DataBlocks[0].GetValueAsString(null!)?.ToLowerInvariant();
+							var val = lk.DataBlocks[0].GetValueAsString()?.ToLowerInvariant();
 							if (val?.Contains("toshiba") == true)
 							{
 								detectedVendor = "toshiba";
@@ -808,7 +809,7 @@ namespace Renvolia.Spooling.IPP.Transport
 			{
 				VersionNumber = 1 * 256 + 1,
 				RequestId = IppSender.GetNextRequestId(),
-				StatusOrOperationId = (short)IppOperation.GetPrinterAttributes,
+				StatusOrOperationId = (ushort)IppOperationId.GetPrinterAttributes,
 				Charset = "utf-8",
 				LangCode = "en-us",
 				OperationAttributes = new Dictionary<AsciiString, IIppValue>(AsciiString.Comparer.Ordinal)
