@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using SnmpAlertGroup = Renvolia.Networking.Snmp.MIB.PrtAlertGroupTC;
+using SnmpAlertSeverityLevel = Renvolia.Networking.Snmp.MIB.PrtAlertSeverityLevelTC;
+using SnmpAlertTrainingLevel = Renvolia.Networking.Snmp.MIB.PrtAlertTrainingLevelTC;
 
 namespace Renvolia.Watchdoc.HAL
 {
