@@ -15,6 +15,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 	using NodaTime;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Watchdoc.PDL.HP.PJL;
+	using Renvolia.FinishingEdition.SpoolEdition.FileAccess;
 	using Renvolia.IO;
 
 	public class SpoolEditionRule : ExpertSystemRule

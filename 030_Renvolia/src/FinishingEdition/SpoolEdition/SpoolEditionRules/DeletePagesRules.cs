@@ -4,6 +4,7 @@ using Renvolia.Serialization.Json;
 using System;
 using Renvolia.Watchdoc.PDL.PJL;
 using System.Collections.Generic;
+using Renvolia.FinishingEdition.SpoolEdition.FileAccess;
 using Renvolia.IO;
 using System.Linq;
 using Renvolia.Watchdoc.PDL.HP.PCLXL.Parse;
