@@ -9,11 +9,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Injection;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.Config.WebSecurity;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Queues.Parameters;
-using Renvolia.Watchdoc.Spool;
-using Renvolia.Watchdoc.IzlyPayment;
 
 namespace Renvolia.Watchdoc.Configuration
 {
@@ -1542,7 +1538,7 @@ namespace Renvolia.Watchdoc.Configuration
 					yield return item;
 			}
 
-			foreach (var item in this.Queues.Where(q => q.Type == QueueType.UNIVERSAL))
+			foreach (var item in this.Queues.Where(q => q.Type == QueueType.Universal))
 			{
 				if (item.ItemGlobal)
 					yield return item;

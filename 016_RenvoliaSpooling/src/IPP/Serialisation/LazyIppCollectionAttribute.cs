@@ -53,7 +53,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				}
 				if (k == typeof(string) && v == typeof(IIppValue))
 				{
-					return (T)(object)(from kvp in this.Values select KeyValuePair.Create(kvp.Key.ToString(), (IIppValue)kvp.Value)).ToDictionary();
+					return (T)(object)this.Values.ToDictionary(kvp => kvp.Key.ToString(), kvp => (IIppValue)kvp.Value);
 				}
 			}
 			throw new NotImplementedException("conversion of SetOfLazyValues to " + typeof(T).Name + " is not implemented");
