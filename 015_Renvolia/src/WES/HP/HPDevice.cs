@@ -75,7 +75,7 @@ namespace Renvolia.WES.HP
 		#region Constructors
 
 		[UsedImplicitly]
-		public HPDevice([NotNull] HPSessionHandler session, [CanBeNull] IClock clock = null)
+		public HPDevice([JetBrains.Annotations.NotNull] HPSessionHandler session, [CanBeNull] IClock clock = null)
 		{
 			Contract.NotNull(session, nameof(session));
 

@@ -32,7 +32,7 @@ namespace Renvolia.WES.HP.Controllers
 		#region Constructors ...
 
 		/// <summary>Ctor</summary>
-		public HPWebController([NotNull] WatchdocContext watchdoc)
+		public HPWebController([JetBrains.Annotations.NotNull] WatchdocContext watchdoc)
 			: base(watchdoc)
 		{
 			// The base field and the typed field share one instance. UsePrefix on the typed field
