@@ -240,6 +240,28 @@ namespace Renvolia.Security.Certificates
 		public static X509Certificate2 CreateNewSelfSignedCertificate(string subject, RSA key, string[]? altNames)
 		{
 			var now = DateTime.UtcNow;
+			return CreateCertificate(subject, key, subject, key, false, now.AddDays(-1), now.AddYears(1), GetAltNamesExtensions(altNames), HashNames.SHA256);
+		}
+
+		/// <summary>Creates a new key and its certificate for a server, signed by an issuer (or by itself), in a PKCS#12 container</summary>
+		/// <param name="subject">Subject of the certificate</param>
+		/// <param name="password">Password of the container</param>
+		/// <param name="altNames">Names and addresses of the server</param>
+		/// <param name="hashName">Hash of the signature</param>
+		/// <param name="keySize">Size of the new RSA key, in bits</param>
+		/// <param name="issuer">Certificate of the issuer, or null for a self-signed certificate</param>
+		/// <param name="issuerKey">Private key of the issuer, or null for a self-signed certificate</param>
+		/// <param name="isCA">If true, the certificate can sign other certificates</param>
+		public static PKCS12 CreateNewSelfSignedP12(string subject, string password, string[]? altNames, string hashName, int keySize, X509Certificate2? issuer, AsymmetricAlgorithm? issuerKey, bool isCA)
+		{
+			var key = new RSACryptoServiceProvider(keySize);
+			var now = DateTime.UtcNow;
+			var certificate = CreateCertificate(subject, key, issuer?.Subject ?? subject, issuerKey ?? key, isCA, now.AddDays(-1), now.AddYears(isCA ? 10 : 1), GetAltNamesExtensions(altNames), hashName);
+			return new PKCS12(BuildP12(password, certificate, key, issuer != null ? new[] { issuer } : null), password);
+		}
+
+		private static X509ExtensionCollection GetAltNamesExtensions(string[]? altNames)
+		{
 			var extensions = new X509ExtensionCollection();
 			if (altNames != null && altNames.Length > 0)
 			{
@@ -248,7 +270,7 @@ namespace Renvolia.Security.Certificates
 				var encoded = new ASN1(san.GetBytes());
 				extensions.Add(new X509Extension(san.Oid, encoded[encoded.Count - 1].Value, san.Critical));
 			}
-			return CreateCertificate(subject, key, subject, key, false, now.AddDays(-1), now.AddYears(1), extensions, HashNames.SHA256);
+			return extensions;
 		}
 
 		/// <summary>Copy of a certificate that holds its private key</summary>
