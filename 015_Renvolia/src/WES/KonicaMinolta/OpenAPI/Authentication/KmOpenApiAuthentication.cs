@@ -33,7 +33,7 @@ using Renvolia.Watchdoc.Scripting;
 using Renvolia.Logging;
 using Renvolia.Serialization.Xml;
 
-using Renvolia.Oem.Wes;
+using static Renvolia.Oem.Wes;
 using Renvolia.WES.KonicaMinolta.OpenAPI.Authentication;
 using Renvolia.WES.KonicaMinolta.OpenAPI.Resources;
 

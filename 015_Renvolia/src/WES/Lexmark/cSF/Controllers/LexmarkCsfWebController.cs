@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
-using Renvolia.Oem.Wes;
+using static Renvolia.Oem.Wes;
 using Renvolia.Serialization.Xml;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Java;

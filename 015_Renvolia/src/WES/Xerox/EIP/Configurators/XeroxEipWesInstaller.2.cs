@@ -7,7 +7,7 @@ using System.Xml;
 using Renvolia;
 using Renvolia.Diagnostics;
 using Renvolia.Networking.Snmp.Networking.SNMP;
-using Renvolia.Oem.Wes;
+using static Renvolia.Oem.Wes;
 using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.WES.Java;

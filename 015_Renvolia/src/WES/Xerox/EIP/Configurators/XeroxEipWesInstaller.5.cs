@@ -28,7 +28,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using CliWrap;
 	using Renvolia.Web.Http;
 	using Logger = Renvolia.Logging.Logger;
-	using Renvolia.Oem.Wes;
+	using static Renvolia.Oem.Wes;
 	using Renvolia.Networking.Http;
 
 	/// <summary>

@@ -18,7 +18,7 @@ using Renvolia.Watchdoc.H023.ConfigFile.Layouts;
 using Renvolia.Web;
 using Renvolia.Watchdoc.IO;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Oem.Wes;
+using static Renvolia.Oem.Wes;
 using static Renvolia.Oem.Wes.Xerox;
 using Renvolia.Watchdoc.BusinessLogic;
 using Renvolia.WES.Java;

@@ -4,7 +4,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using System.Collections.Generic;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using Renvolia.Oem.Wes;
+	using static Renvolia.Oem.Wes;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
 	using Renvolia.WES.Java;
