@@ -11,7 +11,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Security;
 	using System.Threading.Tasks;
 	using Renvolia.Authentication;
-	using Renvolia.Authentication.Token;
 	using Renvolia.Authentification.OAuthModels.ResponseModels.OIDC;
 	using Renvolia.Crypto.AuthTickets;
 	using Renvolia.Diagnostics;
