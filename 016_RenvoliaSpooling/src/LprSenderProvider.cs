@@ -13,7 +13,7 @@ namespace Renvolia.Spooling
 
 		public async Task<SpoolSender> CreateSender(SendSpoolProtocol protocol, TimeSpan sendTimeout, SpoolingQueueConfig config, CancellationToken ct)
 		{
-			var sender = new LprSender(sendTimeout);
+			var sender = new LprSender(sendTimeout, null);
 
 			// The sender is returned only after Init completes and ProfileSending has been copied
 			// from ProfileTimeouts.

@@ -91,7 +91,7 @@ namespace Renvolia.Spooling.CoreTypes
 
 			// The creation instant becomes the first last-write date, which is what the idle purge
 			// measures from.
-			var storedJob = await this.Serializer.BeginFile(jobId, queueId, userId, title, originalJobSource, originalJobId, size: size, metadata: metadata, lastWriteDate: this.Clock.GetCurrentInstant(), ct: ct);
+			var storedJob = await this.Serializer.BeginFile(jobId, queueId, userId, title, originalJobSource, originalJobId, size: size, metadata: metadata, date: this.Clock.GetCurrentInstant(), ct: ct);
 
 			return ChunkedJob.FromStoredJob(storedJob, this.FileStore);
 		}

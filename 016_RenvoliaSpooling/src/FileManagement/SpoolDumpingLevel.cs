@@ -8,7 +8,10 @@ namespace Renvolia.Spooling.FileManagement
 		None = 0,
 		Error = 1,
 		Edited = 2,
-		All = 3
+		All = 3,
+		Errors = Error,
+		Successes = Edited,
+		Everything = All,
 	}
 
 }

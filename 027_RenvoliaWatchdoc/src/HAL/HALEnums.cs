@@ -39,6 +39,8 @@ namespace Renvolia.Watchdoc.HAL
 		Emailed = 12,
 		Saved = 13,
 		Ignored = 14,
+		/// <summary>Held by the spooler of the server, not sent yet</summary>
+		Spooling = 15,
 	}
 
 	public enum FailureType
