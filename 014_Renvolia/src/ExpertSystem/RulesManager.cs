@@ -39,12 +39,12 @@ namespace Renvolia.ExpertSystem
 			this.Keys = rulesList.GroupBy(r => r.Key).ToDictionary(ig => ig.Key, ig => ig.ToArray(), StringComparer.Ordinal);
 		}
 
-		public List<ExpertSystemGraphElement> GetGraph(IEnumerable<string> ids, JsonObject currentValues, string label, HashSet<string>? overridenKeys = null)
+		public List<ExpertSystemGraphElement> GetGraph(IEnumerable<string> ids, JsonObject currentValues, string? label = null, HashSet<string>? overridenKeys = null)
 		{
 			return GetGraph(ids.ToArray(), currentValues, label, overridenKeys);
 		}
 
-		public List<ExpertSystemGraphElement> GetGraph(string[] ids, JsonObject currentValues, string label, HashSet<string>? overridenKeys = null)
+		public List<ExpertSystemGraphElement> GetGraph(string[] ids, JsonObject currentValues, string? label = null, HashSet<string>? overridenKeys = null)
 		{
 			if (this.Rules == null || this.Rules.Count == 0)
 				throw new InvalidOperationException("Init RulesManager first!");

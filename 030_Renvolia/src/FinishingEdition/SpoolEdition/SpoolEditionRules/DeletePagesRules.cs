@@ -405,12 +405,12 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                                 break;
                             case 1: /* BeginFontHeader = 79, ReadFontHeader = 80, EndFontHeader = 81, BeginChar = 82,
                          * ReadChar = 83, EndChar = 84, RemoveFont = 85 */
-                                if (b >= (int)PCLXLToken.BeginFontHeader && b <= (int)PCLXLToken.RemoveFont)
+                                if (b >= (int)PCLXLOperator.BeginFontHeader && b <= (int)PCLXLOperator.RemoveFont)
                                 {
                                     switch (b)
                                     {
-                                        case (int)PCLXLToken.ReadFontHeader:
-                                        case (int)PCLXLToken.ReadChar:
+                                        case (int)PCLXLOperator.ReadFontHeader:
+                                        case (int)PCLXLOperator.ReadChar:
                                             // These operators are followed by embedded data. It is
                                             // skipped so the recorded end includes it.
                                             stack.SkipEmbeddedData();
