@@ -69,6 +69,21 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 		}
 
 		[Fact]
+		public void Server_Section_Writes_The_Site_Mode_The_Server_Starts_In()
+		{
+			Config.LoadEmpty();
+			AppendToRoot(new ServerBuilder { Id = "LOCAL", Name = "Local" });
+
+			Assert.Equal("SINGLE", Config.GetString("server/local/site-mode"));
+			Assert.Equal("LOCAL", Config.GetString("server/local/@id"));
+			Assert.Equal("Block", Config.GetString("server/local/queue/type"));
+			Assert.Equal(5744, Config.GetInt("server/local/remoting-port", 0));
+
+			var error = Assert.Throws<InvalidOperationException>(() => new ServerBuilder { Id = "local", Name = "Local" }.BuildXmlConfig());
+			Assert.Contains("Id:invalid", error.Message);
+		}
+
+		[Fact]
 		public void Instances_Section_Names_Its_Default_And_Writes_Each_Instance()
 		{
 			var instances = new InstancesBuilder();
