@@ -135,7 +135,7 @@ namespace Renvolia.Web.Hosting
 				}
 				// The copy's length comes from the bytes actually read, not from the declared
 				// Size.
-				return ms.ToSlice();
+				return SliceExtensions.ToSlice(ms);
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace Renvolia.Web.Hosting
 				{
 					await stream.CopyToAsync(ms);
 				}
-				return ms.ToSlice();
+				return SliceExtensions.ToSlice(ms);
 			}
 		}
 

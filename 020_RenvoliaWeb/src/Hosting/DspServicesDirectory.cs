@@ -225,7 +225,7 @@ namespace Renvolia.Web.Hosting
 		{
 			using (m_lock.GetReadLock())
 			{
-				return m_applications.FirstEqualOrDefault(app => app.Id, id);
+				return m_applications.FirstOrDefault(app => app.Id == id);
 			}
 		}
 		#endregion

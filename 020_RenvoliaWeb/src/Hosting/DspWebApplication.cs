@@ -148,7 +148,7 @@ namespace Renvolia.Web.Hosting
 
 		protected bool IsDebugMode
 		{
-			get { return this.Settings.GetValueOrDefault<bool>("debug", false); }
+			get { return this.Settings.GetValueOrDefault("debug", false) is true; }
 			set { this.Settings["debug"] = value; }
 		}
 

@@ -521,7 +521,7 @@ namespace Renvolia.Web.Hosting
 			byte[]? buffer;
 			if (stream is MemoryStream inMemoryStream)
 			{
-				buffer = inMemoryStream.ToSlice().Array;
+				buffer = SliceExtensions.ToSlice(inMemoryStream).Array;
 			}
 			else if (stream is UnmanagedMemoryStream)
 			{

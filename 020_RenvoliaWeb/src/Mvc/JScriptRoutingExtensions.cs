@@ -101,7 +101,7 @@ namespace Renvolia.Web.Mvc
 
 			IEnumerable<IMvcAction> routes = application.Dispatcher.Actions;
 			// The controller filter ignores case, unlike the ordinal lookups in MvcDispatcher.
-			if (!String.IsNullOrEmpty(controllerName)) routes = routes.WhereEqual(x => x.Controller, controllerName, StringComparer.OrdinalIgnoreCase);
+			if (!String.IsNullOrEmpty(controllerName)) routes = routes.Where(x => StringComparer.OrdinalIgnoreCase.Equals(x.Controller, controllerName));
 
 			return JScriptRoutingExtensions.RoutingTable(routes.ToList(), application.ApplicationPath, viewContext.Action.Controller, viewContext.Action.Name, viewContext.GetRouteValues(true), (viewContext != null ? viewContext.DebugMode : application.DebugMode) == DspDebugMode.DebugJavascript, inline: true);
 		}

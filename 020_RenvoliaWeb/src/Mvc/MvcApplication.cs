@@ -101,7 +101,7 @@ namespace Renvolia.Web.Mvc
 		{
 			Contract.NotNull(name, nameof(name));
 
-			return m_dispatcher.Actions.FirstEqualOrDefault(x => x.FullName, name);
+			return m_dispatcher.Actions.FirstOrDefault(x => x.FullName == name);
 		}
 
 		/// <summary>Generate an URL to a specific Action in a Controller of this Application</summary>

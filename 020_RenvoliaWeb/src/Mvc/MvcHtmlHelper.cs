@@ -566,7 +566,7 @@ namespace Renvolia.Web.Mvc
 				}
 				else
 				{
-					encoders.Add(System.Linq.Expressions.Expression.Call(typeof(UrlEncoding).GetMethod(isPath ? nameof(UrlEncoding.EncodePathObject) : nameof(UrlEncoding.EncodeDataObject))!, Renvolia.Runtime.ExpressionExtensions.BoxToObject(value), stringEncoding));
+					encoders.Add(System.Linq.Expressions.Expression.Call(typeof(UrlEncoding).GetMethod(isPath ? nameof(UrlEncoding.EncodePathObject) : nameof(UrlEncoding.EncodeDataObject))!, Renvolia.ExpressionExtensions.BoxToObject(value), stringEncoding));
 				}
 				++index;
 			}
