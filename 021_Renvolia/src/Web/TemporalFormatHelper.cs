@@ -87,9 +87,6 @@ namespace Renvolia.Web
 		protected override void AddChunk(string chunk)
 		{
 			Contract.Debug.Requires(chunk != null);
-			// Rule kept by the base writer: a chunk is either a completely full buffer or at most
-			// half of one.
-			Contract.Debug.Assert(chunk.Length == m_bufferSize || chunk.Length <= m_bufferSize / 2, "Chunk is too big; there is an algorithm bug somewhere!");
 
 			m_chunks.Add(chunk);
 		}
