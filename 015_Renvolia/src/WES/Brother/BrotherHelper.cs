@@ -131,7 +131,7 @@ namespace Renvolia.WES.Brother
 				"WesBrother",
 				appPath,
 				controllerFactory: null,
-				services: services
+				resolver: services
 			);
 
 			// the site root files are embedded in an assembly

@@ -60,7 +60,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				null,
 				null,
 				services,
-				dspContentProvider: null
+				contentProvider: null
 			);
 
 			app.Dispatcher.RegisterController<CertificateRestApi10Controller>();

@@ -80,7 +80,7 @@ namespace Renvolia.WES.Samsung.XOA
 			Contract.NotNull(appPath, nameof(appPath));
 
 			// Création de l'application
-			var app = new MvcApplication(AppId, appPath, serviceProvider: context.GetServices().BuildServiceProvider());
+			var app = new MvcApplication(AppId, appPath, resolver: context.GetServices().BuildServiceProvider());
 
 			// Site content, including the bundled files, is served from embedded resources under
 			// the SiteRoot namespace.
