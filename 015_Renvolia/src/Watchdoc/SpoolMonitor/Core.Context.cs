@@ -19,6 +19,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Spooling.ControlApi;
 	using Renvolia.Spooling.CoreTypes;
 	using Renvolia.Watchdoc.DSP.Rest;
+	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Ipp;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor.Export.Replication;
