@@ -11,8 +11,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using System.Net;
 	using System.IO;
 	using Renvolia.Watchdoc.SpoolMonitor.Certificates;
+	using Renvolia.Web.Hosting.Authentication.Certificates;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Web.Mvc.Security;
+	using Renvolia.Web.Hosting.Authentication.Headers;
 
 	/// <summary>
 	/// Every action requires an authenticated caller. That identity is the client certificate

@@ -13,6 +13,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Injection;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web.Hosting.Authentication;
+	using Renvolia.Web.Hosting.Authentication.Certificates;
+	using Renvolia.Web.Hosting.Authentication.Headers;
+	using Renvolia.Web.Hosting.Authentication.Headers.Packages;
 	using Renvolia.Security.Certificates;
 	using Renvolia.Watchdoc.SpoolMonitor.Certificates;
 	using Renvolia.Web.Mvc;
