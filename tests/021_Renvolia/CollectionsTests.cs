@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Collections;
+using Renvolia.Collections.Bloom;
 using Renvolia.Collections.Caching;
 using Xunit;
 
@@ -68,6 +69,81 @@ namespace Renvolia.Tests.Collections
 			Assert.True(cache.Remove("x"));
 			Assert.False(cache.Remove("x"));
 			Assert.Throws<InvalidOperationException>(() => new QuasiImmutableCache<string, int>(null).GetOrAdd("a"));
+		}
+	
+
+		[Fact]
+		public void CostAwareLRUCache_Forgets_The_Least_Recently_Used_Entries_Beyond_Its_Capacity()
+		{
+			var cache = new CostAwareLRUCache<string, byte[]>(x => x.LongLength, 10, clampToMax: true);
+			cache["a"] = new byte[4];
+			cache["b"] = new byte[4];
+			Assert.True(cache.TryGetValue("a", out _));
+			cache["c"] = new byte[4];
+			// "b" was used least recently
+			Assert.False(cache.TryGetValue("b", out _));
+			Assert.True(cache.TryGetValue("a", out _));
+			Assert.Equal(8, cache.TotalCost);
+			// too big to be cached at all
+			cache["huge"] = new byte[11];
+			Assert.False(cache.TryGetValue("huge", out _));
+			Assert.Equal(2, cache.Count);
+			Assert.Equal(3, cache.GetOrAdd("d", k => new byte[3]).Length);
+			Assert.Throws<KeyNotFoundException>(() => cache["missing"]);
+		}
+	
+
+		[Fact]
+		public void Bloom_Filters_Find_Their_Keys_And_Only_Counting_Ones_Remove_Them()
+		{
+			BloomHashFunction<string> md5 = key => System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+			var standard = new StandardBloomFilter<string>(100, 0.01, md5);
+			for (int i = 0; i < 100; i++) standard.Add("key" + i);
+			for (int i = 0; i < 100; i++) Assert.True(standard.Contains("key" + i));
+			int falsePositives = Enumerable.Range(0, 1000).Count(i => standard.Contains("other" + i));
+			Assert.InRange(falsePositives, 0, 50);
+			Assert.Throws<NotSupportedException>(() => standard.Remove("key1"));
+
+			var counting = new CountingBloomFilter<string>(10, 0.01, md5);
+			counting.Add("a");
+			counting.Add("b");
+			counting.Remove("a");
+			Assert.False(counting.Contains("a"));
+			Assert.True(counting.Contains("b"));
+			Assert.Equal(1, counting.Count);
+		}
+	
+
+		[Fact]
+		public void Priority_Queue_Dequeues_The_Smallest_Priority_First()
+		{
+			var queue = new ConcurrentPriorityQueue<int, string>();
+			queue.Enqueue(5, "five");
+			queue.Enqueue(new[] { new KeyValuePair<int, string>(1, "one"), new KeyValuePair<int, string>(3, "three") });
+			for (int i = 100; i < 400; i++) queue.Enqueue(i, "n");
+			Assert.Equal(new[] { 1, 3, 5 }, queue.ToArray().Take(3).Select(kv => kv.Key));
+			Assert.True(queue.TryPeek(out var first));
+			Assert.Equal("one", first.Value);
+
+			var order = new List<int>();
+			while (queue.TryDequeue(out var item)) order.Add(item.Key);
+			Assert.Equal(303, order.Count);
+			Assert.Equal(order.OrderBy(x => x), order);
+			Assert.False(queue.TryDequeue(out _));
+		}
+	
+
+		[Fact]
+		public void Flake_Ids_Write_Fixed_Base62_Strings_That_Sort_Like_The_Ids()
+		{
+			var first = new FlakeId(1000, 7, 1);
+			var second = new FlakeId(1000, 7, 2);
+			var later = new FlakeId(5000000, 1, 0);
+			Assert.Equal(22, first.ToString().Length);
+			Assert.True(string.CompareOrdinal(first.ToString(), second.ToString()) < 0);
+			Assert.True(string.CompareOrdinal(second.ToString(), later.ToString()) < 0);
+			Assert.Equal(first.ToString("z", null).ToLowerInvariant(), first.ToString("z", null));
+			Assert.Equal(25, first.ToString("z", null).Length);
 		}
 	}
 }
