@@ -297,7 +297,7 @@ namespace Renvolia.Authentication
 
 		#region Configuration...
 
-		public string GetString(string subpath, string dflt)
+		public string GetString(string subpath, string dflt = null)
 		{
 			Contract.NotNull(subpath, nameof(subpath));
 			if (m_isSystem) throw new InvalidOperationException("Unsupported on system directories");
@@ -417,7 +417,7 @@ namespace Renvolia.Authentication
 
 		#region ProfilingCounters...
 
-		public void ProfilingUpdate(Timestamp start, string action, bool failure, ProfilingCacheability cacheability)
+		public void ProfilingUpdate(Timestamp start, string action, bool failure = false, ProfilingCacheability cacheability = ProfilingCacheability.None)
 		{
 			var duration = this.Clock.ElapsedSince(start);
 			if (duration < TimeSpan.Zero) duration = TimeSpan.Zero;

@@ -370,13 +370,13 @@ namespace Renvolia.Authentication.Alias
 				var repo = LoadTextRepository(directory);
 
 				var users = repo.Keys.Select(x => x.ToLowerInvariant()).ToList();
-				directory.ProfilingUpdate(startTime, "list_users", hit: false, cacheability: ProfilingCacheability.InMemory);
+				directory.ProfilingUpdate(startTime, "list_users", failure: false, cacheability: ProfilingCacheability.InMemory);
 
 				return users;
 			}
 			catch
 			{
-				directory.ProfilingUpdate(startTime, "list_users", hit: true, cacheability: ProfilingCacheability.InMemory);
+				directory.ProfilingUpdate(startTime, "list_users", failure: true, cacheability: ProfilingCacheability.InMemory);
 				throw;
 			}
 		}
@@ -439,13 +439,13 @@ namespace Renvolia.Authentication.Alias
 				var repo = TextListHelper.ReadFromFile(path, Encoding.Default, StringComparer.OrdinalIgnoreCase, false, null);
 
 
-				directory.ProfilingUpdate(startTime, "test", hit: false, cacheability: ProfilingCacheability.None);
+				directory.ProfilingUpdate(startTime, "test", failure: false, cacheability: ProfilingCacheability.None);
 
 			}
 			catch (Exception e)
 			{
 				if (e.IsFatalError()) throw;
-				directory.ProfilingUpdate(startTime, "test", hit: true, cacheability: ProfilingCacheability.None);
+				directory.ProfilingUpdate(startTime, "test", failure: true, cacheability: ProfilingCacheability.None);
 				throw new InvalidOperationException("AliasAuthority test failed on " + directory.Id + ": [" + e.GetType().Name + "] " + e.Message, e);
 			}
 		}
@@ -555,17 +555,17 @@ namespace Renvolia.Authentication.Alias
 		private static bool CanBypassNotFound(UserDirectory directory)
 		{
 			if (directory == null) return false;
-			return directory.GetBoolean("bypass-notfound-alias", defaultOnMissing: false);
+			return directory.GetBoolean("bypass-notfound-alias", defaultValue: false);
 		}
 
 		public bool IsAuditLogonFailures(AuthManager auth)
 		{
-			return auth.ConfigAuthentication.GetBoolean("alias-config/alias-audit-logon-failures", defaultOnMissing: true);
+			return auth.ConfigAuthentication.GetBoolean("alias-config/alias-audit-logon-failures", defaultValue: true);
 		}
 
 		public bool IsAuditLogonSuccess(AuthManager auth)
 		{
-			return auth.ConfigAuthentication.GetBoolean("alias-config/alias-audit-logon-success", defaultOnMissing: false);
+			return auth.ConfigAuthentication.GetBoolean("alias-config/alias-audit-logon-success", defaultValue: false);
 		}
 
 		#endregion

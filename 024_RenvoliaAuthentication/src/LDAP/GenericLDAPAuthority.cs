@@ -65,21 +65,21 @@ namespace Renvolia.Authentication.LDAP
 				string path = GetDnFromCache(directory, key, false);
 				if (path != null)
 				{
-					directory.ProfilingCache(result: true);
+					directory.ProfilingCache(hit: true);
 					if (Sioux.IsDebug && IsDebugUsers) Sioux.Debug("LDAPSearch: DN cache hit for " + sUID + ": " + path);
 					fromCache = true;
 					return path;
 				}
 				else if (GetNotFoundFromCache(directory, key, false))
 				{
-					directory.ProfilingCache(result: true);
+					directory.ProfilingCache(hit: true);
 					if (Sioux.IsDebug && IsDebugUsers) Sioux.Debug("LDAPSearch: NOT_FOUND cache hit for " + sUID);
 					fromCache = true;
 					return null;
 				}
 				else
 				{
-					directory.ProfilingCache(result: false);
+					directory.ProfilingCache(hit: false);
 					if (Sioux.IsProfile && IsDebugUsers) Sioux.Profile("LDAPSearch: not in cache " + key);
 				}
 			}

@@ -812,7 +812,7 @@ namespace Renvolia.Authentication.LDAP
 
 			if (string.IsNullOrWhiteSpace(linkedDirectory))
 				return null;
-			return directory.Manager.GetDirectory(linkedDirectory, noAnonymous: false);
+			return directory.Manager.GetDirectory(linkedDirectory, false);
 		}
 
 		/// <summary>Cherche le DN d'un utilisateur</summary>
@@ -867,7 +867,7 @@ namespace Renvolia.Authentication.LDAP
 				string dn = this.GetDnFromCache(directory, key, false);
 				if (dn != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					if (Sioux.IsDebug && this.IsDebugUsers)
 						Sioux.Debug("LDAPSearch: DN cache hit for " + account + ": " + dn);
 					fromCache = true;
@@ -876,14 +876,14 @@ namespace Renvolia.Authentication.LDAP
 				// check not found cache
 				if (this.GetNotFoundFromCache(directory, key, false))
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					if (Sioux.IsDebug && this.IsDebugUsers)
 						Sioux.Debug("LDAPSearch: NOT_FOUND cache hit for " + account);
 					fromCache = true;
 					return null;
 				}
 
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 				if (Sioux.IsProfile && this.IsDebugUsers)
 					Sioux.Profile("LDAPSearch: not in cache " + key);
 			}
@@ -1166,7 +1166,7 @@ namespace Renvolia.Authentication.LDAP
 				token.Failed(ex);
 				if (ex.IsFatalError()) throw;
 				if (Sioux.IsAudit && IsAuditLogonFailures)
-					Sioux.Audit($"Failed to find user '{directory.Id}\\{user}': [{ex.GetType().Name}] {ex.Message}", errorOccured: true);
+					Sioux.Audit($"Failed to find user '{directory.Id}\\{user}': [{ex.GetType().Name}] {ex.Message}", true);
 				// Every lookup error, unknown user, missing profile or bad password ends as a
 				// SecurityException, so callers get one exception type for all logon failures.
 				throw new System.Security.SecurityException($"Invalid login or password for '{directory.Id}\\{user}': {ex.Message}", ex);
@@ -1206,7 +1206,7 @@ namespace Renvolia.Authentication.LDAP
 					token.Failed(ex);
 					if (ex.IsFatalError()) throw;
 					if (Sioux.IsAudit && IsAuditLogonFailures)
-						Sioux.Audit($"Password check error for user '{directory.Id}\\{user}': [{ex.GetType().Name}] {ex.Message}", errorOccured: true);
+						Sioux.Audit($"Password check error for user '{directory.Id}\\{user}': [{ex.GetType().Name}] {ex.Message}", true);
 					throw new System.Security.SecurityException($"Login or password invalid for '{directory.Id}\\{user}': {ex.Message}", ex);
 				}
 
@@ -1359,7 +1359,7 @@ namespace Renvolia.Authentication.LDAP
 				var tmp = this.GetGroupsFromCache(directory, false);
 				if (tmp != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					// manage start&count
 					if (start > 0 || count > 0)
 					{
@@ -1370,7 +1370,7 @@ namespace Renvolia.Authentication.LDAP
 
 					return new List<GroupInfo>(tmp);
 				}
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 			}
 
 			var start2 = directory.Clock.Ticks;
@@ -1844,13 +1844,13 @@ namespace Renvolia.Authentication.LDAP
 			AzureUserInfo infos = this.GetInfoFromCache(directory, key, forceCache: false);
 			if (infos != null)
 			{
-				directory.ProfilingCache(cacheHit: true);
+				directory.ProfilingCache(hit: true);
 				if (Sioux.IsDebug && this.IsDebugUsers)
 					Sioux.Debug("LDAPUserInfo: cache hit for " + dn);
 				cached = true;
 				return infos;
 			}
-			directory.ProfilingCache(cacheHit: false);
+			directory.ProfilingCache(hit: false);
 
 			// lookup LDAP
 			infos = this.GetUserInfoEx(directory, dn, user, options);
@@ -1989,7 +1989,7 @@ namespace Renvolia.Authentication.LDAP
 		{
 			// note: targetDir should be of the form "§Name" where "Name" is the name of the target directory to search in
 			string realName = targetDir.Substring(/*skip §*/1);
-			var targetDirectory = directory.Manager.GetDirectory(realName, noAnonymous: false);
+			var targetDirectory = directory.Manager.GetDirectory(realName, false);
 			if (targetDirectory == null)
 				throw new ArgumentException("Directory " + targetDir + "' not found", nameof(targetDir));
 			// Pointing at this same directory yields null, which keeps alias resolution from
@@ -2075,7 +2075,7 @@ namespace Renvolia.Authentication.LDAP
 			if (string.IsNullOrEmpty(password))
 			{
 				if (Sioux.IsAudit && this.IsAuditLogonFailures)
-					Sioux.Audit($"Empty password rejected for " + dn, errorOccured: true);
+					Sioux.Audit($"Empty password rejected for " + dn, true);
 				return false;
 			}
 
@@ -2102,12 +2102,12 @@ namespace Renvolia.Authentication.LDAP
 				{ // on suppose que c'est un bad password si le server ne repond pas ?!?
 					directory.ProfilingUpdate(start, "azure_check_password", true, ProfilingCacheability.None);
 					if (Sioux.IsAudit && IsAuditLogonFailures)
-						Sioux.Audit("LDAP password check failed for " + dn, errorOccured: true);
+						Sioux.Audit("LDAP password check failed for " + dn, true);
 					if (IsHardError(e)) cbRequest.Failure(); // erreur de DNS, de connectivité avec le server ou de timeout => server down
 					return false;
 				}
 				if (Sioux.IsAudit && IsAuditLogonSuccess)
-					Sioux.Audit("LDAP password check succeeded for '" + dn + "'", errorOccured: false);
+					Sioux.Audit("LDAP password check succeeded for '" + dn + "'", false);
 				return true;
 			}
 		}
@@ -2291,7 +2291,7 @@ namespace Renvolia.Authentication.LDAP
 				string dn = this.GetDnFromCache(directory, key, false);
 				if (dn != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					fromCache = true;
 					return dn;
 				}
@@ -2299,14 +2299,14 @@ namespace Renvolia.Authentication.LDAP
 				// check not found cache
 				if (this.GetNotFoundFromCache(directory, key, false))
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					if (Sioux.IsDebug && this.IsDebugUsers)
 						Sioux.Debug("AzureAdSearch: NOT_FOUND cache hit for " + key);
 					fromCache = true;
 					return null;
 				}
 
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 				if (Sioux.IsProfile && this.IsDebugUsers)
 					Sioux.Profile("AzureAdSearch: not in cache " + key);
 			}
@@ -2438,12 +2438,12 @@ namespace Renvolia.Authentication.LDAP
 
 				if (upn != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					fromCache = true;
 					return upn;
 				}
 
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 			}
 			using (var cbRequest = directory.CreateNewRequest(false, "find_user_id"))
 			{
@@ -2532,12 +2532,12 @@ namespace Renvolia.Authentication.LDAP
 
 				if (upn != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					fromCache = true;
 					return upn;
 				}
 
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 			}
 			using (var cbRequest = directory.CreateNewRequest(false, "find_sam_account_name"))
 			{
@@ -2642,12 +2642,12 @@ namespace Renvolia.Authentication.LDAP
 
 				if (upn != null)
 				{
-					directory.ProfilingCache(cacheHit: true);
+					directory.ProfilingCache(hit: true);
 					fromCache = true;
 					return upn;
 				}
 
-				directory.ProfilingCache(cacheHit: false);
+				directory.ProfilingCache(hit: false);
 			}
 
 			using (var cbRequest = directory.CreateNewRequest(false, "find_email"))

@@ -681,7 +681,7 @@ namespace Renvolia.Authentication.LDAP
 			{
 				return null;
 			}
-			return directory.Manager.GetDirectory(dir, throwOnMissing: false);
+			return directory.Manager.GetDirectory(dir, false);
 		}
 
 		/// <summary>
@@ -1010,7 +1010,7 @@ namespace Renvolia.Authentication.LDAP
 				}
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Failed to find user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, mustPersist: true);
+					Sioux.Audit("Failed to find user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "': " + e.Message, e);
 			}
@@ -1018,7 +1018,7 @@ namespace Renvolia.Authentication.LDAP
 			{
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Unable to find user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+					Sioux.Audit("Unable to find user '" + directory.Id + "\\" + user + "'", true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "'");
 			}
@@ -1034,7 +1034,7 @@ namespace Renvolia.Authentication.LDAP
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Unable to get infos for user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+					Sioux.Audit("Unable to get infos for user '" + directory.Id + "\\" + user + "'", true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "'");
 			}
@@ -1066,7 +1066,7 @@ namespace Renvolia.Authentication.LDAP
 					}
 					if (Sioux.IsAudit && IsAuditLogonFailures)
 					{
-						Sioux.Audit("Password check error for user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, mustPersist: true);
+						Sioux.Audit("Password check error for user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, true);
 					}
 					throw new System.Security.SecurityException("Login or password invalid for '" + directory.Id + "\\" + user + "': " + e.Message, e);
 				}
@@ -1075,7 +1075,7 @@ namespace Renvolia.Authentication.LDAP
 				{
 					if (Sioux.IsAudit && IsAuditLogonFailures)
 					{
-						Sioux.Audit("Password check failed for user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+						Sioux.Audit("Password check failed for user '" + directory.Id + "\\" + user + "'", true);
 					}
 					throw new System.Security.SecurityException("Login or password invalid for '" + directory.Id + "\\" + user + "'");
 				}
@@ -2814,7 +2814,7 @@ namespace Renvolia.Authentication.LDAP
 		{
 			// on retire le pChar queue ...
 			var name = targetDir.Substring(1);
-			var target = directory.Manager.GetDirectory(name, throwOnMissing: false);
+			var target = directory.Manager.GetDirectory(name, false);
 			if (target == null)
 			{
 				throw new ArgumentException("Directory " + targetDir + "' not found", nameof(targetDir));
@@ -3025,7 +3025,7 @@ namespace Renvolia.Authentication.LDAP
 			{ // OpenLDAP a tendance a accepte les anonymous bind alors que ce serait pas voulu ici ...
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Empty password rejected for " + dn, mustPersist: true);
+					Sioux.Audit("Empty password rejected for " + dn, true);
 				}
 				return false;
 			}
@@ -3050,7 +3050,7 @@ namespace Renvolia.Authentication.LDAP
 						directory.ProfilingUpdate(t0, "ldap_bind", true, ProfilingCacheability.None);
 						if (Sioux.IsAudit && IsAuditLogonFailures)
 						{
-							Sioux.Audit("LDAP password check failed for " + dn, mustPersist: true);
+							Sioux.Audit("LDAP password check failed for " + dn, true);
 						}
 
 						if (!IsHardError(e))
@@ -3265,7 +3265,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(DN_CACHE, key, path, persist: false);
+				directory.AddToCache(DN_CACHE, key, path);
 			}
 		}
 
@@ -3290,7 +3290,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{
-				directory.AddToCache(INFO_CACHE, key, info, persist: false);
+				directory.AddToCache(INFO_CACHE, key, info);
 			}
 		}
 
@@ -3315,7 +3315,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(PUKCODE_CACHE, key, path, persist: false);
+				directory.AddToCache(PUKCODE_CACHE, key, path);
 			}
 		}
 
@@ -3336,7 +3336,7 @@ namespace Renvolia.Authentication.LDAP
 		{
 			if (value != null)
 			{
-				directory.AddToCache(NOTFOUND_CACHE, key, value.Value, persist: false);
+				directory.AddToCache(NOTFOUND_CACHE, key, value.Value);
 			}
 			else
 			{
@@ -3357,7 +3357,7 @@ namespace Renvolia.Authentication.LDAP
 
 		protected void AddGroupsToCache(UserDirectory directory, GroupInfo[] value)
 		{
-			directory.AddToCache(GROUP_CACHE, "ALL", value, persist: false);
+			directory.AddToCache(GROUP_CACHE, "ALL", value);
 		}
 
 		#endregion
@@ -3378,7 +3378,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(EMAIL_CACHE, email, user, persist: false);
+				directory.AddToCache(EMAIL_CACHE, email, user);
 			}
 		}
 		#endregion

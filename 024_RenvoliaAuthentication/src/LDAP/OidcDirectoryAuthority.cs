@@ -896,7 +896,7 @@ namespace Renvolia.Authentication.LDAP
 					};
 
 					if (Sioux.IsDebug) Sioux.Debug($"Calling {oidc.DiscoveryInfos.UserinfoEndpoint} for user '" + directory.Id + "/" + user + "'");
-					result = oidc.GetUserInfos(user, password).GetAwaiter().GetResult();
+					result = oidc.GetUserInfos(user, password, CancellationToken.None).GetAwaiter().GetResult();
 				}
 				catch (Exception ex)
 				{

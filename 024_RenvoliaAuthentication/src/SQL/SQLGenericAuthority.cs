@@ -271,7 +271,7 @@ namespace Renvolia.Authentication.SQL
 				if (!reader.HasRows)
 				{ // the user was not found in the database, add to the failure cache
 					reader.Close();
-					directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					if (useRequestCache && directory.CacheNotFoundEnabled)
 					{
 						if (Sioux.IsProfile && IsDebugUsers(directory)) Sioux.Profile("SQLAuth: adding '" + directory.Id + "\\" + user + "' to failure cache!");
@@ -347,7 +347,7 @@ namespace Renvolia.Authentication.SQL
 					infos.Code = code;
 				}
 
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 				if (useRequestCache)
 				{
 					AddUserInfoToCache(directory, user, infos);
@@ -357,7 +357,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				if (IsHardError(e))
 				{
 					breaker.Failure();
@@ -409,7 +409,7 @@ namespace Renvolia.Authentication.SQL
 				using var reader = psql.ExecuteReader(reqCommand, System.Data.CommandBehavior.CloseConnection);
 				if (!reader.HasRows)
 				{ // pas trouvé d'appartenance!
-					directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					return Array.Empty<string>();
 				}
 				var groups = new List<string>();
@@ -419,12 +419,12 @@ namespace Renvolia.Authentication.SQL
 					group = GetGroupName(directory, group);
 					if (!string.IsNullOrEmpty(group)) groups.Add(group);
 				}
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 				return groups.ToArray();
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching groups for user '" + user + "': " + SqlHelper.GetErrorMessage(e, psql));
 				throw;
 			}
@@ -605,7 +605,7 @@ namespace Renvolia.Authentication.SQL
 					using var reader = psql.ExecuteReader(reqCommand, System.Data.CommandBehavior.CloseConnection);
 					if (!reader.HasRows)
 					{ // pas trouvé de groupes!
-						directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+						directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: false, cacheability: ProfilingCacheability.Cacheable);
 						return new List<GroupInfo>(0);
 					}
 					var groups = new List<GroupInfo>();
@@ -615,15 +615,15 @@ namespace Renvolia.Authentication.SQL
 						string sGroupName = GetGroupName(directory, sGroup);
 						if (!string.IsNullOrEmpty(sGroupName))
 						{
-							groups.Add(new GroupInfo(sGroup, sGroupName, email: null));
+							groups.Add(new GroupInfo(sGroup, sGroupName, null));
 						}
 					}
-					directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					return groups;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
-					directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: true, cacheability: ProfilingCacheability.Cacheable);
 					Sioux.Error("Internal error while list groups in directory '" + directory.Id + "': " + SqlHelper.GetErrorMessage(e, psql));
 					throw;
 				}
@@ -636,7 +636,7 @@ namespace Renvolia.Authentication.SQL
 				foreach (XmlNode xnode in xns)
 				{
 					string group = xnode.InnerText;
-					groups.Add(new GroupInfo(group, group, email: null));
+					groups.Add(new GroupInfo(group, group, null));
 				}
 				return groups;
 			}
@@ -672,7 +672,7 @@ namespace Renvolia.Authentication.SQL
 
 				using (var connection = psql.Connect(autoEnsureOpen: true))
 				{
-					directory.ProfilingUpdate(ticksSql, "test", hasFailed: false, caching: ProfilingCacheability.None);
+					directory.ProfilingUpdate(ticksSql, "test", failure: false, cacheability: ProfilingCacheability.None);
 
 					var versionSQL = SqlHelper.GetServerVersion(connection);
 					var driverSQL = SqlHelper.GetDriver(connection);
@@ -688,7 +688,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSql, "test", hasFailed: true, caching: ProfilingCacheability.None);
+				directory.ProfilingUpdate(ticksSql, "test", failure: true, cacheability: ProfilingCacheability.None);
 				throw new InvalidOperationException("Failed to connect to SQL directory " + directory.Id + " : " + SqlHelper.GetErrorMessage(e), e);
 			}
 		}
@@ -835,7 +835,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching user for puk '" + pukCode + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				if (useRequestCache && directory.CanUseColdCacheOnFailure)
@@ -911,11 +911,11 @@ namespace Renvolia.Authentication.SQL
 				}
 				case "MEDIUMFAST":
 				{ // 26 Caracteres + 682 chiffres
-					return new SeededPukCodeAlgorithm(seedExtra, heavy: false);
+					return new SeededPukCodeAlgorithm(seedExtra, cryptographic: false);
 				}
 				case "MEDIUMCRYPTO":
 				{ // 26 Caracteres + 15*5 + 13*1 chiffres
-					return new SeededPukCodeAlgorithm(seedExtra, heavy: true);
+					return new SeededPukCodeAlgorithm(seedExtra, cryptographic: true);
 				}
 				default:
 				{
@@ -1089,7 +1089,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching infos for email '" + email + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				if (useRequestCache && directory.CanUseColdCacheOnFailure)
@@ -1150,7 +1150,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching infos for search user '" + value + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				throw;

@@ -155,7 +155,7 @@ namespace Renvolia.Authentication.SQL
 		{
 			if (doesNotExist.HasValue)
 			{
-				directory.AddToCache(NOTFOUND_CACHE, cardId, doesNotExist.Value, forceCache: false);
+				directory.AddToCache(NOTFOUND_CACHE, cardId, doesNotExist.Value);
 			}
 			else
 			{

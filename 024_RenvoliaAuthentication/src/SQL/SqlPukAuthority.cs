@@ -566,7 +566,7 @@ namespace Renvolia.Authentication.SQL
 					query.ToSubQuery("T")
 				);
 
-				int n = SqlHelper.ObjectToInt(psql.ExecuteScalar(test));
+				int n = SqlHelper.ObjectToInt(psql.ExecuteScalar(test), 0);
 				if (n == 0)
 				{
 					if (Sioux.IsDebug) Sioux.Debug("SQL PUK data source " + psql + " exists but seems to be empty");
