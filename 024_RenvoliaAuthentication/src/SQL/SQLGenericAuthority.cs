@@ -633,7 +633,7 @@ namespace Renvolia.Authentication.SQL
 			if (xns!.Count > 0)
 			{
 				var groups = new List<GroupInfo>(xns.Count);
-				foreach (XmlNode xnode in xns)
+				foreach (System.Xml.XmlNode xnode in xns)
 				{
 					string group = xnode.InnerText;
 					groups.Add(new GroupInfo(group, group, null));
@@ -670,7 +670,7 @@ namespace Renvolia.Authentication.SQL
 
 				if (Sioux.IsVerbose) Sioux.Verbose("Connecting to the user database of directory " + directory.Id + " at " + psql.SecuredConnectionString + " ...");
 
-				using (var connection = psql.Connect(autoEnsureOpen: true))
+				using (var connection = psql.Connect(true))
 				{
 					directory.ProfilingUpdate(ticksSql, "test", failure: false, cacheability: ProfilingCacheability.None);
 
@@ -681,7 +681,7 @@ namespace Renvolia.Authentication.SQL
 					if (Sioux.IsInfo) Sioux.Info($"Connected to {psql.SecuredConnectionString}, {psql.Type} version {versionSQL}, using driver {driverSQL}");
 				}
 
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Open)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != Renvolia.Integration.CircuitBreakerStatus.Open)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}
