@@ -94,9 +94,9 @@ namespace Renvolia.Authentication.Card
 			directory.ProfilingReset();
 
 			// initialiser les caches
-			directory.InitializeCache(FIELDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", FIELDS_TIMEOUT, FIELDS_TIMEOUT_MIN, FIELDS_TIMEOUT_MAX), enableCoalescing: true, serializer: SqlCardInfo.Serialize, deserializer: SqlCardInfo.Deserialize);
-			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), enableCoalescing: true, serializer: UserCacheInfo<bool>.Serialize, deserializer: UserCacheInfo<bool>.Deserialize);
-			directory.InitializeCache(USERCARDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-userhascards", USERCARDS_TIMEOUT_TRUE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), directory.GetCacheTimeout("sqlgen/caching/timeout-usernocard", USERCARDS_TIMEOUT_FALSE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), enableCoalescing: true, serializer: UserCacheInfo<bool>.Serialize, deserializer: UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(FIELDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", FIELDS_TIMEOUT, FIELDS_TIMEOUT_MIN, FIELDS_TIMEOUT_MAX), true, SqlCardInfo.Serialize, SqlCardInfo.Deserialize);
+			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(USERCARDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-userhascards", USERCARDS_TIMEOUT_TRUE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), directory.GetCacheTimeout("sqlgen/caching/timeout-usernocard", USERCARDS_TIMEOUT_FALSE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
 
 			var config = directory.ConfigNode;
 
@@ -1419,7 +1419,7 @@ namespace Renvolia.Authentication.Card
 			bool hasCards = false;
 			if (useCache)
 			{
-				if (directory.TryGetFromCache<bool>(USERCARDS_CACHE, searchUser, checkCold: false, cached: out hasCards))
+				if (directory.TryGetFromCache<bool>(USERCARDS_CACHE, searchUser, false, out hasCards))
 				{
 					return hasCards;
 				}

@@ -319,7 +319,7 @@ namespace Renvolia.Authentication.LDAP
 				entry = directory[ENTRYCACHE] as DirectoryEntry;
 				if (entry != null)
 				{
-					return new DirectoryEntryWrapper(entry, disposeEntry: true);
+					return new DirectoryEntryWrapper(entry, true);
 				}
 			}
 
@@ -330,10 +330,10 @@ namespace Renvolia.Authentication.LDAP
 			{
 				// on le stocke pour les prochains appel
 				directory[ENTRYCACHE] = entry;
-				return new DirectoryEntryWrapper(entry, disposeEntry: true);
+				return new DirectoryEntryWrapper(entry, true);
 			}
 
-			return new DirectoryEntryWrapper(entry, disposeEntry: false);
+			return new DirectoryEntryWrapper(entry, false);
 		}
 
 		/// <summary>
@@ -770,7 +770,7 @@ namespace Renvolia.Authentication.LDAP
 				}
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false, name: "find_dn"))
+			using (var request = directory.CreateNewRequest(false, "find_dn"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;
@@ -2005,7 +2005,7 @@ namespace Renvolia.Authentication.LDAP
 			var userAttributeName = GetUidAttributeName(directory);
 			string[] pukProps = { userAttributeName, pukCodeAttributeName };
 
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "search_by_puk_code"))
+			using (var request = directory.CreateNewRequest(true, "search_by_puk_code"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			using (var searcher = new DirectorySearcher(wrapper.Entry, filter, pukProps))
 			{
@@ -2725,7 +2725,7 @@ namespace Renvolia.Authentication.LDAP
 		/// <returns></returns>
 		protected virtual LDAPUserInfo GetUserInfoEx(UserDirectory directory, string adsPath, string user, LoginOptions options)
 		{
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "get_user_infos"))
+			using (var request = directory.CreateNewRequest(true, "get_user_infos"))
 			{
 				var info = new LDAPUserInfo();
 				info.DN = null; // signifie non trouvé!
@@ -3030,7 +3030,7 @@ namespace Renvolia.Authentication.LDAP
 				return false;
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "check_user_password"))
+			using (var request = directory.CreateNewRequest(true, "check_user_password"))
 			{
 				// on se connecte a l'AC ...
 				using (var entry = new DirectoryEntry(GetRootDN(directory), dn, password, GetAuthenticationTypes(directory)))
@@ -3420,7 +3420,7 @@ namespace Renvolia.Authentication.LDAP
 				directory.ProfilingCache(false);
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false, name: "find_email"))
+			using (var request = directory.CreateNewRequest(false, "find_email"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;
@@ -3579,7 +3579,7 @@ namespace Renvolia.Authentication.LDAP
 			// s'assure qu'il n'y a pas de caractéres invalides
 			value = EscapeLdapSearchFilter(value);
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false))
+			using (var request = directory.CreateNewRequest(false))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;

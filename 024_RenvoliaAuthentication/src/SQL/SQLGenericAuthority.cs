@@ -252,7 +252,7 @@ namespace Renvolia.Authentication.SQL
 				directory.ProfilingCache(hit: false);
 			}
 
-			using var breaker = directory.CreateNewRequest(autoFinish: false, eventName: "get_user_fields");
+			using var breaker = directory.CreateNewRequest(false, "get_user_fields");
 			var psql_tmp = directory.Authority as SQLGenericAuthority;
 			if (psql_tmp == null)
 			{
@@ -260,7 +260,7 @@ namespace Renvolia.Authentication.SQL
 				return null;
 			}
 			string reqString = psql_tmp.GetRequestUserInfos(psql, directory);
-			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("GetUserInfo(" + directory.Id + "): " + reqString);
 			var reqCommand = psql.CreateRawQuery(reqString);
 
@@ -399,7 +399,7 @@ namespace Renvolia.Authentication.SQL
 				return null;
 			}
 
-			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("GetGroups(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -812,7 +812,7 @@ namespace Renvolia.Authentication.SQL
 
 			var psql = (SqlProxy)directory["sql"]!;
 			string reqString = GetRequestUserByPuk(psql, directory);
-			reqString = reqString.Replace("$PUK", psql.SQLEncode(pukCode.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$PUK", psql.SQLEncode(pukCode.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchByPukCode(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -1067,7 +1067,7 @@ namespace Renvolia.Authentication.SQL
 			string reqString = GetRequestUserByEmail(psql, directory)!;
 			if (string.IsNullOrEmpty(reqString))
 				throw new InvalidOperationException("Cannot search user by email, because there is no SQL request template configured on directory " + directory.Id);
-			reqString = reqString.Replace("$EMAIL", psql.SQLEncode(email.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$EMAIL", psql.SQLEncode(email.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchByEmail(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -1124,7 +1124,7 @@ namespace Renvolia.Authentication.SQL
 			string reqString = GetRequestSearchUser(psql, directory, searchAttributes)!;
 			if (string.IsNullOrEmpty(reqString))
 				throw new InvalidOperationException("Cannot search user, because there is no SQL request template configured on directory " + directory.Id);
-			reqString = reqString.Replace("$VALUE", psql.SQLEncode(value.Trim() + '%', asLiteralValue: true));
+			reqString = reqString.Replace("$VALUE", psql.SQLEncode(value.Trim() + '%', true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchUser(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);

@@ -98,8 +98,8 @@ namespace Renvolia.Authentication.SQL
 			// Both caches must exist before any lookup. The constants are passed as default,
 			// minimum and maximum: mappings default to 2 hours within 10 seconds to 30 days, and
 			// misses to 1 minute within 1 second to 7 days.
-			directory.InitializeCache(MAPPING_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", MAPPING_TIMEOUT, MAPPING_TIMEOUT_MIN, MAPPING_TIMEOUT_MAX), refreshable: true, serialize: SqlMappingInfo.Serialize, deserialize: SqlMappingInfo.Deserialize);
-			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), refreshable: true, serialize: UserCacheInfo<bool>.Serialize, deserialize: UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(MAPPING_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", MAPPING_TIMEOUT, MAPPING_TIMEOUT_MIN, MAPPING_TIMEOUT_MAX), true, SqlMappingInfo.Serialize, SqlMappingInfo.Deserialize);
+			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
 
 			var psql = new SqlProxy(directory.ConfigNode.GetConfigNode("sqlgen/sql"), directory.Manager.SecureConfig);
 			psql.ApplicationName = GetApplicationName();
