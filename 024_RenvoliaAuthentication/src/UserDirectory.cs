@@ -1040,7 +1040,7 @@ namespace Renvolia.Authentication
 			if (Sioux.IsProfile) Sioux.Profile($"UserDirectory({m_id}).AddToCache({kind}, {entry.CacheKey})");
 
 			var cache = this.GetCacheForKind(kind, true);
-			cache.Cache.Set(entry.CacheKey, entry, negativeResult ? cache.NegativeTimeout : default(TimeSpan?));
+			cache.Cache.Set(entry.CacheKey, entry, negativeResult ? cache.NegativeTimeout : cache.Cache.Lifetime);
 			m_cacheDirty = true;
 		}
 
@@ -1496,7 +1496,7 @@ namespace Renvolia.Authentication
 			if (ct.IsCancellationRequested) ct.ThrowIfCancellationRequested();
 
 			t0 = HiPerfTimer.Ticks;
-			var caches = CrystalJson.Deserialize<IDictionary<string, IDictionary<string, JsonValue>>>(data);
+			var caches = CrystalJson.Parse(data).As<IDictionary<string, IDictionary<string, JsonValue>>>();
 			elapsed = HiPerfTimer.GetElapsedTimeSince(t0);
 			if (Sioux.IsDebug) Sioux.Debug($"Parsed cache dump for directory {this.Id} in {elapsed}");
 

@@ -6,6 +6,7 @@ namespace Renvolia.Authentication.WinNT
 	using Renvolia.Serialization.Json;
 	using Renvolia.Time;
 	using Renvolia.Tools;
+	using Renvolia.Win32.DirectoryServices;
 	using System;
 	using System.Collections.Generic;
 	using System.Diagnostics;
