@@ -137,7 +137,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Emf
 		/// <summary>Analyse un flux EMF.</summary>
 		public unsafe bool Analyse(BufferedBinaryStream stream, ILanguageParser parser)
 		{
-			uint dwMagic = stream.ReadDWord();
+			uint dwMagic = (uint)stream.ReadDWord();
 			if (dwMagic != 0x00010000)
 			{ // look like it's not an EMF spool!
 				if (m_analyze)
@@ -154,13 +154,13 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Emf
 			m_nupPage = 0;
 
 			// ignore the rest of the SPLHEADER
-			uint splheaderSize = stream.ReadDWord();
+			uint splheaderSize = (uint)stream.ReadDWord();
 			byte[] splheader = new byte[splheaderSize - 2 * 4];
 			if (stream.Read(splheader, 0, splheader.Length) < splheader.Length)
 			{
 				if (m_analyze)
 				{
-					m_document.ParseError.AddMessage(true, JobParseErrorCode.UnexpectedEof, "The EMF spool file is truncated after page #" + this.m_document.NbLogicalPages + " (EOF Title). This job is corrupted and cannot be printed.", null, stream.Position, parser.LanguageClass);
+					m_document.ParseError.AddMessage(true, JobParseErrorCode.EOFError, "The EMF spool file is truncated after page #" + this.m_document.NbLogicalPages + " (EOF Title). This job is corrupted and cannot be printed.", null, stream.Position, parser.LanguageClass);
 				}
 				else
 					m_output.WriteLine("# ERROR: EMF spool file seems truncated!");
@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Emf
 								{ // c'est mal! le fichier EMF est tronqué!
 									if (m_document != null)
 									{
-										m_document.ParseError.AddMessage(true, JobParseErrorCode.InvalidSize, "The EMF spool file is truncated after page " + this.m_document.NbLogicalPages + " (0x00). The job will probably fail while printing.", null, stream.Position - 2 * 4, parser.LanguageClass);
+										m_document.ParseError.AddMessage(true, JobParseErrorCode.EOFError, "The EMF spool file is truncated after page " + this.m_document.NbLogicalPages + " (0x00). The job will probably fail while printing.", null, stream.Position - 2 * 4, parser.LanguageClass);
 									}
 									return false;
 								}
