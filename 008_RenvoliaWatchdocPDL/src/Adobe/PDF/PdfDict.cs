@@ -31,6 +31,8 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 
 		public void Add(string name, PdfValue value) => this.Items.Add(name, value);
 
+		public Dictionary<string, PdfValue>.Enumerator GetEnumerator() => this.Items.GetEnumerator();
+
 		public bool TryGetValue(string name, [MaybeNullWhen(false)] out PdfValue value) => this.Items.TryGetValue(name, out value);
 
 		/// <summary>

@@ -45,6 +45,17 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 
 		public long Size => this.Reader.Length;
 
+		/// <summary>Version that the "%PDF-x.y" header at the start of the document gives, or null</summary>
+		public Version ReadPdfVersionSignature()
+		{
+			var head = this.Reader.GetWindow(0, (int)Math.Min(this.Reader.Length, 16), exactly: false).ToArray();
+			var text = System.Text.Encoding.ASCII.GetString(head);
+			if (!text.StartsWith("%PDF-", StringComparison.Ordinal)) return null;
+			int end = 5;
+			while (end < text.Length && (char.IsDigit(text[end]) || text[end] == '.')) end++;
+			return Version.TryParse(text.Substring(5, end - 5), out var version) ? version : null;
+		}
+
 		public bool ReadTrailer()
 		{
 			var parser = new PdfParser(this, this.Reader);
