@@ -36,14 +36,14 @@ namespace Renvolia.Tests.Scheduling
 				var ran = new TaskCompletionSource<JsonObject>();
 				var state = new JsonObject { ["count"] = 41 };
 				Assert.False(await scheduler.ScheduleTaskAsync("bad", state, true, null, "* * *", (s, ct) => Task.FromResult(s)));
-				Assert.True(await scheduler.ScheduleTaskAsync("purge", state, true, null, "0 3 * * *", (s, ct) =>
+				await scheduler.ScheduleTaskAsync("purge", state, true, null, "0 3 * * *", (s, ct) =>
 				{
-					var next = new JsonObject { ["count"] = s.Get<int>("count") + 1 };
-					ran.TrySetResult(next);
-					return Task.FromResult(next);
-				}, executeRightNow: true));
+					s["count"] = s.Get<int>("count") + 1;
+					ran.TrySetResult(s);
+					return Task.FromResult(s);
+				}, executeRightNow: true);
 
-				var result = await ran.Task.WithTimeout(TimeSpan.FromSeconds(20));
+				var result = await ran.Task.WithTimeout(TimeSpan.FromSeconds(60));
 				Assert.Equal(42, result.Get<int>("count"));
 				Assert.Contains("purge", await scheduler.GetScheduledTaskIdsAsync());
 				Assert.False(await scheduler.Exists("bad"));

@@ -53,6 +53,12 @@ namespace Renvolia.Collections
 			return new ReadOnlyDictionary<TKey, TValue>(dictionary);
 		}
 
+		/// <summary>Calls an action on each item, with a state (so that the action needs no closure)</summary>
+		public static void Each<T, TState>(this IEnumerable<T> items, Action<T, TState> action, TState state)
+		{
+			foreach (var item in items) action(item, state);
+		}
+
 		/// <summary>Value of <paramref name="key"/>, or <paramref name="defaultValue"/> if the dictionary does not have it</summary>
 		public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default)
 		{

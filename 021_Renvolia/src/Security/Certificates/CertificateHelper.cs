@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Mono.Security;
+using PKCS12 = Mono.Security.X509.PKCS12;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 
@@ -111,6 +112,260 @@ namespace Renvolia.Security.Certificates
 				sb.Append(base64, i, Math.Min(64, base64.Length - i)).Append('\n');
 			}
 			return sb.Append("-----END ").Append(label).Append("-----\n");
+		}
+
+		/// <summary>Opens a PKCS#12 container</summary>
+		public static PKCS12 LoadP12(byte[] p12, string password)
+		{
+			Contract.NotNull(p12);
+			return new PKCS12(p12, password);
+		}
+
+		/// <summary>Reads the certificate, its private key and its parent certificates from a PKCS#12 container</summary>
+		/// <returns>The first certificate of the container</returns>
+		public static X509Certificate2 ExtractFromP12(PKCS12 p12, out AsymmetricAlgorithm privateKey, out X509Certificate2[] parents)
+		{
+			Contract.NotNull(p12);
+			if (p12.Certificates.Count == 0) throw new CryptographicException("The container holds no certificate");
+			privateKey = p12.Keys.Count > 0 ? (AsymmetricAlgorithm) p12.Keys[0] : null!;
+			parents = new X509Certificate2[p12.Certificates.Count - 1];
+			for (int i = 1; i < p12.Certificates.Count; i++) parents[i - 1] = ToMsNetCertificate(p12.Certificates[i]);
+			return ToMsNetCertificate(p12.Certificates[0]);
+		}
+
+		/// <summary>Reads the certificate, its private key and its parent certificates from a PKCS#12 container</summary>
+		public static X509Certificate2 ExtractFromP12(byte[] p12, string password, out AsymmetricAlgorithm privateKey, out X509Certificate2[] parents)
+		{
+			return ExtractFromP12(LoadP12(p12, password), out privateKey, out parents);
+		}
+
+		/// <summary>Builds a PKCS#12 container that holds a certificate, its private key, and its parent certificates</summary>
+		public static byte[] BuildP12(string password, X509Certificate2 certificate, AsymmetricAlgorithm privateKey, X509Certificate2[]? parents = null)
+		{
+			Contract.NotNull(certificate);
+			var p12 = new PKCS12 { Password = password };
+			p12.AddCertificate(new Mono.Security.X509.X509Certificate(certificate.RawData));
+			if (parents != null)
+			{
+				foreach (var parent in parents) p12.AddCertificate(new Mono.Security.X509.X509Certificate(parent.RawData));
+			}
+			if (privateKey != null) p12.AddPkcs8ShroudedKeyBag(privateKey);
+			return p12.GetBytes();
+		}
+
+		/// <summary>Writes a PKCS#12 container again, under another password</summary>
+		public static byte[] ResignP12(PKCS12 p12, string password)
+		{
+			Contract.NotNull(p12);
+			var copy = new PKCS12 { Password = password };
+			foreach (Mono.Security.X509.X509Certificate certificate in p12.Certificates) copy.AddCertificate(certificate);
+			foreach (AsymmetricAlgorithm key in p12.Keys) copy.AddPkcs8ShroudedKeyBag(key);
+			return copy.GetBytes();
+		}
+
+		/// <summary>RSA public key of a certificate</summary>
+		public static RSA GetPublicKey(X509Certificate2 certificate)
+		{
+			Contract.NotNull(certificate);
+			return (RSA) certificate.PublicKey.Key;
+		}
+
+		/// <summary>True if <paramref name="now"/> is within the validity period of the certificate</summary>
+		public static bool CheckCertificateIsCurrent(X509Certificate2 certificate, DateTime now)
+		{
+			Contract.NotNull(certificate);
+			return certificate.NotBefore <= now && now <= certificate.NotAfter;
+		}
+
+		/// <summary>Creates a self-signed certificate authority</summary>
+		public static X509Certificate2 CreateRootCACertificate(string subject, AsymmetricAlgorithm key, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions = null, string hashName = HashNames.SHA256)
+		{
+			return CreateCertificate(subject, key, subject, key, true, notBefore, notAfter, extensions, hashName);
+		}
+
+		/// <summary>Creates a certificate signed by a certificate authority</summary>
+		public static X509Certificate2 CreateLeafServerCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions = null, string hashName = HashNames.SHA256)
+		{
+			Contract.NotNull(issuer);
+			return CreateCertificate(subject, key, issuer.Subject, issuerKey, false, notBefore, notAfter, extensions, hashName);
+		}
+
+		private static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, string issuer, AsymmetricAlgorithm issuerKey, bool authority, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions, string hashName)
+		{
+			Contract.NotNullOrEmpty(subject);
+			Contract.NotNull(key);
+			Contract.NotNull(issuerKey);
+
+			var serial = new byte[16];
+			using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(serial);
+			serial[0] &= 0x7F; // positive
+
+			var builder = new Mono.Security.X509.X509CertificateBuilder(3)
+			{
+				SerialNumber = serial,
+				IssuerName = issuer,
+				SubjectName = subject,
+				NotBefore = notBefore.ToUniversalTime(),
+				NotAfter = notAfter.ToUniversalTime(),
+				SubjectPublicKey = key,
+				Hash = hashName,
+			};
+			if (authority)
+			{
+				builder.Extensions.Add(new Mono.Security.X509.Extensions.BasicConstraintsExtension { CertificateAuthority = true });
+			}
+			if (extensions != null)
+			{
+				foreach (X509Extension extension in extensions)
+				{
+					var asn = new ASN1(TAG_SEQUENCE);
+					asn.Add(ASN1Convert.FromOid(extension.Oid.Value));
+					if (extension.Critical) asn.Add(new ASN1(TAG_BOOLEAN, new byte[] { 0xFF }));
+					asn.Add(new ASN1(0x04, extension.RawData));
+					builder.Extensions.Add(new Mono.Security.X509.X509Extension(asn));
+				}
+			}
+			return new X509Certificate2(builder.Sign(issuerKey));
+		}
+
+		/// <summary>Creates a certificate signed by another one</summary>
+		/// <param name="isCA">If true, the certificate can sign other certificates</param>
+		public static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, bool isCA, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions)
+		{
+			Contract.NotNull(issuer);
+			return CreateCertificate(subject, key, issuer.Subject, issuerKey, isCA, notBefore, notAfter, extensions, HashNames.SHA256);
+		}
+
+		/// <summary>Creates a self-signed certificate for a server, valid for its names and addresses</summary>
+		public static X509Certificate2 CreateNewSelfSignedCertificate(string subject, RSA key, string[]? altNames)
+		{
+			var now = DateTime.UtcNow;
+			var extensions = new X509ExtensionCollection();
+			if (altNames != null && altNames.Length > 0)
+			{
+				var san = new Mono.Security.X509.Extensions.SubjectAltNameExtension(null, altNames.Where(n => !System.Net.IPAddress.TryParse(n, out _)).ToArray(), altNames.Where(n => System.Net.IPAddress.TryParse(n, out _)).ToArray(), null);
+				// the encoded extension is SEQUENCE { OID, [critical,] OCTET STRING value }
+				var encoded = new ASN1(san.GetBytes());
+				extensions.Add(new X509Extension(san.Oid, encoded[encoded.Count - 1].Value, san.Critical));
+			}
+			return CreateCertificate(subject, key, subject, key, false, now.AddDays(-1), now.AddYears(1), extensions, HashNames.SHA256);
+		}
+
+		/// <summary>Copy of a certificate that holds its private key</summary>
+		public static X509Certificate2 BindPrivateKeyToCertificate(X509Certificate2 certificate, RSA key)
+		{
+			Contract.NotNull(certificate);
+			// through a PKCS#12 container, since not every runtime lets a key be set on a certificate
+			return new X509Certificate2(BuildP12(string.Empty, certificate, key), string.Empty, X509KeyStorageFlags.Exportable);
+		}
+
+		/// <summary>RSA private key of a certificate</summary>
+		public static RSA GetPrivateKey(X509Certificate2 certificate)
+		{
+			Contract.NotNull(certificate);
+			return (RSA) certificate.PrivateKey;
+		}
+
+		/// <summary>Public part of an RSA key</summary>
+		public static RSA ConvertPrivateKeyToPublic(RSA key)
+		{
+			Contract.NotNull(key);
+			var publicKey = RSA.Create();
+			publicKey.ImportParameters(key.ExportParameters(false));
+			return publicKey;
+		}
+
+		/// <summary>Signs a hash already computed over <paramref name="data"/> with an RSA key (PKCS #1 v1.5)</summary>
+		public static byte[] CreatePkcs1Signature(byte[] data, byte[] hash, RSA privateKey, string hashAlgorithm)
+		{
+			Contract.NotNull(privateKey);
+			var formatter = new RSAPKCS1SignatureFormatter(privateKey);
+			formatter.SetHashAlgorithm(hashAlgorithm);
+			return formatter.CreateSignature(hash);
+		}
+
+		/// <summary>Checks an RSA signature of data (PKCS #1 v1.5)</summary>
+		public static bool VerifyPkcs1Signature(byte[] data, byte[] signature, RSA publicKey, string hashAlgorithm)
+		{
+			Contract.NotNull(publicKey);
+			var deformatter = new RSAPKCS1SignatureDeformatter(publicKey);
+			deformatter.SetHashAlgorithm(hashAlgorithm);
+			return deformatter.VerifySignature(ComputeHash(hashAlgorithm, data), signature);
+		}
+
+		/// <summary>Checker of SHA1 RSA signatures (PKCS #1 v1.5)</summary>
+		public static AsymmetricSignatureDeformatter CreateSHA1SignatureDeformatter(RSA publicKey)
+		{
+			var deformatter = new RSAPKCS1SignatureDeformatter(publicKey);
+			deformatter.SetHashAlgorithm(HashNames.SHA1);
+			return deformatter;
+		}
+
+		/// <summary>Reads an RSA public key (DER SubjectPublicKeyInfo, or PKCS #1 RSAPublicKey)</summary>
+		public static RSA LoadRsaPublicKey(byte[] der)
+		{
+			var asn = new ASN1(der);
+			// SubjectPublicKeyInfo: SEQUENCE { AlgorithmIdentifier, BIT STRING { RSAPublicKey } }
+			if (asn.Count == 2 && asn[0].Tag == TAG_SEQUENCE && asn[1].Tag == 0x03)
+			{
+				var bits = asn[1].Value;
+				asn = new ASN1(bits.Skip(1).ToArray());
+			}
+			var rsa = RSA.Create();
+			rsa.ImportParameters(new RSAParameters { Modulus = TrimInteger(asn[0].Value), Exponent = TrimInteger(asn[1].Value) });
+			return rsa;
+		}
+
+		/// <summary>Reads an RSA public key, in base64</summary>
+		public static RSA LoadRsaPublicKey(string base64) => LoadRsaPublicKey(Convert.FromBase64String(base64));
+
+		/// <summary>Reads an RSA private key (PKCS #8 PrivateKeyInfo, in base64)</summary>
+		public static RSA LoadRsaPrivateKey(string base64)
+		{
+			var info = new Mono.Security.Cryptography.PKCS8.PrivateKeyInfo(Convert.FromBase64String(base64));
+			return Mono.Security.Cryptography.PKCS8.PrivateKeyInfo.DecodeRSA(info.PrivateKey);
+		}
+
+		/// <summary>Reads an RSA private key (PKCS #1 RSAPrivateKey, or PKCS #8 PrivateKeyInfo)</summary>
+		public static RSA DecodeRsaPrivateKey(byte[] der)
+		{
+			var asn = new ASN1(der);
+			// PrivateKeyInfo: SEQUENCE { INTEGER version, AlgorithmIdentifier, OCTET STRING { RSAPrivateKey } }
+			if (asn.Count >= 3 && asn[1].Tag == TAG_SEQUENCE && asn[2].Tag == 0x04) der = asn[2].Value;
+			return Mono.Security.Cryptography.PKCS8.PrivateKeyInfo.DecodeRSA(der);
+		}
+
+		/// <summary>Sections of a PEM text ("-----BEGIN label-----" ... "-----END label-----"), with their label and their decoded bytes</summary>
+		public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, byte[]>> DecodePEMContent(string pem)
+		{
+			var sections = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, byte[]>>();
+			string? label = null;
+			var base64 = new StringBuilder();
+			foreach (var raw in pem.Split('\n'))
+			{
+				var line = raw.Trim();
+				if (line.StartsWith("-----BEGIN ", StringComparison.Ordinal) && line.EndsWith("-----", StringComparison.Ordinal))
+				{
+					label = line.Substring(11, line.Length - 16);
+					base64.Clear();
+				}
+				else if (line.StartsWith("-----END ", StringComparison.Ordinal) && label != null)
+				{
+					sections.Add(new System.Collections.Generic.KeyValuePair<string, byte[]>(label, Convert.FromBase64String(base64.ToString())));
+					label = null;
+				}
+				else if (label != null && line.IndexOf(':') < 0)
+				{
+					base64.Append(line);
+				}
+			}
+			return sections;
+		}
+
+		private static byte[] TrimInteger(byte[] value)
+		{
+			// a DER INTEGER has a leading zero when its high bit is set
+			return value.Length > 1 && value[0] == 0 ? value.Skip(1).ToArray() : value;
 		}
 
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;
