@@ -41,7 +41,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			// Above 5MB the buffer is created outside the pools, rounded up to a multiple of 256;
 			// e.g. 6,000,001 becomes 6,000,128. Sizes above int.MaxValue make Convert.ToInt32
 			// throw OverflowException.
-			int sizeMustBe = Convert.ToInt32(atLeastSize).Align(256);
+			int sizeMustBe = BitHelpers.Align(Convert.ToInt32(atLeastSize), 256);
 			Interlocked.Increment(ref m_bigCreated);
 			return ByteBuffer.Create(sizeMustBe);
 		}
@@ -63,7 +63,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			if (atLeastSize <= m_charSmall.BufferSize) return m_charSmall.Take();
 			if (atLeastSize <= m_charMedium.BufferSize) return m_charMedium.Take();
 			if (atLeastSize <= m_charLarge.BufferSize) return m_charLarge.Take();
-			int sizeMustBe = Convert.ToInt32(atLeastSize).Align(256);
+			int sizeMustBe = BitHelpers.Align(Convert.ToInt32(atLeastSize), 256);
 			Interlocked.Increment(ref m_charBigCreated);
 			return CharBuffer.Create(sizeMustBe);
 		}
