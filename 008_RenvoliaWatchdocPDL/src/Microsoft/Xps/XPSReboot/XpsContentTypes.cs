@@ -50,7 +50,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 					var xpsOverride = xpsContentElement as XpsOverrideContent;
 					// Override keys are normalised by ComputeAbsolutePartName, so GetContentType
 					// callers must pass names in that same form.
-					var key = this.m_xpsDocument.XpsPackage.ComputeAbsolutePartName(xpsOverride.PartName.GetFullValue(), from: null);
+					var key = this.m_xpsDocument.XpsPackage.ComputeAbsolutePartName(xpsOverride.PartName.GetFullValue(), fromPartName: null);
 					m_contentyTypeByOverride[key] = xpsOverride.ContentType.GetFullValue();
 				}
 			}
