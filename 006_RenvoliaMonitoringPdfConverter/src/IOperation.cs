@@ -4,7 +4,6 @@ namespace Renvolia.Monitoring.PdfConverter
 	using System.Runtime.CompilerServices;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using Renvolia.Collections.Tuples;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Tools;
 	using NodaTime;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 namespace Renvolia.Watchdoc.Reporting
 {
-	using Renvolia.Interop;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 

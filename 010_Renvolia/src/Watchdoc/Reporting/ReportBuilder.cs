@@ -4,19 +4,15 @@ namespace Renvolia.Watchdoc.Reporting
 	using System.IO;
 	using System.Security.Principal;
 	using Renvolia;
-	using Renvolia.Bal;
 	using Renvolia.Diagnostics.Contracts;
 	using Data.Schema;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.IO;
 	using Renvolia.Monitoring.Reporting;
 	using Renvolia.Security;
-	using Renvolia.TextEncoding;
 	using Renvolia.Tools;
 	using Renvolia.Text;
 	using Renvolia.Globalization;
-	using Renvolia.Datasources;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Templating.Razor;
 

@@ -139,7 +139,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 			try
 			{
 				stream = File.Create(path);
-				var bs = new BufferedBinaryStream(stream, bufferSize: 0);
+				var bs = new BufferedBinaryStream(stream, 0);
 
 				this.m_format = format;
 				this.m_stream = bs;

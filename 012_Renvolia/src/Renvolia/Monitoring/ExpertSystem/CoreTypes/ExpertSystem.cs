@@ -20,7 +20,6 @@ using Renvolia.Threading.Tasks;
 using Renvolia.Diagnostics.Logging;
 using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.Rules;
-using Renvolia.Networking.Http;
 using Renvolia.Tools;
 using JetBrains.Annotations;
 

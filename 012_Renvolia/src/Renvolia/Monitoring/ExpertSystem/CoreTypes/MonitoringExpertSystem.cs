@@ -26,8 +26,6 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Tools;
 	using NodaTime;
-	using AgentAndBackendCommons.ServicesClient;
-	using AgentAndBackendCommons.ServicesClient.Common;
 	using AgentAndBackendCommons.Shared.Enums;
 
 	#endregion

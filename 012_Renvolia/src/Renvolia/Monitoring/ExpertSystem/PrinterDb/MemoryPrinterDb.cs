@@ -1,5 +1,4 @@
 using Renvolia.Collections;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Renvolia.Collections.Tuples;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.Monitoring.ExpertSystem.PrinterDb

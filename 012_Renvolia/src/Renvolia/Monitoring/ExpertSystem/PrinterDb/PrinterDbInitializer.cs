@@ -1,4 +1,3 @@
-using Renvolia.ExpertSystem.PrinterDB;
 using Renvolia.IO.Compression;
 using Renvolia.Serialization.Json;
 using System.IO;

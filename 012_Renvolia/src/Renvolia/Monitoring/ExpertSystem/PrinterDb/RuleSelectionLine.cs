@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Renvolia.Collections.Tuples;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.PrinterDb

@@ -4,7 +4,6 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 {
 	using System;
 	using System.Diagnostics;
-	using Renvolia.Collections.Tuples;
 	using NodaTime;
 
 	/// <summary>

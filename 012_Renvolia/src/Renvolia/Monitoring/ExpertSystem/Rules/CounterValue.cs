@@ -6,12 +6,9 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using Renvolia.ExpertSystem;
-using Renvolia.Monitoring.ExpertSystem.Analytics;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
-using Renvolia.Monitoring.ExpertSystem.Models.IpMib;
 using Renvolia.Monitoring.ExpertSystem.Models.ManagementMib;
 using Renvolia.Networking.Snmp;
-using Renvolia.Networking.Snmp.Messages;
 using Renvolia.Serialization.Json;
 using NodaTime;
 

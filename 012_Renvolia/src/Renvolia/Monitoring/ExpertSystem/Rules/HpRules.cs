@@ -18,7 +18,6 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpSystemId;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplies;
 	using Renvolia.Networking.Snmp;
-	using Renvolia.Networking.Snmp.Asn1.Framework;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using NodaTime;

@@ -7,9 +7,7 @@ using Renvolia.ExpertSystem;
 using Renvolia.Mathematics.Statistics;
 using NodaTime;
 using Renvolia.Serialization.Json;
-using Renvolia.Networking.Http;
 using Renvolia.Networking.Snmp;
-using Renvolia.Networking.Snmp.Models;
 using Renvolia.Networking.Snmp.Networking;
 
 namespace Renvolia.Monitoring.ExpertSystem.Rules

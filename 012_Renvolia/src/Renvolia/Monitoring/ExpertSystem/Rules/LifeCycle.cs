@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Serialization.Json;
-using Renvolia.Tasking;
 using NodaTime;
 
 namespace Renvolia.Monitoring.ExpertSystem.Rules

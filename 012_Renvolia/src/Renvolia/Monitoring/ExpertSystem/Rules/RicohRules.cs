@@ -6,7 +6,6 @@ using AgentAndBackendCommons.Shared.Devices;
 using AgentAndBackendCommons.Shared.Supplies;
 using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
-using Renvolia.Monitoring.ExpertSystem.Models.Devices.IEEE._1284;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh;

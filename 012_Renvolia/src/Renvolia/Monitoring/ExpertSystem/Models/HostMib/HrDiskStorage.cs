@@ -1,9 +1,7 @@
 using System;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Monitoring.ExpertSystem.Attributes;
 using Renvolia.Networking.Snmp;
-using Renvolia.Monitoring.ExpertSystem.Models.Generics;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.HostMib
 {

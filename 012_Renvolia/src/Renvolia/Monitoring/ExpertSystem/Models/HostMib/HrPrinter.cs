@@ -1,6 +1,4 @@
 using Renvolia.Monitoring.ExpertSystem.Helpers;
-using Renvolia.Monitoring.ExpertSystem.Attributes;
-using Renvolia.Monitoring.ExpertSystem.Models.Generics;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Diagnostics.Contracts;

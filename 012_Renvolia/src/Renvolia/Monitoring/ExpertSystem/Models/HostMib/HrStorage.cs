@@ -1,7 +1,5 @@
 using System;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
-using Renvolia.Monitoring.ExpertSystem.Attributes;
-using Renvolia.Monitoring.ExpertSystem.Models.Generics;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;

@@ -1,5 +1,4 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Linq;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;

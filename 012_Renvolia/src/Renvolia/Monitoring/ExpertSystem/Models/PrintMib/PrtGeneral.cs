@@ -13,61 +13,61 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	{
 		//.1.3.6.1.2.1.43.5.1.1.1
 
-		[OidIndex(1, isScalar: false, Ignore = true)]
+		[OidIndex(1, ignore: false, Ignore = true)]
 		public int? GeneralConfigChanges { get; set; }
 
-		[OidIndex(2, isScalar: false)]
+		[OidIndex(2, ignore: false)]
 		public int? GeneralCurrentLocalization { get; set; }
 
-		[OidIndex(3, isScalar: false, Ignore = true)]
+		[OidIndex(3, ignore: false, Ignore = true)]
 		public PrtGeneralResetTC? GeneralReset { get; set; }
 
-		[OidIndex(4, isScalar: false)]
+		[OidIndex(4, ignore: false)]
 		public string CurrentOperator { get; set; }
 
-		[OidIndex(5, isScalar: false)]
+		[OidIndex(5, ignore: false)]
 		public string GeneralServicePerson { get; set; }
 
-		[OidIndex(6, isScalar: false, Ignore = true)]
+		[OidIndex(6, ignore: false, Ignore = true)]
 		public int? InputDefaultIndex { get; set; }
 
-		[OidIndex(7, isScalar: false, Ignore = true)]
+		[OidIndex(7, ignore: false, Ignore = true)]
 		public int? OutputDefaultIndex { get; set; }
 
-		[OidIndex(8, isScalar: false, Ignore = true)]
+		[OidIndex(8, ignore: false, Ignore = true)]
 		public int? MarkerDefaultIndex { get; set; }
 
-		[OidIndex(9, isScalar: false, Ignore = true)]
+		[OidIndex(9, ignore: false, Ignore = true)]
 		public int? MediaPathDefaultIndex { get; set; }
 
-		[OidIndex(10, isScalar: false)]
+		[OidIndex(10, ignore: false)]
 		public int? ConsoleLocalization { get; set; }
 
-		[OidIndex(11, isScalar: false)]
+		[OidIndex(11, ignore: false)]
 		public int? ConsoleNumberOfDisplayLines { get; set; }
 
-		[OidIndex(12, isScalar: false)]
+		[OidIndex(12, ignore: false)]
 		public int? ConsoleNumberOfDisplayChars { get; set; }
 
-		[OidIndex(13, isScalar: false)]
+		[OidIndex(13, ignore: false)]
 		public PrtConsoleDisableTC? ConsoleDisable { get; set; }
 
-		[OidIndex(14, isScalar: false)]
+		[OidIndex(14, ignore: false)]
 		public PresentOnOff? AuxiliarySheetStartupPage { get; set; }
 
-		[OidIndex(15, isScalar: false)]
+		[OidIndex(15, ignore: false)]
 		public PresentOnOff? AuxiliarySheetBannerPage { get; set; }
 
-		[OidIndex(16, isScalar: false)]
+		[OidIndex(16, ignore: false)]
 		public string GeneralPrinterName { get; set; } // Standard
 
-		[OidIndex(17, isScalar: false)]
+		[OidIndex(17, ignore: false)]
 		public string GeneralSerialNumber { get; set; } // Standard
 
-		[OidIndex(18, isScalar: false)]
+		[OidIndex(18, ignore: false)]
 		public int? AlertCriticalEvents { get; set; }
 
-		[OidIndex(19, isScalar: false)]
+		[OidIndex(19, ignore: false)]
 		public int? AlertAllEvents { get; set; }
 
 		/// <summary>
@@ -193,7 +193,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	public sealed class PrtGeneralSerial
 	{
 
-		[OidIndex(17, isScalar: false, Primary = true)]
+		[OidIndex(17, ignore: false, Primary = true)]
 		public string GeneralSerialNumber { get; set; } // Standard
 
 	}

@@ -12,80 +12,80 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	/// </summary>
 	public sealed class PrtInput
 	{
-		[OidIndex(1, isScalar: false)]
+		[OidIndex(1, ignore: false)]
 		public int Index { get; set; }
 
-		[OidIndex(2, isScalar: false, Primary = true)]
+		[OidIndex(2, ignore: false, Primary = true)]
 		public PrtInputTypeTC? Type { get; set; } // Standard
 
-		[OidIndex(3, isScalar: false)]
+		[OidIndex(3, ignore: false)]
 		public PrtMediaUnitTC? DimUnit { get; set; } // Standard
 
-		[OidIndex(4, isScalar: false)]
+		[OidIndex(4, ignore: false)]
 		public int? MediaDimFeedDirDeclared { get; set; } // Standard
 
-		[OidIndex(5, isScalar: false)]
+		[OidIndex(5, ignore: false)]
 		public int? MediaDimXFeedDirDeclared { get; set; } // Standard
 
-		[OidIndex(6, isScalar: false)]
+		[OidIndex(6, ignore: false)]
 		public int? MediaDimFeedDirChosen { get; set; } // Standard
 
-		[OidIndex(7, isScalar: false)]
+		[OidIndex(7, ignore: false)]
 		public int? MediaDimXFeedDirChosen { get; set; } // Standard
 
-		[OidIndex(8, isScalar: false)]
+		[OidIndex(8, ignore: false)]
 		public PrtCapacityUnitTC? CapacityUnit { get; set; } // Standard
 
-		[OidIndex(9, isScalar: false)]
+		[OidIndex(9, ignore: false)]
 		public int? MaxCapacity { get; set; } // Standard
 
-		[OidIndex(10, isScalar: false)]
+		[OidIndex(10, ignore: false)]
 		public int? CurrentLevel { get; set; } // Standard
 
-		[OidIndex(11, isScalar: false)]
+		[OidIndex(11, ignore: false)]
 		public PrtSubUnitStatusTC? Status { get; set; } // Standard
 
-		[OidIndex(12, isScalar: false)]
+		[OidIndex(12, ignore: false)]
 		public string MediaName { get; set; } // Standard
 
-		[OidIndex(13, isScalar: false)]
+		[OidIndex(13, ignore: false)]
 		public string Name { get; set; } // Standard
 
-		[OidIndex(14, isScalar: false)]
+		[OidIndex(14, ignore: false)]
 		public string VendorName { get; set; } // Standard
 			
-		[OidIndex(15, isScalar: false)]
+		[OidIndex(15, ignore: false)]
 		public string Model { get; set; } // Standard
 
-		[OidIndex(16, isScalar: false)]
+		[OidIndex(16, ignore: false)]
 		public string Version { get; set; } // Standard
 
-		[OidIndex(17, isScalar: false)]
+		[OidIndex(17, ignore: false)]
 		public string SerialNumber { get; set; } // Standard
 
-		[OidIndex(18, isScalar: false)]
+		[OidIndex(18, ignore: false)]
 		public string Description { get; set; }
 
-		[OidIndex(19, isScalar: false)]
+		[OidIndex(19, ignore: false)]
 		public PresentOnOff? Security { get; set; }
 
 
-		[OidIndex(20, isScalar: false)]
+		[OidIndex(20, ignore: false)]
 		public int? MediaWeight { get; set; }
 
-		[OidIndex(21, isScalar: false)]
+		[OidIndex(21, ignore: false)]
 		public string MediaType { get; set; }
 
-		[OidIndex(22, isScalar: false)]
+		[OidIndex(22, ignore: false)]
 		public string MediaColor { get; set; }
 
-		[OidIndex(23, isScalar: false)]
+		[OidIndex(23, ignore: false)]
 		public int? MediaFormParts { get; set; }
 
-		[OidIndex(24, isScalar: false)]
+		[OidIndex(24, ignore: false)]
 		public int? MediaLoadTimeout { get; set; }
 
-		[OidIndex(25, isScalar: false)]
+		[OidIndex(25, ignore: false)]
 		public int? NextIndex { get; set; }
 
 

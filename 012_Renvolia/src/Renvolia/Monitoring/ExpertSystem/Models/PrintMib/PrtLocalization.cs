@@ -13,16 +13,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	public sealed class PrtLocalization
 	{
 
-		[OidIndex(1, isScalar: false)]
+		[OidIndex(1, ignore: false)]
 		public int Index { get; set; }
 
-		[OidIndex(2, isScalar: false)]
+		[OidIndex(2, ignore: false)]
 		public string Language { get; set; }
 
-		[OidIndex(3, isScalar: false)]
+		[OidIndex(3, ignore: false)]
 		public string Country { get; set; }
 
-		[OidIndex(4, isScalar: false)]
+		[OidIndex(4, ignore: false)]
 		public int? Charset { get; set; }
 
 

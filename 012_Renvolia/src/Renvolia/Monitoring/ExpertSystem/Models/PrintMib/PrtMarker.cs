@@ -4,13 +4,9 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.InteropServices;
 using Renvolia.Monitoring.ExpertSystem.Models;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
-using Renvolia.Monitoring.ExpertSystem.Persistence;
 using Renvolia.Monitoring.ExpertSystem.Rules;
-using Renvolia.Monitoring.ExpertSystem.Services;
-using Renvolia.Monitoring.ExpertSystem.Templating;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Serialization;
@@ -26,49 +22,49 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	{
 		#region Schema...
 
-		[OidIndex(1, ignoreStrings: false)]
+		[OidIndex(1, ignore: false)]
 		public int Index { get; set; }
 
-		[OidIndex(2, ignoreStrings: false)]
+		[OidIndex(2, ignore: false)]
 		public PrtMarkerMarkTechTC? MarkTech { get; set; }
 
-		[OidIndex(3, ignoreStrings: false)]
+		[OidIndex(3, ignore: false)]
 		public PrtMarkerCounterUnitTC? CounterUnit { get; set; }
 
-		[OidIndex(4, ignoreStrings: false, Primary = true)]
+		[OidIndex(4, ignore: false, Primary = true)]
 		public int? LifeCount { get; set; }
 
-		[OidIndex(5, ignoreStrings: false)]
+		[OidIndex(5, ignore: false)]
 		public int? PowerOnCount { get; set; }
 
-		[OidIndex(6, ignoreStrings: false)]
+		[OidIndex(6, ignore: false)]
 		public int? ProcessColorants { get; set; }
 
-		[OidIndex(7, ignoreStrings: false)]
+		[OidIndex(7, ignore: false)]
 		public int? SpotColorants { get; set; }
 
-		[OidIndex(8, ignoreStrings: false, Ignore = true)]
+		[OidIndex(8, ignore: false, Ignore = true)]
 		public PrtMarkerAddressabilityUnitTC? AddressabilityUnit { get; set; }
 
-		[OidIndex(9, ignoreStrings: false, Ignore = true)]
+		[OidIndex(9, ignore: false, Ignore = true)]
 		public int? AddressabilityFeedDir { get; set; }
 
-		[OidIndex(10, ignoreStrings: false, Ignore = true)]
+		[OidIndex(10, ignore: false, Ignore = true)]
 		public int? AddressabilityXFeedDir { get; set; }
 
-		[OidIndex(11, ignoreStrings: false, Ignore = true)]
+		[OidIndex(11, ignore: false, Ignore = true)]
 		public int? NorthMargin { get; set; }
 
-		[OidIndex(12, ignoreStrings: false, Ignore = true)]
+		[OidIndex(12, ignore: false, Ignore = true)]
 		public int? SouthMargin { get; set; }
 
-		[OidIndex(13, ignoreStrings: false, Ignore = true)]
+		[OidIndex(13, ignore: false, Ignore = true)]
 		public int? WestMargin { get; set; }
 
-		[OidIndex(14, ignoreStrings: false, Ignore = true)]
+		[OidIndex(14, ignore: false, Ignore = true)]
 		public int? EastMargin { get; set; }
 
-		[OidIndex(15, ignoreStrings: false)]
+		[OidIndex(15, ignore: false)]
 		public PrtSubUnitStatusTC? Status { get; set; }
 
 		/// <summary>Retourne la valeur d'un propriété, en fonction du nom ou de l'OID</summary>

@@ -2,13 +2,9 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.InteropServices;
 using Renvolia.Monitoring.ExpertSystem.Models;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
-using Renvolia.Monitoring.ExpertSystem.Persistence;
 using Renvolia.Monitoring.ExpertSystem.Rules;
-using Renvolia.Monitoring.ExpertSystem.Services;
-using Renvolia.Monitoring.ExpertSystem.Templating;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Serialization;
@@ -23,19 +19,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	{
 		#region Schema...
 
-		[OidIndex(1, ignoreStrings: false)]
+		[OidIndex(1, ignore: false)]
 		public int Index { get; set; }
 
-		[OidIndex(2, ignoreStrings: false)]
+		[OidIndex(2, ignore: false)]
 		public int? MarkerIndex { get; set; }
 
-		[OidIndex(3, ignoreStrings: false)]
+		[OidIndex(3, ignore: false)]
 		public PrtMarkerColorantRoleTC? Role { get; set; }
 
-		[OidIndex(4, ignoreStrings: false, Primary = true)]
+		[OidIndex(4, ignore: false, Primary = true)]
 		public string? Value { get; set; }
 
-		[OidIndex(5, ignoreStrings: false)]
+		[OidIndex(5, ignore: false)]
 		public int? Tonality { get; set; }
 
 		/// <summary>Retourne la valeur d'un propriété, en fonction du nom ou de l'OID</summary>

@@ -2,13 +2,9 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.InteropServices;
 using Renvolia.Monitoring.ExpertSystem.Models;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
-using Renvolia.Monitoring.ExpertSystem.Persistence;
 using Renvolia.Monitoring.ExpertSystem.Rules;
-using Renvolia.Monitoring.ExpertSystem.Services;
-using Renvolia.Monitoring.ExpertSystem.Templating;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Serialization;
@@ -23,31 +19,31 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 	{
 		#region Schema...
 
-		[OidIndex(1, ignoreStrings: false)]
+		[OidIndex(1, ignore: false)]
 		public int Index { get; set; }
 
-		[OidIndex(2, ignoreStrings: false)]
+		[OidIndex(2, ignore: false)]
 		public int? MarkerIndex { get; set; }
 
-		[OidIndex(3, ignoreStrings: false)]
+		[OidIndex(3, ignore: false)]
 		public int? ColorantIndex { get; set; }
 
-		[OidIndex(4, ignoreStrings: false)]
+		[OidIndex(4, ignore: false)]
 		public PrtMarkerSuppliesClassTC? SupplyClass { get; set; }
 
-		[OidIndex(5, ignoreStrings: false)]
+		[OidIndex(5, ignore: false)]
 		public PrtMarkerSuppliesTypeTC? SupplyType { get; set; }
 
-		[OidIndex(6, ignoreStrings: false)]
+		[OidIndex(6, ignore: false)]
 		public string? Description { get; set; }
 
-		[OidIndex(7, ignoreStrings: false)]
+		[OidIndex(7, ignore: false)]
 		public PrtMarkerSuppliesSupplyUnitTC? Unit { get; set; }
 
-		[OidIndex(8, ignoreStrings: false)]
+		[OidIndex(8, ignore: false)]
 		public int? MaxCapacity { get; set; }
 
-		[OidIndex(9, ignoreStrings: false, Primary = true)]
+		[OidIndex(9, ignore: false, Primary = true)]
 		public int? Level { get; set; }
 
 		/// <summary>Retourne la valeur d'un propriété, en fonction du nom ou de l'OID</summary>

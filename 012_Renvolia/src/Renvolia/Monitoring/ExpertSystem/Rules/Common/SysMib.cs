@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Renvolia.ExpertSystem;
-using Renvolia.ExpertSystem.Helpers;
 using Renvolia.Serialization.Json;
 using Renvolia.Networking.Snmp;
 using NodaTime;

@@ -6,7 +6,6 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 	using Renvolia.Monitoring.Common;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Common;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counters;
-	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Enums;
 	using Renvolia.Monitoring.ExpertSystem.Rules;
 
 	public static partial class HpHelpers

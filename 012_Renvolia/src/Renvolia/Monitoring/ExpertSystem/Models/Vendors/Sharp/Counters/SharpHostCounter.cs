@@ -1,5 +1,4 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Custom;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;

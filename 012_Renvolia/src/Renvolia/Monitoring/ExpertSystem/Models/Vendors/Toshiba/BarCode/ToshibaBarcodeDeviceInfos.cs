@@ -12,7 +12,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.BarCode
 	public sealed class ToshibaBarcodeDeviceInfos
 	{
 
-		[OidIndex(1, isScalar: false, Primary = true)]
+		[OidIndex(1, ignore: false, Primary = true)]
 		public string? Model { get; set; }
 
 		public static object? GetPropertyFromPdu(ISnmpDataBlock pdu, string property, EncodingTable encodings)

@@ -11,38 +11,38 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Counters
 	{
 		#region Properties...
 
-		[OidIndex(index: 1, oidWalk: false)]
+		[OidIndex(index: 1, ignore: false)]
 		public int Index { get; set; } // DepartmentCDCounterIndex: Department Key Operator Index
-		[OidIndex(index: 2, oidWalk: false, Primary = true)]
+		[OidIndex(index: 2, ignore: false, Primary = true)]
 		public string DeptName { get; set; } // DepartmentCDCounterName: Department Key Operator DepartmentCDCounterName
-		[OidIndex(index: 3, oidWalk: false)]
+		[OidIndex(index: 3, ignore: false)]
 		public string DeptCode { get; set; } // DepartmentCDCounterCDNumber: Department Key Operator CD Name
-		[OidIndex(index: 4, oidWalk: false)]
+		[OidIndex(index: 4, ignore: false)]
 		public int? Copy { get; set; } // DepartmentCDCounterCopy: Counter for Department Copy
-		[OidIndex(index: 5, oidWalk: false)]
+		[OidIndex(index: 5, ignore: false)]
 		public int? FaxSend { get; set; } // DepartmentCDCounterFaxSend: Counter for Department Fax Send
-		[OidIndex(index: 6, oidWalk: false)]
+		[OidIndex(index: 6, ignore: false)]
 		public int? FaxReceive { get; set; } // DepartmentCDCounterFaxReceive: Counter for Department Fax Receive
-		[OidIndex(index: 7, oidWalk: false)]
+		[OidIndex(index: 7, ignore: false)]
 		public int? FaxList { get; set; } // DepartmentCDCounterFaxList: Counter for Department Fax List
-		[OidIndex(index: 8, oidWalk: false)]
+		[OidIndex(index: 8, ignore: false)]
 		public int? Printer { get; set; } // DepartmentCDCounterPrinter: Counter for Department Printer Use
 		/// <summary>
 		/// Columns marked Ignore have no case in GetPropertyFromPdu, so they always map to null.
 		/// </summary>
-		[OidIndex(index: 9, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 9, ignore: false, Ignore = true)]
 		public string AddDepartmentCode { get; set; }
-		[OidIndex(index: 10, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 10, ignore: false, Ignore = true)]
 		public string ChangeDepartmentCode { get; set; }
-		[OidIndex(index: 11, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 11, ignore: false, Ignore = true)]
 		public string DeleteDepartmentCode { get; set; }
-		[OidIndex(index: 12, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 12, ignore: false, Ignore = true)]
 		public string ResetDepartmentCode { get; set; }
-		[OidIndex(index: 13, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 13, ignore: false, Ignore = true)]
 		public int? DepartmentCodeEnforced { get; set; }
-		[OidIndex(index: 14, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 14, ignore: false, Ignore = true)]
 		public int? CopierDepartmentCodeEnableDisable { get; set; }
-		[OidIndex(index: 15, oidWalk: false, Ignore = true)]
+		[OidIndex(index: 15, ignore: false, Ignore = true)]
 		public int? ClearUndefDepartmentCode { get; set; }
 
 		#endregion
@@ -111,15 +111,15 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Counters
 	{
 		#region Properties...
 
-		[OidIndex(index: 1, oidWalk: false)]
+		[OidIndex(index: 1, ignore: false)]
 		public int Index { get; set; } // ScanPrintCountIndex
-		[OidIndex(index: 2, oidWalk: false, Primary = true)]
+		[OidIndex(index: 2, ignore: false, Primary = true)]
 		public int? Total { get; set; } // ScanPrintCountTotal
-		[OidIndex(index: 3, oidWalk: false)]
+		[OidIndex(index: 3, ignore: false)]
 		public int? Copy { get; set; } // ScanPrintCountCopy
-		[OidIndex(index: 4, oidWalk: false)]
+		[OidIndex(index: 4, ignore: false)]
 		public int? Fax { get; set; } // ScanPrintCountFax
-		[OidIndex(index: 5, oidWalk: false)]
+		[OidIndex(index: 5, ignore: false)]
 		public int? Network { get; set; } // ScanPrintCountNetwork
 
 		#endregion

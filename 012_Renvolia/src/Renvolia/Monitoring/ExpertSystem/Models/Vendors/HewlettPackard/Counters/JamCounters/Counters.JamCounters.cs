@@ -3,7 +3,6 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.ExpertSystem;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom;
-	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Standards.MibPrt;
 	using Renvolia.Networking.Snmp;
 
 	/// <summary>
