@@ -21,6 +21,10 @@ namespace Renvolia.Networking.Snmp
 
 		double PacketLoss { get; }
 
+		TimeSpan RecvTimeout { get; set; }
+
+		int Retries { get; set; }
+
 		bool Test(out string? error);
 
 		ISnmpPacket Get(Oid oid);
@@ -35,6 +39,10 @@ namespace Renvolia.Networking.Snmp
 
 		ISnmpPacket GetNext(Oid[] oids);
 
+		Task<ISnmpPacket> GetNextAsync(Oid oid, CancellationToken ct = default);
+
+		Task<ISnmpPacket> GetNextAsync(IEnumerable<Oid> oids, CancellationToken ct = default);
+
 		Task<ISnmpPacket> SetAsync(Oid oid, string value, CancellationToken ct = default);
 
 		Task<ISnmpPacket> SetAsync(Oid oid, int value, CancellationToken ct = default);
@@ -44,6 +52,10 @@ namespace Renvolia.Networking.Snmp
 		Task<ISnmpPacket> SetAsync(SnmpDataBlock[] dataBlocks, CancellationToken ct = default);
 
 		List<ISnmpPacket> Walk(Oid reqOid);
+
+		Task<List<ISnmpPacket>> WalkAsync(Oid reqOid, CancellationToken ct = default);
+
+		Task<ISnmpDataBlock?> WalkFirstOrDefault(Oid root, Func<ISnmpDataBlock, bool> predicate, CancellationToken ct = default);
 
 		Dictionary<string, ISnmpPacket> BroadcastGetNext(Oid[] oids);
 	}

@@ -5,7 +5,6 @@ namespace Renvolia.Watchdoc.Reporting
 	using System.Security.Principal;
 	using Renvolia;
 	using Renvolia.Diagnostics.Contracts;
-	using Data.Schema;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.IO;
 	using Renvolia.Monitoring.Reporting;

@@ -13,6 +13,7 @@ using Renvolia.Monitoring.Common;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Monitoring.ExpertSystem.Models.HostMib;
 using Renvolia.Monitoring.ExpertSystem.Models.PrintMib;
+using Renvolia.Networking.Snmp.MIB;
 using Renvolia.ExpertSystem;
 using Renvolia.Serialization.Json;
 using NodaTime;

@@ -42,7 +42,7 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Hauteur</summary>
 		public readonly double Height;
 		/// <summary>Orientation du format</summary>
-		public readonly PaperOrientation Orientation;
+		public readonly PageOrientation Orientation;
 		/// <summary>Flag indiquant si le format est en mode paysage (true) ou en mode portrait (false). Correspond au champ Orientation.</summary>
 		public readonly bool IsLandscape;
 		/// <summary>Surface du papier, en cm2</summary>
@@ -150,7 +150,7 @@ namespace Renvolia.Watchdoc.PDL
 			Width = width;
 			Height = height;
 			IsLandscape = Width > Height;
-			Orientation = IsLandscape ? PaperOrientation.Landscape : PaperOrientation.Portrait;
+			Orientation = IsLandscape ? PageOrientation.Landscape : PageOrientation.Portrait;
 			Surface = surface;
 			SurfaceA4 = surfaceA4;
 		}
@@ -158,7 +158,7 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Construit un format de papier standard par son nom (A4, A3, LETTER, etc...) et son orientation</summary>
 		/// <param name="format">Nom du format. Si vide ou invalide, la valeur "A4" sera utilisé</param>
 		/// <param name="orientation">Orientation du format de papier</param>
-		private PaperFormat(string format, PaperOrientation orientation)
+		private PaperFormat(string format, PageOrientation orientation)
 		{
 			// An empty name becomes "A4". GetFormatSize also falls back to the A4 size for any
 			// name missing from s_formats, so an unknown name keeps its text but gets A4
@@ -169,7 +169,7 @@ namespace Renvolia.Watchdoc.PDL
 			Orientation = orientation;
 			// Both landscape variants swap the listed width and height; every other orientation
 			// takes them as listed.
-			IsLandscape = orientation == PaperOrientation.Landscape || orientation == PaperOrientation.ReverseLandscape;
+			IsLandscape = orientation == PageOrientation.Landscape || orientation == PageOrientation.ReverseLandscape;
 			if (IsLandscape)
 			{
 				Width = size[1];
@@ -196,7 +196,7 @@ namespace Renvolia.Watchdoc.PDL
 			Height = height;
 			Name = format;
 			IsLandscape = width > height;
-			Orientation = IsLandscape ? PaperOrientation.Landscape : PaperOrientation.Portrait;
+			Orientation = IsLandscape ? PageOrientation.Landscape : PageOrientation.Portrait;
 			Surface = System.Math.Round(Width * Height, ROUND_DECIMALS, MidpointRounding.AwayFromZero);
 			// A null or "CUSTOM" name takes the ratio from the rounded area, e.g. 30 × 40 = 1200
 			// cm² → 1.92400, which is just large.
@@ -221,7 +221,7 @@ namespace Renvolia.Watchdoc.PDL
 				Height = source.Height;
 			}
 			IsLandscape = landscape;
-			Orientation = IsLandscape ? PaperOrientation.Landscape : PaperOrientation.Portrait;
+			Orientation = IsLandscape ? PageOrientation.Landscape : PageOrientation.Portrait;
 			Surface = source.Surface;
 			SurfaceA4 = source.SurfaceA4;
 			Name = source.Name;
@@ -236,34 +236,34 @@ namespace Renvolia.Watchdoc.PDL
 		/// <returns>Instance du format de papier</returns>
 		public static PaperFormat FromName(string name)
 		{
-			return FromName(name, PaperOrientation.Portrait);
+			return FromName(name, PageOrientation.Portrait);
 		}
 
 		/// <summary>Construit un format de papier correspondant à un nom OU une taille. Si aucun format ne correspond, un format PXxPY est générée.</summary>
 		/// <param name="name">Nom du format de papier</param>
 		/// <param name="landscape">Orientation paysage ou portrait</param>
 		/// <returns>Instance du format de papier</returns>
-		[Obsolete("Use FromName(String, PaperOrientation) instead")]
+		[Obsolete("Use FromName(String, PageOrientation) instead")]
 		public static PaperFormat FromName(string name, bool landscape)
 		{
-			return FromName(name, landscape ? PaperOrientation.Landscape : PaperOrientation.Portrait);
+			return FromName(name, landscape ? PageOrientation.Landscape : PageOrientation.Portrait);
 		}
 
 		/// <summary>Construit un format de papier correspondant à un nom OU une taille. Si aucun format ne correspond, un format PXxPY est générée.</summary>
 		/// <param name="name">Nom du format de papier</param>
 		/// <param name="orientation">Orientation du format de papier</param>
 		/// <returns>Instance du format de papier</returns>
-		public static PaperFormat FromName(string name, PaperOrientation orientation)
+		public static PaperFormat FromName(string name, PageOrientation orientation)
 		{
-			bool landscape = (orientation == PaperOrientation.Landscape);
+			bool landscape = (orientation == PageOrientation.Landscape);
 
 			// Only Portrait and Landscape go through the name clean-up and can return a predefined
 			// instance. Any other orientation, ReverseLandscape included, builds a new format
 			// straight from the upper-cased name.
 			switch(orientation)
 			{
-				case PaperOrientation.Portrait:
-				case PaperOrientation.Landscape:
+				case PageOrientation.Portrait:
+				case PageOrientation.Landscape:
 				{
 					// A4, etc...
 
@@ -497,7 +497,7 @@ namespace Renvolia.Watchdoc.PDL
 			{
 				if (strFormat == s_alias[i])
 				{
-					format = new PaperFormat(s_alias[i + 1], PaperOrientation.Portrait);
+					format = new PaperFormat(s_alias[i + 1], PageOrientation.Portrait);
 					return true;
 				}
 			}
@@ -779,27 +779,27 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Format international A0 = 841 x 1189 mm</summary>
 		public static readonly PaperFormat A0 = new PaperFormat(NAME_A0, 84.1, 118.9, 9999.49, 16.0);
 		/// <summary>Format international B4</summary>
-		public static readonly PaperFormat B4 = new PaperFormat("B4", PaperOrientation.Portrait);
+		public static readonly PaperFormat B4 = new PaperFormat("B4", PageOrientation.Portrait);
 		/// <summary>Format international B5</summary>
-		public static readonly PaperFormat B5 = new PaperFormat("B5", PaperOrientation.Portrait);
+		public static readonly PaperFormat B5 = new PaperFormat("B5", PageOrientation.Portrait);
 		/// <summary>Format international B6</summary>
-		public static readonly PaperFormat B6 = new PaperFormat("B6", PaperOrientation.Portrait);
+		public static readonly PaperFormat B6 = new PaperFormat("B6", PageOrientation.Portrait);
 		/// <summary>Format d'instance C5</summary>
-		public static readonly PaperFormat C5 = new PaperFormat("C5", PaperOrientation.Portrait);
+		public static readonly PaperFormat C5 = new PaperFormat("C5", PageOrientation.Portrait);
 		/// <summary>Format d'instance C6</summary>
-		public static readonly PaperFormat C6 = new PaperFormat("C6", PaperOrientation.Portrait);
+		public static readonly PaperFormat C6 = new PaperFormat("C6", PageOrientation.Portrait);
 		/// <summary>Format US LETTER (8.5x11in)</summary>
-		public static readonly PaperFormat Letter = new PaperFormat(NAME_LETTER, PaperOrientation.Portrait);
+		public static readonly PaperFormat Letter = new PaperFormat(NAME_LETTER, PageOrientation.Portrait);
 		/// <summary>Format US LEGAL (8.5x14in)</summary>
-		public static readonly PaperFormat Legal = new PaperFormat(NAME_LEGAL, PaperOrientation.Portrait);
+		public static readonly PaperFormat Legal = new PaperFormat(NAME_LEGAL, PageOrientation.Portrait);
 		/// <summary>Format US EXECUTIVE (7.25x10inc)</summary>
-		public static readonly PaperFormat Executive = new PaperFormat(NAME_EXECUTIVE, PaperOrientation.Portrait);
+		public static readonly PaperFormat Executive = new PaperFormat(NAME_EXECUTIVE, PageOrientation.Portrait);
 		/// <summary>Format US LEDGER (11x17in)</summary>
-		public static readonly PaperFormat Ledger = new PaperFormat(NAME_LEDGER, PaperOrientation.Portrait);
+		public static readonly PaperFormat Ledger = new PaperFormat(NAME_LEDGER, PageOrientation.Portrait);
 		/// <summary>Format US PAPERBACK (8.23x10.98in)</summary>
-		public static readonly PaperFormat Paperback = new PaperFormat(NAME_PAPERBACK, PaperOrientation.Portrait);
+		public static readonly PaperFormat Paperback = new PaperFormat(NAME_PAPERBACK, PageOrientation.Portrait);
 		/// <summary>Format US TRADE PAPBERBACK (6x9in)</summary>
-		public static readonly PaperFormat TradePaperback = new PaperFormat("TRADE PAPERBACK", PaperOrientation.Portrait);
+		public static readonly PaperFormat TradePaperback = new PaperFormat("TRADE PAPERBACK", PageOrientation.Portrait);
 		/// <summary>Format US COMMERCIAL (4.125 x 9.5in)</summary>
 		public static readonly PaperFormat Com10 = new PaperFormat("COMMERCIAL10", 10.4775, 24.13);
 		/// <summary>Format d'instance C4</summary>
@@ -844,17 +844,17 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Format A0 en mode paysage</summary>
 		public static readonly PaperFormat A0L = new PaperFormat(NAME_A0, 118.9, 84.1, 9999.49, 16.0);
 		/// <summary>Format d'instance LETTER en mode paysage</summary>
-		public static readonly PaperFormat LetterL = new PaperFormat(NAME_LETTER, PaperOrientation.Landscape);
+		public static readonly PaperFormat LetterL = new PaperFormat(NAME_LETTER, PageOrientation.Landscape);
 		/// <summary>Format d'instance LEGAL en mode paysage</summary>
-		public static readonly PaperFormat LegalL = new PaperFormat("LEGAL", PaperOrientation.Landscape);
+		public static readonly PaperFormat LegalL = new PaperFormat("LEGAL", PageOrientation.Landscape);
 		/// <summary>Format d'instance EXECUTIVE en mode paysage</summary>
-		public static readonly PaperFormat ExecutiveL = new PaperFormat("EXECUTIVE", PaperOrientation.Landscape);
+		public static readonly PaperFormat ExecutiveL = new PaperFormat("EXECUTIVE", PageOrientation.Landscape);
 		/// <summary>Format d'instance LEDGER en mode paysage</summary>
-		public static readonly PaperFormat LedgerL = new PaperFormat("LEDGER", PaperOrientation.Landscape);
+		public static readonly PaperFormat LedgerL = new PaperFormat("LEDGER", PageOrientation.Landscape);
 		/// <summary>Format d'instance PAPERBACK en mode paysage</summary>
-		public static readonly PaperFormat PaperbackL = new PaperFormat("PAPERBACK", PaperOrientation.Landscape);
+		public static readonly PaperFormat PaperbackL = new PaperFormat("PAPERBACK", PageOrientation.Landscape);
 		/// <summary>Format d'instance TRADE PAPERBACK en mode paysage</summary>
-		public static readonly PaperFormat TradePaperbackL = new PaperFormat("TRADE PAPERBACK", PaperOrientation.Landscape);
+		public static readonly PaperFormat TradePaperbackL = new PaperFormat("TRADE PAPERBACK", PageOrientation.Landscape);
 
 		#endregion
 

@@ -206,8 +206,8 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 		public void Init(DetectedHostValues values, Dictionary<MonitoringTask, string[]> rules, IDictionary<MonitoringTask, Instant> rulesExpiration = null, int? checkHostDelayMs = null)
 		{
-			// Init applies only once, while Unknown. Moving to Idle is what lets Run start.
-			if (Status != HostStatus.Unknown)
+			// Init applies only once, while Starting. Moving to Idle is what lets Run start.
+			if (Status != HostStatus.Starting)
 				return;
 			Rules = rules;
 			// Default 60000 ms, one minute between identity checks.

@@ -78,7 +78,7 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 				return default(TModel);
 			}
 
-			var model = CrystalJson.Deserialize<TModel>(buffer);
+			var model = CrystalJson.Deserialize<TModel>(System.Text.Encoding.UTF8.GetString(buffer));
 			return model;
 		}
 

@@ -105,7 +105,7 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 		/// Wraps the action with a pooled connection. Disposing the lease at the end of the using
 		/// block hands the connection back to the pool.
 		/// </summary>
-		protected Task<TResult> PerformIo<TResult>(Func<ConnectionWithId<TConnection>, CancellationToken, Task<TResult>> performAction, string tag, CancellationToken ct, bool throwIfFailed)
+		protected Task<TResult> PerformIo<TResult>(Func<ConnectionWithId<TConnection>, CancellationToken, Task<TResult>> performAction, string tag, CancellationToken ct, bool throwIfFailed = false)
 		{
 			ct.ThrowIfCancellationRequested();
 

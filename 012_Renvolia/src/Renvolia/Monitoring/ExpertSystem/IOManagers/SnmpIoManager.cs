@@ -408,7 +408,7 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 			// liste de tous les champs dont les valeurs doivent être chargées
 			foreach (var kvp in def.Members)
 			{
-				if (kvp.Value.Attribute.Virtual)
+				if (kvp.Value.Index.Virtual)
 				{ // on traitera cela plus tard
 					virtualMembers.Add(kvp.Value.Member);
 					continue;
@@ -417,7 +417,7 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 				var childOid = rootOid.Add(kvp.Key).Add(itemSuffix);
 				// Only matches when a primary index is defined, because GetValueOrDefault alone
 				// would also match index 0.
-				if (kvp.Value.Attribute.Index == def.PrimaryIndex.GetValueOrDefault() && def.PrimaryIndex != null)
+				if (kvp.Value.Index.Index == def.PrimaryIndex.GetValueOrDefault() && def.PrimaryIndex != null)
 				{
 					// primaryIdx is a position in oidsToFetch; it is read back from res, so this
 					// relies on res following the order of oidsToFetch.Keys.

@@ -15,7 +15,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 	[Obsolete("Use PoneyDB with memory store instead!")]
 	public class MemoryPrinterDb : IPrinterDb
 	{
-		public Dictionary<Guid, Models.DeviceSnapshot> Hosts { get; }
+		public Dictionary<Guid, DeviceSnapshot> Hosts { get; }
 
 		public RuleSelectionLine[] RulesSelection { get; private set; }
 
@@ -35,10 +35,10 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 		/// Class used to serialize/deserialize persistent components of MonitoringCore used for testing or demo purpose.
 		/// </summary>
 		/// <param name="hostSerialization"></param>
-		public MemoryPrinterDb(Dictionary<Guid, Models.DeviceSnapshot> hostSerialization, [CanBeNull] RuleSelectionLine[] rulesSelection, [CanBeNull] PrinterDbFact[] facts, [CanBeNull] PrinterDbFact[] genericIoStates, Dictionary<Guid, Dictionary<string, Metric.Serialized.SerializedMetric>> metrics)
+		public MemoryPrinterDb(Dictionary<Guid, DeviceSnapshot> hostSerialization, [CanBeNull] RuleSelectionLine[] rulesSelection, [CanBeNull] PrinterDbFact[] facts, [CanBeNull] PrinterDbFact[] genericIoStates, Dictionary<Guid, Dictionary<string, Metric.Serialized.SerializedMetric>> metrics)
 		{
 			// Null arguments become empty collections, so the lookups below never see null.
-			Hosts = hostSerialization ?? new Dictionary<Guid, Models.DeviceSnapshot>();
+			Hosts = hostSerialization ?? new Dictionary<Guid, DeviceSnapshot>();
 			RulesSelection = rulesSelection ?? Array.Empty<RuleSelectionLine>();
 			Facts = facts ?? Array.Empty<PrinterDbFact>();
 			GenericIoStates = genericIoStates ?? Array.Empty<PrinterDbFact>();
@@ -53,7 +53,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 			return new MemoryPrinterDb(null, pdb.RuleSelection, pdb.Facts, Convert(pdb.IOStates), null);
 		}
 
-		public Task<List<Models.DeviceSnapshot>> GetAllHostsAsync(CancellationToken ct)
+		public Task<List<DeviceSnapshot>> GetAllHostsAsync(CancellationToken ct)
 		{
 			lock (Hosts)
 			{
@@ -63,12 +63,12 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 			}
 		}
 
-		public Models.DeviceSnapshot GetHost(Guid id, CancellationToken ct)
+		public DeviceSnapshot GetHost(Guid id, CancellationToken ct)
 		{
 			lock (Hosts)
 			{
 				// Gives default for an unknown id.
-				Hosts.TryGetValue(id, out Models.DeviceSnapshot dev);
+				Hosts.TryGetValue(id, out DeviceSnapshot dev);
 				return dev;
 			}
 		}
@@ -84,7 +84,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 			return Task.CompletedTask;
 		}
 
-		public Task AddOrUpdateHostAsync(Models.DeviceSnapshot dev, CancellationToken ct)
+		public Task AddOrUpdateHostAsync(DeviceSnapshot dev, CancellationToken ct)
 		{
 			//API v1 HostAdd
 			lock (Hosts)
@@ -96,7 +96,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 			return Task.CompletedTask;
 		}
 
-		public Task ImportHostsAsync(IEnumerable<Models.DeviceSnapshot> devices, CancellationToken ct)
+		public Task ImportHostsAsync(IEnumerable<DeviceSnapshot> devices, CancellationToken ct)
 		{
 			Contract.NotNull(devices, nameof(devices));
 

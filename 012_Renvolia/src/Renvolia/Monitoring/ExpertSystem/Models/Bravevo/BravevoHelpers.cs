@@ -11,6 +11,8 @@ using Renvolia.Monitoring.ExpertSystem.Models.ManagementMib;
 using Renvolia.Monitoring.ExpertSystem.Models.PrintMib;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp.MIB;
+using LocaleLanguage = Renvolia.Watchdoc.NetMon.Models.PrintMib.LocaleLanguage;
+using MiniPrtGeneral = Renvolia.Watchdoc.NetMon.Models.PrintMib.MiniPrtGeneral;
 using Renvolia.Networking.Snmp;
 using Renvolia.Serialization.Json;
 using Renvolia.Text;
@@ -376,13 +378,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			var unit = CounterUnit.click;
 			switch (markerUnit)
 			{
-				case PrtMarkerCounterUnitTC.Impressions:
+				case PrtMarkerCounterUnitTC.impressions:
 					unit = CounterUnit.click;
 					break;
-				case PrtMarkerCounterUnitTC.Sheets:
+				case PrtMarkerCounterUnitTC.sheets:
 					unit = CounterUnit.sheet;
 					break;
-				case PrtMarkerCounterUnitTC.Hours:
+				case PrtMarkerCounterUnitTC.hours:
 					// Hours keeps the default click. The break only stops an attached debugger and
 					// changes nothing at run time. Every other listed unit also yields click.
 					if (System.Diagnostics.Debugger.IsAttached)
@@ -390,20 +392,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 						System.Diagnostics.Debugger.Break();
 					}
 					break;
-				case PrtMarkerCounterUnitTC.Other:
-				case PrtMarkerCounterUnitTC.Unknown:
-				case PrtMarkerCounterUnitTC.Rotations:
-				case PrtMarkerCounterUnitTC.Feet:
-				case PrtMarkerCounterUnitTC.Meters:
-				case PrtMarkerCounterUnitTC.Items:
-				case PrtMarkerCounterUnitTC.Lines:
-				case PrtMarkerCounterUnitTC.HundredthInches:
-				case PrtMarkerCounterUnitTC.Inches:
-				case PrtMarkerCounterUnitTC.BaseUnits:
-				case PrtMarkerCounterUnitTC.Passes:
-				case PrtMarkerCounterUnitTC.Dots:
-				case PrtMarkerCounterUnitTC.Keystrokes:
-				case PrtMarkerCounterUnitTC.Percent:
+				case PrtMarkerCounterUnitTC.feet:
+				case PrtMarkerCounterUnitTC.meters:
+				case PrtMarkerCounterUnitTC.lines:
 					break;
 			}
 			return unit;
@@ -813,53 +804,53 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			// type is "unknown", that is OK
 			return type switch
 			{
-				SupplyType.Other					=> PrtMarkerSuppliesTypeTC.Other, // 1
-				SupplyType.Unknown					=> PrtMarkerSuppliesTypeTC.Unknown, // 2
+				SupplyType.Other					=> PrtMarkerSuppliesTypeTC.other, // 1
+				SupplyType.Unknown					=> PrtMarkerSuppliesTypeTC.unknown, // 2
 				
-				SupplyType.Toner					=> PrtMarkerSuppliesTypeTC.Toner,
-				SupplyType.WasteToner				=> PrtMarkerSuppliesTypeTC.WasteToner,
-				SupplyType.Ink						=> PrtMarkerSuppliesTypeTC.Ink,
-				SupplyType.InkCartridge				=> PrtMarkerSuppliesTypeTC.InkCartridge,
-				SupplyType.InkRibbon				=> PrtMarkerSuppliesTypeTC.InkRibbon,
-				SupplyType.WasteInk					=> PrtMarkerSuppliesTypeTC.WasteInk,
-				SupplyType.Opc						=> PrtMarkerSuppliesTypeTC.Opc,
-				SupplyType.Developer				=> PrtMarkerSuppliesTypeTC.Developer,
+				SupplyType.Toner					=> PrtMarkerSuppliesTypeTC.toner,
+				SupplyType.WasteToner				=> PrtMarkerSuppliesTypeTC.wasteToner,
+				SupplyType.Ink						=> PrtMarkerSuppliesTypeTC.ink,
+				SupplyType.InkCartridge				=> PrtMarkerSuppliesTypeTC.inkCartridge,
+				SupplyType.InkRibbon				=> PrtMarkerSuppliesTypeTC.inkRibbon,
+				SupplyType.WasteInk					=> PrtMarkerSuppliesTypeTC.wasteInk,
+				SupplyType.Opc						=> PrtMarkerSuppliesTypeTC.opc,
+				SupplyType.Developer				=> PrtMarkerSuppliesTypeTC.developer,
 				//11
-				SupplyType.FuserOil					=> PrtMarkerSuppliesTypeTC.FuserOil,
-				SupplyType.SolidWax					=> PrtMarkerSuppliesTypeTC.SolidWax,
-				SupplyType.RibbonWax				=> PrtMarkerSuppliesTypeTC.RibbonWax,
-				SupplyType.WasteWax					=> PrtMarkerSuppliesTypeTC.WasteWax,
-				SupplyType.Fuser					=> PrtMarkerSuppliesTypeTC.Fuser, //15
+				SupplyType.FuserOil					=> PrtMarkerSuppliesTypeTC.fuserOil,
+				SupplyType.SolidWax					=> PrtMarkerSuppliesTypeTC.solidWax,
+				SupplyType.RibbonWax				=> PrtMarkerSuppliesTypeTC.ribbonWax,
+				SupplyType.WasteWax					=> PrtMarkerSuppliesTypeTC.wasteWax,
+				SupplyType.Fuser					=> PrtMarkerSuppliesTypeTC.fuser, //15
 				// 16
-				SupplyType.CoronaWire				=> PrtMarkerSuppliesTypeTC.CoronaWire,
-				SupplyType.FuserOilWick				=> PrtMarkerSuppliesTypeTC.FuserOilWick,
-				SupplyType.CleanerUnit				=> PrtMarkerSuppliesTypeTC.CleanerUnit,
-				SupplyType.FuserCleaningPad			=> PrtMarkerSuppliesTypeTC.FuserCleaningPad,
-				SupplyType.TransferUnit				=> PrtMarkerSuppliesTypeTC.TransferUnit, // 20
-				SupplyType.TonerCartridge			=> PrtMarkerSuppliesTypeTC.TonerCartridge,
-				SupplyType.FuserOiler				=> PrtMarkerSuppliesTypeTC.FuserOiler,
-				SupplyType.Water					=> PrtMarkerSuppliesTypeTC.Water,
-				SupplyType.WasteWater				=> PrtMarkerSuppliesTypeTC.WasteWater,
-				SupplyType.GlueWaterAdditive		=> PrtMarkerSuppliesTypeTC.GlueWaterAdditive, // 25
-				SupplyType.WastePaper				=> PrtMarkerSuppliesTypeTC.WastePaper,
+				SupplyType.CoronaWire				=> PrtMarkerSuppliesTypeTC.coronaWire,
+				SupplyType.FuserOilWick				=> PrtMarkerSuppliesTypeTC.fuserOilWick,
+				SupplyType.CleanerUnit				=> PrtMarkerSuppliesTypeTC.cleanerUnit,
+				SupplyType.FuserCleaningPad			=> PrtMarkerSuppliesTypeTC.fuserCleaningPad,
+				SupplyType.TransferUnit				=> PrtMarkerSuppliesTypeTC.transferUnit, // 20
+				SupplyType.TonerCartridge			=> PrtMarkerSuppliesTypeTC.tonerCartridge,
+				SupplyType.FuserOiler				=> PrtMarkerSuppliesTypeTC.fuserOiler,
+				SupplyType.Water					=> PrtMarkerSuppliesTypeTC.water,
+				SupplyType.WasteWater				=> PrtMarkerSuppliesTypeTC.wasteWater,
+				SupplyType.GlueWaterAdditive		=> PrtMarkerSuppliesTypeTC.glueWaterAdditive, // 25
+				SupplyType.WastePaper				=> PrtMarkerSuppliesTypeTC.wastePaper,
 				// 27
-				SupplyType.BindingSupply			=> PrtMarkerSuppliesTypeTC.BindingSupply,
-				SupplyType.BandingSupply			=> PrtMarkerSuppliesTypeTC.BandingSupply,
-				SupplyType.StitchingWire			=> PrtMarkerSuppliesTypeTC.StitchingWire,
-				SupplyType.ShrinkWrap				=> PrtMarkerSuppliesTypeTC.ShrinkWrap, // 30
-				SupplyType.PaperWrap				=> PrtMarkerSuppliesTypeTC.PaperWrap,
+				SupplyType.BindingSupply			=> PrtMarkerSuppliesTypeTC.bindingSupply,
+				SupplyType.BandingSupply			=> PrtMarkerSuppliesTypeTC.bandingSupply,
+				SupplyType.StitchingWire			=> PrtMarkerSuppliesTypeTC.stitchingWire,
+				SupplyType.ShrinkWrap				=> PrtMarkerSuppliesTypeTC.shrinkWrap, // 30
+				SupplyType.PaperWrap				=> PrtMarkerSuppliesTypeTC.paperWrap,
 				// 32
-				SupplyType.Staples					=> PrtMarkerSuppliesTypeTC.Staples,
-				SupplyType.Inserts					=> PrtMarkerSuppliesTypeTC.Inserts,
-				SupplyType.Covers					=> PrtMarkerSuppliesTypeTC.Covers, // 31+3
+				SupplyType.Staples					=> PrtMarkerSuppliesTypeTC.staples,
+				SupplyType.Inserts					=> PrtMarkerSuppliesTypeTC.inserts,
+				SupplyType.Covers					=> PrtMarkerSuppliesTypeTC.covers, // 31+3
 				// Values from 31 to 34 were added in the 40000 version
-				SupplyType.InkBottle				=> PrtMarkerSuppliesTypeTC.Ink,
-				SupplyType.InkPrinthead				=> PrtMarkerSuppliesTypeTC.Ink,
-				SupplyType.Photoconductor			=> PrtMarkerSuppliesTypeTC.Opc,
-				SupplyType.TransferModule			=> PrtMarkerSuppliesTypeTC.TransferUnit,
-				SupplyType.WasteTonerBox			=> PrtMarkerSuppliesTypeTC.WasteToner,
-				SupplyType.HolepunchBox				=> PrtMarkerSuppliesTypeTC.WastePaper,
-				_ => PrtMarkerSuppliesTypeTC.Unknown
+				SupplyType.InkBottle				=> PrtMarkerSuppliesTypeTC.ink,
+				SupplyType.InkPrinthead				=> PrtMarkerSuppliesTypeTC.ink,
+				SupplyType.Photoconductor			=> PrtMarkerSuppliesTypeTC.opc,
+				SupplyType.TransferModule			=> PrtMarkerSuppliesTypeTC.transferUnit,
+				SupplyType.WasteTonerBox			=> PrtMarkerSuppliesTypeTC.wasteToner,
+				SupplyType.HolepunchBox				=> PrtMarkerSuppliesTypeTC.wastePaper,
+				_ => PrtMarkerSuppliesTypeTC.unknown
 			};
 		}
 
@@ -925,21 +916,21 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			// and map to Unknown.
 			switch (unit)
 			{
-				case SupplyUnit.Other: return PrtMarkerSuppliesSupplyUnitTC.Other; // = 1
-				case SupplyUnit.Unknown: return PrtMarkerSuppliesSupplyUnitTC.Unknown; // = 2
-				case SupplyUnit.TenThousandthsOfInches: return PrtMarkerSuppliesSupplyUnitTC.TenThousandthsOfInches; // = 3
-				case SupplyUnit.Micrometers: return PrtMarkerSuppliesSupplyUnitTC.Micrometers; // = 4
-				case SupplyUnit.Impressions: return PrtMarkerSuppliesSupplyUnitTC.Impressions;
-				case SupplyUnit.Sheets: return PrtMarkerSuppliesSupplyUnitTC.Sheets;
-				case SupplyUnit.Hours: return PrtMarkerSuppliesSupplyUnitTC.Hours;
-				case SupplyUnit.ThousandthsOfOunces: return PrtMarkerSuppliesSupplyUnitTC.ThousandthsOfOunces;
-				case SupplyUnit.TenthsOfGrams: return PrtMarkerSuppliesSupplyUnitTC.TenthsOfGrams;
-				case SupplyUnit.HundrethsOfFluidOunces: return PrtMarkerSuppliesSupplyUnitTC.HundrethsOfFluidOunces;
-				case SupplyUnit.TenthsOfMilliliters: return PrtMarkerSuppliesSupplyUnitTC.TenthsOfMilliliters;
-				case SupplyUnit.Feet: return PrtMarkerSuppliesSupplyUnitTC.Feet;
-				case SupplyUnit.Meters: return PrtMarkerSuppliesSupplyUnitTC.Meters;
-				case SupplyUnit.Items: return PrtMarkerSuppliesSupplyUnitTC.Items;
-				case SupplyUnit.Percent: return PrtMarkerSuppliesSupplyUnitTC.Percent;
+				case SupplyUnit.Other: return PrtMarkerSuppliesSupplyUnitTC.other; // = 1
+				case SupplyUnit.Unknown: return PrtMarkerSuppliesSupplyUnitTC.unknown; // = 2
+				case SupplyUnit.TenThousandthsOfInches: return PrtMarkerSuppliesSupplyUnitTC.tenThousandthsOfInches; // = 3
+				case SupplyUnit.Micrometers: return PrtMarkerSuppliesSupplyUnitTC.micrometers; // = 4
+				case SupplyUnit.Impressions: return PrtMarkerSuppliesSupplyUnitTC.impressions;
+				case SupplyUnit.Sheets: return PrtMarkerSuppliesSupplyUnitTC.sheets;
+				case SupplyUnit.Hours: return PrtMarkerSuppliesSupplyUnitTC.hours;
+				case SupplyUnit.ThousandthsOfOunces: return PrtMarkerSuppliesSupplyUnitTC.thousandthsOfOunces;
+				case SupplyUnit.TenthsOfGrams: return PrtMarkerSuppliesSupplyUnitTC.tenthsOfGrams;
+				case SupplyUnit.HundrethsOfFluidOunces: return PrtMarkerSuppliesSupplyUnitTC.hundrethsOfFluidOunces;
+				case SupplyUnit.TenthsOfMilliliters: return PrtMarkerSuppliesSupplyUnitTC.tenthsOfMilliliters;
+				case SupplyUnit.Feet: return PrtMarkerSuppliesSupplyUnitTC.feet;
+				case SupplyUnit.Meters: return PrtMarkerSuppliesSupplyUnitTC.meters;
+				case SupplyUnit.Items: return PrtMarkerSuppliesSupplyUnitTC.items;
+				case SupplyUnit.Percent: return PrtMarkerSuppliesSupplyUnitTC.percent;
 				// value = unknown
 				case SupplyUnit.Sides:
 				case SupplyUnit.Millimeters:
@@ -957,7 +948,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 				case SupplyUnit.Months:
 				case SupplyUnit.Years:
 					// these values were removed in the 37000 version
-					return PrtMarkerSuppliesSupplyUnitTC.Unknown;
+					return PrtMarkerSuppliesSupplyUnitTC.unknown;
 				default:
 					throw new ArgumentOutOfRangeException(nameof(unit), unit, null);
 			}
@@ -968,12 +959,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 		{
 			switch (kind)
 			{
-				case SupplyKind.Unknown: return PrtMarkerSuppliesClassTC.Unknown; // 2
-				case SupplyKind.Other: return PrtMarkerSuppliesClassTC.Other; // 1
-				case SupplyKind.Consumed: return PrtMarkerSuppliesClassTC.SupplyThatIsConsumed; // 3
-				case SupplyKind.Filled: return PrtMarkerSuppliesClassTC.ReceptacleThatIsFilled; // 4
+				case SupplyKind.Unknown: return PrtMarkerSuppliesClassTC.unknown; // 2
+				case SupplyKind.Other: return PrtMarkerSuppliesClassTC.other; // 1
+				case SupplyKind.Consumed: return PrtMarkerSuppliesClassTC.supplyThatIsConsumed; // 3
+				case SupplyKind.Filled: return PrtMarkerSuppliesClassTC.receptacleThatIsFilled; // 4
 				default:
-					return PrtMarkerSuppliesClassTC.Unknown;
+					return PrtMarkerSuppliesClassTC.unknown;
 			}
 		}
 
@@ -985,35 +976,35 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			switch (supplyUnit)
 			{
 				// value = 1
-				case PrtMarkerSuppliesSupplyUnitTC.Other: return SupplyUnit.Other;
+				case PrtMarkerSuppliesSupplyUnitTC.other: return SupplyUnit.Other;
 				// value = 2
-				case PrtMarkerSuppliesSupplyUnitTC.Unknown: return SupplyUnit.Unknown;
+				case PrtMarkerSuppliesSupplyUnitTC.unknown: return SupplyUnit.Unknown;
 				// value = 3
-				case PrtMarkerSuppliesSupplyUnitTC.TenThousandthsOfInches: return SupplyUnit.TenThousandthsOfInches;
+				case PrtMarkerSuppliesSupplyUnitTC.tenThousandthsOfInches: return SupplyUnit.TenThousandthsOfInches;
 				// value = 4
-				case PrtMarkerSuppliesSupplyUnitTC.Micrometers: return SupplyUnit.Micrometers;
+				case PrtMarkerSuppliesSupplyUnitTC.micrometers: return SupplyUnit.Micrometers;
 				// value = 7
-				case PrtMarkerSuppliesSupplyUnitTC.Impressions: return SupplyUnit.Impressions;
+				case PrtMarkerSuppliesSupplyUnitTC.impressions: return SupplyUnit.Impressions;
 				// value = 8
-				case PrtMarkerSuppliesSupplyUnitTC.Sheets: return SupplyUnit.Sheets;
+				case PrtMarkerSuppliesSupplyUnitTC.sheets: return SupplyUnit.Sheets;
 				// value = 11
-				case PrtMarkerSuppliesSupplyUnitTC.Hours: return SupplyUnit.Hours;
+				case PrtMarkerSuppliesSupplyUnitTC.hours: return SupplyUnit.Hours;
 				// value = 12
-				case PrtMarkerSuppliesSupplyUnitTC.ThousandthsOfOunces: return SupplyUnit.ThousandthsOfOunces;
+				case PrtMarkerSuppliesSupplyUnitTC.thousandthsOfOunces: return SupplyUnit.ThousandthsOfOunces;
 				// value = 13
-				case PrtMarkerSuppliesSupplyUnitTC.TenthsOfGrams: return SupplyUnit.TenthsOfGrams;
+				case PrtMarkerSuppliesSupplyUnitTC.tenthsOfGrams: return SupplyUnit.TenthsOfGrams;
 				// value = 14
-				case PrtMarkerSuppliesSupplyUnitTC.HundrethsOfFluidOunces: return SupplyUnit.HundrethsOfFluidOunces;
+				case PrtMarkerSuppliesSupplyUnitTC.hundrethsOfFluidOunces: return SupplyUnit.HundrethsOfFluidOunces;
 				// value = 15
-				case PrtMarkerSuppliesSupplyUnitTC.TenthsOfMilliliters: return SupplyUnit.TenthsOfMilliliters;
+				case PrtMarkerSuppliesSupplyUnitTC.tenthsOfMilliliters: return SupplyUnit.TenthsOfMilliliters;
 				// value = 16
-				case PrtMarkerSuppliesSupplyUnitTC.Feet: return SupplyUnit.Feet;
+				case PrtMarkerSuppliesSupplyUnitTC.feet: return SupplyUnit.Feet;
 				// value = 17
-				case PrtMarkerSuppliesSupplyUnitTC.Meters: return SupplyUnit.Meters;
+				case PrtMarkerSuppliesSupplyUnitTC.meters: return SupplyUnit.Meters;
 				// value = 18
-				case PrtMarkerSuppliesSupplyUnitTC.Items: return SupplyUnit.Items;
+				case PrtMarkerSuppliesSupplyUnitTC.items: return SupplyUnit.Items;
 				// value = 19
-				case PrtMarkerSuppliesSupplyUnitTC.Percent: return SupplyUnit.Percent;
+				case PrtMarkerSuppliesSupplyUnitTC.percent: return SupplyUnit.Percent;
 			}
 			return SupplyUnit.Unknown;
 		}
@@ -1025,13 +1016,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			switch (supplyKind)
 			{
 				// value = 2
-				case PrtMarkerSuppliesClassTC.Unknown: return SupplyKind.Unknown;
+				case PrtMarkerSuppliesClassTC.unknown: return SupplyKind.Unknown;
 				// value = 1
-				case PrtMarkerSuppliesClassTC.Other: return SupplyKind.Other;
+				case PrtMarkerSuppliesClassTC.other: return SupplyKind.Other;
 				// value = 4
-				case PrtMarkerSuppliesClassTC.ReceptacleThatIsFilled: return SupplyKind.Filled;
+				case PrtMarkerSuppliesClassTC.receptacleThatIsFilled: return SupplyKind.Filled;
 				// value = 3
-				case PrtMarkerSuppliesClassTC.SupplyThatIsConsumed: return SupplyKind.Consumed; 
+				case PrtMarkerSuppliesClassTC.supplyThatIsConsumed: return SupplyKind.Consumed; 
 			}
 			return SupplyKind.Unknown;
 		}
@@ -1045,73 +1036,73 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			switch (supplyType)
 			{
 				// value = 2
-				case PrtMarkerSuppliesTypeTC.Unknown: return SupplyType.Unknown;
+				case PrtMarkerSuppliesTypeTC.unknown: return SupplyType.Unknown;
 				// value = 1
-				case PrtMarkerSuppliesTypeTC.Other: return SupplyType.Other;
+				case PrtMarkerSuppliesTypeTC.other: return SupplyType.Other;
 				// value = 3
-				case PrtMarkerSuppliesTypeTC.Toner: return SupplyType.Toner;
+				case PrtMarkerSuppliesTypeTC.toner: return SupplyType.Toner;
 				// value = 4
-				case PrtMarkerSuppliesTypeTC.WasteToner: return SupplyType.WasteToner;
+				case PrtMarkerSuppliesTypeTC.wasteToner: return SupplyType.WasteToner;
 				// value = 5
-				case PrtMarkerSuppliesTypeTC.Ink: return SupplyType.Ink;
+				case PrtMarkerSuppliesTypeTC.ink: return SupplyType.Ink;
 				// value = 6
-				case PrtMarkerSuppliesTypeTC.InkCartridge: return SupplyType.InkCartridge;
+				case PrtMarkerSuppliesTypeTC.inkCartridge: return SupplyType.InkCartridge;
 				// value =7
-				case PrtMarkerSuppliesTypeTC.InkRibbon: return SupplyType.InkRibbon;
+				case PrtMarkerSuppliesTypeTC.inkRibbon: return SupplyType.InkRibbon;
 				// value = 8
-				case PrtMarkerSuppliesTypeTC.WasteInk: return SupplyType.WasteInk;
+				case PrtMarkerSuppliesTypeTC.wasteInk: return SupplyType.WasteInk;
 				// value = 9
-				case PrtMarkerSuppliesTypeTC.Opc: return SupplyType.Opc;
+				case PrtMarkerSuppliesTypeTC.opc: return SupplyType.Opc;
 				// value = 10
-				case PrtMarkerSuppliesTypeTC.Developer: return SupplyType.Developer;
+				case PrtMarkerSuppliesTypeTC.developer: return SupplyType.Developer;
 				// value = 11
-				case PrtMarkerSuppliesTypeTC.FuserOil: return SupplyType.FuserOil;
+				case PrtMarkerSuppliesTypeTC.fuserOil: return SupplyType.FuserOil;
 				// value = 12
-				case PrtMarkerSuppliesTypeTC.SolidWax: return SupplyType.SolidWax;
+				case PrtMarkerSuppliesTypeTC.solidWax: return SupplyType.SolidWax;
 				// value = 13
-				case PrtMarkerSuppliesTypeTC.RibbonWax: return SupplyType.RibbonWax;
+				case PrtMarkerSuppliesTypeTC.ribbonWax: return SupplyType.RibbonWax;
 				// value = 14
-				case PrtMarkerSuppliesTypeTC.WasteWax: return SupplyType.WasteWax;
+				case PrtMarkerSuppliesTypeTC.wasteWax: return SupplyType.WasteWax;
 				// value = 15
-				case PrtMarkerSuppliesTypeTC.Fuser: return SupplyType.Fuser;
+				case PrtMarkerSuppliesTypeTC.fuser: return SupplyType.Fuser;
 				// value = 16
-				case PrtMarkerSuppliesTypeTC.CoronaWire: return SupplyType.CoronaWire;
+				case PrtMarkerSuppliesTypeTC.coronaWire: return SupplyType.CoronaWire;
 				// value = 17
-				case PrtMarkerSuppliesTypeTC.FuserOilWick: return SupplyType.FuserOilWick;
+				case PrtMarkerSuppliesTypeTC.fuserOilWick: return SupplyType.FuserOilWick;
 				// value = 18
-				case PrtMarkerSuppliesTypeTC.CleanerUnit: return SupplyType.CleanerUnit;
+				case PrtMarkerSuppliesTypeTC.cleanerUnit: return SupplyType.CleanerUnit;
 				// value = 19
-				case PrtMarkerSuppliesTypeTC.FuserCleaningPad: return SupplyType.FuserCleaningPad;
+				case PrtMarkerSuppliesTypeTC.fuserCleaningPad: return SupplyType.FuserCleaningPad;
 				// value = 20
-				case PrtMarkerSuppliesTypeTC.TransferUnit: return SupplyType.TransferUnit;
+				case PrtMarkerSuppliesTypeTC.transferUnit: return SupplyType.TransferUnit;
 				// value = 21
-				case PrtMarkerSuppliesTypeTC.TonerCartridge: return SupplyType.TonerCartridge;
+				case PrtMarkerSuppliesTypeTC.tonerCartridge: return SupplyType.TonerCartridge;
 				// value = 22
-				case PrtMarkerSuppliesTypeTC.FuserOiler: return SupplyType.FuserOiler;
+				case PrtMarkerSuppliesTypeTC.fuserOiler: return SupplyType.FuserOiler;
 				// value = 23
-				case PrtMarkerSuppliesTypeTC.Water: return SupplyType.Water;
+				case PrtMarkerSuppliesTypeTC.water: return SupplyType.Water;
 				// value = 24
-				case PrtMarkerSuppliesTypeTC.WasteWater: return SupplyType.WasteWater;
+				case PrtMarkerSuppliesTypeTC.wasteWater: return SupplyType.WasteWater;
 				// value = 25
-				case PrtMarkerSuppliesTypeTC.GlueWaterAdditive: return SupplyType.GlueWaterAdditive;
+				case PrtMarkerSuppliesTypeTC.glueWaterAdditive: return SupplyType.GlueWaterAdditive;
 				// value = 26
-				case PrtMarkerSuppliesTypeTC.WastePaper: return SupplyType.WastePaper;
+				case PrtMarkerSuppliesTypeTC.wastePaper: return SupplyType.WastePaper;
 				// value = 27
-				case PrtMarkerSuppliesTypeTC.BindingSupply: return SupplyType.BindingSupply;
+				case PrtMarkerSuppliesTypeTC.bindingSupply: return SupplyType.BindingSupply;
 				// value = 28
-				case PrtMarkerSuppliesTypeTC.BandingSupply: return SupplyType.BandingSupply;
+				case PrtMarkerSuppliesTypeTC.bandingSupply: return SupplyType.BandingSupply;
 				// value = 29
-				case PrtMarkerSuppliesTypeTC.StitchingWire: return SupplyType.StitchingWire;
+				case PrtMarkerSuppliesTypeTC.stitchingWire: return SupplyType.StitchingWire;
 				// value = 30
-				case PrtMarkerSuppliesTypeTC.ShrinkWrap: return SupplyType.ShrinkWrap;
+				case PrtMarkerSuppliesTypeTC.shrinkWrap: return SupplyType.ShrinkWrap;
 				// value = 31
-				case PrtMarkerSuppliesTypeTC.PaperWrap: return SupplyType.PaperWrap;
+				case PrtMarkerSuppliesTypeTC.paperWrap: return SupplyType.PaperWrap;
 				// value = 32
-				case PrtMarkerSuppliesTypeTC.Staples: return SupplyType.Staples;
+				case PrtMarkerSuppliesTypeTC.staples: return SupplyType.Staples;
 				// value = 33
-				case PrtMarkerSuppliesTypeTC.Inserts: return SupplyType.Inserts;
+				case PrtMarkerSuppliesTypeTC.inserts: return SupplyType.Inserts;
 				// value = 34
-				case PrtMarkerSuppliesTypeTC.Covers: return SupplyType.Covers;
+				case PrtMarkerSuppliesTypeTC.covers: return SupplyType.Covers;
 				// Values from 31 to 34 were added in the 40000 version
 			}
 			return SupplyType.Unknown;

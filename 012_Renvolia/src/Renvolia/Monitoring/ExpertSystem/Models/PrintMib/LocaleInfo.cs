@@ -2,6 +2,7 @@ using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.MIB;
+using LocaleLanguage = Renvolia.Watchdoc.NetMon.Models.PrintMib.LocaleLanguage;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

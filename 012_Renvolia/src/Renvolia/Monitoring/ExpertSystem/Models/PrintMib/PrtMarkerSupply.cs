@@ -10,7 +10,6 @@ using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using NodaTime;
-using FlowContext = Renvolia.Monitoring.ExpertSystem.Rules.FlowContext;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 {

@@ -305,7 +305,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 							{
 								// Dividing by 10000 turns ten-thousandths of an inch into inches.
 								// For example, 116929 becomes 11.6929.
-								case PrtMediaUnitTC.TenThousandthsOfInches:
+								case PrtMediaUnitTC.tenThousandthsOfInches:
 									// Both the feed and cross-feed dimensions must be present
 									// before a format is looked up. Declared sizes are tried
 									// first, then chosen sizes.
@@ -322,7 +322,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 											if (format.IsLarge) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 										}
 									break;
-								case PrtMediaUnitTC.TenthsOfMillimeters:
+								case PrtMediaUnitTC.micrometers:
 									if (inputTray.MediaDimFeedDirDeclared != null)
 										if (inputTray.MediaDimXFeedDirDeclared != null)
 										{

@@ -138,11 +138,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 			{
 				switch (supply.SupplyType)
 				{
-					case PrtMarkerSuppliesTypeTC.WasteToner:
-					case PrtMarkerSuppliesTypeTC.WasteInk:
-					case PrtMarkerSuppliesTypeTC.WasteWax:
-					case PrtMarkerSuppliesTypeTC.WasteWater:
-					case PrtMarkerSuppliesTypeTC.WastePaper:
+					case PrtMarkerSuppliesTypeTC.wasteToner:
+					case PrtMarkerSuppliesTypeTC.wasteInk:
+					case PrtMarkerSuppliesTypeTC.wasteWax:
+					case PrtMarkerSuppliesTypeTC.wasteWater:
+					case PrtMarkerSuppliesTypeTC.wastePaper:
 						if (supply.Level >= 0)
 						{
 							supply.Level = supply.MaxCapacity - supply.Level;
@@ -171,13 +171,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		public static bool IsMarkerSupply(PrtMarkerSuppliesTypeTC supplyType)
 		{
 			return
-				 supplyType == PrtMarkerSuppliesTypeTC.Toner
-				|| supplyType == PrtMarkerSuppliesTypeTC.Ink
-				|| supplyType == PrtMarkerSuppliesTypeTC.InkCartridge
-				|| supplyType == PrtMarkerSuppliesTypeTC.InkRibbon
-				|| supplyType == PrtMarkerSuppliesTypeTC.SolidWax
-				|| supplyType == PrtMarkerSuppliesTypeTC.RibbonWax
-				|| supplyType == PrtMarkerSuppliesTypeTC.TonerCartridge;
+				 supplyType == PrtMarkerSuppliesTypeTC.toner
+				|| supplyType == PrtMarkerSuppliesTypeTC.ink
+				|| supplyType == PrtMarkerSuppliesTypeTC.inkCartridge
+				|| supplyType == PrtMarkerSuppliesTypeTC.inkRibbon
+				|| supplyType == PrtMarkerSuppliesTypeTC.solidWax
+				|| supplyType == PrtMarkerSuppliesTypeTC.ribbonWax
+				|| supplyType == PrtMarkerSuppliesTypeTC.tonerCartridge;
 		}
 
 		/// <summary>
@@ -442,7 +442,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		{
 			if (string.IsNullOrEmpty(description))
 			{
-				return PrtMarkerSuppliesTypeTC.Unknown;
+				return PrtMarkerSuppliesTypeTC.unknown;
 			}
 			else
 			{
@@ -450,15 +450,15 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 				{
 					if (description.IndexOf("ink", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return PrtMarkerSuppliesTypeTC.WasteInk;
+						return PrtMarkerSuppliesTypeTC.wasteInk;
 					}
 					else if (description.IndexOf("toner", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return PrtMarkerSuppliesTypeTC.WasteToner;
+						return PrtMarkerSuppliesTypeTC.wasteToner;
 					}
 					else if (description.IndexOf("wax", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return PrtMarkerSuppliesTypeTC.WasteWax;
+						return PrtMarkerSuppliesTypeTC.wasteWax;
 					}
 				}
 
@@ -467,43 +467,43 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 				// toner test.
 				if (description.IndexOf("tonercartridge", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.TonerCartridge;
+					return PrtMarkerSuppliesTypeTC.tonerCartridge;
 				}
 				else if (description.IndexOf("toner cartridge", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.TonerCartridge;
+					return PrtMarkerSuppliesTypeTC.tonerCartridge;
 				}
 				else if (description.IndexOf("cartridge", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					if (description.IndexOf("ink", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return PrtMarkerSuppliesTypeTC.InkCartridge;
+						return PrtMarkerSuppliesTypeTC.inkCartridge;
 					}
 					else if (description.IndexOf("toner", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return PrtMarkerSuppliesTypeTC.TonerCartridge;
+						return PrtMarkerSuppliesTypeTC.tonerCartridge;
 					}
 				}
 
 				if (description.IndexOf("toner", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.Toner;
+					return PrtMarkerSuppliesTypeTC.toner;
 				}
 				else if (description.IndexOf("inkribbon", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.InkRibbon;
+					return PrtMarkerSuppliesTypeTC.inkRibbon;
 				}
 				else if (description.IndexOf("ink ribbon", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.InkRibbon;
+					return PrtMarkerSuppliesTypeTC.inkRibbon;
 				}
 				else if (description.IndexOf("ink", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return PrtMarkerSuppliesTypeTC.Ink;
+					return PrtMarkerSuppliesTypeTC.ink;
 				}
 			}
 
-			return PrtMarkerSuppliesTypeTC.Unknown;
+			return PrtMarkerSuppliesTypeTC.unknown;
 		}
 
 		/// <summary>
@@ -513,29 +513,29 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		{
 			switch (supplyType)
 			{
-				case PrtMarkerSuppliesTypeTC.Toner:
-				case PrtMarkerSuppliesTypeTC.Ink:
-				case PrtMarkerSuppliesTypeTC.InkCartridge:
-				case PrtMarkerSuppliesTypeTC.InkRibbon:
-				case PrtMarkerSuppliesTypeTC.TonerCartridge:
-					return PrtMarkerSuppliesClassTC.SupplyThatIsConsumed;
+				case PrtMarkerSuppliesTypeTC.toner:
+				case PrtMarkerSuppliesTypeTC.ink:
+				case PrtMarkerSuppliesTypeTC.inkCartridge:
+				case PrtMarkerSuppliesTypeTC.inkRibbon:
+				case PrtMarkerSuppliesTypeTC.tonerCartridge:
+					return PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 
-				case PrtMarkerSuppliesTypeTC.Opc:
-				case PrtMarkerSuppliesTypeTC.Developer:
-				case PrtMarkerSuppliesTypeTC.Fuser:
-				case PrtMarkerSuppliesTypeTC.Staples:
-					return PrtMarkerSuppliesClassTC.SupplyThatIsConsumed;
+				case PrtMarkerSuppliesTypeTC.opc:
+				case PrtMarkerSuppliesTypeTC.developer:
+				case PrtMarkerSuppliesTypeTC.fuser:
+				case PrtMarkerSuppliesTypeTC.staples:
+					return PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 
-				case PrtMarkerSuppliesTypeTC.WasteToner:
-				case PrtMarkerSuppliesTypeTC.WasteInk:
-				case PrtMarkerSuppliesTypeTC.WasteWax:
-				case PrtMarkerSuppliesTypeTC.WasteWater:
-				case PrtMarkerSuppliesTypeTC.WastePaper:
-					return PrtMarkerSuppliesClassTC.ReceptacleThatIsFilled;
+				case PrtMarkerSuppliesTypeTC.wasteToner:
+				case PrtMarkerSuppliesTypeTC.wasteInk:
+				case PrtMarkerSuppliesTypeTC.wasteWax:
+				case PrtMarkerSuppliesTypeTC.wasteWater:
+				case PrtMarkerSuppliesTypeTC.wastePaper:
+					return PrtMarkerSuppliesClassTC.receptacleThatIsFilled;
 
 				default:
-				case PrtMarkerSuppliesTypeTC.Unknown:
-					return PrtMarkerSuppliesClassTC.Unknown;
+				case PrtMarkerSuppliesTypeTC.unknown:
+					return PrtMarkerSuppliesClassTC.unknown;
 			}
 		}
 
