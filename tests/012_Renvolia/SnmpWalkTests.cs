@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Networking.Snmp;
@@ -58,6 +60,63 @@ namespace Renvolia.Tests.Monitoring
 						Assert.Equal(2, rows.Count);
 						Assert.Equal(1200, rows[0].First.IntData);
 						Assert.Equal(35, rows[1].First.IntData);
+					}
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
+		public async Task A_Printer_Is_Polled_Through_Its_Io_Manager_From_Its_Walk()
+		{
+			var root = WriteWalk(
+				SnmpDataBlock.CreateString(SysName, "Hall"),
+				SnmpDataBlock.CreateInteger(SuppliesLevel.Add(1), 1200),
+				SnmpDataBlock.CreateInteger(SuppliesLevel.Add(2), 35),
+				SnmpDataBlock.CreateInteger(SuppliesLevel.Add(3), 0));
+			try
+			{
+				using (var network = new FakeNetwork(new[] { root }))
+				{
+					var state = new IoState(IPAddress.Loopback) { FakeNetwork = network };
+					// two OIDs a request, so that three OIDs take two requests, whose answers keep their order
+					state.SnmpOptions.BatchSize = 2;
+					using (var io = new IoManager(state, TaskScheduler.Default, null))
+					{
+						Assert.Equal(35, await io.Snmp.GetInt(SuppliesLevel.Add(2), CancellationToken.None));
+						var rows = await io.Snmp.Walk(SuppliesLevel, CancellationToken.None);
+						Assert.Equal(3, rows.Count);
+						var blocks = await io.Snmp.GetSnmpDataBlocks(new[] { SuppliesLevel.Add(3), SysName, SuppliesLevel.Add(1) }, CancellationToken.None);
+						Assert.Equal(0, blocks[0].IntData);
+						Assert.Equal(1200, blocks[2].IntData);
+						Assert.Equal("Hall", blocks[1].StringData);
+						Assert.Equal(0, state.NbIoFailed);
+					}
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
+		public async Task A_Failed_Poll_Is_Counted_On_The_Host_State_And_Gives_No_Value()
+		{
+			var root = WriteWalk(SnmpDataBlock.CreateString(SysName, "Hall"));
+			try
+			{
+				using (var network = new FakeNetwork(new[] { root }))
+				{
+					var state = new IoState(IPAddress.Parse("127.0.0.2")) { FakeNetwork = network };
+					state.SnmpOptions.Timeout = TimeSpan.FromMilliseconds(100);
+					using (var io = new IoManager(state, TaskScheduler.Default, null))
+					{
+						Assert.Null(await io.Snmp.GetInt(SysName, CancellationToken.None));
+						Assert.Equal(1, state.NbIoFailed);
 					}
 				}
 			}
