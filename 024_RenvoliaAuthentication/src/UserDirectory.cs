@@ -31,7 +31,6 @@ namespace Renvolia.Authentication
 	using Renvolia.Security.Cryptography;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Threading.Data;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Time;
 	using Renvolia.Tools;
@@ -1793,7 +1792,7 @@ namespace Renvolia.Authentication
 					}
 					//note: if the breaker has failed, we don't want to call RozTimes because it would make us close again instantly,
 					// and a real reconnect will occur on the next try anyway ...
-					else if (m_breaker.Status != CircuitBreakerStatus.Disabled)
+					else if (m_breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 					{ // the cirutit was broken, we need to reconnect it immediately since we explicitly asked for it..
 						m_breaker.Reconnect("directory_reset");
 					}

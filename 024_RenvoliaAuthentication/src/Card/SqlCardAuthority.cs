@@ -1171,7 +1171,7 @@ namespace Renvolia.Authentication.Card
 				}
 				directory.ProfilingUpdate(timestamp, "test", false);
 
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Offline)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}

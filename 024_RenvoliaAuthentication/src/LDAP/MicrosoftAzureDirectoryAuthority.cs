@@ -1565,7 +1565,7 @@ namespace Renvolia.Authentication.LDAP
 					Sioux.Debug("Test('" + directory.Id + "')");
 
 				// reactivate if disabled
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Disabled)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}

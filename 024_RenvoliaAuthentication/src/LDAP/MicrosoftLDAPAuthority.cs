@@ -1542,7 +1542,7 @@ namespace Renvolia.Authentication.LDAP
 					{
 						Sioux.Debug("Test('" + directory.Id + "'): " + GetRootDN(directory));
 					}
-					if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.ReadOnlyBox)
+					if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 					{ // on re-initialise le status pour qu'il reparte de 'normal'
 						directory.Breaker.Reconnect("directory_test");
 					}

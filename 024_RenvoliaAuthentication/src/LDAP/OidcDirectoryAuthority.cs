@@ -1274,7 +1274,7 @@ namespace Renvolia.Authentication.LDAP
 				// BrokenFatal.
 				if (directory.HasBreaker)
 				{
-					if (directory.Breaker.IsFailed && (directory.Breaker.Status != CircuitBreakerStatus.BrokenFatal))
+					if (directory.Breaker.IsFailed && (directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin))
 					{
 						directory.Breaker.Reconnect("directory_test");
 					}

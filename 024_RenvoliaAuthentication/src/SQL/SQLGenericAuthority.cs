@@ -681,7 +681,7 @@ namespace Renvolia.Authentication.SQL
 					if (Sioux.IsInfo) Sioux.Info($"Connected to {psql.SecuredConnectionString}, {psql.Type} version {versionSQL}, using driver {driverSQL}");
 				}
 
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != Renvolia.Integration.CircuitBreakerStatus.Open)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != Renvolia.Integration.CircuitBreakerStatus.OpenedByAdmin)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}

@@ -637,7 +637,7 @@ namespace Renvolia.Authentication.SQL
 				directory.ProfilingUpdate(tStart, "test", false, ProfilingCacheability.None);
 
 				// maybe close the breaker
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Holding)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}

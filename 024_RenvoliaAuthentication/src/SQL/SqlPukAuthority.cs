@@ -580,7 +580,7 @@ namespace Renvolia.Authentication.SQL
 				if (directory.HasBreaker)
 				{
 					// Only a failed breaker that is not Faulted is reconnected.
-					if (directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Faulted)
+					if (directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 					{
 						directory.Breaker.Reconnect("directory_test");
 					}
