@@ -2059,7 +2059,7 @@ END";
 						// password.
 						if (SqlPassword == "********")
 						{
-							SqlPassword = Prompt.ShowDialog(msg, "SQL Password not found");
+							SqlPassword = ShowDialog(msg, "SQL Password not found");
 						}
 
 						// Here 'localhost' names the print server's machine as seen from its own
@@ -2676,7 +2676,7 @@ END";
 				switch (name)
 				{
 					case "ROOT_CERTIFICATES":
-						return Renvolia.Watchdoc.Licensing.WrsServerCertificates.GetRootCertificates();
+						return Renvolia.Watchdoc.Licensing.WatchdocServerCertificates.GetRootCertificates();
 					default:
 						return null;
 				}
