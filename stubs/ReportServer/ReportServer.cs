@@ -1,0 +1,115 @@
+// Stand-in for the reporting server's ReportService2005 SOAP endpoint (a host this machine lacks).
+// It answers, on loopback, the calls that wrsTools makes (ListChildren, CreateFolder,
+// CreateDataSource, CreateReport, CreateSubscription) and keeps the catalog as a folder tree:
+// a folder per catalog folder, a report as NAME.rdl, a data source as NAME.rds, a subscription
+// as an .xml file. It renders nothing. Usage: ReportServer PORT ROOT_FOLDER
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Xml.Linq;
+
+namespace ReportServer
+{
+	public static class Program
+	{
+		static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+		static readonly XNamespace Rs = "http://schemas.microsoft.com/sqlserver/2005/06/30/reporting/reportingservices";
+
+		public static void Main(string[] args)
+		{
+			string root = Path.GetFullPath(args[1]);
+			Directory.CreateDirectory(root);
+			HttpListener listener = new HttpListener();
+			listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
+			listener.Start();
+			Console.WriteLine("Report server stand-in on port " + args[0] + ", catalog in " + root);
+			while (true)
+			{
+				HttpListenerContext context = listener.GetContext();
+				XElement reply;
+				int status = 200;
+				try
+				{
+					XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Elements().First();
+					reply = Answer(root, call);
+				}
+				catch (ReportServerException x)
+				{
+					status = 500;
+					reply = new XElement(Soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", x.Message),
+						new XElement("detail", new XElement(Rs + "ErrorCode", x.Code), new XElement(Rs + "Message", x.Message)));
+				}
+				XDocument envelope = new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap.NamespaceName),
+					new XElement(Soap + "Header", new XElement(Rs + "ServerInfoHeader",
+						new XElement(Rs + "ReportServerVersionNumber", "9.00.0000.00"), new XElement(Rs + "ReportServerEdition", "Stand-in"), new XElement(Rs + "ReportServerVersion", "ReportServer stand-in"))),
+					new XElement(Soap + "Body", reply)));
+				byte[] body = Encoding.UTF8.GetBytes(envelope.ToString(SaveOptions.DisableFormatting));
+				context.Response.StatusCode = status;
+				context.Response.ContentType = "text/xml; charset=utf-8";
+				context.Response.OutputStream.Write(body, 0, body.Length);
+				context.Response.Close();
+			}
+		}
+
+		/// <summary>Runs one call on the catalog kept under root and builds its response element.</summary>
+		static XElement Answer(string root, XElement call)
+		{
+			Func<string, string> arg = name => (string)call.Element(Rs + name);
+			string name = call.Name.LocalName;
+			switch (name)
+			{
+				case "ListChildren":
+					string folder = ItemPath(root, arg("Item"), null);
+					if (!Directory.Exists(folder)) throw new ReportServerException("rsItemNotFound", "The item '" + arg("Item") + "' cannot be found.");
+					return new XElement(Rs + "ListChildrenResponse", new XElement(Rs + "CatalogItems",
+						Directory.EnumerateFileSystemEntries(folder).Select(entry => new XElement(Rs + "CatalogItem",
+							new XElement(Rs + "Name", Path.GetFileNameWithoutExtension(entry)),
+							new XElement(Rs + "Path", arg("Item").TrimEnd('/') + "/" + Path.GetFileNameWithoutExtension(entry))))));
+				case "CreateFolder":
+					string path = ItemPath(root, arg("Parent"), arg("Folder"));
+					if (Directory.Exists(path)) throw new ReportServerException("rsItemAlreadyExists", "The item '" + arg("Folder") + "' already exists.");
+					Directory.CreateDirectory(path);
+					break;
+				case "CreateDataSource":
+					Store(ItemPath(root, arg("Parent"), arg("DataSource")) + ".rds", (bool)call.Element(Rs + "Overwrite"), Encoding.UTF8.GetBytes(call.Element(Rs + "Definition").ToString()));
+					break;
+				case "CreateReport":
+					Store(ItemPath(root, arg("Parent"), arg("Report")) + ".rdl", (bool)call.Element(Rs + "Overwrite"), Convert.FromBase64String(arg("Definition")));
+					break;
+				case "CreateSubscription":
+					string id = Guid.NewGuid().ToString();
+					string report = ItemPath(root, arg("Report"), null);
+					if (!File.Exists(report + ".rdl")) throw new ReportServerException("rsItemNotFound", "The item '" + arg("Report") + "' cannot be found.");
+					File.WriteAllText(report + "." + id + ".xml", call.ToString());
+					return new XElement(Rs + "CreateSubscriptionResponse", new XElement(Rs + "SubscriptionID", id));
+				default:
+					throw new ReportServerException("rsOperationNotSupported", "The operation " + name + " is not supported.");
+			}
+			return new XElement(Rs + name + "Response");
+		}
+
+		/// <summary>The file or folder that holds the catalog item NAME in the folder PARENT.</summary>
+		static string ItemPath(string root, string parent, string name)
+		{
+			string path = Path.GetFullPath(Path.Combine(root, (parent + "/" + name).Trim('/')));
+			if (!path.StartsWith(root)) throw new ReportServerException("rsInvalidItemPath", "The path of the item '" + parent + "' is not valid.");
+			if (name != null && !Directory.Exists(Path.GetDirectoryName(path))) throw new ReportServerException("rsItemNotFound", "The item '" + parent + "' cannot be found.");
+			return path;
+		}
+
+		static void Store(string file, bool overwrite, byte[] content)
+		{
+			if (File.Exists(file) && !overwrite) throw new ReportServerException("rsItemAlreadyExists", "The item '" + Path.GetFileNameWithoutExtension(file) + "' already exists.");
+			File.WriteAllBytes(file, content);
+		}
+	}
+
+	public class ReportServerException : Exception
+	{
+		public readonly string Code;
+
+		public ReportServerException(string code, string message) : base(message) { Code = code; }
+	}
+}
