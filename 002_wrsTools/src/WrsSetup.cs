@@ -11,19 +11,19 @@ namespace wrsTools
 	public class WrsSetup : Form
 	{
 		private readonly TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true };
-		internal readonly TextBox wdServer = new TextBox { Text = "localhost" };
-		internal readonly TextBox wdPort = new TextBox { Text = Program.DefaultRemotingPort.ToString() };
-		internal readonly TextBox wdPassword = new TextBox { UseSystemPasswordChar = true };
-		internal readonly TextBox rsServer = new TextBox { Text = "localhost" };
-		internal readonly TextBox rsInstance = new TextBox { Text = "SQL2012" };
-		internal readonly TextBox rsLogin = new TextBox();
-		internal readonly TextBox rsPassword = new TextBox { UseSystemPasswordChar = true };
-		internal readonly TextBox reportsPath = new TextBox { Text = @".\reports" };
-		internal readonly TextBox licensePath = new TextBox();
-		internal readonly ComboBox language = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { "FR Francais", "UK English", "US English", "DE Deutsch", "RU Pусский" }, SelectedIndex = 1 };
-		internal readonly CheckBox forced = new CheckBox { Text = "Overwrite Existing Reports" };
-		internal readonly Button upload = new Button { Text = "Upload", Dock = DockStyle.Bottom };
-		internal readonly TextBox steps = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+		public readonly TextBox wdServer = new TextBox { Text = "localhost" };
+		public readonly TextBox wdPort = new TextBox { Text = Program.DefaultRemotingPort.ToString() };
+		public readonly TextBox wdPassword = new TextBox { UseSystemPasswordChar = true };
+		public readonly TextBox rsServer = new TextBox { Text = "localhost" };
+		public readonly TextBox rsInstance = new TextBox { Text = "SQL2012" };
+		public readonly TextBox rsLogin = new TextBox();
+		public readonly TextBox rsPassword = new TextBox { UseSystemPasswordChar = true };
+		public readonly TextBox reportsPath = new TextBox { Text = @".\reports" };
+		public readonly TextBox licensePath = new TextBox();
+		public readonly ComboBox language = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { "FR Francais", "UK English", "US English", "DE Deutsch", "RU Pусский" }, SelectedIndex = 1 };
+		public readonly CheckBox forced = new CheckBox { Text = "Overwrite Existing Reports" };
+		public readonly Button upload = new Button { Text = "Upload", Dock = DockStyle.Bottom };
+		public readonly TextBox steps = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
 
 		public WrsSetup()
 		{
@@ -55,7 +55,7 @@ namespace wrsTools
 		}
 
 		/// <summary>Runs the upload with the window's values; each step goes to the steps box.</summary>
-		internal void Upload()
+		public void Upload()
 		{
 			int port;
 			if (!int.TryParse(wdPort.Text, out port)) port = Program.DefaultRemotingPort;
