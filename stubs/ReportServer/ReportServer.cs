@@ -28,12 +28,24 @@ namespace ReportServer
 			while (true)
 			{
 				HttpListenerContext context = listener.GetContext();
+				if (context.Request.HttpMethod != "POST")
+				{
+					// A browser's or a probe's GET finds the endpoint, as the service's own page does.
+					context.Response.StatusCode = 200;
+					context.Response.Close(Encoding.UTF8.GetBytes("ReportService2005"), false);
+					continue;
+				}
 				XElement reply;
 				int status = 200;
 				try
 				{
 					XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Elements().First();
 					reply = Answer(root, call);
+				}
+				catch (Exception e) when (!(e is ReportServerException))
+				{
+					status = 500;
+					reply = new XElement(Soap + "Fault", new XElement("faultcode", "soap:Client"), new XElement("faultstring", e.Message));
 				}
 				catch (ReportServerException x)
 				{
