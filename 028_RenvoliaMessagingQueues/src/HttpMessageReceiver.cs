@@ -10,9 +10,9 @@ namespace Renvolia.Messaging.Queues
 	/// <summary>Message HTTP handler (for service endpoint)</summary>
 	public class HttpMessageReceiver : DspWebApplicationHandlerBase
 	{
-		private static readonly Task<DspResult> SuccessResult = Task.FromResult(DspResult.Success);
-		private static readonly Task<DspResult> NotFoundResult = Task.FromResult(DspResult.NotFound);
-		private static readonly Task<DspResult> MethodNotAllowedResult = Task.FromResult(DspResult.MethodNotAllowed);
+		private static readonly Task<DspResult> SuccessResult = Task.FromResult<DspResult>(DspResult.Success);
+		private static readonly Task<DspResult> NotFoundResult = Task.FromResult<DspResult>(DspResult.NotFound);
+		private static readonly Task<DspResult> MethodNotAllowedResult = Task.FromResult<DspResult>(DspResult.MethodNotAllowed);
 
 		/// <summary>Initializes a new Message Web Handler</summary>
 		/// <param name="router">Router used for dispatching received messages</param>
