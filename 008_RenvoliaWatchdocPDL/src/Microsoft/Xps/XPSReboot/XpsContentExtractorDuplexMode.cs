@@ -1,3 +1,5 @@
+using System.Printing;
+
 namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
     public class XpsContentExtractorDuplexMode : XpsContentExtractor<XpsFeatureContent> {
         public  XpsContentExtractorDuplexMode() : base("JobDuplexAllDocumentsContiguously") { }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using XpsStructures = System.Printing;
 
 
 namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot

@@ -182,7 +182,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 					XpsStructuralElement childXpsStructuralElement;
 					if (xpsStructuralElement.RelationshipDescriptor.TryGetRelationship(k, out childXpsStructuralElement))
 					{
-						string rewriteName = XpsRessourceRewriter.Rewrite(XpsRessourceRewriter.RessourceRewritingModes.UseDatabaseFilename, childXpsStructuralElement.Name, null, LocalDirectory);
+						string rewriteName = XpsRessourceRewriter.Rewrite(XpsRessourceRewriter.RessourceRewritingModes.File, childXpsStructuralElement.Name, null, LocalDirectory);
 						remplaceLookup[childXpsStructuralElement.Name] = rewriteName;
 					}
 				}
