@@ -252,7 +252,7 @@ namespace Renvolia.Authentication.SQL
 				directory.ProfilingCache(hit: false);
 			}
 
-			using var breaker = directory.CreateNewRequest(autoFinish: false, eventName: "get_user_fields");
+			using var breaker = directory.CreateNewRequest(false, "get_user_fields");
 			var psql_tmp = directory.Authority as SQLGenericAuthority;
 			if (psql_tmp == null)
 			{
@@ -260,7 +260,7 @@ namespace Renvolia.Authentication.SQL
 				return null;
 			}
 			string reqString = psql_tmp.GetRequestUserInfos(psql, directory);
-			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("GetUserInfo(" + directory.Id + "): " + reqString);
 			var reqCommand = psql.CreateRawQuery(reqString);
 
@@ -271,7 +271,7 @@ namespace Renvolia.Authentication.SQL
 				if (!reader.HasRows)
 				{ // the user was not found in the database, add to the failure cache
 					reader.Close();
-					directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					if (useRequestCache && directory.CacheNotFoundEnabled)
 					{
 						if (Sioux.IsProfile && IsDebugUsers(directory)) Sioux.Profile("SQLAuth: adding '" + directory.Id + "\\" + user + "' to failure cache!");
@@ -347,7 +347,7 @@ namespace Renvolia.Authentication.SQL
 					infos.Code = code;
 				}
 
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 				if (useRequestCache)
 				{
 					AddUserInfoToCache(directory, user, infos);
@@ -357,7 +357,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				if (IsHardError(e))
 				{
 					breaker.Failure();
@@ -399,7 +399,7 @@ namespace Renvolia.Authentication.SQL
 				return null;
 			}
 
-			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$LOGIN", psql.SQLEncode(user.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("GetGroups(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -409,7 +409,7 @@ namespace Renvolia.Authentication.SQL
 				using var reader = psql.ExecuteReader(reqCommand, System.Data.CommandBehavior.CloseConnection);
 				if (!reader.HasRows)
 				{ // pas trouvé d'appartenance!
-					directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					return Array.Empty<string>();
 				}
 				var groups = new List<string>();
@@ -419,12 +419,12 @@ namespace Renvolia.Authentication.SQL
 					group = GetGroupName(directory, group);
 					if (!string.IsNullOrEmpty(group)) groups.Add(group);
 				}
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: false, cacheability: ProfilingCacheability.Cacheable);
 				return groups.ToArray();
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching groups for user '" + user + "': " + SqlHelper.GetErrorMessage(e, psql));
 				throw;
 			}
@@ -605,7 +605,7 @@ namespace Renvolia.Authentication.SQL
 					using var reader = psql.ExecuteReader(reqCommand, System.Data.CommandBehavior.CloseConnection);
 					if (!reader.HasRows)
 					{ // pas trouvé de groupes!
-						directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+						directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: false, cacheability: ProfilingCacheability.Cacheable);
 						return new List<GroupInfo>(0);
 					}
 					var groups = new List<GroupInfo>();
@@ -615,15 +615,15 @@ namespace Renvolia.Authentication.SQL
 						string sGroupName = GetGroupName(directory, sGroup);
 						if (!string.IsNullOrEmpty(sGroupName))
 						{
-							groups.Add(new GroupInfo(sGroup, sGroupName, email: null));
+							groups.Add(new GroupInfo(sGroup, sGroupName, null));
 						}
 					}
-					directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: false, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: false, cacheability: ProfilingCacheability.Cacheable);
 					return groups;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
-					directory.ProfilingUpdate(ticksSqlRead, "list_groups", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(ticksSqlRead, "list_groups", failure: true, cacheability: ProfilingCacheability.Cacheable);
 					Sioux.Error("Internal error while list groups in directory '" + directory.Id + "': " + SqlHelper.GetErrorMessage(e, psql));
 					throw;
 				}
@@ -633,10 +633,10 @@ namespace Renvolia.Authentication.SQL
 			if (xns!.Count > 0)
 			{
 				var groups = new List<GroupInfo>(xns.Count);
-				foreach (XmlNode xnode in xns)
+				foreach (System.Xml.XmlNode xnode in xns)
 				{
 					string group = xnode.InnerText;
-					groups.Add(new GroupInfo(group, group, email: null));
+					groups.Add(new GroupInfo(group, group, null));
 				}
 				return groups;
 			}
@@ -670,9 +670,9 @@ namespace Renvolia.Authentication.SQL
 
 				if (Sioux.IsVerbose) Sioux.Verbose("Connecting to the user database of directory " + directory.Id + " at " + psql.SecuredConnectionString + " ...");
 
-				using (var connection = psql.Connect(autoEnsureOpen: true))
+				using (var connection = psql.Connect(true))
 				{
-					directory.ProfilingUpdate(ticksSql, "test", hasFailed: false, caching: ProfilingCacheability.None);
+					directory.ProfilingUpdate(ticksSql, "test", failure: false, cacheability: ProfilingCacheability.None);
 
 					var versionSQL = SqlHelper.GetServerVersion(connection);
 					var driverSQL = SqlHelper.GetDriver(connection);
@@ -681,14 +681,14 @@ namespace Renvolia.Authentication.SQL
 					if (Sioux.IsInfo) Sioux.Info($"Connected to {psql.SecuredConnectionString}, {psql.Type} version {versionSQL}, using driver {driverSQL}");
 				}
 
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Open)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != Renvolia.Integration.CircuitBreakerStatus.Open)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSql, "test", hasFailed: true, caching: ProfilingCacheability.None);
+				directory.ProfilingUpdate(ticksSql, "test", failure: true, cacheability: ProfilingCacheability.None);
 				throw new InvalidOperationException("Failed to connect to SQL directory " + directory.Id + " : " + SqlHelper.GetErrorMessage(e), e);
 			}
 		}
@@ -812,7 +812,7 @@ namespace Renvolia.Authentication.SQL
 
 			var psql = (SqlProxy)directory["sql"]!;
 			string reqString = GetRequestUserByPuk(psql, directory);
-			reqString = reqString.Replace("$PUK", psql.SQLEncode(pukCode.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$PUK", psql.SQLEncode(pukCode.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchByPukCode(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -835,7 +835,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching user for puk '" + pukCode + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				if (useRequestCache && directory.CanUseColdCacheOnFailure)
@@ -911,11 +911,11 @@ namespace Renvolia.Authentication.SQL
 				}
 				case "MEDIUMFAST":
 				{ // 26 Caracteres + 682 chiffres
-					return new SeededPukCodeAlgorithm(seedExtra, heavy: false);
+					return new SeededPukCodeAlgorithm(seedExtra, cryptographic: false);
 				}
 				case "MEDIUMCRYPTO":
 				{ // 26 Caracteres + 15*5 + 13*1 chiffres
-					return new SeededPukCodeAlgorithm(seedExtra, heavy: true);
+					return new SeededPukCodeAlgorithm(seedExtra, cryptographic: true);
 				}
 				default:
 				{
@@ -1067,7 +1067,7 @@ namespace Renvolia.Authentication.SQL
 			string reqString = GetRequestUserByEmail(psql, directory)!;
 			if (string.IsNullOrEmpty(reqString))
 				throw new InvalidOperationException("Cannot search user by email, because there is no SQL request template configured on directory " + directory.Id);
-			reqString = reqString.Replace("$EMAIL", psql.SQLEncode(email.Trim(), asLiteralValue: true));
+			reqString = reqString.Replace("$EMAIL", psql.SQLEncode(email.Trim(), true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchByEmail(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -1089,7 +1089,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching infos for email '" + email + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				if (useRequestCache && directory.CanUseColdCacheOnFailure)
@@ -1124,7 +1124,7 @@ namespace Renvolia.Authentication.SQL
 			string reqString = GetRequestSearchUser(psql, directory, searchAttributes)!;
 			if (string.IsNullOrEmpty(reqString))
 				throw new InvalidOperationException("Cannot search user, because there is no SQL request template configured on directory " + directory.Id);
-			reqString = reqString.Replace("$VALUE", psql.SQLEncode(value.Trim() + '%', asLiteralValue: true));
+			reqString = reqString.Replace("$VALUE", psql.SQLEncode(value.Trim() + '%', true));
 			if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug("SearchUser(" + directory.Id + "): " + reqString);
 
 			var reqCommand = psql.CreateRawQuery(reqString);
@@ -1150,7 +1150,7 @@ namespace Renvolia.Authentication.SQL
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(ticksSqlRead, "db_read", hasFailed: true, caching: ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(ticksSqlRead, "db_read", failure: true, cacheability: ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while fetching infos for search user '" + value + "': " + SqlHelper.GetErrorMessage(e, psql));
 
 				throw;
