@@ -1,0 +1,63 @@
+using System.IO;
+using System.Text;
+using Renvolia.Configuration;
+using Renvolia.IO;
+using Renvolia.Watchdoc.PDL;
+using Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot;
+using Xunit;
+
+namespace Renvolia.Tests.PDL
+{
+	/// <summary>XPS packages as the XPS writer zips them and the reader opens them (through the ZipStorer stand-in), parts parsed to their content</summary>
+	public class XpsPackageTests
+	{
+		private static byte[] Package(int pages)
+		{
+			var parts = new System.Collections.Generic.Dictionary<string, string>
+			{
+				["[Content_Types].xml"] = "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
+					"<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
+					"<Default Extension=\"fdseq\" ContentType=\"application/vnd.ms-package.xps-fixeddocumentsequence+xml\"/>" +
+					"<Default Extension=\"fdoc\" ContentType=\"application/vnd.ms-package.xps-fixeddocument+xml\"/>" +
+					"<Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\"/></Types>",
+				["_rels/.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
+					"<Relationship Id=\"R0\" Type=\"http://schemas.microsoft.com/xps/2005/06/fixedrepresentation\" Target=\"/FixedDocSeq.fdseq\"/></Relationships>",
+				["FixedDocSeq.fdseq"] = "<FixedDocumentSequence xmlns=\"http://schemas.microsoft.com/xps/2005/06\"><DocumentReference Source=\"/Documents/1/FixedDoc.fdoc\"/></FixedDocumentSequence>",
+			};
+			var doc = new StringBuilder("<FixedDocument xmlns=\"http://schemas.microsoft.com/xps/2005/06\">");
+			for (int i = 1; i <= pages; i++)
+			{
+				doc.Append("<PageContent Source=\"/Documents/1/Pages/" + i + ".fpage\"/>");
+				parts["Documents/1/Pages/" + i + ".fpage"] = "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"793.76\" Height=\"1122.56\" xml:lang=\"en-US\"><Path Data=\"M 10,10 L 100,10 100,100 Z\" Fill=\"#FFFF0000\"/></FixedPage>";
+			}
+			parts["Documents/1/FixedDoc.fdoc"] = doc.Append("</FixedDocument>").ToString();
+
+			var zip = new MemoryStream();
+			using (var writer = XpsPackageFactory.Create(zip))
+			{
+				foreach (var part in parts)
+				{
+					// the writer takes absolute part names
+					writer.Add("/" + part.Key, new MemoryStream(Encoding.UTF8.GetBytes(part.Value)));
+				}
+			}
+			return zip.ToArray();
+		}
+
+		[Fact]
+		public void A_Package_Is_Opened_And_Its_Pages_Are_Found()
+		{
+			// the zip library is chosen by the configuration; an empty one gives the default
+			Config.LoadEmpty();
+			var stream = new BufferedBinaryStream(new MemoryStream(Package(3)));
+			using (var package = XpsPackageFactory.Open(new JobDocument("xps"), stream))
+			{
+				var document = package.XpsDocument;
+				Assert.True(document.XpsFixedDocumentSequence.TryGetFixedDocument(0, out var fixedDocument));
+				Assert.Equal(3, fixedDocument.PagesContentCount);
+				Assert.True(fixedDocument.TryGetFixedPage(2, out _));
+				Assert.False(fixedDocument.TryGetFixedPage(3, out _));
+			}
+		}
+	}
+}
