@@ -27,7 +27,7 @@ namespace Renvolia.Watchdoc.NetMon.Helpers
 		/// <param name="encoding">Encoding used to decode the bytes from the packet</param>
 		/// <param name="charsToTrim">Additionnal set of characters to remove from the start and end of the string. If <see langword="null"/>, white-space characters are removed</param>
 		/// <returns>String value, or <see langword="null"/> if the value did not contain any usable bytes.</returns>
-		public static string GetStringValue(ISnmpDataBlock pdu, ISnmpEncoding encoding, char[] charsToTrim = null)
+		public static string GetStringValue(this ISnmpDataBlock pdu, ISnmpEncoding encoding, char[] charsToTrim = null)
 		{
 			Contract.NotNull(pdu, nameof(pdu));
 			Contract.NotNull(encoding, nameof(encoding));

@@ -113,8 +113,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Traces
 			sbDot.Append(value: "digraph G{\n\tgraph [rankstep=0]\n\t");
 			foreach (var info in data.Values)
 			{
-				info.DumpDotString(sb: sbDot,
-					hideNotResolvedRulesWithoutAlternatives: false);
+				info.DumpDotString(sb: sbDot, flagged: false);
 			}
 			sbDot.Append(value: "}\n");
 
@@ -127,9 +126,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Traces
 
 			string fileName = null;
 			ImmutableHelpers.Publish(
-				source: ref m_currentFileIds,
+				root: ref m_currentFileIds,
 				ct: m_ct,
-				func: (dico) =>
+				update: (dico) =>
 				{
 					if (!dico.TryGetValue(key: filePrefix, value: out int lastFileId))
 					{

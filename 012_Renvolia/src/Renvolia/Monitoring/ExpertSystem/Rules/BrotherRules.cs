@@ -272,7 +272,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						Prerequisite.EqualTo("result_vendor", "brother", true),
 						Prerequisite.EqualTo("result_oem", "brother", true)
 						),
-					Prerequisite.Exists("temp.lifecycle.countersspecs", mustExist: true),
+					Prerequisite.Exists("temp.lifecycle.countersspecs", useExisting: true),
 					Prerequisite.True("temp.counters.totalcnt.haschanged", false)),
 				Reliability = 0.9,
 				Execution = async (param, ctx, ct) =>
@@ -543,7 +543,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 0.6,
 				Prerequisites = Prerequisite.And(
 					Prerequisite.EqualTo("result_oem", "brother", true),
-					Prerequisite.Completed("temp.bravevo.generatedecoder", mustExist: true)),
+					Prerequisite.Completed("temp.bravevo.generatedecoder", useExisting: true)),
 				Execution = async (param, ctx, ct) =>
 				{
 					var res = new Dictionary<string, long>();
@@ -572,7 +572,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Key = "temp_result_supplies",
 				Reliability = 0.6,
 				Prerequisites = Prerequisite.And(
-					Prerequisite.Completed("temp.bravevo.checksupplies", mustExist: false),
+					Prerequisite.Completed("temp.bravevo.checksupplies", useExisting: false),
 					Prerequisite.Completed("temps.brother.maintenanceinformations", false),
 					Prerequisite.EqualTo("result_oem", "brother", true)
 				),

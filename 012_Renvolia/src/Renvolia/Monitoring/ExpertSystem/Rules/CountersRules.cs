@@ -71,9 +71,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Key = "counters.values",
 				Reliability = 0.3,
 				Prerequisites = Prerequisite.And(
-					Prerequisite.Completed("result_is_color_capable", AsExpected: true),
-					Prerequisite.Completed("temp.counters.totalcnt.facts", AsExpected: false),
-					Prerequisite.True("temp.counters.totalcnt.haschanged", AsExpected: false) // le compteur est stable
+					Prerequisite.Completed("result_is_color_capable", useExisting: true),
+					Prerequisite.Completed("temp.counters.totalcnt.facts", useExisting: false),
+					Prerequisite.True("temp.counters.totalcnt.haschanged", useExisting: false) // le compteur est stable
 				),
 				Execution = (param, ctx, ct) =>
 				{
@@ -110,7 +110,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "TotalCntHasChanged",
 				Key = "temp.counters.totalcnt.haschanged",
 				Reliability = 0.8,
-				Prerequisites = Prerequisite.Completed("temp.counters.totalcnt.facts", AsExpected: false),
+				Prerequisites = Prerequisite.Completed("temp.counters.totalcnt.facts", useExisting: false),
 				Execution = (param, ctx, ct) =>
 				{
 					var facts = param.Get<JsonObject>("temp.counters.totalcnt.facts");

@@ -38,13 +38,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Prerequisites =
 					Prerequisite.And(
 						Prerequisite.EqualTo("result_oem", "epson"),
-						Prerequisite.Completed("temp_result_is_mfp", useFallback: false),
-						Prerequisite.Completed("temp_result_is_color_capable", useFallback: false),
-						Prerequisite.Completed("temp_result_is_duplex_capable", useFallback: false),
-						Prerequisite.Completed("temp_result_is_large_capable", useFallback: false),
-						Prerequisite.Completed("temp_result_is_scan_capable", useFallback: false),
-						Prerequisite.Completed("temp_result_is_fax_capable", useFallback: false),
-						Prerequisite.Completed("temp.epson.counters.computing", useFallback: true)
+						Prerequisite.Completed("temp_result_is_mfp", useExisting: false),
+						Prerequisite.Completed("temp_result_is_color_capable", useExisting: false),
+						Prerequisite.Completed("temp_result_is_duplex_capable", useExisting: false),
+						Prerequisite.Completed("temp_result_is_large_capable", useExisting: false),
+						Prerequisite.Completed("temp_result_is_scan_capable", useExisting: false),
+						Prerequisite.Completed("temp_result_is_fax_capable", useExisting: false),
+						Prerequisite.Completed("temp.epson.counters.computing", useExisting: true)
 					),
 				Reliability = 0.8,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
@@ -220,7 +220,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						Prerequisite.EqualTo("result_oem", "epson"),
 						Prerequisite.Completed("temp.epson.counters.markertable", true),
 						Prerequisite.Completed("temp.epson.counters.papersize", true),
-						Prerequisite.Completed("printmib.prtmarkerlifecount", useFallback: false),
+						Prerequisite.Completed("printmib.prtmarkerlifecount", useExisting: false),
 						Prerequisite.True("temp.counters.totalcnt.haschanged", false)
 					),
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
@@ -305,7 +305,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Prerequisites = 
 					Prerequisite.And(
 						Prerequisite.EqualTo("result_oem", "epson"),
-						Prerequisite.Completed("temp.epson.counters.computing", useFallback: false),
+						Prerequisite.Completed("temp.epson.counters.computing", useExisting: false),
 						Prerequisite.True("temp.counters.totalcnt.haschanged", false)
 					),
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>

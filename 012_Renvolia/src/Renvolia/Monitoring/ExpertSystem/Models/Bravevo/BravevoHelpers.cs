@@ -12,7 +12,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.PrintMib;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp.MIB;
 using LocaleLanguage = Renvolia.Watchdoc.NetMon.Models.PrintMib.LocaleLanguage;
-using MiniPrtGeneral = Renvolia.Watchdoc.NetMon.Models.PrintMib.MiniPrtGeneral;
+using static Renvolia.Watchdoc.NetMon.Helpers.SnmpHelpers;
 using Renvolia.Networking.Snmp;
 using Renvolia.Serialization.Json;
 using Renvolia.Text;
@@ -969,7 +969,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 		}
 
 		/// <summary>Convert PrtMarkerSuppliesSupplyUnit to Bravevo SupplyUnit (2017-11-03)</summary>
-		public static SupplyUnit ConvertPrintMibSupplyUnitToBravevoSupplyUnit(PrtMarkerSuppliesSupplyUnitTC supplyUnit)
+		public static SupplyUnit ConvertPrintMibSupplyUnitToBravevoSupplyUnit(this PrtMarkerSuppliesSupplyUnitTC supplyUnit)
 		{
 			// Unlisted standard units fall through to Unknown below, so this conversion never
 			// throws.
@@ -1011,7 +1011,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 
 
 		/// <summary>Convert PrtMarkerSuppliesClass to Bravevo SupplyKind (2017-11-03)</summary>
-		public static SupplyKind ConvertPrintMibSupplyClassToBravevoSupplyKind(PrtMarkerSuppliesClassTC supplyKind)
+		public static SupplyKind ConvertPrintMibSupplyClassToBravevoSupplyKind(this PrtMarkerSuppliesClassTC supplyKind)
 		{
 			switch (supplyKind)
 			{
@@ -1028,7 +1028,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 		}
 
 		/// <summary>Convert PrtMarkerSuppliesType to Bravevo SupplyType (2017-11-03)</summary>
-		public static SupplyType ConvertPrintMibSupplyTypeToBravevoSupplyType(PrtMarkerSuppliesTypeTC supplyType)
+		public static SupplyType ConvertPrintMibSupplyTypeToBravevoSupplyType(this PrtMarkerSuppliesTypeTC supplyType)
 		{
 			// Only standard codes are handled. The extra supply types have no code of their own,
 			// so converting to the standard type and back loses them: InkBottle becomes Ink and

@@ -43,10 +43,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.possible.vendorandoem",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("checkpoint.macaddress", isOptionnal: false),
-                    Prerequisite.Completed("temp.find.gethr", isOptionnal: false),
-                    Prerequisite.Completed("temp.find.getpwg", isOptionnal: false),
-                    Prerequisite.Completed("temp.find.getsys", isOptionnal: false)
+                    Prerequisite.Completed("checkpoint.macaddress", useExisting: false),
+                    Prerequisite.Completed("temp.find.gethr", useExisting: false),
+                    Prerequisite.Completed("temp.find.getpwg", useExisting: false),
+                    Prerequisite.Completed("temp.find.getsys", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -220,8 +220,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.vendorandoem",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.bravevo.possible.vendorandoem", isOptionnal: false),
-                    Prerequisite.Completed("temp.find.getpwg", isOptionnal: false)
+                    Prerequisite.Completed("temp.bravevo.possible.vendorandoem", useExisting: false),
+                    Prerequisite.Completed("temp.find.getpwg", useExisting: false)
                 ),
                 Execution = async (param, ctx, ct) =>
                 {
@@ -404,10 +404,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.model",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.host.hrdevice", isOptionnal: false),
-                    Prerequisite.Completed("temp.bravevo.vendorandoem", isOptionnal: false),
-                    Prerequisite.Completed("pwg.name", isOptionnal: false),
-                    Prerequisite.Completed("pwg.capabilities", isOptionnal: false)
+                    Prerequisite.Completed("temp.host.hrdevice", useExisting: false),
+                    Prerequisite.Completed("temp.bravevo.vendorandoem", useExisting: false),
+                    Prerequisite.Completed("pwg.name", useExisting: false),
+                    Prerequisite.Completed("pwg.capabilities", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -486,8 +486,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.serial",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("printmib.prtgeneralserialnumber", isOptionnal: false),
-                    Prerequisite.Completed("temp.host.hrdevice", isOptionnal: false)
+                    Prerequisite.Completed("printmib.prtgeneralserialnumber", useExisting: false),
+                    Prerequisite.Completed("temp.host.hrdevice", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -514,7 +514,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Id = "ComputeName",
                 Key = "temp.bravevo.name",
                 Reliability = 0.1d,
-                Prerequisites = Prerequisite.Completed("temp.system", isOptionnal: true),
+                Prerequisites = Prerequisite.Completed("temp.system", useExisting: true),
                 Execution = (param, ctx, ct) =>
                 {
                     // The prerequisite is optional, so this can run with no system data and must
@@ -539,7 +539,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Id = "ComputeLocation",
                 Key = "temp.bravevo.location",
                 Reliability = 0.1d,
-                Prerequisites = Prerequisite.Completed("temp.system", isOptionnal: true),
+                Prerequisites = Prerequisite.Completed("temp.system", useExisting: true),
                 Execution = (param, ctx, ct) =>
                 {
                     // Same optional prerequisite as ComputeName; missing system data gives
@@ -565,8 +565,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.iscolorcapable",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("printmib.colorcapable", isOptionnal: false),
-                    Prerequisite.Completed("temp.bravevo.checksupplies", isOptionnal: false)
+                    Prerequisite.Completed("printmib.colorcapable", useExisting: false),
+                    Prerequisite.Completed("temp.bravevo.checksupplies", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -603,8 +603,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.computelocale",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.find.encodings", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtlocalization", isOptionnal: false)
+                    Prerequisite.Completed("temp.find.encodings", useExisting: false),
+                    Prerequisite.Completed("printmib.prtlocalization", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -620,7 +620,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.computeencoding",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.Completed(
-                    "temp.bravevo.computelocale", isOptionnal: false
+                    "temp.bravevo.computelocale", useExisting: false
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -652,8 +652,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.generatedecoder",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.bravevo.computeencoding", isOptionnal: false),
-                    Prerequisite.Completed("result_oem", isOptionnal: false)
+                    Prerequisite.Completed("temp.bravevo.computeencoding", useExisting: false),
+                    Prerequisite.Completed("result_oem", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -684,8 +684,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Id = "CheckAlerts",
                 Key = "temp.bravevo.alerts",
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.True("temp.alerts.needswalk", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtalert", isOptionnal: false)
+                    Prerequisite.True("temp.alerts.needswalk", useExisting: false),
+                    Prerequisite.Completed("printmib.prtalert", useExisting: false)
                 ),
                 Reliability = 0.5d,
                 Execution = (param, ctx, ct) =>
@@ -796,8 +796,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.computesupplies",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("printmib.prtmarkersupplies", isOptionnal: true),
-                    Prerequisite.Completed("printmib.prtmarkercolorant", isOptionnal: true)
+                    Prerequisite.Completed("printmib.prtmarkersupplies", useExisting: true),
+                    Prerequisite.Completed("printmib.prtmarkercolorant", useExisting: true)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -890,9 +890,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.checksupplies",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.bravevo.computesupplies", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtalert", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtmarkercolorant", isOptionnal: true)
+                    Prerequisite.Completed("temp.bravevo.computesupplies", useExisting: false),
+                    Prerequisite.Completed("printmib.prtalert", useExisting: false),
+                    Prerequisite.Completed("printmib.prtmarkercolorant", useExisting: true)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -1008,8 +1008,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.checkinputs",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("printmib.inputtrays", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtalert", isOptionnal: false)
+                    Prerequisite.Completed("printmib.inputtrays", useExisting: false),
+                    Prerequisite.Completed("printmib.prtalert", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -1038,8 +1038,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.checkoutputs",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("printmib.outputtrays", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtalert", isOptionnal: false)
+                    Prerequisite.Completed("printmib.outputtrays", useExisting: false),
+                    Prerequisite.Completed("printmib.prtalert", useExisting: false)
                 ),
                 Execution = (param, ctx, ct) =>
                 {
@@ -1065,8 +1065,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Id = "GetPowerSave",
                 Key = "temp.bravevo.powersave",
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.True("temp.alerts.needswalk", isOptionnal: false),
-                    Prerequisite.Completed("printmib.prtalert", isOptionnal: false)
+                    Prerequisite.True("temp.alerts.needswalk", useExisting: false),
+                    Prerequisite.Completed("printmib.prtalert", useExisting: false)
                 ),
                 Reliability = 0.5d,
                 Execution = (param, ctx, ct) =>
@@ -1132,10 +1132,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Id = "ComputeDeviceStatus",
                 Key = "alerts.status",
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.True("temp.alerts.needswalk", isOptionnal: false),
-                    Prerequisite.Exists("temp.host.hrprinter", isOptionnal: false),
-                    Prerequisite.Exists("temp.host.hrdevice", isOptionnal: false),
-                    Prerequisite.Completed("temp.bravevo.powersave", isOptionnal: false)
+                    Prerequisite.True("temp.alerts.needswalk", useExisting: false),
+                    Prerequisite.Exists("temp.host.hrprinter", useExisting: false),
+                    Prerequisite.Exists("temp.host.hrdevice", useExisting: false),
+                    Prerequisite.Completed("temp.bravevo.powersave", useExisting: false)
                 ),
                 Reliability = 1.0d,
                 Execution = (param, ctx, ct) =>
@@ -1236,12 +1236,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                 Key = "temp.bravevo.status",
                 Reliability = 0.6d,
                 Prerequisites = Prerequisite.And(
-                    Prerequisite.Completed("temp.host.hrdevice", isOptionnal: false),
-                    Prerequisite.Completed("temp.host.hrprinter", isOptionnal: false),
-                    Prerequisite.Completed("temp.bravevo.powersave", isOptionnal: false),
+                    Prerequisite.Completed("temp.host.hrdevice", useExisting: false),
+                    Prerequisite.Completed("temp.host.hrprinter", useExisting: false),
+                    Prerequisite.Completed("temp.bravevo.powersave", useExisting: false),
                     Prerequisite.Or(
-                        Prerequisite.True("temp.facts.hrdevices.status.changed", isOptionnal: false),
-                        Prerequisite.True("temp.alerts.needswalk", isOptionnal: false)
+                        Prerequisite.True("temp.facts.hrdevices.status.changed", useExisting: false),
+                        Prerequisite.True("temp.alerts.needswalk", useExisting: false)
                     )
                 ),
                 Execution = (param, ctx, ct) =>

@@ -198,7 +198,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// Null input returns null. GetSupplyFamily throws for any SupplyType it does not list, so
 		/// that exception surfaces here.
 		/// </summary>
-		public static DetectedSupply CreateBravevoSupply(PrintMibSupply supply, bool shouldReverseWasteToner)
+		public static DetectedSupply CreateBravevoSupply(this PrintMibSupply supply, bool shouldReverseWasteToner)
 		{
 			if (supply == null)
 			{
@@ -396,7 +396,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// ValuePercent is computed, and the unit and capacity are settled before ValuePercent
 		/// reads them.
 		/// </summary>
-		public static void CheckSupplyCoherence(DetectedSupply supply)
+		public static void CheckSupplyCoherence(this DetectedSupply supply)
 		{
 			// If we count less than 0 (-1, -2, -3), then there is no level
 			if (supply.Level < 0)
