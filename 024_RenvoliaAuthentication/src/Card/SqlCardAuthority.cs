@@ -94,9 +94,9 @@ namespace Renvolia.Authentication.Card
 			directory.ProfilingReset();
 
 			// initialiser les caches
-			directory.InitializeCache(FIELDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", FIELDS_TIMEOUT, FIELDS_TIMEOUT_MIN, FIELDS_TIMEOUT_MAX), enableCoalescing: true, serializer: SqlCardInfo.Serialize, deserializer: SqlCardInfo.Deserialize);
-			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), enableCoalescing: true, serializer: UserCacheInfo<bool>.Serialize, deserializer: UserCacheInfo<bool>.Deserialize);
-			directory.InitializeCache(USERCARDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-userhascards", USERCARDS_TIMEOUT_TRUE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), directory.GetCacheTimeout("sqlgen/caching/timeout-usernocard", USERCARDS_TIMEOUT_FALSE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), enableCoalescing: true, serializer: UserCacheInfo<bool>.Serialize, deserializer: UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(FIELDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", FIELDS_TIMEOUT, FIELDS_TIMEOUT_MIN, FIELDS_TIMEOUT_MAX), true, SqlCardInfo.Serialize, SqlCardInfo.Deserialize);
+			directory.InitializeCache(NOTFOUND_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-notfound", NOTFOUND_TIMEOUT, NOTFOUND_TIMEOUT_MIN, NOTFOUND_TIMEOUT_MAX), true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(USERCARDS_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-userhascards", USERCARDS_TIMEOUT_TRUE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), directory.GetCacheTimeout("sqlgen/caching/timeout-usernocard", USERCARDS_TIMEOUT_FALSE, USERCARDS_TIMEOUT_MIN, USERCARDS_TIMEOUT_MAX), true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
 
 			var config = directory.ConfigNode;
 
@@ -1171,7 +1171,7 @@ namespace Renvolia.Authentication.Card
 				}
 				directory.ProfilingUpdate(timestamp, "test", false);
 
-				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.Offline)
+				if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 				{
 					directory.Breaker.Reconnect("directory_test");
 				}
@@ -1419,7 +1419,7 @@ namespace Renvolia.Authentication.Card
 			bool hasCards = false;
 			if (useCache)
 			{
-				if (directory.TryGetFromCache<bool>(USERCARDS_CACHE, searchUser, checkCold: false, cached: out hasCards))
+				if (directory.TryGetFromCache<bool>(USERCARDS_CACHE, searchUser, false, out hasCards))
 				{
 					return hasCards;
 				}
@@ -1548,11 +1548,11 @@ namespace Renvolia.Authentication.Card
 			var result = proxy.CheckTable(cnx, TABLE_ALIASES, columns, false, out missingColumns, out extraColumns, out invalidColumns, version);
 			string firstMissing = missingColumns != null ? missingColumns.FirstOrDefault() : null;
 
-			if (result == SqlProxy.CheckTableResult.Ok)
+			if (result == SqlProxy.CheckTableResult.Success)
 			{
 				SchemaVersion = CardsSchemaVersion.Version2;
 			}
-			else if (result == SqlProxy.CheckTableResult.MissingColumns && firstMissing != null && firstMissing == "crdFULLNAME")
+			else if (result == SqlProxy.CheckTableResult.PartialMissingFields && firstMissing != null && firstMissing == "crdFULLNAME")
 			{ // the v1 schema lacks all the columns starting from crdFULLNAME
 				SchemaVersion = CardsSchemaVersion.Version1;
 			}

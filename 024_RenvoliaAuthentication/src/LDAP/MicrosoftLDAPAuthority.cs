@@ -319,7 +319,7 @@ namespace Renvolia.Authentication.LDAP
 				entry = directory[ENTRYCACHE] as DirectoryEntry;
 				if (entry != null)
 				{
-					return new DirectoryEntryWrapper(entry, disposeEntry: true);
+					return new DirectoryEntryWrapper(entry, true);
 				}
 			}
 
@@ -330,10 +330,10 @@ namespace Renvolia.Authentication.LDAP
 			{
 				// on le stocke pour les prochains appel
 				directory[ENTRYCACHE] = entry;
-				return new DirectoryEntryWrapper(entry, disposeEntry: true);
+				return new DirectoryEntryWrapper(entry, true);
 			}
 
-			return new DirectoryEntryWrapper(entry, disposeEntry: false);
+			return new DirectoryEntryWrapper(entry, false);
 		}
 
 		/// <summary>
@@ -681,7 +681,7 @@ namespace Renvolia.Authentication.LDAP
 			{
 				return null;
 			}
-			return directory.Manager.GetDirectory(dir, throwOnMissing: false);
+			return directory.Manager.GetDirectory(dir, false);
 		}
 
 		/// <summary>
@@ -770,7 +770,7 @@ namespace Renvolia.Authentication.LDAP
 				}
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false, name: "find_dn"))
+			using (var request = directory.CreateNewRequest(false, "find_dn"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;
@@ -1010,7 +1010,7 @@ namespace Renvolia.Authentication.LDAP
 				}
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Failed to find user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, mustPersist: true);
+					Sioux.Audit("Failed to find user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "': " + e.Message, e);
 			}
@@ -1018,7 +1018,7 @@ namespace Renvolia.Authentication.LDAP
 			{
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Unable to find user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+					Sioux.Audit("Unable to find user '" + directory.Id + "\\" + user + "'", true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "'");
 			}
@@ -1034,7 +1034,7 @@ namespace Renvolia.Authentication.LDAP
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Unable to get infos for user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+					Sioux.Audit("Unable to get infos for user '" + directory.Id + "\\" + user + "'", true);
 				}
 				throw new System.Security.SecurityException("Invalid login or password for '" + directory.Id + "\\" + user + "'");
 			}
@@ -1066,7 +1066,7 @@ namespace Renvolia.Authentication.LDAP
 					}
 					if (Sioux.IsAudit && IsAuditLogonFailures)
 					{
-						Sioux.Audit("Password check error for user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, mustPersist: true);
+						Sioux.Audit("Password check error for user '" + directory.Id + "\\" + user + "': [" + e.GetType().Name + "] " + e.Message, true);
 					}
 					throw new System.Security.SecurityException("Login or password invalid for '" + directory.Id + "\\" + user + "': " + e.Message, e);
 				}
@@ -1075,7 +1075,7 @@ namespace Renvolia.Authentication.LDAP
 				{
 					if (Sioux.IsAudit && IsAuditLogonFailures)
 					{
-						Sioux.Audit("Password check failed for user '" + directory.Id + "\\" + user + "'", mustPersist: true);
+						Sioux.Audit("Password check failed for user '" + directory.Id + "\\" + user + "'", true);
 					}
 					throw new System.Security.SecurityException("Login or password invalid for '" + directory.Id + "\\" + user + "'");
 				}
@@ -1542,7 +1542,7 @@ namespace Renvolia.Authentication.LDAP
 					{
 						Sioux.Debug("Test('" + directory.Id + "'): " + GetRootDN(directory));
 					}
-					if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.ReadOnlyBox)
+					if (directory.HasBreaker && directory.Breaker.IsFailed && directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin)
 					{ // on re-initialise le status pour qu'il reparte de 'normal'
 						directory.Breaker.Reconnect("directory_test");
 					}
@@ -2005,7 +2005,7 @@ namespace Renvolia.Authentication.LDAP
 			var userAttributeName = GetUidAttributeName(directory);
 			string[] pukProps = { userAttributeName, pukCodeAttributeName };
 
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "search_by_puk_code"))
+			using (var request = directory.CreateNewRequest(true, "search_by_puk_code"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			using (var searcher = new DirectorySearcher(wrapper.Entry, filter, pukProps))
 			{
@@ -2725,7 +2725,7 @@ namespace Renvolia.Authentication.LDAP
 		/// <returns></returns>
 		protected virtual LDAPUserInfo GetUserInfoEx(UserDirectory directory, string adsPath, string user, LoginOptions options)
 		{
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "get_user_infos"))
+			using (var request = directory.CreateNewRequest(true, "get_user_infos"))
 			{
 				var info = new LDAPUserInfo();
 				info.DN = null; // signifie non trouvé!
@@ -2814,7 +2814,7 @@ namespace Renvolia.Authentication.LDAP
 		{
 			// on retire le pChar queue ...
 			var name = targetDir.Substring(1);
-			var target = directory.Manager.GetDirectory(name, throwOnMissing: false);
+			var target = directory.Manager.GetDirectory(name, false);
 			if (target == null)
 			{
 				throw new ArgumentException("Directory " + targetDir + "' not found", nameof(targetDir));
@@ -3025,12 +3025,12 @@ namespace Renvolia.Authentication.LDAP
 			{ // OpenLDAP a tendance a accepte les anonymous bind alors que ce serait pas voulu ici ...
 				if (Sioux.IsAudit && IsAuditLogonFailures)
 				{
-					Sioux.Audit("Empty password rejected for " + dn, mustPersist: true);
+					Sioux.Audit("Empty password rejected for " + dn, true);
 				}
 				return false;
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: true, name: "check_user_password"))
+			using (var request = directory.CreateNewRequest(true, "check_user_password"))
 			{
 				// on se connecte a l'AC ...
 				using (var entry = new DirectoryEntry(GetRootDN(directory), dn, password, GetAuthenticationTypes(directory)))
@@ -3050,7 +3050,7 @@ namespace Renvolia.Authentication.LDAP
 						directory.ProfilingUpdate(t0, "ldap_bind", true, ProfilingCacheability.None);
 						if (Sioux.IsAudit && IsAuditLogonFailures)
 						{
-							Sioux.Audit("LDAP password check failed for " + dn, mustPersist: true);
+							Sioux.Audit("LDAP password check failed for " + dn, true);
 						}
 
 						if (!IsHardError(e))
@@ -3265,7 +3265,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(DN_CACHE, key, path, persist: false);
+				directory.AddToCache(DN_CACHE, key, path);
 			}
 		}
 
@@ -3290,7 +3290,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{
-				directory.AddToCache(INFO_CACHE, key, info, persist: false);
+				directory.AddToCache(INFO_CACHE, key, info);
 			}
 		}
 
@@ -3315,7 +3315,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(PUKCODE_CACHE, key, path, persist: false);
+				directory.AddToCache(PUKCODE_CACHE, key, path);
 			}
 		}
 
@@ -3336,7 +3336,7 @@ namespace Renvolia.Authentication.LDAP
 		{
 			if (value != null)
 			{
-				directory.AddToCache(NOTFOUND_CACHE, key, value.Value, persist: false);
+				directory.AddToCache(NOTFOUND_CACHE, key, value.Value);
 			}
 			else
 			{
@@ -3357,7 +3357,7 @@ namespace Renvolia.Authentication.LDAP
 
 		protected void AddGroupsToCache(UserDirectory directory, GroupInfo[] value)
 		{
-			directory.AddToCache(GROUP_CACHE, "ALL", value, persist: false);
+			directory.AddToCache(GROUP_CACHE, "ALL", value);
 		}
 
 		#endregion
@@ -3378,7 +3378,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			else
 			{ // des résultats ...
-				directory.AddToCache(EMAIL_CACHE, email, user, persist: false);
+				directory.AddToCache(EMAIL_CACHE, email, user);
 			}
 		}
 		#endregion
@@ -3420,7 +3420,7 @@ namespace Renvolia.Authentication.LDAP
 				directory.ProfilingCache(false);
 			}
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false, name: "find_email"))
+			using (var request = directory.CreateNewRequest(false, "find_email"))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;
@@ -3579,7 +3579,7 @@ namespace Renvolia.Authentication.LDAP
 			// s'assure qu'il n'y a pas de caractéres invalides
 			value = EscapeLdapSearchFilter(value);
 
-			using (var request = directory.CreateNewRequest(successIfNoError: false))
+			using (var request = directory.CreateNewRequest(false))
 			using (var wrapper = GetDirectoryEntry(directory, null))
 			{
 				var t0 = directory.Clock.Ticks;

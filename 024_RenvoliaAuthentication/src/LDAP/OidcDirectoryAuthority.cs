@@ -896,7 +896,7 @@ namespace Renvolia.Authentication.LDAP
 					};
 
 					if (Sioux.IsDebug) Sioux.Debug($"Calling {oidc.DiscoveryInfos.UserinfoEndpoint} for user '" + directory.Id + "/" + user + "'");
-					result = oidc.GetUserInfos(user, password).GetAwaiter().GetResult();
+					result = oidc.GetUserInfos(user, password, CancellationToken.None).GetAwaiter().GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -1274,7 +1274,7 @@ namespace Renvolia.Authentication.LDAP
 				// BrokenFatal.
 				if (directory.HasBreaker)
 				{
-					if (directory.Breaker.IsFailed && (directory.Breaker.Status != CircuitBreakerStatus.BrokenFatal))
+					if (directory.Breaker.IsFailed && (directory.Breaker.Status != CircuitBreakerStatus.OpenedByAdmin))
 					{
 						directory.Breaker.Reconnect("directory_test");
 					}
