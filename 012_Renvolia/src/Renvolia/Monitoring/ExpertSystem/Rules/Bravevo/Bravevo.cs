@@ -829,7 +829,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                             MaxCapacity = snmpSupply.MaxCapacity ?? 0,
                             Unit = snmpSupply.Unit ?? 0,
                             Description = snmpSupply.Description,
-                            SupplyClass = snmpSupply.SupplyClass ?? PrtMarkerSuppliesClassTC.OtherSupplyClass,
+                            SupplyClass = snmpSupply.SupplyClass ?? PrtMarkerSuppliesClassTC.other,
                             Alerts = new List<PrtAlert>(),
                         };
 
@@ -969,7 +969,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                     {
                         // Only the first supply typed Staples is considered, and only the first
                         // marker-supplies SubunitEmpty alert at location 49002 is attached to it.
-                        PrintMibSupply wasteSupply = computedSupplies.FirstOrDefault(x => x.SupplyType == PrtMarkerSuppliesTypeTC.Staples);
+                        PrintMibSupply wasteSupply = computedSupplies.FirstOrDefault(x => x.SupplyType == PrtMarkerSuppliesTypeTC.staples);
                         if (wasteSupply != null)
                         {
                             PrtAlert alert = printerAlerts.FirstOrDefault(x => x.Group == PrtAlertGroupTC.MarkerSupplies && x.Code == PrtAlertCodeTC.SubunitEmpty && x.Location == 49002);
@@ -992,7 +992,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Bravevo
                     // directly as a percentage, e.g. Level 35 of 100.
                     foreach (PrintMibSupply supply in computedSupplies)
                     {
-                        if (supply.Unit == PrtMarkerSuppliesSupplyUnitTC.Percent)
+                        if (supply.Unit == PrtMarkerSuppliesSupplyUnitTC.percent)
                         {
                             supply.MaxCapacity = 100;
                         }

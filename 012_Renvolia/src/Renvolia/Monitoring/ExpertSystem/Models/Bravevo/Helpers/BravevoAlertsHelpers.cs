@@ -16,7 +16,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// Null and 0 both become null. Any other value is cast by its number, e.g. 3 stays 3, so
 		/// old and new members must share values.
 		/// </summary>
-		public static PrtAlertCodeTc? ConvertOldAlertCodeTc(PrtAlertCodeTC? oldAlertCode)
+		public static PrtAlertCodeTc? ConvertOldAlertCodeTc(this PrtAlertCodeTC? oldAlertCode)
 		{
 			return !oldAlertCode.HasValue ? null : (oldAlertCode == 0 ? (PrtAlertCodeTc?)null : (PrtAlertCodeTc?)oldAlertCode);
 		}
@@ -24,17 +24,17 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// <summary>
 		/// Same null-and-zero rule as the alert code.
 		/// </summary>
-		public static PrtAlertSeverityLevelTc? ConvertOldAlertSeverityLevelTc(PrtAlertSeverityLevelTC? oldAlertSeverity)
+		public static PrtAlertSeverityLevelTc? ConvertOldAlertSeverityLevelTc(this PrtAlertSeverityLevelTC? oldAlertSeverity)
 		{
 			return !oldAlertSeverity.HasValue ? null : (oldAlertSeverity == 0 ? (PrtAlertSeverityLevelTc?)null : (PrtAlertSeverityLevelTc?)oldAlertSeverity);
 		}
 
-		public static PrtAlertGroupTc? ConvertOldAlertGroupTc(PrtAlertGroupTC? oldAlertGroup)
+		public static PrtAlertGroupTc? ConvertOldAlertGroupTc(this PrtAlertGroupTC? oldAlertGroup)
 		{
 			return !oldAlertGroup.HasValue ? null : (oldAlertGroup == 0 ? (PrtAlertGroupTc?)null : (PrtAlertGroupTc?)oldAlertGroup);
 		}
 
-		public static PrtAlertTrainingLevelTc? ConvertOldAlertTrainingLevelTc(PrtAlertTrainingLevelTC? oldAlertTrainingLevel)
+		public static PrtAlertTrainingLevelTc? ConvertOldAlertTrainingLevelTc(this PrtAlertTrainingLevelTC? oldAlertTrainingLevel)
 		{
 			return !oldAlertTrainingLevel.HasValue ? null : (oldAlertTrainingLevel == 0 ? (PrtAlertTrainingLevelTc?)null : (PrtAlertTrainingLevelTc?)oldAlertTrainingLevel);
 		}

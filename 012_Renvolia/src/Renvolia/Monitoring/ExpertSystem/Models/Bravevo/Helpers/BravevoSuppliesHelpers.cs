@@ -75,7 +75,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 
 		/// <summary>Modify the PrintMibSupply color/finish depending on the serialized description.</summary>
 		/// <param name="supplies">The list of supplies.</param>
-		public static void TryGetSuppliesColorFromDescription(List<PrintMibSupply> supplies)
+		public static void TryGetSuppliesColorFromDescription(this List<PrintMibSupply> supplies)
 		{
 			// A supply is changed only when a key matches; otherwise its existing color and finish
 			// stay as they are.
@@ -104,7 +104,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// <summary>Get the color and the finish that are contained in the supply description, if there are.  And if there is any.</summary>
 		/// <param name="description">The supply description.</param>
 		/// <returns>Both color and finish that are contained in the description, and if there is any.</returns>
-		public static (MarkerColor, MarkerFinish) TryGetSupplyColorAndFinishFromDescription(string description)
+		public static (MarkerColor Color, MarkerFinish Finish) TryGetSupplyColorAndFinishFromDescription(this string description)
 		{
 			// An empty description gives the same result as a description with no match, so
 			// callers cannot tell the two apart.
@@ -132,7 +132,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 
 		/// <summary>All the waste supplies for which the level should be computed as MaxCapacity - RemainingCapacity.</summary>
 		/// <param name="supplies">The list of supplies.</param>
-		public static void ReverseWasteSuppliesLevel(List<PrintMibSupply> supplies)
+		public static void ReverseWasteSuppliesLevel(this List<PrintMibSupply> supplies)
 		{
 			foreach (var supply in supplies)
 			{
@@ -168,7 +168,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 
 		#region Specs
 
-		public static bool IsMarkerSupply(PrtMarkerSuppliesTypeTC supplyType)
+		public static bool IsMarkerSupply(this PrtMarkerSuppliesTypeTC supplyType)
 		{
 			return
 				 supplyType == PrtMarkerSuppliesTypeTC.toner
@@ -438,7 +438,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// description without ink, toner or wax falls through to the later checks, and this method
 		/// never returns WasteWater or WastePaper.
 		/// </summary>
-		public static PrtMarkerSuppliesTypeTC TryGetSupplyType(string description)
+		public static PrtMarkerSuppliesTypeTC TryGetSupplyType(this string description)
 		{
 			if (string.IsNullOrEmpty(description))
 			{
@@ -509,7 +509,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// <summary>
 		/// Types not listed, including SolidWax and RibbonWax, map to Unknown.
 		/// </summary>
-		public static PrtMarkerSuppliesClassTC TryGetSupplyClass(PrtMarkerSuppliesTypeTC supplyType)
+		public static PrtMarkerSuppliesClassTC TryGetSupplyClass(this PrtMarkerSuppliesTypeTC supplyType)
 		{
 			switch (supplyType)
 			{
