@@ -41,6 +41,12 @@ namespace Renvolia.Watchdoc.HAL
 		Ignored = 14,
 		/// <summary>Held by the spooler of the server, not sent yet</summary>
 		Spooling = 15,
+		Spooled = 16,
+		Error = 17,
+		Completed = 18,
+		NotPrintable = 19,
+		SentAsEmail = 20,
+		SentAsScan = 21,
 	}
 
 	public enum FailureType

@@ -154,12 +154,8 @@ namespace Renvolia.Watchdoc.Telemetry.Models
 				{
 					// Statuses not listed here, including unexpected values, count as not in
 					// error.
-					case HALDeviceStatus.NotReady:
 					case HALDeviceStatus.Error:
-					case HALDeviceStatus.Failed:
-					case HALDeviceStatus.OffLine:
-					case HALDeviceStatus.Cancelled:
-					case HALDeviceStatus.ServiceCall:
+					case HALDeviceStatus.Offline:
 						return true;
 				}
 

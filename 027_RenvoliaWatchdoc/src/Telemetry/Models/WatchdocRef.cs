@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Renvolia.Collections.Caching;
-using Renvolia.Linq;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.Watchdoc.Telemetry.Models
