@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Renvolia.Networking.Snmp;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Printing.TelemetryInterface;
 using Renvolia.Watchdoc.Telemetry.Models;
 
 namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps

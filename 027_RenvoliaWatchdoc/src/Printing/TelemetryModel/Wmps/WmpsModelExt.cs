@@ -3,7 +3,6 @@ using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 
 namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps
 {
-	using Renvolia.Watchdoc.HAL.Printing.Wmpd.DriverSources;
 
 	/// <summary>
 	/// Record equality compares the Configs list by reference, so two views holding equal configs
