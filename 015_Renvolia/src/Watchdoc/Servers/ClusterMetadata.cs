@@ -9,6 +9,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Renvolia.Watchdoc.Servers
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Diagnostics;
 	using System.Xml;
 	using Renvolia.Tools.Crystal;
@@ -244,6 +245,9 @@ namespace Renvolia.Watchdoc.Servers
 			this.ExportToXml(sb);
 			return sb.ToString();
 		}
+
+		/// <summary>Has no dependencies to replicate before it</summary>
+		public List<IReplicableItem> ItemGetDependencies() => null;
 
 	}
 }

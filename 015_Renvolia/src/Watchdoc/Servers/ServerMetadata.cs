@@ -1,6 +1,7 @@
 using Renvolia.Configuration;
 using Renvolia.Threading.ReaderWriterLock;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using Renvolia.Diagnostics.Contracts;
@@ -191,6 +192,9 @@ namespace Renvolia.Watchdoc.Servers
 			this.ExportToXml(writer);
 			return writer.ToString();
 		}
+
+		/// <summary>Has no dependencies to replicate before it</summary>
+		public List<IReplicableItem> ItemGetDependencies() => null;
 	}
 
 	/// <summary>
@@ -348,6 +352,9 @@ namespace Renvolia.Watchdoc.Servers
 			this.ExportToXml(writer);
 			return writer.ToString();
 		}
+
+		/// <summary>Has no dependencies to replicate before it</summary>
+		public List<IReplicableItem> ItemGetDependencies() => null;
 	}
 
 

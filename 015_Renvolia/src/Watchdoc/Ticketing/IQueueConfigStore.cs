@@ -13,11 +13,11 @@ namespace Renvolia.Watchdoc.Ticketing
 		/// etag is both passed in and returned, so each read can carry the tag from the previous
 		/// one.
 		/// </summary>
-		ValueTask<(string hash, string xml, string etag)> GetQueueConfig(string queueId, string etag, CancellationToken ct);
+		ValueTask<(string ServerId, string ETag, string Config)> GetQueueConfig(string queueId, string etag, CancellationToken ct);
 		/// <summary>
 		/// serverExcluded has no default and sits after ct. Only since is optional.
 		/// </summary>
-		ValueTask<(DateTime time, List<(string queueId, string hash, string xml, string etag)> changes)> GetAllQueuesConfig(CancellationToken ct, string serverExcluded, DateTime? since = null);
+		ValueTask<(DateTime Time, List<(string Id, string ServerId, string ETag, string Config)> Queues)> GetAllQueuesConfig(CancellationToken ct, string serverExcluded, DateTime? since = null);
 
 		Task<bool> UpdateQueueConfig(
 			string queueId,

@@ -120,7 +120,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		}
 
 		/// <inheritdoc />
-		public ValueTask<(string ServerId, string ETag, string? XmlConfig)> GetQueueConfig(string queueId, string etag, CancellationToken ct)
+		public ValueTask<(string ServerId, string ETag, string? Config)> GetQueueConfig(string queueId, string etag, CancellationToken ct)
 		{
 			Contract.NotNull(queueId);
 
@@ -168,7 +168,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		}
 
 		/// <inheritdoc />
-		public ValueTask<(DateTime LookupUtc, List<(string QueueId, string ServerId, string ETag, string SerializedConfig)> Queues)> GetAllQueuesConfig(CancellationToken ct, string? serverExcluded, DateTime? since = null)
+		public ValueTask<(DateTime Time, List<(string Id, string ServerId, string ETag, string Config)> Queues)> GetAllQueuesConfig(CancellationToken ct, string? serverExcluded, DateTime? since = null)
 		{
 			return new ValueTask<(DateTime LookupUtc, List<(string QueueId, string ServerId, string ETag, string SerializedConfig)> Queues)>((
 				DateTime.Now,

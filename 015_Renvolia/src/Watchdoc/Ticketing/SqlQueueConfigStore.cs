@@ -37,7 +37,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		}
 
 		/// <summary>Lit la configuration d'une queue en base de données</summary>
-		public async ValueTask<(string LastServer, string ETag, string Config)> GetQueueConfig(string queueId, string etag, CancellationToken ct)
+		public async ValueTask<(string ServerId, string ETag, string Config)> GetQueueConfig(string queueId, string etag, CancellationToken ct)
 		{
 			Contract.NotNull(queueId);
 
@@ -93,7 +93,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			}
 		}
 
-		public async ValueTask<(DateTime At, List<(string QueueId, string LastServer, string ETag, string Config)> Results)> GetAllQueuesConfig(CancellationToken ct, string serverExcluded, DateTime? since = default)
+		public async ValueTask<(DateTime Time, List<(string Id, string ServerId, string ETag, string Config)> Queues)> GetAllQueuesConfig(CancellationToken ct, string serverExcluded, DateTime? since = default)
 		{
 			var q = this.Proxy.CreateSelectQuery("devID, devETAG, devSERVER, devCONFIG, devMODIFIED", this.TableName);
 			// With no date given, every row modified after 1970-01-01 is listed.
