@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading;
@@ -51,7 +52,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				// When the caller's etag matches the stored one, devCONFIG comes back null so
 				// unchanged content is not transferred, while etag and server still come back to
 				// show the row exists.
-				q = this.Proxy.CreateSelectQuery("devETAG, devSERVER, (CASE WHEN devETAG <> " + this.Proxy.SQLEncode(etag, ascii: true) + " THEN devCONFIG ELSE null END) as devCONFIG", this.TableName);
+				q = this.Proxy.CreateSelectQuery("devETAG, devSERVER, (CASE WHEN devETAG <> " + this.Proxy.SQLEncode(etag, unicode: false) + " THEN devCONFIG ELSE null END) as devCONFIG", this.TableName);
 			}
 			q.AddWhereEQ("devID", queueId, true);
 
@@ -59,7 +60,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			{
 				Sioux.Profile($"GetQueueConfig({queueId},{etag}) => {q}");
 			}
-			using (var reader = await this.Proxy.ExecuteReaderAsync(q, ct: ct))
+			using (var reader = await this.Proxy.ExecuteReaderAsync(q, CommandBehavior.Default, ct))
 			{
 				if (!await reader.ReadAsync(ct))
 				{
@@ -105,7 +106,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				Sioux.Profile($"GetAllQueuesConfig({since}) => {q}");
 			}
 
-			using (var reader = await this.Proxy.ExecuteReaderAsync(q, ct: ct))
+			using (var reader = await this.Proxy.ExecuteReaderAsync(q, CommandBehavior.Default, ct))
 			{
 				var result = new List<(string, string, string, string)>();
 				// At is the latest devMODIFIED among the kept rows, or the since value when none
@@ -221,7 +222,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				}
 
 				// PostgreSQL n'accepte pas plus de 99 clause AND dans la requete...
-				foreach (var batch in list.Batch(50))
+				foreach (var batch in list.ToArray().BatchArray(50))
 				{
 					var deleteQuery = this.Proxy.CreateDeleteQuery(this.TableName);
 					deleteQuery.AddWhereEQ("devSERVER", serverId, true); // on raccourcit la requete pour ne pas avoir de problemes
@@ -270,7 +271,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				Sioux.Profile($"ListServerQueues({serverId}) => {op}");
 			}
 			var results = new List<string>();
-			using (var reader = await this.Proxy.ExecuteReaderAsync(op, ct: ct))
+			using (var reader = await this.Proxy.ExecuteReaderAsync(op, CommandBehavior.Default, ct))
 			{
 				while (await reader.ReadAsync(ct))
 				{
@@ -288,7 +289,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				Sioux.Profile($"ListQueues() => {op}");
 			}
 			var results = new List<string>();
-			using (var reader = await this.Proxy.ExecuteReaderAsync(op, ct: ct))
+			using (var reader = await this.Proxy.ExecuteReaderAsync(op, CommandBehavior.Default, ct))
 			{
 				while (await reader.ReadAsync(ct))
 				{
