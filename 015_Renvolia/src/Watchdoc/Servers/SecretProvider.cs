@@ -70,9 +70,9 @@ namespace Renvolia.Watchdoc.Servers
 		public bool TryGetSecret(string id, out X509Certificate2? certificate)
 		{
 			certificate = null;
-			if (TryGetSecret(id, out var p12, out var key))
+			if (TryGetSecret(id, out byte[]? p12, out string? key))
 			{
-				certificate = p12.ExtractFromP12(key!, out _, out _);
+				certificate = CertificateHelper.ExtractFromP12(p12!, key!, out _, out _);
 				return true;
 			}
 			return false;
@@ -83,11 +83,11 @@ namespace Renvolia.Watchdoc.Servers
 		{
 			certificate = null;
 			privateKey = null;
-			if (TryGetSecret(id, out var p12, out var key))
+			if (TryGetSecret(id, out byte[]? p12, out string? key))
 			{
 				// The private key is extracted together with the certificate from the same P12 and
 				// password.
-				certificate = p12.ExtractFromP12(key!, out privateKey, out _);
+				certificate = CertificateHelper.ExtractFromP12(p12!, key!, out privateKey, out _);
 				return true;
 			}
 			return false;
@@ -99,9 +99,9 @@ namespace Renvolia.Watchdoc.Servers
 			certificate = null;
 			privateKey = null;
 			parents = null;
-			if (TryGetSecret(id, out var p12, out var key))
+			if (TryGetSecret(id, out byte[]? p12, out string? key))
 			{
-				certificate = p12.ExtractFromP12(key!, out privateKey, out parents);
+				certificate = CertificateHelper.ExtractFromP12(p12!, key!, out privateKey, out parents);
 				return true;
 			}
 			return false;
