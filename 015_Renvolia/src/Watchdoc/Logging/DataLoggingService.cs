@@ -170,7 +170,7 @@ namespace Renvolia.Watchdoc.Logging
 				// before the thread is launched. Reusing the cancelled one would end the new
 				// thread at once.
 				this.m_lifetime = new CancellationTokenSource();
-				Renvolia.Threading.ThreadMaster.Launch(ref this.m_thread, this.Run, "DataLogger", ThreadPriority.BelowNormal, true);
+				Renvolia.Threading.ThreadMaster.Launch(out this.m_thread, this.Run, "DataLogger", ThreadPriority.BelowNormal, true);
 			}
 		}
 

@@ -239,7 +239,7 @@ namespace Renvolia.Watchdoc.Scheduling
 
 		public void Start()
 		{
-			ThreadMaster.Launch(ref m_threadAlarm, Run, "Alarm");
+			ThreadMaster.Launch(out m_threadAlarm, Run, "Alarm");
 
 			foreach (var jobWorker in m_jobWorkers)
 			{

@@ -64,7 +64,7 @@ namespace Renvolia.Watchdoc.Scheduling
 		public void Start()
 		{
 			m_stop = false;
-			ThreadMaster.Launch(ref m_thread, Work, m_id, ThreadPriority.Normal, true);
+			ThreadMaster.Launch(out m_thread, Work, m_id, ThreadPriority.Normal, true);
 		}
 
 		/// <summary>

@@ -80,7 +80,7 @@ namespace Renvolia.Watchdoc.Servers
             // starts with a token that is not yet cancelled.
             m_cts = new CancellationTokenSource();
             base.Start();
-            Renvolia.Threading.ThreadMaster.Launch(ref this.m_thread, this.Run, "SlaveServer", ThreadPriority.BelowNormal, true);
+            Renvolia.Threading.ThreadMaster.Launch(out this.m_thread, this.Run, "SlaveServer", ThreadPriority.BelowNormal, true);
         }
 
         public override void Stop()

@@ -88,7 +88,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			if (RunThread != null) throw new InvalidOperationException("ProxyQueueManager synchronization thread is already started");
 			// Created before launch because Run reads its token on entry.
 			this.Cancellation = new CancellationTokenSource();
-			ThreadMaster.Launch(ref RunThread, this.Run, "ProxyQueueManager", ThreadPriority.AboveNormal, false);
+			ThreadMaster.Launch(out RunThread, this.Run, "ProxyQueueManager", ThreadPriority.AboveNormal, false);
 		}
 
 		public void Stop()

@@ -262,7 +262,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 		{
 			if (m_monitor != null) return;
 			if (Sioux.IsDebug) Sioux.Debug("LocalArchiveAgent monitor is starting...");
-			ThreadMaster.Launch(ref m_monitor, Work, "ArchiveMonitor");
+			ThreadMaster.Launch(out m_monitor, Work, "ArchiveMonitor");
 
 			var watcher = new FileSystemWatcher(this.BasePath, "*" + this.ExtMetas);
 			watcher.IncludeSubdirectories = true;

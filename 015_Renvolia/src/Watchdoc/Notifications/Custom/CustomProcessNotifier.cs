@@ -215,7 +215,7 @@ namespace Renvolia.Watchdoc.Notifications.Custom
 		private void Start()
 		{
 			s_stop = false;
-			ThreadMaster.Launch(ref s_thread, new ThreadStart(this.Run), "CustomProcessNotifier", ThreadPriority.BelowNormal, true);
+			ThreadMaster.Launch(out s_thread, new ThreadStart(this.Run), "CustomProcessNotifier", ThreadPriority.BelowNormal, true);
 		}
 
 		private void Stop()

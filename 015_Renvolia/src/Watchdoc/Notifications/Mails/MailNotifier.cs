@@ -247,7 +247,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 		private void Start()
 		{
 			m_stop = false;
-			ThreadMaster.Launch(ref m_thread, this.Run, "MailNotifier", ThreadPriority.BelowNormal, true);
+			ThreadMaster.Launch(out m_thread, this.Run, "MailNotifier", ThreadPriority.BelowNormal, true);
 		}
 
 		private void Stop()

@@ -249,7 +249,7 @@ namespace Renvolia.Watchdoc.Notifications.NetSend
 
 			// Reset before launching, or a previous Stop would make Run exit at once.
 			s_stop = false;
-			ThreadMaster.Launch(ref s_thread, this.Run, "NetSendNotifier", ThreadPriority.BelowNormal, true);
+			ThreadMaster.Launch(out s_thread, this.Run, "NetSendNotifier", ThreadPriority.BelowNormal, true);
 		}
 
 		private void Stop()

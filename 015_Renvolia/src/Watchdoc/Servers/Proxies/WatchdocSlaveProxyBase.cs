@@ -265,7 +265,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 				{
 					throw new InvalidOperationException("Slave proxy thread is already running");
 				}
-				ThreadMaster.Launch(ref m_thread, Run, "SlaveProxy:" + m_id, System.Threading.ThreadPriority.BelowNormal, true);
+				ThreadMaster.Launch(out m_thread, Run, "SlaveProxy:" + m_id, System.Threading.ThreadPriority.BelowNormal, true);
 			}
 		}
 
