@@ -627,10 +627,10 @@ namespace Renvolia.Watchdoc.Queues
 
 			protected virtual bool OnAfterUpdateInfo(bool mustReboot)
 			{
-				m_type = (QueueType) m_config.GetEnum("queue-type", QueueType.Default);
+				m_type = (QueueType) m_config.GetEnum("queue-type", QueueType.UseServer);
 				// Default resolves to the group's type. A resolved type that differs from the old
 				// one forces a reboot.
-				if (m_type == QueueType.Default)
+				if (m_type == QueueType.UseServer)
 				{
 					m_type = this.Group.Type;
 				}

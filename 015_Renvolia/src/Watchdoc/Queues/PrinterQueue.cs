@@ -149,7 +149,7 @@ namespace Renvolia.Watchdoc.Queues
 			// Parsing is case-insensitive. An unknown name throws ArgumentException.
 			var type = (QueueType) Enum.Parse(typeof(QueueType), sType, true);
 
-			if (type == QueueType.Spooling)
+			if (type == QueueType.UseGroup)
 			{ //on doit chercher dans le group !
 				// Spooling takes its real type from its group, with "default" as the group name
 				// when none is given. A missing group is an error rather than a fallback.
@@ -166,15 +166,15 @@ namespace Renvolia.Watchdoc.Queues
 				}
 			}
 
-			// Checked after group resolution, so a group whose type is Default also ends up with
+			// Checked after group resolution, so a group whose type is UseServer also ends up with
 			// the server's queue type.
-			if (type == QueueType.Default)
+			if (type == QueueType.UseServer)
 			{
 				type = context.Server.Settings.QueueType;
 			}
 
 			//DEPRECATED: ancienne méthode de création des virtual queues depuis 3.0 rc1
-			if (type == QueueType.Blocked && KTL.GetAttributeBool(nodeQueue, "queue-virtual", false))
+			if (type == QueueType.Block && KTL.GetAttributeBool(nodeQueue, "queue-virtual", false))
 			{
 				Sioux.Warning("The queue '" + id + "' ('" + KTL.GetTag(nodeQueue, "queue-name", "?") + "') has been migrated into a Virtual Queue. Please review the configuration and ensure that the new settings are correct!");
 				KTL.CreateNodeIfMissing(nodeQueue, "queue-type", QueueType.Virtual.ToString().ToUpperInvariant());
@@ -184,7 +184,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			// The tag form keeps the type Blocked. The switch below still builds a VirtualQueue
 			// for it.
-			if (type == QueueType.Blocked && KTL.GetTagBool(nodeQueue, "queue-virtual", false))
+			if (type == QueueType.Block && KTL.GetTagBool(nodeQueue, "queue-virtual", false))
 			{
 				KTL.CreateNodeIfMissing(nodeQueue, "queue-type", QueueType.Virtual.ToString().ToUpperInvariant());
 			}
@@ -192,7 +192,7 @@ namespace Renvolia.Watchdoc.Queues
 			return type switch
 			{
 				QueueType.Virtual    => new VirtualQueue(context, nodeQueue, lockedNoLicense),
-				QueueType.Blocked    => KTL.GetTagBool(nodeQueue, "queue-virtual", false) ? new VirtualQueue(context, nodeQueue, lockedNoLicense) : new BlockedQueue(context, nodeQueue, lockedNoLicense),
+				QueueType.Block    => KTL.GetTagBool(nodeQueue, "queue-virtual", false) ? new VirtualQueue(context, nodeQueue, lockedNoLicense) : new BlockedQueue(context, nodeQueue, lockedNoLicense),
 				QueueType.Accounting => new AccountingQueue(context, nodeQueue, lockedNoLicense),
 				QueueType.NetMon     => new NetMonQueue(context, nodeQueue, lockedNoLicense),
 				QueueType.Remote     => new RemoteQueue(context, nodeQueue, lockedNoLicense),
@@ -654,19 +654,19 @@ namespace Renvolia.Watchdoc.Queues
 
 			// A missing or empty queue-type makes Enum.Parse throw here.
 			QueueType type = (QueueType) Enum.Parse(typeof(QueueType), sType, true);
-			if (type == QueueType.Spooling)
+			if (type == QueueType.UseGroup)
 			{ //on doit chercher dans le group !
-				// Resolves Spooling first, then Default. A group whose type is Default therefore
+				// Resolves UseGroup first, then UseServer. A group whose type is UseServer therefore
 				// falls back to the server setting.
 				type = Group.Type;
-				if (type == QueueType.Default)
+				if (type == QueueType.UseServer)
 				{
 					type = Server.Settings.QueueType;
 				}
 			}
 
 			//DEPRECATED: ancienne méthode de création des virtual queues depuis 3.0 rc1
-			if (type == QueueType.Blocked && KTL.GetAttributeBool(nodeQueue, "queue-virtual", false))
+			if (type == QueueType.Block && KTL.GetAttributeBool(nodeQueue, "queue-virtual", false))
 			{
 				// CreateInstance should already have migrated this attribute form, so reaching
 				// this point means the instance may have been built as a different class. The type
@@ -705,7 +705,7 @@ namespace Renvolia.Watchdoc.Queues
 			//REDIRECT
 			switch (type)
 			{
-				case QueueType.Blocked:
+				case QueueType.Block:
 				case QueueType.Accounting:
 				case QueueType.Virtual:
 				case QueueType.Universal:
