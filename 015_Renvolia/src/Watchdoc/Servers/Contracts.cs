@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.Servers
 
 		IServerView ServerView { get; }
 
-		(string Id, string Guid, string Name, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime);
+		(string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime);
 
 		ServerDescriptor GetServerDescriptor();
 

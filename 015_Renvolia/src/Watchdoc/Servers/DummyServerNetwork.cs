@@ -299,7 +299,7 @@ namespace Renvolia.Watchdoc.Servers
 
 			public IDomainMasterView View => this.Slot.View as IDomainMasterView;
 
-			public (string id, string ip, string version, DateTimeOffset time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+			public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.Ping(id, time, version, uptime);
@@ -479,7 +479,7 @@ namespace Renvolia.Watchdoc.Servers
 
 			public string LastErrorMessage => default;
 
-			public (string id, string ip, string version, DateTimeOffset time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+			public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.Ping(id, time, version, uptime);
@@ -565,7 +565,7 @@ namespace Renvolia.Watchdoc.Servers
 
 			public string LastErrorMessage => default;
 
-			public (string id, string ip, string version, DateTimeOffset time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+			public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.Ping(id, time, version, uptime);

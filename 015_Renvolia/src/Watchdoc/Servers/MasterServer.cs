@@ -203,7 +203,7 @@ namespace Renvolia.Watchdoc.Servers
                 return m_master.Context.Directories.DefaultDirectory;
             }
 
-            public (string id, string guid, string version, DateTimeOffset timestamp) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+            public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
             {
                 CheckDisposed();
                 return m_master.OnPing(id, time, version, uptime);
@@ -303,7 +303,7 @@ namespace Renvolia.Watchdoc.Servers
 
         #region Server API ...
 
-        internal (string id, string guid, string version, DateTimeOffset timestamp) OnPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+        internal (string Id, string Version, string Guid, DateTimeOffset Time) OnPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
         {
             if (Sioux.IsDebug)
             {

@@ -837,7 +837,7 @@ namespace Renvolia.Watchdoc.Servers
 
 			string IServerProxy.LastErrorMessage => null;
 
-			public (string id, string version, string guid, DateTimeOffset time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+			public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 			{
 				CheckDisposed();
 				return m_server!.OnPing(id, time, version, uptime);

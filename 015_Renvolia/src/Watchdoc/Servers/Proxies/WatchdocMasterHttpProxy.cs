@@ -227,7 +227,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			return response;
 		}
 
-		protected override (string Id, string Version, string Guid, DateTimeOffset RemoteTime) InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+		protected override (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 		{
 			string url = ComputeUrl("ping");
 

@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="version">Version de cet esclave</param>
 		/// <param name="uptime">Uptime de cet esclave</param>
 		[Pure]
-		protected abstract (string From, string Version, string UID, DateTimeOffset Date) InternalPing(string id, DateTimeOffset time, string? version, TimeSpan? uptime);
+		protected abstract (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(string id, DateTimeOffset time, string? version, TimeSpan? uptime);
 
 		/// <summary>Récupère le contenu de la section 'Infos' du server</summary>
 		protected abstract ServerDescriptor InternalGetServerDescriptor();
@@ -276,7 +276,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="time">Date actuelle sur cet esclave</param>
 		/// <param name="version">Version de cet esclave</param>
 		/// <param name="uptime">Uptime de cet esclave</param>
-		public (string From, string Version, string UID, DateTimeOffset Date) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+		public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 		{
 			return Execute("Ping", () => InternalPing(id, time, version, uptime));
 		}

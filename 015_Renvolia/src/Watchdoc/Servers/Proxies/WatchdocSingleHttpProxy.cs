@@ -157,7 +157,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			}
 		}
 
-		protected override (string id, string version, string uid, DateTimeOffset time) InternalPing(
+		protected override (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(
 			string id,
 			DateTimeOffset time,
 			string version,

@@ -43,7 +43,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		DateTime? IServerProxy.LastError => null;
 		string? IServerProxy.LastErrorMessage => null;
 
-		public (string id, string version, string uid, DateTimeOffset time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+		public (string Id, string Version, string Guid, DateTimeOffset Time) Ping(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 		{
 			m_lastAttempt = DateTime.Now;
 			var res = InternalPing(id, time, version, uptime);
@@ -86,7 +86,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 		protected abstract void InternalDisconnect();
 
-		protected abstract (string id, string version, string uid, DateTimeOffset time) InternalPing(
+		protected abstract (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(
 			string id,
 			DateTimeOffset time,
 			string version,

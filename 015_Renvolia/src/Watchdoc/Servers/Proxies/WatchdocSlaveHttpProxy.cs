@@ -172,7 +172,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			get { return this.Uri.Scheme == "https"; }
 		}
 
-		protected override (string From, string Version, string UID, DateTimeOffset Date) InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
+		protected override (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime)
 		{
 
 			string url = ComputeUrl("ping");
