@@ -6,7 +6,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using System.Xml.Serialization;
 
-namespace Renvolia.Norrinia.Statistics.Entities.V54
+namespace Renvolia.Watchdoc.Statistics.Entities.V54
 {
 	#region Entity Type
 

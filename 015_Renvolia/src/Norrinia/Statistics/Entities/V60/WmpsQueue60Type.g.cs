@@ -1,4 +1,4 @@
-namespace Renvolia.Norrinia.Statistics.Entities.V60
+namespace Renvolia.Watchdoc.Statistics.Entities.V60
 {
 	using System;
 	using System.Data.Common;
