@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using Renvolia;
 using Renvolia.Data;
-using Renvolia.Data.Builders;
 using Renvolia.Data.Entities;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.ExpertSystem;

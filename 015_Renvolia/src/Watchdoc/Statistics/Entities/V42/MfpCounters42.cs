@@ -4,7 +4,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 	using System.Data.Common;
 	using Renvolia.Collections.Generic;
 	using Renvolia.Data;
-	using Renvolia.Data.Entities.Design;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
 

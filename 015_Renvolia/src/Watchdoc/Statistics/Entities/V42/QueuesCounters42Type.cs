@@ -1,7 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
 using Renvolia.Data.Entities;
-using Renvolia.Data.Entities.Queries;
 
 namespace Renvolia.Watchdoc.Statistics.Entities.V42
 {

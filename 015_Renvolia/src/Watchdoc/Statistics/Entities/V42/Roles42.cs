@@ -237,7 +237,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 {
 	using System;
 	using Renvolia.Data.Entities;
-	using Renvolia.Data.Entities.Builder;
 	using System.CodeDom.Compiler;
 	using ArrayList = System.Collections.ArrayList;
 

@@ -9,7 +9,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 	using System.Data.Common;
 	using System.Globalization;
 	using System.Xml.Serialization;
-	using Renvolia.Data.Linq;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
 	using SEntity = Renvolia.Data.Entities.IEntityInfo;
@@ -872,7 +871,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 	using System.CodeDom.Compiler;
 	using System.Data;
 	using System.Data.Common;
-	using Renvolia.Data.Linq;
 	using Renvolia.Data.Entities;
 	
 	/// <summary>
@@ -937,8 +935,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 	using Renvolia.Collections.Caching;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
-	using Renvolia.Data.Linq;
-	using Renvolia.Data.Tracing;
 	
 	[Serializable, GeneratedCode("Renvolia.Data.Entities.Designer", "6.1.0.0")]
 	public class Watchdoc42SqlRepository : EntitySqlRepository

@@ -1,12 +1,10 @@
 using System; 
 using System.Linq; 
-using Renvolia.Collections.Tuples; 
 using System.Data.Common; 
 using Renvolia.Serialization; 
 using JetBrains.Annotations; 
 using Renvolia; 
 using Renvolia.Diagnostics.Contracts; 
-using Renvolia.Validation; 
 using Renvolia.Data; 
 using Renvolia.Data.Entities; 
 

@@ -8,11 +8,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 	using System.CodeDom.Compiler;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
-	using Renvolia.Data.Entities.Filters;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Serialization.Converters;
-	using Renvolia.Serialization.Encoders;
-	using Renvolia.Serialization.IO;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading.Tasks;
 	

@@ -5,7 +5,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 	using System.Linq.Expressions;
 	using System.CodeDom.Compiler;
 	using Renvolia.Data.Entities;
-	using Renvolia.Data.Entities.Filters;
 	using Renvolia.Diagnostics.Contracts;
 
 	/// <summary>Describes the DocumentsEvents entity type</summary>

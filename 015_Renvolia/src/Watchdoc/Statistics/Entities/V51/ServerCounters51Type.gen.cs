@@ -6,7 +6,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 	using System;
 	using System.CodeDom.Compiler;
 	using Renvolia.Collections.Caching;
-	using Renvolia.ComponentModel;
 	using Renvolia.Data.Entities;
 	using Renvolia.Runtime;
 	using Renvolia.Serialization;

@@ -4,15 +4,11 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 	using System.Data.Common;
 	using System.CodeDom.Compiler;
 	using System.Xml.Serialization;
-	using Renvolia.Core.Compression;
 	using Renvolia.Collections.Caching;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Runtime.Comparison;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Binary;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Serialization.Json;
 
 	#region ServerCounters...

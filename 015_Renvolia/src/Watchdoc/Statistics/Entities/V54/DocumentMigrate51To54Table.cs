@@ -13,8 +13,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 	using Renvolia.Serialization.Json;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
-	using Renvolia.Data.Entities.Linq;
-	using Renvolia.Runtime.Converters;
 
 	[Serializable]
 	[EntitySqlSchema("documents_migrate", Version = 10, FieldPrefix = "doc", SerializedSchema = "#docID!|docQUEUE|#docJOBID|docKEY|docTITLE|docDOMAIN|docUSER|docSTATION|docSTATIONIP|docCODE|@docDATESPOOLED|#docPAGES|#docDENSITY|#docSATURATION|docMEDIA|#docSURFACE|#docSIZE|@docDATEOPERATION|docPRINTER|docSTATUS|?docPRINTED|#docTRANSACTION|?docCOLOR|docTYPE|#docCACHEYEAR|#docCACHEMONTH|#docCACHEDAY|#docCACHEHOUR|%docCOST|docFULLNAME|docQGROUP|docQSITE|docOS|docUID|docDESTINATION|#docCPAGES|#docLPAGES|%docVCOST|?docDUPLEX|?docSTAPLED|?docFOLDED|docPAPER|docTRAY|docFEATURES|docREDIRECTED|@docDATEUNBLOCKED|%docRCOST|docFILTER|?docECONOMODE|#docMOVED|#docPPAGES|docQSTATUS|#docQLOAD|#docSOURCEID|#docNUMCOPIES|docSPLFMT|#docSPLRPAGES|#docSPLRCOPIES|#docSPLRNUP|?docINCOLOR|#docINSHEETS|#docINLPAGES|#docINCPAGES|?docINDUPLEX|#docINNUMCOPIES|#docCUTCPAGES|%docTIMESPOOLING|%docTIMEWAITPARSING|%docTIMEPARSING|%docTIMEAUTHUSER|%docTIMEWAITUSER|%docTIMEWAITQUEUE|%docTIMEPRINTING")]

@@ -13,8 +13,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
-using Renvolia.Linq;
-using Renvolia.Watchdoc.Entities.V54;
 namespace Renvolia.Watchdoc.Statistics.Entities.V54
 {
 	[Serializable]

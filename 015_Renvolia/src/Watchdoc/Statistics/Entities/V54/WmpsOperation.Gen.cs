@@ -12,18 +12,13 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 	using Renvolia;
 	using Renvolia.Collections.Caching;
 	using  Renvolia.Collections.Tuples;
-	using Renvolia.Compression;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Memory;
-	using Renvolia.Reflection;
-	using Renvolia.Reflection.ConstraintsContracts;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Serialization.Encoders;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Web.Mime;
 	using Renvolia.Runtime;
 	using AttributePropertyFlags = Renvolia.Data.Entities.EntityAttributeProperties;
 

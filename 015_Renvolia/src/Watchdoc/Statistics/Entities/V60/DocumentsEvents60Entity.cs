@@ -5,14 +5,11 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing.Design;
 using System.CodeDom.Compiler;
 using Renvolia;
-using Renvolia.Async;
 using Renvolia.Collections.Caching;
 using Renvolia.Data.Entities;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.IO.Streams;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
-using Renvolia.Trace;
 
 using Expr = Renvolia.Data.Entities.Expr;
 

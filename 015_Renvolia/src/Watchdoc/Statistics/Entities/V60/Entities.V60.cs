@@ -7,14 +7,12 @@ using System.Globalization;
 using System.Xml.Serialization;
 using System.Reflection;
 
-using Renvolia.ComponentModel;
 using Renvolia.Serialization;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
 using Renvolia.Diagnostics.Contracts;
 
 using Renvolia.Collections.Generic;
-using Renvolia.Collections.Tuples;
 
 #pragma warning disable CS0169 // The private field is never used
 #pragma warning disable CS0168 // The variable is declared but never used

@@ -9,7 +9,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using System.ComponentModel;
 	using System.Globalization;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Data.Common;
 	using Renvolia.Data.Entities;
 
 	/// <summary>

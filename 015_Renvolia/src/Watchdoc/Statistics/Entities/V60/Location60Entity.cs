@@ -3,7 +3,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using Renvolia;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Runtime.Converters;
 	using System;
 	using System.CodeDom.Compiler;
 	

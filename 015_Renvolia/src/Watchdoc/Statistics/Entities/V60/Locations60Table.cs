@@ -11,12 +11,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 	using Renvolia;
 	using Renvolia.Collections;
-	using Renvolia.ComponentModel.Validations;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
-	using Renvolia.Runtime.Converters;
-	using Renvolia.Serialization.Converters;
 	using NodaTime;
 
 #pragma warning disable 1591

@@ -4,7 +4,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Runtime.Converters;
 	using System;
 	using System.CodeDom.Compiler;
 	using System.Data.Common;

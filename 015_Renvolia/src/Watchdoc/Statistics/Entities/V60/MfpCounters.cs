@@ -9,7 +9,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Data.Common;
 using Renvolia;
-using Renvolia.Collections.Tuples;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
 using Renvolia.Diagnostics.Contracts;

@@ -17,8 +17,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Memory;
-	using Renvolia.Networking.Http;
-	using Renvolia.Networking.Http.Clustering;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Text;
 

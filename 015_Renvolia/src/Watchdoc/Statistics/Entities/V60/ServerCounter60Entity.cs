@@ -3,9 +3,7 @@ using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Data;
 using System.Xml.Serialization;
-using Renvolia.Collections.Tuples;
 using Renvolia.Data.Entities;
-using Renvolia.Data.Entities.Annotations;
 using Renvolia.Diagnostics.Contracts;
 
 namespace Renvolia.Watchdoc.Statistics.Entities.V60

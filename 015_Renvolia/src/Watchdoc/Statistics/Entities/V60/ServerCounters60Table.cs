@@ -6,7 +6,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Data.Entities;
 	using Renvolia.Data;
-	using Renvolia.Data.SchemaComparison;
 
 	/// <summary>Table d\'enregistrement des statistiques serveur</summary>
 	[Serializable]

@@ -9,7 +9,6 @@ using Renvolia.Data.Entities;
 using Renvolia.Diagnostics.Contracts;
 using Xml = System.Xml.Serialization;
 
-using Renvolia.Collections.Tuples;
 
 
 #pragma warning disable CS0169 // The private field is never used

@@ -5,9 +5,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Collections.Caching;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
-using Renvolia.Linq;
 using Renvolia.Mathematics.Statistics;
-using Renvolia.Mathematics.Statistics.Histograms;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Xml.Serialization;
 
 using Renvolia.Data.Entities;
-using Renvolia.Linq.Entities;
 
 namespace Renvolia.Watchdoc.Statistics.Entities.V60
 {

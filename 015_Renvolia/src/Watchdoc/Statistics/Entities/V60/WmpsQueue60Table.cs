@@ -1,7 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Linq;
 using Renvolia.Serialization;
 #pragma warning disable 1591
 
@@ -12,10 +11,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	using System.Data.Common;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
-	using Renvolia.Entities;
-	using Renvolia.ExpertSystem.Helpers;
 	using Renvolia.Memory;
-	using Renvolia.Runtime.Serialization;
 	using Renvolia.Serialization.Json;
 
 	/// <summary>Table 'pnp_queue'</summary>
