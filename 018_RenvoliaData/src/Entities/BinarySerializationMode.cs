@@ -9,6 +9,10 @@ namespace Renvolia.Data.Entities
 		/// <summary>Serializes only the values for each entity</summary>
 		Compact = 0,
 		/// <summary>Includes also entity and field names</summary>
-		Full = 1
+		Full = 1,
+		/// <summary>Names that the generated statistics entities use for <see cref="Compact"/></summary>
+		FastCompact = Compact,
+		Smart = Compact,
+		Internal = Compact
 	}
 }

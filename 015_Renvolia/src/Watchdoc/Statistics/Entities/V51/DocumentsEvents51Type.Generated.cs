@@ -16,21 +16,21 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]
 		{
 #pragma warning disable 618
-			new EntityAttribute<System.Int64>(index: 0, name: "DocumentID", properties: EntityAttributeProperties.Mutable, size: 8),
-			new EntityAttribute<System.Int32>(index: 1, name: "EvenType", properties: EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.DateTime>(index: 2, name: "EventDate", properties: EntityAttributeProperties.Mutable, size: 8),
-			new EntityAttribute<System.String>(index: 3, name: "Filter", properties: EntityAttributeProperties.Nullable, size: 64),
-			new EntityAttribute<System.Single?>(index: 4, name: "Savings", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.Int32?>(index: 5, name: "MovedFlag", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.String>(index: 6, name: "WatchdocObjectID", properties: EntityAttributeProperties.Nullable, size: 255),
-			new EntityAttribute<System.String>(index: 7, name: "Origin", properties: EntityAttributeProperties.Nullable, size: 255),
-			new EntityAttribute<System.Int32?>(index: 8, name: "Field", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.Int32?>(index: 9, name: "Value", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.Int32?>(index: 10, name: "Previous", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.Int32?>(index: 11, name: "Flag", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.Single?>(index: 12, name: "Amount", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, size: 4),
-			new EntityAttribute<System.String>(index: 13, name: "Text", properties: EntityAttributeProperties.Nullable, size: 255),
-			new EntityAttribute<System.String>(index: 14, name: "Extra", properties: EntityAttributeProperties.Nullable, size: 0),
+			new EntityAttribute<System.Int64>(index: 0, name: "DocumentID", properties: EntityAttributeProperties.Mutable, maxLength: 8),
+			new EntityAttribute<System.Int32>(index: 1, name: "EvenType", properties: EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.DateTime>(index: 2, name: "EventDate", properties: EntityAttributeProperties.Mutable, maxLength: 8),
+			new EntityAttribute<System.String>(index: 3, name: "Filter", properties: EntityAttributeProperties.Nullable, maxLength: 64),
+			new EntityAttribute<System.Single?>(index: 4, name: "Savings", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.Int32?>(index: 5, name: "MovedFlag", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.String>(index: 6, name: "WatchdocObjectID", properties: EntityAttributeProperties.Nullable, maxLength: 255),
+			new EntityAttribute<System.String>(index: 7, name: "Origin", properties: EntityAttributeProperties.Nullable, maxLength: 255),
+			new EntityAttribute<System.Int32?>(index: 8, name: "Field", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.Int32?>(index: 9, name: "Value", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.Int32?>(index: 10, name: "Previous", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.Int32?>(index: 11, name: "Flag", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.Single?>(index: 12, name: "Amount", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Mutable, maxLength: 4),
+			new EntityAttribute<System.String>(index: 13, name: "Text", properties: EntityAttributeProperties.Nullable, maxLength: 255),
+			new EntityAttribute<System.String>(index: 14, name: "Extra", properties: EntityAttributeProperties.Nullable, maxLength: 0),
 #pragma warning restore 618
 		};
 

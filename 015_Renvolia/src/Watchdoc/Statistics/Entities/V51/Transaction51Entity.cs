@@ -276,17 +276,17 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
                 fieldIndex = (int)Transactions51Type.Index.CardId;
                 return false;
             }
-            if (this.Cost.IsNaN())
+            if (double.IsNaN(this.Cost))
             {
                 fieldIndex = (int)Transactions51Type.Index.Cost;
                 return false;
             }
-            if (this.Before.IsNaN())
+            if (double.IsNaN(this.Before))
             {
                 fieldIndex = (int)Transactions51Type.Index.Before;
                 return false;
             }
-            if (this.After.IsNaN())
+            if (double.IsNaN(this.After))
             {
                 fieldIndex = (int)Transactions51Type.Index.After;
                 return false;

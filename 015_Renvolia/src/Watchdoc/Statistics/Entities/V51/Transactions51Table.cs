@@ -223,11 +223,11 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			query.ValuesCountHint = initial ? 20 : 5;
 
 			if (initial || entity.Domain != before.Domain)
-				query.AddSetValueAscii(ColumnNameForPropertyDomain, entity.Domain, maxLength: 64);
+				query.AddSetValueAscii(ColumnNameForPropertyDomain, entity.Domain, maxSize: 64);
 			if (initial || entity.User != before.User)
 				query.AddSetValue(ColumnNameForPropertyUser, entity.User, maxLength: 255);
 			if (initial || entity.From != before.From)
-				query.AddSetValueAscii(ColumnNameForPropertyFrom, entity.From, maxLength: 16);
+				query.AddSetValueAscii(ColumnNameForPropertyFrom, entity.From, maxSize: 16);
 			if (initial || entity.CardId != before.CardId)
 				query.AddSetValue(ColumnNameForPropertyCardId, entity.CardId, maxLength: 255);
 			if (initial || entity.Cost != before.Cost)
@@ -237,15 +237,15 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (initial || entity.After != before.After)
 				query.AddSetValue(ColumnNameForPropertyAfter, entity.After);
 			if (initial || entity.To != before.To)
-				query.AddSetValueAscii(ColumnNameForPropertyTo, entity.To, maxLength: 64);
+				query.AddSetValueAscii(ColumnNameForPropertyTo, entity.To, maxSize: 64);
 			if (initial || entity.Date != before.Date)
 				query.AddSetValue(ColumnNameForPropertyDate, entity.Date);
 			if (initial || entity.Code != before.Code)
 				query.AddSetValue(ColumnNameForPropertyCode, entity.Code);
 			if (initial || entity.Ip != before.Ip)
-				query.AddSetValueAscii(ColumnNameForPropertyIp, entity.Ip, maxLength: 16);
+				query.AddSetValueAscii(ColumnNameForPropertyIp, entity.Ip, maxSize: 16);
 			if (initial || entity.Agent != before.Agent)
-				query.AddSetValueAscii(ColumnNameForPropertyAgent, entity.Agent, maxLength: 255);
+				query.AddSetValueAscii(ColumnNameForPropertyAgent, entity.Agent, maxSize: 255);
 			if (initial || entity.Canceled != before.Canceled)
 				query.AddSetValue(ColumnNameForPropertyCanceled, entity.Canceled);
 			if (initial || entity.IsBroken != before.IsBroken)

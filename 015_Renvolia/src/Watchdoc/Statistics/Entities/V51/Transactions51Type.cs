@@ -37,6 +37,12 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			/* 19 */ new EntityAttribute<Int64?>(19, "SourceId", EntityAttributeProperties.NotNull | EntityAttributeProperties.Indexed, 8),
 		};
 
+		/// <summary>Index of each attribute in <see cref="AttributesDefinition"/></summary>
+		public enum Index
+		{
+			Id, Domain, User, From, CardId, Cost, Before, After, To, Date, Code, Ip, Agent, Canceled, IsBroken, Error, Linked, FullName, MovedFlag, SourceId
+		}
+
 		internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[0];
 
 		/// <summary>Singleton du type <see cref="Transactions51Type"/></summary>
