@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 		public static readonly DocumentsEvents51Type Instance = new DocumentsEvents51Type();
 
 		private DocumentsEvents51Type()
-			: base(tableName: "DocumentsEvents", entityName: "DocumentsEvents", attributesDefinition: AttributesDefinition, relationshipsDefinition: RelationshipsDefinition)
+			: base(collectionName: "DocumentsEvents", entityName: "DocumentsEvents", attributes: AttributesDefinition, relationships: RelationshipsDefinition)
 		{
 		}
 	}

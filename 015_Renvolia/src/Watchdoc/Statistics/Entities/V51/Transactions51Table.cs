@@ -225,11 +225,11 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (initial || entity.Domain != before.Domain)
 				query.AddSetValueAscii(ColumnNameForPropertyDomain, entity.Domain, maxSize: 64);
 			if (initial || entity.User != before.User)
-				query.AddSetValue(ColumnNameForPropertyUser, entity.User, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyUser, entity.User, maxSize: 255);
 			if (initial || entity.From != before.From)
 				query.AddSetValueAscii(ColumnNameForPropertyFrom, entity.From, maxSize: 16);
 			if (initial || entity.CardId != before.CardId)
-				query.AddSetValue(ColumnNameForPropertyCardId, entity.CardId, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyCardId, entity.CardId, maxSize: 255);
 			if (initial || entity.Cost != before.Cost)
 				query.AddSetValue(ColumnNameForPropertyCost, entity.Cost);
 			if (initial || entity.Before != before.Before)
@@ -251,11 +251,11 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (initial || entity.IsBroken != before.IsBroken)
 				query.AddSetValue(ColumnNameForPropertyIsBroken, entity.IsBroken);
 			if (initial || entity.Error != before.Error)
-				query.AddSetValue(ColumnNameForPropertyError, entity.Error, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyError, entity.Error, maxSize: 255);
 			if (initial || entity.Linked != before.Linked)
 				query.AddSetValue(ColumnNameForPropertyLinked, entity.Linked);
 			if (initial || entity.FullName != before.FullName)
-				query.AddSetValue(ColumnNameForPropertyFullName, entity.FullName, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyFullName, entity.FullName, maxSize: 255);
 			if (initial || entity.MovedFlag != before.MovedFlag)
 				query.AddSetValue(ColumnNameForPropertyMovedFlag, entity.MovedFlag);
 			if (initial || entity.SourceId != before.SourceId)
