@@ -425,6 +425,29 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			: base("BillingCodes", @"BillingCodes", AttributesDefinition, RelationshipsDefinition)
 		{ }
 
+		/// <summary>Index de chaque attribut dans <see cref="AttributesDefinition"/></summary>
+		public static class AttributeIndices
+		{
+			public const int ValueIndex = 0;
+			public const int LabelIndex = 1;
+			public const int IsDeletedIndex = 2;
+			public const int HasParentDeletedIndex = 3;
+			public const int IsSelectableIndex = 4;
+			public const int LeftIndex = 5;
+			public const int RightIndex = 6;
+			public const int DepthIndex = 7;
+			public const int Reserved1Index = 8;
+			public const int Reserved2Index = 9;
+			public const int Reserved3Index = 10;
+			public const int Reserved4Index = 11;
+			public const int Reserved5Index = 12;
+			public const int LoginCreationIndex = 13;
+			public const int DateCreationIndex = 14;
+			public const int LoginLastUpdateIndex = 15;
+			public const int DateLastUpdateIndex = 16;
+			public const int MovedFlagIndex = 17;
+		}
+
 		/// <summary>Métadonnées représentant les attributs de l'entité</summary>
 		public AttributeNames Attributes => AttributeNames.Instance;
 
