@@ -223,13 +223,13 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			query.ValuesCountHint = initial ? 20 : 5;
 
 			if (initial || entity.Domain != before.Domain)
-				query.AddSetValueAscii(ColumnNameForPropertyDomain, entity.Domain, maxLength: 64);
+				query.AddSetValueAscii(ColumnNameForPropertyDomain, entity.Domain, maxSize: 64);
 			if (initial || entity.User != before.User)
-				query.AddSetValue(ColumnNameForPropertyUser, entity.User, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyUser, entity.User, maxSize: 255);
 			if (initial || entity.From != before.From)
-				query.AddSetValueAscii(ColumnNameForPropertyFrom, entity.From, maxLength: 16);
+				query.AddSetValueAscii(ColumnNameForPropertyFrom, entity.From, maxSize: 16);
 			if (initial || entity.CardId != before.CardId)
-				query.AddSetValue(ColumnNameForPropertyCardId, entity.CardId, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyCardId, entity.CardId, maxSize: 255);
 			if (initial || entity.Cost != before.Cost)
 				query.AddSetValue(ColumnNameForPropertyCost, entity.Cost);
 			if (initial || entity.Before != before.Before)
@@ -237,25 +237,25 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (initial || entity.After != before.After)
 				query.AddSetValue(ColumnNameForPropertyAfter, entity.After);
 			if (initial || entity.To != before.To)
-				query.AddSetValueAscii(ColumnNameForPropertyTo, entity.To, maxLength: 64);
+				query.AddSetValueAscii(ColumnNameForPropertyTo, entity.To, maxSize: 64);
 			if (initial || entity.Date != before.Date)
 				query.AddSetValue(ColumnNameForPropertyDate, entity.Date);
 			if (initial || entity.Code != before.Code)
 				query.AddSetValue(ColumnNameForPropertyCode, entity.Code);
 			if (initial || entity.Ip != before.Ip)
-				query.AddSetValueAscii(ColumnNameForPropertyIp, entity.Ip, maxLength: 16);
+				query.AddSetValueAscii(ColumnNameForPropertyIp, entity.Ip, maxSize: 16);
 			if (initial || entity.Agent != before.Agent)
-				query.AddSetValueAscii(ColumnNameForPropertyAgent, entity.Agent, maxLength: 255);
+				query.AddSetValueAscii(ColumnNameForPropertyAgent, entity.Agent, maxSize: 255);
 			if (initial || entity.Canceled != before.Canceled)
 				query.AddSetValue(ColumnNameForPropertyCanceled, entity.Canceled);
 			if (initial || entity.IsBroken != before.IsBroken)
 				query.AddSetValue(ColumnNameForPropertyIsBroken, entity.IsBroken);
 			if (initial || entity.Error != before.Error)
-				query.AddSetValue(ColumnNameForPropertyError, entity.Error, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyError, entity.Error, maxSize: 255);
 			if (initial || entity.Linked != before.Linked)
 				query.AddSetValue(ColumnNameForPropertyLinked, entity.Linked);
 			if (initial || entity.FullName != before.FullName)
-				query.AddSetValue(ColumnNameForPropertyFullName, entity.FullName, maxLength: 255);
+				query.AddSetValue(ColumnNameForPropertyFullName, entity.FullName, maxSize: 255);
 			if (initial || entity.MovedFlag != before.MovedFlag)
 				query.AddSetValue(ColumnNameForPropertyMovedFlag, entity.MovedFlag);
 			if (initial || entity.SourceId != before.SourceId)
