@@ -245,6 +245,14 @@ namespace System
 			return ptr + this.Count;
 		}
 
+		/// <summary>Copies the bytes to <paramref name="ptr"/>, a buffer of <paramref name="count"/> bytes</summary>
+		/// <exception cref="ArgumentException">If the bytes go past the end of the buffer</exception>
+		public unsafe void CopyTo(IntPtr ptr, long count)
+		{
+			byte* start = (byte*) ptr.ToPointer();
+			CopyToUnsafe(start, start + count);
+		}
+
 		/// <summary>Copies the bytes into <paramref name="buffer"/> from <paramref name="offset"/> on</summary>
 		public void CopyTo(byte[] buffer, int offset)
 		{
