@@ -1,0 +1,83 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Novell.Directory.Ldap;
+using Renvolia.Ldap.Server;
+using Renvolia.Web.Hosting;
+using Xunit;
+
+namespace Renvolia.Tests.Ldap
+{
+	public class LdapServerTests
+	{
+
+		/// <summary>Directory of one user, in place of the device sessions that answer the server</summary>
+		private sealed class OneUserResponder : ILdapResponder
+		{
+			public Task<LdapUserInfos> LdapBind(LdapResponderLoginMode mode, IPAddress deviceIp, LdapUserInfos userInfos, CancellationToken ct)
+			{
+				userInfos.IsAuthenticated = mode == LdapResponderLoginMode.UserPasswordLogin
+					? userInfos.Login == "cn=jdoe,dc=corp" && userInfos.Password == "s3cret"
+					: userInfos.Login == "0042";
+				return Task.FromResult(userInfos);
+			}
+
+			public Task<LdapUserInfos> LdapSearch(IPAddress deviceIp, LdapUserInfos userInfos, CancellationToken ct)
+			{
+				userInfos.IsAuthenticated = userInfos.Login == "jdoe";
+				if (userInfos.IsAuthenticated && userInfos.Attributes.ContainsKey("mail")) userInfos.Attributes["mail"] = "jdoe@corp.example";
+				return Task.FromResult(userInfos);
+			}
+		}
+
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		private static DspLdapServer StartServer()
+		{
+			var config = new DspLdapServerConfig(new OneUserResponder(), new DspSocketEndPoint(IPAddress.Loopback, FreePort(), false), new DspSocketEndPoint(IPAddress.Loopback, FreePort(), true), maxConnections: 4);
+			var server = new DspLdapServer(config);
+			server.Start();
+			Assert.True(server.IsRunning);
+			return server;
+		}
+
+		[Fact]
+		public void Server_Answers_A_Bind_And_A_Search_And_Refuses_A_Bad_Bind()
+		{
+			var server = StartServer();
+			try
+			{
+				var client = new LdapConnection();
+				client.Connect("127.0.0.1", server.Endpoint.Port);
+				client.Bind(LdapConnection.Ldap_V3, "cn=jdoe,dc=corp", "s3cret");
+				Assert.True(client.Bound);
+
+				var results = client.Search("dc=corp", LdapConnection.SCOPE_SUB, "(uid=jdoe)", new[] { "mail" }, false);
+				Assert.True(results.hasMore());
+				var entry = results.next();
+				Assert.Equal("jdoe@corp.example", entry.getAttribute("mail").StringValue);
+				Assert.False(results.hasMore());
+				client.Disconnect();
+
+				var intruder = new LdapConnection();
+				intruder.Connect("127.0.0.1", server.Endpoint.Port);
+				var error = Assert.Throws<LdapException>(() => intruder.Bind(LdapConnection.Ldap_V3, "cn=jdoe,dc=corp", "guess"));
+				Assert.Equal(LdapException.INVALID_CREDENTIALS, error.ResultCode);
+				intruder.Disconnect();
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+	}
+}
