@@ -87,14 +87,18 @@ namespace Renvolia.Tools
 			}
 		}
 
-		/// <summary>Creates, under node, every element of a path such as "a/b/c" that is missing, and returns the last one</summary>
+		/// <summary>Creates, under node, every element of a path such as "a/b/c" (or attribute, "a/@b") that is missing, and returns the last one</summary>
 		public static XmlNode CreateNodePath(this XmlNode node, string path)
 		{
 			var doc = node as XmlDocument ?? node.OwnerDocument;
 			foreach (var name in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
 			{
 				var child = node.SelectSingleNode(name);
-				if (child == null)
+				if (child == null && name[0] == '@')
+				{
+					child = node.Attributes.Append(doc.CreateAttribute(name.Substring(1)));
+				}
+				else if (child == null)
 				{
 					child = doc.CreateElement(name);
 					node.AppendChild(child);
