@@ -164,7 +164,7 @@ namespace Renvolia.Monitoring.PdfConverter
 					await proc.StandardOutput.BaseStream.CopyToAsync(ms).ConfigureAwait(false);
 					// The whole standard output is buffered in memory and returned as the PDF
 					// bytes.
-					return StreamFilter.ToSlice(ms);
+					return ms.ToSlice();
 				}
 			}
 		}

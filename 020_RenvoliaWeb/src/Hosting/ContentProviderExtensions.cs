@@ -135,7 +135,7 @@ namespace Renvolia.Web.Hosting
 				}
 				// The copy's length comes from the bytes actually read, not from the declared
 				// Size.
-				return SliceExtensions.ToSlice(ms);
+				return ms.ToSlice();
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace Renvolia.Web.Hosting
 				{
 					await stream.CopyToAsync(ms);
 				}
-				return SliceExtensions.ToSlice(ms);
+				return ms.ToSlice();
 			}
 		}
 

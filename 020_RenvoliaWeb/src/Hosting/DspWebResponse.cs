@@ -521,7 +521,7 @@ namespace Renvolia.Web.Hosting
 			byte[]? buffer;
 			if (stream is MemoryStream inMemoryStream)
 			{
-				buffer = SliceExtensions.ToSlice(inMemoryStream).Array;
+				buffer = inMemoryStream.ToSlice().Array;
 			}
 			else if (stream is UnmanagedMemoryStream)
 			{

@@ -78,7 +78,7 @@ namespace Renvolia.Web.Hosting
 						using (var ms = new MemoryStream(checked((int)fs.Length)))
 						{
 							await fs.CopyToAsync(ms);
-							this.m_inMemory = SliceExtensions.ToSlice(ms);
+							this.m_inMemory = ms.ToSlice();
 						}
 					}
 					za = new ZipArchive(new MemoryStream(this.m_inMemory.Array, this.m_inMemory.Offset, this.m_inMemory.Count));

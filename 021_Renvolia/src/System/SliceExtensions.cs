@@ -30,13 +30,6 @@ namespace System
 		/// <summary>Returns a read-only stream over the bytes of the slice, without copying</summary>
 		public static Stream AsStream(this Slice slice) => new SliceStream(slice);
 
-		/// <summary>Returns a slice over the bytes written to the stream, without copying when its buffer is visible</summary>
-		public static Slice ToSlice(this MemoryStream stream)
-		{
-			if (stream == null) throw new ArgumentNullException(nameof(stream));
-			return stream.TryGetBuffer(out var buffer) ? Slice.CreateUnsafe(buffer.Array, buffer.Offset, checked((int) stream.Length)) : stream.ToArray().AsSlice();
-		}
-
 		/// <summary>Reads what remains of a stream into a new slice</summary>
 		public static async Task<Slice> ReadAllSliceAsync(this Stream stream, CancellationToken ct)
 		{

@@ -271,7 +271,7 @@ namespace Renvolia.Web.Hosting.Bundles
 			using (var ms = new MemoryStream(4096))
 			{
 				await InternalCompileAsync(components, ms, ct).ConfigureAwait(false);
-				return SliceExtensions.ToSlice(ms);
+				return ms.ToSlice();
 			}
 		}
 
