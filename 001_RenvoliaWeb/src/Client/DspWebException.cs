@@ -12,6 +12,10 @@ namespace Renvolia.Web.Client
 			this.Query = query;
 		}
 
+		public DspWebException(string message)
+			: base(message)
+		{ }
+
 		/// <summary>Query that failed, or null if it failed before the query was created</summary>
 		public DspQuery Query { get; }
 

@@ -68,7 +68,7 @@ namespace Renvolia.Printing.Ipp.Server
 		{
 			// With directChild false, any depth below ApplicationPath is routed here. With the
 			// default path, both "/ipp/print" and "/ipp/a/b/c" match.
-			return request.IsChildOf(ApplicationPath, directChild: false);
+			return request.IsChildOf(ApplicationPath);
 		}
 
 		/// <inheritdoc />
