@@ -1,5 +1,6 @@
 namespace Renvolia.Web.Hosting.Authentication
 {
+	using NodaTime;
 
 	/// <summary>Token given to a client (access or refresh token), kept by a token store</summary>
 	public interface IAuthenticationToken
@@ -12,6 +13,9 @@ namespace Renvolia.Web.Hosting.Authentication
 
 		/// <summary>Client application to which the token was issued</summary>
 		string ClientId { get; }
+
+		/// <summary>Date at which the token was issued</summary>
+		Instant Issued { get; }
 	}
 
 }

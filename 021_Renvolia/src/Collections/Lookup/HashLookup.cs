@@ -30,6 +30,8 @@ namespace Renvolia.Collections.Lookup
 
 			internal void Clear() => m_items.Clear();
 
+			internal bool Remove(TElement item) => m_items.Remove(item);
+
 			/// <summary>First value of the group (default if it is empty)</summary>
 			public TElement Head => m_items.Count > 0 ? m_items[0] : default(TElement);
 
@@ -80,6 +82,14 @@ namespace Renvolia.Collections.Lookup
 		public bool Contains(TKey key) => m_groupings.ContainsKey(key);
 
 		public bool Remove(TKey key) => m_groupings.Remove(key);
+
+		/// <summary>Removes <paramref name="item"/> from the group of <paramref name="key"/>, and the group once it is empty</summary>
+		public bool Remove(TKey key, TElement item)
+		{
+			if (!m_groupings.TryGetValue(key, out var grouping) || !grouping.Remove(item)) return false;
+			if (grouping.Count == 0) m_groupings.Remove(key);
+			return true;
+		}
 
 		public void Clear() => m_groupings.Clear();
 
