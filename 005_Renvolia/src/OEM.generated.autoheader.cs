@@ -232,6 +232,12 @@ namespace Renvolia
 		}
 
 
+		internal static class Norrinia
+		{
+			public static string Name = "Norrinia";
+		}
+
+
 		internal static class wcli
 		{
 			public static string Name = "Watchdoc Client";

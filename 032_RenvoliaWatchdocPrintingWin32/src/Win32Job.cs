@@ -987,57 +987,57 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			{
 				if (status.StatusIsDeleted())
 				{
-					return HALJobStatus.HALJob_Completed;
+					return HALJobStatus.Completed;
 				}
 
 				if (status.StatusIsPrinted() || status.StatusIsPrinting())
 				{
-					return HALJobStatus.HALJob_Unknown;
+					return HALJobStatus.Unknown;
 				}
 
-				return HALJobStatus.HALJob_Deleting;
+				return HALJobStatus.Deleting;
 			}
 
 			if (status.StatusIsProblem())
 			{
 				if (status.StatusIsSent())
 				{
-					return HALJobStatus.HALJob_Unknown;
+					return HALJobStatus.Unknown;
 				}
 
 				if (status.StatusIsRestarted())
 				{
-					return HALJobStatus.HALJob_Error;
+					return HALJobStatus.Error;
 				}
 
-				return HALJobStatus.HALJob_Warning;
+				return HALJobStatus.Warning;
 			}
 
 			if (status.StatusIsSpooling())
 			{
-				return HALJobStatus.HALJob_Waiting;
+				return HALJobStatus.Spooling;
 			}
 
 			if (status.StatusIsPrinting())
 			{
 				if (status.StatusIsDeleted())
 				{
-					return HALJobStatus.HALJob_Unknown;
+					return HALJobStatus.Unknown;
 				}
 
 				if (status.StatusIsPrinted())
 				{
-					return HALJobStatus.HALJob_Unknown;
+					return HALJobStatus.Unknown;
 				}
 
 				if (status.StatusIsSent() && !status.StatusIsRestarted())
 				{
-					return HALJobStatus.HALJob_Unknown;
+					return HALJobStatus.Unknown;
 				}
-				return HALJobStatus.HALJob_Error;
+				return HALJobStatus.Error;
 			}
 
-			return HALJobStatus.HALJob_Printing;
+			return HALJobStatus.Printing;
 		}
 
 		private bool HasDMField(DevModeFields field)

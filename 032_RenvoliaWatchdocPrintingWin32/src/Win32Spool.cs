@@ -335,7 +335,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 							IntPtr handle = IntPtr.Zero;
 							try
 							{
-								handle = Spool32API.OpenPrinterHandle(pdesc.PI2.pPrinterName, IntPtr.Zero, PRINTER_ACCESS.ALL);
+								handle = Spool32API.OpenPrinterHandle(pdesc.PI2.pPrinterName, IntPtr.Zero, Spool32API.PRINTER_ALL_ACCESS);
 								jdescs = Spool32API.EnumJobs(handle, 0, (int)pdesc.PI2.cJobs);
 								foreach (JOB_DESC_2 jdesc in jdescs)
 								{

@@ -1687,7 +1687,7 @@ namespace Renvolia.Watchdoc.HAL
 	/// Only plain EventArgs travel with this event, so handlers receive no detail about the crash
 	/// beyond the sender.
 	/// </summary>
-	public delegate void SpoolerCrashedEventHandler(object sender, EventArgs e);
+	public delegate void SpoolerCrashedEventHandler(IHALDevice sender, string printer);
 
 	/// <summary>Raised when HAL detects that a printer queue has been paused / resumed</summary>
 	public delegate void SpoolerQueuePausedEventHandler(object sender, EventArgs e);

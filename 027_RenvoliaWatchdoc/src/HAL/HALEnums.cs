@@ -116,5 +116,7 @@ namespace Renvolia.Watchdoc.HAL
 		Timeout,
 		OverQuota,
 		Completed,
+		/// <summary>Held by a problem of the printer (error, offline, out of paper, blocked, waiting for the user)</summary>
+		Warning,
 	}
 }

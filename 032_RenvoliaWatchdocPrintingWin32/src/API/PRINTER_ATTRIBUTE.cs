@@ -7,6 +7,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 	public enum PRINTER_ATTRIBUTE : uint
 	{
 		SHARED = 0x00000008,
+		NETWORK = 0x00000010,
 		HIDDEN = 0x00000020,
 		KEEPPRINTEDJOBS = 0x00000100,
 		DO_COMPLETE_FIRST = 0x00000200,

@@ -81,22 +81,22 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 
 		#region Public Helpers...
 
-		public static bool StatusIsError(JOB_STATUS status) { return (status & JOB_STATUS.ERROR) != 0; }
-		public static bool StatusIsSpooling(JOB_STATUS status) { return (status & JOB_STATUS.SPOOLING) != 0; }
-		public static bool StatusIsDeleted(JOB_STATUS status) { return (status & JOB_STATUS.DELETED) != 0; }
-		public static bool StatusIsPrinted(JOB_STATUS status) { return (status & JOB_STATUS.PRINTED) != 0; }
-		public static bool StatusIsSent(JOB_STATUS status) { return (status & JOB_STATUS.COMPLETE) != 0; }
-		public static bool StatusIsRestarted(JOB_STATUS status) { return (status & JOB_STATUS.RESTART) != 0; }
+		public static bool StatusIsError(this JOB_STATUS status) { return (status & JOB_STATUS.ERROR) != 0; }
+		public static bool StatusIsSpooling(this JOB_STATUS status) { return (status & JOB_STATUS.SPOOLING) != 0; }
+		public static bool StatusIsDeleted(this JOB_STATUS status) { return (status & JOB_STATUS.DELETED) != 0; }
+		public static bool StatusIsPrinted(this JOB_STATUS status) { return (status & JOB_STATUS.PRINTED) != 0; }
+		public static bool StatusIsSent(this JOB_STATUS status) { return (status & JOB_STATUS.COMPLETE) != 0; }
+		public static bool StatusIsRestarted(this JOB_STATUS status) { return (status & JOB_STATUS.RESTART) != 0; }
 		/// <summary>
 		/// True for both pending and finished deletion.
 		/// </summary>
-		public static bool StatusIsDeleting(JOB_STATUS status) { return (status & (JOB_STATUS.DELETING | JOB_STATUS.DELETED)) != 0; }
+		public static bool StatusIsDeleting(this JOB_STATUS status) { return (status & (JOB_STATUS.DELETING | JOB_STATUS.DELETED)) != 0; }
 		/// <summary>
 		/// Also true once a job is printed or complete, so it cannot tell in-progress from
 		/// finished.
 		/// </summary>
-		public static bool StatusIsPrinting(JOB_STATUS status) { return (status & (JOB_STATUS.PRINTING | JOB_STATUS.PRINTED | JOB_STATUS.COMPLETE)) != 0; }
-		public static bool StatusIsProblem(JOB_STATUS status) { return (status & (JOB_STATUS.ERROR | JOB_STATUS.OFFLINE | JOB_STATUS.PAPEROUT | JOB_STATUS.BLOCKED | JOB_STATUS.USER_INTERVENTION)) != 0; }
+		public static bool StatusIsPrinting(this JOB_STATUS status) { return (status & (JOB_STATUS.PRINTING | JOB_STATUS.PRINTED | JOB_STATUS.COMPLETE)) != 0; }
+		public static bool StatusIsProblem(this JOB_STATUS status) { return (status & (JOB_STATUS.ERROR | JOB_STATUS.OFFLINE | JOB_STATUS.PAPEROUT | JOB_STATUS.BLOCKED | JOB_STATUS.USER_INTERVENTION)) != 0; }
 
 		// Printer Status...
 		public static bool PrinterIsUnreachable(PRINTER_STATUS status) { return (status & PRINTER_STATUS.OFFLINE) != 0; }
@@ -2468,7 +2468,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 		/// <returns>Type of the port, or None if it could not be detected</returns>
 		public static DevicePortType GetPortType(string port)
 		{
-			if (string.IsNullOrEmpty(port)) return DevicePortType.None;
+			if (string.IsNullOrEmpty(port)) return DevicePortType.UNKNOWN;
 
 			DevicePortType portType;
 
@@ -2499,7 +2499,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 
 		private static DevicePortType GetPortTypeCore(string port)
 		{
-			if (string.IsNullOrEmpty(port)) return DevicePortType.None;
+			if (string.IsNullOrEmpty(port)) return DevicePortType.UNKNOWN;
 
 			// The name is upper-cased here, so every literal below is written in upper case.
 			port = port.ToUpperInvariant();
@@ -2507,13 +2507,13 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 			// Order matters here, because the first matching rule wins. The "NUL" prefix also
 			// covers "NULL".
 			if (port.StartsWith("NUL", StringComparison.Ordinal))
-				return DevicePortType.NUL;
+				return DevicePortType.NULL;
 			if (port == "0.0.0.0")
-				return DevicePortType.NUL;
+				return DevicePortType.NULL;
 
 			// Command-line drivers which do not need the port argument use "dummy:" as the port name
 			if (port == "DUMMY:")
-				return DevicePortType.NUL;
+				return DevicePortType.NULL;
 
 			if (port.StartsWith("IP_", StringComparison.Ordinal))
 				return DevicePortType.IP;
@@ -2528,7 +2528,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 				return DevicePortType.LPT;
 
 			if (port.StartsWith("COM", StringComparison.Ordinal))
-				return DevicePortType.COM;
+				return DevicePortType.SERIAL;
 
 			// PDF printers
 			if (port.EndsWith("*.PDF", StringComparison.Ordinal))
@@ -2539,14 +2539,14 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 				if (port.IndexOf("PDF", StringComparison.Ordinal) >= 0)
 					return DevicePortType.PDF;
 				if (port.StartsWith("AWD", StringComparison.Ordinal))
-					return DevicePortType.AWD;
+					return DevicePortType.WATCHDOC;
 			}
 
 			// Windows XPS Documents Port
 			if (port == "XPSPORT:") return DevicePortType.PDF;
 
 			if (port.IndexOf("MICROSOFT", StringComparison.Ordinal) >= 0)
-				return DevicePortType.NETWORK;
+				return DevicePortType.WIN32;
 
 			if (port.StartsWith("FILE", StringComparison.Ordinal))
 				return DevicePortType.FILE;
@@ -2574,7 +2574,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 
 			// UNC path
 			if (port.StartsWith(@"\\", StringComparison.Ordinal))
-				return DevicePortType.NETWORK;
+				return DevicePortType.WIN32;
 
 			// Fax
 			if (port == "MSFAX:") return DevicePortType.FAX;
@@ -2586,7 +2586,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 			if (port.StartsWith("PCCLICK-", StringComparison.Ordinal)) return DevicePortType.PDF;
 			if (port == "SFX32:") return DevicePortType.FAX;
 
-			if (port == "COM1:" || port == "VSP1:" || port == "LPT1:") return DevicePortType.NETWORK;
+			if (port == "COM1:" || port == "VSP1:" || port == "LPT1:") return DevicePortType.WIN32;
 
 			if (port.EndsWith(" PORT", StringComparison.Ordinal))
 			{
@@ -2599,7 +2599,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 
 			// "TS" followed by three digits, e.g. "TS001".
 			if (port.Length == 5 && port[0] == 'T' && port[1] == 'S' && char.IsDigit(port[2]) && char.IsDigit(port[3]) && char.IsDigit(port[4]))
-				return DevicePortType.NETWORK;
+				return DevicePortType.WIN32;
 
 			// IP Port ?
 			int n = port.IndexOf(':');
@@ -2607,7 +2607,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 			{
 				if (IPAddressHelpers.IsValidIP(port.Substring(0, n)))
 				{
-					return DevicePortType.TCP;
+					return DevicePortType.IP;
 				}
 			}
 			else
@@ -2622,7 +2622,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 			}
 
 			// all other port types cannot be detected automatically
-			return DevicePortType.None;
+			return DevicePortType.UNKNOWN;
 		}
 
 		#endregion

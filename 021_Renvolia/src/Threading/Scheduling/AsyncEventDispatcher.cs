@@ -192,7 +192,7 @@ namespace Renvolia.Threading.Scheduling
 		/// <param name="sender">Impersonne l'envoyeur du message</param>
 		/// <param name="eventArgs">Paramètre de l'envoi</param>
 		/// <param name="state">Etat (optionel)</param>
-		public void Notify(TSender sender, TEventArgs eventArgs, object state)
+		public void Notify(TSender sender, TEventArgs eventArgs, object state = null)
 		{
 			ThrowIfDisposed();
 			// Events sent before Start are refused rather than held for later.

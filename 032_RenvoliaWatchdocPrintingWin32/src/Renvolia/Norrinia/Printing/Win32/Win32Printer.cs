@@ -342,7 +342,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 		private DevicePortType ComputePortType()
 		{
-			if (m_pd2 == null) return DevicePortType.Unknown;
+			if (m_pd2 == null) return DevicePortType.UNKNOWN;
 			return Spool32API.GetPortType(m_pd2.PI2.pPortName);
 		}
 
@@ -392,13 +392,13 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		public double AveragePPM => (uint) (m_pd2?.PI2.AveragePPM ?? 0);
 
 		/// <summary>Indique si l'imprimante est partagée</summary>
-		public bool IsShared => (m_pd2 != null) && ((m_pd2.PI2.Attributes & Spool32API.PRINTER_ATTRIBUTE_SHARED) != 0);
+		public bool IsShared => (m_pd2 != null) && ((m_pd2.PI2.Attributes & (uint) PRINTER_ATTRIBUTE.SHARED) != 0);
 
 		/// <summary>Indique si l'imprimante est distante</summary>
-		public bool IsRemote => (m_pd2 != null) && ((m_pd2.PI2.Attributes & Spool32API.PRINTER_ATTRIBUTE_NETWORK) != 0);
+		public bool IsRemote => (m_pd2 != null) && ((m_pd2.PI2.Attributes & (uint) PRINTER_ATTRIBUTE.NETWORK) != 0);
 
 		/// <summary>Indique si l'imprimante est cachée</summary>
-		public bool IsHidden => (m_pd2 != null) && ((m_pd2.PI2.Attributes & Spool32API.PRINTER_ATTRIBUTE_HIDDEN) != 0);
+		public bool IsHidden => (m_pd2 != null) && ((m_pd2.PI2.Attributes & (uint) PRINTER_ATTRIBUTE.HIDDEN) != 0);
 
 		/// <summary>Chemin du répertoire de spool</summary>
 		public string SpoolPath => m_spoolPath ?? (m_spoolPath = Spool32API.GetPrinterSpoolPath(m_name));
@@ -506,13 +506,13 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			PRINTER_STATUS spoolStatus;
 			switch (value)
 			{
-				case HALDeviceStatus.Online: spoolStatus = 0; break;
+				case HALDeviceStatus.Ready: spoolStatus = 0; break;
 				case HALDeviceStatus.Paused: spoolStatus = PRINTER_STATUS.PAUSED; break;
-				case HALDeviceStatus.Printing: spoolStatus = PRINTER_STATUS.PRINTING; break;
+				case HALDeviceStatus.Processing: spoolStatus = PRINTER_STATUS.PRINTING; break;
 				case HALDeviceStatus.Unreachable: spoolStatus = PRINTER_STATUS.OFFLINE; break;
 				case HALDeviceStatus.Offline: spoolStatus = PRINTER_STATUS.NOT_AVAILABLE; break;
 				case HALDeviceStatus.Error: spoolStatus = PRINTER_STATUS.ERROR; break;
-				case HALDeviceStatus.Warming: spoolStatus = PRINTER_STATUS.INITIALIZING; break;
+				case HALDeviceStatus.WarmingUp: spoolStatus = PRINTER_STATUS.INITIALIZING; break;
 				case HALDeviceStatus.PowerSave: spoolStatus = PRINTER_STATUS.POWER_SAVE; break;
 				case HALDeviceStatus.Unknown:
 				default: return;
@@ -576,13 +576,13 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			// PAUSED | PAPER_OUT.
 			switch (value)
 			{
-				case HALDeviceStatus.Online: status |= 0; break;
+				case HALDeviceStatus.Ready: status |= 0; break;
 				case HALDeviceStatus.Paused: status |= 0; break;
-				case HALDeviceStatus.Printing: status |= PRINTER_STATUS.PRINTING; break;
+				case HALDeviceStatus.Processing: status |= PRINTER_STATUS.PRINTING; break;
 				case HALDeviceStatus.Unreachable: status |= PRINTER_STATUS.OFFLINE; break;
 				case HALDeviceStatus.Offline: status |= PRINTER_STATUS.NOT_AVAILABLE; break;
 				case HALDeviceStatus.Error: status |= PRINTER_STATUS.ERROR; break;
-				case HALDeviceStatus.Warming: status |= PRINTER_STATUS.INITIALIZING; break;
+				case HALDeviceStatus.WarmingUp: status |= PRINTER_STATUS.INITIALIZING; break;
 				case HALDeviceStatus.PowerSave: status |= PRINTER_STATUS.POWER_SAVE; break;
 				default: return;
 			}
@@ -636,13 +636,13 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 			switch (value)
 			{
-				case HALDeviceStatus.Online: spoolStatus = 0; break;
+				case HALDeviceStatus.Ready: spoolStatus = 0; break;
 				case HALDeviceStatus.Paused: spoolStatus = PRINTER_STATUS.PAUSED; break;
-				case HALDeviceStatus.Printing: spoolStatus = PRINTER_STATUS.PRINTING; break;
+				case HALDeviceStatus.Processing: spoolStatus = PRINTER_STATUS.PRINTING; break;
 				case HALDeviceStatus.Unreachable: spoolStatus = PRINTER_STATUS.OFFLINE; break;
 				case HALDeviceStatus.Offline: spoolStatus = PRINTER_STATUS.NOT_AVAILABLE; break;
 				case HALDeviceStatus.Error: spoolStatus = PRINTER_STATUS.ERROR; break;
-				case HALDeviceStatus.Warming: spoolStatus = PRINTER_STATUS.INITIALIZING; break;
+				case HALDeviceStatus.WarmingUp: spoolStatus = PRINTER_STATUS.INITIALIZING; break;
 				case HALDeviceStatus.PowerSave: spoolStatus = PRINTER_STATUS.POWER_SAVE; break;
 				case HALDeviceStatus.Unknown:
 				default: return;
@@ -2419,7 +2419,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 				var pd2 = m_pd2;
 				if (pd2 == null) return null;
 				// EMF counts as on whenever the RAW_ONLY attribute is clear.
-				return (pd2.PI2.Attributes & Spool32API.PRINTER_ATTRIBUTE_RAW_ONLY) == 0;
+				return (pd2.PI2.Attributes & (uint) PRINTER_ATTRIBUTE.RAW_ONLY) == 0;
 			}
 		}
 
@@ -2579,10 +2579,10 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			if (Spool32API.PrinterIsOffline(status)) return HALDeviceStatus.Offline;
 			if (Spool32API.PrinterIsPause(status)) return HALDeviceStatus.Paused;
 			if (Spool32API.PrinterIsPowerSave(status)) return HALDeviceStatus.PowerSave;
-			if (Spool32API.PrinterIsWarmingUp(status)) return HALDeviceStatus.Warming;
-			if (Spool32API.PrinterIsProcessing(status)) return HALDeviceStatus.Printing;
+			if (Spool32API.PrinterIsWarmingUp(status)) return HALDeviceStatus.WarmingUp;
+			if (Spool32API.PrinterIsProcessing(status)) return HALDeviceStatus.Processing;
 
-			return HALDeviceStatus.Online;
+			return HALDeviceStatus.Ready;
 		}
 		#endregion
 
@@ -2641,7 +2641,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 					// A shadow queue drops its 7-character " Shadow" suffix and gets "_S", and
 					// spaces become underscores. For example, "Floor 2 Shadow" becomes
 					// "M_Floor_2_S".
-					ThreadMaster.Launch(ref m_thread, new ThreadStart(Monitor), "M_" + (m_shadow ? m_name.Substring(0, m_name.Length - 7) + "_S" : m_name).Replace(" ", "_"), ThreadPriority.Highest, true, defaultSize);
+					ThreadMaster.Launch(out m_thread, new ThreadStart(Monitor), "M_" + (m_shadow ? m_name.Substring(0, m_name.Length - 7) + "_S" : m_name).Replace(" ", "_"), ThreadPriority.Highest, true, defaultSize);
 				}
 			}
 
@@ -2931,7 +2931,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 										// ProcessPrinterNotification skip configuration events,
 										// since refreshed values are a snapshot rather than
 										// changes.
-										if ((info.Flags & PRINTER_NOTIFY_INFO.PRINTER_NOTIFY_INFO_DISCARDED) != 0)
+										if ((info.Flags & Spool32API.PRINTER_NOTIFY_INFO_DISCARDED) != 0)
 										{ // uh? il faut refresher!
 											if (Sioux.IsProfile && Win32Spool.IsDebugSpoolerEvents)
 												Sioux.Profile("Spooler notification overflow for printer '" + m_name + "'. Will refresh events with PRINTER_NOTIFY_OPTIONS_REFRESH");
@@ -2957,7 +2957,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 											//https://msdn.microsoft.com/en-us/library/windows/desktop/dd162482(v=vs.85).aspx
 											var popt = new PRINTER_NOTIFY_OPTIONS()
 											{
-												Flags = PRINTER_NOTIFY_OPTIONS.PRINTER_NOTIFY_OPTIONS_REFRESH
+												Flags = Spool32API.PRINTER_NOTIFY_OPTIONS_REFRESH
 											};
 											refreshed = true;
 
@@ -2974,7 +2974,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 											if (options == IntPtr.Zero) break;
 											
 											info = (PRINTER_NOTIFY_INFO)Marshal.PtrToStructure(options, typeof(PRINTER_NOTIFY_INFO));
-											if ((info.Flags & PRINTER_NOTIFY_INFO.PRINTER_NOTIFY_INFO_DISCARDED) != 0)
+											if ((info.Flags & Spool32API.PRINTER_NOTIFY_INFO_DISCARDED) != 0)
 											{ // WTF?
 												if (Sioux.IsProfile && Win32Spool.IsDebugSpoolerEvents)
 													Sioux.Profile("Spooler notification double-overflow for printer '" + m_name + "'. Server may be lagging!");
@@ -3115,7 +3115,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterDriver, driverName, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.Driver, driverName, false));
 						}
 						break;
 					}
@@ -3128,7 +3128,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterPort, port, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.Port, port, false));
 						}
 						break;
 					}
@@ -3140,7 +3140,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterPrintProcessor, printProcessor, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrintProcessor, printProcessor, false));
 						}
 						break;
 					}
@@ -3156,7 +3156,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterDevMode, null, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.DevMode, null, false));
 						}
 						break;
 					}
@@ -3169,7 +3169,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterParameters, parameters, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.Parameters, parameters, false));
 						}
 						break;
 					}
@@ -3182,7 +3182,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterDescription, comment, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.Description, comment, false));
 						}
 						break;
 					}
@@ -3195,7 +3195,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterLocation, location, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.Location, location, false));
 						}
 						break;
 					}
@@ -3209,7 +3209,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 						if (!refreshed && dispatcher != null)
 						{
-							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.PrinterSeparatorFile, sepFile, false));
+							dispatcher.Notify(this, new PrinterConfigurationEventArgs(this, PrinterConfigurationChangedItem.SeparatorFile, sepFile, false));
 						}
 						break;
 					}
@@ -3254,7 +3254,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 							Sioux.Profile("NewJob notification for Job[" + jobId + "]");
 						if (Win32Spool.IsDebugSniffEvents) SniffLog(false, "   > NEW_JOB({0})", jobId);
 
-						dispatcher?.Notify(this, new JobEventArgs(jobId, HALJobStatus.New));
+						dispatcher?.Notify(this, new JobEventArgs(jobId, HALJobStatus.Created));
 						break;
 					}
 				case JOB_NOTIFY_FIELD.STATUS:
