@@ -218,7 +218,7 @@ namespace Renvolia.Watchdoc.PDL
 					if (parser.IsSupported(LanguageParserProperty.langAutoDetect))
 					{
 						//parser allows auto-detect
-						if ((int)parser.AutoDetect(stream) >= (int)LanguageParserConfidence.FairlyConfident)
+						if ((int)parser.AutoDetect(stream) >= (int)LanguageParserConfidence.SoFarSoGood)
 						{
 							return parser;
 						}

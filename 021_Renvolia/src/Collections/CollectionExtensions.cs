@@ -65,5 +65,13 @@ namespace Renvolia.Collections
 			return dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 		}
 
+		/// <summary>Dictionary of the pairs, with keys compared by <paramref name="comparer"/> (the default one if null)</summary>
+		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> items, IEqualityComparer<TKey> comparer)
+		{
+			var dictionary = new Dictionary<TKey, TValue>(comparer);
+			foreach (var item in items) dictionary.Add(item.Key, item.Value);
+			return dictionary;
+		}
+
 	}
 }

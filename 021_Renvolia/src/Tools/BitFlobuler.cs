@@ -156,7 +156,7 @@ namespace Renvolia.Tools
 
 		#region Big-endian...
 
-		public static ushort ToUInt16BE(byte[] buffer, int offset) => (ushort) ((buffer[offset] << 8) | buffer[offset + 1]);
+		public static ushort ToUInt16BE(this byte[] buffer, int offset) => (ushort) ((buffer[offset] << 8) | buffer[offset + 1]);
 
 		public static short ToInt16BE(this byte[] buffer, int offset) => (short) ToUInt16BE(buffer, offset);
 
@@ -167,11 +167,11 @@ namespace Renvolia.Tools
 			return value;
 		}
 
-		public static uint ToUInt32BE(byte[] buffer, int offset) => (uint) ((buffer[offset] << 24) | (buffer[offset + 1] << 16) | (buffer[offset + 2] << 8) | buffer[offset + 3]);
+		public static uint ToUInt32BE(this byte[] buffer, int offset) => (uint) ((buffer[offset] << 24) | (buffer[offset + 1] << 16) | (buffer[offset + 2] << 8) | buffer[offset + 3]);
 
 		public static uint ToUInt32BEUnsafe(byte[] buffer, int offset) => ToUInt32BE(buffer, offset);
 
-		public static int ToInt32BE(byte[] buffer, int offset) => (int) ToUInt32BE(buffer, offset);
+		public static int ToInt32BE(this byte[] buffer, int offset) => (int) ToUInt32BE(buffer, offset);
 
 		public static ulong ToUInt64BE(byte[] buffer, int offset) => ((ulong) ToUInt32BE(buffer, offset) << 32) | ToUInt32BE(buffer, offset + 4);
 

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Xml;
+using Renvolia.Configuration;
+using Renvolia.IO;
+using Renvolia.Watchdoc.PDL;
+using Xunit;
+
+namespace Renvolia.Tests.PDL
+{
+	/// <summary>A job's language found by the registered parsers, as the server's job analysis asks for it</summary>
+	public class LanguageFactoryTests
+	{
+		private static BufferedBinaryStream Stream(string job)
+		{
+			return new BufferedBinaryStream(new MemoryStream(Encoding.GetEncoding(28591).GetBytes(job)));
+		}
+
+		/// <summary>A PJL job holding two pages of PCL 5, printed twice</summary>
+		private const string PjlJob = "\x1B%-12345X@PJL JOB NAME=\"report\"\r\n@PJL SET COPIES=2\r\n@PJL ENTER LANGUAGE=PCL\r\n"
+			+ "\x1B" + "E\x1B&l26AHello\fWorld\f\x1B" + "E\x1B%-12345X@PJL EOJ\r\n\x1B%-12345X";
+
+		[Fact]
+		public void A_PJL_Job_Is_Detected_And_Its_PCL_Pages_And_Copies_Are_Counted()
+		{
+			var config = new XmlDocument();
+			config.LoadXml("<config/>");
+			Config.Load(config);
+			try
+			{
+				LanguageFactory.LoadDefaultParsers();
+				var stream = Stream(PjlJob);
+				var parser = LanguageFactory.AutoDetect(stream);
+				Assert.Equal("PJL", parser.LanguageClass);
+
+				var document = new JobDocument("pjl");
+				Assert.True(parser.Analyse(document, stream));
+				Assert.Equal(2, document.NbLogicalPages);
+				Assert.Equal(2, document.NbCopies);
+			}
+			finally
+			{
+				Config.LoadEmpty();
+			}
+		}
+
+		[Fact]
+		public void Parsers_Are_Found_By_Class_And_An_Unknown_Class_Is_Refused()
+		{
+			LanguageFactory.LoadDefaultParsers();
+			Assert.Equal("PCL-XL", LanguageFactory.GetParser("PCL-XL").LanguageClass);
+			Assert.Null(LanguageFactory.GetParser("NOT-A-LANGUAGE"));
+			Assert.ThrowsAny<ArgumentException>(() => LanguageFactory.GetParser(""));
+		}
+	}
+}
