@@ -17,9 +17,11 @@ namespace Renvolia.Watchdoc.PDL
 	/// <summary>Purpose of a page rendering</summary>
 	public enum PageRenderingPurpose
 	{
+		Undefined = -1,
 		Review = 0,
 		Thumbnail = 1,
 		Browse = 2,
+		StandardDisplay = 3,
 	}
 
 	/// <summary>Quality of a page rendering</summary>

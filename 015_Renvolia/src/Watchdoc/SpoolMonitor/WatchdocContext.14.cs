@@ -757,15 +757,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				// forward some parameters from the configuration vers le serveur
 				var cfg = new DspLdapServerConfig(
-					responder: responder,
-					listenOn: IPAddress.Any,
-					listenPort: ConfigDsp.GetInt("ldap/server-port"),
-					listenSecurePort: ConfigDsp.GetInt("ldap/server-ssl-port"),
-					timeoutSeconds: ConfigDsp.GetInt("ldap/timeout"),
-					maximumPendingConnections: ConfigDsp.GetInt("ldap/max-connections"),
-					bufferSize: ConfigDsp.GetInt("ldap/receive-buffer-size"),
-					cardSearchAttribute: ConfigDsp.GetString("ldap/card-search-attribute"),
-					pinSearchAttribute: ConfigDsp.GetString("ldap/pin-search-attribute"),
+					ldapResponder: responder,
+					bindAddress: IPAddress.Any,
+					nonSslPort: ConfigDsp.GetInt("ldap/server-port"),
+					sslPort: ConfigDsp.GetInt("ldap/server-ssl-port"),
+					timeout: ConfigDsp.GetInt("ldap/timeout"),
+					maxConnections: ConfigDsp.GetInt("ldap/max-connections"),
+					receiveBufferSize: ConfigDsp.GetInt("ldap/receive-buffer-size"),
+					cardSearchAttributeName: ConfigDsp.GetString("ldap/card-search-attribute"),
+					pinSearchAttributeName: ConfigDsp.GetString("ldap/pin-search-attribute"),
 					dumpPacketEnable: ConfigDsp.GetBoolean("ldap/dump-packet-enable"),
 					dumpPacketPath: ConfigDsp.GetString("ldap/dump-packet-path")
 				);

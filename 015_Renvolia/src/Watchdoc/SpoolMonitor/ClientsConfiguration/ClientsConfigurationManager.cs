@@ -1,3 +1,4 @@
+using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;

@@ -247,7 +247,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		#region def public string GetFIMAssociation(string session_id)
 
-		[Renvolia.Sioux.RequirePost]
+		[Renvolia.Web.Mvc.HttpPost]
 		[NotNull]
 		public string GetFIMAssociation([NotNull] string session_id)
 		{
@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		#endregion def public string GetFIMAssociation(string session_id)
 		#region def public void CreateQueuesFromFIMs(...)
 
-		[Renvolia.Sioux.RequirePost]
+		[Renvolia.Web.Mvc.HttpPost]
 		public void CreateQueuesFromFIMs(string session_id, string toCreate)
 		{
 			try

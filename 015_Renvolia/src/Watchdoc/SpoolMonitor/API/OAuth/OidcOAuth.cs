@@ -11,7 +11,6 @@ using Renvolia.Web.Client;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Authentication;
-using Renvolia.Authentification.OAuthModels.RequestModels.OIDC;
 using Renvolia.Authentification.OAuthModels.ResponseModels.OIDC;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.API.OAuth
