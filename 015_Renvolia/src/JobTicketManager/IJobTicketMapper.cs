@@ -6,7 +6,6 @@ namespace Renvolia.JobTicketManager
 	using System.Threading.Tasks;
 	using Renvolia.Logging.Distributed;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Spooling.Shared;
 
 	/// <summary>Maps user jobs pending printing to the servers that hold them</summary>
 	public interface IJobTicketMapper : IDisposable

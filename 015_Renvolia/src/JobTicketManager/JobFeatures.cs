@@ -2,7 +2,6 @@ namespace Renvolia.JobTicketManager
 {
 	using System;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Spooling.Shared;
 
 #pragma warning disable CS0659 // Type overrides Object.Equals(object o) but does not override Object.GetHashCode()
 

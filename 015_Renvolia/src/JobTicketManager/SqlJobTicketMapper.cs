@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Core;
 using Renvolia.Data;
 using Renvolia.Diagnostics.Contracts;
 
@@ -79,9 +78,9 @@ namespace Renvolia.JobTicketManager
 			// user, server, queue, job.
 			var query = this.Proxy.CreateInsertQuery(TABLE_USERJOBS)
 				.AddValue(userId) // ujUSER
-				.AddValue(serverId, escape: true) // ujSERVER
-				.AddValue(queueId, escape: true) // ujQUEUE
-				.AddValue(jobId, escape: true); // ujJOB
+				.AddValue(serverId) // ujSERVER
+				.AddValue(queueId) // ujQUEUE
+				.AddValue(jobId); // ujJOB
 
 			return this.Proxy.ExecuteNonQueryAsync(query, ct);
 		}
@@ -100,8 +99,8 @@ namespace Renvolia.JobTicketManager
 			// alone.
 			var query = this.Proxy.CreateDeleteQuery(TABLE_USERJOBS)
 				.AddWhereEQ(COL_USER, userId)
-				.AddWhereEQ(COL_SERVER, serverId, escape: true)
-				.AddWhereEQ(COL_JOB, jobId, escape: true);
+				.AddWhereEQ(COL_SERVER, serverId)
+				.AddWhereEQ(COL_JOB, jobId);
 
 			return this.Proxy.ExecuteNonQueryAsync(query, ct);
 		}
@@ -117,14 +116,14 @@ namespace Renvolia.JobTicketManager
 
 			// The delete and the inserts share one transaction. If any step throws, Commit is
 			// never reached.
-			using (var cnx = await this.Proxy.ConnectAsync(noPooling: true, ct))
+			using (var cnx = await this.Proxy.ConnectAsync(true, ct))
 			using (var tr = this.Proxy.CreateNewTransaction(cnx, IsolationLevel.ReadCommitted))
 			{
 				// All of this user's rows for the server are removed first. With an empty jobs
 				// list, the user stops following the server.
 				var d = this.Proxy.CreateDeleteQuery(TABLE_USERJOBS)
 					.AddWhereEQ(COL_USER, userId)
-					.AddWhereEQ(COL_SERVER, serverId, escape: true);
+					.AddWhereEQ(COL_SERVER, serverId);
 				await this.Proxy.ExecuteNonQueryAsync(d, ct).ConfigureAwait(false);
 
 				var query = this.Proxy.CreateMultipleInsertQuery(TABLE_USERJOBS);
@@ -136,9 +135,9 @@ namespace Renvolia.JobTicketManager
 
 					query.Next()
 						.AddValue(userId) // ujUSER
-						.AddValue(serverId, escape: true) // ujSERVER
-						.AddValue(queueId, escape: true) // ujQUEUE
-						.AddValue(jobId, escape: true); // ujJOB
+						.AddValue(serverId) // ujSERVER
+						.AddValue(queueId) // ujQUEUE
+						.AddValue(jobId); // ujJOB
 
 					// A batch is sent once more than 50 rows are queued, so full batches hold 51
 					// rows: 120 jobs go out as 51, 51 and 18.
@@ -166,13 +165,13 @@ namespace Renvolia.JobTicketManager
 			EnsureIsOpen();
 
 			var query = this.Proxy.CreateDeleteQuery(TABLE_USERJOBS)
-				.AddWhereEQ(COL_SERVER, serverId, escape: true);
+				.AddWhereEQ(COL_SERVER, serverId);
 
 			// A null queue clears every queue of the server. An empty queue string is rejected.
 			if (queueIdOrNull != null)
 			{
 				Contract.NotNullOrEmpty(queueIdOrNull);
-				query = query.AddWhereEQ(COL_QUEUE, queueIdOrNull, escape: true);
+				query = query.AddWhereEQ(COL_QUEUE, queueIdOrNull);
 			}
 
 			return this.Proxy.ExecuteNonQueryAsync(query, ct);

@@ -149,7 +149,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			String options = Config.GetString(xpath + "options");
 			String datebase = Config.GetString(xpath + "database");
 			String path = Config.GetString(xpath + "path");
-			bool sspi = Config.GetBoolean(xpath + "sspi");
+			bool sspi = Config.GetBoolean(xpath + "sspi", false);
 
 			// connect
 			Console.WriteLine(" > Connecting to [" + dbmType + "] " + (sspi ? "" : login + "@") + host);
@@ -207,14 +207,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// does not stop the other.
 			Console.WriteLine("Deleting databases:");
 
-			if (Config.GetBoolean("stats/stats-enabled"))
+			if (Config.GetBoolean("stats/stats-enabled", false))
 			{
 				Console.WriteLine("Deleting Stats DB...");
 				UninstallDropDB("stats/stats-config/statssql/");
 			}
 
 
-			if (Config.GetBoolean("pmv/pmv-enabled"))
+			if (Config.GetBoolean("pmv/pmv-enabled", false))
 			{
 				Console.WriteLine("Deleting VP DB...");
 				UninstallDropDB("pmv/pmv-config/pmvsql/");

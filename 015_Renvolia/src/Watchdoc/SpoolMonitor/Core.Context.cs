@@ -322,7 +322,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// every call.
 				if (this.WeekEndDays == 0)
 				{
-					this.WeekEndDays = ConfigGeneral.GetEnum<WeekEndDays>("weekend-days", Data.WeekEndDays.Saturday_Sunday);
+					this.WeekEndDays = ConfigGeneral.GetEnum<WeekEndDays>("weekend-days", Data.WeekEndDays.SaturdaySunday);
 				}
 				return this.WeekEndDays;
 			}
@@ -332,7 +332,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		{
 			if (this.WeekEndDays == 0)
 			{
-				this.WeekEndDays = ConfigGeneral.GetEnum<WeekEndDays>("weekend-days", Data.WeekEndDays.Saturday_Sunday);
+				this.WeekEndDays = ConfigGeneral.GetEnum<WeekEndDays>("weekend-days", Data.WeekEndDays.SaturdaySunday);
 			}
 			return this.IsWeekEndDay(day, this.WeekEndDays);
 		}
@@ -341,19 +341,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		{
 			switch (weekEndDays)
 			{
-				case Data.WeekEndDays.NoWeekEnd:
+				case Data.WeekEndDays.None:
 				{
 					return false;
 				}
-				case Data.WeekEndDays.Saturday_Sunday:
+				case Data.WeekEndDays.SaturdaySunday:
 				{
 					return (day == DayOfWeek.Saturday || day == DayOfWeek.Sunday);
 				}
-				case Data.WeekEndDays.Thursday_Friday:
+				case Data.WeekEndDays.ThursdayFriday:
 				{
 					return (day == DayOfWeek.Thursday || day == DayOfWeek.Friday);
 				}
-				case Data.WeekEndDays.Friday_Saturday:
+				case Data.WeekEndDays.FridaySaturday:
 				{
 					return (day == DayOfWeek.Friday || day == DayOfWeek.Saturday);
 				}

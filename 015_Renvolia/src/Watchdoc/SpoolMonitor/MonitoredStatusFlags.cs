@@ -16,6 +16,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		public bool SpoolerIsRestarting { get; set; }
 
+		/// <summary>The queues run: the spooler is online and not restarting</summary>
+		public bool AreQueuesOnline => this.SpoolerIsOnline && !this.SpoolerIsRestarting;
+
 		public bool JsonDbIsOnline { get; set; }
 		/// <summary>The spooler has requested a machine restart, stored for alert after restart</summary>
 		internal bool SpoolerRebootRequested { get; set; }

@@ -99,7 +99,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							// Read after the replacement, so the newly submitted general section
 							// decides whether deferred saving is allowed. A warning is logged only
 							// when the value actually flips.
-							Config.IsDeferredSaveAllowed = !this.ConfigGeneral.GetBoolean("disable-deferred-config-save", dvalue:false);
+							Config.IsDeferredSaveAllowed = !this.ConfigGeneral.GetBoolean("disable-deferred-config-save", false);
 							if (Config.IsDeferredSaveAllowed != deferred)
 							{
 								Sioux.Warning("Deferred configuration save has been " + (deferred ? "disabled" : "enabled") + " by " + token.Account);

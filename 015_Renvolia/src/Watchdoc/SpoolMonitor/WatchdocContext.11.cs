@@ -84,7 +84,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				node.InnerXml = newNode.InnerXml;
 
-				this.Server.ConfigHasChanged("cluster", returnBeforeChange: false);
+				this.Server.ConfigHasChanged("cluster", false);
 
 				this.AuditConfigChanged("config/cluster was changed", token);
 
@@ -356,8 +356,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// on, otherwise from the statistics database. Both lookups are required.
 			var configSql =
 				this.Statistics.IsDataReplicationEnabled
-					? this.GetConfigNode("stats/export/replication/remotesql", required: true)
-					: this.GetConfigNode("stats/stats-config/statssql", required: true);
+					? this.GetConfigNode("stats/export/replication/remotesql", true)
+					: this.GetConfigNode("stats/stats-config/statssql", true);
 
 
 			var xmlDomGuest = new XmlDocument();
@@ -459,7 +459,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			ConfigNode configSql;
 			if (this.Statistics.IsDataReplicationEnabled)
 			{
-				configSql = GetConfigNode("stats/export/replication/remotesql", required: true);
+				configSql = GetConfigNode("stats/export/replication/remotesql", true);
 				var dbm = configSql.GetString("dbmtype");
 				// A case-sensitive ordinal comparison, so a dbmtype such as "mssql" stops the WES
 				// setup.
@@ -482,7 +482,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 					return;
 				}
-				configSql = GetConfigNode("stats/stats-config/statssql", required: true);
+				configSql = GetConfigNode("stats/stats-config/statssql", true);
 			}
 
 			//DEPENDENCY for the rest : we need the main directory to be AD Authority (thow it can be another directory ID given as parameter)

@@ -261,7 +261,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 
 			if (license == null)
-				license = GetLicense("null");
+				license = GetLicense("null", null);
 
 			// The licence is published before it is checked, so an invalid or expired licence is
 			// still the one the rest of the service sees.

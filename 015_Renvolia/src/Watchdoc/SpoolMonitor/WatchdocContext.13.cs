@@ -111,7 +111,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			static DspSocketEndPoint CreateInsecureEndpoint(ConfigNode config)
 			{
-				int port = config.GetInt("plain-port", DspWebServer.GetDefaultPort(secure: false));
+				int port = config.GetInt("plain-port", DspWebServer.GetDefaultPort(sslEnabled: false));
 				int portPublic = config.GetInt("public-plain-port", port);
 				var address = IPAddress.Parse(config.GetString("server-bind-address", "0.0.0.0"));
 				var endpoint = new DspSocketEndPoint(address, port, portPublic, false);
@@ -209,7 +209,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							// addresses of the server name. A resolution failure throws and aborts
 							// startup.
 							sans.Add(this.ConfigServer.GetString("local/@id", HardwareInfo.GetComputerNameNetBIOS()));
-							var addrs = Dns.GetHostAddresses(serverName ?? HardwareInfo.GetComputerNameDnsFullyQualified());
+							var addrs = System.Net.Dns.GetHostAddresses(serverName ?? HardwareInfo.GetComputerNameDnsFullyQualified());
 							bool hasIpv4 = addrs.Any(pv => pv.AddressFamily == AddressFamily.InterNetwork);
 							// If any IPv4 address exists, only non-loopback, non-link-local IPv4
 							// addresses are kept. Otherwise every resolved address is kept
@@ -227,9 +227,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 						// generate a self-signed certificate
 						data = DspWebServer.CreateNewSelfSignedCertificate(
-							subjectName: serverName,
-							privateKey: pwd,
-							subjectAltNames: sans
+							serverName: serverName,
+							password: pwd,
+							altNames: sans
 						);
 
 						// The generated certificate and its password are persisted under
@@ -252,7 +252,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				// main endpoint (SSL mandatory!)
 				var config = this.ConfigDsp.GetConfigNode("web");
-				var mainEndpoint = CreateSecureEndpoint(config, default, DspWebServer.GetDefaultPort(secure: true));
+				var mainEndpoint = CreateSecureEndpoint(config, default, DspWebServer.GetDefaultPort(sslEnabled: true));
 
 				if (mainEndpoint == null)
 				{
@@ -585,8 +585,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				// setup default/fallback handler
 				server.SetFallbackApplication(new DspSimpleApplicationHander(
-					name: "DFLT",
-					pattern: "/*",
+					id: "DFLT",
+					path: "/*",
 					async (req) =>
 					{
 						// The fallback handler only answers these virtual URIs; anything else gets
@@ -778,12 +778,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// One store is shared by the event scheduler and the scheduler. It keeps up to 50
 			// events and 100 tasks under the %data% folder.
 			var store = new JsonDbTaskStore(
-				eventStreamEnabled: true,
-				eventRetentionCount: 50,
-				tasksCollectionEnabled: true,
-				tasksRetentionCount: 100,
-				rootFolder: "%data%",
-				disableLogs: false,
+				storeGlobalHistory: true,
+				nbGlobalHistory: 50,
+				storeTaskHistory: true,
+				nbTaskHistory: 100,
+				path: "%data%",
+				inMemory: false,
 				resolver: null
 			);
 

@@ -418,18 +418,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			IppClientFactory = ippClientFactory;
 		}
 
-		private (IDataManager DataManager, bool IsEnabled, ProtectorProvider Protector, CompressionProvider Compression) GetDataManager([NotNull] ConfigNode node, [NotNull] string spoolStoragePath)
+		private (IDataManager dataManager, bool isSecure, ProtectorProvider protector, CompressionProvider compression) GetDataManager([NotNull] ConfigNode node, [NotNull] string spoolStoragePath)
 		{
 			// get the data store
 			bool secured = node.GetBoolean("local/secure-storage/@enabled", false);
-			var compressionProvider = node.GetEnum<CompressionProvider>("local/secure-storage/compression-provider", CompressionProvider.Unsupported);
-			var protectionProvider = node.GetEnum<ProtectorProvider>("local/secure-storage/protection-provider", ProtectorProvider.Unsupported);
+			var compressionProvider = node.GetEnum<CompressionProvider>("local/secure-storage/compression-provider", CompressionProvider.None);
+			var protectionProvider = node.GetEnum<ProtectorProvider>("local/secure-storage/protection-provider", ProtectorProvider.None);
 
 			IDataManager providerManager;
-			if (secured && (compressionProvider != CompressionProvider.Unsupported || protectionProvider != ProtectorProvider.Unsupported))
+			if (secured && (compressionProvider != CompressionProvider.None || protectionProvider != ProtectorProvider.None))
 			{
 				ISecuredDataProtectionProvider protectionProviderInstance;
-				if (protectionProvider == ProtectorProvider.SecuredFileAesDataProtectionProvider)
+				if (protectionProvider == ProtectorProvider.AES)
 				{
 					protectionProviderInstance = new SecuredFileAesDataProtectionProvider();
 				}
@@ -439,7 +439,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				}
 
 				ISerializableDataCompressionProvider compressionProviderInstance;
-				if (compressionProvider == CompressionProvider.ZStandardCompressionProvider)
+				if (compressionProvider == CompressionProvider.Zstd)
 				{
 					compressionProviderInstance = new ZStandardCompressionProvider();
 				}

@@ -110,7 +110,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var userSettings = new UserSettingsManager(db);
 			this.UserSettings = userSettings;
 			this.Provider.Replace(userSettings);
-			IppClientFactory?.Init(jsonDb: db);
+			IppClientFactory?.Init(jsDb: db);
 
 			var dwaActive = new WES.DistributedWesActiveSessionManager(db);
 			this.WesActiveSessionManager = dwaActive;

@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							{
 								Sioux.Info("--------------------------------------------");
 								Sioux.Error(message);
-								DoNightlyReport(forceOfflineMode: true);
+								DoNightlyReport(true);
 								Sioux.Info("--------------------------------------------");
 							}
 							else
@@ -385,7 +385,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							else
 							{
 								if (Sioux.IsDebug) Sioux.Debug("It's time for a new data replication!");
-								Statistics.DataReplicationStart(forcePrivateMode: false);
+								Statistics.DataReplicationStart(false);
 							}
 						}
 					}

@@ -138,7 +138,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// The next alarm is set before any other work, so an exception further down does not
 			// end the hourly series. The offline check above returns before this line, so an
 			// offline pass schedules no next alarm here.
-			this.Scheduler?.AddAlarm(nextAt, OnEveryHourEventHandler, param: nextAt);
+			this.Scheduler?.AddAlarm(nextAt, OnEveryHourEventHandler, null, null, null, param: nextAt);
 
 			long availableMemory = HardwareInfo.GetAvailableMemory();
 			long workingSet = Environment.WorkingSet;
@@ -162,14 +162,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				sb.Append("Server status: used_mem=(clr=").Append(FormatStatusSize(managedBytes)).Append(", ws=").Append(FormatStatusSize(workingSet)).Append(", virt=").Append(FormatStatusSize(vmSize)).Append(", paged=").Append(FormatStatusSize(pagedBytes)).Append(')');
 				// The percentage is guarded against a zero total. For example, 2 GB free out of 8
 				// GB shows 25%.
-				sb.Append(", free_mem=").Append(FormatStatusSize(availableMemory)).Append(" (").Append(totalMemory == 0 ? "0%" : FormatStatusPercentBar(100f * availableMemory / totalMemory, suffix: true)).Append(')');
+				sb.Append(", free_mem=").Append(FormatStatusSize(availableMemory)).Append(" (").Append(totalMemory == 0 ? "0%" : FormatStatusPercentBar(100f * availableMemory / totalMemory, true)).Append(')');
 				sb.Append(", free_disk=").Append(FormatStatusSize(availableDisk));
-				sb.Append(", " + Oem.Watchdoc.Name.ToLowerInvariant() + "_load=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hWatchdocLoad, suffix: true)).Append(" avg (cur=").Append(FormatStatusPercent(SystemLoadManager.CurrentWatchdocLoad)).Append(')');
+				sb.Append(", " + Oem.Watchdoc.Name.ToLowerInvariant() + "_load=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hWatchdocLoad, true)).Append(" avg (cur=").Append(FormatStatusPercent(SystemLoadManager.CurrentWatchdocLoad)).Append(')');
 				// The core estimate is the average load times the CPU count. For example, 50% on 8
 				// CPUs gives 50 * 0.01 * 8 = 4.0 core.
-				sb.Append(", cpu_load=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hCpuLoad, suffix: true)).Append(" avg (~").Append((SystemLoadManager.Average1hCpuLoad * 0.01f * HardwareInfo.GetCpuCount()).ToString("F1", CultureInfo.InvariantCulture)).Append(" core, cur=").Append(FormatStatusPercent(SystemLoadManager.CurrentCpuLoad)).Append(')');
+				sb.Append(", cpu_load=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hCpuLoad, true)).Append(" avg (~").Append((SystemLoadManager.Average1hCpuLoad * 0.01f * HardwareInfo.GetCpuCount()).ToString("F1", CultureInfo.InvariantCulture)).Append(" core, cur=").Append(FormatStatusPercent(SystemLoadManager.CurrentCpuLoad)).Append(')');
 				sb.Append(", kernel=").Append(FormatStatusPercent(SystemLoadManager.Average1hSystemLoad)).Append(" avg");
-				sb.Append(", spooler=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hSpoolerLoad, suffix: true)).Append(" avg");
+				sb.Append(", spooler=").Append(FormatStatusPercentBar(SystemLoadManager.Average1hSpoolerLoad, true)).Append(" avg");
 				sb.Append(", sql=").Append(FormatStatusPercent(SystemLoadManager.Average1hSqlLoad)).Append(" avg");
 				sb.Append(", ldap=").Append(FormatStatusPercent(SystemLoadManager.Average1hLdapLoad)).Append(" avg");
 
@@ -331,8 +331,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							double roundingError;
 							// The reset is not committed here. The statistics transaction below
 							// records the outcome.
-							TransactionErrorCode st = pmv.Reset(commit: false, resetOnlyOnce: Quotas.DoPmvPeriodicCheckOnlyOnceIfMissed, out roundingError);
-							if (st != TransactionErrorCode.Ok)
+							TransactionErrorCode st = pmv.Reset(false, Quotas.DoPmvPeriodicCheckOnlyOnceIfMissed, out roundingError);
+							if (st != TransactionErrorCode.Success)
 							{
 								Sioux.Error($"Unable to reset quota #{pmv.Id} of user {pmv.UserDomain}\\{pmv.UserName} using rule {pmv.Rule}: {st}");
 							}
@@ -347,21 +347,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							if (Statistics.IsReady && Statistics.IsReadOnly == false)
 							{
 								var tx = Statistics.TransactionStart(
-									user_domain: pmv.UserDomain,
-									user_name: pmv.UserName,
-									user_fullname: pmv.FullName,
-									operator_name: "ADMIN",
-									operator_ip: "",
-									pmv_rounding_error: roundingError,
-									pmv_previous_value: pmv.PreviousValue,
-									pmv_value: pmv.Value,
-									pmv_name: "PMV" + pmv.Code,
-									operation: TransactionOperationCode.Gift,
-									operation_ip: "127.0.0.1",
-									operation_agent: Oem.Misc.UserAgent
+									pmv.UserDomain,
+									pmv.UserName,
+									pmv.FullName,
+									"ADMIN",
+									"",
+									roundingError,
+									pmv.PreviousValue,
+									pmv.Value,
+									"PMV" + pmv.Code,
+									TransactionOperationCode.Gift,
+									"127.0.0.1",
+									Oem.Misc.UserAgent
 								);
 
-								if (st == TransactionErrorCode.Ok)
+								if (st == TransactionErrorCode.Success)
 								{
 									tx?.Commit();
 								}
@@ -686,7 +686,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// and clears the pending-reset flag of the directory.
 				if (alarm?.Param is ResetDirectoryPukAlarmParam param) 
 				{
-					this.Directories.SetResetPukAlarm(param.Authority, param.Directory, value: false);
+					this.Directories.SetResetPukAlarm(param.Authority, param.Directory);
 				}
 			}
 		}

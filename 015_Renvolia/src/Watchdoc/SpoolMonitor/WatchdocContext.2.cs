@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		public ModuleFlags Modules { get; private set; } = new ModuleFlags();
 
-		public DspServicesDirectory WebServices { get; set; } = [];
+		public DspServicesDirectory WebServices { get; set; } = new();
 
 		private Dictionary<string, DateTime> m_expiredCertEventDates = new();
 		private Dictionary<string, DateTime> m_almostExpiredCertEventDates = new();

@@ -73,7 +73,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// by-geosite-exact
 						IndexServersByGeoSiteExact.ReIndex(members,
 							m => m.Id,
-							m => GeoSitesManager.GetGeoSite(m.GeoSite ?? "$unknown", autoCreateGeoSiteId: false)?.Id ?? "$unknown"
+							m => GeoSitesManager.GetGeoSite(m.GeoSite ?? "$unknown")?.Id ?? "$unknown"
 						);
 
 						// by-geosite-recursive
@@ -90,7 +90,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// by-geosite-exact
 						IndexServersByGeoSiteExact.ReIndex(members,
 							m => m.Id,
-							m => GeoSitesManager.GetGeoSite(m.GeoSite ?? "$unknown", autoCreateGeoSiteId: false)?.Id ?? "$unknown"
+							m => GeoSitesManager.GetGeoSite(m.GeoSite ?? "$unknown")?.Id ?? "$unknown"
 						);
 
 						// by-geosite-recursive
@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					// geo-site cannot be resolved, both indexes stay empty.
 					default:
 					{
-						var geoSite = GeoSitesManager.GetGeoSite(Server.GeoSite ?? "$unknown", autoCreateGeoSiteId: false);
+						var geoSite = GeoSitesManager.GetGeoSite(Server.GeoSite ?? "$unknown");
 
 						// by-geosite-exact
 						IndexServersByGeoSiteExact.Clear();
@@ -137,15 +137,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// If a queue is specified, index all redirection SOURCES for this queue
 				IndexRedirectionSources.BulkAdd(q.SelectMany(
 					x => x.Sources.Select(src => (src, x.Id))
-				), removeFirst: true);
+				), clearExisting: true);
 				// If a queue pool is specified, index all redirection SOURCES for this queue pool
 				IndexRedirectionSources.BulkAdd(q
 					.Where(x => x.JobPool != null)
-					.Select(x => (x.Id, "#" + x.JobPool)), removeFirst: false);
+					.Select(x => (x.Id, "#" + x.JobPool)), clearExisting: false);
 				// If a queue has fallbacks defined, index each redirection SOURCE for each fallback
 				IndexRedirectionSources.BulkAdd(q
 					.SelectMany(x => x.Fallbacks?.Select(y => (x.Id, y)) ?? Enumerable.Empty<(string,string)>()),
-					removeFirst: false);
+					clearExisting: false);
 
 				// If a queue is specified, index all redirection TARGETS for this queue
 				IndexRedirectionTargets.ReIndex(q,
@@ -159,7 +159,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				IndexRedirectionTargets.BulkAdd(
 					q.SelectMany(x =>
 						x.Fallbacks?.Select(y => (y, x.Id)) ?? Enumerable.Empty<(string, string)>()),
-					removeFirst: false
+					clearExisting: false
 				);
 				sw.Stop();
 
@@ -297,7 +297,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			using (var locker = ThreadMaster.GetUpgradableReadLock(this.PrinterQueuesLock))
 			{
 				// we will wait nicely until the queue is processed for all printer queues!
-				var enumeratedQueues = this.EnumPrinterQueues<PrinterQueue>(allowUninitialized: false);
+				var enumeratedQueues = this.EnumPrinterQueues<PrinterQueue>(false);
 
 				// All queues are signalled before any is awaited, so they stop together rather
 				// than one after another.

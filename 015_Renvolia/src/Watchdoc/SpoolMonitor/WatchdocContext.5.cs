@@ -478,7 +478,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// removed from the XML, types that failed to parse and queues whose
 						// creation threw are absent, so the proxy queue manager treats them as
 						// gone.
-						await this.ClusterManager.ProxyQueueManager.CleanupNonExistingQueues(ids);
+						await this.ClusterManager.ProxyQueueManager.CleanupNonExistingQueues(ids, CancellationToken.None);
 					}
 					catch (Exception e)
 					{
@@ -793,8 +793,24 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// Select is lazy, so ToList must run inside the using block: it forces every
 				// lookup while the read lock is held, and entries that resolve to null are then
 				// dropped.
-				return queueIds.Select((id) => GetQueueCommon<T>(id, failIfMissing, filter)).WhereNotNull().ToList();
+				return queueIds.Select((id) => GetQueueCommon<T>(id, failIfMissing, filter)).Where(q => q != null).ToList();
 			}
+		}
+
+		/// <summary>The queue of this id, if it is a <typeparamref name="T"/> that the filter accepts; called under the queues' read lock</summary>
+		/// <remarks>A missing queue throws if <paramref name="failIfMissing"/> is set, else gives null, as does a queue of another type or one that the filter refuses.</remarks>
+		private T GetQueueCommon<T>(string queueId, bool failIfMissing, Func<T, string, bool> filter)
+			where T : class, IPrinterQueue
+		{
+			if (!string.IsNullOrEmpty(queueId) && this.PrinterQueues.TryGetValue(queueId, out var queue))
+			{
+				return queue is T result && (filter == null || filter(result, queueId)) ? result : null;
+			}
+			if (failIfMissing)
+			{
+				throw new ArgumentException("The Queue '" + queueId + "' was not found on this server.", nameof(queueId));
+			}
+			return null;
 		}
 		#endregion
 

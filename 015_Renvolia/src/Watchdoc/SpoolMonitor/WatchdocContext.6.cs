@@ -224,7 +224,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			});
 		}
 
-		public List<TQueue> EnumPrinterQueues<TQueue>(bool includeGhosts) where TQueue : class, IPrinterQueue
+		public List<TQueue> EnumPrinterQueues<TQueue>(bool includeGhosts = false) where TQueue : class, IPrinterQueue
 		{
 			using (ThreadMaster.GetReadLock(PrinterQueuesLock))
 			{
@@ -239,7 +239,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 		}
 
-		public List<IPrinterQueue> EnumPrinterQueues(bool includeGhosts)
+		public List<IPrinterQueue> EnumPrinterQueues(bool includeGhosts = false)
 		{
 			using (ThreadMaster.GetReadLock(PrinterQueuesLock))
 			{
@@ -440,7 +440,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			{
 				if (q is JobQueue jq)
 				{
-					if (jq.TryGetDeviceSessionHandler(out var dsh) && dsh != null)
+					if (jq.TryGetDeviceSessionHandler(out var dsh, false) && dsh != null)
 					{
 						switch (dsh.State)
 						{

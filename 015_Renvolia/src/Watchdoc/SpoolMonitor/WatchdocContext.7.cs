@@ -14,6 +14,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using Renvolia.Text;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
+	using Renvolia.Crypto;
+	using Renvolia.Watchdoc.Archiving.Local;
 	using Renvolia.Watchdoc.Filters;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Pricings;
@@ -139,7 +141,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// A failure here is logged as an error and start-up goes on.
 				SecuredKeysManager = new SecuredKeysManager(this.ConfigProvider);
 				// Protection uses the machine-wide scope rather than a per-user one.
-				var dataProtectionProvider = new DpapiDataProtectionProvider(Renvolia.Web.DataProtection.DataProtectionScope.LocalMachine);
+				var dataProtectionProvider = new DpapiDataProtectionProvider(DataProtectionScope.LocalMachine);
 				SecuredKeysManager.Init(dataProtectionProvider.CreateProtector(""));
 			}
 			catch (Exception ex)

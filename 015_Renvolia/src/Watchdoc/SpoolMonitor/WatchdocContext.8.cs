@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 					sched.OnTaskFailed = (evt) =>
 					{
-						this.Notifications.SendAdminErrorEvent(evt.Error, evt.Exception);
+						this.Notifications.SendAdminErrorEvent(evt.msg, evt.error);
 					};
 					// The scheduler is only created here; it is started further down, after
 					// statistics, data logging and quotas have had their first Init.
@@ -888,6 +888,61 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			return this.StopAsync(ct).GetAwaiter().GetResult();
 		}
 
+		/// <summary>Stops, in the reverse order of InitAsync and PostInitAsync, what they started: the listeners, the telemetry, the scheduler, the queues, the server and the stores</summary>
+		/// <remarks>A part that fails to stop is logged, and the others are still stopped.</remarks>
+		public async Task<bool> StopAsync(CancellationToken ct)
+		{
+			if (!IsReady) return false;
+			Sioux.Info(Oem.Watchdoc.Name + " is stopping...");
+			StatusFlags.Stopping = true;
+
+			void TryStop(string what, Action stop)
+			{
+				try
+				{
+					stop();
+				}
+				catch (Exception e) when (!e.IsFatalError())
+				{
+					Sioux.Warning("Failed to stop " + what + ": [" + e.GetType().Name + "] " + e.Message);
+				}
+			}
+
+			TryStop("TCPConv Server", () => { if (this.TcpConvServer is { IsRunning: true } tcpConv) tcpConv.Stop(); this.TcpConvServer = null; });
+			TryStop("LDAP Server", StopLdapServer);
+			TryStop("DSP Web Server", StopDspWebServer);
+			TryStop("IPP Server", () => StopIppServer());
+			TryStop("NetPod Server", StopNetPodServer);
+			try
+			{
+				await StopTelemetryAsync(ct);
+			}
+			catch (Exception e) when (!e.IsFatalError())
+			{
+				Sioux.Warning("Failed to stop the telemetry: [" + e.GetType().Name + "] " + e.Message);
+			}
+			TryStop("Scheduler", () => this.Scheduler?.Stop());
+
+			// as in Reboot, every queue is asked to stop before any is shut down
+			var queues = EnumPrinterQueues<PrinterQueue>(true);
+			foreach (var queue in queues) queue.InitiateShutdown(batched: true);
+			foreach (var queue in queues) queue.Shutdown(batched: true);
+
+			TryStop("Server", () => { this.Server?.Stop(); this.Server?.Shutdown(); });
+			TryStop("Data Logger", () => this.DataLogger?.Stop());
+			TryStop("Bank", () => this.Bank?.Shutdown());
+			TryStop("Statistics", () => this.Statistics?.Shutdown());
+			TryStop("Spooler", StopRenvoliaSpooler);
+			TryStop("Json Database", StopJsonDatabase);
+			TryStop("Load Manager", SystemLoadManager.Stop);
+
+			this.IsReady = false;
+			StatusFlags.Online = false;
+			StatusFlags.Stopping = false;
+			Sioux.Info(Oem.Watchdoc.Name + " is stopped");
+			return true;
+		}
+
 		#endregion
 
 		/// <summary>
@@ -918,7 +973,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					Sioux.Warning("  _   _   _______________________________________________   _   _  ");
 					Sioux.Warning("_/!\\_/!\\_/Rebooting spooler subsystem after Windows crash\\_/!\\_/!\\_");
 
-					queues = EnumPrinterQueues<PrinterQueue>(masterPriority: false);
+					queues = EnumPrinterQueues<PrinterQueue>(false);
 					reboot_all = true;
 				}
 				else
@@ -938,12 +993,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// queues wind down together rather than one after another.
 				foreach (PrinterQueue queue in queues)
 				{
-					queue?.InitiateShutdown(interlaced: true);
+					queue?.InitiateShutdown(batched: true);
 				}
 
 				foreach (PrinterQueue queue in queues)
 				{
-					queue?.Shutdown(interlaced: true);
+					queue?.Shutdown(batched: true);
 				}
 
 				if (reboot_all)
@@ -963,7 +1018,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 					LoadPrinterQueues();
 
-					queues = EnumPrinterQueues<PrinterQueue>(masterPriority: false);
+					queues = EnumPrinterQueues<PrinterQueue>(false);
 				}
 
 				// Restartement des queues

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Serialization;
-using Renvolia.Watchdoc.Core;
 
 namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 {

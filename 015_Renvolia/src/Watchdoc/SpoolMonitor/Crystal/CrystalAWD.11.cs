@@ -287,7 +287,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("RemotingProxyInvoke," + method + "," + (parameters == null ? "<null>" : "[" + parameters.Length + "]"), ex);
+				throw ReportError("RemotingProxyInvoke," + method + "," + (parameters == null ? "<null>" : "[" + parameters.Length + "]"), ex);
 			}
 		}
 

@@ -118,7 +118,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			{
 				// ReportError returns the exception to throw. The context string carries the
 				// pricing id and the force flag.
-				throw this.ReportError("AdminPricingDelete," + pricing_id + "," + force, e);
+				throw ReportError("AdminPricingDelete," + pricing_id + "," + force, e);
 			}
 		}
 
@@ -165,7 +165,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminPricingGetInfo," + pricing_id, e);
+				throw ReportError("AdminPricingGetInfo," + pricing_id, e);
 			}
 		}
 
@@ -224,7 +224,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminPricingUpdateInfo," + pricing_id, e);
+				throw ReportError("AdminPricingUpdateInfo," + pricing_id, e);
 			}
 		}
 
@@ -497,7 +497,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError($"CrystalDirectory.CardAction,{action},{card_id}", e);
+				throw ReportError($"CrystalDirectory.CardAction,{action},{card_id}", e);
 			}
 		}
 
@@ -777,7 +777,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("WMLLoad," + appli_code + "," + lang_code, e);
+				throw ReportError("WMLLoad," + appli_code + "," + lang_code, e);
 			}
 		}
 
@@ -797,7 +797,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("WMLLoadKeys," + appli_code, e);
+				throw ReportError("WMLLoadKeys," + appli_code, e);
 			}
 		}
 
@@ -822,7 +822,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("WMLRefresh", e);
+				throw ReportError("WMLRefresh", e);
 			}
 		}
 
@@ -954,7 +954,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			{
 				// The error context includes the session id, amount, e-mail, server name, account,
 				// web instance and server id.
-				throw this.ReportError($"PayBoxStartTrans,{session_id},{amount},{email},{httpServerName},{account},{webInstance},{serverId}", e);
+				throw ReportError($"PayBoxStartTrans,{session_id},{amount},{email},{httpServerName},{account},{webInstance},{serverId}", e);
 			}
 		}
 
@@ -980,7 +980,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("PayBoxQueuedTrans," + session_id + "," + args, e);
+				throw ReportError("PayBoxQueuedTrans," + session_id + "," + args, e);
 			}
 		}
 
@@ -1005,7 +1005,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("PayBoxCanceledTrans," + session_id + "," + args, e);
+				throw ReportError("PayBoxCanceledTrans," + session_id + "," + args, e);
 			}
 		}
 
@@ -1028,7 +1028,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("PayBoxRefusedTrans," + session_id + "," + args, e);
+				throw ReportError("PayBoxRefusedTrans," + session_id + "," + args, e);
 			}
 		}
 
@@ -1050,7 +1050,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("PayBoxAcceptedTrans," + session_id + "," + args, e);
+				throw ReportError("PayBoxAcceptedTrans," + session_id + "," + args, e);
 			}
 		}
 
@@ -1068,7 +1068,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("PayBoxIPN," + serverIp + "," + args, e);
+				throw ReportError("PayBoxIPN," + serverIp + "," + args, e);
 			}
 		}
 
@@ -1084,7 +1084,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("RegenerateClientCertificate," + session_id + "," + certificate_id, e);
+				throw ReportError("RegenerateClientCertificate," + session_id + "," + certificate_id, e);
 			}
 		}
 
@@ -1108,7 +1108,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("RegenerateDomainCertificate," + session_id, e);
+				throw ReportError("RegenerateDomainCertificate," + session_id, e);
 			}
 		}
 

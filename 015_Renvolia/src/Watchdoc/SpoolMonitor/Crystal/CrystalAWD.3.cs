@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("GetInstanceInfo", e);
+				throw ReportError("GetInstanceInfo", e);
 			}
 		}
 		#region AdminServiceGetSqlConfig
@@ -181,7 +181,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceGetSQLConfig", e);
+				throw ReportError("AdminServiceGetSQLConfig", e);
 			}
 		}
 		#endregion
@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceGetConfig," + sections, e);
+				throw ReportError("AdminServiceGetConfig," + sections, e);
 			}
 		}
 
@@ -310,7 +310,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceGetConfig," + sections, e);
+				throw ReportError("AdminServiceGetConfig," + sections, e);
 			}
 		}
 
@@ -370,7 +370,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceSetConfig", e);
+				throw ReportError("AdminServiceSetConfig", e);
 			}
 		}
 
@@ -391,7 +391,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceSetConfig", e);
+				throw ReportError("AdminServiceSetConfig", e);
 			}
 		}
 
@@ -448,7 +448,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceSetFirstTime," + firstTime.ToString(), e);
+				throw ReportError("AdminServiceSetFirstTime," + firstTime.ToString(), e);
 			}
 		}
 
@@ -548,7 +548,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminEventsUpdateInfo," + eventId, e);
+				throw ReportError("AdminEventsUpdateInfo," + eventId, e);
 			}
 		}
 		#endregion
@@ -706,7 +706,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			catch (Exception e)
 			{
 				// The password is written as *** in the reported call context.
-				throw this.ReportError(String.Format("AdminServiceCheckDataBase,{0},{1},{2},{3},{4},{5},{6},***,{7},{8}", mode, dbmtype, server, path, port, database, login, options, cnxTimeout), e);
+				throw ReportError(String.Format("AdminServiceCheckDataBase,{0},{1},{2},{3},{4},{5},{6},***,{7},{8}", mode, dbmtype, server, path, port, database, login, options, cnxTimeout), e);
 			}
 		}
 
@@ -888,7 +888,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceCreateDataBase," + mode + "," + dbmtype + "," + server + "," + path + "," + database + ",...", e);
+				throw ReportError("AdminServiceCreateDataBase," + mode + "," + dbmtype + "," + server + "," + path + "," + database + ",...", e);
 			}
 		}
 
@@ -1004,7 +1004,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServiceDiscoverSqlServers," + dbmtype, e);
+				throw ReportError("AdminServiceDiscoverSqlServers," + dbmtype, e);
 			}
 		}
 		#endregion
@@ -1131,7 +1131,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					e = new Exception("Failed to list databases on server: " + SqlHelper.GetErrorMessage(e));
 				}
-				throw this.ReportError(string.Format("AdminServiceListDatabases,{0},{1},{2},{3},{4},[password]", dbmtype, server, port, path, login), e);
+				throw ReportError(string.Format("AdminServiceListDatabases,{0},{1},{2},{3},{4},[password]", dbmtype, server, port, path, login), e);
 			}
 		}
 

@@ -491,7 +491,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
 			{
-				throw this.ReportError("AdminServerDashboard," + server, e);
+				throw ReportError("AdminServerDashboard," + server, e);
 			}
 		}
 
@@ -504,7 +504,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception e)
             {
-                throw this.ReportError("AdminWizardLDAPScan," + domain + "," + server +","+login+",...", e);
+                throw ReportError("AdminWizardLDAPScan," + domain + "," + server +","+login+",...", e);
             }
 		}
 

@@ -106,7 +106,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("JobProcess," + jobid + ",...", ex);
+				throw ReportError("JobProcess," + jobid + ",...", ex);
 			}
 		}
 
@@ -219,7 +219,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("ArchiveDelete", ex);
+				throw ReportError("ArchiveDelete", ex);
 			}
 		}
 
@@ -283,7 +283,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("ArchiveGetInfo", ex);
+				throw ReportError("ArchiveGetInfo", ex);
 			}
 		}
 
@@ -385,7 +385,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError(string.Format("JobGraphs,{0},{1},{2},{3}x{4},{5},{6}", jobid, key, type, width, height, codec, background), ex);
+				throw ReportError(string.Format("JobGraphs,{0},{1},{2},{3}x{4},{5},{6}", jobid, key, type, width, height, codec, background), ex);
 			}
 		}
 
@@ -411,7 +411,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("JobPreview," + jobid + ",...", ex);
+				throw ReportError("JobPreview," + jobid + ",...", ex);
 			}
 		}
 
@@ -537,7 +537,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveGetInfo", ex);
+				throw ReportError("AdminArchiveGetInfo", ex);
 			}
 		}
 
@@ -636,7 +636,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveList", ex);
+				throw ReportError("AdminArchiveList", ex);
 			}
 		}
 
@@ -669,7 +669,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveDelete", ex);
+				throw ReportError("AdminArchiveDelete", ex);
 			}
 		}
 
@@ -723,7 +723,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveDeleteList", ex);
+				throw ReportError("AdminArchiveDeleteList", ex);
 			}
 		}
 
@@ -821,7 +821,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveDeleteAll", ex);
+				throw ReportError("AdminArchiveDeleteAll", ex);
 			}
 		}
 
@@ -847,7 +847,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveRefreshIndex", ex);
+				throw ReportError("AdminArchiveRefreshIndex", ex);
 			}
 
 		}
@@ -901,7 +901,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("ArchiveSetSticky", ex);
+				throw ReportError("ArchiveSetSticky", ex);
 			}
 		}
 
@@ -977,7 +977,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("ArchiveRespawn", ex);
+				throw ReportError("ArchiveRespawn", ex);
 			}
 		}
 
@@ -1022,7 +1022,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveSetSticky", ex);
+				throw ReportError("AdminArchiveSetSticky", ex);
 			}
 		}
 
@@ -1134,7 +1134,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminArchiveRespawn", ex);
+				throw ReportError("AdminArchiveRespawn", ex);
 			}
 		}
 
@@ -1173,7 +1173,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("ScreenQueues", ex);
+				throw ReportError("ScreenQueues", ex);
 			}
 		}
 
@@ -1221,7 +1221,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 			catch (Exception ex)
 			{
-				throw this.ReportError("AdminLogin," + ip, ex);
+				throw ReportError("AdminLogin," + ip, ex);
 			}
 		}
 		#endregion

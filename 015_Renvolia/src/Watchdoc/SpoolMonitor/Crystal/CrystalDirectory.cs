@@ -437,7 +437,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (directory2 == dir || directory == "*")
 					{ // c'est le bon ou les détails sont demandés sur tous les annuaires.
 						OutputDirectoryInfo(sb, directory2, false, true);
-						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, level: 3);
+						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, indent: 3);
 
 						try
 						{
@@ -476,7 +476,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 											}
 											else
 											{
-												s_builder.WriteTextAttributeNode(sb, "group", "id", group.Id, group.Name, level: 3);
+												s_builder.WriteTextAttributeNode(sb, "group", "id", group.Id, group.Name, indent: 3);
 											}
 										}
 										s_builder.WriteLine(sb, "</groups>", 2);
@@ -500,11 +500,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								{
 									if (testUserException.InnerException != null)
 									{
-										s_builder.WriteTextNode(sb, "error", testUserException.Message + " [" + testUserException.InnerException.GetType().Name + "]", level: 2);
+										s_builder.WriteTextNode(sb, "error", testUserException.Message + " [" + testUserException.InnerException.GetType().Name + "]", indent: 2);
 									}
 									else
 									{
-										s_builder.WriteTextNode(sb, "error", testUserException.Message + " [" + testUserException.GetType().Name + "]", level: 2);
+										s_builder.WriteTextNode(sb, "error", testUserException.Message + " [" + testUserException.GetType().Name + "]", indent: 2);
 									}
 								}
 							}
@@ -514,11 +514,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							Sioux.Warning("Failed to list groups for User Directory '" + directory2.Id + "' : " + ex.Message, ex);
 							if (ex.InnerException != null)
 							{
-								s_builder.WriteTextNode(sb, "error", ex.Message + " [" + ex.InnerException.GetType().Name + "]", level: 2);
+								s_builder.WriteTextNode(sb, "error", ex.Message + " [" + ex.InnerException.GetType().Name + "]", indent: 2);
 							}
 							else
 							{
-								s_builder.WriteTextNode(sb, "error", ex.Message + " [" + ex.GetType().Name + "]", level: 2);
+								s_builder.WriteTextNode(sb, "error", ex.Message + " [" + ex.GetType().Name + "]", indent: 2);
 							}
 						}
 						s_builder.WriteLine( sb, "</awd:directory>", 2);
@@ -526,7 +526,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					else
 					{
 						OutputDirectoryInfo(sb, directory2, false, true);
-						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, level: 3);
+						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, indent: 3);
 						s_builder.WriteLine(sb, "</awd:directory>", 2);
 					}
 				}
@@ -1067,7 +1067,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				foreach (UserDirectory dir in Context.Directories.EnumDirectories())
 				{
 					OutputDirectoryInfo(sb, dir, false, true);
-					s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ?dir.ConfigNode.Node:Context.SecureConfig.GetDescendantsPasswordCensoredNode(dir.ConfigNode.Node)).InnerXml, level: 3);
+					s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ?dir.ConfigNode.Node:Context.SecureConfig.GetDescendantsPasswordCensoredNode(dir.ConfigNode.Node)).InnerXml, indent: 3);
 					s_builder.WriteLine(sb, "</awd:directory>", 2);
 				}
 

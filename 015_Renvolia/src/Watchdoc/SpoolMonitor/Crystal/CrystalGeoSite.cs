@@ -64,7 +64,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Token token = Crystal.CheckSecurityIsAdmin(session_id, CrystalProducts.All);
 				if (CrystalGeoSite.Sioux.IsInfo) CrystalGeoSite.Sioux.Info($"CrystalGeoSite.{nameof(this.GetCreateInfo)}({parentId}) by {token}");
 
-				GeoSite parent = this.Context.GeoSitesManager.GetGeoSite(parentId, throwOnMissing: false);
+				GeoSite parent = this.Context.GeoSitesManager.GetGeoSite(parentId, required: false);
 
 				var builder = CrystalGeoSite.s_builder.OpenResponse();
 
@@ -116,7 +116,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				KTL.CheckIsValidXmlId(id);
 
-				GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(id, throwOnMissing: false);
+				GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(id, required: false);
 				if (geosite == null) throw new ArgumentException("GeoSite '" + id + "' not found", nameof(id));
 
 				XmlNode node = geosite.ConfigNode.Node;
@@ -337,7 +337,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					// Generating an id needs an existing parent, since the parent feeds both the
 					// hash and the prefix. When the caller supplies an id, the parent is not
 					// looked up here.
-					GeoSite parentNode = parent != null ? this.Context.GeoSitesManager.GetGeoSite(parent, throwOnMissing: false) : null;
+					GeoSite parentNode = parent != null ? this.Context.GeoSitesManager.GetGeoSite(parent, required: false) : null;
 					if (parentNode == null) throw new ArgumentException($"Cannot create geosite because parent '{parent}' is not defined");  
 
 					// create a unique id
@@ -410,7 +410,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 						}
 					}
-					while (this.Context.GeoSitesManager.GetGeoSite(geositeId, throwOnMissing: false) != null);
+					while (this.Context.GeoSitesManager.GetGeoSite(geositeId, required: false) != null);
 
 					documentElement.SetAttribute("id", geositeId);
 				}
@@ -418,7 +418,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					KTL.CheckIsValidXmlId(geositeId);
 
-					GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(geositeId, throwOnMissing: false);
+					GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(geositeId, required: false);
 					if (geosite != null)
 					{
 						throw new ArgumentException($"GeoSite '{geosite.Id}' ('{geosite.Name}') already exists!", "id");
@@ -449,7 +449,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// Reload before the lookup so the new geosite is found, and notify only after the
 				// manager holds the new tree.
 				geoSites.LoadInfos();
-				var createdGeoSite = geoSites.GetGeoSite(geositeId, throwOnMissing: false);
+				var createdGeoSite = geoSites.GetGeoSite(geositeId, required: false);
 				geoSites.NotifyConfigChange();
 
 				// configuration changée
@@ -477,7 +477,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					throw new InvalidOperationException("The server " + this.Context.ServerId + " cannot update the geosite " + id);
 				}
 
-				GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(id, throwOnMissing: false);
+				GeoSite geosite = this.Context.GeoSitesManager.GetGeoSite(id, required: false);
 				if (geosite == null) throw new ArgumentException($"Geosite '{id}' does not exist");
 
 				XmlDocument xmlDoc = new XmlDocument();
@@ -579,11 +579,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// verify that source exists
-				GeoSite source = this.Context.GeoSitesManager.GetGeoSite(sourceId, throwOnMissing: false);
+				GeoSite source = this.Context.GeoSitesManager.GetGeoSite(sourceId, required: false);
 				if (source == null) throw new InvalidOperationException("Source geosite does not exist");
 
 				// verify that target exists
-				GeoSite target = this.Context.GeoSitesManager.GetGeoSite(targetId, throwOnMissing: false);
+				GeoSite target = this.Context.GeoSitesManager.GetGeoSite(targetId, required: false);
 				if (target == null) throw new InvalidOperationException("Target geosite does not exist");
 
 				// make sure we are not trying to create a loop

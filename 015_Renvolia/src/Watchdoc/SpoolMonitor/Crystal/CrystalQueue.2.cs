@@ -47,7 +47,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 
 			// check if queue id already exists (by memory)
-			var queue = this.Context.GetQueue(queueId, throwIfNotFound: false);
+			var queue = this.Context.GetQueue(queueId, required: false);
 			if (queue != null) throw new InvalidOperationException("Remote queue '" + queueId + "' already exists for station " + station);
 
 			// check if queue id already exists (by settings)
@@ -189,7 +189,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			try
 			{
 				// find the queue
-				var queue = Context.GetQueue(id, throwIfNotFound: false);
+				var queue = Context.GetQueue(id, required: false);
 				if (queue == null) throw new ArgumentException("Queue '" + id + "' not found. Already deleted?", nameof(id));
 
 				// check if this admin can see it
@@ -281,7 +281,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateInfo({id}) by {token}");
 
-				var queue = Context.GetQueue(id, throwIfNotFound: false);
+				var queue = Context.GetQueue(id, required: false);
 				if (queue == null) throw new ArgumentException("Printing queue '" + id + "' not found", nameof(id));
 
 				// check if this admin can see it
@@ -354,7 +354,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateCostInfo({id}) by {token}");
 
-				var queue = Context.GetQueue(id, throwIfNotFound: false);
+				var queue = Context.GetQueue(id, required: false);
 				if (queue == null) throw new ArgumentException("Printing queue '" + id + "' not found", nameof(id));
 
 				// check if this admin can see it
@@ -557,7 +557,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (String.IsNullOrEmpty(group)) group = "default";
 				// An unknown or empty group falls back to "default". The call only fails when that
 				// group is missing too.
-				var srv_group = Context.GetGroup(group, throwIfNotFound: false) ?? Context.GetGroup("default", throwIfNotFound: false);
+				var srv_group = Context.GetGroup(group, required: false) ?? Context.GetGroup("default", required: false);
 				if (srv_group == null)
 				{
 					throw new ArgumentException("Queue group not found and the 'default' group is missing! Please check the configuration file", nameof(group));
@@ -596,10 +596,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					// Numeric suffixes are tried from 1 until an id is free. If "SRV1.HPLJ4K" is
 					// taken, the next tries are "SRV1.HPLJ4K1", "SRV1.HPLJ4K2", and so on.
 					string queueId = ExtractId(printer);
-					if (Context.GetQueue(queueId, throwIfNotFound: false) != null)
+					if (Context.GetQueue(queueId, required: false) != null)
 					{
 						int n = 1;
-						while (Context.GetQueue(queueId + n, throwIfNotFound: false) != null)
+						while (Context.GetQueue(queueId + n, required: false) != null)
 						{
 							++n;
 						}

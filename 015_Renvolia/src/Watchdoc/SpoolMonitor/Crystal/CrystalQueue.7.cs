@@ -42,8 +42,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				// The template is only looked up to reject unknown ids; the ACL chain and profile
 				// list below use the raw templateId.
-				var template = Context.Profiles.GetTemplate(templateId, failIfNotFound: false) ?? throw new ArgumentException($"Template '{templateId}' is unknown", nameof(templateId));
-				var queue = Context.GetQueue(id, failIfNotFound: false) ?? throw new ArgumentException($"The printing queue '{id}' does not exist on this server", nameof(id));
+				var template = Context.Profiles.GetTemplate(templateId, required: false) ?? throw new ArgumentException($"Template '{templateId}' is unknown", nameof(templateId));
+				var queue = Context.GetQueue(id, required: false) ?? throw new ArgumentException($"The printing queue '{id}' does not exist on this server", nameof(id));
 				// The visibility check runs before anything is written, so a queue the admin may
 				// not see yields only the wrapped error and no partial XML.
 				Crystal.EnsureQueueIsVisibleByAdmin(queue, admin);
@@ -152,8 +152,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (string.IsNullOrEmpty(templateId)) throw new ArgumentException("Template is missing", nameof(templateId));
 				if (string.IsNullOrEmpty(id)) throw new ArgumentException("Queue id is missing", nameof(id));
 
-				var tpl = Context.Profiles.GetTemplate(templateId, failIfNotFound: false) ?? throw new ArgumentException($"Template {templateId} is unknown", nameof(templateId));
-				var group = Context.GetGroup(id, failIfNotFound: false) ?? throw new ArgumentException($"Printer queue group '{id}' is unknown", nameof(id));
+				var tpl = Context.Profiles.GetTemplate(templateId, required: false) ?? throw new ArgumentException($"Template {templateId} is unknown", nameof(templateId));
+				var group = Context.GetGroup(id, required: false) ?? throw new ArgumentException($"Printer queue group '{id}' is unknown", nameof(id));
 				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, admin);
 
 				var lp = WmlMessages.CurrentApplication.GetLanguagePack(admin.Culture, failIfNotFound: false);
@@ -215,7 +215,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			{
 				var admin = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.TAKEAWAY);
 
-				var group = Context.GetGroup(id, failIfNotFound: false) ?? throw new ArgumentException($"The queue group {id} is unknown", nameof(id));
+				var group = Context.GetGroup(id, required: false) ?? throw new ArgumentException($"The queue group {id} is unknown", nameof(id));
 				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, admin);
 
 				var lp = WmlMessages.CurrentApplication.GetLanguagePack(admin.Culture, failIfNotFound: false);
@@ -285,7 +285,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (string.IsNullOrEmpty(templateId)) throw new ArgumentException("Template is missing", nameof(templateId));
 				if (string.IsNullOrEmpty(id)) throw new ArgumentException("Server id is missing", nameof(id));
 
-				var tpl = Context.Profiles.GetTemplate(templateId, failIfNotFound: false) ?? throw new ArgumentException($"Template {templateId} is unknown", nameof(templateId));
+				var tpl = Context.Profiles.GetTemplate(templateId, required: false) ?? throw new ArgumentException($"Template {templateId} is unknown", nameof(templateId));
 				// The id is used only in the message; the local server is always the one
 				// described.
 				var server = Context.Server ?? throw new ArgumentException($"{Oem.Watchdoc.Name} Server '{id}' is unknown", nameof(id));
@@ -472,13 +472,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					// A given queueId overrides the queue picked above, and its group comes from
 					// the queue, not from groupId.
-					queue = Context.GetQueue(queueId, failIfNotFound: false);
+					queue = Context.GetQueue(queueId, required: false);
 					group = queue?.Group;
 				}
 				else if (!string.IsNullOrEmpty(groupId))
 				{
 					queue = null; // car sinon le SELECT sur les queues ne fonctionnerait pas!
-					group = Context.GetGroup(groupId, failIfNotFound: false) ?? throw new ArgumentException($"The printer queue group '{groupId}' does not exist on this server", nameof(groupId));
+					group = Context.GetGroup(groupId, required: false) ?? throw new ArgumentException($"The printer queue group '{groupId}' does not exist on this server", nameof(groupId));
 				}
 
 				// Only the narrowest object is checked: a queue's own visibility, otherwise the

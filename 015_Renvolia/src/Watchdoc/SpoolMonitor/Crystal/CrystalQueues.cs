@@ -58,7 +58,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					catch (Exception e) when (!e.IsFatalError())
 					{
 						Sioux.Warning("Failed to get the printing devices list", e);
-						xb.WriteTextNode(xo, "awd:error", e.Message, level: 2);
+						xb.WriteTextNode(xo, "awd:error", e.Message, indent: 2);
 						devices = null;
 					}
 					var end2 = HiPerfTimer.Ticks;
@@ -169,7 +169,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								{
 									var node = queue.ConfigNode.SelectSingleNode("netpod");
 									if (token.Account != SystemAuthority.ToolAccount) node = Context.SecureConfig.GetDescendantsPasswordCensoredNode(node);
-									xb.WriteLine(xo, node.OuterXml, level: 3);
+									xb.WriteLine(xo, node.OuterXml, indent: 3);
 								}
 								if (wesh != null)
 								{
@@ -350,7 +350,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				string update = this.Context.ConfigRoot.GetString("agents/firmware-version", null);
 				if (!string.IsNullOrEmpty(update) && profileVersion != update)
 				{
-					xb.WriteTextNode(xo, "update", update, level: 1);
+					xb.WriteTextNode(xo, "update", update, indent: 1);
 				}
 
 				//DSP server config
@@ -362,21 +362,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				xb.WriteAttribute(xo, "item-guid", server.Guid);
 				xb.WriteLine(xo, ">", 0);
 
-				xb.WriteTextNode(xo, "site-name", server.Name, level: 2);
-				xb.WriteTextNode(xo, "site-description", server.Description, level: 2);
-				xb.WriteTextNode(xo, "site-location", server.Location, level: 2);
+				xb.WriteTextNode(xo, "site-name", server.Name, indent: 2);
+				xb.WriteTextNode(xo, "site-description", server.Description, indent: 2);
+				xb.WriteTextNode(xo, "site-location", server.Location, indent: 2);
 				var geosite = server.GeoSite;
-				if (!string.IsNullOrEmpty(geosite)) xb.WriteTextNode(xo, "geosite-id", geosite, level: 2);
+				if (!string.IsNullOrEmpty(geosite)) xb.WriteTextNode(xo, "geosite-id", geosite, indent: 2);
 
-				xb.WriteTextNode(xo, "admin-name", server.AdminName, level: 2);
-				xb.WriteTextNode(xo, "admin-mail", server.AdminMail, level: 2);
-				xb.WriteTextNode(xo, "admin-phone", server.AdminPhone, level: 2);
+				xb.WriteTextNode(xo, "admin-name", server.AdminName, indent: 2);
+				xb.WriteTextNode(xo, "admin-mail", server.AdminMail, indent: 2);
+				xb.WriteTextNode(xo, "admin-phone", server.AdminPhone, indent: 2);
 
-				xb.WriteTextNode(xo, "server-dns", this.Context.ServerDns, level: 2);
-				xb.WriteTextNode(xo, "server-dns-alias", this.Context.ServerAliasDns, level: 2);
+				xb.WriteTextNode(xo, "server-dns", this.Context.ServerDns, indent: 2);
+				xb.WriteTextNode(xo, "server-dns-alias", this.Context.ServerAliasDns, indent: 2);
 
-				xb.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, removeDoublons: false), level: 0);
-				xb.WriteTextNode(xo, "web-url", this.Context.Notifications.ComputeUrlWebPath(this.Context.Notifications.UrlWebClient, null, null), level: 2);
+				xb.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, removeDoublons: false), indent: 0);
+				xb.WriteTextNode(xo, "web-url", this.Context.Notifications.ComputeUrlWebPath(this.Context.Notifications.UrlWebClient, null, null), indent: 2);
 
 				xb.WriteLine(xo, "</server>", 1);
 
