@@ -814,8 +814,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// The token id itself carries the principal and whether it is a refresh token, which
 			// decides the user document and array it is stored in.
 			var parsed = AuthenticationTokenProvider.DecodeToken(token.Id);
-			Token.ParseAccount(parsed.principal, out string domain, out string user);
-			return AddAuthenticationToken(domain, user, token, parsed.isRefresh, ct);
+			Token.ParseAccount(parsed.Account, out string domain, out string user);
+			return AddAuthenticationToken(domain, user, token, parsed.IsRefreshToken, ct);
 		}
 
 		/// <summary>Return an existing token, or null if not found or expired</summary>
@@ -823,17 +823,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		{
 			var parsed = AuthenticationTokenProvider.DecodeToken(tokenId);
 
-			Token.ParseAccount(parsed.principal, out string domain, out string user);
+			Token.ParseAccount(parsed.Account, out string domain, out string user);
 
 			var settings = await this.GetUserSettingsAsync(domain, user, TOKENS, UserSettingOptions.Default, ct);
 			if (settings == null) return null;
 
-			var tokens = settings.GetArray(parsed.isRefresh ? REFRESH_TOKENS : ACCESS_TOKENS);
+			var tokens = settings.GetArray(parsed.IsRefreshToken ? REFRESH_TOKENS : ACCESS_TOKENS);
 			if (tokens == null) return null;
 
 			// Expired entries are removed from the loaded array before matching, so an expired
 			// token is returned as null, not as a token.
-			CleanupOldTokenEntries<TToken>(tokens, parsed.isRefresh ? RefreshTokenDuration : AccessTokenDuration);
+			CleanupOldTokenEntries<TToken>(tokens, parsed.IsRefreshToken ? RefreshTokenDuration : AccessTokenDuration);
 
 			foreach (var item in tokens)
 			{
@@ -909,9 +909,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		{
 			var parsedToken = AuthenticationTokenProvider.DecodeToken(tokenId);
 
-			Token.ParseAccount(parsedToken.principal, out string domain, out string user);
+			Token.ParseAccount(parsedToken.Account, out string domain, out string user);
 
-			var tokens = await GetTokens<TToken>(domain, user, parsedToken.isRefresh ? REFRESH_TOKENS : ACCESS_TOKENS, ct);
+			var tokens = await GetTokens<TToken>(domain, user, parsedToken.IsRefreshToken ? REFRESH_TOKENS : ACCESS_TOKENS, ct);
 			var nbRemoved = tokens.RemoveAll(item =>
 			{
 				if (!(item is JsonObject tokenObject)) return true;
@@ -948,7 +948,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						settings[UserToken] = new JsonArray();
 					}
 
-					var queues = settings.GetArray(UserToken, ensureCreated: true);
+					var queues = settings.GetOrCreateArray(UserToken);
 
 					// No token is passed for matching, so this pass only drops expired and
 					// malformed entries. The new token is always serialized and inserted.
@@ -1358,52 +1358,52 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					{
 						// A count of zero or less leaves the stored list untouched instead of
 						// clearing it.
-						if (toAdd.FileName.Value.nbSaved > 0)
+						if (toAdd.FileName.Value.Type > 0)
 						{
-							AddToListAndRotate(settings, "FileNames", toAdd.FileName.Value.Item1, toAdd.FileName.Value.nbSaved);
+							AddToListAndRotate(settings, "FileNames", toAdd.FileName.Value.Item1, toAdd.FileName.Value.Type);
 						}
 					}
 
 					if (toAdd.Subfolder != null)
 					{
-						if (toAdd.Subfolder.Value.nbSaved > 0)
+						if (toAdd.Subfolder.Value.Type > 0)
 						{
-							AddToListAndRotate(settings, "Subfolders", toAdd.Subfolder.Value.Item1, toAdd.Subfolder.Value.nbSaved);
+							AddToListAndRotate(settings, "Subfolders", toAdd.Subfolder.Value.Item1, toAdd.Subfolder.Value.Type);
 						}
 					}
 
 					if (toAdd.MailObject != null)
 					{
-						if (toAdd.MailObject.Value.nbSaved > 0)
+						if (toAdd.MailObject.Value.Type > 0)
 						{
-							AddToListAndRotate(settings, "MailObjects", toAdd.MailObject.Value.Item1, toAdd.MailObject.Value.nbSaved);
+							AddToListAndRotate(settings, "MailObjects", toAdd.MailObject.Value.Item1, toAdd.MailObject.Value.Type);
 						}
 					}
 
 					if (toAdd.MailBody != null)
 					{
-						if (toAdd.MailBody.Value.nbSaved > 0)
+						if (toAdd.MailBody.Value.Type > 0)
 						{
-							AddToListAndRotate(settings, "MailBodies", toAdd.MailBody.Value.Item1, toAdd.MailBody.Value.nbSaved);
+							AddToListAndRotate(settings, "MailBodies", toAdd.MailBody.Value.Item1, toAdd.MailBody.Value.Type);
 						}
 					}
 
 					if (toAdd.ToMails != null)
 					{
-						if (toAdd.ToMails.Value.nbSaved > 0)
+						if (toAdd.ToMails.Value.Type > 0)
 						{
 							// The mail lists are only recorded when a list is actually given.
-							if(toAdd.ToMails.Value.values != null)
-								AddToListAndRotate(settings, "ToMails", toAdd.ToMails.Value.values, toAdd.ToMails.Value.nbSaved);
+							if(toAdd.ToMails.Value.Value != null)
+								AddToListAndRotate(settings, "ToMails", toAdd.ToMails.Value.Value, toAdd.ToMails.Value.Type);
 						}
 					}
 
 					if (toAdd.CcMails != null)
 					{
-						if (toAdd.CcMails.Value.nbSaved > 0)
+						if (toAdd.CcMails.Value.Type > 0)
 						{
-							if (toAdd.CcMails.Value.values != null)
-								AddToListAndRotate(settings, "CcMails", toAdd.CcMails.Value.values, toAdd.CcMails.Value.nbSaved);
+							if (toAdd.CcMails.Value.Value != null)
+								AddToListAndRotate(settings, "CcMails", toAdd.CcMails.Value.Value, toAdd.CcMails.Value.Type);
 						}
 					}
 				},

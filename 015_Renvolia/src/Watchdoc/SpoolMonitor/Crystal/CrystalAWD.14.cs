@@ -503,7 +503,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 				}
 
-				Queues.OutputQueuesInfo(sb, WithAutoRefresh: false, token, lpack, CrystalQueueDetails.All);
+				Queues.OutputQueuesInfo(sb, false, token, lpack, CrystalQueueDetails.All);
 				Queues.OutputQueueGroupsInfo(sb, true, token, lpack, null);
 				Queues.OutputJobPoolsInfo(sb, lpack);
 

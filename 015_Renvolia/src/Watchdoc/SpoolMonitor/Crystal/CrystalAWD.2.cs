@@ -198,7 +198,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			builder.WriteLine(sb, "/>", 1);
 		}
 
-		internal void OutputInstanceInfo(StringBuilder sb, string instanceId, string culture)
+		internal void OutputInstanceInfo(StringBuilder sb, string instanceId, string culture = null)
 		{
 			KTL.CheckIsValidXmlId(instanceId, null);
 

@@ -26,7 +26,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		#region Getters...
 
-		internal void OutputServerInfo(StringBuilder sb, bool extended)
+		internal void OutputServerInfo(StringBuilder sb, bool extended = false)
 		{
 			var srv = this.Context;
 			var awdsrv = srv.Server;
@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				OutputServerInfo(sb, extended);
 
 				// license
-				OutputLicenseInfo(sb, extended: true);
+				OutputLicenseInfo(sb, true);
 
 				Queues.OutputPrintSystemInfo(sb, srv.PrintSystem);
 
@@ -375,10 +375,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// server infos
-				OutputServerInfo(sb, extended: true);
+				OutputServerInfo(sb, true);
 
 				// license
-				OutputLicenseInfo(sb, extended: true);
+				OutputLicenseInfo(sb, true);
 
 				Queues.OutputPrintSystemInfo(sb, Context.PrintSystem);
 

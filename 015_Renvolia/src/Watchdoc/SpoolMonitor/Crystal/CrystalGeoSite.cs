@@ -85,10 +85,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputListGeoSitesInfo(builder, this.Context.GeoSitesManager.EnumGeoSites(), new HashSet<GeoSite>(parent?.PathToRoot ?? Array.Empty<GeoSite>()));
 
 				// informations sur le serveur de watchdoc
-				this.Crystal.OutputServerInfo(builder, full: false);
+				this.Crystal.OutputServerInfo(builder, false);
 
 				// informations sur la licence de watchdoc
-				this.Crystal.OutputLicenseInfo(builder, full: false);
+				this.Crystal.OutputLicenseInfo(builder, false);
 
 				string text = CrystalGeoSite.s_builder.CloseResponse(builder);
 				return text;
@@ -139,10 +139,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputListGeoSitesInfo(builder, this.Context.GeoSitesManager.EnumGeoSites(), new HashSet<GeoSite>(geosite.PathToRoot ?? Array.Empty<GeoSite>()));
 
 				// informations sur le serveur de watchdoc
-				this.Crystal.OutputServerInfo(builder, full: false);
+				this.Crystal.OutputServerInfo(builder, false);
 
 				// informations sur la licence de watchdoc
-				this.Crystal.OutputLicenseInfo(builder, full: false);
+				this.Crystal.OutputLicenseInfo(builder, false);
 
 				string text = CrystalGeoSite.s_builder.CloseResponse(builder);
 				return text;
@@ -279,10 +279,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// informations sur le serveur de watchdoc
-				this.Crystal.OutputServerInfo(builder, full: false);
+				this.Crystal.OutputServerInfo(builder, false);
 
 				// informations sur la licence de watchdoc
-				this.Crystal.OutputLicenseInfo(builder, full: false);
+				this.Crystal.OutputLicenseInfo(builder, false);
 
 				return CrystalGeoSite.s_builder.CloseResponse(builder);
 			}

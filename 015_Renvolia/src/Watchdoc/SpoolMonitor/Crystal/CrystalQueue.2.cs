@@ -809,7 +809,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				OutputJobPoolsInfo(builder, lp);
 
 				// OUTPUT: QUEUES
-				OutputQueuesInfo(builder, includingBroken: false, token, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(builder, false, token, lp, CrystalQueueDetails.Compact);
 
 				// OUTPUT: DIRECTORIES
 				Crystal.Directories.OutputListDirectoriesInfo(builder, false);

@@ -161,7 +161,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                 // --- groups ---
 
-                OutputQueueGroupsInfo(buffer, simple: true, cd, msgs);
+                OutputQueueGroupsInfo(buffer, true, cd, msgs);
 
                 // --- job pools ---
                 OutputJobPoolsInfo(buffer, msgs);
@@ -238,7 +238,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                 // --- groups ---
 
-                OutputQueueGroupsInfo(buffer, simple: true, token, msgs);
+                OutputQueueGroupsInfo(buffer, true, token, msgs);
 
                 // --- job pools ---
                 OutputJobPoolsInfo(buffer, msgs);

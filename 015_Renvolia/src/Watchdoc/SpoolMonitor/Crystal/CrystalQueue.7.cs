@@ -55,8 +55,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				OutputQueueInfo(xml, queue, outputHelpContent: true, dataOnly: false, distributionResults: null, lp, CrystalQueueDetails.All);
 
@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
 				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				if (!string.IsNullOrEmpty(login))
 				{
@@ -121,12 +121,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, dataOnly: true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
 
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
 
@@ -161,8 +161,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				OutputQueueGroupInfo(xml, group, outputHelpContent: true, lp);
 				s_builder.Write(xml, "<awd:group-config>", 1);
@@ -188,14 +188,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.Profiles.OutputListProfileTemplates(xml);
 				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
 
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, dataOnly: true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
 
@@ -223,8 +223,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				OutputQueueGroupInfo(xml, group, outputHelpContent: true, lp);
 				s_builder.Write(xml, "<awd:config>", 1);
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				xml.Append(Context.Server.Settings.ConfigNode.OuterXml);
 				s_builder.WriteLine(xml, "</awd:server-config>", 1);
 
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: true, includeRoles: true, lp, dataOnly: false);
 
@@ -256,7 +256,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// A null template lists profiles of every template.
 				Crystal.Profiles.OutputListProfiles(xml, null, headerOnly: true);
 
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				OutputPrintSystemInfo(xml, Context.PrintSystem);
 
@@ -295,8 +295,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				s_builder.Write(xml, "<awd:server-config>", 1);
 				xml.Append(Context.ConfigServer.OuterXml);
@@ -316,15 +316,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.Profiles.OutputListProfileTemplates(xml);
 				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
 
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, dataOnly: true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
 
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
 
@@ -349,14 +349,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: true);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, true);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				s_builder.Write(xml, "<awd:config>", 1);
 				xml.Append(Context.ConfigServer.OuterXml);
 				s_builder.WriteLine(xml, "</awd:config>", 1);
 
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				string res = s_builder.CloseResponse(xml);
 				return res;
@@ -386,17 +386,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var xml = s_builder.OpenResponse();
 				Crystal.OutputSessionInfo(xml, admin);
 				Crystal.OutputRolesInfo(xml, admin);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 
 				s_builder.Write(xml, "<awd:config>", 1);
 				xml.Append(Context.ConfigServer.OuterXml);
 				s_builder.WriteLine(xml, "</awd:config>", 1);
 
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.Compact);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 				// The group list here gets no language pack, unlike the other lists in this
 				// method.
-				OutputQueueGroupsInfo(xml, dataOnly: true, admin, lp: null, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp: null, dist: null);
 				OutputJobPoolsInfo(xml, lp);
 
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: true, includeRoles: true, lp, dataOnly: false);
@@ -415,7 +415,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.Profiles.OutputListProfileTemplates(xml);
 				Crystal.Profiles.OutputListProfiles(xml, null, headerOnly: true);
 
-				Crystal.Directories.OutputListDirectoriesInfo(xml, dataOnly: false);
+				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				OutputPrintSystemInfo(xml, Context.PrintSystem);
 
@@ -624,11 +624,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 				}
 
-				OutputQueueGroupsInfo(xml, dataOnly: true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
 				OutputJobPoolsInfo(xml, lp);
-				OutputQueuesInfo(xml, dataOnly: false, admin, lp, CrystalQueueDetails.All);
-				Crystal.OutputServerInfo(xml, dataOnly: false);
-				Crystal.OutputLicenseInfo(xml, dataOnly: false);
+				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.All);
+				Crystal.OutputServerInfo(xml, false);
+				Crystal.OutputLicenseInfo(xml, false);
 				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: false, includeServers: true, includeGroups: false, includedFunctions: false, includeRoles: false, lp, dataOnly: false);
 
 				Crystal.OutputCostInfo(xml, admin.Instance); // générateur de PDF

@@ -45,8 +45,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					this.Crystal.OutputSessionInfo(xo, token);
 					this.Crystal.OutputRolesInfo(xo, token);
-					this.Crystal.OutputServerInfo(xo, detailed: true);
-					this.Crystal.OutputLicenseInfo(xo, detailed: true);
+					this.Crystal.OutputServerInfo(xo, true);
+					this.Crystal.OutputLicenseInfo(xo, true);
 
 					var end = HiPerfTimer.Ticks;
 
@@ -235,14 +235,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					xb.WriteLine(xo, "</awd:vendors>", 1);
 
-					this.Crystal.OutputServerInfo(xo, detailed: true);
-					this.OutputQueueGroupsInfo(xo, detailed: false, token: token, wmlPack: pack);
+					this.Crystal.OutputServerInfo(xo, true);
+					this.OutputQueueGroupsInfo(xo, false, token: token, wmlPack: pack);
 					this.OutputJobPoolsInfo(xo, pack);
 					this.OutputPrintSystemInfo(xo, this.Context.PrintSystem);
 
 					if (includeNetpod)
 					{ // WES instances
-						this.Crystal.OutputListInstancesInfo(xo, detailed: true, pack: pack);
+						this.Crystal.OutputListInstancesInfo(xo, true, pack: pack);
 					}
 
 					var end4 = HiPerfTimer.Ticks;
