@@ -21,7 +21,7 @@ using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using Renvolia.Web;
 
-using Oem = Renvolia.Watchdoc.Oem;
+using Oem = Renvolia.Oem;
 
 using AWDSpoolMonitor = Renvolia.Watchdoc.SpoolMonitor.AWDSpoolMonitor;
 using Filter = Renvolia.Watchdoc.Filters.Filter;

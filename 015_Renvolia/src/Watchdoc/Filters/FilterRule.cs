@@ -13,10 +13,8 @@ using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Users;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.WinSpool;
 using System.Linq;
 
 namespace Renvolia.Watchdoc.Filters

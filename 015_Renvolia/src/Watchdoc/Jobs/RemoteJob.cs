@@ -3,17 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Authentication;
-using Renvolia.Linq;
 using Renvolia.Watchdoc.Events;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.IO;
-using Renvolia.IO.Readers;
 using Renvolia.Serialization;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Tasks;
 
 namespace Renvolia.Watchdoc.Jobs
 {

@@ -3,8 +3,6 @@ using System.Xml;
 namespace Renvolia.Watchdoc.Queues
 {
 	using Renvolia.Printing;
-	using Renvolia.Watchdoc.Watchers.QueueWatcher;
-	using Renvolia.Watchdoc.Watchers;
 	using SpoolMonitor;
 
 	/// <summary>File d'attente pour la comptabilité</summary>

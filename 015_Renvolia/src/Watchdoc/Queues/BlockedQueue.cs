@@ -1,8 +1,6 @@
 namespace Renvolia.Watchdoc.Queues
 {
 	using Renvolia.Printing;
-	using Renvolia.Watchdoc.Watchers.QueueWatcher;
-	using Renvolia.Watchdoc.Watchers;
 	using System.Xml;
 	using SpoolMonitor;
 

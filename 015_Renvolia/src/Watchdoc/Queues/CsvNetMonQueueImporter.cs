@@ -9,7 +9,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Csv;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Printers.NetMon;
 using Renvolia.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Watchdoc.Queues

@@ -1,7 +1,6 @@
 namespace Renvolia.Watchdoc.Queues
 {
 	using Renvolia.Serialization.Json;
-	using Renvolia.Watchdoc.Abstractions.HAL;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.Common;
 
 	/// <summary>

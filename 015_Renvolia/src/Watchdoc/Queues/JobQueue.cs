@@ -21,10 +21,10 @@ using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Quotas;
 using Renvolia.Watchdoc.Scheduling;
+using Task = System.Threading.Tasks.Task;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using Renvolia.Watchdoc.Statistics;
-using Oem;
 
 namespace Renvolia.Watchdoc.Queues
 {
@@ -88,7 +88,7 @@ namespace Renvolia.Watchdoc.Queues
 		public override IPrinter Output => this.Shadow;
 
 		/// <summary>Liste des jobs en attente sur cette queue</summary>
-		public abstract int ListJobs(Authentication.Token token, List<Watchdoc.Jobs.Job> list, bool admin, Func<Watchdoc.Jobs.Job, bool> filter = null, JobQueue targetQueue = null);
+		public abstract int ListJobs(Renvolia.Authentication.Token token, List<Watchdoc.Jobs.Job> list, bool admin, Func<Watchdoc.Jobs.Job, bool> filter = null, JobQueue targetQueue = null);
 
 		/// <summary>Liste des jobs en attente sur cette queue</summary>
 		public abstract Watchdoc.Jobs.Job[] Jobs(bool shared, bool shadow);

@@ -16,7 +16,6 @@ namespace Renvolia.Watchdoc.Queues
 	using Renvolia.Watchdoc.Monitoring.NetMon;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.Statistics;
-	using Renvolia.Watchdoc.Wml;
 
 	/// <summary>Represents a Watchdoc print queue that is connected to a network device using the NetMon monitor</summary>
 	public sealed class NetMonQueue : DeviceLessQueue

@@ -2555,7 +2555,7 @@ namespace Renvolia.Watchdoc.Queues
 			}
 		}
 
-		public override Task<(ChunkedJobStatus Status, long NextExpectedOffset)> GetChunkedJobStatus(IJob job, CancellationToken ct)
+		public override Task<(ChunkedJobStatus Status, long OctetsUploaded)> GetChunkedJobStatus(IJob job, CancellationToken ct)
 		{
 			if (m_customOutput == null)
 			{

@@ -12,27 +12,22 @@ namespace Renvolia.Watchdoc.Queues
 	using System.Threading.Tasks;
 	using System.Xml;
 	using Renvolia.Authentication;
-	using Renvolia.Collections.Concurrent;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Diagnostics.PDL;
 	using Renvolia.FinishingEdition.IppAttributes;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Logging;
 	using Renvolia.Payment.Pmv;
-	using Renvolia.Physical.Quantities;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.License;
 	using Renvolia.Watchdoc.PDL;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Quotas;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.SpoolMonitor.Audit;
 	using Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates;
 	using Renvolia.Watchdoc.Statistics;
 

@@ -7,24 +7,14 @@ namespace Renvolia.Watchdoc.Queues
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Collections;
 	using Renvolia.Configuration;
-	using Renvolia.Networking.Ip.DhcpServer;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Spooling;
 	using Renvolia.Spooling.IPP;
-	using Renvolia.Spooling.PJL;
-	using Renvolia.Spooling.PML;
 	using Renvolia.FinishingEdition.IppAttributes;
 	using Renvolia.SpoolEditing.IppAttributes;
 	using Renvolia.SpoolEditing.IppAttributes.Models;
-	using Renvolia.Servers.NetPOD;
-	using Renvolia.Watchdoc.AdSync;
-	using Renvolia.Watchdoc.AuthManager;
-	using Renvolia.Watchdoc.Company;
-	using Renvolia.Watchdoc.Common;
-	using Renvolia.Watchdoc.Common.DataView;
-	using Renvolia.Watchdoc.Devices;
 	using Renvolia.Watchdoc.GeoSites;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Logging;
@@ -33,7 +23,6 @@ namespace Renvolia.Watchdoc.Queues
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Versioning;
 
 	public abstract partial class PrinterQueue : IPrinterQueue, IReplicableItem
 	{

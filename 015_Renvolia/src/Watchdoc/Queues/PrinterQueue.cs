@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Channels;
 using System.Xml;
 using Renvolia;
-using Renvolia.Collections.Tuples;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
@@ -18,27 +17,17 @@ using Renvolia.SpoolEditing;
 using Renvolia.Spooling.CoreTypes;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Abstractions.General;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
-using Renvolia.Watchdoc.Accounting.PaymentProviders;
-using Renvolia.Watchdoc.Accounting.Tariffs;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Printers;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Profiles;
-using Renvolia.Watchdoc.Profiles.ACL;
-using Renvolia.Watchdoc.Security;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.Watchdoc.Tags;
 using Renvolia.Watchdoc.Ticketing;
-using Renvolia.Watchdoc.Users;
-using Renvolia.Watchdoc.Utilities.Language;
 using Renvolia.Authentication;
-using Renvolia.Watchdoc.Utilities.Revocation;
-using Renvolia.InfParser;
 
 
 namespace Renvolia.Watchdoc.Queues

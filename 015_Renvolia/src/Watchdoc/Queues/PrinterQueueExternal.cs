@@ -15,7 +15,6 @@ using Renvolia.IO;
 using Renvolia.Payment;
 using Renvolia.Payment.Pmv;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Devices;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.PDL;

@@ -6,12 +6,10 @@ using Renvolia.Serialization.Xml;
 using Renvolia.Watchdoc.Archiving;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.Util;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 
-using Renvolia.Serialization.Xml.Linq;
 using Renvolia.Networking.Snmp.Networking.SNMP;
 
 namespace Renvolia.Watchdoc.Queues

@@ -6,13 +6,9 @@ using System.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using System.IO;
 using Renvolia.Collections.Caching;
-using Renvolia.Disposables;
-using Renvolia.Net;
 using Renvolia.Serialization;
 using Renvolia.Text;
 using Renvolia.Threading.Tasks;
-using Renvolia.Serialization.Xml.Linq;
-using Renvolia.Watchdoc.ExternalViewer;
 
 namespace Renvolia.Watchdoc.Queues
 {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Disposables;
 
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Diagnostics;

@@ -15,7 +15,6 @@ namespace Renvolia.Watchdoc.Queues
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.FinishingEdition;
 	using Renvolia.Printing.Ipp;
-	using Renvolia.Printing.Ipp.Model;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Spooling.CoreTypes;
@@ -26,9 +25,7 @@ namespace Renvolia.Watchdoc.Queues
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.Spl.HAL;
 	using Renvolia.Watchdoc.Printing.Win32;
-	using Renvolia.Watchdoc.RemoteAccess;
 
 	public class UniversalQueue : JobQueue
 	{
@@ -726,7 +723,7 @@ namespace Renvolia.Watchdoc.Queues
 			}
 		}
 
-		public override Task<(ChunkedJobStatus Status, long SpoolSize)> GetChunkedJobStatus(IJob job, CancellationToken ct)
+		public override Task<(ChunkedJobStatus Status, long OctetsUploaded)> GetChunkedJobStatus(IJob job, CancellationToken ct)
 		{
 			return this.ChunkedStore.GetStatusForJob(job.JobId, Id, ct);
 		}

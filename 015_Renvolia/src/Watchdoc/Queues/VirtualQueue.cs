@@ -10,7 +10,6 @@ using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.Archiving;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.HAL.BaseImpl;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -24,7 +23,6 @@ using Renvolia.Threading.Tasks;
 using Renvolia.Spooling.CoreTypes;
 using Renvolia.Text;
 using Renvolia.FinishingEdition;
-using Renvolia.Tasks;
 using JetBrains.Annotations;
 
 namespace Renvolia.Watchdoc.Queues
@@ -904,7 +902,7 @@ namespace Renvolia.Watchdoc.Queues
 				throw;
 			}
 		}
-		public override Task<(ChunkedJobStatus Status, long Size)> GetChunkedJobStatus(IJob job, CancellationToken ct)
+		public override Task<(ChunkedJobStatus Status, long OctetsUploaded)> GetChunkedJobStatus(IJob job, CancellationToken ct)
 		{
 			if (m_customOutput is null)
 			{

@@ -25,7 +25,6 @@ using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.WES;
-using Renvolia.WES.WebService;
 using Renvolia.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Watchdoc.Ticketing
@@ -997,7 +996,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			}
 		}
 
-		public override Task<(ChunkedJobStatus Status, long BytesAccepted)> GetChunkedJobStatus(IJob job, CancellationToken ct)
+		public override Task<(ChunkedJobStatus Status, long OctetsUploaded)> GetChunkedJobStatus(IJob job, CancellationToken ct)
 		{
 			if (m_customOutput == null)
 			{

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Integration.Spooling.Manager;
 using Renvolia.IO.Hashing;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading;
@@ -19,7 +18,6 @@ using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.SpoolMonitor.WebServices;
 using NodaTime;
 
 // ReSharper disable once CheckNamespace

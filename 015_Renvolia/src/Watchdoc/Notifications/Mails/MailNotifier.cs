@@ -15,7 +15,6 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 	using Renvolia.Networking;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Time;
 	using Globalization;
 	using Watchdoc.Events;
 

@@ -17,7 +17,6 @@ namespace Renvolia.Watchdoc.Notifications.NetSend
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.Events;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.WinSpool;
 
 	public sealed class NetSendNotification : Notification
 	{
