@@ -1,6 +1,5 @@
 using Renvolia.Data;
 using Renvolia.Data.Csv;
-using Renvolia.PMV;
 using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.Queues;

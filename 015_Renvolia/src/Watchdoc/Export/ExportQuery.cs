@@ -8,17 +8,12 @@ namespace Renvolia.Watchdoc.Export
 	using System.Text;
 	using System.Xml;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Data.SQLite;
 	using Renvolia.Globalization;
 	using Renvolia.Tools;
 	using Renvolia.Serialization;
-	using Renvolia.Tools.Text;
 	using Renvolia.Tools.Crystal;
 	using Renvolia.Security.Cryptography;
-	using Renvolia.Caching;
 	using Renvolia.Data;
-	using Renvolia.Mapper;
-	using Renvolia.Values;
 	using Renvolia.Authentication;
 
 	/// <summary>Represents a query on the spool database</summary>

@@ -8,7 +8,6 @@ using System.Text;
 using Renvolia.Collections.Generic;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Memory;
-using Renvolia.Monitoring.ExpertSystem.Collections;
 using Renvolia.Networking;
 
 namespace Renvolia.Watchdoc.GeoSites

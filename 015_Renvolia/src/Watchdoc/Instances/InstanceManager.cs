@@ -19,21 +19,16 @@ namespace Renvolia.Watchdoc.Instances
 	using Renvolia.Runtime;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Net.RocketEzServer;
-	using Renvolia.Watchdoc.Components.Messaging;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.WinSpool;
 	using Renvolia.Web.Hosting;
-	using Renvolia.Web.Hosting.Pages;
 	using Renvolia.WES;
 	using Renvolia.WES.Brother;
 	using Renvolia.WES.Canon.Meap;
 	using Renvolia.WES.Elatec;
 	using Renvolia.WES.Epson.Hello;
 	using Renvolia.WES.HP;
-	using Renvolia.WES.Hyland;
 	using Renvolia.WES.Kyocera.HyPAS;
 	using Renvolia.WES.Lexmark.eSF;
 	using Renvolia.WES.Oki.sXP2;
@@ -42,9 +37,7 @@ namespace Renvolia.Watchdoc.Instances
 	using Renvolia.WES.Ricoh.Sop;
 	using Renvolia.WES.Samsung.XOA;
 	using Renvolia.WES.Sharp.OSA;
-	using Renvolia.WES.WKAppBuilder;
 	using Renvolia.WES.Xerox.EIP;
-	using Renvolia.Watchdoc.Users;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 

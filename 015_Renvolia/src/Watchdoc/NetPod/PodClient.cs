@@ -16,9 +16,7 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Diagnostics.Logging;
 using Renvolia.FinishingEdition;
-using Renvolia.Monitoring.Updates;
 using Renvolia.Payment.Pmv;
-using Renvolia.Runtime.Scripting.Compiler;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.SpoolEditing;
@@ -33,12 +31,10 @@ using Renvolia.Watchdoc.Pricings;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Quotas;
-using Renvolia.Watchdoc.Spools;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.Statistics;
 using Renvolia.WES;
 using Renvolia.WES.Models;
-using Renvolia.Workflows;
 
 namespace Renvolia.Watchdoc.NetPod
 {

@@ -9,7 +9,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring;
 using Renvolia.Payment.Pmv;
 using Renvolia.Serialization;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Spooling.CoreTypes;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
-using Renvolia.Pdf;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring;
-using Renvolia.Spooling.TransitState;
 using Renvolia.Tools;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.HAL;

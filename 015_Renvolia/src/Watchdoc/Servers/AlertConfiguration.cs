@@ -2,7 +2,6 @@
 #nullable enable
 using System.Web;
 using Renvolia;
-using Renvolia.Watchdoc.Core;
 
 using NodaTime;
 

@@ -1,5 +1,4 @@
 using Renvolia;
-using Renvolia.CommandLine;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Security;
 using Renvolia.Serialization.Xml;

@@ -415,7 +415,7 @@ namespace Renvolia.Watchdoc.Servers
 
 		DomainGroupMetadata GetDomainMetadata();
 
-		(string X509, string Jose) GetPublicCerts();
+		(string Salt, string Certificate) GetPublicCerts();
 
 		#region Slave-To-Master...
 
@@ -463,7 +463,7 @@ namespace Renvolia.Watchdoc.Servers
 		/// </summary>
 		void CompleteAddingSlaveToDomain(string id, string guid, byte[] proof);
 
-		(string ApiKey, string Certificate) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner);
+		(string Salt, string Secret) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner);
 
 		void LeaveDomainAsSlave(string id, string guid, byte[] proof);
 
@@ -474,7 +474,7 @@ namespace Renvolia.Watchdoc.Servers
 		/// </summary>
 		ServerDescriptor DeleteDomain(string domainId, string domainGuid);
 
-		(byte[] P12, string ApiKey) CreateSlaveCertificate(string name, AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = null);
+		(byte[] P12, string Password) CreateSlaveCertificate(string name, AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = null);
 
 		string GetDefaultDirectory();
 	}

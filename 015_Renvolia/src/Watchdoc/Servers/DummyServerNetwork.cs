@@ -7,7 +7,6 @@ namespace Renvolia.Watchdoc.Servers
 	using Renvolia.Security;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.SpoolEditing;
 
 	// ReSharper disable ArgumentsStyleOther AccessToDisposedClosure
 
@@ -334,7 +333,7 @@ namespace Renvolia.Watchdoc.Servers
 				return this.Proxy.GetDomainMetadata();
 			}
 
-			public (string cert, string key) GetPublicCerts()
+			public (string Salt, string Certificate) GetPublicCerts()
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.GetPublicCerts();
@@ -388,7 +387,7 @@ namespace Renvolia.Watchdoc.Servers
 				return this.Proxy.DownloadNewSlaveCredentials(id, guid, challenge, algorithm);
 			}
 
-			public (string user, string pass) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner)
+			public (string Salt, string Secret) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner)
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.RequestPrintApiKey(id, guid, messageSigner);
@@ -412,7 +411,7 @@ namespace Renvolia.Watchdoc.Servers
 				return this.Proxy.DeleteDomain(domainId, domainGuid);
 			}
 
-			public (byte[] cert, string pwd) CreateSlaveCertificate(string name, System.Security.Cryptography.AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = default)
+			public (byte[] P12, string Password) CreateSlaveCertificate(string name, System.Security.Cryptography.AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = default)
 			{
 				ExecuteServerState(this.Id);
 				return this.Proxy.CreateSlaveCertificate(name, key, attributes, expiration, p12Password);

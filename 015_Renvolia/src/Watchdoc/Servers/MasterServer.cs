@@ -26,7 +26,6 @@ using Renvolia.Watchdoc.Servers.Domains;
 using Renvolia.Diagnostics.Contracts;
 using System.Xml.Serialization;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Services;
 using Renvolia.Tools.Security;
 using Renvolia.Watchdoc.Tags;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -148,7 +147,7 @@ namespace Renvolia.Watchdoc.Servers
                 return m_master.GetDomainInfos();
             }
 
-            public (string salt, string certificatePem) GetPublicCerts()
+            public (string Salt, string Certificate) GetPublicCerts()
             {
                 CheckDisposed();
                 return m_master.GetPublicCerts();
@@ -166,7 +165,7 @@ namespace Renvolia.Watchdoc.Servers
                 return m_master.OnDownloadNewSlaveCredentials(id, guid, challenge, algorithm);
             }
 
-            public (string salt, string certificatePem) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner)
+            public (string Salt, string Secret) RequestPrintApiKey(string id, string guid, MessageSigner messageSigner)
             {
                 CheckDisposed();
                 return m_master.OnRequestPrintApiKey(id, guid);
@@ -190,7 +189,7 @@ namespace Renvolia.Watchdoc.Servers
                 return m_master.OnDeleteDomain(domainId, domainGuid);
             }
 
-            public (byte[] p12, string passphrase) CreateSlaveCertificate(string name, AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = null)
+            public (byte[] P12, string Password) CreateSlaveCertificate(string name, AsymmetricAlgorithm key, JsonObject attributes, TimeSpan expiration, string p12Password = null)
             {
                 var pass = p12Password ?? Renvolia.Tools.Security.SecurityExtensions.GeneratePassword();
                 var (cert, pkey, chain) = m_master.CreateChildCertificate(name, key, attributes, expiration);
@@ -839,7 +838,7 @@ namespace Renvolia.Watchdoc.Servers
         /// the caller receives and owns. Validity runs from local now for the given duration. No
         /// chain is returned.
         /// </summary>
-        public override (X509Certificate2 certificate, AsymmetricAlgorithm privateKey, X509Certificate2[] chain) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
+        public override (X509Certificate2 publicCert, AsymmetricAlgorithm privateKey, X509Certificate2[] certChain) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
         {
             Contract.NotNullOrEmpty(name, nameof(name));
 

@@ -11,7 +11,6 @@ using Renvolia.Configuration;
 using Renvolia.Crypto;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Runtime.Threading;
 using Renvolia.Security.Certificates;
 using Renvolia.Threading.Tasks;
 using Renvolia.Watchdoc.HAL;

@@ -1,22 +1,17 @@
 using Renvolia.Configuration;
-using Renvolia.Threading.ReaderWriterLock;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Net.Http;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Queue;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Web.Soap;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Threading.Tasks;
 using Renvolia.Threading;
-using Renvolia.Monitoring.Alerting;
-using Renvolia.Security.Authentication;
 
 namespace Renvolia.Watchdoc.Servers
 {

@@ -11,23 +11,17 @@ namespace Renvolia.Watchdoc.Servers
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.IO;
 	using Renvolia.Messaging.KeyExchange;
-	using Renvolia.Net;
-	using Renvolia.Network.Http;
 	using Renvolia.Security;
 	using Renvolia.Security.Certificates;
 	using Renvolia.Security.Cryptography;
 	using Renvolia.Serialization.Json;
-	using Renvolia.ServiceModel;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Tools.Security;
-	using Renvolia.Watchdoc.BootStrap;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.HAL.DataProviders;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.SpoolMonitor.Certificates;
 	using Renvolia.Watchdoc.Servers.Domains;
 	using Renvolia.Watchdoc.Servers.Proxies;
-	using Renvolia.Watchdoc.SpoolMonitor.Audit;
 	using Renvolia.Tools;
 	using JetBrains.Annotations;
 
@@ -699,7 +693,7 @@ namespace Renvolia.Watchdoc.Servers
 			node.InnerText = Convert.ToBase64String(p12);
 		}
 
-		public override (X509Certificate2 child, AsymmetricAlgorithm privateKey, X509Certificate2[] additionalCertificates) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
+		public override (X509Certificate2 publicCert, AsymmetricAlgorithm privateKey, X509Certificate2[] certChain) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
 		{
 			if (Sioux.IsProfile) Sioux.Profile("CreateChildCertificate for server " + this.Name);
 			var fromNow = DateTime.Now;

@@ -15,14 +15,9 @@ using Renvolia;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.DynaScript;
 using Renvolia.Globalization;
 using Renvolia.Globalization.Wml;
 using Renvolia.IO;
-using Renvolia.IO.Zip;
-using Renvolia.Printing.Applications;
-using Renvolia.Printing.Plv;
-using Renvolia.Printing.Spooling.Digest;
 using Renvolia.Security;
 using Renvolia.Security.Certificates;
 using Renvolia.Security.Cryptography;
@@ -31,7 +26,6 @@ using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using Renvolia.Web.Client;
-using Renvolia.Web.Formatters.Crystal;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Factories;
@@ -41,8 +35,6 @@ using Renvolia.Watchdoc.Servers.Domains;
 using Renvolia.Watchdoc.Servers.Proxies;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.Certificates;
-using Renvolia.Watchdoc.SpoolMonitor.WebDesk.DynamicPages;
-using Renvolia.Watchdoc.Servers.WebApi;
 
 namespace Renvolia.Watchdoc.Servers
 {
@@ -1953,7 +1945,7 @@ namespace Renvolia.Watchdoc.Servers
 		/// <param name="attributes"></param>
 		/// <param name="expiration"></param>
 		/// <returns></returns>
-		public override (X509Certificate2 Certificate, AsymmetricAlgorithm PrivateKey, X509Certificate2[] Chain) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
+		public override (X509Certificate2 publicCert, AsymmetricAlgorithm privateKey, X509Certificate2[] certChain) CreateChildCertificate(string name, AsymmetricAlgorithm privateKey, JsonObject attributes, TimeSpan expiration)
 		{
 			// Slaves cannot issue certificates. UpdateServerCertificate and UpdateToolsCertificate
 			// ask the master instead.

@@ -11,13 +11,7 @@ using Renvolia.Data.Replication.Sql;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
-using Renvolia.Norrinia.Statistics.ControlCenter;
-using Renvolia.Norrinia.Statistics.Entities.V54;
-using Renvolia.Norrinia.Statistics.Licensing;
-using Renvolia.Norrinia.Statistics.Reports;
-using Renvolia.Norrinia.Statistics.Services;
 using System.Data;
-using Renvolia.Data.Entities.Metadata.Tables;
 
 #endregion
 

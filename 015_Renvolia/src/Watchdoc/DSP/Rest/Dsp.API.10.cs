@@ -8,10 +8,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Threading.Tasks;
 	using Renvolia;
 	using Renvolia.Authentication;
-	using Renvolia.Dynamic;
-	using Renvolia.Dynamic.Json;
 	using Renvolia.FinishingEdition;
-	using Renvolia.Monitoring.Reporting.Entities;
 	using Renvolia.Printing;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web.Hosting;
@@ -23,16 +20,13 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Diagnostics;
 	using Renvolia.Spooling.CoreTypes;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.Common;
-	using Renvolia.Watchdoc.Abstractions.PrintApi.V04;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Monitoring;
-	using Renvolia.Monitoring.Reporting.Tables;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.Queues;
-	using Renvolia.Watchdoc.Queues.TsProxy;
 	using Renvolia.Watchdoc.GeoSites;
 	using NPOI.Util;
 
@@ -40,7 +34,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Watchdoc.SpoolMonitor.API;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 	using PrinterQueue = Renvolia.Watchdoc.Queues.PrinterQueue;
-	using Renvolia.Printing.OextTickets;
 	using Renvolia.Threading.Tasks;
 	using System.Data;
 

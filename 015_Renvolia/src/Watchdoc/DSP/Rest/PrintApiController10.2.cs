@@ -6,12 +6,7 @@ using System.Threading.Tasks;
 using System.Web;
 
 using Renvolia;
-using Renvolia.Collections.Tuples;
-using Renvolia.Core;
-using Renvolia.Core.Core.Tools;
-using Renvolia.Linq;
 using Renvolia.Serialization;
-using Renvolia.Serialization.Encoders;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 
@@ -19,22 +14,17 @@ using Renvolia.Authentication;
 using Renvolia.Crypto.AuthTickets;
 using Renvolia.Diagnostics;
 using Renvolia.Spooling;
-using Renvolia.Spooling.Common.Protocol;
 using Renvolia.Web;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Hosting;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
-using Renvolia.Watchdoc.SpoolMonitor.Api;
 
 using Renvolia.Threading.Tasks;
 using NodaTime;
 using NodaTime.Text;
 using System.Security;
-using Renvolia.Authentication.PasswordHashers;
 using Renvolia.Diagnostics.Contracts;
 using System.Diagnostics.CodeAnalysis;
-using Renvolia.Diagnostics.Text;
-using Renvolia.Serialization.Encoders.Ini;
 
 namespace Renvolia.Watchdoc.DSP.Rest
 {

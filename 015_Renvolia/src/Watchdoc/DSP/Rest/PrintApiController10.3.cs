@@ -7,7 +7,6 @@ using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
-using Renvolia.Watchdoc.SpoolMonitor.API.Serialization;
 using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Web.Hosting;

@@ -9,7 +9,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.IO.Compression;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Serialization.Spreadsheet;
 	using Renvolia.Tools;
 	using HAL.Services.Security;
     using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
@@ -17,7 +16,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
     using NodaTime;
     using NodaTime.Text;
     using Renvolia.Web.Hosting;
-    using Renvolia.Helpers;
     using Renvolia.Security;
     using Renvolia.Web.Client;
     using Renvolia.Authentication;
@@ -26,7 +24,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
     using Renvolia.Diagnostics.Contracts;
     using Renvolia.Logging.Distributed;
     using Renvolia.Runtime;
-    using Renvolia.Tasks;
     using Renvolia.Threading;
     using Renvolia.Watchdoc.SpoolMonitor;
     using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
@@ -34,10 +31,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
     using System.Threading.Tasks;
     using System.Collections.Immutable;
     using System.IO;
-    using Renvolia.Watchdoc.SpoolMonitor.Printers;
     using Renvolia.Web;
-    using Renvolia.Esf;
-    using Renvolia.Schema.Document;
     using System.IO.Compression;
 
 	public partial class PrintApiController10 : SpoolMonitor.API.MvcPerformance.MvcPerformanceController

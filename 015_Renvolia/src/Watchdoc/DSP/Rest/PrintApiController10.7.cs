@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Authentication;
-using Renvolia.Logging.Core;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;

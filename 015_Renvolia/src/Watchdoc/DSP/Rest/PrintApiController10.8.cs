@@ -12,21 +12,17 @@ using Renvolia.Serialization.Json;
 using Renvolia.Spooling;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 using Renvolia.Watchdoc.Authentication;
-using Renvolia.Watchdoc.CC.Helpers;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Watchdoc.LanguageParser;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Server.Reporting;
 using Renvolia.Watchdoc.SpoolMonitor.API;
 using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 using Renvolia.Watchdoc.Ticketing;
 using Renvolia.Web.Hosting;
 using Renvolia.WES;
 using JetBrains.Annotations;
-using Renvolia.Watchdoc.Jobs.Storage;
 
 namespace Renvolia.Watchdoc.DSP.Rest
 {

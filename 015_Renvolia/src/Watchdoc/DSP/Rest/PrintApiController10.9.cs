@@ -9,8 +9,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Crypto.AuthTickets;
 	using Renvolia.Diagnostics;
 	using Renvolia.Integration;
-	using Renvolia.Linq;
-	using Renvolia.Net.Http;
 	using Renvolia.Runtime;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
@@ -21,40 +19,21 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Web.Soap;
 	using NodaTime;
 	using Renvolia.Serialization;
-	using Renvolia.PMV;
 	using Renvolia.Web.Mvc;
-	using Renvolia.Collections.Tuples;
 	using System.Diagnostics;
 	using System.Linq;
 	using System.Net;
 	using System.Runtime.InteropServices;
 	using System.Runtime.Serialization.Json;
 	using System.Web;
-	using Renvolia.Watchdoc.Caching;
 	using Renvolia.Watchdoc.Servers;
-	using Renvolia.Watchdoc.Sites;
-	using Renvolia.Watchdoc.UserSettings;
 	using Sioux = Renvolia.Web.Mvc.MvcTools;
 	using Renvolia.Security.Certificates;
-	using Renvolia.Topologies;
-	using Renvolia.Watchdoc.DSP.Frontend;
 	using Renvolia.Watchdoc.GeoSites;
-	using Renvolia.Watchdoc.Server.Configuration;
 	using Renvolia.Watchdoc.Tags.Expressions;
-	using Renvolia.Web.Soap.Security;
 	using SecurityProtocolType = System.Net.SecurityProtocolType;
 
-	using Renvolia.Integration.Licencing.Entities;
-	using Renvolia.Watchdoc.DSP.Frontend.Print;
-	using Renvolia.Watchdoc.LookupTables;
-	using Renvolia.Watchdoc.Printers;
 	using Renvolia.Watchdoc.Tags;
-	using Renvolia.Watchdoc.Applications;
-	using Renvolia.Watchdoc.Applications.Rendering;
-	using Renvolia.Net;
-	using Renvolia.Net.Snmp.Agent;
-	using Renvolia.Watchdoc.Lite;
-	using Renvolia.Watchdoc.Printers.Workflow;
 	using Renvolia.Watchdoc.Statistics;
 	using ApplicationDescriptor = Renvolia.Watchdoc.DSP.Frontend.Print.ApplicationDescriptor;
 	using JobDescriptor = Renvolia.Watchdoc.DSP.Frontend.Print.JobDescriptor;
@@ -62,7 +41,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using JobUpdate = Renvolia.Watchdoc.DSP.Frontend.Print.JobUpdate;
 	using JobUpdateStatus = Renvolia.Watchdoc.DSP.Frontend.Print.JobUpdateStatus;
 	using ServerDescriptor = Renvolia.Watchdoc.Abstractions.PrintApi.V10.ServerDescriptor;
-	using Renvolia.Integration.Licencing;
 
 	/// <summary>The API controller provides REST operations to query informations about the available printers, ongoing jobs, and queue rankings.</summary>
 	public partial class PrintApiController10 : MvcPerformanceController

@@ -24,26 +24,17 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
-	using Renvolia.Web.Json;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
-	using Renvolia.Watchdoc.API;
-	using Renvolia.Watchdoc.Cluster;
 	using Renvolia.Watchdoc.GeoSites;
-	using Renvolia.Watchdoc.Helpers;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.Parsers;
-	using Renvolia.Watchdoc.Localization;
-	using Renvolia.Watchdoc.OnlinePayment;
-	using Renvolia.Watchdoc.PMV.Integration.Clients;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10.Protocol;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
-	using Renvolia.Watchdoc.SoapInterface;
 	using Renvolia.Watchdoc.SpoolMonitor.UserSettingsManager;
 
 	/// <summary>Controleur pour les fonctions de l'API Cloud qui sont liée à l'API de Google Cloud Print</summary>

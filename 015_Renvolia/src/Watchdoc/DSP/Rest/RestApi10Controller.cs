@@ -6,13 +6,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Net;
 	using Renvolia;
 	using Renvolia.Authentication;
-	using Renvolia.IO.Effigy;
 	using Renvolia.Payment.Pmv;
-	using Renvolia.Security.Services;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
-	using Renvolia.Spooling.Prologue;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;

@@ -11,7 +11,6 @@ using Renvolia.Runtime;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Localization;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.API;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
@@ -19,12 +18,7 @@ using Renvolia.Web.Hosting;
 using Renvolia.Web.Hosting.Authentication;
 using Renvolia.Web.Hosting.Authentication.Headers;
 using Renvolia.Web.Hosting.Authentication.Headers.Packages;
-using Renvolia.Web.Hosting.Session;
-using Renvolia.Web.Hosting.Session.Store;
 using Renvolia.Web.Mvc;
-using Renvolia.Winspool.Printing;
-using Renvolia.Winspool.Xps.XpsToPwg;
-using Renvolia.Winspool.Xps.XpsToXwg;
 using NodaTime.TimeZones;
 
 namespace Renvolia.Watchdoc.DSP.Rest

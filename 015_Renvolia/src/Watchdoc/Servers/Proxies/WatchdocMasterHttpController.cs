@@ -273,7 +273,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		public DspResult GetPublicCerts()
 		{
 			var (membershipCert, masterCert) = this.Master.GetPublicCerts();
-			return Json(new { MembershipPublicCert = membershipCert, MasterPublicCert = masterCert });
+			return Json(new { PrintApiSalt = membershipCert, DomainCertificate = masterCert });
 		}
 
 		[HttpPost("~/sync/compare-config")]

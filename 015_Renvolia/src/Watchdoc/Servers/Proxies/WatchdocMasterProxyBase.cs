@@ -69,7 +69,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 		/// <summary>Downloads the public keys of the certificates for this master server instance</summary>
 		/// <returns>Tuple containing the two base-64 encoded Public Key (first) and Root Public Key (second) of the master certificates</returns>
-		protected abstract (string P, string P0) InternalGetPublicCerts();
+		protected abstract (string Salt, string Certificate) InternalGetPublicCerts();
 
 		/// <summary>Envoie des nouvelles configurations à la machine distante, et récupère les changements de sa part, depuis le dernier timestamp</summary>
 		/// <param name="section">Liste de nom des sections à synchroniser</param>
@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="id">ID of the node for which to download the keys (if not specified, get the keys for the local node on the target domain]</param>
 		/// <param name="guid">GID of the node for which to download the keys (if not specified, get the keys for the local node on the target domain]</param>
 		/// <param name="messageSigner">Message to be signed by the originator node (if not specified, or missing credentials, will be "none")</param>
-		protected abstract (string? GID, string? Key) InternalRequestPrintApiKey(string? id, string? guid, MessageSigner? messageSigner);
+		protected abstract (string Salt, string Secret) InternalRequestPrintApiKey(string? id, string? guid, MessageSigner? messageSigner);
 
 		/// <summary>Demande de finir l'attachement au domaine en tant qu'esclave</summary>
 		/// <param name="id"></param>
@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="attributes">JSON contenant les valeurs des attributes qui seront initialisés dans le certificat.</param>
 		/// <param name="expiration">TimeSpan contenant la durée de validité du certificat</param>
 		/// <param name="p12Password">Mot de passe demandé par windows (PKCS#12) pour l'import des certificats.</param>
-		protected abstract (byte[],string) InternalCreateSlaveCertificate([NotNull] string name, [NotNull] System.Security.Cryptography.AsymmetricAlgorithm key, [NotNull] JsonObject attributes, TimeSpan expiration, string? p12Password = null);
+		protected abstract (byte[] P12, string Password) InternalCreateSlaveCertificate([NotNull] string name, [NotNull] System.Security.Cryptography.AsymmetricAlgorithm key, [NotNull] JsonObject attributes, TimeSpan expiration, string? p12Password = null);
 
 		/// <summary>Demande au master de nous envoyer le répertoire racine par défaut pour ce programme</summary>
 		/// <returns>Chemin d'accès complet au répertoire racine</returns>
@@ -295,7 +295,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 		/// <summary>Downloads the public keys of the certificates for this master server instance</summary>
 		/// <returns>Tuple containing the two base-64 encoded Public Key (first) and Root Public Key (second) of the master certificates</returns>
-		public (string P, string P0) GetPublicCerts()
+		public (string Salt, string Certificate) GetPublicCerts()
 		{
 			return Execute(nameof(GetPublicCerts), InternalGetPublicCerts);
 		}
@@ -397,7 +397,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="id"></param>
 		/// <param name="guid"></param>
 		/// <param name="messageSigner"></param>
-		public (string? GID, string? Key) RequestPrintApiKey(string? id, string? guid, MessageSigner? messageSigner)
+		public (string Salt, string Secret) RequestPrintApiKey(string? id, string? guid, MessageSigner? messageSigner)
 		{
 			Contract.NotNull(id, nameof(id));
 			Contract.NotNull(guid, nameof(guid));
@@ -445,7 +445,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <param name="attributes">JSON contenant les valeurs des attributes qui seront initialisés dans le certificat.</param>
 		/// <param name="expiration">TimeSpan contenant la durée de validité du certificat</param>
 		/// <param name="p12Password">Mot de passe demandé par windows (PKCS#12) pour l'import des certificats.</param>
-		public (byte[],string) CreateSlaveCertificate([NotNull] string name, [NotNull] System.Security.Cryptography.AsymmetricAlgorithm key, [NotNull] JsonObject attributes, TimeSpan expiration, string? p12Password = null)
+		public (byte[] P12, string Password) CreateSlaveCertificate([NotNull] string name, [NotNull] System.Security.Cryptography.AsymmetricAlgorithm key, [NotNull] JsonObject attributes, TimeSpan expiration, string? p12Password = null)
 		{
 			// Called directly, not through Execute. LastAttempt, LastSeen and the error fields are
 			// not touched by this call, and no argument is checked here.

@@ -16,7 +16,6 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Web;
 	using Renvolia.Web.Client;
-	using Renvolia.Xml;
 
 	public sealed class WatchdocSingleHttpProxy : WatchdocSingleProxyBase
 	{

@@ -3,7 +3,6 @@ using System.Net;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.HAL;
-using Renvolia.HAL.Domain;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;

@@ -63,7 +63,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 		/// <exception cref="Renvolia.Web.Client.DspWebException">If an internal server error occurred</exception>
 		/// <exception cref="HALFaultException">If the exchange failed</exception>
 		/// <exception cref="HALAccessDeniedException">If the remote slave does not trust us</exception>
-		protected abstract ValueTuple<string, string, string, DateTimeOffset> InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime);
+		protected abstract (string Id, string Version, string Guid, DateTimeOffset Time) InternalPing(string id, DateTimeOffset time, string version, TimeSpan? uptime);
 
 		/// <summary>Return the server descriptor of the remotre server</summary>
 		protected abstract ServerDescriptor InternalGetServerDescriptor();
