@@ -65,5 +65,26 @@ namespace Renvolia.Collections
 			return dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 		}
 
+		/// <summary>Items that are not null</summary>
+		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items)
+			where T : class
+		{
+			foreach (var item in items)
+			{
+				if (item != null) yield return item;
+			}
+		}
+
+		/// <summary>First item whose key, given by the selector, equals <paramref name="value"/>, or the default if none does</summary>
+		public static T FirstEqualOrDefault<T, TKey>(this IEnumerable<T> items, Func<T, TKey> selector, TKey value)
+		{
+			var comparer = EqualityComparer<TKey>.Default;
+			foreach (var item in items)
+			{
+				if (comparer.Equals(selector(item), value)) return item;
+			}
+			return default;
+		}
+
 	}
 }

@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.Servers
 				PasswordType = KTL.GetAttribute(node, "sql/password@type", "password"),
 				PasswordEtag = KTL.GetAttribute(node, "sql/password@etag"),
 				PasswordHash = KTL.GetTag(node, "sql/password"),
-				PasswordPlainText = secureConfig.GetEncryptedString(KTL.SelectSingleNode(node, "sql/password")),
+				PasswordPlainText = secureConfig.GetEncryptedString(KTL.SelectSingleNode(node, "sql/password"), null),
 
 				DbmType = KTL.GetTag(node, "sql/dbmtype"),
 				Sspi = KTL.GetTagBool(node, "sql/sspi"),
@@ -206,7 +206,7 @@ namespace Renvolia.Watchdoc.Servers
 			builder.WriteField("storage", Storage.ToString());
 
 			builder.BeginElement("sql");
-			builder.BeginElementWithAttributes("password", (PasswordType, "plain", string.Empty));
+			builder.BeginElementWithAttributes("password", new { type = PasswordType, algo = "plain", etag = string.Empty });
 			builder.Write(PasswordPlainText, -1);
 			builder.EndElement("password");
 			builder.WriteField("dbmtype", DbmType);

@@ -56,6 +56,8 @@ namespace Renvolia.Watchdoc.Servers
 		LeavePending,
 		/// <summary>An attempt to leave a domain failed</summary>
 		LeaveFailed,
+		/// <summary>An attempt to join a domain has been cancelled</summary>
+		JoinCanceled,
 	}
 
 	/// <summary>

@@ -208,7 +208,7 @@ namespace Renvolia.Watchdoc.Servers
 					? WatchdocServerType.Slave
 					: uri.IndexOf("MASTER", StringComparison.OrdinalIgnoreCase) >= 0
 						? WatchdocServerType.Master
-						: WatchdocServerType.Standalone;
+						: WatchdocServerType.Single;
 				server = new ServerSlot(serverId, type) { View = null };
 			}
 
@@ -218,7 +218,7 @@ namespace Renvolia.Watchdoc.Servers
 					return new MasterProxyWrapper(server);
 				case WatchdocServerType.Slave:
 					return new SlaveProxyWrapper(server);
-				case WatchdocServerType.Standalone:
+				case WatchdocServerType.Single:
 					return new SingleProxyWrapper(server);
 			}
 			// This is reached only for WatchdocServerType values that have no wrapper.

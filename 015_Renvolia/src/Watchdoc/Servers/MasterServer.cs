@@ -520,7 +520,7 @@ namespace Renvolia.Watchdoc.Servers
 
             UpdateSlaveSuccess(slave);
 
-            var queues = Context.SelectPrinterQueues<ExternalQueue, string>(slaveId, (q, x) => q.ServerId == x, onlyEnabled: false);
+            var queues = Context.SelectPrinterQueues<ExternalQueue, string>(slaveId, (q, x) => q.ServerId == x, false);
 
             return SyncOperationList.CreateList(this.Id, this.Guid, queues, SyncOperationKind.IHaveVersion);
         }
@@ -916,7 +916,7 @@ namespace Renvolia.Watchdoc.Servers
         /// cheapest ones. The same seed and the same Ids give the same order; without a seed the
         /// order is random per call.
         /// </summary>
-        public List<(IDomainSlaveView slave, int cost)> ChooseServer(List<IDomainSlaveView> candidates, int count, string orderBy = null, string seed = null)
+        public List<(IDomainSlaveView Server, int Score)> ChooseServer(List<IDomainSlaveView> candidates, int count, string orderBy = null, string seed = null)
         {
             // for now, distribution is uniform across all candidates
 
@@ -1140,7 +1140,7 @@ namespace Renvolia.Watchdoc.Servers
                                             try
                                             {
                                                 if (Sioux.IsProfile) Sioux.Profile($"Notifying server {slave.Id} at {slave.Uri} of config change...");
-                                                slave.Proxy.ConfigSyncNotification(host: null);
+                                                slave.Proxy.ConfigSyncNotification(sections: null);
                                                 if (Sioux.IsDebug) Sioux.Debug($"Slave server {slave.Id} at {slave.Uri} has been notified of configuration change");
                                             }
                                             catch (Exception e) when (!e.IsFatalError())

@@ -534,7 +534,7 @@ namespace Renvolia.Watchdoc.Servers
 
             // The GUID is kept from the current item, while each update gets a new ETag.
             metadata.ItemGUID = currentInfos.ItemGUID;
-            metadata.ItemEtag = Guid.NewGuid().ToString();
+            metadata.ItemEtag = System.Guid.NewGuid().ToString();
             
             // Written under the current domain id, whatever id the incoming XML carries.
             metadata.WriteToXml(m_configDomain.GetConfigNode("domain-info[@id=\"" + currentInfos.Id + "\"]"));

@@ -117,7 +117,7 @@ namespace Renvolia.Watchdoc.Servers
 		public WatchdocServerType Type
 		{
 			[DebuggerStepThrough]
-			get { return WatchdocServerType.SingleServer; }
+			get { return WatchdocServerType.Single; }
 		}
 
 		#endregion

@@ -300,7 +300,7 @@ namespace Renvolia.Watchdoc.Servers
 				LicenseKeyEtag = node.GetAttribute("license-key@etag"),
 				LicenseKeyType = node.GetAttribute("license-key@type", "password"),
 				LicenseKeyHash = node.GetTag("license-key"),
-				LicenseKeyPlainText = secureConfig.GetEncryptedString(KTL.SelectSingleNode(node, "license-key")),
+				LicenseKeyPlainText = secureConfig.GetEncryptedString(KTL.SelectSingleNode(node, "license-key"), null),
 				Node = node
 			};
 

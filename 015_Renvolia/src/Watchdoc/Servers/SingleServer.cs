@@ -239,7 +239,7 @@ namespace Renvolia.Watchdoc.Servers
             // The endpoint host is chosen in order: the explicit join-domain-with-dns value, then
             // the public IP if join-domain-with-ip is set, then the server DNS. A value of only
             // spaces trims to empty and falls through.
-            if (string.IsNullOrEmpty(dns) && this.Context.ConfigServer.GetBoolean("local/join-domain-with-ip"))
+            if (string.IsNullOrEmpty(dns) && this.Context.ConfigServer.GetBoolean("local/join-domain-with-ip", false))
                 dns = Context.ServerPublicIp;
 
 			if (string.IsNullOrEmpty(dns))

@@ -1754,12 +1754,12 @@ namespace Renvolia.Watchdoc.Servers
 		/// <returns></returns>
 		public (SyncOperationList QueuesFromMaster, SyncOperationList QueuesFromLocal, SyncOperationList FinalResult) SyncLocalQueuesWithMaster()
 		{
-			// Queues of type Slave are not sent. Only queues defined on this server are compared
+			// Queues of type External are not sent. Only queues defined on this server are compared
 			// with the master's external list.
 			if (Sioux.IsInfo) Sioux.Info("Starting local queues sync with master");
 
 			var queues = this.Context.EnumPrinterQueues<PrinterQueue>(false);
-			queues = queues.Where(q => q.Type != QueueType.Slave).ToList();
+			queues = queues.Where(q => q.Type != QueueType.External).ToList();
 			// on recupere la serial du master
 
 			var externalQueues = m_domain.PrimaryMaster.Proxy.QueuesSyncExternal(Id);

@@ -344,7 +344,7 @@ namespace Renvolia.Watchdoc.Servers
 			{ // cert is missing
 				return false;
 			}
-			return toolsCert.CheckCertificateIsCurrent(DateTime.Now);
+			return CertificateHelper.CheckCertificateIsCurrent(toolsCert, DateTime.Now);
 		}
 
 		protected bool HasValidServerCertificate()
@@ -354,7 +354,7 @@ namespace Renvolia.Watchdoc.Servers
 			{ // missing
 				return false;
 			}
-			return cert.CheckCertificateIsCurrent(DateTime.Now);
+			return CertificateHelper.CheckCertificateIsCurrent(cert, DateTime.Now);
 		}
 
 		protected virtual void GenerateToolCertificate()
@@ -673,7 +673,7 @@ namespace Renvolia.Watchdoc.Servers
 				// if the type of queue changed, we need to restart all printers that were using the old type!
 				if (prevType != this.Settings.QueueType)
 				{
-					foreach (var grp in this.Context.FindPrinterGroups((grp) => grp.Type == QueueType.Detached))
+					foreach (var grp in this.Context.FindPrinterGroups((grp) => grp.Type == QueueType.UseServer))
 					{
 						foreach (var prn in grp.GetMembers())
 						{

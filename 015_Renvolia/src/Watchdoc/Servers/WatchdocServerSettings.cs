@@ -33,8 +33,8 @@ namespace Renvolia.Watchdoc.Servers
 		{
 			get
 			{
-				// When "type" is absent, Any is returned.
-				return m_configQueue.GetEnum("type", QueueType.Any);
+				// When "type" is absent, Invalid is returned.
+				return m_configQueue.GetEnum("type", QueueType.Invalid);
 			}
 		}
 

@@ -55,7 +55,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 
 		public MasterDomainControllerView(WatchdocContext context)
 		{
-			this.ConfigDomain = context.GetConfigNode(DefaultDomainConfigXPath, create: true);
+			this.ConfigDomain = context.GetConfigNode(DefaultDomainConfigXPath, createIfMissing: true);
 		}
 
 		/// <summary>Instance d'une usine qui sera chargé de créer le "Proxy" pour communiquer avec l'esclave</summary>
@@ -117,11 +117,11 @@ namespace Renvolia.Watchdoc.Servers.Domains
 
 		/// <summary>Get a member of the domain, with its id or guid</summary>
 		/// <returns>Member or null if no matching member is found</returns>
-		public IDomainMemberView this[string id] => GetMasterById(id) ?? GetSlaveById(id);
+		public IDomainMemberView this[string id] => (IDomainMemberView)GetMasterById(id) ?? GetSlaveById(id);
 
 		IDomainMemberView IDomainControllerView.GetById(string id) => this[id];
 
-		IDomainMemberView IDomainControllerView.GetByGuid(string guid) => GetMasterByGuid(guid) ?? GetSlaveByGuid(guid);
+		IDomainMemberView IDomainControllerView.GetByGuid(string guid) => (IDomainMemberView)GetMasterByGuid(guid) ?? GetSlaveByGuid(guid);
 
 		/// <summary>Get the primary master with the specified id</summary>
 		public IDomainMasterView GetMasterById(string id) => this.m_localMaster?.Id == id ? this.m_localMaster : null;

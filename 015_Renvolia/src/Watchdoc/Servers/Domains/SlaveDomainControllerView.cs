@@ -29,8 +29,6 @@ namespace Renvolia.Watchdoc.Servers.Domains
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Reporting;
 	using Renvolia.Watchdoc.Tags;
-	using SaaS = Renvolia.Watchdoc.SaaSCommon;
-	using LDAP = Renvolia.Watchdoc.Ldap.Server;
 	using Renvolia.Memory;
 	using Renvolia.Networking.Snmp;
 	using Renvolia.Threading.Scheduling;
@@ -49,7 +47,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 	{
 		internal const string DefaultDomainConfigXPath = "domains/domain";
 
-		internal ConfigNode ConfigDomain = null!;
+		internal ConfigNode ConfigDomain;
 
 		private static readonly SiouxSink Sioux = new SiouxSink("SRV", "SlaveDomainControllerView");
 
@@ -892,7 +890,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 				else
 				{
 					this.Tags = hashSet;
-					m_config.SetString("tags", TagEvaluator.CombineTags(hashSet, allowTrailingTag: true));
+					m_config.SetString("tags", TagEvaluator.CombineTags(hashSet));
 				}
 			}
 

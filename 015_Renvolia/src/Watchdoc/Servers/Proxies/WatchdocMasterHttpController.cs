@@ -393,7 +393,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			if (string.IsNullOrEmpty(id)) throw new ArgumentException("Missing 'Id' property");
 			if (string.IsNullOrEmpty(guid)) throw new ArgumentException("Missing 'Guid' property");
 			if (string.IsNullOrEmpty(uri)) throw new ArgumentException("Missing 'Uri' property");
-			if (mode == ServerSynchMode.Undefined) throw new ArgumentException("Missing 'SynchMode' property");
+			if (mode == ServerSynchMode.None) throw new ArgumentException("Missing 'SynchMode' property");
 
 			this.Master.OnRequestJoinDomainAsSlave(id, guid, new Uri(uri), mode, force);
 
@@ -486,9 +486,9 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 				return DspResult.Unauthorized;
 			}
 
-			var keyId = HttpHeader.GetTokenAttribute(authHeader, "KeyId");
-			var challenge = HttpHeader.GetTokenAttribute(authHeader, "Challenge");
-			var hash = HttpHeader.GetTokenAttribute(authHeader, "Hash");
+			var keyId = HttpHeader.GetTokenAttribute(authHeader, "KeyId", null);
+			var challenge = HttpHeader.GetTokenAttribute(authHeader, "Challenge", null);
+			var hash = HttpHeader.GetTokenAttribute(authHeader, "Hash", null);
 			if (string.IsNullOrEmpty(keyId) || string.IsNullOrEmpty(challenge) || string.IsNullOrEmpty(hash))
 			{
 				if (Sioux.IsWarning) Sioux.Warning(BAD_HEADER_INVALID + " (value=" + authHeader + ")");

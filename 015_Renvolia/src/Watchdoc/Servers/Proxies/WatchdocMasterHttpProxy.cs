@@ -568,9 +568,9 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			// Quoted tokens, for example KeyId="server-SRV1", Hash="SHA256",
 			// Challenge="<signature>".
-			string authz = HttpHeader.AppendTokenValue("", "KeyId", keyId, forceQuoted: true);
-			authz = HttpHeader.AppendTokenValue(authz, "Hash", hashAlgo, forceQuoted: true);
-			authz = HttpHeader.AppendTokenValue(authz, "Challenge", challenge, forceQuoted: true);
+			string authz = HttpHeader.AppendTokenValue("", "KeyId", keyId, withQuotes: true);
+			authz = HttpHeader.AppendTokenValue(authz, "Hash", hashAlgo, withQuotes: true);
+			authz = HttpHeader.AppendTokenValue(authz, "Challenge", challenge, withQuotes: true);
 
 			var headers = new HttpHeaderCollection()
 			{

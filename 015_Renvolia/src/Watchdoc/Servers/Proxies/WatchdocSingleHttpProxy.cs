@@ -113,7 +113,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			// ensure that the path has a trailing /
 			url = url.EndsWith("/", StringComparison.Ordinal) ? url + action : url + "/" + action;
 			// ensure that we don't have any caching issue, specially during upgrades
-			url = url.PackQuery("v={0}".FormatQuery(AWDSpoolMonitor.ServerVersion));
+			url = Web.UrlUtility.PackQuery(url, Web.UrlUtility.FormatQuery("v={0}", AWDSpoolMonitor.ServerVersion));
 			return url;
 		}
 
