@@ -207,7 +207,13 @@ namespace Renvolia.Watchdoc.HAL
 		PassThrough = 10,
 
 		/// <summary>Universal (works as VIP, Normal or E-Quota)</summary>
-		Universal = 11
+		Universal = 11,
+
+		/// <summary>Queue of a printer equipped with a NetPod terminal</summary>
+		Netpod = 12,
+
+		/// <summary>Child queue of a universal queue</summary>
+		UniversalChildren = 13
 	}
 
 	/// <summary>Etat d'une imprimante (retour des DS, NT ou WIN2K)</summary>
@@ -2061,6 +2067,9 @@ namespace Renvolia.Watchdoc.HAL
 	/// <summary>Enumération du type des instances Client existentes dans Watchdoc Admin</summary>
 	public enum InstanceType
 	{
+		/// <summary>Type not known (written in lower case in the configuration)</summary>
+		Unknown = -1,
+
 		/// <summary>Watchdoc Admin instancié en local (en visio)</summary>
 		Web = 0,
 

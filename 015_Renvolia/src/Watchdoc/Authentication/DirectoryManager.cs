@@ -12,6 +12,7 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Hashing;
 using Renvolia.Watchdoc.Scheduling;
+using Task = System.Threading.Tasks.Task;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Serialization;
 using Renvolia.Crypto;
@@ -39,7 +40,7 @@ namespace Renvolia.Watchdoc.Authentication
 
 		public void Create(Token token, string id, string xml)
 		{
-			Context.CheckProductFamily(Crystal.CrystalProducts.All);
+			Context.CheckProductFamily(SpoolMonitor.Crystal.CrystalProducts.All);
 
 			var dir = Context.Directories[id];
 			if (dir != null)

@@ -106,7 +106,7 @@ public sealed record Secret
 		{
 			case FormatBinary: throw new InvalidOperationException($"Token '{this.Name}' contains binary data, and not JSON data.");
 			case FormatText: throw new InvalidOperationException($"Token '{this.Name}' contains textual data, and not JSON data.");
-			case FormatJson: return CrystalJson.Deserialize<TSecret>(this.RawData)!;
+			case FormatJson: return CrystalJson.Deserialize<TSecret>(this.RawData.ToStringUtf8())!;
 			default: throw new NotSupportedException($"Token encoding '{this.Format}' not supported");
 		}
 	}

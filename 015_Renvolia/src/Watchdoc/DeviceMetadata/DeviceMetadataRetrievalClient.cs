@@ -151,13 +151,13 @@ namespace Renvolia.Watchdoc.DeviceMetadata
 				return null;
 			}
 
-			string packageName = reply.Method.HWIDResponses.dmdhwid.fn;
+			string packageName = ((dynamic)reply.Method).HWIDResponses.dmdhwid.fn;
 			if (string.IsNullOrEmpty(packageName)) return null; // nothing to download!
 
-			string relPath = reply.Method.HWIDResponses.dmdhwid.pp;
+			string relPath = ((dynamic)reply.Method).HWIDResponses.dmdhwid.pp;
 			if (string.IsNullOrEmpty(relPath)) return null;
 
-			string baseUrl = reply.Header.phuri;
+			string baseUrl = ((dynamic)reply.Header).phuri;
 			if (string.IsNullOrEmpty(baseUrl)) return null;
 
 			string packageUri = baseUrl + relPath + "/" + packageName;

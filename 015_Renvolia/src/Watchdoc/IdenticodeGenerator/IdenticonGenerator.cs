@@ -395,6 +395,16 @@ namespace Renvolia.Watchdoc.IdenticodeGenerator
 			return idText.ToUpperInvariant();
 		}
 
+		/// <summary>
+		/// Image of a user whose name gives no initials: the plain circle of the usage's size, in the
+		/// first colour of the palette.
+		/// </summary>
+		private string GetDefaultImage(string usage)
+		{
+			var sizes = GetSizes(usage);
+			return GenerateSvg(string.Empty, (Palette[0], TextColor), sizes.size, sizes.fontSize, sizes.xPercent, sizes.yPercent);
+		}
+
 		private (int size, float fontSize, double xPercent, double yPercent) GetSizes(string usage)
 		{
 			if (!SizeDefinitions.TryGetValue(usage, out var sizes))

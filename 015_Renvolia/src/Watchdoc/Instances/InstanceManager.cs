@@ -151,14 +151,14 @@ namespace Renvolia.Watchdoc.Instances
 					{
 						// Only these types are rewritten to v4. Other types keep their version and
 						// are only checked for the unsupported PIN mode.
-						case InstanceType.WesHyland:
-						case InstanceType.WesKM:
-						case InstanceType.WesOsa:
-						case InstanceType.WesOpenPlatform:
-						case InstanceType.WesEsf:
-						case InstanceType.WesHP:
+						case InstanceType.WesToshibaESF:
+						case InstanceType.WesKMOpenAPI:
+						case InstanceType.WesSharpOSA:
+						case InstanceType.WesToshibaOP:
+						case InstanceType.WesLexmarkESF:
+						case InstanceType.WesHPOXPD:
 						case InstanceType.WesEpsonHello:
-						case InstanceType.WesKyocera:
+						case InstanceType.WesKyoceraHyPAS:
 							{
 								MigrateWesInstanceToV4(id, deviceType);
 								break;
@@ -242,9 +242,9 @@ namespace Renvolia.Watchdoc.Instances
 			// ArgumentException for a name that is not an InstanceType member.
 			var type = (InstanceType) Enum.Parse(typeof(InstanceType), node.GetAttribute("type", "web"), true);
 
-			// Several types share one class. WesEsf, WesEsfSha and WesHyland build EsfWesInstance.
+			// Several types share one class. WesLexmarkESF, WesSharpESF and WesToshibaESF build EsfWesInstance.
 			// NetPod, WesCopicode and WesCapService build NetPodInstance. Both OpenPlatform types
-			// build OpenPlatformWesInstance. NetPodDsp and WesPhone always throw.
+			// build OpenPlatformWesInstance. Dsp and WesPhone always throw.
 			switch (type)
 			{
 				case InstanceType.Web:
@@ -258,42 +258,42 @@ namespace Renvolia.Watchdoc.Instances
 						return new NetPodInstance(this.Context, id);
 					}
 
-				case InstanceType.NetPodDsp:
+				case InstanceType.Dsp:
 				{
 					throw new NotSupportedException("The legacy DSP API is not supported anymore. Migrate the configuration of profile " + id + " to use a WES instance instead!");
 				}
 
-				case InstanceType.WesKM:
+				case InstanceType.WesKMOpenAPI:
 				{
 					return new KMWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesOsa:
+				case InstanceType.WesSharpOSA:
 				{
 					return new OsaWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesEsfSha:
+				case InstanceType.WesSharpESF:
 				{
 					return new EsfWesInstance(this.Context, id);
 				}
 					
-				case InstanceType.WesXoa:
+				case InstanceType.WesSamsungXOA:
 				{
 					return new XoaWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesEsf:
+				case InstanceType.WesLexmarkESF:
 				{
 					return new EsfWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesRicoh:
+				case InstanceType.WesRicohNX:
 				{
 					return new RicohWesInstance(this.Context, id);
 				}
 				
-				case InstanceType.WesEip:
+				case InstanceType.WesXeroxEIP:
 				{
 					return new EipWesInstance(this.Context, id);
 				}
@@ -303,22 +303,22 @@ namespace Renvolia.Watchdoc.Instances
 					return new OkisXP2WesInstance(this.Context, id);
 				}
 
-				case InstanceType.NetPodOpenPlatform:
+				case InstanceType.WesOkiOP:
 				{
 					return new OpenPlatformWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesOpenPlatform:
+				case InstanceType.WesToshibaOP:
 				{
 					return new OpenPlatformWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesHyland:
+				case InstanceType.WesToshibaESF:
 				{
 					return new EsfWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesHP:
+				case InstanceType.WesHPOXPD:
 				{
 					return new HPWesInstance(this.Context, id);
 				}
@@ -343,7 +343,7 @@ namespace Renvolia.Watchdoc.Instances
 					return new MeapWesInstance(this.Context, id);
 				}
 
-				case InstanceType.WesKyocera:
+				case InstanceType.WesKyoceraHyPAS:
 				{
 					return new HyPASWesInstance(this.Context, id);
 				}
@@ -738,12 +738,12 @@ namespace Renvolia.Watchdoc.Instances
 			// Any type not listed defaults to protocol 3.
 			switch (type)
 			{
-				case InstanceType.WesKM:
-				case InstanceType.WesOsa:
-				case InstanceType.WesOpenPlatform:
-				case InstanceType.WesHyland:
-				case InstanceType.WesHP:
-				case InstanceType.WesKyocera:
+				case InstanceType.WesKMOpenAPI:
+				case InstanceType.WesSharpOSA:
+				case InstanceType.WesToshibaOP:
+				case InstanceType.WesToshibaESF:
+				case InstanceType.WesHPOXPD:
+				case InstanceType.WesKyoceraHyPAS:
 				case InstanceType.WesEpsonHello: // Epson
 				case InstanceType.WesRicohSop:
 				{
@@ -1087,7 +1087,7 @@ namespace Renvolia.Watchdoc.Instances
 				// The iterator is lazy and reads the live config on each enumeration. Items with
 				// local scope are never listed.
 				var instance = CreateInstanceFromNode(node);
-				if (instance.Type != InstanceType.NetPodDsp && !instance.ItemScopeIsLocal)
+				if (instance.Type != InstanceType.Dsp && !instance.ItemScopeIsLocal)
 				{ // instance is replicable
 					yield return instance;
 				}

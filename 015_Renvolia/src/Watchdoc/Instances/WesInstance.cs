@@ -244,10 +244,10 @@ namespace Renvolia.Watchdoc.Instances
 		{
 			get
 			{
-				Field field;
-				if(!Enum.TryParse<Field>(this.m_config.GetString("auth/keyb/primary_field", string.Empty), out field))
+				Field @field;
+				if(!Enum.TryParse<Field>(this.m_config.GetString("auth/keyb/primary_field", string.Empty), out @field))
 					return Field.login;
-				return field;
+				return @field;
 			}
 		}
 
@@ -258,10 +258,10 @@ namespace Renvolia.Watchdoc.Instances
 		{
 			get
 			{
-				Field field;
-				if(!Enum.TryParse<Field>(this.m_config.GetString("auth/keyb/secondary_field", string.Empty), out field))
+				Field @field;
+				if(!Enum.TryParse<Field>(this.m_config.GetString("auth/keyb/secondary_field", string.Empty), out @field))
 					return Field.fullname;
-				return field;
+				return @field;
 			}
 		}
 

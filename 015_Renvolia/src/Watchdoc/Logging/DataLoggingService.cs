@@ -1006,7 +1006,7 @@ namespace Renvolia.Watchdoc.Logging
 		public void RegisterValue(MonitoredValue value)
 		{
 			Contract.NotNull(value, nameof(value));
-			if (value.Type == MonitorValueType.Null) throw new ArgumentException("Cannot regiter Null type value!", nameof(value));
+			if (value.Type == MonitoredType.Null) throw new ArgumentException("Cannot regiter Null type value!", nameof(value));
 			lock (m_values)
 			{
 				// A duplicate id, compared case-insensitively, throws instead of replacing the

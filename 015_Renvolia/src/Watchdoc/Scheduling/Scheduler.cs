@@ -53,11 +53,11 @@ namespace Renvolia.Watchdoc.Scheduling
 
 		/// <summary>
 		/// Returns at once without locking if a result is already set. It throws once the task has
-		/// been cancelled. If the timeout expires with no result, it returns Undefined.
+		/// been cancelled. If the timeout expires with no result, it returns Queued.
 		/// </summary>
 		public ResultCode Wait(TimeSpan timeout)
 		{
-			if (this.ResultCode != ResultCode.Undefined) return this.ResultCode;
+			if (this.ResultCode != ResultCode.Queued) return this.ResultCode;
 
 			if (this.Lock == null) throw new InvalidOperationException("Task already cancelled ?");
 
@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.Scheduling
 				// Checked again under the lock, because the result may have been set and pulsed
 				// between the first check and taking the lock. Without this check the wait would
 				// run the full timeout.
-				if (this.ResultCode != ResultCode.Undefined) return this.ResultCode;
+				if (this.ResultCode != ResultCode.Queued) return this.ResultCode;
 				Monitor.Wait(this.Lock, timeout);
 			}
 			return this.ResultCode;
@@ -80,11 +80,11 @@ namespace Renvolia.Watchdoc.Scheduling
 			// The task is marked Aborted only if no result exists yet, and one waiter is woken.
 			// Clearing Lock makes a second call skip this block. Operation and references are
 			// reset even when a result was already set.
-			if (this.Lock != null && this.ResultCode == ResultCode.Undefined)
+			if (this.Lock != null && this.ResultCode == ResultCode.Queued)
 			{ //The task is currently running and no result was obtain -> represents it as to action
 				lock (this.Lock) //Wait til task is done
 				{   //others checks on ResultCode might be usefull... -> locked section
-					if (this.ResultCode == ResultCode.Undefined)
+					if (this.ResultCode == ResultCode.Queued)
 					{
 						this.ResultCode = ResultCode.Aborted;
 						Monitor.Pulse(this.Lock);
@@ -229,7 +229,7 @@ namespace Renvolia.Watchdoc.Scheduling
 
 		public void Start()
 		{
-			ThreadMaster.Launch(out m_threadAlarm, Run, "Alarm");
+			ThreadMaster.Launch(out m_threadAlarm, Run, "Alarm", ThreadPriority.Normal, true);
 
 			foreach (var jobWorker in m_jobWorkers)
 			{

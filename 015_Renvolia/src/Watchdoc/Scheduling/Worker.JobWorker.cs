@@ -146,11 +146,11 @@ namespace Renvolia.Watchdoc.Scheduling
 			// its read stream.
 			if (oldJob.HALJob is IHALJobWithPath jobWithPath)
 			{
-				chunkJob = jobStore.AddJob(newId, oldJob.QueueId, oldJob.Queue.OriginalQueueType == QueueType.Automatic, oldJob.User, oldJob.Title, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Station.Name, jobWithPath.JobPath, default);
+				chunkJob = jobStore.AddJob(newId, oldJob.QueueId, oldJob.Queue.OriginalQueueType == QueueType.Block, oldJob.User, oldJob.Title, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Station.Name, jobWithPath.JobPath, default);
 			}
 			else
 			{
-				chunkJob = jobStore.AddJob(newId, oldJob.QueueId, oldJob.Queue.OriginalQueueType == QueueType.Automatic, oldJob.User, oldJob.Title, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Station.Name, oldJob.GetReadStream(), default);
+				chunkJob = jobStore.AddJob(newId, oldJob.QueueId, oldJob.Queue.OriginalQueueType == QueueType.Block, oldJob.User, oldJob.Title, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Station.Name, oldJob.GetReadStream(), default);
 			}
 			// save it!
 			var queueId = oldJob.QueueId;
@@ -165,7 +165,7 @@ namespace Renvolia.Watchdoc.Scheduling
 			halJob.User = chunkJob.UserId;
 			halJob.Date = chunkJob.LastWriteDate.ToDateTimeOffset().LocalDateTime;
 			halJob.Title = chunkJob.Title;
-			halJob.Status = HALJobStatus.Spooled;
+			halJob.Status = HALJobStatus.Idle;
 			halJob.Size = chunkJob.SpoolSize.GetValueOrDefault(0);
 			halJob.Station = chunkJob.Station;
 
@@ -175,7 +175,7 @@ namespace Renvolia.Watchdoc.Scheduling
 			// here leaves the old job in place.
 			var job = new Job(oldJob.Context, printer, halJob, false);
 			// delete the old job
-			oldJob.Delete(JobDeletionReason.CryptoMove);
+			oldJob.Delete(JobDeletionReason.Encrypted);
 			// add the new job
 			printer.AddJob(job);
 			task.ResultCode = ResultCode.Success;
@@ -269,29 +269,29 @@ namespace Renvolia.Watchdoc.Scheduling
 				{
 					Sioux.Error($"Unblocking error for {task.Job}: [{ex.GetType().Name}] {ex.Message}");
 				}
-				task.Job.LastFailureType = FailureType.System;
+				task.Job.LastFailureType = FailureType.SystemProblem;
 				task.Job.ParseError.AddMessage(false, JobParseErrorCode.SystemError, ex.Message, null, -1, "SYSTEM");
 				task.Job.IsError = true;
 				task.Job.Queue.OnJobError(task.Job, Statistics.FailureCode.SystemError);
 				if (task.Job.Queue.IsAccountingErrorDelete)
 				{
-					task.Job.Delete(JobDeletionReason.Errors);
+					task.Job.Delete(JobDeletionReason.Error);
 				}
 
 				task.ResultCode = ResultCode.Failed;
 				return;
 			}
 
-			// Handled like an exception, but recorded with JobParseErrorCode.ParseError.
+			// Handled like an exception, but recorded with JobParseErrorCode.LogicalError.
 			if (resultJob == null)
 			{
-				task.Job.LastFailureType = FailureType.System;
-				task.Job.ParseError.AddMessage(false, JobParseErrorCode.ParseError, "Unblocking failed with no reason", null, -1, "SYSTEM");
+				task.Job.LastFailureType = FailureType.SystemProblem;
+				task.Job.ParseError.AddMessage(false, JobParseErrorCode.LogicalError, "Unblocking failed with no reason", null, -1, "SYSTEM");
 				task.Job.IsError = true;
 				task.Job.Queue.OnJobError(task.Job, Statistics.FailureCode.SystemError);
 				if (task.Job.Queue.IsAccountingErrorDelete)
 				{
-					task.Job.Delete(JobDeletionReason.Errors);
+					task.Job.Delete(JobDeletionReason.Error);
 				}
 				task.ResultCode = ResultCode.Failed;
 				return;

@@ -338,7 +338,7 @@ namespace Renvolia.Watchdoc.Scheduling
 							continue;
 						}
 
-						if (task.Priority == Priority.Urgent || task.Priority == Priority.Highest)
+						if (task.Priority == Priority.TopPriority || task.Priority == Priority.Highest)
 						{
 							Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
 						}
@@ -378,7 +378,7 @@ namespace Renvolia.Watchdoc.Scheduling
 							Thread.ResetAbort();
 							// For example, a task killed after 91.3 seconds reports "more than
 							// 91.3 seconds".
-							task.Result = new InvalidOperationException(string.Format(Globalization.CultureInfo.InvariantCulture, "The task has been cancelled because it was running for more than {0:N1} seconds.", CurrentTaskRunningSince.TotalSeconds));
+							task.Result = new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "The task has been cancelled because it was running for more than {0:N1} seconds.", CurrentTaskRunningSince.TotalSeconds));
 							m_killZombie = false;
 						}
 						catch (Exception ex)

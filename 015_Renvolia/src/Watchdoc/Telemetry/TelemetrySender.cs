@@ -559,7 +559,7 @@ namespace Renvolia.Watchdoc.Telemetry
 
 		internal List<QueueModel> GenerateQueues()
 		{
-			var list = Context.SelectPrinterQueues<PrinterQueue>(q => q.Type == QueueType.Netpod || q.Type == QueueType.Remote || q.Type == QueueType.Universal || q.Type == QueueType.Monitor|| q.Type == QueueType.UniversalChildren, false);
+			var list = Context.SelectPrinterQueues<PrinterQueue>(q => q.Type == QueueType.Netpod || q.Type == QueueType.Remote || q.Type == QueueType.Universal || q.Type == QueueType.NetMon|| q.Type == QueueType.UniversalChildren, false);
 			var queues = new List<QueueModel>(list.Count);
 			foreach (var queue in list)
 			{
@@ -697,7 +697,7 @@ namespace Renvolia.Watchdoc.Telemetry
 		{
 			WesDeviceSessionHandler handler = null;
 			if (queue.SupportsDeviceSessionHandler)
-				queue.TryGetDeviceSessionHandler(out handler);
+				queue.TryGetDeviceSessionHandler(out handler, false);
 			// Defaults to now. DateTime.MinValue in the handler or queue fields means no date is
 			// known.
 			var netpodLastSeen = DateTime.Now;
@@ -847,7 +847,7 @@ namespace Renvolia.Watchdoc.Telemetry
 						ErrorSeverity = ErrorSeverity.Critical
 					};
 				}
-				else if (breaker.Load == CircuitBreakerLoad.Near)
+				else if (breaker.Load == CircuitBreakerLoad.Orange)
 				{
 					yield return new ErrorModel
 					{
@@ -951,9 +951,9 @@ namespace Renvolia.Watchdoc.Telemetry
 
 			// Schema
 			var dbVersion = Context.Statistics.DatabaseVersion;
-			// None is excluded because it means no version is known. Any known version up to v41
+			// Invalid is excluded because it means no version is known. Any known version up to v41
 			// is reported.
-			if (dbVersion > SqlDatabaseVersion.None && dbVersion <= SqlDatabaseVersion.v41)
+			if (dbVersion > StatDbVersion.Invalid && dbVersion <= StatDbVersion.Version41)
 			{
 				yield return new ErrorModel
 				{
