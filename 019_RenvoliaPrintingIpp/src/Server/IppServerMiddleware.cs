@@ -90,14 +90,14 @@ namespace Renvolia.Printing.Ipp.Server
 				case HttpVerb.OPTIONS:
 				{
 					res.ContentType = "application/ipp";
-					return Task.FromResult(DspResult.Success);
+					return Task.FromResult<DspResult>(DspResult.Success);
 				}
 				default:
 				{
 					// Any other verb gets 405, with an Allow header listing the two verbs accepted
 					// above.
 					res.Headers.Add("Allow", "GET POST");
-					return Task.FromResult(DspResult.MethodNotAllowed);
+					return Task.FromResult<DspResult>(DspResult.MethodNotAllowed);
 				}
 			}
 
@@ -115,7 +115,7 @@ namespace Renvolia.Printing.Ipp.Server
 
 		private Task<DspResult> HandleWebRequest(IDspWebContext context)
 		{
-			return Task.FromResult(DspResult.AsString("Hello IPP World!", "text/plain", Encoding.UTF8));
+			return Task.FromResult<DspResult>(DspResult.AsString("Hello IPP World!", "text/plain", Encoding.UTF8));
 		}
 
 		private IppContext CreateContext(IDspWebContext context, IppRequestFrame reqFrame, Slice data)
@@ -248,7 +248,7 @@ namespace Renvolia.Printing.Ipp.Server
 							await this.Options.OnMessageCompleted(ippContext, res);
 						}
 
-						resFrame = res.Serialize();
+						resFrame = (IppResponseFrame)res.Serialize();
 						resFrame.StatusCode = IppStatusCode.SuccessfulOk;
 					}
 				}
@@ -454,14 +454,14 @@ namespace Renvolia.Printing.Ipp.Server
 				foreach (var hdr in context.Response.GetSynthesizedHeaders())
 				{
 					// As with Authorization on requests, only the challenge scheme is written.
-					if (string.Equals(hdr.name, "WWW-Authenticate", StringComparison.InvariantCultureIgnoreCase))
+					if (string.Equals(hdr.Name, "WWW-Authenticate", StringComparison.InvariantCultureIgnoreCase))
 					{
-						var type = hdr.value.SubstringBefore(' ') ?? hdr.value;
-						sw.WriteLine("# - " + hdr.name + ": " + type + " [CENSORED]");
+						var type = hdr.Value.SubstringBefore(' ') ?? hdr.Value;
+						sw.WriteLine("# - " + hdr.Name + ": " + type + " [CENSORED]");
 					}
 					else
 					{
-						sw.WriteLine("# - " + hdr.name + ": " + hdr.value);
+						sw.WriteLine("# - " + hdr.Name + ": " + hdr.Value);
 					}
 				}
 

@@ -22,5 +22,12 @@ namespace Renvolia.Text
 			return n;
 		}
 
+		/// <summary>Text before the first occurrence of the character, or null if it does not appear</summary>
+		public static string SubstringBefore(this string text, char c)
+		{
+			int p = text.IndexOf(c);
+			return p < 0 ? null : text.Substring(0, p);
+		}
+
 	}
 }

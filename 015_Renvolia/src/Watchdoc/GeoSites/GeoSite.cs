@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.GeoSites
 						tags.Add(t.Trim());
 				}
 				this.TagsDelta = tags.ToArray();
-				this.TagsDeltaRaw = TagEvaluator.CombineTags(tags, normalize: false);
+				this.TagsDeltaRaw = TagEvaluator.CombineTags(tags);
 			}
 			else
 			{
@@ -268,7 +268,7 @@ namespace Renvolia.Watchdoc.GeoSites
 						{
 							// An unparsable value throws and is skipped, leaving it out of both
 							// Subnets and SubnetRanges, so the two arrays stay index-aligned.
-							value.DecodeIPRange(out var begin, out var end, true, true);
+							IPAddressHelpers.DecodeIPRange(value, out var begin, out var end, true, true);
 							ranges.Add((value, begin, end));
 						}
 						catch (Exception)
@@ -442,7 +442,7 @@ namespace Renvolia.Watchdoc.GeoSites
 				// A null culture on a nearer site keeps the inherited value instead of clearing
 				// it.
 				cultureCode = geoSite.CultureCode ?? cultureCode;
-				tags.Overlay(geoSite.TagsDelta);
+				TagEvaluator.Overlay(tags, geoSite.TagsDelta);
 				foreach (var (geoSiteId, linkType) in geoSite.RoutesDelta)
 				{ // Overlay
 					if (geoSiteId == this.Id)
@@ -456,13 +456,13 @@ namespace Renvolia.Watchdoc.GeoSites
 			// add "fake" tags per order
 			if (this.IsOrphaned)
 			{
-				tags.AddSystemTag("_geosite_orphan"); // orphaned (a parent referenced is missing, or we have a cycle)
+				TagEvaluator.AddSystemTag(tags, "_geosite_orphan"); // orphaned (a parent referenced is missing, or we have a cycle)
 			}
 			// Each of these tags names this site when it is of that type, otherwise the nearest
 			// ancestor of that type.
-			tags.AddSystemTagOptional("_country", Type == GeoSiteType.Country ? this.Id : this.ParentCountry?.Id);
-			tags.AddSystemTagOptional("_city", Type == GeoSiteType.City ? this.Id : this.ParentCity?.Id);
-			tags.AddSystemTagOptional("_site", Type == GeoSiteType.Site ? this.Id : this.ParentSite?.Id);
+			TagEvaluator.AddSystemTagOptional(tags, "_country", Type == GeoSiteType.Country ? this.Id : this.ParentCountry?.Id);
+			TagEvaluator.AddSystemTagOptional(tags, "_city", Type == GeoSiteType.City ? this.Id : this.ParentCity?.Id);
+			TagEvaluator.AddSystemTagOptional(tags, "_site", Type == GeoSiteType.Site ? this.Id : this.ParentSite?.Id);
 
 			// The first user-selectable parent...
 			var parent = this;
@@ -497,11 +497,11 @@ namespace Renvolia.Watchdoc.GeoSites
 			// configured value again.
 			this.CultureCode = cultureCode;
 			this.Tags = tags;
-			this.TagsRaw = TagEvaluator.CombineTags(tags, normalize: false);
+			this.TagsRaw = TagEvaluator.CombineTags(tags);
 			this.Routes = routes;
 			// Routes to known sites show the site's name and others their id, as "Name:BLOCKED";
 			// an Unspecified link shows as "Name:".
-			this.RoutesRaw = TagEvaluator.CombineTags(routes.Select((x) => (geoSites.TryGetValue(x.Key, out var geoSite) ? geoSite.Name : x.Key) + ":" + ToLinkType(x.Value)), normalize: false);
+			this.RoutesRaw = TagEvaluator.CombineTags(routes.Select((x) => (geoSites.TryGetValue(x.Key, out var geoSite) ? geoSite.Name : x.Key) + ":" + ToLinkType(x.Value)));
 		}
 
 		public bool IsRoutable()
@@ -643,7 +643,7 @@ namespace Renvolia.Watchdoc.GeoSites
 			var ranges = this.SubnetRanges;
 			if (ranges is { Length: > 0 })
 			{
-				var c = IPAddressComparer.Default;
+				var c = Monitoring.IPAddressComparer.Default;
 				foreach (var range in ranges)
 				{
 					if (c.Compare(address, range.Begin) >= 0 && c.Compare(address, range.End) <= 0)

@@ -1097,7 +1097,7 @@ namespace Renvolia.Watchdoc.GeoSites
 					if (geosite.Length > 1)
 						geosite = geosite.ToLowerInvariant().TrimStart('/').TrimEnd('?').TrimEnd('*');
 
-					geosite = geosite.CheckIsValidXmlId();
+					geosite.CheckIsValidXmlId();
 
 					// Ancestors are created top-down, so "emea" is added before "emea/belgium".
 					// With the leading '/' stripped, "/" is never among them.
@@ -1196,7 +1196,7 @@ namespace Renvolia.Watchdoc.GeoSites
 
 						if (dbState == null)
 						{
-							context.Insert(locationEntity);
+							context.Insert(locationEntity, false);
 						}
 						else
 						{
@@ -1250,7 +1250,7 @@ namespace Renvolia.Watchdoc.GeoSites
 			{
 				// Build the document with specific tags
 				var server = self.Watchdoc.Server;
-				var serverType = server?.Type ?? WatchdocServerType.Standalone;
+				var serverType = server?.Type ?? WatchdocServerType.Single;
 				var doc = builder.Invoke();
 				doc.ItemGlobal = true;
 				doc.ItemModified = DateTime.Now;

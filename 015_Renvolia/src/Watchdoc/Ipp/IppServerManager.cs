@@ -32,6 +32,13 @@ public partial class IppServerManager : IppServerBase
 
 	public WatchdocContext Watchdoc { get; }
 
+	public IppServerManager(WatchdocContext watchdoc, IppServerOptions options)
+		: base(options)
+	{
+		Contract.NotNull(watchdoc);
+		this.Watchdoc = watchdoc;
+	}
+
 
 	public override IReadOnlyList<IppAuthenticationMode> GetAuthenticationModes() => this.SupportedAuthenticationModes;
 
@@ -45,10 +52,10 @@ public partial class IppServerManager : IppServerBase
 	{
 		ct.ThrowIfCancellationRequested();
 
-		Authentication.Token.ParseAccount(userName, out var domain, out var login);
+		Renvolia.Authentication.Token.ParseAccount(userName, out var domain, out var login);
 
-		var token = Authentication.Token.Create();
-		if (!this.Watchdoc.Authentication.Login(token, Authentication.LoginOptions.NoLDAP, login, domain, password)
+		var token = Renvolia.Authentication.Token.Create();
+		if (!this.Watchdoc.Authentication.Login(token, Renvolia.Authentication.LoginOptions.NoLDAP, login, domain, password)
 		    || token.ErrorOccured || token.AccountDisabled || token.AccountExpired)
 		{
 			context.Reject(IppAuthenticationMode.Basic, IppStatusCode.ClientErrorNotAuthenticated, "Invalid credentials", "Either the specified login or password is invalid.");
@@ -67,10 +74,10 @@ public partial class IppServerManager : IppServerBase
 			return Task.CompletedTask;
 		}
 			
-		Authentication.Token.ParseAccount(userName, out var domain, out var login);
+		Renvolia.Authentication.Token.ParseAccount(userName, out var domain, out var login);
 
-		var token = Authentication.Token.Create();
-		if (!this.Watchdoc.Authentication.Login(token, Authentication.LoginOptions.AccountExists, login, domain)
+		var token = Renvolia.Authentication.Token.Create();
+		if (!this.Watchdoc.Authentication.Login(token, Renvolia.Authentication.LoginOptions.AccountExists, login, domain, null)
 		    || token.ErrorOccured || token.AccountDisabled || token.AccountExpired)
 		{
 			context.Reject(IppAuthenticationMode.RequestingUserName, IppStatusCode.ClientErrorNotAuthenticated, "Invalid credentials", "Either the specified login or password is invalid.");
@@ -122,6 +129,18 @@ public partial class IppServerManager : IppServerBase
 	}
 
 	#region Devices...
+
+	/// <summary>Attributes that every printer of this server shares, before its queue adds its own</summary>
+	private static IppPrinterAttributes ComputeDefaultPrinterAttributes()
+	{
+		return new IppPrinterAttributes()
+		{
+			IppVersionsSupported = [ "1.1", "2.0" ],
+			CompressionSupported = [ "none" ],
+			PrinterIsAcceptingJobs = true,
+			CopiesDefault = 1,
+		};
+	}
 
 	private IppPrinterAttributes GetPrinterAttributesTemplate()
 	{
@@ -385,7 +404,7 @@ public partial class IppServerManager : IppServerBase
 		{
 			return Task.FromResult(false);
 		}
-		j.Delete(JobDeletionReason.UserAborted);
+		j.Delete(JobDeletionReason.ByUser);
 		return Task.FromResult(true);
 	}
 
