@@ -131,7 +131,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			return base.OnBeforeAction(args);
 		}
 
-		protected override DspResult OnOptionsRequest()
+		protected internal override DspResult OnOptionsRequest()
 		{
 			// to allow cross origin requests
 			var actionName = this.Action.Name;

@@ -143,7 +143,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			token = Token.Create(null);
 			try
 			{
-				bool result = this.Watchdoc.Authentication.Login(token, default(LoginOptions), login, domain);
+				bool result = this.Watchdoc.Authentication.Login(token, default(LoginOptions), login, domain, null);
 				if (!result)
 				{
 					if (token.ErrorOccured) Sioux.Error("User login error for " + domain + "\\" + login);

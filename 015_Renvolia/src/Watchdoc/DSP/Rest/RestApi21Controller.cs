@@ -41,7 +41,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			this.Watchdoc = watchdoc;
 
 			bool enableLogs = watchdoc.ConfigCluster.GetBoolean("proxy/enable_logs", defaultValue: false);
-			this.Logger = new WesLogger(watchdoc, "WESRestApi", enableLogs ? WesTraceLevel.Info : WesTraceLevel.API);
+			this.Logger = new WesLogger(watchdoc, "WESRestApi", enableLogs ? WesTraceLevel.All : WesTraceLevel.API);
 		}
 
 		/// <summary>Dump and log the request payload, if available</summary>

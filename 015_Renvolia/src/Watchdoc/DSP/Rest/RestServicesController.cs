@@ -34,7 +34,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Web.Mvc;
 	using NodaTime;
 	using NodaTime.Text;
-	using cxConfigManagement = Renvolia.Watchdoc.ConfigManagement;
 
 	public sealed class RestServicesController : MvcController
 	{
@@ -52,7 +51,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			AzureOAuthProvider = new AzureOAuth(watchdoc);
 		}
 
-		protected override DspResult OnOptionsRequest()
+		protected internal override DspResult OnOptionsRequest()
 		{
 			string actionName = this.Action.Name;
 			this.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -162,7 +161,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			JsonObject body;
 			try
 			{
-				body = this.BodyAsJsonObject(allowNull: true);
+				body = this.BodyAsJsonObject(required: false);
 			}
 			catch (Exception ex)
 			{
@@ -234,7 +233,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Renvolia.Authentication.AzureResponseModels.UserInfosResult userInfo = await AzureOAuthProvider.GetUserInfos(directory, response.AccessToken, Cancellation);
 					if (userInfo.HasFailed())
 					{
-						return Unauthorized;
+						return Unauthorized();
 					}
 					return Json(new { userInfo.UserPrincipalName, response.AccessToken });
 				}

@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		/// Shared writer that starts each document with the UTF-8 XML declaration; OpenCleanBuilder
 		/// opens its builders from it.
 		/// </summary>
-		internal static readonly CrystalXmlWriter s_writer = new CrystalXmlWriter(null, null, null, null, "<?xml version=\"1.0\" encoding=\"utf-8\"?>");
+		internal static readonly CrystalXmlWriter s_writer = new CrystalXmlWriter(null, null, null, null, "<?xml version=\"1.0\" encoding=\"utf-8\"?>", false);
 
 		internal static DspResult FailUnAuthorized()
 		{
