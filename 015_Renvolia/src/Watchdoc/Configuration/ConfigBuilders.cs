@@ -20,12 +20,8 @@ namespace Renvolia.Watchdoc.Configuration
 	using Renvolia.Watchdoc.SpoolMonitor.Configuration.Fakes.Builders.Directories;
 	using Renvolia.Watchdoc.SpoolMonitor.WES;
 	using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-	using JsonDb;
+	using DefaultValues = Renvolia.Watchdoc.SpoolMonitor.WES.Scan.DefaultValues;
 	using NPOI.Util;
-	using static Renvolia.Watchdoc.SpoolMonitor.Configuration.Wes.Widgets.ScanWidgetSectionBuilder.ScanSettings.ScanSettingsValueList;
-	using Language = Renvolia.Watchdoc.SpoolMonitor.Configuration.Wes.Widgets.ScanWidgetSectionBuilder.ScanSettings.Language;
-	using Lights = Renvolia.Watchdoc.SpoolMonitor.Configuration.Wes.Widgets.ScanWidgetSectionBuilder.ScanSettings.Lights;
-	using MyScanInfo = Renvolia.Watchdoc.Configuration.Fakes.Builders.ScanInfo;
 
 	public static class ConfigBuilders
 	{
@@ -1916,7 +1912,7 @@ namespace Renvolia.Watchdoc.Configuration
 				// text and the costs agree.
 				var builder = Simple("TARIF_SIMPLE", "Tarif 0", "1,5,2,10")
 					.WithReplication(
-						id: "a4960302-8a38-43e0-9448-e3b0658d27d2",
+						guid: "a4960302-8a38-43e0-9448-e3b0658d27d2",
 						global: true,
 						version: 1,
 						etag: "c65f0afa-c44c-418e-bd8e-c22e7d8b033d",
@@ -1933,7 +1929,7 @@ namespace Renvolia.Watchdoc.Configuration
 				// becomes 0.10.
 				var builder = Simple("TARIF_SIMPLE_DECIMAL", "Tarif 0 décimal", "0.01,0.05,0.02,0.10")
 					.WithReplication(
-						id: "37bb8eb7-6de9-4c1f-b94a-caca9223a717",
+						guid: "37bb8eb7-6de9-4c1f-b94a-caca9223a717",
 						global: true,
 						version: 1,
 						etag: "ecced863-52fa-49b1-ae94-c7d7e477ce42",
@@ -1948,7 +1944,7 @@ namespace Renvolia.Watchdoc.Configuration
 			{
 				var builder = Complex("TARIF_COMPLEX", "Tarif complex", "1,5,2,10")
 					.WithReplication(
-						id: "4e4c3e39-ef53-4dce-a084-073ca3efc4e7",
+						guid: "4e4c3e39-ef53-4dce-a084-073ca3efc4e7",
 						global: true,
 						version: 1,
 						etag: "975f6d44-73c7-4438-83d5-4313995cefb6",

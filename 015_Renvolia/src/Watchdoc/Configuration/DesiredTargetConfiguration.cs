@@ -209,9 +209,9 @@ namespace Renvolia.Watchdoc.Configuration
 			this.Filters.Add(ConfigBuilders.Roles.CreateDefault("NOFTPSCAN", "57415443-4844-4f43-0006-000000000010", null));
 			this.Filters.Add(ConfigBuilders.Roles.CreateDefault("NOCOPY", "57415443-4844-4f43-0006-000000000011", null));
 			// Only the Default instance is flagged as the default one.
-			this.Instances.Add(ConfigBuilders.Instances.Default(), defaultInstance: true);
-			this.Instances.Add(ConfigBuilders.Instances.Accounting(), defaultInstance: false);
-			this.Acl.WithWebAdminSecurity(enabled: false);
+			this.Instances.Add(ConfigBuilders.Instances.Default(), isDefault: true);
+			this.Instances.Add(ConfigBuilders.Instances.Accounting(), isDefault: false);
+			this.Acl.WithWebAdminSecurity(use: false);
 			this.Acl.Templates.Add(ConfigBuilders.Acl.Templates.WebAdmin());
 			this.Acl.Templates.Add(ConfigBuilders.Acl.Templates.QueueUsage());
 			this.Acl.Profiles.Add(ConfigBuilders.Acl.Profiles.ServerWebAdmin());
@@ -654,7 +654,7 @@ namespace Renvolia.Watchdoc.Configuration
 			{
 				throw new InvalidOperationException("There is already an Instance defined with id '" + instance.Id + "' in Test Configuration " + this.Name);
 			}
-			this.Instances.Add(instance, defaultInstance: false);
+			this.Instances.Add(instance, isDefault: false);
 
 			return this;
 		}

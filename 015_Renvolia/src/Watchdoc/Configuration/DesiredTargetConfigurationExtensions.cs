@@ -24,7 +24,7 @@ namespace Renvolia.Watchdoc.Configuration
 		public static void ScaffoldDefaultConfiguration(this WatchdocContext context)
 		{
 
-			ConfigNode root = context.GetConfigNode("", create: true);
+			ConfigNode root = context.GetConfigNode("", createIfMissing: true);
 
 			root.CreateNode("general");
 			root.CreateNode("server");
