@@ -67,11 +67,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // Any other duplex type, or none, leaves PlexingMode at its default.
             if (duplexType == "LONG_EDGE")
             { // Recto-Verso + basculement long
-                desired.PlexingMode = PlexingMode.Duplex;
+                desired.PlexingMode = PlexingMode.DuplexLongEdge;
             }
             if (duplexType == "SHORT_EDGE")
             { // Recto-Verso + basculement court
-                desired.PlexingMode = PlexingMode.Tumble;
+                desired.PlexingMode = PlexingMode.DuplexShortEdge;
             }
 
             // Copies?
@@ -181,7 +181,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
             var queue = this.Watchdoc.GetQueue(job.QueueId);
             // A queue that is not local, or is only a proxy, is looked up through the cluster. If
             // there is no proxy manager, the original value falls through to the type check below.
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -270,7 +270,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -377,7 +377,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -403,7 +403,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
             if (job is Job j)
             {
-                j.Delete(JobDeletionReason.DeletedByUser);
+                j.Delete(JobDeletionReason.ByUser);
             }
 
             if (Sioux.IsInfo) Sioux.Info($"Aborted {job} from {Request.RemoteAddress}");
@@ -451,7 +451,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -473,7 +473,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // same error as an unknown id.
             var (status, cursor) = await jobQueue.GetChunkedJobStatus(job, this.Cancellation);
 
-            if (status == ChunkedJobStatus.NotFound)
+            if (status == ChunkedJobStatus.Missing)
             {
                 return MakeError(protocolVersion, "job_not_found", "The specified job does not exist on this server.");
             }
@@ -545,11 +545,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // Intranet sites are never listed. Ordinal ordering on PathKey keeps the order the
             // same whatever the culture.
             foreach (var site in this.Watchdoc.GeoSitesManager.EnumGeoSites()
-                                     .Where(site => site.Type != SiteType.Intranet)
+                                     .Where(site => site.Type != Printing.TelemetryModel.Wmps.GeoSiteType.Intranet)
                                      .OrderBy(site => site.PathKey, StringComparer.Ordinal)
             )
             {
-                locations.Add(MakeLocationInfo(site, messages));
+                locations.Add(GetLocationInfo(site, messages));
             }
 
             // A new GUID is made on every call, so the etag never repeats between two responses.

@@ -27,5 +27,7 @@ namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps
         Building,
         /// <summary>Created on the fly for an id that the configuration does not hold</summary>
         Auto,
+        /// <summary>Site of the intranet, never listed to the print clients</summary>
+        Intranet,
     }
 }
