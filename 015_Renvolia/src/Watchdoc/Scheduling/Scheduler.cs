@@ -271,7 +271,7 @@ namespace Renvolia.Watchdoc.Scheduling
 		}
 
 		/// <summary>Callback appelé quand une task n'a pas pû être exécutée</summary>
-		public Action<(Scheduler scheduler, Scheduling.Task task, string msg, Exception error)> OnTaskFailed { get; set; }
+		public Action<(Scheduler Scheduler, Scheduling.Task Task, string Error, Exception Exception)> OnTaskFailed { get; set; }
 
 		#endregion
 

@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			// Sites that are not selectable are reported as not found.
-			var userSite = this.Watchdoc.GeoSitesManager.GetGeoSite(req.UserLocation, includeNonSelectable: false);
+			var userSite = this.Watchdoc.GeoSitesManager.GetGeoSite(req.UserLocation, false);
 			if (userSite == null)
 			{
 				return this.MakeError(correlationId, kind: "invalid_location", message: $"The specified location does not exist.", details: new JsonObject
@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			else
 			{
-				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(where, includeNonSelectable: false);
+				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(where, false);
 				if (query.ClientGeoSite == null)
 				{
 					return this.MakeError(correlationId, kind: "invalid_location", message: $"The specified location does not exist.", details: new JsonObject

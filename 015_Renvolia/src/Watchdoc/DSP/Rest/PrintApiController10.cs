@@ -98,7 +98,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MissingParameter("map.userLocation");
 			}
 
-			var location = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, throwOnError: false);
+			var location = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, false);
 			if (location == null)
 			{
 				return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["userLocation"] = request.UserLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -117,7 +117,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			else
 			{
-				clientSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation, throwOnError: false);
+				clientSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation, false);
 				if (clientSite == null)
 				{
 					return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["clientLocation"] = clientLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -456,7 +456,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MissingParameter("devicesInfo.userLocation");
 			}
 
-			query.UserGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation!, throwOnError: false);
+			query.UserGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation!, false);
 			if (query.UserGeoSite == null)
 			{
 				return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["userLocation"] = request.UserLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -471,7 +471,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			else
 			{
-				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation!, throwOnError: false);
+				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation!, false);
 				if (query.ClientGeoSite == null)
 				{
 					return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["clientLocation"] = clientLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
