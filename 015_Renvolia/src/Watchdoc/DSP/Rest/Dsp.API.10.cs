@@ -8,10 +8,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Threading.Tasks;
 	using Renvolia;
 	using Renvolia.Authentication;
-	using Renvolia.Dynamic;
-	using Renvolia.Dynamic.Json;
 	using Renvolia.FinishingEdition;
-	using Renvolia.Monitoring.Reporting.Entities;
 	using Renvolia.Printing;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web.Hosting;
@@ -23,16 +20,13 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Diagnostics;
 	using Renvolia.Spooling.CoreTypes;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.Common;
-	using Renvolia.Watchdoc.Abstractions.PrintApi.V04;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Monitoring;
-	using Renvolia.Monitoring.Reporting.Tables;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.Queues;
-	using Renvolia.Watchdoc.Queues.TsProxy;
 	using Renvolia.Watchdoc.GeoSites;
 	using NPOI.Util;
 
@@ -40,7 +34,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Watchdoc.SpoolMonitor.API;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 	using PrinterQueue = Renvolia.Watchdoc.Queues.PrinterQueue;
-	using Renvolia.Printing.OextTickets;
 	using Renvolia.Threading.Tasks;
 	using System.Data;
 
@@ -74,11 +67,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // Any other duplex type, or none, leaves PlexingMode at its default.
             if (duplexType == "LONG_EDGE")
             { // Recto-Verso + basculement long
-                desired.PlexingMode = PlexingMode.Duplex;
+                desired.PlexingMode = PlexingMode.DuplexLongEdge;
             }
             if (duplexType == "SHORT_EDGE")
             { // Recto-Verso + basculement court
-                desired.PlexingMode = PlexingMode.Tumble;
+                desired.PlexingMode = PlexingMode.DuplexShortEdge;
             }
 
             // Copies?
@@ -188,7 +181,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
             var queue = this.Watchdoc.GetQueue(job.QueueId);
             // A queue that is not local, or is only a proxy, is looked up through the cluster. If
             // there is no proxy manager, the original value falls through to the type check below.
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -277,7 +270,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -384,7 +377,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -410,7 +403,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
             if (job is Job j)
             {
-                j.Delete(JobDeletionReason.DeletedByUser);
+                j.Delete(JobDeletionReason.ByUser);
             }
 
             if (Sioux.IsInfo) Sioux.Info($"Aborted {job} from {Request.RemoteAddress}");
@@ -458,7 +451,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 
             var queue = this.Watchdoc.GetQueue(job.QueueId);
-            if (queue == null || queue.Type == QueueType.ProxyQueue)
+            if (queue == null || queue.Type == QueueType.Proxy)
             {
                 if (this.Watchdoc.ClusterManager.ProxyQueueManager != null)
                 {
@@ -480,7 +473,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // same error as an unknown id.
             var (status, cursor) = await jobQueue.GetChunkedJobStatus(job, this.Cancellation);
 
-            if (status == ChunkedJobStatus.NotFound)
+            if (status == ChunkedJobStatus.Missing)
             {
                 return MakeError(protocolVersion, "job_not_found", "The specified job does not exist on this server.");
             }
@@ -552,11 +545,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
             // Intranet sites are never listed. Ordinal ordering on PathKey keeps the order the
             // same whatever the culture.
             foreach (var site in this.Watchdoc.GeoSitesManager.EnumGeoSites()
-                                     .Where(site => site.Type != SiteType.Intranet)
+                                     .Where(site => site.Type != Printing.TelemetryModel.Wmps.GeoSiteType.Intranet)
                                      .OrderBy(site => site.PathKey, StringComparer.Ordinal)
             )
             {
-                locations.Add(MakeLocationInfo(site, messages));
+                locations.Add(GetLocationInfo(site, messages));
             }
 
             // A new GUID is made on every call, so the etag never repeats between two responses.
