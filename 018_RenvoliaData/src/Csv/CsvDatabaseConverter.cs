@@ -104,7 +104,7 @@ namespace Renvolia.Data.Csv
 
 			if (writeHeaders && fieldNames != null && fieldNames.Length > 0)
 			{ // write headers
-				builder.SetHeaders(fieldNames);
+				builder.SetHeaders(fieldNames.Take(fieldNames.Length - nSkipped).ToArray()); // the slots of skipped columns stay empty at the end
 			}
 
 			// start !
@@ -134,7 +134,7 @@ namespace Renvolia.Data.Csv
 					switch (type)
 					{
 						case CsvColType.DateTime:
-							builder.Add(reader[i].ObjectToDateTime(DateTime.Now));
+							builder.Add(SqlHelper.ObjectToDateTime(reader[i], DateTime.Now));
 							break;
 						case CsvColType.Literal:
 							{
@@ -199,7 +199,7 @@ namespace Renvolia.Data.Csv
 							break;
 
 						case CsvColType.String:
-							builder.Add(reader[i].ObjectToString(null));
+							builder.Add(SqlHelper.ObjectToString(reader[i], null));
 							break;
 
 						default:

@@ -151,11 +151,11 @@ namespace Renvolia.Watchdoc.Export
 									break;
 								case '#':
 									colsDisplayNames[i] = cName.Substring(1);
-									colsType[i] = CsvColType.Long;
+									colsType[i] = CsvColType.Integer;
 									break;
 								case '%':
 									colsDisplayNames[i] = cName.Substring(1);
-									colsType[i] = CsvColType.Double;
+									colsType[i] = CsvColType.Float;
 									break;
 								case '@':
 									colsDisplayNames[i] = cName.Substring(1);
@@ -206,10 +206,10 @@ namespace Renvolia.Watchdoc.Export
 										case CsvColType.Boolean:
 											text = SqlHelper.GetFieldBool(reader, i, false) ? "true" : "false";
 											break;
-										case CsvColType.Long:
+										case CsvColType.Integer:
 											text = StringConverters.ToString(SqlHelper.GetFieldLong(reader, i, 0L));
 											break;
-										case CsvColType.Double:
+										case CsvColType.Float:
 											double dvalue = SqlHelper.GetFieldDouble(reader, i, 0d);
 											text = dvalue.ToString("R", CultureInfo.InvariantCulture);
 											break;

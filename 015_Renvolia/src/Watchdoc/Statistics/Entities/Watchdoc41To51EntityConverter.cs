@@ -1,5 +1,4 @@
 using System;
-using Oem;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Watchdoc.Statistics.Entities.Legacy;
 using Renvolia.Watchdoc.Statistics.Entities.V51;

@@ -3,7 +3,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Watchdoc.Statistics.Entities.V60;
 using Renvolia.Watchdoc.Statistics.Entities.V51;
 using Renvolia.Data.Entities;
-using Oem;
 
 namespace Renvolia.Watchdoc.Statistics.Entities
 {

@@ -15,7 +15,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 	using System.Runtime.CompilerServices;
 	using Renvolia;
 	using Renvolia.Collections.Caching;
-	using  Renvolia.Collections.Tuples;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;
@@ -25,9 +24,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Runtime;
 	using AttributePropertyFlags = Renvolia.Data.Entities.EntityAttributeProperties;
-	using AttributeFlags = Renvolia.Data.Entities.EntityAttributeFlags;
-	using RelationshipType = Renvolia.Data.Entities.EntityRelationshipType;
-	using RelationshipFlags = Renvolia.Data.Entities.EntityRelationshipFlags;
 
 	// Entity type for WmpsLog
 	/// <summary>Entity that models an instance of the WmpsLog table</summary>

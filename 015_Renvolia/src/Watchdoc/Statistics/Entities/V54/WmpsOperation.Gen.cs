@@ -11,7 +11,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 	using System.Runtime.CompilerServices;
 	using Renvolia;
 	using Renvolia.Collections.Caching;
-	using  Renvolia.Collections.Tuples;
 	using Renvolia.Data;
 	using Renvolia.Data.Entities;
 	using Renvolia.Diagnostics.Contracts;

@@ -11,7 +11,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
 
-using Expr = Renvolia.Data.Entities.Expr;
 
 #region Entity Class: DocumentsEvents60Entity
 
