@@ -10,7 +10,7 @@ namespace Renvolia.Data.Entities
 	[DebuggerDisplay("Index={Index}, Name={Name}, MaxLen={MaxLength}, Properties={Properties}")]
 	public sealed class EntityAttribute<TValue> : IEntityAttributeDefinition
 	{
-		public EntityAttribute(int index, string name, EntityAttributeProperties properties, int maxLength)
+		public EntityAttribute(int index, string name, EntityAttributeProperties properties = EntityAttributeProperties.Default, int maxLength = 0)
 		{
 			this.Index = index;
 			this.Name = name;

@@ -84,6 +84,7 @@ namespace Renvolia.Data.Entities
 		InsertDenied = Readonly,
 		Changes = Mutable,
 		Field = Persistent,
+		Serialized = Persistent,
 		BinarySaving = DataBinary,
 		ColumnSerializer = DataBinary,
 		OutOfLine = DataBinary,

@@ -746,7 +746,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			var q = proxy.CreateInsertQuery(this);
 			q.FieldsCountHint = 14;
 			q.AddValueOrNULL(entity.Code, 0);
-			q.AddValueOrNULL(entity.DocId, -1L);
+			q.AddValue(entity.DocId);
 			q.AddValueOrNULL(entity.DateCreated, DateTime.MinValue);
 			q.AddValueOrNULL(entity.Queue, null);
 			q.AddValueOrNULL(entity.Error, null);
@@ -759,7 +759,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			q.AddValueOrNULL(entity.Station, null);
 			q.AddValueOrNULL(entity.QueueGroup, null);
 			q.AddValueOrNULL(entity.QueueSite, null);
-			q.AddValueOrNULL(entity.DateResolved, null);
+			q.AddValue(entity.DateResolved);
 			return q;
 		}
 
@@ -807,7 +807,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 
 			if (all || entity.DocId != before.DocId)
 			{
-				q.AddSetValueOrNULL("fieldIncidentDOCID", entity.DocId, -1L);
+				q.AddSetValue("fieldIncidentDOCID", entity.DocId);
 			}
 
 			if (all || entity.DateCreated != before.DateCreated)
@@ -872,7 +872,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 
 			if (all || entity.DateResolved != before.DateResolved)
 			{
-				q.AddSetValueOrNULL("fieldIncidentDateResolved", entity.DateResolved, null);
+				q.AddSetValue("fieldIncidentDateResolved", entity.DateResolved);
 			}
 
 			if (!q.HasValues) return null;
@@ -926,7 +926,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]
 		{
 			new EntityAttribute<int>(0, "Code", (EntityAttributeProperties)0),
-			new EntityAttribute<Int64>(1, "DocId", (EntityAttributeProperties)8, DataProvider.MaxIdLengthInBytes),
+			new EntityAttribute<Int64>(1, "DocId", (EntityAttributeProperties)8, 8),
 			new EntityAttribute<DateTime>(2, "DateCreated", (EntityAttributeProperties)0),
 			new EntityAttribute<String>(3, "Queue", (EntityAttributeProperties)8, 0),
 			new EntityAttribute<String>(4, "Error", (EntityAttributeProperties)8, 0),

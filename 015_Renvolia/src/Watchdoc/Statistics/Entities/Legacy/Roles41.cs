@@ -52,7 +52,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			var q = proxy.CreateSelectQuery(this);
+			var q = proxy.CreateSelectQuery("*", this);
 			q.AddWhereEQ(ColumnNameForPropertyId, entity.Id);
 			return q;
 		}

@@ -206,7 +206,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		/// <returns>SQL query correctly initialized and ready to be executed (but might not have been prepared yet).</returns>
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery([JetBrains.Annotations.NotNull] SqlProxy proxy, [JetBrains.Annotations.NotNull] Transaction42Entity entity)
 		{
-			return CreateUpdateQuery(proxy, entity, previousState: null);
+			return CreateUpdateQuery(proxy, entity, before: null);
 		}
 
 		/// <summary>Get an <see cref="SqlUpdateQuery">UPDATE</see> command to update all the modified fields of the table with the online content of the instance</summary>

@@ -940,7 +940,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 				name: "DocId",
 				index: 0, 
 				properties: EntityAttributeProperties.ColumnSerializer | EntityAttributeProperties.BinarySaving,
-				id: EntityNativeType.Int64
+				maxLength: 8
 			)
 
 
@@ -949,7 +949,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 				name: "RoleId",
 				index: 1, 
 				properties: EntityAttributeProperties.ColumnSerializer | EntityAttributeProperties.BinarySaving,
-				id: EntityNativeType.Int64
+				maxLength: 8
 			)
 
 		};

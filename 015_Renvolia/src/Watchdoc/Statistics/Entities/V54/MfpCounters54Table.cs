@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 
 			var q = proxy.CreateSelectQuery("*", this);
 			q.AddWhereEQ(ColumnNameForPropertyUser, entity.User);
-			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, acceptsNull: true);
+			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 			return q;
 		}
 
@@ -93,7 +93,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(entity, nameof(entity));
 			var q = proxy.CreateDeleteQuery(this);
 			q.AddWhereEQ(ColumnNameForPropertyUser, entity.User);
-			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, acceptsNull: true);
+			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 			return q;
 		}
 
@@ -180,7 +180,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			{
 				throw new InvalidOperationException($"Cannot update entity MfpCounter because primary key 'QueueId' has changed from '{before.QueueId}' to '{entity.QueueId}'!");
 			}
-			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, acceptsNull: true);
+			q.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 			return q;
 		}
 

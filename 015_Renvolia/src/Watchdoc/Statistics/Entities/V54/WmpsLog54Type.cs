@@ -26,42 +26,42 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			index: 0,
 			name: "LogId",
 			properties: EntityAttributeProperties.NotNull,
-			capacity: 4
+			maxLength: 4
 			),
 			new EntityAttribute<Guid>
 			(
 			index: 1,
 			name: "OperationId",
 			properties: EntityAttributeProperties.NotNull,
-			capacity: 16
+			maxLength: 16
 			),
 			new EntityAttribute<DateTime>
 			(
 			index: 2,
 			name: "Date",
 			properties: EntityAttributeProperties.NotNull,
-			capacity: 8
+			maxLength: 8
 			),
 			new EntityAttribute<Int32>
 			(
 			index: 3,
 			name: "MessageTypeId",
 			properties: EntityAttributeProperties.NotNull,
-			capacity: 4
+			maxLength: 4
 			),
 			new EntityAttribute<String>
 			(
 			index: 4,
 			name: "Message",
 			properties: EntityAttributeProperties.None,
-			capacity: 0
+			maxLength: 0
 			),
 			new EntityAttribute<String>
 			(
 			index: 5,
 			name: "Source",
 			properties: EntityAttributeProperties.None,
-			capacity: 0
+			maxLength: 0
 			)
 		};
 

@@ -256,21 +256,21 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]
 		{
-			new EntityAttribute<long>(0, "DocumentID", EntityAttributeProperties.NotNull, size: 8),
-			new EntityAttribute<int>(1, "EvenType", EntityAttributeProperties.NotNull, size: 4),
-			new EntityAttribute<DateTime>(2, "EventDate", EntityAttributeProperties.NotNull, size: 8),
-			new EntityAttribute<string>(3, "Filter", EntityAttributeProperties.None, size: 64),
-			new EntityAttribute<float?>(4, "Savings", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<int?>(5, "MovedFlag", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<string>(6, "WatchdocObjectID", EntityAttributeProperties.None, size: 255),
-			new EntityAttribute<string>(7, "Origin", EntityAttributeProperties.None, size: 255),
-			new EntityAttribute<int?>(8, "Field", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<int?>(9, "Value", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<int?>(10, "Previous", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<int?>(11, "Flag", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<float?>(12, "Amount", EntityAttributeProperties.AcceptNull, size: 4),
-			new EntityAttribute<string>(13, "Text", EntityAttributeProperties.None, size: 255),
-			new EntityAttribute<string>(14, "Extra", EntityAttributeProperties.None, size: 0),
+			new EntityAttribute<long>(0, "DocumentID", EntityAttributeProperties.NotNull, maxLength: 8),
+			new EntityAttribute<int>(1, "EvenType", EntityAttributeProperties.NotNull, maxLength: 4),
+			new EntityAttribute<DateTime>(2, "EventDate", EntityAttributeProperties.NotNull, maxLength: 8),
+			new EntityAttribute<string>(3, "Filter", EntityAttributeProperties.None, maxLength: 64),
+			new EntityAttribute<float?>(4, "Savings", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<int?>(5, "MovedFlag", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<string>(6, "WatchdocObjectID", EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<string>(7, "Origin", EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<int?>(8, "Field", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<int?>(9, "Value", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<int?>(10, "Previous", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<int?>(11, "Flag", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<float?>(12, "Amount", EntityAttributeProperties.AcceptNull, maxLength: 4),
+			new EntityAttribute<string>(13, "Text", EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<string>(14, "Extra", EntityAttributeProperties.None, maxLength: 0),
 		};
 
 

@@ -102,7 +102,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 			var select = proxy.CreateSelectQuery("*", this);
 			select.AddWhereEQ(ColumnNameForPropertyUser, entity.User);
-			select.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, hexadecimal: true);
+			select.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 			return select;
 		}
 
@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 			var query = proxy.CreateDeleteQuery(this);
 			query.AddWhereEQ(ColumnNameForPropertyUser, entity.User);
-			query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, hexadecimal: true);
+			query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 			return query;
 		}
 
@@ -247,7 +247,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			{
 				throw new InvalidOperationException("Cannot update entity MfpCounter because primary key 'QueueId' has changed from '" + before.QueueId + "' to '" + entity.QueueId + "'!");
 			}
-			update.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, hexadecimal: true);
+			update.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId, ascii: true);
 
 			return update;
 		}

@@ -377,26 +377,26 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 		/// <summary>Array that holds the properties metadata for the type <c>Transaction</c> (maps to table <code>Transactions</code>)</summary>
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]
 		{
-			new EntityAttribute<long>(ordinal: 0, name: "Id", properties: EntityAttributeProperties.PrimaryKey | EntityAttributeProperties.Mandatory, maxLength: 8),
-			new EntityAttribute<string>(ordinal: 1, name: "Domain", properties: EntityAttributeProperties.Ascii, maxLength: 64),
-			new EntityAttribute<string>(ordinal: 2, name: "User", properties: EntityAttributeProperties.None, maxLength: 255),
-			new EntityAttribute<string>(ordinal: 3, name: "From", properties: EntityAttributeProperties.Ascii, maxLength: 16),
-			new EntityAttribute<string>(ordinal: 4, name: "CardId", properties: EntityAttributeProperties.None, maxLength: 255),
-			new EntityAttribute<double>(ordinal: 5, name: "Cost", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
-			new EntityAttribute<double>(ordinal: 6, name: "Before", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
-			new EntityAttribute<double>(ordinal: 7, name: "After", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
-			new EntityAttribute<string>(ordinal: 8, name: "To", properties: EntityAttributeProperties.Ascii, maxLength: 64),
-			new EntityAttribute<System.DateTime>(ordinal: 9, name: "Date", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
-			new EntityAttribute<int>(ordinal: 10, name: "Code", properties: EntityAttributeProperties.Mandatory, maxLength: 4),
-			new EntityAttribute<string>(ordinal: 11, name: "Ip", properties: EntityAttributeProperties.Ascii, maxLength: 16),
-			new EntityAttribute<string>(ordinal: 12, name: "Agent", properties: EntityAttributeProperties.Ascii, maxLength: 255),
-			new EntityAttribute<System.Nullable<long>>(ordinal: 13, name: "Canceled", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8),
-			new EntityAttribute<bool>(ordinal: 14, name: "IsBroken", properties: EntityAttributeProperties.Mandatory, maxLength: 1),
-			new EntityAttribute<string>(ordinal: 15, name: "Error", properties: EntityAttributeProperties.None, maxLength: 255),
-			new EntityAttribute<System.Nullable<long>>(ordinal: 16, name: "Linked", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8),
-			new EntityAttribute<string>(ordinal: 17, name: "FullName", properties: EntityAttributeProperties.None, maxLength: 255),
-			new EntityAttribute<System.Nullable<int>>(ordinal: 18, name: "MovedFlag", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 4),
-			new EntityAttribute<System.Nullable<long>>(ordinal: 19, name: "SourceId", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8)
+			new EntityAttribute<long>(index: 0, name: "Id", properties: EntityAttributeProperties.PrimaryKey | EntityAttributeProperties.Mandatory, maxLength: 8),
+			new EntityAttribute<string>(index: 1, name: "Domain", properties: EntityAttributeProperties.Ascii, maxLength: 64),
+			new EntityAttribute<string>(index: 2, name: "User", properties: EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<string>(index: 3, name: "From", properties: EntityAttributeProperties.Ascii, maxLength: 16),
+			new EntityAttribute<string>(index: 4, name: "CardId", properties: EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<double>(index: 5, name: "Cost", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
+			new EntityAttribute<double>(index: 6, name: "Before", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
+			new EntityAttribute<double>(index: 7, name: "After", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
+			new EntityAttribute<string>(index: 8, name: "To", properties: EntityAttributeProperties.Ascii, maxLength: 64),
+			new EntityAttribute<System.DateTime>(index: 9, name: "Date", properties: EntityAttributeProperties.Mandatory, maxLength: 8),
+			new EntityAttribute<int>(index: 10, name: "Code", properties: EntityAttributeProperties.Mandatory, maxLength: 4),
+			new EntityAttribute<string>(index: 11, name: "Ip", properties: EntityAttributeProperties.Ascii, maxLength: 16),
+			new EntityAttribute<string>(index: 12, name: "Agent", properties: EntityAttributeProperties.Ascii, maxLength: 255),
+			new EntityAttribute<System.Nullable<long>>(index: 13, name: "Canceled", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8),
+			new EntityAttribute<bool>(index: 14, name: "IsBroken", properties: EntityAttributeProperties.Mandatory, maxLength: 1),
+			new EntityAttribute<string>(index: 15, name: "Error", properties: EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<System.Nullable<long>>(index: 16, name: "Linked", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8),
+			new EntityAttribute<string>(index: 17, name: "FullName", properties: EntityAttributeProperties.None, maxLength: 255),
+			new EntityAttribute<System.Nullable<int>>(index: 18, name: "MovedFlag", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 4),
+			new EntityAttribute<System.Nullable<long>>(index: 19, name: "SourceId", properties: EntityAttributeProperties.Mandatory | EntityAttributeProperties.Nullable, maxLength: 8)
 		};
 		
 		/// <summary>Array that holds the relationships definitions for the type <c>Transaction</c> (maps to table <code>Transactions</code>)</summary>
