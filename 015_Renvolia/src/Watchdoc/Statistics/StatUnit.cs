@@ -1,7 +1,6 @@
 namespace Renvolia.Watchdoc.Statistics
 {
 	using System.Xml.Serialization;
-	using Renvolia.Watchdoc.Core;
 
 	/// <summary>
 	/// Values are explicit. None is 0, the default when no unit is set.

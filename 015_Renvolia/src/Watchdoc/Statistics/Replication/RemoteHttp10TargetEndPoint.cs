@@ -5,7 +5,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Web.Client;
-	using Renvolia.Web.Client.DspSettings;
+	using static Renvolia.Web.Client.DspSettings;
 
 	[System.Diagnostics.DebuggerDisplay("Client={m_client}, Url={m_urlBase}")]
 	public sealed class RemoteHttp10TargetEndPoint : RemoteHttpTargetEndPoint
