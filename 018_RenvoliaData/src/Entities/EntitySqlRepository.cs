@@ -513,6 +513,11 @@ namespace Renvolia.Data.Entities
 			}
 		}
 
+		public DbDataReader ExecuteReader(ISqlQuery query)
+		{
+			return ExecuteReader(query, m_currentTransaction, CommandBehavior.Default);
+		}
+
 		public DbDataReader ExecuteReader(ISqlQuery query, CommandBehavior behavior)
 		{
 			return ExecuteReader(query, m_currentTransaction, behavior);

@@ -12,5 +12,12 @@ namespace Renvolia.Data.Replication
 		Copy = 1,
 		/// <summary>Recompute dependent data</summary>
 		Recompute = 2,
+
+		// the statistics end points of each version name the copy of dependent rows in their own words
+		Import = Copy,
+		Replicate = Copy,
+		CreateData = Copy,
+		Migrate = Copy,
+		Requested = Copy,
 	}
 }

@@ -70,6 +70,13 @@ namespace Renvolia.Diagnostics
 			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, msg.ToString(CultureInfo.InvariantCulture));
 		}
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Debug(Func<string> msg)
+		{
+			// The message is built only when the level is enabled.
+			if (SiouxLog.s_isDebug) SiouxLog.InternalTrace(LogLevel.Debug, "  =====", m_prefix, msg());
+		}
+
 		[Obsolete("Use string interpolation!")]
 		public void Debug(string msg, params object[] args)
 		{

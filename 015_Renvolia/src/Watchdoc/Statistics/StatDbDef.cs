@@ -7,6 +7,7 @@ namespace Renvolia.Watchdoc.Statistics
 	public enum StatDbVersion
 	{
 		Invalid = 0,
+		Unknown = Invalid,
 		Version41 = 41,
 		Version42 = 42,
 		Version45 = 45,
