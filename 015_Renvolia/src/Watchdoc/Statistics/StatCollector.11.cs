@@ -17,24 +17,16 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
 	using Renvolia.Integration;
-	using Renvolia.Caching;
 	using Renvolia.Charting;
-	using Renvolia.MIME;
-	using Renvolia.PMV;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.ExpertSystem;
-	using Renvolia.ExpertSystem.PrintAnalyzer;
 	using Renvolia.Monitoring.Reporting;
-	using Renvolia.Globalization.Wml.Language;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.DataAccessLayer;
-	using Renvolia.Watchdoc.DataClasses;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Events;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.SpoolMonitor.Reporting;
 	using Renvolia.Monitoring.ExpertSystem;
 
 	public partial class StatCollector

@@ -10,13 +10,10 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Collections.Caching;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
-using Renvolia.Printing.Spooling;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Filters;
 using Renvolia.Watchdoc.Pricings;
-using Renvolia.Watchdoc.Statistics.ColumnReaders;
-using Renvolia.Scheduler;
 
 namespace Renvolia.Watchdoc.Statistics
 {

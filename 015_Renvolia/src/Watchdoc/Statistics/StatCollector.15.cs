@@ -7,15 +7,11 @@ using System.Text;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Data;
-using Renvolia.Spooling.Execution;
-using Renvolia.Spooling.Sessions.Internals;
 using Renvolia.Logging;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Devices;
 using Renvolia.Watchdoc.Logging;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Data.Replication;
-using Renvolia.Remoting.Soap.Messages;
 
 namespace Renvolia.Watchdoc.Statistics
 {

@@ -5,29 +5,21 @@ using System.Linq;
 using System.Text;
 using Renvolia;
 using Renvolia.Ldap.Server;
-using Renvolia.Valorem;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
 using Renvolia.Monitoring.Reporting;
-using Renvolia.Watchdoc.EditorViews;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Logging;
-using Renvolia.Watchdoc.NotifyDaemon;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Reporting;
-using Renvolia.Watchdoc.Serveurs;
 using Renvolia.Web.Hosting;
-using Renvolia.Security.Crypto;
 using Renvolia.Charting;
 using Renvolia.Tools;
 using System.Data.Common;
 using Renvolia.Integration;
 using Renvolia.Watchdoc.Filters;
-using Renvolia.Watchdoc.Users;
-using Renvolia.Watchdoc.Decision.Recommandations;
-using Renvolia.Watchdoc.MonitoringExpert;
 
 namespace Renvolia.Watchdoc.Statistics
 {

@@ -1,7 +1,6 @@
 // ReSharper disable ConvertConstructorToMemberInitializers
 
 using Renvolia.Diagnostics;
-using Renvolia.Watchdoc.WinSpool;
 
 namespace Renvolia.Watchdoc.Statistics
 {

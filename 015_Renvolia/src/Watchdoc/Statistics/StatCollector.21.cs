@@ -1,7 +1,7 @@
 namespace Renvolia.Watchdoc.Statistics
 {
 	using System.Diagnostics;
-	using Renvolia.Data.SqlProxy;
+	using static Renvolia.Data.SqlProxy;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.Logging;
 

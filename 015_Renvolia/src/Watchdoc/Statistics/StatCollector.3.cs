@@ -6,17 +6,11 @@ using System.Reactive.Disposables;
 using Renvolia.Collections.Caching;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
-using Renvolia.ExpertSystem.Common.Objects;
 using Renvolia.IO.Hashing;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc;
-using Renvolia.Watchdoc.Common;
-using Renvolia.Watchdoc.Database;
-using Renvolia.Web.Controls;
-using Renvolia.Web.Controls.Types;
-using Renvolia.Web.Controls.Widgets;
 
 using static Renvolia.Watchdoc.Statistics.ReportManager;
 

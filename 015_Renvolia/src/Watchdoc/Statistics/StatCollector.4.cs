@@ -8,7 +8,6 @@ using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Hashing;
-using Renvolia.RW.PrintAuditCommon;
 using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;

@@ -12,7 +12,6 @@ using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.Logging;
 using Renvolia.Watchdoc.SpoolMonitor.EcoEstimator;
-using Renvolia.Watchdoc.Logging.Files;
 
 namespace Renvolia.Watchdoc.Statistics
 {

@@ -29,12 +29,8 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Spooling;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Models;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.Tools;
-using Renvolia.Watchdoc.WdhSupport;
 using Renvolia.Integration;
-using Renvolia.Integration.EventBus;
 
 using Diagnostics = System.Diagnostics;
 using Collections = System.Collections;

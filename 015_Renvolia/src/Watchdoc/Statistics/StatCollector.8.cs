@@ -11,9 +11,7 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Sioux.Helpers;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Text;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using NodaTime;
 

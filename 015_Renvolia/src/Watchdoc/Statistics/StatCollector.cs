@@ -22,16 +22,9 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Logging;
 	using Renvolia.Integration;
-	using Renvolia.Security.MoreChecks;
-	using Renvolia.Spooling.Printing;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.Statistics.Entities;
 	using Renvolia.Watchdoc.Statistics.Entities.V54;
-	using Renvolia.Watchdoc.Statistics.Entities.V57;
-	using Renvolia.Watchdoc.Statistics.Entities.V61;
-	using Renvolia.Watchdoc.Statistics.Entities.V69;
-	using Renvolia.Watchdoc.Statistics.Entities.V72;
-	using Renvolia.Watchdoc.WebServices.Statistics;
 
 	/// <summary>Service that collects and store print job statistics</summary>
 	public partial class StatCollector

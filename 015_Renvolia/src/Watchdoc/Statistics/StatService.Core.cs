@@ -14,15 +14,12 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Configuration;
 	using Renvolia.Data;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.IO.Archiving;
 	using Renvolia.Logging;
-	using Renvolia.Reflection;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.Statistics.Replication;
-	using Renvolia.Web.Http;
 	using JetBrains.Annotations;
 
 	public partial class StatCollector

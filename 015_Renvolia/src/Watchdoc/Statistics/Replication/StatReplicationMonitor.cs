@@ -7,7 +7,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Watchdoc.Database;
 	using Renvolia.Data.Replication;
 	using Renvolia.Threading;
 
