@@ -878,7 +878,7 @@ namespace Renvolia.Data
 		}
 
 		/// <summary>Convert an objet (from a field in a sql query) into a Int64 (long)</summary>
-		public static long ObjectToLong(object value, long defaultValue)
+		public static long ObjectToLong(object value, long defaultValue = 0)
 		{
 			if (value != null)
 			{
@@ -916,7 +916,7 @@ namespace Renvolia.Data
 		}
 
 		/// <summary>Convert an objet (from a field in a sql query) into Int32 (int)</summary>
-		public static int ObjectToInt(object value, int defaultValue)
+		public static int ObjectToInt(object value, int defaultValue = 0)
 		{
 			if (value != null)
 			{
@@ -2337,7 +2337,7 @@ namespace Renvolia.Data
 		/// <param name="e">Exception to explain</param>
 		/// <param name="sqlProxy">Optional SQL Proxy</param>
 		/// <returns>Returns the Intended message if the specified SQL exception is a special case, or the Exception's message otherwise</returns>
-		public static string GetErrorMessage(Exception e, SqlProxy sqlProxy)
+		public static string GetErrorMessage(this Exception e, SqlProxy sqlProxy)
 		{
 			if (sqlProxy != null)
 			{

@@ -1834,7 +1834,15 @@ namespace Renvolia.Data
 			/// <summary>Un ou plusieurs champs sont invalides</summary>
 			InvalidFields,
 			/// <summary>La table n'est pas conforme, et aucun des champs de recouvrent</summary>
-			TotallyDifferent
+			TotallyDifferent,
+
+			// the statistics' check of their tables names each result as it reports it
+			TableMissing = NotFound,
+			TableObsoleteSchema = PartialMissingFields,
+			TableHasExtraColumns = PartialExtraFields,
+			TablePrimaryKeyIncorrect = MissingIdentityField,
+			TableAnyColumnsIncorrect = InvalidFields,
+			TableCompletelyIncorrect = TotallyDifferent
 		}
 
 		/// <summary>Indique le résultat d'un test de vérification d'une table</summary>

@@ -110,7 +110,7 @@ namespace Renvolia.Data
 		/// <summary>
 		/// An empty tableName gives an unaliased "( ... )". The alias uses the AS form.
 		/// </summary>
-		public string ToSubQuery(string tableName)
+		public string ToSubQuery(string tableName = null)
 		{
 			string sql = ToString();
 			if (sql.EndsWith(";", StringComparison.Ordinal))

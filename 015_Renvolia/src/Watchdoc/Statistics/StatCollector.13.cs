@@ -141,7 +141,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// count.
 			if(0 == formattedPages) formattedPages = 1;
 			q.AddValue(formattedPages); // docFORMATEDPAGES 
-			q.AddValueOrNULL(log.RealCost); // docREALCOST
+			q.AddValueOrNULL(log.RealCost, 0.0); // docREALCOST
 			// A single-page job is never stored as duplex.
 			q.AddValue(log.LogicalPages != 1 && log.IsDuplex); // docDUPLEX
 			q.AddValue(log.IsStapled); // docSTAPLED
@@ -162,7 +162,7 @@ namespace Renvolia.Watchdoc.Statistics
 				q.AddNULL(); // docDATEUNBLOCK
 			else
 				q.AddValueOrNULL(log.Date, DateTime.MinValue); // docDATEUNBLOCK
-			q.AddValueOrNULL(log.RealCost); // docCOST
+			q.AddValueOrNULL(log.RealCost, 0.0); // docCOST
 			q.AddNULL(); // docFILTER
 			q.AddValue(log.IsEconoMode); // docECONO
 			// Only Ok, Failed and Refused are treated as not final; those rows get the StillAlive

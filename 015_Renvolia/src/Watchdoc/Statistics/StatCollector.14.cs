@@ -219,7 +219,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (!string.IsNullOrEmpty(queue))
 			{
-				query.AddWhereEQ("incQUEUE", queue, asAscii: true);
+				query.AddWhereEQ("incQUEUE", queue, ascii: true);
 			}
 
 			if (date_from != DateTime.MinValue)
@@ -628,9 +628,9 @@ namespace Renvolia.Watchdoc.Statistics
 			// The level is taken from `from` whenever it is set; the level of `to` is then
 			// ignored.
 			query.AddWhereEQ("cntLEVEL", (int)(from.IsEmpty ? to.Level : from.Level));
-			query.AddWhereEQ("cntSERVER", serverId, asAscii:true);
+			query.AddWhereEQ("cntSERVER", serverId, ascii: true);
 			// A null or empty queueId clears all queues of the server.
-			if (!string.IsNullOrEmpty(queueId)) query.AddWhereEQ("cntQUEUE", queueId, asAscii: true);
+			if (!string.IsNullOrEmpty(queueId)) query.AddWhereEQ("cntQUEUE", queueId, ascii: true);
 
 			if (Sioux.IsDebug && IsDebugLogger) Sioux.Debug($"LevelsCleanUp({tableName}, {serverId}, {queueId}, {from}, {to}): {query}");
 

@@ -14,6 +14,7 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using NodaTime;
+	using DB = Renvolia.Watchdoc.Statistics.StatCollector.Fields;
 
 	public partial class StatCollector
 	{
@@ -632,7 +633,7 @@ namespace Renvolia.Watchdoc.Statistics
 		/// <param name="date_from">start time</param>
 		/// <param name="date_to">end time</param>
 		/// <returns>List of app + consumption (KWh, CO2)</returns>
-		internal List<EcoEstimator.AppConsumption> GetAppConsumptions(string date_from, string date_to)
+		internal List<SpoolMonitor.EcoEstimator.AppConsumption> GetAppConsumptions(string date_from, string date_to)
 		{
 			Contract.NotNullOrEmpty(date_from, nameof(date_from));
 			DateTime d1 = StringConverters.ParseDateTime(date_from);
@@ -641,7 +642,7 @@ namespace Renvolia.Watchdoc.Statistics
 			return GetAppsConsumption(d1, d2);
 		}
 
-		internal EcoEstimator.Consumptions GetConsumptionsLight(string date_from, string date_to)
+		internal SpoolMonitor.EcoEstimator.Consumptions GetConsumptionsLight(string date_from, string date_to)
 		{
 			Contract.NotNullOrEmpty(date_from, nameof(date_from));
 			// date_from is required, and an empty or null date_to means up to the current time.

@@ -53,7 +53,7 @@ namespace Renvolia.Watchdoc.Statistics
 				SqlDatabaseStorageInfo info;
 				switch (sqlProxy.Type.Family)
 				{
-					case SqlServerFamily.MsSql:
+					case SqlServerFamily.MSSQL:
 					{
 						info = MsSqlUtility.GetDatabaseStorageInfo(sqlProxy);
 						if (info.IsValid)
@@ -73,7 +73,7 @@ namespace Renvolia.Watchdoc.Statistics
 						info = SqliteUtility.GetDatabaseStorageInfo(sqlProxy);
 						break;
 					}
-					case SqlServerFamily.PgSql:
+					case SqlServerFamily.PostgreSQL:
 					{
 						info = PgSqlUtility.GetDatabaseStorageInfo(sqlProxy);
 						if (info.IsValid)

@@ -15,6 +15,23 @@ namespace Renvolia.Watchdoc.Statistics
 		Version52 = 52,
 		Version54 = 54,
 		Version60 = 60,
+
+		// the statistics code also names each version by the schema change it brought
+		VersionUnknown = Invalid,
+		v41_FailureCodeDefaultIsErrCode0 = Version41,
+		V42 = Version42,
+		v1_42_docNewStats = Version42,
+		v42_CountersDataReplication = Version42,
+		DS35NETSTANDARD = Version42,
+		V51 = Version51,
+		v1_51_docNewTimePrinting = Version51,
+		v51_DataCollector = Version51,
+		V54 = Version54,
+		V5_4 = Version54,
+		v1_54_docCompleted = Version54,
+		V60 = Version60,
+		v1_60_docAddLarge = Version60,
+		v60_MoreCounters = Version60,
 	}
 
 	public enum DocumentEventsType
