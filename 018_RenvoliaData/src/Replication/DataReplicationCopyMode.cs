@@ -19,5 +19,6 @@ namespace Renvolia.Data.Replication
 		CreateData = Copy,
 		Migrate = Copy,
 		Requested = Copy,
+		Incremental = Copy,
 	}
 }

@@ -45,7 +45,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			string cachingKey = null;
 			// Caching needs both the filter's permission and the global graph cache switch.
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 			if (useCaching)
 			{	// Use Caching
 				// Every argument that changes the query must appear in the key. Otherwise graphs
@@ -137,7 +137,7 @@ namespace Renvolia.Watchdoc.Statistics
 			Contract.NotNull(filter, nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -241,7 +241,7 @@ namespace Renvolia.Watchdoc.Statistics
 			Contract.NotNull(filter, nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -407,7 +407,7 @@ namespace Renvolia.Watchdoc.Statistics
 				throw new ArgumentException("You must specify at least a queue or group id in the filters", nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -520,7 +520,7 @@ namespace Renvolia.Watchdoc.Statistics
 				throw new ArgumentException("You must specify at least a user id in the filters", nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching

@@ -150,7 +150,7 @@ namespace Renvolia.Watchdoc.Statistics
 					filter_level = (int)PrecisionLevel.HoursDays;
 				}
 			}
-			SqlSelectQuery query = StatCollector.SQLProxy.CreateSelectQuery(
+			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery(
 				"cntDATE as 'date', cntLEVEL as 'level', cntSERVER as 'server', cntSRVUPTIME as 'uptime', " +
 				"cntSRVMEMORY as 'used_memory', cntSRVFREEMEMORY as 'free_memory', " +
 				"cntSRVLOADAVERAGE as 'load_average', cntSRVSPOOLDISKFREE as 'disk_free', " +
@@ -221,7 +221,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 		private SqlSelectQuery CreateReportAvailabilityByDateQuery(SearchFiltersQuery filter, bool forExport)
 		{
-			SqlSelectQuery subQuery = StatCollector.SQLProxy.CreateSelectQuery(
+			SqlSelectQuery subQuery = this.SQLProxy.CreateSelectQuery(
 				"cntQUEUE, max(cntQGROUP) as 'qgroup', cntSERVER as 'server', " +
 				"min(cntTIMESLOT) as 'first', max(cntTIMESLOT) as 'last', " +
 				"sum(dltSTATUSUNREACHABLE) as 'sec_unreachable', " +
@@ -285,10 +285,10 @@ namespace Renvolia.Watchdoc.Statistics
 			// counter going from 12000 to 12600 over 3 days gives delta_pages 600 and avg_per_day
 			// 200.
 			sqlSelect.Append("\t, F.cntSHEETSTOTAL as 'pages_first', L.cntSHEETSTOTAL as 'pages_last', (L.cntSHEETSTOTAL-F.cntSHEETSTOTAL) as 'delta_pages', ")
-				.Append(StatCollector.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'num_days', (L.cntSHEETSTOTAL-F.cntSHEETSTOTAL) / ")
-				.Append(StatCollector.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'avg_per_day'\r\n");
+				.Append(this.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'num_days', (L.cntSHEETSTOTAL-F.cntSHEETSTOTAL) / ")
+				.Append(this.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'avg_per_day'\r\n");
 
-			SqlSelectQuery query = StatCollector.SQLProxy.CreateSelectQuery(sqlSelect.ToString(), sqlFrom)
+			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery(sqlSelect.ToString(), sqlFrom)
 				.AddWhereEQ("F.cntLEVEL", 2)
 				.AddWhere("F.cntQUEUE=D.cntQUEUE")
 				.AddWhere("F.cntTIMESLOT=D.first")
@@ -342,7 +342,7 @@ namespace Renvolia.Watchdoc.Statistics
 		private Timeslot GetRealCrunchTimeSlot(string tableName, PrecisionLevel scale)
 		{
 			//NOTE: Oracle cannot convert a date to a number, so we have to directly query the underlying value
-			SqlSelectQuery query = StatCollector.SQLProxy.CreateSelectQuery("MAX(cntTIMESLOT)", tableName)
+			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery("MAX(cntTIMESLOT)", tableName)
 				.AddWhereEQ("cntLEVEL", (int)scale); //Oracle ne converti pas la date en Int32 donc il faut faire directement sur l'élément SQL
 
 			try

@@ -590,7 +590,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 
 			// on ajoute l'interval
-			DateTime next = last.Value.Add(interval).FloorTime(interval);
+			DateTime next = last.Value.Add(interval).RoundTime(interval);
 			// A slot that falls within a twentieth of an interval after now is too close, so the
 			// rounded-up value of last plus interval is used instead. For a 1h interval that
 			// margin is 3 minutes.

@@ -107,12 +107,12 @@ namespace Renvolia.Watchdoc.Statistics
 							case "AUTO":
 								Sioux.Info("Must auto detect the schema version of remote " + Oem.Watchdoc.Name + " database....");
 								// Use the ConnManager to resolve the connection ! do not open a connection bypassing all connection management stuff
-								using (var cn = sqlRemote.Connect(wait: true))
+								using (var cn = sqlRemote.Connect(open: true))
 								{
 									StatsCheckDbStatus status;
 									// migrate is false, so the remote schema is only inspected,
 									// and the detected version is taken from the returned status.
-									CheckDB(sqlRemote, cn, migrate: false, remoteDbStatus: out status);
+									CheckDB(sqlRemote, cn, keepOpened: false, status: out status);
 									remoteDatabaseVersion = status.Version;
 									Sioux.Info($"Remote {Oem.Watchdoc.Name} database has been detected to be of version: {remoteDatabaseVersion}");
 								}

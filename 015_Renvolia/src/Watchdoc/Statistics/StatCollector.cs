@@ -290,7 +290,7 @@ namespace Renvolia.Watchdoc.Statistics
 			StatsCheckDbStatus status;
 			using (var cnx = proxy.Connect(true))
 			{
-				this.CheckDB(proxy, cnx, false, out status);
+				CheckDB(proxy, cnx, false, out status);
 			}
 
 			// This throws instead of returning a status carrying an invalid version.
@@ -467,7 +467,7 @@ namespace Renvolia.Watchdoc.Statistics
 			return "<" + root + " start=\"" + start + "\" count=\"0\" />";
 		}
 
-		private string ExecuteXMLQuery(SqlSelectQuery query, string rootName, string rowName, int start, int count, bool asAttributes, string tablePrefix)
+		private string ExecuteXMLQuery(SqlSelectQuery query, string rootName, string rowName, int start, int count, bool asAttributes, string tablePrefix = null)
 		{
 			return this.ExecuteXMLQuery(query, rootName, rowName, start, count, asAttributes, tablePrefix, -1, -1);
 		}

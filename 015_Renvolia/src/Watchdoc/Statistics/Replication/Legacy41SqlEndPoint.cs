@@ -90,7 +90,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			StatCollector.StatsCheckDbStatus status;
 
 			// vérifie si la base est actuellement ouverte
-			StatCollector.CheckDB(Proxy, this.Repository.Connection, allowNoneSchemaVersion: true, status: out status);
+			StatCollector.CheckDB(Proxy, this.Repository.Connection, keepOpened: true, status: out status);
 			if (status.Version == StatDbVersion.Unknown)
 			{
 				throw new InvalidOperationException("Database " + Proxy.SecuredConnectionString + " is invalid. Please ensure that it is a Statistics database of version 4.1");

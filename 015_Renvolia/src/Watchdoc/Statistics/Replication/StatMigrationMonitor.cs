@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				this.Callback = callback;
 
 				this.Aborted = false;
-				ThreadMaster.Launch(ref this.RunThread, this.Run, "StatMigration", ThreadPriority.Lowest);
+				ThreadMaster.Launch(out this.RunThread, this.Run, "StatMigration", ThreadPriority.Lowest, true);
 			}
 		}
 

@@ -110,7 +110,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				m_callback = callback;
 				m_aborted = false;
-				ThreadMaster.Launch(ref m_thread, Run, "StatReplication", ThreadPriority.Lowest);
+				ThreadMaster.Launch(out m_thread, Run, "StatReplication", ThreadPriority.Lowest, true);
 			}
 		}
 

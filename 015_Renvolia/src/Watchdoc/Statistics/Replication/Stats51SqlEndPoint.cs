@@ -91,21 +91,21 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			// CheckDB reports the database mode. None means the database is not a statistics
 			// database at all.
 			StatCollector.CheckDB(this.Proxy, this.Repository.Connection, true, out status);
-			if (status.Version == StatCollector.DbMode.None)
+			if (status.Version == StatDbVersion.Invalid)
 			{
 				throw new InvalidOperationException("Database " + this.Proxy.SecuredConnectionString + " is invalid. Please ensure that it is a Statistics database of version 5.1");
 			}
 			// A source must be at least version 5.1, while a target may be as old as 4.2.
 			if (IsSource)
 			{
-				if (status.Version < StatCollector.DbMode.v51)
+				if (status.Version < StatDbVersion.Version51)
 				{
 					throw new InvalidOperationException("Database " + this.Proxy.SecuredConnectionString + " version " + status.Version.ToString() + " is not supported for data replication!");
 				}
 			}
 			else
 			{
-				if (status.Version < StatCollector.DbMode.v42)
+				if (status.Version < StatDbVersion.Version42)
 				{
 					throw new InvalidOperationException("Database " + this.Proxy.SecuredConnectionString + " version " + status.Version.ToString() + " is not supported for data replication!");
 				}
