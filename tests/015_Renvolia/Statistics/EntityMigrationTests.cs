@@ -1,0 +1,43 @@
+using System;
+using Renvolia.Watchdoc.Statistics.Entities;
+using Renvolia.Watchdoc.Statistics.Entities.Legacy;
+using Renvolia.Watchdoc.Statistics.Entities.V51;
+using Renvolia.Watchdoc.Statistics.Entities.V54;
+using Renvolia.Watchdoc.Statistics.Entities.V60;
+using Xunit;
+
+namespace Renvolia.Tests.Watchdoc.Statistics
+{
+	public class EntityMigrationTests
+	{
+		[Fact]
+		public void A_Document_Of_A_5_4_Database_Is_Migrated_To_6_0_As_The_Data_Migration_Converts_It()
+		{
+			var converter = Watchdoc54To60EntityConverter.Default;
+			var doc54 = new Document54Entity { Id = 42, Queue = "HALL", User = "alice", Media = "a4", Sheets = 3, IsColor = true };
+
+			var doc60 = converter.Convert<Document60Entity>(doc54);
+			Assert.Equal(42, doc60.Id);
+			Assert.Equal("HALL", doc60.Queue);
+			Assert.Equal("alice", doc60.User);
+			Assert.Equal("A4", doc60.Media);
+			Assert.Equal(3, doc60.Sheets);
+			Assert.True(doc60.IsColor);
+
+			// a 6.0 entity is taken as it is, another target is refused
+			Assert.Same(doc60, converter.Convert(doc60, typeof(Document60Entity)));
+			Assert.False(converter.TryConvert(doc54, typeof(Role60Entity), out _));
+			Assert.Throws<ArgumentException>(() => converter.Convert(doc54, typeof(Member60Entity)));
+		}
+
+		[Fact]
+		public void A_4_1_Document_Spooled_By_A_Remote_Agent_Keeps_Its_Spool_Format_In_5_1()
+		{
+			var converter = Watchdoc41To51EntityConverter.Default;
+			Assert.Equal("WATCHDOC/AGENT", converter.Convert<Document51Entity>(new Document41Entity { Id = 1, Queue = "PRN1.REMOTE.A" }).SpoolFormat);
+			Assert.Equal("OTHER", converter.Convert<Document51Entity>(new Document41Entity { Id = 2, Queue = ".REMOTE.A" }).SpoolFormat);
+			Assert.Equal("OTHER", converter.Convert<Document51Entity>(new Document41Entity { Id = 3 }).SpoolFormat);
+			Assert.Equal(1, converter.Convert<Document51Entity>(new Document41Entity { Id = 4 }).NumCopies);
+		}
+	}
+}
