@@ -17,24 +17,16 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Data;
 	using Renvolia.Diagnostics;
 	using Renvolia.Integration;
-	using Renvolia.Caching;
 	using Renvolia.Charting;
-	using Renvolia.MIME;
-	using Renvolia.PMV;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.ExpertSystem;
-	using Renvolia.ExpertSystem.PrintAnalyzer;
 	using Renvolia.Monitoring.Reporting;
-	using Renvolia.Globalization.Wml.Language;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.DataAccessLayer;
-	using Renvolia.Watchdoc.DataClasses;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Events;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.SpoolMonitor.Reporting;
 	using Renvolia.Monitoring.ExpertSystem;
 
 	public partial class StatCollector
@@ -53,7 +45,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			string cachingKey = null;
 			// Caching needs both the filter's permission and the global graph cache switch.
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 			if (useCaching)
 			{	// Use Caching
 				// Every argument that changes the query must appear in the key. Otherwise graphs
@@ -145,7 +137,7 @@ namespace Renvolia.Watchdoc.Statistics
 			Contract.NotNull(filter, nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -249,7 +241,7 @@ namespace Renvolia.Watchdoc.Statistics
 			Contract.NotNull(filter, nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -415,7 +407,7 @@ namespace Renvolia.Watchdoc.Statistics
 				throw new ArgumentException("You must specify at least a queue or group id in the filters", nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching
@@ -528,7 +520,7 @@ namespace Renvolia.Watchdoc.Statistics
 				throw new ArgumentException("You must specify at least a user id in the filters", nameof(filter));
 
 			string cachingKey = null;
-			bool useCaching = filter.IsCachingAllowed && StatCollector.IsGraphCacheEnabled;
+			bool useCaching = filter.IsCachingAllowed && this.IsGraphCacheEnabled;
 
 			if (useCaching)
 			{	// Use Caching

@@ -22,16 +22,9 @@ namespace Renvolia.Watchdoc.Statistics
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Logging;
 	using Renvolia.Integration;
-	using Renvolia.Security.MoreChecks;
-	using Renvolia.Spooling.Printing;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.Statistics.Entities;
 	using Renvolia.Watchdoc.Statistics.Entities.V54;
-	using Renvolia.Watchdoc.Statistics.Entities.V57;
-	using Renvolia.Watchdoc.Statistics.Entities.V61;
-	using Renvolia.Watchdoc.Statistics.Entities.V69;
-	using Renvolia.Watchdoc.Statistics.Entities.V72;
-	using Renvolia.Watchdoc.WebServices.Statistics;
 
 	/// <summary>Service that collects and store print job statistics</summary>
 	public partial class StatCollector
@@ -60,7 +53,7 @@ namespace Renvolia.Watchdoc.Statistics
 				SqlDatabaseStorageInfo info;
 				switch (sqlProxy.Type.Family)
 				{
-					case SqlServerFamily.MsSql:
+					case SqlServerFamily.MSSQL:
 					{
 						info = MsSqlUtility.GetDatabaseStorageInfo(sqlProxy);
 						if (info.IsValid)
@@ -80,7 +73,7 @@ namespace Renvolia.Watchdoc.Statistics
 						info = SqliteUtility.GetDatabaseStorageInfo(sqlProxy);
 						break;
 					}
-					case SqlServerFamily.PgSql:
+					case SqlServerFamily.PostgreSQL:
 					{
 						info = PgSqlUtility.GetDatabaseStorageInfo(sqlProxy);
 						if (info.IsValid)
@@ -297,7 +290,7 @@ namespace Renvolia.Watchdoc.Statistics
 			StatsCheckDbStatus status;
 			using (var cnx = proxy.Connect(true))
 			{
-				this.CheckDB(proxy, cnx, false, out status);
+				CheckDB(proxy, cnx, false, out status);
 			}
 
 			// This throws instead of returning a status carrying an invalid version.
@@ -474,7 +467,7 @@ namespace Renvolia.Watchdoc.Statistics
 			return "<" + root + " start=\"" + start + "\" count=\"0\" />";
 		}
 
-		private string ExecuteXMLQuery(SqlSelectQuery query, string rootName, string rowName, int start, int count, bool asAttributes, string tablePrefix)
+		private string ExecuteXMLQuery(SqlSelectQuery query, string rootName, string rowName, int start, int count, bool asAttributes, string tablePrefix = null)
 		{
 			return this.ExecuteXMLQuery(query, rootName, rowName, start, count, asAttributes, tablePrefix, -1, -1);
 		}

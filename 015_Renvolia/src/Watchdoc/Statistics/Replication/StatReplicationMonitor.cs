@@ -7,7 +7,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Globalization.Wml;
-	using Renvolia.Watchdoc.Database;
 	using Renvolia.Data.Replication;
 	using Renvolia.Threading;
 
@@ -111,7 +110,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				m_callback = callback;
 				m_aborted = false;
-				ThreadMaster.Launch(ref m_thread, Run, "StatReplication", ThreadPriority.Lowest);
+				ThreadMaster.Launch(out m_thread, Run, "StatReplication", ThreadPriority.Lowest, true);
 			}
 		}
 
