@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Injection;
-using Renvolia.Services;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;

@@ -4,10 +4,7 @@ namespace Renvolia.WES
 {
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Logging.Distributed;
-	using Renvolia.Networking.Http;
-	using Renvolia.Security.Authentication;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Shell;
 	using Renvolia.Security.Cryptography;
 	using NodaTime.Text;
 

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
-using Renvolia.Watchdoc.Spooling.CustomLogParser;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Diagnostics;
 using Renvolia.Web.Soap;
 using System.Xml.XPath;
-using Renvolia.Watchdoc.Language;
 using System.Dynamic;
-using Renvolia.Watchdoc.Spooling;
 using Renvolia.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.WES.HP

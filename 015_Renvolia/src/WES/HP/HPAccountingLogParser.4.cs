@@ -6,7 +6,6 @@ namespace Renvolia.WES.HP
 	using System.Diagnostics;
 	using System.Linq;
 	using Renvolia.Diagnostics;
-	using Renvolia.WES.Commons;
 
 	public static partial class HPAccountingLogParser
 	{

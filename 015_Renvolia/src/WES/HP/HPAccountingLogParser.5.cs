@@ -2,7 +2,6 @@ namespace Renvolia.WES.HP
 {
 	using Renvolia.Tools;
 	using Renvolia.Data;
-	using Renvolia.Watchdoc.Database;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Serialization.Json;

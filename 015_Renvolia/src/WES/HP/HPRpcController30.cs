@@ -7,26 +7,15 @@ using Renvolia.Diagnostics;
 using Renvolia.Web;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Hosting;
-using Renvolia.Security.Json;
 using Renvolia.Serialization;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Web.MonitorShell.Windows;
-using Renvolia.Web.MonitorShell;
 using Renvolia.WES;
-using Renvolia.WES.DataPacket;
 using Renvolia.WES.Models;
-using Renvolia.WES.LegacyWts.Activities;
-using Renvolia.WES.LocalSpooling.Activities;
-using Renvolia.WES.Locking;
-using Renvolia.WES.Security;
 using Renvolia.WES.Web.V30;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
-using Renvolia.Data.JsonDb.Persistance;
-using Renvolia.Management.AdminRules;
 using Renvolia.WES.HP.SoapManagement;
-using Renvolia.WES.LocalSpooling.Activities.SelfReg;
 using Renvolia.Watchdoc.Logging;
 
 namespace Renvolia.WES.HP

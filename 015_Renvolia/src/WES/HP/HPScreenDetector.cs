@@ -1,6 +1,5 @@
 using Renvolia.Diagnostics;
 using Renvolia.Text;
-using Renvolia.Web.Http;
 using Renvolia.Web.Hosting;
 using System;
 using System.Text.RegularExpressions;

@@ -18,7 +18,6 @@ using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Web.Hosting;
-using Renvolia.Xml;
 
 namespace Renvolia.WES.HP
 {

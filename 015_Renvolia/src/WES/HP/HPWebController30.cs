@@ -5,18 +5,11 @@ using System.Text;
 using System.Threading.Tasks;
 using Renvolia;
 using Renvolia.Data.JsonDb;
-using Renvolia.Data.JsonDb.Persistance;
 using Renvolia.Diagnostics;
-using Renvolia.Security.Json;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
-using Renvolia.WES.DataPacket;
-using Renvolia.WES.LocalSpooling.Widgets;
 using Renvolia.Watchdoc.Logging;
 using Renvolia.Watchdoc.Instances;
-using Renvolia.Web.MonitorShell;
-using Renvolia.Web.MonitorShell.Models;
-using Renvolia.Web.MonitorShell.Windows;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -25,7 +18,6 @@ using Renvolia.WES.Models;
 using Renvolia.WES.Web.V30;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
-using Renvolia.Work.Scheduling.Schedulers;
 
 namespace Renvolia.WES.HP
 {

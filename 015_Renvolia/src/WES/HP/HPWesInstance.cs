@@ -1,6 +1,5 @@
 using Renvolia.Configuration;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Net.Http;
 using Renvolia.Security.Cryptography;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
@@ -12,9 +11,7 @@ using Renvolia.WES.Scan;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Web.Http;
 using Renvolia.Web.Soap;
-using Renvolia.Xml;
 
 namespace Renvolia.WES.HP
 {

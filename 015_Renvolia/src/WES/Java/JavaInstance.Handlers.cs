@@ -9,11 +9,9 @@ using System.Linq;
 using Renvolia.Authentication;
 using Renvolia.Data.Entities;
 using Renvolia.IO;
-using Renvolia.Net.Http;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Spools;
 using Renvolia.Watchdoc.SpoolMonitor;	// AWDSpoolMonitor
 using Renvolia;
 using System.Collections.Generic;
@@ -25,7 +23,6 @@ using Renvolia.Watchdoc.Queues;
 using Renvolia.Printing;
 using Renvolia.Web.Hosting;
 using Renvolia.Collections.Caching;
-using Renvolia.Tools.NumberConverting;
 using Renvolia.Watchdoc.HAL;
 
 namespace Renvolia.WES.Java

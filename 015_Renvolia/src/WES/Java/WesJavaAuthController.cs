@@ -10,12 +10,9 @@ using Renvolia.Tools;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
-using Renvolia.Watchdoc.WinSpool;
 using Renvolia.WES.Models;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.Web.Rest;
-using Renvolia.Web.Rest.Binding;
 
 namespace Renvolia.WES.Java
 {

@@ -2,8 +2,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.NetMon.Monitoring;
-using Renvolia.Watchdoc.Spooling;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Models;
 using Renvolia.Web.Mvc;

@@ -1,6 +1,4 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.SpoolEditing.Models;
-using Renvolia.Spooling.Models;
 using Renvolia.Watchdoc;
 using Renvolia.Web.Soap;
 using System;

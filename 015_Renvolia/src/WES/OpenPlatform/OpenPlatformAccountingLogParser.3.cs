@@ -10,9 +10,7 @@ namespace Renvolia.WES.OpenPlatform
 	using Renvolia.Security.Cryptography;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
-	using Renvolia.WES.Core.Models;
 	using Renvolia.WES.Models;
-	using Renvolia.WES.Plugins;
     using Renvolia.Watchdoc.HAL;
     using Renvolia.Watchdoc.Jobs;
     using Renvolia.Watchdoc.Statistics;

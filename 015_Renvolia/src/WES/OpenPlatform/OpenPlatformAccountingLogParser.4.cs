@@ -4,12 +4,10 @@ namespace Renvolia.WES.OpenPlatform
 
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Collections.Caching;
-	using Renvolia.Diagnostics.Trace;
 	using Renvolia.Globalization;
 	using Renvolia.Logging;
 	using Renvolia.Spooling;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.Sessions;
 
 	using MPrintStatus = Renvolia.Spooling.PrintStatus;
 	using Renvolia.Serialization.Json;

@@ -1,8 +1,5 @@
 using System.Diagnostics;
 using Renvolia.Diagnostics;
-using Renvolia.WES.LogParsing;
-using Renvolia.WES.Spooling.Logs;
-using Renvolia.WES.Spooling;
 
 namespace Renvolia.WES.OpenPlatform
 {

@@ -3,7 +3,6 @@ using Renvolia.WES;
 using Renvolia.WES.OpenPlatform;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.LanguageParser;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;

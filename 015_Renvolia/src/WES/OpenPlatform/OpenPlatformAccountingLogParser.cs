@@ -8,9 +8,7 @@ using System.Xml.Serialization;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Serialization;
 using Renvolia.Threading;
-using Renvolia.Watchdoc.HAL.ConfigurationItems;
 using Renvolia.WES.OpenPlatform.SoapManagement;
-using Renvolia.WES.Printing.Session;
 using Renvolia.Web.Soap;
 using NodaTime;
 

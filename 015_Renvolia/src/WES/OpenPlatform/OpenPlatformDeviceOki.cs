@@ -1,9 +1,6 @@
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Logging.Tracing;
 using Renvolia.Web.Soap;
 using Renvolia.WES.OpenPlatform.SoapManagement;
-using Renvolia.WES.SoapAPI.App;
-using Renvolia.Web.Soap.Interop;
 
 namespace Renvolia.WES.OpenPlatform
 {

@@ -8,20 +8,12 @@ using System.Threading.Tasks;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
-using Renvolia.Spooling.Models;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Web.Hosting;
-using Renvolia.Web.Http;
 using Renvolia.Web.Soap;
-using Renvolia.WES.Auth;
-using Renvolia.WES.Configurator;
-using Renvolia.WES.OpenPlatform.ShortcutManagement;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using System.Net.Http;
-using Renvolia.WES.Foundation;
-using Renvolia.WES.Foundation.Http;
-using Renvolia.WES.ShortcutManagement;
 
 namespace Renvolia.WES.OpenPlatform
 {

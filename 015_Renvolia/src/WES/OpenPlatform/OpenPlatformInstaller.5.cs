@@ -8,7 +8,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Tools;
 using Renvolia.Web.Soap;
 using Renvolia.WES.OpenPlatform.SoapManagement;
-using Renvolia.WES.OpenPlatform.Web;
 using Renvolia.Web;
 using JetBrains.Annotations;
 

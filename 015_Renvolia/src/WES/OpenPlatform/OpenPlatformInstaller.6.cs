@@ -12,8 +12,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Security;
 using Renvolia.Tools;
 using Renvolia.WES.OpenPlatform.SoapManagement;
-using Renvolia.WES.OpenPlatform.SoapManagement.V1;
-using Renvolia.WES.OpenPlatform.SoapManagement.V2;
 using Renvolia.Web.Soap;
 
 namespace Renvolia.WES.OpenPlatform

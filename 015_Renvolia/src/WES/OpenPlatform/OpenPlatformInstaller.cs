@@ -12,7 +12,6 @@ using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using Renvolia.Web.Soap;
-using Renvolia.Watchdoc.SpoolMonitor.Printers.OpenPlatform;
 
 namespace Renvolia.WES.OpenPlatform
 {

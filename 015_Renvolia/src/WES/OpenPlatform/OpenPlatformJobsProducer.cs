@@ -1,6 +1,5 @@
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Watchdoc.Devices;
 using Renvolia.Watchdoc.Queues;
 using System;
 using System.Collections.Generic;
@@ -9,12 +8,10 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Security;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Watchdoc.WpsProtocol;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Authentication;
 using System.Data.Common;
 using Renvolia.Data.JsonDb;
-using Renvolia.Threading.Pipelines;
 
 namespace Renvolia.WES.OpenPlatform
 {

@@ -8,7 +8,6 @@ namespace Renvolia.WES.OpenPlatform
 	using System.Threading.Tasks;
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
-	using Renvolia.Dispatch;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web;

@@ -7,7 +7,6 @@ namespace Renvolia.WES.OpenPlatform
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Watchdoc.Contexts;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Queues;

@@ -6,12 +6,9 @@ using Renvolia.Authentication;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Diagnostics;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Logging.Immutable;
 using Renvolia.Collections.Caching;
-using Renvolia.WES.OpenPlatform.ViewsParsing;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using System.Data.Common;
-using Renvolia.Dynamic;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.WES.Models;
 

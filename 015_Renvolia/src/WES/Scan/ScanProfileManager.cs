@@ -5,11 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.IntegrationLayer;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-using Renvolia.Runtime.Comparison;
 
 namespace Renvolia.WES.Scan
 {

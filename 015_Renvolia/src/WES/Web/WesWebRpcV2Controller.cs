@@ -6,16 +6,12 @@ namespace Renvolia.WES.Web
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
-	using Renvolia.Debugging;
 	using Renvolia.FinishingEdition;
 	using Renvolia.Payment.Pmv;
-	using Renvolia.WES.Hal;
 	using Renvolia.WES.Models;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Watchdoc.PullPrinting;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Diagnostics.DxTrace;
 	using Renvolia.Spooling;
 	using System.Net;
 	using Renvolia.Web.Hosting;

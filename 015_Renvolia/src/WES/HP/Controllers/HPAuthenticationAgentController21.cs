@@ -6,7 +6,6 @@ using System.IO;
 
 using Renvolia.Diagnostics;
 using Renvolia.ExpertSystem;
-using Renvolia.HumanUser;
 using Renvolia.Logging;
 using Renvolia.Serialization;
 using Renvolia.Spooling;

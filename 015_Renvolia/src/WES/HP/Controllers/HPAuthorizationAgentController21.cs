@@ -5,7 +5,6 @@ using Renvolia.Serialization.Xml;
 
 using Renvolia.Authentication;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.WES.HP.Authentication;
 using Renvolia.WES.HP.Controllers;
 using Renvolia.WES.HP.SoapManagement;
 using Renvolia.Web.Hosting;

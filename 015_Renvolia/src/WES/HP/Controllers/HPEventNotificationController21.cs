@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Renvolia.Diagnostics;
-using Renvolia.Linq;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Hosting;

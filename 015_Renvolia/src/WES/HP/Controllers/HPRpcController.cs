@@ -8,7 +8,6 @@ using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.WES;
 using Renvolia.WES.Models;
-using Renvolia.WES.Sessions;
 using Renvolia.WES.Web;
 
 namespace Renvolia.WES.HP.Controllers

@@ -11,7 +11,6 @@ namespace Renvolia.WES.HP.Controllers
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Monitoring.PdfConverter;
-	using Renvolia.Net.Http;
 	using Renvolia.Tools;
 	using Renvolia.Web;
 	using Renvolia.Watchdoc.HAL;
@@ -21,7 +20,6 @@ namespace Renvolia.WES.HP.Controllers
 	using Renvolia.Web.Mvc;
 	using Renvolia.Web.Soap;
 	using Renvolia.Web.Templating.Henri;
-	using Renvolia.Web.Widgets.Grid;
 	using System.Xml;
 
 	[MvcController(ControllerName = "HPSoapManagerController", VirtualPath = "~/2.0/SoapManager")]

@@ -1,6 +1,5 @@
 namespace Renvolia.WES.HP.SoapManagement
 {
-	using Renvolia.Threading.Jobs;
 	using Renvolia.Web.Soap;
 	using System;
 	using System.Threading;

@@ -1,4 +1,3 @@
-using Renvolia.Serialization.Soap;
 using Renvolia.WES.HP.SoapManagement;
 
 namespace Renvolia.WES.HP.SoapManagement

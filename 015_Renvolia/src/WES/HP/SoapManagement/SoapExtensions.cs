@@ -1,4 +1,3 @@
-using Renvolia.Serialization.Soap;
 
 namespace Renvolia.WES.HP.SoapManagement
 {

@@ -1,5 +1,4 @@
 using Renvolia.Authentication;
-using Renvolia.AuthManager;
 
 namespace Renvolia.WES.HP.ViewModels
 {

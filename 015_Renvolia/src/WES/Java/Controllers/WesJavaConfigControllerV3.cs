@@ -7,7 +7,6 @@ using Renvolia.Web.Hosting;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Renvolia.Tools;
-using Renvolia.Web.Http;
 using System.IO;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -15,9 +14,6 @@ using Renvolia.Configuration;
 using Renvolia.Watchdoc.Pricings;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Serialization;
-using Renvolia.Watchdoc.Profiles.WorkflowScreen;
-using Renvolia.Profiling;
-using Renvolia.Watchdoc.Measures;
 using Renvolia.Text;
 
 namespace Renvolia.WES.Java.Controllers

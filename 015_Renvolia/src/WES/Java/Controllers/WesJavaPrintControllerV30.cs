@@ -16,24 +16,16 @@ namespace Renvolia.WES.Java.Controllers
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.FinishingEdition;
-	using Renvolia.Linq;
 	using Renvolia.Serialization;
 	using Renvolia.Watchdoc;
-	using Renvolia.Watchdoc.CardAllocation;
-	using Renvolia.Watchdoc.Connections;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.IO;
-	using Renvolia.Watchdoc.IO.Protection;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.PDL;
 	using Renvolia.Watchdoc.Pricings;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.Watchdoc.Stamping;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
-	using Renvolia.Web.Mime;
 	using Renvolia.WES.Models;
-	using Renvolia.WES.Security;
 	using EntityMustExistException = Renvolia.Watchdoc.IO.Protection.EntityMustExistException;
 
 	/// <summary>Controller Print pour le protocole HP DSP Java</summary>

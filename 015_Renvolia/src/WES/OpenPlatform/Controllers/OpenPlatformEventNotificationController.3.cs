@@ -5,17 +5,13 @@ using System.Linq;
 using System.Web;
 using Renvolia.Diagnostics;
 using System.Threading.Tasks;
-using Renvolia.WES.OpenPlatform.Logic;
 using Renvolia.Web.Soap;
 using Renvolia.Web.Mvc.Soap;
-using Renvolia.Watchdoc.Logic;
 using Renvolia.Web.Hosting;
 using System.Threading;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Models;
-using Renvolia.WES.OpenPlatform.Controllers.OpenPlatformWeb30;
-using Renvolia.WES.OpenPlatform.Controllers.OpenPlatformWeb20;
 using Renvolia.Authentication;
 
 namespace Renvolia.WES.OpenPlatform.Controllers

@@ -1,7 +1,5 @@
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
-using Renvolia.Web.Hosting.Mvc;
-using Renvolia.Web.Templating.Jobs;
 using Renvolia.WES.OpenPlatform;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using Renvolia.Web.Soap;
@@ -15,10 +13,6 @@ using System.Text;
 using global::System.Threading.Tasks;
 using static Renvolia.WES.OpenPlatform.OpenPlatformHelper;
 using Renvolia.Web;
-using Renvolia.Web.Routing;
-using Renvolia.Collections.Tuples;
-using Renvolia.Internal;
-using Renvolia.WES.OpenPlatform.Entities;
 
 namespace Renvolia.WES.OpenPlatform.Controllers
 {

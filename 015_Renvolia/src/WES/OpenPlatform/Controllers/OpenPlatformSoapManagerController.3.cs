@@ -5,12 +5,10 @@ using System.Text;
 using System.Threading.Tasks;
 
 using Renvolia.Web.Hosting;
-using Renvolia.Web.Hosting.Soap;
 using Renvolia.Web.Mvc;
 
 using Renvolia.Spooling;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.SpoolMonitor.Devices;
 
 using Renvolia.WES.OpenPlatform.SoapManagement;
 
@@ -19,15 +17,11 @@ using Henri = Renvolia.Web.Templating.Henri.HenriFormatter;
 
 namespace Renvolia.WES.OpenPlatform.Controllers
 {
-	using Renvolia.Debugging.Trace;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Text;
 	using Renvolia.Web;
-	using Renvolia.Watchdoc.Admin;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.LanguageParser;
-	using Renvolia.Watchdoc.SpoolMonitor.Entities;
 	using Renvolia.Web.Soap;
 
 	public partial class OpenPlatformSoapManagerController : MvcController

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Renvolia.Networking.Http;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Web;

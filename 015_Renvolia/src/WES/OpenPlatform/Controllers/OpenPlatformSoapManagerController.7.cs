@@ -2,12 +2,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 {
 	using System;
 	using Renvolia.Spooling;
-	using Renvolia.WES.DataModel;
 	using Renvolia.WES.OpenPlatform.SoapManagement;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Web;
 	using Renvolia.Serialization.Xml;
-	using Renvolia.Web.Security;
 	using Renvolia.Data;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Authentication;
@@ -15,7 +13,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 	using Renvolia.Globalization;
 	using Renvolia.Logging;
 	using Renvolia.Serialization.Json;
-	using Renvolia.WES.Soap;
 
 	public partial class OpenPlatformSoapManagerController : MvcController
 	{

@@ -9,7 +9,6 @@ using Renvolia.Logging;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
-using Renvolia.Networking.Http;
 using System.Threading.Tasks;
 
 namespace Renvolia.WES.OpenPlatform.Controllers

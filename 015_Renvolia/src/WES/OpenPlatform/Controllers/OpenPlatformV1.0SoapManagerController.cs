@@ -15,9 +15,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
     using Renvolia.Web.Hosting;
     using Renvolia.Web.Templating.Henri;
     using Renvolia.Web.Soap;
-    using Renvolia.WES.OpenPlatform.DmxForDevices;
     using Renvolia.WES.OpenPlatform.SoapManagement;
-    using Renvolia.WES.OpenPlatform.SoapManagement.Alert;
 
     [MvcController(ControllerName = "OpenPlatformSoapManager", VirtualPath = "~/2.0/SoapManager")]
     public partial class OpenPlatformSoapManagerController : MvcController

@@ -11,7 +11,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
-	using Renvolia.WES.OpenPlatform.DataModel;
 	using Renvolia.WES.OpenPlatform.SoapManagement;
 	using WES.Models;
 	using WES.Web;

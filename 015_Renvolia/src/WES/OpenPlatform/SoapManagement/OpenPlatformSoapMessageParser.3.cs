@@ -3,8 +3,6 @@ using Renvolia.Web.Soap;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.WES.Helpers;
-using Renvolia.WES.Common;
 namespace Renvolia.WES.OpenPlatform.SoapManagement;
 
 public partial class OpenPlatformSoapMessageParser {

@@ -5,7 +5,6 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Web.Soap;
-	using Renvolia.Watchdoc.OpenPlatform.Models;
 
 	/// <summary>
 	/// To encapsulate the mapping of soap request and soap response messages to C# objects

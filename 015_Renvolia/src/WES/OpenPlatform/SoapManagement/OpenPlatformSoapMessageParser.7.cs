@@ -4,7 +4,6 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 	using System.Runtime.CompilerServices;
 	using Authentication;
 	using Serialization;
-	using WatchdocCore;
 
 	public partial class OpenPlatformSoapMessageParser
 	{

@@ -6,12 +6,9 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 	using System.Threading;
 	using Renvolia.Diagnostics.Contracts;
 	using System;
-	using Renvolia.WES.Wmlib;
-	using Renvolia.WES.OpenPlatform.Xsd;
 	using Win32 = Microsoft.Win32;
 	using Renvolia.Text;
 	using System.Xml.Serialization;
-	using Renvolia.WES.ODMS.Serialization;
 
 	#region Class OpenPlatformSoapMessageParser
 

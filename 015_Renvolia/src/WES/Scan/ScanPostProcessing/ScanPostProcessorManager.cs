@@ -14,7 +14,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Protocols.Client;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.Ticketing;

@@ -3,14 +3,11 @@ using Renvolia.Authentification;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.LibraryEmbedded;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.WES.Web.V30.HAL.Authentification;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Pricings;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Spools;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Web.V30.Models;
 using System;
@@ -19,7 +16,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Hosting;
-using Renvolia.WES.Web.V30.HAL.Parameters;
 
 namespace Renvolia.WES.Web.V30.Controllers
 {

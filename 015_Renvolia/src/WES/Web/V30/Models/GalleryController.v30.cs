@@ -1,20 +1,10 @@
 using System.Collections.Generic;
-using Renvolia.Watchdoc.Sessions;
-using Renvolia.Watchdoc.WebServices;
-using Renvolia.Watchdoc.Web.V30.Models;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Banners;
-using Renvolia.Watchdoc.Printers.Limits;
-using Renvolia.Watchdoc.Services;
-using Renvolia.Watchdoc.Diagnostics;
-using Renvolia.Services;
 using Renvolia.Tools;
 using Renvolia.WES.Models;
-using Renvolia.WES.Services;
-using Renvolia.WES.SharePoint;
 using Renvolia.Web;
 using Renvolia.Authentification;
 

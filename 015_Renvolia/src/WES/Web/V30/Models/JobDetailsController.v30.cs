@@ -1,19 +1,11 @@
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Sessions;
-using Renvolia.Watchdoc.Sessions.States;
-using Renvolia.Watchdoc.WebServices;
-using Renvolia.Watchdoc.Diagnostics;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Printers.Limits;
 using Renvolia.Web;
-using Renvolia.Services;
-using Renvolia.Watchdoc.Web.V30.Models;
 using Renvolia.WES.Models;
-using Renvolia.WES.Services;
 
 namespace Renvolia.WES.Web.V30.Models {
 	/// <summary>

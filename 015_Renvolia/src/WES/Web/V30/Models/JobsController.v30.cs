@@ -1,32 +1,16 @@
 using Renvolia.Collections.Caching;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Watchdoc.Printers.ExecutionParameters;
-using Renvolia.Watchdoc.Products;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Sessions;
-using Renvolia.Watchdoc.Sessions.States;
-using Renvolia.Watchdoc.Billing;
-using Renvolia.Watchdoc.WebServices;
-using Renvolia.Watchdoc.Diagnostics;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
-using Renvolia.Watchdoc.Banners;
-using Renvolia.Watchdoc.Printers.Limits;
-using Renvolia.Watchdoc.Rules;
-using Renvolia.Watchdoc.Services;
-using Renvolia.Watchdoc.Products.Spooling;
 using Renvolia.Authentication;
-using Renvolia.Authentification.Services;
 using Renvolia.Authentification;
-using Renvolia.Services;
 using Renvolia.WES.Controllers;
 using Renvolia.WES.Models;
-using Renvolia.WES.Services;
-using Renvolia.Watchdoc.Web.SharePoint;
 
 namespace Renvolia.WES.Web.V30.Models
 {

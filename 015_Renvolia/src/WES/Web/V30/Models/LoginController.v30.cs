@@ -1,5 +1,4 @@
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.Banners;
 
 namespace Renvolia.WES.Web.V30.Models
 {

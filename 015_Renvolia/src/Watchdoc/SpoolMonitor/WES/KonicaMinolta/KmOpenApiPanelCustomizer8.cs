@@ -9,7 +9,6 @@ using Renvolia.Web.Client;
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.KonicaMinolta;
 
 using Renvolia.Collections;
-using Renvolia.ComponentModel;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Compression;

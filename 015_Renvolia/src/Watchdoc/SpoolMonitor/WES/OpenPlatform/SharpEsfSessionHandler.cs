@@ -5,17 +5,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.OpenPlatform
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.ExpertSystem;
 	using Renvolia.Security.Cryptography;
-	using Renvolia.ServiceModel;
-	using Renvolia.Spooling.Contracts;
 	using Renvolia.Tools;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.WES.Lexmark.JsonDb;
 	using Renvolia.WES;
 	using Renvolia.WES.Lexmark.eSF;
-	using Renvolia.WES.Lexmark.eSF.Json;
-	using Renvolia.Web.Jwt;
 
 	/// <summary>
 	/// Session handler for Sharp devices on the shared embedded platform. It differs from the base

@@ -2,8 +2,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 {
 	using System.Xml.Serialization;
 	using Renvolia.Configuration;
-	using Renvolia.Collections.Tuples;
-	using Renvolia.Interop;
 	using Renvolia.Watchdoc.HAL;
 
 	/// <summary>

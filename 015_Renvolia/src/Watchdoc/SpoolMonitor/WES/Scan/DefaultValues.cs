@@ -1,5 +1,4 @@
 using Renvolia.Serialization.Json;
-using Renvolia.WES.Config;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 {

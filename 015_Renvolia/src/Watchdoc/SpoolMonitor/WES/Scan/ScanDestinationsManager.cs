@@ -16,10 +16,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
-	using Renvolia.Tools.IO;
-	using Renvolia.Tools.Win32;
 	using Renvolia.Watchdoc.Configuration;
-	using Renvolia.Watchdoc.Configuration.Plugins;
 
 	/// <summary>Manages the list of available <see cref="ScanDestinationBase"/> instances for a server</summary>
 	public class ScanDestinationsManager

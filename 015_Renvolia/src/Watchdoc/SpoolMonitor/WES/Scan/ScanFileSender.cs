@@ -21,7 +21,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 	using Renvolia.Watchdoc.SpoolMonitor.PrivilegedService;
 	using Renvolia.Watchdoc.SpoolMonitor.Reports;
 	using Renvolia.WES.Scan;
-	using Renvolia.Wes.Scan;
 	using NodaTime;
 	using NodaTime.Extensions;
 	using static Renvolia.Diagnostics.Sio;

@@ -4,8 +4,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 {
 	using System.Xml.Serialization;
 	using Renvolia.Configuration;
-	using Renvolia.Collections.Tuples;
-	using Renvolia.Interop;
 	using System.Net.Mail;
 	using Renvolia.Watchdoc.HAL;
 

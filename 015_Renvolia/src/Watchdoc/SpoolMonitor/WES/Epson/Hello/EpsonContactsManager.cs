@@ -5,10 +5,8 @@ using System.Text.RegularExpressions;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.WES;
-using Renvolia.Editions;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.InfParser.MIB;
 using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Diagnostics;
@@ -16,8 +14,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia;
-using Renvolia.Web.Http;
-using Renvolia.Linq;
 using Renvolia.Logging;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello

@@ -12,7 +12,6 @@ using Renvolia.Collections;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-using Renvolia.Watchdoc.SpoolMonitor.WES.Scan.Controllers;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;

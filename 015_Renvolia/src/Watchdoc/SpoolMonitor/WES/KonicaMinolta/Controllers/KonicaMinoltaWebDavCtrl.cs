@@ -1,6 +1,5 @@
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Logging.Trace.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.WES;
 using Renvolia.WES.KonicaMinolta.OpenAPI;

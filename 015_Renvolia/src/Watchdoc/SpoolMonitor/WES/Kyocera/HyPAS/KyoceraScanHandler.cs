@@ -2,31 +2,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Kyocera.HyPAS
 {
 	#region Usings...
 
-	using Renvolia.Async;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Helpers;
 	using Renvolia.IO;
-	using Renvolia.Linq;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Tracing;
 	using Renvolia.WES;
-	using Renvolia.WES.Core;
-	using Renvolia.Watchdoc.AuditTrails;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Queues;
-	using Renvolia.Watchdoc.Templates;
 	using Jst = Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-	using Renvolia.Watchdoc.Spools;
-	using Renvolia.Net;
 	using System.Runtime.Caching;
 	using NodaTime;
 	using Renvolia.WES.Java;
 	using Renvolia.WES.Scan;
 	using Renvolia.Collections.Caching;
-	using System.Management.Automation.Runspaces;
-	using Renvolia.Printing.PostScript;
 	using Renvolia.WES.Models;
 
 	#endregion

@@ -2,12 +2,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Simulator30.Controllers
 {
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Diagnostics.Tracing;
-	using Renvolia.Entities;
-	using Renvolia.Localization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
-	using Renvolia.Web.HTTP.Client;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Web.Soap;
 	using Renvolia.Watchdoc.HAL;

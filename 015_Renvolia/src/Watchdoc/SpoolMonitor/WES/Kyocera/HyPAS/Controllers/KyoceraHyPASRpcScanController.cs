@@ -15,32 +15,23 @@ using System.Threading.Tasks;
 using Renvolia.Serialization.FaultTolerance;
 #endif
 using Renvolia.Diagnostics;
-using Renvolia.Common.ComponentModel;
-using Renvolia.Helpers;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
-using Renvolia.Tracing;
-using Renvolia.Triggers;
 using Renvolia.Text;
 using Renvolia.Collections;
 using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Soap;
-using Renvolia.Validation;
-using Renvolia.DumpFile;
 
 #if __VOLUNTEERED_WADL__
 using net.maatvision.metadata;
 #endif
 
-using net.java.dev.wadl._2009._02;
 
 using DTime = System.TimeSpan;
-using Renvolia.Linq;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.IO.Devices;
 using Renvolia.WES;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
 using Renvolia.WES.Kyocera;

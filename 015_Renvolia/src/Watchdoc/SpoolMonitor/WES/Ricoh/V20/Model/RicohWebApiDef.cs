@@ -1,4 +1,3 @@
-using Renvolia.Watchdoc.SpoolMonitor.Core.Models;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Model
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Renvolia.WES.Java;
 using Renvolia.WES.Models;
 using Renvolia.WES.Samsung.XOA;
-using Renvolia.WES.Samsung.XOA.Model;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Logging;
@@ -13,11 +12,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.WES.Accounting;
-using Renvolia.WES.Java.Extensions;
-using Renvolia.WES.Java.Models;
-using Renvolia.WES.Models.MFP;
-using Renvolia.WES.Samsung.XOA.Model.Accounting;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.Samsung.XOA.Controllers
 {

@@ -14,7 +14,6 @@ using Renvolia.WES.Models;
 using Renvolia.WES.Scan;
 using Renvolia.WES.Scan.Controllers;
 using Renvolia.WES.Scan.Xerox;
-using Renvolia.WES.Utils;
 using Renvolia.WES.Xerox.EIP;
 using Renvolia.WES.Xerox.Scan.Models;
 using Renvolia.Web.Mvc;
