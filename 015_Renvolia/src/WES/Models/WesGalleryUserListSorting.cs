@@ -1,0 +1,10 @@
+namespace Renvolia.WES.Models
+{
+	/// <summary>Order of the users of the gallery</summary>
+	public enum WesGalleryUserListSorting
+	{
+		Smart,
+		LastConnection,
+		Frequency,
+	}
+}
