@@ -23,7 +23,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 	using Renvolia.WES.Scan;
 	using NodaTime;
 	using NodaTime.Extensions;
-	using static Renvolia.Diagnostics.Sio;
 	using static Renvolia.Serialization.Json.JsonValueExtensions;
 
 	public class ScanFileSender
