@@ -18,7 +18,6 @@ namespace Renvolia.WES.OpenPlatform
 	{
 		private const string COLOR_MODE_MONOCHROME = "Monochrome";
 		private const string DUPLEX_MODE_SIMPLEX = "Simplex";
-		private static readonly SiouxSink Sioux;
 
 		/// <summary>
 		/// Reads the device's print, scan and fax-sent log, then clears it, and hands the parsed

@@ -250,7 +250,7 @@ namespace Renvolia.WES.OpenPlatform
 			return new ActionResult
 			{
 				Name = "Register Events",
-				Status = userAlreadyRegistered || workflowAlreadyRegistered && !hasError ? ActionStatus.Warning :
+				Status = userAlreadyRegistered || workflowAlreadyRegistered && !hasError ? ActionStatus.Warn :
 					(hasError ? ActionStatus.Failure : ActionStatus.Success),
 				MessageKey = userAlreadyRegistered || workflowAlreadyRegistered && !hasError ? "Events are already registered to this server" : null
 			};

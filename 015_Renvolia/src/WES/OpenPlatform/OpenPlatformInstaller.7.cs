@@ -101,7 +101,7 @@ namespace Renvolia.WES.OpenPlatform
                 await Task.Delay(TimeSpan.FromMilliseconds(attempts * 200), ct);
                 attempts++;
             }
-            res.Status = req != null && !req.HasFailed && !req.HasFaulted ? ActionStatus.Success : ActionStatus.Fail;
+            res.Status = req != null && !req.HasFailed && !req.HasFaulted ? ActionStatus.Success : ActionStatus.Failure;
             if (!res.Success)
             {
                 res.MessageKey = "Could not check high tolerence availability, device responded with : " + req?.ResultFault?.FaultString;

@@ -30,7 +30,6 @@ namespace Renvolia.WES.OpenPlatform
 		private const string CONFIGURATEUR_XPATH = "netpod/wes/configurateur";
 
 		/// <summary>View sioux output sections for more details.</summary>
-		private static readonly Renvolia.Diagnostics.SiouxSink Sioux = Renvolia.Diagnostics.Sioux.Sink("openplatform", "configurateur");
 
 		/// <summary>SDK4 mode activated or not.</summary>
 		public bool IsSDK4 { get; set; }
@@ -656,7 +655,7 @@ namespace Renvolia.WES.OpenPlatform
 
 				// Success and Failed both map to the success attribute, while Warn and Info get
 				// their own flag attribute. Any other status gets no flag at all.
-				if (result.Status == ActionStatus.Success || result.Status == ActionStatus.Failed)
+				if (result.Status == ActionStatus.Success || result.Status == ActionStatus.Failure)
 				{
 					newNode.SetAttribute("success", (result.Status == ActionStatus.Success) ? "true" : "false");
 				}
@@ -710,7 +709,7 @@ namespace Renvolia.WES.OpenPlatform
 			bool isEnabled = request.ResultMessage?.Method.MDSSetting.Enable;
 			return new ActionResult
 			{
-				Status = isEnabled ? ActionStatus.Failed : ActionStatus.Success,
+				Status = isEnabled ? ActionStatus.Failure : ActionStatus.Success,
 				Name = "CheckMdsDisabled",
 				MessageKey = isEnabled ? "openplatform/configurator/openplatformversiontesting/disablemds" : null
 			};

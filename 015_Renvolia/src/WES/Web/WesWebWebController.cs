@@ -28,7 +28,7 @@ using Renvolia.Watchdoc.SpoolMonitor;
 namespace Renvolia.WES.Web
 {
 	/// <summary>Contrôleur Web d'un pod WES</summary>
-	public abstract class WesWebWebController : Web.Mvc.MvcWebController
+	public abstract class WesWebWebController : MvcWebController
 	{
 		/// <summary>Log des communications <= WES => Serveur Web</summary>
 		protected const WesTraceLevel TRACE_LEVEL = WesTraceLevel.All;

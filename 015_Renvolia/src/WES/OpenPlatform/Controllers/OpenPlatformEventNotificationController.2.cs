@@ -12,7 +12,6 @@ using Renvolia.Threading.Tasks;
 
 namespace Renvolia.WES.OpenPlatform.Controllers
 {
-	[WebService(Path = "~/2.0/EventNotification/*", ProcessClientHeaders = false)]
 	public partial class OpenPlatformEventNotificationController : SoapWebService
 	{
 

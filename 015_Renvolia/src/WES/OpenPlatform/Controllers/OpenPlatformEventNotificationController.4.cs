@@ -9,11 +9,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 	/// Controller for events notifications of workflows.
 	/// </summary>
 	[WebService("~/2.0/EventNotification/*", false)]
-	public class OpenPlatformEventNotificationController : SoapWebService
+	public partial class OpenPlatformEventNotificationController : SoapWebService
 	{
 		#region Events
 
-		private static readonly SiouxSink Sioux = Log.Logger.ForStaticContext<OpenPlatformEventNotificationController>();
 
 		#endregion
 

@@ -16,7 +16,6 @@ using Renvolia.Diagnostics;
 
 namespace Renvolia.WES.OpenPlatform.Controllers
 {
-	[WebService("~/2.0/EventNotification/*")]
 	public partial class OpenPlatformEventNotificationController : SoapWebService
     {
         protected OpenPlatformSessionHandler WesSession { get; set; }
@@ -45,7 +44,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
             this.Watchdoc = watchdoc;
         }
 
-        protected override Web.Hosting.DspResult OnBeforeAction(object[] args)
+        protected override DspResult OnBeforeAction(object[] args)
         {
 
             string remoteAddress = this.Request.RemoteAddress;
@@ -65,7 +64,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
             return null;
         }
 
-        protected override Web.Hosting.DspResult OnAfterAction(Web.Hosting.DspResult result, bool wasAborted)
+        protected override DspResult OnAfterAction(DspResult result, bool wasAborted)
         {
             // The response is dumped only when both a session and a result exist; the base
             // handling runs in every case.

@@ -230,7 +230,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.HP.Controllers
 			return new ConstraintSet();
 		}
 
-		protected override async Task<(bool success, string errorCode, string errorMessage, JsonObject parameters)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
+		protected override async Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
 		{
             string scanReveiverUrl = HpDevice.FormatUri(this.ActionUrl(nameof(Receive), new { queueId = Queue.Id, ticketId = ticketId }), HpDevice.UseSsl);
 			string scanEventReceiverUrl = HpDevice.FormatUri(this.ActionUrl(nameof(ScanEvent), new { queueId = Queue.Id, ticketId = ticketId }), HpDevice.UseSsl);

@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Simulator30.Controllers
 			}
 		}
 
-		protected override async Task<(bool canStart, string? errorCode, string? errorReason, JsonObject? errorDetails)> StartScanning
+		protected override async Task<(bool res, string? message, string? ticketId, JsonObject? values)> StartScanning
 		(JsonObject? userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string? fileSimu = null)
 		{
 			// The file name is relative to the ScanSimulatorFiles data folder and defaults to the

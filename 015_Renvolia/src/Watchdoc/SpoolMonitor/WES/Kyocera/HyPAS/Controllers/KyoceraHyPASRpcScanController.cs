@@ -159,7 +159,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Kyocera.HyPAS.Controllers
 			return Task.FromResult(Guid.NewGuid().ToString());
 		}
 
-		protected override Task<(bool confirmScanning, string confirmError, string confirmErrorMessage, JsonObject userSelectedSettingsValues)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
+		protected override Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
 		{
 			userSelectedSettingsValues.Add("Id", ticketId);
 

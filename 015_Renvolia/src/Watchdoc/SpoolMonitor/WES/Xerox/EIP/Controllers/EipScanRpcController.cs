@@ -158,7 +158,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 			return XeroxEipHelper.GetSessionHandler(this.Watchdoc, deviceId, this.Cancellation);
 		}
 
-		protected override Task<(bool Started, string ErrorCode, string ReasonText, JsonObject Extra)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, 
+		protected override Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, 
 			string ticketId, string hashToken, string fileSimu = null)
 		{
 			ScanJobTicket scanJobTicket;

@@ -1,0 +1,7 @@
+namespace Renvolia.WES.OpenPlatform.SoapManagement
+{
+	/// <summary>Counters of the device, named in a counter request</summary>
+	public enum CounterNameTypes
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Renvolia.WES.OpenPlatform.SoapManagement
+{
+	/// <summary>Kind of LDAP server the device asks</summary>
+	public enum LDAPServerTypes
+	{
+		WindowsServer,
+		OtherServer,
+	}
+}

@@ -1,0 +1,10 @@
+namespace Renvolia.WES.OpenPlatform.SoapManagement
+{
+	/// <summary>How the device authenticates its users</summary>
+	public enum UserAuthenticationModes
+	{
+		Disable,
+		MFPLocalAuthentication,
+		LDAPAuthentication,
+	}
+}
