@@ -608,7 +608,7 @@ namespace Renvolia.WES
 			Logger.Trace(level, sbs.ToString());
 		}
 
-		public void DumpDspSoapQuery(WesTraceLevel level, DspQuery query, DspSoap.DspSoapMessage response)
+		public void DumpDspSoapQuery(WesTraceLevel level, DspQuery query, Renvolia.Web.Soap.DspSoap.DspSoapMessage response)
 		{
 			if (!LogEnabled) return;
 			if (!Logger.CanTrace(level)) return;

@@ -116,6 +116,12 @@ namespace Renvolia.WES.HP
 
 		#endregion
 
+		/// <summary>Billing code selection is accepted with no further action.</summary>
+		protected override Task<RpcCallResponse> OnAfterBillingCodeSelection()
+		{
+			return Task.FromResult(new RpcCallResponse { Success = true });
+		}
+
 		protected override async Task<RpcCallResponse> OnAfterLogin(bool hasJobs)
 		{
 			var sessionHandler = (HPSessionHandler)this.WesSession;

@@ -9,7 +9,6 @@ namespace Renvolia.WES.OpenPlatform
 	using Renvolia.Spooling;
 	using Renvolia.Watchdoc.HAL;
 
-	using MPrintStatus = Renvolia.Spooling.PrintStatus;
 	using Renvolia.Serialization.Json;
 	using static Renvolia.Threading.Tasks.TaskHelpers;
 

@@ -174,6 +174,12 @@ namespace Renvolia.WES.OpenPlatform
 			return res;
 		}
 
+		/// <summary>Billing code selection is accepted with no further action.</summary>
+		protected override Task<RpcCallResponse> OnAfterBillingCodeSelection()
+		{
+			return Task.FromResult(new RpcCallResponse { Success = true });
+		}
+
 		/// <summary>
 		/// Runs after a successful user login. hasJobs only matters when the instance redirect mode
 		/// is AUTOJOBS.

@@ -26,7 +26,6 @@ namespace Renvolia.WES.Java.Controllers
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
 	using Renvolia.WES.Models;
-	using EntityMustExistException = Renvolia.Watchdoc.IO.Protection.EntityMustExistException;
 
 	/// <summary>Controller Print pour le protocole HP DSP Java</summary>
 	[MvcController(ControllerName = "WesJavaPrint30", VirtualPath = "~/3.1/Print")]
@@ -238,7 +237,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Delete many jobs.</summary>
-		[HttpPost(VirtualPath = "~/3.1/Print/Jobs/BatchDelete")]
+		[HttpPost(Template = "~/3.1/Print/Jobs/BatchDelete")]
 		public async Task<DspResult> JobsBatchDelete()
 		{
 			await EnsureUserSessionIsValid();
@@ -258,7 +257,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Delete many jobs.</summary>
-		[HttpPost(VirtualPath = "~/3.1/Print/Jobs/BatchUnblock")]
+		[HttpPost(Template = "~/3.1/Print/Jobs/BatchUnblock")]
 		public async Task<DspResult> JobsBatchUnblock()
 		{
 			await EnsureUserSessionIsValid();
@@ -387,7 +386,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Get details about a specific job in the user queue</summary>
-		[HttpGet(VirtualPath = "~/3.1/Print/Jobs/{id}")]
+		[HttpGet(Template = "~/3.1/Print/Jobs/{id}")]
 		public async Task<DspResult> JobDetails(string id)
 		{
 			var (job, error) = await this.GetJobDetails(id);
@@ -399,7 +398,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Get details about a specific job in the user queue, including the user quota.</summary>
-		[HttpGet(VirtualPath = "~/3.2/Print/Jobs/{id}")]
+		[HttpGet(Template = "~/3.2/Print/Jobs/{id}")]
 		public async Task<DspResult> JobDetailsWithQuota(string id)
 		{
 			var (job, error) = await this.GetJobDetails(id);
@@ -416,7 +415,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Suppression d'un job</summary>
-		[HttpPost(VirtualPath = "~/3.1/Print/Jobs/{id}/Delete")]
+		[HttpPost(Template = "~/3.1/Print/Jobs/{id}/Delete")]
 		public async Task<DspResult> JobDelete(string id)
 		{
 			await EnsureUserSessionIsValid();
@@ -446,7 +445,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Unblock job</summary>
-		[HttpPost(VirtualPath = "~/3.1/Print/Jobs/{id}/Unblock")]
+		[HttpPost(Template = "~/3.1/Print/Jobs/{id}/Unblock")]
 		public async Task<DspResult> JobUnblock(string id)
 		{
 			await EnsureUserSessionIsValid();
@@ -473,7 +472,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Edition d'un job</summary>
-		[HttpPost(VirtualPath = "~/3.1/Print/Jobs/{id}/Edit")]
+		[HttpPost(Template = "~/3.1/Print/Jobs/{id}/Edit")]
 		public async Task<DspResult> JobEdit(string id, string pages)
 		{
 			await EnsureUserSessionIsValid();
@@ -492,7 +491,7 @@ namespace Renvolia.WES.Java.Controllers
 		}
 
 		/// <summary>Fetch a PDF file preview for the page of a job.</summary>
-		[HttpGetOrPost(VirtualPath = "~/3.1/Print/Jobs/{id}/Preview", Extensions = new [] { ".jpg", ".png", ".bmp", ".gif", ".bin" })]
+		[HttpGetOrPost(Template = "~/3.1/Print/Jobs/{id}/Preview", Extensions = new [] { ".jpg", ".png", ".bmp", ".gif", ".bin" })]
 		public async Task<DspResult> JobPreview(string id, string key, int p, int w, int h, string q, string flt = null, string o = null, string purpose = "thumb", string mimeType = null)
 		{
 			await EnsureUserSessionIsValid();

@@ -2,7 +2,6 @@ namespace Renvolia.WES.OpenPlatform.ViewModels
 {
 	using Authentication;
 	using SoapManagement;
-	using static WES_OpenPlatform.WebServices.Contracts;
 
 	/// <summary>
 	/// Page data for job selection, holding the token and a job count.

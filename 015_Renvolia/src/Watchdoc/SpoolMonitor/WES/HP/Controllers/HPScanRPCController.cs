@@ -16,6 +16,7 @@ using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Soap;
+using Renvolia.WES;
 using Renvolia.WES.HP;
 using Renvolia.WES.HP.SoapManagement;
 using Renvolia.WES.Models;
