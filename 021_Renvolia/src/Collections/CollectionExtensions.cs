@@ -21,6 +21,14 @@ namespace Renvolia.Collections
 			return ToList(items, selector).ToArray();
 		}
 
+		/// <summary>Dictionary of the pairs (a key given twice throws)</summary>
+		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs)
+		{
+			var result = new Dictionary<TKey, TValue>();
+			foreach (var pair in pairs) result.Add(pair.Key, pair.Value);
+			return result;
+		}
+
 		/// <summary>List of the results of the selector, one per item</summary>
 		public static List<TResult> ToList<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
 		{

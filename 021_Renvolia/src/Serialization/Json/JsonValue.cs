@@ -198,6 +198,9 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Returns the JSON text of this value</summary>
 		public override string ToString() => ToJson();
 
+		/// <summary>"Q" (quoted) returns the JSON text of this value, a string in quotes; any other format returns ToString()</summary>
+		public string ToString(string format) => format == "Q" ? ToJson() : ToString();
+
 		#endregion
 
 		#region Equality and order...
