@@ -17,7 +17,6 @@ namespace Renvolia.WES.Brother
 	using Renvolia.Injection;
 	using Renvolia.IO.Hashing;
 	using Renvolia.Monitoring;
-	using Renvolia.Monitoring.Helpers;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Tools;
 	using Renvolia.Web.Client;

@@ -3,7 +3,6 @@ namespace Renvolia.WES.Elatec
 	using System;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Sioux.Storage;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor;
 

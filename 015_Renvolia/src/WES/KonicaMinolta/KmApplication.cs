@@ -6,17 +6,11 @@ namespace Renvolia.WES.KonicaMinolta
 	using System.Text;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Logging.Distributed;
-	using Renvolia.Logging.Distributed.Levels;
 	using Renvolia.Monitoring;
-	using Renvolia.Networking.Http;
 	using Renvolia.Serialization;
 	using Renvolia.Threading;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
-	using Renvolia.WES.KonicaMinolta.OpenAPI.FunctionRestriction;
-	using Renvolia.WES.KonicaMinolta.OpenAPI.Settings;
 	using Renvolia.WES.KonicaMinolta.OpenAPI.Setup;
-	using Renvolia.WES.KonicaMinolta.OpenAPI.SpecificMessage;
-	using Renvolia.WES.WebApps;
 
 #pragma warning disable 1591
 

@@ -23,14 +23,9 @@ namespace Renvolia.WES.KonicaMinolta
 	using Renvolia.Web.Soap;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.DSP.Crystal;
-	using Renvolia.Watchdoc.HAL.DataExport.Models;
-	using Renvolia.Watchdoc.Kernel;
-	using Renvolia.Watchdoc.Kernel.Auth;
-	using Renvolia.Watchdoc.KernelAPI;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.SpoolMonitor.WES.KonicaMinolta;
 	using Renvolia.WES.KonicaMinolta.OpenAPI.JobMgnt;
-	using Renvolia.WES.KonicaMinolta.OpenAPI.Authentication.DeviceAuthInformation;
 	using Renvolia.WES.KonicaMinolta.Scan.Models;
 	using KTL = Renvolia.Tools.KTL;
 

@@ -5,7 +5,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Security.Authentication;
 	using Renvolia.Tools;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 	using Renvolia.Web.Hosting;

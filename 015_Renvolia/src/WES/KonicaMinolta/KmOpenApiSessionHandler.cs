@@ -1,16 +1,12 @@
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Tracing;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia;
 using Renvolia.Authentication;
-using Renvolia.Diagnostics.Tracing;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Adlib;
-using Renvolia.Watchdoc.Config;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Queues;

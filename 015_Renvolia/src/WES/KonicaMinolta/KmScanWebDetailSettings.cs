@@ -3,8 +3,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using System;
 	using System.Text;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Drivers.KTL;
-	using Renvolia.Drivers.Storage;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 	using Renvolia.Tools;
 	using Renvolia.Web.Mvc;

@@ -2,19 +2,16 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics;
-using Renvolia.Threading.Tools.Channels;
 using Renvolia.WES.Java;
 using Renvolia.WES.Web;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.Web.OpenApi;
 using Renvolia.Web.Client;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Web.JsonRpc;
 using NodaTime;
 
 namespace Renvolia.WES.Kyocera

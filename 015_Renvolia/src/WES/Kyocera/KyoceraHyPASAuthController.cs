@@ -6,7 +6,6 @@ using Renvolia.Security.Cryptography;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Java;
-using Renvolia.WES.Kyocera.Models;
 using Renvolia.WES.Models;
 using Renvolia.Tools;
 using Renvolia.Web.Hosting;

@@ -4,14 +4,12 @@ using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
-using Renvolia.WES.Controllers.V21.Json;
 using Renvolia.WES.Java;
 using Renvolia.WES.Lexmark.eSF;
 using Renvolia.WES.Models;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.SpoolMonitor.WES.Java;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 

@@ -1,9 +1,7 @@
 namespace Renvolia.WES.Simulator
 {
 	using System.Collections.Generic;
-	using Renvolia.Data.Common;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Driver.HAL.Common;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.Queues;

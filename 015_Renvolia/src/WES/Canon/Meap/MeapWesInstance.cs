@@ -1,11 +1,7 @@
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.Config;
-using Renvolia.Watchdoc.Devices.WES;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Networking.Http;
-using Renvolia.Windows.HttpServer;
 using Renvolia.WES.Java;
 using Renvolia.WES.Models;
 

@@ -11,7 +11,6 @@ namespace Renvolia.WES.Elatec.Server
 	using Renvolia.Diagnostics;
 	using Renvolia.Tools;
 	using Renvolia.Web;
-	using Renvolia.Web.Logging;
 	using Renvolia.Threading.Tasks;
 
 	/// <summary>

@@ -5,11 +5,8 @@ namespace Renvolia.WES.Elatec.Server
     using Renvolia.Diagnostics;
     using Renvolia.Diagnostics.Contracts;
     using Renvolia.Tools;
-    using Renvolia.Tools.Net;
     using Renvolia.Web;
     using Renvolia.Web.Hosting;
-    using Renvolia.Web.Logging;
-    using Renvolia.Web.Services;
     using Renvolia.Watchdoc.SpoolMonitor;
 
     /// <summary>

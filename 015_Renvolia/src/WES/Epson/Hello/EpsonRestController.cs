@@ -17,7 +17,6 @@ using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Templating.Henri;
-using Renvolia.WES.Dto;
 
 namespace Renvolia.WES.Epson.Hello
 {

@@ -6,18 +6,12 @@ using Renvolia.Web.Mvc;
 using Renvolia.WES.Web.V30.Models;
 using Renvolia.Printing.Ipp;
 using Renvolia.WES.Web.V30.Controllers;
-using Renvolia.Web.Time;
 using System.Collections.Generic;
 using System.Web;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using Renvolia.Web;
-using Renvolia.WES.API;
-using Renvolia.WES.Epson.Hello.Helpers;
-using Renvolia.WES.Web.Controllers;
-using Renvolia.WES.Web.V30.Helpers;
 using Renvolia.WES.Models;
-using Renvolia.Watchdoc.HAL.Network;
 using System.Text;
 
 namespace Renvolia.WES.Epson.Hello
@@ -25,30 +19,16 @@ namespace Renvolia.WES.Epson.Hello
 	using Renvolia.Diagnostics;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Tools;
-	using Renvolia.Watchdoc.Core;
-	using Renvolia.Watchdoc.Docout;
-	using Renvolia.Watchdoc.I18N;
 	using Renvolia.Watchdoc.Instances;
-	using Renvolia.Watchdoc.Scheduler.Templates;
 	using Renvolia.Watchdoc.SpoolMonitor;
-	using Renvolia.WES.I18N;
-	using Renvolia.WES.Web.WesHelpers;
-	using Renvolia.WES.Web.WesViews;
 	using System.Threading;
 	using System.Collections;
 	using System.Collections.Generic;
 	using System.Runtime.CompilerServices;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Xml;
-	using Renvolia.WES.Commands;
-	using Renvolia.WES.Helpers;
-	using Renvolia.Web.Interfaces;
-	using Renvolia.Web.Modules;
 	using Renvolia.Web.Mvc.Views;
 	using Renvolia.Web.Soap;
-	using Renvolia.Watchdoc.Accounting;
-	using Renvolia.Watchdoc.Utility;
-	using Renvolia.Watchdoc.Web.Accounting;
 	using ViewNamesGenerator = Renvolia.WES.Web.V30.ViewNamesGenerator;
 
 	

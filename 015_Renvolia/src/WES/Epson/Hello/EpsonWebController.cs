@@ -1,9 +1,7 @@
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.WES.Epson.Hello.Helpers;
 using Renvolia.WES.Epson.Hello.Models;
 using Renvolia.WES.Models;
-using Renvolia.WES.Web.WesViews;
 using System;
 using System.Threading.Tasks;
 
@@ -12,7 +10,6 @@ namespace Renvolia.WES.Epson.Hello
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.WES.Web;
 	using Renvolia.WES.Web.Models;
-	using Renvolia.WES.Web.WesHelpers;
 
 	#region EpsonHelloControllers 2.4
 

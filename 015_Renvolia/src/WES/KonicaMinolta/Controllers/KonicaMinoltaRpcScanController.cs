@@ -1,4 +1,3 @@
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;

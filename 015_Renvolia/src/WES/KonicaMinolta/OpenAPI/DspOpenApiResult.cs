@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Runtime.IO;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 

@@ -11,7 +11,6 @@ using Renvolia;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring;
-using Renvolia.Runtime.Remoting;
 using Renvolia.Serialization.Xml;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web;

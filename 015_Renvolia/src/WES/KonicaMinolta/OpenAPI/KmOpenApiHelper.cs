@@ -1,6 +1,5 @@
 using System.Text;
 using Renvolia.Monitoring;
-using Renvolia.Runtime.Remoting.Serialization;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
 

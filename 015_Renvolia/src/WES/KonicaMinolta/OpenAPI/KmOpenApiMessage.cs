@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Xml;
-using Renvolia.Runtime.Remoting.Serialization;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.Diagnostics.Contracts;

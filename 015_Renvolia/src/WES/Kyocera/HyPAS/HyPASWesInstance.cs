@@ -3,34 +3,23 @@ using System.IO;
 using System.Threading;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.InfParser;
-using Renvolia.Networking.Http;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
-using Renvolia.Threading.Tasks.Channels;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Hop;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES;
-using Renvolia.WES.HAL;
-using Renvolia.WES.HAL.Rules.Annotations;
 using Renvolia.WES.Java;
 using Renvolia.WES.Scan;
 using Printer = Renvolia.Watchdoc.PMV.RemotePrinter;
 using Renvolia.Data;
 using Renvolia.WES.Java.Controllers;
-using Renvolia.WES.Kyocera.HyPAS.Controllers;
-using Renvolia.WES.Utilities;
 using System.Runtime.CompilerServices;
 
 namespace Renvolia.WES.Kyocera.HyPAS
 {
-	using Renvolia.Dataporter.Files;
 	using Renvolia.Monads;
-	using Renvolia.WES.Kyocera.HyPAS.Components;
-	using Renvolia.WES.Kyocera.HyPAS.HAL;
 	using System.Collections.Concurrent;
 	using Timer = System.Threading.Timer;
 

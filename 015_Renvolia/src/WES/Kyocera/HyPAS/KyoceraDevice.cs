@@ -10,7 +10,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO;
 using Renvolia.Networking.Snmp;
-using Renvolia.Threading.Tools.Channels;
 using Renvolia.WES.Java;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.Instances;

@@ -23,7 +23,6 @@ using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Controllers;
 using Renvolia.WES.V30;
-using Renvolia.WES.Kyocera.HyPAS.Controllers;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Kyocera.HyPAS.Controllers;
 using Renvolia.Watchdoc.Queues;
 

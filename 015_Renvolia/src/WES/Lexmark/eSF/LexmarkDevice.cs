@@ -20,7 +20,6 @@ namespace Renvolia.WES.Lexmark.eSF
     using Renvolia.Diagnostics;
     using Renvolia.Diagnostics.Contracts;
     using Renvolia.IO.Compression;
-    using Renvolia.Networking.Http;
     using Renvolia.Networking.Snmp;
     using Renvolia.Networking.Snmp.Networking.SNMP;
     using Renvolia.Serialization.Json;

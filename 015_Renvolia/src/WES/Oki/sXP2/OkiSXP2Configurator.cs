@@ -13,8 +13,6 @@ using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.Networking.SNMP;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
-using Renvolia.Tools.Collections;
-using Renvolia.Volumetrics;
 using Renvolia.Watchdoc;
 using Renvolia.Web;
 using Renvolia.Web.Client;

@@ -15,16 +15,10 @@ using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.AccountingManager;
-using Renvolia.Watchdoc.Auth;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Localization;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Web.ExceptionHandling;
 using Renvolia.Web.Hosting;
-using Renvolia.WES.Oki.sXP2.MVC;
-using Renvolia.WES.Oki.sXP2.Soap;
 
 using NodaTime;
 

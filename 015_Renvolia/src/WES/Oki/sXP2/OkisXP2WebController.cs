@@ -8,13 +8,8 @@ namespace Renvolia.WES.Oki.sXP2
 	using Renvolia.Tools;
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
-	using Renvolia.Web.HypertextMarkupLanguage;
 	using Renvolia.Web.Mvc;
-	using Renvolia.Web.Resources;
-	using Renvolia.Web.Scripting;
 	using Renvolia.Web.Views;
-	using Renvolia.Web.Views.Mvc;
-	using Renvolia.WES.SpoolServices.Services.Impl.ContextData;
 	using Renvolia.WES.Web;
 	using Renvolia.Watchdoc.SpoolMonitor;
 

@@ -11,7 +11,6 @@ namespace Renvolia.WES.Ricoh.Controllers {
 	using Renvolia.WES.Java;
 	using Renvolia.WES.Java.Controllers;
 	using Renvolia.WES.Ricoh.Sop;
-	using Renvolia.WES.Web.Shared;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
 	using NodaTime;

@@ -20,7 +20,6 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
 	using Renvolia.Serialization.Xml;
-	using Renvolia.Networking.Http;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
@@ -30,7 +29,6 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.Jobs;
 	using Renvolia.Watchdoc.SpoolMonitor.DataSources;
-	using Renvolia.Watchdoc.SpoolMonitor.PullPrint;
 	using Renvolia.Watchdoc.Pricings;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.Queues;

@@ -5,7 +5,6 @@ namespace Renvolia.WES.Ricoh.Sop
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.WES.Java;
-	using Renvolia.WES.Web.Shared;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
 

@@ -10,7 +10,6 @@ using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Xml;
-using Renvolia.Spooling.Printer;
 using Renvolia.Tools;
 using Renvolia.Web;
 using Renvolia.Web.Client;

@@ -1,5 +1,4 @@
 using Renvolia;
-using Renvolia.Web.Json;
 using System;
 using System.Linq;
 using System.IO;
@@ -8,18 +7,14 @@ using Renvolia.WES.Models;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Tools;
-using Renvolia.Services;
 using Renvolia.Spooling;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Hosting;
-using Renvolia.Tools.Xml;
-using Renvolia.Watchdoc.Web;
 using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.WES.Web;
-using Renvolia.WES.Devices.Print;
 using Renvolia.WES.Java;
 using Renvolia.Watchdoc.Statistics;
 

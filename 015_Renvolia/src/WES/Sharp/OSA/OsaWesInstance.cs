@@ -10,9 +10,7 @@ using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.WES.Scan;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Tracing;
 using Renvolia.Watchdoc.Instances;
-using Renvolia.Watchdoc.Acquisitions;
 using Renvolia.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.WES.Sharp.OSA

@@ -10,8 +10,6 @@ using Renvolia.Serialization.Json;
 using Renvolia.Web.Mvc;
 using Renvolia.WES.Models;
 using Renvolia.WES.Web;
-using Renvolia.Monitoring.Printing;
-using Renvolia.Spooling.Scripting.Sharp;
 using System.Threading;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Renvolia;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
-using Renvolia.Serialization.Binary;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;

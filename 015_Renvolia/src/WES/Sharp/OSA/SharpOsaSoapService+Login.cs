@@ -3,14 +3,10 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using Renvolia.Diagnostics;
-using Renvolia.Networking.Http;
 using Renvolia.Serialization.Xml;
 using Renvolia.Web.Mvc.Soap;
 using Renvolia.Web.Soap;
 using Renvolia.Web.Hosting;
-using Renvolia.Watchdoc.HAL.Soap.SharpOSA;
-using Renvolia.Watchdoc.HAL.Soap.SharpOSA.Advance;
-using Renvolia.Watchdoc.SpoolMonitor.Helpers.SharpOsa;
 
 namespace Renvolia.WES.Sharp.OSA
 {

@@ -10,7 +10,6 @@ namespace Renvolia.WES.Sharp.OSA
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc.Soap;
-	using Renvolia.Runtime.Membership;
 
 	#endregion
 

@@ -4,9 +4,6 @@ namespace Renvolia.WES.Sharp.OSA
 	using Renvolia;
 	using Renvolia.Serialization;
 	using Renvolia.Web.Mvc.Soap;
-	using Renvolia.Sharp;
-	using Renvolia.Sharp.LOM;
-	using Renvolia.Sharp.SOM;
 	using Renvolia.Serialization.Xml;
 
 	[WebService(ServiceUri = "~/1.0/Service", ServiceName = "SoapOsa10")]

@@ -8,7 +8,6 @@ using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
 using Renvolia.WES.Models;
 using Renvolia.WES.Sharp.OSA.Models;
-using Renvolia.WES.Web.V10.Models;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
 using Renvolia.Watchdoc.Instances;

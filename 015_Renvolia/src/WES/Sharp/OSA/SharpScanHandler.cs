@@ -4,25 +4,17 @@ namespace Renvolia.WES.Sharp.OSA
 	using System.Net.Http;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.IO;
-	using Renvolia.Printing.Ipp.Drivers;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Threading.Tasks.Channels;
-	using Renvolia.Watchdoc.Acquisitions;
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Web.Soap;
-	using Renvolia.WES.Printing;
-	using Renvolia.WES.Printing.Ipp.Drivers;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Printing;
 	using Renvolia.Tools;
 	using Renvolia.WES.Scan;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Collections.Caching;
-	using Renvolia.WES.AppPublished;
-	using Renvolia.WES.Printing.DriverSettings;
-	using Renvolia.WES.Sharp.OSA.Scan;
 
 	/// <summary>
 	/// This handler adds nothing to WesScanHandler. The clock may be null and is passed to the base

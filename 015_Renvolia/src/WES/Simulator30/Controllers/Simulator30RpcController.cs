@@ -10,7 +10,6 @@ using Renvolia.Web;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
-using Renvolia.WES.Security;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
 

@@ -4,13 +4,9 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
-using Renvolia.PMV;
-using Renvolia.PMV.Core;
-using Renvolia.WES.Security;
 using Renvolia.WES.Simulator;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
-using Renvolia.WES.Tools.Download;
 using Renvolia.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.WES.Simulator30.Controllers

@@ -19,10 +19,7 @@ using Renvolia.Web.Soap;
 using Renvolia.WES.Web.V30;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.WES.Web.V30.Models;
-using Renvolia.WES.Xerox.AFE.Structs;
-using Renvolia.WES.Xerox.AFE.v1;
 using Renvolia.Serialization.Xml;
-using Renvolia.WES.Xerox.EIP.v1;
 
 namespace Renvolia.WES.Xerox.EIP
 {

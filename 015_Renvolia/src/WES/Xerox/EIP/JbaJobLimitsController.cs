@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
-using Renvolia.Async;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;

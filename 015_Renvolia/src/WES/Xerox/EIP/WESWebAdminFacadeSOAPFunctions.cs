@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 using System.Xml;
 using Renvolia.Globalization;
-using Renvolia.Threading.Utils;
 using Renvolia.Web;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -16,28 +15,15 @@ using Renvolia.Web.Mvc;
 using Renvolia.Injection;
 using System.Linq;
 using System.Threading.Tasks;
-using Renvolia.AuthenticationManager.Models;
-using Renvolia.Collections.Caching.Async;
-using Renvolia.Collections.Concurrent;
 using Renvolia.ExpertSystem;
-using Renvolia.Runtime.Converters;
-using Renvolia.Security.Client;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Ticketing.Authentication;
 using Renvolia.Web.Soap;
 using Renvolia.WES.V30;
-using Renvolia.WES.Xerox.EIP.Modules.ValidationModules.Abstract;
-using Renvolia.Watchdoc.SpoolMonitor.WES.Extensions;
 using System.Threading;
-using Renvolia.Globalization.Deprecated;
 
 namespace Renvolia.WES.Xerox.EIP
 {
-	using Renvolia.Authorization;
-	using Renvolia.Data.Common;
-	using Renvolia.Data.Logging;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Watchdoc.Ticketing.Security.Tokens;
 	using Renvolia.Web;
 	using Renvolia.Web.Soap;
 	using Soap = Renvolia.Web.Soap.Soap;

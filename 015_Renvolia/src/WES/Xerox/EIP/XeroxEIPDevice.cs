@@ -19,7 +19,6 @@ using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
-using Renvolia.WES.HAL.API.Models;
 using Renvolia.WES.Scan;
 using Renvolia.WES.Xerox.Scan.Models;
 using Renvolia.Watchdoc.SpoolMonitor;

@@ -13,7 +13,6 @@ using Renvolia.Serialization.Xml;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Logging.HAL;
 using Renvolia.Watchdoc.Queues;
 
 namespace Renvolia.WES.Xerox.EIP

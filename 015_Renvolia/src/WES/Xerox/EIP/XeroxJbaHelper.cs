@@ -4,7 +4,6 @@ using Renvolia.Serialization;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Watchdoc.LanguageParser;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Client;

@@ -7,12 +7,10 @@ using System.Net;
 using System.Security;
 using System.Security.Authentication;
 using Renvolia.IO;
-using Renvolia.Networking.Http.Client;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Xml.Contracts.Attributes;
 using Renvolia.Diagnostics;
 
 namespace Renvolia.WES.Xerox.EIP

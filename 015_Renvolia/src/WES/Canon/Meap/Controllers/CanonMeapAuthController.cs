@@ -8,17 +8,14 @@ namespace Renvolia.WES.Canon.Meap.Controllers
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.IO.Hashing;
-	using Renvolia.Linq;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.WES;
-	using Renvolia.WES.Canon.Meap.Models;
 	using Renvolia.WES.Controllers;
 	using Renvolia.WES.Models;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Soap;
-	using Renvolia.Watchdoc.Messages;
 	using Renvolia.WES.Java;
 	using System.Security.Authentication;
 	using System.Threading.Tasks;

@@ -2,8 +2,6 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 {
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Monitoring;
-	using Renvolia.Networking.Http;
-	using Renvolia.Security.Authentication;
 	using Microsoft.Win32;
 
 #pragma warning disable 1591

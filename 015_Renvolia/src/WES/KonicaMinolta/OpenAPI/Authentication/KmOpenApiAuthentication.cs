@@ -9,13 +9,11 @@ using Renvolia;
 using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Globalization.Wml;
-using Renvolia.InfParser;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Spooling;
 using Renvolia.Text;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Extensions;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.PDL;
@@ -24,18 +22,14 @@ using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using Renvolia.Watchdoc.Pricings;
 using Renvolia.Watchdoc.Statistics;
-using Renvolia.Web.Http;
 using Renvolia.Web.Hosting;
 using System.Xml;
-using Renvolia.Watchdoc.SessionHandler;
 using Renvolia.WES.Models;
-using Renvolia.Watchdoc.Scripting;
 using Renvolia.Logging;
 using Renvolia.Serialization.Xml;
 
 using static Renvolia.Oem.Wes;
 using Renvolia.WES.KonicaMinolta.OpenAPI.Authentication;
-using Renvolia.WES.KonicaMinolta.OpenAPI.Resources;
 
 namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 {

@@ -14,7 +14,6 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Threading.Tasks;
 using Renvolia.WES.KonicaMinolta.V30.ViewModels;
 using Renvolia.WES.Scan.KonicaMinolta;
-using Renvolia.WES.Web.V30.ViewModels;
 
 namespace Renvolia.WES.KonicaMinolta.OpenAPI.Controllers
 {

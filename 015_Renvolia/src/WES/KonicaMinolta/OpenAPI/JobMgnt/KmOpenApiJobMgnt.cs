@@ -7,8 +7,6 @@ using System.Xml;
 
 using Renvolia;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Linq.Expressions;
-using Renvolia.Networking.Http;
 using Renvolia.Printing;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Web;
@@ -16,19 +14,15 @@ using Renvolia.Web.Hosting;
 using Renvolia.Diagnostics;
 using Renvolia.Time;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.WES;
 using Renvolia.WES.KonicaMinolta.OpenAPI.Controllers;
-using Renvolia.WES.KonicaMinolta.OpenAPI.JobMgnt.ConcreteRequests;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor.WES;
 using Renvolia.Watchdoc.Reporting;
-using Renvolia.Watchdoc.LanguageParser;
 using Renvolia.IO;
 using Renvolia.Watchdoc.Instances;
-using Renvolia.WES.OpenApi;
 
 namespace Renvolia.WES.KonicaMinolta.OpenAPI.JobMgnt
 {

@@ -6,19 +6,15 @@ using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
-using Renvolia.Http;
 using Renvolia.Serialization.Xml;
-using Renvolia.WES.KonicaMinolta.Sioux;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Jobs;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.WinSpool;
 using Renvolia.Web.Hosting;
 using Renvolia.Web;
 using Renvolia.Diagnostics;
-using Renvolia.Web.Authentication;
 
 namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 {

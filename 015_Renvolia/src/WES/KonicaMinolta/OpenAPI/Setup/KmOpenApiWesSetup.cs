@@ -4,7 +4,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
 using Renvolia.Monitoring;
-using Renvolia.Networking.Ldap.Logging;
 using Renvolia.Tools;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using Renvolia.Watchdoc.DSP.Crystal;

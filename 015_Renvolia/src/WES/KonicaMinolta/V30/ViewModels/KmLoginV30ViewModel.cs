@@ -1,5 +1,4 @@
 using Renvolia.WES.Web.V30.Models;
-using Renvolia.WES.Web.V40.Models;
 
 namespace Renvolia.WES.KonicaMinolta.V30.ViewModels
 {

@@ -7,9 +7,7 @@ using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.IO.Hashing;
-using Renvolia.Linq;
 using Renvolia.Security.Cryptography;
-using Renvolia.Tasks;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
@@ -18,8 +16,6 @@ using Renvolia.WES.Models;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.SpoolMonitor.Resources;
-using Renvolia.Watchdoc.WebApp.Mvc.Action;
 
 namespace Renvolia.WES.Lexmark.eSF.Controllers
 {

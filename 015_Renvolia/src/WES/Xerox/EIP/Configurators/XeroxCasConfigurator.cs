@@ -14,16 +14,12 @@ using Renvolia.Networking;
 using Renvolia.Networking.Snmp;
 using Renvolia.Networking.Snmp.Networking.SNMP;
 using Renvolia.Security;
-using Renvolia.Security.Authentication;
 using Renvolia.Serialization;
-using Renvolia.Watchdoc.WinSpool;
 using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Web.Soap;
 using Renvolia.Web.Soap.DspSoap;
 using Renvolia.WES.Models;
-using Renvolia.WES.Services;
-using Renvolia.WES.Tools;
 using WesDatabase;
 using WesSputnik;
 

@@ -14,18 +14,9 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using System.Xml;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Diagnostics.Logging;
-	using Renvolia.Diagnostics.Logging.Loggers;
 	using Renvolia.Networking.Snmp.Networking.SNMP;
-	using Renvolia.Runtime.Xml;
-	using Renvolia.AuthManager.Models;
-	using Renvolia.Security.PKI;
-	using Renvolia.Security.PKI.X509.Objects;
 	using Renvolia.Serialization;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Docs;
-	using Renvolia.Tools.Platform;
-	using Renvolia.Web.Services.Protocol;
-	using Renvolia.Web.Http;
 	using Renvolia.Diagnostics;
 	using Renvolia.WES;
 	using Renvolia.WES.Java;

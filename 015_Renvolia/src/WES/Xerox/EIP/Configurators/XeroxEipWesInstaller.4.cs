@@ -5,8 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia;
 using Renvolia.Configuration;
-using Renvolia.Configuration.Configuration.App;
-using Renvolia.Configuration.WatchdocConfiguration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using static Renvolia.Oem.Wes.Xerox;

@@ -11,10 +11,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
 	using Renvolia.Logging;
-	using Renvolia.Monitoring.Objects;
 	using Renvolia.Networking.Snmp.Networking.SNMP;
 	using Renvolia.Security;
-	using Renvolia.Security.Crypto;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Tools;
@@ -22,14 +20,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using Renvolia.WES.Models;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Soap;
-	using Renvolia.Watchdoc.WinSpool.Queues;
-	using Renvolia.Watchdoc.WinSpool.Spools;
 	using Renvolia.IO.Compression;
 	using CliWrap;
-	using Renvolia.Web.Http;
 	using Logger = Renvolia.Logging.Logger;
 	using static Renvolia.Oem.Wes;
-	using Renvolia.Networking.Http;
 
 	/// <summary>
 	/// Class defining Eip Configurator.

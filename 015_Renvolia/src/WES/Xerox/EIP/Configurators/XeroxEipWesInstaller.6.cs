@@ -14,15 +14,12 @@ using Renvolia.Networking.Snmp;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.H023.ConfigFile.Layouts;
 using Renvolia.Web;
-using Renvolia.Watchdoc.IO;
 using Renvolia.Watchdoc.Queues;
 using static Renvolia.Oem.Wes;
 using static Renvolia.Oem.Wes.Xerox;
 using Renvolia.Watchdoc.BusinessLogic;
 using Renvolia.WES.Java;
-using Renvolia.WES.Xerox.EIP.Plugins;
 
 namespace Renvolia.WES.Xerox.EIP.Configurators
 {

@@ -12,14 +12,10 @@ using Renvolia.Spooling;
 using Renvolia.Threading.Tasks;
 
 using Renvolia.WES.Java;
-using Renvolia.WES.Jobs;
 using Renvolia.WES.Models;
 
 
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Spooling.PrintingAttributes;
-using Renvolia.WES.Xerox.EIP.Managers;
-using Renvolia.WES.Xerox.EIP.Soap;
 
 namespace Renvolia.WES.Xerox.EIP.Configurators
 {
