@@ -8,8 +8,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using Renvolia.Tools;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 	using Renvolia.Web.Hosting;
-	using WDAuth;
-	using WDConfigLib;
 	using Watchdoc;
 	using Watchdoc.HAL;
 

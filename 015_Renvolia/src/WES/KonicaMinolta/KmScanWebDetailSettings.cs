@@ -7,7 +7,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using Renvolia.Tools;
 	using Renvolia.Web.Mvc;
 	using Watchdoc;
-	using XmlTools;
 
 	#region Conf structure
 

@@ -29,7 +29,6 @@ namespace Renvolia.WES.Epson.Hello
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Web.Mvc.Views;
 	using Renvolia.Web.Soap;
-	using ViewNamesGenerator = Renvolia.WES.Web.V30.ViewNamesGenerator;
 
 	
 	#region EpsonHelloControllers 3.0

@@ -17,7 +17,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using WES.Scan.Utils;
 
 namespace Renvolia.WES.KonicaMinolta.Controllers
 {
@@ -80,7 +79,7 @@ namespace Renvolia.WES.KonicaMinolta.Controllers
 			return "Renvolia.WES.KonicaMinolta.Scan.Models";
 		}
 
-		protected override async Task<(bool ack, string ticketId, string reason, JsonObject unsupportedSettings)> StartScanning(JsonObject userSelectedSettings, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
+		protected override async Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettings, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
 		{
 			var kmScnHandler = ScanHandler as KmOpenApiScanHandler;
 			if (kmScnHandler == null)

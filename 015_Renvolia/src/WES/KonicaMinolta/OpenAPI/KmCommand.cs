@@ -116,52 +116,6 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 	}
 
 	/// <summary>
-	/// Invalid is 0, so a default value reads as Invalid. Values run from 1 to 11, and OtherA
-	/// stands alone at 200.
-	/// </summary>
-	public enum KmApplicationType
-	{
-		/// <summary>Unknown Application</summary>
-		Invalid = 0,
-
-		/// <summary>ScanTypeD application</summary>
-		ScanTypeD = 1,
-
-		/// <summary>ScanTypeS application</summary>
-		ScanTypeS = 2,
-
-		/// <summary>PullPrint application</summary>
-		PullPrint = 3,
-
-		/// <summary>JobManagement application</summary>
-		JobManagement = 4,
-
-		/// <summary>Authentication application</summary>
-		Authentication = 5,
-
-		/// <summary>Setup application</summary>
-		Setup = 6,
-
-		/// <summary>Browser Authentication application</summary>
-		BrowserAuthentication = 7,
-
-		/// <summary>BrowserScan application</summary>
-		BrowserScan = 8,
-
-		/// <summary>BrowserPullPrint application</summary>
-		BrowserPullPrint = 9,
-
-		/// <summary>BrowserScreenSaver application</summary>
-		BrowserScreenSaver = 10,
-
-		/// <summary>BrowserLauncher application</summary>
-		BrowserLauncher = 11,
-
-		/// <summary>Other Applications (GW usage)</summary>
-		OtherA = 200
-	}
-
-	/// <summary>
 	/// Numbers 13 and 15 are skipped and there is no 0, so a default value matches no member.
 	/// </summary>
 	public enum KmSettingType

@@ -12,7 +12,6 @@ using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES;
 using Renvolia.WES.Java;
 using Renvolia.WES.Scan;
-using Printer = Renvolia.Watchdoc.PMV.RemotePrinter;
 using Renvolia.Data;
 using Renvolia.WES.Java.Controllers;
 using System.Runtime.CompilerServices;

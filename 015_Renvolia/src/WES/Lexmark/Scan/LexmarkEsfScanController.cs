@@ -81,7 +81,7 @@ namespace Renvolia.WES.Lexmark.Scan
 			return null;
 		}
 
-		protected override Task<(bool Success, string FailedSetting, string InvalidOptionValue, JsonObject Constraints)> StartScanning(JsonObject userSelectedSettings, List<SelectedScanProfileDestination> destinations, string ticketId, string tokenHash, string fileSimu = null)
+		protected override Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettings, List<SelectedScanProfileDestination> destinations, string ticketId, string tokenHash, string fileSimu = null)
 		{
 			return Task.FromResult((true, (string)null, (string)null, (JsonObject)null));
 		}

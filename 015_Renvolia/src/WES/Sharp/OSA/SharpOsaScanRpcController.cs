@@ -117,7 +117,7 @@ namespace Renvolia.WES.Sharp.OSA
 		/// The device is configured first and then told to run the job; it uploads each scanned
 		/// file by HTTP POST to ScanFile with this queue's box id and the ticket id.
 		/// </summary>
-		protected override async Task<(bool Success, string StatusCode, string StatusMessage, JsonObject SessionData)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
+		protected override async Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
 		{
 			SharpOsaDevice osaDevice = m_osaSession.OsaDevice;
 			if (osaDevice == null)

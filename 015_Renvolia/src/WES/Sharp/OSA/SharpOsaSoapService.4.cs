@@ -12,7 +12,7 @@ namespace Renvolia.WES.Sharp.OSA
 	{
 
 		[WebMethod(RequestName = "GetUserInfo")]
-		public async Task<Web.Hosting.DspResult> GetUserInfo()
+		public async Task<Renvolia.Web.Hosting.DspResult> GetUserInfo()
 		{
 			int accountId = SoapRequest.Method.Arg.UserInfo.AccountId;
 

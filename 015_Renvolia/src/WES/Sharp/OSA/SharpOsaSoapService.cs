@@ -15,7 +15,6 @@ using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc.Soap;
 using NodaTime;
 using WesModels = Renvolia.WES.Models;
-using WesTraceLevel=Renvolia.Watchdoc.SpoolMonitor.TraceLevel;
 
 namespace Renvolia.WES.Sharp.OSA
 {

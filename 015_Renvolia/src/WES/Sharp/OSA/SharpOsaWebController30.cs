@@ -15,7 +15,6 @@ using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Sharp;
 using System;
 using System.Linq;
-using PageEntry = Renvolia.WES.Web.V30.Models.PageEntry;
 
 namespace Renvolia.WES.Sharp.OSA
 {

@@ -26,7 +26,6 @@ namespace Renvolia.WES.Xerox.EIP
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web;
 	using Renvolia.Web.Soap;
-	using Soap = Renvolia.Web.Soap.Soap;
 
 	public sealed class JbaJob
 	{

@@ -27,7 +27,6 @@ using Renvolia.Web.Soap;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web;
-using WatchdocDevice = Renvolia.Watchdoc.Printers.WatchdocDevice;
 using Renvolia.WES.Brother.BsiModels;
 
 namespace Renvolia.WES.Xerox.EIP
@@ -342,7 +341,7 @@ namespace Renvolia.WES.Xerox.EIP
 			return response;
 		}
 
-		protected override Task<DspJsonResult> UnblockJobs(List<(string jobkey, JobFinishingOptions jobFinishingOptions)> jobs, string callback, CancellationToken ct)
+		protected override Task<DspJsonResult> UnblockJobs(List<(string JobId, JobFinishingOptions Options)> jobs, string callback, CancellationToken ct)
 		{
 			// A non-empty user code replaces each job's billing code, even one that is already
 			// set. Jobs without options get new options carrying that code.
@@ -350,9 +349,9 @@ namespace Renvolia.WES.Xerox.EIP
 			{
 				jobs = jobs.Select(t =>
 				{
-					var opt = t.jobFinishingOptions ?? new JobFinishingOptions();
+					var opt = t.Options ?? new JobFinishingOptions();
 					opt.BillingCode = UserToken.Code;
-					return (t.jobkey, opt);
+					return (t.JobId, opt);
 				}).ToList();
 			}
 			return base.UnblockJobs(jobs, callback, ct);

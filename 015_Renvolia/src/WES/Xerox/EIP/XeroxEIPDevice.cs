@@ -2073,7 +2073,7 @@ namespace Renvolia.WES.Xerox.EIP
 		/// Only registration and access config install this as their message filter. Without
 		/// credentials, messages go out with no header.
 		/// </summary>
-		private SoapMessageBuilder AddHeadersToMessage(SoapMessageBuilder message, SoapProtocolVersion version = SoapProtocolVersion.Soap10)
+		private SoapMessageBuilder AddHeadersToMessage(SoapMessageBuilder message, SoapProtocolVersion version = SoapProtocolVersion.Soap11)
 		{
 			if (m_credentials != null)
 			{

@@ -3,7 +3,6 @@
 namespace Renvolia.WES.KonicaMinolta.Scan.Models
 {
 	using System;
-	using FormForSetting;
 
 	/// <summary>
 	/// Every enum in this file starts at 1, so a default value 0 matches none of them. A member

@@ -22,7 +22,6 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 	using Renvolia.Web.Soap;
 	using Renvolia.IO.Compression;
 	using CliWrap;
-	using Logger = Renvolia.Logging.Logger;
 	using static Renvolia.Oem.Wes;
 
 	/// <summary>

@@ -1,0 +1,7 @@
+namespace Renvolia.WES.Lexmark.Scan.Models
+{
+	/// <summary>Values of the LxScanDuplex scan setting, keyed by their int codes in the reverse lookup table.</summary>
+	public enum LxScanDuplex
+	{
+	}
+}

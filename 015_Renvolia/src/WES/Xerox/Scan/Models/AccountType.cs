@@ -1,0 +1,7 @@
+namespace Renvolia.WES.Xerox.Scan.Models
+{
+	/// <summary>Value of the AccountType element of a scan job ticket, written by its member name.</summary>
+	public enum AccountType
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace Renvolia.WES.Xerox.Scan.Models
+{
+	/// <summary>Value of the DestinationType element of a scan job ticket, written by its member name.</summary>
+	public enum DestinationType
+	{
+		XrxScanWebService
+	}
+}
