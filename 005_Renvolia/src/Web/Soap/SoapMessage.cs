@@ -61,17 +61,17 @@ namespace Renvolia.Web.Soap
 
 		public XmlNode BodyNode { get; }
 
-		public object Body => m_body ?? (m_body = DynamicXmlNode.ToDynamicObject(this.BodyNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Body => m_body ?? (m_body = DynamicXmlNode.ToDynamicObject(this.BodyNode, this.NamespaceManager ?? SoapHelper.NS));
 
 		public XmlNode MethodNode { get; }
 
-		public object Method => m_method ?? (m_method = DynamicXmlNode.ToDynamicObject(this.MethodNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Method => m_method ?? (m_method = DynamicXmlNode.ToDynamicObject(this.MethodNode, this.NamespaceManager ?? SoapHelper.NS));
 
 		public string MethodName => this.MethodNode?.LocalName;
 
 		public XmlNode HeaderNode { get; }
 
-		public object Header => m_header ?? (m_header = DynamicXmlNode.ToDynamicObject(this.HeaderNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Header => m_header ?? (m_header = DynamicXmlNode.ToDynamicObject(this.HeaderNode, this.NamespaceManager ?? SoapHelper.NS));
 
 		public XmlNode HeaderFirstEntryNode { get; }
 

@@ -10,7 +10,6 @@ namespace Renvolia.WES.KonicaMinolta
 	using Renvolia.Serialization;
 	using Renvolia.Threading;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
-	using Renvolia.WES.KonicaMinolta.OpenAPI.Setup;
 
 #pragma warning disable 1591
 

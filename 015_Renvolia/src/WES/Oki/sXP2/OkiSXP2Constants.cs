@@ -4,6 +4,7 @@ namespace Renvolia.WES.Oki.sXP2
 {
 	using System.Collections.Generic;
 	using Renvolia.Watchdoc;
+	using Profiles = Renvolia.Watchdoc.Profiles;
 
 	/// <summary>Contient les constantes liées au MFP OKI</summary>
 	public static class OkiSXP2Constants

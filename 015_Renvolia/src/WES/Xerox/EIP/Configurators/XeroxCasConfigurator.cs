@@ -20,8 +20,6 @@ using Renvolia.Web.Client;
 using Renvolia.Web.Soap;
 using Renvolia.Web.Soap.DspSoap;
 using Renvolia.WES.Models;
-using WesDatabase;
-using WesSputnik;
 
 namespace Renvolia.WES.Xerox.EIP.Configurators
 {
