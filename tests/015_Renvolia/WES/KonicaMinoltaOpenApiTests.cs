@@ -1,0 +1,57 @@
+using System;
+using System.Xml;
+using Renvolia.WES.KonicaMinolta.OpenAPI;
+using Xunit;
+
+namespace Renvolia.Tests.WES.KonicaMinolta
+{
+	/// <summary>A KM OpenAPI device reads the answers that the server writes, and the server reads the device's the same way</summary>
+	public class KonicaMinoltaOpenApiTests
+	{
+		private static KmOpenApiMessage ReadAsDevice(KmOpenApiRequest answer)
+		{
+			var doc = new XmlDocument();
+			doc.LoadXml(answer.GetBody());
+			return new KmOpenApiMessage(doc.DocumentElement);
+		}
+
+		[Fact]
+		public void Authentication_Answer_Is_Read_Back_With_Its_Version_And_Result()
+		{
+			var answer = new KmOpenApiRequest("DevResExtAuthenticate", KmFunctionVersion.Authentication_2_0);
+			answer.AddResultSuccess();
+
+			var read = ReadAsDevice(answer);
+
+			Assert.Equal("m:DevResExtAuthenticate", read.MethodName);
+			Assert.Equal(KmApplicationType.Authentication, read.Version.Type);
+			Assert.Equal("2.0", read.Version.MajorMinor);
+			Assert.False(read.HasFailed);
+			read.ThrowIfFailed();
+		}
+
+		[Fact]
+		public void Failed_Answer_Gives_Its_Code_And_The_Explanation_Of_A_Device_Lock()
+		{
+			var answer = new KmOpenApiRequest("DevResExtAuthenticate", KmFunctionVersion.Authentication_2_0);
+			answer.AddResultError(9, "DuringAdminMode");
+
+			var read = ReadAsDevice(answer);
+
+			Assert.True(read.HasFailed);
+			Assert.Equal(9, read.ErrorCode);
+			var error = Assert.Throws<InvalidOperationException>(() => read.ThrowIfFailed());
+			Assert.Contains("an Administrator is currently connected", error.Message);
+
+			var other = new KmOpenApiRequest("DevResExtAuthenticate", KmFunctionVersion.Authentication_2_0);
+			other.AddResultError(42, "<unknown>");
+			Assert.Contains("error code 42: <unknown>", Assert.Throws<InvalidOperationException>(() => ReadAsDevice(other).ThrowIfFailed()).Message);
+		}
+
+		[Fact]
+		public void Method_Of_Unknown_Kind_Is_Refused()
+		{
+			Assert.Throws<ArgumentException>(() => new KmOpenApiRequest("GetScreen", KmFunctionVersion.Authentication_2_0));
+		}
+	}
+}
