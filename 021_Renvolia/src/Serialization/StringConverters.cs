@@ -126,6 +126,9 @@ namespace Renvolia.Serialization
 
 		public static DateTime ToDateTime(this string value, DateTime defaultValue) => ToDateTime(value) ?? defaultValue;
 
+		/// <summary>Reads an instant written by ToDateTimeString (UTC), or null if the text is missing or unreadable</summary>
+		public static Instant? ToInstant(this string value) => TryParseDateTime(value, out _, null) ? ToInstant(value, default(Instant)) : (Instant?) null;
+
 		/// <summary>Reads an instant written by ToDateTimeString (UTC)</summary>
 		public static Instant ToInstant(this string value, Instant defaultValue, IFormatProvider provider = null)
 		{

@@ -7,6 +7,7 @@ namespace Renvolia.WES.Simulator
 {
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.Injection;
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Hosting.Bundles;
@@ -109,8 +110,8 @@ namespace Renvolia.WES.Simulator
 			// Every file under Content gets the same one-hour cache lifetime, whatever its
 			// metadata.
 			mvc.Dispatcher.MapFolder(
-				virtualPath: @"~/Content",
-				resolver: (IDspContentMetadata content) => TimeSpan.FromHours(1d)
+				path: @"~/Content",
+				expiration: (IDspContentMetadata content) => TimeSpan.FromHours(1d)
 				);
 
 			#endregion

@@ -282,13 +282,13 @@ namespace Renvolia.WES.Lexmark.eSF
 
 			app.Dispatcher.RegisterController(controllerFactory);
 			// Every file in these folders gets the same one-hour TimeSpan, whatever its content.
-			app.Dispatcher.MapFolder("~/Content/Images", contentMetadata: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(LexmarkHelper).Assembly));
-			app.Dispatcher.MapFolder("~/Content/ScanImages", contentMetadata: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(LexmarkHelper).Assembly));
-			app.Dispatcher.MapFolder("~/Content/Lexmark/ScanImages", "~/Content/V30/ScanImages", contentMetadata: content => TimeSpan.FromHours(1), contentProvider: appProvider); // Scan images are at WES/Content/V30/ScanImages, while in Lx code they are on /Content/Lexmark/ScanImages. This solves that.
+			app.Dispatcher.MapFolder("~/Content/Images", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(LexmarkHelper).Assembly));
+			app.Dispatcher.MapFolder("~/Content/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(LexmarkHelper).Assembly));
+			app.Dispatcher.MapFolder("~/Content/Lexmark/ScanImages", "~/Content/V30/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: appProvider); // Scan images are at WES/Content/V30/ScanImages, while in Lx code they are on /Content/Lexmark/ScanImages. This solves that.
 			// Fonts are read from the same resource namespace as the scan images.
-			app.Dispatcher.MapFolder("~/Content/Fonts", contentMetadata: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(LexmarkHelper).Assembly));
+			app.Dispatcher.MapFolder("~/Content/Fonts", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(LexmarkHelper).Assembly));
 
-			app.Dispatcher.MapFolder("~/Content/V20", contentMetadata: content => TimeSpan.FromHours(1));
+			app.Dispatcher.MapFolder("~/Content/V20", expiration: content => TimeSpan.FromHours(1));
 
 			app.Dispatcher.RegisterController<WesJavaConfigController>();
 

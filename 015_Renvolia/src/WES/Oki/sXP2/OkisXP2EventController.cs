@@ -88,7 +88,7 @@ namespace Renvolia.WES.Oki.sXP2
 			// OnBeforeAction returns a plain DspResult, so the session lookup is awaited by
 			// blocking. GetAwaiter().GetResult() rethrows the original exception rather than
 			// wrapping it in an AggregateException.
-			var okiSession = OkisXP2Helper.GetSessionHandler(this.Watchdoc, m_deviceIP, m_queueId, cancel: this.Cancellation)
+			var okiSession = OkisXP2Helper.GetSessionHandler(this.Watchdoc, m_deviceIP, m_queueId, null, this.Cancellation)
 											.GetAwaiter()
 				.GetResult();
 			OkiSession = okiSession;
@@ -158,7 +158,7 @@ namespace Renvolia.WES.Oki.sXP2
 
             // The device has ended its event subscription. Subscribing again is what keeps device
             // events arriving on this controller.
-            await OkiSession.EventSubscriptionManager.Subscribe(OkiSession, cancel: Cancellation);
+            await OkiSession.EventSubscriptionManager.Subscribe(OkiSession, Cancellation);
 
             return DspResult.Success; 
         }

@@ -141,19 +141,19 @@ namespace Renvolia.WES.Oki.sXP2
 		public string BuildEventsUrl()
 		{
 			GetServerCnxInfo(out var hostName, out var useSsl, out var port);
-			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("SubscriptionEndEvent", "sXP2EvtCtrl", new fl<String>(this.QueueId));
+			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("SubscriptionEndEvent", "sXP2EvtCtrl", new { queueId = this.QueueId });
 			return KTL.FormatHttpUrl(hostName, useSsl, port, pathAndQuery);
 		}
 		public string BuildJobsUrl()
 		{
 			GetServerCnxInfo(out var hostName, out var useSsl, out var port);
-			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("Jobs", "OkiWeb20", new ed<String>(this.QueueId));
+			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("Jobs", "OkiWeb20", new { QueueId = this.QueueId });
 			return KTL.FormatHttpUrl(hostName, useSsl, port, pathAndQuery);
 		}
 		public string BuildLoginUrl()
 		{
 			GetServerCnxInfo(out var hostName, out var useSsl, out var port);
-			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("Login", "OkiWeb20", new ed<String>(this.QueueId));
+			var pathAndQuery = OkisXP2Helper.MvcApp.GenerateActionUrl("Login", "OkiWeb20", new { QueueId = this.QueueId });
 			return KTL.FormatHttpUrl(hostName, useSsl, port, pathAndQuery);
 		}
 		/// <summary>

@@ -93,7 +93,7 @@ namespace Renvolia.WES.Oki.sXP2
             // current SessionId, and so the retry below can rebuild it with a fresh one.
             var message = getMessage(this.SessionId);
             var beginTime = this.Clock.GetCurrentInstant();
-            var request = await client.SendAsync(message, soapAction, ct: ct).ConfigureAwait(false);
+            var request = await client.SendAsync(message, soapAction, cancellationToken: ct).ConfigureAwait(false);
             // A reply whose errorReason is InvalidSession means the device dropped the session
             // before the local expiry. The exchange is logged, a new login is made, and the
             // message is rebuilt with the new session id and sent once more. A second failure is
@@ -110,7 +110,7 @@ namespace Renvolia.WES.Oki.sXP2
                 await this.Login(ct).ConfigureAwait(false);
                 message = getMessage(this.SessionId);
                 beginTime = this.Clock.GetCurrentInstant();
-                request = await client.SendAsync(message, soapAction, ct: ct).ConfigureAwait(false);
+                request = await client.SendAsync(message, soapAction, cancellationToken: ct).ConfigureAwait(false);
             }
 
             if (this.Logger != null)

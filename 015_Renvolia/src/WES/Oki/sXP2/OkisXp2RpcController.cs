@@ -60,7 +60,7 @@ namespace Renvolia.WES.Oki.sXP2
 				throw new ArgumentException("Missing QueueId Parameter");
 			}
 
-			var okiSession = await OkisXP2Helper.GetSessionHandler(this.Watchdoc, ip, queueId, cancel: Cancellation);
+			var okiSession = await OkisXP2Helper.GetSessionHandler(this.Watchdoc, ip, queueId, null, Cancellation);
 			m_okiSession = okiSession;
 			return okiSession;
 		}

@@ -184,7 +184,7 @@ namespace Renvolia.WES.Ricoh.Sop
 
             // Everything under "~/Content" is served from the shared provider and may be cached
             // for one hour.
-            app.Dispatcher.MapFolder("~/Content", contentProvider: commonProvider, contentType: null, cacheDuration: _ => TimeSpan.FromHours(1));
+            app.Dispatcher.MapFolder("~/Content", contentProvider: commonProvider, name: null, expiration: _ => TimeSpan.FromHours(1));
 
             app.Dispatcher.RegisterController<RicohSopConfigController>();
 

@@ -284,12 +284,12 @@ namespace Renvolia.WES.Sharp.OSA
 
 			// STATIC CONTENT MAPPING 
 
-			handler.Dispatcher.MapFolder("~/Content/Images", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(SharpOsaHelper).Assembly), contentProfileSelector: (content) => TimeSpan.FromHours(1));
-			handler.Dispatcher.MapFolder("~/Content/ScanImages", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(SharpOsaHelper).Assembly), contentProfileSelector: (content) => TimeSpan.FromHours(1));
-			handler.Dispatcher.MapFolder("~/Content/CSS/images/login", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Gallery", typeof(SharpOsaHelper).Assembly), contentProfileSelector: (content) => TimeSpan.FromHours(1));
-			handler.Dispatcher.MapFolder("~/Content/Sharp/ScanImages", customPath: "~/Content/V30/ScanImages", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Sharp.SiteRoot", typeof(SharpOsaHelper).Assembly), contentProfileSelector: (content) => TimeSpan.FromHours(1));
-			handler.Dispatcher.MapFolder("~/Content/Fonts", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(SharpOsaHelper).Assembly), contentProfileSelector: (content) => TimeSpan.FromHours(1));
-			handler.Dispatcher.MapFolder("~/Content/V20", contentProvider: systemContent, contentProfileSelector: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/Images", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(SharpOsaHelper).Assembly), expiration: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/ScanImages", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(SharpOsaHelper).Assembly), expiration: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/CSS/images/login", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Gallery", typeof(SharpOsaHelper).Assembly), expiration: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/Sharp/ScanImages", alias: "~/Content/V30/ScanImages", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Sharp.SiteRoot", typeof(SharpOsaHelper).Assembly), expiration: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/Fonts", contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(SharpOsaHelper).Assembly), expiration: (content) => TimeSpan.FromHours(1));
+			handler.Dispatcher.MapFolder("~/Content/V20", contentProvider: systemContent, expiration: (content) => TimeSpan.FromHours(1));
 
 			// CONTROLLERS
 

@@ -259,13 +259,13 @@ namespace Renvolia.WES.Xerox.EIP
 			application.Dispatcher.RegisterController(bundles);
 
 			// Mapped folders are served with a one-hour cache lifetime.
-			application.Dispatcher.MapFolder("~/Content/Images", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/Images", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(XeroxEipHelper).Assembly));
 			// The public "~/Content/Xerox/ScanImages" folder is served from
 			// "~/Content/V30/ScanImages" inside the SiteRoot resources.
-			application.Dispatcher.MapFolder("~/Content/Xerox/ScanImages", "~/Content/V30/ScanImages", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.SiteRoot", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/Xerox/ScanImages", "~/Content/V30/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.SiteRoot", typeof(XeroxEipHelper).Assembly));
 
-			application.Dispatcher.MapFolder("~/Content/V20", getMaxAge: content => TimeSpan.FromHours(1), provider: contentProvider);
-			application.Dispatcher.MapFolder("~/Content/ScanImages", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/V20", expiration: content => TimeSpan.FromHours(1), contentProvider: contentProvider);
+			application.Dispatcher.MapFolder("~/Content/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(XeroxEipHelper).Assembly));
 
 			application.Dispatcher.RegisterWebService<EipAuthController>();
 			application.Dispatcher.RegisterWebService<JbaJobLimitsController>();
