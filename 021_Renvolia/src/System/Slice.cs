@@ -68,6 +68,14 @@ namespace System
 			return new Slice(source, offset, count).EnsureSliceIsValid().Memory.ToArray().AsSlice();
 		}
 
+		/// <summary>Creates a slice holding a copy of <paramref name="count"/> bytes of native memory</summary>
+		public static Slice Copy(IntPtr source, int count)
+		{
+			var bytes = new byte[count];
+			Marshal.Copy(source, bytes, 0, count);
+			return new Slice(bytes, 0, count);
+		}
+
 		/// <summary>Creates a slice holding a single byte</summary>
 		public static Slice FromByte(byte value)
 		{

@@ -12,9 +12,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading;
-	using Renvolia.Threading.Jobs;
 	using Renvolia.Threading.Tasks;
-	using Renvolia.Watchdoc.Printing.TelemetryDAL.JsonDb.Final.Wmps;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 	using System.Text;
 	using Renvolia.Serialization;

@@ -11,10 +11,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
-	using Renvolia.InfParser;
-	using Renvolia.Models;
-	using Renvolia.Mud;
-	using Renvolia.Net;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Threading;
@@ -27,8 +23,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	[DebuggerDisplay("IsInit:{IsInit}")]
 	public partial class DriverStore : IDriverStore, IDisposable
 	{
-
-		private static readonly SiouxSink Sioux = new("Driver", "DriverStore");
 
 		public class DriverJsonConfig
 		{
@@ -422,7 +416,5 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				WesId = null
 			};
 		}
-
-		public WatchdocContext Watchdoc { get; }
 	}
 }

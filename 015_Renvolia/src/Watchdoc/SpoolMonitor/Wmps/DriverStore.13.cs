@@ -9,17 +9,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
 #region --- DRIVERSTORE ---
 	
-	using Renvolia.AuthManager.Shared;
 	using Renvolia.Collections;
 	using Renvolia.IO.Compression;
 	using Renvolia.Mathematics.Statistics;
 	using Renvolia.Monitoring;
 	using Renvolia.Monitoring.Reporting;
-	using Renvolia.Reflection;
-	using Renvolia.Security.Authentication;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading.Scheduling;
-	using Renvolia.Threading.Workers;
 	using Renvolia.Watchdoc;
 	using Renvolia.Watchdoc.Printing.TelemetryModel;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;

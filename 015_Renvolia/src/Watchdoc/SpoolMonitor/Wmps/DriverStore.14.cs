@@ -12,13 +12,8 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Compression;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
-using Renvolia.Threading.Tasks.Channels;
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Watchdoc;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Converters;
-using Renvolia.Watchdoc.SpoolMonitor.Wmps.Events;
-using Renvolia.Watchdoc.SpoolMonitor.Wmps.Utils;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps

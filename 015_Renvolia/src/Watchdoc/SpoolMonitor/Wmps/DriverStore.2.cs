@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Networking.Http;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading;
 using Renvolia.Web.Client;

@@ -7,11 +7,9 @@ using System.Linq;
 using System.Collections.Generic;
 using CliWrap;
 using CliWrap.EventStream;
-using Renvolia.Collections.Tuples;
 using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Exceptions;
 using Renvolia.IO.Compression;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Printing.TelemetryModel;
@@ -19,8 +17,6 @@ using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
 using Renvolia.Threading;
-using Renvolia.InfParser;
-using Renvolia.InfParser.Models;
 using System.Diagnostics;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps

@@ -10,12 +10,8 @@ using System.Threading.Tasks;
 using Renvolia;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
-using Renvolia.Diagnostics.Telemetry;
-using Renvolia.Diagnostics.Telemetry.Watchdoc;
 using Renvolia.IO;
 using Renvolia.IO.Compression;
-using Renvolia.IO.FileSystem;
-using Renvolia.IO.Storage;
 using Renvolia.Security;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
@@ -24,11 +20,9 @@ using Renvolia.Threading.Tasks;
 using Renvolia.Time;
 using Renvolia.Watchdoc;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.HAL.Native;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps;
 using Renvolia.Web.Client;
-using Renvolia.Web.Types;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {

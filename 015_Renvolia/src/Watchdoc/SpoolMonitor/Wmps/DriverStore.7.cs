@@ -10,7 +10,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
-	using Renvolia.Exceptions;
 	using Renvolia.Globalization;
 	using Renvolia.IO;
 	using Renvolia.IO.Compression;
@@ -18,17 +17,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using Renvolia.Spooling;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
-	using Renvolia.Web.Serialization;
-	using Renvolia.Watchdoc.Admin;
-	using Renvolia.Watchdoc.ClusterDataBag;
-	using Renvolia.Watchdoc.Diagnostics;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.LanguageParser;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-	using Renvolia.Watchdoc.Services;
 	using Renvolia.Watchdoc.Servers;
-	using Renvolia.Watchdoc.WinSpool;
 
 	public partial class DriverStore
 		: IDriverStore, IDisposable

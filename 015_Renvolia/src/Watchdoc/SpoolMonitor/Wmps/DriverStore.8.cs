@@ -6,7 +6,6 @@ using Renvolia.Threading;
 using Renvolia.Tools;
 using Renvolia.Web;
 using Renvolia.Web.Client;
-using Renvolia.Watchdoc.Printing.LocalSpooling;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using System;
 using System.Collections.Generic;

@@ -9,27 +9,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Text;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using Renvolia.ComponentModel;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Diagnostics.Soap;
-	using Renvolia.InfParser;
-	using Renvolia.Networking.Http;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Logging;
-	using Renvolia.Watchdoc.Printing.Core.Manager;
-	using Renvolia.Watchdoc.Printing.Core.Services.Soap;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-	using Renvolia.Web.Http.Client;
-	using Renvolia.Web.Http.Context;
-	using Renvolia.Web.Http.Package;
-	using Renvolia.Web.Http.Routing;
-	using Renvolia.Web.Http.Routing.Versioning;
-	using Renvolia.Web.Sioux;
-	using Renvolia.Web.Sioux.Listing;
 	using WmpsProtocol10 = Renvolia.Watchdoc.Abstractions.PrintApi.V10;
 
 	[DebuggerDisplay("IsInit:{IsInit}")]

@@ -4,7 +4,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Collections.Generic;
 	using System.Threading.Tasks;
 	using System.Text;
-	using Renvolia.Watchdoc.Core;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 	using System.Threading;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
@@ -45,7 +44,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// Returns an unnamed tuple of the same shape as Synchronize, so callers read results by
 		/// position (Item1 to Item4).
 		/// </summary>
-		Task<(bool, bool, Guid, string)> SynchronizeSlaveIfNecessary(Guid operationId, string serverId, CancellationToken ct, string user = null);
+		Task<(bool AlreadySynched, bool WillSynchronize, Guid Operation, string Reason)> SynchronizeSlaveIfNecessary(Guid operationId, string serverId, CancellationToken ct, string user = null);
 
 		FileStream GetArchiveFileByPackageId(string packageId);
 		FileStream GetCatalogFileByPackageId(string packageId);
@@ -86,10 +85,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		Task<Guid> UpdateDriverMasterCommand(string driverId, DriverViewModel driverViewModel, string user, CancellationToken ct);
 		Task<Guid> UpdateDriverCatMasterCommand(string driverId, DriverViewModel driverViewModel, string user, CancellationToken ct);
 		Task<string> UpdateDriverOnThisServer(string driverId, DriverViewModel driverViewModel, CancellationToken ct);
-		(string, VerifierResult?, bool) ReceiveDriverPart(BigFileUploadViewModel fileUpload, string user);
+		(string driverInternalLocation, VerifierResult? mustResend, bool success) ReceiveDriverPart(BigFileUploadViewModel fileUpload, string user);
 		Task<string> UpdateDriverCatOnThisServer(string driverId, DriverViewModel driverViewModel, CancellationToken ct);
 		Task<Guid> DeleteDriverMasterCommand(string driverId, string user, CancellationToken ct);
-		(string, string, string) RemoveDriverOnThisServer(string id);
+		(string driverName, string driverVersion, string error) RemoveDriverOnThisServer(string id);
 		Task<Guid> AddPrinterModelMasterCommand(ModelConfig printerModel, string user, bool failIfAlreadyExists, CancellationToken ct);
 		DriverStoreExplorer GetDriverStoreExplorer();
 		Task<string> DeletePrinterModelOnThisServer(string printerModelId, Guid? operationId, CancellationToken ct);
@@ -104,7 +103,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		List<ConfigFileConfig> GetAvailableConfigs(string driverId);
 		Task<Guid> CheckDriverStoreSynchroMasterCommand(bool allServers, List<string> servers, string user, CancellationToken ct);
 
-		(bool, string) IsSync(List<DriverCategory> masterCache, Dictionary<string, ModelInfosLookup> masterConfig);
+		(bool IsValid, string Reason) IsSync(List<DriverCategory> masterCache, Dictionary<string, ModelInfosLookup> masterConfig);
 		Task<Guid> SynchronizeServersMasterCommand(bool allServers, List<string> servers, string user, CancellationToken ct);
 		Task<Guid> SynchronizeRemoteSlaveMasterCommand(string slaveServerId, List<DriverCategory> slaveCache, Guid motherOperationId, Dictionary<string, ModelInfosLookup> slaveConfig, string user, CancellationToken ct);
 		/// <summary>
@@ -116,6 +115,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		ModelSupportedInfos GetModelSupportedInfos(string modelId, string os = null);
 		Task ExecuteMaintenanceOnThisServer(Guid operationId, CancellationToken ct);
 
-		Task<(bool, bool, Guid, string)> Synchronize(List<DriverCategory> masterCache, Guid operationId, Dictionary<string, ModelInfosLookup> masterConfig, ServerDescription master, string user, CancellationToken ct);
+		Task<(bool AlreadySynched, bool MustSynchronize, Guid TaskId, string Reason)> Synchronize(List<DriverCategory> masterCache, Guid operationId, Dictionary<string, ModelInfosLookup> masterConfig, ServerDescription master, string user, CancellationToken ct);
 	}
 }

@@ -1,4 +1,3 @@
-using Renvolia.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;

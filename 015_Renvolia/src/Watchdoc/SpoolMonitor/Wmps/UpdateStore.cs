@@ -19,7 +19,6 @@ using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.Update;
 using Renvolia.Web;
 using Renvolia.Web.Client;
-using Oem;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {

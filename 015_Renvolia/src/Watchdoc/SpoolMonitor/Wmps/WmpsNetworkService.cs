@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Watchdoc.Models;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Sioux = Renvolia.Diagnostics.SiouxSink;
 

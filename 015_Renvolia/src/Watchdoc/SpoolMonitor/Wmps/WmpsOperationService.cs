@@ -9,10 +9,8 @@ using System.Threading.Tasks;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Data;
-using Renvolia.Data.Managed;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-using Renvolia.Watchdoc.Statistics.Entities.Base;
 using Renvolia.Watchdoc.Statistics.Entities.V54;
 using Renvolia.Threading.Tasks;
 

@@ -18,16 +18,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.GeoSites;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.HAL.Tools.SpoolMonitor;
 	using Renvolia.Watchdoc.Instances;
-	using Renvolia.Watchdoc.LanguageParser.Models.LS;
 	using Renvolia.Watchdoc.Printing;
-	using Renvolia.Watchdoc.Printing.Models;
-	using Renvolia.Watchdoc.Printing.Models.Stat;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.Servers;
-	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Models.LanguageScriptModels;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.ScriptModels;
 	using Renvolia.Watchdoc.Statistics.Entities.V54;
 	using Renvolia.Watchdoc.Telemetry.Models;

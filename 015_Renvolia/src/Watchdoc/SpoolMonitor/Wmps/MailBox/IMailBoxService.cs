@@ -1,6 +1,5 @@
 using Renvolia.Diagnostics;
 using Renvolia.Serialization.Json;
-using Renvolia.Services.Management;
 using Renvolia.Threading.Tasks;
 using System;
 using System.Collections.Immutable;

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Serialization.Json;
-using Renvolia.Spooling.Asynch;
 using Renvolia.Threading.Tasks;
 using Renvolia.Watchdoc.Servers;
-using Renvolia.Watchdoc.SpoolMonitor.Wmps.PopUp;
 
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
@@ -251,7 +249,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 			}
 		}
 
-		public Task<(string serverId, Operation data)[]> ReadOrderedOperationsMetaData(string serverId, CancellationToken ct)
+		public Task<(string, Operation)[]> ReadOrderedOperationsMetaData(string serverId, CancellationToken ct)
         {
 			if (!IsInit)
 			{

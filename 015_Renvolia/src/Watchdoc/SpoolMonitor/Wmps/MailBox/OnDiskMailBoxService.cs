@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Authentication.External;
 using Renvolia.Data.JsonDb;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
@@ -206,7 +205,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 		/// Planned minus now: a Planned 30 minutes ahead gives 00:30:00, and a past Planned gives a
 		/// negative span.
 		/// </summary>
-		public async Task<(string Id, Operation Operation)[]> ReadOrderedOperationsMetaData(string serverId, CancellationToken ct)
+		public async Task<(string, Operation)[]> ReadOrderedOperationsMetaData(string serverId, CancellationToken ct)
 		{
 			var ids = await JsonDb.EnumKeysAsync(String.Format(Keys.OperationsForServer, serverId), ct);
 

@@ -1,5 +1,4 @@
 using System;
-using Renvolia.Watchdoc.Configuration.SpoolMonitor;
 using Renvolia.Watchdoc.Servers;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox

@@ -11,37 +11,20 @@ using Renvolia.Printing;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Watchdoc;
-using Renvolia.Watchdoc.Enterprise;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Printing.Ipp;
-using Renvolia.Watchdoc.Printing.Snmp;
-using Renvolia.Watchdoc.Printing.WinSpool;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-using Renvolia.Watchdoc.Profiles.Arch7;
-using Renvolia.Watchdoc.Profiles.Ge;
-using Renvolia.Watchdoc.Profiles.Hp;
-using Renvolia.Watchdoc.Profiles.Kyocera;
-using Renvolia.Watchdoc.Profiles.OxPkg;
-using Renvolia.Watchdoc.Profiles.Sharp;
-using Renvolia.Watchdoc.Profiles.Snmp;
-using Renvolia.Watchdoc.Profiles.Ricoh;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Ticketing;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
-using Renvolia.Watchdoc.SpoolMonitor.LDPBridge;
-using Renvolia.Watchdoc.SpoolMonitor.WMPS;
 using Renvolia.Monitoring;
 using System.Net.NetworkInformation;
 using Renvolia.Watchdoc.Tags;
 using Renvolia.Networking.Snmp;
 using Renvolia.Watchdoc.SpoolMonitor.WES;
 using Renvolia.WES;
-using Renvolia.WES.Sdk;
-using Renvolia.WES.Client;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using Renvolia.Sioux.SpoolEditing;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {

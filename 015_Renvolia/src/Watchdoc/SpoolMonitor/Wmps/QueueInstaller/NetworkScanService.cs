@@ -16,7 +16,6 @@ using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.GeoSites;
-using Renvolia.Watchdoc.OperationStarter;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Queues;
@@ -24,7 +23,6 @@ using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.Telemetry.Models;
 using Renvolia.Web;
 using Renvolia.Web.Client;
-using Renvolia.Web.Client.UrlGenerators;
 using NodaTime;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller

@@ -17,7 +17,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.WES;
-	using Renvolia.Scheduler;
 
 	public partial class QueueInstallerService
 	{

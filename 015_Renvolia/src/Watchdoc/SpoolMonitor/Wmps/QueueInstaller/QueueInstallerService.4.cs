@@ -8,13 +8,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using CliWrap;
 	using CliWrap.Builders;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Monitoring.LogEntry;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Inf;
-	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Json;
-	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
 	using Microsoft.Win32;
 

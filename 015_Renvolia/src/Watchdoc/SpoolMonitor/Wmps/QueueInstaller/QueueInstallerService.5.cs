@@ -7,11 +7,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
-	using Renvolia.Watchdoc.Wmps;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web;
 	using Renvolia.Web.Client;
-	using Renvolia.Web.Http;
 	using System;
 	using System.Collections.Generic;
 	using System.Management.Automation;
@@ -20,22 +18,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using System.Threading.Tasks;
 	using System.Linq;
 	using Renvolia.Printing;
-	using Renvolia.InfParser;
-	using Renvolia.Watchdoc.SpoolMonitor.Core;
 
 	public partial class QueueInstallerService
 	{
-		#region Attributes
-
-		private static readonly SiouxSink Sioux = new SiouxSink(typeof(QueueInstallerService));
-
-		/// <summary>
-		/// Every member dereferences this context, so it must be set before any call.
-		/// </summary>
-		public WatchdocContext Watchdoc { get; set; } = null;
-
-		#endregion
-
 		#region Private Methods 
 
 		private async Task<CreateModelVM> GetModelCopyFromQueueOnOtherServer(string id, string serverId, CancellationToken ct)
@@ -356,15 +341,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 		public static string GenerateSendPowershellFeedbackUrl(Guid operationId)
 		{
 			return UrlUtility.GenerateUrl("/api/1.0/pnp", "operation-feedback", new { operationId });
-		}
-
-		/// <summary>
-		/// Gets IWin32Api Implementation.
-		/// </summary>
-		public IWin32Api WinApi
-		{
-			// Each access builds a new Win32Api instance.
-			get { return new Windows.Win32Api(); }
 		}
 
 		/// <summary>

@@ -9,9 +9,6 @@ using Renvolia;
 using Renvolia.Diagnostics;
 using Renvolia.IO.Compression;
 using Renvolia.Runtime;
-using Renvolia.Runtime.ExceptionHandling;
-using Renvolia.Watchdoc.Domain;
-using Renvolia.Watchdoc.Packaging;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
 
@@ -153,19 +150,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					}
 				}
 			}
-		}
-
-		/// <summary>
-		/// Creates the driver store root if it is missing, so later Path.Combine targets have a
-		/// parent.
-		/// </summary>
-		private string GetDriverStorePath()
-		{
-			if (!Directory.Exists(this.Watchdoc.DriverStore._driverStorePath))
-			{
-				Directory.CreateDirectory(this.Watchdoc.DriverStore._driverStorePath);
-			}
-			return this.Watchdoc.DriverStore._driverStorePath;
 		}
 
 		/// <summary>

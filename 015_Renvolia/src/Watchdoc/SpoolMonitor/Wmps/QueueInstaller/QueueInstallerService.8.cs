@@ -5,20 +5,10 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Log;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Drivers.Info;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
-using Renvolia.Watchdoc.Servers.Drivers;
-using Renvolia.Watchdoc.Servers.QueueConfig;
-using Renvolia.Watchdoc.SpoolMonitor.Compat;
-using Renvolia.Watchdoc.SpoolMonitor.Printing;
-using Renvolia.Watchdoc.SpoolMonitor.Services;
-using Renvolia.Watchdoc.SpoolMonitor.Snmp;
-using Renvolia.Watchdoc.SpoolMonitor.Snmp.Pgp;
-using Renvolia.Watchdoc.SpoolMonitor.WpfApp;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {

@@ -2,10 +2,8 @@ using System;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Collections.Tuples;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.Application.Jobs;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using HAL = Renvolia.Watchdoc.HAL;
 

@@ -19,7 +19,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Printing.TelemetryModel;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-	using Renvolia.Watchdoc.Printing.WinSpool.Printers;
 
 	public partial class QueueInstallerService
 	{

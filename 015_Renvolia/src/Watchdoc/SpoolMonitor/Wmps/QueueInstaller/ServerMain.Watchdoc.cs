@@ -8,37 +8,17 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.ComponentModel;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Collections.Caching;
 using Renvolia.Remoting;
-using Renvolia.ComponentModel.Admin;
-using Renvolia.ComponentModel.Admin.Peering;
-using Renvolia.Runtime.ComponentModel;
-using Renvolia.Runtime.Events;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading;
-using Renvolia.Threading.Async;
-using Renvolia.Runtime.Events.Adapters.Bus;
-using Renvolia.Runtime.Jobs.Excutors;
-using Renvolia.Runtime.Jobs.Plugins;
-using Renvolia.Watchdoc.AdminClient.Client;
 using Renvolia.Watchdoc.Configuration;
 using Renvolia.Watchdoc.Jobs;
-using Renvolia.Watchdoc.Jobs.Maintenance.Config;
-using Renvolia.Watchdoc.Network;
-using Renvolia.Watchdoc.Network.Mdns;
 using Renvolia.Watchdoc.Printing;
-using Renvolia.Watchdoc.Printing.Pdl;
-using Renvolia.Watchdoc.Printing.DriverIO;
-using Renvolia.Watchdoc.SpoolMonitor.Jobs;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
-using Renvolia.Watchdoc.Spooling;
-using Renvolia.Watchdoc.Spooling.SendEvents;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Spooling.Network;
-using Renvolia.Watchdoc.TelemetryModel;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {

@@ -1,4 +1,3 @@
-using Renvolia.Watchdoc.Printing.OpenPrinting;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using System;
 

@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Renvolia.Diagnostics;
-using Renvolia.Watchdoc.Printing.EventModel;
-using Renvolia.Watchdoc.Printing.JsonFileLogModel;
-using Renvolia.Watchdoc.Common.EventModel;
 using Renvolia.IO.Compression;
-using Renvolia.Watchdoc.Printing.Model;
-using Renvolia.Watchdoc.Common.Updates;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Update
 {

@@ -36,7 +36,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 		bool DeletePrinter(string name);
 		string GetDefaultPrinterName();
 		bool SetDefaultPrinter(string name, bool notifyRunningPrograms);
-		(Guid, uint) GetPrinterRegValues(string name);
+		(Guid UniqueId, uint QueueVersion) GetPrinterRegValues(string name);
 		string GetPrinterNameByQueueInstanceId(Guid queueInstanceId);
 		IPrinterInfo GetPrinter(string name);
 		/// <summary>

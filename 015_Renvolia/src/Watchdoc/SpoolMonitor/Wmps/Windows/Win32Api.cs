@@ -4,6 +4,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 {
 	using System;
 	using System.Buffers;
+	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Drawing.Printing;
 	using System.IO;
@@ -14,6 +15,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 	using Renvolia;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.Tools;
 	using Microsoft.Win32;
 	using static Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows.Win32API;
 
@@ -137,6 +139,106 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 			}
 			if (Sioux.IsError) Sioux.Error($"EnumMonitors - Win32Error : {ErrorCode}");
 			throw new Win32Exception(ErrorCode);
+		}
+
+		public List<string> EnumPrinters(PrinterTypeFilter filter)
+		{
+			// PRINTER_ENUM_LOCAL (2) and PRINTER_ENUM_CONNECTIONS (4); All is 0, so it is tested by equality.
+			uint flags = filter == PrinterTypeFilter.All ? 2u | 4u : (filter.HasFlag(PrinterTypeFilter.Local) ? 2u : 0u) | (filter.HasFlag(PrinterTypeFilter.Network) ? 4u : 0u);
+			return EnumPrinters2(flags).Select(p => p.pPrinterName).ToList();
+		}
+
+		public List<string> EnumPortPrinters(string portName)
+		{
+			// A printer pooled on several ports lists them separated by commas.
+			return EnumPrinters2(2u)
+				.Where(p => p.pPortName != null && p.pPortName.Split(',').Any(port => string.Equals(port.Trim(), portName, StringComparison.OrdinalIgnoreCase)))
+				.Select(p => p.pPrinterName)
+				.ToList();
+		}
+
+		private PRINTER_INFO_2[] EnumPrinters2(uint flags)
+		{
+			uint pcbNeeded = 0;
+			uint pcReturned = 0;
+			if (Win32API.EnumPrinters(flags, this.ServerName, 2, IntPtr.Zero, 0, ref pcbNeeded, ref pcReturned))
+			{
+				return Array.Empty<PRINTER_INFO_2>(); // nothing to list
+			}
+
+			int ErrorCode = Marshal.GetLastWin32Error();
+			if (ErrorCode != ERROR_INSUFFICIENT_BUFFER)
+			{
+				throw new Win32Exception(ErrorCode);
+			}
+
+			IntPtr pAddr = Marshal.AllocHGlobal((int)pcbNeeded);
+			try
+			{
+				if (!Win32API.EnumPrinters(flags, this.ServerName, 2, pAddr, pcbNeeded, ref pcbNeeded, ref pcReturned))
+				{
+					ErrorCode = Marshal.GetLastWin32Error();
+					if (Sioux.IsError) Sioux.Error($"EnumPrinters - Win32Error : {ErrorCode}");
+					throw new Win32Exception(ErrorCode);
+				}
+				var printers = new PRINTER_INFO_2[pcReturned];
+				var offset = pAddr.ToInt64();
+				int increment = Marshal.SizeOf(typeof(PRINTER_INFO_2));
+				for (int i = 0; i < pcReturned; i++)
+				{
+					printers[i] = Marshal.PtrToStructure<PRINTER_INFO_2>(new IntPtr(offset));
+					offset += increment;
+				}
+				return printers;
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(pAddr);
+			}
+		}
+
+		/// <summary>
+		/// Returns null when no printer has this name.
+		/// </summary>
+		public unsafe IPrinterInfo GetPrinter(string name)
+		{
+			var pConstraints = new PRINTER_DEFAULTS { DesiredAccess = ACCESS_MASK.PRINTER_ALL_ACCESS };
+			if (!OpenPrinter(name, out var hPrinter, ref pConstraints) || hPrinter == IntPtr.Zero)
+			{
+				int ErrorCode = Marshal.GetLastWin32Error();
+				if (ErrorCode == ERROR_INVALID_PRINTER_NAME) return null;
+				throw new Win32Exception(ErrorCode);
+			}
+			try
+			{
+				Win32API.GetPrinter(hPrinter, 2, null, 0, out uint pcbNeeded);
+				int ErrorCode = Marshal.GetLastWin32Error();
+				if (ErrorCode != ERROR_INSUFFICIENT_BUFFER)
+				{
+					throw new Win32Exception(ErrorCode);
+				}
+				using (var buffer = this.Pool.Rent((int)pcbNeeded))
+				fixed (byte* ptr = buffer.Memory.Span)
+				{
+					if (!Win32API.GetPrinter(hPrinter, 2, ptr, pcbNeeded, out pcbNeeded))
+					{
+						throw new Win32Exception(Marshal.GetLastWin32Error());
+					}
+					return Win32PrinterInfo.FromBuffer(ptr, (int)pcbNeeded);
+				}
+			}
+			finally
+			{
+				ClosePrinter(hPrinter);
+			}
+		}
+
+		/// <summary>
+		/// The port monitor DLL ships in the application's lib folder.
+		/// </summary>
+		public string GetInstallablePortMonitorDllLocation()
+		{
+			return Path.Combine(PathEnv.MapPath("%lib%"), "PortMonitor.dll");
 		}
 
 		public int AddLocalPort(string portName)
