@@ -11,6 +11,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
+	using Renvolia.InfParser;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Threading;
@@ -23,6 +24,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	[DebuggerDisplay("IsInit:{IsInit}")]
 	public partial class DriverStore : IDriverStore, IDisposable
 	{
+
+		private static readonly SiouxSink Sioux = new("Driver", "DriverStore");
 
 		public class DriverJsonConfig
 		{

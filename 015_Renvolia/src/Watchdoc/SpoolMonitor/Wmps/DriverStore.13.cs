@@ -28,7 +28,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// config is pushed if it differs. Returns false when any direct remote call reports an
 		/// error. Mailbox enqueues count as success, because their outcome is only known later.
 		/// </summary>
-		public async Task<bool> SynchronizeFromOtherServerAsync(Guid operationId, ServerTaskState slaveServer, Dictionary<string, ModelInfosLookup> slaveConfig, User user, List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory> slaveCache, CancellationToken ct)
+		public async Task<bool> SynchronizeFromOtherServerAsync(Guid operationId, ServerDescription slaveServer, Dictionary<string, ModelInfosLookup> slaveConfig, string user, List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory> slaveCache, CancellationToken ct)
 		{
 			// Ids present on the remote but not locally.
 			var toRemove = new List<string>();

@@ -207,7 +207,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             // When already in sync the master is not contacted, and Guid.Empty is returned as the
             // task id.
             var isSync = IsSync(masterCache, masterConfig);
-            if (isSync.IsSync)
+            if (isSync.IsValid)
             {
                 return (true, false, Guid.Empty, isSync.Reason);
             }
@@ -262,7 +262,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             var isSuccess = false;
             try
             {
-                isSuccess = await DoSynchronizeRemoteSlaveMasterCommand(slaveServer, slaveCache, operationId, slaveConfig, user, ct);
+                isSuccess = await SynchronizeFromOtherServerAsync(operationId, slaveServer, slaveConfig, user, slaveCache, ct);
             }
             catch (Exception e)
             {

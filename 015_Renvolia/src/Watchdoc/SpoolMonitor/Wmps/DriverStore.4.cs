@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using static Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller.NativeMethods;
 
 #pragma warning disable CS8632
 

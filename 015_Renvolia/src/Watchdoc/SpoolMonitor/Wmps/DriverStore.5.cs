@@ -17,6 +17,8 @@ using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows;
 using Renvolia.Threading;
+using Renvolia.InfParser;
+using Renvolia.InfParser.Models;
 using System.Diagnostics;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
@@ -462,6 +464,74 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             FireAndForgetUpdateDriverMasterCommand(operationId, driverId, driverViewModel);
             return operationId;
         }
+        public async Task<Guid> UpdateDriverCatMasterCommand(string driverId, DriverViewModel driverViewModel, string user, CancellationToken ct)
+        {
+            if (!IsMasterOrSingle())
+            {
+                throw new InvalidOperationException($"{nameof(UpdateDriverCatMasterCommand)} must be executed exclusively on master.");
+            }
+            var operationId = Guid.NewGuid();
+            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)DomainLabel.DriverCatUpdate, ct, $"{user};", null, null, "all", "all", $"Master server received Update Driver Cat of id '{driverId}' Master Command.");
+            FireAndForgetUpdateDriverCatMasterCommand(operationId, driverId, driverViewModel);
+            return operationId;
+        }
+
+        /// <summary>
+        /// Points the driver's config at the catalog driverViewModel.CatPath and sets its security flag, then reloads the store.
+        /// A secure driver's catalog must be signed and match the package. Returns null on success, else the reason.
+        /// </summary>
+        public async Task<string> UpdateDriverCatOnThisServer(string driverId, DriverViewModel driverViewModel, CancellationToken ct)
+        {
+            var variantPath = Path.Combine(this.DriverStorePath, driverViewModel.Category, driverViewModel.UnderCategory);
+            if (!IsInsideFolder(this.DriverStorePath, variantPath) || !Directory.Exists(variantPath))
+            {
+                return $"Cannot update driver cat, driver '{driverId}' ('{driverViewModel.Category}' / '{driverViewModel.UnderCategory}') is not in the DriverStore.";
+            }
+            var configPath = this.TryGetConfig(Directory.GetFiles(variantPath), driverViewModel.Category, driverViewModel.UnderCategory, out var config);
+            if (configPath == null || config == null)
+            {
+                return $"Cannot update driver cat, no config found for driver '{driverId}'.";
+            }
+            var catPath = driverViewModel.CatPath ?? config.Cat;
+            if (driverViewModel.IsSecure)
+            {
+                var archivePath = config.ArchivePath != null ? Path.Combine(variantPath, config.ArchivePath) : Directory.GetFiles(variantPath, "*.zip").FirstOrDefault();
+                if (archivePath == null || catPath == null)
+                {
+                    return $"Cannot update driver cat, driver '{driverId}' has no package or no cat to check.";
+                }
+                var tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                try
+                {
+                    using (var fs = File.OpenRead(archivePath))
+                    {
+                        ZipHelpers.Unzip(fs, tempPath);
+                    }
+                    var fullCatPath = Path.Combine(tempPath, catPath);
+                    if (!IsInsideFolder(tempPath, fullCatPath))
+                    {
+                        return $"Cannot update driver cat, catalog path '{catPath}' does not designate a file inside the package.";
+                    }
+                    var verifierResult = WHQLVerifier.CheckDriver(driverId, fullCatPath, true);
+                    if (!verifierResult.IsSigned || !verifierResult.IsValid)
+                    {
+                        return $"Cannot update driver cat, '{catPath}' {(verifierResult.IsSigned ? "is certified by Microsoft" : "is not certified by Microsoft")} and {(verifierResult.IsValid ? "is valid" : "is not valid")}.";
+                    }
+                }
+                finally
+                {
+                    if (Directory.Exists(tempPath)) Directory.Delete(tempPath, true);
+                }
+            }
+            config.Cat = catPath;
+            config.IsSecure = driverViewModel.IsSecure;
+            File.WriteAllText(configPath, CrystalJson.Serialize(new { config.InfPaths, config.IsSecure, config.Cat }));
+            IsInit = false;
+            IsInitCalled = false;
+            await InitAsync(this.DriverStorePath, ct);
+            return null;
+        }
+
 		private void FireAndForgetUpdateDriverMasterCommand(Guid operationId, string driverId, DriverViewModel driverViewModel)
 		{
 			Task.Run(async () =>

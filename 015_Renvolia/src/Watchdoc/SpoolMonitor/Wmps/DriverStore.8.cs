@@ -15,7 +15,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static Renvolia.Watchdoc.Printing.Wmps.WMPSServerConstants;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {

@@ -14,7 +14,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading;
 using Renvolia.Web.Client;
-using ChangeMode = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ChangeMode;
 using ConfigFileConfig = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigFileConfig;
 using DataModel = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel;
 using DriverCategory = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory;

@@ -10,6 +10,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.InfParser;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Threading;
 	using Renvolia.Tools;
@@ -22,8 +23,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	[DebuggerDisplay("IsInit:{IsInit}")]
 	public partial class DriverStore : IDriverStore, IDisposable
 	{
-		private static readonly Renvolia.Diagnostics.SiouxSink Sioux = Renvolia.Diagnostics.SiouxSink.Get(() => Renvolia.Diagnostics.SiouxCategory.Create(new SiouxId<DriverStore>(), "Spool.Monitor.WMPS"));
-
 		public const string CAT_OVERRIDE_FILENAME = "__CatOverride.cat";
 		private const string ALGO_XXH64 = "XXH64";
 		private const string ALGO_SHA256 = "SHA256";

@@ -19,6 +19,7 @@ using Renvolia.Watchdoc.Servers;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.Update;
 using Renvolia.Web;
 using Renvolia.Web.Client;
+using static Renvolia.Oem;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {

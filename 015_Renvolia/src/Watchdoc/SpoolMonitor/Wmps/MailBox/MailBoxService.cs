@@ -103,7 +103,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
                     {
 						foreach (var operation in res)
                         {
-							await InMemoryMailBoxService.Enqueue(operation.operationid, operation.serverId, operation.operation.OperationType, operation.operation.User, operation.operation.Data, CancellationTokenSource.Token, operation.operation.Planned);
+							await InMemoryMailBoxService.Enqueue(operation.OperationId, operation.ServerId, operation.Operation.OperationType, operation.Operation.User, operation.Operation.Data, CancellationTokenSource.Token, operation.Operation.Planned);
 						}
 					}
 

@@ -18,6 +18,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	using System.Threading.Tasks;
 	using System.Linq;
 	using Renvolia.Printing;
+	using Renvolia.InfParser;
 
 	public partial class QueueInstallerService
 	{
