@@ -10,6 +10,7 @@ using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization;
 using Renvolia.Tools;
+using Renvolia.Watchdoc.Printing.Win32.Powershell;
 using Renvolia.Watchdoc.Statistics.Entities;
 using Renvolia.Watchdoc.Statistics.Entities.V54;
 using Renvolia.Watchdoc.SpoolMonitor.Wmps.ScriptModels;
