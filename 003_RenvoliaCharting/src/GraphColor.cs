@@ -9,7 +9,7 @@ namespace Renvolia.Charting
 		Secondary = 1,
 		Tertiary = 2,
 		Other = 3,
-		Yellow = 4,
+		Sun = 4,
 		Green = 5,
 		Red = 6,
 		Blue = 7,
@@ -33,6 +33,46 @@ namespace Renvolia.Charting
 		PaleRedDashed = 25,
 		Gray = 26,
 		PaleGray = 27,
+
+		// Names under which the charts ask for the colors above
+		Yellow = PureYellow,
+		Black = PureBlack,
+		Cyan = PureCyan,
+		Magenta = PureMagenta,
+		StripYellow = PaleYellowDashed,
+		StripGreen = PaleGreenDashed,
+		StripBlue = PaleBlueDashed,
+		StripRed = PaleRedDashed,
+		DarkYellow = Sun,
+		DarkGreen = Green,
+		DarkRed = Red,
+		DarkBlue = Blue,
+		DarkGray = Gray,
+		LightGray = PaleGray,
+		White = Other,
+		NoFill = Other,
+
+		// Status colors
+		Success = Green,
+		Success_ = PaleGreen,
+		Warning = Orange,
+		Warning_ = PaleOrange,
+		Warning__ = PaleYellow,
+		Error = Red,
+		Neutral = Gray,
+		Neutral_ = PaleGray,
+		Save = Violet,
+		Blue_ = PaleBlue,
+		Unknown = Other,
+
+		// Finishing colors
+		Duplex = Green,
+		Simplex = Orange,
+		OddPage = PaleGray,
+		Optimum = PaleGreen,
+		Potential = PaleBlue,
+		Incoming = PaleOrange,
+		Details = Blue,
 	}
 
 }

@@ -13,6 +13,9 @@ namespace Renvolia.Charting.Layouts
 
 		/// <summary>Ticks up</summary>
 		Up,
+
+		/// <summary>Ticks inside the plot area (up)</summary>
+		Inside = Up,
 	}
 
 }

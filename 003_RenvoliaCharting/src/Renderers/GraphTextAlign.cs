@@ -16,6 +16,9 @@ namespace Renvolia.Charting.Renderers
 		/// <summary>Baseline should be at the top of the text</summary>
 		Top = 2,
 
+		/// <summary>Text should be centered vertically</summary>
+		VCenter = Middle,
+
 		/// <summary>Text should be aligned horizontally to the left</summary>
 		Left = Normal,
 
@@ -30,6 +33,18 @@ namespace Renvolia.Charting.Renderers
 
 		/// <summary>Text should be cut to a maximum width (see MaxWidth property)</summary>
 		Bounded = 32,
+
+		/// <summary>Text should be kept inside the left and right edges of the surface</summary>
+		HalfBounded = 64,
+
+		/// <summary>Text should never be clipped by the edges of the surface</summary>
+		ShallNeverClip = HalfBounded,
+
+		/// <summary>Text sits above its line</summary>
+		Overline = 128,
+
+		/// <summary>Text sits under its line</summary>
+		Underline = 256,
 
 		/// <summary>Text should be aligned to the bottom-left corner</summary>
 		BottomLeft = Bottom | Left,
