@@ -33,5 +33,24 @@ namespace Renvolia.Charting
 
 		/// <summary>Years</summary>
 		Years = 9,
+
+		// Names under which the charts ask for the ranges above (the statistics' views, the graphs' label switch)
+		Blank = None,
+		H24 = Hours,
+		LastWeek = Hours,
+		W7D = WeekDays,
+		LastMonth = WeekDays,
+		Month = Days,
+		LastMonthByDay = Days,
+		Year = Months,
+		LastYear = Months,
+		Month30D = MonthHours,
+		LastYearByMonth = MonthHours,
+		Year365D = YearDays,
+		Yearly = YearDays,
+		LastMonthByWeek = YearDays,
+		Year52W = YearWeeks,
+		LastMonthByWeek4 = YearWeeks,
+		LastYearByYear = Years,
 	}
 }

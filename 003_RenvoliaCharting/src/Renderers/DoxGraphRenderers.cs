@@ -515,6 +515,9 @@ namespace Renvolia.Charting.Renderers
 			/// <summary>Green (0) to Yellow (half) to Red (full) to Black (stuck)</summary>
 			Temperature,
 
+			/// <summary>Green to red through yellow (the temperature scale)</summary>
+			GraduatedGreenRed = Temperature,
+
 		}
 
 		#endregion
@@ -556,6 +559,9 @@ namespace Renvolia.Charting.Renderers
 
 			/// <summary>Calcul floutée pour étirer les données</summary>
 			LinearWindowed,
+
+			/// <summary>Linear, stretched between the lowest and highest values (windowed)</summary>
+			Dynamic = LinearWindowed,
 
 			/// <summary>Calcul en racine carrée</summary>
 			SqrtAbsolute,

@@ -19,5 +19,13 @@ namespace Renvolia.Charting.Renderers
 
 		/// <summary>Spectro compared to the average</summary>
 		CenteredSpectro = 4,
+
+		// Names under which the charts ask for the modes above
+		SingleSpectrometer = Line,
+		Spectrometer = Spectro,
+		TwoSpectrometers = CenteredSpectro,
+		CSpectro = CenteredSpectro,
+		TwoBarGraphs = CenteredBars,
+		Center = CenteredBars,
 	}
 }

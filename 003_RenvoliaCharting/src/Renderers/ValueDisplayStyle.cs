@@ -30,6 +30,23 @@ namespace Renvolia.Charting.Renderers
 
 		/// <summary>Show number of distinct values</summary>
 		Distinct = 7,
+
+		/// <summary>Show thousands of a stacked size</summary>
+		StackedBySizeDecimalK = 8,
+
+		/// <summary>Stacked disk sizes, relative to the whole (combined with a size style)</summary>
+		StackedRelativeDiskSize = 16,
+
+		// Names under which the charts ask for the styles above
+		Bar = Value,
+		VBar = Value,
+		Height = Value,
+		YValue = Value,
+		YCenterValue = Value,
+		BoolColors = Value,
+		StackedBySizeDecimal = Value,
+		Duration = Seconds,
+		HMap = Hours,
 	}
 
 }

@@ -192,7 +192,7 @@ namespace Renvolia.Charting
 			// Aggregate stats draw only the first collection as a single pie. Otherwise jobs and
 			// pages are drawn side by side. StatsGraphStatus reads GraphCollection[1] in both
 			// cases, so the collection must always hold two entries.
-			using var img = graphs.GraphParameters.IsAggregateStats ? GraphHelper.RenderPieGraph(graphData, ctx, 1f) : GraphHelper.RenderDualPieGraph(graphData, graphData2, ctx, explodeRadius: 2);
+			using var img = graphs.GraphParameters.IsAggregateStats ? GraphHelper.RenderPieGraph(graphData, ctx, 1f) : GraphHelper.RenderDualPieGraph(graphData, graphData2, ctx, 2);
 			if (img == null) return GraphHelper.RenderERROR("NULL image", width, height, ImageFormat.Png);
 
 			return EncodeImage(img);
@@ -332,8 +332,8 @@ namespace Renvolia.Charting
 																 // explode radiusPie = 3;
 				img = GraphHelper.RenderDualPieGraph(graphData2, graphData, ctx, 3);
 				// Runs after rendering, so the colors are in place while the image is drawn.
-				graphData.ClearFillAndDraw(clearFill: true);
-				graphData2.ClearFillAndDraw(clearFill: true);
+				graphData.ClearFillAndDraw(dispose: true);
+				graphData2.ClearFillAndDraw(dispose: true);
 			}
 			else
 			{
@@ -342,7 +342,7 @@ namespace Renvolia.Charting
 				// StatsGraphFormat sets no colors in this mode, so values are drawn with the
 				// colors they arrived with.
 				img = GraphHelper.RenderPieGraph(graphData, ctx, 2f);
-				graphData.ClearFillAndDraw(clearFill: false);
+				graphData.ClearFillAndDraw(dispose: false);
 			}
 
 			return EncodeImage(img);
@@ -592,7 +592,7 @@ namespace Renvolia.Charting
 								// becomes a double. For example, 50 collections in week view give
 								// 2.
 								double nbdays = graphs.GraphCollection.Count / displayHours;
-								img = GraphHelper.RenderSparkArea(graphs.GraphCollection[0], nbdays, graphs.Color, ctx);
+								img = GraphHelper.RenderSparkArea(graphs.GraphCollection[0], (int)nbdays, graphs.Color, ctx);
 								break;
 							}
 						}
@@ -636,7 +636,7 @@ namespace Renvolia.Charting
 			graphs.GraphCollection.YMin = 0;
 
 			var ctx = new GraphContext(width, height, background, graphs.GraphParameters.Culture);
-			using var img = GraphHelper.Render8TrackGraphs(graphs.GraphCollection, useAxis: true, ctx);
+			using var img = GraphHelper.Render8TrackGraphs(graphs.GraphCollection, maxfixed: true, ctx);
 			return EncodeImage(img);
 		}
 

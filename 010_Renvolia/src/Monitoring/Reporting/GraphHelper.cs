@@ -1733,9 +1733,9 @@ namespace Renvolia.Monitoring.Reporting
 			switch (weekEndDays)
 			{
 				case WeekEndDays.None: return false;
-				case WeekEndDays.SaturdayAndSunday: return (day == DayOfWeek.Saturday || day == DayOfWeek.Sunday);
-				case WeekEndDays.ThursdayAndFriday: return (day == DayOfWeek.Thursday || day == DayOfWeek.Friday);
-				case WeekEndDays.FridayAndSaturday: return (day == DayOfWeek.Friday || day == DayOfWeek.Saturday);
+				case WeekEndDays.SaturdaySunday: return (day == DayOfWeek.Saturday || day == DayOfWeek.Sunday);
+				case WeekEndDays.ThursdayFriday: return (day == DayOfWeek.Thursday || day == DayOfWeek.Friday);
+				case WeekEndDays.FridaySaturday: return (day == DayOfWeek.Friday || day == DayOfWeek.Saturday);
 				// An unknown setting throws instead of treating every day as a weekday.
 				default: throw new InvalidOperationException("Invalid configuration: s_weekEndDays = " + weekEndDays);
 			}
