@@ -1,0 +1,72 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvolia.Charting;
+using Renvolia.Monitoring.PdfConverter;
+using Xunit;
+
+namespace Renvolia.Tests.Monitoring
+{
+	public class ReportPdfTests
+	{
+		// The converter is looked up as %lib%/wkhtmltopdf.exe: here a folder where that name leads to Debian's wkhtmltopdf
+		private static string ToolFolder()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "renvolia-lib-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			using (var ln = System.Diagnostics.Process.Start("ln", "-s /usr/bin/wkhtmltopdf " + Path.Combine(folder, "wkhtmltopdf.exe")))
+			{
+				ln.WaitForExit();
+			}
+			return folder;
+		}
+
+		private static GraphModel StatusModel()
+		{
+			var jobs = new GraphData(3);
+			jobs.Values[0].Set("Printed", 12, "Printed");
+			jobs.Values[1].Set("Deleted", 3, "Deleted");
+			jobs.Values[2].Set("OverQuota", 1, "Over quota");
+			var pages = new GraphData(3);
+			pages.Values[0].Set("printed", 40, "Printed");
+			pages.Values[1].Set("deleted", 6, "Deleted");
+			pages.Values[2].Set("timeout", 2, "Timeout");
+			var model = new GraphModel();
+			model.GraphCollection.Add(jobs);
+			model.GraphCollection.Add(pages);
+			return model;
+		}
+
+		[Fact]
+		public async Task A_Report_With_A_Status_Chart_Is_Made_Into_A_Pdf()
+		{
+			var png = GraphCustom.StatsGraphStatusImage(StatusModel(), 400, 200, "#FFFFFF");
+			using (var chart = new Bitmap(new MemoryStream(png)))
+			{
+				Assert.Equal(400, chart.Width);
+				// the printed jobs fill most of the left pie, in the warning color (orange)
+				var printed = chart.GetPixel(120, 140);
+				Assert.True(printed.R > printed.G && printed.G > printed.B && printed.R - printed.B > 60, printed.ToString());
+			}
+
+			var html = "<html><body><h1>Monitoring report</h1><img src=\"data:image/png;base64," + Convert.ToBase64String(png) + "\"/></body></html>";
+			var converter = new PdfConverter(null, null) { ToolPath = ToolFolder() };
+			var pdf = await converter.GenerateScheduledPdfFromHtml(new UrlProcess { Id = "status", Content = html, IsLandscape = true }, CancellationToken.None);
+
+			Assert.True(pdf.Count > 1000);
+			Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(pdf.GetBytes(), 0, 8));
+			Assert.Contains("/Image", Encoding.ASCII.GetString(pdf.GetBytes()));
+		}
+
+		[Fact]
+		public async Task Without_The_Converter_No_Pdf_Is_Made()
+		{
+			var converter = new PdfConverter(null, null) { ToolPath = Path.Combine(Path.GetTempPath(), "renvolia-nolib-" + Guid.NewGuid().ToString("N")) };
+			var ex = await Assert.ThrowsAsync<FileNotFoundException>(() => converter.GenerateScheduledPdfFromHtml(new UrlProcess { Id = "none", Content = "<p>x</p>" }, CancellationToken.None));
+			Assert.EndsWith("wkhtmltopdf.exe", ex.FileName);
+		}
+	}
+}
