@@ -54,6 +54,12 @@ namespace Renvolia.Networking
 				?? addresses[0];
 		}
 
+		/// <summary>Writes the address as its bytes in hexadecimal ("C0A80001" for 192.168.0.1), so that addresses sort in their numerical order</summary>
+		public static string ToSortableAddress(this IPAddress address)
+		{
+			return string.Concat(address.GetAddressBytes().Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
+		}
+
 		/// <summary>Writes a MAC address as "00-1A-2B-3C-4D-5E"</summary>
 		public static string MACAddressToString(byte[] mac)
 		{

@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using Ping = System.Net.NetworkInformation.Ping;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -795,7 +796,7 @@ namespace Renvolia.Watchdoc.Monitoring
 
 			private async Task ProceedWithPortScanAsync(NetworkDetectedHost host, IEnumerable<int> portsToScan, CancellationToken cancellationToken)
 			{
-				host.Ports = new();
+				host.Ports = new Dictionary<int, bool>();
 
 				foreach (var port in portsToScan)
 				{
@@ -956,7 +957,7 @@ namespace Renvolia.Watchdoc.Monitoring
 					for (int i = 0; i < workers.Length; i++)
 					{
 						// create a new task that will proceed with those specific hosts
-						workers[i] = Task.Run(async () =>
+						workers[i] = Task.Run<IList<NetworkDetectedHost>>(async () =>
 						{
 							var token = cts.Token;
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Renvolia.Networking;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Networking.Snmp;
+using MIB = Renvolia.Networking.Snmp.MIB;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.NetMon.Helpers;
@@ -206,10 +207,10 @@ namespace Renvolia.Watchdoc.Monitoring
 					}
 
 					// query hrPrinter group
-					presp = snmp.Get(
+					presp = snmp.Get(new[] {
 						Oid.FromOid("1.3.6.1.2.1.25.3.5.1.1.1"),
 						Oid.FromOid("1.3.6.1.2.1.25.3.5.1.2.1")
-					);
+					});
 					if (presp.IsValid)
 					{
 						props["PRINTER"] = "true";

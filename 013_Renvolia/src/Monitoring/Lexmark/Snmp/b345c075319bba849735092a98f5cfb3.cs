@@ -101,7 +101,8 @@ namespace Renvolia.Watchdoc.Monitoring {
 		None = 0x0,
 		MustHavePing = 0x1,
 		MustHaveSnmp = 0x2,
-		MustBePrinter = 0x4
+		MustBePrinter = 0x4,
+		Any = None
 	}
 	/// <summary>
 	/// Options combine with |. Default is 0 and sets no bit, and 0x40 and 0x80 are unused.

@@ -157,7 +157,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 			// Ten times the ping round trip, clipped to 1–5 seconds (10,000,000 ticks is one
 			// second). A 30 ms round trip gives 1 s, 200 ms gives 2 s, and 800 ms gives 5 s.
-			TimeSpan timeout = TimeSpan.FromTicks((ping.Roundtrip.Ticks * 10L).Clip(10000000L, 50000000L));
+			TimeSpan timeout = TimeSpan.FromTicks(KTL.Clip(ping.Roundtrip.Ticks * 10L, 10000000L, 50000000L));
 
 			#endregion
 

@@ -31,7 +31,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 		{
 			// The connection is disposed once the broadcast scan returns.
 			using var conn = SnmpConnection.Create(bcastAddress);
-			if (Config.GetBoolean("plugins/NETMON/debug-snmp-requests")) {
+			if (Config.GetBoolean("plugins/NETMON/debug-snmp-requests", false)) {
 				conn.IsSnifferEnabled = true;
 				conn.SnifferName = "FindPrinters";
 			}
@@ -199,7 +199,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 		private static void ScanRfcNodes(string section, List<string> supported, List<string> tested, string dstPath, ISnmpConnection conn, EncodingTable encodings)
 		{
 			string testedPath = "netmon/autoconf/" + section;
-			string oidSignature = SnmpNetmonConfig.GetString(testedPath + "/@oids");
+			string oidSignature = SnmpNetmonConfig.GetString(testedPath + "/@oids", null);
 			// The "oids" attribute is a '|'-separated list of gate oids. The section runs if any
 			// one of them has content, and with no attribute it always runs.
 			if (!string.IsNullOrEmpty(oidSignature)) {
@@ -446,7 +446,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 					Oid colorOid = SnmpOidsSamsungDevCountColor.Add(eachIndex);
 					Oid valueOid = SnmpOidsSamsungDevCountValue.Add(eachIndex);
 
-					var packResponse = conn.Get(jobTypeOid, mediaSizeOid, unitOid, duplexOid, colorOid, valueOid);
+					var packResponse = conn.Get(new[] { jobTypeOid, mediaSizeOid, unitOid, duplexOid, colorOid, valueOid });
 					// Rows whose multi-oid Get is invalid are skipped with no log.
 					if (packResponse.IsValid) {
 						var counter = new SamsungCounter() {
@@ -1117,7 +1117,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				var modelOid = oModelPack[0].OidData;
 				if (!modelOid.IsValid || !modelOid.IsChildOf(SnmpOidsRicohEnterprise)) return;
 
-				string netmonCfgModelId = SnmpNetmonConfig.GetString("/netmon/autoconf/ricoh/products/product[@oid=\"" + modelOid + "\"]/@model");
+				string netmonCfgModelId = SnmpNetmonConfig.GetString("/netmon/autoconf/ricoh/products/product[@oid=\"" + modelOid + "\"]/@model", null);
 				if (string.IsNullOrEmpty(netmonCfgModelId)) {
 					if (Sioux.IsInfo) Sioux.Info(string.Format("Unknown Ricoh model '{0}' found at {1}. will use model code=M164.", modelOid, conn));
 					netmonCfgModelId = "ricoh_default"; //on a pas trouver on va utiliser le model default
