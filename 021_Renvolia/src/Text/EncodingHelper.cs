@@ -210,7 +210,7 @@ namespace Renvolia.Text
 		}
 
 		[Obsolete("Don't do this! You should fix the encoding issue upstream!"), CanBeNullToNull]
-		public static string CorrectStringEncoding(string value)
+		public static string CorrectStringEncoding(this string value)
 		{
 			if (string.IsNullOrEmpty(value)) return value;
 

@@ -232,7 +232,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 		/// </summary>
 		internal void SetWarpSpeed(bool enabled)
 		{
-			m_cache.SetTimeProvider(enabled ? new WarpTimeProvider(1000d) : null);
+			m_cache.SetTimeProvider(enabled ? new WarpTimeProvider(1000d, DateTime.Now) : null);
 		}
 
 		public DynamicCache<object?> Cache => m_cache;
@@ -779,7 +779,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 					LastError  = "Connection failed while polling for status";
 
 					if (Sioux.IsVerbose) Sioux.Verbose("Connection failed while polling for status for " + this.m_id);
-					m_status = HALDeviceStatus.PrinterOffLine;
+					m_status = HALDeviceStatus.Unreachable;
 					// Mise a jour du cache status
 					m_snmpReachable = false;
 					ssc.Status = m_status;
@@ -809,7 +809,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				// A refresh made before Start completes updates only the controller, not this
 				// monitor's status.
 				if (!m_isStarted) return;
-				if (snmpStatus == HALDeviceStatus.PrinterOffLine)
+				if (snmpStatus == HALDeviceStatus.Unreachable)
 				{
 					// SNMP error, BUT, maybe the device is reachable on it's low level port (9100) or it's "print gate" (1024)
 					// lets make sure it's not ready by sending a ping to the device
@@ -840,7 +840,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 							if (discoTravail > TimeSpan.Zero && discoTravail != TimeSpan.MaxValue)
 							{
 								// This printer is reachable by ping
-								if (m_status != HALDeviceStatus.PrinterOffLine && m_status != HALDeviceStatus.Unknown && Sioux.IsDebug)
+								if (m_status != HALDeviceStatus.Unreachable && m_status != HALDeviceStatus.Unknown && Sioux.IsDebug)
 								{
 									Sioux.Warning(string.Format("SNMP error for '{0}' but responding to ping! ({1:N1} ms)", m_id, discoTravail.TotalMilliseconds));
 								}
@@ -988,7 +988,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 								{
 									var n = inkLevels[i];
 									// drums need special treatment
-									if (inkClasses == null || i >= inkClasses.Length || (inkClasses[i] != (int) SupplyClass.receptacleThatIsFilled && inkClasses[i] != (int) SupplyClass.other))
+									if (inkClasses == null || i >= inkClasses.Length || (inkClasses[i] != (int) PrtMarkerSuppliesClassTC.receptacleThatIsFilled && inkClasses[i] != (int) PrtMarkerSuppliesClassTC.other))
 									{
 										if (n == 0) inkOut = true;
 										if (n > 0 && n <= supplyWarningLevel) inkLow = true;
@@ -1037,7 +1037,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			}
 
 			// we must not clear the cache if the printer is off, otherwise the logic that restore it will be broken
-			if (m_pingTime < TimeSpan.MaxValue && m_status != HALDeviceStatus.PrinterOffLine)
+			if (m_pingTime < TimeSpan.MaxValue && m_status != HALDeviceStatus.Unreachable)
 			{
 				try
 				{
@@ -1074,7 +1074,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 					if (Sioux.IsVerbose) Sioux.Verbose("Connection failed while clearing cache for " + this.m_id);
 					// A connection failure while expiring caches still counts as a status change
 					// and is notified.
-					m_status = HALDeviceStatus.PrinterOffLine;
+					m_status = HALDeviceStatus.Unreachable;
 					ssc.Status = m_status;
 					notify = true;   // tell the clients about the status change
 				}
@@ -1106,7 +1106,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 			if (ssc.HasRebooted)
 			{
-				OnConfigurationChanged(new PrinterConfigurationEventArgs(null, PrinterConfigurationChangedItem.DeviceUptime, ssc.GetUptime(), true));
+				OnConfigurationChanged(new PrinterConfigurationEventArgs(null, PrinterConfigurationChangedItem.RebootedUptime, ssc.GetUptime(), true));
 			}
 
 			this.LastAction = null; // "En attente..."
@@ -1176,7 +1176,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 			try
 			{
-				if (m_pingTime < TimeSpan.MaxValue && m_status != HALDeviceStatus.PrinterOffLine)
+				if (m_pingTime < TimeSpan.MaxValue && m_status != HALDeviceStatus.Unreachable)
 				{
 					// this is very slow on unreachable devices... (miss ~3s for 4 timeout calls, when device is offline = 4 * 800ms)
 					if (forceUpdate == false)
@@ -1600,27 +1600,27 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 			if (inkOut)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.OutOfInkWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkOut;
 			}
 			if (inkLow)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.LowInkWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkLow;
 			}
 			if (devLow)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.LowDevelopperWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkDrumLow;
 			}
 			if (devOut)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.OutOfDevelopperWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkDrumOut;
 			}
 			if (supplyLow)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.LowSupplyWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkOtherLow;
 			}
 			if (supplyOut)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.OutOfSupplyWarning;
+				suppliesFlags |= PrinterSuppliesFlag.InkOtherOut;
 			}
 		}
 
@@ -1759,11 +1759,11 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				//Computing summary
 				if (manualInputSheets == inputIndexes.Length)
 				{
-					suppliesFlags |= PrinterSuppliesFlag.NoMorePaper;
+					suppliesFlags |= PrinterSuppliesFlag.PaperOut;
 				}
 				else if (normalInputSheets == inputIndexes.Length)
 				{
-					suppliesFlags |= PrinterSuppliesFlag.LowPaperWarning;
+					suppliesFlags |= PrinterSuppliesFlag.PaperLow;
 				}
 			}
 		}
@@ -1852,7 +1852,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			}
 			if (wastebasketIsFull)
 			{
-				suppliesFlags |= PrinterSuppliesFlag.WastebasketFull;
+				suppliesFlags |= PrinterSuppliesFlag.OutBinFull;
 			}
 		}
 
@@ -2080,13 +2080,13 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			{
 				// Each call reports the time spent per status since the previous call, then Tick
 				// starts a fresh slot.
-				counters.StatusUnreachable = current[(int) HALDeviceStatus.PrinterOffLine];
+				counters.StatusUnreachable = current[(int) HALDeviceStatus.Unreachable];
 				counters.StatusError = current[(int) HALDeviceStatus.Error];
 				counters.StatusOffline = current[(int) HALDeviceStatus.Offline];
 				counters.StatusPaused = current[(int) HALDeviceStatus.Paused];
 				counters.StatusPowerSave = current[(int) HALDeviceStatus.PowerSave];
 				counters.StatusReady = current[(int) HALDeviceStatus.Ready];
-				counters.StatusWarmingUp = current[(int) HALDeviceStatus.WarmUp];
+				counters.StatusWarmingUp = current[(int) HALDeviceStatus.WarmingUp];
 				counters.StatusProcessing = current[(int) HALDeviceStatus.Processing];
 
 				m_statusCounters.Tick();
@@ -2800,11 +2800,11 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 					case HALDeviceStatus.Ready:
 						sb.Append(wmlPack.GetMessage("netmon/status/status-ready"));
 						break;
-					case HALDeviceStatus.PrinterOffLine:
+					case HALDeviceStatus.Unreachable:
 						// Unreachable returns without sub-statuses. Statuses not listed return
 						// null.
 						return wmlPack.GetMessage("netmon/status/status-unreachable");
-					case HALDeviceStatus.WarmUp:
+					case HALDeviceStatus.WarmingUp:
 						sb.Append(wmlPack.GetMessage("netmon/status/substatus-warmingup"));
 						break;
 					case HALDeviceStatus.PowerSave:
@@ -2878,7 +2878,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			var statusHint = m_status;
 			switch (statusHint)
 			{
-				case HALDeviceStatus.PrinterOffLine:
+				case HALDeviceStatus.Unreachable:
 					string ip = this.IpAddress;
 					if (ip.Length != 0)
 					{
@@ -2931,7 +2931,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 						result.Append(" (").Append(timexx.FormatDuration()).Append(')');
 					}
 					break;
-				case HALDeviceStatus.WarmUp:
+				case HALDeviceStatus.WarmingUp:
 					result.Append(string.IsNullOrEmpty(sDisplayMessage) ? wmlPack.GetMessage("netmon/status/longstatus-warminup") : sDisplayMessage);
 					break;
 				case HALDeviceStatus.Error:
@@ -3716,7 +3716,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				{
 					// No request goes to a device known to be unreachable or not yet polled. The
 					// stale value, possibly null, is returned instead of waiting for a timeout.
-					if (m_status == HALDeviceStatus.PrinterOffLine || m_status == HALDeviceStatus.Unknown)
+					if (m_status == HALDeviceStatus.Unreachable || m_status == HALDeviceStatus.Unknown)
 					{
 						return oldValue;
 					}
@@ -4218,7 +4218,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 						// Metric entries are scaled by 0.00254, rounded, then multiplied by 1000.
 						// 8268 gives 21, stored as 21000. Other entries and entries past the
 						// second array are copied unchanged.
-						if (idx < lb && paperSizesSpecies![idx] == (int) PaperHeightType.prtMediaLengthMetric)
+						if (idx < lb && paperSizesSpecies![idx] == (int) PrtMediaUnitTC.tenThousandthsOfInches)
 						{
 							// round to int, then to .1mm and finally to .001mm
 							values[idx] = ((int) (0.00254f * paperSizes![idx] + 0.5f)) * 1000;

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml;
 using Renvolia.Diagnostics;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 
 namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 {
@@ -177,6 +178,18 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 			for (int i = 0; i < res.Length; ++i)
 			{
 				res[i] = packet[i].UInt64Data;
+			}
+			m_result = res;
+			return res;
+		}
+
+		public string[] DoStringRequest(ISnmpConnection cnx, EncodingTable encodings, CancellationToken ct)
+		{
+			var packet = DoRequest(cnx, ct);
+			var res = new string[packet.DataBlocks.Length];
+			for (int i = 0; i < res.Length; ++i)
+			{
+				res[i] = packet[i].GetStringValue(encodings.Default);
 			}
 			m_result = res;
 			return res;

@@ -76,7 +76,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 		public SnmpStatusController(NetMonitor monitor)
 		{
 			m_monitor = monitor;
-			this.Status = HALDeviceStatus.Undefined;
+			this.Status = HALDeviceStatus.Unknown;
 			this.CurrentPrinterDetectedErrorState = HrPrinterDetectedErrorState.Unknown;
 			this.CurrentPrinterDetectedErrorState2 = HrPrinterDetectedErrorState2.Unknown;
 			this.CurrentPrinterStatus = HrPrinterStatus.Unknown;
@@ -117,7 +117,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 
 		public bool IsDoorOpen => (this.CurrentPrinterDetectedErrorState & HrPrinterDetectedErrorState.DoorOpen) != 0;
 
-		public bool IsWarmingUp => this.Status == HALDeviceStatus.Warmup;
+		public bool IsWarmingUp => this.Status == HALDeviceStatus.WarmingUp;
 
 		public bool IsBusy
 		{
@@ -384,7 +384,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 			return alerts.Select(alert => new SnmpAlertModel
 			{
 				Id = alert.Id,
-				Code = alert.Code,
+				Code = (SnmpAlertCode) alert.Code,
 				Description = alert.Description,
 				Message = alert.GetCode(wmlPack),
 				Date = alert.StartDate,
@@ -419,7 +419,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				return;
 			}
 
-			HALDeviceStatus status = HALDeviceStatus.Undefined;
+			HALDeviceStatus status = HALDeviceStatus.Unknown;
 			HrPrinterDetectedErrorState2 alternateDetectedError = HrPrinterDetectedErrorState2.Unknown;
 
 			try
@@ -728,15 +728,15 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				switch (printerStatus)
 				{
 					default:
-						status = HALDeviceStatus.Undefined;
+						status = HALDeviceStatus.Unknown;
 						break;
 
 					case HrPrinterStatus.WarmUp:
-						status = HALDeviceStatus.Warmup;
+						status = HALDeviceStatus.WarmingUp;
 						break;
 
 					case HrPrinterStatus.Printing:
-						status = HALDeviceStatus.Busy;
+						status = HALDeviceStatus.Processing;
 						break;
 
 					case HrPrinterStatus.Idle:
@@ -769,7 +769,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 									}
 									else
 									{
-										status = HALDeviceStatus.Warmup;
+										status = HALDeviceStatus.WarmingUp;
 									}
 								}
 							}
@@ -835,7 +835,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 								break;
 
 							case HrDeviceStatus.Testing:
-								status = HALDeviceStatus.Warmup;
+								status = HALDeviceStatus.WarmingUp;
 								break;
 
 							case HrDeviceStatus.Unknown:
@@ -853,7 +853,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 									// below.
 									if (gas != null && gas.Length == 8)
 									{
-										status = gas[2] == '\x5' ? HALDeviceStatus.Warmup : (gas[2] == '\x3' || gas[2] == '\x9' ? HALDeviceStatus.PowerSave : HALDeviceStatus.Ready);
+										status = gas[2] == '\x5' ? HALDeviceStatus.WarmingUp : (gas[2] == '\x3' || gas[2] == '\x9' ? HALDeviceStatus.PowerSave : HALDeviceStatus.Ready);
 										break;
 									}
 								}
@@ -862,7 +862,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 							}
 
 							default:
-								status = HALDeviceStatus.Undefined;
+								status = HALDeviceStatus.Unknown;
 								break;
 						}
 						break;
@@ -880,7 +880,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 			}
 			catch (OperationCanceledException)
 			{
-				status = HALDeviceStatus.Undefined; // pas d'update de la cache
+				status = HALDeviceStatus.Unknown; // pas d'update de la cache
 				if (Sioux.IsProfile) Sioux.Profile("Status resfresh aborted for " + m_monitor.IpAddress);
 			}
 			catch (Exception e)
@@ -894,11 +894,11 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				{
 					// A FormatException leaves the status Undefined. It is logged only when the
 					// previous status was defined, so repeats stay quiet.
-					if (this.Status != HALDeviceStatus.Undefined)
+					if (this.Status != HALDeviceStatus.Unknown)
 					{
 						Sioux.Warning($"Status refresh failed for {m_monitor.IpAddress}: {e.Message.Replace(Environment.NewLine, "|")}");
 					}
-					status = HALDeviceStatus.Undefined; // pas d'update de la cache
+					status = HALDeviceStatus.Unknown; // pas d'update de la cache
 				}
 				else if (e.IsLikelyBug())
 				{
