@@ -118,5 +118,9 @@ namespace System.Diagnostics.CodeAnalysis
 		public string[] Members { get; }
 	}
 
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class DoesNotReturnAttribute : Attribute
+	{ }
+
 }
 #pragma warning restore CS1591

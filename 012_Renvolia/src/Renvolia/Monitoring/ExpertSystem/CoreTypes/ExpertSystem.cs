@@ -282,6 +282,13 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			}
 		}
 
+		public void SetDumpRulesExec(DumpParams dumpParams)
+		{
+			this.DumpGraphVizParams = dumpParams;
+			ScanSystem?.SetDumpRules(dumpParams);
+			MonitoringSystem?.SetDumpRules(dumpParams);
+		}
+
 		public void AddNewHostCallback(Action<DeviceSnapshot> callback)
 		{
 			MonitoringSystem.AddNewHostCallback(callback);

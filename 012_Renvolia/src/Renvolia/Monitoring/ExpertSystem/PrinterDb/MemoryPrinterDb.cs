@@ -23,7 +23,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 
 		public PrinterDbFact[] GenericIoStates { get; private set; }
 
-		public Dictionary<Guid, Dictionary<string, Metric.Serialized.SerializedMetric>> Metrics { get; }
+		public Dictionary<Guid, Dictionary<string, SerializedMetric>> Metrics { get; }
 
 		public MemoryPrinterDb()
 			: this(null, null, null, null, null)
@@ -35,14 +35,14 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 		/// Class used to serialize/deserialize persistent components of MonitoringCore used for testing or demo purpose.
 		/// </summary>
 		/// <param name="hostSerialization"></param>
-		public MemoryPrinterDb(Dictionary<Guid, DeviceSnapshot> hostSerialization, [CanBeNull] RuleSelectionLine[] rulesSelection, [CanBeNull] PrinterDbFact[] facts, [CanBeNull] PrinterDbFact[] genericIoStates, Dictionary<Guid, Dictionary<string, Metric.Serialized.SerializedMetric>> metrics)
+		public MemoryPrinterDb(Dictionary<Guid, DeviceSnapshot> hostSerialization, [CanBeNull] RuleSelectionLine[] rulesSelection, [CanBeNull] PrinterDbFact[] facts, [CanBeNull] PrinterDbFact[] genericIoStates, Dictionary<Guid, Dictionary<string, SerializedMetric>> metrics)
 		{
 			// Null arguments become empty collections, so the lookups below never see null.
 			Hosts = hostSerialization ?? new Dictionary<Guid, DeviceSnapshot>();
 			RulesSelection = rulesSelection ?? Array.Empty<RuleSelectionLine>();
 			Facts = facts ?? Array.Empty<PrinterDbFact>();
 			GenericIoStates = genericIoStates ?? Array.Empty<PrinterDbFact>();
-			Metrics = metrics ?? new Dictionary<Guid, Dictionary<string, Metric.Serialized.SerializedMetric>>();
+			Metrics = metrics ?? new Dictionary<Guid, Dictionary<string, SerializedMetric>>();
 		}
 
 		public static MemoryPrinterDb CreateDefault()

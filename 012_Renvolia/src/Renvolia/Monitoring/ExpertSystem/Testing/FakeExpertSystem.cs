@@ -38,6 +38,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Testing
 		{
 		}
 
+		public void AddNewHostCallback(Action<DeviceSnapshot> callback)
+		{
+			var previous = this.NewHostFoundCallback;
+			this.NewHostFoundCallback = (dev) =>
+			{
+				callback(dev);
+				return previous?.Invoke(dev) ?? Task.CompletedTask;
+			};
+		}
+
 		public Func<DeviceSnapshot, Task> NewHostFoundCallback { get; set; }
 
 		public IPrinterDb PrinterDb { get; set; }
