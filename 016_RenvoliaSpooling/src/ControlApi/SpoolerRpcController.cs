@@ -69,7 +69,7 @@ namespace Renvolia.Spooling.ControlApi
 		{
 			// Every mutating action returns the refreshed full status, so the client can redraw
 			// from one response.
-			await this.Spooler.CancelSpool(queueId, jobId, silent: true, ct: this.Cancellation);
+			await this.Spooler.CancelSpool(queueId, jobId, deleteFromStore: true, ct: this.Cancellation);
 			var status = await GetFullStatus();
 			return Json(status);
 		}

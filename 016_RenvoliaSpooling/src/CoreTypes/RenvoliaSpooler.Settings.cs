@@ -118,7 +118,7 @@ namespace Renvolia.Spooling.CoreTypes
 				var db = new JsonDbSpoolerSerializer(path, splr.Clock, resolver: resolver);
 				// Runs each time the factory is called, after the database is opened and before
 				// the serializer is handed out, wiping the database.
-				if (deleteEverything) db.Database.DeleteEverything(waitCount: true);
+				if (deleteEverything) db.Database.DeleteEverything(everyDataWillBeLostForever: true);
 				return db;
 			};
 			settings.OwnsSerializer = true; // So serializer gets disposed when parent is disposed
@@ -138,7 +138,7 @@ namespace Renvolia.Spooling.CoreTypes
 				var ds = new JsonDbSpoolerSerializer(db, splr.Clock);
 				// Called on the caller's db, the same instance the serializer wraps, so anything
 				// else using it sees the effect.
-				if (deleteEverything) db.DeleteEverything(waitCount: true);
+				if (deleteEverything) db.DeleteEverything(everyDataWillBeLostForever: true);
 				return ds;
 			};
 			settings.OwnsSerializer = true; // So serializer gets disposed when parent is disposed

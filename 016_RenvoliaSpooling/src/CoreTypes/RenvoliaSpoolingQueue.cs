@@ -1037,9 +1037,9 @@ namespace Renvolia.Spooling.CoreTypes
 		{
 			switch (status)
 			{
-				case HALDeviceStatus.Ok:
-				case HALDeviceStatus.Warmup:
-				case HALDeviceStatus.PowerSaveMode:
+				case HALDeviceStatus.Ready:
+				case HALDeviceStatus.WarmingUp:
+				case HALDeviceStatus.PowerSave:
 				case HALDeviceStatus.ServiceRequested:
 					if (Status == SpoolerQueueStatus.Paused)
 						Resume();
@@ -1047,7 +1047,7 @@ namespace Renvolia.Spooling.CoreTypes
 					return;
 				case HALDeviceStatus.Disposed:
 				case HALDeviceStatus.Error:
-				case HALDeviceStatus.Disconnected:
+				case HALDeviceStatus.Unreachable:
 					SetError("Forced");
 					return;
 				case HALDeviceStatus.Offline:
@@ -1064,15 +1064,15 @@ namespace Renvolia.Spooling.CoreTypes
 		{
 			switch (status)
 			{
-				case HALDeviceStatus.Ok:
-				case HALDeviceStatus.Warmup:
-				case HALDeviceStatus.PowerSaveMode:
+				case HALDeviceStatus.Ready:
+				case HALDeviceStatus.WarmingUp:
+				case HALDeviceStatus.PowerSave:
 				case HALDeviceStatus.ServiceRequested:
 					await TryResume();
 					return;
 				case HALDeviceStatus.Disposed:
 				case HALDeviceStatus.Error:
-				case HALDeviceStatus.Disconnected:
+				case HALDeviceStatus.Unreachable:
 					this.SetError("Synched");
 					return;
 				case HALDeviceStatus.Offline:

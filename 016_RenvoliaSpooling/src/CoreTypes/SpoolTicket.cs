@@ -149,6 +149,9 @@ namespace Renvolia.Spooling.CoreTypes
 
 		public string FilePath { get; set; }
 
+		/// <summary>Time given to send this spool, in milliseconds; when null, the queue's own</summary>
+		public int? SendTimeoutMilliseconds { get; set; }
+
 		public void SetGetReadStream(Func<Stream> getReadStream)
 		{
 			m_getReadStream = getReadStream;

@@ -82,7 +82,7 @@ namespace Renvolia.Spooling.SpoolSenders
 
 			// If the factory returns null, Init fails here instead of leaving Client null for
 			// SendSpool.
-			this.Client = await this.Factory.GetIppClient(config, isSecure: this.Protocol == SendSpoolProtocol.Ipps, ct) ?? throw new InvalidOperationException($"Queue[{config.Name}] could not retrieve IPP client...");
+			this.Client = await this.Factory.GetIppClient(config, secure: this.Protocol == SendSpoolProtocol.Ipps, ct) ?? throw new InvalidOperationException($"Queue[{config.Name}] could not retrieve IPP client...");
 		}
 
 		public override async Task SendSpool(SpoolTicket ticket, TimeSpan sendTimeout, CancellationToken ct, Func<SpoolStatus, long, long, string, Task> reportProgress = null, bool isRetry = false)

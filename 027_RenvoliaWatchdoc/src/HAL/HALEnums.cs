@@ -96,6 +96,10 @@ namespace Renvolia.Watchdoc.HAL
 		WmpsDeleted = 12,
 		WmpsVirtual = 13,
 		WmpsNotInWatchdoc = 14,
+		/// <summary>The device asks for a service intervention, and still prints</summary>
+		ServiceRequested = 15,
+		/// <summary>The monitor of the device has been disposed</summary>
+		Disposed = 16,
 	}
 
 	public enum HALJobStatus
@@ -118,5 +122,11 @@ namespace Renvolia.Watchdoc.HAL
 		Completed,
 		/// <summary>Held by a problem of the printer (error, offline, out of paper, blocked, waiting for the user)</summary>
 		Warning,
+		/// <summary>Queued by the server's spooler, waiting to be sent</summary>
+		Pending,
+		/// <summary>Its sending failed and will be tried again later</summary>
+		Deferred,
+		/// <summary>Sent to the printer by the server's spooler</summary>
+		Sent,
 	}
 }
