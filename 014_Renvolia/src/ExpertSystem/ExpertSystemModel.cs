@@ -76,7 +76,7 @@ namespace Renvolia.ExpertSystem
 		/// probable, 0.8 pretty good, 1 good. Sure is 1 and also Verified. Date defaults to the
 		/// Unix epoch. RuleId and RuleReliability are left unset.
 		/// </summary>
-		public static DetectedValue Create(JsonValue value, double reliability, bool verified = false, Instant now = default(Instant))
+		public static DetectedValue Create(JsonValue value, double reliability = 1, bool verified = false, Instant now = default(Instant))
 		{
 			return new DetectedValue { Value = value, Reliability = reliability, Verified = verified, Date = now };
 		}

@@ -296,7 +296,7 @@ namespace Renvolia.FinishingEdition.IppAttributes
 			{
 				foreach (var f in finishingTemplates)
 				{
-					if (f.Key == FinishingType.Trays)
+					if (f.Key == FinishingType.InputTray)
 					{
 						// Only the Trays template is passed on. Templates of other finishing types
 						// are ignored here.
@@ -420,8 +420,8 @@ namespace Renvolia.FinishingEdition.IppAttributes
 			// FNV-1 32-bit hash of the JSON text, as a decimal string. Any change in the model's
 			// content or serialisation gives a new version.
 			return Renvolia.IO.Hashing.Fnv1Hash32.FromString(
-				s: nodeAsJson, 
-				lowerCaseOnly: false, 
+				text: nodeAsJson, 
+				caseSensitive: true, 
 				encoding: null).ToString();
 		}
 

@@ -83,7 +83,7 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 						if (!colorSupported.Value.Supported.Contains(ipp)) return Task.FromResult(DetectedValue.Invalid);
 
 						var property = JsonValue.FromValue(KeyValuePair.Create(
-							IppKeywords.AsAsciiString(JobTemplatesAttributes.PrintColorMode).ToString(),
+							IppKeywords.AsAsciiString(JobTemplatesAttributes.ColorMode).ToString(),
 							new IppSerializableValue { Type = IppValueTags.Keyword, Value = ipp }
 						));
 
@@ -148,7 +148,7 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 						// collection, not as a plain keyword attribute.
 						var media = new IppSerializableValue
 						{
-							Type = IppValueTags.BeginCollection,
+							Type = IppValueTags.CollectionAttribute,
 							Value = new JsonObject
 							{
 								{ "media-size", JsonValue.FromValue(new IppSerializableValue { Type = IppValueTags.Keyword, Value = mediaSelected }) }
@@ -189,7 +189,7 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 
 						var media = new IppSerializableValue
 						{
-							Type = IppValueTags.BeginCollection,
+							Type = IppValueTags.CollectionAttribute,
 							Value = new JsonObject
 							{
 								{ "media-source", JsonValue.FromValue(new IppSerializableValue { Type = IppValueTags.Keyword, Value = traySelected }) }
@@ -230,7 +230,7 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 
 						var media = new IppSerializableValue
 						{
-							Type = IppValueTags.BeginCollection,
+							Type = IppValueTags.CollectionAttribute,
 							Value = new JsonObject
 							{
 								{ "media-source", JsonValue.FromValue(new IppSerializableValue { Type = IppValueTags.Keyword, Value = traySource }) }
