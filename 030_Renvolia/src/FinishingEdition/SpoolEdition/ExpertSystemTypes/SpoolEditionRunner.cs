@@ -26,9 +26,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.ExpertSystemTypes
 		public void SetSpoolFile(NoWriteEditableFile spoolFile)
 		{
 			Contract.NotNull(spoolFile, "spoolFile");
-			// The file is published before the status changes, so a Running runner already has it.
 			Interlocked.Exchange(ref m_spoolFile, spoolFile);
-			SetStatus(InstanceStatus.Running);
 		}
 	}
 }
