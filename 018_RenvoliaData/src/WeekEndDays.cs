@@ -13,6 +13,15 @@ namespace Renvolia.Data
 		/// <summary>Weekends are thursday and friday (Israel)</summary>
 		ThursdayFriday = 2,
 		/// <summary>Weekends are friday and saturday (Middle East)</summary>
-		FridaySaturday = 3
+		FridaySaturday = 3,
+
+		// the server's configuration and the graphs name the same pairs in their own words
+		NoWeekEnd = None,
+		Saturday_Sunday = SaturdaySunday,
+		Thursday_Friday = ThursdayFriday,
+		Friday_Saturday = FridaySaturday,
+		SaturdayAndSunday = SaturdaySunday,
+		ThursdayAndFriday = ThursdayFriday,
+		FridayAndSaturday = FridaySaturday
 	}
 }

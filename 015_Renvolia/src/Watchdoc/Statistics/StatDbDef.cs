@@ -7,7 +7,6 @@ namespace Renvolia.Watchdoc.Statistics
 	public enum StatDbVersion
 	{
 		Invalid = 0,
-		Unknown = Invalid,
 		Version41 = 41,
 		Version42 = 42,
 		Version45 = 45,
@@ -17,6 +16,7 @@ namespace Renvolia.Watchdoc.Statistics
 		Version60 = 60,
 
 		// the statistics code also names each version by the schema change it brought
+		Unknown = Invalid,
 		VersionUnknown = Invalid,
 		v41_FailureCodeDefaultIsErrCode0 = Version41,
 		V42 = Version42,
