@@ -198,7 +198,7 @@ namespace Renvolia.Web
 		/// <param name="token">Token containing the attribute.</param>
 		/// <param name="attribute">Name of the attribute to get.</param>
 		/// <param name="missingValue">Value to return f the attribute is missing.</param>
-		public static string GetTokenAttribute(string token, string attribute, string missingValue)
+		public static string GetTokenAttribute(string token, string attribute, string missingValue = null)
 		{
 			// Odd number of quote characters means that invalid characters are being used in the token... this is to be on the safe side.
 			if (token.CountOccurences('"') % 2 == 1)

@@ -356,7 +356,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			var context = GetDynamicContext(message);
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
-			var items = (List<IDataReplicationItem>)message.Items;
+			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			var result = target.CompareSynchItemsMetadata(context, items);
@@ -393,7 +393,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
 
-			var items = (List<IDataReplicationItem>)message.Items;
+			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			target.InsertSynchedItemsBatch(context, items);
@@ -430,7 +430,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
 
-			var items = (List<IDataReplicationItem>)message.Items;
+			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			var result = target.InsertDataBatch(context, items);
