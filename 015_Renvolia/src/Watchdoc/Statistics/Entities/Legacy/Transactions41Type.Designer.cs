@@ -11,8 +11,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 	public sealed class Transactions41Type : EntityType<Transaction41Entity>
 	{
 
-		public static readonly Transactions41Type Instance = new Transactions41Type();
-
 		internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]
 		{
 
@@ -57,6 +55,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 		internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[]
 		{
 		};
+
+		public static readonly Transactions41Type Instance = new Transactions41Type();
 
 		private Transactions41Type()
 			: base("Transactions", "Transaction", AttributesDefinition, RelationshipsDefinition)

@@ -525,8 +525,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 
 		#region Public Properties / Instances...
 
-		public static readonly WmpsDriver54Type Instance = new WmpsDriver54Type();
-
 		/// <summary>Info about the attributes of entity Wmps Driver 54</summary>
 		public WmpsDriver54Type.AttributeNames Attributes { get { return WmpsDriver54Type.AttributeNames.Instance; } }
 
@@ -570,6 +568,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 		internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[]
 		{
 		};
+
+		public static readonly WmpsDriver54Type Instance = new WmpsDriver54Type();
 		#endregion
 
 	}

@@ -8,8 +8,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 	[System.CodeDom.Compiler.GeneratedCode("Renvolia.Data.Entities.Designer", "6.1.0.0")]
 	public sealed class Incidents60Type : EntityType<Incident60Entity>
 	{
-		public static readonly Incidents60Type Instance = new Incidents60Type();
-
 		/// <summary>Name for each of the properties of the Incident model entity</summary>
 		public sealed class AttributeNames
 		{
@@ -132,5 +130,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 		};
 
 		internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[0];
+
+		public static readonly Incidents60Type Instance = new Incidents60Type();
 	}
 }

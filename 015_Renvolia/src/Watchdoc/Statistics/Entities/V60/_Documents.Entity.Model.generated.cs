@@ -7,8 +7,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
     [GeneratedCode("Renvolia.Data.Entities.Designer", "6.1.0.0")]
     public sealed class Documents60Type : EntityType<Document60Entity>
     {
-        /// <summary>Single instance of this entity type</summary>
-        public static readonly Documents60Type Instance = new Documents60Type();
 
         /// <summary>Contains all the attributes defined by this entity</summary>
         internal static readonly IEntityAttributeDefinition[] AttributesDefinition = new IEntityAttributeDefinition[]{
@@ -113,6 +111,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
         /// <summary>Contains all the relationships defined by this entity</summary>
         internal static readonly IEntityRelationship[] RelationshipsDefinition = new IEntityRelationship[]{};
+
+        /// <summary>Single instance of this entity type</summary>
+        public static readonly Documents60Type Instance = new Documents60Type();
 
         private Documents60Type()
             : base("Documents", "Document", AttributesDefinition, RelationshipsDefinition)

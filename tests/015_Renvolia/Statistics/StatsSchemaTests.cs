@@ -1,0 +1,72 @@
+using System;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using Renvolia.Data;
+using Renvolia.Data.Entities;
+using Renvolia.Watchdoc.Statistics.Entities.V60;
+using Xunit;
+
+namespace Renvolia.Tests.Watchdoc.Statistics
+{
+	public class StatsSchemaTests
+	{
+		/// <summary>The PostgreSQL server of RENVOLIA_PGSQL, on loopback, working in a schema of its own</summary>
+		private static SqlProxy PgProxy(string schema)
+		{
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			return new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"], schema == null ? null : "Search Path=" + schema);
+		}
+
+		/// <summary>A job printed on the hall's printer, with the fields that a 6.0 document requires</summary>
+		private static Document60Entity Printed(string user, int jobId, DateTime date) => new Document60Entity
+		{
+			Id = -1, Queue = "HALL", JobId = jobId, JobKey = "K" + jobId, Domain = "LAB", User = user, Title = "Report", Sheets = 3, Media = "A4", PaperType = "STANDARD",
+			Printer = "HALL", Status = "Finished", Type = "print", GroupId = "FLOOR1", ServerId = "SRV1", IsPrinted = true, Price = 0.35, DateSpooled = date.AddMinutes(-1), DateOperation = date
+		};
+
+		[Fact]
+		public void The_Shipped_Statistics_Schema_Holds_What_The_6_0_Stores_Write_And_A_Printed_Job_Is_Recorded()
+		{
+			var schema = "stats_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE SCHEMA " + schema));
+			try
+			{
+				var proxy = PgProxy(schema);
+				var root = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
+
+				var repository = new Watchdoc60SqlRepository(proxy);
+				using (var cnx = proxy.Connect(true))
+				{
+					foreach (var store in new IEntitySqlStore[] { repository.Documents, repository.Roles, repository.Members, repository.Incidents, repository.Transactions, repository.DocumentsEvents, repository.BillingCodes, repository.Locations })
+					{
+						var fields = store.Schema.Fields.Select(f => f.FieldName).ToArray();
+						var result = proxy.CheckTable(cnx, store.TableName, fields, store is Documents60Table || store is Roles60Table, out var missing, out var extra, out _, null);
+						Assert.True(result == SqlProxy.CheckTableResult.Success, store.TableName + ": " + result + " " + string.Join(",", missing ?? new()) + " / " + string.Join(",", extra ?? new()));
+					}
+				}
+
+				var job = Printed("alice", 12, new DateTime(2024, 5, 6, 7, 9, 0));
+				job.LogicalPages = 5;
+				job.ColorPages = 2;
+				job.IsColor = job.IsDuplex = true;
+				// the database numbers the documents as it records them
+				repository.Documents.Insert(job);
+				var next = repository.Documents.Insert(Printed("bob", 13, new DateTime(2024, 5, 7)));
+				Assert.True(job.Id > 0 && next.Id > job.Id, job.Id + " " + next.Id);
+				Assert.Equal(new[] { "alice", "bob" }, repository.Documents.TableScan().OrderBy(d => d.Id).Select(d => d.User));
+				var back = repository.Documents.Select(job.Id);
+				Assert.Equal(5, back.LogicalPages);
+				Assert.True(back.IsColor && back.IsDuplex && back.IsPrinted);
+				Assert.Equal(new DateTime(2024, 5, 6, 7, 9, 0), back.DateOperation);
+				Assert.Equal(0.35, back.Price);
+			}
+			finally
+			{
+				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP SCHEMA " + schema + " CASCADE"));
+			}
+		}
+	}
+}
