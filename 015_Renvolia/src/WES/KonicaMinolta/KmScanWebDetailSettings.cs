@@ -3,13 +3,10 @@ namespace Renvolia.WES.KonicaMinolta
 	using System;
 	using System.Text;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Drivers.KTL;
-	using Renvolia.Drivers.Storage;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 	using Renvolia.Tools;
 	using Renvolia.Web.Mvc;
 	using Watchdoc;
-	using XmlTools;
 
 	#region Conf structure
 

@@ -12,11 +12,11 @@ using Renvolia.Collections;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-using Renvolia.Watchdoc.SpoolMonitor.WES.Scan.Controllers;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Soap;
+using Renvolia.WES;
 using Renvolia.WES.HP;
 using Renvolia.WES.HP.SoapManagement;
 using Renvolia.WES.Models;
@@ -231,7 +231,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.HP.Controllers
 			return new ConstraintSet();
 		}
 
-		protected override async Task<(bool success, string errorCode, string errorMessage, JsonObject parameters)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
+		protected override async Task<(bool res, string message, string ticketId, JsonObject values)> StartScanning(JsonObject userSelectedSettingsValues, List<SelectedScanProfileDestination> destinations, string ticketId, string hashToken, string fileSimu = null)
 		{
             string scanReveiverUrl = HpDevice.FormatUri(this.ActionUrl(nameof(Receive), new { queueId = Queue.Id, ticketId = ticketId }), HpDevice.UseSsl);
 			string scanEventReceiverUrl = HpDevice.FormatUri(this.ActionUrl(nameof(ScanEvent), new { queueId = Queue.Id, ticketId = ticketId }), HpDevice.UseSsl);
