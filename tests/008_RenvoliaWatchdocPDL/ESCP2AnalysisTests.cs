@@ -1,0 +1,45 @@
+using System.IO;
+using System.Text;
+using Renvolia.IO;
+using Renvolia.Watchdoc.PDL;
+using Renvolia.Watchdoc.PDL.Epson.ESCP2;
+using Xunit;
+
+namespace Renvolia.Tests.PDL
+{
+	/// <summary>Epson jobs (an EJL header, then ESC/P 2) as the ESC/P 2 language parser analyses them</summary>
+	public class ESCP2AnalysisTests
+	{
+		private static BufferedBinaryStream Stream(string job)
+		{
+			return new BufferedBinaryStream(new MemoryStream(Encoding.GetEncoding(28591).GetBytes(job)));
+		}
+
+		/// <summary>Two pages of text, two copies, duplex, sent by user bob</summary>
+		private const string Job = "\x1B\x01@EJL \n@EJL SET CO=2 DX=ON\n@EJL JI USER=\"bob\"\n@EJL EN LA=ESC/P2\n"
+			+ "\x1B@Hello\fWorld\f";
+
+		[Fact]
+		public void A_Job_Gives_Its_Pages_Copies_Duplex_And_User()
+		{
+			var manager = new ESCP2Manager();
+			var stream = Stream(Job);
+			Assert.Equal(LanguageParserConfidence.ItsMineAndOthersAreLiars, manager.AutoDetect(stream));
+
+			var document = new JobDocument("escp2");
+			Assert.True(manager.Analyse(document, stream));
+			Assert.Equal(2, document.NbLogicalPages);
+			Assert.Equal(2, document.NbCopies);
+			Assert.True(document.Duplex);
+			Assert.Equal("bob", document.UserName);
+		}
+
+		[Fact]
+		public void An_ESC_P_R_Job_Is_Refused_With_A_Fatal_Error()
+		{
+			var document = new JobDocument("escpr");
+			Assert.False(new ESCP2Manager().Analyse(document, Stream("\x1B@\x1B(R\x08\x00\x00REMOTE1\x1B\x00\x00\x00")));
+			Assert.True(document.ParseError.IsFatal);
+		}
+	}
+}
