@@ -88,7 +88,7 @@ namespace Renvolia.Watchdoc.Queues
 		public override IPrinter Output => this.Shadow;
 
 		/// <summary>Liste des jobs en attente sur cette queue</summary>
-		public abstract int ListJobs(Authentication.Token token, List<Watchdoc.Jobs.Job> list, bool admin, Func<Watchdoc.Jobs.Job, bool> filter = null, JobQueue targetQueue = null);
+		public abstract int ListJobs(Renvolia.Authentication.Token token, List<Watchdoc.Jobs.Job> list, bool admin, Func<Watchdoc.Jobs.Job, bool> filter = null, JobQueue targetQueue = null);
 
 		/// <summary>Liste des jobs en attente sur cette queue</summary>
 		public abstract Watchdoc.Jobs.Job[] Jobs(bool shared, bool shadow);

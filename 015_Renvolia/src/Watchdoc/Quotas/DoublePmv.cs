@@ -659,7 +659,7 @@ namespace Renvolia.Watchdoc.Quotas
             return TransactionErrorCode.Ok;
         }
 
-        public static void DoBreakdown(TransactionResult result, IJob job, Authentication.Token token, Queues.PrinterQueue queue, bool isPrinted = true)
+        public static void DoBreakdown(TransactionResult result, IJob job, Renvolia.Authentication.Token token, Queues.PrinterQueue queue, bool isPrinted = true)
         {
             // Statistics are recorded only when the format breakdown table is configured.
             // Otherwise a warning is logged and nothing is written.

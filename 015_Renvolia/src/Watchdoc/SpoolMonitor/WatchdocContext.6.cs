@@ -800,7 +800,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		#region Monitoring/Auditing...
 
-		internal void AuditConfigChanged(string message, Token? token)
+		internal void AuditConfigChanged(string message, Token? token = null)
 		{
 			string msg = message;
 			if (token != null)

@@ -615,7 +615,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		}
 
 		/// <summary>Liste des queues visibles à l'utilisateur</summary>
-		internal List<TQueue> EnumQueuesVisibleByAdmin<TQueue>(Token token, bool includeGhosts) where TQueue : class, IPrinterQueue
+		internal List<TQueue> EnumQueuesVisibleByAdmin<TQueue>(Token token, bool includeGhosts = false) where TQueue : class, IPrinterQueue
 		{
 			if (token == null) throw new ArgumentNullException(nameof(token));
 

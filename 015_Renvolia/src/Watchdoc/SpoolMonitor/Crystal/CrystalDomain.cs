@@ -706,7 +706,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						// send a new ConfigSync weighing a bit less than in real life
 						if (Sioux.IsInfo) Sioux.Info("Enqueueing ConfigSyncNotification and DomainMapChangedNotification for server " + slave.Id);
-						this.Context.MailBoxService.Enqueue(null, slave.Id, 76, null, null);
+						this.Context.MailBoxService.Enqueue(null, slave.Id, 76, null, null, System.Threading.CancellationToken.None);
 
 						var jsonBody = new JsonObject
 						{
@@ -715,7 +715,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 						};
 
-						this.Context.MailBoxService.Enqueue(null, slave.Id, 77, null, jsonBody);
+						this.Context.MailBoxService.Enqueue(null, slave.Id, 77, null, jsonBody, System.Threading.CancellationToken.None);
 					}
 					else
 					{

@@ -26,7 +26,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		/// </summary>
 		public StatsModel GetStatInfoPdf(string sessionId, string serverId, string groupId, string queueId, string filterRole, string filterUser, string dateFrom, string dateTo)
 		{
-			Authentication.Token session = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+			Renvolia.Authentication.Token session = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 			StatCollector stats = this.Context.Statistics;
 			var pack = WmlMessages.CurrentApplication.GetLanguagePack(session.Culture, false);
 
@@ -549,6 +549,60 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			catch (Exception e)
 			{
 				throw CrystalAWD.ReportError($"CrystalQueue.Pause,{id}", e);
+			}
+		}
+
+		/// <summary>Enables a queue, or every queue of a queue group</summary>
+		public void Enable(string sessionId, string id)
+		{
+			SetEnabled(sessionId, id, true);
+		}
+
+		/// <summary>Disables a queue, or every queue of a queue group, as the administrator does</summary>
+		public void Disable(string sessionId, string id)
+		{
+			SetEnabled(sessionId, id, false);
+		}
+
+		private void SetEnabled(string sessionId, string id, bool enable)
+		{
+			string action = enable ? "Enable" : "Disable";
+			try
+			{
+				var session = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+
+				if (Sioux.IsInfo)
+				{
+					Sioux.Info($"CrystalQueue.{action}({id}) by {session}");
+				}
+
+				if (!Context.Filters.CheckRole(session, "$ROLE_ADMINQUEUES") && !Context.Filters.CheckRole(session, "$ROLE_ADMINSYSTEM") && !Context.Filters.CheckRole(session, "$ROLE_MANAGEQUEUES") && session.AuthorityId != "SYSTEMAUTH")
+				{
+					if (Sioux.IsInfo)
+					{
+						Sioux.Info("User: '" + session.FullName + "' does not have the role: '$ROLE_ADMINQUEUES' or '$ROLE_ADMINSYSTEM' or '$ROLE_MANAGEQUEUES' in order to access: '$" + action + "'.");
+					}
+					throw new InvalidOperationException(WmlMessages.CurrentApplication.GetLanguagePack(session?.Culture, false).GetMessage("security/access/denied"));
+				}
+
+				var queue = Context.GetQueue(id, false);
+				var queues = queue != null
+					? new List<PrinterQueue> { queue }
+					: Context.GetGroup(id, false) != null
+						? Context.EnumPrinterQueues<PrinterQueue>().Where(q => q.GroupId == id).ToList()
+						: throw new ArgumentException("The printing queue or queue group '" + id + "' does not exist!", nameof(id));
+
+				foreach (var q in queues)
+				{
+					this.Crystal.EnsureQueueIsVisibleByAdmin(q, session);
+					if (q.IsEnabled == enable) continue;
+					if (enable) q.Enable(); else q.Disable(Renvolia.Watchdoc.HAL.QueueDisabledReason.ByAdmin);
+					Context.AuditConfigChanged("Queue '" + q.Id + "' ('" + q.Name + "') has been " + (enable ? "enabled" : "disabled"), session);
+				}
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError($"CrystalQueue.{action},{id}", e);
 			}
 		}
 

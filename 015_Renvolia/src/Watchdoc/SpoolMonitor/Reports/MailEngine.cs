@@ -182,7 +182,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 			return engine;
 		}
 
-		public T GetMailModel<T>(UserModel user, string forcedRecipient) where T : ReportMailModelBase, new ()
+		public T GetMailModel<T>(UserModel user, string forcedRecipient = null) where T : ReportMailModelBase, new ()
 		{
 			IDspServerEndPoint endpoint = null;
 
@@ -228,7 +228,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 		/// Returns null on an empty domain or user, a failed login, a missing e-mail, a non-fatal
 		/// exception, or a user outside the authorized groups. Fatal errors propagate.
 		/// </summary>
-		public UserModel GetUserInfos(string domain, string user, List<string> authorizedGroups)
+		public UserModel GetUserInfos(string domain, string user, List<string> authorizedGroups = null)
 		{
 			if (string.IsNullOrEmpty(domain))
 			{
@@ -266,7 +266,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 			return this.GetUserModel(login, authorizedGroups);
 		}
 
-		public UserModel GetUserModel(Token token, List<string> authorizedGroups)
+		public UserModel GetUserModel(Token token, List<string> authorizedGroups = null)
 		{
 			// A null list means no group filter, while an empty list rejects every user.
 			if (authorizedGroups != null)
