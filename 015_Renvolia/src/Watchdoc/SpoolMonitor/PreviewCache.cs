@@ -709,26 +709,26 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		public static PageRenderingQuality ConvertQuality([CanBeNull] string quality)
 		{
 			if (string.IsNullOrEmpty(quality))
-				return PageRenderingQuality.High; // default value
+				return PageRenderingQuality.HighQuality; // default value
 
 			switch (quality.ToUpperInvariant())
 			{
 				case "ULTIMATE":
-					return PageRenderingQuality.Highest;
+					return PageRenderingQuality.UltimateQuality;
 				case "ULTRAHIGH":
-					return PageRenderingQuality.UltraHigh;
+					return PageRenderingQuality.UltraHighQuality;
 				case "HIGH":
-					return PageRenderingQuality.High;
+					return PageRenderingQuality.HighQuality;
 				case "MEDIUM":
-					return PageRenderingQuality.Medium;
+					return PageRenderingQuality.MediumQuality;
 				case "LOW":
-					return PageRenderingQuality.Low;
+					return PageRenderingQuality.LowQuality;
 				case "ULTRALOW":
-					return PageRenderingQuality.UltraLow;
+					return PageRenderingQuality.UltraLowQuality;
 				case "COVERAGE":
-					return PageRenderingQuality.Cpc;
+					return PageRenderingQuality.PageCoverage;
 				default:
-					return PageRenderingQuality.High; // default value
+					return PageRenderingQuality.HighQuality; // default value
 			}
 		}
 

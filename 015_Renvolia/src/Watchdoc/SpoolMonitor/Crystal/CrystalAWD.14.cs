@@ -484,7 +484,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (!String.IsNullOrEmpty(filter_queue))
 				{
-					var queue = Context.GetQueue(filter_queue, WithAutoCreate: false);
+					var queue = Context.GetQueue(filter_queue, required: false);
 					if (queue != null)
 					{
 						EnsureQueueIsVisibleByAdmin(queue, token);
@@ -495,7 +495,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (!String.IsNullOrEmpty(filter_queuegroup))
 				{
-					var group = Context.GetGroup(filter_queuegroup, WithAutoCreate: false);
+					var group = Context.GetGroup(filter_queuegroup, required: false);
 					if (group != null)
 					{
 						EnsureQueueGroupIsVisibleByAdmin(group, token);

@@ -477,16 +477,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				case "lost":
 					// Each lost/found or lock/unlock action sets one of the two flags and passes
 					// null for the other.
-					this.Directories.UpdateCard(session_id, card_id, is_lost: true, is_locked: null);
+					this.Directories.UpdateCard(session_id, card_id, lost: true, locked: null);
 					break;
 				case "found":
-					this.Directories.UpdateCard(session_id, card_id, is_lost: false, is_locked: null);
+					this.Directories.UpdateCard(session_id, card_id, lost: false, locked: null);
 					break;
 				case "lock":
-					this.Directories.UpdateCard(session_id, card_id, is_lost: null, is_locked: true);
+					this.Directories.UpdateCard(session_id, card_id, lost: null, locked: true);
 					break;
 				case "unlock":
-					this.Directories.UpdateCard(session_id, card_id, is_lost: null, is_locked: false);
+					this.Directories.UpdateCard(session_id, card_id, lost: null, locked: false);
 					break;
 				case "delete":
 					this.Directories.DeleteCard(session_id, card_id);

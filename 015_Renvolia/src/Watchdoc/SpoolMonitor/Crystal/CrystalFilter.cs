@@ -67,7 +67,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			try
 			{
-				var token = Crystal.CheckSecurityIsAdmin(sessionId);
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				return this.List(token);
 			}
 			catch (Exception e)
@@ -80,7 +80,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			try
 			{
-				var token = Crystal.CheckSecurityIsAdmin(sessionId);
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				if (Sioux.IsInfo) Sioux.Info($"CrystalFilter.GetInfo({filterId}) by {token}");
 
 				var wmlPack = WmlMessages.CurrentApplication.GetLanguagePack(token.Culture, false);
@@ -203,7 +203,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			try
 			{
-				var token = Crystal.CheckSecurityIsAdmin(sessionId);
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				if (Sioux.IsInfo) Sioux.Info(string.Format("CrystalFilter.Delete({0},{1}) by {2}", filterId, force, token));
 
 				// Blank ids are rejected before trimming; the trimmed id must be a valid XML id.

@@ -707,7 +707,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 							var oldBalance = pmv.Value;
 							var pmvResult = pmv.DebitWithResult(cost);
-							if (pmvResult.ErrorCode != TransactionErrorCode.Ok)
+							if (pmvResult.ErrorCode != TransactionErrorCode.Success)
 							{
 								s_builder.WriteAttribute(sb, "result", "FAILED");
 								s_builder.WriteAttribute(sb, "errormsg", $"Payment failed : {pmvResult}");
@@ -1614,7 +1614,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					Width = 96,
 					Height = 135,
-					Quality = PageRenderingQuality.Draft,
+					Quality = PageRenderingQuality.UltraLowQuality,
 				};
 
 				PreviewParams previewParams = defaultThumbParams;
@@ -1704,7 +1704,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							case PageRenderingPurpose.Thumbnail: { previewParams.Quality = this.Context.PreviewCache.ThumbnailQuality; break; }
 							case PageRenderingPurpose.Browse: { previewParams.Quality = this.Context.PreviewCache.BrowseQuality; break; }
 							case PageRenderingPurpose.Review: { previewParams.Quality = this.Context.PreviewCache.ReviewQuality; break; }
-							default: { previewParams.Quality = PageRenderingQuality.Best; break; }
+							default: { previewParams.Quality = PageRenderingQuality.UltimateQuality; break; }
 						}
 					}
 					else

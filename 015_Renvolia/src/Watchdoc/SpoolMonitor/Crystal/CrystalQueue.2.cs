@@ -57,10 +57,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			if (Config.SelectSingleNode(queueXPath) != null) throw new InvalidOperationException("Internal configuration error: '" + queueId + "' already exists but is not loaded?");
 
 			// read host information
-			string ip = this.Context.Dns.GetHostIp(station, sync: false);
+			string ip = this.Context.Dns.GetHostIp(station);
 			// The queue name is the lowercased host name from a reverse lookup of the station's
 			// IP, not the queue id.
-			string name = this.Context.Dns.GetHostName(ip, sync: false).ToLowerInvariant();
+			string name = this.Context.Dns.GetHostName(ip).ToLowerInvariant();
 
 			// parse and verify profile XML
 			var prodDoc = new XmlDocument();
@@ -662,7 +662,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								// the address is incorrectly configured as a DNS name. Let's make one final attempt at resolving it
 								try
 								{
-									ip = this.Context.Dns.GetHostIp(ip, sync: false);
+									ip = this.Context.Dns.GetHostIp(ip);
 								}
 								catch (Exception e) when (!e.IsFatalError())
 								{

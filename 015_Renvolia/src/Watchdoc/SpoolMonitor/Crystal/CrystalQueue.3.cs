@@ -523,8 +523,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 var token = !String.IsNullOrEmpty(sessionId) ? this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All) : null;
 
                 var queues = token != null
-                    ? this.Crystal.EnumQueuesVisibleByAdmin<IPrinterQueue>(token, forceRefreshCache: false)
-                    : this.Context.EnumPrinterQueues(forceRefreshCache: false);
+                    ? this.Crystal.EnumQueuesVisibleByAdmin<IPrinterQueue>(token, false)
+                    : this.Context.EnumPrinterQueues(false);
 
                 int allCount, enabledCount, disabledCount, remoteCount, usedCount, errorCount, supplyCount, physicalCount, virtualCount, universalCount, externalCount, vipCount;
                 CrystalAWD.FilterAndSortQueuesBy(queues, null, null, out allCount, out enabledCount, out disabledCount, out remoteCount, out usedCount, out errorCount, out supplyCount, out physicalCount, out virtualCount, out universalCount, out externalCount, out vipCount);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Renvolia;
 using Renvolia.Authentication;
+using Renvolia.Data;
 using Renvolia.Diagnostics;
 using Renvolia.Configuration;
 using Renvolia.Globalization.Wml;
@@ -89,7 +90,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					s_builder.WriteAttribute(xml, "template", templateId);
 				}
 				s_builder.WriteLine(xml, ">", 0);
-				foreach (ProfileAclNode node in queue.GetAclChain(templateId))
+				foreach (ProfileAclNode node in queue.GetAclChain(templateId, null))
 				{
 					Crystal.Profiles.OutputAclNodeInfo(xml, node);
 				}
@@ -180,7 +181,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					s_builder.WriteAttribute(xml, "template", templateId);
 				}
 				s_builder.WriteLine(xml, ">", 0);
-				foreach (ProfileAclNode node in group.GetAclChain(templateId))
+				foreach (ProfileAclNode node in group.GetAclChain(templateId, null))
 				{
 					Crystal.Profiles.OutputAclNodeInfo(xml, node);
 				}
@@ -247,7 +248,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					s_builder.WriteAttribute(xml, "template", "PT_QUEUE_USAGE");
 				}
 				s_builder.WriteLine(xml, ">", 0);
-				foreach (ProfileAclNode node in group.GetAclChain("PT_QUEUE_USAGE"))
+				foreach (ProfileAclNode node in group.GetAclChain("PT_QUEUE_USAGE", null))
 				{
 					Crystal.Profiles.OutputAclNodeInfo(xml, node);
 				}
@@ -308,7 +309,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					s_builder.WriteAttribute(xml, "template", templateId);
 				}
 				s_builder.WriteLine(xml, ">", 0);
-				foreach (ProfileAclNode node in server.GetAclChain(templateId))
+				foreach (ProfileAclNode node in server.GetAclChain(templateId, null))
 				{
 					Crystal.Profiles.OutputAclNodeInfo(xml, node);
 				}
@@ -407,7 +408,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					s_builder.WriteAttribute(xml, "template", "PT_QUEUE_USAGE");
 				}
 				s_builder.WriteLine(xml, ">", 0);
-				foreach (ProfileAclNode node in server.GetAclChain("PT_QUEUE_USAGE"))
+				foreach (ProfileAclNode node in server.GetAclChain("PT_QUEUE_USAGE", null))
 				{
 					Crystal.Profiles.OutputAclNodeInfo(xml, node);
 				}
@@ -461,7 +462,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// query itself stays unfiltered because query.Queue is still the empty queueId.
 				if (Context.License.FamilyCode == WatchdocFamilyCode.SENTINEL && string.IsNullOrEmpty(queueId))
 				{ // pas besoin de filtre pour Sentinel (il n'y a qu'une seule queue)
-					foreach (PrinterQueue q in Context.EnumPrinterQueues<PrinterQueue>(dataOnly: false))
+					foreach (PrinterQueue q in Context.EnumPrinterQueues<PrinterQueue>(false))
 					{
 						queue = q;
 						break;

@@ -205,7 +205,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					else if (instance != null)
 					{
-						InstanceBase instanceObj = Context.Instances.GetInstance(instance, throwOnNotFound: false);
+						InstanceBase instanceObj = Context.Instances.GetInstance(instance, required: false);
 						if (instanceObj != null)
 						{
 							bool forceRedirect = instanceObj.ConfigNode.GetBoolean("print/force-redirect", false);
@@ -224,7 +224,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								s_builder.WriteAttribute(sb, "forcetransfert", true);
 								// forcetransfert is already written, so an unknown target only
 								// drops primary-target.
-								PrinterQueue targetQueue = Context.GetQueue(redirectionTarget, throwOnNotFound: false);
+								PrinterQueue targetQueue = Context.GetQueue(redirectionTarget, required: false);
 								if (targetQueue != null)
 								{
 									s_builder.WriteAttribute(sb, "primary-target", targetQueue.Id);

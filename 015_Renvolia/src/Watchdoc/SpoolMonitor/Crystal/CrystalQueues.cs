@@ -28,7 +28,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			try
 			{
-				var token = this.Crystal.CheckSecurityIsAdmin(sessionId);
+				var token = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				CrystalXmlWriter xb = s_builder;
 
 				if (Sioux.IsDebug) Sioux.Debug($"CrystalQueue.DevicesList({mode},{filterSmart},{filterName},{filterLocation},{filterDescription},{filterBrand},{filterDriver},{filterIP},{start},{count}) by {token}");
@@ -274,7 +274,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			try
 			{
 				if (Sioux.IsDebug) Sioux.Debug("CrystalQueue.DeviceShare(" + printer + "," + sharename + ")");
-				this.Crystal.CheckSecurityIsAdmin(sessionId);
+				this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
 				var device = this.Context.GetDeviceById(printer);
 				if (device == null || !device.IsValid) throw new ArgumentException("Device '" + printer + "' does not exist", "printer");
 				if (sharename != null && sharename.Length == 0) sharename = null;

@@ -11,7 +11,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 	[ DebuggerDisplay("Value='{Value}', Label='{Label}', Source={Source}")]
 	public class BillingCode : IEquatable<BillingCode>
 	{
-		public BillingCode(string source, string value, string label, bool verified, bool hasChildren)
+		public BillingCode(string source, string value, string label, bool verified, bool hasChildren = false)
 		{
 			this.Source = source;
 			this.Value = value;

@@ -22,6 +22,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 		InvalidFormat,
 		NotFound,
 		NotAllowed,
+		NotSelectable,
 	}
 
 	public enum SourceType

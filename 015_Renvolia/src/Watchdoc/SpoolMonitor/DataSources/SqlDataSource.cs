@@ -173,7 +173,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 			// sql/sourcedb.
 			if (linkName == "stats") // shortcut for this special mode 
 			{
-				IConfigNode sourceDbNode = Manager.ConfigProvider.GetConfigNode("stats/stats-config/statssql");
+				var sourceDbNode = Manager.ConfigProvider.GetConfigNode("stats/stats-config/statssql");
 				m_sqlProxy = new SqlProxy(sourceDbNode, Manager.SecureConfig);
 			}
 			else

@@ -140,7 +140,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
                     return ValidationError.NotSelectable;
                 }
             }
-            return ValidationError.Valid;
+            return ValidationError.None;
         }
 
         public override bool CanFilterCodesPerUser { get { return m_config.GetBoolean("sql/can-filter-user", false); } }
@@ -366,7 +366,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
             {
                 whereConditions.Add("result.[selectable] = 1");
             }
-            else if (selectableStatus == SelectableStatus.SelectableAndNonSelectableHavingChildren)
+            else if (selectableStatus == SelectableStatus.SelectableOrHasChild)
             {
                 whereConditions.Add("(result.[selectable] = 1 OR result.[hasChildren] = 1)");
             }
@@ -1064,7 +1064,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 
             if (codes.Count > 0)
             {
-                SqlRawQuery updatequery = new SqlRawQuery(m_sqlProxy.Type, "UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 0, " + DbColumnHasAnyParentDeleted + " = 0; UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 1 WHERE " + DbColumnValue + " NOT IN (" + string.Join(", ", codes.Select((c) => m_sqlProxy.SQLEncode(c)).ToList()) + "); UPDATE c SET " + DbColumnHasAnyParentDeleted + " = 1 FROM " + DbTableName + " c JOIN " + DbTableName + " p ON p." + DbColumnLeft + " < c." + DbColumnLeft + " AND c." + DbColumnRight + " < p." + DbColumnRight + " AND p." + DbColumnDeleted + " = 1");
+                SqlRawQuery updatequery = new SqlRawQuery(m_sqlProxy.Type, "UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 0, " + DbColumnHasAnyParentDeleted + " = 0; UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 1 WHERE " + DbColumnValue + " NOT IN (" + string.Join(", ", codes.Select((c) => m_sqlProxy.SQLEncode(c, true)).ToList()) + "); UPDATE c SET " + DbColumnHasAnyParentDeleted + " = 1 FROM " + DbTableName + " c JOIN " + DbTableName + " p ON p." + DbColumnLeft + " < c." + DbColumnLeft + " AND c." + DbColumnRight + " < p." + DbColumnRight + " AND p." + DbColumnDeleted + " = 1");
                 return SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(updatequery, null)) > 0;
             }
 
@@ -1078,7 +1078,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
         /// </summary>
         public bool ImportInsertOrUpdateBillingCode(DbTransaction transaction, string value, string label, Token byUser, string parent = null, bool selectable = true)
         {
-            string v_value = m_sqlProxy.SQLEncode(value);
+            string v_value = m_sqlProxy.SQLEncode(value, true);
 
             if (string.IsNullOrEmpty(parent))
             {
@@ -1103,7 +1103,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 
                     // Writes label and selectable only when one of them differs, so unchanged rows
                     // are left as they are.
-                    SqlRawQuery updateIfDifferentQuery = m_sqlProxy.CreateRawQuery("IF NOT EXISTS(SELECT * FROM " + DbTableName + " WHERE " + DbColumnValue + " = " + v_value + " AND " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label) + " AND " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + ") UPDATE " + DbTableName + " SET " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label) + ", " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + " WHERE " + DbColumnValue + " = " + v_value);
+                    SqlRawQuery updateIfDifferentQuery = m_sqlProxy.CreateRawQuery("IF NOT EXISTS(SELECT * FROM " + DbTableName + " WHERE " + DbColumnValue + " = " + v_value + " AND " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label, true) + " AND " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + ") UPDATE " + DbTableName + " SET " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label, true) + ", " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + " WHERE " + DbColumnValue + " = " + v_value);
                     SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(updateIfDifferentQuery, transaction));
                 }
             }
@@ -1125,7 +1125,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
                         UpdateBillingCode(value, parent, byUser, transaction);
                     }
 
-                    SqlRawQuery updateIfDifferentQuery = m_sqlProxy.CreateRawQuery("IF NOT EXISTS(SELECT * FROM " + DbTableName + " WHERE " + DbColumnValue + " = " + v_value + " AND " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label) + " AND " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + ") UPDATE " + DbTableName + " SET " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label) + ", " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + " WHERE " + DbColumnValue + " = " + v_value);
+                    SqlRawQuery updateIfDifferentQuery = m_sqlProxy.CreateRawQuery("IF NOT EXISTS(SELECT * FROM " + DbTableName + " WHERE " + DbColumnValue + " = " + v_value + " AND " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label, true) + " AND " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + ") UPDATE " + DbTableName + " SET " + DbColumnLabel + " = " + m_sqlProxy.SQLEncode(label, true) + ", " + DbColumnSelectable + " = " + (selectable ? "1" : "0") + " WHERE " + DbColumnValue + " = " + v_value);
                     SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(updateIfDifferentQuery, transaction));
                 }
                 else

@@ -190,7 +190,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService
 
 									// The first attempt reports Sending, later ones report
 									// Resending.
-									await ChangeTicketStatusAsync(ticket, ticket.Retries == 1 ? PrivilegedWorkerTicketStatus.Sending : PrivilegedWorkerTicketStatus.Resending, ct);
+									await ChangeTicketStatusAsync(ticket, ticket.Retries == 1 ? PrivilegedWorkerTicketStatus.Sending : PrivilegedWorkerTicketStatus.Retrying, ct);
 									var srcFile = new FileInfo(Path.GetFullPath(ticket.StagingFilePath));
 
 									// check that file is not missing before sending
