@@ -415,7 +415,7 @@ namespace Renvolia.Watchdoc.Crystal
 									case Ping.PingErrorCode.DnsNotFound:
 										res.Result = "DNSNOTFOUND";
 										return res;
-									case Ping.PingErrorCode.TimedOut:
+									case Ping.PingErrorCode.TimeOut:
 										res.Result = "PINGTIMEOUT";
 										res.ErrorCode = "TimeOut";
 										return res;
@@ -423,7 +423,7 @@ namespace Renvolia.Watchdoc.Crystal
 										res.Result = "PINGERROR";
 										res.ErrorCode = "SocketError";
 										return res;
-									case Ping.PingErrorCode.InternalError:
+									case Ping.PingErrorCode.Failed:
 										res.Result = "PINGERROR";
 										res.ErrorCode = "InternalPingError";
 										return res;
