@@ -38,7 +38,7 @@ namespace Renvolia.Networking
 		}
 
 		/// <summary>Returns true for the self-assigned addresses (169.254/16, fe80::/10)</summary>
-		public static bool IsLinkLocal(IPAddress address)
+		public static bool IsLinkLocal(this IPAddress address)
 		{
 			if (address.AddressFamily == AddressFamily.InterNetworkV6) return address.IsIPv6LinkLocal;
 			var bytes = address.GetAddressBytes();

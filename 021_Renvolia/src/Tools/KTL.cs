@@ -74,8 +74,8 @@ namespace Renvolia.Tools
 			return true;
 		}
 
-		/// <summary>Throws if the id can't be spliced into an XPath expression between quotes</summary>
-		public static void CheckIsValidXmlId(this string id, string paramName = "id")
+		/// <summary>Throws if the id can't be spliced into an XPath expression between quotes, else returns it</summary>
+		public static string CheckIsValidXmlId(this string id, string paramName = "id")
 		{
 			if (string.IsNullOrEmpty(id)) throw new ArgumentException("The id cannot be empty", paramName ?? "id");
 			foreach (char c in id)
@@ -85,6 +85,7 @@ namespace Renvolia.Tools
 					throw new ArgumentException($"The id '{id}' contains the forbidden character '{c}'", paramName ?? "id");
 				}
 			}
+			return id;
 		}
 
 		/// <summary>Creates, under node, every element of a path such as "a/b/c" (or attribute, "a/@b") that is missing, and returns the last one</summary>

@@ -350,7 +350,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			if (jobs == null || jobs.Length == 0)
 			{
-				if (Sioux.IsProfile) Sioux.Debug("No residual jobs found for printer '{0}'".Put(m_name));
+				if (Sioux.IsProfile) Sioux.Debug(string.Format("No residual jobs found for printer '{0}'", m_name));
 				return;
 			}
 			if (Sioux.IsVerbose) Sioux.Verbose(String.Format("Found {0:N0} residual jobs for printer '{1}'", jobs.Length, m_name));
@@ -708,7 +708,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 					catch (Exception e)
 					{
-						throw new InvalidOperationException("Failed to unblock {0}. Printing sub-system failed with error: {1}".Put(this, e.Message), e);
+						throw new InvalidOperationException(string.Format("Failed to unblock {0}. Printing sub-system failed with error: {1}", this, e.Message), e);
 					}
 
 					// wrap the job

@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							// CheckCertificateIsValid.
 							collection.Add(context.Server.GetRootCertificate());
 
-							if (CertificateHelper.CheckCertificateIsValid(identity.Certificate, collection, collection, DateTime.Now) != CertificateVerificationStatus.OK)
+							if (CertificateHelper.CheckCertificateIsValid(identity.Certificate, collection, collection, DateTime.Now) != X509ChainStatusFlags.NoError)
 							{
 								throw new CryptographicException("The remote certificate '" + identity.Certificate.Thumbprint + "' is not validated by the CA '" + collection[0].Thumbprint + "'");
 							}

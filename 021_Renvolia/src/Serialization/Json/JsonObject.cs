@@ -59,6 +59,14 @@ namespace Renvolia.Serialization.Json
 			return obj;
 		}
 
+		/// <summary>Converts the entries of a dictionary into a JSON object, each value by <paramref name="selector"/></summary>
+		public static JsonObject FromDictionary<TValue>(IDictionary<string, TValue> items, Func<TValue, JsonValue> selector)
+		{
+			var obj = new JsonObject();
+			foreach (var kv in items) obj[kv.Key] = selector(kv.Value);
+			return obj;
+		}
+
 		#endregion
 
 		#region Dictionary...

@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
             // A loaded template keeps the GUID stored in @item-guid. It is empty when the
             // attribute is absent.
             this.m_guid = this.m_config.GetString("@item-guid", string.Empty);
-            this.m_type = this.m_config.GetEnum<FinishingType>("@type");
+            this.m_type = this.m_config.GetEnum<FinishingType>("@type", FinishingType.Unknown);
             // Falls back to the id when no name element exists.
             this.m_name = this.m_config.GetString("name", this.m_id);
         }

@@ -81,8 +81,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 					}
 				}
 
-				FinishingType type = node.GetAttributeEnum("type", FinishingType.None);
-				if (type == FinishingType.None)
+				FinishingType type = node.GetAttributeEnum("type", FinishingType.Unknown);
+				if (type == FinishingType.Unknown)
 				{
 					if (Sioux.IsWarning)
 					{
@@ -145,7 +145,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 		{
 			FinishingTemplateBase template = null;
 
-			if (type == FinishingType.TrayRouting)
+			if (type == FinishingType.InputTray)
 			{
 				// tray routing finishing template
 				template = new InputTraysTemplate(this.Context, id, node);
@@ -300,7 +300,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 			var nodecfgTemplate = this.GetTemplateNode(id);
 
 			// ressort un enum sur le type passé en paramétre par le xml
-			FinishingType type = xmld.GetTagEnum("/finishing-template/@type", FinishingType.None);
+			FinishingType type = xmld.GetTagEnum("/finishing-template/@type", FinishingType.Unknown);
 
 			// on s'occupe d'incrémenter de version.
 			var version = 0L;
@@ -401,7 +401,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 			var printerVendor = attributes.Get<string>("Vendor");
 
 			// check for trays finishing template
-			if (!queue.HasFinishingTemplate(FinishingType.TrayRouting))
+			if (!queue.HasFinishingTemplate(FinishingType.InputTray))
 			{
 				var trayList = attributes.Get<List<string>>("MediaSourceSupported");
 				if (trayList == null || trayList.Count == 0)

@@ -63,7 +63,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 
 		/// <summary>Create an instance by explicit values</summary>
 		internal InputTraysTemplate(WatchdocContext context, string id, string name, List<InputTrayTemplate> trays)
-			: base(context, id, name, FinishingType.TrayRouting)
+			: base(context, id, name, FinishingType.InputTray)
 		{
 			this.Trays = trays;
 		}
