@@ -21,10 +21,10 @@ using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Quotas;
 using Renvolia.Watchdoc.Scheduling;
+using Task = System.Threading.Tasks.Task;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using Renvolia.Watchdoc.Statistics;
-using Oem;
 
 namespace Renvolia.Watchdoc.Queues
 {

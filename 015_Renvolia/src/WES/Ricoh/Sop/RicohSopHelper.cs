@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.Collections.Concurrent;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Injection;
@@ -11,19 +10,12 @@ using Renvolia.Serialization;
 using Renvolia.WES.Controllers;
 using Renvolia.WES.Java;
 using Renvolia.WES.V30;
-using Renvolia.Web.Core.Toolkit;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Hosting.Bundles;
-using Renvolia.Web.Hosting.Content;
-using Renvolia.Web.Http;
-using Renvolia.Web.Http.Core.Routing;
 using Renvolia.Web.Mvc;
 using Renvolia.WES.Ricoh.Controllers;
 using Renvolia.Watchdoc.HAL;
-using Renvolia.Watchdoc.Identity;
 using Renvolia.Watchdoc.Instances;
-using Renvolia.Watchdoc.Jobs.States.Queue;
-using Renvolia.Watchdoc.Jobs.Tickets;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers;
@@ -192,7 +184,7 @@ namespace Renvolia.WES.Ricoh.Sop
 
             // Everything under "~/Content" is served from the shared provider and may be cached
             // for one hour.
-            app.Dispatcher.MapFolder("~/Content", contentProvider: commonProvider, contentType: null, cacheDuration: _ => TimeSpan.FromHours(1));
+            app.Dispatcher.MapFolder("~/Content", contentProvider: commonProvider, name: null, expiration: _ => TimeSpan.FromHours(1));
 
             app.Dispatcher.RegisterController<RicohSopConfigController>();
 
