@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// message unless a job sets one below.
 			m_jobStatusMessage = null;
 			// si périphérique actif, vérifier l'état des jobs
-			if (m_deviceStatus == HALDeviceStatus.Ready || m_deviceStatus == HALDeviceStatus.PowerSave || m_deviceStatus == HALDeviceStatus.Busy)
+			if (m_deviceStatus == HALDeviceStatus.Ready || m_deviceStatus == HALDeviceStatus.PowerSave || m_deviceStatus == HALDeviceStatus.Processing)
 			{
 				// détecter une erreur bloquante sur un job
 				bool hasActiveJob = false;
@@ -309,7 +309,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				}
 				else if (hasActiveJob)
 				{
-					m_deviceStatus = HALDeviceStatus.Busy;
+					m_deviceStatus = HALDeviceStatus.Processing;
 					m_jobStatusMessage = referenceJobMessage;
 				}
 			}
@@ -538,7 +538,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				case HALDeviceStatus.Error:
 					m_queue.OnPrinterError(this, status);
 					break;
-				case HALDeviceStatus.Busy:
+				case HALDeviceStatus.Processing:
 					m_queue.OnPrinterProcessing(this);
 					break;
 				case HALDeviceStatus.Offline:

@@ -547,7 +547,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							// failing queue not stop the others.
 							if (q.IsEnabled)
 							{
-								q.Disable(QueueDisabledReason.LicenseRestriction);
+								q.Disable(QueueDisabledReason.NoLicense);
 							}
 						}
 						catch (Exception e)

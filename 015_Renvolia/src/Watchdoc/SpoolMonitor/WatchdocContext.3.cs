@@ -356,7 +356,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					Interlocked.Increment(ref m_externalQueueCount); // 6
 					break;
 
-				case QueueType.Netmon:
+				case QueueType.NetMon:
 					Interlocked.Increment(ref m_netMonQueueCount); // 3
 					break;
 
@@ -364,7 +364,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					Interlocked.Increment(ref m_proxyQueueCount); // 9
 					break;
 
-				case QueueType.Job:
+				case QueueType.Virtual:
 					Interlocked.Increment(ref m_jobQueueCount); // 8
 					break;
 
@@ -410,7 +410,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							Interlocked.Decrement(ref m_externalQueueCount); // 6
 							break;
 
-						case QueueType.Netmon:
+						case QueueType.NetMon:
 							Interlocked.Decrement(ref m_netMonQueueCount); // 3
 							break;
 
@@ -418,7 +418,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							Interlocked.Decrement(ref m_proxyQueueCount); // 9
 							break;
 
-						case QueueType.Job:
+						case QueueType.Virtual:
 							Interlocked.Decrement(ref m_jobQueueCount); // 8
 							break;
 

@@ -386,7 +386,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							{
 								Sioux.Warning("The queue " + q.Id + " won't be activated, because it is exceeding the maximum number of queues allowed by the user licence.");
 							}
-							else if (q.DisabledReason == QueueDisabledReason.AdminMaintenance)
+							else if (q.DisabledReason == QueueDisabledReason.ByAdmin)
 							{
 								Sioux.Info("The queue " + q.Id + " won't be activated, because it has been disabled by an administrator");
 							}
@@ -408,7 +408,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							{
 								Sioux.Error($"WARNING! There is already a queue '{q.Id}' defined in the configuration! This queue will be ignored. Please edit the config.xml file and remove or rename the duplicate queue");
 							}
-							q.Disable(QueueDisabledReason.ConfigError);
+							q.Disable(QueueDisabledReason.InternalError);
 							q = null;
 							needsSaving = true;
 						}
@@ -793,7 +793,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// Select is lazy, so ToList must run inside the using block: it forces every
 				// lookup while the read lock is held, and entries that resolve to null are then
 				// dropped.
-				return queueIds.Select((id) => GetQueueCommon<T>(id, failIfMissing, filter)).Where(q => q != null).ToList();
+				return queueIds.Select((id) => GetQueueCommon<T>(id, failIfMissing, filter)).WhereNotNull().ToList();
 			}
 		}
 

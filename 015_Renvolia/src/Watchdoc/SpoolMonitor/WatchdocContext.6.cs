@@ -478,7 +478,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				{
 					// distributors cannot report errors
 					HALDeviceStatus status = q.Status;
-					if (status == HALDeviceStatus.HAL_STATUS_ERROR || status == HALDeviceStatus.HAL_STATUS_OFFLINE)
+					if (status == HALDeviceStatus.Error || status == HALDeviceStatus.Offline)
 					{
 						return true;
 					}

@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 					sched.OnTaskFailed = (evt) =>
 					{
-						this.Notifications.SendAdminErrorEvent(evt.msg, evt.error);
+						this.Notifications.SendAdminErrorEvent(evt.Error, evt.Exception);
 					};
 					// The scheduler is only created here; it is started further down, after
 					// statistics, data logging and quotas have had their first Init.
