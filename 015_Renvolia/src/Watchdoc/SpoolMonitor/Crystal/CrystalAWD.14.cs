@@ -135,7 +135,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					return false;
 				}
 
-				stats.DataReplicationStart(isurgent: true);
+				stats.DataReplicationStart(true);
 
 				return true;
 			}

@@ -1009,7 +1009,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					ct.ThrowIfCancellationRequested();
 
 					// get the remote count
-					var json = query.ResultAsJsonObject(allowNull: false);
+					var json = query.ResultAsJsonObject(required: true);
 					if (json == null)
 					{
 						return (

@@ -706,7 +706,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 
 							var oldBalance = pmv.Value;
-							var pmvResult = pmv.DebitWithResult(cost);
+							var pmvResult = pmv.DebitWithResult(cost, false);
 							if (pmvResult.ErrorCode != TransactionErrorCode.Success)
 							{
 								s_builder.WriteAttribute(sb, "result", "FAILED");

@@ -75,7 +75,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				//filters queues returns analysers
-				var analysers = CrystalAWD.FilterAndSortQueuesBy(derived, sort, restrict
+				IEnumerable<IPrinterQueue> analysers = CrystalAWD.FilterAndSortQueuesBy(derived, sort, restrict
 					, out int defaultCount, out int enabledCount, out int disabledCount, out int remoteCount, out int usedCount
 					, out int errorCount, out int supplieCount, out int physicalCount, out int virtualCount, out int universalCount
 					, out int externalCount, out int vipCount);
