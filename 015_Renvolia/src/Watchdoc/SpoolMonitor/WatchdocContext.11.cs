@@ -123,7 +123,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						var cu = this.ClusterManager.ConfigUpdater;
 						if (cu != null)
 						{
-							foreach (var queue in this.EnumPrinterQueues<PhysicalQueue>(includeDisabled: false))
+							foreach (var queue in this.EnumPrinterQueues<PhysicalQueue>(false))
 							{
 								if (queue.IsEnabled)
 								{

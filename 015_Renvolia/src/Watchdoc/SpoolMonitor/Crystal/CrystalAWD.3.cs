@@ -20,6 +20,7 @@ using Renvolia.Crypto;
 using Renvolia.Authentication;
 using Renvolia.Watchdoc.SpoolMonitor.Distributed;
 using Renvolia.Data;
+using Renvolia.Win32.DirectoryServices;
 using static Renvolia.Watchdoc.SpoolMonitor.AWDSpoolMonitor;
 using System.IO.Compression;
 
@@ -633,7 +634,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								// login, server and database, with no password. Other non-fatal
 								// errors are rethrown unchanged, and fatal ones bypass this
 								// filter.
-								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, connectionUrl: dbmtype + "://" + login + "@" + server + "/" + database));
+								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, securedConnectionString: dbmtype + "://" + login + "@" + server + "/" + database));
 							}
 
 							throw;
@@ -654,7 +655,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						{
 							if (SqlHelper.IsSqlError(e))
 							{
-								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, connectionUrl: dbmtype + "://" + login + "@" + server + "/" + database));
+								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, securedConnectionString: dbmtype + "://" + login + "@" + server + "/" + database));
 							}
 
 							throw;
@@ -681,7 +682,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						{
 							if (SqlHelper.IsSqlError(e))
 							{
-								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, connectionUrl: dbmtype + "://" + login + "@" + server + "/" + database));
+								throw new Exception(e.GetType().Name + ": " + SqlHelper.GetErrorMessage(e, database: database, login: login, securedConnectionString: dbmtype + "://" + login + "@" + server + "/" + database));
 							}
 
 							throw;
@@ -805,7 +806,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				switch (sqlType.Family)
 				{
-					case SqlServerFamily.MsSql:
+					case SqlServerFamily.MSSQL:
 						{
 							// A database name is required before any script is chosen.
 							if (string.IsNullOrEmpty(database))
@@ -837,7 +838,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						}
 						break;
 
-					case SqlServerFamily.Sqlite:
+					case SqlServerFamily.SQLite:
 						{
 							// SQLite support is checked first, so missing native libraries give a
 							// clear message instead of a failure inside the script run.
@@ -1053,13 +1054,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					login: login,
 					password: password,
 					options: options,
-					integratedSecurity: integratedSecurity,		// connect using the AWD Windows NT user
-					connectionTimeout: 0,
-					probeTimeout: 0
+					useSspi: integratedSecurity,		// connect using the AWD Windows NT user
+					cnxTimeout: 0,
+					cmdTimeout: 0
 				);
 
 				// find the list of database on the server
-				var dbs = SqlHelper.ListDatabasesOnServer(proxy, includeSystem: false);
+				var dbs = SqlHelper.ListDatabasesOnServer(proxy, showSystemDatabases: false);
 
 				StringBuilder sb = s_builder.OpenResponse(null);
 
@@ -1079,7 +1080,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							s_builder.WriteAttribute(sb, "system", true);
 						}
 						// check if the requested database is a valid WD database (has the tables we know of)
-						var matching = proxy.CheckHasMatchingTable(db.Name, StatCollector.Tables.Documents, "docID");
+						var matching = proxy.CheckHasMatchingTable(db.Name, StatCollector.Tables.Documents, "docID", false);
 						switch (matching.Item1)
 						{
 							case SqlProxy.MatchingTableTestResult.AccessDenied:
@@ -1087,12 +1088,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								s_builder.WriteAttribute(sb, "error-msg", matching.Item2);
 								break;
 
-							case SqlProxy.MatchingTableTestResult.ConnectionFailed:
+							case SqlProxy.MatchingTableTestResult.Error:
 								s_builder.WriteAttribute(sb, "error", "server_error");
 								s_builder.WriteAttribute(sb, "error-msg", matching.Item2);
 								break;
 
-							case SqlProxy.MatchingTableTestResult.Matching:
+							case SqlProxy.MatchingTableTestResult.Found:
 								s_builder.WriteAttribute(sb, "stats", true);
 								break;
 						}
@@ -1101,13 +1102,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						// After a connection failure they still run.
 						if (matching.Item1 != SqlProxy.MatchingTableTestResult.AccessDenied)
 						{ // pmv
-							if (proxy.CheckHasMatchingTable(db.Name, "pmv", "pmvID").Item1 == SqlProxy.MatchingTableTestResult.Matching)
+							if (proxy.CheckHasMatchingTable(db.Name, "pmv", "pmvID", false).Item1 == SqlProxy.MatchingTableTestResult.Found)
 							{
 								s_builder.WriteAttribute(sb, "pmv", true);
 							}
 
 							// interserver
-							if (proxy.CheckHasMatchingTable(db.Name, "device_settings", "devID").Item1 == SqlProxy.MatchingTableTestResult.Matching)
+							if (proxy.CheckHasMatchingTable(db.Name, "device_settings", "devID", false).Item1 == SqlProxy.MatchingTableTestResult.Found)
 							{
 								s_builder.WriteAttribute(sb, "interserver", true);
 							}

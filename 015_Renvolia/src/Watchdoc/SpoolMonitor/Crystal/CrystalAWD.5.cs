@@ -411,7 +411,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						if (jq.Shadow != null)
 							this.Queues.OutputDeviceInfo(sb, jq.Shadow.Device, true, true, srv_messages);
 						WesDeviceSessionHandler mgr;
-						if (!jq.IsVirtualQueue && jq.TryGetDeviceSessionHandler(out mgr))
+						if (!jq.IsVirtualQueue && jq.TryGetDeviceSessionHandler(out mgr, false))
 							this.Queues.OutputDspDeviceSessionInfo(sb, mgr);
 					}
 					s_builder.WriteLine(sb, "</awd:queue>", 2);
@@ -668,7 +668,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				return Array.Empty<byte>();
 
 			KTL.CheckIsValidXmlId(sslCertId);
-			XmlNode certificatesNode = Context.GetConfigNode("certificates", true);
+			XmlNode certificatesNode = Context.GetConfigNode("certificates", true).Node;
 			XmlNode certNode = certificatesNode.SelectSingleNode("certificate[@id='" + sslCertId + "']");
 			if (certNode == null)
 				return Array.Empty<byte>();
