@@ -112,7 +112,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					message = "Spooling queue is paused...";
 					break;
 				case SpoolerQueueStatus.Busy:
-					m_deviceStatus = HALDeviceStatus.Busy;
+					m_deviceStatus = HALDeviceStatus.Processing;
 					break;
 				default:
 					m_deviceStatus = HALDeviceStatus.Unknown;

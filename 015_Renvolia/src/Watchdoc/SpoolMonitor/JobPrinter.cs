@@ -370,7 +370,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					// printers so they are not printed twice, and are resumed on shadow printers.
 					if (j.Status == HALJobStatus.Completed)
 					{
-						j.Delete(JobDeletionReason.CleanUp);
+						j.Delete(JobDeletionReason.ByService);
 					}
 					else if (!IsShadow)
 					{ // ensure that we will not print it twice!

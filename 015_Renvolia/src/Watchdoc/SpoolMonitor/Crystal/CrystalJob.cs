@@ -847,7 +847,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						try
 						{
-							bool deleted = job.Delete(JobDeletionReason.User, token);
+							bool deleted = job.Delete(JobDeletionReason.ByUser, token);
 							s_builder.WriteAttribute(sb, "result", deleted ? "OK" : "FAILED");
 						}
 						catch (Exception e)
@@ -1036,7 +1036,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 					try
 					{
-						job.Delete(JobDeletionReason.DeleteAll, token);
+						job.Delete(JobDeletionReason.ByAdmin, token);
 					}
 					catch (Exception e)
 					{ // On ignore l'erreur et on passe au job suivant
@@ -1156,7 +1156,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					throw new ArgumentException("The Job[" + job_id + "] does not exist", nameof(job_id));
 				}
 
-				job.Delete(JobDeletionReason.DeleteAll, token);
+				job.Delete(JobDeletionReason.ByAdmin, token);
 			}
 			catch (Exception ex)
 			{
