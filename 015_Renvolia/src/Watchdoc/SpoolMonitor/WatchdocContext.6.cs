@@ -478,7 +478,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				{
 					// distributors cannot report errors
 					HALDeviceStatus status = q.Status;
-					if (status == HALDeviceStatus.HAL_STATUS_ERROR || status == HALDeviceStatus.HAL_STATUS_OFFLINE)
+					if (status == HALDeviceStatus.Error || status == HALDeviceStatus.Offline)
 					{
 						return true;
 					}
@@ -800,7 +800,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		#region Monitoring/Auditing...
 
-		internal void AuditConfigChanged(string message, Token? token)
+		internal void AuditConfigChanged(string message, Token? token = null)
 		{
 			string msg = message;
 			if (token != null)

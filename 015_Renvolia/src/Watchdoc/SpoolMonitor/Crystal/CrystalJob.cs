@@ -706,8 +706,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 
 							var oldBalance = pmv.Value;
-							var pmvResult = pmv.DebitWithResult(cost);
-							if (pmvResult.ErrorCode != TransactionErrorCode.Ok)
+							var pmvResult = pmv.DebitWithResult(cost, false);
+							if (pmvResult.ErrorCode != TransactionErrorCode.Success)
 							{
 								s_builder.WriteAttribute(sb, "result", "FAILED");
 								s_builder.WriteAttribute(sb, "errormsg", $"Payment failed : {pmvResult}");
@@ -847,7 +847,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						try
 						{
-							bool deleted = job.Delete(JobDeletionReason.User, token);
+							bool deleted = job.Delete(JobDeletionReason.ByUser, token);
 							s_builder.WriteAttribute(sb, "result", deleted ? "OK" : "FAILED");
 						}
 						catch (Exception e)
@@ -1036,7 +1036,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 					try
 					{
-						job.Delete(JobDeletionReason.DeleteAll, token);
+						job.Delete(JobDeletionReason.ByAdmin, token);
 					}
 					catch (Exception e)
 					{ // On ignore l'erreur et on passe au job suivant
@@ -1156,7 +1156,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					throw new ArgumentException("The Job[" + job_id + "] does not exist", nameof(job_id));
 				}
 
-				job.Delete(JobDeletionReason.DeleteAll, token);
+				job.Delete(JobDeletionReason.ByAdmin, token);
 			}
 			catch (Exception ex)
 			{
@@ -1614,7 +1614,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					Width = 96,
 					Height = 135,
-					Quality = PageRenderingQuality.Draft,
+					Quality = PageRenderingQuality.UltraLowQuality,
 				};
 
 				PreviewParams previewParams = defaultThumbParams;
@@ -1704,7 +1704,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							case PageRenderingPurpose.Thumbnail: { previewParams.Quality = this.Context.PreviewCache.ThumbnailQuality; break; }
 							case PageRenderingPurpose.Browse: { previewParams.Quality = this.Context.PreviewCache.BrowseQuality; break; }
 							case PageRenderingPurpose.Review: { previewParams.Quality = this.Context.PreviewCache.ReviewQuality; break; }
-							default: { previewParams.Quality = PageRenderingQuality.Best; break; }
+							default: { previewParams.Quality = PageRenderingQuality.UltimateQuality; break; }
 						}
 					}
 					else
