@@ -545,7 +545,7 @@ namespace Renvolia.Watchdoc.Filters
 
 		public int Weight
 		{
-			get { return m_config.GetInt("weight"); }
+			get { return m_config.GetInt("weight", 0); }
 		}
 
 		public string ContactEmail
@@ -555,7 +555,7 @@ namespace Renvolia.Watchdoc.Filters
 
 		public bool HiddenFromStatistics
 		{
-			get { return m_config.GetBoolean("stats-hidden"); }
+			get { return m_config.GetBoolean("stats-hidden", false); }
 		}
 
 		#endregion
@@ -616,12 +616,12 @@ namespace Renvolia.Watchdoc.Filters
 
 		public DateTime ItemLastModified
 		{
-			get { return m_config.GetDate("@item-modified"); }
+			get { return m_config.GetDate("@item-modified", DateTime.MinValue); }
 		}
 
 		public DateTime ItemLastModifiedUtc
 		{
-			get { return m_config.GetDate("@item-modified-utc"); }
+			get { return m_config.GetDate("@item-modified-utc", DateTime.MinValue); }
 		}
 
 		public string ItemEtag
@@ -632,7 +632,7 @@ namespace Renvolia.Watchdoc.Filters
 		public bool ItemScopeIsLocal
 		{
 			// Local unless is-global is set to true.
-			get { return !m_config.GetBoolean("is-global"); }
+			get { return !m_config.GetBoolean("is-global", false); }
 		}
 
 		public string ItemOwner

@@ -63,18 +63,18 @@ namespace Renvolia.Watchdoc.Pricings
 				// match, and the tag is removed below, so each pricing goes through this once.
 				foreach (XmlNode node in this.ConfigPricings.SelectNodes("pricing[duplex-ignore]"))
 				{
-					bool ignore = GetTagBool(node, "duplex-ignore", false);
+					bool ignore = KTL.GetTagBool(node, "duplex-ignore", false);
 					if (!ignore)
 					{
 						// set multiplicator
-						double factor = GetTagDouble(node, "duplex-multiplicator", 100);
+						double factor = KTL.GetTagDouble(node, "duplex-multiplicator", 100);
 						// The stored factor is halved to give the new multiplicator, e.g. the
 						// default 100 gives 50.
 						double ratio = factor / 2;
-						CreateNodeIfMissing(node, "duplex-multiplicator", ratio.ToString(System.Globalization.CultureInfo.InvariantCulture));
-						if (Sioux.IsWarning) Sioux.Warning("Pricing '" + GetTag(node, "pricing-name", string.Empty) + "' has been converted to the new Duplex settings! The duplex factor was changed from " + factor + "% to " + ratio + "%");
+						KTL.CreateNodeIfMissing(node, "duplex-multiplicator", ratio.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						if (Sioux.IsWarning) Sioux.Warning("Pricing '" + KTL.GetTag(node, "pricing-name", string.Empty) + "' has been converted to the new Duplex settings! The duplex factor was changed from " + factor + "% to " + ratio + "%");
 					}
-					RemoveNodeIfFound(node, "duplex-ignore");
+					KTL.RemoveNodeIfFound(node, "duplex-ignore");
 					// Any migrated node, even one left unchanged because duplex-ignore was true,
 					// marks the configuration as needing a save.
 					firstTime = true;
@@ -83,7 +83,7 @@ namespace Renvolia.Watchdoc.Pricings
 				this.Schemes.Clear();
 				foreach (XmlNode node in this.ConfigPricings.SelectNodes("pricing"))
 				{
-					string id = GetAttribute(node, "id", null);
+					string id = KTL.GetAttribute(node, "id", null);
 					// Pricing nodes without an id are skipped without a log entry.
 					if (id == null) continue;
 					try
@@ -388,7 +388,7 @@ namespace Renvolia.Watchdoc.Pricings
 					var other = this.ConfigCheckout.SelectSingleNode("pricings/pricing[@item-guid='" + guid + "']");
 					// The id is unknown but the GUID is already used locally under another id.
 					// Failing here avoids creating a second pricing with the same GUID.
-					if (other != null) throw new InvalidOperationException("Pricing configuration is out of synch: The pricing with GUID '" + guid + "' is named '" + GetAttribute(other, "id", "?") + "' locally, but '" + id + "' on the master. Please delete or rename the local pricing and try again.");
+					if (other != null) throw new InvalidOperationException("Pricing configuration is out of synch: The pricing with GUID '" + guid + "' is named '" + KTL.GetAttribute(other, "id", "?") + "' locally, but '" + id + "' on the master. Please delete or rename the local pricing and try again.");
 				}
 
 				if (scheme == null)
@@ -438,7 +438,7 @@ namespace Renvolia.Watchdoc.Pricings
 					var other = this.ConfigCheckout.SelectSingleNode("pricings/pricing[@item-guid='" + guid + "']");
 					// Nothing to delete counts as success, so repeating a removal is harmless.
 					if (other == null) return;
-					throw new InvalidOperationException("Cannot delete pricing '" + id + "' with GUID '" + guid + "' because there is another pricing '" + GetAttribute(other, "id", "?") + "' using the same GUID! You will need to update the config manually");
+					throw new InvalidOperationException("Cannot delete pricing '" + id + "' with GUID '" + guid + "' because there is another pricing '" + KTL.GetAttribute(other, "id", "?") + "' using the same GUID! You will need to update the config manually");
 				}
 
 				// double check just in case

@@ -128,7 +128,9 @@ namespace Renvolia.Watchdoc.Pricings
 		{
 			Contract.NotNull(log);
 
-			return Compute(log.LogicalPages, log.ColorPages, log.Copies, log.IsColor, log.IsDuplex, log.Media, log.SurfaceRatio, log.IsLargeFormat);
+			// the log names its paper format, whose surface gives the ratio to an A4 page
+			double surfaceRatio = String.IsNullOrEmpty(log.Media) ? 0 : PageFormat.FromName(log.Media).SurfaceA4;
+			return Compute(log.LogicalPages, log.ColorPages, log.Copies, log.IsColor, log.IsDuplex, log.Media, surfaceRatio, PageFormat.IsLargeFormat(surfaceRatio));
 		}
 
 		/// <summary>Price of one page of the given format, without the cost of the operation</summary>

@@ -207,7 +207,7 @@ namespace Renvolia.Watchdoc.Profiles
 		/// <summary>Renvoie la version de cet objet (0 si non versionné)</summary>
 		public long ItemVersion
 		{
-			get { return m_config.GetLong("@item-version"); }
+			get { return m_config.GetLong("@item-version", 0L); }
 		}
 
 		/// <summary>Renvoie l'identifiant de cet objet</summary>
@@ -219,7 +219,7 @@ namespace Renvolia.Watchdoc.Profiles
 		/// <summary>Renvoie true si la portée de cet objet est locale</summary>
 		public bool ItemScopeIsLocal
 		{
-			get { return !m_config.GetBoolean("is-global"); }
+			get { return !m_config.GetBoolean("is-global", false); }
 		}
 
 		/// <summary>Renvoie l'adresse UID du spool monitor propriétaire de cet objet</summary>
@@ -232,13 +232,13 @@ namespace Renvolia.Watchdoc.Profiles
 		/// <summary>Renvoie la date de dernière modification de cet objet (DateTime.MinValue si inconnu)</summary>
 		public DateTime ItemLastModified
 		{
-			get { return m_config.GetDate("@item-modified"); }
+			get { return m_config.GetDate("@item-modified", DateTime.MinValue); }
 		}
 
 		/// <summary>Renvoie la date/heure UTC de dernière modification de cet objet (DateTime.MinValue si inconnu)</summary>
 		public DateTime ItemLastModifiedUtc
 		{
-			get { return m_config.GetDate("@item-modified-utc"); }
+			get { return m_config.GetDate("@item-modified-utc", DateTime.MinValue); }
 		}
 
 		/// <summary>Renvoie l'etag</summary>

@@ -101,13 +101,13 @@ namespace Renvolia.Watchdoc.Profiles
 		/// <summary>True if the ACL has been enabled by the user</summary>
 		public bool IsEnabled
 		{
-			get { return m_config.GetBoolean("@enabled"); }
+			get { return m_config.GetBoolean("@enabled", false); }
 		}
 
 		/// <summary>Returns true if the ACL is Predefined or Customized : In mode predefined, the connexion to the profile is immutable and managed by the server. In mode Custom, the user can custom its own conditions.</summary>
 		public bool IsCustom
 		{
-			get { return m_config.GetBoolean("@custom"); }
+			get { return m_config.GetBoolean("@custom", false); }
 		}
 
 		/// <summary>Returns the Profile Id linked to the acl.</summary>

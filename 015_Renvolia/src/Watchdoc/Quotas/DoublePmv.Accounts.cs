@@ -12,9 +12,9 @@ namespace Renvolia.Watchdoc.Quotas
         public TransactionErrorCode SimulateCredit(double value)
         {
             if (value < 0)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
             if (Manager.Manager.IsReadOnly)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
 
             return First.SimulateCredit(value);
         }
@@ -25,9 +25,9 @@ namespace Renvolia.Watchdoc.Quotas
         public TransactionErrorCode Credit(double value, bool doItAnyway)
         {
             if (value < 0)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
             if (Manager.Manager.IsReadOnly)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
 
             return First.Credit(value, doItAnyway);
         }
@@ -40,21 +40,21 @@ namespace Renvolia.Watchdoc.Quotas
             var error = First.Reset(manual, onlyOnceIfPeriodsMissed, out var firstDelta);
             var secondError = Second.Reset(manual, onlyOnceIfPeriodsMissed, out var secondDelta);
             delta = firstDelta + secondDelta;
-            return error != TransactionErrorCode.Ok ? error : secondError;
+            return error != TransactionErrorCode.Success ? error : secondError;
         }
 
         public TransactionErrorCode Lock()
         {
             var error = First.Lock();
             var secondError = Second.Lock();
-            return error != TransactionErrorCode.Ok ? error : secondError;
+            return error != TransactionErrorCode.Success ? error : secondError;
         }
 
         public TransactionErrorCode UnLock()
         {
             var error = First.UnLock();
             var secondError = Second.UnLock();
-            return error != TransactionErrorCode.Ok ? error : secondError;
+            return error != TransactionErrorCode.Success ? error : secondError;
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 				this.Start();
 			}
 			
-			if (m_productName.IsNullOrEmpty())
+			if (string.IsNullOrEmpty(m_productName))
 			{
 				this.OemInit();
 			}
@@ -823,7 +823,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 			// Also usable directly for synchronous sending, even before Init.
 			ct.ThrowIfCancellationRequested();
 
-			if (m_productName.IsNullOrEmpty())
+			if (string.IsNullOrEmpty(m_productName))
 			{
 				this.OemInit();
 			}
