@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 using System.Xml;
 using Renvolia.Globalization;
-using Renvolia.Threading.Utils;
 using Renvolia.Web;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -16,31 +15,17 @@ using Renvolia.Web.Mvc;
 using Renvolia.Injection;
 using System.Linq;
 using System.Threading.Tasks;
-using Renvolia.AuthenticationManager.Models;
-using Renvolia.Collections.Caching.Async;
-using Renvolia.Collections.Concurrent;
 using Renvolia.ExpertSystem;
-using Renvolia.Runtime.Converters;
-using Renvolia.Security.Client;
 using Renvolia.Threading.Tasks;
-using Renvolia.Watchdoc.Ticketing.Authentication;
 using Renvolia.Web.Soap;
 using Renvolia.WES.V30;
-using Renvolia.WES.Xerox.EIP.Modules.ValidationModules.Abstract;
-using Renvolia.Watchdoc.SpoolMonitor.WES.Extensions;
 using System.Threading;
-using Renvolia.Globalization.Deprecated;
 
 namespace Renvolia.WES.Xerox.EIP
 {
-	using Renvolia.Authorization;
-	using Renvolia.Data.Common;
-	using Renvolia.Data.Logging;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Watchdoc.Ticketing.Security.Tokens;
 	using Renvolia.Web;
 	using Renvolia.Web.Soap;
-	using Soap = Renvolia.Web.Soap.Soap;
 
 	public sealed class JbaJob
 	{
@@ -274,13 +259,13 @@ namespace Renvolia.WES.Xerox.EIP
 			application.Dispatcher.RegisterController(bundles);
 
 			// Mapped folders are served with a one-hour cache lifetime.
-			application.Dispatcher.MapFolder("~/Content/Images", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/Images", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(XeroxEipHelper).Assembly));
 			// The public "~/Content/Xerox/ScanImages" folder is served from
 			// "~/Content/V30/ScanImages" inside the SiteRoot resources.
-			application.Dispatcher.MapFolder("~/Content/Xerox/ScanImages", "~/Content/V30/ScanImages", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.SiteRoot", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/Xerox/ScanImages", "~/Content/V30/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.SiteRoot", typeof(XeroxEipHelper).Assembly));
 
-			application.Dispatcher.MapFolder("~/Content/V20", getMaxAge: content => TimeSpan.FromHours(1), provider: contentProvider);
-			application.Dispatcher.MapFolder("~/Content/ScanImages", getMaxAge: content => TimeSpan.FromHours(1), provider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(XeroxEipHelper).Assembly));
+			application.Dispatcher.MapFolder("~/Content/V20", expiration: content => TimeSpan.FromHours(1), contentProvider: contentProvider);
+			application.Dispatcher.MapFolder("~/Content/ScanImages", expiration: content => TimeSpan.FromHours(1), contentProvider: new EmbeddedResourceContentProvider(@"Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(XeroxEipHelper).Assembly));
 
 			application.Dispatcher.RegisterWebService<EipAuthController>();
 			application.Dispatcher.RegisterWebService<JbaJobLimitsController>();

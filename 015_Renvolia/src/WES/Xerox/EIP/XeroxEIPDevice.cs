@@ -19,7 +19,6 @@ using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
-using Renvolia.WES.HAL.API.Models;
 using Renvolia.WES.Scan;
 using Renvolia.WES.Xerox.Scan.Models;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -2074,7 +2073,7 @@ namespace Renvolia.WES.Xerox.EIP
 		/// Only registration and access config install this as their message filter. Without
 		/// credentials, messages go out with no header.
 		/// </summary>
-		private SoapMessageBuilder AddHeadersToMessage(SoapMessageBuilder message, SoapProtocolVersion version = SoapProtocolVersion.Soap10)
+		private SoapMessageBuilder AddHeadersToMessage(SoapMessageBuilder message, SoapProtocolVersion version = SoapProtocolVersion.Soap11)
 		{
 			if (m_credentials != null)
 			{

@@ -17,21 +17,14 @@ namespace Renvolia.Watchdoc.DSP.Rest
     using Renvolia;
     using Renvolia.Authentication;
 	using Renvolia.Authentication.SQL;
-    using Renvolia.Collections.Tuples;
-	using Renvolia.Culture;
-	using Renvolia.Data.DataLayer;
-	using Renvolia.Data.Data.JsonDb;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.IO;
 	using Renvolia.Monitoring;
 	using Renvolia.Monitoring.Reporting;
-	using Renvolia.Networking.Smtp;
-	using Renvolia.Networking.Soap;
 	using Renvolia.Ldap;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Spooling;
-	using Renvolia.Spooling.Drivers;
 	using Renvolia.Web;
 	using Renvolia.Security;
 	using Renvolia.Watchdoc.SpoolMonitor;
@@ -41,7 +34,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Web.Mvc;
 	using NodaTime;
 	using NodaTime.Text;
-	using cxConfigManagement = Renvolia.Watchdoc.ConfigManagement;
 
 	public sealed class RestServicesController : MvcController
 	{
@@ -59,7 +51,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			AzureOAuthProvider = new AzureOAuth(watchdoc);
 		}
 
-		protected override DspResult OnOptionsRequest()
+		protected internal override DspResult OnOptionsRequest()
 		{
 			string actionName = this.Action.Name;
 			this.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -169,7 +161,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			JsonObject body;
 			try
 			{
-				body = this.BodyAsJsonObject(allowNull: true);
+				body = this.BodyAsJsonObject(required: false);
 			}
 			catch (Exception ex)
 			{
@@ -241,7 +233,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Renvolia.Authentication.AzureResponseModels.UserInfosResult userInfo = await AzureOAuthProvider.GetUserInfos(directory, response.AccessToken, Cancellation);
 					if (userInfo.HasFailed())
 					{
-						return Unauthorized;
+						return Unauthorized();
 					}
 					return Json(new { userInfo.UserPrincipalName, response.AccessToken });
 				}

@@ -6,7 +6,6 @@ using Renvolia.Threading;
 using Renvolia.Tools;
 using Renvolia.Web;
 using Renvolia.Web.Client;
-using Renvolia.Watchdoc.Printing.LocalSpooling;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static Renvolia.Watchdoc.Printing.Wmps.WMPSServerConstants;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
