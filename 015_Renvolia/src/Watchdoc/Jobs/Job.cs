@@ -2199,7 +2199,7 @@ namespace Renvolia.Watchdoc.Jobs
 				try
 				{
 					if (Sioux.IsDebug) Sioux.Debug(string.Format("Analysis completed for Job[{0}] by {1}", m_id, token));
-					queue.OnJobSpooled(this);
+					queue.OnJobSpooled(this, true);
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
@@ -2698,15 +2698,15 @@ namespace Renvolia.Watchdoc.Jobs
 			var(isTransformationEnforced, desiredTransformations) = queueToUse.ReadSpoolTransformationEnforceConfig();
 			// The ticket carries LogUID so that its log lines can be matched with this job's.
 			SpoolTransformationTicket.JobToken = this.LogUID;
-			var needsTransformation = SpoolTransformationTicket.HasTransformation (SpoolFormat, document, Token, JobConfiguration, queueToUse.FinishingEditor.Capabilities, isSpoolTransformationEnforced: isTransformationEnforced, desiredJobProperties: desiredTransformations);
+			var needsTransformation = SpoolTransformationTicket.HasTransformation (SpoolFormat, document, Token, JobConfiguration, queueToUse.FinishingEditor.Capabilities, enforceTransformations: isTransformationEnforced, enforcementConfig: desiredTransformations);
 			// Brand conversion is needed when the source queue's brand differs from the output's
 			// spool edition profile.
 			var convertScheme = Queue.Brand != (outputQueue ?? Queue).FinishingEditor.SpoolEditionProfile;
 
-			SpoolEdition.ConversionQueueParameters conversionParameters = null;
+			Renvolia.SpoolEditing.SpoolEdition.ConversionQueueParameters conversionParameters = null;
 			if (convertScheme)
 			{
-				conversionParameters = new SpoolEdition.ConversionQueueParameters()
+				conversionParameters = new Renvolia.SpoolEditing.SpoolEdition.ConversionQueueParameters()
 				{
 					QueueBrand = (outputQueue ?? Queue).FinishingEditor.SpoolEditionProfile,
 					QueueModel = (outputQueue ?? Queue).Model,

@@ -184,7 +184,7 @@ namespace Renvolia.Watchdoc.Queues
 			clone.CreateNodeIfMissing("original-queue-type", node.GetTag("queue-type", null)); // could be a physical or a redirect
 			node.SetAttribute("enabled", true);
 			node.SetAttribute("paused", false);
-			node.ClearAttribute("disabled-reason");
+			node.RemoveAttribute("disabled-reason");
 			node.SetAttribute("disabled-date", DateTime.MinValue);
 			string device = node.GetAttribute("prn-shared");
 			if (!String.IsNullOrEmpty(device))

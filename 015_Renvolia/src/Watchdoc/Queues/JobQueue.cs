@@ -22,6 +22,7 @@ using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.Quotas;
 using Renvolia.Watchdoc.Scheduling;
 using Task = System.Threading.Tasks.Task;
+using static Renvolia.Oem;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using Renvolia.Watchdoc.Statistics;
@@ -1082,7 +1083,7 @@ namespace Renvolia.Watchdoc.Queues
 					// The unblock cost is dropped, so an expired job is released without payment.
 					job.UnblockCost = 0.0;
 					// The task is not awaited; the callback returns before the unblock completes.
-					var task = job.Unblock(true, false);
+					var task = job.Unblock(true, false, null, CancellationToken.None);
 					break;
 				}
 
@@ -2178,7 +2179,7 @@ namespace Renvolia.Watchdoc.Queues
 						IPmvAccount groupPmv = pmv.HasMaster ? pmv.Master : null;
 						bool wasGroupCritical = groupPmv != null && pmv.Master.IsCritical;
 
-						TransactionResult transaction = pmv.DebitWithResult(cost);
+						TransactionResult transaction = pmv.DebitWithResult(cost, false);
 						if (transaction.ErrorCode != TransactionErrorCode.Success)
 						{ // le débit a été rejeté
 							Sioux.Error(string.Format("Automatic payment for job {0} on PMV {1} has FAILED: {2}", job, pmv, transaction.ErrorCode));

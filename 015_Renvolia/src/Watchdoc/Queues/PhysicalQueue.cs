@@ -1531,7 +1531,7 @@ namespace Renvolia.Watchdoc.Queues
 			using (var job = new Job(Context, this, log, new Token(token), null))
 			{
 				// compute the cost of this job
-				var cost = job.Cost(token);
+				var cost = job.Cost(token, this);
 
 				// borrow money if needed
 				if (cost > 0 && !log.AlreadyPaid)
@@ -2221,9 +2221,9 @@ namespace Renvolia.Watchdoc.Queues
 
 			//On recharge les jobs juste après le supprimage s'il était dans la queue de l'autre device (ex: gonne from output to input)
 			if (job.IsUnblocked)
-				m_output?.Refresh(forced: true);
+				m_output?.Refresh(true);
 			else
-				m_input?.Refresh(forced: true);
+				m_input?.Refresh(true);
 		}
 
 		#endregion
@@ -2493,7 +2493,7 @@ namespace Renvolia.Watchdoc.Queues
 			//create the HALJob from underlying job
 			var halJob = new UniversalJob(id, storedJob.OriginalJobSource, storedJob.OriginalJobId, printer.Device, storedJob.GetReadStream,
 				storedJob.GetEditableFile,
-				retainFile: () => this.m_customOutput.Store.RemoveJob(id, this.Id))
+				deleteJob: () => this.m_customOutput.Store.RemoveJob(id, this.Id))
 			{
 				Title = title,
 				Status = HALJobStatus.Spooling,

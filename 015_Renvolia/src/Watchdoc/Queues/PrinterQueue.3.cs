@@ -458,8 +458,8 @@ namespace Renvolia.Watchdoc.Queues
 				Type = this.OriginalQueueType.ToString().ToUpperInvariant(),
 				Available = this.IsEnabled,
 				ForceInstall = this.IsForceInstall(),
-				Name = language.Get(this.Name),
-				Description = language.Get(this.Description),
+				Name = language.Translate(this.Name),
+				Description = language.Translate(this.Description),
 				Vendor = this.Brand,
 				Model = this.Model,
 				Location = this.GeoSiteId,
@@ -504,7 +504,7 @@ namespace Renvolia.Watchdoc.Queues
 			var documentTypes = ippAttributeObject?.Get<List<string>>("DocTypesSupported");
 			var duplex = ippAttributeObject?.Get<SupportedWithDefault<string>>("SidesSupported");
 			var color = ippAttributeObject?.Get<SupportedWithDefault<string>>("ColorSuppored");
-			var copies = ippAttributeObject?.Get<RangeWithDefault>(name: "CopiesSupported");
+			var copies = ippAttributeObject?.Get<RangeWithDefault>("CopiesSupported");
 			var mediaSize = ippAttributeObject?.Get<SupportedWithDefault<string>>("MediaSupported");
 
 			var desc = new PrinterCapabilitiesModel

@@ -855,7 +855,7 @@ namespace Renvolia.Watchdoc.Queues
             this.Context.Notifications.SendPrinterUnreachableEvent(this);
         }
 
-        public void OnPaymentError(IJob job, Token token, IPmvAccount account, TransactionErrorCode code, Exception? error)
+        public void OnPaymentError(IJob job, Token token, IPmvAccount account, TransactionErrorCode code, Exception? error = null)
         {
             // account is dereferenced here and in every message below, so it must not be null.
             if (Sioux.IsDebug) Sioux.Debug(string.Format("OnPaymentError({0},{1}): {2}", code, account.Name, job));

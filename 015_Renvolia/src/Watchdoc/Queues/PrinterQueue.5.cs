@@ -835,8 +835,8 @@ namespace Renvolia.Watchdoc.Queues
 					// here.
 					_ = Task.Run(async () =>
 					{
-						await engine.ClearModelCache();
-						await engine.ComputePrinterModel();
+						await engine.ClearModelCache(CancellationToken.None);
+						await engine.ComputePrinterModel(CancellationToken.None);
 					});
 				}
 			}

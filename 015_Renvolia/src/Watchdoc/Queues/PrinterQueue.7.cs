@@ -62,7 +62,7 @@ namespace Renvolia.Watchdoc.Queues
 			public string Geosite;
 
 			/// <summary>Cached list of tags for the queue</summary>
-			public (HashSet<string> Tags, string[] SortedTags) Tags;
+			public (HashSet<string> All, string[] Delta) Tags;
 
 			/// <summary>Cached list of tags for the queue, as a string</summary>
 			public string AllTags;

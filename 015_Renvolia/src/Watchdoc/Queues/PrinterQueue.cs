@@ -505,7 +505,7 @@ namespace Renvolia.Watchdoc.Queues
 			RenvoliaSpooler? engine = Context.Spooler;
 			// Waits synchronously for the spooler to drop the queue before any replacement is
 			// created under the same id.
-			engine?.DeleteQueue(Id).AwaitCompletion();
+			engine?.DeleteQueue(Id, CancellationToken.None).AwaitCompletion();
 
 			if (convertToExternal)
 			{

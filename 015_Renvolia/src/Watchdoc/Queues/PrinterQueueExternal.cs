@@ -464,7 +464,7 @@ namespace Renvolia.Watchdoc.Queues
 		/// <param name="entry">Entry that need to be registered in the queue's stats</param>
 		public void AddExternalLog(HALLogEntry entry)
 		{
-			AddExternalLog(entry, null);
+			AddExternalLog(entry, (Token) null);
 		}
 
 		/// <summary>

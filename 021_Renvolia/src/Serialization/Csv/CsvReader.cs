@@ -12,6 +12,7 @@ namespace Renvolia.Serialization.Csv
 		private readonly char m_separator;
 		private readonly char m_quote;
 		private string[] m_fields = Array.Empty<string>();
+		private readonly StringBuilder m_line = new StringBuilder();
 
 		public CsvReader(CsvTarget target, TextReader reader)
 		{
@@ -32,6 +33,9 @@ namespace Renvolia.Serialization.Csv
 		/// <summary>Fields of the current line</summary>
 		public string[] GetFields() => m_fields;
 
+		/// <summary>Text of the current line, as read</summary>
+		public string CurrentLine => m_line.ToString();
+
 		/// <summary>Reads the next line</summary>
 		/// <returns>False at the end of the text</returns>
 		public bool ReadNext()
@@ -39,16 +43,19 @@ namespace Renvolia.Serialization.Csv
 			if (this.IsEof)
 			{
 				m_fields = Array.Empty<string>();
+				m_line.Clear();
 				return false;
 			}
 
 			var fields = new List<string>();
 			var field = new StringBuilder();
+			m_line.Clear();
 			bool quoted = false;
 			int c;
 			while ((c = m_reader!.Read()) >= 0)
 			{
 				char ch = (char) c;
+				if (ch != '\n' && ch != '\r') m_line.Append(ch);
 				if (quoted)
 				{
 					if (ch != m_quote) field.Append(ch);

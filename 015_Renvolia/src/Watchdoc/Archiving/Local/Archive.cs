@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Renvolia.Diagnostics;
 using Renvolia.IO.Compression;
+using static Renvolia.Oem;
 using Renvolia.Tools;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.SpoolMonitor;

@@ -145,7 +145,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 
 				path += "index.db";
 
-				m_cnx = new SqliteProvider(path, null, SqliteProvider.JournalMode.Wal, SqliteProvider.SynchronousMode.Full);
+				m_cnx = new SqliteProvider(path, null, SqliteProvider.JournalMode.Wal, SqliteProvider.SynchronousMode.Full, 0, null);
 				m_cnx.Open();
 				if (Sioux.IsInfo) Sioux.Info(String.Format("Connected to archives v{0} index database {1}", m_cnx.ServerVersion, path));
 				bool valid = false;
@@ -262,7 +262,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 		{
 			if (m_monitor != null) return;
 			if (Sioux.IsDebug) Sioux.Debug("LocalArchiveAgent monitor is starting...");
-			ThreadMaster.Launch(out m_monitor, Work, "ArchiveMonitor");
+			ThreadMaster.Launch(out m_monitor, Work, "ArchiveMonitor", ThreadPriority.Normal, true);
 
 			var watcher = new FileSystemWatcher(this.BasePath, "*" + this.ExtMetas);
 			watcher.IncludeSubdirectories = true;
