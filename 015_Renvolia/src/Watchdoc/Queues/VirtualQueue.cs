@@ -238,7 +238,7 @@ namespace Renvolia.Watchdoc.Queues
 				if (string.IsNullOrEmpty(m_input.Description) && !string.IsNullOrEmpty(this.Description))
 				{
 					if (Sioux.IsInfo) Sioux.Info("Updating the description of Windows device '" + m_input.Name + "' of queue '" + m_id + "' to: '" + this.Description + "'");
-					m_input.UpdateDescription(this.Description);
+					m_input.UpdateDescription(this.Description, m_input.Location);
 				}
 
 				if (string.IsNullOrEmpty(m_input.Location) && !string.IsNullOrEmpty(this.Location))
@@ -271,7 +271,7 @@ namespace Renvolia.Watchdoc.Queues
 			string kind = this.Kind;
 			string driver = this.Driver;
 			string driverVersion = this.StatusDevice?.DriverVersion?.ToString() ?? string.Empty;
-			string driverDate = this.StatusDevice is { DriverDate: not DateTime.MinValue } d ? d.DriverDate.ToString("yyyyMMdd") : string.Empty;
+			string driverDate = this.StatusDevice is { } d && d.DriverDate != DateTime.MinValue ? d.DriverDate.ToString("yyyyMMdd") : string.Empty;
 			string color = this.IsColorCapable ? "true" : "false";
 			string duplex = this.IsDuplexCapable ? "true" : "false";
 			string large = this.IsLargeCapable ? "true" : "false";
@@ -836,7 +836,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			var printer = m_customOutput;
 
-			var spooledJob = await m_customOutput.Store.CreateNewJobAsync(this.Id, userId, title, id, remoteJobSource, remoteJobId, spoolSize, jobConfig: null, ct);
+			var spooledJob = await m_customOutput.Store.CreateNewJobAsync(this.Id, userId, title, id, remoteJobSource, remoteJobId, spoolSize, metadata: null, ct);
 			id = spooledJob.Id;
 
 			// Uses the id returned by the store. The removal callback deletes the job from the

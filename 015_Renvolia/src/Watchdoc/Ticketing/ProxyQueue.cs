@@ -475,7 +475,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			}
 
 			using var job = new Job(Context, this, log, new Token(token), null);
-			double cost = job.Cost(token);
+			double cost = job.Cost(token, this);
 			// Only a positive cost not already paid is charged. The cost is written to the log
 			// before payment, so it stays set even when payment fails.
 			if (cost > 0 && !log.AlreadyPaid)
@@ -983,7 +983,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			{
 				// The store returns the total size stored so far, and that size is reported back.
 				uJob.Size = await m_customOutput.Store!.UploadChunkAsync(job.JobId, Id, offset, data, ct);
-				return uJob.Size.Value;
+				return uJob.Size;
 			}
 			catch (Exception e)
 			{
