@@ -2125,7 +2125,7 @@ namespace Renvolia.Watchdoc.Queues
 							job.LastFailureType = FailureType.System;
 							job.ParseError.AddMessage(false, JobParseErrorCode.PrintJobDrop, "PMV '" + pmv.Name + "' is locked for " + job.Token.FullName, null, -1, "ACCOUNTING");
 							job.State = JobState.Error;
-							OnPaymentError(job, job.Token, pmv, TransactionErrorCode.LockRejected);
+							OnPaymentError(job, job.Token, pmv, TransactionErrorCode.AccountLocked);
 							if (m_config.GetBoolean("accounting-error-delete", false))
 							{
 								job.Delete(JobDeletionReason.WatchdocSecurity);

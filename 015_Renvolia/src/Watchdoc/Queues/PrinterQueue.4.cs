@@ -868,16 +868,16 @@ namespace Renvolia.Watchdoc.Queues
                     string message;
                     switch (code)
                     {
-                        case TransactionErrorCode.InternalServerError:
+                        case TransactionErrorCode.SystemFailure:
                             message = $"An internal server error occurred while performing an operation on quota '{account.Name}' (#{account.Id})";
                             break;
-                        case TransactionErrorCode.NotSupported:
+                        case TransactionErrorCode.OperationNotAllowed:
                             message = $"The quota '{account.Name}' (#{account.Id}) does not allow this operation";
                             break;
                         case TransactionErrorCode.NotEnoughCredits:
                             message = $"Not enough credits on quota '{account.Name}' (#{account.Id}) to perform this operation";
                             break;
-                        case TransactionErrorCode.LimitsExceeded:
+                        case TransactionErrorCode.OverQuota:
                             message = $"Limits exceeded on quota '{account.Name}' (#{account.Id})";
                             break;
                         case TransactionErrorCode.AccountLocked:

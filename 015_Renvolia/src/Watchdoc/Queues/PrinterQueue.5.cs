@@ -370,7 +370,7 @@ namespace Renvolia.Watchdoc.Queues
 				// Debit the account
 				var result = account.DebitWithResult(cost, true, extraAmount, supportCode, samDevice);
 				var debitResult = result.ErrorCode;
-				if (debitResult != TransactionErrorCode.Tec_Ok)
+				if (debitResult != TransactionErrorCode.Success)
 				{
 					Sioux.Error($"Automatic payment for external {job} on Quota '{account}' has FAILED: {debitResult}");
 

@@ -198,21 +198,21 @@ namespace Renvolia.Watchdoc.Quotas
         public TransactionErrorCode SimulateDebit(double value)
         {
             if (value < 0)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
             // A read-only bank refuses the charge with the same code as a negative amount, so
             // callers cannot tell the two cases apart.
             if (Manager.Manager.IsReadOnly)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
 
             var error = First.SimulateDebit(value);
 
-            // Ok means First alone covers the amount. CallFailed is returned unchanged so that a
+            // Success means First alone covers the amount. SystemFailure is returned unchanged so that a
             // failed call on First is not hidden by trying Second.
-            if (error == TransactionErrorCode.Ok || error == TransactionErrorCode.CallFailed)
+            if (error == TransactionErrorCode.Success || error == TransactionErrorCode.SystemFailure)
                 return error;
 
             // A locked First contributes nothing, so Second is simulated for the whole amount.
-            if (error == TransactionErrorCode.AlreadyLocked)
+            if (error == TransactionErrorCode.AccountLocked)
                 return Second.SimulateDebit(value);
 
             // Otherwise Second is simulated only for the shortfall. For example, a value of 3 with
@@ -234,9 +234,9 @@ namespace Renvolia.Watchdoc.Quotas
         public TransactionResult DebitWithResult(double value, bool doItAnyway, int? izlyExtraAmount = null, int? izlySupportCode = null, int? izlySamDevice = null)
         {
             if (value < 0)
-                return new TransactionResult { ErrorCode = TransactionErrorCode.ParameterError };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.OperationNotAllowed };
             if (Manager.Manager.IsReadOnly)
-                return new TransactionResult { ErrorCode = TransactionErrorCode.ParameterError };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.OperationNotAllowed };
 
             // A null or zero wallet amount means no e-wallet is offered, so only the two accounts
             // are charged.
@@ -270,19 +270,19 @@ namespace Renvolia.Watchdoc.Quotas
                     if (Sioux.IsInfo)
                         Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}'.", izlyExtraAmount, UserDomain, UserName);
 
-                    return new TransactionResult { ErrorCode = TransactionErrorCode.QuotaLocked };
+                    return new TransactionResult { ErrorCode = TransactionErrorCode.NotEnoughCredits };
                 }
 
                 // Izly is charged in whole cents, and the int cast drops any fraction left after
                 // rounding.
                 var amountToPay = (int)Renvolia.Tools.KTL.Round2Dec(value * 100, 2);
                 var result = DebitFromIzly(amountToPay, izlySupportCode, izlySamDevice);
-                if (result.ErrorCode == TransactionErrorCode.Ok)
+                if (result.ErrorCode == TransactionErrorCode.Success)
                     return result;
 
-                // A partly failed Izly charge reports CallFailed. Its list holds only the
+                // A partly failed Izly charge reports SystemFailure. Its list holds only the
                 // re-credit entry, and only if that re-credit succeeded.
-                var finalResult = new TransactionResult { ErrorCode = TransactionErrorCode.CallFailed };
+                var finalResult = new TransactionResult { ErrorCode = TransactionErrorCode.SystemFailure };
 
                 var izlyResult = result.PmvAmountList.FirstOrDefault(x => x.Item1 == "Izly");
                 if (izlyResult != null)
@@ -294,7 +294,7 @@ namespace Renvolia.Watchdoc.Quotas
                     // The part Izly did take is credited back to Second's quota. It is listed
                     // under Second.Code with a negative amount.
                     var creditResult = Second.Credit(creditAmount, true);
-                    if (creditResult == TransactionErrorCode.Ok)
+                    if (creditResult == TransactionErrorCode.Success)
                     {
                         if (Sioux.IsInfo)
                             Sioux.Info("User: '{0}/{1}' quota: {2} have been successfully credited with {3}.", UserDomain, UserName, Second, creditAmount);
@@ -316,7 +316,7 @@ namespace Renvolia.Watchdoc.Quotas
             {
                 var extraAmount = value - Second.Remaining;
                 var firstResult = Second.DebitWithResult(Second.Remaining, doItAnyway);
-                if (firstResult.ErrorCode != TransactionErrorCode.Ok)
+                if (firstResult.ErrorCode != TransactionErrorCode.Success)
                     return firstResult;
 
                 // Only the first entry of each sub-result is kept, so the list holds one entry per
@@ -326,7 +326,7 @@ namespace Renvolia.Watchdoc.Quotas
                 {
                     var secondAmountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount * 100, 2);
                     var secondResult = DebitFromIzly(secondAmountToPay, izlySupportCode.Value, izlySamDevice.Value);
-                    if (secondResult.ErrorCode == TransactionErrorCode.Ok)
+                    if (secondResult.ErrorCode == TransactionErrorCode.Success)
                     {
                         var izlyResult2 = secondResult.PmvAmountList.FirstOrDefault(x => x.Item1 == "Izly");
                         // DebitFromIzly always adds an "Izly" entry, so this lookup finds one even
@@ -341,7 +341,7 @@ namespace Renvolia.Watchdoc.Quotas
                         Sioux.Debug("Izly debit error. Crediting user quota: {0} with {1}.", Second, amount);
 
                     var errorCode = Second.Credit(amount, true);
-                    if (errorCode == TransactionErrorCode.Ok)
+                    if (errorCode == TransactionErrorCode.Success)
                     {
                         if (Sioux.IsInfo)
                             Sioux.Info("User quota: {0} have been successfully credited with {1}.", Second, amount);
@@ -362,7 +362,7 @@ namespace Renvolia.Watchdoc.Quotas
                     // The forced charge puts the whole shortfall on Second, beyond its remaining
                     // balance.
                     var forcedResult = Second.DebitWithResult(extraAmount, doItAnyway);
-                    if (forcedResult.ErrorCode != TransactionErrorCode.Ok)
+                    if (forcedResult.ErrorCode != TransactionErrorCode.Success)
                         return forcedResult;
 
                     resultAccumulator.PmvAmountList.Add(forcedResult.PmvAmountList.FirstOrDefault());
@@ -372,13 +372,13 @@ namespace Renvolia.Watchdoc.Quotas
                 if (Sioux.IsInfo)
                     Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}'.", izlyExtraAmount, UserDomain, UserName);
 
-                return new TransactionResult { ErrorCode = TransactionErrorCode.QuotaLocked };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.NotEnoughCredits };
             }
 
             // First has credit, so it is drained first, and extraAmount1 is the part still owed.
             var extraAmount1 = value - First.Remaining;
             var firstResult1 = First.DebitWithResult(First.Remaining, doItAnyway);
-            if (firstResult1.ErrorCode != TransactionErrorCode.Ok)
+            if (firstResult1.ErrorCode != TransactionErrorCode.Success)
                 return firstResult1;
 
             resultAccumulator.PmvAmountList.Add(firstResult1.PmvAmountList.FirstOrDefault());
@@ -390,7 +390,7 @@ namespace Renvolia.Watchdoc.Quotas
                 {
                     var izlyAmountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount1 * 100, 2);
                     var result = DebitFromIzly(izlyAmountToPay, izlySupportCode.Value, izlySamDevice.Value);
-                    if (result.ErrorCode == TransactionErrorCode.Ok)
+                    if (result.ErrorCode == TransactionErrorCode.Success)
                     {
                         var izlyResult = result.PmvAmountList.FirstOrDefault(x => x.Item1 == "Izly");
                         resultAccumulator.PmvAmountList.Add(new Tuple<string, double>(izlyResult.Item1, izlyResult.Item2));
@@ -403,7 +403,7 @@ namespace Renvolia.Watchdoc.Quotas
                         Sioux.Debug("Izly debit error. Crediting user quota: {0} with {1}.", Second, creditAmount);
 
                     var errorCode = Second.Credit(creditAmount, true);
-                    if (errorCode == TransactionErrorCode.Ok)
+                    if (errorCode == TransactionErrorCode.Success)
                     {
                         if (Sioux.IsInfo)
                             Sioux.Info("User quota: {0} have been successfully credited with {1}.", Second, creditAmount);
@@ -422,7 +422,7 @@ namespace Renvolia.Watchdoc.Quotas
                         Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}', force debit of: '{3}' on: {4} quota.", izlyExtraAmount, UserDomain, UserName, extraAmount1, Second.Name);
 
                     var secondResult = Second.DebitWithResult(extraAmount1, doItAnyway);
-                    if (secondResult.ErrorCode != TransactionErrorCode.Ok)
+                    if (secondResult.ErrorCode != TransactionErrorCode.Success)
                         return secondResult;
 
                     resultAccumulator.PmvAmountList.Add(secondResult.PmvAmountList.FirstOrDefault());
@@ -432,7 +432,7 @@ namespace Renvolia.Watchdoc.Quotas
                 if (Sioux.IsInfo)
                     Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}'.", izlyExtraAmount, UserDomain, UserName);
 
-                return new TransactionResult { ErrorCode = TransactionErrorCode.QuotaLocked };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.NotEnoughCredits };
             }
 
             // The shortfall shrinks by Second's balance before Second is drained. For example, a
@@ -440,7 +440,7 @@ namespace Renvolia.Watchdoc.Quotas
             // Izly.
             extraAmount1 -= Second.Remaining;
             var secondResult1 = Second.DebitWithResult(Second.Remaining, doItAnyway);
-            if (secondResult1.ErrorCode != TransactionErrorCode.Ok)
+            if (secondResult1.ErrorCode != TransactionErrorCode.Success)
                 return secondResult1;
 
             resultAccumulator.PmvAmountList.Add(secondResult1.PmvAmountList.FirstOrDefault());
@@ -448,7 +448,7 @@ namespace Renvolia.Watchdoc.Quotas
             {
                 var amountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount1 * 100, 2);
                 var result = DebitFromIzly(amountToPay, izlySupportCode.Value, izlySamDevice.Value);
-                if (result.ErrorCode == TransactionErrorCode.Ok)
+                if (result.ErrorCode == TransactionErrorCode.Success)
                 {
                     var izlyResult = result.PmvAmountList.FirstOrDefault(x => x.Item1 == "Izly");
                     resultAccumulator.PmvAmountList.Add(new Tuple<string, double>(izlyResult.Item1, izlyResult.Item2));
@@ -461,7 +461,7 @@ namespace Renvolia.Watchdoc.Quotas
                     Sioux.Debug("Izly debit error. Crediting user quota: {0} with {1}.", Second, creditAmount);
 
                 var errorCode = Second.Credit(creditAmount, true);
-                if (errorCode == TransactionErrorCode.Ok)
+                if (errorCode == TransactionErrorCode.Success)
                 {
                     if (Sioux.IsInfo)
                         Sioux.Info("User quota: {0} have been successfully credited with {1}.", Second, creditAmount);
@@ -480,7 +480,7 @@ namespace Renvolia.Watchdoc.Quotas
                     Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}', force debit of: '{3}' on: {4} quota.", izlyExtraAmount, UserDomain, UserName, extraAmount1, Second.Name);
 
                 var secondResult = Second.DebitWithResult(extraAmount1, doItAnyway);
-                if (secondResult.ErrorCode != TransactionErrorCode.Ok)
+                if (secondResult.ErrorCode != TransactionErrorCode.Success)
                     return secondResult;
 
                 resultAccumulator.PmvAmountList.Add(secondResult.PmvAmountList.FirstOrDefault());
@@ -490,15 +490,15 @@ namespace Renvolia.Watchdoc.Quotas
             if (Sioux.IsInfo)
                 Sioux.Info("No enough credit available on Izly wallet ({0}) for user: '{1}/{2}'.", izlyExtraAmount, UserDomain, UserName);
 
-            return new TransactionResult { ErrorCode = TransactionErrorCode.QuotaLocked };
+            return new TransactionResult { ErrorCode = TransactionErrorCode.NotEnoughCredits };
         }
 
         public TransactionResult DebitWithResultWithoutIzly(double value, bool doItAnyway)
         {
             if (value < 0)
-                return new TransactionResult { ErrorCode = TransactionErrorCode.ParameterError };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.OperationNotAllowed };
             if (Manager.Manager.IsReadOnly)
-                return new TransactionResult { ErrorCode = TransactionErrorCode.ParameterError };
+                return new TransactionResult { ErrorCode = TransactionErrorCode.OperationNotAllowed };
 
             // With First out of use, Second takes the whole charge.
             if (First.IsLocked || First.IsEmpty)
@@ -522,11 +522,11 @@ namespace Renvolia.Watchdoc.Quotas
             if (!doItAnyway)
             {
                 if (extraValue > Second.Remaining || Second.IsLocked)
-                    return new TransactionResult { ErrorCode = TransactionErrorCode.QuotaLocked };
+                    return new TransactionResult { ErrorCode = TransactionErrorCode.NotEnoughCredits };
             }
 
             var firstResult = First.DebitWithResult(firstRemaining, doItAnyway);
-            if (firstResult.ErrorCode != TransactionErrorCode.Ok)
+            if (firstResult.ErrorCode != TransactionErrorCode.Success)
                 return firstResult;
 
             var secondResult = Second.DebitWithResult(extraValue, doItAnyway);
@@ -542,9 +542,9 @@ namespace Renvolia.Watchdoc.Quotas
 
         public TransactionResult DebitFromIzly(int izlyAmountToPay, int? izlySupportCode = null, int? izlySamDevice = null)
         {
-            // Starts as Ok and turns to CallFailed as soon as any single wallet transaction
+            // Starts as Success and turns to SystemFailure as soon as any single wallet transaction
             // carries an error message.
-            TransactionResult izlyResult = new TransactionResult { ErrorCode = TransactionErrorCode.Ok };
+            TransactionResult izlyResult = new TransactionResult { ErrorCode = TransactionErrorCode.Success };
             double izlyDebitedAmountWithoutError = 0;
             double izlyDebitedAmountWithError = 0;
 
@@ -565,7 +565,7 @@ namespace Renvolia.Watchdoc.Quotas
                     if (Sioux.IsInfo)
                         Sioux.Info("Error while trying to debit an Izly user account for an amount of: {0}. Error is: {1}.", izlyAmountToDebit, izlyTransaction.Result.sLibelleErreur);
 
-                    izlyResult.ErrorCode = TransactionErrorCode.CallFailed;
+                    izlyResult.ErrorCode = TransactionErrorCode.SystemFailure;
                     izlyDebitedAmountWithError += izlyAmountToDebit;
                 }
             }
@@ -587,7 +587,7 @@ namespace Renvolia.Watchdoc.Quotas
         public TransactionErrorCode PreAuthorize(string key, double value)
         {
             if (value < 0)
-                return TransactionErrorCode.ParameterError;
+                return TransactionErrorCode.OperationNotAllowed;
 
             // The check uses the combined balance. Each part is held under the key plus "_1" or
             // "_2", and AbortPreAuthorization uses the same suffixes.
@@ -598,13 +598,13 @@ namespace Renvolia.Watchdoc.Quotas
                 // 5 with First.Remaining at 3 holds 3 under key_1 and 2 under key_2.
                 var firstValue = Math.Min(First.Remaining, value);
 
-                // Stays QuotaLocked when First holds nothing, so the rollback below aborts First
+                // Stays NotEnoughCredits when First holds nothing, so the rollback below aborts First
                 // only if First's hold succeeded.
-                TransactionErrorCode errorCode = TransactionErrorCode.QuotaLocked;
+                TransactionErrorCode errorCode = TransactionErrorCode.NotEnoughCredits;
                 if (firstValue > 0)
                 {
                     errorCode = First.PreAuthorize(key + "_1", firstValue);
-                    if (errorCode == TransactionErrorCode.Ok)
+                    if (errorCode == TransactionErrorCode.Success)
                     {
                         secondValue -= firstValue;
                     }
@@ -614,10 +614,10 @@ namespace Renvolia.Watchdoc.Quotas
                         // is too small, the refusal is returned instead.
                         if (Second.Remaining < secondValue)
                         {
-                            // AlreadyLocked is reported only when the other account is locked too.
-                            // Otherwise the caller sees QuotaLocked.
-                            if (errorCode == TransactionErrorCode.AlreadyLocked && !Second.IsLocked)
-                                errorCode = TransactionErrorCode.QuotaLocked;
+                            // AccountLocked is reported only when the other account is locked too.
+                            // Otherwise the caller sees NotEnoughCredits.
+                            if (errorCode == TransactionErrorCode.AccountLocked && !Second.IsLocked)
+                                errorCode = TransactionErrorCode.NotEnoughCredits;
 
                             return errorCode;
                         }
@@ -627,24 +627,24 @@ namespace Renvolia.Watchdoc.Quotas
                 if (secondValue > 0)
                 {
                     var secondErrorCode = Second.PreAuthorize(key + "_2", secondValue);
-                    if (secondErrorCode != TransactionErrorCode.Ok)
+                    if (secondErrorCode != TransactionErrorCode.Success)
                     {
                         // Releases First's hold so no half-made hold remains. The error returned
                         // is still Second's.
-                        if (errorCode == TransactionErrorCode.Ok)
+                        if (errorCode == TransactionErrorCode.Success)
                             errorCode = First.AbortPreAuthorization(key + "_1");
 
-                        if (secondErrorCode == TransactionErrorCode.AlreadyLocked && !First.IsLocked)
-                            secondErrorCode = TransactionErrorCode.QuotaLocked;
+                        if (secondErrorCode == TransactionErrorCode.AccountLocked && !First.IsLocked)
+                            secondErrorCode = TransactionErrorCode.NotEnoughCredits;
 
                         return secondErrorCode;
                     }
                 }
 
-                return TransactionErrorCode.Ok;
+                return TransactionErrorCode.Success;
             }
 
-            return TransactionErrorCode.QuotaLocked;
+            return TransactionErrorCode.NotEnoughCredits;
         }
 
         public TransactionErrorCode AbortPreAuthorization(string key)
@@ -653,10 +653,10 @@ namespace Renvolia.Watchdoc.Quotas
             // them. The call fails only when both aborts fail.
             var firstErrorCode = First.AbortPreAuthorization(key + "_1");
             var secondErrorCode = Second.AbortPreAuthorization(key + "_2");
-            if (firstErrorCode != TransactionErrorCode.Ok && secondErrorCode != TransactionErrorCode.Ok)
-                return TransactionErrorCode.CallFailed;
+            if (firstErrorCode != TransactionErrorCode.Success && secondErrorCode != TransactionErrorCode.Success)
+                return TransactionErrorCode.SystemFailure;
 
-            return TransactionErrorCode.Ok;
+            return TransactionErrorCode.Success;
         }
 
         public static void DoBreakdown(TransactionResult result, IJob job, Renvolia.Authentication.Token token, Queues.PrinterQueue queue, bool isPrinted = true)

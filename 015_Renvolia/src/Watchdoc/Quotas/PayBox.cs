@@ -569,7 +569,7 @@ namespace Renvolia.Watchdoc.Quotas
 
 			var result = pmv.Credit(oldValue, true);
 
-			if (result != TransactionErrorCode.NoError)
+			if (result != TransactionErrorCode.Success)
 			{
 				if (Sioux.IsError) Sioux.Error("Can't credit PMV " + transaction.account + " for user " + transaction.userdomain + @"\" + transaction.userlogin);
 

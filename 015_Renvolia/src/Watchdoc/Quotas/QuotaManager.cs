@@ -374,7 +374,7 @@ namespace Renvolia.Watchdoc.Quotas
 					// tmp receives an amount from Reset. It is logged and recorded as the
 					// transaction amount.
 					TransactionErrorCode errorCode = account.Reset(false, this.Context.Quotas.DoPmvPeriodicCheckOnlyOnceIfMissed, out tmp);
-					if (errorCode != TransactionErrorCode.OK)
+					if (errorCode != TransactionErrorCode.Success)
 						Sioux.Error(string.Format("Unable to reset the quota #{0} of user {1}: {2}", account.Id, token.Account, errorCode));
 					else
 						Sioux.Info(string.Format("Quota #{0} of user {1} as been implicitely reset to {2} ({3}) using rule {4}. The next reset is scheduled at {5:O}", account.Id, token.Account, account.Value, tmp, account.Rule, account.NextReset));
@@ -384,7 +384,7 @@ namespace Renvolia.Watchdoc.Quotas
 					if (this.Context.Statistics.IsReady && !this.Context.Statistics.IsReadOnly)
 					{
 						IPaymentTransaction transaction = this.Context.Statistics.TransactionStart(account.UserDomain, account.UserName, account.FullName, "ADMIN", "", tmp, account.PreviousValue, account.Value, "PMV" + account.Code, TransactionOperationCode.Gift, "127.0.0.1", Oem.Misc.UserAgent);
-						if (errorCode != TransactionErrorCode.OK)
+						if (errorCode != TransactionErrorCode.Success)
 						{
 							if (transaction != null) transaction.Abort(errorCode.ToString());
 						}
