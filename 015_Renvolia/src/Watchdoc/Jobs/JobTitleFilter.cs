@@ -31,27 +31,27 @@ namespace Renvolia.Watchdoc.Jobs
 		{
 			switch(type)
 			{
-				case JobType.JobTypeUnknown : return "unknown";
-				case JobType.JobTypeCustom  : return "custom";
-				case JobType.JobTypeSpecial : return "special";
-				case JobType.JobTypeUserDef1: return "userdef1";
-				case JobType.JobTypeUserDef2: return "userdef2";
-				case JobType.JobTypeUserDef3: return "userdef3";
-				case JobType.JobTypeUserDef4: return "userdef4";
-				case JobType.JobTypeUserDef5: return "userdef5";
-				case JobType.JobTypeEmail   : return "email";
-				case JobType.JobTypeWeb     : return "web";
-				case JobType.JobTypeTxt     : return "txt";
-				case JobType.JobTypePdf     : return "pdf";
-				case JobType.JobTypeWord    : return "word";
-				case JobType.JobTypePpt     : return "ppt";
-				case JobType.JobTypeReport  : return "report";
-				case JobType.JobTypeExcel   : return "excel";
-				case JobType.JobTypeImage   : return "image";
-				case JobType.JobTypeFax     : return "fax";
-				case JobType.JobTypeCopy    : return "copy";
-				case JobType.JobTypeScan    : return "scan";
-				case JobType.JobTypeSep     : return "sep";
+				case JobType.Unknown : return "unknown";
+				case JobType.Custom  : return "custom";
+				case JobType.Special : return "special";
+				case JobType.UserDefined1: return "userdef1";
+				case JobType.UserDefined2: return "userdef2";
+				case JobType.UserDefined3: return "userdef3";
+				case JobType.UserDefined4: return "userdef4";
+				case JobType.UserDefined5: return "userdef5";
+				case JobType.Email   : return "email";
+				case JobType.Web     : return "web";
+				case JobType.Text     : return "txt";
+				case JobType.Documentation     : return "pdf";
+				case JobType.WordProcessor    : return "word";
+				case JobType.Presentation     : return "ppt";
+				case JobType.Reporting  : return "report";
+				case JobType.Spreadsheet   : return "excel";
+				case JobType.Image   : return "image";
+				case JobType.Fax     : return "fax";
+				case JobType.Copy    : return "copy";
+				case JobType.Scan    : return "scan";
+				case JobType.SeparationPage     : return "sep";
 				default                     : return "unknown";
 			}
 		}
@@ -64,28 +64,28 @@ namespace Renvolia.Watchdoc.Jobs
 		{
 			switch(type)
 			{
-				case "unknown"  : return JobType.JobTypeUnknown;
-				case "custom"   : return JobType.JobTypeCustom;
-				case "special"  : return JobType.JobTypeSpecial;
-				case "userdef1" : return JobType.JobTypeUserDef1;
-				case "userdef2" : return JobType.JobTypeUserDef2;
-				case "userdef3" : return JobType.JobTypeUserDef3;
-				case "userdef4" : return JobType.JobTypeUserDef4;
-				case "userdef5" : return JobType.JobTypeUserDef5;
-				case "email"    : return JobType.JobTypeEmail;
-				case "web"      : return JobType.JobTypeWeb;
-				case "txt"      : return JobType.JobTypeTxt;
-				case "pdf"      : return JobType.JobTypePdf;
-				case "word"     : return JobType.JobTypeWord;
-				case "ppt"      : return JobType.JobTypePpt;
-				case "report"   : return JobType.JobTypeReport;
-				case "excel"    : return JobType.JobTypeExcel;
-				case "image"    : return JobType.JobTypeImage;
-				case "fax"      : return JobType.JobTypeFax;
-				case "copy"     : return JobType.JobTypeCopy;
-				case "scan"     : return JobType.JobTypeScan;
-				case "sep"      : return JobType.JobTypeSep;
-				default         : return JobType.JobTypeUnknown;
+				case "unknown"  : return JobType.Unknown;
+				case "custom"   : return JobType.Custom;
+				case "special"  : return JobType.Special;
+				case "userdef1" : return JobType.UserDefined1;
+				case "userdef2" : return JobType.UserDefined2;
+				case "userdef3" : return JobType.UserDefined3;
+				case "userdef4" : return JobType.UserDefined4;
+				case "userdef5" : return JobType.UserDefined5;
+				case "email"    : return JobType.Email;
+				case "web"      : return JobType.Web;
+				case "txt"      : return JobType.Text;
+				case "pdf"      : return JobType.Documentation;
+				case "word"     : return JobType.WordProcessor;
+				case "ppt"      : return JobType.Presentation;
+				case "report"   : return JobType.Reporting;
+				case "excel"    : return JobType.Spreadsheet;
+				case "image"    : return JobType.Image;
+				case "fax"      : return JobType.Fax;
+				case "copy"     : return JobType.Copy;
+				case "scan"     : return JobType.Scan;
+				case "sep"      : return JobType.SeparationPage;
+				default         : return JobType.Unknown;
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace Renvolia.Watchdoc.Jobs
 			// fallback name is the application, or "No name" when that is also null or empty.
 			if (String.IsNullOrEmpty(title))
 			{ // Timeout, ou pas de titre
-				type = JobType.JobTypeUnknown;
+				type = JobType.Unknown;
 				return String.IsNullOrEmpty(application) ? "No name" : application;
 			}
 
@@ -155,7 +155,7 @@ namespace Renvolia.Watchdoc.Jobs
 			// title whatever the application. A null list skips its step.
 			if (rx != null && rx.IsMatch(title))
 			{ // titre custom
-				type = JobType.JobTypeCustom;
+				type = JobType.Custom;
 				return title;
 			}
 
@@ -179,82 +179,82 @@ namespace Renvolia.Watchdoc.Jobs
 				// deviner d'après quelques noms d'applis connus
 				if (String.Equals(application, "firefox.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("firefox", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Firefox
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				if (application.IndexOf("openoffice.org", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // OpenOffice.Org
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return "OOo - " + title;
 				}
 				if (application.IndexOf("thunderbird", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Mozilla Thunderbird
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Thunderbird - " + title;
 				}
 				if (String.Equals(application, "safari.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("safari", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Safari
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return "Safari - " + title;
 				}
 				if (String.Equals(application, "chrome.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("chrome", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Google Chrome
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return "Chrome - " + title;
 				}
 				if (application.IndexOf("photoshop", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Adobe Photoshop
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Photoshop - " + title;
 				}
 				// The third test is a path fragment with a single backslash, matched inside a full
 				// executable path.
 				if (String.Equals(application, "acrord32.exe", StringComparison.OrdinalIgnoreCase) || String.Equals(application, "acrord64.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("Adobe\\Reader", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					type = JobType.JobTypePdf;
+					type = JobType.Documentation;
 					return title;
 				}
 				if (String.Equals(application, "outlook.exe", StringComparison.OrdinalIgnoreCase) || String.Equals(application, "msimn.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("outlook", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Outlook
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Outlook - " + title;
 				}
 				if (String.Equals(application, "notes.exe", StringComparison.OrdinalIgnoreCase) || String.Equals(application, "nlnotes.exe", StringComparison.OrdinalIgnoreCase) || application.IndexOf("lotus\\notes", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // Lotus Notes
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				if (application.IndexOf("sap r/3", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // SAP R/3
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "SAP R/3 - " + title;
 				}
 				if (application.IndexOf("foxitreader", StringComparison.OrdinalIgnoreCase) >= 0 || application.IndexOf("cutepdf", StringComparison.OrdinalIgnoreCase) >= 0)
 				{ // PDF's?
-					type = JobType.JobTypePdf;
+					type = JobType.Documentation;
 					return title;
 				}
 
 				// type personnalisé
 				if (application.StartsWith("mail: ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Mail - " + title;
 				}
 
 				if (application.IndexOf("photowiz", StringComparison.OrdinalIgnoreCase) >= 0 || application.IndexOf("paintdotnet", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				if (application.IndexOf("notepad", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 				if (application.IndexOf("wordpad", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 			}
@@ -275,7 +275,7 @@ namespace Renvolia.Watchdoc.Jobs
 
 			// Set before the heuristics so that the final fall-through and the catch report
 			// Unknown, unless a branch assigned type before throwing.
-			type = JobType.JobTypeUnknown;
+			type = JobType.Unknown;
 
 			// 5) on essaye de deviner le type
 			try
@@ -305,7 +305,7 @@ namespace Renvolia.Watchdoc.Jobs
 				// here. Substring(4) drops the 4-character prefix in whatever case it was sent.
 				if (low.StartsWith("fax ", StringComparison.Ordinal))
 				{ // MFC_FaxDriver: "Fax - Destination"
-					type = JobType.JobTypeFax;
+					type = JobType.Fax;
 					return "Fax - " + title.Substring(4);
 				}
 
@@ -318,262 +318,262 @@ namespace Renvolia.Watchdoc.Jobs
 				// present.
 				if (low.StartsWith("microsoft word - ", StringComparison.Ordinal))
 				{ // documents office classiques
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title.Substring(17);
 				}
 				else if (low.StartsWith("microsoft word _ ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title.Substring(17);
 				}
 				else if (low.EndsWith(".doc", StringComparison.Ordinal))
 				{ // idem (enregistré par Acrobat Writer)
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.EndsWith(".docx", StringComparison.Ordinal))
 				{ // fichier word 2007+
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.EndsWith(".rtf", StringComparison.Ordinal))
 				{ // rtf
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.EndsWith(".mpp", StringComparison.Ordinal))
 				{ // MS Project
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.StartsWith("microsoft office project - ", StringComparison.Ordinal))
 				{ // MS Project Office
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.StartsWith("microsoft project - ", StringComparison.Ordinal))
 				{ // MS Project Word
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.StartsWith("microsoft project _ ", StringComparison.Ordinal))
 				{ // MS Project Word
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith(".imr", StringComparison.Ordinal))
 				{ // RedReport
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "Report - " + title;
 				}
 				else if (low.EndsWith(".rpt", StringComparison.Ordinal))
 				{ // Business Objects ? (XP mais Vista?)
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "Report - " + title;
 				}
 				else if (low.EndsWith(".rep", StringComparison.Ordinal))
 				{ // Magnitude?
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "Report - " + title;
 				}
 				else if (low.IndexOf("crystal reports ", StringComparison.Ordinal) >= 0)
 				{ // Crystal Report (XP)
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "Report - " + title;
 				}
 				else if (low.EndsWith(".qxd", StringComparison.Ordinal))
 				{ // enregistré depuis QuarkXpress?
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return "Quark XPress - " + title;
 				}
 				else if (low.EndsWith(".qxp", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return "Quark XPress - " + title;
 				}
 				else if (low.StartsWith("evolan report ", StringComparison.Ordinal))
 				{ // cash-flow?
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.EndsWith(".qrp", StringComparison.Ordinal))
 				{ // Qlik View .qlb/.qlikview ?
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "Report - " + title;
 				}
 				else if (low.StartsWith("business objects ", StringComparison.Ordinal))
 				{ // Business Objects XI ?
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.EndsWith(".pub", StringComparison.Ordinal))
 				{ // Microsoft Publisher
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return "Publisher - " + title;
 				}
 				else if (low.StartsWith("microsoft powerpoint - ", StringComparison.Ordinal))
 				{ // presentations
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					// 23 is the length of the "microsoft powerpoint - " prefix, in both separator
 					// forms.
 					return title.Substring(23);
 				}
 				else if (low.StartsWith("microsoft powerpoint _ ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title.Substring(23);
 				}
 				else if (low.EndsWith(".ppt", StringComparison.Ordinal))
 				{ // idem (enregistré par Acrobat Writer)
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".pps", StringComparison.Ordinal))
 				{ // diaporamas
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".pptx", StringComparison.Ordinal))
 				{ // fichier PowerPoint 2007+
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".pptm", StringComparison.Ordinal))
 				{ // présentation Power Point 2007+
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.StartsWith("microsoft outlook - ", StringComparison.Ordinal))
 				{ // e-mails
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					// 20 is the length of the prefix tested above. The longer three-word prefix
 					// below is 27 characters.
 					return "E-Mail - " + title.Substring(20);
 				}
 				else if (low.StartsWith("microsoft outlook _ ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - " + title.Substring(20);
 				}
 				else if (low.StartsWith("microsoft office outlook - ", StringComparison.Ordinal))
 				{ // e-mails
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - " + title.Substring(27);
 				}
 				else if (low.StartsWith("outbind://", StringComparison.Ordinal))
 				{ // MSFax_UA
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - " + title.Substring(10);
 				}
 				else if (low.StartsWith("outbind:~~", StringComparison.Ordinal))
 				{ // MSFax_UA
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - " + title.Substring(10);
 				}
 				else if (low.StartsWith("outlook://", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - " + UrlEncoding.Decode(title.Substring(10));
 				}
 				else if (low.StartsWith("mid://", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - Outlook Express - " + UrlEncoding.Decode(title.Substring(6));
 				}
 				else if (low.StartsWith("mid:~~", StringComparison.Ordinal))
 				{ // "mid:~~64abu2~~36esee433olijlit5k5slbo5d64r34t~~2$222~~_27__27_Re:_long.eml.htm"
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "E-Mail - Outlook Express - " + UrlEncoding.Decode(title.Substring(6));
 				}
 				else if (low.EndsWith(".xls", StringComparison.Ordinal))
 				{ // feuilles de calculs
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".xl", StringComparison.Ordinal))
 				{ // id (?)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".xlsx", StringComparison.Ordinal))
 				{ // classeur Excel 2007+
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".xlsb", StringComparison.Ordinal))
 				{ // classeur Excel 2007+ binaire
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".xlt", StringComparison.Ordinal))
 				{ // Modèle Excel 2007
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".xltx", StringComparison.Ordinal))
 				{ // Modèle Excel 2007
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".csv", StringComparison.Ordinal))
 				{ // fichiers séparés par virgule (ouvert par Excel?)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".wk4", StringComparison.Ordinal))
 				{ // fichiers Works/Lotus 1-2-3 ?
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return "Lotus 1-2-3 - " + title;
 				}
 				else if (low.EndsWith(".xlsm", StringComparison.Ordinal))
 				{ // classeur excel 2007+ avec macros
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".slk", StringComparison.Ordinal))
 				{ // enregistré par Excel ?
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".vsd", StringComparison.Ordinal))
 				{ // dessin MS Visio
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.StartsWith("visio ", StringComparison.Ordinal))
 				{ // Visio en preview
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.IndexOf(".doc [", StringComparison.Ordinal) >= 0)
 				{ // Found in "fileprnt"
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.IndexOf(".xls [", StringComparison.Ordinal) >= 0)
 				{ // "
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.IndexOf(".ppt [", StringComparison.Ordinal) >= 0)
 				{ // "
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				// titres tronqués? les caractères '?' et '*' sont issus d'une troncature par l'imprimante à cause de caractères accentués!
 				else if (low.IndexOf(".xls?", StringComparison.Ordinal) >= 0)
 				{ // titres tronqués ?
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.IndexOf(".doc?", StringComparison.Ordinal) >= 0)
 				{ // titres tronqués ?
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.IndexOf(".ppd?", StringComparison.Ordinal) >= 0)
 				{ // titres tronqués ?
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 
@@ -583,57 +583,57 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.EndsWith(".sxw", StringComparison.Ordinal))
 				{ // OpenOffice Writer (OOo 1.0-3.0)
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.EndsWith(".odt", StringComparison.Ordinal))
 				{ // OpenOffice Writer (OOo 3.1)
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.EndsWith(".sxd", StringComparison.Ordinal))
 				{ // OpenOffice Draw (OOo 1.0-3.0)
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".odg", StringComparison.Ordinal))
 				{ // OpenOffice Draw (OOo 3.1)
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".sxc", StringComparison.Ordinal))
 				{ // OpenOffice Calc (OOo 1.0-3.0)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".ods", StringComparison.Ordinal))
 				{ // OpenOffice Calc (OOo 3.1)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".ots", StringComparison.Ordinal))
 				{ // OpenOffice Calc Template (OOo 3.1)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.EndsWith(".sxi", StringComparison.Ordinal))
 				{ // OpenOffice Impress (OOo 1.0-3.0)
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".odp", StringComparison.Ordinal))
 				{ // OpenOffice Impress (OOo 3.1)
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".otp", StringComparison.Ordinal))
 				{ // OpenOffice Impress Template (OOo 3.1)
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (low.EndsWith(".odb", StringComparison.Ordinal))
 				{ // OpenOffice Base (OOo 3.1)
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 
@@ -647,27 +647,27 @@ namespace Renvolia.Watchdoc.Jobs
 				// false.
 				if (String.Equals(application, "winword.exe", StringComparison.OrdinalIgnoreCase))
 				{ // Microsoft Word (Office 2003+)
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (String.Equals(application, "excel.exe", StringComparison.OrdinalIgnoreCase))
 				{ // Microsoft Excel (Office 2003+)
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (String.Equals(application, "powerpnt.exe", StringComparison.OrdinalIgnoreCase))
 				{ // Microsoft PowerPoint (Office 2003+)
-					type = JobType.JobTypePpt;
+					type = JobType.Presentation;
 					return title;
 				}
 				else if (String.Equals(application, "visio.exe", StringComparison.OrdinalIgnoreCase))
 				{ // Microsoft Visio (Office 2003+)
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (String.Equals(application, "winproj.exe", StringComparison.OrdinalIgnoreCase))
 				{ // Microsoft Project (Office 2003+)
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 
@@ -685,7 +685,7 @@ namespace Renvolia.Watchdoc.Jobs
 						// returned name is the part after the last backslash.
 						if (low.IndexOf("\\elise", StringComparison.Ordinal) > 0)
 						{
-							type = JobType.JobTypeEmail;
+							type = JobType.Email;
 							return "ELISE - Courrier - " + title.Substring(title.LastIndexOf('\\') + 1);
 						}
 					}
@@ -695,7 +695,7 @@ namespace Renvolia.Watchdoc.Jobs
 					// upper-case, unlike the other tests here.
 					if (low.IndexOf("://elise/", StringComparison.Ordinal) > 0)
 					{
-						type = JobType.JobTypeEmail;
+						type = JobType.Email;
 						return "ELISE - Courrier - " + title.Substring(title.LastIndexOf('/') + 1);
 					}
 					else if (title.Length >= 11
@@ -704,24 +704,24 @@ namespace Renvolia.Watchdoc.Jobs
 						&& (title[7] == '[' || title[7] == '.')
 						&& title.EndsWith(".PDF", StringComparison.Ordinal))
 					{ // fichiers d'export en masse ELISE
-						type = JobType.JobTypeEmail;
+						type = JobType.Email;
 						return "ELISE - Courrier - " + title;
 					}
 				}
 				
 				if (low.EndsWith(".pdf", StringComparison.Ordinal))
 				{ // fichier PDF
-					type = JobType.JobTypePdf;
+					type = JobType.Documentation;
 					return title;
 				}
 				else if (low.IndexOf(".pdf ", StringComparison.Ordinal) > 0)
 				{ // télé-services (*.pdf/0000003,21,1)?
-					type = JobType.JobTypePdf;
+					type = JobType.Documentation;
 					return title;
 				}
 				else if (low == "pdf creator" || low == "pdf file")
 				{
-					type = JobType.JobTypePdf;
+					type = JobType.Documentation;
 					return title;
 				}
 
@@ -731,172 +731,172 @@ namespace Renvolia.Watchdoc.Jobs
 
 				if (low.EndsWith(".jpg", StringComparison.Ordinal))
 				{ // images
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".jpeg", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".jp", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".png", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".gif", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".psd", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Photoshop - " + title;
 				}
 				else if (low.EndsWith(".tif", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".indd", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Adobe InDesign - " + title;
 				}
 				else if (low.EndsWith(".ai", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Adobe Illustrator - " + title;
 				}
 				else if (low.EndsWith(".eps", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".svg", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.IndexOf(".bmp", StringComparison.Ordinal) > 0)
 				{ // fichiers bmp ?
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.StartsWith("acdsee", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - ACDSee";
 				}
 				else if (low.StartsWith("image détourée ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("photo pleine page", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("télécopie pleine page", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if(low.StartsWith("t-l-copie pleine page", StringComparison.Ordinal))
                 {
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("tÃ©lÃ©copie pleine page", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("feuille contact", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("photos pour portefeuille", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("full page fax print", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("full page photo print", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.EndsWith(" cutout prints", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("contact sheet", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("irfanview", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Image - " + title;
 				}
 				else if (low.StartsWith("microsoft photo editor - ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.StartsWith("printkey ", StringComparison.Ordinal))
 				{ // mac
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Screenshot - " + title;
 				}
 				else if (low.StartsWith("impr ecran", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Screenshot - " + title;
 				}
 				else if (low.EndsWith(" printscreen", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Screenshot - " + title;
 				}
 				else if (low.StartsWith("fax ", StringComparison.Ordinal))
 				{ // supprimer le titre du fax
-					type = JobType.JobTypeFax;
+					type = JobType.Fax;
 					return "Fax - " + title;
 				}
 				else if (low.StartsWith("fax.", StringComparison.Ordinal))
 				{ // idem: "fax.00003.PNG"
-					type = JobType.JobTypeFax;
+					type = JobType.Fax;
 					return "Fax - " + title;
 				}
 				else if (low.StartsWith("rightfax ", StringComparison.Ordinal))
 				{ // idem: "Rightfax 379654328.tif"
-					type = JobType.JobTypeFax;
+					type = JobType.Fax;
 					return "Fax - " + title;
 				}
 				else if (low == "picasa")
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return "Photo - " + title;
 				}
 				else if (low.StartsWith("adobe photoshop album ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 
@@ -906,162 +906,162 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.IndexOf("omnipage pro", StringComparison.Ordinal) >= 0)
 				{ // Scanner avec OCR
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Omnipage Pro - OCR";
 				}
 				else if (low.EndsWith(".mdi", StringComparison.Ordinal))
 				{ // e-mail MS ?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Courrier - " + title;
 				}
 				else if (low.StartsWith("memo : ", StringComparison.Ordinal))
 				{ // mémos Lotus Notes  /  IBM Lotus iNotes?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				else if (low == "new memo")
 				{ // nouveaux mémos Lotus Notes
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				else if (low.EndsWith(" - inbox", StringComparison.Ordinal))
 				{ // emails Lotus Notes
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				else if (low.EndsWith(" - sent", StringComparison.Ordinal))
 				{ // emails Lotus Notes
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				else if (low.EndsWith(" - envoyés", StringComparison.Ordinal))
 				{ // transferts Lotus Notes
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Lotus Notes - " + title;
 				}
 				else if (low.StartsWith("re: ", StringComparison.Ordinal))
 				{ // réponses e-mail
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("re : ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("tr: ", StringComparison.Ordinal))
 				{ //idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("tr : ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("réf. : ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("réf.: ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("fwd: ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("[fwd: ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("fw: ", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.StartsWith("nouveau mémo", StringComparison.Ordinal))
 				{ // e-mail français?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "EMail - " + title;
 				}
 				else if (low.IndexOf(".mail.caramail.lycos.", StringComparison.Ordinal) >= 0)
 				{ // Lycos Mail
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf("gmail.google.com/gmail", StringComparison.Ordinal) >= 0)
 				{ // Gmail
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf("mail.google.com/mail", StringComparison.Ordinal) >= 0)
 				{ // Gmail (2012)
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.StartsWith("gmail - ", StringComparison.Ordinal))
 				{ // impression d'un message
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low == "flashmail")
 				{ // Wanadoo ?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.StartsWith("msn hotmail ", StringComparison.Ordinal))
 				{ // Hotmail ?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low == "impression d'un message")
 				{ // Hotmail ?
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf(".hotmail.msn.com/", StringComparison.Ordinal) >= 0)
 				{ // Prgm qui écrit dans l'URL ? 
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf(".voila.fr/webmail/", StringComparison.Ordinal) >= 0)
 				{ // Voila!
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf(".laposte.net/cgi-bin/webmail", StringComparison.Ordinal) >= 0)
 				{ // La Poste!
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf(".ovh.net/squirrelmail/", StringComparison.Ordinal) >= 0)
 				{ // OVH SquirrelMail
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf(".ovh.net/horde/", StringComparison.Ordinal) >= 0)
 				{ // OVH Horde (puis Roundcube en Sept 2013)
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.IndexOf("webmail.tiscali.fr/cgi-bin/webmail", StringComparison.Ordinal) >= 0)
 				{ // Tiscali!
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "WebMail - " + title;
 				}
 				else if (low.StartsWith("mailbox:/", StringComparison.Ordinal))
 				{ // omg WTF!
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return title;
 				}
 				else if (low == "mémo")
 				{ // mémo outlook?!
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					return "Outlook - " + title;
 				}
 
@@ -1071,27 +1071,27 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.EndsWith(".htm", StringComparison.Ordinal) || low.EndsWith(".html", StringComparison.Ordinal))
 				{ // "blah.php - mozilla" ? ou "http://..."
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(".xml", StringComparison.Ordinal) || low.EndsWith(".xsl", StringComparison.Ordinal) || low.EndsWith(".xslt", StringComparison.Ordinal))
 				{ // impression d'un document XML/XSL en mode texte brut
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return "XML - " + title;
 				}
 				else if (low.StartsWith("mappy - ", StringComparison.Ordinal))
 				{ // Mappy
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.IndexOf("\\local settings\\tempo", StringComparison.Ordinal) > 0)
 				{ // temp folder IE
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low == "flash")
 				{
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if ((low.StartsWith("http", StringComparison.Ordinal) || low.StartsWith("ftp://", StringComparison.Ordinal)) || low.IndexOf("temporary internet file", StringComparison.Ordinal) > 0)
@@ -1110,7 +1110,7 @@ namespace Renvolia.Watchdoc.Jobs
 					}
 					// Set before the sub-rules so that those which don't assign a type (search,
 					// Wikipedia, admin pages, page name and the final scheme strip) report Web.
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					if (low.StartsWith("http://www.google.", StringComparison.Ordinal)
 						|| low.StartsWith("http://images.google.", StringComparison.Ordinal)) 
 					{ // "http://www.google.be/search?as_q=&num=20&hl=fr&btnG=Recherche+Google&as_epq=&as_oq="
@@ -1124,7 +1124,7 @@ namespace Renvolia.Watchdoc.Jobs
 					}
 					if (low.IndexOf(".mappy.com/", StringComparison.Ordinal) > 0)
 					{
-						type = JobType.JobTypeImage;
+						type = JobType.Image;
 						return "Mappy - " + title;
 					}
 					if (low.IndexOf(".wikipedia.org/wiki/", StringComparison.Ordinal) > 0)
@@ -1143,7 +1143,7 @@ namespace Renvolia.Watchdoc.Jobs
 						// becomes Image.
 						string q = UrlEncoding.Decode(title.Substring(p + 3));
 						if (low.LastIndexOf('&') <= p) q = q + "...";
-						type = JobType.JobTypeImage;
+						type = JobType.Image;
 						return "Google Maps - " + q;
 					}
 					// Admin pages of the product's own web interface keep the Web type and get the
@@ -1156,12 +1156,12 @@ namespace Renvolia.Watchdoc.Jobs
 					{ // SIMClient
 						if (low.IndexOf("/simclient/elise/", StringComparison.Ordinal) > 0)
 						{
-							type = JobType.JobTypeEmail;
+							type = JobType.Email;
 							return "ELISE - Courrier";
 						}
 						if (low.IndexOf("/simclient/integration/eli", StringComparison.Ordinal) > 0)
 						{
-							type = JobType.JobTypeEmail;
+							type = JobType.Email;
 							return "ELISE - Courrier";
 						}
 						// The page name runs from the last '/' before ".asp" up to ".asp".
@@ -1179,7 +1179,7 @@ namespace Renvolia.Watchdoc.Jobs
 					}
 					if (low.IndexOf("/exchange/", StringComparison.Ordinal) > 0 && low.IndexOf('/', 10) == low.IndexOf("/exchange/", StringComparison.Ordinal))
 					{ // Exchange
-						type = JobType.JobTypeEmail;
+						type = JobType.Email;
 						return "WebMail - " + title;
 					}
 
@@ -1188,13 +1188,13 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.StartsWith("imprimer – ", StringComparison.Ordinal) || low.StartsWith("imprimer \u0096 ", StringComparison.Ordinal))
 				{ // Chrome
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					// Both accepted prefixes are 11 characters.
 					return "Chrome - " + title.Substring(11);
 				}
 				else if (low.StartsWith("print - ", StringComparison.Ordinal))
 				{ // "Print - Google Search.htm"
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 
@@ -1205,160 +1205,160 @@ namespace Renvolia.Watchdoc.Jobs
 				// text editors
 				else if (low.EndsWith("- bloc-notes", StringComparison.Ordinal))
 				{ // Notepad FR: remove the " - Notepad" extension
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					// " - bloc-notes" is 13 characters including its leading space, and " -
 					// notepad" is 10: "Readme.txt - Bloc-notes" becomes "Readme.txt".
 					return title.Substring(0, title.Length - 13);
 				}
 				else if (low.EndsWith("- notepad", StringComparison.Ordinal))
 				{ // Notepad EN: remove the " - Notepad" extension
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title.Substring(0, title.Length - 10);
 				}
 				else if (low.EndsWith(".txt", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 				else if (low == "document")
 				{ // document texte brut inconnu
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 				else if (low.StartsWith("mk:@msitstore:", StringComparison.Ordinal))
 				{ // CHM extraits dans %APP%/Microsoft/HTML Help/...  
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					// 14 is the length of "mk:@msitstore:".
 					return "Documentation - " + title.Substring(14);
 				}
 				else if (low.StartsWith("page de test", StringComparison.Ordinal))
 				{ // test pages
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 				else if (low.StartsWith("test page", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 				else if (low.StartsWith("sans titre", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeTxt;
+					type = JobType.Text;
 					return title;
 				}
 
 				// code
 				else if (low.StartsWith("microsoft visual basic", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "Code - Visual Basic";
 				}
 				else if (low.EndsWith(".cs", StringComparison.Ordinal))
 				{ // source C#
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "C# Source - " + title;
 				}
 				else if (low.EndsWith(".cpp", StringComparison.Ordinal))
 				{ // source C/C++
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "C/C++ Source - " + title;
 				}
 				else if (low.EndsWith(".c", StringComparison.Ordinal))
 				{ // source C (?)
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "C/C++ Source - " + title;
 				}
 				else if (low.EndsWith(".h", StringComparison.Ordinal))
 				{ // header C++
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "C/C++ Source - " + title;
 				}
 				else if (low.EndsWith(".c++", StringComparison.Ordinal))
 				{ // modèle rand
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "C/C++ Source - " + title;
 				}
 				else if (low.EndsWith(".java", StringComparison.Ordinal))
 				{ // ?
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "Java Source - " + title;
 				}
 				else if (low.StartsWith("classdiagram", StringComparison.Ordinal)
 					&& low.EndsWith(".cd", StringComparison.Ordinal))
 				{ // diagramme de classe (?)
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith(" - scite", StringComparison.Ordinal))
 				{ // code XML/HTML
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "Code - " + title;
 				}
 
 				// conception
 				else if (low.EndsWith(".fp3", StringComparison.Ordinal))
 				{ // FrontPage
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith(".dwg", StringComparison.Ordinal))
 				{ // AutoCad (Excel) ?
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "AutoCAD - " + title;
 				}
 				else if (low.EndsWith(".dgn", StringComparison.Ordinal))
 				{ // MicroStation (Excel)
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "MicroStation Design - " + title;
 				}
 				else if (low.EndsWith(".sap", StringComparison.Ordinal))
 				{ // SAP VISTA
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith(".dxp", StringComparison.Ordinal))
 				{ // SAP BODS/XCelsius ?
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return "SAP R/3 - " + title;
 				}
 				else if (low.EndsWith(".top", StringComparison.Ordinal))
 				{ // ?
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith(".res", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.StartsWith("argus cold ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.Contains("\\telbac\\"))
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.StartsWith("media-manager ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.EndsWith("- [24 x 80]", StringComparison.Ordinal))
 				{ // ViewDirect Remote Desktop for Java  /  AttachMate Reflection for IBM 3270  
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low == "copie de la fenêtre courante")
 				{ // Capture écran XP
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low == "tâche distante citrix ica")
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 
@@ -1369,12 +1369,12 @@ namespace Renvolia.Watchdoc.Jobs
 				// copies (ECOSYS M5520DN)
 				else if (low.StartsWith("photocopie #", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCopy;
+					type = JobType.Copy;
 					return title;
 				}
 				else if (low.StartsWith("copy #", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeCopy;
+					type = JobType.Copy;
 					return title;
 				}
 
@@ -1384,54 +1384,54 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 4.1", StringComparison.Ordinal))
 				{ // capture d'écran Watchdoc ?
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 4.2", StringComparison.Ordinal))
 				{ // capture d'écran Watchdoc ?
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 4.5", StringComparison.Ordinal))
 				{ // L'interface Watchdoc ELISE peod le suffixe 'Gestion des href...' qui casse le match avec cette textbox XD
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 4.6", StringComparison.Ordinal))
 				{ // idem ELISE
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 5.0", StringComparison.Ordinal))
 				{ // idem ELISE
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant() + " 5.1", StringComparison.Ordinal))
 				{ // idem ELISE
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - " + Oem.Watchdoc.Name.ToLowerInvariant(), StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.EndsWith(" - wikipédia", StringComparison.Ordinal))
 				{ // Wikipédia (FR)
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					// 12 is the length of " - wikipédia", 35 that of the English suffix below, and
 					// 12 that of " - wikipedia".
 					return "Wikipédia (FR) - " + title.Substring(0, title.Length - 12);
 				}
 				else if (low.EndsWith(" - wikipedia, the free encyclopedia", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return "Wikipedia (EN) - " + title.Substring(0, title.Length - 35);
 				}
 				else if (low.EndsWith(" - wikipedia", StringComparison.Ordinal))
 				{ // idem
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return "Wikipedia - " + title.Substring(0, title.Length - 12);
 				}
 
@@ -1441,178 +1441,178 @@ namespace Renvolia.Watchdoc.Jobs
 
 				else if (low.StartsWith("classeur", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.StartsWith("feuille de calcul ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.StartsWith("mise en page - ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.Length == 5 && low.StartsWith("book", StringComparison.Ordinal) && char.IsNumber(low[4]))
 				{
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return title;
 				}
 				else if (low.Length == 9 && low.StartsWith("document", StringComparison.Ordinal) && char.IsNumber(low[8]))
 				{
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.StartsWith("c:\\program files\\cartesis\\", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("sas:", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("> ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeEmail;
+					type = JobType.Email;
 					// Drops the 2-character "> " quote marker.
 					return title.Substring(2);
 				}
 				else if (low.StartsWith("agds printer default", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.StartsWith("c:\\program files\\adobe\\", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.IndexOf("temporary internet files", StringComparison.Ordinal) > 0)
 				{
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.StartsWith("omnis ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("magnitude print job", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.EndsWith(" sage sybel", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("sas:", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("keyview", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeWeb;
+					type = JobType.Web;
 					return title;
 				}
 				else if (low.StartsWith("sap ", StringComparison.Ordinal))
 				{ // SAP VISTA
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.Length >= 5 && low.StartsWith("gaia", StringComparison.Ordinal) && char.IsNumber(low[4]))
 				{ // screen capture of dynamsoft?
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low == "reportbuilder.asp")
 				{ // ?
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low == "grandlivre")
 				{ // grand livre ? :(
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return title;
 				}
 				else if (low.StartsWith("4d write-", StringComparison.Ordinal))
 				{ // 4D on Terminal Server?
-					type = JobType.JobTypeWord;
+					type = JobType.WordProcessor;
 					return title;
 				}
 				else if (low.StartsWith("images d'album ", StringComparison.Ordinal))
 				{
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".xlr", StringComparison.Ordinal))
 				{ // Works?
-					type = JobType.JobTypeExcel;
+					type = JobType.Spreadsheet;
 					return "Works - " + title;
 				}
 				else if (low.EndsWith(".ldp", StringComparison.Ordinal))
 				{ // AutoCad?
-					type = JobType.JobTypeImage;
+					type = JobType.Image;
 					return title;
 				}
 				else if (low.EndsWith(".drp", StringComparison.Ordinal))
 				{ // DReports
-					type = JobType.JobTypeReport;
+					type = JobType.Reporting;
 					return "DReport - " + title;
 				}
 				else if (low.IndexOf(" paie", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf(" salaire", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf(" frais", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("bon de ", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("commande", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("agenda", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("subvention", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("fournitures", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("suivi", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 				else if (low.IndexOf("budget", StringComparison.Ordinal) >= 0)
 				{
-					type = JobType.JobTypeCustom;
+					type = JobType.Custom;
 					return title;
 				}
 
@@ -1630,18 +1630,18 @@ namespace Renvolia.Watchdoc.Jobs
 
 		public static string FilterScanTarget(string target, out JobType type)
 		{
-			type = JobType.JobTypeScan;
+			type = JobType.Scan;
 			// The target is lowercased first, so any returned target is lowercase. A "usb..."
 			// target becomes "USB", and one ending in "@mrs" switches the type to Fax.
 			target = target.ToLowerInvariant();
 			if (target.StartsWith("usb", StringComparison.Ordinal))
 			{
-				type = JobType.JobTypeScan;
+				type = JobType.Scan;
 				return "USB";
 			}
 			if (target.EndsWith("@mrs", StringComparison.Ordinal))
 			{
-				type = JobType.JobTypeFax;
+				type = JobType.Fax;
 				return target;
 			}
 			return target;
