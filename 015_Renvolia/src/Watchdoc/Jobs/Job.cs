@@ -3903,7 +3903,7 @@ namespace Renvolia.Watchdoc.Jobs
 		public string StationDNS => Station?.DNS ?? HALJob?.Station;
 
 		/// <summary>Returns the OS name detected by the language parser</summary>
-		public string StationOS => Document == null ? null : Document.StationOS != OsClass.None ? Document.StationOS.ToString() : null;
+		public string StationOS => Document == null ? null : Document.StationOS != OsClass.Unknown ? Document.StationOS.ToString() : null;
 
 		/// <summary>
 		/// Returns the date at which the job was spooled (MinValue if the job has been deleted)

@@ -195,7 +195,7 @@ namespace Renvolia.Watchdoc.Jobs
 		/// <summary>
 		/// Null when there is no queue or its OS class is unknown.
 		/// </summary>
-		public string StationOS => m_queue?.OsClass is OsClass os && os != OsClass.OS_UNKNOWN ? os.ToString() : null;
+		public string StationOS => m_queue?.OsClass is OsClass os && os != OsClass.Unknown ? os.ToString() : null;
 
 		/// <summary>Identifiant système du job</summary>
 		public string Path => null;

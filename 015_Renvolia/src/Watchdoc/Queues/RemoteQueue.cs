@@ -262,11 +262,11 @@ namespace Renvolia.Watchdoc.Queues
 					// IndexOf must be greater than 0, so "NT 5." at the very start of the name
 					// does not match. NT 5 is checked before NT 6.
 					if (os.IndexOf("NT 5.", StringComparison.Ordinal) > 0)
-						return OsClass.Win2k;
+						return OsClass.WinNT5;
 					if (os.IndexOf("NT 6.", StringComparison.Ordinal) > 0)
-						return OsClass.Win7;
+						return OsClass.WinNT6;
 
-					return OsClass.Windows;
+					return OsClass.Win32;
 				}
 				else
 				{ // Autre que win32

@@ -851,7 +851,7 @@ namespace Renvolia.Watchdoc.Queues
 				User = userId,
 				Station = jobConfig?.OriginFqdn ?? jobConfig?.Origin, // [wids15009]
 			};
-			var job = new Job(this.Context, printer, universalJob, created: false, jobConfig);
+			var job = new Job(this.Context, printer, universalJob, cloned: false, jobConfig);
 
 			printer.AddJob(job);
 

@@ -49,7 +49,7 @@ namespace Renvolia.Watchdoc.Quotas
 
 		public void Init()
 		{
-			var izlyconfig = Context.GetConfigNode("izly", throwsIfMissing: true);
+			var izlyconfig = Context.GetConfigNode("izly", createIfMissing: false);
 			// int.MinValue marks a missing or non-integer setting, so a configured value of
 			// int.MinValue is rejected too.
 			var crousnumber = izlyconfig.GetInt("crous-number", int.MinValue);

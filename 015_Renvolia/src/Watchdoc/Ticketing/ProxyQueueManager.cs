@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.Ticketing
 					if (entry.Queue != null)
 					{
 						// The queue is deleted while the write lock is still held.
-						entry.Queue.Delete(cleanResources: false, unregisterOnly: false);
+						entry.Queue.Delete(false, false);
 					}
 					this.Queues.Remove(entry.Id);
 				}
