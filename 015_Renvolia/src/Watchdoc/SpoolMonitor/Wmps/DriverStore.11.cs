@@ -12,9 +12,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.InfParser;
-	using Renvolia.Models;
-	using Renvolia.Mud;
-	using Renvolia.Net;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Serialization.Xml;
 	using Renvolia.Threading;
@@ -422,7 +419,5 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				WesId = null
 			};
 		}
-
-		public WatchdocContext Watchdoc { get; }
 	}
 }
