@@ -14,6 +14,7 @@ using Renvolia.Tools;
 using Renvolia.WES;
 using Renvolia.WES.HP;
 using Renvolia.WES.Java;
+using Renvolia.WES.JavaScript;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using Renvolia.WES.Kyocera.HyPAS;
 using Renvolia.WES.Lexmark.eSF;

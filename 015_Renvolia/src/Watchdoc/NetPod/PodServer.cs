@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.NetPod
 			// Up to 16 pending connections wait here before Accept takes them.
 			m_server.Listen(16); // Max. backlog
 			m_aborting = false;
-			ThreadMaster.Launch(out m_thread, this.Run, "PodServer", true);
+			ThreadMaster.Launch(out m_thread, this.Run, "PodServer", ThreadPriority.Normal, true);
 
 			if (Sioux.IsInfo) Sioux.Info($"POD Server started on {address}:{m_port}");
 		}
