@@ -189,7 +189,7 @@ namespace Renvolia.Watchdoc.NetPod
 					return;
 				}
 				m_aborting = true;
-				if (m_state == WesDeviceSessionState.Running) NotifyCrashedSession();
+				if (m_state == WesDeviceSessionState.Session) NotifyCrashedSession();
 
 				var t = m_thread;
 				t?.Abort();
@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.NetPod
 		{
 			try
 			{
-				m_state = WesDeviceSessionState.LoggingIn;
+				m_state = WesDeviceSessionState.Unregistered;
 				SendResponse(Oem.Misc.UserAgent, Context.ServerId, AWDSpoolMonitor.ServerVersion);
 				SendOK();
 
@@ -372,7 +372,7 @@ namespace Renvolia.Watchdoc.NetPod
 							case "POST":
 							{
 								SendERROR(NetPodErrorCode.InvalidSyntax);
-								if (m_state == WesDeviceSessionState.LoggingIn && param?.IndexOf("HTTP", StringComparison.Ordinal) >= 0)
+								if (m_state == WesDeviceSessionState.Unregistered && param?.IndexOf("HTTP", StringComparison.Ordinal) >= 0)
 								{
 									Sioux.Warning(m_log + " Closing connection because client seems to be a web browser!");
 									m_byebye = true;
@@ -405,9 +405,9 @@ namespace Renvolia.Watchdoc.NetPod
 				m_lastError = NetPodErrorCode.Success;
 
 				// session en cours : notifier la perte de connexion
-				if (m_state == WesDeviceSessionState.Running) NotifyCrashedSession();
+				if (m_state == WesDeviceSessionState.Session) NotifyCrashedSession();
 
-				m_state = WesDeviceSessionState.Closed;
+				m_state = WesDeviceSessionState.Disconnected;
 				m_server.OnDisconnected(this);
 			}
 			catch (IOException ioe)
@@ -415,14 +415,14 @@ namespace Renvolia.Watchdoc.NetPod
 				if (m_aborting)
 				{
 					if (Sioux.IsDebug && m_server != null && Server.IsClientDebug) Sioux.Debug(m_log + " thread io stopped");
-					m_state = WesDeviceSessionState.Closed;
+					m_state = WesDeviceSessionState.Disconnected;
 					m_lastError = NetPodErrorCode.Success;
 					Thread.ResetAbort();
 				}
 				else
 				{   // erreur...
 					if (Sioux.IsWarning) Sioux.Warning(m_log + " socket error !" + ioe.Message, ioe);
-					m_state = WesDeviceSessionState.Closed;
+					m_state = WesDeviceSessionState.Disconnected;
 					m_lastError = NetPodErrorCode.ServerError;
 					m_server.OnDisconnected(this);
 				}
@@ -430,7 +430,7 @@ namespace Renvolia.Watchdoc.NetPod
 			catch (ThreadAbortException)
 			{
 				if (Sioux.IsDebug && Server.IsClientDebug) Sioux.Debug(m_log + " thread stopped");
-				m_state = WesDeviceSessionState.Closed;
+				m_state = WesDeviceSessionState.Disconnected;
 				m_lastError = NetPodErrorCode.Success;
 				Thread.ResetAbort();
 			}
@@ -438,7 +438,7 @@ namespace Renvolia.Watchdoc.NetPod
 			{
 				if (Sioux.IsError) Sioux.Error(m_log + " uncaught client exception: " + e.Message, e);
 				m_lastError = NetPodErrorCode.ServerError;
-				m_state = WesDeviceSessionState.Fault;
+				m_state = WesDeviceSessionState.Crashed;
 				try
 				{
 					SendResponse("SHUTDOWN");
@@ -460,13 +460,13 @@ namespace Renvolia.Watchdoc.NetPod
 		/// <summary>Initiate the regiter command</summary>
 		private void OnREGISTER(string cmd, string param)
 		{
-			if (m_state == WesDeviceSessionState.Running)
+			if (m_state == WesDeviceSessionState.Session)
 			{
 				Sioux.Warning("Double REGISTER from " + m_netPodId + "/" + m_ipAddress + " !");
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
 			}
-			m_state = WesDeviceSessionState.Registering;
+			m_state = WesDeviceSessionState.Connecting;
 
 			if (string.IsNullOrEmpty(param))
 			{
@@ -631,7 +631,7 @@ namespace Renvolia.Watchdoc.NetPod
 				if(!string.IsNullOrEmpty(ip)) SendResponse("PRINTERIP", ip);
 				InternalSendConfig();
 			}
-			m_state = WesDeviceSessionState.LoginUser;
+			m_state = WesDeviceSessionState.Waiting;
 			SendOK();
 
 			if (Sioux.IsVerbose && Server.IsClientDebug) Sioux.Verbose(m_log + " Register from " + m_macAddr + " [" + m_userAgent + "]");
@@ -643,7 +643,7 @@ namespace Renvolia.Watchdoc.NetPod
 		/// <summary>Initiate the config command</summary>
 		private void OnCONFIG(string cmd, string param)
 		{
-			if (m_state != WesDeviceSessionState.LoginUser)
+			if (m_state != WesDeviceSessionState.Waiting)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -762,11 +762,11 @@ namespace Renvolia.Watchdoc.NetPod
 
 		private void OnCARD(string cmd, string param)
 		{
-			if (m_state == WesDeviceSessionState.LoginUser)
+			if (m_state == WesDeviceSessionState.Waiting)
 			{
 				OnACCOUNT("ACCOUNT", param);
 			}
-			else if (m_state == WesDeviceSessionState.Running)
+			else if (m_state == WesDeviceSessionState.Session)
 			{   // session deja en cours : on renvoie l'etat de la session et une erreur
 				SendResponse("SESSIONSTATE", GetControllerSessionState());
 				SendERROR(NetPodErrorCode.InvalidState);
@@ -786,7 +786,7 @@ namespace Renvolia.Watchdoc.NetPod
 
 		private void OnSESSION(string cmd, string param)
 		{
-			if (m_state != WesDeviceSessionState.Running && m_state != WesDeviceSessionState.LoginUser)
+			if (m_state != WesDeviceSessionState.Session && m_state != WesDeviceSessionState.Waiting)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -834,7 +834,7 @@ namespace Renvolia.Watchdoc.NetPod
 		/// <summary>Initiate the account command</summary>
 		private void OnACCOUNT(string cmd, string param)
 		{
-			if (m_state != WesDeviceSessionState.LoginUser)
+			if (m_state != WesDeviceSessionState.Waiting)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -1067,7 +1067,7 @@ namespace Renvolia.Watchdoc.NetPod
 			}
 
 			///////////
-			m_state = WesDeviceSessionState.Running;
+			m_state = WesDeviceSessionState.Session;
 			SendOK();
 		}
 
@@ -1079,7 +1079,7 @@ namespace Renvolia.Watchdoc.NetPod
 			//S: ...
 			//S: OK<enter>
 
-			if (m_state != WesDeviceSessionState.Running)
+			if (m_state != WesDeviceSessionState.Session)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -1185,7 +1185,7 @@ namespace Renvolia.Watchdoc.NetPod
 		{
 			bool pmvWasDebited = false;
 
-			if (m_state != WesDeviceSessionState.Running)
+			if (m_state != WesDeviceSessionState.Session)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -1364,7 +1364,7 @@ namespace Renvolia.Watchdoc.NetPod
 				double AccountValue = account.Value;
 				accountWasCriticalBeforeDebit = account.IsCritical;
 				TransactionErrorCode result = needToBePaid > 0 ? account.Debit(needToBePaid, null, null, null) : account.Credit(-needToBePaid);
-				if (result != TransactionErrorCode.OK)
+				if (result != TransactionErrorCode.Success)
 				{
 					if (Sioux.IsAudit) Sioux.Audit($"Debit of {needToBePaid}u failed for {m_session.UserToken} : {result}", true);
 					Job j = jobs[0];
@@ -1513,13 +1513,13 @@ namespace Renvolia.Watchdoc.NetPod
 					double AccountValue = paymentAccount.PreviousValue;
 					if (alreadyPaid > 0)
 					{
-						transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.OK };
+						transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.Success };
 						transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", cost));
 					}
 					else
 					{
 						transactionResult = paymentAccount.DebitWithResult(cost, allowExceedQuota: false);
-						if (transactionResult.ErrorCode != TransactionErrorCode.OK)
+						if (transactionResult.ErrorCode != TransactionErrorCode.Success)
 						{
 							if (Sioux.IsAudit) Sioux.Audit($"Debit of {cost}u failed for {m_session.UserToken} : {transactionResult.ErrorCode}", true);
 							m_queue.OnPaymentError(job, m_session.UserToken, paymentAccount, TransactionErrorCode.OperationAborted, null);
@@ -1539,7 +1539,7 @@ namespace Renvolia.Watchdoc.NetPod
 						{
 							if (e.IsFatalError()) throw;
 							Sioux.Error(m_log + " Failed to register the payment transaction while unblock Job[" + job.JobId + "] for " + m_session.UserToken, e);
-							Context.Statistics.FailureAddDocument(job, FailureCode.SystemError, FailureType.Payment, "Failed to add payment transactions", "Payment information will not be available in database.");
+							Context.Statistics.FailureAddDocument(job, FailureCode.SystemError, FailureType.PaymentProblem, "Failed to add payment transactions", "Payment information will not be available in database.");
 						}
 					}
 				}
@@ -1651,7 +1651,7 @@ namespace Renvolia.Watchdoc.NetPod
 			// F: payment pgNumber pgAmount [pgA4Mono pgA4Color [pgA3Mono pgA3Color]] [jobId [paymentKeys]]<enter>
 			// S: QUOTA unitsRemaining<enter>
 
-			if (m_state != WesDeviceSessionState.Running)
+			if (m_state != WesDeviceSessionState.Session)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -1735,7 +1735,7 @@ namespace Renvolia.Watchdoc.NetPod
 			bool debited = false;
 			bool lowBalance = false;
 			bool quotaFull = false;
-			TransactionErrorCode debitError = TransactionErrorCode.OK;
+			TransactionErrorCode debitError = TransactionErrorCode.Success;
 			double a4cost = totalAmount - alreadyPaid;
 
 			var paymentAccount = m_session.CopyAccount;
@@ -1748,7 +1748,7 @@ namespace Renvolia.Watchdoc.NetPod
 					double AccountValue = paymentAccount.Value;
 					bool AccountWasCriticalBeforeDebit = paymentAccount.IsCritical;
 					var result = paymentAccount.Debit(a4cost, allowExceedQuota: true);
-					if (result != TransactionErrorCode.OK)
+					if (result != TransactionErrorCode.Success)
 					{
 						if (Sioux.IsAudit) Sioux.Audit(m_log + " Debit of " + a4cost + "u failed for " + m_session.UserToken.Account + " : " + result, true);
 						debitError = result;
@@ -1856,7 +1856,7 @@ namespace Renvolia.Watchdoc.NetPod
 			}
 
 			// On par du principe Copy==Credit=="Favor Value"
-			if (debitError != TransactionErrorCode.OK)
+			if (debitError != TransactionErrorCode.Success)
 			{
 				try
 				{
@@ -1983,7 +1983,7 @@ namespace Renvolia.Watchdoc.NetPod
 			TransactionResult transactionResult;
 			if (alreadyPaid > 0)
 			{
-				transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.OK };
+				transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.Success };
 				transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", logEntry.Cost));
 			}
 			else
@@ -1995,11 +1995,11 @@ namespace Renvolia.Watchdoc.NetPod
 				try
 				{
 					transactionResult = paymentAccount.DebitWithResult(logEntry.Cost, true);
-					if (transactionResult.ErrorCode != TransactionErrorCode.OK)
+					if (transactionResult.ErrorCode != TransactionErrorCode.Success)
 					{
 						if (Sioux.IsAudit)
 							Sioux.Audit($"{m_log} Debit of {logEntry.Cost}u failed for {m_session.UserToken.Account} : {transactionResult.ErrorCode}", true);
-						this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.Payment, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + transactionResult.ErrorCode + "]");
+						this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.PaymentProblem, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + transactionResult.ErrorCode + "]");
 						return true;
 					}
 					if (paymentAccount.IsEmpty || (!AccountIsCritical && paymentAccount.IsCritical))
@@ -2015,7 +2015,7 @@ namespace Renvolia.Watchdoc.NetPod
 				{
 					if (Sioux.IsError)
 						Sioux.Error($"PayWithBreakdown : Can't pay copy for user {m_session.UserToken} on queue {m_queue.Id}");
-					this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.Payment, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + e.Message + "]");
+					this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.PaymentProblem, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + e.Message + "]");
 					return true;
 				}
 			}
@@ -2030,7 +2030,7 @@ namespace Renvolia.Watchdoc.NetPod
 			{
 				if (Sioux.IsError)
 					Sioux.Error($"PayWithBreakdown : Error while setting transaction on Job[{logEntry.JobId}] for user {m_session.UserToken} on queue {m_queue.Id}");
-				this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.Payment, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + e.Message + "]");
+				this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.PaymentProblem, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + e.Message + "]");
 			}
 
 			// Job Payment breakdown
@@ -2047,7 +2047,7 @@ namespace Renvolia.Watchdoc.NetPod
 
 		private void OnSTOP(string cmd, string param)
 		{
-			if (m_state != WesDeviceSessionState.Running)
+			if (m_state != WesDeviceSessionState.Session)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -2060,7 +2060,7 @@ namespace Renvolia.Watchdoc.NetPod
 			}
 
 			if (Sioux.IsVerbose && Server.IsClientDebug) Sioux.Verbose(m_log + " End Session for " + m_session.UserId);
-			m_state = WesDeviceSessionState.LoginUser;
+			m_state = WesDeviceSessionState.Waiting;
 			if (m_session != null)
 			{
 				m_session.EndCurrentSessionAsync().AwaitCompletion();
@@ -2071,7 +2071,7 @@ namespace Renvolia.Watchdoc.NetPod
 		private void OnEXIT(string cmd, string param)
 		{
 			if (Sioux.IsInfo && Server.IsClientDebug) Sioux.Info(m_log + " Closing connection");
-			m_state = WesDeviceSessionState.Closed;
+			m_state = WesDeviceSessionState.Disconnected;
 			m_queue = null;
 			if (m_session != null)
 			{
@@ -2142,7 +2142,7 @@ namespace Renvolia.Watchdoc.NetPod
 		{
 			// laisse le temps a la conn de punir le client
 			Thread.Sleep(100);
-			if (string.IsNullOrEmpty(param) && m_state != WesDeviceSessionState.LoginUser)
+			if (string.IsNullOrEmpty(param) && m_state != WesDeviceSessionState.Waiting)
 			{   // trying to update without valid session...
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -2152,7 +2152,7 @@ namespace Renvolia.Watchdoc.NetPod
 			bool firmwareCheck;
 			if (!string.IsNullOrEmpty(param))
 			{
-				if (m_state != WesDeviceSessionState.LoggingIn)
+				if (m_state != WesDeviceSessionState.Unregistered)
 				{
 					SendERROR(NetPodErrorCode.InvalidState);
 					return;
@@ -2275,7 +2275,7 @@ namespace Renvolia.Watchdoc.NetPod
 		/// <summary>Self-registration of a new card, mapped to an existing account by its PUK code</summary>
 		private void OnSELFREG(String cmd, String param)
 		{
-			if (m_state != WesDeviceSessionState.LoginUser)
+			if (m_state != WesDeviceSessionState.Waiting)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
 				return;
@@ -2762,7 +2762,7 @@ namespace Renvolia.Watchdoc.NetPod
 			m_input = null;
 			m_byebye = true;
 			m_lastError = NetPodErrorCode.InvalidState;
-			m_state = WesDeviceSessionState.Closed;
+			m_state = WesDeviceSessionState.Disconnected;
 			m_thread = null;
 		}
 
