@@ -563,8 +563,8 @@ namespace Renvolia.Watchdoc.DSP.Crystal
 				var instance = sessionHandler.WesInstance as KMWesInstance;
 				var device = new KmOpenApiDevice(queue, instance);
 
-				var firstVersion = device.GetOpenAPIVersionAsync().AwaitResult();
-				var deviceInfo = device.GetDeviceInfoAsync(firstVersion.Item2).AwaitResult();
+				var firstVersion = device.GetOpenAPIVersionAsync(CancellationToken.None).AwaitResult();
+				var deviceInfo = device.GetDeviceInfoAsync(firstVersion.Item2, CancellationToken.None).AwaitResult();
 
 				var supportedValues = KmScanSettings.ParseDeviceSupportedValues(deviceInfo);
 
