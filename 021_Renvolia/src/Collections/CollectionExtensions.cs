@@ -21,10 +21,10 @@ namespace Renvolia.Collections
 			return ToList(items, selector).ToArray();
 		}
 
-		/// <summary>Dictionary of the pairs (a key given twice throws)</summary>
-		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs)
+		/// <summary>Dictionary of the pairs, with the comparer of keys given (a key given twice throws)</summary>
+		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs, IEqualityComparer<TKey> comparer = null)
 		{
-			var result = new Dictionary<TKey, TValue>();
+			var result = new Dictionary<TKey, TValue>(comparer);
 			foreach (var pair in pairs) result.Add(pair.Key, pair.Value);
 			return result;
 		}

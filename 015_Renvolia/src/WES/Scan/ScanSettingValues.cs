@@ -181,7 +181,7 @@ namespace Renvolia.WES.Scan
 			switch (Type)
 			{
 				case ScanSettingType.ClosedSet:
-					return "{ " + string.Join(", ", AvailableValues ?? Array.Empty<JsonValue>()) + " }";
+					return "{ " + string.Join(", ", (IEnumerable<JsonValue>) AvailableValues ?? Array.Empty<JsonValue>()) + " }";
 				case ScanSettingType.RangeInteger:
 					return $"[{Min} .. {Max}]";
 				case ScanSettingType.RangeFloat:
@@ -277,7 +277,7 @@ namespace Renvolia.WES.Scan
 
 		public static ScanSettingValues FromValuesAllowingNull<T>(List<T> values, bool shouldBeDisplayed, int? defaultValueIndex = null, int? displayPosition = null)
 		{
-			var available = values.Select(JsonValue.FromValue).ToList();
+			var available = values.Select(v => JsonValue.FromValue(v)).ToList();
 			// The index points into values, not into the converted list. Without an index the
 			// default is JSON null, which the list always holds exactly once.
 			var defaultVal = defaultValueIndex.HasValue ? JsonValue.FromValue(values[defaultValueIndex.Value]) : JsonNull.Null;
@@ -318,7 +318,7 @@ namespace Renvolia.WES.Scan
 		public static ScanSettingValues FromValues<T>(List<T> values, bool shouldBeDisplayed, int? defaultValueIndex = null, int? displayPosition = null)
 		{
 			Contract.NotNull(values, nameof(values));
-			var available = values.Select(JsonValue.FromValue).ToList();
+			var available = values.Select(v => JsonValue.FromValue(v)).ToList();
 			var defaultValue = defaultValueIndex.HasValue ? JsonValue.FromValue(values[defaultValueIndex.Value]) : JsonNull.Null;
 			var canBeNull = available.Contains(JsonNull.Null);
 			// A missing default adds one JSON null to the list, so the list and CanBeNull agree.

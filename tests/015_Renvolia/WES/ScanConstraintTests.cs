@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
+using Renvolia.Watchdoc.SpoolMonitor.WES.Sharp;
+using Renvolia.WES.Scan;
+using Xunit;
+
+namespace Renvolia.Tests.WES
+{
+	public class ScanConstraintTests
+	{
+		// The rules of a device's scan settings, as its scan controller builds them
+		private static ConstraintSet SharpRules() => new ConstraintSet(SharpConstraintsHelper.GetSharpConstraints().Select(c => new KeyValuePair<string, Constraint>(c.Id, c)));
+
+		private static List<string> Failing(ConstraintSet rules, JsonObject settings) => rules.Evaluate(settings).Select(c => c.Id).OrderBy(id => id).ToList();
+
+		[Fact]
+		public void Scan_Settings_Are_Checked_Against_The_Rules_That_Their_Values_Bring_In()
+		{
+			var rules = SharpRules();
+
+			// A colour scan to PDF breaks no rule
+			Assert.Empty(Failing(rules, new JsonObject { ["color-mode"] = "FULL_COLOR", ["file-format"] = "PDF", ["compression"] = "JPEG", ["compression-ratio"] = "MIDDLE" }));
+
+			// A long original must be scanned in monochrome, simplex, without preview
+			var failing = Failing(rules, new JsonObject { ["original-size"] = "LONG", ["color-mode"] = "FULL_COLOR", ["file-format"] = "PDF", ["compression"] = "JPEG", ["compression-ratio"] = "MIDDLE", ["duplex-mode"] = "DUPLEX", ["preview"] = true, ["special-mode"] = "NONE" });
+			Assert.Equal(new[] { "OriginalSizeLongImposeCompression", "OriginalSizeLongImposeMonochrome", "OriginalSizeLongImposeNoPreview", "OriginalSizeLongImposeSimplex" }, failing);
+
+			// Set in monochrome, the same scan is held to the monochrome rules instead of the colour ones
+			failing = Failing(rules, new JsonObject { ["original-size"] = "LONG", ["color-mode"] = "MONOCHROME", ["file-format"] = "JPEG", ["compression"] = "MMR", ["duplex-mode"] = "SIMPLEX", ["preview"] = false, ["special-mode"] = "NONE" });
+			Assert.Equal(new[] { "MonochromeImposeFileFormat" }, failing);
+		}
+
+		[Fact]
+		public void A_Rule_Written_As_A_Lambda_Reads_Back_From_Its_Text_And_Skips_When_Its_Condition_Is_Not_Met()
+		{
+			var rule = Constraint.Make<SharpConstraintsHelper.SharpScanModel>("R", x => x.ExposureLevel.NoneOf(null, 0), x => x.ExposureMode != null);
+			Assert.Equal("exposure-level", rule.Setting);
+			// The lambda and the text of the same rule give the same conditions
+			Assert.Equal(rule.Check, Condition.Parse(rule.Check.Serialize()));
+			Assert.Equal(rule.When, Condition.Parse(rule.When.Serialize()));
+
+			Assert.Equal(ConstraintResult.NotApplicable, rule.Evaluates(new JsonObject { ["exposure-level"] = 0 }));
+			Assert.Equal(ConstraintResult.Fail, rule.Evaluates(new JsonObject { ["exposure-mode"] = "AUTO", ["exposure-level"] = 0 }));
+			Assert.Equal(ConstraintResult.Pass, rule.Evaluates(new JsonObject { ["exposure-mode"] = "AUTO", ["exposure-level"] = 3 }));
+
+			// A check that reads two settings names no single setting: it is refused
+			Assert.Throws<System.ArgumentException>(() => Constraint.Make<SharpConstraintsHelper.SharpScanModel>("Bad", x => x.ColorMode == x.FileFormat));
+		}
+	}
+}
