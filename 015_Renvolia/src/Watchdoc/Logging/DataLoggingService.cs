@@ -4,11 +4,9 @@ using System.Linq;
 using System.Threading;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Trace;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
-using Renvolia.Watchdoc.Dtos;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.Statistics;
@@ -1008,7 +1006,7 @@ namespace Renvolia.Watchdoc.Logging
 		public void RegisterValue(MonitoredValue value)
 		{
 			Contract.NotNull(value, nameof(value));
-			if (value.Type == MonitorValueType.Null) throw new ArgumentException("Cannot regiter Null type value!", nameof(value));
+			if (value.Type == MonitoredType.Null) throw new ArgumentException("Cannot regiter Null type value!", nameof(value));
 			lock (m_values)
 			{
 				// A duplicate id, compared case-insensitively, throws instead of replacing the

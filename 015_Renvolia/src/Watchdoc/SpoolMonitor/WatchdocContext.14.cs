@@ -418,18 +418,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			IppClientFactory = ippClientFactory;
 		}
 
-		private (IDataManager DataManager, bool IsEnabled, ProtectorProvider Protector, CompressionProvider Compression) GetDataManager([NotNull] ConfigNode node, [NotNull] string spoolStoragePath)
+		private (IDataManager dataManager, bool isSecure, ProtectorProvider protector, CompressionProvider compression) GetDataManager([NotNull] ConfigNode node, [NotNull] string spoolStoragePath)
 		{
 			// get the data store
 			bool secured = node.GetBoolean("local/secure-storage/@enabled", false);
-			var compressionProvider = node.GetEnum<CompressionProvider>("local/secure-storage/compression-provider", CompressionProvider.Unsupported);
-			var protectionProvider = node.GetEnum<ProtectorProvider>("local/secure-storage/protection-provider", ProtectorProvider.Unsupported);
+			var compressionProvider = node.GetEnum<CompressionProvider>("local/secure-storage/compression-provider", CompressionProvider.None);
+			var protectionProvider = node.GetEnum<ProtectorProvider>("local/secure-storage/protection-provider", ProtectorProvider.None);
 
 			IDataManager providerManager;
-			if (secured && (compressionProvider != CompressionProvider.Unsupported || protectionProvider != ProtectorProvider.Unsupported))
+			if (secured && (compressionProvider != CompressionProvider.None || protectionProvider != ProtectorProvider.None))
 			{
 				ISecuredDataProtectionProvider protectionProviderInstance;
-				if (protectionProvider == ProtectorProvider.SecuredFileAesDataProtectionProvider)
+				if (protectionProvider == ProtectorProvider.AES)
 				{
 					protectionProviderInstance = new SecuredFileAesDataProtectionProvider();
 				}
@@ -439,7 +439,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				}
 
 				ISerializableDataCompressionProvider compressionProviderInstance;
-				if (compressionProvider == CompressionProvider.ZStandardCompressionProvider)
+				if (compressionProvider == CompressionProvider.Zstd)
 				{
 					compressionProviderInstance = new ZStandardCompressionProvider();
 				}
@@ -757,15 +757,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				// forward some parameters from the configuration vers le serveur
 				var cfg = new DspLdapServerConfig(
-					responder: responder,
-					listenOn: IPAddress.Any,
-					listenPort: ConfigDsp.GetInt("ldap/server-port"),
-					listenSecurePort: ConfigDsp.GetInt("ldap/server-ssl-port"),
-					timeoutSeconds: ConfigDsp.GetInt("ldap/timeout"),
-					maximumPendingConnections: ConfigDsp.GetInt("ldap/max-connections"),
-					bufferSize: ConfigDsp.GetInt("ldap/receive-buffer-size"),
-					cardSearchAttribute: ConfigDsp.GetString("ldap/card-search-attribute"),
-					pinSearchAttribute: ConfigDsp.GetString("ldap/pin-search-attribute"),
+					ldapResponder: responder,
+					bindAddress: IPAddress.Any,
+					nonSslPort: ConfigDsp.GetInt("ldap/server-port"),
+					sslPort: ConfigDsp.GetInt("ldap/server-ssl-port"),
+					timeout: ConfigDsp.GetInt("ldap/timeout"),
+					maxConnections: ConfigDsp.GetInt("ldap/max-connections"),
+					receiveBufferSize: ConfigDsp.GetInt("ldap/receive-buffer-size"),
+					cardSearchAttributeName: ConfigDsp.GetString("ldap/card-search-attribute"),
+					pinSearchAttributeName: ConfigDsp.GetString("ldap/pin-search-attribute"),
 					dumpPacketEnable: ConfigDsp.GetBoolean("ldap/dump-packet-enable"),
 					dumpPacketPath: ConfigDsp.GetString("ldap/dump-packet-path")
 				);

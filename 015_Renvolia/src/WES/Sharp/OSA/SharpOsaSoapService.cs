@@ -6,11 +6,8 @@ using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Spooling.Jobs;
 using Renvolia.Text;
 using Renvolia.Threading.Tasks;
-using Renvolia.Threading.Tasks.Debugging;
-using Renvolia.Threading.Tasks.Debugging.Inspectors;
 using Renvolia.Watchdoc.Configuration;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.SpoolMonitor;
@@ -18,7 +15,6 @@ using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc.Soap;
 using NodaTime;
 using WesModels = Renvolia.WES.Models;
-using WesTraceLevel=Renvolia.Watchdoc.SpoolMonitor.TraceLevel;
 
 namespace Renvolia.WES.Sharp.OSA
 {

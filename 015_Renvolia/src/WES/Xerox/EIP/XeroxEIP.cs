@@ -14,8 +14,6 @@ using Renvolia.Collections.Caching;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.FinishingEdition;
-using Renvolia.Integrations.Xerox;
-using Renvolia.Integrations.Xerox.Models;
 using Renvolia.Security;
 using Renvolia.Serialization.Json;
 using Renvolia.Serialization.Xml;
@@ -26,22 +24,9 @@ using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Soap;
-using Renvolia.Web.Soap.Lexicon;
-using Renvolia.Web.Soap.Mochawa;
-using Renvolia.Watchdoc.Dataflow.Routing;
-using Renvolia.Watchdoc.HAL.HalSessions;
-using Renvolia.Watchdoc.Printers;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.WES.DataSources;
-using Renvolia.WES.ExtendedIdentification;
-using Renvolia.WES.Web.V20;
 using Renvolia.Watchdoc.SpoolMonitor;
-using Renvolia.Watchdoc.SpoolMonitor.Dataflow.Static;
-using Renvolia.Watchdoc.SpoolMonitor.Jobs;
-using Renvolia.Watchdoc.SpoolMonitor.SessionHandler;
 using Renvolia.Web;
-using Renvolia.Web.Mvc.Actions;
-using WatchdocDevice = Renvolia.Watchdoc.Printers.WatchdocDevice;
 using Renvolia.WES.Brother.BsiModels;
 
 namespace Renvolia.WES.Xerox.EIP
@@ -356,7 +341,7 @@ namespace Renvolia.WES.Xerox.EIP
 			return response;
 		}
 
-		protected override Task<DspJsonResult> UnblockJobs(List<(string jobkey, JobFinishingOptions jobFinishingOptions)> jobs, string callback, CancellationToken ct)
+		protected override Task<DspJsonResult> UnblockJobs(List<(string JobId, JobFinishingOptions Options)> jobs, string callback, CancellationToken ct)
 		{
 			// A non-empty user code replaces each job's billing code, even one that is already
 			// set. Jobs without options get new options carrying that code.
@@ -364,9 +349,9 @@ namespace Renvolia.WES.Xerox.EIP
 			{
 				jobs = jobs.Select(t =>
 				{
-					var opt = t.jobFinishingOptions ?? new JobFinishingOptions();
+					var opt = t.Options ?? new JobFinishingOptions();
 					opt.BillingCode = UserToken.Code;
-					return (t.jobkey, opt);
+					return (t.JobId, opt);
 				}).ToList();
 			}
 			return base.UnblockJobs(jobs, callback, ct);

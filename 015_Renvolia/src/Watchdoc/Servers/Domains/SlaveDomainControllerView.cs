@@ -18,74 +18,27 @@ namespace Renvolia.Watchdoc.Servers.Domains
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Spooling;
 	using Renvolia.Data;
-	using Renvolia.Spooling.Enums;
-	using Renvolia.Devices;
-	using Renvolia.Devices.Grfs;
-	using Renvolia.InfParser;
-	using Renvolia.Net.IETF;
-	using Renvolia.Net.Sockets;
-	using Renvolia.RLL;
-	using Renvolia.Schedulers;
 	using Renvolia.Security;
-	using Renvolia.Security.Authentication;
 	using Renvolia.Security.Certificates;
 	using Renvolia.Serialization;
-	using Renvolia.Serialization.Encoding;
 	using Renvolia.Serialization.Json;
-	using Renvolia.Speechlets;
 	using Renvolia.Tools;
-	using Renvolia.Tools.Collections;
-	using Renvolia.Tools.IO;
-	using Renvolia.Version;
-	using Renvolia.Web.Browsing;
-	using Renvolia.Web.Http;
 	using Renvolia.Web.Soap;
-	using Renvolia.WinSpool;
-	using Renvolia.Interfaces;
-	using Renvolia.Watchdoc.Application;
 	using Renvolia.Watchdoc.Archiving;
-	using Renvolia.Watchdoc.Files;
-	using Renvolia.Watchdoc.Interfaces;
-	using Renvolia.Watchdoc.Localization;
 	using Renvolia.Watchdoc.Monitoring;
-	using Renvolia.Watchdoc.Protocols.Networking;
 	using Renvolia.Watchdoc.Printing;
-	using Renvolia.Watchdoc.Printing.Drivers;
-	using Renvolia.Watchdoc.Rendering.Tools.Addresses;
-	using Renvolia.Watchdoc.Services;
-	using Renvolia.Watchdoc.Services.DataClasses;
-	using Renvolia.Watchdoc.Settings;
-	using Renvolia.Watchdoc.Spooling;
-	using Renvolia.Watchdoc.Synchronization;
-	using Renvolia.Watchdoc.Services.Tcpip;
-	using Renvolia.Watchdoc.Tests;
 	using Renvolia.Watchdoc.Reporting;
-	using Renvolia.Watchdoc.Spooling.Finishers;
 	using Renvolia.Watchdoc.Tags;
-	using SaaS = Renvolia.Watchdoc.SaaSCommon;
-	using LDAP = Renvolia.Watchdoc.Ldap.Server;
 	using Renvolia.Memory;
 	using Renvolia.Networking.Snmp;
-	using Renvolia.Networking.Snmp.Agents;
-	using Renvolia.Networking.Snmp.Client;
-	using Renvolia.Networking.Snmp.Helpers;
-	using Renvolia.Networking.Snmp.Protocol.Data;
-	using Renvolia.Networking.Snmp.Protocol.PDU;
-	using Renvolia.Networking.Snmp.Security;
-	using Renvolia.Watchdoc.Localization.Tools;
 	using Renvolia.Threading.Scheduling;
 	using System.Security.Policy;
 	using System.Net.NetworkInformation;
 	using System.Threading.Channels;
 	using Renvolia.Watchdoc.Licensing;
-	using Renvolia.Watchdoc.Settings.Enums;
 	using System.Security.AccessControl;
-	using Renvolia.Networking.Http;
 	using Renvolia.Watchdoc.HAL;
-	using Renvolia.Watchdoc.Servers.Service;
 	using Renvolia.Watchdoc.Servers.Proxies;
-	using Renvolia.Watchdoc.Servers.Replication;
-	using Renvolia.Watchdoc.Localization.Tools.Parsing;
 	using Renvolia.Watchdoc.SpoolMonitor;
 
 	[DebuggerDisplay("Id={Id}, XPath={ConfigDomain.XPath}")]
@@ -94,7 +47,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 	{
 		internal const string DefaultDomainConfigXPath = "domains/domain";
 
-		internal ConfigNode ConfigDomain = null!;
+		internal ConfigNode ConfigDomain;
 
 		private static readonly SiouxSink Sioux = new SiouxSink("SRV", "SlaveDomainControllerView");
 
@@ -937,7 +890,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 				else
 				{
 					this.Tags = hashSet;
-					m_config.SetString("tags", TagEvaluator.CombineTags(hashSet, allowTrailingTag: true));
+					m_config.SetString("tags", TagEvaluator.CombineTags(hashSet));
 				}
 			}
 
