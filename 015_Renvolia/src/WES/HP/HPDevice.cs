@@ -27,7 +27,6 @@ using Renvolia.Diagnostics;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web;
-using HttpUtility = Renvolia.Web.HttpUtility;
 
 namespace Renvolia.WES.HP
 {

@@ -116,6 +116,12 @@ namespace Renvolia.WES.HP
 
 		#endregion
 
+		/// <summary>HP devices have no administrator login on this server.</summary>
+		public override Task<DspResult> AdminLogin()
+		{
+			return Task.FromResult<DspResult>(DspResult.NotImplemented);
+		}
+
 		/// <summary>Billing code selection is accepted with no further action.</summary>
 		protected override Task<RpcCallResponse> OnAfterBillingCodeSelection()
 		{

@@ -8,7 +8,7 @@ namespace Renvolia.WES.HP
 	using Renvolia.Runtime;
 	using Renvolia.Data.JsonDb;
 	using Renvolia.WES.HP.SoapManagement;
-	using Renvolia.WES.HP.SoapManagement.HPSoapMessageBuilder;
+	using static Renvolia.WES.HP.SoapManagement.HPSoapMessageBuilder;
 
 
 	/// <summary>

@@ -13,6 +13,7 @@ using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.WES;
 using Renvolia.WES.HP;
+using Renvolia.WES.JavaScript;
 using Renvolia.WES.Java;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using Renvolia.WES.Kyocera.HyPAS;

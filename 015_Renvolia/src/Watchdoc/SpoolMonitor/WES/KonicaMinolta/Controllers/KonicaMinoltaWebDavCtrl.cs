@@ -106,6 +106,30 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.KonicaMinolta.Controllers
 			return Task.FromResult((DspResult) new DspXmlResult(data, null, null, MultiStatus));
 		}
 
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> PropPatchRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> MkColRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> GetRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> HeadRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> PostRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> DeleteRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> CopyRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
+		///<summary>Not allowed on the scan folder (see <see cref="OptionsRequest"/>).</summary>
+		public override Task<DspResult> MoveRequest() => Task.FromResult((DspResult) DspResult.MethodNotAllowed);
+
 		///<summary>Receives a scan (webDav put).</summary>
 		public override Task<DspResult> PutRequest()
 		{
