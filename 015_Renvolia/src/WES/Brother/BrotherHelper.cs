@@ -86,7 +86,7 @@ namespace Renvolia.WES.Brother
 
 			if (action != "Base")
 			{
-				bundle.AddFile("~/Content/Scripts/" + action + ".js", provider: null!);
+				bundle.AddFile("~/Content/Scripts/" + action + ".js", customProvider: null!);
 			}
 
 			return bundle;

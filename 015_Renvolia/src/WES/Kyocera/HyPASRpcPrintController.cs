@@ -122,7 +122,7 @@ namespace Renvolia.WES.Kyocera
 		{
 			// The logout call goes back to the address that sent this request, on the servlet
 			// port.
-			using var dspClient = DspWebClient.Create(this.Request.RemoteAddress, KyoceraServletPort);
+			using var dspClient = DspWebClient.Create(this.Request.RemoteAddress, KyoceraServletPort, false);
 			dspClient.SecureProtocols = WesSession.WesInstance.SslProtocols;
 
 			var query = await dspClient.GetAsync(KyoceraLogoutUrl + "toLogin", new DspSettings.Get { }, this.Cancellation);

@@ -10,6 +10,7 @@ using Renvolia.WES.Models;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor;
+using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 

@@ -110,7 +110,7 @@ namespace Renvolia.Web.Hosting.WebDav
 		/// <param name="pathSegments">Segment(s) to append to the base url of the controller (must NOT be null)</param>
 		/// <returns>Full URL to the corresponding controller</returns>
 		/// <exception cref="System.ArgumentException">If <paramref name="controllerName"/> refers to a controller that does not exist.</exception>
-		public string GenerateUrl(string controllerName, string[] pathSegments)
+		public string GenerateUrl(string controllerName, params string[] pathSegments)
 		{
 			if (controllerName == null) throw new ArgumentNullException(nameof(controllerName));
 

@@ -67,7 +67,7 @@ namespace Renvolia.WES.Canon.Meap
 						Oid.FromName("canon.canMgmt.canSupport.canServicemanInfo.4.0")
 					};
 
-					using (var snmpCon = new SnmpConnection(this.DeviceIp))
+					using (var snmpCon = SnmpConnection.Create(this.DeviceIp))
 					{
 						var snmpReturn = await snmpCon.GetAsync(toRequest, ct).ConfigureAwait(false);
 

@@ -112,7 +112,7 @@ namespace Renvolia.WES.Canon.Meap
 					success = CompleteHALForPrintedDoc(hal, jsonJob, "print");
 					break;
 				default:
-					AddAccountingError(WES.Implementation.WesDeviceSessionHandler.AccountingErrorType.JobType, hal.JobId, hal.User, job_type);
+					AddAccountingError(WesDeviceSessionHandler.AccountingErrorType.JobType, hal.JobId, hal.User, job_type);
 					if (Sioux.IsError)
 					{
 						Sioux.Error(CrystalJson.Serialize(jsonJob));
@@ -207,7 +207,7 @@ namespace Renvolia.WES.Canon.Meap
 			{
 				// For prints and scans, Type is still unset here because it is assigned only on
 				// success.
-				AddAccountingError(WES.Implementation.WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId, entry.User, entry.Type, e.Message);
+				AddAccountingError(WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId, entry.User, entry.Type, e.Message);
 				return false;
 			}
 		}
@@ -264,7 +264,7 @@ namespace Renvolia.WES.Canon.Meap
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				AddAccountingError(WES.Implementation.WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId, entry.User, entry.Type, e.Message);
+				AddAccountingError(WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId, entry.User, entry.Type, e.Message);
 				return false;
 			}
 		}

@@ -49,7 +49,7 @@ namespace Renvolia.WES.Elatec.Server
 			var ip = IPAddress.Any;
 			var port =  context.ConfigDsp.GetInt("tcpconv/server-port", DspTcpConvListenerConfig.DefaultPort);
 
-			this.Endpoint = new DspSocketEndPoint(ip, port, isSslConnection: false);
+			this.Endpoint = new DspSocketEndPoint(ip, port, sslEnabled: false);
 
 			this.Timeout = context.ConfigDsp.GetInt("tcpconv/timeout",     DefaultTimeoutInSeconds);
 			this.MaxConnections = context.ConfigDsp.GetInt("tcpconv/max-connections", DefaultMaxConnections);

@@ -940,7 +940,7 @@ namespace Renvolia.WES.Epson.Hello
 				// through so its "error" field can drive the retries below.
 				if (!result.Response.IsJsonBody) { result.ThrowIfFailed(); }
 			}
-			var resObj = result.ResultAsJsonObject(throwIfFailed: false);
+			var resObj = result.ResultAsJsonObject(required: false);
 			var error = resObj?.Get<string>("error");
 			if (!string.IsNullOrEmpty(error))
 			{
@@ -992,7 +992,7 @@ namespace Renvolia.WES.Epson.Hello
 				result = sha.ComputeHash(result);
 			}
 			//encode it
-			return result.ToBase64UrlString();
+			return Base64Encoding.ToBase64UrlString(result);
 		}
 		
 		private SnmpConnection GetSnmpConnection()

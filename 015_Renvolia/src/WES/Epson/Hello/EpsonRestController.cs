@@ -352,7 +352,7 @@ namespace Renvolia.WES.Epson.Hello
 			var resultLog = await this.m_session.Device.LogUser(this.m_session, ct);
 			// On any result other than OK the method returns, and neither the job list nor the
 			// home screen is shown.
-			if (resultLog != EpsonHelloDevice.LogResult.OK)
+			if (resultLog != EpsonHelloDevice.LogResult.Ok)
 			{
 				// error caught when sending queue into temporary quota queue.
 				return;

@@ -112,7 +112,7 @@ namespace Renvolia.WES.KonicaMinolta.Controllers
 			// The trigger runs in the background at least 300 ms later, and the ack below is
 			// returned without waiting for it. The device's answer is only visible through
 			// JobStatus.
-			_ = Task.Run(async () =>
+			Task.Run(async () =>
 			  {
 				  await Task.Delay(300);
 				  kmScnHandler.TriggerScanRequest(ticketId, settings);

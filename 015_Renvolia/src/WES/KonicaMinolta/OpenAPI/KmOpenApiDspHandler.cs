@@ -145,7 +145,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
                     // Browser variants share the handler of their non-browser counterpart.
                     case KmApplicationType.Authentication:
                     case KmApplicationType.BrowserAuthentication:
-                        return Authentication.KmOpenApiAuthentication.ProcessOpenApiRequest(this, context, request);
+                        return OpenAPI.Authentication.KmOpenApiAuthentication.ProcessOpenApiRequest(this, context, request);
                     case KmApplicationType.PullPrint:
                     case KmApplicationType.BrowserPullPrint:
                         return PullPrint.KmOpenApiPullPrint.ProcessOpenApiRequest(this, context, request);

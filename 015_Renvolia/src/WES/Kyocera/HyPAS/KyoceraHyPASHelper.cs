@@ -262,11 +262,11 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			// register the known versions
 			WesJavaHelper.RegisterEntryPoint(
-				appId: AppId,
+				AppId,
 				// this lookup function returns the platform (if we recognize it)
-				platformLocator: (lookup, _) => String.Equals(lookup.PlatformId, "Kyocera_HyPAS", StringComparison.OrdinalIgnoreCase),
+				(lookup, _) => String.Equals(lookup.PlatformId, "Kyocera_HyPAS", StringComparison.OrdinalIgnoreCase),
 				// this callback will used to generate the JSON 'entry-point current request'
-				entryPointGetter: (lookup, ctx) =>
+				(lookup, ctx) =>
 				{
 					string? v = lookup.ProtocolVersion;
 					string? wesVersion = lookup.WesVersion;

@@ -106,7 +106,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
 		}
 
-		private static IDspContentBundle CreateScrictScriptBundle30(string action, string[] paths, bool minify, IDspContentProvider commonProvider)
+		private static TextFilesBundle CreateScrictScriptBundle30(string action, string[] paths, bool minify, IDspContentProvider commonProvider)
 		{
 			var bundle = TextFilesBundle.JavaScript("Js_" + action + "_30", "~/Bundles/" + action + "_30.js", minify, commonProvider);
 

@@ -1,3 +1,4 @@
+using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Watchdoc.SpoolMonitor;

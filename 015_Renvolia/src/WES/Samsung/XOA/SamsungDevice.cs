@@ -111,8 +111,8 @@ namespace Renvolia.WES.Samsung.XOA
             var config = queue.ConfigNode;
             // The overrides flags choose per-queue credentials over the instance ones. The queue
             // password is stored encrypted and decrypted with the context's secure config.
-            DeviceLogin = config.GetBoolean("netpod/wes/overrides/@device-login") ? config.GetString("netpod/wes/device-login") : instance.DeviceLogin;
-            DevicePassword = config.GetBoolean("netpod/wes/overrides/@device-password") ? config.GetEncryptedString(Context.SecureConfig, "netpod/wes/device-password") : instance.DevicePassword;
+            DeviceLogin = config.GetBoolean("netpod/wes/overrides/@device-login", false) ? config.GetString("netpod/wes/device-login") : instance.DeviceLogin;
+            DevicePassword = config.GetBoolean("netpod/wes/overrides/@device-password", false) ? config.GetEncryptedString(Context.SecureConfig, "netpod/wes/device-password") : instance.DevicePassword;
 
             LogoutOnPanelUrl = "/aa/j_spring_security_logout";
             ActivateAccountingUrl = "/sws.application/systemLog/logconfigurationApply.sws";

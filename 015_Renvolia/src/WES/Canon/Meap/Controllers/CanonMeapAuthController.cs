@@ -125,7 +125,7 @@ namespace Renvolia.WES.Canon.Meap.Controllers
 			};
 
 			string strSalt = "\"" + salt + "\"";
-			SetCacheParameters(cacheDuration: null, expireDate: null, etag: strSalt);
+			SetCacheParameters(expires: null, lastModified: null, etag: strSalt);
 
 			DspJsonResult res = Json(obj, CrystalJsonSettings.JsonCompact);
 			WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, res, this.Response);

@@ -89,7 +89,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Controllers
             if (Sioux.IsDebug) Sioux.Debug($"Queue[{QueueId}] Using session[{output.Id}] for user {UserToken.Name}");
             
             var su = new KmOpenApiSessionController(WesSession);
-            await su.LoginAsync(output.Id, expires: TimeSpan.FromSeconds(30), Cancellation);
+            await su.LoginAsync(output.Id, timeout: TimeSpan.FromSeconds(30), Cancellation);
 
             return new RpcCallResponse { Success = true, Action = RpcAction.DoNothing };
 		}
@@ -111,14 +111,14 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Controllers
             string openApiVersionStr = WesSession.Queue.ConfigNode.GetString("netpod/km/openapi/status-auth/openapi-version", null);
             // The stored version is used when it parses. The device is only queried when it is
             // missing or unparsable.
-            if (string.IsNullOrEmpty(openApiVersionStr) || !Version.TryParse(openApiVersionStr, out openApiVersion))
+            if (string.IsNullOrEmpty(openApiVersionStr) || !System.Version.TryParse(openApiVersionStr, out openApiVersion))
             {
                 var (ver, _) = await device.GetOpenAPIVersionAsync(Cancellation);
                 openApiVersion = ver;
             }
 
             // Device logout comes first. If it throws, the Watchdoc session is not ended.
-            await device.ExtUserLogoutAsync(new KmFunctionVersion(KmApplicationType.Authentication, openApiVersion.Major, openApiVersion.Minor), appNo, appId, Cancellation);
+            await device.ExtUserLogoutAsync(new KmFunctionVersion(KmApplicationType.Authentication, openApiVersion.Major, openApiVersion.Minor, null), appNo, appId, Cancellation);
             await WesSession.EndCurrentSessionAsync(Cancellation);
 
             return Success();
