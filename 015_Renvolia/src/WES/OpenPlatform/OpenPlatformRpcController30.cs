@@ -8,7 +8,6 @@ namespace Renvolia.WES.OpenPlatform
 	using System.Threading.Tasks;
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
-	using Renvolia.Dispatch;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Web;
@@ -173,6 +172,12 @@ namespace Renvolia.WES.OpenPlatform
 			res = Failed(HttpStatusCode.Unauthorized, null);
 			WesSession.Logger.DumpDspResponse(WesTraceLevel.RPC, res, Response);
 			return res;
+		}
+
+		/// <summary>Billing code selection is accepted with no further action.</summary>
+		protected override Task<RpcCallResponse> OnAfterBillingCodeSelection()
+		{
+			return Task.FromResult(new RpcCallResponse { Success = true });
 		}
 
 		/// <summary>

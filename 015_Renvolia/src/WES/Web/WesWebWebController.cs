@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.InfParser;
 using Renvolia.Serialization.Json;
 using Renvolia.Threading.Tasks;
 using Renvolia.Watchdoc.HAL;
@@ -11,7 +10,6 @@ using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Queues;
 using Renvolia.Watchdoc.SpoolMonitor.DataSources;
 using Renvolia.Web.Hosting;
-using Renvolia.Web.Hosting.DspResultHelpers;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
 using Renvolia.Web.Templating;
@@ -30,7 +28,7 @@ using Renvolia.Watchdoc.SpoolMonitor;
 namespace Renvolia.WES.Web
 {
 	/// <summary>Contrôleur Web d'un pod WES</summary>
-	public abstract class WesWebWebController : Web.Mvc.MvcWebController
+	public abstract class WesWebWebController : MvcWebController
 	{
 		/// <summary>Log des communications <= WES => Serveur Web</summary>
 		protected const WesTraceLevel TRACE_LEVEL = WesTraceLevel.All;

@@ -24,26 +24,17 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Threading.Tasks;
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
-	using Renvolia.Web.Json;
 	using Renvolia.Web.Mvc;
 	using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
-	using Renvolia.Watchdoc.API;
-	using Renvolia.Watchdoc.Cluster;
 	using Renvolia.Watchdoc.GeoSites;
-	using Renvolia.Watchdoc.Helpers;
 	using Renvolia.Watchdoc.HAL;
 	using Renvolia.Watchdoc.Jobs;
-	using Renvolia.Watchdoc.Parsers;
-	using Renvolia.Watchdoc.Localization;
-	using Renvolia.Watchdoc.OnlinePayment;
-	using Renvolia.Watchdoc.PMV.Integration.Clients;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Profiles;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10.Protocol;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
-	using Renvolia.Watchdoc.SoapInterface;
 	using Renvolia.Watchdoc.SpoolMonitor.UserSettingsManager;
 
 	/// <summary>Controleur pour les fonctions de l'API Cloud qui sont liée à l'API de Google Cloud Print</summary>
@@ -107,7 +98,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MissingParameter("map.userLocation");
 			}
 
-			var location = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, throwOnError: false);
+			var location = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, false);
 			if (location == null)
 			{
 				return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["userLocation"] = request.UserLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -126,7 +117,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			else
 			{
-				clientSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation, throwOnError: false);
+				clientSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation, false);
 				if (clientSite == null)
 				{
 					return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["clientLocation"] = clientLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -465,7 +456,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MissingParameter("devicesInfo.userLocation");
 			}
 
-			query.UserGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation!, throwOnError: false);
+			query.UserGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation!, false);
 			if (query.UserGeoSite == null)
 			{
 				return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["userLocation"] = request.UserLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
@@ -480,7 +471,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			else
 			{
-				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation!, throwOnError: false);
+				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(clientLocation!, false);
 				if (query.ClientGeoSite == null)
 				{
 					return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["clientLocation"] = clientLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);

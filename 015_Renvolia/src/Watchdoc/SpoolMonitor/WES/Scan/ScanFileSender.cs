@@ -21,10 +21,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 	using Renvolia.Watchdoc.SpoolMonitor.PrivilegedService;
 	using Renvolia.Watchdoc.SpoolMonitor.Reports;
 	using Renvolia.WES.Scan;
-	using Renvolia.Wes.Scan;
 	using NodaTime;
 	using NodaTime.Extensions;
-	using static Renvolia.Diagnostics.Sio;
 	using static Renvolia.Serialization.Json.JsonValueExtensions;
 
 	public class ScanFileSender
