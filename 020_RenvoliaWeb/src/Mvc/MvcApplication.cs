@@ -109,7 +109,7 @@ namespace Renvolia.Web.Mvc
 		/// <param name="controllerName">Name of the controller that will receive this action</param>
 		/// <param name="routeValues">Optional list of arguments that will be injected in the route to resolve ambiguities</param>
 		/// <returns>Relative URL to this action with a given controller</returns>
-		public string GenerateActionUrl(string actionName, string controllerName, object routeValues)
+		public string GenerateActionUrl(string actionName, string controllerName, object routeValues = null)
 		{
 			// Route values taken from an object get keys compared without case, so "Id" and "id"
 			// name the same value. A null object stays null.

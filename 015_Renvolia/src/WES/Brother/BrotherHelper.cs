@@ -179,7 +179,7 @@ namespace Renvolia.WES.Brother
 
 			var queue = context.GetQueue(queueId);
 
-			if (queue is null || queue.Type == QueueType.None)
+			if (queue is null || queue.Type == QueueType.Proxy)
 			{
 				// The queue does not exists
 				// It could be a proxy queue:

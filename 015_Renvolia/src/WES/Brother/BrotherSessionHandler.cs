@@ -47,7 +47,7 @@ namespace Renvolia.WES.Brother
 
 		#region Public Properties...
 
-		public override InstanceType Type => InstanceType.WesDeviceBrother;
+		public override InstanceType Type => InstanceType.WesBrother;
 
 		public override bool CanInitiateLogin => true;
 

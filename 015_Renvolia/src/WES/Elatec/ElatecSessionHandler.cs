@@ -18,7 +18,7 @@ namespace Renvolia.WES.Elatec
 			return new ElatecSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.Elatec;
+		public override InstanceType Type => InstanceType.WesElatec;
 
 		public override bool CanInitiateLogin { get; } = false;
 

@@ -48,7 +48,7 @@ namespace Renvolia.WES.KonicaMinolta
 			return new KmOpenApiSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type { get { return InstanceType.WES_KM_OPENAPI; } }
+		public override InstanceType Type { get { return InstanceType.WesKMOpenAPI; } }
 
 		string m_pullPrintSessionId;
 		public string PullPrintSessionId { get { return m_pullPrintSessionId; } }

@@ -144,7 +144,7 @@ namespace Renvolia.WES.Canon.Meap
 			JobQueue? queue = context.GetQueueByNetPodId(deviceId);
 			// A queue that is unknown here, or is a proxy, is looked up through the proxy queue
 			// manager by mapping the box id to a queue id.
-			if (queue == null || queue.Type == QueueType.PROXY)
+			if (queue == null || queue.Type == QueueType.Proxy)
 			{
 				if (context.ClusterManager.ProxyQueueManager != null)
 				{

@@ -32,7 +32,7 @@ namespace Renvolia.WES.Canon.Meap
 			return new CanonSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.WESCanon;
+		public override InstanceType Type => InstanceType.WesCanonMEAP;
 
 		public override ICollection<string> LangPackFilters => new[] { "common", "canon.meap" };
 

@@ -258,7 +258,7 @@ namespace Renvolia.WES.Epson.Hello
 			if (Sioux.IsDebug) Sioux.Debug($"Trying card login on queue {QueueId}");
 
 			// login
-			(var result, var error) = await this.WesSession.Login(LoginMode.card, cardNumber, remoteIP: this.Request.RemoteAddress, ct: this.Cancellation);
+			(var result, var error) = await this.WesSession.Login(LoginMode.card, cardNumber, null, null, this.Request.RemoteAddress, this.Cancellation);
 			if (error != null)
 			{
 				// An unknown card sends the panel to self-registration with the card number in the

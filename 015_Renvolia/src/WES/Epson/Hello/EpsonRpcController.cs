@@ -33,7 +33,7 @@ namespace Renvolia.WES.Epson.Hello
 		{
 			var remoteIpAdress = this.Request.RemoteAddress;
 			var queueId = this.Request.Params.AsString("queueId");
-			var userAgent = this.Request.Headers.UserAgent;
+			var userAgent = this.Request.UserAgent;
 			var deviceId = EpsonHelloHelper.ExtractDeviceId(userAgent);
 
 			var sessionHandler = await EpsonHelloHelper.GetSessionHandler(this.Watchdoc, queueId, this.Cancellation, remoteIpAdress, deviceId);
@@ -335,7 +335,7 @@ namespace Renvolia.WES.Epson.Hello
 				var jsonResult1 = this.WesJson(new
 				{
 					success = "Success",
-					redirect = this.ActionUrl(nameof(JobsController.Jobs), "EpsonWeb10", new { queueId = this.QueueId })
+					redirect = this.ActionUrl(nameof(EpsonWebController.Jobs), "EpsonWeb10", new { queueId = this.QueueId })
 				});
 
 				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonResult1, this.Response);

@@ -32,7 +32,7 @@ namespace Renvolia.WES.Epson.Hello
 			return new EpsonSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.WESEpsonHello;
+		public override InstanceType Type => InstanceType.WesEpsonHello;
 
 		/// <summary>
 		/// Throws InvalidCastException if the base instance is not an EpsonWesInstance.

@@ -29,7 +29,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 			return new KyoceraSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.Kyocera;
+		public override InstanceType Type => InstanceType.WesKyoceraHyPAS;
 
 		protected override WesJavaDevice CreateJavaDevice()
 		{

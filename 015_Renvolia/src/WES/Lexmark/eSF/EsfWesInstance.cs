@@ -25,9 +25,9 @@ namespace Renvolia.WES.Lexmark.eSF
 		{
 			// Toshiba and Sharp instance types get their own handlers. Every other type, not only
 			// Lexmark, gets the Lexmark handler.
-			if (this.Type == InstanceType.ToshibaOpenPlatformWES)
+			if (this.Type == InstanceType.WesToshibaESF)
 				return ToshibaEsfSessionHandler.CreateFromQueue(queue, this);
-			else if (this.Type == InstanceType.SharpOpenPlatformWES)
+			else if (this.Type == InstanceType.WesSharpESF)
 				return SharpEsfSessionHandler.CreateFromQueue(queue, this);
 			else
 				return LexmarkSessionHandler.CreateFromQueue(queue, this);

@@ -1890,7 +1890,7 @@ namespace Renvolia.WES.Lexmark.eSF
             // The OemId element is added for non-Lexmark instances, and whenever misc/oem-code is
             // enabled. A configured code wins. Otherwise, Sharp and Oki instances get fixed codes,
             // and other types get no element.
-            if (this.Instance?.Type != InstanceType.Lexmark || (this.Instance?.ConfigNode.GetBoolean("misc/oem-code/enabled", false) ?? false))
+            if (this.Instance?.Type != InstanceType.WesLexmarkESF || (this.Instance?.ConfigNode.GetBoolean("misc/oem-code/enabled", false) ?? false))
             {
                 int? code = (this.Instance?.ConfigNode.GetBoolean("misc/oem-code/enabled", false) ?? false) ? this.Instance.ConfigNode.GetInt("misc/oem-code/code") : null;
                 if (code == null)

@@ -29,7 +29,7 @@ namespace Renvolia.WES.Lexmark.eSF
 			return new LexmarkSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.Lexmark;
+		public override InstanceType Type => InstanceType.WesLexmarkESF;
 
 		protected override WesJavaDevice CreateJavaDevice()
 		{

@@ -118,7 +118,7 @@ namespace Renvolia.WES.Oki.sXP2
 			await EndCurrentSessionAsync(ct);
 		}
 
-		public override InstanceType Type => InstanceType.WES_OKISXP2;
+		public override InstanceType Type => InstanceType.WesOkisXP2;
 
 		public override bool IsDeviceConnected
 		{

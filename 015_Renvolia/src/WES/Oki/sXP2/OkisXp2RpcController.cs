@@ -464,7 +464,7 @@ namespace Renvolia.WES.Oki.sXP2
 		{
 			// The login attempt is recorded, and the caller's address is passed along with the
 			// credentials.
-			var (result, error) = await WesSession.Login(loginMode, login, password, domain, Request.RemoteAddress, Cancellation, record: true);
+			var (result, error) = await WesSession.Login(loginMode, login, password, domain, Request.RemoteAddress, Cancellation);
 
 			if (error != null)
 			{

@@ -48,7 +48,7 @@ namespace Renvolia.WES.Ricoh.Sop
 			}
 		}
 
-		public override InstanceType Type => InstanceType.RICOH_SOP;
+		public override InstanceType Type => InstanceType.WesRicohSop;
 
 		protected override void InitSessionHandler()
 		{

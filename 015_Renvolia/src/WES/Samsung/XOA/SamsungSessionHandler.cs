@@ -45,7 +45,7 @@ namespace Renvolia.WES.Samsung.XOA
 			return sessionHandler;
 		}
 
-		public override InstanceType Type => InstanceType.SamsungXOA;
+		public override InstanceType Type => InstanceType.WesSamsungXOA;
 
 		public override ICollection<string> LangPackFilters
 		{

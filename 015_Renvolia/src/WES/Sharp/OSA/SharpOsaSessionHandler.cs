@@ -37,7 +37,7 @@ namespace Renvolia.WES.Sharp.OSA
 			return new SharpOsaSessionHandler(queue, queue.Id, instance);
 		}
 
-		public override InstanceType Type => InstanceType.Sharp;
+		public override InstanceType Type => InstanceType.WesSharpOSA;
 
 		/// <remarks>Must be protected by the <see cref="WesDeviceSessionHandler.JobLock"/> at all times</remarks>
 		public SharpOsaDevice OsaDevice { get; set; }

@@ -88,7 +88,7 @@ namespace Renvolia.WES.Simulator30.Controllers
 		public override Task<DspResult> AdminLogin()
 		{
 			string urlToRedirect = ActionUrl("Jobs", WebCtrl, new { deviceId = QueueId });
-			return Task.FromResult(WesJson(new { Success = "Success", Action = "Redirect", ActionParam = urlToRedirect }));
+			return Task.FromResult<DspResult>(WesJson(new { Success = "Success", Action = "Redirect", ActionParam = urlToRedirect }));
 		}
 
 

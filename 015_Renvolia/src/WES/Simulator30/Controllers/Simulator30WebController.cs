@@ -46,7 +46,7 @@ namespace Renvolia.WES.Simulator30.Controllers
 			// An explicit SmallScreen parameter wins and is written back to the handler, so later
 			// requests without it keep the same mode. Without the parameter the handler's stored
 			// resolution decides.
-			var smallScreenParam = Request.Params.AsBoolean("SmallScreen");
+			var smallScreenParam = Request.Params.Contains("SmallScreen") ? Request.Params.AsBoolean("SmallScreen") : (bool?) null;
 			bool isSmallScreen = smallScreenParam.HasValue ? smallScreenParam.GetValueOrDefault() : handler.ScreenResolution == "small";
 
 			if (isSmallScreen)

@@ -35,7 +35,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 		/// <summary>Reads the type of this instance.</summary>
 		/// <value>The type of this instance.</value>
-		public override InstanceType Type { get { return InstanceType.XeroxEIP; } }
+		public override InstanceType Type { get { return InstanceType.WesXeroxEIP; } }
 
 		/// <summary>Checks if the device is connected.</summary>
 		/// <value>The bool value</value>
