@@ -9,135 +9,135 @@ namespace Renvolia.WES.Kyocera
 		public static IEnumerable<Constraint> GetKyoConstraints()
 		{
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoAutoColor",
-				expectedVal: x => x.ScanColorMode != ScanColorMode.AUTO_COLOR,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoAutoColor",
+				check: x => x.ScanColorMode != ScanColorMode.AUTO_COLOR,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoTwoSidedLong",
-				expectedVal: x => x.ScanSides != ScanSides.TWO_SIDED_LONG_EDGE,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoTwoSidedLong",
+				check: x => x.ScanSides != ScanSides.TWO_SIDED_LONG_EDGE,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoTwoSidedShort",
-				expectedVal: x => x.ScanSides != ScanSides.TWO_SIDED_SHORT_EDGE,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoTwoSidedShort",
+				check: x => x.ScanSides != ScanSides.TWO_SIDED_SHORT_EDGE,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoBookRight",
-				expectedVal: x => x.ScanSides != ScanSides.BOOK_RIGHT_BIND,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoBookRight",
+				check: x => x.ScanSides != ScanSides.BOOK_RIGHT_BIND,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoBookLeft",
-				expectedVal: x => x.ScanSides != ScanSides.BOOK_LEFT_BIND,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoBookLeft",
+				check: x => x.ScanSides != ScanSides.BOOK_LEFT_BIND,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoAutoBackgroundDensityAdj",
-				expectedVal: x => x.BackgroundDensityAdjMode == AutoOffUnknown.OFF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoAutoBackgroundDensityAdj",
+				check: x => x.BackgroundDensityAdjMode == AutoOffUnknown.OFF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoClippingOutsideErase",
-				expectedVal: x => x.ClippingOutsideErase == OnOff.OFF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoClippingOutsideErase",
+				check: x => x.ClippingOutsideErase == OnOff.OFF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoDocx",
-				expectedVal: x => x.FileFormat != FileFormat.DOCX,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoDocx",
+				check: x => x.FileFormat != FileFormat.DOCX,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoHcpdf",
-				expectedVal: x => x.FileFormat != FileFormat.HCPDF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoHcpdf",
+				check: x => x.FileFormat != FileFormat.HCPDF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoPptx",
-				expectedVal: x => x.FileFormat != FileFormat.PPTX,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoPptx",
+				check: x => x.FileFormat != FileFormat.PPTX,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoXlsx",
-				expectedVal: x => x.FileFormat != FileFormat.XLSX,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoXlsx",
+				check: x => x.FileFormat != FileFormat.XLSX,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoOcr",
-				expectedVal: x => x.OCR == false,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoOcr",
+				check: x => x.OCR == false,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoPreventBleed",
-				expectedVal: x => x.PreventBleedThrough == OnOff.OFF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoPreventBleed",
+				check: x => x.PreventBleedThrough == OnOff.OFF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoMixedSize",
-				expectedVal: x => x.MixedSizeMode == MixedSizeMode.OFF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoMixedSize",
+				check: x => x.MixedSizeMode == MixedSizeMode.OFF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "AutoCroppingImpliesNoSkipBlank",
-				expectedVal: x => x.ScanSkipBlankPage == ScanSkipBlankPage.OFF,
-				conditions: x => x.AutoCropping == OnOff.ON
+				id: "AutoCroppingImpliesNoSkipBlank",
+				check: x => x.ScanSkipBlankPage == ScanSkipBlankPage.OFF,
+				when: x => x.AutoCropping == OnOff.ON
 			);
 
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "HCPDFImpliesHCPDFQuality",
-				expectedVal: x => x.HCPDFImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.HCPDF
+				id: "HCPDFImpliesHCPDFQuality",
+				check: x => x.HCPDFImageQuality != null,
+				when: x => x.FileFormat == FileFormat.HCPDF
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "HCPDFImpliesNoQuality",
-				expectedVal: x => x.ImageQuality == null,
-				conditions: x => x.FileFormat == FileFormat.HCPDF
+				id: "HCPDFImpliesNoQuality",
+				check: x => x.ImageQuality == null,
+				when: x => x.FileFormat == FileFormat.HCPDF
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "NoHCPDFImpliesNoHCPDFQuality",
-				expectedVal: x => x.HCPDFImageQuality == null,
-				conditions: x => x.FileFormat != FileFormat.HCPDF
+				id: "NoHCPDFImpliesNoHCPDFQuality",
+				check: x => x.HCPDFImageQuality == null,
+				when: x => x.FileFormat != FileFormat.HCPDF
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "PdfImpliesQuality",
-				expectedVal: x => x.ImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.PDF
+				id: "PdfImpliesQuality",
+				check: x => x.ImageQuality != null,
+				when: x => x.FileFormat == FileFormat.PDF
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "XpsImpliesQuality",
-				expectedVal: x => x.ImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.XPS
+				id: "XpsImpliesQuality",
+				check: x => x.ImageQuality != null,
+				when: x => x.FileFormat == FileFormat.XPS
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "OpenXpsImpliesQuality",
-				expectedVal: x => x.ImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.OPENXPS
+				id: "OpenXpsImpliesQuality",
+				check: x => x.ImageQuality != null,
+				when: x => x.FileFormat == FileFormat.OPENXPS
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "TiffImpliesQuality",
-				expectedVal: x => x.ImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.TIFF
+				id: "TiffImpliesQuality",
+				check: x => x.ImageQuality != null,
+				when: x => x.FileFormat == FileFormat.TIFF
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "JpegImpliesQuality",
-				expectedVal: x => x.ImageQuality != null,
-				conditions: x => x.FileFormat == FileFormat.JPEG
+				id: "JpegImpliesQuality",
+				check: x => x.ImageQuality != null,
+				when: x => x.FileFormat == FileFormat.JPEG
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "PptxImpliesNoQuality",
-				expectedVal: x => x.ImageQuality == null,
-				conditions: x => x.FileFormat == FileFormat.PPTX
+				id: "PptxImpliesNoQuality",
+				check: x => x.ImageQuality == null,
+				when: x => x.FileFormat == FileFormat.PPTX
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "XlsxImpliesNoQuality",
-				expectedVal: x => x.ImageQuality == null,
-				conditions: x => x.FileFormat == FileFormat.XLSX
+				id: "XlsxImpliesNoQuality",
+				check: x => x.ImageQuality == null,
+				when: x => x.FileFormat == FileFormat.XLSX
 			);
 			yield return Constraint.Make<KyoceraScanModel>(
-				name: "DocxImpliesNoQuality",
-				expectedVal: x => x.ImageQuality == null,
-				conditions: x => x.FileFormat == FileFormat.DOCX
+				id: "DocxImpliesNoQuality",
+				check: x => x.ImageQuality == null,
+				when: x => x.FileFormat == FileFormat.DOCX
 			);
 		}
 	}

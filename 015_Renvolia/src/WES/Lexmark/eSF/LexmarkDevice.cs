@@ -82,7 +82,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             this.UseHttps = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@use-ssl", false)
                 ? queue.ConfigNode.GetBoolean("netpod/wes/use-ssl", false)
-                : instance.ConfigNode.GetBoolean("device/ssl-for-setup");
+                : instance.ConfigNode.GetBoolean("device/ssl-for-setup", false);
 
             // In seconds, default 300. It is written into bundle.xml as the device settings
             // timeout on SDK5 devices.
@@ -364,7 +364,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 Sioux.Debug("Attempting to get SessionId with SDK234 url for device " + this.QueueId);
             }
 
-            DspQuery query = await this.GetAsync(url ?? DEVICE_SESSION_ID_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), onError: (q, error, errorHandled) => null);
+            DspQuery query = await this.GetAsync(url ?? DEVICE_SESSION_ID_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), onError: (q, error, errorHandled) => null);
             if (query.Response.StatusCode == HttpStatusCode.Found)
             {
                 string redirect = query.Response.Location;
@@ -389,7 +389,7 @@ namespace Renvolia.WES.Lexmark.eSF
                     throw new NotImplementedException("Unsupported login type : " + loginType);
                 }
 
-                query = await this.PostAsync(SDK234_LOGIN_PATH, Encoding.UTF8.GetBytes(body), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
+                query = await this.PostAsync(SDK234_LOGIN_PATH, Encoding.UTF8.GetBytes(body), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
             }
 
             // check that we have received a session Id
@@ -408,7 +408,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 Sioux.Debug("Trying to get SessionId with SDK5 url for device " + this.QueueId);
             }
 
-            DspQuery query = await this.GetAsync(url ?? SDK5_DEVICE_SESSION_ID_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), onError: (q, error, errorHandled) => null);
+            DspQuery query = await this.GetAsync(url ?? SDK5_DEVICE_SESSION_ID_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), onError: (q, error, errorHandled) => null);
             if (query.Response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // this is a SDK5 printer, we should use the different login way, but device can have been configured incorrectly, we should test again with a different login way just to be sure
@@ -426,14 +426,14 @@ namespace Renvolia.WES.Lexmark.eSF
                     : string.Format(SDK5_LOGIN_LOGINPWD_BODY, this.DeviceLogin, this.DevicePassword));
 
                 // login request
-                query = await this.PostAsync(SDK5_LOGIN_PATH, content, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
+                query = await this.PostAsync(SDK5_LOGIN_PATH, content, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
                 // Only a successful HTTP answer that carries no usable session leads to the
                 // password-only second attempt.
                 if (query.Response.IsSuccessStatusCode && !this.ParseSdk5LoginResponse(query))
                 {
                     // second try with another login way
                     content = Encoding.UTF8.GetBytes(string.Format(SDK5_LOGIN_PWD_BODY, this.DevicePassword));
-                    query = await this.PostAsync(SDK5_LOGIN_PATH, content, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
+                    query = await this.PostAsync(SDK5_LOGIN_PATH, content, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
                     return this.ParseSdk5LoginResponse(query);
                 }
                 return true;
@@ -1692,7 +1692,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             string error = null;
             string ucfFile = null;
-            await this.GetAsync(SDK234_GET_SECURITY_FILE_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
+            await this.GetAsync(SDK234_GET_SECURITY_FILE_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
                 onSuccess: query =>
                 {
                     if (query.Response.StatusCode == HttpStatusCode.Found)
@@ -1739,7 +1739,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 await this.FillDeviceSessionIdAsync(SDK234_GET_SECURITY_FILE_PATH, ct);
                 settings.Headers = this.BuildHeadersWithSessionCookie();
 
-                await this.GetAsync(SDK234_GET_SECURITY_FILE_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
+                await this.GetAsync(SDK234_GET_SECURITY_FILE_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
                     onSuccess: query =>
                     {
                         if (!query.Response.HasBody)
@@ -1770,7 +1770,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             string error = null;
             string ucfFile = null;
-            await this.PostAsync(SDK234_GET_SECURITY_FILE_PATH, Encoding.UTF8.GetBytes("csrf_token="), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, onSuccess: query =>
+            await this.PostAsync(SDK234_GET_SECURITY_FILE_PATH, Encoding.UTF8.GetBytes("csrf_token="), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, onSuccess: query =>
             {
                 if (query.Response.StatusCode == HttpStatusCode.Found)
                 {
@@ -1799,7 +1799,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 await this.FillDeviceSessionIdAsync(SDK234_GET_SECURITY_FILE_PATH, ct);
                 settings.Headers = this.BuildHeadersWithSessionCookie();
 
-                await this.PostAsync(SDK234_GET_SECURITY_FILE_PATH, Encoding.UTF8.GetBytes("csrf_token="), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
+                await this.PostAsync(SDK234_GET_SECURITY_FILE_PATH, Encoding.UTF8.GetBytes("csrf_token="), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
                     onSuccess: query =>
                     {
                         if (!query.Response.HasBody)
@@ -1897,10 +1897,10 @@ namespace Renvolia.WES.Lexmark.eSF
                 {
                     switch (this.Instance?.Type)
                     {
-                        case InstanceType.Sharp:
+                        case InstanceType.WesSharpESF:
                             code = 19;
                             break;
-                        case InstanceType.Oki:
+                        case InstanceType.WesOkiOP:
                             code = 10;
                             break;
                     }
@@ -2224,7 +2224,7 @@ namespace Renvolia.WES.Lexmark.eSF
             var settings = new DspSettings.Post { ContentType = form.ContentType.Value, Headers = headers };
 
             bool needsRetrieveSession = false;
-            await this.PostAsync(url, form.ToBytes(), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
+            await this.PostAsync(url, form.ToBytes(), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
                 onSuccess: query =>
                 {
                     if (query.Response.StatusCode == HttpStatusCode.Found)
@@ -2248,7 +2248,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 await this.FillDeviceSessionIdAsync(url, ct);
                 settings.Headers = this.BuildHeadersWithSessionCookie();
                 // The body is regenerated from the same form for the retry.
-                await this.PostAsync(url, form.ToBytes(), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
+                await this.PostAsync(url, form.ToBytes(), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
                     onSuccess: query =>
                     {
                         onSuccess(query, report);
@@ -2567,7 +2567,7 @@ namespace Renvolia.WES.Lexmark.eSF
             var settings = new DspSettings.Post {ContentType = "application/x-www-form-urlencoded", Headers = headers};
             bool needsRetrieveSession = false;
 
-            await this.PostAsync(UNINSTALL_CSF_APP_PATH, Encoding.UTF8.GetBytes(body), ct, https: this.UseHttps, settings: settings,
+            await this.PostAsync(UNINSTALL_CSF_APP_PATH, Encoding.UTF8.GetBytes(body), ct, secure: this.UseHttps, settings: settings,
                 onSuccess: query =>
                 {
                     if (query.Response.StatusCode == HttpStatusCode.Found)
@@ -2600,7 +2600,7 @@ namespace Renvolia.WES.Lexmark.eSF
                 headers.Set("Connection", "keep-alive");
                 settings.Headers = headers;
 
-                await this.PostAsync(UNINSTALL_CSF_APP_PATH, Encoding.UTF8.GetBytes(body), ct, https: this.UseHttps, settings: settings,
+                await this.PostAsync(UNINSTALL_CSF_APP_PATH, Encoding.UTF8.GetBytes(body), ct, secure: this.UseHttps, settings: settings,
                 onSuccess: query =>
                     {
                         this.OldDevicesOnSuccess(query, report, false);
@@ -2641,7 +2641,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             var result = new LexmarkReport { Module = "Check pull print application", Status = ModuleStatus.Error };
 
-            await this.GetAsync(SDK4_LIST_APP_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, onSuccess: q =>
+            await this.GetAsync(SDK4_LIST_APP_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, onSuccess: q =>
             {
                 if (q.Response.GetBodyAsText().IndexOf("id=" + WEB_APP_ID, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
@@ -2675,7 +2675,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             WebAppConfig config = this.GetWebAppConfig();
 
-            await this.GetAsync(SDK5_LIST_APPS_PATH, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
+            await this.GetAsync(SDK5_LIST_APPS_PATH, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings, 
                 onSuccess: query => {
                     if (!query.Response.IsJsonBody)
                     {
@@ -2830,7 +2830,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             bool success = true;
             string errMsg = null;
-            await this.PostAsync(SDK234_SELECT_UNINSTALLED_APP, SDK234_UNINSTALL_APP_BODY, ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
+            await this.PostAsync(SDK234_SELECT_UNINSTALLED_APP, SDK234_UNINSTALL_APP_BODY, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
                 onSuccess: null,
                 onError: (q, error, errorHandled) => {
                     success = false;
@@ -2857,7 +2857,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
             var settings = new DspSettings.Post { ContentType = form.ContentType.Value, Headers = headers };
 
-            await this.PostAsync(SDK234_UNINSTALL_APP, form.ToBytes(), ct, https: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
+            await this.PostAsync(SDK234_UNINSTALL_APP, form.ToBytes(), ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings,
                 onSuccess: query => {
                     if (Sioux.IsInfo)
                     {
