@@ -1316,12 +1316,12 @@ namespace Renvolia.WES.KonicaMinolta
 			Contract.NotNull(value2Token);
 
 			// The second key is not read when the first one is missing.
-			var value1 = settings.Get<T?>(value1Token, throwsIfMissing: false);
+			var value1 = settings.Get<T?>(value1Token, required: false);
 			if (!value1.HasValue)
 			{
 				return null;
 			}
-			var value2 = settings.Get<T?>(value2Token, throwsIfMissing: false);
+			var value2 = settings.Get<T?>(value2Token, required: false);
 			if (!value2.HasValue)
 			{
 				return null;
@@ -1340,12 +1340,12 @@ namespace Renvolia.WES.KonicaMinolta
 			Contract.NotNull(enabledToken);
 			Contract.NotNull(valueToken);
 
-			var enabled = settings.Get<bool?>(enabledToken, throwsIfMissing: false);
+			var enabled = settings.Get<bool?>(enabledToken, required: false);
 			if (!enabled.HasValue)
 			{
 				return null;
 			}
-			var value = settings.Get<T?>(valueToken, throwsIfMissing: false);
+			var value = settings.Get<T?>(valueToken, required: false);
 			if (!value.HasValue)
 			{
 				return null;

@@ -356,7 +356,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 				// ArraySize must equal the number of Control elements that follow. The
 				// billing-code control is appended after the switch, so it is counted up front.
 				// For example, PinCode with Simple codes gives 1 + 3 = 4.
-				int count = 0 + ((m_codesType == KMCodesType.Unknown) ? 0 : 1);
+				int count = 0 + ((m_codesType == KMCodesType.None) ? 0 : 1);
 				var wml = WmlMessages.CurrentApplication.GetLanguagePack(this.Culture, false);
 				// An unsupported mode throws here after "<Authentication>" and "<ControlList>"
 				// were already appended, so sb then holds a partial document.
@@ -444,7 +444,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 						throw new InvalidOperationException(String.Concat("Authentication mode '", m_authMode.ToString(), "' is not supported"));
 				}
 				//MANTIS 0090647, 0090649 : Add billing code control to authentication screen
-				if (m_codesType != KMCodesType.Unknown)
+				if (m_codesType != KMCodesType.None)
 					AppendCodeControl(sb, m_codesType, this.Culture);
 
 				sb.Append("</ControlList>");
@@ -477,7 +477,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 				sb.Append("</DisusedControlList></State></ControlState></ControlStateList>");
 
 				// Liste des parties d'écrans utilisés
-				if (m_codesType != KMCodesType.Unknown)
+				if (m_codesType != KMCodesType.None)
 				{
 					sb.Append("<ScreenPartsList>");
 					KmOpenApiHelper.AppendField(sb, "ArraySize", 2);
@@ -557,7 +557,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			// This must match SCREEN_ID_LOGIN, which the screen part above also uses.
 			sb.Append("<ID>ScrAuthMain</ID>");
 			XmlEncoder.AppendXmlEncoded(sb.Append("<Message>"), ScreenMessage).Append("</Message>");
-			sb.Append("<Type>").Append((int)KmLoginScreenType.Authentication).Append("</Type>");
+			sb.Append("<Type>").Append((int)KMScreenType.Authentication).Append("</Type>");
 
 			// pas de bouton "Devices" multifonction
 			sb.Append("<LinkButtonList><ArraySize>0</ArraySize></LinkButtonList>");

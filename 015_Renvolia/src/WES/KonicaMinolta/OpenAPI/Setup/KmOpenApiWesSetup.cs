@@ -531,13 +531,13 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                         {
                             // event triggered right after the authentication app has been deleted and before creating a new one
                             // if the device was in maintenance mode, we must leave it before passing in authentication mode
-                            await Device.EnterMaintenanceModeAsync(setupVersion.Item2, enable: true, ct);
+                            await Device.EnterMaintenanceModeAsync(setupVersion.Item2, lockDevice: true, ct);
 
                             // we also need to stop SDK relay mode for authentication mode
                             var relayModeEnabledBool = await Device.IsRelayServerModeEnabledAsync(setupVersion.Item2, ct);
                             if (relayModeEnabledBool)
                             {
-                                await Device.ConfigureRelayServerModeAsync(setupVersion.Item2, enable: false, ct);
+                                await Device.ConfigureRelayServerModeAsync(setupVersion.Item2, enabled: false, ct);
                             }
                         },
                         onRegistered: async (appInfo, details) =>
@@ -584,7 +584,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                             }
 
                             // Configure the relay server mode on the device
-                            await Device.ConfigureRelayServerModeAsync(serviceInfo.Version, enable: true, ct);
+                            await Device.ConfigureRelayServerModeAsync(serviceInfo.Version, enabled: true, ct);
                         },
                         onError: e =>
                         {
@@ -1135,10 +1135,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                 var relayModeEnabledBool = await Device.IsRelayServerModeEnabledAsync(versions.Item2, ct);
                 if (relayModeEnabledBool)
                 {
-                    await Device.EnterMaintenanceModeAsync(versions.Item2, enable: true, ct);
+                    await Device.EnterMaintenanceModeAsync(versions.Item2, lockDevice: true, ct);
                     var service = await Device.FindApplicationRegistrationAsync(versions.Item2, serviceName, ct);
                     var isWeb = service?.Version.Type == KmApplicationType.BrowserAuthentication;
-                    await Device.ConfigureRelayServerModeAsync(isWeb ? KmFunctionVersion.AuthenticationWeb_1_1 : KmFunctionVersion.Authentication_1_1, enable: false, ct);
+                    await Device.ConfigureRelayServerModeAsync(isWeb ? KmFunctionVersion.AuthenticationWeb_1_1 : KmFunctionVersion.Authentication_1_1, enabled: false, ct);
                 }
             }
 
@@ -1197,16 +1197,16 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
 
             // Delete application
             return await Device.ExecOperationWhileLoggedInAsync(
-                func: async () =>
+                action: async () =>
                 {
                     await Device.ExtDeleteApplicationAsync(setupApiVersion.Value, service.AppNum, ct);
                     return true;
                 },
-                onNew: alreadyLoggedIn => Device.ExtLogoutAsync(setupApiVersion.Value, KmFunctionVersion.Empty, ct),
+                logout: alreadyLoggedIn => Device.ExtLogoutAsync(setupApiVersion.Value, KmFunctionVersion.Empty, ct),
                 setupApiVersion.Value,
                 KmFunctionVersion.Empty,
                 ct,
-                withEvents: true
+                lockDevice: true
             ).ConfigureAwait(false);
         }
 
@@ -1221,7 +1221,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                 serviceInfo.Node = m_queueId;
 
             return await Device.ExecOperationWhileLoggedInAsync(
-                func: async () =>
+                action: async () =>
                 {
                     var alreadyPresent = false;
 
@@ -1272,11 +1272,11 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                     return !alreadyPresent;
 
                 },
-                onNew: alreadyLoggedIn => alreadyLoggedIn ? Task.CompletedTask /* if this request is already handled at a higher level */ : Device.ExtLogoutAsync(versions.Item2, KmFunctionVersion.Empty, ct),
+                logout: alreadyLoggedIn => alreadyLoggedIn ? Task.CompletedTask /* if this request is already handled at a higher level */ : Device.ExtLogoutAsync(versions.Item2, KmFunctionVersion.Empty, ct),
                 versions.Item2,
                 KmFunctionVersion.Empty,
                 ct,
-                withEvents: true
+                lockDevice: true
             ).ConfigureAwait(false);
         }
 
@@ -1294,7 +1294,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
             if (relayModeEnabled)
             {
                 // Uses the caller's authVersion instead of the device version read above.
-                await Device.ConfigureRelayServerModeAsync(authVersion, enable: false, ct);
+                await Device.ConfigureRelayServerModeAsync(authVersion, enabled: false, ct);
             }
 
             var apps = await Device.ExtGetApplicationListAsync(versions.Item2, ct);
