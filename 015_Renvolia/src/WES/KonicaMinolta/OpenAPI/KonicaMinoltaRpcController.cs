@@ -98,7 +98,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 				return result;
 			}
 
-			var (wesToken, loginError) = await WesSession.Login(modeType, login, password, domain, Request.RemoteAddress, cancellationToken: Cancellation, noLogoutOthers: true);
+			var (wesToken, loginError) = await WesSession.Login(modeType, login, password, domain, Request.RemoteAddress, Cancellation);
 			if (loginError != null)
 			{
 				// No status code is set on this path; the failure is reported only in the JSON
@@ -123,7 +123,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 
 			// preload login en store status-pp of the device
 			var sessionController = new KmOpenApiSessionController(KmSession);
-			await sessionController.LoginAsync(session.Id, cancellationToken: Cancellation);
+			await sessionController.LoginAsync(session.Id, TimeSpan.FromSeconds(30), Cancellation);
 
 			// On success the client gets the URL of the Jobs action on the KMWeb20 controller for
 			// this queue.
@@ -204,10 +204,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 					// in LOGINPWD mode Domain stays null and User is the login as typed.
 					if (!WesSession.SelfReg(cardId, login, out User, out Domain))
 					{
-						string error = WesSession.LastErrorMessage;
-						if (Sioux.IsWarning) Sioux.Warning("Error [" + error + "] while performing selfreg on KM WES Device '" + QueueId + "'");
+						string selfRegError = WesSession.LastErrorMessage;
+						if (Sioux.IsWarning) Sioux.Warning("Error [" + selfRegError + "] while performing selfreg on KM WES Device '" + QueueId + "'");
 						Response.StatusCode = HttpStatusCode.Unauthorized;
-						result = Json(new { Error = WesError.AccessDenied(error) }, JsonSettings);
+						result = Json(new { Error = WesError.AccessDenied(selfRegError) }, JsonSettings);
 						WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result, Response);
 						return result;
 					}
@@ -236,7 +236,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 			if (Sioux.IsInfo) Sioux.Info($"selfreg successfully performed, user is {User}");
 			// Signs in by user name only, with no password, using the User and Domain produced by
 			// the selfreg step that just succeeded.
-			var (wesToken, loginError) = await WesSession.Login(LoginMode.login, User, null, Domain, Request.RemoteAddress, cancellationToken: Cancellation, noLogoutOthers: true);
+			var (wesToken, loginError) = await WesSession.Login(LoginMode.login, User, null, Domain, Request.RemoteAddress, Cancellation);
 			if (loginError != null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning($"Error [{loginError.Code}|{loginError.Reason}] while performing login after selfreg on KM WES Device '{QueueId}'");
@@ -293,7 +293,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 				// is reported to the panel as an AuthenticationError.
 				var token = await WesSession.GetAnonymousTokenForThisQueue(null, Cancellation);
 				var persona = WesSession.ComputeUserRights(token);
-				await WesSession.BeginNewSessionAsync(token.Name, token, persona, false, cancellationToken: Cancellation);
+				await WesSession.BeginNewSessionAsync(token.Name, token, persona, false, Cancellation);
 			}
 			catch (Exception e)
 			{
@@ -318,7 +318,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 
 			// preload login en store status-pp of the device
 			var sessionController = new KmOpenApiSessionController(KmSession);
-			await sessionController.LoginAsync(session.Id, cancellationToken: Cancellation);
+			await sessionController.LoginAsync(session.Id, TimeSpan.FromSeconds(30), Cancellation);
 
 			var result = WesJson(new { Success = "Success" });
 			WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result, Response);
