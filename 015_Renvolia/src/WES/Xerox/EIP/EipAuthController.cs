@@ -147,10 +147,10 @@ namespace Renvolia.WES.Xerox.EIP
 
 			this.m_address = new XeroxEipAddress(this.Queue.IpAddress,
 				true,
-				(this.EipSession.Queue.ConfigNode.GetBoolean("netpod/xerox/eip/overrides/@soap-port")) ? this.EipSession.Queue.ConfigNode.GetInt("netpod/xerox/eip/soap-port", XeroxEipHelper.MfpServiceSecurePort)! : this.EipSession.WesInstance.ConfigNode.GetInt("device/soap-port", XeroxEipHelper.MfpServiceSecurePort)!,
+				(this.EipSession.Queue.ConfigNode.GetBoolean("netpod/xerox/eip/overrides/@soap-port", false)) ? this.EipSession.Queue.ConfigNode.GetInt("netpod/xerox/eip/soap-port", XeroxEipHelper.MfpServiceSecurePort)! : this.EipSession.WesInstance.ConfigNode.GetInt("device/soap-port", XeroxEipHelper.MfpServiceSecurePort)!,
 				XeroxEipHelper.MfpServicePath);
 
-			this.EipSession.Logger.DumpSoapRequest(WesTraceLevel.API, this.Request, true, Renvolia.Watchdoc.HAL.InstanceType.XeroxEnterprise);
+			this.EipSession.Logger.DumpSoapRequest(WesTraceLevel.API, this.Request, true, Renvolia.Watchdoc.HAL.InstanceType.WesXeroxEIP);
 			return await base.OnBeforeActionAsync(args);
 		}
 
@@ -216,7 +216,7 @@ namespace Renvolia.WES.Xerox.EIP
 			var authPayload = await this.EipSession.GetAuthPayloadAsync(this.Cancellation) ?? new EipAuthPayload();
 			var  (lastDelayCard, lastDelayCardUpdate) = await this.EipSession.GetCurrentCardNumber(this.Cancellation);
 
-			var cardDelay = Duration.FromSeconds(this.Instance.CardDelay!.Value);
+			var cardDelay = Duration.FromSeconds(this.Instance.CardDelay);
 
 			// CAS PARTICULIER : si double self déclenché par une seconde carte dans le délai, on renvoie une réponse nulle sans rien faire d'autre pour le second
 			if (cardDelay > Duration.Epsilon && !string.IsNullOrEmpty(authPayload.LastCardNumber))
@@ -341,7 +341,7 @@ namespace Renvolia.WES.Xerox.EIP
 				if (loginMode == "puk" && this.Instance.SelfRegMode == "PUK")
 				{
 					var devicecfg = this.Queue.ConfigNode!;
-					if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported"))
+					if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported", false))
 					{// self reg puk + numeric prompt force
 						return this.DisplayNumericKeyboardPrompt(loginMode);
 					}
@@ -673,7 +673,7 @@ namespace Renvolia.WES.Xerox.EIP
 					if (this.Instance.SelfRegMode == "PUK")
 					{
 						var devicecfg = this.Queue.ConfigNode!;
-						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported"))
+						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported", false))
 						{// self reg puk + numeric prompt force
 							return this.DisplayNumericKeyboardPrompt("selfregpuk");
 						}
@@ -692,12 +692,12 @@ namespace Renvolia.WES.Xerox.EIP
 					var devicecfg = this.Queue.ConfigNode!;
 					if (this.Instance.SecondAuthenticationMode == "PUK")
 					{
-						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported")) return this.DisplayNumericKeyboardPrompt("secondauthpuk");
+						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported", false)) return this.DisplayNumericKeyboardPrompt("secondauthpuk");
 						return this.DisplayKeyboardPrompt("secondauthpuk");
 					}
 					else if (this.Instance.SecondAuthenticationMode == "PIN")
 					{
-						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported")) return this.DisplayNumericKeyboardPrompt("secondauthpin");
+						if (devicecfg.GetBoolean("netpod/wes/numericpromptsupported", false)) return this.DisplayNumericKeyboardPrompt("secondauthpin");
 						return this.DisplayKeyboardPrompt("secondauthpin");
 					}
 					else if (this.Instance.SecondAuthenticationMode == "PRINTPASS")

@@ -10,7 +10,9 @@ namespace Renvolia.WES.Xerox.EIP
 		{
 			full,
 			services,
-			selective
+			selective,
+			/// <summary>The device is not locked</summary>
+			none
 		}
 
 		public LockingMode Mode { get; set; }

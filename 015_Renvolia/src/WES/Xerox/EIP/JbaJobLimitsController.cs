@@ -127,7 +127,7 @@ namespace Renvolia.WES.Xerox.EIP
 				this.Wml = new WmlHelper(langCode, resolver.GetLanguagePack(langCode, false));
 			}
 
-			this.EipSession.Logger.DumpSoapRequest(TRACE_LEVEL, base.Request, false, InstanceType.Xerox_EIP2);
+			this.EipSession.Logger.DumpSoapRequest(TRACE_LEVEL, base.Request, false, InstanceType.WesXeroxEIP);
 
 			#region Setup the SOAP endpoint address ...
 

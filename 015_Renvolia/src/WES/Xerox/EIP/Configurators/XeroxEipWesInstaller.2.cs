@@ -119,7 +119,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// Per-feature locking runs only on the C70 with a security config whose mode
 					// is not "no". Every other case gets the single panel-security call with its
 					// first flag set to true.
-					if (security == null || security.Mode == EipSecurityConfig.LockingMode.no || model != XeroxModels.C70)
+					if (security == null || security.Mode == EipSecurityConfig.LockingMode.none || model != XeroxModels.C70)
 					{
 						IList<WesTaskReport> subreports4 = report.Subreports;
 						WesTaskReport wesTaskReport = await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, true, false, false);
@@ -594,7 +594,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				{
 					// Analytical codes force a full lock. This changes the Mode of the caller's
 					// security object, and a warning is recorded.
-					if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.no)
+					if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.none)
 					{
 						if (XeroxEipWesInstaller.Sioux.IsWarning)
 						{
@@ -611,7 +611,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					}
 					// Mode "no" passes "Locked" and skips per-feature access. Any other mode
 					// passes "Open" and then applies per-feature access from security.
-					if (security.Mode == EipSecurityConfig.LockingMode.no)
+					if (security.Mode == EipSecurityConfig.LockingMode.none)
 					{
 						IList<WesTaskReport> subreports8 = report.Subreports;
 						WesTaskReport wesTaskReport = await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Locked", "Services", "true", "AllUsers");

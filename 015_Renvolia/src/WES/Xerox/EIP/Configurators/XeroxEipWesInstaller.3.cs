@@ -364,7 +364,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					{
 						// Billing codes force a full lock whenever any locking is requested. A
 						// mode of off is left untouched.
-						if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.off)
+						if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.none)
 						{
 							if (Sioux.IsWarning) Sioux.Warning("Configuration error for queue " + this.QueueId + ": Analytical codes require a full lock of the device.");
 
@@ -372,7 +372,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 							report.Subreports.Add(new WesTaskReport { IsSuccess = true, IsWarning = true, Message = "Analytical codes are enabled, switching to full lock.", TaskName = "billing codes check" });
 						}
 
-						if (security.Mode == EipSecurityConfig.LockingMode.off)
+						if (security.Mode == EipSecurityConfig.LockingMode.none)
 						{
 							// With locking off, the Services pathway is set to "Locked" and no
 							// per-feature settings are sent. Any other mode sets it to "Open" and
@@ -504,7 +504,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						report.Subreports.Add(await configurator.EnableAccessConfigWebServiceAsync(this.DevicePassword, ct));
 					}
 
-					if (security.Mode == EipSecurityConfig.LockingMode.off)
+					if (security.Mode == EipSecurityConfig.LockingMode.none)
 					{
 						// The flag passed to SetPanelSecurityAsync is true only when locking is
 						// off. In that case per-feature access is not configured.

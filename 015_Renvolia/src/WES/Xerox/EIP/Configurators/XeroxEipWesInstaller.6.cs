@@ -458,7 +458,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 							report.Subreports.Add(await snmp.EnableAccessConfigWebServiceAsync(this.DevicePassword, ct));
 
 						// in case codes are enabled with a kind of lock we must be FULL LOCK
-						if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.no)
+						if (this.WesInstance.CodeEnabled && security.Mode != EipSecurityConfig.LockingMode.none)
 						{
 							if (Sioux.IsWarning)
 								Sioux.Warning($"Configuration error for queue {this.QueueId}: Analytical codes require a full lock of the device.");
@@ -467,7 +467,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						}
 
 						// Even with no lock mode, Services are always locked for all users.
-						if (security.Mode == EipSecurityConfig.LockingMode.no)
+						if (security.Mode == EipSecurityConfig.LockingMode.none)
 						{
 							var mandatoryLock = new List<Func<Task<WesTaskReport>>>() {
 								() => device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Locked", "Services",  "true", "AllUsers")
