@@ -26,7 +26,7 @@ namespace Renvolia.WES.Sharp.OSA
                 switch (eventType)
                 {
                     case "DETAILS_ON_HKEY_PRESSED_TYPE":
-                        if (Sioux.IsDebug) Sioux.Debug("User pressed KEY : {0} on {1}".F((object) eventData.Details.KeyId, OsaSession.QueueId));
+                        if (Sioux.IsDebug) Sioux.Debug(string.Format("User pressed KEY : {0} on {1}", (object) eventData.Details.KeyId, OsaSession.QueueId));
                         break;
 
                     case "DETAILS_ON_JOB_STARTED_TYPE":
@@ -125,7 +125,7 @@ namespace Renvolia.WES.Sharp.OSA
                             // A SUSPENDED or ERROR status stops here, before the started-job
                             // record is removed. The record is kept and accounting waits for a
                             // later notification for the same job.
-                            Sioux.Warning("The status of job {0} of type {1} is {2}. Waiting for ulterior notification.".F(jobId, jobType, jobStatus));
+                            Sioux.Warning(string.Format("The status of job {0} of type {1} is {2}. Waiting for ulterior notification.", jobId, jobType, jobStatus));
                             break;
                         }
 
@@ -146,7 +146,7 @@ namespace Renvolia.WES.Sharp.OSA
                                 await accounting.ConfigureAwait(false);
                             }
                         }
-                        else if (Sioux.IsDebug) Sioux.Debug("Accounting for job {0} will be done later.".F(jobId));
+                        else if (Sioux.IsDebug) Sioux.Debug(string.Format("Accounting for job {0} will be done later.", jobId));
 
                         //mark ticket as complete
                         if (jobType == "SCAN" && OsaSession.WesScanHandler != null)
@@ -219,7 +219,7 @@ namespace Renvolia.WES.Sharp.OSA
                             // logged and the connected user's session is left running.
                             if (!string.Equals(loginName, OsaSession.UserToken.Name, StringComparison.OrdinalIgnoreCase))
                             {
-                                Sioux.Warning("Logout notification received for user '{0}' but user '{1}' is connected on {2}".F(loginName, OsaSession.UserToken.Name, OsaSession.QueueId));
+                                Sioux.Warning(string.Format("Logout notification received for user '{0}' but user '{1}' is connected on {2}", loginName, OsaSession.UserToken.Name, OsaSession.QueueId));
                             }
                             else
                             {

@@ -29,12 +29,12 @@ namespace Renvolia.WES.Sharp.OSA
 				return this.ClientFault("Account-Id node is missing or Wrong value");
 			}
 
-			if (!Version.TryParse(OsaSession.OsaDevice.ProtocolVersion, out var protocol))
+			if (!System.Version.TryParse(OsaSession.OsaDevice.ProtocolVersion, out var protocol))
 			{
 				protocol = new Version(1, 0, 0, 19);
 			}
 
-			Bengal.WES.ActiveSession.WesActiveSession? session = await OsaSession.GetActiveSessionAsync(accountId, this.Cancellation);
+			WesActiveSession? session = await OsaSession.GetActiveSessionAsync(accountId, this.Cancellation);
 			if(session == null)
 			{
 				return this.ClientFault("Sync problem, please reboot the mfp.");
@@ -45,7 +45,7 @@ namespace Renvolia.WES.Sharp.OSA
 			string domain = session.Domain;
 
 
-			var user = await OsaSession.TryLoginUser(Renvolia.WES.Models.LoginMode.login, login, null, domain, this.ControllerContext.Request.RemoteAddress, this.Cancellation);
+			var user = await OsaSession.TryLoginUser(LoginMode.login, login, null, domain, this.ControllerContext.Request.RemoteAddress, this.Cancellation);
 			// A failed login still gets a response, written with the anonymous token's details.
 			if (!user.IsSuccess(out var token, out _))
 			{

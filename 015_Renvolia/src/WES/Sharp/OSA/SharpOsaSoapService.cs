@@ -252,7 +252,7 @@ namespace Renvolia.WES.Sharp.OSA
                     // The password login sends the queue's configured IP and no domain. The
                     // login-only branch below sends the resolved domain and the request's remote
                     // address.
-                    var authResult = await this.OsaSession.TryLoginUser(WesModels.LoginMode.loginpwd, userName, password, null, queueIpAddress: this.OsaSession.Queue.IpAddress, this.Cancellation);
+                    var authResult = await this.OsaSession.TryLoginUser(LoginMode.loginpwd, userName, password, null, hostAddress: this.OsaSession.Queue.IpAddress, this.Cancellation);
                     if (!authResult.IsSuccess(out token, out var _))
                     {
                         token = await this.OsaSession.GetAnonymousTokenForThisQueue(null, this.Cancellation);
@@ -260,7 +260,7 @@ namespace Renvolia.WES.Sharp.OSA
                 }
                 else
                 {
-                    var authResult = await this.OsaSession.TryLoginUser(WesModels.LoginMode.login, userName, null, domain: domain, queueIpAddress: this.ControllerContext.Request.RemoteAddress, this.Cancellation);
+                    var authResult = await this.OsaSession.TryLoginUser(LoginMode.login, userName, null, domain: domain, hostAddress: this.ControllerContext.Request.RemoteAddress, this.Cancellation);
                     if (!authResult.IsSuccess(out token, out var _))
                     {
                         token = await this.OsaSession.GetAnonymousTokenForThisQueue(null, this.Cancellation);
