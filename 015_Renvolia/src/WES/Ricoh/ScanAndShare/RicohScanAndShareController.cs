@@ -24,6 +24,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
+	using Renvolia.Injection;
 	using Renvolia.Tools;
 	using Renvolia.Tools.Crystal;
 	using Renvolia.Payment.Pmv;
@@ -311,7 +312,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			}
 
 			var queue = this.Watchdoc.GetQueueByNetPodId(queueId, false);
-			if (queue == null || queue.Type == QueueType.ProxyQueue)
+			if (queue == null || queue.Type == QueueType.Proxy)
 			{
 				if (this.Watchdoc.ClusterManager.ProxyQueueManager != null && this.Watchdoc.JsonDbQueues != null)
 				{
@@ -1208,7 +1209,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				this.SessionHandler.NotifyDeviceSuccess();
 			}
 
-			return Success;
+			return DspResult.Success;
 		}
 
 		//ricoh&fujixerox
@@ -1233,7 +1234,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			string defaultSort = this.Request.Params.AsString("sort", string.Empty);
@@ -1387,7 +1388,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			var version = GetSupportedVersion(this.Request);
@@ -1559,7 +1560,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			string[] list = new string[0];
@@ -1864,7 +1865,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				}
 
 				this.SessionHandler.NotifyDeviceSuccess();
-				return Success;
+				return DspResult.Success;
 			}
 			int jobIdCounter = (int)date.TimeOfDay.TotalSeconds * 100;
 			List<HALLogEntry> entries = new List<HALLogEntry>();
@@ -2068,7 +2069,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				//So sometimes, the account request is done AFTER the user has logout. thats why, in this specific ocntext we must wait for the end of the job before to close the session...
 
 				await this.SessionHandler.EndCurrentSessionAsync(this.Cancellation);
-				return Success;
+				return DspResult.Success;
 			}
 			else
 			{
@@ -2104,7 +2105,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 
 			this.SessionHandler.NotifyDeviceActivity("reboot", this.Request.RemoteAddress, this.Request.UserAgent, null, null);
 
-			return Success;
+			return DspResult.Success;
 		}
 
 		//ricoh&fujixerox
@@ -2227,7 +2228,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			var version = GetSupportedVersion(this.Request);
@@ -2257,7 +2258,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			var version = GetSupportedVersion(this.Request);
@@ -2340,7 +2341,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			var userToken = await CheckUserCredentialAsync(this.Queue, true, this.SessionHandler);
 			if (userToken == null)
 			{
-				return Forbidden;
+				return DspResult.Forbidden;
 			}
 
 			var version = GetSupportedVersion(this.Request);

@@ -162,13 +162,13 @@ namespace Renvolia.WES.Ricoh.Sop
 
 			var settings = this.GetWebApiDspSettings(this.WebApiConfig);
 			var query = await this.PostJsonAsync("/rws/sop/webbrowsernx/shortcuts/", requestParams, ct, false, false, true, 443, settings,
-					success: (query) =>
+					onSuccess: (query) =>
 					{
 						if(Sioux.IsDebug) {
 							Sioux.Debug($"Queue[{this.QueueId}] Shortcut creation success on {this.DeviceIp}");
 						}
 					},
-					oops: (query, error, handled) =>
+					onError: (query, error, handled) =>
 					{
 						if(Sioux.IsError) {
 							Sioux.Error($"Queue[{this.QueueId}] Shortcut creation failure on {this.DeviceIp}: " + query.Response.GetBodyAsText(), error);
@@ -188,13 +188,13 @@ namespace Renvolia.WES.Ricoh.Sop
 			// and the body names the shortcut.
 			settings.Headers.Add("X-HTTP-Method-Override", "DELETE");
 			var query = await this.PostJsonAsync("/rws/sop/webbrowsernx/shortcuts/", new { shortcutName }, ct, false, false, true, 443, settings,
-					success: (query) =>
+					onSuccess: (query) =>
 					{
 						if(Sioux.IsDebug) {
 							Sioux.Debug($"Queue[{this.QueueId}] Shortcut destruction success on {this.DeviceIp}");
 						}
 					},
-					oops: (query, error, handled) =>
+					onError: (query, error, handled) =>
 					{
 						if(Sioux.IsError) {
 							Sioux.Error($"Queue[{this.QueueId}] Shortcut destruction failure on {this.DeviceIp}: " + query.Response.GetBodyAsText(), error);
@@ -281,7 +281,7 @@ namespace Renvolia.WES.Ricoh.Sop
 					Sioux.Info($"Queue[{QueueId}] Retrieving logs from id {lastId}");
 			}
 
-			var credentials = WebApiConfig.GetHttpAuthCredentials(Instance, Queue);
+			var credentials = WebApiConfig.GetHttpAuthCredentials((RicohSopWesInstance) Instance, Queue);
 
 			var settings = new DspSettings.Get
 			{
@@ -327,7 +327,7 @@ namespace Renvolia.WES.Ricoh.Sop
 				}
 
 				await this.GetAsync(uri, ct, false, false, true, 443, settings,
-				success: (query) =>
+				onSuccess: (query) =>
 				{
 					if(!query.Response.IsJsonBody) {
 						if(Sioux.IsWarning) {
@@ -362,7 +362,7 @@ namespace Renvolia.WES.Ricoh.Sop
 					uri = jsonResponse.Get<string>("nextLink");
 					this.ReportAccountingSuccess();
 				},
-				oops: (query, error, handled) =>
+				onError: (query, error, handled) =>
 				{
 					uri = null;
 					if(!query.Response.IsJsonBody) {
@@ -500,7 +500,7 @@ namespace Renvolia.WES.Ricoh.Sop
 
 		private DspSettings.PostJson GetWebApiDspSettings(WebApiConfig config)
 		{
-			var configCredentials = WebApiConfig.GetHttpAuthCredentials(Instance, Queue);
+			var configCredentials = WebApiConfig.GetHttpAuthCredentials((RicohSopWesInstance) Instance, Queue);
 			return new DspSettings.PostJson
 			{
 				Host = config.Host,
@@ -547,12 +547,12 @@ namespace Renvolia.WES.Ricoh.Sop
 			var url = UrlUtility.FormatQuery(entryPoint + "?action=delete&ressource={0}", resource);
 			// OnDeleteResourceEnd gets null on success. On failure it is called only when the
 			// error was not already handled.
-			var query = await this.PostAsync(url, (byte[]) null, ct, true, true, this.UseHttps, null, (DspSettings.Post) null, success: q =>
+			var query = await this.PostAsync(url, (byte[]) null, ct, true, true, this.UseHttps, null, (DspSettings.Post) null, onSuccess: q =>
 				{
 					success = true;
 					this.OnDeleteResourceEnd(null);
 				},
-				oops: (q, error, errorHandled) =>
+				onError: (q, error, errorHandled) =>
 				{
 					if(!errorHandled) {
 						this.OnDeleteResourceEnd(error);
@@ -594,13 +594,13 @@ namespace Renvolia.WES.Ricoh.Sop
 					restrictUsageforUsers,
 					checkSSLError
 				}, ct, false, false, true, 443, settings,
-				success: (query) =>
+				onSuccess: (query) =>
 				{
 					if(Sioux.IsDebug) {
 						Sioux.Debug($"Queue[{this.QueueId}] Successful configuration of WebBrowserNX on {this.DeviceIp}");
 					}
 				},
-				oops: (query, error, handled) =>
+				onError: (query, error, handled) =>
 				{
 					if(Sioux.IsError) {
 						Sioux.Error($"Queue[{this.QueueId}] Error while configuring WebBrowserNX on {this.DeviceIp}: " + query.Response.GetBodyAsText(), error);

@@ -360,7 +360,7 @@ namespace Renvolia.WES.Ricoh.Sop
                 s_sopQueuePresent = context.FindPrinterQueue<PrinterQueue>(q =>
                             {
                                 var profile = q.GetWesProfile();
-                                return profile != null && profile.Type == InstanceType.RicohSop;
+                                return profile != null && profile.Type == InstanceType.WesRicohSop;
                             }) != null;
 
                 s_lastCheck4Queues = DateTime.Now;

@@ -26,6 +26,8 @@ namespace Renvolia.WES.Ricoh.Sop
 
 		private Task<bool> m_accountingTask;
 
+		public new RicohSopWesInstance WesInstance => (RicohSopWesInstance) base.WesInstance;
+
 		public RicohSopSessionHandler(JobQueue queue, string netPodId, RicohSopWesInstance instance)
 			: base(queue, netPodId, instance) { }
 
@@ -117,12 +119,12 @@ namespace Renvolia.WES.Ricoh.Sop
 				loginUser: async (user, cancel) =>
 				{
 					var loginResult = await TryLoginUser(
-						loginMode: LoginMode.login,
-						loginName: user,
-						password: null,
-						loginToken: null,
-						deviceAKN: this.Queue.IpAddress,
-						ct: cancel);
+						LoginMode.login,
+						user,
+						null,
+						null,
+						this.Queue.IpAddress,
+						cancel);
 					// A failed login gives a null token, which the parser reads as an untrusted
 					// user.
 					return loginResult.IsSuccess(out var token, out _) ? token : null;
