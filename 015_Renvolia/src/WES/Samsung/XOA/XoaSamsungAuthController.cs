@@ -40,7 +40,7 @@ namespace Renvolia.WES.Samsung.XOA
 			// A missing or unparsable body leaves RequestData null, which is answered as a missing
 			// body before any field is read.
 			dynamic data = RequestData;
-			DspResult result;
+			DspJsonResult result;
 			if (data == null)
 			{
 				result = Error(WesError.MissingBody());
@@ -59,14 +59,14 @@ namespace Renvolia.WES.Samsung.XOA
 			{
 				if (String.IsNullOrEmpty(login))
 				{
-					result = XoaSamsungAuthController.Error(WesError.MissingArgument("Request.Login", "Login is missing"));
+					result = this.Error(WesError.MissingArgument("Request.Login", "Login is missing"));
 					WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, result, Response);
 					return result;
 				}
 
 				if (password == null)
 				{
-					result = XoaSamsungAuthController.Error(WesError.MissingArgument("Request.Password", "Password is missing"));
+					result = this.Error(WesError.MissingArgument("Request.Password", "Password is missing"));
 					WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, result, Response);
 					return result;
 				}
@@ -113,7 +113,7 @@ namespace Renvolia.WES.Samsung.XOA
 				// RUI sign-in is for administrators only. A refusal is recorded as an
 				// authentication issue with the user's Access right and any alias, so it can be
 				// traced.
-				if (!currentRights.HasRight(Rights.Admin, normal: false))
+				if (!currentRights.HasRight(Rights.Admin, grantedIfUndefined: false))
 				{
 					Persona.Right right = currentRights.GetRight(Rights.Access);
 
@@ -139,20 +139,20 @@ namespace Renvolia.WES.Samsung.XOA
 
 				// The session is opened only after every check has passed, so a refused call
 				// leaves no session.
-				await WesSession.BeginNewSessionAsync(login, token, currentRights, wasUserSearch: false, Cancellation);
+				await WesSession.BeginNewSessionAsync(login, token, currentRights, false, Cancellation);
 			}
 			else if (mode == "LOCAL")
 			{
 				if (String.IsNullOrEmpty(login))
 				{
-					result = XoaSamsungAuthController.Error(WesError.MissingArgument("Request.Login", "Login is missing"));
+					result = this.Error(WesError.MissingArgument("Request.Login", "Login is missing"));
 					WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, result, Response);
 					return result;
 				}
 
 				if (password == null)
 				{
-					result = XoaSamsungAuthController.Error(WesError.MissingArgument("Request.Password", "Password is missing"));
+					result = this.Error(WesError.MissingArgument("Request.Password", "Password is missing"));
 					WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, result, Response);
 					return result;
 				}
@@ -162,8 +162,8 @@ namespace Renvolia.WES.Samsung.XOA
 				var config = Instance.ConfigNode;
 				// Queue-level overrides take precedence over the instance device settings, for
 				// both the login and the password.
-				string localLogin = queueConfig.GetBoolean("netpod/wes/overrides/@device-login") ? queueConfig.GetString("netpod/wes/device-login")! : config.GetString("device/login", "admin");
-				string localPassword = queueConfig.GetBoolean("netpod/wes/overrides/@device-password") ? queueConfig.GetEncryptedString(this.Watchdoc.SecureConfig, "netpod/wes/device-password", "admin")! : config.GetEncryptedString(this.Watchdoc.SecureConfig, "device/password", "admin")!;
+				string localLogin = queueConfig.GetBoolean("netpod/wes/overrides/@device-login", false) ? queueConfig.GetString("netpod/wes/device-login")! : config.GetString("device/login", "admin");
+				string localPassword = queueConfig.GetBoolean("netpod/wes/overrides/@device-password", false) ? queueConfig.GetEncryptedString(this.Watchdoc.SecureConfig, "netpod/wes/device-password", "admin")! : config.GetEncryptedString(this.Watchdoc.SecureConfig, "device/password", "admin")!;
 				// Both values must match exactly, with a case-sensitive comparison.
 				if (login != localLogin || password != localPassword)
 				{
@@ -178,7 +178,7 @@ namespace Renvolia.WES.Samsung.XOA
 
 				// The session is opened under the local admin token's account, not under the login
 				// that was typed.
-				await WesSession.BeginNewSessionAsync(token.Account, token, currentRights, wasUserSearch: false, Cancellation);
+				await WesSession.BeginNewSessionAsync(token.Account, token, currentRights, false, Cancellation);
 			}
 			else
 			{
