@@ -9,7 +9,7 @@ namespace Renvolia.Web.Mvc
 		private Lazy<object> m_dynamicRequestBody;
 
 		[Obsolete("Use BodyAsJson() or BodyAsXml() instead!")]
-		protected object RequestData => (m_dynamicRequestBody ?? (m_dynamicRequestBody = new Lazy<object>(this.BodyAsDynamic))).Value;
+		protected dynamic RequestData => (m_dynamicRequestBody ?? (m_dynamicRequestBody = new Lazy<object>(this.BodyAsDynamic))).Value;
 
 		private object m_typedRequestBody;
 
