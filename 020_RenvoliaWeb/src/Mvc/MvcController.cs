@@ -115,7 +115,7 @@ namespace Renvolia.Web.Mvc
 
 		/// <summary>Try to body the body of the request, depending on the Content-Type header, into a dynamic object</summary>
 		/// <returns>Dynamic object parsed from the body, or null</returns>
-		protected object BodyAsDynamic()
+		protected dynamic BodyAsDynamic()
 		{
 			return this.BodyAsDynamic(null);
 		}
