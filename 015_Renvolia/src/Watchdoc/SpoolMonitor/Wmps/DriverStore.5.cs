@@ -447,7 +447,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                         Reason = Watchdoc.MailBoxService.IsModeMailbox ? "All synch operations have been enqueued." : succesfullyUpdatedSlaves == slaveCount ? null : $"Out of {slaveCount} slave servers, failed to synchronize {slaveCount - succesfullyUpdatedSlaves} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.",
                         Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.PartialSuccess
                     };
-                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(ModifyDriverOnAllServers), ct);
+                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(UpdateDriverOnAllServers), ct);
                 }
                 await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)DomainState.Processing, operationSucces ? (int)WmpsOperationFinalState.Success : (int)WmpsOperationFinalState.Error, ct);
             }

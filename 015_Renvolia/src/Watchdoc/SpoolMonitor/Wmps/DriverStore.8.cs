@@ -20,7 +20,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
 	public partial class DriverStore : IDriverStore, IDisposable
 	{
-		public async Task<(DriverInfos, string)> AddDriverOnThisServer(DriverViewModel driverViewModel, CancellationToken ct)
+		public async Task<(DriverInfos driverInfos, string errorMessage)> AddDriverOnThisServer(DriverViewModel driverViewModel, CancellationToken ct)
 		{
 			var categoryPath = Path.Combine(DriverStorePath, driverViewModel.Category);
 			var underCategoryPath = Path.Combine(categoryPath, driverViewModel.UnderCategory);

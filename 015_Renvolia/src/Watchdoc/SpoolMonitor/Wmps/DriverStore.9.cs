@@ -498,7 +498,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// version. Variants with no InfInfos are skipped. An explicit DriverName on the variant
 		/// takes priority over the name picked from the INF names.
 		/// </summary>
-		private List<(string driverName, string driverVersion, DataModel infin)> GetAllConfigs()
+		private List<(string driverName, string driverVersion, DataModel file)> GetAllConfigs()
 		{
 			var toReturn = new List<(string driverName, string driverVersion, DataModel infin)>();
 

@@ -70,7 +70,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		List<DriverView> GetDrivers();
 		Task<PackageInfos> GetPackageInfos(byte[] package, string packageId, string contentType, string user, CancellationToken ct);
 		Task<Guid> AddDriverMasterCommand(DriverViewModel driverViewModel, string user, CancellationToken ct);
-		Task<(DriverInfos, string)> AddDriverOnThisServer(DriverViewModel driverViewModel, CancellationToken ct);
+		Task<(DriverInfos driverInfos, string errorMessage)> AddDriverOnThisServer(DriverViewModel driverViewModel, CancellationToken ct);
 		void AddInMemoryDriverOnThisServer(string driverName, string driverVersion, string config = null);
 		Task<string> OverrideConfigOnThisServer(Dictionary<string, ModelInfosLookup> masterConfig, CancellationToken ct);
 		List<ServerDescription> GetSlavesOrSingle();

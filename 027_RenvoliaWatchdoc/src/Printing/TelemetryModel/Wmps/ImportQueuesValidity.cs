@@ -9,10 +9,9 @@ public class ImportQueuesValidity
         set;
     } = null!;
     /// <summary>
-    /// Each update pairs two requests. The tuple elements have no names, so only their order tells
-    /// them apart.
+    /// Each update pairs the imported request (actual) with the existing queue it replaces (original).
     /// </summary>
-    public List<(CreateQueueRequestImport, CreateQueueRequestImport)> ToUpdate
+    public List<(CreateQueueRequestImport actual, CreateQueueRequestImport original)> ToUpdate
     {
         get;
         set;

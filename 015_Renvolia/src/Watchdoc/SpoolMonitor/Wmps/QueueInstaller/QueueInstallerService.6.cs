@@ -12,7 +12,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	{
 		private async Task<Boolean> SendToMaster(PowerShellFeedback psFeedback, CancellationToken ct)
 		{
-			var isValidTargetResult = IsServerValidTarget();
+			(bool IsValidTarget, string TargetUrl) isValidTargetResult = IsServerValidTarget();
 
 			if(!isValidTargetResult.IsValidTarget)
 			{
