@@ -355,7 +355,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 		}
 
 		[DllImport("wintrust.dll", ExactSpelling = true, SetLastError = false, CharSet = CharSet.Unicode)]
-		public static extern WinVerifyTrustResult WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, [In] WinTrustData pWVTData);
+		public static extern WinVerifyTrustResult WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, [In, Out] WinTrustData pWVTData);
 
 		[StructLayout(LayoutKind.Sequential)]
 		public struct CRYPT_DATA_BLOB
