@@ -5,7 +5,6 @@ using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
-using Renvolia.IO.Archives.Cab;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using System.IO;
@@ -19,23 +18,12 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Renvolia.Security.Cryptography;
 using Renvolia.Security.Certificates;
-using Renvolia.Security.PKI;
-using Renvolia.Watchdoc.Devices;
-using Renvolia.Watchdoc.Jobs.ExportFormats;
 using Renvolia.Watchdoc.Profiles;
-using Renvolia.WES.ServerRole;
-using Renvolia.TaskMgr;
-using Renvolia.Web.Soap.Envelopes;
-using Renvolia.Web.Soap.WSDL;
-using Renvolia.WES.ServerRole.Templating;
-using Renvolia.Serialization.Xml.Linq;
 using Renvolia.Globalization;
 using Renvolia.Threading.Tasks;
 using Renvolia.WES.Models;
 using System.Threading.Channels;
-using Renvolia.Reflection;
 using System.Reflection;
-using Renvolia.Diagnostics.Sinks;
 using Renvolia.Threading;
 using Renvolia.Watchdoc.SpoolMonitor;
 
@@ -113,7 +101,7 @@ namespace Renvolia.WES.OpenPlatform
                 await Task.Delay(TimeSpan.FromMilliseconds(attempts * 200), ct);
                 attempts++;
             }
-            res.Status = req != null && !req.HasFailed && !req.HasFaulted ? ActionStatus.Success : ActionStatus.Fail;
+            res.Status = req != null && !req.HasFailed && !req.HasFaulted ? ActionStatus.Success : ActionStatus.Failure;
             if (!res.Success)
             {
                 res.MessageKey = "Could not check high tolerence availability, device responded with : " + req?.ResultFault?.FaultString;

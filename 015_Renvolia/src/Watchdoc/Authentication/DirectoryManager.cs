@@ -10,13 +10,12 @@ using Renvolia.Authentication.SQL;
 using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Diagnostics.Exceptions;
 using Renvolia.IO.Hashing;
 using Renvolia.Watchdoc.Scheduling;
+using Task = System.Threading.Tasks.Task;
 using Renvolia.Watchdoc.Servers;
 using Renvolia.Serialization;
 using Renvolia.Crypto;
-using Renvolia.Monitoring.Settings;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Serialization.Json;
 using Renvolia.Tools;
@@ -41,7 +40,7 @@ namespace Renvolia.Watchdoc.Authentication
 
 		public void Create(Token token, string id, string xml)
 		{
-			Context.CheckProductFamily(Crystal.CrystalProducts.All);
+			Context.CheckProductFamily(SpoolMonitor.Crystal.CrystalProducts.All);
 
 			var dir = Context.Directories[id];
 			if (dir != null)
