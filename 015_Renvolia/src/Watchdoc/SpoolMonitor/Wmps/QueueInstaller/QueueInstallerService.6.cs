@@ -53,7 +53,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			return !isValidTargetResult.IsValidTarget;
 		}
 
-		private async Task SendFeedbackRecursive(String messagePrefix, Boolean success, Boolean warning, String message, Int32 depth, WesTaskReport wesTaskReport, Guid operationId, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
+		private async Task LogWesTaskReport(WesTaskReport wesTaskReport, Int32 depth, Guid operationId, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
 		{
 			async Task SendFeedbackRecursiveInternal(WesTaskReport wesTaskReport, int depth)
 			{

@@ -22,7 +22,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 		/// Unpacks the driver archive into a fresh folder under ".reserved", requires a signed and
 		/// valid catalog, installs the .inf, then always tries to remove the folder.
 		/// </summary>
-		private async Task CreateQueueUpLevel18(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
+		private async Task CheckCatAndInstallDriver(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
 		{
 			await this.SendFeedback("Preparing target directory for driver unzip...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
 			string driverStorePath = this.GetDriverStorePath();
