@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Renvolia.Serialization.Json
 {
@@ -23,6 +24,14 @@ namespace Renvolia.Serialization.Json
 		{
 			ct.ThrowIfCancellationRequested();
 			return new ObjectFragment(this, m_writer.BeginObject(), ct);
+		}
+
+		/// <summary>Hands the text written so far on to the stream, and flushes it</summary>
+		public async Task FlushAsync(CancellationToken ct)
+		{
+			ct.ThrowIfCancellationRequested();
+			await m_output.FlushAsync().ConfigureAwait(false);
+			await m_output.BaseStream.FlushAsync(ct).ConfigureAwait(false);
 		}
 
 		public void Dispose()

@@ -474,6 +474,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 		}
 
+		/// <summary>Records a new operation of this type on the printer model <paramref name="id"/>, for all servers, and returns its id</summary>
+		private async Task<Guid> CreateOperation(string id, string user, int operationType, CancellationToken ct)
+		{
+			var operationId = Guid.NewGuid();
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, operationType, ct, user + ";", null, null, "all", "all", $"Master server received operation {operationType} on printer model '{id}'.");
+			return operationId;
+		}
+
 		public async Task<Guid> AddPrinterModelMasterCommand(ModelConfig printerModel, string user, bool failIfAlreadyExists, CancellationToken ct)
 		{
 			// The operation is keyed by printerModel.Id, which the caller must supply.
