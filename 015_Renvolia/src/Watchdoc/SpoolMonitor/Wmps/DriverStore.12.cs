@@ -255,7 +255,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 							if (driverInfos != null)
 							{
-								var datasDefaultValues = GetDefaultValues();
+								var datasDefaultValues = GetDefaultValues(null);
 
 								// For example, a driver "X" at version "1.0" gives ModelName "X
 								// 1.0" and Name "X default".
@@ -291,7 +291,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting operation to add default model for driver '" + defaultModel.DriverName + "'. Guessed brand: '" + defaultModel.Brand + "'...", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
 								#region Launch subOperation AddModel
 
-								var modelOpId = await AddPrinterModelMasterCommand(defaultModel, "AddDriver", suppressOperationId: false, ct).ConfigureAwait(false);
+								var modelOpId = await AddPrinterModelMasterCommand(defaultModel, "AddDriver", false, ct).ConfigureAwait(false);
 								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Sub-operation \"AddPrinterModel\" ({modelOpId}) started. Monitoring external operation...", LoggerDomain, LogLevel.Verbose,ct).ConfigureAwait(false);
 
 								// This blocks until the AddPrinterModel sub-operation finishes.
@@ -356,7 +356,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										// running the operation again does not create a duplicate.
 										if (!Watchdoc.ConfigQueues.NodeExists("queue[@id=\"" + queueId + "\"]"))
 										{
-											var drivers = GetDriverByName(driverName, version);
+											var drivers = GetDriverByName(driverName, version, null);
 											if (drivers != null)
 											{
 

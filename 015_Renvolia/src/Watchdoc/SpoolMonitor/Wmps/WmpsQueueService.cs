@@ -1281,7 +1281,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						var url = GenerateSendPowershellFeedbackUrl(psFeedback.OperationId);
 						if (Sioux.IsInfo) Sioux.Info("Sending powershell feedback to master: Uri: '" + serverTarget.Uri + "' Service: '" + url + "' Verb:'POST'");
-						var feedbackResult = client.PostJson(url, psFeedback, ct: ct);
+						var feedbackResult = client.PostJson(url, psFeedback, token: ct);
 						if (feedbackResult.Response.IsSuccessStatusCode)
 						{
 							if (Sioux.IsInfo) Sioux.Info("server: '" + serverTarget.Uri + "' successfully called to send powershell feedback.");
@@ -1614,7 +1614,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				requestTimeout = rtimeout + requestTimeout;
 			}
 
-			var keepAlive = Config.GetBoolean("rest/keep-alive");
+			var keepAlive = Config.GetBoolean("rest/keep-alive", true);
 
 			DspWebClient client;
 			try

@@ -313,7 +313,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                 createQueueParameters.Printer.LprName,
                 createQueueParameters.Printer.Fqdn,
                 createQueueParameters.Printer.InstanceType,
-                createQueueParameters.Printer.WesNeedsConfig
+                createQueueParameters.Printer.WesNeedsConfig,
+                createQueueParameters.Printer.DisableWesPush
             );
 
             if (parseResultInformation != null)
