@@ -15,7 +15,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	/// </summary>
 	public enum FeedbackType
 	{
-		CreateQueueInformation, CreateQueueProgress, CreateQueueError
+		CreateQueueInformation, CreateQueueProgress, CreateQueueError, CreateQueueWarning, CreateQueueUpdateConfig
 	}
 
 	/// <summary>
