@@ -42,7 +42,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			{ //this method is called to map requests from an endpoint. Checking valid target at this level might be too restrictive
 				// This check throws instead of returning an error tuple, so no operation record
 				// exists yet for a rejected server.
-				var isServerValidTarget = IsServerValidTarget();
+				(bool result, string error) isServerValidTarget = IsServerValidTarget();
 				if (!isServerValidTarget.result)
 				{
 					if (QueueInstallerService.Sioux.IsError)
@@ -52,7 +52,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			}
 
 			// Get server where operation is targeted
-			var parameters = await GetServer(createQueueRequest.ServerId, createQueueRequest.Seed, createQueueRequest.Ip);
+			(ServerDescription serverDescription, string dnsName, string errorDetail) parameters = await GetServer(createQueueRequest.ServerId, createQueueRequest.Seed, createQueueRequest.Ip);
 			var server = parameters.serverDescription;
 			var dnsName = parameters.dnsName;
 			var errorDetail = parameters.errorDetail;
