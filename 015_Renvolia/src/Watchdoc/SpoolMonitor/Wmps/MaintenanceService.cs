@@ -1678,7 +1678,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 
 			// Remove accents and spaces
-			string sanitizedName = groupId.RemoveAccents().ToLowerInvariant().Replace(" ", "").Replace("\t", "");
+			string sanitizedName = KTL.RemoveAccents(groupId).ToLowerInvariant().Replace(" ", "").Replace("\t", "");
 
 			// Replace usual unecessary text
 			sanitizedName = sanitizedName.Replace("groupe", "");
@@ -1694,7 +1694,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			sanitizedName = sanitizedName.Replace("etage", "etg");
 
 			// remove things that are not in the valid caracters
-			sanitizedName = sanitizedName.FilterChars("0123456789abcdefghijklmnopqrstuvwxyz_-");
+			sanitizedName = KTL.FilterChars(sanitizedName, "0123456789abcdefghijklmnopqrstuvwxyz_-");
 
 			//attribut name cannot be a digit. If it's a digit, add g from group. 
 

@@ -63,7 +63,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				if (server != null)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
-						$"[{Watchdoc.ServerId}] Starting own network scan...", nameof(StartScanningAsync),
+						$"[{Watchdoc.ServerId}] Starting own network scan...", nameof(ScanForNewQueuesMasterCommand),
 						(int)LogEvtId.Info, ct);
 
 					var (started, reason) =
@@ -72,7 +72,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"[{Watchdoc.ServerId}] Scan own network did not start. Reason: '{reason}'",
-							nameof(StartScanningAsync), (int)LogEvtId.Warn, ct);
+							nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Warn, ct);
 					}
 				}
 
@@ -84,13 +84,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Now enqueueing Printers discovery operation for later on server '{otherServers[0]}'...",
-						nameof(StartScanningAsync), (int)LogEvtId.Info, ct);
+						nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Info, ct);
 				}
 
 				if (otherServers.Length > 0)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
-							$"Enqueueuing {otherServers.Length} Printers discovery operations...", nameof(StartScanningAsync),
+							$"Enqueueuing {otherServers.Length} Printers discovery operations...", nameof(ScanForNewQueuesMasterCommand),
 							(int)LogEvtId.Info, ct);
 					await Watchdoc.MailBoxService.EnqueueMultiple(
 						operationId.ToString(),
@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						}), ct);
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Successfully enqueued {otherServers.Length} Printers discovery operations.",
-						nameof(StartScanningAsync),
+						nameof(ScanForNewQueuesMasterCommand),
 						(int)LogEvtId.Info, ct);
 				}
 			}
@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						if (server.Id == Watchdoc.Server.Id)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Scanning own network...",
-								nameof(StartScanningAsync),
+								nameof(ScanForNewQueuesMasterCommand),
 								(int)LogEvtId.Info, ct);
 
 							// ScanOwnNetwork logs its own failures through Returns, so its result
@@ -136,7 +136,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 							{
 								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 									$"Executing direct call to server '{server.Id}' so it executes its own printer discovery...",
-									nameof(StartScanningAsync), (int)LogEvtId.Info, ct);
+									nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Info, ct);
 							}
 
 							await ScanOtherNetwork(operationId, server, overrideRanges, ignoredSubnetTags, printTestPage,
@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"An unexpected exception occured while scaning network for server '{server.Id}'. Uri: '{server.Uri}'. Error was: '{ex.Message}'",
-							nameof(StartScanningAsync), (int)LogEvtId.Error, ct);
+							nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Error, ct);
 					}
 				}
 			}
