@@ -47,6 +47,9 @@ namespace Renvolia.Monitoring.Common
 			return string.Format(CultureInfo.InvariantCulture, "{0:D2}:{1:D2}:{2:D2}Z", d.Hour, d.Minute, d.Second);
 		}
 
+		/// <summary>The same time, one day ago</summary>
+		public static Instant Yesterday(this IClock clock) => clock.GetCurrentInstant() - Duration.FromDays(1);
+
 		public static long ToMs(this ZonedDateTime date) => ToMs(date.ToInstant());
 
 		public static long ToMs(this Instant instant) => instant.ToUnixTimeMilliseconds();

@@ -5,6 +5,7 @@ using Renvolia.IO;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Networking;
 using Renvolia.Tools;
+using Renvolia.Watchdoc.Monitoring;
 
 namespace Renvolia.Monitoring.ExpertSystem
 {

@@ -144,7 +144,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 						// receives Ethernet-length addresses.
 						if (value.Count == 6)
 						{
-							hints["MAC_ADDRESS"] = IPAddressHelpers.MACAddressToString(value.Array, value.Offset, value.Count);
+							hints["MAC_ADDRESS"] = IPAddressHelpers.MACAddressToString(value);
 						}
 					}
 

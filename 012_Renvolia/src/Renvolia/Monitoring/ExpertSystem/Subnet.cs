@@ -8,6 +8,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.IO.Hashing;
 using Renvolia.Monitoring.Common.Models.Subnets;
 using Renvolia.Monitoring.Core.Test.BusinessLogic;
+using Renvolia.Monitoring.ExpertSystem.Collections;
 using Renvolia.Serialization.Json;
 using Renvolia.Mathematics;
 

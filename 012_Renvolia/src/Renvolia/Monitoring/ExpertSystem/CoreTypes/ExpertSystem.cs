@@ -282,6 +282,13 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			}
 		}
 
+		/// <summary>Logs the failures of tasks that nobody awaited, and marks them observed</summary>
+		private void UnobservedExceptionHandler(object sender, UnobservedTaskExceptionEventArgs e)
+		{
+			if (Logger.IsWarning) Logger.Warning("Unobserved task exception", e.Exception);
+			e.SetObserved();
+		}
+
 		public void SetDumpRulesExec(DumpParams dumpParams)
 		{
 			this.DumpGraphVizParams = dumpParams;

@@ -46,6 +46,8 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 	{
 		Starting,
 		Ready,
-		Scanning
+		Scanning,
+		/// <summary>Ready for a scan</summary>
+		Idle = Ready
 	}
 }

@@ -26,7 +26,7 @@ namespace Renvolia.Monitoring.Core.Test.BusinessLogic
         /// Every parsed range goes to callback in token order, excluded ones included with Exclude
         /// set. A null callback still parses the expression, so it still throws on bad input.
         /// </summary>
-        public static void ParseSubnetSyntax(string expression, Action<(HostIpAddress From, HostIpAddress To, bool Exclude)> callback)
+        public static void ParseSubnetSyntax(string expression, Action<(HostIpAddress Begin, HostIpAddress End, bool Substract)> callback)
         {
             Renvolia.Diagnostics.Contracts.Contract.NotNullOrEmpty(expression, nameof(expression));
 
@@ -40,7 +40,7 @@ namespace Renvolia.Monitoring.Core.Test.BusinessLogic
                 }
                 else if (expression.IndexOf(SUBNET_MASK_SEPARATOR) >= 0)
                 {
-                    var ipRange = new IpRange(Guid.NewGuid().ToString(),expression);
+                    var ipRange = new IpRange(Guid.NewGuid().ToString(),expression, null);
                     var from = new HostIpAddress(ipRange.FromIncluded.Ip);
                     var to = new HostIpAddress(ipRange.ToExcluded.Ip).Previous(); //substract 1 to reflect the right toIncluded
                     callback?.Invoke((from, to, false));
