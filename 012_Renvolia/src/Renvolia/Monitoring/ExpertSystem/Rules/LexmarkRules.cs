@@ -13,7 +13,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Networking.Snmp;
 using Renvolia.Serialization.Json;
-using Renvolia.Tools.Networking.SNMP;
+using SnmpMIB = Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 namespace Renvolia.Monitoring.ExpertSystem.Rules
 {

@@ -1,5 +1,5 @@
 using System;
-using Renvolia.Tools.Networking.SNMP;
+using SnmpMIB = Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Xerox
 {

@@ -3,7 +3,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Networking.Snmp;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Rules;
-using Renvolia.Tools.Networking.SNMP;
+using SnmpMIB = Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Xerox
 {

@@ -2,7 +2,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 {
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Common;
 
-	public static class HpHelpers
+	public static partial class HpHelpers
 	{
 		/// <summary>
 		/// Maps a vendor paper-size code to its shared catalogue entry. Every result is looked up

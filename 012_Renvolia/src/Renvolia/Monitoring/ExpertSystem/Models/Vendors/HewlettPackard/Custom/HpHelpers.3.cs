@@ -13,7 +13,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 	/// Helpers that merge per-size mono and colour usage counters into combined sheet, side and
 	/// click totals.
 	/// </summary>
-	public static class HpHelpers
+	public static partial class HpHelpers
 	{
 
 		/// <summary>

@@ -8,7 +8,7 @@ using Renvolia.Monitoring.ExpertSystem.Rules;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 {
-	public static class HpHelpers
+	public static partial class HpHelpers
 	{
 		/// <summary>
 		/// Fills gaps for each paper size so that duplex, simplex and dimplex each keep Total =

@@ -9,7 +9,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom;
 /// Merges and checks page counters that are reported per paper size by the print, copy, fax and
 /// total sources.
 /// </summary>
-public static class HpHelpers
+public static partial class HpHelpers
 {
     /// <summary>
     /// Returns one record per media size. Each record holds only the slots whose source reported

@@ -9,7 +9,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 	/// <summary>
 	/// This class provides helper methods for the HP module.
 	/// </summary>
-	public static class HpHelpers
+	public static partial class HpHelpers
 	{
 		/// <summary>
 		/// Gets a regex to extract the text in parenthesis

@@ -2,7 +2,7 @@ using System;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors;
 using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.KmGenericMib;
 using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpMib;
-using static Renvolia.Tools.Networking.SNMP.SnmpMIB;
+using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 // ReSharper disable once CheckNamespace
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpSystemId {

@@ -4,7 +4,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.Vendors;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom;
 using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpMib;
 using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.KmGenericMib;
-using static Renvolia.Tools.Networking.SNMP.SnmpMIB;
+using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 // ReSharper disable once CheckNamespace
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplies {

@@ -1,6 +1,6 @@
 using Renvolia.Networking.Snmp;
 using Renvolia.Diagnostics.Contracts;
-using Renvolia.Tools.Networking.SNMP;
+using SnmpMIB = Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Counters
 {

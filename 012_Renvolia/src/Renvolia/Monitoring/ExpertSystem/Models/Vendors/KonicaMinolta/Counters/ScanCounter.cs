@@ -6,7 +6,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Counters
 
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Networking.Snmp;
-	using static Renvolia.Tools.Networking.SNMP.SnmpMIB;
+	using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 	using Renvolia.Serialization.Json;
 
 	/// <summary>

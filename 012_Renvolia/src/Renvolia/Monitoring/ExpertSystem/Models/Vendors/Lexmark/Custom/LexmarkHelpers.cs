@@ -4,7 +4,7 @@ using Renvolia.Monitoring.Common;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Common;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Counters;
-using Renvolia.Tools.Networking.SNMP;
+using SnmpMIB = Renvolia.Tools.Networking.SNMP.SnmpMIB;
 using System;
 using System.Collections.Generic;
 using AgentAndBackendCommons.Shared.Supplies;
