@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Renvolia.Networking.Snmp;
+using Renvolia.Monitoring.Samsung.Snmp;
 
 namespace Renvolia.Monitoring.ExpertSystem.Helpers
 {

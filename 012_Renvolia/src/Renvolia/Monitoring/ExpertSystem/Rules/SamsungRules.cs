@@ -13,6 +13,11 @@ using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Samsung.Custom;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Samsung.Supplies;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Networking.Snmp;
+using ScmHrDevCountColorTC = Renvolia.Monitoring.Samsung.Snmp.ScmHrDevCountColorTC;
+using ScmHrDevCountDuplexTC = Renvolia.Monitoring.Samsung.Snmp.ScmHrDevCountDuplexTC;
+using ScmHrDevCountJobTypeTC = Renvolia.Monitoring.Samsung.Snmp.ScmHrDevCountJobTypeTC;
+using ScmHrDevCountMediaSizeTC = Renvolia.Monitoring.Samsung.Snmp.ScmHrDevCountMediaSizeTC;
+using ScmHrDevCountUnitTC = Renvolia.Monitoring.Samsung.Snmp.ScmHrDevCountUnitTC;
 using Renvolia.Serialization.Json;
 using NodaTime;
 
