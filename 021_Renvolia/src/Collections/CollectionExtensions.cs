@@ -21,6 +21,14 @@ namespace Renvolia.Collections
 			return ToList(items, selector).ToArray();
 		}
 
+		/// <summary>Dictionary of the pairs (a key given twice throws)</summary>
+		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs)
+		{
+			var result = new Dictionary<TKey, TValue>();
+			foreach (var pair in pairs) result.Add(pair.Key, pair.Value);
+			return result;
+		}
+
 		/// <summary>List of the results of the selector, one per item</summary>
 		public static List<TResult> ToList<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
 		{
@@ -63,6 +71,35 @@ namespace Renvolia.Collections
 		public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default)
 		{
 			return dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+		}
+
+		/// <summary>Dictionary of the pairs, with keys compared by <paramref name="comparer"/> (the default one if null)</summary>
+		public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> items, IEqualityComparer<TKey> comparer)
+		{
+			var dictionary = new Dictionary<TKey, TValue>(comparer);
+			foreach (var item in items) dictionary.Add(item.Key, item.Value);
+			return dictionary;
+		}
+
+		/// <summary>Items that are not null</summary>
+		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items)
+			where T : class
+		{
+			foreach (var item in items)
+			{
+				if (item != null) yield return item;
+			}
+		}
+
+		/// <summary>First item whose key, given by the selector, equals <paramref name="value"/>, or the default if none does</summary>
+		public static T FirstEqualOrDefault<T, TKey>(this IEnumerable<T> items, Func<T, TKey> selector, TKey value)
+		{
+			var comparer = EqualityComparer<TKey>.Default;
+			foreach (var item in items)
+			{
+				if (comparer.Equals(selector(item), value)) return item;
+			}
+			return default;
 		}
 
 	}

@@ -5,12 +5,9 @@ namespace Renvolia.WES.KonicaMinolta
 	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
-	using Renvolia.Security.Authentication;
 	using Renvolia.Tools;
 	using Renvolia.WES.KonicaMinolta.OpenAPI;
 	using Renvolia.Web.Hosting;
-	using WDAuth;
-	using WDConfigLib;
 	using Watchdoc;
 	using Watchdoc.HAL;
 
