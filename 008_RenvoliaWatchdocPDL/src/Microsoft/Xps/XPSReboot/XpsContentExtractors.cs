@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Serialization;
+using Renvolia.Watchdoc.Core;
 
 namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvolia.Collections;
+using Renvolia.Watchdoc.Core;
 
 namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 {
