@@ -321,7 +321,7 @@ namespace Renvolia.Crypto
 				ChunkLength = this.ChunkLength
 			};
 			var key = this.KeysManager.GetKey("file");
-			var dataProtector = this.DataProtectionProvider.CreateSecuredProtector(key.Id, key.Data, identifier);
+			var dataProtector = this.DataProtectionProvider.CreateSecuredProtector(key.etag, key.key, identifier);
 			var dataCompressor = this.DataCompressionProvider.CreateCompressor();
 			var createStream = this.Store.GetCreateStream(identifier);
 			var tmp = new byte[4096];
@@ -371,7 +371,7 @@ namespace Renvolia.Crypto
 				ChunkLength = this.ChunkLength
 			};
 			var key = this.KeysManager.GetKey("file");
-			var dataProtector = this.DataProtectionProvider.CreateSecuredProtector(key.Id, key.Data, identifier);
+			var dataProtector = this.DataProtectionProvider.CreateSecuredProtector(key.etag, key.key, identifier);
 			var dataCompressor = this.DataCompressionProvider.CreateCompressor();
 			var createStream = this.Store.GetCreateStream(identifier);
 			var tmp = new byte[4096];
@@ -453,17 +453,17 @@ namespace Renvolia.Crypto
 		{
 			SliceWriter sw = default;
 			long firstChunkOffset = 0;
-			long streamOffset = 2 * SecuredFileHeader.SIZE;
+			long streamOffset = 2 * SecuredFileHeader.HEADER_FIXED_LENGTH;
 			int firstChunkToReadIndex = 0x0;
 			if (offset > 0)
 			{
 				long currentOffset = 0;
 				for (int i = 0; i < tracker.OffsetTable.Offsets.Count; i++)
 				{
-					var temp = currentOffset + tracker.OffsetTable.Offsets[i].ClearOffset;
+					var temp = currentOffset + tracker.OffsetTable.Offsets[i].Item3;
 					if (offset < temp)
 					{
-						streamOffset = tracker.OffsetTable.Offsets[i].StreamOffset;
+						streamOffset = tracker.OffsetTable.Offsets[i].Item1;
 						firstChunkOffset = currentOffset;
 						firstChunkToReadIndex = i;
 						break;
@@ -479,7 +479,7 @@ namespace Renvolia.Crypto
 				long currentOffset = 0;
 				for (int i = 0; i < tracker.OffsetTable.Offsets.Count; i++)
 				{
-					currentOffset += tracker.OffsetTable.Offsets[i].ClearOffset;
+					currentOffset += tracker.OffsetTable.Offsets[i].Item3;
 					if (lastOffset <= currentOffset)
 					{
 						break;
@@ -500,13 +500,13 @@ namespace Renvolia.Crypto
 				for (var chunkIndex = firstChunkToReadIndex; chunkIndex <= lastChunkToReadIndex; ++chunkIndex)
 				{
 					var offsetRecord = tracker.OffsetTable.Offsets[chunkIndex];
-					if (offsetRecord.StreamOffset != tracker.Stream.Position)
+					if (offsetRecord.Item1 != tracker.Stream.Position)
 					{
-						tracker.Stream.Seek(offsetRecord.StreamOffset, SeekOrigin.Begin);
+						tracker.Stream.Seek(offsetRecord.Item1, SeekOrigin.Begin);
 					}
 
 					var chunkHeader = await this.RetrieveChunkHeaderAsync(tracker.Stream, ct);
-					var bytesToRead = offsetRecord.StreamLength;
+					var bytesToRead = offsetRecord.Item2;
 					var baChunk = new byte[bytesToRead];
 					var bytesRead = await ReadExactlyAsync(tracker.Stream, baChunk, 0, (int) bytesToRead, ct);
 
@@ -554,17 +554,17 @@ namespace Renvolia.Crypto
 		{
 			SliceWriter sw = default;
 			long firstChunkOffset = 0;
-			long streamOffset = 2 * SecuredFileHeader.SIZE;
+			long streamOffset = 2 * SecuredFileHeader.HEADER_FIXED_LENGTH;
 			int firstChunkToReadIndex = 0x0;
 			if (offset > 0)
 			{
 				long currentOffset = 0;
 				for (int i = 0; i < tracker.OffsetTable.Offsets.Count; i++)
 				{
-					var temp = currentOffset + tracker.OffsetTable.Offsets[i].ClearOffset;
+					var temp = currentOffset + tracker.OffsetTable.Offsets[i].Item3;
 					if (offset < temp)
 					{
-						streamOffset = tracker.OffsetTable.Offsets[i].StreamOffset;
+						streamOffset = tracker.OffsetTable.Offsets[i].Item1;
 						firstChunkOffset = currentOffset;
 						firstChunkToReadIndex = i;
 						break;
@@ -580,7 +580,7 @@ namespace Renvolia.Crypto
 				long currentOffset = 0;
 				for (int i = 0; i < tracker.OffsetTable.Offsets.Count; i++)
 				{
-					currentOffset += tracker.OffsetTable.Offsets[i].ClearOffset;
+					currentOffset += tracker.OffsetTable.Offsets[i].Item3;
 					if (lastOffset <= currentOffset)
 					{
 						break;
@@ -601,13 +601,13 @@ namespace Renvolia.Crypto
 				for (var chunkIndex = firstChunkToReadIndex; chunkIndex <= lastChunkToReadIndex; ++chunkIndex)
 				{
 					var offsetRecord = tracker.OffsetTable.Offsets[chunkIndex];
-					if (offsetRecord.StreamOffset != tracker.Stream.Position)
+					if (offsetRecord.Item1 != tracker.Stream.Position)
 					{
-						tracker.Stream.Seek(offsetRecord.StreamOffset, SeekOrigin.Begin);
+						tracker.Stream.Seek(offsetRecord.Item1, SeekOrigin.Begin);
 					}
 
 					var chunkHeader = this.RetrieveChunkHeader(tracker.Stream);
-					var bytesToRead = offsetRecord.StreamLength;
+					var bytesToRead = offsetRecord.Item2;
 					var baChunk = new byte[bytesToRead];
 					var bytesRead = ReadExactly(tracker.Stream, baChunk, 0, (int) bytesToRead);
 
@@ -769,9 +769,9 @@ namespace Renvolia.Crypto
 
 			var resSize = (long) (
 				fileSize // original file
-				+ 2 * SecuredFileHeader.SIZE // New headers
-				+ count * SecuredFileChunkHeader.SIZE // Overhead for each chunk
-				+ (count > 128 ? count * SecuredFileOffsetRecord.SIZE : 0)
+				+ 2 * SecuredFileHeader.HEADER_FIXED_LENGTH // New headers
+				+ count * SecuredFileChunkHeader.CHUNK_HEADER_LENGTH // Overhead for each chunk
+				+ (count > 128 ? count * SecuredFileOffsetTable.OFFSET_FIXED_LENGTH : 0)
 			); // Size of the EOF File non null if overfolowing offset in header
 
 			return this.Store.CanStoreFile(resSize);
@@ -851,7 +851,7 @@ namespace Renvolia.Crypto
 			scratchProtected.Reset(reuseBuffer: false);
 			encryptor.Protect(ref scratchProtected, scratchCompressed.ToSlice(), Slice.FromInt32(chunkIndex));
 			scratchHeader.Reset(reuseBuffer: false);
-			chunkHeader.Pack(ref scratchHeader);
+			chunkHeader.Pack(ref scratchHeader, 0, 0);
 			int headerHashCode = 0;
 			if (headerLength != 0)
 			{
@@ -888,17 +888,17 @@ namespace Renvolia.Crypto
 			tracker.Header.Compressor = scratchCompressor.ToSlice();
 
 			scratchHeader.Reset(reuseBuffer: true);
-			tracker.Header.Pack(ref scratchHeader);
+			tracker.Header.Pack(ref scratchHeader, 0, 0);
 
 			int lengthUsedInHeader = scratchHeader.Position;
-			int offsetTableLength = tracker.Header.ChunkCount * SecuredFileOffsetRecord.SIZE;
+			int offsetTableLength = tracker.Header.ChunkCount * SecuredFileOffsetTable.OFFSET_FIXED_LENGTH;
 
-			bool isInHeader = SecuredFileHeader.SIZE - lengthUsedInHeader > offsetTableLength;
-			int headerOffset = SecuredFileHeader.SIZE * tracker.Header.Index;
+			bool isInHeader = SecuredFileHeader.HEADER_FIXED_LENGTH - lengthUsedInHeader > offsetTableLength;
+			int headerOffset = SecuredFileHeader.HEADER_FIXED_LENGTH * tracker.Header.Index;
 			if (isInHeader)
 			{
 				// Add some padding to fill the remaining file header
-				int paddingLen = SecuredFileHeader.SIZE - scratchHeader.Position - offsetTableLength;
+				int paddingLen = SecuredFileHeader.HEADER_FIXED_LENGTH - scratchHeader.Position - offsetTableLength;
 				scratchHeader.Skip(paddingLen, 0);
 				scratchHeader.PatchInt64(29, scratchHeader.Position + headerOffset);
 
@@ -907,7 +907,7 @@ namespace Renvolia.Crypto
 			else
 			{
 				// Add some padding to fill the remaining file header
-				int paddingLen = SecuredFileHeader.SIZE - scratchHeader.Position;
+				int paddingLen = SecuredFileHeader.HEADER_FIXED_LENGTH - scratchHeader.Position;
 				scratchHeader.Skip(paddingLen, 0);
 				scratchHeader.PatchInt64(29, eof);
 
@@ -1052,20 +1052,20 @@ namespace Renvolia.Crypto
 		private async Task<SecuredFileHeader> RetrieveHeaderAsync(Stream stream, CancellationToken ct)
 		{
 			// Read first header
-			byte[] bufferH1 = new byte[SecuredFileHeader.SIZE];
-			int nCount = await ReadExactlyAsync(stream, bufferH1, 0, SecuredFileHeader.SIZE, ct);
-			if (nCount != SecuredFileHeader.SIZE)
+			byte[] bufferH1 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
+			int nCount = await ReadExactlyAsync(stream, bufferH1, 0, SecuredFileHeader.HEADER_FIXED_LENGTH, ct);
+			if (nCount != SecuredFileHeader.HEADER_FIXED_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
 			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out uint checkSum1, out uint hashCode1);
 
 			// Read second header
-			byte[] bufferH2 = new byte[SecuredFileHeader.SIZE];
-			nCount = await ReadExactlyAsync(stream, bufferH2, 0, SecuredFileHeader.SIZE, ct);
-			if (nCount != SecuredFileHeader.SIZE)
+			byte[] bufferH2 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
+			nCount = await ReadExactlyAsync(stream, bufferH2, 0, SecuredFileHeader.HEADER_FIXED_LENGTH, ct);
+			if (nCount != SecuredFileHeader.HEADER_FIXED_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
 			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out hashCode1, out checkSum1);
 
@@ -1090,20 +1090,20 @@ namespace Renvolia.Crypto
 		private SecuredFileHeader RetrieveHeader(Stream stream)
 		{
 			// Read first header
-			byte[] bufferH1 = new byte[SecuredFileHeader.SIZE];
-			int nCount = ReadExactly(stream, bufferH1, 0, SecuredFileHeader.SIZE);
-			if (nCount != SecuredFileHeader.SIZE)
+			byte[] bufferH1 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
+			int nCount = ReadExactly(stream, bufferH1, 0, SecuredFileHeader.HEADER_FIXED_LENGTH);
+			if (nCount != SecuredFileHeader.HEADER_FIXED_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
 			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out var checkSum1, out var hashCode1);
 
 			// Read second header
-			byte[] bufferH2 = new byte[SecuredFileHeader.SIZE];
-			nCount = ReadExactly(stream, bufferH2, 0, SecuredFileHeader.SIZE);
-			if (nCount != SecuredFileHeader.SIZE)
+			byte[] bufferH2 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
+			nCount = ReadExactly(stream, bufferH2, 0, SecuredFileHeader.HEADER_FIXED_LENGTH);
+			if (nCount != SecuredFileHeader.HEADER_FIXED_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
 			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out hashCode1, out checkSum1);
 
@@ -1128,12 +1128,12 @@ namespace Renvolia.Crypto
 		/// <returns>SecuredFileChunkHeader for the current chunk</returns>
 		private async Task<SecuredFileChunkHeader> RetrieveChunkHeaderAsync(Stream stream, CancellationToken ct)
 		{
-			var baChunkHeader = new byte[SecuredFileChunkHeader.SIZE];
+			var baChunkHeader = new byte[SecuredFileChunkHeader.CHUNK_HEADER_LENGTH];
 			long pos = stream.Position;
-			var chunkHeaderLength = await ReadExactlyAsync(stream, baChunkHeader, 0, SecuredFileChunkHeader.SIZE, ct);
-			if (chunkHeaderLength != SecuredFileChunkHeader.SIZE)
+			var chunkHeaderLength = await ReadExactlyAsync(stream, baChunkHeader, 0, SecuredFileChunkHeader.CHUNK_HEADER_LENGTH, ct);
+			if (chunkHeaderLength != SecuredFileChunkHeader.CHUNK_HEADER_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the chunk header properly ({pos}) [{chunkHeaderLength}/{SecuredFileChunkHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the chunk header properly ({pos}) [{chunkHeaderLength}/{SecuredFileChunkHeader.CHUNK_HEADER_LENGTH}]");
 			}
 
 			return SecuredFileChunkHeader.Unpack(baChunkHeader.AsSlice());
@@ -1146,12 +1146,12 @@ namespace Renvolia.Crypto
 		/// <returns>SecuredFileChunkHeader for the current chunk</returns>
 		private SecuredFileChunkHeader RetrieveChunkHeader(Stream stream)
 		{
-			var baChunkHeader = new byte[SecuredFileChunkHeader.SIZE];
+			var baChunkHeader = new byte[SecuredFileChunkHeader.CHUNK_HEADER_LENGTH];
 			long pos = stream.Position;
-			var chunkHeaderLength = ReadExactly(stream, baChunkHeader, 0, SecuredFileChunkHeader.SIZE);
-			if (chunkHeaderLength != SecuredFileChunkHeader.SIZE)
+			var chunkHeaderLength = ReadExactly(stream, baChunkHeader, 0, SecuredFileChunkHeader.CHUNK_HEADER_LENGTH);
+			if (chunkHeaderLength != SecuredFileChunkHeader.CHUNK_HEADER_LENGTH)
 			{
-				throw new InvalidOperationException($"Unable to read the chunk header properly ({pos}) [{chunkHeaderLength}/{SecuredFileChunkHeader.SIZE}]");
+				throw new InvalidOperationException($"Unable to read the chunk header properly ({pos}) [{chunkHeaderLength}/{SecuredFileChunkHeader.CHUNK_HEADER_LENGTH}]");
 			}
 
 			return SecuredFileChunkHeader.Unpack(baChunkHeader.AsSlice());
@@ -1168,7 +1168,7 @@ namespace Renvolia.Crypto
 		{
 			stream.Seek(header.OffsetTableOffset, SeekOrigin.Begin);
 
-			int offsetTableLength = header.ChunkCount * SecuredFileOffsetRecord.SIZE;
+			int offsetTableLength = header.ChunkCount * SecuredFileOffsetTable.OFFSET_FIXED_LENGTH;
 			var offsetBuffer = new byte[offsetTableLength];
 			int nCount = await ReadExactlyAsync(stream, offsetBuffer, 0, offsetTableLength, ct);
 			if (nCount != offsetTableLength)
@@ -1189,7 +1189,7 @@ namespace Renvolia.Crypto
 		{
 			stream.Seek(header.OffsetTableOffset, SeekOrigin.Begin);
 
-			int offsetTableLength = header.ChunkCount * SecuredFileOffsetRecord.SIZE;
+			int offsetTableLength = header.ChunkCount * SecuredFileOffsetTable.OFFSET_FIXED_LENGTH;
 			var offsetBuffer = new byte[offsetTableLength];
 			int nCount = ReadExactly(stream, offsetBuffer, 0, offsetTableLength);
 			if (nCount != offsetTableLength)

@@ -67,6 +67,13 @@ namespace Renvolia.Memory
 			this.Position = 0;
 		}
 
+		/// <summary>Rewinds the writer; unless <paramref name="reuseBuffer"/>, the next write takes a new buffer, so that the slices already taken from this one stay as they are</summary>
+		public void Reset(bool reuseBuffer)
+		{
+			if (!reuseBuffer) this.Buffer = null;
+			this.Position = 0;
+		}
+
 		/// <summary>Returns the written bytes (a view on the buffer, not a copy)</summary>
 		public Slice ToSlice() => Slice.CreateUnsafe(this.Buffer ?? Array.Empty<byte>(), 0, this.Position);
 

@@ -222,11 +222,21 @@ namespace System
 		/// <summary>Returns the offset of the first <paramref name="value"/> in the slice, or -1</summary>
 		public int IndexOf(byte value) => this.Span.IndexOf(value);
 
+		/// <summary>Returns the offset of the first <paramref name="value"/> at or after <paramref name="startIndex"/> in the slice, or -1</summary>
+		public int IndexOf(byte value, int startIndex)
+		{
+			int p = Substring(startIndex).Span.IndexOf(value);
+			return p < 0 ? -1 : startIndex + p;
+		}
+
 		/// <summary>Returns the offset of the first occurrence of <paramref name="value"/> in the slice, or -1</summary>
 		public int IndexOf(Slice value) => this.Span.IndexOf(value.Span);
 
 		/// <summary>True if the slice starts with the bytes of <paramref name="prefix"/></summary>
 		public bool StartsWith(Slice prefix) => this.Span.StartsWith(prefix.Span);
+
+		/// <summary>True if the slice ends with the bytes of <paramref name="suffix"/></summary>
+		public bool EndsWith(Slice suffix) => this.Span.EndsWith(suffix.Span);
 
 		/// <summary>Returns a copy of the bytes (null for <see cref="Nil"/>)</summary>
 		public byte[] GetBytes() => this.Array == null ? null : this.Span.ToArray();
