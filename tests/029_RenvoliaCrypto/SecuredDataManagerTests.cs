@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Renvolia.Configuration;
+using Renvolia.Crypto;
+using Renvolia.Memory;
+using Renvolia.Web.Hosting.DataProtection;
+using Xunit;
+
+namespace Renvolia.Tests.Crypto
+{
+	public class SecuredDataManagerTests
+	{
+		private static readonly byte[] Data = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 200).Select(i => $"Invoice line {i}: 3 pages, colour, duplex\n")));
+
+		// as WatchdocContext builds the spool's manager, with its keys in an empty configuration; DPAPI, which
+		// protects them in the server, and the ZStd library are Windows' own: the keys are protected as the
+		// auth tickets are, and the chunks go through the server's other compressor
+		private static SecuredDataManager CreateManager(string folder, int chunkLength)
+		{
+			Config.LoadEmpty();
+			var keys = new SecuredKeysManager(Config.Provider);
+			keys.Init(WatchdocDataProtector.Create(Slice.FromStringUtf8("SINGLE:S1:8d4e2b61")));
+			Assert.True(keys.IsReady);
+			return new SecuredDataManager(keys, new SecuredFileAesDataProtectionProvider(), new FakeDataCompressionProvider(), new DiskSecuredDataStore(folder)) { ChunkLength = chunkLength };
+		}
+
+		private static Slice Read(SecuredDataManager manager, string id, long offset, int count)
+		{
+			using (var tracker = manager.RetrieveTracker(id))
+			{
+				return manager.Read(tracker, offset, count);
+			}
+		}
+
+		private static string NewFolder()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "secured-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		[Fact]
+		public void File_Is_Secured_In_Chunks_Read_Back_Whole_And_By_Range_And_Refused_Once_Tampered_Or_Truncated()
+		{
+			var folder = NewFolder();
+			var manager = CreateManager(folder, 2048);
+			var id = manager.Create(new MemoryStream(Data), CancellationToken.None);
+
+			var path = ((DiskSecuredDataStore) manager.Store).GetFilePath(id);
+			var stored = File.ReadAllBytes(path);
+			Assert.Equal(Data.Length, manager.GetFileDescriptor(id).Value.FileSize);
+			Assert.Equal(-1, stored.AsSlice().IndexOf(Data.AsSlice(0, 16)));
+
+			Assert.Equal(Data, Read(manager, id, 0, Data.Length).GetBytes());
+			// a range across the first two chunks
+			Assert.Equal(Data.AsSlice(2000, 100).GetBytes(), Read(manager, id, 2000, 100).GetBytes());
+			using (var stream = manager.GetReadStream(id))
+			{
+				var copy = new MemoryStream();
+				stream.CopyTo(copy);
+				Assert.Equal(Data, copy.ToArray());
+			}
+
+			// the last byte but one block of the last chunk: its padding no longer reads
+			var tampered = (byte[]) stored.Clone();
+			tampered[tampered.Length - 17] ^= 0x80;
+			File.WriteAllBytes(path, tampered);
+			Assert.ThrowsAny<CryptographicException>(() => Read(manager, id, 0, Data.Length));
+
+			File.WriteAllBytes(path, stored.Take(stored.Length - 10).ToArray());
+			Assert.Throws<InvalidOperationException>(() => Read(manager, id, 0, Data.Length));
+		}
+
+		[Fact]
+		public void Offset_Table_Too_Long_For_The_Header_Goes_At_The_End_And_Reads_Back()
+		{
+			var folder = NewFolder();
+			var manager = CreateManager(folder, 64);
+			var id = manager.Create(new MemoryStream(Data), CancellationToken.None);
+
+			Assert.Equal(Data.AsSlice(5000, 300).GetBytes(), Read(manager, id, 5000, 300).GetBytes());
+
+			// without its offset table, the file does not open
+			var path = ((DiskSecuredDataStore) manager.Store).GetFilePath(id);
+			var stored = File.ReadAllBytes(path);
+			File.WriteAllBytes(path, stored.Take(stored.Length - 8).ToArray());
+			Assert.Throws<InvalidOperationException>(() => Read(manager, id, 0, 10));
+		}
+	}
+}
