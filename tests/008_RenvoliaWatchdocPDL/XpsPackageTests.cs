@@ -59,5 +59,19 @@ namespace Renvolia.Tests.PDL
 				Assert.False(fixedDocument.TryGetFixedPage(3, out _));
 			}
 		}
+
+		[Fact]
+		public void A_Job_Is_Analysed_Through_The_Language_Factory_And_Gives_Its_Pages()
+		{
+			Config.LoadEmpty();
+			LanguageFactory.LoadDefaultParsers();
+			var stream = new BufferedBinaryStream(new MemoryStream(Package(2)));
+			var parser = LanguageFactory.AutoDetect(stream);
+			Assert.IsType<XpsManager>(parser);
+
+			var document = new JobDocument("xps");
+			Assert.True(parser.Analyse(document, stream));
+			Assert.Equal(2, document.NbLogicalPages);
+		}
 	}
 }
