@@ -634,6 +634,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 							Sioux.Warning("PCL5: Reached EOF in HPGL2 'DT' command...?");
 							return false;
 						}
+						goto default;
+					}
+				// The other mnemonics take their parameters up to ';' (numbers, quoted strings, separators).
+				default:
+					{
 						while ((ch = stream.PeekByte()) != -1)
 						{
 							if (ch == 44 || ch == 32 || ch == 9)
@@ -679,8 +684,6 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 						}
 						break;
 					}
-				// Other mnemonics read no parameters here, so their handler gets count 0.
-				default: break;
 			}
 
 			HPGL2Operator cdeHPGL2 = GetHPGL2OperatorCode(first, second);

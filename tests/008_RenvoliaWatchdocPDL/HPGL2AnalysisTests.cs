@@ -1,0 +1,35 @@
+using System.IO;
+using System.Text;
+using Renvolia.IO;
+using Renvolia.Watchdoc.PDL;
+using Renvolia.Watchdoc.PDL.HP.PCL5;
+using Xunit;
+
+namespace Renvolia.Tests.PDL
+{
+	/// <summary>HP-GL/2 drawings inside a PCL 5 page, as the PCL5 language parser analyses them</summary>
+	public class HPGL2AnalysisTests
+	{
+		private static JobDocument Analyse(string hpgl2)
+		{
+			var job = "\x1B" + "EPlan:\x1B%1B" + hpgl2 + "\x1B%0A\f\x1B" + "E";
+			var document = new JobDocument("hpgl2");
+			Assert.True(new PCL5Manager().Analyse(document, new BufferedBinaryStream(new MemoryStream(Encoding.GetEncoding(28591).GetBytes(job)))));
+			return document;
+		}
+
+		[Fact]
+		public void A_Red_Pen_Marks_The_Page_As_Colour_And_A_Grey_One_Does_Not()
+		{
+			var red = Analyse("IN;PC1,255,0,0;SP1;PU100,100;LBHello\x03;");
+			Assert.Equal(1, red.NbLogicalPages);
+			Assert.True(red.ColorFound);
+			// the page's text is its PCL text and its label, not the plotter's parameters
+			Assert.Equal("Plan:".Length + "Hello".Length, red.Pages[0].TextLength);
+
+			var grey = Analyse("IN;PC1,128,128,128;SP1;PU100,100;LBHello\x03;");
+			Assert.Equal(1, grey.NbLogicalPages);
+			Assert.False(grey.ColorFound);
+		}
+	}
+}
