@@ -1,6 +1,8 @@
 using System;
+using System.Text;
 using System.Xml;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
+using Renvolia.WES.KonicaMinolta.OpenAPI.Authentication;
 using Xunit;
 
 namespace Renvolia.Tests.WES.KonicaMinolta
@@ -52,6 +54,34 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 		public void Method_Of_Unknown_Kind_Is_Refused()
 		{
 			Assert.Throws<ArgumentException>(() => new KmOpenApiRequest("GetScreen", KmFunctionVersion.Authentication_2_0));
+		}
+		private static XmlElement AuthenticationSettings(KmFunctionVersion version, string server)
+		{
+			// the browser mode: the device shows the pages pushed to it, so no panel control is described
+			var settings = KmAuthenticationDetailSettings.CreateSimple(version, server, 8443, true, 15, KmAuthenticationDetailSettings.AuthenticationMode.Web, "Renvolia", "Log in", null);
+			settings.BrowserFolderId = "renvolia";
+			settings.PrimaryFileName = "login.html";
+			var sb = new StringBuilder("<Settings>");
+			settings.SerializeToXml(sb);
+			var doc = new XmlDocument();
+			doc.LoadXml(sb.Append("</Settings>").ToString());
+			return (XmlElement) doc.SelectSingleNode("//AuthenticationOpenAPIProtocolSetting");
+		}
+
+		[Fact]
+		public void Authentication_App_Calls_Back_The_Server_It_Is_Given()
+		{
+			var servers = AuthenticationSettings(KmFunctionVersion.Authentication_4_2, "127.0.0.1");
+
+			Assert.Equal("127.0.0.1", servers.SelectSingleNode("PrimarySetting/Address").InnerText);
+			Assert.Equal("8443", servers.SelectSingleNode("PrimarySetting/PortNo").InnerText);
+			Assert.Equal("2", servers.SelectSingleNode("PrimarySetting/SslSetting/Enable").InnerText);
+			Assert.Equal("15", servers.SelectSingleNode("PrimarySetting/TimeOut").InnerText);
+			// from 4.2 on, an unset secondary server is still sent, empty; before, it is left out
+			Assert.NotNull(servers.SelectSingleNode("SecondarySetting"));
+			Assert.Null(AuthenticationSettings(KmFunctionVersion.Authentication_4_1, "127.0.0.1").SelectSingleNode("SecondarySetting"));
+
+			Assert.Throws<InvalidOperationException>(() => AuthenticationSettings(KmFunctionVersion.Authentication_4_2, null));
 		}
 	}
 }
