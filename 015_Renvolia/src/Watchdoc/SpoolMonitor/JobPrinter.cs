@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// message unless a job sets one below.
 			m_jobStatusMessage = null;
 			// si périphérique actif, vérifier l'état des jobs
-			if (m_deviceStatus == HALDeviceStatus.Ready || m_deviceStatus == HALDeviceStatus.PowerSave || m_deviceStatus == HALDeviceStatus.Busy)
+			if (m_deviceStatus == HALDeviceStatus.Ready || m_deviceStatus == HALDeviceStatus.PowerSave || m_deviceStatus == HALDeviceStatus.Processing)
 			{
 				// détecter une erreur bloquante sur un job
 				bool hasActiveJob = false;
@@ -309,7 +309,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				}
 				else if (hasActiveJob)
 				{
-					m_deviceStatus = HALDeviceStatus.Busy;
+					m_deviceStatus = HALDeviceStatus.Processing;
 					m_jobStatusMessage = referenceJobMessage;
 				}
 			}
@@ -350,7 +350,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			if (jobs == null || jobs.Length == 0)
 			{
-				if (Sioux.IsProfile) Sioux.Debug("No residual jobs found for printer '{0}'".Put(m_name));
+				if (Sioux.IsProfile) Sioux.Debug(string.Format("No residual jobs found for printer '{0}'", m_name));
 				return;
 			}
 			if (Sioux.IsVerbose) Sioux.Verbose(String.Format("Found {0:N0} residual jobs for printer '{1}'", jobs.Length, m_name));
@@ -370,7 +370,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					// printers so they are not printed twice, and are resumed on shadow printers.
 					if (j.Status == HALJobStatus.Completed)
 					{
-						j.Delete(JobDeletionReason.CleanUp);
+						j.Delete(JobDeletionReason.ByService);
 					}
 					else if (!IsShadow)
 					{ // ensure that we will not print it twice!
@@ -538,7 +538,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				case HALDeviceStatus.Error:
 					m_queue.OnPrinterError(this, status);
 					break;
-				case HALDeviceStatus.Busy:
+				case HALDeviceStatus.Processing:
 					m_queue.OnPrinterProcessing(this);
 					break;
 				case HALDeviceStatus.Offline:
@@ -708,7 +708,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 					catch (Exception e)
 					{
-						throw new InvalidOperationException("Failed to unblock {0}. Printing sub-system failed with error: {1}".Put(this, e.Message), e);
+						throw new InvalidOperationException(string.Format("Failed to unblock {0}. Printing sub-system failed with error: {1}", this, e.Message), e);
 					}
 
 					// wrap the job

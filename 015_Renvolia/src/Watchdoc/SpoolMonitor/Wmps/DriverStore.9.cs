@@ -474,6 +474,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 		}
 
+		/// <summary>Records a new operation of this type on the printer model <paramref name="id"/>, for all servers, and returns its id</summary>
+		private async Task<Guid> CreateOperation(string id, string user, int operationType, CancellationToken ct)
+		{
+			var operationId = Guid.NewGuid();
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, operationType, ct, user + ";", null, null, "all", "all", $"Master server received operation {operationType} on printer model '{id}'.");
+			return operationId;
+		}
+
 		public async Task<Guid> AddPrinterModelMasterCommand(ModelConfig printerModel, string user, bool failIfAlreadyExists, CancellationToken ct)
 		{
 			// The operation is keyed by printerModel.Id, which the caller must supply.
@@ -498,7 +506,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// version. Variants with no InfInfos are skipped. An explicit DriverName on the variant
 		/// takes priority over the name picked from the INF names.
 		/// </summary>
-		private List<(string driverName, string driverVersion, DataModel infin)> GetAllConfigs()
+		private List<(string driverName, string driverVersion, DataModel file)> GetAllConfigs()
 		{
 			var toReturn = new List<(string driverName, string driverVersion, DataModel infin)>();
 
