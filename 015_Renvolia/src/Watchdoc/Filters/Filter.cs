@@ -661,8 +661,8 @@ namespace Renvolia.Watchdoc.Filters
 			{
 				switch (fr.Action)
 				{
-					case RuleAction.UserIsInFilter:
-					case RuleAction.UserIsRole:
+					case RuleAction.userIsRole:
+					case RuleAction.userIsNotRole:
 						{
 							// User and role actions accept a filter id or a role name, while
 							// filter actions accept an id only. Unresolved parameters are skipped
@@ -675,8 +675,8 @@ namespace Renvolia.Watchdoc.Filters
 							}
 							break;
 						}
-					case RuleAction.FilterMatch:
-					case RuleAction.FilterNotMatch:
+					case RuleAction.filterMatch:
+					case RuleAction.filterDoesNotMatch:
 						{
 							var filter = Manager.GetFilter(fr.Param);
 							if (filter != null)

@@ -697,7 +697,7 @@ namespace Renvolia.Watchdoc.Queues
 
 					if (id == ownId)
 					{ // la queue elle-même !
-						result[id] = QueueRedirectionCompatibility.Match;
+						result[id] = QueueRedirectionCompatibility.CompatibleSameModel;
 						continue;
 					}
 
@@ -709,18 +709,18 @@ namespace Renvolia.Watchdoc.Queues
 						// queue with neither is Conflict.
 						if (queue.Model == model || queue.Driver == driver)
 						{ // driver/même model => compatible !
-							result[id] = QueueRedirectionCompatibility.Match;
+							result[id] = QueueRedirectionCompatibility.CompatibleSameModel;
 						}
 						else
 						{ // pas le même modèle ou driver => risque de problèmes
-							result[id] = QueueRedirectionCompatibility.Conflict;
+							result[id] = QueueRedirectionCompatibility.CompatibleWarningFinishing;
 						}
 					}
 					else
 					{ // pas compatible
 						if (includeNotCompatible)
 						{ // mais affichée en grisée
-							result[id] = QueueRedirectionCompatibility.NotMatch;
+							result[id] = QueueRedirectionCompatibility.NotCompatible;
 						}
 
 						continue;

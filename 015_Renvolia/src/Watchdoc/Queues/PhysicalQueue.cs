@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.Queues
 					}
 
 					// With a missing licence, jobs held on the input device are resumed.
-					if (reason == QueueDisabledReason.MissingLicense)
+					if (reason == QueueDisabledReason.NoLicense)
 					{ // on veut résauver les jobs en attente si jamais une licence revient
 
 						try
@@ -691,13 +691,13 @@ namespace Renvolia.Watchdoc.Queues
 			if (m_type == QueueType.Blocking && license?.IsValid == true && !license.IsBlockingEnabled)
 			{
 				Sioux.Error("Unable to activate the blocked mode for queue '" + m_id + "' because the user licence does not allow it.");
-				m_disabledReason = QueueDisabledReason.MissingLicense;
+				m_disabledReason = QueueDisabledReason.NoLicense;
 				m_disabledDate = now;
 			}
 			else if (m_type == QueueType.Remote && license?.IsValid == true && !license.IsRemoteEnabled)
 			{
 				Sioux.Error("Unable to activate the remote queue '" + m_id + "' because the user licence does not allow it.");
-				m_disabledReason = QueueDisabledReason.MissingLicense;
+				m_disabledReason = QueueDisabledReason.NoLicense;
 				m_disabledDate = now;
 			}
 
@@ -723,9 +723,9 @@ namespace Renvolia.Watchdoc.Queues
 					{
 						dvc.Close();
 						// A missing device does not replace an earlier MissingLicense reason.
-						if (m_disabledReason != QueueDisabledReason.MissingLicense)
+						if (m_disabledReason != QueueDisabledReason.NoLicense)
 						{
-							m_disabledReason = QueueDisabledReason.MissingDevice;
+							m_disabledReason = QueueDisabledReason.DeviceNotFound;
 						}
 
 						m_disabledDate = now;
@@ -773,9 +773,9 @@ namespace Renvolia.Watchdoc.Queues
 					}
 					else
 					{
-						if (m_disabledReason != QueueDisabledReason.MissingLicense)
+						if (m_disabledReason != QueueDisabledReason.NoLicense)
 						{
-							m_disabledReason = QueueDisabledReason.MissingDevice;
+							m_disabledReason = QueueDisabledReason.DeviceNotFound;
 						}
 						m_disabledDate = now;
 						m_isEnabled = false;

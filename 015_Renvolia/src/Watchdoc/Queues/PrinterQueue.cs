@@ -399,7 +399,7 @@ namespace Renvolia.Watchdoc.Queues
 					throw new InvalidOperationException("Could not reboot queue " + Id + " because it has disappeared from the configuration file!");
 
 				//remet à jour les propriétés de la queue avec celle du noeud
-				LoadInfos(nodeQueue, (DisabledReason == QueueDisabledReason.NoLicence), true);
+				LoadInfos(nodeQueue, (DisabledReason == QueueDisabledReason.NoLicense), true);
 
 				// on passe voir s'il y a des spools en attente
 				// ok, ya un truc qui mettait pas à jour le nb de spool en attente ... au final, on lance le warmboot meme si la queue n'a pas été enable
@@ -563,11 +563,11 @@ namespace Renvolia.Watchdoc.Queues
 			// Check for a lock due to missing license. This is mostly for UniversalQueue that depend on some license
 			if (lockedNoLicense && m_disabledReason == QueueDisabledReason.None)
 			{// fallback sur no-license
-				m_disabledReason = QueueDisabledReason.NoLicence;
+				m_disabledReason = QueueDisabledReason.NoLicense;
 			}
 			// Once the license is available again, a NoLicence lock is lifted and the queue comes
 			// back enabled. Other reasons stay.
-			if (!lockedNoLicense && m_disabledReason == QueueDisabledReason.NoLicence)
+			if (!lockedNoLicense && m_disabledReason == QueueDisabledReason.NoLicense)
 			{
 				m_disabledDate = DateTime.MinValue;
 				m_disabledReason = QueueDisabledReason.None;

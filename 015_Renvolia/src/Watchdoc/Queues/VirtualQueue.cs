@@ -170,7 +170,7 @@ namespace Renvolia.Watchdoc.Queues
 				{
 					// NoLicense was set above and takes precedence. Any other earlier reason is
 					// replaced by InputNotFound.
-					if (m_disabledReason != QueueDisabledReason.NoLicense) m_disabledReason = QueueDisabledReason.InputNotFound;
+					if (m_disabledReason != QueueDisabledReason.NoLicense) m_disabledReason = QueueDisabledReason.DeviceNotFound;
 					m_disabledDate = now;
 					m_isEnabled = false;
 				}

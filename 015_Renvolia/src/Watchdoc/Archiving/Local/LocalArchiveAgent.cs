@@ -145,7 +145,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 
 				path += "index.db";
 
-				m_cnx = new SqliteProvider(path, null, SqliteProvider.JournalMode.Wal, SqliteProvider.SynchronousMode.Full, 0, null);
+				m_cnx = new SqliteProvider(path, null, SqliteProvider.JournalMode.WAL, SqliteProvider.SynchronousMode.Full, 0, null);
 				m_cnx.Open();
 				if (Sioux.IsInfo) Sioux.Info(String.Format("Connected to archives v{0} index database {1}", m_cnx.ServerVersion, path));
 				bool valid = false;
