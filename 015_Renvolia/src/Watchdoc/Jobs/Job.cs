@@ -3165,7 +3165,7 @@ namespace Renvolia.Watchdoc.Jobs
 						// requeue is given up.
 						var requeueId = (OriginalQueueId ?? QueueId);
 						var newQueue = Context.GetQueue(requeueId) as JobQueue;
-						var newOutput = newQueue?.CustomOutput;
+						JobPrinter newOutput = newQueue?.CustomOutput;
 						if (newQueue is UniversalQueue)
 						{ // universal output is a shared job...
 							newOutput = newQueue.Shared;

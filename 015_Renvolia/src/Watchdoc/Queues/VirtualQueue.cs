@@ -180,7 +180,7 @@ namespace Renvolia.Watchdoc.Queues
 			// "Q1_CO" for the custom output and "Q1_Q" for the input.
 			if (this.IsCustomSpoolerEnabled && this.Context.Spooler is not null && inputDevice is not null)
 			{
-				m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
+				m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new UniversalDevice(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
 				m_customOutput.Queue = this;
 				m_customOutput.Id = m_id + "_CO";
 			}
@@ -499,7 +499,7 @@ namespace Renvolia.Watchdoc.Queues
 			{
 				if (m_customOutput == null && this.Context.Spooler != null)
 				{
-					m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
+					m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new UniversalDevice(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
 				}
 				else if (m_customOutput != null)
 				{
