@@ -129,7 +129,7 @@ namespace Renvolia.Watchdoc.Pricings
 			Contract.NotNull(log);
 
 			// the log names its paper format, whose surface gives the ratio to an A4 page
-			double surfaceRatio = String.IsNullOrEmpty(log.Media) ? 0 : PageFormat.FromName(log.Media).SurfaceA4;
+			double surfaceRatio = PageFormat.GetSurfaceRatio(log.Media);
 			return Compute(log.LogicalPages, log.ColorPages, log.Copies, log.IsColor, log.IsDuplex, log.Media, surfaceRatio, PageFormat.IsLargeFormat(surfaceRatio));
 		}
 
@@ -198,7 +198,7 @@ namespace Renvolia.Watchdoc.Pricings
 			double ratio = 1;
 			if (this.IsSurfaceRatioEnabled)
 			{
-				if (surfaceRatio <= 0 && !String.IsNullOrEmpty(mediaName)) surfaceRatio = PageFormat.FromName(mediaName).SurfaceA4;
+				if (surfaceRatio <= 0 && !String.IsNullOrEmpty(mediaName)) surfaceRatio = PageFormat.GetSurfaceRatio(mediaName);
 				if (surfaceRatio > 0) ratio = surfaceRatio;
 			}
 
