@@ -170,7 +170,7 @@ namespace Renvolia.Watchdoc.Queues
 				{
 					// NoLicense was set above and takes precedence. Any other earlier reason is
 					// replaced by InputNotFound.
-					if (m_disabledReason != QueueDisabledReason.NoLicense) m_disabledReason = QueueDisabledReason.InputNotFound;
+					if (m_disabledReason != QueueDisabledReason.NoLicense) m_disabledReason = QueueDisabledReason.DeviceNotFound;
 					m_disabledDate = now;
 					m_isEnabled = false;
 				}
@@ -180,7 +180,7 @@ namespace Renvolia.Watchdoc.Queues
 			// "Q1_CO" for the custom output and "Q1_Q" for the input.
 			if (this.IsCustomSpoolerEnabled && this.Context.Spooler is not null && inputDevice is not null)
 			{
-				m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
+				m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new UniversalDevice(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
 				m_customOutput.Queue = this;
 				m_customOutput.Id = m_id + "_CO";
 			}
@@ -499,7 +499,7 @@ namespace Renvolia.Watchdoc.Queues
 			{
 				if (m_customOutput == null && this.Context.Spooler != null)
 				{
-					m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
+					m_customOutput = CustomSplrPrinter.GetPrinterAsync(this.Context, this.Context.Spooler, new UniversalDevice(this.Id, this.Name), this, CancellationToken.None).AwaitResult();
 				}
 				else if (m_customOutput != null)
 				{
