@@ -76,6 +76,44 @@ namespace Renvolia.Tests.Crypto
 		}
 
 		[Fact]
+		public void File_Written_Through_The_Write_Stream_In_Pieces_Reads_Back()
+		{
+			var manager = CreateManager(NewFolder(), 1000);
+			using (var stream = manager.GetWriteStreamAsync("scan-1", CancellationToken.None).Result)
+			{
+				// as the scan tickets copy their pages, in pieces that do not fall on the chunks
+				for (int offset = 0; offset < Data.Length; offset += 700)
+				{
+					stream.WriteAsync(Data, offset, Math.Min(700, Data.Length - offset), CancellationToken.None).Wait();
+				}
+			}
+
+			Assert.Equal(Data.Length, manager.GetFileDescriptor("scan-1").Value.FileSize);
+			Assert.Equal(Data, Read(manager, "scan-1", 0, Data.Length).GetBytes());
+		}
+
+		[Fact]
+		public void Editable_File_Reads_Searches_And_Edits_A_Secured_File_Across_Its_Chunks()
+		{
+			var manager = CreateManager(NewFolder(), 1000);
+			var id = manager.Create(new MemoryStream(Data), CancellationToken.None);
+			var text = Encoding.ASCII.GetString(Data);
+
+			using (var file = manager.GetEditableFile(id))
+			{
+				Assert.Equal(Data.Length, file.Length);
+				file.ReadString(900, 300, Encoding.ASCII, out var range);
+				Assert.Equal(text.Substring(900, 300), range);
+				Assert.Equal(text.IndexOf(':', 1990), file.Search((byte) ':', 1990, Data.Length));
+
+				file.WriteBytes(995, 1005, Encoding.ASCII.GetBytes("<edited>"));
+				file.ReadString(990, 20, Encoding.ASCII, out var edited);
+				Assert.Equal(text.Substring(990, 5) + "<edited>" + text.Substring(1005, 7), edited);
+			}
+			Assert.Equal(Data, Read(manager, id, 0, Data.Length).GetBytes());
+		}
+
+		[Fact]
 		public void Offset_Table_Too_Long_For_The_Header_Goes_At_The_End_And_Reads_Back()
 		{
 			var folder = NewFolder();
