@@ -855,7 +855,7 @@ namespace Renvolia.Watchdoc.Queues
             this.Context.Notifications.SendPrinterUnreachableEvent(this);
         }
 
-        public void OnPaymentError(IJob job, Token token, IPmvAccount account, TransactionErrorCode code, Exception? error)
+        public void OnPaymentError(IJob job, Token token, IPmvAccount account, TransactionErrorCode code, Exception? error = null)
         {
             // account is dereferenced here and in every message below, so it must not be null.
             if (Sioux.IsDebug) Sioux.Debug(string.Format("OnPaymentError({0},{1}): {2}", code, account.Name, job));
@@ -868,16 +868,16 @@ namespace Renvolia.Watchdoc.Queues
                     string message;
                     switch (code)
                     {
-                        case TransactionErrorCode.InternalServerError:
+                        case TransactionErrorCode.SystemFailure:
                             message = $"An internal server error occurred while performing an operation on quota '{account.Name}' (#{account.Id})";
                             break;
-                        case TransactionErrorCode.NotSupported:
+                        case TransactionErrorCode.OperationNotAllowed:
                             message = $"The quota '{account.Name}' (#{account.Id}) does not allow this operation";
                             break;
                         case TransactionErrorCode.NotEnoughCredits:
                             message = $"Not enough credits on quota '{account.Name}' (#{account.Id}) to perform this operation";
                             break;
-                        case TransactionErrorCode.LimitsExceeded:
+                        case TransactionErrorCode.OverQuota:
                             message = $"Limits exceeded on quota '{account.Name}' (#{account.Id})";
                             break;
                         case TransactionErrorCode.AccountLocked:
