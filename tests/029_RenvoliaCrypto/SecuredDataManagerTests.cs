@@ -90,6 +90,8 @@ namespace Renvolia.Tests.Crypto
 
 			Assert.Equal(Data.Length, manager.GetFileDescriptor("scan-1").Value.FileSize);
 			Assert.Equal(Data, Read(manager, "scan-1", 0, Data.Length).GetBytes());
+			// an id is secured once
+			Assert.Throws<InvalidOperationException>(() => manager.CreateFromStream(new MemoryStream(Data), "scan-1", CancellationToken.None));
 		}
 
 		[Fact]
