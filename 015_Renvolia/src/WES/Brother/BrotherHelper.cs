@@ -86,7 +86,7 @@ namespace Renvolia.WES.Brother
 
 			if (action != "Base")
 			{
-				bundle.AddFile("~/Content/Scripts/" + action + ".js", provider: null!);
+				bundle.AddFile("~/Content/Scripts/" + action + ".js", customProvider: null!);
 			}
 
 			return bundle;
@@ -179,7 +179,7 @@ namespace Renvolia.WES.Brother
 
 			var queue = context.GetQueue(queueId);
 
-			if (queue is null || queue.Type == QueueType.None)
+			if (queue is null || queue.Type == QueueType.Proxy)
 			{
 				// The queue does not exists
 				// It could be a proxy queue:

@@ -258,7 +258,7 @@ namespace Renvolia.WES.Epson.Hello
 			if (Sioux.IsDebug) Sioux.Debug($"Trying card login on queue {QueueId}");
 
 			// login
-			(var result, var error) = await this.WesSession.Login(LoginMode.card, cardNumber, remoteIP: this.Request.RemoteAddress, ct: this.Cancellation);
+			(var result, var error) = await this.WesSession.Login(LoginMode.card, cardNumber, null, null, this.Request.RemoteAddress, this.Cancellation);
 			if (error != null)
 			{
 				// An unknown card sends the panel to self-registration with the card number in the
@@ -352,7 +352,7 @@ namespace Renvolia.WES.Epson.Hello
 			var resultLog = await this.m_session.Device.LogUser(this.m_session, ct);
 			// On any result other than OK the method returns, and neither the job list nor the
 			// home screen is shown.
-			if (resultLog != EpsonHelloDevice.LogResult.OK)
+			if (resultLog != EpsonHelloDevice.LogResult.Ok)
 			{
 				// error caught when sending queue into temporary quota queue.
 				return;
