@@ -119,7 +119,14 @@ namespace Renvolia.Watchdoc.HAL
 		/// Other is 26. The free numbers 16 to 20 lie below it, so new members can be added without
 		/// moving Other.
 		/// </summary>
-		Other = 26
+		Other = 26,
+
+		/// <summary>Used by KmOpenApiAuthentication</summary>
+		Print = 16,
+		/// <summary>Used by PrinterQueueExternal</summary>
+		Printing = 17,
+		/// <summary>Used by KmOpenApiAuthentication</summary>
+		UsbStorage = 18,
 	}
 
 	/// <summary>Etat du job</summary>
@@ -161,7 +168,42 @@ namespace Renvolia.Watchdoc.HAL
 		Printed = 11,
 
 		/// <summary>Shit happened ! Maybe I have 2 job objects pointing to the same Id ?</summary>
-		Disposed = 12
+		Disposed = 12,
+
+		/// <summary>Used by Job</summary>
+		Analyzed = 13,
+		/// <summary>Used by Job</summary>
+		Analyzing = 14,
+		/// <summary>Used by PrintApiController10.7</summary>
+		AuthorizationRequired = 15,
+		/// <summary>Used by ExternalJob</summary>
+		Deleted = 16,
+		/// <summary>Used by JobPool</summary>
+		Done = 17,
+		/// <summary>Used by ExternalJob, JobQueue</summary>
+		Error = 18,
+		/// <summary>Used by Job</summary>
+		Loaded = 19,
+		/// <summary>Used by Job</summary>
+		OldVersion = 20,
+		/// <summary>Used by PrintApiController10.7</summary>
+		PendingServer = 21,
+		/// <summary>Used by ExternalJob, Job, PrintApiController10.7</summary>
+		Printing = 22,
+		/// <summary>Used by Job</summary>
+		Processed = 23,
+		/// <summary>Used by WatchdocContext.11</summary>
+		Received = 24,
+		/// <summary>Used by JobPool</summary>
+		Removed = 25,
+		/// <summary>Used by Job</summary>
+		Shadowed = 26,
+		/// <summary>Used by Job</summary>
+		Stable = 27,
+		/// <summary>Used by RemoteJob</summary>
+		Stopped = 28,
+		/// <summary>Used by ExternalJob</summary>
+		Undefined = 29,
 	}
 
 	/// <summary>Etat dans la file</summary>
@@ -213,7 +255,122 @@ namespace Renvolia.Watchdoc.HAL
 		Netpod = 12,
 
 		/// <summary>Child queue of a universal queue</summary>
-		UniversalChildren = 13
+		UniversalChildren = 13,
+
+		/// <summary>Used by WatchdocContext.8</summary>
+		Anonymous = 14,
+		/// <summary>Used by JobQueue</summary>
+		Auto = 15,
+		/// <summary>Used by JobQueue</summary>
+		Backup = 16,
+		/// <summary>Used by JobQueue</summary>
+		BlackHole = 17,
+		/// <summary>Used by PhysicalQueue</summary>
+		Blocking = 18,
+		/// <summary>Used by ProxyQueueManager</summary>
+		CLIENT = 19,
+		/// <summary>Used by WesJavaDevice</summary>
+		Cluster = 20,
+		/// <summary>Used by WatchdocContext.6</summary>
+		Copier = 21,
+		/// <summary>Used by CrystalQueue</summary>
+		Cups = 22,
+		/// <summary>Used by JobQueue</summary>
+		Default = 23,
+		/// <summary>Used by ExternalQueue</summary>
+		Device = 24,
+		/// <summary>Used by DeclareQueueInWatchdocService</summary>
+		DirectToSpooler = 25,
+		/// <summary>Used by WatchdocContext.6</summary>
+		Distributor = 26,
+		/// <summary>Used by VirtualQueue</summary>
+		DocuShare = 27,
+		/// <summary>Used by VirtualQueue</summary>
+		DocuShareLogical = 28,
+		/// <summary>Used by MaintenanceService</summary>
+		DspRemote = 29,
+		/// <summary>Used by JobQueue</summary>
+		Dynamic = 30,
+		/// <summary>Used by MapQuery</summary>
+		EXTERNAL_PROXY_QUEUE = 31,
+		/// <summary>Used by CrystalAWD.4</summary>
+		Embedded = 32,
+		/// <summary>Used by WatchdocContext.5</summary>
+		ExternalCloud = 33,
+		/// <summary>Used by WatchdocContext.5</summary>
+		Fil = 34,
+		/// <summary>Used by WatchdocContext.5</summary>
+		Fir = 35,
+		/// <summary>Used by CrystalQueue</summary>
+		Global = 36,
+		/// <summary>Used by CrystalQueue.6</summary>
+		GroupOutQueue = 37,
+		/// <summary>Used by PrinterQueue.3</summary>
+		HostSpooler = 38,
+		/// <summary>Used by PrinterQueue.2</summary>
+		Inherited = 39,
+		/// <summary>Used by WatchdocContext.5</summary>
+		Janus = 40,
+		/// <summary>Used by RestApi10Controller</summary>
+		Job = 41,
+		/// <summary>Used by ProxyQueue</summary>
+		Jobs = 42,
+		/// <summary>Used by PrinterQueue.6</summary>
+		LOCAL = 43,
+		/// <summary>Used by CrystalQueue.6</summary>
+		LocalQueue = 44,
+		/// <summary>Used by CrystalAWD.4</summary>
+		MonoUser = 45,
+		/// <summary>Used by WatchdocContext.6</summary>
+		NetPodTerminal = 46,
+		/// <summary>Used by WatchdocContext.5</summary>
+		NetworkedMfp = 47,
+		/// <summary>Used by PrinterQueueGroup</summary>
+		PRINTER = 48,
+		/// <summary>Used by PhysicalQueue</summary>
+		PassthroughOut = 49,
+		/// <summary>Used by CrystalAWD, ExternalQueue, Job</summary>
+		Physical = 50,
+		/// <summary>Used by WatchdocContext.6</summary>
+		Printer = 51,
+		/// <summary>Used by CrystalQueue</summary>
+		Provide = 52,
+		/// <summary>Used by ExternalQueue</summary>
+		Queue = 53,
+		/// <summary>Used by PhysicalQueue</summary>
+		RawBlackHole = 54,
+		/// <summary>Used by MapQuery</summary>
+		SURROGATE = 55,
+		/// <summary>Used by ConfigUpdaterThread</summary>
+		SelfHostedTerminal = 56,
+		/// <summary>Used by WesJavaInstance</summary>
+		Spool = 57,
+		/// <summary>Used by CrystalAWD, PrinterQueue.3</summary>
+		Spooler = 58,
+		/// <summary>Used by WatchdocContext.5</summary>
+		Template = 59,
+		/// <summary>Used by ProxyQueueManager</summary>
+		UNDEFINED = 60,
+		/// <summary>Used by CrystalQueue.2</summary>
+		UniversalPrint = 61,
+		/// <summary>Used by ProxyQueue</summary>
+		Unknown = 62,
+		/// <summary>Used by PrinterQueue.3</summary>
+		VPrintToSpool = 63,
+		/// <summary>Used by PrinterQueue.3</summary>
+		VPrinter = 64,
+		/// <summary>Used by Job</summary>
+		VirtualSpool = 65,
+		/// <summary>Used by PrinterQueue</summary>
+		WatchdocGateway = 66,
+		/// <summary>Used by CrystalQueue</summary>
+		Win32 = 67,
+		/// <summary>Used by CrystalQueue.7</summary>
+		WindowsRemoteSpooler = 68,
+		/// <summary>Used by WatchdocContext.8</summary>
+		WorkerQueue = 69,
+		/// <summary>Used by PrintApiController10</summary>
+		cloudp___ = 70,
 	}
 
 	/// <summary>Etat d'une imprimante (retour des DS, NT ou WIN2K)</summary>
@@ -265,7 +422,24 @@ namespace Renvolia.Watchdoc.HAL
 		NoLicense = 2,
 		DeviceNotFound = 3,
 		InternalError = 4,
-		BySupervision = 5
+		BySupervision = 5,
+
+		/// <summary>Used by DeclareQueueInWatchdocService</summary>
+		Disconnected = 6,
+		/// <summary>Used by RestTelemetryController</summary>
+		ExternalRequest = 7,
+		/// <summary>Used by CrystalAWD</summary>
+		MachineOff = 8,
+		/// <summary>Used by MaintenanceService</summary>
+		Other = 9,
+		/// <summary>Used by CrystalQueue.5</summary>
+		Reinstall = 10,
+		/// <summary>Used by UniversalQueue</summary>
+		Removed = 11,
+		/// <summary>Used by PrinterQueue.7</summary>
+		Unspecified = 12,
+		/// <summary>Used by PrinterQueue</summary>
+		Updated = 13,
 	}
 
 	/// <summary>
@@ -324,6 +498,35 @@ namespace Renvolia.Watchdoc.HAL
 
 		/// <summary>Fichier encrypté (PDF etc)</summary>
 		Encrypted,
+
+		/// <summary>Used by JobQueue</summary>
+		AbandonnedOvercost,
+		/// <summary>Used by JobQueue</summary>
+		AgedJob,
+		/// <summary>Used by KmOpenApiPullPrint</summary>
+		Cancelled,
+		/// <summary>Used by RestApi21Controller.2</summary>
+		CancelledFromPeer,
+		/// <summary>Used by Job</summary>
+		Empty,
+		/// <summary>Used by Job</summary>
+		FileMissing,
+		/// <summary>Used by Job</summary>
+		Filtered,
+		/// <summary>Used by Job</summary>
+		PrintingCompleted,
+		/// <summary>Used by JobQueue</summary>
+		ResidualJob,
+		/// <summary>Used by JobQueue</summary>
+		SelfDeleted,
+		/// <summary>Used by Job</summary>
+		UnblockFailure,
+		/// <summary>Used by Job</summary>
+		UnblockSuccess,
+		/// <summary>Used by PullPrintManager</summary>
+		UserCancelled,
+		/// <summary>Used by JobQueue</summary>
+		WatchdocSecurity,
 	}
 
 	#endregion
@@ -2148,7 +2351,144 @@ namespace Renvolia.Watchdoc.HAL
 		WesRicohSop = 24,
 
 		/// <summary>A Watchdoc server can act as a proxy, relaying print and management requests to a background queue</summary>
-		ProxyQueue = 25
+		ProxyQueue = 25,
+
+		/// <summary>Used by WatchdocContext.13</summary>
+		BASIC = 26,
+		/// <summary>Used by WesHelper</summary>
+		Brother = 27,
+		/// <summary>Used by WesHelper</summary>
+		Canon = 28,
+		/// <summary>Used by WesHelper</summary>
+		Epson = 29,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_AGFA = 30,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_AKROPRO = 31,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_BIJOU = 32,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_IRIS = 33,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_RIP = 34,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_XL = 35,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_XL_5018 = 36,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_XL_5074 = 37,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_XL_5144 = 38,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_BEN_XL_6144 = 39,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_CENTROID = 40,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KM = 41,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KM_ALPHA_PRO = 42,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KM_KM500 = 43,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KM_UNI_LINK = 44,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KONICA = 45,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_KONICA_C300 = 46,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_LEXMARK = 47,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_MCS = 48,
+		/// <summary>Used by SimulatorIndexController</summary>
+		Fake_WES4 = 49,
+		/// <summary>Used by PodClient</summary>
+		Favor6 = 50,
+		/// <summary>Used by OkisXP2EventController</summary>
+		HAL = 51,
+		/// <summary>Used by WesDeploymentService</summary>
+		HP = 52,
+		/// <summary>Used by WesScanHandler</summary>
+		HPOfficeSuite2014 = 53,
+		/// <summary>Used by WesDeploymentService</summary>
+		HPWES = 54,
+		/// <summary>Used by WesDeploymentService</summary>
+		HP_Roam = 55,
+		/// <summary>Used by WesHelper</summary>
+		Hp = 56,
+		/// <summary>Used by WesHelper</summary>
+		HpChai = 57,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		KonicaMinolta = 58,
+		/// <summary>Used by WesScanHandler</summary>
+		KonicaMinoltaOpenApi = 59,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		Kyocera = 60,
+		/// <summary>Used by WesScanHandler</summary>
+		Kyocera_Type1 = 61,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		Lexmark = 62,
+		/// <summary>Used by WesScanHandler</summary>
+		Lexmark_LoEipV2 = 63,
+		/// <summary>Used by WesScanHandler</summary>
+		Lexmark_Type1_V1 = 64,
+		/// <summary>Used by WesScanHandler</summary>
+		Lexmark_Type1_V2 = 65,
+		/// <summary>Used by WesDeploymentService</summary>
+		NRG = 66,
+		/// <summary>Used by WesDeploymentService</summary>
+		NRG_GN = 67,
+		/// <summary>Used by WesHelper</summary>
+		Oki = 68,
+		/// <summary>Used by OpenPlatformSessionHandlerOki</summary>
+		OkiOpen = 69,
+		/// <summary>Used by OpenPlatformEventNotificationController</summary>
+		OpenPlatform = 70,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Pdf = 71,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Pdf4U = 72,
+		/// <summary>Used by RicohScanAndShareSessionHandler</summary>
+		RICOH_SCAN_AND_SHARE = 73,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Remote = 74,
+		/// <summary>Used by WesHelper</summary>
+		Ricoh = 75,
+		/// <summary>Used by RicohSopInstallController</summary>
+		RicohSop = 76,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		Samsung = 77,
+		/// <summary>Used by OpenPlatformEventNotificationControllerWithQueueId</summary>
+		ServerApi = 78,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		Sharp = 79,
+		/// <summary>Used by WesScanHandler</summary>
+		Sharp_Osa = 80,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Smartphone = 81,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		StudentPoint = 82,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		StudentPointSHSB = 83,
+		/// <summary>Used by WesHelper</summary>
+		Toshiba = 84,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		VirtualQueue = 85,
+		/// <summary>Used by SharpEsfSessionHandler</summary>
+		WES_Lexmark_Sharp_ESF = 86,
+		/// <summary>Used by ToshibaEsfSessionHandler</summary>
+		WES_OpenPlatform_Toshiba = 87,
+		/// <summary>Used by OpenPlatformWesInstance</summary>
+		WatchdocOpenPlatformOki = 88,
+		/// <summary>Used by OpenPlatformSessionHandlerToshiba</summary>
+		WatchdocOpenPlatformToshiba = 89,
+		/// <summary>Used by HPSessionHandler</summary>
+		WesHP = 90,
+		/// <summary>Used by WesDeploymentService</summary>
+		XCS = 91,
+		/// <summary>Used by WesDeploymentService, WesHelper</summary>
+		Xerox = 92,
+		/// <summary>Used by WesScanHandler</summary>
+		Xerox_Eip = 93,
 	}
 
 	/// <summary>

@@ -47,6 +47,90 @@ namespace Renvolia.Watchdoc.HAL
 		NotPrintable = 19,
 		SentAsEmail = 20,
 		SentAsScan = 21,
+		/// <summary>Used by JobQueue</summary>
+		Abandonned = 22,
+		/// <summary>Used by JobQueue</summary>
+		AbandonnedOvercost = 23,
+		/// <summary>Used by JobQueue</summary>
+		AgeDeleted = 24,
+		/// <summary>Used by PrinterQueueExternal</summary>
+		AlreadyCopied = 25,
+		/// <summary>Used by PrinterQueueExternal</summary>
+		AnnulingIncomplete = 26,
+		/// <summary>Used by StatCollector.13</summary>
+		AuthenticationRequired = 27,
+		/// <summary>Used by Job, StatCollector.13</summary>
+		Blocked = 28,
+		/// <summary>Used by Job</summary>
+		BlockedVirtual = 29,
+		/// <summary>Used by PrinterQueueExternal</summary>
+		CompletingIncomplete = 30,
+		/// <summary>Used by RicohSopSessionHandler</summary>
+		DocumentStored = 31,
+		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
+		Email = 32,
+		/// <summary>Used by KmOpenApiJobMgnt</summary>
+		Exported = 33,
+		/// <summary>Used by KmOpenApiAuthentication</summary>
+		FAXTX = 34,
+		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
+		Filed = 35,
+		/// <summary>Used by StatCollector.SQL, XeroxJbaHelper</summary>
+		Finished = 36,
+		/// <summary>Used by KmOpenApiAuthentication</summary>
+		JOBFINISHED = 37,
+		/// <summary>Used by StatCollector.SQL</summary>
+		Manage = 38,
+		/// <summary>Used by StatCollector.13</summary>
+		NotEnoughMoney = 39,
+		/// <summary>Used by StatCollector.13</summary>
+		Ok = 40,
+		/// <summary>Used by Job</summary>
+		PageCut = 41,
+		/// <summary>Used by CanonSessionHandler</summary>
+		Passed = 42,
+		/// <summary>Used by HALExternalJob</summary>
+		Paused = 43,
+		/// <summary>Used by SamsungSessionHandler</summary>
+		PrintCompleted = 44,
+		/// <summary>Used by SharpOsaSessionHandler</summary>
+		Processed = 45,
+		/// <summary>Used by CanonSessionHandler</summary>
+		ReceivedFrom = 46,
+		/// <summary>Used by StatCollector.13</summary>
+		Refused = 47,
+		/// <summary>Used by BrotherHelper</summary>
+		Routed = 48,
+		/// <summary>Used by SamsungSessionHandler</summary>
+		ScanCompleted = 49,
+		/// <summary>Used by SamsungSessionHandler</summary>
+		ScanMailed = 50,
+		/// <summary>Used by BrotherHelper, HPAccountingLogParser.3, SharpOsaSessionHandler, XeroxJbaHelper</summary>
+		Scanned = 51,
+		/// <summary>Used by JobQueue</summary>
+		SelfDeleted = 52,
+		/// <summary>Used by CanonSessionHandler</summary>
+		SendTo = 53,
+		/// <summary>Used by HPAccountingLogParser.3</summary>
+		SendToUrl = 54,
+		/// <summary>Used by EpsonHelloHelper</summary>
+		Sent = 55,
+		/// <summary>Used by RicohSopSessionHandler</summary>
+		Successful = 56,
+		/// <summary>Used by RicohSopSessionHandler</summary>
+		SuccessfulNoMailSignature = 57,
+		/// <summary>Used by KmOpenApiAuthentication</summary>
+		USB_IMPORT_FINISHED = 58,
+		/// <summary>Used by Job</summary>
+		UnblockedVirtual = 59,
+		/// <summary>Used by ExternalJob, RemoteJob</summary>
+		VirtualPrinted = 60,
+		/// <summary>Used by RemoteJob</summary>
+		VirtualPrinting = 61,
+		/// <summary>Used by ExternalJob</summary>
+		VirtualSpooled = 62,
+		/// <summary>Used by StatCollector.SQL</summary>
+		Waiting = 63,
 	}
 
 	public enum FailureType
@@ -66,6 +150,62 @@ namespace Renvolia.Watchdoc.HAL
 		PaymentProblem,
 		PrinterUnreachable,
 		PaperJam,
+		/// <summary>Used by OkiSxp2AccountingManager, PhysicalQueue, PrinterQueue.4</summary>
+		Accounting,
+		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
+		Document,
+		/// <summary>Used by PodClient</summary>
+		DocumentLost,
+		/// <summary>Used by PrinterQueue.4</summary>
+		DoorOpenned,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Driver,
+		/// <summary>Used by DeviceLessQueue</summary>
+		Error,
+		/// <summary>Used by PodClient</summary>
+		FreeType,
+		/// <summary>Used by XoaSamsungAuthController</summary>
+		Info_Notice,
+		/// <summary>Used by CrystalAWD.6</summary>
+		InternalError,
+		/// <summary>Used by OkiSxp2AccountingManager</summary>
+		Job,
+		/// <summary>Used by Job</summary>
+		JobCreationPrintError,
+		/// <summary>Used by Job</summary>
+		JobPrintError,
+		/// <summary>Used by PrinterQueue.5</summary>
+		NoPmvFound,
+		/// <summary>Used by PrinterQueue.4</summary>
+		PaperOut,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Print,
+		/// <summary>Used by PhysicalQueue</summary>
+		PrintSystemRestarted,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		Queue,
+		/// <summary>Used by NetMonQueue</summary>
+		ReadyNotDetected,
+		/// <summary>Used by JobQueue, KmOpenApiAuthentication</summary>
+		Security,
+		/// <summary>Used by RicohScanAndShareController</summary>
+		SelfRegistrationError,
+		/// <summary>Used by RicohScanAndShareController</summary>
+		SelfRegistrationFailure,
+		/// <summary>Used by ProxyQueue</summary>
+		Spooler,
+		/// <summary>Used by JobQueue</summary>
+		SpoolerError,
+		/// <summary>Used by JobQueue</summary>
+		System,
+		/// <summary>Used by PodClient</summary>
+		Timeout,
+		/// <summary>Used by PrinterQueue.4</summary>
+		TonerOut,
+		/// <summary>Used by JobQueue</summary>
+		Transformation,
+		/// <summary>Used by PrinterQueue.4</summary>
+		Undefined,
 	}
 
 	[System.Obsolete("Remplacer par Nullable<bool> !")]
@@ -100,6 +240,38 @@ namespace Renvolia.Watchdoc.HAL
 		ServiceRequested = 15,
 		/// <summary>The monitor of the device has been disposed</summary>
 		Disposed = 16,
+		/// <summary>Used by JobQueue</summary>
+		Busy = 17,
+		/// <summary>Used by JobQueue</summary>
+		ChangingSettings = 18,
+		/// <summary>Used by PhysicalQueue</summary>
+		Crashed = 19,
+		/// <summary>Used by SnmpStatusController</summary>
+		Critical = 20,
+		/// <summary>Used by JobQueue, RemoteQueue</summary>
+		Disabled = 21,
+		/// <summary>Used by CustomSplrPrinter</summary>
+		ErrorInAcquiring = 22,
+		/// <summary>Used by PrinterQueue.6</summary>
+		Fatal = 23,
+		/// <summary>Used by JobQueue</summary>
+		Initialising = 24,
+		/// <summary>Used by PrinterQueue.2</summary>
+		Locked = 25,
+		/// <summary>Used by PhysicalQueue, VirtualQueue</summary>
+		Stopped = 26,
+		/// <summary>Used by CustomSplrPrinter</summary>
+		StorageIsFull = 27,
+		/// <summary>Used by PhysicalQueue</summary>
+		Timeout = 28,
+		/// <summary>Used by CrystalAWD</summary>
+		Transmitting = 29,
+		/// <summary>Used by CrystalAWD, VirtualQueue</summary>
+		Unavailable = 30,
+		/// <summary>Used by PrinterQueue.6</summary>
+		WaitingForWakeup = 31,
+		/// <summary>Used by PrinterQueue.6, SnmpStatusController</summary>
+		Warning = 32,
 	}
 
 	public enum HALJobStatus
@@ -128,5 +300,27 @@ namespace Renvolia.Watchdoc.HAL
 		Deferred,
 		/// <summary>Sent to the printer by the server's spooler</summary>
 		Sent,
+		/// <summary>Used by ProxyQueue, VirtualQueue</summary>
+		Aborted = 11,
+		/// <summary>Used by PhysicalQueue</summary>
+		AlreadyOnHold = 12,
+		/// <summary>Used by JobPrinter</summary>
+		Analyzed = 13,
+		/// <summary>Used by ExternalJob, HALExternalJob</summary>
+		Cancelled = 14,
+		/// <summary>Used by PullPrintManager</summary>
+		Complete = 15,
+		/// <summary>Used by UniversalQueue</summary>
+		Failed = 16,
+		/// <summary>Used by ExternalJob</summary>
+		Offline = 17,
+		/// <summary>Used by ExternalJob, HALExternalJob</summary>
+		Paused = 18,
+		/// <summary>Used by JobPrinter</summary>
+		Push = 19,
+		/// <summary>Used by VirtualQueue</summary>
+		Receiving = 20,
+		/// <summary>Used by ExternalJob, HALExternalJob, ProxyQueue, VirtualQueue</summary>
+		Spooled = 21,
 	}
 }

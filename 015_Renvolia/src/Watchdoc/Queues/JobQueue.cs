@@ -1375,7 +1375,7 @@ namespace Renvolia.Watchdoc.Queues
 
 					case "PASSTHROUGH":
 					{ // Print the job directly on the destination if possible
-						jobtype = QueueType.Passthrough;
+						jobtype = QueueType.PassThrough;
 						break;
 					}
 
@@ -1940,7 +1940,7 @@ namespace Renvolia.Watchdoc.Queues
 			}
 
 			// Passthrough returns before archiving and before the delete flag is read.
-			if (queueType == QueueType.Passthrough)
+			if (queueType == QueueType.PassThrough)
 			{
 				// Unblock it!
 				job.UnblockCost = 0.0;
@@ -2442,14 +2442,14 @@ namespace Renvolia.Watchdoc.Queues
 				{
 					case JobDeletionReason.AgedJob: dsc = DocumentStatusCode.AgeDeleted; break;
 					case JobDeletionReason.AbandonnedOvercost: dsc = DocumentStatusCode.AbandonnedOvercost; break;
-					case JobDeletionReason.OverQuotas: dsc = DocumentStatusCode.OverQuotas; break;
+					case JobDeletionReason.OverQuota: dsc = DocumentStatusCode.OverQuota; break;
 					case JobDeletionReason.SelfDeleted: dsc = DocumentStatusCode.SelfDeleted; break;
 				}
 
 				try
 				{ // update job statistic status
 					// Archived jobs keep their history status.
-					if (job.DeletionReason != JobDeletionReason.ArchivedJob)
+					if (job.DeletionReason != JobDeletionReason.Archived)
 					{
 						job.UpdateHistoryStatus(dsc, null, false, false, true);
 					}
@@ -2474,7 +2474,7 @@ namespace Renvolia.Watchdoc.Queues
 				{
 					// Both quota-related reasons send the over-quota event.
 					case JobDeletionReason.AbandonnedOvercost: this.Context.Notifications.SendJobOverQuotaEvent(job); break;
-					case JobDeletionReason.OverQuotas: this.Context.Notifications.SendJobOverQuotaEvent(job); break;
+					case JobDeletionReason.OverQuota: this.Context.Notifications.SendJobOverQuotaEvent(job); break;
 					case JobDeletionReason.AgedJob: this.Context.Notifications.SendJobTimeoutEvent(job); break;
 
 					// no event, or even silence please! => didn't exist before event system (v7)

@@ -562,12 +562,12 @@ namespace Renvolia.Watchdoc.Queues
 					m_status = e.Status;
 					switch (e.Status)
 					{
-						case HALDeviceStatus.Idle: m_parent.OnPrinterReady(this); break;
-						case HALDeviceStatus.Down: m_parent.OnPrinterUnreachable(this, e); break;
+						case HALDeviceStatus.Ready: m_parent.OnPrinterReady(this); break;
+						case HALDeviceStatus.Unreachable: m_parent.OnPrinterUnreachable(this, e); break;
 						case HALDeviceStatus.Offline: m_parent.OnPrinterOffline(this); break;
 						case HALDeviceStatus.Paused: m_parent.OnPrinterPaused(this); break;
 						case HALDeviceStatus.WarmingUp: m_parent.OnPrinterWarmingUp(this); break;
-						case HALDeviceStatus.Sleeping:
+						case HALDeviceStatus.PowerSave:
 							m_parent.OnPrinterPowerSave(this); 
 							break;
 						case HALDeviceStatus.Processing:
@@ -596,11 +596,11 @@ namespace Renvolia.Watchdoc.Queues
 					// counts as processing; offline and error count as idle.
 					switch(this.Status)
 					{
-						case HALDeviceStatus.Sleeping: state.Current = state.Sleeping; break;
+						case HALDeviceStatus.PowerSave: state.Current = state.Sleeping; break;
 						case HALDeviceStatus.Processing:
 						case HALDeviceStatus.WarmingUp: state.Current = state.Processing; break;
 						case HALDeviceStatus.Offline:
-						case HALDeviceStatus.Idle:
+						case HALDeviceStatus.Ready:
 						case HALDeviceStatus.Error: state.Current = state.Idle; break;
 					}
 

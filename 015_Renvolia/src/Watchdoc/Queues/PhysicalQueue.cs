@@ -350,7 +350,7 @@ namespace Renvolia.Watchdoc.Queues
 					m_input.Close();
 					// Passthrough lets documents flow through the input device. A blocking queue
 					// keeps them held.
-					if (m_type == QueueType.Passthrough)
+					if (m_type == QueueType.PassThrough)
 					{
 						m_input.ForceStatus(HALDeviceStatus.Ready);
 						m_input.Resume(); // on veut laisser passer les documents
@@ -1080,7 +1080,7 @@ namespace Renvolia.Watchdoc.Queues
 			var newKind = this.Kind;
 			// Note: newPath could be the empty string (for example if there is no OUTPUT device)
 			var newPort = sd?.Port;
-			var newPortType = (sd?.PortType ?? DevicePortType.Unknown).ToString();
+			var newPortType = (sd?.PortType ?? DevicePortType.UNKNOWN).ToString();
 
 			// then we get the actual values
 
@@ -1829,7 +1829,7 @@ namespace Renvolia.Watchdoc.Queues
 				switch (Status)
 				{
 					case HALDeviceStatus.Stopped: state.Current = state.Sleeping; break;
-					case HALDeviceStatus.Warming:
+					case HALDeviceStatus.WarmingUp:
 					case HALDeviceStatus.Processing: state.Current = state.Processing; break;
 					case HALDeviceStatus.Timeout:
 					case HALDeviceStatus.Ready:
@@ -2051,9 +2051,9 @@ namespace Renvolia.Watchdoc.Queues
 			{ // Shadow device pause 
 				// On garde le status précédent ...
 				// mais on sync a Warming
-				if (dvcPrn != null) dvcPrn.SyncStatus(dvcPrnOut.Device, HALDeviceStatus.Warming);
-				if (printer != dvcPrnOut) dvcPrnOut.SyncStatus(printer.Device, HALDeviceStatus.Warming);
-				if (printer != dvcCstPrn) dvcCstPrn?.SyncStatus(printer.Device, HALDeviceStatus.Warming);
+				if (dvcPrn != null) dvcPrn.SyncStatus(dvcPrnOut.Device, HALDeviceStatus.WarmingUp);
+				if (printer != dvcPrnOut) dvcPrnOut.SyncStatus(printer.Device, HALDeviceStatus.WarmingUp);
+				if (printer != dvcCstPrn) dvcCstPrn?.SyncStatus(printer.Device, HALDeviceStatus.WarmingUp);
 			}
 		}
 
@@ -2635,7 +2635,7 @@ namespace Renvolia.Watchdoc.Queues
 						break;
 
 					case HALDeviceStatus.Ready:
-					case HALDeviceStatus.Warming:
+					case HALDeviceStatus.WarmingUp:
 					case HALDeviceStatus.Stopped:
 						attributes.PrinterIsAcceptingJobs = true;
 						attributes.PrinterState = Renvolia.Printing.Ipp.IppPrinterState.Idle;

@@ -293,7 +293,7 @@ namespace Renvolia.Watchdoc.Queues
 			// queues.
 			if (instance == "$admin") return true;
 
-			if (this.m_type == QueueType.VIRTUAL || this.m_type == QueueType.LOCAL)
+			if (this.m_type == QueueType.Virtual || this.m_type == QueueType.LOCAL)
 			{ // always hidden
 				return false;
 			}
@@ -554,11 +554,11 @@ namespace Renvolia.Watchdoc.Queues
 			{
 				switch (this.Type)
 				{
-					case QueueType.REMOTE:
+					case QueueType.Remote:
 						// ">0" requires ".REMOTE." after the first character. Otherwise MFP is
 						// tested before plotter, so a device tagged with both reports "mfp".
 						return this.Id.IndexOf(".REMOTE.", StringComparison.Ordinal) > 0 ? "remote" : IsMfp ? "mfp" : IsPlotter ? "plotter" : "printer";
-					case QueueType.VIRTUAL:
+					case QueueType.Virtual:
 						return "remote";
 					default:
 						return IsMfp ? "mfp" : IsPlotter ? "plotter" : "printer";

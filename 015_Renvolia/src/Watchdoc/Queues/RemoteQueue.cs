@@ -787,7 +787,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			public string Port { get { return m_config.GetString("@port", string.Empty); } }
 
-			public DevicePortType PortType { get { return m_config.GetEnum("@porttype", DevicePortType.Unknown); } }
+			public DevicePortType PortType { get { return m_config.GetEnum("@porttype", DevicePortType.UNKNOWN); } }
 
 			/// <summary>Always null</summary>
 			public string SeparatorFile { get { return null; } }

@@ -51,7 +51,7 @@ namespace Renvolia.Watchdoc.Queues
 		public string ShareName { get; set; }
 		public string SharePath { get; set; }
 		public long Priority { get; set; }
-		public HALDeviceStatus Status => HALDeviceStatus.OK;
+		public HALDeviceStatus Status => HALDeviceStatus.Ready;
 		public HALDeviceStatus CurrentStatus => this.Status;
 
 		/// <summary>

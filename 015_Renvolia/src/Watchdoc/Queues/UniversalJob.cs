@@ -92,15 +92,15 @@ namespace Renvolia.Watchdoc.Queues
 
 		public bool IsIntermediateSpoolFormat { get; set; }
 
-		public bool IsSpooling => this.Status == HALJobStatus.SPOOLING;
+		public bool IsSpooling => this.Status == HALJobStatus.Spooling;
 
-		public bool IsPrinting => this.Status == HALJobStatus.PRINTING;
+		public bool IsPrinting => this.Status == HALJobStatus.Printing;
 
-		public bool IsDeleting => this.Status == HALJobStatus.DELETING;
+		public bool IsDeleting => this.Status == HALJobStatus.Deleting;
 
-		public bool IsReady => this.Status == HALJobStatus.READY;
+		public bool IsReady => this.Status == HALJobStatus.Idle;
 
-		public bool IsError => this.Status == HALJobStatus.ERROR;
+		public bool IsError => this.Status == HALJobStatus.Error;
 
 		public bool IsPaused => false; // cannot be paused
 
@@ -135,7 +135,7 @@ namespace Renvolia.Watchdoc.Queues
 		{
 			// The handler is invoked directly, so Printer and its JobStatusChanged must both be
 			// set before Delete is called.
-			Printer.JobStatusChanged(this, new JobEventArgs(this.Id, HALJobStatus.DELETING));
+			Printer.JobStatusChanged(this, new JobEventArgs(this.Id, HALJobStatus.Deleting));
 
 			var isDeleted = true;
 			if (this.OwnsFiles)
@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			if (isDeleted)
 			{
-				Printer.JobStatusChanged(this, new JobEventArgs(this.Id, HALJobStatus.DELETED));
+				Printer.JobStatusChanged(this, new JobEventArgs(this.Id, HALJobStatus.Deleted));
 			}
 			else
 			{

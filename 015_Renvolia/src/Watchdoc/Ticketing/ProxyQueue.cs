@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		{
 			if (m_customOutput != null && m_customOutput != null)
 			{
-				m_customOutput.SyncStatus(m_customOutput.Device!, HALDeviceStatus.Idle);
+				m_customOutput.SyncStatus(m_customOutput.Device!, HALDeviceStatus.Ready);
 			}
 
 			// Finishing editor initialisation runs in the background without being awaited, so
@@ -689,7 +689,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				int pages = PagesToPrint;
 				if (pages <= 0) return TimeSpan.Zero;
 				TimeSpan delay = EstimateDelay(pages, PagesToPrintColor, false, false);
-				if (Status == HALDeviceStatus.Printing) delay = delay.Add(TimeSpan.FromSeconds(30));
+				if (Status == HALDeviceStatus.Processing) delay = delay.Add(TimeSpan.FromSeconds(30));
 				return delay;
 			}
 		}

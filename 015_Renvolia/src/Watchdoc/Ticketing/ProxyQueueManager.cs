@@ -555,7 +555,7 @@ namespace Renvolia.Watchdoc.Ticketing
 
 			// Only CLIENT and VIRTUAL queues are pushed. The debugger break happens only when one
 			// is attached.
-			if (queue.Type != QueueType.CLIENT && queue.Type != QueueType.VIRTUAL)
+			if (queue.Type != QueueType.CLIENT && queue.Type != QueueType.Virtual)
 			{
 				Sioux.Warning($"Cannot synchronize settings of '{queue.Id}' because it is of type {queue.Type} !");
 				if (Debugger.IsAttached)

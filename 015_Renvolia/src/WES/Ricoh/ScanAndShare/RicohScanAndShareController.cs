@@ -843,10 +843,10 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 
 			switch (jobType)
 			{
-				case JobType.SCAN:
+				case JobType.Scan:
 					pricing = session.ScanScheme;
 					break;
-				case JobType.FAX:
+				case JobType.Fax:
 					pricing = session.FaxScheme;
 					break;
 				default:
@@ -922,9 +922,9 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			if (version >= Version30 && session.QuotaEnabled)
 			{
 				builder.WriteLine("<prices>", 1);
-				AppendPriceInfo(session, builder, version, JobType.COPY);
-				AppendPriceInfo(session, builder, version, JobType.SCAN);
-				AppendPriceInfo(session, builder, version, JobType.FAX);
+				AppendPriceInfo(session, builder, version, JobType.Copy);
+				AppendPriceInfo(session, builder, version, JobType.Scan);
+				AppendPriceInfo(session, builder, version, JobType.Fax);
 				builder.WriteLine("</prices>", 1);
 			}
 		}

@@ -746,7 +746,7 @@ namespace Renvolia.WES.Xerox.EIP
 						var jobName = JobTitleFilter.Filter(entry.Title, null, out ljt);
 						// A title recognised by JobTitleFilter sets its own type keyword.
 						// Otherwise the job is a print.
-						entry.Type = (ljt == JobType.None) ? "print" : JobTitleFilter.JobTypeToKeyword(ljt);
+						entry.Type = (ljt == JobType.Unknown) ? "print" : JobTitleFilter.JobTypeToKeyword(ljt);
 					}
 					else
 					{

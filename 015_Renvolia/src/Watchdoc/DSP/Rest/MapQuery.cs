@@ -83,7 +83,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return false;
 			}
 
-			if (queue.Type == QueueType.EXTERNAL)
+			if (queue.Type == QueueType.External)
 			{ // Ignore external queues.
 				return false;
 			}

@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// Unknown ids and local PROXY entries are looked up on other cluster nodes. With no
 			// proxy manager, a null queue stays null and fails the JobQueue check below with
 			// invalid_device_type instead of device_not_found.
-			if ((queue == null || queue.Type == QueueType.PROXY) && this.Watchdoc.ClusterManager.ProxyQueueManager != null)
+			if ((queue == null || queue.Type == QueueType.Proxy) && this.Watchdoc.ClusterManager.ProxyQueueManager != null)
 			{ // this is not a known local queue => check if it is a proxy queue on another node
 
 				if (!((await this.Watchdoc.ClusterManager.ProxyQueueManager.TryGetQueue(data.PrinterId, this.Cancellation)).Item2 is { } proxy))
@@ -191,7 +191,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var queue = this.Watchdoc.GetQueue(request.DeviceId);
 			// Same lookup as in jobStart. Without a proxy manager, an unknown id ends as
 			// invalid_device_type.
-			if ((queue == null || queue.Type == QueueType.PROXY) && this.Watchdoc.ClusterManager.ProxyQueueManager != null)
+			if ((queue == null || queue.Type == QueueType.Proxy) && this.Watchdoc.ClusterManager.ProxyQueueManager != null)
 			{ // this is not a known local queue => check if it is a proxy queue on another node
 
 				if (!((await this.Watchdoc.ClusterManager.ProxyQueueManager.TryGetQueue(request.DeviceId, this.Cancellation)).Item2 is { } proxy))
