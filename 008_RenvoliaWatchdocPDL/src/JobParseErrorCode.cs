@@ -34,7 +34,24 @@ namespace Renvolia.Watchdoc.PDL
 		PrintingError,
 		/// <summary>Job could not be accounted</summary>
 		PaymentError,
-
+		/// <summary>Used by Job</summary>
+		DetectLanguageFailed,
+		/// <summary>Used by JobQueue</summary>
+		Internal,
+		/// <summary>Used by CrystalJob</summary>
+		InternalError,
+		/// <summary>Used by Job</summary>
+		InvalidSpool,
+		/// <summary>Used by JobQueue</summary>
+		JobDelete,
+		/// <summary>Used by Job</summary>
+		NoPages,
+		/// <summary>Used by JobQueue</summary>
+		PrintJobDrop,
+		/// <summary>Used by Job</summary>
+		SpoolerError,
+		/// <summary>Used by Job</summary>
+		UnknownBug,
 	}
 
 }

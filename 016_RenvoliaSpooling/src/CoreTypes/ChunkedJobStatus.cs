@@ -17,6 +17,14 @@ namespace Renvolia.Spooling.CoreTypes
 		/// <summary>The job is missing, or has already been disposed (or is the wrong session!)</summary>
 		Missing = 4,
 		/// <summary>The action was successful, and the job has been queued for printing</summary>
-		Queued = 5
+		Queued = 5,
+		/// <summary>Used by UniversalQueue</summary>
+		Aborted = 6,
+		/// <summary>Used by UniversalQueue</summary>
+		Expired = 7,
+		/// <summary>Used by UniversalQueue</summary>
+		Pending = 8,
+		/// <summary>Used by UniversalQueue</summary>
+		Pulled = 9,
 	};
 }

@@ -20,6 +20,8 @@ namespace Renvolia.Watchdoc.HAL
 		WSD,      //PortType.WSD,
 		FAX,      //PortType.FAX
 		WATCHDOC, //PortType.WATCHDOC
+		/// <summary>Port of a device that has no printer behind it (UniversalDevice)</summary>
+		VIRTUAL,
 	}
 
 	public enum DocumentStatusCode

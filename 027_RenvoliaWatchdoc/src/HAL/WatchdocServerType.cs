@@ -33,7 +33,14 @@ namespace Renvolia.Watchdoc.HAL
 
 		/// <summary>Web front server</summary>
 		Web,
-
+		/// <summary>Used by PrintApiController10.Operations</summary>
+		Agent,
+		/// <summary>Used by ConfigUpdaterThread</summary>
+		LocalStandalone,
+		/// <summary>Used by ConfigUpdaterThread</summary>
+		ProxyQueue,
+		/// <summary>Used by MapQuery</summary>
+		SPOOL,
 	}
 
 }

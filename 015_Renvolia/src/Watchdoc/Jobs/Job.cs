@@ -4362,7 +4362,7 @@ namespace Renvolia.Watchdoc.Jobs
 			get
 			{
 				if (Document != null) return Document.ParseError.Code;
-				if (!this.IsError) return JobParseErrorCode.NoError;
+				if (!this.IsError) return JobParseErrorCode.None;
 				return JobParseErrorCode.UnknownBug;
 			}
 		}

@@ -317,7 +317,7 @@ namespace Renvolia.Watchdoc.Queues
 		/// <summary>Appelée lorsqu'un device signale un changement de propriétés</summary>
 		protected override void OnPrinterConfigurationChangedCore(IPrinter printer, PrinterConfigurationChangedItem changedItem, object newValue)
 		{
-			if (changedItem == PrinterConfigurationChangedItem.Uptime)
+			if (changedItem == PrinterConfigurationChangedItem.RebootedUptime)
 			{
 				// A new uptime means the device restarted. newValue must be a TimeSpan or the cast
 				// throws.
@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			public PrinterFlags Flags
 			{
-				get { return PrinterFlags.ReportState; }
+				get { return PrinterFlags.Status; }
 			}
 
 			public IPrinterQueue Queue

@@ -2110,7 +2110,7 @@ namespace Renvolia.Watchdoc.Queues
 
 				// Reboot is handled for any sender, and newValue must be the new uptime as a
 				// TimeSpan.
-				case PrinterConfigurationChangedItem.Reboot:
+				case PrinterConfigurationChangedItem.RebootedUptime:
 					if (Sioux.IsInfo) Sioux.Info("Printer reboot detected on '" + this.Name + "' (" + m_id + ") with a new uptime of " + ((TimeSpan)newValue).FormatDuration());
 					this.Context.Statistics.FailureSafeAddPrinter(this, Statistics.FailureCode.PrinterError, FailureType.PrintSystemRestarted, "The device has been restarted", "The device uptime has dropped to " + ((int)((TimeSpan)newValue).TotalSeconds).ToString() + " secondes");
 					break;

@@ -587,7 +587,7 @@ namespace Renvolia.Watchdoc.Queues
 			for (int p = site.PathToRoot.Length - 1; p >= 0; --p)
 			{
 				var hop = site.PathToRoot[p];
-				if (hop.Type == GeoSiteType.SITE || hop.Type == GeoSiteType.POD || hop.IsSystem)
+				if (hop.Type == GeoSiteType.Site || hop.Type == GeoSiteType.POD || hop.IsSystem)
 				{
 					// Label is preferred over Name for every hop.
 					sb.Add(hop.Label ?? hop.Name);

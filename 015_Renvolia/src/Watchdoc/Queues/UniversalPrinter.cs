@@ -28,7 +28,7 @@ namespace Renvolia.Watchdoc.Queues
 
 		public UniversalDevice Device { get; }
 
-		public override PrinterFlags Flags => PrinterFlags.Virtual;
+		public override PrinterFlags Flags => PrinterFlags.Simulated;
 
 		public override void AddJob(Job job)
 		{

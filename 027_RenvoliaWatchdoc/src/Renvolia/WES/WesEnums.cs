@@ -22,5 +22,21 @@ namespace Renvolia.WES
 		Session = 5,
 		Disconnected = 6,
 		Crashed = 7,
+		/// <summary>Used by WatchdocContext.6</summary>
+		CardReaderError = 8,
+		/// <summary>Used by WatchdocContext.6</summary>
+		DeviceBadAuthentication = 9,
+		/// <summary>Used by WatchdocContext.6</summary>
+		DeviceCoreError = 10,
+		/// <summary>Used by WatchdocContext.6</summary>
+		NetworkError = 11,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		NoUser = 12,
+		/// <summary>Used by CrystalQueue.6</summary>
+		NotLoaded = 13,
+		/// <summary>Used by WesDeviceSessionHandler</summary>
+		UserConnected = 14,
+		/// <summary>Used by WatchdocContext.6</summary>
+		WzdWebError = 15,
 	}
 }

@@ -82,7 +82,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			var report = new WesActionReport()
 			{
-				Action = WesActionType.InstallApp,
+				Action = WesActionType.Install,
 				QueueId = this.Queue?.Id ?? this.DeviceIp,
 				IsSuccess = true,
 				Reports = new()
@@ -185,7 +185,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 		{
 			report ??= new WesActionReport()
 			{
-				Action = WesActionType.InstallApp,
+				Action = WesActionType.Install,
 				QueueId = this.Queue?.Id ?? this.DeviceIp,
 				IsSuccess = false,
 				Reports = new()
@@ -244,7 +244,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			report ??= new WesActionReport()
 			{
-				Action = WesActionType.InstallApp,
+				Action = WesActionType.Install,
 				QueueId = this.Queue?.Id ?? this.DeviceIp,
 				IsSuccess = true,
 				Reports = new()

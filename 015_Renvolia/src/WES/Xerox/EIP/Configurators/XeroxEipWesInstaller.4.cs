@@ -88,7 +88,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			this.OnBeforeUninstallApp();
 
 			var reports = new List<WesTaskReport>();
-			var actionReport = new WesActionReport {Action = WesActionType.UninstallApplication, QueueId = this.QueueId, Reports = reports};
+			var actionReport = new WesActionReport {Action = WesActionType.Uninstall, QueueId = this.QueueId, Reports = reports};
 
 			// The no-auth branch returns before the model lookup and without setting IsSuccess on
 			// the action report.
