@@ -101,8 +101,13 @@ namespace Renvolia.Watchdoc.HAL
 
 		Special = 15,
 
+		/// <summary>A print job (KmOpenApiAuthentication, PrinterQueueExternal)</summary>
+		Print = 16,
+		/// <summary>A job read from or written to a USB storage (KmOpenApiAuthentication)</summary>
+		UsbStorage = 17,
+
 		/// <summary>
-		/// No members are defined for 16 to 20; the user-defined types start at 21. An int in that
+		/// No members are defined for 18 to 20; the user-defined types start at 21. An int in that
 		/// gap can still be cast to JobType, but the result matches no name.
 		/// </summary>
 		UserDefined1 = 21,
@@ -116,17 +121,10 @@ namespace Renvolia.Watchdoc.HAL
 		UserDefined5 = 25,
 
 		/// <summary>
-		/// Other is 26. The free numbers 16 to 20 lie below it, so new members can be added without
+		/// Other is 26. The free numbers 18 to 20 lie below it, so new members can be added without
 		/// moving Other.
 		/// </summary>
-		Other = 26,
-
-		/// <summary>Used by KmOpenApiAuthentication</summary>
-		Print = 16,
-		/// <summary>Used by PrinterQueueExternal</summary>
-		Printing = 17,
-		/// <summary>Used by KmOpenApiAuthentication</summary>
-		UsbStorage = 18,
+		Other = 26
 	}
 
 	/// <summary>Etat du job</summary>
@@ -204,6 +202,8 @@ namespace Renvolia.Watchdoc.HAL
 		Stopped = 28,
 		/// <summary>Used by ExternalJob</summary>
 		Undefined = 29,
+		/// <summary>Used by ExternalJob</summary>
+		Paused = 30,
 	}
 
 	/// <summary>Etat dans la file</summary>

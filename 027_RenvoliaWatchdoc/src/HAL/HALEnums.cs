@@ -69,70 +69,68 @@ namespace Renvolia.Watchdoc.HAL
 		CompletingIncomplete = 30,
 		/// <summary>Used by RicohSopSessionHandler</summary>
 		DocumentStored = 31,
-		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
-		Email = 32,
 		/// <summary>Used by KmOpenApiJobMgnt</summary>
-		Exported = 33,
+		Exported = 32,
 		/// <summary>Used by KmOpenApiAuthentication</summary>
-		FAXTX = 34,
+		FAXTX = 33,
 		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
-		Filed = 35,
+		Filed = 34,
 		/// <summary>Used by StatCollector.SQL, XeroxJbaHelper</summary>
-		Finished = 36,
+		Finished = 35,
 		/// <summary>Used by KmOpenApiAuthentication</summary>
-		JOBFINISHED = 37,
+		JOBFINISHED = 36,
 		/// <summary>Used by StatCollector.SQL</summary>
-		Manage = 38,
+		Manage = 37,
 		/// <summary>Used by StatCollector.13</summary>
-		NotEnoughMoney = 39,
+		NotEnoughMoney = 38,
 		/// <summary>Used by StatCollector.13</summary>
-		Ok = 40,
+		Ok = 39,
 		/// <summary>Used by Job</summary>
-		PageCut = 41,
+		PageCut = 40,
 		/// <summary>Used by CanonSessionHandler</summary>
-		Passed = 42,
+		Passed = 41,
 		/// <summary>Used by HALExternalJob</summary>
-		Paused = 43,
+		Paused = 42,
 		/// <summary>Used by SamsungSessionHandler</summary>
-		PrintCompleted = 44,
+		PrintCompleted = 43,
 		/// <summary>Used by SharpOsaSessionHandler</summary>
-		Processed = 45,
+		Processed = 44,
 		/// <summary>Used by CanonSessionHandler</summary>
-		ReceivedFrom = 46,
+		ReceivedFrom = 45,
 		/// <summary>Used by StatCollector.13</summary>
-		Refused = 47,
+		Refused = 46,
 		/// <summary>Used by BrotherHelper</summary>
-		Routed = 48,
+		Routed = 47,
 		/// <summary>Used by SamsungSessionHandler</summary>
-		ScanCompleted = 49,
+		ScanCompleted = 48,
 		/// <summary>Used by SamsungSessionHandler</summary>
-		ScanMailed = 50,
+		ScanMailed = 49,
 		/// <summary>Used by BrotherHelper, HPAccountingLogParser.3, SharpOsaSessionHandler, XeroxJbaHelper</summary>
-		Scanned = 51,
+		Scanned = 50,
 		/// <summary>Used by JobQueue</summary>
-		SelfDeleted = 52,
+		SelfDeleted = 51,
 		/// <summary>Used by CanonSessionHandler</summary>
-		SendTo = 53,
+		SendTo = 52,
 		/// <summary>Used by HPAccountingLogParser.3</summary>
-		SendToUrl = 54,
+		SendToUrl = 53,
 		/// <summary>Used by EpsonHelloHelper</summary>
-		Sent = 55,
+		Sent = 54,
 		/// <summary>Used by RicohSopSessionHandler</summary>
-		Successful = 56,
+		Successful = 55,
 		/// <summary>Used by RicohSopSessionHandler</summary>
-		SuccessfulNoMailSignature = 57,
+		SuccessfulNoMailSignature = 56,
 		/// <summary>Used by KmOpenApiAuthentication</summary>
-		USB_IMPORT_FINISHED = 58,
+		USB_IMPORT_FINISHED = 57,
 		/// <summary>Used by Job</summary>
-		UnblockedVirtual = 59,
+		UnblockedVirtual = 58,
 		/// <summary>Used by ExternalJob, RemoteJob</summary>
-		VirtualPrinted = 60,
+		VirtualPrinted = 59,
 		/// <summary>Used by RemoteJob</summary>
-		VirtualPrinting = 61,
+		VirtualPrinting = 60,
 		/// <summary>Used by ExternalJob</summary>
-		VirtualSpooled = 62,
+		VirtualSpooled = 61,
 		/// <summary>Used by StatCollector.SQL</summary>
-		Waiting = 63,
+		Waiting = 62,
 	}
 
 	public enum FailureType
@@ -303,26 +301,24 @@ namespace Renvolia.Watchdoc.HAL
 		/// <summary>Sent to the printer by the server's spooler</summary>
 		Sent,
 		/// <summary>Used by ProxyQueue, VirtualQueue</summary>
-		Aborted = 11,
+		Aborted,
 		/// <summary>Used by PhysicalQueue</summary>
-		AlreadyOnHold = 12,
+		AlreadyOnHold,
 		/// <summary>Used by JobPrinter</summary>
-		Analyzed = 13,
+		Analyzed,
 		/// <summary>Used by ExternalJob, HALExternalJob</summary>
-		Cancelled = 14,
-		/// <summary>Used by PullPrintManager</summary>
-		Complete = 15,
+		Cancelled,
 		/// <summary>Used by UniversalQueue</summary>
-		Failed = 16,
+		Failed,
 		/// <summary>Used by ExternalJob</summary>
-		Offline = 17,
+		Offline,
 		/// <summary>Used by ExternalJob, HALExternalJob</summary>
-		Paused = 18,
+		Paused,
 		/// <summary>Used by JobPrinter</summary>
-		Push = 19,
+		Push,
 		/// <summary>Used by VirtualQueue</summary>
-		Receiving = 20,
+		Receiving,
 		/// <summary>Used by ExternalJob, HALExternalJob, ProxyQueue, VirtualQueue</summary>
-		Spooled = 21,
+		Spooled,
 	}
 }

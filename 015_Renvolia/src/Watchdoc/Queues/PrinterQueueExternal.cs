@@ -526,7 +526,7 @@ namespace Renvolia.Watchdoc.Queues
 				}
 				else
 				{
-					entry.Type = JobTitleFilter.JobTypeToKeyword(JobType.Printing);
+					entry.Type = JobTitleFilter.JobTypeToKeyword(JobType.Print);
 				}
 
 				if (String.IsNullOrEmpty(entry.Domain))
