@@ -41,5 +41,19 @@ namespace Renvolia.Tests.PDL
 			Assert.False(new ESCP2Manager().Analyse(document, Stream("\x1B@\x1B(R\x08\x00\x00REMOTE1\x1B\x00\x00\x00")));
 			Assert.True(document.ParseError.IsFatal);
 		}
+
+		/// <summary>Two ESC/Page pages, each opened by a move of the cursor and ejected by a form feed, three copies, duplex</summary>
+		private const string PageJob = "\x1B\x01@EJL \n@EJL SET CO=3 DX=ON\n@EJL EN LA=ESC/PAGE\n"
+			+ "\x1D" + "100H\x1D" + "200X\f\x1D" + "100H\f";
+
+		[Fact]
+		public void An_ESC_Page_Job_Gives_Its_Pages_Copies_And_Duplex()
+		{
+			var document = new JobDocument("escpage");
+			Assert.True(new ESCP2Manager().Analyse(document, Stream(PageJob)));
+			Assert.Equal(2, document.NbLogicalPages);
+			Assert.Equal(3, document.NbCopies);
+			Assert.True(document.Duplex);
+		}
 	}
 }
