@@ -537,7 +537,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 
 			//note: Disposable.Create is garanteed to only be called once, no matter what !
-			return Disposables.Disposable.Create(reg, x =>
+			return Reactive.Disposables.Disposable.Create(reg, x =>
 			{
 				x.Pool.UnRegister(x);
 			});
