@@ -245,7 +245,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		}
 
 		/// <summary>Applique la liste de filtres à une image</summary>
-		public static Image ProcessImageFilters(Image image, IEnumerable<PreviewFilterItem> filters, IJob job)
+		public static Image ProcessImageFilters(Image image, IEnumerable<PreviewFilterItem> filters, IJob job = null)
 		{
 			Contract.NotNull(image, nameof(image));
 

@@ -558,9 +558,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					xml.Write(sb, "<meter", 2);
 					xml.WriteAttribute(sb, "type", entry.Key);
-					xml.WriteAttribute(sb, "inuse", usage.InUse(entry.Key, withNominalUsage: false));
-					xml.WriteAttribute(sb, "remaining", usage.Remaining(entry.Key, withNominalUsage: false));
-					xml.WriteAttribute(sb, "total", usage.Counter(entry.Key, withNominalUsage: false));
+					xml.WriteAttribute(sb, "inuse", usage.InUse(entry.Key));
+					xml.WriteAttribute(sb, "remaining", usage.Remaining(entry.Key));
+					xml.WriteAttribute(sb, "total", usage.Counter(entry.Key));
 					xml.WriteLine(sb, "/>");
 				}
 				xml.WriteLine(sb, "</usage>", 0);

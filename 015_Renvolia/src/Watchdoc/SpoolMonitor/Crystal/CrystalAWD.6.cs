@@ -161,7 +161,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							{
 								// We get informations through Azure AD GraphAPI
 								AzureOAuth authClient = new AzureOAuth(Context);
-								var userInfo = authClient.GetUserInfos(directory, password).GetAwaiter().GetResult();
+								var userInfo = authClient.GetUserInfos(directory, password, CancellationToken.None).GetAwaiter().GetResult();
 								if (userInfo.HasFailed())
 								{
 									if (!userInfo.Error.HasValue)

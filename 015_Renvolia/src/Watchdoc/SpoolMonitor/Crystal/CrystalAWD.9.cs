@@ -921,7 +921,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 List<IPmvAccount> pmvs = null;
                 try
                 {
-                    pmvs = Context.Bank.Manager.ListAccounts(domain, login, fullname, pmv_code, pmv_status, start, count, sort, ref count_found);
+                    pmvs = Context.Bank.Manager.ListAccounts(domain, login, fullname, pmv_code, pmv_status, start, count, sort, out count_found);
                     if (pmvs is null)
                     {
                         throw new InvalidOperationException("ListAccounts returned null");

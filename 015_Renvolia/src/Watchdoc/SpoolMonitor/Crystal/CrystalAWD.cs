@@ -553,7 +553,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			// without error. When both ids are given, both are checked.
 			if (!string.IsNullOrEmpty(queueId))
 			{
-				if (this.Context.GetQueue(queueId, exactMatch: false) is PrinterQueue queue)
+				if (this.Context.GetQueue(queueId, false) is PrinterQueue queue)
 					this.EnsureQueueIsVisibleByAdmin(queue, token);
 			}
 			if (!string.IsNullOrEmpty(groupId))

@@ -247,7 +247,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 									// mode.
 									if (emfDesiredMode is not { } expectedEmf)
 									{ // unknown => take it from the original device
-										expectedEmf = input.IsEMF;
+										expectedEmf = input.IsEMF == true;
 									}
 
 									try
