@@ -126,14 +126,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					throw new ArgumentException("Required field 'queue-type' is missing or invalid.");
 				}
 
-				// Provide is resolved before Global, so a Provide queue in a group whose type is
-				// Global ends up with the server's default queue type.
-				if (type == QueueType.Provide)
+				// UseGroup is resolved before UseServer, so a UseGroup queue in a group whose type is
+				// UseServer ends up with the server's default queue type.
+				if (type == QueueType.UseGroup)
 				{
 					type = group.Type;
 				}
 
-				if (type == QueueType.Global)
+				if (type == QueueType.UseServer)
 				{
 					type = Context.Server.Settings.QueueType;
 				}
