@@ -510,7 +510,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.Context.GeoSitesManager.LoadInfos();
 
 				// reset geosite cache of queues who are in the configured geosite because cache contains compare old attibutes of configured geosite
-				this.Context.ForEachQueues(this.Context.IndexQueuesByGeoSiteRecursive.Lookup(id), (_, q) => q?.ResetGeositeCache());
+				this.Context.ForEachQueues<PrinterQueue>(this.Context.IndexQueuesByGeoSiteRecursive.Lookup(id), (_, q) => q?.ResetGeositeCache());
 		
 				this.Context.GeoSitesManager.NotifyConfigChange();
 
