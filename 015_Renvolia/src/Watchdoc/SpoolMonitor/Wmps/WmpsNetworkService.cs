@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Dto;
 using Sioux = Renvolia.Diagnostics.SiouxSink;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps

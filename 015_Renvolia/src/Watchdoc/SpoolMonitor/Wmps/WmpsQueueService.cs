@@ -21,6 +21,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	using Renvolia.Watchdoc.Instances;
 	using Renvolia.Watchdoc.Printing;
 	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
+	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Dto;
 	using Renvolia.Watchdoc.Queues;
 	using Renvolia.Watchdoc.Servers;
 	using Renvolia.Watchdoc.SpoolMonitor.Wmps.ScriptModels;
