@@ -10,6 +10,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {
 	public partial class QueueInstallerService
 	{
+		private static readonly SiouxSink Sioux = new SiouxSink("PnP", "QueueInstallerService");
+
 		private async Task<Boolean> SendToMaster(PowerShellFeedback psFeedback, CancellationToken ct)
 		{
 			(bool IsValidTarget, string TargetUrl) isValidTargetResult = IsServerValidTarget();

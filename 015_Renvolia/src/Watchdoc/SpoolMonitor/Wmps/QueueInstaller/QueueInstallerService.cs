@@ -24,8 +24,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	{
 		public readonly NodaTime.IClock Clock;
 
-		static readonly SiouxSink Sioux = SiouxSink.ForSource();
-
 		public QueueInstallerService(WatchdocContext watchdoc, NodaTime.IClock clock = null)
 		{
 			Contract.NotNull(watchdoc, nameof(watchdoc));
