@@ -20,17 +20,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 		{
 			switch (wesType)
 			{
-				case InstanceType.KonicaMinolta:
-				case InstanceType.Sharp:
-				case InstanceType.Xerox:
-				case InstanceType.Ricoh:
-				case InstanceType.Samsung:
-				case InstanceType.Lexmark:
-				case InstanceType.HpChai:
-				case InstanceType.Toshiba:
-				case InstanceType.Hp:
-				case InstanceType.Oki:
-				case InstanceType.Epson:
+				case InstanceType.WesKMOpenAPI:
+				case InstanceType.WesSharpOSA:
+				case InstanceType.WesSharpESF:
+				case InstanceType.WesXeroxEIP:
+				case InstanceType.WesRicohNX:
+				case InstanceType.WesRicohSop:
+				case InstanceType.WesSamsungXOA:
+				case InstanceType.WesLexmarkESF:
+				case InstanceType.WesToshibaOP:
+				case InstanceType.WesToshibaESF:
+				case InstanceType.WesHPOXPD:
+				case InstanceType.WesOkiOP:
+				case InstanceType.WesOkisXP2:
+				case InstanceType.WesEpsonHello:
 					return false;
 				default:
 					return true;
@@ -42,19 +45,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 		{
 			switch (brand)
 			{
-				case "hp": return InstanceType.Hp.ToString();
-				case "samsung": return InstanceType.Samsung.ToString();
-				case "xerox": return InstanceType.Xerox.ToString();
-				case "ricoh": return InstanceType.Ricoh.ToString();
-				case "lexmark": return InstanceType.Lexmark.ToString();
-				case "toshiba": return InstanceType.Toshiba.ToString();
-				case "kyocera": return InstanceType.Kyocera.ToString();
-				case "canon": return InstanceType.Canon.ToString();
-				case "km": return InstanceType.KonicaMinolta.ToString();
-				case "sharp": return InstanceType.Sharp.ToString();
-				case "oki": return InstanceType.Oki.ToString();
-				case "epson": return InstanceType.Epson.ToString();
-				case "brother": return InstanceType.Brother.ToString();
+				case "hp": return InstanceType.WesHPOXPD.ToString();
+				case "samsung": return InstanceType.WesSamsungXOA.ToString();
+				case "xerox": return InstanceType.WesXeroxEIP.ToString();
+				case "ricoh": return InstanceType.WesRicohSop.ToString();
+				case "lexmark": return InstanceType.WesLexmarkESF.ToString();
+				case "toshiba": return InstanceType.WesToshibaOP.ToString();
+				case "kyocera": return InstanceType.WesKyoceraHyPAS.ToString();
+				case "canon": return InstanceType.WesCanonMEAP.ToString();
+				case "km": return InstanceType.WesKMOpenAPI.ToString();
+				case "sharp": return InstanceType.WesSharpOSA.ToString();
+				case "oki": return InstanceType.WesOkiOP.ToString();
+				case "epson": return InstanceType.WesEpsonHello.ToString();
+				case "brother": return InstanceType.WesBrother.ToString();
 				default: return null;
 			}
 		}
