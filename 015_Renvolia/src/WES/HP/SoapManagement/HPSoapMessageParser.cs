@@ -9,7 +9,6 @@ using System.Threading;
 using Renvolia.SpoolEditing;
 using Renvolia.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
-using static Renvolia.Watchdoc.HAL.FfcDataParser;
 
 namespace Renvolia.WES.HP.SoapManagement
 {
