@@ -545,7 +545,7 @@ namespace Renvolia.Watchdoc.Filters
 
 		public int Weight
 		{
-			get { return m_config.GetInt("weight"); }
+			get { return m_config.GetInt("weight", 0); }
 		}
 
 		public string ContactEmail
@@ -555,7 +555,7 @@ namespace Renvolia.Watchdoc.Filters
 
 		public bool HiddenFromStatistics
 		{
-			get { return m_config.GetBoolean("stats-hidden"); }
+			get { return m_config.GetBoolean("stats-hidden", false); }
 		}
 
 		#endregion
@@ -616,12 +616,12 @@ namespace Renvolia.Watchdoc.Filters
 
 		public DateTime ItemLastModified
 		{
-			get { return m_config.GetDate("@item-modified"); }
+			get { return m_config.GetDate("@item-modified", DateTime.MinValue); }
 		}
 
 		public DateTime ItemLastModifiedUtc
 		{
-			get { return m_config.GetDate("@item-modified-utc"); }
+			get { return m_config.GetDate("@item-modified-utc", DateTime.MinValue); }
 		}
 
 		public string ItemEtag
@@ -632,7 +632,7 @@ namespace Renvolia.Watchdoc.Filters
 		public bool ItemScopeIsLocal
 		{
 			// Local unless is-global is set to true.
-			get { return !m_config.GetBoolean("is-global"); }
+			get { return !m_config.GetBoolean("is-global", false); }
 		}
 
 		public string ItemOwner
@@ -661,8 +661,8 @@ namespace Renvolia.Watchdoc.Filters
 			{
 				switch (fr.Action)
 				{
-					case RuleAction.UserIsInFilter:
-					case RuleAction.UserIsRole:
+					case RuleAction.userIsRole:
+					case RuleAction.userIsNotRole:
 						{
 							// User and role actions accept a filter id or a role name, while
 							// filter actions accept an id only. Unresolved parameters are skipped
@@ -675,8 +675,8 @@ namespace Renvolia.Watchdoc.Filters
 							}
 							break;
 						}
-					case RuleAction.FilterMatch:
-					case RuleAction.FilterNotMatch:
+					case RuleAction.filterMatch:
+					case RuleAction.filterDoesNotMatch:
 						{
 							var filter = Manager.GetFilter(fr.Param);
 							if (filter != null)
