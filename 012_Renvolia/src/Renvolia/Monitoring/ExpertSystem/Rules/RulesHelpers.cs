@@ -55,7 +55,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 		}
 
 		/// <summary>Cleanup the serial number of a printer</summary>
-		public static string? CleanupSerialNumber(string? serial)
+		public static string? CleanupSerialNumber(this string? serial)
 		{
 			if (string.IsNullOrEmpty(serial))
 			{

@@ -1,6 +1,8 @@
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
+using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
