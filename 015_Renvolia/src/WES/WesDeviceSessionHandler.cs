@@ -29,6 +29,7 @@ using Renvolia.Watchdoc.Telemetry.Models;
 using Renvolia.Watchdoc.Ticketing;
 using Renvolia.Web;
 using Renvolia.Web.Hosting;
+using Renvolia.WES.JavaScript;
 using Renvolia.WES.Models;
 using Renvolia.WES.Scan;
 using NodaTime;
