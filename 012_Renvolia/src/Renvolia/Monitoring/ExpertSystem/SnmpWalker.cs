@@ -157,7 +157,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 						hints["HOST_DEVICE_STATUS"] = ((HrDeviceStatus) cnx.Get(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.5.1"))[0].GetValueAsInt32().GetValueOrDefault()).ToString();
 					}
 
-					result = cnx.Get(Oid.FromOid("1.3.6.1.2.1.25.3.5.1.1.1"), Oid.FromOid("1.3.6.1.2.1.25.3.5.1.2.1")); // HOST_PRINTER_STATUS, HOST_PRINTER_ERROR
+					result = cnx.Get(new[] { Oid.FromOid("1.3.6.1.2.1.25.3.5.1.1.1"), Oid.FromOid("1.3.6.1.2.1.25.3.5.1.2.1") }); // HOST_PRINTER_STATUS, HOST_PRINTER_ERROR
 					if (result.IsValid)
 					{
 						hints["PRINTER"] = "true";

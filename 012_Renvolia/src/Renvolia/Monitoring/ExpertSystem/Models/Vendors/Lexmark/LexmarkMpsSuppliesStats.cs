@@ -4,6 +4,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark

@@ -4,6 +4,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters
 {
@@ -36,7 +37,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters
 					return pdu.GetValueAsInt32() ?? pdu.Oid.Last;
 
 				case nameof(KyoceraColorMode.Name):
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 
 				case nameof(KyoceraColorMode.CounterItem):
 					// A value that does not read as an integer leaves CounterItem null.

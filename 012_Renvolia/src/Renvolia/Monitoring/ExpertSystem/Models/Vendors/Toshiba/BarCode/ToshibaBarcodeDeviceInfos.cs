@@ -2,6 +2,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.BarCode
 {

@@ -1,6 +1,7 @@
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.BarCode
