@@ -21,6 +21,8 @@ namespace Renvolia.Networking.Snmp
 		noSuchObject = 0x80,
 		noSuchInstance = 0x81,
 		GetRequestPdu = 0xA0,
+		GetNextRequestPdu = 0xA1,
+		SetRequestPdu = 0xA3,
 	}
 
 }

@@ -60,12 +60,12 @@ namespace Renvolia.Networking.Snmp.Networking.SNMP.SnmpV3
 				writeCommunity: WriteCommunity,
 				recvTimeout: recvTimeout ?? Timeout ?? CommonSnmpConnection.DefaultRecvTimeout,
 				retries: retries ?? Retries ?? CommonSnmpConnection.DefaultRetries,
-				securityName: UserName,
-				authPass: AuthenticationPassword,
+				userName: UserName,
+				authPassphrase: AuthenticationPassword,
 				contextName: ContextName,
-				authenticationMode: AuthenticationMode,
-				privacyMode: PrivacyMode,
-				privacyPassword: PrivacyPassword
+				authentication: AuthenticationMode,
+				privacy: PrivacyMode,
+				privacyPassphrase: PrivacyPassword
 			);
 
 		}
