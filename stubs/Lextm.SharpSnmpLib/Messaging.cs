@@ -4,8 +4,6 @@
 
 namespace Lextm.SharpSnmpLib
 {
-	using System;
-	using System.Collections.Generic;
 	using Renvolia.Networking.Snmp;
 
 	/// <summary>Message version</summary>
@@ -268,9 +266,8 @@ namespace Lextm.SharpSnmpLib.Messaging
 				if (header.ReadInteger() != 3) throw new FormatException("Not a user-based security message");
 				var security = message.Enter(0x04).Enter(0x30);
 				var p = new SecurityParameters { EngineId = new OctetString(security.Read(0x04)), EngineBoots = new Integer32(security.ReadInteger()), EngineTime = new Integer32(security.ReadInteger()), UserName = new OctetString(security.Read(0x04)) };
-				int macOffset = security.Position;
 				p.AuthenticationParameters = new OctetString(security.Read(0x04));
-				macOffset = security.Position - p.AuthenticationParameters.GetRaw().Length;
+				int macOffset = security.Position - p.AuthenticationParameters.GetRaw().Length;
 				p.PrivacyParameters = new OctetString(security.Read(0x04));
 				var privacy = (h.Flags & 3) != 0 ? registry.Find(p.UserName) ?? throw new InvalidOperationException($"Unknown user {p.UserName}") : new DefaultPrivacyProvider(DefaultAuthenticationProvider.Instance);
 				if ((h.Flags & 1) != 0)
