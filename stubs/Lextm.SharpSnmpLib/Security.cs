@@ -24,6 +24,9 @@ namespace Lextm.SharpSnmpLib.Security
 
 		/// <summary>The MAC of a whole message whose msgAuthenticationParameters are zeros</summary>
 		byte[] ComputeHash(byte[] message, byte[] engineId);
+
+		/// <summary>The plain hash of the bytes</summary>
+		byte[] Hash(byte[] data);
 	}
 
 	/// <summary>No authentication</summary>
@@ -38,6 +41,8 @@ namespace Lextm.SharpSnmpLib.Security
 		public byte[] LocalizeKey(byte[] key, byte[] engineId) => Array.Empty<byte>();
 
 		public byte[] ComputeHash(byte[] message, byte[] engineId) => Array.Empty<byte>();
+
+		public byte[] Hash(byte[] data) => Array.Empty<byte>();
 	}
 
 	/// <summary>HMAC authentication over a hash function (RFC 3414, RFC 7860)</summary>
@@ -80,7 +85,12 @@ namespace Lextm.SharpSnmpLib.Security
 			key.CopyTo(buffer, 0);
 			engineId.CopyTo(buffer, key.Length);
 			key.CopyTo(buffer, key.Length + engineId.Length);
-			using (var hash = m_hash()) return hash.ComputeHash(buffer);
+			return Hash(buffer);
+		}
+
+		public byte[] Hash(byte[] data)
+		{
+			using (var hash = m_hash()) return hash.ComputeHash(data);
 		}
 
 		public byte[] ComputeHash(byte[] message, byte[] engineId)
@@ -161,18 +171,21 @@ namespace Lextm.SharpSnmpLib.Security
 
 		public IAuthenticationProvider AuthenticationProvider { get; }
 
-		/// <summary>Kul of the privacy password, extended while too short by localising the key of its last part</summary>
+		/// <summary>Kul of the privacy password, extended while too short</summary>
 		protected byte[] GetKey(byte[] engineId)
 		{
 			var key = new List<byte>(this.AuthenticationProvider.LocalizeKey(m_key, engineId));
 			var last = key.ToArray();
 			while (key.Count < m_keyLength)
 			{
-				last = this.AuthenticationProvider.LocalizeKey(this.AuthenticationProvider.PasswordToKey(last), engineId);
+				last = Extend(key.ToArray(), last, engineId);
 				key.AddRange(last);
 			}
 			return key.GetRange(0, m_keyLength).ToArray();
 		}
+
+		/// <summary>The next part of a key: the localised key of the last part taken as a password (draft-reeder-snmpv3-usm-3desede)</summary>
+		protected virtual byte[] Extend(byte[] key, byte[] last, byte[] engineId) => this.AuthenticationProvider.LocalizeKey(this.AuthenticationProvider.PasswordToKey(last), engineId);
 
 		protected static byte[] NextSalt(int length)
 		{
@@ -264,6 +277,9 @@ namespace Lextm.SharpSnmpLib.Security
 		}
 
 		public override byte[] Decrypt(byte[] data, SecurityParameters parameters) => Transform(data, parameters, false);
+
+		/// <summary>The next part of a key: the hash of the key so far (draft-blumenthal-aes-usm)</summary>
+		protected override byte[] Extend(byte[] key, byte[] last, byte[] engineId) => this.AuthenticationProvider.Hash(key);
 
 		private byte[] Transform(byte[] data, SecurityParameters parameters, bool encrypt)
 		{

@@ -26,28 +26,27 @@ namespace Renvolia.Tests.Networking.Snmp
 
 		private static byte[] Hex(string hex) => Enumerable.Range(0, hex.Length / 2).Select((i) => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 
-		[Fact]
-		public void A_V3_Connection_Discovers_The_Engine_Then_Gets_An_Authenticated_Encrypted_Value()
+		/// <summary>Gets sysName from a v3 agent on loopback: a report names its engine, then it answers the request, or reports the OID given</summary>
+		private static ISnmpPacket GetFromAgent(Oid? reportToRequest)
 		{
 			var engine = new OctetString(Hex("80001f8880e9630000d61ff449"));
 			var users = new UserRegistry();
 			users.Add(new OctetString("walker"), new BouncyCastleAESPrivacyProvider(new OctetString("privpassword"), new SHA1AuthenticationProvider(new OctetString("authpassword"))));
 			using (var agent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 			{
-				// a v3 agent on loopback: a report names its engine, then it answers sysName
 				var agentTask = Task.Run(() =>
 				{
 					for (int i = 0; i < 2; i++)
 					{
 						var from = new IPEndPoint(IPAddress.Any, 0);
 						var request = MessageFactory.ParseMessages(agent.Receive(ref from).AsSlice(), users)[0];
-						var discovery = request.Parameters.EngineId.GetRaw().Length == 0;
+						var report = request.Parameters.EngineId.GetRaw().Length == 0 ? Oid.FromOid("1.3.6.1.6.3.15.1.1.4.0") : reportToRequest;
 						var parameters = new SecurityParameters { EngineId = engine, EngineBoots = new Integer32(3), EngineTime = new Integer32(1200), UserName = request.Parameters.UserName };
-						var pdu = discovery
-							? new SnmpPdu(0xA8, request.RequestId(), 0, 0, new List<Variable> { new Variable(Oid.FromOid("1.3.6.1.6.3.15.1.1.4.0")) })
+						var pdu = report != null
+							? new SnmpPdu(0xA8, request.RequestId(), 0, 0, new List<Variable> { new Variable(report.Value) })
 							: new SnmpPdu(0xA2, request.RequestId(), 0, 0, request.Variables().Select((v) => new Variable(v.Id.Oid, new OctetString("Hall"))).ToList());
-						var privacy = discovery ? new DefaultPrivacyProvider(DefaultAuthenticationProvider.Instance) : users.Find(request.Parameters.UserName);
-						var answer = new AgentMessage(new Header(request.Header.MessageId, 65507, (byte) (discovery ? 0 : 3)), parameters, new Scope(engine, request.Scope.ContextName, pdu), privacy).Forge(new byte[4096]);
+						var privacy = report != null ? new DefaultPrivacyProvider(DefaultAuthenticationProvider.Instance) : users.Find(request.Parameters.UserName);
+						var answer = new AgentMessage(new Header(request.Header.MessageId, 65507, (byte) (report != null ? 0 : 3)), parameters, new Scope(engine, request.Scope.ContextName, pdu), privacy).Forge(new byte[4096]);
 						agent.Send(answer.GetBytesOrEmpty(), answer.Count, from);
 					}
 				});
@@ -56,12 +55,27 @@ namespace Renvolia.Tests.Networking.Snmp
 				using (var cnx = config.GetSnmpConnection())
 				{
 					var packet = cnx.Get(Oid.FromOid("1.3.6.1.2.1.1.5.0"));
-					Assert.Equal(SnmpVersion.Version3, packet.Version);
-					Assert.True(packet.IsValid);
-					Assert.Equal("Hall", packet.First.GetValueAsString());
+					Assert.True(agentTask.Wait(TimeSpan.FromSeconds(5)));
+					return packet;
 				}
-				Assert.True(agentTask.Wait(TimeSpan.FromSeconds(5)));
 			}
+		}
+
+		[Fact]
+		public void A_V3_Connection_Discovers_The_Engine_Then_Gets_An_Authenticated_Encrypted_Value()
+		{
+			var packet = GetFromAgent(null);
+			Assert.Equal(SnmpVersion.Version3, packet.Version);
+			Assert.True(packet.IsValid);
+			Assert.Equal("Hall", packet.First.GetValueAsString());
+		}
+
+		[Fact]
+		public void A_Report_To_The_Request_Gives_An_Authorization_Error_Or_Ends_It()
+		{
+			Assert.Equal(SnmpError.authorizationError, GetFromAgent(SnmpV3Connection.AuthenticationFailure).ErrorStatus);
+			var error = Assert.Throws<InvalidOperationException>(() => GetFromAgent(SnmpV3Connection.UnknownSecurityName));
+			Assert.Contains("unknown user name", error.Message);
 		}
 
 		[Fact]
