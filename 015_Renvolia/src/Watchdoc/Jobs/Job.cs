@@ -2747,11 +2747,11 @@ namespace Renvolia.Watchdoc.Jobs
 
 					// Mono is forced only when the job is colour now and the ticket or
 					// configuration asks for monochrome.
-					var mono = IsColor && (SpoolTransformationTicket.ColorMode == TargetColorMode.Monochrome || JobConfiguration.Mono == true);
-					var duplex = IsDuplex && (SpoolTransformationTicket.DuplexMode == DuplexMode.ForcedDuplex || JobConfiguration.PlexingMode == PlexingMode.Simplex || JobConfiguration.PlexingMode == PlexingMode.SimplexAlternating);
+					var mono = IsColor && (SpoolTransformationTicket.ColorMode == TargetColorMode.ForceMono || JobConfiguration.Mono == true);
+					var duplex = IsDuplex && (SpoolTransformationTicket.DuplexMode == DuplexMode.ForceDuplex || JobConfiguration.PlexingMode == PlexingMode.Simplex);
 					// Copies from a forced ticket win only when they differ from the current
 					// count. Otherwise the configuration's copies are used, which may be null.
-					int? copies = (SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.Forced && SpoolTransformationTicket.CopiesMode.NbCopies != Copies) ? SpoolTransformationTicket.CopiesMode.NbCopies : JobConfiguration.NbCopies;
+					int? copies = (SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies && SpoolTransformationTicket.CopiesMode.NbCopies != Copies) ? SpoolTransformationTicket.CopiesMode.NbCopies : JobConfiguration.NbCopies;
 
 					var res = await UnblockWithCustomSpooler(context.Spooler, queueToUse.CustomOutput, ct, spoolFile, ippAttributes, storeSpoolStatus, deleteSubscription, forceMono: mono, forceDuplex: duplex, forceCopies: copies).ConfigureAwait(false);
 					return res;
@@ -3285,7 +3285,7 @@ namespace Renvolia.Watchdoc.Jobs
 				{
 					// document state to be able to output the custom formatting options again
 					// (custom spooler based queues only do a generic transformation)
-					Document.BlackForced = currentTransformationTicket.ColorMode != TargetColorMode.Monochrome && Document.BlackForced;
+					Document.BlackForced = currentTransformationTicket.ColorMode != TargetColorMode.ForceMono && Document.BlackForced;
 					Document.ColorFound = this.InIsColor;
 					Document.Duplex = this.InIsDuplex;
 					Document.NbCopies = this.InCopies;
@@ -3322,21 +3322,21 @@ namespace Renvolia.Watchdoc.Jobs
 				if (Sioux.IsWarning) Sioux.Warning("Cannot apply transformations to Job[" + JobId + "], because parsing has not completed yet!");
 				return result;
 			}
-			if (SpoolTransformationTicket.ColorMode == TargetColorMode.Monochrome)
+			if (SpoolTransformationTicket.ColorMode == TargetColorMode.ForceMono)
 			{
 				Document.BlackForced = true;
 			}
-			if (SpoolTransformationTicket.DuplexMode == DuplexMode.ForcedSimplex)
+			if (SpoolTransformationTicket.DuplexMode == DuplexMode.ForceSimplex)
 			{
 				Document.PostTransfoDuplex = false;
 			}
 			// Duplex is forced only on duplex-capable queues; forced simplex always applies.
-			if (SpoolTransformationTicket.DuplexMode == DuplexMode.ForcedDuplex && isDuplexCapable)
+			if (SpoolTransformationTicket.DuplexMode == DuplexMode.ForceDuplex && isDuplexCapable)
 			{
 				Document.PostTransfoDuplex = true;
 			}
 			// Forced copies apply only when greater than 0.
-			if (SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.Forced && SpoolTransformationTicket.CopiesMode.NbCopies > 0)
+			if (SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies && SpoolTransformationTicket.CopiesMode.NbCopies > 0)
 			{
 				Document.NbCopies = SpoolTransformationTicket.CopiesMode.NbCopies;
 			}
@@ -3375,21 +3375,19 @@ namespace Renvolia.Watchdoc.Jobs
 			{
 				switch (tx.Type)
 				{
-					case FinishingOption.AutoMode:
+					case FinishingOption.Color:
 						colorInJobConfiguration = true;
 						break;
 
-					case FinishingOption.BookletForceSimplex:
+					case FinishingOption.ToSimplex:
 						forceSimplex = true;
 						break;
-					case FinishingOption.ForceSimplex:
-						forceSimplex = true;
-						break;
-					case FinishingOption.ForceDuplex:
+					case FinishingOption.ToDuplexLongEdge:
+					case FinishingOption.ToDuplexShortEdge:
 						forceDuplex = true;
 						break;
 
-					case FinishingOption.ForceNbCopies:
+					case FinishingOption.ChangeCopies:
 						// Only the first copies instruction counts. For billing codes, the last
 						// one wins.
 						if (copyInJobConfiguration == null)
@@ -3398,68 +3396,68 @@ namespace Renvolia.Watchdoc.Jobs
 						}
 						break;
 
-					case FinishingOption.UpdateBillingCode:
+					case FinishingOption.ChangeBillingCode:
 						Code = tx.BillingCode;
 						break;
 				}
 			}
 
 			// On this case force inverse color after color transformation
-			if (ticket.ColorMode == TargetColorMode.Inverse ||
-				ticket.ColorMode == TargetColorMode.MonochromeInverse)
+			if (ticket.ColorMode == TargetColorMode.SuggestMono ||
+				ticket.ColorMode == TargetColorMode.ConvertToMono)
 			{
 				// Flags are only added with OR and never cleared here, so repeated calls
 				// accumulate them.
-				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.MODIFY_FORCE;
+				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.Suggested;
 			}
-			else if (ticket.ColorMode == TargetColorMode.Monochrome)
+			else if (ticket.ColorMode == TargetColorMode.ForceMono)
 			{
-				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.MODIFY_BLACK;
+				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.Forced;
 			}
-			if ((!colorInJobConfiguration && (ticket.ColorMode == TargetColorMode.Inverse || ticket.ColorMode == TargetColorMode.MonochromeInverse )) ||
-				(colorInJobConfiguration && ticket.ColorMode == TargetColorMode.Auto && this.IsColor))
+			if ((!colorInJobConfiguration && (ticket.ColorMode == TargetColorMode.SuggestMono || ticket.ColorMode == TargetColorMode.ConvertToMono )) ||
+				(colorInJobConfiguration && ticket.ColorMode == TargetColorMode.AsIs && this.IsColor))
 			{
-				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.MODIFY_AUTO;
+				this.ColorTransformation = this.ColorTransformation | FinishingModificationType.UserDefined;
 			}
 
 
 
-			if (ticket.DuplexMode == DuplexMode.Tabletop ||
-				ticket.DuplexMode == DuplexMode.DuplexBooklet ||
-				ticket.DuplexMode == DuplexMode.DuplexTumble ||
-				ticket.DuplexMode == DuplexMode.SimplexBooklet)
+			if (ticket.DuplexMode == DuplexMode.ConvertToSimplex ||
+				ticket.DuplexMode == DuplexMode.SuggestDuplex ||
+				ticket.DuplexMode == DuplexMode.ConvertToDuplex ||
+				ticket.DuplexMode == DuplexMode.SuggestSimplex)
 			{
-				this.DuplexTransformation = this.DuplexTransformation | FinishingModificationType.MODIFY_FORCE;
+				this.DuplexTransformation = this.DuplexTransformation | FinishingModificationType.Suggested;
 			}
-			else if (ticket.DuplexMode == DuplexMode.ForcedSimplex
-						|| ticket.DuplexMode == DuplexMode.ForcedDuplex)
+			else if (ticket.DuplexMode == DuplexMode.ForceSimplex
+						|| ticket.DuplexMode == DuplexMode.ForceDuplex)
 			{
-				this.DuplexTransformation = this.DuplexTransformation | FinishingModificationType.MODIFY_BLACK;
+				this.DuplexTransformation = this.DuplexTransformation | FinishingModificationType.Forced;
 			}
-			if ((ticket.DuplexMode == DuplexMode.Tabletop || ticket.DuplexMode == DuplexMode.DuplexTumble) && !forceDuplex
-				|| ((ticket.DuplexMode == DuplexMode.DuplexBooklet || ticket.DuplexMode == DuplexMode.SimplexBooklet) && !forceSimplex)
-				|| (ticket.DuplexMode == DuplexMode.Simplex && (!IsDuplex && forceSimplex || IsDuplex && forceDuplex)))
+			if ((ticket.DuplexMode == DuplexMode.ConvertToSimplex || ticket.DuplexMode == DuplexMode.ConvertToDuplex) && !forceDuplex
+				|| ((ticket.DuplexMode == DuplexMode.SuggestDuplex || ticket.DuplexMode == DuplexMode.SuggestSimplex) && !forceSimplex)
+				|| (ticket.DuplexMode == DuplexMode.AsIs && (!IsDuplex && forceSimplex || IsDuplex && forceDuplex)))
 			{ // apply duplex transform
-				DuplexTransformation = DuplexTransformation | FinishingModificationType.MODIFY_AUTO;
+				DuplexTransformation = DuplexTransformation | FinishingModificationType.UserDefined;
 			}
 
-			if (ticket.CopiesMode.Mode == NbCopiesMode.Saturation)
+			if (ticket.CopiesMode.Mode == NbCopiesMode.SuggestNbCopies)
 			{ // applying saturation level to copies
-				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.MODIFY_FORCE;
+				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.Suggested;
 			}
-			else if (ticket.CopiesMode.Mode == NbCopiesMode.Forced)
+			else if (ticket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies)
 			{ // case of forced nbCopies !
-				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.MODIFY_BLACK;
+				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.Forced;
 			}
-			if ((ticket.CopiesMode.Mode == NbCopiesMode.Saturation && (copyInJobConfiguration == null || (copyInJobConfiguration.NbCopies != ticket.CopiesMode.NbCopies))) ||
-				(ticket.CopiesMode.Mode == NbCopiesMode.Normal && copyInJobConfiguration != null))
+			if ((ticket.CopiesMode.Mode == NbCopiesMode.SuggestNbCopies && (copyInJobConfiguration == null || (copyInJobConfiguration.NbCopies != ticket.CopiesMode.NbCopies))) ||
+				(ticket.CopiesMode.Mode == NbCopiesMode.AsIs && copyInJobConfiguration != null))
 			{ // apply custom copies transform
-				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.MODIFY_AUTO;
+				this.CopiesTransformation = this.CopiesTransformation | FinishingModificationType.UserDefined;
 			}
 
 			// Only the first page-deletion descriptor is used. Duplicates and out-of-range page
 			// numbers are not counted.
-			var deletePagesDescriptor = transformations.FirstOrDefault(t => t.Type == FinishingOption.DeletePagesByNumber);
+			var deletePagesDescriptor = transformations.FirstOrDefault(t => t.Type == FinishingOption.DeletePages);
 			if (deletePagesDescriptor != null)
 			{
 				var blackPages = 0;
@@ -3665,7 +3663,7 @@ namespace Renvolia.Watchdoc.Jobs
 			var ticket = SpoolTransformationTicket;
 			// Ticket mapping: Monochrome forces mono, ForcedDuplex forces duplex, Tabletop forces
 			// simplex and Forced copies give a count. Anything else is null, meaning no override.
-			return Cost(token, queue, ticket.ColorMode == TargetColorMode.Monochrome ? true : (bool?) null, ticket.DuplexMode == DuplexMode.ForcedDuplex ? true : ticket.DuplexMode == DuplexMode.Tabletop ? false: (bool?)null, ticket.CopiesMode.Mode == NbCopiesMode.Forced? ticket.CopiesMode.NbCopies : (int?)null);
+			return Cost(token, queue, ticket.ColorMode == TargetColorMode.ForceMono ? true : (bool?) null, ticket.DuplexMode == DuplexMode.ForceDuplex ? true : ticket.DuplexMode == DuplexMode.ConvertToSimplex ? false: (bool?)null, ticket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies? ticket.CopiesMode.NbCopies : (int?)null);
 		}
 
 		/// <summary>Compute the cost of this job</summary>

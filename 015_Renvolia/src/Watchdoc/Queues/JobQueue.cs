@@ -1492,7 +1492,7 @@ namespace Renvolia.Watchdoc.Queues
                         }
                         else
 						{
-							job.SpoolTransformationTicket.ColorMode = FinishingEdition.TargetColorMode.Mono;
+							job.SpoolTransformationTicket.ColorMode = FinishingEdition.TargetColorMode.ForceMono;
 							job.ColorTransformation = FinishingEdition.FinishingModificationType.Forced;
 							job.Document.BlackForced = true;
 						}
@@ -1534,7 +1534,7 @@ namespace Renvolia.Watchdoc.Queues
                         }
                         else if (
 							editorCaps != null &&
-							!editorCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.Landscape : FinishingEdition.PlexingMode.Portrait)
+							!editorCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.DuplexShortEdge : FinishingEdition.PlexingMode.DuplexLongEdge)
 						   )
 						{
 							Sioux.Warning($"Job[{job.JobId}] should force duplex but spool transformation cannot apply (spool format is {job.SpoolFormat})");
@@ -1544,7 +1544,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							// Reached only for jobs with more than one logical page; a single-page
 							// job is left unchanged with no warning.
-							job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.Forced;
+							job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.ForceDuplex;
 							job.DuplexTransformation = FinishingEdition.FinishingModificationType.Forced;
 							// pour le preview
 							job.Document.PostTransfoDuplex = true;
@@ -1560,7 +1560,7 @@ namespace Renvolia.Watchdoc.Queues
 						// Landscape pages are checked for landscape duplex, all others for
 						// portrait.
 						if (editorCaps != null &&
-							!editorCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.Landscape : FinishingEdition.PlexingMode.Portrait))
+							!editorCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.DuplexShortEdge : FinishingEdition.PlexingMode.DuplexLongEdge))
 						{
 							Sioux.Warning($"Job[{job.JobId}] should suggest duplex but spool transformation cannot apply (spool format is {job.SpoolFormat})");
                             this.Context.Statistics.FailureSafeAddDocument(job, FailureCode.JobError, FailureType.Transformation, "Cound not suggest duplex", $"could not suggest duplex, spool format is {job.SpoolFormat}");
@@ -1569,7 +1569,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							if (!job.IsDuplex && job.LogicalPages > 1)
 							{
-								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.Suggested;
+								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.SuggestDuplex;
 							}
 							job.DuplexTransformation = FinishingEdition.FinishingModificationType.Suggested;
 						}
@@ -1594,7 +1594,7 @@ namespace Renvolia.Watchdoc.Queues
                         }
                         else if (job.LogicalPages > 1)
 						{
-							job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.OneSidedPortrait;
+							job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.ForceSimplex;
 							job.DuplexTransformation = FinishingEdition.FinishingModificationType.Forced;
 							// pour le preview
 							job.Document.PostTransfoDuplex = false;
@@ -1617,7 +1617,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							if (job.IsDuplex && job.LogicalPages > 1)
 							{
-								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.OneSidedAuto;
+								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.SuggestSimplex;
 							}
 
 							continueNext = true;
@@ -1644,7 +1644,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							job.SpoolTransformationTicket.CopiesMode = new FinishingEdition.CopiesMode
 							{
-								Mode = FinishingEdition.NbCopiesMode.Suggested,
+								Mode = FinishingEdition.NbCopiesMode.SuggestNbCopies,
 								NbCopies = copies
 							};
 						}
@@ -1668,7 +1668,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							job.SpoolTransformationTicket.CopiesMode = new FinishingEdition.CopiesMode
 							{
-								Mode = FinishingEdition.NbCopiesMode.Forced,
+								Mode = FinishingEdition.NbCopiesMode.ForceNbCopies,
 								NbCopies = copies
 							};
 						}
@@ -1773,7 +1773,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							if (job.IsDuplex && job.LogicalPages > 1)
 							{
-								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.OneSidedNoFinishing;
+								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.ConvertToSimplex;
 							}
 							continueNext = true;
 							job.DuplexTransformation = FinishingEdition.FinishingModificationType.Suggested;
@@ -1785,7 +1785,7 @@ namespace Renvolia.Watchdoc.Queues
 					{ // on convertit le job en recto/verso
 						continueNext = true; // because this action can be preceeded by other actions
 						var edCaps = destQueue ?.FinishingEditor.Capabilities;
-						if (edCaps != null && !edCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.Landscape : FinishingEdition.PlexingMode.Portrait))
+						if (edCaps != null && !edCaps.CanChangeDuplexMode(job.Document, job.SpoolFormat, job.PageFormat.IsLandscape ? FinishingEdition.PlexingMode.DuplexShortEdge : FinishingEdition.PlexingMode.DuplexLongEdge))
 						{
 							Sioux.Warning($"Job[{job.JobId}] should convert to duplex but spool transformation cannot apply (spool format is {job.SpoolFormat})");
                             this.Context.Statistics.FailureSafeAddDocument(job, FailureCode.JobError, FailureType.Transformation, "Cound not suggest duplex", $"could not suggest duplex, spool format is {job.SpoolFormat}");
@@ -1794,7 +1794,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							if (!job.IsDuplex && job.LogicalPages > 1)
 							{
-								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.ForcedNoFinishing;
+								job.SpoolTransformationTicket.DuplexMode = FinishingEdition.DuplexMode.ConvertToDuplex;
 							}
 							job.DuplexTransformation = FinishingEdition.FinishingModificationType.Suggested;
 						}
