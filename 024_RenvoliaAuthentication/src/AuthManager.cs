@@ -1089,7 +1089,7 @@ namespace Renvolia.Authentication
 		/// <param name="domain">Nom du domain ('MYDOMAIN') (optionnel si le nom est dans le format « domain/nom »)</param>
 		/// <param name="password">Mot de passe du compte</param>
 		/// <returns></returns>
-		public bool Login(Token token, LoginOptions options, string name, string domain, string password)
+		public bool Login(Token token, LoginOptions options, string name, string domain, string password = null)
 		{
 			CheckIsInitialized();
 			Contract.NotNull(token, nameof(token));

@@ -3035,14 +3035,14 @@ namespace Renvolia.Watchdoc.Jobs
 
 			// Path-based jobs get no ticket id. The document is owned by the ticket unless the
 			// original queue type is Virtual.
-			var spoolInfos = new SpoolTicket(ticketId: (HALJob is IHALJobWithPath) ? null : JobId,
-											 originalJob: this, timestamp: DateTime.Now,
-											 groupId: Queue.Group?.Id,
-											 geoSite: Queue.GeoSiteId,
-											 ownsDocument: Queue.OriginalQueueType != QueueType.Virtual,
+			var spoolInfos = new SpoolTicket(id: (HALJob is IHALJobWithPath) ? null : JobId,
+											 job: this, unblockDate: DateTime.Now,
+											 queueGroup: Queue.Group?.Id,
+											 queueGeosite: Queue.GeoSiteId,
+											 isOriginalQueueBlocking: Queue.OriginalQueueType == QueueType.Block,
 											 protocol,
-											 spoolAttributes: ippAttributes,
-											 jsonSaveEnabled: true);
+											 senderCommands: ippAttributes,
+											 ownsDocument: Queue.OriginalQueueType != QueueType.Virtual);
 
 			if (Sioux.IsInfo)
 			{

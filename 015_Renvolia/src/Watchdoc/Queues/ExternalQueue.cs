@@ -223,7 +223,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			// check if the queue group exist
 			var groupName = node.GetTag("queue-group", "default");
-			var group = context.GetGroup(groupName, checkOnline: false);
+			var group = context.GetGroup(groupName, required: false);
 			if (group == null)
 			{
 				node.CreateNodeIfMissing("queue-group", "external");
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.Queues
 			}
 
 			// check if the queue already exist
-			var existingQueue = context.GetQueue(id, checkOnline: false);
+			var existingQueue = context.GetQueue(id, required: false);
 			if (existingQueue == null)
 			{
 				// create and add the node
@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.Queues
 					throw;
 				}
 				// make sure it is online
-				existingQueue.WarmBoot(attemptRehabilitation: true, initialBoot: false);
+				existingQueue.WarmBoot(init: false);
 				created = true;
 			}
 			else
@@ -276,7 +276,7 @@ namespace Renvolia.Watchdoc.Queues
 				// (case-insensitive), forces the config sync; without either, UpdateInfo gets
 				// forceSync false.
 				bool forceSync = synchronize || (!String.IsNullOrEmpty(serverId2) && context.Server != null && !String.Equals(serverId2, context.Server.Id, StringComparison.OrdinalIgnoreCase));
-				existingQueue.UpdateInfo(node, forceSync, updateStatus: false);
+				existingQueue.UpdateInfo(node, forceSync);
 
 				created = false;
 			}

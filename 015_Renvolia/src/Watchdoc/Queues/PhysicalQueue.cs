@@ -527,7 +527,7 @@ namespace Renvolia.Watchdoc.Queues
 				{ // yes, we have to instance and init the custom splr
 
 					var m_cD = new UniversalDevice(this.Id, this.Name);
-					m_customOutput = CustomSplrPrinter.GetPrinterAsync(Context, Context.Spooler, m_cD, this).GetAwaiter().GetResult();
+					m_customOutput = CustomSplrPrinter.GetPrinterAsync(Context, Context.Spooler, m_cD, this, CancellationToken.None).GetAwaiter().GetResult();
 				}
 
 				// else => custom spooler was enabled and !ShouldBeRestarted => no work to do
@@ -538,7 +538,7 @@ namespace Renvolia.Watchdoc.Queues
 					var m_cCfg = ExtractSpoolingQueueConfig();
 					if (m_cCfg != null)
 					{ // config has updated in the Config property -> save Config
-						Context.Spooler?.UpdateConfig(this.m_id, m_cCfg).GetAwaiter().GetResult();
+						Context.Spooler?.UpdateConfig(this.m_id, m_cCfg, CancellationToken.None).GetAwaiter().GetResult();
 					}
 				}
 			}
@@ -659,7 +659,7 @@ namespace Renvolia.Watchdoc.Queues
 					this.ConfigNode.GetString("spool-transformation/profile", this.Brand),
 					isProtocolCsr,
 					() => this.GetCacheVersion(CacheKeys.IppModelCacheKey),
-					(version, model, capabilities) => SetCacheIppDeviceCapabilities(CacheKeys.IppModelCacheKey, version, model, capabilities));
+					(version, model, capabilities) => SetCacheIppDeviceCapabilities(CacheKeys.IppModelCacheKey, version, model, capabilities), CancellationToken.None);
 			});
 			return b;
 		}
@@ -818,7 +818,7 @@ namespace Renvolia.Watchdoc.Queues
 				var m_cD = new UniversalDevice(this.Id, this.Name);
 
 				//we have all the info needed to build the custom printer of the queue
-				m_customOutput = CustomSplrPrinter.GetPrinterAsync(Context, Context.Spooler, m_cD, this).GetAwaiter().GetResult();
+				m_customOutput = CustomSplrPrinter.GetPrinterAsync(Context, Context.Spooler, m_cD, this, CancellationToken.None).GetAwaiter().GetResult();
 				m_customOutput.Queue = this;
 				m_customOutput.Id = m_id + "_CO";
 			}
@@ -1053,10 +1053,10 @@ namespace Renvolia.Watchdoc.Queues
 						this.ConfigNode.GetString("spool-transformation/profile", this.Brand),
 						isProtocolCsr,
 						() => this.GetCacheVersion(CacheKeys.IppModelCacheKey),
-						(cache, model, capabilities) => SetCacheIppDeviceCapabilities(CacheKeys.IppModelCacheKey, cache, model, capabilities));
+						(cache, model, capabilities) => SetCacheIppDeviceCapabilities(CacheKeys.IppModelCacheKey, cache, model, capabilities), CancellationToken.None);
 
 					//update autodetection
-					await this.Context.FinishingTemplates.AutoDetectFinishingTemplate(this);
+					await this.Context.FinishingTemplates.AutoDetectFinishingTemplate(this, CancellationToken.None);
 
 				});
 			}

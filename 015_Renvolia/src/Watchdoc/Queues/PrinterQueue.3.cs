@@ -88,7 +88,7 @@ namespace Renvolia.Watchdoc.Queues
 
 					// The model is built before the lookup, so a failed lookup still returns a
 					// non-null model alongside a null driver.
-					driver = this.Context.DriverStore.GetModelDescription(model);
+					driver = this.Context.DriverStore.GetModelDescription(model, new StringBuilder());
 
 					if (driver == null)
 					{

@@ -322,7 +322,7 @@ namespace Renvolia.Watchdoc.Scheduling
 			return offset;
 		}
 
-		public void DoAsync(Renvolia.Watchdoc.Jobs.Job job, Operation operation, object parameter, Priority priority, SchedulerEvent callback)
+		public void DoAsync(Renvolia.Watchdoc.Jobs.Job job, Operation operation, object parameter = null, Priority priority = Priority.Normal, SchedulerEvent callback = null)
 		{
 			Contract.NotNull(job, nameof(job));
 

@@ -190,7 +190,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 		}
 
-		public IPaymentTransaction TransactionPerform(Token token, string from, string cardId, double cost, double before, double after, string to, TransactionOperationCode code, string ip, string userAgent, IPaymentTransaction parentTransaction)
+		public IPaymentTransaction TransactionPerform(Token token, string from, string cardId, double cost, double before, double after, string to, TransactionOperationCode code, string ip, string userAgent, IPaymentTransaction parentTransaction = null)
 		{
 			// Start, link and commit are separate statements. If Commit throws, the started row
 			// stays in the table uncommitted.

@@ -229,7 +229,7 @@ namespace Renvolia.Watchdoc.Ticketing
 					modes.Add(AlterFinishingMode.DevModelReplacement);
 				}
 
-				await base.FinishingEditor!.Init(modes, base.Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey));
+				await base.FinishingEditor!.Init(modes, base.Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
 			});
 		}
 
@@ -295,7 +295,7 @@ namespace Renvolia.Watchdoc.Ticketing
 					modes.Add(AlterFinishingMode.DevModelReplacement);
 				}
 
-				await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey));
+				await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
 			});
 		}
 
@@ -714,7 +714,7 @@ namespace Renvolia.Watchdoc.Ticketing
 					// With no spooler, false is returned and the base update is skipped.
 					if (spooler == null) return false;
 
-					TaskHelpers.AwaitCompletion(spooler.UpdateConfig(m_id, newSplrConfig));
+					TaskHelpers.AwaitCompletion(spooler.UpdateConfig(m_id, newSplrConfig, CancellationToken.None));
 				}
 
 				// The custom output is created on the first update that finds a spooler. An
@@ -734,7 +734,7 @@ namespace Renvolia.Watchdoc.Ticketing
 						var spooler = Context.Spooler;
 						if (spooler == null) return false;
 
-						TaskHelpers.AwaitCompletion(spooler.UpdateConfig(m_id, newSplrConfig));
+						TaskHelpers.AwaitCompletion(spooler.UpdateConfig(m_id, newSplrConfig, CancellationToken.None));
 					}
 				}
 
@@ -748,7 +748,7 @@ namespace Renvolia.Watchdoc.Ticketing
                         modes.Add(AlterFinishingMode.DevModelReplacement);
                     }
 
-					await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode!.GetString("spool-transformation/profile", Brand)!, config.IsProtocolEnabled(SendSpoolProtocol.Json), () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey));
+					await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode!.GetString("spool-transformation/profile", Brand)!, config.IsProtocolEnabled(SendSpoolProtocol.Json), () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
 				});
 			}
 			return base.OnAfterUpdateInfo(mustReboot);
