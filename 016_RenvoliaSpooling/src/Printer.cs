@@ -20,6 +20,7 @@ namespace Renvolia.Spooling
 		Retrying = 6,
 		ErrorStored = 7,
 		SenderError = 8,
+		Cancelled = 9,
 	}
 
 	/// <summary>

@@ -2373,7 +2373,7 @@ namespace Renvolia.Watchdoc.Jobs
 					throw new InvalidOperationException("The spool parser '" + page.Parser + "' is invalid for Job[" + m_id + "]");
 				}
 
-				if (!parser.IsSupported(LanguageParserProperty.Bitmap))
+				if (!parser.IsSupported(LanguageParserProperty.jobPreview))
 				{ //non supporté => null
 					return null;
 				}
@@ -3112,7 +3112,7 @@ namespace Renvolia.Watchdoc.Jobs
 				storeLatestStatus?.Invoke(detailedStatus);
 
 				// Non-final statuses only refresh the queued job and the stored status.
-				if (status != SpoolStatus.Completed && status != SpoolStatus.Cancelled && status != SpoolStatus.Error) { return; }
+				if (status != SpoolStatus.Sent && status != SpoolStatus.Cancelled && status != SpoolStatus.Error) { return; }
 
 				if (Context.Statistics.IsReady & needToAddRecordInDB)
 				{
@@ -3120,10 +3120,10 @@ namespace Renvolia.Watchdoc.Jobs
 					{
 						// Completed maps to Printed in history; Cancelled and Error map to
 						// Deleted.
-						var printed = status == SpoolStatus.Completed ? true : false;
+						var printed = status == SpoolStatus.Sent ? true : false;
 						if (newJob.StatId == 0)
 						{
-							newJob.StatId = Context.Statistics.DocumentAddOperation(newJob, status == SpoolStatus.Completed ? DocumentStatusCode.Printed : DocumentStatusCode.Deleted, false, false, newJob.TransactionId, null, null);
+							newJob.StatId = Context.Statistics.DocumentAddOperation(newJob, status == SpoolStatus.Sent ? DocumentStatusCode.Printed : DocumentStatusCode.Deleted, false, false, newJob.TransactionId, null, null);
 							Context.Statistics.DocumentAddRoles(newJob.StatId, newJob.Token);
 						}
 						else
@@ -3137,7 +3137,7 @@ namespace Renvolia.Watchdoc.Jobs
 					}
 				}
 
-				if (status == SpoolStatus.Completed)
+				if (status == SpoolStatus.Sent)
 				{
 					newJob.HistoryStatusCode = DocumentStatusCode.Printed;
 					newJob.StatusChanged(HALJobStatus.Printed);

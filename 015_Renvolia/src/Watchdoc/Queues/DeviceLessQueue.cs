@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.Queues
 				catch (Exception e) when (!e.IsFatalError())
 				{
 					Sioux.Error(String.Format("Failed to pay for remote job {0} ({1}, {2} pages, {3} units) for queue {4}", log.JobId, log.Station, log.Pages, log.Cost, this.m_id), e);
-					this.Context.Statistics.FailureAddDocument(job, FailureCode.Other, FailureType.Error, "Failed to pay for a job", "Failed to pay log entry " + log.JobId + " (" + log.Pages + " pages, " + log.Cost + " units) for queue " + this.m_id + " : " + e.Message);
+					this.Context.Statistics.FailureAddDocument(job, FailureCode.Unknown, FailureType.Error, "Failed to pay for a job", "Failed to pay log entry " + log.JobId + " (" + log.Pages + " pages, " + log.Cost + " units) for queue " + this.m_id + " : " + e.Message);
 				}
 			}
 			return transaction;

@@ -77,4 +77,23 @@ namespace Renvolia.Watchdoc.Queues
         public int? Typical;
         public string Class;
     }
+
+    /// <summary>
+    /// Index of a supply in the monitoring node of a queue status, in the order of its INKLEVEL.n values
+    /// </summary>
+    public enum SupplyLevel
+    {
+        TonerBlack = 0,
+        TonerCyan = 1,
+        TonerMagenta = 2,
+        TonerYellow = 3,
+        DrumBlack = 4,
+        DrumCyan = 5,
+        DrumMagenta = 6,
+        DrumYellow = 7,
+        Fuser = 8,
+        Transfer = 9,
+        Wasteuse = 10,
+        Staples = 11,
+    }
 }

@@ -643,14 +643,14 @@ namespace Renvolia.Watchdoc.Queues
 				var modes = new List<AlterFinishingMode>
 				{
 					//all output modes, need all finishing methods
-					AlterFinishingMode.FinishingOnly,
+					AlterFinishingMode.IppAttribute,
 				};
 
 				var isProtocolCsr = queueCfg.IsProtocolEnabled(SendSpoolProtocol.Csr);
 				//emf output mode: need all finishing methods (finishing and scripting)
 				if (queueCfg.IsProtocolEnabled(SendSpoolProtocol.Emf) | isProtocolCsr)
 				{
-					modes.Add(AlterFinishingMode.FinishingAndScripting);
+					modes.Add(AlterFinishingMode.SpoolTransfo);
 				}
 
 				await this.FinishingEditor.Init(
@@ -1037,14 +1037,14 @@ namespace Renvolia.Watchdoc.Queues
 					var modes = new List<AlterFinishingMode>
 					{
 						//all output modes, need all finishing methods
-						AlterFinishingMode.FinishingOnly,
+						AlterFinishingMode.IppAttribute,
 					};
 
 					var isProtocolCsr = queueCfg.IsProtocolEnabled(SendSpoolProtocol.Csr);
 					//emf output mode: need all finishing methods (finishing and scripting)
 					if (queueCfg.IsProtocolEnabled(SendSpoolProtocol.Emf) | isProtocolCsr)
 					{
-						modes.Add(AlterFinishingMode.FinishingAndScripting);
+						modes.Add(AlterFinishingMode.SpoolTransfo);
 					}
 
 					await this.FinishingEditor.Init(

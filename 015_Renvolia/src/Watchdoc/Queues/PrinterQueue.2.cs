@@ -217,7 +217,7 @@ namespace Renvolia.Watchdoc.Queues
 						{
 							Sioux.Error("Cannot remap redirection target '" + queueTarget + "' because its type could not be figured out! Please that the 'queue-type' field is present and valid!");
 						}
-						else if (type == HAL.QueueType.Real)
+						else if (type == HAL.QueueType.Virtual)
 						{
 							Sioux.Error("Cannot remap redirection target '" + queueTarget + "' because it is a Virtual Queue and it cannot use '" + Id + "' as a source!");
 						}
@@ -276,7 +276,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			SynchConfigWithDatabase();
 
-			if (Sioux.IsProfile && IsEnabled && Type != HAL.QueueType.Pool)
+			if (Sioux.IsProfile && IsEnabled && Type != HAL.QueueType.UseGroup)
 			{
 				Sioux.Verbose("Queue '" + Name + "' enabled");
 			}

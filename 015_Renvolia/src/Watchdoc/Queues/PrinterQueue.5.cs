@@ -243,7 +243,7 @@ namespace Renvolia.Watchdoc.Queues
 				if (!this.SelectPmvCode(token, job, out codes))
 				{
 					if (Sioux.IsWarning) Sioux.Warning("No pmv found for external " + job);
-					this.Context.Statistics.FailureAddDocument(job, FailureCode.NoPmvFound, FailureType.NoPmvFound, "Pmv not found !", "No pmv found for external " + job);
+					this.Context.Statistics.FailureAddDocument(job, FailureCode.JobError, FailureType.NoPmvFound, "Pmv not found !", "No pmv found for external " + job);
 					job.Dispose();
 					return null;
 				}

@@ -55,7 +55,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		{
 			// Only LocalRedirection and SelfHostedTerminal queues are queued; other types are
 			// ignored.
-			if (queue.Type != Renvolia.Watchdoc.HAL.QueueType.LocalRedirection && queue.Type != QueueType.SelfHostedTerminal)
+			if (queue.Type != Renvolia.Watchdoc.HAL.QueueType.Proxy && queue.Type != QueueType.SelfHostedTerminal)
 			{
 				return;
 			}

@@ -221,12 +221,12 @@ namespace Renvolia.Watchdoc.Ticketing
 			_ = Task.Run(async () =>
 			{
 				var config = this.ExtractSpoolingQueueConfig();
-				var modes = new List<AlterFinishingMode> { AlterFinishingMode.JobTicketVersionChange };
+				var modes = new List<AlterFinishingMode> { AlterFinishingMode.IppAttribute };
 
 				bool applyOnForm = config.IsProtocolEnabled(SendSpoolProtocol.Json);
 				if (config.IsProtocolEnabled(SendSpoolProtocol.Pull) | applyOnForm)
 				{
-					modes.Add(AlterFinishingMode.DevModelReplacement);
+					modes.Add(AlterFinishingMode.SpoolTransfo);
 				}
 
 				await base.FinishingEditor!.Init(modes, base.Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
@@ -287,12 +287,12 @@ namespace Renvolia.Watchdoc.Ticketing
 			_ = Task.Run(async () =>
 			{
 				var config = this.ExtractSpoolingQueueConfig();
-				var modes = new List<AlterFinishingMode> { AlterFinishingMode.JobTicketVersionChange };
+				var modes = new List<AlterFinishingMode> { AlterFinishingMode.IppAttribute };
 
 				bool applyOnForm = config.IsProtocolEnabled(SendSpoolProtocol.Json);
 				if (config.IsProtocolEnabled(SendSpoolProtocol.Pull) | applyOnForm)
 				{
-					modes.Add(AlterFinishingMode.DevModelReplacement);
+					modes.Add(AlterFinishingMode.SpoolTransfo);
 				}
 
 				await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode.GetString("spool-transformation/profile", Brand)!, applyOnForm, () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
@@ -741,11 +741,11 @@ namespace Renvolia.Watchdoc.Ticketing
 				_ = Task.Run(async () =>
 				{
 					var config = this.ExtractSpoolingQueueConfig();
-					var modes = new List<AlterFinishingMode> { AlterFinishingMode.JobTicketVersionChange };
+					var modes = new List<AlterFinishingMode> { AlterFinishingMode.IppAttribute };
 
 					if (config.IsProtocolEnabled(SendSpoolProtocol.Pull) | config.IsProtocolEnabled(SendSpoolProtocol.Json))
 					{
-                        modes.Add(AlterFinishingMode.DevModelReplacement);
+                        modes.Add(AlterFinishingMode.SpoolTransfo);
                     }
 
 					await FinishingEditor!.Init(modes, Context.SpoolEditor!, ConfigNode!.GetString("spool-transformation/profile", Brand)!, config.IsProtocolEnabled(SendSpoolProtocol.Json), () => GetCacheVersion(PrinterQueue.CacheKeys.IppModelCacheKey), null, CancellationToken.None);
@@ -946,7 +946,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			var halJob = new UniversalJob(id, storeJob.OriginalJobSource, storeJob.OriginalJobId, printer.Device!, storeJob.GetReadStream, storeJob.GetEditableFile, () => m_customOutput.Store!.RemoveJob(id, Id))
 			{
 				Title = title,
-				Status = (HALJobStatus)JobStatus.Spooling,
+				Status = HALJobStatus.Spooling,
 				ExpectedSize = spoolSize,
 				Date = spooledDate,
 				DateCreated = spooledDate,
@@ -990,7 +990,7 @@ namespace Renvolia.Watchdoc.Ticketing
 				// Error. Killing the job
 				Sioux.Error($"Failed to store upload chunk of {data.Count} bytes for Job[{job.JobId}] on Queue {Id}: [{e.GetType().GetFriendlyName()}] {e.Message}");
 				// Any store failure aborts the job and raises the status event before rethrowing.
-				uJob.Status = (HALJobStatus)JobStatus.Aborted;
+				uJob.Status = HALJobStatus.Aborted;
 				uJob.Printer.JobStatusChanged?.Invoke(uJob.Printer, new JobEventArgs(job.JobId, HALJobStatus.Aborted));
 				throw;
 			}
@@ -1021,7 +1021,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			// Reads switch to the finished store job's stream before the job is marked Spooled.
 			uJob.SetGetReadStream(storeJob.GetReadStream);
 
-			uJob.Status = (HALJobStatus)JobStatus.Spooled;
+			uJob.Status = HALJobStatus.Spooled;
 			uJob.Printer.JobStatusChanged?.Invoke(uJob.Printer, new JobEventArgs(job.JobId, HALJobStatus.Spooled));
 			// -1 means the store reported no spool size.
 			return storeJob.SpoolSize ?? -1;
@@ -1042,7 +1042,7 @@ namespace Renvolia.Watchdoc.Ticketing
 			// The store abort completes before the job is marked Aborted and the event is raised.
 			await storeJob.AbortJobAsync(job.JobId, Id, ct);
 
-			uJob.Status = (HALJobStatus)JobStatus.Aborted;
+			uJob.Status = HALJobStatus.Aborted;
 			uJob.StatusMessage = "JobCancelled";
 			uJob.Printer.JobStatusChanged?.Invoke(uJob.Printer, new JobEventArgs(job.JobId, HALJobStatus.Aborted));
 		}
