@@ -3118,7 +3118,7 @@ namespace Renvolia.Watchdoc.Jobs
 				{
 					try
 					{
-						// Completed maps to Printed in history; Cancelled and Error map to
+						// Sent maps to Printed in history; Cancelled and Error map to
 						// Deleted.
 						var printed = status == SpoolStatus.Sent ? true : false;
 						if (newJob.StatId == 0)

@@ -53,7 +53,7 @@ namespace Renvolia.Watchdoc.Ticketing
 
 		public void LocalConfigChanged(IPrinterQueue queue)
 		{
-			// Only LocalRedirection and SelfHostedTerminal queues are queued; other types are
+			// Only Proxy and SelfHostedTerminal queues are queued; other types are
 			// ignored.
 			if (queue.Type != Renvolia.Watchdoc.HAL.QueueType.Proxy && queue.Type != QueueType.SelfHostedTerminal)
 			{
