@@ -36,9 +36,9 @@ namespace Renvolia.WES.Java
 
 		/// <summary>Process the account log of a completed job</summary>
 		/// <param name="jsonJob"></param>
-		public abstract Task<IEnumerable<HALLogEntry>> ParseAccountingLog(object jsonJob, CancellationToken ct);
+		public virtual Task<IEnumerable<HALLogEntry>> ParseAccountingLog(object jsonJob, CancellationToken ct) => throw new NotSupportedException();
 
-		public abstract Task<IEnumerable<HALLogEntry>> ParseAccountingLogAsJson(JsonValue jsonJob, CancellationToken ct);
+		public virtual Task<IEnumerable<HALLogEntry>> ParseAccountingLogAsJson(JsonValue jsonJob, CancellationToken ct) => throw new NotSupportedException();
 
 		#endregion
 

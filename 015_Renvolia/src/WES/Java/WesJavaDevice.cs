@@ -37,14 +37,15 @@ namespace Renvolia.WES.Java
 
 		/// <summary>Get the Url used to send authenticated commands to the device</summary>
 		/// <returns></returns>
-		protected abstract ValueTask<string> GetEntryPointUrl(CancellationToken ct);
+		protected virtual ValueTask<string> GetEntryPointUrl(CancellationToken ct) => throw new NotSupportedException();
 		/// <summary>Get the port where HTTP commands should be sent</summary>
 		/// <returns></returns>
-		protected abstract int GetEntryPointPort();
+		protected virtual int GetEntryPointPort() => throw new NotSupportedException();
 
-		public abstract Task<bool> InstallApplicationAsync(CancellationToken ct);
+		/// <summary>A device whose application is not installed from here answers false.</summary>
+		public virtual Task<bool> InstallApplicationAsync(CancellationToken ct) => Task.FromResult(false);
 
-		public abstract Task<bool> UninstallApplicationAsync(CancellationToken ct);
+		public virtual Task<bool> UninstallApplicationAsync(CancellationToken ct) => Task.FromResult(false);
 
 		#endregion
 

@@ -111,6 +111,21 @@ namespace Renvolia.WES.Kyocera
             }
         }
 
+        protected override object GetRoutingParams()
+        {
+            return new { deviceId = QueueId };
+        }
+
+        protected override Task<RpcCallResponse> OnAfterLogin(bool hasJobs)
+        {
+            return Task.FromResult(new RpcCallResponse
+            {
+                Success = true,
+                Action = RpcAction.Redirect,
+                ActionParam = ActionUrl("Jobs", "HyPASWeb30", new { deviceId = QueueId })
+            });
+        }
+
     }
 
     [MvcController(ControllerName = "HyPASWeb30", VirtualPath = "~/3.0/Web")]

@@ -254,8 +254,9 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 		#region Security : Login
 
+		/// <summary>A device with no admin login on its panel answers 404.</summary>
 		[HttpPost]
-		public abstract Task<DspResult> AdminLogin();
+		public virtual Task<DspResult> AdminLogin() => Task.FromResult(this.Failed(HttpStatusCode.NotFound));
 
 		/// <summary>
 		/// Keyboard or card login. Each mode is accepted only when its authentication is enabled on
@@ -720,7 +721,8 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 		abstract protected Task<RpcCallResponse> OnAfterLogin(bool hasJobs);
 
-		abstract protected Task<RpcCallResponse> OnAfterBillingCodeSelection();
+		/// <summary>Billing code selection is accepted with no further action.</summary>
+		protected virtual Task<RpcCallResponse> OnAfterBillingCodeSelection() => Task.FromResult(new RpcCallResponse { Success = true });
 
 		[HttpPost]
 		public async Task<DspResult>  UnregisterCard()

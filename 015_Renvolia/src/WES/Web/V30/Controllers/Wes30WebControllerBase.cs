@@ -49,7 +49,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 		/// <summary>
 		/// Used by JobPreview when no user is connected and m_redirectWhenNoUser is set.
 		/// </summary>
-		protected abstract DspResult RedirectToLogin();
+		protected virtual DspResult RedirectToLogin() => DspResult.Forbidden;
 
 		/// <summary>
 		/// When false, login pages keep an open session and previews are served without a connected
