@@ -72,7 +72,7 @@ namespace Renvolia.WES
 
 		public bool CanPrintJob(Job job, JobQueue queue, bool canPrintColor, bool canPrintLarge, Persona userRights, out string messageKey, bool ignoreRights = false)
 		{
-			if (job.Status == HALJobStatus.Complete)
+			if (job.Status == HALJobStatus.Completed)
 			{
 				messageKey = "common/notsupported/message/error";
 				return false;

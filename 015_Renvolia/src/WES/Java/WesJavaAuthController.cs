@@ -39,7 +39,7 @@ namespace Renvolia.WES.Java
 			return this.Result(res);
 		}
 
-		protected virtual async Task<(WesLoginResult, WesError)> PerformLogin()
+		protected virtual async Task<(WesLoginResult Result, WesError Error)> PerformLogin()
 		{
 			// A session left open by an earlier user is closed first, so a failed or anonymous
 			// sign-in never runs on top of the previous user's session.

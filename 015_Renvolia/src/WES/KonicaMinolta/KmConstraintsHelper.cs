@@ -3,7 +3,6 @@ using Renvolia.WES.KonicaMinolta.Scan.Models;
 using Renvolia.WES.Scan;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
-using static Renvolia.Watchdoc.SpoolMonitor.WES.Scan.ConstraintExtensions;
 
 namespace Renvolia.WES.KonicaMinolta
 {

@@ -103,7 +103,7 @@ namespace Renvolia.WES.OpenPlatform
 						// give 3.
 						hallogEntry.Pages = hallogEntry.IsDuplex ? hallogEntry.LogicalPages / 2 : hallogEntry.LogicalPages;
 
-						hallogEntry.Status = wn == WorkflowNames.EmailSend ? DocumentStatusCode.Email : DocumentStatusCode.Filed;
+						hallogEntry.Status = wn == WorkflowNames.EmailSend ? DocumentStatusCode.Emailed : DocumentStatusCode.Filed;
 
 						// Desitnation Handling
 

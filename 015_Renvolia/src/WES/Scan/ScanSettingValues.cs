@@ -261,7 +261,7 @@ namespace Renvolia.WES.Scan
 		/// Builds a one-entry closed set whose default is that entry, so IsValid holds. Null is
 		/// allowed only when the value is null.
 		/// </summary>
-		public static ScanSettingValues FromValue<T>(T value, bool shouldBeDisplayed, int? displayPosition = null)
+		public static ScanSettingValues FromValue<T>(T value, bool shouldBeDisplayed = true, int? displayPosition = null)
 		{
 			var jsonValue = JsonValue.FromValue(value);
 			return new ScanSettingValues()
@@ -275,7 +275,7 @@ namespace Renvolia.WES.Scan
 			};
 		}
 
-		public static ScanSettingValues FromValuesAllowingNull<T>(List<T> values, bool shouldBeDisplayed, int? defaultValueIndex = null, int? displayPosition = null)
+		public static ScanSettingValues FromValuesAllowingNull<T>(List<T> values, bool shouldBeDisplayed = true, int? defaultValueIndex = null, int? displayPosition = null)
 		{
 			var available = values.Select(v => JsonValue.FromValue(v)).ToList();
 			// The index points into values, not into the converted list. Without an index the
@@ -315,7 +315,7 @@ namespace Renvolia.WES.Scan
 			};
 		}
 
-		public static ScanSettingValues FromValues<T>(List<T> values, bool shouldBeDisplayed, int? defaultValueIndex = null, int? displayPosition = null)
+		public static ScanSettingValues FromValues<T>(List<T> values, bool shouldBeDisplayed = true, int? defaultValueIndex = null, int? displayPosition = null)
 		{
 			Contract.NotNull(values, nameof(values));
 			var available = values.Select(v => JsonValue.FromValue(v)).ToList();
@@ -342,7 +342,7 @@ namespace Renvolia.WES.Scan
 			};
 		}
 
-		public static ScanSettingValues FromRange(int min, int max, bool shouldBeDisplayed, int? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
+		public static ScanSettingValues FromRange(int min, int max, bool shouldBeDisplayed = true, int? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
 		{
 			return FromRange(
 				JsonNumber.Return(min),
@@ -357,7 +357,7 @@ namespace Renvolia.WES.Scan
 		/// <summary>
 		/// Unlike the int and double overloads, canBeNull comes before defaultValue here.
 		/// </summary>
-		public static ScanSettingValues FromRange(float min, float max, bool shouldBeDisplayed, bool canBeNull = false, float? defaultValue = null, int? displayPosition = null)
+		public static ScanSettingValues FromRange(float min, float max, bool shouldBeDisplayed = true, bool canBeNull = false, float? defaultValue = null, int? displayPosition = null)
 		{
 			return FromRange(
 				JsonNumber.Return(min),
@@ -369,7 +369,7 @@ namespace Renvolia.WES.Scan
 				displayPosition);
 		}
 
-		public static ScanSettingValues FromRange(double min, double max, bool shouldBeDisplayed, double? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
+		public static ScanSettingValues FromRange(double min, double max, bool shouldBeDisplayed = true, double? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
 		{
 			return FromRange(
 				JsonNumber.Return(min),

@@ -59,57 +59,56 @@ namespace Renvolia.WES.Web
 					var type = modification.Type;
 					switch (type)
 					{
-						case FinishingOption.SetToken:
+						case FinishingOption.AddJobToken:
 						{
 							editing.JobToken = modification.JobToken;
 							break;
 						}
-						case FinishingOption.SetBillingCode:
+						case FinishingOption.ChangeBillingCode:
 						{
 							editing.BillingCode = modification.BillingCode;
 							break;
 						}
-						case FinishingOption.SetComputerName:
+						case FinishingOption.ChangeComputerName:
 						{
 							editing.ComputerName = modification.ComputerName;
 							break;
 						}
-						case FinishingOption.SetCopies:
+						case FinishingOption.ChangeCopies:
 						{
 							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.Specified, NbCopies = modification.NbCopies };
 							break;
 						}
-						case FinishingOption.SetJobName:
+						case FinishingOption.ChangeJobName:
 						{
 							editing.JobName = modification.JobName;
 							break;
 						}
-						case FinishingOption.SetUserName:
+						case FinishingOption.ChangeUserName:
 						{
 							editing.UserName = modification.UserName;
 							break;
 						}
-						case FinishingOption.SetColor:
+						case FinishingOption.Color:
 						{
-							// SetColor can only switch a job to colour; nothing here selects
+							// Color can only switch a job to colour; nothing here selects
 							// monochrome.
 							editing.ColorMode = TargetColorMode.Color;
 							break;
 						}
-						case FinishingOption.SetPagesToDelete:
+						case FinishingOption.DeletePages:
 						{
 							editing.PagesToDelete = modification.PageNumbers;
 							break;
 						}
-						// SetPagesToDuplicate, SetDuplex and SetTumble all write DuplexMode, so
+						// ToDuplexLongEdge and ToDuplexShortEdge both write DuplexMode, so
 						// whichever comes last in the list decides long or short edge.
-						case FinishingOption.SetPagesToDuplicate:
-						case FinishingOption.SetDuplex:
+						case FinishingOption.ToDuplexLongEdge:
 						{
 							editing.DuplexMode = DuplexMode.LongEdge;
 							break;
 						}
-						case FinishingOption.SetTumble:
+						case FinishingOption.ToDuplexShortEdge:
 						{
 							editing.DuplexMode = DuplexMode.ShortEdge;
 							break;
@@ -201,53 +200,52 @@ namespace Renvolia.WES.Web
 				var type = modification.Type;
 				switch (type)
 				{
-					case FinishingOption.SetToken:
+					case FinishingOption.AddJobToken:
 						{
 							editing.JobToken = modification.JobToken;
 							break;
 						}
-					case FinishingOption.SetBillingCode:
+					case FinishingOption.ChangeBillingCode:
 						{
 							editing.BillingCode = modification.BillingCode;
 							break;
 						}
-					case FinishingOption.SetComputerName:
+					case FinishingOption.ChangeComputerName:
 						{
 							editing.ComputerName = modification.ComputerName;
 							break;
 						}
-					case FinishingOption.SetCopies:
+					case FinishingOption.ChangeCopies:
 						{
 							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.Specified, NbCopies = modification.NbCopies };
 							break;
 						}
-					case FinishingOption.SetJobName:
+					case FinishingOption.ChangeJobName:
 						{
 							editing.JobName = modification.JobName;
 							break;
 						}
-					case FinishingOption.SetUserName:
+					case FinishingOption.ChangeUserName:
 						{
 							editing.UserName = modification.UserName;
 							break;
 						}
-					case FinishingOption.SetColor:
+					case FinishingOption.Color:
 						{
 							editing.ColorMode = TargetColorMode.Color;
 							break;
 						}
-					case FinishingOption.SetPagesToDelete:
+					case FinishingOption.DeletePages:
 						{
 							editing.PagesToDelete = modification.PageNumbers;
 							break;
 						}
-					case FinishingOption.SetPagesToDuplicate:
-					case FinishingOption.SetDuplex:
+					case FinishingOption.ToDuplexLongEdge:
 						{
 							editing.DuplexMode = DuplexMode.LongEdge;
 							break;
 						}
-					case FinishingOption.SetTumble:
+					case FinishingOption.ToDuplexShortEdge:
 						{
 							editing.DuplexMode = DuplexMode.ShortEdge;
 							break;
