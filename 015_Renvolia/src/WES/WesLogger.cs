@@ -59,7 +59,7 @@ namespace Renvolia.WES
 				path = queue.ConfigNode.GetString("netpod/wes/traces/path", null);
 			}
 			this.Level = level;
-			this.Logger = LegacyLogger.GetLogger(queue.Id, level, path, clock);
+			this.Logger = LegacyLogger.GetLogger(queue.Id, (SiouxLevel)level, path, clock);
 			this.Clock = clock ?? SystemClock.Instance;
 			// The BCL system zone turns instants into local wall-clock times in the banners.
 			this.Zone = DateTimeZoneProviders.Bcl.GetSystemDefault();
@@ -71,7 +71,7 @@ namespace Renvolia.WES
 		{
 			Contract.NotNull(ctx, "ctx");
 			this.Clock = clock ?? SystemClock.Instance;
-			this.Logger = LegacyLogger.GetLogger(id, level, path, clock);
+			this.Logger = LegacyLogger.GetLogger(id, (SiouxLevel)level, path, clock);
 			this.Level = level;
 			this.Zone = DateTimeZoneProviders.Bcl.GetSystemDefault();
 			this.Context = ctx;
@@ -84,7 +84,7 @@ namespace Renvolia.WES
 			// Both checks return before any string is built, so dumps cost nothing when tracing is
 			// off or the level is filtered.
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			// A missing timestamp is replaced by the time of the dump, not the time of the
 			// exchange.
@@ -142,7 +142,7 @@ namespace Renvolia.WES
 					xw.Flush();
 				}
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 		#endregion
 
@@ -151,7 +151,7 @@ namespace Renvolia.WES
 		public void DumpXmlResponse(WesTraceLevel level, DspXmlResult result, string uri)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -178,13 +178,13 @@ namespace Renvolia.WES
 				sb.AppendLine(result.Text);
 				throw;
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpSoapResponse(WesTraceLevel level, DspSoapResult response, string uri)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -213,13 +213,13 @@ namespace Renvolia.WES
 				sb.AppendLine(response.SoapEnvelope);
 				throw;
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpSoapRequest(WesTraceLevel level, DspWebRequest req, bool couldBeAuthRequest = false, InstanceType type = InstanceType.Unknown)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			AppendReqHeaders(sb, req, "SOAP");
@@ -256,7 +256,7 @@ namespace Renvolia.WES
 			{
 				sb.Append(req.GetBodyAsText());
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpRequest(WesTraceLevel level, DspWebRequest req)
@@ -264,7 +264,7 @@ namespace Renvolia.WES
 			Contract.NotNull(req, "req");
 
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			// dispatch based on content-type
 
@@ -300,7 +300,7 @@ namespace Renvolia.WES
 		public void DumpMultipartRequest(WesTraceLevel level, DspWebRequest req)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			// Non-multipart requests are passed to the text dump, so this method can be called
 			// with any request.
@@ -322,7 +322,7 @@ namespace Renvolia.WES
 			{
 				sb.Append(req.GetBodyAsText());
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		/// <summary>
@@ -416,23 +416,23 @@ namespace Renvolia.WES
 		public void DumpBinaryRequest(WesTraceLevel level, DspWebRequest req)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			AppendReqHeaders(sb, req, "BINARY");
 			if (Level == WesTraceLevel.WithBinary)
 			{
 				sb.Append(req.GetBodyAsText());
-				Logger.Trace(level, sb.ToString());
+				Logger.Trace((SiouxLevel)level, sb.ToString());
 			}
 			DumpBinary(sb, req.GetBodyBufferUnsafe());
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpJsonRequest(WesTraceLevel level, DspWebRequest req)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			AppendReqHeaders(sb, req, "JSON");
@@ -459,13 +459,13 @@ namespace Renvolia.WES
 				sb.Append(req.GetBodyAsText());
 			}
 
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpTextRequest(WesTraceLevel level, DspWebRequest req)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			AppendReqHeaders(sb, req, "TEXT");
@@ -474,7 +474,7 @@ namespace Renvolia.WES
 			{
 				sb.Append(body);
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		/// <summary>
@@ -483,7 +483,7 @@ namespace Renvolia.WES
 		public void DumpRedirectRequest(WesTraceLevel level, DspRedirectResult result)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -492,12 +492,12 @@ namespace Renvolia.WES
 			sb.AppendLine(String.Format("*** SENDING Redirect RESPONSE {0}{1,-68} ***", now, " "));
 			sb.AppendLine(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
 			sb.AppendLine(string.Format("{0} {1}", result.StatusCode, result.Location));
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 		public void DumpDspJsonResult(WesTraceLevel level, DspJsonResult result, DspWebResponse resp)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -515,7 +515,7 @@ namespace Renvolia.WES
 			{
 				sb.AppendLine(CrystalJson.Serialize(result.Data, CrystalJsonSettings.JsonIndented.WithEnumAsStrings()));
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		/// <summary>
@@ -524,7 +524,7 @@ namespace Renvolia.WES
 		public void DumpDspResponse(WesTraceLevel level, DspResult res, DspWebResponse resp)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -537,13 +537,13 @@ namespace Renvolia.WES
 			{
 				sb.Append(header.Name).Append(": ").AppendLine(header.Value);
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpDspQuery(WesTraceLevel level, DspQuery query)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			// The same instant stamps both the request and the response banners, so it shows when
 			// the dump was made, not when each side happened.
@@ -605,13 +605,13 @@ namespace Renvolia.WES
 					sbs.AppendLine(query.Response.GetBodyAsText());
 				}
 			}
-			Logger.Trace(level, sbs.ToString());
+			Logger.Trace((SiouxLevel)level, sbs.ToString());
 		}
 
 		public void DumpDspSoapQuery(WesTraceLevel level, DspQuery query, Renvolia.Web.Soap.DspSoap.DspSoapMessage response)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sbs = new StringBuilder();
@@ -709,7 +709,7 @@ namespace Renvolia.WES
 					sbs.AppendLine(query.Response.GetBodyAsText());
 				}
 			}
-			Logger.Trace(level, sbs.ToString());
+			Logger.Trace((SiouxLevel)level, sbs.ToString());
 		}
 
 		/// <summary>
@@ -718,7 +718,7 @@ namespace Renvolia.WES
 		public void DumpViewResult(WesTraceLevel level, MvcViewResult result, DspWebResponse resp)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -728,13 +728,13 @@ namespace Renvolia.WES
 			sb.AppendLine();
 			sb.AppendLine(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
 			sb.AppendLine(CrystalJson.Serialize(result.Model, CrystalJsonSettings.JsonIndented.WithEnumAsStrings()));
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpViewModel(WesTraceLevel level, MvcViewResult result, DspWebResponse resp)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -744,7 +744,7 @@ namespace Renvolia.WES
 			sb.AppendLine();
 			sb.AppendLine(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
 			sb.AppendLine(CrystalJson.Serialize(result.Model, CrystalJsonSettings.JsonIndented.WithEnumAsStrings()));
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		#endregion
@@ -756,7 +756,7 @@ namespace Renvolia.WES
 		public void DumpKmRequest(WesTraceLevel level, string component, string ip, DspWebRequest request)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			if (request.IsMultiPart)
 			{
@@ -777,7 +777,7 @@ namespace Renvolia.WES
 				  .Append(msg.Enveloppe.OuterXml);
 			}
 
-			Logger.RawTrace(level, sb.ToString(), "OpenApiReqs");
+			Logger.RawTrace((SiouxLevel)level, sb.ToString(), "OpenApiReqs");
 		}
 
 		/// <summary>
@@ -806,7 +806,7 @@ namespace Renvolia.WES
 		public void DumpKmResponse(WesTraceLevel level, string component, string ip, string methodName, string txt, bool appendXmlHeader = false)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			sb.Append(DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss:ffff")).Append("\t")
@@ -821,7 +821,7 @@ namespace Renvolia.WES
 				sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 			}
 			sb.Append(txt);
-			Logger.RawTrace(level, sb.ToString(), "OpenApiReqs");
+			Logger.RawTrace((SiouxLevel)level, sb.ToString(), "OpenApiReqs");
 		}
 
 		/// <summary>
@@ -832,7 +832,7 @@ namespace Renvolia.WES
 		{
 
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			for (int i = 0; i < message.Count; i++)
@@ -844,7 +844,7 @@ namespace Renvolia.WES
 				  .Append(String.IsNullOrEmpty(methodName) ? "" : methodName.Replace("m:", ""))
 				  .Append(":part_").Append(message.GetSectionName(i)).Append("\t");
 				sb.Append(message.GetSectionText(i));
-				Logger.RawTrace(level, sb.ToString(), "OpenApiReqs");
+				Logger.RawTrace((SiouxLevel)level, sb.ToString(), "OpenApiReqs");
 				sb.Clear();
 			}
 		}
@@ -857,7 +857,7 @@ namespace Renvolia.WES
 		public void DumpDspXmlResponse(WesTraceLevel level, DspXmlResult result, DspWebResponse resp)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var now = Clock.GetCurrentInstant().InZone(Zone);
 			var sb = new StringBuilder();
@@ -880,13 +880,13 @@ namespace Renvolia.WES
 				xw.WriteRaw(result.ToXmlDocument().OuterXml);
 				xw.Flush();
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 
 		public void DumpDspXmlRequest(WesTraceLevel level, DspWebRequest req)
 		{
 			if (!LogEnabled) return;
-			if (!Logger.CanTrace(level)) return;
+			if (!Logger.CanTrace((SiouxLevel)level)) return;
 
 			var sb = new StringBuilder();
 			AppendReqHeaders(sb, req, "XML");
@@ -920,7 +920,7 @@ namespace Renvolia.WES
 			{
 				sb.Append(req.GetBodyAsText());
 			}
-			Logger.Trace(level, sb.ToString());
+			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
 		#endregion
 

@@ -661,7 +661,7 @@ namespace Renvolia.Watchdoc.Statistics
 		/// <summary>
 		/// Dropped silently before startup data is loaded or while stats are offline.
 		/// </summary>
-		public void FailureSafeAddAuthenticationIssue(Watchdoc.HAL.IPrinterQueue queue, FailureCode code, Watchdoc.HAL.FailureType type, string error, string description, string user)
+		public void FailureSafeAddAuthenticationIssue(Watchdoc.HAL.IPrinterQueue queue, FailureCode code, Watchdoc.HAL.FailureType type, string error, string description, string user = null)
 		{
 			// ne pas créer d'incidents lors du startup avant d'avoir terminé LoadRelatedData (+ il peut y en avoir énormément) !!
 			if (!IsReady) return;
