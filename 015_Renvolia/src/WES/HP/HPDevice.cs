@@ -317,7 +317,7 @@ namespace Renvolia.WES.HP
 			if (soapResponse.HasFailed || soapResponse.HasFaulted)
 			{
 				soapResponse.ErrorBox?.Throw();
-				throw new InvalidOperationException("Error while sending OwnedAccessoryEvent... " + soapResponse.ResultFault?.FaultString);
+				throw new InvalidOperationException("Error while sending OwnedAccessoryEvent... " + soapResponse.ResultFault?.ReasonText);
 			}
 
 			// False means the context id was invalid and the owned-accessory event had to be
@@ -423,7 +423,7 @@ namespace Renvolia.WES.HP
 			{
 				// WS Authentication is activated (wrong login or pass)?
 				if(soapResponse.ProtocolVersion == SoapProtocolVersion.V11
-				   && string.Equals(soapResponse.ResultFault.FaultString, "Invalid user name/password combination"))
+				   && string.Equals(soapResponse.ResultFault.ReasonText, "Invalid user name/password combination"))
 				{
 					return (null, HPSoapCommunicationStatus.WrongAdminLoginAndOrAdminPassword);
 				}

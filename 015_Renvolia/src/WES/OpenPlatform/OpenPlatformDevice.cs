@@ -410,7 +410,7 @@ namespace Renvolia.WES.OpenPlatform
 			{
 				// is loginMDSToken not appropriate?
 				var fault = result.ResultFault;
-				if (fault?.FaultCode == "SOAP-ENV:Client" && fault?.FaultString.Contains("not implemented") == true)
+				if (fault?.FaultCode == "SOAP-ENV:Client" && fault?.ReasonText.Contains("not implemented") == true)
 				{
 					// -> retry with login MDS
 					result = await SendSoapCommand(logger, (opsmb, t) => opsmb.LoginMDS(login, email, quota, rights, culture, Context), ct);
@@ -637,7 +637,7 @@ namespace Renvolia.WES.OpenPlatform
 					throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! device did not respond to our request, probably not ready or invalid network configuration...");
 				}
 
-				throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! error was : code=" + loginResult.ResultFault?.Code + "|fault=" + loginResult.ResultFault?.FaultString + "|reason=" + loginResult.ResultFault?.ReasonText);
+				throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! error was : code=" + loginResult.ResultFault?.Code + "|fault=" + loginResult.ResultFault?.ReasonText + "|reason=" + loginResult.ResultFault?.ReasonText);
 			}
 
 			// If the reply carries no token, Token stays null or empty, CanSendSoapCommand stays

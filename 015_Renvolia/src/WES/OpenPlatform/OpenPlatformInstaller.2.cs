@@ -146,7 +146,7 @@ namespace Renvolia.WES.OpenPlatform
 			{
 				success = false;
 				if (soapResult.ProtocolVersion == SoapProtocolVersion.V11)
-					message = "Code=" + soapResult.ResultFault.FaultCode + " / FaultString=" + soapResult.ResultFault.FaultString;
+					message = "Code=" + soapResult.ResultFault.FaultCode + " / FaultString=" + soapResult.ResultFault.ReasonText;
 				else if (soapResult.ProtocolVersion == SoapProtocolVersion.V12)
 					message = "Code=" + soapResult.ResultFault.Code + " / SubCode=" + soapResult.ResultFault.Subcode + " / Reason=" + soapResult.ResultFault.ReasonText;
 			}

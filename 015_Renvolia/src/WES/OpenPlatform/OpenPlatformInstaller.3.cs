@@ -224,7 +224,7 @@ namespace Renvolia.WES.OpenPlatform
 			// The exact "already registered" fault means the subscription already exists for this
 			// address, so it counts as a warning, not an error.
 			bool userAlreadyRegistered = userResponse.HasFailed &&
-			                             userResponse.ResultFault?.FaultString == "The event/address combination is already registered";
+			                             userResponse.ResultFault?.ReasonText == "The event/address combination is already registered";
 			bool hasError = !userAlreadyRegistered && userResponse.HasFailed;
 
 			// Workflow events are the same whether or not MDS is used.
@@ -243,7 +243,7 @@ namespace Renvolia.WES.OpenPlatform
 				serverAddress.FormatHttpUrl(isSecure, port,
 					OpenPlatformHelper.MvcApp.GenerateActionUrl(actionCtrlName, "OPEvtCtrlWithId", new { id = queueId, c = actionCtrlName })), ct);
 			bool workflowAlreadyRegistered = workflowResponse.HasFailed &&
-			                                 workflowResponse.ResultFault?.FaultString ==
+			                                 workflowResponse.ResultFault?.ReasonText ==
 			                                 "The event/address combination is already registered";
 			hasError |= !workflowAlreadyRegistered && workflowResponse.HasFailed;
 

@@ -92,7 +92,7 @@ namespace Renvolia.WES.OpenPlatform
                 var f = req.ResultFault;
                 // This fault means the feature is absent, so retrying cannot help and the Warn
                 // result is returned unchanged.
-                if (f?.FaultCode == "SOAP-ENV:Client" && f?.FaultString.Contains("not implemented") == true)
+                if (f?.FaultCode == "SOAP-ENV:Client" && f?.ReasonText.Contains("not implemented") == true)
                 {
                     return res;
                 }
@@ -104,7 +104,7 @@ namespace Renvolia.WES.OpenPlatform
             res.Status = req != null && !req.HasFailed && !req.HasFaulted ? ActionStatus.Success : ActionStatus.Failure;
             if (!res.Success)
             {
-                res.MessageKey = "Could not check high tolerence availability, device responded with : " + req?.ResultFault?.FaultString;
+                res.MessageKey = "Could not check high tolerence availability, device responded with : " + req?.ResultFault?.ReasonText;
                 return res;
             }
             // Logs out only after a successful login.

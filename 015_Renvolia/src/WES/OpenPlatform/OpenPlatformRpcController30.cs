@@ -547,7 +547,7 @@ namespace Renvolia.WES.OpenPlatform
 
 					if (Sioux.IsWarning)
 					{
-						Sioux.Warning("Attempt to redirect OpenPlatform device '" + this.QueueId + "' at " + session.IpAddress + " to screen '" + screenName + "' failed: [" + error + "] " + request.ResultFault.FaultString);
+						Sioux.Warning("Attempt to redirect OpenPlatform device '" + this.QueueId + "' at " + session.IpAddress + " to screen '" + screenName + "' failed: [" + error + "] " + request.ResultFault.ReasonText);
 					}
 				}
 				else if (workaroundHackAttempts > 0 && Sioux.IsInfo)
@@ -594,7 +594,7 @@ namespace Renvolia.WES.OpenPlatform
 
 					if (Sioux.IsWarning)
 					{
-						Sioux.Warning("Attempt to redirect OpenPlatform device '" + this.QueueId + "' at " + session.IpAddress + " to URL '" + url + "' failed: [" + error + "] " + redirect.ResultFault.FaultString);
+						Sioux.Warning("Attempt to redirect OpenPlatform device '" + this.QueueId + "' at " + session.IpAddress + " to URL '" + url + "' failed: [" + error + "] " + redirect.ResultFault.ReasonText);
 					}
 				}
 				else if (workaroundHackAttempts > 0 && Sioux.IsInfo)

@@ -184,7 +184,7 @@ namespace Renvolia.WES.Scan
 		/// rules of Make are not rechecked. Setting is taken from the JSON rather than derived from
 		/// Check.
 		/// </summary>
-		internal static Constraint JsonDeserialize(JsonObject value, ICrystalJsonTypeResolver _)
+		internal static Constraint JsonDeserialize(JsonObject value, ICrystalJsonTypeResolver _ = null)
 		{
 			string id = value.Get<string>("Id", nonEmpty: true);
 

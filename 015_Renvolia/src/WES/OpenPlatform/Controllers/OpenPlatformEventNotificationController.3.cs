@@ -149,7 +149,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 						}
 						else
 						{
-							if (Sioux.IsWarning)  Sioux.Warning($"Attempt to redirect OpenPlatform device '{this.QueueId}' at {this.WesSession.IpAddress} to Menu native screen failed: [{errorCode}] {result.ResultFault.FaultString}");
+							if (Sioux.IsWarning)  Sioux.Warning($"Attempt to redirect OpenPlatform device '{this.QueueId}' at {this.WesSession.IpAddress} to Menu native screen failed: [{errorCode}] {result.ResultFault.ReasonText}");
 						}
 					}
 					break;

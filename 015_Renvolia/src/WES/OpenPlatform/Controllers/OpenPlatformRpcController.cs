@@ -654,7 +654,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 							redirect = await session.OpenPlatformDevice.RedirectToNativeScreen(screenName, session.Logger, ct);
 							break;
 						default:
-							if(Sioux.IsWarning) Sioux.Warning($"Attempt to redirect OpenPlatform device '{this.QueueId}' at {this.WesSession.IpAddress} to Menu native screen failed: [{faultDetailEbs}] {redirect.ResultFault.FaultString}");
+							if(Sioux.IsWarning) Sioux.Warning($"Attempt to redirect OpenPlatform device '{this.QueueId}' at {this.WesSession.IpAddress} to Menu native screen failed: [{faultDetailEbs}] {redirect.ResultFault.ReasonText}");
 							return;
 					}
 				}

@@ -550,7 +550,7 @@ namespace Renvolia.WES.Xerox.EIP
 			var msg = await SendRequest(m_soapAccessConfigClient, builder, "GetAccessConfigInfoRequest", ct);
 			if (msg == null || msg.HasFailed)
 			{
-				return new WesTaskReport { TaskName = "ServicesConfig", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				return new WesTaskReport { TaskName = "ServicesConfig", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 
 			// The top report stays successful even when some subreports fail. Callers must inspect
@@ -705,7 +705,7 @@ namespace Renvolia.WES.Xerox.EIP
 			{
 				if (Sioux.IsError) Sioux.Error($"Failed to {(shouldBeLocked ? "lock" : "unlock")}{name} on EIP Device '{m_queue}' ({msg?.Code ?? -666})");
 				report.IsSuccess = false;
-				report.Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty;
+				report.Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty;
 			}
 			else
 			report.Message = shouldBeLocked ? "locked" : "unlocked";
@@ -739,8 +739,8 @@ namespace Renvolia.WES.Xerox.EIP
 			var msg = await SendRequest(m_soapAccessConfigClient, builder, "SetAccessConfigurationRequest", ct);
 			if (msg == null || msg.HasFailed)
 			{
-				if (Sioux.IsError) Sioux.Error("Error on SetAccessConfigurationRequest on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.FaultString + " " + msg?.ResultFault?.FaultCode);
-				return new WesTaskReport { TaskName = "set access config", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				if (Sioux.IsError) Sioux.Error("Error on SetAccessConfigurationRequest on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.ReasonText + " " + msg?.ResultFault?.FaultCode);
+				return new WesTaskReport { TaskName = "set access config", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 			return new WesTaskReport { TaskName = "set access config", IsSuccess = true, Message = pathwayAccessType };
 		}
@@ -773,8 +773,8 @@ namespace Renvolia.WES.Xerox.EIP
 			var msg = await SendRequest(m_soapAccessConfigClient, builder, "SetAccessConfigurationRequest", ct);
 			if (msg == null || msg.HasFailed)
 			{
-				if (Sioux.IsError) Sioux.Error("Error on SetAccessConfigurationRequest on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.FaultString + " " + msg?.ResultFault?.FaultCode);
-				return new WesTaskReport { TaskName = "set access config", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				if (Sioux.IsError) Sioux.Error("Error on SetAccessConfigurationRequest on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.ReasonText + " " + msg?.ResultFault?.FaultCode);
+				return new WesTaskReport { TaskName = "set access config", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 			return new WesTaskReport { TaskName = "set access config", IsSuccess = true, Message = pathwayAccessType };
 		}
@@ -789,7 +789,7 @@ namespace Renvolia.WES.Xerox.EIP
 			var msg = await SendRequest(m_soapAccessConfigClient, builder, "GetAccessConfigurationRequest", ct);
 			if (msg == null || msg.HasFailed || msg.IsSoapFault)
 			{
-				if (Sioux.IsError) Sioux.Error("Error while getting AccessConfiguration on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.FaultString + " " + msg?.ResultFault?.FaultCode);
+				if (Sioux.IsError) Sioux.Error("Error while getting AccessConfiguration on EIP Device '" + m_queue + "' at " + HostAddress + ": " + msg?.ResultFault?.ReasonText + " " + msg?.ResultFault?.FaultCode);
 				return null;
 			}
 
@@ -867,7 +867,7 @@ namespace Renvolia.WES.Xerox.EIP
 			if (msg == null || msg.HasFailed)
 			{
 				if (Sioux.IsError) Sioux.Error($"Failed to {(enabling ? "enable" : "disable")} Network Accounting ({msg?.Code})");
-				return new WesTaskReport { TaskName = "jba", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				return new WesTaskReport { TaskName = "jba", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 
 			var message = enabling ? $"Network accounting enabled, PreAuth enabled for copy:{copyPreAuth}, scan:{scanJobPreAuth}, email:{emailJobPreAuth}, print:{printPreAuth}. USBAccess: scan:{usbScan}, print:{usbPrint}" : "Network accounting and preauth disabled.";
@@ -917,7 +917,7 @@ namespace Renvolia.WES.Xerox.EIP
 			if (msg == null || msg.HasFailed)
 			{
 				if (Sioux.IsError) Sioux.Error($"Failed to {(enabling ? "enable" : "disable")} Network Accounting on EIP Device '{m_queue}' at {m_host} ({msg?.Code})");
-				return new WesTaskReport { TaskName = "jba", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				return new WesTaskReport { TaskName = "jba", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 
 			var message = enabling ? $"Network accounting enabled, PreAuth enabled for print:{printPreAuth}. USBAccess: print:{usbPrint}" : "Network accounting and preauth disabled.";
@@ -967,7 +967,7 @@ namespace Renvolia.WES.Xerox.EIP
 			if (msg == null || msg.HasFailed)
 			{
 				if (Sioux.IsError) Sioux.Error($"Failed to {(enabling ? "enable" : "disable")} Network Accounting on EIP Device '{m_queue}' at {m_host} ({msg?.Code})");
-				return new WesTaskReport { TaskName = "Configuration", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.FaultString + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
+				return new WesTaskReport { TaskName = "Configuration", IsSuccess = false, Message = msg?.ResultFault != null ? (msg.ResultFault.ReasonText + " (" + msg.ResultFault.FaultCode + ")") : string.Empty };
 			}
 
 			return new WesTaskReport { TaskName = "Configuration", IsSuccess = true, Message = enabling ? "enabled" : "disabled" };
