@@ -1693,7 +1693,7 @@ namespace Renvolia.WES
 		/// <param name="useRights"></param>
 		/// <param name="ct"></param>
 		/// <returns>Job[] : A page of jobs (sorted and paginated) and int the total count of jobs ava</returns>
-		public async ValueTask<(Job[] page, int total)> GetUserJobsSorted(string sortKey, int from, int count, CancellationToken ct, bool useRights = true, string? culture = default)
+		public async ValueTask<(Job[] jobs, int total)> GetUserJobsSorted(string sortKey, int from, int count, CancellationToken ct, bool useRights = true, string? culture = default)
 		{
 			ct.ThrowIfCancellationRequested();
 
@@ -2503,7 +2503,7 @@ namespace Renvolia.WES
 			return null;
 		}
 
-		public ValueTask<(List<BillingCode>? list, int totalCount)> GetUserCodesList(int offset, int count, CancellationToken ct)
+		public ValueTask<(List<BillingCode>? codeList, int totalCount)> GetUserCodesList(int offset, int count, CancellationToken ct)
 		{
 			return this.GetUserCodesList(this.UserToken, offset, count, ct);
 		}
@@ -2511,7 +2511,7 @@ namespace Renvolia.WES
 		/// <summary>
 		/// Disabled codes, a missing source or an unsupported source all return (null, 0).
 		/// </summary>
-		public ValueTask<(List<BillingCode>? list, int totalCount)> GetUserCodesList(Token token, int offset, int count, CancellationToken ct)
+		public ValueTask<(List<BillingCode>? codeList, int totalCount)> GetUserCodesList(Token token, int offset, int count, CancellationToken ct)
 		{
 			Contract.NotNull(token);
 			ct.ThrowIfCancellationRequested();
@@ -2519,7 +2519,7 @@ namespace Renvolia.WES
 			// no codes for this instance / no codes for the user
 			if (!this.BillingCodesEnabled || this.DataSourceWrapper?.DataSource == null)
 			{
-				return new ValueTask<(List<BillingCode>? list, int totalCount)>((null, 0));
+				return new ValueTask<(List<BillingCode>? codeList, int totalCount)>((null, 0));
 			}
 
 			int total = 0;
@@ -2540,7 +2540,7 @@ namespace Renvolia.WES
 					break;
 			}
 
-			return new ValueTask<(List<BillingCode>? list, int totalCount)>((result, total));
+			return new ValueTask<(List<BillingCode>? codeList, int totalCount)>((result, total));
 		}
 
 		/// <summary>

@@ -1769,7 +1769,7 @@ namespace Renvolia.WES.HP
 				if (soapRequest.ResultFault != null)
 				{
 					this.Success = false;
-					this.ErrorMessage = $"Code={soapRequest.ResultFault.Code} / SubCode={soapRequest.ResultFault.Subcode} / Reason={soapRequest.ResultFault.ReasonText}";
+					this.ErrorMessage = $"Code={soapRequest.ResultFault.FaultCode} / SubCode={soapRequest.ResultFault.Subcode} / Reason={soapRequest.ResultFault.ReasonText}";
 					if (Sioux.IsWarning)
 					{
 						Sioux.Warning($"Queue[{this.QueueId}] install module {this.Module} has failed with : {this.ErrorMessage}");

@@ -637,7 +637,7 @@ namespace Renvolia.WES.OpenPlatform
 					throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! device did not respond to our request, probably not ready or invalid network configuration...");
 				}
 
-				throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! error was : code=" + loginResult.ResultFault?.Code + "|fault=" + loginResult.ResultFault?.ReasonText + "|reason=" + loginResult.ResultFault?.ReasonText);
+				throw new InvalidOperationException("Queue[" + QueueId + "] Soap login failed! error was : code=" + loginResult.ResultFault?.FaultCode + "|fault=" + loginResult.ResultFault?.ReasonText + "|reason=" + loginResult.ResultFault?.ReasonText);
 			}
 
 			// If the reply carries no token, Token stays null or empty, CanSendSoapCommand stays

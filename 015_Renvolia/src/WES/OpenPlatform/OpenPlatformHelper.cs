@@ -22,7 +22,7 @@ namespace Renvolia.WES.OpenPlatform {
 
 		public static MvcApplication MvcApp { get; private set; }
 
-		private static readonly SiouxSink Sioux = new SiouxSink("WES", "OpenPlatformHelper");
+		internal static readonly SiouxSink Sioux = new SiouxSink("WES", "OpenPlatformHelper");
 
 		/// <summary>Cache des ImageManager, indexés par paire (screenResolution, customPath)</summary>
 		private static readonly ConcurrentDictionary<string, WesImagesManager> s_imageManagers = new ConcurrentDictionary<string, WesImagesManager>();

@@ -148,7 +148,7 @@ namespace Renvolia.WES.OpenPlatform
 				if (soapResult.ProtocolVersion == SoapProtocolVersion.V11)
 					message = "Code=" + soapResult.ResultFault.FaultCode + " / FaultString=" + soapResult.ResultFault.ReasonText;
 				else if (soapResult.ProtocolVersion == SoapProtocolVersion.V12)
-					message = "Code=" + soapResult.ResultFault.Code + " / SubCode=" + soapResult.ResultFault.Subcode + " / Reason=" + soapResult.ResultFault.ReasonText;
+					message = "Code=" + soapResult.ResultFault.FaultCode + " / SubCode=" + soapResult.ResultFault.Subcode + " / Reason=" + soapResult.ResultFault.ReasonText;
 			}
 			else if (soapResult.HasFailed)
 			{

@@ -334,7 +334,7 @@ namespace Renvolia.WES.OpenPlatform
 			{
 				Name = "ImportCertificate",
 				Status = success ? ActionStatus.Success : ActionStatus.Failure,
-				MessageKey = success ? null : r?.ResultFault?.Code + " : " + r?.ResultFault?.ReasonText
+				MessageKey = success ? null : r?.ResultFault?.FaultCode + " : " + r?.ResultFault?.ReasonText
 			};
 		}
 

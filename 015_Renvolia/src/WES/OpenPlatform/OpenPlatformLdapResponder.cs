@@ -145,7 +145,7 @@ namespace Renvolia.WES.OpenPlatform
 					return userInfos;
 				}
 
-                var loginModeToUse = Models.LoginMode.invalid;
+                var loginModeToUse = LoginMode.invalid;
 				var loginToUse = userInfos.Login;
 				var passwordToUse = userInfos.Password;
 
@@ -169,11 +169,11 @@ namespace Renvolia.WES.OpenPlatform
 							// leaves the mode invalid.
 							if (string.Equals(session.WesInstance.KeyboardMode, "LOGINPWD", StringComparison.InvariantCultureIgnoreCase))
 							{
-								loginModeToUse = Renvolia.WES.Models.LoginMode.loginpwd;
+								loginModeToUse = Renvolia.WES.LoginMode.loginpwd;
 							}
 							else if (string.Equals(session.WesInstance.KeyboardMode, "LOGINPIN", StringComparison.InvariantCultureIgnoreCase))
 							{
-								loginModeToUse = Renvolia.WES.Models.LoginMode.loginpin;
+								loginModeToUse = Renvolia.WES.LoginMode.loginpin;
 							}
 
 							// The device may send the login as a DN; only the first value is kept.
@@ -188,7 +188,7 @@ namespace Renvolia.WES.OpenPlatform
 					case LdapResponderLoginMode.VirtualCardTransmit:
 						{
 							// The card number arrives in Login, and no password is used.
-							loginModeToUse = Models.LoginMode.card;
+							loginModeToUse = LoginMode.card;
 							passwordToUse = null;
 							// à ce niveau là on a forcément un loginToUse qui a été envoyé par le ldap (validé pour attribut eBMUserCard) ou alors un user local ou sso.
 
@@ -216,21 +216,21 @@ namespace Renvolia.WES.OpenPlatform
 								// PUK and PIN send a code only, so the password is dropped. The
 								// two login modes keep it, and any other KeyboardMode leaves the
 								// mode invalid.
-								loginModeToUse = Renvolia.WES.Models.LoginMode.puk;
+								loginModeToUse = Renvolia.WES.LoginMode.puk;
 								passwordToUse = null;
 							}
 							else if (string.Equals(session.WesInstance.KeyboardMode, "PIN", StringComparison.InvariantCultureIgnoreCase))
 							{
-								loginModeToUse = Renvolia.WES.Models.LoginMode.pin;
+								loginModeToUse = Renvolia.WES.LoginMode.pin;
 								passwordToUse = null;
 							}
 							else if (string.Equals(session.WesInstance.KeyboardMode, "LOGINPWD", StringComparison.InvariantCultureIgnoreCase))
 							{
-								loginModeToUse = Renvolia.WES.Models.LoginMode.loginpwd;
+								loginModeToUse = Renvolia.WES.LoginMode.loginpwd;
 							}
 							else if (string.Equals(session.WesInstance.KeyboardMode, "LOGINPIN", StringComparison.InvariantCultureIgnoreCase))
 							{
-								loginModeToUse = Renvolia.WES.Models.LoginMode.loginpin;
+								loginModeToUse = Renvolia.WES.LoginMode.loginpin;
 							}
 						}
 						break;
@@ -264,7 +264,7 @@ namespace Renvolia.WES.OpenPlatform
                     // An unknown card with self-registration on is still reported as
                     // authenticated. It gets the queue's self-reg identity and restricted rights,
                     // and the card id is recorded.
-                    if (loginModeToUse == Renvolia.WES.Models.LoginMode.card && session.SelfRegEnabled)
+                    if (loginModeToUse == Renvolia.WES.LoginMode.card && session.SelfRegEnabled)
                     {
                         if (Sioux.IsInfo) Sioux.Info("Unknown card " + loginToUse + " swipped on queue " + session.QueueId + ". Returning SelfReg session infos.");
 
@@ -341,7 +341,7 @@ namespace Renvolia.WES.OpenPlatform
 			else
 			{
                 // Looks the user up by login alone, with no password.
-                var (loginResult, error) = await session.Login(Models.LoginMode.login, userInfos.Login, null, null, deviceIpAsString, ct, true, false);
+                var (loginResult, error) = await session.Login(LoginMode.login, userInfos.Login, null, null, deviceIpAsString, ct, true, false);
 				if (error != null)
 				{
 					if (Sioux.IsError) Sioux.Error("LDAP¨search failed on queue " + session.QueueId + " : code=" + error.Code.ToString() + ", reason=" + error.Reason + ", message= " + error.Message);

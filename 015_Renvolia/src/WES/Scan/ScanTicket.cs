@@ -166,7 +166,7 @@ namespace Renvolia.WES.Scan
 		/// Each entry is an (id, status) pair matched on Item1; ids should be unique because
 		/// updates touch only the first match.
 		/// </summary>
-		public IReadOnlyList<ValueTuple<string, ScanJobStatus>> ScanJobStatuses
+		public IReadOnlyList<(string JobId, ScanJobStatus Status)> ScanJobStatuses
 		{
 			get { return Get<List<ValueTuple<string, ScanJobStatus>>>(Tokens.ScanJobs); }
 			set { Set(Tokens.ScanJobs, value); }

@@ -36,7 +36,7 @@ namespace Renvolia.WES.HP.Controllers
 			string messageId = this.SoapRequest.Header.MessageID;
 			string username = userInfo.userName;
 
-			var result = await HPSession.TryLoginUser(Models.LoginMode.login, username, null, null, this.Request.RemoteAddress, this.Cancellation);
+			var result = await HPSession.TryLoginUser(LoginMode.login, username, null, null, this.Request.RemoteAddress, this.Cancellation);
 
 			Token token;
 			string loginMessage;

@@ -802,7 +802,7 @@ namespace Renvolia.WES.Oki.sXP2
 				if (soapRequest.ResultFault != null)
 				{
 					Success = false;
-					ErrorMessage = string.Format("Code={0} / SubCode={1} / Reason={2}", soapRequest.ResultFault.Code, soapRequest.ResultFault.Subcode, soapRequest.ResultFault.ReasonText);
+					ErrorMessage = string.Format("Code={0} / SubCode={1} / Reason={2}", soapRequest.ResultFault.FaultCode, soapRequest.ResultFault.Subcode, soapRequest.ResultFault.ReasonText);
 				}
 				else if (soapRequest.HasFailed)
 				{
