@@ -628,12 +628,12 @@ namespace Renvolia.Tools
 		}
 
 		/// <summary>Multiplies in decimal, so that a price keeps its exact cents</summary>
-		public static decimal Multiply(double value, double factor)
+		public static decimal Multiply(this double value, double factor)
 		{
 			return (decimal) value * (decimal) factor;
 		}
 
-		public static string FormatPriceEx(decimal value, int precision, string suffix, CultureInfo info)
+		public static string FormatPriceEx(this decimal value, int precision, string suffix, CultureInfo info)
 		{
 			var text = Math.Round(value, precision, MidpointRounding.AwayFromZero).ToString("N" + precision.ToString(CultureInfo.InvariantCulture), info ?? CultureInfo.InvariantCulture);
 			return string.IsNullOrEmpty(suffix) ? text : text + " " + suffix;

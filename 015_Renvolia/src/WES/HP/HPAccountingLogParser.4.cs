@@ -104,7 +104,7 @@ namespace Renvolia.WES.HP
 			/// <summary>
 			/// Retourne la valeur d'un compteur, <paramref name="defaultValue"/> s'il n'existe pas
 			/// </summary>
-			public int GetIntValue(string counterName, int defaultValue)
+			public int GetIntValue(string counterName, int defaultValue = 0)
 			{
 				return GetIntValue(Counters, counterName, defaultValue);
 			}

@@ -47,14 +47,14 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 		public const string DefaultApplicationPath = "/dsp/ricoh_ss/";
 		private const WesTraceLevel TRACE_LEVEL = WesTraceLevel.API;
 
-		static readonly CrystalXmlWriter s_writerRicoh10 = new CrystalXmlWriter("dsp", version: "version=\"1.0\"");
-		static readonly CrystalXmlWriter s_writerRicoh11 = new CrystalXmlWriter("dsp", version: "version=\"1.1\"");
-		static readonly CrystalXmlWriter s_writerRicoh12 = new CrystalXmlWriter("dsp", version: "version=\"1.2\"");
-		static readonly CrystalXmlWriter s_writerRicoh20 = new CrystalXmlWriter("dsp", version: "version=\"2.0\"");
-		static readonly CrystalXmlWriter s_writerRicoh30 = new CrystalXmlWriter("dsp", version: "version=\"3.0\"");
-		static readonly CrystalXmlWriter s_writerRicoh31 = new CrystalXmlWriter("dsp", version: "version=\"3.1\"");
-		static readonly CrystalXmlWriter s_writerRicoh32 = new CrystalXmlWriter("dsp", version: "version=\"3.2\"");
-		static readonly CrystalXmlWriter s_writerRicoh33 = new CrystalXmlWriter("dsp", version: "version=\"3.3\"");
+		static readonly CrystalXmlWriter s_writerRicoh10 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"1.0\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh11 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"1.1\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh12 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"1.2\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh20 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"2.0\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh30 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"3.0\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh31 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"3.1\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh32 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"3.2\"", null, true);
+		static readonly CrystalXmlWriter s_writerRicoh33 = new CrystalXmlWriter("dsp", null, null, attributes: "version=\"3.3\"", null, true);
 
 		private static readonly Version Version10 = new Version(1, 0);
 		private static readonly Version Version11 = new Version(1, 1);

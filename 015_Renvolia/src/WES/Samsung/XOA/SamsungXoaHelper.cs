@@ -140,7 +140,7 @@ namespace Renvolia.WES.Samsung.XOA
 					(lookup, _) => new()
 					{
 						ProtocolVersion = "1.0",
-						Actions = new()
+						Actions = new System.Collections.Generic.Dictionary<string, string>
 						{
 							{ "config", app.GenerateActionUrl("Config", "WesJavaConfig10") },
 							{ "ping", app.GenerateActionUrl("Ping", "WesJavaConfig10") },
