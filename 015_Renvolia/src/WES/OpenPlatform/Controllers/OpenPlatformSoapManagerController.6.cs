@@ -68,7 +68,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 			// The model is an anonymous object, so the template placeholders are matched against
 			// property names; renaming a property leaves its placeholder without a value.
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -102,7 +102,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -136,7 +136,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -173,7 +173,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -215,7 +215,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -250,7 +250,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -287,7 +287,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -321,7 +321,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -358,7 +358,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -410,7 +410,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -460,7 +460,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -501,7 +501,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -535,7 +535,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -580,7 +580,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 
 		[HttpGet]
@@ -637,7 +637,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				};
 			}
 
-			return Content(henriFormat.Format(model), "text/html");
+			return Content(HenriFormatter.Format(henriFormat, model), "text/html");
 		}
 		[HttpGet]
 		public async Task<DspResult> ChangeBrowserUrl()
