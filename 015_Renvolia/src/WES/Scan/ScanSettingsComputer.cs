@@ -300,8 +300,8 @@ namespace Renvolia.WES.Scan
 						// a device range fails the whole computation instead of dropping the
 						// setting.
 						throw new NotImplementedException("Conversion from ClosedSetSetting to RangeSetting not implemented.");
-					case ScanSettingValues.ScanSettingType.Range:
-					case ScanSettingValues.ScanSettingType.RangeWithoutStep:
+					case ScanSettingValues.ScanSettingType.RangeInteger:
+					case ScanSettingValues.ScanSettingType.RangeFloat:
 						{
 							// like resolution for open xps, device supporte [0,200,600] and profile specify 600 to 2000 step 400
 							// In other cases, you can filter [300,700] on [0,200,600] -> [600]
@@ -314,8 +314,8 @@ namespace Renvolia.WES.Scan
 			{
 				case ScanSettingValues.ScanSettingType.ClosedSet:
 					return FilterClosedSetSupported(vals, deviceSupportedValuesWithOurDisplay, defaultValue);
-				case ScanSettingValues.ScanSettingType.Range:
-				case ScanSettingValues.ScanSettingType.RangeWithoutStep:
+				case ScanSettingValues.ScanSettingType.RangeInteger:
+				case ScanSettingValues.ScanSettingType.RangeFloat:
 					return FilterRangeScanSettingValues(vals, deviceSupportedValuesWithOurDisplay, defaultValue);
 
 				default:
@@ -368,8 +368,8 @@ namespace Renvolia.WES.Scan
 					}
 					return supportedValues;
 
-				case ScanSettingValues.ScanSettingType.Range:
-				case ScanSettingValues.ScanSettingType.RangeWithoutStep:
+				case ScanSettingValues.ScanSettingType.RangeInteger:
+				case ScanSettingValues.ScanSettingType.RangeFloat:
 					if (supportedValues.IsValueAvailable(defaultValue))
 					{
 						if (supportedValues.Min is null || supportedValues.Max is null)
