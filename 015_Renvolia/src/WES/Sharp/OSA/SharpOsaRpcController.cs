@@ -897,7 +897,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 			ConfigNode config = this.Queue.ConfigNode;
 			ConfigNode configInstance = this.Instance.ConfigNode;
-			string pwdCheck = config.GetBoolean("netpod/wes/overrides/@device-password")
+			string pwdCheck = config.GetBoolean("netpod/wes/overrides/@device-password", false)
 				? config.GetEncryptedString(this.Watchdoc.SecureConfig, "netpod/wes/device-password", "admin")
 				: configInstance.GetEncryptedString(this.Watchdoc.SecureConfig, "device/password", "admin");
 

@@ -1030,7 +1030,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					else if (count == 0)
 					{
 						//0 Code found for user, denies access if bc-mandatory
-						if (session.WesInstance.ConfigNode.GetBoolean("billingcode/bc-mandatory"))
+						if (session.WesInstance.ConfigNode.GetBoolean("billingcode/bc-mandatory", false))
 						{
 							if (Sioux.IsWarning) Sioux.Warning("No code found in the data source for " + token.Account);
 

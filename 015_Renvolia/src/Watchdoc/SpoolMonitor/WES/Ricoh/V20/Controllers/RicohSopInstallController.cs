@@ -106,8 +106,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 				var queueConfigNode = t.Item2.ConfigNode;
 				var wesProfileConfigNode = t.Item2.GetWesProfile().ConfigNode;
 
-				string deviceLogin = queueConfigNode.GetBoolean("netpod/wes/overrides/@device-login") ? queueConfigNode.GetString("netpod/wes/device-login", "admin") : wesProfileConfigNode.GetString("device/login", "admin");
-				string devicePassword = queueConfigNode.GetBoolean("netpod/wes/overrides/@device-password") ? queueConfigNode.GetEncryptedString(this.Watchdoc.SecureConfig, "netpod/wes/device-password", "admin") : wesProfileConfigNode.GetEncryptedString(this.Watchdoc.SecureConfig, "device/password", "admin");
+				string deviceLogin = queueConfigNode.GetBoolean("netpod/wes/overrides/@device-login", false) ? queueConfigNode.GetString("netpod/wes/device-login", "admin") : wesProfileConfigNode.GetString("device/login", "admin");
+				string devicePassword = queueConfigNode.GetBoolean("netpod/wes/overrides/@device-password", false) ? queueConfigNode.GetEncryptedString(this.Watchdoc.SecureConfig, "netpod/wes/device-password", "admin") : wesProfileConfigNode.GetEncryptedString(this.Watchdoc.SecureConfig, "device/password", "admin");
 
 				return new
 				{

@@ -20,4 +20,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Model
 		Other
 	}
 
+	/// <summary>State of the Web API access token, reported to the device at each ping: Warn under 30 days left, ExpiresSoon under 15, Expired when past or refused</summary>
+	public enum WebApiTokenStatus
+	{
+		Ok,
+		Warn,
+		ExpiresSoon,
+		Expired
+	}
+
 }

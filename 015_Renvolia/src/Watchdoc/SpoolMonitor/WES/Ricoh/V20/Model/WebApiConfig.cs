@@ -67,8 +67,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Model
 
 		public static (string DeviceLogin, string DevicePassword) GetHttpAuthCredentials(RicohSopWesInstance instance, [NotNull] PrinterQueue queue)
 		{
-			string deviceLogin = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-login") ? queue.ConfigNode.GetString("netpod/wes/device-login") : instance.DeviceLogin;
-			string devicePassword = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-password") ? queue.ConfigNode.GetString("netpod/wes/device-password") : instance.DevicePassword;
+			string deviceLogin = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-login", false) ? queue.ConfigNode.GetString("netpod/wes/device-login") : instance.DeviceLogin;
+			string devicePassword = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-password", false) ? queue.ConfigNode.GetString("netpod/wes/device-password") : instance.DevicePassword;
 			return (deviceLogin, devicePassword);
 		}
 	}
