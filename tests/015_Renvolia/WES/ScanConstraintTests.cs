@@ -33,6 +33,18 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public void Konica_Minolta_Scan_Settings_Hold_Jpeg_To_One_Page_Per_File()
+		{
+			var rules = new ConstraintSet(Renvolia.WES.KonicaMinolta.KmConstraintsHelper.GetKmConstraints().Select(c => new KeyValuePair<string, Constraint>(c.Id, c)));
+			var jpeg = rules.Values.First(c => c.Id == "JpegImpliesPageSettings");
+
+			// The settings hold the device's numbers: file type 3 is JPEG, page setting 2 is one page per file
+			Assert.Equal(ConstraintResult.Fail, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 3, ["OutPageSettings"] = 1 }));
+			Assert.Equal(ConstraintResult.Pass, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 3, ["OutPageSettings"] = 2 }));
+			Assert.Equal(ConstraintResult.NotApplicable, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 1, ["OutPageSettings"] = 1 }));
+		}
+
+		[Fact]
 		public void A_Rule_Written_As_A_Lambda_Reads_Back_From_Its_Text_And_Skips_When_Its_Condition_Is_Not_Met()
 		{
 			var rule = Constraint.Make<SharpConstraintsHelper.SharpScanModel>("R", x => x.ExposureLevel.NoneOf(null, 0), x => x.ExposureMode != null);
