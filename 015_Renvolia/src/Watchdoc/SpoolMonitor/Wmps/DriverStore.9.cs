@@ -21,7 +21,7 @@ using DriverInfos = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos;
 using InfInfos = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos;
 using ModelConfig = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ModelConfig;
 using ModelInfosLookup = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ModelInfosLookup;
-using OperationType = Renvolia.Watchdoc.Printing.Wmps.OperationType;
+using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 using ServerDescription = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ServerDescription;
 using VariantInfos = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.VariantInfos;
 

@@ -9,6 +9,7 @@ using Renvolia.Diagnostics;
 using Renvolia.IO.Hashing;
 using Renvolia.Logging;
 using Renvolia.Monitoring.Common;
+using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.CoreTypes;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
