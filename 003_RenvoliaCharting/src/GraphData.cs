@@ -148,7 +148,7 @@ namespace Renvolia.Charting
 			return Transform((x) => x + constant);
 		}
 
-		public GraphData MaybeInterpolate(int width, GraphDataInterpolationMode mode)
+		public GraphData MaybeInterpolate(int width, GraphDataInterpolationMode mode = GraphDataInterpolationMode.Average)
 		{
 			// Count 1000 at width 300 gives 3.33, which rounds to stride 3. Count 450 rounds 1.5
 			// away from zero to 2. Below that ratio the same instance is returned, not a copy.

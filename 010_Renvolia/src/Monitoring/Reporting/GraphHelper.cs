@@ -473,7 +473,7 @@ namespace Renvolia.Monitoring.Reporting
 		/// <param name="values">Array des valeurs de la sequence</param>
 		/// <param name="index">Index de la valeur</param>
 		/// <param name="color">Couleur à affecter</param>
-		public static void SetPenValueColor(GraphValue[] values, int index, GraphColor color)
+		public static void SetPenValueColor(this GraphValue[] values, int index, GraphColor color)
 		{
 			if (values == null) throw new ArgumentNullException("values");
 			values[index].DrawColor = GetPen(color);

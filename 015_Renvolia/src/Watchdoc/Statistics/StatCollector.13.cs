@@ -377,7 +377,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// count, and anything else becomes 1. For example, 3 pages with 0 copies gives 3.
 			if(formattedPages <= 0) formattedPages = job.Copies == 0 && job.LogicalPages>0? job.LogicalPages : 1;
 			q.AddValue(formattedPages); // docFORMATEDPAGES 
-			q.AddValueOrNULL(job.InitialCost); // docREALCOST
+			q.AddValueOrNULL(job.InitialCost, 0.0); // docREALCOST
 			// The page total across all copies decides this, so exactly one printed page is never
 			// stored as duplex.
 			q.AddValue(job.LogicalPages * job.Copies != 1 && job.IsDuplex); // docDUPLEX
@@ -396,7 +396,7 @@ namespace Renvolia.Watchdoc.Statistics
 			q.AddValue(originalQueueId != (queueId ?? job.Printer.Queue.Id) ? originalQueueId : null); // docORIGINALQUEUE
 
 			q.AddValue(job.DateUnblocked); // docDATEUNBLOCK
-			q.AddValueOrNULL(job.RealCost); // docCOST
+			q.AddValueOrNULL(job.RealCost, 0.0); // docCOST
 			q.AddValue(job.LastFilterId); // docFILTER
 			q.AddValue(job.IsEconoMode); // docECONO
 

@@ -422,8 +422,8 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (this.DatabaseVersion >= StatDbVersion.v42_CountersDataReplication)
 			{
-				// Levels below Session get the StillAlive flag; Session and above get NULL.
-				if (slot.Level < TimeslotLevel.Session)
+				// Levels below Archive get the StillAlive flag; Archive gets NULL.
+				if (slot.Level < PrecisionLevel.Archive)
 				{
 					// les données de mesure ont des champs MovedGuid a NULL, Flags int à 0
 					query.AddValue(DataReplicationManager.MovedFlags.StillAlive);
@@ -559,7 +559,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (this.DatabaseVersion >= StatDbVersion.v42_CountersDataReplication)
 			{
-				if (slot.Level < TimeslotLevel.Session)
+				if (slot.Level < PrecisionLevel.Archive)
 				{
 					// les données de mesure ont des champs MovedGuid a NULL, Flags int à 0
 					query.AddValue(DataReplicationManager.MovedFlags.StillAlive);

@@ -193,10 +193,10 @@ namespace Renvolia.Watchdoc.Statistics
 			for (int cell = 0; cell < results.Length; cell++)
 			{
 				// The insert is positional, so the moved flag goes in just before the value that
-				// follows it. Slots below Day are written StillAlive and Day or coarser get NULL.
+				// follows it. Slots below Archive (a day) are written StillAlive and Archive gets NULL.
 				if (movedColumnIndex > 0 && cell == movedColumnIndex)
 				{
-					if (slot.Level < TimeLevel.Day) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
+					if (slot.Level < PrecisionLevel.Archive) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
 				}
 				if (results[cell] == null)
 				{
@@ -225,7 +225,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// confirms that only that one value is still missing before it is appended.
 			if (movedColumnIndex == results.Length && q4.Values.Count == cols - 1)
 			{
-				if (slot.Level < TimeLevel.Day) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
+				if (slot.Level < PrecisionLevel.Archive) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
 			}
 
 			if (Sioux.IsDebug && IsDebugLogger)
@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (string.IsNullOrEmpty(filter.Queue)) throw new ArgumentException("Must provider a filtering queue", "filter");
 
 			var q = SQLProxy.CreateSelectQuery("*", StatCollector.Tables.QueuesCounters);
-			q.AddWhereEQ("cntLEVEL", (int) PrecisionLevel.Monthly);
+			q.AddWhereEQ("cntLEVEL", (int) PrecisionLevel.Archive);
 			q.AddWhereEQ("cntQUEUE", filter.Queue);
 			if (filter.HasDateFrom) q.AddWhereGE("cntDATE", filter.DateFrom.Time0000());
 			// The upper bound is the following midnight, inclusive, so rows stamped at the end of
@@ -420,7 +420,7 @@ namespace Renvolia.Watchdoc.Statistics
 				.AddWhereLE(filter.HasDateTo, "cntDATE", filter.DateTo.AddDays(1).Time0000())
 				.AddWhereEQ(!String.IsNullOrEmpty(filter.Server), "cntSERVER", filter.Server, true)
 				.AddWhereEQ(!String.IsNullOrEmpty(filter.QueueGroup), "cntQGROUP", filter.QueueGroup, true)
-				.AddWhereEQ("cntLEVEL", (int)PrecisionLevel.Monthly)
+				.AddWhereEQ("cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhereEQ("cntSNMP", true)
 				.GroupedBy("cntSERVER, cntQUEUE")
 				.Done()
@@ -468,10 +468,10 @@ namespace Renvolia.Watchdoc.Statistics
 				"\r\n\t" + sub0.ToSubQuery("D") + ",\r\n\t" + StatCollector.Tables.QueuesCounters + " as F,\r\n\t" + StatCollector.Tables.QueuesCounters + " as L\r\n"
 				)
 				.AddWhere("D.first != D.last")
-				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Monthly)
+				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("F.cntQUEUE=D.cntQUEUE")
 				.AddWhere("F.cntTIMESLOT=D.first")
-				.AddWhereEQ("L.cntLEVEL", (int)PrecisionLevel.Monthly)
+				.AddWhereEQ("L.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("L.cntQUEUE=D.cntQUEUE")
 				.AddWhere("L.cntTIMESLOT=D.last")
 				.OrderedBy(GetReportCountersByDateSortKey(filter.Sort))

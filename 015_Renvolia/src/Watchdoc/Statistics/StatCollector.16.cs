@@ -139,15 +139,15 @@ namespace Renvolia.Watchdoc.Statistics
 				// On regarde si on est dans une période de type "today" ou "yesterday"
 				if (span.TotalDays <= 1.1 && farFromPresent.TotalDays <= 1.1)
 				{
-					filter_level = (int)PrecisionLevel.HoursMinutes;
+					filter_level = (int)PrecisionLevel.Store;
 				}
 				else if (to.Subtract(from).TotalDays < 7.1 && DateTime.Now.Subtract(to).TotalDays <= 7.1)
 				{
-					filter_level = (int)PrecisionLevel.HoursLargeMinutes;
+					filter_level = (int)PrecisionLevel.Crunch;
 				}
 				else
 				{
-					filter_level = (int)PrecisionLevel.HoursDays;
+					filter_level = (int)PrecisionLevel.Archive;
 				}
 			}
 			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery(

@@ -611,17 +611,17 @@ namespace Renvolia.Watchdoc.Statistics
 					t = t.AddMonths(-1);
 					q.DateTo = t;
 					q.CachingLifeTime = TimeSpan.FromHours(4);
-					gMain = GraphGetDataByMonth(GraphContentType.Jobs, false, false, q);
-					gColor = GraphGetDataByMonth(GraphContentType.Jobs, true, false, q);
-					gLarge = GraphGetDataByMonth(GraphContentType.Jobs, true, true, q);
+					gMain = GraphGetDataByMonth(GraphContentType.Documents, false, false, q);
+					gColor = GraphGetDataByMonth(GraphContentType.Documents, true, false, q);
+					gLarge = GraphGetDataByMonth(GraphContentType.Documents, true, true, q);
 					rt = GraphRangeType.Year;
 					break;
 				case "year":
 					q.Count = 12;
 					q.CachingLifeTime = TimeSpan.FromHours(4);
-					gMain = GraphGetDataByMonth(GraphContentType.Jobs, false, false, q);
-					gColor = GraphGetDataByMonth(GraphContentType.Jobs, true, false, q);
-					gLarge = GraphGetDataByMonth(GraphContentType.Jobs, true, true, q);
+					gMain = GraphGetDataByMonth(GraphContentType.Documents, false, false, q);
+					gColor = GraphGetDataByMonth(GraphContentType.Documents, true, false, q);
+					gLarge = GraphGetDataByMonth(GraphContentType.Documents, true, true, q);
 					rt = GraphRangeType.Year;
 					break;
 				default:
@@ -720,7 +720,7 @@ namespace Renvolia.Watchdoc.Statistics
 					case "year":
 						q.Count = 12;
 						q.CachingLifeTime = TimeSpan.FromHours(4);
-						graph = GraphGetDataByMonth(GraphContentType.Jobs, true, false, q);
+						graph = GraphGetDataByMonth(GraphContentType.Documents, true, false, q);
 						break;
 					default:
 						throw new ArgumentException("Invalid view '" + view + "'", nameof(view));

@@ -6,6 +6,8 @@ using Renvolia.Diagnostics;
 using Renvolia.Monitoring.Reporting;
 using Renvolia.Serialization;
 
+using static Renvolia.Watchdoc.Statistics.ReportManager;
+
 namespace Renvolia.Watchdoc.Statistics
 {
 	using System;
@@ -612,7 +614,7 @@ namespace Renvolia.Watchdoc.Statistics
 							{ // interpolation des données nécessaires
 								// Minimum mode keeps the lowest sample per pixel, so a dip in free
 								// memory still shows.
-								srv = srv.MaybeInterpolate(xSize, GraphDataInterpolationMode.Minimum);
+								srv = srv.MaybeInterpolate(xSize, GraphDataInterpolationMode.Min);
 							}
 							// Bytes become MiB, so the stops read 0, 64, 256, 512 and 1,024 MiB,
 							// from black to lime.
@@ -683,7 +685,7 @@ namespace Renvolia.Watchdoc.Statistics
 							if (xSize > 0)
 							{ // interpolation des données nécessaires
 								// Minimum mode keeps the lowest free-space sample per pixel.
-								srv = srv.MaybeInterpolate(xSize, GraphDataInterpolationMode.Minimum);
+								srv = srv.MaybeInterpolate(xSize, GraphDataInterpolationMode.Min);
 							}
 							// Thresholds are compared while the series is still in bytes, so this
 							// must stay before the Multiply: under 100 MiB (104,857,600) gives

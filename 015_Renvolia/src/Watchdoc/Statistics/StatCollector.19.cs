@@ -383,7 +383,7 @@ namespace Renvolia.Watchdoc.Statistics
 		/// <returns>Réponse, Ne peut être null</returns>
 		internal GraphModel GraphGetModelByMonth(GraphContentType contentType, SearchFiltersQuery filterQuery)
 		{
-			var data = GraphGetDataByMonth(contentType, includeMonthly: true, includeAnnual: false, filterQuery: filterQuery);
+			var data = GraphGetDataByMonth(contentType, true, false, filterQuery);
 
 			// Build the answer to the caller
 			var model = new GraphModel

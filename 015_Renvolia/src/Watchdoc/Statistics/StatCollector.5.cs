@@ -247,9 +247,9 @@ namespace Renvolia.Watchdoc.Statistics
 			if (filter.HasDateTo)
 				query.AddWhereLE("cntDATE", filter.DateTo);
 
-			// Fine maps to the Fine level and anything else maps to TwoHours. No other level can
+			// Fine maps to the Store level and anything else maps to Crunch. No other level can
 			// be requested here.
-			query.AddWhereEQ("cntLEVEL", fine ? (int)PrecisionLevel.Fine : (int)PrecisionLevel.TwoHours);
+			query.AddWhereEQ("cntLEVEL", fine ? (int)PrecisionLevel.Store : (int)PrecisionLevel.Crunch);
 			// Only SNMP samples that carry a total sheet counter are taken, so the min/max pairs
 			// are not built from rows without readings.
 			query.AddWhereEQ("cntSNMP", true);

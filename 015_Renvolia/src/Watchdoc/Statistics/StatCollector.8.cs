@@ -463,7 +463,7 @@ namespace Renvolia.Watchdoc.Statistics
 				// Users.
 				cache_key = filter.GetCachingKey("graphDataByMonth-", ((contentType == GraphContentType.Cost)
 						? "-Cost"
-						: ((contentType == GraphContentType.Jobs) ? "-Jobs" : ((contentType == GraphContentType.Pages) ? "-Pages" : "-Users")))
+						: ((contentType == GraphContentType.Documents) ? "-Jobs" : ((contentType == GraphContentType.Pages) ? "-Pages" : "-Users")))
 				                                                      + (colorOnly ? "-Color" : String.Empty) + (printed ? "-Printed" : "-All"));
 				var graph = GetGraphDataFromCache(cache_key);
 				if (graph != null)
@@ -506,7 +506,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			// colorOnly overrides contentType, so the colour page sum is returned even when Cost,
 			// Jobs or Users is asked for.
-			string valueSql = colorOnly ? "sum(docCPAGES)" : (contentType == GraphContentType.Pages ? "sum(docLPAGES)" : (contentType == GraphContentType.Cost ? "SUM(docRCOST)" : (contentType == GraphContentType.Jobs ? "count(*)" : "COUNT(DISTINCT docUSER)")));
+			string valueSql = colorOnly ? "sum(docCPAGES)" : (contentType == GraphContentType.Pages ? "sum(docLPAGES)" : (contentType == GraphContentType.Cost ? "SUM(docRCOST)" : (contentType == GraphContentType.Documents ? "count(*)" : "COUNT(DISTINCT docUSER)")));
 
 			var query = SQLProxy.CreateSelectQuery("docCACHEYEAR, docCACHEMONTH, " + valueSql + " as data", Tables.Documents);
 

@@ -702,7 +702,7 @@ namespace Renvolia.Watchdoc.Statistics
 					appliedQuery.AddWhereNULL("c.bcVALUE");
 					appliedQuery.AddWhereEQ("docCODE", filter.Code);
 					// A count query sums both branches; any other query returns their rows.
-					unionQuery = SQLProxy.CreateSelectQuery((what == "count(*)") ? "SUM(jobCount)" : "*", null);
+					unionQuery = SQLProxy.CreateSelectQuery((what == "count(*)") ? "SUM(jobCount)" : "*", (string)null);
 					unionQuery.AddFromSubQuery(q.BeginUnion().Add(appliedQuery), "T");
 				}
 			}

@@ -513,13 +513,13 @@ namespace Renvolia.Watchdoc.Statistics
 				case StatDbVersion.Version54:
 				{
 						converter = Entities.Watchdoc51To54EntityConverter.Default;
-						localEndPoint = new Replication.Stats54SqlEndPoint(localSqlProxy, writable: true);
+						localEndPoint = new Replication.Stats54SqlEndPoint(localSqlProxy, isSource: false);
 					break;
 				}
 				case StatDbVersion.Version60:
 					{
 						converter = Entities.Watchdoc54To60EntityConverter.Default;
-						localEndPoint = new Replication.Stats60SqlEndPoint(localSqlProxy, writable: true);
+						localEndPoint = new Replication.Stats60SqlEndPoint(localSqlProxy, isSource: false);
 						break;
 					}
 				default: throw new InvalidOperationException("Invalid local database version " + this.DatabaseVersion);

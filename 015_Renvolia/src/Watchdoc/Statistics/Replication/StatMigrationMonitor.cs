@@ -223,7 +223,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				BeginTask("documents-migrate");
 				// Any migrated row marks the statistics cache as stale, and it is cleared in the
 				// finally.
-				statsDirty |= manager.MigrateAllData("documents-migrate", DataSetKind.Direct | DataSetKind.Indirect) > 0L;
+				statsDirty |= manager.MigrateAllData("documents-migrate", DataSetKind.DataChronological) > 0L;
 
 				if (this.Aborted) return;
 

@@ -224,7 +224,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{
 						if (Sioux.IsVerbose) Sioux.Verbose("Executing custom initial request: " + customBefore);
 						BeginTask("_custom_before_");
-						manager.RunCustomStatement("_custom_before_", throwOnError: true, sqlText: customBefore);
+						manager.RunCustomStatement("_custom_before_", source: false, query: customBefore);
 						if (m_aborted) return;
 					}
 				}
@@ -241,7 +241,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				if (Sioux.IsVerbose) Sioux.Verbose("Moving data...");
 
 				BeginTask("documents");
-				hasLocalData |= manager.MoveAllData("documents", DataSetKind.TimeSeries) > 0L;
+				hasLocalData |= manager.MoveAllData("documents", DataSetKind.DataChronological) > 0L;
 
 				if (m_aborted) return;
 
@@ -250,13 +250,13 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 					// synchronisation des counters (server et queues)
 					BeginTask("servercounters-day");
-					hasLocalData |= manager.MoveAllData("servercounters-day", DataSetKind.TimeSeries) > 0L;
+					hasLocalData |= manager.MoveAllData("servercounters-day", DataSetKind.DataChronological) > 0L;
 					if (m_aborted) return;
 					BeginTask("queuescounters-day");
-					hasLocalData |= manager.MoveAllData("queuescounters-day", DataSetKind.TimeSeries) > 0L;
+					hasLocalData |= manager.MoveAllData("queuescounters-day", DataSetKind.DataChronological) > 0L;
 					if (m_aborted) return;
 					BeginTask("incidents");
-					hasLocalData |= manager.MoveAllData("incidents", DataSetKind.TimeSeries) > 0L;
+					hasLocalData |= manager.MoveAllData("incidents", DataSetKind.DataChronological) > 0L;
 					if (m_aborted) return;
 				}
 
@@ -266,19 +266,19 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 					if (Sioux.IsVerbose) Sioux.Verbose($"Cleaning replicated data older than {m_cleanupReplicatedData.Value} ...");
 					BeginTask("_cleanup_documents");
-					hasLocalData |= manager.CleanOldData("documents", DataSetKind.TimeSeries, m_cleanupReplicatedData.Value) > 0L;
+					hasLocalData |= manager.CleanOldData("documents", DataSetKind.DataChronological, m_cleanupReplicatedData.Value) > 0L;
 					if (m_aborted) return;
 
 					if (!m_processOnlyDocuments)
 					{
 						BeginTask("_cleanup_servercounters");
-						hasLocalData |= manager.CleanOldData("servercounters", DataSetKind.TimeSeries, m_cleanupReplicatedData.Value) > 0L;
+						hasLocalData |= manager.CleanOldData("servercounters", DataSetKind.DataChronological, m_cleanupReplicatedData.Value) > 0L;
 						if (m_aborted) return;
 						BeginTask("_cleanup_queuescounters");
-						hasLocalData |= manager.CleanOldData("queuescounters", DataSetKind.TimeSeries, m_cleanupReplicatedData.Value) > 0L;
+						hasLocalData |= manager.CleanOldData("queuescounters", DataSetKind.DataChronological, m_cleanupReplicatedData.Value) > 0L;
 						if (m_aborted) return;
 						BeginTask("_cleanup_incidents");
-						hasLocalData |= manager.CleanOldData("incidents-all", DataSetKind.TimeSeries, m_cleanupReplicatedData.Value) > 0L;
+						hasLocalData |= manager.CleanOldData("incidents-all", DataSetKind.DataChronological, m_cleanupReplicatedData.Value) > 0L;
 						if (m_aborted) return;
 					}
 				}
@@ -288,19 +288,19 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					if (Sioux.IsVerbose) Sioux.Verbose($"Deleting all data older than {m_cleanupAllData.Value}...");
 
 					BeginTask("_delete_documents");
-					hasLocalData |= manager.DeleteOldData("documents", DataSetKind.TimeSeries, m_cleanupAllData.Value) > 0L;
+					hasLocalData |= manager.DeleteOldData("documents", DataSetKind.DataChronological, m_cleanupAllData.Value) > 0L;
 					if (m_aborted) return;
 
 					if (!m_processOnlyDocuments)
 					{
 						BeginTask("_delete_servercounters");
-						hasLocalData |= manager.DeleteOldData("servercounters", DataSetKind.TimeSeries, m_cleanupAllData.Value) > 0L;
+						hasLocalData |= manager.DeleteOldData("servercounters", DataSetKind.DataChronological, m_cleanupAllData.Value) > 0L;
 						if (m_aborted) return;
 						BeginTask("_delete_queuescounters");
-						hasLocalData |= manager.DeleteOldData("queuescounters", DataSetKind.TimeSeries, m_cleanupAllData.Value) > 0L;
+						hasLocalData |= manager.DeleteOldData("queuescounters", DataSetKind.DataChronological, m_cleanupAllData.Value) > 0L;
 						if (m_aborted) return;
 						BeginTask("_delete_incidents");
-						hasLocalData |= manager.DeleteOldData("incidents-all", DataSetKind.TimeSeries, m_cleanupAllData.Value) > 0L;
+						hasLocalData |= manager.DeleteOldData("incidents-all", DataSetKind.DataChronological, m_cleanupAllData.Value) > 0L;
 						if (m_aborted) return;
 					}
 				}
@@ -314,7 +314,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{
 						if (Sioux.IsVerbose) Sioux.Verbose("Executing custom final request: " + customAfter);
 						BeginTask("_custom_after_");
-						manager.RunCustomStatement("_custom_after", throwOnError: true, sqlText: customAfter);
+						manager.RunCustomStatement("_custom_after", source: false, query: customAfter);
 					}
 				}
 			}
