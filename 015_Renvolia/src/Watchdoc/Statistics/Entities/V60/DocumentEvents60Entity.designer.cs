@@ -63,6 +63,35 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			return query;
 		}
 
+		/// <summary>Query that writes events one at a time, each replacing the rows of the same document, type and date</summary>
+		public ReplaceQuery CreateReplaceQuery()
+		{
+			return new ReplaceQuery(this);
+		}
+
+		/// <summary>Deletes the rows of an event's document, type and date, then inserts the event, in the repository's current transaction</summary>
+		public sealed class ReplaceQuery
+		{
+			private readonly DocumentsEvents60Table m_table;
+
+			internal ReplaceQuery(DocumentsEvents60Table table)
+			{
+				m_table = table;
+			}
+
+			public void Execute(DocumentsEvents60Entity entity)
+			{
+				Contract.NotNull(entity, "entity");
+
+				var delete = m_table.Proxy.CreateDeleteQuery(m_table);
+				delete.AddWhereEQ(ColumnNameForPropertyDocumentID, entity.DocumentID);
+				delete.AddWhereEQ(ColumnNameForPropertyEvenType, entity.EvenType);
+				delete.AddWhereEQ(ColumnNameForPropertyEventDate, entity.EventDate);
+				m_table.Repository.ExecuteNonQuery(delete, m_table.Repository.CurrentTransaction);
+				m_table.Repository.ExecuteNonQuery(m_table.GetInsertQuery(m_table.Proxy, entity), m_table.Repository.CurrentTransaction);
+			}
+		}
+
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, DocumentsEvents60Entity entity)
 		{
 			//no previous state, so that all fields are modified
