@@ -63,7 +63,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId,
 							new ProgressDetailsKvp
 							{
-								Advancement = ItemProgress.Error,
+								Advancement = ItemProgress.Failed,
 								Key = "DeleteModel",
 								Reason = $"Failed to remove template on master('{this.Watchdoc.Server.Id}'): '{reasonThisServerFail}'",
 								Value = printerModelId
@@ -228,7 +228,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								Key = "SynchronizeDeleteModel",
 								Value = $"{succesfullyUpdatedSlaves}/{slavesCount}",
 								Reason = "An error occured before or while synchronizing servers",
-								Advancement = ItemProgress.Error
+								Advancement = ItemProgress.Failed
 							},
 							"DeletePrinterModelOnAllServers", ct);
 					}

@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "AddDriver",
 						Value = driverName,
 						Reason = operationError ? version : errorMessage,
-						Advancement = operationError ? ItemProgress.Valid : ItemProgress.Invalid,
+						Advancement = operationError ? ItemProgress.Success : ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 					#endregion
@@ -157,7 +157,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									Key = "SynchronizeAddDriver",
 									Value = $"{synchronizedCount}/{nbSlaves}",
 									Reason = "All synchronize operations have been enqueued, and will start shortly.",
-									Advancement = synchronizedCount == nbSlaves ? ItemProgress.Valid : ItemProgress.Processing
+									Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing
 								};
 								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
 							}
@@ -208,7 +208,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								Key = "SynchronizeAddDriver",
 								Value = $"{synchronizedCount}/{nbSlaves}",
 								Reason = synchronizedCount == nbSlaves ? null : $"Out of {nbSlaves} slave servers, failed to synchronize {nbSlaves - synchronizedCount} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.",
-								Advancement = synchronizedCount == nbSlaves ? ItemProgress.Valid : ItemProgress.Processing,
+								Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing,
 							};
 							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
 							#endregion
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "AddDriver",
 						Value = null,
 						Reason = errorMessage,
-						Advancement = ItemProgress.Invalid,
+						Advancement = ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 					#endregion
@@ -322,7 +322,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										Key = "AddUniversalQueue",
 										Value = null,
 										Reason = "The operation was configured to not create an universal queue associated to this print driver.",
-										Advancement = ItemProgress.Valid,
+										Advancement = ItemProgress.Success,
 									};
 									await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 									#endregion
@@ -408,7 +408,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 														Key = "AddUniversalQueue",
 														Value = queueId,
 														Reason = null,
-														Advancement = ItemProgress.Valid,
+														Advancement = ItemProgress.Success,
 													};
 													await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 												}
@@ -480,7 +480,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							Key = "AddModel",
 							Value = null,
 							Reason = errorMessage,
-							Advancement = ItemProgress.Invalid,
+							Advancement = ItemProgress.Failed,
 						};
 						await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 						#endregion

@@ -657,7 +657,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			// Invalid INFs are reported through their parsing error and removed before the base
 			// entry is chosen.
-			errors.AddRange(infsInfoDriverName!.Where(infInfo => !infInfo.IsValid).Select(infInfo => infInfo.ParsingError!));
+			errors.AddRange(infsInfoDriverName!.Where(infInfo => !infInfo.IsValid).Select(infInfo => infInfo.ErrorCode!));
 			infsInfoDriverName = infsInfoDriverName!.Where(infInfo => infInfo.IsValid).ToList();
 
 			// A single valid INF becomes the base entry and the list is returned as null. With no

@@ -395,7 +395,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 if (!operationSucces)
                 {
                     await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver (Security requested:{driverViewModel.IsSecure})  cat on master '{Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Error, ct);
-                    var progress0 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Error };
+                    var progress0 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed };
                     await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress0, nameof(UpdateDriverOnAllServers), ct);
                 }
                 if (operationSucces)

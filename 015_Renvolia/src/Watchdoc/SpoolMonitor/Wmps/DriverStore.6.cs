@@ -47,7 +47,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				if (!operationSucces)
 				{
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver on master '{this.Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Error, ct);
-					await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Error }, nameof(UpdateDriverOnAllServers), ct);
+					await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed }, nameof(UpdateDriverOnAllServers), ct);
 				}
 
 				if (operationSucces)

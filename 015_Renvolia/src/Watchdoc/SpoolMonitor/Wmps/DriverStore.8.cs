@@ -430,7 +430,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Delete driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + selfError + "'. Aborting operation.", "DeleteDriverOnAllServers", SiouxEvent.MISSION_FAILURE, ct);
 
-					ProgressDetailsKvp prog = new ProgressDetailsKvp() { Key = "DeleteDriver", Value = driverName, Reason = selfError, Advancement = ItemProgress.Error };
+					ProgressDetailsKvp prog = new ProgressDetailsKvp() { Key = "DeleteDriver", Value = driverName, Reason = selfError, Advancement = ItemProgress.Failed };
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog, nameof(DeleteDriverOnAllServers), ct);
 				}
 
@@ -455,7 +455,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						catch (Exception ex)
 						{
 							operationSucces = false;
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failure };
+							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
 							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
 						}
 
@@ -493,7 +493,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver successfully removed on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", "DeleteDriverOnAllServers", SiouxEvent.INFO, ct);
 
-					ProgressDetailsKvp driverDelivered = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = succesfullyUpdatedSlaves == slaveCount ? null : string.Format("Out of {0} slave servers, failed to synchronize {1} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", slaveCount, slaveCount - succesfullyUpdatedSlaves), Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Failure };
+					ProgressDetailsKvp driverDelivered = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = succesfullyUpdatedSlaves == slaveCount ? null : string.Format("Out of {0} slave servers, failed to synchronize {1} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", slaveCount, slaveCount - succesfullyUpdatedSlaves), Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Failed };
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, driverDelivered, nameof(DeleteDriverOnAllServers), ct);
 				}
 

@@ -248,7 +248,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "AddModel",
 						Value = printerModel.ModelName,
 						Reason = selfError,
-						Advancement = ItemProgress.Done,
+						Advancement = ItemProgress.Success,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress, nameof(AddDriverOnAllServers), ct);
 					if (!modelNameAlreadyExists)
@@ -267,7 +267,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									Key = "SynchronizeAddModel",
 									Value = string.Format("{0}/{1}", slaveCount, slaveCount),
 									Reason = "All operations to create printer template locally have been enqueued and will be executed later.",
-									Advancement = ItemProgress.Done,
+									Advancement = ItemProgress.Success,
 								};
 								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(AddPrinterModelOnAllServers), ct);
 							}
@@ -281,7 +281,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									Key = "SynchronizeAddModel",
 									Value = string.Format("0/{0}", slaveCount),
 									Reason = "An unexpected exception occured while enqueueing operations for synchronization. Error was: '" + ex.Message + "'",
-									Advancement = ItemProgress.Error,
+									Advancement = ItemProgress.Failed,
 								};
 								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress3, nameof(AddPrinterModelOnAllServers), ct);
 							}
@@ -326,7 +326,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "SynchronizeAddModel",
 						Value = modelNameAlreadyExists ? "-" : string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount),
 						Reason = modelNameAlreadyExists ? "No new Printer Template created, nothing to synchronize." : succesfullyUpdatedSlaves == slaveCount ? null : string.Format("Out of {0} slave servers, failed to synchronize {1} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", slaveCount, slaveCount - succesfullyUpdatedSlaves),
-						Advancement = modelNameAlreadyExists ? ItemProgress.Done : (succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Done : ItemProgress.Error),
+						Advancement = modelNameAlreadyExists ? ItemProgress.Success : (succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Failed),
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressSync, nameof(AddPrinterModelOnAllServers), ct);
 				}

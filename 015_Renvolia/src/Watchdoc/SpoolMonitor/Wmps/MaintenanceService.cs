@@ -434,11 +434,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						switch (printer.PortType)
 						{
-							case DevicePortType.InetTelnet:
-							case DevicePortType.SerialCom:
-							case DevicePortType.SerialControl:
-							case DevicePortType.ParallelLPT:
-							case DevicePortType.ParallelFile:
+							case DevicePortType.SERIAL:
+							case DevicePortType.LPT:
+							case DevicePortType.FILE:
 								// The port is not valid: we wont add it !!!
 								string err3 = string.Format("[{0}] not added: The port type: '{1}' is not standard", printer.Name, printer.PortType);
 
@@ -548,7 +546,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 														// Without a device-ip in the template, WES needs a
 														// FileParallel port whose port string holds the host
 														// name or IP.
-														if (printer.PortType != DevicePortType.FileParallel)
+														if (printer.PortType != DevicePortType.FILE)
 														{
 															// If the devicePortType is not File_LPR, we cannot work with it for WES
 															wesCreationIsPossible = false;
@@ -651,7 +649,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 															result.Messages.Add(err2);
 														}
 
-														if (printer.PortType == DevicePortType.NetWSD)
+														if (printer.PortType == DevicePortType.WSD)
 														{
 															string err2 = "Cannot attach a WES profile: Usage of WSD ports (Web Services for Devices) can cause problems on production serveres! We recommend that you replace them by standard TCP/IP ports.";
 															Sioux.Warning(err2);

@@ -1231,7 +1231,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				if (isAvailable)
 				{
 					dnsValidity.Validity = Validity.Ok;
-					dnsValidity.Code = ErrorCode.Success;
+					dnsValidity.Code = ErrorCode.NoError;
 				}
 				else
 				{
@@ -1258,7 +1258,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			if (this.Watchdoc.WmpsNetworkService.IsDnsValidAndPingable(fqdn, ref dnsValidity))
 			{
 				dnsValidity.Validity = Validity.Ok;
-				dnsValidity.Code = ErrorCode.Success;
+				dnsValidity.Code = ErrorCode.NoError;
 			}
 			return dnsValidity;
 		}

@@ -7,5 +7,10 @@ namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps
         Waiting,
         Success,
         Failed,
+        Processing,
+        Warning,
+        PartialSuccess,
+        Added,
+        Deleted,
     }
 }

@@ -85,7 +85,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
 			// Emitted before the queue lookup, so it is present even when the queue turns out to
 			// be missing.
-			Progress(new ProgressDetailsKvp { Key = "DeclareQueueInWatchdoc", Advancement = ItemProgress.Complete, Value = forcedId, Reason = Watchdoc.ServerId });
+			Progress(new ProgressDetailsKvp { Key = "DeclareQueueInWatchdoc", Advancement = ItemProgress.Success, Value = forcedId, Reason = Watchdoc.ServerId });
 
 			var modifiedQueue = Watchdoc.GetQueue(forcedId, false);
 			if (modifiedQueue == null)
@@ -250,7 +250,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			}
 			if (!lightQueueModification.WesId)
 			{
-				Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = "-", Reason = "Wes was not modified" });
+				Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = "-", Reason = "Wes was not modified" });
 			}
 			else
 			{
@@ -310,14 +310,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 								}
 							}
 							isSuccess = false;
-							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = previousWesId, Reason = message });
+							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = previousWesId, Reason = message });
 						}
 					}
 					catch (Exception e)
 					{
 						// An exception here counts as a failed uninstall, so the new Wes is not
 						// declared.
-						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = previousWesId, Reason = $"An unexpected exception occured while uninstalling previously installed Wes. Error was: '{e.Message}'" });
+						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = previousWesId, Reason = $"An unexpected exception occured while uninstalling previously installed Wes. Error was: '{e.Message}'" });
 						isSuccess = false;
 					}
 				}
@@ -327,7 +327,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					if (lightQueueModificationValues.WesId == null)
 					{
-						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = lightQueueModificationValues.WesId, Reason = "Successfully uninstalled previously installed Wes." });
+						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = lightQueueModificationValues.WesId, Reason = "Successfully uninstalled previously installed Wes." });
 					}
 					else
 					{
@@ -403,7 +403,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 									var report = await Watchdoc.WesDeploymentService.InstallWesAsync(WesForcedLanguages.none, forcedId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
 									if (report.IsSuccess)
 									{
-										Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = lightQueueModificationValues.WesId });
+										Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = lightQueueModificationValues.WesId });
 									}
 									else
 									{
@@ -424,7 +424,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
 										}
 
-										Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = lightQueueModificationValues.WesId, Reason = reason + " " + r });
+										Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = lightQueueModificationValues.WesId, Reason = reason + " " + r });
 									}
 									if (report.Reports != null && report.Reports.Count > 0)
 									{
@@ -439,7 +439,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 									Progress(new ProgressDetailsKvp()
 									{
 										Key = "InstallWes",
-										Advancement = ItemProgress.Error,
+										Advancement = ItemProgress.Failed,
 										Value = lightQueueModificationValues.WesId,
 										Reason =
 											$"Remote address '{monitoring}' is unreachable (Tried to ping the device {triesCount} times, and awaited {sw.Elapsed.Seconds} seconds in total) The wes '{lightQueueModificationValues.WesId}' is declared in watchdoc configuration but was not pushed on the device."
@@ -451,7 +451,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						}
 						catch (Exception e)
 						{
-							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = lightQueueModificationValues.WesId, Reason = $"An unexpected exception occured while installing Wes. Error was: '{e.Message}'" });
+							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = lightQueueModificationValues.WesId, Reason = $"An unexpected exception occured while installing Wes. Error was: '{e.Message}'" });
 						}
 					}
 				}
@@ -460,7 +460,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			// Saved and rebooted whatever the outcome of the group lookup or the Wes steps above.
 			Config.Save();
 			modifiedQueue.Reboot();
-			Progress(new ProgressDetailsKvp { Advancement = ItemProgress.Complete, Key = "ApplyConfig", Reason = null, Value = log });
+			Progress(new ProgressDetailsKvp { Advancement = ItemProgress.Success, Key = "ApplyConfig", Reason = null, Value = log });
 
 			// Logs a report tree, indenting each level by "<><><>": depth 1 gets one copy, depth 2
 			// gets two. Any report that failed or carries a warning is tagged [WARNING]; only a
@@ -899,7 +899,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			}
 			Watchdoc.Crystal.AdminQueuesCreate(token, queueId, xml);
 			// Reported once the queue exists. Later Wes failures do not undo it.
-			Progress(new ProgressDetailsKvp { Key = "DeclareQueueInWatchdoc", Advancement = ItemProgress.Complete, Value = queueId, Reason = Watchdoc.ServerId });
+			Progress(new ProgressDetailsKvp { Key = "DeclareQueueInWatchdoc", Advancement = ItemProgress.Success, Value = queueId, Reason = Watchdoc.ServerId });
 
 
 			//Wes install
@@ -909,7 +909,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				// Wes id, the else branch reports Complete with a null value.
 				if (!string.IsNullOrEmpty(wesid) & disableWesPush)
 				{
-					Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = wesid, Reason = $"The configuration has been successfully updated on printer queue but Wes Push is disabled." });
+					Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = wesid, Reason = $"The configuration has been successfully updated on printer queue but Wes Push is disabled." });
 				}
 				else
 				{
@@ -945,7 +945,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 								if (report.IsSuccess)
 								{
 									
-									Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = wesid });
+									Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = wesid });
 
 								}
 								else
@@ -966,7 +966,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 										r = $"No error from WesInstaller repport found.";
 
 									}
-									Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = wesid, Reason = reason + " " + r});
+									Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = wesid, Reason = reason + " " + r});
 								}
 
 								if (report.Reports != null && report.Reports.Count > 0)
@@ -982,7 +982,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 								Progress(new ProgressDetailsKvp()
 								{
 									Key = "InstallWes",
-									Advancement = ItemProgress.Error,
+									Advancement = ItemProgress.Failed,
 									Value = wesid,
 									Reason = $"Remote address '{monitoring}' is unreachable (Tried to ping the device {triesCount} times, and awaited {sw.Elapsed.Seconds} seconds in total) The wes '{wesid}' is declared in watchdoc configuration but was not pushed on the device."
 								});
@@ -990,12 +990,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						}
 						else
 						{
-							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = wesid, Reason = "Impossible to push wes. Device remote address is unknown." });
+							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = wesid, Reason = "Impossible to push wes. Device remote address is unknown." });
 						}
 					}
 					else
 					{
-						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Complete, Value = null });
+						Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = null });
 					}
 				}
 			}
@@ -1003,7 +1003,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			{
 				// Any exception in the Wes step ends here, so CreateQueue returns normally once
 				// the queue is created.
-				Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Error, Value = wesid, Reason = $"An unexpected exception occured while trying to install Wes. Error was: '{e.Message}'. {e.StackTrace}" });
+				Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Failed, Value = wesid, Reason = $"An unexpected exception occured while trying to install Wes. Error was: '{e.Message}'. {e.StackTrace}" });
 			}
 
 

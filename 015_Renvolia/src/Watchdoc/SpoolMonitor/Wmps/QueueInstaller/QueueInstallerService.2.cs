@@ -400,7 +400,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "UninstallWes",
-					Advancement = ItemProgress.Ok,
+					Advancement = ItemProgress.Success,
 					Value = null
 				}, 0, operationId, feedbackCounter, ct);
 				await SendProgressFeedback(new ProgressDetailsKvp() { Key = "RemoveFromWatchdoc", Advancement = ItemProgress.Failed, Value = id, Reason = "Queue of id '" + id + "' does not exist on server '" + Watchdoc.ServerId + "'" }, 0, operationId, feedbackCounter, ct);
@@ -426,7 +426,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				try
 				{
 					await UninstallPrinterPhysically(operationId, queueName, feedbackCounter, ct);
-					await SendProgressFeedback(new ProgressDetailsKvp() { Key = "RemoveQueue", Advancement = ItemProgress.Ok, Value = watchdocQueue.Name }, 0, operationId, feedbackCounter, ct);
+					await SendProgressFeedback(new ProgressDetailsKvp() { Key = "RemoveQueue", Advancement = ItemProgress.Success, Value = watchdocQueue.Name }, 0, operationId, feedbackCounter, ct);
 				}
 				catch (Exception ex)
 				{
@@ -456,7 +456,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			{
 				throw new Exception("Failed to delete printer (id:'" + id + "', name:'" + watchdocQueue.Name + "' from server '" + Watchdoc.Server.Id + "'.");
 			}
-			await SendProgressFeedback(new ProgressDetailsKvp() { Key = "DeleteCheck", Advancement = ItemProgress.Ok, Value = id }, 0, operationId, feedbackCounter, ct);
+			await SendProgressFeedback(new ProgressDetailsKvp() { Key = "DeleteCheck", Advancement = ItemProgress.Success, Value = id }, 0, operationId, feedbackCounter, ct);
 			await SendFeedback("Progress: Step 3/3 complete. Printer '" + id + "' was removed successfully from server '" + Watchdoc.Server.Id + "'", 0, FeedbackType.CreateQueueInformation, operationId, feedbackCounter, ct);
 			// Status 19 is sent only after both post-delete checks have passed.
 			await SendFeedback("SQL;update;pnp_operation;opeSTATUSID;19", 0, FeedbackType.CreateQueueInformation, operationId, feedbackCounter, ct);

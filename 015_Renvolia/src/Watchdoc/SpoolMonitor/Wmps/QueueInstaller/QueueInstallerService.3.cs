@@ -53,7 +53,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						await SendProgressFeedback(new ProgressDetailsKvp()
 						{
 							Key = "UninstallWes",
-							Advancement = ItemProgress.Finished,
+							Advancement = ItemProgress.Success,
 							Value = wesId
 						},
 							0, operationId, feedbackCounter, ct);
@@ -101,7 +101,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await SendProgressFeedback(new ProgressDetailsKvp()
 					{
 						Key = "UninstallWes",
-						Advancement = ItemProgress.Finished,
+						Advancement = ItemProgress.Success,
 						Value = null
 					},
 						0, operationId, feedbackCounter, ct);
@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await SendProgressFeedback(new ProgressDetailsKvp()
 					{
 						Key = "RemoveFromWatchdoc", 
-						Advancement = ItemProgress.Finished, 
+						Advancement = ItemProgress.Success, 
 						Value = id
 					},
 					0, operationId, feedbackCounter, ct);
@@ -327,7 +327,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			await SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "CreateQueue",
-					Advancement = warning == null ? ItemProgress.Finished : ItemProgress.Warning,
+					Advancement = warning == null ? ItemProgress.Success : ItemProgress.Warning,
 					Value = createQueueParameters.Printer.PrinterName,
 					Reason = warning
 				},

@@ -44,7 +44,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await this.SendProgressFeedback(new ProgressDetailsKvp
 					{
 						Key = "Driver", 
-						Advancement = ItemProgress.Done,
+						Advancement = ItemProgress.Success,
 						Value = $"{createQueueParameters.Driver.ModelInfos.DriverName} ({createQueueParameters.Driver.ModelInfos.DriverVersion})"
 					}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
 					return true;
@@ -53,7 +53,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp
 				{
 					Key = "Driver",
-					Advancement = ItemProgress.Error,
+					Advancement = ItemProgress.Failed,
 					Value = $"{createQueueParameters.Driver.ModelInfos.DriverName} ({createQueueParameters.Driver.ModelInfos.DriverVersion})",
 					Reason = $"Detected already installed driver '{createQueueParameters.Driver.ModelInfos.DriverName}' in version: '{DriverHelper.ParseVersion(sameNameDrivers[0].dwlDriverVersion)}'. " +
 					         $"Targeted version was: '{createQueueParameters.Driver.ModelInfos.DriverVersion}'."
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "ApplyConfig",
-					Advancement = ItemProgress.Error,
+					Advancement = ItemProgress.Failed,
 					Value = "Config xml",
 					Reason = "Could not find the Config file to apply. (ModelDescription Id is null.)"
 				}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
@@ -284,7 +284,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await this.SendProgressFeedback(new ProgressDetailsKvp()
 					{
 						Key = "ApplyConfig",
-						Advancement = ItemProgress.Error,
+						Advancement = ItemProgress.Failed,
 						Value = $"{createQueueParameters.Driver.ModelDescription.Id} (Xerox xml)",
 						Reason = $"An error occured while trying to copy DriverStore config data to '{configPath}'. Xerox config xml will not be updated. Error was: '{ex.Message}'"
 					}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
@@ -320,7 +320,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "ApplyConfig",
-					Advancement = ItemProgress.Done,
+					Advancement = ItemProgress.Success,
 					Value = $"{createQueueParameters.Driver.ModelDescription.Id} (Xerox xml)"
 				}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
 
@@ -331,7 +331,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "ApplyConfig",
-					Advancement = ItemProgress.Error,
+					Advancement = ItemProgress.Failed,
 					Value = $"{createQueueParameters.Driver.ModelDescription.Id} (Xerox xml)",
 					Reason = $"An error occured while trying to update registry key '{xeroxKey}'. Xerox config xml will not be applied. Error was: '{ex.Message}'"
 				}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
@@ -349,7 +349,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "ApplyConfig",
-					Advancement = ItemProgress.Error,
+					Advancement = ItemProgress.Failed,
 					Value = "Own config",
 					Reason = "Could not apply own config because the content is missing (Property: OwnConfig)"
 				}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
@@ -379,7 +379,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.SendProgressFeedback(new ProgressDetailsKvp()
 				{
 					Key = "ApplyConfig",
-					Advancement = ItemProgress.Error,
+					Advancement = ItemProgress.Failed,
 					Value = "Own config",
 					Reason = $"Unexpected error while preparing target directory to apply .dat config: The directory '{basePath}' already exists."
 				}, 0, createQueueParameters.OperationId, feedbackCounter, ct);
@@ -451,7 +451,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			await this.SendProgressFeedback(new ProgressDetailsKvp()
 			{
 				Key = "ApplyConfig",
-				Advancement = isSuccess ? ItemProgress.Done : ItemProgress.Error,
+				Advancement = isSuccess ? ItemProgress.Success : ItemProgress.Failed,
 				Value = "Own config",
 				Reason = error
 			}, 0, createQueueParameters.OperationId, feedbackCounter, ct);

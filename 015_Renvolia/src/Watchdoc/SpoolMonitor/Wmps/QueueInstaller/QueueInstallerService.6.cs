@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					break;
 				case "none":
 					// ModelDescription cannot be null here, because ConfigType matched "none".
-					await SendProgressFeedback(new() { Key = "ApplyConfig", Advancement = ItemProgress.Done, Value = createQueueParameters.Driver.ModelDescription.ConfigType }, 0, createQueueParameters.OperationId, feedbackCounter, ct);
+					await SendProgressFeedback(new() { Key = "ApplyConfig", Advancement = ItemProgress.Success, Value = createQueueParameters.Driver.ModelDescription.ConfigType }, 0, createQueueParameters.OperationId, feedbackCounter, ct);
 					break;
 				case "unknown":
 				default:

@@ -118,7 +118,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await this.SendProgressFeedback(new ProgressDetailsKvp()
 					{
 						Key = "Driver",
-						Advancement = ItemProgress.Failure,
+						Advancement = ItemProgress.Failed,
 						Value = $"{createQueueParameters.Driver.ModelInfos.DriverName} ({createQueueParameters.Driver.ModelInfos.DriverVersion})",
 						Reason = $"An unexpected exception occured while trying to install driver. Error was: '{ex.Message}'",
 					}, 0, createQueueParameters.OperationId, feedbackCounter, ct);

@@ -102,7 +102,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				var progress = new ProgressDetailsKvp
 				{
 					Key = "Driver",
-					Advancement = ItemProgress.Fail,
+					Advancement = ItemProgress.Failed,
 					Value = createQueueRequest.Model,
 					Reason = $"Could not find a printer template referencing printer model '{createQueueRequest.Model}'. Please add a printer template with model name '{createQueueRequest.Model}' and try again."
 				};
@@ -121,7 +121,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					var progress = new ProgressDetailsKvp
 					{
 						Key = "Driver",
-						Advancement = ItemProgress.Fail,
+						Advancement = ItemProgress.Failed,
 						Value = createQueueRequest.Model,
 						Reason = $"A match has been found for model name '{createQueueRequest.Model}' but DriverStore doest not have corresponding driver '{driver.ModelInfos.DriverName}'. Please add the driver '{driver.ModelInfos.DriverName}' and try again."
 					};

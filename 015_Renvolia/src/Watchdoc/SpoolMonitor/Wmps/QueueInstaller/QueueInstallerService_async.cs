@@ -26,7 +26,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                     new ProgressDetailsKvp
                     {
                         Key = "ApplyConfig",
-                        Advancement = ItemProgress.Error,
+                        Advancement = ItemProgress.Failed,
                         Value = $"Config dat",
                         Reason = $"Could not find the Config file to apply. (ModelDescription Id is null.)"
                     }
@@ -56,7 +56,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                     new ProgressDetailsKvp
                     {
                         Key = "ApplyConfig",
-                        Advancement = ItemProgress.Error,
+                        Advancement = ItemProgress.Failed,
                         Value = $"{createQueueParameters.Driver.ModelDescription.Id} (Config .dat)",
                         Reason = $"Unexpected error while preparing target directory to apply .dat config: The directory '{basePath}' already exists."
                     }
@@ -138,7 +138,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                     new ProgressDetailsKvp
                     {
                         Key = "ApplyConfig",
-                        Advancement = isSuccess ? ItemProgress.Ok : ItemProgress.Error,
+                        Advancement = isSuccess ? ItemProgress.Success : ItemProgress.Failed,
                         Value = $"{createQueueParameters.Driver.ModelDescription.Id} (Config .dat)",
                         Reason = error
                     }
@@ -169,7 +169,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                     new ProgressDetailsKvp
                     {
                         Key = "CreateCheck",
-                        Advancement = ItemProgress.Fatal,
+                        Advancement = ItemProgress.Failed,
                         Value = $"{createQueueParameters.Printer.PrinterName}",
                         Reason = $"No printer installed with name {createQueueParameters.Printer.PrinterName}"
                     }
@@ -227,7 +227,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             new ProgressDetailsKvp
             {
                 Key = "CreateCheck",
-                Advancement = ItemProgress.Ok,
+                Advancement = ItemProgress.Success,
                 Value = $"{createQueueParameters.Printer.PrinterName}",
             }
             , 0, createQueueParameters.OperationId, feedbackCounter, ct);

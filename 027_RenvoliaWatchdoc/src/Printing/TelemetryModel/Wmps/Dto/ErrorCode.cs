@@ -6,5 +6,6 @@ namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Dto
         NoError = 0,
         PingNotOk,
         DuplicatedPrinterOperationFqdn,
+        Ipv4NotFound,
     }
 }
