@@ -87,7 +87,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Successfully Delete Printer template on server master '{this.Watchdoc.Server.Id}'." +
 						$" Now pushing the change on all other servers ({slavesCount} servers.)...",
-						"DeletePrinterModelOnAllServers", (int) LogLevel.Info, ct);
+						"DeletePrinterModelOnAllServers", (int)MessageType.Information, ct);
 
 					// In mailbox mode no slave is called. One request per slave id is enqueued
 					// under operationId, and break skips Step 2. Finally then skips the per-slave
@@ -162,19 +162,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							succesfullyUpdatedSlaves++;
 							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								$"Successfully Delete Printer Template on server '{slave.Id}'.",
-								"DeletePrinterModelOnAllServers", (int) LogLevel.Info, ct);
+								"DeletePrinterModelOnAllServers", (int)MessageType.Information, ct);
 						}
 						else
 						{
 							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								$"Failed to Delete Printer Template on server '{slave.Id}'." +
 								$" Reason: '{reasonSlaveFail}'",
-								"DeletePrinterModelOnAllServers", (int) LogLevel.Error, ct);
+								"DeletePrinterModelOnAllServers", (int)MessageType.Error, ct);
 							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								$"Server '{slave.Id}' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '{this.Watchdoc.Server.Id}'" +
 								$" and totally replace the one in server '{slave.Id}'." +
 								$" Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.",
-								"DeletePrinterModelOnAllServers", (int) LogLevel.Error, ct);
+								"DeletePrinterModelOnAllServers", (int)MessageType.Error, ct);
 						}
 					}
 					// Leaves the do block; finally writes the summary.
@@ -191,7 +191,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					$"An unexpected exception occured while Deleting Printer Template." +
 					$" Error was: '{e.Message}'." +
 					$" Please check synchronisation above all servers before doing anything else.",
-					"DeletePrinterModelOnAllServers", (int) LogLevel.Error, ct);
+					"DeletePrinterModelOnAllServers", (int)MessageType.Error, ct);
 			}
 			finally
 			{
@@ -204,7 +204,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"Delete Printer Model succesfull on master." +
 							$" out of {slavesCount} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.",
-							"DeletePrinterModelOnAllServers", (int) LogLevel.Info, ct);
+							"DeletePrinterModelOnAllServers", (int)MessageType.Information, ct);
 
 						await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId,
 							new ProgressDetailsKvp
@@ -426,7 +426,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						operationId,
 						$"Spinning DriverStoreMaintenance (Reload DriverStore) task" +
 						$" on server master: '{serverId}' ({this.Watchdoc.Server.Name})",
-						"ExecuteMaintenanceMasterCommand", (int) LogLevel.Info, ct);
+						"ExecuteMaintenanceMasterCommand", (int)MessageType.Information, ct);
 
 					this.FireAndForgetMaintenanceOnThisServer(operationId);
 				}
@@ -438,7 +438,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							operationId,
 							$"Spinning DriverStoreMaintenance (Reload DriverStore) task" +
 							$" on server slave: '{serverId}')",
-							"ExecuteMaintenanceMasterCommand", (int) LogLevel.Info, ct);
+							"ExecuteMaintenanceMasterCommand", (int)MessageType.Information, ct);
 
 						// Slaves are contacted one after another. A failure here is only logged
 						// and does not set failed, so the operation can still end with Success.
@@ -472,7 +472,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"All maintenance (Reload DriverStore) tasks have been enqueued" +
 							$" to be executed later on {targets.Length} servers.",
-							"ExecuteMaintenanceMasterCommand", (int) LogLevel.Info, ct);
+							"ExecuteMaintenanceMasterCommand", (int)MessageType.Information, ct);
 					}
 				}
 				catch (Exception e)
@@ -480,7 +480,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"An unexpected error occured while enqueueing maintenance (Reload DriverStore) operations to be executed later." +
 						$" Error was: '{e.Message}'",
-						"ExecuteMaintenanceMasterCommand", (int) LogLevel.Error, ct);
+						"ExecuteMaintenanceMasterCommand", (int)MessageType.Error, ct);
 
 					// Only an enqueue failure marks the operation as Error.
 					failed = true;
@@ -492,7 +492,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					$"All maintenance (Reload DriverStore) tasks have been spinned. For more infos, read Watchdoc logs of concerned servers.",
-					"ExecuteMaintenanceMasterCommand", (int) LogLevel.Info, ct);
+					"ExecuteMaintenanceMasterCommand", (int)MessageType.Information, ct);
 			}
 
 			// Status is written once the tasks are started or enqueued, not when they finish.
@@ -522,7 +522,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					$"An error occurred while trying to get server from its id: '{serverId}'" +
 					$" in order to execute Driver Store maintenance. Error was: '{serverException}'",
-					"ExecuteMaintenanceOnOtherServer", (int) LogLevel.Error, ct);
+					"ExecuteMaintenanceOnOtherServer", (int)MessageType.Error, ct);
 				return;
 			}
 
@@ -551,7 +551,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"server: '{serverId}'" +
 							$" successfully called to execute driver store maintenance on itself.",
-							"ExecuteMaintenanceOnOtherServer", (int) LogLevel.Info, ct);
+							"ExecuteMaintenanceOnOtherServer", (int)MessageType.Information, ct);
 
 						// Success only means the target accepted the request. The maintenance
 						// result is logged on that server.
@@ -568,7 +568,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						$"An error occurred while contacting server: '{serverId}'" +
 						$" in order to execute driver store maintenance. Status code is: '{resultAdd.Response.StatusCode}'" +
 						$" error is: '{resultAdd.Response.ReasonPhrase}'",
-						"ExecuteMaintenanceOnOtherServer", (int) LogLevel.Error, ct);
+						"ExecuteMaintenanceOnOtherServer", (int)MessageType.Error, ct);
 					return;
 				}
 			}
@@ -581,7 +581,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					$"An error occurred while contacting server: '{serverId}' in order to execute driver store maintenance, error is: '{e.Message}'",
-					"ExecuteMaintenanceOnOtherServer", (int) LogLevel.Error, ct);
+					"ExecuteMaintenanceOnOtherServer", (int)MessageType.Error, ct);
 			}
 		}
 

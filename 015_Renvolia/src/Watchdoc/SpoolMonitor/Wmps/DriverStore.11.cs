@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 				catch (Exception e)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while enqueueing Synch operations to be executed locally. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), level: 2, ct: ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while enqueueing Synch operations to be executed locally. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 2, ct: ct);
 					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: 20, ct);
 				}
 			}
@@ -138,20 +138,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							}
 							else
 							{
-								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{serverId}' is either offline, desynch, or server version miss match, because synch operation cannot be started. Reason: '{reason}'", nameof(DoSynchronizeServersMasterCommand), level: 5, ct: ct);
+								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{serverId}' is either offline, desynch, or server version miss match, because synch operation cannot be started. Reason: '{reason}'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
 								failedServers.Add(serverId);
 							}
 						}
 						catch (Exception ex)
 						{
-							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch for '{serverId}'. . Error was: '" + ex.Message + "'", nameof(DoSynchronizeServersMasterCommand), level: 5, ct: ct);
+							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch for '{serverId}'. . Error was: '" + ex.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
 							failedServers.Add(serverId);
 						}
 					}
 				}
 				catch (Exception e)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), level: 5, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
 				}
 				finally
 				{
@@ -205,7 +205,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			if (Watchdoc.MailBoxService.IsModeMailbox)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", level: 2, ct: ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", messageType: 2, ct: ct);
 				this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: 20, ct);
 			}
 			else
@@ -245,7 +245,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 			catch (Exception e)
 			{
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoCheckSynchroMasterCommand), level: 5, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoCheckSynchroMasterCommand), messageType: 5, ct: ct);
 				allServerSync = false;
 			}
 			finally
@@ -271,7 +271,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Sioux.Error($"An error occurred while trying to get server from its id: '{serverId}'. Error was: '{error}'");
 				}
 
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while trying to get server from its id: '{serverId}' in order to check Driver Store synchronisation. Error was: '{error}'. Impossible to know if DriverStore is correctly synched.", nameof(CheckDriverStoreSynchroOnOtherServer), level: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while trying to get server from its id: '{serverId}' in order to check Driver Store synchronisation. Error was: '{error}'. Impossible to know if DriverStore is correctly synched.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
 				return false;
 			}
 
@@ -316,7 +316,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 				if (result == timeout)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}'. Url: '{url}' in order to check DriverStore synch. No response received after 15 seconds.", nameof(CheckDriverStoreSynchroOnOtherServer), level: 2, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}'. Url: '{url}' in order to check DriverStore synch. No response received after 15 seconds.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
 					return false;
 				}
 
@@ -337,7 +337,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						return true;
 					}
 
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), level: 5, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 5, ct: ct);
 					return false;
 				}
 
@@ -346,7 +346,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Sioux.Error($"An error occurred while contacting server: '{serverId}' in order to Execute driver store maintenance. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'");
 				}
 
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'", nameof(CheckDriverStoreSynchroOnOtherServer), level: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
 				return false;
 			}
 			catch (Exception ex)
@@ -355,7 +355,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					Sioux.Error($"An error occurred while contacting server: '{serverId}' in order to execute driver store maintenance, error is: '{ex.Message}'", ex);
 				}
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch, error is: '{ex.Message}'", nameof(CheckDriverStoreSynchroOnOtherServer), level: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch, error is: '{ex.Message}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
 				return false;
 			}
 		}

@@ -115,7 +115,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					if (!operationError)
 					{
 						// ReSharper disable once PossibleNullReferenceException.
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + errorMessage + "'. Aborting operation.", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + errorMessage + "'. Aborting operation.", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 
 					}
 					#endregion
@@ -134,7 +134,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 						#region Logging
 
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully added driver on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({nbSlaves} servers.)...", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully added driver on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({nbSlaves} servers.)...", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 						#endregion
 
 						#region Synchronize server driver on other ROD slaves
@@ -190,15 +190,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									++synchronizedCount;
 									// Log success.
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully added driver on server '" + server.Id + "'.", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully added driver on server '" + server.Id + "'.", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 								}
 								else
 								{
 									// Log failure.
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on server '" + server.Id + "'. Reason: '" + err + "'", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on server '" + server.Id + "'. Reason: '" + err + "'", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + server.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + server.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + server.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + server.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 								}
 							}
 							#region Operation progress needs a UPDATE on slaves.
@@ -288,11 +288,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										Name = model.Name,
 										Type = model.RelativePath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? "config_xml" : "config_dat"
 									});
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting operation to add default model for driver '" + defaultModel.DriverName + "'. Guessed brand: '" + defaultModel.Brand + "'...", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting operation to add default model for driver '" + defaultModel.DriverName + "'. Guessed brand: '" + defaultModel.Brand + "'...", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 								#region Launch subOperation AddModel
 
 								var modelOpId = await AddPrinterModelMasterCommand(defaultModel, "AddDriver", false, ct).ConfigureAwait(false);
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Sub-operation \"AddPrinterModel\" ({modelOpId}) started. Monitoring external operation...", LoggerDomain, LogLevel.Verbose,ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Sub-operation \"AddPrinterModel\" ({modelOpId}) started. Monitoring external operation...", LoggerDomain, (int)MessageType.Debug,ct).ConfigureAwait(false);
 
 								// This blocks until the AddPrinterModel sub-operation finishes.
 								// Any status other than Success makes the whole operation fail and
@@ -486,7 +486,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						#endregion
 
 						// ReSharper disable once PossibleNullReferenceException.
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unexpected exception StackTrace: '" + ex.StackTrace + "'", LoggerDomain, LogLevel.Warning, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unexpected exception StackTrace: '" + ex.StackTrace + "'", LoggerDomain, (int)MessageType.Warning, ct).ConfigureAwait(false);
 					}
 				}
 				finally

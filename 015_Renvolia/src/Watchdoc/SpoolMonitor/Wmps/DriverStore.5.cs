@@ -394,7 +394,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 operationSucces = (selfError == null);
                 if (!operationSucces)
                 {
-                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver (Security requested:{driverViewModel.IsSecure})  cat on master '{Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Error, ct);
+                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver (Security requested:{driverViewModel.IsSecure})  cat on master '{Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
                     var progress0 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed };
                     await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress0, nameof(UpdateDriverOnAllServers), ct);
                 }
@@ -402,15 +402,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 {
                     var progress1 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = null, Advancement = ItemProgress.Success };
                     await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress1, nameof(UpdateDriverOnAllServers), ct);
-                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver (Security requested:{driverViewModel.IsSecure}) on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Info, ct);
+                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver (Security requested:{driverViewModel.IsSecure}) on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                     //mailbox
                     if (Watchdoc.MailBoxService.IsModeMailbox)
                     {
-                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Enqueueing modification for all servers...", nameof(UpdateDriverOnAllServers), (int)OperationLogLevel.Info, ct);
+                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Enqueueing modification for all servers...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                         driverViewModel.Id ??= driverId;
                         var encodedData = JsonObject.FromObject(driverViewModel);
                         await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)DomainLabel.DriverCatUpdate, null, encodedData, ct);
-                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Successfully enqueued all operations. Will be executed later...", nameof(UpdateDriverOnAllServers), (int)OperationLogLevel.Info, ct);
+                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Successfully enqueued all operations. Will be executed later...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                         succesfullyUpdatedSlaves = slaveCount;
                         return;
                     }
@@ -421,25 +421,25 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                         if (updateError == null)
                         {
                             ++succesfullyUpdatedSlaves;
-                            await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver cat on server '{slave.Id}'.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Info, ct);
+                            await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver cat on server '{slave.Id}'.", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                             continue;
                         }
-                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver cat on server '{slave.Id}'. Reason: '{updateError}'", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Error, ct);
-                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{slave.Id}' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '{Watchdoc.Server.Id}' and totally replace the one in server '{slave.Id}'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Error, ct);
+                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver cat on server '{slave.Id}'. Reason: '{updateError}'", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
+                        await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{slave.Id}' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '{Watchdoc.Server.Id}' and totally replace the one in server '{slave.Id}'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
                     }
                 }
             }
             catch (Exception e)
             {
                 operationSucces = false;
-                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while updating driver cat. Error was: '{e.Message}'. Please check synchronisation above all servers before doing anything else.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Error, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while updating driver cat. Error was: '{e.Message}'. Please check synchronisation above all servers before doing anything else.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
                 // Note: We wont update driver on slaves in any case if upper exception failed on master.
             }
             finally
             {
                 if (operationSucces)
                 {
-                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver cat successfully updated on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", nameof(UpdateDriverOnAllServers), (int) OperationLogLevel.Info, ct);
+                    await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver cat successfully updated on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                     var progress2 = new ProgressDetailsKvp
                     {
                         Key = "SynchronizeModifyDriver",

@@ -46,7 +46,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 				if (!operationSucces)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver on master '{this.Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Error, ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver on master '{this.Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
 					await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed }, nameof(UpdateDriverOnAllServers), ct);
 				}
 
@@ -54,7 +54,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					// Not very important, but might give a better idea of progress:
 					await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = null, Advancement = ItemProgress.Success }, nameof(UpdateDriverOnAllServers), ct);
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver on server master '{this.Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Info, ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver on server master '{this.Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
 					// The Id is filled in before serializing, so the slaves receive the same
 					// driverId.
 					if (driverViewModel.Id == null)
@@ -91,14 +91,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							if (error == null)
 							{
 								++succesfullyUpdatedSlaves;
-								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver on server '{slave.Id}'.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Info, ct);
+								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver on server '{slave.Id}'.", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
 							}
 							else
 							{
-								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver on server '{slave.Id}'. Reason: '{error}'", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Error, ct);
+								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver on server '{slave.Id}'. Reason: '{error}'", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
 								// A failed slave is left out of sync. Only the log tells the
 								// operator how to repair it.
-								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{slave.Id}' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '{this.Watchdoc.Server.Id}' and totally replace the one in server '{slave.Id}'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Error, ct);
+								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{slave.Id}' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '{this.Watchdoc.Server.Id}' and totally replace the one in server '{slave.Id}'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
 							}
 						}
 					}
@@ -109,7 +109,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				// Any exception here marks the whole operation failed, even if the master was
 				// already updated.
 				operationSucces = false;
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while updating driver. Error was: '" + ex.Message + "'. Please check synchronisation above all servers before doing anything else.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Error, ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while updating driver. Error was: '" + ex.Message + "'. Please check synchronisation above all servers before doing anything else.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
 			}
 			finally
 			{
@@ -117,7 +117,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				// for direct mode only.
 				if (operationSucces && !this.Watchdoc.MailBoxService.IsModeMailbox)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver successfully updated on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", nameof(UpdateDriverOnAllServers), WDSpoolLogLevel.Info, ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver successfully updated on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
 					await this.Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, new ProgressDetailsKvp { Key = "SynchronizeModifyDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = succesfullyUpdatedSlaves == slaveCount ? null : $"Out of {slaveCount} slave servers, failed to synchronize {slaveCount - succesfullyUpdatedSlaves} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Warning }, "ModifyDriverOnAllServers", ct);
 				}
 				// Runs in the finally, so the operation receives a final state even after a caught

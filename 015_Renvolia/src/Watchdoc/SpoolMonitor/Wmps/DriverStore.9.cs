@@ -240,7 +240,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				operationSucces = reason == null;
 				if (!operationSucces)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Update Printer Model on master '" + Watchdoc.Server.Id + "'. Reason: '" + reason + "'. Aborting operation.", "UpdatePrinterModelOnAllServers", LogLevel.Error, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Update Printer Model on master '" + Watchdoc.Server.Id + "'. Reason: '" + reason + "'. Aborting operation.", "UpdatePrinterModelOnAllServers", (int)MessageType.Error, ct);
 				}
 
 				if (operationSucces)
@@ -248,7 +248,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Successfully Update Printer Model on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...",
 						"UpdatePrinterModelOnAllServers",
-						LogLevel.Info,
+						(int)MessageType.Information,
 						ct);
 
 					if (Watchdoc.MailBoxService.IsModeMailbox)
@@ -259,14 +259,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// no other field for it.
 							printerModel.Id ??= id;
 							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), OperationType.UpdateModel, null, JsonObject.FromObject(printerModel), ct);
-							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Operations to update printer template enqueued for all {slaves.Count} servers.", "UpdatePrinterModelOnAllServers", LogLevel.Info, ct);
+							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Operations to update printer template enqueued for all {slaves.Count} servers.", "UpdatePrinterModelOnAllServers", (int)MessageType.Information, ct);
 							succesfullyUpdatedSlaves = slaves.Count; //ignoré ici car mode machin
 						}
 						catch (Exception ex)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								"An unexpected exception occured while enqueueing update printer operations for other servers. Error was: '" + ex.Message + "'",
-								"UpdatePrinterModelOnAllServers", LogLevel.Error, ct);
+								"UpdatePrinterModelOnAllServers", (int)MessageType.Error, ct);
 							operationSucces = false;
 						}
 					}
@@ -281,21 +281,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							++succesfullyUpdatedSlaves;
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								"Successfully Update Printer Template on server '" + slave.Id + "'.",
-								"UpdatePrinterModelOnAllServers", LogLevel.Info, ct);
+								"UpdatePrinterModelOnAllServers", (int)MessageType.Information, ct);
 						}
 						else
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								"Failed to Update Printer Template on server '" + slave.Id + "'. Reason: '" + otherServerReason + "'",
 								"UpdatePrinterModelOnAllServers",
-								LogLevel.Error,
+								(int)MessageType.Error,
 								ct);
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 								"Server '" + slave.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id +
 								"' and totally replace the one in server '" +
 								slave.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.",
 								"UpdatePrinterModelOnAllServers",
-								LogLevel.Error,
+								(int)MessageType.Error,
 								ct);
 						}
 					}
@@ -307,7 +307,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					"An unexpected exception occured while Updating Printer Template. Error was: '" + ex.Message + "'. Please check synchronisation above all servers before doing anything else.",
 					"UpdatePrinterModelOnAllServers",
-					LogLevel.Error,
+					(int)MessageType.Error,
 					ct);
 			}
 			finally
@@ -317,7 +317,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Update Printer Template successfull on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.",
 						"UpdatePrinterModelOnAllServers",
-						LogLevel.Info,
+						(int)MessageType.Information,
 						ct);
 				}
 				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.completed, operationSucces ? OperationResult.success : OperationResult.error, ct);

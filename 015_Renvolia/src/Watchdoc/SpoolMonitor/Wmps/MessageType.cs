@@ -8,7 +8,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	/// </summary>
 	public enum MessageType
 	{
+		Failure = Const.MESSAGE_TYPE_FAILURE,
+		Warning = Const.MESSAGE_TYPE_WARNING,
 		Information = Const.MESSAGE_TYPE_INFO,
-		Error = Const.MESSAGE_TYPE_ERROR
+		Error = Const.MESSAGE_TYPE_ERROR,
+		Debug = Const.MESSAGE_TYPE_DEBUG
 	}
 }

@@ -56,7 +56,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					var createQueuesString = string.Join(", ", createQueues);
 					var createMessage = $"{count} queues don't exist and will be created: {createQueuesString}{(isCountTooLong ? "..." : "")}";
-					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS CREATE", (int)LogSeverity.Information, ct);
+					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS CREATE", (int)MessageType.Information, ct);
 				}
 
 				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: 2, stepStatus: (int)InstallationStatus.InstallInProgress, ct);
@@ -76,7 +76,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						if (error == null && createQueueParams != null)
 						{
 							await Context.QueueInstallerService.CreateQueueMasterCommand(createQueueParams, ct);
-							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started Create queue operation for '{toCreatePrinterModel.PrinterName}' on server '{createQueueParams.Server?.Id}'", "CREATE", (int)LogSeverity.Information, ct);
+							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started Create queue operation for '{toCreatePrinterModel.PrinterName}' on server '{createQueueParams.Server?.Id}'", "CREATE", (int)MessageType.Information, ct);
 							// The mapping must exist before MonitorOperation starts, because its
 							// first poll logs through AddMotherTaskLog, which looks the child up
 							// here and throws if it is missing.
@@ -85,7 +85,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						}
 						else
 						{
-							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Could not start queue creation for queue '{toCreatePrinterModel.PrinterName}'. Failed to get create queue params from create queue request. Error was: '{error}'", "CREATE", (int)LogSeverity.Critical, ct);
+							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Could not start queue creation for queue '{toCreatePrinterModel.PrinterName}'. Failed to get create queue params from create queue request. Error was: '{error}'", "CREATE", (int)MessageType.Failure, ct);
 						}
 
 					}
@@ -101,13 +101,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						if (error == null && createQueueParams != null)
 						{
 							await Context.QueueInstallerService.CreateQueueMasterCommand(createQueueParams, ct);
-							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started Create queue operation for '{toCreatePrinterModel.PrinterName}' on server '{createQueueParams.Server?.Id}'", "CREATE", (int)LogSeverity.Information, ct);
+							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started Create queue operation for '{toCreatePrinterModel.PrinterName}' on server '{createQueueParams.Server?.Id}'", "CREATE", (int)MessageType.Information, ct);
 							ChildOperationInfos.Add(createQueueParams.OperationId, toCreatePrinterModel);
 							RunningTasks.Add(MonitorOperation(createQueueParams.OperationId, ct));
 						}
 						else
 						{
-							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Could not start queue creation for queue '{toCreatePrinterModel.PrinterName}'. Failed to get create queue params from create queue request. Error was: '{error}'", "CREATE", (int)LogSeverity.Critical, ct);
+							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Could not start queue creation for queue '{toCreatePrinterModel.PrinterName}'. Failed to get create queue params from create queue request. Error was: '{error}'", "CREATE", (int)MessageType.Failure, ct);
 						}
 					}
 				}
@@ -120,14 +120,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					var updateQueuesString = string.Join(", ", updateQueues);
 					var createMessage = $"{count} queues already exists and will be Updated (Recreated if no changes, modified if any changes, transfered to an other server if target server differs from original serverr) : {updateQueuesString}{(isCountTooLong ? "..." : "")}";
-					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS UPDATE", (int)LogSeverity.Information, ct);
+					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS UPDATE", (int)MessageType.Information, ct);
 					await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: 3, stepStatus: (int)InstallationStatus.InstallInProgress, ct);
 					foreach (var toUpdatePrinterModels in Queues.ToUpdate)
 					{
 						// A pair with a null side is logged and skipped without taking a slot.
 						if (toUpdatePrinterModels.actual == null || toUpdatePrinterModels.original == null)
 						{
-							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual?.PrinterName}'. Reason: 'Invalid model for printer update. One of the following is null. actual:'{toUpdatePrinterModels.actual?.ToString()}';original:'{toUpdatePrinterModels.original?.ToString()}''", "MASS UPDATE", (int)LogSeverity.Critical, ct);
+							await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual?.PrinterName}'. Reason: 'Invalid model for printer update. One of the following is null. actual:'{toUpdatePrinterModels.actual?.ToString()}';original:'{toUpdatePrinterModels.original?.ToString()}''", "MASS UPDATE", (int)MessageType.Failure, ct);
 						}
 						else
 						{
@@ -139,12 +139,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, user: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, isIncludingDeployment: true);
 								if (error != null || createQueueParams == null)
 								{
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason: '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)LogSeverity.Critical, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason: '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
 								}
 								else
 								{
 									Context.QueueInstallerService.UpdateQueueMasterCommand(createQueueParams, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, errorCode, User);
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)LogSeverity.Information, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
 									// The new model is stored, so progress lines show the target
 									// server and name.
 									ChildOperationInfos.Add(createQueueParams.OperationId, toUpdatePrinterModels.actual);
@@ -159,12 +159,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, user: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, isIncludingDeployment: true);
 								if (error != null || createQueueParams == null)
 								{
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason (if any): '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)LogSeverity.Critical, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason (if any): '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
 								}
 								else
 								{
 									Context.QueueInstallerService.UpdateQueueMasterCommand(createQueueParams, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, errorCode, User);
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"Transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)LogSeverity.Information, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"Transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
 									ChildOperationInfos.Add(createQueueParams.OperationId, toUpdatePrinterModels.actual);
 									RunningTasks.Add(MonitorOperation(createQueueParams.OperationId, ct));
 								}
@@ -183,12 +183,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				// The log and status writes in catch and finally pass CancellationToken.None, so
 				// they still run after ct has been cancelled.
-				await Context.WmpsOperationService.WriteLogAsync(OperationId, $"An unexpected error ocurred while monitoring child operations. Message: '{ex.Message}'", "Exception", (int)LogSeverity.Error, System.Threading.CancellationToken.None);
+				await Context.WmpsOperationService.WriteLogAsync(OperationId, $"An unexpected error ocurred while monitoring child operations. Message: '{ex.Message}'", "Exception", (int)MessageType.Error, System.Threading.CancellationToken.None);
 				isSucces = false;
 			}
 			finally
 			{
-				await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Operation done. ", string.Empty, (int)LogSeverity.Information, System.Threading.CancellationToken.None);
+				await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Operation done. ", string.Empty, (int)MessageType.Information, System.Threading.CancellationToken.None);
 				// The operation is always closed as Completed, with success only if every child
 				// monitor finished without throwing.
 				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: (int)InstallationStep.Completed, stepStatus: isSucces ? (int)InstallationStatus.InstallSucceed : (int)InstallationStatus.InstallFailed, System.Threading.CancellationToken.None);
@@ -241,7 +241,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// The step is shown against the Completed step value, with server, printer and model.
 			var logMessage = $"[STEP {stepId}/{(int)InstallationStep.Completed}][Status: {status}][{queueModel.ServerId}][{queueModel.PrinterName}][{queueModel.Model}] {message}";
 			// Every child line uses the CREATE tag, including update and transfer children.
-			await Context.WmpsOperationService.WriteLogAsync(OperationId, logMessage, "CREATE", (int)LogSeverity.Information, ct);
+			await Context.WmpsOperationService.WriteLogAsync(OperationId, logMessage, "CREATE", (int)MessageType.Information, ct);
 		}
 	}
 }

@@ -65,7 +65,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"[{Watchdoc.ServerId}] Starting own network scan...", nameof(ScanForNewQueuesMasterCommand),
-						(int)LogEvtId.Info, ct);
+						(int)MessageType.Information, ct);
 
 					var (started, reason) =
 						await ScanOwnNetwork(operationId, overrideRanges, ignoredSubnetTags, printTestPage, user, ct);
@@ -73,7 +73,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"[{Watchdoc.ServerId}] Scan own network did not start. Reason: '{reason}'",
-							nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Warn, ct);
+							nameof(ScanForNewQueuesMasterCommand), (int)MessageType.Warning, ct);
 					}
 				}
 
@@ -85,14 +85,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Now enqueueing Printers discovery operation for later on server '{otherServers[0]}'...",
-						nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Info, ct);
+						nameof(ScanForNewQueuesMasterCommand), (int)MessageType.Information, ct);
 				}
 
 				if (otherServers.Length > 0)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"Enqueueuing {otherServers.Length} Printers discovery operations...", nameof(ScanForNewQueuesMasterCommand),
-							(int)LogEvtId.Info, ct);
+							(int)MessageType.Information, ct);
 					await Watchdoc.MailBoxService.EnqueueMultiple(
 						operationId.ToString(),
 						otherServers,
@@ -107,7 +107,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 						$"Successfully enqueued {otherServers.Length} Printers discovery operations.",
 						nameof(ScanForNewQueuesMasterCommand),
-						(int)LogEvtId.Info, ct);
+						(int)MessageType.Information, ct);
 				}
 			}
 			else
@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Scanning own network...",
 								nameof(ScanForNewQueuesMasterCommand),
-								(int)LogEvtId.Info, ct);
+								(int)MessageType.Information, ct);
 
 							// ScanOwnNetwork logs its own failures through Returns, so its result
 							// is not inspected here.
@@ -137,7 +137,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 							{
 								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 									$"Executing direct call to server '{server.Id}' so it executes its own printer discovery...",
-									nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Info, ct);
+									nameof(ScanForNewQueuesMasterCommand), (int)MessageType.Information, ct);
 							}
 
 							await ScanOtherNetwork(operationId, server, overrideRanges, ignoredSubnetTags, printTestPage,
@@ -148,7 +148,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 							$"An unexpected exception occured while scaning network for server '{server.Id}'. Uri: '{server.Uri}'. Error was: '{ex.Message}'",
-							nameof(ScanForNewQueuesMasterCommand), (int)LogEvtId.Error, ct);
+							nameof(ScanForNewQueuesMasterCommand), (int)MessageType.Error, ct);
 					}
 				}
 			}

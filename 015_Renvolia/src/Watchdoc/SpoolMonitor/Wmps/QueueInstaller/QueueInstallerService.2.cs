@@ -31,7 +31,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info($"[REDIRECT] Received order to run queue creation on server '{createQueueParams.Server.Id}'. Will create queue with params: '{createQueueParams}'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[REDIRECT] {(Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now")} command : '{createQueueParams}' to {createQueueParams.Server.Id}", nameof(CreateQueueMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[REDIRECT] {(Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now")} command : '{createQueueParams}' to {createQueueParams.Server.Id}", nameof(CreateQueueMasterCommand), (int)MessageType.Information, ct);
 				// In mailbox mode the command is stored for the target server to fetch later, and
 				// the operation id is returned at once. If the enqueue fails, the operation is
 				// marked canceled and the id is still returned, so the caller never sees the
@@ -45,7 +45,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					}
 					catch (Exception ex)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(CreateQueueMasterCommand), LogLevels.Critical, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(CreateQueueMasterCommand), (int)MessageType.Failure, ct);
 						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(createQueueParams.OperationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
 						return createQueueParams.OperationId;
 					}
@@ -64,8 +64,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info($"[NO REDIRECT] Will create queue with params '{createQueueParams}'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] The server targeted for queue (ip: {createQueueParams.Printer.Fqdn}) creation is the master (or single) (name: {Watchdoc.Server.Name}). No redirect needed.", nameof(CreateQueueMasterCommand), LogLevels.Info, ct);
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] Executing command here: '{createQueueParams}'", nameof(CreateQueueMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] The server targeted for queue (ip: {createQueueParams.Printer.Fqdn}) creation is the master (or single) (name: {Watchdoc.Server.Name}). No redirect needed.", nameof(CreateQueueMasterCommand), (int)MessageType.Information, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] Executing command here: '{createQueueParams}'", nameof(CreateQueueMasterCommand), (int)MessageType.Information, ct);
 				// This call is not awaited and runs with CancellationToken.None. The returned
 				// operation id only means the work has started, and cancelling ct afterwards does
 				// not stop the creation.
@@ -82,7 +82,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info($"[REDIRECT] Received order to run light queue modification on server '{createQueueParams.Server.Id}'. Will modify queue with params: '{createQueueParams}'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[REDIRECT] {(Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now")} command : '{createQueueParams}' to {createQueueParams.Server.Id}", nameof(ModifyQueueLightMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[REDIRECT] {(Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now")} command : '{createQueueParams}' to {createQueueParams.Server.Id}", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Information, ct);
 				if (Watchdoc.MailBoxService.IsModeMailbox)
 				{
 					try
@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					}
 					catch (Exception ex)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(ModifyQueueLightMasterCommand), LogLevels.Critical, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Failure, ct);
 						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(createQueueParams.OperationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
 						return createQueueParams.OperationId;
 					}
@@ -109,8 +109,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info($"[NO REDIRECT] Will modify queue light with params '{createQueueParams}'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] The server targeted for queue (ip: {createQueueParams.Printer.Fqdn}) light modification is the master (or single) (name: {Watchdoc.Server.Name}). No redirect needed.", nameof(ModifyQueueLightMasterCommand), LogLevels.Info, ct);
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] Executing command here: '{createQueueParams}'", nameof(ModifyQueueLightMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] The server targeted for queue (ip: {createQueueParams.Printer.Fqdn}) light modification is the master (or single) (name: {Watchdoc.Server.Name}). No redirect needed.", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Information, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"[NO REDIRECT] Executing command here: '{createQueueParams}'", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Information, ct);
 				FireAndForgetModifyQueueLightOnThisServer(createQueueParams);
 				return createQueueParams.OperationId;
 			}
@@ -136,7 +136,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info("[REDIRECT] Received order to delete queue on server '" + serverId + "' by '" + user + "'. Will delete queue with params: id: '" + id + "', serverId: '" + serverId + "'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] " + (Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now") + " delete queue command to server: '" + serverId + "'", nameof(DeleteQueueMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] " + (Watchdoc.MailBoxService.IsModeMailbox ? "Enqueueing to be executed later" : "Redirecting now") + " delete queue command to server: '" + serverId + "'", nameof(DeleteQueueMasterCommand), (int)MessageType.Information, ct);
 				if (Watchdoc.MailBoxService.IsModeMailbox)
 				{
 					try
@@ -151,7 +151,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					}
 					catch (Exception ex)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(DeleteQueueMasterCommand), LogLevels.Critical, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(DeleteQueueMasterCommand), (int)MessageType.Failure, ct);
 						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(operationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
 						return operationId;
 					}
@@ -168,8 +168,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					Sioux.Info("[NO REDIRECT] Received order to delete queue '" + id + "' by '" + user + "'");
 				}
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] The server targeted (id: '" + serverId + "') for delete queue is the master (or single) (name: " + Watchdoc.Server.Name + "). No redirect needed.", nameof(DeleteQueueMasterCommand), LogLevels.Info, ct);
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] Executing command here: Delete queue id: '" + id + "' initiated by '" + user + "'", nameof(DeleteQueueMasterCommand), LogLevels.Info, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] The server targeted (id: '" + serverId + "') for delete queue is the master (or single) (name: " + Watchdoc.Server.Name + "). No redirect needed.", nameof(DeleteQueueMasterCommand), (int)MessageType.Information, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] Executing command here: Delete queue id: '" + id + "' initiated by '" + user + "'", nameof(DeleteQueueMasterCommand), (int)MessageType.Information, ct);
 				FireAndForgetDeleteQueueOnThisServer(operationId, user, id);
 				return operationId;
 			}

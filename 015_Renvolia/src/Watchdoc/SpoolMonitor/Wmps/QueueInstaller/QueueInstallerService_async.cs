@@ -365,21 +365,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
             // The mode only picks the log category: Update gives "UpdateQueue", and any other
             // value gives "TransfertQueue".
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, @$"Starting operation... Removing queue '{id}' on server '{originServerId}' and then create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}'...", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, @$"Starting operation... Removing queue '{id}' on server '{originServerId}' and then create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}'...", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
 
             var deleteOperation = await DeleteQueueMasterCommand(id, originServerId, user, ct);
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 1: Removing queue '{id}' on server '{originServerId}' following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 1: Removing queue '{id}' on server '{originServerId}' following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             var operationStatus = await Watchdoc.WmpsOperationService.AwaitForOperation(createQueueParams.OperationId, deleteOperation, ct);
 
             // The create step is never attempted when the delete did not succeed.
             if (operationStatus != WmpsStatus.WMPS_STATUS_OK)
             {
-                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to remove queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'. (Error Status:{operationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Error, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to remove queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'. (Error Status:{operationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
                 await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)operationStatus, ct);
                 return;
             }
 
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully removed queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully removed queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             // Moves to InProgress and carries the delete's status until the create step finishes.
             await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.InProgress, (int)operationStatus, ct);
 
@@ -419,19 +419,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
             var createOperation = await CreateQueueMasterCommand(createQueueParamsCopy, ct);
             Contract.Assert(createOperation == createQueueOperation);
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 2: Creating queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 2: Creating queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             // The wait is logged under the parent operation, while the status comes from the child
             // create operation.
             var createOperationStatus = await Watchdoc.WmpsOperationService.AwaitForOperation(createQueueParams.OperationId, createQueueOperation, ct);
 
             if (createOperationStatus != WmpsStatus.WMPS_STATUS_OK)
             {
-                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. (Error Status:{createOperationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Error, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. (Error Status:{createOperationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
                 await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)createOperationStatus, ct);
                 return;
             }
 
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully created queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. {(mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue")} successfull.", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)LogType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully created queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. {(mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue")} successfull.", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)createOperationStatus, ct);
         }
 
