@@ -1,6 +1,7 @@
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
 	using System;
+	using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 	using System.Collections.Concurrent;
 	using System.Collections.Generic;
 	using System.Diagnostics;

@@ -1,4 +1,5 @@
 using System;
+using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -152,7 +153,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             var actionId = Guid.NewGuid();
             await this.Watchdoc.WmpsOperationService.CreateOperationAsync(
                 actionId,
-                OperationType.UpdatePrinterModel,
+                (int)OperationType.UpdatePrinterModel,
                 ct,
                 user + ";",
                 null,

@@ -1,6 +1,7 @@
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
 	using System;
+	using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.IO;
@@ -137,7 +138,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			var operationId = System.Guid.NewGuid();
 			// The operation is created before unzipping, so a failed signature check can be
 			// reported against its id.
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, EnumWmpsOperationType.AddDriver, ct, user + ";", null, null, "all", "all", "Master server received Add Driver Master Command.");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)OperationType.AddDriver, ct, user + ";", null, null, "all", "all", "Master server received Add Driver Master Command.");
 			var tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			try
 			{

@@ -8,6 +8,7 @@ using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using System;
+using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -397,7 +398,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			var operationId = Guid.NewGuid();
 
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationType.DeleteDriver, ct, user + ";", null, null, "all", "all", "Master server received Delete Driver of id '" + driverId + "' Master Command.");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)OperationType.DeleteDriver, ct, user + ";", null, null, "all", "all", "Master server received Delete Driver of id '" + driverId + "' Master Command.");
 
 			FireAndForgetDeleteDriverMasterCommand(operationId, driverId);
 
@@ -445,7 +446,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						try
 						{
-							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), Renvolia.Watchdoc.AgentManager.OperationType.DeleteDriver, null, new JsonObject { { "Id", driverId } } , ct);
+							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.DeleteDriver, null, new JsonObject { { "Id", driverId } } , ct);
 
 							succesfullyUpdatedSlaves = slaveCount;
 

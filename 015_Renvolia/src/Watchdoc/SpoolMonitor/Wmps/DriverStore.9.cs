@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// </summary>
 		public async Task<Guid> UpdatePrinterModelMasterCommand(string id, ModelConfig printerModel, string user, CancellationToken ct)
 		{
-			var operationId = await CreateOperation(id, user, OperationType.UpdateModel, ct);
+			var operationId = await CreateOperation(id, user, (int)OperationType.UpdatePrinterModel, ct);
 			FireAndForgetUpdatePrinterModelMasterCommand(operationId, id, printerModel);
 			return operationId;
 		}
@@ -258,7 +258,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// The queued payload must carry the id because the mailbox message has
 							// no other field for it.
 							printerModel.Id ??= id;
-							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), OperationType.UpdateModel, null, JsonObject.FromObject(printerModel), ct);
+							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.UpdatePrinterModel, null, JsonObject.FromObject(printerModel), ct);
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Operations to update printer template enqueued for all {slaves.Count} servers.", "UpdatePrinterModelOnAllServers", (int)MessageType.Information, ct);
 							succesfullyUpdatedSlaves = slaves.Count; //ignoré ici car mode machin
 						}
@@ -485,7 +485,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task<Guid> AddPrinterModelMasterCommand(ModelConfig printerModel, string user, bool failIfAlreadyExists, CancellationToken ct)
 		{
 			// The operation is keyed by printerModel.Id, which the caller must supply.
-			var operationId = await CreateOperation(printerModel.Id, user, OperationType.AddModel, ct);
+			var operationId = await CreateOperation(printerModel.Id, user, (int)OperationType.AddPrinterModel, ct);
 
 			FireAndForgetAddPrinterModelMasterCommand(operationId, printerModel, failIfAlreadyExists);
 

@@ -1,6 +1,7 @@
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
 	using System;
+	using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 	using System.Collections.Generic;
 	using System.IO;
 	using System.Linq;
@@ -261,7 +262,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						{
 							try
 							{
-								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), OperationType.AddPrinterModel, customData: Renvolia.Serialization.Json.JsonObject.FromObject(printerModel), ct: ct);
+								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.AddPrinterModel, customData: Renvolia.Serialization.Json.JsonObject.FromObject(printerModel), ct: ct);
 								ProgressDetailsKvp progress2 = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddModel",
@@ -486,7 +487,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task<Guid> DeletePrinterModelMasterCommand(string printerModelId, string user, CancellationToken ct)
 		{
 			var operationId = Guid.NewGuid();
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationType.DeletePrinterModel, ct, user + ";", null, null, "all", "all", "Master server received Delete Printer Model master Command (Id: '" + printerModelId + "'");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)OperationType.DeletePrinterModel, ct, user + ";", null, null, "all", "all", "Master server received Delete Printer Model master Command (Id: '" + printerModelId + "'");
 			FireAndForgetDeletePrinterModelMasterCommand(operationId, printerModelId);
 			return operationId;
 		}

@@ -1454,12 +1454,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			var selectQuery = SQLProxy.CreateSelectQuery(new string[] {"opeID", "opeUSER", "opeSERVERFQDN", "opeBEGINDATE", "opeENDDATE", "opeSTEPID", "opeSTATUSID", "opeTYPEID"}, Repository.WmpsOperations);
 
-			if (filters.OperationStatus != Const.OperationStatus.Any)
+			if (filters.OperationStatus != Const.OperationStatus.None)
 			{
 				selectQuery.AddWhereEQ("opeSTATUSID", (int)filters.OperationStatus);
 			}
 
-			if (filters.OperationType != Const.OperationType.Any)
+			if (filters.OperationType != Const.OperationType.None)
 			{
 				selectQuery.AddWhereEQ("opeTYPEID", (int)filters.OperationType);
 			}

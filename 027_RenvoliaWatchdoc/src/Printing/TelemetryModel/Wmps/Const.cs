@@ -195,13 +195,20 @@ namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps
         }
 
         /// <summary>
-        /// Only OP_ADD_UNIT (1) has a member. Any other operation id cast to this enum gives an
-        /// unnamed value.
+        /// OP_ADD_UNIT and the driver store's operation ids have a member. Any other operation id
+        /// cast to this enum gives an unnamed value.
         /// </summary>
         public enum OperationType
         {
             None = 0,
-            CreateQueue = OP_ADD_UNIT
+            CreateQueue = OP_ADD_UNIT,
+            AddDriver = OP_ADD_DRV,
+            DeleteDriver = OP_DELETE_DRV,
+            AddPrinterModel = OP_ADD_PRINTER_MODEL,
+            DeletePrinterModel = OP_DELETE_PRINTER_MODEL,
+            UpdatePrinterModel = OP_MODIFY_PRINTER_MODEL,
+            DriverStoreMaintenance = OP_MAINTENANCE_DRV,
+            SynchronizeDriverStore = OP_SYNCH_DRV
         }
 
         #endregion
