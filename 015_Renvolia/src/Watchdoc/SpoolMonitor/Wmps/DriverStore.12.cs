@@ -299,7 +299,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// skips the universal queue.
 								var status = await Watchdoc.WmpsOperationService.AwaitForOperation(operationId, modelOpId, ct).ConfigureAwait(false);
 								// ReSharper disable once PossibleNullReferenceException.
-								operationError = status == (int)OperationStatus.Success;
+								operationError = status == (int)Const.OperationStatus.Succes;
 								#endregion
 
 							}
@@ -495,7 +495,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					// This runs on every path, including after exceptions above. The status is
 					// always Completed, with Success or Failure taken from operationError.
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStatus.Completed, (int)(operationError ? OperationStatus.Success : OperationStatus.Failure), ct).ConfigureAwait(false);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationError ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct).ConfigureAwait(false);
 					#endregion
 				}
 			}

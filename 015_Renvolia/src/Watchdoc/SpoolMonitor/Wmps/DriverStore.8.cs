@@ -498,7 +498,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, driverDelivered, nameof(DeleteDriverOnAllServers), ct);
 				}
 
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.Finished, operationSucces ? OperationResult.Success : OperationResult.Failure, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationSucces ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct);
 			}
 
 		}

@@ -15,6 +15,7 @@ using Renvolia.Serialization.Json;
 using Renvolia.Threading;
 using Renvolia.Web.Client;
 using ConfigFileConfig = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigFileConfig;
+using Const = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const;
 using DataModel = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel;
 using DriverCategory = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory;
 using DriverInfos = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos;
@@ -320,7 +321,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						(int)MessageType.Information,
 						ct);
 				}
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.completed, operationSucces ? OperationResult.success : OperationResult.error, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationSucces ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct);
 			}
 		}
 
