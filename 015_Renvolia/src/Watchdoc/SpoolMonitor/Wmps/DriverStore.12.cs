@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "AddDriver",
 						Value = driverName,
 						Reason = operationError ? version : errorMessage,
-						Advancement = operationError ? ItemProgress.Valid : ItemProgress.Invalid,
+						Advancement = operationError ? ItemProgress.Success : ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 					#endregion
@@ -115,7 +115,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					if (!operationError)
 					{
 						// ReSharper disable once PossibleNullReferenceException.
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + errorMessage + "'. Aborting operation.", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + errorMessage + "'. Aborting operation.", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 
 					}
 					#endregion
@@ -134,7 +134,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 						#region Logging
 
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully added driver on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({nbSlaves} servers.)...", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully added driver on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({nbSlaves} servers.)...", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 						#endregion
 
 						#region Synchronize server driver on other ROD slaves
@@ -157,7 +157,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									Key = "SynchronizeAddDriver",
 									Value = $"{synchronizedCount}/{nbSlaves}",
 									Reason = "All synchronize operations have been enqueued, and will start shortly.",
-									Advancement = synchronizedCount == nbSlaves ? ItemProgress.Valid : ItemProgress.Processing
+									Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing
 								};
 								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
 							}
@@ -190,15 +190,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									++synchronizedCount;
 									// Log success.
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully added driver on server '" + server.Id + "'.", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully added driver on server '" + server.Id + "'.", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 								}
 								else
 								{
 									// Log failure.
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on server '" + server.Id + "'. Reason: '" + err + "'", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on server '" + server.Id + "'. Reason: '" + err + "'", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 									// ReSharper disable once PossibleNullReferenceException.
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + server.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + server.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", LoggerDomain, LogLevel.Error, ct).ConfigureAwait(false);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + server.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + server.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
 								}
 							}
 							#region Operation progress needs a UPDATE on slaves.
@@ -208,7 +208,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								Key = "SynchronizeAddDriver",
 								Value = $"{synchronizedCount}/{nbSlaves}",
 								Reason = synchronizedCount == nbSlaves ? null : $"Out of {nbSlaves} slave servers, failed to synchronize {nbSlaves - synchronizedCount} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.",
-								Advancement = synchronizedCount == nbSlaves ? ItemProgress.Valid : ItemProgress.Processing,
+								Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing,
 							};
 							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
 							#endregion
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Key = "AddDriver",
 						Value = null,
 						Reason = errorMessage,
-						Advancement = ItemProgress.Invalid,
+						Advancement = ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 					#endregion
@@ -288,18 +288,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										Name = model.Name,
 										Type = model.RelativePath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? "config_xml" : "config_dat"
 									});
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting operation to add default model for driver '" + defaultModel.DriverName + "'. Guessed brand: '" + defaultModel.Brand + "'...", LoggerDomain, LogLevel.Verbose, ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting operation to add default model for driver '" + defaultModel.DriverName + "'. Guessed brand: '" + defaultModel.Brand + "'...", LoggerDomain, (int)MessageType.Debug, ct).ConfigureAwait(false);
 								#region Launch subOperation AddModel
 
 								var modelOpId = await AddPrinterModelMasterCommand(defaultModel, "AddDriver", false, ct).ConfigureAwait(false);
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Sub-operation \"AddPrinterModel\" ({modelOpId}) started. Monitoring external operation...", LoggerDomain, LogLevel.Verbose,ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Sub-operation \"AddPrinterModel\" ({modelOpId}) started. Monitoring external operation...", LoggerDomain, (int)MessageType.Debug,ct).ConfigureAwait(false);
 
 								// This blocks until the AddPrinterModel sub-operation finishes.
 								// Any status other than Success makes the whole operation fail and
 								// skips the universal queue.
 								var status = await Watchdoc.WmpsOperationService.AwaitForOperation(operationId, modelOpId, ct).ConfigureAwait(false);
 								// ReSharper disable once PossibleNullReferenceException.
-								operationError = status == (int)OperationStatus.Success;
+								operationError = status == (int)Const.OperationStatus.Succes;
 								#endregion
 
 							}
@@ -322,7 +322,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										Key = "AddUniversalQueue",
 										Value = null,
 										Reason = "The operation was configured to not create an universal queue associated to this print driver.",
-										Advancement = ItemProgress.Valid,
+										Advancement = ItemProgress.Success,
 									};
 									await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 									#endregion
@@ -408,7 +408,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 														Key = "AddUniversalQueue",
 														Value = queueId,
 														Reason = null,
-														Advancement = ItemProgress.Valid,
+														Advancement = ItemProgress.Success,
 													};
 													await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 												}
@@ -480,13 +480,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							Key = "AddModel",
 							Value = null,
 							Reason = errorMessage,
-							Advancement = ItemProgress.Invalid,
+							Advancement = ItemProgress.Failed,
 						};
 						await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 						#endregion
 
 						// ReSharper disable once PossibleNullReferenceException.
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unexpected exception StackTrace: '" + ex.StackTrace + "'", LoggerDomain, LogLevel.Warning, ct).ConfigureAwait(false);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unexpected exception StackTrace: '" + ex.StackTrace + "'", LoggerDomain, (int)MessageType.Warning, ct).ConfigureAwait(false);
 					}
 				}
 				finally
@@ -495,7 +495,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					// This runs on every path, including after exceptions above. The status is
 					// always Completed, with Success or Failure taken from operationError.
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStatus.Completed, (int)(operationError ? OperationStatus.Success : OperationStatus.Failure), ct).ConfigureAwait(false);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationError ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct).ConfigureAwait(false);
 					#endregion
 				}
 			}

@@ -8,6 +8,7 @@ using Renvolia.Web;
 using Renvolia.Web.Client;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using System;
+using OperationType = Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.Const.OperationType;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -397,7 +398,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			var operationId = Guid.NewGuid();
 
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationType.DeleteDriver, ct, user + ";", null, null, "all", "all", "Master server received Delete Driver of id '" + driverId + "' Master Command.");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)OperationType.DeleteDriver, ct, user + ";", null, null, "all", "all", "Master server received Delete Driver of id '" + driverId + "' Master Command.");
 
 			FireAndForgetDeleteDriverMasterCommand(operationId, driverId);
 
@@ -430,7 +431,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Delete driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + selfError + "'. Aborting operation.", "DeleteDriverOnAllServers", SiouxEvent.MISSION_FAILURE, ct);
 
-					ProgressDetailsKvp prog = new ProgressDetailsKvp() { Key = "DeleteDriver", Value = driverName, Reason = selfError, Advancement = ItemProgress.Error };
+					ProgressDetailsKvp prog = new ProgressDetailsKvp() { Key = "DeleteDriver", Value = driverName, Reason = selfError, Advancement = ItemProgress.Failed };
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog, nameof(DeleteDriverOnAllServers), ct);
 				}
 
@@ -445,7 +446,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						try
 						{
-							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), Renvolia.Watchdoc.AgentManager.OperationType.DeleteDriver, null, new JsonObject { { "Id", driverId } } , ct);
+							await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.DeleteDriver, null, new JsonObject { { "Id", driverId } } , ct);
 
 							succesfullyUpdatedSlaves = slaveCount;
 
@@ -455,7 +456,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						catch (Exception ex)
 						{
 							operationSucces = false;
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failure };
+							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
 							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
 						}
 
@@ -493,11 +494,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver successfully removed on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", "DeleteDriverOnAllServers", SiouxEvent.INFO, ct);
 
-					ProgressDetailsKvp driverDelivered = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = succesfullyUpdatedSlaves == slaveCount ? null : string.Format("Out of {0} slave servers, failed to synchronize {1} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", slaveCount, slaveCount - succesfullyUpdatedSlaves), Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Failure };
+					ProgressDetailsKvp driverDelivered = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = succesfullyUpdatedSlaves == slaveCount ? null : string.Format("Out of {0} slave servers, failed to synchronize {1} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.", slaveCount, slaveCount - succesfullyUpdatedSlaves), Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.Failed };
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, driverDelivered, nameof(DeleteDriverOnAllServers), ct);
 				}
 
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.Finished, operationSucces ? OperationResult.Success : OperationResult.Failure, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationSucces ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct);
 			}
 
 		}
