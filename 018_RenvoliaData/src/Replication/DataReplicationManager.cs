@@ -32,6 +32,9 @@ namespace Renvolia.Data.Replication
 
 			/// <summary>Marks the cell as Corrupted</summary>
 			public static readonly int Corrupted = 252;
+
+			/// <summary>Added to the serial of a replication batch, marks its rows until the final commit</summary>
+			public static readonly int ReservedMarker = 100;
 		}
 
 		/// <summary>

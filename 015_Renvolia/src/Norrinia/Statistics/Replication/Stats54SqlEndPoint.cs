@@ -11,11 +11,12 @@ using Renvolia.Data.Replication.Sql;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.Statistics.Entities.V54;
 using System.Data;
 
 #endregion
 
-namespace Renvolia.Norrinia.Statistics.Replication
+namespace Renvolia.Watchdoc.Statistics.Replication
 {
 	/// <summary>Source and Target Stats 54 database end point</summary>
 	public sealed class Stats54SqlEndPoint : SqlDataReplicationEndPoint
@@ -24,15 +25,15 @@ namespace Renvolia.Norrinia.Statistics.Replication
 
 		internal readonly LocalCache Cache = new LocalCache();
 
-		public Stats54SqlEndPoint(Norrinia54SqlRepository repository, bool isSource) : base(repository, isSource)
+		public Stats54SqlEndPoint(Watchdoc54SqlRepository repository, bool isSource) : base(repository, isSource)
 		{
 			this.Repository = repository;
 		}
 
-		public Stats54SqlEndPoint(SqlProxy proxy, bool isSource) : this(new Norrinia54SqlRepository(proxy), isSource)
+		public Stats54SqlEndPoint(SqlProxy proxy, bool isSource) : this(new Watchdoc54SqlRepository(proxy), isSource)
 		{ }
 
-		public Norrinia54SqlRepository Repository { [NotNull] get; }
+		public Watchdoc54SqlRepository Repository { [NotNull] get; }
 
 		/// <summary>
 		/// Rebuilds the role lookup from this endpoint's own database. It must run before role
