@@ -22,7 +22,7 @@ using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.API;
 using Renvolia.Watchdoc.Tags.Expressions;
 using Renvolia.Watchdoc.Ticketing;
-using static PrintApiController10;
+using static Renvolia.Watchdoc.DSP.Rest.PrintApiController10;
 
 namespace Renvolia.Watchdoc.DSP.Rest
 {

@@ -21,7 +21,6 @@ using System.Net;
 using System.Security;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using SpoolSummary = Renvolia.Watchdoc.Abstractions.PrintApi.V4.SpoolSummary;
 
 namespace Renvolia.Watchdoc.DSP.Rest
 {

@@ -10,7 +10,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Tools;
-	using HAL.Services.Security;
     using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
     using Renvolia.Web.Mvc;
     using NodaTime;

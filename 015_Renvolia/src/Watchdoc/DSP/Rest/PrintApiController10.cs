@@ -35,7 +35,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Watchdoc.SpoolMonitor;
 	using Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10.Protocol;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
-	using Renvolia.Watchdoc.SpoolMonitor.UserSettingsManager;
 
 	/// <summary>Controleur pour les fonctions de l'API Cloud qui sont liée à l'API de Google Cloud Print</summary>
 	public partial class PrintApiController10 : MvcPerformanceController
