@@ -10,6 +10,7 @@ namespace Renvolia.Payment.Pmv
 		OverQuota,
 		AccountLocked,
 		OperationNotAllowed,
-		SystemFailure
+		SystemFailure,
+		OperationAborted
 	}
 }

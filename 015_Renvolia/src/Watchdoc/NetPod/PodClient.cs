@@ -872,7 +872,7 @@ namespace Renvolia.Watchdoc.NetPod
 			// On peut déclencher l'envoi d'un new login alors que l'on était loggué avant l'envoi de ce new login
 			// On ne sait pas faire plus propre protocolairement parlant
 			if (m_session.IsUserConnected)
-				m_session.EndCurrentSessionAsync().AwaitCompletion();
+				m_session.EndCurrentSessionAsync(CancellationToken.None).AwaitCompletion();
 
 			// on autorise plus de 2 paramètres pour ce mode de login
 			// le deuxieme parametre est un password qui peut etre vide
@@ -888,7 +888,7 @@ namespace Renvolia.Watchdoc.NetPod
 				return;
 			}
 			var rights = InternalComputeRights(token);
-			m_session.BeginNewSessionAsync(login, token, rights).AwaitCompletion();
+			m_session.BeginNewSessionAsync(login, token, rights, null, CancellationToken.None).AwaitCompletion();
 
 			// back to normal
 			string displayName = token.FullName;
@@ -977,7 +977,7 @@ namespace Renvolia.Watchdoc.NetPod
 				// certains non visibles par le user lorsqu'il calcule.
 				try
 				{
-					var jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false).GetAwaiter().GetResult();
+					var jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false, CancellationToken.None).GetAwaiter().GetResult();
 					blockedJobs = jobs.Count;
 					blockedPages = jobs.Sum(job => job.LogicalPages * job.Copies);
 					blockedBreakDownFavorCopyCost = m_session.WesInstance.WesAccounting ? 0.0 : jobs.Sum(job => job.Cost(m_session.UserToken, m_session.Queue));
@@ -1111,7 +1111,7 @@ namespace Renvolia.Watchdoc.NetPod
 			double jobTotalCost = 0;
 			try
 			{
-				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false).GetAwaiter().GetResult();// En-tête
+				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false, CancellationToken.None).GetAwaiter().GetResult();// En-tête
 				if (jobFilter != null && jobs.Count > 0)
 				{
 					jobs = jobs
@@ -1233,7 +1233,7 @@ namespace Renvolia.Watchdoc.NetPod
 			double jobTotalCost = 0;
 			try
 			{
-				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false).GetAwaiter().GetResult();// En-tête
+				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false, CancellationToken.None).GetAwaiter().GetResult();// En-tête
 				if (jobFilter != null && jobs.Count > 0)
 				{
 					jobs = jobs
@@ -1285,7 +1285,7 @@ namespace Renvolia.Watchdoc.NetPod
 			// Refresh
 			try
 			{
-				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false).GetAwaiter().GetResult();// En-tête
+				jobs = m_session.GetUserJobs(m_session.UserToken, m_session.UserRights, false, CancellationToken.None).GetAwaiter().GetResult();// En-tête
 				jobCount = jobs.Count;
 				pageCount = jobs.Sum(job => job.LogicalPages * job.Copies);
 				jobTotalCost = m_session.WesInstance.WesAccounting ? 0.0 : jobs.Sum(job => job.Cost(m_session.UserToken, m_session.Queue));
@@ -1440,7 +1440,7 @@ namespace Renvolia.Watchdoc.NetPod
 
 						// Debloque le document
 						int jobUnblockPages = print.LogicalPages;
-						UnblockingResult unblockingResult = print.Unblock(true, true, m_queue as PhysicalQueue).AwaitResult();
+						UnblockingResult unblockingResult = print.Unblock(true, true, m_queue as PhysicalQueue, CancellationToken.None).AwaitResult();
 						unblockedJob.Add(unblockingResult.ResultJob);
 						unblockPages += jobUnblockPages;
 
@@ -1518,7 +1518,7 @@ namespace Renvolia.Watchdoc.NetPod
 					}
 					else
 					{
-						transactionResult = paymentAccount.DebitWithResult(cost, allowExceedQuota: false);
+						transactionResult = paymentAccount.DebitWithResult(cost, doItAnyway: false);
 						if (transactionResult.ErrorCode != TransactionErrorCode.Success)
 						{
 							if (Sioux.IsAudit) Sioux.Audit($"Debit of {cost}u failed for {m_session.UserToken} : {transactionResult.ErrorCode}", true);
@@ -1532,7 +1532,7 @@ namespace Renvolia.Watchdoc.NetPod
 					{
 						try
 						{
-							IPaymentTransaction tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent);
+							IPaymentTransaction tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null);
 							job.SetPaymentTransaction(tid);
 						}
 						catch (Exception e)
@@ -1566,7 +1566,7 @@ namespace Renvolia.Watchdoc.NetPod
 					}
 
 					// Debloque le document
-					UnblockingResult unblockingResult = job.Unblock(true, true, m_queue as PhysicalQueue).AwaitResult();
+					UnblockingResult unblockingResult = job.Unblock(true, true, m_queue as PhysicalQueue, CancellationToken.None).AwaitResult();
 					unblockJob = unblockingResult.ResultJob;
 					unblockPages += job.LogicalPages;
 					unblockCount++;
@@ -1747,7 +1747,7 @@ namespace Renvolia.Watchdoc.NetPod
 					// Debit the account
 					double AccountValue = paymentAccount.Value;
 					bool AccountWasCriticalBeforeDebit = paymentAccount.IsCritical;
-					var result = paymentAccount.Debit(a4cost, allowExceedQuota: true);
+					var result = paymentAccount.Debit(a4cost, doItAnyway: true);
 					if (result != TransactionErrorCode.Success)
 					{
 						if (Sioux.IsAudit) Sioux.Audit(m_log + " Debit of " + a4cost + "u failed for " + m_session.UserToken.Account + " : " + result, true);
@@ -2023,7 +2023,7 @@ namespace Renvolia.Watchdoc.NetPod
 			try
 			{
 				// Statistics part
-				var tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, logEntry.Cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent);
+				var tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, logEntry.Cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null);
 				Context.Statistics.DocumentUpdateStatus(id, DocumentStatusCode.Unblocked, 0, tid.Id, true, true, null, null, null);
 			}
 			catch (Exception e)
@@ -2063,7 +2063,7 @@ namespace Renvolia.Watchdoc.NetPod
 			m_state = WesDeviceSessionState.Waiting;
 			if (m_session != null)
 			{
-				m_session.EndCurrentSessionAsync().AwaitCompletion();
+				m_session.EndCurrentSessionAsync(CancellationToken.None).AwaitCompletion();
 			}
 			SendOK();
 		}
@@ -2075,7 +2075,7 @@ namespace Renvolia.Watchdoc.NetPod
 			m_queue = null;
 			if (m_session != null)
 			{
-				m_session.EndCurrentSessionAsync().AwaitCompletion();
+				m_session.EndCurrentSessionAsync(CancellationToken.None).AwaitCompletion();
 				m_session.UnRegisterClient(this);
 			}
 			SendOK();
@@ -2557,7 +2557,7 @@ namespace Renvolia.Watchdoc.NetPod
 				return false;
 			}
 
-			var login_result = m_session.TryLoginUser(keyboardMode, login, password, null, ip).AwaitResult();
+			var login_result = m_session.TryLoginUser(keyboardMode, login, password, null, ip, CancellationToken.None).AwaitResult();
 			string message;
 			bool result = login_result.IsSuccess(out token, out message);
 

@@ -1,6 +1,7 @@
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Queues;
+using Renvolia.Watchdoc.Ticketing;
 using Renvolia.WES;
 
 namespace Renvolia.Watchdoc.NetPod
@@ -38,6 +39,21 @@ namespace Renvolia.Watchdoc.NetPod
 		{
 			m_client = client;
 		}
+
+		/// <summary>The client that drove the terminal has gone: the session no longer has one</summary>
+		public void OnDisconnect()
+		{
+			m_client = null;
+		}
+
+		/// <summary>The client stops driving the terminal, unless another client has taken its place</summary>
+		public void UnRegisterClient(PodClient client)
+		{
+			if (m_client == client) m_client = null;
+		}
+
+		/// <summary>The queue is served by another server, through a proxy queue</summary>
+		public bool IsProxied => this.Queue is ProxyQueue;
 
 	}
 }
