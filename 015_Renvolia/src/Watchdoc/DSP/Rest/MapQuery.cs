@@ -322,9 +322,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Persona rights = null;
 					List<IServerView> servers = null;
 
-					if (this.Fields.HasFlagEx(DeviceFields.Servers))
+					if (this.Fields.HasFlag(DeviceFields.Servers))
 					{
-						servers = this.Context.Server.IsMemberOfDomain ? this.ListServersForDevice(original_desc) : new List<IServerView>() { this.Context.Server };
+						servers = this.Context.Server.IsMemberOfDomain ? this.ListServersForDevice(original_desc) : new List<IServerView>() { (IServerView) this.Context.Server };
 					}
 					if (userToken is not null)
 					{
@@ -362,9 +362,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			List<IServerView> servers = null;
 
-			if (this.Fields.HasFlagEx(DeviceFields.Servers))
+			if (this.Fields.HasFlag(DeviceFields.Servers))
 			{
-				servers = this.Context.Server.IsMemberOfDomain ? this.ListServersForQueue(queue) : new List<IServerView>() { this.Context.Server };
+				servers = this.Context.Server.IsMemberOfDomain ? this.ListServersForQueue(queue) : new List<IServerView>() { (IServerView) this.Context.Server };
 			}
 
 			Persona rights = null;
@@ -382,7 +382,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			DevicePlatformInfo platform;
 			DeviceResources resources;
 
-			if (this.Fields.HasFlagEx(DeviceFields.Platform))
+			if (this.Fields.HasFlag(DeviceFields.Platform))
 			{
 				switch (this.Platform)
 				{
@@ -459,7 +459,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			DeviceRedirectionInfo redir = null;
-			if (this.Fields.HasFlagEx(DeviceFields.Redirections))
+			if (this.Fields.HasFlag(DeviceFields.Redirections))
 			{ // lookup all redirected sources
 				if (originalDesc.Type == "Accounting" || originalDesc.Type == "Block")
 				{
@@ -474,7 +474,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			CapabilitiesInfo capabilities;
-			if (this.Fields.HasFlagEx(DeviceFields.Capabilities))
+			if (this.Fields.HasFlag(DeviceFields.Capabilities))
 			{
 				switch (this.ExpectedFormat)
 				{
@@ -514,7 +514,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				capabilities = null;
 			}
 
-			var includeStaticMetadata = this.Fields.HasFlagEx(DeviceFields.Metadata);
+			var includeStaticMetadata = this.Fields.HasFlag(DeviceFields.Metadata);
 
 			var desc = new DeviceDescriptor
 			{

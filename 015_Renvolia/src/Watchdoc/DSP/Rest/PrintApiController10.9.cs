@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			RankingInfo ranking = null;
 
 			// Ranking stays null unless it was requested and user settings are available.
-			if (query.Fields.HasFlagEx(DeviceFields.Ranking) && this.Watchdoc.UserSettings != null)
+			if (query.Fields.HasFlag(DeviceFields.Ranking) && this.Watchdoc.UserSettings != null)
 			{
 				// lock down the timestamp
 				int ts = this.Watchdoc.UserSettings.GetUsageTimeslotKey(now);

@@ -116,7 +116,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			else
 			{ // XML
 
-				var queue = this.Watchdoc.GetQueue(queueId, throwOnError: false);
+				var queue = this.Watchdoc.GetQueue(queueId, required: false);
 				if (queue == null)
 					return DspResult.AsHttp(HttpStatusCode.NotFound, $"Printer queue '{queueId}' not found on this server");
 
@@ -150,7 +150,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (mime == null)
 				return DspResult.AsHttp(HttpStatusCode.UnsupportedMediaType, "Only image/png and image/jpeg are supported");
 
-			var queue = this.Watchdoc.GetQueue(queueId, throwOnError: false);
+			var queue = this.Watchdoc.GetQueue(queueId, required: false);
 			if (queue == null)
 				return DspResult.AsHttp(HttpStatusCode.NotFound, "PrinterQueue not found");
 
@@ -181,7 +181,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			else
 			{ // XML
 
-				var queue = this.Watchdoc.GetQueue(queueId, throwOnError: false);
+				var queue = this.Watchdoc.GetQueue(queueId, required: false);
 				if (queue == null)
 					return DspResult.AsHttp(HttpStatusCode.NotFound, $"Printer queue '{queueId}' not found on this server");
 
@@ -634,7 +634,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			bool details = this.Request.Params.AsBoolean("details", false);
 
 			// récupérer le quota
-			var pmvCode = this.Watchdoc.Quotas.GetPmvCode(code, throwOnError: false);
+			var pmvCode = this.Watchdoc.Quotas.GetPmvCode(code, required: false);
 			if (pmvCode == null)
 				return this.Failed(HttpStatusCode.NotFound, "Quota Not Found");
 
