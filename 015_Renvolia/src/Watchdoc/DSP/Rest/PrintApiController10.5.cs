@@ -583,10 +583,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			string name = pack?.Translate(site.Name) ?? site.Name;
 			string description = pack?.Translate(site.Description) ?? site.Description;
 
-			int devices = site.GetDeviceCount();
-			int directDevices = site.GetDeviceCount(direct: true);
-			int servers = site.GetServerCount();
-			int directServers = site.GetServerCount(direct: true);
+			int devices = site.GetDeviceCount(true);
+			int directDevices = site.GetDeviceCount(false);
+			int servers = site.GetServerCount(true);
+			int directServers = site.GetServerCount(false);
 
 			bool selectable = site.IsUserSelectable && directDevices < MAX_DEVICES_PER_GEOSITE;
 

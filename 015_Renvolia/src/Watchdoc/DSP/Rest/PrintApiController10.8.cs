@@ -183,7 +183,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// An empty command map passes validation and is handed on as is.
 			if (request.Commands == null) return MissingParameter("commands");
 
-			var culture = this.FindBestCulture(this.Request.AcceptLanguage);
+			var culture = this.FindBestCulture(this.Request.AcceptLanguage, null);
 
 			var manager = new PullPrintManager(this.Watchdoc);
 
