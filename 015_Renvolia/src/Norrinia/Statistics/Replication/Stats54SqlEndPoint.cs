@@ -726,7 +726,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 									Filter = SqlHelper.GetFieldString(reader, 3, null),
 									Savings = SqlHelper.GetFieldFloatNullable(reader, 4, null),
 									MovedFlag = SqlHelper.GetFieldIntNullable(reader, 5, null),
-									NorriniaObjectID = SqlHelper.GetFieldString(reader, 6, null),
+									WatchdocObjectID = SqlHelper.GetFieldString(reader, 6, null),
 									Origin = SqlHelper.GetFieldString(reader, 7, null),
 									Field = SqlHelper.GetFieldIntNullable(reader, 8, null),
 									Value = SqlHelper.GetFieldIntNullable(reader, 9, null),
@@ -831,7 +831,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					var ids = new long[count];
 					for (int i = 0; i < count; i++)
 					{
-						ids[i] = ((SimpleEntityReplicationItem) items[i + offset]).Entity.Id;
+						ids[i] = ((IdentityBasedEntityInfo) ((SimpleEntityReplicationItem) items[i + offset]).Entity).Id;
 					}
 
 					var query = this.Repository.Proxy.CreateUpdateQuery(this.Repository.Incidents);
@@ -1202,7 +1202,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 						incident.DocId = null; // remove document reference
 						incident.Title = null; // must be reconstructed from target document
 						// Keeps the source incident id on the target row.
-						incident.SourceId = item.Entity.Id;
+						incident.SourceId = ((IdentityBasedEntityInfo) item.Entity).Id;
 						incident.MovedFlag = movedSerial + DataReplicationManager.MovedFlags.ReservedMarker;
 						try
 						{
