@@ -11,11 +11,12 @@ using Renvolia.Data.Replication.Sql;
 using Renvolia.Diagnostics;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.Statistics.Entities.V54;
 using System.Data;
 
 #endregion
 
-namespace Renvolia.Norrinia.Statistics.Replication
+namespace Renvolia.Watchdoc.Statistics.Replication
 {
 	/// <summary>Source and Target Stats 54 database end point</summary>
 	public sealed class Stats54SqlEndPoint : SqlDataReplicationEndPoint
@@ -24,15 +25,15 @@ namespace Renvolia.Norrinia.Statistics.Replication
 
 		internal readonly LocalCache Cache = new LocalCache();
 
-		public Stats54SqlEndPoint(Norrinia54SqlRepository repository, bool isSource) : base(repository, isSource)
+		public Stats54SqlEndPoint(Watchdoc54SqlRepository repository, bool isSource) : base(repository, isSource)
 		{
 			this.Repository = repository;
 		}
 
-		public Stats54SqlEndPoint(SqlProxy proxy, bool isSource) : this(new Norrinia54SqlRepository(proxy), isSource)
+		public Stats54SqlEndPoint(SqlProxy proxy, bool isSource) : this(new Watchdoc54SqlRepository(proxy), isSource)
 		{ }
 
-		public Norrinia54SqlRepository Repository { [NotNull] get; }
+		public Watchdoc54SqlRepository Repository { [NotNull] get; }
 
 		/// <summary>
 		/// Rebuilds the role lookup from this endpoint's own database. It must run before role
@@ -725,7 +726,7 @@ namespace Renvolia.Norrinia.Statistics.Replication
 									Filter = SqlHelper.GetFieldString(reader, 3, null),
 									Savings = SqlHelper.GetFieldFloatNullable(reader, 4, null),
 									MovedFlag = SqlHelper.GetFieldIntNullable(reader, 5, null),
-									NorriniaObjectID = SqlHelper.GetFieldString(reader, 6, null),
+									WatchdocObjectID = SqlHelper.GetFieldString(reader, 6, null),
 									Origin = SqlHelper.GetFieldString(reader, 7, null),
 									Field = SqlHelper.GetFieldIntNullable(reader, 8, null),
 									Value = SqlHelper.GetFieldIntNullable(reader, 9, null),
@@ -830,7 +831,7 @@ namespace Renvolia.Norrinia.Statistics.Replication
 					var ids = new long[count];
 					for (int i = 0; i < count; i++)
 					{
-						ids[i] = ((SimpleEntityReplicationItem) items[i + offset]).Entity.Id;
+						ids[i] = ((IdentityBasedEntityInfo) ((SimpleEntityReplicationItem) items[i + offset]).Entity).Id;
 					}
 
 					var query = this.Repository.Proxy.CreateUpdateQuery(this.Repository.Incidents);
@@ -1201,7 +1202,7 @@ namespace Renvolia.Norrinia.Statistics.Replication
 						incident.DocId = null; // remove document reference
 						incident.Title = null; // must be reconstructed from target document
 						// Keeps the source incident id on the target row.
-						incident.SourceId = item.Entity.Id;
+						incident.SourceId = ((IdentityBasedEntityInfo) item.Entity).Id;
 						incident.MovedFlag = movedSerial + DataReplicationManager.MovedFlags.ReservedMarker;
 						try
 						{
