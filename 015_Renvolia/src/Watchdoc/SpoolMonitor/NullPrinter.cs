@@ -25,7 +25,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		public override PrinterFlags Flags
 		{
-			get { return PrinterFlags.Null; }
+			get { return PrinterFlags.Invalid; }
 		}
 
 		public override String Description

@@ -221,7 +221,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					OutputStatCollectorStatus(sb, true, auth != null ? auth.Culture : null);
 					OutputPmvStatus(sb);
 					srv.Scheduler?.OutputStatus(_builder, sb);
-					srv.Notifications.OutputStatus(_builder, sb);
+					srv.Notifications.OutputStatus(_builder, sb, true);
 
 					// auth manager
 					if (Context.Directories.HasFailedDirectory())
@@ -386,7 +386,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				OutputStatCollectorStatus(sb, true, auth != null ? auth.Culture : null);
 				OutputPmvStatus(sb);
 				Context.Scheduler?.OutputStatus(s_builder, sb);
-				Context.Notifications.OutputStatus(s_builder, sb);
+				Context.Notifications.OutputStatus(s_builder, sb, true);
 
 				// AuthMgr
 				if (Context.Directories.HasFailedDirectory())

@@ -245,9 +245,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						var finishingCapabilities = physicalQueue.FinishingEditor.Capabilities;
 
 
-						// Without an entry for the Default mode, fresh default capabilities are
+						// Without an entry for the default mode (SpoolTransfo), fresh default capabilities are
 						// used, which yields the "default" profile.
-						if (!finishingCapabilities.Capabilities.TryGetValue(AlterFinishingMode.Default, out var editioncap))
+						if (!finishingCapabilities.Capabilities.TryGetValue(AlterFinishingMode.SpoolTransfo, out var editioncap))
 						{
 							editioncap = new SpoolEditionCapabilities();
 						}
