@@ -181,8 +181,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				{
 					// reconstitute the jobs that are still in the queue
 					var udJob = new UniversalJob(job.Id, job.OriginalJobSource, job.OriginalJobId, this.Device, job.GetReadStream,
-						getEditableFile: () => Store.GetEditableFile(job.Id, job.QueueId),
-						deleteRequest: () => Store.RemoveJob(job.Id, job.QueueId))
+						() => Store.GetEditableFile(job.Id, job.QueueId),
+						() => Store.RemoveJob(job.Id, job.QueueId))
 						{
 							User = job.UserId,
 						};

@@ -385,7 +385,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var server = this.Context.Server as MemberServer;
 			// Empty when this server is not a MemberServer. Otherwise it returns live members that
 			// are neither slaves nor standbys and whose tags match.
-			return server == null ? new List<IServerView>(0) : server.DomainController.FindMembers(includeSlaves: false, includeStandbys: false, includeDead: false, filter: this.Accept).ToList();
+			return server == null ? new List<IServerView>(0) : server.DomainController.FindMembers(false, false, false, this.Accept).ToList();
 		}
 
 		#region IWatchdocReplicable implementation...

@@ -206,7 +206,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			if (m_device.IsRunning)
 			{
 				if (Sioux.IsDebug) Sioux.Debug("Shutting down monitor for " + m_name);
-				m_device.StopMonitor(stopImmediately: true);
+				m_device.StopMonitor(false);
 			}
 			m_device.Close();
 
@@ -441,7 +441,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			device.PrinterConfigurationChanged = OnPrinterConfigurationChanged;
 			device.PrinterSuppliesChanged = OnPrinterSuppliesChanged;
 			device.SpoolerCrashed = OnSpoolerCrashed;
-			device.StartMonitor(queue: m_queue.XPath, isAssistantPrinter: IsShadow, config: base.Queue.GetSnmpConfig());
+			device.StartMonitor(m_queue.XPath, IsShadow, config: base.Queue.GetSnmpConfig());
 		}
 
 		public void RebootMonitor(bool razConfig)

@@ -1258,7 +1258,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 
 					// Retrieved profile list for the scanInstance
-					var scanTemplatesToUpdate = profiles.GetArray(scanInstanceId, ensureCreated: false);
+					var scanTemplatesToUpdate = profiles.GetArray(scanInstanceId, false);
 					if (scanTemplatesToUpdate == null)
 					{
 						return;

@@ -213,7 +213,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.ClientsConfiguration
 
 		internal void NotifyConfigChange()
 		{
-			this.Context.Server.ConfigHasChanged("clients-configuration", modifiedByUser: false);
+			this.Context.Server.ConfigHasChanged("clients-configuration", false);
 		}
 
 		/// <summary>

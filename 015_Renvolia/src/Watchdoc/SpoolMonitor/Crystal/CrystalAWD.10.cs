@@ -48,7 +48,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 OutputSessionInfo(xml, token);
                 OutputServerInfo(xml);
                 OutputLicenseInfo(xml);
-                this.Filters.OutputListFiltersInfo(xml, available_filters: true, available_roles: true, available_queues: true, include_fields: false, include_x509_info: false, lp: lp);
+                this.Filters.OutputListFiltersInfo(xml, true, true, true, false, false, lp);
 
                 return s_builder.CloseResponse(xml);
             }
@@ -297,7 +297,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                     if (pmvMaster == null)
                         s_builder.WriteTextNode(xml, "error", "MASTERNOTFOUND", 2);
                     else
-                        OutputPmvInfo(xml, pmvMaster, lp, includeExtra: true);
+                        OutputPmvInfo(xml, pmvMaster, lp, true);
                     s_builder.WriteLine(xml, "</awd:account-master>");
                 }
                 else if (pmv.IsGroup)
@@ -309,7 +309,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                         {
                             s_builder.WriteLine(xml, "<awd:account-slaves>");
                             for (int i = 0; i < pmvSlaves.Length; i++)
-                                OutputPmvInfo(xml, pmvSlaves[i], lp, includeExtra: true);
+                                OutputPmvInfo(xml, pmvSlaves[i], lp, true);
                             s_builder.WriteLine(xml, "</awd:account-slaves>");
                         }
                     }
@@ -318,8 +318,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                         Sioux.Warning($"Failed to list slave quotas for {pmv}: [{e.GetType().Name}] {e.Message}");
                     }
                 }
-                OutputPmvCodesInfo(xml, includeFilters:false, lp:lp);
-                OutputPmvRulesInfo(xml, includeRights:false, lp:lp);
+                OutputPmvCodesInfo(xml, false, lp);
+                OutputPmvRulesInfo(xml, false, lp);
 
                 if (Context.Statistics.IsReady)
                     s_builder.WriteLine(xml, Context.Statistics.TransactionGetByUserAsXML(pmv.UserDomain, pmv.UserName, $"PMV{pmv.Code}", DateTime.MinValue, DateTime.MaxValue, "-DATE", start, count));
@@ -386,7 +386,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 var xml = s_builder.OpenResponse();
 
                 s_builder.WriteLine(xml, pmvCode.GetConfig(), 0);
-                this.Filters.OutputListFiltersInfo(xml, available_filters:true, available_roles:true, available_queues:true, include_fields:false, include_x509_info:false, lp: lp);
+                this.Filters.OutputListFiltersInfo(xml, true, true, true, false, false, lp);
                 OutputPmvRulesInfo(xml, false, lp);
 
                 // The XPath union returns each queue at most once, even when it references the

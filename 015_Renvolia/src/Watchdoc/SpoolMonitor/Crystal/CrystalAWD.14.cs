@@ -164,7 +164,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					Sioux.Info($"Cannot abort data replication because it is not running");
 					return false;
 				}
-				Context.Statistics.DataReplicationAbort(isAsync: false);
+				Context.Statistics.DataReplicationAbort(false);
 				return true;
 			}
 			catch (Exception e)
@@ -225,7 +225,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					return false;
 				}
 
-				Context.Statistics.DataMigrationAbort(isAsync: false);
+				Context.Statistics.DataMigrationAbort(false);
 				return true;
 			}
 			catch (Exception e)
@@ -488,7 +488,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (queue != null)
 					{
 						EnsureQueueIsVisibleByAdmin(queue, token);
-						Queues.OutputQueueInfo(sb, queue, true, WithAutoRefresh: false, ProcessPatterns: null, lpack, CrystalQueueDetails.All);
+						Queues.OutputQueueInfo(sb, queue, true, false, null, lpack, CrystalQueueDetails.All);
 						virtualQueueShouldIncludeRedirections = queue.IsVirtualQueue;
 					}
 				}
@@ -534,7 +534,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					try
 					{
 
-						var result = Context.Statistics.ListJobsByDateAsXML(filter, includeCount: false);
+						var result = Context.Statistics.ListJobsByDateAsXML(filter, false);
 						s_builder.WriteLine(sb, result, 0);
 					}
 					catch (ThreadAbortException)

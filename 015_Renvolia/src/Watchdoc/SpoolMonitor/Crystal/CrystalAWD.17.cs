@@ -942,7 +942,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputSessionInfo(sbTemp, token);
 				this.OutputServerInfo(sbTemp, false);
 				this.OutputInstanceInfo(sbTemp, token.Instance, token.Culture);
-				this.OutputUserAccounts(sbTemp, token, allowEmpty: true, package);
+				this.OutputUserAccounts(sbTemp, token, true, package);
 				this.OutputCostInfo(sbTemp, token.Instance);
 
 				this.Context.PayBox.BeginTrans(sbTemp, token, amount, email, httpServerName, account, webInstance, serverId, firstName, lastName, address, city, postalCode, countryCode);
@@ -974,7 +974,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputSessionInfo(sbTemp, token);
 				this.OutputServerInfo(sbTemp, false);
 				this.OutputInstanceInfo(sbTemp, token.Instance, token.Culture);
-				this.OutputUserAccounts(sbTemp, token, allowEmpty: true, package);
+				this.OutputUserAccounts(sbTemp, token, true, package);
 				string response = s_builder.CloseResponse(sbTemp);
 				return response;
 			}
@@ -996,7 +996,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputSessionInfo(sbTemp, token);
 				this.OutputServerInfo(sbTemp, false);
 				this.OutputInstanceInfo(sbTemp, token.Instance, token.Culture);
-				this.OutputUserAccounts(sbTemp, token, allowEmpty: true, package);
+				this.OutputUserAccounts(sbTemp, token, true, package);
 				// The PayBox output is appended after the account block, inside the still-open
 				// response.
 				this.Context.PayBox.PayBoxCanceledTrans(args, sbTemp);
@@ -1021,7 +1021,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputSessionInfo(sbTemp, token);
 				this.OutputServerInfo(sbTemp, false);
 				this.OutputInstanceInfo(sbTemp, token.Instance, token.Culture);
-				this.OutputUserAccounts(sbTemp, token, allowEmpty: true, package);
+				this.OutputUserAccounts(sbTemp, token, true, package);
 				this.Context.PayBox.PayBoxRefusedTrans(args, sbTemp);
 				string response = s_builder.CloseResponse(sbTemp);
 				return response;
@@ -1044,7 +1044,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.OutputSessionInfo(sbTemp, token);
 				this.OutputServerInfo(sbTemp, false);
 				this.OutputInstanceInfo(sbTemp, token.Instance, token.Culture);
-				this.OutputUserAccounts(sbTemp, token, allowEmpty: true, package);
+				this.OutputUserAccounts(sbTemp, token, true, package);
 				string response = s_builder.CloseResponse(sbTemp);
 				return response;
 			}

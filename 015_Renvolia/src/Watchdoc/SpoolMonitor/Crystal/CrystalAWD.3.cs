@@ -674,8 +674,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								login: login,
 								password: password,
 								options: options,
-								integratedSecurity: integratedSecurity,
-								connectionTimeout: cnxTimeout);
+								integratedSecurity,
+								cnxTimeout);
 							store.TestDatabase();
 						}
 						catch (Exception e) when (!e.IsFatalError())

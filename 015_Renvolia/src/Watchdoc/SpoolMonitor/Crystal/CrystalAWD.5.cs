@@ -290,8 +290,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (queues)
 				{
-					Queues.OutputQueuesInfo(sb, skipQueueModels: false, user: auth, builder: srv_messages, details: CrystalQueueDetails.Compact);
-					Queues.OutputQueueGroupsInfo(sb, skipQueueModels: false, user: auth, builder: srv_messages);
+					Queues.OutputQueuesInfo(sb, false, auth, srv_messages, details: CrystalQueueDetails.Compact);
+					Queues.OutputQueueGroupsInfo(sb, false, auth, srv_messages);
 					Queues.OutputJobPoolsInfo(sb, srv_messages);
 				}
 
@@ -402,7 +402,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteLine(sb, "<awd:queues>", 1);
 				foreach (var q in this.EnumQueuesVisibleByAdmin<IPrinterQueue>(auth))
 				{
-					this.Queues.OutputQueueInfo(sb, q, false, true, user: null, builder: srv_messages, CrystalQueueDetails.All);
+					this.Queues.OutputQueueInfo(sb, q, false, true, null, srv_messages, CrystalQueueDetails.All);
 					var jq = q as Watchdoc.Queues.JobQueue;
 					if (jq != null)
 					{
@@ -418,7 +418,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				s_builder.WriteLine(sb, "</awd:queues>", 1);
 
-				Queues.OutputQueueGroupsInfo(sb, skipQueueModels: false, user: auth, builder: srv_messages);
+				Queues.OutputQueueGroupsInfo(sb, false, auth, srv_messages);
 				this.Queues.OutputJobPoolsInfo(sb, srv_messages);
 
 				// cost
@@ -467,13 +467,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					DateTime to = now.AddDays(1);
 					DateTime from = now.AddDays(-1);
 
-					var qry = new SearchFiltersQuery().SetGenericFilters(server: server).WhereDateInRange(from, to).WithPaging(from: 0, count: 20, sort: "-DATE");
+					var qry = new SearchFiltersQuery().SetGenericFilters(server, null, null, null, null, null, null).WhereDateInRange(from, to).WithPaging(0, count: 20, sort: "-DATE");
 					s_builder.Write(sb, "<awd:stats", 1);
 					s_builder.WriteAttribute(sb, "generated", now);
 					s_builder.WriteLine(sb, ">", 0);
 					try
 					{
-						string xStats = this.Context.Statistics.ListJobsByDateAsXML(qry);
+						string xStats = this.Context.Statistics.ListJobsByDateAsXML(qry, false);
 						s_builder.WriteLine(sb, xStats);
 					}
 					// /!\ We absorb the exception to avoid breaking the full response
@@ -591,7 +591,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					var slave = Context.Server as SlaveServer;
 					if (slave != null)
 					{
-						slave.OnDomainMapNotification();
+						slave.OnDomainMapNotification(null);
 					}
 				}
 

@@ -4,6 +4,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	using System.Collections.Generic;
 	using System.Security;
 	using System.Text;
+	using System.Threading;
 	using System.Xml;
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics;
@@ -484,7 +485,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				case "ARCHIVEUNBLOCK":
 					// Blocks until the unblock task completes, so the returned archive name
 					// follows a finished release.
-					TaskHelpers.AwaitCompletion(job.Unblock(isPrinted: true, isDeleted: true, null));
+					TaskHelpers.AwaitCompletion(job.Unblock(true, true, null, CancellationToken.None));
 					break;
 			}
 

@@ -187,11 +187,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// comparing either value can see that the configuration changed. The owner is
 				// cleared.
 				dir.SetConfig(
-					config: sNewXml.DocumentElement.OuterXml,
-					version: dir.ItemVersion + 1L,
-					owner: null,
-					modified: DateTime.Now,
-					utcModified: DateTime.UtcNow,
+					sNewXml.DocumentElement.OuterXml,
+					dir.ItemVersion + 1L,
+					null,
+					DateTime.Now,
+					DateTime.UtcNow,
 					etag: Guid.NewGuid().ToString()
 				);
 				// The directory is refreshed first, then listeners are notified, then the change
@@ -421,7 +421,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Exception testUserException = null;
 				if (!string.IsNullOrEmpty(login))
 				{
-					Crystal.Filters.OutputListFiltersInfo(sb, outputListUsers: false, outputListRoles: true, outputStorageState: false, outputLabels: false, outputDefaultFilter: false, languagePack: languagePack, outputListGroupedRules: false);
+					Crystal.Filters.OutputListFiltersInfo(sb, false, true, false, false, false, languagePack, false);
 					Crystal.OutputPmvRulesInfo(sb, false, languagePack);
 
 					TestUser(sb, token.Culture, directory, login, true, Crystal.RolesIsAdminVisualisationUserPrivacy(token), out testUserException);
@@ -453,7 +453,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								// is written.
 								if (directory2.CanListGroups && (!directory2.HasBreaker || directory2.Breaker.WillAllowNext))
 								{
-									IList<GroupInfo> groups = directory2.ListGroups(null);
+									IList<GroupInfo> groups = directory2.ListGroups(null, 0, -1);
 									if (groups != null)
 									{
 										s_builder.Write(sb, "<groups", 2);
@@ -813,9 +813,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 												try
 												{
 													var serverViews = self.DomainController.FindMembers(
-														considerDownMembers: false,
-														onlyWatchdocInstances: true,
-														onlyLatestProtocolVersion: false,
+														false,
+														true,
+														false,
 														candidate => serverIds?.Contains(candidate.Id) ?? true
 													).ToArray();
 
@@ -985,7 +985,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 
 					DspQuery query = await client.PostJsonAsync(
-						relativeUri: uri,
+						uri,
 						data: data,
 						settings: new DspSettings.PostJson
 						{
@@ -994,7 +994,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								{ "Accept-Language", cultureCode ?? this.Context.DefaultCultureCode }
 							}
 						},
-						ct: ct
+						ct
 					);
 
 					if (query.HasFailed)

@@ -682,8 +682,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (serverId == server.Id)
 				{
-					server.ConfigHasChanged(null, force: true);
-					server.NotifyDomainChange(force: true);
+					server.ConfigHasChanged(null, true);
+					server.NotifyDomainChange(true);
 					server.NotifyConfigEvent();
 					Sioux.Info("Server will re-broadcast to all slaves to force a global resynchronization!");
 					return "OK";

@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (!(this.Context.GetQueue(filter_queue, false) is JobQueue queue))
 						throw new ArgumentException("The printing queue '" + filter_queue + "' is unknown", nameof(filter_queue));
 					if (queue.IsMatch(token) && queue.IsVisible(token))
-						queue.ListJobs(token, jobs, showInternalJobQueues: false);
+						queue.ListJobs(token, jobs, false);
 				}
 				else
 				{
@@ -101,7 +101,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					foreach (JobQueue queue in this.Context.EnumPrinterQueues<JobQueue>(true))
 					{
 						if (queue.IsEnabled && WebInstance.InstanceCanViewQueue(this.Context, token.Instance, queue.Id) && queue.IsMatch(token) && queue.IsVisible(token))
-							queue.ListJobs(token, jobs, showInternalJobQueues: false);
+							queue.ListJobs(token, jobs, false);
 					}
 				}
 
@@ -913,7 +913,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (queue == null)
 						throw new ArgumentException("The printer queue '" + filter_queue + "' does not exist", nameof(filter_queue));
 					var jobQueue = queue as JobQueue;
-					jobQueue?.ListJobs(token, jobs, showInternalJobQueues: true);
+					jobQueue?.ListJobs(token, jobs, true);
 				}
 				else if (!String.IsNullOrEmpty(filter_queuegroup))
 				{
@@ -923,7 +923,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					foreach (IPrinterQueue queue in group.GetMembers())
 					{
 						var jobQueue = queue as JobQueue;
-						jobQueue?.ListJobs(token, jobs, showInternalJobQueues: true);
+						jobQueue?.ListJobs(token, jobs, true);
 					}
 				}
 				else
@@ -954,7 +954,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						}
 
 						job.UnblockCost = 0.0;
-						var task = job.Unblock(delete: true, keepTrustedDomain: false, target: targetPhysicalQueue, CancellationToken.None);
+						var task = job.Unblock(true, false, targetPhysicalQueue, CancellationToken.None);
 						if (task.IsCompleted)
 							task.GetAwaiter().GetResult();
 						else
@@ -996,7 +996,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (queue == null)
 						throw new ArgumentException("The printer queue '" + filter_queue + "' does not exist", nameof(filter_queue));
 					var jobQueue = queue as JobQueue;
-					jobQueue?.ListJobs(token, jobs, showInternalJobQueues: true);
+					jobQueue?.ListJobs(token, jobs, true);
 
 					RenvoliaSpoolingQueue? spoolQueue = null;
 					if (jobQueue != null && this.Context.Spooler?.TryGetQueue(jobQueue.Id, out spoolQueue) == true)
@@ -1013,7 +1013,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					foreach (IPrinterQueue queue in group.GetMembers())
 					{
 						var jobQueue = queue as JobQueue;
-						jobQueue?.ListJobs(token, jobs, showInternalJobQueues: true);
+						jobQueue?.ListJobs(token, jobs, true);
 
 						RenvoliaSpoolingQueue? spoolQueue = null;
 						if (jobQueue != null && this.Context.Spooler?.TryGetQueue(jobQueue.Id, out spoolQueue) == true)
@@ -1104,7 +1104,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					job.CutPagesColorCount = tfr.ColorPagesDeleted;
 				}
 
-				job.Unblock(delete: true, keepTrustedDomain: false, target: targetPhysical, CancellationToken.None).GetAwaiter().GetResult();
+				job.Unblock(true, false, targetPhysical, CancellationToken.None).GetAwaiter().GetResult();
 			#region Exceptions Catching Code
 			}
 			catch (Exception ex)
@@ -1248,14 +1248,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 						this.Crystal.EnsureQueueIsVisibleByAdmin(jobQueue, token);
 
-						jobQueue.ListJobs(token, sortedList, showInternalJobQueues: true);
+						jobQueue.ListJobs(token, sortedList, true);
 
 						if (showInternalJobQueues)
 						{
 							var queues = jobQueue.GetAllRedirectionSources(false);
 							foreach (var q in queues)
 							{
-								q.ListJobs(token, sortedList, showInternalJobQueues: true);
+								q.ListJobs(token, sortedList, true);
 							}
 						}
 
@@ -1275,7 +1275,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						{
 							if (queue is JobQueue jobQueue)
 							{
-								jobQueue.ListJobs(token, sortedList, showInternalJobQueues: true);
+								jobQueue.ListJobs(token, sortedList, true);
 							}
 						}
 

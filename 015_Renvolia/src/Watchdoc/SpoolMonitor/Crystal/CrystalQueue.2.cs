@@ -307,7 +307,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// update the queue
-				queue.UpdateInfo(cfg, invalidate: false, readOnly: true);
+				queue.UpdateInfo(cfg, false, true);
 
 				// audit!
 				Context.AuditConfigChanged("Configuration updated for queue '" + id + "' ('" + queue.Name + "')", token);
@@ -321,7 +321,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					// Called for its effect on the cached PnP data; the out values are discarded.
 					// Universal Print queues are announced under "universal-queues", all others
 					// under "queues".
-					queue.TryGetDriverStoreProperties(out properties, out resources, readCacheFirst: true);
+					queue.TryGetDriverStoreProperties(out properties, out resources, false);
 				}
 
 				// notify the change
@@ -361,7 +361,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.EnsureQueueIsVisibleByAdmin(queue, token);
 
 				// update the queue
-				queue.UpdateCostInfo(xml, invalidate: true);
+				queue.UpdateCostInfo(xml, true);
 
 				// audit!
 				Context.AuditConfigChanged("Cost configuration updated for queue '" + id + "' ('" + queue.Name + "')", token);

@@ -135,13 +135,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                 this.Crystal.Filters.OutputListFiltersInfo(
                     buffer,
-                    pricedOnly: true,
-                    filtered: true,
-                    printable: true,
-                    filterLocalOnly: false,
-                    serverFilterOnly: false, 
-                    msgs: msgs,
-                    diagnozerFilters: false);
+                    true,
+                    true,
+                    true,
+                    false,
+                    false, 
+                    msgs,
+                    false);
 
                 // --- pricing systems ---
 
@@ -353,7 +353,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
             // The license allocation comes before the configuration is touched. If it throws, the
             // queue is never appended to the configuration or added to the context.
-            this.Context.License.UsageManager.AllocateOne("FIM", id, commitNow: true);
+            this.Context.License.UsageManager.AllocateOne("FIM", id, true);
             // Every created queue gets a fresh item guid and starts at version 1, whatever the
             // incoming XML held.
             root.SetAttribute("item-guid", Guid.NewGuid().ToString());
@@ -376,7 +376,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
             // The instance is built from the node now held by the configuration, not from the
             // caller's document root. It is registered in the context before it is started.
-            var queue = PrinterQueue.CreateInstance(this.Context, node, fromStore: false);
+            var queue = PrinterQueue.CreateInstance(this.Context, node, false);
             this.Context.AddPrinterQueue(queue, false);
 
             // With delayStart, WarmBoot, Resume and UpdateMonitoringData run on the thread pool.

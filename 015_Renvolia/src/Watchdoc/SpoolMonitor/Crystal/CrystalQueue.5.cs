@@ -616,7 +616,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				queue_created = true;
 
 				// warm boot the printerqueue
-				queue.WarmBoot(updateSearchIndex: true, refreshSchema: false);
+				queue.WarmBoot(true, false);
 				queue.Resume();
 
 				Config.SaveIfPending();

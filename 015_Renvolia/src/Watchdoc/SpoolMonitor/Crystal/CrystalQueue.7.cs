@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.OutputServerInfo(xml, false);
 				Crystal.OutputLicenseInfo(xml, false);
 
-				OutputQueueInfo(xml, queue, outputHelpContent: true, dataOnly: false, distributionResults: null, lp, CrystalQueueDetails.All);
+				OutputQueueInfo(xml, queue, true, false, null, lp, CrystalQueueDetails.All);
 
 				s_builder.Write(xml, "<awd:config>", 1);
 				var configNode = Config.SelectSingleNode(queue.XPath);
@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
-				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
+				Crystal.Profiles.OutputListProfiles(xml, templateId, true);
 				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				if (!string.IsNullOrEmpty(login))
@@ -108,7 +108,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					// TestUser writes its own result into the response. Rights are added only when
 					// it raised no error and found the user, so a failed lookup yields no rights
 					// element rather than failing the whole call.
-					var user = Crystal.Directories.TestUser(xml, admin.Culture, domain, login, dataOnly: false, Crystal.RolesIsAdminVisualisationUserPrivacy(admin), out var exx);
+					var user = Crystal.Directories.TestUser(xml, admin.Culture, domain, login, false, Crystal.RolesIsAdminVisualisationUserPrivacy(admin), out var exx);
 					if (exx == null && user != null)
 					{
 						var chain = queue.GetSecurityProfileChain(templateId);
@@ -122,14 +122,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, null);
 
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, true, true, true, false, true, lp, false);
 
 				string res = s_builder.CloseResponse(xml);
 				return res;
@@ -165,7 +165,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.OutputServerInfo(xml, false);
 				Crystal.OutputLicenseInfo(xml, false);
 
-				OutputQueueGroupInfo(xml, group, outputHelpContent: true, lp);
+				OutputQueueGroupInfo(xml, group, true, lp);
 				s_builder.Write(xml, "<awd:group-config>", 1);
 				xml.Append(Config.SelectSingleNode(group.XPath).OuterXml);
 				s_builder.WriteLine(xml, "</awd:group-config>", 1);
@@ -187,18 +187,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
-				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
+				Crystal.Profiles.OutputListProfiles(xml, templateId, true);
 
 				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, null);
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, true, true, true, false, true, lp, false);
 
 				string res = s_builder.CloseResponse(xml);
 				return res;
@@ -227,7 +227,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.OutputServerInfo(xml, false);
 				Crystal.OutputLicenseInfo(xml, false);
 
-				OutputQueueGroupInfo(xml, group, outputHelpContent: true, lp);
+				OutputQueueGroupInfo(xml, group, true, lp);
 				s_builder.Write(xml, "<awd:config>", 1);
 				xml.Append(Config.SelectSingleNode(group.XPath).OuterXml);
 				s_builder.WriteLine(xml, "</awd:config>", 1);
@@ -238,7 +238,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: true, includeRoles: true, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, true, true, true, true, true, lp, false);
 
 				s_builder.Write(xml, "<awd:acl-nodes", 1);
 				if (Context.Profiles.UseWebAdminSecurity)
@@ -255,7 +255,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
 				// A null template lists profiles of every template.
-				Crystal.Profiles.OutputListProfiles(xml, null, headerOnly: true);
+				Crystal.Profiles.OutputListProfiles(xml, null, true);
 
 				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
@@ -315,19 +315,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
-				Crystal.Profiles.OutputListProfiles(xml, templateId, headerOnly: true);
+				Crystal.Profiles.OutputListProfiles(xml, templateId, true);
 
 				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
 				// liste de toutes les groupes de queues (avec les flags ?)
-				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, null);
 
 				// liste de tous les pools de jobs
 				OutputJobPoolsInfo(xml, lp);
 
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: false, includeRoles: true, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, true, true, true, false, true, lp, false);
 
 				string res = s_builder.CloseResponse(xml);
 				return res;
@@ -397,10 +397,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.Compact);
 				// The group list here gets no language pack, unlike the other lists in this
 				// method.
-				OutputQueueGroupsInfo(xml, true, admin, lp: null, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, null, null);
 				OutputJobPoolsInfo(xml, lp);
 
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: true, includeServers: true, includeGroups: true, includedFunctions: true, includeRoles: true, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, true, true, true, true, true, lp, false);
 
 				s_builder.Write(xml, "<awd:acl-nodes", 1);
 				if (Context.Profiles.UseWebAdminSecurity)
@@ -414,7 +414,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				s_builder.WriteLine(xml, "</awd:acl-nodes>", 1);
 				Crystal.Profiles.OutputListProfileTemplates(xml);
-				Crystal.Profiles.OutputListProfiles(xml, null, headerOnly: true);
+				Crystal.Profiles.OutputListProfiles(xml, null, true);
 
 				Crystal.Directories.OutputListDirectoriesInfo(xml, false);
 
@@ -507,14 +507,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// output here.
 				if (!string.IsNullOrEmpty(queueId) && queue != null)
 				{ // liste des monitors, avec les infos quand on connait ces queues!
-					OutputQueueInfo(xml, queue, outputHelpContent: true, dataOnly: false, distributionResults: null, lp, CrystalQueueDetails.All);
+					OutputQueueInfo(xml, queue, true, false, null, lp, CrystalQueueDetails.All);
 					OutputMonitorsInfo(xml, queue, lp);
 					OutputSpeedInfo(xml, queue);
 					OutputPowerUsageInfo(xml, queue);
 				}
 				if (!string.IsNullOrEmpty(groupId) && group != null)
 				{
-					OutputQueueGroupInfo(xml, group, outputHelpContent: false, lp);
+					OutputQueueGroupInfo(xml, group, false, lp);
 				}
 
 				// Closed ranges are cached longer. A range ending two days ago is cached 4 h; one
@@ -533,7 +533,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// a WindowsRemoteSpooler.
 				bool isPrintServer = queue == null || queue.Type != QueueType.WindowsRemoteSpooler;
 
-				Crystal.OutputStatCollectorStatus(xml, dataOnly: true, admin.Culture);
+				Crystal.OutputStatCollectorStatus(xml, true, admin.Culture);
 
 				// Admins who cannot see everything must narrow by group or queue. Blank or
 				// whitespace-only ids count as missing, and they get a GROUP_FILTER_REQUIRED
@@ -553,9 +553,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						if (isPrintServer)
 						{
-							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetByQueuesAsXML(query, groupIfPossible: true), 1);
+							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetByQueuesAsXML(query, true), 1);
 							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetByPagesAsXML(query), 1);
-							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetPagesDeletionByQueuesAsXML(query, groupIfPossible: true), 1);
+							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetPagesDeletionByQueuesAsXML(query, true), 1);
 							// Transformation volumetry is only queried on statistics databases
 							// from V1_27 on.
 							if (Context.Statistics.DatabaseVersion >= StatisticsDatabaseVersion.V1_27)
@@ -575,7 +575,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								// and dFrom is more than one month in the future.
 								PrecisionLevel level = (dTo < now || dFrom <= now.AddMonths(1)) ? PrecisionLevel.Years : PrecisionLevel.Days;
 
-								s_builder.WriteLine(xml, Context.Statistics.AvailabilityGetByQueuesAsXML(query, details: false, level), 1);
+								s_builder.WriteLine(xml, Context.Statistics.AvailabilityGetByQueuesAsXML(query, false, level), 1);
 							}
 						}
 
@@ -625,12 +625,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 				}
 
-				OutputQueueGroupsInfo(xml, true, admin, lp, dist: null);
+				OutputQueueGroupsInfo(xml, true, admin, lp, null);
 				OutputJobPoolsInfo(xml, lp);
 				OutputQueuesInfo(xml, false, admin, lp, CrystalQueueDetails.All);
 				Crystal.OutputServerInfo(xml, false);
 				Crystal.OutputLicenseInfo(xml, false);
-				Crystal.Filters.OutputListFiltersInfo(xml, includeQueues: false, includeServers: true, includeGroups: false, includedFunctions: false, includeRoles: false, lp, dataOnly: false);
+				Crystal.Filters.OutputListFiltersInfo(xml, false, true, false, false, false, lp, false);
 
 				Crystal.OutputCostInfo(xml, admin.Instance); // générateur de PDF
 

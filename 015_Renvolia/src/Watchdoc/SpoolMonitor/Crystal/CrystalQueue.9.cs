@@ -380,7 +380,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					var jobQueue = queue as JobQueue;
 					if (jobQueue != null)
 					{
-						List<JobQueue> allTargets = jobQueue.GetAllRedirectionTargets(pending: false);
+						List<JobQueue> allTargets = jobQueue.GetAllRedirectionTargets(false);
 						if (allTargets.Count > 0)
 						{
 							s_builder.WriteLine(sb, "<awd:targets>", 3);

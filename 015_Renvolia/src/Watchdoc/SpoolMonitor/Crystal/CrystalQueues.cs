@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 									continue;
 								}
 							}
-							OutputDeviceInfo(xo, device, isShadow: shadow, items: true, pack: pack);
+							OutputDeviceInfo(xo, device, isShadow: shadow, true, pack);
 						}
 					}
 
@@ -158,11 +158,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						WesDeviceSessionHandler wesh = null;
 						if (!includeNetpod || !netpodEnabled || queue.TryGetDeviceSessionHandler(out wesh, false))
 						{
-							this.OutputQueueInfo(xo, queue, details: false, all: false, mode: null, pack: pack);
+							this.OutputQueueInfo(xo, queue, false, false, null, pack);
 							var shared = queue.Shared;
-							if (shared?.Device != null) OutputDeviceInfo(xo, shared.Device, isShadow: false, items: false, pack: pack);
+							if (shared?.Device != null) OutputDeviceInfo(xo, shared.Device, isShadow: false, false, pack);
 							var shadow = queue.Shadow;
-							if (shadow?.Device != null) OutputDeviceInfo(xo, shadow.Device, isShadow: true, items: false, pack: pack);
+							if (shadow?.Device != null) OutputDeviceInfo(xo, shadow.Device, isShadow: true, false, pack);
 							if (includeNetpod)
 							{
 								if (netpodEnabled)
@@ -182,7 +182,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					foreach (var queue in Context.EnumPrinterQueues<NetMonQueue>(false))
 					{
-						this.OutputQueueInfo(xo, queue, details: false, all: false, mode: null, pack: pack);
+						this.OutputQueueInfo(xo, queue, false, false, null, pack);
 						xb.WriteLine(xo, "</awd:queue>", 2);
 					}
 					xb.WriteLine(xo, "</awd:queues>", 1);
@@ -242,7 +242,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 					if (includeNetpod)
 					{ // WES instances
-						this.Crystal.OutputListInstancesInfo(xo, true, pack: pack);
+						this.Crystal.OutputListInstancesInfo(xo, true, pack);
 					}
 
 					var end4 = HiPerfTimer.Ticks;
@@ -375,7 +375,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				xb.WriteTextNode(xo, "server-dns", this.Context.ServerDns, indent: 2);
 				xb.WriteTextNode(xo, "server-dns-alias", this.Context.ServerAliasDns, indent: 2);
 
-				xb.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, removeDoublons: false), indent: 0);
+				xb.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, false), indent: 0);
 				xb.WriteTextNode(xo, "web-url", this.Context.Notifications.ComputeUrlWebPath(this.Context.Notifications.UrlWebClient, null, null), indent: 2);
 
 				xb.WriteLine(xo, "</server>", 1);

@@ -82,7 +82,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 		public async Task ShutdownAsync()
 		{
 			foreach (var scheduledTask in ScheduledTasks) {
-				await Context.EventScheduler.DeleteTaskAsync(scheduledTask);
+				await Context.EventScheduler.DeleteTaskAsync(scheduledTask, false, CancellationToken.None);
 			}
 			this.Engine?.Dispose();
 			this.Engine = null;
