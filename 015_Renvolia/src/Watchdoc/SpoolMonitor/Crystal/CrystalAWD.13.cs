@@ -1186,7 +1186,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
             s_builder.WriteTextNode(sb, "stats-active", statCollector.IsReady, 3);
 			s_builder.WriteTextNode(sb, "stats-is-aggregate", statCollector.IsAggregateStats, 3);
 			// The version is only written when known, as the integer value of the enum.
-			if (statCollector.DatabaseVersion != DatabaseVersion.VersionUndefined)
+			if (statCollector.DatabaseVersion != StatDbVersion.VersionUnknown)
 			{ // Database Version
 				s_builder.WriteTextNode(sb, "database-version", (int)statCollector.DatabaseVersion, 3);
 			}
@@ -1266,7 +1266,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// Data migration
-				if (statCollector.DatabaseVersion >= DatabaseVersion.Version54
+				if (statCollector.DatabaseVersion >= StatDbVersion.Version54
 					&& statCollector.IsDataMigrationEnabled)
 				{ // Data migration is available
 					// This block depends on the enum order: it is written only for database

@@ -563,7 +563,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					return 256;
 				default:
 				{
-					var width = StringConverters.ToInt32(size);
+					var width = StringConverters.ToInt32(size, 0);
 					if (width == 0)
 						throw new ArgumentException("Invalid picture size '" + size + "'. Use 'icon', 'tiny', 'small', 'normal', 'large', 'huge', or specify the width as an integer", "size");
 					return width;

@@ -84,7 +84,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							program.AddCommand(JobProcessingCommand.DeletePagesAfter, node.InnerText);
 							break;
 						case "toblack":
-							program.AddCommand(JobProcessingCommand.ConvertToBlack, node.InnerText);
+							program.AddCommand(JobProcessingCommand.ToBlack, node.InnerText);
 							break;
 
 						default:

@@ -597,7 +597,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                     //---
                     // update cost 
-                    cost += job.Cost(token);
+                    cost += job.Cost(token, job.Queue);
                 }
 
                 s_builder.WriteLine(xml, "</awd:jobs>", 1);
