@@ -608,7 +608,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				user = Token.Create(culture);
-				if (!lookup && Context.Authentication.Login(user, LoginOptions.None, login, directory))
+				if (!lookup && Context.Authentication.Login(user, LoginOptions.None, login, directory, null))
 				{
 					long callDuration = HiPerfTimer.Ticks - start;
 
@@ -1405,7 +1405,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					target = Token.Create(token.Culture);
 					Token.ParseAccount(userAccount, out var domain, out var user);
 
-					if (!this.Context.Authentication.Login(target, LoginOptions.None, user, domain))
+					if (!this.Context.Authentication.Login(target, LoginOptions.None, user, domain, null))
 					{
 						if (token.ErrorOccured)
 						{

@@ -50,6 +50,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 		}
 
+		/// <summary>
+		/// Valide l'ID d'un groupe de files d'attente.
+		/// </summary>
+		/// <param name="id">ID à valider (vide: laissé au contrôle de l'appelant)</param>
+		private static void ValidateQueueGroupId(string id)
+		{
+			if (string.IsNullOrEmpty(id)) return;
+			KTL.CheckIsValidXmlId(id);
+		}
+
 		public void Create(string sessionId, string id, string infos)
 		{
 			try
