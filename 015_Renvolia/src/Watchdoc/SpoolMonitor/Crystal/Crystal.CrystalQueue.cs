@@ -106,6 +106,45 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
             }
         }
 
+        /// <summary>Returns the details and the configuration of a queue group</summary>
+        public String GetGroupInfo(String sessionId, String id) {
+            try {
+                return GetGroupInfo(Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All), id);
+            } catch (Exception ex) {
+                throw CrystalAWD.ReportError("CrystalQueue.GetGroupInfo," + id, ex);
+            }
+        }
+
+        /// <summary>Returns the details and the configuration (awd:config/group) of a queue group</summary>
+        public String GetGroupInfo(Token session, String id) {
+            if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.GetGroupInfo({id}) by {session}");
+            ValidateQueueGroupId(id);
+
+            var group = Context.GetGroup(id, false);
+            if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+            Crystal.EnsureQueueGroupIsVisibleByAdmin(group, session);
+
+            WmlLanguagePack wlp = WmlMessages.CurrentApplication.GetLanguagePack(session.Culture);
+            StringBuilder builder = s_builder.OpenResponse();
+            Crystal.OutputSessionInfo(builder, session); // session
+            Crystal.OutputRolesInfo(builder, session);
+            OutputQueueGroupInfo(builder, group, true, wlp); // group full info
+
+            s_builder.Write(builder, "<awd:config>", 1);
+            XmlNode node = Config.SelectSingleNode(group.XPath);
+            builder.Append((session.Account == SystemAuthority.ToolAccount) ? node.OuterXml : Context.SecureConfig.GetDescendantsPasswordCensoredNode(node).OuterXml); // hide secured fields, except for the tool account
+            s_builder.WriteLine(builder, "</awd:config>", 1);
+
+            s_builder.Write(builder, "<awd:expiration", 1);
+            s_builder.WriteAttribute(builder, "timeout", (long)group.DefaultJobExpirationDelay.TotalSeconds);
+            s_builder.WriteAttribute(builder, "action", group.DefaultJobExpirationAction.ToString().ToUpperInvariant());
+            s_builder.WriteLine(builder, "/>", 0);
+            OutputContactInfos(builder, @group.ContactInfos);
+
+            OutputQueueGroupsInfo(builder, true, session, wlp); // queue groups (for navigation)
+            return s_builder.CloseResponse(builder);
+        }
+
         /// <summary>Returns a description of the RBAC parameters for the create group page</summary>
         public String GetCreateGroupInfo(String sessionId) {
             try {
@@ -257,7 +296,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
             using (var csvWriter = new CsvStreamWriter(csvTarget, streamWriter)) {
                 // These header texts are written as they stand and name the columns of all three
                 // row classes.
-                csvWriter.SetHeaders("Server", "Class", "Name", "Vendor", "Kind", "Color", "Duplex", "Large", "ShareName", "Port", "PortType", "IPAdress", "Driver", "DriverVersion", "DriverDate", "HardwareId", "Monitor", "Processor", "Location", "Description");
+                csvWriter.SetHeaders(new[] { "Server", "Class", "Name", "Vendor", "Kind", "Color", "Duplex", "Large", "ShareName", "Port", "PortType", "IPAdress", "Driver", "DriverVersion", "DriverDate", "HardwareId", "Monitor", "Processor", "Location", "Description" });
                 csvWriter.Start();
 
                 foreach (var dev in localDevices)

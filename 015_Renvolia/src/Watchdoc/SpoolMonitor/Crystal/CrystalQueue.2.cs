@@ -375,6 +375,42 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 		}
 
+		/// <summary>Edit the cost config of a queue group</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="id"></param>
+		/// <param name="xml"></param>
+		public void UpdateGroupCostInfo([NotNull] string sessionId, [NotNull] string id, [NotNull] string xml)
+		{
+			// <checkout/> or <cost/>
+			try
+			{
+				Contract.NotNull(id, nameof(id));
+				Contract.NotNullOrEmpty(xml, nameof(xml));
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateGroupCostInfo({id}) by {token}");
+
+				var group = Context.GetGroup(id, false);
+				if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+
+				// check if this admin can see it
+				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, token);
+
+				// update the group
+				group.UpdateCostInfo(xml, true);
+
+				// audit!
+				Context.AuditConfigChanged("Cost configuration updated for queue group '" + id + "' ('" + group.Name + "')", token);
+
+				// save changes
+				Config.Save();
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.UpdateGroupCostInfo," + id + ",...", e);
+			}
+		}
+
 		public string ExtractId(IHALDevice printer)
 		{
 			return ExtractId(printer.Id);
