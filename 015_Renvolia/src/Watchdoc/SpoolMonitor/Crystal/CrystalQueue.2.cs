@@ -411,6 +411,48 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 		}
 
+		/// <summary>Removes a queue group that no queue uses</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="id"></param>
+		public void DeleteGroup([NotNull] string sessionId, [NotNull] string id)
+		{
+			try
+			{
+				Contract.NotNull(id, nameof(id));
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.DeleteGroup({id}) by {token}");
+
+				var group = Context.GetGroup(id, false);
+				if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+
+				// check if this admin can see it
+				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, token);
+
+				var members = group.GetMembers();
+				if (members.Count > 0) throw new InvalidOperationException($"Cannot delete queue group '{id}' because it is currently used by {members.Count} queues");
+
+				// remove the group from the caches, then from the config
+				Context.RemovePrinterGroup(group);
+				XmlNode node = group.ConfigNode.Node, parent = node?.ParentNode;
+				if (parent != null)
+				{
+					lock (parent)
+					{
+						_ = parent.RemoveChild(node);
+					}
+				}
+				Config.Save();
+
+				PrinterQueueGroup.NotifyConfigChange(Context);
+				Context.AuditConfigChanged("Queue group '" + id + "' ('" + group.Name + "') deleted", token);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.DeleteGroup," + id, e);
+			}
+		}
+
 		public string ExtractId(IHALDevice printer)
 		{
 			return ExtractId(printer.Id);
