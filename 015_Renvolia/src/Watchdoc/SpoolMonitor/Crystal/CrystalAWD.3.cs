@@ -614,7 +614,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					case "target":
 						try
 						{
-							var status = this.Context.Statistics.Check(dbmtype, server, path, port, database, login, password, options, integratedSecurity, cnxTimeout);
+							var status = this.Context.Statistics.Check(dbmtype, server, path, port, database, login, password, options, integratedSecurity, cnxTimeout, 0);
 							s_builder.Write(sb, "<ok", 1);
 							s_builder.WriteAttribute(sb, "version", (int)status.Version);
 							// Versions below 42 are flagged as legacy. Example: 41 gives
@@ -675,7 +675,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								password: password,
 								options: options,
 								integratedSecurity,
-								cnxTimeout);
+								cnxTimeout,
+								0);
 							store.TestDatabase();
 						}
 						catch (Exception e) when (!e.IsFatalError())

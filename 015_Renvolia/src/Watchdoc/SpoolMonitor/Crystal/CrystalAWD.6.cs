@@ -276,7 +276,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				string msgNewTry = Context.Authentication.GetWaitingNewTryLogin((name ?? string.Empty).ToLower());
 				if (e.Message.StartsWith("Invalid login or password"))
 				{
-					Context.Statistics.FailureSafeAddAuthenticationIssue(null, FailureCode.SystemError, FailureType.InternalError, "Admin login failed", e.Message + " while connecting to the administration website, from " + ip + " using " + userAgent);
+					Context.Statistics.FailureSafeAddAuthenticationIssue(null, FailureCode.SystemError, FailureType.InternalError, "Admin login failed", e.Message + " while connecting to the administration website, from " + ip + " using " + userAgent, name);
 				}
 				string message = e.Message.StartsWith("Login or password invalid for ", StringComparison.OrdinalIgnoreCase)
 					? e.Message + " " + msgNewTry

@@ -8,6 +8,7 @@ using Renvolia.Configuration;
 using Renvolia.Diagnostics;
 using Renvolia.Globalization.Wml;
 using Renvolia.IO.Hashing;
+using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
@@ -204,7 +205,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 						// An unknown type becomes -1, so the filter matches no geosite and yields
 						// an empty result rather than being ignored.
-						type = type_str.Trim().AsEnum<GeoSiteType>() ?? (GeoSiteType) (-1);
+						type = type_str.Trim().ToEnum<GeoSiteType>() ?? (GeoSiteType) (-1);
 					}
 					if (!string.IsNullOrWhiteSpace(text))
 					{
