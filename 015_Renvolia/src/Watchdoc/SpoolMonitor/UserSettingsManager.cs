@@ -1239,7 +1239,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// An empty removal list returns at once without reading or writing the document.
 			if (scanTemplates.Count == 0) return Task.CompletedTask;
 
-			var templates = scanTemplates.ToHashSet(_ => true, StringComparer.Ordinal);
+			var templates = scanTemplates.ToHashSet(StringComparer.Ordinal);
 			int nbRemoved = 0;
 
 			return MutateUserSettingsAsync(domain, user, string.Format(SCAN_PROFILES, scanInstanceId),
