@@ -307,7 +307,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 				// update the queue
-				queue.UpdateInfo(cfg, invalidate: false, readOnly: true);
+				queue.UpdateInfo(cfg, false, true);
 
 				// audit!
 				Context.AuditConfigChanged("Configuration updated for queue '" + id + "' ('" + queue.Name + "')", token);
@@ -321,7 +321,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					// Called for its effect on the cached PnP data; the out values are discarded.
 					// Universal Print queues are announced under "universal-queues", all others
 					// under "queues".
-					queue.TryGetDriverStoreProperties(out properties, out resources, readCacheFirst: true);
+					queue.TryGetDriverStoreProperties(out properties, out resources, false);
 				}
 
 				// notify the change
@@ -361,7 +361,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.EnsureQueueIsVisibleByAdmin(queue, token);
 
 				// update the queue
-				queue.UpdateCostInfo(xml, invalidate: true);
+				queue.UpdateCostInfo(xml, true);
 
 				// audit!
 				Context.AuditConfigChanged("Cost configuration updated for queue '" + id + "' ('" + queue.Name + "')", token);
@@ -372,6 +372,84 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			catch (Exception e)
 			{
 				throw CrystalAWD.ReportError("CrystalQueue.UpdateCostInfo," + id + ",...", e);
+			}
+		}
+
+		/// <summary>Edit the cost config of a queue group</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="id"></param>
+		/// <param name="xml"></param>
+		public void UpdateGroupCostInfo([NotNull] string sessionId, [NotNull] string id, [NotNull] string xml)
+		{
+			// <checkout/> or <cost/>
+			try
+			{
+				Contract.NotNull(id, nameof(id));
+				Contract.NotNullOrEmpty(xml, nameof(xml));
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateGroupCostInfo({id}) by {token}");
+
+				var group = Context.GetGroup(id, false);
+				if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+
+				// check if this admin can see it
+				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, token);
+
+				// update the group
+				group.UpdateCostInfo(xml, true);
+
+				// audit!
+				Context.AuditConfigChanged("Cost configuration updated for queue group '" + id + "' ('" + group.Name + "')", token);
+
+				// save changes
+				Config.Save();
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.UpdateGroupCostInfo," + id + ",...", e);
+			}
+		}
+
+		/// <summary>Removes a queue group that no queue uses</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="id"></param>
+		public void DeleteGroup([NotNull] string sessionId, [NotNull] string id)
+		{
+			try
+			{
+				Contract.NotNull(id, nameof(id));
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.DeleteGroup({id}) by {token}");
+
+				var group = Context.GetGroup(id, false);
+				if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+
+				// check if this admin can see it
+				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, token);
+
+				var members = group.GetMembers();
+				if (members.Count > 0) throw new InvalidOperationException($"Cannot delete queue group '{id}' because it is currently used by {members.Count} queues");
+
+				// remove the group from the caches, then from the config
+				Context.RemovePrinterGroup(group);
+				XmlNode node = group.ConfigNode.Node, parent = node?.ParentNode;
+				if (parent != null)
+				{
+					lock (parent)
+					{
+						_ = parent.RemoveChild(node);
+					}
+				}
+				Config.Save();
+
+				PrinterQueueGroup.NotifyConfigChange(Context);
+				Context.AuditConfigChanged("Queue group '" + id + "' ('" + group.Name + "') deleted", token);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.DeleteGroup," + id, e);
 			}
 		}
 

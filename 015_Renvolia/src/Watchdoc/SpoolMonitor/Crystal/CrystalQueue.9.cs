@@ -245,9 +245,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						var finishingCapabilities = physicalQueue.FinishingEditor.Capabilities;
 
 
-						// Without an entry for the Default mode, fresh default capabilities are
+						// Without an entry for the default mode (SpoolTransfo), fresh default capabilities are
 						// used, which yields the "default" profile.
-						if (!finishingCapabilities.Capabilities.TryGetValue(AlterFinishingMode.Default, out var editioncap))
+						if (!finishingCapabilities.Capabilities.TryGetValue(AlterFinishingMode.SpoolTransfo, out var editioncap))
 						{
 							editioncap = new SpoolEditionCapabilities();
 						}
@@ -380,7 +380,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					var jobQueue = queue as JobQueue;
 					if (jobQueue != null)
 					{
-						List<JobQueue> allTargets = jobQueue.GetAllRedirectionTargets(pending: false);
+						List<JobQueue> allTargets = jobQueue.GetAllRedirectionTargets(false);
 						if (allTargets.Count > 0)
 						{
 							s_builder.WriteLine(sb, "<awd:targets>", 3);
