@@ -29,7 +29,11 @@ namespace Renvolia.Watchdoc.Logging
 		/// <summary>Store in "volatile" entries</summary>
 		Crunch = 1,
 		/// <summary>Archive (reserved mode)</summary>
-		Archive = 2
+		Archive = 2,
+		/// <summary>Scale of the archived counters: one slot a day (DefaultArchiveQuanta)</summary>
+		Days = Archive,
+		/// <summary>No counter is kept above a day: a yearly scale reads the archived ones</summary>
+		Years = Archive
 	}
 
 }

@@ -149,6 +149,9 @@ namespace Renvolia.Watchdoc.Pricings
 			return page + (duplex ? paper / 2 : paper);
 		}
 
+		/// <summary>Prices of one simplex copied page: A4 black and white, A4 colour, A3 black and white, A3 colour</summary>
+		public double[] GetCopyPrices() => new[] { EvaluateOnePage(PageFormat.A4, false, false), EvaluateOnePage(PageFormat.A4, true, false), EvaluateOnePage(PageFormat.A3, false, false), EvaluateOnePage(PageFormat.A3, true, false) };
+
 		private double Compute(int logicalPages, int colorPages, int copies, bool isColor, bool isDuplex, string mediaName, double surfaceRatio, bool isLargeFormat)
 		{
 			if (copies <= 0) copies = 1;

@@ -607,6 +607,23 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		}
 
+		/// <summary>Hands a ticket event to the cluster's JobTicketManager (when the cluster runs), as the job queues notify their blocked jobs</summary>
+		private Task ExecuteCommand(JobTicketEvent evt, CancellationToken ct)
+		{
+			var tickets = this.Context.ClusterEnabled ? this.Context.ClusterManager.JobTicketManager : null;
+			if (tickets == null || ct.IsCancellationRequested) return Task.CompletedTask;
+
+			var reg = evt.Registration;
+			string userId = reg.Job.Token?.Account ?? reg.Job.Domain + "\\" + reg.Job.User;
+			switch (evt.Command)
+			{
+				case "add": tickets.NotifyNewJob(userId, reg.PoolId, reg.JobId); break;
+				case "remove": tickets.NotifyRemoveJobs(userId, reg.PoolId, reg.JobId); break;
+				default: throw new NotSupportedException($"Unknown JobTicket command '{evt.Command}'");
+			}
+			return Task.CompletedTask;
+		}
+
 		private void PostAddTicket(JobTicketRegistration reg)
 		{
 			CommandStream.Send(new JobTicketEvent("add", reg));

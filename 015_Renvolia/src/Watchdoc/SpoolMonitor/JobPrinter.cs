@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				{
 					if (Sioux.IsDebug) Sioux.Debug($"- {counter}/{jobs.Length}: Job[{job.Id}]@{m_name} : {(Context.IsObfuscateLogs ? Job.ScrambleJobTitleForLogs(job.Title) : job.Title)}");
 
-					Job j = new Job(Context, this, job);
+					Job j = new Job(Context, this, job, false);
 					j.IsResidual = true;
 					AddJob(j);
 					// Completed residual jobs are deleted. Others stay paused on non-shadow
@@ -488,7 +488,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					var halJob = m_device.GetJob(jobId);
 					if (halJob != null)
 					{
-						job = new Job(Context, this, halJob);
+						job = new Job(Context, this, halJob, false);
 						AddJob(job);
 					}
 				}
@@ -712,7 +712,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 
 					// wrap the job
-					job = new Job(Context, this, halJob);
+					job = new Job(Context, this, halJob, false);
 					AddJob(job);
 
 					// Same rule as Scan: shadow printers resume the new job, others keep it

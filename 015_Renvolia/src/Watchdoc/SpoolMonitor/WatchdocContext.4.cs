@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				IndexQueuesByGeoSiteExact.ReIndex<QueueIndexedAttributes>(q, x => x.Id, x => x.GeoSite);
 
 				// by-geosite-with-children
-				IndexQueuesByGeoSiteRecursive.ReIndex<QueueIndexedAttributes>(q, x => x.Id, x => x.PathToRoot);
+				IndexQueuesByGeoSiteRecursive.ReIndex<QueueIndexedAttributes>(q, x => x.Id, GetQueueGeoSitePath);
 
 				// members by geo-site
 				switch (Server)
@@ -79,7 +79,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// by-geosite-recursive
 						IndexServersByGeoSiteRecursive.ReIndex(members,
 							m => m.Id,
-							m => m.PathToRoot
+							GetMemberGeoSitePath
 						);
 						break;
 					}
@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// by-geosite-recursive
 						IndexServersByGeoSiteRecursive.ReIndex(members,
 							m => m.Id,
-							m => m.PathToRoot
+							GetMemberGeoSitePath
 						);
 						break;
 					}

@@ -743,4 +743,24 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		#endregion
 	}
+	public partial class WatchdocContext
+	{
+		/// <summary>
+		/// Signs a query to another server of the domain as the replication controllers check it: an Authorization header with
+		/// KEY ("server-" + this server's id), HASH_ALGO and CHALLENGE, the signature of the request's message token by this server's key
+		/// </summary>
+		public void MakeRemoteQuery(Renvolia.Web.Client.DspQuery query)
+		{
+			Contract.NotNull(query, nameof(query));
+			if (!query.Request.Headers.Has("Date")) query.Request.Date = DateTimeOffset.UtcNow;
+
+			const string hashAlgo = "SHA256";
+			string keyId = "server-" + this.ServerId;
+			string challenge = this.Server.MessageSigner.GetSignature(Renvolia.WES.Java.WesMessageSigning.ComputeMessageToken(query), hashAlgo, keyId);
+
+			string authz = Renvolia.Web.HttpHeader.AppendTokenValue("", "KEY", keyId);
+			authz = Renvolia.Web.HttpHeader.AppendTokenValue(authz, "HASH_ALGO", hashAlgo);
+			query.Request.Authorization = Renvolia.Web.HttpHeader.AppendTokenValue(authz, "CHALLENGE", challenge);
+		}
+	}
 }

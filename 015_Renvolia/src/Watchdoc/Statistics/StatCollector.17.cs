@@ -323,9 +323,9 @@ namespace Renvolia.Watchdoc.Statistics
 			q.Culture = culture;
 
 			var ret = GraphGetDailyUsages(
-				q: q,
-				forceZeroIfEmpty: true,
-				forNowDate: false
+				q,
+				pages: false,
+				perMinute: isLarge
 			);
 			GraphData gJobs = ret.Item1;
 			GraphData gPages = ret.Item2;

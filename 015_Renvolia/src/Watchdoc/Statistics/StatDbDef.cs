@@ -7,6 +7,8 @@ namespace Renvolia.Watchdoc.Statistics
 	public enum StatDbVersion
 	{
 		Invalid = 0,
+		/// <summary>Schema 1.27, older than every version the server still reads (the transformation volumetry needs it)</summary>
+		V1_27 = 27,
 		Version41 = 41,
 		Version42 = 42,
 		Version45 = 45,

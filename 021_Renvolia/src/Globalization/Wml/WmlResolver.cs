@@ -91,6 +91,26 @@ namespace Renvolia.Globalization.Wml
 			}
 		}
 
+		/// <summary>Lists the packs read as &lt;WML APPLICATION=".."&gt;&lt;LANGUAGE CODE=".." CULTURE=".." NAME=".." ALIAS="a|b"/&gt;...&lt;/WML&gt;, with the attributes of a pack's own XML</summary>
+		public string GetLanguagesCodesAsXml()
+		{
+			var doc = new System.Xml.XmlDocument();
+			var root = doc.AppendChild(doc.CreateElement("WML")) as System.Xml.XmlElement;
+			root!.SetAttribute("APPLICATION", this.Application);
+			lock (m_packs)
+			{
+				foreach (var pack in m_packs.Values.Distinct())
+				{
+					var node = (System.Xml.XmlElement) root.AppendChild(doc.CreateElement("LANGUAGE"));
+					node.SetAttribute("CODE", pack.Code);
+					node.SetAttribute("CULTURE", pack.Culture);
+					node.SetAttribute("NAME", pack.Name);
+					if (pack.Aliases != null) node.SetAttribute("ALIAS", string.Join("|", pack.Aliases));
+				}
+			}
+			return doc.OuterXml;
+		}
+
 		/// <summary>Returns the pack of a culture</summary>
 		/// <param name="culture">Culture code or alias ("fr-FR", "FR"...), or null for the default culture</param>
 		/// <param name="throwIfNotFound">If false, null is returned instead of a <see cref="KeyNotFoundException"/> when no pack is found</param>

@@ -54,7 +54,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			StatCollector.StatsCheckDbStatus check;
 			// Connection fails unless the database version is recognized. A source must be exactly
 			// 5.4; a target may be 4.2 or later.
-			StatCollector.CheckDB(this.Proxy, this.Repository.Connection, dontLog: true, out check);
+			StatCollector.CheckDB(this.Proxy, this.Repository.Connection, true, out check);
 
 			if (check.Version == StatDbVersion.VersionUnknown)
 			{
@@ -97,7 +97,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 		public override string ReadMetadata(string id)
 		{
 			var query = this.Proxy.CreateSelectQuery("metaVALUE", this.Repository.Metadatas)
-				.AddWhereEQ("metaID", id, useParameter: true);
+				.AddWhereEQ("metaID", id, true);
 
 			object result = this.Repository.ExecuteScalar(query);
 
@@ -113,7 +113,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			string old_value;
 
 			var query = this.Proxy.CreateSelectQuery("metaVALUE", this.Repository.Metadatas)
-				.AddWhereEQ("metaID", id, useParameter: true);
+				.AddWhereEQ("metaID", id, true);
 
 			using (var reader = this.Repository.ExecuteReader(query, CommandBehavior.SingleRow))
 			{
@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				// on remplace par la nouvelle valeur
 				var update = this.Proxy.CreateUpdateQuery(this.Repository.Metadatas)
-					.AddWhereEQ("metaID", id, useParameter: true)
+					.AddWhereEQ("metaID", id, true)
 					.AddSetValue("metaVALUE", value);
 
 				this.Repository.ExecuteNonQuery(update);
@@ -189,7 +189,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			// Transactions pass no server field, so RestrictToServer never narrows them.
 			if (serverField != null && !String.IsNullOrEmpty(context.Settings.RestrictToServer))
 			{
-				query.AddWhereEQ(serverField, context.Settings.RestrictToServer, useParameter: true);
+				query.AddWhereEQ(serverField, context.Settings.RestrictToServer, true);
 			}
 
 			if (dateField != null)
@@ -1089,7 +1089,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{
 						throw new ArgumentException("Wrong type of replication items for " + context.What, "items");
 					}
-					if (context.Identity == DataReplicationIdMode.Preserve)
+					if (context.Action != DataReplicationAction.Migrate)
 					{
 						var list = new List<Document54Entity>(items.Count);
 						for (int i = 0; i < items.Count; i++)

@@ -103,7 +103,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                     // The endpoint is resolved before any tag is written. If it throws, the error
                     // is logged and the screen is still returned, only without an awd:oauth
                     // element.
-                    var endpoint = WatchdocRestApi.GetEndpointExternalUrl(this.Context, WatchdocRestApi.ApiName.RestServices, WatchdocRestApi.EndpointName.StartOAuthProcess);
+                    var endpoint = WatchdocRestApi.GetEndpointExternalUrl(this.Context, "RestServices", "StartOAuthProcess");
 
                     s_builder.WriteLine(xml, "<awd:oauth>");
                     s_builder.WriteTextNode(xml, "oauth-endpoint", endpoint, 2);

@@ -742,6 +742,45 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 		}
 
+		/// <summary>
+		/// Asks a slave to leave this domain: the slave tells the master, which removes it
+		/// (LeaveDomainAsSlave). Returns "OK", "NOT_FOUND" or "FAILED", as ForceSlaveSynchro.
+		/// </summary>
+		public string RemoveSlaveFromDomain(string sessionId, string serverId)
+		{
+			try
+			{
+				var token = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalDomain.RemoveSlaveFromDomain({serverId}) by {token}");
+
+				var server = this.Context.Server as MasterServer;
+				if (server == null) throw new NotSupportedException("This operation is only supported on Master servers.");
+
+				var slave = server.DomainController.GetSlaveById(serverId);
+				if (slave == null)
+				{
+					Sioux.Error($"Cannot remove slave '{serverId}' because it does not exist!");
+					return "NOT_FOUND";
+				}
+
+				try
+				{
+					slave.Proxy.LeaveDomain(server.DomainId, server.DomainGuid);
+				}
+				catch (Exception e) when (!e.IsFatalError())
+				{
+					if (Sioux.IsError) Sioux.Error($"Slave {slave.Id} at {slave.Uri} failed to leave the domain: [{e.GetType().Name}] {e.Message}");
+					return "FAILED";
+				}
+				this.Context.AuditConfigChanged($"Slave server '{serverId}' removed from domain '{server.DomainId}'", token);
+				return "OK";
+			}
+			catch (Exception ex)
+			{
+				throw CrystalAWD.ReportError("CrystalDomain.RemoveSlaveFromDomain," + serverId, ex);
+			}
+		}
+
 		#endregion Internal Slave Methods
 	}
 

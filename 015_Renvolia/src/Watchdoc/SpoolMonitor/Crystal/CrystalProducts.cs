@@ -15,6 +15,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
         TAKEAWAY = 1 << 2 | 1 << 1,
         All = 1 << 2 | 1 << 1 | 1 << 0,
         NotTakeAway = 1 << 2 | 1 << 1 | 1 << 0,
-        NotSentinel = 1 << 2 | 1 << 1
+        NotSentinel = 1 << 2 | 1 << 1,
+        // The filters' rights (CrystalFilter) name these two; no family is shown without them, so both stand for every family.
+        Base = All,
+        Quota = All
     }
 }

@@ -315,6 +315,40 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 		}
 
+		/// <summary>Logs the rights that a profile (then its parent) gives to an account, with the profile and filter that decided each</summary>
+		/// <param name="sessionId">Session Id</param>
+		/// <param name="profileId">Profile to evaluate</param>
+		/// <param name="parentId">Parent profile consulted when the profile does not decide (optional)</param>
+		/// <param name="domain">Domain of the account</param>
+		/// <param name="account">Account to debug</param>
+		public void DebugUserProfile(string sessionId, string profileId, string parentId, string domain, string account)
+		{
+			try
+			{
+				Contract.NotNullOrEmpty(profileId, "profileId");
+				Contract.NotNullOrEmpty(account, "account");
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info("CrystalProfile.DebugUserProfile(" + profileId + "," + parentId + "," + domain + "," + account + ") by " + token);
+
+				var profile = Context.Profiles.GetProfile(profileId, false);
+				if (profile == null) throw new ArgumentException("The profile '" + profileId + "' does not exist!", "profileId");
+				var parent = string.IsNullOrEmpty(parentId) ? null : Context.Profiles.GetProfile(parentId, true);
+
+				var user = Token.Create();
+				if (!Context.Authentication.Login(user, LoginOptions.Default, account, domain))
+				{
+					throw new ArgumentException("The account '" + domain + "\\" + account + "' could not be found", "account");
+				}
+				var persona = profile.ComputeUserRights(user, null, null, parent == null ? null : new[] { parent });
+				Sioux.Info("Computed rights of profile " + profileId + " for " + user + " : " + persona);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalProfile.DebugUserProfile," + profileId + "," + account, e);
+			}
+		}
+
         /// <summary>Get the Acl Info</summary>
         /// <param name="sessionId">Session Id</param>
 		/// <param name="scope">What is the context? ('Group', 'Queue', or 'Server')</param>

@@ -10,6 +10,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Globalization.Wml;
 using Renvolia.Serialization;
 using Renvolia.Serialization.Xml;
+using Renvolia.Threading;
 using Renvolia.Threading.Tasks;
 using Renvolia.Tools;
 using Renvolia.Authentication;
@@ -450,6 +451,171 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			catch (Exception e)
 			{
 				throw CrystalAWD.ReportError("CrystalQueue.DeleteGroup," + id, e);
+			}
+		}
+
+		/// <summary>Replaces the configuration of a queue group</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="id"></param>
+		/// <param name="xml">&lt;group id="..."&gt; node</param>
+		public void UpdateGroupInfo([NotNull] string sessionId, [NotNull] string id, [NotNull] string xml)
+		{
+			try
+			{
+				Contract.NotNull(id, nameof(id));
+				Contract.NotNullOrEmpty(xml, nameof(xml));
+
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateGroupInfo({id}) by {token}");
+
+				var group = Context.GetGroup(id, false);
+				if (group == null) throw new ArgumentException("The queue group " + id + " is unknown", nameof(id));
+				Crystal.EnsureQueueGroupIsVisibleByAdmin(group, token);
+
+				group.SetConfig(xml, null, group.ItemVersion + 1, null, DateTime.Now, DateTime.UtcNow, Guid.NewGuid().ToString());
+
+				PrinterQueueGroup.NotifyConfigChange(Context);
+				Context.AuditConfigChanged("Configuration updated for queue group '" + id + "' ('" + group.Name + "')", token);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.UpdateGroupInfo," + id + ",...", e);
+			}
+		}
+
+		/// <summary>Replaces the configuration (server/local) of the local server</summary>
+		public void UpdateServerInfo([NotNull] string sessionId, [NotNull] string id, [NotNull] string xml)
+		{
+			try
+			{
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.UpdateServerInfo({id}) by {token}");
+				if (id != "@local" && id != Context.ServerId) throw new InvalidOperationException("The server " + id + " is unknown");
+
+				Context.Server.UpdateQueueInfo(xml);
+
+				Config.SaveIfPending();
+				Context.AuditConfigChanged($"Configuration updated for server '{id}' ('{Context.Server.Name}')", token);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.UpdateServerInfo," + id + ",...", e);
+			}
+		}
+
+		/// <summary>Creates a queue group from its configuration</summary>
+		/// <param name="sessionId">Crystal session id</param>
+		/// <param name="infos">&lt;group id="..."&gt; node, as GetCreateGroupInfo proposes it</param>
+		/// <returns>The id of the new group</returns>
+		public string CreateGroup([NotNull] string sessionId, [NotNull] string infos)
+		{
+			try
+			{
+				Contract.NotNullOrEmpty(infos, nameof(infos));
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+
+				var doc = new XmlDocument();
+				try
+				{
+					doc.LoadXml(infos);
+				}
+				catch (XmlException e)
+				{
+					throw new ArgumentException("Invalid XML data! " + e.Message, e);
+				}
+				if (doc.DocumentElement?.Name != "group") throw new ArgumentException("Root node 'group' expected!", nameof(infos));
+				return AddGroup(token, doc.DocumentElement);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.CreateGroup,...", e);
+			}
+		}
+
+		/// <summary>Creates a queue group from the configuration of another one</summary>
+		public string CloneGroup(string sessionId, string parentGroup, string groupId, string groupName, string groupDescription, bool clone)
+		{
+			try
+			{
+				return CloneGroup(Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All), parentGroup, groupId, groupName, groupDescription, clone);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError($"CrystalQueue.CloneGroup,{parentGroup},{groupId}", e);
+			}
+		}
+
+		/// <summary>Creates the queue group <paramref name="groupId"/> from the configuration of <paramref name="parentGroup"/>; a clone stays synchronized with its model, a duplicate does not</summary>
+		/// <returns>The id of the new group</returns>
+		public string CloneGroup(Token token, string parentGroup, string groupId, string groupName, string groupDescription, bool clone)
+		{
+			if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.CloneGroup({parentGroup}, {groupId}, {clone}) by {token}");
+			ValidateQueueGroupId(parentGroup);
+			var model = Context.GetGroup(parentGroup, false);
+			if (model == null) throw new ArgumentException("The queue group " + parentGroup + " is unknown", nameof(parentGroup));
+			Crystal.EnsureQueueGroupIsVisibleByAdmin(model, token);
+
+			var node = (XmlElement)model.ConfigNode.Node.CloneNode(true);
+			node.Attributes.RemoveAll();
+			node.SetAttribute("id", groupId);
+			node.RemoveNodeIfFound("is-model");
+			node.RemoveNodeIfFound("is-clone");
+			node.RemoveNodeIfFound("parent-group");
+			node.CreateNodeIfMissing("group-name").InnerText = string.IsNullOrEmpty(groupName) ? groupId : groupName;
+			node.CreateNodeIfMissing("group-description").InnerText = groupDescription ?? string.Empty;
+			if (clone)
+			{
+				node.CreateNodeIfMissing("parent-group", model.Id);
+				node.CreateNodeIfMissing("is-clone", "true");
+			}
+			return AddGroup(token, node);
+		}
+
+		/// <summary>Adds a new &lt;group&gt; node to the configuration and the context</summary>
+		private string AddGroup(Token token, XmlElement node)
+		{
+			var id = node.GetAttribute("id");
+			if (string.IsNullOrEmpty(id)) throw new ArgumentException("The queue group id is missing");
+			ValidateQueueGroupId(id);
+
+			PrinterQueueGroup group;
+			using (ThreadMaster.GetWriteLock(Context.PrinterGroupsLock))
+			{
+				if (Context.GetGroup(id, false) != null) throw new InvalidOperationException("The queue group " + id + " already exists");
+				var added = Context.ConfigQueueGroups.AppendChild(node);
+				try
+				{
+					group = new PrinterQueueGroup(Context, added);
+					Context.AddPrinterGroup_NeedsLocking(group);
+				}
+				catch
+				{
+					added.ParentNode?.RemoveChild(added);
+					throw;
+				}
+			}
+			Config.Save();
+
+			PrinterQueueGroup.NotifyConfigChange(Context);
+			Context.AuditConfigChanged("Queue group '" + id + "' ('" + group.Name + "') created", token);
+			return id;
+		}
+
+		/// <summary>Imports the configuration of a queue of another server as an external queue</summary>
+		public void ImportExternal(string sessionId, string id, string xml)
+		{
+			try
+			{
+				var token = Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
+				if (Sioux.IsInfo) Sioux.Info($"CrystalQueue.ImportExternal({id}) by {token}");
+
+				ExternalQueue.ImportOrUpdateExternal(Context, id, xml, false, null, out _);
+				Config.SaveIfPending();
+				Context.AuditConfigChanged("External queue '" + id + "' imported", token);
+			}
+			catch (Exception e)
+			{
+				throw CrystalAWD.ReportError("CrystalQueue.ImportExternal," + id + ",...", e);
 			}
 		}
 

@@ -505,7 +505,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 root.CreateNodeIfMissing("assets/brand", host.MacVendor);
                 root.CreateNodeIfMissing("assets/vendor", host.MacVendorName);
             }
-            if (host.Has(NetworkHostFeature.HavePrint | NetworkHostFeature.HaveSnmp | NetworkHostFeature.NoHttp))
+            if (host.Has(NetworkHostFeature.SnmpPrintMIB) && host.Has(NetworkHostFeature.Snmp) && !host.Has(NetworkHostFeature.Http))
             {
                 root.CreateNodeIfMissing("assets/hardware-id", host.MacAddress);
             }

@@ -485,5 +485,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				throw CrystalAWD.ReportError("CrystalQueue.GetIdFromDeviceName," + printer, ex);
 			}
 		}
+
+		/// <summary>Splits search filters such as <c>group:sales tag:!color hp</c> into (key, value) terms, separated by spaces; a term without a key (or with an empty one) gives a null key</summary>
+		private static IEnumerable<(string? Key, string Value)> ParseSearchFilters(string filters)
+		{
+			foreach (var term in filters.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				int p = term.IndexOf(':');
+				yield return p > 0 ? (term.Substring(0, p).ToLowerInvariant(), term.Substring(p + 1)) : (null, p == 0 ? term.Substring(1) : term);
+			}
+		}
 	}
 }

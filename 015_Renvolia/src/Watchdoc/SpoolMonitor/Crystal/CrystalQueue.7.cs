@@ -558,7 +558,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							s_builder.WriteLine(xml, Context.Statistics.VolumetryGetPagesDeletionByQueuesAsXML(query, true), 1);
 							// Transformation volumetry is only queried on statistics databases
 							// from V1_27 on.
-							if (Context.Statistics.DatabaseVersion >= StatisticsDatabaseVersion.V1_27)
+							if (Context.Statistics.DatabaseVersion >= StatDbVersion.V1_27)
 							{
 								s_builder.WriteLine(xml, Context.Statistics.VolumetryGetTransformationsAsXML(query), 1);
 							}

@@ -209,7 +209,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								xb.WriteAttribute(xo, "ip", pod.IpAddress);
 								if (pod.IsProxied) xb.WriteAttribute(xo, "proxied", true);
 								xb.WriteAttribute(xo, "last-action", pod.LastAction);
-								if (pod.LastError != PodErrorCode.None) xb.WriteAttribute(xo, "error", pod.LastError.ToString());
+								if (pod.LastError != NetPodErrorCode.Success) xb.WriteAttribute(xo, "error", pod.LastError.ToString());
 								if (pod.Token != null)
 								{
 									xb.WriteAttribute(xo, "user-account", pod.UserId);

@@ -68,7 +68,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				throw new Exception("Unexpected error, failed to retrieve mail informations");
 			}
 
-			var sendTo = (profileDestination.SelectedDestinationType == SelectedScanProfileDestination.DestinationType.Me) 
+			var sendTo = (profileDestination.SelectedDestinationType == DestinationType.MyMail) 
 							? new List<string>() { userModel.Mail } 
 							: profileDestination.Mail.ToMails?.ToList(r => r.ToString().ToUpper().Contains("$USER") ? token.EMail : r.ToString());
 			var message = (string) profileDestination.Mail.BodyMessage;
