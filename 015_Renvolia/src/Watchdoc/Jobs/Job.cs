@@ -2639,6 +2639,9 @@ namespace Renvolia.Watchdoc.Jobs
 			return true;
 		}
 
+		/// <summary>Features given to the constructor (the "JobFeatures" of a job's JSON record), or null</summary>
+		public WesJobFeatures JobFeatures => m_jobFeatures;
+
 		public WesJobFeatures ComputeJobFeatures(PrinterQueue queue = null)
 		{
 			// Features passed to the constructor always win over computed ones.
