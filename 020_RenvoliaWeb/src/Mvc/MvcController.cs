@@ -932,8 +932,8 @@ namespace Renvolia.Web.Mvc
 
 			// GetMethods also returns inherited public methods. For those, DeclaringType is the
 			// base class, so a class-level attribute on the derived controller does not reach
-			// them.
-			MethodInfo[] methods = factory.ControllerType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod);
+			// them. Non-public methods count too: the print API declares its operations internal.
+			MethodInfo[] methods = factory.ControllerType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod);
 			var actions = new List<IMvcAction>(methods.Length);
 			foreach (var method in methods)
 			{

@@ -22,6 +22,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 	using Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10;
 	using Renvolia.Watchdoc.SpoolMonitor.API.PrintAPI.V10.Protocol;
+	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
 	using Renvolia.Web.Mvc;
 	using Renvolia.WES.Models;
