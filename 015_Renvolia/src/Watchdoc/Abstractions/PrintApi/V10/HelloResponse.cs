@@ -59,6 +59,78 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		[JsonProperty("disableCooldown")]
 		public TimeSpan? DisableCooldown { get; set; }
 
+		[JsonProperty("etag")]
+		public string? Etag { get; set; }
+
+		[JsonProperty("updated")]
+		public Instant Updated { get; set; }
+
+		[JsonProperty("ttl")]
+		public TimeSpan? TimeToLive { get; set; }
+
+		/// <summary>Id of the server that answered</summary>
+		[JsonProperty("origin")]
+		public string? Origin { get; set; }
+
+		[JsonProperty("version")]
+		public string? Version { get; set; }
+
+		[JsonProperty("name")]
+		public string? Name { get; set; }
+
+		[JsonProperty("icon")]
+		public ServerIconDescriptor? Icon { get; set; }
+
+		/// <summary>External address of the server</summary>
+		[JsonProperty("url")]
+		public string? Url { get; set; }
+
+		[JsonProperty("hint")]
+		public string? Hint { get; set; }
+
+		/// <summary>Ways of logging in that the server accepts ("PASSWORD", "AZURE", "OIDC")</summary>
+		[JsonProperty("authModes")]
+		public List<string>? AuthModes { get; set; }
+
+		[JsonProperty("azureDirectories")]
+		public List<LoginModeAzureConfiguration>? AzureDirectories { get; set; }
+
+		[JsonProperty("oidcDirectories")]
+		public List<LoginModeOIDCConfiguration>? OidcDirectories { get; set; }
+
+		[JsonProperty("ldapHint")]
+		public string? LdapHint { get; set; }
+
+		[JsonProperty("directories")]
+		public Dictionary<string, DirectoryDescriptor>? Directories { get; set; }
+
+		/// <summary>Prefix of the device favorites keys</summary>
+		[JsonProperty("devicePrefix")]
+		public string? DevicePrefix { get; set; }
+
+		[JsonProperty("providers")]
+		public Dictionary<string, ProviderDescriptor>? Providers { get; set; }
+
+		[JsonProperty("servers")]
+		public List<ServerDescriptor>? Servers { get; set; }
+
+		[JsonProperty("webPrint")]
+		public WebPrintOptionsDescriptor? WebPrint { get; set; }
+
+		[JsonProperty("geoSites")]
+		public Dictionary<string, GeoSiteDescriptor>? GeoSites { get; set; }
+
+		/// <summary>Session of the user, when the client is already authenticated</summary>
+		[JsonProperty("session")]
+		public TokenResponseDescriptor? Session { get; set; }
+
+		[JsonProperty("pushRegistration")]
+		public PushRegistrationDescriptor? PushRegistration { get; set; }
+
+		/// <summary>NTLM settings of the server</summary>
+		[JsonProperty("ntlm")]
+		public Dictionary<string, string>? Ntlm { get; set; }
+
 	}
 
 	/// <summary>Suggested configuration for a device</summary>

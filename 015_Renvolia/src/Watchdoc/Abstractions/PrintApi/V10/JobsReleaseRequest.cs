@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using Renvolia.Serialization.Json;
+using NodaTime;
 
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 {
@@ -30,6 +32,50 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		[JsonProperty("sortKey")]
 		/// <remarks>Can be "owner", "name", "pages", "price", "timestamp"</remarks>
 		public string? SortKey { get; set; }
+
+		/// <summary>Refresh token of the user</summary>
+		[JsonProperty("token")]
+		public string? Token { get; set; }
+
+		/// <summary>Jobs to release, when the format is "json"</summary>
+		[JsonProperty("jobs")]
+		public List<JobsReleaseItem>? JobsJson { get; set; }
+
+		/// <summary>Job to release, with its document and its options</summary>
+		public sealed class JobsReleaseItem
+		{
+
+			/// <summary>Global id of the job (a new one is made when empty)</summary>
+			[JsonProperty("id")]
+			public string? Id { get; set; }
+
+			/// <summary>Document of the job</summary>
+			[JsonProperty("document")]
+			public string? Document { get; set; }
+
+			/// <summary>Options of the job, by name</summary>
+			[JsonProperty("jobOptions")]
+			public Dictionary<string, string>? JobOptions { get; set; }
+
+		}
+
+	}
+
+	/// <summary>Response of the <c>PUT /api/print/1.0/jobs</c> end-point</summary>
+	public sealed class JobsReleaseResponse
+	{
+
+		[JsonProperty("etag")]
+		public string? Etag { get; set; }
+
+		[JsonProperty("updated")]
+		public Instant Updated { get; set; }
+
+		[JsonProperty("ttl")]
+		public TimeSpan? TimeToLive { get; set; }
+
+		[JsonProperty("origin")]
+		public string? Origin { get; set; }
 
 	}
 
