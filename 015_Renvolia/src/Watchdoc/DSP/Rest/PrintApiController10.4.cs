@@ -213,7 +213,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// sensitive so it is treated differently from plain headers.
 			return new DspSignedJsonResult(
 				data,
-				(body) => new HttpHeader("Authorization", this.Watchdoc.Server.MessageSigner.GetSignature(body, HASH_ALGO, KEY_ID), isSensitive: true),
+				(body) => new HttpHeader("Authorization", this.Watchdoc.Server.MessageSigner.GetSignature(body, HASH_ALGO, KEY_ID)),
 				headers,
 				settings ?? this.JsonSettings,
 				customResolver,
@@ -386,7 +386,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				["hashAlgo"] = HASH_ALGO,
 				["keyId"] = KEY_ID,
 				["challenge"] = challenge
-			}, jsonSettings: JsonSettings, statusCode: statusCode, statusDescription: null);
+			}, settings: JsonSettings, statusCode: statusCode, statusDescription: null);
 		}
 
 		private DspResult MakeError11(string code, string reason, JsonObject details = null, HttpStatusCode? statusCode = null)
@@ -688,6 +688,41 @@ namespace Renvolia.Watchdoc.DSP.Rest
             };
 
             return this.Success("clientConfiguration", result, protocolVersion);
+        }
+
+        /// <summary>Route values of <see cref="ClientResource"/></summary>
+        public sealed record ClientResourcePathParameters(string Id);
+
+        /// <summary>Returns a custom image of the Windows client (the "customImages" service of its configuration), read from the client's custom images folder</summary>
+        [HttpPost("~/print/1.0/clientResource/{id}")]
+        public DspResult ClientResource(string id)
+        {
+            this.AddCorsHeaders();
+
+            if (!this.TryParseRequest<ClientResourceRequest>("clientResource", out var request, out var error, out _, out string protocolVersion)) return error;
+
+            string bearerToken = GetBearerToken(request.Token);
+            if (string.IsNullOrEmpty(bearerToken) || !this.TryDecodeRefreshToken(bearerToken, this.Clock.GetCurrentInstant(), out _, out _))
+            {
+                return Unauthorized();
+            }
+
+            if (request.Client?.Type != "win_client")
+            {
+                return this.InvalidParameter("clientResource.client.type", "Specified client type is not supported. Currently supported types are 'win_client'");
+            }
+
+            // the id names a file of the folder, never a path
+            string folder = this.Watchdoc.ClientsConfigurationManager.GetWindowsClientConfiguration(null)?.UiCustomImagesPath;
+            if (string.IsNullOrEmpty(folder) || id != Path.GetFileName(id) || !File.Exists(Path.Combine(folder, id)))
+            {
+                return this.Failed(HttpStatusCode.NotFound, "Resource not found");
+            }
+
+            return this.Success("clientResource", new ClientResourceResponse
+            {
+                ResourceAsBase64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(folder, id)))
+            }, protocolVersion);
         }
 	}
 }

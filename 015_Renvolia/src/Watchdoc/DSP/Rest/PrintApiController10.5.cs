@@ -243,7 +243,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						string domain, account;
 						Token.ParseAccount(loginToken, out domain, out account);
 						var token = Token.Create();
-						if (this.Watchdoc.Authentication.Login(token, LoginOptions.None, userName: account, domain: domain))
+						if (this.Watchdoc.Authentication.Login(token, LoginOptions.None, name: account, domain: domain))
 						{
 							data.Domain = token.Domain;
 							data.FullName = token.FullName;
@@ -430,7 +430,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						dt > DateTime.Now ? TimeSpan.FromMinutes(2) :
 						dt < DateTime.Now.AddDays(-1) ? TimeSpan.FromHours(4) :
 						TimeSpan.FromMinutes(15);
-					rows = this.Watchdoc.Statistics.VolumetryGetByQueuesAsObject(criteria);
+					rows = this.Watchdoc.Statistics.VolumetryGetByQueuesAsObject(criteria, decomposed: false);
 
 				}
 				catch (Exception x)

@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MakeError(apiVersion, "unauthorized", "you don't have the right to access this queue");
 			}
 
-			var jobCommands = request.Commands.Select(c => (c.Key, Options: JobFinishingOptions.FromJson(c.Value))).ToList();
+			var jobCommands = request.Commands.Select(c => (c.Key, Options: c.Value.As<JobFinishingOptions>())).ToList();
 
 			var report = await manager.EditPayAndUnblock(
 				jobQ,

@@ -27,6 +27,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using Renvolia.Web.Mvc;
 	using Renvolia.WES.Models;
 	using NodaTime;
+	using ServerDescriptor = Renvolia.Watchdoc.Abstractions.PrintApi.V10.ServerDescriptor;
 
 	/// <summary>Contrôleur de l'API d'impression</summary>
 	public partial class PrintApiController10 : MvcPerformanceController
@@ -50,7 +51,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			string respOrigin = this.Watchdoc.ServerId;
-			string respVersion = this.Watchdoc.ProductInfo.Version!;
+			string respVersion = this.Watchdoc.ServerVersion;
 
 			string respName = this.Watchdoc.ServerId;
 			var respIcon = default(ServerIconDescriptor);
@@ -79,7 +80,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			if (this.Watchdoc.Server != null)
 			{
-				respName = this.Watchdoc.Server.DisplayName ?? this.Watchdoc.ServerId;
+				respName = this.Watchdoc.Server.Name ?? this.Watchdoc.ServerId;
 			}
 			if (this.Watchdoc.ServerLogo != null)
 			{
@@ -89,7 +90,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Data = this.Watchdoc.ServerLogoBytes
 				};
 			}
-			respUrl = this.Watchdoc.ExternalServerUrl;
+			respUrl = this.Watchdoc.HttpServer?.GetExternalUrl("/");
 			respHint = this.Watchdoc.ServerHint;
 
 			// Providers (SSO)
@@ -121,7 +122,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// on récupere la liste des serveurs avec leurs géolocalisation, et le bon calcul du nombre de secteurs
 			// hypothèse: res.Origin != null ? all servers with same customer
 			// sinon, besoin au minimum de res.clientIp
-			if (this.Watchdoc.Http.WebRequest.Values.TryGetString("X-DSP-Request-Origin", out var requestOrigin))
+			if (this.Request.Headers.Get("X-DSP-Request-Origin") is { } requestOrigin)
 			{ // cas "speciale" où on demande la liste des serveurs de dépots du point de vu du serveur demandé
 				respServers = new List<ServerDescriptor>();
 				var foundLocation = this.Watchdoc.Certificates.GetMemberLocation(requestOrigin);
@@ -185,7 +186,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					{
 						Id = this.Watchdoc.ServerId,
 						Name = this.Watchdoc.ServerId,
-						CustomerId = this.Watchdoc.DomainId,
+						CustomerId = this.Watchdoc.Server?.DomainId,
 						Tags = [],
 						Services = new()
 						{
@@ -198,7 +199,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 								Name = ep.Secure ? "SecureEndpoint" : "UnsecureEndpoint",
 							})
 							.ToList(),
-						ProductVersion = this.Watchdoc.ProductInfo.Version
+						ProductVersion = this.Watchdoc.ServerVersion
 					}
 				];
 			}
@@ -213,7 +214,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					{
 						Id = this.Watchdoc.ServerId,
 						Name = this.Watchdoc.ServerId,
-						CustomerId = this.Watchdoc.DomainId,
+						CustomerId = this.Watchdoc.Server?.DomainId,
 						Tags = [],
 						Services = new()
 						{
@@ -226,7 +227,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 								Name = ep.Secure ? "SecureEndpoint" : "UnsecureEndpoint",
 							})
 							.ToList(),
-						ProductVersion = this.Watchdoc.ProductInfo.Version
+						ProductVersion = this.Watchdoc.ServerVersion
 					}
 				];
 			}
@@ -246,7 +247,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Uri = webPrintUri,
 				};
 			}
-			respGeoSites = this.Watchdoc.GeoSitesManager.GeoSites.Values.Where(gs => gs.IsRealGeoSite).ToDictionary(
+			respGeoSites = this.Watchdoc.GeoSitesManager.EnumGeoSites().Where(gs => gs.IsRealGeoSite).ToDictionary(
 				geoSite => geoSite.Name,
 				geoSite => new GeoSiteDescriptor()
 				{
@@ -262,7 +263,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			// Certificates
 
-			var customer = this.Watchdoc.AuthManager.CurrentCustomer;
+			var customer = this.Watchdoc.Authentication.CurrentCustomer;
 			if (customer != null)
 			{
 				foreach (var dir in customer.UserDirectories.Values)
@@ -469,7 +470,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					PushRegistration = respPushRegistration,
 
 					Ntlm = new()
-				}
+				},
+				correlationId
 			);
 		}
 
@@ -619,7 +621,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			if(string.IsNullOrWhiteSpace(id)) return InvalidParameter("jobList.id", "Queue Id or Name cannot be null or empty");
 
-			if (!TryVerifyUserRefreshToken(req.Token, out _, out _, out var authError, out var unauthorizedCode))
+			if (!TryVerifyUserRefreshToken(req.Token, this.Clock.GetCurrentInstant(), out _, out _, out var authError, out var unauthorizedCode))
 			{
 				return authError;
 			}
@@ -634,7 +636,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (queue == null)
 			{
 				if(Sioux.IsWarning) Sioux.Warning("PrintAPI['jobList']: device " + id + " is unknown");
-				return Error("ERR_NOTFOUND", $"This device {id} is unknown for this server", code: HttpStatusCode.NotFound);
+				return MakeError(correlationId, "ERR_NOTFOUND", $"This device {id} is unknown for this server", statusCode: HttpStatusCode.NotFound);
 			}
 
 			var trimmedJobs = queue.GetJobListSorted(true,true,true, true)
@@ -673,13 +675,13 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 					var ticket = j.SpoolTransformationTicket ?? new JobFinishingOptions();
 
-					bool? colorMode = ticket.ColorMode != TargetColorMode.Unchanged ? true : null;
+					bool? colorMode = ticket.ColorMode != TargetColorMode.AsIs ? true : null;
 					if (colorMode != true && j.JobConfiguration.Mono is true && jobFeatures.CanForceMono) colorMode = true;
 
-					bool? isDuplex = ticket.DuplexMode == DuplexMode.Duplex ? true : ticket.DuplexMode == DuplexMode.Simplex ? false : (bool?) null;
-					if (isDuplex != true && j.JobConfiguration.PlexingMode is PlexingMode.Duplex or PlexingMode.TumbleDuplex && jobFeatures.CanChangeDuplexMode) isDuplex = true;
+					bool? isDuplex = ticket.DuplexMode == DuplexMode.ForceDuplex ? true : ticket.DuplexMode == DuplexMode.ForceSimplex ? false : (bool?) null;
+					if (isDuplex != true && j.JobConfiguration.PlexingMode is PlexingMode.DuplexLongEdge or PlexingMode.DuplexShortEdge && jobFeatures.CanChangeDuplexMode) isDuplex = true;
 
-					int? numCopies = ticket.CopiesMode.Mode == NbCopiesMode.Unchanged ? null : ticket.CopiesMode.NbCopies;
+					int? numCopies = ticket.CopiesMode.Mode == NbCopiesMode.AsIs ? null : ticket.CopiesMode.NbCopies;
 					if (numCopies == null && j.JobConfiguration.NbCopies != null && jobFeatures.CanChangeCopies) numCopies = j.JobConfiguration.NbCopies;
 
 					return new JobDescriptor()
@@ -695,7 +697,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						Copies = numCopies ?? (!jobFeatures.CanChangeCopies ? j.Copies : j.JobConfiguration.NbCopies) ?? j.Copies,
 						ColorMode = !(jobFeatures.CanForceMono && j.JobConfiguration.Mono is true) && j.GetIsColor(queue) ? "COLOR" : "MONOCHROME",
 						DuplexMode = (j.JobConfiguration.PlexingMode is {} plexingMode && jobFeatures.CanChangeDuplexMode)
-							? (plexingMode is PlexingMode.Duplex or PlexingMode.TumbleDuplex) ? "DUPLEX" : "SIMPLEX"
+							? (plexingMode is PlexingMode.DuplexLongEdge or PlexingMode.DuplexShortEdge) ? "DUPLEX" : "SIMPLEX"
 							: j.GetIsDuplex(queue) ? "DUPLEX" : "SIMPLEX",
 						DelaySec = (int) Math.Round((DateTime.Now - j.Date).TotalSeconds)
 					};
@@ -717,7 +719,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			CheckPayload();
 
-			if (!TryVerifyUserRefreshToken(request.Token, out var _, out var token, out var refreshError, out var refreshCode))
+			if (!TryVerifyUserRefreshToken(request.Token, this.Clock.GetCurrentInstant(), out var _, out var token, out var refreshError, out var refreshCode))
 			{
 				return refreshError;
 			}
@@ -793,7 +795,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			int maxJobs = result.Item2;
 			if (nbJobsReleased < 0)
 			{
-				return Error("ERR_ACTION", result.Item3 ?? "Release jobs failed");
+				return MakeError(correlationId, "ERR_ACTION", result.Item3 ?? "Release jobs failed");
 			}
 
 			var now = this.Clock.GetCurrentInstant();
@@ -898,9 +900,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			JobExecutionResult result;
-			if (req.Jobs != null)
+			if (req.Ids != null)
 			{
-				result = await this.Watchdoc.WinSpoolEx.DeleteJobs(req.Jobs, null, correlationId);
+				result = await this.Watchdoc.WinSpoolEx.DeleteJobs(req.Ids, null, correlationId);
 			}
 			else
 			{

@@ -168,7 +168,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					JsonObject body;
 					try
 					{
-						body = res.ResultAsJsonObject(strict: true);
+						body = res.ResultAsJsonObject(required: true);
 					}
 					catch (Exception x)
 					{
@@ -279,7 +279,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					JsonObject body;
 					try
 					{
-						body = res.ResultAsJsonObject(strict: true);
+						body = res.ResultAsJsonObject(required: true);
 					}
 					catch (Exception x)
 					{
