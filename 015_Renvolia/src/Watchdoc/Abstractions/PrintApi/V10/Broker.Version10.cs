@@ -115,6 +115,100 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		[JsonProperty("deviceFields")]
 		public string[]? DeviceFields { get; set; }
 
+		/// <summary>Id of the lane of the client that sends the document</summary>
+		[JsonProperty("clientId")]
+		public string? ClientId { get; set; }
+
+		/// <summary>Sequence number of the document at the client, or -1 when the document is known by its local id</summary>
+		[JsonProperty("sequenceId")]
+		public int SequenceId { get; set; } = -1;
+
+		[JsonProperty("localDocumentId")]
+		public string? LocalDocumentId { get; set; }
+
+		/// <summary>Id of the device that prints the job</summary>
+		[JsonProperty("deviceId")]
+		public string? DeviceId { get; set; }
+
+		[JsonProperty("printJobId")]
+		public long PrintJobId { get; set; }
+
+		/// <summary>User value of the print quota token</summary>
+		[JsonProperty("USR")]
+		public string? USR { get; set; }
+
+		/// <summary>Time of day value of the print quota token</summary>
+		[JsonProperty("TOD")]
+		public string? TOD { get; set; }
+
+		/// <summary>Document to print</summary>
+		[JsonProperty("DOC")]
+		public MapDocument? DOC { get; set; }
+
+		/// <summary>Print asset: the lane that prints the job</summary>
+		[JsonProperty("asset")]
+		public MapAsset? Asset { get; set; }
+
+		[JsonProperty("acceptLanguage")]
+		public string? AcceptLanguage { get; set; }
+
+		/// <summary>Explicit culture of the client, which overrides <see cref="AcceptLanguage"/></summary>
+		[JsonProperty("locale")]
+		public string? Locale { get; set; }
+
+		/// <summary>Print quotas of the user</summary>
+		[JsonProperty("quotas")]
+		public JsonObject? Quotas { get; set; }
+
+		public sealed class MapDocument
+		{
+
+			[JsonProperty("originalFileName")]
+			public string? OriginalFileName { get; set; }
+
+			[JsonProperty("contentType")]
+			public string? ContentType { get; set; }
+
+			/// <summary>Name of the document on the client</summary>
+			[JsonProperty("localName")]
+			public string? LocalName { get; set; }
+
+			/// <summary>Address from which the document can be downloaded</summary>
+			[JsonProperty("contentUrl")]
+			public string? ContentUrl { get; set; }
+
+		}
+
+		public sealed class MapAsset
+		{
+
+			[JsonProperty("lane")]
+			public MapLane? Lane { get; set; }
+
+			[JsonProperty("jobRequestId")]
+			public string? JobRequestId { get; set; }
+
+			/// <summary>The job is printed later</summary>
+			[JsonProperty("deferred")]
+			public bool? Deferred { get; set; }
+
+		}
+
+		public sealed class MapLane
+		{
+
+			[JsonProperty("id")]
+			public string? Id { get; set; }
+
+			/// <summary>Address of the lane, in which "{token}" stands for the print quota token</summary>
+			[JsonProperty("path")]
+			public string? Path { get; set; }
+
+			[JsonProperty("deviceId")]
+			public string? DeviceId { get; set; }
+
+		}
+
 	}
 
 	public sealed class MapResponse
@@ -154,6 +248,50 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		/// </summary>
 		[JsonProperty("ranking")]
 		public RankingInfo? Ranking { get; set; }
+
+		[JsonProperty("deferred")]
+		public bool? Deferred { get; set; }
+
+		/// <summary>Root domain of the redirection addresses</summary>
+		[JsonProperty("rootDomain")]
+		public string? RootDomain { get; set; }
+
+		[JsonProperty("customParameters")]
+		public string? CustomParameters { get; set; }
+
+		[JsonProperty("customPrimaryUrl")]
+		public string? CustomPrimaryUrl { get; set; }
+
+		[JsonProperty("customFallbackUrl")]
+		public string? CustomFallbackUrl { get; set; }
+
+		[JsonProperty("mainOptions")]
+		public List<string>? MainOptions { get; set; }
+
+		[JsonProperty("displayOptions")]
+		public List<string>? DisplayOptions { get; set; }
+
+		[JsonProperty("printerName")]
+		public string? PrinterName { get; set; }
+
+		[JsonProperty("printerAcceptColor")]
+		public bool PrinterAcceptColor { get; set; }
+
+		[JsonProperty("printerAcceptDuplex")]
+		public bool PrinterAcceptDuplex { get; set; }
+
+		[JsonProperty("jobAcceptStaple")]
+		public bool JobAcceptStaple { get; set; }
+
+		[JsonProperty("jobAcceptPunch")]
+		public bool JobAcceptPunch { get; set; }
+
+		[JsonProperty("jobAcceptFolding")]
+		public bool JobAcceptFolding { get; set; }
+
+		/// <summary>The job is released at once, without waiting at the device</summary>
+		[JsonProperty("forceRelease")]
+		public bool ForceRelease { get; set; }
 
 	}
 
@@ -504,6 +642,14 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 
 	public sealed class ServerEndpointDescriptor
 	{
+
+		public ServerEndpointDescriptor()
+		{ }
+
+		public ServerEndpointDescriptor(string uri)
+		{
+			this.Uri = uri;
+		}
 
 		[JsonProperty("uri")]
 		public string? Uri { get; set; }

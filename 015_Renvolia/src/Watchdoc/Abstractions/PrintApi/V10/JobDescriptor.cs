@@ -1,5 +1,8 @@
 using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.HAL;
 using System;
+using System.Collections.Generic;
+using NodaTime;
 
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 {
@@ -55,6 +58,44 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		/// <summary>Arbitration delay</summary>
 		[JsonProperty("delaySec")]
 		public int DelaySec { get; set; }
+
+		/// <summary>Id of the job in the user's list of waiting jobs</summary>
+		[JsonProperty("jobId")]
+		public string? JobId { get; set; }
+
+		/// <summary>Id of the job that this one was made from, if any</summary>
+		[JsonProperty("parentJobId")]
+		public string? ParentJobId { get; set; }
+
+		[JsonProperty("jobName")]
+		public string? JobName { get; set; }
+
+		/// <summary>Size of the spool file, in bytes</summary>
+		[JsonProperty("jobSize")]
+		public long? JobSize { get; set; }
+
+		[JsonProperty("jobArrival")]
+		public Instant? JobArrival { get; set; }
+
+		[JsonProperty("jobOwner")]
+		public UserInfos? JobOwner { get; set; }
+
+		/// <summary>Cost of the job, in euros</summary>
+		[JsonProperty("jobCost")]
+		public decimal? JobCost { get; set; }
+
+		[JsonProperty("jobState")]
+		public JobState JobState { get; set; }
+
+		[JsonProperty("jobPagesCounter")]
+		public int JobPagesCounter { get; set; }
+
+		[JsonProperty("jobCopiesCounter")]
+		public int JobCopiesCounter { get; set; }
+
+		/// <summary>Options of the job, by name</summary>
+		[JsonProperty("jobOptionsInfo")]
+		public Dictionary<string, string>? JobOptionsInfo { get; set; }
 	}
 
 }
