@@ -266,7 +266,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					catch (Exception e)
 					{
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured while trying to get dat file from printer. Operation aborted. Error was: '" + e.Message + "'. Stacktrace: '" + e.StackTrace + "'", "StartCreateQueueOperation", (int)MessageType.Error, ct);
-						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)Renvolia.Watchdoc.SpoolMonitor.MessageType.Error, ct);
+						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)Renvolia.Watchdoc.SpoolMonitor.Wmps.MessageType.Error, ct);
 						errorReason = "An unexpected exception occured while getting own config. Error was: '" + e.Message + "'";
 					}
 				}
@@ -328,10 +328,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			string[] ignoredSubnetTags = this.Watchdoc.QueueInstallerService.GetDefaultPnpConfig().SubnetTagsBlackList;
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Ipp.Scanning, this.Cancellation, (user ?? "PnP") + ";",
-				serverIds: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , serverNames: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , description: $"Starting scan for new queue operation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Ipp.Scanning, this.Cancellation, (user ?? "PnP") + ";", null, null,
+				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , firstMessage: $"Starting scan for new queue operation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
 
 			var (observabled, isMaster, masterUri) = await this.Watchdoc.NetworkScanService.ScanForNewQueuesMasterCommand(operationId, serverDescriptions, overrideRange?.ToArray<string>(), ignoredSubnetTags, printTestPage, this.Cancellation, user);
 
@@ -524,10 +524,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var updatePackage = json.Get<string>("SelectedUpdate");
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Propagate, this.Cancellation, (user ?? "PnP") + ";",
-				serverIds: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , serverNames: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , description: $"Starting package update '{updatePackage}' propagation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Propagate, this.Cancellation, (user ?? "PnP") + ";", null, null,
+				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , firstMessage: $"Starting package update '{updatePackage}' propagation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
 
 			await this.Watchdoc.UpdateStore.PropagateUpdateMasterCommand(operationId, serverDescriptions, updatePackage, user, this.Cancellation);
 
@@ -572,10 +572,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var updatePackage = json.Get<string>("SelectedUpdate");
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Apply, this.Cancellation, (user ?? "PnP") + ";",
-				serverIds: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , serverNames: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
-		 , description: $"Applying update '{updatePackage}' on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Apply, this.Cancellation, (user ?? "PnP") + ";", null, null,
+				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
+		 , firstMessage: $"Applying update '{updatePackage}' on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
 
 			await this.Watchdoc.UpdateStore.ApplyUpdateMasterCommand(operationId, serverDescriptions, updatePackage, user, this.Cancellation);
 
@@ -838,7 +838,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var queues = this.Watchdoc.GetQueuesByGeoSite("/", GeoSiteFilterMode.SelfAndAncestorsAndDescendants);
 			foreach (var queue in queues)
 			{
-				if(queue.Type == HAL.QueueType.UniversalPrintDriver)
+				if(queue.Type == HAL.QueueType.UniversalPrint)
 				{ 
 					var vm = new QueueVM()
 					{
@@ -1454,7 +1454,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			if (endOperation)
 			{
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int?)OperationStep.Completed, messageType == 2 ? (int?)Renvolia.Watchdoc.SpoolMonitor.MessageType.Error : (int?)Renvolia.Watchdoc.SpoolMonitor.MessageType.Information, this.Cancellation);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int?)OperationStep.Completed, messageType == 2 ? (int?)Renvolia.Watchdoc.SpoolMonitor.Wmps.MessageType.Error : (int?)Renvolia.Watchdoc.SpoolMonitor.Wmps.MessageType.Information, this.Cancellation);
 			}
 
 			return Success();

@@ -56,7 +56,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (mime is MimeTypes.Json)
 			{ // JSON
 
-				var queues = this.Watchdoc.SelectPrinterQueues<IPrinterQueue>(q => (q.Type == QueueType.Job || q.Type == QueueType.Virtual), withStartupQueue: false);
+				var queues = this.Watchdoc.SelectPrinterQueues<IPrinterQueue>(q => (q.Type == QueueType.Job || q.Type == QueueType.Virtual), false);
 
 				if (onlyEnabled) queues = queues.Where(q => q.IsEnabled).ToList();
 				if (onlyVirtual) queues = queues.Where(q => q.IsVirtualQueue).ToList();
@@ -89,7 +89,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				var builder = WatchdocRestApi.OpenCrystalBuilder();
 				{
 					var pack = Renvolia.Globalization.Wml.WmlMessages.CurrentApplication.GetLanguagePack(token.Culture);
-					this.Watchdoc.Crystal.Queues.OutputQueuesInfo(builder.Response, fastMode: false, token: token, userPack: pack, details: CrystalQueueDetails.All);
+					this.Watchdoc.Crystal.Queues.OutputQueuesInfo(builder.Response, false, token, pack, CrystalQueueDetails.All);
 				}
 				return this.Xml(builder);
 			}
@@ -121,17 +121,17 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					return DspResult.AsHttp(HttpStatusCode.NotFound, $"Printer queue '{queueId}' not found on this server");
 
 				var builder = WatchdocRestApi.OpenCrystalBuilder();
-				this.Watchdoc.Crystal.Queues.OutputQueueInfo(builder.Response, queue, fastMode: false, basicMode: true, pictureFormat: "eip", userPack: pack, details: CrystalQueueDetails.All);
+				this.Watchdoc.Crystal.Queues.OutputQueueInfo(builder.Response, queue, false, false, null, pack, CrystalQueueDetails.All);
 
 				if (queue is JobQueue jobQueue)
 				{ 
 					if (jobQueue.Shared != null)
 					{ //: shared device
-						this.Watchdoc.Crystal.Queues.OutputDeviceInfo(builder.Response, jobQueue.Shared.Device, isShadow: false, basicMode: true, pack: pack);
+						this.Watchdoc.Crystal.Queues.OutputDeviceInfo(builder.Response, jobQueue.Shared.Device, isShadow: false, false, pack);
 					}
 					if (jobQueue.Shadow != null)
 					{ //: shadow device
-						this.Watchdoc.Crystal.Queues.OutputDeviceInfo(builder.Response, jobQueue.Shadow.Device, isShadow: true, basicMode: true, pack: pack);
+						this.Watchdoc.Crystal.Queues.OutputDeviceInfo(builder.Response, jobQueue.Shadow.Device, isShadow: true, false, pack);
 					}
 				}
 
@@ -154,7 +154,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (queue == null)
 				return DspResult.AsHttp(HttpStatusCode.NotFound, "PrinterQueue not found");
 
-			var buf = this.Watchdoc.Crystal.QueuePicture(res: null, queueId: queueId, size: null, find: "normal", width: null, height: null, format: null, contentType: mime);
+			var buf = this.Watchdoc.Crystal.QueuePicture(null, queueId, null, "normal", null, null, null, mime);
 
 			return DspResult.AsBinary(buf, mime);
 		}
@@ -186,18 +186,18 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					return DspResult.AsHttp(HttpStatusCode.NotFound, $"Printer queue '{queueId}' not found on this server");
 
 				var builder = WatchdocRestApi.OpenCleanBuilder();
-				this.Watchdoc.Crystal.Queues.OutputQueueInfo(builder.Response, queue, fastMode: false, basicMode: false, pictureFormat: "eip", userPack: pack, details: CrystalQueueDetails.All);
+				this.Watchdoc.Crystal.Queues.OutputQueueInfo(builder.Response, queue, false, true, null, pack, CrystalQueueDetails.All);
 				builder.WriteLine("</awd:queue>", 1);
 
 				if (queue is JobQueue jobQueue)
 				{
 					var jobs = new List<Job>();
-					jobQueue.ListJobs(user: null, fields: jobs, fastMode: true, fullPath: null, queue: jobQueue);
+					jobQueue.ListJobs(null, jobs, true, null, jobQueue);
 
 					builder.WriteLine("<awd:jobs>", 1);
 					foreach (var job in jobs)
 					{
-						this.Watchdoc.Crystal.Jobs.OutputJobInfo(builder.Response, job, token: null, queue: null, pack: pack);
+						this.Watchdoc.Crystal.Jobs.OutputJobInfo(builder.Response, job, null, null, pack);
 					}
 					builder.WriteLine("</awd:jobs>", 1);
 				}
@@ -539,6 +539,43 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			return QuotasDetails(domain, login, code);
 		}
 
+		[HttpGet("~/1.0/users/{domain}/{login}/quotas/{code}/details", Extensions = [ ".xml", ".json" ])]
+		[Authorize]
+		public DspResult QuotasDetails(string domain, string login, string code)
+		{
+			if (Sioux.IsProfile) Sioux.Profile($"QuotasDetails({domain},{login},{code}) from {this.Request.RemoteAddress}");
+
+			// sortie au format xml?
+			var mime = this.Request.MatchBestMimeType(MimeTypes.XmlOrJson);
+			if (mime == null) return DspResult.AsHttp(HttpStatusCode.UnsupportedMediaType, "Only text/xml and application/json are supported");
+			if (mime is MimeTypes.Json)
+				return DspResult.AsHttp(HttpStatusCode.NotImplemented, "JSON not supported yet!");
+
+			// champs obligatoires
+			if (String.IsNullOrEmpty(login))
+				return this.MissingParameter("login");
+			if (String.IsNullOrEmpty(domain) || domain == "_") domain = this.Watchdoc.Directories.DefaultDirectory;
+
+			var pmvCode = this.Watchdoc.Quotas.GetPmvCode(code, required: false);
+			if (pmvCode == null)
+				return this.Failed(HttpStatusCode.NotFound, "Quota Not Found");
+
+			Token token;
+			if (!GetUserToken(domain, login, out token!))
+				return FailUserNotFound();
+
+			var account = this.Watchdoc.Quotas.GetUserAccountByCode(pmvCode, token);
+			if (account == null)
+				return this.Failed(HttpStatusCode.NotFound, "Quota not found.");
+
+			var builder = WatchdocRestApi.OpenCleanBuilder();
+			builder.WriteLine("<quota>");
+			this.OutputQuotaDisplayOptions(builder);
+			this.OutputQuotaInfo(builder, account, depth: 1, withLinks: true, ext: this.Request.FileExtension);
+			builder.WriteLine("</quota>");
+			return base.Xml(builder);
+		}
+
 		#endregion
 
 		#region Debit/Credit/Reset/Lock/Unlock...
@@ -679,8 +716,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (this.Watchdoc.Statistics.IsReady && !this.Watchdoc.Statistics.IsReadOnly)
 					{
 						tr = this.Watchdoc.Statistics.TransactionStart(account.UserDomain, account.UserName, account.FullName, source, user_sourceId,
-							amount!.Value, account.PreviousValue, account.Value, sourceIdPrefix: "PMV" + account.Code,
-							type: TransactionOperationCode.Gift, requesterId: this.Request.RemoteAddress, channelId: "RESTAPI10");
+							amount!.Value, account.PreviousValue, account.Value, "PMV" + account.Code,
+							TransactionOperationCode.Gift, this.Request.RemoteAddress, "RESTAPI10");
 					}
 					err = account.Credit(amount!.Value, overdraft);
 
@@ -692,8 +729,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (this.Watchdoc.Statistics.IsReady && !this.Watchdoc.Statistics.IsReadOnly)
 					{
 						tr = this.Watchdoc.Statistics.TransactionStart(account.UserDomain, account.UserName, account.FullName, source, token.Account!,
-							-amount!.Value, account.Value, account.Value - amount!.Value, sourceIdPrefix: "PMV" + account.Code,
-							type: TransactionOperationCode.Payment, requesterId: this.Request.RemoteAddress, channelId: "RESTAPI10");
+							-amount!.Value, account.Value, account.Value - amount!.Value, "PMV" + account.Code,
+							TransactionOperationCode.Payment, this.Request.RemoteAddress, "RESTAPI10");
 					}
 					err = account.Debit(amount!.Value, overdraft, null, null, null);
 
@@ -705,12 +742,12 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (!account.IsAccounting)
 						return this.Failed(HttpStatusCode.MethodNotAllowed, "This quota does not support this operation");
 
-					err = account.Reset(write: true, this.Watchdoc.Quotas.DoPmvPeriodicCheckOnlyOnceIfMissed, out double effectiveAmount);
+					err = account.Reset(true, this.Watchdoc.Quotas.DoPmvPeriodicCheckOnlyOnceIfMissed, out double effectiveAmount);
 					if (this.Watchdoc.Statistics.IsReady && !this.Watchdoc.Statistics.IsReadOnly)
 					{
 						tr = this.Watchdoc.Statistics.TransactionStart(account.UserDomain, account.UserName, account.FullName, source, token.Account!,
-							effectiveAmount, account.PreviousValue, account.Value, sourceIdPrefix: "PMV" + account.Code,
-							type: TransactionOperationCode.Gift, requesterId: this.Request.RemoteAddress, channelId: "RESTAPI10");
+							effectiveAmount, account.PreviousValue, account.Value, "PMV" + account.Code,
+							TransactionOperationCode.Gift, this.Request.RemoteAddress, "RESTAPI10");
 					}
 
 					returnPaymentKey = Bank.BuildPaymentKey(source, account.Code, token.Account!, effectiveAmount, account.PreviousValue, err == 0 ? "OK" : "ERR");
@@ -782,7 +819,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// valider qu'on a retourné un PmvKey codé
 			if (returnPaymentKey != null)
 			{ // text
-				return this.Content(returnPaymentKey, mime: "text/plain");
+				return this.Content(returnPaymentKey, contentType: "text/plain");
 			}
 
 			// le résultat est juste la code 200 OK

@@ -10,6 +10,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Web;
 	using Renvolia.Authentication;
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.FinishingEdition;
 	using Renvolia.Globalization.Wml;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.DSP;
@@ -31,7 +32,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		public async Task<DspResult> Jobs()
 		{
 			if (!this.HasBody) return this.DumpAndReturn(this.MissingBody());
-			JsonObject json = this.BodyAsJsonObject(allowNull: true);
+			JsonObject json = this.BodyAsJsonObject(required: false);
 
 			var format = json.Get<string>("Format", true)!;
 			if (format != "HALLogEntry") throw new NotSupportedException("Format is not supported");
@@ -89,11 +90,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						// AfterPrinting jobs are sent in the second part of the response
 						if (rsources.Contains(job.QueueId) && result.Get<string>("Status") == "NotPrinted")
 						{
-							_ = jobsList.Add(result);
+							jobsList.Add(result);
 						}
 						else
 						{
-							_ = afterPrintingJobsList.Add(result);
+							afterPrintingJobsList.Add(result);
 						}
 					}
 				}
@@ -110,7 +111,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 							{
 								if (!already.Add(q.Id)) continue;
 								var queue = new List<Job>();
-								count += q.ListJobs(token, queue, isAdmin: token.IsAdmin);
+								count += q.ListJobs(token, queue, admin: token.IsAdmin);
 								jobsList.AddRange(queue.Select(j => this.CheckAndSerializeJob(j, targetQueue, statusOverride, statusMessage)));
 							}
 						}
@@ -127,7 +128,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 									if (q is not JobQueue jq) continue;
 									if (!already.Add(jq.Id)) continue;
 									var queue = new List<Job>();
-									count += jq.ListJobs(token, queue, isAdmin: token.IsAdmin);
+									count += jq.ListJobs(token, queue, admin: token.IsAdmin);
 									jobsList.AddRange(queue.Select(j => this.CheckAndSerializeJob(j, targetQueue, statusOverride, statusMessage)));
 								}
 							}
@@ -139,7 +140,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 								if (already.Add(jq.Id))
 								{
 									var queue = new List<Job>();
-									count += jq.ListJobs(token, queue, isAdmin: token.IsAdmin);
+									count += jq.ListJobs(token, queue, admin: token.IsAdmin);
 									jobsList.AddRange(queue.Select(j => this.CheckAndSerializeJob(j, targetQueue, statusOverride, statusMessage)));
 								}
 							}
@@ -178,13 +179,13 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			#region Get Job Ids and User Token from request
 
-			JsonObject json = this.BodyAsJsonObject(allowNull: true);
+			JsonObject json = this.BodyAsJsonObject(required: false);
 			var token = json.Get<Token?>("UserToken", true/*required*/)!;
 			var targetQueueId = json.Get<string>("TargetQueueId", true)!;
 			var jobsToPrint = json.Get<List<JsonObject>>("Jobs", true)!;
 			bool ignoreColorRights = json.Get<bool>("IgnoreColorRights", defaultValue: false);
 			bool applySuggestions = json.Get<bool>("ApplySuggestions", defaultValue: false);
-			(PrinterQueue? targetQueue, _) = await this.Watchdoc.ClusterManager.PrinterQueueResolver.TryGetQueue(targetQueueId, this.Cancellation);
+			PrinterQueue? targetQueue = this.Watchdoc.GetQueue(targetQueueId) ?? (this.Watchdoc.ClusterManager.ProxyQueueManager is { } proxies ? (await proxies.TryGetQueue(targetQueueId, this.Cancellation)).Queue : null);
 			if (targetQueue is not JobQueue jobQueue) return this.DumpAndReturn(this.InvalidParameter("TargetQueueId", "Queue not found"));
 
 			#endregion
@@ -204,7 +205,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				)).ToList(),
 				applySuggestions,
 				this.Cancellation,
-				printFromBackupQueue: false,
 				ignoreColorRights: ignoreColorRights,
 				culture: this.Wml?.Culture);
 
@@ -217,7 +217,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (!this.HasBody) return this.DumpAndReturn(this.MissingBody());
 			if (this.Watchdoc.Spooler == null) return this.DumpAndReturn(DspResult.AsError(new InvalidOperationException("Spooler is not enabled..."), HttpStatusCode.InternalServerError));
 
-			JsonObject json = this.BodyAsJsonObject(allowNull: true);
+			JsonObject json = this.BodyAsJsonObject(required: false);
 
 			var token = json.Get<Token>("UserToken");
 			var targetQueueId = json.Get<string>("QueueId", true)!;
@@ -256,7 +256,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					foreach (var q in queues)
 					{
 						if (!doneQueues.Add(q.Id)) continue; // already done
-						_ = q.ListJobs(token, jobsToPrint, isAdmin: false);
+						_ = q.ListJobs(token, jobsToPrint, admin: false);
 					}
 				}
 				else if (source.StartsWith("$", StringComparison.Ordinal))
@@ -269,7 +269,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						{
 							if (q is not JobQueue jobQ) continue;
 							if (!doneQueues.Add(jobQ.Id)) continue; // already done
-							_ = jobQ.ListJobs(token, jobsToPrint, isAdmin: token == null);
+							_ = jobQ.ListJobs(token, jobsToPrint, admin: token == null);
 						}
 					}
 				}
@@ -278,7 +278,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (this.Watchdoc.GetQueue(source) is JobQueue jobQ)
 					{
 						if (!doneQueues.Add(jobQ.Id)) continue; // already done
-						_ = jobQ.ListJobs(token, jobsToPrint, isAdmin: token == null);
+						_ = jobQ.ListJobs(token, jobsToPrint, admin: token == null);
 					}
 				}
 			}
@@ -305,7 +305,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		{
 			if (!this.HasBody) return this.DumpAndReturn(this.MissingBody());
 
-			JsonObject json = this.BodyAsJsonObject(allowNull: true);
+			JsonObject json = this.BodyAsJsonObject(required: false);
 			var token = json.Get<Token>("UserToken");
 			var jobs = json.Get<List<string>>("Jobs", true)!;
 
@@ -376,8 +376,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (page < 0 || page >= job.LogicalPages) return this.DumpAndReturn(this.InvalidParameter(nameof(page), "Invalid page number"));
 
 			var args = string.Compare(purpose, "thumb", StringComparison.OrdinalIgnoreCase) == 0
-				? this.Watchdoc.PreviewCache.ThumbnailParams()
-				: this.Watchdoc.PreviewCache.LargeParams();
+				? this.Watchdoc.PreviewCache.ThumbnailParams(false)
+				: this.Watchdoc.PreviewCache.LargeParams(false);
 			args.Page = page;
 
 			if (w != 0 && h != 0)
@@ -458,7 +458,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					return this.DumpAndReturn(DspResult.AsBinary(PreviewParams.EncodeImage(preview, format), mimeType));
 				}
 
-				var raw = PreviewImageFilter.ConvertImageToRaw24(preview);
+				var raw = PreviewImageFilter.ConvertImageToRaw24(preview, false);
 				return this.DumpAndReturn(DspResult.AsBinary(raw, mimeType));
 			}
 			finally

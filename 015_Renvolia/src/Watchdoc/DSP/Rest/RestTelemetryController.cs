@@ -307,15 +307,15 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				// calls. The servers then pick it up themselves.
 				await this.Watchdoc.MailBoxService.EnqueueMultiple(
 					id: Guid.NewGuid().ToString(),
-					to: servers.Select(s => s.Id).ToArray(),
+					serverIds: servers.Select(s => s.Id).ToArray(),
 					78,
 					null,
-					body: new JsonObject
+					data: new JsonObject
 					{
 						{ "syncConfig", syncConfig },
 						{ "maintenanceConfig", JsonObject.FromObject(maintenanceConfig) }
 					},
-					cancellationToken: this.Cancellation
+					ct: this.Cancellation
 				);
 			}
 			else
@@ -611,7 +611,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		{
 			// An admin token on the "$admin" instance. It is registered so that the admin service
 			// calls made with it are accepted. A new one is registered on every call.
-			var token = this.Watchdoc.Authentication.CreateFakeToken("$MAINTENANCE", "tool");
+			var token = this.Watchdoc.Authentication.CreateFakeToken("$MAINTENANCE", "tool", null, null, null, null);
 			token.IsAdmin = true;
 			token.Instance = "$admin";
 			this.Watchdoc.Authentication.RegisterToken(token);
