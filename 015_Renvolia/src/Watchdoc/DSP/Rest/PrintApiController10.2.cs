@@ -653,7 +653,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var azureAdDirectories = new List<LoginModeAzureConfiguration>();
 			var oidcDirectories = new List<LoginModeOIDCConfiguration>();
 
-			var dir = Watchdoc.Authentication.GetDirectory(Watchdoc.Authentication.DefaultDirectory, mustExist: true);
+			var dir = Watchdoc.Authentication.GetDirectory(Watchdoc.Authentication.DefaultDirectory, required: true);
 
 			bool azureAdded = false;
 			bool oidcAdded = false;

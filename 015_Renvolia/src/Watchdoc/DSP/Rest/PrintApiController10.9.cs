@@ -27,7 +27,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	using System.Runtime.Serialization.Json;
 	using System.Web;
 	using Renvolia.Watchdoc.Servers;
-	using Sioux = Renvolia.Web.Mvc.MvcTools;
 	using Renvolia.Security.Certificates;
 	using Renvolia.Watchdoc.GeoSites;
 	using Renvolia.Watchdoc.Tags.Expressions;
@@ -35,11 +34,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 	using Renvolia.Watchdoc.Tags;
 	using Renvolia.Watchdoc.Statistics;
-	using ApplicationDescriptor = Renvolia.Watchdoc.DSP.Frontend.Print.ApplicationDescriptor;
-	using JobDescriptor = Renvolia.Watchdoc.DSP.Frontend.Print.JobDescriptor;
-	using JobStatus = Renvolia.Watchdoc.Printers.JobStatus;
-	using JobUpdate = Renvolia.Watchdoc.DSP.Frontend.Print.JobUpdate;
-	using JobUpdateStatus = Renvolia.Watchdoc.DSP.Frontend.Print.JobUpdateStatus;
+	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 	using ServerDescriptor = Renvolia.Watchdoc.Abstractions.PrintApi.V10.ServerDescriptor;
 
 	/// <summary>The API controller provides REST operations to query informations about the available printers, ongoing jobs, and queue rankings.</summary>
@@ -99,11 +94,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var userSite = this.Watchdoc.GeoSitesManager.GetGeoSite(req.UserLocation, false);
 			if (userSite == null)
 			{
-				return this.MakeError(correlationId, kind: "invalid_location", message: $"The specified location does not exist.", details: new JsonObject
+				return this.MakeError(correlationId, code: "invalid_location", reason: $"The specified location does not exist.", details: new JsonObject
 				{
 					["userLocation"] = req.UserLocation,
 					["reason"] = "not_found"
-				}, errorCode: HttpStatusCode.BadRequest);
+				}, statusCode: HttpStatusCode.BadRequest);
 			}
 			query.UserGeoSite = userSite;
 			query.GeoSiteMode = GeoSiteFilterMode.SelfAndAncestorsAndDescendants;
@@ -125,11 +120,11 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				query.ClientGeoSite = this.Watchdoc.GeoSitesManager.GetGeoSite(where, false);
 				if (query.ClientGeoSite == null)
 				{
-					return this.MakeError(correlationId, kind: "invalid_location", message: $"The specified location does not exist.", details: new JsonObject
+					return this.MakeError(correlationId, code: "invalid_location", reason: $"The specified location does not exist.", details: new JsonObject
 					{
 						["clientLocation"] = where,
 						["reason"] = "not_found"
-					}, errorCode: HttpStatusCode.BadRequest);
+					}, statusCode: HttpStatusCode.BadRequest);
 				}
 			}
 
@@ -175,30 +170,30 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					Sioux.Warning(
 						$"Cannot generate map for geosite '{query.UserGeoSite.Id}' ({query.UserGeoSite.Name}) for account '{token.Account}' because this node does not allow physical queues!");
 
-					return this.MakeError(correlationId, kind: "invalid_location",
-						message: $"The specified location cannot be selected by a user.",
+					return this.MakeError(correlationId, code: "invalid_location",
+						reason: $"The specified location cannot be selected by a user.",
 						details: new JsonObject
 						{
 							["location"] = query.UserGeoSite.Id,
 							["reason"] = "invalid_type",
 						},
-						errorCode: HttpStatusCode.BadRequest);
+						statusCode: HttpStatusCode.BadRequest);
 				}
 
 				// validate the number of queues available for this geosite
 
-				int count = query.UserGeoSite.GetDeviceCount(live: true);
+				int count = query.UserGeoSite.GetDeviceCount(true);
 				if (count > MAX_DEVICES_PER_GEOSITE)
 				{
 					Sioux.Warning($"Cannot generate map for geosite '{query.UserGeoSite.Id}' ({query.UserGeoSite.Name}) for account '{token.Account}' because this node has {count:N0} devices which exceeds the maximum allowed of {MAX_DEVICES_PER_GEOSITE:N0} devices!");
-					return this.MakeError(correlationId, kind: "invalid_location",
-						message: $"The specified location cannot be selected by a user.",
+					return this.MakeError(correlationId, code: "invalid_location",
+						reason: $"The specified location cannot be selected by a user.",
 						details: new JsonObject
 						{
 							["location"] = query.UserGeoSite.Id,
 							["reason"] = "too_many_devices",
 						},
-						errorCode: HttpStatusCode.BadRequest);
+						statusCode: HttpStatusCode.BadRequest);
 				}
 			}
 
@@ -349,9 +344,10 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					{
 						["hello"] = new[] { this.ActionUrl(nameof(Hello), default) }
 					},
-					Endpoints = this.Server.EndPoints.Select(ep => new ServerEndpointDescriptor(
-							$"{ep.Protocol}://{ep.Address}:{ep.Port}" // default
-						)
+					Endpoints = this.Server.EndPoints.Select(ep => new ServerEndpointDescriptor
+						{
+							Uri = $"{(ep.Secure ? Uri.UriSchemeHttps : Uri.UriSchemeHttp)}://{ep.Address}:{ep.PublicPort}" // default
+						}
 					).ToList(),
 					ProductVersion = this.Watchdoc.ServerVersion,
 				};
@@ -435,6 +431,25 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				SystemTime = this.Clock.GetCurrentInstant(),
 				Token = token,
 			}, correlationId);
+		}
+
+		/// <summary>Describes another member of the domain for the map; a member with no known address is left out (null)</summary>
+		private ServerDescriptor? MakeMemberDescriptor(IDomainMemberView member)
+		{
+			if (member.Uri == null) return null;
+			return new ServerDescriptor
+			{
+				Id = member.Id,
+				Name = member.Name,
+				CustomerId = member.DomainId,
+				Tags = member.Tags?.ToArray(),
+				Services = new Dictionary<string, string[]>
+				{
+					["hello"] = new[] { new Uri(member.Uri, this.ActionUrl(nameof(Hello), default)).ToString() }
+				},
+				Endpoints = new List<ServerEndpointDescriptor> { new ServerEndpointDescriptor { Uri = member.Uri.ToString() } },
+				ProductVersion = member.Version,
+			};
 		}
 	}
 }
