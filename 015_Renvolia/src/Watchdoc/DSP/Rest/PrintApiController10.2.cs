@@ -112,7 +112,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			if (!SupportedProtocolVersions.Contains(version))
 			{
-				return UnsupportedProtocolVersion(version, payload);
+				return UnsupportedProtocolVersion(version, payload as JsonObject);
 			}
 
 			var request = payload.Get<MapRequest>("map");
@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (request.Asset.Lane.DeviceId == null) return MissingParameter("map.asset.lane.deviceId");
 
 			// override locale settings
-			string culture = this.FindBestCulture(request.AcceptLanguage, request.Locale);
+			string culture = this.FindBestCulture(this.Request.AcceptLanguage, request.Culture);
 
 			// discover a default printer
 
@@ -186,7 +186,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 			var quotaToken40 = string.Join(":::",
 				"redir00",
-				EncodingExtensions.ToHexaString(Watchdoc.ServerId.ToByteArray(), hexaSeparator: null),
+				Slice.FromString(Watchdoc.ServerId).ToHexaString(),
 				Watchdoc.Credentials.UUID,
 				docList,
 				request.PrintJobId,
@@ -262,7 +262,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			};
 
 			if (Sioux.IsVerbose) Sioux.Verbose($"Returning 'Redirection' response for Job #${request.PrintJobId}");
-			return Success("map", response);
+			return Success("map", response, version);
 		}
 
 		#endregion

@@ -240,7 +240,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 
 			// cherche les jobs correspondant à cet utilisateur dans cette queue
-			var culture = FindBestCulture(this.Request.AcceptLanguage);
+			var culture = FindBestCulture(this.Request.AcceptLanguage, null);
 			// Only the waiting jobs are returned; the second list is discarded.
 			var (waitingJobs, jobs) = await pm.GetUserJobsSorted(jobQueue, this.CurrentUser, request.SortKey, this.Cancellation, false, culture);
 
