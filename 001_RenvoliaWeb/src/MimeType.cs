@@ -35,6 +35,20 @@ namespace Renvolia.Web
 			return s_extensions.TryGetValue(extension, out var mime) ? mime : null;
 		}
 
+		/// <summary>File extension (with its dot) of a mime-type, or null if it is unknown</summary>
+		public static string GuessExtensionFromContentType(string contentType)
+		{
+			if (string.IsNullOrEmpty(contentType)) return null;
+			int p = contentType.IndexOf(';');
+			if (p >= 0) contentType = contentType.Substring(0, p);
+			contentType = contentType.Trim();
+			foreach (var kv in s_extensions)
+			{
+				if (string.Equals(kv.Value, contentType, StringComparison.OrdinalIgnoreCase)) return kv.Key;
+			}
+			return null;
+		}
+
 		/// <summary>Mime-type of a file from the extension of its path or uri, or <see cref="Default"/> if it is unknown</summary>
 		public static string GuessFromUri(string uri)
 		{

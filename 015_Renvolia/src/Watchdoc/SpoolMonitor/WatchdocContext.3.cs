@@ -154,6 +154,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		/// </summary>
 		public bool IsFirstTime => this.ConfigGeneral.GetBoolean("first-time", true);
 
+		/// <summary>Print clients release their jobs at once, without waiting for the user at the device ("force-release", off by default)</summary>
+		public bool ForceRelease => this.ConfigGeneral.GetBoolean("force-release", false);
+
 		[CanBeNull]
 		private string CachedServerId { get; set; }
 

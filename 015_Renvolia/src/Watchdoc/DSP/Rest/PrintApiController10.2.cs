@@ -18,6 +18,7 @@ using Renvolia.Web;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Hosting;
 using Renvolia.Watchdoc.Abstractions.PrintApi.V10;
+using Renvolia.Watchdoc.HAL.Messages;
 
 using Renvolia.Threading.Tasks;
 using NodaTime;
@@ -31,6 +32,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 	public partial class PrintApiController10 : SpoolMonitor.API.MvcPerformance.MvcPerformanceController
 	{
+
+		/// <summary>HAL server that the print clients' spool lanes connect to</summary>
+		private Renvolia.Spooler.HalServer HalServer => Renvolia.Spooler.HalServer.Instance;
 
 		#region Public Methods...
 
@@ -170,7 +174,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var printJobToken = $"filename::[{request.DOC.OriginalFileName}]::job_id::[{request.PrintJobId}]::upload_id::[0]::job_request_id::[{request.Asset.JobRequestId}]::device_id::[{request.DeviceId}]::job_hash::[{jobHash}]::timestamp::[{now.ToUnixTimeSeconds()}]";
 
 			var rootDomain = NetworkConstants.GetCurrentRootDomain(HttpContext);
-			var ext = DspSerializers.GuessExtensionFromContentType(request.DOC.ContentType);
+			var ext = MimeType.GuessExtensionFromContentType(request.DOC.ContentType);
 			var printQuotaCode = "0";
 
 			#region Encode Print-Quota Token and generate redirection urls...
@@ -187,7 +191,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var quotaToken40 = string.Join(":::",
 				"redir00",
 				Slice.FromString(Watchdoc.ServerId).ToHexaString(),
-				Watchdoc.Credentials.UUID,
+				Watchdoc.License?.SerialNumber,
 				docList,
 				request.PrintJobId,
 				"[ dummy js to bypass printQuotaV4 js ]",
@@ -206,7 +210,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var quotaPrimaryUrl = request.Asset.Lane.Path.Replace("{token}", Uri.EscapeDataString(quotaToken));
 
 			string quotaFallbackUrl = null;
-			if (request.Asset.Lane.Path.Contains(NetworkConstants.CLIENT_HOSTNAME_PARAMETER, StringComparison.Ordinal))
+			if (request.Asset.Lane.Path.IndexOf(NetworkConstants.CLIENT_HOSTNAME_PARAMETER, StringComparison.Ordinal) >= 0)
 			{
 				if (Sioux.IsVerbose) Sioux.Verbose("Lane path contains client-hostname parameter, we must check if they requested the fallback...");
 				var clientQuotaToken = string.Join(":::",
@@ -227,7 +231,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var server4 = request.DeviceId;
 			var server5Timeout = NetworkConstants.GetAdjustedTimeoutInMilliseconds(120 * 1000);
 
-			var hintCopies = configuration.GetPrintCopiesCountHint(request.Quotas);
+			var hintCopies = printerConfig.GetPrintCopiesCountHint(request.Quotas);
 			if (Sioux.IsVerbose) Sioux.Verbose($"Copies count is going to be {hintCopies}");
 
 			var response = new MapResponse
