@@ -244,41 +244,41 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// Only the waiting jobs are returned; the second list is discarded.
 			var (waitingJobs, jobs) = await pm.GetUserJobsSorted(jobQueue, this.CurrentUser, request.SortKey, this.Cancellation, false, culture);
 
-			// JobState takes the first matching case, so its order matters: a support-code hold
-			// beats a manual hold, which beats every status flag. A job flagged both
-			// TreatedByDriver and Printed reports Spooling. A job with no status reports
-			// PendingServer. Page and copy counters take the larger of two nullable values, null
-			// counting as 0: CongregatedPages 3 and PagesCount 5 give 5.
+			// JobState takes the first matching case, so its order matters: a job waiting for its
+			// authorization beats a blocked one, which beats every status flag. A job both
+			// spooling and printed reports Spooling. A job with no status reports PendingServer.
+			// Page and copy counters take the larger of the job's two counts: 3 logical pages and
+			// 5 spooler pages give 5.
 			return Success("jobList", new JobListResponse()
 			{
 				Jobs = waitingJobs.Select(j => new JobDescriptor()
 				{
-					JobId = j.Id,
-					ParentJobId = j.WorkflowParent,
-					JobName = j.Name,
-					JobSize = j.Spool?.Size,
-					JobArrival = j.ArrivalDate?.ToInstant(),
-					JobOwner = new UserInfos(j.Account)
+					Id = j.GlobalId,
+					ParentJobId = null, // a job has no parent job here
+					Title = j.Title,
+					JobSize = j.Size,
+					JobArrival = j.Date.ToInstant(),
+					JobOwner = new UserInfos(j.Token?.Account)
 					{
 						Email = null, // UserPrincipalName
-						Id = j.UserID,
-						Domain = j.KeyAuthority,
-						Username = j.Profile?.Username,
-						Displayname = j.UserName
+						Id = j.Token?.InternalUserId,
+						Domain = j.Token?.AuthorityId,
+						Username = j.User,
+						Displayname = j.FullName
 					},
-					JobCost = j.Price?.ToEuro(),
-					JobState = j switch
+					JobCost = j.Cost(j.Token, j.Queue),
+					State = (j switch
 					{
-						_ when j.HoldForSupportCode => JobState.AuthorizationRequired,
-						_ when (j.Hold?.IsOnHold ?? false) => JobState.Blocked,
-						_ when (j.Status?.HasFlag(JobStatus.TreatedByDriver) ?? false) => JobState.Spooling,
-						_ when (j.Status?.HasFlag(JobStatus.NotPrinted) ?? false) => JobState.Failed,
-						_ when (j.Status?.HasFlag(JobStatus.Printed) ?? false) => JobState.Printed,
-						_ when (j.Status?.HasFlag(JobStatus.Printing) ?? false) => JobState.Printing,
+						_ when j.State == JobState.AuthorizationRequired => JobState.AuthorizationRequired,
+						_ when j.State == JobState.Blocked => JobState.Blocked,
+						_ when j.IsSpooling => JobState.Spooling,
+						_ when j.IsError => JobState.Failed,
+						_ when j.IsPrinted => JobState.Printed,
+						_ when j.IsPrinting => JobState.Printing,
 						_ => JobState.PendingServer
-					},
-					JobPagesCounter = Math.Max(j.CongregatedPages ?? 0, j.PagesCount ?? 0),
-					JobCopiesCounter = Math.Max(j.CopyCount ?? 0, j.ImposedCopyCount ?? 0),
+					}).ToString(),
+					TotalPages = Math.Max(j.LogicalPages, j.SpoolerPages),
+					Copies = Math.Max(j.Copies, j.SpoolerCopies),
 					JobOptionsInfo = null
 				}).ToList()
 			}, opId);
