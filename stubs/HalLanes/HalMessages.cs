@@ -67,15 +67,15 @@ namespace Renvolia.Watchdoc.HAL.Messages
 		/// <summary>Copies that the device makes of each document, by print quota code (1 when no quota sets it)</summary>
 		public System.Collections.Generic.Dictionary<string, int> CopiesByQuota { get; set; }
 
-		/// <summary>Copies of a document printed under these print quota codes: the largest number that one of them sets, else 1</summary>
-		public int GetPrintCopiesCountHint(string[] quotas)
+		/// <summary>Copies of a document printed under these print quotas (by code): the largest number that one of them sets, else 1</summary>
+		public int GetPrintCopiesCountHint(Renvolia.Serialization.Json.JsonObject quotas)
 		{
 			int copies = 1;
 			if (quotas != null && this.CopiesByQuota != null)
 			{
 				foreach (var quota in quotas)
 				{
-					if (quota != null && this.CopiesByQuota.TryGetValue(quota, out int n) && n > copies) copies = n;
+					if (this.CopiesByQuota.TryGetValue(quota.Key, out int n) && n > copies) copies = n;
 				}
 			}
 			return copies;

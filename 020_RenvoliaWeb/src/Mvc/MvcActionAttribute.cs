@@ -250,17 +250,5 @@ namespace Renvolia.Web.Mvc
 
 	}
 
-	/// <summary>Attribute that gives only the route of an endpoint; its verbs come from the Http* attribute beside it</summary>
-	[AttributeUsage(AttributeTargets.Method)]
-	public sealed class RouteAttribute : MvcActionAttribute
-	{
-
-		/// <param name="template">Route pattern, relative to the controller's path unless it starts with '~'</param>
-		public RouteAttribute(string template)
-			: base(template)
-		{ }
-
-	}
-
 
 }

@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			if (request.Asset.Lane.DeviceId == null) return MissingParameter("map.asset.lane.deviceId");
 
 			// override locale settings
-			string culture = this.FindBestCulture(this.Request.AcceptLanguage, request.Culture);
+			string culture = this.FindBestCulture(request.AcceptLanguage, request.Locale);
 
 			// discover a default printer
 

@@ -253,9 +253,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			{
 				Jobs = waitingJobs.Select(j => new JobDescriptor()
 				{
-					Id = j.GlobalId,
+					JobId = j.GlobalId,
 					ParentJobId = null, // a job has no parent job here
-					Title = j.Title,
+					JobName = j.Title,
 					JobSize = j.Size,
 					JobArrival = j.Date.ToInstant(),
 					JobOwner = new UserInfos(j.Token?.Account)
@@ -266,8 +266,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						Username = j.User,
 						Displayname = j.FullName
 					},
-					JobCost = j.Cost(j.Token, j.Queue),
-					State = (j switch
+					JobCost = (decimal) j.Cost(j.Token, j.Queue),
+					JobState = j switch
 					{
 						_ when j.State == JobState.AuthorizationRequired => JobState.AuthorizationRequired,
 						_ when j.State == JobState.Blocked => JobState.Blocked,
@@ -276,9 +276,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						_ when j.IsPrinted => JobState.Printed,
 						_ when j.IsPrinting => JobState.Printing,
 						_ => JobState.PendingServer
-					}).ToString(),
-					TotalPages = Math.Max(j.LogicalPages, j.SpoolerPages),
-					Copies = Math.Max(j.Copies, j.SpoolerCopies),
+					},
+					JobPagesCounter = Math.Max(j.LogicalPages, j.SpoolerPages),
+					JobCopiesCounter = Math.Max(j.Copies, j.SpoolerCopies),
 					JobOptionsInfo = null
 				}).ToList()
 			}, opId);

@@ -344,10 +344,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					{
 						["hello"] = new[] { this.ActionUrl(nameof(Hello), default) }
 					},
-					Endpoints = this.Server.EndPoints.Select(ep => new ServerEndpointDescriptor
-						{
-							Uri = $"{(ep.Secure ? Uri.UriSchemeHttps : Uri.UriSchemeHttp)}://{ep.Address}:{ep.PublicPort}" // default
-						}
+					Endpoints = this.Server.EndPoints.Select(ep => new ServerEndpointDescriptor(
+							$"{(ep.Secure ? Uri.UriSchemeHttps : Uri.UriSchemeHttp)}://{ep.Address}:{ep.PublicPort}" // default
+						)
 					).ToList(),
 					ProductVersion = this.Watchdoc.ServerVersion,
 				};

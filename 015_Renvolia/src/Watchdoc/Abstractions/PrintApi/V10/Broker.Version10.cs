@@ -115,89 +115,6 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		[JsonProperty("deviceFields")]
 		public string[]? DeviceFields { get; set; }
 
-		/// <summary>Spool lane of the client that holds the document to print</summary>
-		[JsonProperty("clientId")]
-		public string? ClientId { get; set; }
-
-		/// <summary>Sequence of the document in the client's lane (-1 when missing)</summary>
-		[JsonProperty("sequenceId")]
-		public long SequenceId { get; set; } = -1;
-
-		[JsonProperty("localDocumentId")]
-		public string? LocalDocumentId { get; set; }
-
-		/// <summary>Device that will print the document</summary>
-		[JsonProperty("deviceId")]
-		public string? DeviceId { get; set; }
-
-		[JsonProperty("printJobId")]
-		public long PrintJobId { get; set; }
-
-		/// <summary>User of the print job</summary>
-		[JsonProperty("USR")]
-		public string? USR { get; set; }
-
-		/// <summary>Terminal (device) that the print job comes from</summary>
-		[JsonProperty("TOD")]
-		public string? TOD { get; set; }
-
-		/// <summary>Document to print</summary>
-		[JsonProperty("DOC")]
-		public MapDocument? DOC { get; set; }
-
-		[JsonProperty("asset")]
-		public MapAsset? Asset { get; set; }
-
-		/// <summary>Print quota codes of the user</summary>
-		[JsonProperty("quotas")]
-		public string[]? Quotas { get; set; }
-
-	}
-
-	public sealed class MapDocument
-	{
-
-		[JsonProperty("originalFileName")]
-		public string? OriginalFileName { get; set; }
-
-		[JsonProperty("localName")]
-		public string? LocalName { get; set; }
-
-		[JsonProperty("contentType")]
-		public string? ContentType { get; set; }
-
-		[JsonProperty("contentUrl")]
-		public string? ContentUrl { get; set; }
-
-	}
-
-	public sealed class MapAsset
-	{
-
-		[JsonProperty("lane")]
-		public MapLane? Lane { get; set; }
-
-		[JsonProperty("jobRequestId")]
-		public string? JobRequestId { get; set; }
-
-		[JsonProperty("deferred")]
-		public bool Deferred { get; set; }
-
-	}
-
-	public sealed class MapLane
-	{
-
-		[JsonProperty("id")]
-		public string? Id { get; set; }
-
-		/// <summary>Url of the print quota page, where "{token}" stands for the quota token</summary>
-		[JsonProperty("path")]
-		public string? Path { get; set; }
-
-		[JsonProperty("deviceId")]
-		public string? DeviceId { get; set; }
-
 	}
 
 	public sealed class MapResponse
@@ -237,48 +154,6 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		/// </summary>
 		[JsonProperty("ranking")]
 		public RankingInfo? Ranking { get; set; }
-
-		[JsonProperty("deferred")]
-		public bool Deferred { get; set; }
-
-		[JsonProperty("rootDomain")]
-		public string? RootDomain { get; set; }
-
-		[JsonProperty("customParameters")]
-		public string? CustomParameters { get; set; }
-
-		[JsonProperty("customPrimaryUrl")]
-		public string? CustomPrimaryUrl { get; set; }
-
-		[JsonProperty("customFallbackUrl")]
-		public string? CustomFallbackUrl { get; set; }
-
-		[JsonProperty("mainOptions")]
-		public List<string>? MainOptions { get; set; }
-
-		[JsonProperty("displayOptions")]
-		public List<string>? DisplayOptions { get; set; }
-
-		[JsonProperty("printerName")]
-		public string? PrinterName { get; set; }
-
-		[JsonProperty("printerAcceptColor")]
-		public bool PrinterAcceptColor { get; set; }
-
-		[JsonProperty("printerAcceptDuplex")]
-		public bool PrinterAcceptDuplex { get; set; }
-
-		[JsonProperty("jobAcceptStaple")]
-		public bool JobAcceptStaple { get; set; }
-
-		[JsonProperty("jobAcceptPunch")]
-		public bool JobAcceptPunch { get; set; }
-
-		[JsonProperty("jobAcceptFolding")]
-		public bool JobAcceptFolding { get; set; }
-
-		[JsonProperty("forceRelease")]
-		public bool ForceRelease { get; set; }
 
 	}
 

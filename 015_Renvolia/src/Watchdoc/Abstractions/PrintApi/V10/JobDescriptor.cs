@@ -1,6 +1,5 @@
 using Renvolia.Serialization.Json;
 using System;
-using NodaTime;
 
 namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 {
@@ -56,28 +55,6 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.V10
 		/// <summary>Arbitration delay</summary>
 		[JsonProperty("delaySec")]
 		public int DelaySec { get; set; }
-
-		/// <summary>Job that this one comes from</summary>
-		[JsonProperty("parentId")]
-		public string? ParentJobId { get; set; }
-
-		/// <summary>Size of the spool, in bytes</summary>
-		[JsonProperty("size")]
-		public long? JobSize { get; set; }
-
-		[JsonProperty("arrival")]
-		public Instant? JobArrival { get; set; }
-
-		[JsonProperty("owner")]
-		public UserInfos? JobOwner { get; set; }
-
-		/// <summary>Price of the job</summary>
-		[JsonProperty("cost")]
-		public double? JobCost { get; set; }
-
-		/// <summary>Finishing options of the job</summary>
-		[JsonProperty("options")]
-		public JsonObject? JobOptionsInfo { get; set; }
 	}
 
 }
