@@ -328,7 +328,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			string[] ignoredSubnetTags = this.Watchdoc.QueueInstallerService.GetDefaultPnpConfig().SubnetTagsBlackList;
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Ipp.Scanning, this.Cancellation, (user ?? "PnP") + ";", null, null,
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Ipp.Scanning, this.Cancellation, (user ?? "PnP") + ";",
 				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , firstMessage: $"Starting scan for new queue operation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
@@ -524,7 +524,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var updatePackage = json.Get<string>("SelectedUpdate");
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Propagate, this.Cancellation, (user ?? "PnP") + ";", null, null,
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Propagate, this.Cancellation, (user ?? "PnP") + ";",
 				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , firstMessage: $"Starting package update '{updatePackage}' propagation on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");
@@ -572,7 +572,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var updatePackage = json.Get<string>("SelectedUpdate");
 
 			var operationId = Guid.NewGuid();
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Apply, this.Cancellation, (user ?? "PnP") + ";", null, null,
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, OperationKind.Update.Apply, this.Cancellation, (user ?? "PnP") + ";",
 				serverId: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , serverFqdn: serverDescriptions.Length == 1 ? serverDescriptions[0].Id : $"{serverDescriptions.Length} agents"
 		 , firstMessage: $"Applying update '{updatePackage}' on {serverDescriptions.Length} agent{(serverDescriptions.Length > 1 ? "s" : string.Empty)}...");

@@ -561,7 +561,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 						if (Sioux.IsDebug) Sioux.Debug($"Updating group infos with the new acl from WebAdmin template");
 						// Only the group element is sent back, not the whole crystal document.
-						this.Watchdoc.Crystal.Queues.UpdateGroupInfo(token, groupId, config.OuterXml);
+						this.Watchdoc.Crystal.Queues.UpdateGroupInfo(token.Key, groupId, config.OuterXml);
 						result.Messages.Add($"The group {groupId} has been updated.");
 					}
 				}
@@ -611,7 +611,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		{
 			// An admin token on the "$admin" instance. It is registered so that the admin service
 			// calls made with it are accepted. A new one is registered on every call.
-			var token = this.Watchdoc.Authentication.CreateFakeToken("$MAINTENANCE", "tool", null, null, null, null);
+			var token = this.Watchdoc.Authentication.CreateFakeToken("$MAINTENANCE", "tool");
 			token.IsAdmin = true;
 			token.Instance = "$admin";
 			this.Watchdoc.Authentication.RegisterToken(token);
