@@ -45,6 +45,25 @@ namespace Renvolia.Tests.Watchdoc.HAL
 		}
 
 		[Fact]
+		public void A_Queue_Metadata_Is_Saved_Again_Only_After_A_Value_Changes()
+		{
+			var meta = new HALQueueMetaData("S1", "Q1", "G1");
+			Assert.True(meta.IsDirty);
+			meta.Cycle();
+			Assert.False(meta.IsDirty);
+
+			meta.Brand = "Ricoh";
+			meta.DriverVersion = new Version(1, 2);
+			Assert.True(meta.IsDirty);
+			meta.Cycle();
+			meta.Brand = "Ricoh";
+			meta.DriverVersion = new Version(1, 2);
+			Assert.False(meta.IsDirty);
+			meta.IpAddress = "127.0.0.1";
+			Assert.True(meta.IsDirty);
+		}
+
+		[Fact]
 		public void A_Driver_Is_Classed_By_The_Brand_Rules_Until_A_Lists_File_Replaces_Them()
 		{
 			Assert.True(ListManager.IsInColorList("HP Color LaserJet 4700 PCL 6"));
