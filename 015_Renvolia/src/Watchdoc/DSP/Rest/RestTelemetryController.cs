@@ -307,15 +307,15 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				// calls. The servers then pick it up themselves.
 				await this.Watchdoc.MailBoxService.EnqueueMultiple(
 					id: Guid.NewGuid().ToString(),
-					to: servers.Select(s => s.Id).ToArray(),
+					serverIds: servers.Select(s => s.Id).ToArray(),
 					78,
 					null,
-					body: new JsonObject
+					data: new JsonObject
 					{
 						{ "syncConfig", syncConfig },
 						{ "maintenanceConfig", JsonObject.FromObject(maintenanceConfig) }
 					},
-					cancellationToken: this.Cancellation
+					ct: this.Cancellation
 				);
 			}
 			else
@@ -561,7 +561,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 
 						if (Sioux.IsDebug) Sioux.Debug($"Updating group infos with the new acl from WebAdmin template");
 						// Only the group element is sent back, not the whole crystal document.
-						this.Watchdoc.Crystal.Queues.UpdateGroupInfo(token, groupId, config.OuterXml);
+						this.Watchdoc.Crystal.Queues.UpdateGroupInfo(token.Key, groupId, config.OuterXml);
 						result.Messages.Add($"The group {groupId} has been updated.");
 					}
 				}
