@@ -238,8 +238,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				// Always runs, so the operation is closed on every path, including early breaks
 				// and exceptions.
 				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId,
-					(int) OperationCategory.SynchronizeDriverStore,
-					operationSucces ? (int) OperationStatus.Success : (int) OperationStatus.Error, ct);
+					(int) OperationStep.Completed,
+					operationSucces ? (int) Const.OperationStatus.Succes : (int) Const.OperationStatus.Failure, ct);
 			}
 		}
 
@@ -500,8 +500,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// Success means every request was dispatched, and results are in each server's own
 			// logs.
 			await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId,
-				(int) OperationCategory.SynchronizeDriverStore,
-				!failed ? (int) OperationStatus.Success : (int) OperationStatus.Error, ct);
+				(int) OperationStep.Completed,
+				!failed ? (int) Const.OperationStatus.Succes : (int) Const.OperationStatus.Failure, ct);
 		}
 
 		/// <summary>

@@ -92,12 +92,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), serverIds.ToArray(), 70, null, synchEventParams, ct);
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Synch operations enqueued to be executed later locally on {serverIds.Count} servers.", nameof(DoSynchronizeServersMasterCommand), ct: ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state:4, result: 19, ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 19, ct);
 				}
 				catch (Exception e)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while enqueueing Synch operations to be executed locally. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 2, ct: ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: 20, ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
 				}
 			}
 			else
@@ -170,7 +170,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								? $"Servers '{String.Join(", ", failedServers)}' failed to synchronize."
 								: $"{failedServers.Count} failed to synchronize."), nameof(DoSynchronizeServersMasterCommand), failedServers.Count == 0 ? 4 : 5, ct);
 
-					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: (failedServers.Count == 0 ? 19 : 20), ct);
+					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, (failedServers.Count == 0 ? 19 : 20), ct);
 				}
 			}
 		}
@@ -193,20 +193,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			await Watchdoc.WmpsOperationService.CreateOperationAsync
 			(
 				operationId,
-				type: 66,
+				66,
 				ct,
-				user: $"{user};",
-				worker: null,
-				isWeb: null,
-				subject: allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
-				driver: allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
-				comment: String.Format("Master server received Check DriverStore synchronisation Command. Servers: '{0}'", allServers ? "all" : servers!=null && servers.Count == 1 ? servers[0] : (object?)servers?.Count)
+				$"{user};",
+				null,
+				null,
+				allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
+				allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
+				String.Format("Master server received Check DriverStore synchronisation Command. Servers: '{0}'", allServers ? "all" : servers!=null && servers.Count == 1 ? servers[0] : (object?)servers?.Count)
 			);
 
 			if (Watchdoc.MailBoxService.IsModeMailbox)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", messageType: 2, ct: ct);
-				this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: 20, ct);
+				this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
 			}
 			else
 			{
@@ -251,7 +251,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			finally
 			{
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"All servers have been checked.", nameof(DoCheckSynchroMasterCommand), ct: ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, state: 4, result: (allServerSync ? 19 : 20), ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, (allServerSync ? 19 : 20), ct);
 			}
 		}
 

@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							{
 								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(),
 									slaves.Select(s => s.Id).ToArray(),
-									(int) CommandType.AddDriver, null, JsonObject.FromObject(driverViewModel), ct).ConfigureAwait(false);
+									Const.OP_ADD_DRV, null, JsonObject.FromObject(driverViewModel), ct).ConfigureAwait(false);
 								// In mailbox mode, enqueuing counts as synchronizing every slave.
 								// The progress entry is therefore Valid whether or not the slaves
 								// later succeed. With no slaves it reads "0/0" and is Valid.
@@ -367,12 +367,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 
 
-													var queueBuilder = ConfigBuilders.Queues.Universal(queueId, driverViewModel.UniversalQueueName, "universal").WithPlatformTags("WIN32").WithPlatformWin32(drivers.ModelDescription.PackageId, driverName, version).WithJobTicketPool("global");
+													var queueBuilder = ConfigBuilders.Queues.Universal(queueId, driverViewModel.UniversalQueueName, "universal").WithPlatformTags("WIN32").WithPlatformWin32(drivers.ModelDescription.PackageId, driverName, version, drivers.ModelInfos?.ModelName).WithJobTicketPool("global");
 													var newguid = Guid.NewGuid();
 													XmlNode queueNode = queueBuilder.WithReplication(newguid.ToString(), true, 1L, null, null, null, Watchdoc.ServerId).IsGlobal().BuildXmlNode();
 													// Add to physically the config file.
 													XmlNode xmlNode = Watchdoc.ConfigQueues.AppendChild(queueNode);
-													var newQ = PrinterQueue.CreateInstance(Watchdoc, queueNode, editModeOnly: false);
+													var newQ = PrinterQueue.CreateInstance(Watchdoc, queueNode, lockedNoLicense: false);
 													
 													try
 													{
@@ -392,7 +392,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 													// The queue is warm-booted and resumed before the
 													// configuration is saved and change notifications
 													// are sent.
-													newQ.WarmBoot(readOnly: true, startAfterConfigReloaded: false);
+													newQ.WarmBoot(init: true, forceInline: false);
 													newQ.Resume();
 													Config.Save();
 													Watchdoc.AuditConfigChanged("New queue '" + w + "' ('" + newQ.Name + "') created");

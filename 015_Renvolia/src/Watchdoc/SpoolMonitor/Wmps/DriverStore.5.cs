@@ -409,7 +409,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                         await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Enqueueing modification for all servers...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                         driverViewModel.Id ??= driverId;
                         var encodedData = JsonObject.FromObject(driverViewModel);
-                        await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)DomainLabel.DriverCatUpdate, null, encodedData, ct);
+                        await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), Const.OP_UPDATE_CAT_DRV, null, encodedData, ct);
                         await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Mode mailbox: Successfully enqueued all operations. Will be executed later...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                         succesfullyUpdatedSlaves = slaveCount;
                         return;
@@ -449,7 +449,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                     };
                     await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(UpdateDriverOnAllServers), ct);
                 }
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)DomainState.Processing, operationSucces ? (int)WmpsOperationFinalState.Success : (int)WmpsOperationFinalState.Error, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, operationSucces ? (int)Const.OperationStatus.Succes : (int)Const.OperationStatus.Failure, ct);
             }
         }
 
@@ -460,7 +460,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 throw new InvalidOperationException($"{nameof(UpdateDriverMasterCommand)} must be executed exclusively on master.");
             }
             var operationId = Guid.NewGuid();
-            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)DomainLabel.DriverUpdate, ct, $"{user};", null, null, "all", "all", $"Master server received Update Driver of id '{driverId}' Master Command.");
+            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_UPDATE_DRV, ct, $"{user};", null, null, "all", "all", $"Master server received Update Driver of id '{driverId}' Master Command.");
             FireAndForgetUpdateDriverMasterCommand(operationId, driverId, driverViewModel);
             return operationId;
         }
@@ -471,7 +471,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 throw new InvalidOperationException($"{nameof(UpdateDriverCatMasterCommand)} must be executed exclusively on master.");
             }
             var operationId = Guid.NewGuid();
-            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)DomainLabel.DriverCatUpdate, ct, $"{user};", null, null, "all", "all", $"Master server received Update Driver Cat of id '{driverId}' Master Command.");
+            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_UPDATE_CAT_DRV, ct, $"{user};", null, null, "all", "all", $"Master server received Update Driver Cat of id '{driverId}' Master Command.");
             FireAndForgetUpdateDriverCatMasterCommand(operationId, driverId, driverViewModel);
             return operationId;
         }

@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						//Mailbox Mode: we enqueue an "UpdateDriver" operation all other servers.
 						try
 						{
-							await this.Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)EnqueuedOperationOrigin.OperationGuard, null, JsonObject.FromObject(driverViewModel), ct);
+							await this.Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), Const.OP_UPDATE_DRV, null, JsonObject.FromObject(driverViewModel), ct);
 							// In mailbox mode this counts operations enqueued, not updates
 							// applied.
 							succesfullyUpdatedSlaves = slaves.Count;

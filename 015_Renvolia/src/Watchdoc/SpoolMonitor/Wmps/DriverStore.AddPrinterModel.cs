@@ -44,7 +44,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unable to see queue '" + printerModel.ModelCopyQueueId + "'. Impossible to copy its configuration and create the printer Model.", nameof(AddPrinterModelOnAllServers), 2, ct);
 						// Returning still runs the finally block, which records Failed again
 						// because operationSucces is false.
-						await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.Operating, TaskResponseCode.Failed, ct);
+						await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)Const.OperationStatus.Failure, ct);
 						return;
 					}
 
@@ -187,7 +187,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						// Waits for the driver operation to finish. Any result other than
 						// Succeeded blocks the local add.
 						var recep = await Watchdoc.WmpsOperationService.AwaitForOperation(operationId, operationIdDriver, ct);
-						isUpdateDriverError = recep != TaskResponseCode.Succeeded;
+						isUpdateDriverError = recep != (int)Const.OperationStatus.Succes;
 						// In the override case the config entry was already added above, so it is
 						// only added here for a new file.
 						if (!isOverrideExistingDat)
@@ -262,7 +262,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						{
 							try
 							{
-								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.AddPrinterModel, customData: Renvolia.Serialization.Json.JsonObject.FromObject(printerModel), ct: ct);
+								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.AddPrinterModel, null, Renvolia.Serialization.Json.JsonObject.FromObject(printerModel), ct);
 								ProgressDetailsKvp progress2 = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddModel",
@@ -331,7 +331,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressSync, nameof(AddPrinterModelOnAllServers), ct);
 				}
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, OperationStatus.Operating, (operationSucces ? TaskResponseCode.Succeeded : TaskResponseCode.Failed), ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationSucces ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct);
 			}
 		}
 
@@ -448,7 +448,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					var serverUrl = GenerateAddPrinterModelOnTargetServerUrl();
 					if (Sioux.IsInfo) Sioux.Info("Sending request to add PrinterModel on server: '" + target.Id + "' url: '" + serverUrl + "' Verb: 'POST'");
-					var query = await client.PostAsync(serverUrl, Encoding.UTF8.GetBytes(CrystalJson.Serialize(printerModel)).AsSlice(), ct: ct);
+					var query = await client.PostAsync(serverUrl, Encoding.UTF8.GetBytes(CrystalJson.Serialize(printerModel)).AsSlice(), ct);
 					if (query.Response.IsSuccessStatusCode)
 					{
 						JsonObject json = query.Response.GetBodyAsJson(null).AsObject(true);

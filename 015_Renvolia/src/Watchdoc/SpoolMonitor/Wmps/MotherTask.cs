@@ -11,7 +11,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 	{
 		public List<Task<Guid>> RunningTasks { get; set; }
 		private Dictionary<Guid, CreateQueueRequest> ChildOperationInfos { get; }
-		private Dictionary<Guid, (int Id, int Status)> ChildOperationAdvancements { get; }
+		private Dictionary<Guid, (int StepId, int StatusId)> ChildOperationAdvancements { get; }
 		public WatchdocContext Context { get; }
 		public Guid OperationId { get; }
 		public ImportQueuesValidity Queues { get; }
@@ -44,7 +44,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			var isSucces = false;
 			try
 			{
-				await Context.WmpsOperationService.CreateOperationAsync(OperationId, (int)operationType.Import, ct, user: User, stepStatus: "Starting Multiple Create Queue.");
+				await Context.WmpsOperationService.CreateOperationAsync(OperationId, OP_ADD_MULTI, ct, User, firstMessage: "Starting Multiple Create Queue.");
 				if (Queues.ToCreate.Count > 0)
 				{
 					var createQueues = Queues.ToCreate.Select(c => c.PrinterName);
@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS CREATE", (int)MessageType.Information, ct);
 				}
 
-				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: 2, stepStatus: (int)InstallationStatus.InstallInProgress, ct);
+				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, STEP_PROC, STATUS_OP_RUNNING, ct);
 				foreach (var toCreatePrinterModel in Queues.ToCreate)
 				{
 					// Cancellation is checked before each queue starts, while running monitors see
@@ -70,7 +70,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// waits until one of the first three ends.
 					if (RunningTasks.Count < MaxParallelTasks)
 					{
-						var (createQueueParams, error) = await Context.QueueInstallerService.StartCreateQueueOperation(toCreatePrinterModel, ct, user: User, driverName: toCreatePrinterModel.DriverName, driverVersion: toCreatePrinterModel.DriverVersion);
+						var (createQueueParams, error) = await Context.QueueInstallerService.StartCreateQueueOperation(toCreatePrinterModel, ct, userName: User, driverName: toCreatePrinterModel.DriverName, driverVersion: toCreatePrinterModel.DriverVersion);
 						// A queue that cannot be started is logged as critical and skipped, takes
 						// no slot, and does not stop the run.
 						if (error == null && createQueueParams != null)
@@ -97,7 +97,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						// run through the catch block.
 						await firstFinishedTask;
 						RunningTasks.Remove(firstFinishedTask);
-						var (createQueueParams, error) = await Context.QueueInstallerService.StartCreateQueueOperation(toCreatePrinterModel, ct, user: User, driverName: toCreatePrinterModel.DriverName, driverVersion: toCreatePrinterModel.DriverVersion);
+						var (createQueueParams, error) = await Context.QueueInstallerService.StartCreateQueueOperation(toCreatePrinterModel, ct, userName: User, driverName: toCreatePrinterModel.DriverName, driverVersion: toCreatePrinterModel.DriverVersion);
 						if (error == null && createQueueParams != null)
 						{
 							await Context.QueueInstallerService.CreateQueueMasterCommand(createQueueParams, ct);
@@ -121,7 +121,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					var updateQueuesString = string.Join(", ", updateQueues);
 					var createMessage = $"{count} queues already exists and will be Updated (Recreated if no changes, modified if any changes, transfered to an other server if target server differs from original serverr) : {updateQueuesString}{(isCountTooLong ? "..." : "")}";
 					await Context.WmpsOperationService.WriteLogAsync(OperationId, createMessage, "MASS UPDATE", (int)MessageType.Information, ct);
-					await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: 3, stepStatus: (int)InstallationStatus.InstallInProgress, ct);
+					await Context.WmpsOperationService.UpdateOperationAsync(OperationId, STEP_POST_PROC, STATUS_OP_RUNNING, ct);
 					foreach (var toUpdatePrinterModels in Queues.ToUpdate)
 					{
 						// A pair with a null side is logged and skipped without taking a slot.
@@ -134,17 +134,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							ct.ThrowIfCancellationRequested();
 							if (RunningTasks.Count < MaxParallelTasks)
 							{
-								// errorCode equal to operationType.Transfer marks a move to
+								// errorCode equal to OP_MOVE_UNIT marks a move to
 								// another server, which switches the log tag and message.
-								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, user: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, isIncludingDeployment: true);
+								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, userName: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, calculateOwnConfig: true);
 								if (error != null || createQueueParams == null)
 								{
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason: '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason: '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == OP_MOVE_UNIT ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
 								}
 								else
 								{
 									Context.QueueInstallerService.UpdateQueueMasterCommand(createQueueParams, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, errorCode, User);
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == OP_MOVE_UNIT ? $"transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == OP_MOVE_UNIT ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
 									// The new model is stored, so progress lines show the target
 									// server and name.
 									ChildOperationInfos.Add(createQueueParams.OperationId, toUpdatePrinterModels.actual);
@@ -156,15 +156,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								var firstFinishedTask = await Task.WhenAny(RunningTasks);
 								await firstFinishedTask;
 								RunningTasks.Remove(firstFinishedTask);
-								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, user: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, isIncludingDeployment: true);
+								var (createQueueParams, error, errorCode) = await Context.QueueInstallerService.StartUpdateQueueOperation(toUpdatePrinterModels.actual, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, ct, userName: User, driverName: toUpdatePrinterModels.actual.DriverName, driverVersion: toUpdatePrinterModels.actual.DriverVersion, calculateOwnConfig: true);
 								if (error != null || createQueueParams == null)
 								{
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason (if any): '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Failed to StartUpdateQueueOperation for queue '{toUpdatePrinterModels.actual.PrinterName}'. Reason (if any): '{error}'. Watchdoc Id: '{toUpdatePrinterModels.original.Id}'. Origin server: '{toUpdatePrinterModels.original.ServerId}'. CreateQueueParams (if any):{createQueueParams?.ToString()}", errorCode == OP_MOVE_UNIT ? "TRANSFERT" : "UPDATE", (int)MessageType.Failure, ct);
 								}
 								else
 								{
 									Context.QueueInstallerService.UpdateQueueMasterCommand(createQueueParams, toUpdatePrinterModels.original.Id, toUpdatePrinterModels.original.ServerId, errorCode, User);
-									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == (int)operationType.Transfer ? $"Transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == (int)operationType.Transfer ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
+									await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Started {(errorCode == OP_MOVE_UNIT ? $"Transfert operation for queue {toUpdatePrinterModels.actual.PrinterName} from server '{toUpdatePrinterModels.original.ServerId}' to '{toUpdatePrinterModels.actual.ServerId}'" : $"Update operation for printer '{toUpdatePrinterModels.actual.PrinterName}'")}", errorCode == OP_MOVE_UNIT ? "TRANSFERT" : "UPDATE", (int)MessageType.Information, ct);
 									ChildOperationInfos.Add(createQueueParams.OperationId, toUpdatePrinterModels.actual);
 									RunningTasks.Add(MonitorOperation(createQueueParams.OperationId, ct));
 								}
@@ -191,7 +191,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				await Context.WmpsOperationService.WriteLogAsync(OperationId, $"Operation done. ", string.Empty, (int)MessageType.Information, System.Threading.CancellationToken.None);
 				// The operation is always closed as Completed, with success only if every child
 				// monitor finished without throwing.
-				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, step: (int)InstallationStep.Completed, stepStatus: isSucces ? (int)InstallationStatus.InstallSucceed : (int)InstallationStatus.InstallFailed, System.Threading.CancellationToken.None);
+				await Context.WmpsOperationService.UpdateOperationAsync(OperationId, (int)OperationStep.Completed, isSucces ? STATUS_OP_SUCCESS : STATUS_OP_FAILURE, System.Threading.CancellationToken.None);
 			}
 		}
 
@@ -214,24 +214,24 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		private async Task<int> GetOperationAdvancement(Guid operationId, System.Threading.CancellationToken ct)
 		{
 			var operationAdvancement = await Context.WmpsOperationService.GetOperationAdvancementTask(operationId, ct);
-			var statusStr = Const.GetOperationStatusRaw(operationAdvancement.Status);
+			var statusStr = Const.GetOperationStatusRaw(operationAdvancement.StatusId);
 			if (ChildOperationAdvancements.ContainsKey(operationId))
 			{
 				//if the step or the status changed, we log the new state
-				if (ChildOperationAdvancements[operationId].Id != operationAdvancement.Id || ChildOperationAdvancements[operationId].Status != operationAdvancement.Status)
+				if (ChildOperationAdvancements[operationId].StepId != operationAdvancement.StepId || ChildOperationAdvancements[operationId].StatusId != operationAdvancement.StatusId)
 				{
 					// A step of 4 is logged as done before a status change, and a status change
 					// before plain progress.
-					await AddMotherTaskLog(operationId, operationAdvancement.Id, statusStr, operationAdvancement.Id == 4 ? "Operation done" : ChildOperationAdvancements[operationId].Status != operationAdvancement.Status ? "Status changed (!)" : "Operation progress", ct);
+					await AddMotherTaskLog(operationId, operationAdvancement.StepId, statusStr, operationAdvancement.StepId == 4 ? "Operation done" : ChildOperationAdvancements[operationId].StatusId != operationAdvancement.StatusId ? "Status changed (!)" : "Operation progress", ct);
 				}
 				ChildOperationAdvancements[operationId] = operationAdvancement;
 			}
 			else
 			{
-				await AddMotherTaskLog(operationId, operationAdvancement.Id, statusStr, "Operation started", ct);
+				await AddMotherTaskLog(operationId, operationAdvancement.StepId, statusStr, "Operation started", ct);
 				ChildOperationAdvancements.Add(operationId, operationAdvancement);
 			}
-			return operationAdvancement.Id;
+			return operationAdvancement.StepId;
 
 		}
 
@@ -239,7 +239,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		{
 			var queueModel = ChildOperationInfos[childOperationId];
 			// The step is shown against the Completed step value, with server, printer and model.
-			var logMessage = $"[STEP {stepId}/{(int)InstallationStep.Completed}][Status: {status}][{queueModel.ServerId}][{queueModel.PrinterName}][{queueModel.Model}] {message}";
+			var logMessage = $"[STEP {stepId}/{(int)OperationStep.Completed}][Status: {status}][{queueModel.ServerId}][{queueModel.PrinterName}][{queueModel.Model}] {message}";
 			// Every child line uses the CREATE tag, including update and transfer children.
 			await Context.WmpsOperationService.WriteLogAsync(OperationId, logMessage, "CREATE", (int)MessageType.Information, ct);
 		}

@@ -42,7 +42,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// </summary>
 		public Watchdoc54SqlRepository Repository => m_repository ?? (m_repository = new Watchdoc54SqlRepository(SQLProxy));
 
-		public async Task CreateOperationAsync(Guid operationId, int operationTypeId, CancellationToken ct, string user, Guid? wmpsQueueId, int? driverId, string serverFqdn, string serverId, string firstMessage = null)
+		public async Task CreateOperationAsync(Guid operationId, int operationTypeId, CancellationToken ct, string user, Guid? wmpsQueueId = null, int? driverId = null, string serverFqdn = null, string serverId = null, string firstMessage = null)
 		{
 			if (Sioux.IsInfo)
 			{
@@ -82,7 +82,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// while the Sioux line below gets the full text. Type 4 goes to info and 2, 3 and 5 to
 		/// warning; other types are not sent to Sioux.
 		/// </summary>
-		public Task WriteLogAsync(Guid operationId, string message, string source, int messageType, CancellationToken ct)
+		public Task WriteLogAsync(Guid operationId, string message, string source, int messageType = Const.MESSAGE_TYPE_INFO, CancellationToken ct = default)
 		{
 			if (message == null) message = string.Empty;
 

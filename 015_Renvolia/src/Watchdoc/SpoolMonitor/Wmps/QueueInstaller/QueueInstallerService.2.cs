@@ -40,13 +40,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					try
 					{
-						await Watchdoc.MailBoxService.Enqueue(createQueueParams.OperationId.ToString(), createQueueParams.Server.Id, WatchdocCommandType.CreateQueue, null, JsonObject.FromObject(createQueueParams), ct);
+						await Watchdoc.MailBoxService.Enqueue(createQueueParams.OperationId.ToString(), createQueueParams.Server.Id, Const.OP_ADD_UNIT, null, JsonObject.FromObject(createQueueParams), ct);
 						return createQueueParams.OperationId;
 					}
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(CreateQueueMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(createQueueParams.OperationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, new int?(20), ct);
 						return createQueueParams.OperationId;
 					}
 				}
@@ -87,13 +87,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					try
 					{
-						await Watchdoc.MailBoxService.Enqueue(createQueueParams.OperationId.ToString(), createQueueParams.Server.Id, WatchdocCommandType.ModifyQueueLight, null, JsonObject.FromObject(createQueueParams), ct);
+						await Watchdoc.MailBoxService.Enqueue(createQueueParams.OperationId.ToString(), createQueueParams.Server.Id, Const.OP_EDIT_LIGHT_UNIT, null, JsonObject.FromObject(createQueueParams), ct);
 						return createQueueParams.OperationId;
 					}
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(createQueueParams.OperationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, new int?(20), ct);
 						return createQueueParams.OperationId;
 					}
 				}
@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 		internal async Task<Guid> DeleteQueueMasterCommand(string id, string serverId, string userName, CancellationToken ct)
 		{
 			var operationId = Guid.NewGuid();
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, SenderType.USER, ct, id: $"{userName};{id}", serverSourceId: serverId, serverTargetId: serverId, details: $"Master server received Delete queue command with params: id:'{id}', serverId:'{serverId}'");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_DEL_UNIT, ct, user: $"{userName};{id}", serverFqdn: serverId, serverId: serverId, firstMessage: $"Master server received Delete queue command with params: id:'{id}', serverId:'{serverId}'");
 			return await DeleteQueueMasterCommand(id, serverId, userName, operationId, ct);
 		}
 
@@ -143,7 +143,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						// Only the queue id travels in the payload; the user is passed as a
 						// separate mailbox argument.
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, WatchdocCommandType.DeleteQueue, user, new JsonObject()
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_DEL_UNIT, user, new JsonObject()
 						{
 							{"Id", JsonValue.FromValue(id) }
 						}, ct);
@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(DeleteQueueMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync<Guid>(operationId, new OperationStatus?(OperationStatus.CANCELED), new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, new int?(20), ct);
 						return operationId;
 					}
 				}
@@ -243,7 +243,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				// A new GUID identifies this request. The reply must be a JSON object with a
 				// "Data" property holding the file bytes; a null reply or a missing Data property
 				// throws.
-				var data = await Watchdoc.MailBoxService.IndirectGet(Guid.NewGuid().ToString(), serverId, WatchdocCommandType.GetPrinterConfiguration, null, new JsonObject() { { "Name", JsonValue.FromValue(printerName) } }, ct);
+				var data = await Watchdoc.MailBoxService.IndirectGet(Guid.NewGuid().ToString(), serverId, Const.OP_GET_DAT, null, new JsonObject() { { "Name", JsonValue.FromValue(printerName) } }, ct);
 				var result = data ?? throw new Exception("Unexpected null result from IndirectGet Config.dat file from printer '" + printerName + "' on server '" + serverId + "'");
 				if (!result.Has("Data"))
 				{

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.Printing;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using HAL = Renvolia.Watchdoc.HAL;
 
@@ -15,12 +16,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 	    	    
 		#region CreateQueue
 
-		public async Task<(CreateQueueParams createQueueParams, string error)> GetCreateQueueParamsMaster(
+		public async Task<(CreateQueueParams createQueueParams, string error)> StartCreateQueueOperation(
 			CreateQueueRequest createQueueRequest,
-			string driverName,
+			CancellationToken ct,
 			string userName,
-			string driverVersion,
-			CancellationToken ct
+			string driverName = null,
+			string driverVersion = null
 		)
 		{
 			Contract.NotNull(createQueueRequest, nameof(createQueueRequest));
@@ -58,20 +59,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			var errorDetail = parameters.errorDetail;
 
 			// Init operation telemetry record
-			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, CreateOperation.CreateQueue, ct, userName + ";" + createQueueRequest.PrinterName, sourceFqdn: server?.DnsAlias, sourceId: server?.Id, logMessage: $"Master server received Create queue command with params: {createQueueRequest}");
+			await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_ADD_UNIT, ct, userName + ";" + createQueueRequest.PrinterName, serverFqdn: server?.DnsAlias, serverId: server?.Id, firstMessage: $"Master server received Create queue command with params: {createQueueRequest}");
 
 			// dnsName is logged before the server null check, so it is recorded even when no
 			// server matched.
 			if (dnsName != null)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, dnsName, nameof(StartCreateQueueOperation), LOG.DETAIL, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, dnsName, nameof(StartCreateQueueOperation), (int)MessageType.Information, ct);
 			}
 
 			// Target server was not found, quit immediatly
 			if (server == null)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorDetail}'", nameof(StartCreateQueueOperation), LOG.USERFRIENDLY, ct);
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, statusCode: Operation.Failed, advancement: OperationAdvancement.Finished, cancellationToken: ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorDetail}'", nameof(StartCreateQueueOperation), (int)MessageType.Failure, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
 				// On failure only OperationId is set, so callers must check the error string
 				// before using any other field.
@@ -94,7 +95,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			}
 
 			// Log lookup resultat
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, driverLookupExceptionMessage.ToString(), nameof(StartCreateQueueOperation), LOG.DETAIL, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, driverLookupExceptionMessage.ToString(), nameof(StartCreateQueueOperation), (int)MessageType.Information, ct);
 
 			// Did not find a matching driver in the store
 			if (driver == null)
@@ -106,8 +107,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					Value = createQueueRequest.Model,
 					Reason = $"Could not find a printer template referencing printer model '{createQueueRequest.Model}'. Please add a printer template with model name '{createQueueRequest.Model}' and try again."
 				};
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progress).ToJson(CrystalJsonSettings.JsonCompact), nameof(StartCreateQueueOperation), LOG.USERFRIENDLY, ct);
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, statusCode: Operation.Failed, advancement: OperationAdvancement.Finished, cancellationToken: ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progress).ToJson(CrystalJsonSettings.JsonCompact), nameof(StartCreateQueueOperation), (int)MessageType.Failure, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 				return (new CreateQueueParams {OperationId = operationId}, $"No printer template referencing printer model '{createQueueRequest.Model}' found.");
 			}
 			else
@@ -125,8 +126,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						Value = createQueueRequest.Model,
 						Reason = $"A match has been found for model name '{createQueueRequest.Model}' but DriverStore doest not have corresponding driver '{driver.ModelInfos.DriverName}'. Please add the driver '{driver.ModelInfos.DriverName}' and try again."
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progress).ToJson(CrystalJsonSettings.JsonCompact), nameof(StartCreateQueueOperation), LOG.USERFRIENDLY, ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, statusCode: Operation.Failed, advancement: OperationAdvancement.Finished, cancellationToken: ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progress).ToJson(CrystalJsonSettings.JsonCompact), nameof(StartCreateQueueOperation), (int)MessageType.Failure, ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
 					var errorResult = (new CreateQueueParams { OperationId = operationId }, $"[DriverLookup] A match has been found for model name '{createQueueRequest.Model}' but DriverStore does not have corresponding driver '{driver.ModelInfos.DriverName}' in version '{driver.ModelInfos.DriverVersion}'");
 					return errorResult;

@@ -345,18 +345,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
         /// <summary>
         /// Runs as delete then create. The new queue is only attempted once the old one's delete
-        /// operation reports WMPS_STATUS_OK. Either failure finishes the parent operation with the
+        /// operation reports success. Either failure finishes the parent operation with the
         /// failing status.
         /// </summary>
         public async Task UpdateQueue(CreateQueueParams createQueueParams, string id, string originServerId, int mode, string user, CancellationToken ct)
         {
             await Watchdoc.WmpsOperationService.UpdateOperationAsync(
                 createQueueParams.OperationId,
-                (int)OperationStatus.Started,
-                (int)QueueOperationType.UpdateQueue,
+                Const.STEP_PROC,
+                Const.STATUS_OP_RUNNING,
                 ct);
 
-            // Light modifications return here, with no delete or recreate after the Started
+            // Light modifications return here, with no delete or recreate after the running
             // update.
             if(createQueueParams.IsLightQueueModification)
             {
@@ -365,23 +365,23 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
             // The mode only picks the log category: Update gives "UpdateQueue", and any other
             // value gives "TransfertQueue".
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, @$"Starting operation... Removing queue '{id}' on server '{originServerId}' and then create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}'...", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, @$"Starting operation... Removing queue '{id}' on server '{originServerId}' and then create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}'...", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
 
             var deleteOperation = await DeleteQueueMasterCommand(id, originServerId, user, ct);
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 1: Removing queue '{id}' on server '{originServerId}' following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 1: Removing queue '{id}' on server '{originServerId}' following operation '{deleteOperation}'", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             var operationStatus = await Watchdoc.WmpsOperationService.AwaitForOperation(createQueueParams.OperationId, deleteOperation, ct);
 
             // The create step is never attempted when the delete did not succeed.
-            if (operationStatus != WmpsStatus.WMPS_STATUS_OK)
+            if (operationStatus != Const.STATUS_OP_SUCCESS)
             {
-                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to remove queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'. (Error Status:{operationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)operationStatus, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to remove queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'. (Error Status:{operationStatus})", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)operationStatus, ct);
                 return;
             }
 
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully removed queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully removed queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             // Moves to InProgress and carries the delete's status until the create step finishes.
-            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.InProgress, (int)operationStatus, ct);
+            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, Const.STEP_POST_PROC, (int)operationStatus, ct);
 
             // The child operation id is chosen here and registered before the command is sent.
             // This lets the parent wait on it; the assert below checks that the command used this
@@ -391,12 +391,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             // The new queue's server and origin server are both the target server.
             await Watchdoc.WmpsOperationService.CreateOperationAsync(
                 createQueueOperation, 
-                (int)QueueOperationType.CreateQueue,
+                Const.OP_ADD_UNIT,
                 ct, 
                 $"{user};{id}",
                 serverId: createQueueParams.Server.Id,
-                originServerId: createQueueParams.Server.Id,
-                information: $"Operation '{createQueueOperation}': Create queue command spawned by UpdateQueue operation '{createQueueParams.OperationId}'"
+                serverFqdn: createQueueParams.Server.Id,
+                firstMessage: $"Operation '{createQueueOperation}': Create queue command spawned by UpdateQueue operation '{createQueueParams.OperationId}'"
             );
 
             // Fields not listed, such as the light modification ones, keep their defaults in this
@@ -419,20 +419,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
             var createOperation = await CreateQueueMasterCommand(createQueueParamsCopy, ct);
             Contract.Assert(createOperation == createQueueOperation);
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 2: Creating queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Step 2: Creating queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             // The wait is logged under the parent operation, while the status comes from the child
             // create operation.
             var createOperationStatus = await Watchdoc.WmpsOperationService.AwaitForOperation(createQueueParams.OperationId, createQueueOperation, ct);
 
-            if (createOperationStatus != WmpsStatus.WMPS_STATUS_OK)
+            if (createOperationStatus != Const.STATUS_OP_SUCCESS)
             {
-                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. (Error Status:{createOperationStatus})", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)createOperationStatus, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. (Error Status:{createOperationStatus})", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)createOperationStatus, ct);
                 return;
             }
 
-            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully created queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. {(mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue")} successfull.", mode == (int)OperationMode.Update ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
-            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStatus.Finished, (int)createOperationStatus, ct);
+            await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully created queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. {(mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue")} successfull.", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
+            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)createOperationStatus, ct);
         }
 
         public async Task ExecuteMaintenance(SynchronizeMasterWithSlavesConfig syncConfig, MaintenanceModel maintenanceConfig, CancellationToken ct)
@@ -449,7 +449,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             // is. The master-or-single check and the Errors initialisation below are skipped.
             if(Watchdoc.MailBoxService.IsModeMailbox)
             {
-                var mailboxResult = await Watchdoc.MailBoxService.IndirectGet(Guid.NewGuid().ToString(), serverId, (int)QueueOperationModeNextGen.GET_PRINTER_SETTINGS, null, new JsonObject() { { "Id", id } }, ct);
+                var mailboxResult = await Watchdoc.MailBoxService.IndirectGet(Guid.NewGuid().ToString(), serverId, Const.OP_GET_PRINTER_VM, null, new JsonObject() { { "Id", id } }, ct);
                 return mailboxResult.As<Watchdoc.Printing.TelemetryModel.Wmps.ManualTriggerAutoInstallPopupViewModel>();
             }
 

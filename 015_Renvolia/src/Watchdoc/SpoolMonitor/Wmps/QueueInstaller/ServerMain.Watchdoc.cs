@@ -30,10 +30,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 		/// an int. On a handled failure the params hold only OperationId, and the operation is
 		/// marked aborted in most such cases.
 		/// </summary>
-		public async Task<(CreateQueueParams, string?, int)> StartCreateQueueOperation(
-			CreateQueueRequest createQueueRequest, string originServerId,
+		public async Task<(CreateQueueParams, string?, int)> StartUpdateQueueOperation(
+			CreateQueueRequest createQueueRequest, string id, string originServerId, CancellationToken ct,
 			string userName, string? driverName, string? driverVersion,
-			bool calculateOwnConfig, CancellationToken ct)
+			bool calculateOwnConfig)
 		{
 			// Numeric levels passed to WriteLogAsync: 4 for progress, 5 for failures.
 			const int infoLogLevel = 4;
@@ -74,16 +74,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			//log modification message
 
 			var modification = createQueueRequest.ServerId != originServerId
-				? ProcessExecutionType.TransfertPrinterQueue
+				? Const.OP_MOVE_UNIT
 				: createQueueRequest.IsLightModification
-					? ProcessExecutionType.LightPrinterQueueConfigModif // light modification
-					: ProcessExecutionType.CreatePrinterQueue; //queue modification is the same as creating a new queue, the modif mode is included in the request;
+					? Const.OP_EDIT_LIGHT_UNIT // light modification
+					: Const.OP_ADD_UNIT; //queue modification is the same as creating a new queue, the modif mode is included in the request;
 
 
 			//set log label
-			string logLabel = modification == ProcessExecutionType.LightPrinterQueueConfigModif
+			string logLabel = modification == Const.OP_EDIT_LIGHT_UNIT
 				? "Light printer queue config modification"
-				: modification == ProcessExecutionType.CreatePrinterQueue
+				: modification == Const.OP_ADD_UNIT
 					? "Queue modification (will delete and recreate printer queue)"
 					: string.Format(
 						"Transfert queue '{0}' from '{1}' to '{2}' command with params: {3}",
@@ -95,7 +95,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			// The operation is created before the target is checked, so every later failure can be
 			// logged against operationId. When no server matched, the host name and server id are
 			// stored as null.
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)modification, ct, userName + ";" + createQueueRequest.PrinterName, description: $"{logLabel} executing on master with command: '{createQueueRequest}'", targetHostName: target?.DnsAlias, targetServerId: target?.Id);
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)modification, ct, userName + ";" + createQueueRequest.PrinterName, firstMessage: $"{logLabel} executing on master with command: '{createQueueRequest}'", serverFqdn: target?.DnsAlias, serverId: target?.Id);
 
 			// A lookup message is kept at info level even when a target was found, since GetServer
 			// may still have resolved a server.
@@ -110,7 +110,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					$"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorName}'", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
 
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
 				return (
 					new CreateQueueParams { OperationId = operationId },
@@ -126,7 +126,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				if (createQueueRequest.LightQueueModification == null)
 				{
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Received Light modification request but LightQueueModification is null!", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
-					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but LightQueueModification is null!", (int)modification);
 				}
 
@@ -136,7 +136,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				if (LightQueueModification == string.Empty)
 				{
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Received Light modification request but no modification found!", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
-					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but no modification found!", (int)modification);
 				}
 
@@ -215,7 +215,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					"No printer template referencing printer model '" + createQueueRequest.Model + "' found.", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
 
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
 				return (
 					new CreateQueueParams { OperationId = operationId },
@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			{
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId,
 					"[DriverLookup] A match has been found for model name '" + createQueueRequest.Model + "' but DriverStore doest not have corresponding driver '" + driver.ModelInfos.DriverName + "' in version '" + driver.ModelInfos.DriverVersion + "'", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 				return (
 					new CreateQueueParams { OperationId = operationId },
 					"[DriverLookup] A match has been found for model name '" + createQueueRequest.Model + "' but DriverStore does not have corresponding driver '" + driver.ModelInfos.DriverName + "' in version '" + driver.ModelInfos.DriverVersion + "'",
@@ -372,7 +372,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					// Any failure while fetching aborts the whole operation. Going on without the
 					// printer's own file would drop its configuration.
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while trying to get dat file from printer. Operation aborted. Error was: '" + ex.Message + "'. Stacktrace: '" + ex.StackTrace + "'", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
-					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)ProcessExecutionStep.Aborted, (int)ProcessExecutionStatus.Failed, ct);
+					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
 					return (
 						new CreateQueueParams { OperationId = operationId },
