@@ -1417,7 +1417,7 @@ namespace Renvolia.Authentication
 		/// <param name="email">Email du user</param>
 		/// <param name="culture">Culture voulue (null pour utiliser la culture par d√©faut)</param>
 		/// <returns></returns>
-		public Token CreateFakeToken(string domain, string user, string fullname, string station, string email, string culture)
+		public Token CreateFakeToken(string domain, string user, string fullname = null, string station = null, string email = null, string culture = null)
 		{
 			Token token = Token.Create(culture);
 			// A given domain is uppercased, while the default directory name is used as

@@ -575,6 +575,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		public MailBoxService MailBoxService { get; set; }
 
+		/// <summary>The servers that queues are created on, as the direct calls and the mailbox reach them.</summary>
+		public WmpsServersDispatcher WmpsServersDispatcher => new WmpsServersDispatcher(this);
+
+		public WmpsServersDispatcher MailboxServersDispatcher => this.WmpsServersDispatcher;
+
 		#endregion
 
 		#region OperationStarter Service

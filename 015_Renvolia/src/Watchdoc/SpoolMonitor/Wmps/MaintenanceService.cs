@@ -1027,7 +1027,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						// creation still goes ahead.
 						if (result.Response.HasBody)
 						{
-							var messageResult = CrystalJson.Deserialize<List<MaintenanceTaskResult>>(result.Response.Body);
+							var messageResult = CrystalJson.Deserialize<List<MaintenanceTaskResult>>(result.Response.Body.ToStringUtf8());
 							if (Sioux.IsInfo)
 							{
 								Sioux.Info("Maintenance Operation Details:");

@@ -270,7 +270,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					try
 					{
 						//First uninstall if already installed
-						WesActionReport uninstallReport = await Watchdoc.WesDeploymentService.UninstallWesAsync(WesForcedLanguages.none, forcedId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
+						WesActionReport uninstallReport = await Watchdoc.WesDeploymentService.UninstallWesAsync(0, forcedId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
 						if (uninstallReport.IsSuccess)
 						{
 							if (uninstallReport.Reports != null && uninstallReport.Reports.Count > 0)
@@ -400,7 +400,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 									logs.Add($"{str}. Pushing Wes...");
 									// The install gets a one-minute cancellation. Its failure is
 									// reported as progress and never thrown.
-									var report = await Watchdoc.WesDeploymentService.InstallWesAsync(WesForcedLanguages.none, forcedId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
+									var report = await Watchdoc.WesDeploymentService.InstallWesAsync(0, forcedId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
 									if (report.IsSuccess)
 									{
 										Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = lightQueueModificationValues.WesId });
@@ -941,7 +941,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 							{
 								var str = triesCount > 1 ? $"Able to reach the remote address '{monitoring}' after {triesCount} tries, awaited {sw.Elapsed.Seconds} seconds" : $"Remote address '{monitoring}' is reachable";
 								logs.Add($"{str}. Pushing Wes...");
-								var report = await Watchdoc.WesDeploymentService.InstallWesAsync(WesForcedLanguages.none, queueId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
+								var report = await Watchdoc.WesDeploymentService.InstallWesAsync(0, queueId, false, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
 								if (report.IsSuccess)
 								{
 									

@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			// copied from the remote answer.
 			var result = new QueuesConfigs
 			{
-				DefaultQueuePnpConfig = QueueInstallerService.GetDefaultPnpConfig(),
+				DefaultQueuePnpConfig = this.GetDefaultPnpConfig(),
 				Errors = new List<string>(),
 			};
 

@@ -86,7 +86,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			await SendFeedbackRecursiveInternal(wesTaskReport, ++depth);
 		}
 
-		private async Task SendCreateQueueFeedbacked(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
+		private async Task ApplyConfig(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)
 		{
 			await SendFeedback($"Looking config file to apply of type '{createQueueParameters.Driver.ModelDescription?.ConfigType}'", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
 

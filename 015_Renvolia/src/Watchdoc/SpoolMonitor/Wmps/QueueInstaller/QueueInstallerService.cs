@@ -34,7 +34,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			this.Clock = clock ?? SystemClock.Instance;
 			RandomNameGenerator = new RandomNameGenerator();
 			RandomNameGenerator.Init();
-			this.DeclareQueueInWatchdocService = new Wmps.DeclareQueueInWatchdocService(Watchdoc);
+			this.DeclareQueueInWatchdocService = new DeclareQueueInWatchdocService(Watchdoc);
 			this.MaintenanceService = new MaintenanceService(Watchdoc);
 		}
 
@@ -104,9 +104,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				string configType;
 
 				if (Sioux.IsInfo) Sioux.Info($"Trying to get DriverStore Properties for queue '{id}'");
-				// update: true asks for fresh driver-store details rather than cached ones. On
+				// forceRefresh: true asks for fresh driver-store details rather than cached ones. On
 				// failure, driver and config both stay unknown.
-				bool gotDriverStoreProperties = queue.TryGetDriverStoreProperties(out Win32PlatformProperties properties, out DeviceResources details, update: true);
+				bool gotDriverStoreProperties = queue.TryGetDriverStoreProperties(out Win32PlatformProperties properties, out DeviceResources details, forceRefresh: true);
 				if (gotDriverStoreProperties)
 				{
 					if (Sioux.IsInfo) Sioux.Info($"Successfully retrieved DriverStore Properties for queue '{id}'");
@@ -326,7 +326,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
 			string driverName, driverVersion;
 			if (Sioux.IsInfo) Sioux.Info($"Trying to get DriverStore Properties for queue '{id}'");
-			if (queue.TryGetDriverStoreProperties(out Win32PlatformProperties properties, out DeviceResources details, update: true))
+			if (queue.TryGetDriverStoreProperties(out Win32PlatformProperties properties, out DeviceResources details, forceRefresh: true))
 			{
 				if (Sioux.IsInfo) Sioux.Info($"Successfully retrieved DriverStore Properties for queue '{id}'");
 				if (properties.DriverPackage == "driver_64")
