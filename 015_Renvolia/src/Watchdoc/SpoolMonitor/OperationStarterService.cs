@@ -43,9 +43,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			Init();
 		}
 
-		public Task LogInfo(string operationId, string message, CancellationToken ct, string source = null)
+		/// <summary>Logs an information of the operation; <paramref name="endOperation"/> also ends it (step 4) with its success status</summary>
+		public async Task LogInfo(string operationId, string message, CancellationToken ct, string source = null, bool endOperation = false)
 		{
-			return WriteLog(operationId, message, source, 4, ct);
+			await WriteLog(operationId, message, source, 4, ct);
+			if (endOperation && Guid.TryParse(operationId, out var id))
+			{
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(id, 4, 19, ct);
+			}
 		}
 
 		/// <summary>Logs an error of the operation; <paramref name="endOperation"/> also ends it (step 4) without its success status</summary>

@@ -645,7 +645,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			List<InfInfosDriverName>? infsInfoDriverName;
 			try
 			{
-				infsInfoDriverName = (await Watchdoc.DriverStore.GetPackageInfos(package, user: user, mimeType: "application/x-zip-compressed", mimeContext: "pnp", ct)).InfFiles;
+				infsInfoDriverName = (await this.CheckDriverAsync(package, user, ct)).Drivers;
 			}
 			catch (Exception e)
 			{

@@ -1,7 +1,12 @@
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 {
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 	using System;
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Security.Cryptography;
+	using System.Text;
 	using System.Text.RegularExpressions;
 
 	/// <summary>Provides help for driver installing.</summary>
@@ -55,6 +60,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
 			// Only ASCII letters and digits survive, so "Queue-1 b" gives "QUEUE1B".
 			return UniversalQueueIdRegex.Replace(queueName, string.Empty).ToUpper();
+		}
+
+		/// <summary>Sums up the INF files found in a driver archive.</summary>
+		/// <param name="archChecksum">SHA-1 (hexadecimal) of each INF's archive path, driver name and version, one INF a line.</param>
+		/// <param name="archSize">Number of INF files.</param>
+		public static void GetSimplifiedInformation(List<InfInfosDriverName> infs, out string archChecksum, out long archSize)
+		{
+			Contract.NotNull(infs, "infs");
+
+			archSize = infs.Count;
+			using (var sha1 = SHA1.Create())
+			{
+				var lines = string.Join("\n", infs.Select(inf => inf.RelativePathToArchive + "|" + inf.DriverName + "|" + inf.Version));
+				archChecksum = BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(lines))).Replace("-", string.Empty);
+			}
 		}
 	}
 }

@@ -96,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await Watchdoc.MailBoxService.EnqueueMultiple(
 						operationId.ToString(),
 						otherServers,
-						(int)ServerMailboxCommands.PrinterDiscovery,
+						OperationKind.Ipp.Scanning,
 						user,
 						JsonObject.FromObject(new OwnNetworkDiscoveryRequest
 						{
@@ -254,10 +254,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 								// any tag matches an ignored tag, case-insensitively. A null
 								// ignoredSubnetTags makes Intersect throw, which aborts the whole
 								// range build through the catch below.
-								if (siteSubnet.tags == null || !siteSubnet.tags.Intersect(ignoredSubnetTags, StringComparer.OrdinalIgnoreCase).Any())
+								if (siteSubnet.Item2 == null || !siteSubnet.Item2.Intersect(ignoredSubnetTags, StringComparer.OrdinalIgnoreCase).Any())
 								{
-									subnetLog.Add(siteSubnet.subnetCidr);
-									ipRanges.Add(new IpRange(null, siteSubnet.subnetCidr,
+									subnetLog.Add(siteSubnet.Value);
+									ipRanges.Add(new IpRange(null, siteSubnet.Value,
 										new RangeOptions {GeoSite = geoSite.Id}));
 								}
 							}
@@ -273,12 +273,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 							{
 								foreach (var childSubnet in children.Subnets)
 								{
-									if (childSubnet.tags == null || !childSubnet.tags.Intersect(ignoredSubnetTags, StringComparer.OrdinalIgnoreCase).Any())
+									if (childSubnet.Item2 == null || !childSubnet.Item2.Intersect(ignoredSubnetTags, StringComparer.OrdinalIgnoreCase).Any())
 									{
-										subnetLog.Add(childSubnet.subnetCidr);
+										subnetLog.Add(childSubnet.Value);
 										// Child subnets are tagged with the child's id, so found
 										// printers get the child location.
-										ipRanges.Add(new IpRange(null, childSubnet.subnetCidr,
+										ipRanges.Add(new IpRange(null, childSubnet.Value,
 											new RangeOptions {GeoSite = children.Id}));
 									}
 								}
