@@ -150,6 +150,12 @@ namespace Renvolia.Collections.Vectors
 			return m_buffer;
 		}
 
+		/// <summary>Retourne une copie des données du vecteur.</summary>
+		public byte[] ToByteArray()
+		{
+			return m_buffer.GetBytes();
+		}
+
 		/// <summary>Lecture de la valeur à un index donné du vecteur</summary>
 		/// <param name="index">Index de la valeur à lire</param>
 		/// <returns>Valeur à l'index</returns>

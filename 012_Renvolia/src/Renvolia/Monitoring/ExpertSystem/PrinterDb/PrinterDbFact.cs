@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Renvolia.Collections.Tuples;
 using Renvolia.Serialization.Json;
 
 namespace Renvolia.Monitoring.ExpertSystem.PrinterDb

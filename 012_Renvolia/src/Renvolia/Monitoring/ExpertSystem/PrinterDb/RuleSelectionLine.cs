@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Renvolia.Collections.Tuples;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
