@@ -38,16 +38,4 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 		bool TrySetPublishResultCallback(Guid hostId, Action<Guid, DetectedHostValues> callback);
 		void AddNewHostCallback(Action<DeviceSnapshot> callback);
 	}
-
-	/// <summary>
-	/// Implicit values 0–2 follow declared order; inserting a member renumbers later ones.
-	/// </summary>
-	public enum ScannerStatus
-	{
-		Starting,
-		Ready,
-		Scanning,
-		/// <summary>Ready for a scan</summary>
-		Idle = Ready
-	}
 }

@@ -43,7 +43,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			var printerDb = MemoryPrinterDb.CreateDefault();
 			NetworkScanner = new ScanExpertSystem(nbScanWorker,
 				new IoManagerStore(TaskScheduler.Default, new IoStateStore(printerDb)), printerDb,
-				RulesHelpers.GetDefaultRules());
+				RulesHelpers.GetDefaultRules(), CancellationToken.None);
 		}
 
 		public ScanExpertSystem NetworkScanner { get; }
