@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.Serialization;
 using NodaTime;
@@ -189,6 +190,7 @@ namespace Renvolia.Serialization.Json
 				if (type == typeof(DateTimeOffset)) return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 				if (type == typeof(TimeSpan)) return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
 				if (type == typeof(Guid)) return Guid.Parse(text);
+				if (type == typeof(IPAddress)) return IPAddress.Parse(text);
 				if (type == typeof(byte[])) return Convert.FromBase64String(text);
 				if (type == typeof(Instant)) return InstantPattern.ExtendedIso.Parse(text).GetValueOrThrow();
 				if (type == typeof(OffsetDateTime)) return OffsetDateTimePattern.ExtendedIso.Parse(text).GetValueOrThrow();

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using NodaTime;
 using NodaTime.Text;
@@ -39,6 +40,7 @@ namespace Renvolia.Serialization.Json
 				case DateTimeOffset d: writer.WriteValue(d.ToString("o", CultureInfo.InvariantCulture)); return;
 				case TimeSpan t: writer.WriteValue(t.ToString("c", CultureInfo.InvariantCulture)); return;
 				case Guid g: writer.WriteValue(g); return;
+				case IPAddress ip: writer.WriteValue(ip.ToString()); return;
 				case byte[] bytes: writer.WriteValue(Convert.ToBase64String(bytes)); return;
 				case Instant i: writer.WriteValue(InstantPattern.ExtendedIso.Format(i)); return;
 				case OffsetDateTime o: writer.WriteValue(OffsetDateTimePattern.ExtendedIso.Format(o)); return;
