@@ -8,6 +8,7 @@ using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
+using Renvolia.Runtime.Comparison;
 
 namespace Renvolia.WES.Scan
 {

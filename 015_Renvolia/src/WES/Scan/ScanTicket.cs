@@ -41,6 +41,9 @@ namespace Renvolia.WES.Scan
 			public static readonly string PostProcessingCommand = "PostProcessingCommand";
 		}
 
+		/// <summary>Status of a ticket stored when its scan is started</summary>
+		public const string STATUS_STARTED = "Started";
+
 		private  JsonObject m_content;
 
 		public ScanTicket()

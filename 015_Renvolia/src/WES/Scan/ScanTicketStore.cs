@@ -137,7 +137,7 @@ namespace Renvolia.WES.Scan
 				if (dateIndex != null)
 				{
 					bool shouldDelete = false;
-					await this.JsonDb.AddOrUpdateAsync(dateIndex, () => null, (array, created) =>
+					await this.JsonDb.AddOrUpdateAsync<JsonArray>(dateIndex, () => null, (array, created) =>
 					{
 						if (!created)
 						{

@@ -9,6 +9,7 @@ namespace Renvolia.WES.Scan.Controllers
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Authentication;
+	using Renvolia.Collections;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
@@ -841,7 +842,7 @@ namespace Renvolia.WES.Scan.Controllers
 			{
 				switch (selectedDestination.SelectedDestinationType)
 				{
-					case DestinationType.Email:
+					case DestinationType.Mail:
 					{
 						var scanToMail = selectedDestination.Mail;
 						fileName = scanToMail?.FileName.As<string>();

@@ -215,6 +215,27 @@ namespace Renvolia.WES.Scan.HP
         public TextPhotoOptimization TextPhotoOptimization;
 
         /// <summary>
+        /// Values of a scan ticket's options that the user's settings leave unset: no adjustment,
+        /// the device's own color mode, a PDF file, misfeed detection kept on. The options whose
+        /// values the code does not name keep their enum's default.
+        /// </summary>
+        public const int DefaultBackgroundCleanup = 0, DefaultContrastAdjustment = 0, DefaultDarknessAdjustment = 0, DefaultSharpnessAdjustment = 0;
+        public const OnOff DefaultBlankImageRemoval = OnOff.Off, DefaultEnableJobAssembly = OnOff.Off, DefaultMissfeedDetectionMode = OnOff.On;
+        public const ScanColorMode DefaultColorMode = ScanColorMode.Auto;
+        public const FileType DefaultFileType = FileType.Pdf;
+        public const CropMode DefaultCropMode = default;
+        public const ColorDropoutMode DefaultColorDropoutMode = default;
+        public const ScanDuplexFormat DefaultDuplexFormat = default;
+        public const MediaOrientation DefaultMediaOrientation = default;
+        public const MediaSize DefaultMediaSize = default;
+        public const MediaSource DefaultMediaSource = default;
+        public const MediaWeightAdjustment DefaultMediaWeightAdjustment = default;
+        public const OutputQuality DefaultOutputQuality = default;
+        public const PlexMode DefaultPlexMode = default;
+        public const ScanResolution DefaultResolution = default;
+        public const TextPhotoOptimization DefaultTextPhotoOptimization = default;
+
+        /// <summary>
         /// Serialize a numeric value between range to its corresponding xml enumerated value
         /// Those Num enumerated values have all the same name Value[x] where x in [min, max]
         /// </summary>

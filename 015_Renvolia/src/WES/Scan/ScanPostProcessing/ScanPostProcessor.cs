@@ -159,12 +159,12 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 
 		protected Task StoreReference(DocumentReference reference, CancellationToken ct)
 		{
-			return this.JsonDb.SetAsync<DocumentReference>(reference.PostProcessingId, reference, cancellationToken: ct);
+			return this.JsonDb.SetAsync<DocumentReference>(reference.PostProcessingId, reference, ct);
 		}
 
 		protected Task<DocumentReference> GetDocumentReference(string docId, CancellationToken ct)
 		{
-			return this.JsonDb.GetAsync<DocumentReference>(docId, cancellationToken: ct);
+			return this.JsonDb.GetAsync<DocumentReference>(docId, ct);
 		}
 
 		public abstract Task StartPostProcessing(string ticketId, string fileId, string fileName, JsonObject scanSettings, Stream fileContent, CancellationToken ct);

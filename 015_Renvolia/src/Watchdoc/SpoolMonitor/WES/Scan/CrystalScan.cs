@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				this.Crystal.OutputLicenseInfo(sb);
 				this.Crystal.OutputRolesInfo(sb, token);
 
-				this.Crystal.Directories.OutputListDirectoriesInfo(sb);
+				this.Crystal.Directories.OutputListDirectoriesInfo(sb, false);
 				OutputListScanDestinationsInfo(sb, token.Culture);
 
 				var res = s_builder.CloseResponse(sb);
@@ -100,7 +100,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				this.Crystal.OutputLicenseInfo(sb);
 				this.Crystal.OutputRolesInfo(sb, token);
 
-				this.Crystal.Directories.OutputListDirectoriesInfo(sb);
+				this.Crystal.Directories.OutputListDirectoriesInfo(sb, false);
 				OutputListScanDestinationsInfo(sb, token.Culture);
 
 				var res = s_builder.CloseResponse(sb);

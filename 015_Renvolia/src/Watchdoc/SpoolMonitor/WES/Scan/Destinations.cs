@@ -393,7 +393,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 					// A blank domain falls back to the default directory. For example, ("",
 					// "Scanners") becomes DefaultDirectory + "\Scanners".
 					string fqdn = directory + "\\" + member;
-					if (context.Authentication.IsMemberOf(token, fqdn)) return true;
+					if (context.Authentication.IsMemberOf(token, fqdn, Renvolia.Authentication.LoginOptions.None)) return true;
 				}
 			}
 

@@ -576,9 +576,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 
 			if (!Context.Authentication.Login(
 					token,
-					login: scanTicket.UserLogin,
+					name: scanTicket.UserLogin,
 					domain: scanTicket.UserDomain,
-					loginOptions: LoginOptions.None))
+					options: LoginOptions.None))
 			{
 				token = null;
 				return false;

@@ -1,0 +1,7 @@
+namespace Renvolia.WES.Scan.HP
+{
+	/// <summary>Language of the text recognition of a scan. The member names are the text sent and read on the wire; the code names none of the device's values, so none is declared.</summary>
+	public enum OcrLanguage
+	{
+	}
+}
