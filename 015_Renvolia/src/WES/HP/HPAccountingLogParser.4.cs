@@ -22,7 +22,7 @@ namespace Renvolia.WES.HP
 			};
 
 			// node.Counter must be enumerable, and a null value fails at the foreach.
-			foreach (var counterNode in (IEnumerable)node.Counter)
+			foreach (dynamic counterNode in (IEnumerable)node.Counter)
 			{
 
 				var counter = new Counter
@@ -38,7 +38,7 @@ namespace Renvolia.WES.HP
 
 			// Counters inside a group are read the same way as top-level ones but are kept only in
 			// their group.
-			foreach (var counterGroupNode in (IEnumerable)node.CounterGroup)
+			foreach (dynamic counterGroupNode in (IEnumerable)node.CounterGroup)
 			{
 
 				var counterGroup = new CounterGroup
@@ -47,7 +47,7 @@ namespace Renvolia.WES.HP
 					Counters = new List<Counter>()
 				};
 
-				foreach (var cg in (IEnumerable)counterGroupNode.Counter)
+				foreach (dynamic cg in (IEnumerable)counterGroupNode.Counter)
 				{
 
 					var counter = new Counter

@@ -422,7 +422,7 @@ namespace Renvolia.WES.HP
 			if (soapResponse.ResultFault != null)
 			{
 				// WS Authentication is activated (wrong login or pass)?
-				if(soapResponse.ProtocolVersion == SoapProtocolVersion.V11
+				if(soapResponse.ProtocolVersion == SoapProtocolVersion.Soap11
 				   && string.Equals(soapResponse.ResultFault.ReasonText, "Invalid user name/password combination"))
 				{
 					return (null, HPSoapCommunicationStatus.WrongAdminLoginAndOrAdminPassword);
@@ -449,7 +449,7 @@ namespace Renvolia.WES.HP
 			var url = this.RootUrl + soapCommand.UrlPath;
 			var client = new SoapClient(url)
 			{
-				ProtocolVersion = Renvolia.Web.Soap.SoapProtocolVersion.V12,
+				ProtocolVersion = Renvolia.Web.Soap.SoapProtocolVersion.Soap12,
 				IncludeWsaHeaders = true,
 				ContentType = "application/soap+xml",
 				Timeout = timeoutMs != null ? TimeSpan.FromMilliseconds(timeoutMs.Value) : TimeSpan.Zero

@@ -997,7 +997,7 @@ namespace Renvolia.WES.HP
 					WebApplication = new HPSoapMessageBuilder.WebResource()
 					{
 						Binding = HPSoapMessageBuilder.WebApplicationBinding.Plain,
-						Uri = new Uri(device.BuildUriForAuth(enableSignout: true))
+						Uri = new Uri(device.BuildUriForAuth(isDefaultPage: true))
 					}
 				},
 				Icon = !string.IsNullOrEmpty(resourceName) ? ReadResource(resourceName) : null,

@@ -323,13 +323,13 @@ namespace Renvolia.WES.HP
 			app.Dispatcher.RegisterController(cvf);
 
 			// Every file in these mapped folders gets the same one-hour value from the delegate.
-			app.Dispatcher.MapFolder(virtualPath: "~/Content/Images", filePath: null, vdir: null, content => TimeSpan.FromHours(1), provider: new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(HPHelper).Assembly));
-			app.Dispatcher.MapFolder(virtualPath: "~/Content/ScanImages", filePath: null, vdir: null, content => TimeSpan.FromHours(1), provider: new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(HPHelper).Assembly));
+			app.Dispatcher.MapFolder(path: "~/Content/Images", alias: null, name: null, content => TimeSpan.FromHours(1), contentProvider: new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V30", typeof(HPHelper).Assembly));
+			app.Dispatcher.MapFolder(path: "~/Content/ScanImages", alias: null, name: null, content => TimeSpan.FromHours(1), contentProvider: new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(HPHelper).Assembly));
 
 			// Requests under ~/Content/HP/ScanImages are served from ~/Content/V30/ScanImages in
 			// the HP site resources.
 			app.Dispatcher.MapFolder("~/Content/HP/ScanImages", "~/Content/V30/ScanImages", null, content => TimeSpan.FromHours(1),
-				provider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.HP.SiteRoot", typeof(HPHelper).Assembly));
+				contentProvider: new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.HP.SiteRoot", typeof(HPHelper).Assembly));
 
 			app.Dispatcher.MapFolder("~/Content/Fonts", null, null, content => TimeSpan.FromHours(1), new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.Scan", typeof(HPHelper).Assembly));
 			app.Dispatcher.MapFolder("~/Content/V20", null, null, content => TimeSpan.FromHours(1));
@@ -440,7 +440,7 @@ namespace Renvolia.WES.HP
 			// A queue that is missing locally, or is only a local proxy, is looked up through the
 			// cluster's proxy queue manager. The cluster result replaces the local one even when
 			// nothing is found, so a local proxy queue can turn into null here.
-			if (queue == null || queue.Type == Watchdoc.HAL.QueueType.ProxyQueue)
+			if (queue == null || queue.Type == Watchdoc.HAL.QueueType.Proxy)
 			{
 				// With no proxy queue manager, a local proxy queue is kept as is and is then
 				// judged by the JobQueue check below.

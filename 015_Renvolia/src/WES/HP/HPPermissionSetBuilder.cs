@@ -273,9 +273,9 @@ namespace Renvolia.WES.HP
 				{
 					switch (right)
 					{
-						case Rights.Large:
+						case var r when r == Rights.LargeFormat:
 							break; // Nothing for now
-						case Rights.Access:
+						case var r when r == Rights.Access:
 							// Every user reaching this loop holds Access, so this group applies to
 							// all non-admin users.
 							if (availablePermissions.Contains(Permissions.JobStatus) && !customAlwaysLocked.Contains(Permissions.JobStatus))
@@ -307,7 +307,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.AppGallery);
 							}
 							break;
-						case Rights.Print:
+						case var r when r == Rights.Print:
 							// The Watchdoc pull-print menu is still granted only if the device
 							// reports it.
 							if (availablePermissions.Contains(Permissions.WatchdocPullPrint) && !customAlwaysLocked.Contains(Permissions.WatchdocPullPrint))
@@ -327,7 +327,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.PrintQualityMenu);
 							}
 							break;
-						case Rights.Copy:
+						case var r when r == Rights.Copy:
 							if (availablePermissions.Contains(Permissions.Copy) && !customAlwaysLocked.Contains(Permissions.Copy))
 							{
 								res.Add(Permissions.Copy);
@@ -353,7 +353,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.LoadCopyQuickSet);
 							}
 							break;
-						case Rights.Scan:
+						case var r when r == Rights.Scan:
 							if (availablePermissions.Contains(Permissions.WatchdocScan) && !customAlwaysLocked.Contains(Permissions.WatchdocScan))
 							{
 								res.Add(Permissions.WatchdocScan);
@@ -383,7 +383,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.Scanshare);
 							}
 							break;
-						case Rights.Fax:
+						case var r when r == Rights.Fax:
 							if (availablePermissions.Contains(Permissions.Fax) && !customAlwaysLocked.Contains(Permissions.Fax))
 							{
 								res.Add(Permissions.Fax);
@@ -393,7 +393,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.LoadFaxQuickSet);
 							}
 							break;
-						case Rights.Scan2UsbStick:
+						case var r when r == Rights.ScanToUsb:
 							if (availablePermissions.Contains(Permissions.SaveToUSB) && !customAlwaysLocked.Contains(Permissions.SaveToUSB))
 							{
 								res.Add(Permissions.SaveToUSB);
@@ -411,7 +411,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.LoadScan2UsbQuickSet);
 							}
 							break;
-						case Rights.Scan2Email:
+						case var r when r == Rights.Scan2Email:
 							if (availablePermissions.Contains(Permissions.EMail) && !customAlwaysLocked.Contains(Permissions.EMail))
 							{
 								res.Add(Permissions.EMail);
@@ -441,7 +441,7 @@ namespace Renvolia.WES.HP
 								res.Add(Permissions.AbilityToEditTheBodyOfAnEMail);
 							}
 							break;
-						case Rights.Scan2Smb:
+						case var r when r == Rights.Scan2Smb:
 							if (availablePermissions.Contains(Permissions.SaveToNetworkFolder) && !customAlwaysLocked.Contains(Permissions.SaveToNetworkFolder))
 							{
 								res.Add(Permissions.SaveToNetworkFolder);
@@ -462,7 +462,7 @@ namespace Renvolia.WES.HP
 						// Colour is separate from Copy and Print. A user with Copy but not Color
 						// gets the copy app without MakeAColorCopy, unless the guest or
 						// always-granted lists supply it.
-						case Rights.Color:
+						case var r when r == Rights.Color:
 							if (availablePermissions.Contains(Permissions.MakeAColorCopy) && !customAlwaysLocked.Contains(Permissions.MakeAColorCopy))
 							{
 								res.Add(Permissions.MakeAColorCopy);

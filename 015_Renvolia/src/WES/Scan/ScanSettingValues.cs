@@ -342,6 +342,16 @@ namespace Renvolia.WES.Scan
 			};
 		}
 
+		/// <summary>
+		/// A closed set whose default is the given value rather than an index: the value must be in
+		/// the list for the set to be valid.
+		/// </summary>
+		public static ScanSettingValues FromValues<T>(List<T> values, T defaultValue, bool shouldBeDisplayed = true, int? displayPosition = null)
+		{
+			Contract.NotNull(values, nameof(values));
+			return FromValues(values.Select(v => JsonValue.FromValue(v)).ToList(), shouldBeDisplayed, JsonValue.FromValue(defaultValue), displayPosition);
+		}
+
 		public static ScanSettingValues FromRange(int min, int max, bool shouldBeDisplayed = true, int? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
 		{
 			return FromRange(

@@ -17,5 +17,7 @@ namespace Renvolia.Watchdoc.Profiles
 		public static readonly string Fax = "fax";
 		public static readonly string ScanToUsb = "scan2usb";
 		public static readonly string UsbPrint = "printfromusb";
+		public static readonly string Scan2Email = "scan2email";
+		public static readonly string Scan2Smb = "scan2smb";
 	}
 }

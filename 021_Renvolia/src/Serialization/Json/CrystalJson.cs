@@ -190,6 +190,12 @@ namespace Renvolia.Serialization.Json
 			return Bind<T>(Parse(jsonText, settings), resolver, autoBind);
 		}
 
+		/// <summary>Reads UTF-8 JSON bytes into an instance of <typeparamref name="T"/> (null bytes read as a missing document)</summary>
+		public static T Deserialize<T>(byte[] jsonBytes, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, bool autoBind = true)
+		{
+			return Bind<T>(Parse(jsonBytes, settings), resolver, autoBind);
+		}
+
 		/// <summary>Reads a JSON file into an instance of <typeparamref name="T"/></summary>
 		/// <param name="autoBind">If false, the class id of the document is not used to choose the type: it is bound as <typeparamref name="T"/></param>
 		public static T LoadFrom<T>(string path, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null, bool autoBind = true)

@@ -61,7 +61,7 @@ namespace Renvolia.WES.HP.Controllers
 			// request thread.
 			HPSession = (HPSessionHandler) HPHelper.GetSessionHandler(Watchdoc, sessionId, Cancellation).GetAwaiter().GetResult();
 			
-			HPSession.Logger.DumpSoapRequest(WesTraceLevel.API, Request, includeHeaders: false);
+			HPSession.Logger.DumpSoapRequest(WesTraceLevel.API, Request, false);
 			return null;
 		}
 
@@ -73,7 +73,7 @@ namespace Renvolia.WES.HP.Controllers
 				var soapResult = result as DspSoapResult;
 				if (soapResult != null)
 				{
-					HPSession.Logger.DumpSoapResponse(WesTraceLevel.API, soapResult, remoteAddress: Response.RemoteAddress);
+					HPSession.Logger.DumpSoapResponse(WesTraceLevel.API, soapResult, Response.RemoteAddress);
 				}
 			}
 

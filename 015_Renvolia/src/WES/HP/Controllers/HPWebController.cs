@@ -71,7 +71,7 @@ namespace Renvolia.WES.HP.Controllers
 			if (string.IsNullOrEmpty(session.ScreenResolution))
 			{
 				HPScreenDetector detector = new HPScreenDetector();
-				session.ScreenResolution = detector.ExtractScreenName(Request, screenSizeNameDefaut: "WJ15");
+				session.ScreenResolution = detector.ExtractScreenName(Request, screenSizeDefault: "WJ15");
 			}
 
 			// Lowercased here, but UsePrefix compares ignoring case. "wj40" gives names such as
@@ -143,7 +143,7 @@ namespace Renvolia.WES.HP.Controllers
 				return redirect;
 			}
 
-			(var _ , int nbJobs) = await session.GetUserJobsSorted(filter: string.Empty, offset: 0, count: 0, cancellationToken:  Cancellation );
+			(var _ , int nbJobs) = await session.GetUserJobsSorted(sortKey: string.Empty, from: 0, count: 0, ct:  Cancellation );
 
 			// The job query above asks for zero items. Only its total count is used here, and the
 			// returned list is discarded.

@@ -79,6 +79,46 @@ namespace Renvolia.WES.HP.SoapManagement
 			return EnumerateOwnedAccessoryRecords(response);
 		}
 
+		/// <summary>
+		/// Parses the reply of GetOwnedAccessoryRecords, one record per OwnedAccessoryRecord in
+		/// reply order; a record gets a callback only when it names one.
+		/// </summary>
+		public static List<HPSoapMessageBuilder.OwnedAccessoryRecord> EnumerateOwnedAccessoryRecords(SoapRequest getOwnedAccessoryRecordsRequest)
+		{
+			dynamic parsedResult = getOwnedAccessoryRecordsRequest.ResultMessage.Body.GetOwnedAccessoryRecordsResponse;
+
+			var records = new List<HPSoapMessageBuilder.OwnedAccessoryRecord>();
+
+			foreach (dynamic ownedAccessoryRecord in parsedResult.GetOwnedAccessoryRecordsResult.OwnedAccessoryRecord)
+			{
+				var record = new HPSoapMessageBuilder.OwnedAccessoryRecord()
+				{
+					VendorId = ownedAccessoryRecord.vendorId,
+					ProductId = ownedAccessoryRecord.productId,
+					SerialNumber = ownedAccessoryRecord.serialNumber,
+					ServerContextId = ownedAccessoryRecord.serverContextId
+				};
+
+				dynamic callback = ownedAccessoryRecord.callback;
+				Uri callbackUri = ToUri(callback.uri);
+				if (callbackUri != null)
+				{
+					HPSoapMessageBuilder.TryParse((string) callback.binding, out HPSoapMessageBuilder.WebApplicationBinding binding);
+					record.Callback = new HPSoapMessageBuilder.WebResourceWithTimeout()
+					{
+						Uri = callbackUri,
+						Binding = binding,
+						ConnectionTimeout = callback.connectionTimeout,
+						ResponseTimeout = callback.responseTimeout
+					};
+				}
+
+				records.Add(record);
+			}
+
+			return records;
+		}
+
 		#endregion
 
 		#endregion

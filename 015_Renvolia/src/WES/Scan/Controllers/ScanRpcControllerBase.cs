@@ -175,7 +175,7 @@ namespace Renvolia.WES.Scan.Controllers
 			return res;
 		}
 
-		protected DspJsonResult Error(WesError error, string callback, HttpStatusCode statusCode = 0)
+		protected DspJsonResult Error(WesError error, string callback = null, HttpStatusCode statusCode = 0)
 		{
 			// Zero means the status is derived from the error code: ServerError and ConfigError
 			// give 500, AuthenticationError gives 401, InvalidRequest and InvalidOperation give
