@@ -393,10 +393,10 @@ namespace Renvolia.WES.Scan
 
 		/// <summary>
 		/// A missing or JSON null default always turns on CanBeNull, so a range built without a
-		/// default passes IsValid.
+		/// default passes IsValid. Without a type, the range takes any number between its bounds.
 		/// </summary>
-		public static ScanSettingValues FromRange(JsonNumber min, JsonNumber max, bool shouldBeDisplayed, JsonValue defaultValue, ScanSettingType rangeSettingType,
-			bool canBeNull, int? displayPosition = null)
+		public static ScanSettingValues FromRange(JsonNumber min, JsonNumber max, bool shouldBeDisplayed = true, JsonValue defaultValue = null, ScanSettingType rangeSettingType = ScanSettingType.RangeFloat,
+			bool canBeNull = false, int? displayPosition = null)
 		{
 			return new ScanSettingValues()
 			{
