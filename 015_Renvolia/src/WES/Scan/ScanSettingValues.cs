@@ -342,6 +342,16 @@ namespace Renvolia.WES.Scan
 			};
 		}
 
+		/// <summary>
+		/// A closed set whose default is the given value rather than an index: the value must be in
+		/// the list for the set to be valid.
+		/// </summary>
+		public static ScanSettingValues FromValues<T>(List<T> values, T defaultValue, bool shouldBeDisplayed = true, int? displayPosition = null)
+		{
+			Contract.NotNull(values, nameof(values));
+			return FromValues(values.Select(v => JsonValue.FromValue(v)).ToList(), shouldBeDisplayed, JsonValue.FromValue(defaultValue), displayPosition);
+		}
+
 		public static ScanSettingValues FromRange(int min, int max, bool shouldBeDisplayed = true, int? defaultValue = null, bool canBeNull = false, int? displayPosition = null)
 		{
 			return FromRange(
@@ -383,10 +393,10 @@ namespace Renvolia.WES.Scan
 
 		/// <summary>
 		/// A missing or JSON null default always turns on CanBeNull, so a range built without a
-		/// default passes IsValid.
+		/// default passes IsValid. Without a type, the range takes any number between its bounds.
 		/// </summary>
-		public static ScanSettingValues FromRange(JsonNumber min, JsonNumber max, bool shouldBeDisplayed, JsonValue defaultValue, ScanSettingType rangeSettingType,
-			bool canBeNull, int? displayPosition = null)
+		public static ScanSettingValues FromRange(JsonNumber min, JsonNumber max, bool shouldBeDisplayed = true, JsonValue defaultValue = null, ScanSettingType rangeSettingType = ScanSettingType.RangeFloat,
+			bool canBeNull = false, int? displayPosition = null)
 		{
 			return new ScanSettingValues()
 			{

@@ -9,6 +9,7 @@ namespace Renvolia.WES.Scan.Controllers
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Renvolia.Authentication;
+	using Renvolia.Collections;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
@@ -174,7 +175,7 @@ namespace Renvolia.WES.Scan.Controllers
 			return res;
 		}
 
-		protected DspJsonResult Error(WesError error, string callback, HttpStatusCode statusCode = 0)
+		protected DspJsonResult Error(WesError error, string callback = null, HttpStatusCode statusCode = 0)
 		{
 			// Zero means the status is derived from the error code: ServerError and ConfigError
 			// give 500, AuthenticationError gives 401, InvalidRequest and InvalidOperation give
@@ -841,7 +842,7 @@ namespace Renvolia.WES.Scan.Controllers
 			{
 				switch (selectedDestination.SelectedDestinationType)
 				{
-					case DestinationType.Email:
+					case DestinationType.Mail:
 					{
 						var scanToMail = selectedDestination.Mail;
 						fileName = scanToMail?.FileName.As<string>();
