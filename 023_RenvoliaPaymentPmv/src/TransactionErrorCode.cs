@@ -11,6 +11,9 @@ namespace Renvolia.Payment.Pmv
 		AccountLocked,
 		OperationNotAllowed,
 		SystemFailure,
-		OperationAborted
+		OperationAborted,
+		PMV_NOT_FOUND,
+		PAYMENT_INITIATED,
+		NotEnoughMasters
 	}
 }

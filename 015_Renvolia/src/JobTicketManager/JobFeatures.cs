@@ -9,6 +9,8 @@ namespace Renvolia.JobTicketManager
 	[Flags]
 	public enum JobFeatures
 	{
+		/// <summary>No feature</summary>
+		None = 0,
 		/// <summary>Device MAY open the job preview</summary>
 		Preview = 1 << 0,
 		/// <summary>Device MUST NOT download files and WMUST wait for the job to be unblocked (= the user has selected options... somewhere!?)</summary>

@@ -519,7 +519,7 @@ namespace Renvolia.WES
 
 				if (t.Options != null && queue.IsSpoolTransformationEnabled)
 				{
-					var transformColor = iJob.SpoolTransformationTicket.ColorMode == TargetColorMode.Mono;
+					var transformColor = iJob.SpoolTransformationTicket.ColorMode == TargetColorMode.ForceMono;
 
 					//update job   
 					var (modifiedJobSpoolTransfoTicket, transformationCancellationReport) = iJob.SpoolTransformationTicket
@@ -565,7 +565,7 @@ namespace Renvolia.WES
 
 			if (!ignoreColorRights && !userRights.HasRight(Rights.Color, false) && queue.IsColorCapable)
 			{
-				localJobsToProcess = localJobsToProcess.Where(j => !j.GetIsColor(queue) || j.SpoolTransformationTicket?.ColorMode == TargetColorMode.Mono);
+				localJobsToProcess = localJobsToProcess.Where(j => !j.GetIsColor(queue) || j.SpoolTransformationTicket?.ColorMode == TargetColorMode.ForceMono);
 			}
 
 			var shadow = queue.Shadow;
@@ -605,7 +605,7 @@ namespace Renvolia.WES
 
 					var origin = (job.GlobalId, job.Title);
 
-					var result = await job.Unblock(keepJob: true, keepSource: true, queue, ct, StoreLatestSpoolStatus, DeleteSubscription);
+					var result = await job.Unblock(true, true, queue, ct, StoreLatestSpoolStatus, DeleteSubscription);
 					if (result.ResultJob != null)
 					{
 						FillResult(queue, result.ResultJob, origin, report);
@@ -823,7 +823,7 @@ namespace Renvolia.WES
 				}
 				else
 				{
-					var buffer = PreviewImageFilter.ConvertImageToRaw24(img);
+					var buffer = PreviewImageFilter.ConvertImageToRaw24(img, false);
 					dspResult = DspResult.AsBinary(buffer, mimeType);
 				}
 			}
@@ -856,14 +856,14 @@ namespace Renvolia.WES
 			Contract.NotNull(queue, nameof(queue));
 			transaction = null;
 			theJobs = jobs as List<Job> ?? jobs.ToList();
-			var result = TransactionErrorCode.SUCCESS;
+			var result = TransactionErrorCode.Success;
 
 			if (quotaEnabled && !wesAccounting)
 			{
 				result = DoPrintPayment(queue, theJobs, userToken, userAgent, izlyExtraAmount, izlySupportCode, izlySamDevice, out transaction);
 			}
 
-			if (result == TransactionErrorCode.SUCCESS)
+			if (result == TransactionErrorCode.Success)
 			{
 				report = null;
 				return true;
@@ -903,23 +903,23 @@ namespace Renvolia.WES
 							job.Document,
 							job.Token,
 							job.JobConfiguration,
-							(IFinishingCapabilities)queue.FinishingEditor.Capabilities,
+							queue.FinishingEditor.Capabilities,
 							forceEditionCheck,
 							jsonConfigFinising)
 						)
 					{
-						isColor = job.SpoolTransformationTicket.ColorMode == TargetColorMode.Mono;
+						isColor = job.SpoolTransformationTicket.ColorMode == TargetColorMode.ForceMono;
 
-						if (job.SpoolTransformationTicket.DuplexMode == DuplexMode.Duplex)
+						if (job.SpoolTransformationTicket.DuplexMode == DuplexMode.ForceDuplex)
 						{
 							isDuplex = true;
 						}
-						else if (job.SpoolTransformationTicket.DuplexMode == DuplexMode.Simplex)
+						else if (job.SpoolTransformationTicket.DuplexMode == DuplexMode.ForceSimplex)
 						{
 							isDuplex = false;
 						}
 
-						if (job.SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.CopiesSpecifiedIndividually)
+						if (job.SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies)
 						{
 							nbCopies = job.SpoolTransformationTicket.CopiesMode.NbCopies;
 						}
@@ -942,7 +942,7 @@ namespace Renvolia.WES
 			if (totalPrice <= 0)
 			{
 				// Nothing to pay
-				return TransactionErrorCode.SUCCESS;
+				return TransactionErrorCode.Success;
 			}
 
 			var doubleJob = new ExternalJob(queue, HALLogEntry.OnePageJob(false, false, "A4", "unknown"), userToken);
@@ -984,7 +984,7 @@ namespace Renvolia.WES
 			try
 			{
 				var result = pmv.DebitWithResult(totalPrice, false, izlyExtraAmount, izlySupportCode, izlySamDevice);
-				if (result.ErrorCode != TransactionErrorCode.SUCCESS)
+				if (result.ErrorCode != TransactionErrorCode.Success)
 				{
 					if (Sioux.IsAudit) Sioux.Audit(string.Format("Debit of {0}u failed for user '{1}': {2}", totalPrice, userToken.Account, result.ErrorCode), true);
 
@@ -1034,7 +1034,7 @@ namespace Renvolia.WES
 							{
 								it.UnblockCost = prices[i];
 
-								var tmpTransaction = new Renvolia.Payment.Pmv.TransactionResult() { ErrorCode = TransactionErrorCode.SUCCESS };
+								var tmpTransaction = new Renvolia.Payment.Pmv.TransactionResult() { ErrorCode = TransactionErrorCode.Success };
 
 								var tmpRemaining = it.UnblockCost;
 
@@ -1184,20 +1184,20 @@ namespace Renvolia.WES
 				if (doubleAccount == null)
 				{
 					transaction = this.Context.Statistics.TransactionPerform(userToken, "PMV" + pmv.Code, userToken.Domain + "\\" + userToken.Name, totalPrice,
-						amoutOfMoneyBeforePayment, pmv.Value, "PRINTING", TransactionOperationCode.Payment, userIP: userToken.IP, userAgent: userAgent);
+						amoutOfMoneyBeforePayment, pmv.Value, "PRINTING", TransactionOperationCode.Payment, ip: userToken.IP, userAgent: userAgent);
 				}
 				else
 				{
 					if (Math.Abs(totalMoneyB - doubleAccount.First.Value) > double.Epsilon)
 					{
 						transaction = this.Context.Statistics.TransactionPerform(userToken, "PMV" + doubleAccount.First.Code, userToken.Domain + "\\" + userToken.Name, totalMoneyB - doubleAccount.First.Value,
-						totalMoneyB, doubleAccount.First.Value, "PRINTING", TransactionOperationCode.Payment, userIP: userToken.IP, userAgent: userAgent);
+						totalMoneyB, doubleAccount.First.Value, "PRINTING", TransactionOperationCode.Payment, ip: userToken.IP, userAgent: userAgent);
 					}
 
 					if (totalPaperB > doubleAccount.Second.Value)
 					{
 						transaction = this.Context.Statistics.TransactionPerform(userToken, "PMV" + doubleAccount.Second.Code, userToken.Domain + "\\" + userToken.Name, totalPaperB - doubleAccount.Second.Value,
-						totalPaperB, doubleAccount.Second.Value, "PRINTING", TransactionOperationCode.Payment, userIP: userToken.IP, userAgent: userAgent);
+						totalPaperB, doubleAccount.Second.Value, "PRINTING", TransactionOperationCode.Payment, ip: userToken.IP, userAgent: userAgent);
 					}
 
 				}
@@ -1207,7 +1207,7 @@ namespace Renvolia.WES
 				Sioux.Error("Failed to register the payment transaction while unblock jobs for " + userToken, ex);
 			}
 
-			return TransactionErrorCode.SUCCESS;
+			return TransactionErrorCode.Success;
 		}
 
 
@@ -1509,10 +1509,10 @@ namespace Renvolia.WES
 						foreach (var jr in jrArray.AsObjects(nullIfMissing: true))
 						{
 							var hal = jr.As<HALLogEntry>();
-							var wesJobFeatures = jr.Get<WesJobFeatures>(nameof(Job.JobFeatures));
+							var wesJobFeatures = jr.Get<WesJobFeatures>("JobFeatures");
 							var jobFinishingOptions = jr.Get<JobFinishingOptions>(nameof(Job.SpoolTransformationTicket)) ?? new JobFinishingOptions();
 
-							var job = new Job(this.Context, queue, hal, token, wesJobFeatures, cmp: true);
+							var job = new Job(this.Context, queue, hal, token, wesJobFeatures, useLogKey: true);
 							job.SpoolTransformationTicket = jobFinishingOptions;
 
 							theJobs.Add(job);
@@ -1525,10 +1525,10 @@ namespace Renvolia.WES
 						foreach (var jr in notCompArray.AsObjects(nullIfMissing: true))
 						{
 							var hal = jr.As<HALLogEntry>();
-							var wesJobFeatures = jr.Get<WesJobFeatures>(nameof(Job.JobFeatures));
+							var wesJobFeatures = jr.Get<WesJobFeatures>("JobFeatures");
 							var jobFinishingOptions = jr.Get<JobFinishingOptions>(nameof(Job.SpoolTransformationTicket));
 
-							var job = new Job(this.Context, queue, hal, token, wesJobFeatures, cmp: true);
+							var job = new Job(this.Context, queue, hal, token, wesJobFeatures, useLogKey: true);
 
 							job.SpoolTransformationTicket = jobFinishingOptions;
 
@@ -1696,9 +1696,9 @@ namespace Renvolia.WES
 						return null;
 					}
 
-					var wesJobFeatures = jr.Get<WesJobFeatures>(nameof(Job.JobFeatures));
+					var wesJobFeatures = jr.Get<WesJobFeatures>("JobFeatures");
 
-					return new Job(this.Context, queue, hal, userToken, wesJobFeatures, cmp: true);
+					return new Job(this.Context, queue, hal, userToken, wesJobFeatures, useLogKey: true);
 				}
 			}
 			catch (Exception e) when (!e.IsFatalError())
@@ -1953,7 +1953,7 @@ namespace Renvolia.WES
 				return Array.Empty<IServerView>();
 			}
 
-			return localMs.DomainController.FindMembers(anyMask: false, onlyIdle: false, onlyLicensed: false, purpose: null).Where(
+			return localMs.DomainController.FindMembers(false, false, false, null).Where(
 				// Filter server list based on the JobTicketManager
 				candidate => (candidates == null || candidates.Contains(candidate.Id))
 			).ToArray();

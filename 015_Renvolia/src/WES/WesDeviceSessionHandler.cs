@@ -478,7 +478,7 @@ namespace Renvolia.WES
 				if (Sioux.IsWarning) Sioux.Warning("Could not retrieve template[PT_QUEUE_USAGE] on device " + this.QueueId);
 				throw new InvalidOperationException("Could not retrieve template for queue[" + this.QueueId + "]");
 			}
-			var rights = new Persona(this.Context.Profiles.GetTemplate("PT_QUEUE_USAGE"), token, this.Queue);
+			var rights = new Persona(this.Context.Profiles.GetTemplate("PT_QUEUE_USAGE"), token, this.Queue, null);
 
 			// on donne tous les droits d'administrateur pour le moment...
 			foreach (var right in template.Rights)
@@ -693,7 +693,7 @@ namespace Renvolia.WES
 							// For example, a balance of 1200 with 900 used leaves 300, and 3.00 is
 							// added to the refreshed quota below.
 							izlyAmount -= quotaRebalanceRes.IzlyAmountUsed;
-							UpdateSession(izlyAmount: izlyAmount.Value);
+							UpdateSession(null, null, null, izlyAmount.Value);
 
 							//Attention : si le quota_avant -9 et izlyAmount 8 , amountNeededForRegularisation est de 900. On rajoute donc seulement 8 centimes pour atteindre -0,01
 							user.Quota = this.GetQuota("copy");
@@ -915,7 +915,7 @@ namespace Renvolia.WES
 				// check password code
 				if (mode == LoginMode.loginpin)
 				{
-					var result = await this.Context.Directories.ValidatePinCodeAsync(token, password, checkLinks: false, ct);
+					var result = await this.Context.Directories.ValidatePinCodeAsync(token, password, false, ct);
 					switch (result)
 					{
 						case CodeValidationResult.Valid:
@@ -946,7 +946,7 @@ namespace Renvolia.WES
 				}
 				if(mode == LoginMode.loginprintpass)
 				{
-					var result = await this.Context.Directories.ValidatePrintPassAsync(token, password, checkLinks: false, ct);
+					var result = await this.Context.Directories.ValidatePrintPassAsync(token, password, false, ct);
 					switch (result)
 					{
 						case CodeValidationResult.Valid:
@@ -1080,7 +1080,7 @@ namespace Renvolia.WES
 				if (codeType == "PIN")
 				{
 					// check pin
-					var result = await this.Context.Directories.ValidatePinCodeAsync(token, code, checkLinks: false, ct);
+					var result = await this.Context.Directories.ValidatePinCodeAsync(token, code, false, ct);
 					if (result != CodeValidationResult.Valid)
 					{
 						return (false, result.ToString());
@@ -1089,7 +1089,7 @@ namespace Renvolia.WES
 				else if (codeType == "PRINTPASS")
 				{
 					// check print pass code
-					var result = await this.Context.Directories.ValidatePrintPassAsync(token, code, checkLinks: false, ct);
+					var result = await this.Context.Directories.ValidatePrintPassAsync(token, code, false, ct);
 					if (result != CodeValidationResult.Valid)
 					{
 						return (false, result.ToString());
@@ -1775,7 +1775,7 @@ namespace Renvolia.WES
 						job.CutPagesColorCount = performed.ColorPagesDeleted;
 					}
 
-					var res = await job.Unblock(batch: true,transaction:  true, this.Queue, ct, this.StoreLatestSpoolStatus, this.DeleteSubscription);
+					var res = await job.Unblock(true, true, this.Queue, ct, this.StoreLatestSpoolStatus, this.DeleteSubscription);
 					// The subscription is keyed by spooler id so DeleteSubscription can find and
 					// dispose it.
 					if (res is { Subscription: not null, SpoolerId: not null })
@@ -1837,7 +1837,7 @@ namespace Renvolia.WES
 			}
 			// Ids whose job is not found are still passed on, and are also appended to
 			// FailedJobIds afterwards.
-			var report = await EditPayAndUnblock(jobFinishing,printAllIfEmpty:false, ct, default, applySuggestion: false);
+			var report = await EditPayAndUnblock(jobFinishing, false, ct, default, false);
 			if (notFoundJobs.Count > 0)
 			{
 				report.FailedJobIds.AddRange(notFoundJobs);
@@ -2032,7 +2032,7 @@ namespace Renvolia.WES
 			if (spooler is null) return;
 
 			// cancel the current ongoing spool
-			await spooler.CancelSpool(this.QueueId, spoolId, notify: true, ct);
+			await spooler.CancelSpool(this.QueueId, spoolId, true, ct);
 
 			// mark the queue as OK
 			spooler.SetQueueOk(this.QueueId);
@@ -2242,7 +2242,7 @@ namespace Renvolia.WES
 		{
 			this.Queue.ConfigNode.SetBoolean("netpod/wes/traces/enabled", enabled);
 			this.Queue.ConfigNode.SetString("netpod/wes/traces/level", "All");
-			this.Queue.BumpVersion();
+			this.Queue.BumpVersion(false);
 			return Task.CompletedTask;
 		}
 
@@ -2464,14 +2464,14 @@ namespace Renvolia.WES
 							{
 								// when no section is required, load the the first children directly to fill the naviguation buttons instead of making and extra request
 								codes = hds.ListCodesUnder(
-									root: null,
-									options: null,
+									null,
+									null,
 									view,
-									skip: 0, take: 32767,
+									0, 32767,
 									out var childrenCount,
-									recurse: false,
-									statusFilter: SelectableStatus.SelectableOrHasChild,
-									checkUserAccess: true
+									false,
+									SelectableStatus.SelectableOrHasChild,
+									true
 								)!;
 
 								if (childrenCount > this.WesInstance.MaxCodesDisplayed)
@@ -2529,7 +2529,7 @@ namespace Renvolia.WES
 			{
 				case SqlHierarchicalDataSource hds:
 					// List codes under root and start recursion process into SQL server to bring back tree on server
-					var codes = hds.ListCodesUnder(root: null, this.CodesOptions, (IHierarchicalDataSourceView?) this.DataSourceWrapper?.UserView, offset, count, out total, recurse: false, statusFilter: SelectableStatus.SelectableOrHasChild, checkUserAccess: true);
+					var codes = hds.ListCodesUnder(null, this.CodesOptions, (IHierarchicalDataSourceView?) this.DataSourceWrapper?.UserView, offset, count, out total, false, SelectableStatus.SelectableOrHasChild, true);
 					result = codes?.ToList(x => (BillingCode) x);
 					break;
 				case IListableDataSource lds:
@@ -2559,7 +2559,7 @@ namespace Renvolia.WES
 				return [];
 			}
 
-			var lastCodes = this.Context.LastSelectedBillingCodes.GetCurrentValues(token.Account);
+			var lastCodes = this.Context.LastSelectedBillingCodes.GetCurrentValues(token.Account, false);
 			Contract.Assert(this.DataSourceWrapper != null);
 			// Recent codes keep their stored order. Codes that are unselectable or deleted are
 			// dropped before taking nbCodes.
@@ -2665,7 +2665,7 @@ namespace Renvolia.WES
 			try
 			{
 				this.CopyAccount = GetUserPMV(this.UserToken, new ExternalJob(this.Queue, HALLogEntry.CopyJob(false, false, "A4"), this.UserToken), 0);
-				this.PrintAccount = GetUserPMV(this.UserToken, new ExternalJob(this.Queue, HALLogEntry.OnePageJob(false, false, "A4"), this.UserToken), 0);
+				this.PrintAccount = GetUserPMV(this.UserToken, new ExternalJob(this.Queue, HALLogEntry.OnePageJob(false, false, "A4", "print"), this.UserToken), 0);
 			}
 			catch (Exception ex)
 			{
@@ -2726,7 +2726,7 @@ namespace Renvolia.WES
 
 			// filter pages
 			var program = new JobProcessingProgram();
-			program.AddCommand(JobProcessingCommand.SelectPages, selected);
+			program.AddCommand(JobProcessingCommand.DeletePages, selected);
 
 			if (!job.ProcessProgram(program, this.IsSpoolTransformationEnabled, this.WesInstance.WesAccounting))
 			{
@@ -2768,8 +2768,8 @@ namespace Renvolia.WES
 			if (!loginResult.IsSuccess(out var token, out _))
 				return null;
 
-			// The recreated session is registered with ownSession: false.
-			return await this.Context.WesActiveSessionManager.AddNewSession(this.QueueId, token, ct, ownSession: false);
+			// The recreated session is registered with jobSession: false.
+			return await this.Context.WesActiveSessionManager.AddNewSession(this.QueueId, token, ct, jobSession: false);
 		}
 
 		/// <summary>
@@ -2913,7 +2913,7 @@ namespace Renvolia.WES
 			// value is 900.
 			var izlyAmountForRegul = Math.Abs((int)KTL.Round2Dec(user.Quota.Amount * 100));
 
-			var results = await this.Context.Izly!.DebitUserAccount(izlySamDevice, izlySupport, izlyAmountForRegul, ct: ct)!;
+			var results = await this.Context.Izly!.DebitUserAccount(izlySamDevice, izlySupport, izlyAmountForRegul, 1, ct)!;
 
 			// This branch runs when at least one debit result carries an error label. Accounts are
 			// then credited only for the results that succeeded. A DoublePmv is credited only when
@@ -2966,7 +2966,7 @@ namespace Renvolia.WES
 						var rebalanceResultA = (PerformQuotaTransaction(token, doublePmv.First.Id, Math.Abs(doublePmv.First.Value)));
 						var rebalanceResultB = (PerformQuotaTransaction(token, doublePmv.Second.Id, Math.Abs(doublePmv.Second.Value)));
 
-						if (rebalanceResultA == TransactionErrorCode.Ok)
+						if (rebalanceResultA == TransactionErrorCode.Success)
 						{
 							if (Sioux.IsInfo) Sioux.Info($"User: '{user.Domain}/{user.Login}' account quota: '{QuotaId}' have been regularized with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
 						}
@@ -2975,7 +2975,7 @@ namespace Renvolia.WES
 							if (Sioux.IsError) Sioux.Error($"User: '{user.Domain}/{user.Login}' account quota: '{QuotaId}' regularization failed with error: '{rebalanceResultA}' with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
 						}
 
-						if (rebalanceResultB == TransactionErrorCode.Ok)
+						if (rebalanceResultB == TransactionErrorCode.Success)
 						{
 							if (Sioux.IsInfo) Sioux.Info($"User: '{user.Domain}/{user.Login}' account quota: '{QuotaId}' have been regularized with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
 						}
@@ -3002,7 +3002,7 @@ namespace Renvolia.WES
 					errorCode = PerformQuotaTransaction(token, sqlAccount.Id, Math.Abs(user.Quota.Amount));
 				}
 
-				if (errorCode == TransactionErrorCode.Ok)
+				if (errorCode == TransactionErrorCode.Success)
 				{
 					if (Sioux.IsInfo) Sioux.Info($"User: '{user.Domain}/{user.Login}' account quota: '{QuotaId}' have been regularized with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
 				}
@@ -3041,8 +3041,8 @@ namespace Renvolia.WES
 			if (this.Context.Statistics.IsReady && !this.Context.Statistics.IsReadOnly)
 				transaction = this.Context.Statistics.TransactionStart(account.UserDomain, account.UserName, token.FullName, origine, destination, -cost, account.Value, account.Value + cost, comment, TransactionOperationCode.Transfert, token.IP, Renvolia.Oem.Misc.UserAgent);
 
-			var rebalanceResult = account.Credit(cost, reportTransaction: true);
-			if (rebalanceResult != TransactionErrorCode.Ok)
+			var rebalanceResult = account.Credit(cost, true);
+			if (rebalanceResult != TransactionErrorCode.Success)
 			{
 				transaction?.Abort(rebalanceResult.ToString());
 				Sioux.Error($"An error occured while {(cost < 0 ? $"debitting" : $"creditting")} {cost} units on quota #{account.Id} of user {account.UserDomain}\\{account.UserName}: {rebalanceResult} ! Transaction has been canceled.");
@@ -3096,7 +3096,7 @@ namespace Renvolia.WES
 			if (!error)
 			{
 				if (Sioux.IsDebug) Sioux.Debug($"Izly balance for user: '{login}' received. Got: '{support.iSolde}'.");
-				UpdateSession(izlyAmount: support.iSolde);
+				UpdateSession(null, null, null, support.iSolde);
 				return support.iSolde;
 			}
 

@@ -13,7 +13,8 @@ namespace Renvolia.FinishingEdition
 	{
 		AsIs = 0,
 		ForceNbCopies = 1,
-		SuggestNbCopies = 2
+		SuggestNbCopies = 2,
+		Undefined = 3
 	}
 
 	public enum TargetColorMode
@@ -33,6 +34,8 @@ namespace Renvolia.FinishingEdition
 		SuggestSimplex = 4,
 		ConvertToDuplex = 5,
 		ConvertToSimplex = 6,
+		Undefined = 7,
+		Mixed = 8,
 	}
 
 	public enum PlexingMode

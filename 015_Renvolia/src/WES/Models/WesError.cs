@@ -264,5 +264,11 @@ namespace Renvolia.WES.Models
                     return new InvalidOperationException(Code + ": " + Message + (Reason == null ? string.Empty : "\r\nReason: " + Reason));
             }
         }
+
+        /// <summary>Wraps the error as the 'Error' member of a response body, as the WES controllers answer their errors</summary>
+        public object AsSmartError()
+        {
+            return new { Error = this };
+        }
     }
 }

@@ -308,9 +308,9 @@ namespace Renvolia.WES.Models
 				IsUnblockable = true,
 				IsDeletable = true,
 				IsEditable = string.Equals(job.SpoolFormat, "PJL/PCL-XL", StringComparison.OrdinalIgnoreCase),
-				CanChangeCopies = (outQueue?.IsSpoolTransformationEnabled ?? true) && (caps.CanChangeCopies(job.Document, job.SpoolFormat) && job.SpoolTransformationTicket.CopiesMode.Mode != NbCopiesMode.Undefined),
-				CanForceMono = (outQueue?.IsSpoolTransformationEnabled ?? true) && caps.CanForceMono(job.Document, job.SpoolFormat) && job.SpoolTransformationTicket.ColorMode != TargetColorMode.Mono,
-				CanChangeDuplexMode = (outQueue?.IsSpoolTransformationEnabled ?? true) && (caps.CanChangeDuplexMode(job.Document, job.SpoolFormat) && job.SpoolTransformationTicket.DuplexMode != DuplexMode.Undefined && job.SpoolTransformationTicket.DuplexMode != DuplexMode.Mixed),
+				CanChangeCopies = (outQueue?.IsSpoolTransformationEnabled ?? true) && (caps.CanChangeCopies(job.Document, job.SpoolFormat, null) && job.SpoolTransformationTicket.CopiesMode.Mode != NbCopiesMode.Undefined),
+				CanForceMono = (outQueue?.IsSpoolTransformationEnabled ?? true) && caps.CanForceMono(job.Document, job.SpoolFormat) && job.SpoolTransformationTicket.ColorMode != TargetColorMode.ForceMono,
+				CanChangeDuplexMode = (outQueue?.IsSpoolTransformationEnabled ?? true) && (caps.CanChangeDuplexMode(job.Document, job.SpoolFormat, null) && job.SpoolTransformationTicket.DuplexMode != DuplexMode.Undefined && job.SpoolTransformationTicket.DuplexMode != DuplexMode.Mixed),
 			};
 
 			// The warning fires only when transformation is enabled, so a disabled queue logs
@@ -342,9 +342,9 @@ namespace Renvolia.WES.Models
 				IsDeletable     = true,
 				IsEditable      = string.Equals(job.SpoolFormat, "PJL/PCL-XL", StringComparison.OrdinalIgnoreCase),
 
-				CanChangeCopies = targetQueue.IsSpoolTransformationEnabled && caps.CanChangeCopies(job.Document, job.SpoolFormat),
+				CanChangeCopies = targetQueue.IsSpoolTransformationEnabled && caps.CanChangeCopies(job.Document, job.SpoolFormat, null),
 				CanForceMono = targetQueue.IsSpoolTransformationEnabled && caps.CanForceMono(job.Document, job.SpoolFormat),
-				CanChangeDuplexMode = targetQueue.IsSpoolTransformationEnabled && caps.CanChangeDuplexMode(job.Document, job.SpoolFormat)
+				CanChangeDuplexMode = targetQueue.IsSpoolTransformationEnabled && caps.CanChangeDuplexMode(job.Document, job.SpoolFormat, null)
 			};
 
 			if (Sioux.IsWarning) // Pour faciliter le debug : on va toujours tirer un warning si l'une des capacités de chargement est false

@@ -470,7 +470,7 @@ namespace Renvolia.WES.Web
 			}
 
 			var jobProgram = new JobProcessingProgram();
-			jobProgram.AddCommand(JobProcessingCommand.RetainPages, pagesToRetain);
+			jobProgram.AddCommand(JobProcessingCommand.DeletePages, pagesToRetain);
 
 			if (!job.ProcessProgram(jobProgram, this.WesSession.IsSpoolTransformationEnabled, this.Instance.WesAccounting))
 			{

@@ -76,7 +76,7 @@ namespace Renvolia.WES.Web
 						}
 						case FinishingOption.ChangeCopies:
 						{
-							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.Specified, NbCopies = modification.NbCopies };
+							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.ForceNbCopies, NbCopies = modification.NbCopies };
 							break;
 						}
 						case FinishingOption.ChangeJobName:
@@ -93,7 +93,7 @@ namespace Renvolia.WES.Web
 						{
 							// Color can only switch a job to colour; nothing here selects
 							// monochrome.
-							editing.ColorMode = TargetColorMode.Color;
+							editing.ColorMode = TargetColorMode.AsIs;
 							break;
 						}
 						case FinishingOption.DeletePages:
@@ -105,12 +105,12 @@ namespace Renvolia.WES.Web
 						// whichever comes last in the list decides long or short edge.
 						case FinishingOption.ToDuplexLongEdge:
 						{
-							editing.DuplexMode = DuplexMode.LongEdge;
+							editing.DuplexMode = DuplexMode.ForceDuplex;
 							break;
 						}
 						case FinishingOption.ToDuplexShortEdge:
 						{
-							editing.DuplexMode = DuplexMode.ShortEdge;
+							editing.DuplexMode = DuplexMode.ForceDuplex;
 							break;
 						}
 					}
@@ -217,7 +217,7 @@ namespace Renvolia.WES.Web
 						}
 					case FinishingOption.ChangeCopies:
 						{
-							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.Specified, NbCopies = modification.NbCopies };
+							editing.CopiesMode = new CopiesMode { Mode = NbCopiesMode.ForceNbCopies, NbCopies = modification.NbCopies };
 							break;
 						}
 					case FinishingOption.ChangeJobName:
@@ -232,7 +232,7 @@ namespace Renvolia.WES.Web
 						}
 					case FinishingOption.Color:
 						{
-							editing.ColorMode = TargetColorMode.Color;
+							editing.ColorMode = TargetColorMode.AsIs;
 							break;
 						}
 					case FinishingOption.DeletePages:
@@ -242,12 +242,12 @@ namespace Renvolia.WES.Web
 						}
 					case FinishingOption.ToDuplexLongEdge:
 						{
-							editing.DuplexMode = DuplexMode.LongEdge;
+							editing.DuplexMode = DuplexMode.ForceDuplex;
 							break;
 						}
 					case FinishingOption.ToDuplexShortEdge:
 						{
-							editing.DuplexMode = DuplexMode.ShortEdge;
+							editing.DuplexMode = DuplexMode.ForceDuplex;
 							break;
 						}
 				}

@@ -1228,7 +1228,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 				// Mono is forced when the spool ticket demands monochrome, or when the job
 				// configuration asks for mono and the device can force it. Otherwise null leaves
 				// the job's colour as it is.
-				bool? forceMono = transfTicket.ColorMode == TargetColorMode.MonochromeOnly ? true : null;
+				bool? forceMono = transfTicket.ColorMode == TargetColorMode.ForceMono ? true : null;
 				if (forceMono != true)
 				{
 					if (j.JobConfiguration.Mono == true && features.CanForceMono) forceMono = true;
@@ -1238,20 +1238,20 @@ namespace Renvolia.WES.Web.V30.Controllers
 				// job configuration can still turn false or null into true when it asks for ADF
 				// duplex or two-sided book and the duplex mode can be changed, so a configured
 				// duplex overrides a simplex ticket.
-				bool? forceDuplex = transfTicket.DuplexMode == DuplexMode.Simplex
+				bool? forceDuplex = transfTicket.DuplexMode == DuplexMode.ForceSimplex
 				                    	? false
-				                    	: (transfTicket.DuplexMode == DuplexMode.Duplex ? true : null);
+				                    	: (transfTicket.DuplexMode == DuplexMode.ForceDuplex ? true : null);
 				if (forceDuplex != true)
 				{
 					var plexingMode = j.JobConfiguration.PlexingMode;
-					if ((plexingMode == PlexingMode.AdfDuplex || plexingMode == PlexingMode.TwoSidedBook) && features.CanChangeDuplexMode)
+					if ((plexingMode == PlexingMode.DuplexLongEdge || plexingMode == PlexingMode.DuplexShortEdge) && features.CanChangeDuplexMode)
 						forceDuplex = true;
 				}
 
-				// Copies come from the ticket unless it says DoNotChange. In that case they come
+				// Copies come from the ticket unless it says AsIs. In that case they come
 				// from the job configuration when copies can be changed, and null keeps the job's
 				// own count in the cost.
-				int? nbCopies = transfTicket.CopiesMode.Mode == NbCopiesMode.DoNotChange ? null : transfTicket.CopiesMode.NbCopies;
+				int? nbCopies = transfTicket.CopiesMode.Mode == NbCopiesMode.AsIs ? null : transfTicket.CopiesMode.NbCopies;
 				if ( !nbCopies.HasValue && j.JobConfiguration.NbCopies != null && features.CanChangeCopies)
 					nbCopies = j.JobConfiguration.NbCopies;
 
@@ -1273,7 +1273,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 					Copies = nbCopies ?? (features.CanChangeCopies == false ? j.Copies : (j.JobConfiguration.NbCopies ?? j.Copies)),
 					IsColor = (features.CanForceMono && j.JobConfiguration.Mono == true) ? false : j.GetIsColor(this.Queue),
 					IsDuplex = (j.JobConfiguration.PlexingMode != null && features.CanChangeDuplexMode)
-					                      	? ((j.JobConfiguration.PlexingMode == PlexingMode.AdfDuplex || j.JobConfiguration.PlexingMode == PlexingMode.TwoSidedBook) ? true : false)
+					                      	? ((j.JobConfiguration.PlexingMode == PlexingMode.DuplexLongEdge || j.JobConfiguration.PlexingMode == PlexingMode.DuplexShortEdge) ? true : false)
 					                      	: j.GetIsDuplex(this.Queue),
 					Cost = (decimal) this.Queue.ComputeRealCost(j, forceMono, forceDuplex, nbCopies),
 					Price = priceSelector == null ? null : (decimal?)priceSelector(j),
@@ -1387,23 +1387,23 @@ namespace Renvolia.WES.Web.V30.Controllers
 			var wml = new WmlHelper(this.Culture, WmlMessages.GetResolver("wes_v3").GetLanguagePack(this.Culture));
 			var transfTicket = job.SpoolTransformationTicket ?? new JobFinishingOptions();
 			var features = job.ComputeJobFeatures(this.WesSession.Queue);
-			bool? forceMono = transfTicket.ColorMode == TargetColorMode.MonochromeOnly ? true : null;
+			bool? forceMono = transfTicket.ColorMode == TargetColorMode.ForceMono ? true : null;
 			if (forceMono != true)
 			{
 				if (job.JobConfiguration.Mono == true && features.CanForceMono) forceMono = true;
 			}
 
-			bool? forceDuplex = transfTicket.DuplexMode == DuplexMode.Simplex
+			bool? forceDuplex = transfTicket.DuplexMode == DuplexMode.ForceSimplex
 				                    	? false
-				                    	: (transfTicket.DuplexMode == DuplexMode.Duplex ? true : null);
+				                    	: (transfTicket.DuplexMode == DuplexMode.ForceDuplex ? true : null);
 			if (forceDuplex != true)
 			{
 				var plexingMode = job.JobConfiguration.PlexingMode;
-				if ((plexingMode == PlexingMode.AdfDuplex || plexingMode == PlexingMode.TwoSidedBook) && features.CanChangeDuplexMode)
+				if ((plexingMode == PlexingMode.DuplexLongEdge || plexingMode == PlexingMode.DuplexShortEdge) && features.CanChangeDuplexMode)
 					forceDuplex = true;
 			}
 
-			int? nbCopies = transfTicket.CopiesMode.Mode == NbCopiesMode.DoNotChange ? null : transfTicket.CopiesMode.NbCopies;
+			int? nbCopies = transfTicket.CopiesMode.Mode == NbCopiesMode.AsIs ? null : transfTicket.CopiesMode.NbCopies;
 			if ( !nbCopies.HasValue && job.JobConfiguration.NbCopies != null && features.CanChangeCopies)
 				nbCopies = job.JobConfiguration.NbCopies;
 
@@ -1422,7 +1422,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 				Copies = nbCopies ?? (features.CanChangeCopies == false ? job.Copies : (job.JobConfiguration.NbCopies ?? job.Copies)),
 				IsColor = (features.CanForceMono && job.JobConfiguration.Mono == true) ? false : job.GetIsColor(this.Queue),
 				IsDuplex = (job.JobConfiguration.PlexingMode != null && features.CanChangeDuplexMode)
-				                   	? ((job.JobConfiguration.PlexingMode == PlexingMode.AdfDuplex || job.JobConfiguration.PlexingMode == PlexingMode.TwoSidedBook) ? true : false)
+				                   	? ((job.JobConfiguration.PlexingMode == PlexingMode.DuplexLongEdge || job.JobConfiguration.PlexingMode == PlexingMode.DuplexShortEdge) ? true : false)
 				                   	: job.GetIsDuplex(this.Queue),
 				Cost = (decimal) this.Queue.ComputeRealCost(job, forceMono, forceDuplex, nbCopies),
 				Price = priceSelector == null ? null : (decimal?) priceSelector(job),
