@@ -50,7 +50,7 @@ namespace Renvolia.WES
                         // by the emptiness check below.
                         try
                         {
-                            userInfo = directory.GetUserInfo(search);
+                            userInfo = directory.GetUserInfo(search, LoginOptions.None);
                         }
                         catch (Exception ex)
                         {

@@ -322,7 +322,7 @@ namespace Renvolia.WES.Java
 						{
 							return this.Error(e);
 						}
-						if (vr != ValidationError.Ok) return this.Error(WesError.InvalidArgument("BillingCode", vr.ToString()));
+						if (vr != ValidationError.None) return this.Error(WesError.InvalidArgument("BillingCode", vr.ToString()));
 						// The code is remembered for the account and set on the token only after
 						// it validates.
 						Watchdoc.LastSelectedBillingCodes.AddItem(UserToken.Account, billingName);

@@ -220,7 +220,7 @@ namespace Renvolia.WES.Java
 			{
 				// This point is reached only when neither the parameter nor the extension gave a
 				// format. An Accept header with none of these three types leaves the format empty.
-				switch (this.Request.MatchBestMimeType("application/json", "text/xml", "text/plain"))
+				switch (this.Request.MatchBestMimeType(new[] { "application/json", "text/xml", "text/plain" }))
 				{
 					case "application/json": return "json";
 					case "text/xml": return "xml";

@@ -256,7 +256,7 @@ namespace Renvolia.WES.Java
 					{
 						try
 						{
-							var obj = query.ResultAsJsonObject(allowNulls: false);
+							var obj = query.ResultAsJsonObject(false);
 							var wesError = obj?.Get<WesError>("Error");
 							if (wesError != null)
 							{
@@ -927,7 +927,7 @@ namespace Renvolia.WES.Java
 			// Returns null when the device answers without a JSON body.
 			if (query.HasFailed || !query.Response.IsJsonBody) return null;
 
-			return query.ResultAsJsonObject(allowNulls: false);
+			return query.ResultAsJsonObject(false);
 		}
 
 		#endregion

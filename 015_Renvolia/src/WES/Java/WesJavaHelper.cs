@@ -131,7 +131,7 @@ namespace Renvolia.WES.Java
 			ct.ThrowIfCancellationRequested();
 
 			// get or create the queue associated with this device
-			var q = context.GetQueueByNetPodId(deviceId);
+			var q = context.GetQueueByNetPodId(deviceId, false);
 			// A missing queue or a Proxy queue is re-resolved through the proxy manager, but only
 			// when both ProxyQueueManager and JsonDbQueues exist.
 			if (q == null || q.Type == QueueType.Proxy)

@@ -83,7 +83,7 @@ namespace Renvolia.WES.Models
 		{
 		}
 
-		public WesDetailedUser([NotNull] Token token, Persona rights, int? fullNameMaxLength) : this(token, rights, false, fullNameMaxLength)
+		public WesDetailedUser([NotNull] Token token, Persona rights, int? fullNameMaxLength = null) : this(token, rights, false, fullNameMaxLength)
 		{
 		}
 

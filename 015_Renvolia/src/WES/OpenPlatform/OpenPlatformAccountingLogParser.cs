@@ -74,7 +74,7 @@ namespace Renvolia.WES.OpenPlatform
 						{
 							Sioux.Error("Error while parsing log entry from WES OpenPlatform device " + session.QueueId + ": " + soapMessage.BodyNode.OuterXml, e);
 						}
-						session.AddAccountingError(WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId);
+						session.AddAccountingError(WesDeviceSessionHandler.AccountingErrorType.Parsing, entry.JobId, null);
 					}
 				}
 			}

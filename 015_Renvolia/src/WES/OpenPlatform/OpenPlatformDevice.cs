@@ -246,7 +246,7 @@ namespace Renvolia.WES.OpenPlatform
 			// Soap must exist before ReadConfiguration runs, because that method writes its
 			// durations and clears its token.
 			this.Soap = new SoapActivity();
-			this.IsOki = session.WesInstance.Type == Watchdoc.HAL.InstanceType.WatchdocS;
+			this.IsOki = session.WesInstance.Type == Watchdoc.HAL.InstanceType.WesOkiOP;
 			this.CurrentSoapMessageBuilder = soapMessageBuilder;
 
 			ReadConfiguration(session);
@@ -658,7 +658,7 @@ namespace Renvolia.WES.OpenPlatform
 			var hardkeyString = configReader.HardKey;
 			HardKeys? hk = null;
 			// A hard key string that does not parse leaves CurrentHardKey null.
-			if(OpenPlatformSoapMessageBuilder.TryParse(hardkeyString, out var hardkey))
+			if(OpenPlatformSoapMessageBuilder.TryParse(hardkeyString, out HardKeys hardkey))
 			{
 				hk = hardkey;
 			}

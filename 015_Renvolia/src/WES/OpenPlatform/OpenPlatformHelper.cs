@@ -296,10 +296,10 @@ namespace Renvolia.WES.OpenPlatform {
 			// va chercher le Queue qui représente le Device
 			var queue = context.GetQueue(queueId);
 
-			// A queue of type Undefined is handled as missing. The proxy result then replaces it
-			// even when null. With no proxy manager, the Undefined queue goes on to the JobQueue
+			// A queue of type Invalid is handled as missing. The proxy result then replaces it
+			// even when null. With no proxy manager, the Invalid queue goes on to the JobQueue
 			// check.
-			if (queue == null || queue.Type == Renvolia.Watchdoc.HAL.QueueType.Undefined)
+			if (queue == null || queue.Type == Renvolia.Watchdoc.HAL.QueueType.Invalid)
 			{
 				// check with the proxies
 

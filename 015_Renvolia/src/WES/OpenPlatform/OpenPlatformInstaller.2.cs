@@ -145,9 +145,9 @@ namespace Renvolia.WES.OpenPlatform
 			if (soapResult.ResultFault != null)
 			{
 				success = false;
-				if (soapResult.ProtocolVersion == SoapProtocolVersion.V11)
+				if (soapResult.ProtocolVersion == SoapProtocolVersion.Soap11)
 					message = "Code=" + soapResult.ResultFault.FaultCode + " / FaultString=" + soapResult.ResultFault.ReasonText;
-				else if (soapResult.ProtocolVersion == SoapProtocolVersion.V12)
+				else if (soapResult.ProtocolVersion == SoapProtocolVersion.Soap12)
 					message = "Code=" + soapResult.ResultFault.FaultCode + " / SubCode=" + soapResult.ResultFault.Subcode + " / Reason=" + soapResult.ResultFault.ReasonText;
 			}
 			else if (soapResult.HasFailed)
@@ -167,7 +167,7 @@ namespace Renvolia.WES.OpenPlatform
 			do
 			{
 				await Task.Delay(TimeSpan.FromSeconds(3), ct);
-				settings = await SoapMessageParser.GetNetworkSetting(dev, logger, ct, forceRetrieveApplications: true);
+				settings = await SoapMessageParser.GetNetworkSetting(dev, logger, ct, includeDirectories: true);
 				retry++;
 			} while (settings == null && retry < 10);
 
@@ -190,7 +190,7 @@ namespace Renvolia.WES.OpenPlatform
 			Contract.NotNullOrEmpty(serverIp, nameof(serverIp));
 
 			var networkSettings = BuildInstallNetworkSettings(dev.Context, ldapBindCn, ldapBindPassword, ldapPort, ldapSsl, dev.SoapConfiguration.GetHttpPort(), dev.SoapConfiguration.GetSslPort(), serverIp);
-			var remoteSettings = await SoapMessageParser.GetNetworkSetting(dev, logger, ct, forceRetrieveApplications: true);
+			var remoteSettings = await SoapMessageParser.GetNetworkSetting(dev, logger, ct, includeDirectories: true);
 			return CheckNetworkSettings(remoteSettings, networkSettings, out var _);
 		}
 

@@ -143,7 +143,7 @@ namespace Renvolia.WES.OpenPlatform
 
 				var device = ((OpenPlatformSessionHandler)WesSession).OpenPlatformDevice;
 				var resp = await device.LoginAsync(
-					loginname: token.Name,
+					login: token.Name,
 					email: token.EMail,
 					quota: WesSession.Quota,
 					rights: userRight,
@@ -155,7 +155,7 @@ namespace Renvolia.WES.OpenPlatform
 				{
 					if (Sioux.IsWarning)
 						Sioux.Warning("error while performing MFP login : " + resp.Error?.Message);
-					return ToResponse(new RpcCallResponse { Success = false, Error = "ServerError", Message = resp.Error?.Message });
+					return ToResponse(new RpcCallResponse { Success = false, Error = "ServerError", Message = resp.Error?.Message }, null);
 				}
 				if (Sioux.IsInfo)
 				{

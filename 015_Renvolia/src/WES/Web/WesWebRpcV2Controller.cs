@@ -498,9 +498,9 @@ namespace Renvolia.WES.Web
 				// This path sets 400 regardless of m_useHttpStatusCode, unlike the other error
 				// paths.
 				Response.SetStatus(HttpStatusCode.BadRequest, "Id array is missing");
-				var response = WesJson(WesError.InvalidBody("no Ids given"), callback, JsonSettings);
-				this.DumpDspJsonResponse(response);
-				return response;
+				var errorResponse = WesJson(WesError.InvalidBody("no Ids given"), callback, JsonSettings);
+				this.DumpDspJsonResponse(errorResponse);
+				return errorResponse;
 			}
 
 			if (Sioux.IsInfo) Sioux.Info($"Received unblocking request of {jobs.Count:N0} job(s) for '{UserToken?.Account}' on device {QueueId}: {string.Join(", ", jobs.Select(t => $"Job[{t.JobId}]"))}");

@@ -324,7 +324,7 @@ namespace Renvolia.WES.Web
 					IsColor = j.GetIsColor(this.Queue),
 					IsDuplex = j.GetIsDuplex(this.Queue),
 					Features = j.ComputeJobFeatures(this.WesSession.Queue),
-					SpoolTransformationTicket = j.SpoolTransformationTicket ?? new OrientedJobFinishingOptions(),
+					SpoolTransformationTicket = j.SpoolTransformationTicket ?? new JobFinishingOptions(),
 					IsDisabled = !this.WesSession.CanPrintJob(j, out string? disabledMsgKey), // d'office en single mode ?
 					DisabledMsgKey = disabledMsgKey,
 
@@ -530,9 +530,8 @@ namespace Renvolia.WES.Web
 						? (job, token, queue, forceMono, forceDuplex, nbCopies) => job.Cost(token, queue, forceMono, forceDuplex, nbCopies)
 						: (job, token, queue, forceMono, forceDuplex, nbCopies) => queue.ComputeRealCost(job, forceMono, forceDuplex, nbCopies);
 
-			// SpoolTransformationTicket falls back to JobFinishingOptions here and in JobEdit. The
-			// job list uses OrientedJobFinishingOptions, and JobDetails keeps a null ticket as
-			// null.
+			// SpoolTransformationTicket falls back to JobFinishingOptions here, in JobEdit and in the
+			// job list, and JobDetails keeps a null ticket as null.
 			var j2 = new WesDetailedJob()
 			{
 				Id = job.GlobalId,
@@ -686,7 +685,7 @@ namespace Renvolia.WES.Web
 					IsFlat = view.IsFlat,
 					IsTrieEnabled = view.HasTrieInMemory,
 					IsMandatory = this.WesSession.CodeMandatory,
-					MaxCodeCount = (short)this.WesSession.DataSourceWrapper.UserView.CodesCount!.Value,
+					MaxCodeCount = (short)this.WesSession.DataSourceWrapper.UserView.CodesCount,
 					DatabaseAvailable = true,
 				};
 
@@ -802,7 +801,7 @@ namespace Renvolia.WES.Web
 						// no case matches, Codes is left unset.
 						case IListableDataSource when view2.CodesCount > 0:
 						{
-							(var bCodes, _) = await this.WesSession!.GetUserCodesList(0, this.WesSession.DataSourceWrapper?.UserView.CodesCount!.Value!, this.Cancellation);
+							(var bCodes, _) = await this.WesSession!.GetUserCodesList(0, this.WesSession.DataSourceWrapper!.UserView.CodesCount, this.Cancellation);
 							model.Codes = bCodes;
 							break;
 						}

@@ -112,7 +112,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			this.Provider.Replace(userSettings);
 			IppClientFactory?.Init(jsDb: db);
 
-			var dwaActive = new WES.DistributedWesActiveSessionManager(db);
+			var dwaActive = new Renvolia.WES.DistributedWesActiveSessionManager(db);
 			this.WesActiveSessionManager = dwaActive;
 			this.Provider.Replace(dwaActive);
 
@@ -149,7 +149,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					this.Provider.Replace<UserSettingsManager?>(null);
 
 					this.WesActiveSessionManager = null;
-					this.Provider.Replace<WES.DistributedWesActiveSessionManager?>(null);
+					this.Provider.Replace<Renvolia.WES.DistributedWesActiveSessionManager?>(null);
 
 					this.QueueNameCounter = null;
 					this.Provider.Replace<NameCounter?>(null);

@@ -102,9 +102,9 @@ namespace Renvolia.WES.Java.Controllers
 				var (result, error) = await WesSession.Login(
 					mode: LoginMode.login,
 					login: user,
-					pincode: null,
+					password: null,
 					domain: domain,
-					clientIP: this.Request.RemoteAddress,
+					hostAddress: this.Request.RemoteAddress,
 					ct: this.Cancellation
 				);
 				// The login uses no pincode, so it relies only on the decrypted token. A null
@@ -326,7 +326,7 @@ namespace Renvolia.WES.Java.Controllers
 					this.UserToken, 
 					ids[0],
 					remoteJobId,
-					culture: WesSession.Culture,
+					cultureCode: WesSession.Culture,
 					ct: this.Cancellation
 				);
 				if (job is null)

@@ -120,8 +120,8 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				// Only MDS mode passes the user token, through the SetCookie page. Otherwise the
 				// browser goes straight to the job list.
 				string redirectUrl = this.WesSession.IsMDSMode
-					? ActionUrl(nameof(OpenPlatformWeb30.OpenPlatformWeb30Controller.SetCookie), "OpenPlatformWeb30", new { QueueId, WatchdocAuthToken = userAuthToken })
-					: ActionUrl(nameof(OpenPlatformWeb20.OpenPlatformWeb20Controller.Jobs), "OpenPlatformWeb20", new { QueueId });
+					? ActionUrl(nameof(OpenPlatformWebController30.SetCookie), "OpenPlatformWeb30", new { QueueId, WatchdocAuthToken = userAuthToken })
+					: ActionUrl(nameof(OpenPlatformWebController.Jobs), "OpenPlatformWeb20", new { QueueId });
 
 				// Only an ERR_EBS_DEVICE_BUSY fault counts as an attempt and is retried, 500 ms
 				// apart, so the wait is at most about 10 seconds. Success and any other failure

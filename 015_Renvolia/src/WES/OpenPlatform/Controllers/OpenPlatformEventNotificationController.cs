@@ -132,11 +132,11 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                         if (Sioux.IsVerbose)
                             Sioux.Verbose($"UserEvent Notification received but not dispatched: user event name was {userEventNameString ?? "<null>"}");
                         
-                        return Task.FromResult(DspResult.Success);
+                        return Task.FromResult<DspResult>(DspResult.Success);
                 }
             }
 
-            return Task.FromResult(DspResult.Success);
+            return Task.FromResult<DspResult>(DspResult.Success);
         }
     }
 }

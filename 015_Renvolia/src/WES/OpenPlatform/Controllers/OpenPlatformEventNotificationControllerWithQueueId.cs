@@ -42,7 +42,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			WesSession = OpenPlatformHelper.GetSessionHandler(Watchdoc, clientIp, isLocal, queueId, Cancellation).GetAwaiter().GetResult();
             //The default original Oki UserEvent Notification SOAP URL is not defined with a controller; therefore, the standard dumper of WesSessionHandler refuses to dump the request;
             //We force it to dump any subsequent requests (meaning any Userevent notification post request to the Oki)
-            WesSession.Logger.DumpSoapRequest(WesTraceLevel.API, Request,isClientServer:false, InstanceType.ServerApi);
+            WesSession.Logger.DumpSoapRequest(WesTraceLevel.API, Request, false, InstanceType.ServerApi);
 			return null;
 		}
 

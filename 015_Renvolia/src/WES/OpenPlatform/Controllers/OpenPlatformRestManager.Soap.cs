@@ -29,7 +29,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var soapResponse = await this.WesSession.OpenPlatformDevice.SendSoapCommand(
 				this.WesSession.Logger,
 				(osmb, unid) => osmb.GetApplicationEnvironmentSetting(unid, ApplicationNames.EWB),
-				cancel: base.Cancellation);
+				cancellationToken: base.Cancellation);
 
 			// Both checks are needed: a response can carry a result and still be flagged as
 			// failed, and only a clean success fills the settings fields below.
@@ -134,7 +134,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var soapResponse = await this.WesSession.OpenPlatformDevice.SendSoapCommand(
 				this.WesSession.Logger,
 				(osmb, unid) => osmb.SetApplicationEnvironmentSetting(unid, applicationEnvironmentSetting),
-				cancel: base.Cancellation);
+				cancellationToken: base.Cancellation);
 			if (soapResponse.HasResult && !soapResponse.HasFailed)
 			{
 				result = new
@@ -171,7 +171,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var soapResponse = await this.WesSession.OpenPlatformDevice.SendSoapCommand(
 				this.WesSession.Logger,
 				(osmb, unid) => osmb.GetSecuritySetting(unid),
-				cancel: base.Cancellation);
+				cancellationToken: base.Cancellation);
 
 			// Only success or failure is reported; none of the returned security settings are
 			// rendered.

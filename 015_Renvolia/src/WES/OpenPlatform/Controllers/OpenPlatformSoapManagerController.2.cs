@@ -59,7 +59,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                         var additionalDeviceEventName = (string) deviceEventNames;
                         // Event names that fail to parse are skipped silently, so the rendered
                         // list can be shorter than what the device reported, or empty.
-                        if (OpenPlatformSoapMessageBuilder.TryParse(additionalDeviceEventName, out var deviceEventName))
+                        if (OpenPlatformSoapMessageBuilder.TryParse(additionalDeviceEventName, out DeviceEventNames deviceEventName))
                         {
                             currentDeviceEventNameList.Add(deviceEventName);
                             subscriptionBuilder.Append("<li>").Append(deviceEventName).Append("</li>");

@@ -43,7 +43,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
 			var soapRequest = await this.WesSession.OpenPlatformDevice.SendSoapCommand(this.WesSession.Logger,
 				(osmb, token) => osmb.GetAllWorkflowEventSubscriptionInfo(token), Cancellation);
@@ -73,7 +73,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					{
 						// Event names that the builder cannot parse are left out of the page, so a
 						// subscription can show fewer names than the device returned.
-						if (OpenPlatformSoapMessageBuilder.TryParse(eventName, out var eventNameEnum))
+						if (OpenPlatformSoapMessageBuilder.TryParse(eventName, out WorkflowEventNames eventNameEnum))
 						{
 							eventNameListEnum.Add(eventNameEnum);
 							swEventSubInfo.Append("<li>").Append(eventNameEnum.ToString()).Append("</li>");
@@ -143,7 +143,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
 			var minutesToGoBack = this.Request.Params.AsInt("MinutesToGoBack", 60);
 			// The cutoff is UTC now minus MinutesToGoBack, formatted by the device's message
@@ -196,7 +196,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
 			// When JobId is absent, the removal filter sends the id "0".
 			var jobId = this.Request.Params.AsInt("JobId", 0);
@@ -241,7 +241,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
 			// The whole accounting log is cleared only when ReallySure is exactly "yes", compared
 			// ordinally and so case-sensitively. Any other value, or a missing parameter that
@@ -291,10 +291,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
 			// CounterName is read from the request and must name a CounterNameTypes member.
-			var counterName = this.ParseEnum<CounterNameTypes>("CounterName");
+			var counterName = this.ParseEnum<CounterNameTypes>("CounterName", null);
 			// UsageEntityId is passed as null when it is missing from the request.
 			var usageEntityId = this.Request.Params.AsString("UsageEntityId", null, false);
 
@@ -329,9 +329,9 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			var commandDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffff");
 			string henriFormat = "<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1><h2>{{=StatusResult}}</h2>";
 
-			dynamic henriData;
+			object henriData;
 
-			var counterName = this.ParseEnum<PrinterCounterNameTypes>("CounterName");
+			var counterName = this.ParseEnum<PrinterCounterNameTypes>("CounterName", null);
 
 			var soapRequest = await this.WesSession.OpenPlatformDevice.SendSoapCommand(this.WesSession.Logger,
 				(osmb, token) => osmb.GetPrintCount(token, counterName), Cancellation);

@@ -226,10 +226,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 			object model = null;
 
-			// PowerSaveTime is a fixed value; this action takes no query parameters.
+			// The auto power save time is a fixed value; this action takes no query parameters.
 			var response = await WesSession.OpenPlatformDevice.SendSoapCommand(
 				WesSession.Logger,
-				(osmb, t) => osmb.SetEnergySaveSettings(t, PowerSaveTime: 60),
+				(osmb, t) => osmb.SetEnergySaveSettings(t, null, 60, null, null),
 				Cancellation
 			);
 
@@ -283,10 +283,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 			object model = null;
 
-			// Both authentication flags are always sent as true.
+			// MDS and its display visualization are always both enabled.
 			var response = await WesSession.OpenPlatformDevice.SendSoapCommand(
 				WesSession.Logger,
-				(osmb, t) => osmb.SetMDSSetting(t, FingerprintAuthentication: true, SmartAuthentication: true),
+				(osmb, t) => osmb.SetMDSSetting(t, true, true),
 				Cancellation
 			);
 

@@ -1072,7 +1072,7 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 			return soapCommand;
 		}
 
-		public OpenPlatformSoapCommand GetNetworkSetting(string token, bool includeDirectoryServiceList, bool includeODCA)
+		public OpenPlatformSoapCommand GetNetworkSetting(string token, bool includeDirectoryServiceList = true, bool includeODCA = true)
 		{
 			var soapCommand = this.CreateSoapCommand("getNetworkSetting", "/DeviceService/DeviceConfiguration", token, true);
 			soapCommand.SoapMessageBuilder.Body

@@ -36,7 +36,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 	/// </summary>
 	public class WesDeploymentService
 	{
-		static readonly Renvolia.Diagnostics.SiouxSink Sioux = new Diagnostics.SiouxSink(nameof(WesDeploymentService));
+		static readonly Renvolia.Diagnostics.SiouxSink Sioux = new Diagnostics.SiouxSink("WES", nameof(WesDeploymentService));
 
 		public WatchdocContext Watchdoc { get; }
 
@@ -548,7 +548,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 			if (profile == null)
 				throw ThrowHelper.ArgumentException("No profile attached to queue " + queue.Id, null);
 			var installer = new XeroxEipWesInstaller(queue, profile);
-			return installer.InstallApplicationWithReportAsync(ct);
+			return installer.InstallApp(ct);
 		}
 
 		public async Task<WesActionReport> InstallKMDevice(PrinterQueue queue, bool setupJobMgt, CancellationToken ct)

@@ -1564,7 +1564,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 			if (Sioux.IsInfo) Sioux.Info($"Received unblocking request of {jobs.Count:N0} job(s) for '{this.UserToken?.Account}' on device {this.QueueId}: {string.Join(", ", jobs.Select(j => "Job[" + j.Item1 + "]"))}");
 
-			var report = await this.WesSession.EditPayAndUnblock(jobs, applySuggestions, ct, lang: this.Culture);
+			var report = await this.WesSession.EditPayAndUnblock(jobs, applySuggestions, ct, culture: this.Culture);
 
 			var failedHash = report.FailedJobIds.ToHashSet();
 
@@ -1830,7 +1830,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 					}
 					var source = (SqlHierarchicalDataSource) (this.WesSession.DataSourceWrapper?.DataSource);
 					// Both selectable codes and codes that only have children are returned.
-					valueList = source.ListCodesFlatUnder(filter, this.WesSession.CodesOptions, this.WesSession.DataSourceWrapper?.UserView, fromIndex, nbItems, out totalCount, returnSelectable: SelectableStatus.SelectableOrHasChild);
+					valueList = source.ListCodesFlatUnder(filter, this.WesSession.CodesOptions, (IHierarchicalDataSourceView?) this.WesSession.DataSourceWrapper?.UserView, fromIndex, nbItems, out totalCount, false, SelectableStatus.SelectableOrHasChild, true);
 					break;
 				case "Search":
 					DataSourceSearchOptions dsso;
@@ -1849,7 +1849,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 						// On a hierarchical source the search starts from the root, with a null
 						// parent, and covers the whole tree.
-						valueList = hier.ListCodesFlatUnder(null, dsso, this.WesSession.DataSourceWrapper?.UserView, fromIndex, nbItems, out totalCount, returnSelectable: SelectableStatus.SelectableOrHasChild);
+						valueList = hier.ListCodesFlatUnder(null, dsso, (IHierarchicalDataSourceView?) this.WesSession.DataSourceWrapper?.UserView, fromIndex, nbItems, out totalCount, true, SelectableStatus.SelectableOrHasChild, true);
 					}
 					else
 					{
