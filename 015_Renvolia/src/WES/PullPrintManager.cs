@@ -1474,7 +1474,7 @@ namespace Renvolia.WES
 
 					const string FORMAT = "HALLogEntry";
 
-					var q = new { Format = FORMAT, Token = token, DeviceId = queue.Id, Sources = remoteSourcesForQueue };
+					var q = new { Format = FORMAT, UserToken = token, TargetQueueId = queue.Id, Sources = remoteSourcesForQueue };
 					var uri = $"/api/2.1/queues/jobs";
 					if (Sioux.IsProfile) Sioux.Profile("Requesting jobs of user " + token.Account + " for device " + queue.Id + " from remote server '" + server.Id + "' at '" + host + "'...");
 					var query = await client.PostJsonAsync(uri, q, new DspSettings.PostJson
@@ -1497,8 +1497,8 @@ namespace Renvolia.WES
 					}
 
 					var jrArray = result.GetArray("Jobs");
-					var notCompArray = result.GetArray("NotCompatible");
-					var total = result.Get<int>("Total");
+					var notCompArray = result.GetArray("AfterPrintingJobs");
+					var total = result.Get<int>("Count");
 
 					List<Job> theJobs = null;
 					List<Job> notCompatibleTheJobs = null;
@@ -1577,7 +1577,7 @@ namespace Renvolia.WES
 						customLogger = new WesLogger(this.Context, "WESRestApi");
 
 					var uri = "/api/2.1/printAll";
-					var query = await client.PostJsonAsync(uri, new { DeviceId = queue.Id, Sources = sources, Token = userToken }, new DspSettings.PostJson
+					var query = await client.PostJsonAsync(uri, new { QueueId = queue.Id, Sources = sources, UserToken = userToken }, new DspSettings.PostJson
 					{
 						Headers = new HttpHeaderCollection { { "Accept-Language", cultureCode } }
 					}, ct);
@@ -1665,7 +1665,7 @@ namespace Renvolia.WES
 					if (this.Context.ConfigCluster.GetBoolean("proxy/enable_logs", false))
 						customLogger = new WesLogger(this.Context, "WESRestApi");
 
-					var uri = "/api/2.1/jobs/" + jobId.ToString(CultureInfo.InvariantCulture) + "?" + UrlUtility.FormatQueryString(new { DeviceId = queue.Id });
+					var uri = "/api/2.1/jobs/" + jobId.ToString(CultureInfo.InvariantCulture) + "?" + UrlUtility.FormatQueryString(new { TargetQueueId = queue.Id });
 					var query = await client.GetAsync(uri, new DspSettings.Get
 					{
 						Headers = new HttpHeaderCollection { { "Accept-Language", cultureCode } }
@@ -1789,7 +1789,7 @@ namespace Renvolia.WES
 						customLogger = new WesLogger(this.Context, "WESRestApi");
 
 					var uri = "/api/2.1/delete";
-					var query = await client.PostJsonAsync(uri, new { JobIds = jobIds, Token = userToken }, new DspSettings.PostJson
+					var query = await client.PostJsonAsync(uri, new { Jobs = jobIds, UserToken = userToken }, new DspSettings.PostJson
 					{
 						Headers = new HttpHeaderCollection { { "Accept-Language", cultureCode } }
 					}, ct);
@@ -1809,7 +1809,7 @@ namespace Renvolia.WES
 						if (Sioux.IsWarning) Sioux.Warning($"Unexpected response form Server[{server.Id}] to print command for {jobIds.Count} jobs...");
 						return null;
 					}
-					var succeeded = result.Get<List<string>>("Succeeded", false);
+					var succeeded = result.Get<List<string>>("Deleted", false);
 					return succeeded != null ? succeeded.Select(id => server.Id + ":" + id).ToList() : null;
 				}
 			}
@@ -1843,7 +1843,7 @@ namespace Renvolia.WES
 						customLogger = new WesLogger(this.Context, "WESRestApi");
 
 					var uri = "/api/2.1/print";
-					var query = await client.PostJsonAsync(uri, new { DeviceId = queue.Id, Jobs = jobs.ToList(t => new KeyValuePair<string, JobFinishingOptions>(t.JobId, t.Options)), Token = userToken, ApplySuggestions = applySuggestion, IgnoreColorRights = ignoreColorRights }, new DspSettings.PostJson
+					var query = await client.PostJsonAsync(uri, new { TargetQueueId = queue.Id, Jobs = jobs.ToList(t => new { Id = t.JobId, Transformations = t.Options }), UserToken = userToken, ApplySuggestions = applySuggestion, IgnoreColorRights = ignoreColorRights }, new DspSettings.PostJson
 					{
 						Headers = new HttpHeaderCollection { { "Accept-Language", cultureCode } }
 					}, ct);
@@ -1926,7 +1926,7 @@ namespace Renvolia.WES
 				if (this.Context.ConfigCluster.GetBoolean("proxy/enable_logs", false))
 					customLogger = new WesLogger(this.Context, "WESRestApi");
 
-				var args = new { Key = jobKey, Page = page, MimeType = mimeType, Quality = quality, Purpose = purpose, W = w, H = h, Orientation = orientation, Filters = filters };
+				var args = new { JobKey = jobKey, Page = page, MimeType = mimeType, Quality = quality, Purpose = purpose, W = w, H = h, Orientation = orientation, Filters = filters };
 				var uri = UrlUtility.GenerateUrl("/api/2.1/jobs/" + jobId.ToString(CultureInfo.InvariantCulture) + "/preview", args);
 				var query = await client.GetAsync(uri, new DspSettings.Get
 				{
