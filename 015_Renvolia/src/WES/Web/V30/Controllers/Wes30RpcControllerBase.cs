@@ -1234,9 +1234,9 @@ namespace Renvolia.WES.Web.V30.Controllers
 					if (j.JobConfiguration.Mono == true && features.CanForceMono) forceMono = true;
 				}
 
-				// The ticket maps Simplex to false, Duplex to true and anything else to null. The
-				// job configuration can still turn false or null into true when it asks for ADF
-				// duplex or two-sided book and the duplex mode can be changed, so a configured
+				// The ticket maps ForceSimplex to false, ForceDuplex to true and anything else to null. The
+				// job configuration can still turn false or null into true when it asks for long-edge
+				// or short-edge duplex and the duplex mode can be changed, so a configured
 				// duplex overrides a simplex ticket.
 				bool? forceDuplex = transfTicket.DuplexMode == DuplexMode.ForceSimplex
 				                    	? false
