@@ -1055,7 +1055,7 @@ namespace Renvolia.WES.KonicaMinolta
 			// next call.
 			var client = new SoapClient(this.Address.Url) { Timeout = this.Timeout };
 
-			var soapRequest = client.CreateRequest(contentIds: null, contentLocation: null);
+			var soapRequest = client.CreateRequest(additionalHeaders: null, contentType: null);
 			if (request.HasAttachement)
 			{
 				var message = request.GetMultipartMessage();

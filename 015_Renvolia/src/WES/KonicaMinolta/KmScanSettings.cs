@@ -1275,8 +1275,9 @@ namespace Renvolia.WES.KonicaMinolta
 						.AsNodes()
 						.Select((n) => n.InnerText.ToInt32())
 						.Where((i) => i.HasValue)
-						.Select((i) => i.Value)
+						.Select((i) => (JsonValue) i.Value)
 						.ToList(),
+						shouldBeDisplayed: true,
 						defaultValue: 0
 						)
 					);

@@ -95,10 +95,10 @@ namespace Renvolia.WES.KonicaMinolta.Controllers
 			var settings = KmScanSettings.ToStartJobRequest(
 				userSelectedSettings,
 				appId: Queue.ConfigNode.GetString("netpod/km/openapi/status-scan/app-id"),
-				appNum: (uint)Queue.ConfigNode.GetInt("netpod/km/openapi/status-scan/app-num"),
+				appNb: (uint)Queue.ConfigNode.GetInt("netpod/km/openapi/status-scan/app-num"),
 				panelSessionId: ((KmOpenApiSessionHandler)WesSession).PanelSessionId.ToString(),
-				proxyWebDAV: KmFunctionVersion.ScanWeb_4_10,
-				scanNotifyWebDAV: new WebDavConfiguration
+				functionVersion: KmFunctionVersion.ScanWeb_4_10,
+				webDavConfig: new WebDavConfiguration
 				{
 					Address = WesSession.WesInstance.ServerAddress,
 					EnableSsl = true,
@@ -106,7 +106,8 @@ namespace Renvolia.WES.KonicaMinolta.Controllers
 					Port = WesSession.SecurePort,
 					Proxy = false
 				},
-				destinations: null,
+				userName: WesSession.UserToken?.Name,
+				title: userSelectedSettings.Get<string>(KmScanSettings.Tokens.Title, defaultValue: null),
 				hashToken: hashToken);
 
 			// The trigger runs in the background at least 300 ms later, and the ack below is

@@ -138,5 +138,101 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 		SimpleAuthenticationSetting = 18,
 	}
 
+	/// <summary>Error codes of the Result that WES answers to a device request (DevRes...)</summary>
+	public static class ErrorCode
+	{
+		/// <summary>The request's method is unknown: the pull-print and scan handlers answer it with 7 too</summary>
+		public const int NotImplemented = 7;
+		public const int NotLicensed = 1;
+		public const int UnknownScreen = 2;
+		public const int AuthorizationFailuer = 3;
+		public const int CannotFindUserID = 4;
+		public const int CannotFindAccountID = 5;
+		public const int UpgradeRequired = 6;
+	}
+
+	/// <summary>Error codes of the Result that WES answers to a job-management request</summary>
+	public static class KmOpenApiErrorCode
+	{
+		/// <summary>The request's method is unknown, answered as the pull-print and scan handlers do</summary>
+		public const int UndefinedError = 7;
+	}
+
+	/// <summary>Types of the screens that the authentication application sends (Screen/Type)</summary>
+	public static class KMScreenTypes
+	{
+		public const int KMScreenTypeLocal = 1;
+		public const int KMScreenTypeHelp = 2;
+		public const int KMScreenTypeMonitorDefault = 3;
+	}
+
+	/// <summary>Types of the events that a device sends with DevReqExtGetScreen (EventInfo/Type)</summary>
+	public static class KMEventTypes
+	{
+		/// <summary>Not 0: a device asking for the standard screen ScrAuthMain sends 0</summary>
+		public const int KMUnAuthenticatedEvent = 1;
+	}
+
+	/// <summary>Types of the events that the pull-print application receives (EventInfo/Type)</summary>
+	public enum KMEventType
+	{
+		ButtonPress,
+		ItemSelect,
+	}
+
+	/// <summary>State of an authentication answer (AuthenticationState/State)</summary>
+	public static class KMAuthenticationStatusType
+	{
+		/// <summary>The user is logged in, as AppReqExtNotifyAuthenticate sends it</summary>
+		public const int KMAuthenticationStatusTypeCompleted = 1;
+
+		/// <summary>A screen follows before the login completes, as the self-registration answers send it</summary>
+		public const int KMAuthenticationStatusTypeCustomScreen = 2;
+	}
+
+	/// <summary>MeaningType of a control</summary>
+	public static class KMCtrlDataPurposeType
+	{
+		public const int KMCtrlDataPurposeTypeLogin = 1;
+	}
+
+	/// <summary>UsageType of a control</summary>
+	public static class KMCtrlDataType
+	{
+		public const int KMCtrlDataTypeControl = 1;
+	}
+
+	/// <summary>EditType of a control</summary>
+	public static class KMCtrlEditDataType
+	{
+		public const int KMCtrlEditDataTypeBeforeSending = 1;
+	}
+
+	/// <summary>Type of a control: a string control is 1, as KmControlType.StringControl</summary>
+	public static class KMCtrlType
+	{
+		public const int KMCtrlTypeString = 1;
+	}
+
+	/// <summary>DisplayType of a string control: 1 shows the input and 2 masks it</summary>
+	public static class KMCharDisplayType
+	{
+		public const int KMCharDisplayTypeUserName = 1;
+		public const int KMCharDisplayTypeNonShowPassword = 2;
+	}
+
+	/// <summary>KeyBoardType of a string control</summary>
+	public static class KMKeyboardType
+	{
+		public const int KMKeyboardTypeEditable = 1;
+	}
+
+	/// <summary>Type of the RegistrationType that the setup requests send</summary>
+	public enum KmSetupApiRegistrationType
+	{
+		Application,
+		CommonIcon,
+	}
+
 #pragma warning restore 1591
 }

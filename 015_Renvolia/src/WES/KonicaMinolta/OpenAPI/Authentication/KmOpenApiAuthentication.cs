@@ -799,10 +799,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 				, login
 				, (string.IsNullOrEmpty(pwd) ? null : pwd)
 				, domain: null
-				, ipAddress: context.Request.RemoteAddress
+				, hostAddress: context.Request.RemoteAddress
 				, context.Cancellation
-				, logEvent: true
-				, wesLogin: false
+				, needsToCheckJobsPresence: true
+				, sanitizeLogin: false
 			).ConfigureAwait(false);
 
 			Token token = session.UserToken;
@@ -810,7 +810,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			{
 				if (login_error?.Code == Models.WesErrorCode.AuthenticationError)
 				{
-					if (login_error?.Reason == Models.ESoapAuthenticationReason.SelfRegistrationRequired.ToString())
+					if (login_error?.Reason == "SelfRegistrationRequired")
 					{
 						session.LastCard = !string.IsNullOrEmpty(login_error.Param) ? login_error.Param : login;
 
@@ -1420,7 +1420,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			}
 
 			var job = new ExternalJob(session.Queue, HALLogEntry.CopyJob(false, false, "A4"), session.UserToken);
-			var account = (session as WesDeviceSessionHandlerBase).GetUserPMV(job, session.UserToken);
+			var account = (session as WesDeviceSessionHandlerBase).GetUserPMV(job, session.UserToken, 0);
 
 			if (account == null)
 			{
@@ -1580,7 +1580,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					throw new InvalidOperationException("Queue[" + session.QueueId + "] could not login " + activeSession.Login);
 
 				// Start WES session
-				await session.BeginNewSessionAsync(sessionId, session.UserToken.Name, session.UserToken, session.UserRights, false, jobSession: false, context.Cancellation);
+				await session.BeginNewSessionAsync(sessionId, session.UserToken.Name, session.UserToken, session.UserRights, jobSession: false, hasJobs: false, context.Cancellation);
 			}
 
 			session.PanelSessionId = sessionId;

@@ -6,6 +6,7 @@ using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Mvc.Views;
+using Renvolia.WES.JavaScript;
 using Renvolia.WES.Models;
 using Renvolia.WES.Web;
 using Renvolia.WES.Web.V30.Controllers;

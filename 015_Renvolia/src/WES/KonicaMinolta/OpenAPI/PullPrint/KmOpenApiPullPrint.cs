@@ -557,7 +557,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 					}
 
 					// Request a 280x280 preview... at least on one side!
-					PreviewParams previewParams = session.Context.PreviewCache.LargeParams(existingOnly: false);
+					PreviewParams previewParams = session.Context.PreviewCache.LargeParams(selectedJob.IsLandscape);
 					previewParams.Page = 0;
 					if (selectedJob.IsLandscape)
 					{
@@ -661,15 +661,15 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 				string msg;
 				switch (report.PaymentResult)
 				{
-					case Payment.Pmv.TransactionErrorCode.LockByAnother:
+					case Payment.Pmv.TransactionErrorCode.AccountLocked:
 						msg = session.WMLMessage("openapi/payment/accountlockedmsg");
 						break;
-					case Payment.Pmv.TransactionErrorCode.InsufficientCredit:
-					case Payment.Pmv.TransactionErrorCode.CapReached:
+					case Payment.Pmv.TransactionErrorCode.NotEnoughCredits:
+					case Payment.Pmv.TransactionErrorCode.OverQuota:
 						msg = session.WMLMessage("openapi/payment/notenoughcreditmsg");
 						break;
-					case Payment.Pmv.TransactionErrorCode.Expirated:
-					case Payment.Pmv.TransactionErrorCode.Unknown:
+					case Payment.Pmv.TransactionErrorCode.OperationNotAllowed:
+					case Payment.Pmv.TransactionErrorCode.SystemFailure:
 					default:
 						msg = session.WMLMessage("openapi/payment/errormsg");
 						break;

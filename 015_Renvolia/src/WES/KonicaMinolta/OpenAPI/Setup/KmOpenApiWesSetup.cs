@@ -368,7 +368,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
             }
 
             // Detail settings
-            var settings = new KmAuthenticationDetailSettings(serviceInfo.Version);
+            var settings = new KmAuthenticationDetailSettings(serviceInfo.Version, forceSerSecServ: null);
 
             // App Timeout
             int appTimeout;
@@ -415,11 +415,11 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                         // falls back to PUK.
                         if (string.Equals("PANEL", instance.PinKeyboard, StringComparison.Ordinal) && !string.Equals(alogrithm, "MEDIUMCRYPTO", StringComparison.OrdinalIgnoreCase))
                         {
-                            settings.Authentication = KmAuthenticationDetailSettings.AuthenticationMode.Pin;
+                            settings.Authentication = KmAuthenticationDetailSettings.AuthenticationMode.PinCode;
                         }
                         else
                         {
-                            settings.Authentication = KmAuthenticationDetailSettings.AuthenticationMode.PUK; // it will be computed in KMOpenApiDetailSettings
+                            settings.Authentication = KmAuthenticationDetailSettings.AuthenticationMode.PukCode; // it will be computed in KMOpenApiDetailSettings
                         }
                     }
                     else if (instance.AuthLoginPINEnabled)
@@ -451,9 +451,9 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                             throw ex;
                         }
 
-                        // Internal data sources map to preset codes. Every other kind is treated
-                        // as an LDAP attribute.
-                        settings.CodesType = dataSource.Kind == DataSourceKind.Internal ? KMCodesType.Preset : KMCodesType.LdapAttribute;
+                        // A list data source gets the search codes, as the authentication answer
+                        // asks for ScrSearchCodes with it. Every other kind gets simple codes.
+                        settings.CodesType = dataSource.Kind == DataSourceKind.List ? KMCodesType.SearchList : KMCodesType.Simple;
                     }
                 }
             }
@@ -1321,7 +1321,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
             // Device has a public setter and may have been replaced or set to null.
             if (Device != null)
             {
-                Device.Dispose();
+                ((IDisposable) Device).Dispose();
             }
         }
     }

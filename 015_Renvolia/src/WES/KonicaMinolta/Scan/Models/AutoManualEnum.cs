@@ -120,6 +120,13 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
 		DensityPlus4Dark = 9
 	}
 
+	/// <summary>Enable is 1, as the despeckle and signature settings send an enabled value</summary>
+	public enum EnableBooleanValue
+	{
+		/// <summary>Enable</summary>
+		Enable = 1
+	}
+
 	public enum EncryptionLevel
 	{
 		/// <summary>Low(40bit RC4)</summary>
@@ -342,6 +349,13 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
 		ImageAndText = 3,
 		/// <summary>Text Only</summary>
 		TextOnly = 4
+	}
+
+	/// <summary>On is 2, as the PDF encryption, extraction and separate scan settings send an on value</summary>
+	public enum OnOffValue
+	{
+		/// <summary>On</summary>
+		On = 2
 	}
 
 	public enum OpeningMethod
