@@ -53,7 +53,7 @@ namespace Renvolia.Web.Soap.DspSoap
 		public XmlNode BodyNode { get; set; }
 
 		/// <summary>Exposes the contents of the Body, as a dynamic tree nodes, that can be read without any conversion overhead</summary>
-		public object Body => m_body ?? (m_body = DynamicXmlNode.ToDynamicObject(this.BodyNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Body => m_body ?? (m_body = DynamicXmlNode.ToDynamicObject(this.BodyNode, this.NamespaceManager ?? SoapHelper.NS));
 		/// <summary>
 		/// Built on first access and cached, so later changes to BodyNode or NamespaceManager do
 		/// not refresh it unless the cached value is null.
@@ -64,14 +64,14 @@ namespace Renvolia.Web.Soap.DspSoap
 		public XmlNode HeaderNode { get; set; }
 
 		/// <summary>Exposes the contents of the Header, as a dynamic tree nodes, that can be read without any conversion overhead</summary>
-		public object Header => m_header ?? (m_header = DynamicXmlNode.ToDynamicObject(this.HeaderNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Header => m_header ?? (m_header = DynamicXmlNode.ToDynamicObject(this.HeaderNode, this.NamespaceManager ?? SoapHelper.NS));
 		private DynamicXmlNode m_header;
 
 		/// <summary>Node of the Method in the Body of the Enveloppe</summary>
 		public XmlNode MethodNode { get; set; }
 
 		/// <summary>Exposes the contents of the Method, as a dynamic tree nodes, that can be read without any conversion overhead</summary>
-		public object Method => m_method ?? (m_method = DynamicXmlNode.ToDynamicObject(this.MethodNode, this.NamespaceManager ?? SoapHelper.NS));
+		public dynamic Method => m_method ?? (m_method = DynamicXmlNode.ToDynamicObject(this.MethodNode, this.NamespaceManager ?? SoapHelper.NS));
 		private DynamicXmlNode m_method;
 
 		/// <summary>Local name of the "Method" node, that can be used for polymorphic behaviors</summary>

@@ -365,7 +365,7 @@ namespace Renvolia.WES.Xerox.EIP
 				Sioux.Profile("Trying to find session handler for EIP Device " + queueId);
 			}
 
-			var q = context.GetQueue(queueId, throwIfMissing: false);
+			var q = context.GetQueue(queueId, required: false);
 			// A missing local queue and a local proxy queue both go to the proxy queue manager; q
 			// is overwritten with whatever it returns, so a proxy queue it cannot resolve ends up
 			// reported as not found.

@@ -106,7 +106,7 @@ namespace Renvolia.WES.Xerox.EIP
 			// error path.
 			using (var device = new XeroxEIPDevice(eipSession))
 			{
-				var success = await device.ForceLogoutAsync(authToken?.SessionId, base.Cancellation, useJapaneseBusinessApplicationOperation: true, userMessage: message, residualText: residualTxt, reason: reason);
+				var success = await device.ForceLogoutAsync(authToken?.SessionId, base.Cancellation, completeJobs: true, userMessage: message, residualText: residualTxt, reason: reason);
 				// Our session is closed and accounting started only when the device confirms the
 				// logout. On failure the local session stays open.
 				if (success)
@@ -310,7 +310,7 @@ namespace Renvolia.WES.Xerox.EIP
 				DumpDspResponse(err);
 				return err;
 			}
-			(var loginResult, WesError fail) = await this.WesSession.Login(loginMode, login, password, null, this.Request.RemoteAddress, this.Cancellation, loadJobsAndBillingCodes: true);
+			(var loginResult, WesError fail) = await this.WesSession.Login(loginMode, login, password, null, this.Request.RemoteAddress, this.Cancellation, needsToCheckJobsPresence: true);
 			// A reported error takes precedence over a missing result, so it gives 401 with the
 			// error itself.
 			if (fail != null)

@@ -459,7 +459,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 			// The new checksum must be present in the response. A later update or delete of this
 			// registration needs it.
-			string checksumResult = msg.GetString("reg:Checksum", NS: NS);
+			string checksumResult = msg.GetString("reg:Checksum", null, NS);
 			if (string.IsNullOrEmpty(checksumResult))
 			{
 				throw new ProtocolViolationException("Did not receive a valid checksum after service '" + name + "' registration");
@@ -501,7 +501,7 @@ namespace Renvolia.WES.Xerox.EIP
 			builder.Body.Write("</reg:UpdateRegistrationRequest>");
 
 			var msg = await SendRequest(m_soapRegClient, builder, "UpdateRegistrationRequest", ct);
-			var checksumResult = msg.GetString("reg:Checksum", NS: NS);
+			var checksumResult = msg.GetString("reg:Checksum", null, NS);
 			if (string.IsNullOrEmpty(checksumResult))
 			{
 				throw new ProtocolViolationException("Did not receive a valid checksum after service '" + name + "' update");

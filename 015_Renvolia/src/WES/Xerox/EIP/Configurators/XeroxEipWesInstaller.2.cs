@@ -382,7 +382,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			}
 			// Runs only when the config flag is set and UI v3 is in use. No report is recorded for
 			// this step, and an exception here leaves the method.
-			if (this.WesInstance.ConfigNode.GetBoolean("special-redirect/@enabled", fallback: false) && this.WesInstance.IsUiV3)
+			if (this.WesInstance.ConfigNode.GetBoolean("special-redirect/@enabled", defaultValue: false) && this.WesInstance.IsUiV3)
 			{
 				string webAppBaseUrl = this.MakeWebAppBaseUrl();
 				XeroxEIPDevice.CustomServiceInfo customServiceInfo = new XeroxEIPDevice.CustomServiceInfo
@@ -433,7 +433,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				bool checkCopyRightSupported = jobLimitsSupported && (this.WesInstance.CheckCopyRight || this.WesInstance.QuotaEnabled);
 				bool checkEmailScanRightSupported = jobLimitsSupported && (this.WesInstance.CheckEmailScanRight || this.WesInstance.QuotaEnabled);
 				bool checkOtherScanRightSupported = jobLimitsSupported && (this.WesInstance.CheckOtherScanRight || this.WesInstance.QuotaEnabled);
-				bool checkPrintRightSupported = jobLimitsSupported && (this.WesInstance.CheckPrintRight || this.WesInstance.QuotaEnabled || this.WesInstance.ConfigNode.GetBoolean("billingcode/@enabled", fallback: false));
+				bool checkPrintRightSupported = jobLimitsSupported && (this.WesInstance.CheckPrintRight || this.WesInstance.QuotaEnabled || this.WesInstance.ConfigNode.GetBoolean("billingcode/@enabled", defaultValue: false));
 				// Customer id is written with media print when quotas are off, or with WES
 				// accounting when quotas are on. This is independent of job limits support.
 				bool writeCustomerIdSupported = (!this.WesInstance.QuotaEnabled && security.MediaPrint) || (this.WesInstance.QuotaEnabled && this.WesInstance.WesAccounting);
@@ -643,8 +643,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				}
 			}
 			// The reboot runs last and always, even after failed steps, so everything set above is
-			// applied in one restart. It also restarts the app web server.
-			reports.Add(await configurator.RebootVersalinkDeviceWithHttp(this.Logger, this.WesInstance.SslProtocols, ct, this.DevicePassword, rebootAppWebServer: true));
+			// applied in one restart. It is sent over https.
+			reports.Add(await configurator.RebootVersalinkDeviceWithHttp(this.Logger, this.WesInstance.SslProtocols, ct, this.DevicePassword, sslEnabled: true));
 		}
 		return true;
 	}

@@ -99,7 +99,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				try
 				{
-					var xml = await device.GetDeviceConfigurationAsync(ct, expandCategories: true);
+					var xml = await device.GetDeviceConfigurationAsync(ct, force: true);
 					if (xml == null)
 					{
 						report.IsSuccess = false;
@@ -649,7 +649,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				{
 					// The app name is the server name, a dot, then Watchdoc.Name, and it uses the
 					// "LoginUser" action.
-					var name = Context.ServerName + "." + Watchdoc.Name;
+					var name = Context.ServerName + "." + Oem.Watchdoc.Name;
 					var serviceInfo = this.GetDefaultServiceInfo(name, "LoginUser");//user login app is on XCSDK
 					await device.CreateOrUpdateCustomServiceAsync(serviceInfo, ct);
 					reports.Add(report);					

@@ -28,10 +28,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 #pragma warning disable S1144, S3459
 
-		private async Task<bool> DoInstallAsync(CancellationToken ct)
+		protected async Task<bool> AltaLinkInstallAsync(string authPrompt, string authTitle, EipSecurityConfig security, List<WesTaskReport> reports, bool authByWd, bool codesEnabled, int jobRetentionDelay, CancellationToken ct)
 		{
-			EipSecurityConfig security = this.Security;
-
 			using (XeroxEIPDevice device = new XeroxEIPDevice(this.DeviceIp, this.SoapPort, this.SecureSoapCalls, this.DeviceLogin, this.DevicePassword, (this.Queue ?? throw new InvalidOperationException("Queue is null...")).Id, this.Logger, this.WesInstance.SslProtocols))
 			{
 				var snmp = new XeroxCasConfigurator(this.DeviceIp, this.SnmpConfig, this.Logger);
@@ -52,7 +50,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					{
 						sslReport.IsSuccess = false;
 						sslReport.Message = "Cannot verify SSL statut. Please check on the device admin web site.";
-						this.reports.Add(sslReport);
+						reports.Add(sslReport);
 					}
 					else if (sslOn == false) {
 						// we need to enable ssl
@@ -77,7 +75,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						else
 							sslReport.Message =
 								"Failed to activate SSL automatically. Please enable it in the admin web site and restart it before clicking on Install button again.";
-						this.reports.Add(sslReport);
+						reports.Add(sslReport);
 						// Returning here skips every later step and OnInstallAppEnd, so enabling
 						// SSL needs a second Install run once the device is back up.
 						return false;
@@ -86,7 +84,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					{
 						sslReport.IsSuccess = true;
 						sslReport.Message = "SSL is enabled on the device.";
-						this.reports.Add(sslReport);
+						reports.Add(sslReport);
 					}
 				}
 
@@ -362,7 +360,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				#region ApplicationPathway
 
-				if (this.codesEnabled)
+				if (codesEnabled)
 				{
 					// On UI v2 this only adds a warning and the pathway is still set.
 					if (!this.WesInstance.IsUiV3)
@@ -391,7 +389,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				#region Authentication
 
-				if (this.authByWd)
+				if (authByWd)
 				{
 					WesTaskReport report = new WesTaskReport
 					{

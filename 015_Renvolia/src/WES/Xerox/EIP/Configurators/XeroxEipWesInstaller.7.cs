@@ -19,7 +19,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 		/// later steps fail, so callers must read the reports for failures. Each step appends its
 		/// own report, and the method throws if Queue is null.
 		/// </summary>
-		public virtual async Task<bool> InstallApplicationAsync(List<WesTaskReport> reports, EipSecurityConfig security, Boolean authByWd, string authPrompt, string authTitle, string validationType, CancellationToken ct)
+		public virtual async Task<bool> DiscoveryInstallAsync(string authPrompt, string authTitle, EipSecurityConfig security, List<WesTaskReport> reports, Boolean authByWd, bool codesEnabled, CancellationToken ct)
 		{
 			if (this.Queue == null)
 			{

@@ -21,7 +21,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 {
 	public partial class XeroxEipWesInstaller : WesJavaDevice
 	{
-		public async Task<WesActionReport> InstallApp(CancellationToken ct)
+		public async Task<WesActionReport> InstallApplicationWithReportAsync(CancellationToken ct)
 		{
 			List<WesTaskReport> reports;
 			WesActionReport r;
@@ -78,9 +78,9 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 			string promptText;
 			// When neither card nor keyboard login is enabled, the keyboard prompt is used.
-			if (base.EnableCardLogin && base.EnableKeyboardLogin)
+			if (this.EnableCardLogin && this.EnableKeyboardLogin)
 				promptText = langPack.GetMessage("xerox/login/prompt/both");
-			else if (base.EnableCardLogin)
+			else if (this.EnableCardLogin)
 				promptText = langPack.GetMessage("xerox/login/prompt/card");
 			else
 				promptText = langPack.GetMessage("xerox/login/prompt/keyboard");
@@ -164,13 +164,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						isSuccess = await FujiInstallAsync(
 							authPrompt: promptText,
 							authTitle: authTitle,
-							sslProtocols: this.WesInstance.SslProtocols,
+							secureProtocols: this.WesInstance.SslProtocols,
 							reports,
 							ct,
-							securityConfig: this.m_securityConfig,
+							security: this.m_securityConfig,
 							this.WesInstance.AuthByWatchdoc,
-							model,
-							azureMode: false).ConfigureAwait(false);
+							model).ConfigureAwait(false);
 						break;
 					}
 					case XeroxModels.WC53XX:
@@ -182,13 +181,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						isSuccess = await FujiInstallAsync(
 							authPrompt: promptText,
 							authTitle: authTitle,
-							sslProtocols: this.WesInstance.SslProtocols,
+							secureProtocols: this.WesInstance.SslProtocols,
 							reports,
 							ct,
-							securityConfig: this.m_securityConfig,
+							security: this.m_securityConfig,
 							this.WesInstance.AuthByWatchdoc,
-							model,
-							azureMode: false).ConfigureAwait(false);
+							model).ConfigureAwait(false);
 						break;
 					}
 					case XeroxModels.VERSALINK:

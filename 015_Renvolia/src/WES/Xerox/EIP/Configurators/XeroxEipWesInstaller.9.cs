@@ -45,7 +45,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 		/// report, plus an XSA report only when authByWd is set. Throws before the device is
 		/// touched if Queue is null.
 		/// </summary>
-		public async Task<bool> InstallAsync(List<WesTaskReport> reports, bool authByWd, string authPrompt, string authTitle, CancellationToken ct)
+		public async Task<bool> Phaser36XXInstallAsync(string authPrompt, string authTitle, List<WesTaskReport> reports, bool authByWd, CancellationToken ct)
 		{
 			if (this.Queue == null)
 			{

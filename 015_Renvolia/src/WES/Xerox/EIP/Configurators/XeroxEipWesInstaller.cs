@@ -291,7 +291,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
             var sslInfo = await securityConfig.GetSslStatusAsync(ct);
             // An authentication failure stops the install, because no later device call could
             // succeed with these credentials.
-            if (sslInfo.error == "FailedAuthentication")
+            if (sslInfo.subcode == "FailedAuthentication")
             {
                 report.IsSuccess = false;
                 report.Message = "Cannot verify SSL statut. Authentication failed...";
@@ -301,13 +301,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
             // An unknown SSL state is reported as a failure but does not stop the install, unlike
             // a confirmed "not secure".
-            if (!sslInfo.secure.HasValue)
+            if (!sslInfo.status.HasValue)
             {
                 report.IsSuccess = false;
                 report.Message = "Cannot verify SSL statut. Please check on the device admin web site.";
                 reports.Add(report);
             }
-            else if (sslInfo.secure == false)
+            else if (sslInfo.status == false)
             {
                 report.IsSuccess = false;
                 report.Message = "SSL is not enabled on this device.";

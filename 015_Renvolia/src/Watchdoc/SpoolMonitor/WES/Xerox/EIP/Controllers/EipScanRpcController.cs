@@ -19,6 +19,7 @@ using Renvolia.WES.Xerox.Scan.Models;
 using Renvolia.Web.Mvc;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Soap;
+using Renvolia.Web.Soap.DspSoap;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 {
@@ -93,12 +94,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 			Contract.NotNull(deviceSupportedValues);
 
 			var availableSettings = ScanSettingsComputer.GetAvailableSettings(
-				scanDefaultValues: ScanHandler.DefaultScanValues,
-				profileValues: profile.Values,
+				defaultValues: ScanHandler.DefaultScanValues,
+				adminSelectedValues: profile.Values,
 				deviceSupportedValues: deviceSupportedValues,
-				constraints: GetConstraints(),
-				threeStateConstraintAvailable: false,
-				inputFieldConstraintAvailable: false
+				constraintSet: GetConstraints()
 			);
 
 			// filter and enrich values with user specific data
@@ -232,7 +231,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 			if (!String.IsNullOrEmpty(response))
 			{
 				// A null or empty response skips fault parsing and ends in a generic DisplayError.
-				var soapMsg = response != null ? DspSoapMessage.Parse(response) : null;
+				var soapMsg = response != null ? DspSoapMessage.Parse(response, contentType: null) : null;
 				if (soapMsg != null && soapMsg.IsSoapFault)
 				{
 					if (soapMsg.ResultFault.Subcode?.IndexOf("DeviceBusy", StringComparison.OrdinalIgnoreCase) > 0)
