@@ -2064,7 +2064,8 @@ namespace Renvolia.WES.Xerox.EIP
 			if (msg == null || msg.HasFailed || msg.Code == 503) return null;
 
 
-			var versionNode = msg.Method.Version ?? msg.Method;
+			// A missing Version element reads as the Null node, which only == null detects.
+			var versionNode = msg.Method.Version == null ? msg.Method : msg.Method.Version;
 
 			return new Version(versionNode.MajorVersion, versionNode.MinorVersion, versionNode.Revision);
 		}
