@@ -169,8 +169,8 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 	/// <summary>Types of the events that a device sends with DevReqExtGetScreen (EventInfo/Type)</summary>
 	public static class KMEventTypes
 	{
-		/// <summary>Not 0: a device asking for the standard screen ScrAuthMain sends 0</summary>
-		public const int KMUnAuthenticatedEvent = 1;
+		/// <summary>Apart from the KMEventType values, and not 0, which a device asking for the standard screen ScrAuthMain sends</summary>
+		public const int KMUnAuthenticatedEvent = 2;
 	}
 
 	/// <summary>Types of the events that the pull-print application receives (EventInfo/Type)</summary>
