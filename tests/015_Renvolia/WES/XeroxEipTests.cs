@@ -37,5 +37,26 @@ namespace Renvolia.Tests.WES.Xerox
 			Assert.False(allowed.IsValid);
 			Assert.Throws<InvalidOperationException>(() => allowed.AccessAllowed);
 		}
+
+		[Fact]
+		public void Prompt_Asks_For_The_Field_With_The_Optional_Parts_That_Are_Set()
+		{
+			var prompt = new XeroxPromptType("Watchdoc", "PIN code", "pin") { MaskInput = true };
+
+			var xml = new XmlDocument();
+			xml.LoadXml(prompt.Prompt.GetBody());
+			var root = xml.DocumentElement;
+
+			Assert.Equal("Prompt", root.Name);
+			Assert.Equal("Watchdoc", root["WindowTitle"].InnerText);
+			Assert.Equal("PIN code", root["FieldName"].InnerText);
+			Assert.Equal("pin", root["FieldID"].InnerText);
+			Assert.Equal("true", root["MaskInput"].InnerText);
+			Assert.Null(root["ShortMessage"]);
+			Assert.Null(root["DefaultValue"]);
+
+			// the numeric prompt needs its text as well
+			Assert.Throws<InvalidOperationException>(() => new XeroxNumericPromptType("Watchdoc", "Code", "code", null).Prompt);
+		}
 	}
 }
