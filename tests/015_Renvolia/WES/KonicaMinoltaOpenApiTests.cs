@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
@@ -48,6 +49,24 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 			var other = new KmOpenApiRequest("DevResExtAuthenticate", KmFunctionVersion.Authentication_2_0);
 			other.AddResultError(42, "<unknown>");
 			Assert.Contains("error code 42: <unknown>", Assert.Throws<InvalidOperationException>(() => ReadAsDevice(other).ThrowIfFailed()).Message);
+		}
+
+		[Fact]
+		public void Job_Preview_Is_Shrunk_To_The_Panel_And_Sent_As_Rgb_Pixels()
+		{
+			using (var picture = new System.Drawing.Bitmap(560, 420, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+			{
+				using (var g = System.Drawing.Graphics.FromImage(picture)) g.Clear(System.Drawing.Color.FromArgb(255, 200, 10, 30));
+
+				var data = KmBitmapConverter.ConvertToBitmap(picture);
+
+				// width 280 and height 210, big-endian, then 24 bits a pixel
+				Assert.Equal(new byte[] { 0x01, 0x18, 0x00, 0xD2, 24 }, data.Take(5));
+				Assert.Equal(5 + 280 * 210 * 3, data.Length);
+				// a pixel in the middle, red first
+				Assert.Equal(new byte[] { 200, 10, 30 }, data.Skip(5 + (105 * 280 + 140) * 3).Take(3));
+			}
+			Assert.Throws<ArgumentNullException>(() => KmBitmapConverter.ConvertToBitmap((System.Drawing.Image) null));
 		}
 
 		[Fact]
