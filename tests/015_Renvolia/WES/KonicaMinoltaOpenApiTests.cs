@@ -70,6 +70,23 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 		}
 
 		[Fact]
+		public void Function_Version_Is_Offered_Only_To_The_OpenApi_Versions_That_Support_It()
+		{
+			Assert.True(KmFunctionVersion.Setup_3_5.IsSupportedBy(new Version(3, 5)));
+			Assert.False(KmFunctionVersion.Setup_3_5.IsSupportedBy(new Version(3, 4)));
+			// setup 4.x needs more than 3.6, which 3.6.0 already is
+			Assert.False(KmFunctionVersion.Setup_4_0.IsSupportedBy(new Version(3, 6)));
+			Assert.True(KmFunctionVersion.Setup_4_0.IsSupportedBy(new Version(3, 6, 0)));
+			// authentication 2.5 has an upper bound, and nothing runs below OpenAPI 2.1
+			Assert.True(KmFunctionVersion.Authentication_2_5.IsSupportedBy(new Version(3, 5)));
+			Assert.False(KmFunctionVersion.Authentication_2_5.IsSupportedBy(new Version(3, 6)));
+			Assert.False(KmFunctionVersion.Authentication_1_0.IsSupportedBy(new Version(2, 0)));
+			Assert.True(KmFunctionVersion.JobManagement_3_5.IsSupportedBy(new Version(3, 5)));
+			Assert.False(KmFunctionVersion.JobManagement_3_6.IsSupportedBy(new Version(4, 0)));
+			Assert.False(KmFunctionVersion.ScanWeb_4_10.IsSupportedBy(new Version(5, 0)));
+		}
+
+		[Fact]
 		public void Method_Of_Unknown_Kind_Is_Refused()
 		{
 			Assert.Throws<ArgumentException>(() => new KmOpenApiRequest("GetScreen", KmFunctionVersion.Authentication_2_0));
