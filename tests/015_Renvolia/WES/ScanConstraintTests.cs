@@ -3,6 +3,8 @@ using System.Linq;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Scan;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Sharp;
+using Renvolia.Watchdoc.SpoolMonitor.WES.Xerox;
+using Renvolia.WES.Xerox.Scan.Models;
 using Renvolia.WES.Scan;
 using Xunit;
 
@@ -42,6 +44,21 @@ namespace Renvolia.Tests.WES
 			Assert.Equal(ConstraintResult.Fail, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 3, ["OutPageSettings"] = 1 }));
 			Assert.Equal(ConstraintResult.Pass, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 3, ["OutPageSettings"] = 2 }));
 			Assert.Equal(ConstraintResult.NotApplicable, jpeg.Evaluates(new JsonObject { ["OutFileType"] = 1, ["OutPageSettings"] = 1 }));
+		}
+
+		[Fact]
+		public void Xerox_Scan_Settings_Are_Held_To_The_Rules_Of_Their_Format_And_Contrast()
+		{
+			var rules = new ConstraintSet(XeroxConstraintsHelper.GetXeroxConstraints().Select(c => new KeyValuePair<string, Constraint>(c.Id, c)));
+			JsonObject Settings(object values) => JsonObject.FromObject(values);
+
+			// colour mode auto needs a PDF, and text recognition a low resolution and the document's languages
+			Assert.Equal(new[] { "ColorModeAutoRequiresPDF", "OCRRequiresLowResolution", "OCRRequiresSourceDocumentLanguage" },
+				Failing(rules, Settings(new { ColorMode = ColorMode.Auto, DocumentFormat = DocumentFormat.Xps, SearchableText = SearchableText.SearchableImage, Resolution = Resolution.R600X600 })));
+			Assert.Empty(Failing(rules, Settings(new { ColorMode = ColorMode.Auto, DocumentFormat = DocumentFormat.Pdf, SearchableText = SearchableText.SearchableImage, Resolution = Resolution.R300X300, SourceDocumentLanguages = "fr" })));
+
+			// a manual contrast, read under the name the device and the scan ticket give it, needs its value
+			Assert.Equal(new[] { "ContrastManualRequiresManualValue" }, Failing(rules, Settings(new { ContrastType = ContrastType.Manual, DocumentFormat = DocumentFormat.Pdf, SearchableText = SearchableText.SearchableImage, SourceDocumentLanguages = "fr" })));
 		}
 
 		[Fact]

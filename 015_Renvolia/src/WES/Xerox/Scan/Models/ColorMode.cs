@@ -4,6 +4,8 @@ namespace Renvolia.WES.Xerox.Scan.Models
 	public enum ColorMode
 	{
 		BlackAndWhite,
-		Auto
+		Auto,
+		FullColor,
+		GrayScale
 	}
 }

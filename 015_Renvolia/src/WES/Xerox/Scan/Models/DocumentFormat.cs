@@ -5,6 +5,9 @@ namespace Renvolia.WES.Xerox.Scan.Models
 	{
 		Pdf,
 		PdfA1b,
-		Xps
+		Xps,
+		XsmTiffV6,
+		Tiffv6,
+		JfifJpeg
 	}
 }

@@ -42,7 +42,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox
 			(
 				"ContrastManualRequiresManualValue",
 				x => x.ContrastManualValue != null,
-				x => x.ConstrastType == Renvolia.WES.Xerox.Scan.Models.ContrastType.Manual
+				x => x.ContrastType == Renvolia.WES.Xerox.Scan.Models.ContrastType.Manual
 			);
 
 			yield return Constraint.Make<XeroxScanModel>
@@ -144,7 +144,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox
 			public JsonValue AutoExposure { get; set; }
 
 			//Contrast type
-			public ContrastType? ConstrastType { get; set; }
+			public ContrastType? ContrastType { get; set; }
 
 			//Contrast Manual Value
 			public JsonValue ContrastManualValue { get; set; }
