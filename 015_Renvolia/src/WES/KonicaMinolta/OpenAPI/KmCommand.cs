@@ -196,7 +196,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 		public const int KMCtrlDataPurposeTypeLogin = 1;
 	}
 
-	/// <summary>UsageType of a control</summary>
+	/// <summary>UsageType of a control: 1, as KmUsageType.All of every control of the authentication settings</summary>
 	public static class KMCtrlDataType
 	{
 		public const int KMCtrlDataTypeControl = 1;
@@ -205,7 +205,8 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 	/// <summary>EditType of a control</summary>
 	public static class KMCtrlEditDataType
 	{
-		public const int KMCtrlEditDataTypeBeforeSending = 1;
+		/// <summary>Entered before the screen is sent: 3, as KmEditType.Mandatory of the login fields (1 shows a read-only label)</summary>
+		public const int KMCtrlEditDataTypeBeforeSending = 3;
 	}
 
 	/// <summary>Type of a control: a string control is 1, as KmControlType.StringControl</summary>
@@ -221,7 +222,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 		public const int KMCharDisplayTypeNonShowPassword = 2;
 	}
 
-	/// <summary>KeyBoardType of a string control</summary>
+	/// <summary>KeyBoardType of a string control: 1, as KmKeyboardType.LocationDependent of most login fields</summary>
 	public static class KMKeyboardType
 	{
 		public const int KMKeyboardTypeEditable = 1;
