@@ -14,7 +14,7 @@ namespace Renvolia.WES.Sharp
 		public string MethodName { get { return Message.MethodName; } }
 		public System.Xml.XmlNode BodyNode { get { return Message.BodyNode; } }
 		public System.Xml.XmlNode HeaderNode { get { return Message.HeaderNode; } }
-		public object Method { get { return Message.Method; } }
+		public dynamic Method { get { return Message.Method; } }
 		/// <summary>
 		/// True for a SOAP fault and also for an invalid message. The Error properties are filled
 		/// only for a fault, so they stay null for an invalid one.

@@ -141,7 +141,7 @@ namespace Renvolia.WES.Canon.Meap
 		{
 			if (Sioux.IsProfile) Sioux.Profile("Trying to find queue for deviceId '" + deviceId + "'...");
 
-			JobQueue? queue = context.GetQueueByNetPodId(deviceId);
+			JobQueue? queue = context.GetQueueByNetPodId(deviceId, false);
 			// A queue that is unknown here, or is a proxy, is looked up through the proxy queue
 			// manager by mapping the box id to a queue id.
 			if (queue == null || queue.Type == QueueType.Proxy)

@@ -1127,7 +1127,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 							{
 								Sioux.Debug($"Blocking color right for user {userToken.Name} on queue {this.SessionHandler.QueueId} : remaining {account.Value + account.Margin} ({account.Value}/{account.Margin}), price={cost}.");
 							}
-							persona.SetRight(Rights.Color, null);
+							persona.SetRight(Rights.Color, null, false, null, null);
 						}
 						else
 						{

@@ -245,7 +245,7 @@ namespace Renvolia.WES.Ricoh.Sop
         {
             if (Sioux.IsDebug) Sioux.Debug($"trying to find queue for boxId : {netpodBoxId}");
 
-            var queue = context.GetQueueByNetPodId(netpodBoxId);
+            var queue = context.GetQueueByNetPodId(netpodBoxId, false);
 
             // A missing or Proxy-type queue may be a HAL surrogate. The physical proxy queue is
             // looked up only when JSON DB queues are loaded.

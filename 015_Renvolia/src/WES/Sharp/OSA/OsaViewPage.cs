@@ -26,7 +26,7 @@ namespace Renvolia.WES.Sharp.OSA
 		protected bool OverridePrecision
 		{
 			// A missing entry reads as false, so the configured precision applies by default.
-			get { return this.ViewData.Get<bool>("OverridePrecision", defaultValue: false); }
+			get { return this.ViewData.Get<bool>("OverridePrecision", missing: false); }
 		}
 
 		protected CostSettingsViewModel CostSettings

@@ -556,7 +556,7 @@ namespace Renvolia.WES.Sharp.OSA
 						// "C" gives -1. An empty value gives no default.
 						int? defaultIndex = string.IsNullOrEmpty(value) ? default(int?) : allowedValues.FindIndex((s) => s == value);
 						// Dictionary.Add throws if two properties share a sys-name.
-						scanSettings.Add(name, required ? ScanSettingValues.FromValuesAllowingNull(allowedValues, defaultIndex: defaultIndex) : ScanSettingValues.FromValues(allowedValues, defaultIndex: defaultIndex));
+						scanSettings.Add(name, required ? ScanSettingValues.FromValuesAllowingNull(allowedValues, defaultValueIndex: defaultIndex) : ScanSettingValues.FromValues(allowedValues, defaultValueIndex: defaultIndex));
 						break;
 					}
 					case "bool":
@@ -589,7 +589,7 @@ namespace Renvolia.WES.Sharp.OSA
 						}
 
 						int? defaultIndex = !defaultValue.HasValue ? default(int?) : allowedValues.FindIndex((s) => s == defaultValue);
-						scanSettings.Add(name, required ? ScanSettingValues.FromValuesAllowingNull(allowedValues, defaultIndex: defaultIndex) : ScanSettingValues.FromValues(allowedValues, defaultIndex: defaultIndex));
+						scanSettings.Add(name, required ? ScanSettingValues.FromValuesAllowingNull(allowedValues, defaultValueIndex: defaultIndex) : ScanSettingValues.FromValues(allowedValues, defaultValueIndex: defaultIndex));
 						break;
 					}
 					case "integer":
@@ -671,7 +671,7 @@ namespace Renvolia.WES.Sharp.OSA
 			return xnJobId.GetAttribute("uid", (string)null);
 		}
 
-		public async Task<(bool success, string errorCode, string errorSubCode, string errorMessage)> SetScanJobProperties(OsaScanSettings job, string sessionId, OsaPreferences osaPrefs, CancellationToken ct)
+		public async Task<(bool Success, string ErrorCode, string ErrorSubCode, string ErrorMessage)> SetScanJobProperties(OsaScanSettings job, string sessionId, OsaPreferences osaPrefs, CancellationToken ct)
 		{
 			Contract.NotNull(job, nameof(job));
 			Contract.NotNullOrEmpty(sessionId, nameof(sessionId));

@@ -336,7 +336,7 @@ namespace Renvolia.WES.Sharp.OSA
 		{
 			string error;
 
-			var queue = context.GetQueueByNetPodId(deviceId);
+			PrinterQueue? queue = context.GetQueueByNetPodId(deviceId, false);
 			if (queue == null || queue.Type == QueueType.Proxy)
 			{ //lookup in proxy manager?
 				if (context.ClusterManager.ProxyQueueManager != null && context.JsonDbQueues != null)

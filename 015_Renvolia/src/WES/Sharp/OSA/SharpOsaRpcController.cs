@@ -162,7 +162,7 @@ namespace Renvolia.WES.Sharp.OSA
 			}
 
 			// Authenticate the user with the current profile
-			(WesLoginResult res, WesError err) = await WesSession.Login(loginMode, login, password, domain, this.Request.RemoteAddress, this.Cancellation, setupProfile: true, bypassUserLock: false);
+			(WesLoginResult res, WesError err) = await WesSession.Login(loginMode, login, password, domain, this.Request.RemoteAddress, this.Cancellation, true, false);
 			if (err != null)
 			{
 				// Code 'wes-authentication-selfreg-required' whith this configuration ?
@@ -559,7 +559,7 @@ namespace Renvolia.WES.Sharp.OSA
 				}
 			}
 
-			(WesLoginResult res, WesError err) = await WesSession.Login(LoginMode.login, newlogin, null, null, this.Request.RemoteAddress, this.Cancellation, setupProfile: true, bypassUserLock: false);
+			(WesLoginResult res, WesError err) = await WesSession.Login(LoginMode.login, newlogin, null, null, this.Request.RemoteAddress, this.Cancellation, true, false);
 			if (err != null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning($"Could not perform login with login [{newlogin}] after selfreg on Queue {QueueId} because [{err.Code}] {err.Reason}");

@@ -12,6 +12,7 @@ using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Profiles;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Web.V30.Controllers;
+using Renvolia.WES.Models;
 using System;
 using System.Net;
 using System.Threading;

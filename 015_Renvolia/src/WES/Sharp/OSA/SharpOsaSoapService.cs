@@ -166,7 +166,7 @@ namespace Renvolia.WES.Sharp.OSA
             // Keeps the tag name so that EndResponse closes the same element. BeginResponse must
             // therefore run before EndResponse.
             this.m_resultTagName = name ?? this.ControllerContext.Action.Name;
-            this.SoapResponse.Body.BeginElementWithAttributes(this.m_resultTagName + "Response", new KeyValuePair<string, string>(this.m_version, "urn:schemas-sc-jp:mfp:osa-1-1"));
+            this.SoapResponse.Body.BeginElementWithAttributes(this.m_resultTagName + "Response", new Dictionary<string, string> { [this.m_version] = "urn:schemas-sc-jp:mfp:osa-1-1" });
         }
 
         private void EndResponse()
@@ -274,16 +274,16 @@ namespace Renvolia.WES.Sharp.OSA
             // function is switched off.
             if (token.IsAnonymous && !this.OsaSession.WesInstance.AllowAnonymous)
             {
-                rights = new Persona(this.Watchdoc.Profiles.GetTemplate("PT_QUEUE_USAGE", create: true)!, token, this.OsaSession.Queue);
-                rights.SetRight(Rights.Access, set: true);
-                rights.SetRight(Rights.Admin, set: true);
-                rights.SetRight(Rights.Color, set: false);
-                rights.SetRight(Rights.Copy, set: false);
-                rights.SetRight(Rights.Fax, set: false);
-                rights.SetRight(Rights.LargeFormat, set: false);
-                rights.SetRight(Rights.Print, set: false);
-                rights.SetRight(Rights.Scan, set: false);
-                rights.SetRight(Rights.ScanToUsb, set: false);
+                rights = new Persona(this.Watchdoc.Profiles.GetTemplate("PT_QUEUE_USAGE", true)!, token, this.OsaSession.Queue, null);
+                rights.SetRight(Rights.Access, null, true, null, null);
+                rights.SetRight(Rights.Admin, null, true, null, null);
+                rights.SetRight(Rights.Color, null, false, null, null);
+                rights.SetRight(Rights.Copy, null, false, null, null);
+                rights.SetRight(Rights.Fax, null, false, null, null);
+                rights.SetRight(Rights.LargeFormat, null, false, null, null);
+                rights.SetRight(Rights.Print, null, false, null, null);
+                rights.SetRight(Rights.Scan, null, false, null, null);
+                rights.SetRight(Rights.ScanToUsb, null, false, null, null);
             }
             else
             {

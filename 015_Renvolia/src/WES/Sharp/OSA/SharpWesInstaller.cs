@@ -294,9 +294,7 @@ namespace Renvolia.WES.Sharp.OSA
 			var query = await this.GetAsync(
 				MainUrl,
 				ct: ct,
-				ignoreError: false,
 				secure: false,
-				secureProtocol: false,
 				onError: (q, e, _) =>
 				{
 					SetModuleStatus("ssl_state", false, e?.Message ?? "device responded "+q.Response.StatusCode, reports);
@@ -353,9 +351,7 @@ namespace Renvolia.WES.Sharp.OSA
 			var connectResult = await this.GetAsync(
 				ConnectUrl,
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onError: (q, error, errorHandled) =>
 				{
@@ -430,9 +426,7 @@ namespace Renvolia.WES.Sharp.OSA
 				ConnectUrl,
 				Encoding.Default.GetBytes(body),
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onError: (q, error, _) =>
 				{
@@ -500,7 +494,7 @@ namespace Renvolia.WES.Sharp.OSA
 			ForcedHttps = await IsForcedHttps(report.Reports, ct).ConfigureAwait(false);
 
 			if (Sioux.IsInfo) Sioux.Info("Installing wes app on sharp device " + DeviceIp);
-			var tempDevice = new SharpOsaDevice(Context, DeviceIp, ForcedHttps ? 443 : 80, ForcedHttps);
+			var tempDevice = new SharpOsaDevice(Context, DeviceIp, ForcedHttps ? 443 : 80, ForcedHttps, null, null);
 
 			var versionString = await tempDevice.GetOsaVersionFromDeviceAsync(ct).ConfigureAwait(false);
 			// An empty version string is treated as 3.5. A non-empty string that Version cannot
@@ -570,9 +564,7 @@ namespace Renvolia.WES.Sharp.OSA
 					InstallAppUrl,
 					body,
 					ct: ct,
-					ignoreError: false,
-					secure: true,
-					secureProtocol: ForcedHttps,
+					secure: ForcedHttps,
 					settings: postSettings,
 					onSuccess: q =>
 					{
@@ -676,11 +668,9 @@ namespace Renvolia.WES.Sharp.OSA
 			var postSettings = new DspSettings.Post { Headers= headers, ContentType = "application/x-www-form-urlencoded" };
 
 			var query = await this.GetAsync(
-				resource: this.EnableAuthUrl,
+				url: this.EnableAuthUrl,
 				ct: ct,
-				ignoreError: false,
 				secure: false,
-				secureProtocol: false,
 				settings: new DspSettings.Get
 				{
 					Headers = headers
@@ -729,12 +719,10 @@ namespace Renvolia.WES.Sharp.OSA
 			var newBodyRequest = UrlUtility.FormatQueryString(inputValues);
 
 			query = await this.PostAsync(
-				resource: this.EnableAuthUrl,
-				data: Slice.FromStringUtf8(newBodyRequest),
+				url: this.EnableAuthUrl,
+				body: Slice.FromStringUtf8(newBodyRequest),
 				ct: ct,
-				ignoreError: false,
 				secure: false,
-				secureProtocol: false,
 				settings: postSettings,
 				onSuccess: q =>
 				{
@@ -785,12 +773,10 @@ namespace Renvolia.WES.Sharp.OSA
 			newBodyRequest = UrlUtility.FormatQueryString(inputValues);
 
 			query = await this.PostAsync(
-				resource: this.EnableAuthUrl,
-				data: Slice.FromStringUtf8(newBodyRequest),
+				url: this.EnableAuthUrl,
+				body: Slice.FromStringUtf8(newBodyRequest),
 				ct: ct,
-				ignoreError: false,
 				secure: false,
-				secureProtocol: false,
 				settings: postSettings,
 				onSuccess: q =>
 				{
@@ -851,9 +837,7 @@ namespace Renvolia.WES.Sharp.OSA
 				CardReaderUrl,
 				body,
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onSuccess: q =>
 				{
@@ -1040,12 +1024,10 @@ namespace Renvolia.WES.Sharp.OSA
 			var settings = new DspSettings.Post { Headers = headers, ContentType = mimeMessage.ContentType.Value };
 			int? appSlot = null;
 			var query = await this.PostAsync(
-				resource: this.InstallAmx2Url,
-				data: mimeMessage.ToBytes(),
+				url: this.InstallAmx2Url,
+				body: mimeMessage.ToBytes(),
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onSuccess: q =>
 				{
@@ -1151,7 +1133,7 @@ namespace Renvolia.WES.Sharp.OSA
 			// The port defaults follow the SSL choice just made: 443 with SSL, 80 without.
 			int soapPort = Instance != null && !queueNode.GetBoolean("netpod/wes/overrides/@soap-port", false) ? Instance.ConfigNode.GetInt("device/mfpport", isSslEnabled ? 443 : 80) : queueNode.GetInt("netpod/wes/soap-port", isSslEnabled ? 443 : 80);
 
-			SharpOsaDevice device = new SharpOsaDevice(Context, DeviceIp, soapPort, isSslEnabled);
+			SharpOsaDevice device = new SharpOsaDevice(Context, DeviceIp, soapPort, isSslEnabled, null, null);
 
 			string boxId;
 			try
@@ -1264,7 +1246,7 @@ namespace Renvolia.WES.Sharp.OSA
 			if (Sioux.IsInfo) Sioux.Info("Checking if ssl is forced...");
 			ForcedHttps = await IsForcedHttps(report.Reports, ct).ConfigureAwait(false);
 
-			var tempDevice = new SharpOsaDevice(Context, DeviceIp, ForcedHttps ? 443 : 80, ForcedHttps);
+			var tempDevice = new SharpOsaDevice(Context, DeviceIp, ForcedHttps ? 443 : 80, ForcedHttps, null, null);
 			var versionString = await tempDevice.GetOsaVersionFromDeviceAsync(ct).ConfigureAwait(false);
 			OsaVersion = string.IsNullOrEmpty(versionString) ? new Version(3, 5) : new Version(versionString);
 			if (OsaVersion.Major >= 5)
@@ -1301,9 +1283,7 @@ namespace Renvolia.WES.Sharp.OSA
 					InstallAppUrl,
 					body,
 					ct: ct,
-					ignoreError: false,
-					secure: true,
-					secureProtocol: ForcedHttps,
+					secure: ForcedHttps,
 					settings: settings,
 					onSuccess: q =>
 					{
@@ -1387,9 +1367,7 @@ namespace Renvolia.WES.Sharp.OSA
 			string appId = null;
 			var listResult = await GetAsync(Amx2ListUrl,
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onSuccess: q =>
 				{
@@ -1417,9 +1395,7 @@ namespace Renvolia.WES.Sharp.OSA
 				Amx2ListUrl,
 				body,
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: postSettings,
 				onSuccess: q =>
 				{
@@ -1487,9 +1463,7 @@ namespace Renvolia.WES.Sharp.OSA
 			var query = await PostAsync(InstallAppUrl,
 				body,
 				ct: ct,
-				ignoreError: false,
-				secure: true,
-				secureProtocol: ForcedHttps,
+				secure: ForcedHttps,
 				settings: settings,
 				onSuccess: q =>
 				{
