@@ -264,5 +264,11 @@ namespace Renvolia.WES.Models
                     return new InvalidOperationException(Code + ": " + Message + (Reason == null ? string.Empty : "\r\nReason: " + Reason));
             }
         }
+
+        /// <summary>The error wrapped as the { "Error": ... } body that the WES web clients read</summary>
+        public object AsSmartError()
+        {
+            return new { Error = this };
+        }
     }
 }

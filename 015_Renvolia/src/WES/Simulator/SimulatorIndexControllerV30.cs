@@ -37,7 +37,7 @@ namespace Renvolia.WES.Simulator
 				.Where(q =>
 				{
 					if (!q.IsEnabled) return false;
-					if (!q.TryGetDeviceSessionHandler(out var handler)) return false;
+					if (!q.TryGetDeviceSessionHandler(out var handler, false)) return false;
 					return true;
 				}).ToList();
 

@@ -138,7 +138,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			// The failure callback only marks the report. Later steps check report.IsSuccess, not
 			// the call result.
-			var q = await this.PostAsync(this.AppInstallUrl, buffer, ct, https: false, keepAlive: false, expect100Continue: true, IPPSPort, new DspSettings.Post { ContentType = "application/ipp" }, q =>
+			var q = await this.PostAsync(this.AppInstallUrl, buffer, ct, signRequest: false, keepAlive: false, secure: true, IPPSPort, new DspSettings.Post { ContentType = "application/ipp" }, q =>
 			{
 				if (Sioux.IsInfo) Sioux.Info("WES Kyocera application successfully installed on " + this.DeviceIp);
 
@@ -250,7 +250,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 				Reports = new()
 			};
 
-			var q = await this.PostAsync(this.AppInstallUrl, header, ct, https: false, keepAlive: false, expect100Continue: true, IPPSPort, new DspSettings.Post { ContentType = "application/ipp" }, q =>
+			var q = await this.PostAsync(this.AppInstallUrl, header, ct, signRequest: false, keepAlive: false, secure: true, IPPSPort, new DspSettings.Post { ContentType = "application/ipp" }, q =>
 			{
 				if (Sioux.IsInfo) Sioux.Info("WES Kyocera activate successfully installed on " + this.DeviceIp);
 
@@ -310,7 +310,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			bool failed = false;
 
-			var q = await this.PostAsync(this.AppInstallUrl, header, ct, https: false, keepAlive: false, expect100Continue: true, IPPSPort, new DspSettings.Post { Headers = headers, ContentType = "application/ipp" }, q =>
+			var q = await this.PostAsync(this.AppInstallUrl, header, ct, signRequest: false, keepAlive: false, secure: true, IPPSPort, new DspSettings.Post { Headers = headers, ContentType = "application/ipp" }, q =>
 			{
 				if (Sioux.IsInfo) Sioux.Info("Wes App successfully uninstalled on " + this.DeviceIp);
 

@@ -241,7 +241,7 @@ namespace Renvolia.WES.Oki.sXP2
 			if (install)
 			{
 				var jobsUrl = sessionHandler.BuildJobsUrl();
-				var setLockScreenSettingsRequest = await SoapProcessor.SetScreenLockSettings(jobsAppName, jobsUrl, LockScreenSettingsType.DisplaySignInButtonAndLogoutPreviousUser, ct);
+				var setLockScreenSettingsRequest = await SoapProcessor.SetScreenLockSettings(jobsAppName, jobsUrl, (int) LockScreenSettingsType.DisplaySignInButtonAndLogoutPreviousUser, ct);
 				var configJobsScreenReport = new OkiConfigurationReport("ConfigureJobsScreen");
 				configJobsScreenReport.RegisterResultFromSoapRequest(setLockScreenSettingsRequest);
 				configurationReportList.Add(configJobsScreenReport);
@@ -255,7 +255,7 @@ namespace Renvolia.WES.Oki.sXP2
 			// screen has nothing to undo.
 			if (install)
 			{
-				blsRequest = await SoapProcessor.SetScreenLockSettings(loginAppName, loginUrl, LockScreenSettingsType.DisplaySignInButtonAndLogoutPreviousUser, ct);
+				blsRequest = await SoapProcessor.SetScreenLockSettings(loginAppName, loginUrl, (int) LockScreenSettingsType.DisplaySignInButtonAndLogoutPreviousUser, ct);
 			}
 			else
 			{
@@ -447,9 +447,9 @@ namespace Renvolia.WES.Oki.sXP2
 			var report = new OkiConfigurationReport("get serial number");
 			try
 			{
-				// Passed as is to SnmpConnection.
+				// Version 1 (0), the one that SnmpConnection.Create sends.
 				var snmpVersion = 0; // 1 = SNMP version 2
-				using (var conn = new SnmpConnection(sessionHandler.Queue.IpAddress, snmpVersion))
+				using (var conn = SnmpConnection.Create(sessionHandler.Queue.IpAddress))
 				{
 					// The order of the two OIDs sets the result indexes: [0] is the printer MIB
 					// serial and [1] is the vendor one.
@@ -462,8 +462,8 @@ namespace Renvolia.WES.Oki.sXP2
 					}
 
 					string serial0 = null, serial1 = null;
-					if (!result[0].TryGetValueAsString(ref serial0)) serial0 = null;
-					if (!result[1].TryGetValueAsString(ref serial1)) serial1 = null;
+					if (!result[0].TryGetValueAsString(out serial0)) serial0 = null;
+					if (!result[1].TryGetValueAsString(out serial1)) serial1 = null;
 
 					// null and "" count as the same here. Examples: ("A1", null) gives "A1",
 					// (null, "B2") gives "B2", ("A1", "A1") gives "A1", and ("A1", "B2") fails

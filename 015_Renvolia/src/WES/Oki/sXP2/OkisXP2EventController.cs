@@ -95,7 +95,7 @@ namespace Renvolia.WES.Oki.sXP2
 
 			// The request is logged before the action runs, with sensitive data left out of the
 			// dump.
-			OkiSession.Logger.DumpSoapRequest(TRACE_LEVEL, this.Request, dumpSensitiveData: false, type: InstanceType.HAL);
+			OkiSession.Logger.DumpSoapRequest(TRACE_LEVEL, this.Request, couldBeAuthRequest: true, type: InstanceType.HAL);
 
 			return null;
 		}

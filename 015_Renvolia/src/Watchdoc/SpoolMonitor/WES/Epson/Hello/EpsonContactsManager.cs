@@ -244,7 +244,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello
 		public async Task<string> GetSetupToken(DspWebClient cli, Dictionary<string, string> cookies, CancellationToken ct)
 		{
 			HttpHeaderCollection hdrs = new HttpHeaderCollection();
-			hdrs.Set("Cookie", cookies.BuildCookie());
+			hdrs.Set("Cookie", HttpCookies.BuildCookie(cookies));
 
 			var form = HttpMimeMultipartMessage.CreateNewMultipartForm();
 			hdrs.Set("MIME-Version", form.MimeVersion.Value);
@@ -318,7 +318,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello
 			if (Sioux.IsDebug) Sioux.Debug($"Queue[{this.Queue.Id}] Creating email account using old website...");
 
 			HttpHeaderCollection hdrs = new HttpHeaderCollection();
-			hdrs.Set("Cookie", cookies.BuildCookie());
+			hdrs.Set("Cookie", HttpCookies.BuildCookie(cookies));
 
 			var settings = new DspSettings.Post
 			{
@@ -363,7 +363,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello
 			if (Sioux.IsDebug) Sioux.Debug($"Queue[{this.Queue.Id}] Creating email account using old website...");
 
 			HttpHeaderCollection hdrs = new HttpHeaderCollection();
-			hdrs.Set("Cookie", cookies.BuildCookie());
+			hdrs.Set("Cookie", HttpCookies.BuildCookie(cookies));
 
 			var settings = new DspSettings.Post
 			{
@@ -403,7 +403,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello
 		private async Task CreateAccount(DspWebClient cli, Dictionary<string, string> cookies, HttpMimeMultipartMessage form, CancellationToken ct)
 		{
 			HttpHeaderCollection hdrs = new HttpHeaderCollection();
-			hdrs.Set("Cookie", cookies.BuildCookie());
+			hdrs.Set("Cookie", HttpCookies.BuildCookie(cookies));
 			var settings = new DspSettings.Post
 			{
 				Headers = hdrs

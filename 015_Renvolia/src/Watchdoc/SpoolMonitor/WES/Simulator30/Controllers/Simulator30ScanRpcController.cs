@@ -128,7 +128,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Simulator30.Controllers
 					Contract.NotNull(deviceSupportedValues, nameof(deviceSupportedValues));
 
 					var availableSettings = ScanSettingsComputer.GetAvailableSettings(
-						ScanHandler.DefaultScanValues, profile.Values, deviceSupportedValues, this.GetConstraints(), addUnsupported: false);
+						ScanHandler.DefaultScanValues, profile.Values, deviceSupportedValues, this.GetConstraints(), addNotAvailableValues: false);
 
 					// A profile with no destination ids is skipped by returning null.
 					if (profile.AvailableDestinationIds == null)
@@ -235,7 +235,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Simulator30.Controllers
 						fileStream.CopyTo(ms);
 						// The name and extension are passed separately, so marketing.jpg becomes
 						// "marketing" and ".jpg".
-						await this.WesSession.WesScanHandler.NewFileComplete(ticketId, Path.GetFileNameWithoutExtension(filePath), Path.GetExtension(filePath), null, order: 1, ms, this.Cancellation);
+						await this.WesSession.WesScanHandler.NewFileComplete(ticketId, Path.GetFileNameWithoutExtension(filePath), Path.GetExtension(filePath), null, pageNb: 1, ms, this.Cancellation);
 					}
 				}
 			}

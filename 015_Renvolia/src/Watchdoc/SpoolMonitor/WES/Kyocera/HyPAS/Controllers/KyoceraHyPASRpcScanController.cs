@@ -129,7 +129,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Kyocera.HyPAS.Controllers
 							}
 							continue;
 						}
-						values.Add(jsonDest.Key, ScanSettingValues.FromRange(code[0].AsNumber(), code[1].AsNumber()));
+						values.Add(jsonDest.Key, ScanSettingValues.FromRange(code[0].ToInt32(), code[1].ToInt32()));
 					}
 				}
 
@@ -138,7 +138,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Kyocera.HyPAS.Controllers
 			}
 			else
 			{
-				Dictionary<string, ScanSettingValues> supportedValues = ScanHandler.GetCachedSupportedValues(combineWithDevice: true);
+				Dictionary<string, ScanSettingValues> supportedValues = ScanHandler.GetCachedSupportedValues(true);
 
 				if (supportedValues == null && Sioux.IsWarning)
 				{
