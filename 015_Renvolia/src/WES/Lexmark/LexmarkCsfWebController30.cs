@@ -104,7 +104,7 @@ namespace Renvolia.WES.Lexmark
 				return DspResult.Unauthorized;
 			}
 
-			var result = RedirectToJobs();
+			var result = RedirectToJobs(null);
 			WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
 			return result;
 		}

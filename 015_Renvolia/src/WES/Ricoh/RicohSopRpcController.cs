@@ -4,6 +4,7 @@ using Renvolia.Diagnostics;
 using Renvolia.WES.Ricoh.Sop;
 using Renvolia.Web.Mvc;
 using Sioux = Renvolia.Diagnostics.SiouxSink;
+using WebController = Renvolia.WES.Ricoh.Sop.RicohSopWebController;
 using Renvolia.WES.Web.V30.Controllers;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Hosting;

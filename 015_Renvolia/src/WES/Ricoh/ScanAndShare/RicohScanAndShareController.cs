@@ -109,7 +109,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			if (s.StartsWith("BASIC ", StringComparison.OrdinalIgnoreCase))
 			{
 				// BASIC schema
-				var part2 = TextEncodings.Utf8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
+				var part2 = Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
 				int separator = part2.IndexOf(':');
 				if (separator < 0)
 				{
@@ -275,7 +275,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			}
 
 			Version version;
-			if (!Version.TryParse(str, out version))
+			if (!System.Version.TryParse(str, out version))
 			{
 				throw new DspRequestAbortException(HttpStatusCode.BadRequest, "Malformed DSP version");
 			}
@@ -996,7 +996,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 						else
 						{
 							IListableDataSource listableSource = dataSource as IListableDataSource;
-							count = listableSource.CountCodes(session.CodesOptions);
+							count = listableSource.CountCodes(session.CodesOptions, null);
 						}
 					}
 
@@ -1238,9 +1238,9 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			}
 
 			string defaultSort = this.Request.Params.AsString("sort", string.Empty);
-			int from = this.Request.Params.AsInt("from");
+			int from = this.Request.Params.AsInt("from", 0);
 			if (from < 0) from = 0;
-			int count = this.Request.Params.AsInt("count");
+			int count = this.Request.Params.AsInt("count", 0);
 
 			var version = GetSupportedVersion(this.Request);
 
@@ -1283,9 +1283,9 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 					builder.Write("<job", 2);
 
 					var ticket = elem.SpoolTransformationTicket;
-					bool duplex = ticket != null && ticket.DuplexMode == DuplexMode.Auto || ticket?.DuplexMode == DuplexMode.Double;
-					bool color = ticket != null && ticket.ColorMode == TargetColorMode.Monochrome || ticket?.ColorMode == TargetColorMode.Color;
-					int? nbCopies = ticket?.CopiesMode.Mode == NbCopiesMode.Copies ? ticket.CopiesMode.NbCopies : (int?)null;
+					bool duplex = ticket != null && ticket.DuplexMode == DuplexMode.ConvertToDuplex || ticket?.DuplexMode == DuplexMode.ForceDuplex;
+					bool color = ticket != null && ticket.ColorMode == TargetColorMode.ForceMono || ticket?.ColorMode == TargetColorMode.ConvertToMono;
+					int? nbCopies = ticket?.CopiesMode.Mode == NbCopiesMode.ForceNbCopies ? ticket.CopiesMode.NbCopies : (int?)null;
 
 					if (version == Version10)
 					{
@@ -1516,7 +1516,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				Sioux.Profile($"Queue[{this.Queue.Id}] unblock command: {CrystalJson.Serialize(command, CrystalJsonSettings.JsonCompact)}");
 			}
 
-			var report = await this.SessionHandler.EditPayAndUnblock(command, this.Queue.IsSpoolTransformationEnabled && ((RicohScanAndShareSessionHandler)this.SessionHandler).WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true), this.Cancellation, allowColorJobs: allowColor);//CMI-4473
+			var report = await this.SessionHandler.EditPayAndUnblock(command, this.Queue.IsSpoolTransformationEnabled && ((RicohScanAndShareSessionHandler)this.SessionHandler).WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true), this.Cancellation, ignoreColorRights: allowColor);//CMI-4473
 
 			if (report.HasErrors)
 			{
@@ -1662,7 +1662,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				return Failed(HttpStatusCode.Forbidden, "Self registration is not allowed");
 			}
 
-			if (cardSource.UserExists(cardId))
+			if (cardSource.UserExists(cardId, LoginOptions.Default))
 			{
 				if (Sioux.IsAudit)
 				{
@@ -2381,7 +2381,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 		{
 			Contract.NotNull(appPath);
 			var serviceProvider = context.GetServices().BuildServiceProvider();
-			var app = new SimpleMvcApplication<RicohScanAndShareController>($"RicohScanAndShare", appPath, serviceProvider: serviceProvider);
+			var app = new SimpleMvcApplication<RicohScanAndShareController>($"RicohScanAndShare", appPath, services: serviceProvider);
 			return app;
 		}
 	}

@@ -114,7 +114,7 @@ namespace Renvolia.WES.Lexmark.eSF.Controllers
 					BillingCode = token.Code,
 					HasJobs = false,
 					SessionId = WesSession.GenerateNonceToken(token.Domain, token.Name),
-					User = WesDetailedUserHomeFolder.FromWesDetailedUser(new WesDetailedUser(token, persona), null),
+					User = WesDetailedUserHomeFolder.FromWesDetailedUser(new WesDetailedUser(token, persona, null), null),
 				};
 				return this.Result(response);
 			}
@@ -162,7 +162,7 @@ namespace Renvolia.WES.Lexmark.eSF.Controllers
 				return this.Result(new WesLoginResult
 				{
 					BillingCode = token.Code,
-					User = new WesDetailedUser(token, persona),
+					User = new WesDetailedUser(token, persona, null),
 					HasJobs = false,
 					SessionId = WesSession.GenerateNonceToken(token.Domain, token.Name),
 				});
