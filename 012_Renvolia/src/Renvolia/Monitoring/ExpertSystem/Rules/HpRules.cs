@@ -365,7 +365,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 								Prerequisite.Completed("temp.bravevo.generatedecoder", true)),
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.Consumables, HpConsumables.GetPropertyFromPdu,
+					var table = await ctx.Snmp.WalkTableAsync<HpConsumables>(KnownOids.Hp.Consumables, HpConsumables.GetPropertyFromPdu,
 						ct, ctx.Encodings);
 					// An empty walk ends Invalid instead of producing an empty list, so the merge
 					// in GenerateHpSupplies sees a null source.
@@ -388,7 +388,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 								Prerequisite.Completed("temp.bravevo.generatedecoder", true)),
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.ConsumablesStatus, HpConsumableStatus.GetPropertyFromPdu,
+					var table = await ctx.Snmp.WalkTableAsync<HpConsumableStatus>(KnownOids.Hp.ConsumablesStatus, HpConsumableStatus.GetPropertyFromPdu,
 						ct, ctx.Encodings);
 
 					if (table.Count == 0)
@@ -410,7 +410,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 								Prerequisite.Completed("temp.bravevo.generatedecoder", true)),
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.ConsumablesLife,
+					var table = await ctx.Snmp.WalkTableAsync<HpConsumablesLife>(KnownOids.Hp.ConsumablesLife,
 						HpConsumablesLife.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
@@ -846,7 +846,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.PrintMeterImpression, HpPrintMeterImpressionCount.GetPropertyFromPdu,
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintMeterImpressionCount>(KnownOids.Hp.PrintMeterImpression, HpPrintMeterImpressionCount.GetPropertyFromPdu,
 						ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
@@ -874,7 +874,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.CopyMeterImpression, HpPrintMeterImpressionCopyCount.GetPropertyFromPdu, ct, ctx.Encodings);
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintMeterImpressionCopyCount>(KnownOids.Hp.CopyMeterImpression, HpPrintMeterImpressionCopyCount.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -900,7 +900,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.FaxMeterImpression, HpPrintMeterImpressionFaxCount.GetPropertyFromPdu, ct, ctx.Encodings);
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintMeterImpressionFaxCount>(KnownOids.Hp.FaxMeterImpression, HpPrintMeterImpressionFaxCount.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -926,7 +926,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.TotalMeterImpression, HpPrintMeterImpressionTotalCount.GetPropertyFromPdu, ct, ctx.Encodings);
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintMeterImpressionTotalCount>(KnownOids.Hp.TotalMeterImpression, HpPrintMeterImpressionTotalCount.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -952,7 +952,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var row = await ctx.Snmp.WalkObjectAsync(KnownOids.Hp.TotalEquivalentMeterImpression, HpPrintMeterEquivalentImpressionCategoryTotal.GetPropertyFromPdu, ct, ctx.Encodings);
+					var row = await ctx.Snmp.WalkObjectAsync<HpPrintMeterEquivalentImpressionCategoryTotal>(KnownOids.Hp.TotalEquivalentMeterImpression, HpPrintMeterEquivalentImpressionCategoryTotal.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (row == null)
 					{
 						return DetectedValue.Invalid;
@@ -974,7 +974,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.EquivalentMeterImpression, HpPrintMeterEquivalentImpressionCount.GetPropertyFromPdu, ct, ctx.Encodings);
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintMeterEquivalentImpressionCount>(KnownOids.Hp.EquivalentMeterImpression, HpPrintMeterEquivalentImpressionCount.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -1210,7 +1210,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 						{
-							var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.PrintedMediaUsage,
+							var table = await ctx.Snmp.WalkTableAsync<HpPrintedMediaUsage>(KnownOids.Hp.PrintedMediaUsage,
 						HpPrintedMediaUsage.GetPropertyFromPdu, ct, ctx.Encodings);
 							if (table.Count == 0)
 							{
@@ -1242,7 +1242,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.PrintedMediaColorUsage,
+					var table = await ctx.Snmp.WalkTableAsync<HpPrintedMediaColorUsage>(KnownOids.Hp.PrintedMediaColorUsage,
 						HpPrintedMediaColorUsage.GetPropertyFromPdu, ct, ctx.Encodings);
 
 					if (table.Count == 0)
@@ -1273,7 +1273,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				{
 					// Walks the same subtree as the media usage table, but reads it as a single
 					// object.
-					var row = await ctx.Snmp.WalkObjectAsync(KnownOids.Hp.PrintedMediaUsage, HpPrintedMediaUsageExtra.GetPropertyFromPdu, ct, ctx.Encodings);
+					var row = await ctx.Snmp.WalkObjectAsync<HpPrintedMediaUsageExtra>(KnownOids.Hp.PrintedMediaUsage, HpPrintedMediaUsageExtra.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (row == null)
 					{
 						return DetectedValue.Invalid;
@@ -1331,7 +1331,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var row = await ctx.Snmp.WalkObjectAsync(KnownOids.Hp.PrintEngineStatus, HpPrtEngine.GetPropertyFromPdu,
+					var row = await ctx.Snmp.WalkObjectAsync<HpPrtEngine>(KnownOids.Hp.PrintEngineStatus, HpPrtEngine.GetPropertyFromPdu,
 						ct, ctx.Encodings);
 					if (row == null)
 					{
@@ -1354,7 +1354,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var table = await ctx.Snmp.WalkTableAsync(KnownOids.Hp.ScannedMediaUsage, HpScanAccounting.GetPropertyFromPdu, ct, ctx.Encodings);
+					var table = await ctx.Snmp.WalkTableAsync<HpScanAccounting>(KnownOids.Hp.ScannedMediaUsage, HpScanAccounting.GetPropertyFromPdu, ct, ctx.Encodings);
 					if (table.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -1379,7 +1379,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1d,
 				Execution = async (param, ctx, ct) =>
 				{
-					var row = await ctx.Snmp.WalkObjectAsync(KnownOids.Hp.PrinterAccouting, HpPrinterAccounting.GetPropertyFromPdu,
+					var row = await ctx.Snmp.WalkObjectAsync<HpPrinterAccounting>(KnownOids.Hp.PrinterAccouting, HpPrinterAccounting.GetPropertyFromPdu,
 						ct, ctx.Encodings);
 					if (row == null)
 					{
@@ -1405,7 +1405,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// This OID sits one level below the ADF availability table read in
 					// GetHpCapabilities.
 					var hpSettingsScanner = Oid.FromOid("1.3.6.1.4.1.11.2.3.9.4.2.1.2.2.1");
-					var row = await ctx.Snmp.WalkObjectAsync(
+					var row = await ctx.Snmp.WalkObjectAsync<HpSettingsScanner>(
 								hpSettingsScanner,
 								HpSettingsScanner.GetPropertyFromPdu,
 								ct, ctx.Encodings);

@@ -30,7 +30,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Execution = async (param, ctx, ct) =>
 				{
 					// récupèrer toutes les Interfaces de l'équipement
-					var ifaces = await ctx.Snmp.WalkTableAsync(KnownOids.Interfaces.InterfacesEntries, Interfaces.GetPropertyFromPdu, ct, ctx.Encodings).ConfigureAwait(false);
+					var ifaces = await ctx.Snmp.WalkTableAsync<Interfaces>(KnownOids.Interfaces.InterfacesEntries, Interfaces.GetPropertyFromPdu, ct, ctx.Encodings).ConfigureAwait(false);
 
 					// Extarier l'adresse mac de L'équipement surveillé
 					var macAdress = BravevoHelpers.GetMacAddress(ifaces);

@@ -36,7 +36,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraCapabilities",
 				Key = "temp.kyocera.capabilities",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+					Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 					Prerequisite.Completed("temp_result_is_mfp"),
 					Prerequisite.Completed("temp_result_is_color_capable"),
 					Prerequisite.Completed("temp_result_is_duplex_capable"),
@@ -172,7 +172,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraIsMfp",
 				Key = "result_is_mfp",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: false),
+					Prerequisite.EqualTo("result_oem", VENDOR, useExisting: false),
 					Prerequisite.Completed("temp.kyocera.capabilities")),
 				Reliability = 0.8d,
 				Execution = async (param, _, _) =>
@@ -188,7 +188,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraIsFaxCapable",
 				Key = "result_is_fax_capable",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: false),
+					Prerequisite.EqualTo("result_oem", VENDOR, useExisting: false),
 					Prerequisite.Completed("temp.kyocera.capabilities")),
 				Reliability = 1.0d,
 				Execution = (param, _, _) =>
@@ -242,7 +242,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraHostName",
 				Key = "network.hostname",
 				Reliability = 1d,
-				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 				Execution = async (param, ctx, ct) =>
 				{
 					var networkConfigOid = Oid.FromOid("1.3.6.1.4.1.1347.40.10.1.1.5");
@@ -297,7 +297,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 			{
 				Id = "GetKyoceraSerial",
 				Key = "result_serial",
-				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 				Reliability = 0.9d,
 				Execution = async (param, ctx, ct) =>
 				{
@@ -318,7 +318,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraFirmware",
 				Key = "lifecycle.firmware",
 				Reliability = 0.9d,
-				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+				Prerequisites = Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 				Execution = async (param, ctx, ct) =>
 				{
 					var packet = await ctx.Snmp.GetString(Oid.FromOid("1.3.6.1.4.1.1347.43.5.4.1.5.1.1"), ct);
@@ -341,7 +341,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Key = "temp.kyocera.counters.kmresource",
 				Prerequisites = Prerequisite.And(
 					Prerequisite.Completed("temp.bravevo.generatedecoder", true),
-					Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+					Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 					Prerequisite.True("temp.counters.totalcnt.haschanged", false),
 					Prerequisite.Exists("result_is_color_capable")),
 				Reliability = 0.6d,
@@ -820,7 +820,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetKyoceraMfpTable",
 				Key = "temp.kyocera.counters.kmmfp",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", VENDOR, forceInvariant: true),
+					Prerequisite.EqualTo("result_oem", VENDOR, useExisting: true),
 					Prerequisite.Completed("temp.bravevo.generatedecoder", true),
 					Prerequisite.True("temp.counters.totalcnt.haschanged", false),
 					Prerequisite.Exists("result_is_color_capable")),

@@ -201,7 +201,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Execution = async (param, ctx, ct) =>
 						{
 							Oid oidRicohNetIFSrvHost = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.7.3.5.1.1");
-							List <RicohNetIfSrvHost> hosts = await ctx.Snmp.WalkTableAsync(
+							List <RicohNetIfSrvHost> hosts = await ctx.Snmp.WalkTableAsync<RicohNetIfSrvHost>(
 								oidRicohNetIFSrvHost, RicohNetIfSrvHost.GetPropertyFromPdu, ct, ctx.Encodings);
 							// An empty walk means no host table, so the result is Invalid.
 							if(hosts.Count == 0) return DetectedValue.Invalid;
@@ -229,7 +229,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Execution = async (param, ctx, ct) =>
 						{
 							Oid oidRicohSupplies = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.24.1.1");
-							List <RicohEngineToner> lst = await ctx.Snmp.WalkTableAsync(
+							List <RicohEngineToner> lst = await ctx.Snmp.WalkTableAsync<RicohEngineToner>(
 								oidRicohSupplies,
 								RicohEngineToner.GetPropertyFromPdu, ct, ctx.Encodings);
 							// An empty toner table yields Invalid rather than an empty list.
@@ -418,7 +418,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						{
 							Oid oidRicohEngineCounter = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.19");
 							var counterBis =
-								await ctx.Snmp.WalkObjectAsync(
+								await ctx.Snmp.WalkObjectAsync<RicohEngineCounter>(
 									oidRicohEngineCounter,
 									RicohEngineCounter.GetPropertyFromPdu, ct, ctx.Encodings);
 
@@ -442,7 +442,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						{
 							Oid oidRicohEngineCounter = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.19.5.1");
 							var counterTable =
-								(await ctx.Snmp.WalkTableAsync(
+								(await ctx.Snmp.WalkTableAsync<RicohEngineCounterTable>(
 									oidRicohEngineCounter,
 									RicohEngineCounterTable.GetPropertyFromPdu, ct, ctx.Encodings)).Where(c => c.Value > 0).ToList();
 

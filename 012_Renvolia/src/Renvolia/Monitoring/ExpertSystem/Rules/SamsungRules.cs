@@ -37,7 +37,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Id = "GetSamsungCapabilities",
 					Key = "temp.samsung.capabilities",
 					Prerequisites = Prerequisite.And(
-						Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true),
+						Prerequisite.EqualTo("result_oem", "samsung", useExisting: true),
 						Prerequisite.Completed("temp_result_is_mfp"),
 						Prerequisite.Completed("temp_result_is_color_capable"),
 						Prerequisite.Completed("temp_result_is_duplex_capable"),
@@ -100,7 +100,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetSamsungIsMfp",
 				Key = "result_is_mfp",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: false),
+					Prerequisite.EqualTo("result_oem", "samsung", useExisting: false),
 					Prerequisite.Completed("temp.samsung.capabilities")
 				),
 				Reliability = 0.8,
@@ -122,7 +122,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetSamsungIsScanCapable",
 				Key = "result_is_scan_capable",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: false),
+					Prerequisite.EqualTo("result_oem", "samsung", useExisting: false),
 					Prerequisite.Completed("temp.samsung.capabilities")
 				),
 				Reliability = 0.8,
@@ -141,7 +141,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetSamsungIsFaxCapable",
 				Key = "result_is_fax_capable",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: false),
+					Prerequisite.EqualTo("result_oem", "samsung", useExisting: false),
 					Prerequisite.Completed("temp.samsung.capabilities")
 				),
 				Reliability = 0.8,
@@ -160,7 +160,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Id = "GetSamsungFirmware",
 				Key = "lifecycle.firmware",
 				Reliability = 0.9,
-				Prerequisites = Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true),
+				Prerequisites = Prerequisite.EqualTo("result_oem", "samsung", useExisting: true),
 				Execution = async (param, ctx, ct) =>
 				{
 					var firmware = await ctx.Snmp.GetString(Oid.FromOid("1.3.6.1.2.1.25.6.3.1.2.1"), ct);
@@ -209,7 +209,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				{
 					Id = "GetSamsungModel",
 					Key = "result_model",
-					Prerequisites = Prerequisite.EqualTo("result_vendor", "samsung", ignoreCase: false),
+					Prerequisites = Prerequisite.EqualTo("result_vendor", "samsung", useExisting: false),
 					Reliability = 0.9,
 					Execution = async (param, ctx, ct) =>
 					{
@@ -286,7 +286,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Id = "GetSamsungCounterSpecs",
 					Key = "temp.lifecycle.countersspecs",
 					Prerequisites = Prerequisite.And(
-						Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true),
+						Prerequisite.EqualTo("result_oem", "samsung", useExisting: true),
 						Prerequisite.True("snmp", true),
 						Prerequisite.True("temp.counters.totalcnt.haschanged")
 					), // a specific OID with no limits
@@ -358,7 +358,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Key = "temp.counters.samsung",
 					Reliability = 1,
 					Prerequisites = Prerequisite.And(
-						Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true),
+						Prerequisite.EqualTo("result_oem", "samsung", useExisting: true),
 						Prerequisite.Exists("temp.lifecycle.countersspecs", true),
 						Prerequisite.True("temp.counters.totalcnt.haschanged")
 					), // CountersSpecs should be defined
@@ -525,7 +525,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Key = "counters.values",
 					Prerequisites = Prerequisite.And(
 						Prerequisite.Exists("temp.counters.device"),
-						Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true),
+						Prerequisite.EqualTo("result_oem", "samsung", useExisting: true),
 						Prerequisite.True("temp.counters.totalcnt.haschanged")
 					),
 					Reliability = 1,
@@ -791,7 +791,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Prerequisites = Prerequisite.And(
 						Prerequisite.Completed("temp.bravevo.checksupplies"),
 						Prerequisite.Completed("temp.samsung.supplies"),
-						Prerequisite.EqualTo("result_oem", "samsung", ignoreCase: true)
+						Prerequisite.EqualTo("result_oem", "samsung", useExisting: true)
 					),
 					Execution = (param, ctx, ct) =>
 					{

@@ -21,7 +21,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Key = "result_model",
 				Prerequisites = Prerequisite.And(
 					Prerequisite.EqualTo("result_vendor", "tallygenicom"),
-					Prerequisite.EqualTo("result_oem", "tallygenicom", caseSensitive: false)
+					Prerequisite.EqualTo("result_oem", "tallygenicom", useExisting: false)
 				),
 				Reliability = 0.90,
 				Execution = (JsonObject _, HostContext _, CancellationToken _) =>
@@ -37,7 +37,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Key = "result_model",
 				Prerequisites = Prerequisite.And(
 					Prerequisite.EqualTo("result_vendor", "tallygenicom"),
-					Prerequisite.EqualTo("result_oem", "hp", caseSensitive: false),
+					Prerequisite.EqualTo("result_oem", "hp", useExisting: false),
 					Prerequisite.Completed("temp.hp.system.id.infos")
 				),
 				Reliability = 0.90,

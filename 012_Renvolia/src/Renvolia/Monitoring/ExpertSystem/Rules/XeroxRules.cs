@@ -1006,7 +1006,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				{
 					// getting the oid of the xcmHrDevDetail table
 					Oid oidxcmHrDevDetailTable = Oid.FromOid("1.3.6.1.4.1.253.8.53.13.2.1");
-					List<XeroxHrDevDetail> valueResult = await ctx.Snmp.WalkTableAsync(
+					List<XeroxHrDevDetail> valueResult = await ctx.Snmp.WalkTableAsync<XeroxHrDevDetail>(
 							oidxcmHrDevDetailTable
 							, XeroxHrDevDetail.HandlePdu
 							, ct

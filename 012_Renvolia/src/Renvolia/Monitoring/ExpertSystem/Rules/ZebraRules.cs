@@ -24,7 +24,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 			{
 				Id = "GetZebraModelName",
 				Key = "result_model",
-				Prerequisites = Prerequisite.EqualTo("result_vendor", "zebra", caseInsensitive: false),
+				Prerequisites = Prerequisite.EqualTo("result_vendor", "zebra", useExisting: false),
 				Reliability = 1,
 				Execution = async (param, ctx, ct) =>
 				{

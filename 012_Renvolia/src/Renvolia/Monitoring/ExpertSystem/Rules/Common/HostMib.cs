@@ -28,7 +28,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 				Prerequisites = Prerequisite.Completed("temp.bravevo.generatedecoder", true),
 				Execution = async (param, ctx, ct) =>
 				{
-					var nextOid = KnownOids.Host.Root.Add([3, 2, 1]);
+					var nextOid = KnownOids.Host.Root.Add(3, 2, 1);
 					var hrDevices = await ctx.Snmp.WalkTableAsync<HrDevice>(
 						nextOid,
 						HrDevice.GetPropertyFromPdu,
@@ -140,7 +140,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 				{
 					var oldValue = param.Get<HrPrinter>("temp.host.hrprinter");
 					// get all the printers
-					var oid = KnownOids.Host.Root.Add([3, 5, 1]);
+					var oid = KnownOids.Host.Root.Add(3, 5, 1);
 					var prtTableEntry = await ctx.Snmp.WalkTableAsync<HrPrinter>(
 						oid,
 						HrPrinter.GetPropertyFromPdu,

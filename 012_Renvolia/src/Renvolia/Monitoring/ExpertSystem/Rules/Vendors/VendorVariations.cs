@@ -24,7 +24,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Vendors
 				Key = "result_model",
 				Prerequisites = Prerequisite.And(
 					Prerequisite.EqualTo("result_vendor", "ibm"),
-					Prerequisite.EqualTo("result_oem", "ibm", caseInsensitive: false)
+					Prerequisite.EqualTo("result_oem", "ibm", useExisting: false)
 				),
 				Reliability = 0.9,
 				Execution = (param, ctx, ct) => Task.FromResult(DetectedValue.Invalid)
@@ -38,7 +38,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Vendors
 				Key = "result_model",
 				Prerequisites = Prerequisite.And(
 					Prerequisite.EqualTo("result_vendor", "ibm"),
-					Prerequisite.EqualTo("result_oem", "lexmark", caseInsensitive: false),
+					Prerequisite.EqualTo("result_oem", "lexmark", useExisting: false),
 					Prerequisite.Completed("temp.lexmark.mps.device", false),
 					Prerequisite.Completed("temp.lexmark.prtgeninfos", false)
 				),
@@ -82,7 +82,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Vendors
 				Id = "GetPantumSerial",
 				Key = "result_serial",
 				Prerequisites = Prerequisite.And(
-					Prerequisite.EqualTo("result_oem", "pantum", caseInsensitive: false),
+					Prerequisite.EqualTo("result_oem", "pantum", useExisting: false),
 					Prerequisite.Completed("temp.bravevo.generatedecoder", false)
 				),
 				Reliability = 0.9,
