@@ -526,7 +526,7 @@ WrsTools";
 				{
 					if (id.Contains(","))
 					{
-						string SelectedPMV = proxy.AdminPMVListAccounts(sessionId, "$WATCHDOC", id.Split(',')[0], null, null, null, 0, 1000);
+						string SelectedPMV = proxy.AdminPMVListAccounts(sessionId, "$WATCHDOC", id.Split(',')[0], null, null, null, 0, 1000, null);
 						account_rules.LoadXml(SelectedPMV);
 						string value = KTL.GetAttribute(account_rules.SelectSingleNode("awd:crystal/awd:account-rules/awd:account-rule[@id=\"" + id.Split(',')[1].ToString() + "\"]", NS), "reset-value", null);
 
@@ -677,7 +677,7 @@ WrsTools";
 			try
 			{
 				if (user.IndexOf('\\') > -1) user = user.Split('\\')[1];
-				string sessionId = proxy.Login("$admin", "NTLM", user, null, null, null, null, null, "127.0.0.1", UserAgent);
+				string sessionId = proxy.Login("$admin", "NTLM", user, null, null, null, null, null, "127.0.0.1", UserAgent, null);
 
 				bool isAdmin = proxy.CheckTokenIsAdmin(sessionId);
 				if (Program.isValidSessionId(sessionId) & isAdmin != false)
@@ -701,7 +701,7 @@ WrsTools";
 			//Login as root/local:$MAINTENANCE
 			try
 			{
-				return proxy.Login("$admin", "FORM", "root", "$MAINTENANCE", maintenancePassword, null, null, null, "127.0.0.1", UserAgent);
+				return proxy.Login("$admin", "FORM", "root", "$MAINTENANCE", maintenancePassword, null, null, null, "127.0.0.1", UserAgent, null);
 			}
 			catch (System.Net.Sockets.SocketException)
 			{

@@ -1,11 +1,15 @@
 /* Stand-in for the kernel32 process calls of Renvolia.Diagnostics.Win32.UnsafeNativeMethods, under
  * Mono on Linux (Renvolia.dll.config maps kernel32.dll to this library). It lists the processes and
- * reads their times from /proc, as the Windows snapshot and GetProcessTimes give them. */
+ * reads their times from /proc, as the Windows snapshot and GetProcessTimes give them; it also gives
+ * the host's names and memory (GetComputerNameEx, GlobalMemoryStatusEx) that HardwareInfo reads. */
+#include <ctype.h>
 #include <dirent.h>
+#include <netdb.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/sysinfo.h>
 #include <unistd.h>
 
 /* PROCESSENTRY32 as Mono marshals it (CharSet.Auto is ANSI here) */
@@ -130,5 +134,56 @@ int CloseHandle(HANDLE_DATA *h)
 	if (!h || h == INVALID_HANDLE) return 0;
 	if (h->dir) closedir(h->dir);
 	free(h);
+	return 1;
+}
+
+/* COMPUTER_NAME_FORMAT: 0 NetBIOS, 1 DNS host name, 2 DNS domain, 3 DNS fully qualified; 4 to 7 the
+ * same for the physical host. The name goes into buffer (size in characters, terminator included). */
+int GetComputerNameEx(int format, char *buffer, uint32_t *size)
+{
+	char host[256] = "", fqdn[512] = "", name[512];
+	gethostname(host, sizeof host - 1);
+	strcpy(fqdn, host);
+	struct addrinfo hints = { .ai_flags = AI_CANONNAME }, *info = NULL;
+	if (getaddrinfo(host, NULL, &hints, &info) == 0) {
+		if (info && info->ai_canonname) snprintf(fqdn, sizeof fqdn, "%s", info->ai_canonname);
+		freeaddrinfo(info);
+	}
+	char *dot = strchr(fqdn, '.');
+	switch (format % 4) {
+	case 0: /* upper case, at most 15 characters */
+		snprintf(name, 16, "%s", host);
+		for (char *c = name; *c; c++) *c = (char)toupper((unsigned char)*c);
+		break;
+	case 1: snprintf(name, sizeof name, "%.*s", (int)strcspn(host, "."), host); break;
+	case 2: snprintf(name, sizeof name, "%s", dot ? dot + 1 : ""); break;
+	default: snprintf(name, sizeof name, "%s", fqdn); break;
+	}
+	uint32_t length = (uint32_t)strlen(name);
+	if (!buffer || *size <= length) { *size = length + 1; return 0; }
+	memcpy(buffer, name, length + 1);
+	*size = length;
+	return 1;
+}
+
+/* MEMORYSTATUSEX: length, load (%), then physical, page file and virtual totals and free bytes */
+typedef struct {
+	uint32_t dwLength, dwMemoryLoad;
+	uint64_t ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile, ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
+} MEMORYSTATUSEX;
+
+int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
+{
+	struct sysinfo i;
+	if (!m || sysinfo(&i) != 0) return 0;
+	uint64_t unit = i.mem_unit ? i.mem_unit : 1;
+	m->ullTotalPhys = i.totalram * unit;
+	m->ullAvailPhys = (i.freeram + i.bufferram) * unit;
+	m->ullTotalPageFile = (i.totalram + i.totalswap) * unit;
+	m->ullAvailPageFile = (i.freeram + i.bufferram + i.freeswap) * unit;
+	m->ullTotalVirtual = m->ullTotalPageFile;
+	m->ullAvailVirtual = m->ullAvailPageFile;
+	m->ullAvailExtendedVirtual = 0;
+	m->dwMemoryLoad = m->ullTotalPhys ? (uint32_t)(100 - m->ullAvailPhys * 100 / m->ullTotalPhys) : 0;
 	return 1;
 }

@@ -25,6 +25,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// the trace goes under ./data/Logs of the working directory, as the server's other files, since %TEMP% may not be set
 			string configPath = Path.GetFullPath(args[0]);
 			SiouxTrace.DefaultLogPath = Path.GetFullPath(Path.Combine("data", "Logs", Oem.Watchdoc.ExecutableName + ".log"));
+			SiouxTrace.AutoCreateFolder = true;
+			SiouxTrace.Start();
 
 			if (!Config.TryLoad(configPath, out var error))
 			{
@@ -62,6 +64,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			RemotingServices.Disconnect(context.Crystal);
 			ChannelServices.UnregisterChannel(channel);
 			context.Stop();
+			SiouxTrace.Stop();
 			return 0;
 		}
 

@@ -239,7 +239,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			services.AddSingleton(Deferred.Of<MailBoxService>());
 			services.AddSingleton(Deferred.Of<OperationStarterService>());
 			services.AddSingleton(Deferred.Of<WesDeploymentService>());
-			services.AddSingleton(Deferred.Of<Scheduling.Scheduler>());
+			services.AddSingleton(Deferred.Of<Renvolia.Scheduling.Scheduler>());
 			services.AddSingleton(Deferred.Of<ReportsCommunicatorEngine>());
 			services.AddSingleton(Deferred.Of<UserSettingsManager>());
 			services.AddSingleton(Deferred.Of<QueueUsageManager>());
