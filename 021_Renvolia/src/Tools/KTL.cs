@@ -74,13 +74,13 @@ namespace Renvolia.Tools
 			return true;
 		}
 
-		/// <summary>Throws if the id can't be spliced into an XPath expression between quotes, else returns it</summary>
+		/// <summary>Throws if the id can't be spliced into an XPath expression between quotes, else returns it ('/' passes: geo-site ids are paths such as "emea/belgium" under the root "/")</summary>
 		public static string CheckIsValidXmlId(this string id, string paramName = "id")
 		{
 			if (string.IsNullOrEmpty(id)) throw new ArgumentException("The id cannot be empty", paramName ?? "id");
 			foreach (char c in id)
 			{
-				if (char.IsControl(c) || "'\"<>&[]/\\|*=()".IndexOf(c) >= 0)
+				if (char.IsControl(c) || "'\"<>&[]\\|*=()".IndexOf(c) >= 0)
 				{
 					throw new ArgumentException($"The id '{id}' contains the forbidden character '{c}'", paramName ?? "id");
 				}

@@ -65,6 +65,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			ChannelServices.UnregisterChannel(channel);
 			context.Stop();
 			SiouxTrace.Stop();
+			// the process ends with the server, even while work of the thread pool still waits (Mono waits for it otherwise)
+			Environment.Exit(0);
 			return 0;
 		}
 

@@ -254,7 +254,8 @@ namespace Renvolia.Security.Certificates
 		/// <param name="isCA">If true, the certificate can sign other certificates</param>
 		public static PKCS12 CreateNewSelfSignedP12(string subject, string password, string[]? altNames, string hashName, int keySize, X509Certificate2? issuer, AsymmetricAlgorithm? issuerKey, bool isCA)
 		{
-			var key = new RSACryptoServiceProvider(keySize);
+			// a key size of 0 (DspWebServer's default) takes 2048 bits
+			var key = new RSACryptoServiceProvider(keySize > 0 ? keySize : 2048);
 			var now = DateTime.UtcNow;
 			var certificate = CreateCertificate(subject, key, issuer?.Subject ?? subject, issuerKey ?? key, isCA, now.AddDays(-1), now.AddYears(isCA ? 10 : 1), GetAltNamesExtensions(altNames), hashName);
 			return new PKCS12(BuildP12(password, certificate, key, issuer != null ? new[] { issuer } : null), password);
