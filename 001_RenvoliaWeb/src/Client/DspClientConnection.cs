@@ -349,7 +349,8 @@ namespace Renvolia.Web.Client
 
 		static IAsyncResult OnSocketBeginConnect(DspClientConnection client, Socket socket, EndPoint prm, AsyncCallback cb, object state)
 		{
-			return socket.BeginConnect(prm, cb, state);
+			// by host and port: Mono connects an IPv4 socket to no DnsEndPoint
+			return prm is DnsEndPoint dns ? socket.BeginConnect(dns.Host, dns.Port, cb, state) : socket.BeginConnect(prm, cb, state);
 		}
 
 		/// <summary>
