@@ -73,7 +73,14 @@ namespace Renvolia.Memory.Text
 
 		public override bool Equals(object obj) => obj is AsciiString other && Equals(other);
 
-		public override int GetHashCode() => m_bytes.GetHashCode();
+		/// <summary>Hash of the bytes, each one xored then multiplied by 31 from 0, xored with the length at the end: the IPP keyword tables (KeywordArrays) place each keyword by it</summary>
+		public override int GetHashCode()
+		{
+			int h = 0;
+			var bytes = m_bytes.Span;
+			for (int i = 0; i < bytes.Length; i++) h = unchecked((h ^ bytes[i]) * 31);
+			return h ^ bytes.Length;
+		}
 
 		/// <summary>Comparers of <see cref="AsciiString"/></summary>
 		public sealed class Comparer : IEqualityComparer<AsciiString>
