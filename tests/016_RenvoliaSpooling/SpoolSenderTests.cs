@@ -182,7 +182,7 @@ namespace Renvolia.Tests.Spooling
 			listener.Prefixes.Add($"http://127.0.0.1:{port}/ipp/print/");
 			listener.Start();
 			var printer = IppPrinter(listener, status, 2);
-			var queue = Queue(SendSpoolProtocol.Ipp, new IppConfig { PrinterUri = $"http://127.0.0.1:{port}/ipp/print" });
+			var queue = Queue(SendSpoolProtocol.Ipp, new IppConfig { PrinterUri = $"ipp://127.0.0.1:{port}/ipp/print" });
 			var sender = new IppSender(false, TimeSpan.FromSeconds(5), new IppClientFactory((_, _) => Task.FromResult(queue), (_, _) => { }));
 			await sender.Init(queue, CancellationToken.None);
 			return (printer, sender);
