@@ -1,0 +1,31 @@
+using System.Xml;
+using Renvolia.WES.OpenPlatform.SoapManagement;
+using Xunit;
+
+namespace Renvolia.Tests.WES.OpenPlatform
+{
+	/// <summary>The SOAP requests that the installer sends to a Toshiba OpenPlatform device, as the device reads them</summary>
+	public class OpenPlatformSoapTests
+	{
+		private const string NS = "http://www.toshibatec.co.jp/e-STUDIO";
+
+		[Fact]
+		public void Network_Settings_Request_Asks_For_Directory_Services_And_Odca_In_The_Session()
+		{
+			var command = OpenPlatformSoapMessageBuilder.ToshibaV1.GetNetworkSetting("tok-1");
+
+			var xml = new XmlDocument();
+			xml.LoadXml(command.SoapMessageBuilder.ToSoap11Envelope());
+			var ns = new XmlNamespaceManager(xml.NameTable);
+			ns.AddNamespace("dc", NS + "/DeviceService/DeviceConfiguration");
+			ns.AddNamespace("c", NS + "/Common");
+
+			Assert.Null(command.SoapMessageBuilder.SoapAction);
+			Assert.Equal("tok-1", xml.SelectSingleNode("//c:sessionHeader/c:Token", ns)?.InnerText);
+			var items = xml.SelectNodes("//dc:getNetworkSetting/dc:NameList/c:Item", ns);
+			Assert.Equal(2, items.Count);
+			Assert.Equal("DirectoryServiceList", items[0].InnerText);
+			Assert.Equal("ODCA", items[1].InnerText);
+		}
+	}
+}
