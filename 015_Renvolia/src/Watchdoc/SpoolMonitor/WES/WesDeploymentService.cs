@@ -548,7 +548,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 			if (profile == null)
 				throw ThrowHelper.ArgumentException("No profile attached to queue " + queue.Id, null);
 			var installer = new XeroxEipWesInstaller(queue, profile);
-			return installer.InstallApp(ct);
+			return installer.InstallApplicationWithReportAsync(ct);
 		}
 
 		public async Task<WesActionReport> InstallKMDevice(PrinterQueue queue, bool setupJobMgt, CancellationToken ct)
