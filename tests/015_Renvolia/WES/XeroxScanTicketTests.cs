@@ -1,11 +1,14 @@
+using System.Linq;
 using System.Xml;
 using Renvolia.Serialization.Json;
 using Renvolia.Watchdoc.SpoolMonitor.WES.Xerox;
+using Renvolia.WES.Xerox.EIP;
+using Renvolia.WES.Xerox.Scan.Models;
 using Xunit;
 
 namespace Renvolia.Tests.WES.Xerox
 {
-	/// <summary>The scan ticket that a Xerox EIP device runs, built from the settings the user chose</summary>
+	/// <summary>A Xerox EIP scan: the settings a user may choose from the device's capabilities, and the ticket the device runs from those chosen</summary>
 	public class XeroxScanTicketTests
 	{
 		private static XmlNamespaceManager Read(string ticket, out XmlDocument doc)
@@ -38,6 +41,23 @@ namespace Renvolia.Tests.WES.Xerox
 			Assert.Null(doc.SelectSingleNode("//j:Input/j:ImageOptions/j:Resolution", ns));
 			Assert.Equal("300x300", doc.SelectSingleNode("//j:Output/j:ImageOptions/j:Resolution", ns).InnerText);
 			Assert.Equal("2", doc.SelectSingleNode("//j:Input/j:ImageOptions/j:Darkness", ns).InnerText);
+		}
+			[Fact]
+		public void Device_Capabilities_Give_The_Values_A_User_May_Choose_The_Scan_Service_Winning()
+		{
+			const string Input = "<c:Input><c:SidesCapabilities><c:SidesSupported><c:AllowedValue>OneSided</c:AllowedValue><c:AllowedValue>TwoSidedLongEdge</c:AllowedValue><c:AllowedValue>Folded</c:AllowedValue></c:SidesSupported></c:SidesCapabilities>"
+				+ "<c:ScannerColorModeCapabilities><c:ScannerColorModeSupported><c:AllowedValue>FullColor</c:AllowedValue><c:AllowedValue>GrayScale</c:AllowedValue><c:AllowedValue>BlackAndWhite</c:AllowedValue></c:ScannerColorModeSupported></c:ScannerColorModeCapabilities></c:Input>";
+			const string Service = "<c:CapabilitiesByService><c:ServiceType>{0}</c:ServiceType><c:DeviceJobProcessingCapabilities><c:Input><c:ScannerColorModeCapabilities><c:ScannerColorModeSupported><c:AllowedValue>{1}</c:AllowedValue></c:ScannerColorModeSupported></c:ScannerColorModeCapabilities></c:Input></c:DeviceJobProcessingCapabilities></c:CapabilitiesByService>";
+			var doc = new XmlDocument();
+			doc.LoadXml("<c:DeviceJobProcessingCapabilities xmlns:c=\"http://schemas.xerox.com/enterprise/eipjobcap/1\">" + Input
+				+ "<c:DeviceJobProcessingCapabilitiesByServices>" + string.Format(Service, "Copy", "FullColor") + string.Format(Service, "WorkflowScanning", "BlackAndWhite") + "</c:DeviceJobProcessingCapabilitiesByServices></c:DeviceJobProcessingCapabilities>");
+
+			var values = XeroxEIPDevice.ParseSupportedValues(doc.DocumentElement).SettingValues;
+
+			// a value the ticket cannot name is left out
+			Assert.Equal(new[] { JsonValue.FromValue(Sides.OneSided), JsonValue.FromValue(Sides.TwoSidedLongEdge) }, values[Tokens.Sides].AvailableValues.Where(v => !v.IsNull));
+			// the scan service's own list replaces the general one; the copy service's is not read
+			Assert.Equal(new[] { JsonValue.FromValue(ColorMode.BlackAndWhite) }, values[Tokens.ColorMode].AvailableValues.Where(v => !v.IsNull));
 		}
 	}
 }
