@@ -132,8 +132,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 
 			// This runs after the rebuild, so the checksum and size describe the rewritten archive
-			// rather than the old package.
-			if (!string.IsNullOrEmpty(archiveFullPath))
+			// rather than the old package. An archive found without ArchivePath is read by the loop
+			// below.
+			if (!string.IsNullOrEmpty(config.ArchivePath))
 			{
 				archiveRelativePath = config.ArchivePath;
 				packageSize = GetSize(archiveFullPath!);
@@ -633,7 +634,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			// The rewritten JSON holds only InfPaths, IsSecure and Cat; any other setting in the
 			// original file is not written back.
-			var newJson = CrystalJson.Serialize(new { driverJsonConfig.InfPaths, driverJsonConfig.IsSecure, driverJsonConfig.Cat });
+			var newJson = CrystalJson.Serialize(new { infpaths = driverJsonConfig.InfPaths, isSecure = driverJsonConfig.IsSecure, cat = driverJsonConfig.Cat });
 
 			File.WriteAllText(jsonPath, newJson);
 		}

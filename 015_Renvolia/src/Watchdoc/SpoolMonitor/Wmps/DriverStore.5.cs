@@ -198,7 +198,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             }
             try
             {
-                if (contentType == "application/x-zip-compressed")
+                if (contentType == "application/x-zip-compressed" || contentType == "application/zip") // Mono's MimeMapping names a .zip application/zip
                 {
                     (List<InfInfosDriverName> infFiles, InfInfosDriverName favorite, List<string> errors2) = await GetInfInfosFromZip(package, contentType, ct);
                     return new PackageInfos
@@ -231,7 +231,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             var errors = new List<string>();
             try
             {
-                if (contentType == "application/x-zip-compressed")
+                if (contentType == "application/x-zip-compressed" || contentType == "application/zip") // Mono's MimeMapping names a .zip application/zip
                 {
                     return await GetInfInfosFromZip(content, infPaths, ct);
                 }

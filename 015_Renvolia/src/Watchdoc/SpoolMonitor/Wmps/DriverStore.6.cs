@@ -295,7 +295,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					File.Move(infosPath, infosPath + ".backup");
 				}
-				File.WriteAllText(infosPath, CrystalJson.Serialize(new { RelativeInfPath = new[] { driverViewModel.InfPath }, Name = driverViewModel.DriverName, IsSecure = driverViewModel.IsSecure, CatPath = driverViewModel.CatPath }));
+				File.WriteAllText(infosPath, CrystalJson.Serialize(new { infpaths = new[] { driverViewModel.InfPath }, driverName = driverViewModel.DriverName, isSecure = driverViewModel.IsSecure, cat = driverViewModel.CatPath }));
 
 				// update config / models
 				List<string> usedModels = new List<string>();

@@ -130,12 +130,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 				var infosJsonFilePath = Path.Combine(underCategoryPath, "infos.json");
 
+				// written under the names that DriverJsonConfig reads back
 				var catFileJsonModel = new
 				{
-					InfPath = new[] { driverViewModel.InfPath },
-					Name = driverViewModel.DriverName,
-					IsSecure = driverViewModel.IsSecure,
-					CatalogFile = driverViewModel.CatPath
+					infpaths = new[] { driverViewModel.InfPath },
+					driverName = driverViewModel.DriverName,
+					isSecure = driverViewModel.IsSecure,
+					cat = driverViewModel.CatPath
 				};
 
 				File.WriteAllText(infosJsonFilePath, CrystalJson.Serialize(catFileJsonModel));
