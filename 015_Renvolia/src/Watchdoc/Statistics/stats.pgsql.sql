@@ -391,3 +391,87 @@ CREATE TABLE IF NOT EXISTS locations (
 	locCITYID text,
 	locSITEID text
 );
+
+-- Windows print services (Wmps): the operations, their logs, and the queues, models and drivers they install
+CREATE TABLE IF NOT EXISTS pnp_operation (
+	opeID uuid PRIMARY KEY,
+	opeSTATUSID bigint,
+	opeSTEPID bigint,
+	opeTYPEID bigint,
+	opePNPQUEUEID uuid,
+	opeDRIVERID bigint,
+	opeSERVERFQDN text,
+	opeSERVERID text,
+	opeBEGINDATE timestamp,
+	opeENDDATE timestamp,
+	opeUSER text
+);
+
+CREATE TABLE IF NOT EXISTS pnp_log (
+	logID bigserial PRIMARY KEY,
+	logOPERATIONID uuid,
+	logDATE timestamp,
+	logMESSAGETYPEID bigint,
+	logMESSAGE text,
+	logSOURCE text
+);
+
+CREATE TABLE IF NOT EXISTS pnp_queue (
+	queID uuid PRIMARY KEY,
+	queMODELID bigint,
+	queDRIVERID bigint,
+	queVENDORID text,
+	queWDQUEUEID text,
+	queWESID text,
+	queSTATUSID bigint,
+	queSERVERID text,
+	queSERVERFQDN text,
+	queNAME text,
+	queFQDN text,
+	queIPADDRESS text,
+	queLOCATION text,
+	queCOMMENT text,
+	quePORTNAME text,
+	queQUEUENAME text,
+	quePRINTINGMODE text,
+	queQUALITY text,
+	queISCOLOR smallint,
+	queISDUPLEX smallint,
+	queSECURITYMODE bigint,
+	queISSYNC smallint,
+	queCREATIONDATE timestamp,
+	queCREATIONOPE uuid,
+	queMODIFICATIONDATE timestamp,
+	queMODIFICATIONOPE uuid,
+	queMOVEDATE timestamp,
+	queMOVEOPE uuid,
+	queSYNCHRONISATIONDATE timestamp,
+	queSYNCHRONISATIONOPE uuid,
+	queDELETIONDATE timestamp,
+	queDELETIONOPE uuid
+);
+
+CREATE TABLE IF NOT EXISTS pnp_queue_model (
+	mdlID bigint,
+	mdlDRIVERID bigint,
+	mdlVENDORID text,
+	mdlLABEL text,
+	mdlISDEFAULT smallint,
+	mdlCANDUPLEX smallint,
+	mdlCANCOLOR smallint
+);
+
+CREATE TABLE IF NOT EXISTS pnp_driver (
+	drvID bigint,
+	drvVENDORID text,
+	drvWESID text,
+	drvSECURITYTYPE bigint,
+	drvLABEL text,
+	drvQUALITY text,
+	drvISCOLOR smallint,
+	drvISDUPLEX smallint,
+	drvINFPATHV3 text,
+	drvINFPATHV4 text,
+	drvISWATCHDOC smallint,
+	drvISRAW smallint
+);

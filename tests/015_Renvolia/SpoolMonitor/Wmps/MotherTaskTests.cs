@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvolia.Configuration;
+using Renvolia.Data;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
+using Renvolia.Watchdoc.Servers;
+using Renvolia.Watchdoc.SpoolMonitor;
+using Renvolia.Watchdoc.SpoolMonitor.Wmps;
+using Xunit;
+
+namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
+{
+	/// <summary>The mother task that creates the queues of an import one after the other, logging each in its own operation</summary>
+	public class MotherTaskTests : IDisposable
+	{
+		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "renvolia-mtk-" + Guid.NewGuid().ToString("N"));
+		private readonly string m_schema = "wmps_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		private readonly DbConnectionStringBuilder m_settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+
+		public MotherTaskTests()
+		{
+			Directory.CreateDirectory(m_folder);
+		}
+
+		public void Dispose()
+		{
+			Config.Unload();
+			Directory.Delete(m_folder, true);
+			var proxy = Proxy(null);
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP SCHEMA IF EXISTS " + m_schema + " CASCADE"));
+		}
+
+		private SqlProxy Proxy(string options) => new SqlProxy(SqlServerType.PostgreSQL, (string) m_settings["Host"], int.Parse((string) m_settings["Port"]), null, (string) m_settings["Database"], (string) m_settings["Username"], (string) m_settings["Password"], options);
+
+		/// <summary>A single server whose statistics, in a schema of their own, hold the shipped tables</summary>
+		private async Task<WatchdocContext> StartServerAsync()
+		{
+			var proxy = Proxy(null);
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE SCHEMA " + m_schema));
+			var root = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+			var schema = Proxy("Search Path=" + m_schema);
+			schema.ExecuteNonQuery(schema.CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
+			var config = File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Configuration/config.xml"))
+				.Replace("<password>renvolia</password>", "<password>" + m_settings["Password"] + "</password><options>Search Path=" + m_schema + "</options>")
+				.Replace("./data/DriverStore/", Path.Combine(m_folder, "DriverStore"));
+			File.WriteAllText(Path.Combine(m_folder, "config.xml"), config);
+			Config.Load(Path.Combine(m_folder, "config.xml"));
+
+			// as the server's start does: its configuration nodes, its statistics, its local server and its driver store
+			var context = new WatchdocContext();
+			context.SetupInternalConfig();
+			context.Statistics.Init();
+			context.Server = new SingleServer(context);
+			await context.DriverStore.InitAsync(Config.GetString("general/driver-store-path"), CancellationToken.None);
+			return context;
+		}
+
+		[Fact]
+		public async Task A_Mother_Task_Starts_Its_Queues_In_Order_And_Reports_Those_That_Fail()
+		{
+			var context = await StartServerAsync();
+			var queues = new ImportQueuesValidity
+			{
+				ToCreate = new List<CreateQueueRequestImport>
+				{
+					new CreateQueueRequestImport { PrinterName = "HALL", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "LOCAL" },
+					new CreateQueueRequestImport { PrinterName = "ANNEX", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "NOWHERE" },
+				},
+				// an update whose original queue is missing is a mistake that the task logs and skips
+				ToUpdate = new List<(CreateQueueRequestImport, CreateQueueRequestImport)> { (new CreateQueueRequestImport { PrinterName = "LOBBY", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "LOCAL" }, null) },
+			};
+
+			var result = context.WmpsQueueService.CreateOrUpdateQueuesMasterCommand(queues, "admin", CancellationToken.None);
+			await context.WmpsQueueService.MotherTaskOrchestrator.RunningTasks[result.MotherOperationId].BackgroundTask;
+
+			var logs = (await context.WmpsOperationService.GetLogs(result.MotherOperationId, CancellationToken.None)).OrderBy(l => l.Id).ToList();
+			Assert.Equal(new[] { "FIRST_LOG", "MASS CREATE", "CREATE", "CREATE", "MASS UPDATE", "MASS UPDATE", "" }, logs.Select(l => l.Source));
+			Assert.Equal("2 queues don't exist and will be created: HALL, ANNEX", logs[1].Message);
+			Assert.Contains("'HALL'", logs[2].Message);
+			Assert.Contains("No printer template referencing printer model 'Acme Laser 4000' found.", logs[2].Message);
+			Assert.Contains("'ANNEX'", logs[3].Message);
+			Assert.Contains("Did not find a matching server corresponding to (id:'NOWHERE'", logs[3].Message);
+			Assert.StartsWith("Failed to StartUpdateQueueOperation for queue 'LOBBY'. Reason: 'Invalid model for printer update.", logs[5].Message);
+			Assert.Equal(new[] { 2, 3, 5 }, logs.Select((l, i) => (l, i)).Where(x => x.l.MessageTypeId == (int) MessageType.Failure).Select(x => x.i));
+			// the task ran to its end: closed as completed, the queues that could not start being reported, not thrown
+			Assert.Equal(((int) OperationStep.Completed, Const.STATUS_OP_SUCCESS), await context.WmpsOperationService.GetOperationAdvancementTask(result.MotherOperationId, CancellationToken.None));
+		}
+	}
+}
