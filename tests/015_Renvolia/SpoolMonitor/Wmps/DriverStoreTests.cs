@@ -30,9 +30,11 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		/// <summary>A variant folder as the store keeps it: the package (an INF and its catalog) and infos.json</summary>
-		private void WriteDriver(string category, string variant, string driverName)
+		private void WriteDriver(string category, string variant, string driverName) => WriteDriver(Path.Combine(m_folder, "store"), category, variant, driverName);
+
+		internal static void WriteDriver(string store, string category, string variant, string driverName)
 		{
-			var path = Path.Combine(m_folder, "store", category, variant);
+			var path = Path.Combine(store, category, variant);
 			Directory.CreateDirectory(path);
 			using (var zip = new ZipArchive(File.Create(Path.Combine(path, "package.zip")), ZipArchiveMode.Create))
 			{

@@ -62,8 +62,9 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		[Fact]
-		public async Task A_Mother_Task_Starts_Its_Queues_In_Order_And_Reports_Those_That_Fail()
+		public async Task A_Mother_Task_Starts_Its_Queues_In_Order_Follows_Them_And_Reports_Those_That_Fail()
 		{
+			DriverStoreTests.WriteDriver(Path.Combine(m_folder, "DriverStore"), "Acme", "v4", "Acme Laser 4000");
 			var context = await StartServerAsync();
 			var queues = new ImportQueuesValidity
 			{
@@ -71,6 +72,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 				{
 					new CreateQueueRequestImport { PrinterName = "HALL", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "LOCAL" },
 					new CreateQueueRequestImport { PrinterName = "ANNEX", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "NOWHERE" },
+					new CreateQueueRequestImport { PrinterName = "DESK", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "LOCAL", DriverName = "Acme Laser 4000" },
 				},
 				// an update whose original queue is missing is a mistake that the task logs and skips
 				ToUpdate = new List<(CreateQueueRequestImport, CreateQueueRequestImport)> { (new CreateQueueRequestImport { PrinterName = "LOBBY", Ip = "127.0.0.1", Model = "Acme Laser 4000", ServerId = "LOCAL" }, null) },
@@ -79,16 +81,20 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			var result = context.WmpsQueueService.CreateOrUpdateQueuesMasterCommand(queues, "admin", CancellationToken.None);
 			await context.WmpsQueueService.MotherTaskOrchestrator.RunningTasks[result.MotherOperationId].BackgroundTask;
 
-			var logs = (await context.WmpsOperationService.GetLogs(result.MotherOperationId, CancellationToken.None)).OrderBy(l => l.Id).ToList();
-			Assert.Equal(new[] { "FIRST_LOG", "MASS CREATE", "CREATE", "CREATE", "MASS UPDATE", "MASS UPDATE", "" }, logs.Select(l => l.Source));
-			Assert.Equal("2 queues don't exist and will be created: HALL, ANNEX", logs[1].Message);
-			Assert.Contains("'HALL'", logs[2].Message);
-			Assert.Contains("No printer template referencing printer model 'Acme Laser 4000' found.", logs[2].Message);
-			Assert.Contains("'ANNEX'", logs[3].Message);
-			Assert.Contains("Did not find a matching server corresponding to (id:'NOWHERE'", logs[3].Message);
-			Assert.StartsWith("Failed to StartUpdateQueueOperation for queue 'LOBBY'. Reason: 'Invalid model for printer update.", logs[5].Message);
-			Assert.Equal(new[] { 2, 3, 5 }, logs.Select((l, i) => (l, i)).Where(x => x.l.MessageTypeId == (int) MessageType.Failure).Select(x => x.i));
-			// the task ran to its end: closed as completed, the queues that could not start being reported, not thrown
+			var logs = (await context.WmpsOperationService.GetLogs(result.MotherOperationId, CancellationToken.None)).OrderBy(l => l.Id).Select(l => (l.MessageTypeId, l.Message)).ToList();
+			Assert.Equal("3 queues don't exist and will be created: HALL, ANNEX, DESK", logs[1].Message);
+			// each queue that cannot start is reported in turn: no template for its model, no such server, an update without its original
+			var failures = logs.Where(l => l.MessageTypeId == (int) MessageType.Failure).Select(l => l.Message).ToList();
+			Assert.Equal(3, failures.Count);
+			Assert.Contains("queue 'HALL'. Failed to get create queue params from create queue request. Error was: 'No printer template referencing printer model 'Acme Laser 4000' found.'", failures[0]);
+			Assert.Contains("queue 'ANNEX'. Failed to get create queue params from create queue request. Error was: '[TargetServer] Did not find a matching server corresponding to (id:'NOWHERE'", failures[1]);
+			Assert.StartsWith("Failed to StartUpdateQueueOperation for queue 'LOBBY'. Reason: 'Invalid model for printer update.", failures[2]);
+			// the one that starts, by the driver it names, is created here and followed to its end: this machine has no Windows spooler, so it fails
+			var started = logs.FindIndex(l => l.Message == "Started Create queue operation for 'DESK' on server 'LOCAL'");
+			Assert.True(started > logs.FindIndex(l => l.Message == failures[1]), string.Join("\n", logs));
+			Assert.StartsWith("[STEP 4/4][Status: FAILURE][LOCAL][DESK][Acme Laser 4000] Operation ", logs[logs.Count - 2].Message);
+			Assert.Equal("Operation done. ", logs[logs.Count - 1].Message);
+			// the task ran to its end: closed as completed, its queues' failures being reported, not thrown
 			Assert.Equal(((int) OperationStep.Completed, Const.STATUS_OP_SUCCESS), await context.WmpsOperationService.GetOperationAdvancementTask(result.MotherOperationId, CancellationToken.None));
 		}
 	}
