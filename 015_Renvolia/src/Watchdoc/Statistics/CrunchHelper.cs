@@ -158,9 +158,9 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 			else if (string.Equals(tableName, StatCollector.Tables.ServerCounters, StringComparison.OrdinalIgnoreCase))
 			{
-				// Inside this branch, a cntSRV column that isn't listed falls through to
+				// Inside this branch, a cnt column that isn't listed falls through to
 				// RunningMax below.
-				if (columnName.StartsWith("cntSRV", StringComparison.OrdinalIgnoreCase))
+				if (columnName.StartsWith("cnt", StringComparison.OrdinalIgnoreCase))
 				{
 					if (columnName.Equals("cntSRVSTATIONS", StringComparison.OrdinalIgnoreCase))
 					{
@@ -267,7 +267,7 @@ namespace Renvolia.Watchdoc.Statistics
 				{
 					return CrunchOperation.Delta;
 				}
-				// Reached for unlisted cntSRV columns and for columns with neither prefix.
+				// Reached for unlisted cnt columns and for columns with neither prefix.
 				return CrunchOperation.RunningMax;
 			}
 			// Only the two counter tables are accepted. Any other name, including null, throws.
