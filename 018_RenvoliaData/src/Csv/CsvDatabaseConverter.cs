@@ -50,9 +50,9 @@ namespace Renvolia.Data.Csv
 					// Kept columns are packed together: with column 1 skipped, spec 2 lands in
 					// slot 1.
 					var asIndex = i - nSkipped;
-					// Skips match the reader's column name at the same position, so cols must
-					// follow the reader's column order.
-					if (skipColumnNames != null && skipColumnNames.Length > 0 && skipColumnNames.Contains(reader.GetName(i)))
+					// Skips match the reader's column name at the same position, whatever its case (PostgreSQL
+					// names columns in lower case), so cols must follow the reader's column order.
+					if (skipColumnNames != null && skipColumnNames.Length > 0 && skipColumnNames.Contains(reader.GetName(i), StringComparer.OrdinalIgnoreCase))
 					{
 						skippedFields.Add(i);
 						nSkipped++;

@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.Export
 				{
 					for (int i = 0; i < cols.Length; i++)
 					{
-						if (mustAnonymize && ColsInfos.SQL_DOCUMENTS_USERRELATED_COLUMNS.Contains(reader.GetName(i)))
+						if (mustAnonymize && ColsInfos.SQL_DOCUMENTS_USERRELATED_COLUMNS.Contains(reader.GetName(i), StringComparer.OrdinalIgnoreCase))
 						{
 							colsToSkip.Add(i);
 						}
@@ -365,7 +365,7 @@ namespace Renvolia.Watchdoc.Export
 
 			for (int j = 0; j < cols.Length; j++)
 			{
-				if (mustAnonymize && ColsInfos.SQL_DOCUMENTS_USERRELATED_COLUMNS.Contains(reader.GetName(j)))
+				if (mustAnonymize && ColsInfos.SQL_DOCUMENTS_USERRELATED_COLUMNS.Contains(reader.GetName(j), StringComparer.OrdinalIgnoreCase))
 				{
 					colsToSkip.Add(j);
 					colsToMinus++;
