@@ -317,7 +317,9 @@ namespace Renvolia.Data.Entities
 			{
 				foreach (var item in items)
 				{
-					Insert(item, transaction);
+					// without identity management, as the batches insert (Insert would refuse an item that has its key)
+					item.VerifyConstraints();
+					this.Repository.ExecuteNonQuery(GetInsertQuery(this.Proxy, item), transaction);
 				}
 				return 1;
 			}
@@ -357,7 +359,8 @@ namespace Renvolia.Data.Entities
 
 				foreach (var item in items)
 				{
-					Insert(item, transaction);
+					item.VerifyConstraints();
+					this.Repository.ExecuteNonQuery(GetInsertQuery(this.Proxy, item), transaction);
 					++count;
 				}
 				return count;
