@@ -11,11 +11,11 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 {
 	public class StatsSchemaTests
 	{
-		/// <summary>The PostgreSQL server of RENVOLIA_PGSQL, on loopback, working in a schema of its own</summary>
-		private static SqlProxy PgProxy(string schema)
+		/// <summary>The PostgreSQL server of RENVOLIA_PGSQL, on loopback, working in a database of its own (the statistics check reads the columns of every schema)</summary>
+		private static SqlProxy PgProxy(string database)
 		{
 			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
-			return new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"], schema == null ? null : "Search Path=" + schema);
+			return new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, database ?? (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
 		}
 
 		/// <summary>A job printed on the hall's printer, with the fields that a 6.0 document requires</summary>
@@ -29,7 +29,7 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 		public void The_Shipped_Statistics_Schema_Holds_What_The_6_0_Stores_Write_And_A_Printed_Job_Is_Recorded()
 		{
 			var schema = "stats_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE SCHEMA " + schema));
+			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE DATABASE " + schema));
 			try
 			{
 				var proxy = PgProxy(schema);
@@ -65,7 +65,7 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 			}
 			finally
 			{
-				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP SCHEMA " + schema + " CASCADE"));
+				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP DATABASE " + schema + " WITH (FORCE)"));
 			}
 		}
 	}
