@@ -58,6 +58,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				input.Start();
 
 				Console.WriteLine(Oem.Watchdoc.Name + " is running: press Ctrl+C, or type 'stop', to stop it.");
+				Console.Out.Flush();
 				stopping.Wait();
 			}
 
