@@ -279,7 +279,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				List<PrinterQueue> sickQueues = null;
 
 				// check the Windows print Spooler
-				if (!PrintSystem.Ping())
+				if (!(PrintSystem?.Ping() ?? false))
 				{
 					// Only the first failure after being online logs Fatal and raises needError.
 					// Later minutes log an Error each time.
