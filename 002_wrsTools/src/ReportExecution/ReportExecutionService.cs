@@ -47,12 +47,12 @@ namespace wrsTools.ReportExecution
 		[SoapHeader("ExecutionHeaderValue")]
 		[SoapDocumentMethod(Namespace + "/Render", RequestNamespace = Namespace, ResponseNamespace = Namespace, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
 		[return: XmlElement("Result", DataType = "base64Binary")]
-		public byte[] Render(string Format, string DeviceInfo, out string Extension, out string MimeType, out string Encoding, out Warning[] Warnings, out string[] StreamIds)
+		public byte[] Render(string Format, string DeviceInfo, out string Extension, out string Encoding, out string MimeType, out Warning[] Warnings, out string[] StreamIds)
 		{
 			object[] results = Invoke("Render", new object[] { Format, DeviceInfo });
 			Extension = (string)results[1];
-			MimeType = (string)results[2];
-			Encoding = (string)results[3];
+			Encoding = (string)results[2];
+			MimeType = (string)results[3];
 			Warnings = (Warning[])results[4];
 			StreamIds = (string[])results[5];
 			return (byte[])results[0];

@@ -1,10 +1,10 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Xml;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Xunit;
 
@@ -13,72 +13,25 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 	/// <summary>The server as its start runs it: Renvolia.exe under Mono with the shipped configuration, on loopback ports</summary>
 	public class ServerStartTests
 	{
-		private static readonly string AppFolder = AppDomain.CurrentDomain.BaseDirectory;
+		/// <summary>Password of the maintenance account (root, $MAINTENANCE) that the tests' configurations set</summary>
+		public const string MaintenancePassword = "maintenance-tests";
 
-		private static string ShippedConfig()
+		/// <summary>Runs the shipped configuration, on ports of its own, until the server says it runs, calls the action, then types "stop"</summary>
+		private static void RunServer(Action<ServerProcess> whileRunning)
 		{
-			var shipped = Path.Combine("015_Renvolia", "src", "Watchdoc", "Configuration", "config.xml");
-			var dir = new DirectoryInfo(AppFolder);
-			while (dir != null && !File.Exists(Path.Combine(dir.FullName, shipped))) dir = dir.Parent;
-			return Path.Combine(dir!.FullName, shipped);
-		}
-
-		/// <summary>Starts the server on a copy of the file, in a folder of its own</summary>
-		private static Process Start(string configPath, string workDir)
-		{
-			var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(AppFolder, "Renvolia.exe")}\" \"{configPath}\"")
+			using (var server = new ServerProcess(config => config.SelectSingleNode("config/general").AppendChild(config.CreateElement("maintenance-password")).InnerText = MaintenancePassword))
 			{
-				WorkingDirectory = workDir,
-				UseShellExecute = false,
-				RedirectStandardInput = true,
-				RedirectStandardOutput = true,
-				RedirectStandardError = true,
-			};
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			return Process.Start(psi)!;
-		}
-
-		private static string NewFolder()
-		{
-			var dir = Path.Combine(Path.GetTempPath(), "renvolia-start-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			return dir;
-		}
-
-		/// <summary>Runs the shipped configuration until the server says it runs, calls the action, then types "stop"</summary>
-		private static void RunServer(Action whileRunning)
-		{
-			var dir = NewFolder();
-			var config = Path.Combine(dir, "config.xml");
-			File.Copy(ShippedConfig(), config);
-			using (var server = Start(config, dir))
-			{
-				try
-				{
-					var stderr = server.StandardError.ReadToEndAsync();
-					string line;
-					while ((line = server.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
-					if (line == null) Assert.Fail("the server ended before it ran: " + stderr.Result);
-
-					whileRunning();
-
-					server.StandardInput.WriteLine("stop");
-					Assert.True(server.WaitForExit(60_000), "the server did not stop");
-					Assert.Equal(0, server.ExitCode);
-				}
-				finally
-				{
-					if (!server.HasExited) server.Kill();
-				}
+				whileRunning(server);
+				server.Stop();
 			}
 		}
 
 		[Fact]
 		public void The_Shipped_Configuration_Starts_A_Server_Whose_Web_Server_Answers_On_Loopback_Then_Stops()
 		{
-			RunServer(() =>
+			RunServer(server =>
 			{
-				var request = (HttpWebRequest) WebRequest.Create("http://127.0.0.1:5754/");
+				var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{server.PlainPort}/");
 				request.Timeout = 30_000;
 				try
 				{
@@ -97,29 +50,34 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 		private static bool s_clientChannel;
 
 		[Fact]
-		public void Crystal_Answers_Over_Remoting_And_Refuses_To_List_Queues_To_A_Session_That_Did_Not_Log_In()
+		public void Crystal_Answers_Over_Remoting_Refuses_A_Session_That_Did_Not_Log_In_And_Answers_The_Maintenance_Account()
 		{
-			RunServer(() =>
+			RunServer(server =>
 			{
 				if (!s_clientChannel)
 				{
 					ChannelServices.RegisterChannel(new TcpClientChannel(new Hashtable { ["timeout"] = 30_000 }, null), false);
 					s_clientChannel = true;
 				}
-				var crystal = (CrystalAWD) Activator.GetObject(typeof(CrystalAWD), "tcp://127.0.0.1:5744/Watchdoc");
+				var crystal = (CrystalAWD) Activator.GetObject(typeof(CrystalAWD), $"tcp://127.0.0.1:{server.RemotingPort}/Watchdoc");
 
 				Assert.False(string.IsNullOrEmpty(crystal.MRTGGetUptime()));
 				var refused = Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesSearch("not-a-session", null, null, null, null, null, false));
 				Assert.Equal("Accès refusé", refused.Message); // security/access/denied of the shipped language pack
+
+				string session = crystal.Login("$admin", "FORM", "root", "$MAINTENANCE", MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
+				var queues = new XmlDocument();
+				queues.LoadXml(crystal.AdminQueuesSearch(session, null, null, null, null, null, false));
+				Assert.Equal("crystal", queues.DocumentElement.LocalName);
 			});
 		}
 
 		[Fact]
 		public void A_Missing_Or_Corrupted_Configuration_Ends_The_Start_With_The_Loaders_Message()
 		{
-			var dir = NewFolder();
+			var dir = ServerProcess.NewFolder();
 			var missing = Path.Combine(dir, "none.xml");
-			using (var server = Start(missing, dir))
+			using (var server = ServerProcess.Start(missing, dir))
 			{
 				string error = server.StandardError.ReadToEnd();
 				server.WaitForExit();
@@ -129,7 +87,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 
 			var corrupted = Path.Combine(dir, "config.xml");
 			File.WriteAllText(corrupted, "<config><server></config>");
-			using (var server = Start(corrupted, dir))
+			using (var server = ServerProcess.Start(corrupted, dir))
 			{
 				string error = server.StandardError.ReadToEnd();
 				server.WaitForExit();

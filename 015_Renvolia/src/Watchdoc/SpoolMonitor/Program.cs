@@ -22,7 +22,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				return 2;
 			}
 
-			// the trace goes under ./data/Logs of the working directory, as the server's other files, since %TEMP% may not be set
+			// the trace goes under ./data/Logs of the working directory, since %TEMP% may not be set (the configuration's relative paths start from the application folder)
 			string configPath = Path.GetFullPath(args[0]);
 			SiouxTrace.DefaultLogPath = Path.GetFullPath(Path.Combine("data", "Logs", Oem.Watchdoc.ExecutableName + ".log"));
 			SiouxTrace.AutoCreateFolder = true;

@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Xml;
+using Xunit;
+
+namespace Renvolia.Tests.Watchdoc.SpoolMonitor
+{
+	/// <summary>The server as its start runs it: Renvolia.exe under Mono, in a folder of its own, on the shipped configuration with loopback ports that it picks and the changes a test makes</summary>
+	public sealed class ServerProcess : IDisposable
+	{
+		public static readonly string AppFolder = AppDomain.CurrentDomain.BaseDirectory;
+
+		public int PlainPort { get; } = FreePort();
+		public int RemotingPort { get; } = FreePort();
+		public Process Process { get; }
+		private readonly Task<string> m_error;
+
+		public ServerProcess(Action<XmlDocument> change = null)
+		{
+			var config = new XmlDocument();
+			config.Load(ShippedConfig());
+			config.SelectSingleNode("config/dsp/web/server-port").InnerText = FreePort().ToString();
+			config.SelectSingleNode("config/dsp/web/plain-port").InnerText = this.PlainPort.ToString();
+			config.SelectSingleNode("config/server/local/remoting-port").InnerText = this.RemotingPort.ToString();
+			config.DocumentElement.AppendChild(config.CreateElement("netpod")).AppendChild(config.CreateElement("podserver-port")).InnerText = FreePort().ToString();
+			change?.Invoke(config);
+			var dir = NewFolder();
+			config.Save(Path.Combine(dir, "config.xml"));
+
+			this.Process = Start(Path.Combine(dir, "config.xml"), dir);
+			m_error = this.Process.StandardError.ReadToEndAsync();
+			string line;
+			while ((line = this.Process.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
+			if (line == null) Assert.Fail("the server ended before it ran: " + m_error.Result);
+		}
+
+		public static string ShippedConfig()
+		{
+			var shipped = Path.Combine("015_Renvolia", "src", "Watchdoc", "Configuration", "config.xml");
+			var dir = new DirectoryInfo(AppFolder);
+			while (dir != null && !File.Exists(Path.Combine(dir.FullName, shipped))) dir = dir.Parent;
+			return Path.Combine(dir!.FullName, shipped);
+		}
+
+		/// <summary>Starts the server on a configuration file, in the given working folder</summary>
+		public static Process Start(string configPath, string workDir)
+		{
+			var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(AppFolder, "Renvolia.exe")}\" \"{configPath}\"")
+			{
+				WorkingDirectory = workDir,
+				UseShellExecute = false,
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+			};
+			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			return Process.Start(psi)!;
+		}
+
+		public static string NewFolder()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "renvolia-start-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		/// <summary>Types "stop" and checks that the server ends by itself</summary>
+		public void Stop()
+		{
+			this.Process.StandardInput.WriteLine("stop");
+			Assert.True(this.Process.WaitForExit(60_000), "the server did not stop");
+			Assert.Equal(0, this.Process.ExitCode);
+		}
+
+		public void Dispose()
+		{
+			if (!this.Process.HasExited) this.Process.Kill();
+			this.Process.Dispose();
+		}
+	}
+}
