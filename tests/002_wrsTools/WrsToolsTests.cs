@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Xml;
+using Renvolia.Tests.Watchdoc.SpoolMonitor;
 using System.Windows.Forms;
 using wrsTools;
 using Xunit;
@@ -22,6 +25,65 @@ namespace Renvolia.Tests.WrsTools
 			{
 				Environment.ExitCode = 0;
 				Console.SetIn(input);
+			}
+		}
+
+		[Fact]
+		public void ExtractReports_Logs_In_To_The_Server_Reads_Its_Mail_Settings_Finds_The_Report_Server_And_Asks_For_Its_Input()
+		{
+			const string password = "maintenance-tests";
+			int port = ServerProcess.FreePort();
+			using (var server = new ServerProcess(config =>
+			{
+				config.SelectSingleNode("config/general").AppendChild(config.CreateElement("maintenance-password")).InnerText = password;
+				var mail = config.DocumentElement.AppendChild(config.CreateElement("notifications")).AppendChild(config.CreateElement("config"));
+				mail.AppendChild(config.CreateElement("mail-enabled")).InnerText = "true";
+				mail.AppendChild(config.CreateElement("smtp-server")).InnerText = "127.0.0.1";
+			}))
+			using (var reports = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(ServerProcess.AppFolder, "ReportServer.exe")}\" {port} \"{ServerProcess.NewFolder()}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				try
+				{
+					reports.StandardOutput.ReadLine(); // the stand-in listens once it says so
+					string output = Run("EXTRACTREPORTS", "/wdserver=127.0.0.1", "/wdport=" + server.RemotingPort, "/wdpassword=" + password,
+						$"/rsserver=http://127.0.0.1:{port}/reportserver/ReportExecution2005.asmx");
+					Assert.Contains("Please choose your input data (-SQL,-CSV,-ROLE,-USERS)", output);
+					Assert.DoesNotContain("Please check your Reporting Service url", output);
+					Assert.Equal(0, Environment.ExitCode);
+
+					Assert.Contains("Connexion error with watchdoc", Run("EXTRACTREPORTS", "/wdserver=127.0.0.1", "/wdport=" + server.RemotingPort, "/wdpassword=wrong",
+						$"/rsserver=http://127.0.0.1:{port}/reportserver/ReportExecution2005.asmx"));
+					Assert.Equal(-1, Environment.ExitCode);
+				}
+				finally
+				{
+					Environment.ExitCode = 0;
+					reports.Kill();
+					server.Stop();
+				}
+			}
+		}
+
+		/// <summary>Runs the command line and returns what it wrote</summary>
+		private static string Run(params string[] args)
+		{
+			TextReader input = Console.In;
+			TextWriter output = Console.Out, error = Console.Error;
+			var written = new StringWriter();
+			Console.SetIn(new StringReader(Environment.NewLine));
+			Console.SetOut(written);
+			Console.SetError(written);
+			try
+			{
+				Environment.ExitCode = 0;
+				typeof(WrsSetup).Assembly.EntryPoint.Invoke(null, new object[] { args });
+				return written.ToString();
+			}
+			finally
+			{
+				Console.SetIn(input);
+				Console.SetOut(output);
+				Console.SetError(error);
 			}
 		}
 
