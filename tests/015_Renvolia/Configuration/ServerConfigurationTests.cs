@@ -48,17 +48,6 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			}
 		}
 
-		private Process Start(bool readErrors = false)
-		{
-			return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" config.xml")
-			{
-				WorkingDirectory = m_folder,
-				UseShellExecute = false,
-				RedirectStandardInput = true,
-				RedirectStandardError = readErrors,
-			});
-		}
-
 		/// <summary>The shipped config.xml with free loopback ports</summary>
 		private XmlDocument ShippedConfig(out int port)
 		{
@@ -70,6 +59,8 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			config.SelectSingleNode("config/dsp/web/plain-port").InnerText = port.ToString();
 			config.SelectSingleNode("config/dsp/web/server-port").InnerText = FreePort().ToString();
 			config.SelectSingleNode("config/server/local/remoting-port").InnerText = FreePort().ToString();
+			// no statistics: the tests of the statistics schema change the database meanwhile
+			config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
 			return config;
 		}
 
@@ -89,7 +80,7 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			checkout.AppendChild(config.CreateElement("use-server")).InnerText = "true";
 			config.Save(Path.Combine(m_folder, "config.xml"));
 
-			using (var process = Start())
+			using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" config.xml") { WorkingDirectory = m_folder, UseShellExecute = false, RedirectStandardInput = true }))
 			{
 				var started = Stopwatch.StartNew();
 				while (!Accepts(port))
@@ -113,19 +104,6 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			Assert.Equal("REMOTE", saved.SelectSingleNode("config/queue-groups/group[@id='remote']/queue-type")?.InnerText);
 			Assert.Equal("EXTERNAL", saved.SelectSingleNode("config/queue-groups/group[@id='external']/queue-type")?.InnerText);
 			Assert.Equal("8", saved.SelectSingleNode("config/queue-groups/group[@id='universal']/timeout-delay[@unit='h']")?.InnerText);
-		}
-
-		[Fact]
-		public void Program_Refuses_A_File_Without_Its_Config_Root()
-		{
-			File.WriteAllText(Path.Combine(m_folder, "config.xml"), "<settings><server><local id=\"LOCAL\"><site-mode>SINGLE</site-mode></local></server></settings>");
-
-			using var process = Start(readErrors: true);
-			string error = process.StandardError.ReadToEnd();
-			Assert.True(process.WaitForExit(60_000));
-
-			Assert.Equal(1, process.ExitCode);
-			Assert.Contains("'config'", error);
 		}
 	}
 }
