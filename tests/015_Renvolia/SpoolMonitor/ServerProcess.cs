@@ -26,6 +26,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			config.SelectSingleNode("config/dsp/web/server-port").InnerText = FreePort().ToString();
 			config.SelectSingleNode("config/dsp/web/plain-port").InnerText = this.PlainPort.ToString();
 			config.SelectSingleNode("config/server/local/remoting-port").InnerText = this.RemotingPort.ToString();
+			// no statistics: the tests of the statistics schema, and those of other runs, change the database meanwhile
+			config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
 			config.DocumentElement.AppendChild(config.CreateElement("netpod")).AppendChild(config.CreateElement("podserver-port")).InnerText = FreePort().ToString();
 			change?.Invoke(config);
 			var dir = NewFolder();
