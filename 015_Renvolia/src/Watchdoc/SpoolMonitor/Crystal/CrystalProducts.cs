@@ -16,8 +16,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
         All = 1 << 2 | 1 << 1 | 1 << 0,
         NotTakeAway = 1 << 2 | 1 << 1 | 1 << 0,
         NotSentinel = 1 << 2 | 1 << 1,
-        // The filters' rights (CrystalFilter) name these two; no family is shown without them, so both stand for every family.
-        Base = All,
-        Quota = All
+        // The filters' rights (CrystalFilter) name these two; the code gives no family for them, so they ask for the SE family's right alone.
+        Base = SE,
+        Quota = SE
     }
 }
