@@ -10,9 +10,22 @@ using Xunit;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>The PIN check that a device login by PIN runs once the directory knows the user (WesDeviceSessionHandler, LoginMode.loginpin)</summary>
-	public class WesPinCodeTests
+	/// <summary>What a device login checks before it opens a session (WesDeviceSessionHandler.Login): the badge number that a card read gives, and the PIN of a user that the directory knows</summary>
+	public class WesLoginTests
 	{
+		[Fact]
+		public void A_Card_Read_Gives_The_Badge_Number_Through_The_Format_Of_The_Device_Profile()
+		{
+			// HID: bits 1 to 24 of the hexadecimal read, in decimal on 8 digits
+			Assert.Equal("01943086", AuthManager.ConvertCardNumberToCardId("2A3B4C5D", "hid(1,24,d8)").CardId);
+			// A chain runs left to right: two characters cut from the end, then a quoted prefix
+			Assert.Equal("B-019430", AuthManager.ConvertCardNumberToCardId("2A3B4C5D", "hid(1,24,d8);cut(-2);prefix('B-')").CardId);
+			Assert.Equal("3C2B1A", AuthManager.ConvertCardNumberToCardId("1A2B3C", "swap").CardId);
+			// No format: the read as it is; an unknown operator is skipped and the chain goes on
+			Assert.Equal("ab12", AuthManager.ConvertCardNumberToCardId("ab12", null).CardId);
+			Assert.Equal("AB12", AuthManager.ConvertCardNumberToCardId("ab12", "bogus;upper").CardId);
+		}
+
 		[Fact]
 		public async Task A_Pin_Login_Takes_The_Directory_Code_And_Refuses_Another()
 		{
