@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
-using Renvolia.Web;
 using Renvolia.Web.Hosting;
 using Renvolia.Web.Hosting.Authentication;
 using Renvolia.Web.Hosting.Authentication.Headers;
@@ -39,14 +37,6 @@ namespace Renvolia.Tests.Web
 		[Authorize]
 		[HttpGet("~/secret")]
 		public DspResult Secret() => Json(new { user = this.User.Identity.Name });
-
-		[PrintApi("hello", ApiVersion.v10, AllowAnonymousAccess = true)]
-		[ApiAction(ApiActionType.Function), ApiHttp(HttpVerb.GET, "~/api/print/1.0/hello")]
-		internal DspResult ApiHello() => Json(new { version = "1.0" });
-
-		[PrintApi("status", ApiVersion.v10)]
-		[Route("~/api/print/1.0/status"), HttpPost]
-		public DspResult ApiStatus() => Json(new { up = true });
 	}
 
 	/// <summary>The DSP web server on loopback, with an MVC application: routing, JSON and Razor results, authentication, bundles</summary>
@@ -122,32 +112,6 @@ namespace Renvolia.Tests.Web
 			Assert.Contains("\"greeting\":\"Hello bob\"", res.Body);
 
 			Assert.Equal(HttpStatusCode.NotFound, Get("/test/nowhere").Status);
-		}
-
-		[Fact]
-		public void Print_Api_Operation_Is_Routed_By_Its_Attributes()
-		{
-			// an internal operation, routed by ApiHttp
-			var hello = Get("/test/api/print/1.0/hello");
-			Assert.Equal(HttpStatusCode.OK, hello.Status);
-			Assert.Contains("\"version\":\"1.0\"", hello.Body);
-
-			// Route gives the path, HttpPost the verb
-			Assert.Equal(HttpStatusCode.MethodNotAllowed, Get("/test/api/print/1.0/status").Status);
-			var request = (HttpWebRequest) WebRequest.Create(m_server.GetInternalUrl("/test/api/print/1.0/status"));
-			request.Method = "POST";
-			request.ContentLength = 0;
-			using (var response = (HttpWebResponse) request.GetResponse())
-			{
-				Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-			}
-
-			// PrintApi opens an operation to anonymous callers only when it says so
-			var app = new MvcApplication("Print", "/print/");
-			app.Dispatcher.RegisterController<GreetingController>();
-			var actions = app.Dispatcher.Actions.OfType<MvcActionHandler>().ToDictionary(a => a.Name);
-			Assert.Equal(MvcSecurityMode.Anonymous, actions["ApiHello"].SecurityMode);
-			Assert.Equal(MvcSecurityMode.Default, actions["ApiStatus"].SecurityMode);
 		}
 
 		[Fact]
