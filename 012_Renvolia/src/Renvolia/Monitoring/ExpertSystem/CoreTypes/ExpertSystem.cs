@@ -116,7 +116,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				Clock,
 				logProvider,
 				notifyNewDevice,
-				autoStart: true,
+				autoRun: true,
 				keepTempVals,
 				version
 			)
@@ -132,8 +132,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				printerDb,
 				RulesHelpers.GetDefaultRules(),
 				m_cts.Token,
-				Clock,
-				autoStart: true
+				Clock
 			)
 			{
 				ProgressReporter = scanProgress
@@ -428,20 +427,17 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			return true;
 		}
 
-		public Task PauseHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.PauseHostAsync(hostId, ct);
+		public Task PauseHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.GetHostById(hostId)?.PauseAsync(ct) ?? Task.CompletedTask;
 
-		public Task StopHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.StopHostAsync(hostId, ct);
+		public Task StopHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.GetHostById(hostId)?.StopAsync(ct) ?? Task.CompletedTask;
 
-		public Task ResumeHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.ResumeHostAsync(hostId, ct);
+		public Task ResumeHostAsync(Guid hostId, CancellationToken ct) => MonitoringSystem.GetHostById(hostId, true)?.ResumeAsync(ct) ?? Task.CompletedTask;
 
 		public async Task DeleteHostAsync(Guid hostId, CancellationToken ct)
 		{
 			// Stored data is deleted only when the host was actually removed. An unknown id does
 			// nothing.
-			if (MonitoringSystem.RemoveHostById(hostId))
-			{
-				await PrinterDb.DeleteAllInstancesOfHostAsync(hostId, ct);
-			}
+			await MonitoringSystem.DeleteHostAsync(hostId, ct);
 		}
 
 #endregion

@@ -8,6 +8,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using AgentAndBackendCommons.Shared.Alerts;
 using AgentAndBackendCommons.Shared.Enums;
 using AgentAndBackendCommons.Shared.Supplies;
 using Renvolia;
@@ -101,7 +102,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 		public MonitoringState State => (MonitoringState)m_flag;
 
-		public int CheckHostDelayMs { get; private set; }
+		public int CheckHostDelayMs { get; set; }
 
 		public Dictionary<MonitoringTask, Duration> RulesValidity { get; set; }
 
@@ -279,6 +280,22 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			}
 
 			ImmutableHelpers.SetItems(ref m_valuesExpiration, kvps, m_cts.Token);
+		}
+
+		public void SetStatus(HostStatus status) => Interlocked.Exchange(ref m_status, (int)status);
+
+		/// <summary>The host goes offline when its values, once read, say it does not answer</summary>
+		public async Task SetHostStatus(Task<DeviceSnapshot> values)
+		{
+			if ((await values.ConfigureAwait(false))?.IsOnline == false)
+				SetStatus(HostStatus.Offline);
+		}
+
+		/// <summary>The alerts last stored for this host stand until its next run reads the device's own</summary>
+		public void UpdateErrorsFromDb(List<Alert> alerts)
+		{
+			if (alerts != null)
+				ImmutableHelpers.SetItem(ref m_values, "result_alerts", DetectedValue.MakeSureValue(alerts.ToJsonArray()), default);
 		}
 
 		/// <summary>

@@ -242,7 +242,21 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 				sw.Restart();
 				await CheckForValidities(m_cts.Token);
-				SnmpLog.LogError($"Time spent in heartbeat : {sw.ElapsedMilliseconds}");
+				Logger.Error($"Time spent in heartbeat : {sw.ElapsedMilliseconds}");
+			}
+		}
+
+		/// <summary>One pass of the heartbeat: each active host runs its tasks whose validity has expired</summary>
+		private async Task CheckForValidities(CancellationToken ct)
+		{
+			var runs = m_hosts.Values.Where(host => !ct.IsCancellationRequested && host.Run()).Select(host => host.CurrentValues).ToList();
+			try
+			{
+				await Task.WhenAll(runs).ConfigureAwait(false);
+			}
+			catch (Exception e) when (!e.IsFatalError())
+			{
+				Logger.Warning("Monitoring of a host failed", e);
 			}
 		}
 
@@ -293,7 +307,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			{
 				return (null, false);
 			}
-			Logger.LogTrace($"Adding an host : {hostValues.Ip}, {hostValues.Vendor}, {hostValues.Model}, {hostValues.SerialNumber}, {hostValues.MacAddress}");
+			Logger.Verbose($"Adding an host : {hostValues.Ip}, {hostValues.Vendor}, {hostValues.Model}, {hostValues.SerialNumber}, {hostValues.MacAddress}");
 
 			var rules = GetRulesForHost(hostValues);
 
@@ -311,7 +325,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 					// The delay is copied at creation; later changes to it do not reach existing
 					// hosts.
-					host.CheckHostDelayMs = this.CheckHostDelayMs;
+					host.CheckHostDelayMs = this.CheckHostDelayMs ?? host.CheckHostDelayMs;
 					host.SetStatus(HostStatus.Idle);
 
 					if (this.ProgressReporter != null)
@@ -319,27 +333,27 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 						host.ProgressReporter = this.ProgressReporter;
 					}
 					var initId = host.Id;
-					Logger.LogTrace($"added an host, id : {initId}");
+					Logger.Verbose($"added an host, id : {initId}");
 
 					if (autoRun)
 					{
 						NotifyHostCallbacksLater(m_newHostCallbacks, host);
 
-						Logger.LogTrace($"Check Host id : {host.Id}");
-						_ = host.CheckHost().ContinueWith(async (p) =>
+						Logger.Verbose($"Check Host id : {host.Id}");
+						_ = host.CheckOnlineAsync().ContinueWith(async (p) =>
 						{
 							// Only a check that ran to completion sets the status; faulted or
 							// cancelled checks are dropped without logging.
 							if (p.Status == TaskStatus.RanToCompletion)
 							{
-								Logger.LogTrace($"Host {initId} checkHost ended with check..");
+								Logger.Verbose($"Host {initId} checkHost ended with check..");
 								await Task.Run(() => host.SetHostStatus(host.CurrentValues).ConfigureAwait(false)).ConfigureAwait(false);
-								Logger.LogTrace($"Host {initId} checkHost ended with status {host.Status}..");
+								Logger.Verbose($"Host {initId} checkHost ended with status {host.Status}..");
 
 								// The description is rerun for every status except Hostname.
 								if (host.Status != HostStatus.Hostname)
 								{//demander la description sans attendre
-									await host.RerunLater(MonitoringTask.Description);
+									host.RerunLater(MonitoringTask.Description);
 								}
 							}
 						});
@@ -350,25 +364,27 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			else
 			{
 				var id2 = host.Id;
-				Logger.LogTrace($"Dead host found : {host.Id}");
+				Logger.Verbose($"Dead host found : {host.Id}");
 				var alerts = this.PrinterDb.GetRecentHostAlerts(host.Id);
 				// Detected values that are null are skipped, so an incomplete detection does not
 				// overwrite what the host already holds.
+				var values = host.GetValues();
 				foreach (var kvp in hostValues)
 				{
 					if (kvp.Value.Value == null)
 					{
 						continue;
 					}
-					host.Values[kvp.Key] = kvp.Value.WithClock(Clock).MakeSure(host.Values[kvp.Key]);
+					values[kvp.Key] = DetectedValue.MakeSureValue(kvp.Value.Value, Clock.GetCurrentInstant());
 				}
+				host.UpdateScanValues(values);
 				host.UpdateErrorsFromDb(alerts);
 				host.Ip = hostValues.Ip;
-				Logger.LogTrace($"Host {id2} saved on the DB");
+				Logger.Verbose($"Host {id2} saved on the DB");
 
 				if (autoRun)
 				{
-					host.RerunLater(MonitoringTask.Description).Observed(t => Logger.UnexpectedError(t.Exception));
+					host.RerunLater(MonitoringTask.Description);
 				}
 			}
 
@@ -387,7 +403,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				// Each callback runs on its own thread-pool task and is not awaited; any failures
 				// are logged together.
 				Task.WhenAll(hostCallbacks.Select(cb => Task.Run(() => cb(host.Values))))
-					.ContinueWith(t => Logger.UnexpectedError(t.Exception), TaskContinuationOptions.OnlyOnFaulted)
+					.ContinueWith(t => Logger.Error("New host callback failed", t.Exception), TaskContinuationOptions.OnlyOnFaulted)
 					.Observed();
 			}
 		}

@@ -6,7 +6,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Helpers
 		Idle,
 		Offline,
 		Lost,
-		Running
+		Running,
+		Hostname
 	}
 
 	/// <summary>

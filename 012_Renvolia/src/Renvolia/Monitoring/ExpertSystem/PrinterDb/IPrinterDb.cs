@@ -4,6 +4,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 	using System.Collections.Generic;
 	using System.Threading;
 	using System.Threading.Tasks;
+	using AgentAndBackendCommons.Shared.Alerts;
 	using Renvolia.Monitoring.ExpertSystem.IOManagers;
 
 	/// <summary>Store of the expert system: known hosts, rules enabled per step and IO states, by product vendor, vendor and model</summary>
@@ -14,6 +15,9 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 		DeviceSnapshot GetHost(Guid id, CancellationToken ct);
 
 		Task DeleteHostAsync(Guid hostId, CancellationToken ct);
+
+		/// <summary>Alerts stored with this host, or null when none is known</summary>
+		List<Alert> GetRecentHostAlerts(Guid hostId);
 
 		Task AddOrUpdateHostAsync(DeviceSnapshot dev, CancellationToken ct);
 

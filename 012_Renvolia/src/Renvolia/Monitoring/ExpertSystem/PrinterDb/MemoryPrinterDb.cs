@@ -1,3 +1,4 @@
+using AgentAndBackendCommons.Shared.Alerts;
 using Renvolia.Collections;
 using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Helpers;
@@ -71,6 +72,11 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 				Hosts.TryGetValue(id, out DeviceSnapshot dev);
 				return dev;
 			}
+		}
+
+		public List<Alert> GetRecentHostAlerts(Guid hostId)
+		{
+			return GetHost(hostId, default)?.Alerts;
 		}
 
 		public Task DeleteHostAsync(Guid hostId, CancellationToken ct)
