@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvolia.ExpertSystem;
+using Renvolia.Monitoring.ExpertSystem;
+using Renvolia.Monitoring.ExpertSystem.CoreTypes;
+using Renvolia.Monitoring.ExpertSystem.IOManagers;
+using Renvolia.Monitoring.ExpertSystem.PrinterDb;
+using Renvolia.Monitoring.ExpertSystem.Rules;
+using Renvolia.Networking.Snmp;
+using Xunit;
+
+namespace Renvolia.Tests.Monitoring
+{
+	public class MonitoringExpertSystemTests
+	{
+		// Printer MIB (RFC 3805): the serial number of the printer, its first supply and its alert table
+		private static readonly Oid Serial = Oid.FromOid("1.3.6.1.2.1.43.5.1.1.17.1");
+		private static readonly Oid Supplies = Oid.FromOid("1.3.6.1.2.1.43.11.1.1");
+		private static readonly Oid Alerts = Oid.FromOid("1.3.6.1.2.1.43.18.1.1");
+
+		private static DetectedHostValues Detected()
+		{
+			var values = new DetectedHostValues();
+			values["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
+			values["result_vendor"] = DetectedValue.MakeSureValue("Generic");
+			values["result_oem"] = DetectedValue.MakeSureValue("Generic");
+			values["result_model"] = DetectedValue.MakeSureValue("Laser 4000");
+			values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
+			return values;
+		}
+
+		/// <summary>Registers the host found by a scan, lets the heartbeat monitor it once from the walk and gives what it read</summary>
+		private static async Task<DeviceSnapshot> Monitor(params SnmpDataBlock[] alert)
+		{
+			var root = SnmpWalkTests.WriteWalk(new[]
+			{
+				SnmpDataBlock.CreateString(Serial, "SN-1"),
+				SnmpDataBlock.CreateInteger(Supplies.Add(2).Add(1).Add(1), 1), // marker
+				SnmpDataBlock.CreateInteger(Supplies.Add(5).Add(1).Add(1), 3), // toner
+				SnmpDataBlock.CreateString(Supplies.Add(6).Add(1).Add(1), "Black Toner"),
+				SnmpDataBlock.CreateInteger(Supplies.Add(7).Add(1).Add(1), 19), // percent
+				SnmpDataBlock.CreateInteger(Supplies.Add(8).Add(1).Add(1), 100),
+				SnmpDataBlock.CreateInteger(Supplies.Add(9).Add(1).Add(1), 5),
+			}.Concat(alert).ToArray());
+			try
+			{
+				var db = MemoryPrinterDb.CreateDefault();
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
+				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
+				{
+					var (host, added) = await system.RegisterHostAsync(Detected(), fromScan: true, autoRun: false);
+
+					Assert.True(added);
+					Assert.True(db.Hosts.ContainsKey(host.Id));
+					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
+					{
+						await Task.Delay(50);
+					}
+					var snapshot = await host.CurrentValues;
+					Assert.Equal("Black Toner", snapshot.Supplies.Single().Description);
+					return snapshot;
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
+		public async Task A_Host_Registered_From_A_Scan_Is_Monitored_And_Its_Alert_Raised()
+		{
+			var snapshot = await Monitor(
+				SnmpDataBlock.CreateInteger(Alerts.Add(2).Add(1).Add(1), 3), // critical
+				SnmpDataBlock.CreateInteger(Alerts.Add(4).Add(1).Add(1), 8), // input
+				SnmpDataBlock.CreateInteger(Alerts.Add(7).Add(1).Add(1), 8), // jam
+				SnmpDataBlock.CreateString(Alerts.Add(8).Add(1).Add(1), "Paper jam"));
+
+			Assert.Equal("Paper jam", snapshot.Alerts.Single().Description);
+		}
+
+		[Fact]
+		public async Task A_Healthy_Host_Raises_No_Alert()
+		{
+			var snapshot = await Monitor();
+
+			Assert.Empty(snapshot.Alerts);
+		}
+	}
+}
