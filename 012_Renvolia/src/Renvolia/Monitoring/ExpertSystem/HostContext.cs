@@ -58,6 +58,17 @@ namespace Renvolia.Monitoring.ExpertSystem
 		/// Outside DEBUG builds, calls to this method and the evaluation of their arguments are
 		/// removed by the compiler.
 		/// </summary>
+		/// <summary>Keeps the message, with its time and source, in Logs when a Logs list is attached</summary>
+		public void Log(string source, string msg)
+		{
+			var logs = this.Logs;
+			if (logs == null) return;
+			lock (logs)
+			{
+				logs.Add((this.Clock.GetCurrentInstant(), source, msg));
+			}
+		}
+
 		[Conditional("DEBUG")]
 		public void Debug(string source, string msg)
 		{

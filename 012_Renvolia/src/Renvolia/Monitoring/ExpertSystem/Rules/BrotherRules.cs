@@ -277,7 +277,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 0.9,
 				Execution = async (param, ctx, ct) =>
 				{
-					var specs = param.Get<List<(string, CounterKey, ValueFiability)>>("temp.lifecycle.countersspecs", mustExist: true);
+					var specs = param.Get<List<(string, CounterKey, ValueFiability)>>("temp.lifecycle.countersspecs", required: true);
 					if (specs.Count == 0)
 					{
 						return DetectedValue.Invalid;
@@ -338,7 +338,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// Device counters sharing a key are merged into one summed counter, which is
 					// marked calculated. For example, two A4 totals of 100 and 50 become one A4
 					// counter of 150.
-					var counters = param.Get<List<Counter>>("temp.counters.device", mustExist: true).GroupBy(c => c.Key, CounterKey.Comparer.Default).Select(ig => Counter.Make(ig.Key, ig.Sum(cnt => cnt.Value), ig.Count() > 1 ? ValueFiability.calculated : ValueFiability.fromDevice)).ToList();
+					var counters = param.Get<List<Counter>>("temp.counters.device", required: true).GroupBy(c => c.Key, CounterKey.Comparer.Default).Select(ig => Counter.Make(ig.Key, ig.Sum(cnt => cnt.Value), ig.Count() > 1 ? ValueFiability.calculated : ValueFiability.fromDevice)).ToList();
 					var countersByKey = counters.ToDictionary(c => c.Key, CounterKey.Comparer.Default);
 					// This may be forced to true below when scan counters are present.
 					var hasScannerCapabilities = param.Get<bool>("result_is_scan_capable");

@@ -20,6 +20,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies.Qms;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 using Renvolia.Serialization.Json;
 using NodaTime;
 using kmSysSizeType = Renvolia.Tools.Networking.SNMP.SnmpMIB.kmSysSizeType;

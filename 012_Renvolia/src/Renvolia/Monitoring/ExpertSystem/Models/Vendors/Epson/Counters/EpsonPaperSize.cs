@@ -4,6 +4,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Epson.Counters {
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Epson.Custom;
 	using Renvolia.Monitoring.ExpertSystem.Rules;
 	using Renvolia.Networking.Snmp;
+	using Renvolia.Watchdoc.NetMon.Helpers;
 
 	/// <summary>
 	/// One row of the per-paper-size usage table. Name is the column marked Primary.

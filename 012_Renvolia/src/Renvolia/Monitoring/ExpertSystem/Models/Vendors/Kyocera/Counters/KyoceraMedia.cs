@@ -5,6 +5,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters
 {
@@ -65,7 +66,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters
 					return pdu.GetValueAsInt32() ?? pdu.Oid.Last;
 
 				case nameof(KyoceraMedia.Name):
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 
 				case nameof(KyoceraMedia.Unit):
 					// The cast is unchecked, so an integer with no kmMediaSizeUnit member still

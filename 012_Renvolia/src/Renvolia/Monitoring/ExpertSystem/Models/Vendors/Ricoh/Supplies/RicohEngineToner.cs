@@ -2,6 +2,7 @@ using Renvolia.Diagnostics.Contracts;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 using System.Diagnostics;
 using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 

@@ -5,6 +5,7 @@ using Renvolia.Monitoring.ExpertSystem.Models.Bravevo;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Watchdoc.NetMon.Helpers;
 
 namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies.Qms
 {
@@ -129,7 +130,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies
 				case nameof(QmsEngineConsumeNameTable.Name):
 					// Decoded with encodings.Default and trimmed of RulesHelpers.TrimChars. Note1,
 					// Note2 and Unit are read the same way.
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 				case nameof(QmsEngineConsumeNameTable.Index):
 					return pdu.Oid.Last;
 			}
@@ -157,7 +158,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies
 			switch (property)
 			{
 				case nameof(QmsEngineConsumeNote1Table.Note1):
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 				case nameof(QmsEngineConsumeNote1Table.Index):
 					return pdu.Oid.Last;
 			}
@@ -185,7 +186,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies
 			switch (property)
 			{
 				case nameof(QmsEngineConsumeNote2Table.Note2):
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 				case nameof(QmsEngineConsumeNote2Table.Index):
 					return pdu.Oid.Last;
 			}
@@ -248,7 +249,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Supplies
 				case nameof(QmsEngineConsumeUnitTable.Unit):
 					// Kept as text rather than an enum, so any unit string the device reports is
 					// stored as is.
-					return pdu.GetStringValue(encoding, trimChars: RulesHelpers.TrimChars);
+					return pdu.GetStringValue(encoding, charsToTrim: RulesHelpers.TrimChars);
 				case nameof(QmsEngineConsumeUnitTable.Index):
 					return pdu.Oid.Last;
 			}
