@@ -467,7 +467,6 @@ namespace Renvolia.WES.Epson.Hello
 								{
 									entry.Status = DocumentStatusCode.Sent;
 									entry.IsCompleted = true;
-									entry.Destination = job.scan_info?.email_to;
 								}
 								break;
 							case "folder":
