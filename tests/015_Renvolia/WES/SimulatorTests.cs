@@ -17,7 +17,7 @@ namespace Renvolia.Tests.WES.Simulator
 	public class SimulatorTests : IClassFixture<SimulatorTests.Server>
 	{
 
-		/// <summary>The server, started by its own program from the shipped configuration, with an XML directory holding 'jdoe', a WES profile that allows login and password, and a gateway queue 'lab1' (a queue of this server that needs no Windows spooler) on that profile</summary>
+		/// <summary>The server, started by its own program from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith', a WES profile that allows login and password, and a gateway queue 'lab1' (a queue of this server that needs no Windows spooler) on that profile</summary>
 		public sealed class Server : IDisposable
 		{
 			private readonly Process m_process;
@@ -31,13 +31,15 @@ namespace Renvolia.Tests.WES.Simulator
 				while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
 				Directory.CreateDirectory(m_folder);
 				string users = Path.Combine(m_folder, "users.xml");
-				File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user></users></directory>");
+				File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password></user></users></directory>");
 
 				var config = new XmlDocument();
 				config.Load(Path.Combine(root, "015_Renvolia/src/Watchdoc/Configuration/config.xml"));
 				config.SelectSingleNode("config/dsp/web/server-port").InnerText = FreePort().ToString();
 				config.SelectSingleNode("config/dsp/web/plain-port").InnerText = this.Port.ToString();
 				config.SelectSingleNode("config/server/local/remoting-port").InnerText = FreePort().ToString();
+				// no statistics: the tests of the statistics schema change the database meanwhile
+				config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
 				var extra = config.CreateDocumentFragment();
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
@@ -152,7 +154,8 @@ namespace Renvolia.Tests.WES.Simulator
 			Assert.Equal(HttpStatusCode.BadRequest, status);
 			Assert.Equal("InvalidSessionId", body.GetObject("Error").Get<string>("Reason"));
 
-			(status, body, var cookie) = await Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\"}");
+			(status, body, var cookie) = await Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"pa55\"}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
 			Assert.Equal(("Success", "Redirect", "/dsp/WES30/Simulator/Jobs?deviceId=lab1"), (body.Get<string>("Result"), body.Get<string>("Action"), body.Get<string>("ActionParam")));
 			Assert.StartsWith("WESAuth=", cookie);
 
