@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Authentication;
@@ -9,9 +10,26 @@ using Xunit;
 
 namespace Renvolia.Tests.WES.Ricoh
 {
-	/// <summary>The job log that a Ricoh SOP device uploads, read as the accounting of the jobs released and made there</summary>
+	/// <summary>The login that a Ricoh SOP device sends to its entry of the server, and the job log that it uploads, read as the accounting of the jobs released and made there</summary>
+	[Collection(WesServer.Collection)]
 	public class RicohSopTests
 	{
+		private readonly WesServer m_server;
+
+		public RicohSopTests(WesServer server) => m_server = server;
+
+		[Fact]
+		public async Task Device_Logs_A_User_In_And_A_Request_Without_Body_Is_Refused()
+		{
+			var (status, body, _) = await m_server.Post("/dsp/Ricoh/Sop/1.0/Auth/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}", deviceId: "RIC01");
+
+			Assert.Equal(HttpStatusCode.OK, status);
+			Assert.Equal("jdoe", body.GetObject("Result").GetObject("User").Get<string>("Login"));
+
+			(status, body, _) = await m_server.Post("/dsp/Ricoh/Sop/1.0/Auth/Login", "", deviceId: "RIC01");
+			Assert.Equal("MissingBody", body.GetObject("Error").Get<string>("Reason"));
+		}
+
 		private static string Job(string logId, string type, string state, params string[] subs)
 			=> "{\"logProperty\":{\"logId\":\"" + logId + "\",\"generalLogItem\":["
 			+ "{\"logName\":\"clientName\",\"logValue\":\"user:jdoe\"},{\"logName\":\"joblogNumber\",\"logValue\":\"" + logId + "\"},"
