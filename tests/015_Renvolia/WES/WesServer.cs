@@ -1,14 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Xml;
 using Renvolia.Serialization.Json;
-using Renvolia.Watchdoc.SpoolMonitor;
+using Renvolia.Tests.Watchdoc.SpoolMonitor;
 using Xunit;
 
 namespace Renvolia.Tests.WES
@@ -16,51 +12,28 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith', a WES profile that allows login and password, and gateway queues (queues of this server that need no Windows spooler): 'lab1' on that profile for the simulators, and one on each maker's profile, its device named by its box id</summary>
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith', a WES profile that allows login and password, and gateway queues (queues of this server that need no Windows spooler): 'lab1' on that profile for the simulators, and one on each maker's profile, its device named by its box id</summary>
 	public sealed class WesServer : IDisposable
 	{
 		public const string Collection = "WES server";
 
-		private readonly Process m_process;
-		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "wes-" + Guid.NewGuid().ToString("N"));
+		private readonly ServerProcess m_server;
 
-		public int Port { get; } = FreePort();
+		public int Port => m_server.PlainPort;
 
 		public WesServer()
 		{
-			string root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-			Directory.CreateDirectory(m_folder);
-			string users = Path.Combine(m_folder, "users.xml");
+			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password></user></users></directory>");
-
-			var config = new XmlDocument();
-			config.Load(Path.Combine(root, "015_Renvolia/src/Watchdoc/Configuration/config.xml"));
-			config.SelectSingleNode("config/dsp/web/server-port").InnerText = FreePort().ToString();
-			config.SelectSingleNode("config/dsp/web/plain-port").InnerText = this.Port.ToString();
-			config.SelectSingleNode("config/server/local/remoting-port").InnerText = FreePort().ToString();
-			// no statistics: the tests of the statistics schema change the database meanwhile
-			config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
-			var extra = config.CreateDocumentFragment();
-			extra.InnerXml =
-				"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
-				+ "<instances>" + Instance("simu", "NetPod") + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + "</instances>"
-				+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
-			config.DocumentElement.AppendChild(extra);
-			config.Save(Path.Combine(m_folder, "config.xml"));
-
-			m_process = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" config.xml")
+			m_server = new ServerProcess(config =>
 			{
-				WorkingDirectory = m_folder,
-				UseShellExecute = false,
-				RedirectStandardInput = true,
+				var extra = config.CreateDocumentFragment();
+				extra.InnerXml =
+					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
+					+ "<instances>" + Instance("simu", "NetPod") + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
+				config.DocumentElement.AppendChild(extra);
 			});
-			var started = Stopwatch.StartNew();
-			while (!Accepts(this.Port))
-			{
-				if (m_process.HasExited || started.Elapsed > TimeSpan.FromSeconds(90)) throw new InvalidOperationException("The server did not start");
-				Thread.Sleep(250);
-			}
 		}
 
 		private static string Instance(string id, string type) => "<instance id='" + id + "' type='" + type + "' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth></instance>";
@@ -68,58 +41,26 @@ namespace Renvolia.Tests.WES
 		private static string Queue(string id, string boxId, string profile) => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>"
 			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile></netpod></queue>";
 
-		private static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
+		public void Dispose() => m_server.Dispose();
 
-		private static bool Accepts(int port)
+		/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers, and reads the status and the JSON answer</summary>
+		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null)
 		{
-			try
+			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
+			request.Method = "POST";
+			request.ContentType = "application/json";
+			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
+			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
+			var bytes = Encoding.UTF8.GetBytes(json);
+			using (var body = await request.GetRequestStreamAsync()) await body.WriteAsync(bytes, 0, bytes.Length);
+			HttpWebResponse response;
+			try { response = (HttpWebResponse) await request.GetResponseAsync(); }
+			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }
+			using (response)
+			using (var reader = new StreamReader(response.GetResponseStream()))
 			{
-				using var client = new TcpClient();
-				client.Connect(IPAddress.Loopback, port);
-				return true;
-			}
-			catch (SocketException)
-			{
-				return false;
+				return (response.StatusCode, CrystalJson.ParseObject(await reader.ReadToEndAsync()), response.Headers[HttpResponseHeader.SetCookie]?.Split(';')[0]);
 			}
 		}
-
-		public void Dispose()
-		{
-			if (!m_process.HasExited)
-			{
-				m_process.StandardInput.WriteLine("stop");
-				if (!m_process.WaitForExit(30_000)) m_process.Kill();
-			}
-			m_process.Dispose();
-			try { Directory.Delete(m_folder, true); } catch (IOException) { }
-		}
-	
-	/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers, and reads the status and the JSON answer</summary>
-	public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null)
-	{
-		var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
-		request.Method = "POST";
-		request.ContentType = "application/json";
-		if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
-		if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
-		var bytes = Encoding.UTF8.GetBytes(json);
-		using (var body = await request.GetRequestStreamAsync()) await body.WriteAsync(bytes, 0, bytes.Length);
-		HttpWebResponse response;
-		try { response = (HttpWebResponse) await request.GetResponseAsync(); }
-		catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }
-		using (response)
-		using (var reader = new StreamReader(response.GetResponseStream()))
-		{
-			return (response.StatusCode, CrystalJson.ParseObject(await reader.ReadToEndAsync()), response.Headers[HttpResponseHeader.SetCookie]?.Split(';')[0]);
-		}
-	}
 	}
 }
