@@ -1,0 +1,70 @@
+using System.Net;
+using System.Threading.Tasks;
+using Renvolia.Serialization.Json;
+using Renvolia.Tests.WES;
+using Xunit;
+
+namespace Renvolia.Tests.WES.Simulator
+{
+	/// <summary>The WES simulators (2.0 and 3.0) of the server's web server, playing a terminal on a queue as a device calls their RPC entries</summary>
+	[Collection(WesServer.Collection)]
+	public class SimulatorTests
+	{
+		private readonly WesServer m_server;
+
+		public SimulatorTests(WesServer server) => m_server = server;
+
+		[Fact]
+		public async Task Simulator_Logs_A_User_In_And_Sends_It_To_Its_Jobs()
+		{
+			var (status, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}");
+
+			Assert.Equal(HttpStatusCode.OK, status);
+			Assert.Equal("Success", body.Get<string>("Success"));
+			Assert.Equal("/dsp/Simulator/2.0/Web/Jobs?queueId=lab1", body.Get<string>("Url"));
+		}
+
+		[Fact]
+		public async Task Simulator_Refuses_A_Wrong_Password_An_Unknown_Mode_And_A_Missing_Password()
+		{
+			var (status, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"guess\",\"Domain\":null}");
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+
+			(status, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"retina\",\"Login\":\"jdoe\"}");
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+			Assert.Equal(("InvalidArgument", "Mode"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
+
+			(status, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":null,\"Domain\":null}");
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+			Assert.Equal(("MissingArgument", "password"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
+		}
+
+		[Fact]
+		public async Task Simulator30_Logs_A_User_In_With_Its_Cookie_And_Takes_The_Release_Of_Its_Jobs()
+		{
+			var (status, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab1", "{\"Jobs\":{\"j1\":{}}}");
+			// no release before the user logged in
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+			Assert.Equal("InvalidSessionId", body.GetObject("Error").Get<string>("Reason"));
+
+			(status, body, var cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"pa55\"}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+			Assert.Equal(("Success", "Redirect", "/dsp/WES30/Simulator/Jobs?deviceId=lab1"), (body.Get<string>("Result"), body.Get<string>("Action"), body.Get<string>("ActionParam")));
+			Assert.StartsWith("WESAuth=", cookie);
+
+			// the session's cookie takes the release to the queue, which has no output device to print on here
+			(status, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab1", "{\"Jobs\":{\"j1\":{}}}", cookie);
+			Assert.Equal(HttpStatusCode.InternalServerError, status);
+			Assert.Contains("no Shadow device", body.GetObject("error").Get<string>("Message"));
+		}
+
+		[Fact]
+		public async Task Simulator30_Refuses_A_Login_Mode_That_The_Profile_Turns_Off()
+		{
+			var (_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"card\",\"Login\":\"04A1B2C3\"}");
+
+			Assert.Equal("Error", body.Get<string>("Result"));
+			Assert.Equal(("InvalidArgument", "LoginMode"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
+		}
+	}
+}
