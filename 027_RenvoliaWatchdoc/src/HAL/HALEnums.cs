@@ -302,8 +302,6 @@ namespace Renvolia.Watchdoc.HAL
 		Sent,
 		/// <summary>Used by ProxyQueue, VirtualQueue</summary>
 		Aborted,
-		/// <summary>Used by PhysicalQueue</summary>
-		AlreadyOnHold,
 		/// <summary>Used by JobPrinter</summary>
 		Analyzed,
 		/// <summary>Used by ExternalJob, HALExternalJob</summary>
@@ -320,5 +318,7 @@ namespace Renvolia.Watchdoc.HAL
 		Receiving,
 		/// <summary>Used by ExternalJob, HALExternalJob, ProxyQueue, VirtualQueue</summary>
 		Spooled,
+		/// <summary>Received whole by the server's spooler and held (PhysicalQueue): ready, as Idle</summary>
+		AlreadyOnHold = Idle,
 	}
 }

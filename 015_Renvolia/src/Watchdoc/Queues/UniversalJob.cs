@@ -5,6 +5,7 @@ using System;
 using System.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
 using System.IO;
+using System.Xml.Linq;
 using Renvolia.Collections.Caching;
 using Renvolia.Serialization;
 using Renvolia.Text;
@@ -209,9 +210,13 @@ namespace Renvolia.Watchdoc.Queues
 		{
 		}
 
+		/// <summary>What the archive keeps of the job beside its spool (a Win32Job keeps its driver's settings; this job has only what it was given)</summary>
 		string IHALJob.SerializeMetas()
 		{
-			throw new NotImplementedException();
+			return new XElement("UniversalJob", new XAttribute("id", this.Id),
+				new XElement("Source", this.SpoolerSource), new XElement("SpoolerId", this.SpoolerId),
+				new XElement("Title", this.Title), new XElement("User", this.User), new XElement("Station", this.Station),
+				new XElement("Size", this.Size), new XElement("Date", this.Date)).ToString();
 		}
 
 

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using Renvolia.Configuration;
+using Renvolia.FinishingEdition;
+using Renvolia.Watchdoc.HAL;
+using Renvolia.Watchdoc.Jobs;
+using Renvolia.Watchdoc.Queues;
+using Renvolia.Watchdoc.SpoolMonitor;
+
+namespace Renvolia.Tests.Watchdoc.Queues
+{
+	/// <summary>The print system that the server's own hook (WatchdocContext.PrintSystemGenerator) takes in place of the Windows spooler: its printers are the code's own in-memory devices</summary>
+	public sealed class PrintSystem : IHALSpool
+	{
+		private readonly ConcurrentDictionary<string, IHALDevice> m_devices = new ConcurrentDictionary<string, IHALDevice>(StringComparer.Ordinal);
+		public string Id => "TEST";
+		public Version Version => new Version(1, 0);
+		public IHALDevice[] EnumDevices() => new IHALDevice[0];
+		public IHALDevice GetDevice(string id) => m_devices.GetOrAdd(id, _ => new UniversalDevice(id, id));
+		public IHALDevice CloneDevice(IHALDevice printer, string name, bool keepEmf) => GetDevice(name);
+		public void ShareDevice(IHALDevice printer, string name) { }
+		public void DeleteDevice(string id) => m_devices.TryRemove(id, out _);
+		public void Init() { }
+		public void Shutdown() { }
+		public void PrepareForReboot() { }
+		public void RefreshOptions() { }
+		public bool Ping() => true;
+		public string SpoolerDNS => "localhost";
+		public long SpoolerDiskFree => 1L << 30;
+		public long SpoolerDiskTotal => 1L << 31;
+		public PortInfo GetPortInfo(string port) => new PortInfo { PrinterIP = "127.0.0.1", PortType = DevicePortType.VIRTUAL };
+
+		public bool GetMetrics(out int deviceCount, out int jobCount, out long spoolDiskFree, out long spoolDiskTotal, out string spoolPath, out string errorMessage)
+		{
+			deviceCount = m_devices.Count; jobCount = 0; spoolDiskFree = SpoolerDiskFree; spoolDiskTotal = SpoolerDiskTotal; spoolPath = null; errorMessage = null;
+			return true;
+		}
+
+		/// <summary>A blocking queue whose printer listens on the given loopback port (raw)</summary>
+		public static string Queue(string id, int port, string more = "") => "<queues><queue id='" + id + "'><queue-type>Block</queue-type><queue-name>" + id + "</queue-name><prn-shared>" + id + "_IN</prn-shared><prn-shadow>" + id + "_OUT</prn-shadow>"
+			+ "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><raw><port>" + port + "</port></raw></spool-sending></queue-config>" + more + "</queue></queues>";
+
+		public static readonly byte[] PostScript = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\n%%EndComments\n%%Page: 1 1\nshowpage\n%%EOF\n");
+
+		/// <summary>Sends a job in as the print API does (created on the queue, uploaded, marked complete) and waits for its analysis</summary>
+		public static async Task<Job> Submit(PhysicalQueue queue, string user)
+		{
+			var job = await queue.CreateNewJob(null, DateTime.Now, "PAPI", Guid.NewGuid().ToString("N"), user, "Report", PostScript.Length, new DesiredJobConfiguration(), CancellationToken.None);
+			await queue.UploadChunk(job, 0, PostScript.AsSlice(), CancellationToken.None);
+			await queue.MarkComplete(job, CancellationToken.None);
+			for (int i = 0; i < 400 && !job.IsAnalyzed; i++) await Task.Delay(50);
+			return job;
+		}
+
+		public const string MaintenancePassword = "Maint-2024";
+
+		/// <summary>Starts the server in this process on the shipped configuration (no web servers, no statistics) with the given queues, printing through this print system</summary>
+		public static WatchdocContext StartServer(string folder, string queues, string more = "")
+		{
+			var config = new XmlDocument();
+			config.Load(Renvolia.Tests.Watchdoc.SpoolMonitor.ServerProcess.ShippedConfig());
+			config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
+			config.SelectSingleNode("config/general").AppendChild(config.CreateElement("maintenance-password")).InnerText = MaintenancePassword;
+			config.SelectSingleNode("config/renvolia-spooler/local/spool-db-path").InnerText = folder;
+			config.SelectSingleNode("config/renvolia-spooler/local/spool-storage").InnerText = Path.Combine(folder, "Spools");
+			var extra = config.CreateDocumentFragment();
+			extra.InnerXml = queues + more;
+			config.DocumentElement.AppendChild(extra);
+			config.Save(Path.Combine(folder, "config.xml"));
+			Config.Load(Path.Combine(folder, "config.xml"));
+
+			var context = new WatchdocContext();
+			context.Modules.DspWebServerEnabled = false;
+			context.Modules.PodServerEnabled = false;
+			context.Modules.StatCollectorEnabled = false;
+			typeof(WatchdocContext).GetProperty("PrintSystemGenerator", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+				.SetValue(context, (Func<IHALSpool>) (() => new PrintSystem()));
+			context.InitAsync(inline: true, CancellationToken.None).GetAwaiter().GetResult();
+			return context;
+		}
+	}
+}
