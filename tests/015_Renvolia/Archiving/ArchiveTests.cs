@@ -3,54 +3,57 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using Renvolia.Configuration;
 using Renvolia.Tests.Watchdoc.Queues;
-using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.SpoolMonitor;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Archiving
 {
 	/// <summary>A job held in a queue is archived by the server's local archive agent and found again in its index</summary>
-	public class ArchiveTests : IDisposable
+	[Collection("PrintServer")]
+	public class ArchiveTests
 	{
-		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "renvolia-archives-" + Guid.NewGuid().ToString("N"));
-		private WatchdocContext m_context;
+		private readonly PrintServer m_server;
 
-		public ArchiveTests()
+		public ArchiveTests(PrintServer server)
 		{
-			Directory.CreateDirectory(m_folder);
-		}
-
-		public void Dispose()
-		{
-			m_context?.Stop();
-			Config.Unload();
-			try { Directory.Delete(m_folder, true); } catch (IOException) { }
+			m_server = server;
 		}
 
 		[Fact]
 		public async Task A_Held_Job_Is_Archived_And_Found_Again()
 		{
-			m_context = PrintSystem.StartServer(m_folder, PrintSystem.Queue("HALL", 9, "<backup><backup-enabled>true</backup-enabled></backup>"),
-				"<backup><backup-enabled>true</backup-enabled><agents><disk><base-path>" + Path.Combine(m_folder, "archives") + "</base-path></disk></agents></backup>");
-			var queue = (PhysicalQueue) m_context.GetQueue("HALL");
-			var job = await PrintSystem.Submit(queue, "LAB\\alice");
-
-			var crystal = m_context.Crystal;
-			string session = crystal.Login("$admin", "FORM", "root", "$MAINTENANCE", PrintSystem.MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
-			var answer = XElement.Parse(crystal.JobArchive(session, job.JobId, true));
-			Assert.Equal("OK", answer.Descendants().Single(e => (string) e.Attribute("id") == job.JobId).Attribute("result")?.Value);
+			var job = await m_server.Submit("HALL", "LAB\\alice");
+			Assert.Equal("OK:", m_server.Crystal((c, session) => c.JobArchive(session, job.JobId, true), job.JobId));
 			Assert.True(job.IsDeleted);
 
-			var archives = m_context.Archives;
-			var ids = archives.SearchIDs(null, null, null, "Report", null, null, null, null, DateTime.MinValue, DateTime.MaxValue, null, 0, 10, out long total);
-			Assert.Equal(1, total);
+			var archives = m_server.Context.Archives;
+			var ids = archives.SearchIDs(null, null, null, "Report", null, null, null, "HALL", DateTime.MinValue, DateTime.MaxValue, null, 0, 10, out long total);
 			var archive = archives.GetInfo(ids.Single());
 			Assert.Equal(("Report", "HALL"), (archive.Title, archive.QueueId));
 			using var spool = new MemoryStream();
 			using (var input = archive.GetInputStream()) input.CopyTo(spool);
 			Assert.Equal(PrintSystem.PostScript, spool.ToArray());
+		}
+
+		[Fact]
+		public async Task A_Queue_Without_Archives_Keeps_Its_Job_And_An_Archive_Is_Found_By_Its_Queue_And_Period_Until_Its_Owner_Deletes_It()
+		{
+			var kept = await m_server.Submit("FUSSY", "LAB\\bob", "Minutes");
+			Assert.Equal("NOTDELETABLE:", m_server.Crystal((c, session) => c.JobArchive(session, kept.JobId, true), kept.JobId));
+			Assert.False(kept.IsDeleted);
+
+			var job = await m_server.Submit("HALL", "LAB\\bob", "Minutes");
+			Assert.Equal("OK:", m_server.Crystal((c, session) => c.JobArchive(session, job.JobId, true), job.JobId));
+			var archives = m_server.Context.Archives;
+			Assert.Empty(archives.SearchIDs(null, null, null, "Minutes", null, null, null, "FUSSY", DateTime.MinValue, DateTime.MaxValue, null, 0, 10, out _));
+			Assert.Empty(archives.SearchIDs(null, null, null, "Minutes", null, null, null, null, DateTime.MinValue, DateTime.Today.AddDays(-1), null, 0, 10, out _));
+			string id = archives.SearchIDs(null, null, null, "Minutes", null, null, null, "HALL", DateTime.Today, DateTime.MaxValue, null, 0, 10, out _).Single();
+
+			// its owner (the account that archived it) finds it through Crystal and deletes it
+			string session = m_server.Session();
+			Assert.Equal("Minutes", (string) XElement.Parse(m_server.Context.Crystal.ArchiveGetInfo(session, id)).Descendants().Single(e => e.Name.LocalName == "archive").Attribute("title"));
+			m_server.Context.Crystal.ArchiveDelete(session, id);
+			Assert.Empty(archives.SearchIDs(null, null, null, "Minutes", null, null, null, null, DateTime.MinValue, DateTime.MaxValue, null, 0, 10, out _));
 		}
 	}
 }
