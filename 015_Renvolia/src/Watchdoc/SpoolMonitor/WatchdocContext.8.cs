@@ -927,6 +927,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var queues = EnumPrinterQueues<PrinterQueue>(true);
 			foreach (var queue in queues) queue.InitiateShutdown(batched: true);
 			foreach (var queue in queues) queue.Shutdown(batched: true);
+			TryStop("Archive Manager", () => this.Archives?.Shutdown());
+			// its database synchronization waits between passes (an hour), and is told to end here
+			TryStop("GeoSites Manager", () => this.GeoSitesManager?.Shutdown());
 
 			TryStop("Server", () => { this.Server?.Stop(); this.Server?.Shutdown(); });
 			TryStop("Data Logger", () => this.DataLogger?.Stop());

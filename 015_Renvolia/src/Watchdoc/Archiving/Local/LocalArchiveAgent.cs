@@ -383,10 +383,11 @@ namespace Renvolia.Watchdoc.Archiving.Local
 
 			if (Sioux.IsDebug) Sioux.Debug(String.Format("Archived Job[{0}] for {1} as #{2}", document.JobId, owner == null ? "$GLOBAL" : owner.Account, uid));
 
+			// the cache keeps the archive's folder, as GetInfo reads it
 			lock (m_uids)
 			{
 				if (!m_uids.ContainsKey(uid))
-					m_uids[uid] = path;
+					m_uids[uid] = Renvolia.Tools.KTL.ExtractPath(path);
 			}
 
 			//on va indexer immédiatement ce job
