@@ -18,7 +18,6 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 	using Renvolia.Networking.Snmp;
 	using Renvolia.Serialization.Json;
 	using Renvolia.Watchdoc.PDL;
-	using static SnmpRuleHelpers;
 
 	[PublicAPI]
 	public sealed class BrotherRules : IMonitoringRuleSet
@@ -162,7 +161,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						hasLetter |= paperSize == BrotherPaperSize.letter;
 						var counterKey = CounterKey.Pages.Total()
 														.In(pageSize)
-														.In(pageSize == PageSize.Other ? PaperSizeCategory.Wide : PaperSizeCategory.Std);
+														.In(pageSize == PageSize.Other ? PaperSizeCategory.other : PaperSizeCategory.any);
 						// The counter OID reuses the last arc of the size-table row, so the size
 						// table and the per-size counter table must share row indices. The same
 						// holds for the function, classified and scan walks below.
@@ -383,14 +382,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 							var functionType = a.Key.Type;
 
-							if (a.Key.Color is ColorType.bw && functionType is not FunctionType.unknown and not FunctionType.scanADF and not FunctionType.scanFlatbed and not FunctionType.scan)
+							if (a.Key.Color is ColorType.bw && functionType is not FunctionType.total and not FunctionType.scanADF and not FunctionType.scanFlatbed and not FunctionType.scan)
 							{
 								totalMonoFunc += a.Value;
 							}
 
 							// Every colour other than bw, including ColorType.all, goes into the
 							// colour function sum.
-							if (a.Key.Color is not ColorType.bw && functionType is not FunctionType.unknown and not FunctionType.scanADF and not FunctionType.scanFlatbed and not FunctionType.scan)
+							if (a.Key.Color is not ColorType.bw && functionType is not FunctionType.total and not FunctionType.scanADF and not FunctionType.scanFlatbed and not FunctionType.scan)
 							{
 								totalColorFunc += a.Value;
 							}
@@ -486,7 +485,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 					// This count runs after the counters added above, so any function-typed
 					// counter added there also counts.
-					var hasFuncTypes = counters.Count(c => c.Key.Type != FunctionType.unknown) != 0;
+					var hasFuncTypes = counters.Count(c => c.Key.Type != FunctionType.total) != 0;
 					if (!hasScannerCapabilities && !hasFuncTypes)
 					{
 						// With no scanner and no function counters, the whole total is treated as

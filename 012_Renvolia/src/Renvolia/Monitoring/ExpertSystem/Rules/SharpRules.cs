@@ -361,7 +361,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							var resp = resps[i];
 							if (resp.IsNull)
 								remains.Add((specs[i]));
-							else if (resp.TryGetValueAsInt32(out var vInt))
+							else if (resp.TryGetValueAsInt32(out int vInt))
 								counters.Add(Counter.Make(specs[i].Key, vInt, ValueFiability.fromDevice));
 						}
 						specs = remains;
@@ -406,70 +406,70 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					foreach (var cnt in foundCounters)
 					{
 						var key = cnt.Key;
-						if (key.Type == FunctionType.total && key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click)
+						if (key.Type == FunctionType.total && key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click)
 							totalCnt = totalCnt + cnt.Value;
 						if ((key.Type == FunctionType.directPrint || key.Type == FunctionType.report || key.Type == FunctionType.copy || key.Type == FunctionType.faxIn || key.Type == FunctionType.hddPrint || key.Type == FunctionType.usbPrint)
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							printCnt = printCnt + cnt.Value;
 						if ((key.Type == FunctionType.print || key.Type == FunctionType.report || key.Type == FunctionType.copy || key.Type == FunctionType.faxIn)
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							copyCnt = copyCnt + cnt.Value;
 						if ((key.Type == FunctionType.directPrint || key.Type == FunctionType.usbPrint || key.Type == FunctionType.hddPrint)
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							printBw = printBw + cnt.Value;
 						if (key.Type == FunctionType.print
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
 							printColor = printColor + cnt.Value;
 						if (key.Type == FunctionType.copy
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							copyBw = copyBw + cnt.Value;
 						if (key.Type == FunctionType.copy
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
 							copyColor = copyColor + cnt.Value;
 						if (key.Type == FunctionType.scan
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							scanCnt = scanCnt + cnt.Value;
 						if (key.Type == FunctionType.scan
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
 							scanColor = scanColor + cnt.Value;
 						// faxOut and faxIn are built from scanToHDD and scanToMail counters only.
 						// faxOut takes the all-color ones, and faxIn takes those of any other
 						// color.
 						if (key.Type == FunctionType.scanToHDD
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all
 							|| key.Type == FunctionType.scanToMail
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.all)
 							faxOut = faxOut + cnt.Value;
 						if (key.Type == FunctionType.scanToHDD
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all
 							|| key.Type == FunctionType.scanToMail
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color != ColorType.all)
 							faxIn = faxIn + cnt.Value;
 						// scanBw is fed by black-and-white print counters, and hddBw by
 						// black-and-white directPrint, usbPrint and hddPrint counters. Only these
 						// two sums decide maskM.
 						if (key.Type == FunctionType.print
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw)
 							scanBw = scanBw + cnt.Value;
 						if (key.Type == FunctionType.directPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw
 							|| key.Type == FunctionType.usbPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw
 							|| key.Type == FunctionType.hddPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw)
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click && key.Color == ColorType.bw)
 							hddBw = hddBw + cnt.Value;
 						if (key.Type == FunctionType.print
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
 							&& (key.Color == ColorType.fourColors || key.Color == ColorType.monoColor || key.Color == ColorType.twoColors || key.Color == ColorType.threeColors || key.Color == ColorType.fourColors))
 							printColored = printColored + cnt.Value;
 						if (key.Type == FunctionType.directPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
 							&& (key.Color == ColorType.fourColors || key.Color == ColorType.monoColor || key.Color == ColorType.twoColors || key.Color == ColorType.threeColors || key.Color == ColorType.fourColors)
 							|| key.Type == FunctionType.usbPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
 							&& (key.Color == ColorType.fourColors || key.Color == ColorType.monoColor || key.Color == ColorType.twoColors || key.Color == ColorType.threeColors || key.Color == ColorType.fourColors)
 							|| key.Type == FunctionType.hddPrint
-							&& key.Duplex == DuplexMode.unknown && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
+							&& key.Duplex == DuplexMode.both && key.Coverage == Coverage.unknown && key.Unit == CounterUnit.click
 							&& (key.Color == ColorType.fourColors || key.Color == ColorType.monoColor || key.Color == ColorType.twoColors || key.Color == ColorType.threeColors || key.Color == ColorType.fourColors))
 							hddColor = hddColor + cnt.Value;
 					}
@@ -483,14 +483,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						// This branch sets no ColorMask, unlike the other two branches.
 						maskT.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskT.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskT.FunctionMask = new HashSet<FunctionType> { FunctionType.total };
 					}
 					else if (printCnt > totalCnt && printCnt >= copyCnt)
 					{
 						maskT.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskT.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskT.FunctionMask = new HashSet<FunctionType> { FunctionType.directPrint, FunctionType.report, FunctionType.copy, FunctionType.faxIn, FunctionType.hddPrint, FunctionType.usbPrint };
 						maskT.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -498,7 +498,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else
 					{
 						maskT.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskT.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskT.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskT.FunctionMask = new HashSet<FunctionType> { FunctionType.print, FunctionType.report, FunctionType.copy, FunctionType.faxIn };
 						maskT.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -510,7 +510,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					if (printColor >= printBw)
 					{
 						maskP.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskP.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskP.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskP.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskP.FunctionMask = new HashSet<FunctionType> { FunctionType.print };
 						maskP.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -518,7 +518,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else
 					{
 						maskP.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskP.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskP.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskP.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskP.FunctionMask = new HashSet<FunctionType> { FunctionType.directPrint, FunctionType.hddPrint, FunctionType.usbPrint };
 						maskP.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -530,7 +530,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					if (copyBw >= copyColor)
 					{
 						maskCnt.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskCnt.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskCnt.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskCnt.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskCnt.FunctionMask = new HashSet<FunctionType> { FunctionType.copy };
 						maskCnt.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -538,7 +538,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else
 					{
 						maskCnt.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskCnt.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskCnt.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskCnt.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskCnt.FunctionMask = new HashSet<FunctionType> { FunctionType.copy };
 						maskCnt.ColorMask = new HashSet<ColorType>(Enum.GetValues(typeof(ColorType)).Cast<ColorType>().Where(c => c != ColorType.all));
@@ -548,7 +548,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// whatever the sums are.
 					var maskCol = new CounterMask { Key = CounterKey.Clicks.Total().InColor() };
 					maskCol.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-					maskCol.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+					maskCol.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 					maskCol.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 					maskCol.FunctionMask = new HashSet<FunctionType> { FunctionType.total };
 					maskCol.ColorMask = new HashSet<ColorType>(Enum.GetValues(typeof(ColorType)).Cast<ColorType>().Where(c => c != ColorType.all && c != ColorType.bw));
@@ -560,7 +560,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					if (scanCnt >= scanColor && scanCnt >= faxOut && scanCnt >= faxIn)
 					{
 						maskScn.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskScn.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskScn.FunctionMask = new HashSet<FunctionType> { FunctionType.scan };
 						maskScn.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -568,7 +568,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else if (scanColor > scanCnt && scanColor >= faxOut && scanColor >= faxIn)
 					{
 						maskScn.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskScn.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskScn.FunctionMask = new HashSet<FunctionType> { FunctionType.scan };
 						// The color set here is built from the integers 0 to 9 cast to ColorType,
@@ -578,7 +578,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else if (faxOut > scanCnt && faxOut > scanColor && faxOut >= faxIn)
 					{
 						maskScn.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskScn.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskScn.FunctionMask = new HashSet<FunctionType> { FunctionType.scanToHDD, FunctionType.scanToMail };
 						maskScn.ColorMask = new HashSet<ColorType> { ColorType.all };
@@ -586,7 +586,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else if (faxIn > scanCnt && faxIn > scanColor && faxIn > faxOut)
 					{
 						maskScn.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskScn.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskScn.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskScn.FunctionMask = new HashSet<FunctionType> { FunctionType.scanToHDD, FunctionType.scanToMail };
 						maskScn.ColorMask = new HashSet<ColorType>(Enum.GetValues(typeof(ColorType)).Cast<ColorType>().Where(c => c != ColorType.all));
@@ -598,7 +598,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					if (scanBw >= hddBw)
 					{
 						maskM.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskM.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskM.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskM.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskM.FunctionMask = new HashSet<FunctionType> { FunctionType.print };
 						maskM.ColorMask = new HashSet<ColorType> { ColorType.bw };
@@ -606,7 +606,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else
 					{
 						maskM.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskM.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskM.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskM.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskM.FunctionMask = new HashSet<FunctionType> { FunctionType.directPrint, FunctionType.usbPrint, FunctionType.hddPrint };
 						maskM.ColorMask = new HashSet<ColorType> { ColorType.bw };
@@ -618,7 +618,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					if (printColored >= hddColor)
 					{
 						maskC.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskC.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskC.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskC.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskC.FunctionMask = new HashSet<FunctionType> { FunctionType.print };
 						maskC.ColorMask = new[] { ColorType.fourColors, ColorType.monoColor, ColorType.twoColors, ColorType.threeColors }.ToHashSet();
@@ -626,7 +626,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					else
 					{
 						maskC.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-						maskC.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+						maskC.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 						maskC.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 						maskC.FunctionMask = new HashSet<FunctionType> { FunctionType.directPrint, FunctionType.usbPrint, FunctionType.hddPrint };
 						maskC.ColorMask = new[] { ColorType.fourColors, ColorType.monoColor, ColorType.twoColors, ColorType.threeColors }.ToHashSet();
@@ -637,14 +637,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					var maskBw = new CounterMask { Key = CounterKey.Clicks.Copy().InMonochrome() };
 					maskBw.ColorMask = new HashSet<ColorType> { ColorType.bw };
 					maskBw.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-					maskBw.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+					maskBw.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 					maskBw.FunctionMask = new HashSet<FunctionType> { FunctionType.copy };
 					maskBw.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 					masks.Add(maskBw);
 					var maskCl = new CounterMask { Key = CounterKey.Clicks.Copy().InColor() };
 					maskCl.ColorMask = new HashSet<ColorType> { ColorType.fourColors, ColorType.monoColor, ColorType.twoColors, ColorType.threeColors };
 					maskCl.CoverageMask = new HashSet<Coverage> { Coverage.unknown };
-					maskCl.DuplexMask = new HashSet<DuplexMode> { DuplexMode.unknown };
+					maskCl.DuplexMask = new HashSet<DuplexMode> { DuplexMode.both };
 					maskCl.FunctionMask = new HashSet<FunctionType> { FunctionType.copy };
 					maskCl.UnitMask = new HashSet<CounterUnit> { CounterUnit.click };
 					masks.Add(maskCl);

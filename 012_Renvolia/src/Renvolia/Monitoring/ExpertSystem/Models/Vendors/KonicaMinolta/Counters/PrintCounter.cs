@@ -129,14 +129,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Counters
 		/// </summary>
 		public override string ToString()
 		{
-			// OneColor prints as "PaperPath". Values with no label here, and a null ColorType,
+			// paperPath prints as "PaperPath". Values with no label here, and a null ColorType,
 			// print "UnknownColorMode".
 			var sbColorMode = ColorType.HasValue
-								? (ColorType == SnmpMIB.kmSysPrintFunctionColorType.BlackAndWhite ? "B&W" :
-								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.FourColor ? "FourColor" :
-								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.MonoColor ? "MonoColor" :
-								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.OneColor ? "PaperPath" :
-								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.TwoColor ? "TwoColor" :
+								? (ColorType == SnmpMIB.kmSysPrintFunctionColorType.bw ? "B&W" :
+								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.fourColor ? "FourColor" :
+								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.monoColor ? "MonoColor" :
+								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.paperPath ? "PaperPath" :
+								   ColorType == SnmpMIB.kmSysPrintFunctionColorType.twoColor ? "TwoColor" :
 								   "UnknownColorMode")
 								: "UnknownColorMode";
 
@@ -144,10 +144,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Counters
 			// the whole chain and the fallback text.
 			var sbFunctionMode =
 				FunctionType.HasValue
-					? FunctionType == SnmpMIB.kmSysPrintFunctionType.Copy ? "Copy" :
-					  FunctionType == SnmpMIB.kmSysPrintFunctionType.Print ? "Print" :
-					  FunctionType == SnmpMIB.kmSysPrintFunctionType.Report ? "Report" :
-					  FunctionType == SnmpMIB.kmSysPrintFunctionType.Total ? "Total" :
+					? FunctionType == SnmpMIB.kmSysPrintFunctionType.copyFunction ? "Copy" :
+					  FunctionType == SnmpMIB.kmSysPrintFunctionType.printFunction ? "Print" :
+					  FunctionType == SnmpMIB.kmSysPrintFunctionType.reportPrint ? "Report" :
+					  FunctionType == SnmpMIB.kmSysPrintFunctionType.totalPrint ? "Total" :
 					  "UnknownFunctionMode"
 					: "UnknownFunctionMode";
 
