@@ -391,7 +391,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Execution = (param, ctx, ct) =>
 				{
 					// Sums are kept as doubles, and each starts at zero. Every test below requires
-					// Duplex unknown, Coverage unknown and Unit click, so counters with other
+					// Duplex both, Coverage unknown and Unit click, so counters with other
 					// values for these never add to any sum.
 					var foundCounters = param.Get<List<Counter>>("temp.counters.device", true);
 					//extract counters
