@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
+using Renvolia.Monitoring.ExpertSystem.Models;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters.kmMFP;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Counters.kmRessource;
@@ -93,7 +94,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						iTemp++;
 						if (data.IsValid)
 						{
-							var mediaSize = KyoceraHelpers.ConvertKyoceraLabelToBravevoMediaSize(GetTrimmedStringOrEmpty(data));
+							var mediaSize = KyoceraHelpers.ConvertKyoceraLabelToBravevoMediaSize(data.GetTrimmedStringOrEmpty());
 							handledMediaSize.Add(iTemp, mediaSize);
 						}
 					}
@@ -251,7 +252,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// No packet or an empty hostname gives Invalid rather than an empty value.
 					if (pdu is null) return DetectedValue.Invalid;
 
-					var hostname = GetTrimmedString(pdu);
+					var hostname = pdu.GetTrimmedString();
 					if (string.IsNullOrEmpty(hostname)) return DetectedValue.Invalid;
 
 					return DetectedValue.MakeSureValue(hostname);
@@ -275,7 +276,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						if (data.IsValid)
 						{
-							var temp = GetTrimmedStringOrEmpty(data);
+							var temp = data.GetTrimmedStringOrEmpty();
 							// The first valid row with non-empty text wins. An empty row is
 							// replaced by the next valid row.
 							if (string.IsNullOrEmpty(model))
@@ -305,11 +306,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					var packet = await ctx.Snmp.GetFirstChild(oid, ct);
 					if (packet is null) return DetectedValue.Invalid;
 
-					var data = GetTrimmedStringOrEmpty(packet);
+					var data = packet.GetTrimmedStringOrEmpty();
 					// The serial is cleaned up only after the emptiness check.
 					if (string.IsNullOrEmpty(data)) return DetectedValue.Invalid;
 
-					return DetectedValue.MakePrettyGoodValue(CleanupSerialNumber(data));
+					return DetectedValue.MakePrettyGoodValue(data.CleanupSerialNumber());
 				}
 			};
 
@@ -696,7 +697,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 						foreach (var mode in colorTable!)
 						{
-							if (mode.CounterItem.GetValueOrZero() > 0)
+							if (mode.CounterItem.GetValueOrDefault() > 0)
 							{
 								// Mode names are matched case-insensitively. A name other than
 								// these four is skipped, and a row counts only when its value is
@@ -751,19 +752,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							switch (coverage.FunctionMode)
 							{
 								case KyoceraFunction.Printer:
-									if (coverage.LowCoverage.GetValueOrZero() > 0)
+									if (coverage.LowCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Print().InColor().In(Coverage.lowCoverage), coverage.LowCoverage.Value,
 											ValueFiability.fromDevice));
 									}
 
-									if (coverage.MediumCoverage.GetValueOrZero() > 0)
+									if (coverage.MediumCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Print().InColor().In(Coverage.middleCoverage), coverage.MediumCoverage.Value,
 											ValueFiability.fromDevice));
 									}
 
-									if (coverage.HighCoverage.GetValueOrZero() > 0)
+									if (coverage.HighCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Print().InColor().In(Coverage.highCoverage), coverage.HighCoverage.Value,
 											ValueFiability.fromDevice));
@@ -771,19 +772,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 									break;
 								case KyoceraFunction.Copier:
-									if (coverage.LowCoverage.GetValueOrZero() > 0)
+									if (coverage.LowCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Copy().InColor().In(Coverage.lowCoverage), coverage.LowCoverage.Value,
 											ValueFiability.fromDevice));
 									}
 
-									if (coverage.MediumCoverage.GetValueOrZero() > 0)
+									if (coverage.MediumCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Copy().InColor().In(Coverage.middleCoverage), coverage.MediumCoverage.Value,
 											ValueFiability.fromDevice));
 									}
 
-									if (coverage.HighCoverage.GetValueOrZero() > 0)
+									if (coverage.HighCoverage.GetValueOrDefault() > 0)
 									{
 										res.Add(Counter.Make(CounterKey.Pages.Copy().InColor().In(Coverage.highCoverage), coverage.HighCoverage.Value,
 											ValueFiability.fromDevice));
@@ -800,12 +801,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						var counter = functionCounterTable!.Single();
 
-						if (counter.DuplexOneSided.GetValueOrZero() > 0)
+						if (counter.DuplexOneSided.GetValueOrDefault() > 0)
 						{
 							res.Add(Counter.Make(CounterKey.Pages.Total().InSimplex(), counter.DuplexOneSided.Value, ValueFiability.fromDevice));
 						}
 
-						if (counter.DuplexTwoSided.GetValueOrZero() > 0)
+						if (counter.DuplexTwoSided.GetValueOrDefault() > 0)
 						{
 							res.Add(Counter.Make(CounterKey.Pages.Total().InDuplex(), counter.DuplexTwoSided.Value, ValueFiability.fromDevice));
 						}

@@ -114,20 +114,20 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							// ignored.
 							switch ((SnmpMIB.LexmarkHwInventoryType) type)
 							{
-								case SnmpMIB.LexmarkHwInventoryType.FaxModem:
-								case SnmpMIB.LexmarkHwInventoryType.FaxModem2:
+								case SnmpMIB.LexmarkHwInventoryType.FaxCard:
+								case SnmpMIB.LexmarkHwInventoryType.OptionFaxCard:
 								{
 									isFaxCapable = true;
 									break;
 								}
-								case SnmpMIB.LexmarkHwInventoryType.Duplex:
-								case SnmpMIB.LexmarkHwInventoryType.Duplex2:
+								case SnmpMIB.LexmarkHwInventoryType.Duplexer:
+								case SnmpMIB.LexmarkHwInventoryType.OptionDuplexer:
 								{
 									isDuplexCapable = true;
 									break;
 								}
-								case SnmpMIB.LexmarkHwInventoryType.FlatbedScanner:
-								case SnmpMIB.LexmarkHwInventoryType.FlatbedScanner2:
+								case SnmpMIB.LexmarkHwInventoryType.Scanner:
+								case SnmpMIB.LexmarkHwInventoryType.OptionScanner:
 								{
 									isMfp = true;
 									isScanCapable = true;
@@ -527,22 +527,22 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 									var value = papergeneralcount.Value.GetValueOrDefault();
 									switch (papergeneralcount.Type)
 									{
-										case SnmpMIB.LexmarkPaperGeneralCountType.Media:
+										case SnmpMIB.LexmarkPaperGeneralCountType.TotalSafe:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Total(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.MonoIncomingMediaImpressions:
+										case SnmpMIB.LexmarkPaperGeneralCountType.TotalMonoSafe:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Total().InMonochrome(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.ColorIncomingMediaImpressions:
+										case SnmpMIB.LexmarkPaperGeneralCountType.TotalColorSafe:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Total().InColor(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.MonoVideoIncomingMediaImpressions:
+										case SnmpMIB.LexmarkPaperGeneralCountType.UsbDirect:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Total().OfType(FunctionType.usbPrint), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.Sent:
+										case SnmpMIB.LexmarkPaperGeneralCountType.PrintTotal:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Print(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.MonoSent:
+										case SnmpMIB.LexmarkPaperGeneralCountType.PrintMono:
 											// Only page-unit rows feed the calculated totals, so
 											// rows reported in another unit do not inflate page
 											// figures.
@@ -553,55 +553,55 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 												
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Print().InMonochrome(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.ColorSent:
+										case SnmpMIB.LexmarkPaperGeneralCountType.PrintColor:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesPrintCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Print().InColor(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.Copied:
+										case SnmpMIB.LexmarkPaperGeneralCountType.CopyTotal:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Copy(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.MonoCopied:
+										case SnmpMIB.LexmarkPaperGeneralCountType.CopyMono:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesCopyCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Copy().InMonochrome(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.ColorCopied:
+										case SnmpMIB.LexmarkPaperGeneralCountType.CopyColor:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesCopyCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Copy().InColor(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.FaxIn:
+										case SnmpMIB.LexmarkPaperGeneralCountType.FaxTotal:
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).FaxIn(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.FaxInMono:
+										case SnmpMIB.LexmarkPaperGeneralCountType.FaxMono:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesReceivedFaxCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).FaxIn().InMonochrome(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.FaxInColor:
+										case SnmpMIB.LexmarkPaperGeneralCountType.FaxColor:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesReceivedFaxCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).FaxIn().InColor(), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.BlankMedia:
+										case SnmpMIB.LexmarkPaperGeneralCountType.BlankTotal:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesBlankCnter += value;
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Total().In(ColorType.blank), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.BlankSent:
+										case SnmpMIB.LexmarkPaperGeneralCountType.BlankPrint:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesPrintCnter += value;
@@ -609,7 +609,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Print().In(ColorType.blank), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.BlankCopied:
+										case SnmpMIB.LexmarkPaperGeneralCountType.BlankCopy:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesCopyCnter += value;
@@ -617,7 +617,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 											}
 											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).Copy().In(ColorType.blank), value, ValueFiability.fromDevice));
 											break;
-										case SnmpMIB.LexmarkPaperGeneralCountType.FaxOut:
+										case SnmpMIB.LexmarkPaperGeneralCountType.BlankFax:
 											if (counterUnit == CounterUnit.page)
 											{
 												pagesReceivedFaxCnter += value;
@@ -661,11 +661,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							{
 								if (ignoreTechno)
 								{
-									if (vendorBackendCounter.Key.Type == FunctionType.ALL
-									    && vendorBackendCounter.Key.Size == CounterSize.ALL
+									if (vendorBackendCounter.Key.Type == FunctionType.total
+									    && vendorBackendCounter.Key.Size == PaperSizeCategory.any
 									    && vendorBackendCounter.Key.Color == ColorType.bw
-									    && vendorBackendCounter.Key.Duplex == DuplexType.ALL
-									    && vendorBackendCounter.Key.Coverage == CoverageType.ALL)
+									    && vendorBackendCounter.Key.Duplex == DuplexMode.both
+									    && vendorBackendCounter.Key.Coverage == Coverage.unknown)
 									{
 										technoCounters.Add(Counter.Make(vendorBackendCounter.Key.As(CounterUnit.click),
 											(double)((CounterValue)vendorBackendCounter.Value + pagesBlankCnter),

@@ -64,7 +64,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom
         /// All five lists must be non-null because Count is read on each. Each category starts as
         /// CounterValue.None and stays so when no positive counter feeds it.
         /// </summary>
-        public static (KyoceraMergedCounter, KyoceraMergedCounter, KyoceraMergedCounter, KyoceraMergedCounter, KyoceraMergedCounter) MergeMfpCounters(
+        public static (KyoceraMergedCounter print, KyoceraMergedCounter copy, KyoceraMergedCounter scan, KyoceraMergedCounter faxIn, KyoceraMergedCounter faxOut) MergeMfpCounters(
             List<KyoceraMFPCounter> totalCounters,
             List<KyoceraMFPColorModeCounter> colorAndMonoCounters,
             List<KyoceraMFPScanCounter> scanCounters,
@@ -308,19 +308,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom
 
             // Each field is written back only when it differs, so the return value reports real
             // changes.
-            if (counter.Total != fixedValues.totalCount)
+            if (counter.Total != fixedValues.Total)
             {
-                counter.Total = fixedValues.totalCount;
+                counter.Total = fixedValues.Total;
                 fixCounters = true;
             }
-            if (counter.Monochrome != fixedValues.monochromeCount)
+            if (counter.Monochrome != fixedValues.Mono)
             {
-                counter.Monochrome = fixedValues.monochromeCount;
+                counter.Monochrome = fixedValues.Mono;
                 fixCounters = true;
             }
-            if (counter.Color != fixedValues.colorOrMonocolorCount)
+            if (counter.Color != fixedValues.Color)
             {
-                counter.Color = fixedValues.colorOrMonocolorCount;
+                counter.Color = fixedValues.Color;
                 fixCounters = true;
             }
 

@@ -100,152 +100,152 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		{
 			switch (val)
 			{
-				case SnmpMIB.LexmarkPaperSizeTC.other:
+				case SnmpMIB.LexmarkPaperSizeTC.Other:
 					res = PageSize.Other;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.letter:
+				case SnmpMIB.LexmarkPaperSizeTC.Letter:
 					res = PageSize.Letter;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.legal:
+				case SnmpMIB.LexmarkPaperSizeTC.Legal:
 					res = PageSize.Legal;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.executive:
+				case SnmpMIB.LexmarkPaperSizeTC.Executive:
 					res = PageSize.Executive;
 					break;
 				// Book original shares the Folio size. ISO envelope variants collapse to the plain
 				// ISO size. ISO B and JIS B both map to the JIS B sizes.
-				case SnmpMIB.LexmarkPaperSizeTC.folio:
-				case SnmpMIB.LexmarkPaperSizeTC.bookOriginal:
+				case SnmpMIB.LexmarkPaperSizeTC.Folio:
+				case SnmpMIB.LexmarkPaperSizeTC.BookOriginal:
 					res = PageSize.Folio;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.statement:
+				case SnmpMIB.LexmarkPaperSizeTC.Statement:
 					res = PageSize.Statement;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.tabloid:
+				case SnmpMIB.LexmarkPaperSizeTC.Tabloid:
 					res = PageSize.TabloidExtra;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.oficio:
+				case SnmpMIB.LexmarkPaperSizeTC.Oficio:
 					res = PageSize.GovLegal;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.businessCard:
+				case SnmpMIB.LexmarkPaperSizeTC.BusinessCard:
 					res = PageSize.IntIndexCard;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.idCard:
+				case SnmpMIB.LexmarkPaperSizeTC.IdCard:
 					res = PageSize.UsIdCard;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.card3x5:
+				case SnmpMIB.LexmarkPaperSizeTC.Card3x5:
 					res = PageSize.IndexCard3x5;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.card4x6:
+				case SnmpMIB.LexmarkPaperSizeTC.Card4x6:
 					res = PageSize.IndexCard4x6;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.hagaki:
+				case SnmpMIB.LexmarkPaperSizeTC.Hagaki:
 					res = PageSize.Hagaki;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.envelope7threequarters:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope7threequarters:
 					res = PageSize.Monarch;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.envelope9:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope9:
 					res = PageSize.Env9;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.envelope10:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope10:
 					res = PageSize.Env10;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.envelopeDL:
+				case SnmpMIB.LexmarkPaperSizeTC.EnvelopeDL:
 					res = PageSize.DL;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.envelopeOther:
+				case SnmpMIB.LexmarkPaperSizeTC.EnvelopeOther:
 					res = PageSize.Envelopes;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA0:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA0:
 					res = PageSize.A0;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA1:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA1:
 					res = PageSize.A1;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA2:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA2:
 					res = PageSize.A2;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA3:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA3:
 					res = PageSize.A3;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA4:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA4:
 					res = PageSize.A4;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA5:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA5:
 					res = PageSize.A5;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoA6:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeA6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA6:
 					res = PageSize.A6;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB0:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB0:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB0:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB0:
 					res = PageSize.B0JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB1:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB1:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB1:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB1:
 					res = PageSize.B1JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB2:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB2:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB2:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB2:
 					res = PageSize.B2JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB3:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB3:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB3:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB3:
 					res = PageSize.B3JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB4:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB4:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB4:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB4:
 					res = PageSize.B4JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB5:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB5:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB5:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB5:
 					res = PageSize.B5JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoB6:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeB6:
-				case SnmpMIB.LexmarkPaperSizeTC.jisB6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB6:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB6:
 					res = PageSize.B6JIS;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC0:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC0:
 					res = PageSize.C0;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC1:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC1:
 					res = PageSize.C1;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC2:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC2:
 					res = PageSize.C2;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC3:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC3:
 					res = PageSize.C3;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC4:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC4:
 					res = PageSize.C4;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC5:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC5:
 					res = PageSize.C5;
 					break;
-				case SnmpMIB.LexmarkPaperSizeTC.isoC6:
-				case SnmpMIB.LexmarkPaperSizeTC.isoEnvelopeC6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC6:
 					res = PageSize.C6;
 					break;
 				default:
@@ -262,158 +262,158 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		public static Boolean TryGetPageSize(Int32 val, out PageSize res)
 		{
 			res = PageSize.Unknown;
-			if (!Enum.IsDefined(typeof(LexmarkPaperSize), val))
+			if (!Enum.IsDefined(typeof(SnmpMIB.LexmarkPaperSizeTC), val))
 			{
 				return false;
 			}
-			switch ((LexmarkPaperSize)val)
+			switch ((SnmpMIB.LexmarkPaperSizeTC)val)
 			{
-				case LexmarkPaperSize.other:
+				case SnmpMIB.LexmarkPaperSizeTC.Other:
 					res = PageSize.Other;
 					break;
-				case LexmarkPaperSize.letter:
+				case SnmpMIB.LexmarkPaperSizeTC.Letter:
 					res = PageSize.Letter;
 					break;
-				case LexmarkPaperSize.legal:
+				case SnmpMIB.LexmarkPaperSizeTC.Legal:
 					res = PageSize.Legal;
 					break;
-				case LexmarkPaperSize.executive:
+				case SnmpMIB.LexmarkPaperSizeTC.Executive:
 					res = PageSize.Executive;
 					break;
-				case LexmarkPaperSize.folio:
+				case SnmpMIB.LexmarkPaperSizeTC.Folio:
 					res = PageSize.Folio;
 					break;
-				case LexmarkPaperSize.statement:
+				case SnmpMIB.LexmarkPaperSizeTC.Statement:
 					res = PageSize.Statement;
 					break;
-				case LexmarkPaperSize.oficio:
+				case SnmpMIB.LexmarkPaperSizeTC.Oficio:
 					res = PageSize.GovLegal;
 					break;
-				case LexmarkPaperSize.tabloid:
+				case SnmpMIB.LexmarkPaperSizeTC.Tabloid:
 					res = PageSize.TabloidExtra;
 					break;
-				case LexmarkPaperSize.businessCard:
+				case SnmpMIB.LexmarkPaperSizeTC.BusinessCard:
 					res = PageSize.IntIndexCard;
 					break;
-				case LexmarkPaperSize.idCard:
+				case SnmpMIB.LexmarkPaperSizeTC.IdCard:
 					res = PageSize.UsIdCard;
 					break;
-				case LexmarkPaperSize.card3x5:
+				case SnmpMIB.LexmarkPaperSizeTC.Card3x5:
 					res = PageSize.IndexCard3x5;
 					break;
-				case LexmarkPaperSize.card4x6:
+				case SnmpMIB.LexmarkPaperSizeTC.Card4x6:
 					res = PageSize.IndexCard4x6;
 					break;
-				case LexmarkPaperSize.bookOriginal:
+				case SnmpMIB.LexmarkPaperSizeTC.BookOriginal:
 					res = PageSize.Folio;
 					break;
-				case LexmarkPaperSize.hagaki:
+				case SnmpMIB.LexmarkPaperSizeTC.Hagaki:
 					res = PageSize.Hagaki;
 					break;
-				case LexmarkPaperSize.envelope7threequarters:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope7threequarters:
 					res = PageSize.Monarch;
 					break;
-				case LexmarkPaperSize.envelope9:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope9:
 					res = PageSize.Env9;
 					break;
-				case LexmarkPaperSize.envelope10:
+				case SnmpMIB.LexmarkPaperSizeTC.Envelope10:
 					res = PageSize.Env10;
 					break;
-				case LexmarkPaperSize.envelopeDL:
+				case SnmpMIB.LexmarkPaperSizeTC.EnvelopeDL:
 					res = PageSize.DL;
 					break;
-				case LexmarkPaperSize.envelopeOther:
+				case SnmpMIB.LexmarkPaperSizeTC.EnvelopeOther:
 					res = PageSize.Envelopes;
 					break;
-				case LexmarkPaperSize.isoA0:
-				case LexmarkPaperSize.isoEnvelopeA0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA0:
 					res = PageSize.A0;
 					break;
-				case LexmarkPaperSize.isoA1:
-				case LexmarkPaperSize.isoEnvelopeA1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA1:
 					res = PageSize.A1;
 					break;
-				case LexmarkPaperSize.isoA2:
-				case LexmarkPaperSize.isoEnvelopeA2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA2:
 					res = PageSize.A2;
 					break;
-				case LexmarkPaperSize.isoA3:
-				case LexmarkPaperSize.isoEnvelopeA3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA3:
 					res = PageSize.A3;
 					break;
-				case LexmarkPaperSize.isoA4:
-				case LexmarkPaperSize.isoEnvelopeA4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA4:
 					res = PageSize.A4;
 					break;
-				case LexmarkPaperSize.isoA5:
-				case LexmarkPaperSize.isoEnvelopeA5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA5:
 					res = PageSize.A5;
 					break;
-				case LexmarkPaperSize.isoA6:
-				case LexmarkPaperSize.isoEnvelopeA6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoA6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeA6:
 					res = PageSize.A6;
 					break;
-				case LexmarkPaperSize.isoB0:
-				case LexmarkPaperSize.isoEnvelopeB0:
-				case LexmarkPaperSize.jisB0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB0:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB0:
 					res = PageSize.B0JIS;
 					break;
-				case LexmarkPaperSize.isoB1:
-				case LexmarkPaperSize.isoEnvelopeB1:
-				case LexmarkPaperSize.jisB1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB1:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB1:
 					res = PageSize.B1JIS;
 					break;
-				case LexmarkPaperSize.isoB2:
-				case LexmarkPaperSize.isoEnvelopeB2:
-				case LexmarkPaperSize.jisB2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB2:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB2:
 					res = PageSize.B2JIS;
 					break;
-				case LexmarkPaperSize.isoB3:
-				case LexmarkPaperSize.isoEnvelopeB3:
-				case LexmarkPaperSize.jisB3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB3:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB3:
 					res = PageSize.B3JIS;
 					break;
-				case LexmarkPaperSize.isoB4:
-				case LexmarkPaperSize.isoEnvelopeB4:
-				case LexmarkPaperSize.jisB4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB4:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB4:
 					res = PageSize.B4JIS;
 					break;
-				case LexmarkPaperSize.isoB5:
-				case LexmarkPaperSize.isoEnvelopeB5:
-				case LexmarkPaperSize.jisB5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB5:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB5:
 					res = PageSize.B5JIS;
 					break;
-				case LexmarkPaperSize.isoB6:
-				case LexmarkPaperSize.isoEnvelopeB6:
-				case LexmarkPaperSize.jisB6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoB6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeB6:
+				case SnmpMIB.LexmarkPaperSizeTC.JisB6:
 					res = PageSize.B6JIS;
 					break;
-				case LexmarkPaperSize.isoC0:
-				case LexmarkPaperSize.isoEnvelopeC0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC0:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC0:
 					res = PageSize.C0;
 					break;
-				case LexmarkPaperSize.isoC1:
-				case LexmarkPaperSize.isoEnvelopeC1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC1:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC1:
 					res = PageSize.C1;
 					break;
-				case LexmarkPaperSize.isoC2:
-				case LexmarkPaperSize.isoEnvelopeC2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC2:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC2:
 					res = PageSize.C2;
 					break;
-				case LexmarkPaperSize.isoC3:
-				case LexmarkPaperSize.isoEnvelopeC3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC3:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC3:
 					res = PageSize.C3;
 					break;
-				case LexmarkPaperSize.isoC4:
-				case LexmarkPaperSize.isoEnvelopeC4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC4:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC4:
 					res = PageSize.C4;
 					break;
-				case LexmarkPaperSize.isoC5:
-				case LexmarkPaperSize.isoEnvelopeC5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC5:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC5:
 					res = PageSize.C5;
 					break;
-				case LexmarkPaperSize.isoC6:
-				case LexmarkPaperSize.isoEnvelopeC6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoC6:
+				case SnmpMIB.LexmarkPaperSizeTC.IsoEnvelopeC6:
 					res = PageSize.C6;
 					break;
 				default:
@@ -432,10 +432,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 			bravevoCounterUnit = CounterUnit.click;
 			switch (counterUnit)
 			{
-				case SnmpMIB.LexmarkUnitsTC.sideSeiten:
+				case SnmpMIB.LexmarkUnitsTC.Sides:
 					bravevoCounterUnit = CounterUnit.page;
 					return true;
-				case SnmpMIB.LexmarkUnitsTC.sheetSeiten:
+				case SnmpMIB.LexmarkUnitsTC.Sheets:
 					bravevoCounterUnit = CounterUnit.sheet;
 					return true;
 				default:
@@ -451,19 +451,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		{
 			switch (lexmarkScanType)
 			{
-				case SnmpMIB.LexmarkBaseScanCountType.copy:
+				case SnmpMIB.LexmarkBaseScanCountType.Copy:
 					return FunctionType.copyAndPrint;
-				case SnmpMIB.LexmarkBaseScanCountType.fax:
+				case SnmpMIB.LexmarkBaseScanCountType.Fax:
 					return FunctionType.faxOut;
-				case SnmpMIB.LexmarkBaseScanCountType.email:
+				case SnmpMIB.LexmarkBaseScanCountType.ScanToEmail:
 					return FunctionType.scanToMail;
-				case SnmpMIB.LexmarkBaseScanCountType.ftpOrSharePoint:
+				case SnmpMIB.LexmarkBaseScanCountType.ScanToNet:
 					return FunctionType.scanSent;
-				case SnmpMIB.LexmarkBaseScanCountType.hardDisk:
+				case SnmpMIB.LexmarkBaseScanCountType.ScanToLocalHost:
 					return FunctionType.scanToHDD;
-				case SnmpMIB.LexmarkBaseScanCountType.usbDrive:
+				case SnmpMIB.LexmarkBaseScanCountType.ScanToUsb:
 					return FunctionType.scanToUsb;
-				case SnmpMIB.LexmarkBaseScanCountType.ftp:
+				case SnmpMIB.LexmarkBaseScanCountType.ScanToFtp:
 					return FunctionType.scanToFtp;
 				default:
 					return FunctionType.other;
@@ -493,7 +493,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 			// Unknown colour with a Standard finish.
 			if (!String.IsNullOrEmpty(lexmarkMpsSupplies.ColorantValue))
 			{
-				bool colorFound = BravevoSuppliesHelpers.ColorNames.TryGetValue(lexmarkMpsSupplies.ColorantValue.ToLowerInvariant(), out var color);
+				bool colorFound = BravevoSuppliesHelpers.ColorNames.TryGetValue(lexmarkMpsSupplies.ColorantValue.ToLowerInvariant(), out (MarkerColor Color, MarkerFinish Finish) color);
 				if (colorFound)
 				{
 					supply.Color = color.Color;
@@ -542,7 +542,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 			};
 			if (!String.IsNullOrEmpty(lexmarkMpsSupplies.ColorantValue))
 			{
-				bool colorFound = BravevoSuppliesHelpers.ColorNames.TryGetValue(lexmarkMpsSupplies.ColorantValue.ToLowerInvariant(), out var color);
+				bool colorFound = BravevoSuppliesHelpers.ColorNames.TryGetValue(lexmarkMpsSupplies.ColorantValue.ToLowerInvariant(), out (MarkerColor Color, MarkerFinish Finish) color);
 				if (colorFound)
 				{
 					supply.Color = color.Color;
@@ -572,30 +572,30 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		{
 			switch (supplyType)
 			{
-				case SnmpMIB.LexmarkSupplyTypeTC.staple:
-				case SnmpMIB.LexmarkSupplyTypeTC.other:
+				case SnmpMIB.LexmarkSupplyTypeTC.None:
+				case SnmpMIB.LexmarkSupplyTypeTC.Unknown:
 					return SupplyType.Unknown;
-				case SnmpMIB.LexmarkSupplyTypeTC.supplyThatIsNotRecognizedAsOtherUnknownOrOther:
+				case SnmpMIB.LexmarkSupplyTypeTC.Other:
 					return SupplyType.Other;
-				case SnmpMIB.LexmarkSupplyTypeTC.inkCartridge:
+				case SnmpMIB.LexmarkSupplyTypeTC.InkCartridge:
 					return SupplyType.InkCartridge;
-				case SnmpMIB.LexmarkSupplyTypeTC.inkRibbon:
+				case SnmpMIB.LexmarkSupplyTypeTC.InkBottle:
 					return SupplyType.InkBottle;
-				case SnmpMIB.LexmarkSupplyTypeTC.ink:
+				case SnmpMIB.LexmarkSupplyTypeTC.InkPrinthead:
 					return SupplyType.InkPrinthead;
-				case SnmpMIB.LexmarkSupplyTypeTC.tonerCartridge:
+				case SnmpMIB.LexmarkSupplyTypeTC.Toner:
 					return SupplyType.Toner;
-				case SnmpMIB.LexmarkSupplyTypeTC.drum:
+				case SnmpMIB.LexmarkSupplyTypeTC.Photoconductor:
 					return SupplyType.Photoconductor;
-				case SnmpMIB.LexmarkSupplyTypeTC.transferUnit:
+				case SnmpMIB.LexmarkSupplyTypeTC.TransferModule:
 					return SupplyType.TransferModule;
-				case SnmpMIB.LexmarkSupplyTypeTC.fuser:
+				case SnmpMIB.LexmarkSupplyTypeTC.Fuser:
 					return SupplyType.Fuser;
-				case SnmpMIB.LexmarkSupplyTypeTC.tonerCollectionTube:
+				case SnmpMIB.LexmarkSupplyTypeTC.WastetonerBox:
 					return SupplyType.WasteTonerBox;
-				case SnmpMIB.LexmarkSupplyTypeTC.wasteTank:
+				case SnmpMIB.LexmarkSupplyTypeTC.Staples:
 					return SupplyType.Staples;
-				case SnmpMIB.LexmarkSupplyTypeTC.wastePunch:
+				case SnmpMIB.LexmarkSupplyTypeTC.HolepunchBox:
 					return SupplyType.HolepunchBox;
 				default:
 					return SupplyType.Unknown;
@@ -606,11 +606,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		{
 			switch (supplyClass)
 			{
-				case SnmpMIB.LexmarkSupplyClass.unknown:
+				case SnmpMIB.LexmarkSupplyClass.None:
 					return SupplyKind.Unknown;
-				case SnmpMIB.LexmarkSupplyClass.@fixed:
+				case SnmpMIB.LexmarkSupplyClass.Consumed:
 					return SupplyKind.Consumed;
-				case SnmpMIB.LexmarkSupplyClass.replaceable:
+				case SnmpMIB.LexmarkSupplyClass.Filled:
 					return SupplyKind.Filled;
 				default:
 					return SupplyKind.Unknown;
@@ -624,47 +624,47 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 		{
 			switch (supplyUnit)
 			{
-				case SnmpMIB.LexmarkUnitsTC.unknown:
+				case SnmpMIB.LexmarkUnitsTC.Unknown:
 					return SupplyUnit.Unknown;
-				case SnmpMIB.LexmarkUnitsTC.other:
+				case SnmpMIB.LexmarkUnitsTC.Other:
 					return SupplyUnit.Other;
-				case SnmpMIB.LexmarkUnitsTC.items:
+				case SnmpMIB.LexmarkUnitsTC.Item:
 					return SupplyUnit.Items;
-				case SnmpMIB.LexmarkUnitsTC.sideSeiten:
+				case SnmpMIB.LexmarkUnitsTC.Sides:
 					return SupplyUnit.Sides;
-				case SnmpMIB.LexmarkUnitsTC.sheetSeiten:
+				case SnmpMIB.LexmarkUnitsTC.Sheets:
 					return SupplyUnit.Sheets;
-				case SnmpMIB.LexmarkUnitsTC.millimeters:
+				case SnmpMIB.LexmarkUnitsTC.Millimeters:
 					return SupplyUnit.Millimeters;
-				case SnmpMIB.LexmarkUnitsTC.centimeters:
+				case SnmpMIB.LexmarkUnitsTC.Centimeters:
 					return SupplyUnit.Centimeters;
-				case SnmpMIB.LexmarkUnitsTC.meters:
+				case SnmpMIB.LexmarkUnitsTC.Meters:
 					return SupplyUnit.Meters;
-				case SnmpMIB.LexmarkUnitsTC.feet:
+				case SnmpMIB.LexmarkUnitsTC.Inches:
 					return SupplyUnit.Inches;
-				case SnmpMIB.LexmarkUnitsTC.inches:
+				case SnmpMIB.LexmarkUnitsTC.Feet:
 					return SupplyUnit.Feet;
-				case SnmpMIB.LexmarkUnitsTC.grams:
+				case SnmpMIB.LexmarkUnitsTC.Grams:
 					return SupplyUnit.Grams;
-				case SnmpMIB.LexmarkUnitsTC.ounces:
+				case SnmpMIB.LexmarkUnitsTC.Ounces:
 					return SupplyUnit.Ounces;
-				case SnmpMIB.LexmarkUnitsTC.nanoseconds:
+				case SnmpMIB.LexmarkUnitsTC.Nanoseconds:
 					return SupplyUnit.Nanoseconds;
-				case SnmpMIB.LexmarkUnitsTC.microseconds:
+				case SnmpMIB.LexmarkUnitsTC.Microseconds:
 					return SupplyUnit.Microseconds;
-				case SnmpMIB.LexmarkUnitsTC.milliseconds:
+				case SnmpMIB.LexmarkUnitsTC.Milliseconds:
 					return SupplyUnit.Milliseconds;
-				case SnmpMIB.LexmarkUnitsTC.seconds:
+				case SnmpMIB.LexmarkUnitsTC.Seconds:
 					return SupplyUnit.Seconds;
-				case SnmpMIB.LexmarkUnitsTC.minutes:
+				case SnmpMIB.LexmarkUnitsTC.Minutes:
 					return SupplyUnit.Minutes;
-				case SnmpMIB.LexmarkUnitsTC.hours:
+				case SnmpMIB.LexmarkUnitsTC.Hours:
 					return SupplyUnit.Hours;
-				case SnmpMIB.LexmarkUnitsTC.days:
+				case SnmpMIB.LexmarkUnitsTC.Days:
 					return SupplyUnit.Days;
-				case SnmpMIB.LexmarkUnitsTC.months:
+				case SnmpMIB.LexmarkUnitsTC.Months:
 					return SupplyUnit.Months;
-				case SnmpMIB.LexmarkUnitsTC.years:
+				case SnmpMIB.LexmarkUnitsTC.Years:
 					return SupplyUnit.Years;
 				default:
 					return SupplyUnit.Unknown;
@@ -1041,11 +1041,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 			// Zero or negative sums are also skipped.
 			foreach (var counter in counterMap)
 			{
-				if (!sendTotal && counter.Key.PageSize != PageSize.Unknown)
+				if (!sendTotal && counter.Key.PageSize != PageSize.None)
 				{
 					continue;
 				}
-				if (!sendSimplexDuplex && counter.Key.Duplex != DuplexModes.Unknown)
+				if (!sendSimplexDuplex && counter.Key.Duplex != DuplexMode.both)
 				{
 					continue;
 				}
