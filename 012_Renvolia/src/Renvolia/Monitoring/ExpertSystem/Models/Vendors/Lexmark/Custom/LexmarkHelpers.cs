@@ -257,7 +257,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom
 
 		/// <summary>
 		/// Returns false, with res set to Unknown, only for integers that are not defined in
-		/// LexmarkPaperSize. A defined value with no mapping still returns true with Unknown.
+		/// LexmarkPaperSizeTC. A defined value with no mapping still returns true with Unknown.
 		/// </summary>
 		public static Boolean TryGetPageSize(Int32 val, out PageSize res)
 		{
