@@ -362,6 +362,9 @@ namespace System
 		/// <summary>Decodes a big-endian 32-bit integer of 0 to 4 bytes</summary>
 		public int ToInt32BE() => unchecked((int) DecodeBigEndian(this.Span, 4));
 
+		/// <summary>Decodes a big-endian 32-bit unsigned integer of 0 to 4 bytes</summary>
+		public uint ToUInt32BE() => (uint) DecodeBigEndian(this.Span, 4);
+
 		/// <summary>Decodes a big-endian 64-bit integer of 0 to 8 bytes</summary>
 		public long ToInt64BE() => unchecked((long) DecodeBigEndian(this.Span, 8));
 

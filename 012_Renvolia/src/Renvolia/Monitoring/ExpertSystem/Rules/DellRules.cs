@@ -16,7 +16,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 	using Renvolia.Networking.Snmp;
 	using Renvolia.Serialization;
 	using NodaTime;
-	using KnownOids = Renvolia.Monitoring.ExpertSystem.Models.KnownOids;
+	using KnownOids = Renvolia.Monitoring.ExpertSystem.KnownOids;
 
 	/// <summary>This class contains all Dell specific rules</summary>
 	/// <remarks>
@@ -43,10 +43,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				),
 				Execution = async (param, ctx, ct) =>
 				{
-					var prtGenInfos = await ctx.Snmp.WalkTableAsync<LexmarkPrtGenInfos>(Models.KnownOids.Dell.PrinterGenInfosTableEntry,
+					var prtGenInfos = await ctx.Snmp.WalkTableAsync<LexmarkPrtGenInfos>(KnownOids.Dell.PrinterGenInfosTableEntry,
 						LexmarkPrtGenInfos.GetPropertyFromPdu,
 						ct: ct,
-						encodingTable: ctx.Encodings);
+						encoding: ctx.Encodings);
 					// A failed or empty walk counts as no result. Otherwise only the first row is
 					// kept.
 					if (prtGenInfos == null || prtGenInfos.Count == 0)
@@ -70,10 +70,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				),
 				Execution = async (param, ctx, ct) =>
 				{
-					var mpsDeviceInfos = await ctx.Snmp.WalkTableAsync<LexmarkMpsDevice>(Models.KnownOids.Dell.DeviceTableEntry,
+					var mpsDeviceInfos = await ctx.Snmp.WalkTableAsync<LexmarkMpsDevice>(KnownOids.Dell.DeviceTableEntry,
 						LexmarkMpsDevice.GetPropertyFromPdu,
 						ct: ct,
-						encodingTable: ctx.Encodings);
+						encoding: ctx.Encodings);
 					// A failed or empty walk counts as no result. Otherwise only the first row is
 					// kept.
 					if (mpsDeviceInfos == null || mpsDeviceInfos.Count == 0)

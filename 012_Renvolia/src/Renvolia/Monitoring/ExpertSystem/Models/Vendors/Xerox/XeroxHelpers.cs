@@ -16,18 +16,18 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Xerox
             
             switch (description.UnitClass)
             {
-              case SnmpMIB.XcmHrDevDetailUnitClass.DescGenOption:
+              case SnmpMIB.XcmHrDevDetailUnitClass.classGenOptionValueSyntax:
                 // A null Unit casts to a null enum and gives a null name, so the row uses the
                 // generic format instead.
                 return FormatXeroxSubClass(description, ((SnmpMIB.XcmGenOptionValueSyntax?)description.Unit)?.ToString());
 
-              case SnmpMIB.XcmHrDevDetailUnitClass.DescCalendar:
+              case SnmpMIB.XcmHrDevDetailUnitClass.classHrDevCalendarDayOfWeek:
                 return FormatXeroxSubClass(description, ((SnmpMIB.XcmHrDevCalendarDayOfWeek?)description.Unit)?.ToString());
 
-              case SnmpMIB.XcmHrDevDetailUnitClass.DescPowerTime:
+              case SnmpMIB.XcmHrDevDetailUnitClass.classHrDevPowerTimeUnit:
                 return FormatXeroxSubClass(description, ((SnmpMIB.XcmHrDevPowerTimeUnit?)description.Unit)?.ToString());
 
-              case SnmpMIB.XcmHrDevDetailUnitClass.DescTraffic:
+              case SnmpMIB.XcmHrDevDetailUnitClass.classHrDevTrafficUnit:
                 return FormatXeroxSubClass(description, ((SnmpMIB.XcmHrDevTrafficUnit?)description.Unit)?.ToString());
               // Other unit classes have no unit enum and always use the generic format.
               default:

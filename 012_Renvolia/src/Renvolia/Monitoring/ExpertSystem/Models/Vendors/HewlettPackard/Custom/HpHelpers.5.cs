@@ -145,7 +145,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 				// The large-format test uses the converted size, while counter keys use the legacy
 				// page-size code derived from it.
 				var mediaSize = ConvertHpMediaSizeToBravevoMediaSize(counter.MediaSize);
-				var calcMediaSize = mediaSize.Code.ConvertNewPageSizeToLegacyPageSize();
+				var calcMediaSize = CommonHelpers.ConvertNewPageSizeToLegacyPageSize(mediaSize.Code);
 
 				// Only positive counts produce per-size counters. Rows with a null or zero count
 				// add no zero-valued entries.

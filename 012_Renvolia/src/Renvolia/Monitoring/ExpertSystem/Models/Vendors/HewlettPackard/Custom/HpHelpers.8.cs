@@ -202,7 +202,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
             {
                 // Per-size counters are keyed by the legacy page size derived from the merged
                 // format's code, not by the HP size.
-                PageSize legacyPageSize = mediaSizeAndHpPrintMeterSimplexAndDuplexAndDimplexMerged.Key.Code.ConvertNewPageSizeToLegacyPageSize();
+                PageSize legacyPageSize = CommonHelpers.ConvertNewPageSizeToLegacyPageSize(mediaSizeAndHpPrintMeterSimplexAndDuplexAndDimplexMerged.Key.Code);
 
                 // Each plex group emits its four counters only when the group HasValue. Inside a
                 // group, any component without a value is emitted as 0 through GetValueOrZero

@@ -194,7 +194,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 		/// </summary>
 		/// <param name="value">the value of existing result</param>
 		/// <returns>the value, or null</returns>
-		public static double? GetValueOrNull(double? value)
+		public static double? GetValueOrNull(this double? value)
 		{
 			if (value == null)
 				return null;

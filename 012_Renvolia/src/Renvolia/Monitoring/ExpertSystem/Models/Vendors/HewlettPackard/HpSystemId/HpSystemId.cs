@@ -1,7 +1,5 @@
 using System;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors;
-using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.KmGenericMib;
-using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpMib;
 using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 // ReSharper disable once CheckNamespace

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors;
 using Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom;
-using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpMib;
-using static Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.KmGenericMib;
 using Renvolia.Tools.Networking.SNMP.SnmpMIB;
 
 // ReSharper disable once CheckNamespace
