@@ -83,5 +83,14 @@ namespace Renvolia.Tests.Monitoring.Vendors
 
 			Assert.Equal(12000, Value(counters, CounterKey.Clicks.Total()));
 		}
+
+		[Fact]
+		public async Task A_Xerox_Device_Without_Detail_Table_Keeps_The_Marker_Life_Count()
+		{
+			var counters = await Monitor();
+
+			Assert.Equal(12000, Value(counters, CounterKey.Clicks.Total()));
+			Assert.DoesNotContain(counters, c => c.Key.Unit == CounterUnit.sheet);
+		}
 	}
 }
