@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
@@ -10,6 +11,7 @@ using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Serialization.Json;
 using Xunit;
 
 namespace Renvolia.Tests.Monitoring.Vendors
@@ -91,6 +93,33 @@ namespace Renvolia.Tests.Monitoring.Vendors
 
 			Assert.Equal(12000, Value(counters, CounterKey.Clicks.Total()));
 			Assert.DoesNotContain(counters, c => c.Key.Unit == CounterUnit.sheet);
+		}
+
+		[Fact]
+		public async Task A_Xerox_Device_Is_Named_From_Its_Device_Description_Without_The_Serial_Some_Firmwares_Append()
+		{
+			var root = SnmpWalkTests.WriteWalk(
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Xerox WorkCentre 3655 Multifunction Printer; XKC045061"),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.4.1.253.8.53.3.2.1.3.1"), "XKC045061"));
+			try
+			{
+				// the vendor and OEM are those that the scan found; the rules run as a monitored host runs them
+				var rules = RulesHelpers.GetDefaultRules();
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var io = new IoManager(new IoState(IPAddress.Loopback) { FakeNetwork = network }, TaskScheduler.Default, null))
+				{
+					var runner = new MonitoringRunner("127.0.0.1", rules.GetRule);
+					runner.SetContext(new HostContext { Address = "127.0.0.1", Runner = runner, IoManager = io });
+					var values = await runner.RunRulesAsync(new[] { "GetXeroxModelName", "GetXrxSerial" }, null, JsonObject.Create("result_vendor", "xerox", "result_oem", "xerox"), rules.GetGraph, "test", CancellationToken.None);
+
+					Assert.Equal("workcentre 3655", values.Get<string>("result_model"));
+					Assert.Equal("XKC045061", values.Get<string>("result_serial"));
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
 		}
 	}
 }
