@@ -55,7 +55,7 @@ public partial class IppServerManager : IppServerBase
 		Renvolia.Authentication.Token.ParseAccount(userName, out var domain, out var login);
 
 		var token = Renvolia.Authentication.Token.Create();
-		if (!this.Watchdoc.Authentication.Login(token, Renvolia.Authentication.LoginOptions.NoLDAP, login, domain, password)
+		if (!TryLogin(token, Renvolia.Authentication.LoginOptions.NoLDAP, login, domain, password)
 		    || token.ErrorOccured || token.AccountDisabled || token.AccountExpired)
 		{
 			context.Reject(IppAuthenticationMode.Basic, IppStatusCode.ClientErrorNotAuthenticated, "Invalid credentials", "Either the specified login or password is invalid.");
@@ -77,7 +77,7 @@ public partial class IppServerManager : IppServerBase
 		Renvolia.Authentication.Token.ParseAccount(userName, out var domain, out var login);
 
 		var token = Renvolia.Authentication.Token.Create();
-		if (!this.Watchdoc.Authentication.Login(token, Renvolia.Authentication.LoginOptions.AccountExists, login, domain, null)
+		if (!TryLogin(token, Renvolia.Authentication.LoginOptions.AccountExists, login, domain, null)
 		    || token.ErrorOccured || token.AccountDisabled || token.AccountExpired)
 		{
 			context.Reject(IppAuthenticationMode.RequestingUserName, IppStatusCode.ClientErrorNotAuthenticated, "Invalid credentials", "Either the specified login or password is invalid.");
@@ -86,6 +86,19 @@ public partial class IppServerManager : IppServerBase
 
 		context.Accept(IppAuthenticationMode.RequestingUserName, new TokenIppIdentity(token));
 		return Task.CompletedTask;
+	}
+
+	/// <summary>Logs an account in: the directories refuse an unknown account or a wrong password with a SecurityException, which gives false</summary>
+	private bool TryLogin(Renvolia.Authentication.Token token, Renvolia.Authentication.LoginOptions options, string login, string domain, string password)
+	{
+		try
+		{
+			return this.Watchdoc.Authentication.Login(token, options, login, domain, password);
+		}
+		catch (System.Security.SecurityException)
+		{
+			return false;
+		}
 	}
 
 	#endregion

@@ -479,12 +479,12 @@ namespace Renvolia.Watchdoc.Queues
 
 					foreach (var job in pendingJobs)
 					{
-						// Complete maps to Printed because the upload is finished. Aborted and
-						// Expired map to Failed. Pulled and any unknown status map back to
-						// Pending.
+						// Complete maps to Idle because the upload is finished: the job is ready
+						// to be analysed and released. Aborted and Expired map to Failed. Pulled
+						// and any unknown status map back to Pending.
 						var status = job.Status switch
 						{
-							ChunkedJobStatus.Complete => HALJobStatus.Printed,
+							ChunkedJobStatus.Complete => HALJobStatus.Idle,
 							ChunkedJobStatus.Pending => HALJobStatus.Pending,
 							ChunkedJobStatus.Aborted => HALJobStatus.Failed,
 							ChunkedJobStatus.Expired => HALJobStatus.Failed,
@@ -735,8 +735,8 @@ namespace Renvolia.Watchdoc.Queues
 			// After finishing, reads must come from the finished handle rather than the one
 			// captured at creation.
 			uj.SetGetReadStream(handle.GetReadStream);
-			uj.Status = HALJobStatus.Printed;
-			uj.Printer.JobStatusChanged?.Invoke(uj.Printer, new JobEventArgs(job.JobId, HALJobStatus.Printed));
+			uj.Status = HALJobStatus.Idle;
+			uj.Printer.JobStatusChanged?.Invoke(uj.Printer, new JobEventArgs(job.JobId, HALJobStatus.Idle));
 
 			// -1 means the store reported no size.
 			return handle.SpoolSize ?? -1L;
