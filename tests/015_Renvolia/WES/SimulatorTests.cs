@@ -66,5 +66,41 @@ namespace Renvolia.Tests.WES.Simulator
 			Assert.Equal("Error", body.Get<string>("Result"));
 			Assert.Equal(("InvalidArgument", "LoginMode"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
 		}
+
+		[Fact]
+		public async Task Simulator30_A_Badge_Logs_The_User_In_Who_Sees_Its_Held_Jobs_Until_The_Login_Page_Ends_The_Session()
+		{
+			var (_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab2", "{\"Mode\":\"card\",\"Login\":\"04A1B2C3\"}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+
+			// the held jobs of the badge's user, read with the session's cookie (the list reads its messages from the wes_v3 language pack)
+			var (status, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
+			Assert.True(status == HttpStatusCode.OK, jobs);
+			Assert.Equal(0, CrystalJson.ParseObject(jobs).Get<int>("TotalItemCount"));
+
+			// the device back on its login page ends the session: its cookie no longer reads the jobs
+			await m_server.Get("/dsp/WES30/Simulator/ClassicalLogin?deviceId=lab2", cookie);
+			(status, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(jobs).GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Simulator30_Logs_A_User_In_By_Pin_And_Refuses_A_Wrong_Pin_A_User_Without_Pin_An_Unknown_Badge_And_A_Missing_Pin()
+		{
+			var (_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"loginpin\",\"Login\":\"asmith\",\"Password\":\"4321\"}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+			Assert.StartsWith("WESAuth=", cookie);
+
+			foreach (var (device, login) in new[] { ("lab1", "{\"Mode\":\"loginpin\",\"Login\":\"asmith\",\"Password\":\"1234\"}"), ("lab1", "{\"Mode\":\"loginpin\",\"Login\":\"jdoe\",\"Password\":\"4321\"}"), ("lab2", "{\"Mode\":\"card\",\"Login\":\"FFFF0000\"}") })
+			{
+				(_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=" + device, login);
+				Assert.Equal(("Error", "InvalidUserCredentials", null), (body.Get<string>("Result"), body.GetObject("Error").Get<string>("Reason"), cookie));
+			}
+
+			// the PIN left out
+			(_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab1", "{\"Mode\":\"loginpin\",\"Login\":\"asmith\"}");
+			Assert.Equal(("InvalidArgument", "Password"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
+		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith', a WES profile that allows login and password, and gateway queues (queues of this server that need no Windows spooler): 'lab1' on that profile for the simulators, and one on each maker's profile, its device named by its box id</summary>
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile, its device named by its box id</summary>
 	public sealed class WesServer : IDisposable
 	{
 		public const string Collection = "WES server";
@@ -24,14 +24,17 @@ namespace Renvolia.Tests.WES
 		public WesServer()
 		{
 			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
-			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password></user></users></directory>");
+			string badges = Path.Combine(Path.GetDirectoryName(users), "badges.txt");
+			File.WriteAllText(badges, "04A1B2C3=asmith\n");
+			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			m_server = new ServerProcess(config =>
 			{
 				var extra = config.CreateDocumentFragment();
 				extra.InnerXml =
-					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
-					+ "<instances>" + Instance("simu", "NetPod") + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
+					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
+					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
+					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
@@ -42,6 +45,23 @@ namespace Renvolia.Tests.WES
 			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile></netpod></queue>";
 
 		public void Dispose() => m_server.Dispose();
+
+		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie, and reads the status and the body</summary>
+		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null)
+		{
+			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
+			// a page that fails closes its connection
+			request.KeepAlive = false;
+			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
+			HttpWebResponse response;
+			try { response = (HttpWebResponse) await request.GetResponseAsync(); }
+			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }
+			using (response)
+			using (var reader = new StreamReader(response.GetResponseStream()))
+			{
+				return (response.StatusCode, await reader.ReadToEndAsync());
+			}
+		}
 
 		/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers, and reads the status and the JSON answer</summary>
 		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null)

@@ -83,11 +83,11 @@ namespace Renvolia.WES.Canon.Meap
 							{ "accounting", app.GenerateActionUrl("Accounting", "WesJavaAccounting10") },
 							{ "jobs", (version == "3.1" || version == "2.1") ? app.GenerateActionUrl("Jobs", "WesJavaPrint30") : app.GenerateActionUrl("Jobs", "WesJavaPrint10") },
 							{ "adminCreds", app.GenerateActionUrl("AdminCredentials", "WesJavaAuth10") },
-							{ "largebanner", app.GenerateActionUrl("Image", "WesImg30", new { id = "banner_large" }) },
-							{ "smallbanner", app.GenerateActionUrl("Image", "WesImg30", new { id = "banner_small" }) },
-							{ "logo", app.GenerateActionUrl("Image", "WesImg30", new { id = "logo" }) },
-							{ "smalllogo", app.GenerateActionUrl("Image", "WesImg30", new { id = "logo_small" }) },
-							{ "spinner", app.GenerateActionUrl("Image", "WesImg30", new { id = "spinner" }) },
+							{ "largebanner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_large" }) },
+							{ "smallbanner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_small" }) },
+							{ "logo", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "logo" }) },
+							{ "smalllogo", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "logo_small" }) },
+							{ "spinner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "spinner" }) },
 						},
 					};
 				}

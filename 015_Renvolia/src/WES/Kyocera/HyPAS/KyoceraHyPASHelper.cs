@@ -298,9 +298,9 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 						// images
 						{ "logo", app.GenerateActionUrl("Logo", "HyPASWeb10") },
-						{ "largebanner", app.GenerateActionUrl("Image", "WesImg30", new { name = "banner_large", deviceId = lookup.DeviceId }) },
-						{ "smallbanner", app.GenerateActionUrl("Image", "WesImg30", new { name = "banner_small", deviceId = lookup.DeviceId }) },
-						{ "spinner", app.GenerateActionUrl("Image", "WesImg30", new { name = "spinner", deviceId = lookup.DeviceId }) },
+						{ "largebanner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_large", deviceId = lookup.DeviceId }) },
+						{ "smallbanner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_small", deviceId = lookup.DeviceId }) },
+						{ "spinner", app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "spinner", deviceId = lookup.DeviceId }) },
 					};
 
 					// Only v3.x devices get the scan page and the scan settings upload URL.

@@ -219,10 +219,10 @@ namespace Renvolia.WES.Ricoh.Sop
                         ["createshortcut"] = app.GenerateActionUrl("CreateShortcut", "RicohConfig30"),
                         ["destroyshortcut"] = app.GenerateActionUrl("DestroyShortcut", "RicohConfig30"),
                         ["getdeviceauthstate"] = app.GenerateActionUrl("Jobs", "RicohWeb30"),
-                        ["largebanner"] = app.GenerateActionUrl("Image", "WesImg30", new { id = "banner_large" }),
-                        ["smallbanner"] = app.GenerateActionUrl("Image", "WesImg30", new { id = "banner_small" }),
-                        ["logo"] = app.GenerateActionUrl("Image", "WesImg30", new { id = "logo" }),
-                        ["spinner"] = app.GenerateActionUrl("Image", "WesImg30", new { id = "spinner" }),
+                        ["largebanner"] = app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_large" }),
+                        ["smallbanner"] = app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "banner_small" }),
+                        ["logo"] = app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "logo" }),
+                        ["spinner"] = app.GenerateActionUrl("Image", "WesImg30", new { imageKey = "spinner" }),
                     };
 
                     return new WesJavaHelper.DeviceEntryPointData

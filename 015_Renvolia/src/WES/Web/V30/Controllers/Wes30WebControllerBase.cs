@@ -131,9 +131,9 @@ namespace Renvolia.WES.Web.V30.Controllers
 			base.ViewData["DeviceId"] = m_deviceId;
 
 			base.ViewData["Color"] = WesSession.WesInstance.ConfigNode.GetString("button-color", "#FF9015");
-			base.ViewData["SpinnerUrl"] = base.ActionUrl("Image", "WesImg30", new { i = "spinner", d = m_deviceId });
-			base.ViewData["BannerUrl"] = base.ActionUrl("Image", "WesImg30", new { i = "logo_small", d = m_deviceId });
-			base.ViewData["LogoUrl"] = base.ActionUrl("Image", "WesImg30", new { i = "logo", d = m_deviceId });
+			base.ViewData["SpinnerUrl"] = base.ActionUrl("Image", "WesImg30", new { imageKey = "spinner", d = m_deviceId });
+			base.ViewData["BannerUrl"] = base.ActionUrl("Image", "WesImg30", new { imageKey = "logo_small", d = m_deviceId });
+			base.ViewData["LogoUrl"] = base.ActionUrl("Image", "WesImg30", new { imageKey = "logo", d = m_deviceId });
 
 			base.ViewData["ContactName"] = WesSession.Queue.ContactName;
 			base.ViewData["ContactEmail"] = WesSession.Queue.ContactMail;
@@ -582,8 +582,8 @@ namespace Renvolia.WES.Web.V30.Controllers
 				IsSelfRegPUKEnabled = Instance.SelfRegPUKEnabled,
 				IsSelfRegLoginPINEnabled = Instance.SelfRegLoginPINEnabled,
 				IsSelfRegLoginPwdEnabled = Instance.SelfRegLoginPwdEnabled,
-				LargeBannerUrl = ActionUrl("Image", "WesImg30", new { i = "banner_large", d = this.m_deviceId }),
-				SmallBannerUrl = ActionUrl("Image", "WesImg30", new { i = "banner_small", d = this.m_deviceId }),
+				LargeBannerUrl = ActionUrl("Image", "WesImg30", new { imageKey = "banner_large", d = this.m_deviceId }),
+				SmallBannerUrl = ActionUrl("Image", "WesImg30", new { imageKey = "banner_small", d = this.m_deviceId }),
 				ErrorCode = errCode,
 				BillingCodesEnabled = WesSession.BillingCodesEnabled,
 				BillingCodeMandatory = WesSession.CodeMandatory,
@@ -610,8 +610,8 @@ namespace Renvolia.WES.Web.V30.Controllers
 				IsSelfRegPUKEnabled = Instance.SelfRegPUKEnabled,
 				IsSelfRegLoginPINEnabled = Instance.SelfRegLoginPINEnabled,
 				IsSelfRegLoginPwdEnabled = Instance.SelfRegLoginPwdEnabled,
-				LargeBannerUrl = ActionUrl("Image", "WesImg30", new { i = "banner_large", d = m_deviceId }),
-				SmallBannerUrl = ActionUrl("Image", "WesImg30", new { i = "banner_small", d = m_deviceId }),
+				LargeBannerUrl = ActionUrl("Image", "WesImg30", new { imageKey = "banner_large", d = m_deviceId }),
+				SmallBannerUrl = ActionUrl("Image", "WesImg30", new { imageKey = "banner_small", d = m_deviceId }),
 				ErrorCode = errCode,
 				BillingCodesEnabled = WesSession.BillingCodesEnabled,
 				BillingCodeMandatory = WesSession.CodeMandatory,
