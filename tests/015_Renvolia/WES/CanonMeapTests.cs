@@ -1,10 +1,11 @@
 using System.Net;
 using System.Threading.Tasks;
+using Renvolia.Serialization.Json;
 using Xunit;
 
 namespace Renvolia.Tests.WES.Canon
 {
-	/// <summary>The login that a Canon MEAP device sends to its entry of the server, naming itself by its device id</summary>
+	/// <summary>The requests that a Canon MEAP device (a Java terminal) sends to its entry of the server, naming itself by its device id</summary>
 	[Collection(WesServer.Collection)]
 	public class CanonMeapTests
 	{
@@ -24,6 +25,34 @@ namespace Renvolia.Tests.WES.Canon
 			(status, body, _) = await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":null,\"Domain\":null}", deviceId: "CANON01");
 			Assert.Equal(HttpStatusCode.BadRequest, status);
 			Assert.Equal(("MissingArgument", "Request.Password"), (body.GetObject("Error").Get<string>("Reason"), body.GetObject("Error").Get<string>("Param")));
+		}
+
+		[Fact]
+		public async Task Device_Downloads_Its_Language_Packs_Lists_The_Held_Jobs_Of_Its_User_Until_It_Logs_Out()
+		{
+			// the Java terminal's language pack (1.0) and that of its 3.0 screens, in the server's default culture
+			var (status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/LangPacks?format=properties", deviceId: "CANON01");
+			Assert.True(status == HttpStatusCode.OK, text);
+			(_, text) = await m_server.Get(CrystalJson.ParseObject(text).GetObject("Result").GetObject("urls").Get<string>("fr-FR"), deviceId: "CANON01");
+			Assert.Contains("\r\ncommon.notsupported.message.color=This device does not print in colour\r\n", text);
+			(_, text) = await m_server.Get("/dsp/Canon/Meap/3.0/LangPack?culture=fr-FR&format=properties", deviceId: "CANON01");
+			Assert.Contains("\r\njobIsPrintingKey=Printing\r\n", text);
+
+			var (_, body, _) = await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}", deviceId: "CANON01");
+			string session = body.GetObject("Result").Get<string>("SessionId");
+
+			(status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/Print/Jobs", deviceId: "CANON01", sessionId: session);
+			Assert.True(status == HttpStatusCode.OK, text);
+			Assert.Empty(CrystalJson.ParseObject(text).GetObject("Result").GetArray("Jobs"));
+			// the request of a device that forgot its session
+			(status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/Print/Jobs", deviceId: "CANON01");
+			Assert.Equal("MissingSessionId", CrystalJson.ParseObject(text).GetObject("Error").Get<string>("Reason"));
+
+			// once logged out, the session reads no more jobs
+			await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Logout", "{}", deviceId: "CANON01");
+			(status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/Print/Jobs", deviceId: "CANON01", sessionId: session);
+			Assert.Equal(HttpStatusCode.Unauthorized, status);
+			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(text).GetObject("Error").Get<string>("Reason"));
 		}
 	}
 }

@@ -46,13 +46,15 @@ namespace Renvolia.Tests.WES
 
 		public void Dispose() => m_server.Dispose();
 
-		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie, and reads the status and the body</summary>
-		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null)
+		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device and session headers, and reads the status and the body</summary>
+		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null)
 		{
 			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
 			// a page that fails closes its connection
 			request.KeepAlive = false;
 			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
+			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
+			if (sessionId != null) request.Headers["X-WES-SessionID"] = sessionId;
 			HttpWebResponse response;
 			try { response = (HttpWebResponse) await request.GetResponseAsync(); }
 			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }

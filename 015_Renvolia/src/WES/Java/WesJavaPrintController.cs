@@ -117,9 +117,9 @@ namespace Renvolia.WES.Java
 				}),
 				Actions = new Dictionary<string, string>
 				{
-					{"self", this.ActionUrl("Jobs", null)},
-					{"batch_delete", this.ActionUrl("JobsBatchDelete", null)},
-					{"batch_unblock", this.ActionUrl("JobsBatchUnblock", null)},
+					{"self", this.ActionUrl("Jobs")},
+					{"batch_delete", this.ActionUrl("JobsBatchDelete")},
+					{"batch_unblock", this.ActionUrl("JobsBatchUnblock")},
 				}
 			};
 			return this.Result(list);

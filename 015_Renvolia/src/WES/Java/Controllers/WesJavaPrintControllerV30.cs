@@ -227,9 +227,9 @@ namespace Renvolia.WES.Java.Controllers
 									   return output;
 								   }).ToList(),
 				Links = new Dictionary<string, string> {
-					{ "self", this.ActionUrl("Jobs", null) },
-					{ "batch_delete", this.ActionUrl("JobsBatchDelete", null) },
-					{ "batch_unblock", this.ActionUrl("JobsBatchUnblock", null) }
+					{ "self", this.ActionUrl("Jobs") },
+					{ "batch_delete", this.ActionUrl("JobsBatchDelete") },
+					{ "batch_unblock", this.ActionUrl("JobsBatchUnblock") }
 				},
 				Quota = WesSession.Quota,
 				SessionId = WesSession.CurrentNonce
