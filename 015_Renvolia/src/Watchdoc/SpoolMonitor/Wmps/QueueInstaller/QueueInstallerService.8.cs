@@ -254,8 +254,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             try
             {
                 // get best server
-                var result = await GetBestServer(createQueueRequest.RedirectToServerId, createQueueRequest.Seed,  
-                    createQueueRequest.PrinterIp);
+                var result = await GetBestServer(createQueueRequest.ServerId, createQueueRequest.Seed,  
+                    createQueueRequest.Ip);
                 localServer = result.Item1;
                 localError = result.Item3;
                 // Every path of GetBestServer that yields no server also sets an error, so past
