@@ -12,8 +12,14 @@ namespace Renvolia.Tests.Watchdoc.DSP
 	{
 		private static (HttpStatusCode Status, JsonObject Body) Post(ServerProcess server, string service, string request)
 		{
-			var http = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{server.PlainPort}/api/print/1.0/{service}");
+			return PostTo(server, "/api/print/1.0/" + service, request);
+		}
+
+		private static (HttpStatusCode Status, JsonObject Body) PostTo(ServerProcess server, string path, string request, string accessToken = null)
+		{
+			var http = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{server.PlainPort}{path}");
 			http.Method = "POST";
+			if (accessToken != null) http.Headers[HttpRequestHeader.Authorization] = "Bearer " + accessToken;
 			http.Timeout = 30_000;
 			var data = Encoding.UTF8.GetBytes(request);
 			using (var body = http.GetRequestStream()) body.Write(data, 0, data.Length);
@@ -27,7 +33,11 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			}
 			catch (WebException e) when (e.Response is HttpWebResponse refused)
 			{
-				return (refused.StatusCode, null);
+				using (var reader = new StreamReader(refused.GetResponseStream()!))
+				{
+					string body = reader.ReadToEnd();
+					return (refused.StatusCode, body.Length > 0 ? CrystalJson.ParseObject(body) : null);
+				}
 			}
 		}
 
@@ -47,6 +57,63 @@ namespace Renvolia.Tests.Watchdoc.DSP
 				Assert.Equal("/", list.Body.GetObject("locationList").GetArray("locations").GetObject(0).Get<string>("id"));
 
 				Assert.Equal(HttpStatusCode.Unauthorized, Post(server, "locationList", "{ \"version\": \"1.0\", \"locationList\": { \"token\": \"X" + token + "\" } }").Status);
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void A_Client_Says_Hello_With_Its_Token_And_Learns_The_Versions_And_Services_Served_And_A_Hello_Without_Versions_Or_With_A_Forged_Token_Is_Refused()
+		{
+			using (var server = new ServerProcess())
+			{
+				string token = Post(server, "clientAuthorize", "{ \"version\": \"1.0\", \"clientAuthorize\": { \"source\": \"UUID\", \"client\": { \"id\": \"client-1\" } } }").Body.GetObject("clientAuthorize").Get<string>("token");
+
+				var hello = Post(server, "hello", "{ \"version\": \"1.0\", \"hello\": { \"token\": \"" + token + "\", \"apiVersions\": { \"auth\": [\"1.0\"], \"print\": [\"1.1\"], \"scan\": [\"2.0\"] } } }");
+				Assert.Equal(HttpStatusCode.OK, hello.Status);
+				var answer = hello.Body.GetObject("hello");
+				Assert.Equal("LOCAL", answer.Get<string>("serverId"));
+				Assert.Equal("1.0", answer.GetObject("apiVersions").Get<string>("auth"));
+				Assert.Equal("1.1", answer.GetObject("apiVersions").Get<string>("print"));
+				Assert.Equal("not_supported", answer.GetObject("apiVersions").Get<string>("scan"));
+				var services = answer.GetObject("services");
+				Assert.Equal("/api/print/1.0/hello", services.GetArray("hello").Get<string>(0));
+				Assert.Equal("/api/print/1.0/jobStart", services.GetArray("jobStart").Get<string>(0));
+				// the status service that it lists answers
+				var status = PostTo(server, services.GetArray("status").Get<string>(0), "{ \"version\": \"1.0\", \"status\": { } }");
+				Assert.Equal("LOCAL", status.Body.GetObject("status").Get<string>("serverId"));
+
+				Assert.Equal(HttpStatusCode.BadRequest, Post(server, "hello", "{ \"version\": \"1.0\", \"hello\": { \"token\": \"" + token + "\" } }").Status);
+				Assert.Equal(HttpStatusCode.Unauthorized, Post(server, "hello", "{ \"version\": \"1.0\", \"hello\": { \"token\": \"X" + token + "\", \"apiVersions\": { } } }").Status);
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void A_User_Signed_In_On_A_Client_Lists_His_Jobs_Waiting_On_A_Device_And_An_Anonymous_Call_A_Missing_Or_Unknown_Device_Are_Refused()
+		{
+			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
+			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user></users></directory>");
+			using (var server = new ServerProcess(config =>
+			{
+				var extra = config.CreateDocumentFragment();
+				extra.InnerXml = "<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
+					+ "<queues><queue id='lab1' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>lab1</queue-name></queue></queues>";
+				config.DocumentElement.AppendChild(extra);
+			}))
+			{
+				// the client's token, the user's token signed in with his password on that client, then an access token for it
+				string clientToken = Post(server, "clientAuthorize", "{ \"version\": \"1.0\", \"clientAuthorize\": { \"source\": \"UUID\", \"client\": { \"id\": \"client-1\" } } }").Body.GetObject("clientAuthorize").Get<string>("token");
+				var user = Post(server, "userAuthorize", "{ \"version\": \"1.0\", \"userAuthorize\": { \"source\": \"PASSWORD\", \"token\": \"" + clientToken + "\", \"user\": { \"account\": \"jdoe\", \"password\": \"s3cret\" } } }").Body.GetObject("userAuthorize");
+				Assert.Equal("corp\\jdoe", user.Get<string>("account"));
+				string access = Post(server, "authorize", "{ \"version\": \"1.0\", \"authorize\": { \"token\": \"" + user.Get<string>("token") + "\" } }").Body.GetObject("authorize").Get<string>("token");
+
+				var list = PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"lab1\" } }", access);
+				Assert.Equal(HttpStatusCode.OK, list.Status);
+				Assert.Equal(0, list.Body.GetObject("jobList").GetArray("jobs").Count);
+
+				Assert.Equal(HttpStatusCode.Unauthorized, PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"lab1\" } }").Status);
+				Assert.Equal(HttpStatusCode.BadRequest, PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { } }", access).Status);
+				Assert.Equal("invalid_device_type", PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"nowhere\" } }", access).Body.GetObject("error").Get<string>("code"));
 				server.Stop();
 			}
 		}

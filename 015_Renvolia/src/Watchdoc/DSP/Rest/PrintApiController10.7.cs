@@ -19,6 +19,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 {
 	using Renvolia.Web;
 	using Renvolia.Web.Hosting;
+	using Renvolia.Web.Mvc;
 	using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 	using Renvolia.WES;
 	using Renvolia.Watchdoc.HAL;
@@ -29,7 +30,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 	public partial class PrintApiController10 : MvcPerformanceController
 	{
 
-		[Log]
+		[Log, HttpPost("~/print/1.0/hello")]
 		public async Task<DspResult> Hello()
 		{
 			AddCorsHeaders();
@@ -93,7 +94,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						{
 							apiResponses["auth"] = "1.0";
 							actionVariants["authorize"] = new[] { ActionUrl("Authorize") };
-							actionVariants["status"] = new[] { ActionUrl("Status") };
+							actionVariants["status"] = new[] { ActionUrl(nameof(GetStatus10)) };
 							actionVariants["log"] = new[] { ActionUrl("Log") };
 						}
 						else
@@ -181,7 +182,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}, opId);
 		}
 
-		[Log(LogLevel.User)]
+		[Log(LogLevel.User), HttpPost("~/print/1.0/jobList")]
 		public async Task<DspResult> JobList()
 		{
 			AddCorsHeaders();
