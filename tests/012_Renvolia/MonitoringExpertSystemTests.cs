@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
@@ -10,6 +12,7 @@ using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using NodaTime;
 using Xunit;
 
 namespace Renvolia.Tests.Monitoring
@@ -32,10 +35,9 @@ namespace Renvolia.Tests.Monitoring
 			return values;
 		}
 
-		/// <summary>Registers the host found by a scan, lets the heartbeat monitor it once from the walk and gives what it read</summary>
-		private static async Task<DeviceSnapshot> Monitor(params SnmpDataBlock[] alert)
+		private static string WriteWalk(params SnmpDataBlock[] alert)
 		{
-			var root = SnmpWalkTests.WriteWalk(new[]
+			return SnmpWalkTests.WriteWalk(new[]
 			{
 				SnmpDataBlock.CreateString(Serial, "SN-1"),
 				SnmpDataBlock.CreateInteger(Supplies.Add(2).Add(1).Add(1), 1), // marker
@@ -45,6 +47,24 @@ namespace Renvolia.Tests.Monitoring
 				SnmpDataBlock.CreateInteger(Supplies.Add(8).Add(1).Add(1), 100),
 				SnmpDataBlock.CreateInteger(Supplies.Add(9).Add(1).Add(1), 5),
 			}.Concat(alert).ToArray());
+		}
+
+		/// <summary>Waits for the heartbeat to monitor the host once</summary>
+		private static async Task<DeviceSnapshot> Monitored(MonitoredHost host)
+		{
+			for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
+			{
+				await Task.Delay(50);
+			}
+			var snapshot = await host.CurrentValues;
+			Assert.Equal("Black Toner", snapshot.Supplies.Single().Description);
+			return snapshot;
+		}
+
+		/// <summary>Registers the host found by a scan, lets the heartbeat monitor it once from the walk and gives what it read</summary>
+		private static async Task<DeviceSnapshot> Monitor(params SnmpDataBlock[] alert)
+		{
+			var root = WriteWalk(alert);
 			try
 			{
 				var db = MemoryPrinterDb.CreateDefault();
@@ -56,13 +76,7 @@ namespace Renvolia.Tests.Monitoring
 
 					Assert.True(added);
 					Assert.True(db.Hosts.ContainsKey(host.Id));
-					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
-					{
-						await Task.Delay(50);
-					}
-					var snapshot = await host.CurrentValues;
-					Assert.Equal("Black Toner", snapshot.Supplies.Single().Description);
-					return snapshot;
+					return await Monitored(host);
 				}
 			}
 			finally
@@ -81,6 +95,31 @@ namespace Renvolia.Tests.Monitoring
 				SnmpDataBlock.CreateString(Alerts.Add(8).Add(1).Add(1), "Paper jam"));
 
 			Assert.Equal("Paper jam", snapshot.Alerts.Single().Description);
+		}
+
+		[Fact]
+		public async Task The_Expert_System_Starts_By_Monitoring_The_Hosts_Of_Its_Database()
+		{
+			var root = WriteWalk();
+			try
+			{
+				var db = MemoryPrinterDb.CreateDefault();
+				var previous = DeviceSnapshot.FromDictionary(Detected(), SystemClock.Instance);
+				previous.Id = Guid.NewGuid();
+				await db.AddOrUpdateHostAsync(previous, CancellationToken.None);
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var system = Renvolia.Monitoring.ExpertSystem.CoreTypes.ExpertSystem.GetExpertSystem(db, RulesHelpers.GetDefaultRules(), 1, TaskScheduler.Default, CancellationToken.None, fakeNetwork: network))
+				{
+					await system.InitTask;
+
+					await Monitored(system.MonitoringSystem.GetHostById(previous.Id, false));
+					Assert.Equal(IPAddress.Loopback, system.GetHostResults(previous.Id).Ip);
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
 		}
 
 		[Fact]

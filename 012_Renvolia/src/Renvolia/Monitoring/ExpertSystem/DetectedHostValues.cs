@@ -116,5 +116,8 @@ namespace Renvolia.Monitoring.ExpertSystem
 			return GetEnumerator();
 		}
 
+		/// <summary>The system description (sysDescr) read by the scan</summary>
+		public string? SysDescr => this.Get<Rules.MiniSystemMib>("temp.find.getsys")?.Description;
+
 	}
 }

@@ -327,9 +327,9 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				}
 
 				if (callback != null)
-					await callback(ip.Key, ip.Value, subnet.Range);
+					await callback(ip.Key, ip.Value, ip.Value.SubnetId);
 				else
-					await AddHostDetails(ip.Key, ip.Value, subnet.Range);
+					await AddHostDetails(ip.Key, ip.Value, ip.Value.SubnetId);
 				// This is decremented only after a host has been handled. Skipped hosts leave it
 				// unchanged.
 				m_currentScanRemainingIps--;

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
@@ -1330,5 +1331,23 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 		public const string STATUS_FILE_NAME = "status.json";
 
 		#endregion
+
+		/// <summary>
+		/// Scans the subnet as StartScanningAsync does and waits for its end: gives the netmap and the
+		/// values of each printer found, by its ip. The progress is stored in storeDir only when
+		/// storeCurrentIpIfOpen is set.
+		/// </summary>
+		public async Task<(NetworkMap Netmap, ConcurrentDictionary<string, DetectedHostValues> Ips)> ScanSubnetAsync(Subnet subnet, string storeDir = null, bool storeCurrentIpIfOpen = false)
+		{
+			var ips = new ConcurrentDictionary<string, DetectedHostValues>();
+			await StartScanningAsync(subnet, (ip, values, rangeId) => { ips[ip] = values; return Task.CompletedTask; }, storeCurrentIpIfOpen ? storeDir : null);
+			return (await PendingScan, ips);
+		}
+
+		/// <summary>Sends one ping to the address and gives its reply</summary>
+		public static PingReply PingHost(IPAddress address, int timeoutMs = 1000)
+		{
+			using (var ping = new Ping()) return ping.Send(address, timeoutMs);
+		}
 	}
 }
