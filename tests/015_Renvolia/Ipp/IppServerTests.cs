@@ -190,11 +190,19 @@ namespace Renvolia.Tests.Watchdoc.Ipp
 		}
 
 		[Fact]
-		public async Task An_Unknown_User_Or_A_Job_Request_Without_Its_Job_Gets_The_Status_The_Code_Gives()
+		public async Task Requests_That_Miss_Their_User_Job_Or_Document_Get_What_The_Code_Gives()
 		{
 			Assert.Equal(PrintingIpp.IppStatusCode.ClientErrorNotAuthenticated, (await PrintJob("nobody")).StatusCode);
 			Assert.Equal(PrintingIpp.IppStatusCode.ClientErrorBadRequest, (await Send("lab1", IPPConsts.IPP11, (ushort) IppOperationId.GetJobAttributes, "jdoe")).StatusCode);
 			Assert.Equal(PrintingIpp.IppStatusCode.ClientErrorNotFound, (await JobOperation(IppOperationId.GetJobAttributes, "jdoe", 12345)).StatusCode);
+
+			// a Print-Job without document is taken, then its analysis deletes it as an empty job
+			var empty = await Send("lab1", IPPConsts.IPP11, (ushort) IppOperationId.PrintJob, "jdoe");
+			Assert.Equal(PrintingIpp.IppStatusCode.SuccessfulOk, empty.StatusCode);
+			string id = Path.GetFileName(empty.JobAttributes[0].Uri("job-uri").AbsolutePath);
+			var started = Stopwatch.StartNew();
+			while (Stored(id).Record != null && started.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(100);
+			Assert.Null(Stored(id).Record);
 		}
 
 		[Fact]
