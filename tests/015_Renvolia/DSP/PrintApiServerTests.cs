@@ -68,7 +68,7 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			{
 				string token = Post(server, "clientAuthorize", "{ \"version\": \"1.0\", \"clientAuthorize\": { \"source\": \"UUID\", \"client\": { \"id\": \"client-1\" } } }").Body.GetObject("clientAuthorize").Get<string>("token");
 
-				var hello = Post(server, "hello", "{ \"version\": \"1.0\", \"hello\": { \"token\": \"" + token + "\", \"apiVersions\": { \"auth\": [\"1.0\"], \"print\": [\"1.1\"], \"scan\": [\"2.0\"] } } }");
+				var hello = Post(server, "hello", "{ \"version\": \"1.0\", \"hello\": { \"token\": \"" + token + "\", \"apiVersions\": { \"auth\": [\"1.0\"], \"print\": [\"1.1\"], \"pullPrint\": [\"1.0\"], \"scan\": [\"2.0\"] } } }");
 				Assert.Equal(HttpStatusCode.OK, hello.Status);
 				var answer = hello.Body.GetObject("hello");
 				Assert.Equal("LOCAL", answer.Get<string>("serverId"));
@@ -78,6 +78,9 @@ namespace Renvolia.Tests.Watchdoc.DSP
 				var services = answer.GetObject("services");
 				Assert.Equal("/api/print/1.0/hello", services.GetArray("hello").Get<string>(0));
 				Assert.Equal("/api/print/1.0/jobStart", services.GetArray("jobStart").Get<string>(0));
+				Assert.Equal("/api/print/1.0/jobList", services.GetArray("jobList").Get<string>(0));
+				Assert.Equal("/api/print/1.0/jobsUnblock", services.GetArray("jobsUnblock").Get<string>(0));
+				Assert.Equal("/api/print/1.0/jobsDelete", services.GetArray("jobsDelete").Get<string>(0));
 				// the status service that it lists answers
 				var status = PostTo(server, services.GetArray("status").Get<string>(0), "{ \"version\": \"1.0\", \"status\": { } }");
 				Assert.Equal("LOCAL", status.Body.GetObject("status").Get<string>("serverId"));
@@ -89,7 +92,7 @@ namespace Renvolia.Tests.Watchdoc.DSP
 		}
 
 		[Fact]
-		public void A_User_Signed_In_On_A_Client_Lists_His_Jobs_Waiting_On_A_Device_And_An_Anonymous_Call_A_Missing_Or_Unknown_Device_Are_Refused()
+		public void A_User_Signed_In_On_A_Client_Sends_A_Job_To_A_Device_And_Deletes_It_And_Calls_Without_User_Device_Or_Parameter_Are_Refused()
 		{
 			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user></users></directory>");
@@ -109,11 +112,27 @@ namespace Renvolia.Tests.Watchdoc.DSP
 
 				var list = PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"lab1\" } }", access);
 				Assert.Equal(HttpStatusCode.OK, list.Status);
-				Assert.Equal(0, list.Body.GetObject("jobList").GetArray("jobs").Count);
+				Assert.Empty(list.Body.GetObject("jobList").GetArray("jobs"));
+
+				// the job is started on the device, its document uploaded to the address given, then completed
+				var start = PostTo(server, "/api/print/1.0/jobStart", "{ \"version\": \"1.0\", \"jobStart\": { \"printerId\": \"lab1\", \"id\": \"doc-1\", \"title\": \"report.pdf\", \"contentType\": \"application/pdf\", \"contentSize\": 4 } }", access).Body.GetObject("jobStart");
+				string id = start.Get<string>("id");
+				Assert.Equal("/api/print/1.0/jobs/" + id + "/" + start.Get<string>("token") + "/upload?offset=0", start.Get<string>("uploadUri"));
+				var upload = PostTo(server, start.Get<string>("uploadUri"), "%PDF", access).Body.GetObject("jobUpload");
+				Assert.Equal(4, upload.Get<int>("cursor"));
+				var complete = PostTo(server, upload.Get<string>("completeUri"), "{ \"version\": \"1.0\", \"jobComplete\": { } }", access).Body.GetObject("jobComplete");
+				Assert.Equal(4, complete.Get<int>("totalReceived"));
+
+				// deleted once, then no more there
+				Assert.Equal("LOCAL:" + id, PostTo(server, "/api/print/1.0/jobsDelete", "{ \"version\": \"1.0\", \"jobsDelete\": { \"id\": [\"" + id + "\"] } }", access).Body.GetObject("jobsDelete").GetArray("processedIds").Get<string>(0));
+				Assert.Empty(PostTo(server, "/api/print/1.0/jobsDelete", "{ \"version\": \"1.0\", \"jobsDelete\": { \"id\": [\"" + id + "\"] } }", access).Body.GetObject("jobsDelete").GetArray("processedIds"));
 
 				Assert.Equal(HttpStatusCode.Unauthorized, PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"lab1\" } }").Status);
 				Assert.Equal(HttpStatusCode.BadRequest, PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { } }", access).Status);
 				Assert.Equal("invalid_device_type", PostTo(server, "/api/print/1.0/jobList", "{ \"version\": \"1.0\", \"jobList\": { \"targetDeviceId\": \"nowhere\" } }", access).Body.GetObject("error").Get<string>("code"));
+				Assert.Equal(HttpStatusCode.BadRequest, PostTo(server, "/api/print/1.0/jobsDelete", "{ \"version\": \"1.0\", \"jobsDelete\": { } }", access).Status);
+				// a release that names no format
+				Assert.Equal(HttpStatusCode.BadRequest, PostTo(server, "/api/print/1.0/jobsUnblock", "{ \"version\": \"1.0\", \"jobsUnblock\": { \"deviceId\": \"lab1\", \"commands\": { } } }", access).Status);
 				server.Stop();
 			}
 		}

@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						{
 							apiResponses["pullPrint"] = "1.0";
 							actionVariants["jobList"] = new[] { ActionUrl("JobList") };
-							actionVariants["jobsUnblock"] = new[] { ActionUrl("JobsUnblock") };
+							actionVariants["jobsUnblock"] = new[] { ActionUrl(nameof(jobsUnblock)) };
 							actionVariants["jobsDelete"] = new[] { ActionUrl("JobsDelete") };
 							// on ne sait pas faire JobStatus sur la version watchdoc ?!
 							actionVariants["jobStatus"] = null;

@@ -21,6 +21,7 @@ using Renvolia.Watchdoc.SpoolMonitor.API;
 using Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance;
 using Renvolia.Watchdoc.Ticketing;
 using Renvolia.Web.Hosting;
+using Renvolia.Web.Mvc;
 using Renvolia.WES;
 using JetBrains.Annotations;
 
@@ -167,6 +168,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}, apiVersion);
 		}
 
+		[HttpPost("~/print/1.0/jobsUnblock")]
 		public async Task<DspResult> jobsUnblock()
 		{
 			this.AddCorsHeaders();
@@ -260,6 +262,25 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				UnblockedPages = report.UnblockedPages,
 				UnblockedPrice = report.UnblockedPrice,
 			}, apiVersion);
+		}
+
+		/// <summary>Deletes jobs of the user, on this server or on the server that holds them, and returns the ids of those deleted</summary>
+		[HttpPost("~/print/1.0/jobsDelete")]
+		public async Task<DspResult> JobsDelete()
+		{
+			this.AddCorsHeaders();
+
+			if (Sioux.IsDebug) Sioux.Debug($"PrintAPI['jobsDelete'] called by {this.CurrentUser?.Account ?? "<unknown>"} at {this.Request.RemoteAddress}");
+
+			if (this.CurrentUser == null) return this.Unauthorized();
+
+			if (!this.TryParseRequest<JobsDeleteRequest>("jobsDelete", out var request, out var result, out _, out var apiVersion)) return result!;
+
+			if (request.Ids == null) return MissingParameter("id");
+
+			var deleted = await new PullPrintManager(this.Watchdoc).JobsDelete(this.CurrentUser, request.Ids, this.FindBestCulture(this.Request.AcceptLanguage, null), this.Cancellation);
+
+			return Success("jobsDelete", new JobsDeleteResponse { ProcessedIds = deleted }, apiVersion);
 		}
 	}
 }

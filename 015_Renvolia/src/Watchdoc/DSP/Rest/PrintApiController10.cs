@@ -682,18 +682,18 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				Token = jobToken,
 				StatusUri = ActionUrl("JobStatus", new
 				{
-					jobId = job.JobId,
+					id = job.JobId,
 					token = jobToken,
 				}),
 				UploadUri = ActionUrl("JobUpload", new
 				{
-					jobId = job.JobId,
+					id = job.JobId,
 					token = jobToken,
-					start = 0,
+					offset = 0,
 				}),
 				AbortUri = ActionUrl("JobAbort", new
 				{
-					jobId = job.JobId,
+					id = job.JobId,
 					token = jobToken,
 				}),
 				MaxTransferSize = maxTransferSize,
