@@ -29,13 +29,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
             {
                 Id = "GetCanonCapabilities",
                 Key = "temp.canon.capabilities",
-                Prerequisites = Prerequisite.EqualTo("result_oem", "canon", true)
-                                 .And.Completed("temp_result_is_mfp", false)
-                                 .And.Completed("temp_result_is_color_capable", false)
-                                 .And.Completed("temp_result_is_duplex_capable", false)
-                                 .And.Completed("temp_result_is_large_capable", false)
-                                 .And.Completed("temp_result_is_scan_capable", false)
-                                 .And.Completed("temp_result_is_fax_capable", false),
+                Prerequisites = Prerequisite.And(Prerequisite.EqualTo("result_oem", "canon", true),
+                                 Prerequisite.Completed("temp_result_is_mfp", false),
+                                 Prerequisite.Completed("temp_result_is_color_capable", false),
+                                 Prerequisite.Completed("temp_result_is_duplex_capable", false),
+                                 Prerequisite.Completed("temp_result_is_large_capable", false),
+                                 Prerequisite.Completed("temp_result_is_scan_capable", false),
+                                 Prerequisite.Completed("temp_result_is_fax_capable", false)),
                 Reliability = 0.8,
                 Execution = async (param, ctx, ct) =>
                 {
@@ -269,9 +269,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
                 Id = "GetCanonStationaryCounters",
                 Key = "temp.canon.stationarycounters",
                 Reliability = 0.6,
-                Prerequisites = Prerequisite.EqualTo("result_oem", "canon", true)
-                                            .And.Completed("temp.bravevo.generatedecoder", true)
-                                            .And.True("temp.counters.totalcnt.haschanged", false),
+                Prerequisites = Prerequisite.And(Prerequisite.EqualTo("result_oem", "canon", true),
+                                            Prerequisite.Completed("temp.bravevo.generatedecoder", true),
+                                            Prerequisite.True("temp.counters.totalcnt.haschanged", false)),
                 Execution = async (param, ctx, ct) =>
                 {
                     var counterCollection = Oid.FromOid("1.3.6.1.4.1.1602.1.11.1.4.1");
@@ -296,11 +296,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
                 Id = "GetCanonCounters",
                 Key = "counters.values",
                 Reliability = 0.3, //Less answers gets higher.
-                Prerequisites = Prerequisite.Or(Prerequisite.EqualTo("result_vendor", "canon", true), Prerequisite.EqualTo("result_oem", "canon", true))
-                                            .And.Completed("result_is_color_capable", true)
-                                            .And.Completed("printmib.prtmarkerlifecount", true)
-                                            .And.Completed("temp.canon.stationarycounters", false)
-                                            .And.True("temp.counters.totalcnt.haschanged", false),
+                Prerequisites = Prerequisite.And(Prerequisite.Or(Prerequisite.EqualTo("result_vendor", "canon", true), Prerequisite.EqualTo("result_oem", "canon", true)),
+                                            Prerequisite.Completed("result_is_color_capable", true),
+                                            Prerequisite.Completed("printmib.prtmarkerlifecount", true),
+                                            Prerequisite.Completed("temp.canon.stationarycounters", false),
+                                            Prerequisite.True("temp.counters.totalcnt.haschanged", false)),
                 Execution = (param, _, _) =>
                 {
                     //Vendor countes and types are known.
@@ -317,11 +317,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
                             // The capacity of 2 covers the most entries this branch can add.
                             counters = new List<Counter>(2);
                             counters.Add(prtmarkerlifecount);
-                            // For example, if the life count is 12345 in a unit other than Count,
+                            // For example, if the life count is 12345 in a unit other than clicks,
                             // the list becomes the original counter plus Clicks.Total 12345 marked
                             // as estimated. This means a click total is present even when the
                             // device labels its count differently.
-                            if (prtmarkerlifecount.Key.Unit != CounterUnit.Count)
+                            if (prtmarkerlifecount.Key.Unit != CounterUnit.click)
                             {
                                 //Add a additional clicks if theses are labeld as something else.
                                 counters.Add(new Counter(CounterKey.Clicks.Total(), prtmarkerlifecount.Value, ValueFiability.estimated));

@@ -55,7 +55,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					bool? isLargeCapable = param.Get<bool?>("temp_result_is_large_capable");
 					bool? isScanCapable = param.Get<bool?>("temp_result_is_scan_capable");
 					bool? isFaxCapable = param.Get<bool?>("temp_result_is_fax_capable");
-					var counters = param.Get<List<Common.Counter>>("temp.epson.counters.computing");
+					var counters = param.Get<List<Renvolia.Monitoring.Common.Counter>>("temp.epson.counters.computing");
 
 					// Counters can only raise duplex or color to true. They never turn a
 					// capability off, and a null capability stays null when no such counter
@@ -164,7 +164,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						EpsonMarkerTable.GetPropertyFromPdu,
 						ct,
 						ctx.Encodings,
-						1, 1
+						new uint[] { 1, 1 }
 					);
 
 					// A null walk result means the table could not be read, and it is reported as
@@ -228,9 +228,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// Retrieve the different values that have been computed from the differents MIBs
 					var markersTable = param.Get<EpsonMarkerTable>("temp.epson.counters.markertable");
 					var papers = param.Get<List<EpsonPaperSize>>("temp.epson.counters.papersize");
-					var markerLifeCount = param.Get<Common.Counter>("printmib.prtmarkerlifecount");
+					var markerLifeCount = param.Get<Renvolia.Monitoring.Common.Counter>("printmib.prtmarkerlifecount");
 
-					var detected = new List<Common.Counter>();
+					var detected = new List<Renvolia.Monitoring.Common.Counter>();
 
 					// The lifeCount is the total from the printMIB that is retrieved by all printers for the printed pages, without any additional detail
 					if (markerLifeCount != null)
@@ -245,7 +245,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						// One unit applies to both marker totals, as converted from the table's
 						// own counter unit.
-						Common.CounterUnit unit = EpsonHelpers.ConvertEpsonCounterUnitToBravevoUnit(markersTable.CounterUnit);
+						Renvolia.Monitoring.Common.CounterUnit unit = EpsonHelpers.ConvertEpsonCounterUnitToBravevoUnit(markersTable.CounterUnit);
 
 						// Missing or zero totals are skipped, so a device reporting 0 adds no
 						// counter rather than a zero counter.
@@ -288,9 +288,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 					// If we have a total in pages, we the same amount in clicks
 					// Some printers ONLY supports this value for total page count, while some other only supports it for totalcount in clicks
-					if (detected.Count == 1 && markerLifeCount != null && markerLifeCount.Key.Unit != Common.CounterUnit.click)
+					if (detected.Count == 1 && markerLifeCount != null && markerLifeCount.Key.Unit != Renvolia.Monitoring.Common.CounterUnit.click)
 					{
-						detected.Add(Renvolia.Monitoring.Common.Counter.Make(markerLifeCount.Key.As(Common.CounterUnit.click), markerLifeCount.Value, Common.ValueFiability.estimated));
+						detected.Add(Renvolia.Monitoring.Common.Counter.Make(markerLifeCount.Key.As(Renvolia.Monitoring.Common.CounterUnit.click), markerLifeCount.Value, Renvolia.Monitoring.Common.ValueFiability.estimated));
 					}
 
 					return Task.FromResult(DetectedValue.MakePrettyGoodValue(detected));
@@ -311,7 +311,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
 					// This list is extended in place before it is published.
-					var detected = param.Get<List<Common.Counter>>("temp.epson.counters.computing");
+					var detected = param.Get<List<Renvolia.Monitoring.Common.Counter>>("temp.epson.counters.computing");
 
 					if (detected == null || detected.Count == 0)
 					{
@@ -321,15 +321,15 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					//HACK: If we have a total in pages, we the same amount in clicks
 					// Need to be done at the end, so that we have checked for existing value in both clicks and pages
 					// This is necessary because some printers ONLY supports this value for total page count, while some other only supports it for totalcount in clicks, and our global counter rules are not very flexible
-					var toAdd = new List<Common.Counter>();
+					var toAdd = new List<Renvolia.Monitoring.Common.Counter>();
 					// Every page counter gets an estimated click twin with the same value. For
 					// example, 1200 pages adds 1200 clicks. Counters already in clicks are not
 					// copied.
 					foreach (var counter in detected)
 					{
-						if (counter.Key.Unit == Common.CounterUnit.page)
+						if (counter.Key.Unit == Renvolia.Monitoring.Common.CounterUnit.page)
 						{
-							toAdd.Add(Renvolia.Monitoring.Common.Counter.Make(counter.Key.As(Common.CounterUnit.click), counter.Value, Common.ValueFiability.estimated));
+							toAdd.Add(Renvolia.Monitoring.Common.Counter.Make(counter.Key.As(Renvolia.Monitoring.Common.CounterUnit.click), counter.Value, Renvolia.Monitoring.Common.ValueFiability.estimated));
 						}
 					}
 					// New counters are added after the loop, because adding to a List while

@@ -488,7 +488,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 										// of 1200 in another unit, the output is the lifecount,
 										// Clicks.Total 1200, its monochrome copy 1200 and the
 										// lifecount's monochrome copy 1200.
-										if(printMibMarkerLifecount.Key.Unit != CounterUnits.Clicks)
+										if(printMibMarkerLifecount.Key.Unit != CounterUnit.click)
 										{
 											counterTable.Add(
 												new Counter(
@@ -529,7 +529,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 										if(printMibMarkerLifecount != null)
 										{
 											counterTable.Add(printMibMarkerLifecount);
-											if(printMibMarkerLifecount.Key.Unit != CounterUnits.Clicks)
+											if(printMibMarkerLifecount.Key.Unit != CounterUnit.click)
 											{
 												counterTable.Add(
 													new Counter(

@@ -78,7 +78,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 			return CollapseWhitespaces(value!.Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ').Replace('\0', ' '));
 		}
 
-		public static string? CollapseWhitespaces(string? value)
+		public static string? CollapseWhitespaces(this string? value)
 		{
 			if (string.IsNullOrWhiteSpace(value))
 			{

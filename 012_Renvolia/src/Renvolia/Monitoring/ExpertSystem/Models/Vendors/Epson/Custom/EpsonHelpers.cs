@@ -137,7 +137,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Epson.Custom
 		/// <summary>
 		/// A null read stays null, so callers can tell a missing value from zero.
 		/// </summary>
-		public static int? GetEpsonCounterValue(ISnmpDataBlock pdu)
+		public static int? GetEpsonCounterValue(this ISnmpDataBlock pdu)
 		{
 			var result = pdu.GetValueAsInt32();
 

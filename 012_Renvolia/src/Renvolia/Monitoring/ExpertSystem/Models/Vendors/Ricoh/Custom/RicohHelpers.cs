@@ -17,7 +17,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 		/// black toner both map to Black, so the colour alone does not tell the two apart. Any enum
 		/// value not listed here throws NotSupportedException instead of returning Unknown.
 		/// </summary>
-		public static MarkerColor ConvertRicohTonerTypeToSupplyColor(RicohEngineTonerType type)
+		public static MarkerColor ConvertRicohTonerTypeToSupplyColor(this RicohEngineTonerType type)
 		{
 			switch (type)
 			{
@@ -360,7 +360,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 		/// returns an empty list without running any pass. Results are concatenated as returned;
 		/// nothing here removes a key that two passes both emit.
 		/// </summary>
-		public static List<Counter> HandleEngineCounterTable(List<RicohEngineCounterTable>? counters, bool isColorCapable)
+		public static List<Counter> HandleEngineCounterTable(this List<RicohEngineCounterTable>? counters, bool isColorCapable)
 		{
 			// The capacity is only a size hint and is zero when counters is null.
 			var result = new List<Counter>(counters?.Count ?? 0);
@@ -379,6 +379,28 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 			result.AddRange(secondCheck);
 			result.AddRange(finalCheck);
 
+			return result;
+		}
+
+		/// <summary>
+		/// Emits one counter for each row whose code RicohCountersIndexer maps to a key. Codes mapped
+		/// to null, unlisted codes and rows without a value give nothing, and colour keys are left
+		/// out on a device that is not colour capable.
+		/// </summary>
+		public static List<Counter> HandleRicohFunctionCounters(List<RicohEngineCounterTable>? counters, bool isColorCapable)
+		{
+			var result = new List<Counter>(counters?.Count ?? 0);
+			if (counters == null || counters.Count == 0)
+			{
+				return result;
+			}
+
+			foreach (var counter in counters)
+			{
+				if (counter.Type == null || counter.Value == null || !RicohCountersIndexer.TryGetValue(counter.Type.Value, out var key) || key == null) continue;
+				if (!isColorCapable && key.Value.IsColor) continue;
+				result.Add(new Counter(key.Value, counter.Value.Value, ValueFiability.fromDevice));
+			}
 			return result;
 		}
 

@@ -1,0 +1,129 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AgentAndBackendCommons.Shared.Supplies;
+using Renvolia.ExpertSystem;
+using Renvolia.Monitoring.Common;
+using Renvolia.Monitoring.ExpertSystem;
+using Renvolia.Monitoring.ExpertSystem.CoreTypes;
+using Renvolia.Monitoring.ExpertSystem.IOManagers;
+using Renvolia.Monitoring.ExpertSystem.PrinterDb;
+using Renvolia.Monitoring.ExpertSystem.Rules;
+using Renvolia.Networking.Snmp;
+using Xunit;
+
+namespace Renvolia.Tests.Monitoring.Vendors
+{
+	/// <summary>Ricoh and Canon printers monitored from their walk through their vendor's rules</summary>
+	public class RicohCanonTests
+	{
+		// MIB-II sysObjectID, the Printer MIB (RFC 3805) serial, marker life count and first supply
+		private static readonly Oid SysObjectId = Oid.FromOid("1.3.6.1.2.1.1.2.0");
+		private static readonly Oid PrintMibSerial = Oid.FromOid("1.3.6.1.2.1.43.5.1.1.17.1");
+		private static readonly Oid MarkerCounterUnit = Oid.FromOid("1.3.6.1.2.1.43.10.2.1.3.1.1");
+		private static readonly Oid MarkerLifeCount = Oid.FromOid("1.3.6.1.2.1.43.10.2.1.4.1.1");
+		private static readonly Oid Supplies = Oid.FromOid("1.3.6.1.2.1.43.11.1.1");
+		// Ricoh private MIB: serial, engine counter table and engine toner table
+		private static readonly Oid RicohSerial = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.1.4.0");
+		private static readonly Oid RicohCounters = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.19.5.1");
+		private static readonly Oid RicohToners = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.24.1.1");
+
+		/// <summary>Registers a host of the vendor, lets the heartbeat monitor it once from the walk and gives what it read</summary>
+		private static async Task<DeviceSnapshot> Monitor(string vendor, string sysObjectId, params SnmpDataBlock[] walk)
+		{
+			var root = SnmpWalkTests.WriteWalk(walk.Concat(new[]
+			{
+				new SnmpDataBlock(SysObjectId, SnmpType.objectOid, Oid.FromOid(sysObjectId).Raw),
+				SnmpDataBlock.CreateString(PrintMibSerial, "SN-1"),
+			}).OrderBy(block => block.Oid).ToArray());
+			try
+			{
+				var values = new DetectedHostValues();
+				values["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
+				values["result_vendor"] = DetectedValue.MakeSureValue(vendor);
+				values["result_oem"] = DetectedValue.MakeSureValue(vendor);
+				values["result_model"] = DetectedValue.MakeSureValue("MP 2000");
+				values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
+				var db = MemoryPrinterDb.CreateDefault();
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
+				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
+				{
+					var (host, _) = await system.RegisterHostAsync(values, fromScan: true, autoRun: false);
+					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
+					{
+						await Task.Delay(50);
+					}
+					return await host.CurrentValues;
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
+		private static double Counter(DeviceSnapshot snapshot, CounterKey key)
+		{
+			return snapshot.Counters.Single(c => c.Key.Equals(key)).Value;
+		}
+
+		[Fact]
+		public async Task A_Ricoh_Printer_Gives_Its_Engine_Counters_And_The_Level_Of_Its_Toner()
+		{
+			var snapshot = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
+				SnmpDataBlock.CreateInteger(MarkerLifeCount, 2000),
+				SnmpDataBlock.CreateInteger(Supplies.Add(2).Add(1).Add(1), 1), // marker
+				SnmpDataBlock.CreateInteger(Supplies.Add(5).Add(1).Add(1), 3), // toner
+				SnmpDataBlock.CreateString(Supplies.Add(6).Add(1).Add(1), "Black Toner"),
+				SnmpDataBlock.CreateInteger(Supplies.Add(8).Add(1).Add(1), -2), // unknown capacity
+				SnmpDataBlock.CreateInteger(Supplies.Add(9).Add(1).Add(1), -3), // some toner left
+				SnmpDataBlock.CreateString(RicohSerial, "SN-1"),
+				SnmpDataBlock.CreateInteger(RicohCounters.Add(2).Add(1), 10), // total
+				SnmpDataBlock.CreateInteger(RicohCounters.Add(2).Add(2), 400), // printer
+				SnmpDataBlock.CreateInteger(RicohCounters.Add(9).Add(1), 2000),
+				SnmpDataBlock.CreateInteger(RicohCounters.Add(9).Add(2), 1200),
+				SnmpDataBlock.CreateString(RicohToners.Add(2).Add(1), "K"),
+				SnmpDataBlock.CreateString(RicohToners.Add(3).Add(1), "Toner K"),
+				SnmpDataBlock.CreateInteger(RicohToners.Add(4).Add(1), 13), // black toner of a colour engine
+				SnmpDataBlock.CreateInteger(RicohToners.Add(5).Add(1), 40));
+
+			Assert.Equal(2000, Counter(snapshot, CounterKey.Clicks.Total()));
+			Assert.Equal(1200, Counter(snapshot, CounterKey.Clicks.Print()));
+			var toner = snapshot.Supplies.Single();
+			Assert.Equal(MarkerColor.Black, toner.Color);
+			Assert.Equal(40, toner.Level);
+			Assert.Equal(SupplyUnit.Percent, toner.Unit);
+		}
+
+		[Fact]
+		public async Task A_Ricoh_Printer_Without_Engine_Counters_Gives_Its_Life_Count_As_Clicks()
+		{
+			var snapshot = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
+				SnmpDataBlock.CreateInteger(MarkerCounterUnit, 8), // sheets
+				SnmpDataBlock.CreateInteger(MarkerLifeCount, 2000),
+				SnmpDataBlock.CreateString(RicohSerial, "SN-1"));
+
+			Assert.Equal(2000, Counter(snapshot, CounterKey.Clicks.Total()));
+			Assert.Equal(ValueFiability.estimated, snapshot.Counters.Single(c => c.Key.Equals(CounterKey.Clicks.Total())).Fiability);
+			Assert.Equal(2000, Counter(snapshot, CounterKey.Clicks.Total().InMonochrome()));
+		}
+
+		[Fact]
+		public async Task A_Canon_Printer_Gives_Its_Stationary_Counters()
+		{
+			var counters = Oid.FromOid("1.3.6.1.4.1.1602.1.11.1.4.1");
+			var snapshot = await Monitor("canon", "1.3.6.1.4.1.1602.4.7",
+				SnmpDataBlock.CreateInteger(MarkerLifeCount, 1500),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.4.1.1602.1.2.1.8.1.3.1.1"), "SN-1"),
+				SnmpDataBlock.CreateString(counters.Add(2).Add(1), "101"), // pages
+				SnmpDataBlock.CreateString(counters.Add(2).Add(2), "102"), // clicks
+				SnmpDataBlock.CreateInteger(counters.Add(4).Add(1), 1500),
+				SnmpDataBlock.CreateInteger(counters.Add(4).Add(2), 1800));
+
+			Assert.Equal(1500, Counter(snapshot, CounterKey.Pages.Total()));
+			Assert.Equal(1800, Counter(snapshot, CounterKey.Clicks.Total()));
+		}
+	}
+}
