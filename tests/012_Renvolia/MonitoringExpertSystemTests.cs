@@ -46,7 +46,7 @@ namespace Renvolia.Tests.Monitoring
 				SnmpDataBlock.CreateInteger(Supplies.Add(7).Add(1).Add(1), 19), // percent
 				SnmpDataBlock.CreateInteger(Supplies.Add(8).Add(1).Add(1), 100),
 				SnmpDataBlock.CreateInteger(Supplies.Add(9).Add(1).Add(1), 5),
-			}.Concat(alert).ToArray());
+			}.Concat(alert).OrderBy(block => block.Oid).ToArray());
 		}
 
 		/// <summary>Waits for the heartbeat to monitor the host once</summary>
@@ -114,6 +114,37 @@ namespace Renvolia.Tests.Monitoring
 
 					await Monitored(system.MonitoringSystem.GetHostById(previous.Id, false));
 					Assert.Equal(IPAddress.Loopback, system.GetHostResults(previous.Id).Ip);
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
+		public async Task The_Expert_System_Maps_A_Subnet_And_Monitors_The_Printer_It_Finds()
+		{
+			var root = WriteWalk(
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.1.1.0"), "Laser 4000"), // sysDescr
+				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.1.2.0"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.4.1.367.1.1").Raw), // sysObjectID: a Ricoh
+				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.2.1"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.2.1.25.3.1.5").Raw), // hrDeviceType: printer
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Laser 4000")); // hrDeviceDescr
+			try
+			{
+				var rules = RulesHelpers.GetDefaultRules();
+				var db = MemoryPrinterDb.CreateDefault();
+				// the rule lists also name vendor rules that are not all built yet: the scan runs those that are
+				await db.WithRules(db.RulesSelection.Where(line => line != null && rules.Rules.ContainsKey(line.RuleId)), CancellationToken.None);
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var system = Renvolia.Monitoring.ExpertSystem.CoreTypes.ExpertSystem.GetExpertSystem(db, rules, 2, TaskScheduler.Default, CancellationToken.None, fakeNetwork: network, initNow: false))
+				{
+					await system.MapNetworkAsync(Subnet.FromMasks("127.0.0.0/30"));
+
+					var host = system.MonitoringSystem.AllHosts.Values.Single();
+					Assert.Equal("127.0.0.1", host.GetValues().Ip);
+					Assert.Equal("ricoh", host.GetValues().Vendor);
+					await Monitored(host);
 				}
 			}
 			finally
