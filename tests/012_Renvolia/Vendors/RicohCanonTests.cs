@@ -30,7 +30,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		private static readonly Oid RicohToners = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.24.1.1");
 
 		/// <summary>Registers a host of the vendor, lets the heartbeat monitor it once from the walk and gives what it read</summary>
-		private static async Task<DeviceSnapshot> Monitor(string vendor, string sysObjectId, params SnmpDataBlock[] walk)
+		private static async Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string sysObjectId, params SnmpDataBlock[] walk)
 		{
 			var root = SnmpWalkTests.WriteWalk(walk.Concat(new[]
 			{
@@ -55,7 +55,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 					{
 						await Task.Delay(50);
 					}
-					return await host.CurrentValues;
+					return (await host.CurrentValues, host.GetValues());
 				}
 			}
 			finally
@@ -72,7 +72,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		[Fact]
 		public async Task A_Ricoh_Printer_Gives_Its_Engine_Counters_And_The_Level_Of_Its_Toner()
 		{
-			var snapshot = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
+			var (snapshot, _) = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
 				SnmpDataBlock.CreateInteger(MarkerLifeCount, 2000),
 				SnmpDataBlock.CreateInteger(Supplies.Add(2).Add(1).Add(1), 1), // marker
 				SnmpDataBlock.CreateInteger(Supplies.Add(5).Add(1).Add(1), 3), // toner
@@ -100,7 +100,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		[Fact]
 		public async Task A_Ricoh_Printer_Without_Engine_Counters_Gives_Its_Life_Count_As_Clicks()
 		{
-			var snapshot = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
+			var (snapshot, _) = await Monitor("ricoh", "1.3.6.1.4.1.367.1.1",
 				SnmpDataBlock.CreateInteger(MarkerCounterUnit, 8), // sheets
 				SnmpDataBlock.CreateInteger(MarkerLifeCount, 2000),
 				SnmpDataBlock.CreateString(RicohSerial, "SN-1"));
@@ -111,11 +111,12 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		}
 
 		[Fact]
-		public async Task A_Canon_Printer_Gives_Its_Stationary_Counters()
+		public async Task A_Canon_Printer_Gives_Its_Stationary_Counters_And_Its_Scanner()
 		{
 			var counters = Oid.FromOid("1.3.6.1.4.1.1602.1.11.1.4.1");
-			var snapshot = await Monitor("canon", "1.3.6.1.4.1.1602.4.7",
+			var (snapshot, values) = await Monitor("canon", "1.3.6.1.4.1.1602.4.7",
 				SnmpDataBlock.CreateInteger(MarkerLifeCount, 1500),
+				SnmpDataBlock.CreateInteger(Oid.FromOid("1.3.6.1.4.1.1602.1.1.1.3.0"), 8), // network MFP
 				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.4.1.1602.1.2.1.8.1.3.1.1"), "SN-1"),
 				SnmpDataBlock.CreateString(counters.Add(2).Add(1), "101"), // pages
 				SnmpDataBlock.CreateString(counters.Add(2).Add(2), "102"), // clicks
@@ -124,6 +125,8 @@ namespace Renvolia.Tests.Monitoring.Vendors
 
 			Assert.Equal(1500, Counter(snapshot, CounterKey.Pages.Total()));
 			Assert.Equal(1800, Counter(snapshot, CounterKey.Clicks.Total()));
+			Assert.True(values.Get<bool>("result_is_mfp"));
+			Assert.True(values.Get<bool>("result_is_scan_capable"));
 		}
 	}
 }
