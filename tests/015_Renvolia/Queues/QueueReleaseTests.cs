@@ -1,7 +1,7 @@
 using System.IO;
 using System.Linq;
-using Renvolia.Spooling.CoreTypes;
 using System.Threading.Tasks;
+using Renvolia.Spooling.CoreTypes;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Queues
