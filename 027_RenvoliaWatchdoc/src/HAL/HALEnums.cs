@@ -316,8 +316,8 @@ namespace Renvolia.Watchdoc.HAL
 		Push,
 		/// <summary>Used by VirtualQueue</summary>
 		Receiving,
-		/// <summary>Used by ExternalJob, HALExternalJob, ProxyQueue, VirtualQueue</summary>
-		Spooled,
+		/// <summary>Received whole by the spooler (ProxyQueue, VirtualQueue, ExternalJob, HALExternalJob): ready, as Idle</summary>
+		Spooled = Idle,
 		/// <summary>Received whole by the server's spooler and held (PhysicalQueue): ready, as Idle</summary>
 		AlreadyOnHold = Idle,
 	}

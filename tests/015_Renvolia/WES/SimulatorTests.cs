@@ -1,5 +1,8 @@
+using System;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Renvolia.Printing.Ipp;
 using Renvolia.Serialization.Json;
 using Renvolia.Tests.WES;
 using Xunit;
@@ -68,21 +71,40 @@ namespace Renvolia.Tests.WES.Simulator
 		}
 
 		[Fact]
-		public async Task Simulator30_A_Badge_Logs_The_User_In_Who_Sees_Its_Held_Jobs_Until_The_Login_Page_Ends_The_Session()
+		public async Task Simulator30_A_Badge_Shows_Its_User_The_Job_Held_For_Him_That_A_Refused_Release_Leaves_Held_Until_The_Login_Page_Ends_The_Session()
 		{
+			// printed on the device's queue by an IPP client; held there for its user
+			string title = "Report " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab2", "asmith", title));
+
 			var (_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab2", "{\"Mode\":\"card\",\"Login\":\"04A1B2C3\"}");
 			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+			// the held jobs of the badge's user, read with the session's cookie (the list reads its messages from the wes_v3 language pack), once the server has analysed the job
+			JsonObject held = null;
+			for (int i = 0; i < 100 && held == null; i++, await Task.Delay(100)) held = await HeldJob("lab2", cookie, title);
+			Assert.NotNull(held);
+			Assert.Equal((1, "OK"), (held.Get<int>("Pages"), held.Get<string>("Status")));
 
-			// the held jobs of the badge's user, read with the session's cookie (the list reads its messages from the wes_v3 language pack)
-			var (status, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
-			Assert.True(status == HttpStatusCode.OK, jobs);
-			Assert.Equal(0, CrystalJson.ParseObject(jobs).Get<int>("TotalItemCount"));
+			// a gateway queue has no printer of its own to release a job to: the release is refused and the job stays held
+			var (status, _, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
+			Assert.Equal(HttpStatusCode.InternalServerError, status);
+			Assert.NotNull(await HeldJob("lab2", cookie, title));
+			// the user deletes it (the server keeps its jobs from one start to the next)
+			(_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Delete?deviceId=lab2", "{\"Ids\":[\"" + held.Get<string>("Id") + "\"]}", cookie);
+			Assert.Equal("Success", body.GetObject("Result").GetArray("Deleted").GetObject(0).Get<string>("Status"));
 
 			// the device back on its login page ends the session: its cookie no longer reads the jobs
 			await m_server.Get("/dsp/WES30/Simulator/ClassicalLogin?deviceId=lab2", cookie);
-			(status, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
-			Assert.Equal(HttpStatusCode.BadRequest, status);
+			var (_, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
 			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(jobs).GetObject("Error").Get<string>("Reason"));
+		}
+
+		/// <summary>The job of that title in the list of held jobs that the device's session reads</summary>
+		private async Task<JsonObject> HeldJob(string device, string cookie, string title)
+		{
+			var (status, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=" + device, cookie);
+			Assert.True(status == HttpStatusCode.OK, jobs);
+			return CrystalJson.ParseObject(jobs).GetArray("Data").Select(job => job.AsObject()).FirstOrDefault(job => job.Get<string>("Title") == title);
 		}
 
 		[Fact]

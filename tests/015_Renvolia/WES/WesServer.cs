@@ -1,9 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using Renvolia.Memory.Text;
+using IppFrameReader = Renvolia.Printing.Ipp.IppFrameReader;
 using Renvolia.Serialization.Json;
+using Renvolia.Spooling.IPP;
+using Renvolia.Spooling.IPP.Models;
+using Renvolia.Spooling.IPP.Serialisation;
+using OperationAttributes = Renvolia.Spooling.IPP.OperationAttributes;
 using Renvolia.Tests.Watchdoc.SpoolMonitor;
 using Xunit;
 
@@ -12,14 +19,16 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile, its device named by its box id</summary>
-	public sealed class WesServer : IDisposable
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile, its device named by its box id; the queues are printers of its IPP server as well</summary>
+	public sealed class WesServer : WesServerBase, IDisposable
 	{
 		public const string Collection = "WES server";
 
 		private readonly ServerProcess m_server;
 
-		public int Port => m_server.PlainPort;
+		public override int Port => m_server.PlainPort;
+
+		public int SecurePort { get; } = ServerProcess.FreePort();
 
 		public WesServer()
 		{
@@ -29,6 +38,10 @@ namespace Renvolia.Tests.WES
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			m_server = new ServerProcess(config =>
 			{
+				config.SelectSingleNode("config/dsp/web/server-port").InnerText = this.SecurePort.ToString();
+				// its queues are printers of its IPP server too, whose URIs name this machine's loopback
+				config.SelectSingleNode("config/dsp/ipp/server-enabled").InnerText = "true";
+				config.SelectSingleNode("config/general").AppendChild(config.CreateElement("server-dns")).InnerText = "127.0.0.1";
 				var extra = config.CreateDocumentFragment();
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
@@ -45,6 +58,48 @@ namespace Renvolia.Tests.WES
 			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile></netpod></queue>";
 
 		public void Dispose() => m_server.Dispose();
+
+		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>
+		public async Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title)
+		{
+			string uri = $"https://127.0.0.1:{this.SecurePort}/ipp/printers/{queue}";
+			var message = new IppMessage(IppMessageType.Request)
+			{
+				VersionNumber = IPPConsts.IPP11,
+				RequestId = 1,
+				StatusOrOperationId = (ushort) IppOperationId.PrintJob,
+				Charset = "utf-8",
+				LangCode = "en-us",
+				OperationAttributes = new Dictionary<AsciiString, IIppValue>(AsciiString.Comparer.Ordinal)
+				{
+					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppValue.FromValue(uri, IppValueTags.Uri) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppValue.FromValue(user, IppValueTags.NameWithoutLang) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.JobName), IppValue.FromValue(title, IppValueTags.NameWithoutLang) },
+				},
+				SpoolData = new MemoryStream(Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\n%%EndComments\n%%Page: 1 1\nshowpage\n%%EOF\n")),
+			};
+			var request = (HttpWebRequest) WebRequest.Create(uri);
+			request.Method = "POST";
+			request.ContentType = "application/ipp";
+			request.ServerCertificateValidationCallback = (_, _, _, _) => true;
+			using (var body = await request.GetRequestStreamAsync())
+			using (var stream = IppStream.FromIppMessage(message))
+			{
+				await stream.CopyToAsync(body);
+			}
+			using (var response = (HttpWebResponse) await request.GetResponseAsync())
+			{
+				var bytes = new MemoryStream();
+				await response.GetResponseStream().CopyToAsync(bytes);
+				return IppFrameReader.ParseResponse(bytes.ToArray().AsMemory()).StatusCode;
+			}
+		}
+	}
+
+	/// <summary>The requests of a device or of the simulator's page to a server's web server</summary>
+	public abstract class WesServerBase
+	{
+		public abstract int Port { get; }
 
 		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device and session headers, and reads the status and the body</summary>
 		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null)
