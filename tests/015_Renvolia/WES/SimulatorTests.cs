@@ -43,7 +43,7 @@ namespace Renvolia.Tests.WES.Simulator
 		}
 
 		[Fact]
-		public async Task Simulator30_Logs_A_User_In_With_Its_Cookie_And_Takes_The_Release_Of_Its_Jobs()
+		public async Task Simulator30_Refuses_A_Release_Before_Login_And_Logs_A_User_In_With_Its_Cookie()
 		{
 			var (status, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab1", "{\"Jobs\":{\"j1\":{}}}");
 			// no release before the user logged in
@@ -54,11 +54,6 @@ namespace Renvolia.Tests.WES.Simulator
 			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
 			Assert.Equal(("Success", "Redirect", "/dsp/WES30/Simulator/Jobs?deviceId=lab1"), (body.Get<string>("Result"), body.Get<string>("Action"), body.Get<string>("ActionParam")));
 			Assert.StartsWith("WESAuth=", cookie);
-
-			// the session's cookie takes the release to the queue, which has no output device to print on here
-			(status, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab1", "{\"Jobs\":{\"j1\":{}}}", cookie);
-			Assert.Equal(HttpStatusCode.InternalServerError, status);
-			Assert.Contains("no Shadow device", body.GetObject("error").Get<string>("Message"));
 		}
 
 		[Fact]
@@ -86,8 +81,9 @@ namespace Renvolia.Tests.WES.Simulator
 			Assert.Equal((1, "OK"), (held.Get<int>("Pages"), held.Get<string>("Status")));
 
 			// a gateway queue has no printer of its own to release a job to: the release is refused and the job stays held
-			var (status, _, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
+			var (status, refusal, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
 			Assert.Equal(HttpStatusCode.InternalServerError, status);
+			Assert.Contains("no Shadow device", refusal.GetObject("error").Get<string>("Message"));
 			Assert.NotNull(await HeldJob("lab2", cookie, title));
 			// the user deletes it (the server keeps its jobs from one start to the next)
 			(_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Delete?deviceId=lab2", "{\"Ids\":[\"" + held.Get<string>("Id") + "\"]}", cookie);
