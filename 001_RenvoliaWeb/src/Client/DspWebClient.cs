@@ -158,7 +158,7 @@ namespace Renvolia.Web.Client
 			}
 
 			this.BaseUri = uri;
-			this.Secure = tmpScheme == Uri.UriSchemeHttps;
+			this.Secure = tmpScheme == Uri.UriSchemeHttps || tmpScheme == "ipps";
 			this.Host = uri.Authority;
 		}
 

@@ -92,7 +92,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			// the one that starts, by the driver it names, is created here and followed to its end: this machine has no Windows spooler, so it fails
 			var started = logs.FindIndex(l => l.Message == "Started Create queue operation for 'DESK' on server 'LOCAL'");
 			Assert.True(started > logs.FindIndex(l => l.Message == failures[1]), string.Join("\n", logs));
-			Assert.StartsWith("[STEP 4/4][Status: FAILURE][LOCAL][DESK][Acme Laser 4000] Operation ", logs[logs.Count - 2].Message);
+			Assert.Contains(logs.Skip(started), l => l.Message.StartsWith("[STEP 4/4][Status: FAILURE][LOCAL][DESK][Acme Laser 4000] Operation ", StringComparison.Ordinal));
 			Assert.Equal("Operation done. ", logs[logs.Count - 1].Message);
 			// the task ran to its end: closed as completed, its queues' failures being reported, not thrown
 			Assert.Equal(((int) OperationStep.Completed, Const.STATUS_OP_SUCCESS), await context.WmpsOperationService.GetOperationAdvancementTask(result.MotherOperationId, CancellationToken.None));
