@@ -569,7 +569,7 @@ namespace Renvolia.WES
 			}
 
 			var shadow = queue.Shadow;
-			if (shadow == null && queue.Type != QueueType.Virtual)
+			if (shadow == null && queue.Type != QueueType.Virtual && queue is not Watchdoc.Ticketing.ProxyQueue)
 			{
 				throw new InvalidOperationException("Cannot unblock jobs on this queue because there is no Shadow device available");
 			}

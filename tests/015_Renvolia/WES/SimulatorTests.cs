@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -66,27 +67,42 @@ namespace Renvolia.Tests.WES.Simulator
 		}
 
 		[Fact]
-		public async Task Simulator30_A_Badge_Shows_Its_User_The_Job_Held_For_Him_That_A_Refused_Release_Leaves_Held_Until_The_Login_Page_Ends_The_Session()
+		public async Task Simulator30_A_Badge_Shows_Its_User_The_Jobs_Held_For_Him_Releases_One_Deletes_The_Other_Until_The_Login_Page_Ends_The_Session()
 		{
 			// printed on the device's queue by an IPP client; held there for its user
-			string title = "Report " + Guid.NewGuid().ToString("N");
+			string title = "Report " + Guid.NewGuid().ToString("N"), other = title + " bis";
 			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab2", "asmith", title));
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab2", "asmith", other));
 
 			var (_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab2", "{\"Mode\":\"card\",\"Login\":\"04A1B2C3\"}");
 			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
-			// the held jobs of the badge's user, read with the session's cookie (the list reads its messages from the wes_v3 language pack), once the server has analysed the job
-			JsonObject held = null;
-			for (int i = 0; i < 100 && held == null; i++, await Task.Delay(100)) held = await HeldJob("lab2", cookie, title);
+			// the held jobs of the badge's user, read with the session's cookie (the list reads its messages from the wes_v3 language pack), once the server has analysed them
+			JsonObject held = null, kept = null;
+			for (int i = 0; i < 100 && (held == null || kept == null); i++, await Task.Delay(100)) (held, kept) = (await HeldJob("lab2", cookie, title), await HeldJob("lab2", cookie, other));
 			Assert.NotNull(held);
+			Assert.NotNull(kept);
 			Assert.Equal((1, "OK"), (held.Get<int>("Pages"), held.Get<string>("Status")));
 
-			// a gateway queue has no printer of its own to release a job to: the release is refused and the job stays held
-			var (status, refusal, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
-			Assert.Equal(HttpStatusCode.InternalServerError, status);
-			Assert.Contains("no Shadow device", refusal.GetObject("error").Get<string>("Message"));
-			Assert.NotNull(await HeldJob("lab2", cookie, title));
-			// the user deletes it (the server keeps its jobs from one start to the next)
-			(_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Delete?deviceId=lab2", "{\"Ids\":[\"" + held.Get<string>("Id") + "\"]}", cookie);
+			// a gateway queue has no printer of its own: the release goes through its custom output to the device, and the job leaves the held list
+			var (status, release, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
+			Assert.True(status == HttpStatusCode.OK, release.ToJson());
+			Assert.Equal((false, 1, "Success"), (release.GetObject("Result").Get<bool>("HasErrors"), release.GetObject("Result").Get<int>("UnblockedJobsCount"), release.GetObject("Result").GetArray("Jobs").GetObject(0).Get<string>("Status")));
+			var accept = m_server.Device.AcceptTcpClientAsync();
+			Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(20000)));
+			using (var device = await accept)
+			using (var spool = new StreamReader(device.GetStream()))
+			{
+				Assert.Contains("showpage", await spool.ReadToEndAsync());
+			}
+			JsonObject after = held;
+			for (int i = 0; i < 50 && after != null; i++, await Task.Delay(200)) after = await HeldJob("lab2", cookie, title);
+			Assert.True(after == null, after?.ToJson());
+			// released once: a second release finds no held job and prints nothing
+			(_, release, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + held.Get<string>("Id") + "\":{}}}", cookie);
+			Assert.Equal(0, release.GetObject("Result").Get<int>("UnblockedJobsCount"));
+			Assert.False(m_server.Device.Pending());
+			// the user deletes the other one (the server keeps its jobs from one start to the next)
+			(_, body, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Delete?deviceId=lab2", "{\"Ids\":[\"" + kept.Get<string>("Id") + "\"]}", cookie);
 			Assert.Equal("Success", body.GetObject("Result").GetArray("Deleted").GetObject(0).Get<string>("Status"));
 
 			// the device back on its login page ends the session: its cookie no longer reads the jobs

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Renvolia.Memory.Text;
@@ -30,11 +31,15 @@ namespace Renvolia.Tests.WES
 
 		public int SecurePort { get; } = ServerProcess.FreePort();
 
+		/// <summary>The device of 'lab2', to which its queue sends released jobs (raw): a loopback listener</summary>
+		public TcpListener Device { get; } = new TcpListener(IPAddress.Loopback, 0);
+
 		public WesServer()
 		{
 			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
 			string badges = Path.Combine(Path.GetDirectoryName(users), "badges.txt");
 			File.WriteAllText(badges, "04A1B2C3=asmith\n");
+			this.Device.Start();
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			m_server = new ServerProcess(config =>
 			{
@@ -47,17 +52,21 @@ namespace Renvolia.Tests.WES
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
 					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
 
 		private static string Instance(string id, string type) => "<instance id='" + id + "' type='" + type + "' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth></instance>";
 
-		private static string Queue(string id, string boxId, string profile) => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>"
+		private static string Queue(string id, string boxId, string profile, string more = "") => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>" + more
 			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile></netpod></queue>";
 
-		public void Dispose() => m_server.Dispose();
+		public void Dispose()
+		{
+			m_server.Dispose();
+			this.Device.Stop();
+		}
 
 		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>
 		public async Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title)
