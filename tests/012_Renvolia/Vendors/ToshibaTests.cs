@@ -25,7 +25,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		private static readonly Oid PageCounters = Oid.FromOid("1.3.6.1.4.1.1129.2.3.50.1.3.21.6.1");
 
 		[Fact]
-		public async Task A_Toshiba_Device_Gives_Its_Page_Counters_Summed_Over_Its_Colour_Modes()
+		public async Task A_Toshiba_Device_Gives_Its_Page_Counters_By_Function_And_Size_Summed_Over_Its_Colour_Modes()
 		{
 			var root = SnmpWalkTests.WriteWalk(new[]
 			{
@@ -37,6 +37,8 @@ namespace Renvolia.Tests.Monitoring.Vendors
 				SnmpDataBlock.CreateInteger(PageCounters.Add(3).Add(1), 500), // prints
 				SnmpDataBlock.CreateInteger(PageCounters.Add(3).Add(2), 300),
 				SnmpDataBlock.CreateInteger(PageCounters.Add(8).Add(1), 0), // scans
+				SnmpDataBlock.CreateInteger(PageCounters.Add(38).Add(1), 200), // prints on A4
+				SnmpDataBlock.CreateInteger(PageCounters.Add(38).Add(2), 100),
 			}.OrderBy(block => block.Oid).ToArray());
 			try
 			{
@@ -63,6 +65,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 
 					Assert.Equal(1000, counters.Single(c => c.Key.Equals(CounterKey.Pages.Total())).Value);
 					Assert.Equal(800, counters.Single(c => c.Key.Equals(CounterKey.Pages.Print())).Value);
+					Assert.Equal(300, counters.Single(c => c.Key.Equals(CounterKey.Pages.Print().In(PageSize.A4))).Value);
 					Assert.DoesNotContain(counters, c => c.Key.Equals(CounterKey.Pages.Scan()));
 					Assert.Equal(1000, counters.Single(c => c.Key.Equals(CounterKey.Clicks.Total())).Value);
 				}
@@ -74,23 +77,46 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		}
 
 		[Fact]
-		public void The_Scan_Of_A_Generic_Printer_With_The_Default_Table_Reaches_Only_The_Rules_Of_Kept_Out_Files()
+		public async Task The_Scan_Of_A_Printer_With_The_Default_Table_Fails_On_The_Rules_Of_Kept_Out_Files()
 		{
-			var rules = RulesHelpers.GetDefaultRules();
-			var db = MemoryPrinterDb.CreateDefault();
-			// as the scan builds the graph of each of its steps
-			var unknown = new[] { "scanning.step2", "scanning.step3" }
-				.SelectMany(step => db.GetRulesId(step, null, null, null, CancellationToken.None))
-				.Where(id => !rules.Rules.ContainsKey(id))
-				.OrderBy(id => id, System.StringComparer.Ordinal);
-
-			// HpRules, LexmarkRules, KonicaMinoltaRules, EpsonRules, DellRules and VendorVariations (Ibm, Pantum) are kept out (README)
-			Assert.Equal(new[]
+			var root = SnmpWalkTests.WriteWalk(new[]
 			{
-				"GetDellModel", "GetDellModelForLexmark", "GetDellModelForSamsung", "GetDellModelForXerox", "GetDellSerial", "GetDellSerialFromLexmark", "GetDellSerialFromSamsung",
-				"GetEpsonSerial", "GetHPModelName", "GetHpSerial", "GetIbmModel", "GetIbmModelFromLexmark", "GetKMModel", "GetLexmarkModelName", "GetLxmkSerial", "GetPantumSerial", "GetToshibaModelFromLexmark",
-			}, unknown);
-			Assert.Throws<System.InvalidOperationException>(() => rules.GetGraph(db.GetRulesId("scanning.step2", null, null, null, CancellationToken.None), new Renvolia.Serialization.Json.JsonObject()));
+				SnmpDataBlock.CreateString(Serial, "SN-1"),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.1.1.0"), "Laser 4000"), // sysDescr
+				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.1.2.0"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.4.1.367.1.1").Raw), // sysObjectID: the printer that the subnet test finds with the built rules
+				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.2.1"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.2.1.25.3.1.5").Raw), // hrDeviceType: printer
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Laser 4000"), // hrDeviceDescr
+			}.OrderBy(block => block.Oid).ToArray());
+			try
+			{
+				var rules = RulesHelpers.GetDefaultRules();
+				var db = MemoryPrinterDb.CreateDefault();
+				// the rule ids of the scan's steps that no built rule set declares
+				var unknown = new[] { "scanning.step2", "scanning.step3" }
+					.SelectMany(step => db.GetRulesId(step, null, null, null, CancellationToken.None))
+					.Where(id => !rules.Rules.ContainsKey(id))
+					.OrderBy(id => id, System.StringComparer.Ordinal);
+				// HpRules, LexmarkRules, KonicaMinoltaRules, EpsonRules, DellRules and VendorVariations (Ibm, Pantum) are kept out (README)
+				Assert.Equal(new[]
+				{
+					"GetDellModel", "GetDellModelForLexmark", "GetDellModelForSamsung", "GetDellModelForXerox", "GetDellSerial", "GetDellSerialFromLexmark", "GetDellSerialFromSamsung",
+					"GetEpsonSerial", "GetHPModelName", "GetHpSerial", "GetIbmModel", "GetIbmModelFromLexmark", "GetKMModel", "GetLexmarkModelName", "GetLxmkSerial", "GetPantumSerial", "GetToshibaModelFromLexmark",
+				}, unknown);
+				var error = Assert.Throws<System.InvalidOperationException>(() => rules.GetGraph(db.GetRulesId("scanning.step2", null, null, null, CancellationToken.None), new Renvolia.Serialization.Json.JsonObject()));
+				Assert.Contains("'GetHPModelName'", error.Message);
+
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var system = Renvolia.Monitoring.ExpertSystem.CoreTypes.ExpertSystem.GetExpertSystem(db, rules, 2, TaskScheduler.Default, CancellationToken.None, fakeNetwork: network, initNow: false))
+				{
+					await system.MapNetworkAsync(Subnet.FromMasks("127.0.0.0/30"));
+
+					Assert.Empty(system.MonitoringSystem.AllHosts);
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
 		}
 	}
 }

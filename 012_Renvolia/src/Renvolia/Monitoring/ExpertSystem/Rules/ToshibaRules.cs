@@ -1,5 +1,6 @@
 namespace Renvolia.Monitoring.ExpertSystem.Rules
 {
+	using System;
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Threading;
@@ -9,17 +10,30 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 	using Renvolia.Monitoring.Common;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.BarCode;
+	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Common;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Counters;
+	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Custom;
 
 	/// <summary>
 	/// Toshiba rules: model, serial, name, location and firmware from the general information table,
-	/// the barcode module's infos, and the page counters (one row per colour mode) summed per function.
+	/// the barcode module's infos, and the page counters (one row per colour mode) summed per function and size.
 	/// The capability rules of the table (GetToshibaCapabilities, GetToshibaIs*) read the module
 	/// presence columns, whose numbers the device gives and nothing here names: they are not written.
 	/// </summary>
 	public sealed class ToshibaRules : IMonitoringRuleSet
 	{
 		public string RuleSetName => "Toshiba";
+
+		/// <summary>The page counters' functions that have a function of their own in a counter key</summary>
+		private static readonly Dictionary<ToshibaFunctionMode, FunctionType> Functions = new()
+		{
+			[ToshibaFunctionMode.Print] = FunctionType.print,
+			[ToshibaFunctionMode.Copy] = FunctionType.copy,
+			[ToshibaFunctionMode.FaxSend] = FunctionType.faxOut,
+			[ToshibaFunctionMode.FaxReceive] = FunctionType.faxIn,
+			[ToshibaFunctionMode.Scan] = FunctionType.scan,
+			[ToshibaFunctionMode.ListPrint] = FunctionType.report,
+		};
 
 		private static async Task<ToshibaGeneralInfos?> GetGeneralInfos(HostContext ctx, CancellationToken ct)
 		{
@@ -147,7 +161,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				}
 			};
 
-			// Each function's count is summed over the colour modes' rows: which row is which colour is the device's number.
+			// Each function's count, and its count per size (BravevoCustomToshibaPageCounter), is summed over the colour
+			// modes' rows: which row is which colour is the device's number.
 			yield return new MonitoringRule
 			{
 				Id = "GetToshCounters",
@@ -160,8 +175,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Execution = (param, ctx, ct) =>
 				{
 					var rows = param.Get<List<PageCounter>>(HostTokens.Toshiba.Counters.Page);
-					Counter Sum(FunctionType function, System.Func<PageCounter, int?> read) =>
-						Counter.Make(new CounterKey(function, PaperSizeCategory.irrelevant, PageSize.None, ColorType.all, DuplexMode.both, Coverage.unknown, CounterUnit.page), rows.Sum(r => read(r) ?? 0), ValueFiability.fromDevice);
+					Counter Sum(FunctionType function, Func<PageCounter, int?> read) =>
+						Counter.Make(CounterKey.Pages.OfType(function), rows.Sum(r => read(r) ?? 0), ValueFiability.fromDevice);
 					var counters = new List<Counter>
 					{
 						Sum(FunctionType.total, r => r.Total),
@@ -172,6 +187,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						Sum(FunctionType.scan, r => r.Scan),
 						Sum(FunctionType.report, r => r.ListPrint),
 					};
+					counters.AddRange(BravevoCustomToshibaPageCounter.ToshibaCountersToHumanReadable(rows)
+						.Where(c => Functions.ContainsKey(c.FunctionMode))
+						.GroupBy(c => CounterKey.Pages.OfType(Functions[c.FunctionMode]).In(CommonHelpers.ConvertNewPageSizeToLegacyPageSize(c.Size.Code)))
+						.Select(g => Counter.Make(g.Key, g.Sum(c => c.Value), ValueFiability.fromDevice)));
 					return Task.FromResult(DetectedValue.MakeGoodValue(counters));
 				}
 			};
