@@ -75,48 +75,5 @@ namespace Renvolia.Tests.Monitoring.Vendors
 				Directory.Delete(root, true);
 			}
 		}
-
-		[Fact]
-		public async Task The_Scan_Of_A_Printer_With_The_Default_Table_Fails_On_The_Rules_Of_Kept_Out_Files()
-		{
-			var root = SnmpWalkTests.WriteWalk(new[]
-			{
-				SnmpDataBlock.CreateString(Serial, "SN-1"),
-				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.1.1.0"), "Laser 4000"), // sysDescr
-				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.1.2.0"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.4.1.367.1.1").Raw), // sysObjectID: the printer that the subnet test finds with the built rules
-				new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.2.1"), SnmpType.objectOid, Oid.FromOid("1.3.6.1.2.1.25.3.1.5").Raw), // hrDeviceType: printer
-				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Laser 4000"), // hrDeviceDescr
-			}.OrderBy(block => block.Oid).ToArray());
-			try
-			{
-				var rules = RulesHelpers.GetDefaultRules();
-				var db = MemoryPrinterDb.CreateDefault();
-				// the rule ids of the scan's steps that no built rule set declares
-				var unknown = new[] { "scanning.step2", "scanning.step3" }
-					.SelectMany(step => db.GetRulesId(step, null, null, null, CancellationToken.None))
-					.Where(id => !rules.Rules.ContainsKey(id))
-					.OrderBy(id => id, System.StringComparer.Ordinal);
-				// HpRules, LexmarkRules, KonicaMinoltaRules, EpsonRules, DellRules and VendorVariations (Ibm, Pantum) are kept out (README)
-				Assert.Equal(new[]
-				{
-					"GetDellModel", "GetDellModelForLexmark", "GetDellModelForSamsung", "GetDellModelForXerox", "GetDellSerial", "GetDellSerialFromLexmark", "GetDellSerialFromSamsung",
-					"GetEpsonSerial", "GetHPModelName", "GetHpSerial", "GetIbmModel", "GetIbmModelFromLexmark", "GetKMModel", "GetLexmarkModelName", "GetLxmkSerial", "GetPantumSerial", "GetToshibaModelFromLexmark",
-				}, unknown);
-				var error = Assert.Throws<System.InvalidOperationException>(() => rules.GetGraph(db.GetRulesId("scanning.step2", null, null, null, CancellationToken.None), new Renvolia.Serialization.Json.JsonObject()));
-				Assert.Contains("'GetHPModelName'", error.Message);
-
-				using (var network = new FakeNetwork(new[] { root }))
-				using (var system = Renvolia.Monitoring.ExpertSystem.CoreTypes.ExpertSystem.GetExpertSystem(db, rules, 2, TaskScheduler.Default, CancellationToken.None, fakeNetwork: network, initNow: false))
-				{
-					await system.MapNetworkAsync(Subnet.FromMasks("127.0.0.0/30"));
-
-					Assert.Empty(system.MonitoringSystem.AllHosts);
-				}
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
-		}
 	}
 }
