@@ -1949,7 +1949,8 @@ namespace Renvolia.Web.Client
 
 		private static Uri ParseUri(string url)
 		{
-			if (!Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var uri))
+			// a path from the root is relative (Mono would take "/path" for an absolute file:// URI)
+			if (!Uri.TryCreate(url, url.StartsWith("/", StringComparison.Ordinal) ? UriKind.Relative : UriKind.RelativeOrAbsolute, out var uri))
 			{
 				throw new ArgumentException("The specified URL is valid", nameof(url));
 			}

@@ -125,7 +125,7 @@ namespace Renvolia.Web.Soap
 		/// <summary>Writes the SOAP 1.1 Fault element of a body</summary>
 		/// <param name="faultCode">Code of the fault ("Client", "Server", or a qualified name)</param>
 		/// <param name="faultString">Message of the fault</param>
-		/// <param name="faultDetails">Details of the fault (text), or null</param>
+		/// <param name="faultDetails">Details of the fault (XML, written as it is), or null</param>
 		/// <param name="faultActor">URI of the endpoint that failed, or null</param>
 		public static string MakeSoapFaultResponse(string faultCode, string faultString, string? faultDetails, string? faultActor)
 		{
@@ -134,7 +134,7 @@ namespace Renvolia.Web.Soap
 			if (faultCode != null && faultCode.IndexOf(':') < 0) sb.Append(SoapTokens.Soap11Env).Append(':');
 			sb.AppendXmlEncoded(faultCode).Append("</faultcode><faultstring>").AppendXmlEncoded(faultString).Append("</faultstring>");
 			if (!string.IsNullOrEmpty(faultActor)) sb.Append("<faultactor>").AppendXmlEncoded(faultActor).Append("</faultactor>");
-			if (!string.IsNullOrEmpty(faultDetails)) sb.Append("<detail>").AppendXmlEncoded(faultDetails).Append("</detail>");
+			if (!string.IsNullOrEmpty(faultDetails)) sb.Append("<detail>").Append(faultDetails).Append("</detail>");
 			return sb.Append("</SOAP-ENV:Fault>").ToString();
 		}
 
