@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
@@ -38,6 +39,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			string line;
 			while ((line = this.Process.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
 			if (line == null) Assert.Fail("the server ended before it ran: " + m_error.Result);
+			// the web server may still be opening its port when the start says it runs
+			for (int i = 0; i < 300 && !Accepts(this.PlainPort); i++) Thread.Sleep(100);
 		}
 
 		public static string ShippedConfig()
@@ -68,6 +71,15 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			var dir = Path.Combine(Path.GetTempPath(), "renvolia-start-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			return dir;
+		}
+
+		private static bool Accepts(int port)
+		{
+			try
+			{
+				using (var client = new TcpClient()) { client.Connect(IPAddress.Loopback, port); return true; }
+			}
+			catch (SocketException) { return false; }
 		}
 
 		public static int FreePort()
