@@ -1,14 +1,6 @@
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
-using Renvolia.Monitoring.ExpertSystem;
-using Renvolia.Monitoring.ExpertSystem.CoreTypes;
-using Renvolia.Monitoring.ExpertSystem.IOManagers;
-using Renvolia.Monitoring.ExpertSystem.PrinterDb;
-using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Xunit;
 
@@ -28,32 +20,8 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		/// <summary>Registers a Kyocera host found by a scan, lets the heartbeat monitor it once from the walk and gives its counters</summary>
 		private static async Task<Counter[]> Monitor(params SnmpDataBlock[] blocks)
 		{
-			var root = SnmpWalkTests.WriteWalk(new[] { SnmpDataBlock.CreateInteger(MarkerLifeCount, 1300), SnmpDataBlock.CreateString(Serial, "SN-1") }.Concat(blocks).ToArray());
-			try
-			{
-				var db = MemoryPrinterDb.CreateDefault();
-				var detected = new DetectedHostValues();
-				detected["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
-				detected["result_vendor"] = DetectedValue.MakeSureValue("kyocera");
-				detected["result_oem"] = DetectedValue.MakeSureValue("kyocera");
-				detected["result_model"] = DetectedValue.MakeSureValue("taskalfa 2552ci");
-				detected["result_serial"] = DetectedValue.MakeSureValue("SN-1");
-				using (var network = new FakeNetwork(new[] { root }))
-				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
-				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
-				{
-					var (host, _) = await system.RegisterHostAsync(detected, fromScan: true, autoRun: false);
-					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
-					{
-						await Task.Delay(50);
-					}
-					return (await host.CurrentValues).Counters.ToArray();
-				}
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
+			var (snapshot, _) = await VendorHost.Monitor("kyocera", "taskalfa 2552ci", new[] { SnmpDataBlock.CreateInteger(MarkerLifeCount, 1300), SnmpDataBlock.CreateString(Serial, "SN-1") }.Concat(blocks).ToArray());
+			return snapshot.Counters.ToArray();
 		}
 
 		private static double? Find(Counter[] counters, CounterKey key) => counters.SingleOrDefault(c => c.Key.Equals(key))?.Value;

@@ -1,15 +1,8 @@
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using AgentAndBackendCommons.Shared.Supplies;
-using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
 using Renvolia.Monitoring.ExpertSystem;
-using Renvolia.Monitoring.ExpertSystem.CoreTypes;
-using Renvolia.Monitoring.ExpertSystem.IOManagers;
-using Renvolia.Monitoring.ExpertSystem.PrinterDb;
-using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Xunit;
 
@@ -30,38 +23,13 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		private static readonly Oid RicohToners = Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.24.1.1");
 
 		/// <summary>Registers a host of the vendor, lets the heartbeat monitor it once from the walk and gives what it read</summary>
-		private static async Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string sysObjectId, params SnmpDataBlock[] walk)
+		private static Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string sysObjectId, params SnmpDataBlock[] walk)
 		{
-			var root = SnmpWalkTests.WriteWalk(walk.Concat(new[]
+			return VendorHost.Monitor(vendor, "MP 2000", walk.Concat(new[]
 			{
 				new SnmpDataBlock(SysObjectId, SnmpType.objectOid, Oid.FromOid(sysObjectId).Raw),
 				SnmpDataBlock.CreateString(PrintMibSerial, "SN-1"),
-			}).OrderBy(block => block.Oid).ToArray());
-			try
-			{
-				var values = new DetectedHostValues();
-				values["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
-				values["result_vendor"] = DetectedValue.MakeSureValue(vendor);
-				values["result_oem"] = DetectedValue.MakeSureValue(vendor);
-				values["result_model"] = DetectedValue.MakeSureValue("MP 2000");
-				values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
-				var db = MemoryPrinterDb.CreateDefault();
-				using (var network = new FakeNetwork(new[] { root }))
-				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
-				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
-				{
-					var (host, _) = await system.RegisterHostAsync(values, fromScan: true, autoRun: false);
-					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
-					{
-						await Task.Delay(50);
-					}
-					return (await host.CurrentValues, host.GetValues());
-				}
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
+			}).ToArray());
 		}
 
 		private static double Counter(DeviceSnapshot snapshot, CounterKey key)

@@ -1,15 +1,7 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
-using Renvolia.Monitoring.ExpertSystem;
-using Renvolia.Monitoring.ExpertSystem.CoreTypes;
-using Renvolia.Monitoring.ExpertSystem.IOManagers;
-using Renvolia.Monitoring.ExpertSystem.PrinterDb;
-using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Xunit;
 
@@ -30,32 +22,8 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		/// <summary>Registers the vendor's host found by a scan, lets the heartbeat monitor it once from the walk and gives its counters</summary>
 		private static async Task<List<Counter>> Monitor(string vendor, params SnmpDataBlock[] walk)
 		{
-			var root = SnmpWalkTests.WriteWalk(walk.Prepend(SnmpDataBlock.CreateString(Serial, "SN-1")).ToArray());
-			try
-			{
-				var values = new DetectedHostValues();
-				values["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
-				values["result_vendor"] = DetectedValue.MakeSureValue(vendor);
-				values["result_oem"] = DetectedValue.MakeSureValue(vendor);
-				values["result_model"] = DetectedValue.MakeSureValue("model");
-				values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
-				var db = MemoryPrinterDb.CreateDefault();
-				using (var network = new FakeNetwork(new[] { root }))
-				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
-				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
-				{
-					var (host, _) = await system.RegisterHostAsync(values, fromScan: true, autoRun: false);
-					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
-					{
-						await Task.Delay(50);
-					}
-					return (await host.CurrentValues).Counters ?? new List<Counter>();
-				}
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
+			var (snapshot, _) = await VendorHost.Monitor(vendor, "model", walk.Prepend(SnmpDataBlock.CreateString(Serial, "SN-1")).ToArray());
+			return snapshot.Counters ?? new List<Counter>();
 		}
 
 		private static double? Value(List<Counter> counters, CounterKey key) => counters.FirstOrDefault(c => c.Key.Equals(key))?.Value;

@@ -3,12 +3,9 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.Common;
 using Renvolia.Monitoring.ExpertSystem;
-using Renvolia.Monitoring.ExpertSystem.CoreTypes;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
-using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Renvolia.Serialization.Json;
@@ -26,42 +23,18 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		/// <summary>Registers a Xerox host found by a scan, lets the heartbeat monitor it once from a walk holding the given rows of the detail table (type 20, index, value) and gives the counters it read</summary>
 		private static async Task<Counter[]> Monitor(params (uint index, int value)[] rows)
 		{
-			var root = SnmpWalkTests.WriteWalk(new[]
+			var (snapshot, _) = await VendorHost.Monitor("xerox", "WorkCentre 3655", new[]
 			{
 				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.1.1.0"), "Xerox WorkCentre 3655"),
-				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Xerox WorkCentre 3655; XKC045061"),
-				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.17.1"), "XKC045061"),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.25.3.2.1.3.1"), "Xerox WorkCentre 3655; SN-1"),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.17.1"), "SN-1"),
 				SnmpDataBlock.CreateInteger(MarkerLifeCount, 12000),
-				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.4.1.253.8.53.3.2.1.3.1"), "XKC045061"),
+				SnmpDataBlock.CreateString(Oid.FromOid("1.3.6.1.4.1.253.8.53.3.2.1.3.1"), "SN-1"),
 			}
 			.Concat(rows.Select(row => SnmpDataBlock.CreateInteger(DevDetail.Add(1).Add(1, 20, row.index), 20)))
 			.Concat(rows.Select(row => SnmpDataBlock.CreateInteger(DevDetail.Add(6).Add(1, 20, row.index), row.value)))
 			.ToArray());
-			try
-			{
-				var detected = new DetectedHostValues();
-				detected["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
-				detected["result_vendor"] = DetectedValue.MakeSureValue("xerox");
-				detected["result_oem"] = DetectedValue.MakeSureValue("xerox");
-				detected["result_model"] = DetectedValue.MakeSureValue("WorkCentre 3655");
-				detected["result_serial"] = DetectedValue.MakeSureValue("XKC045061");
-				var db = MemoryPrinterDb.CreateDefault();
-				using (var network = new FakeNetwork(new[] { root }))
-				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
-				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
-				{
-					var (host, _) = await system.RegisterHostAsync(detected, fromScan: true, autoRun: false);
-					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
-					{
-						await Task.Delay(50);
-					}
-					return (await host.CurrentValues).Counters.ToArray();
-				}
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
+			return snapshot.Counters.ToArray();
 		}
 
 		private static double Value(Counter[] counters, CounterKey key) => counters.Single(c => c.Key.Equals(key)).Value;

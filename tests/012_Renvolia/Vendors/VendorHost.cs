@@ -1,0 +1,54 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvolia.ExpertSystem;
+using Renvolia.Monitoring.ExpertSystem;
+using Renvolia.Monitoring.ExpertSystem.CoreTypes;
+using Renvolia.Monitoring.ExpertSystem.IOManagers;
+using Renvolia.Monitoring.ExpertSystem.PrinterDb;
+using Renvolia.Monitoring.ExpertSystem.Rules;
+using Renvolia.Networking.Snmp;
+
+namespace Renvolia.Tests.Monitoring.Vendors
+{
+	/// <summary>A host of one vendor, registered as a scan finds it and monitored once by the heartbeat from a walk that the test writes</summary>
+	internal static class VendorHost
+	{
+		/// <summary>Gives what the monitoring read; with builtRulesOnly the vendor's rule lists keep only the rules that are built (README names the others)</summary>
+		public static async Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string model, SnmpDataBlock[] walk, bool builtRulesOnly = false)
+		{
+			var root = SnmpWalkTests.WriteWalk(walk.OrderBy(block => block.Oid).ToArray());
+			try
+			{
+				var values = new DetectedHostValues();
+				values["ip"] = DetectedValue.MakeSureValue("127.0.0.1");
+				values["result_vendor"] = DetectedValue.MakeSureValue(vendor);
+				values["result_oem"] = DetectedValue.MakeSureValue(vendor);
+				values["result_model"] = DetectedValue.MakeSureValue(model);
+				values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
+				var rules = RulesHelpers.GetDefaultRules();
+				var db = MemoryPrinterDb.CreateDefault();
+				if (builtRulesOnly)
+				{
+					await db.WithRules(db.RulesSelection.Where(line => line != null && rules.Rules.ContainsKey(line.RuleId)), CancellationToken.None);
+				}
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
+				using (var system = new MonitoringExpertSystem(store, db, rules, CancellationToken.None))
+				{
+					var (host, _) = await system.RegisterHostAsync(values, fromScan: true, autoRun: false);
+					for (int i = 0; i < 200 && !host.GetValues().Items.ContainsKey("monitoring.tasks.executed"); i++)
+					{
+						await Task.Delay(50);
+					}
+					return (await host.CurrentValues, host.GetValues());
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+	}
+}
