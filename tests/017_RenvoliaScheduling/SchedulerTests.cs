@@ -33,18 +33,19 @@ namespace Renvolia.Tests.Scheduling
 			using (var scheduler = new Scheduler(new EventScheduler(Duration.FromMilliseconds(100), store), store))
 			{
 				await scheduler.StartAsync(CancellationToken.None);
-				var ran = new TaskCompletionSource<JsonObject>();
+				var ran = new TaskCompletionSource<int>();
 				var state = new JsonObject { ["count"] = 41 };
 				Assert.False(await scheduler.ScheduleTaskAsync("bad", state, true, null, "* * *", (s, ct) => Task.FromResult(s)));
 				await scheduler.ScheduleTaskAsync("purge", state, true, null, "0 3 * * *", (s, ct) =>
 				{
 					s["count"] = s.Get<int>("count") + 1;
-					ran.TrySetResult(s);
+					// read here: after the run the scheduler drops the keys that it does not persist
+					ran.TrySetResult(s.Get<int>("count"));
 					return Task.FromResult(s);
 				}, executeRightNow: true);
 
 				var result = await ran.Task.WithTimeout(TimeSpan.FromSeconds(60));
-				Assert.Equal(42, result.Get<int>("count"));
+				Assert.Equal(42, result);
 				Assert.Contains("purge", await scheduler.GetScheduledTaskIdsAsync());
 				Assert.False(await scheduler.Exists("bad"));
 			}
