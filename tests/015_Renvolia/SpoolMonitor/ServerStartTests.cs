@@ -63,7 +63,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 
 				Assert.False(string.IsNullOrEmpty(crystal.MRTGGetUptime()));
 				var refused = Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesSearch("not-a-session", null, null, null, null, null, false));
-				Assert.Equal("security/access/denied", refused.Message); // the message's path, which the shipped pack does not translate
+				Assert.Equal("Accès refusé", refused.Message); // security/access/denied of the shipped language pack
 
 				string session = crystal.Login("$admin", "FORM", "root", "$MAINTENANCE", MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
 				var queues = new XmlDocument();

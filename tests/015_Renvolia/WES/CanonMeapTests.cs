@@ -34,9 +34,9 @@ namespace Renvolia.Tests.WES.Canon
 			var (status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/LangPacks?format=properties", deviceId: "CANON01");
 			Assert.True(status == HttpStatusCode.OK, text);
 			(_, text) = await m_server.Get(CrystalJson.ParseObject(text).GetObject("Result").GetObject("urls").Get<string>("fr-FR"), deviceId: "CANON01");
-			Assert.Contains("\r\ncommon.notsupported.message.color=This device does not print in colour\r\n", text);
+			Assert.Contains("\r\ncommon.notsupported.message.color=Ce p\\u00e9riph\\u00e9rique n'imprime pas en couleur\r\n", text);
 			(_, text) = await m_server.Get("/dsp/Canon/Meap/3.0/LangPack?culture=fr-FR&format=properties", deviceId: "CANON01");
-			Assert.Contains("\r\njobIsPrintingKey=Printing\r\n", text);
+			Assert.Contains("\r\njobIsPrintingKey=Impression en cours\r\n", text);
 
 			var (_, body, _) = await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}", deviceId: "CANON01");
 			string session = body.GetObject("Result").Get<string>("SessionId");
