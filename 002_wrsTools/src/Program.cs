@@ -1680,15 +1680,16 @@ END";
 							wrsTools.ReportExecution.ExecutionInfo _execInfo = new wrsTools.ReportExecution.ExecutionInfo();
 							wrsTools.ReportExecution.ExecutionHeader _execHeader = new wrsTools.ReportExecution.ExecutionHeader();
 							_serverRenderProxy.ExecutionHeaderValue = _execHeader;
-							_execInfo = _serverRenderProxy.LoadReport(reportPath, historyID);
-							_serverRenderProxy.SetExecutionParameters(_parameters, "fr-fr");
-							_serverRenderProxy.ResetExecution();
-							log.Info("[Step 1/4] Report creation for login : Custom Parameter detected: " + rsinputuser);
-
-							string SessionID = _serverRenderProxy.ExecutionHeaderValue.ExecutionID;
 
 							try
 							{
+								_execInfo = _serverRenderProxy.LoadReport(reportPath, historyID);
+								_serverRenderProxy.SetExecutionParameters(_parameters, "fr-fr");
+								_serverRenderProxy.ResetExecution();
+								log.Info("[Step 1/4] Report creation for login : Custom Parameter detected: " + rsinputuser);
+
+								string SessionID = _serverRenderProxy.ExecutionHeaderValue.ExecutionID;
+
 								string encoding;
 								string extension;
 								string mimeType;
@@ -1699,7 +1700,7 @@ END";
 							catch (SoapException e)
 							{
 								log.Error("Render Error : " + e.Detail.OuterXml);
-								// A failed render skips the file, the mail and the SQL stamp. The
+								// A failed load or render skips the file, the mail and the SQL stamp. The
 								// user therefore stays eligible and is retried on the next run.
 								continue;
 							}
