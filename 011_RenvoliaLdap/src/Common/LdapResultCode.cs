@@ -4,6 +4,9 @@ namespace Renvolia.Ldap.Common
 	public enum LdapResultCode
 	{
 		Success = 0,
+		OperationsError = 1,
+		ProtocolError = 2,
 		InvalidCredentials = 49,
+		UnwillingToPerform = 53,
 	}
 }

@@ -226,7 +226,8 @@ namespace Renvolia.Ldap.Server
         }
 
         /// <summary>
-        /// Same as ProcessBind, but with a search response.
+        /// Same as ProcessBind, but with a search response. A search that it does not take gives
+        /// NotSupported.
         /// </summary>
         internal RequestState ProcessSearch()
         {
@@ -244,8 +245,41 @@ namespace Renvolia.Ldap.Server
                     Sioux.Warning("LdapRequest::ProcessSearch -> " + ex.Message, ex);
                 }
                 _response = null;
-                return RequestState.Failed;
+                return ex is NotSupportedLdapRequestException ? RequestState.NotSupported : RequestState.Failed;
             }
+        }
+
+        /// <summary>
+        /// Same as ProcessBind, with the result of the request's operation whose code says why it
+        /// failed (RFC 4511): protocolError for a request that could not be read or an extended
+        /// operation not taken, unwillingToPerform for another operation not taken, operationsError
+        /// for one that failed. None when nothing is to be sent.
+        /// </summary>
+        internal RequestState ProcessError(RequestState state)
+        {
+            try
+            {
+                LdapResultCode code = state == RequestState.Failed ? LdapResultCode.OperationsError
+                    : state == RequestState.NotSupported && !(_message.ProtocolOp is ExtendedRequest) ? LdapResultCode.UnwillingToPerform
+                    : LdapResultCode.ProtocolError;
+                _response = new DspLdapResponse(this);
+                if (!_response.CreateErrorResponse(code))
+                {
+                    _response = null;
+                    return RequestState.None;
+                }
+                _connection.SendDataHolder = new DataHolder(_response.Data, DataHolder.DataHolderDirection.Send);
+                return RequestState.Success;
+            }
+            catch (Exception ex)
+            {
+                if (Sioux.IsWarning)
+                {
+                    Sioux.Warning("LdapRequest::ProcessError -> " + ex.Message, ex);
+                }
+                _response = null;
+            }
+            return RequestState.None;
         }
 
         /// <summary>

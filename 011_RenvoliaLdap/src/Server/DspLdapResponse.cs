@@ -178,7 +178,7 @@ namespace Renvolia.Ldap.Server
 					foreach ( string attributeKey in userInfos.Attributes.Keys )
 					{
 						// Attributes left null or empty by the responder are dropped. The
-						// attribute list is only added when at least one value remains.
+						// attribute list is added even when no value remains (RFC 4511).
 						if ( !String.IsNullOrEmpty( userInfos.Attributes[ attributeKey ] ) )
 						{
 							Asn1Node attrNode = new Asn1Node { Tag = 0x30 };
@@ -188,10 +188,7 @@ namespace Renvolia.Ldap.Server
 							attrsNode.AddChild( attrNode );
 						}
 					}
-					if ( attrsNode.ChildNodeCount > 0 )
-					{
-						root.GetChildNode( 1 ).AddChild( attrsNode );
-					}
+					root.GetChildNode( 1 ).AddChild( attrsNode );
 				}
 				else
 				{
@@ -223,9 +220,10 @@ namespace Renvolia.Ldap.Server
 			{
 				IPAddress ipAddress = ((IPEndPoint) this._request.Connection.Socket.RemoteEndPoint).Address;
 				DspLdapSearchRequestFilterAttribute searchFilter = this._request.GetSearchFilter();
+				SearchRequest searchRequest = (SearchRequest) this._request.Message.ProtocolOp;
+				if ( searchFilter is null ) throw new NotSupportedLdapRequestException( $"LDAP Search Request from device {ipAddress} names no user: {searchRequest.Filter.Value}" );
 				LdapUserInfos userInfos = new LdapUserInfos() { Login = searchFilter.AssertionValue };
 				userInfos.Attributes.Clear();
-				SearchRequest searchRequest = (SearchRequest) this._request.Message.ProtocolOp;
 				foreach ( string attribute in searchRequest.Attributes )
 				{
 					// Requested attributes are seeded with null so the responder sees which fields
@@ -284,10 +282,7 @@ namespace Renvolia.Ldap.Server
 						attrsNode.AddChild( attrNode );
 					}
 				}
-				if ( attrsNode.ChildNodeCount > 0 )
-				{
-					root.GetChildNode( 1 ).AddChild( attrsNode );
-				}
+				root.GetChildNode( 1 ).AddChild( attrsNode );
 			}
 			catch ( Exception ex )
 			{
@@ -297,6 +292,43 @@ namespace Renvolia.Ldap.Server
 
 			return root;
 		}
+
+		/// <summary>
+		/// Writes the result that answers the request's operation (RFC 4511: a bind with a
+		/// BindResponse, a search with a SearchResultDone, an extended request with an
+		/// ExtendedResponse, ...) with the given code. The message id and the operation are read
+		/// from the request's bytes, so that a request that did not parse is answered too. Returns
+		/// false when the operation has no result (unbind, abandon) or the bytes hold no message.
+		/// </summary>
+		internal bool CreateErrorResponse( LdapResultCode code )
+		{
+			Asn1Node request = new Asn1Node();
+			if ( !request.LoadData( this._request.Data ) || request.ChildNodeCount < 2 || !ResultTags.TryGetValue( request.GetChildNode( 1 ).Tag, out byte resultTag ) )
+			{
+				return false;
+			}
+			Asn1Node root = new Asn1Node { Tag = 0x30 };
+			root.AddChild( new Asn1Node { Tag = 0x02, RawData = request.GetChildNode( 0 ).RawData } );
+			root.AddChild( new Asn1Node { Tag = resultTag } );
+			root.ChildNodes[ 1 ].AddChild( new Asn1Node { Tag = 0x0a, RawData = new byte[] { (byte) code } } );
+			root.ChildNodes[ 1 ].AddChild( new Asn1Node { Tag = 0x04 } );
+			root.ChildNodes[ 1 ].AddChild( new Asn1Node { Tag = 0x04 } );
+			this.AddToBuffer( root.SaveData() );
+			return true;
+		}
+
+		/// <summary>Tag of each request that has a result, and the tag of that result</summary>
+		private static readonly Dictionary<byte, byte> ResultTags = new Dictionary<byte, byte>()
+		{
+			{ 0x60, 0x61 }, // bind
+			{ 0x63, 0x65 }, // search: SearchResultDone
+			{ 0x66, 0x67 }, // modify
+			{ 0x68, 0x69 }, // add
+			{ 0x4a, 0x6b }, // delete
+			{ 0x6c, 0x6d }, // modify DN
+			{ 0x6e, 0x6f }, // compare
+			{ 0x77, 0x78 }, // extended
+		};
 
 		internal void AddToBuffer( byte[] buffer )
 		{

@@ -446,24 +446,30 @@ namespace Renvolia.Ldap.Server
 						// A false result closes the connection.
 						if (connection.TryExtractLdapMessages(true))
 						{
-							// After Success the reply is sent and the handler is reset for the
-							// next request. The error states throw with the raw request bytes
-							// attached, and the catch below only logs them.
-							switch (connection.ProcessPendingRequest())
+							// After Success the handler is reset for the next request, then the
+							// reply is sent (its send may post the next receive at once). The error
+							// states are answered with the result of the request's operation, then
+							// throw with the raw request bytes attached, and the catch below only
+							// logs them.
+							DspLdapRequest.RequestState state = connection.ProcessPendingRequest();
+							switch (state)
 							{
 								case DspLdapRequest.RequestState.Success:
-									this.StartSend(rwEventArgs);
 									connection.MessageHandler.Reset();
+									this.StartSend(rwEventArgs);
 									break;
 								case DspLdapRequest.RequestState.UnbindRequested:
 									if (Sioux.IsInfo) Sioux.Info($"Unbind request received, closing LDAP connection for {(connection.Socket.RemoteEndPoint as IPEndPoint)?.Address}.");
 									this.CloseClientConnection(rwEventArgs);
 									break;
 								case DspLdapRequest.RequestState.InvalidRequest:
+									this.SendError(rwEventArgs, connection, state);
 									throw new InvalidLdapRequestException($"Invalid incoming LDAP request from {(connection.Socket.RemoteEndPoint as IPEndPoint)?.Address}", connection.ProcessingRequest.Data);
 								case DspLdapRequest.RequestState.NotSupported:
+									this.SendError(rwEventArgs, connection, state);
 									throw new NotSupportedLdapRequestException($"LDAP request not supported, deviceIP={(connection.Socket.RemoteEndPoint as IPEndPoint)?.Address}", connection.ProcessingRequest.Data);
 								case DspLdapRequest.RequestState.Failed:
+									this.SendError(rwEventArgs, connection, state);
 									throw new LdapRequestOperationException($"Could not process the LDAP request from {(connection.Socket.RemoteEndPoint as IPEndPoint)?.Address}", connection.ProcessingRequest.Data);
 								case DspLdapRequest.RequestState.None:
 								default:
@@ -506,6 +512,19 @@ namespace Renvolia.Ldap.Server
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Answers a request that failed with the result of its operation, whose code says why, and
+		/// reads on. A request whose operation has no result (an abandon) gets no answer.
+		/// </summary>
+		private void SendError(SocketAsyncEventArgs rwEventArgs, DspLdapConnection connection, DspLdapRequest.RequestState state)
+		{
+			connection.MessageHandler.Reset();
+			if (connection.ProcessingRequest.ProcessError(state) == DspLdapRequest.RequestState.Success)
+				this.StartSend(rwEventArgs);
+			else
+				this.StartReceive(rwEventArgs);
 		}
 
 		/// <summary>

@@ -339,7 +339,7 @@ namespace Renvolia.Authentication.SQL
 				}
 				else
 				{
-					infos.Groups = GetGroups(psql, directory, userName);
+					infos.Groups = GetGroups(psql, directory, userName) ?? Array.Empty<string>();
 				}
 
 				if (!string.IsNullOrEmpty(code))

@@ -1,6 +1,10 @@
+using System;
+using System.Data.Common;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
+using Renvolia.Data;
 using Renvolia.Serialization.Json;
 using Renvolia.Tests.Watchdoc.SpoolMonitor;
 using Xunit;
@@ -134,6 +138,61 @@ namespace Renvolia.Tests.Watchdoc.DSP
 				// a release that names no format
 				Assert.Equal(HttpStatusCode.BadRequest, PostTo(server, "/api/print/1.0/jobsUnblock", "{ \"version\": \"1.0\", \"jobsUnblock\": { \"deviceId\": \"lab1\", \"commands\": { } } }", access).Status);
 				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void Two_Users_Of_A_Sql_Directory_Without_Groups_Query_Sign_In_And_A_Wrong_Password_Is_Refused()
+		{
+			// the directory's users in a table of this test, on the PostgreSQL of RENVOLIA_PGSQL
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			var proxy = new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+			string table = "users_" + Guid.NewGuid().ToString("N");
+			using (var cnx = proxy.Connect(true))
+			using (var command = cnx.CreateCommand())
+			{
+				command.CommandText = "CREATE TABLE " + table + " (login varchar(64), password varchar(64), fullname varchar(128), email varchar(128), locked int)";
+				command.ExecuteNonQuery();
+				command.CommandText = "INSERT INTO " + table + " VALUES (@login, @password, @fullname, NULL, 0)";
+				foreach (var user in new[] { new[] { "jdoe", "s3cret", "John Doe" }, new[] { "asmith", "pa55", "Ann Smith" } })
+				{
+					command.Parameters.Clear();
+					foreach (var (name, value) in new[] { ("login", user[0]), ("password", user[1]), ("fullname", user[2]) })
+					{
+						var parameter = command.CreateParameter();
+						parameter.ParameterName = name;
+						parameter.Value = value;
+						command.Parameters.Add(parameter);
+					}
+					command.ExecuteNonQuery();
+				}
+			}
+			try
+			{
+				using (var server = new ServerProcess(config =>
+				{
+					var extra = config.CreateDocumentFragment();
+					extra.InnerXml = "<directories><default-directory>corp</default-directory><directory id='corp'><authority>SQLGENAUTH</authority><sqlgen><sql>"
+						+ "<dbmtype>PGSQL</dbmtype><server>" + SecurityElement.Escape((string) settings["Host"]) + "</server><port>" + settings["Port"] + "</port>"
+						+ "<database>" + settings["Database"] + "</database><login>" + settings["Username"] + "</login><password>" + SecurityElement.Escape((string) settings["Password"]) + "</password></sql>"
+						+ "<query-user-infos>SELECT login, password, fullname, email FROM " + table + " WHERE login=$LOGIN AND locked=0</query-user-infos></sqlgen></directory></directories>";
+					config.DocumentElement.AppendChild(extra);
+				}))
+				{
+					string clientToken = Post(server, "clientAuthorize", "{ \"version\": \"1.0\", \"clientAuthorize\": { \"source\": \"UUID\", \"client\": { \"id\": \"client-1\" } } }").Body.GetObject("clientAuthorize").Get<string>("token");
+					(HttpStatusCode Status, JsonObject Body) SignIn(string account, string password) => Post(server, "userAuthorize", "{ \"version\": \"1.0\", \"userAuthorize\": { \"source\": \"PASSWORD\", \"token\": \"" + clientToken + "\", \"user\": { \"account\": \"" + account + "\", \"password\": \"" + password + "\" } } }");
+
+					var jdoe = SignIn("jdoe", "s3cret").Body.GetObject("userAuthorize");
+					Assert.Equal("corp\\jdoe", jdoe.Get<string>("account"));
+					Assert.Equal("John Doe", jdoe.Get<string>("displayName"));
+					Assert.Equal("Ann Smith", SignIn("asmith", "pa55").Body.GetObject("userAuthorize").Get<string>("displayName"));
+					Assert.Equal(HttpStatusCode.Unauthorized, SignIn("asmith", "guess").Status);
+					server.Stop();
+				}
+			}
+			finally
+			{
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP TABLE " + table));
 			}
 		}
 	}
