@@ -12,18 +12,6 @@ namespace Renvolia.Tests.Monitoring
 {
 	public class ReportPdfTests
 	{
-		// The converter is looked up as %lib%/wkhtmltopdf.exe: here a folder where that name leads to Debian's wkhtmltopdf
-		private static string ToolFolder()
-		{
-			var folder = Path.Combine(Path.GetTempPath(), "renvolia-lib-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(folder);
-			using (var ln = System.Diagnostics.Process.Start("ln", "-s /usr/bin/wkhtmltopdf " + Path.Combine(folder, "wkhtmltopdf.exe")))
-			{
-				ln.WaitForExit();
-			}
-			return folder;
-		}
-
 		private static GraphModel StatusModel()
 		{
 			var jobs = new GraphData(3);
@@ -53,7 +41,8 @@ namespace Renvolia.Tests.Monitoring
 			}
 
 			var html = "<html><body><h1>Monitoring report</h1><img src=\"data:image/png;base64," + Convert.ToBase64String(png) + "\"/></body></html>";
-			var converter = new PdfConverter(null, null) { ToolPath = ToolFolder() };
+			// the converter, %lib%/wkhtmltopdf.exe, is Debian's wkhtmltopdf that the build puts there
+			var converter = new PdfConverter(null, null);
 			var pdf = await converter.GenerateScheduledPdfFromHtml(new UrlProcess { Id = "status", Content = html, IsLandscape = true }, CancellationToken.None);
 
 			Assert.True(pdf.Count > 1000);

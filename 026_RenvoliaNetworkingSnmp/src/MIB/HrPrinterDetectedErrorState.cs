@@ -1,7 +1,7 @@
 namespace Renvolia.Networking.Snmp.MIB
 {
 
-	/// <summary>Host Resources MIB (RFC 2790): the bits of hrPrinterDetectedErrorState. Its first octet is the low byte (bit 0, lowPaper, is 0x80) and its second octet the next one; Busy, PaperJam and Unknown are states that the monitor adds above them</summary>
+	/// <summary>Host Resources MIB (RFC 2790): the bits of hrPrinterDetectedErrorState. Its first octet is the low byte (bit 0, lowPaper, is 0x80) and its second octet the next one; PaperJam is the jammed bit under the name that the monitor reads, Busy and Unknown are states that the monitor adds above them</summary>
 	[System.Flags]
 	public enum HrPrinterDetectedErrorState
 	{
@@ -21,7 +21,7 @@ namespace Renvolia.Networking.Snmp.MIB
 		InputTrayEmpty = 0x0400,
 		OverduePreventMaint = 0x0200,
 		Busy = 0x10000,
-		PaperJam = 0x20000,
+		PaperJam = Jammed,
 		Unknown = 0x40000,
 	}
 

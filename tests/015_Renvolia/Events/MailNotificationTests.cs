@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -8,6 +9,8 @@ using System.Threading.Tasks;
 using Renvolia.Authentication;
 using Renvolia.Configuration;
 using Renvolia.Watchdoc.SpoolMonitor;
+using Renvolia.Watchdoc.SpoolMonitor.Reports;
+using Renvolia.Watchdoc.SpoolMonitor.Reports.Models;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Events
@@ -56,8 +59,8 @@ namespace Renvolia.Tests.Watchdoc.Events
 			return session.ToString();
 		}
 
-		[Fact]
-		public async Task The_Service_Test_Event_Mails_Its_Notification_To_Its_Target()
+		/// <summary>The server's notifications, as its start sets them up, mailing through the loopback listener</summary>
+		private WatchdocContext StartNotifications()
 		{
 			int port = ((IPEndPoint) m_smtp.LocalEndpoint).Port;
 			var path = Path.Combine(m_folder, "config.xml");
@@ -71,6 +74,48 @@ namespace Renvolia.Tests.Watchdoc.Events
 			context.WmlInit();
 			context.Server = context.CreateLocalServer();
 			context.Notifications.Init();
+			return context;
+		}
+
+		/// <summary>The HTML body of the mail that a session carried (UTF-8, in base64)</summary>
+		private static string Body(string session)
+		{
+			var lines = session.Substring(session.IndexOf("Content-Transfer-Encoding: base64", StringComparison.Ordinal)).Split('\n').Skip(2).TakeWhile(line => line != ".");
+			return Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(lines)));
+		}
+
+		[Fact]
+		public async Task A_Scan_And_A_Printing_Report_Are_Mailed_In_The_Bodies_That_Their_Views_Write()
+		{
+			var context = StartNotifications();
+			try
+			{
+				var mails = new MailEngine(context);
+				var received = ReceiveOneMail();
+				await mails.SendMailAsync(new ScanMailModel { From = "printing@example.org", SendTo = "alice@example.org", Subject = "Scan", Message = "Your scan of 2 pages", FileUris = new[] { "https://127.0.0.1/scans/1.pdf" } }, "ScanMail", (mail, error, state) => { }, CancellationToken.None);
+				var body = Body(await received);
+				Assert.Contains("<p>Your scan of 2 pages</p>", body);
+				Assert.Contains("<a href=\"https://127.0.0.1/scans/1.pdf\">https://127.0.0.1/scans/1.pdf</a>", body);
+
+				received = ReceiveOneMail();
+				var report = new UserReportModel { From = "printing@example.org", SendTo = "alice@example.org", Subject = "Your printing", User = new UserModel { FullName = "Alice Martin" }, HasCost = false,
+					CurrentPeriod = new PrintDuringPeriod { Pages = 42, Sheets = 30 }, PreviousPeriod = new PrintDuringPeriod { Pages = 7, Sheets = 7 } };
+				await mails.SendMailAsync(report, "UserReportMail", (mail, error, state) => { }, CancellationToken.None);
+				body = Body(await received);
+				Assert.Contains("<p>Alice Martin</p>", body);
+				Assert.Contains("<tr><td>Pages</td><td>42</td><td>7</td></tr>", body);
+				Assert.DoesNotContain("Cost", body);
+			}
+			finally
+			{
+				context.Notifications.Shutdown();
+			}
+		}
+
+		[Fact]
+		public async Task The_Service_Test_Event_Mails_Its_Notification_To_Its_Target()
+		{
+			var context = StartNotifications();
 			try
 			{
 				var received = ReceiveOneMail();

@@ -1,11 +1,15 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
+using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.SpoolMonitor
@@ -89,6 +93,19 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
 			listener.Stop();
 			return port;
+		}
+
+		private static bool s_clientChannel;
+
+		/// <summary>The server's Crystal, reached over .NET Remoting as its clients reach it</summary>
+		public CrystalAWD Crystal()
+		{
+			lock (typeof(ServerProcess))
+			{
+				if (!s_clientChannel) ChannelServices.RegisterChannel(new TcpClientChannel(new Hashtable { ["timeout"] = 120_000 }, null), false);
+				s_clientChannel = true;
+			}
+			return (CrystalAWD) Activator.GetObject(typeof(CrystalAWD), $"tcp://127.0.0.1:{this.RemotingPort}/Watchdoc");
 		}
 
 		/// <summary>Types "stop" and checks that the server ends by itself</summary>

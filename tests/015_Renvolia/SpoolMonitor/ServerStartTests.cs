@@ -1,11 +1,7 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Net;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
 using System.Xml;
-using Renvolia.Watchdoc.SpoolMonitor.Crystal;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.SpoolMonitor
@@ -47,19 +43,12 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			});
 		}
 
-		private static bool s_clientChannel;
-
 		[Fact]
 		public void Crystal_Answers_Over_Remoting_Refuses_A_Session_That_Did_Not_Log_In_And_Answers_The_Maintenance_Account()
 		{
 			RunServer(server =>
 			{
-				if (!s_clientChannel)
-				{
-					ChannelServices.RegisterChannel(new TcpClientChannel(new Hashtable { ["timeout"] = 30_000 }, null), false);
-					s_clientChannel = true;
-				}
-				var crystal = (CrystalAWD) Activator.GetObject(typeof(CrystalAWD), $"tcp://127.0.0.1:{server.RemotingPort}/Watchdoc");
+				var crystal = server.Crystal();
 
 				Assert.False(string.IsNullOrEmpty(crystal.MRTGGetUptime()));
 				var refused = Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesSearch("not-a-session", null, null, null, null, null, false));

@@ -149,11 +149,10 @@ namespace Renvolia.Watchdoc.Monitoring {
 namespace Renvolia.Watchdoc.Monitoring.NetMon {
 	public enum ColorantIndex {
 		/// <summary>
-		/// UNKNOWN = -2 makes the following members count up from -1: INKTONERBLACK is -1,
-		/// INKTONERCYAN 0 and INKSTAPLES 9. A default or unset value therefore reads as
-		/// INKTONERCYAN, and inserting a member shifts every later one.
+		/// INKTONERBLACK is 0 and INKSTAPLES 11, the index of the supply that the monitor reports
+		/// and the statistics read; the monitor skips a negative index.
 		/// </summary>
-		UNKNOWN = -2,
+		UNKNOWN = -1,
 		INKTONERBLACK,
 		INKTONERCYAN,
 		INKTONERMAGENTA,
@@ -193,10 +192,9 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon {
 	}
 	public enum InputIndex {
 		/// <summary>
-		/// Numbered like ColorantIndex: INPUTTRAY1 is -1, INPUTTRAY2 is 0 (the default value) and
-		/// INPUTOTHER 4.
+		/// Numbered like ColorantIndex: INPUTTRAY1 is 0 and INPUTOTHER 5.
 		/// </summary>
-		UNKNOWN = -2,
+		UNKNOWN = -1,
 		INPUTTRAY1,
 		INPUTTRAY2,
 		INPUTTRAY3,
@@ -206,9 +204,10 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon {
 	}
 	public enum OutbinIndex {
 		/// <summary>
-		/// OUTPUTBIN1 is -1, OUTPUTBIN2 is 0 (the default value) and OUTPUTOTHER 1.
+		/// OUTPUTBIN1 is 0, OUTPUTBIN2 1 and OUTPUTOTHER 2, the values that an unrecognised bin
+		/// takes by its position.
 		/// </summary>
-		UNKNOWN = -2,
+		UNKNOWN = -1,
 		OUTPUTBIN1,
 		OUTPUTBIN2,
 		OUTPUTOTHER
