@@ -49,7 +49,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 				Assert.Contains("/Image", Encoding.ASCII.GetString(pdf));
 				Assert.Contains("not supported", Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesExportStatInfo(session, "HALL", null, null, null, null, "PDF", null)).Message);
 
-				// NetMon queues are licensed: without a licence key, none is created for a printer's address
+				// NetMon queues are licensed: without a licence key, the configuration's is locked, and none is created for a printer's address
+				Assert.Contains("locked=\"true\" disabled-reason=\"NoLicense\"", crystal.AdminQueuesGetInfo(session, "HALL"));
 				Assert.Contains("Invalid IP address", Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesCreateOrUpdateNetMonFromAddress(session, "printer-2", null, null, null, null)).Message);
 				Assert.Contains("category FIM", Assert.ThrowsAny<Exception>(() => crystal.AdminQueuesCreateOrUpdateNetMonFromAddress(session, "127.0.0.2", null, null, null, null)).Message);
 				server.Stop();
