@@ -54,8 +54,8 @@ namespace Renvolia.Licensing
 		/// </returns>
 		public bool CanSatisfy(int value)
 		{
-			// A Disabled counter (0) satisfies no request. For Value 25, 25 passes and 26 fails.
-			return this.HasValue && value <= this.Value;
+			// A Disabled counter (0) satisfies no request but one of nothing. For Value 25, 25 passes and 26 fails.
+			return this.HasValue ? value <= this.Value : value <= 0;
 		}
 
 		/// <summary>Return how many units remain in this counter after subtracting a certain amount</summary>
