@@ -37,7 +37,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 		/// The surfaces are shared across all runs. A null surface means none is known for that
 		/// size, and 1572 then applies.
 		/// </summary>
-		private static Dictionary<Common.PageSize, double?> PageSurfaces { get; } = RulesDataInit.PageSizeSurfaces;
+		private static Dictionary<Monitoring.Common.PageSize, double?> PageSurfaces { get; } = RulesDataInit.PageSizeSurfaces;
 
 		/// <summary>
 		/// This holds the scalars read from columns 1 to 9 under the counter configuration OID.
@@ -813,7 +813,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					// Only the first byte of the supported-counters bitmask is read here. Bit 1
 					// flags general counters. Other rules test 2, 4, 8, 32, 64 and 128 of the same
 					// byte.
@@ -833,7 +833,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 2) != 0));
 				}
@@ -847,7 +847,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 4) != 0));
 				}
@@ -861,7 +861,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 8) != 0));
 				}
@@ -875,7 +875,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 32) != 0));
 				}
@@ -889,7 +889,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 64) != 0));
 				}
@@ -903,7 +903,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 128) != 0));
 				}
@@ -917,7 +917,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
 					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 1) != 0));
 				}
@@ -931,7 +931,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty)
 					{
 						return Task.FromResult(DetectedValue.Invalid);
@@ -955,7 +955,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty)
 					{
 						return Task.FromResult(DetectedValue.Invalid);
@@ -976,7 +976,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
 				{
-					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", filterNullAndWarn: true);
+					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty)
 					{
 						return Task.FromResult(DetectedValue.Invalid);
@@ -1362,7 +1362,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 0.8,
 				Execution = async (param, ctx, ct) =>
 				{
-					var specs = param.Get<Dictionary<int, KmScanFunctionType>>("ignore.km.lifecycle.scancounters.specs", filterNullAndWarn: true);
+					var specs = param.Get<Dictionary<int, KmScanFunctionType>>("ignore.km.lifecycle.scancounters.specs", required: true);
 					if (specs.Count == 0) return DetectedValue.Invalid;
 					// Eight columns are requested for each scan function index.
 					var baseKeysOid = new List<Oid>(specs.Count * 8);
@@ -1481,7 +1481,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				Reliability = 0.8,
 				Execution = async (param, ctx, ct) =>
 				{
-					var indexes = param.Get<Dictionary<string, PageSize>>("ignore.km.lifecycle.sizecounters.specs",filterNullAndWarn: true);
+					var indexes = param.Get<Dictionary<string, PageSize>>("ignore.km.lifecycle.sizecounters.specs",required: true);
 					var oids = new List<Oid>();
 					foreach (var kvp in indexes)
 					{
@@ -1639,14 +1639,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						{
 							if (counter.Key.Type == FunctionType.print)
 							{
-								if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.none)
+								if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.both)
 								{
 									twoColorDuplexPages += counter.Value;
 								}
 							}
 							if (counter.Key.Type == FunctionType.copy)
 							{
-								if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.none)
+								if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.both)
 								{
 									twoColorDuplexCopies += counter.Value;
 								}
@@ -1655,10 +1655,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							// Any counter whose colour is neither none nor bw marks the device as
 							// having colour output, whatever its size or duplex mode. This flag
 							// gates the colour split at 1603.
-							if(counter.Key.Color != ColorType.none && counter.Key.Color != ColorType.bw)
+							if(counter.Key.Color != ColorType.all && counter.Key.Color != ColorType.bw)
 							{
 								hasColorPrint = true;
-								if(counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.none)
+								if(counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.both)
 								{
 									nbTwoColorPrints += counter.Value;
 								}
@@ -1666,16 +1666,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 							// Black-and-white counters with irrelevant size and no duplex are
 							// summed across all functions into the monochrome figure.
-							if(counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color == ColorType.bw && counter.Key.Duplex == DuplexMode.none)
+							if(counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color == ColorType.bw && counter.Key.Duplex == DuplexMode.both)
 							{
 								nbTwoColorBwPrints += counter.Value;
 							}
 
-							if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color != ColorType.bw && counter.Key.Color != ColorType.none)
+							if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color != ColorType.bw && counter.Key.Color != ColorType.all)
 							{
 								if (counter.Key.Type == FunctionType.copy)
 								{
-									if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.none)
+									if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.both)
 									{
 										twoColorCopies += counter.Value;
 									}
@@ -1683,11 +1683,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 								
 							}
 
-							if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color != ColorType.bw && counter.Key.Color != ColorType.none)
+							if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Color != ColorType.bw && counter.Key.Color != ColorType.all)
 							{
 								if (counter.Key.Type == FunctionType.print)
 								{
-									if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.none)
+									if (counter.Key.Size == PaperSizeCategory.irrelevant && counter.Key.Duplex == DuplexMode.both)
 									{
 										twoColorPrints += counter.Value;
 									}

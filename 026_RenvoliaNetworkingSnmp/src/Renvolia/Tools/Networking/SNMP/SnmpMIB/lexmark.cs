@@ -1206,6 +1206,8 @@ namespace Renvolia.Tools.Networking.SNMP.SnmpMIB
 	[PublicAPI]
 	public enum kmSysPrintFunctionColorType
 	{
+		/// <summary>no colour type (the number is not confirmed)</summary>
+		undefined = 0,
 		/// <summary>単色</summary>
 		bw = 1,
 		/// <summary>4色フルカラー</summary>

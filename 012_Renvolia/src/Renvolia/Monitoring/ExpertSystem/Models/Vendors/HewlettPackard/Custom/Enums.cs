@@ -16,7 +16,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 	}
 
 	// The enums below hold an integer read from the device (HpConsumableStatus, HpConsumablesLife) as it is sent;
-	// they name no member, so each value prints as its number.
+	// they name no member, so each value prints as its number, but for those that HpRules names, whose numbers are not confirmed.
 
 	public enum HpSupplyCapacityUnits
 	{
@@ -36,9 +36,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 
 	public enum HpConsumableLifeUsageUnit
 	{
+		ePagesRemaining = 1,
+		eEstimatedPagesRemaining = 2,
 	}
 
 	public enum HpConsumableYieldUnit
 	{
+		eISOPages = 1,
 	}
 }

@@ -52,24 +52,24 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
             {
                 switch (functionCounter.FunctionType)
                 {
-                    case kmSysPrintFunctionType.faxReceived:
+                    case kmSysPrintFunctionType.copyFunction:
                         {
                             counterKey = counterKey.Copy();
                             break;
                         }
-                    case kmSysPrintFunctionType.inPaper:
+                    case kmSysPrintFunctionType.printFunction:
                         {
                             counterKey = counterKey.Print();
                             break;
                         }
-                    case kmSysPrintFunctionType.report:
+                    case kmSysPrintFunctionType.reportPrint:
                         {
                             counterKey = counterKey.OfType(FunctionType.report);
                             break;
                         }
                     // The device's own total row maps to the common total key, not to a sum built
                     // here.
-                    case kmSysPrintFunctionType.total:
+                    case kmSysPrintFunctionType.totalPrint:
                         {
                             counterKey = counterKey.Total();
                             break;
@@ -88,17 +88,17 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
             {
                 switch (functionCounter.ColorType)
                 {
-                    case kmSysPrintFunctionColorType.black:
+                    case kmSysPrintFunctionColorType.bw:
                         {
                             counterKey = counterKey.InMonochrome();
                             break;
                         }
-                    case kmSysPrintFunctionColorType.fullcolor:
+                    case kmSysPrintFunctionColorType.fourColor:
                         {
                             counterKey = counterKey.InColor();
                             break;
                         }
-                    case kmSysPrintFunctionColorType.monocolor:
+                    case kmSysPrintFunctionColorType.monoColor:
                         {
                             counterKey = counterKey.In(ColorType.monoColor);
                             break;
@@ -109,7 +109,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
                         {
                             throw new NotSupportedException("The paperPath colorType is not supported !");
                         }
-                    case kmSysPrintFunctionColorType.twocolor:
+                    case kmSysPrintFunctionColorType.twoColor:
                         {
                             counterKey = counterKey.In(ColorType.twoColors);
                             break;
@@ -150,41 +150,41 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
                             counterKey = counterKey.Total();
                             break;
                         }
-                    case kmSysSizeFunction.faxReceived:
+                    case kmSysSizeFunction.copyFunction:
                         {
                             counterKey = counterKey.Copy();
                             break;
                         }
-                    case kmSysSizeFunction.inPaper:
+                    case kmSysSizeFunction.printFunction:
                         {
                             counterKey = counterKey.Print();
                             break;
                         }
-                    // The inT30 and inSbox sources both map to FaxIn, so their pages share one key
+                    // The iFax and fax receive functions both map to FaxIn, so their pages share one key
                     // and are not told apart.
-                    case kmSysSizeFunction.inT30:
+                    case kmSysSizeFunction.iFaxReceiveFunction:
                         {
                             counterKey = counterKey.FaxIn();
                             break;
                         }
-                    case kmSysSizeFunction.inSbox:
+                    case kmSysSizeFunction.faxReceiveFunction:
                         {
                             counterKey = counterKey.FaxIn();
                             break;
                         }
                     // The colour-split size rows carry no separate print function, so these cases
                     // set both Print and the colour on the key.
-                    case kmSysSizeFunction.color:
+                    case kmSysSizeFunction.colorPrintFunction:
                         {
                             counterKey = counterKey.Print().InColor();
                             break;
                         }
-                    case kmSysSizeFunction.monocolor:
+                    case kmSysSizeFunction.blackPrintFunction:
                         {
                             counterKey = counterKey.Print().InMonochrome();
                             break;
                         }
-                    case kmSysSizeFunction.twocolor:
+                    case kmSysSizeFunction.twoColorPrintFunction:
                         {
                             counterKey = counterKey.Print().In(ColorType.twoColors);
                             break;

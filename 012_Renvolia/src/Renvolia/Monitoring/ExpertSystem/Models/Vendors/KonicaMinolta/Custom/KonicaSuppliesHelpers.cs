@@ -138,9 +138,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
 				// on devrait surcharger SupplyUnit mais ca contredit la spec ietfPrinterSNMPMIBSpecs RFC 3805
 				if(qmsSupply.Unit != null && qmsSupply.Unit.IndexOf("pages", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					// Any unit containing "pages" in any case, such as "Pages", becomes SHEETS.
+					// Any unit containing "pages" in any case, such as "Pages", becomes sheets.
 					// Other units keep the row's own Unit.
-					prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.SHEETS;
+					prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.sheets;
 				}
 				else if(Debugger.IsAttached) Debugger.Break();
 				// The notes are not copied and only stop an attached debugger.
@@ -179,7 +179,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
 									           // on lÃ©zarde ces infos puisqu'elles seront recalculÃ©es Ã  l'arrache Ãƒ  partir du printing effectif
 									           Color = MarkerColor.Unknown,
 														   Finish = MarkerFinish.Standard,
-														   Role = PrtMarkerColorantRoleTC.PROCESS_COLORANT_OTHER,
+														   Role = PrtMarkerColorantRoleTC.other,
 														   Tonality = null
 									   };
 
@@ -192,28 +192,28 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
 					prtSupply.SupplyType = default(PrtMarkerSuppliesTypeTC);
 					break;
 				case QmsConsumableType.Toner:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.TONER_CARTRIDGE;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SUPPLY_THAT_IS_CONSUMED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.tonerCartridge;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 					break;
 				case QmsConsumableType.FuserUnit:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.FUSER_OIL_BOTTLE;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SUPPLY_THAT_IS_CONSUMED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.fuserOiler;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 					break;
 				case QmsConsumableType.FuserCRoller:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.FUSER_OIL_WICK;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SUPPLY_THAT_IS_CONSUMED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.fuserOilWick;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 					break;
 				case QmsConsumableType.FuserOil:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.FUSER_OIL;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SUPPLY_THAT_IS_CONSUMED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.fuserOil;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 					break;
 				case QmsConsumableType.Opc:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.METAL_SILICON_WAFERS;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SUPPLY_THAT_IS_CONSUMED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.opc;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.supplyThatIsConsumed;
 					break;
 				case QmsConsumableType.WasteToner:
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.WASTE_TONER_OTHER;
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.RECEPTACLE_THAT_IS_FILLED;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.wasteToner;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.receptacleThatIsFilled;
 					break;
 				case QmsConsumableType.Invalid:
 				case QmsConsumableType.InputBin:
@@ -221,32 +221,32 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Custom
 				case QmsConsumableType.PmService:
 				default:
 					if(Debugger.IsAttached) Debugger.Break();
-					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.SOMETHING_ELSE;
-					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.SOMETHING_ELSE;
+					prtSupply.SupplyClass = PrtMarkerSuppliesClassTC.other;
+					prtSupply.SupplyType = PrtMarkerSuppliesTypeTC.other;
 					break;
 			}
 			if(string.IsNullOrEmpty(qmsSupply.Unit))
 			{
-				prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.OTHER_;
+				prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.other;
 			}
 			else
 			{
-				// This is an exact match after lower-casing. "Pages" becomes PAGES_, but
+				// This is an exact match after lower-casing. "Pages" becomes impressions, but
 				// "pages/toner" falls to the default.
 				switch(qmsSupply.Unit.ToLowerInvariant())
 				{
 					case "pages":
-						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.PAGES_;
+						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.impressions;
 						break;
 					case "images":
-						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.IMPRESSIONS_;
+						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.impressions;
 						break;
 					case "sheets":
-						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.SHEETS;
+						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.sheets;
 						break;
 					default:
 						if(Debugger.IsAttached) Debugger.Break();
-						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.THIRD_100TH_CENTIMITERS;
+						prtSupply.Unit = PrtMarkerSuppliesSupplyUnitTC.unknown;
 						break;
 				}
 			}
