@@ -12,19 +12,21 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		// Printer MIB (RFC 3805): the serial number that the host was registered with, the life count of the first marker
 		private static readonly Oid Serial = Oid.FromOid("1.3.6.1.2.1.43.5.1.1.17.1");
 		private static readonly Oid MarkerLifeCount = Oid.FromOid("1.3.6.1.2.1.43.10.2.1.4.1.1");
-		// Toshiba: the general information table's serial and the page counter table (one row per colour mode)
-		private static readonly Oid ToshibaSerial = Oid.FromOid("1.3.6.1.4.1.1129.2.3.50.1.2.4.1.28.1");
+		// Toshiba: the general information table (its serial, the presence of the duplexer, fax and scanner) and the page counter table (one row per colour mode)
+		private static readonly Oid GeneralInfos = Oid.FromOid("1.3.6.1.4.1.1129.2.3.50.1.2.4.1");
 		private static readonly Oid PageCounters = Oid.FromOid("1.3.6.1.4.1.1129.2.3.50.1.3.21.6.1");
 
 		[Fact]
-		public async Task A_Toshiba_Device_Gives_Its_Page_Counters_By_Function_And_Size_Summed_Over_Its_Colour_Modes()
+		public async Task A_Toshiba_Device_Gives_Its_Page_Counters_By_Function_And_Size_Summed_Over_Its_Colour_Modes_And_Its_Modules()
 		{
-			// the capability rules of the table read module presence numbers that nothing gives: they are not written
-			var (snapshot, _) = await VendorHost.Monitor("toshiba", "model", new[]
+			var (snapshot, values) = await VendorHost.Monitor("toshiba", "model", new[]
 			{
 				SnmpDataBlock.CreateString(Serial, "SN-1"),
 				SnmpDataBlock.CreateInteger(MarkerLifeCount, 1000),
-				SnmpDataBlock.CreateString(ToshibaSerial, "SN-1"),
+				SnmpDataBlock.CreateInteger(GeneralInfos.Add(10).Add(1), 1), // duplexer present
+				SnmpDataBlock.CreateInteger(GeneralInfos.Add(11).Add(1), 2), // no fax
+				SnmpDataBlock.CreateInteger(GeneralInfos.Add(12).Add(1), 1), // scanner present
+				SnmpDataBlock.CreateString(GeneralInfos.Add(28).Add(1), "SN-1"),
 				SnmpDataBlock.CreateInteger(PageCounters.Add(2).Add(1), 600), // totals
 				SnmpDataBlock.CreateInteger(PageCounters.Add(2).Add(2), 400),
 				SnmpDataBlock.CreateInteger(PageCounters.Add(3).Add(1), 500), // prints
@@ -32,7 +34,7 @@ namespace Renvolia.Tests.Monitoring.Vendors
 				SnmpDataBlock.CreateInteger(PageCounters.Add(8).Add(1), 0), // scans
 				SnmpDataBlock.CreateInteger(PageCounters.Add(38).Add(1), 200), // prints on A4
 				SnmpDataBlock.CreateInteger(PageCounters.Add(38).Add(2), 100),
-			}, builtRulesOnly: true);
+			});
 			var counters = snapshot.Counters ?? new List<Counter>();
 
 			Assert.Equal(1000, counters.Single(c => c.Key.Equals(CounterKey.Pages.Total())).Value);
@@ -40,6 +42,10 @@ namespace Renvolia.Tests.Monitoring.Vendors
 			Assert.Equal(300, counters.Single(c => c.Key.Equals(CounterKey.Pages.Print().In(PageSize.A4))).Value);
 			Assert.DoesNotContain(counters, c => c.Key.Equals(CounterKey.Pages.Scan()));
 			Assert.Equal(1000, counters.Single(c => c.Key.Equals(CounterKey.Clicks.Total())).Value);
+			Assert.True(values.Get<bool>("result_is_duplex_capable"));
+			Assert.False(values.Get<bool>("result_is_fax_capable"));
+			Assert.True(values.Get<bool>("result_is_scan_capable"));
+			Assert.True(values.Get<bool>("result_is_mfp"));
 		}
 	}
 }

@@ -15,8 +15,8 @@ namespace Renvolia.Tests.Monitoring.Vendors
 	/// <summary>A host of one vendor, registered as a scan finds it and monitored once by the heartbeat from a walk that the test writes</summary>
 	internal static class VendorHost
 	{
-		/// <summary>Gives what the monitoring read; with builtRulesOnly the vendor's rule lists keep only the rules that are built (README names the others)</summary>
-		public static async Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string model, SnmpDataBlock[] walk, bool builtRulesOnly = false)
+		/// <summary>Gives what the monitoring read</summary>
+		public static async Task<(DeviceSnapshot Snapshot, DetectedHostValues Values)> Monitor(string vendor, string model, SnmpDataBlock[] walk)
 		{
 			var root = SnmpWalkTests.WriteWalk(walk.OrderBy(block => block.Oid).ToArray());
 			try
@@ -29,10 +29,6 @@ namespace Renvolia.Tests.Monitoring.Vendors
 				values["result_serial"] = DetectedValue.MakeSureValue("SN-1");
 				var rules = RulesHelpers.GetDefaultRules();
 				var db = MemoryPrinterDb.CreateDefault();
-				if (builtRulesOnly)
-				{
-					await db.WithRules(db.RulesSelection.Where(line => line != null && rules.Rules.ContainsKey(line.RuleId)), CancellationToken.None);
-				}
 				using (var network = new FakeNetwork(new[] { root }))
 				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
 				using (var system = new MonitoringExpertSystem(store, db, rules, CancellationToken.None))

@@ -11,14 +11,17 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.BarCode;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Common;
+	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark;
+	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark.Custom;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Counters;
 	using Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Custom;
+	using Renvolia.Serialization.Json;
 
 	/// <summary>
 	/// Toshiba rules: model, serial, name, location and firmware from the general information table,
-	/// the barcode module's infos, and the page counters (one row per colour mode) summed per function and size.
-	/// The capability rules of the table (GetToshibaCapabilities, GetToshibaIs*) read the module
-	/// presence columns, whose numbers the device gives and nothing here names: they are not written.
+	/// the barcode module's infos, and the page counters (one row per colour mode) summed per function and size;
+	/// the capabilities from the module presence columns of the general information table; the model of a Toshiba
+	/// made by Lexmark from Lexmark's device infos.
 	/// </summary>
 	public sealed class ToshibaRules : IMonitoringRuleSet
 	{
@@ -56,6 +59,28 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					Prerequisite.Completed("temp.bravevo.generatedecoder", true)),
 				Reliability = 0.9,
 				Execution = async (param, ctx, ct) => GoodOrInvalid((await GetGeneralInfos(ctx, ct))?.Model)
+			};
+
+			// As the IBM and Dell models made by Lexmark: the maker's name and the separator after it are dropped
+			yield return new MonitoringRule
+			{
+				Id = "GetToshibaModelFromLexmark",
+				Key = "result_model",
+				Prerequisites = Prerequisite.And(
+					Prerequisite.EqualTo("result_vendor", "toshiba"),
+					Prerequisite.EqualTo("result_oem", "lexmark", useExisting: false),
+					Prerequisite.Completed("temp.lexmark.mps.device", false),
+					Prerequisite.Completed("temp.lexmark.prtgeninfos", false)),
+				Reliability = 0.9,
+				Execution = (param, ctx, ct) =>
+				{
+					var value = LexmarkHelpers.GetModelName(param.Get<LexmarkMpsDevice>("temp.lexmark.mps.device"), param.Get<LexmarkPrtGenInfos>("temp.lexmark.prtgeninfos"));
+					if (value != null && value.StartsWith("toshiba", StringComparison.OrdinalIgnoreCase))
+					{
+						value = value.Substring(8);
+					}
+					return Task.FromResult(GoodOrInvalid(value));
+				}
 			};
 
 			yield return new MonitoringRule
@@ -121,6 +146,57 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					return Task.FromResult(DetectedValue.MakeGoodValue(lst.Where(f => !string.IsNullOrEmpty(f.Version)).ToList()));
 				}
 			};
+
+			// As the other vendors' capabilities: the generic results, but duplex, fax and scan where the general
+			// information table says whether the module is there; a device that scans or faxes is an MFP.
+			yield return new MonitoringRule
+			{
+				Id = "GetToshibaCapabilities",
+				Key = "temp.toshiba.capabilities",
+				Prerequisites = Prerequisite.And(
+					Prerequisite.EqualTo("result_oem", "toshiba", true),
+					Prerequisite.Completed(HostTokens.Toshiba.GeneralInfos, false),
+					Prerequisite.Completed("temp_result_is_mfp", false),
+					Prerequisite.Completed("temp_result_is_duplex_capable", false),
+					Prerequisite.Completed("temp_result_is_large_capable", false),
+					Prerequisite.Completed("temp_result_is_scan_capable", false),
+					Prerequisite.Completed("temp_result_is_fax_capable", false)),
+				Reliability = 0.8,
+				Execution = (param, ctx, ct) =>
+				{
+					var infos = param.Get<ToshibaGeneralInfos>(HostTokens.Toshiba.GeneralInfos);
+					bool? Present(ToshibaModulePresence? presence) => presence == null ? null : presence == ToshibaModulePresence.present;
+					var isScanCapable = Present(infos?.ScanEnabled) ?? param.Get<bool?>("temp_result_is_scan_capable");
+					var isFaxCapable = Present(infos?.FaxEnabled) ?? param.Get<bool?>("temp_result_is_fax_capable");
+					return Task.FromResult(DetectedValue.MakePrettyGoodValue(new JsonObject
+					{
+						["isMFP"] = isScanCapable == true || isFaxCapable == true || param.Get<bool?>("temp_result_is_mfp") == true,
+						["isDuplexCapable"] = Present(infos?.DuplexerPresent) ?? param.Get<bool?>("temp_result_is_duplex_capable") ?? false,
+						["isLargeCapable"] = param.Get<bool?>("temp_result_is_large_capable") ?? false,
+						["isScanCapable"] = isScanCapable ?? false,
+						["isFaxCapable"] = isFaxCapable ?? false,
+					}));
+				}
+			};
+
+			foreach (var (id, key, field) in new[]
+			{
+				("GetToshibaIsMfp", "result_is_mfp", "isMFP"),
+				("GetToshibaIsDuplexCapable", "result_is_duplex_capable", "isDuplexCapable"),
+				("GetToshibaIsLargeCapable", "result_is_large_capable", "isLargeCapable"),
+				("GetToshibaIsScanCapable", "result_is_scan_capable", "isScanCapable"),
+				("GetToshibaIsFaxCapable", "result_is_fax_capable", "isFaxCapable"),
+			})
+			{
+				yield return new MonitoringRule
+				{
+					Id = id,
+					Key = key,
+					Prerequisites = Prerequisite.Exists("temp.toshiba.capabilities", false),
+					Reliability = 1.0,
+					Execution = (param, ctx, ct) => Task.FromResult(DetectedValue.MakeGoodValue(param.Get<JsonObject>("temp.toshiba.capabilities")?.Get<bool?>(field) ?? false))
+				};
+			}
 
 			yield return new MonitoringRule
 			{
