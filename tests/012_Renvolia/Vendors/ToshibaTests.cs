@@ -47,5 +47,18 @@ namespace Renvolia.Tests.Monitoring.Vendors
 			Assert.True(values.Get<bool>("result_is_scan_capable"));
 			Assert.True(values.Get<bool>("result_is_mfp"));
 		}
+
+		[Fact]
+		public async Task A_Toshiba_Made_By_Lexmark_Is_Scanned_With_The_Model_Of_Lexmarks_Device_Table()
+		{
+			// the host's own description names no model: only Lexmark's device table does
+			var walk = HpLexmarkKmEpsonTests.Printer("1.3.6.1.4.1.641.2", "TOSHIBA Printer", "5011ZZZ", 4000);
+			walk.AddRange(HpLexmarkKmEpsonTests.LexmarkDevice("TOSHIBA e-STUDIO385S", "5011ZZZ"));
+			var (scanned, _) = await VendorHost.ScanAndMonitor(walk.ToArray());
+
+			Assert.Equal("toshiba", scanned.Get<string>("result_vendor"));
+			Assert.Equal("lexmark", scanned.Get<string>("result_oem"));
+			Assert.Equal("e-studio385s", scanned.Get<string>("result_model"));
+		}
 	}
 }
