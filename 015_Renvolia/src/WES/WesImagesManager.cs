@@ -8,6 +8,7 @@ namespace Renvolia.WES
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Serialization.Json;
+	using Renvolia.Tools;
 	using Renvolia.Web;
 
 	/// <summary>
@@ -54,9 +55,9 @@ namespace Renvolia.WES
 			var customBasePath = customPath;
 			if (string.IsNullOrEmpty(customBasePath))
 			{
-				// With the defaults this gives ./images/Embedded/Brands/<brand>/<screenType>. A
-				// custom path replaces everything up to and including the brand.
-				var tempBasePath = Path.Combine(this.Watchdoc.ConfigGeneral.GetString("images-path", "./images/"), DEFAULT_FOLDER_NAME, "Brands");
+				// With the defaults this gives ./images/Embedded/Brands/<brand>/<screenType>, under the
+				// application folder. A custom path replaces everything up to and including the brand.
+				var tempBasePath = Path.Combine(PathEnv.MapPath(this.Watchdoc.ConfigGeneral.GetString("images-path", "./images/")), DEFAULT_FOLDER_NAME, "Brands");
 				customBasePath = Path.Combine(tempBasePath, deviceBrand);
 			}
 			// An empty screenType adds nothing, so the images then sit directly under the brand

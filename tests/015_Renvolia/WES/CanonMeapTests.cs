@@ -1,5 +1,8 @@
+using System;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Renvolia.Printing.Ipp;
 using Renvolia.Serialization.Json;
 using Xunit;
 
@@ -53,6 +56,40 @@ namespace Renvolia.Tests.WES.Canon
 			(status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/Print/Jobs", deviceId: "CANON01", sessionId: session);
 			Assert.Equal(HttpStatusCode.Unauthorized, status);
 			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(text).GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Device_Lists_A_Held_Job_With_Its_Actions_And_Releases_It_By_Its_Unblock_Action()
+		{
+			string title = "Letter " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("canon1", "asmith", title));
+			var (_, body, _) = await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"pa55\",\"Domain\":null}", deviceId: "CANON01");
+			string session = body.GetObject("Result").Get<string>("SessionId");
+
+			// the list names each job's actions by the id that they look it up by, once the server has analysed it
+			JsonObject job = null;
+			for (int i = 0; i < 100 && job == null; i++, await Task.Delay(100)) job = await HeldJob(session, title);
+			Assert.NotNull(job);
+			var (status, text) = await m_server.Get(job.GetObject("Actions").Get<string>("details"), deviceId: "CANON01", sessionId: session);
+			Assert.True(status == HttpStatusCode.OK, text);
+			Assert.Equal(title, CrystalJson.ParseObject(text).GetObject("Result").Get<string>("Title"));
+
+			// its unblock action releases it: it reaches the device and leaves the list
+			(status, body, _) = await m_server.Post(job.GetObject("Actions").Get<string>("unblock") + "?UISessionID=" + Uri.EscapeDataString(session), "{}", deviceId: "CANON01");
+			Assert.True(status == HttpStatusCode.OK, body.ToJson());
+			Assert.Equal(1, body.GetObject("Result").Get<int>("UnblockedPages"));
+			Assert.Contains("showpage", await m_server.Sent());
+			for (int i = 0; i < 50 && job != null; i++, await Task.Delay(200)) job = await HeldJob(session, title);
+			Assert.Null(job);
+			await m_server.Post("/dsp/Canon/Meap/1.0/Auth/Logout", "{}", deviceId: "CANON01");
+		}
+
+		/// <summary>The job of that title in the list of held jobs that the device reads with its session</summary>
+		private async Task<JsonObject> HeldJob(string session, string title)
+		{
+			var (status, text) = await m_server.Get("/dsp/Canon/Meap/1.0/Print/Jobs", deviceId: "CANON01", sessionId: session);
+			Assert.True(status == HttpStatusCode.OK, text);
+			return CrystalJson.ParseObject(text).GetObject("Result").GetArray("Jobs").Select(job => job.AsObject()).FirstOrDefault(job => job.Get<string>("Title") == title);
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Renvolia.Printing.Ipp;
 using Renvolia.Serialization.Json;
@@ -109,6 +110,86 @@ namespace Renvolia.Tests.WES.Simulator
 			await m_server.Get("/dsp/WES30/Simulator/ClassicalLogin?deviceId=lab2", cookie);
 			var (_, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
 			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(jobs).GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Simulator30_Screens_Show_A_Badge_User_Both_His_Held_Jobs_Which_He_Releases_One_After_The_Other_Then_Logs_Out()
+		{
+			string title = "Memo " + Guid.NewGuid().ToString("N"), other = title + " bis";
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab2", "asmith", title));
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab2", "asmith", other));
+
+			// the device opens its login screen: Login sends it to the classical one, for the same device, whose forms post to the RPC controller
+			var (status, page) = await m_server.Get("/dsp/WES30/Simulator/Login?deviceId=lab2");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form onsubmit=\"return rpc('Login', { Mode: 'card'", page);
+			Assert.Contains("var rpcUrl = '/dsp/WES30/Simulator/Rpc/', deviceId = 'lab2';", page);
+			// its banner, a blank image
+			Assert.Equal(HttpStatusCode.OK, (await m_server.Get(Regex.Match(page, "<img src=\"([^\"]*)\"").Groups[1].Value)).Status);
+			var (_, body, cookie) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Login?deviceId=lab2", "{\"Mode\":\"card\",\"Login\":\"04A1B2C3\",\"Password\":null,\"CardId\":\"\"}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+
+			// the jobs screen that the login leads to lists, by its script, the jobs that the RPC controller reads for the user
+			(status, page) = await m_server.Get(body.Get<string>("ActionParam"));
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("return rpc(\"Jobs\", null, function (r) {", page);
+			JsonObject held = null, kept = null;
+			for (int i = 0; i < 100 && (held == null || kept == null); i++, await Task.Delay(100)) (held, kept) = (await HeldJob("lab2", cookie, title), await HeldJob("lab2", cookie, other));
+			Assert.NotNull(held);
+			Assert.NotNull(kept);
+
+			// released one after the other, as the screen's Print posts them: both reach the device
+			foreach (var job in new[] { held, kept })
+			{
+				var (_, release, _) = await m_server.Post("/dsp/WES30/Simulator/Rpc/Print?deviceId=lab2", "{\"Jobs\":{\"" + job.Get<string>("Id") + "\":{}}}", cookie);
+				Assert.Equal(1, release.GetObject("Result").Get<int>("UnblockedJobsCount"));
+				Assert.Contains("showpage", await m_server.Sent());
+			}
+
+			// the screen's link back to the login screen logs the user out
+			Assert.Contains("<a href=\"/dsp/WES30/Simulator/Login?deviceId=lab2\">", page);
+			await m_server.Get("/dsp/WES30/Simulator/Login?deviceId=lab2");
+			var (_, jobs) = await m_server.Get("/dsp/WES30/Simulator/Rpc/Jobs?deviceId=lab2", cookie);
+			Assert.Equal("InvalidSessionId", CrystalJson.ParseObject(jobs).GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Simulator_Screens_Show_A_User_His_Held_Jobs_And_Release_One_From_Its_Details_Then_Open_The_Details_Of_The_Last()
+		{
+			string title = "Note " + Guid.NewGuid().ToString("N"), other = title + " bis";
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab1", "jdoe", title));
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab1", "jdoe", other));
+
+			// the login screen offers the keyboard mode of the profile (PUK); a mistyped code is refused, the right one leads to the jobs screen
+			var (status, page) = await m_server.Get("/dsp/Simulator/2.0/Web/Login?queueId=lab1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("return rpc('Login', { Mode: 'puk', Login: this.Login.value, Password: this.Password.value || null, Domain: 'corp' })", page);
+			var (_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"puk\",\"Login\":\"778890\",\"Password\":null,\"Domain\":\"corp\"}");
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			(_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"puk\",\"Login\":\"778899\",\"Password\":null,\"Domain\":\"corp\"}");
+			string jobs = body.Get<string>("Url");
+
+			// both held jobs are listed, once the server has analysed them, each opening its details
+			for (int i = 0; i < 100 && !(page.Contains(">" + title + "<") && page.Contains(">" + other + "<")); i++, await Task.Delay(100)) (status, page) = await m_server.Get(jobs);
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains(">" + other + "<", page);
+			string details = WebUtility.HtmlDecode(Regex.Match(page, "<a href=\"([^\"]*)\">" + title + "<").Groups[1].Value);
+			(_, page) = await m_server.Get(details);
+			string id = Regex.Match(page, "return rpc\\('Print', \\{ Ids: \\['([^']*)'\\] \\}").Groups[1].Value;
+			Assert.Contains("<dd>" + title + "</dd>", page);
+
+			// released from its details: it reaches the device
+			(_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Print?queueId=lab1", "{\"Ids\":[\"" + id + "\"]}");
+			Assert.Equal("Success", body.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
+			Assert.Contains("showpage", await m_server.Sent());
+
+			// with one job left, the jobs screen opens its details
+			for (int i = 0; i < 50 && !page.Contains("<dd>" + other + "</dd>"); i++, await Task.Delay(200)) (status, page) = await m_server.Get(jobs);
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<dd>" + other + "</dd>", page);
+			id = Regex.Match(page, "return rpc\\('Delete', \\{ Ids: \\['([^']*)'\\] \\}").Groups[1].Value;
+			(_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Delete?queueId=lab1", "{\"Ids\":[\"" + id + "\"]}");
+			Assert.Equal("Success", body.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
 		}
 
 		/// <summary>The job of that title in the list of held jobs that the device's session reads</summary>

@@ -20,7 +20,7 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile, its device named by its box id; the queues are printers of its IPP server as well</summary>
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' (PUK 778899) and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile, its device named by its box id; the queues are printers of its IPP server as well</summary>
 	public sealed class WesServer : WesServerBase, IDisposable
 	{
 		public const string Collection = "WES server";
@@ -31,7 +31,7 @@ namespace Renvolia.Tests.WES
 
 		public int SecurePort { get; } = ServerProcess.FreePort();
 
-		/// <summary>The device of 'lab2', to which its queue sends released jobs (raw): a loopback listener</summary>
+		/// <summary>The device of 'lab1', 'lab2' and 'canon1', to which their queues send released jobs (raw): a loopback listener</summary>
 		public TcpListener Device { get; } = new TcpListener(IPAddress.Loopback, 0);
 
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
@@ -44,19 +44,20 @@ namespace Renvolia.Tests.WES
 			string badges = Path.Combine(Path.GetDirectoryName(users), "badges.txt");
 			File.WriteAllText(badges, "04A1B2C3=asmith\n");
 			this.Device.Start();
-			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
+			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password><puk>778899</puk></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			m_server = new ServerProcess(config =>
 			{
 				config.SelectSingleNode("config/dsp/web/server-port").InnerText = this.SecurePort.ToString();
 				// its queues are printers of its IPP server too, whose URIs name this machine's loopback
 				config.SelectSingleNode("config/dsp/ipp/server-enabled").InnerText = "true";
 				config.SelectSingleNode("config/general").AppendChild(config.CreateElement("server-dns")).InnerText = "127.0.0.1";
+				string device = "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>";
 				var extra = config.CreateDocumentFragment();
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
 					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
@@ -71,6 +72,18 @@ namespace Renvolia.Tests.WES
 			m_server.Dispose();
 			this.Device.Stop();
 			this.XeroxDevice.Stop();
+		}
+
+		/// <summary>What a release sends to the device: the bytes of the next connection that it accepts</summary>
+		public async Task<string> Sent()
+		{
+			var accept = this.Device.AcceptTcpClientAsync();
+			Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(20000)));
+			using (var device = await accept)
+			using (var spool = new StreamReader(device.GetStream()))
+			{
+				return await spool.ReadToEndAsync();
+			}
 		}
 
 		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>

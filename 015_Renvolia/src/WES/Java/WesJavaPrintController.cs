@@ -63,7 +63,7 @@ namespace Renvolia.WES.Java
 			return ids;
 		}
 		
-		protected IDictionary<string, string> ComputeJobActions(WesJobV1 job)
+		protected IDictionary<string, string> ComputeJobActions(WesJobV1 job, string jobId)
 		{
 			var features = job.Features;
 
@@ -76,7 +76,7 @@ namespace Renvolia.WES.Java
 
 			var actions = new Dictionary<string, string>();
 
-			var x = new {Job = job.Id};
+			var x = new { id = jobId };
 
 			if (features.IsDeletable)
 				actions.Add("delete", this.ActionUrl("JobDelete", x));
@@ -112,7 +112,7 @@ namespace Renvolia.WES.Java
 					{
 						Price = (decimal) job.Cost(UserToken, Queue),
 					};
-					j.Actions = ComputeJobActions(j);
+					j.Actions = ComputeJobActions(j, job.JobId);
 					return j;
 				}),
 				Actions = new Dictionary<string, string>
@@ -212,7 +212,7 @@ namespace Renvolia.WES.Java
 				Price = (decimal) real.Cost(UserToken, Queue),
 			};
 
-			result.Actions = ComputeJobActions(result);
+			result.Actions = ComputeJobActions(result, real.JobId);
 
 			return this.Result(result);
 		}
@@ -236,10 +236,10 @@ namespace Renvolia.WES.Java
 		/// </summary>
 		/// <param name="id"></param>
 		[HttpPost("~/1.0/Print/Jobs/{id}/Unblock")]
-		public async Task<DspResult> JobUnblock(int id)
+		public async Task<DspResult> JobUnblock(string id)
 		{
 			EnsureUserSessionIsValid();
-			UnblockingReport report = await WesSession.PayAndUnblock(new[] {id.ToString()}, Cancellation);
+			UnblockingReport report = await WesSession.PayAndUnblock(new[] {id}, Cancellation);
 			var result = WesUnblockResult.FromUnblockingReport(report, WesSession.Quota);
 
 			return this.Result(result);

@@ -65,7 +65,7 @@ namespace Renvolia.WES.Simulator
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return base.RedirectToAction("JobDetails", new { queueId = QueueId, jobId = jobId });
+			return base.RedirectToAction("JobDetails", new { queueId = QueueId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()

@@ -207,7 +207,7 @@ namespace Renvolia.WES.eSF.Controllers
 					};
 					// Actions are worked out from the job as it is built here, before any title is
 					// shortened.
-					wesJob.Actions = ComputeJobActions(wesJob);
+					wesJob.Actions = ComputeJobActions(wesJob, job.JobId);
 					return wesJob;
 				}).ToList(),
 				Actions = new Dictionary<string, string>()

@@ -174,11 +174,11 @@ namespace Renvolia.WES.Web.V30.Controllers
 			// classical login page.
 			if (Instance.LoginMode == "Gallery")
 			{
-				return Redirect(ActionUrl("Gallery", new { d = m_deviceId }));
+				return Redirect(ActionUrl("Gallery", new { deviceId = m_deviceId }));
 			}
 			else
 			{
-				return Redirect(ActionUrl("ClassicalLogin", new { d = m_deviceId }));
+				return Redirect(ActionUrl("ClassicalLogin", new { deviceId = m_deviceId }));
 			}
 		}
 
@@ -659,7 +659,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 		protected virtual DspResult RedirectToJobs(string error)
 		{
-			return Redirect(ActionUrl("Jobs", new { d = m_deviceId, error = error }));
+			return Redirect(ActionUrl("Jobs", new { deviceId = m_deviceId, error = error }));
 		}
 
 		#endregion
