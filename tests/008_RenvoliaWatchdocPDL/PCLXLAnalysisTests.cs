@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
+using Renvolia.Configuration;
 using Renvolia.IO;
 using Renvolia.Watchdoc.PDL;
 using Renvolia.Watchdoc.PDL.HP.PCLXL;
@@ -84,6 +87,55 @@ namespace Renvolia.Tests.PDL
 			new PCLXLManager().Analyse(document, Stream(Job(truncated: true)));
 
 			Assert.Equal(2, document.NbLogicalPages);
+		}
+
+		/// <summary>The job in PJL, as a driver sends it, rewritten by a program as the server's job processing (Job.ProcessProgram) runs it: the parser that detects it analyses it, then rewrites it; the result is analysed again</summary>
+		private static JobDocument Processed(JobProcessingCommand command, object param)
+		{
+			var config = new XmlDocument();
+			config.LoadXml("<config/>");
+			Config.Load(config);
+			try
+			{
+				LanguageFactory.LoadDefaultParsers();
+				var job = Encoding.ASCII.GetBytes("\x1B%-12345X@PJL JOB NAME=\"report\"\r\n@PJL ENTER LANGUAGE=PCLXL\r\n").Concat(Job()).Concat(Encoding.ASCII.GetBytes("\x1B%-12345X@PJL EOJ\r\n\x1B%-12345X")).ToArray();
+				var document = new JobDocument("pclxl");
+				var stream = Stream(job);
+				var parser = LanguageFactory.AutoDetect(stream);
+				Assert.True(parser.Analyse(document, stream));
+				var program = new JobProcessingProgram();
+				program.AddCommand(command, param);
+				var output = new MemoryStream();
+				parser.Process(document, stream, program, output);
+
+				var result = new JobDocument("processed");
+				stream = Stream(output.ToArray());
+				Assert.True(LanguageFactory.AutoDetect(stream).Analyse(result, stream));
+				Assert.EndsWith("\x1B%-12345X@PJL EOJ\r\n\x1B%-12345X", Encoding.ASCII.GetString(output.ToArray()));
+				return result;
+			}
+			finally
+			{
+				Config.Unload();
+			}
+		}
+
+		[Fact]
+		public void A_Job_Is_Rewritten_Without_The_Pages_Deleted_And_A_Processing_The_Parser_Does_Not_Take_Is_Refused()
+		{
+			Assert.True(new PCLXLManager().IsSupported(LanguageParserProperty.jobProcessing));
+
+			// the second page deleted: the first, in grey, is left
+			var first = Processed(JobProcessingCommand.DeletePages, new[] { true, false });
+			Assert.Equal(1, first.NbLogicalPages);
+			Assert.False(first.GetPage(0).ColorFound);
+			// the first page deleted: the second, in red, is left with its two copies
+			var second = Processed(JobProcessingCommand.DeletePages, new[] { false, true });
+			Assert.Equal(1, second.NbLogicalPages);
+			Assert.True(second.GetPage(0).ColorFound);
+			Assert.Equal(2, second.NbCopies);
+
+			Assert.Throws<NotSupportedException>(() => Processed(JobProcessingCommand.DeletePagesAfter, "1"));
 		}
 	}
 }

@@ -725,9 +725,11 @@ namespace Renvolia.Spooling.CoreTypes
 						{
 							var rs = await ManageError(elmt, ex, workerId).ConfigureAwait(false);
 							// ManageError returns true only for RetrySpool. Any other outcome, or
-							// a queue that went into Error, ends the retries for this element.
+							// a queue that went into Error, ends the retries for this element,
+							// and the worker with it: the next worker takes the rest of the queue.
 							if (!rs || this.Status == SpoolerQueueStatus.Error)
 							{
+								elmt = null;
 								break;
 							}
 						}
@@ -755,6 +757,9 @@ namespace Renvolia.Spooling.CoreTypes
 				{
 					m_workerStatus = WORKER_NOT_RUNNING;
 					m_currentId = null;
+					// the queue is no longer busy once its worker ends, so the next job starts another one
+					if (this.Status == SpoolerQueueStatus.Busy)
+						this.Status = SpoolerQueueStatus.OK;
 				}
 
 				if (this.Status != SpoolerQueueStatus.Error)

@@ -15,7 +15,7 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			return PostTo(server, "/api/print/1.0/" + service, request);
 		}
 
-		private static (HttpStatusCode Status, JsonObject Body) PostTo(ServerProcess server, string path, string request, string accessToken = null)
+		internal static (HttpStatusCode Status, JsonObject Body) PostTo(ServerProcess server, string path, string request, string accessToken = null)
 		{
 			var http = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{server.PlainPort}{path}");
 			http.Method = "POST";

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,33 +19,9 @@ using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Queues
 {
-	/// <summary>The print system that the server's own hook (WatchdocContext.PrintSystemGenerator) takes in place of the Windows spooler: its printers are the code's own in-memory devices</summary>
-	public sealed class PrintSystem : IHALSpool
+	/// <summary>The server in this process printing through the print system that its start hands in where the Windows spooler is not there (UniversalSpool, stubs/)</summary>
+	public static class PrintSystem
 	{
-		private readonly ConcurrentDictionary<string, IHALDevice> m_devices = new ConcurrentDictionary<string, IHALDevice>(StringComparer.Ordinal);
-		public string Id => "TEST";
-		public Version Version => new Version(1, 0);
-		public IHALDevice[] EnumDevices() => new IHALDevice[0];
-		public IHALDevice GetDevice(string id) => m_devices.GetOrAdd(id, _ => new UniversalDevice(id, id));
-		public IHALDevice CloneDevice(IHALDevice printer, string name, bool keepEmf) => GetDevice(name);
-		public void ShareDevice(IHALDevice printer, string name) { }
-		public void DeleteDevice(string id) => m_devices.TryRemove(id, out _);
-		public void Init() { }
-		public void Shutdown() { }
-		public void PrepareForReboot() { }
-		public void RefreshOptions() { }
-		public bool Ping() => true;
-		public string SpoolerDNS => "localhost";
-		public long SpoolerDiskFree => 1L << 30;
-		public long SpoolerDiskTotal => 1L << 31;
-		public PortInfo GetPortInfo(string port) => new PortInfo { PrinterIP = "127.0.0.1", PortType = DevicePortType.VIRTUAL };
-
-		public bool GetMetrics(out int deviceCount, out int jobCount, out long spoolDiskFree, out long spoolDiskTotal, out string spoolPath, out string errorMessage)
-		{
-			deviceCount = m_devices.Count; jobCount = 0; spoolDiskFree = SpoolerDiskFree; spoolDiskTotal = SpoolerDiskTotal; spoolPath = null; errorMessage = null;
-			return true;
-		}
-
 		/// <summary>A blocking queue whose printer listens on the given loopback port (raw)</summary>
 		private static string Queue(string id, int port, string more = "", bool archives = true) => "<queue id='" + id + "'><queue-type>Block</queue-type><queue-name>" + id + "</queue-name><prn-shared>" + id + "_IN</prn-shared><prn-shadow>" + id + "_OUT</prn-shadow>"
 			+ "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + port + "</port></raw></spool-sending>" + more + "</queue-config><backup><backup-enabled>" + (archives ? "true" : "false") + "</backup-enabled></backup></queue>";
@@ -55,7 +30,7 @@ namespace Renvolia.Tests.Watchdoc.Queues
 
 		public const string MaintenancePassword = "Maint-2024";
 
-		/// <summary>Starts the server in this process on the shipped configuration (no web servers, no statistics), printing through this print system, archiving in the folder: HALL prints to the printer's port, FUSSY takes no PostScript and keeps no archives, DOWN prints to a port where nobody listens</summary>
+		/// <summary>Starts the server in this process on the shipped configuration (no web servers, no statistics), printing through the stand-in print system, archiving in the folder: HALL prints to the printer's port, FUSSY takes no PostScript and keeps no archives, DOWN prints to a port where nobody listens</summary>
 		public static WatchdocContext StartServer(string folder, int printerPort, int closedPort)
 		{
 			var config = new XmlDocument();
@@ -76,7 +51,7 @@ namespace Renvolia.Tests.Watchdoc.Queues
 			context.Modules.PodServerEnabled = false;
 			context.Modules.StatCollectorEnabled = false;
 			typeof(WatchdocContext).GetProperty("PrintSystemGenerator", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-				.SetValue(context, (Func<IHALSpool>) (() => new PrintSystem()));
+				.SetValue(context, (Func<IHALSpool>) (() => new UniversalSpool()));
 			context.InitAsync(inline: true, CancellationToken.None).GetAwaiter().GetResult();
 			return context;
 		}

@@ -48,24 +48,26 @@ namespace Renvolia.Tests.Watchdoc.Queues
 		}
 
 		[Fact]
-		public async Task A_Job_In_A_Language_The_Queue_Does_Not_Take_Stays_Held_And_A_Printer_That_Refuses_It_Gets_It_Back_In_The_Store()
+		public async Task A_Job_In_A_Language_The_Queue_Does_Not_Take_Stays_Held_And_Jobs_That_The_Printer_Refuses_Come_Back_In_The_Store_One_After_The_Other()
 		{
 			// the queue takes no PostScript: the release is refused and the job stays held
 			var held = await m_server.Submit("FUSSY", "LAB\\alice");
 			Assert.Equal("FAILED:Job cannot be unblocked because it does not meet the requirements.", m_server.Crystal((c, session) => c.JobUnblock(session, held.JobId, null, true, null), held.JobId));
 			Assert.Contains(held, m_server.Queue("FUSSY").CustomOutput.Jobs);
 
-			// nobody listens at the printer's address: the job goes back to the store of its queue
+			// nobody listens at the printer's address: each job released goes back to the store of its queue, one after the other
 			var down = m_server.Queue("DOWN");
-			var job = await m_server.Submit("DOWN", "LAB\\alice");
-			Assert.Equal("OK:", m_server.Crystal((c, session) => c.JobUnblock(session, job.JobId, null, true, null), job.JobId));
 			var store = down.CustomOutput.Store;
-			for (int i = 0; i < 300 && store.GetStatusForJob(job.JobId, "DOWN", default).Result.Status != ChunkedJobStatus.Complete; i++) await Task.Delay(50);
-			Assert.Equal(ChunkedJobStatus.Complete, store.GetStatusForJob(job.JobId, "DOWN", default).Result.Status);
-			// and the queue finds it held again when it scans its store (as it does when it starts)
+			var jobs = new[] { await m_server.Submit("DOWN", "LAB\\alice"), await m_server.Submit("DOWN", "LAB\\alice", "Other") };
+			foreach (var job in jobs)
+			{
+				Assert.Equal("OK:", m_server.Crystal((c, session) => c.JobUnblock(session, job.JobId, null, true, null), job.JobId));
+				for (int i = 0; i < 400 && store.GetStatusForJob(job.JobId, "DOWN", default).Result.Status != ChunkedJobStatus.Complete; i++) await Task.Delay(50);
+				Assert.Equal(ChunkedJobStatus.Complete, store.GetStatusForJob(job.JobId, "DOWN", default).Result.Status);
+			}
+			// and the queue finds them held again when it scans its store (as it does when it starts)
 			down.CustomOutput.Scan();
-			var back = Assert.Single(down.CustomOutput.Jobs);
-			Assert.Equal((job.JobId, "Report", true), (back.JobId, back.Title, back.IsResidual));
+			Assert.Equal(new[] { (jobs[0].JobId, "Report", true), (jobs[1].JobId, "Other", true) }, down.CustomOutput.Jobs.Select(back => (back.JobId, back.Title, back.IsResidual)).OrderBy(back => back.Title == "Other"));
 		}
 	}
 }

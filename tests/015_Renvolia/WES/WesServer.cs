@@ -74,9 +74,12 @@ namespace Renvolia.Tests.WES
 		}
 
 		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>
-		public async Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title)
+		public Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title) => PrintJob(this.SecurePort, queue, user, title, Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\n%%EndComments\n%%Page: 1 1\nshowpage\n%%EOF\n"));
+
+		/// <summary>Prints a document on a queue of the server whose IPP printers answer on the given port</summary>
+		public static async Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(int port, string queue, string user, string title, byte[] document)
 		{
-			string uri = $"https://127.0.0.1:{this.SecurePort}/ipp/printers/{queue}";
+			string uri = $"https://127.0.0.1:{port}/ipp/printers/{queue}";
 			var message = new IppMessage(IppMessageType.Request)
 			{
 				VersionNumber = IPPConsts.IPP11,
@@ -90,7 +93,7 @@ namespace Renvolia.Tests.WES
 					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppValue.FromValue(user, IppValueTags.NameWithoutLang) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.JobName), IppValue.FromValue(title, IppValueTags.NameWithoutLang) },
 				},
-				SpoolData = new MemoryStream(Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\n%%EndComments\n%%Page: 1 1\nshowpage\n%%EOF\n")),
+				SpoolData = new MemoryStream(document),
 			};
 			var request = (HttpWebRequest) WebRequest.Create(uri);
 			request.Method = "POST";

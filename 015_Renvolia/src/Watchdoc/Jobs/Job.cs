@@ -3107,7 +3107,8 @@ namespace Renvolia.Watchdoc.Jobs
 				}
 			}
 
-			subscription = res.Subscribe.Invoke(async (detailedStatus) =>
+			int finalStatusSeen = 0;
+			Func<SpoolDetailedStatus, Task> onStatus = async (detailedStatus) =>
 			{
 				var status = detailedStatus.Status;
 				// heartbeat
@@ -3116,6 +3117,8 @@ namespace Renvolia.Watchdoc.Jobs
 
 				// Non-final statuses only refresh the queued job and the stored status.
 				if (status != SpoolStatus.Sent && status != SpoolStatus.Cancelled && status != SpoolStatus.Error) { return; }
+				// the final status is handled once, whether the subscription or the spool's last status brings it
+				if (Interlocked.Exchange(ref finalStatusSeen, 1) == 1) { return; }
 
 				if (Context.Statistics.IsReady & needToAddRecordInDB)
 				{
@@ -3204,7 +3207,8 @@ namespace Renvolia.Watchdoc.Jobs
 						newQueue.OnJobSpooled(requeuedJob, true);
 					}
 				}
-			}, (error) =>
+			};
+			subscription = res.Subscribe.Invoke(onStatus, (error) =>
 			{
 				if (Sioux.IsError) Sioux.Warning($"Error while processing {this} onto {output.Name}: [{error.GetType().Name}] {error.Message}");
 				removeSubscription?.Invoke(res.SpoolId);
@@ -3215,6 +3219,8 @@ namespace Renvolia.Watchdoc.Jobs
 			{
 				return true;
 			});
+			// a send that ended before the subscription is told by the spool's last status, followed since the spool was queued
+			res.LastStatus.ContinueWith(last => last.Result == null ? Task.CompletedTask : onStatus(last.Result), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap().Observed();
 
 			return new UnblockingResult { ResultJob = newJob, ErrorCode = newJob == null ? "unblock_failed" : null, SpoolerId = res.SpoolId, Subscription = subscription };
 		}

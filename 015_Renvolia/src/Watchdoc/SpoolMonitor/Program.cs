@@ -9,6 +9,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 	using System.Threading;
 	using Renvolia.Configuration;
 	using Renvolia.Diagnostics;
+	using Renvolia.Watchdoc.Queues;
 
 	/// <summary>Starts the server from the configuration file named on the command line, until Ctrl+C or a "stop" line on the standard input</summary>
 	public static class Program
@@ -36,6 +37,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			AWDSpoolMonitor.ConfigPath = configPath;
 
 			var context = new WatchdocContext();
+			// without the Windows spooler, the printers of the queues are in-memory devices (stubs/UniversalSpool)
+			if (!HardwareInfo.IsWin32) context.PrintSystemGenerator = () => new UniversalSpool();
 			context.InitAsync(inline: true, CancellationToken.None).GetAwaiter().GetResult();
 
 			// Crystal, the remote administration API, is published over .NET Remoting

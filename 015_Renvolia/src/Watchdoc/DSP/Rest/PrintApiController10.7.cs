@@ -258,7 +258,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					ParentJobId = null, // a job has no parent job here
 					JobName = j.Title,
 					JobSize = j.Size,
-					JobArrival = j.Date.ToInstant(),
+					JobArrival = j.Date.ToUniversalTime().ToInstant(),
 					JobOwner = new UserInfos(j.Token?.Account)
 					{
 						Email = null, // UserPrincipalName
