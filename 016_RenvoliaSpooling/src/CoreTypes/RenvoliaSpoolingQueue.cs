@@ -701,7 +701,6 @@ namespace Renvolia.Spooling.CoreTypes
 						{
 
 							await SendSpool(elmt, workerId, sendTimeout, isRetry).ConfigureAwait(false);
-							this.Status = SpoolerQueueStatus.OK;
 
 							Interlocked.Decrement(ref JobCount);
 							elmt = null;
