@@ -43,8 +43,9 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			string line;
 			while ((line = this.Process.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
 			if (line == null) Assert.Fail("the server ended before it ran: " + m_error.Result);
-			// the web server may still be opening its port when the start says it runs
-			for (int i = 0; i < 300 && !Accepts(this.PlainPort); i++) Thread.Sleep(100);
+			// the web server may still be opening its ports (plain and secure) when the start says it runs
+			int securePort = int.Parse(config.SelectSingleNode("config/dsp/web/server-port").InnerText);
+			for (int i = 0; i < 300 && !(Accepts(this.PlainPort) && Accepts(securePort)); i++) Thread.Sleep(100);
 		}
 
 		public static string ShippedConfig()
