@@ -103,7 +103,7 @@ namespace Renvolia.WES.HP.Controllers
 			}
 
 			// On success the panel is sent to the Jobs page of the same queue.
-			var ok = WesJson(new { result = "Success", url = base.ActionUrl("Jobs","HPWeb20", new {queue = QueueId}) });
+			var ok = WesJson(new { result = "Success", url = base.ActionUrl("Jobs","HPWeb20", new {queueId = QueueId}) });
 			WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, ok, this.Response);
 			return ok;
 		}

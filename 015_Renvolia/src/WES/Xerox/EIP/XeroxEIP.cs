@@ -289,7 +289,7 @@ namespace Renvolia.WES.Xerox.EIP
 				DumpDspResponse(err);
 				return err;
 			}
-			LoginMode loginMode = obj.Mode;
+			LoginMode loginMode = (LoginMode) Enum.Parse(typeof(LoginMode), (string) obj.Mode);
 			string login = obj.Login;
 			string password = obj.Password;
 

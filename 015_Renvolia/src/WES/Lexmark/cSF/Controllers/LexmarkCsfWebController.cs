@@ -166,7 +166,7 @@ namespace Renvolia.WES.Lexmark.cSF.Controllers
 		public DspResult IconSDK4()
 		{
 			Assembly currentAssembly = typeof(LexmarkCsfWebController).Assembly;
-			string resourceName = "Renvolia.Watchdoc.SpoolMonitor.WES.Lexmark.cSF.SiteRoot.V20.Content.Images." + Renvolia.Oem.Wes.Lexmark.CsfImagePrefix + "-128-W-Small.png";
+			string resourceName = "Renvolia.Watchdoc.SpoolMonitor.WES.Lexmark.cSF.SiteRoot.Content.V20.Images." + Renvolia.Oem.Wes.Lexmark.CsfImagePrefix + "-128-W-Small.png";
 
 			using (Stream stream = currentAssembly.GetManifestResourceStream(resourceName))
 			{
