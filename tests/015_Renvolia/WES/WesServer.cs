@@ -45,6 +45,7 @@ namespace Renvolia.Tests.WES
 			File.WriteAllText(badges, "04A1B2C3=asmith\n");
 			this.Device.Start();
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
+			const string ip = "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>";
 			m_server = new ServerProcess(config =>
 			{
 				config.SelectSingleNode("config/dsp/web/server-port").InnerText = this.SecurePort.ToString();
@@ -55,8 +56,8 @@ namespace Renvolia.Tests.WES
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
-					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
@@ -115,8 +116,8 @@ namespace Renvolia.Tests.WES
 	{
 		public abstract int Port { get; }
 
-		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device and session headers, and reads the status and the body</summary>
-		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null)
+		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device, session and nonce headers, and reads the status and the body</summary>
+		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null, string auth = null)
 		{
 			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
 			// a page that fails closes its connection
@@ -124,6 +125,7 @@ namespace Renvolia.Tests.WES
 			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
 			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
 			if (sessionId != null) request.Headers["X-WES-SessionID"] = sessionId;
+			if (auth != null) request.Headers["X-WD-AUTH"] = auth;
 			HttpWebResponse response;
 			try { response = (HttpWebResponse) await request.GetResponseAsync(); }
 			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }

@@ -1,0 +1,190 @@
+using System;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Renvolia.Printing.Ipp;
+using Renvolia.Serialization.Json;
+using Xunit;
+
+namespace Renvolia.Tests.WES
+{
+	/// <summary>The screens that the makers' devices load from the server, as their browsers ask for them: the login screen, the held jobs of a user who printed two, and the refusal of a wrong password</summary>
+	[Collection(WesServer.Collection)]
+	public class MakerScreensTests
+	{
+		private readonly WesServer m_server;
+
+		public MakerScreensTests(WesServer server) => m_server = server;
+
+		/// <summary>Two documents that the user prints on the queue, held there for him</summary>
+		private async Task<(string Title, string Other)> PrintTwo(string queue, string user)
+		{
+			string title = "Report " + Guid.NewGuid().ToString("N"), other = "Memo " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob(queue, user, title));
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob(queue, user, other));
+			return (title, other);
+		}
+
+		/// <summary>The screen (or list) once it shows both jobs: the server analyses them first</summary>
+		private static async Task<string> Listing(Func<Task<(HttpStatusCode Status, string Body)>> get, string title, string other)
+		{
+			var (status, body) = await get();
+			for (int i = 0; i < 100 && !(body.Contains(title) && body.Contains(other)); i++, await Task.Delay(100)) (status, body) = await get();
+			Assert.True(status == HttpStatusCode.OK && body.Contains(title) && body.Contains(other), body);
+			return body;
+		}
+
+		private const string Credentials = "\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"pa55\",\"Domain\":null";
+		private const string Wrong = "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"guess\",\"Domain\":null}";
+
+		[Fact]
+		public async Task Makers_Content_Roots_Serve_The_Files_That_Their_Bundles_And_Apps_Name()
+		{
+			// a bundle of each maker's own files (their style sheets and scripts), and the icons of Lexmark's app
+			foreach (var path in new[] { "/dsp/HP/Bundles/wj15/Jobs.css", "/dsp/Sharp/Osa/Bundles/Choice_svga.css", "/dsp/Xerox/EIP/Bundles/10inch_30.css", "/dsp/KonicaMinolta/Bundles/JobDetails_webkit-full.css", "/dsp/Kyocera/HyPAS/Bundles/JobDetails_480x272.css", "/dsp/Lexmark/Esf/Bundles/A10_30.css", "/dsp/Epson/Bundles/ErrorSS.css", "/dsp/OpenPlatform/Bundles/wvga1-Choice.css", "/dsp/Samsung/Xoa/Bundles/JobDetails-svga.css", "/dsp/Brother/Bundles/JobDetails.js", "/dsp/Ricoh/Sop/Bundles/RicohDapi.js", "/dsp/sXP2/Bundles/Choice.css", "/dsp/Lexmark/Esf/3.0/Web/App/LXK01/AppData/IconSDK5", "/dsp/Lexmark/Esf/2.0/Web/App/LXK01/AppData/IconSDK4" })
+			{
+				var (status, body) = await m_server.Get(path);
+				Assert.True(status == HttpStatusCode.OK, path + " " + body);
+			}
+		}
+
+		[Fact]
+		public async Task HP_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Choice_And_Refuses_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("hp1", "asmith");
+			// before any login, the choice screen sends the panel to the unknown user's screen
+			var (status, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
+			Assert.Contains("Login?queueId=hp1", page);
+
+			(status, page) = await m_server.Get("/dsp/HP/2.0/Web/Login?queueId=hp1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+			var (_, body, _) = await m_server.Post("/dsp/HP/2.0/Rpc/Login?queueId=hp1", "{" + Credentials + "}");
+			Assert.Equal(("Success", "/dsp/HP/2.0/Web/Jobs?queueId=hp1"), (body.Get<string>("result"), body.Get<string>("url")));
+			await Listing(() => m_server.Get(body.Get<string>("url")), title, other);
+			(_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
+			Assert.Contains("asmith: 2<", page);
+
+			(_, body, _) = await m_server.Post("/dsp/HP/2.0/Rpc/Login?queueId=hp1", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Xerox_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Refuses_A_Wrong_Or_Missing_Password()
+		{
+			var (title, other) = await PrintTwo("xrx1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/Xerox/EIP/2.0/xrx1/Web/LoginUser");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			var (_, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{" + Credentials + "}");
+			Assert.Equal(("Success", "Jobs"), (body.Get<string>("Status"), body.Get<string>("Action")));
+			await Listing(() => m_server.Get("/dsp/Xerox/EIP/2.0/xrx1/Web/Jobs"), title, other);
+
+			(status, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", Wrong);
+			Assert.Equal((HttpStatusCode.Unauthorized, "InvalidUserCredentials"), (status, body.GetObject("Error").Get<string>("Reason")));
+			(status, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"\"}");
+			Assert.Equal((HttpStatusCode.BadRequest, "password"), (status, body.GetObject("Error").Get<string>("Param")));
+		}
+
+		[Fact]
+		public async Task Epson_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Refuses_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("eps1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Login?queueId=eps1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			// a user who has held jobs goes straight to them
+			var (_, body, _) = await m_server.Post("/dsp/Epson/1.0/Rpc/Login?queueId=eps1", "{" + Credentials + "}");
+			Assert.Equal(("Success", "/dsp/Epson/1.0/Web/Jobs?queueId=eps1"), (body.Get<string>("success"), body.Get<string>("redirect")));
+			await Listing(() => m_server.Get(body.Get<string>("redirect")), title, other);
+
+			(_, body, _) = await m_server.Post("/dsp/Epson/1.0/Rpc/Login?queueId=eps1", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("err").Get<string>("Reason"));
+			// the error screen opens with its generic message
+			(status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Error?queueId=eps1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("Login?queueId=eps1", page);
+		}
+
+		[Fact]
+		public async Task Samsung_Application_Logs_A_User_In_And_Its_Browser_Shows_His_Jobs_Only_In_The_Session_It_Was_Given()
+		{
+			var (title, other) = await PrintTwo("sam1", "asmith");
+			var (_, body, _) = await m_server.Post("/dsp/Samsung/Xoa/1.0/Auth/Login", "{" + Credentials + "}", deviceId: "SAM01");
+			string session = body.GetObject("Result").Get<string>("SessionId");
+			await Listing(() => m_server.Get("/dsp/Samsung/Xoa/1.0/Web/Jobs", deviceId: "SAM01", sessionId: session), title, other);
+
+			// a session that the server did not give opens no screen
+			var (status, _) = await m_server.Get("/dsp/Samsung/Xoa/1.0/Web/Jobs", deviceId: "SAM01", sessionId: Guid.NewGuid().ToString());
+			Assert.Equal(HttpStatusCode.InternalServerError, status);
+			(status, body, _) = await m_server.Post("/dsp/Samsung/Xoa/1.0/Auth/Login", Wrong, deviceId: "SAM01");
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Theory]
+		[InlineData("/dsp/Kyocera/HyPAS", "KYO01", "kyo1", "/dsp/Kyocera/HyPAS/1.0/Web/Jobs?DeviceId=KYO01&UISessionID=")]
+		[InlineData("/dsp/Lexmark/Esf", "LXK01", "lxk1", "/dsp/Lexmark/Esf/2.0/Web/Jobs?DeviceId=LXK01&UISessionID=")]
+		public async Task Java_Application_Logs_A_User_In_And_Its_Browser_Shows_The_Login_Screen_And_His_Jobs(string app, string device, string queue, string jobs)
+		{
+			var (title, other) = await PrintTwo(queue, "asmith");
+			var (status, page) = await m_server.Get(app + "/3.0/Web/ClassicalLogin?deviceId=" + device);
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			var (_, body, _) = await m_server.Post(app + "/1.0/Auth/Login", "{" + Credentials + "}", deviceId: device);
+			string session = body.GetObject("Result").Get<string>("SessionId");
+			await Listing(() => m_server.Get(jobs + Uri.EscapeDataString(session)), title, other);
+
+			(_, body, _) = await m_server.Post(app + "/1.0/Auth/Login", Wrong, deviceId: device);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
+		public async Task Ricoh_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Shows_The_Refusal_Of_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("ric1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Web/ClassicalLogin?deviceId=RIC01");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			var (_, body, _) = await m_server.Post("/dsp/Ricoh/Sop/3.0/Rpc/Login?deviceId=RIC01", "{" + Credentials + "}");
+			Assert.Equal(("Success", "Redirect"), (body.Get<string>("Result"), body.Get<string>("Action")));
+			// the jobs screen gives the nonce with which its script lists the jobs
+			(status, page) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Web/Jobs?deviceId=RIC01");
+			Assert.True(status == HttpStatusCode.OK, page);
+			string nonce = Regex.Match(page, "nonce = \"([^\"]+)\"").Groups[1].Value;
+			await Listing(() => m_server.Get("/dsp/Ricoh/Sop/3.0/Rpc/Jobs?deviceId=RIC01", auth: nonce), title, other);
+			// without it, the list is refused
+			(status, _) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Rpc/Jobs?deviceId=RIC01");
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+
+			(_, body, _) = await m_server.Post("/dsp/Ricoh/Sop/3.0/Rpc/Login?deviceId=RIC01", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			(_, page) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Web/ClassicalLogin?deviceId=RIC01&error=InvalidUserCredentials");
+			Assert.Contains("InvalidUserCredentials", page);
+		}
+
+		[Fact]
+		public async Task Toshiba_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Refuses_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("tosh1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/ClassicalLogin?deviceId=tosh1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			var (_, body, cookie) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+			(status, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/Jobs?deviceId=tosh1", cookie);
+			Assert.True(status == HttpStatusCode.OK, page);
+			await Listing(() => m_server.Get("/dsp/OpenPlatform/3.0/Rpc/Jobs?deviceId=tosh1", cookie), title, other);
+
+			(_, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			// a workflow that the device stopped shows its reason
+			(_, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/WorkflowError?deviceId=tosh1&StatusReason=WaitNextOriginal");
+			Assert.Contains("Jobs?queueId=tosh1", page);
+		}
+	}
+}
