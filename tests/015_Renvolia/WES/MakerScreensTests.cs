@@ -109,6 +109,25 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public async Task Oki_Panel_Logs_A_User_In_From_Its_Login_Screen_On_The_Device_To_His_Jobs_And_Refuses_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("oki1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/sXP2/2.0/Web/Login?QueueId=oki1");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			// the server logs the user in on the device's panel (its sXP-2 service) before it sends him to his jobs
+			var (_, body, _) = await m_server.Post("/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Success") == "Success", body.ToJson());
+			await Listing(() => m_server.Get(body.Get<string>("Result")), title, other);
+
+			(_, body, _) = await m_server.Post("/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			(status, page) = await m_server.Get("/dsp/sXP2/2.0/Web/UnknownUser?QueueId=oki1");
+			Assert.Contains("Login?queueId=oki1", page);
+		}
+
+		[Fact]
 		public async Task Samsung_Application_Logs_A_User_In_And_Its_Browser_Shows_His_Jobs_Only_In_The_Session_It_Was_Given()
 		{
 			var (title, other) = await PrintTwo("sam1", "asmith");
