@@ -128,6 +128,36 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public async Task Sharp_Panel_Once_Its_Device_Said_Hello_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Shows_The_Error_Screen()
+		{
+			var (title, other) = await PrintTwo("sharp1", "asmith");
+			// the device, started, says hello to the server (OSA), which subscribes to its events and answers
+			string answer;
+			using (var client = new WebClient())
+			{
+				client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+				client.Headers["SOAPAction"] = "\"\"";
+				answer = await client.UploadStringTaskAsync($"http://127.0.0.1:{m_server.Port}/dsp/Sharp/Osa/1.0/Service", "<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><Hello generic=\"1.0.0.19\" xmlns=\"urn:schemas-sc-jp:mfp:osa-1-1\">"
+					+ "<credentials><account-id>admin</account-id><metadata><password>admin</password></metadata></credentials><device-info uuid=\"SHARP01\" osa-version=\"4.0\"><network-address>127.0.0.1</network-address></device-info>"
+					+ "<xml-doc-acl><mfp-feature sys-name=\"PRINT\" allow=\"false\"/></xml-doc-acl><xml-doc-limits><limits sys-name=\"PRINT\"/></xml-doc-limits></Hello></s:Body></s:Envelope>");
+			}
+			Assert.Contains("<HelloResponse xmlns=\"urn:schemas-sc-jp:mfp:osa-1-1\">", answer);
+
+			var (status, page) = await m_server.Get("/dsp/Sharp/Osa/2.0/Web/Login?DeviceId=SHARP01");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+			var (_, body, _) = await m_server.Post("/dsp/Sharp/Osa/2.0/Rpc/Login?DeviceId=SHARP01", "{" + Credentials + "}");
+			Assert.Equal("/dsp/Sharp/Osa/2.0/Web/Jobs?DeviceId=SHARP01", body.Get<string>("redirect"));
+			await Listing(() => m_server.Get(body.Get<string>("redirect")), title, other);
+
+			(_, body, _) = await m_server.Post("/dsp/Sharp/Osa/2.0/Rpc/Login?DeviceId=SHARP01", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			(status, page) = await m_server.Get("/dsp/Sharp/Osa/2.0/Web/Error?DeviceId=SHARP01");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("deviceId=SHARP01", page);
+		}
+
+		[Fact]
 		public async Task Samsung_Application_Logs_A_User_In_And_Its_Browser_Shows_His_Jobs_Only_In_The_Session_It_Was_Given()
 		{
 			var (title, other) = await PrintTwo("sam1", "asmith");

@@ -37,8 +37,8 @@ namespace Renvolia.Tests.WES
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
 		public TcpListener XeroxDevice { get; } = new TcpListener(IPAddress.Loopback, 0);
 
-		/// <summary>The Oki device of 'oki1', which the server calls (SOAP over HTTP, at the queue's SOAP port)</summary>
-		public OkiDevice OkiDevice { get; } = new OkiDevice();
+		/// <summary>The Oki device of 'oki1' and the Sharp device of 'sharp1', which the server calls (SOAP over HTTP, at the queue's SOAP port)</summary>
+		public SoapDevice SoapDevice { get; } = new SoapDevice();
 
 		public WesServer()
 		{
@@ -49,6 +49,7 @@ namespace Renvolia.Tests.WES
 			this.Device.Start();
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			const string ip = "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>";
+			string soap = "<wes><overrides soap-port='true'/><soap-port>" + this.SoapDevice.Port + "</soap-port></wes>";
 			m_server = new ServerProcess(config =>
 			{
 				config.SelectSingleNode("config/dsp/web/server-port").InnerText = this.SecurePort.ToString();
@@ -59,8 +60,8 @@ namespace Renvolia.Tests.WES
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
-					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, "<wes><overrides soap-port='true'/><soap-port>" + this.OkiDevice.Port + "</soap-port></wes>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu") + Queue("lab2", "SIMU02", "simucard", "<queue-config><spool-sending><printer-address>127.0.0.1</printer-address><connect-timeout-ms>1000</connect-timeout-ms><raw><port>" + ((IPEndPoint) this.Device.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config>") + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon") + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
@@ -75,7 +76,7 @@ namespace Renvolia.Tests.WES
 			m_server.Dispose();
 			this.Device.Stop();
 			this.XeroxDevice.Stop();
-			this.OkiDevice.Dispose();
+			this.SoapDevice.Dispose();
 		}
 
 		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>

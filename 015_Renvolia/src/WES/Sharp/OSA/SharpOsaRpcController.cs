@@ -176,7 +176,7 @@ namespace Renvolia.WES.Sharp.OSA
 					{
 						Success = "Success",
 						nativeRedirection = false,
-						redirect = this.ActionUrl("SelfReg", "OsaWeb20", new { login, invoiceref = Queue.NetPodBoxId }),
+						redirect = this.ActionUrl("SelfReg", "OsaWeb20", new { login, DeviceId = Queue.NetPodBoxId }),
 					});
 				}
 				if (Sioux.IsWarning) Sioux.Warning($"error [{err.Code}|{err.Reason}] while performing login on queue {QueueId}");
@@ -199,7 +199,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 			#region Switch Device mode (redirect device to appropriate panel)...
 			
-			string redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+			string redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 			bool nativeRedirection = false;
 
 			if (this.Instance.ConfigNode.GetString("instance-type", "AUTH") == "NOAUTH")
@@ -258,7 +258,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 					case RedirectionMode.ALWAYSASK:
 					{
-						var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Choice", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId }) });
+						var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Choice", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId }) });
 						WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, succeded, this.Response);
 						return succeded;
 					}
@@ -273,7 +273,7 @@ namespace Renvolia.WES.Sharp.OSA
 						}
 						else
 						{
-							var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId }) });
+							var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId }) });
 							WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, succeded, this.Response);
 							return succeded;
 						}
@@ -587,7 +587,7 @@ namespace Renvolia.WES.Sharp.OSA
 			if (this.Instance.ConfigNode.GetString("instance-type", "AUTH") == "NOAUTH")
 			{
 				// this is the only case where we won't redirect to panel
-				var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId }) });
+				var succeded = WesJson(new { Success = "Success", nativeRedirection = false, redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId }) });
 				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, succeded, this.Response);
 				return succeded;
 			}
@@ -610,7 +610,7 @@ namespace Renvolia.WES.Sharp.OSA
 				{
 					case RedirectionMode.AUTOJOBS:
 					{
-						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 						bool hasJobs = await this.WesSession.UserHasJobs(this.WesSession.UserToken, this.Cancellation);
 						if (hasJobs)
 						{	/* redirect to jobs */
@@ -634,7 +634,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 					case RedirectionMode.ALWAYSASK:
 					{
-						redirect = this.ActionUrl("Choice", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+						redirect = this.ActionUrl("Choice", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 						break;
 					}
 
@@ -646,13 +646,13 @@ namespace Renvolia.WES.Sharp.OSA
 							await this.RedirectToOsaAppAsync(sessionId.Value, osaPrefs, this.Cancellation);
 							nativeRedirect = true;
 						}
-						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 						break;
 					}
 
 					case RedirectionMode.ALWAYSHOME:
 					{
-						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 
 						// navigate to home (touch) or copy (panel)
 						string screenName = (this.HasTouchScreen ? /* has touchscreen: screen is 480x640 */ "HOME" : /* is panel: screen is 480x272 */ "COPY");
@@ -663,7 +663,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 					case RedirectionMode.ALWAYSCOPY:
 					{
-						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { invoiceref = Queue.NetPodBoxId });
+						redirect = this.ActionUrl("Jobs", "OsaWeb20", new { DeviceId = Queue.NetPodBoxId });
 						await this.RedirectToNativeInterface("COPY", sessionId.Value, osaPrefs);
 						nativeRedirect = true;
 						break;

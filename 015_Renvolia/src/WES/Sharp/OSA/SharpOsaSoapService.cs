@@ -166,7 +166,7 @@ namespace Renvolia.WES.Sharp.OSA
             // Keeps the tag name so that EndResponse closes the same element. BeginResponse must
             // therefore run before EndResponse.
             this.m_resultTagName = name ?? this.ControllerContext.Action.Name;
-            this.SoapResponse.Body.BeginElementWithAttributes(this.m_resultTagName + "Response", new Dictionary<string, string> { [this.m_version] = "urn:schemas-sc-jp:mfp:osa-1-1" });
+            this.SoapResponse.Body.BeginElementWithAttributes(this.m_resultTagName + "Response", new Dictionary<string, string> { ["xmlns"] = "urn:schemas-sc-jp:mfp:osa-1-1" });
         }
 
         private void EndResponse()

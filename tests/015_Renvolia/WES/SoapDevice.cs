@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Renvolia.Tests.Watchdoc.SpoolMonitor;
+
+namespace Renvolia.Tests.WES
+{
+	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel</summary>
+	public sealed class SoapDevice : IDisposable
+	{
+		private readonly HttpListener m_listener = new HttpListener();
+
+		public int Port { get; } = ServerProcess.FreePort();
+
+		public SoapDevice()
+		{
+			m_listener.Prefixes.Add($"http://127.0.0.1:{this.Port}/");
+			m_listener.Start();
+			Task.Run(Answer);
+		}
+
+		private async Task Answer()
+		{
+			while (m_listener.IsListening)
+			{
+				HttpListenerContext context;
+				try { context = await m_listener.GetContextAsync(); }
+				catch (Exception) when (!m_listener.IsListening) { return; }
+				string request;
+				using (var reader = new StreamReader(context.Request.InputStream)) request = await reader.ReadToEndAsync();
+				// the method: the first element of the body, in its namespace
+				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
+				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><" + method.Groups[1].Value + "Response xmlns=\"" + method.Groups[2].Value + "\">"
+					+ "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId></" + method.Groups[1].Value + "Response></s:Body></s:Envelope>");
+				context.Response.ContentType = "text/xml; charset=utf-8";
+				await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+				context.Response.Close();
+			}
+		}
+
+		public void Dispose() => m_listener.Close();
+	}
+}
