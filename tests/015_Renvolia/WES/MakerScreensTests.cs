@@ -158,6 +158,23 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public async Task KM_Panel_Logs_A_User_In_From_Its_Login_Screen_On_The_Device_To_His_Jobs_And_Refuses_A_Wrong_Password()
+		{
+			var (title, other) = await PrintTwo("km1", "asmith");
+			var (status, page) = await m_server.Get("/dsp/KonicaMinolta/2.0/km1/Web/Login");
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			// the server notifies the device's authentication application (OpenAPI) of the user before it sends him to his jobs
+			var (_, body, _) = await m_server.Post("/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Success") == "/dsp/KonicaMinolta/2.0/km1/Web/Jobs", body.ToJson());
+			await Listing(() => m_server.Get(body.Get<string>("Success")), title, other);
+
+			(_, body, _) = await m_server.Post("/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+		}
+
+		[Fact]
 		public async Task Samsung_Application_Logs_A_User_In_And_Its_Browser_Shows_His_Jobs_Only_In_The_Session_It_Was_Given()
 		{
 			var (title, other) = await PrintTwo("sam1", "asmith");

@@ -8,12 +8,15 @@ using Renvolia.Tests.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel</summary>
+	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, or for KM a success and the registration of the authentication application</summary>
 	public sealed class SoapDevice : IDisposable
 	{
 		private readonly HttpListener m_listener = new HttpListener();
 
 		public int Port { get; } = ServerProcess.FreePort();
+
+		/// <summary>The name of the authentication application that the KM device holds</summary>
+		public const string AuthApplication = "WesAuth";
 
 		public SoapDevice()
 		{
@@ -31,10 +34,13 @@ namespace Renvolia.Tests.WES
 				catch (Exception) when (!m_listener.IsListening) { return; }
 				string request;
 				using (var reader = new StreamReader(context.Request.InputStream)) request = await reader.ReadToEndAsync();
-				// the method: the first element of the body, in its namespace
+				// the method: the first element of the body, in its namespace; KM's OpenAPI answers an AppReq with its AppRes
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
-				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><" + method.Groups[1].Value + "Response xmlns=\"" + method.Groups[2].Value + "\">"
-					+ "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId></" + method.Groups[1].Value + "Response></s:Body></s:Envelope>");
+				string name = method.Groups[1].Value, answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
+				string fields = name.StartsWith("AppReq")
+					? "<Result><ResultInfo>1</ResultInfo></Result><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
+					: "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId>";
+				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><m:" + answer + " xmlns:m=\"" + method.Groups[2].Value + "\">" + fields + "</m:" + answer + "></s:Body></s:Envelope>");
 				context.Response.ContentType = "text/xml; charset=utf-8";
 				await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
 				context.Response.Close();
