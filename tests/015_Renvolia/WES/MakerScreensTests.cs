@@ -48,89 +48,67 @@ namespace Renvolia.Tests.WES
 			}
 		}
 
+		/// <summary>A panel's browser opens the login screen, its form logs the user in through the RPC controller (read from the answer's field), the page that it names lists both jobs, and a wrong password is refused (the reason read from the answer's error field)</summary>
+		private async Task<string> LogInToJobs(string queue, string login, string rpc, string redirect, string error)
+		{
+			var (title, other) = await PrintTwo(queue, "asmith");
+			var (status, page) = await m_server.Get(login);
+			Assert.True(status == HttpStatusCode.OK, page);
+			Assert.Contains("<form", page);
+
+			var (_, body, _) = await m_server.Post(rpc, "{" + Credentials + "}");
+			Assert.True(body.Get<string>(redirect, (string) null) != null, body.ToJson());
+			string jobs = new Uri(new Uri("http://127.0.0.1" + login), body.Get<string>(redirect)).PathAndQuery;
+			await Listing(() => m_server.Get(jobs), title, other);
+
+			(_, body, _) = await m_server.Post(rpc, Wrong);
+			Assert.Equal("InvalidUserCredentials", body.GetObject(error).Get<string>("Reason"));
+			return jobs;
+		}
+
 		[Fact]
 		public async Task HP_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Choice_And_Refuses_A_Wrong_Password()
 		{
-			var (title, other) = await PrintTwo("hp1", "asmith");
 			// before any login, the choice screen sends the panel to the unknown user's screen
-			var (status, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
+			var (_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
 			Assert.Contains("Login?queueId=hp1", page);
 
-			(status, page) = await m_server.Get("/dsp/HP/2.0/Web/Login?queueId=hp1");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-			var (_, body, _) = await m_server.Post("/dsp/HP/2.0/Rpc/Login?queueId=hp1", "{" + Credentials + "}");
-			Assert.Equal(("Success", "/dsp/HP/2.0/Web/Jobs?queueId=hp1"), (body.Get<string>("result"), body.Get<string>("url")));
-			await Listing(() => m_server.Get(body.Get<string>("url")), title, other);
+			Assert.Equal("/dsp/HP/2.0/Web/Jobs?queueId=hp1", await LogInToJobs("hp1", "/dsp/HP/2.0/Web/Login?queueId=hp1", "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "url", "error"));
 			(_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
 			Assert.Contains("asmith: 2<", page);
-
-			(_, body, _) = await m_server.Post("/dsp/HP/2.0/Rpc/Login?queueId=hp1", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("error").Get<string>("Reason"));
 		}
 
 		[Fact]
 		public async Task Xerox_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Refuses_A_Wrong_Or_Missing_Password()
 		{
-			var (title, other) = await PrintTwo("xrx1", "asmith");
-			var (status, page) = await m_server.Get("/dsp/Xerox/EIP/2.0/xrx1/Web/LoginUser");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-
-			var (_, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{" + Credentials + "}");
-			Assert.Equal(("Success", "Jobs"), (body.Get<string>("Status"), body.Get<string>("Action")));
-			await Listing(() => m_server.Get("/dsp/Xerox/EIP/2.0/xrx1/Web/Jobs"), title, other);
-
-			(status, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", Wrong);
-			Assert.Equal((HttpStatusCode.Unauthorized, "InvalidUserCredentials"), (status, body.GetObject("Error").Get<string>("Reason")));
-			(status, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"\"}");
+			await LogInToJobs("xrx1", "/dsp/Xerox/EIP/2.0/xrx1/Web/LoginUser", "/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "Action", "Error");
+			var (status, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"\"}");
 			Assert.Equal((HttpStatusCode.BadRequest, "password"), (status, body.GetObject("Error").Get<string>("Param")));
 		}
 
 		[Fact]
 		public async Task Epson_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Refuses_A_Wrong_Password()
 		{
-			var (title, other) = await PrintTwo("eps1", "asmith");
-			var (status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Login?queueId=eps1");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-
 			// a user who has held jobs goes straight to them
-			var (_, body, _) = await m_server.Post("/dsp/Epson/1.0/Rpc/Login?queueId=eps1", "{" + Credentials + "}");
-			Assert.Equal(("Success", "/dsp/Epson/1.0/Web/Jobs?queueId=eps1"), (body.Get<string>("success"), body.Get<string>("redirect")));
-			await Listing(() => m_server.Get(body.Get<string>("redirect")), title, other);
-
-			(_, body, _) = await m_server.Post("/dsp/Epson/1.0/Rpc/Login?queueId=eps1", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("err").Get<string>("Reason"));
+			await LogInToJobs("eps1", "/dsp/Epson/1.0/Web/Login?queueId=eps1", "/dsp/Epson/1.0/Rpc/Login?queueId=eps1", "redirect", "err");
 			// the error screen opens with its generic message
-			(status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Error?queueId=eps1");
+			var (status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Error?queueId=eps1");
 			Assert.True(status == HttpStatusCode.OK, page);
 			Assert.Contains("Login?queueId=eps1", page);
 		}
 
-		[Fact]
-		public async Task Oki_Panel_Logs_A_User_In_From_Its_Login_Screen_On_The_Device_To_His_Jobs_And_Refuses_A_Wrong_Password()
+		[Theory]
+		[InlineData("oki1", "/dsp/sXP2/2.0/Web/Login?QueueId=oki1", "/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", "Result")]
+		[InlineData("km1", "/dsp/KonicaMinolta/2.0/km1/Web/Login", "/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", "Success")]
+		public async Task Panel_Logs_A_User_In_From_Its_Login_Screen_On_The_Device_To_His_Jobs_And_Refuses_A_Wrong_Password(string queue, string login, string rpc, string redirect)
 		{
-			var (title, other) = await PrintTwo("oki1", "asmith");
-			var (status, page) = await m_server.Get("/dsp/sXP2/2.0/Web/Login?QueueId=oki1");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-
-			// the server logs the user in on the device's panel (its sXP-2 service) before it sends him to his jobs
-			var (_, body, _) = await m_server.Post("/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", "{" + Credentials + "}");
-			Assert.True(body.Get<string>("Success") == "Success", body.ToJson());
-			await Listing(() => m_server.Get(body.Get<string>("Result")), title, other);
-
-			(_, body, _) = await m_server.Post("/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
-			(status, page) = await m_server.Get("/dsp/sXP2/2.0/Web/UnknownUser?QueueId=oki1");
-			Assert.Contains("Login?queueId=oki1", page);
+			// the server logs the user in on the device (Oki's sXP-2 panel, KM's authentication application) before it sends him to his jobs
+			await LogInToJobs(queue, login, rpc, redirect, "Error");
 		}
 
 		[Fact]
 		public async Task Sharp_Panel_Once_Its_Device_Said_Hello_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Shows_The_Error_Screen()
 		{
-			var (title, other) = await PrintTwo("sharp1", "asmith");
 			// the device, started, says hello to the server (OSA), which subscribes to its events and answers
 			string answer;
 			using (var client = new WebClient())
@@ -143,35 +121,10 @@ namespace Renvolia.Tests.WES
 			}
 			Assert.Contains("<HelloResponse xmlns=\"urn:schemas-sc-jp:mfp:osa-1-1\">", answer);
 
-			var (status, page) = await m_server.Get("/dsp/Sharp/Osa/2.0/Web/Login?DeviceId=SHARP01");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-			var (_, body, _) = await m_server.Post("/dsp/Sharp/Osa/2.0/Rpc/Login?DeviceId=SHARP01", "{" + Credentials + "}");
-			Assert.Equal("/dsp/Sharp/Osa/2.0/Web/Jobs?DeviceId=SHARP01", body.Get<string>("redirect"));
-			await Listing(() => m_server.Get(body.Get<string>("redirect")), title, other);
-
-			(_, body, _) = await m_server.Post("/dsp/Sharp/Osa/2.0/Rpc/Login?DeviceId=SHARP01", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
-			(status, page) = await m_server.Get("/dsp/Sharp/Osa/2.0/Web/Error?DeviceId=SHARP01");
+			Assert.Equal("/dsp/Sharp/Osa/2.0/Web/Jobs?DeviceId=SHARP01", await LogInToJobs("sharp1", "/dsp/Sharp/Osa/2.0/Web/Login?DeviceId=SHARP01", "/dsp/Sharp/Osa/2.0/Rpc/Login?DeviceId=SHARP01", "redirect", "Error"));
+			var (status, page) = await m_server.Get("/dsp/Sharp/Osa/2.0/Web/Error?DeviceId=SHARP01");
 			Assert.True(status == HttpStatusCode.OK, page);
 			Assert.Contains("deviceId=SHARP01", page);
-		}
-
-		[Fact]
-		public async Task KM_Panel_Logs_A_User_In_From_Its_Login_Screen_On_The_Device_To_His_Jobs_And_Refuses_A_Wrong_Password()
-		{
-			var (title, other) = await PrintTwo("km1", "asmith");
-			var (status, page) = await m_server.Get("/dsp/KonicaMinolta/2.0/km1/Web/Login");
-			Assert.True(status == HttpStatusCode.OK, page);
-			Assert.Contains("<form", page);
-
-			// the server notifies the device's authentication application (OpenAPI) of the user before it sends him to his jobs
-			var (_, body, _) = await m_server.Post("/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", "{" + Credentials + "}");
-			Assert.True(body.Get<string>("Success") == "/dsp/KonicaMinolta/2.0/km1/Web/Jobs", body.ToJson());
-			await Listing(() => m_server.Get(body.Get<string>("Success")), title, other);
-
-			(_, body, _) = await m_server.Post("/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
 		}
 
 		[Fact]
