@@ -48,6 +48,14 @@ namespace Renvolia.Tests.WES
 			}
 		}
 
+		/// <summary>A wrong password, refused with its reason in the answer's error field; the directory then holds the user's logins back for a tenth of a second, which is waited out for the tests that log him in next</summary>
+		private async Task Refused(string rpc, string error, string deviceId = null)
+		{
+			var (_, body, _) = await m_server.Post(rpc, Wrong, deviceId: deviceId);
+			Assert.Equal("InvalidUserCredentials", body.GetObject(error).Get<string>("Reason"));
+			await Task.Delay(200);
+		}
+
 		/// <summary>A panel's browser opens the login screen, its form logs the user in through the RPC controller (read from the answer's field), the page that it names lists both jobs, and a wrong password is refused (the reason read from the answer's error field)</summary>
 		private async Task<string> LogInToJobs(string queue, string login, string rpc, string redirect, string error)
 		{
@@ -61,8 +69,7 @@ namespace Renvolia.Tests.WES
 			string jobs = new Uri(new Uri("http://127.0.0.1" + login), body.Get<string>(redirect)).PathAndQuery;
 			await Listing(() => m_server.Get(jobs), title, other);
 
-			(_, body, _) = await m_server.Post(rpc, Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject(error).Get<string>("Reason"));
+			await Refused(rpc, error);
 			return jobs;
 		}
 
@@ -76,6 +83,22 @@ namespace Renvolia.Tests.WES
 			Assert.Equal("/dsp/HP/2.0/Web/Jobs?queueId=hp1", await LogInToJobs("hp1", "/dsp/HP/2.0/Web/Login?queueId=hp1", "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "url", "error"));
 			(_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
 			Assert.Contains("asmith: 2<", page);
+		}
+
+		[Theory]
+		[InlineData("hp1", null, "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "/dsp/HP/2.0/Web/Jobs?queueId=hp1")]
+		[InlineData("kyo1", "KYO01", "/dsp/Kyocera/HyPAS/1.0/Auth/Login", "/dsp/Kyocera/HyPAS/1.0/Web/Jobs?DeviceId=KYO01&UISessionID=")]
+		[InlineData("lxk1", "LXK01", "/dsp/Lexmark/Esf/1.0/Auth/Login", "/dsp/Lexmark/Esf/2.0/Web/Jobs?DeviceId=LXK01&UISessionID=")]
+		public async Task Jobs_Screen_Of_A_User_Who_Has_One_Held_Job_Opens_Its_Details(string queue, string device, string login, string jobs)
+		{
+			string title = "Letter " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob(queue, "jdoe", title));
+			var (_, body, _) = await m_server.Post(login, "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}", deviceId: device);
+			string session = device == null ? "" : Uri.EscapeDataString(body.GetObject("Result").Get<string>("SessionId"));
+
+			// the list sends the panel to the job's screen, in the session that it was given
+			var page = await Listing(() => m_server.Get(jobs + session), title, title);
+			Assert.Contains("rpc('Delete'", page);
 		}
 
 		[Fact]
@@ -138,8 +161,7 @@ namespace Renvolia.Tests.WES
 			// a session that the server did not give opens no screen
 			var (status, _) = await m_server.Get("/dsp/Samsung/Xoa/1.0/Web/Jobs", deviceId: "SAM01", sessionId: Guid.NewGuid().ToString());
 			Assert.Equal(HttpStatusCode.InternalServerError, status);
-			(status, body, _) = await m_server.Post("/dsp/Samsung/Xoa/1.0/Auth/Login", Wrong, deviceId: "SAM01");
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			await Refused("/dsp/Samsung/Xoa/1.0/Auth/Login", "Error", "SAM01");
 		}
 
 		[Theory]
@@ -156,8 +178,7 @@ namespace Renvolia.Tests.WES
 			string session = body.GetObject("Result").Get<string>("SessionId");
 			await Listing(() => m_server.Get(jobs + Uri.EscapeDataString(session)), title, other);
 
-			(_, body, _) = await m_server.Post(app + "/1.0/Auth/Login", Wrong, deviceId: device);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			await Refused(app + "/1.0/Auth/Login", "Error", device);
 		}
 
 		[Fact]
@@ -173,14 +194,13 @@ namespace Renvolia.Tests.WES
 			// the jobs screen gives the nonce with which its script lists the jobs
 			(status, page) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Web/Jobs?deviceId=RIC01");
 			Assert.True(status == HttpStatusCode.OK, page);
-			string nonce = Regex.Match(page, "nonce = \"([^\"]+)\"").Groups[1].Value;
+			string nonce = Regex.Match(page, "var nonce = '([^']+)'").Groups[1].Value;
 			await Listing(() => m_server.Get("/dsp/Ricoh/Sop/3.0/Rpc/Jobs?deviceId=RIC01", auth: nonce), title, other);
 			// without it, the list is refused
 			(status, _) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Rpc/Jobs?deviceId=RIC01");
 			Assert.Equal(HttpStatusCode.BadRequest, status);
 
-			(_, body, _) = await m_server.Post("/dsp/Ricoh/Sop/3.0/Rpc/Login?deviceId=RIC01", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			await Refused("/dsp/Ricoh/Sop/3.0/Rpc/Login?deviceId=RIC01", "Error");
 			(_, page) = await m_server.Get("/dsp/Ricoh/Sop/3.0/Web/ClassicalLogin?deviceId=RIC01&error=InvalidUserCredentials");
 			Assert.Contains("InvalidUserCredentials", page);
 		}
@@ -199,8 +219,7 @@ namespace Renvolia.Tests.WES
 			Assert.True(status == HttpStatusCode.OK, page);
 			await Listing(() => m_server.Get("/dsp/OpenPlatform/3.0/Rpc/Jobs?deviceId=tosh1", cookie), title, other);
 
-			(_, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", Wrong);
-			Assert.Equal("InvalidUserCredentials", body.GetObject("Error").Get<string>("Reason"));
+			await Refused("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", "Error");
 			// a workflow that the device stopped shows its reason
 			(_, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/WorkflowError?deviceId=tosh1&StatusReason=WaitNextOriginal");
 			Assert.Contains("Jobs?queueId=tosh1", page);

@@ -154,12 +154,12 @@ namespace Renvolia.WES.Kyocera
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return this.RedirectToAction("JobDetails", new { jobid = jobId, deviceid = m_deviceId, uisid= m_sessionId });
+			return this.RedirectToAction("JobDetails", new { id = jobId, deviceid = m_deviceId, UISessionId = m_sessionId });
 		}
 
 		protected override DspResult RedirectToJobs()
 		{
-			return this.RedirectToAction("Jobs", new { deviceid = m_deviceId, uisid = m_sessionId });
+			return this.RedirectToAction("Jobs", new { deviceid = m_deviceId, UISessionId = m_sessionId });
 		}
 
 		/// <summary>

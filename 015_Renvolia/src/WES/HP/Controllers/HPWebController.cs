@@ -112,7 +112,7 @@ namespace Renvolia.WES.HP.Controllers
 		/// <param name="jobId">Identifiant du job</param>
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return RedirectToAction(nameof(JobDetails), new { queueId = QueueId, jobId = jobId });
+			return RedirectToAction(nameof(JobDetails), new { queueId = QueueId, id = jobId });
 		}
 
 		///<summary>Redirige vers la page de liste des jobs</summary>

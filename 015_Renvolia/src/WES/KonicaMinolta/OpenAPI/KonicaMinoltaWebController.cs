@@ -98,7 +98,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return RedirectToAction("JobDetails", new { queueId = this.QueueId, jobId = jobId });
+			return RedirectToAction("JobDetails", new { queueId = this.QueueId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()

@@ -130,7 +130,7 @@ namespace Renvolia.WES.Oki.sXP2
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return RedirectToAction("JobDetails", new { QueueId = this.QueueId, JobId = jobId });
+			return RedirectToAction("JobDetails", new { QueueId = this.QueueId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()

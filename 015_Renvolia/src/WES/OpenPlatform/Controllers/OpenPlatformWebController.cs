@@ -117,7 +117,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return RedirectToAction("JobDetails", new { queueId = this.QueueId, jobId });
+			return RedirectToAction("JobDetails", new { queueId = this.QueueId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()

@@ -115,7 +115,7 @@ namespace Renvolia.WES.Sharp.OSA
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
 			// m_osaSession is set by GetSessionHandler, so this needs OnBeforeAction to have run.
-			return RedirectToAction(nameof(JobDetails), new { DeviceId = this.m_osaSession.OsaDevice.DeviceId, JobId = jobId });
+			return RedirectToAction(nameof(JobDetails), new { DeviceId = this.m_osaSession.OsaDevice.DeviceId, id = jobId });
 		}
 		/// <summary>
 		/// Redirects to jobs.

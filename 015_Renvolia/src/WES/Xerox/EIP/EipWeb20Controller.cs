@@ -108,7 +108,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 		protected override DspResult RedirectToJobDetails(string jobId)
 		{
-			return RedirectToAction(nameof(JobDetails), new { queueId = this.QueueId, jobId = jobId });
+			return RedirectToAction(nameof(JobDetails), new { queueId = this.QueueId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()

@@ -216,12 +216,12 @@ namespace Renvolia.WES.Lexmark.cSF.Controllers
 		{
 			// The redirect carries the box id and the panel session id captured in
 			// GetSessionHandler.
-			return RedirectToAction(nameof(LexmarkCsfWebController.JobDetails), new { boxId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId, jobId = jobId });
+			return RedirectToAction(nameof(LexmarkCsfWebController.JobDetails), new { DeviceId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()
 		{
-			return RedirectToAction(nameof(LexmarkCsfWebController.Jobs), new { boxId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId });
+			return RedirectToAction(nameof(LexmarkCsfWebController.Jobs), new { DeviceId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId });
 		}
 
 	}
