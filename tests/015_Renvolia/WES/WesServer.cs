@@ -37,6 +37,9 @@ namespace Renvolia.Tests.WES
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
 		public TcpListener XeroxDevice { get; } = new TcpListener(IPAddress.Loopback, 0);
 
+		/// <summary>The Oki device of 'oki1', the Sharp device of 'sharp1' and the KM device of 'km1', which the server calls (SOAP over HTTP, at the queue's or the profile's SOAP port)</summary>
+		public SoapDevice SoapDevice { get; } = new SoapDevice();
+
 		public WesServer()
 		{
 			this.XeroxDevice.Start();
@@ -45,6 +48,8 @@ namespace Renvolia.Tests.WES
 			File.WriteAllText(badges, "04A1B2C3=asmith\n");
 			this.Device.Start();
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password><puk>778899</puk></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
+			const string ip = "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>";
+			string soap = "<wes><overrides soap-port='true'/><soap-port>" + this.SoapDevice.Port + "</soap-port></wes>";
 			m_server = new ServerProcess(config =>
 			{
 				config.SelectSingleNode("config/dsp/web/server-port").InnerText = this.SecurePort.ToString();
@@ -56,22 +61,23 @@ namespace Renvolia.Tests.WES
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
-					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("km", "WesKMOpenAPI").Replace("</auth>", "</auth><device><ssl-soap>false</ssl-soap><port>" + this.SoapDevice.Port + "</port></device>") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
 
 		private static string Instance(string id, string type) => "<instance id='" + id + "' type='" + type + "' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth></instance>";
 
-		private static string Queue(string id, string boxId, string profile, string more = "") => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>" + more
-			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile></netpod></queue>";
+		private static string Queue(string id, string boxId, string profile, string more = "", string netpod = "") => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>" + more
+			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile>" + netpod + "</netpod></queue>";
 
 		public void Dispose()
 		{
 			m_server.Dispose();
 			this.Device.Stop();
 			this.XeroxDevice.Stop();
+			this.SoapDevice.Dispose();
 		}
 
 		/// <summary>What a release sends to the device: the bytes of the next connection that it accepts</summary>
@@ -131,8 +137,8 @@ namespace Renvolia.Tests.WES
 	{
 		public abstract int Port { get; }
 
-		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device and session headers, and reads the status and the body</summary>
-		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null)
+		/// <summary>Gets a page or an RPC answer as a device does, with the session's cookie or its device, session and nonce headers, and reads the status and the body</summary>
+		public async Task<(HttpStatusCode Status, string Body)> Get(string path, string cookie = null, string deviceId = null, string sessionId = null, string auth = null)
 		{
 			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
 			// a page that fails closes its connection
@@ -140,6 +146,7 @@ namespace Renvolia.Tests.WES
 			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
 			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
 			if (sessionId != null) request.Headers["X-WES-SessionID"] = sessionId;
+			if (auth != null) request.Headers["X-WD-AUTH"] = auth;
 			HttpWebResponse response;
 			try { response = (HttpWebResponse) await request.GetResponseAsync(); }
 			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse) e.Response; }

@@ -166,7 +166,7 @@ namespace Renvolia.WES.Lexmark.cSF.Controllers
 		public DspResult IconSDK4()
 		{
 			Assembly currentAssembly = typeof(LexmarkCsfWebController).Assembly;
-			string resourceName = "Renvolia.Watchdoc.SpoolMonitor.WES.Lexmark.cSF.SiteRoot.V20.Content.Images." + Renvolia.Oem.Wes.Lexmark.CsfImagePrefix + "-128-W-Small.png";
+			string resourceName = "Renvolia.Watchdoc.SpoolMonitor.WES.Lexmark.cSF.SiteRoot.Content.V20.Images." + Renvolia.Oem.Wes.Lexmark.CsfImagePrefix + "-128-W-Small.png";
 
 			using (Stream stream = currentAssembly.GetManifestResourceStream(resourceName))
 			{
@@ -216,12 +216,12 @@ namespace Renvolia.WES.Lexmark.cSF.Controllers
 		{
 			// The redirect carries the box id and the panel session id captured in
 			// GetSessionHandler.
-			return RedirectToAction(nameof(LexmarkCsfWebController.JobDetails), new { boxId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId, jobId = jobId });
+			return RedirectToAction(nameof(LexmarkCsfWebController.JobDetails), new { DeviceId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId, id = jobId });
 		}
 
 		protected override DspResult RedirectToJobs()
 		{
-			return RedirectToAction(nameof(LexmarkCsfWebController.Jobs), new { boxId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId });
+			return RedirectToAction(nameof(LexmarkCsfWebController.Jobs), new { DeviceId = Queue.NetPodBoxId, sid = m_csfSession.CurrentSessionId });
 		}
 
 	}
