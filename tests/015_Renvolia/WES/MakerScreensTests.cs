@@ -38,10 +38,10 @@ namespace Renvolia.Tests.WES
 		private const string Wrong = "{\"Mode\":\"loginpwd\",\"Login\":\"asmith\",\"Password\":\"guess\",\"Domain\":null}";
 
 		[Fact]
-		public async Task Makers_Content_Roots_Serve_The_Files_That_Their_Bundles_And_Apps_Name()
+		public async Task Content_Roots_Serve_The_Files_That_The_Bundles_And_Apps_Name()
 		{
-			// a bundle of each maker's own files (their style sheets and scripts), and the icons of Lexmark's app
-			foreach (var path in new[] { "/dsp/HP/Bundles/wj15/Jobs.css", "/dsp/Sharp/Osa/Bundles/Choice_svga.css", "/dsp/Xerox/EIP/Bundles/10inch_30.css", "/dsp/KonicaMinolta/Bundles/JobDetails_webkit-full.css", "/dsp/Kyocera/HyPAS/Bundles/JobDetails_480x272.css", "/dsp/Lexmark/Esf/Bundles/A10_30.css", "/dsp/Epson/Bundles/ErrorSS.css", "/dsp/OpenPlatform/Bundles/wvga1-Choice.css", "/dsp/Samsung/Xoa/Bundles/JobDetails-svga.css", "/dsp/Brother/Bundles/JobDetails.js", "/dsp/Ricoh/Sop/Bundles/RicohDapi.js", "/dsp/sXP2/Bundles/Choice.css", "/dsp/Lexmark/Esf/3.0/Web/App/LXK01/AppData/IconSDK5", "/dsp/Lexmark/Esf/2.0/Web/App/LXK01/AppData/IconSDK4" })
+			// a bundle of each maker's own files (their style sheets and scripts), and the icons of Lexmark's app; bundles of the shared roots' files (WES.Web: 2.0 tools, 3.0 common and scan scripts and style sheets) in a maker's and the simulators' applications
+			foreach (var path in new[] { "/dsp/HP/Bundles/Jobs.js", "/dsp/HP/Bundles/Jobs_30.js", "/dsp/HP/Bundles/Scan_30.css", "/dsp/Simulator/Bundles/Jobs.js", "/dsp/WES30/Simulator/Bundles/Scan.js", "/dsp/HP/Bundles/wj15/Jobs.css", "/dsp/Sharp/Osa/Bundles/Choice_svga.css", "/dsp/Xerox/EIP/Bundles/10inch_30.css", "/dsp/KonicaMinolta/Bundles/JobDetails_webkit-full.css", "/dsp/Kyocera/HyPAS/Bundles/JobDetails_480x272.css", "/dsp/Lexmark/Esf/Bundles/A10_30.css", "/dsp/Epson/Bundles/ErrorSS.css", "/dsp/OpenPlatform/Bundles/wvga1-Choice.css", "/dsp/Samsung/Xoa/Bundles/JobDetails-svga.css", "/dsp/Brother/Bundles/JobDetails.js", "/dsp/Ricoh/Sop/Bundles/RicohDapi.js", "/dsp/sXP2/Bundles/Choice.css", "/dsp/Lexmark/Esf/3.0/Web/App/LXK01/AppData/IconSDK5", "/dsp/Lexmark/Esf/2.0/Web/App/LXK01/AppData/IconSDK4" })
 			{
 				var (status, body) = await m_server.Get(path);
 				Assert.True(status == HttpStatusCode.OK, path + " " + body);
@@ -76,9 +76,10 @@ namespace Renvolia.Tests.WES
 		[Fact]
 		public async Task HP_Panel_Logs_A_User_In_From_Its_Login_Screen_To_His_Jobs_And_Choice_And_Refuses_A_Wrong_Password()
 		{
-			// before any login, the choice screen sends the panel to the unknown user's screen
+			// before any login, the choice screen sends the panel to the unknown user's screen, whose message the pack of the 2.0 screens (wes) gives
 			var (_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
 			Assert.Contains("Login?queueId=hp1", page);
+			Assert.Contains("Utilisateur inconnu", page);
 
 			Assert.Equal("/dsp/HP/2.0/Web/Jobs?queueId=hp1", await LogInToJobs("hp1", "/dsp/HP/2.0/Web/Login?queueId=hp1", "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "url", "error"));
 			(_, page) = await m_server.Get("/dsp/HP/2.0/Web/Choice?queueId=hp1");
