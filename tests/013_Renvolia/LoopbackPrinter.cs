@@ -1,30 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
+using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Networking.Snmp;
 
 namespace Renvolia.Tests.Monitoring.NetMon
 {
-	/// <summary>The SNMP agent of a printer on a loopback address of its own, port 161 (the port that a queue's SNMP settings give): it answers Get and GetNext (SNMPv1) from its objects, "no such name" past them</summary>
-	internal sealed class LoopbackPrinter : IDisposable
+	/// <summary>A printer on a loopback address of its own, port 161 (the port that a queue's SNMP settings give): the SNMP agent of the scan tests (SnmpAgent), answering from a walk of its objects</summary>
+	internal static class LoopbackPrinter
 	{
 		// Printer MIB (RFC 3805) and Host Resources MIB (RFC 2790) objects
 		public const string DeviceStatus = "1.3.6.1.2.1.25.3.2.1.5.1", PrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1", ErrorState = "1.3.6.1.2.1.25.3.5.1.2.1", AlertCount = "1.3.6.1.2.1.43.5.1.1.19.1";
 
-		private readonly UdpClient m_udp;
-		private readonly List<SnmpDataBlock> m_objects;
-
-		public string Address { get; }
-
-		public LoopbackPrinter(string address, IEnumerable<SnmpDataBlock> objects)
+		public static SnmpAgent Start(string address, IEnumerable<SnmpDataBlock> objects)
 		{
-			this.Address = address;
-			m_objects = objects.OrderBy(block => block.Oid).ToList();
-			m_udp = new UdpClient(new IPEndPoint(IPAddress.Parse(address), 161));
-			Task.Run(Serve);
+			string root = SnmpWalkTests.WriteWalk(objects.OrderBy(block => block.Oid).ToArray());
+			return new SnmpAgent(IPAddress.Parse(address), Path.Combine(root, "127.0.0.1", FakeNetwork.WalkFile));
 		}
 
 		/// <summary>A printer of one black and one cyan toner (levels in percent), one tray and one output bin, whose device, printer and error states and alerts (code, severity, group, description) are given</summary>
@@ -57,32 +50,5 @@ namespace Renvolia.Tests.Monitoring.NetMon
 			}
 			return objects;
 		}
-
-		private async Task Serve()
-		{
-			while (true)
-			{
-				UdpReceiveResult received;
-				try { received = await m_udp.ReceiveAsync(); }
-				catch (Exception e) when (e is ObjectDisposedException || e is SocketException) { return; }
-
-				var request = SnmpPacket.Parse(received.Buffer, 0, received.Buffer.Length);
-				var answers = new ISnmpDataBlock[request.DataBlocks.Length];
-				int missing = 0;
-				for (int i = 0; i < answers.Length && missing == 0; i++)
-				{
-					var oid = request.DataBlocks[i].Oid;
-					answers[i] = request.Request == PduType.GetNext ? m_objects.FirstOrDefault(block => block.Oid.CompareTo(oid) > 0) : m_objects.FirstOrDefault(block => block.Oid == oid);
-					if (answers[i] == null) missing = i + 1;
-				}
-				var response = missing == 0
-					? SnmpPacket.CreateResponsePacket(request.Community, request.PacketId, SnmpError.noError, 0, answers)
-					: SnmpPacket.CreateResponsePacket(request.Community, request.PacketId, SnmpError.noSuchName, missing, request.DataBlocks);
-				var bytes = response.Forge(null).GetBytes();
-				await m_udp.SendAsync(bytes, bytes.Length, received.RemoteEndPoint);
-			}
-		}
-
-		public void Dispose() => m_udp.Close();
 	}
 }

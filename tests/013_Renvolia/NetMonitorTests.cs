@@ -64,9 +64,9 @@ namespace Renvolia.Tests.Monitoring.NetMon
 			var wml = WmlMessages.CurrentApplication.GetLanguagePack(null, false);
 
 			// a paper jam: the device is down, the printer tells it jammed, its alert is critical; cyan is low on another one, whose alert warns; the third is fine
-			m_started.Add(new LoopbackPrinter(m_subnet + "1", LoopbackPrinter.Objects("Hall", 5, 1, 0x04, 80, 70, ((int) PrtAlertCodeTC.Jam, 3, 13, "Paper jam in tray 1"))));
-			m_started.Add(new LoopbackPrinter(m_subnet + "2", LoopbackPrinter.Objects("Lab", 3, 3, 0x20, 60, 4, ((int) PrtAlertCodeTC.MarkerTonerAlmostEmpty, 4, 11, "Cyan toner low"))));
-			m_started.Add(new LoopbackPrinter(m_subnet + "3", LoopbackPrinter.Objects("Desk", 2, 3, 0x00, 90, 85)));
+			m_started.Add(LoopbackPrinter.Start(m_subnet + "1", LoopbackPrinter.Objects("Hall", 5, 1, 0x04, 80, 70, ((int) PrtAlertCodeTC.Jam, 3, 13, "Paper jam in tray 1"))));
+			m_started.Add(LoopbackPrinter.Start(m_subnet + "2", LoopbackPrinter.Objects("Lab", 3, 3, 0x20, 60, 4, ((int) PrtAlertCodeTC.MarkerTonerAlmostEmpty, 4, 11, "Cyan toner low"))));
+			m_started.Add(LoopbackPrinter.Start(m_subnet + "3", LoopbackPrinter.Objects("Desk", 2, 3, 0x00, 90, 85)));
 			var devices = new[] { new Device(), new Device(), new Device(), new Device() };
 			var jam = Monitor("JAM", m_subnet + "1", devices[0]);
 			var mute = Monitor("MUTE", m_subnet + "4", devices[3]);
