@@ -213,11 +213,16 @@ namespace Renvolia.Tests.WES
 			var (status, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/ClassicalLogin?deviceId=tosh1");
 			Assert.True(status == HttpStatusCode.OK, page);
 			Assert.Contains("<form", page);
+			// its banner (blank art)
+			Assert.Equal(HttpStatusCode.OK, (await m_server.Get(Regex.Match(page, "<img src=\"([^\"]+)\"").Groups[1].Value)).Status);
 
+			// the login leads to a page that opens, and the choice sends the user of the session to his jobs' screen
 			var (_, body, cookie) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", "{" + Credentials + "}");
 			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
-			(status, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/Jobs?deviceId=tosh1", cookie);
+			(status, page) = await m_server.Get(body.Get<string>("ActionParam"), cookie);
 			Assert.True(status == HttpStatusCode.OK, page);
+			(status, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/Choice?deviceId=tosh1", cookie);
+			Assert.True(status == HttpStatusCode.OK && page.Contains("rpc(\"Jobs\""), page);
 			await Listing(() => m_server.Get("/dsp/OpenPlatform/3.0/Rpc/Jobs?deviceId=tosh1", cookie), title, other);
 
 			await Refused("/dsp/OpenPlatform/3.0/Rpc/Login?deviceId=tosh1", "Error");

@@ -269,7 +269,7 @@ namespace Renvolia.WES.OpenPlatform
 				if (envSettings.URLList != null)
 				{
 					// Any UI version other than "V3" maps to the 2.0 web action.
-					string controllerAction = wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb30", new { queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb20", new { queueId });
+					string controllerAction = wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb30", new { deviceId = queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb20", new { queueId });
 					var currentAppUri = KTL.FormatHttpUrl(serverAddress, ssl, port, controllerAction);
 					apps.AddRange(envSettings.URLList.Where(app => app.Address != currentAppUri));
 				}

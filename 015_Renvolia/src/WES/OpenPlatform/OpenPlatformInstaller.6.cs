@@ -27,7 +27,7 @@ namespace Renvolia.WES.OpenPlatform
 		{
 			// Only the exact value "V3" selects the 3.0 controller. Any other value, including
 			// null, falls back to 2.0.
-			var url = wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb30", new { queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb20", new { queueId });
+			var url = wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb30", new { deviceId = queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Choice", "OpenPlatformWeb20", new { queueId });
 			var homePage = KTL.FormatHttpUrl(serverAddress, ssl, port, url);
 
 			errMsg = null;
@@ -67,7 +67,7 @@ namespace Renvolia.WES.OpenPlatform
 			// if the device is configured to support MDS, sets the bootup URL at login
 			if (isMds)
 			{
-				envSettings.BootupURL = KTL.FormatHttpUrl(serverAddress, ssl, port, wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb30", new { queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb20", new { queueId }));
+				envSettings.BootupURL = KTL.FormatHttpUrl(serverAddress, ssl, port, wesUIVersion == "V3" ? OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb30", new { deviceId = queueId }) : OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb20", new { queueId }));
 			}
 
 			// Add WD site to whitelist

@@ -108,7 +108,7 @@ namespace Renvolia.WES.OpenPlatform
 		/// </summary>
 		protected override object GetRoutingParams()
 		{
-			return new { id = WesSession?.QueueId };
+			return new { deviceId = WesSession?.QueueId };
 		}
 
 		#endregion
@@ -214,7 +214,7 @@ namespace Renvolia.WES.OpenPlatform
 				{
 					Success = true,
 					Action = RpcAction.Redirect,
-					ActionParam = ActionUrl("SelfregDone", "OpenPlatformWeb30", new { id = this.WesSession.Queue.Id }),
+					ActionParam = ActionUrl("SelfregDone", "OpenPlatformWeb30", new { deviceId = this.WesSession.Queue.Id }),
 					SetHeaders = new List<HttpHeader> {
 						new HttpHeader("Set-Cookie", "WESAuth=" + WesSession.GenerateNonceToken(this.UserToken.Domain, this.UserToken.Name) + "; Expires=" + HttpParser.ToRfc1123Date(DateTimeOffset.UtcNow + TimeSpan.FromHours(2)))
 					}
@@ -262,7 +262,7 @@ namespace Renvolia.WES.OpenPlatform
 						var endPoint = this.Watchdoc.HttpServer.EndPoints.FirstOrDefault(ep => ep.Secure == secure)
 							?? this.Watchdoc.HttpServer.EndPoints.First();
 
-						var action = ActionUrl("Jobs", "OpenPlatformWeb30", new { id = WesSession.Queue.Id });
+						var action = ActionUrl("Jobs", "OpenPlatformWeb30", new { deviceId = WesSession.Queue.Id });
 						var url = $@"{(endPoint.Secure ? "https://" : "http://")}{WesSession.WesInstance.ServerAddress}:{endPoint.PublicPort}{action}";
 						_ = Task.Delay(TimeSpan.FromMilliseconds(600), this.Cancellation)
 							.ContinueWith(t => ChangeBrowserUrl(url, (OpenPlatformSessionHandler)WesSession, CancellationToken.None));
@@ -309,7 +309,7 @@ namespace Renvolia.WES.OpenPlatform
 				await RedirectToNativeScreen(RedirectionMode.ALWAYSHOME, (OpenPlatformSessionHandler) WesSession, this.Cancellation);
 			else
 			{// untoken home request, need to redirect.
-				var uri = OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb30", new { id = QueueId });
+				var uri = OpenPlatformHelper.MvcApp.GenerateActionUrl("Login", "OpenPlatformWeb30", new { deviceId = QueueId });
 
 				var secure = WesSession.WesInstance.ConfigNode.GetBoolean("device/ssl/web-ui", true);
 
@@ -375,7 +375,7 @@ namespace Renvolia.WES.OpenPlatform
 			// replaces the previous cookie with a renewed one
 			this.Response.Headers.Add(new HttpHeader("Set-Cookie", "WESAuth=" + WesSession.GenerateNonceToken(this.UserToken.Domain, this.UserToken.Name) + "; Expires=" + HttpParser.ToRfc1123Date(DateTimeOffset.UtcNow + TimeSpan.FromHours(2))));
 
-			return Json(new { redirect = this.ActionUrl("PostLoginRedirect", new { id = this.QueueId }) });
+			return Json(new { redirect = this.ActionUrl("PostLoginRedirect", new { deviceId = this.QueueId }) });
 		}
 
 		[HttpGet]
@@ -428,9 +428,9 @@ namespace Renvolia.WES.OpenPlatform
 
 						// build the option url
 						var renderUrl = string.Format("http{0}://{1}:{2}", endPoint.Secure ? "s" : "", this.Instance.ServerAddress, endPoint.PublicPort);
-						// MDS mode uses the OpenPlatformWeb30 Jobs action keyed by id. Otherwise
+						// MDS mode uses the OpenPlatformWeb30 Jobs action keyed by deviceId. Otherwise
 						// it uses OpenPlatformWeb20 with a QueueId route value.
-						var action = session.IsMDSMode ? this.ActionUrl("Jobs", "OpenPlatformWeb30", new { id = QueueId }) : this.ActionUrl("Jobs", "OpenPlatformWeb20", new { QueueId });
+						var action = session.IsMDSMode ? this.ActionUrl("Jobs", "OpenPlatformWeb30", new { deviceId = QueueId }) : this.ActionUrl("Jobs", "OpenPlatformWeb20", new { QueueId });
 
 						var resp = await session.OpenPlatformDevice.ChangeBrowserUrl(renderUrl + action, WesSession.Logger, this.Cancellation);
 						if (!resp.HasFailed)

@@ -85,7 +85,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 						// The UI v3 and v2 controllers spell the self-registration action
 						// differently ("Selfreg" and "SelfReg").
 						string path = this.WesSession.WesInstance.IsUiV3
-							? ActionUrl("Selfreg", "OpenPlatformWeb30", new { CardId = cardNumber, QueueId = this.WesSession.QueueId })
+							? ActionUrl("Selfreg", "OpenPlatformWeb30", new { CardId = cardNumber, deviceId = this.WesSession.QueueId })
 							: ActionUrl("SelfReg", "OpenPlatformWeb20", new { CardId = cardNumber, QueueId = this.WesSession.QueueId });
 
 						var result = await this.WesSession.OpenPlatformDevice.ChangeBrowserUrl(serverAddress+path, this.WesSession.Logger, this.Cancellation);
@@ -120,7 +120,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				// Only MDS mode passes the user token, through the SetCookie page. Otherwise the
 				// browser goes straight to the job list.
 				string redirectUrl = this.WesSession.IsMDSMode
-					? ActionUrl(nameof(OpenPlatformWebController30.SetCookie), "OpenPlatformWeb30", new { QueueId, WatchdocAuthToken = userAuthToken })
+					? ActionUrl(nameof(OpenPlatformWebController30.SetCookie), "OpenPlatformWeb30", new { deviceId = QueueId, WatchdocAuthToken = userAuthToken })
 					: ActionUrl(nameof(OpenPlatformWebController.Jobs), "OpenPlatformWeb20", new { QueueId });
 
 				// Only an ERR_EBS_DEVICE_BUSY fault counts as an attempt and is retried, 500 ms

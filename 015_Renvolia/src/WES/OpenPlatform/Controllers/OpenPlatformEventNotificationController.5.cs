@@ -38,10 +38,9 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
             if (workflowName == "Print" && suspendedJob.ShouldNotifyImmediatly)
             {
-                // The UI v3 route takes the queue as "queueId" and the older route as "id", so the
-                // two parameter names must stay distinct.
+                // The UI v3 route takes the queue as "deviceId", as its web controller reads it.
                 string relativeUrl = WesSession.WesInstance.IsUiV3
-                    ? OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb30", new { reason = workflowStatusReason, queueId = WesSession.QueueId })
+                    ? OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb30", new { reason = workflowStatusReason, deviceId = WesSession.QueueId })
                     : OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb20", new { reason = workflowStatusReason, id = WesSession.QueueId });
                 // A missing setting counts as secure.
                 bool secure = WesSession.WesInstance.ConfigNode.GetBoolean("device/ssl/web-ui", true);

@@ -145,21 +145,21 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                 if (!string.IsNullOrWhiteSpace(selfregSession.SelfRegCardId))
                 {
                     //In this case redirect to the same selfreg page (for TASKalfa, which has no additional card reader)
-                    var result = RedirectToAction("Selfreg", new { QueueId, cardId = selfregSession.SelfRegCardId });
+                    var result = RedirectToAction("Selfreg", new { deviceId = QueueId, cardId = selfregSession.SelfRegCardId });
                     WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
                     return result;
                 }
                 else
                 {
                     //landing on dedicated Selfreg Return page with the Authentication button
-                    var result = RedirectToAction("SelfregDone", new { QueueId });
+                    var result = RedirectToAction("SelfregDone", new { deviceId = QueueId });
                     WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
                     return result;
                 }
             }
             else
             {
-                        var result = RedirectToAction("Jobs", new { QueueId });
+                        var result = RedirectToAction("Jobs", new { deviceId = QueueId });
                         WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
                         return result;
             }
@@ -199,9 +199,9 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
             protected override DspResult RedirectToLogin()
         {
-            // The queue id is passed as the "Id" route value so the login page stays on the same
-            // queue.
-            return RedirectToAction("Login", new { WesSession.Queue.Id });
+            // The queue id is passed as the "deviceId" route value, as GetSessionHandler reads it,
+            // so the login page stays on the same queue.
+            return RedirectToAction("Login", new { deviceId = WesSession.Queue.Id });
         }
     }
 }
