@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>The screens that the makers' devices load from the server, as their browsers ask for them: the login screen, the held jobs of a user who printed two, and the refusal of a wrong password</summary>
+	/// <summary>The screens that the makers' devices load from the server, as their browsers ask for them: the login screen, the held jobs of a user who printed two, released or deleted from their details, and the refusal of a wrong password</summary>
 	[Collection(WesServer.Collection)]
 	public class MakerScreensTests
 	{
@@ -70,6 +70,8 @@ namespace Renvolia.Tests.WES
 			await Listing(() => m_server.Get(jobs), title, other);
 
 			await Refused(rpc, error);
+			// the login screen's script shows the refusal, read under the name that the answer gives it
+			Assert.Matches(@"\." + error + @"\b", page);
 			return jobs;
 		}
 
@@ -100,6 +102,8 @@ namespace Renvolia.Tests.WES
 			// the list sends the panel to the job's screen, in the session that it was given
 			var page = await Listing(() => m_server.Get(jobs + session), title, title);
 			Assert.Contains("rpc('Delete'", page);
+			// its Print posts the body that the maker's RPC controller (WesWebRpcV2Controller) reads: the job's id as a key
+			Assert.Matches("rpc\\('Print', \\{ '[^']+': \\[\\] \\}", page);
 		}
 
 		[Fact]
@@ -119,6 +123,34 @@ namespace Renvolia.Tests.WES
 			var (status, page) = await m_server.Get("/dsp/Epson/1.0/Web/Error?queueId=eps1");
 			Assert.True(status == HttpStatusCode.OK, page);
 			Assert.Contains("Login?queueId=eps1", page);
+		}
+
+		[Theory]
+		[InlineData("hp2", "/dsp/HP/2.0/Rpc/", "url")]
+		[InlineData("eps1", "/dsp/Epson/1.0/Rpc/", "redirect")]
+		public async Task Panel_Releases_From_Its_Details_Screen_One_Of_The_Two_Held_Jobs_Of_A_User_To_The_Printer_Once_And_Deletes_The_Other(string queue, string rpc, string redirect)
+		{
+			var (title, other) = await PrintTwo(queue, "asmith");
+			var (_, body, _) = await m_server.Post(rpc + "Login?queueId=" + queue, "{" + Credentials + "}");
+			string url = body.Get<string>(redirect), jobs = await Listing(() => m_server.Get(url), title, other);
+
+			// the job's details, whose Print posts the body that the maker's RPC controller reads: the job's id as a key, with its modifications
+			var (_, page) = await m_server.Get(WebUtility.HtmlDecode(Regex.Match(jobs, "<a href=\"([^\"]*)\">" + title + "<").Groups[1].Value));
+			Assert.Contains("<dd>" + title + "</dd>", page);
+			string print = rpc + "Print?queueId=" + queue, release = "{\"" + Regex.Match(page, "return rpc\\('Print', \\{ '([^']*)': \\[\\] \\}").Groups[1].Value + "\":[]}";
+			var (status, result, _) = await m_server.Post(print, release);
+			Assert.True(status == HttpStatusCode.OK && result.Get<int>("TotalJobsCount") == 1, result.ToJson());
+			Assert.Contains("showpage", await m_server.Sent());
+			// tapped again once it has left the held jobs: nothing more is printed
+			for (int i = 0; i < 50 && page.Contains(">" + title + "<"); i++, await Task.Delay(200)) (_, page) = await m_server.Get(url);
+			(_, result, _) = await m_server.Post(print, release);
+			Assert.Equal(0, result.Get<int>("TotalJobsCount"));
+			Assert.False(m_server.Device.Pending());
+
+			// the other one, deleted from its details
+			(_, page) = await m_server.Get(WebUtility.HtmlDecode(Regex.Match(jobs, "<a href=\"([^\"]*)\">" + other + "<").Groups[1].Value));
+			(_, result, _) = await m_server.Post(rpc + "Delete?queueId=" + queue, "{\"Ids\":[\"" + Regex.Match(page, "return rpc\\('Delete', \\{ Ids: \\['([^']*)'\\] \\}").Groups[1].Value + "\"]}");
+			Assert.Equal("Success", result.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
 		}
 
 		[Theory]
