@@ -31,7 +31,7 @@ namespace Renvolia.Tests.WES
 
 		public int SecurePort { get; } = ServerProcess.FreePort();
 
-		/// <summary>The device of 'lab1', 'lab2' and 'canon1', to which their queues send released jobs (raw): a loopback listener</summary>
+		/// <summary>The device of 'lab1', 'lab2', 'canon1' and 'sam1', to which their queues send released jobs (raw): a loopback listener</summary>
 		public TcpListener Device { get; } = new TcpListener(IPAddress.Loopback, 0);
 
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
@@ -62,7 +62,7 @@ namespace Renvolia.Tests.WES
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
 					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("km", "WesKMOpenAPI").Replace("</auth>", "</auth><device><ssl-soap>false</ssl-soap><port>" + this.SoapDevice.Port + "</port></device>") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("eps1", "EPS01", "epson", ip) + Queue("sam1", "SAM01", "samsung", ip + device) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}

@@ -121,13 +121,13 @@ namespace Renvolia.WES.Samsung.XOA
 		{
 			// Device, session and domain are repeated in the query so the target page keeps the
 			// same context.
-			return RedirectToAction("JobDetails", new { id = jobId, deviceId = Queue.NetPodBoxId, sessionId = m_xoaSession.CurrentSessionId, domain = base.Request.Params["Domain"] });
+			return RedirectToAction("JobDetails", new { id = jobId, deviceId = Queue.NetPodBoxId, UISessionID = m_xoaSession.CurrentSessionId, domain = base.Request.Params["Domain"] });
 		}
 
 		/// <summary>Redirige vers la page des jobs</summary>
 		protected override DspResult RedirectToJobs()
 		{
-			return RedirectToAction("Jobs", new { deviceId = Queue.NetPodBoxId, sessionId = m_xoaSession.CurrentSessionId, domain = base.Request.Params["Domain"] });
+			return RedirectToAction("Jobs", new { deviceId = Queue.NetPodBoxId, UISessionID = m_xoaSession.CurrentSessionId, domain = base.Request.Params["Domain"] });
 		}
 
 		/// <summary>
