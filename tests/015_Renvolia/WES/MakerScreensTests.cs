@@ -153,6 +153,31 @@ namespace Renvolia.Tests.WES
 			Assert.Equal("Success", result.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
 		}
 
+		/// <summary>The edit screen of the job of that title, opened from the jobs screen (or the details to which it sends a user who has one job), and the Edit of the RPC controller to which it posts, naming the job by its id</summary>
+		public static async Task<string> EditOf(WesServerBase server, string jobs, string title, string rpc)
+		{
+			var (_, page) = await server.Get(WebUtility.HtmlDecode(Regex.Match(jobs, title + "<.*?<a href=\"([^\"]*)\">JobEdit<", RegexOptions.Singleline).Groups[1].Value));
+			Assert.Contains("return rpc('Edit?id=' + encodeURIComponent('", page);
+			return rpc + "Edit?id=" + Uri.EscapeDataString(Regex.Match(page, "rpc\\('Edit\\?id=' \\+ encodeURIComponent\\('([^']*)'\\), \\{ Ids: ").Groups[1].Value) + "&";
+		}
+
+		[Fact]
+		public async Task HP_Panel_Edit_Screen_Refuses_A_Page_That_The_Job_Lacks_Then_Deletes_One_Of_Its_Two_Pages_And_Releases_It_To_The_Printer()
+		{
+			string title = "Slides " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("hp2", "asmith", title, 2));
+			var (_, body, _) = await m_server.Post("/dsp/HP/2.0/Rpc/Login?queueId=hp2", "{" + Credentials + "}");
+			string edit = await EditOf(m_server, await Listing(() => m_server.Get(body.Get<string>("url")), title, title), title, "/dsp/HP/2.0/Rpc/") + "queueId=hp2";
+
+			// pages count from 0: a third one is refused, and the job stays held
+			var (status, _, _) = await m_server.Post(edit, "{\"Ids\":[2]}");
+			Assert.Equal(HttpStatusCode.BadRequest, status);
+			// the second deleted: the pages to delete go on the job's finishing ticket, and it is released to the printer (whole: a queue that sends raw edits no spool, README)
+			(status, body, _) = await m_server.Post(edit, "{\"Ids\":[1]}");
+			Assert.True(status == HttpStatusCode.OK && body.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result") == "Success", body.ToJson());
+			Assert.Contains("showpage", await m_server.Sent());
+		}
+
 		[Theory]
 		[InlineData("oki1", "/dsp/sXP2/2.0/Web/Login?QueueId=oki1", "/dsp/sXP2/2.0/Rpc/Login?QueueId=oki1", "Result")]
 		[InlineData("km1", "/dsp/KonicaMinolta/2.0/km1/Web/Login", "/dsp/KonicaMinolta/2.0/Rpc/Login?queueId=km1", "Success")]

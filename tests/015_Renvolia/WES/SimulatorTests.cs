@@ -192,6 +192,26 @@ namespace Renvolia.Tests.WES.Simulator
 			Assert.Equal("Success", body.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
 		}
 
+		[Fact]
+		public async Task Simulator_Edit_Screen_Takes_The_Pages_To_Delete_Of_A_Held_Job_As_Far_As_The_Rewriting_Of_Its_Spool()
+		{
+			string title = "Draft " + Guid.NewGuid().ToString("N");
+			Assert.Equal(IppStatusCode.SuccessfulOk, await m_server.PrintJob("lab1", "jdoe", title, 2));
+			var (_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Login?queueId=lab1", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\",\"Domain\":null}");
+			string jobs = body.Get<string>("Url"), page = "";
+			for (int i = 0; i < 100 && !page.Contains(title); i++, await Task.Delay(100)) (_, page) = await m_server.Get(jobs);
+			string edit = await MakerScreensTests.EditOf(m_server, page, title, "/dsp/Simulator/2.0/Rpc/") + "queueId=lab1";
+
+			// the job found (its own user's) and the page valid, the edit stops where its spool is rewritten, which only a job of the Windows spooler allows (README)
+			(_, body, _) = await m_server.Post(edit, "{\"Ids\":[1]}");
+			Assert.Equal("Job transformation failed", body.GetObject("Error").Get<string>("Message"));
+
+			// still held: deleted, for the user's other tests
+			string id = Uri.UnescapeDataString(Regex.Match(edit, "id=([^&]*)").Groups[1].Value);
+			(_, body, _) = await m_server.Post("/dsp/Simulator/2.0/Rpc/Delete?queueId=lab1", "{\"Ids\":[\"" + id + "\"]}");
+			Assert.Equal("Success", body.GetObject("Data").GetArray("Results").GetObject(0).Get<string>("Result"));
+		}
+
 		/// <summary>The job of that title in the list of held jobs that the device's session reads</summary>
 		private async Task<JsonObject> HeldJob(string device, string cookie, string title)
 		{

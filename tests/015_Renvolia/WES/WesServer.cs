@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -92,8 +93,8 @@ namespace Renvolia.Tests.WES
 			}
 		}
 
-		/// <summary>Prints a one-page document on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>
-		public Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title) => PrintJob(this.SecurePort, queue, user, title, Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\n%%EndComments\n%%Page: 1 1\nshowpage\n%%EOF\n"));
+		/// <summary>Prints a document (of one page, or of the pages given) on a queue as an IPP client does (Print-Job, as the spooler's IPP client encodes it), for a user named by requesting-user-name</summary>
+		public Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(string queue, string user, string title, int pages = 1) => PrintJob(this.SecurePort, queue, user, title, Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: " + pages + "\n%%EndComments\n" + string.Concat(Enumerable.Range(1, pages).Select(p => "%%Page: " + p + " " + p + "\nshowpage\n")) + "%%EOF\n"));
 
 		/// <summary>Prints a document on a queue of the server whose IPP printers answer on the given port</summary>
 		public static async Task<Renvolia.Printing.Ipp.IppStatusCode> PrintJob(int port, string queue, string user, string title, byte[] document)

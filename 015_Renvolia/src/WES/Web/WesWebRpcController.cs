@@ -403,7 +403,7 @@ namespace Renvolia.WES.Web
 			{
 				Sioux.Profile("Edit called for Job[" + id + "]");
 			}
-			return await PerformPageDeleteV1(id, pagesToDelete, callback);
+			return await PerformPageDeleteV1(PullPrintManager.ParseJobId(id, this.Watchdoc).RawJobId, pagesToDelete, callback);
 		}
 
 		public async Task<DspResult> PerformPageDeleteV1(string jobId, int[] pagesToDelete, string? callback)

@@ -296,7 +296,7 @@ namespace Renvolia.WES.Web
 
 			if (Sioux.IsProfile) Sioux.Profile("Edit called for Job[" + id + "]");
 
-			var job = (Watchdoc.Jobs.Job)this.Watchdoc.GetJob(id);
+			var job = (Watchdoc.Jobs.Job)this.Watchdoc.GetJob(PullPrintManager.ParseJobId(id, this.Watchdoc).RawJobId);
 			// Invalid id, does not match any job in the current queue
 			if (job == null)
 			{
@@ -313,10 +313,10 @@ namespace Renvolia.WES.Web
 			var nbPages = job.LogicalPages;
 
 			//get body
-			dynamic obj = this.BodyAsDynamic();
+			var obj = this.BodyAsJsonObject();
 
 			//for now we handle only ONE operation, no order, so we make it simple
-			List<int> deletionPages = (List<int>)obj.Ids;
+			List<int> deletionPages = obj?.Get<List<int>>("Ids");
 			if (deletionPages == null)
 			{
 				if (m_useHttpStatusCode)
