@@ -19,7 +19,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 	public class MotherTaskTests : IDisposable
 	{
 		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "renvolia-mtk-" + Guid.NewGuid().ToString("N"));
-		private readonly string m_schema = "wmps_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		// a statistics database of its own, whose tables no other test's can be taken for
+		private readonly string m_database = "wmps_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		private readonly DbConnectionStringBuilder m_settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
 
 		public MotherTaskTests()
@@ -31,23 +32,22 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		{
 			Config.Unload();
 			Directory.Delete(m_folder, true);
-			var proxy = Proxy(null);
-			proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP SCHEMA IF EXISTS " + m_schema + " CASCADE"));
+			var proxy = Proxy((string) m_settings["Database"]);
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP DATABASE IF EXISTS " + m_database + " WITH (FORCE)"));
 		}
 
-		private SqlProxy Proxy(string options) => new SqlProxy(SqlServerType.PostgreSQL, (string) m_settings["Host"], int.Parse((string) m_settings["Port"]), null, (string) m_settings["Database"], (string) m_settings["Username"], (string) m_settings["Password"], options);
+		private SqlProxy Proxy(string database) => new SqlProxy(SqlServerType.PostgreSQL, (string) m_settings["Host"], int.Parse((string) m_settings["Port"]), null, database, (string) m_settings["Username"], (string) m_settings["Password"]);
 
-		/// <summary>A single server whose statistics, in a schema of their own, hold the shipped tables</summary>
+		/// <summary>A single server whose statistics, in a database of their own, hold the shipped tables</summary>
 		private async Task<WatchdocContext> StartServerAsync()
 		{
-			var proxy = Proxy(null);
-			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE SCHEMA " + m_schema));
+			var proxy = Proxy((string) m_settings["Database"]);
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE DATABASE " + m_database));
 			var root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-			var schema = Proxy("Search Path=" + m_schema);
-			schema.ExecuteNonQuery(schema.CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
+			Proxy(m_database).ExecuteNonQuery(Proxy(m_database).CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
 			var config = File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Configuration/config.xml"))
-				.Replace("<password>renvolia</password>", "<password>" + m_settings["Password"] + "</password><options>Search Path=" + m_schema + "</options>")
+				.Replace("<database>renvolia</database>", "<database>" + m_database + "</database>").Replace("<password>renvolia</password>", "<password>" + m_settings["Password"] + "</password>")
 				.Replace("./data/DriverStore/", Path.Combine(m_folder, "DriverStore"));
 			File.WriteAllText(Path.Combine(m_folder, "config.xml"), config);
 			Config.Load(Path.Combine(m_folder, "config.xml"));

@@ -104,20 +104,19 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			var roots = new[] { hp.ToArray(), lexmark.ToArray(), noModel }.Select(walk => SnmpWalkTests.WriteWalk(walk.OrderBy(block => block.Oid).ToArray())).ToList();
 			var agents = roots.Select((root, i) => new SnmpAgent(IPAddress.Parse(subnet + (i + 1)), Path.Combine(root, "127.0.0.1", FakeNetwork.WalkFile))).ToList();
 
-			// the operations and their logs in the statistics' tables, in a schema of their own
+			// the operations and their logs in the statistics' tables, in a database of their own
 			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
-			var schema = "scan_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			SqlProxy Proxy(string options) => new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"], options);
-			Proxy(null).ExecuteNonQuery(Proxy(null).CreateRawQuery("CREATE SCHEMA " + schema));
+			var database = "scan_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			SqlProxy Proxy(string name) => new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, name, (string) settings["Username"], (string) settings["Password"]);
+			Proxy((string) settings["Database"]).ExecuteNonQuery(Proxy((string) settings["Database"]).CreateRawQuery("CREATE DATABASE " + database));
 			try
 			{
-				var tables = Proxy("Search Path=" + schema);
-				tables.ExecuteNonQuery(tables.CreateRawQuery(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(ServerProcess.ShippedConfig())), "Statistics", "stats.pgsql.sql"))));
+				Proxy(database).ExecuteNonQuery(Proxy(database).CreateRawQuery(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(ServerProcess.ShippedConfig())), "Statistics", "stats.pgsql.sql"))));
 				using (var server = new ServerProcess(config =>
 				{
 					config.SelectSingleNode("config/stats/stats-enabled").InnerText = "true";
+					config.SelectSingleNode("config/stats/stats-config/statssql/database").InnerText = database;
 					config.SelectSingleNode("config/stats/stats-config/statssql/password").InnerText = (string) settings["Password"];
-					config.SelectSingleNode("config/stats/stats-config/statssql").AppendChild(config.CreateElement("options")).InnerText = "Search Path=" + schema;
 				}))
 				{
 					var logs = Discover(server, subnet + "0/30");
@@ -136,7 +135,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			{
 				agents.ForEach(agent => agent.Dispose());
 				roots.ForEach(root => Directory.Delete(root, true));
-				Proxy(null).ExecuteNonQuery(Proxy(null).CreateRawQuery("DROP SCHEMA IF EXISTS " + schema + " CASCADE"));
+				Proxy((string) settings["Database"]).ExecuteNonQuery(Proxy((string) settings["Database"]).CreateRawQuery("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)"));
 			}
 		}
 	}
