@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Novell.Directory.Ldap;
@@ -66,16 +68,29 @@ namespace Renvolia.Tests.Ldap
 				var entry = results.next();
 				Assert.Equal("jdoe@corp.example", entry.getAttribute("mail").StringValue);
 				Assert.False(results.hasMore());
-				client.Disconnect();
 
 				var intruder = new LdapConnection();
 				intruder.Connect("127.0.0.1", server.Endpoint.Port);
 				var error = Assert.Throws<LdapException>(() => intruder.Bind(LdapConnection.Ldap_V3, "cn=jdoe,dc=corp", "guess"));
 				Assert.Equal(LdapException.INVALID_CREDENTIALS, error.ResultCode);
-				intruder.Disconnect();
+
+				// a device's 200th request, sent as bytes, is answered under its id: an INTEGER is signed (X.690, 8.3), so 200 is 00 C8
+				using (var device = new TcpClient())
+				{
+					device.Connect(IPAddress.Loopback, server.Endpoint.Port);
+					var stream = device.GetStream();
+					stream.ReadTimeout = 30_000;
+					var bind = new byte[] { 0x30, 0x22, 0x02, 0x02, 0x00, 0xc8, 0x60, 0x1c, 0x02, 0x01, 0x03, 0x04, 0x0f }.Concat(Encoding.ASCII.GetBytes("cn=jdoe,dc=corp")).Concat(new byte[] { 0x80, 0x06 }).Concat(Encoding.ASCII.GetBytes("s3cret")).ToArray();
+					stream.Write(bind, 0, bind.Length);
+					var answer = new byte[15];
+					for (int read = 0; read < answer.Length; read += stream.Read(answer, read, answer.Length - read)) { }
+					Assert.Equal(new byte[] { 0x30, 0x0d, 0x02, 0x02, 0x00, 0xc8, 0x61, 0x07, 0x0a, 0x01, 0x00, 0x04, 0x00, 0x04, 0x00 }, answer);
+				}
 			}
 			finally
 			{
+				// the server's stop ends the clients' connections: Novell's Disconnect races its own reader thread, which ends as the
+				// server closes the connection on the unbind (RFC 4511, 4.3), and throws in Connection.shutdown or in that thread
 				server.Stop();
 			}
 		}

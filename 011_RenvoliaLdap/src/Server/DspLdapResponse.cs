@@ -374,7 +374,8 @@ namespace Renvolia.Ldap.Server
 		/// <summary>
 		/// Writes the value as big-endian bytes, padding the hex to an even length so that every
 		/// byte gets two digits. For example, 300 gives "12c", which becomes "012c" and then {
-		/// 0x01, 0x2C }. Zero gives { 0x00 }.
+		/// 0x01, 0x2C }. Zero gives { 0x00 }. The bytes are those of a BER INTEGER, which is signed:
+		/// a positive value whose high bit is set takes a leading zero, so 128 gives { 0x00, 0x80 }.
 		/// </summary>
 		public static byte[] NumericToByteArray( Int64 value )
 		{
@@ -382,6 +383,10 @@ namespace Renvolia.Ldap.Server
 			if ( hexaString.Length % 2 != 0 )
 			{
 				hexaString = hexaString.Insert( 0, "0" );
+			}
+			if ( value > 0 && hexaString[ 0 ] >= '8' )
+			{
+				hexaString = hexaString.Insert( 0, "00" );
 			}
 			return DspLdapResponse.HexaStringToByteArray( hexaString );
 		}

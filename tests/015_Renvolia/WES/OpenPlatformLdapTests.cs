@@ -51,6 +51,8 @@ namespace Renvolia.Tests.WES.OpenPlatform
 			return device;
 		}
 
+		// the server's stop ends the devices' connections: Novell's Disconnect races its own reader thread, which ends as the server
+		// closes the connection on the unbind (RFC 4511, 4.3), and throws in Connection.shutdown or in that thread
 		public void Dispose() => this.Server.Dispose();
 	}
 
@@ -88,7 +90,6 @@ namespace Renvolia.Tests.WES.OpenPlatform
 			var user = SearchOne(device, "(uid=jdoe)", "homeDirectory");
 			Assert.Equal("jdoe,OU=tosh1", user.DN);
 			Assert.Empty(user.getAttributeSet());
-			device.Disconnect();
 
 			var error = Assert.Throws<LdapException>(() => m_server.Bind("CN=asmith,OU=tosh1,CN=Authentication,DC=LDAP", "guess"));
 			Assert.Equal(LdapException.INVALID_CREDENTIALS, error.ResultCode);
@@ -119,7 +120,6 @@ namespace Renvolia.Tests.WES.OpenPlatform
 			}
 
 			Assert.Equal("jdoe", SearchOne(device, "(uid=jdoe)", "uid").getAttribute("uid").StringValue);
-			device.Disconnect();
 		}
 	}
 }
