@@ -81,7 +81,9 @@ namespace Renvolia.Tests.Licensing
 		[Fact]
 		public void Self_Signed_Certificates_Carry_Their_Key_And_Check_Signatures()
 		{
-			var key = new RSACryptoServiceProvider(1024);
+			// a key whose DP is a byte shorter than half the modulus, that the runtime gives padded with a zero byte
+			var key = new RSACryptoServiceProvider();
+			key.FromXmlString("<RSAKeyValue><Modulus>0qLcZq4HnHgLX3aCkbaKE9xt8aEiZJ2Feuxw562C1pIXErNF1TpJyED0SFa2NMxqr3i7odfkx4qJugustINCmw==</Modulus><Exponent>AQAB</Exponent><P>6m5ni/MJnIK34VhJ5xRQQeWG8a2zcgB0ZY1LNpL9BpE=</P><Q>5gQBzBcMOrMY5p2+XixiXh0RKAf0lWbAVD3gHQ5TRGs=</Q><DP>T6s1hVoS6h2CYBKhCubcX4ihU4C0ewmshNZ/uQw68Q==</DP><DQ>aJ4J8znIZipvePTmUQ7+7q9pzjtQE2PYtnguJwkM9mE=</DQ><InverseQ>aEg52UbSs38P/jJbe0m7m9tYOrLJVLbtdLrfp9Li8a4=</InverseQ><D>WpVfY2kELO4TNgKpNDDkQJZTUc6SE+MKPEriYz/jPJLfTJ9+fBY4j3FeHidNvCw7VQ1llUUgVwWQXpJsvCz3AQ==</D></RSAKeyValue>");
 			var cert = CertificateHelper.BindPrivateKeyToCertificate(CertificateHelper.CreateNewSelfSignedCertificate("CN=srv1", key, new[] { "localhost", "127.0.0.1" }), key);
 			Assert.True(CertificateHelper.CheckCertificateIsCurrent(cert, DateTime.Now));
 			Assert.False(CertificateHelper.CheckCertificateIsCurrent(cert, DateTime.Now.AddYears(2)));

@@ -2,11 +2,11 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Watchdoc.SpoolMonitor.Crystal;
@@ -43,9 +43,16 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			string line;
 			while ((line = this.Process.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
 			if (line == null) Assert.Fail("the server ended before it ran: " + m_error.Result);
-			// the web server may still be opening its ports (plain and secure) when the start says it runs
+			// the start opens the web ports (plain and secure) before it says that the server runs: a port that does not accept failed to open, and the server's log says why
 			int securePort = int.Parse(config.SelectSingleNode("config/dsp/web/server-port").InnerText);
-			for (int i = 0; i < 300 && !(Accepts(this.PlainPort) && Accepts(securePort)); i++) Thread.Sleep(100);
+			if (!(Accepts(this.PlainPort) && Accepts(securePort)))
+			{
+				this.Process.Kill();
+				using (var log = new StreamReader(new FileStream(Path.Combine(dir, "data", "Logs", "Watchdoc.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				{
+					Assert.Fail($"the web ports {this.PlainPort} and {securePort} do not both accept; the server's log says:\n" + string.Join("\n", log.ReadToEnd().Split('\n').Where(l => l.StartsWith("**FATAL") || l.StartsWith("* ERROR") || l.StartsWith("# Error"))));
+				}
+			}
 		}
 
 		public static string ShippedConfig()

@@ -149,7 +149,7 @@ namespace Renvolia.Security.Certificates
 			{
 				foreach (var parent in parents) p12.AddCertificate(new Mono.Security.X509.X509Certificate(parent.RawData));
 			}
-			if (privateKey != null) p12.AddPkcs8ShroudedKeyBag(privateKey);
+			if (privateKey != null) p12.AddPkcs8ShroudedKeyBag(ToDerKey(privateKey));
 			return p12.GetBytes();
 		}
 
@@ -159,8 +159,40 @@ namespace Renvolia.Security.Certificates
 			Contract.NotNull(p12);
 			var copy = new PKCS12 { Password = password };
 			foreach (Mono.Security.X509.X509Certificate certificate in p12.Certificates) copy.AddCertificate(certificate);
-			foreach (AsymmetricAlgorithm key in p12.Keys) copy.AddPkcs8ShroudedKeyBag(key);
+			foreach (AsymmetricAlgorithm key in p12.Keys) copy.AddPkcs8ShroudedKeyBag(ToDerKey(key));
 			return copy.GetBytes();
+		}
+
+		/// <summary>The key as PKCS#8 holds it: Mono pads the private numbers of an RSA key to their full size, Mono.Security writes them as they are, and a container whose key has an integer with a leading zero byte is read back without its key</summary>
+		private static AsymmetricAlgorithm ToDerKey(AsymmetricAlgorithm key) => key is RSA rsa ? new UnpaddedRsa(rsa) : key;
+
+		/// <summary>An RSA key that exports its private numbers without leading zero bytes</summary>
+		private sealed class UnpaddedRsa : RSA
+		{
+			private readonly RSA m_key;
+
+			public UnpaddedRsa(RSA key)
+			{
+				m_key = key;
+				this.KeySizeValue = key.KeySize;
+			}
+
+			public override RSAParameters ExportParameters(bool includePrivateParameters)
+			{
+				var p = m_key.ExportParameters(includePrivateParameters);
+				if (includePrivateParameters)
+				{
+					p.D = TrimInteger(p.D);
+					p.P = TrimInteger(p.P);
+					p.Q = TrimInteger(p.Q);
+					p.DP = TrimInteger(p.DP);
+					p.DQ = TrimInteger(p.DQ);
+					p.InverseQ = TrimInteger(p.InverseQ);
+				}
+				return p;
+			}
+
+			public override void ImportParameters(RSAParameters parameters) => throw new NotSupportedException();
 		}
 
 		/// <summary>RSA public key of a certificate</summary>
@@ -387,8 +419,8 @@ namespace Renvolia.Security.Certificates
 
 		private static byte[] TrimInteger(byte[] value)
 		{
-			// a DER INTEGER has a leading zero when its high bit is set
-			return value.Length > 1 && value[0] == 0 ? value.Skip(1).ToArray() : value;
+			// a DER INTEGER has a leading zero when its high bit is set, a padded number has as many as it was padded with
+			return value.SkipWhile((b, i) => b == 0 && i < value.Length - 1).ToArray();
 		}
 
 		// JSON in ASN.1: an object is a SEQUENCE of SEQUENCE { UTF8String name, value }; an array is a [0] of values;
