@@ -308,7 +308,8 @@ namespace Renvolia.WES.Web
 				AllDocsChecked = this.Instance.AllDocumentChecked,
 				PriceDisplayMode = monetaryDisplay,
 				JobsCount = pendingJobsCount,
-				Jobs = jobs.Select(j => new WesDetailedJob
+				// a job that its release disposes while it is read here has left the list, as ListJobs leaves out deleted jobs
+				Jobs = jobs.Select(j => { try { return new WesDetailedJob
 				{
 					Id = j.GlobalId,
 					Key = j.Key,
@@ -338,7 +339,7 @@ namespace Renvolia.WES.Web
 
 					// (#349154) en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
 					Delay = j.GetDelay(this.Queue),
-				}).ToList(),
+				}; } catch (Exception) when (j.IsDeleted) { return null; } }).Where(j => j != null).ToList(),
 				DisplayQuota = displayQuota,
 				Quota = displayQuota ? this.WesSession.Quota : null,
 				BillingCode = this.UserToken?.Code

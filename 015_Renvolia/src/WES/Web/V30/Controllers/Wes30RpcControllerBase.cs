@@ -1219,8 +1219,10 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 			var wml = new WmlHelper(this.Culture, WmlMessages.GetResolver("wes_v3").GetLanguagePack(this.Culture));
 
+			// a job that its release disposes while it is read here has left the list, as ListJobs leaves out deleted jobs
 			var jobList = jobsArray.Select(j =>
 			{
+				try {
 				var features = j.ComputeJobFeatures(this.WesSession.Queue);
 				var pageFormat = PageFormat.FromName(j.MediaName, j.IsLandscape ? PageOrientation.Landscape : PageOrientation.Portrait);
 
@@ -1290,7 +1292,8 @@ namespace Renvolia.WES.Web.V30.Controllers
 					DelaySecs = DateTime.Now.Subtract(j.Date).TotalSeconds,
 					PageRatio = pageFormat.Height != 0 ? pageFormat.Width / pageFormat.Height : 0.70707
 				};
-			}).ToList();
+				} catch (Exception) when (j.IsDeleted) { return null; }
+			}).Where(j => j != null).ToList();
 
 			var jobsRes = WesJson(new { Data = jobList, TotalItemCount = totalCount, nonce= this.WesSession.IsBackupSecurityEnabled ? this.WesSession.GenerateNonceToken(this.UserToken.Domain, this.UserToken.Name) : null}, callback);
 			this.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jobsRes, this.Response);
