@@ -192,7 +192,7 @@ namespace Renvolia.Security.Certificates
 				return p;
 			}
 
-			public override void ImportParameters(RSAParameters parameters) => throw new NotSupportedException();
+			public override void ImportParameters(RSAParameters parameters) => m_key.ImportParameters(parameters);
 		}
 
 		/// <summary>RSA public key of a certificate</summary>
