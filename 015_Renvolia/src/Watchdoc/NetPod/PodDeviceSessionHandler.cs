@@ -1,7 +1,6 @@
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Instances;
 using Renvolia.Watchdoc.Queues;
-using Renvolia.Watchdoc.Ticketing;
 using Renvolia.WES;
 
 namespace Renvolia.Watchdoc.NetPod
@@ -52,8 +51,8 @@ namespace Renvolia.Watchdoc.NetPod
 			if (m_client == client) m_client = null;
 		}
 
-		/// <summary>The queue is served by another server, through a proxy queue</summary>
-		public bool IsProxied => this.Queue is ProxyQueue;
+		/// <summary>The terminal is reached through a proxy: a queue's box-proxy setting makes its profile a CapService one (PrinterQueue.MigrateCustomNetpodConfig)</summary>
+		public bool IsProxied => this.WesInstance.Type == InstanceType.WesCapService;
 
 	}
 }
