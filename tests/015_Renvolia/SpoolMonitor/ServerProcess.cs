@@ -21,6 +21,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 
 		public int PlainPort { get; } = FreePort();
 		public int RemotingPort { get; } = FreePort();
+		public int PodPort { get; } = FreePort();
 		public Process Process { get; }
 		private readonly Task<string> m_error;
 
@@ -33,7 +34,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			config.SelectSingleNode("config/server/local/remoting-port").InnerText = this.RemotingPort.ToString();
 			// no statistics: the tests of the statistics schema, and those of other runs, change the database meanwhile
 			config.SelectSingleNode("config/stats/stats-enabled").InnerText = "false";
-			config.DocumentElement.AppendChild(config.CreateElement("netpod")).AppendChild(config.CreateElement("podserver-port")).InnerText = FreePort().ToString();
+			config.DocumentElement.AppendChild(config.CreateElement("netpod")).AppendChild(config.CreateElement("podserver-port")).InnerText = this.PodPort.ToString();
 			change?.Invoke(config);
 			var dir = NewFolder();
 			config.Save(Path.Combine(dir, "config.xml"));

@@ -21,7 +21,7 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' (PUK 778899) and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile (two on HP's), its device named by its box id; the queues are printers of its IPP server as well</summary>
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' (PUK 778899) and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith' and 05B2C3D4 to 'jdoe', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, 'pod1' and 'pod2' on the badge one for NetPod boxes NP01 and NP02 (its POD server), and one on each maker's profile (two on HP's), its device named by its box id; the queues are printers of its IPP server as well</summary>
 	public sealed class WesServer : WesServerBase, IDisposable
 	{
 		public const string Collection = "WES server";
@@ -32,7 +32,9 @@ namespace Renvolia.Tests.WES
 
 		public int SecurePort { get; } = ServerProcess.FreePort();
 
-		/// <summary>The device of 'lab1', 'lab2', 'canon1', 'hp2', 'eps1' and 'sam1', to which their queues send released jobs (raw): a loopback listener</summary>
+		public int PodPort => m_server.PodPort;
+
+		/// <summary>The device of 'lab1', 'lab2', 'pod1', 'pod2', 'canon1', 'hp2', 'eps1' and 'sam1', to which their queues send released jobs (raw): a loopback listener</summary>
 		public TcpListener Device { get; } = new TcpListener(IPAddress.Loopback, 0);
 
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
@@ -46,7 +48,7 @@ namespace Renvolia.Tests.WES
 			this.XeroxDevice.Start();
 			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
 			string badges = Path.Combine(Path.GetDirectoryName(users), "badges.txt");
-			File.WriteAllText(badges, "04A1B2C3=asmith\n");
+			File.WriteAllText(badges, "04A1B2C3=asmith\n05B2C3D4=jdoe\n");
 			this.Device.Start();
 			File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password><puk>778899</puk></user><user id=\"asmith\"><password>pa55</password><pin>4321</pin></user></users></directory>");
 			const string ip = "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>";
@@ -63,7 +65,7 @@ namespace Renvolia.Tests.WES
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
 					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("km", "WesKMOpenAPI").Replace("</auth>", "</auth><device><ssl-soap>false</ssl-soap><port>" + this.SoapDevice.Port + "</port></device>") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("hp2", "HP02", "hp", ip + device) + Queue("eps1", "EPS01", "epson", ip + device) + Queue("sam1", "SAM01", "samsung", ip + device) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("pod1", "NP01", "simucard", device) + Queue("pod2", "NP02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("hp2", "HP02", "hp", ip + device) + Queue("eps1", "EPS01", "epson", ip + device) + Queue("sam1", "SAM01", "samsung", ip + device) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
