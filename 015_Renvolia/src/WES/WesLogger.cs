@@ -953,7 +953,7 @@ namespace Renvolia.WES
 		/// </summary>
 		private XmlDocument RemoveSecretsFromRequest(XmlDocument doc, InstanceType wesType)
 		{
-			if (wesType == InstanceType.Xerox)
+			if (wesType == InstanceType.WesXeroxEIP)
 			{
 				return XeroxEipHelper.RemoveSecretsFromRequest(doc);
 			}

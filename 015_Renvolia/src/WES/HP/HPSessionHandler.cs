@@ -48,7 +48,7 @@ namespace Renvolia.WES.HP
 
 		public override InstanceType Type
 		{
-			get { return InstanceType.WesHP; }
+			get { return InstanceType.WesHPOXPD; }
 		}
 
 		public string ScreenResolution

@@ -38,7 +38,7 @@ namespace Renvolia.WES.OpenPlatform
 		/// </summary>
 		public override bool IsMDSMode { get { return false; } }
 
-		public override InstanceType Type => InstanceType.OkiOpen;
+		public override InstanceType Type => InstanceType.WesOkiOP;
 
 		/// <summary>
 		/// Supplies the Oki device that this session works with.

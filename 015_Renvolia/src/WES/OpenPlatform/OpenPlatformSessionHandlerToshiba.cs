@@ -44,7 +44,7 @@ namespace Renvolia.WES.OpenPlatform
 
 		public override InstanceType Type
 		{
-			get { return InstanceType.WatchdocOpenPlatformToshiba; }
+			get { return InstanceType.WesToshibaOP; }
 		}
 
 		protected override OpenPlatformDevice GetNewOpenPlatformDeviceInstance()

@@ -22,7 +22,7 @@ namespace Renvolia.WES.OpenPlatform
 		{
 			// Only the Oki type gets an Oki handler. Every other type, including unexpected ones,
 			// gets a Toshiba handler.
-			if (Type == InstanceType.WatchdocOpenPlatformOki)
+			if (Type == InstanceType.WesOkiOP)
 				return OpenPlatformSessionHandlerOki.CreateFromQueue(queue, this);
 			else
 				return OpenPlatformSessionHandlerToshiba.CreateFromQueue(queue, this);

@@ -106,10 +106,10 @@ namespace Renvolia.WES.Scan
             // position of default among the cases does not affect matching.
             switch (instance.Type)
             {
-                case InstanceType.KonicaMinoltaOpenApi:
+                case InstanceType.WesKMOpenAPI:
                     return new KmOpenApiScanHandler(ctx, queue, instance, clock);
 
-                case InstanceType.Lexmark_Type1_V1:
+                case InstanceType.WesLexmarkESF:
                     return new LexmarkScanHandler(ctx, queue, instance, clock);
 
                 case InstanceType.Lexmark_Type1_V2:
@@ -118,19 +118,19 @@ namespace Renvolia.WES.Scan
                 default:
                     throw new NotImplementedException($"WesScan is not implemented on {instance.Type}");
 
-                case InstanceType.Sharp_Osa:
+                case InstanceType.WesSharpOSA:
                     return new SharpScanHandler(ctx, queue, instance, clock);
 
                 case InstanceType.Lexmark_LoEipV2:
                     return new LexmarkScanHandler(ctx, queue, instance, clock);
 
-                case InstanceType.Xerox_Eip:
+                case InstanceType.WesXeroxEIP:
                     return new XeroxEipScanHandler(ctx, queue, instance, clock);
 
-                case InstanceType.Kyocera_Type1:
+                case InstanceType.WesKyoceraHyPAS:
                     return new KyoceraScanHandler(ctx, queue, instance, clock);
 
-                case InstanceType.HPOfficeSuite2014:
+                case InstanceType.WesHPOXPD:
                     return new HpOxpdScanHandler(ctx, queue, instance, clock);
             }
         }

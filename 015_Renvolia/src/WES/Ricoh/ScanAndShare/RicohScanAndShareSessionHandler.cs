@@ -35,7 +35,7 @@ public class RicohScanAndShareSessionHandler : WesDeviceSessionHandler
         return handler;
     }
 
-    public override InstanceType Type => InstanceType.RICOH_SCAN_AND_SHARE;
+    public override InstanceType Type => InstanceType.WesRicohNX;
 
     public override bool CanInitiateLogin => false;
 

@@ -67,15 +67,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 		/// </summary>
 		public static readonly HashSet<InstanceType> SupportedInstanceType = new HashSet<InstanceType>()
 		{
-			InstanceType.Lexmark,
+			InstanceType.WesLexmarkESF,
 			InstanceType.XCS,
-			InstanceType.Samsung,
-			InstanceType.Xerox,
-			InstanceType.Sharp,
-			InstanceType.Kyocera,
-			InstanceType.HPWES,
+			InstanceType.WesSamsungXOA,
+			InstanceType.WesXeroxEIP,
+			InstanceType.WesSharpOSA,
+			InstanceType.WesKyoceraHyPAS,
+			InstanceType.WesHPOXPD,
 			InstanceType.HP_Roam,
-			InstanceType.KonicaMinolta
+			InstanceType.WesKMOpenAPI
 		};
 
 		/// <summary>
@@ -84,18 +84,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 		/// </summary>
 		public static readonly HashSet<(InstanceType,string)> RelevantInstanceTypesWithBrand = new HashSet<(InstanceType,string)>()
 		{
-			(InstanceType.Xerox,"xerox"),
+			(InstanceType.WesXeroxEIP,"xerox"),
 			(InstanceType.HP, "hp"),
-			(InstanceType.HPWES, "hp"),
+			(InstanceType.WesHPOXPD, "hp"),
 			(InstanceType.HP_Roam, "hp"),
-			(InstanceType.KonicaMinolta, "konica"),
+			(InstanceType.WesKMOpenAPI, "konica"),
 			(InstanceType.NRG, "lexmark"),
 			(InstanceType.NRG_GN, "lexmark"),
-			(InstanceType.Lexmark, "lexmark"),
+			(InstanceType.WesLexmarkESF, "lexmark"),
 			(InstanceType.XCS, "xerox"),
-			(InstanceType.Kyocera, "kyocera"),
-			(InstanceType.Sharp, "sharp"),
-			(InstanceType.Samsung, "samsung")
+			(InstanceType.WesKyoceraHyPAS, "kyocera"),
+			(InstanceType.WesSharpOSA, "sharp"),
+			(InstanceType.WesSamsungXOA, "samsung")
 		};
 
 		/// <summary>
@@ -131,12 +131,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 
 			switch (queue.DeviceSessionHandler.Type)
 			{
-				case InstanceType.HPWES: return InstallHpDevice(queue, ct);
-				case InstanceType.Samsung: return InstallSamsungDevice(queue, ct);
-				case InstanceType.Sharp: return InstallSharpDevice(queue, ct);
-				case InstanceType.Xerox: return InstallXeroxDevice(queue, ct);
-				case InstanceType.KonicaMinolta: return InstallKMDevice(queue, useJobMgt, ct);
-				case InstanceType.Lexmark: case InstanceType.XCS: case InstanceType.NRG: return InstallEsfDevice(queue, ct);
+				case InstanceType.WesHPOXPD: return InstallHpDevice(queue, ct);
+				case InstanceType.WesSamsungXOA: return InstallSamsungDevice(queue, ct);
+				case InstanceType.WesSharpOSA: return InstallSharpDevice(queue, ct);
+				case InstanceType.WesXeroxEIP: return InstallXeroxDevice(queue, ct);
+				case InstanceType.WesKMOpenAPI: return InstallKMDevice(queue, useJobMgt, ct);
+				case InstanceType.WesLexmarkESF: case InstanceType.XCS: case InstanceType.NRG: return InstallEsfDevice(queue, ct);
 				case InstanceType.HP_Roam: case InstanceType.HP: return InstallOpDevice(queue, ct);
 			}
 
@@ -168,13 +168,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 
 			switch (queue.DeviceSessionHandler.Type)
 			{
-				case InstanceType.Kyocera: return UninstallKyoceraDevice(queue, ct);
-				case InstanceType.HPWES: return UninstallHpDevice(queue, ct);
-				case InstanceType.Samsung: return UninstallSamsunngDevice(queue, ct);
-				case InstanceType.Sharp: return UninstallSharpDevice(queue, ct);
-				case InstanceType.Xerox: return UninstallXeroxDevice(queue, ct);
-				case InstanceType.KonicaMinolta: return UninstallKMDevice(queue, useJobMgt, ct);
-				case InstanceType.Lexmark: case InstanceType.XCS: case InstanceType.NRG: return UninstallEsfDevice(queue, ct);
+				case InstanceType.WesKyoceraHyPAS: return UninstallKyoceraDevice(queue, ct);
+				case InstanceType.WesHPOXPD: return UninstallHpDevice(queue, ct);
+				case InstanceType.WesSamsungXOA: return UninstallSamsunngDevice(queue, ct);
+				case InstanceType.WesSharpOSA: return UninstallSharpDevice(queue, ct);
+				case InstanceType.WesXeroxEIP: return UninstallXeroxDevice(queue, ct);
+				case InstanceType.WesKMOpenAPI: return UninstallKMDevice(queue, useJobMgt, ct);
+				case InstanceType.WesLexmarkESF: case InstanceType.XCS: case InstanceType.NRG: return UninstallEsfDevice(queue, ct);
 				case InstanceType.HP_Roam: case InstanceType.HP: return UninstallOpDevice(queue, ct);
 			}
 
@@ -195,9 +195,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 			// NotSupportedException instead of returning a report.
 			switch (queue.DeviceSessionHandler.Type)
 			{
-				case InstanceType.HPWES: return CheckHpDevice(queue, ct);
-				case InstanceType.Lexmark: return  CheckLexmarkDevice(queue, ct);
-				case InstanceType.Kyocera: return  CheckKyoceraDevice(queue, ct);
+				case InstanceType.WesHPOXPD: return CheckHpDevice(queue, ct);
+				case InstanceType.WesLexmarkESF: return  CheckLexmarkDevice(queue, ct);
+				case InstanceType.WesKyoceraHyPAS: return  CheckKyoceraDevice(queue, ct);
 			}
 
 			throw new NotSupportedException($"The type of WES '{queue.DeviceSessionHandler.Type}' cannot be remotely checked.");

@@ -25,7 +25,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.OpenPlatform
 
 		public override InstanceType Type
 		{
-			get { return InstanceType.WES_Lexmark_Sharp_ESF; }
+			get { return InstanceType.WesSharpESF; }
 		}
 
 		/// <summary>

@@ -86,7 +86,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 			var res = new List<(WesStatusResponse, JobQueue)>();
 			foreach (var queue in queues)
 			{
-				if (queue.TryGetDeviceSessionHandler(out WesDeviceSessionHandler deviceSessionHandler, false) && deviceSessionHandler.Type == InstanceType.RicohSop)
+				if (queue.TryGetDeviceSessionHandler(out WesDeviceSessionHandler deviceSessionHandler, false) && deviceSessionHandler.Type == InstanceType.WesRicohSop)
 				{
 					var device = new RicohSopDevice((RicohSopSessionHandler)deviceSessionHandler);
 
