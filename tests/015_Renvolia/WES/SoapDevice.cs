@@ -8,7 +8,7 @@ using Renvolia.Tests.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, or for KM a success and the registration of the authentication application</summary>
+	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, or for KM a success, the key of the administrator's login (the deployment's installers log in to set the applications up) and the registration of the authentication application</summary>
 	public sealed class SoapDevice : IDisposable
 	{
 		private readonly HttpListener m_listener = new HttpListener();
@@ -38,7 +38,7 @@ namespace Renvolia.Tests.WES
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
 				string name = method.Groups[1].Value, answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
 				string fields = name.StartsWith("AppReq")
-					? "<Result><ResultInfo>1</ResultInfo></Result><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
+					? "<Result><ResultInfo>1</ResultInfo></Result><OperatorInfo><AuthKey>" + Guid.NewGuid() + "</AuthKey></OperatorInfo><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
 					: "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId>";
 				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><m:" + answer + " xmlns:m=\"" + method.Groups[2].Value + "\">" + fields + "</m:" + answer + "></s:Body></s:Envelope>");
 				context.Response.ContentType = "text/xml; charset=utf-8";

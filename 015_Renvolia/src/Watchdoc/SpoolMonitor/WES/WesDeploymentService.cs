@@ -131,6 +131,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 
 			switch (queue.DeviceSessionHandler.Type)
 			{
+				case InstanceType.WesKyoceraHyPAS: return InstallKyoceraDevice(queue, ct);
 				case InstanceType.WesHPOXPD: return InstallHpDevice(queue, ct);
 				case InstanceType.WesSamsungXOA: return InstallSamsungDevice(queue, ct);
 				case InstanceType.WesSharpOSA: return InstallSharpDevice(queue, ct);

@@ -115,11 +115,11 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 			{
 				case "V2":
 					// For example, "V2" builds the Jobs action on KMWeb20 with the queue id as
-					// wes_id.
-					path = KMHelper.App.GenerateActionUrl("Jobs", "KMWeb20", new { wes_id = queueId });
+					// queueId (V3: deviceId), the parameters of their routes.
+					path = KMHelper.App.GenerateActionUrl("Jobs", "KMWeb20", new { queueId });
 					break;
 				case "V3":
-					path = KMHelper.App.GenerateActionUrl("Jobs", "KMWeb30", new { wes_id = queueId });
+					path = KMHelper.App.GenerateActionUrl("Jobs", "KMWeb30", new { deviceId = queueId });
 					break;
 				default:
 					throw new ArgumentException("unknown instanceVersion " + instanceVersion);
