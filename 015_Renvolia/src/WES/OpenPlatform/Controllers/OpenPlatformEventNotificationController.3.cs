@@ -120,7 +120,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				// Only MDS mode passes the user token, through the SetCookie page. Otherwise the
 				// browser goes straight to the job list.
 				string redirectUrl = this.WesSession.IsMDSMode
-					? ActionUrl(nameof(OpenPlatformWebController30.SetCookie), "OpenPlatformWeb30", new { deviceId = QueueId, WatchdocAuthToken = userAuthToken })
+					? ActionUrl(nameof(OpenPlatformWebController30.SetCookie), "OpenPlatformWeb30", new { deviceId = QueueId, sessionId = userAuthToken })
 					: ActionUrl(nameof(OpenPlatformWebController.Jobs), "OpenPlatformWeb20", new { QueueId });
 
 				// Only an ERR_EBS_DEVICE_BUSY fault counts as an attempt and is retried, 500 ms
