@@ -40,8 +40,8 @@ namespace Renvolia.WES.OpenPlatform.Controllers
             {
                 // The UI v3 route takes the queue as "deviceId", as its web controller reads it.
                 string relativeUrl = WesSession.WesInstance.IsUiV3
-                    ? OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb30", new { reason = workflowStatusReason, deviceId = WesSession.QueueId })
-                    : OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb20", new { reason = workflowStatusReason, id = WesSession.QueueId });
+                    ? OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb30", new { StatusReason = workflowStatusReason, deviceId = WesSession.QueueId })
+                    : OpenPlatformHelper.MvcApp.GenerateActionUrl("WorkflowError", "OpenPlatformWeb20", new { StatusReason = workflowStatusReason, queueId = WesSession.QueueId });
                 // A missing setting counts as secure.
                 bool secure = WesSession.WesInstance.ConfigNode.GetBoolean("device/ssl/web-ui", true);
                 // Prefer an endpoint whose security matches the setting, otherwise fall back to
