@@ -103,15 +103,15 @@ namespace Renvolia.WES.Java
 					ProtocolVersion = ProtocolVer10,
 					Actions = new Dictionary<string, string>
 					{
-						{ "config", ctx.GenerateActionUrl("Config", "WesJavaConfig10") },
-						{ "ping", ctx.GenerateActionUrl("Ping", "WesJavaConfig10") },
+						{ "config", app.GenerateActionUrl("Config", "WesJavaConfig10") },
+						{ "ping", app.GenerateActionUrl("Ping", "WesJavaConfig10") },
 						{ "langpacks", app.GenerateActionUrl("LangPacks", "WesJavaConfig10", new { id = "properties" }) },
-						{ "login", ctx.GenerateActionUrl("Login", "WesJavaAuth10") },
-						{ "logout", ctx.GenerateActionUrl("Logout", "WesJavaAuth10") },
-						{ "selfreg", ctx.GenerateActionUrl("SelfReg", "WesJavaAuth10") },
-						{ "billingcode", ctx.GenerateActionUrl("SelectBillingCode", "WesJavaAuth10") },
-						{ "accounting", ctx.GenerateActionUrl("Accounting", "WesJavaAccounting10") },
-						{ "jobs", ctx.GenerateActionUrl("Jobs", "WesJavaPrint10") }
+						{ "login", app.GenerateActionUrl("Login", "WesJavaAuth10") },
+						{ "logout", app.GenerateActionUrl("Logout", "WesJavaAuth10") },
+						{ "selfreg", app.GenerateActionUrl("SelfReg", "WesJavaAuth10") },
+						{ "billingcode", app.GenerateActionUrl("SelectBillingCode", "WesJavaAuth10") },
+						{ "accounting", app.GenerateActionUrl("Accounting", "WesJavaAccounting10") },
+						{ "jobs", app.GenerateActionUrl("Jobs", "WesJavaPrint10") }
 					},
 				};
 			});
