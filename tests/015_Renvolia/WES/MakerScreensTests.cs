@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -286,6 +287,37 @@ namespace Renvolia.Tests.WES
 			// a workflow that the device stopped shows its reason
 			(_, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/WorkflowError?deviceId=tosh1&StatusReason=WaitNextOriginal");
 			Assert.Contains("Jobs?queueId=tosh1", page);
+		}
+
+		[Fact]
+		public async Task Konica_Minolta_3_0_Jobs_Page_Lists_The_Two_Held_Jobs_And_Releases_One_And_Deletes_The_Other_Each_Call_With_The_Nonce_Of_The_Last_Answer()
+		{
+			var (title, other) = await PrintTwo("km1", "asmith");
+			var (_, body, _) = await m_server.Post("/dsp/KonicaMinolta/3.0/Rpc/Login?deviceId=km1", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Result") == "Success", body.ToJson());
+			var (status, page) = await m_server.Get("/dsp/KonicaMinolta/3.0/km1/Web/Jobs");
+			Assert.True(status == HttpStatusCode.OK, page);
+			// the page's script sends the page's nonce, then that of each answer: the session accepts only the latest one that it issued
+			string nonce = Regex.Match(page, "var nonce = '([^']+)'").Groups[1].Value;
+			Assert.Matches(@"if \(r\.nonce\) nonce = r\.nonce;", page);
+			async Task<JsonObject> Rpc(string action, string json = null)
+			{
+				string path = "/dsp/KonicaMinolta/3.0/Rpc/" + action + "?deviceId=km1";
+				var answer = json == null ? CrystalJson.ParseObject((await m_server.Get(path, auth: nonce)).Body) : (await m_server.Post(path, json, auth: nonce)).Body;
+				Assert.True(answer.Get<string>("nonce", (string) null) != null, answer.ToJson());
+				nonce = answer.Get<string>("nonce");
+				return answer;
+			}
+
+			JsonObject[] jobs = null;
+			for (int i = 0; i < 100 && !(jobs?.Count(job => job.Get<string>("Title") == title || job.Get<string>("Title") == other) == 2); i++, await Task.Delay(100))
+				jobs = (await Rpc("Jobs")).GetArray("Data").Select(job => job.AsObject()).ToArray();
+			string released = jobs.Single(job => job.Get<string>("Title") == title).Get<string>("Id"), deleted = jobs.Single(job => job.Get<string>("Title") == other).Get<string>("Id");
+			Assert.Equal(1, (await Rpc("Print", "{\"Jobs\":{\"" + released + "\":{}}}")).GetObject("Result").Get<int>("UnblockedJobsCount"));
+			Assert.Contains("showpage", await m_server.Sent());
+			await Rpc("Jobs");
+			Assert.Equal("Success", (await Rpc("Delete", "{\"Ids\":[\"" + deleted + "\"]}")).GetObject("Result").GetArray("Deleted")[0].AsObject().Get<string>("Status"));
+			Assert.DoesNotContain((await Rpc("Jobs")).GetArray("Data"), job => job.AsObject().Get<string>("Id") == deleted);
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -8,7 +9,7 @@ using Renvolia.Tests.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI; a device is not rebuilt): on loopback, it answers each request of the server with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, or for KM a success and the registration of the authentication application</summary>
+	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI, Toshiba OpenPlatform; a device is not rebuilt): on loopback, it keeps each request of the server and answers it with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, for KM a success and the registration of the authentication application, for Toshiba's login the token of the device's SOAP session</summary>
 	public sealed class SoapDevice : IDisposable
 	{
 		private readonly HttpListener m_listener = new HttpListener();
@@ -17,6 +18,9 @@ namespace Renvolia.Tests.WES
 
 		/// <summary>The name of the authentication application that the KM device holds</summary>
 		public const string AuthApplication = "WesAuth";
+
+		/// <summary>The requests that the server sent, in their order</summary>
+		public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
 
 		public SoapDevice()
 		{
@@ -34,13 +38,18 @@ namespace Renvolia.Tests.WES
 				catch (Exception) when (!m_listener.IsListening) { return; }
 				string request;
 				using (var reader = new StreamReader(context.Request.InputStream)) request = await reader.ReadToEndAsync();
+				this.Requests.Enqueue(request);
 				// the method: the first element of the body, in its namespace; KM's OpenAPI answers an AppReq with its AppRes
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
-				string name = method.Groups[1].Value, answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
-				string fields = name.StartsWith("AppReq")
+				string name = method.Groups[1].Value, ns = method.Groups[2].Value;
+				// Toshiba's method is named with a prefix that its envelope declares
+				var prefixed = Regex.Match(request, "Body>\\s*<([\\w-]+):([\\w-]+)>");
+				if (prefixed.Success) (name, ns) = (prefixed.Groups[2].Value, Regex.Match(request, "xmlns:" + prefixed.Groups[1].Value + "=\"([^\"]*)\"").Groups[1].Value);
+				string answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
+				string fields = name == "login" ? "<Token><Token>" + Guid.NewGuid() + "</Token></Token>" : name.StartsWith("AppReq")
 					? "<Result><ResultInfo>1</ResultInfo></Result><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
 					: "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId>";
-				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><m:" + answer + " xmlns:m=\"" + method.Groups[2].Value + "\">" + fields + "</m:" + answer + "></s:Body></s:Envelope>");
+				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><m:" + answer + " xmlns:m=\"" + ns + "\">" + fields + "</m:" + answer + "></s:Body></s:Envelope>");
 				context.Response.ContentType = "text/xml; charset=utf-8";
 				await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
 				context.Response.Close();

@@ -21,7 +21,7 @@ namespace Renvolia.Tests.WES
 	[CollectionDefinition(WesServer.Collection)]
 	public sealed class WesServerCollection : ICollectionFixture<WesServer> { }
 
-	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' (PUK 778899) and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile (two on HP's), its device named by its box id; the queues are printers of its IPP server as well</summary>
+	/// <summary>The server, started by its own program (ServerProcess) from the shipped configuration, with an XML directory holding 'jdoe' (PUK 778899) and 'asmith' (PIN 4321), a badge directory that maps the badge 04A1B2C3 to 'asmith', a WES profile that allows login and password (and PIN), one that allows badges, and gateway queues (queues of this server that need no Windows spooler): 'lab1' and 'lab2' on those profiles for the simulators, and one on each maker's profile (two on HP's, and 'tosh3' and 'tosh2' on Toshiba's 3.0 and 2.0 screens whose users log in by badge on the device), its device named by its box id; the queues are printers of its IPP server as well</summary>
 	public sealed class WesServer : WesServerBase, IDisposable
 	{
 		public const string Collection = "WES server";
@@ -32,13 +32,13 @@ namespace Renvolia.Tests.WES
 
 		public int SecurePort { get; } = ServerProcess.FreePort();
 
-		/// <summary>The device of 'lab1', 'lab2', 'canon1', 'hp2', 'eps1' and 'sam1', to which their queues send released jobs (raw): a loopback listener</summary>
+		/// <summary>The device of 'lab1', 'lab2', 'canon1', 'hp2', 'eps1', 'sam1' and 'km1', to which their queues send released jobs (raw): a loopback listener</summary>
 		public TcpListener Device { get; } = new TcpListener(IPAddress.Loopback, 0);
 
 		/// <summary>The Xerox device of 'xrx1', which the server calls back (SOAP over HTTPS): a loopback listener</summary>
 		public TcpListener XeroxDevice { get; } = new TcpListener(IPAddress.Loopback, 0);
 
-		/// <summary>The Oki device of 'oki1', the Sharp device of 'sharp1' and the KM device of 'km1', which the server calls (SOAP over HTTP, at the queue's or the profile's SOAP port)</summary>
+		/// <summary>The Oki device of 'oki1', the Sharp device of 'sharp1', the KM device of 'km1' and the Toshiba devices of 'tosh3' and 'tosh2', which the server calls (SOAP over HTTP, at the queue's or the profile's SOAP port)</summary>
 		public SoapDevice SoapDevice { get; } = new SoapDevice();
 
 		public WesServer()
@@ -62,13 +62,16 @@ namespace Renvolia.Tests.WES
 				extra.InnerXml =
 					"<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory>"
 					+ "<directory id='badges'><authority>ALIASAUTH</authority><repository-path>" + badges + "</repository-path></directory></directories>"
-					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("km", "WesKMOpenAPI").Replace("</auth>", "</auth><device><ssl-soap>false</ssl-soap><port>" + this.SoapDevice.Port + "</port></device>") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
-					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("hp2", "HP02", "hp", ip + device) + Queue("eps1", "EPS01", "epson", ip + device) + Queue("sam1", "SAM01", "samsung", ip + device) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
+					+ "<instances>" + Instance("simu", "NetPod") + "<instance id='simucard' type='NetPod' wesversion='4'><domain>badges</domain><auth><card enabled='true'/></auth></instance>" + Instance("kyocera", "WesKyoceraHyPAS") + Instance("canon", "WesCanonMEAP") + Instance("lexmark", "WesLexmarkESF") + Instance("ricoh", "WesRicohSop") + Instance("brother", "WesBrother") + Instance("hp", "WesHPOXPD") + Instance("epson", "WesEpsonHello") + Instance("samsung", "WesSamsungXOA") + Instance("toshiba", "WesToshibaOP") + Toshiba("toshmds", "<instance-ui-version>V3</instance-ui-version><pod><redirect>AUTOJOBS</redirect></pod>") + Toshiba("toshiba2", "") + Instance("oki", "WesOkisXP2") + Instance("sharp", "WesSharpOSA") + Instance("km", "WesKMOpenAPI").Replace("</auth>", "</auth><device><ssl-soap>false</ssl-soap><port>" + this.SoapDevice.Port + "</port></device>") + Instance("xerox", "WesXeroxEIP").Replace("</auth>", "</auth><device><soap-port>" + ((IPEndPoint) this.XeroxDevice.LocalEndpoint).Port + "</soap-port></device>") + "</instances>"
+					+ "<queues>" + Queue("lab1", "SIMU01", "simu", device) + Queue("lab2", "SIMU02", "simucard", device) + Queue("kyo1", "KYO01", "kyocera") + Queue("canon1", "CANON01", "canon", device) + Queue("lxk1", "LXK01", "lexmark") + Queue("ric1", "RIC01", "ricoh") + Queue("bro1", "BRO01", "brother") + Queue("hp1", "HP01", "hp", ip) + Queue("hp2", "HP02", "hp", ip + device) + Queue("eps1", "EPS01", "epson", ip + device) + Queue("sam1", "SAM01", "samsung", ip + device) + Queue("tosh1", "TOSH01", "toshiba", ip) + Queue("tosh3", "TOSH03", "toshmds", ip) + Queue("tosh2", "TOSH02", "toshiba2", ip) + Queue("oki1", "OKI01", "oki", ip, soap) + Queue("sharp1", "SHARP01", "sharp", ip, soap) + Queue("km1", "KM01", "km", ip + device, "<km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth></openapi></km>") + Queue("xrx1", "XRX01", "xerox", "<device-infos><device-ip>127.0.0.1</device-ip></device-infos>") + "</queues>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
 
 		private static string Instance(string id, string type) => "<instance id='" + id + "' type='" + type + "' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth></instance>";
+
+		/// <summary>A Toshiba OpenPlatform profile whose users log in on the device (MDS) by badge, and whose device's SOAP service is the stand-in's; the device's browser is sent to the plain port</summary>
+		private string Toshiba(string id, string more) => "<instance id='" + id + "' type='WesToshibaOP' wesversion='4'>" + more + "<device><authentication-type>MDS</authentication-type><soap><mfpport>" + this.SoapDevice.Port + "</mfpport></soap><ssl><web-ui>false</web-ui></ssl></device><auth><card enabled='true'><domain>badges</domain></card></auth></instance>";
 
 		private static string Queue(string id, string boxId, string profile, string more = "", string netpod = "") => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name>" + more
 			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile>" + netpod + "</netpod></queue>";
@@ -158,14 +161,15 @@ namespace Renvolia.Tests.WES
 			}
 		}
 
-		/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers, and reads the status and the JSON answer</summary>
-		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null)
+		/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers (and nonce), and reads the status and the JSON answer</summary>
+		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null, string auth = null)
 		{
 			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
 			request.Method = "POST";
 			request.ContentType = "application/json";
 			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
 			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
+			if (auth != null) request.Headers["X-WD-AUTH"] = auth;
 			var bytes = Encoding.UTF8.GetBytes(json);
 			using (var body = await request.GetRequestStreamAsync()) await body.WriteAsync(bytes, 0, bytes.Length);
 			HttpWebResponse response;
