@@ -174,8 +174,8 @@ namespace Renvolia.Spooling.ControlApi
 			// Global actions need no route values, hence the null.
 			status.Actions = new Dictionary<string, string>
 			{
-				{ SpoolerActionTokens.PauseAllQueues, ActionUrl(nameof(PauseAllQueues), null) },
-				{ SpoolerActionTokens.ResumeAllQueues, ActionUrl(nameof(ResumeAllQueues), null) },
+				{ SpoolerActionTokens.PauseAllQueues, ActionUrl(nameof(PauseAllQueues), routeValues: null) },
+				{ SpoolerActionTokens.ResumeAllQueues, ActionUrl(nameof(ResumeAllQueues), routeValues: null) },
 			};
 
 			return status;
