@@ -201,7 +201,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 			bool hasCustomLogo = false;
 			// The logo flag is set only when a path is configured and the file exists at the
 			// moment the model is built.
-			string customLogoPath = this.Context.ConfigNotifications.GetString("themes/theme[@id=\"default\"]/custom-logo-path", "");
+			string customLogoPath = this.Context.ConfigNotifications.GetString("config/themes/theme[@id=\"default\"]/custom-logo-path", "");
 			if(!string.IsNullOrEmpty(customLogoPath))
 			{
 				var fi = new FileInfo(customLogoPath);

@@ -55,12 +55,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				Func<List<int>> calcDeciles	= () =>
 				{
 					var deciles = new List<int>();
-					var query = this.Watchdoc.Statistics.SQLProxy.CreateSelectQuery("docDOMAIN, docUSER, SUM(docLPAGES) as docLPAGES, ntile(10) over (order by SUM(docLPAGES) ASC) as tile", "documents")
+					var query = this.Watchdoc.Statistics.SQLProxy.CreateSelectQuery("docDOMAIN, docUSER, SUM(docLPAGES) as lpages, ntile(10) over (order by SUM(docLPAGES) ASC) as tile", "documents")
 						.AddWhereGE("docDATEOPERATION", startDate)
 						.AddWhereLT("docDATEOPERATION", endDate)
 						.AddWhereEQ("docPRINTED", 1)
 						.GroupedBy("docDOMAIN, docUSER");
-					var rawQuery = this.Watchdoc.Statistics.SQLProxy.CreateRawQuery("SELECT MIN(docLPAGES) FROM (" + query.RawSql + ") data GROUP BY tile ORDER BY tile ASC");
+					var rawQuery = this.Watchdoc.Statistics.SQLProxy.CreateRawQuery("SELECT MIN(lpages) FROM (" + query.RawSql + ") data GROUP BY tile ORDER BY tile ASC");
 
 					using (var reader = this.Watchdoc.Statistics.SQLProxy.ExecuteReader(rawQuery, System.Data.CommandBehavior.CloseConnection))
 					{
@@ -78,7 +78,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				var deciles = calcDeciles();
 
 				var hasLogo = false;
-				var customLogoPath = this.Watchdoc.ConfigNotifications.GetString("themes/theme[@id=\"default\"]/custom-logo-path", "");
+				var customLogoPath = this.Watchdoc.ConfigNotifications.GetString("config/themes/theme[@id=\"default\"]/custom-logo-path", "");
 				if (!String.IsNullOrEmpty(customLogoPath))
 				{
 					var logoFile = new FileInfo(customLogoPath);
@@ -127,7 +127,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 		[HttpGet]
 		public async Task<DspResult> CustomLogo()
 		{
-			var customLogoPath = this.Watchdoc.ConfigNotifications.GetString("themes/theme[@id=\"default\"]/custom-logo-path");
+			var customLogoPath = this.Watchdoc.ConfigNotifications.GetString("config/themes/theme[@id=\"default\"]/custom-logo-path");
 			if (String.IsNullOrEmpty(customLogoPath))
 			{
 				return new DspHttpResult(HttpStatusCode.NoContent, "No Content");
