@@ -55,6 +55,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				int portPublic = config.GetInt("server-public-port", port);
 				var address = IPAddress.Parse(config.GetString("server-bind-address", fallbackConfig.Exists ? fallbackConfig.GetString("server-bind-address", "0.0.0.0") : "0.0.0.0"));
 				var endpoint = new DspSocketEndPoint(address, port, portPublic, true);
+				// The certificate API (WatchdocCertificateRestApi) authenticates its callers by their client
+				// certificate, which it validates against the server's root: the handshake asks for one, and a
+				// client without one (a browser, a terminal) is served as before.
+				endpoint.RequireClientCertificate = true;
+				endpoint.OnClientCertificateValidation = (_, _, _, _) => true;
 
 				ConfigNode sslConfig = config.GetConfigNode("ssl-protocols");
 				// The https endpoint inherits ssl-protocols, bind address and ssl-usestrongcrypto

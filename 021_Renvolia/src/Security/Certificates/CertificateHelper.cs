@@ -219,7 +219,8 @@ namespace Renvolia.Security.Certificates
 		public static X509Certificate2 CreateLeafServerCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions = null, string hashName = HashNames.SHA256)
 		{
 			Contract.NotNull(issuer);
-			return CreateCertificate(subject, key, issuer.Subject, issuerKey, false, notBefore, notAfter, extensions, hashName);
+			// the issuer's name in the order of its encoding, which the builder keeps (X509Certificate2.Subject reverses it)
+			return CreateCertificate(subject, key, new Mono.Security.X509.X509Certificate(issuer.RawData).SubjectName, issuerKey, false, notBefore, notAfter, extensions, hashName);
 		}
 
 		private static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, string issuer, AsymmetricAlgorithm issuerKey, bool authority, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions, string hashName)
@@ -265,7 +266,7 @@ namespace Renvolia.Security.Certificates
 		public static X509Certificate2 CreateCertificate(string subject, AsymmetricAlgorithm key, X509Certificate2 issuer, AsymmetricAlgorithm issuerKey, bool isCA, DateTime notBefore, DateTime notAfter, X509ExtensionCollection? extensions)
 		{
 			Contract.NotNull(issuer);
-			return CreateCertificate(subject, key, issuer.Subject, issuerKey, isCA, notBefore, notAfter, extensions, HashNames.SHA256);
+			return CreateCertificate(subject, key, new Mono.Security.X509.X509Certificate(issuer.RawData).SubjectName, issuerKey, isCA, notBefore, notAfter, extensions, HashNames.SHA256);
 		}
 
 		/// <summary>Creates a self-signed certificate for a server, valid for its names and addresses</summary>
