@@ -22,6 +22,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 		public int PlainPort { get; } = FreePort();
 		public int RemotingPort { get; } = FreePort();
 		public Process Process { get; }
+		/// <summary>The configuration file that the server started with, and writes back</summary>
+		public string ConfigPath { get; }
 		private readonly Task<string> m_error;
 
 		public ServerProcess(Action<XmlDocument> change = null)
@@ -36,9 +38,10 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 			config.DocumentElement.AppendChild(config.CreateElement("netpod")).AppendChild(config.CreateElement("podserver-port")).InnerText = FreePort().ToString();
 			change?.Invoke(config);
 			var dir = NewFolder();
-			config.Save(Path.Combine(dir, "config.xml"));
+			this.ConfigPath = Path.Combine(dir, "config.xml");
+			config.Save(this.ConfigPath);
 
-			this.Process = Start(Path.Combine(dir, "config.xml"), dir);
+			this.Process = Start(this.ConfigPath, dir);
 			m_error = this.Process.StandardError.ReadToEndAsync();
 			string line;
 			while ((line = this.Process.StandardOutput.ReadLine()) != null && !line.Contains("is running")) { }
