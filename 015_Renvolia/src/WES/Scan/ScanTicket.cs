@@ -13,7 +13,7 @@ namespace Renvolia.WES.Scan
 	/// Scan job state kept as one JSON object; every property reads or writes a key of it, so the
 	/// stored document is the only state.
 	/// </summary>
-	public class ScanTicket
+	public class ScanTicket : IJsonPackable
 	{
 
 		/// <summary>
@@ -424,6 +424,8 @@ namespace Renvolia.WES.Scan
 			}
 			return ticket.m_content;
 		}
+
+		JsonValue IJsonPackable.JsonPack(CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver) => JsonPack(this, settings, resolver);
 
 		/// <summary>
 		/// Same as the JsonValue overload, but takes an object that is already typed, without

@@ -233,6 +233,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Simulator30.Controllers
 					using (var ms = new MemoryStream())
 					{
 						fileStream.CopyTo(ms);
+						ms.Position = 0;
 						// The name and extension are passed separately, so marketing.jpg becomes
 						// "marketing" and ".jpg".
 						await this.WesSession.WesScanHandler.NewFileComplete(ticketId, Path.GetFileNameWithoutExtension(filePath), Path.GetExtension(filePath), null, pageNb: 1, ms, this.Cancellation);
