@@ -34,10 +34,12 @@ namespace Renvolia.Tests.Watchdoc.Events
 			Directory.Delete(m_folder, true);
 		}
 
-		/// <summary>Answers one SMTP session and returns what the client sent</summary>
-		private async Task<string> ReceiveOneMail()
+		private Task<string> ReceiveOneMail() => ReceiveOneMail(m_smtp);
+
+		/// <summary>Answers one SMTP session on a loopback listener and returns what the client sent</summary>
+		internal static async Task<string> ReceiveOneMail(TcpListener smtp)
 		{
-			using var client = await m_smtp.AcceptTcpClientAsync();
+			using var client = await smtp.AcceptTcpClientAsync();
 			var stream = client.GetStream();
 			var reader = new StreamReader(stream, Encoding.ASCII);
 			var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };

@@ -18,6 +18,9 @@ namespace Renvolia.Tests.WES
 		/// <summary>The name of the authentication application that the KM device holds</summary>
 		public const string AuthApplication = "WesAuth";
 
+		/// <summary>Called with each request that the device gets, before it answers</summary>
+		public Action<string> Requested { get; set; }
+
 		public SoapDevice()
 		{
 			m_listener.Prefixes.Add($"http://127.0.0.1:{this.Port}/");
@@ -34,6 +37,7 @@ namespace Renvolia.Tests.WES
 				catch (Exception) when (!m_listener.IsListening) { return; }
 				string request;
 				using (var reader = new StreamReader(context.Request.InputStream)) request = await reader.ReadToEndAsync();
+				this.Requested?.Invoke(request);
 				// the method: the first element of the body, in its namespace; KM's OpenAPI answers an AppReq with its AppRes
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
 				string name = method.Groups[1].Value, answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";

@@ -159,13 +159,14 @@ namespace Renvolia.Tests.WES
 		}
 
 		/// <summary>Posts a JSON body as a device or the simulator's page does, with its headers, and reads the status and the JSON answer</summary>
-		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null)
+		public async Task<(HttpStatusCode Status, JsonObject Body, string Cookie)> Post(string path, string json, string cookie = null, string deviceId = null, string auth = null)
 		{
 			var request = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{this.Port}{path}");
 			request.Method = "POST";
 			request.ContentType = "application/json";
 			if (cookie != null) request.Headers[HttpRequestHeader.Cookie] = cookie;
 			if (deviceId != null) request.Headers["X-WES-DeviceID"] = deviceId;
+			if (auth != null) request.Headers["X-WD-AUTH"] = auth;
 			var bytes = Encoding.UTF8.GetBytes(json);
 			using (var body = await request.GetRequestStreamAsync()) await body.WriteAsync(bytes, 0, bytes.Length);
 			HttpWebResponse response;
