@@ -299,7 +299,7 @@ namespace Renvolia.Tests.WES
 			Assert.True(status == HttpStatusCode.OK, page);
 			// the page's script sends the page's nonce, then that of each answer: the session accepts only the latest one that it issued
 			string nonce = Regex.Match(page, "var nonce = '([^']+)'").Groups[1].Value;
-			Assert.Matches(@"if \(r\.nonce\) nonce = r\.nonce;", page);
+			Assert.Matches(@"if \(r\.nonce \|\| r\.Nonce\) nonce = r\.nonce \|\| r\.Nonce;", page);
 			async Task<JsonObject> Rpc(string action, string json = null)
 			{
 				string path = "/dsp/KonicaMinolta/3.0/Rpc/" + action + "?deviceId=km1";

@@ -21,6 +21,8 @@ namespace Renvolia.Tests.WES
 
 		/// <summary>The requests that the server sent, in their order</summary>
 		public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
+		/// <summary>Called with each request that the device gets, before it answers</summary>
+		public Action<string> Requested { get; set; }
 
 		public SoapDevice()
 		{
@@ -39,6 +41,7 @@ namespace Renvolia.Tests.WES
 				string request;
 				using (var reader = new StreamReader(context.Request.InputStream)) request = await reader.ReadToEndAsync();
 				this.Requests.Enqueue(request);
+				this.Requested?.Invoke(request);
 				// the method: the first element of the body, in its namespace; KM's OpenAPI answers an AppReq with its AppRes
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
 				string name = method.Groups[1].Value, ns = method.Groups[2].Value;
