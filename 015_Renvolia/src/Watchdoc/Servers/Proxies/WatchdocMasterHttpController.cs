@@ -585,7 +585,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var key = System.Security.Cryptography.RSA.Create();
 
-			var certificateKey = json.Get<string>("key");
+			var certificateKey = json.Get<string>("CertificateKey");
 
 			if (certificateKey != null && certificateKey != "null")
 			{
@@ -600,11 +600,11 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var claims = (JsonObject?)json.GetObject("Attributes");
 
-			var expirationDelay = json.Get<TimeSpan>("Expiration");
+			var expirationDelay = json.Get<TimeSpan>("ExpirationPeriod");
 
 			var (cert, certString) = this.Master.Proxy.CreateSlaveCertificate(name, key, claims, expirationDelay, password);
 
-			return Json(new { certificate = cert, Key = certString });
+			return Json(new { P12 = cert, Password = certString });
 		}
 
 		#endregion

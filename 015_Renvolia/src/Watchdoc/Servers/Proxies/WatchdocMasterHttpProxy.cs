@@ -485,7 +485,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				Role = "Slave",
+				Type = "Slave",
 				Id = id,
 				Guid = guid,
 				Uri = uri.ToString(),
@@ -529,7 +529,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 				throw new InvalidOperationException("Remote master server returned an empty result");
 			}
 
-			byte[] credentials = result.Get<byte[]>("Credentials", required: true);
+			byte[] credentials = result.Get<byte[]>("Seed", required: true);
 
 			// The reply's CRC covers the returned credentials. A value of 0 or a missing CRC skips
 			// the check, and a mismatch throws, so the credentials are never returned.
@@ -595,7 +595,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 				return (null, null);
 			}
 
-			return (response.Get<string>("Salt"), response.Get<string>("Secret"));
+			return (response.Get<string>("Cert"), response.Get<string>("Key"));
 		}
 
 		protected override void InternalCompleteAddingSlaveToDomain(string id, string guid, byte[] proof)
@@ -628,7 +628,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				Role = "Slave",
+				Type = "Slave",
 				Id = id,
 				Guid = guid,
 				Proof = proof,
