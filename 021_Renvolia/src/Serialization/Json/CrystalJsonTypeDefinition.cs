@@ -11,7 +11,8 @@ namespace Renvolia.Serialization.Json
 		/// <param name="binder">Binder used instead of the members, if any</param>
 		/// <param name="ctor">Creates an empty instance that the members fill</param>
 		/// <param name="members">Fields and properties</param>
-		public CrystalJsonTypeDefinition(Type type, Type baseType, string clrName, CrystalJsonTypeBinder binder, Func<object> ctor, CrystalJsonMemberDefinition[] members)
+		/// <param name="visitor">Visitor used instead of the members, if any</param>
+		public CrystalJsonTypeDefinition(Type type, Type baseType, string clrName, CrystalJsonTypeBinder binder, Func<object> ctor, CrystalJsonMemberDefinition[] members, CrystalJsonTypeVisitor visitor = null)
 		{
 			this.Type = type ?? throw new ArgumentNullException(nameof(type));
 			this.BaseType = baseType;
@@ -19,6 +20,7 @@ namespace Renvolia.Serialization.Json
 			this.CustomBinder = binder;
 			this.Generator = ctor;
 			this.Members = members ?? new CrystalJsonMemberDefinition[0];
+			this.CustomVisitor = visitor;
 		}
 
 		public Type Type { get; }
@@ -32,5 +34,7 @@ namespace Renvolia.Serialization.Json
 		public Func<object> Generator { get; }
 
 		public CrystalJsonMemberDefinition[] Members { get; }
+
+		public CrystalJsonTypeVisitor CustomVisitor { get; }
 	}
 }

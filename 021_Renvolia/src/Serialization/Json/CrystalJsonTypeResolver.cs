@@ -31,7 +31,7 @@ namespace Renvolia.Serialization.Json
 
 		public Type ResolveClassId(string classId) => string.IsNullOrEmpty(classId) ? null : GetTypeByClassId(classId);
 
-		/// <summary>Builds the definition of a type from its members, its [JsonType] attribute and its static JsonDeserialize method</summary>
+		/// <summary>Builds the definition of a type from its members, its [JsonType] attribute and its static JsonSerialize and JsonDeserialize methods</summary>
 		protected virtual CrystalJsonTypeDefinition GetTypeDefinition(Type type)
 		{
 			var attribute = type.GetCustomAttribute<JsonTypeAttribute>(false);
@@ -42,7 +42,25 @@ namespace Renvolia.Serialization.Json
 					? () => Activator.CreateInstance(type, nonPublic: true)
 					: (Func<object>) (() => FormatterServices.GetUninitializedObject(type));
 			}
-			return new CrystalJsonTypeDefinition(type, attribute?.BaseType, attribute?.ClassId, GetStaticBinder(type), ctor, GetMembersFromReflection(type));
+			return new CrystalJsonTypeDefinition(type, attribute?.BaseType, attribute?.ClassId, GetStaticBinder(type), ctor, GetMembersFromReflection(type), GetStaticVisitor(type));
+		}
+
+		/// <summary>Visitor that calls the static JsonSerialize(T, CrystalJsonWriter) method of the type, if it has one</summary>
+		private static CrystalJsonTypeVisitor GetStaticVisitor(Type type)
+		{
+			var method = type.GetMethod("JsonSerialize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { type, typeof(CrystalJsonWriter) }, null);
+			if (method == null) return null;
+			return (value, _, __, writer) =>
+			{
+				try
+				{
+					method.Invoke(null, new[] { value, writer });
+				}
+				catch (TargetInvocationException e)
+				{
+					throw e.InnerException ?? e;
+				}
+			};
 		}
 
 		/// <summary>Binder that calls the static JsonDeserialize(JsonValue, ICrystalJsonTypeResolver) method of the type (the one whose first parameter takes the value), if it has one</summary>

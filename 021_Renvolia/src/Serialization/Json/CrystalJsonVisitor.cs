@@ -38,7 +38,7 @@ namespace Renvolia.Serialization.Json
 					return;
 				case DateTime d: writer.WriteValue(d); return;
 				case DateTimeOffset d: writer.WriteValue(d.ToString("o", CultureInfo.InvariantCulture)); return;
-				case TimeSpan t: writer.WriteValue(t.ToString("c", CultureInfo.InvariantCulture)); return;
+				case TimeSpan t: writer.WriteValue(t.TotalSeconds); return;
 				case Guid g: writer.WriteValue(g); return;
 				case IPAddress ip: writer.WriteValue(ip.ToString()); return;
 				case byte[] bytes: writer.WriteValue(Convert.ToBase64String(bytes)); return;
@@ -97,6 +97,11 @@ namespace Renvolia.Serialization.Json
 			}
 			runtimeType = runtimeType ?? value.GetType();
 			var definition = writer.Resolver.ResolveJsonType(runtimeType);
+			if (definition.CustomVisitor != null)
+			{
+				definition.CustomVisitor(value, declaredType, runtimeType, writer);
+				return;
+			}
 			var state = writer.BeginObject();
 			if (declaredType != null && declaredType != runtimeType && declaredType != typeof(object) && !runtimeType.IsValueType)
 			{

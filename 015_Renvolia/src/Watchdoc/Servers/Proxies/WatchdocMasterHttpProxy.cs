@@ -348,7 +348,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				Section = section,
+				Sections = section,
 				List = list,
 				Time = DateTimeOffset.Now
 			};
@@ -390,7 +390,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				SlaveId = slaveId,
+				Server = slaveId,
 				Time = DateTimeOffset.Now
 			};
 
@@ -434,8 +434,8 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				SlaveId = slaveId,
-				ETag = etag,
+				From = slaveId,
+				Etag = etag,
 				Format = format,
 				Time = DateTimeOffset.Now,
 			};
@@ -458,7 +458,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var body = new
 			{
-				SlaveId = slaveId,
+				Server = slaveId,
 				Serial = serial,
 				Time = DateTimeOffset.Now
 			};
