@@ -59,10 +59,10 @@ namespace Renvolia.Tests.Tools
 			Assert.Null(root.GetTag("missing"));
 			Assert.Equal("q1", KTL.GetAttribute(root, "id", "?"));
 
-			// an existing node keeps its text, a missing path is created with the given one
+			// an existing node takes the given text, a missing path is created with it
 			root.CreateNodeIfMissing("name", "Other");
 			root.CreateNodeIfMissing("device/snmp/community", "public");
-			Assert.Equal("Hall", root.GetTag("name"));
+			Assert.Equal("Other", root.GetTag("name"));
 			Assert.Equal("public", KTL.GetTag(root, "device/snmp/community"));
 
 			var date = new DateTime(2024, 2, 29, 13, 45, 0, DateTimeKind.Utc);

@@ -109,12 +109,10 @@ namespace Renvolia.Tools
 			return node;
 		}
 
-		/// <summary>Creates the element at path with the given text if it does not exist yet; an existing element keeps its text</summary>
+		/// <summary>Returns the element at path, created if it does not exist yet, with the given text if one is given</summary>
 		public static XmlNode CreateNodeIfMissing(this XmlNode node, string path, string value = null)
 		{
-			var child = node.SelectSingleNode(path);
-			if (child != null) return child;
-			child = CreateNodePath(node, path);
+			var child = node.SelectSingleNode(path) ?? CreateNodePath(node, path);
 			if (value != null) child.InnerText = value;
 			return child;
 		}

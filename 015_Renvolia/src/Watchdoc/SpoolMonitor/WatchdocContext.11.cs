@@ -428,8 +428,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				return;
 			}
 
-			// Only the $world geosite is touched, and only when it exists. CreateNodeIfMissing
-			// keeps any values already set.
+			// Only the $world geosite is touched, and only when it exists.
 			var xmlNode = ConfigGeoSites.SelectSingleNode("geosite[@id=\"$world\"]");
 			if (xmlNode != null)
 			{
