@@ -26,7 +26,7 @@ namespace Renvolia.Tests.Watchdoc.Servers
 
 				// its hello tells the master its name, and its joining its address at port 5753 of the loopback
 				Assert.True(DomainServers.WaitFor(() => Members(servers.Master).Any(m => m.Get<string>("Id") == "SRVB" && m.Get<string>("Dns") == slave.Get<string>("Dns"))), "the master does not list the slave after its hello");
-				Assert.Contains("https://127.0.0.1:5753/watchdoc/server", Members(servers.Master).Single().ToJson());
+				Assert.Equal("https://127.0.0.1:5753/watchdoc/server", Members(servers.Master).Single().Get<string>("Uri"));
 
 				// past its hello and its first synchronization, the slave asks its master for its tools certificate before its first ping, and keeps it
 				var saved = Path.Combine(Path.GetDirectoryName(servers.Slave.Process.StartInfo.Arguments.Split('"')[3]), "config.xml");

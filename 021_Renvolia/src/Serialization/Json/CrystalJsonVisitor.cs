@@ -41,6 +41,7 @@ namespace Renvolia.Serialization.Json
 				case TimeSpan t: writer.WriteValue(t.TotalSeconds); return;
 				case Guid g: writer.WriteValue(g); return;
 				case IPAddress ip: writer.WriteValue(ip.ToString()); return;
+				case Uri uri: writer.WriteValue(uri.OriginalString); return;
 				case byte[] bytes: writer.WriteValue(Convert.ToBase64String(bytes)); return;
 				case Instant i: writer.WriteValue(InstantPattern.ExtendedIso.Format(i)); return;
 				case OffsetDateTime o: writer.WriteValue(OffsetDateTimePattern.ExtendedIso.Format(o)); return;
