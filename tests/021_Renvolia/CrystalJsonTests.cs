@@ -159,6 +159,12 @@ namespace Renvolia.Tests.Serialization
 			Assert.Equal("{ \"s\": 5 }", CrystalJson.Serialize(new Dictionary<string, PrtSubUnitStatusTc> { ["s"] = status }));
 			Assert.Equal(5, (int) CrystalJson.Deserialize<PrtSubUnitStatusTc>("5"));
 			Assert.Throws<JsonBindingException>(() => CrystalJson.Deserialize<PrtSubUnitStatusTc>("\"five\""));
+
+			// a type's own static JsonSerialize writes it, as its JsonDeserialize reads it: the sync list that a slave sends its master, with its time to live in seconds
+			var list = new Renvolia.Watchdoc.Servers.SyncOperationList("SRVB", "g-1") { TTL = TimeSpan.FromHours(1) };
+			string json = CrystalJson.Serialize(list);
+			Assert.Equal("{ \"Server\": \"SRVB\", \"Id\": \"g-1\", \"Serial\": null, \"TTL\": 3600, \"Items\": [] }", json);
+			Assert.Equal(TimeSpan.FromHours(1), CrystalJson.Deserialize<Renvolia.Watchdoc.Servers.SyncOperationList>(json).TTL);
 		}
 	}
 }
