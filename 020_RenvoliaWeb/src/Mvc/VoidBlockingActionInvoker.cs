@@ -17,11 +17,12 @@ namespace Renvolia.Web.Mvc
 		{
 			var invoker = m_invoker;
 			// Runs the synchronous action on the thread pool so callers can await it. The result
-			// is always null.
+			// is always null, typed as an object: a bare null would pick the overload that awaits
+			// a returned task, and a null task ends canceled.
 			return Task.Run<object>(() =>
 			{
 				invoker(target, args);
-				return null;
+				return (object) null;
 			}, cancellationToken);
 		}
 	}

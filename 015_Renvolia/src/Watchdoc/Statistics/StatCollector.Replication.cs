@@ -231,7 +231,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 						DspQuery q2;
 						// The 2.0 protocol is used only when the probe returns OK with a JSON body
-						// whose Version is 2. A non-OK status, an empty body or an exception keeps
+						// whose protocolVersion is 2. A non-OK status, an empty body or an exception keeps
 						// the 1.0 client.
 						bool useSingleBulk = false; // by default
 						const string versionCheckUrl = "/stats/20/replication/versionCheck";
@@ -242,7 +242,7 @@ namespace Renvolia.Watchdoc.Statistics
 							if (q2.Response.StatusCode == System.Net.HttpStatusCode.OK)
 							{ // The request was successful, server is version 2.0
 								var v20 = q2.Response.GetBodyAsJson().AsObject();
-								useSingleBulk = (v20 != null) && (v20.Get<int>("Version") == 2);
+								useSingleBulk = (v20 != null) && (v20.Get<int>("protocolVersion") == 2);
 							}
 						}
 						catch (Exception ex)

@@ -169,14 +169,14 @@ namespace Renvolia.Serialization.Json
 		/// <summary>Reads JSON text into a dynamic value (see <see cref="JsonValue.ToDynamic"/>)</summary>
 		public static object ParseDynamic(string jsonText, CrystalJsonSettings settings = null, ICrystalJsonTypeResolver resolver = null) => Parse(jsonText, settings).ToDynamic(resolver);
 
-		/// <summary>True if the bytes look like the start of a JSON object or array (after blanks and a UTF-8 byte order mark)</summary>
+		/// <summary>True if the bytes look like the start of a JSON object or array, or are the null that a JSON result of nothing sends (after blanks and a UTF-8 byte order mark)</summary>
 		public static bool MaybeJsonDocument(Slice bytes)
 		{
 			var span = bytes.Span;
 			if (span.Length >= 3 && span[0] == 0xEF && span[1] == 0xBB && span[2] == 0xBF) span = span.Slice(3);
 			int pos = 0;
 			while (pos < span.Length && (span[pos] == ' ' || span[pos] == '\t' || span[pos] == '\r' || span[pos] == '\n')) pos++;
-			return pos < span.Length && (span[pos] == '{' || span[pos] == '[');
+			return pos < span.Length && (span[pos] == '{' || span[pos] == '[' || span.Slice(pos).SequenceEqual("null"u8));
 		}
 
 		#endregion

@@ -128,11 +128,12 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			return base.OnUnhandledError(error, actionHasExecuted, out handled);
 		}
 
-		private DataReplicationContext GetDynamicContext(dynamic message)
+		private DataReplicationContext GetDynamicContext(JsonObject message)
 		{
-			if (message.Context == null) throw new ArgumentException("Context property is missing");
-			var what = (string)message.Context.What;
-			var kind = (DataSetKind)message.Context.Kind;
+			var messageContext = message?.GetObject("Context");
+			if (messageContext == null) throw new ArgumentException("Context property is missing");
+			var what = messageContext.Get<string>("What");
+			var kind = messageContext.Get<DataSetKind>("Kind");
 
 			if (this.State.ReplicationManager == null)
 			{
@@ -351,12 +352,12 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			// the session is the "destination"
 			var target = this.State.ReplicationManager.Target;
 
-			var message = BodyAsDynamic(JsonEntityTypeResolver.EntityResolver);
+			var message = BodyAsJsonObject();
 
 			var context = GetDynamicContext(message);
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
-			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
+			var items = message.Get<List<IDataReplicationItem>>("Items", JsonEntityTypeResolver.EntityResolver);
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			var result = target.CompareSynchItemsMetadata(context, items);
@@ -387,13 +388,13 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			// the session is the "destination"
 			var target = this.State.ReplicationManager.Target;
 
-			var message = BodyAsDynamic(JsonEntityTypeResolver.EntityResolver);
+			var message = BodyAsJsonObject();
 
 			var context = GetDynamicContext(message);
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
 
-			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
+			var items = message.Get<List<IDataReplicationItem>>("Items", JsonEntityTypeResolver.EntityResolver);
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			target.InsertSynchedItemsBatch(context, items);
@@ -424,13 +425,13 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			// the session is the "destination"
 			var target = this.State.ReplicationManager.Target;
 
-			var message = BodyAsDynamic(JsonEntityTypeResolver.EntityResolver);
+			var message = BodyAsJsonObject();
 
 			var context = GetDynamicContext(message);
 			context.TargetTransaction = this.State.LocalTransaction; // link the context to the current local transaction
 
 
-			var items = (List<IDataReplicationItem>)((dynamic)message).Items;
+			var items = message.Get<List<IDataReplicationItem>>("Items", JsonEntityTypeResolver.EntityResolver);
 			if (items == null) throw new InvalidOperationException("Items property is missing");
 
 			var result = target.InsertDataBatch(context, items);

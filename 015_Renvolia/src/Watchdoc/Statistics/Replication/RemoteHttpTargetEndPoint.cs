@@ -284,7 +284,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
             var json = query.ResultAsJsonObject();
             if (json == null) throw new InvalidOperationException("No result returned by server");
 
-            string remoteId = json.Get<string>("Id");
+            string remoteId = json.Get<string>("id");
             if (string.IsNullOrEmpty(remoteId)) throw new InvalidOperationException("Missing transaction Id in result");
 
             if (Sioux.IsProfile) Sioux.Profile("[CLIENT].BeginTargetTransaction() started remmote transaction " + remoteId);
@@ -294,8 +294,9 @@ namespace Renvolia.Watchdoc.Statistics.Replication
         }
 
 		/// <summary>
-		/// Posts ((What, Kind), items) with the item count repeated in the query string. Returns
-		/// the ints from the server's JSON array, or null when ResultAsJsonArray yields null.
+		/// Posts the Context (What, Kind) and the Items, with the item count repeated in the query
+		/// string. Returns the ints from the server's JSON array, or null when ResultAsJsonArray
+		/// yields null.
 		/// </summary>
 		public List<int> InsertDataBatch(DataReplicationContext context, List<IDataReplicationItem> items)
         {
@@ -303,9 +304,8 @@ namespace Renvolia.Watchdoc.Statistics.Replication
             string url = ComputeUrl("target/batch/insert", "what={0}&count={1}", new object[] { context.What, items.Count });
 			if (Sioux.IsProfile) Sioux.Profile($"[CLIENT].InsertDataBatch(What={context.What}) sending {items.Count} items to {url}");
 
-            // The server decodes this exact shape: the pair (What, Kind) first, then the item
-            // list.
-            var array = new ValueTuple<(string What, DataSetKind Kind), List<IDataReplicationItem>>((context.What, context.Kind), items);
+            // The server decodes this exact shape: the Context (What, Kind), then the Items.
+            var array = new { Context = new { context.What, context.Kind }, Items = items };
             var settings = new DspSettings.PostJson
             {
                 JsonSettings = DefaultJsonSettings,
@@ -338,7 +338,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			string url = ComputeUrl("target/sync/compare", "what={0}&count={1}", context.What, items.Count);
 			if (Sioux.IsProfile) Sioux.Profile($"[CLIENT].CompareSynchItemsMetadata(What={context.What}) sending {items.Count} items to {url}");
 
-			var array = new ValueTuple<(string What, DataSetKind Kind), List<IDataReplicationItem>>((context.What, context.Kind), items);
+			var array = new { Context = new { context.What, context.Kind }, Items = items };
 			var settings = new DspSettings.PostJson
 			{
 				JsonSettings = DefaultJsonSettings,
@@ -368,7 +368,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			string url = ComputeUrl("target/sync/insert", "what={0}&count={1}", context.What, items.Count);
 			if (Sioux.IsProfile) Sioux.Profile($"[CLIENT].InsertSynchedItemsBatch(What={context.What}) sending {items.Count} items...");
 
-			var array = new ValueTuple<(string What, DataSetKind Kind), List<IDataReplicationItem>>((context.What, context.Kind), items);
+			var array = new { Context = new { context.What, context.Kind }, Items = items };
 			var settings = new DspSettings.PostJson
 			{
 				JsonSettings = DefaultJsonSettings,
