@@ -689,11 +689,17 @@ namespace Renvolia.Web
 					{
 						// The terminating chunk is written only once, and never after a failed
 						// write. Here it runs synchronously over the async path.
-						if (!m_lastSent && !m_lastIoFailed)
-						{ // flush the last chunk!
-							SendLastChunkAsync(CancellationToken.None).GetAwaiter().GetResult();
+						try
+						{
+							if (!m_lastSent && !m_lastIoFailed)
+							{ // flush the last chunk!
+								SendLastChunkAsync(CancellationToken.None).GetAwaiter().GetResult();
+							}
 						}
-						if (!KeepOpened) { InnerStream.Dispose(); }
+						finally
+						{
+							if (!KeepOpened) { InnerStream.Dispose(); }
+						}
 					}
 				}
 				finally
@@ -717,11 +723,19 @@ namespace Renvolia.Web
 					{
 						if (!m_lastSent && !m_lastIoFailed)
 						{ // flush the last chunk!
-							await SendLastChunkAsync(cancellationToken).ConfigureAwait(false);
+							try
+							{
+								await SendLastChunkAsync(cancellationToken).ConfigureAwait(false);
+							}
+							catch
+							{
+								if (!KeepOpened) { stream.Dispose(); }
+								throw;
+							}
 						}
 
 						// dispose only if we decide to
-						if (!KeepOpened) { await DisposeInnerStream(stream, cancellationToken); }
+						if (!KeepOpened) { await DisposeInnerStream(stream); }
 					}
 				}
 				finally
@@ -732,11 +746,10 @@ namespace Renvolia.Web
 			}
 		}
 
-		private static Task DisposeInnerStream(Stream stream, CancellationToken ct)
+		private static Task DisposeInnerStream(Stream stream)
 		{
-			// If ct is already canceled, Task.Run never runs the delegate and the stream is not
-			// disposed.
-			return Task.Run(() => stream.Dispose(), ct);
+			// No token is passed, so a canceled close still disposes the stream.
+			return Task.Run(() => stream.Dispose());
 		}
 
 		#endregion
