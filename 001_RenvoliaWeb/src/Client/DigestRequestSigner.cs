@@ -298,10 +298,13 @@ namespace Renvolia.Web.Client
 							{
 								case null:
 								case "md5": result.Algo = SupportedAlgorithm.MD5; break;
+								case "md5-sess":
 								case "md5-sses": result.Algo = SupportedAlgorithm.MD5sses; break;
 								case "sha-256": result.Algo = SupportedAlgorithm.SHA256; break;
+								case "sha-256-sess":
 								case "sha-256-sses": result.Algo = SupportedAlgorithm.SHA256sses; break;
 								case "sha-512": result.Algo = SupportedAlgorithm.SHA512; break;
+								case "sha-512-sess":
 								case "sha-512-sses": result.Algo = SupportedAlgorithm.SHA512sses; break;
 							}
 							break;
@@ -368,7 +371,7 @@ namespace Renvolia.Web.Client
 				string value = DIGEST;
 				value = HttpHeader.AppendTokenValue(value, "username", login, true);
 				value = HttpHeader.AppendTokenValue(value, "realm", header.Realm, true);
-				value = HttpHeader.AppendTokenValue(value, "uri", query.Uri.AbsolutePath, true);
+				value = HttpHeader.AppendTokenValue(value, "uri", query.Uri.PathAndQuery, true);
 				value = HttpHeader.AppendTokenValue(value, "algorithm", SerializeAlgorithm(header.Algo), false);
 				value = HttpHeader.AppendTokenValue(value, "nonce", header.Nonce, true);
 
@@ -428,11 +431,11 @@ namespace Renvolia.Web.Client
 			switch (algo)
 			{
 				case SupportedAlgorithm.MD5: return "MD5";
-				case SupportedAlgorithm.MD5sses: return "MD5-sses";
+				case SupportedAlgorithm.MD5sses: return "MD5-sess";
 				case SupportedAlgorithm.SHA256: return "SHA-256";
-				case SupportedAlgorithm.SHA256sses: return "SHA-256-sses";
+				case SupportedAlgorithm.SHA256sses: return "SHA-256-sess";
 				case SupportedAlgorithm.SHA512: return "SHA-512";
-				case SupportedAlgorithm.SHA512sses: return "SHA-512-sses";
+				case SupportedAlgorithm.SHA512sses: return "SHA-512-sess";
 				default:
 					throw new NotSupportedException($"Unsupported hash algorithm '{algo}'");
 			}
@@ -505,13 +508,22 @@ namespace Renvolia.Web.Client
 				var sessHashA1 = ToHexString(hash.ComputeHash(Encoding.UTF8.GetBytes(a1)));
 				a1 = sessHashA1 + ":" + HttpHeader.EncodeValue(challenge.Nonce, false) + ":" + HttpHeader.EncodeValue(cnonce, false);
 			}
-			string a2 = query.Request.Method + ":" + query.Uri.AbsolutePath;
-			// The body hash is appended to A2 only when the request has a body. The qop sent stays
-			// auth-int either way.
-			if (challenge.SupportsAuthIntQOP && query.Request.HasBody)
+			string a2 = query.Request.Method + ":" + query.Uri.PathAndQuery;
+			// The body hash is appended to A2 whenever auth-int is used. A request without a body
+			// hashes as an empty body.
+			if (challenge.SupportsAuthIntQOP)
 			{
-				var body = query.Request.Body;
-				a2 += ":" + ToHexString(hash.ComputeHash(body.Array, body.Offset, body.Count));
+				byte[] bodyHash;
+				if (query.Request.HasBody)
+				{
+					var body = query.Request.Body;
+					bodyHash = hash.ComputeHash(body.Array, body.Offset, body.Count);
+				}
+				else
+				{
+					bodyHash = hash.ComputeHash(new byte[0]);
+				}
+				a2 += ":" + ToHexString(bodyHash);
 			}
 			
 			var hashA2 = ToHexString(hash.ComputeHash(Encoding.UTF8.GetBytes(a2)));
