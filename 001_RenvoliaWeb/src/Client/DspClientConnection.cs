@@ -434,12 +434,12 @@ namespace Renvolia.Web.Client
 
 			m_socket = null;
 			m_stream = null;
-			Socket clientSocket;
+			Socket clientSocket = null;
 			try
 			{
 				// NoDelay turns off Nagle's algorithm, so small writes are sent without waiting to
 				// be coalesced.
-				clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				clientSocket = new Socket(SocketType.Stream, ProtocolType.Tcp);
 				if (m_enableKeepAlive)
 				{
 					clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
@@ -460,6 +460,7 @@ namespace Renvolia.Web.Client
 			catch (Exception x) when (!x.IsFatalError())
 			{
 				if (Sioux.IsWarning) Sioux.Warning("DSP Client failed to connect to " + m_id + " : [" + x.GetType().Name + "] " + x.Message);
+				clientSocket?.Close();
 				throw;
 			}
 			finally
@@ -626,6 +627,7 @@ namespace Renvolia.Web.Client
 					// we have to do this in a threadpool thread because it's a blocking method call !
 					await ShutdownSocket(socket, ct).ConfigureAwait(false);
 				}
+				else if (socket != null) socket.Close(0);
 			}
 			catch (Exception x)
 			{
@@ -685,6 +687,7 @@ namespace Renvolia.Web.Client
 					else
 						socket.Close((int)Math.Ceiling(timeout.TotalSeconds));
 				}
+				else if (socket != null) socket.Close(0);
 			}
 			catch (Exception x)
 			{
