@@ -398,6 +398,10 @@ public partial class DspQuery
 
 		if (!this.Response.HasBody)
 		{
+			if (required)
+			{
+				throw FailJsonBodyRequired();
+			}
 			return default;
 		}
 
