@@ -146,7 +146,7 @@ namespace Renvolia.Web.Data.Rql
 						// this lambda's parameter.
 						m_instance = parm;
 						var lambda = Expression.Lambda(Visit(node.Arguments[0]), parm);
-						MethodInfo method = typeof(Queryable).GetMethod("Where", BindingFlags.Static | BindingFlags.Public);
+						MethodInfo method = typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public).First(m => m.Name == "Where" && m.GetParameters()[1].ParameterType.GetGenericArguments().Length == 2).MakeGenericMethod(m_type);
 						return Expression.Call(
 							null,
 							method,
@@ -291,7 +291,7 @@ namespace Renvolia.Web.Data.Rql
 		private static Expression ExtractConditionFromWhereClause(Expression expr)
 		{
 			var call = expr as MethodCallExpression;
-			if (call != null)
+			if (call != null && call.Method.Name == "Where")
 			{ // unpack!
 				if (call.Method.Name != "Where") throw new ArgumentException("Expression is not a valid Where clause", "expr");
 				return call.Arguments[0];
@@ -364,7 +364,7 @@ namespace Renvolia.Web.Data.Rql
 			{
 				var value = queryString[key];
 
-				if (key[0] == '$')
+				if (key != null && key[0] == '$')
 				{
 					switch (key)
 					{
@@ -988,7 +988,7 @@ namespace Renvolia.Web.Data.Rql
 					if (fields.Any(expr => expr.Type != typeof (Scalar)))
 						throw new FormatException(String.Format("Aggregate() can only return scalar values at {0}", start));
 				}
-				return Grammar.MakeMethodCall("Aggregate", target, fields != null ? Expression.NewArrayInit(typeof (Scalar), fields) : null);
+				return Grammar.MakeMethodCall("Aggregate", target, fields != null ? Expression.NewArrayInit(typeof (Scalar), fields) : Expression.NewArrayInit(typeof (Scalar)));
 			}
 
 			internal static ConstantExpression MakeLiteral(Literal value)
@@ -1136,12 +1136,14 @@ namespace Renvolia.Web.Data.Rql
 						// Read before NextToken, which clears it.
 						var value = lexer.Value;
 						lexer.NextToken();
-						// The token after a keyword decides its role. End, ')' or ',' make it a
-						// property or true/false/null; a comparison operator makes an inline
+						// The token after a keyword decides its role. End, '&', '|', ')' or ','
+						// make it a property or true/false/null; a comparison operator makes an inline
 						// comparison; '(' makes a function call.
 						switch (lexer.Current)
 						{
 							case Token.Eof:
+							case Token.And:
+							case Token.Or:
 							case Token.CloseParens:
 							case Token.Comma:					return Grammar.MakePropertyOrLiteral(lexer, value);
 							
@@ -1160,7 +1162,7 @@ namespace Renvolia.Web.Data.Rql
 								return Expression.MakeBinary(
 									ExpressionType.OrElse, 
 									comparison,
-									Expression.MakeBinary(ExpressionType.Equal, comparison.Right, Expression.Constant(Literal.Null, typeof(Literal)))
+									Expression.MakeBinary(ExpressionType.Equal, comparison.Left, Expression.Constant(Literal.Null, typeof(Literal)))
 								);
 							}
 							case Token.OpenParens:
