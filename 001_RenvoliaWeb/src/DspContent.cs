@@ -193,7 +193,7 @@ namespace Renvolia.Web
 			m_stream = stream;
 			// The start position is captured here so the length covers only the bytes after it.
 			// For example, Length 1000 and Position 200 give 800.
-			m_start = stream.Position;
+			m_start = stream.CanSeek ? stream.Position : 0;
 			this.ContentType = mediaType;
 		}
 
