@@ -62,10 +62,17 @@ namespace Renvolia.Web
 						cValue = string.Empty;
 					}
 
-					// Empty parts, such as the one after a trailing ';', are skipped.
+					// Empty parts, such as the one after a trailing ';', are skipped, as are parts
+					// that System.Net.Cookie rejects.
 					if (!string.IsNullOrEmpty(cName))
 					{
-						result.Add(new System.Net.Cookie(cName, cValue));
+						try
+						{
+							result.Add(new System.Net.Cookie(cName, cValue));
+						}
+						catch (CookieException)
+						{
+						}
 					}
 				}
 			}
