@@ -75,7 +75,7 @@ namespace Renvolia.Web
 		/// <summary>Gets the hashcode of the object.</summary>
 		public override int GetHashCode()
 		{
-			return m_name?.GetHashCode() ?? 0;
+			return m_name != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(m_name) : 0;
 		}
 
 		/// <summary>Evaluates if two objects are equal.</summary>
@@ -218,7 +218,7 @@ namespace Renvolia.Web
 			index += attribute.Length + 1;
 
 			int end;
-			if (token[index] == '"')
+			if (index < token.Length && token[index] == '"')
 			{
 				// Move one character forward.
 				++index;
@@ -237,7 +237,7 @@ namespace Renvolia.Web
 			}
 
 			// Find the desired character in token string.
-			end = token.IndexOf(' ', index);
+			end = token.IndexOfAny(new[] { ' ', ',' }, index);
 
 			// Is the attribute value same as value to load?
 			return end >= 0 ? token.Substring(index, end - index) : token.Substring(index);
@@ -479,6 +479,11 @@ namespace Renvolia.Web
 		{
 			// Each attribute is looked up on its own. Success depends only on a non-empty ID, so
 			// PWD and DOMAIN may come back null.
+			if (token == null)
+			{
+				login = pwd = domain = null;
+				return false;
+			}
 			login = GetTokenAttribute(token!, "ID", null);
 			pwd = GetTokenAttribute(token!, "PWD", null);
 			domain = GetTokenAttribute(token!, "DOMAIN", null);
