@@ -926,7 +926,7 @@ namespace Renvolia.Web
 			{
 				int len = line.Length;
 				int p = cursor - 1;
-				if (p < 0) p = len - 1;
+				if (cursor < 0) p = len - 1;
 				int start = p;
 				bool q = false;
 
