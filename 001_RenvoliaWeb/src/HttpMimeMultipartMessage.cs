@@ -186,7 +186,7 @@ namespace Renvolia.Web
 				}
 			}
 
-			if (positions.Count == 0) positions.Add(bodyLimit); // treat the whole body as one section
+			if (positions.Count == 0) positions.Add(0); // treat the whole body as one section
 			for (int i = 0; i < positions.Count; i++)
 			{
 				MimeSegment section = new MimeSegment();
@@ -401,7 +401,7 @@ namespace Renvolia.Web
 		/// <remarks>Si aucune section par défaut n'est présente, la fonction retourne la section d'index 0.</remarks>
 		public byte[] GetRootBody()
 		{
-			return GetSectionBody(m_rootId);
+			return m_rootId != null ? GetSectionBody(m_rootId) : GetSectionBody(0);
 		}
 
 		/// <summary>Retourne le contenu d'une section de ce message</summary>
