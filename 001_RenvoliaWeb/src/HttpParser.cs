@@ -300,8 +300,8 @@ namespace Renvolia.Web
 			// quand on a trouve la position de '@j', celle ci indique la fin de
 			// la ligne sans comopter les charactere de fin de ligne "<CR><LF>"
 			// on recupere la ligne entre l'index de depart et la position '@j'
-			// on doit enlever deux charactere soit <CR><LF>.
-			string data = HttpParser.GetHeaderString(buffer, index, j - index - 2);
+			// on doit enlever deux charactere soit <CR><LF>, s'ils sont presents.
+			string data = HttpParser.GetHeaderString(buffer, index, j - index - ((j - index >= 2 && buffer[j - 2] == 13 && buffer[j - 1] == 10) ? 2 : 0));
 			// et on indique que l'index voudra passer a la position courrante 
 			// de '@j' soit passe apres la fin de ligne.
 			index = j;
