@@ -221,7 +221,7 @@ namespace wrsTools
 				int p = server.LastIndexOf(':');
 				if (p >= 0)
 				{
-					port = Convert.ToInt32(server.Substring(p + 1), port);
+					port = Convert.ToInt32(server.Substring(p + 1));
 					server = server.Substring(0, p);
 				}
 				return String.Format(@"tcp://{0}:{1}/{2}", server, port, DefaultRemotingObjectName);
@@ -776,7 +776,7 @@ WrsTools";
 			if (Options.ParamIsDefined("m6")) { myCommandText = @"if (select COUNT(*) from pmvreport where rPMVID = @USER and rValue<=0) > 0 BEGIN update pmvreport set rDATELOCKED=getdate(), rISLOCKED=1 FROM pmvreport where rPMVID = @USER END ELSE BEGIN update pmvreport set rDATELOW=getdate(), set rISLOW=1 FROM pmvreport  where rPMVID = @USER END"; }
 			else if (Options.ParamIsDefined("users") && mail.Contains("@")) { myCommandText = @"update wbeusers SET usrdateLastreport= GETDATE(), usrMail=@MAIL WHERE usrLogin=@USER"; }
 			else if (Options.ParamIsDefined("users")) { myCommandText = @"update wbeusers SET usrdateLastreport= GETDATE() WHERE usrLogin=@USER"; }
-			if (Options.ParamIsDefined("oldDB")) { myCommandText = myCommandText.Replace("[wbeusers]", "[Users]").Replace("usr", ""); }
+			if (Options.ParamIsDefined("oldDB")) { myCommandText = myCommandText.Replace("wbeusers", "Users").Replace("usr", ""); }
 
 			using (SqlCommand myUpdate = new SqlCommand(myCommandText, connection))
 			{
@@ -1389,7 +1389,7 @@ END";
 					if (Options.ParamIsDefined("oldDB"))
 					{
 						// Compatibility 5.3 and older versions --> replace table name with Users
-						myCommand = myCommand.Replace("[wbeusers]", "[Users]").Replace("usr", "");
+						myCommand = myCommand.Replace("wbeusers", "Users").Replace("usr", "");
 						dbwbeusers = "users";
 					}
 
@@ -1552,6 +1552,7 @@ END";
 									catch (SoapException e)
 									{
 										log.Error("Render Error : " + e.Detail.OuterXml);
+										continue;
 									}
 
 									String rpm6_file = pathLastReports + "\\report_" + KTL.SanitizeFileName(login) + ".mhtm";
@@ -1563,7 +1564,7 @@ END";
 										log.Debug("File : " + rpm6_file + " has been created.");
 										numberextract++;
 									}
-									catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); }
+									catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
 									String fichierPJM6 = rpm6_file;
 									// EnvoiMail rethrows send failures and nothing here catches
@@ -1623,6 +1624,7 @@ END";
 										catch (SoapException e)
 										{
 											log.Error("Render Error : " + e.Detail.OuterXml);
+											continue;
 										}
 
 										String rpm6_file = pathLastReports + "\\report_" + KTL.SanitizeFileName(login) + ".mhtm";
@@ -1632,7 +1634,7 @@ END";
 											log.Debug("File : " + rpm6_file + " has been created.");
 											numberextract++;
 										}
-										catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); }
+										catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
 										String fichierPJM6 = rpm6_file;
 										EnvoiMail(smtp, userstest, fichierPJM6, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
@@ -1749,7 +1751,7 @@ END";
 					// state, so running again sends to them again.
 					if (Options.ParamIsDefined("sql") || Options.ParamIsDefined("sqlfilter") || Options.ParamIsDefined("users"))
 					{
-						if (!Options.ParamIsDefined("direction"))
+						if (!Options.ParamIsDefined("direction") && allmail)
 						{
 							SetDateonSQL(con, login, userstest);
 							log.Info("[STEP 4/4]  : Users updated");

@@ -50,6 +50,9 @@ namespace Renvolia.Tests.WrsTools
 					Assert.Contains("Please choose your input data (-SQL,-CSV,-ROLE,-USERS)", output);
 					Assert.DoesNotContain("Please check your Reporting Service url", output);
 					Assert.Equal(0, Environment.ExitCode);
+					// the server may also be given as host:port
+					Assert.Contains("Please choose your input data", Run("EXTRACTREPORTS", "/wdserver=127.0.0.1:" + server.RemotingPort, "/wdpassword=" + password,
+						$"/rsserver=http://127.0.0.1:{port}/reportserver/ReportExecution2005.asmx"));
 
 					Assert.Contains("Connexion error with watchdoc", Run("EXTRACTREPORTS", "/wdserver=127.0.0.1", "/wdport=" + server.RemotingPort, "/wdpassword=wrong",
 						$"/rsserver=http://127.0.0.1:{port}/reportserver/ReportExecution2005.asmx"));
