@@ -218,7 +218,9 @@ namespace Renvolia.Charting
 							for (int u = 1; u < stride; u++)
 							{
 								double new_v = ys[j + u].Y;
-								if (sum < 0) // If sum is already -1, then at least this time, forget all other stuff
+								if (sum < 0) // While sum is still -1, take this value instead
+									sum = new_v;
+								else if (new_v >= 0)
 									sum = Math.Min(sum, new_v);
 							}
 							// If all of these were -1, then new_y must be -1, otherwise just save whatever the min is.
