@@ -124,7 +124,6 @@ namespace Renvolia.Charting.Layouts
 					string text = value.ToString(CultureInfo.InvariantCulture);
 					bool top = false;
 					int xOffset = 0;
-					brush = Brushes.Blue;
 					if (i == 0)
 					{ // first value
 						// The Length check keeps a single value from reading index 1.
