@@ -126,7 +126,7 @@ namespace Renvolia.Charting.Renderers
 		{
 			if (this.FillColor != null)
 			{
-				this.Surface.FillRectangle(this.FillColor, x, this.Height - y - height, x + width, this.Height - y);
+				this.Surface.FillRectangle(this.FillColor, x, this.Height - y - height, width, height);
 			}
 		}
 
@@ -237,7 +237,7 @@ namespace Renvolia.Charting.Renderers
 		{
 			Contract.NotNull(labels, nameof(labels));
 			var g = this.Surface;
-			if (this.DrawColor == null) return;
+			if (this.FontColor == null) return;
 
 			// prevents some negative overhang, clipping on both sides of string.
 			var sf = TypographicStringFormat;
