@@ -63,6 +63,7 @@ namespace Renvolia.Charting.Renderers
 			float max = (float)graph.YMax;
 			float min = (float)graph.YMin;
 			float d = max - min;
+			if (d == 0) d = 1;
 			// s is pixels per data point. Width 101 with 11 points gives s 10, so pixel i uses
 			// point floor(i/10).
 			float s = ((float)pw - 1) / (float)(graph.Count == 1 ? 1 : (graph.Count - 1));
@@ -70,12 +71,12 @@ namespace Renvolia.Charting.Renderers
 			var c = CurrentColor;
 			for (int i = 0; i < width; i++)
 			{
-				int n = (int)Math.Floor(i / s);
+				int n = Math.Min((int)Math.Floor(i / s), graph.Count - 1);
 				// Intensity is relative to the cached YMin/YMax, not the current values. Values
 				// below YMin use the Unknown color.
 				float v = (float)(graph.Values[n].Y - min) / d;
 				// Intensity becomes the alpha of the track color, so 0.5 gives alpha 127.
-				using (var pen = new Pen(v < 0 ? this.Unknown : Color.FromArgb((int)Math.Floor(v * 255.9), c)))
+				using (var pen = new Pen(v < 0 || float.IsNaN(v) ? this.Unknown : Color.FromArgb((int)Math.Floor(Math.Min(v, 1f) * 255.9), c)))
 				{
 					Surface.DrawLine(pen, px + i, py - ph, px + i, py);
 				}
