@@ -42,7 +42,7 @@ namespace Renvolia.Data.JsonDb.Indexing
 
 			return (IDataIndex<TElement>) Activator.CreateInstance(
 				typeof(Indexed<,,>).MakeGenericType(new [] { definition.ElementType, definition.KeyType, definition.ValueType }),
-				new object[] { definition }
+				new object[] { definition, keySelector, keyComparer }
 			);
 		}
 
