@@ -158,6 +158,7 @@ namespace Renvolia.Data.JsonDb
 			using (ThreadMaster.GetWriteLock(m_lock))
 			{
 				ct.ThrowIfCancellationRequested();
+				if (!m_items.TryGetValue(key, out prev)) return Slice.Nil;
 				m_items.Remove(key);
 			}
 			return prev.AsSlice();
