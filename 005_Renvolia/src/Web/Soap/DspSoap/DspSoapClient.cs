@@ -109,7 +109,7 @@ namespace Renvolia.Web.Soap.DspSoap
 			var settings = this.PrepareSettings(soapAction, additionalHeaders);
 
 			// do the actual request, with the final message
-			return this.PostAsync(settings, msg, ct, tryParseFailedReqs);
+			return this.PostAsync(settings, msg, ct, tryParseFailedReqs, recognizeSoapPart);
 		}
 
 		private DspSettings.Post PrepareSettings(string soapAction, IDictionary<string, string> additionalHeaders)
@@ -140,7 +140,7 @@ namespace Renvolia.Web.Soap.DspSoap
 			return new DspSettings.Post
 			{
 				Headers = headers,
-				ContentType = "text/xml; charset=utf-8",
+				ContentType = this.ContentType ?? "text/xml; charset=utf-8",
 				UserAgent = this.UserAgent
 			};
 		}
@@ -149,7 +149,7 @@ namespace Renvolia.Web.Soap.DspSoap
 		/// Callback order is OnBeforeRequest before serialization, then OnAfterRequest once the
 		/// transport finishes (success or failure), then OnAfterParsing with the parsed result.
 		/// </summary>
-		private async Task<DspSoapMessage> PostAsync(DspSettings.Post settings, SoapMessageBuilder message, CancellationToken ct, bool tryParseFailedReqs = false)
+		private async Task<DspSoapMessage> PostAsync(DspSettings.Post settings, SoapMessageBuilder message, CancellationToken ct, bool tryParseFailedReqs = false, Func<string, bool> recognizeSoapPart = null)
 		{
 			if (this.OnBeforeRequest != null)
 			{
@@ -208,7 +208,7 @@ namespace Renvolia.Web.Soap.DspSoap
 				return soapReply;
 			}
 
-			soapReply = ParseResponse(reply);
+			soapReply = ParseResponse(reply, recognizeSoapPart);
 
 			// if there is a callback, call it!
 			if (this.OnAfterParsing != null)
@@ -219,7 +219,7 @@ namespace Renvolia.Web.Soap.DspSoap
 			return soapReply;
 		}
 
-		private DspSoapMessage ParseResponse(DspQuery q)
+		private DspSoapMessage ParseResponse(DspQuery q, Func<string, bool> recognizeSoapPart = null)
 		{
 			// An empty or missing body yields code -6 before the content type is examined.
 			string response = q.Response.GetBodyAsText(Encoding.UTF8);
@@ -233,7 +233,7 @@ namespace Renvolia.Web.Soap.DspSoap
 			// Multipart replies skip the HTTP status check below.
 			if (q.Response.ContentType.IndexOf("multipart", StringComparison.OrdinalIgnoreCase) >= 0)
 			{ // multipart reply
-				return this.ParseMultipartResponse(q, null);
+				return this.ParseMultipartResponse(q, recognizeSoapPart);
 			}
 
 			// An HTML error page is reported as -6, with the page text kept in MessageText.
