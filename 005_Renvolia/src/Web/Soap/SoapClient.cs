@@ -121,6 +121,12 @@ namespace Renvolia.Web.Soap
             return this.OnAfterRequest?.Invoke(request) ?? request;
         }
 
+        private async Task<SoapRequest> CompleteRequestAsync(Task post, SoapRequest request)
+        {
+            await post.ConfigureAwait(false);
+            return CompleteRequest(request);
+        }
+
         public Task<SoapRequest> SendAsync(SoapMessageBuilder message, string soapAction = null, IDictionary<string, string> additionalHeaders = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             Contract.NotNull(message, nameof(message));
@@ -132,7 +138,7 @@ namespace Renvolia.Web.Soap
 
             message = this.OnBeforeMessage?.Invoke(message) ?? message;
 
-            return request.PostAsync(message, soapAction, cancellationToken).Then(CompleteRequest(request));
+            return CompleteRequestAsync(request.PostAsync(message, soapAction, cancellationToken), request);
         }
 
         public Task<SoapRequest> SendAsync(SoapMessageBuilder message, string attachementId, byte[] attachement, string attachementContentType, bool attachmentIsB64 = false, string soapAction = null, IDictionary<string, string> additionalHeaders = null, CancellationToken cancellationToken = default(CancellationToken))
@@ -154,7 +160,7 @@ namespace Renvolia.Web.Soap
             // For this request the multipart content type replaces ContentType.
             var request = this.CreateRequest(additionalHeaders, mime.ContentType.Value);
 
-            return request.PostAsync(mime.ToBytes(), soapAction, cancellationToken).Then(CompleteRequest(request));
+            return CompleteRequestAsync(request.PostAsync(mime.ToBytes(), soapAction, cancellationToken), request);
         }
 
         [Obsolete("Use SendAsync(SoapMessageBuilder, ...) instead")]
@@ -163,7 +169,7 @@ namespace Renvolia.Web.Soap
             // Unlike the other overloads, OnBeforeMessage is not applied and data is posted as
             // given.
             var request = this.CreateRequest(additionalHeaders, contentType: null);
-            return request.PostAsync(data, soapAction, cancellationToken).Then(CompleteRequest(request));
+            return CompleteRequestAsync(request.PostAsync(data, soapAction, cancellationToken), request);
         }
 	}
 
