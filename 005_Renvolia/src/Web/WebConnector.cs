@@ -391,14 +391,16 @@ namespace Renvolia.Web
                 // records the duration.
                 if (e.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = (HttpWebResponse)e.Response;
-                    m_resCode = response.StatusCode;
-                    m_resContentLength = response.ContentLength;
-                    m_resBody = ReadResponseBody(response);
-                    m_resHeaders = response.Headers;
-                    m_resContentType = response.ContentType;
-                    m_errDesc = response.StatusDescription;
-                    return m_resCode;
+                    using (var response = (HttpWebResponse)e.Response)
+                    {
+                        m_resCode = response.StatusCode;
+                        m_resContentLength = response.ContentLength;
+                        m_resBody = ReadResponseBody(response);
+                        m_resHeaders = response.Headers;
+                        m_resContentType = response.ContentType;
+                        m_errDesc = response.StatusDescription;
+                        return m_resCode;
+                    }
                 }
                 else
                 {
