@@ -169,6 +169,7 @@ internal class AnonymousOperationBase<TResult> : IOperation
 				// receive the result.
 				_ = Interlocked.CompareExchange(ref this.State, DONE, RUNNING);
 				this.Completion.TrySetResult(t.Result);
+				Cleanup();
 				break;
 			}
 			case TaskStatus.Canceled:
