@@ -337,7 +337,7 @@ public class OperationScheduler : IDisposable
 			{
 				// The scan starts at the rotating offset, e.g. with 3 workers and RoundRobin 4 the
 				// order is 1, 2, 0.
-				var idx = (i + this.RoundRobin) % this.Workers.Length;
+				var idx = (int)(unchecked((uint)(i + this.RoundRobin)) % (uint)this.Workers.Length);
 				// Workers that refuse the operation are skipped. If all refuse, selected stays -1.
 				if (this.Workers[idx].Accept(op))
 				{
@@ -357,7 +357,7 @@ public class OperationScheduler : IDisposable
 		}
 		// The offset advances after every selection, so the next tie starts from a different
 		// worker.
-		++this.RoundRobin;
+		Interlocked.Increment(ref this.RoundRobin);
 		// A null result makes Schedule throw InvalidOperationException.
 		return selected == -1 ? null : this.Workers[selected];
 	}
