@@ -88,27 +88,51 @@ namespace Renvolia.Monitoring.PdfConverter
 			string? pathHeader = null;
 			string? pathFooter = null;
 
-			if (!string.IsNullOrEmpty(urlProcess.Content))
+			try
 			{
-				await SaveTemporaryFile(pathBody, urlProcess.Content!).ConfigureAwait(false);
+				if (!string.IsNullOrEmpty(urlProcess.Content))
+				{
+					await SaveTemporaryFile(pathBody, urlProcess.Content!).ConfigureAwait(false);
+				}
+				if (!string.IsNullOrEmpty(urlProcess.Header))
+				{
+					pathHeader = SysPath.Combine(tempOutputFolder, $"{guidFileTmp}_header.html");
+					await SaveTemporaryFile(pathHeader, urlProcess.Header!).ConfigureAwait(false);
+				}
+				if (!string.IsNullOrEmpty(urlProcess.Footer))
+				{
+					pathFooter = SysPath.Combine(tempOutputFolder, $"{guidFileTmp}_footer.html");
+					await SaveTemporaryFile(pathFooter, urlProcess.Footer!).ConfigureAwait(false);
+				}
+
+				var buffer = await RenderPdf(urlProcess, guidFileTmp, pathBody, pathHeader, pathFooter, ct);
+
+				if (SiouxLog.IsInfo)
+					Sioux.Info($"PdfConverter -- {urlProcess.Id} is generated and saved");
+
+				return buffer;
 			}
-			if (!string.IsNullOrEmpty(urlProcess.Header))
+			finally
 			{
-				pathHeader = SysPath.Combine(tempOutputFolder, $"{guidFileTmp}_header.html");
-				await SaveTemporaryFile(pathHeader, urlProcess.Header!).ConfigureAwait(false);
+				DeleteTemporaryFile(pathBody);
+				DeleteTemporaryFile(pathHeader);
+				DeleteTemporaryFile(pathFooter);
 			}
-			if (!string.IsNullOrEmpty(urlProcess.Footer))
+		}
+
+		private static void DeleteTemporaryFile(string? path)
+		{
+			if (path == null) return;
+			try
 			{
-				pathFooter = SysPath.Combine(tempOutputFolder, $"{guidFileTmp}_footer.html");
-				await SaveTemporaryFile(pathFooter, urlProcess.Footer!).ConfigureAwait(false);
+				File.Delete(path);
 			}
-
-			var buffer = await RenderPdf(urlProcess, guidFileTmp, pathBody, pathHeader, pathFooter, ct);
-
-			if (SiouxLog.IsInfo)
-				Sioux.Info($"PdfConverter -- {urlProcess.Id} is generated and saved");
-
-			return buffer;
+			catch (IOException)
+			{
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
 		}
 
 		private async Task<Slice> RenderPdf(UrlProcess urlProcess, Guid guidFileTmp, string pathBody, string? pathHeader, string? pathFooter, CancellationToken ct)
@@ -158,10 +182,12 @@ namespace Renvolia.Monitoring.PdfConverter
 
 			using (var proc = Process.Start(psi))
 			{
+				var stderrTask = proc.StandardError.ReadToEndAsync();
 				using (var ms = new MemoryStream())
 				{
 					// ReSharper disable once UseAwaitUsing
 					await proc.StandardOutput.BaseStream.CopyToAsync(ms).ConfigureAwait(false);
+					await stderrTask.ConfigureAwait(false);
 					// The whole standard output is buffered in memory and returned as the PDF
 					// bytes.
 					return ms.ToSlice();

@@ -54,8 +54,11 @@ namespace Renvolia.Tests.Monitoring
 		public async Task Without_The_Converter_No_Pdf_Is_Made()
 		{
 			var converter = new PdfConverter(null, null) { ToolPath = Path.Combine(Path.GetTempPath(), "renvolia-nolib-" + Guid.NewGuid().ToString("N")) };
-			var ex = await Assert.ThrowsAsync<FileNotFoundException>(() => converter.GenerateScheduledPdfFromHtml(new UrlProcess { Id = "none", Content = "<p>x</p>" }, CancellationToken.None));
+			var content = "<p>" + Guid.NewGuid() + "</p>";
+			var ex = await Assert.ThrowsAsync<FileNotFoundException>(() => converter.GenerateScheduledPdfFromHtml(new UrlProcess { Id = "none", Content = content }, CancellationToken.None));
 			Assert.EndsWith("wkhtmltopdf.exe", ex.FileName);
+			// the page written for the converter is not left behind
+			Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "*.html"), f => { try { return File.ReadAllText(f) == content; } catch (IOException) { return false; } });
 		}
 	}
 }
