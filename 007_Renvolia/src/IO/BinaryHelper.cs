@@ -190,7 +190,7 @@ namespace Renvolia.IO
 			int count = left.Count;
 			if (count < 0) Contract.Positive(count, nameof(left), "Size of left must be positive");
 			if (left.Offset < 0 || left.Array.Length - left.Offset < count) ThrowHelper.ThrowArgumentException(nameof(left), "Offset of left must be inside the buffer");
-			if (right.Offset < 0 || right.Array.Length - right.Offset < count) ThrowHelper.ThrowArgumentException(nameof(right), "Offset of right must be inside the buffer");
+			if (right.Offset < 0 || right.Array.Length - right.Offset < right.Count) ThrowHelper.ThrowArgumentException(nameof(right), "Offset of right must be inside the buffer");
 
 			if (count != right.Count) return false;
 			// Counts are equal here, so the same array and offset means the same bytes, and a zero
