@@ -66,6 +66,20 @@ namespace Renvolia.Tests.Injection
 		}
 
 		[Fact]
+		public async Task A_Failed_Start_Stops_The_Modules_Already_Started()
+		{
+			var log = new List<string>();
+			var host = new ApplicationHostBuilder
+			{
+				new Module("web", log, (_, _) => throw new InvalidOperationException("bad config"), "config"),
+				new Module("config", log, null),
+			}.BuildApplication();
+
+			await Assert.ThrowsAsync<InvalidOperationException>(() => host.StartAsync(false, CancellationToken.None));
+			Assert.Equal(new[] { "configure config", "start config", "configure web", "stop config" }, log);
+		}
+
+		[Fact]
 		public void Missing_Imports_And_Duplicate_Names_Are_Refused()
 		{
 			var log = new List<string>();

@@ -155,7 +155,8 @@ namespace Renvolia.Injection
 			// we need to create a new collection
 			var services = new ServiceCollection(this.Extras);
 
-			ServiceProvider env;
+			ServiceProvider env = null;
+			var providers = new List<ServiceProvider>();
 
 			try
 			{
@@ -163,6 +164,7 @@ namespace Renvolia.Injection
 				this.OnStarting?.Invoke(this);
 
 				env = new ServiceProvider(services);
+				providers.Add(env);
 				// Layers run most-imported first. Example: A imports B and B imports C gives the
 				// heights A=1, B=2, C=3 and the layers [C], [B], [A]. Every module in a layer is
 				// configured against env as it stood before that layer, so modules in one layer
@@ -196,6 +198,7 @@ namespace Renvolia.Injection
 
 					// create a provider for this layer
 					env = new ServiceProvider(services);
+					providers.Add(env);
 
 					// Modules in one layer never import each other, since an import is always at
 					// least one height higher, so they may start concurrently; WhenAll waits for
@@ -226,7 +229,29 @@ namespace Renvolia.Injection
 			}
 			catch (Exception ex) when (!ex.IsFatalError())
 			{
-				// Provider stays unset on failure, so StopAsync will refuse to run afterwards.
+				// Provider stays unset on failure and StopAsync refuses to run, so the modules already
+				// started are stopped, and the providers released, here.
+				foreach (var layer in Enumerable.Reverse(this.Layers))
+				{
+					foreach (var ctx in layer)
+					{
+						if (ctx.State != ServiceModuleState.Started) continue;
+						ctx.State = ServiceModuleState.Stopping;
+						try
+						{
+							await ctx.Module.StopAsync(env, CancellationToken.None);
+							ctx.State = ServiceModuleState.Stopped;
+						}
+						catch (Exception)
+						{
+							ctx.State = ServiceModuleState.Failed;
+						}
+					}
+				}
+				foreach (var p in providers)
+				{
+					p.Dispose();
+				}
 				throw;
 			}
 
