@@ -226,7 +226,7 @@ namespace Renvolia.Injection
 		public static ServiceDescriptor Singleton<TService>(Deferred<TService> deferred, string name = null)
 			where TService : class
 		{
-			return new ServiceDescriptor(ServiceLifetime.Singleton, typeof(TService), deferred, name);
+			return new ServiceDescriptor(ServiceLifetime.Deferred, typeof(TService), deferred, name);
 		}
 
 		public static ServiceDescriptor Singleton(Type serviceType, Type implementationType, string name = null)
