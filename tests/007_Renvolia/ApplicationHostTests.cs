@@ -65,6 +65,15 @@ namespace Renvolia.Tests.Injection
 			Assert.Throws<InvalidOperationException>(() => host.Services);
 		}
 
+		private sealed class Session { }
+
+		private sealed class Request
+		{
+			public readonly Session Session;
+
+			public Request(Session session) => Session = session;
+		}
+
 		[Fact]
 		public async Task A_Failed_Start_Stops_The_Modules_Already_Started()
 		{
@@ -77,6 +86,27 @@ namespace Renvolia.Tests.Injection
 
 			await Assert.ThrowsAsync<InvalidOperationException>(() => host.StartAsync(false, CancellationToken.None));
 			Assert.Equal(new[] { "configure config", "start config", "configure web", "stop config" }, log);
+		}
+
+		[Fact]
+		public async Task A_Scope_Resolves_A_Scoped_Service_That_Needs_Another()
+		{
+			var host = new ApplicationHostBuilder
+			{
+				new Module("session", new List<string>(), (_, exports) =>
+				{
+					exports.Add(ServiceDescriptor.Scoped<Session, Session>());
+					exports.Add(ServiceDescriptor.Scoped<Request, Request>());
+				}),
+			}.BuildApplication();
+			var services = await host.StartAsync(false, CancellationToken.None);
+
+			using (var scope = ((IServiceScopeFactory) services.GetService(typeof(IServiceScopeFactory))).CreateScope())
+			{
+				var request = (Request) scope.ServiceProvider.GetService(typeof(Request));
+				Assert.Same(scope.ServiceProvider.GetService(typeof(Session)), request.Session);
+			}
+			await host.StopAsync(CancellationToken.None);
 		}
 
 		[Fact]

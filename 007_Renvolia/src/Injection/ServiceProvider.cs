@@ -331,6 +331,7 @@ namespace Renvolia.Injection
 			{
 				provider.ThrowIfDisposed();
 
+				Lazy<object> box;
 				using (ThreadMaster.GetWriteLock(provider.CacheLock))
 				{
 					provider.ThrowIfDisposed();
@@ -338,12 +339,12 @@ namespace Renvolia.Injection
 					var service = this.Service;
 					// Re-checked under the write lock because another thread may have added the
 					// box since the read-lock lookup.
-					if (!provider.Cached.TryGetValue(service, out var box))
+					if (!provider.Cached.TryGetValue(service, out box))
 					{
 						box = AddBox_NeedsLocking(service, this.CallSite, provider);
 					}
-					return box.Value;
 				}
+				return box.Value;
 			}
 
 			private static Lazy<object> AddBox_NeedsLocking(IService service, IServiceCallSite callSite, ServiceProvider provider)
