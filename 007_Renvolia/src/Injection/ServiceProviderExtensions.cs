@@ -243,7 +243,7 @@ namespace Renvolia.Injection
 		{
 			Contract.NotNull(provider);
 			// A wrapping provider is unwrapped and the inner provider is probed.
-			if (provider is ObservedServiceProvider wrapper) return Has<TService>(wrapper.Provider);
+			if (provider is ObservedServiceProvider wrapper) return Has<TService>(wrapper.Provider, name);
 
 			if (provider is ServiceProvider resolver)
 			{
