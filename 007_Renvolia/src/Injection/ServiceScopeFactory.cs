@@ -75,7 +75,7 @@ namespace Renvolia.Injection
 			}
 			Expression Renvolia.Injection.Services.IServiceCallSite.ToExpression(Expression builder)
 			{
-				return Expression.Constant(this, typeof(IServiceScopeFactory));
+				return Expression.Constant(Handler(null!), typeof(IServiceScopeFactory));
 			}
 
 			public System.Func<ServiceProvider, object?> Handler { get; }
