@@ -424,7 +424,7 @@ namespace Renvolia.Mathematics
 		}
 
 		/// <summary>
-		/// The int, float and decimal branches throw OverflowException for values below zero after
+		/// The int, long, float and decimal branches throw OverflowException for values below zero after
 		/// truncation: -1 throws, while -0.5f truncates to 0 and passes.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -433,7 +433,7 @@ namespace Renvolia.Mathematics
 			return typeof(T) == typeof(int) ? checked((ulong) (int) (object) x)
 				: typeof(T) == typeof(double) ? (ulong) (double) (object) x
 				: typeof(T) == typeof(uint) ? (uint) (object) x
-				: typeof(T) == typeof(long) ? (ulong) (long) (object) x
+				: typeof(T) == typeof(long) ? checked((ulong) (long) (object) x)
 				: typeof(T) == typeof(ulong) ? (ulong) (object) x
 				: typeof(T) == typeof(float) ? checked((ulong) (float) (object) x)
 				: typeof(T) == typeof(decimal) ? checked((ulong) (decimal) (object) x)
@@ -998,7 +998,7 @@ namespace Renvolia.Mathematics
 			{
 				double tmp = 0d;
 				foreach (var x in (ulong[])(object)xs) tmp = tmp + x;
-				return (long)tmp;
+				return tmp;
 			}
 			if (typeof(T) == typeof(float))
 			{
