@@ -18,7 +18,8 @@ namespace Renvolia.Reactive.Disposables
 		/// </summary>
 		private readonly object m_gate = new object();
 
-		private int m_refCount;
+		/// <summary>Starts at one for the reference held by the owner of this instance.</summary>
+		private int m_refCount = 1;
 
 		private T m_disposable;
 
