@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Renvolia.Runtime
 {
@@ -24,11 +25,13 @@ namespace Renvolia.Runtime
 		}
 
 		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the assemblies of the <see cref="Assembly.GetExecutingAssembly"/></summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static Func<IEnumerable<Assembly>> FromExecutingAssembly()
 		{
-			// Inside this lambda the executing assembly is the one containing TypeFinder, not the
-			// caller's.
-			return () => new[] { Assembly.GetExecutingAssembly() };
+			// The caller's assembly is captured here, outside the lambda, because inside it the
+			// executing assembly would be the one containing TypeFinder.
+			var assembly = Assembly.GetCallingAssembly();
+			return () => new[] { assembly };
 		}
 
 		/// <summary><see cref="ITypeFinder{T}"/> that looks for types in the several assemblies</summary>
@@ -51,9 +54,21 @@ namespace Renvolia.Runtime
 
 		public TypeFinder(Func<IEnumerable<Assembly>> assemblies)
 		{
-			// Types are reloaded on every GetDerivedTypes call. GetTypes throws
-			// ReflectionTypeLoadException when any type in an assembly cannot be loaded.
-			this.Source = () => assemblies().SelectMany(ass => ass.GetTypes());
+			// Types are reloaded on every GetDerivedTypes call. Types of an assembly that cannot be
+			// loaded are skipped.
+			this.Source = () => assemblies().SelectMany(ass => GetLoadableTypes(ass));
+		}
+
+		private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+		{
+			try
+			{
+				return assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{
+				return e.Types.Where(t => t != null);
+			}
 		}
 
 		public TypeFinder(Func<IEnumerable<Type>> types)
