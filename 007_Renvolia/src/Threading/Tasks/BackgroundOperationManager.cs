@@ -115,7 +115,7 @@ namespace Renvolia.Threading.Tasks
 				throw new InvalidOperationException($"The task '{key}' exists but is of type {TypeHelper.GetFriendlyName(op.GetType())} instead of expected type {TypeHelper.GetFriendlyName(typeof(Task<TResult>))}");
 			}
 
-			return new BailoutOperation<TResult>(task, bailoutSource, onBailout, joined: false);
+			return new BailoutOperation<TResult>(task, bailoutSource, onBailout, joined: true);
 		}
 
 		private BailoutOperation<TResult> JoinOrCreateOperationInternal<TResult>(TKey key, Delegate action, TimeoutTokenSource timeout, Func<TResult>? onBailout)
