@@ -62,6 +62,7 @@ namespace Renvolia.Threading.Tasks
 			// Zero means default: a concurrency of 0 becomes 16, a limit of 0 becomes int.MaxValue
 			// so queue length never triggers crisis, and a stack size of 0 becomes 128 KB.
 			if (concurrencyLevel == 0) concurrencyLevel = DEFAULT_MIN_CONCURRENCY_LEVEL;
+			if (emergencyConcurrencyLevel < concurrencyLevel) emergencyConcurrencyLevel = concurrencyLevel;
 			if (limitThreshold == 0) limitThreshold = int.MaxValue;
 			if (stackSize == 0) stackSize = DEFAULT_STACK_SIZE;
 
