@@ -322,7 +322,7 @@ namespace Renvolia.Threading
 
 								// The due time is published only while waiting, which lets Pulse
 								// decide whether to wake the thread.
-								Interlocked.Exchange(ref s_nextDueTime, now + timeout);
+								Interlocked.Exchange(ref s_nextDueTime, hasDueTime ? now + timeout : long.MaxValue);
 								int millis = (int) Math.Ceiling(HiPerfTimer.ToMilliseconds(timeout));
 								int handle = WaitHandle.WaitAny(s_events, (millis < 1 ? 1 : millis), false);
 								Interlocked.Exchange(ref s_nextDueTime, long.MaxValue);
