@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Renvolia.Threading;
 using Renvolia.Threading.Tasks;
 using Renvolia.Threading.Timers;
 using Xunit;
@@ -51,6 +52,20 @@ namespace Renvolia.Tests.Threading
 			wheel.Tick();
 			Assert.Equal(new[] { "soon", "later" }, log);
 			Assert.Null(wheel.TimeOfNextEvent());
+		}
+
+		[Fact]
+		public async Task Cancelling_A_Linked_Source_Leaves_Its_Parent_To_Expire()
+		{
+			var queue = TimeoutManager.CreateQueue(100, "parent");
+			using (var parent = new TimeoutTokenSource(queue))
+			using (var linked = TimeoutTokenSource.CreateLinkedTimeoutSource(TimeoutManager.CreateQueue(60000, "linked"), parent))
+			{
+				linked.Cancel();
+				for (int i = 0; i < 50 && !parent.HasExpired; i++) await Task.Delay(100);
+				Assert.True(parent.HasExpired);
+			}
+			GC.KeepAlive(queue);
 		}
 
 		[Fact]

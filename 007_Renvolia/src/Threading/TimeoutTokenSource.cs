@@ -142,7 +142,10 @@ namespace Renvolia.Threading
 
 		private void NotifyCancellation(bool throwOnFirstException)
 		{
-			m_timeout.Cancel();
+			if (!m_borrowed)
+			{
+				m_timeout.Cancel();
+			}
 			m_cts.Cancel(throwOnFirstException);
 		}
 
