@@ -218,7 +218,7 @@ namespace Renvolia.Threading.Timers
 						lock (m_signal)
 						{
 							if (m_disposed || cts.IsCancellationRequested) break;
-							Monitor.Wait(m_signal);
+							if (wheel.TimeOfNextEvent() == null) Monitor.Wait(m_signal);
 						}
 					}
 					else
