@@ -55,6 +55,24 @@ namespace Renvolia.Tests.Threading
 		}
 
 		[Fact]
+		public void Due_And_Distant_Timers_Fire_At_The_Tick_That_Reaches_Them()
+		{
+			long now = 1000;
+			var wheel = new TimerWheel(() => now);
+			var log = new List<string>();
+
+			wheel.AddTimer(new Probe(log, "due"), TimeSpan.Zero);
+			now = 1001;
+			wheel.Tick();
+			Assert.Equal(new[] { "due" }, log);
+
+			wheel.AddTimer(new Probe(log, "hours"), TimeSpan.FromHours(3));
+			now += (long) TimeSpan.FromHours(4).TotalMilliseconds;
+			wheel.Tick();
+			Assert.Equal(new[] { "due", "hours" }, log);
+		}
+
+		[Fact]
 		public async Task Cancelling_A_Linked_Source_Leaves_Its_Parent_To_Expire()
 		{
 			var queue = TimeoutManager.CreateQueue(100, "parent");

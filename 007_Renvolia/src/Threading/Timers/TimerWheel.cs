@@ -81,7 +81,7 @@ namespace Renvolia.Threading.Timers
 		/// <summary>Function that returns the points in time</summary>
 		public Func<long> Clock { get; }
 
-		/// <summary>Create a new timer wheel using the <see cref="Environment"/>.TickCount as the default clock</summary>
+		/// <summary>Create a new timer wheel using the <see cref="Stopwatch"/> timestamp in milliseconds as the default clock</summary>
 		public TimerWheel()
 			: this(clock: null)
 		{}
@@ -89,7 +89,7 @@ namespace Renvolia.Threading.Timers
 		/// <summary>Create a new timer wheel using a custom clock</summary>
 		public TimerWheel(Func<long>? clock)
 		{
-			clock ??= () => Environment.TickCount;
+			clock ??= () => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
 			this.Clock = clock;
 			// Start processed time at the current clock value so the first Tick does not replay
 			// every millisecond since zero.
@@ -110,8 +110,8 @@ namespace Renvolia.Threading.Timers
 		/// </summary>
 		private readonly LinkedList[] m_vectors = new LinkedList[TimerWheel.HASH_SIZE];
 		/// <summary>
-		/// Scratch buffer reused by RunTimers for up to one bucket per level; only touched under
-		/// m_lock.
+		/// Scratch buffer sized for up to one bucket per level; RunTimers uses a per-call buffer
+		/// of the same size instead.
 		/// </summary>
 		private readonly LinkedList[] m_heads = new LinkedList[TimerWheel.LVL_DEPTH];
 
@@ -168,19 +168,19 @@ namespace Renvolia.Threading.Timers
 			// Find the level and index where to put this timer
 
 			int idx;
-			if (delta < 0)
+			if (delta <= 0)
 			{
 				/*
-				 * If we're already expired, put it in the current level 0 bucket but put it on top of the list.
+				 * If we're already expired, put it in the next level 0 bucket but put it on top of the list.
 				 * This timer should be processed as soon as we have expired the other in-flight timers.
 				 */
-				idx = (int) (now & TimerWheel.LVL_MASK);
+				idx = (int) ((now + 1) & TimerWheel.LVL_MASK);
 			}
 			else if (delta < LVL1_TSTART)
 			{
 				/*
 				 * Level 0
-				 * Covers [0;30] ms ~ slots[0;31]
+				 * Covers [1;30] ms ~ slots[0;31]
 				 */
 				idx = unchecked((int) ((expires + TimerWheel.LVL0_GRAN - 1) & TimerWheel.LVL_MASK));
 			}
@@ -409,10 +409,11 @@ namespace Renvolia.Threading.Timers
 
 			// handle last level
 			int idx2 = unchecked((int) (now & TimerWheel.LVL_MASK) + offset);
-			// A pending bucket on the last level is not supported and throws.
+			// A pending bucket on the last level is expired like the others.
 			if (m_pendingMap.TestAndClear(idx2))
 			{
-				throw new NotSupportedException();
+				ListMove(ref m_vectors[idx2], ref heads[k]);
+				++k;
 			}
 			return k;
 		}
@@ -425,18 +426,20 @@ namespace Renvolia.Threading.Timers
 			{
 				m_lock.Enter(ref taken);
 				long now;
+				LinkedList[]? heads = null;
 				for (; ; )
 				{
 					// Re-read the clock after catching up, since callbacks may take long enough
 					// for more milliseconds to pass.
 					now = Clock();
 					if (now <= m_timerJiffies) return;
+					heads ??= new LinkedList[TimerWheel.LVL_DEPTH];
 					do
 					{
-						int n = CollectExpiredTimers(m_heads);
+						int n = CollectExpiredTimers(heads);
 						while (n-- > 0)
 						{
-							ExpireTimers(ref m_heads[n], ref taken, now);
+							ExpireTimers(ref heads[n], ref taken, now);
 						}
 					} while (now > m_timerJiffies);
 				}
