@@ -45,7 +45,7 @@ namespace Renvolia.Time.Testing
 		public DateTime Now
 		{
 			get 
-			{ return ComputeDate(DateTime.Now, 0); }
+			{ return ComputeDate(m_provider.Now, 0); }
 		}
 
 		public bool IsVirtual
