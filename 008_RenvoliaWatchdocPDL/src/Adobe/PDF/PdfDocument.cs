@@ -36,6 +36,9 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 		/// <summary>Cache of mapped objects (belonging to a document page)</summary>
 		private Dictionary<int, PdfObject> CachedObjects { get; } = new Dictionary<int, PdfObject>();
 
+		/// <summary>Numbers of the objects currently being expanded</summary>
+		private HashSet<int> ExpandingObjects { get; } = new HashSet<int>();
+
 		public PdfDocument(IDocumentReader reader)
 		{
 			this.Reader = reader;
@@ -66,8 +69,10 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 			if (!parser.TryParseXRefTable(ofs.Value, out var xref, out var trailer)) return false;
 
 			int? prev = trailer.GetInt32(PdfNames.Prev);
+			var visitedOffsets = new HashSet<long> { ofs.Value };
 			while (prev != null)
 			{
+				if (!visitedOffsets.Add(prev.Value)) break;
 				if (!parser.TryParseXRefTable(prev.Value, out var prevXRef, out var prevTrailer)) return false;
 				xref = prevXRef.MergeWith(xref);
 				prev = prevTrailer.GetInt32(PdfNames.Prev);
@@ -261,7 +266,15 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public PdfValue Expand(PdfXRef xref)
 		{
-			return Expand(FetchValue(xref.Number));
+			if (!this.ExpandingObjects.Add(xref.Number)) return xref;
+			try
+			{
+				return Expand(FetchValue(xref.Number));
+			}
+			finally
+			{
+				this.ExpandingObjects.Remove(xref.Number);
+			}
 		}
 
 		/// <summary>Expand a PDF value (or array or dictionary), by replacing all xref with their on-disk values</summary>
