@@ -40,7 +40,7 @@ namespace Renvolia.Tests.PDL
 				"<< /Type /Page /Parent 3 0 R /MediaBox [0 0 595 842] /Contents 6 0 R >>",
 				"<< /Type /Page /Parent 3 0 R /MediaBox [0 0 595 842] /Contents 7 0 R >>",
 				Content("0 G BT (Hello) Tj ET"),
-				Content("1 0 0 RG BT (Hello) Tj ET"));
+				Content("1 0 0 rg BT (Hello) Tj ET"));
 			var document = new JobDocument("pdf");
 			Assert.True(new PdfManager().Analyse(document, new BufferedBinaryStream(new MemoryStream(pdf))));
 

@@ -115,13 +115,13 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
                                     // operand counts leave the state unchanged.
                                     if (stack.Count == 3)
                                     {
-                                        this.State.CurrentStrokingIsColor = TestRgbIsColor(stack);
+                                        this.State.CurrentNonStrokingIsColor = TestRgbIsColor(stack);
                                     }
                                     break;
                                 case PdfOperatorType.SC:
                                     if (stack.Count == 3)
                                     {
-                                        this.State.CurrentNonStrokingIsColor = TestRgbIsColor(stack);
+                                        this.State.CurrentStrokingIsColor = TestRgbIsColor(stack);
                                     }
                                     break;
                                 case PdfOperatorType.scn:
@@ -129,13 +129,13 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
                                     // three operands; other counts leave the state unchanged.
                                     if (stack.Count == 4)
                                     {
-                                        this.State.CurrentStrokingIsColor = TestRgbIsColor(stack);
+                                        this.State.CurrentNonStrokingIsColor = TestRgbIsColor(stack);
                                     }
                                     break;
                                 case PdfOperatorType.SCN:
                                     if (stack.Count == 4)
                                     {
-                                        this.State.CurrentNonStrokingIsColor = TestRgbIsColor(stack);
+                                        this.State.CurrentStrokingIsColor = TestRgbIsColor(stack);
                                     }
                                     break;
                             }
@@ -155,9 +155,9 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
                                     this.HasVisibleContent = true;
                                     if (this.SearchForColors)
                                     {
-                                        // Only the stroking colour state decides whether text
+                                        // Only the non-stroking colour state decides whether text
                                         // counts as colour.
-                                        if (this.State.CurrentStrokingIsColor)
+                                        if (this.State.CurrentNonStrokingIsColor)
                                         {
                                             this.FoundColor("Text");
                                         }
