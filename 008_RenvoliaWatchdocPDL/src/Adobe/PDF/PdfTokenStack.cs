@@ -82,7 +82,7 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 				sl.Offset = ofs;
 				sl.Size = token.Value.Length;
 				sl.RawNumber = 0;
-				if (ofs + token.Value.Length > this.Scratch.Length) GrowScratch();
+				while (ofs + token.Value.Length > this.Scratch.Length) GrowScratch();
 				this.StratchCursor = ofs + token.Value.Length;
 
 				token.Value.CopyTo(this.Scratch.AsSpan(ofs));
