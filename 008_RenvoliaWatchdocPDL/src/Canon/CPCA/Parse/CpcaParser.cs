@@ -85,7 +85,7 @@ namespace Renvolia.Watchdoc.PDL.Canon.CPCA.Parse
 							if (c != 0x10) { AddMessage(true, JobParseErrorCode.ProtocolError, "Unexpected CPCA packet header version '0x" + c.ToString("X", CultureInfo.InvariantCulture) + "' !", position); return false; }
 							var command = ReadCpcaPacket(stream, position);
 							if (command == null) return false;
-							ProcessCpcaCommand(command, position);
+							if (!ProcessCpcaCommand(command, position)) return false;
 							break;
 						}
 					case 0x1B:
