@@ -42,6 +42,21 @@ namespace Renvolia.Tests.PDL
 			Assert.True(document.ParseError.IsFatal);
 		}
 
+		/// <summary>Two pages, each opened by a vertical move and printing one line of raster in magenta</summary>
+		private const string ColourJob = "\x1B\x01@EJL \n@EJL EN LA=ESC/P2\n\x1B@"
+			+ "\x1B(v\x02\x00\x10\x00\x1Bi\x01\x00\x01\x01\x00\x01\x00\x00\f"
+			+ "\x1B(v\x02\x00\x10\x00\x1Bi\x01\x00\x01\x01\x00\x01\x00\x00\f";
+
+		[Fact]
+		public void Each_Page_Printed_In_Colour_Is_Marked_As_Colour()
+		{
+			var document = new JobDocument("escp2");
+			Assert.True(new ESCP2Manager().Analyse(document, Stream(ColourJob)));
+			Assert.Equal(2, document.NbLogicalPages);
+			Assert.True(document.GetPage(0).ColorFound);
+			Assert.True(document.GetPage(1).ColorFound);
+		}
+
 		/// <summary>Two ESC/Page pages, each opened by a move of the cursor and ejected by a form feed, three copies, duplex</summary>
 		private const string PageJob = "\x1B\x01@EJL \n@EJL SET CO=3 DX=ON\n@EJL EN LA=ESC/PAGE\n"
 			+ "\x1D" + "100H\x1D" + "200X\f\x1D" + "100H\f";

@@ -112,6 +112,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 						m_document.CurrentPage.CreateReason = "ESCP2-AdvanceCursor";
 						m_document.CurrentPage.PosStart = position;
 						m_isInPage = true;
+						m_colorFound = false;
 					}
 					return true;
 				}
@@ -124,6 +125,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 						m_document.CurrentPage.CreateReason = "ESCP-GraphicMode";
 						m_document.CurrentPage.PosStart = position;
 						m_isInPage = true;
+						m_colorFound = false;
 					}
 					return true;
 				}
@@ -137,6 +139,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 						m_document.CurrentPage.CreateReason = "ESCP2-Spacing";
 						m_textLength = 0;
 						m_isInPage = true;
+						m_colorFound = false;
 					}
 					return true;
 				}
@@ -264,9 +267,10 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2
 							m_document.StartNewPage("EPSON", PageFormat.FromName(m_format, m_landscape ? PageOrientation.Landscape : PageOrientation.Portrait), m_XDPI, m_YDPI);
 							m_document.CurrentPage.CreateReason = "ESCP2-ColorRasterPages03";
 							m_document.CurrentPage.PosStart = stream.Position;
+							m_colorFound = false;
 							// With a 36-byte payload, a zero at offset 29 of the 34 bytes read
 							// marks colour.
-							if (bytes == 36 && format.Length > 29 && format[29] == 0x00) ColorFound("ColorRasterPage");
+							if (!m_blackForced && bytes == 36 && format.Length > 29 && format[29] == 0x00) ColorFound("ColorRasterPage");
 						}
 						else if (bytes > 2)
 						{
