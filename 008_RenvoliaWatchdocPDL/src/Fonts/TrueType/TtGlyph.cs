@@ -540,12 +540,12 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 			int firstPoint = (index == 0) ? 0 : m_endPtsOfContours[index - 1] + 1;
 			int lastPoint = m_endPtsOfContours[index];
 
-			Point[] tab = new Point[lastPoint - firstPoint + 1];
+			Point[] tab = new Point[lastPoint - firstPoint + 2];
 			for (int i = firstPoint; i <= lastPoint; i++)
 			{
 				tab[i - firstPoint] = GetPoint(i).Point;
 			}
-			tab[lastPoint - firstPoint] = tab[0];
+			tab[lastPoint - firstPoint + 1] = tab[0];
 			return tab;
 		}
 
