@@ -193,6 +193,8 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 				// on remplace le raster
 				m_raster.Dispose();
 				m_raster = filtered;
+				m_offX /= 4;
+				m_offY /= 4;
 			}
 			// Cleared only once the final bitmap is in place.
 			m_dirty = false;
