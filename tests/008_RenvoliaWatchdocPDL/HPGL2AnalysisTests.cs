@@ -31,5 +31,16 @@ namespace Renvolia.Tests.PDL
 			Assert.Equal(1, grey.NbLogicalPages);
 			Assert.False(grey.ColorFound);
 		}
+
+		[Fact]
+		public void A_Plot_Ended_By_Its_Page_Advance_Then_A_Form_Feed_Is_One_Page()
+		{
+			// a plotter job without PCL around it, as PJL's ENTER LANGUAGE=HPGL2 hands it on
+			var document = new JobDocument("hpgl2");
+			document.MetaSetBool("HPGL2_RAW", true);
+			var job = Encoding.GetEncoding(28591).GetBytes("BPIN;SP1;PU100,100;PD200,200;PG;\f");
+			Assert.True(new PCL5Manager().Analyse(document, new BufferedBinaryStream(new MemoryStream(job))));
+			Assert.Equal(1, document.NbLogicalPages);
+		}
 	}
 }

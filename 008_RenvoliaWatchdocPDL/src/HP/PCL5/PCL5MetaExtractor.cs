@@ -186,7 +186,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 				{
 					// 1 = reeditable rasta.
 					// 2 = double page.
-					int nbCopies = new string(buffer, 0, count).ToInt32(-1);
+					int nbCopies = hasBuff ? new string(buffer, 0, count).ToInt32(-1) : -1;
 					if(nbCopies > 0)
 					{
 						// The replot count is taken as extra copies: RP 2 gives 3 copies. Zero,
@@ -496,9 +496,9 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 			m_hasVisiblePixel = false;
 			m_pageClosed = true;
 			m_bypassColorCheck = m_blackForced;
-			// Set on every close, whatever ended the page. The next command or page start clears
+			// Set only when a form feed ended the page. The next command or page start clears
 			// it.
-			m_lastClosedByFormFeed = true;
+			m_lastClosedByFormFeed = isFormFeed;
 		}
 
 
