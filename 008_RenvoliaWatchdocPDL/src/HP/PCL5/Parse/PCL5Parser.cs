@@ -139,12 +139,14 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 						ProcessESC(stream, position);
 						if (m_UEL) break;
 					}
-					else if (m_HPGL2 && (ch >= 65 && ch <= 90 || ch >= 97 && ch <= 122 || ch == 32 || ch == 13 || ch == 10))
+					else if (m_HPGL2 && (ch >= 65 && ch <= 90 || ch >= 97 && ch <= 122 || ch == 32 || ch == 13 || ch == 10
+						|| ch == 9 || ch >= '0' && ch <= '9' || ch == ',' || ch == ';' || ch == '.' || ch == '-' || ch == '+'))
 					{
 
-						// Spaces, CR and LF are dropped between plotter commands. Lowercase
-						// mnemonics are folded to uppercase by subtracting 32.
-						if (ch > 32)
+						// Spaces, CR, LF, tabs, parameter characters and separators are dropped
+						// between plotter commands. Lowercase mnemonics are folded to uppercase by
+						// subtracting 32.
+						if (ch >= 65)
 						{
 							if (ch >= 97) ch -= 32;
 
