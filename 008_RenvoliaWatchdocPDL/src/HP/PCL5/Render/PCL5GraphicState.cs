@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Render
 
 		public float PointToPixel(float value)
 		{
-			return value * m_dpi / 172;
+			return value * m_dpi / 72;
 		}
 
 		public float PixelToDeciPoint(float value)
@@ -252,7 +252,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Render
 			{
 				// PJL + nom de fichier = génération de CR
 
-				float x = m_xCursor + m_leftMargin * m_dpi / 120;
+				float x = m_xCursor + m_leftMargin * m_dpi / 48;
 				float fontHeight = m_fontHeight;
 				float fontWidth = m_fontWidth;
 				float y = m_yCursor;
@@ -265,7 +265,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Render
 					if (input == '\r')
 					{
 						m_xCursor = 0;
-						x = m_leftMargin * m_dpi / 120;
+						x = m_leftMargin * m_dpi / 48;
 					}
 					else if (input == '\n')
 					{
