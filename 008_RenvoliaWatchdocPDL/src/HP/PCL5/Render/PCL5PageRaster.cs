@@ -254,10 +254,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Render
 				case PCL5Operator.PrimaryTypeFaceFamily:
 					int ttf = GetPCLValueInt(val, count);
 					string strTTF = "Verdana";//Default (Sans Serif)
-					// Values from 4906 upwards are folded back by subtracting their range base
+					// Values from 4096 upwards are folded back by subtracting their range base
 					// before lookup. For example, 16901 - 16384 = 517, which maps to Times New
 					// Roman. Values that don't match a case keep the Verdana default.
-					if (ttf >= 4096 + 810)
+					if (ttf >= 4096)
 					{
 						if (ttf < 8192) ttf -= 4096;
 						else if (ttf < 8192 + 4096) ttf -= 8192;
