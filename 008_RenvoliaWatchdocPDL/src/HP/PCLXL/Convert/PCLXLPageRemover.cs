@@ -79,7 +79,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Convert
 					m_inpage = false;
 					m_page++;
 					var attribute = stack[PCLXLAttribute.PageCopies];
-					m_endPageCopies = attribute == null ? 0 : (int)attribute.x;
+					if(m_keep) m_endPageCopies = attribute == null ? 0 : (int)attribute.x;
 
 					if(m_keep) {
 						// We delay the EndPage, to be sure no next page will be removed
