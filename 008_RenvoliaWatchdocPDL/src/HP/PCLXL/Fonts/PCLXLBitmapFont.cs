@@ -71,6 +71,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Fonts
 			var buff = Pool.AppendBytes(data);
 			BitmapCharDef def = new BitmapCharDef(buff, position);
 			set.Add(def);
+			if (m_compiled) def.Compile();
 			return true;
 		}
 
