@@ -750,6 +750,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
         private bool BeginSession(PCLXLStack stack)
         {
             PCLXLValue xy = stack.GetValue(137);
+            if (xy == null) return true;
 
             int xDpi = (int)xy.x;
             int yDpi = (int)xy.y;
