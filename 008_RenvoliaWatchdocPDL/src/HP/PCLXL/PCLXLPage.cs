@@ -1581,13 +1581,14 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 						break;
 					case 2: // JPEG / PNG
 						{
-							if (m_image != null)
+							if (m_image != null && m_image.PixelFormat != PixelFormat.Format32bppArgb)
 							{
 								m_image.Dispose();
 								m_image = null;
 							}
 
-							m_image = new Bitmap(m_pxSourceWidth, m_pxSourceHeight, PixelFormat.Format32bppArgb);
+							if (m_image == null)
+								m_image = new Bitmap(m_pxSourceWidth, m_pxSourceHeight, PixelFormat.Format32bppArgb);
 							Image jImg = null;
 							try
 							{
