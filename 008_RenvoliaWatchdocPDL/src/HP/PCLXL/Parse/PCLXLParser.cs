@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			m_output.WriteByte((byte)PCLXLDataType.real32_array);
 			this.WriteArrayLength(array.Length);
-			foreach (Single real32 in array) m_output.WriteFloat((Single)((Int32)real32));
+			foreach (Single real32 in array) m_output.WriteFloat(real32);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
