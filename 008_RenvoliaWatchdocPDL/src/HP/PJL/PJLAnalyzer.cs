@@ -803,21 +803,21 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 						// AWDPRINT
 						if (val.IndexOf("Os Info:", StringComparison.OrdinalIgnoreCase) >= 0)
 						{
-							// The version is looked for in token[1], not in val. The first match
+							// The version is looked for in val. The first match
 							// wins, so the order of the tests matters.
-							if (com.IndexOf(" 5.1", StringComparison.Ordinal) >= 0)
+							if (val.IndexOf(" 5.1", StringComparison.Ordinal) >= 0)
 							{
 								m_document.StationOS = OsClass.WinNT5;
 							}
-							else if (com.IndexOf("5.0", StringComparison.Ordinal) >= 0)
+							else if (val.IndexOf("5.0", StringComparison.Ordinal) >= 0)
 							{
 								m_document.StationOS = OsClass.WinNT5;
 							}
-							else if (com.IndexOf("6.", StringComparison.Ordinal) >= 0)
+							else if (val.IndexOf("6.", StringComparison.Ordinal) >= 0)
 							{
 								m_document.StationOS = OsClass.WinNT6;
 							}
-							else if (com.IndexOf(" 4.", StringComparison.Ordinal) >= 0)
+							else if (val.IndexOf(" 4.", StringComparison.Ordinal) >= 0)
 							{
 								m_document.StationOS = OsClass.Win9X;
 							}
