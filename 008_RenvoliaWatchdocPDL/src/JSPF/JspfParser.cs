@@ -160,13 +160,13 @@ namespace Renvolia.Watchdoc.PDL.JSPF
 						break;
 				}
 
-				// Media falls back from the page to the document and then to "A4". Orientation is
-				// read from the page only and defaults to "Portrait".
+				// Media falls back from the page to the document and then to "A4". Orientation
+				// falls back from the page to the document and then to "Portrait".
 				foreach (var page in model.Pages)
 				{
 					var format = PageFormat.FromName(
 						page.Media ?? model.Media ?? "A4",
-						(PageOrientation) Enum.Parse(typeof(PageOrientation), page.Orientation ?? "Portrait")
+						(PageOrientation) Enum.Parse(typeof(PageOrientation), page.Orientation ?? model.Orientation ?? "Portrait")
 					);
 
 					// Every page gets the same fixed 600, 600 arguments, whatever the file
