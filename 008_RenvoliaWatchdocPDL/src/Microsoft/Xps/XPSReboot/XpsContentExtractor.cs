@@ -135,6 +135,9 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
         /// under it.
         /// </summary>
         protected static string LoadValueFromProperty(XpsFeatureContent xpsFeatureContent, string propertyName) {
+            if (xpsFeatureContent == null)
+                return null;
+
             var xpsPropertyContent = xpsFeatureContent.QueryChildren().OfType<XpsPropertyContent>().FirstOrDefault(p => p.Name.ValueEqualsTo(propertyName));
             if (xpsPropertyContent == null)
                 return null;
