@@ -299,9 +299,16 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 					}
 				}
 				AsIXpsDOMParser.MoveToNextElement();
-				while (m_xmlReader.IsStartElement())
+				while (m_xmlReader.IsStartElement() || (m_xmlReader.NodeType == XmlNodeType.Text) || (m_xmlReader.NodeType == XmlNodeType.CDATA))
 				{
-					AsIXpsDOMParser.MoveBeyondThisElement();
+					if (m_xmlReader.NodeType == XmlNodeType.Element)
+					{
+						AsIXpsDOMParser.MoveBeyondThisElement();
+					}
+					else
+					{
+						AsIXpsDOMParser.MoveToNextElement();
+					}
 				}
 			}
 			AsIXpsDOMParser.MoveToNextElement();
