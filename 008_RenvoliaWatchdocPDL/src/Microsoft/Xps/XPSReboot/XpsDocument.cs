@@ -84,7 +84,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
                 // ToList copies the values, so callers get a snapshot that later cache inserts do
                 // not change.
-                return m_xpsStructuralElementByPartName.Values.ToList();
+                lock (m_lockObject)
+                    return m_xpsStructuralElementByPartName.Values.ToList();
             }
         }
 
@@ -107,8 +108,9 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             // requesting element, the name is resolved with no base part.
             var absolutePartName = m_xpsPackage.ComputeAbsolutePartName(partName, xpsElementFrom?.Name);
 
-            // The first lookup skips the lock for elements already cached. The lookup is repeated
+            // The first lookup returns elements already cached. The lookup is repeated
             // inside the lock because another thread may have created the same part in between.
+            lock (m_lockObject)
             if (m_xpsStructuralElementByPartName.TryGetValue(absolutePartName, out structuralElement))
             {
                 if (structuralElement is TXpsElement)
