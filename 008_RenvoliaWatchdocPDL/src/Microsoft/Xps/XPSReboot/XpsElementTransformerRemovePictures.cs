@@ -65,6 +65,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             using (var memorySource = new MemoryStream(bufferInitialSize))
             {
                 input.CopyTo(memorySource);
+                memorySource.Seek(0, SeekOrigin.Begin);
                 using (var bitmap = new Bitmap(memorySource))
                 {
                     // A new bitmap starts fully transparent. Filling it with white makes every
