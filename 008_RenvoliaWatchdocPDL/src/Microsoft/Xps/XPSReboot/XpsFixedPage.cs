@@ -238,7 +238,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
                 // A path is color when either its Fill or the "Color" property attached to its
                 // PathFill is not gray.
-                color |= !IsColorGray(xpsContentElement.Fill) || (pathFillContent != null && !IsColorGray(pathFillContent.AttachedProperties.FirstOrDefault(p => p.Name == "Color").Value));
+                color |= !IsColorGray(xpsContentElement.Fill) || (pathFillContent != null && !IsColorGray(pathFillContent.AttachedProperties.Where(p => p.Name == "Color").Select(p => p.Value).FirstOrDefault()));
                 HaveColor = color;
 
                 if (!HaveColor)
