@@ -69,7 +69,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         /// <param name="jobProcessingProgram">The job processing program.</param>
         /// <param name="input">The input.</param>
         /// <param name="output">The output.</param>
-        /// <returns>Always <c>true</c>; errors are logged.</returns>
+        /// <returns><c>true</c> on success; <c>false</c> when an error occurs, which is logged.</returns>
         public bool Transform(JobProcessingProgram jobProcessingProgram, BufferedBinaryStream input, System.IO.Stream output)
         {
             try
@@ -103,6 +103,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                 {
                     Sioux.Error("Error during transformation", ex);
                 }
+
+                return false;
             }
 
             return true;

@@ -178,7 +178,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         public void Process(JobDocument document, BufferedBinaryStream stream, JobProcessingProgram program, System.IO.Stream output)
         {
             using (var processor = new XpsJobProgramProcessor(document))
-                processor.Transform(program, stream, output);
+                if (!processor.Transform(program, stream, output))
+                    throw new InvalidOperationException("XPS job processing failed");
         }
     }
 }
