@@ -104,7 +104,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
                 toDirectory.Refresh();
             }
 
-            using (var zipFile = new ZipFile(m_stream)) {
+            using (var zipFile = new ZipFile(m_stream) { IsStreamOwner = false }) {
                 foreach (ZipEntry zipEntry in zipFile) {
                     if (zipEntry.IsFile) {
                         // Path.Combine returns its second argument unchanged when that argument is
@@ -283,6 +283,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
                 m_zipFile.CommitUpdate();
             } catch {
                 m_zipFile.AbortUpdate();
+                throw;
             }
         }
 
