@@ -78,14 +78,20 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                         unzippedDirectory = Path.Combine(directoryBase, Path.GetRandomFileName());
                         modifiedFilesDirectory = Path.Combine(directoryBase, Path.GetRandomFileName());
 
-                        // The keys are stored before unzipping starts, so another thread can see
+                        // The keys are stored once unzipping is done, so another thread never sees
                         // them while the directories are still being filled.
-                        context.Document.MetaSetString("$XPS_UNZIP_LOCAL_DIRECTORY", unzippedDirectory);
-                        context.Document.MetaSetString("$XPS_MODIFIED_LOCAL_FILE", modifiedFilesDirectory);
-
                         xpsPackageLocalFileSystem = new XpsPackageLocalFileSystem(xpsPackage, unzippedDirectory, modifiedFilesDirectory);
                         xpsPackageLocalFileSystem.Unzip();
                         xpsPackageLocalFileSystem.ReassembleAllPieces();
+
+                        context.Document.MetaSetString("$XPS_UNZIP_LOCAL_DIRECTORY", unzippedDirectory);
+                        context.Document.MetaSetString("$XPS_MODIFIED_LOCAL_FILE", modifiedFilesDirectory);
+                    }
+                    else
+                    {
+                        unzippedDirectory = context.Document.MetaGetString("$XPS_UNZIP_LOCAL_DIRECTORY", string.Empty);
+                        modifiedFilesDirectory = context.Document.MetaGetString("$XPS_MODIFIED_LOCAL_FILE", string.Empty);
+                        xpsPackageLocalFileSystem = new XpsPackageLocalFileSystem(xpsPackage, unzippedDirectory, modifiedFilesDirectory);
                     }
                 }
             }
@@ -145,16 +151,6 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
                 var imageResult = XpsPageToImageRendererWPF.FromFixedPage(context, fixedPage);
 
-                // The local directories are deleted only when the last page (index Count - 1) is
-                // rendered, under the same lock as their creation.
-                if (context.Page == (context.Document.Pages.Count - 1))
-                {
-                    lock (context.Document)
-                    {
-                        xpsPackageLocalFileSystem.CleanupLocalFileSystem();
-                    }
-                }
-
                 return imageResult;
             }
             catch (Exception ex) when (!ex.IsFatalError())
@@ -165,6 +161,18 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                 }
 
                 return null;
+            }
+            finally
+            {
+                // The local directories are deleted only when the last page (index Count - 1) has
+                // been processed, under the same lock as their creation.
+                if (context.Page == (context.Document.Pages.Count - 1))
+                {
+                    lock (context.Document)
+                    {
+                        xpsPackageLocalFileSystem.CleanupLocalFileSystem();
+                    }
+                }
             }
         }
 
