@@ -198,9 +198,13 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             {
                 //Enregistrement du Png
                 encoder.Save(stream);
+                stream.Seek(0, SeekOrigin.Begin);
 
                 //Retour de l'image
-                return new Bitmap(stream);
+                using (var source = new Bitmap(stream))
+                {
+                    return new Bitmap(source);
+                }
             }
         }
 
