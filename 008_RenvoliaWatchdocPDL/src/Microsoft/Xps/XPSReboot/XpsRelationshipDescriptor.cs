@@ -93,7 +93,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
 		private string GetNamePartOfRelationshipType(RelationshipType relationshipType)
 		{
-			if (!Content.HaveRelationships)
+			if (Content?.HaveRelationships != true)
 				return null;
 
 			// XPS and OpenXPS use different URIs for the start part and print ticket, so the URI
