@@ -57,7 +57,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
 
         private static string RewriteFile(string partName, DirectoryInfo directory) {
             var stringBuilder = new StringBuilder();
-            stringBuilder.Append(PrefixFile);
+            stringBuilder.Append(PrefixFile).Append('/');
 
             var directoryNameLen = directory.FullName.Length;
             for (int i = 0; i < directoryNameLen; i++) {
