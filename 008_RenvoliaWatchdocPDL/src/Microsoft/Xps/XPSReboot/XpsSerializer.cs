@@ -106,7 +106,7 @@ public sealed class XpsSerializer : IXpsSerializer
 		m_xmlWriter.WriteEndAttribute();
 		// The attribute is still written, empty, before the warning. The message is built only
 		// when warnings are enabled.
-		if (value.IsEmpty && Sioux.IsWarning)
+		if ((value == null || value.IsEmpty) && Sioux.IsWarning)
 		{
 			Sioux.Warning("Writing required attribute '" + localName + "' from element '" + m_elements.Peek() + "' but value is missing!");
 		}
