@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Renvolia.Configuration;
@@ -72,6 +73,27 @@ namespace Renvolia.Tests.PDL
 			var document = new JobDocument("xps");
 			Assert.True(parser.Analyse(document, stream));
 			Assert.Equal(2, document.NbLogicalPages);
+		}
+
+		[Fact]
+		public void Deleting_The_Pages_After_The_Second_Keeps_Two_And_A_Job_That_Cannot_Be_Read_Is_Refused()
+		{
+			Config.LoadEmpty();
+			var parser = new XpsManager();
+			var package = Package(5);
+			var document = new JobDocument("xps");
+			Assert.True(parser.Analyse(document, new BufferedBinaryStream(new MemoryStream(package))));
+			var program = new JobProcessingProgram();
+			program.AddCommand(JobProcessingCommand.DeletePagesAfter, "2");
+			var output = new MemoryStream();
+			parser.Process(document, new BufferedBinaryStream(new MemoryStream(package)), program, output);
+
+			var processed = new JobDocument("xps");
+			Assert.True(parser.Analyse(processed, new BufferedBinaryStream(new MemoryStream(output.ToArray()))));
+			Assert.Equal(2, processed.NbLogicalPages);
+
+			// the job keeps its spool when its transformation fails
+			Assert.Throws<InvalidOperationException>(() => parser.Process(document, new BufferedBinaryStream(new MemoryStream(Encoding.ASCII.GetBytes("PK not a package"))), program, new MemoryStream()));
 		}
 	}
 }

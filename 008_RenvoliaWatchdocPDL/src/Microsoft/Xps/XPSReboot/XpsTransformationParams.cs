@@ -270,12 +270,12 @@ RegexOptions.IgnoreCase |
                 var paramString = (string)param;
 
                 int pageNumber;
-                // The loop starts at pageNumber + 1 on 0-based flags. With 5 pages, "2" clears
-                // indices 3 and 4 and keeps the first three pages. A number at or above the page
+                // The loop starts at pageNumber on 0-based flags. With 5 pages, "2" clears
+                // indices 2 to 4 and keeps the first two pages. A number at or above the page
                 // count changes nothing.
                 if (int.TryParse(paramString, out pageNumber) && pageNumber < pageCount)
                 {
-                    for (int i = pageNumber + 1; i < pageCount; i++)
+                    for (int i = pageNumber; i < pageCount; i++)
                     {
                         xpsTransformationParams.PageKeepFlags[i] = false;
                         xpsTransformationParams.KeepAllPages = false;
