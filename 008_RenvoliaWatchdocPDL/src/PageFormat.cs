@@ -458,7 +458,7 @@ namespace Renvolia.Watchdoc.PDL
 			{ // PRODUCT32X76MM
 				int p = u.IndexOf('X');
 				// p > 1 requires at least one character between 'P' and 'X'. The parsed numbers
-				// are used directly as width and height. -1 is passed with each parse and treated
+				// are inches, converted to centimetres for width and height. -1 is passed with each parse and treated
 				// as failure, so either part failing rejects the name.
 				if (p > 1)
 				{
@@ -466,6 +466,8 @@ namespace Renvolia.Watchdoc.PDL
 					double h = StringConverters.ToDouble(u.Substring(p + 1), -1d, null);
 					if (w != -1 && h != -1)
 					{
+						w *= 2.54;
+						h *= 2.54;
 						format = new PageFormat(name, w, h, w * h, (w * h) / SURFACE_A4);
 						return true;
 					}
