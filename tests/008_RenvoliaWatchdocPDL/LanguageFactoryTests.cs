@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Configuration;
 using Renvolia.IO;
@@ -43,6 +44,34 @@ namespace Renvolia.Tests.PDL
 			{
 				Config.LoadEmpty();
 			}
+		}
+
+		/// <summary>A ZX spool: its signature, then one section header (SDPIPE) that gives the offset of the next section</summary>
+		private static byte[] ZxSpool(uint nextSectionOffset)
+		{
+			var spool = new MemoryStream();
+			var writer = new BinaryWriter(spool);
+			writer.Write(Encoding.ASCII.GetBytes("ZIMF"));
+			// signature, next section, link and preview sizes, message, misc, process id, no blocks
+			foreach (var value in new uint[] { 0xDCA99ACD, nextSectionOffset, 0, 0, 0, 0, 0, 0 })
+			{
+				writer.Write(value);
+			}
+			return spool.ToArray();
+		}
+
+		[Fact]
+		public void A_ZX_Spool_Is_Analysed_And_One_Whose_Section_Leads_Back_To_Itself_Is_Refused()
+		{
+			LanguageFactory.LoadDefaultParsers();
+			var stream = new BufferedBinaryStream(new MemoryStream(ZxSpool(32)));
+			var parser = LanguageFactory.AutoDetect(stream);
+			Assert.Equal("ZX", parser.LanguageClass);
+			Assert.True(parser.Analyse(new JobDocument("zx"), stream));
+
+			var corrupted = Task.Run(() => parser.Analyse(new JobDocument("zx"), new BufferedBinaryStream(new MemoryStream(ZxSpool(0)))));
+			Assert.True(corrupted.Wait(TimeSpan.FromSeconds(30)), "the analysis does not end");
+			Assert.False(corrupted.Result);
 		}
 
 		[Fact]

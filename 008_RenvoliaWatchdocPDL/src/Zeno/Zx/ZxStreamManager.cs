@@ -298,6 +298,12 @@ namespace Renvolia.Watchdoc.PDL.Zeno.Zx
 						break;
 				}
 
+				if (sdPipeHeader.NextBlock <= position)
+				{ // the next section must start after the current one
+					AddMessage(true, JobParseErrorCode.CorruptionError, "Invalid SDPIP_HEADER next section offset (cbNext = 0x" + sdPipeHeader.cbNext.ToString("X") + ")", position);
+					return false;
+				}
+
 				if (stream.Position != sdPipeHeader.NextBlock)
 				{
 					stream.Seek(sdPipeHeader.NextBlock, SeekOrigin.Begin);
