@@ -79,7 +79,10 @@ namespace Renvolia.Logging.Distributed.Stores.Memory
 						if (line[0] == '>' || line.StartsWith("# Error", StringComparison.Ordinal))
 						{
 							//Exception : c'est la suite d'un message
-							log.Exception += Environment.NewLine + line;
+							if (log != null)
+							{
+								log.Exception += Environment.NewLine + line;
+							}
 							continue;
 						}
 						if (line[0] == '#')
@@ -134,6 +137,7 @@ namespace Renvolia.Logging.Distributed.Stores.Memory
 							switch (refmatch.Groups["level"].ToString())
 							{
 								case "  =====": log.Level = LogLevel.Debug; break;
+								case "  TRACE": log.Level = LogLevel.Trace; break;
 								case "  INFO ": log.Level = LogLevel.Information; break;
 								case "! WARN ": log.Level = LogLevel.Warning; break;
 								case "* ERROR": log.Level = LogLevel.Error; break;
@@ -162,7 +166,7 @@ namespace Renvolia.Logging.Distributed.Stores.Memory
 							log.Type = LogType.WATCHDOC;
 						}
 					}
-					else
+					else if (log != null)
 					{
 						//continuation du log précédent
 						log.Message += Environment.NewLine + line;
@@ -174,10 +178,12 @@ namespace Renvolia.Logging.Distributed.Stores.Memory
 				if (log != null)
 				{
 					var _ = log.ServerTimeStamp;
-					if (chunk != null)
+					if (chunk == null || chunk.Logs().Count >= MemoryLogStore.CHUNKSIZE)
 					{
-						chunk.AddLog(log);
+						chunk = new Chunk() {Identifier = index - 1, Source = this.Id};
+						this.Chunks.Add(chunk);
 					}
+					chunk.AddLog(log);
 				}
 			}
 			CalculateBuckets();
