@@ -59,6 +59,27 @@ namespace Renvolia.Tests.Logging.Distributed
 				File.Delete(file);
 			}
 		}
+
+		[Fact]
+		public async System.Threading.Tasks.Task A_File_Of_One_Trace_Entry_After_A_Blank_Line_Keeps_It()
+		{
+			var file = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllLines(file, new[] { "", "  TRACE 03-14 09:05:07.250 [T1] SPOOL    job received" });
+				var store = new MemoryLogStore();
+				store.AddSource(MemoryLogSource.FromFile("server", file));
+
+				var chunk = await store.GetChunkAsync("server", 1, CancellationToken.None);
+				Assert.Equal(LogLevel.Trace, Assert.Single(chunk.Logs()).Level);
+				Assert.Null(await store.GetChunkAsync("server", 2, CancellationToken.None));
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
 		[Fact]
 		public void Packed_Logs_Are_Read_Back_From_Their_Sequence_Number()
 		{

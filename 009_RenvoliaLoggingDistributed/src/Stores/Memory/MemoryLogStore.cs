@@ -32,7 +32,10 @@ namespace Renvolia.Logging.Distributed.Stores.Memory
 			if (m_sources.Count == 1)
 			{
 				var chunk = await m_sources[0].GetChunkAsync(cid, ct);
-				chunk.Source = m_sources[0].Id;
+				if (chunk != null)
+				{
+					chunk.Source = m_sources[0].Id;
+				}
 				return chunk;
 			}
 			throw new NotImplementedException("Mode source multiple non implémentée");
