@@ -106,6 +106,10 @@ namespace Renvolia.Tests.Logging.Distributed
 			var meta = chunk.ToChunkMetaData();
 			Assert.Equal(logs[1].ServerTimeStamp, meta.LastDate);
 			Assert.Equal(102, meta.LastLogId);
+
+			// a second chunk packed after the first one in the same writer
+			var next = PackedChunk.Pack(ref writer, 1, 0, 102, origin, logs);
+			Assert.Equal("printer offline", next.GetLogs(table).Last().Message);
 		}
 	}
 }

@@ -115,7 +115,7 @@ namespace Renvolia.Logging.Distributed.Stores
 			int skipOffsetTable = writer.Skip(count * 4, 0xFF);
 
 			// PACKED_LOGS: write the packed logs
-			int offset = writer.Position;
+			int offset = writer.Position - start;
 
 			foreach (var log in logs)
 			{
