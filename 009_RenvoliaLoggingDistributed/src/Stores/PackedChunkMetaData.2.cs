@@ -10,6 +10,8 @@ namespace Renvolia.Logging.Distributed.Stores
 
 		public long Key => Read64(8);
 
+		public long FirstLogId => Read64(16);
+
 		public long LastLogId => Read64(24);
 
 		public OffsetDateTime FirstDate => ReadDate(32);

@@ -50,7 +50,7 @@ namespace Renvolia.Logging.Distributed.Stores
 			{
 				Id = this.Key,
 				FirstDate = this.FirstDate,
-				FirstLogId = this.Key,
+				FirstLogId = this.FirstLogId,
 				LastDate = this.LastDate,
 				LastLogId = this.LastLogId,
 				LogsCount = this.Count,
