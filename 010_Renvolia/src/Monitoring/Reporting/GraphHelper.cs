@@ -139,13 +139,13 @@ namespace Renvolia.Monitoring.Reporting
 			public static readonly Color DrawRed = Color.FromArgb(DrawAlpha, Color.Red);
 			public static readonly Color DrawOrange = Color.FromArgb(DrawAlpha, Color.Orange);
 			public static readonly Color DrawGray = Color.FromArgb(DrawAlpha, Color.Gray);
-			public static readonly Color DrawBlue = Color.FromArgb(DrawAlpha, Color.Black);
+			public static readonly Color DrawBlue = Color.FromArgb(DrawAlpha, Color.Blue);
 			public static readonly Color DrawViolet = Color.FromArgb(DrawAlpha, Color.Violet);
 			public static readonly Color FillBlack = Color.FromArgb(FillAlpha, Color.Black);
 			public static readonly Color FillRed = Color.FromArgb(FillAlpha, Color.Red);
 			public static readonly Color FillOrange = Color.FromArgb(FillAlpha, Color.Orange);
 			public static readonly Color FillGray = Color.FromArgb(FillAlpha, Color.Gray);
-			public static readonly Color FillBlue = Color.FromArgb(FillAlpha, Color.Black);
+			public static readonly Color FillBlue = Color.FromArgb(FillAlpha, Color.Blue);
 			public static readonly Color FillViolet = Color.FromArgb(FillAlpha, Color.Violet);
 
 			/// <summary>
