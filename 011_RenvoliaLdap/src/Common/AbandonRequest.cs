@@ -23,7 +23,7 @@ namespace Renvolia.Ldap.Common
 		/// AbandonRequest.Parse. It must differ from every other operation's tag, or the dispatch
 		/// table throws when it is first built.
 		/// </summary>
-		internal static readonly Asn1Tag Tag = Asn1Tag.Application(16, constructed: true);
+		internal static readonly Asn1Tag Tag = Asn1Tag.Application(16, constructed: false);
 
 		/// <summary>
 		/// This is a label for display, as in LdapMessage's debugger view of the envelope.
