@@ -69,6 +69,10 @@ namespace Renvolia.Tests.Ldap
 				Assert.Equal("jdoe@corp.example", entry.getAttribute("mail").StringValue);
 				Assert.False(results.hasMore());
 
+				// a delete, whose [APPLICATION 10] tag is primitive (RFC 4511, 4.8), is read and refused as an operation the server does not perform
+				var refused = Assert.Throws<LdapException>(() => client.Delete("cn=jdoe,dc=corp"));
+				Assert.Equal(LdapException.UNWILLING_TO_PERFORM, refused.ResultCode);
+
 				var intruder = new LdapConnection();
 				intruder.Connect("127.0.0.1", server.Endpoint.Port);
 				var error = Assert.Throws<LdapException>(() => intruder.Bind(LdapConnection.Ldap_V3, "cn=jdoe,dc=corp", "guess"));

@@ -24,7 +24,7 @@ namespace Renvolia.Ldap.Common
 		/// Application tag 10. LdapMessage dispatches on it, so it must match the delRequest number
 		/// in the protocol and differ from every other operation's tag.
 		/// </summary>
-		internal static readonly Asn1Tag Tag = Asn1Tag.Application(10, constructed: true);
+		internal static readonly Asn1Tag Tag = Asn1Tag.Application(10, constructed: false);
 
 		public string OperationName { get { return "DelRequest"; } }
 
