@@ -133,7 +133,7 @@ namespace Renvolia.Ldap.Common
 	{
 
 		/// <summary>
-		/// MatchedDN and Referral stay null here, so a result built this way never carries a
+		/// MatchedDN is empty and Referral stays null here, so a result built this way never carries a
 		/// referral.
 		/// </summary>
 		public LdapResult(LdapResultCode resultCode, string errorMessage)
@@ -141,6 +141,7 @@ namespace Renvolia.Ldap.Common
 			this.Result = new LdapResultInfos
 			{
 				ResultCode = resultCode,
+				MatchedDN = string.Empty,
 				ErrorMessage = errorMessage
 			};
 		}
