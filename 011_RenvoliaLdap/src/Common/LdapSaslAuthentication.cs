@@ -31,7 +31,7 @@ namespace Renvolia.Ldap.Common
 		/// <summary>
 		/// Context tag 3 is the key BindRequest uses to choose this parser over the simple one.
 		/// </summary>
-		internal static readonly Asn1Tag Tag = Asn1Tag.Context(3, constructed: false);
+		internal static readonly Asn1Tag Tag = Asn1Tag.Context(3, constructed: true);
 
 		public static LdapSaslAuthentication Parse(Asn1Visitor lex)
 		{
