@@ -33,6 +33,7 @@ namespace Renvolia.Ldap.Server
 		public DataHolder(byte[] data, DataHolderDirection direction = DataHolderDirection.Receive)
 		{
 			Data = data;
+			Direction = direction;
 			Offset = 0;
 			TotalBytesCount = data == null ? 0 : direction == DataHolderDirection.Send ? data.Length : 0;
 			RemainingBytesCount = direction == DataHolderDirection.Send ? TotalBytesCount : 0;
