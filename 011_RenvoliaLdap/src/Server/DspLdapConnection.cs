@@ -36,6 +36,7 @@ namespace Renvolia.Ldap.Server
         private Socket _socket;
         private int _totalBytesRead;
         private byte[] _receiveBuffer;
+        private readonly object _receiveBufferLock = new object();
 
         private Queue<DspLdapRequest> _ldapRequests;
         private DspLdapRequest _processingRequest;
@@ -174,7 +175,7 @@ namespace Renvolia.Ldap.Server
         /// </summary>
         internal void MergeToBuffer(byte[] buffer, int offset, int count)
         {
-            lock (_receiveBuffer)
+            lock (_receiveBufferLock)
             {
                 byte[] newRecBuffer = new byte[_receiveBuffer.Length + count];
                 Buffer.BlockCopy(_receiveBuffer, 0, newRecBuffer, 0, _receiveBuffer.Length);
@@ -189,7 +190,7 @@ namespace Renvolia.Ldap.Server
         /// </summary>
         internal void ResetReceiveBuffer()
         {
-            lock (_receiveBuffer)
+            lock (_receiveBufferLock)
             {
                 _receiveBuffer = Array.Empty<byte>();
             }
@@ -230,7 +231,7 @@ namespace Renvolia.Ldap.Server
 
                     _ldapRequests.Enqueue(new DspLdapRequest(this, msgData, true));
 
-                    lock (_receiveBuffer)
+                    lock (_receiveBufferLock)
                     {
                         // Drops the skipped bytes and the extracted message together. For example,
                         // with offset 2 and prefixLength 7, a 12-byte buffer shrinks to 3 bytes,
