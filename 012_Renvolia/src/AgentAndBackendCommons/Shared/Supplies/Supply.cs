@@ -31,6 +31,8 @@ namespace AgentAndBackendCommons.Shared.Supplies
             ValuePercent = supply.ValuePercent;
             MaybeState = supply.MaybeState;
             IsMissing = supply.IsMissing;
+            RemainingPages = supply.RemainingPages;
+            Yield = supply.Yield;
         }
     }
 }
