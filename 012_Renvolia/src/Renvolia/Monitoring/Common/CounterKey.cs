@@ -712,6 +712,9 @@ namespace Renvolia.Monitoring.Common
 					case FunctionType.report:
 					case FunctionType.total:
 					case FunctionType.usbPrint:
+					case FunctionType.printAndFaxIn:
+					case FunctionType.copyAndPrint:
+					case FunctionType.mobilePrint:
 					{
 						return true;
 					}
