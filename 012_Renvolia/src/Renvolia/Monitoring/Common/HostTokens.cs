@@ -117,7 +117,7 @@ namespace Renvolia.Monitoring.Common
 		public const string KmTonerLifeCounterEnabled = "km.tonerlifecounters.enabled";
 		public const string KmServiceGeneralCounterEnabled = "km.servicegeneralcounters.enabled";
 		public const string KmJamCounterEnabled = "km.jamcounters.enabled";
-		public const string KmTroubleCounterEnabled = "km.unitlifecounters.enabled";
+		public const string KmTroubleCounterEnabled = "km.troublecounters.enabled";
 		public const string KmUnitLifeCounterEnabled = "km.unitlifecounters.enabled";
 		public const string KmOsCounterEnabled = "km.oscounters.enabled";
 		public const string KmResolutionCounterEnabled = "km.resolutioncounters.enabled";
