@@ -189,9 +189,8 @@ namespace Renvolia.Monitoring.Common
 			if (culture == null)
 				culture = CultureInfo.InvariantCulture;
 
-			// Week-year and week number follow ISO rules whatever the culture. Only the day picked
-			// inside that week comes from the culture, so near 1 January the week-year can differ
-			// from d.Year.
+			// The week starts on the culture's first day of week on or before d's date, so near
+			// 1 January the week start can fall in the previous year.
 			int year = WeekYearRules.Iso.GetWeekYear(d.Date);
 			int week = WeekYearRules.Iso.GetWeekOfWeekYear(d.Date);
 
@@ -203,7 +202,7 @@ namespace Renvolia.Monitoring.Common
 			if (!(Enum.TryParse(fow.ToString(), out IsoDayOfWeek idayOfWeek) &&	!Equals(idayOfWeek, IsoDayOfWeek.None)))
 				throw new InvalidOperationException("Cannot parse the first day of week '" + fow + "' for the culture " + culture.ThreeLetterISOLanguageName);
 
-			var ldate = LocalDate.FromWeekYearWeekAndDay(year, week, idayOfWeek);
+			var ldate = d.Date.With(DateAdjusters.PreviousOrSame(idayOfWeek));
 
 			return d.Zone.AtStartOfDay(ldate);
 		}
@@ -235,7 +234,7 @@ namespace Renvolia.Monitoring.Common
 		public static ZonedDateTime RoundToLustrum(ZonedDateTime d)
 		{
 			if (d.Year % 5 == 0)
-				return d;
+				return RoundToYear(d);
 
 			// Integer division floors positive years: 2023 gives 2020.
 			return new LocalDate(5 * (d.Year / 5), 1, 1).AtMidnight().InZoneLeniently(d.Zone);
@@ -244,7 +243,7 @@ namespace Renvolia.Monitoring.Common
 		public static ZonedDateTime RoundToDecade(ZonedDateTime d)
 		{
 			if (d.Year % 10 == 0)
-				return d;
+				return RoundToYear(d);
 
 			return new LocalDate(10 * (d.Year / 10), 1, 1).AtMidnight().InZoneLeniently(d.Zone);
 		}
@@ -252,7 +251,7 @@ namespace Renvolia.Monitoring.Common
 		public static ZonedDateTime RoundToCentury(ZonedDateTime d)
 		{
 			if (d.Year % 100 == 0)
-				return d;
+				return RoundToYear(d);
 
 			return new LocalDate(100 * (d.Year / 100), 1, 1).AtMidnight().InZoneLeniently(d.Zone);
 		}
