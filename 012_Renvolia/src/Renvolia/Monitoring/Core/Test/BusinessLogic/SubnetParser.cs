@@ -422,7 +422,7 @@ namespace Renvolia.Monitoring.Core.Test.BusinessLogic
                             Id = Guid.NewGuid(),
                             Name = firstelement.Name,
                             Description = firstelement.Description,
-                            EncodedRange = item.Key + ".{" + string.Join(",", item.Value) + "}",
+                            EncodedRange = item.Value.Count == 0 ? item.Key : item.Key + ".{" + string.Join(",", item.Value) + "}",
                             Communities = firstelement.Communities,
                             Tags = firstelement.Tags,
                         });
@@ -451,9 +451,18 @@ namespace Renvolia.Monitoring.Core.Test.BusinessLogic
         public static void ComputeOptimizedList(SubnetDescription subnet, Dictionary<string, List<string>> result)
         {
             string original = subnet.EncodedRange;
-            string addressPrefix = original.Remove(original.LastIndexOf('.'));
+            if (original.IndexOf(SUBNET_MASK_SEPARATOR) >= 0 || original.IndexOf(START) == 0)
+            {
+                if (!result.ContainsKey(original))
+                {
+                    result.Add(original, new List<string>());
+                }
+                return;
+            }
+            int cut = original.IndexOf(START) >= 0 && original.IndexOf(TOKEN_SEPARATOR) >= 0 ? original.IndexOf(START) - 1 : original.LastIndexOf('.');
+            string addressPrefix = original.Remove(cut);
             //do not forget the '{' and '}' trimming
-            var lastPart = original.Substring(original.LastIndexOf('.') + 1).TrimStart('{').TrimEnd('}').Split(',');
+            var lastPart = original.Substring(cut + 1).TrimStart('{').TrimEnd('}').Split(',');
             //it was something like 192.168.2.* we skip it because we cannot remove this element, It will be alone in the subnet
             if (lastPart.Length > 1)
             {
