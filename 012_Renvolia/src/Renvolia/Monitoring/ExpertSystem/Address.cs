@@ -113,7 +113,8 @@ namespace Renvolia.Monitoring.ExpertSystem
 			{
 				if (object.ReferenceEquals(x, y)) return 0;
 				// A null left argument sorts before anything else.
-				return x != null ? x.CompareTo(y) : -1;
+				if (x == null) return -1;
+				return y != null ? x.CompareTo(y) : 1;
 			}
 		}
 	}
