@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Renvolia.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.CoreTypes;
+using Renvolia.Monitoring.ExpertSystem.Helpers;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
 using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Monitoring.ExpertSystem.Rules;
@@ -95,6 +96,32 @@ namespace Renvolia.Tests.Monitoring
 				SnmpDataBlock.CreateString(Alerts.Add(8).Add(1).Add(1), "Paper jam"));
 
 			Assert.Equal("Paper jam", snapshot.Alerts.Single().Description);
+		}
+
+		[Fact]
+		public async Task A_Host_Found_Offline_By_The_Heartbeat_Is_Monitored_Again_Once_Back_Online()
+		{
+			var root = WriteWalk();
+			try
+			{
+				var db = MemoryPrinterDb.CreateDefault();
+				using (var network = new FakeNetwork(new[] { root }))
+				using (var store = new IoManagerStore(TaskScheduler.Default, new IoStateStore(db), network))
+				using (var system = new MonitoringExpertSystem(store, db, RulesHelpers.GetDefaultRules(), CancellationToken.None))
+				{
+					var (host, _) = await system.RegisterHostAsync(Detected(), fromScan: false, autoRun: false);
+					// the printer is off when its tasks fall due, then answers again, as the ping loop finds it
+					host.SetStatus(HostStatus.Offline);
+					Assert.False(host.Run());
+					host.SetOnline();
+
+					await Monitored(host);
+				}
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
 		}
 
 		[Fact]

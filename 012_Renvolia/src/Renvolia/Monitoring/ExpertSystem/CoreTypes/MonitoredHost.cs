@@ -400,6 +400,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			var previous = Interlocked.CompareExchange(ref m_status, (int)HostStatus.Running, (int)HostStatus.Idle);
 			if (previous != (int)HostStatus.Idle)
 			{
+				RerunLater(tasks);
 				return false;
 			}
 
@@ -711,6 +712,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				var newTasks = tasks.Concat(new[] {MonitoringTask.Lifecycle});
 				graph = GetGraph(newTasks.ToArray());
 				values = await RunInternal(graph, newTasks.ToArray());
+				if (values == null) return null;
 			}
 
 			var now = Clock.GetCurrentInstant();
@@ -913,6 +915,8 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				Interlocked.Exchange(ref m_currentValues, DeviceSnapshot.FromDictionaryAsync(tcs.Task, Clock, KeepTempValues));
 			}
 
+			try
+			{
 			var graph = GetGraph(MonitoringTask.CheckHost);
 			var values = await WorkerRunner.RunGraphAsync(graph,
 				Volatile.Read(ref m_values), m_cts.Token, GraphVizWriter != null);
@@ -936,6 +940,12 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 			tcs?.SetResult(theseValues);
 			return tries != 0;
+			}
+			catch
+			{
+				tcs?.TrySetResult(Volatile.Read(ref m_values));
+				throw;
+			}
 		}
 
 		internal void UpdateScanValues(DetectedHostValues scanValues)
