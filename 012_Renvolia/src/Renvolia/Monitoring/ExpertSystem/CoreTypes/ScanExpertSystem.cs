@@ -174,8 +174,8 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			string storeDir = null)
 		{
 			// Only one scan may run at a time. The swap from Idle to Scanning is atomic, so two
-			// callers cannot both start, and the status goes back to Idle only in the completion
-			// continuation.
+			// callers cannot both start, and the status goes back to Idle in the completion
+			// continuation, or at once if loading the saved progress fails.
 			if (Interlocked.CompareExchange(ref m_status, (int) ScannerStatus.Scanning, (int) ScannerStatus.Idle) !=
 			    (int) ScannerStatus.Idle)
 			{
@@ -190,7 +190,17 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			m_subjectStatus.OnNext(this.Status);
 
 			string subnetIdStr = subnet.GetSubnetId().ToString();
-			var    progress    = await LoadScanProgressAsync(storeDir, subnetIdStr, m_cts.Token);
+			ScanProgress progress;
+			try
+			{
+				progress = await LoadScanProgressAsync(storeDir, subnetIdStr, m_cts.Token);
+			}
+			catch
+			{
+				Interlocked.Exchange(ref m_status, (int) ScannerStatus.Idle);
+				m_subjectStatus.OnNext(this.Status);
+				throw;
+			}
 
 			// We don't want each scan worker to have its own shard to work with...
 			// We want each worker to have one, and only one task at a time, so we don't have to deal
@@ -373,7 +383,17 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 
 			if (Sioux.IsInfo) Sioux.Info($"Initializing full scan on {subnet.AddressCount} addresses in {subnet}");
 			var scanProgressSubnetId = subnet.GetSubnetId().ToString();
-			var scanProgress = await LoadScanProgressAsync(storeDir, scanProgressSubnetId, m_cts.Token);
+			ScanProgress scanProgress;
+			try
+			{
+				scanProgress = await LoadScanProgressAsync(storeDir, scanProgressSubnetId, m_cts.Token);
+			}
+			catch
+			{
+				Interlocked.Exchange(ref m_status, (int) ScannerStatus.Idle);
+				m_subjectStatus.OnNext(this.Status);
+				throw;
+			}
 
 			if (Sioux.IsDebug)
 				Sioux.Debug($"StartScanningAsync LoadScanProgressAsync done.");
