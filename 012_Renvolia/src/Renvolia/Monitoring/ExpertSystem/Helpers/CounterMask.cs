@@ -53,7 +53,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Helpers
 						{
 							if (FunctionMask?.Contains(keyParent.Type) ?? true)
 							{
-								Value += counter.Value;
+								if (UnitMask?.Contains(keyParent.Unit) ?? true)
+									Value += counter.Value;
 							}
 						}
 					}
