@@ -146,11 +146,11 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 
 			var tasks = new List<Task>(3);
 
-			tasks.Add(PerformIo(async (ct) =>
+			tasks.Add(OrUnknown(PerformIo(async (ct) =>
 			{
 				using var ping = new Ping();
-				return (await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
-			}, "Ping", ct, false));
+				return (IPStatus?)(await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
+			}, "Ping", ct, false)));
 
 			tasks.Add(Task.Delay(100, ct));
 
@@ -164,11 +164,11 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 			}
 
 			// Replaces the spent 100 ms delay. The list becomes [ping1, ping2, 200 ms delay].
-			tasks[1] = PerformIo(async (ct) =>
+			tasks[1] = OrUnknown(PerformIo(async (ct) =>
 			{
 				using var ping = new Ping();
-				return (await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
-			}, "ping", ct, false);
+				return (IPStatus?)(await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
+			}, "ping", ct, false));
 
 			tasks.Add(Task.Delay(200, ct));
 
@@ -192,11 +192,11 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 			// Replaces the delay so every entry is a Task<IPStatus> for the cast below. With the
 			// default 2000 ms timeout, an address that never answers returns after about 2300 ms,
 			// because the third ping starts near 300 ms.
-			tasks[2] = PerformIo(async (ct) =>
+			tasks[2] = OrUnknown(PerformIo(async (ct) =>
 			{
 				using var ping = new Ping();
-				return (await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
-			}, "ping", ct, false);
+				return (IPStatus?)(await ping.SendPingAsync(this.State.IpAddress, this.State.PingTimeoutMs)).Status;
+			}, "ping", ct, false));
 
 			var res = await Task.WhenAll(tasks.Cast<Task<IPStatus>>());
 
@@ -257,6 +257,11 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 			{
 				return default;
 			}
+		}
+
+		private static async Task<IPStatus> OrUnknown(Task<IPStatus?> task)
+		{
+			return await task ?? IPStatus.Unknown;
 		}
 
 		protected void OnError(string tag, Exception error)
