@@ -176,7 +176,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 
 		public bool HasTag(string tag)
 		{
-			return this.Tags.Contains(tag);
+			return this.Tags != null && this.Tags.Contains(tag);
 		}
 
 		public RangeOptions ExportOptions(bool isBlackList)
@@ -191,6 +191,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 				Description = this.Description,
 				GeoSite = this.GeoSite,
 				Tags = this.Tags,
+				LocationId = this.LocationId,
 				IsBlackList = isBlackList
 			};
 		}
