@@ -76,7 +76,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 									}
 									if (counter.DuplexCharge.HasValue)
 									{
-										val += 2 * entry.DuplexColor.GetValueOrZero() * counter.DuplexCharge.Value;
+										val += entry.DuplexColor.GetValueOrZero() * counter.DuplexCharge.Value;
 									}
 
 									entry.TotalClickColor = val;
@@ -232,7 +232,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 									}
 									if (counter.DuplexCharge.HasValue)
 									{
-										val += 2 * entry.DuplexColor.GetValueOrZero() * counter.DuplexCharge.Value;
+										val += entry.DuplexColor.GetValueOrZero() * counter.DuplexCharge.Value;
 									}
 
 									entry.TotalClickColor = val;
