@@ -332,12 +332,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 
             if (globalSmallBlankTotal.HasValue) bravevoCounters.Add(new(key: CounterKey.Sheets.Total().In(ColorType.blank), value: (double)globalSmallBlankTotal, ValueFiability.calculated));
 
-            // The overall duplex and simplex totals are added without a HasValue check, unlike
-            // every other counter here. They are appended on every call that reaches this point,
-            // including one with an empty input.
-            bravevoCounters.Add(new(key: CounterKey.Sheets.Total().InDuplex(), value: (double)(globalLargeDuplexPrintsTotal + globalSmallDuplexPrintsTotal), ValueFiability.calculated));
+            // The overall duplex and simplex totals are likewise added only when their sums
+            // have a value.
+            if ((globalLargeDuplexPrintsTotal + globalSmallDuplexPrintsTotal).HasValue) bravevoCounters.Add(new(key: CounterKey.Sheets.Total().InDuplex(), value: (double)(globalLargeDuplexPrintsTotal + globalSmallDuplexPrintsTotal), ValueFiability.calculated));
 
-            bravevoCounters.Add(new(key: CounterKey.Sheets.Total().InSimplex(), value: (double)(globalLargeSimplexPrintsTotal + globalSmallSimplexPrintsTotal), ValueFiability.calculated));
+            if ((globalLargeSimplexPrintsTotal + globalSmallSimplexPrintsTotal).HasValue) bravevoCounters.Add(new(key: CounterKey.Sheets.Total().InSimplex(), value: (double)(globalLargeSimplexPrintsTotal + globalSmallSimplexPrintsTotal), ValueFiability.calculated));
 
             return bravevoCounters;
         }
