@@ -129,7 +129,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.HpSyste
 				{
 					// This field has no negative filter. Any integer is returned as read, and a
 					// value that isn't an integer becomes null.
-					if (pdu.TryGetValueAsInt32(out int? value))
+					if (pdu.TryGetValueAsInt32(out int value))
 					{
 						return value;
 					}
