@@ -53,9 +53,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.KonicaMinolta.Counters
 				#region TotalCount
 				case "TotalCount":
 					{
-						int result;
-						// Unlike the other columns, TotalCount is returned even when negative.
-						if(pdu.TryGetValueAsInt32(out result)) return result;
+						int? result;
+						// Like the other columns, TotalCount becomes null when negative.
+						if(pdu.TryGetValueAsInt32(out result)) return (0 <= result ? result : null);
 						return null;
 					}
 				#endregion
