@@ -437,12 +437,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom
 
                 // When the colour total reads zero, it takes the sum of the low, middle and high
                 // coverage colour clicks.
-                if (currentColorCopies == null || currentColorCopies.Value == 0)
+                if (currentColorCopies != null && currentColorCopies.Value == 0)
                 {
                     currentColorCopies.Value = currentColorClicks;
                 }
 
-                if (currentCopies != null)
+                if (currentCopies != null && currentColorCopies != null)
                 {
                     if (currentMonoCopies != null)
                     {
