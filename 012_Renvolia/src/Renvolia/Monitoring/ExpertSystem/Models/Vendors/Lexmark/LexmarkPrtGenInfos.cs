@@ -48,7 +48,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Lexmark
 					return pdu.GetStringValue(encoding, RulesHelpers.TrimChars);
 
 				case nameof(CodeRevision):
-					return pdu.TryGetValueAsInt32(out int codeRevision) ? codeRevision : null;
+					return pdu.GetStringValue(encoding, RulesHelpers.TrimChars);
 
 				case nameof(SerialNumber):
 					// Serials use their own trim set.
