@@ -67,7 +67,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 		public bool Increment
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			get { return (this.Value & (1 << RicohEgineCounterIncrement.INCREMENTING_OFFSET)) == 0; }
+			get { return (this.Value & (1 << RicohEgineCounterIncrement.INCREMENTING_OFFSET)) != 0; }
 		}
 
 		/// <summary>Is the counter increments when printing on paper but out</summary>
@@ -81,28 +81,28 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 		public bool DoubleCountA3
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_A3_OFFSET)) == 0; }
+			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_A3_OFFSET)) != 0; }
 		}
 
 		/// <summary>Are Ledger prints double counted ?</summary>
 		public bool DoubleCountDLT
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_DLT_OFFSET)) == 0; }
+			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_DLT_OFFSET)) != 0; }
 		}
 
 		/// <summary>Are the back-side of duplex prints double counted ?</summary>
 		public bool DoubleCountDuplex
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_DUPLEX_OFFSET)) == 0; }
+			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_DUPLEX_OFFSET)) != 0; }
 		}
 
 		/// <summary>Are A2 prints double counted ?</summary>
 		public bool DoubleCountA2
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_A2_OFFSET)) == 0; }
+			get { return (this.Value & (1 << RicohEgineCounterIncrement.DOUBLE_COUNT_A2_OFFSET)) != 0; }
 		}
 
 		/// <summary>
