@@ -23,7 +23,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
         public int? Value { get; set; }
 
         [OidIndex(4, false)]
-        public int Description { get; set; }
+        public string Description { get; set; }
 
         /// <summary>
         /// Turns one PDU into the value for the named column. The two index columns become enums,
