@@ -40,13 +40,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
         [OidIndex(8, false)]
         public int? FullColor { get; set; }
 
-        [OidIndex(6, false)]
+        [OidIndex(9, false)]
         public int? Highlight { get; set; }
 
-        [OidIndex(7, false)]
+        [OidIndex(10, false)]
         public int? SingleColor { get; set; }
 
-        [OidIndex(8, false)]
+        [OidIndex(11, false)]
         public int? ThreeColor { get; set; }
     }
 }
