@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using Renvolia.Monitoring.ExpertSystem;
 using Xunit;
 
@@ -34,6 +38,33 @@ namespace Renvolia.Tests.Monitoring
 			// the same seed gives the same order, so that an interrupted scan resumes where it stopped
 			var again = subnet.GetRandomizedEnumerables(2, 50, 42).OrderBy(s => s.Key).SelectMany(s => s.Value.SelectMany(worker => worker)).Select(kv => kv.Key.ToString());
 			Assert.Equal(seen, again);
+		}
+
+		[Fact]
+		public async Task The_Map_Of_A_Scan_Is_Stored_Again_After_A_Store_Was_Cancelled()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "renvolia-netmap-" + Guid.NewGuid().ToString("N"));
+			var path = Path.Combine(folder, "netmap.bin");
+			try
+			{
+				var map = new NetworkMap(path, true);
+				using (var cts = new CancellationTokenSource())
+				{
+					// the scan is stopped while its map is being stored
+					map.Persist(cts.Token);
+					cts.Cancel();
+					await map.PersistingTask;
+				}
+				File.Delete(path);
+
+				map.Persist(CancellationToken.None);
+				await map.PersistingTask;
+				Assert.True(File.Exists(path));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
 		}
 	}
 }

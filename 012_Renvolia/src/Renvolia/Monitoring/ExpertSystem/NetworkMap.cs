@@ -628,7 +628,7 @@ namespace Renvolia.Monitoring.ExpertSystem
                     // PersistingTask completes without a fault.
                     if (t.IsFaulted && t.Exception.IsFatalError()) throw t.Exception.PreserveStackTrace();
                     Interlocked.Decrement(ref m_isPersisting);
-                }, ct);
+                }, CancellationToken.None);
 
 			Interlocked.Exchange(ref m_persistingTask, newTask);
 		}
