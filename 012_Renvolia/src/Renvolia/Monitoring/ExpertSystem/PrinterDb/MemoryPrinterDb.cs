@@ -82,10 +82,16 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 		public Task DeleteHostAsync(Guid hostId, CancellationToken ct)
 		{
 			//API v1 HostRemove
-			Hosts.Remove(hostId);
+			lock (Hosts)
+			{
+				Hosts.Remove(hostId);
+			}
 
 			// The host's metrics are dropped with it. Unknown ids are ignored by both removals.
-			Metrics.Remove(hostId);
+			lock (Metrics)
+			{
+				Metrics.Remove(hostId);
+			}
 
 			return Task.CompletedTask;
 		}
