@@ -58,7 +58,7 @@ namespace Renvolia.Monitoring.ExpertSystem.PrinterDb
 			rules[9] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "PublishModel", UseRule = true};
 			// Listed for ScanningStep2 but switched off with UseRule = false.
 			rules[10] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "GetPrintMibAlertsDescription", UseRule = false};
-			rules[11] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "ComputeBravevoLocale", UseRule = true};
+			rules[11] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "ComputeEncoding", UseRule = true};
 			rules[12] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "GenerateBravevoDecoder", UseRule = true};
 			rules[13] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "ComputeBasicModelName", UseRule = true};
 			rules[14] = new RuleSelectionLine{ Step = RuleStep.ScanningStep2, RuleId = "GetHPModelName", UseRule = true};
