@@ -63,8 +63,8 @@ namespace Renvolia.Monitoring.ExpertSystem
 
 			public int GetHashCode(RangeOptions obj)
 			{
-				var id = obj?.Id?.GetHashCode();
-				return id ?? -1;
+				var name = obj?.Name;
+				return name == null ? -1 : StringComparer.OrdinalIgnoreCase.GetHashCode(name);
 			}
 
 			/// <summary>
