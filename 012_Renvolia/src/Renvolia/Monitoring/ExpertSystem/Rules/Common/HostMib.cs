@@ -165,6 +165,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 
 					// Only the first kept printer is published and compared with the previous
 					// scan's value.
+					if (prtPrinters.Count == 0)
+					{ // no printer has relevant infos
+						return DetectedValue.Invalid;
+					}
 					var hrPrinter = prtPrinters.First();
 					// On a first scan there is no previous value, so HasChangedSinceLastScan keeps
 					// whatever the walk produced.
