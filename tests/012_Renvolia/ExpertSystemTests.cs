@@ -1,12 +1,15 @@
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using AgentAndBackendCommons.Shared.Enums;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.IOManagers;
+using Renvolia.Monitoring.ExpertSystem.Models.PrintMib;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
+using Renvolia.Networking.Snmp.MIB;
 using Renvolia.Serialization.Json;
 using Xunit;
 
@@ -37,7 +40,13 @@ namespace Renvolia.Tests.Monitoring
 		}
 
 		/// <summary>Runs the rules of the default rule sets on the walk, as a monitored host runs them</summary>
-		private static async Task<JsonObject> RunRules(string root, params string[] ids)
+		private static Task<JsonObject> RunRules(string root, params string[] ids)
+		{
+			return RunRules(root, null, ids);
+		}
+
+		/// <summary>Runs the rules as a monitored host runs them, with the given facts already known</summary>
+		private static async Task<JsonObject> RunRules(string root, JsonObject known, params string[] ids)
 		{
 			var rules = RulesHelpers.GetDefaultRules();
 			try
@@ -47,7 +56,7 @@ namespace Renvolia.Tests.Monitoring
 				{
 					var runner = new MonitoringRunner("127.0.0.1", rules.GetRule);
 					runner.SetContext(new HostContext { Address = "127.0.0.1", Runner = runner, IoManager = io });
-					return await runner.RunRulesAsync(ids, null, null, rules.GetGraph, "test", CancellationToken.None);
+					return await runner.RunRulesAsync(ids, null, known, rules.GetGraph, "test", CancellationToken.None);
 				}
 			}
 			finally
@@ -81,6 +90,22 @@ namespace Renvolia.Tests.Monitoring
 			Assert.False(printer.Get<bool>("Jammed"));
 			Assert.False(printer.Get<bool>("DoorOpen"));
 			Assert.Equal((int) TonerState.Unknown, printer.Get<int>("TonerState"));
+		}
+
+		[Fact]
+		public async Task A_Printer_Is_Large_Capable_From_An_A3_Tray_In_Either_Unit_Of_The_Printer_Mib()
+		{
+			async Task<bool> IsLargeCapable(params PrtInput[] trays)
+			{
+				var known = new JsonObject { ["printmib.inputtrays"] = JsonValue.FromValue(trays.ToList()) };
+				var values = await RunRules(SnmpWalkTests.WriteWalk(SnmpDataBlock.CreateInteger(MarkerLifeCount, 7)), known, "GetIsLargeCapable");
+				return values.Get<bool>("printmib.islargecapable");
+			}
+
+			var a4 = new PrtInput { DimUnit = PrtMediaUnitTC.micrometers, MediaDimFeedDirDeclared = 297000, MediaDimXFeedDirDeclared = 210000 };
+			Assert.False(await IsLargeCapable(a4));
+			// a tray that gives only its media name, then an A3 tray: each tray is looked at
+			Assert.True(await IsLargeCapable(new PrtInput { MediaName = "Plain" }, a4, new PrtInput { DimUnit = PrtMediaUnitTC.micrometers, MediaDimFeedDirDeclared = 420000, MediaDimXFeedDirDeclared = 297000 }));
 		}
 
 		[Fact]

@@ -299,7 +299,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 								if (inputTray.MediaName.IndexOf("A3", StringComparison.OrdinalIgnoreCase) >= 0) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 								if (inputTray.MediaName.IndexOf("Ledger", StringComparison.OrdinalIgnoreCase) >= 0) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 
-								return Task.FromResult(DetectedValue.MakeGoodValue(false));
+								continue;
 							}
 							switch (inputTray.DimUnit.Value)
 							{
@@ -326,16 +326,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 									if (inputTray.MediaDimFeedDirDeclared != null)
 										if (inputTray.MediaDimXFeedDirDeclared != null)
 										{
-											var dimx = inputTray.MediaDimXFeedDirDeclared.Value * 2.54D / 10000D;
-											var dimy = inputTray.MediaDimFeedDirDeclared.Value * 2.54D / 10000D;
+											var dimx = inputTray.MediaDimXFeedDirDeclared.Value / 10000D;
+											var dimy = inputTray.MediaDimFeedDirDeclared.Value / 10000D;
 											var format = PaperFormat.FromSize(dimx, dimy);
 											if (format.IsLarge) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 										}
 									if (inputTray.MediaDimFeedDirChosen != null)
 										if (inputTray.MediaDimXFeedDirChosen != null)
 										{
-											var dimx = inputTray.MediaDimXFeedDirChosen.Value * 2.54D / 10000D;
-											var dimy = inputTray.MediaDimFeedDirChosen.Value * 2.54D / 10000D;
+											var dimx = inputTray.MediaDimXFeedDirChosen.Value / 10000D;
+											var dimy = inputTray.MediaDimFeedDirChosen.Value / 10000D;
 											var format = PaperFormat.FromSize(dimx, dimy);
 											if (format.IsLarge) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 										}
