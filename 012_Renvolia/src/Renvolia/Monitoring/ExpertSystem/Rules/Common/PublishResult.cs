@@ -263,9 +263,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
                         if (systemMibUptime.Uptime > hostMibUptime.Uptime)
                             return Task.FromResult(DetectedValue.MakeUnsureValue(systemMibUptime.Uptime, default));
                     }
+
+                    if (hostMibUptime.Uptime == null && systemMibUptime.Uptime != null)
+                        return Task.FromResult(DetectedValue.MakeUnsureValue(systemMibUptime.Uptime, default));
                     
                     // This is reached when both objects exist and either the host value is not
-                    // smaller or one of the two uptimes is null. The host value is returned in
+                    // smaller or the system uptime is null. The host value is returned in
                     // every such case.
                     return Task.FromResult(DetectedValue.MakeUnsureValue(hostMibUptime.Uptime, default));
                 }
