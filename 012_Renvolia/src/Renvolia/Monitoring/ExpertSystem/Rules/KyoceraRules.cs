@@ -740,7 +740,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							res.Add(Counter.Make(CounterKey.Pages.Total().InColor(), totalAColorCounter.Value, ValueFiability.fromDevice));
 						}
 
-						res.Add(Counter.Make(CounterKey.Pages.Total(), totalCounter.Value, ValueFiability.fromDevice));
+						if (totalCounter.GetValueOrZero() > 0)
+						{
+							res.Add(Counter.Make(CounterKey.Pages.Total(), totalCounter.Value, ValueFiability.fromDevice));
+						}
 					}
 
 					if (coverageTable.Count > 0)
