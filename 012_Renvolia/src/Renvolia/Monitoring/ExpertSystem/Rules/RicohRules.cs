@@ -154,6 +154,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							s = await ctx.Snmp.GetString(Oid.FromOid("1.3.6.1.4.1.367.3.2.1.2.20.1.2.1.1.2"), ct);
 						}
 						
+						if (string.IsNullOrWhiteSpace(s))
+							return DetectedValue.Invalid;
 						var lst = new List<FirmwareEntry>
 						{
 							FirmwareEntry.Return("Main", s)
