@@ -97,9 +97,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 			// host.3.2.1 is hrDeviceEntry in HOST-RESOURCES-MIB, and columns 2, 3 and 4 are the
 			// device type, description and ID read into MiniHrDevice.
 			Oid walkedOid = KnownOids.Host.Root.Add(3, 2, 1);
-			List<MiniHrDevice> infos = await ctx.Snmp.WalkTableAsync<MiniHrDevice>(walkedOid, Models.HostMib.HrDevice.GetPropertyFromPdu, ct, ctx.Encodings);
+			List<MiniHrDevice>? infos = await ctx.Snmp.WalkTableAsync<MiniHrDevice>(walkedOid, Models.HostMib.HrDevice.GetPropertyFromPdu, ct, ctx.Encodings);
 
-			if (infos.Count == 0)
+			if (infos == null || infos.Count == 0)
 			{
 				return DetectedValue.Invalid;
 			}
@@ -114,9 +114,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 		private static async Task<DetectedValue> findPwg(JsonObject param, HostContext ctx, System.Threading.CancellationToken ct)
 		{
-			List<MiniPwg> infos = await ctx.Snmp.WalkTableAsync<MiniPwg>(KnownOids.PrinterWorkingGroup.PrinterTableEntries, Models.Pwg.PpmPrinter.GetPropertyFromPdu, ct, ctx.Encodings);
+			List<MiniPwg>? infos = await ctx.Snmp.WalkTableAsync<MiniPwg>(KnownOids.PrinterWorkingGroup.PrinterTableEntries, Models.Pwg.PpmPrinter.GetPropertyFromPdu, ct, ctx.Encodings);
 
-			if (infos.Count == 0)
+			if (infos == null || infos.Count == 0)
 			{
 				return DetectedValue.Invalid;
 			}
