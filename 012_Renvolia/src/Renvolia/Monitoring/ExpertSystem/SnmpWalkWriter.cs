@@ -325,13 +325,14 @@ namespace Renvolia.Monitoring.ExpertSystem
 					foreach(string tmpKey in metas.Keys)
 					{
 						string tmpValue = metas[tmpKey];
-						// Values are cut to 255 characters. Each key and value carries a single
-						// length byte.
+						// Values are cut to 255 characters, and keys and values to 255 UTF-8 bytes.
+						// Each key and value carries a single length byte.
 						if (tmpValue != null && tmpValue.Length > 255) tmpValue = tmpValue.Substring(0, 255);
 
 						byte[] strKey = Encoding.UTF8.GetBytes(tmpKey);
-						stream.WriteByte((byte) strKey.Length);
-						stream.Write(strKey, 0, strKey.Length);
+						int keyLen = Utf8Prefix(strKey);
+						stream.WriteByte((byte) keyLen);
+						stream.Write(strKey, 0, keyLen);
 
 						if (string.IsNullOrEmpty(tmpValue))
 						{
@@ -341,8 +342,9 @@ namespace Renvolia.Monitoring.ExpertSystem
 						else
 						{
 							strKey = Encoding.UTF8.GetBytes(tmpValue);
-							stream.WriteByte((byte) strKey.Length);
-							stream.Write(strKey, 0, strKey.Length);
+							int valueLen = Utf8Prefix(strKey);
+							stream.WriteByte((byte) valueLen);
+							stream.Write(strKey, 0, valueLen);
 						}
 					}
 
@@ -361,6 +363,14 @@ namespace Renvolia.Monitoring.ExpertSystem
 
 				default: throw new InvalidOperationException();
 			}
+		}
+
+		private static int Utf8Prefix(byte[] bytes)
+		{
+			if (bytes.Length <= 255) return bytes.Length;
+			int len = 255;
+			while (len > 0 && (bytes[len] & 0xC0) == 0x80) len--;
+			return len;
 		}
 
 		/// <summary>Start writing SNMP packets</summary>
@@ -462,9 +472,9 @@ namespace Renvolia.Monitoring.ExpertSystem
 					var blk = packet[0];
 					byte[] line;
 					if (blk != null)
-						line = Encoding.UTF8.GetBytes(blk.ToString());
+						line = Encoding.UTF8.GetBytes(blk.ToString() + Environment.NewLine);
 					else
-						line = Encoding.UTF8.GetBytes($"# empty datablock ({packet.ErrorStatus})");
+						line = Encoding.UTF8.GetBytes($"# empty datablock ({packet.ErrorStatus})" + Environment.NewLine);
 					await stream!.WriteAsync(line, 0, line.Length).ConfigureAwait(false);
 					break;
 				}
@@ -547,11 +557,14 @@ namespace Renvolia.Monitoring.ExpertSystem
 					stream.WriteDWord(this.m_metaOffset);
 					stream.WriteDWord(pos);
 
-					stream.Seek(this.m_dataOffset + 4, SeekOrigin.Begin);
-					// The section length covers the count field plus all records, so 3 packets of
-					// 100 bytes give 3 * 108 + 4 = 328.
-					stream.WriteDWord(this.m_packetsSize + 4);
-					stream.WriteDWord(this.m_packetsCount);
+					if (this.m_dataOffset != 0)
+					{
+						stream.Seek(this.m_dataOffset + 4, SeekOrigin.Begin);
+						// The section length covers the count field plus all records, so 3 packets of
+						// 100 bytes give 3 * 108 + 4 = 328.
+						stream.WriteDWord(this.m_packetsSize + 4);
+						stream.WriteDWord(this.m_packetsCount);
+					}
 					stream.Seek(pos, SeekOrigin.Begin);
 
 					stream.WriteDWord(0x454E4F44); // DONE
