@@ -329,7 +329,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 					IPAddress ipAddress = null;
 
 					//We want to fin an IPv4 address for the mask
-					foreach (var ipAddr in ipProperties.DnsAddresses)
+					foreach (var ipAddr in ipProperties.UnicastAddresses.Select(u => u.Address))
 					{
 						if (ipAddr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
 						{
@@ -338,11 +338,14 @@ namespace Renvolia.Monitoring.ExpertSystem
 						}
 					}
 
-					// Interfaces with no IPv4 entry in DnsAddresses add no range.
+					// Interfaces with no IPv4 unicast address add no range.
 					if (ipAddress != null)
 					{
 						foreach (var unicastAddress in ipProperties.UnicastAddresses)
 						{
+							if (unicastAddress.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+								continue;
+
 							var cidr = unicastAddress.IPv4Mask.GetAddressBytes().Sum(b =>
 							{
 								switch (b)
@@ -378,7 +381,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 								if (cidr > 32)
 									continue;
 
-								setOfRange.Add(new IpRange(null, ipAddress + "/" + cidr, null));
+								setOfRange.Add(new IpRange(null, unicastAddress.Address.MapToIPv4() + "/" + cidr, null));
 								break;
 							}
 						}
