@@ -70,7 +70,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Testing
 				// 4 reuses device 0 and host 5 reuses device 1. An empty file makes this modulo
 				// divide by zero.
 				int indexOfDevs = i % jsonDevs.Count;
-				var dev = jsonDevs[indexOfDevs];
+				var dev = GetRndPrintingDevice(jsonDevs[indexOfDevs]);
+				// Each reuse is a copy of its own that keeps the file's counters, as only reads
+				// randomize them.
+				dev.Counters = jsonDevs[indexOfDevs].Counters;
 				dev.Id = Guid.NewGuid();
 				m_devices.Add(dev.Id, dev);
 			}
