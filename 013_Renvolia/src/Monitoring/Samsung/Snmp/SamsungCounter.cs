@@ -104,7 +104,7 @@ namespace Renvolia.Monitoring.Samsung.Snmp
 		{
 			get
 			{
-				return JobTypeMode == ScmHrDevCountJobTypeTC.digitalReceive;
+				return JobTypeMode == ScmHrDevCountJobTypeTC.digitalSend;
 			}
 		}
 
