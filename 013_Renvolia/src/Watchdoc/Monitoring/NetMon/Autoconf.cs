@@ -81,7 +81,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 			}
 			//Fetch charset for embedded console
-			if (general.ConsoleLocalization != null)
+			if (general.CurrentLocalization != null)
 			{
 				Oid charsetLocalizationIndex = Oid.FromOid("1.3.6.1.2.1.43" + String.Format(".7.1.1.4.1.{0}", currentIndex));
 				ISnmpPacket packetLocalization = connection.Get(charsetLocalizationIndex);
