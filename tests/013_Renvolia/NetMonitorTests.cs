@@ -68,6 +68,7 @@ namespace Renvolia.Tests.Monitoring.NetMon
 			m_started.Add(LoopbackPrinter.Start(m_subnet + "2", LoopbackPrinter.Objects("Lab", 3, 3, 0x20, 60, 4, ((int) PrtAlertCodeTC.MarkerTonerAlmostEmpty, 4, 11, "Cyan toner low"))));
 			m_started.Add(LoopbackPrinter.Start(m_subnet + "3", LoopbackPrinter.Objects("Desk", 2, 3, 0x00, 90, 85)));
 			var devices = new[] { new Device(), new Device(), new Device(), new Device() };
+			var since = DateTimeOffset.Now;
 			var jam = Monitor("JAM", m_subnet + "1", devices[0]);
 			var mute = Monitor("MUTE", m_subnet + "4", devices[3]);
 			var low = Monitor("LOW", m_subnet + "2", devices[1]);
@@ -99,6 +100,11 @@ namespace Renvolia.Tests.Monitoring.NetMon
 			Assert.False(mute.IsStatusMonitor);
 			Assert.Equal(HALDeviceStatus.Unknown, mute.Status);
 			Assert.Contains("timed out", mute.LastError);
+
+			// each poll counts the time since the one before it, so the time counted is never longer than the time watched
+			mute.Tick(true, CancellationToken.None);
+			mute.Tick(true, CancellationToken.None);
+			Assert.InRange(mute.GetStatusCounters().Sum(t => t.Ticks), 1, (DateTimeOffset.Now - since).Ticks);
 		}
 	}
 }

@@ -385,7 +385,10 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			// Makes the next Start run a forced autoconf. Start consumes the flag.
 			m_config.SetBoolean("force-autoconf", true);
 
+			m_snmpCnx?.Dispose();
 			m_snmpCnx = null;
+			// Start builds a new controller and connection for the reset profiles.
+			m_statusController = null;
 			m_cache?.Clear();
 			m_requests?.Clear();
 			m_cachePathOfProfile?.Clear();
@@ -1172,6 +1175,7 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 					// the enum's value count.
 					cumul[(int) m_status] += elapsed;
 				}
+				m_previousCheck = now;
 			}
 
 			try
@@ -3279,11 +3283,14 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 								var enumName = KTL.GetAttribute(n, "enum", string.Empty);
 								if (enumName.Length > 0)
 								{
-									if (!s_cacheEnumTokens.TryGetValue(enumName, out enums) || enums == null)
+									lock (s_cacheEnumTokens)
 									{
-										var enumValue = SnmpNetmonConfig.GetString("/netmon/enums/enum[@id=\"" + enumName + "\"]", "other|unknown");
-										enums = enumValue.Split('|');
-										s_cacheEnumTokens[enumName] = enums;
+										if (!s_cacheEnumTokens.TryGetValue(enumName, out enums) || enums == null)
+										{
+											var enumValue = SnmpNetmonConfig.GetString("/netmon/enums/enum[@id=\"" + enumName + "\"]", "other|unknown");
+											enums = enumValue.Split('|');
+											s_cacheEnumTokens[enumName] = enums;
+										}
 									}
 
 									var nEnums = enums.Length;
@@ -3523,11 +3530,14 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 								if (enumName.Length > 0)
 								{
 
-									if (!s_cacheEnumTokens.TryGetValue(enumName, out enums) || enums == null)
+									lock (s_cacheEnumTokens)
 									{
-										var enumValue = SnmpNetmonConfig.GetString("/netmon/enums/enum[@id=\"" + enumName + "\"]", "other|unknown");
-										enums = enumValue.Split('|');
-										s_cacheEnumTokens[enumName] = enums;
+										if (!s_cacheEnumTokens.TryGetValue(enumName, out enums) || enums == null)
+										{
+											var enumValue = SnmpNetmonConfig.GetString("/netmon/enums/enum[@id=\"" + enumName + "\"]", "other|unknown");
+											enums = enumValue.Split('|');
+											s_cacheEnumTokens[enumName] = enums;
+										}
 									}
 
 									var nEnums = enums.Length;
