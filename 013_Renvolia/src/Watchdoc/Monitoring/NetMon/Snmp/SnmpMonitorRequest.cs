@@ -135,6 +135,10 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 
 					var pktValue = cnx.Get(oids);
 
+					// An invalid value response is returned as it is, like an invalid index response.
+					if (!pktValue.IsValid)
+						return pktValue;
+
 					// construire le paquet resultat
 					pos = 0;
 					var packet = new ISnmpDataBlock[nBlocks];
