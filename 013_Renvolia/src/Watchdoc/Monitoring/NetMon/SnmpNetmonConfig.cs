@@ -143,7 +143,12 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 
 		public static XmlNode GetNode(ref ConfigNode monitorConfig, string partialxpath)
 		{
-			return SnmpNetmonConfig.GetNode(SnmpNetmonConfig.PathOf(ref monitorConfig, partialxpath));
+			string path = SnmpNetmonConfig.PathOf(ref monitorConfig, partialxpath);
+			if (path == null)
+			{
+				return null;
+			}
+			return SnmpNetmonConfig.GetNode(path);
 		}
 
 		public static int GetInt(string xpath, int defaultValue)
