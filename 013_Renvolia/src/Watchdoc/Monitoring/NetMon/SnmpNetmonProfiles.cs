@@ -63,12 +63,12 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				catch (Exception exception) when (!exception.IsFatalError())
 				{
 					Sioux.Error("Unable to load Device Profile file " + SnmpNetmonProfiles.s_profileFilePath + " : " + exception.Message, exception);
-					// Nulling the document sends an unreadable file into the branch below, which
-					// overwrites it on disk with a fresh skeleton.
+					// An unreadable file is left untouched on disk. s_loaded stays false, so the
+					// next Load tries again.
 					SnmpNetmonProfiles.s_profileXml = null;
+					return false;
 				}
-				// Handles three cases: a missing file, an unreadable file, and a document with no
-				// root element.
+				// Handles two cases: a missing file and a document with no root element.
 				if (SnmpNetmonProfiles.s_profileXml == null || SnmpNetmonProfiles.s_profileXml.DocumentElement == null)
 				{
 					Sioux.Info("Creating new empty netmon-profile.xml file...");
