@@ -106,5 +106,17 @@ namespace Renvolia.Tests.Monitoring.NetMon
 			mute.Tick(true, CancellationToken.None);
 			Assert.InRange(mute.GetStatusCounters().Sum(t => t.Ticks), 1, (DateTimeOffset.Now - since).Ticks);
 		}
+
+		[Fact]
+		public void A_Network_Range_Across_Two_Segments_Keeps_Its_Bounds_In_Address_Order()
+		{
+			Directory.CreateDirectory(m_folder);
+			var range = Renvolia.Watchdoc.Monitoring.NetworkRange.Create("lan", "192.168.0.250", "192.168.1.5");
+
+			Assert.Equal("192.168.0.250-192.168.1.5", range.From + "-" + range.To);
+			Assert.Equal(10, range.Count);
+			Assert.True(range.Contains(System.Net.IPAddress.Parse("192.168.1.1")));
+			Assert.False(range.Contains(System.Net.IPAddress.Parse("192.168.0.5")));
+		}
 	}
 }

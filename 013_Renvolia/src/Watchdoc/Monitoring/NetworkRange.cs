@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.Monitoring
 				case 172:
 				switch (b2)
 				{
-					case 16: // 172.16.x.y => private
+					case 16: case 17: case 18: case 19: case 20: case 21: case 22: case 23: case 24: case 25: case 26: case 27: case 28: case 29: case 30: case 31: // 172.16.x.y - 172.31.x.y => private
 					return false;
 				}
 				break;
@@ -223,9 +223,9 @@ namespace Renvolia.Watchdoc.Monitoring
 			if (xf == AddressFamily.InterNetwork)
 			{ // boost for ipv4, use native comparison
 #pragma warning disable 618
-				// This reads the obsolete Address property, which is why warning 618 is disabled
-				// around it.
-				return Comparer<long>.Default.Compare(x.Address, y.Address);
+				// The addresses are compared as big-endian 32-bit values, so the first octet is the most significant.
+				// Warning 618 is disabled around it.
+				return Comparer<uint>.Default.Compare(BitFlobuler.ToUInt32BEUnsafe(x.GetAddressBytes(), 0), BitFlobuler.ToUInt32BEUnsafe(y.GetAddressBytes(), 0));
 #pragma warning restore 618
 			}
 
