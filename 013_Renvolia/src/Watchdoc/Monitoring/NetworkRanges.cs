@@ -283,7 +283,7 @@ namespace Renvolia.Watchdoc.Monitoring
 		{
 			this.From = IPAddress.None;
 			this.To = IPAddress.None;
-			this.Range = "0.0.0.0/32";
+			this.Range = "255.255.255.255/32";
 		}
 
 		public NetworkRangeList(TContext context, [NotNull] IPAddress from, [NotNull] IPAddress to)
@@ -342,6 +342,7 @@ namespace Renvolia.Watchdoc.Monitoring
 
 		public IEnumerator<KeyValuePair<IPAddress, TContext>> GetEnumerator()
 		{
+			if (ReferenceEquals(this, Empty)) yield break;
 			IPAddress cursor = this.From;
 			// Both bounds are included. Enumeration stops after yielding To, or when there is no
 			// following host.
@@ -356,6 +357,7 @@ namespace Renvolia.Watchdoc.Monitoring
 		public bool Contains(IPAddress item)
 		{
 			if (item == null) throw new ArgumentNullException("item");
+			if (ReferenceEquals(this, Empty)) return false;
 			// Both ends are inclusive, using IPAddressComparer ordering.
 			return IPAddressComparer.Default.Compare(this.From, item) <= 0 && IPAddressComparer.Default.Compare(this.To, item) >= 0;
 		}
