@@ -923,6 +923,12 @@ namespace Renvolia.Watchdoc.Monitoring
 			// create the linked TokenSource
 			using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
 			{
+				// stop the scan once the global deadline has passed
+				if (globalTimeout > TimeSpan.Zero)
+				{
+					cts.CancelAfter(globalTimeout);
+				}
+
 				// enumerate all hosts in the whole subnet IP range
 				var iterator = list.GetEnumerator();
 				try
