@@ -330,8 +330,10 @@ namespace Renvolia.Watchdoc.Monitoring
 							else
 							{
 								buffer = Encoding.UTF8.GetBytes(value);
-								m_stream.WriteByte((byte)buffer.Length);
-								m_stream.Write(buffer, 0, buffer.Length);
+								int len = Math.Min(buffer.Length, 255);
+								while (len > 0 && len < buffer.Length && (buffer[len] & 0xC0) == 0x80) --len;
+								m_stream.WriteByte((byte)len);
+								m_stream.Write(buffer, 0, len);
 							}
 						}
 
