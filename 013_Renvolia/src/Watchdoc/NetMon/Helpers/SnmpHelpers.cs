@@ -170,7 +170,7 @@ namespace Renvolia.Watchdoc.NetMon.Helpers
 			// with any byte below 40 decode as UTF-8, the rest as code page 1147.
 			if (encoding != null && charSet == 2071)
 			{
-				Func<Slice, bool> cond = buffer => buffer.Array.Any(x => x < 40);
+				Func<Slice, bool> cond = buffer => buffer.Array.Skip(buffer.Offset).Take(buffer.Count).Any(x => x < 40);
 				encoding = new ConditionalSnmpEncoding(cond, SnmpEncoding.Utf8, new SnmpEncoding(Encoding.GetEncoding(1147)));
 			}
 
