@@ -169,6 +169,7 @@ namespace Renvolia.ExpertSystem
 				// GraphViz n'aime pas les sauts de lignes...
 				strValue = strValue.Replace('\r', ' ');
 				strValue = strValue.Replace('\n', ' ');
+				strValue = strValue.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("{", "\\{").Replace("}", "\\}").Replace("|", "\\|").Replace("<", "\\<").Replace(">", "\\>");
 			}
 			
 			// The first group closes after reliability. Verified and RuleReliability follow as
