@@ -85,9 +85,13 @@ namespace Renvolia.JobTicketManager
 				// before anything changes.
 				var map = jobs.ToDictionary(x => x.JobId, x => x.QueueId, StringComparer.Ordinal);
 
-				// An empty list leaves the server's existing jobs unchanged.
+				// An empty list removes the server's existing jobs.
 				if (map.Count == 0)
 				{
+					using (ThreadMaster.GetWriteLock(this.Lock))
+					{
+						this.Servers.Remove(serverId);
+					}
 					return;
 				}
 
@@ -183,6 +187,26 @@ namespace Renvolia.JobTicketManager
 			}
 		}
 
+		/// <summary>
+		/// Runs the action on the user's map while it is still the one in ByUsers, so that
+		/// ClearServerJobs cannot drop the map in between and lose the change.
+		/// </summary>
+		private void WithUserMap(string userId, Action<UserMap> action)
+		{
+			while (true)
+			{
+				var map = GetOrCreateUserMap(userId);
+				using (ThreadMaster.GetReadLock(this.Lock))
+				{
+					if (this.ByUsers.TryGetValue(userId, out var current) && ReferenceEquals(current, map))
+					{
+						action(map);
+						return;
+					}
+				}
+			}
+		}
+
 		public Dictionary<string, Dictionary<string, Dictionary<string, string>>> Dump()
 		{
 			using (ThreadMaster.GetReadLock(this.Lock))
@@ -200,8 +224,7 @@ namespace Renvolia.JobTicketManager
 		{
 			ct.ThrowIfCancellationRequested();
 
-			var map = GetOrCreateUserMap(userId);
-			map.AddJob(serverId, queueId, jobId);
+			WithUserMap(userId, map => map.AddJob(serverId, queueId, jobId));
 
 			ct.ThrowIfCancellationRequested();
 
@@ -225,8 +248,7 @@ namespace Renvolia.JobTicketManager
 		public Task SetUserJobs(string serverId, string userId, IEnumerable<(string QueueId, string JobId)> jobs, CancellationToken ct)
 		{
 			ct.ThrowIfCancellationRequested();
-			var map = GetOrCreateUserMap(userId);
-			map.ReplaceJobs(serverId, jobs);
+			WithUserMap(userId, map => map.ReplaceJobs(serverId, jobs));
 			ct.ThrowIfCancellationRequested();
 
 			return Task.CompletedTask;
