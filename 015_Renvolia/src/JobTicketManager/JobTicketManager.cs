@@ -271,7 +271,8 @@ using Renvolia.Threading.Tasks;
 				this.CommandStream?.Writer.TryComplete();
 				this.Lifetime?.Cancel();
 				// Waits at most 500 ms; Stop returns even if the loop is still running.
-				this.RunTask.Wait(TimeSpan.FromMilliseconds(500)); // wait for at most 500 ms
+				try { this.RunTask.Wait(TimeSpan.FromMilliseconds(500)); } // wait for at most 500 ms
+				catch (AggregateException) { } // the loop ended by failure or cancellation
 				// A null init task makes later EnsureReady calls throw.
 				this.InitTask = null;
 			}
