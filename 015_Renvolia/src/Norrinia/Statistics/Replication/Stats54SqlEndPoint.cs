@@ -988,7 +988,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 						var select = this.Proxy
 							.CreateSelectQuery("tableoid, ctid", this.Repository.ServerCounters);
 						AddFiltersToSourceQuery(select, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						select.AddWhereEQ("cntLEVEL", 2);
 						select.Count = context.Settings.BatchSize;
 
 						var delete = this.Proxy.CreateDeleteQuery(this.Repository.ServerCounters);
@@ -1011,7 +1010,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 						var select = this.Proxy
 							.CreateSelectQuery("tableoid, ctid", this.Repository.QueueCounters);
 						AddFiltersToSourceQuery(select, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						select.AddWhereEQ("cntLEVEL", 2);
 						select.Count = context.Settings.BatchSize;
 
 						var delete = this.Proxy.CreateDeleteQuery(this.Repository.QueueCounters);
@@ -1134,6 +1132,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 						{
 							var item = (DocumentEntityReplicationItem<long>) items[i];
 							Document54Entity doc = item.Recast<Document54Entity>(context.Converter);
+							doc.SourceId = item.Id;
 							doc.MovedFlag = movedSerial + DataReplicationManager.MovedFlags.ReservedMarker;
 							try
 							{
