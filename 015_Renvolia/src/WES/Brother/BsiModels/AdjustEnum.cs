@@ -49,7 +49,7 @@ namespace Renvolia.WES.Brother.BsiModels
 		/// <summary>The operation is skip.</summary>
 		Skip = 3,
 		/// <summary>The operation is custom.</summary>
-		Custom = 3,
+		Custom = 6,
 		/// <summary>The ioperation is prev.</summary>
 		Prev = 4,
 		/// <summary>The operation is next.</summary>
