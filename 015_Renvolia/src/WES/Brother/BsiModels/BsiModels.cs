@@ -34,7 +34,7 @@ namespace Renvolia.WES.Brother.BsiModels {
 			this.Copy = (rights[Rights.Copy], rights[Rights.Copy] && rights[Rights.Color]);
 			this.DirectPrint = (rights[Rights.UsbPrint], rights[Rights.UsbPrint] && rights[Rights.Color]);
 			this.PcPrint = (rights[Rights.Print], rights[Rights.Print] && rights[Rights.Color]);
-			this.ScanAndSend = (rights[Rights.Scan], rights[Rights.Scan]);
+			this.ScanAndSend = (rights[Rights.Scan], rights[Rights.Scan] && rights[Rights.Color]);
 			// SendFax and PrintFax both come from the single Fax right, so they always carry the
 			// same values.
 			this.SendFax = (rights[Rights.Fax], rights[Rights.Fax] && rights[Rights.Color]);
