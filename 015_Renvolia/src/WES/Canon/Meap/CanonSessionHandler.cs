@@ -290,8 +290,8 @@ namespace Renvolia.WES.Canon.Meap
 				return "A4";
 			if (string.Equals("LARGE", name, StringComparison.OrdinalIgnoreCase))
 				return "A3";
-			// A trailing R is dropped, so a name such as A4R becomes A4.
-			if (name.EndsWith("R", StringComparison.Ordinal))
+			// A trailing R is dropped when the rest is itself a size name, so a name such as A4R becomes A4.
+			if (name.EndsWith("R", StringComparison.Ordinal) && Enum.IsDefined(typeof(CanonPaperSize), name.Substring(0, name.Length - 1)))
 				return name.Substring(0, name.Length - 1);
 			return name;
 		}
