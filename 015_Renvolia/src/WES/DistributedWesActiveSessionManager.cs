@@ -23,9 +23,11 @@ namespace Renvolia.WES
 			/// <summary>
 			/// With the queue id "Q", a session lives under "WesActiveSessions:Q:12", the user's id
 			/// list under "WesActiveSessions:Q:Indexes:DOM:user", and the id counter under
-			/// "WesActiveSessions:Q:LatestId".
+			/// "WesActiveSessions:Q:LatestId". "WesActiveSessions:Q" marks the queue, so that every
+			/// store lists it under Queues (the disk store lists no folders).
 			/// </summary>
 			public const string Queues = "WesActiveSessions:*";
+			public const string QueueById = "WesActiveSessions:{0}";
 			public const string QueueSessions = "WesActiveSessions:{0}:*";
 			public const string SessionById = "WesActiveSessions:{0}:{1}";
 			public const string IndexByUser = "WesActiveSessions:{0}:Indexes:{1}";
@@ -124,9 +126,11 @@ namespace Renvolia.WES
 
 			// add new session
 			await this.JsonDb.SetAsync(string.Format(Tokens.SessionById, queueId, sessionId), sessionInfo, ct);
+			await this.JsonDb.SetAsync(string.Format(Tokens.QueueById, queueId), true, ct);
 
-			// add new session index
-			await this.JsonDb.ListAddAsync(string.Format(Tokens.IndexByUser, queueId, userKey), sessionId, ct);
+			// add new session index, unless the id is already listed
+			if (indexes == null || !indexes.Contains(sessionId))
+				await this.JsonDb.ListAddAsync(string.Format(Tokens.IndexByUser, queueId, userKey), sessionId, ct);
 
 			return sessionInfo;
 		}
@@ -315,7 +319,9 @@ namespace Renvolia.WES
 			var sessions = new List<WesActiveSession>(indexes.Count);
 			var actualIndexes = new List<int>(indexes.Count);
 
-			foreach (var index in indexes)
+			// An id listed twice, as an older AddNewSession could store it, is read once, so
+			// that its session is not taken for another one and deleted.
+			foreach (var index in indexes.Distinct())
 			{ 
 				// get the session associated with this index
 				var session = await this.JsonDb.GetAsync(string.Format(Tokens.SessionById, queueId, index), (WesActiveSession) null, ct);
@@ -343,14 +349,14 @@ namespace Renvolia.WES
 			}
 
 			// more than 1 session for this user: we keep one and delete the others
-			var orderedSessions = sessions.OrderBy(s => s.LastUsed).ToList();
+			var orderedSessions = sessions.OrderByDescending(s => s.LastUsed).ToList();
 
 			if (Sioux.IsWarning) Sioux.Warning("Desynchro for user[" + login + "] was due to several sessions, deleting oldest ones");
 
 			for (int i = 1; i < orderedSessions.Count; ++i)
 			{
 				// delete session 
-				await this.JsonDb.DeleteAsync(string.Format(Tokens.SessionById, queueId, sessions[i].Id), ct);
+				await this.JsonDb.DeleteAsync(string.Format(Tokens.SessionById, queueId, orderedSessions[i].Id), ct);
 			}
 
 			// When no session is live, the index list is left as is and null is returned, so the
@@ -360,8 +366,8 @@ namespace Renvolia.WES
 				return null;
 			}
 
-			await this.JsonDb.SetAsync(string.Format(Tokens.IndexByUser, queueId, userKey), new List<int> { sessions[0].Id }, ct);
-			return sessions[0];
+			await this.JsonDb.SetAsync(string.Format(Tokens.IndexByUser, queueId, userKey), new List<int> { orderedSessions[0].Id }, ct);
+			return orderedSessions[0];
 		}
 
 		private async Task<WesActiveSession> GetBestSession(string queueId, string domain, string login, List<int> indexes, CancellationToken ct)
@@ -369,7 +375,7 @@ namespace Renvolia.WES
 			var sessions = new List<WesActiveSession>(indexes.Count);
 			var actualIndexes = new List<int>(indexes.Count);
 
-			foreach (var index in indexes)
+			foreach (var index in indexes.Distinct())
 			{
 				// get the session associated with this index
 				var session = await this.JsonDb.GetAsync(string.Format(Tokens.SessionById, queueId, index), (WesActiveSession) null, ct);
@@ -395,7 +401,7 @@ namespace Renvolia.WES
 			}
 
 			// more than 1 session for this user: we keep one and delete the others
-			var orderedSessions = sessions.Where(s => s.JobSession == false).OrderBy(s => s.LastUsed).ToList();
+			var orderedSessions = sessions.Where(s => s.JobSession == false).OrderByDescending(s => s.LastUsed).ToList();
 			if (orderedSessions.Count == 1)
 				return orderedSessions[0];
 			if (orderedSessions.Count == 0)
@@ -413,7 +419,7 @@ namespace Renvolia.WES
 
 			await this.JsonDb.SetAsync(string.Format(Tokens.IndexByUser, queueId, userKey), actualIndexes, ct);
 
-			return sessions[0];
+			return orderedSessions[0];
 		}
 
 		public static string EncodeKey(string domain, string login)

@@ -46,6 +46,8 @@ namespace Renvolia.Tests.WES
 					clock.Now += Duration.FromDays(14);
 					await sessions.CleanupOldSessionsInAllQueues(maxAge, ct);
 					Assert.Equal("B42", (await sessions.GetSessionByUser("Q1", "DOM", "alice", ct)).BillingCode);
+					// Looking her up does not end her session, however often it is done
+					Assert.Equal(alice.Id, (await sessions.GetSessionByUser("Q1", "DOM", "alice", ct))?.Id);
 
 					// One second more and it is gone, index included; Bob's, used later, stays
 					clock.Now += Duration.FromSeconds(1);
