@@ -148,7 +148,7 @@ namespace Renvolia.WES.Elatec.Server
 
 				_isRunning = true;
 
-				StartAccept();
+				StartAccept(_listenerSocket);
 
 				if (Sioux.IsInfo) Sioux.Info($"TcpConv Server started on port {_endpoint.Port}.");
 			}
@@ -228,10 +228,11 @@ namespace Renvolia.WES.Elatec.Server
 				}
 				finally
 				{
-					_listenerSocket.Close();
+					lock (_listenerSocket) _listenerSocket.Close();
 				}
 
 				_isRunning = false;
+				_isInitialized = false;
 
 				if (Sioux.IsInfo) Sioux.Info("TcpConv Server has been stopped");
 			}
@@ -308,7 +309,10 @@ namespace Renvolia.WES.Elatec.Server
 
 		#region Accept-Register-Close-Methodes...
 
-		internal void StartAccept()
+		/// <summary>
+		/// Accepts on the given listener, the one of the Start that began this chain, so that an accept left over from before a restart ends on its closed socket and takes no permit of the new one
+		/// </summary>
+		internal void StartAccept(Socket listenerSocket)
 		{
 			try
 			{
@@ -324,8 +328,10 @@ namespace Renvolia.WES.Elatec.Server
 					acceptEventArgs.Completed += OnAcceptEventArgsCompleted;
 				}
 
+				acceptEventArgs.UserToken = listenerSocket;
 				_maxAcceptedConnections.WaitOne();
-				bool willRaiseEvent = _listenerSocket.AcceptAsync(acceptEventArgs);
+				bool willRaiseEvent;
+				lock (listenerSocket) willRaiseEvent = listenerSocket.AcceptAsync(acceptEventArgs); // not while Stop closes it, else the accept may never complete and its permit is lost
 				if (!willRaiseEvent)
 				{
 					ProcessAccept(acceptEventArgs);
@@ -333,7 +339,8 @@ namespace Renvolia.WES.Elatec.Server
 			}
 			catch (ObjectDisposedException)
 			{
-				//Expected if server is shut down while a new incoming socket was pending
+				//Expected if server is shut down while a new incoming socket was pending: the permit taken for this accept is given back, so that a new Start finds it
+				_maxAcceptedConnections.Release();
 			}
 			catch (Exception x) when (!x.IsFatalError())
 			{
@@ -345,16 +352,18 @@ namespace Renvolia.WES.Elatec.Server
 		{
 			try
 			{
+				var listenerSocket = (Socket)acceptEventArgs.UserToken;
 				if (acceptEventArgs.SocketError != SocketError.Success)
 				{
-					StartAccept();
+					_maxAcceptedConnections.Release();
+					StartAccept(listenerSocket);
 					HandleAcceptError(acceptEventArgs);
 					return;
 				}
 				Interlocked.Increment(ref _connectedSockets);
 
 				// directly accept next client
-				StartAccept();
+				ThreadPool.QueueUserWorkItem(_ => StartAccept(listenerSocket));
 
 				SocketAsyncEventArgs readEventArgs = _readEventArgsPool.Pop();
 				readEventArgs.AcceptSocket = acceptEventArgs.AcceptSocket;
@@ -363,7 +372,10 @@ namespace Renvolia.WES.Elatec.Server
 				readEventArgs.UserToken = tokenInfo;
 
 				// update information
-				_connections.Add(tokenInfo);
+				lock (this)
+				{
+					_connections.Add(tokenInfo);
+				}
 
 				if (Sioux.IsVerbose) Sioux.Verbose($"New TCPConv connection accepted. Id #{tokenInfo.SerialId}. {_connectedSockets} connections to the server.");
 				
@@ -517,12 +529,23 @@ namespace Renvolia.WES.Elatec.Server
 					//Shutdown the socket, if it is valid
 					if (_isRunning && !isSocketValid)
 					{
-						socketEventArgs.AcceptSocket.Shutdown(SocketShutdown.Both);
+						try
+						{
+							socketEventArgs.AcceptSocket.Shutdown(SocketShutdown.Both);
+						}
+						catch (Exception x) when (!x.IsFatalError())
+						{
+							//The peer may already have closed the connection; continue closing the socket.
+						}
 					}
 				}
 
-				//Unregister the tokenInfo
-				result = _connections.Remove(tokenInfo);
+				//Unregister the tokenInfo; a connection that its receive and Stop both close is closed once
+				lock (this)
+				{
+					result = _connections.Remove(tokenInfo);
+				}
+				if (!result) return false;
 
 				//Close the socket associated with the client
 				if (socketEventArgs.AcceptSocket != null)
