@@ -576,7 +576,7 @@ namespace Renvolia.WES.Epson.Hello
 			//Check laser status
 			if (Sioux.IsInfo) { Sioux.Info("Queue[" + QueueId + "] trying to get printing system status"); }
 			var state = await GetState(ct);
-			var printerstate = state.printer;
+			var printerstate = state == null ? "stopped" : state.printer;
 			if (Sioux.IsInfo) { Sioux.Info("Queue[" + QueueId + "] printing system status is " + printerstate); }
 			var delay = initialDelayMs;
 			var nbRetry = 0;
@@ -589,7 +589,7 @@ namespace Renvolia.WES.Epson.Hello
 				delay += initialDelayMs;
 				//We get the status again
 				state = await GetState(ct);
-				printerstate = state.printer;
+				printerstate = state == null ? "stopped" : state.printer;
 				if (Sioux.IsInfo) { Sioux.Info("Queue[" + QueueId + "] printing system status is " + printerstate); }
 				nbRetry++;
 			}
