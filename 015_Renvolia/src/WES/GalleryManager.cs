@@ -100,9 +100,9 @@ namespace Renvolia.WES
                             .Select(user => ToGalleryUser(user, mainField, secondaryField))
                             .ToList();
                     case Models.WesGalleryUserListSorting.Frequency:
-                        // Ascending Usages; OrderBy is stable, so ties keep history order.
+                        // Descending Usages; OrderByDescending is stable, so ties keep history order.
                         return deviceUsageHistory
-                            .OrderBy(u => u.Usages)
+                            .OrderByDescending(u => u.Usages)
                             .Take(maxUsers)
                             .Select(user => ToGalleryUser(user, mainField, secondaryField))
                             .ToList();
