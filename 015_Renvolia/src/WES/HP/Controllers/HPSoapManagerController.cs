@@ -1847,7 +1847,8 @@ namespace Renvolia.WES.HP.Controllers
 				extraResponseCustomParameters = new { CommandName = nameof(this.DeviceInstallApplication), CommandDate = soapCommandDate, StatusResult = "Failed" };
 			}
 			var html =
-				"<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1>";
+				"<h1>Result for {{=CommandName}} Request ({{=CommandDate}})</h1>" +
+				"<h2>{{=StatusResult}}</h2>";
 
 			return Content(HenriFormatter.Format(html, extraResponseCustomParameters), "text/html");
 		}
