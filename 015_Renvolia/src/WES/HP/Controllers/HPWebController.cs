@@ -153,7 +153,7 @@ namespace Renvolia.WES.HP.Controllers
 				Token = session.UserToken
 			};
 
-			var view = View(viewModel);
+			var view = View(HPViewNamesGenerator.Choice, viewModel);
 
 			WesSession.Logger.DumpViewResult(WesTraceLevel.All, view, Response);
 
