@@ -174,7 +174,10 @@ namespace Renvolia.WES.HP
                     if (destinations.Contains("Email", StringComparer.OrdinalIgnoreCase))
                     {
                         // Email
-                        entry.Status = DocumentStatusCode.Scanned;
+                        if (!statusFinal)
+                        {
+                            entry.Status = DocumentStatusCode.Scanned;
+                        }
                         dynamic emailInfo = jobAccountingData.EmailInfo;
                         var destination = new StringBuilder();
                         bool first = true;
@@ -199,7 +202,10 @@ namespace Renvolia.WES.HP
                     else if (destinations.Contains("Http", StringComparer.OrdinalIgnoreCase))
                     {
                         // Http
-                        entry.Status = DocumentStatusCode.SendToUrl;
+                        if (!statusFinal)
+                        {
+                            entry.Status = DocumentStatusCode.SendToUrl;
+                        }
                         dynamic httpFileSummaries = jobAccountingData.HTTPInfo.DeliveredFilesInfo.FileSummaries;
                         entry.Size = httpFileSummaries.TotalDataSize;
                         entry.Title = httpFileSummaries.FilenameBase + "xxx" + httpFileSummaries.FilenameExtension;
@@ -209,7 +215,10 @@ namespace Renvolia.WES.HP
                         destinations.Contains("NetworkFolder", StringComparer.OrdinalIgnoreCase))
                     {
                         // ScanToMyFolder or ScanToNetworkFolder
-                        entry.Status = DocumentStatusCode.SendToUrl;
+                        if (!statusFinal)
+                        {
+                            entry.Status = DocumentStatusCode.SendToUrl;
+                        }
                         entry.Destination = jobAccountingData.FolderInfo.UNCPath;
                         if (!string.IsNullOrEmpty(entry.Destination))
                         {
