@@ -40,6 +40,11 @@ namespace Renvolia.Tests.WES
 			Assert.False(decoder.AppendEventData(new List<string> { Text("12") }, out var card));
 			Assert.True(decoder.AppendEventData(new List<string> { Text("34\r") }, out card));
 			Assert.Equal("1234", card);
+
+			// The carriage return may come alone, as the first character of the next event
+			Assert.False(decoder.AppendEventData(new List<string> { Text("56") }, out card));
+			Assert.True(decoder.AppendEventData(new List<string> { Text("\r") }, out card));
+			Assert.Equal("56", card);
 		}
 	}
 }

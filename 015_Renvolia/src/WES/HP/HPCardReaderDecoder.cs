@@ -38,9 +38,9 @@ namespace Renvolia.WES.HP
 					var prevPartialCardNumberLength = m_partialCardNumber.Length;
 					m_partialCardNumber += eventDataFragmentDecodedSequence;
 					int endMarkerIndex = eventDataFragmentDecodedSequence.IndexOf(EndMarker);
-					// A '\r' at index 0 of a fragment does not end the number. It stays in the
-					// buffer.
-					if (endMarkerIndex > 0)
+					// A '\r' ends the number once text precedes it, index 0 of a fragment included. A
+					// '\r' with nothing before it stays in the buffer.
+					if (endMarkerIndex >= 0 && prevPartialCardNumberLength + endMarkerIndex > 0)
 					{
 						// Worked example: buffer "12" plus fragment "34\r" gives 2 + 2 = 4.
 						finalCardNumberLength = prevPartialCardNumberLength + endMarkerIndex;
