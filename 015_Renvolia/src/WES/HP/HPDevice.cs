@@ -170,12 +170,24 @@ namespace Renvolia.WES.HP
 			var currentAccessory = await this.ContextStore.GetCurrentAccessory(ct);
 			// Reading is stopped and the current accessory cleared only if this accessory is the
 			// current one. The accessory itself is always removed.
-			if (accessory.UniqueId == currentAccessory?.UniqueId)
+			try
 			{
-				await this.CurrentCardReaderStopReading(ct);
-				await this.ContextStore.RemoveCurrentAccesory(ct);
+				if (accessory.UniqueId == currentAccessory?.UniqueId)
+				{
+					try
+					{
+						await this.CurrentCardReaderStopReading(ct);
+					}
+					finally
+					{
+						await this.ContextStore.RemoveCurrentAccesory(ct);
+					}
+				}
 			}
-			await this.ContextStore.RemoveAccessory(accessory, ct);
+			finally
+			{
+				await this.ContextStore.RemoveAccessory(accessory, ct);
+			}
 		}
 
 		public Task RemoveAccessoryContextId(int vendorId, int productId, string serial, CancellationToken ct)
