@@ -1486,9 +1486,10 @@ namespace Renvolia.WES.HP
 			}
 
 			var currentCertificates = await ExportCertificates(device, ct);
+			report.RegisterSuccess();
 			// Every exported certificate whose Subject equals the subject exactly (ordinal) is
 			// removed, and each removal overwrites the report. With no match, the report is
-			// returned as it was passed in.
+			// returned as a success.
 			foreach (var x509cert in currentCertificates)
 			{
 				if (x509cert.Subject == certSubject)
