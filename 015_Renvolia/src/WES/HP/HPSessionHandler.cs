@@ -200,8 +200,8 @@ namespace Renvolia.WES.HP
 			var unsecurePort = dspServer.EndPoints.FirstOrDefault(ep => !ep.Secure);
 
 			var json = base.OutputWesInstallInfos();
-			json.Set("WdUnsecurePort", securePort != null ? securePort.PublicPort : 0);
-			json.Set("WdSecurePort", unsecurePort != null ? unsecurePort.PublicPort : 0);
+			json.Set("WdUnsecurePort", unsecurePort != null ? unsecurePort.PublicPort : 0);
+			json.Set("WdSecurePort", securePort != null ? securePort.PublicPort : 0);
 			return json;
 		}
 	}
