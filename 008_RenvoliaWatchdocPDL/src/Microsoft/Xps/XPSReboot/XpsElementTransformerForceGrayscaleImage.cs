@@ -64,6 +64,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             using (var memorySource = new MemoryStream(bufferInitialSize))
             {
                 input.CopyTo(memorySource);
+                memorySource.Seek(0, SeekOrigin.Begin);
                 // The bitmap is created and used while memorySource is still open, since GDI+ may
                 // read from the source stream for the whole lifetime of the bitmap.
                 using (var bitmap = new Bitmap(memorySource))
