@@ -502,7 +502,7 @@ namespace Renvolia.Watchdoc.PDL
 				}
 			}
 			// Last resort for names like "P24X36". The text between 'P' and 'X' becomes the width
-			// and the text after 'X' the height, taken as written. x > 1 requires at least one
+			// and the text after 'X' the height, in inches, converted to centimetres. x > 1 requires at least one
 			// character before 'X', and a result of -1.0, the fallback passed in, rejects the
 			// name.
 			if (strFormat[0] == 'P')
@@ -514,6 +514,8 @@ namespace Renvolia.Watchdoc.PDL
 					var height = StringConverters.ToDouble(strFormat.Substring(x + 1), -1.0);
 					if (width != -1.0 && height != -1.0)
 					{
+						width *= 2.54;
+						height *= 2.54;
 						// Surface and ratio are not rounded here, unlike in the other
 						// constructors.
 						format = new PaperFormat(name, width, height, width * height, width * height / PaperFormat.SURFACE_A4);
