@@ -133,7 +133,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 				{ 17, 932 },
 				{ 18, 20932 },
 				{ 38, 51949 },
-				{ 206, 950 },
+				{ 2026, 950 },
 				{ 2000, 1252 },
 				{ 2001, 1252 },
 				{ 2024, 932 },
