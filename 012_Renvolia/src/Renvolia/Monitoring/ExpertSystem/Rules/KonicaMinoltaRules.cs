@@ -912,7 +912,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 			yield return new MonitoringRule
 			{
 				Id = "IsTroubleCounterEnabled",
-				Key = "km.unitlifecounters.enabled",
+				Key = "km.troublecounters.enabled",
 				Prerequisites = Prerequisite.Exists("km.lifecycle.counters.config"),
 				Reliability = 1,
 				Execution = (JsonObject param, HostContext ctx, CancellationToken ct) =>
