@@ -106,6 +106,7 @@ namespace Renvolia.Tests.Monitoring
 			Assert.False(await IsLargeCapable(a4));
 			// a tray that gives only its media name, then an A3 tray: each tray is looked at
 			Assert.True(await IsLargeCapable(new PrtInput { MediaName = "Plain" }, a4, new PrtInput { DimUnit = PrtMediaUnitTC.micrometers, MediaDimFeedDirDeclared = 420000, MediaDimXFeedDirDeclared = 297000 }));
+			Assert.True(await IsLargeCapable(new PrtInput { DimUnit = PrtMediaUnitTC.tenThousandthsOfInches, MediaDimFeedDirChosen = 165354, MediaDimXFeedDirChosen = 116929 }));
 		}
 
 		[Fact]

@@ -303,8 +303,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 							}
 							switch (inputTray.DimUnit.Value)
 							{
-								// Dividing by 10000 turns ten-thousandths of an inch into inches.
-								// For example, 116929 becomes 11.6929.
+								// PaperFormat measures in centimetres, so ten-thousandths of an inch
+								// are multiplied by 2.54 / 10000. For example, 116929 becomes 29.7.
 								case PrtMediaUnitTC.tenThousandthsOfInches:
 									// Both the feed and cross-feed dimensions must be present
 									// before a format is looked up. Declared sizes are tried
@@ -312,13 +312,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 									if (inputTray.MediaDimFeedDirDeclared != null)
 										if (inputTray.MediaDimXFeedDirDeclared != null)
 										{
-											var format = PaperFormat.FromSize(inputTray.MediaDimXFeedDirDeclared.Value / 10000D, inputTray.MediaDimFeedDirDeclared.Value / 10000D);
+											var format = PaperFormat.FromSize(inputTray.MediaDimXFeedDirDeclared.Value * 2.54D / 10000D, inputTray.MediaDimFeedDirDeclared.Value * 2.54D / 10000D);
 											if (format.IsLarge) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 										}
 									if (inputTray.MediaDimFeedDirChosen != null)
 										if (inputTray.MediaDimXFeedDirChosen != null)
 										{
-											var format = PaperFormat.FromSize(inputTray.MediaDimXFeedDirChosen.Value / 10000D, inputTray.MediaDimFeedDirChosen.Value / 10000D);
+											var format = PaperFormat.FromSize(inputTray.MediaDimXFeedDirChosen.Value * 2.54D / 10000D, inputTray.MediaDimFeedDirChosen.Value * 2.54D / 10000D);
 											if (format.IsLarge) return Task.FromResult(DetectedValue.MakeGoodValue(true));
 										}
 									break;
