@@ -339,6 +339,9 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 
 				primaryOid = rootOid.Add(def.PrimaryIndex.Value);
 				results = await Walk(primaryOid, ct);
+				// A failed walk (null) gives no rows, as an empty one does: the callers take both as
+				// not detected.
+				if (results == null) return new List<T>(0);
 				if (results.Count == 0)
 				{ // certaines tables (ex: le bios des serveurs Supermicro) ont des métadonnées le champ primaire
 
