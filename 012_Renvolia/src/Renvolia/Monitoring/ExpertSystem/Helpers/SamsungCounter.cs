@@ -46,7 +46,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Helpers
 
 		public bool IsScan => JobTypeMode == ScmHrDevCountJobTypeTC.scan;
 
-		public bool IsDigitalSend => JobTypeMode == ScmHrDevCountJobTypeTC.digitalReceive;
+		public bool IsDigitalSend => JobTypeMode == ScmHrDevCountJobTypeTC.digitalSend;
 
 		public bool IsLocalStorage => JobTypeMode == ScmHrDevCountJobTypeTC.localStorage;
 
