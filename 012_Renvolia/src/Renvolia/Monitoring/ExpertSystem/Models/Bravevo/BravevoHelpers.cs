@@ -520,7 +520,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			{ // wait for cache + nothing more to do for these charSet
 				if (charSet == 2071)
 				{ // Big5 special case
-					bool _Check(Slice buffer) => buffer.Array.Any(x => x < 40); // http://www.columbia.edu/kermit/big52.html
+					bool _Check(Slice buffer) => buffer.Array.Skip(buffer.Offset).Take(buffer.Count).Any(x => x < 40); // http://www.columbia.edu/kermit/big52.html
 					encoding = new ConditionalSnmpEncoding(_Check, SnmpEncoding.Utf8, new SnmpEncoding(Encoding.GetEncoding(1147)));
 				}
 				return encoding;
