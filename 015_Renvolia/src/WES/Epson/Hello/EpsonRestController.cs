@@ -143,9 +143,11 @@ namespace Renvolia.WES.Epson.Hello
 					case "device_state":
 					{
 						var state = await this.m_session.Device.GetState(this.Cancellation);
-						// A stopped printer sends the panel to the error screen. The first update
-						// after a stop sends it back to the normal screen.
-						if (state.printer == "stopped")
+						// A stopped printer, or one whose state cannot be read, sends the panel to
+						// the error screen. The first update after a stop sends it back to the
+						// normal screen.
+						var printerState = state == null ? "stopped" : state.printer;
+						if (printerState == "stopped")
 						{
 							var errorScreenUrl = this.WesSession.IsUserConnected
 								? this.ActionUrl("Jobs", this.WebCtrl, new
@@ -180,7 +182,7 @@ namespace Renvolia.WES.Epson.Hello
 						}
 						// Saved after the comparison above so that the next notification can
 						// detect leaving the stopped state.
-						this.m_session.LastPrtStatus = state.printer;
+						this.m_session.LastPrtStatus = printerState;
 						break;
 					}
 					case "printing_info":
