@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Renvolia.Threading;
 using Renvolia.Threading.Tasks;
 using Renvolia.Threading.Timers;
 using Xunit;
@@ -51,6 +52,38 @@ namespace Renvolia.Tests.Threading
 			wheel.Tick();
 			Assert.Equal(new[] { "soon", "later" }, log);
 			Assert.Null(wheel.TimeOfNextEvent());
+		}
+
+		[Fact]
+		public void Due_And_Distant_Timers_Fire_At_The_Tick_That_Reaches_Them()
+		{
+			long now = 1000;
+			var wheel = new TimerWheel(() => now);
+			var log = new List<string>();
+
+			wheel.AddTimer(new Probe(log, "due"), TimeSpan.Zero);
+			now = 1001;
+			wheel.Tick();
+			Assert.Equal(new[] { "due" }, log);
+
+			wheel.AddTimer(new Probe(log, "hours"), TimeSpan.FromHours(3));
+			now += (long) TimeSpan.FromHours(4).TotalMilliseconds;
+			wheel.Tick();
+			Assert.Equal(new[] { "due", "hours" }, log);
+		}
+
+		[Fact]
+		public async Task Cancelling_A_Linked_Source_Leaves_Its_Parent_To_Expire()
+		{
+			var queue = TimeoutManager.CreateQueue(100, "parent");
+			using (var parent = new TimeoutTokenSource(queue))
+			using (var linked = TimeoutTokenSource.CreateLinkedTimeoutSource(TimeoutManager.CreateQueue(60000, "linked"), parent))
+			{
+				linked.Cancel();
+				for (int i = 0; i < 50 && !parent.HasExpired; i++) await Task.Delay(100);
+				Assert.True(parent.HasExpired);
+			}
+			GC.KeepAlive(queue);
 		}
 
 		[Fact]
