@@ -169,7 +169,14 @@ namespace Renvolia.WES.HP
 			var res = new List<Accessory>(ids.Count);
 			foreach (var id in ids)
 			{
-				var accessory = await this.Store.GetAsync<Accessory>(this.AccessoryKey + id, ct);
+				// The store lists keys without the prefix, and the pointer and context-link keys
+				// share it.
+				var key = this.AccessoryKey + id;
+				if (key == this.CurrentAccessoryIdKey || key.StartsWith(this.AccessoryContextIds, System.StringComparison.Ordinal))
+				{
+					continue;
+				}
+				var accessory = await this.Store.GetAsync<Accessory>(key, ct);
 				// Entries that read back as null are skipped, so the result can be shorter than
 				// ids.
 				if (accessory != null)
