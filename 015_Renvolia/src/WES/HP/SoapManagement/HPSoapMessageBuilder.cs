@@ -703,6 +703,7 @@ namespace Renvolia.WES.HP.SoapManagement
 			OXPdNamespaces.AddNamespace("authenticationagent", OXPdAuthenticationAgent.NamespaceBase);
 			OXPdNamespaces.AddNamespace("accessories", OXPdAccessories.NamespaceBase);
 			OXPdNamespaces.AddNamespace("scurity", OXPdSecurity.NamespaceBase);
+			OXPdNamespaces.AddNamespace("security", OXPdSecurity.NamespaceBase);
 			OXPdNamespaces.AddNamespace("scan", OXPdScan.NamespaceBase);
 			OXPdNamespaces.AddNamespace("cert", OXPdCertificate.NamespaceBase);
 
