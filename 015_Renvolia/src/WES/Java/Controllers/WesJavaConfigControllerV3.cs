@@ -180,6 +180,7 @@ namespace Renvolia.WES.Java.Controllers
 				if (!File.Exists(path))
 				{
 					if (Sioux.IsWarning) Sioux.Warning("WESProfile[" + this.Instance.Id + "] refers to certificate at " + path + " but file does not exists...");
+					return Error(new InvalidOperationException("No instance cert file found..."));
 				}
 				return DspResult.AsBinary(File.ReadAllBytes(path), null);
 			}
