@@ -457,11 +457,12 @@ namespace Renvolia.WES.Java.Controllers
 
 			if (jobs == null || jobs.Count == 0)
 			{
-				if (Sioux.IsInfo) Sioux.Info("Queue[" + this.QueueId + "] print called with no jobs, returning success..");
-				return this.Success();
+				result = await WesSession.EditPayAndUnblock(new List<(string, JobFinishingOptions)> { (id, null) }, bApplySuggestions, this.Cancellation);
 			}
-
-			result = await WesSession.EditPayAndUnblock(jobs.Select(jobJson => (jobJson.Get<string>("Id"), jobJson.Get<JobFinishingOptions>("Ticket"))).ToList(), bApplySuggestions, this.Cancellation);
+			else
+			{
+				result = await WesSession.EditPayAndUnblock(jobs.Select(jobJson => (jobJson.Get<string>("Id"), jobJson.Get<JobFinishingOptions>("Ticket"))).ToList(), bApplySuggestions, this.Cancellation);
+			}
 
 			var output = WesUnblockResultV3.FromUnblockingReport(result, WesSession.Quota);
 			// The quota is also assigned here, after FromUnblockingReport has received it.
