@@ -20,6 +20,7 @@ namespace Renvolia.Tests.WES.Java
 			{
 				["wes/login/title"] = "Connexion générale",
 				["wes/login/help text"] = "line 1\r\nline 2",
+				["wes/scan/folder"] = "\\\\srv\\scans",
 				["wes/empty"] = "",
 			};
 
@@ -29,6 +30,7 @@ namespace Renvolia.Tests.WES.Java
 				"# Pack: wes\r\n"
 				+ "\r\nwes.login.title=Connexion g\\u00e9n\\u00e9rale\r\n"
 				+ "\r\nwes.login.help\\ text=line 1\\\r\n\tline 2\r\n"
+				+ "\r\nwes.scan.folder=\\\\\\\\srv\\\\scans\r\n"
 				+ "\r\n",
 				JavaPropertiesFileCompiler.EncodingLatin1.GetString(data));
 		}

@@ -23,11 +23,14 @@ namespace Renvolia.WES.Java
 			public string UnicodePrefix { get; set; } = @"\u";
 			public string Hex4 { get; set; } = "x4";
 			public string ValueLineBreak { get; set; } = "\\\r\n\t";
+			/// <summary>Default passes values read by JavaPropertiesParser, which keeps their escapes, back as they are.</summary>
+			public bool EscapeBackslash { get; set; } = true;
 
 			public static readonly JavaPropertiesFileCompilerSettings Default = new JavaPropertiesFileCompilerSettings
 			{
 				KeyValueSeparator = " ",
-				ValueLineBreak = "\r\n\t"
+				ValueLineBreak = "\r\n\t",
+				EscapeBackslash = false
 			};
 		}
 
@@ -190,7 +193,7 @@ namespace Renvolia.WES.Java
 							}
 							else
 							{
-								sb.Append(c);
+								sb.Append(c == '\\' && settings.EscapeBackslash ? @"\\" : c.ToString());
 							}
 						}
 					}
