@@ -134,7 +134,7 @@ namespace Renvolia.WES.Java
 				AuthKDomain = instance.KeyboardDomain,
 				AuthKMode = instance.KeyboardMode,
 
-				Culture = nodeCfg.GetString("lang-code", "AUTO"), // la langue php SSL (code ISO 639-1)
+				Culture = lang_code, // la langue php SSL (code ISO 639-1)
 				RedirectMode = instance.RedirectMode.ToString(),
 				SessionTimeout = nodeCfg.GetInt("auth/sessiontimeout", 300),
 
