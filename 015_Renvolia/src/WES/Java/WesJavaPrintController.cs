@@ -157,9 +157,14 @@ namespace Renvolia.WES.Java
 		{
 			EnsureUserSessionIsValid();
 			var job = this.Watchdoc.GetJob(id);
+			var (userJobs, _) = WesSession.GetUserJobsSorted(
+				"",
+				0, 0,
+				Cancellation, true
+			).GetAwaiter().GetResult();
 
-			if (job is null)
-			{ // no job with this id
+			if (job is null || !Array.Exists(userJobs, j => j.JobId == job.JobId))
+			{ // no job with this id for the current user
 				throw new JobNotFoundException(id);
 			}
 
