@@ -457,17 +457,17 @@ namespace Renvolia.WES.KonicaMinolta
 				return Tuple.Create(KmFunctionVersion.OpenAPI_3_5, KmFunctionVersion.ScanWeb_3_5);
 			if (await this.IsVersionSupported(KmFunctionVersion.ScanWeb_1_5, underVersion, ct))
 				return Tuple.Create(KmFunctionVersion.OpenAPI_1_5, KmFunctionVersion.ScanWeb_1_5);
-			return Tuple.Create(KmFunctionVersion.OpenAPI_1_0, KmFunctionVersion.PullPrint_1_0);
+			return Tuple.Create(KmFunctionVersion.OpenAPI_1_0, KmFunctionVersion.ScanWeb_1_0);
 		}
 
 		private async Task<bool> IsVersionSupported(KmFunctionVersion versionToTest, KmFunctionVersion underVersion, CancellationToken ct)
 		{
 			// An empty underVersion lets every candidate be probed. Otherwise a candidate is
-			// probed only if it differs from underVersion and is no greater in both major and
-			// minor, compared separately. With underVersion 4.8, the 4.8 candidate is skipped,
+			// probed only if it is lower than underVersion, comparing major first and then
+			// minor. With underVersion 4.8, the 4.8 candidate is skipped,
 			// 4.10 and 5.0 are skipped (10 > 8, 5 > 4), and 4.7, 3.8 and 2.1 are probed. Passing
 			// back a version found earlier therefore looks for a lower one to fall back to.
-			bool res = underVersion.IsEmpty || (underVersion.MajorMinor != versionToTest.MajorMinor && underVersion.Major >= versionToTest.Major && underVersion.Minor >= versionToTest.Minor);
+			bool res = underVersion.IsEmpty || (underVersion.MajorMinor != versionToTest.MajorMinor && (underVersion.Major > versionToTest.Major || (underVersion.Major == versionToTest.Major && underVersion.Minor > versionToTest.Minor)));
 			if (res)
 				res = await this.CheckSupportsVersionAsync(versionToTest, ct);
 			return res;
@@ -835,7 +835,18 @@ namespace Renvolia.WES.KonicaMinolta
 			req.AddOperatorAuthKey(m_authKey);
 			req.Body.Append("<ApplicationRegistration><ID>").Append(OpenApiConsts.DefaultJobMgntAppId).Append("</ID><No>").Append(session.JobMgntAppNo).Append("</No></ApplicationRegistration>");
 
-			var res = await this.ExecuteOpenApiRequestAsync(req, throwIfError: false, ct: ct);
+			KmOpenApiMessage res;
+			try
+			{
+				res = await this.ExecuteOpenApiRequestAsync(req, throwIfError: false, ct: ct);
+			}
+			catch (Exception e) when (!e.IsFatalError())
+			{
+				// release the session so that later logins on this object still work
+				try { await this.ExtLogoutAsync(setupApiVersion, KmFunctionVersion.JobManagement_3_5, CancellationToken.None); }
+				catch (Exception ex) when (!ex.IsFatalError()) { this.ClearLoginCredentials(); }
+				throw;
+			}
 
 			if (res.HasFailed)
 			{
@@ -952,9 +963,15 @@ namespace Renvolia.WES.KonicaMinolta
 			if (string.IsNullOrEmpty(m_authKey)) await this.ExtLoginAsync(setupApiVersion, KmFunctionVersion.Setup_2_0, true, ct);
 			// The request always uses Setup 2.0, whatever setupApiVersion is. Device errors are
 			// not thrown.
-			await this.ExecuteOpenApiRequestAsync(OpenApiMessages.ExtSetDeviceSetting(KmFunctionVersion.Setup_2_0, this.m_authKey, KmSettingType.JobLog, sb), throwIfError: false, ct: ct);
-			// This always logs out, including a session that the caller opened before this call.
-			await this.ExtLogoutAsync(setupApiVersion, KmFunctionVersion.Empty, ct);
+			try
+			{
+				await this.ExecuteOpenApiRequestAsync(OpenApiMessages.ExtSetDeviceSetting(KmFunctionVersion.Setup_2_0, this.m_authKey, KmSettingType.JobLog, sb), throwIfError: false, ct: ct);
+			}
+			finally
+			{
+				// This always logs out, including a session that the caller opened before this call.
+				await this.ExtLogoutAsync(setupApiVersion, KmFunctionVersion.Empty, ct);
+			}
 		}
 
 		#endregion
