@@ -55,23 +55,25 @@ namespace Renvolia.WES.KonicaMinolta
 			return LoginAsync(null, timeout, ct); 
 		}
 
-		public Task LoginAsync(int? sessionId, TimeSpan timeout, CancellationToken ct)
+		public async Task LoginAsync(int? sessionId, TimeSpan timeout, CancellationToken ct)
 		{
 			// The state is set before the request starts, so IsBusy reports true while it is in
 			// flight.
 			m_state       = WesControllerState.PendingOpen;
 			var device = GetDevice();
 			// Without a session id, a fixed string is sent in its place.
-			return device.NotifyAuthenticateAsync(KmFunctionVersion.Setup_1_1, sessionId?.ToString() ?? "1234", m_session.UserToken, ct);
+			await device.NotifyAuthenticateAsync(KmFunctionVersion.Setup_1_1, sessionId?.ToString() ?? "1234", m_session.UserToken, ct).ConfigureAwait(false);
+			m_state       = WesControllerState.Opened;
 		}
 
-        public Task LogoutAsync(TimeSpan timeout, CancellationToken ct)
+        public async Task LogoutAsync(TimeSpan timeout, CancellationToken ct)
 		{
 			m_state       = WesControllerState.PendingClose;
 			var device = GetDevice();
 			// The authentication version comes from AuthVersion, which is Authentication_1_1
 			// unless it is changed.
-			return device.UserLogoutAsync(KmFunctionVersion.Setup_1_1, AuthVersion, ct);
+			await device.UserLogoutAsync(KmFunctionVersion.Setup_1_1, AuthVersion, ct).ConfigureAwait(false);
+			m_state       = default(WesControllerState);
 		}
 
 		public bool IsSessionOpened { get { return m_state == WesControllerState.Opened; } }
