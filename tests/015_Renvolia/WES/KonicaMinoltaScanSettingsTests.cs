@@ -33,6 +33,8 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 			Assert.Equal(new JsonValue[] { false, true, JsonNull.Null }, values[KmScanSettings.Tokens.OutPdfEncryptionEnabled].AvailableValues);
 			Assert.Equal(new JsonValue[] { true, JsonNull.Null }, values[KmScanSettings.Tokens.OutSignatureEnabled].AvailableValues);
 			Assert.Equal(new JsonValue[] { false, JsonNull.Null }, values[KmScanSettings.Tokens.DespeckleEnabled].AvailableValues);
+			// a list the device leaves out is not reported, rather than reported as allowing nothing
+			Assert.False(values.ContainsKey(KmScanSettings.Tokens.ScanResolution));
 		}
 			[Fact]
 		public void Chosen_Settings_Start_The_Scan_Toward_The_Servers_WebDav_Folder()

@@ -375,7 +375,7 @@ namespace Renvolia.WES.KonicaMinolta
 						 nodeInfo
 						.AsNodes()
 						.Select((n) => n.InnerText.ToInt32())
-						.Where((i) => i.HasValue && Enum.IsDefined(typeof(FileTypeValue), i.Value))
+						.Where((i) => i.HasValue && Enum.IsDefined(typeof(PageSettingsValue), i.Value))
 						.Select((v) => (PageSettingsValue)v.Value)
 						.ToList()
 						)
@@ -795,7 +795,7 @@ namespace Renvolia.WES.KonicaMinolta
 
 			#region ScanFunctionInformation / ScanSetting / Resolution
 			nodeInfo = scanNode.SelectNodes("ResolutionList/Resolution"); // KmScanResolution
-			if (nodeInfo != null)
+			if (nodeInfo != null && nodeInfo.Count > 0)
 			{
 				settingsToAdd.Add(Tokens.ScanResolution, ScanSettingValues.FromValuesAllowingNull(
 					 nodeInfo
@@ -811,7 +811,7 @@ namespace Renvolia.WES.KonicaMinolta
 
 			#region ScanFunctionInformation / ScanSetting / TransferProtocol
 			nodeInfo = scanNode.SelectNodes("TransferProtocolList/TransferProtocol"); // ImgTransfertProtocol
-			if (nodeInfo != null)
+			if (nodeInfo != null && nodeInfo.Count > 0)
 			{
 				settingsToAdd.Add(Tokens.TransfertProtocol, ScanSettingValues.FromValuesAllowingNull(
 					 nodeInfo
