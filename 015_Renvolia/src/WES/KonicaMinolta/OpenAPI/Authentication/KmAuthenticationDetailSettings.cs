@@ -45,7 +45,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 		/// <summary>Mode d'authentification</summary>
 		protected AuthenticationMode m_authMode;
 		/// <summary>Si true, utilise l'authentification matérielle au niveau de la machine</summary>
-		protected bool m_useNetworkDevice;
+		protected bool m_useNetworkDevice = true;
 		/// <summary>Indique si on utilise le mode d'authentification 1.1 (simplifié)</summary>
 		protected bool m_useAuth11Mode;
 
@@ -329,7 +329,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 
 			if (!m_useAuth11Mode)
 			{
-				KmOpenApiHelper.AppendField(sb, "NetworkDeviceAuthentication", true);
+				KmOpenApiHelper.AppendField(sb, "NetworkDeviceAuthentication", m_useNetworkDevice);
 			}
 			// Next, LogoutNotification picks the element value: true gives END_OF_JOB (2), false
 			// gives USER_LOGOUT (1), and null leaves the element out.
