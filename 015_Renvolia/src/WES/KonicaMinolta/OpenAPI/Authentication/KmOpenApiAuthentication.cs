@@ -1553,10 +1553,16 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			}
 
 			var activeSession = await session.GetActiveSessionAsync(sessionId, context.Cancellation).ConfigureAwait(false);
+			if (activeSession == null)
+			{
+				Sioux.Warning("DevResExtGetUserConfiguration was called by " + message.DeviceId + " on " + session.QueueId + " but no user is currented logged in!");
+				res.AddResultError(ErrorCode.CannotFindUserID, "No user is currently logged in");
+				return res;
+			}
 			activeSession.JobSession = false; // reset job session... We don't know yet...
 
 			// this is the status request which happen ONLY when the user is registered... We're using the same trick as in DoAuthSendLogoff
-			if (session.IsUserConnected && !string.Equals(session.UserToken.Name, activeSession.Login, StringComparison.OrdinalIgnoreCase) && string.Equals(session.UserToken.Domain, activeSession.Domain, StringComparison.OrdinalIgnoreCase))
+			if (session.IsUserConnected && (!string.Equals(session.UserToken.Name, activeSession.Login, StringComparison.OrdinalIgnoreCase) || !string.Equals(string.IsNullOrEmpty(session.UserToken.Domain) ? "NULL" : session.UserToken.Domain, activeSession.Domain, StringComparison.OrdinalIgnoreCase)))
 			{
 				// different user send ending the session
 				if (Sioux.IsInfo) Sioux.Info($"Closing session for user {session.UserToken} on queue {session.QueueId}");
