@@ -444,7 +444,7 @@ public static class KmOpenApiJobMgnt
 				}
 
 				// ScProc/ScPgInf
-				pageResult = GetPages(nodeScProc.SelectNodes("ScPgInf"));
+				pageResult = nodeScProc == null ? new Dictionary<string, KmLogPages>() : GetPages(nodeScProc.SelectNodes("ScPgInf"));
 			}
 
 			// With no counted pages, the dictionary is empty and the else branch adds nothing, so
