@@ -108,12 +108,11 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 			int imgSize = 0, imgStart = 0, endSize = 0, endStart = 0;
 
 			//we must find IDAT and IEND
-			while (p < bytes.Length - 3 * 4)
+			while (p <= bytes.Length - 3 * 4)
 			{
 				// Each PNG chunk is a 4-byte big-endian length, a 4-byte type, the data and a
 				// 4-byte CRC, so the next chunk starts 12 + length bytes later.
 				int chunkHeaderSize = BitFlobuler.ToInt32BE(bytes, p + 0);
-				if (chunkHeaderSize == 0) break;                //PNGIEND
 				string chunkType = Encoding.ASCII.GetString(bytes, p + 4, 4);
 				uint chunkHeaderCrc = BitFlobuler.ToUInt32BE(bytes, p + chunkHeaderSize + 4);
 				if (chunkType == "IDAT")
@@ -125,6 +124,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 				{
 					endStart = p;
 					endSize = chunkHeaderSize + 12;
+					break;                //PNGIEND
 				}
 				p += chunkHeaderSize + 12;
 			}
@@ -145,9 +145,9 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 			WriteHeader(png, 0, width, height, 8);
 
 			//copy the data
-			Array.Copy(bytes, imgStart, png, 8, imgSize);
+			Array.Copy(bytes, imgStart, png, 5, imgSize);
 			//copy the end
-			Array.Copy(bytes, endStart, png, 8 + imgSize, endSize);
+			Array.Copy(bytes, endStart, png, 5 + imgSize, endSize);
 			//copy the last 4 bytes of IDAT as the icon's checksum
 			Array.Copy(bytes, imgStart + imgSize - 4, png, png.Length - 4, 4);
 
