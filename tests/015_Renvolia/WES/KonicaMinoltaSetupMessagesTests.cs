@@ -34,6 +34,16 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 		}
 
 		[Fact]
+		public void Logout_Without_A_Known_Version_Names_None()
+		{
+			// a version not probed yet is left out, not sent as an application of type 0
+			var body = Read(OpenApiMessages.ExtLogout(KmFunctionVersion.Empty, KmFunctionVersion.Empty, "key"));
+
+			Assert.Null(body.SelectSingleNode("FunctionVersion"));
+			Assert.Equal("key", body.SelectSingleNode("OperatorInfo/AuthKey").InnerText);
+		}
+
+		[Fact]
 		public void Icons_Go_As_Attachments_Named_In_The_Request()
 		{
 			var icon = KmIcon.FromData(new byte[] { 1, 2, 3 });

@@ -287,7 +287,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 		}
 
 		/// <summary>Retourne true si cette instance de version est invalide</summary>
-		public bool IsEmpty => this.Type == KmApplicationType.Invalid;
+		public bool IsEmpty => this.Type == KmApplicationType.Invalid || this.Type == default(KmApplicationType);
 
 		/// <summary>Retourne la portion Major.Minor de la version</summary>
 		public string MajorMinor => StringConverters.ToString(this.Major) + "." + StringConverters.ToString(this.Minor);
