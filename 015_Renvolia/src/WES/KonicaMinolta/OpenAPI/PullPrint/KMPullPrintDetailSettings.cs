@@ -68,18 +68,21 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 			KmOpenApiHelper.AppendField(sb, "AppNode", "ABCD11");
 
 			// Job notify setting
-			sb.Append("<JobNotifySetting>");
-			KmOpenApiHelper.AppendField(sb, "Entry", 2); // 2 = use settings of "Control panel connection setting"
+			if (JobNotify)
+			{
+				sb.Append("<JobNotifySetting>");
+				KmOpenApiHelper.AppendField(sb, "Entry", 2); // 2 = use settings of "Control panel connection setting"
 
-			// Server
-			sb.Append("<OpenAPIProtocolSetting>");
-			PrimaryServer.SerializeTo(sb, "PrimarySetting");
+				// Server
+				sb.Append("<OpenAPIProtocolSetting>");
+				PrimaryServer.SerializeTo(sb, "PrimarySetting");
 
-			if (!SecondaryServer.IsEmpty)
-				SecondaryServer.SerializeTo(sb, "SecondarySetting");
+				if (!SecondaryServer.IsEmpty)
+					SecondaryServer.SerializeTo(sb, "SecondarySetting");
 
-			sb.Append("</OpenAPIProtocolSetting>");
-			sb.Append("</JobNotifySetting>");
+				sb.Append("</OpenAPIProtocolSetting>");
+				sb.Append("</JobNotifySetting>");
+			}
 
 			// Authentication type
 			KmOpenApiHelper.AppendField(sb, "AuthenticationType", (int)AuthType);
