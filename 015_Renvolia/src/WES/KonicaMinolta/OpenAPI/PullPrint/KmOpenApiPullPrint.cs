@@ -518,6 +518,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 					if (!string.IsNullOrEmpty(screenID)) jobId = screenID.Substring(1);
 					
 					var job = !string.IsNullOrEmpty(jobId) ? ((Job)session.Context.GetJob(jobId)) : null;
+					if (job != null && KeepUserJobs(new[] { job }, (await session.GetUserJobsSorted(string.Empty, 0, 0, context.Cancellation)).jobs).Length == 0) job = null;
 
 					// response
 					res.AddResultSuccess();
@@ -549,6 +550,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.PullPrint
 					}
 
 					var job = session.Context.GetJob(strSelectedJobId);
+					if (job is Job requestedJob && KeepUserJobs(new[] { requestedJob }, (await session.GetUserJobsSorted(string.Empty, 0, 0, context.Cancellation)).jobs).Length == 0) job = null;
 
 					if (!(job is Job selectedJob))
 					{
