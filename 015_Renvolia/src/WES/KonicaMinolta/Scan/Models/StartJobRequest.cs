@@ -2,6 +2,7 @@ using Renvolia.Serialization.Xml;
 using Renvolia.WES.KonicaMinolta.OpenAPI;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -568,7 +569,7 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
             {
                 sb.Append("<CenterErase>")
                     .Append("<Value>").Append(CenterEraseSettings.Value.Item1 ? 1 : 2).Append("</Value>")
-                    .Append("<EraseWidth>").Append(CenterEraseSettings.Value.Item2.ToString("0.0")).Append("</EraseWidth>")
+                    .Append("<EraseWidth>").Append(CenterEraseSettings.Value.Item2.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseWidth>")
                     .Append("</CenterErase>");
             }
             sb.Append("</" + tagName + ">");
@@ -589,7 +590,7 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
             if (FrameEraseType != null) sb.Append("<FrameEraseType>").Append((Int32)FrameEraseType.Value).Append("</FrameEraseType>");
             // An entire-frame amount is wrapped in EntireFrame and can be sent alongside per-side
             // amounts from Separate.
-            if (EraseAmount != null) sb.Append("<EntireFrame><EraseAmount>").Append(EraseAmount.Value.ToString("0.0")).Append("</EraseAmount></EntireFrame>");
+            if (EraseAmount != null) sb.Append("<EntireFrame><EraseAmount>").Append(EraseAmount.Value.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseAmount></EntireFrame>");
             if (Separate != null) Separate.SerializeTo(sb);
             sb.Append("</" + tagName + ">");
         }
@@ -605,10 +606,10 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
         {
             sb.Append("<" + tagName + ">");
             // A side appears only when its amount is set, and then it always carries Value 1.
-            if (Top != null) sb.Append("<Top><Value>1</Value><EraseAmount>").Append(Top.Value.ToString("0.0")).Append("</EraseAmount></Top>");
-            if (Bottom != null) sb.Append("<Bottom><Value>1</Value><EraseAmount>").Append(Bottom.Value.ToString("0.0")).Append("</EraseAmount></Bottom>");
-            if (Left != null) sb.Append("<Left><Value>1</Value><EraseAmount>").Append(Left.Value.ToString("0.0")).Append("</EraseAmount></Left>");
-            if (Right != null) sb.Append("<Right><Value>1</Value><EraseAmount>").Append(Right.Value.ToString("0.0")).Append("</EraseAmount></Right>");
+            if (Top != null) sb.Append("<Top><Value>1</Value><EraseAmount>").Append(Top.Value.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseAmount></Top>");
+            if (Bottom != null) sb.Append("<Bottom><Value>1</Value><EraseAmount>").Append(Bottom.Value.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseAmount></Bottom>");
+            if (Left != null) sb.Append("<Left><Value>1</Value><EraseAmount>").Append(Left.Value.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseAmount></Left>");
+            if (Right != null) sb.Append("<Right><Value>1</Value><EraseAmount>").Append(Right.Value.ToString("0.0", CultureInfo.InvariantCulture)).Append("</EraseAmount></Right>");
             sb.Append("</" + tagName + ">");
         }
     }
@@ -694,8 +695,8 @@ namespace Renvolia.WES.KonicaMinolta.Scan.Models
             else if (Value == ScanSize.CustomSize && CustomSize != null)
             {
                 sb.Append("<CustomSize>")
-                    .Append("<X>").Append(CustomSize.Value.Item1).Append("</X>")
-                    .Append("<Y>").Append(CustomSize.Value.Item2).Append("</Y>")
+                    .Append("<X>").Append(CustomSize.Value.Item1.ToString(CultureInfo.InvariantCulture)).Append("</X>")
+                    .Append("<Y>").Append(CustomSize.Value.Item2.ToString(CultureInfo.InvariantCulture)).Append("</Y>")
                     .Append("</CustomSize>");
             }
             else if (Value == ScanSize.PhotoSize)
