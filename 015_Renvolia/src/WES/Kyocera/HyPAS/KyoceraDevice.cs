@@ -131,10 +131,10 @@ namespace Renvolia.WES.Kyocera.HyPAS
 			var header = MakeIpp10Header(this.AppInstallUrl, Operation.Install);
 
 			// The request body is the IPP header followed directly by the raw application file.
-			var buffer = new byte[header.Array.Length + bytes.Length];
+			var buffer = new byte[header.Count + bytes.Length];
 
-			header.Array.CopyTo(buffer, 0);
-			bytes.CopyTo(buffer, header.Array.Length);
+			Array.Copy(header.Array, header.Offset, buffer, 0, header.Count);
+			bytes.CopyTo(buffer, header.Count);
 
 			// The failure callback only marks the report. Later steps check report.IsSuccess, not
 			// the call result.
@@ -213,6 +213,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 						TaskName = "RetreiveDeviceSerial"
 					});
 
+					report.IsSuccess = false;
 					return report;
 				}
 			}
@@ -495,7 +496,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 				// Only the first match is used. Directory.GetFiles guarantees no order, so with
 				// several matching files the choice is not fixed.
-				string[] files = Directory.GetFiles(path.Substring(0, path.Length - 1), beginFile);
+				string[] files = Directory.GetFiles(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), beginFile);
 
 				for (int i = 0; i < files.Length; i++)
 				{
