@@ -111,7 +111,7 @@ namespace Renvolia.WES.Kyocera
 			this.SetCacheParameters(null, null, eTag);
 			var obj = new { user = login, pass = password };
 			DspJsonResult json = this.Json(obj);
-			this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, json, this.Response);
+			this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.API, this.Json(new { user = login, pass = "***" }), this.Response);
 			return json;
 		}
 
