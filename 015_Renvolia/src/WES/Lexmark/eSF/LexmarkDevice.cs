@@ -436,7 +436,7 @@ namespace Renvolia.WES.Lexmark.eSF
                     query = await this.PostAsync(SDK5_LOGIN_PATH, content, ct, secure: this.UseHttps, port: this.GetEntryPointPort(), settings: settings);
                     return this.ParseSdk5LoginResponse(query);
                 }
-                return true;
+                return query.Response.IsSuccessStatusCode;
             }
 
             // check that we have received a session Id
@@ -873,6 +873,18 @@ namespace Renvolia.WES.Lexmark.eSF
                     return reports;
                 }
 
+                if (appFile == null)
+                {
+                    report = new LexmarkReport
+                    {
+                        Module = "push-login-app",
+                        Message = "File not found " + appFileName,
+                        Status = ModuleStatus.Error
+                    };
+                    this.RegisterReport(report);
+                    reports.Add(report);
+                    return reports;
+                }
 
                 report = await this.PushAppFileAsync(appFile, new LexmarkReport { Module = "push " + appFileName }, appFileName, ct);
                 if (!report.Success)
@@ -1309,6 +1321,10 @@ namespace Renvolia.WES.Lexmark.eSF
                 }
 
                 report = this.EditAndSaveSDK5SecurityConfig(tempDir, report);
+                if (report.Status == ModuleStatus.Error)
+                {
+                    return report;
+                }
 
                 using (var ms = new MemoryStream())
                 {
@@ -1609,7 +1625,7 @@ namespace Renvolia.WES.Lexmark.eSF
                     {
                         // special case for websites
                         int index1 = elmt.Value?.IndexOf("securityTemplate=") ?? -1;
-                        int index2 = elmt.Value?.IndexOf(";", index1) ?? -1;
+                        int index2 = index1 < 0 ? -1 : elmt.Value?.IndexOf(";", index1) ?? -1;
                         // When no ';' follows securityTemplate=, the line is dropped and the whole
                         // step ends as a warning instead of a success.
                         if (index1 <= 0 || index2 <= 0)
@@ -2020,7 +2036,7 @@ namespace Renvolia.WES.Lexmark.eSF
             }
 
             return this.GetWebAppConfig(this.Context.GetActualCultureCode(this.Instance?.LanguageCode), this.DeviceId, this.Queue, serverAddress,
-                endPoint.PublicPort, endPoint.Secure, this.Instance.IsUiV3);
+                endPoint.PublicPort, endPoint.Secure, this.Instance?.IsUiV3 ?? false);
         }
 
         /// <summary>
@@ -2654,7 +2670,7 @@ namespace Renvolia.WES.Lexmark.eSF
                     result.Message = "App does not exists";
                 }
             }, onError: (q, err, errHan) => {
-                result.Message = err.Message;
+                result.Message = err?.Message ?? $"{q.Response.StatusCode} | {q.Response.ReasonPhrase}";
                 return null;
             });
 
@@ -2709,7 +2725,7 @@ namespace Renvolia.WES.Lexmark.eSF
                         return;
                     }
 
-                    if (webUrl != config.Url)
+                    if (webUrl != config?.Url)
                     {
                         // app installed but not on right url, probably another instance
                         report.Status = ModuleStatus.Warning;
