@@ -87,6 +87,8 @@ namespace Renvolia.WES.Models
 		public WesUnblockResultV3(WesUnblockResult result)
 		{
 			HasErrors = result.HasErrors;
+			ErrorCode = result.ErrorCode;
+			ErrorMessage = result.ErrorMessage;
 			TotalJobsCount = result.TotalJobsCount;
 			TotalPages = result.TotalPages;
 			TotalCost = result.TotalCost;
