@@ -288,7 +288,6 @@ namespace Renvolia.WES.Oki.sXP2
 
 			entry.LogicalPages = (int)counterInfo.totalPageCount;
 			entry.Pages = (int)counterInfo.totalMediaCount;
-			entry.LogicalPages = (int)counterInfo.totalMediaCount;
 			entry.ColorPages = 0;
 
 			// "black1" / "Grayscale4" / "BlackAndWhite1"
