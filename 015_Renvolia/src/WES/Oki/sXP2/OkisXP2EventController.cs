@@ -83,7 +83,7 @@ namespace Renvolia.WES.Oki.sXP2
 		protected override DspResult OnBeforeAction(object[] args)
 		{
 			m_deviceIP = this.Request.RemoteAddress;
-			m_queueId = this.Request.Params.AsString("m_queueId");
+			m_queueId = this.Request.Params.AsString("queueId");
 
 			// OnBeforeAction returns a plain DspResult, so the session lookup is awaited by
 			// blocking. GetAwaiter().GetResult() rethrows the original exception rather than
