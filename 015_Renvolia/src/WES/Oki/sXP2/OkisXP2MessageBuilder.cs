@@ -16,8 +16,8 @@ namespace Renvolia.WES.Oki.sXP2
 	{
 		#region CONSTANTE
 		/// <summary>
-		/// CreateLocalUser gives this password to every local user it creates, because it has no
-		/// password parameter. Changing the value only affects users created afterwards.
+		/// CreateLocalUser does not use this value. It has no password parameter, so it gives each
+		/// local user it creates a new random password.
 		/// </summary>
 		public const string DEFAULT_PASSWORD = "defaultPassword";
 		#endregion
@@ -380,7 +380,7 @@ namespace Renvolia.WES.Oki.sXP2
 					.WriteField("sessionId", sessionId)
 					.BeginElement("userAttribute")
 						.WriteField("userName", userName)
-						.WriteField("password", DEFAULT_PASSWORD)
+						.WriteField("password", Guid.NewGuid().ToString("N"))
 						.BeginElement("personalInfo")
 							.WriteFieldWhen(!string.IsNullOrEmpty(displayName), "displayName", displayName)
 							.WriteFieldWhen(!string.IsNullOrEmpty(email), "emailAddress", email)
