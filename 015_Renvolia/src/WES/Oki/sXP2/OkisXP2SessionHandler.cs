@@ -55,7 +55,7 @@ namespace Renvolia.WES.Oki.sXP2
 			// 443 with SSL, 80 without.
 			bool useSsl = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@use-ssl", false) ? queue.ConfigNode.GetBoolean("netpod/wes/use-ssl", false) : instance.ConfigNode.GetBoolean("device/soap/usessl", false);
 			int port = useSsl ? 443 : 80;
-			int devicePort = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@soap-port", false) ? queue.ConfigNode.GetInt("netpod/wes/soap-port", port) : instance.ConfigNode.GetInt("device/soap/usessl", port);
+			int devicePort = queue.ConfigNode.GetBoolean("netpod/wes/overrides/@soap-port", false) ? queue.ConfigNode.GetInt("netpod/wes/soap-port", port) : instance.ConfigNode.GetInt("device/soap/mfpport", port);
 			// The login and password are read from configuration each time the processor invokes
 			// this delegate, not once here, with the same override rule as SSL.
 			this.SoapProcessor = new OkisXP2SoapProcessor(queue.IpAddress, devicePort, useSsl, "/sXP2/OutputManagement", queue.Id, () => KeyValuePair.Create<string, string>(queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-login", false) ? queue.ConfigNode.GetString("netpod/wes/device-login") : instance.ConfigNode.GetString("device/soap/login", string.Empty), queue.ConfigNode.GetBoolean("netpod/wes/overrides/@device-password", false) ? queue.ConfigNode.GetEncryptedString(Context.SecureConfig, "netpod/wes/device-password", string.Empty) : instance.ConfigNode.GetEncryptedString(Context.SecureConfig, "device/soap/password", string.Empty)), 5000, clock, Logger);
