@@ -85,7 +85,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					m_eventNameString = SoapRequest.Method.WorkflowEvent.Name;
 					return String.IsNullOrEmpty(m_eventNameString) ? "Unknown" : m_eventNameString;
 				},
-				(sm) => (string)sm.Method.UserEvent.DeviceID
+				(sm) => (string)sm.Method.WorkflowEvent.DeviceID
 			);
 			// Read the name again so dispatch does not depend on the callback above having run.
 			m_eventNameString = SoapRequest.Method.WorkflowEvent.Name;
