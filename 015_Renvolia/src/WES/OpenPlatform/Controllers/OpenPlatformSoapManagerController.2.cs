@@ -72,13 +72,13 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                     {
                         var addressValue = (string) address;
                         currentEventNameList.Add(addressValue);
-                        subscriptionBuilder.Append("<li>").Append(addressValue).Append("</li>");
+                        subscriptionBuilder.Append("<li>").Append(global::System.Net.WebUtility.HtmlEncode(addressValue)).Append("</li>");
                     }
 
                     // Expiry is an ISO 8601 duration string. The raw text is always shown, and the
                     // computed absolute time is added only when it parses.
                     var expiry = (string) subscriptionInfo.EventDeliveryPolicy.SubscriptionInfo.Expiry;
-                    subscriptionBuilder.Append("</ul><h5>Expiry: ").Append(expiry);
+                    subscriptionBuilder.Append("</ul><h5>Expiry: ").Append(global::System.Net.WebUtility.HtmlEncode(expiry));
                     if (TryParseISO8601Duration(expiry, out DateTime expiryDateTime))
                     {
                         subscriptionBuilder.Append("(at ").Append(expiryDateTime).Append(")");
