@@ -89,6 +89,16 @@ namespace Renvolia.Tests.WES
 			Assert.Contains("asmith: 2<", page);
 		}
 
+		[Fact]
+		public async Task OpenPlatform_Choice_Screen_Sends_A_Logged_In_User_With_No_Self_Registration_To_His_Jobs()
+		{
+			var (title, other) = await PrintTwo("tosh2", "asmith");
+			var (_, body, _) = await m_server.Post("/dsp/OpenPlatform/2.0/Rpc/Login?queueId=tosh2", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Success", (string) null) == "Success", body.ToJson());
+			// no self-registration is under way: the choice screen goes on to the jobs' screen, which lists both
+			await Listing(() => m_server.Get("/dsp/OpenPlatform/2.0/Web/Choice?queueId=tosh2"), title, other);
+		}
+
 		[Theory]
 		[InlineData("hp1", null, "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "/dsp/HP/2.0/Web/Jobs?queueId=hp1")]
 		[InlineData("kyo1", "KYO01", "/dsp/Kyocera/HyPAS/1.0/Auth/Login", "/dsp/Kyocera/HyPAS/1.0/Web/Jobs?DeviceId=KYO01&UISessionID=")]

@@ -169,7 +169,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
 			SelfregSession selfRegSession = selfRegTask;
-			if (selfRegSession.SelfRegSessionPending)
+			if (selfRegSession != null && selfRegSession.SelfRegSessionPending)
 			{
 				if (!string.IsNullOrWhiteSpace(selfRegSession.SelfRegCardId))
 				{
@@ -214,7 +214,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
 			SelfregSession selfRegSession = selfRegTask;
-			if (!selfRegSession.SelfRegSessionPending)
+			if (selfRegSession == null || !selfRegSession.SelfRegSessionPending)
 			{
 				var result = RedirectToAction("Choice", new { queueId = QueueId });
 				WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
