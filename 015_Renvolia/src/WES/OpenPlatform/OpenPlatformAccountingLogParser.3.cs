@@ -99,9 +99,9 @@ namespace Renvolia.WES.OpenPlatform
 						hallogEntry.LogicalPages = log.OriginalPages;
 						string duplexModestring = log.DuplexMode.Item ?? DUPLEX_MODE_SIMPLEX;
 						hallogEntry.IsDuplex = !string.Equals(duplexModestring, DUPLEX_MODE_SIMPLEX, StringComparison.InvariantCultureIgnoreCase);
-						// Duplex halves the page count with integer division, so 7 duplex pages
-						// give 3.
-						hallogEntry.Pages = hallogEntry.IsDuplex ? hallogEntry.LogicalPages / 2 : hallogEntry.LogicalPages;
+						// Duplex halves the page count, rounding up, so 7 duplex pages
+						// give 4.
+						hallogEntry.Pages = hallogEntry.IsDuplex ? (hallogEntry.LogicalPages + 1) / 2 : hallogEntry.LogicalPages;
 
 						hallogEntry.Status = wn == WorkflowNames.EmailSend ? DocumentStatusCode.Emailed : DocumentStatusCode.Filed;
 
@@ -165,7 +165,7 @@ namespace Renvolia.WES.OpenPlatform
 					{
 						string duplexModestring = log.DuplexMode.Item ?? DUPLEX_MODE_SIMPLEX;
 						hallogEntry.IsDuplex = !string.Equals(duplexModestring, DUPLEX_MODE_SIMPLEX, StringComparison.InvariantCultureIgnoreCase);
-						hallogEntry.Pages = hallogEntry.IsDuplex ? hallogEntry.LogicalPages / 2 : hallogEntry.LogicalPages;
+						hallogEntry.Pages = hallogEntry.IsDuplex ? (hallogEntry.LogicalPages + 1) / 2 : hallogEntry.LogicalPages;
 					}
 					break;
 				case WorkflowNames.EfilingStore:
@@ -177,7 +177,7 @@ namespace Renvolia.WES.OpenPlatform
 					{
 						string duplexModestring = log.DuplexMode.Item ?? DUPLEX_MODE_SIMPLEX;
 						hallogEntry.IsDuplex = !string.Equals(duplexModestring, DUPLEX_MODE_SIMPLEX, StringComparison.InvariantCultureIgnoreCase);
-						hallogEntry.Pages = hallogEntry.IsDuplex ? hallogEntry.LogicalPages / 2 : hallogEntry.LogicalPages;
+						hallogEntry.Pages = hallogEntry.IsDuplex ? (hallogEntry.LogicalPages + 1) / 2 : hallogEntry.LogicalPages;
 					}
 					{
 						// EfilingStore has no destination info here, so it is always recorded as
