@@ -36,8 +36,8 @@ namespace Renvolia.WES.OpenPlatform
 			this.WDHostName = session.WesInstance.ServerAddress;
 			// Ports are read once here, so endpoint changes after construction are not reflected
 			// in built addresses.
-			this.WDSecurePort = context.HttpServer.EndPoints.FirstOrDefault((ep) => ep.Secure).PublicPort;
-			this.WDUnsecurePort = context.HttpServer.EndPoints.FirstOrDefault((ep) => !ep.Secure).PublicPort;
+			this.WDSecurePort = context.HttpServer.EndPoints.FirstOrDefault((ep) => ep.Secure)?.PublicPort ?? 0;
+			this.WDUnsecurePort = context.HttpServer.EndPoints.FirstOrDefault((ep) => !ep.Secure)?.PublicPort ?? 0;
 			// This single setting picks both the scheme and which public port every address uses;
 			// it defaults to plain HTTP.
 			this.UseSsl = session.WesInstance.ConfigNode.GetBoolean("device/ssl/web-ui", defaultValue: false);
