@@ -114,7 +114,8 @@ namespace Renvolia.WES.OpenPlatform
 
 			var envSettings = await SoapMessageParser.GetApplicationEnvironmentSetting(dev, logger, ct);
 
-			envSettings.TrustedServerList = envSettings.TrustedServerList.Where(url => !string.IsNullOrEmpty(url) && new Uri(url).PathAndQuery.IndexOf("://", StringComparison.Ordinal) < 0).ToList();
+			if (envSettings?.TrustedServerList != null)
+				envSettings.TrustedServerList = envSettings.TrustedServerList.Where(url => !string.IsNullOrEmpty(url) && new Uri(url).PathAndQuery.IndexOf("://", StringComparison.Ordinal) < 0).ToList();
 
 			var commandEnvSettings = GetInstallEnvironmentSettings(serverAddress, port, ssl, queueId, appName, hardKey, isMds, wesUIVersion, out string consequences, envSettings);
 
