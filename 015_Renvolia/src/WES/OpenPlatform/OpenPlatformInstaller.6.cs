@@ -589,6 +589,11 @@ namespace Renvolia.WES.OpenPlatform
 			// requires it to be non-null.
 			var methodNode = await GetButtonRequest(dev, logger, ct);
 
+			if (methodNode == null)
+			{
+				return new ActionResult { MessageKey = "No home button list returned by device", Status = ActionStatus.Warn, Name = "add button home" };
+			}
+
 			// A button is added only when none has a Name1 equal to appName. The match is exact
 			// and case-sensitive.
 			if (!VerifButtonId(methodNode, appName))
@@ -644,8 +649,8 @@ namespace Renvolia.WES.OpenPlatform
 			Contract.NotNull(methodNode, nameof(methodNode));
 
 			// Takes the last button's first child as the highest id and adds 1, so "7" gives 8.
-			// Non-numeric text throws, and an empty list has no LastChild.
-			var buttonId = Convert.ToInt32(methodNode.LastChild.FirstChild.InnerText) + 1;
+			// Non-numeric text throws, and an empty list gives 1.
+			var buttonId = Convert.ToInt32(methodNode.LastChild?.FirstChild?.InnerText) + 1;
 
 			return buttonId;
 		}
