@@ -706,7 +706,7 @@ namespace Renvolia.WES.OpenPlatform
 				return new ActionResult() { Status = ActionStatus.Success, Name = "CheckMdsDisabled", MessageKey = null };
 			}
 
-			bool isEnabled = request.ResultMessage?.Method.MDSSetting.Enable;
+			bool isEnabled = (bool?) request.ResultMessage?.Method.MDSSetting.Enable ?? false;
 			return new ActionResult
 			{
 				Status = isEnabled ? ActionStatus.Failure : ActionStatus.Success,
