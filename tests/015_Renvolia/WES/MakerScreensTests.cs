@@ -300,6 +300,16 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public async Task Toshiba_Panel_Logs_The_Administrator_In_With_The_Device_Password_Only()
+		{
+			// the device's password (the profile's default) logs the administrator in on the device; another is refused
+			var (status, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/AdminLogin?deviceId=tosh3", "{\"Password\":\"admin\"}");
+			Assert.True(status == HttpStatusCode.OK, status + " " + body?.ToJson());
+			(status, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/AdminLogin?deviceId=tosh3", "{\"Password\":\"guess\"}");
+			Assert.True(status == HttpStatusCode.Unauthorized, status + " " + body?.ToJson());
+		}
+
+		[Fact]
 		public async Task Konica_Minolta_3_0_Jobs_Page_Lists_The_Two_Held_Jobs_And_Releases_One_And_Deletes_The_Other_Each_Call_With_The_Nonce_Of_The_Last_Answer()
 		{
 			var (title, other) = await PrintTwo("km1", "asmith");

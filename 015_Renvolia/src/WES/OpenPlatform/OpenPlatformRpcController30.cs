@@ -168,8 +168,10 @@ namespace Renvolia.WES.OpenPlatform
 				// tied to the request.
 				_ = Task.Delay(TimeSpan.FromMilliseconds(600), this.Cancellation)
 					.ContinueWith(t => RedirectToNativeScreen(RedirectionMode.ALWAYSHOME, (OpenPlatformSessionHandler)WesSession, CancellationToken.None));
+				res = Success();
 			}
-			res = Failed(HttpStatusCode.Unauthorized, null);
+			else
+				res = Failed(HttpStatusCode.Unauthorized, null);
 			WesSession.Logger.DumpDspResponse(WesTraceLevel.RPC, res, Response);
 			return res;
 		}
@@ -270,6 +272,7 @@ namespace Renvolia.WES.OpenPlatform
 					}
 				case RedirectionMode.ALWAYSCOPY:
 				case RedirectionMode.ALWAYSSCAN:
+					redirectTo = redirection;
 					if (Sioux.IsInfo)
 					{
 						Sioux.Info($"Queue[{WesSession.QueueId}] user[{WesSession.UserToken?.Name}] sucessfully logged in, will perform redirection to {redirectTo} in 600ms");
