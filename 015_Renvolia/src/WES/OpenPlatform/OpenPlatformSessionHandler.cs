@@ -317,6 +317,10 @@ namespace Renvolia.WES.OpenPlatform
 			}
 
 			var ids = await jsDb.EnumKeysAsync(string.Format(OpenPlatformJsDbTokens.SuspendedJob, QueueId, "*"), ct);
+			if (ids == null)
+			{
+				return;
+			}
 			await Task.WhenAll(ids.Select((id) => jsDb.DeleteAsync(string.Format(OpenPlatformJsDbTokens.SuspendedJob, QueueId, id), ct)));
 		}
 
@@ -368,7 +372,7 @@ namespace Renvolia.WES.OpenPlatform
 						return true;
 
 					var msg = response.ResultMessage;
-					dynamic getWorkflowResponse = msg?.Body.getAllWorkflowResponse.WorkflowList.Workflow;
+					dynamic getWorkflowResponse = msg?.Body.getWorkflowResponse.Workflow;
 
 					// Only a missing workflow entry queues the id for removal. A workflow with
 					// another status is skipped and stays stored.
