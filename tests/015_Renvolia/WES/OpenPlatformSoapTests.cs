@@ -1,4 +1,5 @@
 using System.Xml;
+using Renvolia.WES.Models;
 using Renvolia.WES.OpenPlatform.SoapManagement;
 using Xunit;
 
@@ -26,6 +27,20 @@ namespace Renvolia.Tests.WES.OpenPlatform
 			Assert.Equal(2, items.Count);
 			Assert.Equal("DirectoryServiceList", items[0].InnerText);
 			Assert.Equal("ODCA", items[1].InnerText);
+		}
+
+		[Fact]
+		public void Quota_Setting_Charges_A_Colour_Scan_At_The_Colour_Price_And_A_Black_Scan_At_The_Black_Price()
+		{
+			var command = OpenPlatformSoapMessageBuilder.ToshibaV1.SetQuotaManagementSetting("tok-1", new WesPrice(), new WesPrice { SmallBWSimplex = 2, SmallColorSimplex = 7 });
+
+			var xml = new XmlDocument();
+			xml.LoadXml(command.SoapMessageBuilder.ToSoap11Envelope());
+			var ns = new XmlNamespaceManager(xml.NameTable);
+			ns.AddNamespace("c", NS + "/Common");
+
+			Assert.Equal("7", xml.SelectSingleNode("//c:Scan/c:ColorScan", ns)?.InnerText);
+			Assert.Equal("2", xml.SelectSingleNode("//c:Scan/c:BlackScan", ns)?.InnerText);
 		}
 	}
 }

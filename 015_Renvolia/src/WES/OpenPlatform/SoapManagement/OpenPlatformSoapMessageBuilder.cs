@@ -1456,8 +1456,8 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 			{
 				soapCommand.SoapMessageBuilder.Body
 						.BeginElement("common:Scan")
-						.WriteField("common:ColorScan", scanPrice.SmallBWSimplex)
-						.WriteField("common:BlackScan", scanPrice.SmallColorSimplex)
+						.WriteField("common:ColorScan", scanPrice.SmallColorSimplex)
+						.WriteField("common:BlackScan", scanPrice.SmallBWSimplex)
 						.EndElement("common:Scan");
 			}
 			soapCommand.SoapMessageBuilder.Body
