@@ -133,7 +133,7 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 			securitySetting.HomeDirectoryEnable = data.SecuritySetting.EnableHomeDirectory;
 			securitySetting.HomeDirectoryPrimaryServerId = data.SecuritySetting.HomeDirectory.PrimaryHomeDirectoryServerID;
 			securitySetting.HomeDirectoryServerTypeForUserAuth = Parse(data.SecuritySetting.HomeDirectory.ServerTypeForUserAuth, HomeDirectoryServerTypes.AuthenticationServer);
-			securitySetting.HomeDirectoryServerTypeForCardAuth = Parse(data.SecuritySetting.HomeDirectory.ServerTypeForUserAuth, HomeDirectoryServerTypes.AuthenticationServer);
+			securitySetting.HomeDirectoryServerTypeForCardAuth = Parse(data.SecuritySetting.HomeDirectory.ServerTypeForCardAuth, HomeDirectoryServerTypes.AuthenticationServer);
 
 			#endregion
 
