@@ -185,7 +185,7 @@ namespace Renvolia.WES.Ricoh.Controllers {
 				result = await sopDevice.DestroyShortcut(eachShortcut, this.Cancellation).ConfigureAwait(false);
 				if (result)
 				{
-					await this.Queue.Context.JsonDbQueues.DeleteAsync(this.WesSession.QueueId + ":Shortcuts:" + shortcutName, this.Cancellation).ConfigureAwait(false);
+					await this.Queue.Context.JsonDbQueues.DeleteAsync(this.WesSession.QueueId + ":Shortcuts:" + eachShortcut, this.Cancellation).ConfigureAwait(false);
 				}
 			}
 			return this.Json(new { result = result });
