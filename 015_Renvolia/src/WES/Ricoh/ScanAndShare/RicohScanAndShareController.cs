@@ -1393,7 +1393,8 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 
 			var version = GetSupportedVersion(this.Request);
 
-			bool allowColor = (this.SessionHandler.WesInstance as RicohWesInstance)?.BlockColorCopyWithAcl == false;
+			var rw = this.SessionHandler.WesInstance as RicohWesInstance;
+			bool allowColor = rw == null || !rw.QuotaEnabled || !rw.BlockColorCopyWithAcl;
 
 			var command = new List<(string jobId, JobFinishingOptions options)>();
 			string jobIds = this.Request.Params["id"];
@@ -2363,7 +2364,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			builder.WriteAttribute("check", isValid);
 			builder.WriteLine("/>", 1);
 
-			if (this.SessionHandler.WesInstance.UnblockAllAtLogin)
+			if (isValid && this.SessionHandler.WesInstance.UnblockAllAtLogin)
 			{
 				this.SessionHandler.UserToken.Code = code;
 				this.Watchdoc.LastSelectedBillingCodes.AddItem(this.SessionHandler.UserToken.Account, code);
