@@ -322,7 +322,7 @@ namespace Renvolia.WES.Ricoh.Sop
             // A null path maps to the "" key, so every device without custom images gets the
             // single "default" manager. The factory runs only when no manager exists yet for that
             // key.
-            return s_imageManagers.GetOrAdd((customPath ?? ""), (key) => new WesImagesManager(sessionHandler!.Context, AppId, "default", customPath));
+            return s_imageManagers.GetOrAdd((customPath ?? ""), (key) => new WesImagesManager(context, AppId, "default", customPath));
         }
 
         #endregion
