@@ -257,8 +257,8 @@ namespace Renvolia.WES.Samsung.XOA
                                 // For an unhandled failure, an era/error element in the response
                                 // replaces the error with one carrying the device's description
                                 // and code. A body that is not XML keeps the original error.
-                                var doc = q.Response.GetBodyAsXml();
-                                XmlNode errorNode = KTL.SelectSingleNode(doc, "era/error");
+                                var doc = q?.Response.GetBodyAsXml();
+                                XmlNode errorNode = doc != null ? KTL.SelectSingleNode(doc, "era/error") : null;
                                 if (errorNode != null)
                                 {
                                     string code = errorNode.GetTag("code", "");
@@ -526,10 +526,14 @@ namespace Renvolia.WES.Samsung.XOA
 
             // The failure is written to the settings only when both deletes failed, and the first
             // delete's error is the one recorded. That first error is still thrown below even if
-            // the old id was removed.
+            // the old id was removed, unless it was a 404.
             if (oldExc != null && exc != null)
             {
                 OnUninstallAppEnd(exc);
+            }
+            if (oldExc == null && exc != null && exc.Message == HttpStatusCode.NotFound.ToString())
+            {
+                exc = null;
             }
             // Here a logout failure becomes the thrown error when the first delete left none.
             try
