@@ -136,7 +136,7 @@ namespace Renvolia.WES.Samsung.XOA
 				case "LOG_SUBTYPE_JOB_COPY_STORE_AND_COPY":
 				case "LOG_SUBTYPE_JOB_COPY_TRANSPARENCIES":
 				case "LOG_SUBTYPE_JOB_COPY_WATERMARK":
-				case "LOG_SUBTYPE_JOB_COPY_BOOK ":
+				case "LOG_SUBTYPE_JOB_COPY_BOOK":
 				case "ADF_PRINT":
 					entry.Type = "copy";
 					hasParsed = CompleteHALForPrintedDoc(entry, job, "copy", addAccountingError);
