@@ -105,7 +105,11 @@ namespace Renvolia.Tests.WES
 			Assert.Equal(new[] { "tofolder", "tomail" }, profile.GetObject("AvailableDestinations").Keys);
 			Assert.Equal(1, profile.GetObject("AvailableSettings").GetObject("OutFileType").Get<int>("DefaultValue"));
 
+			// a device that no queue names gets the error as an answer
 			HttpStatusCode status;
+			(status, var error, _) = await m_server.Post("/dsp/WES30/Simulator/Scan/Rpc/GetScanSettings?deviceId=nosuch", "{}");
+			Assert.Equal((HttpStatusCode.InternalServerError, "ServerError"), (status, error.GetObject("error")?.Get<string>("Code")));
+
 			(status, body, _) = await m_server.Post("/dsp/WES30/Simulator/Scan/Rpc/StartScanning?deviceId=simu1", "{\"SelectedProfile\":\"Scan\",\"SelectedSettingsValues\":{},\"Destinations\":[]}", cookie, auth: body.Get<string>("Nonce"));
 			Assert.Equal(HttpStatusCode.BadRequest, status);
 			Assert.Equal(("MissingArgument", "Destination"), (body.GetObject("error").Get<string>("Reason"), body.GetObject("error").Get<string>("Param")));

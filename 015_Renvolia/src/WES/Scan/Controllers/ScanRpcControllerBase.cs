@@ -171,7 +171,7 @@ namespace Renvolia.WES.Scan.Controllers
 			DspJsonResult res = string.IsNullOrEmpty(callback) ? 
 				new DspJsonResult(data, (settings ?? this.JsonSettings), customResolver, contentType ?? response.ContentType, response.StatusCode, response.StatusDescription) : 
 				new DspJsonPResult(callback, data, (settings ?? this.JsonSettings), customResolver, contentType ?? response.ContentType, response.StatusCode, response.StatusDescription);
-			this.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res, response);
+			this.Logger?.DumpDspJsonResult(WesTraceLevel.RPC, res, response);
 			return res;
 		}
 
@@ -203,7 +203,7 @@ namespace Renvolia.WES.Scan.Controllers
 			// When backup security is on, even error replies carry a freshly generated nonce,
 			// which the client can send back in the X-WD-AUTH header.
 			return this.WesJson(
-				new { error, Nonce = (this.WesSession.IsBackupSecurityEnabled ? this.WesSession.GenerateNonceToken(this.UserToken?.Domain, this.UserToken?.Name) : null) },
+				new { error, Nonce = (this.WesSession?.IsBackupSecurityEnabled == true ? this.WesSession.GenerateNonceToken(this.UserToken?.Domain, this.UserToken?.Name) : null) },
 				callback
 			);
 		}
@@ -742,7 +742,7 @@ namespace Renvolia.WES.Scan.Controllers
 				return this.Error(WesError.InvalidSessionId("Invalid session id, please login again"), callback);
 			}
 
-			if (this.ScanHandler.ScanTicketManager == null)
+			if (this.ScanHandler?.ScanTicketManager == null)
 			{
 				if (Sioux.IsWarning)
 					Sioux.Warning($"Queue[{this.QueueId}] WesScan seems disabled on queue...");
