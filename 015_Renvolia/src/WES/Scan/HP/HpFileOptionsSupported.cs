@@ -85,7 +85,7 @@ namespace Renvolia.WES.Scan.HP
 
 				// The first five characters are dropped whatever they are: "Level12" becomes "12",
 				// then 12.
-				string substr = nodeValue.Substring(5); //this is to remove 'Level' prefix
+				string substr = nodeValue.Length >= 5 ? nodeValue.Substring(5) : string.Empty; //this is to remove 'Level' prefix
 
 				if (!int.TryParse(substr, out int value))
 				{
