@@ -47,5 +47,31 @@ namespace Renvolia.Tests.WES
 				Directory.Delete(root, true);
 			}
 		}
+
+		[Fact]
+		public void A_Scan_Left_In_The_Working_Folder_Is_Handled_Under_Its_Id_At_Start()
+		{
+			var root = Path.Combine(Path.GetTempPath(), "hotfolder-" + Guid.NewGuid().ToString("N"));
+			var working = Directory.CreateDirectory(Path.Combine(root, "work")).FullName;
+			var done = new ConcurrentQueue<(string Id, string ServerId)>();
+			var watcher = new HotFolderWatcher("S1", Directory.CreateDirectory(Path.Combine(root, "out")).FullName, true, working, 20,
+				(path, id, serverId, ct) => { done.Enqueue((id, serverId)); return Task.CompletedTask; },
+				name => (Path.GetFileNameWithoutExtension(name).Split('_')[0], Path.GetFileNameWithoutExtension(name).Split('_')[1]));
+			try
+			{
+				// as an earlier run left it, moved but not yet handled
+				File.WriteAllText(Path.Combine(working, "S1_42.bin"), "ours");
+
+				Assert.True(watcher.Start(CancellationToken.None));
+
+				Assert.True(done.TryDequeue(out var handled));
+				Assert.Equal(("42", "S1"), handled);
+			}
+			finally
+			{
+				watcher.Stop();
+				Directory.Delete(root, true);
+			}
+		}
 	}
 }

@@ -168,8 +168,8 @@ namespace Renvolia.WES.Scan.HotFolderWatcher
 			{
 				string fileName = Path.GetFileName(fileToTreat);
 				// The name must split into exactly two parts. "srv1_42.bin" gives "srv1" and
-				// "42.bin", with the extension kept in the id. "a_b_c.bin" is deleted.
-				string[] split = fileName.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
+				// "42", without the extension. "a_b_c.bin" is deleted.
+				string[] split = Path.GetFileNameWithoutExtension(fileName).Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
 				if (split.Length != 2)
 				{
 					if (Sioux.IsWarning) Sioux.Warning("Found " + fileName + " in working folder, cannot process it, cannot determin serverId and id. will delete");
