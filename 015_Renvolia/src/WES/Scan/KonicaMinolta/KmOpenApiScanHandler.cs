@@ -178,24 +178,31 @@ namespace Renvolia.WES.Scan.KonicaMinolta
 		public void TriggerScanRequest(String ticketId, StartJobRequest startJobRequest)
 		{
 			//Share
-			System.Threading.Interlocked.Exchange(ref m_lastStartScanRequest, new LastScanReq
+			var pendingReq = new LastScanReq
 			{
 				TicketId = ticketId,
 				StartJobRequest = null,
 				Pending = true //Handler is pending, when the handler ends it will write the real start job response
-			});
+			};
+			System.Threading.Interlocked.Exchange(ref m_lastStartScanRequest, pendingReq);
 
 			//Start on background a thread to get response and share it
 			TaskHelpers.Observed(System.Threading.Tasks.Task.Run(async () =>
 			{
-				var device = new KmOpenApiDevice((PrinterQueue)this.Queue, WesInstance);
-				var startJobResponse = await device.SendStartJobRequest(startJobRequest, System.Threading.CancellationToken.None);
-
-				System.Threading.Interlocked.Exchange(ref m_lastStartScanRequest, new LastScanReq
+				KmOpenApiMessage startJobResponse = null;
+				try
 				{
-					TicketId = ticketId,
-					StartJobRequest = startJobResponse
-				});
+					var device = new KmOpenApiDevice((PrinterQueue)this.Queue, WesInstance);
+					startJobResponse = await device.SendStartJobRequest(startJobRequest, System.Threading.CancellationToken.None);
+				}
+				finally
+				{
+					System.Threading.Interlocked.CompareExchange(ref m_lastStartScanRequest, new LastScanReq
+					{
+						TicketId = ticketId,
+						StartJobRequest = startJobResponse
+					}, pendingReq);
+				}
             }));
 		}
 
