@@ -66,6 +66,7 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
         public override void Stop()
         {
             this.Watcher.Stop();
+            this.ErrorWatcher?.Stop();
             base.Stop();
         }
 
