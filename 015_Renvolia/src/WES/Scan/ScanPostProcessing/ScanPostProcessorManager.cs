@@ -227,7 +227,7 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 		{
 			lock (this.m_lock)
 			{
-				return this.m_postProcessors.Select(kvp => kvp.Value);
+				return this.m_postProcessors.Select(kvp => kvp.Value).ToList();
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 		{
 			lock (this.m_lock)
 			{
-				return this.m_postProcessors.Select(kvp => kvp.Value);
+				return this.m_postProcessors.Select(kvp => kvp.Value).ToList();
 			}
 		}
 
@@ -275,6 +275,11 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 		{
 			ScanTicket ticket = await this.ScanTicketManager.GetScanTicketAsync(scanTicketId, ct);
 			WesScanHandler scanHandler = await GetScanHandler(ticket.QueueId, ct);
+			if (scanHandler == null)
+			{
+				if (Sioux.IsWarning) Sioux.Warning("no scan handler found for queue[" + ticket.QueueId + "], cannot notify end of post processing for ticket[" + scanTicketId + "]");
+				return;
+			}
 			await scanHandler.PostProcessingFinished(scanTicketId, fileId, fileContent, isError, fileName, ct);
 		}
 
