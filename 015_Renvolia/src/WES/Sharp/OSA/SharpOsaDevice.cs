@@ -666,6 +666,10 @@ namespace Renvolia.WES.Sharp.OSA
 			this.BeginRequest(builder, "CreateJob", osaPrefs, true);
 			builder.Body.WriteField("job-type", jobType).WriteField("UISessionId", sessionId);
 			OsaSoapMessage resp = await this.ExecuteOsaRequestAsync(builder, "CreateJob", false, ct);
+			if (resp == null || resp.HasFailed)
+			{
+				throw new InvalidOperationException("Device responded with " + resp?.ErrorCode + ":" + resp?.ErrorSubCode + "-" + resp?.ErrorMessage);
+			}
 			XmlNode xnJobId = resp.BodyNode.SelectSingleNode("osa:CreateJobResponse/osa:JobId", SharpOsaHelper.SharpOsaNamespace);
 			// The job identifier is the uid attribute of the returned JobId element.
 			return xnJobId.GetAttribute("uid", (string)null);
