@@ -445,7 +445,7 @@ namespace Renvolia.WES.Sharp.OSA
 		/// not exists/is not running in OSA mode, get the platform
 		/// startup list.
 		/// </summary>
-		internal static async Task<WesImagesManager> GetImagesManager(MvcControllerContext controllerContext, CancellationToken ct)
+		internal static async Task<WesImagesManager> GetImagesManager(MvcControllerContext controllerContext, string deviceId, CancellationToken ct)
 		{
 			WatchdocContext watchdoc = controllerContext.Resolver.Requires<WatchdocContext>();
 			string screenSize, resolution = controllerContext.Request.Headers["X-BC-Resolution"];
@@ -484,7 +484,6 @@ namespace Renvolia.WES.Sharp.OSA
 					break;
 			}
 
-			string deviceId = controllerContext.Request.Params["DeviceId"];
 			string deviceIp = controllerContext.Request.RemoteAddress;
 			string customPath = null;
 			var (sessionHandler, _) = await TryGetSessionHandler(watchdoc, deviceId, deviceIp, ct);
@@ -530,7 +529,7 @@ namespace Renvolia.WES.Sharp.OSA
 				deviceId = controllerContext.Request.Params["queueId"];
 			}
 
-			return GetImagesManager(controllerContext, controllerContext.Cancellation).GetAwaiter().GetResult();
+			return GetImagesManager(controllerContext, deviceId, controllerContext.Cancellation).GetAwaiter().GetResult();
 		}
 
 
