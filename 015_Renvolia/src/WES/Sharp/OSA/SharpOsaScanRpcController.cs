@@ -331,7 +331,7 @@ namespace Renvolia.WES.Sharp.OSA
 				case "application/pdf":
 					return ".pdf";
 
-				case "application/octet-strem":
+				case "application/octet-stream":
 					return ".xps";
 
 				case "application/msword":
