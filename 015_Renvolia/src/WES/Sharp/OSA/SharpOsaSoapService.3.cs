@@ -174,14 +174,15 @@ namespace Renvolia.WES.Sharp.OSA
                                 // destination address the ticket is not completed. Accounting
                                 // above has already run.
                                 if (string.IsNullOrEmpty(jobDestinationAddress)) break;
-                                // The Uri constructor throws on a relative or malformed address.
-                                var jobDestUri = new Uri(jobDestinationAddress);
+                                // A relative or malformed address also leaves the ticket not completed.
+                                if (!Uri.TryCreate(jobDestinationAddress, UriKind.Absolute, out Uri jobDestUri)) break;
                                 string[] jobTag = jobDestUri.AbsolutePath.Split(new [] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                                 // The ticket id is taken from the fourth non-empty path segment of
                                 // the destination address. For example "/a/b/c/T42/x" splits to
                                 // [a, b, c, T42, x] and gives "T42". The path must have at least
                                 // four segments. jobId is replaced here, so marking and closing
                                 // below use the ticket id rather than the MFP job id.
+                                if (jobTag.Length < 4) break;
                                 jobId = jobTag[3];
                                 //check if ticket exists
                                 wesScanTicket = await OsaSession.WesScanHandler.ScanTicketManager.GetScanTicketAsync(jobId, Cancellation);
@@ -192,7 +193,7 @@ namespace Renvolia.WES.Sharp.OSA
                             // used to close the job.
                             if (wesScanTicket != null)
                             {
-                                OsaPreferences osaPrefs = await OsaSession.OsaJsonDb.GetOsaPrefs(Cancellation);
+                                OsaPreferences osaPrefs = await (OsaSession.OsaJsonDb?.GetOsaPrefs(Cancellation) ?? Task.FromResult<OsaPreferences>(null));
                                 await OsaSession.WesScanHandler.MarkTicketAsComplete(jobId, Cancellation);
                                 //Mark display zone free
                                 if (osaPrefs != null)
