@@ -78,9 +78,6 @@ namespace Renvolia.WES.Sharp.OSA
 			// analyze user state : if a job is pending for printing, the session may have been already loaded
 			if(OsaSession.IsUserConnected)
 			{
-				// The existing session is ended whether or not override is allowed, so on refusal
-				// the device is left with no session at all.
-				await OsaSession.EndCurrentSessionAsync(this.Cancellation).ConfigureAwait(false);
 				if(!OsaSession.WesInstance.OverrideAuthentication)
 				{
 					if(Sioux.IsError)
@@ -98,6 +95,9 @@ namespace Renvolia.WES.Sharp.OSA
 					this.WriteEmptyResponse();
 					return this.Soap();
 				}
+				// The existing session is ended only when override is allowed, so on refusal
+				// the current user stays connected.
+				await OsaSession.EndCurrentSessionAsync(this.Cancellation).ConfigureAwait(false);
 				// With override enabled, the new user is logged in. This flag makes every later
 				// failure path check the enable-device state.
 				userAlreadyConnected = true;
@@ -264,7 +264,7 @@ namespace Renvolia.WES.Sharp.OSA
 							if(OsaSession.WesInstance.OsaApp)
 							{
 								await OsaSession.OsaDevice.EnableDeviceAsync(OsaSession.UserToken!, OsaSession.UserRights!, sessionId.Value, osaPrefs, this.Cancellation).ConfigureAwait(false);
-								await OsaSession.OsaDevice.ShowAppScreenAsync("OSA_APPLICATION_" + OsaSession.Queue!.ConfigNode.GetInt("netpod/sharp/osa/osa-application-number", 1), osaPrefs, this.Cancellation).ConfigureAwait(false);
+								await OsaSession.OsaDevice.ShowDefaultScreenAsync("SHARP_OSA", osaPrefs, this.Cancellation, "OSA_APPLICATION_" + OsaSession.Queue!.ConfigNode.GetInt("netpod/sharp/osa/osa-application-number", 1)).ConfigureAwait(false);
 							}
 							else
 							{
