@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Web.UI;
+using NodaTime;
 using Renvolia.Authentication;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
@@ -99,8 +100,9 @@ namespace Renvolia.WES.Simulator30.Controllers
 		}
 
 		/// <summary>
-		/// Login holds only when the cookie is present, its hash checks out, and the decrypted
-		/// domain and name both equal the token's. A null token always fails.
+		/// Login holds only when the cookie is present, its hash checks out, the nonce is no older
+		/// than SESSION_VALIDITY, and the decrypted domain and name both equal the token's. A null
+		/// token always fails.
 		/// </summary>
 		internal override Task<bool> CheckLogin(DspWebRequest req, Token token)
 		{
@@ -111,6 +113,9 @@ namespace Renvolia.WES.Simulator30.Controllers
 			var (domain, name, validity, isHashValid) = WesSession.DecryptNonceToken(nonce);
 
 			if (!isHashValid)
+				return Task.FromResult(false);
+
+			if (SystemClock.Instance.GetCurrentInstant() - validity > SESSION_VALIDITY)
 				return Task.FromResult(false);
 
 			if (token != null)
