@@ -361,8 +361,8 @@ namespace Renvolia.WES
 
 		public Task<UnblockingReport> EditPayAndUnblock(List<(string jobId, JobFinishingOptions finishingOptions)> allJobs, bool applySuggestions, CancellationToken ct, Authentication.Token userToken = null, bool ignoreColorRights = false, string culture = null)
 		{
-			// Uses the session's own token and rights together with the device SortKey.
-			return this.PullPrint.EditPayAndUnblock(this.Queue, this.UserToken, this.UserRights, allJobs, applySuggestions, ct, this.SortKey, ignoreColorRights, culture ?? GuessCulture());
+			// Uses the supplied token (or the session's own) and the session rights together with the device SortKey.
+			return this.PullPrint.EditPayAndUnblock(this.Queue, userToken ?? this.UserToken, this.UserRights, allJobs, applySuggestions, ct, this.SortKey, ignoreColorRights, culture ?? GuessCulture());
 		}
 
 		public Task<DspResult> Preview(string rawJobId, string jobKey, int page, CancellationToken ct, string mimeType = null, string quality = null, string purpose = null, int w = 0, int h = 0, string orientation = null, string filters = null)
