@@ -99,6 +99,11 @@ namespace Renvolia.WES
 			}
 		}
 
+		public override Task EndCurrentSessionAsync(CancellationToken ct)
+		{
+			return this.EndCurrentSession(ct);
+		}
+
 		#endregion
 	}
 }
