@@ -176,7 +176,6 @@ namespace Renvolia.WES
 			catch (XmlException)
 			{
 				sb.AppendLine(result.Text);
-				throw;
 			}
 			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
@@ -211,7 +210,6 @@ namespace Renvolia.WES
 			{
 				sb.AppendLine(response.SoapHeader);
 				sb.AppendLine(response.SoapEnvelope);
-				throw;
 			}
 			Logger.Trace((SiouxLevel)level, sb.ToString());
 		}
