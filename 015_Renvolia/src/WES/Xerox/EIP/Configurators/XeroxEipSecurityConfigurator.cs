@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Security;
 using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
@@ -54,6 +55,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 		{
 			// Without a queue id there is no per-device logger; the clients and SendRequest then
 			// run with a null logger.
+			m_clock = SystemClock.Instance;
 			m_logger = !String.IsNullOrEmpty(queueId) ? new WesLogger(context, queueId, WesTraceLevel.All, null, m_clock) : null;
 			this.DeviceHost = host;
 			m_timeout = TimeSpan.FromSeconds(10);
@@ -74,17 +76,15 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			};
 			m_securitySoapClient.WithLogging(m_logger, WesTraceLevel.API);
 
-			// The UI client keeps its default protocol version, and its filter uses the Soap11
-			// default of AddHeadersToMessage.
+			// The UI client keeps its default protocol version, and its filter serializes the
+			// credentials for the client's current protocol version.
 			m_uiSoapClient = new DspSoapClient(baseUrl, "/webservices/XConfig-UI/01", secureProtocols)
 			{
 				IncludeWsaHeaders = true,
-				MessageFilter = (message) => AddHeadersToMessage(message)
+				MessageFilter = (message) => AddHeadersToMessage(message, m_uiSoapClient.ProtocolVersion)
 			};
 			m_uiSoapClient.WithLogging(m_logger, WesTraceLevel.API);
 
-
-			m_clock = SystemClock.Instance;
 
 			return;
 		}
@@ -127,13 +127,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			var v = new SoapMessageBuilder();
 
 			v.Body.Write($"<ns:CreateSelfSignedCertificateRequest xmlns:ns=\"{XrxSecurityConfig}\">");
-			v.Body.Write("<ns:CountryCode>").Write(countryCode).Write("</ns:CountryCode>");
+			v.Body.Write("<ns:CountryCode>").Write(SecurityElement.Escape(countryCode)).Write("</ns:CountryCode>");
 			v.Body.Write("<ns:DaysOfValidity>").Write(daysOfValidity.ToString()).Write("</ns:DaysOfValidity>");
-			v.Body.Write("<ns:StateName>").Write(stateName).Write("</ns:StateName>");
-			v.Body.Write("<ns:LocationName>").Write(locationName).Write("</ns:LocationName>");
-			v.Body.Write("<ns:OrganizationName>").Write(organisationName).Write("</ns:OrganizationName>");
-			v.Body.Write("<ns:OrganizationUnit>").Write(organisationUnit).Write("</ns:OrganizationUnit>");
-			v.Body.Write("<ns:EmailAddress>").Write(emailAddress).Write("</ns:EmailAddress></ns:CreateSelfSignedCertificateRequest>");
+			v.Body.Write("<ns:StateName>").Write(SecurityElement.Escape(stateName)).Write("</ns:StateName>");
+			v.Body.Write("<ns:LocationName>").Write(SecurityElement.Escape(locationName)).Write("</ns:LocationName>");
+			v.Body.Write("<ns:OrganizationName>").Write(SecurityElement.Escape(organisationName)).Write("</ns:OrganizationName>");
+			v.Body.Write("<ns:OrganizationUnit>").Write(SecurityElement.Escape(organisationUnit)).Write("</ns:OrganizationUnit>");
+			v.Body.Write("<ns:EmailAddress>").Write(SecurityElement.Escape(emailAddress)).Write("</ns:EmailAddress></ns:CreateSelfSignedCertificateRequest>");
 
 			var response = await m_securitySoapClient.SendAsync(v, ct).ConfigureAwait(false);
 
@@ -229,7 +229,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			var v = SoapMessageBuilder.Create("<SetSSLStatusRequest xmlns=\"http://xml.namespaces.xerox.com/enterprise/XConfig-Security/1\"><ProvidedData>" + enable.ToString().ToLowerInvariant() + "</ProvidedData></SetSSLStatusRequest>");
 
 			/// Required by some device
-			v.SoapAction = "http://xml.namespaces.xerox.com/enterprise/XConfig-Security/1/SetSSLStatusRequest";
+			v.SoapAction = "http://xml.namespaces.xerox.com/enterprise/XConfig-Security/1/SetSSLStatus";
 
 			// The response content is not read; any non-failed reply other than 503 counts as
 			// success.
@@ -338,13 +338,22 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			//</SetPathwayDefaultApplicationRequest>
 
 
+			var previousVersion = m_uiSoapClient.ProtocolVersion;
 			m_uiSoapClient.ProtocolVersion = SoapProtocolVersion.Soap12;
 
-			// The protocol switch just above changes the shared UI client, so EnumeratePathways
-			// and SetDefaultPathway calls made after this one also go out as SOAP 1.2.
+			// The protocol switch just above applies to this request only; the shared UI client
+			// gets its previous version back once the request completes.
 			v.SoapAction = "http://xml.namespaces.xerox.com/enterprise/XConfig-UI/1/SetPathwayDefaultApplication";
 
-			var response = await m_uiSoapClient.SendAsync(v, ct).ConfigureAwait(false);
+			DspSoapMessage response;
+			try
+			{
+				response = await m_uiSoapClient.SendAsync(v, ct).ConfigureAwait(false);
+			}
+			finally
+			{
+				m_uiSoapClient.ProtocolVersion = previousVersion;
+			}
 
 			//
 			// Sample response:
