@@ -514,7 +514,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					reports.Add(report);
 				}
 			}
-			if (this.WesInstance.AuthByWatchdoc)
+			if (authByWd)
 			{
 				report = new WesTaskReport
 				{
