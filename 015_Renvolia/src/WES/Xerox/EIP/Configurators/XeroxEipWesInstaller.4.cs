@@ -90,13 +90,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			var reports = new List<WesTaskReport>();
 			var actionReport = new WesActionReport {Action = WesActionType.Uninstall, QueueId = this.QueueId, Reports = reports};
 
-			// The no-auth branch returns before the model lookup and without setting IsSuccess on
-			// the action report.
+			// The no-auth branch returns before the model lookup.
 			if (this.IsNoAuth)
 			{
 				//if it is a noauth push device , just remove push print button
-				await this.RemovePullPrintButton(reports, ct);
-				this.OnInstallAppEnd(reports);
+				actionReport.IsSuccess = await this.RemovePullPrintButton(reports, ct);
+				this.OnUninstallAppEnd(reports);
 				return actionReport; 
 			}
 			else
