@@ -66,6 +66,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			{
 				bool pushPullSuccess = await PushPullPrintButton(reports, ct).ConfigureAwait(false);
 				this.OnInstallAppEnd(reports);
+				r.IsSuccess = pushPullSuccess;
 				return r;
 			}
 
