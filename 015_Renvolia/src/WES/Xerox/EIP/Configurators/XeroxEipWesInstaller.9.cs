@@ -101,6 +101,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						r.Subreports.Add(await casConf.ConfigureLogonScrAsync(authPrompt, authTitle, ct));
 
 						// A single failed subreport makes the whole XSA report fail.
+						r.IsSuccess = true;
 						foreach (var sub in r.Subreports)
 						{
 							r.IsSuccess &= sub.IsSuccess;
