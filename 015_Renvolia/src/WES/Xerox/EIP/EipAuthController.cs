@@ -326,7 +326,7 @@ namespace Renvolia.WES.Xerox.EIP
 			string lastFieldId = this.SoapRequest.Method.LastFieldID;
 			string lastFieldValue = this.SoapRequest.Method.LastFieldValue;
 
-			if (Sioux.IsProfile) Sioux.Profile("Last field id for EIP Device " + this.QueueId + ": " + lastFieldId + ", last field value : " + lastFieldValue);
+			if (Sioux.IsProfile) Sioux.Profile("Last field id for EIP Device " + this.QueueId + ": " + lastFieldId);
 
 			if (string.IsNullOrEmpty(lastFieldId))
 			{
@@ -920,7 +920,7 @@ namespace Renvolia.WES.Xerox.EIP
 			{
 				if (!this.EipSession.SelfReg(authPayload.LastCardNumber!, lastFieldValue, out aliasedUser, out aliasDir))
 				{
-					if (Sioux.IsError) Sioux.Error("Failed to selfReg cardId=" + authPayload.LastCardNumber + " with puk code " + lastFieldValue);
+					if (Sioux.IsError) Sioux.Error("Failed to selfReg cardId=" + authPayload.LastCardNumber + " with puk code");
 					await this.EipSession.SetAuthPayloadAsync(null, this.Cancellation);
 					return this.AbortException(this.Wml.GetMessageRaw("xerox/login/error/selfreg_failed"), "SelfRegFailed");
 				}
@@ -1009,7 +1009,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 			if (string.IsNullOrEmpty(aliasedUser))
 			{
-				if (Sioux.IsError) Sioux.Error("Failed to selfReg cardId=" + authPayload.LastCardNumber + " with puk code " + lastFieldValue + ", aliasedUser is null");
+				if (Sioux.IsError) Sioux.Error("Failed to selfReg cardId=" + authPayload.LastCardNumber + " with puk code, aliasedUser is null");
 				await this.EipSession.SetAuthPayloadAsync(null, this.Cancellation);
 				return this.AbortException(this.Wml.GetMessageRaw("xerox/login/error/selfreg_failed"), "SelfRegFailed");
 			}
