@@ -103,6 +103,8 @@ namespace Renvolia.WES.Xerox.EIP
 					ServerFax = true,
 					ScanToUsb = true,
 					MediaPrint = true,
+					ScanTo = true,
+					PrintFrom = true,
 					Device = true
 				};
 			}
