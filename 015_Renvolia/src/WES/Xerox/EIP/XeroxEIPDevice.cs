@@ -365,6 +365,7 @@ namespace Renvolia.WES.Xerox.EIP
 			builder.SoapAction = "http://xml.namespaces.xerox.com/enterprise/CUIRegistration/1/GetRegistration";
 
 			var msg = await SendRequest(m_soapRegClient, builder, "GetRegistrationRequest", ct);
+			if (msg == null) return null;
 			// A not-found fault maps to null. Any other response must carry an entry node, or a
 			// ProtocolViolationException is raised.
 			if (msg.IsSoapFault && msg.ResultFault?.Detail.RegistrationNotFoundException != null)
@@ -459,7 +460,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 			// The new checksum must be present in the response. A later update or delete of this
 			// registration needs it.
-			string checksumResult = msg.GetString("reg:Checksum", null, NS);
+			string checksumResult = msg?.GetString("reg:Checksum", null, NS);
 			if (string.IsNullOrEmpty(checksumResult))
 			{
 				throw new ProtocolViolationException("Did not receive a valid checksum after service '" + name + "' registration");
@@ -501,7 +502,7 @@ namespace Renvolia.WES.Xerox.EIP
 			builder.Body.Write("</reg:UpdateRegistrationRequest>");
 
 			var msg = await SendRequest(m_soapRegClient, builder, "UpdateRegistrationRequest", ct);
-			var checksumResult = msg.GetString("reg:Checksum", null, NS);
+			var checksumResult = msg?.GetString("reg:Checksum", null, NS);
 			if (string.IsNullOrEmpty(checksumResult))
 			{
 				throw new ProtocolViolationException("Did not receive a valid checksum after service '" + name + "' update");
@@ -1699,7 +1700,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 			// The job list is expected in a multipart response. Anything else returns null rather
 			// than an empty list.
-			if (!msg.IsMultipart) return null;
+			if (msg == null || !msg.IsMultipart) return null;
 
 			//Xerox is not always strict using xml
 			var ns = new XmlNamespaceManager(new NameTable());
@@ -1777,7 +1778,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 			var msg = await SendRequest(m_soapJobManagement, builder, "CancelJobSecureRequest", ct);
 			// Success means the response is not a SOAP fault. The HTTP status is not checked.
-			return !msg.IsSoapFault;
+			return msg != null && !msg.IsSoapFault;
 		}
 
 		/// <summary>
