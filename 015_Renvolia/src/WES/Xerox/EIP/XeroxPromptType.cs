@@ -99,6 +99,7 @@ namespace Renvolia.WES.Xerox.EIP
 				if (!this.IsValid) throw new InvalidOperationException("XeroxPromptType is not valid");
 				if (!this.m_promptGenerated)
 				{
+					this.m_prompt = new SoapMessageBuilder();
 					var xml = this.m_prompt.Body;
 					xml.Write("<Prompt>");
 					xml.Write("<WindowTitle>").Write(this.WindowTitle).Write("</WindowTitle>");
@@ -243,6 +244,7 @@ namespace Renvolia.WES.Xerox.EIP
 				if (!this.IsValid) throw new InvalidOperationException("XeroxNumericPromptType is not valid");
 				if (!this.m_promptGenerated)
 				{
+					this.m_prompt = new SoapMessageBuilder();
 					var xml = this.m_prompt.Body;
 					xml.Write("<NumericPrompt>");
 					xml.Write("<WindowTitle>").Write(this.WindowTitle).Write("</WindowTitle>");
@@ -380,6 +382,7 @@ namespace Renvolia.WES.Xerox.EIP
 				if (!this.IsValid) throw new InvalidOperationException("XeroxAccessAllowedType Object is not valid");
 				if (!this.m_contentGenerated)
 				{
+					this.m_content = new SoapMessageBuilder();
 					var xml = this.m_content.Body;
 					xml.Write("<AccessAllowed>");
 					xml.Write("<NetworkUserName>").Write(this.NetworkUserName).Write("</NetworkUserName>"); // required
