@@ -35,6 +35,12 @@ namespace Renvolia.Tests.WES.Xerox
 			// settings left unset are not sent
 			Assert.Null(doc.SelectSingleNode("//j:Input/j:OriginalType", ns));
 			Assert.Null(doc.SelectSingleNode("//j:ManualValue/j:DocumentSecurity", ns));
+			Assert.Null(doc.SelectSingleNode("//j:InputEdgeErase/j:Side1", ns));
+
+			// an edge erase the user chose is sent for both sides
+			settings["EdgeEraseTop"] = 5;
+			ns = Read(XeroxScanSettings.ToScanJobTicket(settings).Serialize("ScanJobTicket"), out doc);
+			Assert.Equal("5", doc.SelectSingleNode("//j:Input/j:LayoutAdjustment/j:InputEdgeErase/j:Side2/j:ManualValue/j:Top", ns).InnerText);
 
 			// an AltaLink device takes the resolution with the output
 			ns = Read(XeroxScanSettings.ToScanJobTicketAlta(settings).Serialize("ScanJobTicket"), out doc);

@@ -233,6 +233,7 @@ namespace Renvolia.WES.Xerox.Scan.Models
 				.WriteFieldMaybe(nameof(this.InputOrientation), this.InputOrientation?.ToString());
 
 			this.InputMediaSize?.SerializeTo(builder, nameof(this.InputMediaSize));
+			this.InputEdgeErase?.SerializeTo(builder, nameof(this.InputEdgeErase));
 
 			builder.EndElement(tagName);
 		}
@@ -296,7 +297,8 @@ namespace Renvolia.WES.Xerox.Scan.Models
 
 		public void SerializeTo(CrystalXmlBuilder builder, string tagName = nameof(InputEdgeErase))
 		{
-			if (this.SideEdgeEraseUnits == null && this.ManualValue == null) return;
+			// ManualValue is always built, so a side is left out when none of its edges is set.
+			if (this.SideEdgeEraseUnits == null && this.ManualValue?.Top == null && this.ManualValue?.Bottom == null && this.ManualValue?.Left == null && this.ManualValue?.Right == null) return;
 			builder.BeginElement(tagName)
 				.WriteFieldMaybe(nameof(this.SideEdgeEraseUnits), this.SideEdgeEraseUnits?.ToString());
 
