@@ -31,7 +31,7 @@ namespace Renvolia.WES.eSF.Controllers
 		{
 			EnsureUserSessionIsValid();
 			bool needTruncate = false;
-			var deviceType = (LexmarkDeviceType) WesSession.Queue.ConfigNode.GetEnum<LexmarkDeviceType>("netpode/wes/dev-type", LexmarkDeviceType.Unknown);
+			var deviceType = (LexmarkDeviceType) WesSession.Queue.ConfigNode.GetEnum<LexmarkDeviceType>("netpod/wes/dev-type", LexmarkDeviceType.Unknown);
 
 			// Titles are shortened only for devices configured as SDK2 or with no device type set.
 			// Other types get the full titles.
