@@ -9,6 +9,7 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common
 	public sealed class CddPageRange
 	{
 		/// <summary>The intervals of pages that should be printed by default.</summary>
+		[JsonProperty("default")]
 		public CddPageRangeInterval[] Default { get; set; }
 
 		/// <summary>Creates a page range capability with the given default intervals.</summary>
