@@ -150,17 +150,17 @@ namespace Renvolia.Watchdoc.Archiving.Local
 
 		public string QueueId
 		{
-			get{ return this.m_metas.QueueId; }
+			get{ return this.m_metas?.QueueId; }
 		}
 
 		public string QueueName
 		{
-			get{ return this.m_metas.QueueName; }
+			get{ return this.m_metas?.QueueName; }
 		}
 
 		public string QueueDriver
 		{
-			get{ return this.m_metas.QueueDriver; }
+			get{ return this.m_metas?.QueueDriver; }
 		}
 
 		public string Title
@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 
 		public override string ToString()
 		{
-			return string.Format("Archive[#{0},{1}p,{2},{3},{4}]", this.m_id, this.m_metas.Pages, this.m_metas.Owner, this.m_metas.Created, this.m_path);
+			return string.Format("Archive[#{0},{1}p,{2},{3},{4}]", this.m_id, this.m_metas?.Pages, this.m_metas?.Owner, this.m_metas?.Created, this.m_path);
 		}
 
 		// Fields
