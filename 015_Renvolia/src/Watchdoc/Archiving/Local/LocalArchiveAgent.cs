@@ -821,7 +821,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 		#region Disk Scanner / Index
 
 		/// <summary>
-		/// The cache is checked first. Otherwise only the top level of BasePath is searched, and a
+		/// The cache is checked first. Otherwise BasePath and all its subfolders are searched, and a
 		/// hit is cached and queued for scanning.
 		/// </summary>
 		private string FindArchivePath(string uid)
@@ -853,7 +853,7 @@ namespace Renvolia.Watchdoc.Archiving.Local
 			var root = new DirectoryInfo(path);
 			if (!root.Exists) return null;
 
-			var dirs = root.GetFileSystemInfos(uid + ".xml");
+			var dirs = root.GetFileSystemInfos(uid + ".xml", SearchOption.AllDirectories);
 			if (dirs.Length == 0) return null;
 			if (dirs.Length == 1)
 			{
