@@ -362,7 +362,7 @@ namespace Renvolia.Watchdoc.Authentication
 				throw new InvalidOperationException("Cannot create local data for inexistant local directory '" + item.Id + "' ! Configuration may be inconsistent");
 			}
 
-			var path = ReplicableRepositoryFile.ComputeSlaveRepositoryPath(dir.Id, dir.AuthorityId);
+			var path = PathEnv.ExpandPath(ReplicableRepositoryFile.ComputeSlaveRepositoryPath(dir.Id, dir.AuthorityId));
 			bool repoIsLoaded = File.Exists(path);
 
 			// copier le nouveau repository
