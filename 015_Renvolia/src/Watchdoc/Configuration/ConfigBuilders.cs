@@ -829,7 +829,7 @@ namespace Renvolia.Watchdoc.Configuration
 					Name = name,
 					Type = type,
 					Description = desc,
-					ItemGlobal = true,
+					ItemGlobal = global,
 					ItemGuid = !string.IsNullOrEmpty(guid) ? guid : PrinterQueueGroup.CreateNewGuidFromGroupId(id),
 				};
 				return builder;
