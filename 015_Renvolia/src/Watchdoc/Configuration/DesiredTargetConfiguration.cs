@@ -278,6 +278,7 @@ namespace Renvolia.Watchdoc.Configuration
 			this.Directories = config.Directories;
 			this.DataSources = config.DataSources;
 			this.Acl = config.Acl;
+			this.Checkout = config.Checkout;
 			this.Preview = config.Preview;
 			this.Notifications = config.Notifications;
 			this.Statistics = config.Statistics;
