@@ -64,7 +64,7 @@ namespace Renvolia.Watchdoc.Configuration
 
     }
 
-    public sealed class GenericDeviceLockingSectionBuilder : DeviceSectionBuilder<GenericDeviceLockingSectionBuilder>
+    public sealed class GenericDeviceLockingSectionBuilder : DeviceLockingSectionBuilder<GenericDeviceLockingSectionBuilder>
     {
         protected override void AppendXmlCore(CrystalXmlBuilder builder)
         {
