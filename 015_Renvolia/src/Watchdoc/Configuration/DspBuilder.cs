@@ -137,13 +137,14 @@ namespace Renvolia.Watchdoc.Configuration
 
 		public void AppendXml(CrystalXmlBuilder builder)
 		{
-			// Sections are written inside 'dsp' in the order web, ipp, ldap. A null section is
+			// Sections are written inside 'dsp' in the order web, ipp, ldap, tcpconv. A null section is
 			// left out.
 			builder.WriteComment("DSP Server");
 			builder.BeginElement(TypeName);
 			this.Web?.AppendXml(builder);
 			this.Ipp?.AppendXml(builder);
 			this.Ldap?.AppendXml(builder);
+			this.TcpConv?.AppendXml(builder);
 			builder.EndElement(TypeName);
 		}
 	}
