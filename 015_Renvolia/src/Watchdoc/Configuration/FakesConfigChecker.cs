@@ -36,13 +36,17 @@ namespace Renvolia.Watchdoc.Configuration
 		/// </summary>
 		public static bool NodesAreEquivalent(XmlNode nodeA, XmlNode nodeB, bool countMustMatch = false)
 		{
+			if (countMustMatch && nodeA.ChildNodes.AsElements().Count() != nodeB.ChildNodes.AsElements().Count())
+			{
+				return false;
+			}
 			foreach (XmlNode childA in nodeA.ChildNodes)
 			{
 				var type = childA.NodeType;
 				if (type == XmlNodeType.Element)
 				{
 					var childB = nodeB.SelectSingleNode("./" + childA.Name);
-					if (false == NodesAreEquivalent(childA, childB))
+					if (childB == null || false == NodesAreEquivalent(childA, childB, countMustMatch))
 					{
 						return false;
 					}
