@@ -37,6 +37,7 @@ namespace Renvolia.Watchdoc.Configuration
 		public PasswordEncryptionSectionBuilder Enable(bool enabled = true, PasswordEncryptionAlgorithm algorithm = PasswordEncryptionAlgorithm.aes)
 		{
 			this.Enabled = enabled;
+			this.Algorithm = algorithm;
 			return this;
 		}
 
