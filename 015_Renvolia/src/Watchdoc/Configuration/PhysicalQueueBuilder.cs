@@ -369,6 +369,10 @@ namespace Renvolia.Watchdoc.Configuration
 			if (this.Config == null)
 			{
 				this.Config = SpoolingQueueConfig.LPR(id, printerAddress, queueName);
+				if (port.HasValue)
+				{
+					this.Config.SpecificConfigs[SendSpoolProtocol.Lpr] = new LprConfig() { QueueName = queueName, Port = port };
+				}
 			}
 			else
 			{
@@ -382,6 +386,10 @@ namespace Renvolia.Watchdoc.Configuration
 			if (this.Config == null)
 			{
 				this.Config = SpoolingQueueConfig.Raw(id, printerAddress);
+				if (port.HasValue)
+				{
+					this.Config.SpecificConfigs[SendSpoolProtocol.Raw] = new RawConfig() { Port = port };
+				}
 			}
 			else
 			{
