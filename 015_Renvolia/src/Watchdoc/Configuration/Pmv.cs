@@ -87,8 +87,8 @@ namespace Renvolia.Watchdoc.Configuration
 			{
 				yield return $"{nameof(ItemVersion)}:negative";
 			}
-			// A code with MasterEnabled set to true may not also carry a Groups section.
-			if (this.MasterEnabled == true && this.Groups != null)
+			// A code with MasterEnabled set to false may not also carry a Groups section.
+			if (this.MasterEnabled == false && this.Groups != null)
 			{
 				yield return $"{nameof(Groups)}:shouldbedisabled";
 			}
