@@ -6,7 +6,7 @@ namespace Renvolia.Watchdoc.Configuration
 	using Renvolia.Serialization.Xml;
 
 	/// <summary>Builder for a Brother device cluster</summary>
-	public sealed class WesBrotherBuilder : WesInstanceBuilder<WesXeroxEIPBuilder>
+	public sealed class WesBrotherBuilder : WesInstanceBuilder<WesBrotherBuilder>
 	{
 		public override string Type => "WesBrother";
 
