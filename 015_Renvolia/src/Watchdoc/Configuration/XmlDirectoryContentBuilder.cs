@@ -91,7 +91,7 @@ namespace Renvolia.Watchdoc.Configuration
 				{
 					// Dictionary.Add throws ArgumentException when two group nodes share an id, so
 					// a document with duplicate ids cannot be loaded.
-					this.MapGroups.Add(id, new GroupBuilder(node));
+					this.MapGroups.Add(id.ToLowerInvariant(), new GroupBuilder(node));
 				}
 			}
 
@@ -103,7 +103,7 @@ namespace Renvolia.Watchdoc.Configuration
 				var id = node.GetAttribute("id");
 				if (!string.IsNullOrEmpty(id))
 				{
-					this.MapUsers.Add(id, new UserBuilder(node));
+					this.MapUsers.Add(id.ToLowerInvariant(), new UserBuilder(node));
 				}
 			}
 
