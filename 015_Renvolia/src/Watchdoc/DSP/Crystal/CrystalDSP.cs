@@ -584,6 +584,11 @@ namespace Renvolia.Watchdoc.DSP.Crystal
 		{
 			try
 			{
+				var token=this.Crystal.CheckSecurityIsAdmin(session_id, CrystalProducts.TAKEAWAY);
+				if (Sioux.IsInfo)
+				{
+					Sioux.Info($"CrystalDSP.KmOpenAPIProcessLogFile({queue_id}) by {token}");
+				}
 				var queue = this.Context.GetQueue(queue_id, false);
 				if (queue == null)
 				{
