@@ -362,6 +362,19 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				);
 			}
 
+			foreach (var sd in servers)
+			{
+				if ((serverFields & ServerFields.Endpoints) == 0)
+				{
+					sd.Endpoints = null;
+				}
+				if ((serverFields & ServerFields.Metadata) == 0)
+				{
+					sd.Name = null;
+					sd.ProductVersion = null;
+				}
+			}
+
 			#endregion
 
 			// A fresh GUID per call, so two maps never share an Etag even when their contents are
