@@ -113,6 +113,12 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						return this.Unauthorized();
 					}
 
+					if (!string.Equals(userRefreshToken.DeviceId, deviceRefreshToken.DeviceId, StringComparison.Ordinal))
+					{
+						if (PrintApiController10.Sioux.IsWarning) PrintApiController10.Sioux.Warning($"Refresh Token of user '{userRefreshToken.UserId}' was issued for device {userRefreshToken.DeviceId} but presented by device {deviceRefreshToken.DeviceId} at {this.Request.RemoteAddress}");
+						return this.Unauthorized();
+					}
+
 					Token.ParseAccount(userRefreshToken.UserId, out var domain, out var account);
 
 					token = Token.Create();
