@@ -148,7 +148,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					}
 
 					// If this is a PullPrintQueue, Sources may not contains the Queue id => so we have to add all the local jobs for the target Queue
-					if (targetQueue?.Type != QueueType.Proxy && targetQueue != null)
+					if (targetQueue?.Type != QueueType.Proxy && targetQueue != null && already.Add(targetQueue.Id))
 					{
 						var queue = targetQueue;
 						var queues = new List<Job>();
