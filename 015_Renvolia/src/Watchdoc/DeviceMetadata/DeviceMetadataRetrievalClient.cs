@@ -3,6 +3,7 @@ namespace Renvolia.Watchdoc.DeviceMetadata
 	using System;
 	using System.IO;
 	using System.Net;
+	using System.Security;
 	using System.Text;
 	using System.Threading;
 	using System.Threading.Tasks;
@@ -93,7 +94,7 @@ namespace Renvolia.Watchdoc.DeviceMetadata
 			int i = deviceId.IndexOf('\\');
 			string shortDeviceId = i < 0 ? deviceId : deviceId.Substring(i + 1);
 
-			string soapSoapMessage = string.Format(@"<?xml version=""1.0"" encoding=""UTF-16""?><s:Envelope xmlns:s=""http://schemas.xmlsoap.org/soap/envelope/""><s:Header><h:cd xmlns:h=""http://schemas.microsoft.com/windowsmetadata/services/2007/09/18/dms""><h:cv>6.1.7600</h:cv><h:cc>USA</h:cc></h:cd></s:Header><s:Body><DeviceMetadataBatchRequest xmlns=""http://schemas.microsoft.com/windowsmetadata/services/2007/09/18/dms""><LocList><loc>en-us</loc><loc>en</loc></LocList><MIDRequests></MIDRequests><HWIDRequests><gdmdhwid><rid>{0}</rid><hwids><hwid>DOID:{1}</hwid><hwid>DOID:{2}</hwid><hwid>DOID:AnyDevice</hwid></hwids></gdmdhwid></HWIDRequests></DeviceMetadataBatchRequest></s:Body></s:Envelope>", requestId, deviceId, shortDeviceId);
+			string soapSoapMessage = string.Format(@"<?xml version=""1.0"" encoding=""UTF-16""?><s:Envelope xmlns:s=""http://schemas.xmlsoap.org/soap/envelope/""><s:Header><h:cd xmlns:h=""http://schemas.microsoft.com/windowsmetadata/services/2007/09/18/dms""><h:cv>6.1.7600</h:cv><h:cc>USA</h:cc></h:cd></s:Header><s:Body><DeviceMetadataBatchRequest xmlns=""http://schemas.microsoft.com/windowsmetadata/services/2007/09/18/dms""><LocList><loc>en-us</loc><loc>en</loc></LocList><MIDRequests></MIDRequests><HWIDRequests><gdmdhwid><rid>{0}</rid><hwids><hwid>DOID:{1}</hwid><hwid>DOID:{2}</hwid><hwid>DOID:AnyDevice</hwid></hwids></gdmdhwid></HWIDRequests></DeviceMetadataBatchRequest></s:Body></s:Envelope>", requestId, SecurityElement.Escape(deviceId), SecurityElement.Escape(shortDeviceId));
 			var bytes = Encoding.Unicode.GetBytes(soapSoapMessage);
 
 			if (Sioux.IsDebug)
@@ -161,7 +162,9 @@ namespace Renvolia.Watchdoc.DeviceMetadata
 			if (string.IsNullOrEmpty(baseUrl)) return null;
 
 			string packageUri = baseUrl + relPath + "/" + packageName;
-			string localPath = Path.Combine(m_packageDownloadPath, packageName);
+			string localFileName = Path.GetFileName(packageName);
+			if (string.IsNullOrEmpty(localFileName)) return null;
+			string localPath = Path.Combine(m_packageDownloadPath, localFileName);
 
 			if (Sioux.IsDebug)
 			{
