@@ -956,7 +956,7 @@ namespace Renvolia.Watchdoc.Events
 			{
 				try
 				{
-					if (text.IndexOf("$?JOBNODELAY{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?JOBNODELAY{", job.Delay.Seconds < 1);
+					if (text.IndexOf("$?JOBNODELAY{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?JOBNODELAY{", job.Delay.TotalSeconds < 1);
 					if (text.IndexOf("$?JOBPREVIEW{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?JOBPREVIEW{", job.IsPreviewable);
 					if (text.IndexOf("$?JOBWILLEXPIRE{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?JOBWILLEXPIRE{", job.Expiration < DateTime.MaxValue);
 					if (text.IndexOf("$?JOBISCOLOR{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?JOBISCOLOR{", job.IsColor);
@@ -1114,7 +1114,7 @@ namespace Renvolia.Watchdoc.Events
 				if (text.IndexOf("$?QUEUEISDUPLEX{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?QUEUEISDUPLEX{", queue.IsDuplexCapable);
 				if (text.IndexOf("$?QUEUEISLARGE{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?QUEUEISLARGE{", queue.IsLargeCapable);
 				if (text.IndexOf("$?QUEUEIP{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?QUEUEIP{", !string.IsNullOrEmpty(queue.IpAddress));
-				if (text.IndexOf("$?QUEUEERROR{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?QUEUEERROR{", string.IsNullOrEmpty(queue.GetExtendedErrorMessage(null)));
+				if (text.IndexOf("$?QUEUEERROR{", StringComparison.Ordinal) >= 0) text = MacroExpandTest(text, "$?QUEUEERROR{", !string.IsNullOrEmpty(queue.GetExtendedErrorMessage(null)));
 				// A queue that is not a JobQueue has no job data, so these two conditions resolve
 				// to false.
 				if (jobQueue != null)
