@@ -65,15 +65,15 @@ namespace Renvolia.Watchdoc.Export
 			}
 			if (query.Contains("queue"))
 			{
-				name += "_Q[" + query["queue"] + "]";
+				name += "_Q[" + SafeNamePart(query["queue"]) + "]";
 			}
 			if (query.Contains("queuegroup"))
 			{
-				name += "_G[" + query["queuegroup"] + "]";
+				name += "_G[" + SafeNamePart(query["queuegroup"]) + "]";
 			}
 			if (query.Contains("role"))
 			{
-				name += "_R[" + query["role"] + "]";
+				name += "_R[" + SafeNamePart(query["role"]) + "]";
 			}
 
 			switch (query.Format)
@@ -100,6 +100,16 @@ namespace Renvolia.Watchdoc.Export
 			return name;
 		}
 
+		private static string SafeNamePart(string value)
+		{
+			if (value == null) return value;
+			foreach (var c in Path.GetInvalidFileNameChars())
+			{
+				value = value.Replace(c, '_');
+			}
+			return value;
+		}
+
 		private static void XmlConvert(System.Data.Common.DbDataReader reader, string[] cols, System.Xml.XmlWriter xmlw, string rootNode, string rootElement, string rootXmlNs,
 			Renvolia.Data.Csv.CsvDatabaseConverter.FieldRenderHandler renderCallback, bool mustAnonymize)
 		{
@@ -108,7 +118,13 @@ namespace Renvolia.Watchdoc.Export
 				// write the XML header
 				if (rootXmlNs != null)
 				{
-					xmlw.WriteStartElement(rootNode, rootXmlNs);
+					xmlw.WriteStartElement(rootNode);
+					foreach (var decl in rootXmlNs.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+					{
+						int eq = decl.IndexOf('=');
+						string declName = decl.Substring(0, eq);
+						xmlw.WriteAttributeString("xmlns", declName.Substring(declName.IndexOf(':') + 1), null, decl.Substring(eq + 1).Trim('"'));
+					}
 				}
 				else
 				{
@@ -264,6 +280,7 @@ namespace Renvolia.Watchdoc.Export
 				{
 					Sioux.Warning("Invalid export", ex);
 				}
+				throw;
 			}
 		}
 
