@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.Filters
 		{
 			DateTime startDate = DateTime.UtcNow;
 
-			if ((startDate.Ticks & 100L) == 50L && new StackTrace().FrameCount > 75)
+			if ((startDate.Ticks % 100L) == 50L && new StackTrace().FrameCount > 1000)
 			{ // ALERT: on est surement dans une boucle infinie (default 1 frame sur 100)
 				Sioux.EventLog("PERFORMANCE ALERT !!! The filter '" + m_id + "' is causing an infinite recursion loop in " + Oem.Watchdoc.Name + ", and is propably hammering the performances of the server. You *MUST* log in and change the configuration of filter '" + this.Name + "' (" + m_id + ") to stop calling itself (via rules userIsRole or filterMatch) ! " + Oem.Watchdoc.Name + " will continue to flood the event log until this problem is resolved.", EventLogEntryType.Error);
 				throw new InvalidOperationException("StackOverFlow ERROR in filter '" + m_id + "' ! The execution of this filter has been stopped because it is causing an infinite loop! YOU *MUST* DO SOMETHING ABOUT IT !!!! Performances will be very poor until then.");
