@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
@@ -61,6 +62,25 @@ namespace Renvolia.Tests.Watchdoc.DSP
 				Assert.Equal("/", list.Body.GetObject("locationList").GetArray("locations").GetObject(0).Get<string>("id"));
 
 				Assert.Equal(HttpStatusCode.Unauthorized, Post(server, "locationList", "{ \"version\": \"1.0\", \"locationList\": { \"token\": \"X" + token + "\" } }").Status);
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void The_Locations_Of_An_Older_Configuration_Are_Listed_Under_Their_Parents_Once_Migrated()
+		{
+			using (var server = new ServerProcess(config =>
+			{
+				var extra = config.CreateDocumentFragment();
+				extra.InnerXml = "<geosites><geosite id='/emea'><name>EMEA</name></geosite><geosite id='/emea/belgium'><name>Belgium</name></geosite></geosites>";
+				config.DocumentElement.AppendChild(extra);
+			}))
+			{
+				string token = Post(server, "clientAuthorize", "{ \"version\": \"1.0\", \"clientAuthorize\": { \"source\": \"UUID\", \"client\": { \"id\": \"client-1\" } } }").Body.GetObject("clientAuthorize").Get<string>("token");
+				var locations = Post(server, "locationList", "{ \"version\": \"1.0\", \"locationList\": { \"token\": \"" + token + "\" } }").Body.GetObject("locationList").GetArray("locations").AsObjects().ToArray();
+				var emea = locations.Single(l => l.Get<string>("name") == "EMEA");
+				Assert.Equal("$world", emea.Get<string>("parent"));
+				Assert.Equal(emea.Get<string>("id"), locations.Single(l => l.Get<string>("name") == "Belgium").Get<string>("parent"));
 				server.Stop();
 			}
 		}

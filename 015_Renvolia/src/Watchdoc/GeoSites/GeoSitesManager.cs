@@ -46,7 +46,7 @@ namespace Renvolia.Watchdoc.GeoSites
 		private SubnetMap<string> Subnets { get; } = new(StringComparer.Ordinal);
 
 		/// <summary>Lock to control R/W access to the GeoSites cache</summary>
-		private ReaderWriterLockSlim Lock { get; } = new();
+		private ReaderWriterLockSlim Lock { get; } = new(LockRecursionPolicy.SupportsRecursion);
 
 		/// <summary>Map of all the migrated Geosites</summary>
 		private Dictionary<string, string> MigratedIdMap { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -172,7 +172,7 @@ namespace Renvolia.Watchdoc.GeoSites
 						var idx = geositeId.LastIndexOf('/');
 						// Parent is the id up to the last '/'. For "emea/belgium" the parent is
 						// "emea", and an id with no '/' gets "/" as its parent.
-						geositeParentId = idx >= 0 ? geositeId.Substring(0, idx) : "/";
+						geositeParentId = idx > 0 ? geositeId.Substring(0, idx) : "/";
 						// The parent goes through the same hashing as the id. Since the hash
 						// depends only on the old string, the child's 'parent' tag matches the id
 						// its parent receives, whichever node is read first.
@@ -183,6 +183,7 @@ namespace Renvolia.Watchdoc.GeoSites
 						// These tags are only added when missing, so values already in the node
 						// are left untouched.
 						node.CreateNodeIfMissing("migrated", geositeId);
+						geositeId = migratedId;
 
 						var (geoSiteType, valid, subtype) = GeoSite.ParseTypeKeyword(node.GetTag("type"));
 						if (valid)
@@ -1205,11 +1206,12 @@ namespace Renvolia.Watchdoc.GeoSites
 					}
 
 					// Remove locations which are not existing anymore in the xml geosites
+					var knownIds = new HashSet<string>(list.Select(g => g.Id), StringComparer.Ordinal);
 					foreach (var geosite in localGeoSite)
 					{
 						// Database rows whose id is no longer cached are deleted in the same
 						// commit.
-						if (!this.GeoSites.ContainsKey(geosite.Id))
+						if (!knownIds.Contains(geosite.Id))
 						{ // Geosites are in memory so we need to check if really needed before delete from drive
 							geosite.ChangeTracker?.MarkAsDeleted();
 						}
