@@ -1086,6 +1086,7 @@ namespace Renvolia.Watchdoc.Instances
 			{
 				// The iterator is lazy and reads the live config on each enumeration. Items with
 				// local scope are never listed.
+				if (Enum.TryParse(node.GetAttribute("type", "web"), true, out InstanceType nodeType) && nodeType == InstanceType.Dsp) continue;
 				var instance = CreateInstanceFromNode(node);
 				if (instance.Type != InstanceType.Dsp && !instance.ItemScopeIsLocal)
 				{ // instance is replicable
