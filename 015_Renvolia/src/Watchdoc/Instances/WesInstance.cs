@@ -597,7 +597,8 @@ namespace Renvolia.Watchdoc.Instances
 			var options = new DataSourceSearchOptions()
 			{
 				StringComparison = StringComparison.InvariantCultureIgnoreCase,
-				FilterScope = DataSourceSearchOptions.SearchScope.Value,
+				FilterScope = this.SearchScope,
+				FilterMethod = this.SearchMethod,
 			};
 
 			DataSourceSearchOptions.SearchOrder sortOrder;
