@@ -1057,7 +1057,10 @@ namespace Renvolia.Watchdoc.Logging
 		public MonitoredValue GetValue(string id)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val)) return null;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val)) return null;
+			}
 			return val;
 		}
 
@@ -1077,7 +1080,10 @@ namespace Renvolia.Watchdoc.Logging
 		public long GetValueLevel(string id, long dflt)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val)) return dflt;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val)) return dflt;
+			}
 			if (val == null) return dflt;
 			if (val.Measures == 0)
 			{
@@ -1094,7 +1100,10 @@ namespace Renvolia.Watchdoc.Logging
 		public long GetAverageLevel(string id, long dflt)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			}
 			// With no measures, the raw level is returned without averaging.
 			if (val.Measures <= 0)
 			{
@@ -1112,7 +1121,10 @@ namespace Renvolia.Watchdoc.Logging
 		public long GetDeltaLevel(string id, long dflt)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			}
 			if (val.Measures == 0)
 			{
 				if (!val.HasValue) return dflt;
@@ -1125,7 +1137,10 @@ namespace Renvolia.Watchdoc.Logging
 		public long GetSumLevel(string id, long dflt)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			}
 			if (val.Measures == 0)
 			{
 				if (!val.HasValue) return dflt;
@@ -1137,7 +1152,10 @@ namespace Renvolia.Watchdoc.Logging
 		public TimeSpan GetDurationLevel(string id, TimeSpan dflt)
 		{
 			MonitoredValue val;
-			if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			lock (m_values)
+			{
+				if (!m_values.TryGetValue(id, out val) || val == null) return dflt;
+			}
 			if (val.Measures == 0)
 			{
 				if (!val.HasValue) return dflt;
