@@ -135,7 +135,10 @@ namespace Renvolia.Watchdoc.Logging
 		/// </summary>
 		public void Inc(long value)
 		{
-			Set(this.Level + value);
+			lock (this)
+			{
+				Set(this.Level + value);
+			}
 		}
 
 		/// <summary>
@@ -143,7 +146,10 @@ namespace Renvolia.Watchdoc.Logging
 		/// </summary>
 		public void Inc(int value)
 		{
-			Set(this.Level + value);
+			lock (this)
+			{
+				Set(this.Level + value);
+			}
 		}
 
 		/// <summary>
@@ -151,7 +157,10 @@ namespace Renvolia.Watchdoc.Logging
 		/// </summary>
 		public void Inc(TimeSpan value)
 		{
-			Set(this.Level + value.Ticks);
+			lock (this)
+			{
+				Set(this.Level + value.Ticks);
+			}
 		}
 
 		internal void Reset()
