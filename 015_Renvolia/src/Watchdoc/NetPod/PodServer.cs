@@ -287,21 +287,31 @@ namespace Renvolia.Watchdoc.NetPod
 				{
 					// attend les connexions entrantes
 					Socket client = m_server.Accept();
-					if (Sioux.IsDebug && IsServerDebug) Sioux.Debug($"Accept from {client.RemoteEndPoint}");
-
-					// Stop sets m_byebye before closing the socket, so a connection accepted
-					// during shutdown is closed instead of registered.
-					if (m_byebye)
+					PodClient podClient;
+					try
 					{
-						client.Close(); // shouldn't happend ...
-						break;
-					}
-					// A 1500 ms send timeout keeps a stalled terminal from blocking sends forever.
-					client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 1500);
+						if (Sioux.IsDebug && IsServerDebug) Sioux.Debug($"Accept from {client.RemoteEndPoint}");
 
-					// Ids come from a counter used only on this thread, so they are unique keys
-					// for m_clients.
-					PodClient podClient = new PodClient(this, m_counter++, client);
+						// Stop sets m_byebye before closing the socket, so a connection accepted
+						// during shutdown is closed instead of registered.
+						if (m_byebye)
+						{
+							client.Close(); // shouldn't happend ...
+							break;
+						}
+						// A 1500 ms send timeout keeps a stalled terminal from blocking sends forever.
+						client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 1500);
+
+						// Ids come from a counter used only on this thread, so they are unique keys
+						// for m_clients.
+						podClient = new PodClient(this, m_counter++, client);
+					}
+					catch (SocketException e)
+					{
+						if (Sioux.IsWarning) Sioux.Warning("Client socket error: " + e.Message, e);
+						client.Close();
+						continue;
+					}
 
 					// vérifit si il n'y a pas un client zombie avec cet ip (pb de déconnection réseau/gpo forcé)
 					PodClient oldClient = GetByIpAddress(podClient.IpAddress);
@@ -379,6 +389,11 @@ namespace Renvolia.Watchdoc.NetPod
 				if (!m_byebye)
 				{
 					Sioux.Fatal("PodServer has crashed! All connected PodClients were disconnected and will try to reboot!");
+					try
+					{
+						m_server?.Close();
+					}
+					catch { }
 					try
 					{
 						DisconnectClients();
