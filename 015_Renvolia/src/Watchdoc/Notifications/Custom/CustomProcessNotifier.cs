@@ -295,7 +295,7 @@ namespace Renvolia.Watchdoc.Notifications.Custom
 						ProcessPath = notification.ExecutablePath,
 						Arguments = args,
 						WaitForExit = !notification.Async,
-						Timeout= TimeSpan.FromSeconds(notification.Timeout),
+						Timeout= TimeSpan.FromMilliseconds(notification.Timeout),
 						WorkingDirectory = notification.WorkingDirectory
 					};
 
