@@ -136,6 +136,11 @@ namespace Renvolia.Tests.Watchdoc.Events
 				mails.SendMail("", "Nobody", "body", false, System.Net.Mail.MailPriority.Normal);
 				Assert.Equal(1, mails.TotalFailed);
 				Assert.True(mails.LastHasFailed);
+
+				// a mail that the SMTP server does not take faults its send and counts as failed too
+				m_smtp.Stop();
+				await Assert.ThrowsAnyAsync<Exception>(() => mails.SendMailAsync(new System.Net.Mail.MailMessage("printing@example.org", "alice@example.org", "Scan", "body"), CancellationToken.None));
+				Assert.Equal(2, mails.TotalFailed);
 			}
 			finally
 			{

@@ -406,7 +406,8 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 		}
 
 		/// <summary>
-		/// The task ends when the mail thread reports back on the mail. A stopped notifier returns
+		/// The task ends when the mail thread reports back on the mail, or once the mail is sent
+		/// in synchronous mode. A stopped notifier returns
 		/// a completed task rather than a faulted one. A mail without a target returns a faulted
 		/// task.
 		/// </summary>
@@ -459,6 +460,19 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 				mail.Headers["X-Priority"] = "1";
 			}
 			
+			if (this.IsSynchronous)
+			{ // no mail thread in synchronous mode
+				try
+				{
+					this.ProcessMail(mail, ct);
+				}
+				catch (Exception e)
+				{
+					return Task.FromException(e);
+				}
+				return Task.CompletedTask;
+			}
+
 			// Continuations run off the mail thread, so awaiting code cannot stall the send loop.
 			var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -734,8 +748,8 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 
 						this.ProcessMail(msg);
 
-						// ProcessMail records send failures instead of throwing, so the callback
-						// gets a null error whenever it returns.
+						// ProcessMail throws on send failures, so the callback gets a null error
+						// whenever it returns.
 						var cb = mail.Callback;
 						if (cb != null)
 						{
@@ -756,8 +770,8 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 				}
 				catch (Exception e)
 				{
-					// Reached by exceptions escaping the loop body, not by SMTP errors raised
-					// inside ProcessMail, which are recorded there.
+					// Reached by exceptions escaping the loop body, including SMTP errors
+					// rethrown by ProcessMail.
 					Interlocked.Increment(ref m_failedMails);
 
 					this.LastErrorMessage = e.Message;
@@ -845,8 +859,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 			this.LastHasFailed = false;
 			this.LastErrorMessage = null;
 
-			// Send errors are kept in the Last* properties and not rethrown. Callers cannot detect
-			// a failure from the return.
+			// Send errors are kept in the Last* properties and rethrown to the caller.
 			try
 			{
 				MailHelper.SendMail(mail, this.SmtpSettings, false, ct);
@@ -863,6 +876,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 				{
 					this.LastErrorMessage = e.Message;
 				}
+				throw;
 			}
 			finally
 			{
@@ -874,7 +888,7 @@ namespace Renvolia.Watchdoc.Notifications.Mails
 				mail.Dispose();
 			}
 
-			// Any finished attempt, failed or not, resets back-off to the minimum.
+			// A successful attempt resets back-off to the minimum.
 			this.BackOffDelay = this.SmtpSettings.BackOffMinDelay;
 
 			if (this.LastSentDuration.TotalSeconds >= 5)
