@@ -113,8 +113,8 @@ namespace Renvolia.Watchdoc.Notifications.NetSend
 			this.Update();
 
 			// Start is what creates the dispatcher, sender, queue and thread; it is not called
-			// when disabled or synchronous.
-			if (this.IsEnabled && !this.IsSynchronous)
+			// when disabled.
+			if (this.IsEnabled)
 			{
 				this.Start();
 			}
