@@ -70,6 +70,7 @@ namespace Renvolia.Watchdoc.Profiles
 				Sioux.Profile($"Profile {id} ({guid}) is missing from the configuration, will be created with version {version} ({modified:O})");
 			}
 			m_dynamic = false;
+			if (m_config.Exists) m_templateId = m_config.GetString("template-id");
 			// SetConfig must run before LoadInfos so that the loaded fields come from the
 			// replicated XML, not the previous content.
 			SetConfig(xml, guid, version, owner, modified, modifiedUtc, etag);
