@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -121,7 +122,7 @@ namespace Renvolia.Watchdoc.Queues
 			Sioux.Info("Migrating redirection sources to new format for " + Id);
 
 			// /groups/group/redirect/sources/source : queue and enabled attributes removed, and <queue>abc</queue> converted to a content on the same node instead
-			foreach (XmlElement nodeSource in nodeQueue.SelectNodes("redirect/sources/source[@queue]"))
+			foreach (XmlElement nodeSource in nodeQueue.SelectNodes("redirect/sources/source[@queue]").Cast<XmlElement>().ToList())
 			{
 				// Only sources with a queue attribute are visited. An empty value removes the
 				// source, and a filled one becomes the element text.
@@ -450,7 +451,7 @@ namespace Renvolia.Watchdoc.Queues
 	 
 		public PrinterQueueGroup Group => Context.GetGroup(GroupId, false);
 
-		public int NbUser => m_config.GetInt("nb-users-config/nb-users", Group.NbUser);
+		public int NbUser => m_config.GetInt("nb-users-config/nb-users") ?? Group.NbUser;
 
 		public virtual string ServerId => Context.Server?.Id;
 
