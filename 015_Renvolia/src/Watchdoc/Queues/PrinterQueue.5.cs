@@ -50,7 +50,7 @@ namespace Renvolia.Watchdoc.Queues
 				{
 					var pack = WmlMessages.CurrentApplication.GetLanguagePack(null);
 					entry.Title = string.Format("{0} #{1} {2}p {3} {4}",
-						pack.GetMessage(RESOURCE_PREFIX + "types/" + entry.Type.ToLowerInvariant(), entry.Type),
+						pack.GetMessage(RESOURCE_PREFIX + "types/" + entry.Type?.ToLowerInvariant(), entry.Type),
 						entry.JobId,
 						entry.Pages,
 						pack.GetMessage(RESOURCE_PREFIX + "colors/" + (entry.IsColor ? "color" : "bw")),
@@ -502,7 +502,7 @@ namespace Renvolia.Watchdoc.Queues
 						config.SetString("finishing-templates/finishing-template", template.Id);
 						return template;
 					},
-					// update (remove matching node)
+					// update (replace matching node)
 					(FinishingType _, FinishingTemplateBase t, ConfigNode config) =>
 					{
 						var node = config.SelectSingleNode("finishing-templates");
@@ -516,6 +516,11 @@ namespace Renvolia.Watchdoc.Queues
 									break;
 								}
 							}
+							node.AppendChild(node.OwnerDocument.CreateElement("finishing-template")).InnerText = template.Id;
+						}
+						else
+						{
+							config.SetString("finishing-templates/finishing-template", template.Id);
 						}
 						return template;
 					}, this.m_config);
