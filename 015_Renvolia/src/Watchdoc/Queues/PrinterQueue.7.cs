@@ -161,7 +161,7 @@ namespace Renvolia.Watchdoc.Queues
 				SetCounterLevel("SHEETSCOLORPRINT", o.CounterPrintColor);
 				SetCounterLevel("SHEETSBLACKCOPY", o.CounterCopyMono);
 				SetCounterLevel("SHEETSCOLORCOPY", o.CounterCopyColor);
-				SetCounterLevel("SHEETSSESSION", o.CounterSession);
+				SetSessionCounterLevel("SHEETSSESSION", o.CounterSession);
 
 				// A missing large-format counter becomes -1, which registers the value as having
 				// no reading and never overwrites a counter that already exists.
