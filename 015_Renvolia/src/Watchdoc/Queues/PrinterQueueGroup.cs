@@ -523,6 +523,7 @@ namespace Renvolia.Watchdoc.Queues
 			m_cacheName = null;
 			m_cacheDescription = null;
 			m_cacheContactInfos = null;
+			m_geosite = null;
 			m_cacheAllTags = null;
 			m_cacheTags = null;
 
