@@ -108,12 +108,13 @@ namespace Renvolia.Watchdoc.Queues
 					$"Can only clone UniversalJob, original job[{job.Id}] was {job.GetType().Name}");
 
 			// The clone shares the source's callbacks, so both jobs read, edit and delete the same
-			// files. Only Title and Status are copied. OwnsFiles on the clone is true whatever the
-			// source had.
+			// files. Only Title and Status are copied, and the clone never owns the files, so
+			// deleting it leaves them to the source.
 			return new UniversalJob(job.Id, job.SpoolerSource, job.SpoolerId, job.Printer, universalJob.GetReadStreamFunc, universalJob.GetEditableFileFunc, universalJob.DeleteFilesFunc)
 			{
 				Title = job.Title,
-				Status = job.Status
+				Status = job.Status,
+				OwnsFiles = false
 			};
 		}
 		public void Close()
