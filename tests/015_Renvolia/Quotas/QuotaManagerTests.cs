@@ -44,7 +44,7 @@ namespace Renvolia.Tests.Watchdoc.Quotas
 				+ "</pmvsql></pmv-config></pmv>"
 				+ "<filters><filter id='ROLE_STAFF'><rules type='reject'><rule action='userIsInDomain' param='CORP' yes='accept'/></rules></filter></filters>"
 				+ "<checkout><pmv-rules><pmv-rule id='1'><name>Staff</name><initial-value>10</initial-value></pmv-rule><pmv-rule id='2'><name>Guests</name><initial-value>2</initial-value></pmv-rule></pmv-rules>"
-				+ "<pmv-codes><pmv-code id='7'><code-name>Print</code-name><conditions><condition filter='ROLE_STAFF' type='1'/><condition filter='$ISUSER' type='2'/></conditions></pmv-code></pmv-codes></checkout></config>");
+				+ "<pmv-codes><pmv-code id='7'><code-name>Print</code-name><conditions><condition filter='ROLE_STAFF' type='1'/><condition filter='$ISUSER' type='2'/></conditions></pmv-code><pmv-code id='8'><code-name>Copy</code-name><conditions><condition filter='$ISUSER' type='1'/></conditions></pmv-code></pmv-codes></checkout></config>");
 			Config.Load(path);
 			// as the server's start does: its configuration nodes, language pack and local server, its roles, then the quota database
 			var context = new WatchdocContext();
@@ -89,6 +89,26 @@ namespace Renvolia.Tests.Watchdoc.Quotas
 				Assert.Equal(2, quotas.GetUserAccountByCode(code, User("HOME", "guest")).Value);
 				Assert.Null(quotas.GetPmvCode("99"));
 				Assert.Throws<ArgumentException>(() => quotas.GetPmvCode("99", required: true));
+			}
+			finally
+			{
+				context.Bank.Shutdown();
+			}
+		}
+
+		[Fact]
+		public void A_Double_Quota_Whose_First_Account_Is_Locked_Takes_Only_The_Value_From_The_Second_Even_When_A_Wallet_Is_Offered()
+		{
+			var context = Start();
+			try
+			{
+				var pair = context.Quotas.CreateDoublePmv(User("CORP", "jdoe"), "7", "8");
+				Assert.Equal(TransactionErrorCode.Success, pair.First.Lock());
+
+				var result = pair.DebitWithResult(3, false, izlyExtraAmount: 500, izlySupportCode: 1, izlySamDevice: 1);
+				Assert.Equal(TransactionErrorCode.Success, result.ErrorCode);
+				Assert.Equal(7, pair.Second.Value);
+				Assert.Equal(10, pair.First.Value);
 			}
 			finally
 			{

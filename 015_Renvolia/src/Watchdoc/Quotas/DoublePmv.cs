@@ -245,8 +245,8 @@ namespace Renvolia.Watchdoc.Quotas
                 return DebitWithResultWithoutIzly(value, doItAnyway);
             }
 
-            // The wallet is left untouched whenever the two unlocked accounts together can pay.
-            if (!First.IsLocked && !Second.IsLocked && First.Remaining + Second.Remaining >= value)
+            // The wallet is left untouched whenever the unlocked accounts together can pay.
+            if ((First.IsLocked ? 0 : First.Remaining) + (Second.IsLocked ? 0 : Second.Remaining) >= value)
             {
                 return DebitWithResultWithoutIzly(value, doItAnyway);
             }
