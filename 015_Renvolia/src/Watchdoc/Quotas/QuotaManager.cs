@@ -314,7 +314,7 @@ namespace Renvolia.Watchdoc.Quotas
 			// Non-fatal directory failures yield null instead of propagating.
 			try
 			{
-				var info = directory.GetUserInfo(account.Name, LoginOptions.None);
+				var info = directory.GetUserInfo(account.UserName, LoginOptions.None);
 				return info.GetToken();
 			}
 			catch (Exception e) when (!e.IsFatalError())
@@ -517,10 +517,14 @@ namespace Renvolia.Watchdoc.Quotas
 
 			// Missing accounts are created directly here, and expired accounts are not reset on
 			// this path.
-			IPmvAccount first = this.GetUserAccount(token, firstCode.Id);
-			IPmvAccount second = this.GetUserAccount(token, secondCode.Id);
-			if (first == null) first = this.CreateUserAccount(token, firstCode);
-			if (second == null) second = this.CreateUserAccount(token, secondCode);
+			IPmvAccount first, second;
+			lock (this.Context.PmvUserLocks[token.Account.ToUpperInvariant()])
+			{
+				first = this.GetUserAccount(token, firstCode.Id);
+				second = this.GetUserAccount(token, secondCode.Id);
+				if (first == null) first = this.CreateUserAccount(token, firstCode);
+				if (second == null) second = this.CreateUserAccount(token, secondCode);
+			}
 			// If either code has no applicable rule, null is returned rather than a partial pair.
 			if (first == null || second == null) return null;
 			return CreateDoublePmv(first, second);
