@@ -288,7 +288,7 @@ namespace Renvolia.Watchdoc.Scheduling
 					// 3- else, let's wait for a signal ...
 					lock (m_tasks)
 					{
-						if (shouldWait)
+						if (shouldWait && this.Count == 0)
 						{
 							m_busy = false;
 							// Wait releases the lock until a Pulse or an abort arrives.
