@@ -106,6 +106,27 @@ namespace Renvolia.Watchdoc.Servers
 
 				Storage= this.Storage,
 
+				PasswordPlainText = this.PasswordPlainText,
+				PasswordHash = this.PasswordHash,
+				PasswordType = this.PasswordType,
+				PasswordAlgo = this.PasswordAlgo,
+				PasswordEtag = this.PasswordEtag,
+
+				DbmType = this.DbmType,
+				Sspi = this.Sspi,
+				Login = this.Login,
+				Server = this.Server,
+				Database = this.Database,
+
+				LogsEnabled = this.LogsEnabled,
+
+				CacheEnabled = this.CacheEnabled,
+				FuseDuration = this.FuseDuration,
+				ErrorNotificationInterval = this.ErrorNotificationInterval,
+				CacheNotificationInterval = this.CacheNotificationInterval,
+				DelayBeforeBackOnline = this.DelayBeforeBackOnline,
+				NbSuccessBeforeSwitch = this.NbSuccessBeforeSwitch,
+
 				Node = this.Node // should not be modified once loaded, right ?
 			};
 		}
