@@ -263,6 +263,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 			}
 			xml.EndElement("masters");
 			xml.BeginElement("slaves");
+			using (ThreadMaster.GetReadLock(this.m_lock))
 			{
 				foreach (var srv in this.m_slaves.Values)
 				{
@@ -403,7 +404,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 				if (!string.IsNullOrEmpty(printApiSaltOld))
 				{
 					this.ConfigDomain.SetString("public-certs/printApi-salt", printApiSaltOld);
-					this.ConfigDomain.RemoveNode("domain-info[@id=\"" + this.Id + "\"]/printApi-salt");
+					this.ConfigDomain.RemoveNode("domain-info[@id=\"" + this.m_domainInfo.Id + "\"]/printApi-salt");
 				}
 
 				// (temp fix) move root domain certificate to the configuration file...
@@ -411,7 +412,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 				if (!string.IsNullOrEmpty(domainCertificateOld))
 				{
 					this.ConfigDomain.SetString("public-certs/domain-certificate", domainCertificateOld);
-					this.ConfigDomain.RemoveNode("domain-info[@id=\"" + this.Id + "\"]/domain-certificate");
+					this.ConfigDomain.RemoveNode("domain-info[@id=\"" + this.m_domainInfo.Id + "\"]/domain-certificate");
 				}
 
 				// GenerateNewDomainRootCertificate reads m_domainInfo, so this must follow
