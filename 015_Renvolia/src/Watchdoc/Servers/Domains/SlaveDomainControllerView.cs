@@ -664,7 +664,8 @@ namespace Renvolia.Watchdoc.Servers.Domains
 
 			// Whether denied or cancelled, the state leaves Candidate, so ImportSlaveCredentials
 			// and CompleteJoiningDomain refuse to run afterwards.
-			UpdateLocalMembership(DomainMembershipState.Member, wasDenied ? DomainMembershipOperation.JoinDenied : DomainMembershipOperation.JoinCanceled);
+			this.ConfigDomain.SetEnum("slave/membership/state", DomainMembershipState.Unknown);
+			UpdateLocalMembership(DomainMembershipState.Unknown, wasDenied ? DomainMembershipOperation.JoinDenied : DomainMembershipOperation.JoinCanceled);
 		}
 
 		/// <summary>
@@ -780,7 +781,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 			private void Refresh()
 			{
 				this.Guid = m_config.GetString("@guid");
-				this.Name = m_config.GetString("@name", this.Id);
+				this.Name = m_config.GetString("name", this.Id);
 
 				string? uri = m_config.GetString("uri", null);
 				// An empty URI yields null, which makes Init throw when it picks the proxy.
