@@ -28,14 +28,14 @@ namespace Renvolia.Watchdoc.Servers
 		/// <summary>Table of known servers, by Id</summary>
 
 		[NotNull]
-		public static Dictionary<string, ServerSlot> Members { get; } = new Dictionary<string, ServerSlot>(StringComparer.Ordinal);
+		public static Dictionary<string, ServerSlot> Members { get; } = new Dictionary<string, ServerSlot>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>
 		/// Holds the simulated state for each id in Members. Both tables are keyed the same way and
 		/// are changed together while holding the lock on Members.
 		/// </summary>
 		[NotNull]
-		public static Dictionary<string, DummyState> States { get; } = new Dictionary<string, DummyState>(StringComparer.Ordinal);
+		public static Dictionary<string, DummyState> States { get; } = new Dictionary<string, DummyState>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Reset the network to an empty state</summary>
 		public static void Reset()
@@ -194,7 +194,7 @@ namespace Renvolia.Watchdoc.Servers
 			if (!uri.StartsWith("dummy://", StringComparison.Ordinal)) throw new ArgumentException("Invalid Uri protocol for '" + uri + "': expecting 'dumy://...'", nameof(uri));
 
 			// dummy://<id>/...
-			string serverId = uri.Substring("dummy://".Length).ToUpperInvariant();
+			string serverId = uri.Substring("dummy://".Length);
 			int p = serverId.IndexOf('/');
 			if (p >= 0) serverId = serverId.Substring(0, p);
 
