@@ -427,7 +427,6 @@ namespace Renvolia.Watchdoc.Servers
 
         internal HAL.ServerDescriptor OnDeleteDomain(string domainId, string domainGuid)
         {
-            Context.SecureConfig.DisableEncryption();
             throw new NotImplementedException("Domain suppression is not supported yet");
         }
 
