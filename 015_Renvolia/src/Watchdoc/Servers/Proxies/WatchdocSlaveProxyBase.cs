@@ -337,19 +337,21 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 						sw.Restart();
 
 						// The three notices always run in this order. A failure throws out of the
-						// try and skips the rest, and each flag is cleared only after its call
-						// succeeds. Any notice still pending is therefore retried on the next
-						// pass, after the backoff wait.
+						// try and skips the rest, and a failed notice stays pending. Any notice
+						// still pending is therefore retried on the next pass, after the backoff
+						// wait.
 						if (m_serverInfoChanged)
 						{ // notifier l'esclave que sa config à changé !
 							if (Sioux.IsDebug) Sioux.Debug(String.Format("Notifying slave {0} at {1} of a server group configuration change", this.Id, this.Uri));
 							m_lastAttempt = DateTime.Now;
+							m_serverInfoChanged = false;
 							try
 							{
 								InternalUpdateMasterConfig();
 							}
 							catch(Exception e)
 							{
+								m_serverInfoChanged = true;
 								m_lastError = DateTime.Now;
 								m_lastErrorMessage = "[UpdateMasterConfig] " + e.Message;
 								throw;
@@ -357,7 +359,6 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 							// Marking the link as live sends a later network failure through the
 							// disconnect path with the short retry.
 							m_connected = true;
-							m_serverInfoChanged = false;
 
 							// success!
 							m_lastSeen = DateTime.Now;
@@ -372,18 +373,19 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 						{ // notifier l'esclave que sa config à changé !
 							if(Sioux.IsDebug) Sioux.Debug(String.Format("Notifying slave {0} at {1} of a master configuration change", this.Id, this.Uri));
 							m_lastAttempt = DateTime.Now;
+							m_serverConfigChanged = false;
 							try
 							{
 								InternalConfigSyncNotification();
 							}
 							catch (Exception e)
 							{
+								m_serverConfigChanged = true;
 								m_lastError = DateTime.Now;
 								m_lastErrorMessage = "[ConfigSyncNotification] " + e.Message;
 								throw;
 							}
 							m_connected = true;
-							m_serverConfigChanged = false;
 
 							// success!
 							m_lastSeen = DateTime.Now;
@@ -398,9 +400,10 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 						{ // notifier l'esclave que la carte de domaine a changé !
 							if (Sioux.IsDebug) Sioux.Debug(String.Format("Notifying slave {0} at {1} of domain map change", this.Id, this.Uri));
 							m_lastAttempt = DateTime.Now;
+							var etag = m_domainMapChanged;
 							try
 							{
-								InternalDomainMapNotification(m_domainMapChanged);
+								InternalDomainMapNotification(etag);
 							}
 							catch (Exception e)
 							{
@@ -409,7 +412,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 								throw;
 							}
 							m_connected = true;
-							m_domainMapChanged = null;
+							Interlocked.CompareExchange(ref m_domainMapChanged, null, etag);
 
 							// success!
 							m_lastSeen = DateTime.Now;
