@@ -633,6 +633,8 @@ namespace Renvolia.Watchdoc.Servers
 								{
 									UpdateToolsCertificate();
 								}
+
+								m_shouldPerformMaintenanceOperation = false;
 							}
 
 							// Ping Master if something was done (indicating there are probably still more work to be done elsewhere) or if we expired TTL
