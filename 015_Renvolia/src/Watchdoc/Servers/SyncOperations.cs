@@ -200,7 +200,7 @@ namespace Renvolia.Watchdoc.Servers
 		{
 			Contract.NotNull(item, "item");
 			// CreateRemove is built without payload data.
-			return CreateOperation(SyncOperationKind.IHaveVersion, item, false);
+			return CreateOperation(SyncOperationKind.Remove, item, false);
 		}
 
 		/// <summary>Créé une opération Update (replace) d'un item</summary>
