@@ -85,7 +85,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance
 			PrintApiPerformanceStats stats = new PrintApiPerformanceStats();
 
 			// Only print API calls count here. Other tracker types are ignored.
-			var trackers = this.PerformanceTrackers.OfType<PrintApiPerformanceTracker>();
+			List<PrintApiPerformanceTracker> trackers;
+			lock (this)
+			{
+				trackers = this.PerformanceTrackers.OfType<PrintApiPerformanceTracker>().ToList();
+			}
 
 			// These dictionaries act as sets of distinct names. Their values are never read.
 			var users = new Dictionary<string,string>();
