@@ -85,9 +85,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				Sioux.Verbose($"Parsing the '{dataSheet.SheetName}' tab as the tabs that contains the billingcodes");
 			}
 
-			// Throws when the last row index equals the first data index, which is 0 without a
+			// Throws when no row exists at or after the first data index, which is 0 without a
 			// header and 1 with one.
-			if (dataSheet.LastRowNum == (isFirstRowHeader ? 1 : 0))
+			if (dataSheet.PhysicalNumberOfRows == 0 || dataSheet.LastRowNum < (isFirstRowHeader ? 1 : 0))
 			{
 				Sioux.Error($"No codes are found in the sheet {dataSheet.SheetName}!");
 				throw new InvalidOperationException($"No codes are found in the sheet {dataSheet.SheetName}!");
@@ -95,7 +95,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			for (int iRow = (isFirstRowHeader ? 1 : 0); iRow <= dataSheet.LastRowNum; iRow++)
 			{
 				IRow currentRow = dataSheet.GetRow(iRow);
-				if (currentRow == null)
+				if (currentRow == null || string.IsNullOrEmpty(currentRow.GetCell(0)?.ToString()))
 				{
 					continue;
 				}
