@@ -57,6 +57,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.ClientsConfiguration
 					return;
 				}
 
+				lock (this.WindowsClients)
+				{
+					this.WindowsClients.Clear();
+				}
+
 				this.ConfigClientsConfiguration = this.Context.ConfigClientsConfiguration;
 				// A missing subtree throws with IsReady still false.
 				if (!this.ConfigClientsConfiguration.Exists)
@@ -155,8 +160,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.ClientsConfiguration
 			{
 				if (!this.IsReady) return;
 
-				// WindowsClients is left as is. Add, Remove and Get throw until IsReady is set
-				// again.
+				// WindowsClients is left as is until the next Init. Add, Remove and Get throw until
+				// IsReady is set again.
 				this.IsReady = false;
 				this.ConfigClientsConfiguration = ConfigNode.Empty;
 			}
@@ -255,11 +260,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.ClientsConfiguration
 			{ // nouvelle source
 				var doc = new XmlDocument();
 				doc.LoadXml(xml);
-				// A new item needs a "Windows-Client" root. Only its inner XML is copied, and the
+				// A new item needs a "windows-client" root. Only its inner XML is copied, and the
 				// replication metadata is then set as attributes.
-				if (doc.DocumentElement == null || doc.DocumentElement.Name != "Windows-Client") throw new ArgumentException("Invalid XML root node", nameof(xml));
+				if (doc.DocumentElement == null || doc.DocumentElement.Name != "windows-client") throw new ArgumentException("Invalid XML root node", nameof(xml));
 
-				configNode = this.ConfigWindowsClients.CreateNode("Windows-Client");
+				configNode = this.ConfigWindowsClients.CreateNode("windows-client");
 				configNode.InnerXml = doc.DocumentElement.InnerXml;
 
 				KTL.SetAttribute(configNode, "id", id);
@@ -272,7 +277,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.ClientsConfiguration
 				windowsClient = new WindowsClientConfiguration(this, $"clients-configuration/windows-clients/windows-client[@id='{id}']");
 				windowsClient.Init();
 				// Stored directly, replacing any entry with the same id.
-				this.WindowsClients[id] = windowsClient;
+				lock (this.WindowsClients)
+				{
+					this.WindowsClients[id] = windowsClient;
+				}
 
 			}
 			else
