@@ -105,5 +105,38 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			Assert.Equal("EXTERNAL", saved.SelectSingleNode("config/queue-groups/group[@id='external']/queue-type")?.InnerText);
 			Assert.Equal("8", saved.SelectSingleNode("config/queue-groups/group[@id='universal']/timeout-delay[@unit='h']")?.InnerText);
 		}
+
+		[Fact]
+		public void Upgrade_Keeps_The_Lookups_Of_An_Older_Configuration()
+		{
+			var config = ShippedConfig(out int port);
+			// a 7.1.0 configuration: the lookups under queues, and a print client without follow-me beside one with its queue there
+			config.SelectSingleNode("config/general").AppendChild(config.CreateElement("server-version")).InnerText = "7.1.0";
+			var queues = config.DocumentElement.AppendChild(config.CreateElement("queues"));
+			queues.AppendChild(config.CreateElement("reverse-lookup")).InnerText = "true";
+			queues.AppendChild(config.CreateElement("dns-lookup")).InnerText = "true";
+			var clients = config.DocumentElement.AppendChild(config.CreateElement("print-clients"));
+			clients.AppendChild(config.CreateElement("print-client"));
+			clients.AppendChild(config.CreateElement("print-client")).AppendChild(config.CreateElement("follow-me")).AppendChild(config.CreateElement("queue")).InnerText = "Q1";
+			config.Save(Path.Combine(m_folder, "config.xml"));
+
+			using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" config.xml") { WorkingDirectory = m_folder, UseShellExecute = false, RedirectStandardInput = true }))
+			{
+				var started = Stopwatch.StartNew();
+				while (!Accepts(port))
+				{
+					Assert.False(process.HasExited || started.Elapsed > TimeSpan.FromSeconds(90), "The server did not start");
+					Thread.Sleep(250);
+				}
+				process.StandardInput.WriteLine("stop");
+				if (!process.WaitForExit(30_000)) process.Kill();
+			}
+
+			var saved = new XmlDocument();
+			saved.Load(Path.Combine(m_folder, "config.xml"));
+			Assert.Equal("true", saved.SelectSingleNode("config/general/lookup/reverse-lookup")?.InnerText);
+			Assert.Equal("true", saved.SelectSingleNode("config/general/lookup/forward-lookup")?.InnerText);
+			Assert.Null(saved.SelectSingleNode("config/general/reverse-lookup"));
+		}
 	}
 }

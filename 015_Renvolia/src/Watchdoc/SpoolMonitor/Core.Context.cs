@@ -139,7 +139,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
                     {
                         XmlNode followMe = printClient.SelectSingleNode("follow-me");
 
-                        XmlNode queue = followMe.SelectSingleNode("queue");
+                        XmlNode queue = followMe?.SelectSingleNode("queue");
                         if (queue != null)
                         {
                             followMe.RemoveChild(queue);
@@ -169,14 +169,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor
                     ConfigQueues.RemoveNode("dns-lookup");
                 }
 
-                // This undoes the copy just made: whatever the flat flags held,
-                // lookup/reverse-lookup and lookup/forward-lookup are both set to false and the
-                // flat nodes are removed. Run together, the two blocks always leave both lookups
-                // off.
+                // This moves the copy just made: the flat flags are copied to
+                // lookup/reverse-lookup and lookup/forward-lookup and the flat nodes are removed.
                 if (ConfigGeneral.SelectSingleNode("reverse-lookup") != null)
                 {
-                    ConfigGeneral.SetBoolean("lookup/reverse-lookup", false);
-                    ConfigGeneral.SetBoolean("lookup/forward-lookup", false);
+                    ConfigGeneral.SetBoolean("lookup/reverse-lookup", ConfigGeneral.GetBoolean("reverse-lookup", false));
+                    ConfigGeneral.SetBoolean("lookup/forward-lookup", ConfigGeneral.GetBoolean("forward-lookup", false));
                     ConfigGeneral.RemoveNode("reverse-lookup");
                     ConfigGeneral.RemoveNode("forward-lookup");
                 }
