@@ -215,7 +215,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
                 Crystal.OutputLicenseInfo(builder, false); // license
 
                 s_builder.Write(builder, "<awd:config>", 1);
-                builder.Append(server.Settings.ConfigNode.OuterXml);
+                builder.Append((session.Account == SystemAuthority.ToolAccount) ? server.Settings.ConfigNode.OuterXml : Context.SecureConfig.GetDescendantsPasswordCensoredNode(server.Settings.ConfigNode.Node).OuterXml); // hide secured fields, except for the tool account
                 s_builder.WriteLine(builder, "</awd:config>", 1);
 
                 OutputQueueGroupsInfo(builder, true, session, wlp); // queue groups (for navigation)
