@@ -743,6 +743,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                     transaction?.Commit();
                 }
+                else if (errorCode != TransactionErrorCode.Success)
+                {
+                    throw new Exception($"Failed to reset Quota '{pmv_id}': {errorCode}");
+                }
             }
             catch (Exception e)
             {
