@@ -347,7 +347,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			[ParamDoc("Optional parameters to pass to the output formatter.", null)] string fmt_args)
 		{
 			return Queues.GetStatInfo(
-				session_id, server_id, group_id, queue_id, filter_role, null,
+				session_id, server_id, group_id, queue_id, filter_role, filter_user,
 				date_from, date_to,
 				format, fmt_args);
 		}
