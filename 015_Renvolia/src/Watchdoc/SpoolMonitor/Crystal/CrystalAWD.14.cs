@@ -286,6 +286,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		public string StatsAppsConsumption(string session_id, string date_from, string date_to)
 		{
+			CheckSecurityIsAdmin(session_id, CrystalProducts.All);
 			if (Sioux.IsVerbose) Sioux.Verbose("StatsAppsConsumption(" + date_from + "," + date_to + ") by session " + session_id);
 
 			var consumptions = Context.Statistics.GetAppConsumptions(date_from, date_to);
@@ -300,6 +301,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		public string StatsConsumptionsByMonth(string session_id)
 		{
+			CheckSecurityIsAdmin(session_id, CrystalProducts.All);
 			if (Sioux.IsVerbose) Sioux.Verbose("StatsConsumptionsByMonth by session " + session_id);
 
 			var consumptions = Context.Statistics.GetConsumptionsByMonth();
