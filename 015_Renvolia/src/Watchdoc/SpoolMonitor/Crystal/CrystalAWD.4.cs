@@ -164,6 +164,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				}
 
+				Config.SaveLater();
 			}
 			catch (Exception x)
 			{
