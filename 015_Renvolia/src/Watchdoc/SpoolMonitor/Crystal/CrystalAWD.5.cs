@@ -184,7 +184,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			try
 			{
-				Token auth = string.IsNullOrEmpty(session_id) ? null : this.CheckSecurityIsAdmin(session_id, CrystalProducts.All);
+				Token auth = string.IsNullOrEmpty(session_id) && !queues && !extended ? null : this.CheckSecurityIsAdmin(session_id, CrystalProducts.All);
 				if (auth == null) Sioux.Info(string.Format("AdminServiceGetInfo({0},{1},{2}) called without credentials (test?)", queues, extended, adaptors));
 
 				var srv = this.Context;
