@@ -1087,14 +1087,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					else
 					{
-						if (queue_id == null) queue_id = "";
-						if (queue_id.Length == 0) queue_id = archive.QueueId;
+						string target_queue_id = string.IsNullOrEmpty(queue_id) ? archive.QueueId : queue_id;
 
-						var queue = this.Context.GetQueue(queue_id) as JobQueue;
+						var queue = this.Context.GetQueue(target_queue_id) as JobQueue;
 						if (queue == null)
 						{
 							s_builder.WriteAttribute(builder, "status", "NOQUEUE");
-							Sioux.Warning("Queue '" + queue_id + "' is unknown! (archive #" + id + ")");
+							Sioux.Warning("Queue '" + target_queue_id + "' is unknown! (archive #" + id + ")");
 						}
 						else
 						{
