@@ -148,6 +148,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (Sioux.IsInfo) Sioux.Info($"CrystalDataSource.Create({id}) by {token}");
 
+				// The id is checked before it goes into the XPath.
+				id.CheckIsValidXmlId();
+
 				// An existing id is rejected before the XML is parsed.
 				var node = this.Context.DataSources.GetDataSource(id, false);
 				if (node != null) throw new ArgumentException("User DataSource '" + id + "' already exists!", nameof(id));
