@@ -1470,11 +1470,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					if (codeType == "pinCode")
 					{
-						Context.Directories.RemovePinCodeAsync(target.Domain, target.Name, ct);
+						Context.Directories.RemovePinCodeAsync(target.Domain, target.Name, ct).AwaitCompletion();
 					}
 					else
 					{
-						Context.Directories.RemovePrintPassAsync(target.Domain, target.Name, ct);
+						Context.Directories.RemovePrintPassAsync(target.Domain, target.Name, ct).AwaitCompletion();
 					}
 
 					Sioux.Audit($"{codeType} for {target} has been successfully cleared.", false);
