@@ -272,6 +272,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					Sioux.Info($"CrystalJob.GetInfos(\"{idlist}\") by {token}");
 
 				var jobs = GetSelectedJobs(token, idlist);
+				jobs.RemoveAll(j => !j.Queue.IsJobVisible(token, j));
 				WmlLanguagePack lp = WmlMessages.CurrentApplication.GetLanguagePack(token.Culture, false);
 				StringBuilder sb = s_builder.OpenResponse(null);
 
@@ -716,10 +717,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 
 							var transaction = Context.Statistics.TransactionPerform(token, "PMV" + pmv.Code, token.Domain + "\\" + token.Name, cost, oldBalance, pmv.Value, "PRINTING", TransactionOperationCode.Payment, job.Token.IP, Oem.Misc.UserAgent, null);
-							if (transaction == null) continue;
-							transactions.Add(transaction);
+							if (transaction != null)
+							{
+								transactions.Add(transaction);
 
-							job.SetPaymentTransaction(transaction);
+								job.SetPaymentTransaction(transaction);
+							}
 
 							if (this.Context.SpoolEditor != null)
 							{
@@ -1719,11 +1722,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (previewParams.Height == 0 && previewParams.Width > 0)
 				{
-					previewParams.Height = (int)((job.PageFormat.Width * previewParams.Width) / job.PageFormat.Height);
+					previewParams.Height = (int)((job.PageFormat.Height * previewParams.Width) / job.PageFormat.Width);
 				}
 				else if (previewParams.Width == 0 && previewParams.Height > 0)
 				{
-					previewParams.Width = (int)((job.PageFormat.Height * previewParams.Height) / job.PageFormat.Width);
+					previewParams.Width = (int)((job.PageFormat.Width * previewParams.Height) / job.PageFormat.Height);
 				}
 
 				if (previewParams.Width <= 0 || previewParams.Height <= 0)
@@ -2221,7 +2224,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			if (reverse)
 			{
 				for (int i = 0; i < page.Length; i++)
-					page[page.Length - i - 1] = sortedJobs[from + i];
+					page[i] = sortedJobs[sortedJobs.Count - 1 - from - i];
 			}
 			else
 			{
