@@ -188,7 +188,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{ // replacing an existing
 					update = true;
 
-					nodeSchedule = nodeSchedules.SelectSingleNode("schedule[@id=\"" + scheduleId + "\"]");
+					nodeSchedule = nodeSchedules.SelectSingleNode("schedule[@id=\"" + scheduleId.CheckIsValidXmlId() + "\"]");
 					if (nodeSchedule == null) throw new ArgumentException("Notification schedule '" + scheduleId + "' is unknown", nameof(scheduleId));
 					if (doc.DocumentElement == null) throw new ArgumentException("root XML node is missing", nameof(xml));
 					if (doc.DocumentElement.Name != "schedule") throw new ArgumentException("root node 'schedule' expected", nameof(xml));
