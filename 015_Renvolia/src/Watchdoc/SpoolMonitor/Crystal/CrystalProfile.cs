@@ -75,7 +75,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteLine(sb, "<awd:profiles>", 1);
 				foreach (var profile in Context.Profiles.EnumProfiles())
 				{
-                    if (!String.IsNullOrEmpty(templateId) && profile.Id != templateId) continue;
+                    if (!String.IsNullOrEmpty(templateId) && profile.TemplateId != templateId) continue;
 					OutputProfileInfo(sb, profile, true);
 				}
 				s_builder.WriteLine(sb, "</awd:profiles>", 1);
