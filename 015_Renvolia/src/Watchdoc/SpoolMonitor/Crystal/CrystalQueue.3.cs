@@ -257,7 +257,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                     Sioux.Warning("Failed to get the printing devices list", ex);
                     s_builder.WriteTextNode(buffer, "awd:error", ex.Message);
                     device = null;
-                    throw;
                 }
 
                 s_builder.WriteLine(buffer, "<awd:config>");
