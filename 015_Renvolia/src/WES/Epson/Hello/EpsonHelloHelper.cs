@@ -375,7 +375,7 @@ namespace Renvolia.WES.Epson.Hello
 			// Resolution order is the handler's ScreenResolution, then the queue's
 			// "netpod/wes/resolution", then "SS".
 			var res = sessionHandler?.ScreenResolution ?? sessionHandler?.Queue.ConfigNode.GetString("netpod/wes/resolution", "SS") ?? "SS";
-			return s_imageManagers.GetOrAdd(deviceId ?? "", key => new WesImagesManager(sessionHandler?.Context, "Epson", res, customPath));
+			return s_imageManagers.GetOrAdd(deviceId ?? "", key => new WesImagesManager(context, "Epson", res, customPath));
 		}
 
 		/// <summary>
