@@ -521,7 +521,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// This part is used to get the name and IP of the computer if the content is coming from a workstation.
 			// If this action if done on a server machine it is quite useless.
 			// We should not do this action until it is requested in the configuration of the monitor.
-			bool forwardLookup = !this.ConfigGeneral.GetBoolean("forward-lookup", false);
+			bool forwardLookup = !this.ConfigGeneral.GetBoolean("lookup/forward-lookup", false);
 			string? ipOrigin = null;
 			string? fqnOrigin = null;
 			string? computer = null;
@@ -543,8 +543,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				}
 			}
 
-			// DNS is queried only when the job gave no FQDN and the "forward-lookup" setting is
-			// false or absent. Otherwise the FQDN, or failing that the cleaned station name,
+			// DNS is queried only when the job gave no FQDN and the "lookup/forward-lookup" setting
+			// is true. Otherwise the FQDN, or failing that the cleaned station name,
 			// becomes the key.
 			if (computer == null && !forwardLookup)
 			{
