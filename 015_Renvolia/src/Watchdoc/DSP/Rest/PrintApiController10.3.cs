@@ -119,6 +119,12 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						return Unauthorized();
 					}
 
+					if (!string.Equals(tok.DeviceId, deviceAuthTicket.DeviceId, StringComparison.Ordinal)) // token issued for another device
+					{
+						if (Sioux.IsWarning) { Sioux.Warning($"Refresh Token of user '{tok.UserId}' was issued for device {tok.DeviceId} but presented by device {deviceAuthTicket.DeviceId} at {this.Request.RemoteAddress}"); }
+						return Unauthorized();
+					}
+
 					Token.ParseAccount(tok.UserId, out var authority, out var identity);
 
 					token = Token.Create();
