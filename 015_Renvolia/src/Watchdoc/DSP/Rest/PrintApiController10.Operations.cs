@@ -692,8 +692,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 						Source = j.QueueId,
 						Title = j.Title,
 						TotalPages = j.LogicalPages,
-						//ISSUE: the InSheets property is buggy because the "CountSheets" option is not always reported... So we just assume that Sheets = Pages/2 (rounded down)
-						TotalSheets = isDuplex == true ? (int) Math.Floor(j.LogicalPages / 2m) : j.InSheets,
+						//ISSUE: the InSheets property is buggy because the "CountSheets" option is not always reported... So we just assume that Sheets = Pages/2 (rounded up)
+						TotalSheets = isDuplex == true ? (int) Math.Ceiling(j.LogicalPages / 2m) : j.InSheets,
 						Copies = numCopies ?? (!jobFeatures.CanChangeCopies ? j.Copies : j.JobConfiguration.NbCopies) ?? j.Copies,
 						ColorMode = !(jobFeatures.CanForceMono && j.JobConfiguration.Mono is true) && j.GetIsColor(queue) ? "COLOR" : "MONOCHROME",
 						DuplexMode = (j.JobConfiguration.PlexingMode is {} plexingMode && jobFeatures.CanChangeDuplexMode)
