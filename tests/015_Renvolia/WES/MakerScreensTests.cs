@@ -89,6 +89,16 @@ namespace Renvolia.Tests.WES
 			Assert.Contains("asmith: 2<", page);
 		}
 
+		[Fact]
+		public async Task OpenPlatform_Choice_Screen_Sends_A_Logged_In_User_With_No_Self_Registration_To_His_Jobs()
+		{
+			var (title, other) = await PrintTwo("tosh2", "asmith");
+			var (_, body, _) = await m_server.Post("/dsp/OpenPlatform/2.0/Rpc/Login?queueId=tosh2", "{" + Credentials + "}");
+			Assert.True(body.Get<string>("Success", (string) null) == "Success", body.ToJson());
+			// no self-registration is under way: the choice screen goes on to the jobs' screen, which lists both
+			await Listing(() => m_server.Get("/dsp/OpenPlatform/2.0/Web/Choice?queueId=tosh2"), title, other);
+		}
+
 		[Theory]
 		[InlineData("hp1", null, "/dsp/HP/2.0/Rpc/Login?queueId=hp1", "/dsp/HP/2.0/Web/Jobs?queueId=hp1")]
 		[InlineData("kyo1", "KYO01", "/dsp/Kyocera/HyPAS/1.0/Auth/Login", "/dsp/Kyocera/HyPAS/1.0/Web/Jobs?DeviceId=KYO01&UISessionID=")]
@@ -287,6 +297,16 @@ namespace Renvolia.Tests.WES
 			// a workflow that the device stopped shows its reason
 			(_, page) = await m_server.Get("/dsp/OpenPlatform/3.0/Web/WorkflowError?deviceId=tosh1&StatusReason=WaitNextOriginal");
 			Assert.Contains("Jobs?queueId=tosh1", page);
+		}
+
+		[Fact]
+		public async Task Toshiba_Panel_Logs_The_Administrator_In_With_The_Device_Password_Only()
+		{
+			// the device's password (the profile's default) logs the administrator in on the device; another is refused
+			var (status, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/AdminLogin?deviceId=tosh3", "{\"Password\":\"admin\"}");
+			Assert.True(status == HttpStatusCode.OK, status + " " + body?.ToJson());
+			(status, body, _) = await m_server.Post("/dsp/OpenPlatform/3.0/Rpc/AdminLogin?deviceId=tosh3", "{\"Password\":\"guess\"}");
+			Assert.True(status == HttpStatusCode.Unauthorized, status + " " + body?.ToJson());
 		}
 
 		[Fact]
