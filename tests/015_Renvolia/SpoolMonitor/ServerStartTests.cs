@@ -62,6 +62,27 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor
 		}
 
 		[Fact]
+		public void Crystal_Censors_The_Group_Passwords_In_The_Security_Info_Of_A_Grouped_Queue()
+		{
+			using (var server = new ServerProcess(config =>
+			{
+				config.SelectSingleNode("config/general").AppendChild(config.CreateElement("maintenance-password")).InnerText = MaintenancePassword;
+				var extra = config.CreateDocumentFragment();
+				extra.InnerXml = "<queue-groups><group id='floor2'><group-name>Second floor</group-name><queue-type>USESERVER</queue-type><smtp-password type='password'>s3cret</smtp-password></group></queue-groups>"
+					+ "<queues><queue id='hall'><queue-type>Block</queue-type><queue-name>hall</queue-name><queue-group>floor2</queue-group><prn-shared>hall_IN</prn-shared><prn-shadow>hall_OUT</prn-shadow></queue></queues>";
+				config.DocumentElement.AppendChild(extra);
+			}))
+			{
+				var crystal = server.Crystal();
+				string session = crystal.Login("$admin", "FORM", "root", "$MAINTENANCE", MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
+				var info = new XmlDocument();
+				info.LoadXml(crystal.AdminQueuesGetSecurityInfo(session, "hall"));
+				Assert.Equal("********", info.SelectSingleNode("//*[local-name()='group-config']//*[@type='password']")?.InnerText);
+				server.Stop();
+			}
+		}
+
+		[Fact]
 		public void A_Missing_Or_Corrupted_Configuration_Ends_The_Start_With_The_Loaders_Message()
 		{
 			var dir = ServerProcess.NewFolder();

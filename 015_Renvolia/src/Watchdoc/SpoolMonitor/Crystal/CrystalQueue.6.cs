@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					if (isQueueAuthorized)
 					{
 						s_builder.Write(sb, "<awd:config>", 1);
-						sb.Append(queue.ConfigNode.OuterXml);
+						sb.Append((token.Account == SystemAuthority.ToolAccount ? queue.ConfigNode.Node : this.Context.SecureConfig.GetDescendantsPasswordCensoredNode(queue.ConfigNode.Node)).OuterXml);
 						s_builder.WriteLine(sb, "</awd:config>", 1);
 						if (queue is JobQueue jobQueue)
 						{
@@ -684,7 +684,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (queue.Group != null)
 				{
 					s_builder.WriteLine(sb, "<awd:group-config>", 1);
-					sb.Append(Config.SelectSingleNode(queue.Group.XPath).OuterXml);
+					sb.Append((token.Account == SystemAuthority.ToolAccount ? Config.SelectSingleNode(queue.Group.XPath) : this.Context.SecureConfig.GetDescendantsPasswordCensoredNode(Config.SelectSingleNode(queue.Group.XPath))).OuterXml);
 					s_builder.WriteLine(sb, "</awd:group-config>", 1);
 				}
 
@@ -803,7 +803,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (queue.Group != null)
 				{
 					s_builder.Write(sb, "<awd:group-config>", 1);
-					sb.Append(Config.SelectSingleNode(queue.Group.XPath).OuterXml);
+					sb.Append((token.Account == SystemAuthority.ToolAccount ? Config.SelectSingleNode(queue.Group.XPath) : this.Context.SecureConfig.GetDescendantsPasswordCensoredNode(Config.SelectSingleNode(queue.Group.XPath))).OuterXml);
 					s_builder.WriteLine(sb, "</awd:group-config>", 1);
 				}
 
