@@ -42,13 +42,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			// terminated below.
 			s_builder.Write(sb, "<awd:queue", 2);
 
-			// IdNameOnly always self-closes and returns early, ignoring both closed and extended.
+			// IdNameOnly returns early, ignoring extended. It self-closes only when closed is set.
 			if (details == CrystalQueueDetails.IdNameOnly)
 			{
 				s_builder
 					.WriteAttribute(sb, "id", queue.Id)
 					.WriteAttribute(sb, "name", TranslateQueueName(queue.Name, wmlPack))
-					.WriteLine(sb, "/>", 0);
+					.WriteLine(sb, closed ? "/>" : ">", 0);
 				return;
 			}
 
