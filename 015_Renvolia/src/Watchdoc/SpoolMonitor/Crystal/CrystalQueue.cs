@@ -131,7 +131,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				// Adding mandatory Queue-Type Field
 				var queueType = KTL.GetTag(node, "queue-type");
-				if (!Enum.TryParse(queueType, true, out QueueType type) && string.IsNullOrEmpty(queueType))
+				if (!Enum.TryParse(queueType, true, out QueueType type) || string.IsNullOrEmpty(queueType))
 				{
 					throw new ArgumentException("Required field 'queue-type' is missing or invalid.");
 				}
