@@ -376,7 +376,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			{
 				await Task.Delay(Math.Min(mult * BASE_RETRY_DELAY_MS, MAX_RETRY_DELAY_MS));
 				driverState = this.Queue?.Status ?? HALDeviceStatus.Unknown;
-				mult *= 2;
+				if (mult * BASE_RETRY_DELAY_MS < MAX_RETRY_DELAY_MS)
+				{
+					mult *= 2;
+				}
 			}
 
 			// The queue is set back to OK only after the status is no longer an error.
