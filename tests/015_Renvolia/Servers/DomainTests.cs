@@ -67,6 +67,20 @@ namespace Renvolia.Tests.Watchdoc.Servers
 		}
 
 		[Fact]
+		public void The_Slave_Adds_The_Global_Data_Source_Of_Its_Master()
+		{
+			using (var servers = new DomainServers(master => DomainServers.Add(master, "<datasources><datasource id='DS_ROOMS' type='xmlinline' item-guid='d5a7e1c0-0000-4000-8000-000000000001' item-version='1' item-etag='e1'><datasource-name>Rooms</datasource-name><is-global>true</is-global><repository><codes><code value='R1'/></codes></repository></datasource></datasources>")))
+			{
+				servers.CreateDomain();
+				servers.Join();
+
+				var slave = servers.Slave.Crystal();
+				string slaveSession = slave.Login("$admin", "FORM", "root", "$MAINTENANCE", DomainServers.MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
+				Assert.True(DomainServers.WaitFor(() => slave.AdminDataSourceList(slaveSession).Contains("<awd:datasource id=\"DS_ROOMS\" name=\"Rooms\"")), "the master's data source did not reach the slave");
+			}
+		}
+
+		[Fact]
 		public void A_Master_Refuses_The_Hello_Of_A_Server_That_It_Does_Not_List_Or_Of_Another_Domain()
 		{
 			using (var master = new ServerProcess(config => DomainServers.Named(config, "SRVA")))

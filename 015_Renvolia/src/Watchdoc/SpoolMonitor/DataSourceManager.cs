@@ -401,16 +401,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// we have to create the config
 				var xmlSourceDoc = new XmlDocument();
 				xmlSourceDoc.LoadXml(xml);
-				// Only the inner XML of the data-source root is copied. Root attributes are
-				// dropped and replaced by the ones set below.
-				if (xmlSourceDoc.DocumentElement == null || xmlSourceDoc.DocumentElement.Name != "data-source") throw new ArgumentException("Invalid XML root node", nameof(xml));
+				// Only the inner XML and the type of the datasource root are copied. Other root
+				// attributes are dropped and replaced by the ones set below.
+				if (xmlSourceDoc.DocumentElement == null || xmlSourceDoc.DocumentElement.Name != "datasource") throw new ArgumentException("Invalid XML root node", nameof(xml));
 
 				// create the destination node
-				xmlTargetConfig = this.Context.ConfigDataSources.CreateNode("data-source");
+				xmlTargetConfig = this.Context.ConfigDataSources.CreateNode("datasource");
 				// copy the content
 				xmlTargetConfig.InnerXml = xmlSourceDoc.DocumentElement.InnerXml;
 				// patch the attributes
 				xmlTargetConfig.SetAttribute("id", id);
+				xmlTargetConfig.SetAttribute("type", xmlSourceDoc.DocumentElement.GetAttribute("type"));
 				// These item-* attributes hold the replication metadata. RemoveReplicableItem
 				// later compares item-etag against the master's etag.
 				xmlTargetConfig.SetAttribute("item-version", version);
