@@ -432,7 +432,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
 				var whereClause = m_config.GetString("sql/where", String.Empty);
 				// The configured clause is wrapped in parentheses so an OR inside it cannot bind
 				// with the conditions ANDed after it.
-				if (!String.IsNullOrEmpty(whereClause) && (!whereClause.StartsWith("(", StringComparison.Ordinal) || !whereClause.EndsWith(")", StringComparison.Ordinal)))
+				if (!String.IsNullOrEmpty(whereClause))
 				{
 					whereClause = "(" + whereClause + ")";
 				}
