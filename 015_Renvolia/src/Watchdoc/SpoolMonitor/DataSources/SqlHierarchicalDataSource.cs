@@ -1065,7 +1065,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
             if (codes.Count > 0)
             {
                 SqlRawQuery updatequery = new SqlRawQuery(m_sqlProxy.Type, "UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 0, " + DbColumnHasAnyParentDeleted + " = 0; UPDATE " + DbTableName + " SET " + DbColumnDeleted + " = 1 WHERE " + DbColumnValue + " NOT IN (" + string.Join(", ", codes.Select((c) => m_sqlProxy.SQLEncode(c, true)).ToList()) + "); UPDATE c SET " + DbColumnHasAnyParentDeleted + " = 1 FROM " + DbTableName + " c JOIN " + DbTableName + " p ON p." + DbColumnLeft + " < c." + DbColumnLeft + " AND c." + DbColumnRight + " < p." + DbColumnRight + " AND p." + DbColumnDeleted + " = 1");
-                return SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(updatequery, null)) > 0;
+                return SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(updatequery, transaction)) > 0;
             }
 
             return true;
