@@ -192,9 +192,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 				throw new ArgumentException("Invalid finishing template XML document: no root node", nameof(xml));
 			}
 
-			if (root.Name != "instance")
+			if (root.Name != "finishing-template")
 			{
-				throw new ArgumentException($"Invalid root node '{root.Name}', was expecting 'instance'", nameof(xml));
+				throw new ArgumentException($"Invalid root node '{root.Name}', was expecting 'finishing-template'", nameof(xml));
 			}
 
 			string id = root.GetAttribute("id");
