@@ -292,8 +292,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					}
 
 					// Null tells SetConfig to leave @item-guid untouched, so only a differing
-					// master GUID is written. ItemGUID has no setter and keeps the value read when
-					// this instance was built.
+					// master GUID is written. SetConfig also updates ItemGUID to the written value.
 					string newGuid = localExisting.ItemGUID != guid ? guid : null;
 
 					if (newGuid != null)
@@ -391,7 +390,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		#region IWatchdocReplicable implementation...
 
 		public string ItemType { get { return "job-pool"; } }
-		public string ItemGUID { get; }
+		public string ItemGUID { get; private set; }
 		public long ItemVersion { get { return this.ConfigPool.GetLong("@item-version", 0L); } }
 		public string ItemLocalId { get { return this.Id; } }
 		public bool ItemScopeIsLocal { get { return !this.ConfigPool.GetBoolean("is-global", false); } }
@@ -448,7 +447,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				ConfigPool.Update();
 
 				// update version and meta attributes
-				if (!string.IsNullOrEmpty(newGuid)) ConfigPool.SetString("@item-guid", newGuid);
+				if (!string.IsNullOrEmpty(newGuid)) { ConfigPool.SetString("@item-guid", newGuid); this.ItemGUID = newGuid; }
 				// Each meta attribute is written only when a value is given. A version of zero or
 				// less, DateTime.MinValue, a null etag or an empty guid or owner keeps the current
 				// local value.
@@ -665,8 +664,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					// Any translation bumps the version (e.g. 3 to 4) and issues a new etag, so
 					// the change is seen as a new revision of the item.
 					this.ConfigPool.SetLong("@item-version", this.ItemVersion + 1L);
-					this.ConfigPool.SetDate("@item-last-modified", DateTime.Now);
-					this.ConfigPool.SetDate("@item-last-modified-utc", DateTime.UtcNow);
+					this.ConfigPool.SetDate("@item-modified", DateTime.Now);
+					this.ConfigPool.SetDate("@item-modified-utc", DateTime.UtcNow);
 					this.ConfigPool.SetString("@item-etag", Guid.NewGuid().ToString());
 				}
 			}
