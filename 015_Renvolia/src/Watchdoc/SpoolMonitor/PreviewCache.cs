@@ -422,7 +422,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			prms = new PreviewParams();
 
 			//preview_ID_KEY_PAGE_sWIDTHxHEIGHT_quality.ext
-			int p_index = path.IndexOf("_p", StringComparison.Ordinal);
+			int p_index = path.LastIndexOf("_p", StringComparison.Ordinal);
 			if (p_index < 0) return false;
 			p_index += 2;
 
