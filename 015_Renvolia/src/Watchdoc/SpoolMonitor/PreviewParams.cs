@@ -300,7 +300,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							}
 						case PreviewFilterType.ForceLandscape:
 							{
-								if (job != null && job.IsLandscape)
+								if (job != null && !job.IsLandscape)
 								{
 									var tmp = PreviewImageFilter.RotateImage(image, true);
 									image.Dispose();
