@@ -380,8 +380,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				var resolver = DependencyResolver.Default;
 				this.Engine.RenderMail(mailTemplate, model, resolver, mail, null, this.OemCode, ct);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				if (Sioux.IsError) Sioux.Error(e.ToString());
+				throw;
 			}
 
 			this.Context.Notifications.Mails.QueueMail(mail, callback, null, ct);
