@@ -420,11 +420,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 		private Action<MailMessage, Exception, object> GetCallBackAction(ReportMailModelBase model, CancellationToken ct)
 		{
 			var cmd = new Action<MailMessage, Exception, object>(async (msg, e, state) => {
-				var data = (await Context.UserSettings.GetUserSettingsAsync(model.User.Domain, model.User.User, REPORTS_STRING, UserSettingOptions.Default, ct))
-					?? new JsonObject();
-				
-				data.SetPath(model.ScheduleId + ".MaxSentPeriod", model.StartDate);
-				await Context.UserSettings.UpdateUserSettingsAsync(model.User.Domain, model.User.User, REPORTS_STRING, data, ct);
+				if (e != null)
+					return;
+				try {
+					var data = (await Context.UserSettings.GetUserSettingsAsync(model.User.Domain, model.User.User, REPORTS_STRING, UserSettingOptions.Default, ct))
+						?? new JsonObject();
+					
+					data.SetPath(model.ScheduleId + ".MaxSentPeriod", model.StartDate);
+					await Context.UserSettings.UpdateUserSettingsAsync(model.User.Domain, model.User.User, REPORTS_STRING, data, ct);
+				}
+				catch (Exception ex) {
+					if (Sioux.IsError)
+						Sioux.Error("An error occured while saving the report settings of user " + model.User.Domain + @"\" + model.User.User, ex);
+				}
 			});
 
 			return cmd;
@@ -473,7 +481,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 		{
 			var userInfos = Engine.GetUserInfos(domain, user);
 			if (userInfos == null) {
-				return null;
+				return Task.FromResult<UserReportModel>(null);
 			}
 			return GetUserReportModelAsync(new List<UserModel>() { userInfos }, startDate, endDate, ct);
 		}
