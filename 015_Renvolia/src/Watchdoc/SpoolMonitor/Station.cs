@@ -141,7 +141,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 			else
 			{ // name is a machine / device name...
-				m_dns = maybeDns ?? name;
+				m_dns = (maybeDns ?? name).ToLowerInvariant();
 				if (context.ConfigGeneral.GetBoolean("lookup/forward-lookup", false))
 				{
 					// If the forward lookup returns null, the raw name is used as the IP.
