@@ -135,7 +135,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		#region 'Current' values
 
-		public static float CurrentCpuLoad => s_taskManager.CpuLoad;
+		public static float CurrentCpuLoad => s_taskManager?.CpuLoad ?? NoValue;
 
 		public static float CurrentWatchdocLoad
 		{
@@ -148,7 +148,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 		}
 
-		public static ProcessInfos CurrentBigBad => s_taskManager.BigBad;
+		public static ProcessInfos CurrentBigBad => s_taskManager?.BigBad;
 
 		public static long CurrentSpoolerMemory => GetUsedMemory(KindSpooler);
 
