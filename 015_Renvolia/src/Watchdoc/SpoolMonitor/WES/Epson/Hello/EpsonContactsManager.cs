@@ -88,7 +88,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Epson.Hello
 			// without.
 			bool tls = (node = this.Queue.ConfigNode).GetBoolean("netpod/epson/overrides/website-secure", false) ?
 				(node = this.Queue.ConfigNode).GetBoolean("netpod/epson/website-secure", true) :
-				(node = this.Instance.ConfigNode).GetBoolean("device/website-port", true);
+				(node = this.Instance.ConfigNode).GetBoolean("device/website-secure", true);
 			int port = (node = this.Queue.ConfigNode).GetBoolean("netpod/epson/overrides/website-port", false) ?
 				(node = this.Queue.ConfigNode).GetInt("netpod/epson/website-port", tls ? 443 : 80) :
 				(node = this.Instance.ConfigNode).GetInt("device/website-port", tls ? 443 : 80);
