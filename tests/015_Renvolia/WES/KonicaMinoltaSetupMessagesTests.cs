@@ -63,5 +63,16 @@ namespace Renvolia.Tests.WES.KonicaMinolta
 
 			Assert.Throws<ArgumentException>(() => OpenApiMessages.ExtSetIcon(KmFunctionVersion.Authentication_3_6, new Version(3, 7), "key", 4, "WatchdocAuth", icon, (KmIconType) 3, null, 5));
 		}
+
+		[Fact]
+		public void The_Screen_Url_Keeps_All_Its_Parameters()
+		{
+			// the self registration screen, as the authentication sends the device to it
+			const string url = "https://127.0.0.1:5753/KMWeb30/Selfreg?cardId=0042&queueId=Q1";
+			var body = Read(OpenApiMessages.ExtChangeScreen(KmFunctionVersion.Authentication_3_6, "WatchdocAuth", 4, url));
+
+			Assert.Equal("AppReqExtChangeScreen", body.LocalName);
+			Assert.Equal(url, body.SelectSingleNode("URL").InnerText);
+		}
 	}
 }

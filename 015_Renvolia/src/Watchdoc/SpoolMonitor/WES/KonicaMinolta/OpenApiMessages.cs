@@ -893,7 +893,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.KonicaMinolta
 			body.Append("<ID>").Append(3).Append("</ID>");
 			body.Append("<Type>").Append(101).Append("</Type>");
 			body.Append("</Screen>");
-			body.Append("<URL>").Append(url).Append("</URL>");
+			body.Append("<URL>").AppendXmlEncoded(url).Append("</URL>");
 			return req;
 		}
 	}
