@@ -195,7 +195,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 			IEnumerable<(string QueueId, RicohSopSessionHandler SessionHandler)> queues = queueIds.Select(id => (id.As<string>(), this.Watchdoc.GetQueue(id.As<string>())?.DeviceSessionHandler as RicohSopSessionHandler));
 			var sessionHandlersQueue = new ConcurrentQueue<(string QueueId, RicohSopSessionHandler SessionHandler)>(queues);
 
-			var results = new Dictionary<string, bool>(queueIds.Count);
+			var results = new ConcurrentDictionary<string, bool>();
 
 			bool hasError = false;
 			int nbWorkers = Math.Min(MAX_NB_WORKERS, sessionHandlersQueue.Count);
@@ -225,7 +225,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 							results[sessionHandlerInfo.queueId] = false;
 						}
 						hasError = true;
-						return;
+						continue;
 					}
 
 					var device = new RicohSopDevice(sessionHandlerInfo.sessionHandler, this.Clock);
@@ -269,7 +269,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 							{
 								Sioux.Warning("Could not send config to device, device is not ready or servlets are not installed");
 							}
-							break;
+							continue;
 						}
 
 						bool updateConfig = await device.UpdateConfigAsync(this.Cancellation).ConfigureAwait(false);
@@ -278,7 +278,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Ricoh.V20.Controllers
 						{
 							results[device.QueueId] = false;
 							hasError = true;
-							break;
+							continue;
 						}
 
 						results[device.QueueId] = true;
