@@ -426,15 +426,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				return Constant(lc.Value.ToBoolean() ^ rc.Value.ToBoolean());
 			}
 			if (left is ConstantCondition l)
-			{ // two possibilities: true => true / false => right
-				return l.Value ? ConstantCondition.True : right;
+			{ // two possibilities: true => !right / false => right
+				return l.Value.ToBoolean() ? Not(right) : right;
 			}
 			if (right is ConstantCondition r)
-			{ // two possibilities: true => true / false => left
-				return r.Value ? ConstantCondition.True : left;
+			{ // two possibilities: true => !left / false => left
+				return r.Value.ToBoolean() ? Not(left) : left;
 			}
 
-			return new BinaryCondition(ConditionType.Or, left, right);
+			return new BinaryCondition(ConditionType.Xor, left, right);
 		}
 
 		/// <summary>
