@@ -582,6 +582,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 		{
 			return new ScanProfileDestination
 			{
+				Id = Id,
+				Label = Label,
+				SelectedDestinationType = SelectedDestinationType,
 				Mail = Mail.Copy(),
 				Folder = Folder.Copy(),
 				Filter = Filter.Copy()
