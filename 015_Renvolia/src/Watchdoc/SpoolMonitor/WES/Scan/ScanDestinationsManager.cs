@@ -384,7 +384,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 			// Ids with no destination are skipped. A repeated id in ids makes Add throw
 			// ArgumentException.
 			var result = new Dictionary<string, IScanDestination>();
-			using (ThreadMaster.GetReadLock(this.Lock))
+			lock (this.Destinations)
 			{
 				if (!this.IsReady)
 				{
@@ -686,6 +686,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 							return false;
 					}
 				}
+				if (left.Filter.Groups == null && right.Filter.Groups != null)
+				{
+					return false;
+				}
 				if (left.Filter.Users != null)
 				{
 					if (right.Filter.Users == null || right.Filter.Users.Count != left.Filter.Users.Count)
@@ -698,6 +702,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 							return false;
 					}
 				}
+				if (left.Filter.Users == null && right.Filter.Users != null)
+				{
+					return false;
+				}
+			}
+			if (left.Filter == null && right.Filter != null)
+			{
+				return false;
 			}
 			return true;
 		}
