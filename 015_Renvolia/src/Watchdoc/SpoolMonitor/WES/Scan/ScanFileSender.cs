@@ -113,6 +113,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				{
 					Sioux.Error("An exception occured while sending scan. Exception message: " + e.Message);
 				}
+
+				Interlocked.Increment(ref m_workItemsQueueFailedCount);
+				if (Interlocked.Increment(ref m_workItemsFinishedCount) >= TotalWorkItemsCountExpected)
+				{
+					AllItemsProcessed?.Invoke(this, EventArgs.Empty);
+				}
 			}
 
 			private void OnCompleted()
@@ -193,13 +199,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 		private Task SendFile(string ticketId, string queueId, List<(string name, Stream stream)> files, ScanTicket scanTicket, Token userToken, Func<Task> callback, CancellationToken ct)
 		{
 			var selectedDestinations = scanTicket.Destinations;
+			var startPositions = files.Select(f => f.stream.CanSeek ? f.stream.Position : -1L).ToArray();
 
 			// ReSharper disable once MethodSupportsCancellation
 			var taskSendFiles = new Task[selectedDestinations.Count];
-			// Destinations are sent concurrently and all share the same file streams. The returned
-			// task faults if any destination fails.
+			// Destinations are sent concurrently and all share the same file streams, which are
+			// rewound before each destination. The returned task faults if any destination fails.
 			for (int j = 0; j < selectedDestinations.Count; j++)
 			{
+				for (int k = 0; k < files.Count; k++)
+				{
+					if (startPositions[k] >= 0 && files[k].stream.CanSeek) files[k].stream.Position = startPositions[k];
+				}
 				taskSendFiles[j] = SendFile(ticketId, queueId, files, scanTicket, selectedDestinations[j], userToken, callback, ct);
 			}
 			return Task.WhenAll(taskSendFiles);
@@ -472,22 +483,29 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 			var workItems = await Task.WhenAll(queue);
 
 			// The method returns once the items are queued. The result event and the callback run
-			// later, when the last status arrives, and the subscriber is disposed after them even
+			// once, when the last status arrives, and the subscriber is disposed after them even
 			// if they throw. With no files nothing is queued and no status arrives, so neither
 			// runs.
 			var subscriber = new WorkItemsSubscriber(workItems);
-			subscriber.AllItemsProcessed += async (sender, e) =>
+			int fired = 0;
+			EventHandler onAllItemsProcessed = async (sender, e) =>
 			{
+				if (Interlocked.Exchange(ref fired, 1) != 0) return;
 				try
 				{
 					await Subscriber_AllItemsProcessed(queueId, userToken, scanTicket, sender, e);
-					await callback();
+					if (callback != null) await callback();
 				}
 				finally
 				{
 					subscriber.Dispose();
 				}
 			};
+			subscriber.AllItemsProcessed += onAllItemsProcessed;
+			if (subscriber.TotalWorkItemsCountExpected > 0 && subscriber.WorkItemsFinishedCount >= subscriber.TotalWorkItemsCountExpected)
+			{
+				onAllItemsProcessed(subscriber, EventArgs.Empty);
+			}
 		}
 
 		/// <summary>
