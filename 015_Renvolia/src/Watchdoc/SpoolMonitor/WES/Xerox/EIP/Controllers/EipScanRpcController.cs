@@ -143,7 +143,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 
 		protected override string GetModelsNamespace()
 		{
-			return "Renvolia.WES.Xerox.Scan.Models.Nope";
+			return "Renvolia.WES.Xerox.Scan.Models";
 		}
 
 		protected override Task<string> GetNewTicketId()
@@ -234,7 +234,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 				var soapMsg = response != null ? DspSoapMessage.Parse(response, contentType: null) : null;
 				if (soapMsg != null && soapMsg.IsSoapFault)
 				{
-					if (soapMsg.ResultFault.Subcode?.IndexOf("DeviceBusy", StringComparison.OrdinalIgnoreCase) > 0)
+					if (soapMsg.ResultFault.Subcode?.IndexOf("DeviceBusy", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
 						// the scanner is busy, kill all incomplete entries and retry.
 						using (var device = new XeroxEIPDevice(this.EipSession))
@@ -367,8 +367,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 				// whether or not sending is triggered here.
 				ticket.AllScansStarted = true;
 				// All() is true on an empty list, so a ticket with no recorded jobs triggers
-				// sending as soon as the scans end.
-				shouldTriggerSend = ticket.ScanJobStatuses.All(t => t.Status == ScanJobStatus.Stored || t.Status == ScanJobStatus.Cancelled);
+				// sending as soon as the scans end. A null list has no job yet: its send is
+				// triggered when the files of its jobs are retrieved.
+				shouldTriggerSend = ticket.ScanJobStatuses?.All(t => t.Status == ScanJobStatus.Stored || t.Status == ScanJobStatus.Cancelled) ?? false;
 			}, this.Cancellation);
 			if (shouldTriggerSend)
 			{
