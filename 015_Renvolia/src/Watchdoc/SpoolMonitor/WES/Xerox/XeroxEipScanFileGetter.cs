@@ -56,7 +56,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox
             }
 
             Task.Run(() => RetrieveFilesForTicket(sessionHandler, ticketId, jobId, fromImgNb, userToken, culture, cts.Token), cts.Token)
-                .ContinueWith(t => m_cancellations.TryRemove(ticketId + ":" + jobId, out _), cts.Token)
+                .ContinueWith(t =>
+                {
+                    if (m_cancellations.TryRemove(ticketId + ":" + jobId, out var done)) done.Dispose();
+                })
                 .Observed();
         }
 
@@ -71,7 +74,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox
             }
 
             Task.Run(() => this.ProcessPostProcessingAndSend(sessionHandler, ticketId, scanTicket, userToken, culture, cts.Token))
-                 .ContinueWith(t => m_cancellations.TryRemove(ticketId, out _), cts.Token)
+                 .ContinueWith(t =>
+                 {
+                     if (m_cancellations.TryRemove(ticketId, out var done)) done.Dispose();
+                 }, cts.Token)
                  .Observed();
         }
 
