@@ -159,7 +159,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 									// removing one of these elements counts as a difference. The
 									// loop stops at the first difference, which leaves reboot
 									// true.
-									reboot = (node1 == null ? string.Empty : node1.OuterXml) != (node2 == null ? string.Empty : node2.OuterXml);
+									reboot |= (node1 == null ? string.Empty : node1.OuterXml) != (node2 == null ? string.Empty : node2.OuterXml);
 									if (reboot) break;
 								}
 							}
