@@ -62,14 +62,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var node = Renvolia.Configuration.Config.SelectSingleNode("cluster");
 			// When the stored node deep-equals the submitted one, no attribute, audit or restart
 			// happens and the method returns false.
-			if (node == null || !KTL.DeepEquals(node, dom.FirstChild, true))
+			if (node == null || !KTL.DeepEquals(node, (XmlNode)dom.DocumentElement, true))
 			{
 				if (node == null)
 				{
 					node = Renvolia.Configuration.Config.CreateNode("", "cluster");
 				}
 
-				var newNode = dom.ChildNodes[0];
+				XmlNode newNode = dom.DocumentElement;
 				node.SetAttribute("id", newNode.GetAttribute("id", null));
 				// When the submitted node has no item-owner, the master id from slave/master/@id
 				// is used.
@@ -913,7 +913,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				var spooler = GetSpooler(deviceId.Substring(0, p));
 				if (spooler != null)
 				{
-					return spooler.GetDevice(deviceId.Substring(p + 1));
+					return spooler.GetDevice(deviceId.Substring(p + 3));
 				}
 			}
 			if (this.PrintSystem == null)
