@@ -411,7 +411,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var certAlmostExpiredReminderIntervalSpan = TimeSpan.FromDays(certAlmostExpiredReminderInterval);
 			var certExpiredReminderIntervalSpan = TimeSpan.FromHours(certExpiredReminderInterval);
 
-			foreach (var ep in this.HttpServer.EndPoints.Where(ep => ep.Secure))
+			foreach (var ep in this.HttpServer?.EndPoints.Where(ep => ep.Secure) ?? [])
 			{
 				// Endpoints without a certificate id share the "http-server" key, so they also
 				// share one reminder throttle.
@@ -471,7 +471,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			//
 			// Suite à l'arreté d'envoi de la tache planifiée, on lance un clean de suppression des ScanTickets inutilisés
 			//
-			TaskHelpers.Observed(this.ScanTicketManager.RemoveOldEntries(CancellationToken.None));
+			if (this.ScanTicketManager != null) TaskHelpers.Observed(this.ScanTicketManager.RemoveOldEntries(CancellationToken.None));
 
 			//
 			// K166136 - Check for license expiration and prevent printing if everything has expired
