@@ -759,9 +759,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						// Waits at most 10 s for the update process. If it cannot be found,
 						// weSawTheExit stays false and the outcome falls back to the version
 						// comparison below.
-						childProcess.WaitForExit((int) TimeSpan.FromSeconds(10).TotalMilliseconds);
-						weSawTheExit = true;
-						exitCode = childProcess.ExitCode;
+						weSawTheExit = childProcess.WaitForExit((int) TimeSpan.FromSeconds(10).TotalMilliseconds);
+						if (weSawTheExit) exitCode = childProcess.ExitCode;
 					}
 					catch (Exception ex)
 					{
