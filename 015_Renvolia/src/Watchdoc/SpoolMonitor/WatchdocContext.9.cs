@@ -35,11 +35,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			System.Xml.XmlNode oldChild = notificationsNode?.SelectSingleNode("schedules");
 			// When the submission deep-equals the stored section, nothing is merged, audited or
 			// restarted. Config.Save still runs below.
-			if (( (notificationsNode == null) || !Renvolia.Tools.KTL.DeepEquals(notificationsNode, document.FirstChild, true) )) {
+			if (( (notificationsNode == null) || !Renvolia.Tools.KTL.DeepEquals(notificationsNode, document.DocumentElement, true) )) {
 				if( notificationsNode == null ) {
 					notificationsNode = Renvolia.Configuration.Config.CreateNode("", "notifications");
 				}
-				System.Xml.XmlNode firstChild = document.ChildNodes[0];
+				System.Xml.XmlNode firstChild = document.DocumentElement;
 				Renvolia.Tools.KTL.SetAttribute(notificationsNode, "id", Renvolia.Tools.KTL.GetAttribute(firstChild, "id", null));
 				// When the submission has no owner, the master id from the domain configuration is
 				// used.
@@ -51,7 +51,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				Renvolia.Tools.KTL.SetAttribute(notificationsNode, "item-version", Renvolia.Tools.KTL.GetAttributeLong(firstChild, "item-version", 0L));
 				Renvolia.Tools.KTL.SetAttribute(notificationsNode, "item-modified", Renvolia.Tools.KTL.GetAttributeDate(firstChild, "item-modified", System.DateTime.MinValue));
 				Renvolia.Tools.KTL.SetAttribute(notificationsNode, "item-modified-utc", Renvolia.Tools.KTL.GetAttributeDate(firstChild, "item-modified-utc", System.DateTime.MinValue));
-				Renvolia.Tools.KTL.CreateNodeIfMissing(notificationsNode, "is-global", "true");
+				Renvolia.Tools.KTL.CreateNodeIfMissing(firstChild, "is-global", "true");
 				// Only children are replaced here. The attributes set just above stay on the node,
 				// since InnerXml does not touch attributes.
 				notificationsNode.InnerXml = firstChild.InnerXml;
@@ -115,13 +115,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 			// 2. use this Xml only of it doesn't have the same content as the existing section!
 			XmlNode currency = Config.SelectSingleNode("checkout");
-			if( (currency == null) || !KTL.DeepEquals(currency, document.FirstChild, true) ) {
+			if( (currency == null) || !KTL.DeepEquals(currency, document.DocumentElement, true) ) {
 				// => create the entry if it is missing
 				if (currency == null) {
 					currency = Config.CreateNode("", "checkout");
 				}
 				// update item informations from submitted config
-				XmlNode sourceOfInfos = document.ChildNodes[0];
+				XmlNode sourceOfInfos = document.DocumentElement;
 				KTL.SetAttribute(currency, "id"             , KTL.GetAttribute(sourceOfInfos, "id", null));
 				KTL.SetAttribute(currency, "item-owner"     , KTL.GetAttribute(sourceOfInfos, "item-owner", ConfigDomain.GetString("slave/master/@id")));
 				KTL.SetAttribute(currency, "item-guid"      , KTL.GetAttribute(sourceOfInfos, "item-guid", null));
@@ -132,12 +132,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				KTL.CreateNodeIfMissing(currency, "is-global", "true");
 
 				// Sanitize values before writing
-				XmlNode priceFactorNode   = currency.SelectSingleNode("price-factor");
-				XmlNode priceUnitNode     = currency.SelectSingleNode("price-unit");
-				XmlNode priceDecimalsNode = currency.SelectSingleNode("price-precision");
-				XmlNode costDecimalsNode  = currency.SelectSingleNode("cost-precision");
-				XmlNode costUnitNode      = currency.SelectSingleNode("cost-unit");
-				XmlNode costDebugNode     = currency.SelectSingleNode("pricing-debug");
+				XmlNode priceFactorNode   = KTL.CreateNodeIfMissing(currency, "price-factor");
+				XmlNode priceUnitNode     = KTL.CreateNodeIfMissing(currency, "price-unit");
+				XmlNode priceDecimalsNode = KTL.CreateNodeIfMissing(currency, "price-precision");
+				XmlNode costDecimalsNode  = KTL.CreateNodeIfMissing(currency, "cost-precision");
+				XmlNode costUnitNode      = KTL.CreateNodeIfMissing(currency, "cost-unit");
+				XmlNode costDebugNode     = KTL.CreateNodeIfMissing(currency, "pricing-debug");
 
 				// Only these six values are taken from the submission, each with a default when
 				// absent: factor 1, unit "u", price precision 1, cost precision 2, cost unit "€",
@@ -180,10 +180,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				throw new ArgumentException("Invalid XML data: [" + ex.GetType().Name + "] " + ex.Message, "xml");
 			}
 			XmlNode telemetryNode = Config.SelectSingleNode("telemetry");
-			if( ((telemetryNode == null) || !KTL.DeepEquals(telemetryNode, document.FirstChild, true)) ) {
+			if( ((telemetryNode == null) || !KTL.DeepEquals(telemetryNode, document.DocumentElement, true)) ) {
 				if( telemetryNode == null )
 					telemetryNode = Config.CreateNode("", "telemetry");
-				XmlNode firstChild = document.ChildNodes[0];
+				XmlNode firstChild = document.DocumentElement;
 				KTL.SetAttribute(telemetryNode, "id", KTL.GetAttribute(firstChild, "id", null));
 				KTL.SetAttribute(telemetryNode, "item-owner", KTL.GetAttribute(firstChild, "item-owner", this.ConfigDomain.GetString("slave/master/@id")));
 				KTL.SetAttribute(telemetryNode, "item-guid", KTL.GetAttribute(firstChild, "item-guid", null));
@@ -244,10 +244,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			// overwrites it. Missing values count as disabled and "plain".
 			bool enabledChanged = KTL.GetTagBool(encryptionNode, "enabled", false) != enabled;
 			bool algorithmChanged = KTL.GetTag(encryptionNode, "algorithm", "plain") != algorithm;
-			if( ((encryptionNode == null) || !KTL.DeepEquals(encryptionNode, document.FirstChild, true)) ) {
+			if( ((encryptionNode == null) || !KTL.DeepEquals(encryptionNode, document.DocumentElement, true)) ) {
 				if( encryptionNode == null )
 					encryptionNode = Config.CreateNode("", "general/password-encryption");
-				XmlNode firstChild = document.ChildNodes[0];
+				XmlNode firstChild = document.DocumentElement;
 				KTL.SetAttribute(encryptionNode, "id", KTL.GetAttribute(firstChild, "id", null));
 				KTL.SetAttribute(encryptionNode, "item-owner", KTL.GetAttribute(firstChild, "item-owner", this.ConfigDomain.GetString("slave/master/@id")));
 				KTL.SetAttribute(encryptionNode, "item-guid", KTL.GetAttribute(firstChild, "item-guid", null));
@@ -305,14 +305,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 
 			XmlNode izlyNode = Config.SelectSingleNode("izly");
-			if (izlyNode == null || !KTL.DeepEquals(izlyNode, doc.FirstChild, true))
+			if (izlyNode == null || !KTL.DeepEquals(izlyNode, doc.DocumentElement, true))
 			{
 				if (izlyNode == null)
 				{
 					izlyNode = Config.CreateNode("", "izly");
 				}
 
-				XmlNode child = doc.ChildNodes[0];
+				XmlNode child = doc.DocumentElement;
 				KTL.SetAttribute(izlyNode, "id", KTL.GetAttribute(child, "id", null));
 				KTL.SetAttribute(izlyNode, "item-owner", KTL.GetAttribute(child, "item-owner", this.ConfigDomain.GetString("slave/master/@id")));
 				KTL.SetAttribute(izlyNode, "item-guid", KTL.GetAttribute(child, "item-guid", null));
