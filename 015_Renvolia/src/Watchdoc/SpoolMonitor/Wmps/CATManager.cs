@@ -54,7 +54,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 
 			var catPath = Path.Combine(tempPath, CAT_FILE_NAME);
-			using (var fs = File.OpenWrite(catPath))
+			using (var fs = File.Create(catPath))
 			{
 				await fs.WriteAsync(catFile, 0, catFile.Length, ct);
 			}
@@ -81,7 +81,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 
 			var catPath = Path.Combine(tempPath, CAT_FILE_NAME);
-			using (var fs = File.OpenWrite(catPath))
+			using (var fs = File.Create(catPath))
 			{
 				await fs.WriteAsync(catFile, 0, catFile.Length, ct);
 			}
