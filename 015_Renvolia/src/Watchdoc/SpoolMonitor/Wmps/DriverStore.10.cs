@@ -392,6 +392,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				$"Master server received Execute Driver Store Maintenance Command." +
 				$" Server: '{(allServers ? "all" : (servers == null ? null : servers.Count == 1 ? servers[0] : String.Format("{0}", servers.Count)))}'");
 
+			if (allServers)
+			{
+				// The master is included so it runs its maintenance locally, then every slave.
+				servers = new List<string> { this.Watchdoc.ServerId };
+				servers.AddRange(this.GetSlaves().Select(s => s.Id));
+			}
+
 			// user can pass by api sync http request without server transmitting behind a firewall.
 			// In such a case, the call must return now but continue to run on the server.
 			this.FireAndForgetMaintenancesMasterCommand(operationId, servers, ct);
