@@ -151,6 +151,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 												break;
 											}
 											hasSameData = modelFromCurrentCache.Checksum == slaveModel.Checksum && modelFromCurrentCache.Name == slaveModel.Name && modelFromCurrentCache.RelativePath == slaveModel.RelativePath;
+											if (!hasSameData)
+											{
+												break;
+											}
 										}
 									}
 								}
