@@ -218,7 +218,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			return driverName.IndexOf("univers", StringComparison.OrdinalIgnoreCase) >= 0
 				   || driverName.IndexOf("global", StringComparison.OrdinalIgnoreCase) >= 0
-				   || driverName.IndexOf("generi", StringComparison.OrdinalIgnoreCase) >= 2
+				   || driverName.IndexOf("generi", StringComparison.OrdinalIgnoreCase) >= 0
 				   || driverName.IndexOf("family", StringComparison.OrdinalIgnoreCase) >= 0;
 		}
 
@@ -425,7 +425,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				// The dictionary is replaced before parsing, so a file that fails to deserialize
 				// leaves an empty lookup rather than the previous one.
-				ModelInfosLookup = new Dictionary<string, ModelInfosLookup>();
+				using (ThreadMaster.GetWriteLock(Lock))
+				{
+					ModelInfosLookup = new Dictionary<string, ModelInfosLookup>();
+				}
 
 				try
 				{
@@ -446,13 +449,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						return;
 					}
 
-					foreach (var kvp in modelsLookup)
+					using (ThreadMaster.GetWriteLock(Lock))
 					{
-						// Keys are lowercased; when two keys differ only in case, the first one
-						// read is kept and later ones are dropped.
-						if (!ModelInfosLookup.ContainsKey(kvp.Key.ToLower()))
+						foreach (var kvp in modelsLookup)
 						{
-							ModelInfosLookup.Add(kvp.Key.ToLower(), kvp.Value);
+							// Keys are lowercased; when two keys differ only in case, the first one
+							// read is kept and later ones are dropped.
+							if (!ModelInfosLookup.ContainsKey(kvp.Key.ToLower()))
+							{
+								ModelInfosLookup.Add(kvp.Key.ToLower(), kvp.Value);
+							}
 						}
 					}
 				}
