@@ -116,7 +116,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
             var result = new List<InfInfos>();
             var errors = new List<string>();
-            using (FileStream zipToOpen = new FileStream(zipPath, FileMode.Open))
+            using (FileStream zipToOpen = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read))
                 {
