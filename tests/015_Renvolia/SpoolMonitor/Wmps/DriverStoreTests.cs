@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -91,6 +92,25 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			Assert.True(Directory.Exists(Path.Combine(m_folder, "store", "Acme", "v4")));
 			Assert.False(Directory.Exists(Path.Combine(m_folder, "store", "Acme", "v3")));
 			Assert.Equal("Could not find driver 'acme_v3'", store.RemoveDriverOnThisServer("acme_v3").error);
+		}
+
+		[Fact]
+		public async Task An_Update_That_Keeps_One_Config_Unchanged_Removes_Only_The_Config_It_No_Longer_Names()
+		{
+			WriteDriver("Acme", "v4", "Acme Laser 4000");
+			var variant = Path.Combine(m_folder, "store", "Acme", "v4");
+			File.WriteAllText(Path.Combine(variant, "office.dat"), "office");
+			File.WriteAllText(Path.Combine(variant, "lobby.dat"), "lobby");
+			var store = await StartStoreAsync();
+
+			// as a new printer template updates its driver: the package and the kept config go without their bytes
+			var driver = Assert.Single(store.GetDrivers());
+			var office = driver.Configs.Single(c => c.FileName == "office");
+			var error = await store.UpdateDriverOnThisServer(driver.Id, new DriverViewModel { Id = driver.Id, Category = driver.Category, UnderCategory = driver.Variant, InfPath = driver.PathToInf, CatPath = driver.CatPath, DriverName = driver.DriverName, Package = new FileViewModel { Id = driver.Id, CheckSum = driver.Checksum, Name = driver.PackageName }, Configurations = new List<FileViewModel> { new FileViewModel { Id = office.Id, Name = "office.dat", CheckSum = office.Checksum } } }, CancellationToken.None);
+
+			Assert.Null(error);
+			Assert.Equal(new[] { "infos.json", "office.dat", "package.zip" }, Directory.GetFiles(variant).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new[] { "office" }, Assert.Single(store.GetDrivers()).Configs.Select(c => c.FileName));
 		}
 
 		[Fact]

@@ -135,6 +135,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			var categoryPath = Path.Combine(this.DriverStorePath, driverViewModel.Category);
 			var underCategoryPath = Path.Combine(categoryPath, driverViewModel.UnderCategory);
 			bool isUpdate = false;
+			var createdFiles = new List<string>();
 
 			try
 			{
@@ -209,7 +210,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						}
 						else
 						{
-							File.Move(currentPackagePath, toPath);
+							if (File.Exists(currentPackagePath + ".backup"))
+							{
+								File.Delete(currentPackagePath + ".backup");
+							}
+							File.Move(currentPackagePath, currentPackagePath + ".backup");
+							File.Copy(currentPackagePath + ".backup", toPath);
+							createdFiles.Add(toPath);
 						}
 					}
 				}
@@ -281,6 +288,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						File.Move(oldArchive, oldArchive + ".backup");
 					}
 					string newArchivePath = Path.Combine(underCategoryPath, driverViewModel.Package.Name);
+					createdFiles.Add(newArchivePath);
 					File.WriteAllBytes(newArchivePath, driverViewModel.Package.FileBytes);
 				}
 
@@ -295,6 +303,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					File.Move(infosPath, infosPath + ".backup");
 				}
+				createdFiles.Add(infosPath);
 				File.WriteAllText(infosPath, CrystalJson.Serialize(new { infpaths = new[] { driverViewModel.InfPath }, driverName = driverViewModel.DriverName, isSecure = driverViewModel.IsSecure, cat = driverViewModel.CatPath }));
 
 				// update config / models
@@ -305,7 +314,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						if (!IsInsideFolder(underCategoryPath, Path.Combine(underCategoryPath, file.Name)))
 						{
-							return "Impossible to update driver of id '" + driverId + "' because config file name '" + file.Name + "' does not designate a file inside the driver folder.";
+							throw new InvalidOperationException("Impossible to update driver of id '" + driverId + "' because config file name '" + file.Name + "' does not designate a file inside the driver folder.");
 						}
 						// A config sent without bytes must match a cached model by both Id and
 						// checksum. If its name changed, the old file is moved to .backup and
@@ -314,11 +323,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						{
 							if (string.IsNullOrEmpty(file.CheckSum))
 							{
-								return "Impossible to update driver of id '" + driverId + "' because no bytes received for Config file '" + file.Id + "', and no checksum from old config file.";
+								throw new InvalidOperationException("Impossible to update driver of id '" + driverId + "' because no bytes received for Config file '" + file.Id + "', and no checksum from old config file.");
 							}
 							if (existingUnderCategory == null)
 							{
-								return "Impossible to update driver of id '" + driverId + "' because it does not exists on this server, and Config file '" + file.Id + "' was not reupload.";
+								throw new InvalidOperationException("Impossible to update driver of id '" + driverId + "' because it does not exists on this server, and Config file '" + file.Id + "' was not reupload.");
 							}
 							foreach (DataModel d in existingUnderCategory.Models)
 							{
@@ -326,6 +335,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								{
 									if (string.Equals(file.Name, d.RelativePath, StringComparison.OrdinalIgnoreCase))
 									{
+										usedModels.Add(d.Id);
 										break;
 									}
 									else
@@ -333,7 +343,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										var oldConfigPath = Path.Combine(underCategoryPath, d.RelativePath);
 										if (!File.Exists(oldConfigPath))
 										{
-											return "Invalid DriverStore State. In cache, existing config: Id: '" + d.Id + "'; Name: '" + d.Name + "'; Checksum: '" + d.Checksum + "' BUT File '" + oldConfigPath + "' does not exist.";
+											throw new InvalidOperationException("Invalid DriverStore State. In cache, existing config: Id: '" + d.Id + "'; Name: '" + d.Name + "'; Checksum: '" + d.Checksum + "' BUT File '" + oldConfigPath + "' does not exist.");
 										}
 										// Ids added to usedModels survive the sweep below. Ids
 										// left out are moved to .backup.
@@ -344,6 +354,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										}
 										File.Move(oldConfigPath, oldConfigPath + ".backup");
 										File.Copy(oldConfigPath + ".backup", Path.Combine(underCategoryPath, file.Name));
+										createdFiles.Add(Path.Combine(underCategoryPath, file.Name));
 									}
 									break;
 								}
@@ -351,11 +362,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						}
 						else
 						{
-							if (existingUnderCategory == null)
-							{
-								return "Impossible to update driver because it does not exists locally, and no data bytes were recived for config file '" + file.Id + "'";
-							}
-							foreach (DataModel d in existingUnderCategory.Models)
+							foreach (DataModel d in existingUnderCategory?.Models ?? Enumerable.Empty<DataModel>())
 							{
 								if (file.Id == d.Id)
 								{
@@ -378,8 +385,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							var newModelPath = Path.Combine(underCategoryPath, file.Name);
 							if (File.Exists(newModelPath))
 							{
-								return "Cannot add multiple config with the same name. (" + file.Name + ")";
+								throw new InvalidOperationException("Cannot add multiple config with the same name. (" + file.Name + ")");
 							}
+							createdFiles.Add(newModelPath);
 							File.WriteAllBytes(newModelPath, file.FileBytes);
 						}
 					}
@@ -391,13 +399,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					foreach (var g in existingUnderCategory.Models)
 					{
-						if (!usedModels.Contains(g.Id) && File.Exists(g.RelativePath))
+						var modelPath = Path.Combine(underCategoryPath, g.RelativePath);
+						if (!usedModels.Contains(g.Id) && File.Exists(modelPath))
 						{
-							if (File.Exists(g.RelativePath + ".backup"))
+							if (File.Exists(modelPath + ".backup"))
 							{
-								File.Delete(g.RelativePath + ".backup");
+								File.Delete(modelPath + ".backup");
 							}
-							File.Move(g.RelativePath, g.RelativePath + ".backup");
+							File.Move(modelPath, modelPath + ".backup");
 						}
 					}
 				}
@@ -440,14 +449,21 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			catch (Exception ex)
 			{
 				// The catch runs before the finally. Backups are moved back here first, so the
-				// later .backup cleanup finds nothing left to delete. For an update, every file in
-				// the folder that is not a backup is deleted, and each backup is restored under
-				// its original name.
+				// later .backup cleanup finds nothing left to delete. For an update, every file
+				// this update wrote is deleted, and each backup is restored under its original
+				// name.
 				try
 				{
 					if (isUpdate)
 					{
 						// Rollback previously updated file with new one:
+						foreach (var createdFile in createdFiles)
+						{
+							if (File.Exists(createdFile))
+							{
+								File.Delete(createdFile);
+							}
+						}
 						var allFiles = Directory.GetFiles(underCategoryPath);
 						foreach (var f in allFiles)
 						{
@@ -462,13 +478,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 									File.Delete(restoredPath);
 								}
 								File.Move(f, restoredPath);
-							}
-							else
-							{
-								if (File.Exists(f))
-								{
-									File.Delete(f);
-								}
 							}
 						}
 					}
