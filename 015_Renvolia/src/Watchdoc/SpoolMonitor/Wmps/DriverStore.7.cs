@@ -147,6 +147,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Renvolia.IO.Compression.ZipHelpers.Unzip(packageHandle, tempPath);
 				}
 				var catPath = Path.Combine(tempPath, driverViewModel.CatPath);
+				if (!IsInsideFolder(tempPath, catPath))
+				{
+					throw new ArgumentException("Cat file path must designate a file inside the package!");
+				}
 				var verifierMaster = WHQLVerifier.CheckDriver(operationId.ToString(), catPath, false);
 				// An unsigned or invalid cat marks the operation Failed and still returns its id.
 				// The caller is not sent an exception.
