@@ -78,6 +78,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					if (driverViewModel.Package.Id == null)
 					{
+						Directory.Delete(underCategoryPath, true);
 						return (null, "Cannot add this driver because no package data bytes received and its Id is unknown.");
 					}
 
@@ -85,11 +86,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					if (errorGetPackage != null)
 					{
+						Directory.Delete(underCategoryPath, true);
 						return (null, errorGetPackage);
 					}
 
 					if (packageData == null)
 					{
+						Directory.Delete(underCategoryPath, true);
 						return (null, "Unexpected response from GetPackageFromMaster: no error but no package either.");
 					}
 
@@ -117,6 +120,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					if (!result2.IsSigned || !result2.IsValid)
 					{
 						if(Sioux.IsWarning) Sioux.Warning("Driver[" + tempId + "] is not WHQL valid! deleting all files and not inserting...");
+						Directory.Delete(underCategoryPath, true);
 						return (null, "driver package is not WHQL valid");
 
 					}
