@@ -139,7 +139,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						using (ThreadMaster.GetWriteLock(Lock)) //a ce stade on a le lock exclusif
 						{
-							foreach (var removeIndex in toRemove)
+							foreach (var removeIndex in Enumerable.Reverse(toRemove))
 								Cache.RemoveAt(removeIndex);
 						}
 					}
@@ -271,7 +271,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							operationSucces = false;
 						}
 					}
-
+					else
 					foreach (var slave in slaves)
 					{
 						// Each server gets its own two-minute limit, so one slow server cannot use
