@@ -56,6 +56,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						// "2.5".
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully generated config file (" + (datFile.Length / 1024f).ToString("0.0") + " kb) from queue '" + printerModel.ModelCopyQueueId + "'", nameof(AddPrinterModelOnAllServers), 4, ct);
 					}
+					else
+					{
+						throw new InvalidOperationException("Could not generate config file from queue '" + printerModel.ModelCopyQueueId + "'");
+					}
 
 					var checksumDat = GetCheckSum(DefaultHashAlgorithm, datFile);
 					var lst = GetAllConfigs();
@@ -196,7 +200,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							printerModel.Configs.Add(new ConfigFileConfig()
 							{
 								Id = printerModel.Name,
-								CompleteId = ConstructId(updateDriverViewModel.Id, printerModel.ModelCopyQueueName),
+								CompleteId = ConstructId(updateDriverViewModel.Id, printerModel.Name),
 								Name = printerModel.Name,
 								Type = "config_dat"
 							});
