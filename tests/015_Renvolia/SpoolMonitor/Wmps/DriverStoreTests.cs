@@ -77,6 +77,20 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		[Fact]
+		public async Task The_Backup_Of_A_Driver_Holds_The_Files_Of_Its_Folder()
+		{
+			WriteDriver("Acme", "v4", "Acme Laser 4000");
+			var store = await StartStoreAsync();
+
+			using (var backup = store.GetBackupByPackageId("acme_v4"))
+			using (var zip = new ZipArchive(backup, ZipArchiveMode.Read))
+			{
+				Assert.Equal(new[] { "infos.json", "package.zip" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
+				Assert.Equal(new FileInfo(Path.Combine(m_folder, "store", "Acme", "v4", "package.zip")).Length, zip.GetEntry("package.zip").Length);
+			}
+		}
+
+		[Fact]
 		public async Task A_Variant_Goes_Alone_While_Its_Category_Keeps_Another_And_A_Broken_One_Is_Skipped()
 		{
 			WriteDriver("Acme", "v4", "Acme Laser 4000");

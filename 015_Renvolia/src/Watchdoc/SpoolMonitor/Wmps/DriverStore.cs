@@ -466,7 +466,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			using (ZipArchive archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
 			{
 				// add all files in the directory
-				foreach (var fileToAdd in Directory.GetFiles(archiveFile))
+				foreach (var fileToAdd in Directory.GetFiles(Path.GetDirectoryName(archiveFile)))
 				{
 					string fileToAddName = Path.GetFileName(fileToAdd);
 					ZipArchiveEntry entry = archive.CreateEntry(fileToAddName);
