@@ -448,14 +448,16 @@ public class InMemoryMailBoxService
 	}
 
 	/// <summary>
-	/// Cancels the purge loop and disposes Lock. With IsInit false, a later Stop only logs and
+	/// Cancels the purge loop and clears IsInit. With IsInit false, a later Stop only logs and
 	/// returns.
 	/// </summary>
 	public void Dispose()
 	{
 		CancellationTokenSource?.SafeCancel();
-		Lock?.Dispose();
 
-		IsInit = false;
+		using (ThreadMaster.GetWriteLock(Lock))
+		{
+			IsInit = false;
+		}
 	}
 }
