@@ -237,6 +237,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 		/// </summary>
 		public Task<ImmutableDictionary<string, Operation>> ReadOperations(string serverId, CancellationToken ct)
         {
+			if (!IsInit)
+			{
+				Sioux.Warning($"server '{serverId}' is trying to get MailBox operations but component MailBox is not initialized. Could be a missmatch in config (Mailbox activated on server '{serverId}' and deactivated on master)");
+				return Task.FromResult(ImmutableDictionary<string, Operation>.Empty);
+			}
 			switch (StorageMode)
 			{
 				case MailBoxStorageMode.Memory:
