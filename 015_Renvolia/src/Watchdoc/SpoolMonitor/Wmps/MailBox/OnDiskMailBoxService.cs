@@ -247,17 +247,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 				return ImmutableDictionary<string, Operation>.Empty;
 			}
 
-			IList<Operation> operations = new List<Operation>();
+			IList<(string Key, Operation Op)> operations = new List<(string Key, Operation Op)>();
 			foreach (var id in ids)
 			{
 				var op = await JsonDb.GetAsync<Operation>(String.Format(Keys.OperationKey, serverId, id), ct);
 				if (op != null)
-					operations.Add(op);
+					operations.Add((id, op));
 			}
 
 			return operations
-				   .OrderBy(op => op.CreationTime)
-				   .Select(op => new KeyValuePair<string, Operation>(op.Id, new Operation()
+				   .OrderBy(entry => entry.Op.CreationTime)
+				   .Select(entry => { var op = entry.Op; return new KeyValuePair<string, Operation>(entry.Key, new Operation()
 				   {
 					   Id = op.Id,
 					   ServerId = serverId,
@@ -267,7 +267,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 					   CreationTime = op.CreationTime,
 					   Planned = op.Planned,
 					   Wait = op.Wait ?? (op.Planned != null ? op.Planned.Value - DateTimeOffset.UtcNow : (TimeSpan?) null),
-				   })).ToImmutableDictionary();
+				   }); }).ToImmutableDictionary();
 
 		}
 
