@@ -376,7 +376,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				result.IsSuccess = false;
 
 				Sioux.Warning("Failed to get the printing devices list", e);
-				return null;
+				result.ResultData = groupsToCreate;
+				return result;
 			}
 
 			result.Messages.Add($"CreateQueue, will check {printers.Count:N0} devices");
@@ -719,9 +720,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		private const string NAMESPACE = "http://www.vendor.example/XML/Watchdoc/1.1";
 
 		/// <summary>
-		/// Set lazily by SecurityParser and then shared by every instance.
+		/// Created once and shared by every instance.
 		/// </summary>
-		public static XmlNamespaceManager NS;
+		public static XmlNamespaceManager NS = CreateNamespaceManager();
+
+		private static XmlNamespaceManager CreateNamespaceManager()
+		{
+			XmlNamespaceManager ns = new XmlNamespaceManager(new NameTable());
+			ns.AddNamespace("awd", NAMESPACE);
+			return ns;
+		}
 
 		/// <summary>
 		/// XPath pour récupérer toute balise avec un attribut "type" valant "password".
@@ -1374,6 +1382,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						// This is a parameter !
 						string value = ResolveCommand(subFormat);
+						if (value == subFormat)
+						{
+							break;
+						}
 
 						result = result.Replace(subFormat, value);
 					}
