@@ -368,7 +368,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						KTL.CreateNodeIfMissing(nodeQueue.Node, "spool-transformation/enable-to-simplex", "true");
 						KTL.CreateNodeIfMissing(nodeQueue.Node, "spool-transformation/dump-spool/level", "0");
 
-						try
+						if (disableWesPush)
+						{
+							Progress(new ProgressDetailsKvp { Key = "InstallWes", Advancement = ItemProgress.Success, Value = lightQueueModificationValues.WesId, Reason = $"The configuration has been successfully updated on printer queue but Wes Push is disabled." });
+						}
+						else try
 						{
 							//assuming monitoring reference is an IPV4 address or a hostname
 							{
@@ -780,7 +784,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				// printers". Pools without a description read as "ERRORXML".
 				foreach (XmlElement node in nodes)
 				{
-					if (KTL.GetAttribute(node, "description", "ERRORXML").ToLower().Contains(brand.ToLower()))
+					if (brand != null && KTL.GetAttribute(node, "description", "ERRORXML").ToLower().Contains(brand.ToLower()))
 					{
 						targetQueueGroup = KTL.GetAttribute(node, "id", "ERRORXML");
 					}
