@@ -404,21 +404,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			}
 			catch (Exception e)
 			{
-				await SendFeedback($"Queue declaration in Watchdoc failed. Error was: '{e.Message}'. Rollback physical queue installation...", 0, FeedbackType.CreateQueueError, createQueueParameters.OperationId, feedbackCounter, ct);
-
-				await UninstallPrinterPhysically(createQueueParameters.OperationId, createQueueParameters.Printer.PrinterName, feedbackCounter, ct);
-
-				await SendFeedback("Successfully uninstalled printer. Double checking that it doesnt exist anymore...", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
-
-				IPrinterInfo testQueue = await GetInstalledQueue(createQueueParameters.OperationId, createQueueParameters.Printer.PrinterName, feedbackCounter, ct);
-				if (testQueue == null)
-				{
-					await SendFeedback("Confirmed: Successfully uninstalled printer. Operation is failed but rollback was successfull.", 0, FeedbackType.CreateQueueInformation, createQueueParameters.OperationId, feedbackCounter, ct);
-				}
-				else
-				{
-					await SendFeedback($"Failed to uninstall printer queue '{createQueueParameters.Printer.PrinterName}' on server '{this.Watchdoc.ServerId}'. Installed queue leak detected. Please remove manually this queue from Windows Print Management App.", 0, FeedbackType.CreateQueueError, createQueueParameters.OperationId, feedbackCounter, ct);
-				}
+				// The physical queue existed before this operation, so it is left installed.
+				await SendFeedback($"Queue light modification in Watchdoc failed. Error was: '{e.Message}'. The existing physical queue is kept.", 0, FeedbackType.CreateQueueError, createQueueParameters.OperationId, feedbackCounter, ct);
 
 				throw;
 			}
