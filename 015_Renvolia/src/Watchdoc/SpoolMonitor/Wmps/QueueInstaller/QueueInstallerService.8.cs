@@ -190,9 +190,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             
             // Count server queues
             var stats = new Dictionary<string, int>();
-            // Queues hosted by this server are not counted. A slave with no queues gets no entry,
-            // so the least-loaded pass never picks it; it can still be chosen by the random pass
-            // below.
+            // Queues hosted by this server are not counted. Every slave starts at zero, so a slave
+            // with no queues is tried first by the least-loaded pass.
+            foreach (var slave in servers)
+                stats[slave.Id] = 0;
             foreach (var queues in Watchdoc.EnumPrinterQueues(true))
             {
                 if (queues.ServerId == Watchdoc.ServerId) continue; // Don't count own queues!
