@@ -336,7 +336,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                         return;
                     }
                     await Context.OperationStarterService.LogInfo(operationId, "Update '" + updateId + "' already exists locally but is not what we expected. Redownloading on the fly...", ct);
-                    await GetUpdateFromMaster(operationId, updateId, packageHash, iniHash, false, user, ct);
+                    await GetUpdateFromMaster(operationId, updateId, packageHash, iniHash, true, user, ct);
                 }
 
                 hashes = GetHashesStr(updateId);
@@ -478,7 +478,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                         {
                             await Context.OperationStarterService.LogInfo(operationId, "Updating local update. package: local='" + hashes.packageHash + "'; remote='" + packageHash + "'", ct);
                             if (File.Exists(pathes.packagePath)) File.Delete(pathes.packagePath);
-                            if (packageHash != null) GetPackageFromMaster(operationId, updateId, 0, MAX_SIZE, user, CancellationToken.None);
+                            if (packageHash != null) await GetPackageFromMaster(operationId, updateId, 0, MAX_SIZE, user, CancellationToken.None);
                         }
                     }
                     else
