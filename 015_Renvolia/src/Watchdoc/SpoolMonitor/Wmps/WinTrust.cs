@@ -59,8 +59,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                     foreach (var s1 in fileInDir)
                     {
                         var s2 = CATManager.GetFileHash(s1, cc.hashAlgo.Value);
-                        if (string.Equals(s2, cc.fileHash, StringComparison.OrdinalIgnoreCase))
-                            fileInDirWithHash = s1.Substring(directoryPath.Length + 1);
+                        if (!string.Equals(s2, cc.fileHash, StringComparison.OrdinalIgnoreCase))
+                            continue;
+                        fileInDirWithHash = s1.Substring(directoryPath.Length + 1);
                         if (!string.IsNullOrEmpty(fileInDirWithHash))
                         {
                             result.AllFiles.Add(fileInDirWithHash);
