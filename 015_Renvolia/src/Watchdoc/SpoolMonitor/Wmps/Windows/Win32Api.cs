@@ -584,7 +584,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 		public void PrintTestPage(string printerName)
 		{
 			// /k prints a test page and /n names the target printer. The name follows /n directly.
-			string cmd = $"/k /n{printerName}";
+			string cmd = $"/k /n\"{printerName}\"";
 			PrintUIEntryW(IntPtr.Zero, IntPtr.Zero, cmd, 0);
 		}
 
