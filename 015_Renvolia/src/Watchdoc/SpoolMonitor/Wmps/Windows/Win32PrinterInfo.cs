@@ -96,15 +96,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 			{
 				if (!this.HasDevMode)
 					return IntPtr.Zero;
-				// The block is marshalled on the first read only and the same pointer is returned
-				// after that.
-				if (m_pDevMode != IntPtr.Zero)
-					return m_pDevMode;
-
-				// allocate and write it to intptr
+				// The block is allocated on the first read only and the same pointer is returned
+				// after that; its content is refreshed from DevMode on every read.
 				uint pDevModesize = (uint)Marshal.SizeOf(DevMode);
-				m_pDevMode = Marshal.AllocHGlobal((int)pDevModesize);
+				if (m_pDevMode == IntPtr.Zero)
+				{
+					// allocate room for the public fields and the driver-private bytes
+					m_pDevMode = Marshal.AllocHGlobal((int)pDevModesize + PrivateBytes.Count);
+				}
+
+				// write it to intptr
 				Marshal.StructureToPtr(DevMode, m_pDevMode, false);
+				if (PrivateBytes.Count > 0)
+					Marshal.Copy(PrivateBytes.Array, PrivateBytes.Offset, m_pDevMode + (int)pDevModesize, PrivateBytes.Count);
 				return m_pDevMode;
 			}
 		}
