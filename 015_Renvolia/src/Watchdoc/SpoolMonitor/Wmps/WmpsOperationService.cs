@@ -929,6 +929,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					operation = await GetStatusAndLogs(operationId, ct);
 
+					if (operation.Logs == null)
+					{
+						// No log row yet: read step and status from the operation row alone.
+						var advancement = await GetOperationAdvancementTask(operationId, ct);
+						if (advancement.StepId == -1) throw new InvalidOperationException($"Operation '{operationId}' was not found.");
+						operation.StepId = advancement.StepId;
+						operation.StatusId = advancement.StatusId;
+						operation.Logs = new List<OperationLogModel>();
+					}
+
 					foreach (var log in operation.Logs)
 					{
 						// Logs already copied are matched by Id, so each is written to
