@@ -1414,7 +1414,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				feedbackCounter.Exit();
 			}
-			var psFeedback = new PowerShellFeedback(index, operationId, wmpsQueueId, message, this.Watchdoc.ServerName, callerName + "_INFO", 4, FeedbackType.CreateQueueInformation);
+			var psFeedback = new PowerShellFeedback(index, operationId, wmpsQueueId, message, callerName + "_INFO", this.Watchdoc.ServerName, 4, FeedbackType.CreateQueueInformation);
 
 			if (!this.SendToMaster(psFeedback, ct))
 			{
