@@ -78,7 +78,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task CreateQueueAsync(CreateQueueScriptModel model, EventHandler<DataAddedEventArgs> informationDataAdded, EventHandler<DataAddedEventArgs> progressDataAdded, EventHandler<DataAddedEventArgs> errorDataAdded, CancellationToken ct)
 		{
 			model.LibFolderPath = LibFolderPath;
-			var ctWithTimeout = GetCtWithTimeout(ExecutionTimeout);
+			var ctWithTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct, GetCtWithTimeout(ExecutionTimeout)).Token;
 			var scriptPath = GetScriptPath(SCRIPT_CREATE_QUEUE);
 			// new Guid throws FormatException for a non-GUID OperationId before anything is logged
 			// or run; the id is also passed to the script as its original string. SecurityMode is
@@ -114,7 +114,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task RespawnQueueAsync(CreateQueueScriptModel model, EventHandler<DataAddedEventArgs> informationDataAdded, EventHandler<DataAddedEventArgs> progressDataAdded, EventHandler<DataAddedEventArgs> errorDataAdded, CancellationToken ct)
 		{
 			model.LibFolderPath = LibFolderPath;
-			var ctWithTimeout = GetCtWithTimeout(ExecutionTimeout);
+			var ctWithTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct, GetCtWithTimeout(ExecutionTimeout)).Token;
 			var scriptPath = GetScriptPath(SCRIPT_RESPAWN_QUEUE);
 			// Takes the same model and parameter set as CreateQueueAsync; only the script differs.
 			await RunCommandAsync(new Guid(model.OperationId), scriptPath, informationDataAdded, progressDataAdded, errorDataAdded, ctWithTimeout,
@@ -148,7 +148,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task UpdateQueueAsync(UpdateQueueScriptModel model, EventHandler<DataAddedEventArgs> informationDataAdded, EventHandler<DataAddedEventArgs> progressDataAdded, EventHandler<DataAddedEventArgs> errorDataAdded, CancellationToken ct)
 		{
 			model.LibFolderPath = LibFolderPath;
-			var ctWithTimeout = GetCtWithTimeout(ExecutionTimeout);
+			var ctWithTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct, GetCtWithTimeout(ExecutionTimeout)).Token;
 			var scriptPath = GetScriptPath(SCRIPT_UPDATE_QUEUE);
 			// Each new value is paired with an Original* value for the script. A null WesId or
 			// OriginalWesId is sent as the string "-1" rather than omitted.
@@ -205,7 +205,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task DeleteQueueAsync(DeleteQueueScriptModel model, EventHandler<DataAddedEventArgs> informationDataAdded, EventHandler<DataAddedEventArgs> progressDataAdded, EventHandler<DataAddedEventArgs> errorDataAdded, CancellationToken ct)
 		{
 			model.LibFolderPath = LibFolderPath;
-			var ctWithTimeout = GetCtWithTimeout(ExecutionTimeout);
+			var ctWithTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct, GetCtWithTimeout(ExecutionTimeout)).Token;
 			var scriptPath = GetScriptPath(SCRIPT_DELETE_QUEUE);
 
 			// Takes Server rather than the ServerFqdn/ServerId pair used by the create and update
@@ -493,7 +493,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			// The args are handed to the engine as name/value pairs. The string built by
 			// LogPowerShellArgs is never executed.
-			var psResult = await PowerShellEngine.ExecuteAsync(builder => builder.Command(command, args),informationDataAdded, progressDataAdded, errorDataAdded, CancellationToken.None);
+			var psResult = await PowerShellEngine.ExecuteAsync(builder => builder.Command(command, args),informationDataAdded, progressDataAdded, errorDataAdded, ct);
 			return psResult;
 		}
 
