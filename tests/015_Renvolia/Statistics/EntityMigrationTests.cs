@@ -31,6 +31,20 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 		}
 
 		[Fact]
+		public void A_Document_Event_Of_A_5_4_Database_Migrated_Twice_Compares_Equal_To_Itself()
+		{
+			var converter = Watchdoc54To60EntityConverter.Default;
+			var event54 = new DocumentsEvents54Entity { DocumentID = 42, EvenType = 3, EventDate = new DateTime(2024, 5, 1, 8, 30, 0), Text = "cancelled" };
+
+			var first = converter.Convert<DocumentsEvents60Entity>(event54);
+			var second = converter.Convert<DocumentsEvents60Entity>(event54);
+			Assert.True(first.Equals(second));
+			Assert.True(first == second);
+			second.Text = "printed";
+			Assert.False(first.Equals(second));
+		}
+
+		[Fact]
 		public void A_4_1_Document_Spooled_By_A_Remote_Agent_Keeps_Its_Spool_Format_In_5_1()
 		{
 			var converter = Watchdoc41To51EntityConverter.Default;

@@ -245,9 +245,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 		public bool Equals(DocumentsEvents60Entity other)
 		{
-			if (other == this) return true;
+			if (ReferenceEquals(other, this)) return true;
 
-			return other != null
+			return other is not null
 				&& this.DocumentID == other.DocumentID
 				 && this.EvenType == other.EvenType
 				 && this.EventDate == other.EventDate
