@@ -158,6 +158,8 @@ namespace Renvolia.Watchdoc.Statistics.Replication
             {
                 foreach (var (id, last) in toRemove)
                 {
+                    if (m_lastUsages.TryGetValue(id, out var current) && current != last)
+                        continue;
                     if(Sioux.IsInfo)
                         Sioux.Info($"Removing state for id={id} last used={last}");
                     if(m_states.TryGetValue(id, out var state))
