@@ -187,9 +187,19 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 		{
 
 			// This check sits outside the try, so an abort requested before the thread got here
-			// skips logging, Done and the callback.
+			// skips logging and Done, but still ends the run and invokes the callback.
 			if (this.Aborted)
 			{ // hu ho, ça avait pourtant bien débuté...
+				var abortedCallback = this.Callback;
+				this.RunThread = null;
+				this.Aborted = false;
+				try
+				{
+					abortedCallback?.Invoke(null);
+				}
+				catch
+				{
+				}
 				return;
 			}
 
