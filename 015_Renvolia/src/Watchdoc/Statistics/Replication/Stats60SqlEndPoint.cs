@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 		/// Dimension names are matched exactly and case-sensitively. Only "roles" has a branch in
 		/// the synchronization methods below.
 		/// </summary>
-		public override bool CanSynchronizeDimension(string dimension) => dimension is "roles" or "events";
+		public override bool CanSynchronizeDimension(string dimension) => dimension is "roles";
 
 		/// <summary>
 		/// Checks the database version before anything else is read. The source must be exactly
