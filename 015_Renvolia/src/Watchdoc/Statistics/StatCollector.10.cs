@@ -353,6 +353,11 @@ namespace Renvolia.Watchdoc.Statistics
 				query.AddWhereEQ("docPRINTED", true);
 			}
 
+			if (!string.IsNullOrEmpty(filter.Station))
+			{
+				query.AddWhereEQ("docSTATION", filter.Station);
+			}
+
 			#endregion
 
 			query.GroupBy = "docSTATION";
