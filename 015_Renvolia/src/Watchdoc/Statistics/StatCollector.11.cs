@@ -165,6 +165,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (!String.IsNullOrEmpty(filter.Server)) query.AddWhereEQ("docQSITE", filter.Server, true);
 			if (!String.IsNullOrEmpty(filter.QueueGroup)) query.AddWhereEQ("docQGROUP", filter.QueueGroup, true);
 			if (!String.IsNullOrEmpty(filter.Queue)) query.AddWhereEQ("docQUEUE", filter.Queue, true);
+			if (!String.IsNullOrEmpty(filter.Station)) query.AddWhereEQ("docSTATION", filter.Station);
 			if (!String.IsNullOrEmpty(filter.UserLogin)) query.AddWhereEQ("docUSER", filter.UserLogin);
 			if (!String.IsNullOrEmpty(filter.UserDomain)) query.AddWhereEQ("docDOMAIN", filter.UserDomain);
 			if (!string.IsNullOrEmpty(filter.Code))
@@ -196,7 +197,7 @@ namespace Renvolia.Watchdoc.Statistics
 				int cnt = 0;
 				foreach (DataRow dr in dt.Rows)
 				{
-					string queue = (string)dr[0];
+					string queue = dr.IsNull(0) ? String.Empty : (string)dr[0];
 					long data = SqlHelper.ObjectToLong(dr[1], 0);
 
 					result.Values[cnt].Y = data;
@@ -557,8 +558,18 @@ namespace Renvolia.Watchdoc.Statistics
 			if (!string.IsNullOrEmpty(filter.Server)) query.AddWhereEQ("docQSITE", filter.Server, true);
 			if (!string.IsNullOrEmpty(filter.QueueGroup)) query.AddWhereEQ("docQGROUP", filter.QueueGroup, true);
 			if (!string.IsNullOrEmpty(filter.Queue)) query.AddWhereEQ("docQUEUE", filter.Queue, true);
-			if (filter.Type != null) query.AddWhereEQ("docTYPE", filter.Type);
-			if (filter.Code != null) query.AddWhereEQ("docCODE", filter.Code);
+			if (!string.IsNullOrEmpty(filter.Type)) query.AddWhereEQ("docTYPE", filter.Type);
+			if (!string.IsNullOrEmpty(filter.Code))
+			{
+				if (filter.Code == "@@@NULL@@@")
+				{
+					query.AddWhereNULL("docCODE");
+				}
+				else
+				{
+					query.AddWhereEQ("docCODE", filter.Code);
+				}
+			}
 
 			if (printedOnly) query.AddWhereEQ("docPRINTED", true);
 
