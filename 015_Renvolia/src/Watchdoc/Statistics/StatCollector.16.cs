@@ -702,7 +702,7 @@ namespace Renvolia.Watchdoc.Statistics
 			return new GraphModel
 			{
 				Name ="Filters",
-				GraphCollection = new GraphCollection(GraphGetDataByFilter(true, false, false, model)),
+				GraphCollection = new GraphCollection(data),
 				GraphParameters = new GraphParameters
 				{
 					Culture = model.Culture
