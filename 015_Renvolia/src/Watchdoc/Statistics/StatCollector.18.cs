@@ -528,7 +528,7 @@ namespace Renvolia.Watchdoc.Statistics
 				string field = fieldList[j];
 
 				// on ne clone pas pour les sparkline ou les counteurs d'uptime
-				if (style != "spark:spectro" && style != "spark:cspectro" && field.StartsWith("cnt", StringComparison.Ordinal) && field != "cntSRVUPTIME" && field != "cntUPTIME" && field != "cntPINGTIME" && field != "cntPACKETLOSS" && !field.StartsWith("cntNETWORK", StringComparison.Ordinal))
+				if (style != "spark:spectro" && style != "spark:cspectro" && field.StartsWith("cnt", StringComparison.Ordinal) && field != "cntSRVUPTIME" && field != "cntUPTIME" && !field.StartsWith("cntPINGTIME", StringComparison.Ordinal) && field != "cntPACKETLOSS" && !field.StartsWith("cntNETWORK", StringComparison.Ordinal))
 				{
 					Timeslot tcur = timeTo;
 					long tmem = -1;
