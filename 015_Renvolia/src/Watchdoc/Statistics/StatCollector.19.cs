@@ -398,8 +398,8 @@ namespace Renvolia.Watchdoc.Statistics
 		internal GraphModel GraphGetModelByMonth(GraphContentType contentType, string filter_query, string date_from, string date_to, string culture)
 		{
 			var filterQuery = this.GetSearchFilterQuery(filter_query, date_from, date_to, culture);
-			// Month count is taken from the month numbers of the two dates.
-			filterQuery.Count = (filterQuery.DateTo.Month - filterQuery.DateFrom.Month + 1);
+			// Month count is taken from the years and month numbers of the two dates.
+			filterQuery.Count = ((filterQuery.DateTo.Year - filterQuery.DateFrom.Year) * 12 + filterQuery.DateTo.Month - filterQuery.DateFrom.Month + 1);
 			return this.GraphGetModelByMonth(contentType, filterQuery);
 		}
 		#endregion
