@@ -368,6 +368,13 @@ namespace Renvolia.Watchdoc.Statistics
                         return ExecuteXMLEmptyQuery("Codes", start);
                     }
                 }
+                else if (!string.IsNullOrEmpty(filter_code))
+                {
+                    SearchFiltersQuery.AddCodeJoin(this, query, string.Empty, filter_code);
+                    // p is every ancestor of the document's code: only the matching node, or none
+                    // for a code outside the tree, keeps the document, so the Total counts it once.
+                    if (filter_code != "@@@NULL@@@") query.AddWhereOR(query.GetWhereLK("p.bcVALUE", SqlHelper.LikeMatchStrict(filter_code)), query.GetWhereNULL("p.bcVALUE"));
+                }
 
                 string extractFields = string.Empty;
 
