@@ -89,6 +89,9 @@ namespace Renvolia.Watchdoc.Statistics
 				query.Count = count;
 				// TableCount gives the paged query the row total computed above.
 				query.TableCount = total;
+				// Without the distinct user count there is no 'users' column to order by, so the
+				// USERS sort falls back to the queue order.
+				if (!countDistinctUsers && sort != null && sort.TrimStart('-').Equals("USERS", StringComparison.OrdinalIgnoreCase)) sort = null;
 				query.OrderBy = this.CreateReportQueuesByDateSortkey(sort);
 			}
 
@@ -158,6 +161,8 @@ namespace Renvolia.Watchdoc.Statistics
 				"sum(docPAGES)-sum(docDUPLEX*(" + this.SqlStatementDuplexPages + ")) as simplexsheets, sum(docDUPLEX*(" + this.SqlStatementDuplexPages + ")) as duplexsheets, sum(" + this.SqlStatementOddSimplexPages + ") as opages, " +
 				"sum(docCPAGES) as colorpages, sum(docLPAGES-docCPAGES) as bwpages, sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN docLPAGES ELSE 0 END) as largepages," +
 				" sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN 0 ELSE docLPAGES END) as smallpages, sum(docCOST) as cost, sum(docRCOST) as rcost, sum(docVCOST) as vcost, sum(docSIZE) as totalsize";
+			// The export has no 'users' column, so the USERS sort falls back to the queue order.
+			if (sort != null && sort.TrimStart('-').Equals("USERS", StringComparison.OrdinalIgnoreCase)) sort = null;
 			query.OrderBy = this.CreateReportQueuesByDateSortkey(sort);
 			query.GroupBy = "docQUEUE, docQGROUP, docQSITE";
 			return ExecuteReader(query, CommandBehavior.CloseConnection);
