@@ -397,8 +397,8 @@ namespace Renvolia.Watchdoc.Statistics
             // smallpages is the complement of largepages, so largepages + smallpages equals lpages
             // in each group. For example, 5 large and 7 other pages give 12. bwpages is lpages
             // minus colour pages.
-            query.Select = "docTYPE as 'type', sum(docPAGES) as pages, sum(docLPAGES) as lpages, count(*) as docs, sum(docPAGES)-sum(docDUPLEX*("+SqlStatementDuplexPages+")) as simplexsheets, sum(docDUPLEX*("+ SqlStatementDuplexPages +")) as duplexsheets, sum(" + SqlStatementOddSimplexPages + ") as opages, sum(docCPAGES) as colorpages, sum(docLPAGES-docCPAGES) as bwpages, sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN docLPAGES ELSE 0 END) as largepages, sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN 0 ELSE docLPAGES END) as smallpages, sum(docCOST) as cost, sum(docRCOST) as rcost, sum(docVCOST) as vcost, sum(docSIZE) as totalsize";
-            query.GroupBy = "docTYPE";
+            query.Select = "docMEDIA as 'media', sum(docPAGES) as pages, sum(docLPAGES) as lpages, count(*) as docs, sum(docPAGES)-sum(docDUPLEX*("+SqlStatementDuplexPages+")) as simplexsheets, sum(docDUPLEX*("+ SqlStatementDuplexPages +")) as duplexsheets, sum(" + SqlStatementOddSimplexPages + ") as opages, sum(docCPAGES) as colorpages, sum(docLPAGES-docCPAGES) as bwpages, sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN docLPAGES ELSE 0 END) as largepages, sum(CASE WHEN docSURFACE / docLPAGES > 1197 THEN 0 ELSE docLPAGES END) as smallpages, sum(docCOST) as cost, sum(docRCOST) as rcost, sum(docVCOST) as vcost, sum(docSIZE) as totalsize";
+            query.GroupBy = "docMEDIA";
             query.OrderBy = CreateReportMediasByDateSortkey(sort);
 
             if (Sioux.IsDebug && IsDebugStats)
@@ -414,7 +414,7 @@ namespace Renvolia.Watchdoc.Statistics
             string filter_status, string filter_code, string filter_role)
         {
             //create xml query
-            SqlSelectQuery query = SQLProxy.CreateSelectQuery("count(distinct docTYPE)", Tables.Documents);
+            SqlSelectQuery query = SQLProxy.CreateSelectQuery("count(distinct docMEDIA)", Tables.Documents);
 
             if (!string.IsNullOrEmpty(filter_role))
                 SearchFiltersQuery.AddRoleJoin(this, query, filter_role);
