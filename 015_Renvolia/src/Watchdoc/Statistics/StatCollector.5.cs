@@ -345,7 +345,7 @@ namespace Renvolia.Watchdoc.Statistics
 							InboundOddSimplexPages = SqlHelper.GetFieldInt(rdr, startIndex + 5, 0),
 							InboundDocs = SqlHelper.GetFieldInt(rdr, startIndex + 6, 0),
 							InboundSize = SqlHelper.GetFieldLong(rdr, startIndex + 9, 0),
-							OutboundPages = SqlHelper.GetFieldInt(rdr, bigRequestPages ? startIndex + 17 : startIndex + LevelsDefaultBatchThreshold, 0),
+							OutboundPages = SqlHelper.GetFieldInt(rdr, bigRequestPages ? startIndex + 17 : startIndex + 10, 0),
 							OutboundColorPages = SqlHelper.GetFieldInt(rdr, bigRequestPages ? startIndex + 21 : startIndex + 12, 0),
 							OutboundLargePages = SqlHelper.GetFieldInt(rdr, bigRequestPages ? startIndex + 22 : startIndex + 13, 0),
 							OutboundDuplexPages = SqlHelper.GetFieldInt(rdr, bigRequestPages ? startIndex + 23 : startIndex + 14, 0),
