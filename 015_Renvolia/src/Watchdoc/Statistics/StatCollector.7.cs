@@ -204,7 +204,12 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (!string.IsNullOrEmpty(filter_station))
 			{
-				select.AddWhereEQ("docSTATION", filter_station);
+				select.AddWhereLK("docSTATION", Data.SqlHelper.LikeMatch(filter_station));
+			}
+
+			if (!string.IsNullOrEmpty(filter_domain))
+			{
+				select.AddWhereEQ("docDOMAIN", filter_domain, true);
 			}
 
 			if (!string.IsNullOrEmpty(filter_user))
@@ -267,7 +272,12 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (!string.IsNullOrEmpty(filter_station))
 			{
-				select.AddWhereEQ("docSTATION", filter_station);
+				select.AddWhereLK("docSTATION", Data.SqlHelper.LikeMatch(filter_station));
+			}
+
+			if (!string.IsNullOrEmpty(filter_domain))
+			{
+				select.AddWhereEQ("docDOMAIN", filter_domain, true);
 			}
 
 			if (!string.IsNullOrEmpty(filter_user))
