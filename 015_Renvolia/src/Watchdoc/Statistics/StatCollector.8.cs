@@ -498,9 +498,9 @@ namespace Renvolia.Watchdoc.Statistics
 			else
 			{
 				// A Count of 0 means the range starts at DateFrom, and the months are counted
-				// within one calendar year. DateFrom in February and currentTime in June give 6 -
-				// 2 + 1 = 5 slots.
-				graphCount = currentTime.Month - minDate.Month + 1;
+				// across years. DateFrom in February and currentTime in June of the same year give
+				// 6 - 2 + 1 = 5 slots.
+				graphCount = (currentTime.Year - minDate.Year) * 12 + currentTime.Month - minDate.Month + 1;
 			}
 
 
@@ -585,11 +585,11 @@ namespace Renvolia.Watchdoc.Statistics
 					var date = new DateTime(SqlHelper.ObjectToInt(row[0], currentTime.Year),
 					                        SqlHelper.ObjectToInt(row[1], 1), 1);
 					double value = SqlHelper.ObjectToLong(row[2]);
-					// Months back from currentTime, wrapped by 12 because the year is not used.
-					// With currentTime in June and 12 slots, a November row gives -5 + 12 = 7 and
-					// lands in slot 4, and a June row lands in slot 11. Values outside the slot
-					// range are clamped to the ends.
-					int index = currentTime.Month - date.Month;
+					// Months back from currentTime, counting the year difference.
+					// With currentTime in June and 12 slots, a November row of the previous year
+					// gives 12 - 5 = 7 and lands in slot 4, and a June row lands in slot 11. Values
+					// outside the slot range are clamped to the ends.
+					int index = (currentTime.Year - date.Year) * 12 + currentTime.Month - date.Month;
 					if (index < 0)
 					{
 						index += 12;
