@@ -499,18 +499,24 @@ namespace Renvolia.Watchdoc.Statistics
 						index = 23;
 					}
 					long value = SqlHelper.ObjectToLong(dataRow[1], 0);
+					graphData.Values[index].Y += value;
+					value = (long)graphData.Values[index].Y;
 					if (value > yMax)
 					{
 						yMax = value;
 					}
 					graphData.Values[index].Y = value;
 					value = SqlHelper.ObjectToLong(dataRow[2], 0);
+					data2.Values[index].Y += value;
+					value = (long)data2.Values[index].Y;
 					if (value > yMax)
 					{
 						yMax = value;
 					}
 					data2.Values[index].Y = value;
 					value = SqlHelper.ObjectToLong(dataRow[3], 0);
+					data3.Values[index].Y += value;
+					value = (long)data3.Values[index].Y;
 					if (value > yMax)
 					{
 						yMax = value;
