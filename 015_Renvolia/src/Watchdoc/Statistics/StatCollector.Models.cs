@@ -159,7 +159,7 @@ namespace Renvolia.Watchdoc.Statistics
             // separately. With only Queue set and no suffix, the key ends in "min-max|0,0|-".
             return prefix
                  + this.Queue + (this.IncludeRedirectedFrom == true ? ",all" : String.Empty)
-                 + "|" + this.QueueGroup
+                 + "|" + this.QueueGroup + "|" + this.Server
                  + "|" + this.UserDomain + "|" + this.UserLogin + "|" + this.Role + "|" + this.UserFullName + "|" + this.Station
                  + "|" + this.Title + "|" + this.Code + "|" + this.Type + "|" + this.Status + "|" + this.Finishing
                  + "|" + (this.DateFrom == DateTime.MinValue ? "min" : this.DateFrom.ToDateTimeString()) + "-" + (this.DateTo == DateTime.MaxValue ? "max" : this.DateTo.ToDateTimeString())
