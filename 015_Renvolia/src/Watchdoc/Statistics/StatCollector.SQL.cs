@@ -500,7 +500,7 @@ namespace Renvolia.Watchdoc.Statistics
 		private SqlSelectQuery CreateFailureGetByQueueQuery(string what, SearchFiltersQuery filter, string queueColumnAlias = null)
 		{
 			// Throws when the range is inverted. Equal dates are allowed.
-			if (filter.DateFrom > filter.DateTo) throw new ArgumentException("filter.DateFrom cannot be after filter.DateTo!", "filter");
+			if (filter.DateTo != DateTime.MinValue && filter.DateFrom > filter.DateTo) throw new ArgumentException("filter.DateFrom cannot be after filter.DateTo!", "filter");
 
 			// On définit les filtres
 			string app_sort = filter.Sort;
