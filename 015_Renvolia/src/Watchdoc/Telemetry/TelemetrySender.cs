@@ -389,7 +389,7 @@ namespace Renvolia.Watchdoc.Telemetry
 				return null;
 			}
 
-			var proxy = slave.SlaveDomainController.PrimaryMaster.Proxy;
+			var proxy = slave.SlaveDomainController.PrimaryMaster?.Proxy;
 			if (proxy == null)
 			{ // not joined
 				return null;
@@ -714,7 +714,7 @@ namespace Renvolia.Watchdoc.Telemetry
 						netpodLastSeen = queue.NetPodLastKnownRegisterDate;
 				}
 				else
-					netpodLastSeen = queue.NetPodLastKnownRegisterDate;
+					netpodLastSeen = queue.NetPodLastKnownActionDate;
 			}
 
 			var queueLastSeen = DateTime.Now;
