@@ -82,11 +82,14 @@ namespace Renvolia.Watchdoc.Ticketing
 		/// </summary>
 		public string? MapBoxIdToQueueId(string boxId)
 		{
-			if (this.BoxIdIndexes.TryGetValue(boxId, out var id))
+			using (ThreadMaster.GetReadLock(this.Lock))
 			{
-				return id;
+				if (this.BoxIdIndexes.TryGetValue(boxId, out var id))
+				{
+					return id;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		/// <summary>Fetch a fresh copy of all the queues in the dabase</summary>
@@ -343,6 +346,10 @@ namespace Renvolia.Watchdoc.Ticketing
 			if (state == QueueEntryState.RequiresValidation)
 			{
 				var res = await RevalidateEntry(entry, ct);
+				if (res.Found && res.Entry == null)
+				{
+					return (null, null);
+				}
 				if (res.Found)
 				{
 					return (entry.DeviceDescriptor, entry.DeviceDescEtag);
@@ -382,6 +389,10 @@ namespace Renvolia.Watchdoc.Ticketing
 			if (state == QueueEntryState.RequiresValidation)
 			{
 				var (exists, revalidatedEntry) = await RevalidateEntry(entry!, ct);
+				if (exists && revalidatedEntry == null)
+				{
+					return (null, null, null);
+				}
 				if (exists)
 				{
 					return (revalidatedEntry!.SpoolingQueueConfig, revalidatedEntry!.Name, revalidatedEntry!.DeviceDescEtag);
@@ -463,6 +474,7 @@ namespace Renvolia.Watchdoc.Ticketing
 		{
 			var (found, ee) = await RevalidateEntry(entry, ct);
 			if (!found) return (false, null);
+			if (ee == null) return (true, null);
 
 			var now = this.Clock.GetCurrentInstant();
 			// Get the queue instance (this will create a new instance)
@@ -922,12 +934,15 @@ namespace Renvolia.Watchdoc.Ticketing
 
 			public QueueEntryState TryUse(out ProxyQueue? queue)
 			{
+				lock (this)
+				{
 				if (this.Queue == null)
 				{
 					// The queue instance is created lazily on first use. CreateQueue can return
 					// null, and then Queue stays null and the next TryUse tries again. The state
 					// returned below is computed either way, so Valid can come with a null queue.
 					this.Queue = this.CreateQueue(this.Id, this.ServerId, this.ETag, this.QueueConfig);
+				}
 				}
 
 				queue = this.Queue;
