@@ -87,6 +87,29 @@ namespace Renvolia.Tests.WES
 		}
 
 		[Fact]
+		public async Task A_Wrong_Password_Gets_No_Session_And_A_Check_Without_Session_Is_Refused()
+		{
+			int securePort = ServerProcess.FreePort();
+			string users = Path.Combine(ServerProcess.NewFolder(), "users.xml");
+			File.WriteAllText(users, "<directory><users><user id=\"admin\"><password>adm1n</password></user></users></directory>");
+			using var server = new ServerProcess(config =>
+			{
+				config.SelectSingleNode("config/dsp/web/server-port").InnerText = securePort.ToString();
+				var extra = config.CreateDocumentFragment();
+				extra.InnerXml = "<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
+					+ "<filters><filter id='$ROLE_ADMIN'><rules type='reject'><rule action='userNameMatch' param='admin'/></rules></filter></filters>"
+					+ "<instances>" + Instance("lexmark", "WesLexmarkESF") + "</instances><queues>" + Queue("lxk1", "lexmark") + "</queues>";
+				config.DocumentElement.AppendChild(extra);
+			});
+
+			var login = await Call(securePort, "login", "{ \"Login\": \"admin\", \"Password\": \"wrong\", \"Domain\": \"corp\" }");
+			Assert.NotEqual(HttpStatusCode.OK, login.Status);
+			Assert.Null(login.Token);
+
+			Assert.Equal(HttpStatusCode.Unauthorized, (await Call(securePort, "check", "{ \"Queues\": [ \"lxk1\" ] }")).Status);
+		}
+
+		[Fact]
 		public void The_Scan_Handler_Of_A_Configured_Instance_Is_That_Of_Its_Maker()
 		{
 			string folder = ServerProcess.NewFolder();

@@ -95,7 +95,7 @@ namespace Renvolia.Watchdoc.Wes
 			var session = Token.Create();
 			session.Instance = "$admin";
 
-			if (!Watchdoc.Authentication.Login(session, LoginOptions.IgnorePassword, login, domain, password))
+			if (!Watchdoc.Authentication.Login(session, LoginOptions.MustValidatePassword, login, domain, password))
 			{
 				this.Response.StatusCode = System.Net.HttpStatusCode.Unauthorized;
 
@@ -261,6 +261,14 @@ namespace Renvolia.Watchdoc.Wes
 		[HttpPost("~/1.0/check")]
 		public async Task<DspResult> CheckWes()
 		{
+			var sessionId = this.Request.Headers.GetAsString("X-WDAuth");
+
+			if (string.IsNullOrEmpty(sessionId) || !this.CheckIsAdmin(sessionId))
+			{
+				this.Response.StatusCode = System.Net.HttpStatusCode.Unauthorized;
+
+				return this.Json(new { Error = WesError.AccessDenied("Bad session Id") });
+			}
 
 			var requestBody = this.Request.GetBodyAsJson();
 
