@@ -119,6 +119,13 @@ namespace Renvolia.Spooling.CoreTypes
 				throw new InvalidOperationException("Job does not exists");
 			}
 
+			var current = await this.FileStore.GetFileDescriptorAsync(jobId, ct);
+			if (current.HasValue && current.Value.FileSize != offset)
+			{
+				if (Sioux.IsWarning) Sioux.Warning($"Cannot upload chunk on Job[{jobId}]: offset {offset:N0} does not match current size {current.Value.FileSize:N0}");
+				throw new InvalidOperationException($"Chunk offset {offset:N0} does not match current size {current.Value.FileSize:N0}");
+			}
+
 			try
 			{
 			using (var s = new SliceStream(content))
