@@ -283,7 +283,7 @@ namespace Renvolia.Spooling.CoreTypes
 				var jids = await Task.WhenAll(jobs.Select(j => JsonDb.DeleteAndReturnAsync<ChunkedJob>(String.Format(Keys.JobKey, queueId, j), null, ct)));
 				// Each removed job contributes its Id and, when set, its EditionsId. For example,
 				// job "a" with edits "e" gives "a", "e".
-				return jids.SelectMany(cj => String.IsNullOrEmpty(cj.EditionsId)
+				return jids.Where(cj => cj != null).SelectMany(cj => String.IsNullOrEmpty(cj.EditionsId)
 										? new string[] { cj.Id }
 										: new string[] { cj.Id, cj.EditionsId }).ToList();
 			}
