@@ -154,9 +154,9 @@ namespace Renvolia.Spooling.CoreTypes
 						async cfg =>
 						{
 							// The change is persisted through the serializer first, then mirrored
-							// into the XML config. This uses the ct passed to LoadQueues, not the
-							// spooler token.
-							await this.Serializer.UpdateQueueConfig(queueId, cfg, ct).ConfigureAwait(false);
+							// into the XML config. This uses the spooler token, not the ct passed
+							// to LoadQueues.
+							await this.Serializer.UpdateQueueConfig(queueId, cfg, this.m_cts.Token).ConfigureAwait(false);
 							this.UpdateQueueConfig(queueId, cfg);
 						},
 						profileTimeouts: this.ProfileTimeouts
@@ -245,7 +245,7 @@ namespace Renvolia.Spooling.CoreTypes
 
 				queue = new RenvoliaSpoolingQueue(queueId, spoolSerializer, this.NotificationManager, config, this.JobStore, this.IppFactory, this.m_cts.Token, async cfg =>
 				{
-					await this.Serializer.UpdateQueueConfig(queueId, cfg, ct).ConfigureAwait(false);
+					await this.Serializer.UpdateQueueConfig(queueId, cfg, this.m_cts.Token).ConfigureAwait(false);
 					this.UpdateQueueConfig(queueId, cfg);
 				}, profileTimeouts: this.ProfileTimeouts);
 
@@ -275,7 +275,7 @@ namespace Renvolia.Spooling.CoreTypes
 
 			return this.GetOrCreateQueue(queue.Id, config, queue.ConfigNode.GetConfigNode("spool-transformation/dump-spool"), ct, async cfg =>
 			{
-				await this.Serializer.UpdateQueueConfig(queue.Id, cfg, ct).ConfigureAwait(false);
+				await this.Serializer.UpdateQueueConfig(queue.Id, cfg, this.m_cts.Token).ConfigureAwait(false);
 				this.UpdateQueueConfig(queue.Id, cfg);
 			});
 		}
