@@ -107,6 +107,7 @@ namespace Renvolia.Spooling.CoreTypes
 		{
 			var subject = GetOrCreateSubject(id);
 
+			subject.OnNext(status);
 			subject.OnCompleted();
 
 			using (var _ = ThreadMaster.GetWriteLock(m_lock))
@@ -217,7 +218,8 @@ namespace Renvolia.Spooling.CoreTypes
 					s =>
 					{
 						Task.Run(() => onNext(s),ct).Observed();
-					}
+					},
+					_ => { }
 					);
 		}
 
@@ -251,6 +253,7 @@ namespace Renvolia.Spooling.CoreTypes
 						}
 
 					},
+					_ => { },
 					onCompleted
 					);
 		}
