@@ -274,9 +274,9 @@ namespace Renvolia.Spooling.CoreTypes
 
 			using (Stream s = this.GetReadStream())
 			{
-				// Checked before File.OpenWrite, so a null stream leaves no empty file behind.
+				// Checked before File.Create, so a null stream leaves no empty file behind.
 				if (s == null) return null;
-				using (var f = File.OpenWrite(spoolFilePath))
+				using (var f = File.Create(spoolFilePath))
 				{
 					await s.CopyToAsync(f);
 				}
