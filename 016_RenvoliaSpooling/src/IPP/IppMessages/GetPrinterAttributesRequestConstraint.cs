@@ -17,7 +17,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
 		/// <summary>
 		/// Created on first access and reused afterwards.
 		/// </summary>
-		public GetPrinterAttributesRequestConstraint Instance
+		public static GetPrinterAttributesRequestConstraint Instance
 		{
 			get { return s_instance ?? (s_instance = new GetPrinterAttributesRequestConstraint()); }
 		}
