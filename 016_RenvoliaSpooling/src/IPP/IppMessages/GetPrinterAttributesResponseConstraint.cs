@@ -22,7 +22,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
         /// </summary>
         private static GetPrinterAttributesResponseConstraint s_instance;
 
-        public GetPrinterAttributesResponseConstraint Instance
+        public static GetPrinterAttributesResponseConstraint Instance
         {
             // The ?? assignment builds the tables on the first read and returns the cached object
             // afterwards. Each initializer below calls Dictionary.Add, so a keyword listed twice
@@ -79,7 +79,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
                                      { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.MediaSupported), IppConstraint.NameOrKeyword( required: false, range: true ) },
                                      { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.MediaReady), IppConstraint.NameOrKeyword( required: false, range: true ) },
                                      { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.PrinterResolutionDefault), IppConstraint.Resolution(required: false, range: false) },
-                                     { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.PrinterResolutionSupported), IppConstraint.NameOrKeyword(required: false, range: true) },
+                                     { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.PrinterResolutionSupported), IppConstraint.Resolution(required: false, range: true) },
                                      { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.PrintQualityDefault), IppConstraint.Enum(required: false, range: false) },
                                      { IppKeywords.AsAsciiString(PrtJobTemplatesAttributes.PrintQualitySupported), IppConstraint.Enum(required: false, range: true)},
                                      
@@ -114,7 +114,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.PrtUptime), IppConstraint.Int(required: false, min: 1, max: Int32.MaxValue) },
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.PrtCurrentTime), IppConstraint.Date(required: false, range: false) },
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.MultipleOperationTimeout), IppConstraint.Int(required: false, min: 1, max: int.MaxValue ) },
-                                     { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.CompressionSupported), IppConstraint.Keyword<Compression>(required: false, range: false ) },
+                                     { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.CompressionSupported), IppConstraint.Keyword<Compression>(required: false, range: true ) },
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.JobSizeKoSupported), IppConstraint.RangeOfInt(required: false, min: 0, max: Int32.MaxValue) },
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.JobMediaSheetsSupported), IppConstraint.RangeOfInt(required: false, min: 0, max: Int32.MaxValue) },
                                      { IppKeywords.AsAsciiString(PrinterDescriptionAttributes.JobImpressionsSupported), IppConstraint.RangeOfInt(required: false, min: 0, max: int.MaxValue ) },
