@@ -264,7 +264,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
 		{
 			return new IppIntOrKeywordConstraint
 			{
-				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Integer },
+				AcceptedTypes = new HashSet<IppValueTags>() { IppValueTags.Integer, IppValueTags.RangeOfInteger, IppValueTags.Keyword },
 				Required = required,
 				MaxValue = max,
 				MinValue = min,
@@ -386,7 +386,7 @@ namespace Renvolia.Spooling.IPP.IppMessages
 
 		#region private
 		/// <summary>
-		/// Takes a single integer or a range, and both ends of a range must lie within MinValue and
+		/// Takes a single integer, a range or a keyword, and both ends of a range must lie within MinValue and
 		/// MaxValue. Any other tag fails with an unknown type message.
 		/// </summary>
 		internal override bool ValidateValue(AsciiString attrName, IIppValue val, out string message)
@@ -427,6 +427,9 @@ namespace Renvolia.Spooling.IPP.IppMessages
 						message = null;
 						return true;
 					}
+				case IppValueTags.Keyword:
+					message = null;
+					return true;
 				default:
 					message = string.Format("unknown type {0}", val.Type);
 					return false;
