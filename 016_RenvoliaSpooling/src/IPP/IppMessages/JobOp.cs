@@ -24,9 +24,9 @@ namespace Renvolia.Spooling.IPP.IppMessages
 			: base(
 				new(AsciiString.Comparer.Ordinal)
 				{
-					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri(required: true) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.JobId), IppConstraint.Int(required: true, min: 1, max: int.MaxValue) },
-					{ IppKeywords.AsAsciiString(OperationAttributes.JobUri), IppConstraint.Uri(required: true) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.PrinterUri), IppConstraint.Uri() },
+					{ IppKeywords.AsAsciiString(OperationAttributes.JobId), IppConstraint.Int(min: 1, max: int.MaxValue) },
+					{ IppKeywords.AsAsciiString(OperationAttributes.JobUri), IppConstraint.Uri() },
 					{ IppKeywords.AsAsciiString(OperationAttributes.RequestingUserName), IppConstraint.Name(maxLength: 255) },
 					{ IppKeywords.AsAsciiString(OperationAttributes.Message), IppConstraint.Text(maxLength: 127) },
 				})
