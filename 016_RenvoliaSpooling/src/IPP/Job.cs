@@ -100,7 +100,7 @@ namespace Renvolia.Spooling.IPP
 		CliErrDocFormatNotSupported = 0x040A, // = 1034,
 		CliErrAttrOrValsNotSupported = 0x040B, // = 1035,
 		CliErrUriSchemeNotSupported = 0x040C, // = 1036,
-		CliErrCharsetNotSupported = 0x040C, // = 1036,
+		CliErrCharsetNotSupported = 0x040D, // = 1037,
 		CliErrConflictingAttr = 0x040E, // = 1038,
 		CliErrCompNotSupported = 0x040F, // = 1039,
 		CliErrCompError = 0x0410, // = 1040,
