@@ -347,7 +347,7 @@ namespace Renvolia.Spooling.IPP
 				IppKeywords.JobTemplatesAttributes,
 				AsciiString.FromStrings(new string[]
 				{
-					"job-hold-until ",
+					"job-hold-until",
 					"number-up",
 					"print-quality",
 					"copies",
