@@ -63,6 +63,30 @@ namespace Renvolia.Tests.Spooling
 		}
 
 		[Fact]
+		public void Print_Job_Read_In_Small_Pieces_Or_Again_After_A_Rewind_Keeps_Its_Attributes_And_Document()
+		{
+			var document = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\nshowpage\n");
+			var message = PrintJob("bob", "invoice.ps");
+			message.SpoolData = new MemoryStream(document);
+
+			using (var stream = IppStream.FromIppMessage(message))
+			{
+				var first = new MemoryStream();
+				stream.CopyTo(first, 1);
+				stream.Seek(0, SeekOrigin.Begin);
+				var again = new MemoryStream();
+				stream.CopyTo(again);
+				Assert.Equal(first.ToArray(), again.ToArray());
+
+				var frame = new IppRequestFrame();
+				var data = IppFrameReader.ParseFrame(first.ToArray().AsSlice(), frame, CancellationToken.None);
+				Assert.Equal(document, data.GetBytesOrEmpty());
+				Assert.True(IppMessageParser.TryParseRequest(frame, out var request));
+				Assert.Equal("bob", Assert.IsType<IppPrintJobRequest>(request).RequestingUserName);
+			}
+		}
+
+		[Fact]
 		public void A_Message_Without_Charset_Or_Breaking_A_Constraint_Is_Not_Valid()
 		{
 			var copies = new Dictionary<AsciiString, IIppValue> { { IppKeywords.AsAsciiString(JobTemplatesAttributes.Copies), Renvolia.Spooling.IPP.Serialisation.IppValue.FromValue(2, IppValueTags.Integer) } };

@@ -87,16 +87,15 @@ namespace Renvolia.Spooling.IPP.Serialisation
 
 				case SeekOrigin.End:
 				{
-					if (offset >= Length)
+					if (-offset > Length)
 						throw new InvalidOperationException($"offset[{offset}] is out of range");
 
-					this.Position = Length - offset - 1;
+					this.Position = Length + offset;
 					break;
 				}
 			}
 
-			if (this.Position > this.IppMessage.Count)
-				this.SpoolData?.Seek(offset - this.IppMessage.Count + 1, SeekOrigin.Begin);
+			this.SpoolData?.Seek(Math.Max(0, this.Position - this.IppMessage.Count), SeekOrigin.Begin);
 
 			return this.Position;
 		}
@@ -113,7 +112,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			var pad = Math.Min(this.Position + count, Length);
 
 			//read the ipp message part
-			if (this.Position < this.IppMessage.Count - 1)
+			if (this.Position < this.IppMessage.Count)
 			{
 				var reader = new SliceReader(this.IppMessage);
 				reader.Skip((int)this.Position);
