@@ -575,7 +575,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 		{
 			if(typeof(T).IsGenericInstanceOf(typeof(Dictionary<,>)))
 			{
-				if(typeof(T).GetGenericArguments()[0] != typeof(string))
+				if(typeof(T).GetGenericArguments()[0] != typeof(AsciiString))
 					throw new NotImplementedException($"conversion of {nameof(IppCollection)} to {typeof(T).Name} is not implemented");
 				var valsType = typeof(T).GetGenericArguments()[1];
 				if(valsType == typeof(IIppValue))
@@ -668,6 +668,17 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			var lenPos = writer.Skip(2);
 			var len = writer.WriteString(name);
 			writer.PatchInt16BE(lenPos, (short)len);
+
+			if(val is IppSetOfValues set)
+			{
+				foreach(var member in set.Values)
+				{
+					writer.WriteByte((byte)member.Type);
+					writer.WriteFixed16BE(0);
+					member.SerializeValue(ref writer);
+				}
+				return;
+			}
 
 			writer.WriteByte((byte)val.Type);
 			writer.WriteFixed16BE(0);
