@@ -266,7 +266,8 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				case IppValueTags.Unknown:
 				case IppValueTags.NoValue:
 				{
-					return new LazyIppValue(type, Slice.Nil);
+					short length = reader.PeekBytes(2).ToInt16BE();
+					return new LazyIppValue(type, reader.ReadBytes(length + 2));
 				}
 				case IppValueTags.OctetString:
 				case IppValueTags.TextWithoutLang:
