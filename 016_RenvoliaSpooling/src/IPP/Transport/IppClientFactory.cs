@@ -461,6 +461,14 @@ namespace Renvolia.Spooling.IPP.Transport
 				}
 				return Task.WhenAll(l);
 			}, ct);
+			this.ReadPrintersAttributeTask.ContinueWith(_ =>
+			{
+				// Requests queued while the last workers were exiting still get a pool.
+				if (!ct.IsCancellationRequested && !m_queues.IsEmpty)
+				{
+					EnsureWorkerIsRunning(ct);
+				}
+			}, TaskScheduler.Default);
 		}
 
 		private Task? ReadPrintersAttributeTask { get; set; }
@@ -622,7 +630,7 @@ namespace Renvolia.Spooling.IPP.Transport
 
 				if (isSecure && secureProto)
 				{
-					uriResult = $"{a.Scheme}://{cnx.Address}:{a.Port}{a.PathAndQuery}";
+					uriResult = $"{a.Scheme}://{cnx.Address}{(a.Port > 0 ? $":{a.Port}" : null)}{a.PathAndQuery}";
 					break;
 				}
 			}
@@ -668,7 +676,7 @@ namespace Renvolia.Spooling.IPP.Transport
 
 				// Descriptions are lowercased, and the comparison is ordinal, so Vendors keys must
 				// stay lowercase to ever match.
-				foreach (var kvp in Vendors.Where(kvp => desc[0]!.IndexOf(kvp.Key, StringComparison.Ordinal) > 0 || desc[1]!.IndexOf(kvp.Key, StringComparison.Ordinal) > 0))
+				foreach (var kvp in Vendors.Where(kvp => desc[0]!.IndexOf(kvp.Key, StringComparison.Ordinal) >= 0 || desc[1]!.IndexOf(kvp.Key, StringComparison.Ordinal) >= 0))
 				{
 					vendors.Add(kvp.Value);
 				}
@@ -749,7 +757,7 @@ namespace Renvolia.Spooling.IPP.Transport
 						oid = lk[0].Oid;
 						if (oid.IsChildOf(CachedOids.RisoRoot))
 						{
-							detectedVendor = "riso";
+							return "riso";
 						}
 					}
 				}
