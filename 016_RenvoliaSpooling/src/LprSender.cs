@@ -161,7 +161,7 @@ namespace Renvolia.Spooling
 
 			// The block buffer is the spool size capped at 64 KiB. A 10,000-byte spool uses 10,000
 			// bytes; a 1 MB spool uses 65,536.
-			long size = Math.Min(spool.Length, 1 << 16);
+			long size = Math.Max(1L, Math.Min(spool.Length, 1 << 16));
 			var writer = new BinaryWriteBuffer(128);
 
 			if (isRetry && Sioux.IsInfo) Sioux.Info("Spool[" + spoolId + "] preparing to retry send");
@@ -226,8 +226,18 @@ namespace Renvolia.Spooling
 			}
 
 			writer.Reset();
-			// No ack is read after the data and its terminating zero byte.
+			// An ack is read after the data and its terminating zero byte.
 			await this.SendSpoolInternal(spoolId, spool, cnx, sendQueue, ct, new byte[size], reportProgress, isRetry: isRetry).ConfigureAwait(false);
+			using (var tts = new TimeoutTokenSource(sendQueue, ct))
+			{
+				await cnx.ReceiveDataAsync(writer.Buffer, 0, 1, tts).ConfigureAwait(false);
+			}
+			res = writer.Buffer[0];
+			if (!IsAck(res))
+			{
+				if (isRetry && Sioux.IsInfo) Sioux.Info("Spool[" + spoolId + "] non ack for [spool data]...");
+				ThrowHelper.ThrowInvalidOperationException("non ack returned for send spool data [{0}]", res);
+			}
 		}
 
 		/// <summary>Get the current status of the printer. This command is not defined in RFC so use it at your own risk...</summary>

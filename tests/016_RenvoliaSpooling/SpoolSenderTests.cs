@@ -68,8 +68,8 @@ namespace Renvolia.Tests.Spooling
 			}
 		}
 
-		/// <summary>A line printer daemon on loopback (RFC 1179): answers the receive command with <paramref name="ack"/>, then takes the control file and the data file</summary>
-		private static Task<(string Command, string Control, byte[] Data)> Lpd(TcpListener listener, byte ack) => Task.Run(async () =>
+		/// <summary>A line printer daemon on loopback (RFC 1179): answers the receive command with <paramref name="ack"/>, then takes the control file and the data file, answering the data with <paramref name="dataAck"/></summary>
+		private static Task<(string Command, string Control, byte[] Data)> Lpd(TcpListener listener, byte ack, byte dataAck = 0) => Task.Run(async () =>
 		{
 			using var client = await listener.AcceptTcpClientAsync();
 			var stream = client.GetStream();
@@ -77,7 +77,7 @@ namespace Renvolia.Tests.Spooling
 			stream.WriteByte(ack);
 			if (ack != 0) return (command, null, null);
 			string control = Encoding.ASCII.GetString(ReadFile(stream, ReadLine(stream)));
-			byte[] data = ReadFile(stream, ReadLine(stream));
+			byte[] data = ReadFile(stream, ReadLine(stream), dataAck);
 			return (command, control, data);
 		});
 
@@ -88,13 +88,13 @@ namespace Renvolia.Tests.Spooling
 			return line.ToString();
 		}
 
-		/// <summary>Acknowledges a file's announce ("\x02count name" or "\x03count name"), reads its bytes and the zero after them, acknowledges them</summary>
-		private static byte[] ReadFile(Stream stream, string announce)
+		/// <summary>Acknowledges a file's announce ("\x02count name" or "\x03count name"), reads its bytes and the zero after them, answers them with <paramref name="ack"/></summary>
+		private static byte[] ReadFile(Stream stream, string announce, byte ack = 0)
 		{
 			stream.WriteByte(0);
 			var bytes = new byte[int.Parse(announce.Substring(1).Split(' ')[0]) + 1];
 			for (int read = 0; read < bytes.Length; ) read += stream.Read(bytes, read, bytes.Length - read);
-			stream.WriteByte(0);
+			stream.WriteByte(ack);
 			return bytes.Take(bytes.Length - 1).ToArray();
 		}
 
@@ -137,6 +137,26 @@ namespace Renvolia.Tests.Spooling
 
 				await Assert.ThrowsAsync<InvalidOperationException>(() => sender.SendSpool(Ticket(), TimeSpan.FromSeconds(10), CancellationToken.None));
 				Assert.Equal("\x02NOSUCHQUEUE", (await received).Command);
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public async Task The_Lpr_Sender_Fails_When_The_Printer_Refuses_The_Data_File()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			try
+			{
+				var received = Lpd(listener, 0, dataAck: 1);
+				var sender = new LprSender(TimeSpan.FromSeconds(5), 20_000);
+				await sender.Init(Queue(SendSpoolProtocol.Lpr, new LprConfig { QueueName = "PASSTHRU", Port = ((IPEndPoint) listener.LocalEndpoint).Port }), CancellationToken.None);
+
+				await Assert.ThrowsAsync<InvalidOperationException>(() => sender.SendSpool(Ticket(), TimeSpan.FromSeconds(10), CancellationToken.None));
+				Assert.Equal(Document, (await received).Data);
 			}
 			finally
 			{
