@@ -208,7 +208,7 @@ namespace Renvolia.Spooling
 
 				using (var spool = ticket.GetReadStream())
 				{
-					var (sent, received) = await SendFile(ticket.Id, global, sw, recvBuffer, spool, socket, this.BufferSize ?? DEFAULT_BUFFER_SIZE, this.BufferTempoMs, ct, reportProgress, isRetry);
+					var (sent, received) = await SendFile(ticket.Id, global, sw, recvBuffer, spool, socket, this.BufferSize ?? DEFAULT_BUFFER_SIZE, this.BufferTempoMs, ct, reportProgress, isRetry, sendTimeout);
 
 					if (Sioux.IsProfile) Sioux.Profile($"Spool[{ticket.Id}][{global.Elapsed}|{sent,15:N0}|{received,10:N0}]: Shutdown RECEIVE");
 					sw.Restart();
@@ -243,9 +243,9 @@ namespace Renvolia.Spooling
 		/// Streams the spool in chunks of up to bufferSize bytes, reading printer replies in the
 		/// same loop. The loop ends at end of stream, on cancellation, or when the printer
 		/// disconnects. The send side is then half-closed and replies are drained until the printer
-		/// closes. Returns the total bytes sent and received.
+		/// closes or stays silent for drainTimeout. Returns the total bytes sent and received.
 		/// </summary>
-		public async Task<(long Sent, long Reveived)> SendFile(string spoolId, Stopwatch global, Stopwatch sw, Slice recvBuffer, Stream spool, Socket socket, int bufferSize, int? bufferTempoMs, CancellationToken ct, Func<SpoolStatus, long, long, string, Task> reportProgress, bool isRetry = false)
+		public async Task<(long Sent, long Reveived)> SendFile(string spoolId, Stopwatch global, Stopwatch sw, Slice recvBuffer, Stream spool, Socket socket, int bufferSize, int? bufferTempoMs, CancellationToken ct, Func<SpoolStatus, long, long, string, Task> reportProgress, bool isRetry = false, TimeSpan? drainTimeout = null)
 		{
 			int remaining = 0;
 
@@ -402,12 +402,15 @@ namespace Renvolia.Spooling
 			{
 				if (Sioux.IsDebug) Sioux.Debug("Spool[" + spoolId + "] Wait for socket close from the other side");
 				sw.Restart();
+				var idle = Stopwatch.StartNew();
 
 				while (!ct.IsCancellationRequested)
 				{
 					if (Sioux.IsDebug) Sioux.Debug($"Spool[{spoolId}][{global.Elapsed}|{cursor,15:N0}|{received,10:N0}]: polling {sw.Elapsed}...");
-					// Poll reports readable with 0 bytes available once the printer closes. Only
-					// that or cancellation ends this wait.
+					if (this.GlobalTimeout != null && global.Elapsed > this.GlobalTimeout.Value) break;
+					if (drainTimeout > TimeSpan.Zero && idle.Elapsed > drainTimeout.Value) break;
+					// Poll reports readable with 0 bytes available once the printer closes. That,
+					// cancellation, the global timeout or drainTimeout without a reply ends this wait.
 					if (socket.Poll(1000000, SelectMode.SelectRead))
 					{
 						if (Sioux.IsDebug) Sioux.Debug($"Spool[{spoolId}][{global.Elapsed}|{cursor,15:N0}|{received,10:N0}]: received something? {sw.Elapsed}");
@@ -416,6 +419,7 @@ namespace Renvolia.Spooling
 						int n = socket.Receive(recvBuffer.Array, recvBuffer.Offset, recvBuffer.Count, SocketFlags.None, out se);
 						sw.Stop();
 						if (n == 0) break;
+						idle.Restart();
 
 						received += n;
 						var buf = recvBuffer.Substring(0, n);

@@ -68,6 +68,39 @@ namespace Renvolia.Tests.Spooling
 			}
 		}
 
+		[Fact]
+		public async Task The_Raw_Sender_Ends_When_The_Printer_Keeps_The_Connection_Open()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var open = new TaskCompletionSource<bool>();
+			try
+			{
+				var received = Task.Run(async () =>
+				{
+					using var client = await listener.AcceptTcpClientAsync();
+					var ms = new MemoryStream();
+					await client.GetStream().CopyToAsync(ms);
+					await open.Task;
+					return ms.ToArray();
+				});
+
+				var sender = new RawSender(TimeSpan.FromSeconds(5), null);
+				await sender.Init(Queue(SendSpoolProtocol.Raw, new RawConfig { Port = ((IPEndPoint) listener.LocalEndpoint).Port }), CancellationToken.None);
+
+				var send = sender.SendSpool(Ticket(), TimeSpan.FromSeconds(2), CancellationToken.None);
+				Assert.Same(send, await Task.WhenAny(send, Task.Delay(TimeSpan.FromSeconds(30))));
+				await send;
+				open.SetResult(true);
+				Assert.Equal(Document, await received);
+			}
+			finally
+			{
+				open.TrySetResult(true);
+				listener.Stop();
+			}
+		}
+
 		/// <summary>A line printer daemon on loopback (RFC 1179): answers the receive command with <paramref name="ack"/>, then takes the control file and the data file, answering the data with <paramref name="dataAck"/></summary>
 		private static Task<(string Command, string Control, byte[] Data)> Lpd(TcpListener listener, byte ack, byte dataAck = 0) => Task.Run(async () =>
 		{
