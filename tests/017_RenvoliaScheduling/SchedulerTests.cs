@@ -50,6 +50,39 @@ namespace Renvolia.Tests.Scheduling
 				Assert.False(await scheduler.Exists("bad"));
 			}
 		}
+
+		[Fact]
+		public async Task A_Task_Scheduled_Again_While_It_Runs_Starts_Anew_Only_Once_Its_Run_Has_Ended()
+		{
+			using (var store = new JsonDbTaskStore(storeTaskHistory: true, nbTaskHistory: 5, storeGlobalHistory: true, nbGlobalHistory: 10, path: null, inMemory: true))
+			using (var scheduler = new Scheduler(new EventScheduler(Duration.FromMilliseconds(100), store), store))
+			{
+				await scheduler.StartAsync(CancellationToken.None);
+				var firstStarted = new TaskCompletionSource<bool>();
+				var firstEnds = new TaskCompletionSource<bool>();
+				var secondStarted = new TaskCompletionSource<bool>();
+				// a long run that does not watch its token
+				await scheduler.ScheduleTaskAsync("export", new JsonObject(), true, null, "0 3 * * *", async (s, ct) =>
+				{
+					firstStarted.TrySetResult(true);
+					await firstEnds.Task;
+					return s;
+				}, executeRightNow: true);
+				await firstStarted.Task.WithTimeout(TimeSpan.FromSeconds(60));
+
+				var rescheduling = scheduler.ScheduleTaskAsync("export", new JsonObject(), true, null, "0 3 * * *", (s, ct) =>
+				{
+					secondStarted.TrySetResult(true);
+					return Task.FromResult(s);
+				}, executeRightNow: true);
+				await Task.WhenAny(secondStarted.Task, Task.Delay(TimeSpan.FromSeconds(2)));
+				Assert.False(secondStarted.Task.IsCompleted);
+
+				firstEnds.SetResult(true);
+				await rescheduling.WithTimeout(TimeSpan.FromSeconds(60));
+				Assert.True(await secondStarted.Task.WithTimeout(TimeSpan.FromSeconds(60)));
+			}
+		}
 	}
 
 	internal static class TaskTimeout

@@ -162,7 +162,7 @@ namespace Renvolia.Scheduling.Core
 
 		/// <summary>
 		/// Polls every 300 ms, at most 500 times (about 150 s). Stops early when the Id is gone
-		/// from Running or its source is already cancelled. Throws InvalidOperationException after
+		/// from Running. Throws InvalidOperationException after
 		/// 500 polls, and OperationCanceledException if ct fires.
 		/// </summary>
 		private async Task WaitForTaskToEndAsync(string id, CancellationToken ct)
@@ -173,7 +173,7 @@ namespace Renvolia.Scheduling.Core
 			{
 				lock (this.RunningLock)
 				{
-					if (!this.Running.TryGetValue(id, out var running) || running.IsCancellationRequested)
+					if (!this.Running.TryGetValue(id, out var running))
 						break;
 				}
 				await Task.Delay(TimeSpan.FromMilliseconds(300), ct).ConfigureAwait(false);
@@ -446,6 +446,7 @@ namespace Renvolia.Scheduling.Core
 				if (this.Running.TryGetValue(taskMetadata.Id, out var running) && !running.IsCancellationRequested)
 				{
 					if (Sioux.IsInfo) Sioux.Info("Will not run Task '" + taskMetadata.Id + "' because it is still running");
+					taskCTS.Dispose();
 					return;
 				}
 				// Register task as being currently running
@@ -474,7 +475,19 @@ namespace Renvolia.Scheduling.Core
 			}
 			// If the run token was cancelled, RescheduleTask throws before saving. The caller that
 			// cancelled the run writes the new definition.
-			await this.RescheduleTask(taskMetadata, task, taskCTS.Token).ConfigureAwait(false);
+			try
+			{
+				await this.RescheduleTask(taskMetadata, task, taskCTS.Token).ConfigureAwait(false);
+			}
+			finally
+			{
+				lock (this.RunningLock)
+				{
+					if (this.Running.TryGetValue(task.Id, out var current) && current == taskCTS)
+						this.Running.Remove(task.Id);
+				}
+				taskCTS.Dispose();
+			}
 		}
 
 		/// <summary>
