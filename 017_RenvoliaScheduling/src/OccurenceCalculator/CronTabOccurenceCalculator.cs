@@ -578,7 +578,7 @@ namespace Renvolia.Scheduling.OccurenceCalculator
 			{
 				case FieldKind.Any: return true;
 				case FieldKind.Single: return field.Value == value;
-				case FieldKind.Last: return field.Last == value;
+				case FieldKind.Last: return field.Last - 1 == value;
 				case FieldKind.Multiple: return ((value - field.Min) % field.Value) == 0;
 				case FieldKind.Mask: return field.Mask[value - field.Min];
 				default: throw new NotSupportedException();
