@@ -553,7 +553,7 @@ namespace Renvolia.Scheduling
 			ct.ThrowIfCancellationRequested();
 
 			//Return desired number of elements
-			return list.OrderBy(h => h.ExecTime, Comparer<Instant>.Default).Take(nbElemts).ToList();
+			return list.OrderBy(h => h.ExecTime, Comparer<Instant>.Default).Take(nbElemts == 0 ? int.MaxValue : nbElemts).ToList();
 		}
 
 		/// <summary>Retrieve last elements of the execution history, over all tasks(async)</summary>
@@ -573,7 +573,7 @@ namespace Renvolia.Scheduling
 			ct.ThrowIfCancellationRequested();
 
 			//Return desired number of elements
-			return list.OrderByDescending(h => h.ExecTime, Comparer<Instant>.Default).Take(nbElemts).ToList();
+			return list.OrderByDescending(h => h.ExecTime, Comparer<Instant>.Default).Take(nbElemts == 0 ? int.MaxValue : nbElemts).ToList();
 		}
 
 		/// <summary>
