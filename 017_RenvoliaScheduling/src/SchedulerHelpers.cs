@@ -102,12 +102,14 @@ namespace Renvolia.Scheduling
 			// Method is undependant from the passed arguments
 			Type taskArg = null;
 			bool noReturn = false;
+			bool untypedTask = false;
 			MethodInfo handler;
 			// Both handlers yield Task<JsonObject>, which gives the compiled lambda one signature
 			// for every return shape.
 			if (typeof(Task).IsAssignableFrom(method.ReturnType))
 			{ // Task ou Task<>
-				taskArg = method.ReturnType.GetGenericArguments()[0];
+				untypedTask = !method.ReturnType.IsGenericType;
+				taskArg = untypedTask ? typeof(object) : method.ReturnType.GetGenericArguments()[0];
 				handler = typeof(SchedulerHelpers).GetMethod(nameof(HandleAsyncResult));
 				handler = handler.MakeGenericMethod(taskArg);
 			}
@@ -134,7 +136,7 @@ namespace Renvolia.Scheduling
 
 			if (!noReturn)
 			{ // traitement de la réponse + taskresult
-				varList.Add(Expression.Call(handler, state, call, ct));
+				varList.Add(Expression.Call(handler, state, untypedTask ? Expression.Call(typeof(SchedulerHelpers).GetMethod(nameof(AsObjectTask), BindingFlags.NonPublic | BindingFlags.Static), call) : call, ct));
 			}
 			else
 			{ // on exécute la méthode normalement
@@ -281,6 +283,12 @@ namespace Renvolia.Scheduling
 			// récupère l'argument dans state :
 			return Expression.Call(typeof(SchedulerHelpers).GetMethod(nameof(GetOrDefault), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(typeof(T)),
 				state, Expression.Constant(key, typeof(string)), Expression.Constant(defaultValue, typeof(T)));
+		}
+
+		private static async Task<object> AsObjectTask(Task task)
+		{
+			await task.ConfigureAwait(false);
+			return null;
 		}
 
 		#endregion
