@@ -31,7 +31,7 @@ namespace Renvolia.Data.Entities
 
 		public void Dispose()
 		{
-			this.Dispose(false);
+			this.Dispose(true);
 			GC.SuppressFinalize(this);
 		}
 
