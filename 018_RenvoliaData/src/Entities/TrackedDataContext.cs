@@ -362,7 +362,10 @@ namespace Renvolia.Data.Entities
 			if (tracked != null && object.ReferenceEquals(tracked.DataContext, this)) return true;
 			// Falls back to the type and id lookup, so a different instance with the same tracking
 			// id also counts as tracked.
-			return GetStoreForEntityType(entity.GetType()).ContainsKey(entity.GetTrackingId());
+			lock (m_lock)
+			{
+				return GetStoreForEntityType(entity.GetType()).ContainsKey(entity.GetTrackingId());
+			}
 		}
 
 		/// <summary>Check if the specified entity is currently tracked by this tracker</summary>
@@ -377,9 +380,12 @@ namespace Renvolia.Data.Entities
 		{
 			Contract.NotNull(entityType, nameof(entityType));
 			Contract.NotNull(trackingId, nameof(trackingId));
-			var store = GetStoreForEntityType(entityType);
-			if (store == null || store.Count == 0) return null;
-			return store.GetValueOrDefault(trackingId, null);
+			lock (m_lock)
+			{
+				var store = GetStoreForEntityType(entityType);
+				if (store == null || store.Count == 0) return null;
+				return store.GetValueOrDefault(trackingId, null);
+			}
 		}
 
 		public TrackedEntity Select<TEntityInfo>(string trackingId)
