@@ -191,8 +191,8 @@ namespace Renvolia.Data.PostgreSql
 
 		public static bool IsPrimaryKeyViolation(Exception? e)
 		{
-			var ex = e as Npgsql.NpgsqlException;
-			if (ex != null && ex.ErrorCode == 23505)
+			var ex = e as Npgsql.PostgresException;
+			if (ex != null && ex.SqlState == "23505")
 			{
 				return true;
 			}
