@@ -713,6 +713,7 @@ namespace Renvolia.Data.Replication
 
 			var context = CreateContext("time", DataSetKind.Dimension, DataReplicationAction.Synchronize);
 			bool success = false;
+			Exception error = null;
 			try
 			{
 				if (Sioux.IsProfile) Sioux.Profile(String.Format("SynchronizeTimeDimension() begin: batchSize={0}", context.Settings.BatchSize));
@@ -803,18 +804,22 @@ namespace Renvolia.Data.Replication
 					return true;
 				}
 			}
+			catch (Exception e)
+			{
+				error = e;
+				throw;
+			}
 			finally
 			{
-				// Both events pass null args, so handlers must accept a null argument.
-				// ReplicationFailed fires on every exit without success, including the two false
+				// ReplicationFailed fires only when an exception escapes, not on the two false
 				// returns where nothing needed doing.
 				if (success)
 				{
-					if (this.DataMoved != null) this.DataMoved(this, null);
+					if (this.DataMoved != null) this.DataMoved(this, new DataReplicationEventArgs(context, null));
 				}
-				else
+				else if (error != null)
 				{
-					if (this.ReplicationFailed != null) this.ReplicationFailed(this, null);
+					if (this.ReplicationFailed != null) this.ReplicationFailed(this, new DataReplicationEventArgs(context, error));
 				}
 			}
 		}
