@@ -1714,6 +1714,16 @@ namespace Renvolia.Data
 					cnx.Close();
 					cnx.Open();
 					cmd = CreateCommand(cnx, sql, timeout, transaction);
+					if (parameters != null && parameters.Count > 0)
+					{
+						foreach (var entry in parameters)
+						{
+							var p = cmd.CreateParameter();
+							p.ParameterName = entry.Key;
+							p.Value = entry.Value;
+							cmd.Parameters.Add(p);
+						}
+					}
 					var reader = cmd.ExecuteReader(behavior);
 					success = true;
 					return EnsureCommandWillBeDisposedWithTheReader(reader, cmd);
@@ -1757,6 +1767,16 @@ namespace Renvolia.Data
 					cnx.Close();
 					cnx.Open();
 					cmd = CreateCommand(cnx, sql, timeout, transaction);
+					if (parameters != null && parameters.Count > 0)
+					{
+						foreach (var entry in parameters)
+						{
+							var p = cmd.CreateParameter();
+							p.ParameterName = entry.Key;
+							p.Value = entry.Value;
+							cmd.Parameters.Add(p);
+						}
+					}
 					var reader = cmd.ExecuteReader(behavior);
 					success = true;
 					return EnsureCommandWillBeDisposedWithTheReader(reader, cmd);
@@ -1826,6 +1846,16 @@ namespace Renvolia.Data
 					cnx.Close();
 					cnx.Open();
 					cmd = CreateCommand(cnx, sql, timeout, transaction);
+					if (parameters != null && parameters.Count > 0)
+					{
+						foreach (var entry in parameters)
+						{
+							var p = cmd.CreateParameter();
+							p.ParameterName = entry.Key;
+							p.Value = entry.Value;
+							cmd.Parameters.Add(p);
+						}
+					}
 					var reader = await cmd.ExecuteReaderAsync(behavior, ct);
 					success = true;
 					return EnsureCommandWillBeDisposedWithTheReader(reader, cmd);
@@ -1865,6 +1895,16 @@ namespace Renvolia.Data
 					cnx.Close();
 					cnx.Open();
 					cmd = CreateCommand(cnx, sql, timeout, transaction);
+					if (parameters != null && parameters.Count > 0)
+					{
+						foreach (var entry in parameters)
+						{
+							var p = cmd.CreateParameter();
+							p.ParameterName = entry.Key;
+							p.Value = entry.Value;
+							cmd.Parameters.Add(p);
+						}
+					}
 					var reader = await cmd.ExecuteReaderAsync(behavior, ct);
 					success = true;
 					return EnsureCommandWillBeDisposedWithTheReader(reader, cmd);
