@@ -494,6 +494,7 @@ namespace Renvolia.Data
 							if (c == '"') buff.Append('"');
 							else if (c == '\\') buff.Append('\\');
 							else buff.Append('\\').Append(c);
+							prev = '\0';
 						}
 						else if (c == '"')
 						{ // fin
@@ -501,7 +502,7 @@ namespace Renvolia.Data
 							// in place for the next key read.
 							state = 1;
 						}
-						else
+						else if (c != '\\')
 						{
 							buff.Append(c);
 						}
@@ -510,15 +511,15 @@ namespace Renvolia.Data
 			}
 
 			// Parsing follows three states: 0 for an unquoted value, 2 inside double quotes, and 1
-			// once the value is complete. Reaching the end of the input in any state other than 1
-			// returns null, and ParseConnectionString treats null as the signal to stop.
-			if (state != 1)
+			// once the value is complete. Reaching the end of the input inside quotes returns
+			// null, and ParseConnectionString treats null as the signal to stop.
+			if (state == 2)
 			{
 				return null;
 			}
-			// Only an unquoted value ended by ';' is trimmed. A quoted value keeps its inner and
-			// edge spaces exactly as written.
-			if (!foundSep)
+			// Only an unquoted value, ended by ';' or by the end of the input, is trimmed. A quoted
+			// value keeps its inner and edge spaces exactly as written.
+			if (!foundSep && state == 1)
 			{
 				return buff.ToString();
 			}
@@ -932,7 +933,7 @@ namespace Renvolia.Data
 
 		public string ComputeDbPath()
 		{
-			if (m_dbmtype.Family == SqlServerFamily.SQLite)
+			if (this.Type.Family == SqlServerFamily.SQLite)
 			{
 				return SqliteUtility.GetDatabasePath(this.Path, this.Database);
 			}
@@ -1283,7 +1284,7 @@ namespace Renvolia.Data
 		/// </returns>
 		public DbDataReader ExecuteReader(ISqlQuery query, DbTransaction transaction)
 		{
-			return ExecuteReader(query, null, transaction, CommandBehavior.CloseConnection);
+			return ExecuteReader(query, null, transaction, CommandBehavior.Default);
 		}
 
 		/// <summary>Execute un SELECT</summary>
@@ -1336,10 +1337,12 @@ namespace Renvolia.Data
 
 			// A connection is chosen in this order: the explicit one, then the transaction's, then
 			// a newly opened one.
+			bool owner = false;
 			if (cnx == null) cnx = transaction?.Connection;
 			if (cnx == null)
 			{
 				cnx = Connect(true);
+				owner = true;
 				// The new connection belongs to the reader. CloseConnection closes it when the
 				// reader is disposed, so the caller must dispose the reader.
 				behavior |= CommandBehavior.CloseConnection;
@@ -1361,6 +1364,7 @@ namespace Renvolia.Data
 				// reader is set only after SqlHelper returns. It is non-null here only if the
 				// failure came after that point.
 				reader?.Dispose();
+				if (owner) cnx.Dispose();
 				throw;
 			}
 		}
@@ -1418,10 +1422,12 @@ namespace Renvolia.Data
 			// Cancellation is checked before any connection is opened.
 			ct.ThrowIfCancellationRequested();
 
+			bool owner = false;
 			if (cnx == null) cnx = transaction?.Connection;
 			if (cnx == null)
 			{
 				cnx = await ConnectAsync(true, ct);
+				owner = true;
 				behavior |= CommandBehavior.CloseConnection;
 			}
 
@@ -1438,6 +1444,7 @@ namespace Renvolia.Data
 				ProfilingUpdate(query.QueryType, HiPerfTimer.Ticks - ticks, true);
 				if (Sioux.IsProfile) Sioux.Profile($"SQL ERROR [{query.QueryType}] {e.Message}: {sql}");
 				reader?.Dispose();
+				if (owner) cnx.Dispose();
 				throw;
 			}
 		}
@@ -1453,17 +1460,20 @@ namespace Renvolia.Data
 		public DbDataReader ExecuteCustomReader(string query, Dictionary<string, object> parameters)
 		{
 			DbDataReader reader = null;
+			DbConnection cnx = null;
 			try
 			{
 				// This path is not profiled. The connection is opened here and closed together
 				// with the reader.
-				reader = SqlHelper.ExecuteReader(Connect(true), query, this.CommandTimeout, null, parameters, CommandBehavior.CloseConnection);
+				cnx = Connect(true);
+				reader = SqlHelper.ExecuteReader(cnx, query, this.CommandTimeout, null, parameters, CommandBehavior.CloseConnection);
 				return reader;
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
 				if (Sioux.IsProfile) Sioux.Profile("SQL ERROR [Custom Query] " + e.Message + ": " + query);
 				reader?.Dispose();
+				cnx?.Dispose();
 				throw;
 			}
 		}
