@@ -149,6 +149,10 @@ namespace Renvolia.Data
 					this.QueryType = QueryType.Drop; // DROP
 				else if (t.Contains("CREATE"))
 					this.QueryType = QueryType.Create; // CREATE
+				else if (t.Contains("INSERT") && t.StartsWith("WITH ", StringComparison.OrdinalIgnoreCase))
+					this.QueryType = QueryType.Insert; // INSERT
+				else if (t.Contains("SELECT") && t.StartsWith("WITH ", StringComparison.OrdinalIgnoreCase))
+					this.QueryType = QueryType.Select; // SELECT
 				else
 					this.QueryType = QueryType.Exec; // EXEC par défaut
 			}
