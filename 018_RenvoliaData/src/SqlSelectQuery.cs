@@ -257,10 +257,10 @@ namespace Renvolia.Data
 					// Start=20, Count=10 and TableCount=100 that keeps 80 rows (21..100) and then
 					// rows 21..30.
 					var q = new StringBuilder("SELECT * FROM ( SELECT * FROM ( SELECT * FROM (");
-					q.Append(sb.ToString());
+					q.Append(sb.ToString()).Append(')');
 					if (!String.IsNullOrEmpty(this.OrderBy))
 					{
-						q.Append(") ORDER BY ").Append(SqlHelper.ReverseSortBy(this.OrderBy));
+						q.Append(" ORDER BY ").Append(SqlHelper.ReverseSortBy(this.OrderBy));
 					}
 					q.Append(") WHERE ROWNUM<=").Append(this.TableCount - this.Start);
 					if (!String.IsNullOrEmpty(this.OrderBy))
