@@ -202,13 +202,13 @@ namespace Renvolia.Data
 
 					// DELETE FROM table
 					// WHERE ctid IN(
-					//	 SELECT ctid FROM table LIMIT 3
+					//	 SELECT ctid FROM table WHERE ... LIMIT 3
 					// 	)
-					var subQuery = new SqlSelectQuery(this.Type, "ctid", this.From) { Count = this.Count};
-					// The row-id sub-query picks at most Count rows of the target table, and only
-					// those rows may be deleted. With Count = 3 this gives "ctid in ( SELECT ctid
-					// FROM table LIMIT 3 )".
-					this.AddWhere("ctid in " + subQuery.ToSubQuery(null));
+					string subFilter = this.HasWhere ? " WHERE " + base.ToString() : string.Empty;
+					// The row-id sub-query picks at most Count matching rows of the target table, and
+					// only those rows may be deleted. With Count = 3 this gives "ctid in ( SELECT ctid
+					// FROM table WHERE ... LIMIT 3 )".
+					this.AddWhere("ctid in ( SELECT ctid FROM " + SqlHelper.FormatTables(serverType, this.From) + subFilter + " LIMIT " + this.Count + " )");
 				}
 				else
 				{
