@@ -314,8 +314,12 @@ namespace Renvolia.Printing.Ipp
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
+		public override int GetHashCode()
+		{
+			var h = new HashCode();
+			foreach (var item in this.Span) h.Add(item);
+			return h.ToHashCode();
+		}
 
 		/// <inheritdoc />
 		public override JsonValue JsonPack(CrystalJsonSettings settings, ICrystalJsonTypeResolver resolver)
