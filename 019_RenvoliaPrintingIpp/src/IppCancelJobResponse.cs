@@ -21,7 +21,7 @@ namespace Renvolia.Printing.Ipp
 
 		#endregion
 
-		public override IppOperationId Operation => IppOperationId.GetJobAttributes;
+		public override IppOperationId Operation => IppOperationId.CancelJob;
 
 		/// <summary>
 		/// This response adds no attributes of its own when serialized.
