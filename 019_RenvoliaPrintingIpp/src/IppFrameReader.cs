@@ -238,6 +238,11 @@ namespace Renvolia.Printing.Ipp
 			NewLevel:
 			CurrentState = State.HeaderComplete;
 
+			if (reader.Remaining == 0)
+			{
+				position = reader.Position;
+				goto MoreData;
+			}
 			var tag = (IppTag)reader.ReadByte();
 			CapturingOperationAttributes = false;
 
@@ -432,6 +437,10 @@ namespace Renvolia.Printing.Ipp
 					if (Stack.Count == 0) goto SkipHeader; else continue;
 				}
 
+				if (reader.Remaining == 0)
+				{
+					goto MoreData;
+				}
 				tag = (IppTag)reader.ReadByte();
 
 				if (!TryReadData(ref reader, out var v))
@@ -476,12 +485,16 @@ namespace Renvolia.Printing.Ipp
 				{
 					var value = DecodeValue(tag, v);
 
-					InsertValue(name, value);
+					var values = new List<IppValue> { value };
 
 					// maybe has multiple values ?
 					int c;
-					while ((c = reader.PeekByte()) != -1 && c != (int)IppTag.EndCollection && c != (int)IppTag.MemberAttrName)
+					while ((c = reader.PeekByte()) != (int)IppTag.EndCollection && c != (int)IppTag.MemberAttrName)
 					{
+						if (c == -1)
+						{
+							goto MoreData;
+						}
 						tag = (IppTag)reader.ReadByte();
 						if (!TryReadData(ref reader, out v))
 						{
@@ -498,7 +511,11 @@ namespace Renvolia.Printing.Ipp
 						}
 						value = DecodeValue(tag, v);
 
-						InsertValue(name, value);
+						values.Add(value);
+					}
+					foreach (var item in values)
+					{
+						InsertValue(name, item);
 					}
 				}
 

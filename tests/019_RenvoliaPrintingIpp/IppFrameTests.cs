@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Renvolia.Printing.Ipp;
 using Xunit;
 
@@ -66,6 +68,32 @@ namespace Renvolia.Tests.Printing.Ipp
 			Assert.Equal("lab1", parsed.Printer.PrinterName);
 			Assert.Equal(IppPrinterState.Idle, parsed.Printer.PrinterState);
 			Assert.Equal(IppPrinterType.Color | IppPrinterType.Duplex, parsed.Printer.PrinterType);
+		}
+
+		/// <summary>A network stream that hands over one byte a read, as a slow printer answers</summary>
+		private sealed class OneByteStream : MemoryStream
+		{
+			public OneByteStream(byte[] bytes) : base(bytes) { }
+			public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+			public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) => Task.FromResult(Read(buffer, offset, count));
+		}
+
+		[Fact]
+		public async Task A_Response_Read_Piece_By_Piece_Keeps_Each_Value_Of_Its_Collections_Once()
+		{
+			var response = new IppResponseFrame(IppStatusCode.SuccessfulOk)
+			{
+				Version = IppVersion.Ipp20,
+				RequestId = 9,
+				OperationAttributes = new IppCollection { ["attributes-charset"] = IppCharset.Utf8, ["attributes-natural-language"] = IppNaturalLanguage.English },
+				PrinterAttributes = new() { new IppCollection { ["media-col-ready"] = new IppCollection { ["media-size-name"] = IppKeyword.Return("iso_a4_210x297mm"), ["media-source"] = IppArray.Return(IppKeyword.Return("tray-1"), IppKeyword.Return("tray-2"), IppKeyword.Return("manual")) } } },
+			};
+
+			var frame = await IppFrameReader.ParseResponse(new OneByteStream(IppFrameWriter.Serialize(response).GetBytesOrEmpty()), CancellationToken.None);
+
+			var media = Assert.IsType<IppCollection>(frame.PrinterAttributes!.Single()["media-col-ready"]);
+			Assert.Equal("iso_a4_210x297mm", media.Keyword("media-size-name"));
+			Assert.Equal(new[] { "tray-1", "tray-2", "manual" }, media.Keywords("media-source"));
 		}
 
 		[Fact]
