@@ -107,7 +107,7 @@ namespace Renvolia.Printing.Ipp
 			int textLength = textEncoding.GetByteCount(text);
 			int langLength = language.Length; // all ascii
 			// Overflow of the sum throws OverflowException before the 65535 check can run.
-			int totalLength = checked(textLength + langLength);
+			int totalLength = checked(2 + textLength + 2 + langLength);
 			if (totalLength > ushort.MaxValue)
 			{
 				throw new InvalidOperationException("Cannot serialize a string with language larger than 65535 bytes combined.");

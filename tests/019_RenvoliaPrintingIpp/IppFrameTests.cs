@@ -97,6 +97,28 @@ namespace Renvolia.Tests.Printing.Ipp
 		}
 
 		[Fact]
+		public void Texts_And_Names_With_A_Language_Are_Read_Back_As_Written()
+		{
+			var response = new IppResponseFrame(IppStatusCode.SuccessfulOk)
+			{
+				Version = IppVersion.Ipp11,
+				RequestId = 4,
+				OperationAttributes = new IppCollection { ["attributes-charset"] = IppCharset.Utf8, ["attributes-natural-language"] = IppNaturalLanguage.French },
+				PrinterAttributes = new() { new IppCollection { ["printer-info"] = IppTextWithLanguage.Return("Salle de réunion", IppNaturalLanguage.French), ["printer-name"] = IppNameWithLanguage.Return("lab1", IppNaturalLanguage.English), ["printer-location"] = IppText.Return("1st floor") } },
+			};
+
+			var printer = IppFrameReader.ParseResponse(new ReadOnlyMemory<byte>(IppFrameWriter.Serialize(response).GetBytesOrEmpty())).PrinterAttributes!.Single();
+
+			var info = Assert.IsType<IppTextWithLanguage>(printer["printer-info"]);
+			Assert.Equal("Salle de réunion", info.Value);
+			Assert.Equal("fr-fr", info.Language.Value);
+			var name = Assert.IsType<IppNameWithLanguage>(printer["printer-name"]);
+			Assert.Equal("lab1", name.Value);
+			Assert.Equal("en-us", name.Language.Value);
+			Assert.Equal("1st floor", printer.Text("printer-location"));
+		}
+
+		[Fact]
 		public void Unknown_Operations_Are_Not_Parsed_And_Truncated_Frames_Are_Refused()
 		{
 			var bytes = IppFrameWriter.Serialize(new IppRequestFrame(IppOperationId.CupsGetPrinters)
