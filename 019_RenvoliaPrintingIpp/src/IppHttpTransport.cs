@@ -420,7 +420,7 @@ namespace Renvolia.Printing.Ipp
 
 				// The data stream is repositioned only when it is out of step with Offset, so
 				// purely sequential reads need no seek on it.
-				if (payload.Position != (start - split))
+				if (payload.CanSeek && payload.Position != (start - split))
 				{ // seek to the start position
 					payload.Position = start - split;
 				}
@@ -458,7 +458,7 @@ namespace Renvolia.Printing.Ipp
 					return 0;			
 				}
 
-				if (payload.Position != (start - split))
+				if (payload.CanSeek && payload.Position != (start - split))
 				{ // seek to the start position
 					payload.Position = start - split;
 				}
@@ -489,11 +489,13 @@ namespace Renvolia.Printing.Ipp
 					return -1;
 				}
 
-				if (payload.Position != start - this.Split)
+				if (payload.CanSeek && payload.Position != start - this.Split)
 				{ // seek to the start position
 					payload.Position = start - split;
 				}
-				return payload.ReadByte();
+				var value = payload.ReadByte();
+				if (value >= 0) this.Offset = start + 1;
+				return value;
 			}
 
 			public override bool CanWrite => false;
