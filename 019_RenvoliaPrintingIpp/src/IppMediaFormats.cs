@@ -13,9 +13,9 @@ namespace Renvolia.Printing.Ipp
 		public static readonly IppKeyword IsoA4 = new("iso_a4_210x297mm");
 		public static readonly IppKeyword IsoA5 = new("iso_a5_148x210mm");
 		public static readonly IppKeyword IsoA6 = new("iso_a6_105x148mm");
-		public static readonly IppKeyword IsoB4 = new("iso_b4_257x364mm");
-		public static readonly IppKeyword IsoB5 = new("iso_b5_182x257mm");
-		public static readonly IppKeyword IsoB6 = new("iso_b6_128x182mm");
+		public static readonly IppKeyword IsoB4 = new("iso_b4_250x353mm");
+		public static readonly IppKeyword IsoB5 = new("iso_b5_176x250mm");
+		public static readonly IppKeyword IsoB6 = new("iso_b6_125x176mm");
 		public static readonly IppKeyword IsoC5 = new("iso_c5_162x229mm");
 		public static readonly IppKeyword IsoC6 = new("iso_c6_114x162mm");
 		public static readonly IppKeyword IsoDl = new("iso_dl_110x220mm");
