@@ -38,9 +38,9 @@ namespace Renvolia.Printing.Ipp
 
 		public override void SerializeTo(ref BufferFormatter writer)
 		{
-			string valueStr = this.ToString();
-			// Written from Uri.ToString, which can unescape characters, so the bytes may differ
-			// from those that were parsed.
+			string valueStr = this.Value is { IsAbsoluteUri: true } ? this.Value.AbsoluteUri : (this.Value?.OriginalString ?? string.Empty);
+			// Written from the escaped form of the address, so escapes are kept and non-ASCII
+			// characters are percent-encoded.
 			IppFrameWriter.WriteTextAscii(ref writer, valueStr.AsSpan());
 		}
 
