@@ -55,6 +55,7 @@ namespace Renvolia.Printing.Ipp.Server
 		{
 			this.Completed = true;
 			this.AuthMode = mode;
+			this.Identity = IppUnknownIdentity.Instance;
 			this.Error = new IppException(status, message, details, null);;
 		}
 
