@@ -307,7 +307,7 @@ namespace Renvolia.Printing.Ipp.Server
 				}
 
 				// Any non-IPP exception becomes an internal-error frame. Its detailed message
-				// holds the exception type name and the exception's ToString() text.
+				// is generic; the exception itself is only written to the log.
 				resFrame = new IppResponseFrame(IppStatusCode.ServerErrorInternalError)
 				{
 					OperationAttributes = new()
@@ -315,7 +315,7 @@ namespace Renvolia.Printing.Ipp.Server
 						["attributes-charset"] = IppCharset.Utf8,
 						["attributes-natural-language"] = IppNaturalLanguage.English,
 						["status-message"] = IppText.Return("Processing of IPP request failed"),
-						["detailed-status-message"] = IppText.Return($"[{x.GetType().Name}] {x}")
+						["detailed-status-message"] = IppText.Return("An internal error occurred while processing the request")
 					}
 				};
 			}
