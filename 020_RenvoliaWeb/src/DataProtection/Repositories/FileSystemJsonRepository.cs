@@ -91,6 +91,10 @@ namespace Renvolia.Web.DataProtection.Repositories
 			string firstPart = this.KeyPrefix + "*";
 			string lastPart = this.KeyExtension;
 			var files = new DirectoryInfo(this.Path);
+			if (!files.Exists)
+			{
+				yield break;
+			}
 			var allKeyFiles = files.EnumerateFileSystemInfos($"{firstPart}{lastPart}", SearchOption.TopDirectoryOnly);
 			foreach (var fileInfo in allKeyFiles)
 			{
