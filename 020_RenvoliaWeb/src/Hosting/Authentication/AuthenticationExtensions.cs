@@ -245,7 +245,7 @@ namespace Renvolia.Web.Hosting.Authentication
 
 		public void Authenticated(ClaimsIdentity identity, JsonObject? properties, JsonObject? description)
 		{
-			var authDesc = new AuthenticationDescription(description);
+			var authDesc = new AuthenticationDescription(description ?? new JsonObject());
 			// The accepted type comes from the description, not the requested list. If they
 			// differ, AuthenticateAsync still throws.
 			this.m_accepted.Add(authDesc.AuthenticationType!);
