@@ -418,7 +418,7 @@ namespace Renvolia.Web.Hosting.Authentication.Sspi
 		[SuppressUnmanagedCodeSecurity]
 		internal static class UnsafeNativeMethods
 		{
-			[DllImport("SECUR32.DLL", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true, EntryPoint = "QuerySecurityPackageInfo")]
+			[DllImport("SECUR32.DLL", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true, EntryPoint = "QuerySecurityPackageInfoW")]
 			public static extern SecurityStatus QuerySecurityPackageInfo([In] string packageName, out SecPkgInfo packageInfo);
 
 			[DllImport("SECUR32.DLL", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true, EntryPoint = "AcquireCredentialsHandleW")]
