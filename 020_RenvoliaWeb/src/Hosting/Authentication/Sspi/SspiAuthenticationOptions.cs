@@ -1,6 +1,8 @@
 namespace Renvolia.Web.Hosting.Authentication.Sspi
 {
+	using System;
 	using System.Collections.Generic;
+	using System.Security.Cryptography;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Web.Hosting.Authentication.DataHandler;
 	using NodaTime;
@@ -18,7 +20,7 @@ namespace Renvolia.Web.Hosting.Authentication.Sspi
 			this.ChallengeHeader = "WWW-Authenticate";
 			this.Clock = SystemClock.Instance;
 			this.Providers = new List<string>();
-			this.DigestSecret = "Renvolia.Web.Hosting.Authentication.Sspi";
+			this.DigestSecret = CreateDigestSecret();
 
 			// Called last, so every default above is already set when it runs.
 			this.WithStandardProviders();
@@ -69,6 +71,16 @@ namespace Renvolia.Web.Hosting.Authentication.Sspi
 		/// Mixed into the hash of every Digest nonce built by DigestSecurityPackage.GetChallenge.
 		/// </summary>
 		public string DigestSecret { get; set; }
+
+		private static string CreateDigestSecret()
+		{
+			var bytes = new byte[32];
+			using (var rng = RandomNumberGenerator.Create())
+			{
+				rng.GetBytes(bytes);
+			}
+			return Convert.ToBase64String(bytes);
+		}
 
 	}
 
