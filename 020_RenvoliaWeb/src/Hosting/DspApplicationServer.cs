@@ -235,6 +235,7 @@ namespace Renvolia.Web.Hosting
 					// failed start (faulted), a fresh one is needed so ReadyTask tracks this
 					// start.
 					if (this.m_startCts.Task.IsCompleted) this.m_startCts = new TaskCompletionSource<object?>();
+					ChangeState(ServerState.Starting);
 					break;
 				}
 				case ServerState.Starting:
@@ -305,6 +306,7 @@ namespace Renvolia.Web.Hosting
 			{
 				// Any failure clears Host, returns the state to Stopped and faults ReadyTask
 				// before rethrowing, so a later StartAsync can try again.
+				this.Host?.Dispose();
 				this.Host = null;
 				ChangeState(ServerState.Stopped);
 				m_startCts.TrySetException(e);
