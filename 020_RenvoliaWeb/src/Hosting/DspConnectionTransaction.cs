@@ -19,6 +19,7 @@ namespace Renvolia.Web.Hosting
 
 		private volatile bool m_completed;
 		private volatile bool m_failed;
+		private readonly object m_lock = new object();
 		private CancellationTokenRegistration m_tokenRegistration;
 
 		private DspWebConnection m_connection;
@@ -81,13 +82,12 @@ namespace Renvolia.Web.Hosting
 		/// <remarks>Trigger the <c>onComplete</c> callback with <c>failed=false</c> if one was set</remarks>
 		public void Commit()
 		{
-			if (m_completed)
+			if (!TryComplete(false))
 			{
 				if (m_failed) throw new InvalidOperationException("Transaction was already rolled back");
 			}
 			else
 			{
-				m_completed = true;
 				m_tokenRegistration.Dispose();
 				m_onComplete?.Invoke(this, false);
 			}
@@ -97,14 +97,12 @@ namespace Renvolia.Web.Hosting
 		/// <remarks>Trigger the <c>onComplete</c> callback with <c>failed=true</c> if one was set</remarks>
 		public void Rollback()
 		{
-			if (m_completed)
+			if (!TryComplete(true))
 			{
 				if (!m_failed) throw new InvalidOperationException("Transaction was already committed");
 			}
 			else 
 			{
-				m_failed = true;
-				m_completed = true;
 				m_tokenRegistration.Dispose();
 				m_onComplete?.Invoke(this, true);
 			}
@@ -113,13 +111,25 @@ namespace Renvolia.Web.Hosting
 		/// <summary>Cleanup the transaction before is gets garbaged collected</summary>
 		public void Dispose()
 		{
-			if (!m_completed)
+			if (TryComplete(true))
 			{
-				this.Rollback();
+				m_tokenRegistration.Dispose();
+				m_onComplete?.Invoke(this, true);
 			}
 			m_connection?.DetachItem("transaction:" + m_name, false);
 			m_connection = null;
 			m_onComplete = null;
+		}
+
+		private bool TryComplete(bool failed)
+		{
+			lock (m_lock)
+			{
+				if (m_completed) return false;
+				m_failed = failed;
+				m_completed = true;
+				return true;
+			}
 		}
 
 	}
