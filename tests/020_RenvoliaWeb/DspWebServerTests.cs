@@ -34,6 +34,9 @@ namespace Renvolia.Tests.Web
 		[HttpGet("~/printers/{id}", RouteOptions = MvcRouteOptions.MatchArgumentsByType)]
 		public DspResult Printer(int id, int pages = 1) => Json(new { id, pages });
 
+		[HttpGet("~/queues/{name}")]
+		public DspResult Queue(string name) => Error(new ArgumentException("Unknown queue " + name, nameof(name)), DspExceptionResult.ErrorFormat.Json);
+
 		[Authorize]
 		[HttpGet("~/secret")]
 		public DspResult Secret() => Json(new { user = this.User.Identity.Name });
@@ -112,6 +115,16 @@ namespace Renvolia.Tests.Web
 			Assert.Contains("\"greeting\":\"Hello bob\"", res.Body);
 
 			Assert.Equal(HttpStatusCode.NotFound, Get("/test/nowhere").Status);
+		}
+
+		[Fact]
+		public void Error_Of_An_Api_Action_Answers_In_The_Format_It_Asks_For()
+		{
+			var res = Get("/test/queues/lab9");
+			Assert.Equal(HttpStatusCode.BadRequest, res.Status);
+			Assert.StartsWith("application/json", res.ContentType);
+			Assert.Contains("ArgumentException", res.Body);
+			Assert.Contains("Unknown queue lab9", res.Body);
 		}
 
 		[Fact]

@@ -103,7 +103,7 @@ namespace Renvolia.Web.Hosting
 
 			PrepareHeaders(response);
 
-			var format = ErrorFormat.Simple;
+			var format = DetectErrorFormat(response);
 
 			switch (format)
 			{
