@@ -131,6 +131,7 @@ namespace Renvolia.Web.Hosting
 			if (!m_clients.TryGetValue(socket, out var cnx)) return;
 			// Should we disconnect ?
 			if (cnx.Connected) cnx.Disconnect();
+			m_clients.Remove(socket);
 		}
 
 		/// <inheritdoc />
