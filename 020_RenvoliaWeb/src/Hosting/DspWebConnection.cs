@@ -420,7 +420,7 @@ namespace Renvolia.Web.Hosting
 			{
 				#region Receive Client Request...
 
-				if (m_socket == null)
+				if (m_socket == null && m_clientStream == null)
 				{ // already closed?
 					return;
 				}
