@@ -118,6 +118,14 @@ namespace Renvolia.Tests.Web
 		}
 
 		[Fact]
+		public void Server_Stopped_And_Started_Again_Answers_Again()
+		{
+			m_server.Stop();
+			m_server.Start();
+			Assert.Equal(HttpStatusCode.OK, Get("/test/hello/bob").Status);
+		}
+
+		[Fact]
 		public void Error_Of_An_Api_Action_Answers_In_The_Format_It_Asks_For()
 		{
 			var res = Get("/test/queues/lab9");

@@ -1253,7 +1253,6 @@ namespace Renvolia.Web.Hosting
 					{
 						endPoint?.Close();
 					}
-					m_endPoints.Clear();
 					if (Sioux.IsDebug) Sioux.Debug("All endpoints have been closed.");
 				}
 
@@ -1710,7 +1709,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// Trailing separators are removed and the text is upper-cased, so "C:\Logs\" and
 			// "c:\logs" compare equal.
-			return Path.GetFullPath(new Uri(path).LocalPath)
+			return Path.GetFullPath(path)
 			  .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
 			  .ToUpperInvariant();
 		}
