@@ -412,7 +412,7 @@ namespace Renvolia.Web.Hosting.Identity
 			Contract.NotNull(user);
 			Contract.NotNull(claims);
 
-			var list = user.Claims;
+			var list = user.Claims ?? ImmutableList<IdentityClaim>.Empty;
 			if (list.Count > 0)
 			{
 				// Types match ignoring case here, and repeated claims in the input collapse into
