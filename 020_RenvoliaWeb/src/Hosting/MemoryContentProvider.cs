@@ -146,7 +146,7 @@ namespace Renvolia.Web.Hosting
 			{
 				ct.ThrowIfCancellationRequested();
 				var data = this.Data;
-				return new MemoryStream(data.Array, 0, data.Count, writable: false, publiclyVisible: true);
+				return new MemoryStream(data.Array, data.Offset, data.Count, writable: false, publiclyVisible: true);
 			}
 
 			public Task<Stream> OpenAsync(CancellationToken ct)
