@@ -104,8 +104,8 @@ namespace Renvolia.Web.Hosting
 		}
 
 		/// <summary>
-		/// An empty or null list allows every path. Otherwise the path must start with one of the
-		/// entries, using a case-sensitive ordinal comparison, so "C:\Site" does not match
+		/// An empty or null list allows every path. Otherwise the path must equal one of the
+		/// entries or lie beneath it, using a case-sensitive ordinal comparison, so "C:\Site" does not match
 		/// "c:\site\a.css".
 		/// </summary>
 		private bool PathIsAllowed(string physical)
@@ -118,7 +118,10 @@ namespace Renvolia.Web.Hosting
 
 			foreach (string prefix in this.AllowedPath)
 			{
-				if (physical.StartsWith(prefix, StringComparison.Ordinal))
+				if (physical.StartsWith(prefix, StringComparison.Ordinal)
+					&& (physical.Length == prefix.Length
+						|| prefix.EndsWith(Path.DirectorySeparatorChar.ToString()) || prefix.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+						|| physical[prefix.Length] == Path.DirectorySeparatorChar || physical[prefix.Length] == Path.AltDirectorySeparatorChar))
 				{
 					return true;
 				}
