@@ -187,7 +187,7 @@ namespace Renvolia.Web.Hosting
 				// path and is kept as a leading ".." on a relative one.
 				if (part == "..")
 				{
-					if (lst.Count == 0)
+					if (lst.Count == 0 || lst[lst.Count - 1] == "..")
 					{
 						if (isAbsolute)
 						{
