@@ -203,7 +203,7 @@ namespace Renvolia.Web.Mvc
 				// declared default or the type's default.
 				if (prm == null)
 				{ // ce paramètre n'a pas été mappé dans la route
-					if (p.DefaultValue == null)
+					if (!p.HasDefaultValue || p.DefaultValue == null)
 						result.Add(Expression.Default(p.ParameterType));
 					else
 						result.Add(Expression.Constant(p.DefaultValue, p.ParameterType));
@@ -334,9 +334,9 @@ namespace Renvolia.Web.Mvc
 			#region Créer le Controler associé...
 
 			var reusable = this.ControllerFactory.IsReusable;
-			// The key depends only on the controller name, so every action of a reusable
+			// The key depends only on the controller name (or its type when unnamed), so every action of a reusable
 			// controller on the same connection shares one instance.
-			var key = !reusable ? null : "MVC:Controller:" + this.ControllerFactory.ControllerName;
+			var key = !reusable ? null : "MVC:Controller:" + (this.ControllerFactory.ControllerName ?? this.ControllerType.FullName);
 
 			// Doit-on créer une nouvelle instance pour cette requête :
 			// - si le controller n'est pas "partageable", OUI
