@@ -921,7 +921,7 @@ namespace Renvolia.Web.Mvc
 			if (!typeof(MvcController).IsAssignableFrom(controllerType))
 				throw ThrowHelper.InvalidOperationException("The specified controller type '{0}' does not derive from base class MvcController", controllerType.GetFriendlyName());
 
-			var factory = Activator.CreateInstance(typeof(GenericMvcControllerFactory<>).MakeGenericType(controllerType)) as IMvcSoapWebServiceFactory;
+			var factory = Activator.CreateInstance(typeof(GenericMvcControllerFactory<>).MakeGenericType(controllerType)) as IMvcControllerFactory;
 			if (factory == null) throw ThrowHelper.InvalidOperationException("Failed to create generic factory for controller type '{0}'", controllerType.GetFriendlyName());
 			return factory;
 		}
