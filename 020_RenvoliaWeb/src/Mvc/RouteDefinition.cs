@@ -43,9 +43,10 @@ namespace Renvolia.Web.Mvc
 				Options = options
 			};
 			// The character at index 2 is a cheap pre-filter in IsMatch. '\0' turns it off when a
-			// placeholder starts there, since any character could appear.
+			// placeholder starts at or before it, since any character could appear.
 			route.FirstChar = routePath.Length > 2 ? routePath[2] : '/';
-			if (route.FirstChar == '{') route.FirstChar = '\0';
+			int firstBrace = routePath.IndexOf('{');
+			if (firstBrace >= 0 && firstBrace <= 2) route.FirstChar = '\0';
 
 			var arguments = new List<RouteValueDefinition>();
 			List<string> pathParams = null;
