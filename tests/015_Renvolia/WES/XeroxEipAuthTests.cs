@@ -59,5 +59,13 @@ namespace Renvolia.Tests.WES.Xerox
 			var abort = fault.GetElementsByTagName("detail")[0].FirstChild;
 			Assert.Equal(("AbortException", "InvalidSessionId"), (abort.LocalName, abort["ResidualText"].InnerText));
 		}
+
+		[Fact]
+		public async Task Request_That_The_Service_Does_Not_Know_Gets_A_Soap_Fault()
+		{
+			var (status, text) = await PostSoap("/dsp/Xerox/EIP/EipAuthController/xrx1", "<GetDeviceCapabilitiesRequest xmlns=\"http://www.xerox.com/webservices/office/smart_auth/1\"/>");
+			Assert.Equal(HttpStatusCode.InternalServerError, status);
+			Assert.Contains("Method Not Found", text);
+		}
 	}
 }

@@ -25,10 +25,10 @@ namespace Renvolia.Web.Mvc.Soap
 		internal MissingWebMethodActionHandler(Type typeOfController, IMvcControllerFactory controllerFactory, MethodInfo methodInfo, string serviceUri, bool routeOnSoapAction)
 			: base(typeOfController, controllerFactory, methodInfo, HttpVerbs.All, serviceUri ?? "~", null, MvcRouteOptions.Default)
 		{
-			if (serviceUri.EndsWith("/*", StringComparison.Ordinal))
+			if (serviceUri != null && serviceUri.EndsWith("/*", StringComparison.Ordinal))
 			{
 				m_matchesAll = true;
-				serviceUri = serviceUri == "~/*" ? "~" : serviceUri.Substring(0, serviceUri.Length - 1);
+				serviceUri = serviceUri == "~/*" ? "~" : serviceUri.Substring(0, serviceUri.Length - 2);
 			}
 			m_serviceUri = serviceUri;
 			m_routeOnSoapAction = routeOnSoapAction;
