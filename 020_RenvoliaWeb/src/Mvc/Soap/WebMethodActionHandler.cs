@@ -36,7 +36,7 @@ namespace Renvolia.Web.Mvc.Soap
 					serviceUri = this.Route.FirstSegment;
 					if (serviceUri.EndsWith("/", StringComparison.Ordinal)) serviceUri = serviceUri.Substring(0, serviceUri.Length - 1);
 				}
-				m_serviceUri = serviceUri;
+				m_serviceUri = serviceUri.Length == 0 ? "~" : serviceUri;
 			}
 
 			m_soapAction = soapAction;
