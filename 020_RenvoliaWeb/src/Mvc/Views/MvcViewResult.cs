@@ -181,10 +181,10 @@ namespace Renvolia.Web.Mvc.Views
 				throw new InvalidOperationException("Could not find a matching View for this action");
 			}
 
-			// Model and ViewData are set after lookup and override whatever FindView put on the
-			// context, including null.
+			// Model is set after lookup and overrides whatever FindView put on the context,
+			// including null; ViewData overrides it only when one was given, and is never null.
 			context.Model = this.Model;
-			context.ViewData = this.ViewData;
+			context.ViewData = this.ViewData ?? context.ViewData ?? new ViewDataDictionary();
 			return context;
 		}
 
