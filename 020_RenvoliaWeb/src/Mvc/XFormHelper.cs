@@ -279,6 +279,7 @@ namespace Renvolia.Web.Mvc
 			var html = new DspHtmlStringBuilder();
 			html.Buffer.AppendLine("<script>xform.writeEnd();</script>");
 			m_xformId = null;
+			m_rules.Clear();
 
 			return html;
 		}
@@ -551,7 +552,7 @@ namespace Renvolia.Web.Mvc
 		{
 			var html = new DspHtmlStringBuilder();
 			var sb = html.Buffer;
-			sb.AppendLine("<script>var g_addItems = new Array();</script>");
+			sb.AppendLine("<script>var g_addItems = g_addItems || new Array();</script>");
 
 			sb.AppendLine("<table cellpadding=\"0\" cellspacing=\"0\" class=\"x-add-item\">");
 			sb.AppendLine("<tr class=\"row\">");
