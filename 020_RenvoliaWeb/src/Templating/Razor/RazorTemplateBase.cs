@@ -66,7 +66,7 @@ namespace Renvolia.Web.Templating.Razor
 			if (htmlText is object)
 			{
 				var s = htmlText.ToHtmlString();
-				if (s.Length>0) this.Output.Write(s);
+				if (!string.IsNullOrEmpty(s)) this.Output.Write(s);
 			}
 		}
 
