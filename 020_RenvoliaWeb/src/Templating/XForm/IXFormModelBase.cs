@@ -66,6 +66,11 @@ namespace Renvolia.Web.Templating.XForm
 			if (children != null && children.Length > 0)
 			{
 				var target = this.GetChildren();
+				if (target.IsReadOnly)
+				{
+					target = new List<IXFormModelNode>(target);
+					this.Children = target;
+				}
 				foreach (var child in children)
 				{
 					target.Add(child);
