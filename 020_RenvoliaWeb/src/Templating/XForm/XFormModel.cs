@@ -295,7 +295,7 @@ namespace Renvolia.Web.Templating.XForm
 				}
 				foreach (var a in group.Attributes)
 				{
-					if (first) sb.Append('['); else sb.Append(',');
+					if (first) { sb.Append('['); first = false; } else sb.Append(',');
 					JavaScriptEncoder.AppendJavaScriptEncoded(sb.Append('['), a.Key).Append(',').Append(JavaScriptEncoder.EncodeObject(a.Value)).Append(']');
 				}
 				sb.Append(']');
@@ -310,6 +310,7 @@ namespace Renvolia.Web.Templating.XForm
 					JavaScriptEncoder.AppendJavaScriptEncoded(sb.Append(",[").Append("['name',"), name).Append("]");
 					first = false;
 				}
+				else sb.Append(",[");
 				sb.Append(']');
 			}
 			// Reads the Values property, not GetValues, so a GroupModel is written without
