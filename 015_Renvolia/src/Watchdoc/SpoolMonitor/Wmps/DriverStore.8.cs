@@ -114,6 +114,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 
 					var catPath = Path.Combine(tempDir, driverViewModel.CatPath);
+					if (!IsInsideFolder(tempDir, catPath))
+					{
+						throw new InvalidOperationException("Cannot add driver, catalog path '" + driverViewModel.CatPath + "' does not designate a file inside the received package.");
+					}
 
 					var result2 = WHQLVerifier.CheckDriver(tempId, catPath, true);
 
