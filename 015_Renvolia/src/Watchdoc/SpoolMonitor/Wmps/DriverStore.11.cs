@@ -203,6 +203,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				String.Format("Master server received Check DriverStore synchronisation Command. Servers: '{0}'", allServers ? "all" : servers!=null && servers.Count == 1 ? servers[0] : (object?)servers?.Count)
 			);
 
+			if (allServers)
+			{
+				servers = this.GetSlaves().Select(s => s.Id).ToList();
+			}
+
 			if (Watchdoc.MailBoxService.IsModeMailbox)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", messageType: 2, ct: ct);
