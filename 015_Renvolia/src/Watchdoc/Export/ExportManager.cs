@@ -592,7 +592,7 @@ namespace Renvolia.Watchdoc.Export
 					exportModel = new ExportModel()
 					{
 						Reader = this.Context.Statistics.ReportMediasByDateExport(query_DateFrom, query_DateTo, query_Queue, query_QueueGroup, query_Server, query_Station, query_Domain, query_User, query_Title, query_Status, query_Code, query_Role, query_Sort),
-						Columns = ColsInfos.COL_EXPORT_FORMATS
+						Columns = ColsInfos.COL_EXPORT_MEDIAS
 					};
 					fileName = "medias";
 					xmlElement = "media";
