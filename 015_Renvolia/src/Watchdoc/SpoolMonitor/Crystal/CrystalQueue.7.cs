@@ -71,7 +71,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (queue.Group != null)
 				{
 					s_builder.Write(xml, "<awd:group-config>", 1);
-					xml.Append(Config.SelectSingleNode(queue.Group.XPath).OuterXml);
+					xml.Append((admin.Account == SystemAuthority.ToolAccount ? Config.SelectSingleNode(queue.Group.XPath) : Context.SecureConfig.GetDescendantsPasswordCensoredNode(Config.SelectSingleNode(queue.Group.XPath))).OuterXml);
 					s_builder.WriteLine(xml, "</awd:group-config>", 1);
 				}
 
@@ -167,7 +167,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				OutputQueueGroupInfo(xml, group, true, lp);
 				s_builder.Write(xml, "<awd:group-config>", 1);
-				xml.Append(Config.SelectSingleNode(group.XPath).OuterXml);
+				xml.Append((admin.Account == SystemAuthority.ToolAccount ? Config.SelectSingleNode(group.XPath) : Context.SecureConfig.GetDescendantsPasswordCensoredNode(Config.SelectSingleNode(group.XPath))).OuterXml);
 				s_builder.WriteLine(xml, "</awd:group-config>", 1);
 
 				s_builder.Write(xml, "<awd:server-config>", 1);
@@ -229,7 +229,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				OutputQueueGroupInfo(xml, group, true, lp);
 				s_builder.Write(xml, "<awd:config>", 1);
-				xml.Append(Config.SelectSingleNode(group.XPath).OuterXml);
+				xml.Append((admin.Account == SystemAuthority.ToolAccount ? Config.SelectSingleNode(group.XPath) : Context.SecureConfig.GetDescendantsPasswordCensoredNode(Config.SelectSingleNode(group.XPath))).OuterXml);
 				s_builder.WriteLine(xml, "</awd:config>", 1);
 
 				s_builder.Write(xml, "<awd:server-config>", 1);
