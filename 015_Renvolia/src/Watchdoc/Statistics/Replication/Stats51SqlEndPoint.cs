@@ -65,7 +65,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			switch (dimension)
 			{
 				case "roles":
-				case "events":
 					return true;
 
 				default:
