@@ -1499,8 +1499,8 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 		public override bool CanSynchronizeDimension(string dimension)
 		{
-			// Only these two dimension names report as synchronizable.
-			return dimension == "roles" || dimension == "events";
+			// Only this dimension name reports as synchronizable.
+			return dimension == "roles";
 		}
 
 		protected override DateTime InternalGetTimeDimensionMax(DataReplicationContext context, SqlDataReplicationTransaction transaction)
