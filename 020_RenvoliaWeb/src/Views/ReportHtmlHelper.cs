@@ -38,9 +38,10 @@ namespace Renvolia.Web.Views
 
 		public string Url(string virtualPath)
 		{
-			// Path.Combine returns virtualPath alone when it is rooted, e.g. "/img/a.png" drops
-			// UrlBase entirely.
-			return Path.Combine(this.UrlBase, virtualPath);
+			// UrlBase and virtualPath are joined with a single '/', even when virtualPath is
+			// rooted, e.g. "/img/a.png".
+			if (string.IsNullOrEmpty(this.UrlBase)) return virtualPath;
+			return this.UrlBase.TrimEnd('/') + "/" + virtualPath.TrimStart('/');
 		}
 
 		/// <summary>
