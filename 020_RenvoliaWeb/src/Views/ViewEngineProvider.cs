@@ -124,7 +124,7 @@ namespace Renvolia.Web.Views
 			string name = context.Name;
 
 			// view is relative to the site root
-			if (name.Length >= 2 && ((name[0] == '~') || (name[1] == '/')))
+			if (name.Length >= 2 && name[0] == '~')
 			{
 				// A name starting with '~' becomes the view path as is. The content provider is
 				// not asked whether it exists.
