@@ -34,6 +34,7 @@ namespace Renvolia.Collections.Bloom
 			// The caller's array is kept, not copied, so writes through this bitmap change it.
 			m_buffer = buffer;
 			m_size = buffer.Length;
+			m_capacity = buffer.Length * 8;
 		}
 
 		/// <summary>Create a bitmap from an existing buffer</summary>
@@ -48,6 +49,7 @@ namespace Renvolia.Collections.Bloom
 			m_buffer = buffer.Array;
 			m_offset = buffer.Offset;
 			m_size = buffer.Count;
+			m_capacity = buffer.Count * 8;
 		}
 
 		/// <summary>Number of bits per pseudo-element of the bitmap (equal to 1)</summary>
