@@ -112,6 +112,17 @@ namespace Renvolia.Tests.Collections
 			Assert.True(counting.Contains("b"));
 			Assert.Equal(1, counting.Count);
 		}
+
+		[Fact]
+		public void Bloom_Bitmaps_Leave_Every_Slot_Unchanged_When_A_Batch_Fails()
+		{
+			var counters = new NibbleVector(4);
+			for (int i = 0; i < 15; i++) counters.Increment(2);
+			Assert.Throws<InvalidOperationException>(() => counters.Increment(new[] { 0, 1, 2 }));
+			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
+			Assert.Throws<InvalidOperationException>(() => counters.Decrement(new[] { 2, 3 }));
+			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
+		}
 	
 
 		[Fact]

@@ -120,9 +120,19 @@ namespace Renvolia.Collections.Bloom
 		public void Increment(int[] indexes)
 		{
 			// Indices are applied one by one, so a duplicate index is incremented twice.
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Increment(index);
+				foreach (var index in indexes)
+				{
+					Increment(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Decrement(indexes[i]);
+				throw;
 			}
 		}
 
@@ -153,9 +163,19 @@ namespace Renvolia.Collections.Bloom
 		/// <exception cref="System.InvalidOperationException">If the value of at least one of the counters already equal to zero.</exception>
 		public void Decrement(int[] indexes)
 		{
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Decrement(index);
+				foreach (var index in indexes)
+				{
+					Decrement(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Increment(indexes[i]);
+				throw;
 			}
 		}
 
