@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Renvolia.Collections;
 using Renvolia.Collections.Bloom;
 using Renvolia.Collections.Caching;
@@ -90,6 +91,29 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(2, cache.Count);
 			Assert.Equal(3, cache.GetOrAdd("d", k => new byte[3]).Length);
 			Assert.Throws<KeyNotFoundException>(() => cache["missing"]);
+		}
+
+		[Fact]
+		public void Worker_Pool_Frees_The_Slot_Of_A_Failed_Creation_And_Lets_A_Waiter_Give_Up()
+		{
+			int made = 0;
+			var pool = new AsyncWorkerPool<object>(1, 1, () => made++ == 0 ? throw new InvalidOperationException("no worker") : new object());
+			Assert.Throws<InvalidOperationException>(() => pool.TakeAsync(CancellationToken.None).Result);
+			var first = pool.TakeAsync(CancellationToken.None);
+			Assert.True(first.IsCompleted);
+
+			using (var cts = new CancellationTokenSource())
+			{
+				var waiting = pool.TakeAsync(cts.Token);
+				Assert.False(waiting.IsCompleted);
+				cts.Cancel();
+				Assert.True(waiting.IsCanceled);
+			}
+			// the worker skips the waiter that gave up
+			first.Result.Dispose();
+			var next = pool.TakeAsync(CancellationToken.None);
+			Assert.True(next.Wait(5000));
+			Assert.Same(first.Result.Value, next.Result.Value);
 		}
 	
 

@@ -165,9 +165,11 @@ namespace Renvolia.Collections.Caching
 
 					// plus de place, on doit attendre ...
 					var tcs = new TaskCompletionSource<IDisposable<T>>();
-					// From here the task completes only when Returns hands it an item, or when
-					// Clear or Dispose cancels it.
+					// From here the task completes when Returns hands it an item, when Clear or
+					// Dispose cancels it, or when the caller's token is cancelled.
 					m_waiters.Enqueue(tcs);
+					var registration = ct.Register(() => tcs.TrySetCanceled());
+					tcs.Task.ContinueWith(_ => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
 					// return the (delayed) object
 					return tcs.Task;
 				}
@@ -175,9 +177,21 @@ namespace Renvolia.Collections.Caching
 
 			if (mustCreate)
 			{ // new item
-				item = m_generator();
+				try
+				{
+					item = m_generator();
+				}
+				catch
+				{
+					Interlocked.Decrement(ref m_nbLoaned);
+					throw;
+				}
 				// The wrapper and Returns both require a non-null item.
-				if (item == null) throw new InvalidOperationException("Item generator cannot return null");
+				if (item == null)
+				{
+					Interlocked.Decrement(ref m_nbLoaned);
+					throw new InvalidOperationException("Item generator cannot return null");
+				}
 
 			}
 
@@ -226,7 +240,7 @@ namespace Renvolia.Collections.Caching
 					// => le compteur nbLoaned ne change pas (l'objet est transféré vers une autre attenteur)
 
 					// l'attenteur est notifié depuis le thread pool, pour ne pas exécuter son code sous le verrou
-					ThreadPool.UnsafeQueueUserWorkItem((state) => ((TaskCompletionSource<IDisposable<T>>) state).TrySetResult(Disposable.Create(item, (obj) => Returns(obj))), m_waiters.Dequeue());
+					ThreadPool.UnsafeQueueUserWorkItem((state) => { if (!((TaskCompletionSource<IDisposable<T>>) state).TrySetResult(Disposable.Create(item, (obj) => Returns(obj)))) Returns(item); }, m_waiters.Dequeue());
 					// on sort d'ici le plus vite pour relacher le verrou
 					return true;
 				}
