@@ -180,5 +180,16 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(first.ToString("z", null).ToLowerInvariant(), first.ToString("z", null));
 			Assert.Equal(25, first.ToString("z", null).Length);
 		}
+
+		[Fact]
+		public void Flake_Ids_Come_Back_Whole_From_Their_Guid()
+		{
+			var id = new FlakeId(0x0123456789AB, 7, 1);
+			Assert.Equal(id, new FlakeId(id.ToGuid()));
+			Assert.Equal(id, new FlakeId(id.ToByteArray()));
+			var generator = new FlakeIdGenerator(7);
+			var guid = generator.NextGuid();
+			Assert.Equal(guid, new FlakeId(guid).ToGuid());
+		}
 	}
 }

@@ -59,17 +59,18 @@ namespace Renvolia.Collections
 		public int SequenceId { get { return (int)(m_workerAndSequence & 0xFFFFul); } }
 
 		/// <summary>
-		/// Reads the raw in-memory bytes of the Guid. The pairs 4/5 and 6/7 are swapped because
+		/// Reads the raw in-memory bytes of the Guid. Bytes 0..3 are reversed because the first
+		/// field is stored as a little-endian int, and the pairs 4/5 and 6/7 are swapped because
 		/// those two fields are stored as little-endian shorts.
 		/// </summary>
 		internal static unsafe long GetTimestamp(Guid value)
 		{
 			byte* p = (byte*)(&value);
 			return
-					(((long)p[0]) << 56)
-				|	(((long)p[1]) << 48)
-				|	(((long)p[2]) << 40)
-				|	(((long)p[3]) << 32)
+					(((long)p[3]) << 56)
+				|	(((long)p[2]) << 48)
+				|	(((long)p[1]) << 40)
+				|	(((long)p[0]) << 32)
 				|	(((long)p[5]) << 24)
 				|	(((long)p[4]) << 16)
 				|	(((long)p[7]) << 8)
