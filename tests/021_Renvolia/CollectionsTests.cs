@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using Renvolia.Collections;
@@ -70,6 +71,21 @@ namespace Renvolia.Tests.Collections
 			Assert.True(cache.Remove("x"));
 			Assert.False(cache.Remove("x"));
 			Assert.Throws<InvalidOperationException>(() => new QuasiImmutableCache<string, int>(null).GetOrAdd("a"));
+		}
+
+		[Fact]
+		public void Immutable_Helpers_Store_Into_A_Dictionary_That_Is_Still_Null()
+		{
+			ImmutableDictionary<string, int> one = null;
+			ImmutableDictionary<string, int> many = null;
+			// a hang shows as a cancellation
+			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+			{
+				ImmutableHelpers.SetItem(ref one, "a", 1, cts.Token);
+				ImmutableHelpers.SetItems(ref many, new Dictionary<string, int> { ["b"] = 2, ["c"] = 3 }, cts.Token);
+			}
+			Assert.Equal(1, one["a"]);
+			Assert.Equal(new[] { "b", "c" }, many.Keys.OrderBy(k => k));
 		}
 	
 

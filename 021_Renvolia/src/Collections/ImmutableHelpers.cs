@@ -162,12 +162,13 @@ namespace Renvolia.Collections
 			var sw = new SpinWait();
 			while (!ct.IsCancellationRequested)
 			{
-				var prev = root ?? ImmutableDictionary<TKey, TValue>.Empty;
+				var original = root;
+				var prev = original ?? ImmutableDictionary<TKey, TValue>.Empty;
 				// SetItem returns the same dictionary when the key already holds an equal value,
 				// so no write happens.
 				var next = prev.SetItem(key, value);
 				if (ReferenceEquals(prev, next)) break;
-				if (ReferenceEquals(prev, Interlocked.CompareExchange(ref root, next, prev))) break;
+				if (ReferenceEquals(original, Interlocked.CompareExchange(ref root, next, original))) break;
 				sw.SpinOnce();
 			}
 			ct.ThrowIfCancellationRequested();
@@ -185,11 +186,12 @@ namespace Renvolia.Collections
 			var sw = new SpinWait();
 			while (!ct.IsCancellationRequested)
 			{
-				var prev = root ?? ImmutableDictionary<TKey, TValue>.Empty;
+				var original = root;
+				var prev = original ?? ImmutableDictionary<TKey, TValue>.Empty;
 				// SetItems likewise returns the same instance when no entry changes.
 				var next = prev.SetItems(values);
 				if (ReferenceEquals(prev, next)) break;
-				if (ReferenceEquals(prev, Interlocked.CompareExchange(ref root, next, prev))) break;
+				if (ReferenceEquals(original, Interlocked.CompareExchange(ref root, next, original))) break;
 				sw.SpinOnce();
 			}
 			ct.ThrowIfCancellationRequested();
