@@ -206,6 +206,13 @@ namespace Renvolia.Collections
 			// node: each node on the path is bumped, then the word's own node is taken back by
 			// one. After adding "ab" then "a" to an empty trie, the root holds 2, the "a" node 1
 			// and the "b" node 0.
+			var existing = Find(word, root);
+			if (existing != null && existing.HasValue)
+			{  // the word already exist in the tree, so no count changes
+				if (!overwrite) throw new InvalidOperationException("Cannot add duplicate key in Trie");
+				existing.Value = value;
+				return;
+			}
 			root.DeepChildCount++;
 
 			var current = root;
