@@ -222,8 +222,15 @@ namespace Renvolia.Configuration
 		public bool Has(string name)
 		{
 			JsonValue result;
+			string[] p = name.Split(new char[] { '.' });
+			JsonObject curr = m_items;
+			for (int i = 0; i < p.Length - 1; i++)
+			{
+				curr = curr.GetObject(p[i]);
+				if (curr == null) return false;
+			}
 			// A setting that is present but null counts as absent.
-			return m_items.TryGetValue(name, out result) && !result.IsNull;
+			return curr.TryGetValue(p[p.Length - 1], out result) && !result.IsNull;
 		}
 
 		#endregion
