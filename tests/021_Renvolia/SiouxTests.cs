@@ -4,6 +4,7 @@ using System.IO;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Logging;
 using Renvolia.Injection;
+using Renvolia.Logging;
 using Xunit;
 
 namespace Renvolia.Tests.Diagnostics
@@ -150,6 +151,33 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Contains("line 5", File.ReadAllText(path + ".1.bak"));
 			Assert.Contains("line 3", File.ReadAllText(path + ".2.bak"));
 			Assert.False(File.Exists(path + ".3.bak"));
+		}
+
+		[Fact]
+		public void Timestamped_Logs_Of_An_Upper_Case_Log_Name_Are_Archived_At_Start()
+		{
+			string folder = Path.ChangeExtension(LogPath, ".writer");
+			Directory.CreateDirectory(folder);
+			string old = Path.Combine(folder, "SPOOL.LOG.20240229134507123.log");
+			File.WriteAllText(old, "yesterday");
+			new LogWriter(new LogWriterOptions("SPOOL.LOG", folder, archiveFolderPath: Path.Combine(folder, "Archive"))) { IsCompressionAsync = false }.Initialize();
+
+			Assert.False(File.Exists(old));
+			Assert.True(File.Exists(Path.Combine(folder, "Archive", "SPOOL.LOG.20240229134507123.log.gz")));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void Raw_Traces_Of_A_Log_Type_Go_To_The_File_Of_That_Type()
+		{
+			string folder = Path.ChangeExtension(LogPath, ".wes");
+			var logger = LegacyLogger.GetLogger("MFP-1", SiouxLevel.Debug, folder);
+			logger.RawTrace(SiouxLevel.Info, "GET /status", "OpenApiReqs");
+
+			string file = Assert.Single(Directory.GetFiles(folder));
+			Assert.EndsWith("-OpenApiReqs-MFP-1-0.log", file);
+			Assert.Equal("GET /status" + Environment.NewLine, File.ReadAllText(file));
+			Directory.Delete(folder, true);
 		}
 
 		[Fact]

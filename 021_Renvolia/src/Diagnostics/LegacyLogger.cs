@@ -301,7 +301,7 @@ namespace Renvolia.Diagnostics
 		{
 			if (level == SiouxLevel.None || Level > level) return;
 
-			string filePath = GetCurrentFileName(this.DeviceId);
+			string filePath = GetCurrentFileName(this.DeviceId, logType);
 			if (string.IsNullOrEmpty(filePath)) return;
 
 			lock (m_fileLock)
