@@ -128,10 +128,16 @@ namespace Renvolia.Diagnostics
 		public Dictionary<int, ProcessInfos> Snapshot => new Dictionary<int, ProcessInfos>(m_snapshot);
 
 		/// <summary>Returns the CPU times of each kind of process.</summary>
-		public Dictionary<string, ProcessTimes> Kinds => new Dictionary<string, ProcessTimes>(m_kinds);
+		public Dictionary<string, ProcessTimes> Kinds
+		{
+			get { lock (m_lock) { return new Dictionary<string, ProcessTimes>(m_kinds); } }
+		}
 
 		/// <summary>Evalution of the total CPU load of all processes</summary>
-		public ProcessTimes AllTimes => m_kinds?["$ALL"]; 
+		public ProcessTimes AllTimes
+		{
+			get { lock (m_lock) { return m_kinds?["$ALL"]; } }
+		}
 
 		/// <summary>Evaluation of the total CPU load of all processes</summary>
 		public float CpuLoad => m_cpuLoad;
