@@ -126,8 +126,11 @@ namespace Renvolia.Globalization.Wml
 		/// </summary>
 		public XmlDocument GetXml(char separator = '.', bool refresh = false)
 		{
-			if (m_xmlCache == null | refresh) m_xmlCache = ToXml(separator);
-			return m_xmlCache;
+			lock (m_wmlDictionary)
+			{
+				if (m_xmlCache == null | refresh) m_xmlCache = ToXml(separator);
+				return m_xmlCache;
+			}
 		}
 
 		public string GetXmlAsString(char separator = '.', bool refresh = false)
@@ -137,14 +140,20 @@ namespace Renvolia.Globalization.Wml
 
 		public JsonObject GetJson(char separator = '.', bool refresh = false)
 		{
-			if (m_jsonCache == null | refresh) m_jsonCache = ToJson(separator);
-			return m_jsonCache;
+			lock (m_wmlDictionary)
+			{
+				if (m_jsonCache == null | refresh) m_jsonCache = ToJson(separator);
+				return m_jsonCache;
+			}
 		}
 
 		public Dictionary<string, string> GetJsonP(char separator = '.', bool refresh = false)
 		{
-			if (m_jsonPCache == null | refresh) m_jsonPCache = ToJsonP(separator);
-			return m_jsonPCache;
+			lock (m_wmlDictionary)
+			{
+				if (m_jsonPCache == null | refresh) m_jsonPCache = ToJsonP(separator);
+				return m_jsonPCache;
+			}
 		}
 
 		private XmlDocument ToXml(char separator)
@@ -298,11 +307,14 @@ namespace Renvolia.Globalization.Wml
 					// The dictionary must be emptied because MergeWithParent only fills missing
 					// keys, so stale values would otherwise survive. The export caches are dropped
 					// so they rebuild from the new messages.
-					m_wmlDictionary.Value.Clear();
-					m_jsonCache = null;
-					m_xmlCache = null;
-					m_jsonPCache = null;
-					Load(true);
+					lock (m_wmlDictionary)
+					{
+						m_wmlDictionary.Value.Clear();
+						m_jsonCache = null;
+						m_xmlCache = null;
+						m_jsonPCache = null;
+						Load(true);
+					}
 				}
 			}
 		}
@@ -445,7 +457,11 @@ namespace Renvolia.Globalization.Wml
 		public string GetMessage(string path, string defaultValue)
 		{
 			if (string.IsNullOrEmpty(path)) return defaultValue;
-			if (!this.WmlDictionary.TryGetValue(path, out string value)) return defaultValue;
+			string value;
+			lock (m_wmlDictionary)
+			{
+				if (!this.WmlDictionary.TryGetValue(path, out value)) return defaultValue;
+			}
 			return value;
 		}
 
