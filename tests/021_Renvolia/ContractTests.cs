@@ -117,5 +117,15 @@ namespace Renvolia.Tests.Diagnostics
 			Assert.Equal(nameof(PartialRealOnlyStream), Assert.Throws<ObjectDisposedException>(() => stream.Read(new byte[8], 0, 8)).ObjectName);
 		}
 
+		[Fact]
+		public void A_Stream_Slice_Seeks_Back_From_Its_End_With_A_Negative_Offset()
+		{
+			var stream = new PartialRealOnlyStream(new MemoryStream(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7 }), 2, 4);
+			Assert.Equal(3, stream.Seek(-1, SeekOrigin.End));
+			Assert.Equal(5, stream.ReadByte());
+			Assert.Equal(4, stream.Seek(0, SeekOrigin.End));
+			Assert.Throws<ArgumentException>(() => stream.Seek(1, SeekOrigin.End));
+		}
+
 	}
 }

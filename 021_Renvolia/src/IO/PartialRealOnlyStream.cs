@@ -112,9 +112,9 @@ namespace Renvolia.IO
 			var baseStream = m_baseStream;
 			if (baseStream == null) ThrowHelper.ThrowObjectDisposedException<PartialRealOnlyStream>(this);
 
-			// From the end, a positive offset counts backwards: offset 10 on size 100 lands at 90.
+			// From the end, a negative offset counts backwards: offset -10 on size 100 lands at 90.
 			if (origin == SeekOrigin.End)
-				offset = m_size - offset;
+				offset = m_size + offset;
 			else if (origin == SeekOrigin.Current)
 				offset = baseStream.Position + offset - m_start;
 			// The target must stay within 0..size; size itself, the end position, is allowed.
