@@ -6,6 +6,7 @@ using System.Xml;
 using System.Net;
 using Renvolia.Collections.Caching;
 using Renvolia.IO;
+using Renvolia.Integration;
 using Renvolia.Networking;
 using System.Threading.Tasks;
 using Renvolia.Threading.Tasks;
@@ -19,7 +20,7 @@ using Xunit;
 
 namespace Renvolia.Tests.Tools
 {
-	/// <summary>Rules of the shared toolkit (KTL, HiPerfTimer, ExceptionExtensions, BinaryWriteBuffer) that the parts rely on</summary>
+	/// <summary>Rules of the shared toolkit (KTL, HiPerfTimer, ExceptionExtensions, BinaryWriteBuffer, CircuitBreaker) that the parts rely on</summary>
 	public class KtlTests
 	{
 		private static XmlElement Load(string xml)
@@ -255,6 +256,26 @@ namespace Renvolia.Tests.Tools
 			Assert.Throws<InvalidOperationException>(() => failed.Then(x => x + 1).AwaitResult());
 			Assert.Equal(42, Task.FromResult(41).Then(x => x + 1).AwaitResult());
 			Assert.Throws<IOException>(() => failed.Catch(e => throw new IOException("wrapped", e)).AwaitCompletion());
+		}
+
+		[Fact]
+		public void Every_Handler_Of_A_Circuit_Breaker_Hears_It_Trip_And_Close()
+		{
+			var breaker = new CircuitBreaker("directory") { ThresholdError = 2 };
+			int failed = 0, closed = 0;
+			breaker.BreakerFailed += (_, _) => Interlocked.Increment(ref failed);
+			breaker.BreakerFailed += (_, _) => Interlocked.Increment(ref failed);
+			breaker.BreakerClosed += (_, _) => Interlocked.Increment(ref closed);
+			breaker.BreakerClosed += (_, _) => Interlocked.Increment(ref closed);
+
+			for (int i = 0; i < 2; i++)
+			{
+				using (breaker.CreateNewRequest(failedByDefault: true)) { }
+			}
+			Assert.Equal(CircuitBreakerStatus.OpenedAfterFailure, breaker.Status);
+			breaker.Reconnect("back online");
+			Assert.Equal(CircuitBreakerStatus.Closed, breaker.Status);
+			Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref failed) == 2 && Volatile.Read(ref closed) == 2, TimeSpan.FromSeconds(10)));
 		}
 	}
 }

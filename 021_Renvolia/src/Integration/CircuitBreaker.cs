@@ -2,6 +2,7 @@ namespace Renvolia.Integration
 {
 	using System;
 	using System.Diagnostics;
+	using System.Threading.Tasks;
 	using Renvolia.Diagnostics;
 	using Renvolia.Diagnostics.Contracts;
 	using Renvolia.Diagnostics.Logging;
@@ -343,7 +344,7 @@ namespace Renvolia.Integration
 
 				// Average over non-timeout samples only. E.g. 100 ms, 200 ms and a timeout give
 				// 300 ms / 2 = 150 ms.
-				m_averageTime = TimeSpan.FromTicks(m_totalTime.Ticks / m_runningSuccess);
+				m_averageTime = m_runningSuccess == 0 ? TimeSpan.Zero : TimeSpan.FromTicks(m_totalTime.Ticks / m_runningSuccess);
 
 				// there's only 2 states were we want to trigger the state machine:
 				// - we were in HalfClose, and now there was an error which means we need to go back to Opened
@@ -427,15 +428,23 @@ namespace Renvolia.Integration
 		private void OnClose()
 		{
 			var conn = this.BreakerClosed;
-			// BeginInvoke queues the handlers on the thread pool, so the breaker does not wait for
+			// The handlers are queued on the thread pool, so the breaker does not wait for
 			// them.
-			conn?.BeginInvoke(this, new CircuitBreakerEventArgs(m_status), null, null);
+			if (conn != null)
+			{
+				var args = new CircuitBreakerEventArgs(m_status);
+				_ = Task.Run(() => conn(this, args));
+			}
 		}
 
 		private void OnFail()
 		{
 			var connFail = this.BreakerFailed;
-			connFail?.BeginInvoke(this, new CircuitBreakerEventArgs(m_status), null, null);
+			if (connFail != null)
+			{
+				var args = new CircuitBreakerEventArgs(m_status);
+				_ = Task.Run(() => connFail(this, args));
+			}
 		}
 
 	}
