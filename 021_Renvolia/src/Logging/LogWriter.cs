@@ -429,7 +429,7 @@ namespace Renvolia.Logging
 		{
 			try
 			{
-				var reg = new Regex(options.FileName + (options.FileName.EndsWith(LOGEXTENSION) ? "" : LOGEXTENSION) + ".[0-9]{17}.log");
+				var reg = new Regex(options.FileName + (options.FileName.EndsWith(LOGEXTENSION, StringComparison.InvariantCultureIgnoreCase) ? "" : LOGEXTENSION) + ".[0-9]{17}.log");
 
 				// We are parsing log folder
 				var files =
