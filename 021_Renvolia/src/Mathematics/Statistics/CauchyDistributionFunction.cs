@@ -107,8 +107,9 @@ namespace Renvolia.Mathematics.Statistics
 				if (res >= minInclusive && res < maxExclusive) return res;
 			}
 
-			// After 32 misses the rounded location is returned, capped at maxExclusive - 1.
+			// After 32 misses the rounded location is returned, kept within [minInclusive, maxExclusive - 1].
 			res = (int) Round(x0, MidpointRounding.AwayFromZero);
+			if (res < minInclusive) return minInclusive;
 			if (res < maxExclusive) return res;
 			return maxExclusive - 1;
 		}
