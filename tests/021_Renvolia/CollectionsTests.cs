@@ -6,6 +6,7 @@ using System.Threading;
 using Renvolia.Collections;
 using Renvolia.Collections.Bloom;
 using Renvolia.Collections.Caching;
+using Renvolia.Mathematics.Statistics;
 using Xunit;
 
 namespace Renvolia.Tests.Collections
@@ -206,6 +207,19 @@ namespace Renvolia.Tests.Collections
 			var generator = new FlakeIdGenerator(7);
 			var guid = generator.NextGuid();
 			Assert.Equal(guid, new FlakeId(guid).ToGuid());
+		}
+
+		[Fact]
+		public void Random_Item_Selectors_Draw_Each_Item_As_Often_As_Its_Weight()
+		{
+			var rng = new UniformDistributionGenerator(42);
+			var weights = new[] { ("never", 0.0), ("always", 1.0) };
+			Assert.DoesNotContain("never", RandomItemSelector.FromClosedSet(weights.Select(x => x.Item1), x => x == "never" ? 0.0 : 1.0).ChooseMany(rng, 1000));
+			Assert.DoesNotContain("never", RandomItemSelector.FromClosedSet(weights, x => x.Item1, x => x.Item2).ChooseMany(rng, 1000));
+
+			// weights 1 and 3: a quarter of the draws give the first index
+			int firsts = RandomItemSelector.FromIndexedValues(new[] { 1, 3 }).ChooseMany(rng, 4000).Count(x => x == 0);
+			Assert.InRange(firsts, 800, 1200);
 		}
 	}
 }

@@ -59,14 +59,16 @@ namespace Renvolia.Monitoring.Metrics.Simulation.Tests
 		{
 			var points = new List<(double Key, double Value)>(items.Count);
 
-			// Keys step by 1/Count, so the last item sits below 1. For example, 4 items get keys
-			// 0, 0.25, 0.5 and 0.75, and Normalize then appends (1, 0).
+			// Each item covers [n/Count, (n+1)/Count] with a flat density equal to its frequency.
+			// For example, 4 items start at keys 0, 0.25, 0.5 and 0.75.
 			double idx = 1.0 / items.Count;
 			int n = 0;
 
 			foreach (var item in items)
 			{
-				points.Add((n * idx, frequency(item)));
+				double f = frequency(item);
+				points.Add((n * idx, f));
+				points.Add(((n + 1) * idx, f));
 				++n;
 			}
 
@@ -88,6 +90,7 @@ namespace Renvolia.Monitoring.Metrics.Simulation.Tests
 			foreach (var freq in frequencies)
 			{
 				points.Add((n * idx, freq));
+				points.Add(((n + 1) * idx, freq));
 				++n;
 			}
 
@@ -105,6 +108,7 @@ namespace Renvolia.Monitoring.Metrics.Simulation.Tests
 			{
 				double freq = freq0;
 				points.Add((n * idx, freq));
+				points.Add(((n + 1) * idx, freq));
 				++n;
 			}
 
