@@ -119,16 +119,16 @@ namespace Renvolia.Networking
 			if (s_virtualBoxQueue == null) return null;
 			// It waits only when the queue is empty and returns null if no pulse arrives before
 			// the timeout.
-			if (s_virtualBoxQueue.Count == 0)
-			{ // wait a little for a packet to come in ...
-				lock (s_virtualBoxQueue)
-				{
+			lock (s_virtualBoxQueue)
+			{
+				if (s_virtualBoxQueue.Count == 0)
+				{ // wait a little for a packet to come in ...
 					// Monitor.Wait must be called while holding the lock and releases it while
 					// waiting.
 					if (!Monitor.Wait(s_virtualBoxQueue, timeout)) return null;
 				}
+				return s_virtualBoxQueue.Dequeue();
 			}
-			return s_virtualBoxQueue.Dequeue();
 		}
 
 		public static void NetSend(string? to, string? from, string message)
@@ -222,7 +222,8 @@ namespace Renvolia.Networking
 				IPAddress ip = IPAddress.Parse(pair.IP);
 				if (IPAddress.Any.Equals(ip))
 					continue;
-				if ((target.Address & mask.Address) == (ip.Address & mask.Address))
+				if (target.AddressFamily == AddressFamily.InterNetwork && ip.AddressFamily == AddressFamily.InterNetwork && mask.AddressFamily == AddressFamily.InterNetwork
+					&& (target.Address & mask.Address) == (ip.Address & mask.Address))
 					return ip;
 				if (IsPubliclyVisibleAddress(ip))
 					backup.Add(ip);
