@@ -509,7 +509,7 @@ namespace Renvolia.Security.Certificates.X509
 			{
 				new KeyUsageExtension(KeyUsages.DigitalSignature | KeyUsages.NonRepudiation | KeyUsages.KeyEncipherment | KeyUsages.DataEncipherment),
 				new ExtendedKeyUsageExtension(WellKnownOids.PKIX.ServerAuth),
-				new SubjectAltNameKeyExtension(details.AltNames),
+				new SubjectAltNameKeyExtension(details.AltNames ?? new[] { details.HostName.Trim() }),
 			};
 
 			if (details.CertificateAuthority)
