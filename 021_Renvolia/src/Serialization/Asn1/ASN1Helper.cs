@@ -83,7 +83,7 @@ namespace Renvolia.Serialization.Asn1
 		/// </summary>
 		internal const byte ASN1_TAG_SEQUENCE = ASN1_FLAG_CONSTRUCTED | ASN1_TYPE_SEQUENCE;
 
-		internal const byte ASN1_TAG_SET = ASN1_FLAG_CONSTRUCTED | ASN1_TYPE_SEQUENCE;
+		internal const byte ASN1_TAG_SET = ASN1_FLAG_CONSTRUCTED | ASN1_TYPE_SET;
 
 		#endregion
 
