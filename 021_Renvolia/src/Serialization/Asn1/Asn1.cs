@@ -380,8 +380,8 @@ namespace Renvolia.Serialization.Asn1
 		}
 
 		/// <summary>
-		/// Compares in the widest form either side needs: BigInteger if either side is one, else
-		/// long if either is an Asn1Int64, else ulong.
+		/// Compares in the widest form either side needs: BigInteger if either side is one or
+		/// an Asn1Int64, else ulong.
 		/// </summary>
 		public bool Equals(Asn1Integer other)
 		{
@@ -392,7 +392,7 @@ namespace Renvolia.Serialization.Asn1
 			}
 			if (this is Asn1Int64 || other is Asn1Int64)
 			{
-				return this.ToInt64() == other.ToInt64();
+				return this.ToBigInteger() == other.ToBigInteger();
 			}
 			else
 			{
@@ -531,6 +531,10 @@ namespace Renvolia.Serialization.Asn1
 
 		public override int GetHashCode()
 		{
+			if (m_value >= long.MinValue && m_value <= ulong.MaxValue)
+			{
+				return m_value.Sign < 0 ? ((long)m_value).GetHashCode() : ((ulong)m_value).GetHashCode();
+			}
 			return m_value.GetHashCode();
 		}
 	}
