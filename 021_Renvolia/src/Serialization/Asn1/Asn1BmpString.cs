@@ -11,7 +11,7 @@ namespace Renvolia.Serialization.Asn1
 		public Asn1BmpString(string value) : base(value)
 		{ }
 
-		public override Asn1Tag Tag => Asn1Tag.PrintableString;
+		public override Asn1Tag Tag => Asn1Tag.BmpString;
 
 		public override void SerializeTo(Asn1Writer writer)
 		{
