@@ -8,7 +8,7 @@ namespace Renvolia.Serialization.Asn1
 		public Asn1IA5String(string value) : base(value)
 		{ }
 
-		public override Asn1Tag Tag => Asn1Tag.PrintableString;
+		public override Asn1Tag Tag => Asn1Tag.IA5String;
 
 		public override void SerializeTo(Asn1Writer writer)
 		{
