@@ -12,7 +12,7 @@ namespace Renvolia.Serialization.Asn1
 		public Asn1Utf8String(string value) : base(value)
 		{ }
 
-		public override Asn1Tag Tag => Asn1Tag.PrintableString;
+		public override Asn1Tag Tag => Asn1Tag.Utf8String;
 
 		public override void SerializeTo(Asn1Writer writer)
 		{
