@@ -462,7 +462,7 @@ namespace Renvolia.Serialization.Asn1
 		{
 			var token = GetCursor();
 			// A NULL element stands for "no address" and yields null.
-			if (token.TagType == Asn1TagType.NullObj) return null;
+			if (token.TagType == Asn1TagType.NullObj) { ++m_index; return null; }
 			var bytes = token.GetValueBytes();
 			// prevent out of bound, just in case
 			var tmp = bytes.Offset == 0 && bytes.Count == bytes.Array.Length
@@ -551,6 +551,7 @@ namespace Renvolia.Serialization.Asn1
 			{
 				result[i] = func(Enter(token[i]));
 			}
+			++m_index;
 			return result;
 		}
 
@@ -563,13 +564,14 @@ namespace Renvolia.Serialization.Asn1
 			// childless node is a singleton and is rejected.
 			if (len == 0)
 			{
-				if (token.TagType == Asn1TagType.Sequence) return Array.Empty<T>();
+				if (token.TagType == Asn1TagType.Sequence) { ++m_index; return Array.Empty<T>(); }
 				throw new FormatException($"Sequence or set expected at index {m_index}/{m_current.Count}: {token} is a singleton");
 			}
 			T[] result = new T[len];
 			for (int i = 0; i < result.Length; i++) {
 				result[i] = func(Enter(token[i]));
 			}
+			++m_index;
 			return result;
 		}
 
