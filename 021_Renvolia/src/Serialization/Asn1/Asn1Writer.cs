@@ -267,8 +267,8 @@ namespace Renvolia.Serialization.Asn1
 
 		public void WriteBoolean(Asn1Tag tag, bool value)
 		{
-			// tag + bool + payload always write as three bytes 0x01 0x01 [00,FF]
-			m_buffer.WriteThreeBytes(TAG_BOOLEAN, 0x01, value ? BOOL_TRUE : BOOL_FALSE);
+			// tag + bool + payload always write as three bytes [tag] 0x01 [00,FF]
+			m_buffer.WriteThreeBytes(tag.Value, 0x01, value ? BOOL_TRUE : BOOL_FALSE);
 		}
 
 		#endregion
@@ -338,43 +338,48 @@ namespace Renvolia.Serialization.Asn1
 		}
 
 		/// <summary>
-		/// Sized by unsigned magnitude. For example, 0x1234 takes 2 bytes.
+		/// Sized as a positive two's-complement number, so a zero byte leads when the top bit is
+		/// set. For example, 0x1234 takes 2 bytes, and 200 takes 2 (0x00 0xC8).
 		/// </summary>
 		private static int SizeOfVarint32(uint value)
 		{
-			if (value < 256u)
+			if (value < 128u)
 			{
 				return 1;
 			}
-			if (value < 65536u)
+			if (value < 32768u)
 			{
 				return 2;
 			}
-			if (value < 16777216u)
+			if (value < 8388608u)
 			{
 				return 3;
 			}
-			return 4;
+			if (value < 2147483648u)
+			{
+				return 4;
+			}
+			return 5;
 		}
 
 		private static void WriteVarint32Unsafe(BinaryWriteBuffer buffer, uint value)
 		{
 			byte[] data = buffer.Buffer;
 			int p = buffer.Position;
-			if (value < 256u)
+			if (value < 128u)
 			{
 				data[p++] = 1;
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else if (value < 65536u)
+			else if (value < 32768u)
 			{
 				data[p++] = 2;
 				data[p++] = (byte)(value >> 8);
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else if (value < 16777216u)
+			else if (value < 8388608u)
 			{
 				data[p++] = 3;
 				data[p++] = (byte)(value >> 16);
@@ -382,9 +387,19 @@ namespace Renvolia.Serialization.Asn1
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else
+			else if (value < 2147483648u)
 			{
 				data[p++] = 4;
+				data[p++] = (byte)(value >> 24);
+				data[p++] = (byte)(value >> 16);
+				data[p++] = (byte)(value >> 8);
+				data[p] = (byte)value;
+				buffer.Position = p + 1;
+			}
+			else
+			{
+				data[p++] = 5;
+				data[p++] = 0;
 				data[p++] = (byte)(value >> 24);
 				data[p++] = (byte)(value >> 16);
 				data[p++] = (byte)(value >> 8);
@@ -492,36 +507,40 @@ namespace Renvolia.Serialization.Asn1
 
 		private static int SizeOfVarint64(ulong value)
 		{
-			if (value < 256u)
+			if (value < 128u)
 			{
 				return 1;
 			}
-			if (value < 65536u)
+			if (value < 32768u)
 			{
 				return 2;
 			}
-			if (value < 16777216u)
+			if (value < 8388608u)
 			{
 				return 3;
 			}
-			if (value <= uint.MaxValue)
+			if (value <= int.MaxValue)
 			{
 				return 4;
 			}
-			if (value <= (1uL << 40) - 1uL)
+			if (value <= (1uL << 39) - 1uL)
 			{
 				return 5;
 			}
-			if (value <= (1uL << 48) - 1uL)
+			if (value <= (1uL << 47) - 1uL)
 			{
 				return 6;
 			}
-			if (value <= (1uL << 56) - 1uL)
+			if (value <= (1uL << 55) - 1uL)
 			{
 				return 7;
 			}
+			if (value <= (ulong)long.MaxValue)
+			{
+				return 8;
+			}
 
-			return 8;
+			return 9;
 		}
 
 		private static void WriteVarint64Unsafe(BinaryWriteBuffer buffer, ulong value)
@@ -534,7 +553,7 @@ namespace Renvolia.Serialization.Asn1
 
 			byte[] data = buffer.Buffer;
 			int p = buffer.Position;
-			if (value <= (1uL << 40) - 1uL)
+			if (value <= (1uL << 39) - 1uL)
 			{
 				data[p++] = 5;
 				data[p++] = (byte)(value >> 32);
@@ -544,7 +563,7 @@ namespace Renvolia.Serialization.Asn1
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else if (value <= (1uL << 48) - 1uL)
+			else if (value <= (1uL << 47) - 1uL)
 			{
 				data[p++] = 6;
 				data[p++] = (byte)(value >> 40);
@@ -555,7 +574,7 @@ namespace Renvolia.Serialization.Asn1
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else if (value <= (1uL << 56) - 1uL)
+			else if (value <= (1uL << 55) - 1uL)
 			{
 				data[p++] = 7;
 				data[p++] = (byte)(value >> 48);
@@ -567,9 +586,23 @@ namespace Renvolia.Serialization.Asn1
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else
+			else if (value <= (ulong)long.MaxValue)
 			{
 				data[p++] = 8;
+				data[p++] = (byte)(value >> 56);
+				data[p++] = (byte)(value >> 48);
+				data[p++] = (byte)(value >> 40);
+				data[p++] = (byte)(value >> 32);
+				data[p++] = (byte)(value >> 24);
+				data[p++] = (byte)(value >> 16);
+				data[p++] = (byte)(value >> 8);
+				data[p] = (byte)value;
+				buffer.Position = p + 1;
+			}
+			else
+			{
+				data[p++] = 9;
+				data[p++] = 0;
 				data[p++] = (byte)(value >> 56);
 				data[p++] = (byte)(value >> 48);
 				data[p++] = (byte)(value >> 40);
@@ -739,7 +772,7 @@ namespace Renvolia.Serialization.Asn1
 
 		public void WriteBmpString(string value)
 		{
-			var bytes = System.Text.Encoding.Unicode.GetBytes(value);
+			var bytes = System.Text.Encoding.BigEndianUnicode.GetBytes(value);
 			WritePrimitive(Asn1Tag.BmpString, bytes);
 		}
 
@@ -883,14 +916,15 @@ namespace Renvolia.Serialization.Asn1
 
 		public void WriteGeneralizedTime(DateTime value)
 		{
-			string str = value.ToString("yyyyMMddHHmmss.FFFK");
+			// A local time is written in UTC, as K would give it a "+HH:mm" offset.
+			string str = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyyMMddHHmmss.FFFK");
 			var bytes = System.Text.Encoding.ASCII.GetBytes(str);
 			WritePrimitive(Asn1Tag.GeneralizedTime, bytes);
 		}
 
 		public void WriteGeneralizedTime(DateTimeOffset value)
 		{
-			string str = value.ToString("yyyyMMddHHmmss.FFFK");
+			string str = value.UtcDateTime.ToString("yyyyMMddHHmmss.FFFK");
 			var bytes = System.Text.Encoding.ASCII.GetBytes(str);
 			WritePrimitive(Asn1Tag.GeneralizedTime, bytes);
 		}
