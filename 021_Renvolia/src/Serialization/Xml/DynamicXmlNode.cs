@@ -312,7 +312,8 @@ namespace Renvolia.Serialization.Xml
 			{
 				EnsureCache();
 
-				result = FindFirstInBucket(m_cache, name) ?? Null;
+				var key = name[0] == '_' ? "_" + CleanupName(name.Substring(1)) : CleanupName(name);
+				result = FindFirstInBucket(m_cache, key) ?? Null;
 				return true;
 			}
 
