@@ -23,5 +23,16 @@ namespace Renvolia.Tests.Scheduling
 			Assert.False(lastDay.Test(new DateTime(2024, 2, 28)));
 			Assert.ThrowsAny<ArgumentException>(() => CronTabSchedule.FromCronTabSyntax("0 L * * *"));
 		}
+
+		[Fact]
+		public void The_Next_Occurrence_Is_Later_And_Matches_Every_Field()
+		{
+			var friday = new DateTime(2025, 1, 10, 5, 10, 0);
+			Assert.Equal(new DateTime(2025, 1, 11, 3, 0, 0), CronTabSchedule.FromCronTabSyntax("*/15 3 * * *").GetNextValidDate(friday));
+			Assert.Equal(new DateTime(2025, 6, 1), CronTabSchedule.FromCronTabSyntax("0 0 1 6 *").GetNextValidDate(friday));
+			Assert.Equal(new DateTime(2025, 1, 31), CronTabSchedule.FromCronTabSyntax("0 0 L * *").GetNextValidDate(friday));
+			Assert.Equal(new DateTime(2025, 1, 13, 12, 0, 0), CronTabSchedule.FromCronTabSyntax("0 12 * * 1").GetNextValidDate(new DateTime(2025, 1, 12, 8, 0, 0)));    // a Sunday
+			Assert.Equal(new DateTime(2025, 1, 13, 8, 30, 0), CronTabSchedule.FromCronTabSyntax("30 8   * * 1-5").GetNextValidDate(friday.AddHours(4)));
+		}
 	}
 }

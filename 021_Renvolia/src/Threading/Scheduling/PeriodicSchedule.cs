@@ -39,7 +39,7 @@ namespace Renvolia.Threading.Scheduling
 		{
 			// Null or empty gives "* * * * *", which matches every minute.
 			if (cronTabSyntax == null || cronTabSyntax.Length == 0) return new CronTabSchedule(STAR, STAR, STAR, STAR, STAR);
-			string[] arr = cronTabSyntax.Trim().Replace("  ", " ").Split(' ');
+			string[] arr = Regex.Replace(cronTabSyntax.Trim(), " {2,}", " ").Split(' ');
 			// Missing trailing fields default to "*" and anything past the fifth is ignored. For
 			// example, "0 3" means minute 0, hour 3, any day.
 			return new CronTabSchedule(arr[0], arr.Length > 1 ? arr[1] : STAR, arr.Length > 2 ? arr[2] : STAR, arr.Length > 3 ? arr[3] : STAR, arr.Length > 4 ? arr[4] : STAR);
@@ -465,19 +465,23 @@ namespace Renvolia.Threading.Scheduling
 			var hours = allPossibleValues[1];
 			var daysInMonth = allPossibleValues[2];
 			var months = allPossibleValues[3];
-			int maxDaysInMonth = DateTime.DaysInMonth(year, months[idxMonth]);
+			int maxDaysInMonth = DateTime.DaysInMonth(year, now.Month);
+			idxMonthDay = Array.FindLastIndex(daysInMonth, x => ResolveDay(x, maxDaysInMonth) <= now.Day);
+			bool sameMonth = idxMonth >= 0 && months[idxMonth] == now.Month;
+			bool sameDay = sameMonth && idxMonthDay >= 0 && ResolveDay(daysInMonth[idxMonthDay], maxDaysInMonth) == now.Day && allPossibleDaysInWeek[(int)now.DayOfWeek];
 
-			if (idxMinute + 1 < minutes.Length)
+			if (sameDay && idxHour >= 0 && hours[idxHour] == now.Hour && idxMinute + 1 < minutes.Length)
 			{ // most common path
-				return new DateTime(year, months[idxMonth], daysInMonth[idxMonthDay], hours[idxHour], minutes[idxMinute + 1], 0);
+				return new DateTime(year, now.Month, now.Day, hours[idxHour], minutes[idxMinute + 1], 0);
 			}
 			idxMinute = 0;
 
-			if (idxHour + 1 < hours.Length)
+			if (sameDay && idxHour + 1 < hours.Length)
 			{ // common path, carry hour
-				return new DateTime(year, months[idxMonth], daysInMonth[idxMonthDay], hours[idxHour + 1], minutes[idxMinute], 0);
+				return new DateTime(year, now.Month, now.Day, hours[idxHour + 1], minutes[idxMinute], 0);
 			}
 			idxHour = 0;
+			if (!sameMonth) idxMonthDay = daysInMonth.Length;
 
 			// Advances the day, skipping days past the month's length (such as 31 in April) and
 			// dates whose weekday is not allowed. Each overflow rolls into the next month or year.
@@ -502,7 +506,7 @@ namespace Renvolia.Threading.Scheduling
 					}
 					maxDaysInMonth = DateTime.DaysInMonth(year, months[idxMonth]);
 				}
-				r = new DateTime(year, months[idxMonth], daysInMonth[idxMonthDay], hours[idxHour], minutes[idxMinute], 0);
+				r = new DateTime(year, months[idxMonth], ResolveDay(daysInMonth[idxMonthDay], maxDaysInMonth), hours[idxHour], minutes[idxMinute], 0);
 			} while (!allPossibleDaysInWeek[(int)r.DayOfWeek]);
 
 			return r;
@@ -512,6 +516,11 @@ namespace Renvolia.Threading.Scheduling
 		/// This is a shared static array returned to every Last field, so it must not be modified.
 		/// </summary>
 		internal static readonly int[] LastArray = new [] { LAST };
+
+		private static int ResolveDay(int day, int daysInMonthCount)
+		{
+			return day == LAST ? daysInMonthCount : day;
+		}
 
 		// months: if no valid date is after the current date until the end of it's year, increment the years and find the first valid month
 
