@@ -783,9 +783,9 @@ namespace Renvolia.Tools.Crystal
 					else
 					{
 						// The order sets the type marker in attribute t: "s" for string, "d" for
-						// DateTime, "b" for bool, and "i" for everything else. Unlike the typed
-						// overloads, the fallback formats with ToString() under the current
-						// culture, so a double 1.5 may come out as "1,5".
+						// DateTime, "b" for bool, and "i" for everything else. Like the typed
+						// overloads, the fallback formats with the invariant culture, so a double
+						// 1.5 comes out as "1.5".
 						if (value is string)
 						{ // string
 							WriteTextAttributeNode(sb, key, "t", "s", (string)value, indent2);
@@ -802,7 +802,7 @@ namespace Renvolia.Tools.Crystal
 						}
 						else
 						{ // "par défaut"
-							WriteTextAttributeNode(sb, key, "t", "i", value.ToString(), indent2);
+							WriteTextAttributeNode(sb, key, "t", "i", Convert.ToString(value, CultureInfo.InvariantCulture), indent2);
 						}
 					}
 				}
