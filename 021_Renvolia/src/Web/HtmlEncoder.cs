@@ -31,13 +31,15 @@ namespace Renvolia.Web
                 char c = (char)i;
 
                 // Order matters: IsLegalChar rejects & < > and ", so they fall through to their
-                // named tokens. U+FFFE and U+FFFF are marked to be dropped, and every other char
-                // becomes a numeric entity.
+                // named tokens. Surrogate code units are kept as is so pairs stay intact. U+FFFE
+                // and U+FFFF are marked to be dropped, and every other char becomes a numeric
+                // entity.
                 if (IsLegalChar(c)) s[i] = HtmlEncoder.CLEAN;
                 else if (c == '&') s[i] = HtmlEncoder.AMP;
                 else if (c == '<') s[i] = HtmlEncoder.LT;
                 else if (c == '>') s[i] = HtmlEncoder.GT;
                 else if (c == '"') s[i] = HtmlEncoder.QUOTE;
+                else if (char.IsSurrogate(c)) s[i] = HtmlEncoder.CLEAN;
                 else if (c >= 0xFFFE) s[i] = HtmlEncoder.ILLEGAL;
                 else s[i] = HtmlEncoder.ENTITY;
             }
@@ -91,8 +93,8 @@ namespace Renvolia.Web
                 return true;
             }
 
-            // Everything else, including each half of a surrogate pair, is written as its own
-            // numeric entity.
+            // Everything else is written as a numeric entity, except surrogate code units, which
+            // the char map keeps as is.
             return false;
         }
 
