@@ -13,6 +13,7 @@ namespace Renvolia.Tests.Web
 			Assert.Equal("''", JavaScriptEncoder.Encode("", true));
 			Assert.Equal("'it\\'s \\\"x\\\"\\n'", JavaScriptEncoder.Encode("it's \"x\"\n", true));
 			Assert.Equal("\\u003c/script\\u003e", JavaScriptEncoder.Encode("</script>", false));
+			Assert.Equal("it\\'s\\r\\nnext \\\\n", "it's\r\nnext \\n".ToJavascriptString());
 			Assert.Equal("name", JavaScriptEncoder.EncodePropertyName("name"));
 			Assert.Equal("'first-name'", JavaScriptEncoder.EncodePropertyName("first-name"));
 		}

@@ -255,7 +255,8 @@ namespace Renvolia.Web
 
 			str = str
 				.Replace("\\", "\\\\")
-				.Replace("\\n", "\\\\n")
+				.Replace("\n", "\\n")
+				.Replace("\r", "\\r")
 				.Replace("'", "\\'")
 				;
 
