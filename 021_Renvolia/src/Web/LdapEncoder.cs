@@ -62,7 +62,7 @@ namespace Renvolia.Web
 				{
 					bytes[i] = ESCAPE_SPACE;
 				}
-				else if (char.IsLetterOrDigit(ch) || ch == '-' || ch == '.' || ch == '\'')
+				else if (i < 0x80 && (char.IsLetterOrDigit(ch) || ch == '-' || ch == '.' || ch == '\''))
 				{
 					bytes[i] = CLEAN;
 				}
