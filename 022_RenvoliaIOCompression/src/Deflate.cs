@@ -69,7 +69,7 @@ namespace Renvolia.IO.Compression
 			{
 				Contract.NotNull(data, nameof(data));
 				var output = new SliceWriter();
-				ZLib.CompressInternal(ref output, data.AsSlice(), ZLib.ZMODE_DEFLATE, level, null);
+				ZLib.CompressInternal(ref output, data.AsSlice(), ZLib.ZMODE_DEFLATE, level, dictionary);
 				return output.GetBytes();
 			}
 			#endregion
