@@ -263,7 +263,7 @@ namespace Renvolia.IO.Compression
 			if (maxSize == 0) ThrowHelper.ThrowInvalidOperationException("Cannot compress buffer larger than {0} bytes", MaximumAllowedInputSize);
 
 			// ensure we have enough room to write all the stuff...
-			int? maxCompressedSize = (destinationIndex + maxSize <= destination.Length) ? default : (destination.Length - destinationIndex);
+			int? maxCompressedSize = (destinationIndex + maxSize <= destination.Length) ? default(int?) : (destination.Length - destinationIndex);
 
 			// When the remaining room holds the worst case, no limit is passed and the plain
 			// compressor runs. Otherwise the output is capped at the room left, and a zero return
@@ -847,11 +847,11 @@ namespace Renvolia.IO.Compression
 				{
 					// Optimization: Use the stack to hold the compressed result,, which will be released right after the C# call
 					byte* ptrCompressed = stackalloc byte[expectedSize];
-					// Pins the first element of the range, not the array start, so the native code
-					// reads from offset.
-					fixed (byte* ptrSource = &source[offset])
+					// Pins the whole array and adds offset, so the native code reads from offset
+					// and an empty range does not throw.
+					fixed (byte* ptrSource = source)
 					{
-						compressed = CompressInternal(ptrSource, count, ptrCompressed, maxCompressedSize, level);
+						compressed = CompressInternal(ptrSource + offset, count, ptrCompressed, maxCompressedSize, level);
 					}
 					// A zero result falls through to the shared failure handling at the end.
 					if (compressed > 0)
@@ -865,10 +865,10 @@ namespace Renvolia.IO.Compression
 				else
 				{
 					var destination = new byte[expectedSize];
-					fixed (byte* ptrSource = &source[offset])
+					fixed (byte* ptrSource = source)
 					fixed (byte* ptrDestination = destination)
 					{
-						compressed = CompressInternal(ptrSource, count, ptrDestination, maxCompressedSize, level);
+						compressed = CompressInternal(ptrSource + offset, count, ptrDestination, maxCompressedSize, level);
 					}
 					// may need to be compacted if the compressed buffer was smallero
 					if (compressed == destination.Length)
@@ -922,9 +922,9 @@ namespace Renvolia.IO.Compression
 				{
 					// Optimization: Use the stack to hold the compressed result,, which will be released right after the C# call
 					byte* ptrCompressed = stackalloc byte[expectedSize];
-					fixed (byte* ptrSource = &source[offset])
+					fixed (byte* ptrSource = source)
 					{
-						compressed = CompressInternal(ptrSource, count, ptrCompressed, maxCompressedSize, level);
+						compressed = CompressInternal(ptrSource + offset, count, ptrCompressed, maxCompressedSize, level);
 					}
 					if (compressed > 0)
 					{
@@ -938,10 +938,10 @@ namespace Renvolia.IO.Compression
 				{
 					// We return a slice that does not need to span the whole destination buffer.
 					var destination = new byte[expectedSize];
-					fixed (byte* ptrSource = &source[offset])
+					fixed (byte* ptrSource = source)
 					fixed (byte* ptrDestination = destination)
 					{
-						compressed = CompressInternal(ptrSource, count, ptrDestination, maxCompressedSize, level);
+						compressed = CompressInternal(ptrSource + offset, count, ptrDestination, maxCompressedSize, level);
 					}
 					if (compressed > 0)
 					{
