@@ -512,6 +512,11 @@ namespace Renvolia.IO.Compression
 								}
 							} while (strm.availIn > 0 || strm.availOut == 0);
 
+							if (ret != ZLibNative.ErrorCode.StreamEnd)
+							{
+								throw new InvalidDataException("Compressed data ended before the end of the stream");
+							}
+
 							// totalOut spans all rounds of this stream and is a uint. The return
 							// casts it to int.
 							decompressedSize = strm.totalOut;
@@ -651,8 +656,10 @@ namespace Renvolia.IO.Compression
 					finally
 					{
 						// Runs after cancellation or errors too, releasing the native stream.
+						// DataError only means the stream was not finished, which happens when an
+						// exception is already in flight.
 						err = ZLibNative.DeflateEnd(ref strm);
-						if (err != ZLibNative.ErrorCode.Ok)
+						if (err != ZLibNative.ErrorCode.Ok && err != ZLibNative.ErrorCode.DataError)
 						{
 							throw FormatZlibException(ref strm, err);
 						}
