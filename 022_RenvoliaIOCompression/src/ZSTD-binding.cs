@@ -621,8 +621,8 @@ namespace Renvolia.IO.Compression
 				{
 					// try to load libzstd
 					lib = UnmanagedLibrary.LoadLibrary(
-						Path.Combine(LZ4.NativeLibPath, DLL_ZSTD_X86),
-						Path.Combine(LZ4.NativeLibPath, DLL_ZSTD_X64)
+						Path.Combine(ZStd.NativeLibPath, DLL_ZSTD_X86),
+						Path.Combine(ZStd.NativeLibPath, DLL_ZSTD_X64)
 					);
 
 					// Every export listed here is bound during load, the obsolete ZBUFF ones
@@ -1126,9 +1126,9 @@ namespace Renvolia.IO.Compression
 					if (IsError(res))
 					{
 						var ec = GetErrorCode(res);
-						// Only SourceSizeWrong maps to false. Every other native error, including
-						// a destination that is too small, throws.
-						if (ec != ErrorCode.SourceSizeWrong)
+						// SourceSizeWrong and a destination that is too small map to false. Every
+						// other native error throws.
+						if (ec != ErrorCode.SourceSizeWrong && ec != ErrorCode.DestinationSizeTooSmall)
 						{
 							throw MapToException(res, true);
 						}
