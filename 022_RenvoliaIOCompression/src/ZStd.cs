@@ -276,7 +276,7 @@ namespace Renvolia.IO.Compression
 			}
 
 			byte[] tmpBuffer = System.Buffers.ArrayPool<byte>.Shared.Rent(maxCompressedSize);
-			if (!NativeLib.TryCompress(tmpBuffer.AsSpan(), source, out int n, compressionLevel))
+			if (!NativeLib.TryCompress(tmpBuffer.AsSpan(0, maxCompressedSize), source, out int n, compressionLevel))
 			{
 				System.Buffers.ArrayPool<byte>.Shared.Return(tmpBuffer);
 				compressed = null;
