@@ -101,7 +101,7 @@ namespace Renvolia.IO.Compression
 		{
 			// Unflushed compressed bytes can sit in m_output even with no pending input, so they
 			// are emitted regardless.
-			if (m_inputFill > 0)
+			if (m_inputFill > 0 || m_cctx != IntPtr.Zero)
 			{
 				CompressInputBlock(WriteMode.ForceFlush);
 			}
