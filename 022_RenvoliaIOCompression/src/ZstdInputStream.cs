@@ -154,13 +154,13 @@ namespace Renvolia.IO.Compression
 							m_inputFill = (int) rem;
 						}
 
-						if (!m_innerEof)
+						if (!m_innerEof && m_inputFill < m_input.Length)
 						{
 							readCount = m_inner.Read(m_input, m_inputFill, m_input.Length - m_inputFill);
 							if (readCount == 0) m_innerEof = true;
 						}
 						else
-						{ // inner has reached EOF, we may want to decompress from buffered data
+						{ // inner has reached EOF or buffer is full, we may want to decompress from buffered data
 							readCount = 0;
 						}
 						m_inputFill += readCount;
