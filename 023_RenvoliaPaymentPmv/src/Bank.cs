@@ -222,6 +222,8 @@ namespace Renvolia.Payment.Pmv
 					parent.RemoveChild(node);
 				}
 			}
+
+			Config.Save();
 		}
 
 		/// <summary>Crée un nouveau code PMV à partir d'un fragment XML</summary>
@@ -314,9 +316,9 @@ namespace Renvolia.Payment.Pmv
 			foreach (XmlNode node in nodes)
 			{
 				string id = KTL.GetAttribute(node, "id", string.Empty);
-				KTL.CheckIsValidXmlId(id);
 				if (!string.IsNullOrEmpty(id))
 				{
+					KTL.CheckIsValidXmlId(id);
 					var cfg = this.ConfigCheckout.WrapConfigNodeUnsafe("pmv-rules/pmv-rule[@id='" + id + "']", node);
 					rules.Add(new PmvRule(this, id, cfg));
 				}
