@@ -87,18 +87,18 @@ namespace Renvolia.Payment.Pmv
 					try
 					{
 						// The period is either used as it is or given as "month/day". "month/day"
-						// is reordered to day then month, each padded to two characters with '0',
-						// e.g. "12/25" -> "2512".
+						// becomes month then day, each padded to two characters with '0',
+						// e.g. "12/25" -> "1225".
 						var datePart = period;
 						int sep = datePart.IndexOf('/');
 						if (sep >= 0)
 						{
 							var month = datePart.Substring(0, sep);
 							var day = datePart.Substring(sep + 1);
-							datePart = day.Pad(2, '0') + month.Pad(2, '0');
+							datePart = month.Pad(2, '0') + day.Pad(2, '0');
 						}
 
-						// The current year is prefixed, e.g. year 2024 with "12/25" -> "20242512".
+						// The current year is prefixed, e.g. year 2024 with "12/25" -> "20241225".
 						var date = StringConverters.ParseDateTime(now.Year.ToString() + datePart, DateTime.MaxValue);
 						// A date already reached rolls to next year. AddYears on DateTime.MaxValue
 						// throws, and the catch turns that into MaxValue.

@@ -68,5 +68,16 @@ namespace Renvolia.Tests.Payment
 			Assert.Equal(0, bank.Manager.GetPmv(id).PreAuthorizationValue);
 			bank.Shutdown();
 		}
+
+		[Fact]
+		public void A_Yearly_Rule_Resets_On_The_Month_And_Day_Of_Its_Period()
+		{
+			var bank = StartBank();
+			var rule = bank.GetPmvRule(bank.CreatePmvRule("<pmv-rule><name>Yearly</name><reset-schedule>Yearly</reset-schedule><reset-period>12/25</reset-period></pmv-rule>"));
+
+			Assert.Equal(new DateTime(2024, 12, 25), rule.NextReset(new DateTime(2024, 6, 1)));
+			Assert.Equal(new DateTime(2025, 12, 25), rule.NextReset(new DateTime(2024, 12, 26)));
+			bank.Shutdown();
+		}
 	}
 }
