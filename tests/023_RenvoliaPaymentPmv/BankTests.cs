@@ -79,5 +79,28 @@ namespace Renvolia.Tests.Payment
 			Assert.Equal(new DateTime(2025, 12, 25), rule.NextReset(new DateTime(2024, 12, 26)));
 			bank.Shutdown();
 		}
+
+		[Fact]
+		public void A_Hold_That_An_Account_Refuses_Leaves_No_Hold_On_Its_Group_Account()
+		{
+			var bank = StartBank();
+			var group = Token.Create();
+			group.Domain = "CORP";
+			group.Name = "printing";
+			group.IsAnonymous = false;
+			var user = Token.Create();
+			user.Domain = "CORP";
+			user.Name = "jdoe";
+			user.IsAnonymous = false;
+
+			var masterId = bank.Manager.CreatePmv(group, "7", bank.GetPmvRule("1"), "Group purse", true);
+			Assert.Equal(TransactionErrorCode.Success, bank.Manager.GetPmv(masterId).Credit(90));
+			var purse = bank.Manager.GetPmv(bank.Manager.CreatePmv(user, "7", bank.GetPmvRule("1"), "Purse", false));
+			purse.SetMaster(bank.Manager.GetPmv(masterId));
+
+			Assert.Equal(TransactionErrorCode.NotEnoughCredits, purse.PreAuthorize("job-1", 15));
+			Assert.Equal(0, bank.Manager.GetPmv(masterId).PreAuthorizationValue);
+			bank.Shutdown();
+		}
 	}
 }

@@ -760,7 +760,8 @@ namespace Renvolia.Payment.Pmv.Sql
 				{
 					try
 					{
-						error = this.Master?.Credit(value) ?? TransactionErrorCode.SystemFailure;
+						var sqlMaster = this.Master as SqlPmvAccount;
+						error = (sqlMaster != null && sqlMaster.m_isAccounting) ? sqlMaster.CancelAccountingDebit(value) : (this.Master?.Credit(value) ?? TransactionErrorCode.SystemFailure);
 						if (error != TransactionErrorCode.Success)
 						{
 							Sioux.Error($"Failed to re-credit master Quota #{m_master} of {value} units after debit failure for Quota #{m_id}: {error}");
@@ -892,6 +893,8 @@ namespace Renvolia.Payment.Pmv.Sql
 						// 30 with a reset value of 100 gives delta 70.
 						delta = rule.ResetValue - m_value;
 						InternalUpdateValue(rule.ResetValue, m_value);
+						m_previousValue = m_value;
+						m_value = rule.ResetValue;
 						break;
 					}
 					case PmvResetMode.Add:
@@ -905,6 +908,8 @@ namespace Renvolia.Payment.Pmv.Sql
 						{
 							delta = (v - m_value);
 							InternalUpdateValue(v, m_value);
+							m_previousValue = m_value;
+							m_value = v;
 						}
 						break;
 					}
@@ -918,6 +923,8 @@ namespace Renvolia.Payment.Pmv.Sql
 						{
 							delta = (v - m_value);
 							InternalUpdateValue(v, m_value);
+							m_previousValue = m_value;
+							m_value = v;
 						}
 						break;
 					}
@@ -930,6 +937,8 @@ namespace Renvolia.Payment.Pmv.Sql
 				DateTime now = (manual || onlyOnceIfPeriodsMissed) ? DateTime.Now : m_nextReset;
 				DateTime next = rule.NextReset(now);
 				InternalUpdateNextReset(now, next);
+				m_lastReset = now;
+				m_nextReset = next;
 
 				return TransactionErrorCode.Success;
 			}
@@ -1040,6 +1049,7 @@ namespace Renvolia.Payment.Pmv.Sql
 					// 60, holds 30; a new hold of 15 gives 105, which returns OverQuota.
 					if (m_value + m_preAuthValue + value > m_quota + m_margin)
 					{
+						if (m_hasMaster) this.AbortPreAuthorization(key);
 						return TransactionErrorCode.OverQuota;
 					}
 				}
@@ -1047,6 +1057,7 @@ namespace Renvolia.Payment.Pmv.Sql
 				{ // test si dépassement sans marge
 					if (m_value + m_preAuthValue + value > m_quota)
 					{
+						if (m_hasMaster) this.AbortPreAuthorization(key);
 						return TransactionErrorCode.OverQuota;
 					}
 				}
@@ -1057,6 +1068,7 @@ namespace Renvolia.Payment.Pmv.Sql
 				{ // test si dépassement avec marge
 					if (m_value - value - m_preAuthValue < -m_margin)
 					{
+						if (m_hasMaster) this.AbortPreAuthorization(key);
 						return TransactionErrorCode.NotEnoughCredits;
 					}
 				}
@@ -1064,6 +1076,7 @@ namespace Renvolia.Payment.Pmv.Sql
 				{ // test si dépassement sans marge
 					if (m_value - value - m_preAuthValue < 0)
 					{
+						if (m_hasMaster) this.AbortPreAuthorization(key);
 						return TransactionErrorCode.NotEnoughCredits;
 					}
 				}
@@ -1140,6 +1153,17 @@ namespace Renvolia.Payment.Pmv.Sql
 			return string.Format("SqlPmvAccount(id={0}, value={1}, user={2}\\{3}, rule={4}, code={5}, mode={6})",
 				m_id, m_value, m_domain, m_user, m_rule, m_code,
 				m_isAccounting ? "SUB" : "ADD");
+		}
+
+		private TransactionErrorCode CancelAccountingDebit(double value)
+		{
+			double value2 = m_value - value;
+			double? totalUsed = value > 0 ? m_totalUsed - value : (double?)null;
+			InternalUpdateValue(value2, m_value, totalUsed);
+			m_previousValue = m_value;
+			m_value = value2;
+			if (totalUsed.HasValue) m_totalUsed = totalUsed.Value;
+			return TransactionErrorCode.Success;
 		}
 
 		private void InternalUpdateValue(double value, double oldvalue, double? totalused = null)
