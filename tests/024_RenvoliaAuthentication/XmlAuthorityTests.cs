@@ -42,5 +42,60 @@ namespace Renvolia.Tests.Authentication
 				auth.Shutdown();
 			}
 		}
+
+		[Fact]
+		public void Alias_Directory_Logs_An_Alias_In_As_The_User_Of_The_Directory_That_It_Names()
+		{
+			var folder = NewFolder();
+			var aliases = Path.Combine(folder, "aliases.txt");
+			// the documented forms: "alias=DIRECTORY/user" and "alias=DIRECTORY\user"
+			File.WriteAllText(aliases, "guest=corp/jdoe\nvisitor=corp\\jdoe\n");
+			var auth = Start("<default-directory>main</default-directory>"
+				+ "<directory id=\"corp\"><authority>XMLAUTH</authority><repository-path>$USERS</repository-path></directory>"
+				+ "<directory id=\"main\"><authority>XMLAUTH</authority><repository-path>$USERS2</repository-path></directory>"
+				+ "<directory id=\"guests\"><authority>ALIASAUTH</authority><repository-path>" + aliases + "</repository-path></directory>",
+				"<user id=\"jdoe\"><fullName>John Doe</fullName></user>", "", folder);
+			try
+			{
+				foreach (var alias in new[] { "guest", "visitor" })
+				{
+					var token = Token.Create();
+					Assert.True(auth.Login(token, LoginOptions.Default, alias, "guests"));
+					Assert.Equal("jdoe", token.Name);
+					Assert.Equal("John Doe", token.FullName);
+				}
+			}
+			finally
+			{
+				auth.Shutdown();
+			}
+		}
+
+		private static string NewFolder()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "auth-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		/// <summary>Starts the authentication of a configuration whose directories are <paramref name="directories"/>, where $USERS and $USERS2 stand for XML repositories of <paramref name="users"/> and <paramref name="users2"/></summary>
+		private static AuthManager Start(string directories, string users, string users2 = "", string folder = null)
+		{
+			folder ??= NewFolder();
+			var repository = Path.Combine(folder, "users.xml");
+			File.WriteAllText(repository, "<directory><users>" + users + "</users></directory>");
+			var repository2 = Path.Combine(folder, "users2.xml");
+			File.WriteAllText(repository2, "<directory><users>" + users2 + "</users></directory>");
+
+			var config = new XmlDocument();
+			config.LoadXml("<config><directories>" + directories.Replace("$USERS2", repository2).Replace("$USERS", repository) + "</directories></config>");
+			var path = Path.Combine(folder, "config.xml");
+			config.Save(path);
+			Config.Load(path);
+
+			var auth = new AuthManager(new ServiceContainer());
+			auth.Init();
+			return auth;
+		}
 	}
 }

@@ -328,7 +328,7 @@ namespace Renvolia.Authentication.Alias
 				if (aliasName == null) return false;
 
 				string dirName;
-				int p = aliasName.IndexOf('\\');
+				int p = aliasName.IndexOfAny(new[] { '\\', '/' });
 				if (p < 0)
 				{
 					dirName = GetAliasedDirectory(directory);
@@ -493,7 +493,7 @@ namespace Renvolia.Authentication.Alias
 						object tmp = directory["list_lastmodified"];
 						DateTime lastModified = tmp == null ? DateTime.MinValue : (DateTime)tmp;
 
-						FileInfo fi = new FileInfo(directory.RepositoryPath);
+						FileInfo fi = new FileInfo(PathEnv.ExpandPath(directory.RepositoryPath));
 						if (fi.LastWriteTime != lastModified)
 						{ // the file has been modified since the last time!
 							if (Sioux.IsInfo && lastModified != DateTime.MinValue) Sioux.Info("Repository file '" + directory.RepositoryPath + "' has been modified at " + fi.LastWriteTime.ToDateTimeString() + " ! Reloading...");
@@ -532,7 +532,7 @@ namespace Renvolia.Authentication.Alias
 				if (UseMemoryCache)
 				{ // cache it
 					directory["list"] = repo;
-					FileInfo fi = new FileInfo(directory.RepositoryPath);
+					FileInfo fi = new FileInfo(path);
 					if (Sioux.IsProfile) Sioux.Profile("Caching repository file '" + fi.Name + "' last modified " + fi.LastWriteTime.ToDateTimeString());
 					directory["list_lastmodified"] = fi.LastWriteTime;
 				}
