@@ -15,8 +15,8 @@ namespace Renvolia.Authentication
 	internal sealed class ArrayAccountList : IAccountList
 	{
 		/// <summary>
-		/// The list is its own enumerator. Both GetEnumerator methods return this instance, so
-		/// every enumeration shares m_position, and only Reset puts it back to -1.
+		/// The list implements the enumerator itself, driven through m_position, and only Reset puts
+		/// it back to -1. Both GetEnumerator methods return a separate enumerator over the array.
 		/// </summary>
 		private UserDirectory m_directory;
 		/// <summary>Array of account names</summary>
@@ -205,7 +205,7 @@ namespace Renvolia.Authentication
 
 		IEnumerator<string> IEnumerable<string>.GetEnumerator()
 		{
-			return this;
+			return ((IEnumerable<string>)m_accounts).GetEnumerator();
 		}
 
 		#endregion IEnumerable<T> Members
@@ -214,7 +214,7 @@ namespace Renvolia.Authentication
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return this;
+			return ((IEnumerable<string>)m_accounts).GetEnumerator();
 		}
 
 		#endregion IEnumerable Members
