@@ -694,7 +694,7 @@ namespace Renvolia.Authentication
 						var what = DecodeStringArgument(args[0]);
 						// The prefix is removed repeatedly. Example: removeleft('0') turns
 						// "000123" into "123".
-						while (cardNumber.StartsWith(what, StringComparison.Ordinal))
+						while (what.Length > 0 && cardNumber.StartsWith(what, StringComparison.Ordinal))
 						{
 							cardNumber = cardNumber.Substring(what.Length);
 						}
@@ -705,7 +705,7 @@ namespace Renvolia.Authentication
 					{
 						if (args == null || args.Length < 1) break;
 						var what = DecodeStringArgument(args[0]);
-						while (cardNumber.EndsWith(what, StringComparison.Ordinal))
+						while (what.Length > 0 && cardNumber.EndsWith(what, StringComparison.Ordinal))
 						{
 							cardNumber = cardNumber.Substring(0, cardNumber.Length - what.Length);
 						}
@@ -1344,6 +1344,11 @@ namespace Renvolia.Authentication
 					// token inconnu
 					throw new SecurityException("The session token is invalid or has expired.");
 				}
+			}
+
+			if (!GlobalTime.InTheFuture(this.Clock, token.Expires))
+			{ // expired key
+				throw new SecurityException("The session token is invalid or has expired.");
 			}
 
 			// Every successful lookup pushes the expiry forward by LeaseExtension.

@@ -44,6 +44,28 @@ namespace Renvolia.Tests.Authentication
 		}
 
 		[Fact]
+		public void A_Session_Token_Is_Refused_Once_Its_Lease_Has_Expired()
+		{
+			var auth = Start("<directory id=\"corp\"><authority>XMLAUTH</authority><repository-path>$USERS</repository-path></directory>",
+				"<user id=\"jdoe\"><password>s3cret</password></user>");
+			try
+			{
+				var token = Token.Create();
+				Assert.True(auth.Login(token, LoginOptions.MustValidatePassword, "jdoe", "corp", "s3cret"));
+				auth.RegisterToken(token);
+				Assert.Same(token, auth.GetToken(token.Key));
+
+				// the lease ran out before the next call, and no purge has passed yet
+				token.Expires = DateTime.Now.AddMinutes(-1);
+				Assert.Throws<SecurityException>(() => auth.GetToken(token.Key));
+			}
+			finally
+			{
+				auth.Shutdown();
+			}
+		}
+
+		[Fact]
 		public void Alias_Directory_Logs_An_Alias_In_As_The_User_Of_The_Directory_That_It_Names()
 		{
 			var folder = NewFolder();
