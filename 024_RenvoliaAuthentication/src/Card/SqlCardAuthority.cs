@@ -1386,6 +1386,10 @@ namespace Renvolia.Authentication.Card
 					{
 						rs[reader.GetName(i)] = JsonValue.FromValue(reader.GetValue(i), reader.GetFieldType(i));
 					}
+					if (IsCardIdEncypted(directory))
+					{
+						rs["crdCARDID"] = JsonValue.FromValue(ci.CardId, typeof(string));
+					}
 
 					var cardId = rs.Get<string>("crdID");
 					if (!string.IsNullOrEmpty(cardId))
