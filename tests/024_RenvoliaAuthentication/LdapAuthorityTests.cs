@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
@@ -36,8 +37,8 @@ namespace Renvolia.Tests.Authentication
 			}
 		}
 
-		/// <summary>Starts slapd on a loopback port, over a database in <paramref name="folder"/> that holds dc=corp and the user jdoe</summary>
-		private static Process StartDirectory(string folder, int port)
+		/// <summary>Starts slapd on a loopback port, over a database in <paramref name="folder"/> that holds dc=corp, the user jdoe and the entries of <paramref name="more"/> (LDIF)</summary>
+		private static Process StartDirectory(string folder, int port, string more = "")
 		{
 			Directory.CreateDirectory(Path.Combine(folder, "db"));
 			var conf = Path.Combine(folder, "slapd.conf");
@@ -57,7 +58,7 @@ namespace Renvolia.Tests.Authentication
 			var ldif = Path.Combine(folder, "corp.ldif");
 			File.WriteAllText(ldif, string.Join("\n",
 				"dn: dc=corp", "objectClass: dcObject", "objectClass: organization", "o: corp", "dc: corp", "",
-				"dn: uid=jdoe,dc=corp", "objectClass: inetOrgPerson", "uid: jdoe", "cn: John Doe", "sn: Doe", "mail: jdoe@corp.example", "userPassword: s3cret", ""));
+				"dn: uid=jdoe,dc=corp", "objectClass: inetOrgPerson", "uid: jdoe", "cn: John Doe", "sn: Doe", "mail: jdoe@corp.example", "userPassword: s3cret", "") + more);
 			Run("/usr/sbin/slapadd", "-f " + conf + " -l " + ldif);
 
 			var slapd = Process.Start(new ProcessStartInfo("/usr/sbin/slapd", "-d 0 -f " + conf + " -h ldap://127.0.0.1:" + port + "/") { UseShellExecute = false, RedirectStandardError = true });
@@ -103,6 +104,41 @@ namespace Renvolia.Tests.Authentication
 
 				Assert.Throws<SecurityException>(() => auth.Login(Token.Create(), LoginOptions.MustValidatePassword, "jdoe", "corp", "guess"));
 				Assert.Throws<SecurityException>(() => auth.Login(Token.Create(), LoginOptions.MustValidatePassword, "nobody", "corp", "s3cret"));
+			}
+			finally
+			{
+				auth?.Shutdown();
+				slapd.Kill();
+				slapd.WaitForExit();
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void Ldap_Directory_Lists_All_Its_Groups()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "ldap-" + Guid.NewGuid().ToString("N"));
+			int port = FreePort();
+			// enough groups that the server's answer comes in several reads
+			var names = Enumerable.Range(1, 300).Select(i => "group" + i).ToArray();
+			var slapd = StartDirectory(folder, port, string.Concat(names.Select(name => "\ndn: cn=" + name + ",dc=corp\nobjectClass: groupOfNames\ncn: " + name + "\nmember: uid=jdoe,dc=corp\n")));
+			AuthManager auth = null;
+			try
+			{
+				var config = new XmlDocument();
+				config.LoadXml("<config><directories><directory id=\"corp\"><authority>GENERICLDAPAUTH</authority>"
+					+ "<ldap><ldap-server>127.0.0.1</ldap-server><ldap-port>" + port + "</ldap-port><ldap-server-dn>dc=corp</ldap-server-dn><ldap-group-class>groupOfNames</ldap-group-class></ldap>"
+					+ "</directory></directories></config>");
+				var path = Path.Combine(folder, "config.xml");
+				config.Save(path);
+				Config.Load(path);
+				var services = new ServiceContainer();
+				services.AddService(typeof(IXmlSecureConfigReader), new SecureConfigurationHelper(Config.Provider.GetConfigNode("/config")));
+				auth = new AuthManager(services);
+				auth.Init();
+
+				var groups = auth.GetDirectory("corp").ListGroups(null, 0, -1);
+				Assert.Equal(names.Select(name => "cn=" + name + ",dc=corp").OrderBy(dn => dn), groups.Select(group => group.Id).OrderBy(dn => dn));
 			}
 			finally
 			{

@@ -568,7 +568,7 @@ namespace Renvolia.Authentication.LDAP
 					return null;
 				}
 
-				var list = new GroupInfo[result.Count];
+				var list = new List<GroupInfo>();
 				int p = 0;
 				while (result.hasMore())
 				{
@@ -576,7 +576,8 @@ namespace Renvolia.Authentication.LDAP
 					{
 						LdapEntry entry = result.next();
 						// The DN serves as both identifiers of the group.
-						list[p++] = new GroupInfo(entry.DN, entry.DN, null);
+						list.Add(new GroupInfo(entry.DN, entry.DN, null));
+						p++;
 					}
 					catch (Exception e)
 					{
