@@ -995,7 +995,7 @@ namespace Renvolia.Authentication.LDAP
 
 					if (cacheEnabled)
 					{
-						this.AddUserToSamAccountNameCache(directory, key, userPrincipalName);
+						this.AddToDnCache(directory, key, userPrincipalName);
 					}
 
 
@@ -1426,6 +1426,7 @@ namespace Renvolia.Authentication.LDAP
 						// to 9. A start past the end gives an empty array.
 						if (start > 0) resultCount -= start;
 						if (resultCount < 0) resultCount = 0;
+						if (count > 0 && resultCount > count) resultCount = count;
 
 						var array = new GroupInfo[resultCount];
 						for (var i = 0; i < resultCount; i++)
@@ -1912,9 +1913,8 @@ namespace Renvolia.Authentication.LDAP
 
 				try
 				{
-					// SearchUserByPrincipalName turns every exception from the Graph request into
-					// a default result, so those errors never reach the catch below. Only token
-					// renewal errors, raised before its try block, can propagate from this call.
+					// Errors from SearchUserByPrincipalName, including those of the Graph request
+					// and of token renewal, propagate to the catch below.
 					var result = SearchUserByPrincipalName(directory, principalName, ct).GetAwaiter().GetResult();
 					if (result.HasFailed())
 					{
@@ -2911,7 +2911,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			catch (Exception)
 			{
-				return default(AzureResponseModels.UserInfosResult);
+				throw;
 			}
 		}
 
@@ -2936,7 +2936,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			catch (Exception)
 			{
-				return default(AzureResponseModels.UserInfosResult);
+				throw;
 			}
 		}
 
