@@ -40,7 +40,7 @@ namespace Renvolia.Authentication.LDAP
 				Sioux.Debug("Perfoming Discovery on Endpoint: " + DiscoveryUrl);
 			}
 
-			using (var client = new DspWebClient(new Uri(DiscoveryUrl), null) { SecureProtocols = RequestConfig.SslProtocols })
+			using (var client = GetNewDspWebClient(DiscoveryUrl))
 			{
 				DspQuery query = await client.GetJsonAsync(DiscoveryUrl, ct);
 
@@ -94,7 +94,7 @@ namespace Renvolia.Authentication.LDAP
 				{
 					Sioux.Info(id + " : The request returned a 302, trying to follow the new Url: " + newUrl + ".");
 				}
-				using (var client = new DspWebClient(new Uri(newUrl), null))
+				using (var client = GetNewDspWebClient(newUrl))
 				{
 					DspQuery query = await client.GetJsonAsync(newUrl, ct);
 
@@ -149,7 +149,7 @@ namespace Renvolia.Authentication.LDAP
 				Sioux.Debug("Perfoming GetUserInfos for " + userPrincipalName + " on Endpoint: " + DiscoveryInfos.UserinfoEndpoint);
 			}
 
-			using (var cli = new DspWebClient(new Uri(DiscoveryInfos.UserinfoEndpoint), null) { SecureProtocols = RequestConfig.SslProtocols })
+			using (var cli = GetNewDspWebClient(DiscoveryInfos.UserinfoEndpoint))
 			{
 				DspQuery query = await cli.GetJsonAsync(DiscoveryInfos.UserinfoEndpoint, new DspSettings.GetJson() { Authorization = "Bearer " + accessToken }, ct);
 				JsonObject jsonObject = await HandleResponse("GetUserInfos", query, ct);
