@@ -351,10 +351,11 @@ namespace Renvolia.Authentication
 			if (useCache)
 			{
 				string dir = GetUserFromCache(directory, user, false);
-				if (dir != null)
+				UserDirectory cachedDir = dir != null ? directory.Manager.GetDirectory(dir, false) : null;
+				if (cachedDir != null)
 				{
 					directory.ProfilingCache(true);
-					aliasDirectory = directory.Manager.GetDirectory(dir, false);
+					aliasDirectory = cachedDir;
 					aliasUser = user;
 					return true;
 				}
@@ -441,7 +442,7 @@ namespace Renvolia.Authentication
 			{
 				try
 				{
-					info = sub.GetUserInfo(name, LoginOptions.Default);
+					return sub.GetUserInfo(name, LoginOptions.Default);
 				}
 				catch (ArgumentException e)
 				{

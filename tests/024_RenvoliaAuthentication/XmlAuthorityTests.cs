@@ -93,6 +93,25 @@ namespace Renvolia.Tests.Authentication
 			}
 		}
 
+		[Fact]
+		public void Meta_Directory_Gives_The_User_Of_The_First_Directory_That_Knows_Him()
+		{
+			var auth = Start("<directory id=\"corp\"><authority>XMLAUTH</authority><repository-path>$USERS</repository-path></directory>"
+				+ "<directory id=\"main\"><authority>XMLAUTH</authority><repository-path>$USERS2</repository-path></directory>"
+				+ "<directory id=\"all\"><authority>METAAUTH</authority><meta><subdirectories><directory>corp</directory><directory>main</directory></subdirectories></meta></directory>",
+				"<user id=\"jdoe\"><fullName>John Doe</fullName></user>", "<user id=\"jdoe\"><fullName>Jane Doe</fullName></user><user id=\"asmith\"><fullName>Ann Smith</fullName></user>");
+			try
+			{
+				var all = auth.GetDirectory("all");
+				Assert.Equal("John Doe", all.GetUserInfo("jdoe", LoginOptions.Default).FullName);
+				Assert.Equal("Ann Smith", all.GetUserInfo("asmith", LoginOptions.Default).FullName);
+			}
+			finally
+			{
+				auth.Shutdown();
+			}
+		}
+
 		private static string NewFolder()
 		{
 			var folder = Path.Combine(Path.GetTempPath(), "auth-" + Guid.NewGuid().ToString("N"));
