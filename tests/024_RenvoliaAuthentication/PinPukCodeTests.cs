@@ -1,5 +1,14 @@
 using System;
+using System.ComponentModel.Design;
+using System.Data.Common;
+using System.IO;
+using System.Security;
+using System.Xml;
+using Renvolia.Authentication;
 using Renvolia.Authentication.LDAP;
+using Renvolia.Configuration;
+using Renvolia.Data;
+using Renvolia.Security;
 using Xunit;
 
 namespace Renvolia.Tests.Authentication
@@ -92,6 +101,49 @@ namespace Renvolia.Tests.Authentication
 			for (long x = long.MaxValue; x > 0; x /= 7)
 			{
 				Assert.InRange(MiniPinCodeAlgorithm.Fold(x, 1_000_000), 0, 999_999);
+			}
+		}
+
+		[Fact]
+		public void Sql_Directory_Makes_The_Pin_Codes_Of_Its_Secret_And_Reads_The_Home_Folder_Column()
+		{
+			// the directory's users in a table of this test, on the PostgreSQL of RENVOLIA_PGSQL
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			var proxy = new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+			string table = "users_" + Guid.NewGuid().ToString("N");
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE " + table + " (login varchar(64), password varchar(64), fullname varchar(128), email varchar(128), home varchar(128))"));
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("INSERT INTO " + table + " VALUES ('jdoe', 's3cret', 'John Doe', NULL, '//files/jdoe')"));
+			var folder = Path.Combine(Path.GetTempPath(), "pin-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			AuthManager auth = null;
+			try
+			{
+				// the home folder is the 7th column, after the group and the code; the PIN codes are made, not read
+				var config = new XmlDocument();
+				config.LoadXml("<config><directories><directory id=\"corp\"><authority>SQLGENAUTH</authority><sqlgen><sql>"
+					+ "<dbmtype>PGSQL</dbmtype><server>" + SecurityElement.Escape((string) settings["Host"]) + "</server><port>" + settings["Port"] + "</port>"
+					+ "<database>" + settings["Database"] + "</database><login>" + settings["Username"] + "</login><password>" + SecurityElement.Escape((string) settings["Password"]) + "</password></sql>"
+					+ "<query-user-infos>SELECT login, password, fullname, email, NULL, NULL, home FROM " + table + " WHERE login=$LOGIN</query-user-infos>"
+					+ "<sql-has-homefolder>true</sql-has-homefolder><sql-has-pincode>true</sql-has-pincode><sql-pincode-secret>pin-s3cret</sql-pincode-secret><sql-pincode-domain>CORP</sql-pincode-domain>"
+					+ "</sqlgen></directory></directories></config>");
+				var path = Path.Combine(folder, "config.xml");
+				config.Save(path);
+				Config.Load(path);
+				var services = new ServiceContainer();
+				services.AddService(typeof(IXmlSecureConfigReader), new SecureConfigurationHelper(Config.Provider.GetConfigNode("/config")));
+				auth = new AuthManager(services);
+				auth.Init();
+
+				var token = Token.Create();
+				Assert.True(auth.Login(token, LoginOptions.MustValidatePassword, "jdoe", "corp", "s3cret"));
+				Assert.Equal("//files/jdoe", token.HomeFolder);
+				Assert.Equal(new MiniPinCodeAlgorithm(4, "CORP", "pin-s3cret", zeroPad: true).GenerateCode(0, "jdoe", 0), token.PinCode);
+			}
+			finally
+			{
+				auth?.Shutdown();
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP TABLE " + table));
+				Directory.Delete(folder, true);
 			}
 		}
 

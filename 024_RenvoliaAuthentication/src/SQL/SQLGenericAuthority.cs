@@ -315,8 +315,8 @@ namespace Renvolia.Authentication.SQL
 
 				if (GetUserHasHomeFolder(directory) && reader.FieldCount >= fieldIndex)
 				{
-					fieldIndex++;
 					string folder = SqlHelper.GetFieldString(reader, fieldIndex: fieldIndex - 1, null);
+					fieldIndex++;
 					if (!string.IsNullOrEmpty(folder)) infos.HomeFolder = folder;
 				}
 
@@ -969,7 +969,7 @@ namespace Renvolia.Authentication.SQL
 		public static IPinCodeAlgorithm GetUserPinCodeAlgorithm(UserDirectory directory)
 		{
 			string algoId = directory.GetString("sqlgen/sql-pincode-algo", "MINIPIN")!;
-			string? secret = directory.GetString("sql/sql-pincode-secret", null);
+			string? secret = directory.GetString("sqlgen/sql-pincode-secret", null) ?? directory.GetString("sql/sql-pincode-secret", null);
 			if (string.IsNullOrWhiteSpace(secret)) secret = "<PINCODE_SECRET>";
 			string? domain = directory.GetString("sqlgen/sql-pincode-domain", null);
 			if (string.IsNullOrWhiteSpace(domain)) domain = directory.Id;
