@@ -1197,6 +1197,7 @@ namespace Renvolia.Authentication.SQL
 				// The master's code is inserted without the existence check used below.
 				// GetOrCreatePukFromMaster returns null on every failure path.
 				puk = GetOrCreatePukFromMaster(directory, aliasUser, userId.ToString(), extra);
+				if (String.IsNullOrEmpty(puk)) return null;
 				InsertPuk(psql, directory, puk, aliasUser, aliasDomain, extra);
 				return puk;
 			}
@@ -1315,7 +1316,7 @@ namespace Renvolia.Authentication.SQL
 				date = date.AddDays((-d + 7)); // End of week - 00:00
 			}
 			else if (variability == "MONTH")
-				date = (date.AddMonths(1)).AddDays(-date.Day + 1); // First of the next month - 00:00
+				date = (date.AddDays(-date.Day + 1)).AddMonths(1); // First of the next month - 00:00
 			else
 			{
 				if (Sioux.IsWarning) Sioux.Warning("Unsupported SqlPukAuthority Variability '" + variability + "' when retrieving date for PukCode reset alarm!");
