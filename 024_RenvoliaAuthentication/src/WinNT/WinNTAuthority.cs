@@ -69,7 +69,7 @@ namespace Renvolia.Authentication.WinNT
 		{
 			// Must run before any cache access on this directory; keys, timeouts and serializers
 			// are fixed here.
-			directory.InitializeCache(INFO_CACHE, INFO_TIMEOUT, true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
+			directory.InitializeCache(INFO_CACHE, INFO_TIMEOUT, true, ADSIUserInfo.Serialize, ADSIUserInfo.Deserialize);
 			directory.InitializeCache(NOTFOUND_CACHE, NOTFOUND_TIMEOUT, true, UserCacheInfo<bool>.Serialize, UserCacheInfo<bool>.Deserialize);
 			directory.InitializeCache(GROUP_CACHE, GROUP_TIMEOUT, true, UserCacheInfo<string[]>.Serialize, UserCacheInfo<string[]>.Deserialize);
 			
@@ -103,6 +103,16 @@ namespace Renvolia.Authentication.WinNT
 			public string CacheKey => DN.ToLowerInvariant();
 
 			public DateTime CacheDate => Date;
+
+			public static JsonValue Serialize(ICachedUserInfo info, CrystalJsonSettings settings)
+			{
+				return JsonValue.FromValue((ADSIUserInfo) info, settings);
+			}
+
+			public static ICachedUserInfo Deserialize(JsonValue value)
+			{
+				return value.IsNullOrMissing() ? null : value.As<ADSIUserInfo>();
+			}
 
 		}
 
