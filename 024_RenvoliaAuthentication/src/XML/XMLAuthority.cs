@@ -670,7 +670,7 @@ namespace Renvolia.Authentication.XML
 
 					object lastTime = directory["xml_lastmodified"];
 					var time = lastTime == null ? DateTime.MinValue : (DateTime)lastTime;
-					var fi = new FileInfo(directory.RepositoryPath);
+					var fi = new FileInfo(PathEnv.ExpandPath(directory.RepositoryPath));
 
 					if (fi.LastWriteTime != time)
 					{
@@ -705,7 +705,7 @@ namespace Renvolia.Authentication.XML
 				directory["xml"] = doc;
 
 				// Remember when we loaded the file
-				var file = new FileInfo(directory.RepositoryPath);
+				var file = new FileInfo(PathEnv.ExpandPath(directory.RepositoryPath));
 
 				// Trace ?
 				if (Sioux.IsProfile) Sioux.Profile("Caching repository file '" + file.Name + "' last modified " + StringConverters.ToDateTimeString(file.LastWriteTime));
