@@ -94,9 +94,10 @@ namespace Renvolia.Networking.Snmp
 				case SnmpType.timeticks:
 				case SnmpType.uinteger32:
 				{
-					// A value above int.MaxValue throws OverflowException here instead of
-					// returning false.
-					value = checked((Int32) Asn1.GetUInt64Data(data.Array, data.Offset, data.Count));
+					// A value above int.MaxValue fails rather than wraps.
+					ulong uintValue = Asn1.GetUInt64Data(data.Array, data.Offset, data.Count);
+					if (uintValue > int.MaxValue) goto NoValue;
+					value = (Int32) uintValue;
 					return true;
 				}
 				case SnmpType.str:

@@ -74,6 +74,14 @@ namespace Renvolia.Tests.Networking.Snmp
 		}
 
 		[Fact]
+		public void Data_Block_Gauge_Above_Int32_Is_Refused_By_The_Int32_Reader()
+		{
+			// the ifSpeed gauge of a 10 Gb/s port is its highest value, 4294967295 (BER 00 FF FF FF FF)
+			var block = new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.2.2.1.5.1"), SnmpType.gauge, new byte[] { 0x00, 0xFF, 0xFF, 0xFF, 0xFF }.AsSlice());
+			Assert.False(block.TryGetValueAsInt32(out int? _));
+		}
+
+		[Fact]
 		public void Data_Block_Strings_With_The_Roman8_Prefix_Decode_As_Roman8()
 		{
 			// 01 15 marks a Roman-8 string: 0xC5 is e acute there, 0xB3 the degree sign.
