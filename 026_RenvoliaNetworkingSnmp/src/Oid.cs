@@ -550,8 +550,8 @@ namespace Renvolia.Networking.Snmp
 		public int CompareTo(Oid other)
 		{
 			if (other == this) return 0;
-			var nodes = GetNodes();
-			var otherNodes = other.GetNodes();
+			var nodes = GetNodes() ?? Array.Empty<uint>();
+			var otherNodes = other.GetNodes() ?? Array.Empty<uint>();
 			int len = Math.Min(nodes.Length, otherNodes.Length);
 			for (int i = 0; i < len; i++)
 			{

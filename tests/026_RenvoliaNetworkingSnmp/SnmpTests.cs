@@ -28,6 +28,15 @@ namespace Renvolia.Tests.Networking.Snmp
 		}
 
 		[Fact]
+		public void Oids_Sort_Node_By_Node_With_The_Empty_Oid_First()
+		{
+			var oids = new[] { Oid.FromOid("1.3.10"), Oid.Empty, Oid.FromOid("1.3.9") };
+			Array.Sort(oids);
+			Assert.True(oids[0].IsEmpty);
+			Assert.Equal(new[] { "1.3.9", "1.3.10" }, new[] { oids[1].Value, oids[2].Value });
+		}
+
+		[Fact]
 		public void Oid_Rejects_First_Nodes_That_Ber_Cannot_Pack()
 		{
 			Assert.Throws<FormatException>(() => Oid.FromOid("4.1.2"));
