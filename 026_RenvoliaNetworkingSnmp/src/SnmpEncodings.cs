@@ -71,7 +71,7 @@ namespace Renvolia.Networking.Snmp
 		public static ISnmpEncoding Iso8859Latin2 { get; } = new SnmpEncoding(Encoding.GetEncoding(28592));
 		public static ISnmpEncoding Iso8859Latin3 { get; } = new SnmpEncoding(Encoding.GetEncoding(28593));
 		public static ISnmpEncoding Iso8859Latin4 { get; } = new SnmpEncoding(Encoding.GetEncoding(28594));
-		public static ISnmpEncoding Iso8859Latin5 { get; } = new SnmpEncoding(Encoding.GetEncoding(28595));
+		public static ISnmpEncoding Iso8859Latin5 { get; } = new SnmpEncoding(Encoding.GetEncoding(28599));
 		public static ISnmpEncoding Windows1251 { get; } = new SnmpEncoding(Encoding.GetEncoding(1251));
 		public static ISnmpEncoding Windows1252 { get; } = new SnmpEncoding(Encoding.GetEncoding(1252));
 		public static ISnmpEncoding Windows1253 { get; } = new SnmpEncoding(Encoding.GetEncoding(1253));

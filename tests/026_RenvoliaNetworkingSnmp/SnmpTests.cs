@@ -107,6 +107,14 @@ namespace Renvolia.Tests.Networking.Snmp
 		}
 
 		[Fact]
+		public void Latin5_Strings_Decode_As_Turkish()
+		{
+			// ISO-8859-9 (Latin-5): 0xDD is a capital I with a dot, 0xFE a small s with a cedilla.
+			Assert.True(SnmpEncoding.Iso8859Latin5.TryDecode(new byte[] { (byte) 'K', 0xDD, 0xFE }.AsSlice(), out var text));
+			Assert.Equal("K\u0130\u015F", text);
+		}
+
+		[Fact]
 		public void Scsu_Strings_Decode_Through_Windows_And_Quotes()
 		{
 			ISnmpEncoding scsu = new ScsuSnmpEncoding();
