@@ -90,7 +90,7 @@ namespace Renvolia.Networking.Snmp
 			}
 			else
 			{
-				return ((SnmpNode)child).GetNext(path, offset + 1);
+				return (child as SnmpNode)?.GetNext(path, offset + 1);
 			}
 		}
 

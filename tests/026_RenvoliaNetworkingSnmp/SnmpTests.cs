@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Renvolia.Memory;
 using Renvolia.Networking.Snmp;
 using Xunit;
@@ -121,6 +122,15 @@ namespace Renvolia.Tests.Networking.Snmp
 			// Window 0 starts at U+0080; SC2 moves to Cyrillic (U+0400); SQU quotes U+20AC.
 			Assert.True(scsu.TryDecode(new byte[] { 0xD6, 0x6C, 0x20, 0x12, 0x9C, 0xBE, 0xC1, 0x0E, 0x20, 0xAC }.AsSlice(), out var text));
 			Assert.Equal("\u00D6l \u041C\u043E\u0441\u20AC", text);
+		}
+
+		[Fact]
+		public void Ghost_Image_Has_No_Next_Below_One_Of_Its_Leaves()
+		{
+			var sysName = Oid.FromOid("1.3.6.1.2.1.1.5.0");
+			var image = new SnmpGhostImage(new MemoryStream(SnmpDataBlock.CreateString(sysName, "Hall").Dump()));
+			Assert.Equal("Hall", image.Get(sysName).GetValueAsString());
+			Assert.Null(image.GetNext(sysName.Add(1)));
 		}
 	}
 }
