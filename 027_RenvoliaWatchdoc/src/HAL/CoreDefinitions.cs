@@ -388,25 +388,25 @@ namespace Renvolia.Watchdoc.HAL
 		InkOut = 2,
 
 		/// <remarks>Tambour faible</remarks>
-		InkDrumLow = 3,
+		InkDrumLow = 4,
 
 		/// <remarks>T  ambour épuisé</remarks>
-		InkDrumOut = 4,
+		InkDrumOut = 8,
 
 		/// <remarks>Autre consommable faible</remarks>
-		InkOtherLow = 5,
+		InkOtherLow = 16,
 
 		/// <remarks>Autre consommable épuisé</remarks>
-		InkOtherOut = 6,
+		InkOtherOut = 32,
 
 		/// <remarks>Papier faible</remarks>
-		PaperLow = 7,
+		PaperLow = 64,
 
 		/// <remarks>Papier épuisé</remarks>
-		PaperOut = 8,
+		PaperOut = 128,
 
 		/// <remarks>Bac de sortie plein</remarks>
-		OutBinFull = 9
+		OutBinFull = 256
 	}
 
 	/// <summary>
