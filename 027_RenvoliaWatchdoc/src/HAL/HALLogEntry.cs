@@ -200,6 +200,16 @@ namespace Renvolia.Watchdoc.HAL
 			this.Version = e.Version;
 			this.XDPI = e.XDPI;
 			this.YDPI = e.YDPI;
+			this.SpoolerSource = e.SpoolerSource;
+			this.SpoolerId = e.SpoolerId;
+			this.RemoteJobId = e.RemoteJobId;
+			this.JobStatus = e.JobStatus;
+			this.StatusMessage = e.StatusMessage;
+			this.RemotePrint = e.RemotePrint;
+			this.TicketId = e.TicketId;
+			this.ActorType = e.ActorType;
+			this.ActorVersion = e.ActorVersion;
+			this.ActorOrigin = e.ActorOrigin;
 		}
 
 		/// <summary>Performs a shallow clone of the Log Entry object</summary>
