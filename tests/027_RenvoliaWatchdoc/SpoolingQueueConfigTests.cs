@@ -56,5 +56,15 @@ namespace Renvolia.Tests.Watchdoc.Printing
 			Assert.Equal(500, cfg.JobTempoMs);
 			Assert.False(cfg.IsProtocolEnabled(SendSpoolProtocol.Ipps));
 		}
+
+		[Fact]
+		public void A_Queue_Whose_Job_Pace_Changed_Gets_A_Config_That_Differs_From_Its_Old_One()
+		{
+			const string queue = "<queue><queue-config><spool-sending><default-protocol>raw</default-protocol><slow-device>ENABLE</slow-device><job-tempo-ms>{0}</job-tempo-ms></spool-sending></queue-config></queue>";
+			var cfg = SpoolingQueueConfig.GetFromConfig("Q3", "127.0.0.1", "Printer 3", Xml(string.Format(queue, 500)), null);
+
+			Assert.True(cfg.Equals(SpoolingQueueConfig.GetFromConfig("Q3", "127.0.0.1", "Printer 3", Xml(string.Format(queue, 500)), null)));
+			Assert.False(cfg.Equals(SpoolingQueueConfig.GetFromConfig("Q3", "127.0.0.1", "Printer 3", Xml(string.Format(queue, 2000)), null)));
+		}
 	}
 }

@@ -87,7 +87,8 @@ namespace Renvolia.Watchdoc.Printing
 				this.SpecificConfigs.Count != other.SpecificConfigs.Count ||
 				this.PrinterAddress != other.PrinterAddress ||
 				this.SecureProtocols != other.SecureProtocols ||
-				other.SpecificConfigs.Count != this.SpecificConfigs.Count) return false;
+				this.DefaultProtocol != other.DefaultProtocol ||
+				this.JobTempoMs != other.JobTempoMs) return false;
 
 			// The counts already match, so finding every key of this in other means both key sets
 			// are identical. Each value is compared with its own Equals, and RawConfig compares
