@@ -50,5 +50,40 @@ namespace Renvolia.Tests.Watchdoc.HAL
 				File.Delete(path);
 			}
 		}
+
+		[Fact]
+		public void Searches_In_An_Edited_Spool_Cross_The_Edits_Stay_In_Their_Range_And_Report_Missing_Patterns()
+		{
+			string path = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(path, "@PJL SET COPIES=1\r\n@PJL ENTER\r\nDATA!", Encoding.ASCII);
+				using (var spool = new MappedWritableFile(path))
+				{
+					Assert.Equal(-1, spool.Search(Pattern("@PJL"), 1, 22));
+
+					spool.WriteBytes(16, 17, Encoding.ASCII.GetBytes("12"));
+					Assert.Equal(17, spool.Search(Pattern("2\r\n"), 0, spool.Length));
+					Assert.Equal(17, spool.ReverseSearch(Pattern("2\r\n"), 0, spool.Length));
+
+					var crlf = Pattern("\r\n");
+					Assert.Equal("@PJL SET COPIES=12\r\n", spool.GetLineContaining(Pattern("COPIES"), crlf, 0, spool.Length, Encoding.ASCII, out _, out _, false, TokenInclusion.IncludeLast));
+					Assert.Equal("DATA!", spool.GetLineContaining(Pattern("!"), crlf, 0, spool.Length, Encoding.ASCII, out _, out _, false));
+
+					Assert.Equal(-1, spool.SearchAndDelete(Pattern("@PJL EOJ"), 0, spool.Length));
+					Assert.Equal("@PJL SET COPIES=12\r\n@PJL ENTER\r\nDATA!", ReadAll(spool));
+				}
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		private static SearchPattern Pattern(string text)
+		{
+			var bytes = Encoding.ASCII.GetBytes(text);
+			return new SearchPattern { Pattern = bytes, Length = bytes.Length };
+		}
 	}
 }

@@ -580,7 +580,7 @@ namespace Renvolia.HAL.FileAccess
 
 			// toIndex cannot be greater than this.Length because toIndex <this.Length test above
 			if (toIndex - fromIndex < pattern.Length) {
-				ThrowHelper.ThrowInvalidOperationException("pattern.length > interval.length...");
+				return -1;
 			}
 			int idx_begin = Find(fromIndex, m_indexes, true);
 			int idx_end = Find(toIndex, m_indexes, true);
@@ -590,7 +590,7 @@ namespace Renvolia.HAL.FileAccess
 				FilePart part = m_parts[idx_begin++];
 				long relative_begin = justBeforeIndex - part.Begin;
 				// Data.Length is superior than all virtual length so no issue here
-				long maxLen = Math.Min(part.Length - relative_begin, toIndex - part.Begin);
+				long maxLen = Math.Min(part.Length - relative_begin, toIndex - justBeforeIndex);
 				if (part.Data != null) {
 					fixed (byte* ptr = part.Data) {
 						byte* searchBegin = ptr + relative_begin + part.DataOffset;
@@ -603,6 +603,19 @@ namespace Renvolia.HAL.FileAccess
 				}
 				// Moves to the next part's Begin.
 				justBeforeIndex += part.Length - relative_begin;
+				// Occurrences crossing into the following parts.
+				if (justBeforeIndex < toIndex) {
+					long wBegin = Math.Max(fromIndex, justBeforeIndex - pattern.Length + 1);
+					long wLen = Math.Min(toIndex, justBeforeIndex + pattern.Length - 1) - wBegin;
+					if (wLen >= pattern.Length) {
+						byte[] window = new byte[wLen];
+						fixed (byte* w = window) {
+							this.ReadBytesInternal(w, wBegin, wLen);
+							long result = BinarySearcher.Search(pattern, w, wLen);
+							if (result >= 0) return wBegin + result;
+						}
+					}
+				}
 			}
 			return -1;
 		}
@@ -645,6 +658,19 @@ namespace Renvolia.HAL.FileAccess
 				} else {
 					long result = this.ReverseSearchInOriginalFile(pattern, min - part.Begin + part.DataOffset, part.DataOffset - part.Begin + max);
 					if (result >= 0) return result + part.Begin - part.DataOffset;
+				}
+				// Occurrences crossing into the previous parts.
+				if (min > fromIndex) {
+					long wBegin = Math.Max(fromIndex, min - pattern.Length + 1);
+					long wLen = Math.Min(toIndex, min + pattern.Length - 1) - wBegin;
+					if (wLen >= pattern.Length) {
+						byte[] window = new byte[wLen];
+						fixed (byte* w = window) {
+							this.ReadBytesInternal(w, wBegin, wLen);
+							long result = BinarySearcher.ReverseSearch(pattern, w, wLen);
+							if (result >= 0) return wBegin + result;
+						}
+					}
 				}
 			}
 			return -1;
@@ -734,7 +760,7 @@ namespace Renvolia.HAL.FileAccess
 				if (strict) return false;
 				end = toIndex;
 			} else if (incudeEol == TokenInclusion.IncludeBoth || incudeEol == TokenInclusion.IncludeLast)
-				end -= lineEnding.Length;
+				end += lineEnding.Length;
 
 			return true;
 		}
@@ -759,7 +785,7 @@ namespace Renvolia.HAL.FileAccess
 				if (strict) return false;
 				end = toIndex;
 			} else if (incudeEol == TokenInclusion.IncludeBoth || incudeEol == TokenInclusion.IncludeLast)
-				end--;
+				end++;
 
 			return true;
 		}
@@ -777,6 +803,7 @@ namespace Renvolia.HAL.FileAccess
 			if (replacingValue == null || replacingValue.Length == 0) return this.SearchAndDelete(pattern, fromIndex, toIndex);
 
 			long begin = this.Search(pattern, fromIndex, toIndex);
+			if (begin == -1) return -1;
 			return this.WriteBytes(begin, begin + pattern.Length, replacingValue);
 		}
 
@@ -786,6 +813,7 @@ namespace Renvolia.HAL.FileAccess
 			Contract.LessThan(pattern.Length, toIndex - fromIndex, "pattern");
 
 			long begin = this.Search(pattern, fromIndex, toIndex);
+			if (begin == -1) return -1;
 			return this.Delete(begin, begin + pattern.Length);
 		}
 
