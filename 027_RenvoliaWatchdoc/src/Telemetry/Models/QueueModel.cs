@@ -31,6 +31,7 @@ namespace Renvolia.Watchdoc.Telemetry.Models
 			this.WmpsId = source.WmpsId;
 
 			this.IsWmps = source.IsWmps;
+			this._IsInError = source._IsInError;
 
 			this.Name = source.Name;
 			this.Model = source.Model;
@@ -180,7 +181,7 @@ namespace Renvolia.Watchdoc.Telemetry.Models
 				// is then skipped.
 				if (this.HasNetPod && this.Netpod.IsInError && this.Netpod.LastSeen != DateTime.MinValue && this.ErrorDate > this.Netpod.LastSeen)
 					return DateTime.Now - this.Netpod.LastSeen;
-				return DateTime.Now.TimeOfDay;
+				return TimeSpan.Zero;
 			}
 		}
 
