@@ -99,6 +99,12 @@ namespace Renvolia.Messaging.Queues
 				return null;
 			}
 
+			if (pattern.EndsWith("*", StringComparison.Ordinal))
+			{
+				string prefix = pattern.Substring(0, pattern.Length - 1);
+				return (s) => s != null && s.StartsWith(prefix, StringComparison.Ordinal);
+			}
+
 			return (s) => s == pattern;
 		}
 

@@ -41,5 +41,23 @@ namespace Renvolia.Tests.Messaging.Queues
 				Assert.ThrowsAny<OperationCanceledException>(() => queue.Post(5));
 			}
 		}
+
+		[Fact]
+		public void A_Pattern_Ending_In_A_Star_Receives_The_Messages_Of_Every_Queue_Of_That_Prefix()
+		{
+			using (var router = new MessageRouter())
+			{
+				var received = new List<string>();
+				var done = new CountdownEvent(2);
+				router.Subscribe("jobs.*", (data, queue) => { lock (received) received.Add(queue + ":" + data); done.Signal(); });
+
+				router.Process(new Message { Id = Guid.NewGuid(), QueueName = "jobs.printed", Data = 1 });
+				router.Process(new Message { Id = Guid.NewGuid(), QueueName = "alerts", Data = 2 });
+				router.Process(new Message { Id = Guid.NewGuid(), QueueName = "jobs.deleted", Data = 3 });
+
+				Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+				Assert.Equal(new[] { "jobs.printed:1", "jobs.deleted:3" }, received);
+			}
+		}
 	}
 }
