@@ -106,7 +106,7 @@ namespace Renvolia.Crypto
 		/// <inheritdoc />
 		public override void Close()
 		{
-			this.m_parentStream.Close();
+			this.Dispose();
 		}
 
 		/// <inheritdoc />
