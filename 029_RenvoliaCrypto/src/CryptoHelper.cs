@@ -280,7 +280,10 @@ namespace Renvolia.Crypto
 			{
 				buffer[i] = (byte) 'X';
 			}
-			Volatile.Write(ref buffer[0], (byte) 'X');
+			if (buffer.Length > 0)
+			{
+				Volatile.Write(ref buffer[0], (byte) 'X');
+			}
 		}
 
 		public static void Clear(byte[] buffer)
