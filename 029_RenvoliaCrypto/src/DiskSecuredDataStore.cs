@@ -64,7 +64,9 @@ namespace Renvolia.Crypto
 		/// <inheritdoc />
 		public Stream GetAppendStream(string identifier)
 		{
-			return File.OpenWrite(ComputeFilePath(identifier, createFolderIsMissing: true));
+			var stream = File.OpenWrite(ComputeFilePath(identifier, createFolderIsMissing: true));
+			stream.Seek(0, SeekOrigin.End);
+			return stream;
 		}
 
 		/// <inheritdoc />

@@ -76,6 +76,20 @@ namespace Renvolia.Tests.Crypto
 		}
 
 		[Fact]
+		public void Read_Stream_Seeks_Back_From_The_End_As_The_Pdf_Detection_Does()
+		{
+			var manager = CreateManager(NewFolder(), 2048);
+			var id = manager.Create(new MemoryStream(Data), CancellationToken.None);
+			using (var stream = manager.GetReadStream(id))
+			{
+				Assert.Equal(Data.Length - 6, stream.Seek(-6, SeekOrigin.End));
+				var tail = new byte[6];
+				Assert.Equal(6, stream.Read(tail, 0, 6));
+				Assert.Equal(Data.AsSlice(Data.Length - 6, 6).GetBytes(), tail);
+			}
+		}
+
+		[Fact]
 		public void File_Written_Through_The_Write_Stream_In_Pieces_Reads_Back()
 		{
 			var manager = CreateManager(NewFolder(), 1000);
@@ -92,6 +106,34 @@ namespace Renvolia.Tests.Crypto
 			Assert.Equal(Data, Read(manager, "scan-1", 0, Data.Length).GetBytes());
 			// an id is secured once
 			Assert.Throws<InvalidOperationException>(() => manager.CreateFromStream(new MemoryStream(Data), "scan-1", CancellationToken.None));
+		}
+
+		[Fact]
+		public void Write_Stream_Flushed_By_Its_Writer_And_Then_Closed_With_It_Reads_Back()
+		{
+			var manager = CreateManager(NewFolder(), 1000);
+			var writer = new StreamWriter(manager.GetWriteStreamAsync("scan-2", CancellationToken.None).Result, Encoding.ASCII);
+			writer.Write(Encoding.ASCII.GetString(Data));
+			writer.Flush();
+			writer.Dispose();
+
+			Assert.Equal(Data, Read(manager, "scan-2", 0, Data.Length).GetBytes());
+		}
+
+		[Fact]
+		public void Unsecured_File_Written_Again_Through_A_Writer_Is_Appended_And_Counted()
+		{
+			var manager = new UnsecureDataManager(new DiskSecuredDataStore(NewFolder()));
+			foreach (var part in new[] { "%PDF-1.4\n", "%%EOF\n" })
+			{
+				using (var writer = new StreamWriter(manager.GetWriteStreamAsync("scan-1", CancellationToken.None).Result, Encoding.ASCII))
+				{
+					writer.Write(part);
+				}
+			}
+
+			Assert.Equal("%PDF-1.4\n%%EOF\n", Encoding.ASCII.GetString(manager.Read("scan-1", 0, 100).GetBytes()));
+			Assert.Equal(15, manager.TotalSize);
 		}
 
 		[Fact]
