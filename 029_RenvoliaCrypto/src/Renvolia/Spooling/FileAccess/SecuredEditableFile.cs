@@ -312,7 +312,7 @@ namespace Renvolia.Spooling.FileAccess
 					int j;
 					// Resumes at pattern index byteFound, comparing against the head of the
 					// current slice.
-					for (j = byteFound; j < pattern.Length; j++)
+					for (j = byteFound; j < pattern.Length && j - byteFound < content.Count; j++)
 					{
 						// If pattern doesn't match, break the loop.
 						if (content[j - byteFound] != pattern.PPattern[j])
