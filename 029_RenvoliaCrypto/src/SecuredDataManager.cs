@@ -437,8 +437,10 @@ namespace Renvolia.Crypto
 		/// <returns>Asked content</returns>
 		public async Task<Slice> ReadAsync(string id, long offset, int count, CancellationToken ct)
 		{
-			var sft = await this.RetrieveTrackerAsync(id, true, ct);
-			return await this.ReadAsync(sft, offset, count, ct);
+			using (var sft = await this.RetrieveTrackerAsync(id, true, ct))
+			{
+				return await this.ReadAsync(sft, offset, count, ct);
+			}
 		}
 
 		/// <summary>
@@ -539,8 +541,10 @@ namespace Renvolia.Crypto
 		/// <returns>Asked content</returns>
 		public Slice Read(string id, long offset, int count)
 		{
-			var sft = this.RetrieveTracker(id, true);
-			return this.Read(sft, offset, count);
+			using (var sft = this.RetrieveTracker(id, true))
+			{
+				return this.Read(sft, offset, count);
+			}
 		}
 
 		/// <summary>
@@ -691,9 +695,9 @@ namespace Renvolia.Crypto
 		/// <returns>True on success.</returns>
 		public Task<bool> DeleteAsync(SecureFileTracker tracker, CancellationToken ct)
 		{
+			Interlocked.Add(ref m_totalSize, -1 * this.Store.GetFileSize(tracker.Identifier));
 			var res = this.Store.DeleteAsync(tracker.Identifier, ct);
 			tracker.Dispose();
-			Interlocked.Add(ref m_totalSize, -1 * this.Store.GetFileSize(tracker.Identifier));
 			return res;
 		}
 
@@ -715,9 +719,9 @@ namespace Renvolia.Crypto
 		/// <returns>True on success.</returns>
 		public bool Delete(SecureFileTracker tracker)
 		{
+			Interlocked.Add(ref m_totalSize, -1 * this.Store.GetFileSize(tracker.Identifier));
 			var res = this.Store.Delete(tracker.Identifier);
 			tracker.Dispose();
-			Interlocked.Add(ref m_totalSize, -1 * this.Store.GetFileSize(tracker.Identifier));
 			return res;
 		}
 
