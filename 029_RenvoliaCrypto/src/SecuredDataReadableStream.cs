@@ -106,9 +106,9 @@ namespace Renvolia.Crypto
 					targetPos = Math.Min(m_position + offset, Length);
 					break;
 				case SeekOrigin.End:
-					// A positive offset counts back from the end. With Length 1000 and offset 10
+					// A negative offset counts back from the end. With Length 1000 and offset -10
 					// the target is 990.
-					targetPos = Length - offset;
+					targetPos = Length + offset;
 					break;
 			}
 
@@ -137,7 +137,7 @@ namespace Renvolia.Crypto
 					targetPos = Math.Min(m_position + offset, Length);
 					break;
 				case SeekOrigin.End:
-					targetPos = Length - offset;
+					targetPos = Length + offset;
 					break;
 			}
 
