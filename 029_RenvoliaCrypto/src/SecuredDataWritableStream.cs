@@ -171,11 +171,16 @@ namespace Renvolia.Crypto
 		}
 
 		/// <summary>
-		/// Flush requires an open tracker. It ends the session by writing the header and disposing
+		/// Flush does nothing without an open tracker. It ends the session by writing the header and disposing
 		/// the tracker.
 		/// </summary>
 		public override void Flush()
 		{
+			if (m_tracker == null)
+			{
+				return;
+			}
+
 			if (m_bufferWriter.Position > 0)
 			{
 				WriteChunk();
@@ -210,6 +215,11 @@ namespace Renvolia.Crypto
 		}
 		public override async Task FlushAsync(CancellationToken ct)
 		{
+			if (m_tracker == null)
+			{
+				return;
+			}
+
 			if (m_bufferWriter.Position > 0)
 			{
 				await WriteChunkAsync(ct);
