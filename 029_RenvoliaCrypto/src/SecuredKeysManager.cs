@@ -91,7 +91,7 @@ namespace Renvolia.Crypto
 					// An empty Unprotect result leaves the key out of m_keys, and it is not ready.
 					if (m_dataProtector.Unprotect(ref writer, Slice.FromBase64(protectedKey)) > 0)
 					{
-						m_keys.Add(key.Identifier, (etag, writer.Buffer.AsSlice()));
+						m_keys.Add(key.Identifier, (etag, writer.ToSlice()));
 						ready = true;
 					}
 				}
@@ -122,7 +122,7 @@ namespace Renvolia.Crypto
 					else
 					{
 						//build a derived key from the root file password, unique per file.
-						using (var info = new Rfc2898DeriveBytes(this.GetKey(SecuredKeys.ROOT).key.Array, Slice.FromStringUtf8($"{key.Identifier}_{etag}").Array, this.DerivedKeyIterations))
+						using (var info = new Rfc2898DeriveBytes(this.GetKey(SecuredKeys.ROOT).key.GetBytes(), Slice.FromStringUtf8($"{key.Identifier}_{etag}").Array, this.DerivedKeyIterations))
 						{
 							// If the root key failed, GetKey throws, the catch below logs it, and
 							// this key stays not ready.
