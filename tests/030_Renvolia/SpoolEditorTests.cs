@@ -5,6 +5,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.Configuration;
+using Renvolia.Data.JsonDb;
+using Renvolia.SpoolEditing;
+using Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules;
+using Renvolia.Spooling.IPP.Transport;
+using Renvolia.Watchdoc.Printing;
 using Renvolia.HAL.FileAccess;
 using Renvolia.IO;
 using Renvolia.FinishingEdition;
@@ -99,6 +104,100 @@ namespace Renvolia.Tests.SpoolEditing
 
 			// the job is printed once already: nothing to edit
 			Assert.Equal(bytes, await Edit(bytes, job, new List<FinishingModification> { new FinishingModification { Type = FinishingOption.ChangeCopies, NbCopies = 1 } }));
+		}
+
+		[Fact]
+		public async Task A_Printer_Model_Stored_For_A_Queue_Is_Then_Read_From_Memory_Under_The_Version_Its_Configuration_Keeps()
+		{
+			var path = Path.Combine(Path.GetTempPath(), "ipp-models-" + System.Guid.NewGuid().ToString("N"));
+			try
+			{
+				using (var db = new JsonDatabase("Queues", JsonDbDiskConfiguration.FromPath(path)))
+				{
+					db.Open();
+					var factory = new IppClientFactory((_, _) => Task.FromResult<SpoolingQueueConfig>(null), (_, _) => { });
+					factory.Init(db);
+					// the model of the queue's printer, computed and stored at an earlier start
+					await factory.SaveIppModel("Q1", Renvolia.Serialization.Json.CrystalJson.ParseObject("{ \"Vendor\": \"sharp\", \"IppAttrCapabilities\": { \"Tray\": true }, \"ModelRulesVersion\": \""
+						+ IppModelRules.RULES_VERSION + "\", \"ModelCacheVersion\": \"1234\" }"), CancellationToken.None);
+					string version = null;
+
+					// the queue starts its finishing editor, which saves the model's version in the queue's configuration
+					var editor = await FinishingEditor.CreateAsync("Q1", new List<AlterFinishingMode> { AlterFinishingMode.IppAttribute }, null, null, false, factory, () => version, (v, _, _) => version = v, CancellationToken.None);
+					Assert.Equal("1234", version);
+					// the next computation takes the model from memory, not from the store
+					await factory.ClearModelCache("Q1", CancellationToken.None);
+					Assert.NotNull(await editor.IppAttributeComputer.GetPrinterModelFromCache(CancellationToken.None));
+				}
+			}
+			finally
+			{
+				Directory.Delete(path, true);
+			}
+		}
+
+		[Fact]
+		public async Task A_Colour_Job_Is_Set_Mono_On_Its_Colour_Mode_Line()
+		{
+			var bytes = Encoding.ASCII.GetBytes("\x1B%-12345X@PJL JOB NAME=\"report\"\r\n@PJL SET COLORMODE=COLOR\r\n@PJL ENTER LANGUAGE=PCLXL\r\n")
+				.Concat(PclXlColourPage).Concat(Encoding.ASCII.GetBytes("\x1B%-12345X@PJL EOJ\r\n\x1B%-12345X")).ToArray();
+			var job = Analyse(bytes);
+			Assert.True(job.ColorFound);
+
+			var edited = Encoding.ASCII.GetString(await Edit(bytes, job, new List<FinishingModification> { new FinishingModification { Type = FinishingOption.ToMono } }));
+			// the value is set, not the same text at the start of the setting's name
+			Assert.Contains("\n@PJL SET COLORMODE=BW\r\n", edited);
+		}
+
+		[Fact]
+		public async Task A_Mono_Job_Sent_To_A_Queue_Of_Another_Brand_Loses_The_Grayscale_Line_That_Brand_Removes()
+		{
+			// the spool conversions the server reads from its data folder: a mono job sent to a "lab" queue keeps all but its grayscale setting
+			var config = PathEnv.MapPath(SpoolEditor.SPOOL_CONVERSION_FILE_PATH);
+			Directory.CreateDirectory(Path.GetDirectoryName(config));
+			File.WriteAllText(config, "{ \"lab\": { \"MonoActions\": { \"DefaultAction\": \"AsIs\", \"ToRemove\": [ \"fact.SETGRAYSCALE\" ] } } }");
+			try
+			{
+				var bytes = Encoding.GetEncoding(28591).GetBytes(PjlJob.Replace("@PJL SET DUPLEX=OFF", "@PJL SET DUPLEX=OFF\r\n@PJL SET GRAYSCALE=OFF"));
+				var job = Analyse(bytes);
+				Assert.False(job.ColorFound);
+
+				var edited = await Edit(bytes, job, new List<FinishingModification>(), new ConversionQueueParameters { QueueBrand = "lab" });
+				Assert.Equal(PjlJob, Encoding.GetEncoding(28591).GetString(edited));
+			}
+			finally
+			{
+				File.Delete(config);
+			}
+		}
+
+		[Fact]
+		public void Page_Offsets_Are_Shifted_By_All_The_Deletions_Before_Them()
+		{
+			var pages = new List<KeyValuePair<long, long>> { new(100, 150), new(300, 350), new(400, 450), new(600, 650) };
+			// two deletions, the pages at 300 and 400 between them
+			var deleted = new List<SpoolEditionParams> { new() { Begin = 160, End = 260 }, new() { Begin = 500, End = 550 } };
+
+			Assert.Equal(new List<KeyValuePair<long, long>> { new(100, 150), new(200, 250), new(300, 350), new(450, 500) }, DeletePagesRules.RecalcOffsets(pages, deleted));
+		}
+
+		[Fact]
+		public async Task A_Printer_Reached_In_Ipp_Offers_Its_Trays_And_Gets_A_Paper_Size_In_A_Media_Collection()
+		{
+			// the attributes a printer answers, that names no creation attributes
+			var printer = CrystalJson.ParseObject("{ \"printer-make-and-model\": \"Sharp MX-3070\", \"media-source-supported\": [ \"tray-1\", \"tray-2\" ], "
+				+ "\"media-supported\": [ \"iso_a4_210x297mm\", \"iso_a3_297x420mm\" ], \"media-default\": \"iso_a4_210x297mm\" }");
+			// the finishing editor's IPP computer, its rules run on them as it runs them
+			var computer = new IppAttributeComputer("Q1", null, null, null);
+			var runner = new IppAttributeComputerRunner(computer.Id, computer.RulesManager.GetRule, printer);
+
+			var model = await runner.RunGraphAsync(computer.RulesManager.GetGraph(computer.ModelRules.Item2, new JsonObject(), "printerModel"), new JsonObject(), CancellationToken.None);
+			Assert.True(model.Get<Dictionary<string, bool>>("IppAttrCapabilities")["Tray"]);
+
+			var values = new JsonObject(model) { ["temp.MediaSelected"] = "iso_a3_297x420mm" };
+			var media = (await runner.RunGraphAsync(computer.RulesManager.GetGraph(computer.GetAttributesRules, values, "ippAttributes"), values, CancellationToken.None)).GetObject("ippattr.JobAttributes.Media");
+			Assert.Equal("media-col", media.Get<string>("Key"));
+			Assert.Equal("iso_a3_297x420mm", media.GetObject("Value").GetObject("Value").GetObject("media-size-name").Get<string>("Value"));
 		}
 	}
 }

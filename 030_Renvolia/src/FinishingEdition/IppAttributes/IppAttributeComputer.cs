@@ -139,7 +139,7 @@ namespace Renvolia.FinishingEdition.IppAttributes
 				// either the old model or the new one, never a partial one.
 				Interlocked.Exchange(ref m_model, model);
 				caps = new IppAttributeCapabilities(model.Get<Dictionary<string, bool>>("IppAttrCapabilities"));
-				string cacheVersion = ComputeCacheVersion(model);
+				string cacheVersion = model.Get<string>("ModelCacheVersion") ?? ComputeCacheVersion(model);
 				SaveNewIppModelConfig?.Invoke(cacheVersion, model, caps);
 				return caps;
 			}
@@ -148,6 +148,10 @@ namespace Renvolia.FinishingEdition.IppAttributes
 			var rules = this.ModelRules;
 			var graphs = RulesManager.GetGraph(rules.Item2, currentModel, "printerModel");
 			JsonObject printerAttributes = await GetPrinterAttributesJson(ct);
+			if (printerAttributes == null)
+			{
+				return null;
+			}
 			await WaitForRunnerToBeReady(printerAttributes, ct);
 
 			var evaluation = await Runner.RunGraphAsync(graphs, currentModel, ct);
@@ -282,7 +286,10 @@ namespace Renvolia.FinishingEdition.IppAttributes
 			//Check if computer was initiated from ipp
 			if (PrinterModel == null || PrinterModel.Count == 0)
 			{
-				await ComputePrinterModel(ct);
+				if (await ComputePrinterModel(ct) == null)
+				{
+					return JsonObject.Empty;
+				}
 			}
 			if (transformations == null)
 			{
