@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,6 +26,16 @@ namespace Renvolia.Tests.SpoolEditing
 		/// <summary>A PJL job holding two pages of PCL 5, printed once, simplex</summary>
 		private const string PjlJob = "\x1B%-12345X@PJL JOB NAME=\"report\"\r\n@PJL SET COPIES=1\r\n@PJL SET DUPLEX=OFF\r\n@PJL ENTER LANGUAGE=PCL\r\n"
 			+ "\x1B" + "E\x1B&l26AHello\fWorld\f\x1B" + "E\x1B%-12345X@PJL EOJ\r\n\x1B%-12345X";
+
+		/// <summary>A page of PCL XL filled in red, for a job in colour</summary>
+		private static readonly byte[] PclXlColourPage = Encoding.ASCII.GetBytes(") HP-PCL XL;2;0;Comment tests\n").Concat(new byte[]
+		{
+			0xD1, 0x58, 0x02, 0x58, 0x02, 0xF8, 0x89, 0xC0, 0x00, 0xF8, 0x86, 0x41,   // UnitsPerMeasure, Measure, BeginSession
+			0xC0, 0x00, 0xF8, 0x28, 0xC0, 0x02, 0xF8, 0x25, 0x43,                     // Orientation, A4, BeginPage
+			0xC8, 0xC0, 0x03, 0xFF, 0x00, 0x00, 0xF8, 0x0B, 0x63,                     // a red SetBrushSource
+			0xE1, 0x64, 0x00, 0x64, 0x00, 0xE8, 0x03, 0xE8, 0x03, 0xF8, 0x42, 0xA0,   // BoundingBox, Rectangle
+			0x44, 0x42,                                                               // EndPage, EndSession
+		}).ToArray();
 
 		private static JobDocument Analyse(byte[] spool)
 		{

@@ -266,12 +266,12 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 			//1:count how many times the element has been seen
 			int repetitions = 0;
 			// The same text may occur inside earlier tokens. Counting those finds which occurrence
-			// in fullLine is this token. Only inclusions past a token's first character are
-			// counted.
+			// in fullLine is this token. Each earlier token containing the text, including an
+			// identical token, is counted.
 			for (int i = 0; i < tokenPos; i++)
 			{
 				//inclusion of the element
-				if (tokens[i].IndexOf(oldTokenValue, StringComparison.Ordinal) > 0)
+				if (tokens[i].IndexOf(oldTokenValue, StringComparison.Ordinal) >= 0)
 					repetitions++;
 			}
 			int idx = 0;
