@@ -15,6 +15,7 @@ using Renvolia.HAL.FileAccess;
 using Renvolia.IO;
 using Renvolia.FinishingEdition;
 using Renvolia.FinishingEdition.SpoolEdition;
+using Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules;
 using Renvolia.Watchdoc.PDL;
 using Xunit;
 

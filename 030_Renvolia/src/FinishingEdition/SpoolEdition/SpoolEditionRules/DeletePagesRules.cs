@@ -48,7 +48,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
 
                     // Deleting as many pages as there are BeginPage stacks, or naming a page past
                     // the offset lists, gives Invalid.
-                    if (pagesToDelete.Count == beginOffsets.Count || maxPageToDelete > beginOffsets.Count || maxPageToDelete > endOffsets.Count)
+                    if (pagesToDelete.Count == beginOffsets.Count || maxPageToDelete >= beginOffsets.Count || maxPageToDelete >= endOffsets.Count)
                         return DetectedValue.Invalid;
 
                     var unmergedOffsets = new List<KeyValuePair<int, int>>(pagesToDelete.Count);
@@ -314,8 +314,8 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                     if (i >= currentOffsets.Count)
                         return ret;
                     cur = currentOffsets[i];
-                    begin = cur.Key;
-                    end = cur.Value;
+                    begin = cur.Key + delta;
+                    end = cur.Value + delta;
                 }
 
                 // Pairs covered by a pure deletion are skipped and never emitted.
