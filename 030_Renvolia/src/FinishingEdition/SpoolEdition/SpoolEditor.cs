@@ -323,7 +323,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 				rulesIds = this.ConvertSpoolRules;
 				// The job counts as mono when it was converted to mono or had no color.
 				jobMetas["spooledition.jobiscolor"] = toMono ? "Mono" : job.ColorFound ? "Color" : "Mono";
-				jobMetas["spooledition.jobplexingmode"] = JsonValue.FromValue(plexing ?? (job.Duplex ? FinishingOption.ToDuplexShortEdge : FinishingOption.ToSimplex));
+				jobMetas["spooledition.jobplexingmode"] = JsonValue.FromValue(plexing ?? (job.Duplex ? job.DefaultFormat.IsLandscape ? FinishingOption.ToDuplexLongEdge : FinishingOption.ToDuplexShortEdge : FinishingOption.ToSimplex));
 				AddConversionTokens(queueParams, toMono, plexing, job, jobMetas);
 
 				await this.RunAndEditSpool(spool, jobMetas, rulesIds, ct);
