@@ -117,7 +117,7 @@ namespace Renvolia.SpoolEditing.EditionCapabilities
 			if (job == null) return false;
 
 			// Si le spool n'est pas en couleur, on n'a même pas a regarder les infos de pjl pour forcer le mode de couleur
-			if (!job.ColorFound) return true;
+			if (!job.ColorFound) return false;
 
 			// Les spool avec un language différent de pjl ne supportent pas le changement de mode de couleur (mode couleur)
 			if (!spoolLanguage.StartsWith("pjl", StringComparison.OrdinalIgnoreCase))
