@@ -144,14 +144,14 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 						// The selected size must appear verbatim in the printer's supported list.
 						if (!mediaSupported.Value.Supported.Contains(mediaSelected)) return Task.FromResult(DetectedValue.Invalid);
 
-						// The paper size is sent as the media-size member of a media-col
+						// The paper size is sent as the media-size-name member of a media-col
 						// collection, not as a plain keyword attribute.
 						var media = new IppSerializableValue
 						{
 							Type = IppValueTags.CollectionAttribute,
 							Value = new JsonObject
 							{
-								{ "media-size", JsonValue.FromValue(new IppSerializableValue { Type = IppValueTags.Keyword, Value = mediaSelected }) }
+								{ "media-size-name", JsonValue.FromValue(new IppSerializableValue { Type = IppValueTags.Keyword, Value = mediaSelected }) }
 							}
 						};
 
