@@ -17,6 +17,9 @@ using Renvolia.FinishingEdition;
 using Renvolia.FinishingEdition.SpoolEdition;
 using Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules;
 using Renvolia.Watchdoc.PDL;
+using Renvolia.FinishingEdition.IppAttributes;
+using Renvolia.FinishingEdition.IppAttributes.ExpertSystemTypes;
+using Renvolia.Serialization.Json;
 using Xunit;
 
 namespace Renvolia.Tests.SpoolEditing

@@ -484,8 +484,8 @@ namespace Renvolia.SpoolEditing.IppAttributes.IppAttributeComputerRules
 					var sides = values.Get<SupportedWithDefault<string>?>("SidesSupported");
 					result[Tokens.Duplex] = sides?.Supported?.Count > 1;
 
-					var trays = values.Get<SupportedWithDefault<string>?>("MediaSourceSupported");
-					result[Tokens.Tray] = trays?.Supported?.Count > 1;
+					var trays = values.Get<List<string>>("MediaSourceSupported");
+					result[Tokens.Tray] = trays?.Count > 1;
 
 					var media = values.Get<SupportedWithDefault<string>?>("MediaSupported");
 					result[Tokens.MediaSize] = media?.Supported?.Count > 1;
