@@ -13,6 +13,8 @@ using Renvolia.Spooling.IPP.Transport;
 using Renvolia.Watchdoc.Printing;
 using Renvolia.HAL.FileAccess;
 using Renvolia.IO;
+using Renvolia.SpoolEditing.SpoolEdition;
+using Renvolia.Tools;
 using Renvolia.FinishingEdition;
 using Renvolia.FinishingEdition.SpoolEdition;
 using Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules;
@@ -51,7 +53,7 @@ namespace Renvolia.Tests.SpoolEditing
 		}
 
 		/// <summary>Writes the spool to a file, edits it as the finishing editor asks, and reads the edited spool back</summary>
-		private static async Task<byte[]> Edit(byte[] bytes, JobDocument job, List<FinishingModification> modifications)
+		private static async Task<byte[]> Edit(byte[] bytes, JobDocument job, List<FinishingModification> modifications, ConversionQueueParameters queueParams = null)
 		{
 			string path = Path.GetTempFileName();
 			try
@@ -60,7 +62,7 @@ namespace Renvolia.Tests.SpoolEditing
 				using (var editor = new SpoolEditor())
 				using (var spool = new MappedWritableFile(path))
 				{
-					await editor.EditSpool(spool, job, modifications, null, CancellationToken.None);
+					await editor.EditSpool(spool, job, modifications, queueParams, CancellationToken.None);
 					var edited = new byte[spool.Length];
 					spool.ReadBytes(edited, 0, spool.Length, 0);
 					return edited;

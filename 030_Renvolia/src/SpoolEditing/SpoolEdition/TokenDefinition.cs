@@ -19,7 +19,7 @@ namespace Renvolia.SpoolEditing.SpoolEdition
 		public static readonly Dictionary<string, TokenDefinition> MonoDefinitions = new Dictionary<string, TokenDefinition>()
 		{
 			{ "fact.SETPLANESINUSE", new TokenDefinition() { AddToken = "spoolconvert.addplanesinuse", RemoveToken = "spoolconvert.removeplanesinuse" } },
-			{ "fact.SETGRAYSCALE"  , new TokenDefinition() { AddToken = "spoolconvert.addgrayscale"  , RemoveToken = "spoolconvert.addgrayscale" } },
+			{ "fact.SETGRAYSCALE"  , new TokenDefinition() { AddToken = "spoolconvert.addgrayscale"  , RemoveToken = "spoolconvert.removegrayscale" } },
 			{ "fact.SETDRIVERCOLORSELECT", new TokenDefinition() { AddToken = "spoolconvert.adddrivercolorselect", RemoveToken = "spoolconvert.removedrivercolorselect" } },
 			{ "fact.SETMLT2COLOR", new TokenDefinition() { AddToken = "spoolconvert.addmlt2color", RemoveToken = "spoolconvert.removemlt2color" } },
 			{ "fact.SETKCOLORMODE", new TokenDefinition() { AddToken = "spoolconvert.addlkcolormode", RemoveToken = "spoolconvert.removelkcolormode" } },
