@@ -1189,6 +1189,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 				var printProcess = PrintProcessor;
 				m_pd2 = GetPrinter();
 				m_cachedPortInfos = null;
+				m_cachedPortInfosFlag = false;
 				// Computed capabilities are cleared only when driver, port, driver version or
 				// print processor changed.
 				if (Driver != oldName || Port != oldPort || DriverVersion != oldVersion || PrintProcessor != printProcess)
