@@ -426,8 +426,8 @@ namespace Renvolia.Watchdoc.Printing.Win32
 				switch (m_jd2.DevMode.dmMediaType)
 				{
 					case 1: return "STANDARD";
-					case 2: return "GLOSSY";
-					case 3: return "TRANSPARENT";
+					case 2: return "TRANSPARENT";
+					case 3: return "GLOSSY";
 					default: return null;
 				}
 			}
@@ -439,7 +439,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			{
 				if (!HasDMField(DevModeFields.PAPERWIDTH)) return 0;
 				// e.g. 2100 gives 210.
-				return m_jd2.DevMode.dmPanningWidth / 10;
+				return m_jd2.DevMode.dmPaperWidth / 10;
 			}
 		}
 
