@@ -163,6 +163,13 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
 			Assert.Throws<InvalidOperationException>(() => counters.Decrement(new[] { 2, 3 }));
 			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
+
+			var bits = new BitVector(8);
+			bits.Increment(5);
+			Assert.Throws<InvalidOperationException>(() => bits.Increment(new[] { 4, 5 }));
+			Assert.False(bits.Test(4));
+			Assert.Throws<InvalidOperationException>(() => bits.Decrement(new[] { 5, 6 }));
+			Assert.True(bits.Test(5));
 		}
 	
 

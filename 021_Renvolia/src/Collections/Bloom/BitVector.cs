@@ -105,9 +105,19 @@ namespace Renvolia.Collections.Bloom
 		{
 			// Indices are applied one by one in order, so a duplicate index in the array hits the
 			// overflow check on its second occurrence.
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Increment(index);
+				foreach (var index in indexes)
+				{
+					Increment(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Decrement(indexes[i]);
+				throw;
 			}
 		}
 
@@ -131,9 +141,19 @@ namespace Renvolia.Collections.Bloom
 		/// <exception cref="System.InvalidOperationException">If the value of at least one of the counters is already cleared.</exception>
 		public void Decrement(int[] indexes)
 		{
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Decrement(index);
+				foreach (var index in indexes)
+				{
+					Decrement(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Increment(indexes[i]);
+				throw;
 			}
 		}
 
