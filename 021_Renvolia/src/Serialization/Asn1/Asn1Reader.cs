@@ -121,7 +121,7 @@ namespace Renvolia.Serialization.Asn1
 							// between hosts.
 							enc = Encoding.Default; break;
 						case Asn1TagType.BmpString:
-							enc = Encoding.Unicode; break;
+							enc = Encoding.BigEndianUnicode; break;
 						case Asn1TagType.OctetString:
 							enc = defaultEncoding ?? Encoding.UTF8; break;
 						default:
