@@ -40,7 +40,9 @@ namespace Renvolia.Crypto
 				{
 					return GetCreateStream(identifier);
 				}
-				return new ExpandableMemoryStream(this, identifier, t.Content);
+				var stream = new ExpandableMemoryStream(this, identifier, t.Content);
+				stream.Seek(0, SeekOrigin.End);
+				return stream;
 			}
 		}
 
