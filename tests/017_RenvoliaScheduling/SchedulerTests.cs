@@ -24,6 +24,8 @@ namespace Renvolia.Tests.Scheduling
 				new[] { new LocalDateTime(2024, 2, 29, 0, 0), new LocalDateTime(2024, 2, 29, 0, 15) },
 				Scheduler.GetValidDatesInRange("*/15 * * * *", start, new LocalDateTime(2024, 2, 29, 0, 20)));
 			Assert.False(CronTabOccurenceCalculator.IsCronValid("61 * * * *"));
+			Assert.True(CronTabOccurenceCalculator.IsCronValid("30 8   * * 1-5"));
+			Assert.Equal(Scheduler.GetNextValidDates("30 8 * * 1-5", start, 3), Scheduler.GetNextValidDates("30 8   * * 1-5", start, 3));
 		}
 
 		[Fact]

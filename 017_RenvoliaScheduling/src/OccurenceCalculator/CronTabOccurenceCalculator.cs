@@ -9,6 +9,7 @@ namespace Renvolia.Scheduling.OccurenceCalculator
 	using System.Runtime.CompilerServices;
 	using System;
 	using System.Globalization;
+	using System.Text.RegularExpressions;
 	using Renvolia.Diagnostics;
 	using Renvolia.Serialization;
 	using Renvolia.Serialization.Json;
@@ -235,14 +236,12 @@ namespace Renvolia.Scheduling.OccurenceCalculator
 		}
 
 		/// <summary>
-		/// This needs exactly five fields. One Replace pass collapses only pairs of spaces, so a
-		/// run of three leaves an empty entry and fails the count.
+		/// This needs exactly five fields. A run of spaces separates two fields like a single one.
 		/// </summary>
 		public static bool IsCronValid(string syntax)
 		{
 			if (string.IsNullOrEmpty(syntax)) return false;
-			string[] fields = syntax.Trim()
-			.Replace("  ", " ")
+			string[] fields = Regex.Replace(syntax.Trim(), " {2,}", " ")
 			.Split(' ');
 			if (fields.Length != 5) return false;
 			object temp;
@@ -313,8 +312,7 @@ namespace Renvolia.Scheduling.OccurenceCalculator
 		/// </summary>
 		private static CronTabField[] ParseSyntax(string pattern)
 		{
-			string[] fields = pattern.Trim()
-				.Replace("  ", " ")
+			string[] fields = Regex.Replace(pattern.Trim(), " {2,}", " ")
 				.Split(' ');
 			var result = new CronTabField[]
 			{
