@@ -892,6 +892,14 @@ namespace Renvolia.Authentication.LDAP
 						RequestConfig = new()
 						{
 							SslProtocols = SslProtocols.None,
+							// The directory's proxy, as its own requests use it; an unset port is http's 80.
+							UseProxy = directory.AzureUseProxy,
+							UseSystemProxy = directory.AzureUseSystemProxy,
+							ProxyHost = directory.AzureProxyHost,
+							ProxyPort = directory.AzureProxyPort ?? 80,
+							ProxyLogin = directory.AzureProxyLogin,
+							ProxyPassword = directory.AzureProxyPassword,
+							ProxyDomain = directory.AzureProxyDomain,
 						}
 					};
 
