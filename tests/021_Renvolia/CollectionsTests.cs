@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
+using System.Threading;
 using Renvolia.Collections;
 using Renvolia.Collections.Bloom;
 using Renvolia.Collections.Caching;
+using Renvolia.Mathematics.Statistics;
 using Xunit;
 
 namespace Renvolia.Tests.Collections
@@ -70,6 +73,21 @@ namespace Renvolia.Tests.Collections
 			Assert.False(cache.Remove("x"));
 			Assert.Throws<InvalidOperationException>(() => new QuasiImmutableCache<string, int>(null).GetOrAdd("a"));
 		}
+
+		[Fact]
+		public void Immutable_Helpers_Store_Into_A_Dictionary_That_Is_Still_Null()
+		{
+			ImmutableDictionary<string, int> one = null;
+			ImmutableDictionary<string, int> many = null;
+			// a hang shows as a cancellation
+			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+			{
+				ImmutableHelpers.SetItem(ref one, "a", 1, cts.Token);
+				ImmutableHelpers.SetItems(ref many, new Dictionary<string, int> { ["b"] = 2, ["c"] = 3 }, cts.Token);
+			}
+			Assert.Equal(1, one["a"]);
+			Assert.Equal(new[] { "b", "c" }, many.Keys.OrderBy(k => k));
+		}
 	
 
 		[Fact]
@@ -91,6 +109,29 @@ namespace Renvolia.Tests.Collections
 			Assert.Equal(3, cache.GetOrAdd("d", k => new byte[3]).Length);
 			Assert.Throws<KeyNotFoundException>(() => cache["missing"]);
 		}
+
+		[Fact]
+		public void Worker_Pool_Frees_The_Slot_Of_A_Failed_Creation_And_Lets_A_Waiter_Give_Up()
+		{
+			int made = 0;
+			var pool = new AsyncWorkerPool<object>(1, 1, () => made++ == 0 ? throw new InvalidOperationException("no worker") : new object());
+			Assert.Throws<InvalidOperationException>(() => pool.TakeAsync(CancellationToken.None).Result);
+			var first = pool.TakeAsync(CancellationToken.None);
+			Assert.True(first.IsCompleted);
+
+			using (var cts = new CancellationTokenSource())
+			{
+				var waiting = pool.TakeAsync(cts.Token);
+				Assert.False(waiting.IsCompleted);
+				cts.Cancel();
+				Assert.True(waiting.IsCanceled);
+			}
+			// the worker skips the waiter that gave up
+			first.Result.Dispose();
+			var next = pool.TakeAsync(CancellationToken.None);
+			Assert.True(next.Wait(5000));
+			Assert.Same(first.Result.Value, next.Result.Value);
+		}
 	
 
 		[Fact]
@@ -111,6 +152,24 @@ namespace Renvolia.Tests.Collections
 			Assert.False(counting.Contains("a"));
 			Assert.True(counting.Contains("b"));
 			Assert.Equal(1, counting.Count);
+		}
+
+		[Fact]
+		public void Bloom_Bitmaps_Leave_Every_Slot_Unchanged_When_A_Batch_Fails()
+		{
+			var counters = new NibbleVector(4);
+			for (int i = 0; i < 15; i++) counters.Increment(2);
+			Assert.Throws<InvalidOperationException>(() => counters.Increment(new[] { 0, 1, 2 }));
+			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
+			Assert.Throws<InvalidOperationException>(() => counters.Decrement(new[] { 2, 3 }));
+			Assert.Equal(new[] { 0, 0, 15, 0 }, Enumerable.Range(0, 4).Select(counters.Read));
+
+			var bits = new BitVector(8);
+			bits.Increment(5);
+			Assert.Throws<InvalidOperationException>(() => bits.Increment(new[] { 4, 5 }));
+			Assert.False(bits.Test(4));
+			Assert.Throws<InvalidOperationException>(() => bits.Decrement(new[] { 5, 6 }));
+			Assert.True(bits.Test(5));
 		}
 	
 
@@ -144,6 +203,30 @@ namespace Renvolia.Tests.Collections
 			Assert.True(string.CompareOrdinal(second.ToString(), later.ToString()) < 0);
 			Assert.Equal(first.ToString("z", null).ToLowerInvariant(), first.ToString("z", null));
 			Assert.Equal(25, first.ToString("z", null).Length);
+		}
+
+		[Fact]
+		public void Flake_Ids_Come_Back_Whole_From_Their_Guid()
+		{
+			var id = new FlakeId(0x0123456789AB, 7, 1);
+			Assert.Equal(id, new FlakeId(id.ToGuid()));
+			Assert.Equal(id, new FlakeId(id.ToByteArray()));
+			var generator = new FlakeIdGenerator(7);
+			var guid = generator.NextGuid();
+			Assert.Equal(guid, new FlakeId(guid).ToGuid());
+		}
+
+		[Fact]
+		public void Random_Item_Selectors_Draw_Each_Item_As_Often_As_Its_Weight()
+		{
+			var rng = new UniformDistributionGenerator(42);
+			var weights = new[] { ("never", 0.0), ("always", 1.0) };
+			Assert.DoesNotContain("never", RandomItemSelector.FromClosedSet(weights.Select(x => x.Item1), x => x == "never" ? 0.0 : 1.0).ChooseMany(rng, 1000));
+			Assert.DoesNotContain("never", RandomItemSelector.FromClosedSet(weights, x => x.Item1, x => x.Item2).ChooseMany(rng, 1000));
+
+			// weights 1 and 3: a quarter of the draws give the first index
+			int firsts = RandomItemSelector.FromIndexedValues(new[] { 1, 3 }).ChooseMany(rng, 4000).Count(x => x == 0);
+			Assert.InRange(firsts, 800, 1200);
 		}
 	}
 }

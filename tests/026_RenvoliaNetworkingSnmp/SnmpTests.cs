@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Renvolia.Memory;
 using Renvolia.Networking.Snmp;
 using Xunit;
@@ -25,6 +26,15 @@ namespace Renvolia.Tests.Networking.Snmp
 			Assert.Equal(200, child.Last);
 			Assert.Equal(3, new Oid(new byte[] { 0x2B }).Last);
 			Assert.True(child.IsChildOf(decoded));
+		}
+
+		[Fact]
+		public void Oids_Sort_Node_By_Node_With_The_Empty_Oid_First()
+		{
+			var oids = new[] { Oid.FromOid("1.3.10"), Oid.Empty, Oid.FromOid("1.3.9") };
+			Array.Sort(oids);
+			Assert.True(oids[0].IsEmpty);
+			Assert.Equal(new[] { "1.3.9", "1.3.10" }, new[] { oids[1].Value, oids[2].Value });
 		}
 
 		[Fact]
@@ -74,6 +84,14 @@ namespace Renvolia.Tests.Networking.Snmp
 		}
 
 		[Fact]
+		public void Data_Block_Gauge_Above_Int32_Is_Refused_By_The_Int32_Reader()
+		{
+			// the ifSpeed gauge of a 10 Gb/s port is its highest value, 4294967295 (BER 00 FF FF FF FF)
+			var block = new SnmpDataBlock(Oid.FromOid("1.3.6.1.2.1.2.2.1.5.1"), SnmpType.gauge, new byte[] { 0x00, 0xFF, 0xFF, 0xFF, 0xFF }.AsSlice());
+			Assert.False(block.TryGetValueAsInt32(out int? _));
+		}
+
+		[Fact]
 		public void Data_Block_Strings_With_The_Roman8_Prefix_Decode_As_Roman8()
 		{
 			// 01 15 marks a Roman-8 string: 0xC5 is e acute there, 0xB3 the degree sign.
@@ -90,12 +108,29 @@ namespace Renvolia.Tests.Networking.Snmp
 		}
 
 		[Fact]
+		public void Latin5_Strings_Decode_As_Turkish()
+		{
+			// ISO-8859-9 (Latin-5): 0xDD is a capital I with a dot, 0xFE a small s with a cedilla.
+			Assert.True(SnmpEncoding.Iso8859Latin5.TryDecode(new byte[] { (byte) 'K', 0xDD, 0xFE }.AsSlice(), out var text));
+			Assert.Equal("K\u0130\u015F", text);
+		}
+
+		[Fact]
 		public void Scsu_Strings_Decode_Through_Windows_And_Quotes()
 		{
 			ISnmpEncoding scsu = new ScsuSnmpEncoding();
 			// Window 0 starts at U+0080; SC2 moves to Cyrillic (U+0400); SQU quotes U+20AC.
 			Assert.True(scsu.TryDecode(new byte[] { 0xD6, 0x6C, 0x20, 0x12, 0x9C, 0xBE, 0xC1, 0x0E, 0x20, 0xAC }.AsSlice(), out var text));
 			Assert.Equal("\u00D6l \u041C\u043E\u0441\u20AC", text);
+		}
+
+		[Fact]
+		public void Ghost_Image_Has_No_Next_Below_One_Of_Its_Leaves()
+		{
+			var sysName = Oid.FromOid("1.3.6.1.2.1.1.5.0");
+			var image = new SnmpGhostImage(new MemoryStream(SnmpDataBlock.CreateString(sysName, "Hall").Dump()));
+			Assert.Equal("Hall", image.Get(sysName).GetValueAsString());
+			Assert.Null(image.GetNext(sysName.Add(1)));
 		}
 	}
 }

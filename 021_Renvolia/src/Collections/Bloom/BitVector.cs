@@ -34,6 +34,7 @@ namespace Renvolia.Collections.Bloom
 			// The caller's array is kept, not copied, so writes through this bitmap change it.
 			m_buffer = buffer;
 			m_size = buffer.Length;
+			m_capacity = buffer.Length * 8;
 		}
 
 		/// <summary>Create a bitmap from an existing buffer</summary>
@@ -48,6 +49,7 @@ namespace Renvolia.Collections.Bloom
 			m_buffer = buffer.Array;
 			m_offset = buffer.Offset;
 			m_size = buffer.Count;
+			m_capacity = buffer.Count * 8;
 		}
 
 		/// <summary>Number of bits per pseudo-element of the bitmap (equal to 1)</summary>
@@ -103,9 +105,19 @@ namespace Renvolia.Collections.Bloom
 		{
 			// Indices are applied one by one in order, so a duplicate index in the array hits the
 			// overflow check on its second occurrence.
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Increment(index);
+				foreach (var index in indexes)
+				{
+					Increment(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Decrement(indexes[i]);
+				throw;
 			}
 		}
 
@@ -129,9 +141,19 @@ namespace Renvolia.Collections.Bloom
 		/// <exception cref="System.InvalidOperationException">If the value of at least one of the counters is already cleared.</exception>
 		public void Decrement(int[] indexes)
 		{
-			foreach (var index in indexes)
+			int done = 0;
+			try
 			{
-				Decrement(index);
+				foreach (var index in indexes)
+				{
+					Decrement(index);
+					done++;
+				}
+			}
+			catch
+			{
+				for (int i = done - 1; i >= 0; i--) Increment(indexes[i]);
+				throw;
 			}
 		}
 
