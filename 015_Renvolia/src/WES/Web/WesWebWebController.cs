@@ -99,10 +99,10 @@ namespace Renvolia.WES.Web
 			data["CostSettings"] = Models.CostSettingsViewModel.Default(this.Watchdoc);
 			data["PriceSettings"] = Models.PriceSettingsViewModel.Default(this.Watchdoc);
 			// This defaults to false when the key is missing from the configuration.
-			data["OverridePrecision"] = this.Instance.ConfigNode.GetBoolean("pod/override-precision", false); // See #317399
+			data["OverridePrecision"] = this.Instance.ConfigNode.GetBoolean("pod/override-precision", false);
 			data["QueueId"] = this.QueueId;
 
-			// #352140 : OEM
+			// OEM
 			// Pour avoir en paramètres d'URL qui permettent de déterminer si on est sous OEM
 			// Et déterminer la classe css spécfique à charger dans l'Index
 			this.ViewData["IsOem"] = Oem.IsOem;
@@ -247,18 +247,18 @@ namespace Renvolia.WES.Web
 			// stays on the list instead of asking for a code again.
 			bool referrerContainsUserLogin = this.Request.UrlReferrer == String.Empty || this.Request.UrlReferrer.Contains("LoginUser");
 			// (CGT - 2015/06/22) - Le RedirectToJobs() marque l'url de redirection avec un argument crypto aléatoire,
-			// donc c'est un refresh => on renvoie pas sur la page de saisie du code (#71012)
+			// donc c'est un refresh => on renvoie pas sur la page de saisie du code
 			bool doNotGotoBillingCode =
 				this.Request.UrlReferrer != null &&
-				(this.Request.UrlReferrer.Contains("RedirectToJobs") // #48346
-				 || this.Request.UrlReferrer.Contains("RedirectToJobDetails")); //#59385
+				(this.Request.UrlReferrer.Contains("RedirectToJobs")
+				 || this.Request.UrlReferrer.Contains("RedirectToJobDetails"));
 			//Si l'utilisateur n'a pas de code de saisi pour le moment
 			if (this.WesSession.BillingCodesEnabled && string.IsNullOrEmpty(this.UserToken.Code) && (this.WesSession.CodeMandatory || referrerContainsUserLogin) && !doNotGotoBillingCode)
 			{
 				// The redirect happens only when codes are enabled, the token has no code, and
 				// either the code is mandatory or the user comes from login. Rnd gives each
 				// redirect URL a different value. This path returns without dumping the response.
-				DspResult dsp = RedirectToAction("BillingCodes", new { Id = QueueId, Rnd = new Random().Next() }); //#39592
+				DspResult dsp = RedirectToAction("BillingCodes", new { Id = QueueId, Rnd = new Random().Next() });
 				return dsp;
 			}
 
@@ -337,7 +337,7 @@ namespace Renvolia.WES.Web
 					ToDuplexPrice = getEditedPrice(j, this.UserToken, this.Queue, null, true, 1),
 					ToSimplexPrice = getEditedPrice(j, this.UserToken, this.Queue, null, false, 1),
 
-					// (#349154) en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
+					// en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
 					Delay = j.GetDelay(this.Queue),
 				}; } catch (Exception) when (j.IsDeleted) { return null; } }).Where(j => j != null).ToList(),
 				DisplayQuota = displayQuota,
@@ -446,7 +446,7 @@ namespace Renvolia.WES.Web
 					IsDuplex = job.GetIsDuplex(this.Queue),
 					StationName = job.StationName,
 					StationDns = job.StationDNS,
-					Delay = job.GetDelay(this.Queue), // (#349154) en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
+					Delay = job.GetDelay(this.Queue), // en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
 					Features = job.ComputeJobFeatures(this.WesSession.Queue),
 					SpoolTransformationTicket = job.SpoolTransformationTicket,
 					IsDisabled = !this.WesSession.CanPrintJob(job, out string? disabledMsgKey), // d'office en single mode ?
@@ -480,7 +480,7 @@ namespace Renvolia.WES.Web
 			catch (InvalidOperationException)
 			{
 				// Cette exception peut être levée dans le cas où l'utilisateur n'a pas pu choisir son compte lors de sa démarche de login
-				// Cela ne devrait pas arriver mais avec le flow actuel, il est possible de le faire (#248761)
+				// Cela ne devrait pas arriver mais avec le flow actuel, il est possible de le faire
 				return RedirectToJobs();
 			}
 
@@ -543,7 +543,7 @@ namespace Renvolia.WES.Web
 				Cost = (decimal)this.Queue.ComputeRealCost(job), // prix du cout matériel
 				IsColor = job.GetIsColor(this.Queue),
 				IsDuplex = job.GetIsDuplex(this.Queue),
-				Delay = job.GetDelay(this.Queue), // (#349154) en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
+				Delay = job.GetDelay(this.Queue), // en display mode PRICE et délai activé, la durée affichée correspond à un multiple de durée incrémentée (durée du timeout1 ou 2, multiplié par le numéro du run)
 				Price = (decimal)job.Cost(this.UserToken, this.Queue), // en display mode Price, le prix réel utilisateur est affiché à la place du cout matériel
 				Features = job.ComputeJobFeatures(this.WesSession.Queue),
 				SpoolTransformationTicket = job.SpoolTransformationTicket ?? new JobFinishingOptions(),

@@ -91,7 +91,7 @@ namespace Renvolia.Watchdoc.Configuration
 
 	}
 
-	/// <summary>Represents an Authentication Profile (issue #3022)</summary>
+	/// <summary>Represents an Authentication Profile</summary>
 	[System.Diagnostics.DebuggerDisplay("Id={Id}, TemplateId={TemplateId}, Name={Name}, Version={ItemVersion}")]
 	public class AclProfileBuilder : IReplicableConfigurationBuilder
 	{

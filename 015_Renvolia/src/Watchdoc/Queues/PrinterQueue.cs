@@ -606,7 +606,7 @@ namespace Renvolia.Watchdoc.Queues
 				//						=> If your queue name is too long, it will cause a crash while loading your queue
 				//						=> Warn the user and shorten the name
 				if (sQueueName.StartsWith(@"\\", StringComparison.Ordinal))
-				{ // removing and fix for when bug #61489 occured : auto-add "\\" at the beginning of the queue name
+				{ // removing an auto-added "\\" at the beginning of the queue name
 					int idxBackSlash = sQueueName.IndexOf('\\', 2);
 					// Strips a leading "\\server\" prefix only when at least six characters would
 					// remain. For example, "\\SRV\LongQueueName1" (20 chars, backslash at index 5)

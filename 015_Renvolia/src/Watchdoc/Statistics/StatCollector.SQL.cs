@@ -107,7 +107,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (this.DatabaseVersion >= StatDbVersion.v1_42_docNewStats) // 14 avril 2011 - version 1.42
 			{
 				// Zero or negative copies leave the stored docNUMCOPIES unchanged.
-				if (job.Copies > 0) sql.AddSetValue(StatCollector.Fields.docNUMCOPIES, job.Copies); // VMISSUE 1343 - Nb exemplaires du document en sortie
+				if (job.Copies > 0) sql.AddSetValue(StatCollector.Fields.docNUMCOPIES, job.Copies); // Nb exemplaires du document en sortie
 				sql.AddSetValue(StatCollector.Fields.docSPLFMT, job.SpoolFormat, 20);
 				sql.AddSetValue(StatCollector.Fields.docSPLRPAGES, job.SpoolerPages);
 				sql.AddSetValue(StatCollector.Fields.docSPLRCOPIES, job.SpoolerCopies);
@@ -234,7 +234,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (this.DatabaseVersion >= StatDbVersion.v1_42_docNewStats) // 14 avril 2011 - version 1.42
 			{
 				// Non-positive copies leave docNUMCOPIES untouched and only log a warning.
-				if (log.Copies > 0) sql.AddSetValue(StatCollector.Fields.docNUMCOPIES, log.Copies); // VMISSUE 1343 - Nb exemplaires du document en sortie
+				if (log.Copies > 0) sql.AddSetValue(StatCollector.Fields.docNUMCOPIES, log.Copies); // Nb exemplaires du document en sortie
 				else if (Sioux.IsWarning) Sioux.Warning(String.Format("LogEntry[{0}, {1}, {2}] have a numcopies equal to {3}, which will raise dividebyzero exceptions if we update the record ... Investigate the wes accounting", log.JobId, log.Queue, log.UID, log.Copies));
 				sql.AddSetValue(StatCollector.Fields.docSPLFMT, log.SpoolFormat, 20);
 				sql.AddSetValue(StatCollector.Fields.docSPLRPAGES, log.SpoolerPages);
@@ -409,7 +409,6 @@ namespace Renvolia.Watchdoc.Statistics
 				// The end bound is inclusive and passed through Time2359.
 				sql.AddWhereLE(StatCollector.Fields.docDATEOPERATION, date_to.Time2359());
 			}
-			//Ticket 3060826 Doc ne se synchronise pas correctement
 			// il manquait la date de fin pour la purge des documents 
 			if (Sioux.IsDebug && IsDebugStats) Sioux.Debug(String.Format("StatCollector.DocumentClearByDate({0}, {1}, {2}, {3}) : {4}", filter_queue, filter_queuegroup, date_from.ToDateTimeString(), date_to.ToDateTimeString(), sql));
 			ExecuteNonQuery(sql);
@@ -604,7 +603,7 @@ namespace Renvolia.Watchdoc.Statistics
 			sql.AddValue((int)code);
 			// On schemas from v1.42, a missing StatId (0 or less) is stored as NULL. Older schemas
 			// store the raw value.
-			if (job.StatId <= 0 && this.DatabaseVersion >= StatDbVersion.v1_42_docNewStats) sql.AddNULL(); // VMISSUE1349
+			if (job.StatId <= 0 && this.DatabaseVersion >= StatDbVersion.v1_42_docNewStats) sql.AddNULL();
 			else sql.AddValue(job.StatId);
 			// One timestamp feeds incDATE and the split date columns.
 			DateTime current = DateTime.Now;

@@ -146,7 +146,7 @@ namespace Renvolia.Watchdoc.Telemetry.Models
 				if (this.IsWmps)
 					return this._IsInError;
 
-				// #11462 - Not enabled is an error
+				// Not enabled is an error
 				if (!this.IsEnabled)
 					return true;
 

@@ -590,7 +590,7 @@ namespace Renvolia.WES.Ricoh.Sop
 						if (!validTimeFlag)
 						{
 							// ne pas prendre la date durant laquelle les impressions ont eu lieu en cas de déconnexion du réseau
-							// kitt: #24083 - joblog avec dates totalement incohérentes
+							// joblog avec dates totalement incohérentes
 							dest.Date = new DateTime(0);
 						}
 						continue;

@@ -251,7 +251,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 				// instead, then the short form, then the OEM value itself.
 				if (hasEvveTroAsHardwareDevice
 					&& oem != systemDescr)
-				{ // EvveTro hardware device. We need a valid OEM (cf Ticket #3291)
+				{ // EvveTro hardware device. We need a valid OEM
 					if (!string.IsNullOrEmpty(ieee1284Manufacturer))
 					{
 						vendor = ieee1284Manufacturer;
@@ -503,7 +503,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 		/// <param name="charSet">IANA CharacterSet of the pdu to decode value</param>
 		/// <returns>SnmpEncoding corresponding to <paramref name="charSet"/></returns>
 		/// <remarks>See https://www.iana.org/assignments/character-sets/character-sets.xhtml</remarks>
-		/// <remarks>Conversion from art to alt, cf. Ticket #3275</remarks>
+		/// <remarks>Conversion from art to alt</remarks>
 		public static ISnmpEncoding ComputeEncoding(int charSet)
 		{
 			// charSet : IANA character set
@@ -545,8 +545,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 		/// <param name="encoding">basic encoding (without any specific logic)</param>
 		/// <param name="isEuropeanLanguage">is a European language</param>
 		/// <returns>encoding to use</returns>
-		/// <remarks>See ticket 3284</remarks>
-		/// <remarks>Conversion from art to alt, cf. Ticket #3274</remarks>
+		/// <remarks>Conversion from art to alt</remarks>
 		public static ISnmpEncoding GetEncodingForOem(string oem, ISnmpEncoding encoding, bool isEuropeanLanguage)
 		{
 			Contract.NotNull(oem, nameof(oem));
@@ -564,7 +563,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			return encoding;
 		}
 
-		/// <summary>Returns TRUE if the language is an European language: Ticket 3273</summary>
+		/// <summary>Returns TRUE if the language is an European language</summary>
 		public static bool IsEuropeanLanguage(LocaleLanguage lang)
 		{
 			return lang is LocaleLanguage.EN or LocaleLanguage.FR or LocaleLanguage.DE or LocaleLanguage.IT 
@@ -572,7 +571,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 				or LocaleLanguage.SE or LocaleLanguage.FI or LocaleLanguage.PT;
 		}
 
-		/// <summary>Returns TRUE if the slice contains accents: Ticket 3273</summary>
+		/// <summary>Returns TRUE if the slice contains accents</summary>
 		/// <remarks>An accent is not only a multibyte char, so we need to use the encoding</remarks>
 		public static bool ContainsEuropeanAccent(Slice data)
 		{
