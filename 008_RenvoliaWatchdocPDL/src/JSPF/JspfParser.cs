@@ -96,8 +96,8 @@ namespace Renvolia.Watchdoc.PDL.JSPF
 			bool success;
 			try
 			{
-				var foo = CrystalJson.ParseObjectFrom(stream, null, true);
-				var version = foo.Get<string>(nameof(JspfSpoolModel.Version), required: true);
+				var spool = CrystalJson.ParseObjectFrom(stream, null, true);
+				var version = spool.Get<string>(nameof(JspfSpoolModel.Version), required: true);
 				// This is the same version rule as LoadFrom. A newer file is rejected rather than
 				// half-read.
 				if (version != @"1.0")
@@ -105,7 +105,7 @@ namespace Renvolia.Watchdoc.PDL.JSPF
 					throw new FormatException($"Unsupported version '{version}' in JSON spool file");
 				}
 
-				var model = foo.Get<JspfDocumentModel>(nameof(JspfSpoolModel.Document), required: true);
+				var model = spool.Get<JspfDocumentModel>(nameof(JspfSpoolModel.Document), required: true);
 
 				if (!String.IsNullOrEmpty(model.Title))
 				{

@@ -117,9 +117,9 @@ namespace Renvolia.Web.Hosting
 				{
 					// A null Error serializes as a JSON null. Otherwise only the type name and
 					// message are exposed, never the stack trace.
-					var foo = this.Error == null ? null : new { error = new { cls = this.Error.GetType().Name, msg = this.Error.Message } };
+					var payload = this.Error == null ? null : new { error = new { cls = this.Error.GetType().Name, msg = this.Error.Message } };
 					response.SetContentTypeAndEncoding("application/json", Encoding.UTF8);
-					return response.SendTextAsync(CrystalJson.Serialize(foo));
+					return response.SendTextAsync(CrystalJson.Serialize(payload));
 				}
 
 				case ErrorFormat.Script:

@@ -529,8 +529,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			{
 				ct.ThrowIfCancellationRequested();
 			}
-			var xxx = await task;
-			return xxx;
+			return await task;
 		}
 
 		private async Task<ImmutableDictionary<string, DetectedValue>> Run(List<ExpertSystemGraphElement> graph, MonitoringTask[] tasks)
