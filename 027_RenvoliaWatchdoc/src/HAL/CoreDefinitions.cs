@@ -293,7 +293,7 @@ namespace Renvolia.Watchdoc.HAL
 		Dynamic = 30,
 		/// <summary>Used by MapQuery</summary>
 		EXTERNAL_PROXY_QUEUE = 31,
-		/// <summary>Used by CrystalAWD.4</summary>
+		/// <summary>Used by CrystalAWD.WizardLicense</summary>
 		Embedded = 32,
 		/// <summary>Used by WatchdocContext.5</summary>
 		ExternalCloud = 33,
@@ -319,7 +319,7 @@ namespace Renvolia.Watchdoc.HAL
 		LOCAL = 43,
 		/// <summary>Used by CrystalQueue.6</summary>
 		LocalQueue = 44,
-		/// <summary>Used by CrystalAWD.4</summary>
+		/// <summary>Used by CrystalAWD.WizardLicense</summary>
 		MonoUser = 45,
 		/// <summary>Used by WatchdocContext.6</summary>
 		NetPodTerminal = 46,

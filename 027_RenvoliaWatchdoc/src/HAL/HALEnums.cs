@@ -166,7 +166,7 @@ namespace Renvolia.Watchdoc.HAL
 		FreeType,
 		/// <summary>Used by XoaSamsungAuthController</summary>
 		Info_Notice,
-		/// <summary>Used by CrystalAWD.6</summary>
+		/// <summary>Used by CrystalAWD.SessionPictures</summary>
 		InternalError,
 		/// <summary>Used by OkiSxp2AccountingManager</summary>
 		Job,
