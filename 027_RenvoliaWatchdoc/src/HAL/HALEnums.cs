@@ -59,9 +59,9 @@ namespace Renvolia.Watchdoc.HAL
 		AlreadyCopied = 25,
 		/// <summary>Used by PrinterQueueExternal</summary>
 		AnnulingIncomplete = 26,
-		/// <summary>Used by StatCollector.13</summary>
+		/// <summary>Used by StatCollector.DocumentEntries</summary>
 		AuthenticationRequired = 27,
-		/// <summary>Used by Job, StatCollector.13</summary>
+		/// <summary>Used by Job, StatCollector.DocumentEntries</summary>
 		Blocked = 28,
 		/// <summary>Used by Job</summary>
 		BlockedVirtual = 29,
@@ -81,9 +81,9 @@ namespace Renvolia.Watchdoc.HAL
 		JOBFINISHED = 36,
 		/// <summary>Used by StatCollector.SQL</summary>
 		Manage = 37,
-		/// <summary>Used by StatCollector.13</summary>
+		/// <summary>Used by StatCollector.DocumentEntries</summary>
 		NotEnoughMoney = 38,
-		/// <summary>Used by StatCollector.13</summary>
+		/// <summary>Used by StatCollector.DocumentEntries</summary>
 		Ok = 39,
 		/// <summary>Used by Job</summary>
 		PageCut = 40,
@@ -97,7 +97,7 @@ namespace Renvolia.Watchdoc.HAL
 		Processed = 44,
 		/// <summary>Used by CanonSessionHandler</summary>
 		ReceivedFrom = 45,
-		/// <summary>Used by StatCollector.13</summary>
+		/// <summary>Used by StatCollector.DocumentEntries</summary>
 		Refused = 46,
 		/// <summary>Used by BrotherHelper</summary>
 		Routed = 47,
