@@ -190,7 +190,7 @@ namespace Renvolia.Watchdoc.HAL
 		Printing = 22,
 		/// <summary>Used by Job</summary>
 		Processed = 23,
-		/// <summary>Used by WatchdocContext.11</summary>
+		/// <summary>Used by WatchdocContext.AutoConfig</summary>
 		Received = 24,
 		/// <summary>Used by JobPool</summary>
 		Removed = 25,
@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.HAL
 		/// <summary>Child queue of a universal queue</summary>
 		UniversalChildren = 13,
 
-		/// <summary>Used by WatchdocContext.8</summary>
+		/// <summary>Used by WatchdocContext.StartStop</summary>
 		Anonymous = 14,
 		/// <summary>Used by JobQueue</summary>
 		Auto = 15,
@@ -271,7 +271,7 @@ namespace Renvolia.Watchdoc.HAL
 		CLIENT = 19,
 		/// <summary>Used by WesJavaDevice</summary>
 		Cluster = 20,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		Copier = 21,
 		/// <summary>Used by CrystalQueue</summary>
 		Cups = 22,
@@ -281,7 +281,7 @@ namespace Renvolia.Watchdoc.HAL
 		Device = 24,
 		/// <summary>Used by DeclareQueueInWatchdocService</summary>
 		DirectToSpooler = 25,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		Distributor = 26,
 		/// <summary>Used by VirtualQueue</summary>
 		DocuShare = 27,
@@ -295,11 +295,11 @@ namespace Renvolia.Watchdoc.HAL
 		EXTERNAL_PROXY_QUEUE = 31,
 		/// <summary>Used by CrystalAWD.4</summary>
 		Embedded = 32,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		ExternalCloud = 33,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Fil = 34,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Fir = 35,
 		/// <summary>Used by CrystalQueue</summary>
 		Global = 36,
@@ -309,7 +309,7 @@ namespace Renvolia.Watchdoc.HAL
 		HostSpooler = 38,
 		/// <summary>Used by PrinterQueue.2</summary>
 		Inherited = 39,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Janus = 40,
 		/// <summary>Used by RestApi10Controller</summary>
 		Job = 41,
@@ -321,9 +321,9 @@ namespace Renvolia.Watchdoc.HAL
 		LocalQueue = 44,
 		/// <summary>Used by CrystalAWD.4</summary>
 		MonoUser = 45,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		NetPodTerminal = 46,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		NetworkedMfp = 47,
 		/// <summary>Used by PrinterQueueGroup</summary>
 		PRINTER = 48,
@@ -331,7 +331,7 @@ namespace Renvolia.Watchdoc.HAL
 		PassthroughOut = 49,
 		/// <summary>Used by CrystalAWD, ExternalQueue, Job</summary>
 		Physical = 50,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		Printer = 51,
 		/// <summary>Used by CrystalQueue</summary>
 		Provide = 52,
@@ -347,7 +347,7 @@ namespace Renvolia.Watchdoc.HAL
 		Spool = 57,
 		/// <summary>Used by CrystalAWD, PrinterQueue.3</summary>
 		Spooler = 58,
-		/// <summary>Used by WatchdocContext.5</summary>
+		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Template = 59,
 		/// <summary>Used by ProxyQueueManager</summary>
 		UNDEFINED = 60,
@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.HAL
 		Win32 = 67,
 		/// <summary>Used by CrystalQueue.7</summary>
 		WindowsRemoteSpooler = 68,
-		/// <summary>Used by WatchdocContext.8</summary>
+		/// <summary>Used by WatchdocContext.StartStop</summary>
 		WorkerQueue = 69,
 		/// <summary>Used by PrintApiController10</summary>
 		cloudp___ = 70,
@@ -2353,7 +2353,7 @@ namespace Renvolia.Watchdoc.HAL
 		/// <summary>A Watchdoc server can act as a proxy, relaying print and management requests to a background queue</summary>
 		ProxyQueue = 25,
 
-		/// <summary>Used by WatchdocContext.13</summary>
+		/// <summary>Used by WatchdocContext.WebServers</summary>
 		BASIC = 26,
 		/// <summary>Used by WesHelper</summary>
 		Brother = 27,

@@ -22,13 +22,13 @@ namespace Renvolia.WES
 		Session = 5,
 		Disconnected = 6,
 		Crashed = 7,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		CardReaderError = 8,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		DeviceBadAuthentication = 9,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		DeviceCoreError = 10,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		NetworkError = 11,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		NoUser = 12,
@@ -36,7 +36,7 @@ namespace Renvolia.WES
 		NotLoaded = 13,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		UserConnected = 14,
-		/// <summary>Used by WatchdocContext.6</summary>
+		/// <summary>Used by WatchdocContext.QueueLookups</summary>
 		WzdWebError = 15,
 	}
 }
