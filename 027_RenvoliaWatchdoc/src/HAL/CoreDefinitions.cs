@@ -505,7 +505,7 @@ namespace Renvolia.Watchdoc.HAL
 		AgedJob,
 		/// <summary>Used by KmOpenApiPullPrint</summary>
 		Cancelled,
-		/// <summary>Used by RestApi21Controller.2</summary>
+		/// <summary>Used by RestApi21Controller.Jobs</summary>
 		CancelledFromPeer,
 		/// <summary>Used by Job</summary>
 		Empty,
