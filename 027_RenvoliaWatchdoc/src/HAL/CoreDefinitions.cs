@@ -172,7 +172,7 @@ namespace Renvolia.Watchdoc.HAL
 		Analyzed = 13,
 		/// <summary>Used by Job</summary>
 		Analyzing = 14,
-		/// <summary>Used by PrintApiController10.7</summary>
+		/// <summary>Used by PrintApiController10.HelloJobList</summary>
 		AuthorizationRequired = 15,
 		/// <summary>Used by ExternalJob</summary>
 		Deleted = 16,
@@ -184,9 +184,9 @@ namespace Renvolia.Watchdoc.HAL
 		Loaded = 19,
 		/// <summary>Used by Job</summary>
 		OldVersion = 20,
-		/// <summary>Used by PrintApiController10.7</summary>
+		/// <summary>Used by PrintApiController10.HelloJobList</summary>
 		PendingServer = 21,
-		/// <summary>Used by ExternalJob, Job, PrintApiController10.7</summary>
+		/// <summary>Used by ExternalJob, Job, PrintApiController10.HelloJobList</summary>
 		Printing = 22,
 		/// <summary>Used by Job</summary>
 		Processed = 23,
