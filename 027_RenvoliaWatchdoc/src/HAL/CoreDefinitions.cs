@@ -305,9 +305,9 @@ namespace Renvolia.Watchdoc.HAL
 		Global = 36,
 		/// <summary>Used by CrystalQueue.6</summary>
 		GroupOutQueue = 37,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		HostSpooler = 38,
-		/// <summary>Used by PrinterQueue.2</summary>
+		/// <summary>Used by PrinterQueue.Identity</summary>
 		Inherited = 39,
 		/// <summary>Used by WatchdocContext.5</summary>
 		Janus = 40,
@@ -315,7 +315,7 @@ namespace Renvolia.Watchdoc.HAL
 		Job = 41,
 		/// <summary>Used by ProxyQueue</summary>
 		Jobs = 42,
-		/// <summary>Used by PrinterQueue.6</summary>
+		/// <summary>Used by PrinterQueue.Settings</summary>
 		LOCAL = 43,
 		/// <summary>Used by CrystalQueue.6</summary>
 		LocalQueue = 44,
@@ -345,7 +345,7 @@ namespace Renvolia.Watchdoc.HAL
 		SelfHostedTerminal = 56,
 		/// <summary>Used by WesJavaInstance</summary>
 		Spool = 57,
-		/// <summary>Used by CrystalAWD, PrinterQueue.3</summary>
+		/// <summary>Used by CrystalAWD, PrinterQueue.Capabilities</summary>
 		Spooler = 58,
 		/// <summary>Used by WatchdocContext.5</summary>
 		Template = 59,
@@ -355,9 +355,9 @@ namespace Renvolia.Watchdoc.HAL
 		UniversalPrint = 61,
 		/// <summary>Used by ProxyQueue</summary>
 		Unknown = 62,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		VPrintToSpool = 63,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		VPrinter = 64,
 		/// <summary>Used by Job</summary>
 		VirtualSpool = 65,
@@ -436,7 +436,7 @@ namespace Renvolia.Watchdoc.HAL
 		Reinstall = 10,
 		/// <summary>Used by UniversalQueue</summary>
 		Removed = 11,
-		/// <summary>Used by PrinterQueue.7</summary>
+		/// <summary>Used by PrinterQueue.Monitoring</summary>
 		Unspecified = 12,
 		/// <summary>Used by PrinterQueue</summary>
 		Updated = 13,

@@ -150,13 +150,13 @@ namespace Renvolia.Watchdoc.HAL
 		PaymentProblem,
 		PrinterUnreachable,
 		PaperJam,
-		/// <summary>Used by OkiSxp2AccountingManager, PhysicalQueue, PrinterQueue.4</summary>
+		/// <summary>Used by OkiSxp2AccountingManager, PhysicalQueue, PrinterQueue.Notifications</summary>
 		Accounting,
 		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
 		Document,
 		/// <summary>Used by PodClient</summary>
 		DocumentLost,
-		/// <summary>Used by PrinterQueue.4</summary>
+		/// <summary>Used by PrinterQueue.Notifications</summary>
 		DoorOpenned,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		Driver,
@@ -174,9 +174,9 @@ namespace Renvolia.Watchdoc.HAL
 		JobCreationPrintError,
 		/// <summary>Used by Job</summary>
 		JobPrintError,
-		/// <summary>Used by PrinterQueue.5</summary>
+		/// <summary>Used by PrinterQueue.Accounting</summary>
 		NoPmvFound,
-		/// <summary>Used by PrinterQueue.4</summary>
+		/// <summary>Used by PrinterQueue.Notifications</summary>
 		PaperOut,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		Print,
@@ -200,11 +200,11 @@ namespace Renvolia.Watchdoc.HAL
 		System,
 		/// <summary>Used by PodClient</summary>
 		Timeout,
-		/// <summary>Used by PrinterQueue.4</summary>
+		/// <summary>Used by PrinterQueue.Notifications</summary>
 		TonerOut,
 		/// <summary>Used by JobQueue</summary>
 		Transformation,
-		/// <summary>Used by PrinterQueue.4</summary>
+		/// <summary>Used by PrinterQueue.Notifications</summary>
 		Undefined,
 	}
 
@@ -252,11 +252,11 @@ namespace Renvolia.Watchdoc.HAL
 		Disabled = 21,
 		/// <summary>Used by CustomSplrPrinter</summary>
 		ErrorInAcquiring = 22,
-		/// <summary>Used by PrinterQueue.6</summary>
+		/// <summary>Used by PrinterQueue.Settings</summary>
 		Fatal = 23,
 		/// <summary>Used by JobQueue</summary>
 		Initialising = 24,
-		/// <summary>Used by PrinterQueue.2</summary>
+		/// <summary>Used by PrinterQueue.Identity</summary>
 		Locked = 25,
 		/// <summary>Used by PhysicalQueue, VirtualQueue</summary>
 		Stopped = 26,
@@ -268,9 +268,9 @@ namespace Renvolia.Watchdoc.HAL
 		Transmitting = 29,
 		/// <summary>Used by CrystalAWD, VirtualQueue</summary>
 		Unavailable = 30,
-		/// <summary>Used by PrinterQueue.6</summary>
+		/// <summary>Used by PrinterQueue.Settings</summary>
 		WaitingForWakeup = 31,
-		/// <summary>Used by PrinterQueue.6, SnmpStatusController</summary>
+		/// <summary>Used by PrinterQueue.Settings, SnmpStatusController</summary>
 		Warning = 32,
 	}
 

@@ -29,9 +29,9 @@ namespace Renvolia.Watchdoc.Printing.TelemetryModel.Wmps
         Auto,
         /// <summary>Site of the intranet, never listed to the print clients</summary>
         Intranet,
-        /// <summary>Used by PrinterQueue.2</summary>
+        /// <summary>Used by PrinterQueue.Identity</summary>
         Company,
-        /// <summary>Used by PrinterQueue.7</summary>
+        /// <summary>Used by PrinterQueue.Monitoring</summary>
         POD,
     }
 }
