@@ -303,7 +303,7 @@ namespace Renvolia.Watchdoc.HAL
 		Fir = 35,
 		/// <summary>Used by CrystalQueue</summary>
 		Global = 36,
-		/// <summary>Used by CrystalQueue.6</summary>
+		/// <summary>Used by CrystalQueue.Info</summary>
 		GroupOutQueue = 37,
 		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		HostSpooler = 38,
@@ -317,7 +317,7 @@ namespace Renvolia.Watchdoc.HAL
 		Jobs = 42,
 		/// <summary>Used by PrinterQueue.Settings</summary>
 		LOCAL = 43,
-		/// <summary>Used by CrystalQueue.6</summary>
+		/// <summary>Used by CrystalQueue.Info</summary>
 		LocalQueue = 44,
 		/// <summary>Used by CrystalAWD.4</summary>
 		MonoUser = 45,
@@ -351,7 +351,7 @@ namespace Renvolia.Watchdoc.HAL
 		Template = 59,
 		/// <summary>Used by ProxyQueueManager</summary>
 		UNDEFINED = 60,
-		/// <summary>Used by CrystalQueue.2</summary>
+		/// <summary>Used by CrystalQueue.Updates</summary>
 		UniversalPrint = 61,
 		/// <summary>Used by ProxyQueue</summary>
 		Unknown = 62,
@@ -365,7 +365,7 @@ namespace Renvolia.Watchdoc.HAL
 		WatchdocGateway = 66,
 		/// <summary>Used by CrystalQueue</summary>
 		Win32 = 67,
-		/// <summary>Used by CrystalQueue.7</summary>
+		/// <summary>Used by CrystalQueue.Security</summary>
 		WindowsRemoteSpooler = 68,
 		/// <summary>Used by WatchdocContext.8</summary>
 		WorkerQueue = 69,
@@ -432,7 +432,7 @@ namespace Renvolia.Watchdoc.HAL
 		MachineOff = 8,
 		/// <summary>Used by MaintenanceService</summary>
 		Other = 9,
-		/// <summary>Used by CrystalQueue.5</summary>
+		/// <summary>Used by CrystalQueue.ExportFim</summary>
 		Reinstall = 10,
 		/// <summary>Used by UniversalQueue</summary>
 		Removed = 11,

@@ -32,7 +32,7 @@ namespace Renvolia.WES
 		NetworkError = 11,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		NoUser = 12,
-		/// <summary>Used by CrystalQueue.6</summary>
+		/// <summary>Used by CrystalQueue.Info</summary>
 		NotLoaded = 13,
 		/// <summary>Used by WesDeviceSessionHandler</summary>
 		UserConnected = 14,
