@@ -172,7 +172,7 @@ namespace Renvolia.Watchdoc.HAL
 		Analyzed = 13,
 		/// <summary>Used by Job</summary>
 		Analyzing = 14,
-		/// <summary>Used by PrintApiController10.7</summary>
+		/// <summary>Used by PrintApiController10.HelloJobList</summary>
 		AuthorizationRequired = 15,
 		/// <summary>Used by ExternalJob</summary>
 		Deleted = 16,
@@ -184,9 +184,9 @@ namespace Renvolia.Watchdoc.HAL
 		Loaded = 19,
 		/// <summary>Used by Job</summary>
 		OldVersion = 20,
-		/// <summary>Used by PrintApiController10.7</summary>
+		/// <summary>Used by PrintApiController10.HelloJobList</summary>
 		PendingServer = 21,
-		/// <summary>Used by ExternalJob, Job, PrintApiController10.7</summary>
+		/// <summary>Used by ExternalJob, Job, PrintApiController10.HelloJobList</summary>
 		Printing = 22,
 		/// <summary>Used by Job</summary>
 		Processed = 23,
@@ -303,11 +303,11 @@ namespace Renvolia.Watchdoc.HAL
 		Fir = 35,
 		/// <summary>Used by CrystalQueue</summary>
 		Global = 36,
-		/// <summary>Used by CrystalQueue.6</summary>
+		/// <summary>Used by CrystalQueue.Info</summary>
 		GroupOutQueue = 37,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		HostSpooler = 38,
-		/// <summary>Used by PrinterQueue.2</summary>
+		/// <summary>Used by PrinterQueue.Identity</summary>
 		Inherited = 39,
 		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Janus = 40,
@@ -315,9 +315,9 @@ namespace Renvolia.Watchdoc.HAL
 		Job = 41,
 		/// <summary>Used by ProxyQueue</summary>
 		Jobs = 42,
-		/// <summary>Used by PrinterQueue.6</summary>
+		/// <summary>Used by PrinterQueue.Settings</summary>
 		LOCAL = 43,
-		/// <summary>Used by CrystalQueue.6</summary>
+		/// <summary>Used by CrystalQueue.Info</summary>
 		LocalQueue = 44,
 		/// <summary>Used by CrystalAWD.WizardLicense</summary>
 		MonoUser = 45,
@@ -345,19 +345,19 @@ namespace Renvolia.Watchdoc.HAL
 		SelfHostedTerminal = 56,
 		/// <summary>Used by WesJavaInstance</summary>
 		Spool = 57,
-		/// <summary>Used by CrystalAWD, PrinterQueue.3</summary>
+		/// <summary>Used by CrystalAWD, PrinterQueue.Capabilities</summary>
 		Spooler = 58,
 		/// <summary>Used by WatchdocContext.LoadQueues</summary>
 		Template = 59,
 		/// <summary>Used by ProxyQueueManager</summary>
 		UNDEFINED = 60,
-		/// <summary>Used by CrystalQueue.2</summary>
+		/// <summary>Used by CrystalQueue.Updates</summary>
 		UniversalPrint = 61,
 		/// <summary>Used by ProxyQueue</summary>
 		Unknown = 62,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		VPrintToSpool = 63,
-		/// <summary>Used by PrinterQueue.3</summary>
+		/// <summary>Used by PrinterQueue.Capabilities</summary>
 		VPrinter = 64,
 		/// <summary>Used by Job</summary>
 		VirtualSpool = 65,
@@ -365,7 +365,7 @@ namespace Renvolia.Watchdoc.HAL
 		WatchdocGateway = 66,
 		/// <summary>Used by CrystalQueue</summary>
 		Win32 = 67,
-		/// <summary>Used by CrystalQueue.7</summary>
+		/// <summary>Used by CrystalQueue.Security</summary>
 		WindowsRemoteSpooler = 68,
 		/// <summary>Used by WatchdocContext.StartStop</summary>
 		WorkerQueue = 69,
@@ -432,11 +432,11 @@ namespace Renvolia.Watchdoc.HAL
 		MachineOff = 8,
 		/// <summary>Used by MaintenanceService</summary>
 		Other = 9,
-		/// <summary>Used by CrystalQueue.5</summary>
+		/// <summary>Used by CrystalQueue.ExportFim</summary>
 		Reinstall = 10,
 		/// <summary>Used by UniversalQueue</summary>
 		Removed = 11,
-		/// <summary>Used by PrinterQueue.7</summary>
+		/// <summary>Used by PrinterQueue.Monitoring</summary>
 		Unspecified = 12,
 		/// <summary>Used by PrinterQueue</summary>
 		Updated = 13,
@@ -505,7 +505,7 @@ namespace Renvolia.Watchdoc.HAL
 		AgedJob,
 		/// <summary>Used by KmOpenApiPullPrint</summary>
 		Cancelled,
-		/// <summary>Used by RestApi21Controller.2</summary>
+		/// <summary>Used by RestApi21Controller.Jobs</summary>
 		CancelledFromPeer,
 		/// <summary>Used by Job</summary>
 		Empty,
