@@ -73,7 +73,7 @@ namespace Renvolia.Watchdoc.HAL
 		Exported = 32,
 		/// <summary>Used by KmOpenApiAuthentication</summary>
 		FAXTX = 33,
-		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
+		/// <summary>Used by OpenPlatformAccountingLogParser.ParseEntry</summary>
 		Filed = 34,
 		/// <summary>Used by StatCollector.SQL, XeroxJbaHelper</summary>
 		Finished = 35,
@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.HAL
 		PaperJam,
 		/// <summary>Used by OkiSxp2AccountingManager, PhysicalQueue, PrinterQueue.4</summary>
 		Accounting,
-		/// <summary>Used by OpenPlatformAccountingLogParser.3</summary>
+		/// <summary>Used by OpenPlatformAccountingLogParser.ParseEntry</summary>
 		Document,
 		/// <summary>Used by PodClient</summary>
 		DocumentLost,
