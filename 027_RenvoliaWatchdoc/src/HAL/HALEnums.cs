@@ -105,13 +105,13 @@ namespace Renvolia.Watchdoc.HAL
 		ScanCompleted = 48,
 		/// <summary>Used by SamsungSessionHandler</summary>
 		ScanMailed = 49,
-		/// <summary>Used by BrotherHelper, HPAccountingLogParser.3, SharpOsaSessionHandler, XeroxJbaHelper</summary>
+		/// <summary>Used by BrotherHelper, HPAccountingLogParser.AccountingData, SharpOsaSessionHandler, XeroxJbaHelper</summary>
 		Scanned = 50,
 		/// <summary>Used by JobQueue</summary>
 		SelfDeleted = 51,
 		/// <summary>Used by CanonSessionHandler</summary>
 		SendTo = 52,
-		/// <summary>Used by HPAccountingLogParser.3</summary>
+		/// <summary>Used by HPAccountingLogParser.AccountingData</summary>
 		SendToUrl = 53,
 		/// <summary>Used by EpsonHelloHelper</summary>
 		Sent = 54,
