@@ -31,7 +31,7 @@ namespace Renvolia.Web
 				if (!m_hasLookedForContentLength)
 				{
 					// attempt to compute the length now
-					m_contentLength = this.TryComputeLength(out long len) ? len : (long?) null;
+					m_contentLength = this.TryComputeLength(out long len) ? len : null;
 					m_hasLookedForContentLength = true;
 				}
 				return m_contentLength;

@@ -152,7 +152,7 @@ namespace Renvolia.Charting
 		{
 			// Count 1000 at width 300 gives 3.33, which rounds to stride 3. Count 450 rounds 1.5
 			// away from zero to 2. Below that ratio the same instance is returned, not a copy.
-			int pointsPerBarIndex = (int)Math.Round(((double)this.Count) / ((double)width), MidpointRounding.AwayFromZero);
+			int pointsPerBarIndex = (int)Math.Round(this.Count / ((double)width), MidpointRounding.AwayFromZero);
 			if (pointsPerBarIndex > 1)
 			{
 				return Interpolate(pointsPerBarIndex, mode);
@@ -182,7 +182,7 @@ namespace Renvolia.Charting
 			// Integer division drops a trailing partial group: 10 values with stride 3 give 3
 			// points, and the last value is ignored. Each result copies X, Label, Data and colors
 			// from the first point of its group.
-			var new_ys = new GraphValue[(int)(ys.Length / stride)];
+			var new_ys = new GraphValue[(ys.Length / stride)];
 			switch (interp)
 			{
 				case GraphDataInterpolationMode.None:
@@ -205,7 +205,7 @@ namespace Renvolia.Charting
 									sum++;
 								}
 							// If all of these were -1, then new_y must be -1, otherwise just average.
-							new_ys[i].Y = sum == 0 ? -1 : ((num) / (double)sum);
+							new_ys[i].Y = sum == 0 ? -1 : ((num) / sum);
 						}
 					}
 					break;

@@ -921,9 +921,9 @@ namespace Renvolia.Data.JsonDb
 				{
 					if (!missing)
 					{
-						return (object) value.ToDynamic();
+						return value.ToDynamic();
 					}
-					return (object) DynamicJsonNull.Missing;
+					return DynamicJsonNull.Missing;
 				},
 				ct
 			);
@@ -1066,7 +1066,7 @@ namespace Renvolia.Data.JsonDb
 						// checked makes long.MaxValue + 1 throw OverflowException, which Modify
 						// wraps into a JsonDbException. The stored value stays untouched.
 						var v = checked(value + 1);
-						value = (long)v;
+						value = v;
 						return Modified(v, value);
 					}
 				},
@@ -1889,9 +1889,9 @@ namespace Renvolia.Data.JsonDb
 				{
 					if (!missing)
 					{
-						return (object) value.ToDynamic();
+						return value.ToDynamic();
 					}
-					return (object) DynamicJsonNull.Missing;
+					return DynamicJsonNull.Missing;
 				},
 				ct
 			);

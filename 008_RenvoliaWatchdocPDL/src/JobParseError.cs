@@ -71,7 +71,7 @@ namespace Renvolia.Watchdoc.PDL
 				{
 					// Without a current application the raw code name is used. Otherwise the label
 					// is looked up under "parse/code/" followed by the code name.
-					var key = WmlMessages.CurrentApplication == null ? error.Code.ToString() : WmlMessages.CurrentApplication.GetLanguagePack((string)null, false).GetMessage("parse/code/" + error.Code);
+					var key = WmlMessages.CurrentApplication == null ? error.Code.ToString() : WmlMessages.CurrentApplication.GetLanguagePack(null, false).GetMessage("parse/code/" + error.Code);
 					lines[p] = "[" + error.Parser + "] " + key + ": " + error.Message + (error.Position >= 0 ? (" at 0x" + error.Position.ToString("X")) : string.Empty) + (error.Path != null ? " in " + error.Path : string.Empty);
 					--p;
 				}

@@ -151,8 +151,8 @@ namespace Renvolia.Watchdoc.PDL {
 
 					int w, width = src.Width;
 
-					byte* sptr = (byte*)(void*)(IntPtr)srcd.Scan0;
-					byte* dptr = (byte*)(void*)(IntPtr)dstd.Scan0;
+					byte* sptr = (byte*)(void*)srcd.Scan0;
+					byte* dptr = (byte*)(void*)dstd.Scan0;
 
 					int h = src.Height;
 
@@ -287,8 +287,8 @@ namespace Renvolia.Watchdoc.PDL {
 					dstData = dst.LockBits(new Rectangle(0, 0, dst.Width, dst.Height), ImageLockMode.WriteOnly, src.PixelFormat);
 
 					int w, width = src.Width;
-					byte* sptr = (byte*)(void*)(IntPtr)srcData.Scan0;
-					byte* dptr = (byte*)(void*)(IntPtr)dstData.Scan0;
+					byte* sptr = (byte*)(void*)srcData.Scan0;
+					byte* dptr = (byte*)(void*)dstData.Scan0;
 
 					int h = src.Height;
 
@@ -406,8 +406,8 @@ namespace Renvolia.Watchdoc.PDL {
 					dstData = dst.LockBits(new Rectangle(0, 0, dst.Width, dst.Height), ImageLockMode.WriteOnly, src.PixelFormat);
 
 					int w, width = src.Width;
-					byte* sptr = (byte*)(void*)(IntPtr)srcData.Scan0;
-					byte* dptr = (byte*)(void*)(IntPtr)dstData.Scan0;
+					byte* sptr = (byte*)(void*)srcData.Scan0;
+					byte* dptr = (byte*)(void*)dstData.Scan0;
 
 					int h = src.Height;
 
@@ -847,7 +847,7 @@ namespace Renvolia.Watchdoc.PDL {
 			else if (format == PixelFormat.Format24bppRgb)
 			{
 				var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
-				byte* scan = (byte*)(void*)(IntPtr)data.Scan0;
+				byte* scan = (byte*)(void*)data.Scan0;
 				try
 				{
 					for (int y = 0; y < bitmap.Height; y++)
@@ -911,7 +911,7 @@ namespace Renvolia.Watchdoc.PDL {
 					|| format == PixelFormat.Format32bppArgb)
 			{
 				var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
-				int* scan = (int*)(void*)(IntPtr)data.Scan0;
+				int* scan = (int*)(void*)data.Scan0;
 				try
 				{
 					// A single flat loop over Height * Width ints works because 32bpp rows have no

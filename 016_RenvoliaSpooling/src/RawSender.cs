@@ -80,8 +80,8 @@ namespace Renvolia.Spooling
 
 			// prepare the endpoint
 			EndPoint target = IPAddress.TryParse(this.HostName, out var hostAddress)
-				? (EndPoint) new IPEndPoint(hostAddress, this.Port ?? DEFAULT_PORT)
-				: (EndPoint) new DnsEndPoint(this.HostName, this.Port ?? DEFAULT_PORT);
+				? new IPEndPoint(hostAddress, this.Port ?? DEFAULT_PORT)
+                : new DnsEndPoint(this.HostName, this.Port ?? DEFAULT_PORT);
 
 			// One 8192-byte buffer serves every receive, and its size also sets the socket receive
 			// buffer.

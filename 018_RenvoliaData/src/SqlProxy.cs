@@ -594,7 +594,7 @@ namespace Renvolia.Data
 		{
 			get
 			{
-				return m_fromConfig ? (int)m_configNode.GetInt("port", 0) : m_port;
+				return m_fromConfig ? m_configNode.GetInt("port", 0) : m_port;
 			}
 		}
 

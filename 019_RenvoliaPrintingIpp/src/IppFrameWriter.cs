@@ -222,7 +222,7 @@ namespace Renvolia.Printing.Ipp
 			// request id, 8 bytes in all.
 			writer.WriteUInt16BE((ushort) frame.Version);
 			// operation / status
-			writer.WriteUInt16BE((ushort) frame.OperationOrStatusCode);
+			writer.WriteUInt16BE(frame.OperationOrStatusCode);
 			// request id
 			writer.WriteUInt32BE(frame.RequestId);
 

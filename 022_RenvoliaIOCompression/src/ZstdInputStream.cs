@@ -146,7 +146,7 @@ namespace Renvolia.IO.Compression
 						// compact
 						if (inp - buffIn > inpEnd - inp)
 						{ // move
-							var rem = (long) (inpEnd - inp);
+							var rem = inpEnd - inp;
 							Buffer.MemoryCopy(inp, buffIn, m_input.Length, rem);
 							inp = buffIn;
 							inpEnd = (byte*) ((nint) buffIn + rem);

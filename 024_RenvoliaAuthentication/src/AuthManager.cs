@@ -788,15 +788,15 @@ namespace Renvolia.Authentication
 			{
 				// A digit rotates modulo 10 and a letter modulo 26, and letters always come out
 				// uppercase. Example: '8' with shift 6 gives '4', and 'y' with shift 3 gives 'B'.
-				int offset = (int) (c - '0');
+				int offset = c - '0';
 				offset = (offset + shift) % 10;
-				return (char)(((int) '0') + offset);
+				return (char)('0' + offset);
 			}
 			if (char.IsLetter(c))
 			{
-				int offset = (int) (char.ToUpperInvariant(c) - 'A');
+				int offset = char.ToUpperInvariant(c) - 'A';
 				offset = (offset + shift) % 26;
-				return (char)(((int) 'A') + offset);
+				return (char)('A' + offset);
 			}
 			throw new FormatException("ID contains an invalid character");
 		}

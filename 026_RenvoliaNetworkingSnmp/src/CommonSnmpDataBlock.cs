@@ -540,7 +540,7 @@ namespace Renvolia.Networking.Snmp
 			}
 			// Counts are hundredths of a second, so 12345 becomes 123.45 s. Every type accepted by
 			// TryGetValueAsUInt64 is read this way, not only timeticks.
-			value = ticks != null ? System.TimeSpan.FromSeconds(0.01 * ticks.Value) : (TimeSpan?) null;
+			value = ticks != null ? System.TimeSpan.FromSeconds(0.01 * ticks.Value) : null;
 			return true;
 		}
 		#endregion

@@ -318,7 +318,7 @@ namespace Renvolia.Networking.Snmp
 		{
 			string community = type == PduType.Set ? this.WriteCommunity : this.ReadCommunity;
 			// The cast selects the IEnumerable<Oid> overload of Pack for the array.
-			return Request(SnmpPacket.Pack(type, community, (IEnumerable<Oid>) oids));
+			return Request(SnmpPacket.Pack(type, community, oids));
 		}
 
 		/// <summary>Sends an SNMP request for multiple OIDs, and waits for a response</summary>
@@ -354,7 +354,7 @@ namespace Renvolia.Networking.Snmp
 			return Request(
 				oids.Length == 1 ?
 					SnmpPacket.Pack(PduType.Get, this.ReadCommunity, oids[0]) :
-					SnmpPacket.Pack(PduType.Get, this.ReadCommunity, (IEnumerable<Oid>) oids)
+					SnmpPacket.Pack(PduType.Get, this.ReadCommunity, oids)
 			);
 		}
 
@@ -366,7 +366,7 @@ namespace Renvolia.Networking.Snmp
 			return Request(
 				oids.Length == 1 ?
 					SnmpPacket.Pack(PduType.GetNext, this.ReadCommunity, oids[0]) :
-					SnmpPacket.Pack(PduType.GetNext, this.ReadCommunity, (IEnumerable<Oid>) oids)
+					SnmpPacket.Pack(PduType.GetNext, this.ReadCommunity, oids)
 			);
 		}
 
@@ -517,7 +517,7 @@ namespace Renvolia.Networking.Snmp
 		{
 			// All OIDs go into a single GetNext packet, and every responder replies to that one
 			// packet.
-			return Broadcast(SnmpPacket.Pack(PduType.GetNext, this.ReadCommunity, (IEnumerable<Oid>) oids));
+			return Broadcast(SnmpPacket.Pack(PduType.GetNext, this.ReadCommunity, oids));
 		}
 
 		private Dictionary<string, ISnmpPacket> Broadcast(SnmpPacket packet)

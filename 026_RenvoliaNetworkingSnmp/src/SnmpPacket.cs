@@ -300,7 +300,7 @@ namespace Renvolia.Networking.Snmp
 				// unchanged. Any other non-fatal error is wrapped with the position of the last
 				// byte read.
 				if (e is System.FormatException) throw;
-				throw new System.FormatException($"An error occurred while parsing incoming SNMP packet, at offset {reader.Position - 1} / {(int) buffer.Count}", e);
+				throw new System.FormatException($"An error occurred while parsing incoming SNMP packet, at offset {reader.Position - 1} / {buffer.Count}", e);
 			}
 
 			return new SnmpPacket(version, community, request, packetId, errorStatus, errorIndex, dataBlocks);

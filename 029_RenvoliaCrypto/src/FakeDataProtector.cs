@@ -13,7 +13,7 @@ namespace Renvolia.Crypto
 		/// Same value as FakeDataProtector.FORMAT: four ASCII characters packed with the first in
 		/// the top byte.
 		/// </summary>
-		public const uint FORMAT = (uint) 'p' << 24 | (uint) 'e' << 16 | (uint) 'u' << 8 | (uint) 'i';
+		public const uint FORMAT = (uint) 'p' << 24 | (uint) 'e' << 16 | (uint) 'u' << 8 | 'i';
 
 		public int Compress(ref byte[] scratch, ref SliceWriter output, Slice userData)
 		{
@@ -59,7 +59,7 @@ namespace Renvolia.Crypto
 	/// </summary>
 	public sealed class FakeDataProtector : ISecuredDataProtector
 	{
-		public const uint FORMAT = (uint) 'p' << 24 | (uint) 'e' << 16 | (uint) 'u' << 8 | (uint) 'i';
+		public const uint FORMAT = (uint) 'p' << 24 | (uint) 'e' << 16 | (uint) 'u' << 8 | 'i';
 
 		public sealed class Encryptor : ISecuredDataEncryptor
 		{

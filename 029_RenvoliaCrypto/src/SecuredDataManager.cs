@@ -863,7 +863,7 @@ namespace Renvolia.Crypto
 				headerHashCode = scratchProtected.Buffer.GetHashCode();
 			}
 
-			tracker.OffsetTable.Offsets.Add((tracker.Stream.Position, (long) scratchProtected.Position, (long) chunk.Count, (long) headerHashCode));
+			tracker.OffsetTable.Offsets.Add((tracker.Stream.Position, scratchProtected.Position, chunk.Count, headerHashCode));
 		}
 
 		/// <summary>

@@ -206,7 +206,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		{
 			get
 			{
-				var lang = WmlMessages.CurrentApplication.GetLanguagePack((string) null, false);
+				var lang = WmlMessages.CurrentApplication.GetLanguagePack(null, false);
 				string job = null, error = null;
 				string paper = null;
 
@@ -1070,10 +1070,10 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			{
 				// The spooler names files after the job id, e.g. job 42 gives 00042.SPL in the
 				// printer's spool folder. The SHD check below only changes the warning text.
-				path = Path.Combine(m_printer.SpoolPath, KTL.Pad((long) this.JobId, 5) + ".SPL");
+				path = Path.Combine(m_printer.SpoolPath, KTL.Pad(this.JobId, 5) + ".SPL");
 				if (!File.Exists(path))
 				{
-					var hasShd = File.Exists(Path.Combine(m_printer.SpoolPath, KTL.Pad((long) this.JobId, 5) + ".SHD"));
+					var hasShd = File.Exists(Path.Combine(m_printer.SpoolPath, KTL.Pad(this.JobId, 5) + ".SHD"));
 					if (hasShd)
 					{
 						Sioux.Warning($"Failed to locate the path of Job[{this.JobId}]: Found SHD file, but SPL spool file is missing at {path}");

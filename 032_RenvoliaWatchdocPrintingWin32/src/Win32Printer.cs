@@ -389,7 +389,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		public int Jobs => (int) unchecked((uint) (m_pd2?.PI2.cJobs ?? 0L));
 
 		/// <summary>Performances moyennes (PPM)</summary>
-		public double AveragePPM => (uint) (m_pd2?.PI2.AveragePPM ?? 0);
+		public double AveragePPM => m_pd2?.PI2.AveragePPM ?? 0;
 
 		/// <summary>Indique si l'imprimante est partagée</summary>
 		public bool IsShared => (m_pd2 != null) && ((m_pd2.PI2.Attributes & (uint) PRINTER_ATTRIBUTE.SHARED) != 0);
@@ -409,19 +409,19 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		#region HAL Printer Status...
 
 		/// <summary>Indique si l'imprimante manque de papier</summary>
-		public bool IsPaperLow => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsPaperLow : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_OUT) != 0);
+		public bool IsPaperLow => (m_statusMaster != null) ? m_statusMaster.IsPaperLow : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_OUT) != 0);
 		/// <summary>Indique si l'imprimante est en rupture de papier</summary>
-		public bool IsPaperOut => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsPaperOut : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_OUT) != 0);
+		public bool IsPaperOut => (m_statusMaster != null) ? m_statusMaster.IsPaperOut : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_OUT) != 0);
 		/// <summary>Indique si l'imprimante signale une bourrage</summary>
-		public bool IsPaperJam => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsPaperJam : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_JAM) != 0);
+		public bool IsPaperJam => (m_statusMaster != null) ? m_statusMaster.IsPaperJam : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.PAPER_JAM) != 0);
 		/// <summary>Indique si l'imprimante manque de toner</summary>
-		public bool IsTonerLow => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsTonerLow : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.TONER_LOW) != 0);
+		public bool IsTonerLow => (m_statusMaster != null) ? m_statusMaster.IsTonerLow : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.TONER_LOW) != 0);
 		/// <summary>Indique si l'imprimante est en rupture de toner</summary>
-		public bool IsTonerOut => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsTonerOut : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.NO_TONER) != 0);
+		public bool IsTonerOut => (m_statusMaster != null) ? m_statusMaster.IsTonerOut : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.NO_TONER) != 0);
 		/// <summary>Indique si l'imprimante a une porte ouverte</summary>
-		public bool IsDoorOpen => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsDoorOpen : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.DOOR_OPEN) != 0);
+		public bool IsDoorOpen => (m_statusMaster != null) ? m_statusMaster.IsDoorOpen : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.DOOR_OPEN) != 0);
 		/// <summary>Indique si l'imprimante est occupée à un tâche spécifique</summary>
-		public bool IsBusy => (m_statusMaster != null) ? ((IHALStatusMonitor) m_statusMaster).IsBusy : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.BUSY) != 0);
+		public bool IsBusy => (m_statusMaster != null) ? m_statusMaster.IsBusy : (m_pd2 != null) && ((m_pd2.PI2.Status & PRINTER_STATUS.BUSY) != 0);
 
 		/// <summary>Indique si l'imprimante est une imprimante gérée valide</summary>
 		public bool IsValid
@@ -791,7 +791,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 
 			IHALMonitor statusOverride = this.StatusOverride;
 			string msg = null;
-			if (statusOverride != null) msg = ((IHALStatusMonitor) statusOverride).GetStatusMessage(wmlPack);
+			if (statusOverride != null) msg = statusOverride.GetStatusMessage(wmlPack);
 			if (msg != null) return msg;
 
 			string status;
@@ -865,7 +865,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			if (m_pd2 == null) return wmlPack.FormatMessage("whiteboard/alert/cantopen" + (m_shadow ? "shadow" : "shared"), m_name, String.Empty);
 
 			IHALMonitor statusMonitor = this.StatusOverride;
-			if (statusMonitor != null) return ((IHALStatusMonitor) statusMonitor).GetExtendedErrorMessage(wmlPack);
+			if (statusMonitor != null) return statusMonitor.GetExtendedErrorMessage(wmlPack);
 
 			return null;
 		}
@@ -1037,8 +1037,8 @@ namespace Renvolia.Watchdoc.Printing.Win32
 				var dwMaxExtent = GetDeviceCapabilityValue(m_name, m_pd2.PI2.pPortName, DeviceCapability.MAXEXTENT);
 				// MAXEXTENT packs the width in the low 16 bits and the height in the high 16 bits.
 				// Each is scaled by 0.01 and logged as centimetres.
-				float maxX = 1e-2f * (float)(dwMaxExtent & ushort.MaxValue);
-				float maxY = 1e-2f * (float)((dwMaxExtent >> 16) & ushort.MaxValue);
+				float maxX = 1e-2f * (dwMaxExtent & ushort.MaxValue);
+				float maxY = 1e-2f * ((dwMaxExtent >> 16) & ushort.MaxValue);
 				// For example, words 2970 and 4200 give 29.7 × 42.0 = 1247.4, and 1247.4 / 623.7 =
 				// 2.0.
 				float area = maxX * maxY / 623.7f; // A3 surface
@@ -1076,7 +1076,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		{
 			get
 			{
-				return (ListManager.IsPlotterDevice(this.Brand, this.Driver)) ? (bool?)true : (bool?)null;
+				return (ListManager.IsPlotterDevice(this.Brand, this.Driver)) ? true : null;
 			}
 		}
 
@@ -1085,7 +1085,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		{
 			get
 			{
-				return (ListManager.IsMfpDevice(this.Brand, this.Driver)) ? (bool?)true : (bool?)null;
+				return (ListManager.IsMfpDevice(this.Brand, this.Driver)) ? true : null;
 			}
 		}
 
@@ -3390,7 +3390,7 @@ namespace Renvolia.Watchdoc.Printing.Win32
 		{
 			if (m_statusMaster != null)
 			{
-				((IHALStatusMonitor) m_statusMaster).FillQueuesCounters(counters);
+                m_statusMaster.FillQueuesCounters(counters);
 			}
 		}
 
@@ -3482,8 +3482,8 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			/// </summary>
 			public bool? Value => m_value switch
 			{
-				IS_FALSE => (bool?) false,
-				IS_TRUE => (bool?) true,
+				IS_FALSE => false,
+				IS_TRUE => true,
 				IS_NULL => null,
 				_ => throw new InvalidOperationException("The value is not known at this time.")
 			};
@@ -3496,8 +3496,8 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			{
 				return m_value switch
 				{
-					IS_FALSE => (bool?) false,
-					IS_TRUE => (bool?) true,
+					IS_FALSE => false,
+					IS_TRUE => true,
 					_ => null
 				};
 			}
@@ -3506,9 +3506,9 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			{
 				switch (m_value)
 				{
-					case IS_FALSE: return (bool?) false;
-					case IS_TRUE: return (bool?) true;
-					case IS_NULL: return (bool?) null;
+					case IS_FALSE: return false;
+					case IS_TRUE: return true;
+					case IS_NULL: return null;
 					default: return defaultValue;
 				}
 			}

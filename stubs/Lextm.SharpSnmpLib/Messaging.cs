@@ -299,7 +299,7 @@ namespace Lextm.SharpSnmpLib.Messaging
 					variables.Add(new Variable(id, new RawData((SnmpType) tag, binding.Read(tag))));
 				}
 				var scope = new Scope(contextEngineId, contextName, new SnmpPdu(type, requestId, errorStatus, errorIndex, variables));
-				messages.Add(type == 0xA8 ? (ISnmpMessage) new ReportMessage(h, p, scope, privacy) : new ResponseMessage(h, p, scope, privacy));
+				messages.Add(type == 0xA8 ? new ReportMessage(h, p, scope, privacy) : new ResponseMessage(h, p, scope, privacy));
 			}
 			return messages;
 		}

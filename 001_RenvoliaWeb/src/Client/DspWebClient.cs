@@ -1099,7 +1099,7 @@ namespace Renvolia.Web.Client
 
 		public Task<DspQuery> PostAsync(Uri url, Stream body, CancellationToken ct)
 		{
-			var query = CreatePostQuery(url, (DspSettings.Post?) null);
+			var query = CreatePostQuery(url, null);
 			return SendAsync(query, body, ct);
 		}
 
@@ -2421,7 +2421,7 @@ namespace Renvolia.Web.Client
 
 				bool isHttp11 = false;
 				bool connectionClose = false;
-				var responseHeaders = new HttpHeaderCollection((string[]?) null, true);
+				var responseHeaders = new HttpHeaderCollection(null, true);
 
 				// We should get the status line first
 				string? line = await ReadLineAsync(cnx, requestTimeout).ConfigureAwait(false);

@@ -279,15 +279,15 @@ namespace Renvolia.Charting.Renderers
 				// default centres it on the left boundary (-10).
 				if ((align & GraphTextAlign.Center) > 0)
 				{
-					xx += (gap - sz.Width) / (float)2;
+					xx += (gap - sz.Width) / 2;
 				}
 				else if ((align & GraphTextAlign.Right) > 0)
 				{
-					xx += gap - (sz.Width / (float)2);
+					xx += gap - (sz.Width / 2);
 				}
 				else
 				{
-					xx -= (sz.Width / (float)2);
+					xx -= (sz.Width / 2);
 				}
 
 				// HalfBounded pulls labels that would stick out of the bitmap back inside its left

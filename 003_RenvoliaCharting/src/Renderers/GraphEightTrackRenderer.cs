@@ -32,7 +32,7 @@ namespace Renvolia.Charting.Renderers
 
 			// Tracks share the height equally but are truncated to whole pixels. Height 100 with 3
 			// tracks draws 33px tracks at 0, 33 and 66.
-			float trackHeight = (float)height / (float)this.Tracks;
+			float trackHeight = height / (float)this.Tracks;
 
 			DrawColor = null;
 			for (int i = 0; i < this.Tracks; i++)
@@ -66,7 +66,7 @@ namespace Renvolia.Charting.Renderers
 			if (d == 0) d = 1;
 			// s is pixels per data point. Width 101 with 11 points gives s 10, so pixel i uses
 			// point floor(i/10).
-			float s = ((float)pw - 1) / (float)(graph.Count == 1 ? 1 : (graph.Count - 1));
+			float s = ((float)pw - 1) / (graph.Count == 1 ? 1 : (graph.Count - 1));
 
 			var c = CurrentColor;
 			for (int i = 0; i < width; i++)

@@ -56,7 +56,7 @@ namespace Renvolia.Charting.Renderers
 
 			// y is measured up from the bottom of the surface; l is the baseline row, and values
 			// rise from it.
-			float o = (float)x, l = this.Height - y - 1.0f, w = width, h = height;
+			float o = x, l = this.Height - y - 1.0f, w = width, h = height;
 			GraphValue[] values = graph.Values;
 			double max = graph.YMax;
 			double min = graph.YMin;

@@ -2018,7 +2018,7 @@ namespace Renvolia.Mathematics
 				: typeof(T) == typeof(long) ? (T) (object) ((long) (object) x / y)
 				: typeof(T) == typeof(ulong) ? (T) (object) ((ulong) (object) x / checked((ulong) y))
 				: typeof(T) == typeof(float) ? (T) (object) ((float) (object) x / y)
-				: typeof(T) == typeof(decimal) ? (T) (object) ((decimal) (object) x / (decimal) y)
+				: typeof(T) == typeof(decimal) ? (T) (object) ((decimal) (object) x / y)
 				: TypeNotSupported();
 		}
 

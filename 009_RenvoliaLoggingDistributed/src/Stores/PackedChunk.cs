@@ -103,7 +103,7 @@ namespace Renvolia.Logging.Distributed.Stores
 			writer.WriteFixed16((ushort) count);
 
 			// RESERVED (2 bytes)
-			writer.WriteFixed16((short) 0);
+			writer.WriteFixed16(0);
 
 			// TIMESTAMP (8 bytes)
 			writer.WriteFixed64(origin.ToUnixTimeTicks() / NodaConstants.TicksPerMillisecond);

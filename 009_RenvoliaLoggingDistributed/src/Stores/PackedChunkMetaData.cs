@@ -26,8 +26,8 @@ namespace Renvolia.Logging.Distributed.Stores
 			writer.WriteFixed32(format);
 			writer.WriteFixed32(flags);
 			writer.WriteFixed64(key);
-			writer.WriteFixed64((long) logs[0].Identifier);
-			writer.WriteFixed64((long) logs[logs.Length - 1].Identifier);
+			writer.WriteFixed64(logs[0].Identifier);
+			writer.WriteFixed64(logs[logs.Length - 1].Identifier);
 
 			OffsetDateTime from = logs[0].ServerTimeStamp;
 			OffsetDateTime to = logs[logs.Length - 1].ServerTimeStamp;

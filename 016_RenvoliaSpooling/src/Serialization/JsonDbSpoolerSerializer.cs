@@ -213,7 +213,7 @@ namespace Renvolia.Spooling.Serialization
 			}
 
 			//remove the queue from this database
-			var infos = await this.Database.DeleteAndReturnAsync<QueueInfos>(string.Format(Tokens.QueueInfos, queueId), (QueueInfos)null, ct: ct);
+			var infos = await this.Database.DeleteAndReturnAsync<QueueInfos>(string.Format(Tokens.QueueInfos, queueId), null, ct: ct);
 
 			// Without stored infos, the queue's jobs list is left in place.
 			if (infos == null)

@@ -205,7 +205,7 @@ namespace Renvolia.Data.Entities
 		public void Write(int value)
 		{
 			// Widening to long before negating keeps -int.MinValue from overflowing.
-			long l = value < 0 ? -((long)value) : (long)value;
+			long l = value < 0 ? -((long)value) : value;
 			// Sizes: 200 is Int_Byte plus 1 byte; -1 or 30000 is Int_Int16 plus 2 bytes; 32767 or
 			// 40000 is Int_Int32 plus 4 bytes. Negative values never use the byte form, because
 			// the reader reads that byte unsigned.

@@ -714,7 +714,7 @@ namespace Renvolia.Data.Entities
 			var source = entity as TSource;
 			if (source == null) throw new ArgumentException("Incorrect entity type " + TypeHelper.GetFriendlyName(entity.GetType()), nameof(entity));
 			// convert the target and validate that it is the correct type
-			return (IEntityInfo)this.Convert(source);
+			return this.Convert(source);
 		}
 
 	}

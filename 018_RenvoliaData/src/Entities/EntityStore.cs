@@ -227,12 +227,12 @@ namespace Renvolia.Data.Entities
 
 		public IEntityInfo Insert(IEntityInfo item)
 		{
-			return (IEntityInfo)Insert(RecastEntity(item), this.Repository.CurrentTransaction);
+			return Insert(RecastEntity(item), this.Repository.CurrentTransaction);
 		}
 
 		public IEntityInfo Insert(IEntityInfo item, EntitySqlTransaction transaction)
 		{
-			return (IEntityInfo)Insert(RecastEntity(item), transaction);
+			return Insert(RecastEntity(item), transaction);
 		}
 
 		public TEntityInfo Insert(TEntityInfo item)
@@ -252,12 +252,12 @@ namespace Renvolia.Data.Entities
 
 		public IEntityInfo InsertWithIdentity(IEntityInfo item)
 		{
-			return (IEntityInfo)InsertWithIdentity(RecastEntity(item), this.Repository.CurrentTransaction);
+			return InsertWithIdentity(RecastEntity(item), this.Repository.CurrentTransaction);
 		}
 
 		public IEntityInfo InsertWithIdentity(IEntityInfo item, EntitySqlTransaction transaction)
 		{
-			return (IEntityInfo)InsertWithIdentity(RecastEntity(item), transaction);
+			return InsertWithIdentity(RecastEntity(item), transaction);
 		}
 
 		public TEntityInfo InsertWithIdentity(TEntityInfo item)
@@ -632,7 +632,7 @@ namespace Renvolia.Data.Entities
 
 		public IEntityInfo Select(IEntityInfo local)
 		{
-			return (IEntityInfo)Select(RecastEntity(local), this.Repository.CurrentTransaction);
+			return Select(RecastEntity(local), this.Repository.CurrentTransaction);
 		}
 
 		public TEntityInfo Select(TEntityInfo local)

@@ -270,7 +270,7 @@ namespace Renvolia.Data.Entities
 		/// <summary>Convert a string encoded in the XML date format into an optional DateTime</summary>
 		public static DateTime? ToDateTimeNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (DateTime?) null: XmlConvert.ToDateTime(value, XmlDateTimeSerializationMode.Unspecified);
+			return string.IsNullOrEmpty(value) ? null : XmlConvert.ToDateTime(value, XmlDateTimeSerializationMode.Unspecified);
 		}
 
 		/// <summary>Convert a string into a Guid (same as new Guid(string))</summary>
@@ -286,7 +286,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static Guid? ToGuidNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (Guid?) null : new Guid(value);
+			return string.IsNullOrEmpty(value) ? null : new Guid(value);
 		}
 
 		/// <summary>Convert a string into a 32-bit signed integer</summary>
@@ -303,7 +303,7 @@ namespace Renvolia.Data.Entities
 		{
 			// The empty check happens here, so ToInt's own handling of empty text only matters on
 			// the non-nullable path.
-			return string.IsNullOrEmpty(value) ? (int?) null : XmlEntitySerializer.ToInt(value);
+			return string.IsNullOrEmpty(value) ? null : XmlEntitySerializer.ToInt(value);
 		}
 
 		/// <summary>Convert a string into a 64-bit signed integer</summary>
@@ -318,7 +318,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static long? ToLongNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (long?) null : XmlEntitySerializer.ToLong(value);
+			return string.IsNullOrEmpty(value) ? null : XmlEntitySerializer.ToLong(value);
 		}
 
 		/// <summary>Convert a string into a boolean</summary>
@@ -332,7 +332,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static bool? ToBoolNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (bool?) null : XmlEntitySerializer.ToBool(value);
+			return string.IsNullOrEmpty(value) ? null : XmlEntitySerializer.ToBool(value);
 		}
 
 		/// <summary>Convert a string into a 32-bit floating point number</summary>
@@ -346,7 +346,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static float? ToFloatNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (float?) null : StringConverters.ToSingle(value);
+			return string.IsNullOrEmpty(value) ? null : StringConverters.ToSingle(value);
 		}
 
 		/// <summary>Convert a string into a 64-bit floating point number</summary>
@@ -360,7 +360,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static double? ToDoubleNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (double?) null : StringConverters.ToDouble(value);
+			return string.IsNullOrEmpty(value) ? null : StringConverters.ToDouble(value);
 		}
 
 		/// <summary>Convert a string into a TimeSpan</summary>
@@ -375,7 +375,7 @@ namespace Renvolia.Data.Entities
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		public static TimeSpan? ToTimeSpanNullable(string value)
 		{
-			return string.IsNullOrEmpty(value) ? (TimeSpan?) null : TimeSpan.FromSeconds(StringConverters.ToDouble(value));
+			return string.IsNullOrEmpty(value) ? null : TimeSpan.FromSeconds(StringConverters.ToDouble(value));
 		}
 
 		#endregion

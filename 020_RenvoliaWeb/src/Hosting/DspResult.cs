@@ -156,7 +156,7 @@ namespace Renvolia.Web.Hosting
 		}
 
 		/// <summary>Return an HTTP response initialized with an exception</summary>
-		public static DspExceptionResult AsError(Exception exception, HttpStatusCode code = (HttpStatusCode) 0, string? description = null)
+		public static DspExceptionResult AsError(Exception exception, HttpStatusCode code = 0, string? description = null)
 		{
 			return new DspExceptionResult(exception, DspExceptionResult.ErrorFormat.Auto, code, description);
 		}

@@ -444,7 +444,7 @@ namespace Renvolia.Web.Hosting
 						return localCertificates[0];
 					}
 				);
-				await timeoutSource.StartNewAsync(this, new ConfiguredSslStream(socket, ssl, SecureProtocols), (X509Certificate) m_sslCertificate,
+				await timeoutSource.StartNewAsync(this, new ConfiguredSslStream(socket, ssl, SecureProtocols), m_sslCertificate,
 					s_beginAuthenticateAsServerCallback,
 					s_endAuthenticateAsServerCallback,
 					s_abortAuthenticateAsServerCallback,

@@ -1121,11 +1121,11 @@ namespace Renvolia.Web.Hosting
 				{ // return the list of allowed verbs
 					response.Headers.Set("Accept-Ranges", "none");
 					response.Headers.Set("Allow", "OPTIONS, GET, HEAD, DELETE, PUT, POST");
-					return response.SendSimpleResultAsync(HttpStatusCode.OK, (string?) null);
+					return response.SendSimpleResultAsync(HttpStatusCode.OK, null);
 				}
 
 				// only "OPTIONS *" is potentially valid
-				return response.SendSimpleResultAsync(HttpStatusCode.MethodNotAllowed, (string?) null);
+				return response.SendSimpleResultAsync(HttpStatusCode.MethodNotAllowed, null);
 			}
 
 			this.SetState(DspWebConnectionState.SendingResponse);

@@ -451,7 +451,7 @@ namespace Renvolia.Web.Hosting
 		{
 			// For 204, 304, 1xx and HEAD no Content-Length header is sent at all. Every other
 			// status gets "Content-Length: 0".
-			this.ContentLength = HasNoMessageBody(this.StatusCode) ? (long?) null : 0;
+			this.ContentLength = HasNoMessageBody(this.StatusCode) ? null : 0;
 			this.ContentType = null;
 			m_contentEncoding = null;
 			return SendHeadersAsync(lastChunk: true)

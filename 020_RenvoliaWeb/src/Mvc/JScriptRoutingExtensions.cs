@@ -122,7 +122,7 @@ namespace Renvolia.Web.Mvc
 			// A null prefix counts as empty. The prefix is prepended to the application path with
 			// no separator added.
 			if (prefix == null) prefix = "";
-			return JScriptRoutingExtensions.RoutingTable(actions, prefix + application.ApplicationPath, (string) null, (string) null, (IDictionary<string, object>) null, application.DebugMode == DspDebugMode.DebugJavascript, inline, moduleName);
+			return JScriptRoutingExtensions.RoutingTable(actions, prefix + application.ApplicationPath, null, null, null, application.DebugMode == DspDebugMode.DebugJavascript, inline, moduleName);
 		}
 
 		/// <summary>Renders a table of the actions defined in the current controller</summary>

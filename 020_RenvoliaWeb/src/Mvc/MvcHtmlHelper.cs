@@ -206,7 +206,7 @@ namespace Renvolia.Web.Mvc
 		{
 			// ViewContext must be an MvcControllerContext, or this cast throws
 			// InvalidCastException. Only the link text is HTML-encoded here.
-			return DspHtmlString.Create($"<a href=\"{((MvcControllerContext) ViewContext).GenerateActionUrl(actionName, controllerName, null)}\">{HtmlEncoder.Encode(text)}</a>");
+			return DspHtmlString.Create($"<a href=\"{ViewContext.GenerateActionUrl(actionName, controllerName, null)}\">{HtmlEncoder.Encode(text)}</a>");
 		}
 
 		/// <summary>Encode a string for safe inclusion inside a Json string literal. No quote will be added</summary>

@@ -592,7 +592,7 @@ namespace Renvolia.Web.Mvc
 			var html = new DspHtmlStringBuilder();
 			var sb = html.Buffer;
 
-			var values = PropertiesIndexer.ToDictionary(attributes, (IEqualityComparer<string>)null);
+			var values = PropertiesIndexer.ToDictionary(attributes, null);
 
 			sb.Append("XFORMSXTableCol(");
 

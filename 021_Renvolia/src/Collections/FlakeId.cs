@@ -74,7 +74,7 @@ namespace Renvolia.Collections
 				|	(((long)p[5]) << 24)
 				|	(((long)p[4]) << 16)
 				|	(((long)p[7]) << 8)
-				|	((long)p[6]);
+				| p[6];
 		}
 
 		/// <summary>
@@ -90,7 +90,7 @@ namespace Renvolia.Collections
 				|	(((long)p[10]) << 24)
 				|	(((long)p[11]) << 16)
 				|	(((long)p[12]) << 8)
-				|	((long)p[13]);
+				| p[13];
 		}
 
 		/// <summary>
@@ -99,8 +99,8 @@ namespace Renvolia.Collections
 		internal static unsafe int GetSequenceId(Guid value)
 		{
 			byte* p = (byte*)(&value);
-			return (((int)p[14]) << 8)
-				| ((int)p[15]);
+			return (p[14] << 8)
+				| p[15];
 		}
 
 
@@ -144,7 +144,7 @@ namespace Renvolia.Collections
 
 		public Guid ToGuid()
 		{
-			return FlakeIdGenerator.MakeGuid(this.Timestamp, this.WorkerId, (int)this.SequenceId);
+			return FlakeIdGenerator.MakeGuid(this.Timestamp, this.WorkerId, this.SequenceId);
 		}
 
 		public static implicit operator Guid(FlakeId value)

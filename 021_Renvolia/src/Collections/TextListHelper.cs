@@ -43,7 +43,7 @@ namespace Renvolia.Collections
 				if (key.Length == 0) continue;
 				if (string.IsNullOrEmpty(value)) value = key;
 
-				list[key] = !withSecrets ? value : secret == null ? new[] { value } : (object) new[] { value, secret };
+				list[key] = !withSecrets ? value : secret == null ? new[] { value } : (new[] { value, secret });
 			}
 			return list;
 		}

@@ -604,8 +604,8 @@ namespace Renvolia.Diagnostics
 			// totalTicks is divided by 10e6f, so it is read in 100 ns units, while deltaTicks is
 			// in Stopwatch ticks. The result is clamped to 100. Example: 2 CPUs over 1 s give d =
 			// 2 s; 5,000,000 total ticks give t = 0.5 s, so the load is 25%.
-			float t = (((float)totalTicks) / 10e6f);
-			float d = (((float)deltaTicks) / (float)Stopwatch.Frequency);
+			float t = (totalTicks / 10e6f);
+			float d = (deltaTicks / (float)Stopwatch.Frequency);
 
 			if (t > d) t = d;
 

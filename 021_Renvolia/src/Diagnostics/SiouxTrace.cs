@@ -824,7 +824,7 @@ namespace Renvolia.Diagnostics
 					int read = fs.Read(bom, 0, 3);
 					if (read < 3) return false;
 					// si il n'y a pas les marqueurs BOM de UTF8, on surchage le fichier !
-					if (bom[0] != (byte)0xEF || bom[1] != (byte)0xBB || bom[2] != (byte)0xBF)
+					if (bom[0] != 0xEF || bom[1] != 0xBB || bom[2] != 0xBF)
 					{ // pas de marqueur BOM UTF-8 => ANSI
 						fallbackAnsi = true;
 					}

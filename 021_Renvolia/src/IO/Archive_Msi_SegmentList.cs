@@ -326,7 +326,7 @@ namespace Renvolia.IO
 			{
 				if (m_remaining > 0)
 				{ // On est dans un segment valide, on lit dans les limites du segment et de la zone
-					int toRead = count < m_remaining ? (int)count : (int)m_remaining;
+					int toRead = count < m_remaining ? count : (int)m_remaining;
 					int read = stream.Read(buffer, offset, toRead);
 					if (read < 0) return r; // end of file !!
 					r += read;

@@ -246,7 +246,7 @@ namespace Renvolia.IO
 
 		public void WriteUInt32(ulong value)
 		{
-			WriteBits((ulong)value, 64);
+			WriteBits(value, 64);
 		}
 
 		public void WriteBytes(byte[] data)

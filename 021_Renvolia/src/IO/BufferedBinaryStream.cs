@@ -435,7 +435,7 @@ namespace Renvolia.IO
 
 			m_isBlocked = (n < toRead); // this tell us wether the underlying stream didn't return as many bytes as we asked, which can only happen when the socket is exhausted. Reading must stop.
 			if (n == 0) m_blockEof = true;
-			m_len += (int)n;
+			m_len += n;
 			m_pos = 0;
 			return n;
 		}

@@ -50,7 +50,7 @@ namespace Renvolia.Serialization
 
 		public static int? ToInt32(this string value)
 		{
-			return int.TryParse(value?.Trim(), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int result) ? result : (int?) null;
+			return int.TryParse(value?.Trim(), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int result) ? result : null;
 		}
 
 		public static int ToInt32(this string value, int defaultValue) => ToInt32(value) ?? defaultValue;
@@ -69,7 +69,7 @@ namespace Renvolia.Serialization
 		/// <summary>Reads a number with the given format (the invariant one if null); null if the text is empty or not a number</summary>
 		public static double? ToDouble(this string value, IFormatProvider provider)
 		{
-			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out double result) ? result : (double?) null;
+			return double.TryParse(value?.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, provider ?? NumberFormatInfo.InvariantInfo, out double result) ? result : null;
 		}
 
 		/// <summary>Reads a number with the given format (the invariant one if null)</summary>
@@ -106,7 +106,7 @@ namespace Renvolia.Serialization
 
 		public static Guid? ToGuid(this string value)
 		{
-			return Guid.TryParse(value?.Trim(), out var result) ? result : (Guid?) null;
+			return Guid.TryParse(value?.Trim(), out var result) ? result : null;
 		}
 
 		public static Guid ToGuid(this string value, Guid defaultValue) => ToGuid(value) ?? defaultValue;
@@ -114,20 +114,20 @@ namespace Renvolia.Serialization
 		/// <summary>Reads the name (any case) or the number of a value of the enum</summary>
 		public static TEnum? ToEnum<TEnum>(this string value) where TEnum : struct, Enum
 		{
-			return Enum.TryParse(value?.Trim(), true, out TEnum result) ? result : (TEnum?) null;
+			return Enum.TryParse(value?.Trim(), true, out TEnum result) ? result : null;
 		}
 
 		public static TEnum ToEnum<TEnum>(this string value, TEnum defaultValue) where TEnum : struct, Enum => ToEnum<TEnum>(value) ?? defaultValue;
 
 		public static DateTime? ToDateTime(this string value)
 		{
-			return TryParseDateTime(value, out var result) ? result : (DateTime?) null;
+			return TryParseDateTime(value, out var result) ? result : null;
 		}
 
 		public static DateTime ToDateTime(this string value, DateTime defaultValue) => ToDateTime(value) ?? defaultValue;
 
 		/// <summary>Reads an instant written by ToDateTimeString (UTC), or null if the text is missing or unreadable</summary>
-		public static Instant? ToInstant(this string value) => TryParseDateTime(value, out _, null) ? ToInstant(value, default(Instant)) : (Instant?) null;
+		public static Instant? ToInstant(this string value) => TryParseDateTime(value, out _, null) ? ToInstant(value, default(Instant)) : null;
 
 		/// <summary>Reads an instant written by ToDateTimeString (UTC)</summary>
 		public static Instant ToInstant(this string value, Instant defaultValue, IFormatProvider provider = null)

@@ -113,7 +113,7 @@ namespace Renvolia.Web
                 {
                     // One non-clean char sends the whole string to the slow path. Scanning first
                     // lets clean input be returned without allocating.
-                    if (charmap[(int)(*p++)] != HtmlEncoder.CLEAN) return false;
+                    if (charmap[*p++] != HtmlEncoder.CLEAN) return false;
                 }
                 return true;
             }
@@ -132,7 +132,7 @@ namespace Renvolia.Web
                 var end = pch + len;
                 while (p < end)
                 {
-                    if (charmap[(int)(*p++)] != HtmlEncoder.CLEAN) return false;
+                    if (charmap[*p++] != HtmlEncoder.CLEAN) return false;
                 }
                 return true;
             }
@@ -151,7 +151,7 @@ namespace Renvolia.Web
                 {
                     char symbol = *p++;
                     len--;
-                    switch (charmap[(int)symbol])
+                    switch (charmap[symbol])
                     {
                         // Illegal chars are dropped, so the output can be shorter than the input.
                         case ILLEGAL:
@@ -194,7 +194,7 @@ namespace Renvolia.Web
                 {
                     char symbol = *p++;
                     len--;
-                    switch (charmap[(int)symbol])
+                    switch (charmap[symbol])
                     {
                         case ILLEGAL:
                             break;
@@ -226,7 +226,7 @@ namespace Renvolia.Web
         private static void EncodeEntity(StringBuilder sb, char c)
         {
             // Output is "&#", the code from StringConverters, then ';'.
-            sb.Append(TokenEntityStart).Append(StringConverters.ToString((int) c)).Append(';');
+            sb.Append(TokenEntityStart).Append(StringConverters.ToString(c)).Append(';');
         }
 
         /// <summary>Encodes an HTML string</summary>

@@ -735,7 +735,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			double value2 = m_value;
 			// The running total grows only for positive amounts. A zero debit leaves pmvTOTALUSED
 			// unwritten. Credits never change it.
-			double? totalUsed = value > 0 ? m_totalUsed + value : (double?)null; // on débite le total (qq soit le type de balance)
+			double? totalUsed = value > 0 ? m_totalUsed + value : null; // on débite le total (qq soit le type de balance)
 			// An accounting account counts usage upwards, and a wallet counts credit downwards.
 			// Example: a debit of 5 takes accounting 60 to 65, and a wallet from 20 to 15.
 			if (m_isAccounting)
@@ -1158,7 +1158,7 @@ namespace Renvolia.Payment.Pmv.Sql
 		private TransactionErrorCode CancelAccountingDebit(double value)
 		{
 			double value2 = m_value - value;
-			double? totalUsed = value > 0 ? m_totalUsed - value : (double?)null;
+			double? totalUsed = value > 0 ? m_totalUsed - value : null;
 			InternalUpdateValue(value2, m_value, totalUsed);
 			m_previousValue = m_value;
 			m_value = value2;

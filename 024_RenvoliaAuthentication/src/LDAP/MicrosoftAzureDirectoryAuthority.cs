@@ -506,7 +506,7 @@ namespace Renvolia.Authentication.LDAP
 						Sioux.Error($"Additionnaly, the remote server returned '{query.Response.ContentType}' instead of expected 'application/json'.");
 						if (query.Response.HasBody)
 						{
-							Sioux.Error($"With content: {query.Response.GetBodyAsText((Encoding)null)}.");
+							Sioux.Error($"With content: {query.Response.GetBodyAsText(null)}.");
 						}
 					}
 				}
@@ -3136,7 +3136,7 @@ namespace Renvolia.Authentication.LDAP
 				if (Sioux.IsDebug) Sioux.Debug($"No proxy configured.");
 
 				//--> pas de proxy au final, on ne "passe" pas par serversetting...
-				return new DspWebClient(url, (IWebProxy)null) { SecureProtocols = wdContext.ServerSslProtocols };
+				return new DspWebClient(url, null) { SecureProtocols = wdContext.ServerSslProtocols };
 			}
 
 		}

@@ -270,7 +270,7 @@ namespace Renvolia.Authentication.LDAP
 					// message.
 					if (handled.result?.Error?.Details is not null)
 					{
-						var azureError = ((JsonObject)handled.result.Error.Details).As<AzureError>();
+						var azureError = handled.result.Error.Details.As<AzureError>();
 						if (Sioux.IsWarning) Sioux.Warning($"Could not renew the accessToken for directory {Id}, server responded with a {handled.result.StatusCode}-[{string.Join("|", azureError.ErrorCodes ?? [])}]-{azureError.Error}:{azureError?.Description}");
 						throw new Exception(azureError.Description);
 					}

@@ -122,7 +122,7 @@ namespace Renvolia.Authentication.LDAP
 				cryptoIndex += 4;
 			}
 
-			uint transformed = (uint) (arr[0]) | (((uint) arr[1]) << 8) | (((uint) arr[2]) << 16) | (((uint) arr[3]) << 24);
+			uint transformed = arr[0] | (((uint) arr[1]) << 8) | (((uint) arr[2]) << 16) | (((uint) arr[3]) << 24);
 			int checkBit = BitFlobuler.CountBits(transformed) & 1;
 
 			long puk = (((long) transformed) << 1) + checkBit;
@@ -283,7 +283,7 @@ namespace Renvolia.Authentication.LDAP
 			return
 			[
 				(byte) (value),
-				(byte) (cv),
+                 cv,
 				(byte) (value >> 8),
 				(byte) (value >> 16),
 			];
@@ -292,7 +292,7 @@ namespace Renvolia.Authentication.LDAP
 		private static void BufferUnpackWithSeed(byte[] bytes, out int value, out byte cv)
 		{
 			cv = bytes[1];
-			value = (int) (bytes[0] | (bytes[2] << 8) | (bytes[3] << 16));
+			value = bytes[0] | (bytes[2] << 8) | (bytes[3] << 16);
 		}
 
 		static readonly byte[] s_forward = [

@@ -220,7 +220,7 @@ namespace Renvolia.Authentication.SQL
 			{ // create a random seed
 				// Casting to uint before widening keeps the stored seed non-negative, e.g. -5 is
 				// saved as 4294967291. The cast back to uint below loses nothing.
-				dseed = (long)(uint)NextCryptoInt(MIN_VALUE_10_DIGITS, MAX_VALUE_10_DIGITS);
+				dseed = (uint)NextCryptoInt(MIN_VALUE_10_DIGITS, MAX_VALUE_10_DIGITS);
 				directory.ConfigNode.SetLong("pukauth/puk-seed", dseed.Value);
 			}
 
@@ -1128,7 +1128,7 @@ namespace Renvolia.Authentication.SQL
 						var signerId = $"server-{ctx.ServerId}";
 						// The signature is computed over the payload object built above, so the
 						// payload must not change once this handler is set.
-						var signature = ((SignatureManager) ctx.Server.MessageSigner).GetSignature(payload, signatureAlgorithm, signerId);
+						var signature = ctx.Server.MessageSigner.GetSignature(payload, signatureAlgorithm, signerId);
 						q.Request.Authorization = $"KEY=\"{signerId}\" HASH_ALGO=\"{signatureAlgorithm}\" CHALLENGE=\"{signature}\"";
 					};
 					var task = client.PostJson<JsonObject>("/api/1.0/puk/getorcreate", payload);
@@ -1285,7 +1285,7 @@ namespace Renvolia.Authentication.SQL
 				while (currentSeed == newSeed) newSeed = (uint) NextCryptoInt(int.MinValue, int.MaxValue);
 
 				// save in config
-				directory.ConfigNode.SetLong("pukauth/puk-seed", (long) newSeed);
+				directory.ConfigNode.SetLong("pukauth/puk-seed", newSeed);
 				Config.SaveLater();
 
 				return true;
@@ -1413,7 +1413,7 @@ namespace Renvolia.Authentication.SQL
 			long range = (long)maxValue - minValue;
 			// An empty or inverted range returns minValue without drawing anything.
 			if (range <= 0) return minValue;
-			const ulong space = (ulong)uint.MaxValue + 1UL;
+			const ulong space = uint.MaxValue + 1UL;
 			ulong limit = space - (space % (ulong)range);
 			var buffer = new byte[4];
 			while (true)

@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.HAL
 			this.Cost = e.Cost;
 			this.Date = new DateTime(e.Date.Ticks);
 			// A null DateCreated stays null in the copy.
-			this.DateCreated = e.DateCreated != null ? new DateTime(e.DateCreated.Value.Ticks) : (DateTime?) null;
+			this.DateCreated = e.DateCreated != null ? new DateTime(e.DateCreated.Value.Ticks) : null;
 			this.DateUnblocked = new DateTime(e.DateUnblocked.Ticks);
 			this.Density = e.Density;
 			this.Destination = e.Destination;

@@ -166,7 +166,7 @@ namespace Renvolia.Watchdoc.Printing
 				int rawPort = KTL.GetTagInt(queueConfig, "queue-config/spool-sending/raw/port", -1);
 				specificConfigs.Add(SendSpoolProtocol.Raw, new RawConfig
 				{
-					Port = rawPort > 0 ? rawPort : (int?)null,
+					Port = rawPort > 0 ? rawPort : null,
 					BufferSize = queueSendBufferSize,
 					BufferTempoMs = queueSendNoWaitAcquittal
 				});
@@ -241,8 +241,8 @@ namespace Renvolia.Watchdoc.Printing
 				Name = queueBrand,
 				DefaultProtocol = defaultProtocol,
 				PrinterAddress = spoolSendingAddress,
-				ConnectionTimeoutMs = queueSendConnectTimeout == -1? (int?) null : queueSendConnectTimeout,
-				SendTimeoutMs = queueSendSendTimeout == -1? (int?) null : queueSendSendTimeout,
+				ConnectionTimeoutMs = queueSendConnectTimeout == -1? null : queueSendConnectTimeout,
+				SendTimeoutMs = queueSendSendTimeout == -1? null : queueSendSendTimeout,
 				SecureProtocols = sslProtocols ?? SslProtocols.None,
 				JobTempoMs = jobTempo,
 				SpecificConfigs = specificConfigs

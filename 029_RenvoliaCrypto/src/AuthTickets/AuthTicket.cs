@@ -90,7 +90,7 @@ namespace Renvolia.Crypto.AuthTickets
 				// magic cookie
 				if (reader.Remaining < 4) goto invalid;
 				var m = reader.ReadBytes(4);
-				if (m[0] != (byte) 0xF0 || m[1] != (byte) 0x9F || m[2] != (byte) 0x94 || m[3] != (byte) 0x91) goto invalid; //KEY
+				if (m[0] != 0xF0 || m[1] != 0x9F || m[2] != 0x94 || m[3] != 0x91) goto invalid; //KEY
 
 				if (reader.Remaining < 16) goto invalid;
 				ticket.Serial = reader.ReadUuid128();

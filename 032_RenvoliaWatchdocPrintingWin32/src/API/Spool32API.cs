@@ -539,7 +539,7 @@ namespace Renvolia.Watchdoc.Printing.Win32.API
 						break;
 					}
 					// we've built a string, add it to the array.
-					string str = new string(pTemp, 0, checked((int)(((long)(pData - pTemp)) - 1L)));
+					string str = new string(pTemp, 0, checked((int)(pData - pTemp - 1L)));
 					if (strings == null)
 						strings = new List<string>();
 					strings.Add(str);

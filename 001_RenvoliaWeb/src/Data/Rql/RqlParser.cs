@@ -279,10 +279,10 @@ namespace Renvolia.Web.Data.Rql
 
 			// merge all the clauses using AndAlso
 
-			var clause = (BinaryExpression) Grammar.MakeBinary(ExpressionType.AndAlso, ExtractConditionFromWhereClause(clauses[n - 2]), ExtractConditionFromWhereClause(clauses[n - 1]));
+			var clause = Grammar.MakeBinary(ExpressionType.AndAlso, ExtractConditionFromWhereClause(clauses[n - 2]), ExtractConditionFromWhereClause(clauses[n - 1]));
 			for (int p = n - 3; p >= 0; p--)
 			{
-				clause = (BinaryExpression)Grammar.MakeBinary(ExpressionType.AndAlso, ExtractConditionFromWhereClause(clauses[p]), clause);
+				clause = Grammar.MakeBinary(ExpressionType.AndAlso, ExtractConditionFromWhereClause(clauses[p]), clause);
 			}
 
 			return MakeWhereClauseFromCondition(clause);

@@ -317,7 +317,7 @@ namespace Renvolia.Web.Soap
 		/// <summary>Prepare an HTTP request to contact this SOAP service</summary>
 		private HttpWebRequest PrepareRequest(string soapAction)
 		{
-			var request = (HttpWebRequest)WebRequest.CreateHttp(this.Uri);
+			var request = WebRequest.CreateHttp(this.Uri);
 
 			request.UserAgent = this.UserAgent;
 			request.Method = "POST";

@@ -111,13 +111,13 @@ namespace Renvolia.Diagnostics.Logging
 			// Uses the runtime type when self is non-null, so derived classes log under their own
 			// name; a null self falls back to TComponent. The object cast allows the null test on
 			// an unconstrained generic. The result is shaped like module:TypeName.
-			return logger.CreateLogger(module + ":" + TypeHelper.GetFriendlyName((object) self != null ? self.GetType() : typeof(TComponent)));
+			return logger.CreateLogger(module + ":" + TypeHelper.GetFriendlyName(self != null ? self.GetType() : typeof(TComponent)));
 		}
 
 		public static Logger CreateLogger<TComponent>(this ILogProvider logger, string module, TComponent self, string tag)
 		{
 			// Same naming as above with the tag appended, giving module:TypeName:tag.
-			return logger.CreateLogger(module + ":" + TypeHelper.GetFriendlyName((object) self != null ? self.GetType() : typeof(TComponent)) + ":" + tag);
+			return logger.CreateLogger(module + ":" + TypeHelper.GetFriendlyName(self != null ? self.GetType() : typeof(TComponent)) + ":" + tag);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -29,24 +29,24 @@ namespace Renvolia.Diagnostics.Logging
 			tod -= 1000 * ss;
 			//note: si nécessaire, on peut récupérer les ticks en multipliant tod par 10000...
 			int d = ((hh * 13) >> 7);
-			sb.Append((char) (d + (int) '0'));
-			sb.Append((char) (hh - 10 * d + (int) '0'));
+			sb.Append((char) (d + '0'));
+			sb.Append((char) (hh - 10 * d + '0'));
 			sb.Append(':');
 			d = ((mn * 13) >> 7);
-			sb.Append((char) (d + (int) '0'));
-			sb.Append((char) (mn - 10 * d + (int) '0'));
+			sb.Append((char) (d + '0'));
+			sb.Append((char) (mn - 10 * d + '0'));
 			sb.Append(':');
 			d = ((ss * 13) >> 7);
-			sb.Append((char) (d + (int) '0'));
-			sb.Append((char) (ss - 10 * d + (int) '0'));
+			sb.Append((char) (d + '0'));
+			sb.Append((char) (ss - 10 * d + '0'));
 			sb.Append('.');
 			d = (tod * 41) >> 12;
-			sb.Append((char) (d + (int) '0'));
+			sb.Append((char) (d + '0'));
 			tod -= 100 * d;
 			d = (tod * 205) >> 11;
-			sb.Append((char) (d + (int) '0'));
+			sb.Append((char) (d + '0'));
 			tod -= 10 * d;
-			sb.Append((char) (tod + (int) '0'));
+			sb.Append((char) (tod + '0'));
 		}
 	}
 

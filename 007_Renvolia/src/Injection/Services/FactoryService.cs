@@ -74,7 +74,7 @@ namespace Renvolia.Injection.Services
 			{
 				// The concrete ServiceProvider is handed to the user factory as an
 				// IServiceProvider.
-				return (ServiceProvider provider) => factory((IServiceProvider)provider!);
+				return (ServiceProvider provider) => factory(provider!);
 			}
 
 			public Func<ServiceProvider, object?> Handler { get; private set; }

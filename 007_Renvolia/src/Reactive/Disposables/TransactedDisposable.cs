@@ -71,7 +71,7 @@ namespace Renvolia.Reactive.Disposables
 				int state = m_state;
 				// null while pending, true after success and false after failure. A default chosen
 				// at disposal shows up here as well.
-				return state != STATE_PENDING ? state == STATE_SUCCEEDED : (bool?) null;
+				return state != STATE_PENDING ? state == STATE_SUCCEEDED : null;
 
 			}
 		}

@@ -16,14 +16,14 @@ namespace Renvolia.Security.Cryptography
 			// The flag is read on every call, so changing it affects only instances created
 			// afterwards. When false, the factory returns whatever CryptoConfig currently maps the
 			// name to.
-			return UseFipsCompliantAlgorithms ? new SHA1CryptoServiceProvider() : (SHA1) SHA1.Create();
+			return UseFipsCompliantAlgorithms ? new SHA1CryptoServiceProvider() : SHA1.Create();
 		}
 
 		/// <summary>Creates a new SHA256 hash instance</summary>
 		public static SHA256 CreateSha256()
 		{
 #pragma warning disable CA5350, SYSLIB0021, SCS0006 // These algorithms are considered insecure
-			return UseFipsCompliantAlgorithms ? new SHA256CryptoServiceProvider() : (SHA256) SHA256.Create();
+			return UseFipsCompliantAlgorithms ? new SHA256CryptoServiceProvider() : SHA256.Create();
 #pragma warning restore CA5350, SYSLIB0021, SCS0006
 		}
 
@@ -31,7 +31,7 @@ namespace Renvolia.Security.Cryptography
 		public static SHA384 CreateSha384()
 		{
 #pragma warning disable CA5350, SYSLIB0021, SCS0006 // These algorithms are considered insecure
-			return UseFipsCompliantAlgorithms ? new SHA384CryptoServiceProvider() :  (SHA384) SHA384.Create();
+			return UseFipsCompliantAlgorithms ? new SHA384CryptoServiceProvider() : SHA384.Create();
 #pragma warning restore CA5350, SYSLIB0021, SCS0006
 		}
 
@@ -39,7 +39,7 @@ namespace Renvolia.Security.Cryptography
 		public static SHA512 CreateSha512()
 		{
 #pragma warning disable CA5350, SYSLIB0021, SCS0006 // These algorithms are considered insecure
-			return UseFipsCompliantAlgorithms ? new SHA512CryptoServiceProvider() :  (SHA512) SHA512.Create();
+			return UseFipsCompliantAlgorithms ? new SHA512CryptoServiceProvider() : SHA512.Create();
 #pragma warning restore CA5350, SYSLIB0021, SCS0006
 		}
 

@@ -29,7 +29,7 @@ namespace Renvolia.Threading.Tasks
 
 		/// <summary>Création d'un nouveau OperationManager pour des opérations basées sur des tâches, et utilisant le scheduler par défaut</summary>
 		public BackgroundOperationManager()
-			: this((IEqualityComparer<TKey>?) null)
+			: this(null)
 		{
 		}
 

@@ -325,7 +325,7 @@ namespace Renvolia.Threading.Timers
 			// in step with the lists.
 			if (m_vectors[idx].IsLastNode(timer)) // Detaching the last node?
 			{ // So, clear the bit.
-				m_pendingMap.Clear(unchecked((int) idx));
+				m_pendingMap.Clear(unchecked(idx));
 			}
 
 			DetachTimer(ref m_vectors[idx], timer, clearPending);

@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 					var kids = pageData.GetArray(PdfNames.Kids, required: true);
 					foreach (var childRef in kids.Items)
 					{
-						int? childNumber = childRef is PdfXRef childXRef ? childXRef.Number : (int?) null;
+						int? childNumber = childRef is PdfXRef childXRef ? childXRef.Number : null;
 						if (childNumber != null && !ancestors.Add(childNumber.Value))
 						{
 							throw new PdfParsingException($"Page tree node #{childNumber.Value} references one of its own ancestors.");

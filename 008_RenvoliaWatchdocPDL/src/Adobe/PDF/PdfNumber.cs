@@ -423,7 +423,7 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 			{
 				case FLAG_UNSIGNED:
 				{
-					result = unchecked((ulong) this.Raw);
+					result = unchecked(this.Raw);
 					return result == this.Raw;
 				}
 				case FLAG_SIGNED:
@@ -532,7 +532,7 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 		public override bool Equals(object obj)
 		{
 			var other = obj as PdfNumber;
-			return (object) other != null && Equals((PdfValue) other);
+			return (object) other != null && Equals(other);
 		}
 
 		public override bool Equals(PdfValue other)

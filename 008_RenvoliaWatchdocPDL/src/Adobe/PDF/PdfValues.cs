@@ -141,7 +141,7 @@ public static class PdfValues
 			// The cast truncates toward zero, and comparing back to value detects a fractional
 			// part: -2.5 becomes -2, which differs, so it stays a double.
 			var n = (long) value;
-			if (value == (double) n) {
+			if (value == n) {
 				return Number(n);
 			}
 		} else {
@@ -150,7 +150,7 @@ public static class PdfValues
 			// reaches the NaN check below. Infinities likewise never compare equal and stay
 			// doubles.
 			var n = (ulong) value;
-			if (value == (double) n) {
+			if (value == n) {
 				return Number(n);
 			}
 		}

@@ -272,7 +272,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 					}
 				case 0x02: // class == 0x0102; metric with vertical attributes
 					{
-						int index = (int)charDef.Substring(10, 2).ToUInt16BE();
+						int index = charDef.Substring(10, 2).ToUInt16BE();
 						TtGlyph glyph = (charDef.Count == 12 ? AddGlyph(code, TtGlyph.CreateEmptyGlyph(this, index, code, position)) : LoadGlyph(index, code, charDef.Substring(12), position));
 
 						glyph.LeftSideBearing = charDef.Substring(4, 2).ToInt16BE();

@@ -323,7 +323,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 				m_points = new TtPoint[m_numberOfPoints];
 				for (int i = 0; i < m_numberOfPoints; i++)
 				{
-					m_points[i] = new TtPoint((short)xc[i], (short)yc[i], ((byte)flags[i] & (byte)TtSimpleFlags.OnCurve) > 0);
+					m_points[i] = new TtPoint(xc[i], yc[i], ((byte)flags[i] & (byte)TtSimpleFlags.OnCurve) > 0);
 				}
 			}
 

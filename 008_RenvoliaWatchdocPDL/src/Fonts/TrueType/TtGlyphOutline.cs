@@ -36,7 +36,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 
 			// A zero advance width falls back to one em; with 2048 units per em and ScaleX 0.01
 			// the cursor moves 20.48 px.
-			m_advanceX = m_glyph.AdvanceWidth != 0 ? (float)m_glyph.AdvanceWidth : (float)m_glyph.Font.UnitsPerEm;
+			m_advanceX = m_glyph.AdvanceWidth != 0 ? m_glyph.AdvanceWidth : m_glyph.Font.UnitsPerEm;
 			m_advanceX *= m_fontOutline.ScaleX;
 		}
 		#endregion
@@ -59,7 +59,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 			if (!m_glyph.IsValid)
 			{ // on dessine un rectangle
 				float size = m_glyph.YMax * m_fontOutline.ScaleY;
-				gfx.FillRectangle(Brushes.Silver, cursor.X, cursor.Y - size, (float)m_glyph.XMax * m_fontOutline.ScaleX, size - (float)m_glyph.YMin * m_fontOutline.ScaleY);
+				gfx.FillRectangle(Brushes.Silver, cursor.X, cursor.Y - size, m_glyph.XMax * m_fontOutline.ScaleX, size - m_glyph.YMin * m_fontOutline.ScaleY);
 			}
 			else if (m_glyph.IsCompound)
 			{ // on dessine tous les glyphes
@@ -84,10 +84,10 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 					int dy = comp.Arg2;
 					if (dx != 0 || dy != 0)
 					{
-						subPos.X += (float)dx * m_fontOutline.ScaleX;
+						subPos.X += dx * m_fontOutline.ScaleX;
 						// Font offsets grow upward while screen Y grows downward, hence the
 						// subtraction.
-						subPos.Y -= (float)dy * m_fontOutline.ScaleY;
+						subPos.Y -= dy * m_fontOutline.ScaleY;
 					}
 					// The component moves only its own copy of the position; the compound glyph
 					// advances by its own width at the end.

@@ -95,12 +95,12 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 			if (m_size == 0) throw new InvalidOperationException("Font size not set");
 
 			// Bounds are inclusive, so a glyph with XMin equal to XMax is still one unit wide.
-			float gw = (float)(m_glyph.XMax - m_glyph.XMin + 1);
-			float gh = (float)(m_glyph.YMax - m_glyph.YMin + 1);
+			float gw = m_glyph.XMax - m_glyph.XMin + 1;
+			float gh = m_glyph.YMax - m_glyph.YMin + 1;
 
 			// taille du glyph 'design units' => pixels
-			float fw = (float)Math.Ceiling(gw * m_dpiX * m_size / (72.0f * (float)m_glyph.Font.UnitsPerEm));
-			float fh = (float)Math.Ceiling(gh * m_dpiY * m_size / (72.0f * (float)m_glyph.Font.UnitsPerEm));
+			float fw = (float)Math.Ceiling(gw * m_dpiX * m_size / (72.0f * m_glyph.Font.UnitsPerEm));
+			float fh = (float)Math.Ceiling(gh * m_dpiY * m_size / (72.0f * m_glyph.Font.UnitsPerEm));
 			// taille en pixels
 			int width = (int)fw;
 			int height = (int)fh;

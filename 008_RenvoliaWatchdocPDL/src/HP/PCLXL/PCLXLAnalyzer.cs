@@ -126,7 +126,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
                 if (value == (char)0x21)
                 {
                     // Parse String, Data Format and Version a la KPDL
-                    if (((BufferedBinaryStream)stream).CheckMagic("R!SIR2;EXIT;"))
+                    if (stream.CheckMagic("R!SIR2;EXIT;"))
                     {
                         // 12 is the length of the magic string, so the following byte read is the
                         // one checked as the binding tag.
@@ -141,7 +141,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
                         // current position. Adding 6, the length of ";EXIT;", makes the next byte
                         // read the character right after it, which is then checked as the binding
                         // tag.
-                        int nextPos = ((BufferedBinaryStream)stream).FindNext(";EXIT;) HP", 512);
+                        int nextPos = stream.FindNext(";EXIT;) HP", 512);
                         if (nextPos >= 0)
                         {
                             stream.Seek(nextPos + 6, System.IO.SeekOrigin.Current);
@@ -517,8 +517,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
                                                     // Image pixel size is converted to cm with the
                                                     // session DPI. 1200 × 600 pixels at 600 dpi give
                                                     // 5.08 × 2.54 ≈ 12.9 cm², added to the page total.
-                                                    double iwidth = (isize.x * 2.54) / (double)m_xDPI;
-                                                    double iheight = (isize.y * 2.54) / (double)m_yDPI;
+                                                    double iwidth = (isize.x * 2.54) / m_xDPI;
+                                                    double iheight = (isize.y * 2.54) / m_yDPI;
                                                     page.m_surfImages += (iwidth * iheight);
 
                                                     if (!m_bypassColorCheck)

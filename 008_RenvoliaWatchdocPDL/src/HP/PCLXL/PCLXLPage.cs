@@ -380,7 +380,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 			int computedHeight = height;
 			if (keepRatio)
-				computedHeight = (int)((float)(width) * m_cmHeight / m_cmWidth);
+				computedHeight = (int)(width * m_cmHeight / m_cmWidth);
 			m_renderImages = true;
 			int scale;
 			TextRenderingHint trh;
@@ -647,11 +647,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 						continue;
 					case 0x07: // Embedded Data Byte Length
 						int dataLength = stream.ReadByte();
-						stream.Seek((long)dataLength, SeekOrigin.Current);
+						stream.Seek(dataLength, SeekOrigin.Current);
 						continue;
 					case 0x06: // Embedded Data UInt32 Length
 						dataLength = (int)stream.ReadDWord();
-						stream.Seek((long)dataLength, SeekOrigin.Current);
+						stream.Seek(dataLength, SeekOrigin.Current);
 						continue;
 					case 0x05: // Stream Binding ID
 						m_analyzer.AddMessage(true, JobParseErrorCode.LogicalError, "There can be only one Stream Binding ID per document!", stream.RealPosition - 1);
@@ -948,7 +948,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 						int off = 0;
 						for (int i = 0; off < numRGBValues; off += 3, ++i)
 							palette[i] = Color.FromArgb(valMod2.GetColorAt(off));
-						m_gs.PaletteCount = (int)(numRGBValues / 3);
+						m_gs.PaletteCount = numRGBValues / 3;
 					}
 				}
 				else
@@ -1243,7 +1243,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 		{
 			var comment = stack[PCLXLAttribute.ReservedForSwathKeyData];
 			var length = stack[PCLXLAttribute.DataLength];
-			var value = (comment == null) ? -1 : (m_renderImages ? comment.x : (long)-1);
+			var value = (comment == null) ? -1 : (m_renderImages ? comment.x : -1);
 			if (value == 0x68704000)
 			{
 				var valMod1 = stack.GetValue(PCLXLAttribute.SourceWidth);
@@ -1617,7 +1617,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 							int bytesPerLine = pixelsPerByte == 0 ? ((dataWidth + 7) >> 3) : (dataWidth * pixelsPerByte);
 							if (m_colorDepth == 1)
 								bytesPerLine >>= 1;
-							int lineWidth = (int)((bytesPerLine + 7) & 0x7FFFFFFC); // Align on padding 4
+							int lineWidth = (bytesPerLine + 7) & 0x7FFFFFFC; // Align on padding 4
 							if (m_row == null || m_row.Length != lineWidth)
 								m_row = new byte[lineWidth];
 

@@ -350,11 +350,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
                 int len = Math.Min(stream.BufferSize, 96 << 10/*96 KB*/);
 
                 // The search window is capped by both the buffer size and 96 KB (98304 bytes).
-                int p = stream.FindNext((byte)27/*'\x1B'*/, len);
+                int p = stream.FindNext(27/*'\x1B'*/, len);
                 if (p < 0)
                 {
                     // No '\x1B' found, maybe their still at another '@' ?
-                    p = stream.FindNext((byte)64/*'@'*/, len);
+                    p = stream.FindNext(64/*'@'*/, len);
                     if (p < 0)
                     {
                         // Still no '@'. Look for the next ESC byte in the following block.
@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
                         stream.Seek(previousPosition + len, SeekOrigin.Begin);
 
                         // Scan forward until the first 27/ESC
-                        p = stream.FindNext((byte)27/*'\x1B'*/, len);
+                        p = stream.FindNext(27/*'\x1B'*/, len);
                         // On failure, the position is restored to the end of the OutputData header
                         // before the error is reported.
                         if (p < 0)

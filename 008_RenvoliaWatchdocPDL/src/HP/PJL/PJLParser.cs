@@ -147,11 +147,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 				const int MAX_DATA_RECORD = 96 * 1024; // Est réputé ne pas dépassé 96k
 
 				// Get the next position where a possible start of PJL command is located.
-				int PJLPos = stream.FindNext((byte)27, MAX_DATA_RECORD); // ESC = 0x1B = 27
+				int PJLPos = stream.FindNext(27, MAX_DATA_RECORD); // ESC = 0x1B = 27
 
 				if (PJLPos < 0)
 				{ // Pas de ESC trouvé dans les x k octets? alors jeter un coup d'oeil à '@'
-					PJLPos = stream.FindNext((byte)64, MAX_DATA_RECORD); // SML=64,XL=93,SameAs@=64
+					PJLPos = stream.FindNext(64, MAX_DATA_RECORD); // SML=64,XL=93,SameAs@=64
 
 					if (PJLPos < 0)
 					{// Ok nothing... Retry from end of the max data record
@@ -161,7 +161,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 						// first 96K.
 						stream.Seek(originalPos + MAX_DATA_RECORD, SeekOrigin.Begin);
 
-						PJLPos = stream.FindNext((byte)27, MAX_DATA_RECORD); // ESC = 0x1B = 27
+						PJLPos = stream.FindNext(27, MAX_DATA_RECORD); // ESC = 0x1B = 27
 						if (PJLPos < 0)
 						{
 							// We restore the ptr of the stream to save an EOF

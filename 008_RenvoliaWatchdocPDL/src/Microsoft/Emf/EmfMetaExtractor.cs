@@ -82,7 +82,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Emf
 					bool landscape = size.cy * 1.1 < size.cx;
 					if (mediaName == null)
 					{
-						mediaName = PageFormat.GetNameBySize((double)size.cx * 0.1 * 1.025, (double)size.cy * 0.1 * 1.025, (double)size.cx * 0.1 * 0.05);
+						mediaName = PageFormat.GetNameBySize(size.cx * 0.1 * 1.025, size.cy * 0.1 * 1.025, size.cx * 0.1 * 0.05);
 					}
 					if (mediaName != null)
 					{

@@ -144,8 +144,8 @@ namespace Renvolia.Watchdoc.PDL.Zeno.Zx
 	{
 		#region Public Constants...
 
-		internal const long ZIMF_SIGNATURE = (long) (uint) ('Z' | ('I' << 8) | ('M' << 16) | ('F' << 24));
-		internal const long SDPIPE_SIGNATURE = (long) 0xDCA99ACDu;
+		internal const long ZIMF_SIGNATURE = 'Z' | ('I' << 8) | ('M' << 16) | ('F' << 24);
+		internal const long SDPIPE_SIGNATURE = 0xDCA99ACDu;
 
 		#endregion
 

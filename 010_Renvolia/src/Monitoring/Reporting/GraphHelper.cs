@@ -1757,7 +1757,7 @@ namespace Renvolia.Monitoring.Reporting
 			// A day number is returned only for the first sample unless it is a Sunday, the last
 			// unless it is a Tuesday, every Monday, and the 1st of a month in between. Every other
 			// sample gets null.
-			if (index == 0 && (int)date.DayOfWeek != 0) return date.Day.ToString();
+			if (index == 0 && date.DayOfWeek != 0) return date.Day.ToString();
 			if (index == count - 1 && date.DayOfWeek != DayOfWeek.Tuesday) return date.Day.ToString();
 			if (date.DayOfWeek == DayOfWeek.Monday) return date.Day.ToString();
 			if (index > 0 && index < count - 1 && date.Day == 1) return "1";

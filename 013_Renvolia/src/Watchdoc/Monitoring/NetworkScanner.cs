@@ -705,7 +705,7 @@ namespace Renvolia.Watchdoc.Monitoring
 
 							var count = snmpRes[2].IntData;
 							// int.MinValue marks a missing counter and becomes null.
-							host.Snmp.Print.LifeCount = count == int.MinValue ? (int?)null : count;
+							host.Snmp.Print.LifeCount = count == int.MinValue ? null : count;
 
 							host.Snmp.Print.CurrentLocalization = (int?)MiniPrtGeneral.GetPropertyFromPdu(snmpRes[3], nameof(host.Snmp.Print.CurrentLocalization));
 							host.Snmp.Print.ConsoleLocalization = (int?)MiniPrtGeneral.GetPropertyFromPdu(snmpRes[4], nameof(host.Snmp.Print.ConsoleLocalization));

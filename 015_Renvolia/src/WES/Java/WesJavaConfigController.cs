@@ -303,13 +303,13 @@ namespace Renvolia.WES.Java
 				return response;
 			}
 
-			// Content-Language maps culture to HTTP lang codes:
-			// - fr-FR => fr
-			// - en-US => en, en-GB
-			// - zh-Hans-CN => zh-Hans-CN, zh-Hans
-			// => see http://www.w3.org/Protocols/rfc2616/rfc2616-sec14.html#sec14.12
+            // Content-Language maps culture to HTTP lang codes:
+            // - fr-FR => fr
+            // - en-US => en, en-GB
+            // - zh-Hans-CN => zh-Hans-CN, zh-Hans
+            // => see http://www.w3.org/Protocols/rfc2616/rfc2616-sec14.html#sec14.12
 
-			((HttpHeaderCollection)this.Response.Headers).Set("Content-Language", languagePack.Culture);
+            this.Response.Headers.Set("Content-Language", languagePack.Culture);
 
 			// The format is lowercased here because an explicit parameter reaches this point
 			// without normalisation.

@@ -27,7 +27,7 @@ namespace Renvolia.WES.Java
 			var sessionId = GetSessionIdFromContext(this.ControllerContext);
 			if (String.IsNullOrWhiteSpace(sessionId))
 			{ // no session present
-				throw new DspRequestAbortException((DspResult) this.Error(WesError.MissingSessionId()));
+				throw new DspRequestAbortException(this.Error(WesError.MissingSessionId()));
 			}
 
 			if (!String.Equals(WesSession.CurrentSessionId.ToString(), sessionId, StringComparison.OrdinalIgnoreCase))
@@ -47,7 +47,7 @@ namespace Renvolia.WES.Java
 					if (Sioux.IsWarning) Sioux.Warning($"Queue[{this.QueueId}] could not decrypt nonce : {sessionId}");
 				}
 				if (Sioux.IsError) Sioux.Error($"X-DSP-Session-Id differs from current session id.");
-				throw new DspRequestAbortException((DspResult) this.Error(WesError.InvalidSessionId()));
+				throw new DspRequestAbortException(this.Error(WesError.InvalidSessionId()));
 			}
 		} // EnsureUserSessionIsValid
 

@@ -285,7 +285,7 @@ namespace Renvolia.WES.Java
 			Contract.NotNull(request, nameof(request));
 
 			// 1) check that there is a valid Date header
-			var dateHeaderValue = ((HttpHeaderCollection) request.Headers).Get("Date");
+			var dateHeaderValue = request.Headers.Get("Date");
 			if (dateHeaderValue == null)
 			{ // no Date header
 				return SignatureCheckResult.NoDateField;
@@ -304,7 +304,7 @@ namespace Renvolia.WES.Java
 			}
 
 			// 3) check Authorization header
-			var authHeaderValue = ((HttpHeaderCollection) request.Headers).Get("Authorization");
+			var authHeaderValue = request.Headers.Get("Authorization");
 			if (authHeaderValue == null)
 			{ // no auth header
 				return SignatureCheckResult.NoAuthorization;

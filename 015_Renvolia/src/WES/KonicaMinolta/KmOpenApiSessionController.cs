@@ -43,7 +43,7 @@ namespace Renvolia.WES.KonicaMinolta
 			{
 				lock (this)
 				{
-					if (m_wesDevice == null) m_wesDevice = new KmOpenApiDevice((PrinterQueue) Session.Queue, (KMWesInstance) Session.WesInstance);
+					if (m_wesDevice == null) m_wesDevice = new KmOpenApiDevice(Session.Queue, (KMWesInstance) Session.WesInstance);
 				}
 			}
 

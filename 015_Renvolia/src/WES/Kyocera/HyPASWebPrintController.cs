@@ -102,11 +102,11 @@ namespace Renvolia.WES.Kyocera
 				culture = this.Request.QueryString["culture"];
 				if (!string.IsNullOrEmpty(culture))
 				{
-					if ((object)session.UserToken != null)
+					if (session.UserToken != null)
 						session.UserToken.Culture = culture;
 					session.Culture = culture;
 				}
-				else if ((object)session.UserToken != null)
+				else if (session.UserToken != null)
 				{
 					culture = session.UserToken.Culture;
 				}

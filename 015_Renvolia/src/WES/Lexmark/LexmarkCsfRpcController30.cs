@@ -56,7 +56,7 @@ namespace Renvolia.WES.Lexmark
 
 		internal override async Task<bool> CheckLogin(DspWebRequest req, Token token)
 		{
-			var device = new LexmarkDevice((PrinterQueue) this.Queue, (WesJavaInstance) this.Instance);
+			var device = new LexmarkDevice(this.Queue, (WesJavaInstance) this.Instance);
 			var obj = await device.GetSessionObjectAsync(Cancellation);
 			// With no session object on the device, the login check fails.
 			if (obj == null)

@@ -96,7 +96,7 @@ namespace Renvolia.WES.Lexmark
 		{
 			WesSession.Logger.DumpTextRequest(WesTraceLevel.All, Request);
 
-			var device = new LexmarkDevice((PrinterQueue) this.Queue, (EsfWesInstance) this.Instance);
+			var device = new LexmarkDevice(this.Queue, (EsfWesInstance) this.Instance);
 			// Requests with no user token get Unauthorized and are never redirected to the jobs
 			// page.
 			if (UserToken == null)

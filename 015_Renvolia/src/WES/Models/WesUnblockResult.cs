@@ -66,10 +66,10 @@ namespace Renvolia.WES.Models
                 ErrorMessage = report.ErrorMessage,
                 TotalJobsCount = report.TotalJobsCount,
                 TotalPages = report.TotalPages,
-                TotalCost = report.TotalCost == 0.0 ? (double?) null : report.TotalCost,
+                TotalCost = report.TotalCost == 0.0 ? null : report.TotalCost,
                 PaymentResult = report.PaymentResult,
                 UnblockedPages = report.UnblockedPages,
-                UnblockedCost = report.UnblockedCost == 0.0 ? (double?) null : report.UnblockedCost,
+                UnblockedCost = report.UnblockedCost == 0.0 ? null : report.UnblockedCost,
                 IdsMatching = report.JobIdMatching?
                                         .Select(kvp => KeyValuePair.Create(kvp.Key.ToInt32(-1), kvp.Value))
                                         .Where(kvp => kvp.Key > 0)

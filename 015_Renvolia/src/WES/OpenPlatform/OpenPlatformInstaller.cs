@@ -472,7 +472,7 @@ namespace Renvolia.WES.OpenPlatform
 			// Uninstall success is the security removal result alone, because every earlier hard
 			// failure has already returned.
 			report.IsSuccess = res.Success;
-			report.Error = (res.Success ? (string)null : $"[{config.QueueId}] could not uninstall OpenPlatform WES, could not remove security settings {res.MessageKey}");
+			report.Error = (res.Success ? null : $"[{config.QueueId}] could not uninstall OpenPlatform WES, could not remove security settings {res.MessageKey}");
 			return report;
 		}
 

@@ -343,7 +343,7 @@ namespace Renvolia.Watchdoc.Configuration
 					Id = id,
 					Description = desc,
 					Database = db,
-					Seed = seed == null ? (uint?) null : (uint)seed
+					Seed = seed == null ? null : (uint)seed
 				};
 			  }
 

@@ -30,7 +30,7 @@ namespace Renvolia.Watchdoc.Configuration
 			builder.BeginElement("pukauth");
 			// Widening to long keeps seeds above Int32.MaxValue positive, so 3000000000 stays
 			// 3000000000.
-			builder.WriteFieldMaybe("puk-seed", (long?)this.Seed);
+			builder.WriteFieldMaybe("puk-seed", this.Seed);
 			builder.WriteFieldMaybe("sql-pukcode-algo", this.Algo);
 			builder.WriteFieldMaybe("puk-seed-variability", this.Variability);
 			builder.EndElement("pukauth");

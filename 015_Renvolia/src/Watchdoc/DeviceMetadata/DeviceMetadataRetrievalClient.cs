@@ -152,13 +152,13 @@ namespace Renvolia.Watchdoc.DeviceMetadata
 				return null;
 			}
 
-			string packageName = ((dynamic)reply.Method).HWIDResponses.dmdhwid.fn;
+			string packageName = reply.Method.HWIDResponses.dmdhwid.fn;
 			if (string.IsNullOrEmpty(packageName)) return null; // nothing to download!
 
-			string relPath = ((dynamic)reply.Method).HWIDResponses.dmdhwid.pp;
+			string relPath = reply.Method.HWIDResponses.dmdhwid.pp;
 			if (string.IsNullOrEmpty(relPath)) return null;
 
-			string baseUrl = ((dynamic)reply.Header).phuri;
+			string baseUrl = reply.Header.phuri;
 			if (string.IsNullOrEmpty(baseUrl)) return null;
 
 			string packageUri = baseUrl + relPath + "/" + packageName;

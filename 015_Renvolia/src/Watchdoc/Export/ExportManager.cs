@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.Export
 											text = dtvalue.ToString("s");
 											break;
 										default:
-											text = SqlHelper.ObjectToString(reader[i], (string)null);
+											text = SqlHelper.ObjectToString(reader[i], null);
 											break;
 									}
 								}
@@ -455,7 +455,7 @@ namespace Renvolia.Watchdoc.Export
 									{
 										if ((lvalue >= -(1 << 29)) && (lvalue < (1 << 29)))
 										{
-											cell.SetCellValue((double)lvalue);
+											cell.SetCellValue(lvalue);
 										}
 										else
 										{
@@ -491,7 +491,7 @@ namespace Renvolia.Watchdoc.Export
 									cell.SetCellValue(SqlHelper.GetFieldBool(reader, j, false));
 									break;
 								default:
-									cell.SetCellValue(SqlHelper.ObjectToString(reader[j], (string)null));
+									cell.SetCellValue(SqlHelper.ObjectToString(reader[j], null));
 									break;
 							}
 						}

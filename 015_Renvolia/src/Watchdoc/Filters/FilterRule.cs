@@ -456,14 +456,14 @@ namespace Renvolia.Watchdoc.Filters
 						// LogicalPages pages of the named format. For example, 2 pages of format
 						// surface 3.4 give ceil(6.8) = 7. Surface 5 matches because 6 < 7, but
 						// Surface 6 does not because 7 < 7 is false.
-						return job.Surface + 1 < Math.Ceiling((double)job.LogicalPages * PageFormat.GetSurfaceFromName(Param));
+						return job.Surface + 1 < Math.Ceiling(job.LogicalPages * PageFormat.GetSurfaceFromName(Param));
 
 					case RuleAction.paperSizeBigger:
 						if (job == null) throw new InvalidOperationException("Job is required for this rule");
 						// This mirrors paperSizeSmaller, rounding down and requiring at least two
 						// units above. For example, 2 pages of 3.4 give floor(6.8) = 6. Surface 8
 						// matches because 7 > 6, but Surface 7 does not.
-						return job.Surface - 1 > Math.Floor((double)job.LogicalPages * PageFormat.GetSurfaceFromName(Param));
+						return job.Surface - 1 > Math.Floor(job.LogicalPages * PageFormat.GetSurfaceFromName(Param));
 
 					#endregion
 

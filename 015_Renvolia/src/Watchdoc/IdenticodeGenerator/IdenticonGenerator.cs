@@ -494,7 +494,7 @@ namespace Renvolia.Watchdoc.IdenticodeGenerator
 			// Example: 48px at 5% gives ceil(2.4) = 3, leaving 42px of usable width.
 			textMaxWidthAdjusted = Math.Ceiling(sizePx * percentageSidePadding / (double)100);
 
-			var circleSize = Math.Floor((double)sizePx - (2 * textMaxWidthAdjusted));
+			var circleSize = Math.Floor(sizePx - (2 * textMaxWidthAdjusted));
 
 			// Starting font size by letter count, e.g. two letters at 48px give round(24.96) = 25.
 			double size = text.Length switch

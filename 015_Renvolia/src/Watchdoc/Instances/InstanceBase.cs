@@ -104,7 +104,7 @@ namespace Renvolia.Watchdoc.Instances
 
 		public string ItemEtag
 		{
-			get { return m_config.GetString("@item-etag", (string)null); }
+			get { return m_config.GetString("@item-etag", null); }
 		}
 
 		public bool ItemScopeIsLocal
@@ -115,7 +115,7 @@ namespace Renvolia.Watchdoc.Instances
 
 		public string ItemOwner
 		{
-			get { return m_config.GetString("@item-owner", (string)null); }
+			get { return m_config.GetString("@item-owner", null); }
 		}
 
 		public string ItemGetData(out string format)

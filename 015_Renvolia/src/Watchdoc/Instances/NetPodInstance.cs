@@ -96,17 +96,17 @@ namespace Renvolia.Watchdoc.Instances
 
 		public string PmvCopy
 		{
-			get { return m_config.GetString("checkout/pmv-code", "netpod/pmv-code", (string)null); }
+			get { return m_config.GetString("checkout/pmv-code", "netpod/pmv-code", null); }
 		}
 
 		public string PmvPrint
 		{
-			get { return m_config.GetString("checkout/pmv-print-code", "netpod/pmv-print-code", (string)null); }
+			get { return m_config.GetString("checkout/pmv-print-code", "netpod/pmv-print-code", null); }
 		}
 
 		public string PricingCopy
 		{
-			get { return m_config.GetString("checkout/copy-default-pricing", (string)null); }
+			get { return m_config.GetString("checkout/copy-default-pricing", null); }
 		}
 
 		public int TimeoutSession
@@ -160,7 +160,7 @@ namespace Renvolia.Watchdoc.Instances
 			// Reads the domain with no fallback, unlike UserDomain, so an instance relying on the
 			// default directory adds no directory dependency. An empty or unknown domain name adds
 			// nothing.
-			string domain = m_config.GetString("domain", "netpod/domain", (string)null);
+			string domain = m_config.GetString("domain", "netpod/domain", null);
 			if (!String.IsNullOrEmpty(domain))
 			{
 				var dir = Context.Directories[domain];

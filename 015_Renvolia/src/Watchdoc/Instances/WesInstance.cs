@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.Instances
 				var list = new List<string>(nodeList.Count);
 				foreach (XmlNode node in nodeList)
 				{
-					string id = node.GetAttribute("id", (string)null);
+					string id = node.GetAttribute("id", null);
 					if (!string.IsNullOrEmpty(id)) list.Add(id);
 				}
 				return list;

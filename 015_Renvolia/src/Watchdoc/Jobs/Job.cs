@@ -3672,7 +3672,7 @@ namespace Renvolia.Watchdoc.Jobs
 			var ticket = SpoolTransformationTicket;
 			// Ticket mapping: Monochrome forces mono, ForcedDuplex forces duplex, Tabletop forces
 			// simplex and Forced copies give a count. Anything else is null, meaning no override.
-			return Cost(token, queue, ticket.ColorMode == TargetColorMode.ForceMono ? true : (bool?) null, ticket.DuplexMode == DuplexMode.ForceDuplex ? true : ticket.DuplexMode == DuplexMode.ConvertToSimplex ? false: (bool?)null, ticket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies? ticket.CopiesMode.NbCopies : (int?)null);
+			return Cost(token, queue, ticket.ColorMode == TargetColorMode.ForceMono ? true : null, ticket.DuplexMode == DuplexMode.ForceDuplex ? true : ticket.DuplexMode == DuplexMode.ConvertToSimplex ? false: null, ticket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies? ticket.CopiesMode.NbCopies : null);
 		}
 
 		/// <summary>Compute the cost of this job</summary>
@@ -4213,7 +4213,7 @@ namespace Renvolia.Watchdoc.Jobs
 		public void SetPaymentTransaction(IPaymentTransaction transaction)
 		{
 			// An empty or null transaction clears the id.
-			m_tid = (transaction != null && !transaction.IsEmpty) ? transaction.Id : (long?) null;
+			m_tid = (transaction != null && !transaction.IsEmpty) ? transaction.Id : null;
 		}
 
 		public bool HasPaymentTransaction => PaymentTransaction.IsNotEmptyId(m_tid);
@@ -5012,7 +5012,7 @@ namespace Renvolia.Watchdoc.Jobs
 			if (filter.ShouldInclude("job-k-octets"))
 			{
 				// Rounded up to whole KiB: 1 byte gives 1, 1025 bytes give 2, and 0 stays 0.
-				attributes.JobKOctets = this.Size != 0 ? (int)Math.Ceiling((double) this.Size / 1024.0) : 0;
+				attributes.JobKOctets = this.Size != 0 ? (int)Math.Ceiling(this.Size / 1024.0) : 0;
 			}
 			if (filter.ShouldInclude("job-pages"))
 			{
@@ -5049,12 +5049,12 @@ namespace Renvolia.Watchdoc.Jobs
 			if (filter.ShouldInclude("date-time-at-processing"))
 			{
 				// Processing times exist only for released jobs; otherwise they are null.
-				attributes.DateTimeAtProcessing = IsUnblocked ? this.DateUnblocked : (DateTimeOffset?) null;
+				attributes.DateTimeAtProcessing = IsUnblocked ? this.DateUnblocked : null;
 			}
 			if (filter.ShouldInclude("time-at-processing"))
 			{
 				// in seconds since srv start
-				attributes.TimeAtProcessing = IsUnblocked ? IppInteger.ToTime(this.DateUnblocked - v5Beta) : (int?)null;
+				attributes.TimeAtProcessing = IsUnblocked ? IppInteger.ToTime(this.DateUnblocked - v5Beta) : null;
 			}
 			if (filter.ShouldInclude("job-printer-up-time"))
 			{

@@ -260,10 +260,10 @@ namespace Renvolia.Watchdoc.Jobs
 		public bool IsLargeFormat => m_jpf.IsLarge;
 
 		/// <summary>Densité moyenne du job noir/blanc</summary>
-		public int ImageDensity => (int)m_entry.Density;
+		public int ImageDensity => m_entry.Density;
 
 		/// <summary>Densité moyenne du job couleur</summary>
-		public int ColorDensity => (int)m_entry.Saturation;
+		public int ColorDensity => m_entry.Saturation;
 
 		/// <summary>Résolution en DPI du job (en X)</summary>
 		public int XDPI => m_entry.XDPI != 0 ? m_entry.XDPI : 600;

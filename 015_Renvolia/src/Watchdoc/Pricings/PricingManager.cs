@@ -325,7 +325,7 @@ namespace Renvolia.Watchdoc.Pricings
 		/// </summary>
 		/// <param name="value">Value to convert</param>
 		/// <param name="culture">Culture to use when formatted the value</param>
-		public string FormatCost(long value, string culture) => KTL.FormatPriceEx((decimal) value, this.CostPrecision, this.CostUnit, WmlMessages.GetCultureInfo(culture));
+		public string FormatCost(long value, string culture) => KTL.FormatPriceEx(value, this.CostPrecision, this.CostUnit, WmlMessages.GetCultureInfo(culture));
 
 		/// <summary>
 		/// Converts the cost (in smallest currency unit, with 2 digits precision) to a formatted string according to the current settings

@@ -955,11 +955,11 @@ namespace Renvolia.Watchdoc.Queues
 			if (this.IsLargeCapable)
 			{
 				type |= IppPrinterType.Medium;
-				da.MediaReady = new[] { ((IppString) IppMediaFormats.IsoA4).Value, ((IppString) IppMediaFormats.IsoA3).Value, ((IppString) IppMediaFormats.NaLetter).Value };
+				da.MediaReady = new[] { IppMediaFormats.IsoA4.Value, IppMediaFormats.IsoA3.Value, IppMediaFormats.NaLetter.Value };
 			}
 			else
 			{
-				da.MediaReady = new[] { ((IppString) IppMediaFormats.IsoA4).Value, ((IppString) IppMediaFormats.NaLetter).Value };
+				da.MediaReady = new[] { IppMediaFormats.IsoA4.Value, IppMediaFormats.NaLetter.Value };
 			}
 
 			if (this.IsMfp)

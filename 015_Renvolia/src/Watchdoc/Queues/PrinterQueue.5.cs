@@ -150,7 +150,7 @@ namespace Renvolia.Watchdoc.Queues
 					// Legacy entries (no SpoolerSource) are matched on SpoolerId, with 0 when
 					// missing, plus Key. Entries with a source are matched on Key alone. Any
 					// nonzero result means the job is already stored, so nothing is added.
-					if (this.Context.Statistics.DocumentFindOperation(string.IsNullOrEmpty(entry.SpoolerSource) ? (int?) (entry.SpoolerId ?? 0) : null, entry.Key) != 0)
+					if (this.Context.Statistics.DocumentFindOperation(string.IsNullOrEmpty(entry.SpoolerSource) ? entry.SpoolerId ?? 0 : null, entry.Key) != 0)
 					{ // doublon
 						if (Sioux.IsDebug) Sioux.Debug("Log entry " + entry.JobId + " discarded on queue " + this.Id + " (duplicate)");
 						return;
@@ -627,7 +627,7 @@ namespace Renvolia.Watchdoc.Queues
 
 			protected virtual bool OnAfterUpdateInfo(bool mustReboot)
 			{
-				m_type = (QueueType) m_config.GetEnum("queue-type", QueueType.UseServer);
+				m_type = m_config.GetEnum("queue-type", QueueType.UseServer);
 				// Default resolves to the group's type. A resolved type that differs from the old
 				// one forces a reboot.
 				if (m_type == QueueType.UseServer)

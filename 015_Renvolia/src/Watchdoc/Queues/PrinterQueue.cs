@@ -127,7 +127,7 @@ namespace Renvolia.Watchdoc.Queues
 			Contract.NotNull(context);
 			Contract.NotNull(nodeQueue);
 
-			string id = KTL.GetAttribute(nodeQueue, "id", (string) null);
+			string id = KTL.GetAttribute(nodeQueue, "id", null);
 			if (string.IsNullOrEmpty(id)) throw new InvalidOperationException("No valid identifier found for queue config node! queue-name="+ KTL.GetTag(nodeQueue, "queue-name", "?") + ", @item-guid=" + KTL.GetAttribute(nodeQueue, "item-guid", "?") + ")");
 			KTL.CheckIsValidXmlId(id);
 
@@ -533,7 +533,7 @@ namespace Renvolia.Watchdoc.Queues
 		/// <param name="reload"></param>
 		protected void LoadInfos(XmlNode nodeQueue, bool lockedNoLicense, bool reload = false)
 		{
-			string id = KTL.GetAttribute(nodeQueue, "id", (string) null);
+			string id = KTL.GetAttribute(nodeQueue, "id", null);
 			if (string.IsNullOrEmpty(id)) throw new ArgumentException("Expected attribute 'id' was not found", nameof(nodeQueue));
 
 			KTL.CheckIsValidXmlId(id);

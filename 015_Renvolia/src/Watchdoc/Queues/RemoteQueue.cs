@@ -760,9 +760,9 @@ namespace Renvolia.Watchdoc.Queues
 			/// <summary>
 			/// This is either true or null, never false, so "not an MFP" is reported as unknown.
 			/// </summary>
-			public bool? IsMfp { get { return ListManager.IsMfpDevice(this.Brand, this.Driver) ? true : (bool?)null; } }
+			public bool? IsMfp { get { return ListManager.IsMfpDevice(this.Brand, this.Driver) ? true : null; } }
 
-			public bool? IsPlotter { get { return ListManager.IsPlotterDevice(this.Brand, this.Driver) ? true : (bool?)null; } }
+			public bool? IsPlotter { get { return ListManager.IsPlotterDevice(this.Brand, this.Driver) ? true : null; } }
 
 			/// <summary>Always null</summary>
 			public string SpoolPath { get { return null; } }

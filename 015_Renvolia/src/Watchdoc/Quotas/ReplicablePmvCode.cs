@@ -70,13 +70,13 @@ namespace Renvolia.Watchdoc.Quotas
 
 			// Each filter id is looked up once, and ids with no known filter are dropped.
 			var filters = conditions
-				.Select((node) => node.GetAttribute("filter", (string) null))
+				.Select((node) => node.GetAttribute("filter", null))
 				.Distinct()
 				.Select((id) => this.Context.Filters[id])
 				.WhereNotNull();
 
 			var ruleIds = conditions
-				.Select((node) => node.GetAttribute("type", (string) null))
+				.Select((node) => node.GetAttribute("type", null))
 				.ToList();
 
 			var defaultRule = group ? this.Code.DefaultGroupRule : this.Code.DefaultRule;

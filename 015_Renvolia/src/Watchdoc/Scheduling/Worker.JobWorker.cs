@@ -154,7 +154,7 @@ namespace Renvolia.Watchdoc.Scheduling
 			}
 			// save it!
 			var queueId = oldJob.QueueId;
-			var halJob = new UniversalJob(newId, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Printer.Device, ((StoredChunkedJob)chunkJob).GetReadStream, delegate ()
+			var halJob = new UniversalJob(newId, oldJob.SpoolerSource, oldJob.SpoolerId, oldJob.Printer.Device, chunkJob.GetReadStream, delegate ()
 			{
 				return jobStore.GetEditableFile(newId, queueId);
 			}, delegate ()

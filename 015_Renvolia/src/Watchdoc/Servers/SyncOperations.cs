@@ -268,7 +268,7 @@ namespace Renvolia.Watchdoc.Servers
 				Guid = item.ItemGUID,
 				Version = item.ItemVersion,
 				ModifiedUtc = modified_utc,
-				Modified = modified == DateTime.MinValue ? (DateTime?)null : modified,
+				Modified = modified == DateTime.MinValue ? null : modified,
 				Etag = item.ItemEtag,
 				Type = item.ItemType,
 				Id = item.ItemLocalId,
@@ -584,7 +584,7 @@ namespace Renvolia.Watchdoc.Servers
 			var serial = value.Get<string>("Serial");
 			// TTL is read as whole seconds and a negative value becomes zero, so -5 gives
 			// TimeSpan.Zero.
-			var ttl = TimeSpan.FromSeconds(Math.Max((long) value.Get<long>("TTL"), 0));
+			var ttl = TimeSpan.FromSeconds(Math.Max(value.Get<long>("TTL"), 0));
 			var items = value.Get<List<SyncOperationItem>>("Items", resolver) ?? new List<SyncOperationItem>();
 
 			return new SyncOperationList(server, id, items, serial, ttl);

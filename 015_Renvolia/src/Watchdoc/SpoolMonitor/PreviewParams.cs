@@ -333,7 +333,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 									// compute centered orginal pos
 									float dx = ((float)(tmp.Width - image.Width)) / 2, dy = ((float)(tmp.Height - image.Height)) / 2;
 									// we keep the same size
-									gfx.DrawImage(image, dx, dy, (float)image.Width, (float)image.Height);
+									gfx.DrawImage(image, dx, dy, image.Width, image.Height);
 								}
 								image.Dispose();
 								image = tmp;

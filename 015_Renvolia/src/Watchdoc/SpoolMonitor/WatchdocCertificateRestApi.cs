@@ -102,7 +102,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 								var attributes = ServerCertificateAttributes.FromAclAttributeExtension(extension);
 								if (attributes.TryGetValue("CAN_SEE_PASSWORD", out var canSeePawword) && String.Equals(canSeePawword.ToString(), "true", StringComparison.InvariantCultureIgnoreCase))
 								{
-									((ClaimsIdentity)identity).AddClaim(new Claim(ACLClaims.CanSeePasswordClaim, "true"));
+                                    identity.AddClaim(new Claim(ACLClaims.CanSeePasswordClaim, "true"));
 								}
 							}
 

@@ -62,7 +62,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			var node = Renvolia.Configuration.Config.SelectSingleNode("cluster");
 			// When the stored node deep-equals the submitted one, no attribute, audit or restart
 			// happens and the method returns false.
-			if (node == null || !KTL.DeepEquals(node, (XmlNode)dom.DocumentElement, true))
+			if (node == null || !KTL.DeepEquals(node, dom.DocumentElement, true))
 			{
 				if (node == null)
 				{

@@ -356,7 +356,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// The flag is true for schemas up to v41.
 			query.AddValue(LevelsGetAsMilliseconds(counters.PingTime, this.DatabaseVersion <= StatDbVersion.v41_FailureCodeDefaultIsErrCode0));
 
-			query.AddValueOrNULL((int)counters.PacketLoss, -1);
+			query.AddValueOrNULL(counters.PacketLoss, -1);
 			query.AddValueOrNULL(counters.StorageFree, -1L);
 
 			query.AddValueOrNULL(counters.JobsQueued, -1);
@@ -392,33 +392,33 @@ namespace Renvolia.Watchdoc.Statistics
 			query.AddValueOrNULL(counters.StatusWarmingUp,   TimeSpan.MinValue);
 			query.AddValueOrNULL(counters.StatusProcessing,  TimeSpan.MinValue);
 
-			query.AddValueOrNULL((int)counters.SupplyTonerBlack,      -1);
-			query.AddValueOrNULL((int)counters.SupplyTonerCyan,       -1);
-			query.AddValueOrNULL((int)counters.SupplyTonerMagenta,    -1);
-			query.AddValueOrNULL((int)counters.SupplyTonerYellow,     -1);
-			query.AddValueOrNULL((int)counters.SupplyDrumBlack,       -1);
-			query.AddValueOrNULL((int)counters.SupplyDrumCyan,        -1);
-			query.AddValueOrNULL((int)counters.SupplyDrumMagenta,     -1);
-			query.AddValueOrNULL((int)counters.SupplyDrumYellow,      -1);
-			query.AddValueOrNULL((int)counters.SupplyFuser,           -1);
-			query.AddValueOrNULL((int)counters.SupplyTransfer,        -1);
-			query.AddValueOrNULL((int)counters.SupplyWaste,           -1);
-			query.AddValueOrNULL((int)counters.SupplyStaples,         -1);
-			query.AddValueOrNULL((int)counters.InputTray1, -1);
-			query.AddValueOrNULL((int)counters.InputTray2, -1);
-			query.AddValueOrNULL((int)counters.InputTray3, -1);
-			query.AddValueOrNULL((int)counters.InputTray4, -1);
-			query.AddValueOrNULL((int)counters.InputManual, -1);
-			query.AddValueOrNULL((int)counters.InputOther, -1);
-			query.AddValueOrNULL((int)counters.OutputBin1, -1);
-			query.AddValueOrNULL((int)counters.OutputBin2, -1);
-			query.AddValueOrNULL((int)counters.OutputOther, -1);
+			query.AddValueOrNULL(counters.SupplyTonerBlack,      -1);
+			query.AddValueOrNULL(counters.SupplyTonerCyan,       -1);
+			query.AddValueOrNULL(counters.SupplyTonerMagenta,    -1);
+			query.AddValueOrNULL(counters.SupplyTonerYellow,     -1);
+			query.AddValueOrNULL(counters.SupplyDrumBlack,       -1);
+			query.AddValueOrNULL(counters.SupplyDrumCyan,        -1);
+			query.AddValueOrNULL(counters.SupplyDrumMagenta,     -1);
+			query.AddValueOrNULL(counters.SupplyDrumYellow,      -1);
+			query.AddValueOrNULL(counters.SupplyFuser,           -1);
+			query.AddValueOrNULL(counters.SupplyTransfer,        -1);
+			query.AddValueOrNULL(counters.SupplyWaste,           -1);
+			query.AddValueOrNULL(counters.SupplyStaples,         -1);
+			query.AddValueOrNULL(counters.InputTray1, -1);
+			query.AddValueOrNULL(counters.InputTray2, -1);
+			query.AddValueOrNULL(counters.InputTray3, -1);
+			query.AddValueOrNULL(counters.InputTray4, -1);
+			query.AddValueOrNULL(counters.InputManual, -1);
+			query.AddValueOrNULL(counters.InputOther, -1);
+			query.AddValueOrNULL(counters.OutputBin1, -1);
+			query.AddValueOrNULL(counters.OutputBin2, -1);
+			query.AddValueOrNULL(counters.OutputOther, -1);
 
-			query.AddValueOrNULL((int)counters.CoverageAvg,     -1);
-			query.AddValueOrNULL((int)counters.CoverageBlack,   -1);
-			query.AddValueOrNULL((int)counters.CoverageCyan,    -1);
-			query.AddValueOrNULL((int)counters.CoverageMagenta, -1);
-			query.AddValueOrNULL((int)counters.CoverageYellow,  -1);
+			query.AddValueOrNULL(counters.CoverageAvg,     -1);
+			query.AddValueOrNULL(counters.CoverageBlack,   -1);
+			query.AddValueOrNULL(counters.CoverageCyan,    -1);
+			query.AddValueOrNULL(counters.CoverageMagenta, -1);
+			query.AddValueOrNULL(counters.CoverageYellow,  -1);
 
 			if (this.DatabaseVersion >= StatDbVersion.v42_CountersDataReplication)
 			{

@@ -155,7 +155,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			for (int i = 0; i < doc_count; i++)
 			{
-				result.Values[i].Data = (object)displayed_from.AddHours(i);
+				result.Values[i].Data = displayed_from.AddHours(i);
 			}
 			result.YMax = max;
 
@@ -298,7 +298,7 @@ namespace Renvolia.Watchdoc.Statistics
 			for (int i = 0; i < doc_count; i++)
 			{
 				// Labels are doc_from plus i whole days plus one second.
-				values[i].Data = (object)doc_from.AddSeconds(86400 * i + 1);
+				values[i].Data = doc_from.AddSeconds(86400 * i + 1);
 			}
 			result.YMax = max;
 
@@ -433,7 +433,7 @@ namespace Renvolia.Watchdoc.Statistics
 			for (int i = 0; i < doc_count; i++)
 			{
 				// Labels are week numbers 1 to doc_count, not dates.
-				values[i].Data = (object)(i + 1);
+				values[i].Data = i + 1;
 			}
 			result.YMax = max;
 
@@ -610,7 +610,7 @@ namespace Renvolia.Watchdoc.Statistics
 				{
 					// Each label is the first day of the month after minDate + idx. For example,
 					// minDate 15 June with idx 0 gives 30 June + 1 day = 1 July.
-					values[idx].Data = (object)KTL.LastDayInMonth(minDate.AddMonths(idx)).AddDays(1);
+					values[idx].Data = KTL.LastDayInMonth(minDate.AddMonths(idx)).AddDays(1);
 				}
 				// YMax is taken from the filled slots here, while the other methods track it
 				// during the row loop.

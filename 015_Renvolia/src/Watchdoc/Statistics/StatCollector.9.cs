@@ -200,7 +200,7 @@ namespace Renvolia.Watchdoc.Statistics
 				// there are no pages.
 				int realSheets = app.SimplexSheetCount + (app.DuplexSheetCount * 2);
 				int computedPages = realSheets - app.TotalPageCount;
-				double percentError = app.TotalPageCount > 0 ? ((double)computedPages / (double)app.TotalPageCount) * 100 : 0;
+				double percentError = app.TotalPageCount > 0 ? (computedPages / (double)app.TotalPageCount) * 100 : 0;
 
 				percentError = Math.Round(percentError, 2);
 				app.DataError = (float)percentError;
@@ -292,7 +292,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// is 0.
 			int realSheets = consumptionEntry.SimplexSheetCount + (consumptionEntry.DuplexSheetCount * 2);
 			int computedPages = realSheets - consumptionEntry.TotalPageCount;
-			double percentError = consumptionEntry.TotalPageCount > 0 ? ((double)computedPages / (double)consumptionEntry.TotalPageCount) * 100 : 0;
+			double percentError = consumptionEntry.TotalPageCount > 0 ? (computedPages / (double)consumptionEntry.TotalPageCount) * 100 : 0;
 			percentError = Math.Round(percentError, 2);
 			consumptionEntry.DataError = (float)percentError;
 			return consumptionEntry;

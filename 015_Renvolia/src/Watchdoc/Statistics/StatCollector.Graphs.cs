@@ -232,7 +232,7 @@ namespace Renvolia.Watchdoc.Statistics
 				int i = 0;
 				foreach (DataRow dataRow in dataTable.Rows)
 				{
-					long  y = (long)SqlHelper.ObjectToLong(dataRow[0], 0);
+					long  y = SqlHelper.ObjectToLong(dataRow[0], 0);
 					int hour = SqlHelper.ObjectToInt(dataRow[1], 0);
 					int minute = SqlHelper.ObjectToInt(dataRow[2], 0);
 					if (!perMinute)
@@ -241,7 +241,7 @@ namespace Renvolia.Watchdoc.Statistics
 						minute *= 15;
 					}
 					// X carries the incident type from incTYPE.
-					long x = (long)SqlHelper.ObjectToLong(dataRow[3], 0);
+					long x = SqlHelper.ObjectToLong(dataRow[3], 0);
 					// The date part is fixed; only the time of day carries meaning. Hour must be 0
 					// to 23 and minute 0 to 59, or DateTime throws.
 					var date = new DateTime(1978, 9, 22, hour, minute, 0);

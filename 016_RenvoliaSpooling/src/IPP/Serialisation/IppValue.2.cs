@@ -582,7 +582,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				{
 					var returnDictionary = new Dictionary<AsciiString, IIppValue>(this.Values.Count);
 					foreach(var keyValuePair in this.Values)
-						returnDictionary.Add(keyValuePair.Key, (IIppValue) keyValuePair.Value);
+						returnDictionary.Add(keyValuePair.Key, keyValuePair.Value);
 					return (T) (object) returnDictionary;
 				}
 				if(valsType == typeof(IppValue))
@@ -652,7 +652,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			{
 				WriteMember(kvp.Key, kvp.Value, ref writer);
 			}
-			writer.WriteByte((byte) 0x37); // end-collection
+			writer.WriteByte(0x37); // end-collection
 			writer.WriteFixed16BE(0);
 			writer.WriteFixed16BE(0);
 		}

@@ -319,7 +319,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 		{
 			// An integer always has length 4, in two's complement big-endian, so -1 becomes FF FF
 			// FF FF.
-			writer.WriteFixed16BE((ushort)4);
+			writer.WriteFixed16BE(4);
 			writer.WriteFixed32BE((uint)Value);
 		}
 
@@ -363,7 +363,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 		internal override void SerializeValue(ref SliceWriter writer)
 		{
 			// Special values carry a zero-length value.
-			writer.WriteFixed16BE((ushort)0);
+			writer.WriteFixed16BE(0);
 		}
 
 		public override T As<T>()
@@ -394,7 +394,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 		internal override void SerializeValue(ref SliceWriter writer)
 		{
 			// A boolean has length 1, with a value byte of 1 or 0.
-			writer.WriteFixed16BE((ushort)1);
+			writer.WriteFixed16BE(1);
 			writer.WriteByte(Value ? (byte)1 : (byte)0);
 		}
 
@@ -434,7 +434,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 
 		internal override void SerializeValue(ref SliceWriter writer)
 		{
-			writer.WriteFixed16BE((ushort)4);
+			writer.WriteFixed16BE(4);
 			// Unboxing to int needs an enum whose underlying type is int. Any other underlying
 			// type throws InvalidCastException.
 			writer.WriteFixed32BE((uint)(int)(object)Value);

@@ -90,7 +90,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 
 			var v = this.Values[index];
 			// Every item must also implement IIppValue, or this cast throws.
-			return ((IIppValue)v).As<T>();
+			return v.As<T>();
 		}
 
 		/// <summary>

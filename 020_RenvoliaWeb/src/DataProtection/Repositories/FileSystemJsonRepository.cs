@@ -61,7 +61,7 @@ namespace Renvolia.Web.DataProtection.Repositories
 			string path = GetKeyFilePath(keyId);
 			try
 			{
-				var obj = CrystalJson.ParseObjectFrom(path, (CrystalJsonSettings) null, true);
+				var obj = CrystalJson.ParseObjectFrom(path, null, true);
 				// A file is rejected only when none of the three properties is present.
 				if (!obj.Has("Version")
 					&& !obj.Has("Id")

@@ -30,7 +30,7 @@ namespace Renvolia.Web.Hosting.Authentication
 			m_priorHandler = context.Authentication.Handler;
 			context.Authentication.Handler = this;
 
-			context.Response.OnSendingHeaders((Func<object, Task>) (state => ((AuthenticationHandler) state).ApplyResponseChallengeAsync()), this);
+			context.Response.OnSendingHeaders(state => ((AuthenticationHandler)state).ApplyResponseChallengeAsync(), this);
 
 			if (options.AuthenticationMode == DspAuthenticationMode.Active)
 			{

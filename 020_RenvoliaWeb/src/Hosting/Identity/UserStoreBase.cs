@@ -362,7 +362,7 @@ namespace Renvolia.Web.Hosting.Identity
 				var ic = new IdentityClaim(clm);
 
 				// Checking against the growing list also drops duplicates within the input itself.
-				if (!list.Contains((IdentityClaim)ic, ClaimComparer.Default))
+				if (!list.Contains(ic, ClaimComparer.Default))
 				{
 					list = list.Add(ic);
 					changed = true;

@@ -166,9 +166,9 @@ namespace Renvolia.Web.Owin.Hosting
 		/// </summary>
 		public TextWriter HostTraceOutput => this.WebServer.CustomLogger;
 
-		public string SendFilesVersion => (string)null;
-		public string OpaqueVersion => (string)null;
-		public string WebSocketVersion => (string)null;
+		public string SendFilesVersion => null;
+		public string OpaqueVersion => null;
+		public string WebSocketVersion => null;
 
 
 	}

@@ -126,7 +126,7 @@ namespace Renvolia.Collections.Vectors
 			while (count-- > 0)
 			{
 				int bits = (data >> shift) & 0x3;
-				array[arrayIndex++] = (bits & 2) != 0 ? (bool?)(bits == 3) : default(bool?);
+				array[arrayIndex++] = (bits & 2) != 0 ? bits == 3 : default(bool?);
 
 				// note: on sait que l'index est aligné avec le bit 0 (bits 0 et 1) ou le bit 6 (bits 6 et 7)
 				if (shift < 6 || count == 0) // pas le dernier

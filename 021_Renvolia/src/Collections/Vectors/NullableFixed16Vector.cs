@@ -60,7 +60,7 @@ namespace Renvolia.Collections.Vectors
 		public static float? UnPack(ushort value)
 		{
 			// The packed value is divided by 256: 384 gives 1.5f.
-			return value == 0x0000 ? (float?)null : value / NullValue;
+			return value == 0x0000 ? null : value / NullValue;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

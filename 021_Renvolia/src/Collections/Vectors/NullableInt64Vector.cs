@@ -64,7 +64,7 @@ namespace Renvolia.Collections.Vectors
 		public static long? UnPack(ulong value)
 		{
 			// Zero is null. Any other packed value has its sign bit flipped back.
-			return value == 0 ? default(long?) : (long?)((long) value ^ NullValue);
+			return value == 0 ? default(long?) : (long)value ^ NullValue;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -45,7 +45,7 @@ namespace Renvolia.Collections.Vectors
 		public static sbyte? UnPack(byte value)
 		{
 			// Zero bytes read as null, so a zero-filled buffer is all nulls.
-			return value == 0 ? default(sbyte?) : (sbyte)((byte)value ^ MASK);
+			return value == 0 ? default(sbyte?) : (sbyte)(value ^ MASK);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

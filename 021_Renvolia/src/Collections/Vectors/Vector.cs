@@ -38,7 +38,7 @@ namespace Renvolia.Collections.Vectors
 			// bits need 27 >> 3 = 3 bytes. Long arithmetic keeps int.MaxValue items of 32 bits
 			// from overflowing. A page size of 0 means no rounding; otherwise BitHelpers.Align
 			// sets the capacity.
-			long capacity = pageSize == 0 ? size : BitHelpers.Align(size, (long)pageSize, 0L);
+			long capacity = pageSize == 0 ? size : BitHelpers.Align(size, pageSize, 0L);
 			// The limit applies to capacity, which can exceed size after page rounding.
 			if (capacity > Int32.MaxValue) throw ThrowHelper.InvalidOperationException("Cannot create a vector of this size, because it exceeds the maximum .NET Object size of 2 GB");
 

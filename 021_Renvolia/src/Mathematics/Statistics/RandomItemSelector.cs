@@ -55,7 +55,7 @@ namespace Renvolia.Mathematics.Statistics
 			// Integer weights are converted to double. Values are indexes, as in the other
 			// overload.
 			var list = items.Select<int, double>(x => x).ToList<double>();
-            var function = Renvolia.Monitoring.Metrics.Simulation.Tests.CustomProbabilityDistributionFunction.FromIndexedValues((System.Collections.Generic.ICollection<double>) list);
+            var function = Renvolia.Monitoring.Metrics.Simulation.Tests.CustomProbabilityDistributionFunction.FromIndexedValues(list);
             return new Renvolia.Mathematics.Statistics.RandomItemSelector<int>(System.Linq.Enumerable.Range(start, list.Count).ToList<int>(), function);
         }
     }

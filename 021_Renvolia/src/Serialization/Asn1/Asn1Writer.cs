@@ -535,7 +535,7 @@ namespace Renvolia.Serialization.Asn1
 			{
 				return 7;
 			}
-			if (value <= (ulong)long.MaxValue)
+			if (value <= long.MaxValue)
 			{
 				return 8;
 			}
@@ -586,7 +586,7 @@ namespace Renvolia.Serialization.Asn1
 				data[p] = (byte)value;
 				buffer.Position = p + 1;
 			}
-			else if (value <= (ulong)long.MaxValue)
+			else if (value <= long.MaxValue)
 			{
 				data[p++] = 8;
 				data[p++] = (byte)(value >> 56);

@@ -65,7 +65,7 @@ namespace Renvolia.Serialization.Json
 		{
 			var target = (options & SaveOptions.TempFile) != 0 ? path + ".tmp" : path;
 			using (var file = File.Create(target))
-			using (var output = filters != null ? Wrapper.Use(filters, (Stream) file) : file)
+			using (var output = filters != null ? Wrapper.Use(filters, file) : file)
 			{
 				SerializeTo(output, value, settings);
 			}
@@ -150,7 +150,7 @@ namespace Renvolia.Serialization.Json
 		{
 			if (filters == null) return ParseObjectFrom(path, settings, required);
 			using (var file = File.OpenRead(path))
-			using (var input = Wrapper.Use(filters, (Stream) file))
+			using (var input = Wrapper.Use(filters, file))
 			{
 				return ParseObjectFrom(input, settings, required);
 			}

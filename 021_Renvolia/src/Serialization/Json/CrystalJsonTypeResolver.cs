@@ -40,7 +40,7 @@ namespace Renvolia.Serialization.Json
 			{
 				ctor = type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
 					? () => Activator.CreateInstance(type, nonPublic: true)
-					: (Func<object>) (() => FormatterServices.GetUninitializedObject(type));
+					: (() => FormatterServices.GetUninitializedObject(type));
 			}
 			return new CrystalJsonTypeDefinition(type, attribute?.BaseType, attribute?.ClassId, GetStaticBinder(type), ctor, GetMembersFromReflection(type), GetStaticVisitor(type));
 		}
@@ -123,12 +123,12 @@ namespace Renvolia.Serialization.Json
 					case FieldInfo field:
 						memberType = field.FieldType;
 						getter = field.GetValue;
-						setter = field.IsInitOnly ? null : (Action<object, object>) field.SetValue;
+						setter = field.IsInitOnly ? null : field.SetValue;
 						break;
 					case PropertyInfo property when property.GetGetMethod() != null && property.GetIndexParameters().Length == 0:
 						memberType = property.PropertyType;
 						getter = property.GetValue;
-						setter = property.GetSetMethod(true) != null ? (Action<object, object>) property.SetValue : null;
+						setter = property.GetSetMethod(true) != null ? property.SetValue : null;
 						break;
 					default:
 						continue;

@@ -198,10 +198,10 @@ namespace Renvolia.Serialization.Json
 		}
 
 		/// <summary>A field that holds an object, or null if it is missing or null</summary>
-		public JsonObject GetObject(string key, bool required = false) => Get<JsonValue>(key, required).AsObject() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonObject) null);
+		public JsonObject GetObject(string key, bool required = false) => Get<JsonValue>(key, required).AsObject() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : null);
 
 		/// <summary>A field that holds an array, or null if it is missing or null</summary>
-		public JsonArray GetArray(string key, bool required = false) => Get<JsonValue>(key, required).AsArray() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : (JsonArray) null);
+		public JsonArray GetArray(string key, bool required = false) => Get<JsonValue>(key, required).AsArray() ?? (required ? throw new JsonBindingException($"Required field '{key}' was null or missing") : null);
 
 		#endregion
 

@@ -266,7 +266,7 @@ namespace Renvolia.Serialization.Json
 
 		public static implicit operator JsonValue(Instant value) => JsonString.Return(InstantPattern.ExtendedIso.Format(value));
 
-		public static implicit operator JsonValue(string[] values) => values == null ? (JsonValue) JsonNull.Null : JsonArray.FromValues(values);
+		public static implicit operator JsonValue(string[] values) => values == null ? JsonNull.Null : JsonArray.FromValues(values);
 
 		public static explicit operator bool(JsonValue value) => value.ToBoolean();
 

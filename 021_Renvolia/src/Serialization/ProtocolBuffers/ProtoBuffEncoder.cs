@@ -98,7 +98,7 @@ namespace Renvolia.Serialization.ProtocolBuffers
 		public void WriteSInt32(int fieldNumber, Int32 value)
 		{
 			WriteTag(fieldNumber, WireType.Varint);
-			WriteVarint32(EncodeZigZag32((int) value));
+			WriteVarint32(EncodeZigZag32(value));
 		}
 
 		public void WriteSInt64(int fieldNumber, Int64 value)

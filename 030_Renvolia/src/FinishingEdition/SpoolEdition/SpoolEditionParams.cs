@@ -15,7 +15,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 		public byte[] Edition { get; set; }
 
 		/// <summary>Return the difference in length between the  before and after the edition</summary>
-		public long LengthDelta => checked((long) (Edition?.Length ?? 0) - End + Begin);
+		public long LengthDelta => checked((Edition?.Length ?? 0) - End + Begin);
 
 	}
 }

@@ -541,7 +541,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 			if (!string.IsNullOrEmpty(queueParams.QueueModel) && SpoolConversionConfig.TryGetValue(queueParams.QueueModel, out tConfig))
 				return tConfig;
 
-			return !string.IsNullOrEmpty(queueParams.QueueBrand) && SpoolConversionConfig.TryGetValue(queueParams.QueueBrand, out tConfig) ? tConfig : null as SpoolEditorConfig?;
+			return !string.IsNullOrEmpty(queueParams.QueueBrand) && SpoolConversionConfig.TryGetValue(queueParams.QueueBrand, out tConfig) ? tConfig : null;
 		}
 
 

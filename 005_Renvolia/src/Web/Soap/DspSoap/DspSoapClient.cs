@@ -197,7 +197,7 @@ namespace Renvolia.Web.Soap.DspSoap
 			// missing response gives -1.
 			if (!tryParseFailedReqs && reply.HasFailed)
 			{ // in the case of a fault, the error message usually has the message, so we still try to parse it, but if ParseResponse() fails, we have enough information here
-				soapReply = DspSoapMessage.Failed(((int) reply.Response.StatusCode != 0 ? (int) reply.Response.StatusCode : -1), reply.GetWebException(), "request has failed");
+				soapReply = DspSoapMessage.Failed((reply.Response.StatusCode != 0 ? (int) reply.Response.StatusCode : -1), reply.GetWebException(), "request has failed");
 
 				// if there is a callback, call it!
 				if (this.OnAfterParsing != null)

@@ -228,7 +228,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 			if (data == 0x00)
 			{
 				// [Ec]NUL nL nH (n data)
-				int length = (int)stream.ReadWord();
+				int length = stream.ReadWord();
 				if (length > 0)
 				{
 					parameters = new byte[length];
@@ -260,7 +260,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 					return false;
 				}
 				// BC is the 16-bit parameter length. Only its low byte reaches the operator code.
-				BC = (int)stream.ReadWord();
+				BC = stream.ReadWord();
 				if (BC > 0)
 				{
 					parameters = new byte[BC];
@@ -275,7 +275,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 			{
 				// [Ec]* m nL nH <data>
 				int n = stream.ReadByte();  // raster mode
-				int ln = (int)stream.ReadWord(); // raster data length (WORD, little endian)
+				int ln = stream.ReadWord(); // raster data length (WORD, little endian)
 				parameters = ln > 0 ? stream.ReadBuffer(ln) : null;
 				// Forces the code to 0x032A so this operator never shares a code with a plain
 				// 0x2A.
@@ -329,7 +329,7 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 					var c = data[0];
 					// Example: v = 24 and n = 100 dots give 24 * ((100 + 7) >> 3) = 24 * 13 = 312
 					// bytes to skip.
-					var n = (int)data[4] + ((int)data[5] << 8);
+					var n = data[4] + (data[5] << 8);
 					var v = (int)data[3];
 					int bytesPerLine = v * ((n + 7) >> 3);
 					switch (c)
@@ -353,8 +353,8 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 						return false;
 					}
 					int CMD = data[1];
-					var M = (int)data[3] + ((int)data[4] << 8);
-					var N = (int)data[5] + ((int)data[6] << 8);
+					var M = data[3] + (data[4] << 8);
+					var N = data[5] + (data[6] << 8);
 					// M and N are little-endian words. Example: M = 2 and N = 1440 give 2880
 					// bytes, either raw or as the RLE-decoded length.
 					var S = N * M;

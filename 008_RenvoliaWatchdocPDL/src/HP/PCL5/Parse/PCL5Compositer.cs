@@ -64,14 +64,14 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 
 		public void WriteESC(PCL5Operator command)
 		{
-			WriteESC(command, (char[])null, 0);
+			WriteESC(command, null, 0);
 		}
 
 		public void WriteESC(PCL5Operator command, string value)
 		{
 			if (value == null || value.Length == 0)
 			{
-				WriteESC(command, (char[])null, 0);
+				WriteESC(command, null, 0);
 			}
 			else
 			{
@@ -277,7 +277,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 		/// <remarks>PCL ESC:E Command. Clear PCL PageParams</remarks>
 		public void PrinterReset()
 		{
-			WriteESC(PCL5Operator.PrinterReset, (char[])null, 0);
+			WriteESC(PCL5Operator.PrinterReset, null, 0);
 		}
 
 		public void FormFeed()
@@ -303,12 +303,12 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 
 		public void EnterPCL()
 		{
-			WriteESC(PCL5Operator.EnterPCL, (char[])null, 0);
+			WriteESC(PCL5Operator.EnterPCL, null, 0);
 		}
 
 		public void EnterHPGL2()
 		{
-			WriteESC(PCL5Operator.EnterHPGL2, (char[])null, 0);
+			WriteESC(PCL5Operator.EnterHPGL2, null, 0);
 		}
 
 		#endregion Add Frequently Used Commands

@@ -109,7 +109,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 			m_UEL = false;
 			m_HPGL2 = false;
 
-			long position = (long)stream.Position;
+			long position = stream.Position;
 			if (end == -1 || position < end)
 			{
 				// A leading "!R!" block is skipped to just after ";EXIT;", whose 6 characters are
@@ -175,7 +175,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 						}
 						Text(m_txt, m_ptxt, position);
 					}
-					position = (long)stream.Position;
+					position = stream.Position;
 					// The end bound is checked only after a whole element, so parsing can stop
 					// past end.
 					if (end != -1 && position >= end) break;
@@ -241,7 +241,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 				c = buffer[p++];
 			}
 
-			int val = ((int)c) - ((int)'0');
+			int val = c - '0';
 
 			if (count == p) return neg ? -val : val;
 
@@ -250,7 +250,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Parse
 				c = buffer[i];
 				// par défaut ...
 				if (c < '0' || c > '9') break;
-				val = (val * 10) + (((int)c) - ((int)'0'));
+				val = (val * 10) + (c - '0');
 			}
 
 			if (neg) return -val;

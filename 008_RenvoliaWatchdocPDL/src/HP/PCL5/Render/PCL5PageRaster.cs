@@ -128,7 +128,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5.Render
 			{
 				//Resize and Add Trial Watermark
 				Bitmap bmp = new Bitmap(m_width, m_height, PixelFormat.Format24bppRgb);
-				Graphics gfx = (Graphics)Graphics.FromImage(bmp);
+				Graphics gfx = Graphics.FromImage(bmp);
 				gfx.InterpolationMode = InterpolationMode.High;
 				gfx.DrawImage(m_image, new Rectangle(0, 0, m_width, m_height));
 				// Previews wider than 100 px get an 8 px border and 8 pt text; smaller ones get 4

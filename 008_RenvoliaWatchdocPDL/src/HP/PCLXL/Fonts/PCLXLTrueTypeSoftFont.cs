@@ -82,12 +82,12 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Fonts
 			if (xSpacing != null && xSpacing.Count > 0)
 			{
 				dx = new float[xSpacing.Count];
-				for (int i = 0; i < dx.Length; i++) dx[i] = (float) xSpacing[i];
+				for (int i = 0; i < dx.Length; i++) dx[i] = xSpacing[i];
 			}
 			if (ySpacing != null && ySpacing.Count > 0)
 			{
 				dy = new float[ySpacing.Count];
-				for (int i = 0; i < dy.Length; i++) dy[i] = (float) ySpacing[i];
+				for (int i = 0; i < dy.Length; i++) dy[i] = ySpacing[i];
 			}
 
 			TtFontOutline outline = GetOutline(gs, charSize*gs.CharScaleX, charSize*gs.CharScaleY);

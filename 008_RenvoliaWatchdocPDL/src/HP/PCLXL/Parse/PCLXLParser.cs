@@ -112,7 +112,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUByte(PCLXLAttribute attribute, byte value)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.ubyte);
-			m_output.WriteByte((byte)value);
+			m_output.WriteByte(value);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt16(PCLXLAttribute attribute, int value)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint16);
-			m_output.WriteWord((int)value);
+			m_output.WriteWord(value);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -132,7 +132,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt32(PCLXLAttribute attribute, uint value)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint32);
-			m_output.WriteDWord((uint)value);
+			m_output.WriteDWord(value);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -142,7 +142,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt16(PCLXLAttribute attribute, int value)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint16);
-			m_output.WriteWord((int)value);
+			m_output.WriteWord(value);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt32(PCLXLAttribute attribute, int value)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint32);
-			m_output.WriteDWord((long)value);
+			m_output.WriteDWord(value);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -184,7 +184,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint16_array);
 			this.WriteArrayLength(array.Length);
-			foreach (Int32 uint16 in array) m_output.WriteWord((int)uint16);
+			foreach (Int32 uint16 in array) m_output.WriteWord(uint16);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -193,7 +193,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint32_array);
 			this.WriteArrayLength(array.Length);
-			foreach (UInt32 uint32 in array) m_output.WriteDWord((uint)uint32);
+			foreach (UInt32 uint32 in array) m_output.WriteDWord(uint32);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -202,7 +202,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint16_array);
 			this.WriteArrayLength(array.Length);
-			foreach (Int32 sint16 in array) m_output.WriteWord((int)sint16);
+			foreach (Int32 sint16 in array) m_output.WriteWord(sint16);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -211,7 +211,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint32_array);
 			this.WriteArrayLength(array.Length);
-			foreach (Int32 sint32 in array) m_output.WriteDWord((long)sint32);
+			foreach (Int32 sint32 in array) m_output.WriteDWord(sint32);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -231,8 +231,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUByteXY(PCLXLAttribute attribute, byte x, byte y)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.ubyte_xy);
-			m_output.WriteByte((byte)x);
-			m_output.WriteByte((byte)y);
+			m_output.WriteByte(x);
+			m_output.WriteByte(y);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -242,8 +242,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt16XY(PCLXLAttribute attribute, int x, int y)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint16_xy);
-			m_output.WriteWord((int)x);
-			m_output.WriteWord((int)y);
+			m_output.WriteWord(x);
+			m_output.WriteWord(y);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -253,8 +253,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt32XY(PCLXLAttribute attribute, uint x, uint y)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint32_xy);
-			m_output.WriteDWord((uint)x);
-			m_output.WriteDWord((uint)y);
+			m_output.WriteDWord(x);
+			m_output.WriteDWord(y);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -264,8 +264,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt16XY(PCLXLAttribute attribute, int x, int y)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint16_xy);
-			m_output.WriteWord((int)x);
-			m_output.WriteWord((int)y);
+			m_output.WriteWord(x);
+			m_output.WriteWord(y);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -275,8 +275,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt32XY(PCLXLAttribute attribute, int x, int y)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint32_xy);
-			m_output.WriteDWord((long)x);
-			m_output.WriteDWord((long)y);
+			m_output.WriteDWord(x);
+			m_output.WriteDWord(y);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -297,10 +297,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUByteBox(PCLXLAttribute attribute, byte a, byte b, byte c, byte d)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.ubyte_box);
-			m_output.WriteByte((byte)a);
-			m_output.WriteByte((byte)b);
-			m_output.WriteByte((byte)c);
-			m_output.WriteByte((byte)d);
+			m_output.WriteByte(a);
+			m_output.WriteByte(b);
+			m_output.WriteByte(c);
+			m_output.WriteByte(d);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -310,10 +310,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt16Box(PCLXLAttribute attribute, int a, int b, int c, int d)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint16_box);
-			m_output.WriteWord((int)a);
-			m_output.WriteWord((int)b);
-			m_output.WriteWord((int)c);
-			m_output.WriteWord((int)d);
+			m_output.WriteWord(a);
+			m_output.WriteWord(b);
+			m_output.WriteWord(c);
+			m_output.WriteWord(d);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -323,10 +323,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeUInt32Box(PCLXLAttribute attribute, uint a, uint b, uint c, uint d)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.uint32_box);
-			m_output.WriteDWord((uint)a);
-			m_output.WriteDWord((uint)b);
-			m_output.WriteDWord((uint)c);
-			m_output.WriteDWord((uint)d);
+			m_output.WriteDWord(a);
+			m_output.WriteDWord(b);
+			m_output.WriteDWord(c);
+			m_output.WriteDWord(d);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -336,10 +336,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt16Box(PCLXLAttribute attribute, int a, int b, int c, int d)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint16_box);
-			m_output.WriteWord((int)a);
-			m_output.WriteWord((int)b);
-			m_output.WriteWord((int)c);
-			m_output.WriteWord((int)d);
+			m_output.WriteWord(a);
+			m_output.WriteWord(b);
+			m_output.WriteWord(c);
+			m_output.WriteWord(d);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -349,10 +349,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		public void WriteAttributeSInt32Box(PCLXLAttribute attribute, int a, int b, int c, int d)
 		{
 			m_output.WriteByte((byte)PCLXLDataType.sint32_box);
-			m_output.WriteDWord((long)a);
-			m_output.WriteDWord((long)b);
-			m_output.WriteDWord((long)c);
-			m_output.WriteDWord((long)d);
+			m_output.WriteDWord(a);
+			m_output.WriteDWord(b);
+			m_output.WriteDWord(c);
+			m_output.WriteDWord(d);
 			m_output.WriteByte(AttrUByte);
 			m_output.WriteByte((byte)attribute);
 		}
@@ -739,7 +739,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 				}
 				else if (this.m_atttype == 213)
 				{
-					return a.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+					return a.ToString(CultureInfo.InvariantCulture);
 				}
 				else
 				{
@@ -755,15 +755,15 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 				switch (m_subtype)
 				{
 					case 0:
-						return (long)GetByteAt(offset);
+						return GetByteAt(offset);
 					case 1:
-						return (long)GetUInt16At(offset);
+						return GetUInt16At(offset);
 					case 2:
-						return (long)GetUInt32At(offset);
+						return GetUInt32At(offset);
 					case 3:
-						return (long)GetSInt16At(offset);
+						return GetSInt16At(offset);
 					case 4:
-						return (long)GetSInt32At(offset);
+						return GetSInt32At(offset);
 					case 5:
 						return (long)GetReal32At(offset);
 				}
@@ -779,15 +779,15 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 			switch (m_subtype)
 			{
 				case 0:
-					return (float)GetByteAt(offset);
+					return GetByteAt(offset);
 				case 1:
-					return (float)GetUInt16At(offset);
+					return GetUInt16At(offset);
 				case 2:
-					return (float)GetUInt32At(offset);
+					return GetUInt32At(offset);
 				case 3:
-					return (float)GetSInt16At(offset);
+					return GetSInt16At(offset);
 				case 4:
-					return (float)GetSInt32At(offset);
+					return GetSInt32At(offset);
 				case 5:
 					return (float)GetReal32At(offset);
 			}
@@ -920,13 +920,13 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 			{
 				if (m_items < 256)
 				{
-					output.WriteByte((byte)0xc0);
+					output.WriteByte(0xc0);
 					output.WriteByte((byte)m_items);
 					output.Write(m_data, 0, m_len);
 				}
 				else
 				{
-					output.WriteByte((byte)0xc1);
+					output.WriteByte(0xc1);
 					output.WriteByte((byte)(m_items & 0xFF));
 					output.WriteByte((byte)(m_items >> 8));
 					output.Write(m_data, 0, m_len);
@@ -1167,7 +1167,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 
 		public bool RemoveValue(PCLXLAttribute attribute)
 		{
-			return this.RemoveValue((int)(byte)attribute);
+			return this.RemoveValue((byte)attribute);
 		}
 
 		public bool RemoveValue(int id)
@@ -1193,7 +1193,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 
 		public PCLXLValue GetValue(PCLXLAttribute attribute)
 		{
-			return this.GetValue((int)(byte)attribute);
+			return this.GetValue((byte)attribute);
 		}
 
 		public PCLXLValue GetValue(int id)
@@ -1256,7 +1256,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Parse
 		{
 			get
 			{
-				return this.GetValue((int)(byte)attribute);
+				return this.GetValue((byte)attribute);
 			}
 		}
 

@@ -224,7 +224,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL.Render
 		/// <summary>Draws an image at a point, at the given size, in user units</summary>
 		public void DrawImage(float x, float y, Image image, int width, int height, bool glyph)
 		{
-			m_gfx.DrawImage(image, x, y, (float)width, (float)height);
+			m_gfx.DrawImage(image, x, y, width, height);
 		}
 
 		/// <summary>Outline of a font at one size, kept for the life of the page</summary>

@@ -54,7 +54,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                // Matched by reference, so this depends on the parser returning the name-table
                // instance of the local name. An equal but distinct string falls through to the
                // attached-property check or throws.
-               if ((object)xpsLocalNameAttribute == (object)XpsNameTable.type)
+               if (xpsLocalNameAttribute == (object)XpsNameTable.type)
                {
                    xpsContentElement.XsiType = xpsParser.CreateAttributeValue (XpsValueContent.Namespace, XpsValueContent.ElementName, XpsNameTable.type, true);
                    continue;

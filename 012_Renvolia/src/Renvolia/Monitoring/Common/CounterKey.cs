@@ -1026,23 +1026,23 @@ namespace Renvolia.Monitoring.Common
 				case 0U: break;
 				case var r when r < 10U:
 				{
-					chars[pos++] = (char) ('0' + (uint) r);
+					chars[pos++] = (char) ('0' + r);
 					break;
 				}
 				case var r when r < 100U:
 				{
 					// For 42 this writes 42 / 10 = 4, then 42 % 10 = 2.
-					chars[pos++] = (char) ('0' + (uint) r / 10U);
-					chars[pos++] = (char) ('0' + (uint) r % 10U);
+					chars[pos++] = (char) ('0' + r / 10U);
+					chars[pos++] = (char) ('0' + r % 10U);
 					break;
 				}
 				case var r when r < 1000U:
 				{
 					// For 255 this writes 255 / 100 = 2, then (255 / 10) % 10 = 5, then 255 % 10 =
 					// 5.
-					chars[pos++] = (char) ('0' + (uint) (r / 100U));
-					chars[pos++] = (char) ('0' + (uint) (r / 10U) % 10U);
-					chars[pos++] = (char) ('0' + (uint) r % 10U);
+					chars[pos++] = (char) ('0' + r / 100U);
+					chars[pos++] = (char) ('0' + r / 10U % 10U);
+					chars[pos++] = (char) ('0' + r % 10U);
 					break;
 				}
 				default:

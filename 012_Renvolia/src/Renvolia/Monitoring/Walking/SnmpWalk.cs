@@ -123,9 +123,9 @@ namespace Renvolia.Monitoring.Walking
 					// Key and value each carry a one-byte length prefix, so neither can exceed 255
 					// bytes.
 					var len = src[pos]; pos += 1;
-					string key = Encoding.UTF8.GetString(src.Array, src.Offset + pos, (int) len); pos += len;
+					string key = Encoding.UTF8.GetString(src.Array, src.Offset + pos, len); pos += len;
 					len = src[pos]; pos += 1;
-					string value = Encoding.UTF8.GetString(src.Array, src.Offset + pos, (int) len); pos += len;
+					string value = Encoding.UTF8.GetString(src.Array, src.Offset + pos, len); pos += len;
 					++count;
 					sb.Append("\t{ ").Append(key).Append(": ").Append(value).AppendLine(" }");
 				}
@@ -162,7 +162,7 @@ namespace Renvolia.Monitoring.Walking
 					// written.
 					pos += 8;
 
-					Slice data = src.Substring(pos, (int) len);
+					Slice data = src.Substring(pos, len);
 					pos += len;
 
 					output.Write(data.Array, data.Offset, data.Count);

@@ -309,7 +309,7 @@ namespace Renvolia.Watchdoc.NetMon.Helpers
 		{
 			// Both must hold: byte 195 occurs and the whole slice passes the UTF-8 length check,
 			// so plain ASCII stays with the fallback encoding.
-			return data.IndexOf((byte) 195) >= 0 && Utf8Encoder.TryGetLength(data, out _);
+			return data.IndexOf(195) >= 0 && Utf8Encoder.TryGetLength(data, out _);
 		}
 
 		public static string CheckDecodedString(string res, ISnmpEncoding encoding, ISnmpDataBlock pdu)

@@ -100,7 +100,7 @@ namespace Renvolia.WES.Brother.BsiModels
 			// < Label >NEXT</Label>
 			// </ Op >
 
-			builder.OpenElement("Op", indent).WriteAttribute("type", (object) this.Type);
+			builder.OpenElement("Op", indent).WriteAttribute("type", this.Type);
 			if (!string.IsNullOrEmpty(this.Action))
 			{
 				builder.WriteAttribute("action", this.Action);

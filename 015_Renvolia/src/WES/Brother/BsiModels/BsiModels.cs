@@ -223,8 +223,8 @@ namespace Renvolia.WES.Brother.BsiModels {
 			// NumericalArea it is optional.
 			builder.OpenElement("TextArea", indent)
 				.WriteAttribute("id", Id)
-				.WriteAttribute("cpos", (object)this.CPos);
-			if (this.PriorInput.HasValue) builder.WriteAttribute("priorInput", (object)this.PriorInput);
+				.WriteAttribute("cpos", this.CPos);
+			if (this.PriorInput.HasValue) builder.WriteAttribute("priorInput", this.PriorInput);
 			builder.EndAttributes();
 
 			// Child order is fixed: InitValue, MinLength, MaxLength, Mask, LetterTypes. An empty
@@ -266,7 +266,7 @@ namespace Renvolia.WES.Brother.BsiModels {
 		{
 			builder.OpenElement("NumericalArea", indent)
 				.WriteAttribute("id", Id);
-			if (this.CPos != null) builder.WriteAttribute("cpos", (object)this.CPos.Value);
+			if (this.CPos != null) builder.WriteAttribute("cpos", this.CPos.Value);
 
 			builder.EndAttributes();
 

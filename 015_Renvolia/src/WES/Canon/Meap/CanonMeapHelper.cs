@@ -168,7 +168,7 @@ namespace Renvolia.WES.Canon.Meap
 			}
 
 
-			JobQueue? printerQueue = queue as JobQueue;
+			JobQueue? printerQueue = queue;
 			if (printerQueue == null)
 			{
 				string errMsg = "Invalid configuration: queue " + queue.Id + " referenced by Canon MEAP device is not of a valid type.";

@@ -38,7 +38,7 @@ namespace Renvolia.WES.Canon.Meap
 
 		protected override WesJavaDevice CreateJavaDevice()
 		{
-			return new CanonDevice((PrinterQueue) Queue, WesInstance);
+			return new CanonDevice(Queue, WesInstance);
 		}
 
 		/// <summary>

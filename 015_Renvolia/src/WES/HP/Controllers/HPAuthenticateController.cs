@@ -57,7 +57,7 @@ namespace Renvolia.WES.HP.Controllers
 		{
 			if (Sioux.IsVerbose) Sioux.Verbose($"*** HP *** Initial Post -> deviceSerialNum='{deviceSerialNum}' / authuserUsername='{authuserUsername}' / authuserPassword='***'");
 
-			var idQueue = this.Request.Params.AsString("queueId", (string) null, false);
+			var idQueue = this.Request.Params.AsString("queueId", null, false);
 
 			WesDeviceSessionHandler sessionHandler;
 			try

@@ -31,7 +31,7 @@ namespace Renvolia.WES.HP.Controllers
 		[WebMethod(RequestName = "AuthorizeUser", SoapAction = "http://www.hp.com/schemas/imaging/OXPd/service/authorizationagent/2013/03/01/IAuthorizationAgentService/AuthorizeUser", Template = "~/2.1/AuthorizationAgent/{queueId}")]
 		public async Task<DspResult> AuthorizeUser(string queueId)
 		{
-			dynamic userInfo = ((dynamic)this.SoapRequest.Body).AuthorizeUser.userAuthorizationData.authenticatedUserInfo;
+			dynamic userInfo = this.SoapRequest.Body.AuthorizeUser.userAuthorizationData.authenticatedUserInfo;
 
 			string messageId = this.SoapRequest.Header.MessageID;
 			string username = userInfo.userName;

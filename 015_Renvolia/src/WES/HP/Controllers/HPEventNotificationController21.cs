@@ -143,7 +143,7 @@ namespace Renvolia.WES.HP.Controllers
                     cardNumber = cardNumber.Trim();
                 }
                 var loginRes = await this.HPSession.Login(LoginMode.card, cardNumber, null, null, null, this.Cancellation);
-                WesLoginResult loginResult = loginRes.Item1 as WesLoginResult;
+                WesLoginResult loginResult = loginRes.Item1;
                 var loginError = loginRes.Item2;
                 bool connectionSucceed = false;
                 if (loginError != null)

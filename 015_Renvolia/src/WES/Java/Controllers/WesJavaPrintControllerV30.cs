@@ -250,7 +250,7 @@ namespace Renvolia.WES.Java.Controllers
 
 			// returns the number of jobs successfully deleted from queue
 			return this.Result(new {
-				count = (int) count,
+				count = count,
 				Quota = WesSession.Quota,
 				SessionId = WesSession.CurrentNonce
 			});

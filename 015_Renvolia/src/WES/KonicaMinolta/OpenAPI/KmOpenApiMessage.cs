@@ -33,7 +33,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 
             m_node = node;
             m_methodName = node.Name;
-            m_version = new KmFunctionVersion((XmlNode)node["FunctionVersion"]);
+            m_version = new KmFunctionVersion(node["FunctionVersion"]);
          
             XmlNode result = node["Result"];
             // Any ResultInfo other than 1 marks the message as failed, including the -1 fallback

@@ -426,7 +426,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 			if (error == null)
 			{
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-installed", value: false);
-				this.Queue.ConfigNode.SetString("netpod/wes/app-report", (string)null);
+				this.Queue.ConfigNode.SetString("netpod/wes/app-report", null);
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-error", value: false);
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-pushed", value: false);
 			}
@@ -458,7 +458,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 			if (error == null)
 			{
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-installed", value: false);
-				this.Queue.ConfigNode.SetString("netpod/wes/app-report", (string)null);
+				this.Queue.ConfigNode.SetString("netpod/wes/app-report", null);
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-error", value: false);
 				this.Queue.ConfigNode.SetBoolean("netpod/wes/app-pushed", value: false);
 			}

@@ -33,7 +33,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 		protected override WesJavaDevice CreateJavaDevice()
 		{
-			return new KyoceraDevice((PrinterQueue) Queue, WesInstance);
+			return new KyoceraDevice(Queue, WesInstance);
 		}
 
 		/// <summary>The code names no format for the accounting log of a Kyocera device</summary>

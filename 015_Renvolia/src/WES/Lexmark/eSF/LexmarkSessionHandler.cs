@@ -33,7 +33,7 @@ namespace Renvolia.WES.Lexmark.eSF
 
 		protected override WesJavaDevice CreateJavaDevice()
 		{
-			return new LexmarkDevice((PrinterQueue) Queue, WesInstance);
+			return new LexmarkDevice(Queue, WesInstance);
 		}
 
 		/// <summary>The code names no format for the accounting log of a Lexmark device</summary>

@@ -20,7 +20,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 		/// <returns>HTTP status code 307 (TEMPORARY REDIRECT) with a redirect to the URL of the client to log on successfully to the hardware server</returns>
 		private DspResult LogIn()
 		{
-			dynamic soapMessage = ((dynamic) this.SoapRequest.Method).UserEvent;
+			dynamic soapMessage = this.SoapRequest.Method.UserEvent;
 			string accessType = soapMessage.AccessType;
 			string deviceID = soapMessage.DeviceID;
 			string userName = soapMessage.UserName;
@@ -71,11 +71,11 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 		{
 			// Each field is bound at run time, so a missing member fails only when a logout
 			// arrives.
-			string accessType = ((dynamic) this.SoapRequest.Method).UserEvent.AccessType;
-			string deviceID = ((dynamic) this.SoapRequest.Method).UserEvent.DeviceID;
-			string userName = ((dynamic) this.SoapRequest.Method).UserEvent.UserName;
-			string domain = ((dynamic) this.SoapRequest.Method).UserEvent.Domain;
-			string serverType = ((dynamic) this.SoapRequest.Method).UserEvent.ServerType;
+			string accessType = this.SoapRequest.Method.UserEvent.AccessType;
+			string deviceID = this.SoapRequest.Method.UserEvent.DeviceID;
+			string userName = this.SoapRequest.Method.UserEvent.UserName;
+			string domain = this.SoapRequest.Method.UserEvent.Domain;
+			string serverType = this.SoapRequest.Method.UserEvent.ServerType;
 			if (Sioux.IsInfo)
 			{
 				Sioux.Info("LogOut occured on queue " + this.QueueId + " with parameters: DeviceID='" + deviceID + "' / UserName='" + userName + "' / Domain='" + domain + "' / AccessType='" + accessType + "' / ServerType='" + serverType + "'");

@@ -36,7 +36,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 		{
 			string remoteAddress = Request.RemoteAddress;
 			bool isLocal = Request.IsLocal;
-			string queueId = Request.Params.AsString("queueId", (string) null);
+			string queueId = Request.Params.AsString("queueId", null);
 
 			var session = await OpenPlatformHelper.GetSessionHandler(Watchdoc, remoteAddress, isLocal, queueId, Cancellation);
 			InstanceType queueType = session.WesInstance.Type;

@@ -347,7 +347,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				throw new DspRequestAbortException(HttpStatusCode.Forbidden, "Device is disabled");
 			}
 
-			var res = queue as JobQueue;
+			var res = queue;
 			if (res == null)
 			{
 				if (Sioux.IsError)
@@ -553,7 +553,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				IsCompleted = true,
 				LogicalPages = job.F1,
 				LoginTrusted = true,
-				Media = ((PaperSize)0 != job.Media ? job.Media.ToString() : null),
+				Media = (0 != job.Media ? job.Media.ToString() : null),
 				Operation = date,
 				Pages = job.F1 + job.F2,
 				Paper = paperKind.ToString(),
@@ -599,7 +599,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								IsStapled = stappled,
 								LogicalPages = p1,
 								LoginTrusted = true,
-								Media = ((PaperSize)0 != hashjob.Media ? hashjob.Media.ToString() : null),
+								Media = (0 != hashjob.Media ? hashjob.Media.ToString() : null),
 								Operation = date,
 								Pages = p1,
 								Paper = pk.ToString(),
@@ -635,7 +635,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								IsStapled = stappled,
 								LogicalPages = hashjob.F2 * 2,
 								LoginTrusted = true,
-								Media = ((PaperSize)0 != hashjob.Media ? hashjob.Media.ToString() : null),
+								Media = (0 != hashjob.Media ? hashjob.Media.ToString() : null),
 								Operation = date,
 								Pages = hashjob.F2,
 								Paper = pk.ToString(),
@@ -1178,7 +1178,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 
 			if (this.SessionHandler.WesInstance.UnblockAllAtLogin && !this.SessionHandler.WesInstance.CodeEnabled)
 			{
-				var task = this.SessionHandler.PayAndUnblockAll(this.Cancellation, this.Queue.IsSpoolTransformationEnabled && ((RicohScanAndShareSessionHandler)this.SessionHandler).WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true));
+				var task = this.SessionHandler.PayAndUnblockAll(this.Cancellation, this.Queue.IsSpoolTransformationEnabled && this.SessionHandler.WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true));
 				if (Sioux.IsInfo)
 				{
 					Sioux.Info(task.ToString());
@@ -1285,7 +1285,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 					var ticket = elem.SpoolTransformationTicket;
 					bool duplex = ticket != null && ticket.DuplexMode == DuplexMode.ConvertToDuplex || ticket?.DuplexMode == DuplexMode.ForceDuplex;
 					bool color = ticket != null && ticket.ColorMode == TargetColorMode.ForceMono || ticket?.ColorMode == TargetColorMode.ConvertToMono;
-					int? nbCopies = ticket?.CopiesMode.Mode == NbCopiesMode.ForceNbCopies ? ticket.CopiesMode.NbCopies : (int?)null;
+					int? nbCopies = ticket?.CopiesMode.Mode == NbCopiesMode.ForceNbCopies ? ticket.CopiesMode.NbCopies : null;
 
 					if (version == Version10)
 					{
@@ -1517,7 +1517,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				Sioux.Profile($"Queue[{this.Queue.Id}] unblock command: {CrystalJson.Serialize(command, CrystalJsonSettings.JsonCompact)}");
 			}
 
-			var report = await this.SessionHandler.EditPayAndUnblock(command, this.Queue.IsSpoolTransformationEnabled && ((RicohScanAndShareSessionHandler)this.SessionHandler).WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true), this.Cancellation, ignoreColorRights: allowColor);//CMI-4473
+			var report = await this.SessionHandler.EditPayAndUnblock(command, this.Queue.IsSpoolTransformationEnabled && this.SessionHandler.WesInstance.ConfigNode.GetBoolean("pod/apply-suggestions", true), this.Cancellation, ignoreColorRights: allowColor);//CMI-4473
 
 			if (report.HasErrors)
 			{

@@ -83,7 +83,7 @@ namespace Renvolia.WES.Ricoh.Sop {
 				if (message == null)
 				{
 					if (Sioux.IsDebug) Sioux.Debug("Queue[" + this.QueueId + "] Multipart message is null.");
-					return this.Json(new { error = true, message = "No content" }, (CrystalJsonSettings?)null);
+					return this.Json(new { error = true, message = "No content" }, null);
 				}
 
 				// Only the first section is read, and it must be declared application/zip. Any
@@ -92,14 +92,14 @@ namespace Renvolia.WES.Ricoh.Sop {
 				if (string.IsNullOrEmpty(sectionContentType) || sectionContentType != "application/zip")
 				{
 					if (Sioux.IsDebug) Sioux.Debug("Queue[" + this.QueueId + "] Section content type is null or is not a zip mimetype.");
-					return this.Json(new { error = true, message = "Bad type" }, (CrystalJsonSettings?)null);
+					return this.Json(new { error = true, message = "Bad type" }, null);
 				}
 
 				var sectionBody = message.GetSectionBody(0);
 				if (sectionBody == null)
 				{
 					if (Sioux.IsDebug) Sioux.Debug("Queue[" + this.QueueId + "] Multipart section body is null.");
-					return this.Json(new { error = true, message = "No content" }, (CrystalJsonSettings?)null);
+					return this.Json(new { error = true, message = "No content" }, null);
 				}
 
 				// The file name is the queue id joined to the current instant, as in

@@ -547,7 +547,7 @@ namespace Renvolia.WES.Ricoh.Sop
 			var url = UrlUtility.FormatQuery(entryPoint + "?action=delete&ressource={0}", resource);
 			// OnDeleteResourceEnd gets null on success. On failure it is called only when the
 			// error was not already handled.
-			var query = await this.PostAsync(url, (byte[]) null, ct, true, true, this.UseHttps, null, (DspSettings.Post) null, onSuccess: q =>
+			var query = await this.PostAsync(url, null, ct, true, true, this.UseHttps, null, null, onSuccess: q =>
 				{
 					success = true;
 					this.OnDeleteResourceEnd(null);

@@ -52,7 +52,7 @@ namespace Renvolia.WES.Samsung.XOA
 			get { return new[] { "common", "samsung.xoa" }; }
 		}
 
-		protected override WesJavaDevice CreateJavaDevice() => new SamsungDevice((PrinterQueue)this.Queue, this.WesInstance);
+		protected override WesJavaDevice CreateJavaDevice() => new SamsungDevice(this.Queue, this.WesInstance);
 
 		#region Jobs accounting
 

@@ -59,7 +59,7 @@ namespace Renvolia.WES.Scan.KonicaMinolta
 			}
 
 			//Get version and device info from device
-			var device = new KmOpenApiDevice((PrinterQueue)this.Queue, WesInstance);
+			var device = new KmOpenApiDevice(this.Queue, WesInstance);
 			var ver = await device.GetOpenAPIVersionAsync(ct);
 			// Device info is requested with the OpenAPI version the device itself reported.
 			var deviceInfo = await device.GetDeviceInfoAsync(ver.Item2, ct);
@@ -192,7 +192,7 @@ namespace Renvolia.WES.Scan.KonicaMinolta
 				KmOpenApiMessage startJobResponse = null;
 				try
 				{
-					var device = new KmOpenApiDevice((PrinterQueue)this.Queue, WesInstance);
+					var device = new KmOpenApiDevice(this.Queue, WesInstance);
 					startJobResponse = await device.SendStartJobRequest(startJobRequest, System.Threading.CancellationToken.None);
 				}
 				finally

@@ -301,33 +301,33 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 
 		private ScanPostProcessor CreatePostProcessor(XmlNode config)
 		{
-			string id = config.GetAttribute("id", (string)null);
+			string id = config.GetAttribute("id", null);
 			if (string.IsNullOrEmpty(id))
 			{
 				if (Sioux.IsWarning) Sioux.Warning("cannot create post processor from config, id attribute is null");
 				return null;
 			}
 
-			string name = config.GetTag("name", (string)null);
+			string name = config.GetTag("name", null);
 			// Each processor gets its own working folder, named by id, under the root.
 			string workingFolder = Path.Combine(this.WorkingFolderRootPath, id);
 
-			string inputPath = config.GetTag("inputPath", (string)null);
+			string inputPath = config.GetTag("inputPath", null);
 			if (string.IsNullOrEmpty(inputPath))
 			{
 				if (Sioux.IsWarning) Sioux.Warning("cannot create post processor[" + id + "] from config, inputPath is null");
 				return null;
 			}
 
-			string outputPath = config.GetTag("outputPath", (string)null);
+			string outputPath = config.GetTag("outputPath", null);
 			if (string.IsNullOrEmpty(outputPath))
 			{
 				if (Sioux.IsWarning) Sioux.Warning("cannot create post processor[" + id + "] from config, outputPath is null");
 				return null;
 			}
 
-			string errorPath = config.GetTag("errorPath", (string)null);
-			string label = config.GetTag("label", (string)null);
+			string errorPath = config.GetTag("errorPath", null);
+			string label = config.GetTag("label", null);
 			
 
 			List<((string type, string lang) cmd, string label, string folder)> commands = new List<((string type, string lang), string, string)>();
@@ -337,12 +337,12 @@ namespace Renvolia.WES.Scan.ScanPostProcessing
 				for (int i = 0; i < commandsNodes.Count; ++i)
 				{
 					XmlNode node = commandsNodes[i];
-					string commandPath = node.GetAttribute("folder", (string)null);
+					string commandPath = node.GetAttribute("folder", null);
 					// Missing attributes default to lang "fr" and docType "pdf". These defaults
 					// then take part in GetInputPath matching.
 					string commandLang = node.GetAttribute("lang", "fr");
 					string commandDocType = node.GetAttribute("docType", "pdf");
-					string commandLabel = node.GetAttribute("label", (string)null);
+					string commandLabel = node.GetAttribute("label", null);
 
 					commands.Add(((commandDocType, commandLang), commandLabel, commandPath));
 				}

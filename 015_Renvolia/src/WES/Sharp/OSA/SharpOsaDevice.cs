@@ -515,8 +515,8 @@ namespace Renvolia.WES.Sharp.OSA
 			Dictionary<string, ScanSettingValues> scanSettings = new Dictionary<string, ScanSettingValues>(xnl.Count);
 			foreach (XmlNode node in xnl)
 			{
-				string isType = node.GetAttribute("isType", (string)null);
-				string name = node.GetAttribute("sys-name", (string)null);
+				string isType = node.GetAttribute("isType", null);
+				string name = node.GetAttribute("sys-name", null);
 				// Only a minOccurs of exactly 0 selects the variants that allow null. A missing
 				// attribute reads as -1 and selects the plain variants.
 				bool required = node.GetAttributeInt("minOccurs", -1) == 0;
@@ -672,7 +672,7 @@ namespace Renvolia.WES.Sharp.OSA
 			}
 			XmlNode xnJobId = resp.BodyNode.SelectSingleNode("osa:CreateJobResponse/osa:JobId", SharpOsaHelper.SharpOsaNamespace);
 			// The job identifier is the uid attribute of the returned JobId element.
-			return xnJobId.GetAttribute("uid", (string)null);
+			return xnJobId.GetAttribute("uid", null);
 		}
 
 		public async Task<(bool Success, string ErrorCode, string ErrorSubCode, string ErrorMessage)> SetScanJobProperties(OsaScanSettings job, string sessionId, OsaPreferences osaPrefs, CancellationToken ct)

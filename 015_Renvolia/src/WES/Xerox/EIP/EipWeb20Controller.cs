@@ -40,7 +40,7 @@ namespace Renvolia.WES.Xerox.EIP
 			var queue = default(Renvolia.Watchdoc.Queues.PrinterQueue);
 			// Each controller argument is tried as a queue id and the first one that resolves
 			// wins. If none resolves, the request fails.
-			foreach (string argument in (object[]) ControllerContext.Arguments)
+			foreach (string argument in ControllerContext.Arguments)
 			{
 				queue = Watchdoc.GetQueue(argument, false);
 				if (queue != null) break;

@@ -31,7 +31,7 @@ namespace Renvolia.WES.eSF.Controllers
 		{
 			EnsureUserSessionIsValid();
 			bool needTruncate = false;
-			var deviceType = (LexmarkDeviceType) WesSession.Queue.ConfigNode.GetEnum<LexmarkDeviceType>("netpod/wes/dev-type", LexmarkDeviceType.Unknown);
+			var deviceType = WesSession.Queue.ConfigNode.GetEnum<LexmarkDeviceType>("netpod/wes/dev-type", LexmarkDeviceType.Unknown);
 
 			// Titles are shortened only for devices configured as SDK2 or with no device type set.
 			// Other types get the full titles.
@@ -105,11 +105,11 @@ namespace Renvolia.WES.eSF.Controllers
 					case '"': return "&quot;".Length;
 				}
 
-				if (((int) c) >= 128)
+				if (c >= 128)
 				{
-					if (((int) c) >= 10000)
+					if (c >= 10000)
 						return 8;
-					if (((int) c) >= 1000)
+					if (c >= 1000)
 						return 7;
 					return 6;
 				}
@@ -201,7 +201,7 @@ namespace Renvolia.WES.eSF.Controllers
 			{
 				Jobs = jobs.Select(job =>
 				{
-					var wesJob = new WesJobV1(job, (PrinterQueue) WesSession.Queue, true)
+					var wesJob = new WesJobV1(job, WesSession.Queue, true)
 					{
 						Price = (decimal) job.Cost(WesSession.UserToken, WesSession.Queue)
 					};

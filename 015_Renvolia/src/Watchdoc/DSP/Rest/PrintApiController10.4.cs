@@ -574,7 +574,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 		{
 			// False when no tracker was stored under "PerformanceTracker" or it is another tracker
 			// type.
-			if (((IDictionary<string, object>) HttpContext.Items).TryGetValue("PerformanceTracker", out var maybeTracker))
+			if (HttpContext.Items.TryGetValue("PerformanceTracker", out var maybeTracker))
 			{
 				if (maybeTracker is PrintApiPerformanceTracker printApiTracker)
 				{

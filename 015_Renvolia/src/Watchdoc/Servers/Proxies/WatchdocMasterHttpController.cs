@@ -598,7 +598,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			var password = json.Get<string>("Password");
 
-			var claims = (JsonObject?)json.GetObject("Attributes");
+			var claims = json.GetObject("Attributes");
 
 			var expirationDelay = json.Get<TimeSpan>("ExpirationPeriod");
 

@@ -147,7 +147,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			var ex = query.GetWebException();
 			// A status of 0 with an exception means no HTTP response was received, such as a
 			// connect or timeout failure. This is reported separately from an HTTP error status.
-			if (ex != null && (int) query.Response.StatusCode == 0)
+			if (ex != null && query.Response.StatusCode == 0)
 			{
 				if (Sioux.IsWarning)
 				{

@@ -109,7 +109,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			var ex = query.GetWebException();
 			// Status 0 together with an exception means no HTTP response came back at all, such as
 			// a connection failure or timeout. It is reported apart from a real status code.
-			if (ex != null && query.Response.StatusCode == (HttpStatusCode) 0)
+			if (ex != null && query.Response.StatusCode == 0)
 			{
 				if (Sioux.IsWarning) Sioux.Error($"HTTP Request {m_client}{query.Request.Url} failed after {query.TotalDuration.TotalMilliseconds:N1} ms: {ex.Message}");
 				throw new InvalidOperationException("Remote HTTP call to " + query.Request.Url + " failed", ex);

@@ -428,7 +428,7 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 						// they succeed.
 						if (sw.Elapsed.TotalSeconds > 10)
 						{
-							Sioux.Info(String.Format("Slave Sync FREEZE: It took {0:N1} seconds to interact with Slave Server {1} at {2}", sw.Elapsed.TotalSeconds, (object)this.Id, (object)this.Uri));
+							Sioux.Info(String.Format("Slave Sync FREEZE: It took {0:N1} seconds to interact with Slave Server {1} at {2}", sw.Elapsed.TotalSeconds, this.Id, this.Uri));
 						}
 					}
 					catch (ThreadAbortException)

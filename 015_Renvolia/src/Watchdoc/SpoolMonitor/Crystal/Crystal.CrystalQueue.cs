@@ -400,8 +400,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
                         // The node is null when the printer's driver has no entry under drivers.
                         // The three lookups below then give null, null and DateTime.MinValue.
                         var driverNode = Config.SelectSingleNode(queue.XPath + "/profile/spool/drivers/driver[@name='" + driverName + "']");
-                        var drvVersion = string.IsNullOrEmpty(driverName) || driverNode == null ? null : KTL.GetAttribute(driverNode, "version", (string)null);
-                        var drvMonitor = string.IsNullOrEmpty(driverName) || driverNode == null ? null : KTL.GetAttribute(driverNode, "monitor", (string)null);
+                        var drvVersion = string.IsNullOrEmpty(driverName) || driverNode == null ? null : KTL.GetAttribute(driverNode, "version", null);
+                        var drvMonitor = string.IsNullOrEmpty(driverName) || driverNode == null ? null : KTL.GetAttribute(driverNode, "monitor", null);
                         var drvDate = string.IsNullOrEmpty(driverName) || driverNode == null ? DateTime.MinValue : KTL.GetAttributeDate(driverNode, "date", DateTime.MinValue);
 
                         // FIL rows put the remote queue's name in the Server column instead of the
@@ -416,18 +416,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
                         csvWriter.Add(!ListManager.IsInBlackList(driverName) && ListManager.IsInColorList(driverName)); // IsColorCapable
                         csvWriter.Add((bool?)null); // IsDuplexCapable
                         csvWriter.Add((bool?)null); // IsLargeCapable
-                        csvWriter.Add(KTL.GetAttribute(node, "sharename", (string)null)); // ShareName
+                        csvWriter.Add(KTL.GetAttribute(node, "sharename", null)); // ShareName
                         csvWriter.Add(KTL.GetAttribute(node, "port", string.Empty)); // Port
                         csvWriter.Add(KTL.GetAttribute(node, "porttype", string.Empty)); // PortType
-                        csvWriter.Add(KTL.GetAttribute(node, "ip", (string)null)); // IpAddress
+                        csvWriter.Add(KTL.GetAttribute(node, "ip", null)); // IpAddress
                         csvWriter.Add(driverName); // DriverName
                         csvWriter.Add(drvVersion); // DriverVersion
                         csvWriter.Add(drvDate.Date); // DriverDate
-                        csvWriter.Add(KTL.GetAttribute(node, "hardware-id", (string)null)); // HardwareId
+                        csvWriter.Add(KTL.GetAttribute(node, "hardware-id", null)); // HardwareId
                         csvWriter.Add(drvMonitor); // Monitor
-                        csvWriter.Add(KTL.GetAttribute(node, "proc", (string)null)); // PrintProcessor
-                        csvWriter.Add(KTL.GetAttribute(node, "location", (string)null)); // Location
-                        csvWriter.Add(KTL.GetAttribute(node, "desc", (string)null)); // Description
+                        csvWriter.Add(KTL.GetAttribute(node, "proc", null)); // PrintProcessor
+                        csvWriter.Add(KTL.GetAttribute(node, "location", null)); // Location
+                        csvWriter.Add(KTL.GetAttribute(node, "desc", null)); // Description
                         csvWriter.Commit();
                     }
                 }

@@ -329,7 +329,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 // lookup.
                 if (pmv.UserDomain == FilterManager.RoleDomain)
                 { // dans le cas d'un role user : on relie
-                    var role = this.Context.Filters[pmv.UserName] as Filter;
+                    var role = this.Context.Filters[pmv.UserName];
                     if (role != null)
                     {
                         var userInfo = default(UserInfo);

@@ -663,7 +663,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 
 			var dspConfig = Context.GetConfigNode("dsp", true);
-			string sslCertId = (string)dspConfig.GetString("web/ssl-certificate", (string)null);
+			string sslCertId = dspConfig.GetString("web/ssl-certificate", null);
 			if (string.IsNullOrWhiteSpace(sslCertId))
 				return Array.Empty<byte>();
 
@@ -673,7 +673,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			if (certNode == null)
 				return Array.Empty<byte>();
 
-			string pwd = KTL.GetAttribute(certNode, "key", (string)null);
+			string pwd = KTL.GetAttribute(certNode, "key", null);
 			if (string.IsNullOrEmpty(pwd))
 				return Array.Empty<byte>();
 

@@ -70,8 +70,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 			// Each cache weighs entries by byte length and caps the total at 500,000,000 bytes.
 			// The checked cast throws instead of wrapping.
-			this.CachedPictures = new CostAwareLRUCache<string, byte[]>(calculateCost: (bitmap) => checked((long) bitmap.Length), maxCapacity: 500_000_000L, clampToMax: true, comparer: StringComparer.OrdinalIgnoreCase);
-			this.CachedIdenticons = new CostAwareLRUCache<string, byte[]>(calculateCost: (bitmap) => checked((long) bitmap.Length), maxCapacity: 500_000_000L, clampToMax: true, comparer: StringComparer.OrdinalIgnoreCase);
+			this.CachedPictures = new CostAwareLRUCache<string, byte[]>(calculateCost: (bitmap) => checked(bitmap.Length), maxCapacity: 500_000_000L, clampToMax: true, comparer: StringComparer.OrdinalIgnoreCase);
+			this.CachedIdenticons = new CostAwareLRUCache<string, byte[]>(calculateCost: (bitmap) => checked(bitmap.Length), maxCapacity: 500_000_000L, clampToMax: true, comparer: StringComparer.OrdinalIgnoreCase);
 
 			this.Context = context;
 

@@ -136,7 +136,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						Job job = sortedList[count2 - i - 1];
 						OutputJobInfo(sb, job, token, lp);
-						queues.Add((PrinterQueue) job.Queue);
+						queues.Add(job.Queue);
 					}
 				}
 				else
@@ -144,7 +144,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					foreach (var job in sortedList)
 					{
 						OutputJobInfo(sb, job, token, lp);
-						queues.Add((PrinterQueue) job.Queue);
+						queues.Add(job.Queue);
 					}
 				}
 

@@ -299,16 +299,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (doc.DocumentElement.Name != "schedule") throw new ArgumentException("root node 'schedule' expected", nameof(xml));
 
 				var periodStyle = nodeSchedule.GetTagEnum("period", UserBalancePeriod.Quarter);
-				var userGroup = nodeSchedule.GetTag("userGroup", (string) null);
-				var message = nodeSchedule.GetTag("message", (string) null);
-				var executionUser = doc.GetTag("execution/user", (string) null);
-				var executionUsers = doc.GetTag("execution/users", (string) null);
+				var userGroup = nodeSchedule.GetTag("userGroup", null);
+				var message = nodeSchedule.GetTag("message", null);
+				var executionUser = doc.GetTag("execution/user", null);
+				var executionUsers = doc.GetTag("execution/users", null);
 				var isForceRecipient = doc.GetTagBool("execution/force-recipient", false);
-				var executionRecipient = doc.GetTag("execution/recipient", (string) null);
+				var executionRecipient = doc.GetTag("execution/recipient", null);
 				var isOverrideMessage = doc.GetTagBool("execution/override-message", false);
 				// Falls back to the stored message. It is sent only when override-message is true.
 				var executionMessage = doc.GetTag("execution/message", message);
-				var executionPeriodStr = doc.GetTag("execution/period", (string) null);
+				var executionPeriodStr = doc.GetTag("execution/period", null);
 
 				var json = new JsonObject
 				{

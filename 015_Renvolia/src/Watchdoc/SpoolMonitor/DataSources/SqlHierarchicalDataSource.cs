@@ -1194,7 +1194,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
             Contract.NotNullOrEmpty(objectName, "objectName");
 
 
-            SqlDeleteQuery deleteQuery = new SqlDeleteQuery(m_sqlProxy.Type, this.DbExceptionTableName).AddWhereEQ("bceBILLINGCODE", billingCodeValue).AddWhereEQ("bceOBJECTNAME", objectName).AddWhereEQ("bceOBJECTTYPE", (int)(byte)objectType);
+            SqlDeleteQuery deleteQuery = new SqlDeleteQuery(m_sqlProxy.Type, this.DbExceptionTableName).AddWhereEQ("bceBILLINGCODE", billingCodeValue).AddWhereEQ("bceOBJECTNAME", objectName).AddWhereEQ("bceOBJECTTYPE", (byte)objectType);
             return SQLProxyHelper.RetryHelper(() => m_sqlProxy.ExecuteNonQuery(deleteQuery, transaction)) > 0;
         }
 
@@ -1260,8 +1260,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.DataSources
                 // offsetPage is 1-based: page 3 with count 10 starts at row 20.
                 cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@OFFSET", (offsetPage - 1) * count));
                 cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@COUNT", count));
-                cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@bceALLOWED", isAllowed.HasValue ? isAllowed.Value : (object)DBNull.Value));
-                cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@INCLUDEINHERITED", (object)(this.SecurityMode == SecurityMode.BlackList)));
+                cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@bceALLOWED", isAllowed.HasValue ? isAllowed.Value : DBNull.Value));
+                cmd.Parameters.Add(new System.Data.SqlClient.SqlParameter("@INCLUDEINHERITED", this.SecurityMode == SecurityMode.BlackList));
 
                 var totalResults = new System.Data.SqlClient.SqlParameter("@TOTALOUTPUT", SqlDbType.Int) { Direction = ParameterDirection.Output, Value = 0 };
                 var filterTotalResults = new System.Data.SqlClient.SqlParameter("@FILTERTOTALOUTPUT", SqlDbType.Int) { Direction = ParameterDirection.Output, Value = 0};

@@ -200,7 +200,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				null,
 				allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
 				allServers ? "all" : (servers != null && servers.Count == 1) ? servers[0] : null,
-				String.Format("Master server received Check DriverStore synchronisation Command. Servers: '{0}'", allServers ? "all" : servers!=null && servers.Count == 1 ? servers[0] : (object?)servers?.Count)
+				String.Format("Master server received Check DriverStore synchronisation Command. Servers: '{0}'", allServers ? "all" : servers!=null && servers.Count == 1 ? servers[0] : (servers?.Count))
 			);
 
 			if (allServers)

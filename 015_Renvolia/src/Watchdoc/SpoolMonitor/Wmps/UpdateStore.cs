@@ -733,8 +733,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             {
                 if (filePart.TotalSize != 0)
                 {
-                    var percent = (int)(100.0 * ((double)filePart.Part / (double)filePart.TotalSize));
-                    var percentLast = (int)(100.0 * ((double)(filePart.Part - maxSize) / (double)filePart.TotalSize));
+                    var percent = (int)(100.0 * (filePart.Part / (double)filePart.TotalSize));
+                    var percentLast = (int)(100.0 * ((filePart.Part - maxSize) / (double)filePart.TotalSize));
                     if (percentLast != percent && percent % 10 == 0)
                     {
                         await Context.OperationStarterService.LogInfo(operationId, "Package download: " + DrawProgressBar(percent), ct);

@@ -1036,7 +1036,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				CardEnabled = false,
 				Name = "Not found",
 				QueueName = null,
-				SecurityType = (PrintSecurityMode)0,
+				SecurityType = 0,
 			};
 		}
 

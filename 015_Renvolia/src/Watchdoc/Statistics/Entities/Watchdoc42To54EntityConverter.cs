@@ -260,8 +260,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities
 				PhysicalInput = source.Type == "scan" || source.Type == "copy",
 				PhysicalOutput = source.Type != "scan" && source.Type != "pdf" && source.Status != "Saved" && source.Status != "Emailed",
 				Saving = (source.Status != "Cancelled") && (source.Status != "Deleted") && (source.Status != "Failed") && (source.Status != "Ignored") && (source.Status != "NotPrinted") ?
-				(bool?)false :
-				(bool?)true,
+                false :
+                true,
 				TransfoProfile = null,// donnée d'audit : Watchdoc n'a vraiment aucune idée des transfo!
 				SpoolerJobId = source.JobId.ToString(),
 				SpoolerUserId = null, // donnée d'audit

@@ -109,7 +109,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 			byte[] token = WesMessageSigning.ComputeMessageToken(this.Request, null);
 
-			if (false == ((SignatureManager)Watchdoc.Server.MessageVerifier).VerifySignature<byte[]>(token, hashAlgoName, publicKey, challenge))
+			if (false == Watchdoc.Server.MessageVerifier.VerifySignature<byte[]>(token, hashAlgoName, publicKey, challenge))
 			{ // signature is invalid :(
 				return DspResult.Unauthorized;
 			}

@@ -57,10 +57,10 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
 				// absent.
 				long? dmPos = param.Get<long?>("fact.DMINFOASCIIHEX");
 				// The byte searched for is 10, the ASCII line feed.
-				insertToBytePos = spool.Search((byte) 10, dmPos ?? 0, headerSwPos.Value);
+				insertToBytePos = spool.Search(10, dmPos ?? 0, headerSwPos.Value);
 			}
 			else
-				insertToBytePos = spool.Search((byte) 10, 0, headerSwPos.Value);
+				insertToBytePos = spool.Search(10, 0, headerSwPos.Value);
 
 			// Begin equals End, so nothing is replaced and the bytes are inserted at that offset.
 			// The leading "\n" ends the existing line, and the found line feed then ends the new

@@ -29,7 +29,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetPlanesinUse",
                 Prerequisites = Prerequisite.Exists("fact.SETPLANESINUSE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETPLANESINUSE");
                     if (offset.HasValue)
@@ -64,7 +64,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "AddPlanesInUse",
                 Prerequisites = Prerequisite.And(Prerequisite.Or(Prerequisite.True("fact.CanBeEpson", true), Prerequisite.True("fact.CanBeHP", true)), Prerequisite.Exists("fact.PJL_HEADER_END", true), Prerequisite.Not(Prerequisite.Exists("fact.SETPLANESINUSE", false))),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? headerEnd = param.Get<long?>("fact.PJL_HEADER_END");
                     // Exists in Prerequisites does not rule out a null value, so null is checked
@@ -77,7 +77,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                     // is present, the search starts at that offset, so the insert lands after it.
                     // If that fact holds null, the search starts at 0, as it does when the fact is
                     // absent.
-                    long begin = (param.ContainsKey("fact.DMINFOASCIIHEX") ? spool.Search((byte)10, param.Get<long?>("fact.DMINFOASCIIHEX") ?? 0, headerEnd.Value) : spool.Search((byte)10, 0L, headerEnd.Value));
+                    long begin = (param.ContainsKey("fact.DMINFOASCIIHEX") ? spool.Search(10, param.Get<long?>("fact.DMINFOASCIIHEX") ?? 0, headerEnd.Value) : spool.Search(10, 0L, headerEnd.Value));
                     // Begin equals End, so no bytes are replaced and the edit is a pure insertion
                     // at the newline found above. The leading "\n" in the edition keeps the
                     // inserted command on its own line. default(NodaTime.Instant) is the Unix
@@ -99,7 +99,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetGrayscalBlackonly",
                 Prerequisites = Prerequisite.Exists("fact.SETGRAYSCALE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETGRAYSCALE");
                     if (offset.HasValue)
@@ -126,7 +126,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "AddGrayscaleBlackonly",
                 Prerequisites = Prerequisite.And(Prerequisite.True("fact.CanBeHP", true), Prerequisite.Exists("fact.PJL_HEADER_END", true), Prerequisite.Not(Prerequisite.Exists("fact.SETGRAYSCALE", false))),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? headerEnd = param.Get<long?>("fact.PJL_HEADER_END");
                     if (!headerEnd.HasValue)
@@ -135,7 +135,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                     }
                     // Same search as for PLANESINUSE. If both Add rules apply, they target the
                     // same newline position.
-                    long begin = (param.ContainsKey("fact.DMINFOASCIIHEX") ? spool.Search((byte)10, param.Get<long?>("fact.DMINFOASCIIHEX") ?? 0, headerEnd.Value) : spool.Search((byte)10, 0L, headerEnd.Value));
+                    long begin = (param.ContainsKey("fact.DMINFOASCIIHEX") ? spool.Search(10, param.Get<long?>("fact.DMINFOASCIIHEX") ?? 0, headerEnd.Value) : spool.Search(10, 0L, headerEnd.Value));
                     return DetectedValue.MakeGoodValue(new SpoolEditionParams
                     {
                         Begin = begin,
@@ -153,7 +153,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetLColorModel",
                 Prerequisites = Prerequisite.Exists("fact.SETLCOLORMODEL", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETLCOLORMODEL");
                     if (offset.HasValue)
@@ -176,7 +176,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetDriverColorSelect",
                 Prerequisites = Prerequisite.Exists("fact.SETDRIVERCOLORSELECT", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETDRIVERCOLORSELECT");
                     if (offset.HasValue)
@@ -198,7 +198,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetMlt2Color",
                 Prerequisites = Prerequisite.Exists("fact.SETMLT2COLOR", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETMLT2COLOR");
                     if (offset.HasValue)
@@ -220,7 +220,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetKColorMode",
                 Prerequisites = Prerequisite.Exists("fact.SETKCOLORMODE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETKCOLORMODE");
                     if (offset.HasValue)
@@ -242,7 +242,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "CommentRendermode",
                 Prerequisites = Prerequisite.Exists("fact.COMMENTRENDERMODE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.COMMENTRENDERMODE");
                     if (offset.HasValue)
@@ -265,7 +265,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetRendermode",
                 Prerequisites = Prerequisite.Exists("fact.SETRENDERMODE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETRENDERMODE");
                     if (offset.HasValue)
@@ -289,7 +289,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "CommentCBC",
                 Prerequisites = Prerequisite.Exists("fact.COMMENTCBC", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.COMMENTCBC");
                     if (offset.HasValue)
@@ -312,7 +312,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "CommentCBY",
                 Prerequisites = Prerequisite.Exists("fact.COMMENTCBY", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.COMMENTCBY");
                     if (offset.HasValue)
@@ -333,7 +333,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "CommentCBM",
                 Prerequisites = Prerequisite.Exists("fact.COMMENTCBM", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.COMMENTCBM");
                     if (offset.HasValue)
@@ -355,7 +355,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetColormode",
                 Prerequisites = Prerequisite.Exists("fact.SETCOLORMODE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETCOLORMODE");
                     if (offset.HasValue)
@@ -376,7 +376,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetPureblack",
                 Prerequisites = Prerequisite.Exists("fact.SETPUREBLACK", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETPUREBLACK");
                     if (offset.HasValue)
@@ -398,7 +398,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetRenderModel",
                 Prerequisites = Prerequisite.Exists("fact.SETRENDERMODEL", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETRENDERMODEL");
                     if (offset.HasValue)
@@ -420,7 +420,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetSrcColorConv",
                 Prerequisites = Prerequisite.Exists("fact.SETSRCCOLORCONV", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETSRCCOLORCONV");
                     if (offset.HasValue)
@@ -443,7 +443,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetSourceProfile",
                 Prerequisites = Prerequisite.Exists("fact.SETSOURCEPROFILE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.SETSOURCEPROFILE");
                     if (offset.HasValue)
@@ -464,7 +464,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetOutputProfile",
                 Prerequisites = Prerequisite.Exists("fact.SETOUTPUPPROFILE", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     // This fact key is read exactly as spelled in Prerequisites. Both places must
                     // change together.
@@ -488,7 +488,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition.SpoolEditionRules
                 Key = "SetXcptColor",
                 Prerequisites = Prerequisite.Exists("fact.XCPTCOLOR-EFFECTS", true),
                 Reliability = 1.0,
-                Execution = (Func<JsonObject, NoWriteEditableFile, DetectedValue>)delegate (JsonObject param, NoWriteEditableFile spool)
+                Execution = delegate (JsonObject param, NoWriteEditableFile spool)
                 {
                     long? offset = param.Get<long?>("fact.XCPTCOLOR-EFFECTS");
                     if (offset.HasValue)

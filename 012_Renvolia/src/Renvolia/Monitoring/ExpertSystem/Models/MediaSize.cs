@@ -77,8 +77,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Models
 				Names = names,
 				Width = widthInMm,
 				Height = heightInMm,
-				SurfaceCm2 = sm2 == 0 ? (double?) null : sm2,
-				RatioA4 = ratioA4 == 0 ? (double?) null : ratioA4,
+				SurfaceCm2 = sm2 == 0 ? null : sm2,
+				RatioA4 = ratioA4 == 0 ? null : ratioA4,
 				IsLargeFormat = large ?? ((ratioA4 ?? 0) >= DEFAULT_LARGE_TRESHOLD)
 			};
 			return size;

@@ -115,7 +115,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static implicit operator double? (CounterValue value)
 		{
-			return !value.HasValue ? (double?) null : value.m_value;
+			return !value.HasValue ? null : value.m_value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -123,13 +123,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 		{
 			// The checked cast truncates toward zero, so 2.7 becomes 2. It throws
 			// OverflowException for NaN or values outside the int range.
-			return !value.HasValue ? (int?) null : checked((int) value.m_value);
+			return !value.HasValue ? null : checked((int) value.m_value);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static implicit operator long? (CounterValue value)
 		{
-			return !value.HasValue ? (long?) null : checked((long) value.m_value);
+			return !value.HasValue ? null : checked((long) value.m_value);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -1455,7 +1455,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					var specs = new Dictionary<string, PageSize>(pdus.Count, StringComparer.Ordinal);
 					foreach (var pdu in pdus)
 					{
-						var paperSizeValue = (int)pdu[0].IntData;
+						var paperSizeValue = pdu[0].IntData;
 						// The unknown size and values not declared in KmPaperSize are skipped, so
 						// every stored spec maps to a real entry of GetKmPageSize.
 						if (paperSizeValue == (int) KmPaperSize.unknown) continue;

@@ -41,8 +41,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							// MFP status is taken from scan capability; a null scan result counts
 							// as false.
 							return Task.FromResult(
-								(DetectedValue) DetectedValue.MakeSureValue(param.Get<bool?>("result_is_scan_capable").GetValueOrDefault())
-							);
+                                 DetectedValue.MakeSureValue(param.Get<bool?>("result_is_scan_capable").GetValueOrDefault())
+                            );
 						}
 				};
 

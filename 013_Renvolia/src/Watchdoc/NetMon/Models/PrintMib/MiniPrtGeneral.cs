@@ -21,8 +21,8 @@ namespace Renvolia.Watchdoc.NetMon.Models.PrintMib
 		{
 			switch(property)
 			{
-				case nameof(CurrentLocalization): return pdu.TryGetValueAsInt32(out int? localization) ? localization : (int?) null;
-				case nameof(ConsoleLocalization): return pdu.TryGetValueAsInt32(out int? locale) ? locale : (int?) null;
+				case nameof(CurrentLocalization): return pdu.TryGetValueAsInt32(out int? localization) ? localization : null;
+				case nameof(ConsoleLocalization): return pdu.TryGetValueAsInt32(out int? locale) ? locale : null;
 			}
 
 			return null;

@@ -823,7 +823,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 							//display URL to self reg screen
 							var appId = session.Queue.ConfigNode.GetString("netpod/km/openapi/status-auth/app-id");
 							var appNo = session.Queue.ConfigNode.GetInt("netpod/km/openapi/status-auth/app-num", -1);
-							var device = new KmOpenApiDevice((PrinterQueue)session.Queue, session.WesInstance);
+							var device = new KmOpenApiDevice(session.Queue, session.WesInstance);
 
 							string pathCardId = login;
 							if (!string.IsNullOrEmpty(session.WesInstance.CardFormat))
@@ -923,7 +923,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 						{
 							//check if user can select again
 
-							var device = new KmOpenApiDevice((PrinterQueue)session.Queue, session.WesInstance);
+							var device = new KmOpenApiDevice(session.Queue, session.WesInstance);
 							var path = KMHelper.App.GenerateActionUrl("BillingCode", "KMWeb30", new { queueId = session.QueueId });
 
 							var serverAddress = session.WesInstance.ServerAddress;
@@ -1321,7 +1321,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			// par défaut, on ne sait pas depuis quelle version le logout est envoyé. Néanmoins depuis 4.8.71SP1 c'est possible
 			// donc il faut vérifier qu'on a le nom d'utilisateur avant de fermer la session
 
-			var userName = message.Result.GetTag("User/Name", (string)null);
+			var userName = message.Result.GetTag("User/Name", null);
 			var userID = message.Result.GetTagInt("User/ID", -1);
 			if (userID < 0)
 			{
@@ -1420,7 +1420,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 			}
 
 			var job = new ExternalJob(session.Queue, HALLogEntry.CopyJob(false, false, "A4"), session.UserToken);
-			var account = (session as WesDeviceSessionHandlerBase).GetUserPMV(job, session.UserToken, 0);
+			var account = session.GetUserPMV(job, session.UserToken, 0);
 
 			if (account == null)
 			{
@@ -1513,7 +1513,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					{
 						// for WesAccounting to work we have to manually create a jobLog based on the logged jobs
 						// It will be automatically read from WES and re-posted as a joblog...
-						var device = new KmOpenApiDevice((PrinterQueue)session.Queue, wes);
+						var device = new KmOpenApiDevice(session.Queue, wes);
 						await device.ExtCreateLogFile(KmFunctionVersion.Empty, session, context.Cancellation, false);
 					}
 					else
@@ -1608,7 +1608,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					{
 						// for WesAccounting to work we have to manually create a jobLog based on the logged jobs
 						// It will be automatically read from WES and re-posted as a joblog...
-						var device = new KmOpenApiDevice((PrinterQueue)session.Queue, wes);
+						var device = new KmOpenApiDevice(session.Queue, wes);
 						await device.ExtCreateLogFile(KmFunctionVersion.Empty, session, context.Cancellation, false);
 					}
 					else

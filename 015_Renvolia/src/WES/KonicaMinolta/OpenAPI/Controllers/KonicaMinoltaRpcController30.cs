@@ -100,7 +100,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Controllers
 		[HttpGetOrPost]
 		public async Task<DspResult> Logout()
 		{
-            var device = new KmOpenApiDevice((PrinterQueue) WesSession.Queue, WesSession.WesInstance);
+            var device = new KmOpenApiDevice(WesSession.Queue, WesSession.WesInstance);
 
             // Without stored values, app-num is -1 and app-id is AuthAppId.
             int appNo = WesSession.Queue.ConfigNode.GetInt("netpod/km/openapi/status-auth/app-num", -1);

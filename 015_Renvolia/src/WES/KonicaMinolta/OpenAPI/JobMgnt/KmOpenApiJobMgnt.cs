@@ -126,7 +126,7 @@ public static class KmOpenApiJobMgnt
 			{ // Job Log Acquisition completed.
 				if (Sioux.IsDebug) Sioux.Debug("JobLog file created on queue " + session.QueueId + ", progress rate = " + message.Result.GetTag("JobLogStatus/ProgressRate", "unknown") + " ");
 
-				var device = new KmOpenApiDevice((PrinterQueue) session.Queue, session.WesInstance as KMWesInstance);
+				var device = new KmOpenApiDevice(session.Queue, session.WesInstance as KMWesInstance);
 				// The state is set to Created before the fetch. An empty log leaves it at Created
 				// and leaves the status keys untouched.
 				session.JLState = KmOpenApiSessionHandler.JobLogState.Created;
@@ -182,7 +182,7 @@ public static class KmOpenApiJobMgnt
 			case 5:
 			{ // State 5: Job Log Information Save Area is Near-Full
 				if (Sioux.IsWarning) Sioux.Warning("Job log information save area NearFull on " + session.QueueId + ". Launching Job log creation...");
-				var device = new KmOpenApiDevice((PrinterQueue) session.Queue, session.WesInstance as KMWesInstance);
+				var device = new KmOpenApiDevice(session.Queue, session.WesInstance as KMWesInstance);
 				// Near-full and full both force a new log creation. JLState is not changed here.
 				await device.ExtCreateLogFile(KmFunctionVersion.Empty, session, ct, force:true);
 				break;
@@ -190,7 +190,7 @@ public static class KmOpenApiJobMgnt
 			case 6:
 			{ // State 6: Job Log Information Save Area is Full
 				if (Sioux.IsError) Sioux.Error("Job log information save area Full on " + session.QueueId + ". Launching Job log creation...");
-				var device = new KmOpenApiDevice((PrinterQueue) session.Queue, session.WesInstance as KMWesInstance);
+				var device = new KmOpenApiDevice(session.Queue, session.WesInstance as KMWesInstance);
 				await device.ExtCreateLogFile(KmFunctionVersion.Empty, session, ct, force: true);
 				break;
 			}

@@ -104,7 +104,7 @@ namespace Renvolia.WES.Lexmark.cSF.Controllers
 		{
 			WesSession.Logger.DumpTextRequest(WesTraceLevel.All, Request);
 
-			LexmarkDevice device = new LexmarkDevice((Renvolia.Watchdoc.Queues.PrinterQueue)this.Queue, (EsfWesInstance)this.Instance);
+			LexmarkDevice device = new LexmarkDevice(this.Queue, (EsfWesInstance)this.Instance);
 			var sessionObject = await device.GetSessionObjectAsync(Cancellation);
 			var devLogin = sessionObject?.Get<string>("Login");
 			if (!string.IsNullOrEmpty(devLogin))

@@ -229,7 +229,7 @@ namespace Renvolia.WES.Lexmark.eSF.Controllers
 			var rightsCfg = wesConfig.SelectSingleNode("rights/devicerights");
 			if (rightsCfg != null)
 			{
-				foreach (XmlNode childNode in (XmlNodeList)rightsCfg.ChildNodes)
+				foreach (XmlNode childNode in rightsCfg.ChildNodes)
 				{
 					bool r = KTL.GetTagBool(childNode, ".", false);
 					result.User.Rights.Add(childNode.Name, r);

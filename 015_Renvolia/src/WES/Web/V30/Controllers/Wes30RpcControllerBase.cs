@@ -1067,7 +1067,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 			var searchMode = this.WesSession.WesInstance.SearchType;
 			// Search attributes apply only to keyboard search; other search types pass an empty
 			// attribute set.
-			var searchAttributes = searchMode == SearchType.Keyboard ? this.WesSession.WesInstance.SearchAttributes : (SearchAttributes)0;
+			var searchAttributes = searchMode == SearchType.Keyboard ? this.WesSession.WesInstance.SearchAttributes : 0;
 			var mainField = this.WesSession.WesInstance.PrimaryField;
 			var secondaryField = this.WesSession.WesInstance.SecondaryField;
 			int nbUserDisplayed = this.Instance.NbUsersInGallery;
@@ -1580,11 +1580,11 @@ namespace Renvolia.WES.Web.V30.Controllers
 			int unblockedJobsCount = report.TotalJobsCount;
 			int unblockedPagesCount = report.TotalPages;
 			// A total within Double.Epsilon of zero, of either sign, is sent as null instead of 0.
-			double? unblockedPrice = Math.Abs(report.TotalCost) < Double.Epsilon ? (double?) null : report.TotalCost;
+			double? unblockedPrice = Math.Abs(report.TotalCost) < Double.Epsilon ? null : report.TotalCost;
 			TransactionErrorCode paymentResult = report.PaymentResult;
 			int totalPages = report.UnblockedPages;
 			// Any UnblockedCost below Double.Epsilon, zero included, is sent as null.
-			double? totalAmount = report.UnblockedCost < Double.Epsilon ? (double?) null : report.UnblockedCost;
+			double? totalAmount = report.UnblockedCost < Double.Epsilon ? null : report.UnblockedCost;
 
 			var result = new
 			{

@@ -177,19 +177,19 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				// plain values never reach the saved configuration.
 				this.Context.SecureConfig.UpdateXmlNodeWithPasswordEncryptedValue(xDoc.DocumentElement);
 
-				var itemGuid = KTL.GetAttribute(xDoc.DocumentElement, "item-guid", (string)null);
+				var itemGuid = KTL.GetAttribute(xDoc.DocumentElement, "item-guid", null);
 				var itemVersion = xDoc.DocumentElement.GetAttributeLong("item-version", 0);
 				// An item-guid supplied by the caller is kept unless it is blank, in which case a
 				// new one is generated.
-				KTL.SetAttribute((XmlNode)xDoc.DocumentElement, "item-guid", string.IsNullOrWhiteSpace(itemGuid) ? Guid.NewGuid().ToString() : itemGuid);
+				KTL.SetAttribute(xDoc.DocumentElement, "item-guid", string.IsNullOrWhiteSpace(itemGuid) ? Guid.NewGuid().ToString() : itemGuid);
 				// A missing or non-positive item-version becomes 1; for example 0 becomes 1 and 7
 				// stays 7.
 				xDoc.DocumentElement.SetAttribute("item-version", itemVersion <= 0 ? 1 : itemVersion);
 				xDoc.DocumentElement.SetAttribute("item-modified", DateTime.Now);
 				xDoc.DocumentElement.SetAttribute("item-modified-utc", DateTime.UtcNow);
 				// A fresh etag on every create lets clients detect that the item has changed.
-				KTL.SetAttribute((XmlNode)xDoc.DocumentElement, "item-etag", Guid.NewGuid().ToString());
-				KTL.SetAttribute((XmlNode)xDoc.DocumentElement, "item-owner", this.Context.ServerId);
+				KTL.SetAttribute(xDoc.DocumentElement, "item-etag", Guid.NewGuid().ToString());
+				KTL.SetAttribute(xDoc.DocumentElement, "item-owner", this.Context.ServerId);
 
 				// rajouter la node dans la config
 				var childNode = this.Context.ConfigScanDestinations.AppendChild(xDoc.DocumentElement);

@@ -435,7 +435,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 				// Only entries not scoped as local are offered for replication.
 				if (src != null && !src.ItemScopeIsLocal)
 				{
-					items.Add((Watchdoc.HAL.IReplicableItem)src);
+					items.Add(src);
 				}
 			}
 			return items;

@@ -228,7 +228,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 						Data = null, // Mais on voudrait bien récupérer que les méta-données du Json. Surtout pas Data qui pourrait être gros.
 						CreationTime = op.CreationTime,
 						Planned = op.Planned,
-						Wait = op.Wait ?? (op.Planned != null ? op.Planned.Value - DateTimeOffset.UtcNow : (TimeSpan?) null),
+						Wait = op.Wait ?? (op.Planned != null ? op.Planned.Value - DateTimeOffset.UtcNow : null),
 					}));
 			}
 			return operations.OrderBy(op => op.Operation.CreationTime).ToArray();
@@ -266,7 +266,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 					   Data = null, // Mais on voudrait bien récupérer que les méta-données du Json. Surtout pas Data qui pourrait être gros.
 					   CreationTime = op.CreationTime,
 					   Planned = op.Planned,
-					   Wait = op.Wait ?? (op.Planned != null ? op.Planned.Value - DateTimeOffset.UtcNow : (TimeSpan?) null),
+					   Wait = op.Wait ?? (op.Planned != null ? op.Planned.Value - DateTimeOffset.UtcNow : null),
 				   }); }).ToImmutableDictionary();
 
 		}

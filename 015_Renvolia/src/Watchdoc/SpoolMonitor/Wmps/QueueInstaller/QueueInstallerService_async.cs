@@ -375,13 +375,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             if (operationStatus != Const.STATUS_OP_SUCCESS)
             {
                 await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to remove queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'. (Error Status:{operationStatus})", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)operationStatus, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, operationStatus, ct);
                 return;
             }
 
             await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully removed queue '{id}' on server '{originServerId}'  following operation '{deleteOperation}'", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
             // Moves to InProgress and carries the delete's status until the create step finishes.
-            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, Const.STEP_POST_PROC, (int)operationStatus, ct);
+            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, Const.STEP_POST_PROC, operationStatus, ct);
 
             // The child operation id is chosen here and registered before the command is sent.
             // This lets the parent wait on it; the assert below checks that the command used this
@@ -427,12 +427,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             if (createOperationStatus != Const.STATUS_OP_SUCCESS)
             {
                 await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Failed to create queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. (Error Status:{createOperationStatus})", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Error, ct);
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)createOperationStatus, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, createOperationStatus, ct);
                 return;
             }
 
             await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, $"Successfully created queue '{createQueueParams.Printer.PrinterName}' on server '{createQueueParams.Server.Id}' following operation '{createOperation}'. {(mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue")} successfull.", mode == Const.OP_ADD_UNIT ? "UpdateQueue" : "TransfertQueue", (int)MessageType.Information, ct);
-            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, (int)createOperationStatus, ct);
+            await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, createOperationStatus, ct);
         }
 
         public async Task ExecuteMaintenance(SynchronizeMasterWithSlavesConfig syncConfig, MaintenanceModel maintenanceConfig, CancellationToken ct)

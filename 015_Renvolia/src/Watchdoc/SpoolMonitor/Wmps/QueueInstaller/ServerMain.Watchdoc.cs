@@ -95,7 +95,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			// The operation is created before the target is checked, so every later failure can be
 			// logged against operationId. When no server matched, the host name and server id are
 			// stored as null.
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, (int)modification, ct, userName + ";" + createQueueRequest.PrinterName, firstMessage: $"{logLabel} executing on master with command: '{createQueueRequest}'", serverFqdn: target?.DnsAlias, serverId: target?.Id);
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, modification, ct, userName + ";" + createQueueRequest.PrinterName, firstMessage: $"{logLabel} executing on master with command: '{createQueueRequest}'", serverFqdn: target?.DnsAlias, serverId: target?.Id);
 
 			// A lookup message is kept at info level even when a target was found, since GetServer
 			// may still have resolved a server.
@@ -115,7 +115,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				return (
 					new CreateQueueParams { OperationId = operationId },
 					$"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorName}'",
-					(int)modification);
+                    modification);
 			}
 
 			// Light modifications return before driver lookup and the name counter, so their
@@ -127,7 +127,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Received Light modification request but LightQueueModification is null!", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
 					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
-					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but LightQueueModification is null!", (int)modification);
+					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but LightQueueModification is null!", modification);
 				}
 
 				var LightQueueModification = createQueueRequest.LightQueueModification.ToString();
@@ -137,7 +137,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				{
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Received Light modification request but no modification found!", nameof(this.StartCreateQueueOperation), errorLogLevel, ct);
 					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
-					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but no modification found!", (int)modification);
+					return (new CreateQueueParams { OperationId = operationId }, "Received Light modification request but no modification found!", modification);
 				}
 
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Light modification: will only modify " + LightQueueModification + ".", nameof(this.StartCreateQueueOperation), infoLogLevel, ct);
@@ -187,7 +187,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					},
 					PrintTestPageMode = createQueueRequest.PrintTestPageMode,
 					Server = target,
-				}, null, (int)modification);
+				}, null, modification);
 			}
 
 			DriverDescription? driver = null;
@@ -220,7 +220,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				return (
 					new CreateQueueParams { OperationId = operationId },
 					"No printer template referencing printer model '" + createQueueRequest.Model + "' found.",
-					(int)modification);
+                    modification);
 			}
 
 			// Any driver returned by the store must carry ModelInfos, because the messages below
@@ -237,7 +237,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				return (
 					new CreateQueueParams { OperationId = operationId },
 					"[DriverLookup] A match has been found for model name '" + createQueueRequest.Model + "' but DriverStore does not have corresponding driver '" + driver.ModelInfos.DriverName + "' in version '" + driver.ModelInfos.DriverVersion + "'",
-					(int)modification);
+                    modification);
 			}
 
 			int? printerNameCounter;
@@ -253,7 +253,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				return (
 					new CreateQueueParams { OperationId = operationId },
 					"Fatal error while trying to get counter for printer name '" + createQueueRequest.PrinterName + "'. Error was: '" + ex.Message + "'",
-					(int)modification);
+                    modification);
 			}
 
 			// The PnP defaults are read for both branches. The second branch takes only
@@ -303,7 +303,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					PrintTestPageMode = createQueueRequest.PrintTestPageMode,
 					Server = target,
 				};
-				return (result, null, (int)modification);
+				return (result, null, modification);
 			}
 
 			var createQueueParams = new CreateQueueParams
@@ -377,11 +377,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					return (
 						new CreateQueueParams { OperationId = operationId },
 						"Aborting operation or the printer config would be lost.",
-						(int)modification);
+                        modification);
 				}
 			}
 
-			return (createQueueParams, null, (int)modification);
+			return (createQueueParams, null, modification);
 		}
 	}
 }

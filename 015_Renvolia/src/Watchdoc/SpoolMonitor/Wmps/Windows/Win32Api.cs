@@ -840,7 +840,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.Windows
 			Contract.NotNull(printer, "printer");
 
 			var toFree = printer as Win32PrinterInfo;
-			if ((object)toFree == null)
+			if (toFree == null)
 			{
 				throw new ArgumentException("Unexpected printer type", nameof(printer));
 			}

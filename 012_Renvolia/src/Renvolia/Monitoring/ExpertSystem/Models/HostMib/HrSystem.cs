@@ -24,7 +24,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.HostMib
 					return pdu.GetValueAsTimeSpan();
 				case nameof(Date):
 					// A failed read yields null regardless of the out value.
-					return pdu.TryGetValueAsDateTime(out DateTime? value) ? value : (DateTime?) null;
+					return pdu.TryGetValueAsDateTime(out DateTime? value) ? value : null;
 				default:
 					return null;
 			}

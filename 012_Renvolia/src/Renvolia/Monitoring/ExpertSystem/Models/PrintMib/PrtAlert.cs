@@ -74,11 +74,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.PrintMib
 				case nameof(GroupIndex):
 				{
 					// GroupIndex and Location give null, not zero, when the value is not an Int32.
-					return pdu.TryGetValueAsInt32(out var value) ? (int?) value : default(int?);
+					return pdu.TryGetValueAsInt32(out var value) ? value : default(int?);
 				}
 				case nameof(Location):
 				{
-					return pdu.TryGetValueAsInt32(out var value) ? (int?) value : default(int?);
+					return pdu.TryGetValueAsInt32(out var value) ? value : default(int?);
 				}
 				case nameof(Code):
 					return (PrtAlertCodeTC?)pdu.GetValueAsInt32();

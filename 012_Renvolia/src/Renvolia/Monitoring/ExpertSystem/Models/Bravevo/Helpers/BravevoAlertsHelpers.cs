@@ -18,7 +18,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// </summary>
 		public static PrtAlertCodeTc? ConvertOldAlertCodeTc(this PrtAlertCodeTC? oldAlertCode)
 		{
-			return !oldAlertCode.HasValue ? null : (oldAlertCode == 0 ? (PrtAlertCodeTc?)null : (PrtAlertCodeTc?)oldAlertCode);
+			return !oldAlertCode.HasValue ? null : (oldAlertCode == 0 ? null : (PrtAlertCodeTc?)oldAlertCode);
 		}
 
 		/// <summary>
@@ -26,17 +26,17 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo.Helpers
 		/// </summary>
 		public static PrtAlertSeverityLevelTc? ConvertOldAlertSeverityLevelTc(this PrtAlertSeverityLevelTC? oldAlertSeverity)
 		{
-			return !oldAlertSeverity.HasValue ? null : (oldAlertSeverity == 0 ? (PrtAlertSeverityLevelTc?)null : (PrtAlertSeverityLevelTc?)oldAlertSeverity);
+			return !oldAlertSeverity.HasValue ? null : (oldAlertSeverity == 0 ? null : (PrtAlertSeverityLevelTc?)oldAlertSeverity);
 		}
 
 		public static PrtAlertGroupTc? ConvertOldAlertGroupTc(this PrtAlertGroupTC? oldAlertGroup)
 		{
-			return !oldAlertGroup.HasValue ? null : (oldAlertGroup == 0 ? (PrtAlertGroupTc?)null : (PrtAlertGroupTc?)oldAlertGroup);
+			return !oldAlertGroup.HasValue ? null : (oldAlertGroup == 0 ? null : (PrtAlertGroupTc?)oldAlertGroup);
 		}
 
 		public static PrtAlertTrainingLevelTc? ConvertOldAlertTrainingLevelTc(this PrtAlertTrainingLevelTC? oldAlertTrainingLevel)
 		{
-			return !oldAlertTrainingLevel.HasValue ? null : (oldAlertTrainingLevel == 0 ? (PrtAlertTrainingLevelTc?)null : (PrtAlertTrainingLevelTc?)oldAlertTrainingLevel);
+			return !oldAlertTrainingLevel.HasValue ? null : (oldAlertTrainingLevel == 0 ? null : (PrtAlertTrainingLevelTc?)oldAlertTrainingLevel);
 		}
 
 

@@ -59,7 +59,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh
                 case "HostNameMaxLength":
                     {
                         int? value;
-                        return pdu.TryGetValueAsInt32(out value) ? value : (int?)null;
+                        return pdu.TryGetValueAsInt32(out value) ? value : null;
                     }
             }
 

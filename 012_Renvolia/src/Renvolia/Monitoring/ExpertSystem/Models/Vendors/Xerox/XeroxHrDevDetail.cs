@@ -56,23 +56,23 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Xerox
 
                 case "Index":
                     // Returns null when the value cannot be read as an integer.
-                    return pdu.TryGetValueAsInt32(out int? index) ? index : (int?) null;
+                    return pdu.TryGetValueAsInt32(out int? index) ? index : null;
 
                 case "RowStatus":
-                    return pdu.TryGetValueAsInt32(out int? rowStatus) ? rowStatus : (int?) null;
+                    return pdu.TryGetValueAsInt32(out int? rowStatus) ? rowStatus : null;
 
                 case "UnitClass":
                     return (SnmpMIB.XcmHrDevDetailUnitClass?) pdu.GetValueAsInt32();
 
                 case "Unit":
-                    return pdu.TryGetValueAsInt32(out int? unit) ? unit : (int?) null;
+                    return pdu.TryGetValueAsInt32(out int? unit) ? unit : null;
 
                 case "ValueInteger":
-                    return pdu.TryGetValueAsInt32(out int? value) ? value : (int?) null;
+                    return pdu.TryGetValueAsInt32(out int? value) ? value : null;
 
                 case "ValueOid":
                     {
-                        return pdu.TryGetValueAsOid(out Oid? valueOid) ? valueOid : (Oid?) null;
+                        return pdu.TryGetValueAsOid(out Oid? valueOid) ? valueOid : null;
                     }
 
                 case "ValueString":

@@ -279,7 +279,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox.EIP.Controllers
 							}, callback);
 						}
 
-						reason = soapMsg.ResultFault.Subcode ?? (string)null;
+						reason = soapMsg.ResultFault.Subcode ?? null;
 						message = soapMsg.ResultFault.ReasonText;
 					}
 				}

@@ -60,7 +60,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Canon.Counters
 				case nameof(Value):
 				{
 					// A value that is not an Int32 gives null rather than zero.
-					return pdu.TryGetValueAsInt32(out var value) ? (int?) value : default(int?);
+					return pdu.TryGetValueAsInt32(out var value) ? value : default(int?);
 				}
 			}
 

@@ -83,7 +83,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Canon.Custom {
 						// Duplex sheets are emitted as soon as they are read, and the value is
 						// also kept for the simplex calculation. A repeated code 114 adds one
 						// counter per occurrence.
-						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Sheets.Total().InDuplex(), (double) counter.Value.Value, ValueFiability.fromDevice));
+						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Sheets.Total().InDuplex(), counter.Value.Value, ValueFiability.fromDevice));
 						break;
 					case "118":
 						ValPagesMonoColor = (CounterValue) counter.Value.Value;
@@ -132,7 +132,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Canon.Custom {
 						break;
 					case "501":
 						// Scan pages have no derived counterpart and are emitted as read.
-						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.Scan(), (double) counter.Value.Value, ValueFiability.fromDevice));
+						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.Scan(), counter.Value.Value, ValueFiability.fromDevice));
 						break;
 					case "701":
 						ValFaxInTotal = (CounterValue) counter.Value.Value;
@@ -153,10 +153,10 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Canon.Custom {
 						// Duplex fax-in pages are emitted directly and never feed the fax-in
 						// totals. As with codes 501 and 726, a repeated code adds a counter each
 						// time.
-						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.FaxIn().InMonochrome().Large().InDuplex(), (double) counter.Value.Value, ValueFiability.fromDevice));
+						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.FaxIn().InMonochrome().Large().InDuplex(), counter.Value.Value, ValueFiability.fromDevice));
 						break;
 					case "726":
-						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.FaxIn().InMonochrome().Small().InDuplex(), (double) counter.Value.Value, ValueFiability.fromDevice));
+						resultCounters.Add(new Renvolia.Monitoring.Common.Counter(CounterKey.Pages.FaxIn().InMonochrome().Small().InDuplex(), counter.Value.Value, ValueFiability.fromDevice));
 						break;
 				}
 			}

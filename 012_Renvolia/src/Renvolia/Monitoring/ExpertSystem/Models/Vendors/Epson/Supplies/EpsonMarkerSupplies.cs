@@ -62,13 +62,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Epson.Supplies
 				case "Genuine":
 					// The integer is cast straight to the enum, so a code with no named member is
 					// kept as a raw value.
-					return (EpPrtGenuineTC?)(int?)pdu.GetValueAsInt32();
+					return (EpPrtGenuineTC?)pdu.GetValueAsInt32();
 				case "Manufacturer":
 					return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
 				case "SuppliesId":
 					return BravevoHelpers.GetStringValue(pdu, encoding, RulesHelpers.TrimChars);
 				case "Destination":
-					return (EpPrtDestinationTC?)(int?)pdu.GetValueAsInt32();
+					return (EpPrtDestinationTC?)pdu.GetValueAsInt32();
 			}
 			// A property name not listed here yields null.
 			return null;

@@ -101,7 +101,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 
 				// When none of bits 0 to 6 is set, the result is no level at all rather than a
 				// level zero.
-				return (HpConsumableAuthLevel?)null;
+				return null;
 			}
 		}
 

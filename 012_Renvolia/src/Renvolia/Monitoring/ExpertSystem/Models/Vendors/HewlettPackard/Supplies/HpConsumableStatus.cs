@@ -205,12 +205,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 
 				case nameof(CartridgeModel):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(ManufacturingDate):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(SerialNumber):
@@ -218,7 +218,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 					// The serial number is trimmed with its own character set, not the one used
 					// for other strings. The ! only silences the nullable warning and does not
 					// stop null being returned.
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimSerialChars)!;
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimSerialChars)!;
 				}
 
 				case nameof(CapacityUnit):
@@ -227,7 +227,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 					// The reading is cast to the enum without a range check. An integer that is
 					// not a declared member still comes through as a numbered enum value, while a
 					// missing reading gives null.
-					return val == null ? (HpSupplyCapacityUnits?)null : (HpSupplyCapacityUnits?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyCapacityUnits?)val.GetValueOrDefault();
 				}
 				case nameof(TotalCapacity):
 				{
@@ -246,12 +246,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 
 				case nameof(FirstInstallDate):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(LastUseDate):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(PageCountA3OrLedger):
@@ -285,7 +285,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 				case nameof(UsageUnit):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpSupplyUsageUnits?)null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
 				}
 				case nameof(UsageCount):
 				{
@@ -294,18 +294,18 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 
 				case nameof(ManufacturerName):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(OemName):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(EngineUsageUnits):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpSupplyUsageUnits?)null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
 				}
 				case nameof(EngineUsageCount):
 				{
@@ -366,7 +366,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 				case nameof(DeveloperLifeUnits):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpSupplyUsageUnits?)null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
 				}
 				case nameof(DeveloperLife):
 				{
@@ -375,7 +375,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 				case nameof(DrumLifeUnits):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpSupplyUsageUnits?)null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyUsageUnits?)val.GetValueOrDefault();
 				}
 				case nameof(DrumLife):
 				{
@@ -384,7 +384,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 				case nameof(Authentication):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpSupplyAuthentication?)null : (HpSupplyAuthentication?)val.GetValueOrDefault();
+					return val == null ? null : (HpSupplyAuthentication?)val.GetValueOrDefault();
 				}
 				case nameof(FormatterColorPageCount):
 				{
@@ -393,7 +393,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 
 				case nameof(PartNumber):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(PageCountOutWhileCartridgeOutOverrideActive):
@@ -411,12 +411,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Supplie
 				case nameof(DrumLifeLevel):
 				{
 					int? val = pdu.GetValueAsInt32();
-					return val == null ? (HpEDrumLifeLevel?)null : (HpEDrumLifeLevel?)val.GetValueOrDefault();
+					return val == null ? null : (HpEDrumLifeLevel?)val.GetValueOrDefault();
 				}
 
 				case nameof(ExpirationDate):
 				{
-					return (string)BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
+					return BravevoHelpers.GetStringValue(pdu, defaultEncoding, RulesHelpers.TrimChars);
 				}
 
 				case nameof(TonerLevelSensorMaxValue):

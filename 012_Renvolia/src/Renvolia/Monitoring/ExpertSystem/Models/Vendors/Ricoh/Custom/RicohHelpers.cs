@@ -526,13 +526,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Custom
 			// a zero count all leave the duplex counter out.
 			if (duplexCounter?.Value > 0)
 			{
-				result.Add(new Counter(CounterKey.Sheets.Total().InDuplex(), (double)duplexCounter.Value!.Value, ValueFiability.fromDevice));
+				result.Add(new Counter(CounterKey.Sheets.Total().InDuplex(), duplexCounter.Value!.Value, ValueFiability.fromDevice));
 			}
 
 			// Same rule as duplex: a missing, valueless or zero fax-out count is not reported.
 			if (faxOutCounter?.Value > 0)
 			{
-				result.Add(new Counter(CounterKey.Clicks.FaxOut(), (double)faxOutCounter.Value!.Value, ValueFiability.fromDevice));
+				result.Add(new Counter(CounterKey.Clicks.FaxOut(), faxOutCounter.Value!.Value, ValueFiability.fromDevice));
 			}
 
 			return result;

@@ -65,7 +65,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Supplies
                         int? value = pdu.GetValueAsInt32();
 
                         if (!value.HasValue)
-                            return (RicohEngineTonerType?)null;
+                            return null;
 
                         return (RicohEngineTonerType?)value;
                     }
@@ -75,7 +75,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Ricoh.Supplies
                 case "Level":
                     {
                         int? value;
-                        return pdu.TryGetValueAsInt32(out value) ? value : (int?)null;
+                        return pdu.TryGetValueAsInt32(out value) ? value : null;
                     }
             }
 

@@ -99,7 +99,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Samsung.Supplies
 						// works with 331, 840
 
 						if (!value.HasValue)
-							return (SamsungColor?)null;
+							return null;
 
 						return (SamsungColor?)value;
 					}

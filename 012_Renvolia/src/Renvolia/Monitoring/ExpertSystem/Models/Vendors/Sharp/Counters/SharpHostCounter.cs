@@ -45,7 +45,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
                         int? value = pdu.GetValueAsInt32();
 
                         if (!value.HasValue)
-                            return (SharpHostCounterClass?)null;
+                            return null;
 
                         return (SharpHostCounterClass?)value;
                     }
@@ -55,7 +55,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
                         int? value = pdu.GetValueAsInt32();
 
                         if (!value.HasValue)
-                            return (SharpHostCounterType?)null;
+                            return null;
 
                         return (SharpHostCounterType?)value;
                     }
@@ -65,7 +65,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Sharp.Counters
                 case "Value":
                     {
                         int? value;
-                        return pdu.TryGetValueAsInt32(out value) ? value : (int?)null;
+                        return pdu.TryGetValueAsInt32(out value) ? value : null;
                     }
 
                 case "Description":

@@ -174,7 +174,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 				// of the OID, so each row's size follows its index. The int cast is not checked
 				// against HpMediaSize, so an arc with no matching member still yields an enum
 				// holding that number.
-				case nameof(MediaSize): return (HpMediaSize)(int)pdu.Oid.NextToLast;
+				case nameof(MediaSize): return (HpMediaSize)pdu.Oid.NextToLast;
 				// An unknown property name gives null rather than an exception.
 				default: return null;
 			}
@@ -339,7 +339,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 				case nameof(FullColor): return pdu.TryGetValueAsDouble(out var fullColor) ? HpHelpers.GetValueOrNull(fullColor) : null;
 				// As in HpPrintMeterImpressionCount, media size comes from the OID's
 				// second-to-last arc, not from the value, and the cast is unchecked.
-				case nameof(MediaSize): return (HpMediaSize)(int)pdu.Oid.NextToLast;
+				case nameof(MediaSize): return (HpMediaSize)pdu.Oid.NextToLast;
 				default: return null;
 			}
 		}
@@ -499,7 +499,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 				case nameof(FullColor): return pdu.TryGetValueAsDouble(out var fullColor) ? HpHelpers.GetValueOrNull(fullColor) : null;
 				// As in HpPrintMeterImpressionCount, media size comes from the OID's
 				// second-to-last arc, not from the value, and the cast is unchecked.
-				case nameof(MediaSize): return (HpMediaSize)(int)pdu.Oid.NextToLast;
+				case nameof(MediaSize): return (HpMediaSize)pdu.Oid.NextToLast;
 				default: return null;
 			}
 		}
