@@ -146,7 +146,7 @@ namespace Renvolia.WES.OpenPlatform
 			var success = true;
 			string message = null;
 
-			// Issue #30049: the error "message may not be processed" is not an error ...
+			// The error "message may not be processed" is not an error ...
 			// Got the fault ?
 			if (r.ResultFault != null || r.HasFailed)
 			{

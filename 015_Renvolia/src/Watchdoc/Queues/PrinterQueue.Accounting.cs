@@ -679,7 +679,7 @@ namespace Renvolia.Watchdoc.Queues
 
 					if (!sync)
 					{
-						// remove /checkout ! (see WM-3646 for more details)
+						// remove /checkout !
 						var oldNode = root.SelectSingleNode("checkout");
 						if (oldNode?.ParentNode != null)
 						{
