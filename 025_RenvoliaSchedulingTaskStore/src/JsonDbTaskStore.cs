@@ -364,8 +364,7 @@ namespace Renvolia.Scheduling.TaskStore
 
 			try
 			{
-				var list = await this.Database.GetAsync<IList<JsonObject>>(hist, ct);
-				return list;
+				return await this.Database.GetAsync<IList<JsonObject>>(hist, ct);
 			}
 			catch (JsonDbException)
 			{

@@ -385,8 +385,7 @@ namespace Renvolia.Networking.Snmp
 			if (oid.IsEmpty) return null;
 			var path = oid.GetNodes();
 			if (path == null) throw new InvalidOperationException();
-			var result = this.Root.Get(path, 0);
-			return result;
+			return this.Root.Get(path, 0);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -449,8 +448,7 @@ namespace Renvolia.Networking.Snmp
 			if (oid.IsEmpty) return null;
 			var path = oid.GetNodes();
 			if (path == null) throw new InvalidOperationException();
-			var result = this.Root.GetNext(path, 0);
-			return result;
+			return this.Root.GetNext(path, 0);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

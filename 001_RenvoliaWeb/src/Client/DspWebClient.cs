@@ -1055,8 +1055,7 @@ namespace Renvolia.Web.Client
 			}
 			(settings.Headers ??= new HttpHeaderCollection()).Add(new HttpHeader("Transfer-Encoding", "chunked"));
 
-			var query = PrepareNewQuery(DspQuery.HttpMethod.Post, ParseUri(url), url, settings);
-			return query;
+			return PrepareNewQuery(DspQuery.HttpMethod.Post, ParseUri(url), url, settings);
 		}
 
 		public DspQuery CreateChunkedPostQuery(Uri url, DspSettings.Post? settings = null)
@@ -1067,8 +1066,7 @@ namespace Renvolia.Web.Client
 			}
 			(settings.Headers ??= new HttpHeaderCollection()).Add(new HttpHeader("Transfer-Encoding", "chunked"));
 
-			var query = PrepareNewQuery(DspQuery.HttpMethod.Post, url, url.OriginalString, settings);
-			return query;
+			return PrepareNewQuery(DspQuery.HttpMethod.Post, url, url.OriginalString, settings);
 		}
 
 		/// <summary>Sends an HTTP POST request synchronously</summary>

@@ -291,8 +291,7 @@ namespace Renvolia.ExpertSystem
 			Contract.NotNullOrEmpty(id, nameof(id));
 
 			// An unknown id throws KeyNotFoundException from the indexer.
-			var rule = this.Rules[id];
-			return rule;
+			return this.Rules[id];
 		}
 
 	}

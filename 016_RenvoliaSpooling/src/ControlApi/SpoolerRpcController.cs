@@ -218,8 +218,7 @@ namespace Renvolia.Spooling.ControlApi
 
 		public override MvcController CreateController(MvcControllerContext context)
 		{
-			var controller = new SpoolerRpcController(this.Spooler);
-			return controller;
+			return new SpoolerRpcController(this.Spooler);
 		}
 	}
 }

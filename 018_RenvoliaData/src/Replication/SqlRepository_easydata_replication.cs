@@ -357,8 +357,7 @@ namespace Renvolia.Data.Replication.Sql
 			if (!m_isSource)
 				throw new InvalidOperationException("This is not a Source end point!");
 
-			var transaction = new SqlDataReplicationTransaction(m_repository, isSource: true);
-			return transaction;
+			return new SqlDataReplicationTransaction(m_repository, isSource: true);
 		}
 
 		/// <summary>
@@ -597,8 +596,7 @@ namespace Renvolia.Data.Replication.Sql
 			if (m_isSource)
 				throw new InvalidOperationException("This is not a Target end point!");
 
-			var transaction = new SqlDataReplicationTransaction(m_repository, isSource: false);
-			return transaction;
+			return new SqlDataReplicationTransaction(m_repository, isSource: false);
 		}
 
 		protected abstract void InternalTargetInsertItemsInfo(DataReplicationContext context, List<IDataReplicationItem> items, int docMovedSerial, List<int> failures);

@@ -795,8 +795,7 @@ namespace Renvolia.Printing.Ipp.Server
 				case IppOperationId.Microsoft4000:
 				{
 					var req = IppMicrosoftPingRequest.Parse(context.Frame);
-					var res = await OnMicrosoftPing(context, req, ct).ConfigureAwait(false);
-					return res;
+					return await OnMicrosoftPing(context, req, ct).ConfigureAwait(false);
 				}
 
 				default:

@@ -545,8 +545,7 @@ namespace Renvolia.Web.Hosting
 		/// <returns></returns>
 		public DspWebClient CreateLocalClient(IDspServerEndPoint endPoint = null)
 		{
-			var cli = new DspWebClient(GetInternalUri(null, endPoint), null) { SecureProtocols = this.SecureProtocols };
-			return cli;
+			return new DspWebClient(GetInternalUri(null, endPoint), null) { SecureProtocols = this.SecureProtocols };
 		}
 
 		/// <summary>Address of the endpoint where this server is listening on</summary>

@@ -458,8 +458,7 @@ namespace Renvolia.Web.Mvc
 			// appel du Controller
 			using (profiler.Step("MVC.ExecuteAction", ProfiledAction.Framework))
 			{ // exécute l'action intelligente
-				var res = await handler.ExecuteAsync(context).ConfigureAwait(false);
-				return res;
+				return await handler.ExecuteAsync(context).ConfigureAwait(false);
 			}
 		}
 

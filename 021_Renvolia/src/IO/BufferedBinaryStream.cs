@@ -380,8 +380,7 @@ namespace Renvolia.IO
 
 		public override int EndRead(IAsyncResult asyncResult)
 		{
-			var r = m_stream.EndRead(asyncResult);
-			return r;
+			return m_stream.EndRead(asyncResult);
 		}
 
 		#endregion

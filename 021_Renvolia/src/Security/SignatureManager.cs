@@ -87,8 +87,7 @@ namespace Renvolia.Security
 				writer.WriteBytes(payload as byte[]);
 			else
 				WriteObject(JsonObject.FromObject(payload), ref writer);
-			var data = writer.ToSlice();
-			return data;
+			return writer.ToSlice();
 		}
 
 		private static void WriteObject(JsonObject obj, ref SliceWriter writer)

@@ -226,8 +226,7 @@ namespace Renvolia.Web
 			// taken as is. One day after the epoch gives 86400000.
 			long ticks = (date != DateTime.MinValue && date != DateTime.MaxValue && date.Kind != DateTimeKind.Utc ? date.ToUniversalTime() : date).Ticks;
 			// Integer division drops the sub-millisecond part, rounding toward zero.
-			var result = (ticks - JavaScriptEncoder.Ticks1970Jan1) / TimeSpan.TicksPerMillisecond;
-			return result;
+			return (ticks - JavaScriptEncoder.Ticks1970Jan1) / TimeSpan.TicksPerMillisecond;
 		}
 
 		public static DateTime TicksToDate(long ticks)

@@ -3351,8 +3351,7 @@ namespace Renvolia.Authentication.LDAP
 		protected GroupInfo[] GetGroupsFromCache(UserDirectory directory, bool forceCache)
 		{
 			// The whole group list is kept under the single key "ALL".
-			var groups = directory.TryGetFromCache(GROUP_CACHE, "ALL", forceCache, out GroupInfo[] path) ? path : null;
-			return groups;
+			return directory.TryGetFromCache(GROUP_CACHE, "ALL", forceCache, out GroupInfo[] path) ? path : null;
 		}
 
 		protected void AddGroupsToCache(UserDirectory directory, GroupInfo[] value)
@@ -3366,8 +3365,7 @@ namespace Renvolia.Authentication.LDAP
 
 		protected string GetUserFromEmailCache(UserDirectory directory, string email, bool forceCache)
 		{
-			var user = directory.TryGetFromCache(EMAIL_CACHE, email, forceCache, out string path) ? path : null;
-			return user;
+			return directory.TryGetFromCache(EMAIL_CACHE, email, forceCache, out string path) ? path : null;
 		}
 
 		protected void AddUserToEmailCache(UserDirectory directory, string email, string user)

@@ -42,8 +42,7 @@ namespace Renvolia.Authentication.LDAP
 				adsPath = base.GetRootDN(directory);
 			}
 
-			var entry = new DirectoryEntry(adsPath, sPrincipal, sPassword, GetAuthenticationTypes(directory));
-			return entry;
+			return new DirectoryEntry(adsPath, sPrincipal, sPassword, GetAuthenticationTypes(directory));
 		}
 
 		/// <summary>Recherche le DN complet d'un compte LDAP à partir du sAMAccountName, ou null si l'utilisateur n'a pas été retrouvé</summary>

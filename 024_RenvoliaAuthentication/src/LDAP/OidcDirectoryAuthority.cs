@@ -1382,8 +1382,7 @@ namespace Renvolia.Authentication.LDAP
 					var m = sqlDirectory.Authority as SqlPukAuthority;
 					if (m != null)
 					{
-						var dn = m.SearchByPukCode(sqlDirectory, pukCode, out userDir, out fromCache);
-						return dn;
+						return m.SearchByPukCode(sqlDirectory, pukCode, out userDir, out fromCache);
 					}
 				}
 

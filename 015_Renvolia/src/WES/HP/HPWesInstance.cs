@@ -97,8 +97,7 @@ namespace Renvolia.WES.HP
 			get
 			{
 				var jsonFilepath = Path.Combine(PathEnv.MapPath("%data%"), "ScanProfilesData", DoxDefaultScanValuesFile);
-				var jsonFile = CrystalJson.ParseObjectFrom(jsonFilepath);
-				return jsonFile;
+				return CrystalJson.ParseObjectFrom(jsonFilepath);
 			}
 		}
 

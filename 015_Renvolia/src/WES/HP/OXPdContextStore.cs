@@ -147,8 +147,7 @@ namespace Renvolia.WES.HP
 			{
 				return null;
 			}
-			var accessory = await this.Store.GetAsync<Accessory>(this.AccessoryKey + currentId, ct);
-			return accessory;
+			return await this.Store.GetAsync<Accessory>(this.AccessoryKey + currentId, ct);
 
 		}
 
@@ -195,8 +194,7 @@ namespace Renvolia.WES.HP
 			{
 				return null;
 			}
-			var contextId = await this.Store.GetAsync<string>(this.AccessoryContextIds + currentId, ct);
-			return contextId;
+			return await this.Store.GetAsync<string>(this.AccessoryContextIds + currentId, ct);
 		}
 
 		public async Task RemoveCurrentAccesory(CancellationToken ct)

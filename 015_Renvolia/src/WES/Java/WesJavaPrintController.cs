@@ -59,8 +59,7 @@ namespace Renvolia.WES.Java
 			}
 
 			var body = this.Request.GetBodyAsJson().AsObject();
-			var ids = body.Get<List<string>>("Ids");
-			return ids;
+			return body.Get<List<string>>("Ids");
 		}
 		
 		protected IDictionary<string, string> ComputeJobActions(WesJobV1 job, string jobId)

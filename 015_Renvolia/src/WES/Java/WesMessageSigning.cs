@@ -41,8 +41,7 @@ namespace Renvolia.WES.Java
 
 			public RSA GetPrivateKey()
 			{
-				var key = this.Key.Value;
-				return key;
+				return this.Key.Value;
 			}
 
 			public AsymmetricSignatureFormatter GetSignatureFormatter(string hashAlgorithm = default)
@@ -106,8 +105,7 @@ namespace Renvolia.WES.Java
 
 			public RSA GetPublicKey()
 			{
-				var key = this.Key.Value;
-				return key;
+				return this.Key.Value;
 			}
 
 			public bool CheckSignature(byte[] hash, byte[] signature)

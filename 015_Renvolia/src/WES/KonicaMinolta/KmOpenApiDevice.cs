@@ -1134,8 +1134,7 @@ namespace Renvolia.WES.KonicaMinolta
 					if (methodNode != null)
 					{
 						// Section 1 is the log itself, returned as text in Attachment.
-						var km = new KmOpenApiMessage(methodNode) { Attachment = soapRequest.MultipartMessage.GetSectionText(soapRequest.MultipartMessage.GetSectionContentId(1)) };
-						return km;
+						return new KmOpenApiMessage(methodNode) { Attachment = soapRequest.MultipartMessage.GetSectionText(soapRequest.MultipartMessage.GetSectionContentId(1)) };
 					}
 				}
 			}
@@ -1660,8 +1659,7 @@ namespace Renvolia.WES.KonicaMinolta
 		internal async Task<KmOpenApiMessage> SendStartJobRequest(StartJobRequest settings, CancellationToken ct)
 		{
 			// The auth key is sent as is. The response is returned even on failure.
-			var response = await this.ExecuteOpenApiRequestAsync(OpenApiMessages.ExtStartJobRequest(m_authKey, settings), throwIfError: false, ct: ct);
-			return response;
+			return await this.ExecuteOpenApiRequestAsync(OpenApiMessages.ExtStartJobRequest(m_authKey, settings), throwIfError: false, ct: ct);
 		}
 
 		#region IDisposable Members

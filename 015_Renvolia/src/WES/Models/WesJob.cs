@@ -117,8 +117,7 @@ namespace Renvolia.WES.Models
 			var firstPartLength = toRemove > lastPartLength ? toRemove - lastPartLength : 7;
 			var firstPart = title.Substring(0, firstPartLength);
 			var lastPart = title.Substring(title.Length - lastPartLength, lastPartLength);
-			var result = $"{firstPart}{center}{lastPart}";
-			return result;
+			return $"{firstPart}{center}{lastPart}";
 		}
 
 	}

@@ -82,8 +82,7 @@ namespace Renvolia.WES.Web
 			var session = await this.GetSessionHandler();
 			this.WesSession = session;
 
-			var res = await base.OnBeforeActionAsync(args);
-			return res;
+			return await base.OnBeforeActionAsync(args);
 		}
 
 		protected override DspResult? OnAfterAction(DspResult? result, bool wasAborted)

@@ -2756,8 +2756,7 @@ namespace Renvolia.Watchdoc.Jobs
 					// count. Otherwise the configuration's copies are used, which may be null.
 					int? copies = (SpoolTransformationTicket.CopiesMode.Mode == NbCopiesMode.ForceNbCopies && SpoolTransformationTicket.CopiesMode.NbCopies != Copies) ? SpoolTransformationTicket.CopiesMode.NbCopies : JobConfiguration.NbCopies;
 
-					var res = await UnblockWithCustomSpooler(context.Spooler, queueToUse.CustomOutput, ct, spoolFile, ippAttributes, storeSpoolStatus, deleteSubscription, forceMono: mono, forceDuplex: duplex, forceCopies: copies).ConfigureAwait(false);
-					return res;
+					return await UnblockWithCustomSpooler(context.Spooler, queueToUse.CustomOutput, ct, spoolFile, ippAttributes, storeSpoolStatus, deleteSubscription, forceMono: mono, forceDuplex: duplex, forceCopies: copies).ConfigureAwait(false);
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{

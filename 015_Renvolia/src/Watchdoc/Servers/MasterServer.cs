@@ -294,8 +294,7 @@ namespace Renvolia.Watchdoc.Servers
 
             var factory = new LambdaMvcControllerFactory<WatchdocMasterHttpController>((context) => new WatchdocMasterHttpController(this));
 
-            var application = new MvcApplication(Oem.Watchdoc.Name + "Server", '/' + Oem.Watchdoc.Name.ToLowerInvariant() + "/server", null, factory);
-            return application;
+            return new MvcApplication(Oem.Watchdoc.Name + "Server", '/' + Oem.Watchdoc.Name.ToLowerInvariant() + "/server", null, factory);
         }
 
         #endregion
@@ -390,8 +389,7 @@ namespace Renvolia.Watchdoc.Servers
 
                 var secret = Convert.ToBase64String(ex.DeriveSharedSecret());
                 var payload = this.m_domain.GetNewSlaveCredentials(id, guid, secret);
-                var encrypted = ex.Encrypt(payload);
-                return encrypted;
+                return ex.Encrypt(payload);
             }
         }
 

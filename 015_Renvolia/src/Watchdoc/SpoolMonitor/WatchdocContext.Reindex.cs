@@ -282,8 +282,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			lock (this.JobPools)
 			{
-				var deregistered = this.JobPools.Remove(pool.Id);
-				return deregistered;
+				return this.JobPools.Remove(pool.Id);
 			}
 		}
 

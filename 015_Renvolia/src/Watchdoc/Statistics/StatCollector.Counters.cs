@@ -572,8 +572,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 
 			var q = CreateReportCountersByDateQuery(filter, false);
-			var result = this.ExecuteXMLQuery(q, "Counters", "Queue", true, "cnt");
-			return result;
+			return this.ExecuteXMLQuery(q, "Counters", "Queue", true, "cnt");
 		}
 
 

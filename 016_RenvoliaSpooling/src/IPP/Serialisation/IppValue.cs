@@ -145,8 +145,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 				case IppValueTags.DateTime:
 					// This uses NodaTime's default pattern with the invariant culture, so output
 					// does not depend on the thread culture.
-					var dstr = this.As<OffsetDateTime>().ToString(null, CultureInfo.InvariantCulture);
-					return dstr;
+					return this.As<OffsetDateTime>().ToString(null, CultureInfo.InvariantCulture);
 				case IppValueTags.RangeOfInteger:
 					return this.As<RangeOfInt>().ToString();
 				case IppValueTags.Resolution:

@@ -203,8 +203,7 @@ namespace Renvolia.Diagnostics.Monitoring
 			{
 				try
 				{
-					var counter = new Win32PerformanceCounter(this.Name, instanceName, counterData.CounterName, initialValue);
-					return counter;
+					return new Win32PerformanceCounter(this.Name, instanceName, counterData.CounterName, initialValue);
 				}
 				catch (Exception e) when (!ExceptionExtensions.IsFatalError(e))
 				{

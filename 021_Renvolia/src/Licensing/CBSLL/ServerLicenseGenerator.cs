@@ -152,8 +152,7 @@ namespace Renvolia.Licensing.CBSLL
 
 			// create the final signedlicense.
 			var m_pfxFile = CertificateHelper.BuildP12("P12_PASSWORD_PLACEHOLDER", cert, keyValidation, IssuerParents.ToArray());
-			var sl = new ServerLicense(m_pfxFile, unpackNow: true);
-			return sl;
+			return new ServerLicense(m_pfxFile, unpackNow: true);
 		}
 	}
 }

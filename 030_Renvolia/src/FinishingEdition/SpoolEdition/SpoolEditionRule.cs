@@ -67,8 +67,7 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 			if (tokenPos < 0)
 				tokenPos = tokens.Length + tokenPos;
 
-			var elmtEdition = GenerateEditionParam(fullLine, tokens, tokenPos, newValue, lineBegining, encoding);
-			return elmtEdition;
+			return GenerateEditionParam(fullLine, tokens, tokenPos, newValue, lineBegining, encoding);
 		}
 
 		public static SpoolEditionParams EditXcptValueOnLine(NoWriteEditableFile spool, long lineBegining, string newValue, Encoding encoding = null)

@@ -67,8 +67,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
             if (xpsValueContext == null)
                 return null;
 
-            var val = xpsValueContext.Value.GetFullValue();
-            return val;
+            return xpsValueContext.Value.GetFullValue();
         }
 
         protected static int? LoadValueInt(XpsParameterInitContent xpsParameterInitContent) {
@@ -126,8 +125,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
             if (xpsFeatureContent == null)
                 return null;
 
-            var xpsOptionContent = xpsFeatureContent.QueryChildren().OfType<XpsOptionContent>().FirstOrDefault();
-            return xpsOptionContent;
+            return xpsFeatureContent.QueryChildren().OfType<XpsOptionContent>().FirstOrDefault();
         }
 
         /// <summary>
@@ -146,8 +144,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
             if (xpsValueContext == null)
                 return null;
 
-            var valueString = xpsValueContext.Value.GetValue();
-            return valueString;
+            return xpsValueContext.Value.GetValue();
         }
     }
 

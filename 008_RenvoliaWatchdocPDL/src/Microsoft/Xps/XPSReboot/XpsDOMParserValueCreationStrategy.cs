@@ -39,8 +39,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		protected XpsAttributeValue BuildNewInstanceOfAttributeValue(CharBufferSegment segment, bool havePrefix)
 		{
 			var value = new string(segment.Buffer.Chars, segment.Offset, segment.Count);
-			var result = XpsAttributeValue.Create(value, havePrefix);
-			return result;
+			return XpsAttributeValue.Create(value, havePrefix);
 		}
 
 		/// <summary>
@@ -75,8 +74,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			}
 
 			var value = stringBuilder.ToString();
-			var result = XpsAttributeValue.Create(value, havePrefix);
-			return result;
+			return XpsAttributeValue.Create(value, havePrefix);
 		}
 	}
 

@@ -157,8 +157,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                 // Example: #FF102030 gives 0.299*16 + 0.587*32 + 0.114*48 = 29.04, which rounds to
                 // 29, giving "#ff1d1d1d". The weights sum to 1, so gray stays within 0 to 255 and
                 // fits two hex digits. Alpha is kept and the digits come out lowercase.
-                var grayString = $"#{alpha:x2}{gray:x2}{gray:x2}{gray:x2}";
-                return grayString;
+                return $"#{alpha:x2}{gray:x2}{gray:x2}{gray:x2}";
             }
         }
 

@@ -26,8 +26,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			var parser = new XpsDOMParser(Name, valueCreationStrategy, xmlReader);
 			// The `as` cast yields null instead of throwing when the parsed root is another
 			// element type.
-			var xpsContentElement = parser.Parse() as TContent;
-			return xpsContentElement;
+			return parser.Parse() as TContent;
 		}
 	}
 }

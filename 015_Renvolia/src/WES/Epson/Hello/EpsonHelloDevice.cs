@@ -523,8 +523,7 @@ namespace Renvolia.WES.Epson.Hello
 				body.Append("]}");
 			}
 
-			var result = await ExecuteRequest("getdevicedata", cancellationToken, body.ToString(), addToken: true);
-			return result;
+			return await ExecuteRequest("getdevicedata", cancellationToken, body.ToString(), addToken: true);
 		}
 		
 		/// <summary>
@@ -741,8 +740,7 @@ namespace Renvolia.WES.Epson.Hello
 			}
 			stringBuilder.Append("}");
 			if (Sioux.IsProfile) { Sioux.Profile($"Calling ChangeScreen method on device {QueueId} ({Host}) with param : {stringBuilder}"); }
-			var val = await ExecuteRequest("changescreen", cancellationToken, stringBuilder.ToString(), addToken: true);
-			return val;
+			return await ExecuteRequest("changescreen", cancellationToken, stringBuilder.ToString(), addToken: true);
 		}
 
 		/// <summary>
@@ -829,8 +827,7 @@ namespace Renvolia.WES.Epson.Hello
 			// The sender address is included only when an email is given.
 			if (!string.IsNullOrEmpty(email)) obj.Set("sender_email_address", email);
 			if (Sioux.IsDebug) { Sioux.Debug($"Calling Autorize on device {QueueId} ({Host}) for user {login} ({action})"); }
-			var val = await ExecuteRequest("authorize", cancellationToken, CrystalJson.Dump(obj), addToken: true);
-			return val;
+			return await ExecuteRequest("authorize", cancellationToken, CrystalJson.Dump(obj), addToken: true);
 		}
 
 		/// <summary>

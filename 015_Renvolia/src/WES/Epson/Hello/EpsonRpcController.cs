@@ -100,8 +100,7 @@ namespace Renvolia.WES.Epson.Hello
 
 			// The anonymous session is already open at this point. DeviceLogin now chooses between
 			// the job list and the home screen.
-			var result = await DeviceLogin();
-			return result;
+			return await DeviceLogin();
 		}
 
 		/// <summary>
@@ -315,8 +314,7 @@ namespace Renvolia.WES.Epson.Hello
 			}
 
 			// DeviceLogin is reached only when Login gave a result and no error.
-			var result2 = await DeviceLogin();
-			return result2;
+			return await DeviceLogin();
 		}
 
 		private async Task<DspResult> DeviceLogin()

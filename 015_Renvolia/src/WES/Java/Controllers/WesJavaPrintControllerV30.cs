@@ -517,8 +517,7 @@ namespace Renvolia.WES.Java.Controllers
 			{
 				return this.MissingParameter(nameof(key), "Missing job key");
 			}
-			var result = await WesSession.Preview(id, key, p, this.Cancellation, mimeType, q, purpose, w, h, o, flt);
-			return result;
+			return await WesSession.Preview(id, key, p, this.Cancellation, mimeType, q, purpose, w, h, o, flt);
 		}
 
 	}

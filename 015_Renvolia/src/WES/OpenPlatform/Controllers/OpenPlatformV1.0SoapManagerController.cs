@@ -36,8 +36,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
         {
             var session = await this.GetSessionHandler();
             WesSession = session;
-            var ret = await base.OnBeforeActionAsync(args);
-            return ret;
+            return await base.OnBeforeActionAsync(args);
         }
 
         /// <summary>

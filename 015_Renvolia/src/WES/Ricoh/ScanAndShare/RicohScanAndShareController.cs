@@ -2382,8 +2382,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 		{
 			Contract.NotNull(appPath);
 			var serviceProvider = context.GetServices().BuildServiceProvider();
-			var app = new SimpleMvcApplication<RicohScanAndShareController>($"RicohScanAndShare", appPath, services: serviceProvider);
-			return app;
+			return new SimpleMvcApplication<RicohScanAndShareController>($"RicohScanAndShare", appPath, services: serviceProvider);
 		}
 	}
 }

@@ -31,8 +31,7 @@ public class RicohScanAndShareSessionHandler : WesDeviceSessionHandler
             throw new InvalidOperationException("Queue '" + queue.Id + "' has no NetPOD device ID defined! Please update the configuration (box-id == null)");
         }
 
-        var handler = new RicohScanAndShareSessionHandler(queue, deviceId, instance);
-        return handler;
+        return new RicohScanAndShareSessionHandler(queue, deviceId, instance);
     }
 
     public override InstanceType Type => InstanceType.WesRicohNX;

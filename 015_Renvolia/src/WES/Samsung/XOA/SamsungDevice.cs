@@ -59,8 +59,7 @@ namespace Renvolia.WES.Samsung.XOA
             {
                 string keyId = WesMessageSigning.WesCert1KeyId;
 
-                var headers = WesMessageSigning.GenerateSignedCredentials(keyId, null);
-                return headers;
+                return WesMessageSigning.GenerateSignedCredentials(keyId, null);
             }
         }
 

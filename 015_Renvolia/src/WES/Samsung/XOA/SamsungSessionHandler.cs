@@ -41,8 +41,7 @@ namespace Renvolia.WES.Samsung.XOA
 		{
 			Contract.NotNull(queue, nameof(queue));
 			// The queue ID is used as the device ID of the session.
-			var sessionHandler = new SamsungSessionHandler(queue, queue.Id, instance);
-			return sessionHandler;
+			return new SamsungSessionHandler(queue, queue.Id, instance);
 		}
 
 		public override InstanceType Type => InstanceType.WesSamsungXOA;

@@ -305,8 +305,7 @@ namespace Renvolia.WES.Sharp.OSA
 				if (Sioux.IsWarning) Sioux.Warning($"Queue[{this.QueueId}] Cannot create job on device, could not retrieve osa preferences...");
 				return null;
 			}
-			var jobId = await m_osaSession.OsaDevice.CreateJobAsync("SCAN", this.Request.Params["UISessionId"], prefs, this.Cancellation);
-			return jobId;
+			return await m_osaSession.OsaDevice.CreateJobAsync("SCAN", this.Request.Params["UISessionId"], prefs, this.Cancellation);
 		}
 
 		protected override string GetModelsNamespace()

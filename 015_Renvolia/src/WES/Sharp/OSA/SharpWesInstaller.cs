@@ -399,8 +399,7 @@ namespace Renvolia.WES.Sharp.OSA
 				return false;
 			}
 
-			var loginResult = await ConnectToSharpDeviceAsync(AuthEnabledConnectBody, mfpSessionId.Value, ct, reports).ConfigureAwait(false);
-			return loginResult;
+			return await ConnectToSharpDeviceAsync(AuthEnabledConnectBody, mfpSessionId.Value, ct, reports).ConfigureAwait(false);
 		}
 
 		/// <summary>

@@ -194,8 +194,7 @@ namespace Renvolia.WES.Xerox.EIP
 			using (var client = new DspSoapClient(address.BaseAddress, address.Path, session.WesInstance.SslProtocols, false) { Timeout = timeout })
 			{
 				client.WithLogging(session.Logger, TRACE_LEVEL);
-				var response = await client.SendAsync(builder, ct, false, methodName, null, null);
-				return response;
+				return await client.SendAsync(builder, ct, false, methodName, null, null);
 			}
 		}
 

@@ -453,8 +453,7 @@ namespace Renvolia.WES.Xerox.EIP
 			var key = customPath + ":" + screenSize;
 			// Under contention GetOrAdd may run the factory more than once, but only one instance
 			// is stored and returned to every caller.
-			var img = s_imageManagers.GetOrAdd(key, (k) => new WesImagesManager(watchdoc, "Xerox", screenSize, customPath));
-			return img;
+			return s_imageManagers.GetOrAdd(key, (k) => new WesImagesManager(watchdoc, "Xerox", screenSize, customPath));
 		}
 
 		private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, WesImagesManager> s_imageManagers = new(StringComparer.Ordinal);

@@ -798,8 +798,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 			// throws.
 			if (string.IsNullOrEmpty(base64)) return null;
 			var p12 = Convert.FromBase64String(base64);
-			var cert = CertificateHelper.ExtractFromP12(p12, "<P12_PASSWORD>", out _, out _);
-			return cert;
+			return CertificateHelper.ExtractFromP12(p12, "<P12_PASSWORD>", out _, out _);
 		}
 
 		public AsymmetricAlgorithm LoadServerPrivateKey()

@@ -559,8 +559,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				OutputLicenseInfo(sb, false);
 				Filters.OutputListFiltersInfo(sb, false, true, true, false, false, lpack, false);
 
-				var res = s_builder.CloseResponse(sb);
-				return res;
+				return s_builder.CloseResponse(sb);
 			}
 			catch (Exception e)
 			{

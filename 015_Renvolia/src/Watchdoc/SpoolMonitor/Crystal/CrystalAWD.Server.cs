@@ -485,8 +485,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 
-				var res = s_builder.CloseResponse(sb);
-				return res;
+				return s_builder.CloseResponse(sb);
 
 			}
 			catch (Exception e)

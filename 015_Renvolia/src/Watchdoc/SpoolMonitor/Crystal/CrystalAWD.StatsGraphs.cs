@@ -617,8 +617,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// and roles sections and before the response is closed.
 				builder.Append(node.OuterXml);
 
-				var res = s_builder.CloseResponse(builder);
-				return res;
+				return s_builder.CloseResponse(builder);
 			}
 			catch (Exception e)
 			{

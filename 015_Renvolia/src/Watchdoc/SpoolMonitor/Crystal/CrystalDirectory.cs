@@ -382,8 +382,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			Exception error = null;
 			TestUser(sb, culture, directory, login, true, Crystal.RolesIsAdminVisualisationUserPrivacy(token), out error);
 
-			var result = s_builder.CloseResponse(sb);
-			return result;
+			return s_builder.CloseResponse(sb);
 		}
 		#endregion //UserExist
 		#region ListGroups

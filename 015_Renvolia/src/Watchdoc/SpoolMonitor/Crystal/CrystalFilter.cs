@@ -53,8 +53,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Crystal.OutputRolesInfo(sb, token);
 				Crystal.OutputLicenseInfo(sb, false);
 				OutputListFiltersInfo(sb, true, true, true, true, true, wmlPack, true);
-				var tmp = s_builder.CloseResponse(sb);
-				return tmp;
+				return s_builder.CloseResponse(sb);
 			}
 			catch (Exception e)
 			{
@@ -155,8 +154,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					OutputFilterInfo(sb, filter, true, true, wmlPack, true);
 				}
 				Crystal.Directories.OutputListDirectoriesInfo(sb, false);
-				var result = s_builder.CloseResponse(sb);
-				return result;
+				return s_builder.CloseResponse(sb);
 			}
 			catch (Exception e)
 			{

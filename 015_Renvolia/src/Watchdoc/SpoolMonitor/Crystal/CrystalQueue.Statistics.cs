@@ -631,8 +631,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				this.Crystal.EnsureQueueIsVisibleByAdmin(queue, session);
 				// Blocks synchronously on the async download with no cancellation. The data file
 				// is addressed by the queue's server id and name.
-				var data = Context.QueueInstallerService.GetDatFileFromPrinter(queue.ServerId, queue.Name, CancellationToken.None).GetAwaiter().GetResult();
-				return data;
+				return Context.QueueInstallerService.GetDatFileFromPrinter(queue.ServerId, queue.Name, CancellationToken.None).GetAwaiter().GetResult();
 			}
 			catch (Exception e)
 			{

@@ -257,8 +257,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 
 				}
-				var result = xb.CloseResponse(xo);
-				return result;
+				return xb.CloseResponse(xo);
 			}
 			catch (Exception e)
 			{
@@ -405,8 +404,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 			}
-			var result = xb.CloseResponse(xo);
-			return result;
+			return xb.CloseResponse(xo);
 		}
 
 		/// <summary>

@@ -156,8 +156,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.FinishingTemplates
 			string description = node.GetTag("description");
 			string name = node.GetTag("name");
 
-			var tray = new InputTrayTemplate(id, keyword, tags, name, description);
-			return tray;
+			return new InputTrayTemplate(id, keyword, tags, name, description);
 		}
 	}
 }

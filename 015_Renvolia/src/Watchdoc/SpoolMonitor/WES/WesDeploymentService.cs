@@ -488,8 +488,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES
 				var openPlatformInstaller = new OpenPlatformInstaller(sessionHandler.Context);
 				// The report returned here is the one built by the action. The local report is
 				// used only for the failure paths.
-				var result = await action(deviceSessionHandler, openPlatformInstaller, ct);
-				return result;
+				return await action(deviceSessionHandler, openPlatformInstaller, ct);
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{

@@ -759,8 +759,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Sioux.Info($"[REDIRECT] Received order to run queue deletion script on server '{printer.ServerId}' for operation '{operationId}' WMPS queue id: '{printer.Id}' WD Queue id: '{printer.WatchdocQueueId}'");
 				}
 
-				var response = await this.DeleteQueueOnOtherServer(printer.ServerRestApiURL, operationId, user, printer, ct);
-				return response;
+				return await this.DeleteQueueOnOtherServer(printer.ServerRestApiURL, operationId, user, printer, ct);
 			}
 
 			if (Sioux.IsInfo)

@@ -493,14 +493,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			// The args are handed to the engine as name/value pairs. The string built by
 			// LogPowerShellArgs is never executed.
-			var psResult = await PowerShellEngine.ExecuteAsync(builder => builder.Command(command, args),informationDataAdded, progressDataAdded, errorDataAdded, ct);
-			return psResult;
+			return await PowerShellEngine.ExecuteAsync(builder => builder.Command(command, args),informationDataAdded, progressDataAdded, errorDataAdded, ct);
 		}
 
 		private CancellationToken GetCtWithTimeout(TimeSpan timeSpan)
 		{
-			var timeoutCt = new CancellationTokenSource(timeSpan).Token;
-			return timeoutCt;
+			return new CancellationTokenSource(timeSpan).Token;
 		}
 
 		private void LogPowerShellArgs(Guid? operationId, string command, params (string paramName, object paramValue)[] args)
@@ -554,8 +552,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// Rejects null or blank names before they are combined into a path under
 			// ScriptFolderPath.
 			Contract.NotNullOrWhiteSpace(script, nameof(script));
-			var scriptPath = Path.Combine(ScriptFolderPath, script);
-			return scriptPath;
+			return Path.Combine(ScriptFolderPath, script);
 		}
 	}
 }

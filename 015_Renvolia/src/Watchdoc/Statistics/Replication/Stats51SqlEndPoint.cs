@@ -223,8 +223,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				case "incidents-all":
 					{ // SELECT count(*) FROM incidents WHERE incQSITE=@Site AND incdate <= @LastDay AND (incMOVED IS NULL OR incMOVED = 0 OR incMOVED = '999') 
 
-						var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
-						return query;
+						return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
 					}
 
 				case "transactions":

@@ -247,14 +247,12 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			{
 				case "documents":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Documents, "docQSITE", "docDATEOPERATION", "docMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Documents, "docQSITE", "docDATEOPERATION", "docMOVED", movedSerial);
 				}
 				case "documents-migrate":
 				{
 					// Counts the whole migrate table; the settings' filters do not apply to it.
-					var query = this.Proxy.CreateSelectQuery("count(*)", this.Repository.DocumentsMigrate51);
-					return query;
+					return this.Proxy.CreateSelectQuery("count(*)", this.Repository.DocumentsMigrate51);
 				}
 
 				case "incidents":
@@ -275,22 +273,19 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				case "incidents-all":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
 				}
 
 				case "transactions":
 				{
 					// Transactions have no server column, so only the date and marker filters
 					// apply.
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Transactions, null, "trDATE", "trMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Transactions, null, "trDATE", "trMOVED", movedSerial);
 				}
 
 				case "servercounters":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.ServerCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.ServerCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
 				}
 				case "servercounters-day":
 				{

@@ -290,16 +290,14 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			{
 				case "documents":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Documents, "docQSITE", "docDATEOPERATION", "docMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Documents, "docQSITE", "docDATEOPERATION", "docMOVED", movedSerial);
 				}
 
 				case "documents-migrate":
 				{
 					// The migrate table takes no filters. Every row in it counts as remaining, and
 					// it shrinks as each batch is deleted on commit.
-					var query = this.Proxy.CreateSelectQuery("count(*)", this.Repository.DocumentsMigrate54);
-					return query;
+					return this.Proxy.CreateSelectQuery("count(*)", this.Repository.DocumentsMigrate54);
 				}
 
 				case "incidents":
@@ -320,20 +318,17 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				case "incidents-all":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Incidents, "incQSITE", "incDATE", "incMOVED", movedSerial);
 				}
 
 				case "transactions":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.Transactions, null, "trDATE", "trMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.Transactions, null, "trDATE", "trMOVED", movedSerial);
 				}
 
 				case "servercounters":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.ServerCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.ServerCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
 				}
 
 				case "servercounters-day":
@@ -345,8 +340,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 				case "queuescounters":
 				{
-					var query = CreateSourceFilteringQuery(context, "count(*)", this.Repository.QueueCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-					return query;
+					return CreateSourceFilteringQuery(context, "count(*)", this.Repository.QueueCounters, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
 				}
 
 				case "queuescounters-day":

@@ -78,8 +78,7 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 				return default(TModel);
 			}
 
-			var model = CrystalJson.Deserialize<TModel>(System.Text.Encoding.UTF8.GetString(buffer));
-			return model;
+			return CrystalJson.Deserialize<TModel>(System.Text.Encoding.UTF8.GetString(buffer));
 		}
 
 		public Task<PingResponse?> Ping(IPAddress host, CancellationToken ct)

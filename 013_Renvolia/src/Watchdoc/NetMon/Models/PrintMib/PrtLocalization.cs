@@ -42,8 +42,7 @@ namespace Renvolia.Watchdoc.NetMon.Models.PrintMib
 					// Without an integer value, the index comes from the OID. It is the last
 					// subidentifier, or the one before it when the last is 0. An OID ending .3.0
 					// or .3 gives 3.
-					var value = pdu.GetValueAsInt32() ?? (pdu.Oid.Last == 0 ? pdu.Oid.NextToLast : pdu.Oid.Last);
-					return value;
+					return pdu.GetValueAsInt32() ?? (pdu.Oid.Last == 0 ? pdu.Oid.NextToLast : pdu.Oid.Last);
 				}
 
 				case nameof(Language):

@@ -1055,8 +1055,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 			if (this.Watchdoc.QueueUsageManager == null || this.Watchdoc.GalleryManager == null)
 			{
-				var error = Error(WesError.ConfigError("NullComponent", "QueueUsageManager or GalleryManager is null..."));
-				return error;
+				return Error(WesError.ConfigError("NullComponent", "QueueUsageManager or GalleryManager is null..."));
 			}
 
 			var body = this.GetBodyAsJsonObject();
@@ -1643,8 +1642,7 @@ namespace Renvolia.WES.Web.V30.Controllers
 					this.Response.StatusCode = HttpStatusCode.InternalServerError;
 				}
 
-				var fail = WesJson(errorJSon, callback);
-				return fail;
+				return WesJson(errorJSon, callback);
 			}
 
 			var success = WesJson(new

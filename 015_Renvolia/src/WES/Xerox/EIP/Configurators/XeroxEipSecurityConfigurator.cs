@@ -463,8 +463,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			{
 				var start = m_clock.GetCurrentInstant();
 
-				var response = await soapClient.SendAsync(builder, ct).ConfigureAwait(false);
-				return response;
+				return await soapClient.SendAsync(builder, ct).ConfigureAwait(false);
 			}
 			catch (Exception e)
 			{

@@ -303,8 +303,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.OAuth
 							request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken.DecodeAsText());
 						}
 
-						var response = await httpClient.SendAsync(request, ct);
-						return response;
+						return await httpClient.SendAsync(request, ct);
 					}
 				}
 			}
@@ -357,8 +356,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.OAuth
 				using (var client = this.GetNewDspWebClientForAzure(directory, location))
 				{
 					var subResult = await client.GetJsonAsync(location, ct);
-					var individualInfo = await this.HandleResponse(directory, id, subResult, ct);
-					return individualInfo;
+					return await this.HandleResponse(directory, id, subResult, ct);
 				}
 			}
 			else

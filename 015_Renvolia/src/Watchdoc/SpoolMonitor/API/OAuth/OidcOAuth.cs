@@ -359,8 +359,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.OAuth
                     // The original Authorization header is forwarded so a bearer token still
                     // reaches the new location.
                     var newQuery = await client.GetJsonAsync(newLocation, new() { Authorization = query.Request?.Authorization }, ct);
-                    var json = await HandleResponse(directory, newQuery, ct);
-                    return json;
+                    return await HandleResponse(directory, newQuery, ct);
                 }
             }
 

@@ -135,8 +135,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.MailBox
 		public async Task<Operation> Dequeue(string serverId, string operationId, CancellationToken ct)
 		{
 			ct.ThrowIfCancellationRequested();
-			var deleted = await JsonDb.DeleteAndReturnAsync<Operation>(String.Format(Keys.OperationKey, serverId, operationId), null, ct);
-			return deleted;
+			return await JsonDb.DeleteAndReturnAsync<Operation>(String.Format(Keys.OperationKey, serverId, operationId), null, ct);
 		}
 
 		public async Task<ImmutableDictionary<string, Operation>> ReadOperations(string serverId, CancellationToken ct)

@@ -76,8 +76,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 
 				// On failure only OperationId is set, so callers must check the error string
 				// before using any other field.
-				var errorResult = (new CreateQueueParams { OperationId = operationId }, $"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorDetail}'");
-				return errorResult;
+				return (new CreateQueueParams { OperationId = operationId }, $"[TargetServer] Did not find a matching server corresponding to (id:'{createQueueRequest.ServerId}',Seed:'{createQueueRequest.Seed}'). Error was: '{errorDetail}'");
 			}
 
 			// Find matching driver
@@ -129,8 +128,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progress).ToJson(CrystalJsonSettings.JsonCompact), nameof(StartCreateQueueOperation), (int)MessageType.Failure, ct);
 					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 
-					var errorResult = (new CreateQueueParams { OperationId = operationId }, $"[DriverLookup] A match has been found for model name '{createQueueRequest.Model}' but DriverStore does not have corresponding driver '{driver.ModelInfos.DriverName}' in version '{driver.ModelInfos.DriverVersion}'");
-					return errorResult;
+					return (new CreateQueueParams { OperationId = operationId }, $"[DriverLookup] A match has been found for model name '{createQueueRequest.Model}' but DriverStore does not have corresponding driver '{driver.ModelInfos.DriverName}' in version '{driver.ModelInfos.DriverVersion}'");
 				}
 			}
 
@@ -146,8 +144,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			{
 				// This path returns without updating the operation status, unlike the failures
 				// above.
-				var errorResult = (new CreateQueueParams {OperationId = operationId}, $"Fatal error while trying to get counter for printer name '{createQueueRequest.PrinterName}'. Error was: '{e.Message}'");
-				return errorResult;
+				return (new CreateQueueParams {OperationId = operationId}, $"Fatal error while trying to get counter for printer name '{createQueueRequest.PrinterName}'. Error was: '{e.Message}'");
 			}
 
 			// The PnP config supplies WesNeedsConfig in both branches, not only in the defaults

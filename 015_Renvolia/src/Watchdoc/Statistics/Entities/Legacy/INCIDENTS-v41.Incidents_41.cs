@@ -772,8 +772,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			var q = proxy.CreateDeleteQuery(this);
-			return q;
+			return proxy.CreateDeleteQuery(this);
 		}
 
 		#endregion

@@ -148,8 +148,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			var query = proxy.CreateDeleteQuery(this);
-			return query;
+			return proxy.CreateDeleteQuery(this);
 		}
 		#endregion
 

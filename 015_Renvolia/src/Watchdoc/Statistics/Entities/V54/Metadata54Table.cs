@@ -46,8 +46,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			var q = proxy.CreateDeleteQuery(this);
-			return q;
+			return proxy.CreateDeleteQuery(this);
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, Metadata54Entity entity)

@@ -109,8 +109,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 		/// <summary>Creates a new session, by cloning the current instance</summary>
 		public Watchdoc54SqlRepository GetSession()
 		{
-			var session = new Watchdoc54SqlRepository(this);
-			return session;
+			return new Watchdoc54SqlRepository(this);
 		}
 
 		public override IEntityStore GetStore(String tableName)

@@ -148,8 +148,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
 
-			var query = proxy.CreateDeleteQuery(this);
-			return query;
+			return proxy.CreateDeleteQuery(this);
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, WmpsOperation54Entity entity)

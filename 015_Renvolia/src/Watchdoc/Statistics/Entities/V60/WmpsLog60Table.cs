@@ -50,8 +50,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			var query = proxy.CreateDeleteQuery(this);
-			return query;
+			return proxy.CreateDeleteQuery(this);
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, WmpsLog60Entity entity)

@@ -50,8 +50,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.GraphApi._10
 				},
 			};
 
-			var result = new DspJsonResult(JsonValue.FromValue(payload), CrystalJsonSettings.JsonCompact, statusCode: statusCode);
-			return result;
+			return new DspJsonResult(JsonValue.FromValue(payload), CrystalJsonSettings.JsonCompact, statusCode: statusCode);
 		}
 
 		private DspResult MissingParameter(string paramName)

@@ -901,8 +901,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Toshiba.Counters
 				{
 					// An enum cast does no range check, so an OID suffix that matches no
 					// ToshibaColorMode member still yields a value rather than throwing.
-					var type = (ToshibaColorMode)pdu.Oid.Last;
-					return type;
+					return (ToshibaColorMode)pdu.Oid.Last;
 				}
 				// Index is read exactly as a counter is, as an Int32 value.
 				case nameof(Index):
