@@ -54,15 +54,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				// Set before the call so that an exception turns it false in the catch. The
 				// registration subreport above does not change this flag.
 				report.IsSuccess = true;
-				WesTaskReport wesTaskReport = report;
 				// True means the service was created, false means an existing one was updated. A
 				// null browser type is passed here, unlike in the Versalink path.
 				bool created = (await device.CreateOrUpdateCustomServiceAsync(customServiceInfo, ct, null));
-				wesTaskReport.Message = (created ? "created" : "updated");
+				report.Message = (created ? "created" : "updated");
 			}
-			catch (Exception ex2) when (!ExceptionExtensions.IsFatalError(ex2))
+			catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 			{
-				Exception ex = ex2;
 				report.IsSuccess = false;
 				report.Message = ex.Message;
 			}
@@ -82,15 +80,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				};
 				try
 				{
-					IList<WesTaskReport> subreports = report.Subreports;
 					WesTaskReport wesTaskReport = await configurator.SetCasAsync(true, ct);
-					subreports.Add(wesTaskReport);
-					IList<WesTaskReport> subreports2 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct);
-					subreports2.Add(wesTaskReport);
-					IList<WesTaskReport> subreports3 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct);
-					subreports3.Add(wesTaskReport);
+					report.Subreports.Add(wesTaskReport);
 					// The parent succeeds only if every subreport succeeded. With no subreports it
 					// stays true.
 					foreach (WesTaskReport subreport in report.Subreports)
@@ -98,11 +93,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
 					}
 				}
-				catch (Exception ex4) when (!ExceptionExtensions.IsFatalError(ex4))
+				catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 				{
-					Exception ex3 = ex4;
 					report.IsSuccess = false;
-					report.Message = ex3.Message;
+					report.Message = ex.Message;
 				}
 				finally
 				{
@@ -121,29 +115,25 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// first flag set to true.
 					if (security == null || security.Mode == EipSecurityConfig.LockingMode.none || model != XeroxModels.C70)
 					{
-						IList<WesTaskReport> subreports4 = report.Subreports;
 						WesTaskReport wesTaskReport = await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, true, false, false);
-						subreports4.Add(wesTaskReport);
+						report.Subreports.Add(wesTaskReport);
 					}
 					else
 					{
-						IList<WesTaskReport> subreports5 = report.Subreports;
 						WesTaskReport wesTaskReport = await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, false, false, false);
-						subreports5.Add(wesTaskReport);
-						IList<WesTaskReport> subreports6 = report.Subreports;
+						report.Subreports.Add(wesTaskReport);
 						wesTaskReport = await device.FeaturesAccessConfigAsync(security, ct);
-						subreports6.Add(wesTaskReport);
+						report.Subreports.Add(wesTaskReport);
 					}
-					foreach (WesTaskReport subreport2 in report.Subreports)
+					foreach (WesTaskReport subreport in report.Subreports)
 					{
-						report.IsSuccess = report.IsSuccess && subreport2.IsSuccess;
+						report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
 					}
 				}
-				catch (Exception ex6) when (!ExceptionExtensions.IsFatalError(ex6))
+				catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 				{
-					Exception ex5 = ex6;
 					report.IsSuccess = false;
-					report.Message = ex5.Message;
+					report.Message = ex.Message;
 				}
 				finally
 				{
@@ -159,14 +149,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						// its own report, so one entry is added either way.
 						report = (await xeroxEipSecurityConfigurator.SetApplicationPathway("Services", defaultServiceInfo.Name, defaultServiceInfo.VendorName, false, ct));
 					}
-					catch (Exception ex7) when (!ExceptionExtensions.IsFatalError(ex7))
+					catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 					{
-						Exception ex2 = ex7;
 						report = new WesTaskReport
 						{
 							TaskName = "ApplicationPathway",
 							IsSuccess = false,
-							Message = ex2.Message
+							Message = ex.Message
 						};
 					}
 					finally
@@ -314,9 +303,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 			{
 				if (!(await configurator.IsRegistrationWsEnabledAsync(ct)))
 				{
-					IList<WesTaskReport> subreports = report.Subreports;
 					WesTaskReport registrationReport = await configurator.EnableRegistrationWebServiceAsync(this.DevicePassword, ct);
-					subreports.Add(registrationReport);
+					report.Subreports.Add(registrationReport);
 				}
 				try
 				{
@@ -324,9 +312,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// failure is only logged, so the install continues.
 					await device.DeleteCustomServiceAsync("Watchdoc", ct);
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Exception ex = ex2;
 					if (XeroxEipWesInstaller.Sioux.IsWarning)
 					{
 						XeroxEipWesInstaller.Sioux.Warning("Queue[" + this.QueueId + "] exception while trying to remove old pull print app : " + ex.Message);
@@ -334,15 +321,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				}
 				XeroxEIPDevice.CustomServiceInfo defaultServiceInfo = this.GetDefaultServiceInfo(Renvolia.Oem.Wes.Xerox.PullPrintAppName, XeroxEipWesInstaller.DEFAULT_PP_ACTION_NAME);
 				report.IsSuccess = true;
-				WesTaskReport wesTaskReport = report;
 				bool created = (await device.CreateOrUpdateCustomServiceAsync(defaultServiceInfo, ct, browserType));
-				wesTaskReport.Message = (created ? "created" : "updated");
+				report.Message = (created ? "created" : "updated");
 			}
-			catch (Exception ex4) when (!ExceptionExtensions.IsFatalError(ex4))
+			catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 			{
-				Exception ex3 = ex4;
 				report.IsSuccess = false;
-				report.Message = ex3.Message;
+				report.Message = ex.Message;
 			}
 			finally
 			{
@@ -361,13 +346,11 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				report.IsSuccess = true;
 				try
 				{
-					WesTaskReport wesTaskReport = report;
 					bool created = (await device.CreateOrUpdateCustomServiceAsync(scanParams, ct, browserType));
-					wesTaskReport.Message = (created ? "created" : "updated");
+					report.Message = (created ? "created" : "updated");
 				}
-				catch (Exception ex5)
+				catch (Exception ex)
 				{
-					Exception ex = ex5;
 					if (XeroxEipWesInstaller.Sioux.IsError)
 					{
 						XeroxEipWesInstaller.Sioux.Error("Failed to create/update EIP scan app on device " + this.QueueId + ".", ex);
@@ -397,8 +380,7 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					IsNative = false,
 					IsDisabled = false
 				};
-				XeroxEIPDevice.CustomServiceInfo scanParams = customServiceInfo;
-				await device.CreateOrUpdateCustomServiceAsync(scanParams, ct, browserType);
+				await device.CreateOrUpdateCustomServiceAsync(customServiceInfo, ct, browserType);
 			}
 			report = new WesTaskReport
 			{
@@ -437,9 +419,8 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				// Customer id is written with media print when quotas are off, or with WES
 				// accounting when quotas are on. This is independent of job limits support.
 				bool writeCustomerIdSupported = (!this.WesInstance.QuotaEnabled && security.MediaPrint) || (this.WesInstance.QuotaEnabled && this.WesInstance.WesAccounting);
-				WesTaskReport wesTaskReport2 = await device.ChangeJBAStatusAsync(true, ct, writeCustomerIdSupported, security.ScanToUsb, checkPrintRightSupported, checkCopyRightSupported, checkOtherScanRightSupported, checkEmailScanRightSupported, endpointUrl, 90);
-				WesTaskReport report2 = wesTaskReport2;
-				report.Subreports.Add(report2);
+				WesTaskReport jbaStatusReport = await device.ChangeJBAStatusAsync(true, ct, writeCustomerIdSupported, security.ScanToUsb, checkPrintRightSupported, checkCopyRightSupported, checkOtherScanRightSupported, checkEmailScanRightSupported, endpointUrl, 90);
+				report.Subreports.Add(jbaStatusReport);
 				if (this.Queue == null)
 				{
 					report.Subreports.Add(new WesTaskReport
@@ -471,11 +452,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
 				}
 			}
-			catch (Exception ex7) when (!ExceptionExtensions.IsFatalError(ex7))
+			catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 			{
-				Exception ex6 = ex7;
 				report.IsSuccess = false;
-				report.Message = ex6.Message;
+				report.Message = ex.Message;
 			}
 			finally
 			{
@@ -499,14 +479,13 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					XeroxEipSecurityConfigurator xeroxEipSecurityConfigurator = new XeroxEipSecurityConfigurator(base.Context, base.DeviceIp, this.QueueId, this.DeviceLogin, this.DevicePassword, this.SecureSoapCalls, this.WesInstance.SslProtocols, this.SoapPort);
 					report = (await xeroxEipSecurityConfigurator.SetApplicationPathway("Services", defaultServiceInfo.Name, defaultServiceInfo.VendorName, false, ct));
 				}
-				catch (Exception ex8) when (!ExceptionExtensions.IsFatalError(ex8))
+				catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 				{
-					Exception ex2 = ex8;
 					report = new WesTaskReport
 					{
 						TaskName = "ApplicationPathway",
 						IsSuccess = false,
-						Message = ex2.Message
+						Message = ex.Message
 					};
 				}
 				finally
@@ -532,31 +511,24 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// that order.
 					if (!(await configurator.IsXsaWebServiceEnabledAsync(ct)))
 					{
-						IList<WesTaskReport> subreports = report.Subreports;
-						WesTaskReport wesTaskReport2 = await configurator.EnableXsaWebServiceAsync(this.DevicePassword, ct);
-						subreports.Add(wesTaskReport2);
+						WesTaskReport xsaServiceReport = await configurator.EnableXsaWebServiceAsync(this.DevicePassword, ct);
+						report.Subreports.Add(xsaServiceReport);
 					}
 					if (!(await configurator.IsCardReaderWsEnabledAsync(ct)))
 					{
-						IList<WesTaskReport> subreports2 = report.Subreports;
-						WesTaskReport wesTaskReport2 = await configurator.EnableCardReaderWebServiceAsync(this.DevicePassword, ct);
-						subreports2.Add(wesTaskReport2);
+						WesTaskReport cardReaderServiceReport = await configurator.EnableCardReaderWebServiceAsync(this.DevicePassword, ct);
+						report.Subreports.Add(cardReaderServiceReport);
 					}
-					IList<WesTaskReport> subreports3 = report.Subreports;
 					WesTaskReport wesTaskReport = await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct);
-					subreports3.Add(wesTaskReport);
-					IList<WesTaskReport> subreports4 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct);
-					subreports4.Add(wesTaskReport);
-					IList<WesTaskReport> subreports5 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.SetCasAsync(true, ct);
-					subreports5.Add(wesTaskReport);
-					IList<WesTaskReport> subreports6 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.SetLocalLogonVersalinkAsync(this.EnableKeyboardLogin, this.DevicePassword, ct);
-					subreports6.Add(wesTaskReport);
-					IList<WesTaskReport> subreports7 = report.Subreports;
+					report.Subreports.Add(wesTaskReport);
 					wesTaskReport = await configurator.SetAcctCodeVersalinkAsync(true, this.DevicePassword, ct);
-					subreports7.Add(wesTaskReport);
+					report.Subreports.Add(wesTaskReport);
 					foreach (WesTaskReport subreport in report.Subreports)
 					{
 						report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
@@ -574,11 +546,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						});
 					}
 				}
-				catch (Exception ex10) when (!ExceptionExtensions.IsFatalError(ex10))
+				catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 				{
-					Exception ex9 = ex10;
 					report.IsSuccess = false;
-					report.Message = ex9.Message;
+					report.Message = ex.Message;
 				}
 				finally
 				{
@@ -613,29 +584,25 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// passes "Open" and then applies per-feature access from security.
 					if (security.Mode == EipSecurityConfig.LockingMode.none)
 					{
-						IList<WesTaskReport> subreports8 = report.Subreports;
 						WesTaskReport wesTaskReport = await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Locked", "Services", "true", "AllUsers");
-						subreports8.Add(wesTaskReport);
+						report.Subreports.Add(wesTaskReport);
 					}
 					else
 					{
-						IList<WesTaskReport> subreports9 = report.Subreports;
 						WesTaskReport wesTaskReport = await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Open", "Services", "true", "AllUsers");
-						subreports9.Add(wesTaskReport);
-						IList<WesTaskReport> subreports10 = report.Subreports;
+						report.Subreports.Add(wesTaskReport);
 						wesTaskReport = await device.FeaturesAccessConfigAsync(security, ct);
-						subreports10.Add(wesTaskReport);
+						report.Subreports.Add(wesTaskReport);
 					}
-					foreach (WesTaskReport subreport2 in report.Subreports)
+					foreach (WesTaskReport subreport in report.Subreports)
 					{
-						report.IsSuccess = report.IsSuccess && subreport2.IsSuccess;
+						report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
 					}
 				}
-				catch (Exception ex12) when (!ExceptionExtensions.IsFatalError(ex12))
+				catch (Exception ex) when (!ExceptionExtensions.IsFatalError(ex))
 				{
-					Exception ex11 = ex12;
 					report.IsSuccess = false;
-					report.Message = ex11.Message;
+					report.Message = ex.Message;
 				}
 				finally
 				{
