@@ -17,12 +17,12 @@ namespace Renvolia.WES.HP
         {
 
             List<HALLogEntry> entries = new List<HALLogEntry>();
-            int d2 = 0;
+            int dataCount = 0;
 
             foreach (var data in soapMessage.Body.JobAccountingTable.JobAccountingData)
             {
                 // Counted before parsing, so the logged total also includes records dropped below.
-                d2++;
+                dataCount++;
                 var entry = HPAccountingLogParser.ParseJobAccountingData(context, data, session);
                 // Null marks an unreadable record; it is skipped and the loop goes on.
                 if (entry != null)
@@ -32,7 +32,7 @@ namespace Renvolia.WES.HP
 
             if (Sioux.IsVerbose)
             {
-                Sioux.Verbose("There are " + d2 + " job accounting data in soapMessage.");
+                Sioux.Verbose("There are " + dataCount + " job accounting data in soapMessage.");
             }
 
             return entries;
