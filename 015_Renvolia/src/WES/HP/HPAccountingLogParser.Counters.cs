@@ -90,7 +90,7 @@ namespace Renvolia.WES.HP
 
 				// Group names match case-insensitively, and the first matching group wins even if
 				// a later group with the same name holds the counter.
-				CounterGroup cg = CounterGroups.FirstOrDefault(cg_ => string.Equals(cg_.Name, counterGroupName, StringComparison.InvariantCultureIgnoreCase));
+				CounterGroup cg = CounterGroups.FirstOrDefault(counterGroup => string.Equals(counterGroup.Name, counterGroupName, StringComparison.InvariantCultureIgnoreCase));
 
 				if (cg == null)
 				{
@@ -121,7 +121,7 @@ namespace Renvolia.WES.HP
 
 				// Names match case-insensitively, and with duplicates the first one in list order
 				// wins.
-				Counter c = counters.FirstOrDefault(c_ => string.Equals(c_.Name, counterName, StringComparison.InvariantCultureIgnoreCase));
+				Counter c = counters.FirstOrDefault(counter => string.Equals(counter.Name, counterName, StringComparison.InvariantCultureIgnoreCase));
 
 				if (c == null)
 				{
