@@ -33,8 +33,8 @@ namespace Renvolia.WES.Sharp.OSA
 				: OsaSession.Queue.ConfigNode.GetBoolean("netpod/wes/use-ssl", true);
 
 			int port = this.OsaSession.WesInstance != null && !OsaSession.Queue.ConfigNode.GetBoolean("netpod/wes/overrides/@soap-port", false)
-				? this.OsaSession.WesInstance.ConfigNode.GetInt("device/mfpport", useSSL ? 443 : 80)
-				: OsaSession.Queue.ConfigNode.GetInt("netpod/wes/soap-port", useSSL ? 443 : 80);
+				? this.OsaSession.WesInstance.ConfigNode.GetInt("device/mfpport", useSSL ? SharpDeviceAddress.DEFAULT_OSA_SSL_PORT : SharpDeviceAddress.DEFAULT_OSA_PORT)
+				: OsaSession.Queue.ConfigNode.GetInt("netpod/wes/soap-port", useSSL ? SharpDeviceAddress.DEFAULT_OSA_SSL_PORT : SharpDeviceAddress.DEFAULT_OSA_PORT);
 
 			var osaDevice = new SharpOsaDevice(this.Watchdoc, ip, port, useSSL, path, this.OsaSession)
 			{
