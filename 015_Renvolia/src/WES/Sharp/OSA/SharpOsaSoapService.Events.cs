@@ -161,12 +161,12 @@ namespace Renvolia.WES.Sharp.OSA
                                 // When no ticket matches the MFP job id, the ticket id is
                                 // recovered from the first property whose sys-name is
                                 // "destination-address".
-                                foreach (dynamic nod1 in jobResults.properties.property)
+                                foreach (dynamic property in jobResults.properties.property)
                                 {
-                                    string sysName = nod1._sysname;
+                                    string sysName = property._sysname;
                                     if (sysName == "destination-address")
                                     {
-                                        jobDestinationAddress = (string)nod1;
+                                        jobDestinationAddress = (string)property;
                                         break;
                                     }
                                 }
