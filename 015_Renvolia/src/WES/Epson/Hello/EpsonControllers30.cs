@@ -121,7 +121,7 @@ namespace Renvolia.WES.Epson.Hello
 					Success = false,
 					Error = "LoginError",
 					Message = res.ToString()
-				};;
+				};
 			}
 			var jobsPath = ActionUrl("Jobs", "EpsonWeb30", new  {queueId = WesSession.Queue.Id});
 			var redirectionMode = Instance.RedirectMode;
