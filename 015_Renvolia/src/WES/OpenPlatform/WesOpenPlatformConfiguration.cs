@@ -65,31 +65,30 @@ namespace Renvolia.WES.OpenPlatform
 			var langPack = OpenPlatformInstaller.GetLangPack(culture);
 			WesOpenPlatformConfiguration config;
 			{
-				var __1 = new WesOpenPlatformConfiguration();
-				__1.QueueId = session.QueueId;
+				config = new WesOpenPlatformConfiguration();
+				config.QueueId = session.QueueId;
 				// Any session other than the Toshiba handler is reported as Oki.
-				__1.Brand = session is OpenPlatformSessionHandlerToshiba ? "Toshiba" : "Oki";
-				__1.IsMDS = session.IsMDSMode;
-				__1.WesUiVersion = session.WesInstance.UiVersion;
-				__1.ODCAVersion = session.IsMDSMode ? "3.0" : "2.4";
-				__1.Culture = session.Culture;
-				__1.ServerAddress = session.WesInstance.ServerAddress;
-				__1.LdapPort = session.Context.ConfigDsp.GetInt("ldap/server-port", 5389);
-				__1.LdapSSL = false;
-				__1.LdapBindCN = session.OpenPlatformDevice.LdapBindCN;
-				__1.LdapBindPassword = session.OpenPlatformDevice.LdapBindPassword;
-				__1.SoapPort = port;
-				__1.SoapSslPort = sslport;
-				__1.SoapSSL = ssl;
-				__1.WebPort = port;
-				__1.WebSslPort = sslport;
+				config.Brand = session is OpenPlatformSessionHandlerToshiba ? "Toshiba" : "Oki";
+				config.IsMDS = session.IsMDSMode;
+				config.WesUiVersion = session.WesInstance.UiVersion;
+				config.ODCAVersion = session.IsMDSMode ? "3.0" : "2.4";
+				config.Culture = session.Culture;
+				config.ServerAddress = session.WesInstance.ServerAddress;
+				config.LdapPort = session.Context.ConfigDsp.GetInt("ldap/server-port", 5389);
+				config.LdapSSL = false;
+				config.LdapBindCN = session.OpenPlatformDevice.LdapBindCN;
+				config.LdapBindPassword = session.OpenPlatformDevice.LdapBindPassword;
+				config.SoapPort = port;
+				config.SoapSslPort = sslport;
+				config.SoapSSL = ssl;
+				config.WebPort = port;
+				config.WebSslPort = sslport;
 				// Web access is also flagged as secure when keyboard login is enabled with mode
 				// "LOGINPWD", even if no secure endpoint was found. The ports stay as read from
 				// the endpoints.
-				__1.WebSSL = ssl || (session.WesInstance.AuthKeybEnabled && string.Equals(session.WesInstance.KeyboardMode, "LOGINPWD"));
+				config.WebSSL = ssl || (session.WesInstance.AuthKeybEnabled && string.Equals(session.WesInstance.KeyboardMode, "LOGINPWD"));
 				// Falls back to "My Prints" when there is no language pack or message.
-				__1.AppName = langPack?.GetMessage("common/myprints" + Renvolia.Oem.Wes.OpenPlatform.AppName) ?? "My Prints";
-				config = __1;
+				config.AppName = langPack?.GetMessage("common/myprints" + Renvolia.Oem.Wes.OpenPlatform.AppName) ?? "My Prints";
 				//these are not mandatory, optional read, do not early fail;
 				config.AttachedHardKey = session.OpenPlatformDevice.CurrentHardKey ?? (HardKeys)7;
 				// Defaults to 45 seconds when unset.
