@@ -167,12 +167,12 @@ namespace Renvolia.WES.OpenPlatform
 			/// </summary>
 			public int GetHttpPort()
 			{
-				return (Port == 0 || UseSsl) ? 49629 : Port;
+				return (Port == 0 || UseSsl) ? OpenPlatformConstantes.MfpDefaultServicePort : Port;
 			}
 
 			public int GetSslPort()
 			{
-				return (Port == 0 || !UseSsl) ? 49630 : Port;
+				return (Port == 0 || !UseSsl) ? OpenPlatformConstantes.MfpDefaultSslServicePort : Port;
 			}
 		}
 
@@ -202,23 +202,23 @@ namespace Renvolia.WES.OpenPlatform
 
 			public bool SoapUseSsl { get { return QueueConfigNode.GetBoolean("netpod/wes/overrides/@use-ssl", false) ? QueueConfigNode.GetBoolean("netpod/wes/use-ssl", true) : WesConfigNode.GetBoolean("device/soap/usessl", false); } }
 
-			public string LdapBindPassword { get { return WesConfigNode.GetEncryptedString(Session.Context.SecureConfig, "device/ldap/bindpassword", "123456"); } }
+			public string LdapBindPassword { get { return WesConfigNode.GetEncryptedString(Session.Context.SecureConfig, "device/ldap/bindpassword", OpenPlatformConstantes.LdapBindDefaultPassword); } }
 
 			public int SoapMfpPort { get { return WesConfigNode.GetInt("device/soap/mfpport", 0); } }
 
-			public string SoapMfpPath { get { return WesConfigNode.GetString("device/soap/mfppath", "/OutputManagementService"); } }
+			public string SoapMfpPath { get { return WesConfigNode.GetString("device/soap/mfppath", OpenPlatformConstantes.MfpDefaultServicePath); } }
 
-			public string SoapLogin { get { return WesConfigNode.GetString("device/soap/login", "admin"); } }
+			public string SoapLogin { get { return WesConfigNode.GetString("device/soap/login", OpenPlatformConstantes.MfpDefaultAdminLogin); } }
 
-			public string SoapPassword { get { return WesConfigNode.GetEncryptedString(Session.Context.SecureConfig, "device/soap/password", "123456"); } }
+			public string SoapPassword { get { return WesConfigNode.GetEncryptedString(Session.Context.SecureConfig, "device/soap/password", OpenPlatformConstantes.MfpDefaultAdminPassword); } }
 
-			public int SoapRequestTimeout { get { return WesConfigNode.GetInt("device/soap/timeout", 40000); } }
+			public int SoapRequestTimeout { get { return WesConfigNode.GetInt("device/soap/timeout", OpenPlatformConstantes.SoapRequestTimeout); } }
 			
-			public int SoapTokenValidityDurationInSeconds { get { return WesConfigNode.GetInt("device/soap/tokenvalidityduration", 90); } }
+			public int SoapTokenValidityDurationInSeconds { get { return WesConfigNode.GetInt("device/soap/tokenvalidityduration", OpenPlatformConstantes.SoapTokenValidityDurationInSeconds); } }
 
-			public int SoapTimeBetwwenNotificationSubscriptionCheckInHours { get { return WesConfigNode.GetInt("device/soap/checksubscriptionsinterval", 5); } }
+			public int SoapTimeBetwwenNotificationSubscriptionCheckInHours { get { return WesConfigNode.GetInt("device/soap/checksubscriptionsinterval", OpenPlatformConstantes.TimeBetwwenNotificationSubscriptionCheckInHours); } }
 
-			public int SoapRenewSubscriptionIfLessInHours { get { return WesConfigNode.GetInt("device/soap/renewsubscriptionifless", 5); } }
+			public int SoapRenewSubscriptionIfLessInHours { get { return WesConfigNode.GetInt("device/soap/renewsubscriptionifless", OpenPlatformConstantes.RenewSubscriptionIfLessInHours); } }
 
 			public bool SoapForceUnsubscription { get { return WesConfigNode.GetBoolean("device/soap/forceunsubscription", true); } }
 
@@ -230,7 +230,7 @@ namespace Renvolia.WES.OpenPlatform
 
 			public string HardKey { get { return QueueConfigNode.GetString("netpod/openplatform/hardkey", "DEFAULT"); } }
 
-			public string OpenPlatformVersion { get { return QueueConfigNode.GetString("netpod/openplatform/version", "INVALID"); } }
+			public string OpenPlatformVersion { get { return QueueConfigNode.GetString("netpod/openplatform/version", OpenPlatformConstantes.OpenPlatformVersionInvalid); } }
 		}
 		#endregion
 
