@@ -23,14 +23,14 @@ namespace Renvolia.WES.OpenPlatform {
 		/// <summary>Path du Service Web OpenPlatform (par défaut "/OutputManagementService")</summary>
 		public readonly string Path;
 
-		public OpenPlatformDeviceAddress(bool useSsl, string host) : this(useSsl, host, 0, "/OutputManagementService") {
+		public OpenPlatformDeviceAddress(bool useSsl, string host) : this(useSsl, host, 0, OpenPlatformConstantes.MfpDefaultServicePath) {
 		}
 
 		public OpenPlatformDeviceAddress(bool useSsl, string host, int port, string path) {
 			this.Host = host;
-			this.Path = string.IsNullOrEmpty(path) ? "/OutputManagementService" : path;
+			this.Path = string.IsNullOrEmpty(path) ? OpenPlatformConstantes.MfpDefaultServicePath : path;
 			if (port <= 0)
-				port = useSsl ? 49630 : 49629;
+				port = useSsl ? OpenPlatformConstantes.MfpDefaultSslServicePort : OpenPlatformConstantes.MfpDefaultServicePort;
 			this.Port = port;
 			this.UseSsl = useSsl;
 			this.Url = KTL.FormatHttpUrl(host, useSsl, port, Path);
