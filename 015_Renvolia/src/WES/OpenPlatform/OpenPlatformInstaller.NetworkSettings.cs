@@ -1,4 +1,5 @@
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.Ldap.Server;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Web.Soap;
 using Renvolia.WES.OpenPlatform.SoapManagement;
@@ -57,9 +58,9 @@ namespace Renvolia.WES.OpenPlatform
 					{
 						SessionTimeout = 90,
 						EnableHttpPort = true,
-						HttpPort = 49629,
+						HttpPort = OpenPlatformConstantes.MfpDefaultServicePort,
 						EnableSslPort = true,
-						SslPort = 49630,
+						SslPort = OpenPlatformConstantes.MfpDefaultSslServicePort,
 						SupportVersion = $"V{version}",
 						Enable = true
 					}
@@ -236,14 +237,14 @@ namespace Renvolia.WES.OpenPlatform
 						// ignores case.
 						Name = Oem.Watchdoc.Name.ToUpperInvariant(),
 						IPAddress = ipAddress,
-						Port = ldapSsl ? 5389 : ldapPort, //If SSL is NOT enable we can use openldap, otherwise we need to use boothldap running on customer device on 5389 port
+						Port = ldapSsl ? DspLdapServerConfig.DefaultPort : ldapPort, //If SSL is NOT enable we can use openldap, otherwise we need to use boothldap running on customer device on 5389 port
 						Authentication = DirectoryServiceAuthenticationType.SimpleBind,
 						SearchBase = string.Empty,
 						UserName = ldapBindCn,
 						Password = ldapBindPassword,
 						SearchTimeout = 5,
 						EnableSsl = ldapSsl,
-						PortSsl = ldapSsl ? ldapPort : 5636,
+						PortSsl = ldapSsl ? ldapPort : DspLdapServerConfig.DefaultSslPort,
 						AuthAttribute = authAtributes,
 						Default = true,
 						Enable = true
@@ -263,9 +264,9 @@ namespace Renvolia.WES.OpenPlatform
 				{
 					SessionTimeout = 90,
 					EnableHttpPort = true,
-					HttpPort = 49629,
+					HttpPort = OpenPlatformConstantes.MfpDefaultServicePort,
 					EnableSslPort = true,
-					SslPort = 49630,
+					SslPort = OpenPlatformConstantes.MfpDefaultSslServicePort,
 					Enable = true
 				},
 				DirectoryServices = new List<DirectoryService>()
