@@ -46,8 +46,8 @@ namespace Renvolia.WES.OpenPlatform
 			string deviceVersion = networkSettings.ODCAService.SupportVersion;
 			// Only OKI devices get this 2.4 fallback. Any other device that reports an empty
 			// version keeps the empty string and is compared as it stands.
-			bool iskMEOrOther = string.IsNullOrEmpty(deviceVersion) && dev.IsOki;
-			if (iskMEOrOther)
+			bool isOkiWithoutVersion = string.IsNullOrEmpty(deviceVersion) && dev.IsOki;
+			if (isOkiWithoutVersion)
 				deviceVersion = "2.4";  //OKI devices or other models supporting ODCA/2.4 doesn't return a SupportVersion attribute
 
 			if (!MatchesVersions(deviceVersion, version))
