@@ -3,6 +3,7 @@ namespace Renvolia.WES.OpenPlatform
 	using System;
 	using System.Text;
 	using Renvolia.Diagnostics.Contracts;
+	using Renvolia.Ldap.Server;
 	using Renvolia.Threading.Tasks;
 	using Renvolia.WES.OpenPlatform.SoapManagement;
 
@@ -74,7 +75,7 @@ namespace Renvolia.WES.OpenPlatform
 				config.ODCAVersion = session.IsMDSMode ? "3.0" : "2.4";
 				config.Culture = session.Culture;
 				config.ServerAddress = session.WesInstance.ServerAddress;
-				config.LdapPort = session.Context.ConfigDsp.GetInt("ldap/server-port", 5389);
+				config.LdapPort = session.Context.ConfigDsp.GetInt("ldap/server-port", DspLdapServerConfig.DefaultPort);
 				config.LdapSSL = false;
 				config.LdapBindCN = session.OpenPlatformDevice.LdapBindCN;
 				config.LdapBindPassword = session.OpenPlatformDevice.LdapBindPassword;
@@ -94,7 +95,7 @@ namespace Renvolia.WES.OpenPlatform
 				// Defaults to 45 seconds when unset.
 				config.SessionTimeoutSec = session.WesInstance.ConfigNode.GetInt("device/sessiontimeout", 45);
 				config.KeyboardAuthenticationMode = session.WesInstance.KeyboardMode;
-				config.EmailDestRestriction = (EmailDestRestr)session.WesInstance.ConfigNode.GetInt("device/email-dest-restrict", 2);
+				config.EmailDestRestriction = (EmailDestRestr)session.WesInstance.ConfigNode.GetInt("device/email-dest-restrict", (int)EmailDestRestr.EmailDestRestrTo);
 				config.RolesFilePath = session.WesInstance.ConfigNode.GetString("device/roles-file", null);
 			}
 
