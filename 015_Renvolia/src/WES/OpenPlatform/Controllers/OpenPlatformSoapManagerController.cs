@@ -49,8 +49,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                 foreach (var subInfo in res.Method.EventListSubscriptionInfo)
                 {
                     nbFound += 1;
-                    var eventNameList = new List<string>();
-                    var knownEventNames = new List<UserEventNames>();
                     str.Append("<li><h4>Subscription details:</h4><h5>User Event Names</h5><ul>");
 
                     foreach (var eventName in subInfo.EventNameList.EventName)
@@ -62,7 +60,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                         // which is why this text is not HTML-encoded.
                         if (OpenPlatformSoapMessageBuilder.TryParse(eventNameStr, out evtName))
                         {
-                            knownEventNames.Add(evtName);
                             str.Append("<li>").Append(evtName.ToString()).Append("</li>");
                         }
                     }
@@ -71,7 +68,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                     foreach (var address in subInfo.SubscriptionInfo.AddressList.Address)
                     {
                         var addressStr = (string)address;
-                        eventNameList.Add(addressStr);
                         // Callback addresses come from the device as free text, so they are
                         // HTML-encoded before being placed in the page.
                         str.Append("<li>").Append(System.Net.WebUtility.HtmlEncode(addressStr)).Append("</li>");
