@@ -50,8 +50,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                     // Counted per subscription entry, whether or not any of its event names parse.
                     nbSubscription++;
 
-                    var currentEventNameList = new List<string>();
-                    var currentDeviceEventNameList = new List<DeviceEventNames>();
                     subscriptionBuilder.Append("<li><h4>Subscription details:</h4><h5>Device Event Names</h5><ul>");
 
                     foreach (var deviceEventNames in subscriptionInfo.EventNameList.EventName)
@@ -61,7 +59,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                         // list can be shorter than what the device reported, or empty.
                         if (OpenPlatformSoapMessageBuilder.TryParse(additionalDeviceEventName, out DeviceEventNames deviceEventName))
                         {
-                            currentDeviceEventNameList.Add(deviceEventName);
                             subscriptionBuilder.Append("<li>").Append(deviceEventName).Append("</li>");
                         }
                     }
@@ -71,7 +68,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
                     foreach (var address in subscriptionInfo.EventDeliveryPolicy.AddressList.Address)
                     {
                         var addressValue = (string) address;
-                        currentEventNameList.Add(addressValue);
                         subscriptionBuilder.Append("<li>").Append(global::System.Net.WebUtility.HtmlEncode(addressValue)).Append("</li>");
                     }
 
