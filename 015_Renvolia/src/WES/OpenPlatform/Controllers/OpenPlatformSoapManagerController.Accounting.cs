@@ -64,8 +64,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					// all failed to parse.
 					nbEventListSubscriptionInfo++;
 
-					var eventNameList = new List<string>();
-					var eventNameListEnum = new List<WorkflowEventNames>();
 					swEventSubInfo.Append("<li>");
 					swEventSubInfo.Append("<h4>Subscription details:</h4>");
 					swEventSubInfo.Append("<h5>Workflow Event Names</h5><ul>");
@@ -75,7 +73,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 						// subscription can show fewer names than the device returned.
 						if (OpenPlatformSoapMessageBuilder.TryParse(eventName, out WorkflowEventNames eventNameEnum))
 						{
-							eventNameListEnum.Add(eventNameEnum);
 							swEventSubInfo.Append("<li>").Append(eventNameEnum.ToString()).Append("</li>");
 						}
 					}
@@ -85,7 +82,6 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					foreach (var callBackUrl in subscription.SubscriptionInfo.AddressList.Address)
 					{
 						var u = (string) callBackUrl;
-						eventNameList.Add(u);
 						// Callback URLs come from the device and are HTML-encoded before they go
 						// into the page markup.
 						swEventSubInfo.Append("<li>").Append(System.Net.WebUtility.HtmlEncode(u)).Append("</li>");
