@@ -608,8 +608,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			using (Stream stream = executingAssembly.GetManifestResourceStream("Renvolia.Watchdoc.SpoolMonitor.WES.OpenPlatform.OpenPlatformRoles.xml"))
 			using (StreamReader reader = new StreamReader(stream, true))
 			{
-				var content = await reader.ReadToEndAsync();
-				fileContentAsString = content;
+				fileContentAsString = await reader.ReadToEndAsync();
 			}
 			// Encoding.UTF8.GetBytes writes no byte order mark, so the device receives only the
 			// encoded characters. An empty resource gives a zero-length array rather than null.
