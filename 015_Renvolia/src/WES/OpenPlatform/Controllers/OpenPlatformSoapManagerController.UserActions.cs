@@ -605,7 +605,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			// The resource is read from the assembly that defines OpenPlatformDevice, not from
 			// this controller's assembly, so the name must match the embedded resource in that
 			// assembly exactly, namespace prefix included.
-			using (Stream stream = executingAssembly.GetManifestResourceStream("Renvolia.Watchdoc.SpoolMonitor.WES.OpenPlatform.OpenPlatformRoles.xml"))
+			using (Stream stream = executingAssembly.GetManifestResourceStream(OpenPlatformConstantes.RoleInfoFileResourceName))
 			using (StreamReader reader = new StreamReader(stream, true))
 			{
 				fileContentAsString = await reader.ReadToEndAsync();
