@@ -37,7 +37,7 @@ namespace Renvolia.WES.OpenPlatform
 
 			// Runs only after GetLog has been awaited, so records are read before the device
 			// discards them.
-			var clearLogRequest = await session.OpenPlatformDevice.SendSoapCommand(session.Logger, (osmb, t) => osmb.ClearAllLog(t), ct);
+			await session.OpenPlatformDevice.SendSoapCommand(session.Logger, (osmb, t) => osmb.ClearAllLog(t), ct);
 
 			if (getLogRequest.ResultMessage == null) return;
 
