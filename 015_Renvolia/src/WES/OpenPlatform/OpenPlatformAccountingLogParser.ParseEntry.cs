@@ -38,8 +38,8 @@ namespace Renvolia.WES.OpenPlatform
 				OpenPlatformSessionHandler openPlatformSessionHandler = session as OpenPlatformSessionHandler;
 				if (openPlatformSessionHandler != null)
 				{
-					string userName2 = await openPlatformSessionHandler.GetUserAssociatedToWorkflow(workflowId, ct);
-					userName = userName2 ?? userName;
+					string workflowUserName = await openPlatformSessionHandler.GetUserAssociatedToWorkflow(workflowId, ct);
+					userName = workflowUserName ?? userName;
                 }
 			}
 
