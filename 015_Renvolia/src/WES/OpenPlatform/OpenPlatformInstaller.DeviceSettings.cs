@@ -475,13 +475,11 @@ namespace Renvolia.WES.OpenPlatform
 			}
 
 			var sbDevRoleRetrieved = await RetrieveDeviceRoles(device, logger, ct);
-			var sbRetrieved = sbDevRoleRetrieved;
-			var sbExpected = rolesContent;
 
 			// The comparison ignores case but nothing else, so whitespace or formatting
 			// differences fail the check. An empty retrieval fails unless the expected content is
 			// also empty.
-			if (!string.Equals(sbRetrieved, sbExpected, StringComparison.InvariantCultureIgnoreCase))
+			if (!string.Equals(sbDevRoleRetrieved, rolesContent, StringComparison.InvariantCultureIgnoreCase))
 			{
 				return new ActionResult
 				{
@@ -639,9 +637,8 @@ namespace Renvolia.WES.OpenPlatform
 
 			// Name1 is looked up in the device configuration namespace. Buttons without that
 			// element are ignored.
-			var resultExist = methodNode.ChildNodes.Cast<XmlNode>()
+			return methodNode.ChildNodes.Cast<XmlNode>()
 										.Select(node => node.SelectSingleNode("deviceConfig:Name1", nsm)).Any(selectSingleNode => selectSingleNode != null && selectSingleNode.InnerText == appName);
-			return resultExist;
 		}
 
 		private int GetButtonId(XmlNode methodNode)
@@ -650,9 +647,7 @@ namespace Renvolia.WES.OpenPlatform
 
 			// Takes the last button's first child as the highest id and adds 1, so "7" gives 8.
 			// Non-numeric text throws, and an empty list gives 1.
-			var buttonId = Convert.ToInt32(methodNode.LastChild?.FirstChild?.InnerText) + 1;
-
-			return buttonId;
+			return Convert.ToInt32(methodNode.LastChild?.FirstChild?.InnerText) + 1;
 		}
 
 		public async Task<int> GetIcon(OpenPlatformDevice dev, WesLogger logger, string appName, CancellationToken ct)
