@@ -158,8 +158,6 @@ namespace Renvolia.WES.OpenPlatform
             {
                 return false;
             }
-            x = 0;
-            y = 0;
             if (!int.TryParse(fdeviceVersion[1], out x) ||
                 !int.TryParse(fVersion[1], out y))
             {
