@@ -24,9 +24,8 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
 				cancellationToken
 			);
 
-			var message = soapResponse;
 			// The reply is parsed by the overload.
-			return GetApplicationEnvironmentSetting(message);
+			return GetApplicationEnvironmentSetting(soapResponse);
 		}
 	}
 }
