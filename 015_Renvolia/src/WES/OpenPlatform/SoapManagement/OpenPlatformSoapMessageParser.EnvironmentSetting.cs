@@ -14,28 +14,28 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
         {
             ApplicationEnvironmentSetting applicationEnvironmentSetting = new ApplicationEnvironmentSetting();
             applicationEnvironmentSetting.URLList = new List<ApplicationNameAddress>();
-            var producePrintingInsights = getApplicationEnvironmentSettingRequest.ResultMessage;
+            var resultMessage = getApplicationEnvironmentSettingRequest.ResultMessage;
             // Without a reply message the caller gets null, not a partly filled setting.
-            if (producePrintingInsights == null)
+            if (resultMessage == null)
                 return null;
             // Only ResultMessage is null-checked. A reply lacking Method or any nested element
             // below it throws here or further down instead of returning null.
-            applicationEnvironmentSetting.HomePage = producePrintingInsights.Method.ApplicationEnvironmentSetting.HomePage;
+            applicationEnvironmentSetting.HomePage = resultMessage.Method.ApplicationEnvironmentSetting.HomePage;
             applicationEnvironmentSetting.EnableEWBHistory =
-                producePrintingInsights.Method.ApplicationEnvironmentSetting.EnableEWBHistory;
+                resultMessage.Method.ApplicationEnvironmentSetting.EnableEWBHistory;
             applicationEnvironmentSetting.ProxyPacEnable =
-                producePrintingInsights.Method.ApplicationEnvironmentSetting.ProxyPac.Enable;
+                resultMessage.Method.ApplicationEnvironmentSetting.ProxyPac.Enable;
             applicationEnvironmentSetting.BootupURL =
-                producePrintingInsights.Method.ApplicationEnvironmentSetting.MDS.BootUpURL;
+                resultMessage.Method.ApplicationEnvironmentSetting.MDS.BootUpURL;
 
             // The trusted servers are copied into a new list of their own, in reply order.
             List<string> trustedServerList = new List<string>();
-            foreach (var servers in producePrintingInsights.Method.ApplicationEnvironmentSetting.TrustedServerList.Item)
+            foreach (var servers in resultMessage.Method.ApplicationEnvironmentSetting.TrustedServerList.Item)
                 trustedServerList.Add(servers);
             applicationEnvironmentSetting.TrustedServerList = trustedServerList;
 
             // Entries keep the reply's order, and duplicate IDs are all kept.
-            foreach (var application in producePrintingInsights.Method.ApplicationEnvironmentSetting.URLList.URL)
+            foreach (var application in resultMessage.Method.ApplicationEnvironmentSetting.URLList.URL)
             {
                 ApplicationNameAddress applicationTour;
                 
