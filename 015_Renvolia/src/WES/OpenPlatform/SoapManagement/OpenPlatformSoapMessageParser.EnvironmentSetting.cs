@@ -37,8 +37,6 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
             // Entries keep the reply's order, and duplicate IDs are all kept.
             foreach (var application in resultMessage.Method.ApplicationEnvironmentSetting.URLList.URL)
             {
-                ApplicationNameAddress applicationTour;
-                
                 ApplicationNameAddress app = new ApplicationNameAddress()
                 {
                     Id = application.ID,
@@ -47,8 +45,7 @@ namespace Renvolia.WES.OpenPlatform.SoapManagement
                     HardKey = Parse(application.HardKey, HardKeys.None)
                 };
 
-                applicationTour = app;
-                applicationEnvironmentSetting.URLList.Add(applicationTour);
+                applicationEnvironmentSetting.URLList.Add(app);
 
 
             }
