@@ -228,13 +228,13 @@ namespace Renvolia.WES.OpenPlatform
 
 			foreach (ApplicationNameAddress app in target.URLList)
 			{
-				if (!curApps.TryGetValue(app.Address, out ApplicationNameAddress remot))
+				if (!curApps.TryGetValue(app.Address, out ApplicationNameAddress currentApp))
 				{
 					message = "Missing " + app.Name + " from applications";
 					return false;
 				}
 
-				if (app.Address != remot.Address)
+				if (app.Address != currentApp.Address)
 				{
 					message = "Addresses dont match for app " + app.Name;
 					return false;
