@@ -13,25 +13,25 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 		protected DspResult DeviceEventDispatch()
 		{
-			string m_deviceEventNameString = null;
+			string deviceEventNameString = null;
 			// The first callback gives the event name for the check and notification, and falls
 			// back to "Unknown" when the name is empty.
 			this.CommonChecksAndNotify(
 				(sm) =>
 				{
-					m_deviceEventNameString = SoapRequest.Method.DeviceEvent.Name;
-					return String.IsNullOrEmpty(m_deviceEventNameString) ? "Unknown" : m_deviceEventNameString;
+					deviceEventNameString = SoapRequest.Method.DeviceEvent.Name;
+					return String.IsNullOrEmpty(deviceEventNameString) ? "Unknown" : deviceEventNameString;
 				},
 				(sm) => (string)sm.Method.DeviceEvent.DeviceID
 			);
 			// Read the name again here so the dispatch does not depend on whether the name
 			// callback above was actually invoked.
-			m_deviceEventNameString = SoapRequest.Method.DeviceEvent.Name;
+			deviceEventNameString = SoapRequest.Method.DeviceEvent.Name;
 
-			if (Sioux.IsVerbose) Sioux.Verbose("DeviceEvent Notification received: device event name is " + (m_deviceEventNameString ?? "<null>"));
+			if (Sioux.IsVerbose) Sioux.Verbose("DeviceEvent Notification received: device event name is " + (deviceEventNameString ?? "<null>"));
 			DeviceEventNames deviceEventName;
 			// Empty names are refused before parsing, so they never reach the switch.
-			if (String.IsNullOrEmpty(m_deviceEventNameString) || !SoapManagement.OpenPlatformSoapMessageBuilder.TryParse(m_deviceEventNameString, out deviceEventName))
+			if (String.IsNullOrEmpty(deviceEventNameString) || !SoapManagement.OpenPlatformSoapMessageBuilder.TryParse(deviceEventNameString, out deviceEventName))
 			{
 				return DspResult.MethodNotAllowed;
 			}
@@ -41,7 +41,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					return PowerStatus();
 				// Names that parse but have no handler are refused like unparsable ones.
 				default:
-					if (Sioux.IsVerbose) Sioux.Verbose("DeviceEvent Notification received but not dispatched: device event name was " + (m_deviceEventNameString ?? "<null>"));
+					if (Sioux.IsVerbose) Sioux.Verbose("DeviceEvent Notification received but not dispatched: device event name was " + (deviceEventNameString ?? "<null>"));
 					return DspResult.MethodNotAllowed;
 			}
 		}
