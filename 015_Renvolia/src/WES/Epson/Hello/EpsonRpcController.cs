@@ -237,8 +237,8 @@ namespace Renvolia.WES.Epson.Hello
 
 			// The branch is chosen by the instance configuration, not by the Mode sent in the
 			// body. The body Mode only decides above whether a password is required.
-			var mode2 = Instance.SelfRegMode;
-			switch (mode2)
+			var selfRegMode = Instance.SelfRegMode;
+			switch (selfRegMode)
 			{
 				case "PUK":
 				{
@@ -276,7 +276,7 @@ namespace Renvolia.WES.Epson.Hello
 				}
 				default:
 				{
-					if (Sioux.IsWarning) Sioux.Warning($"Error while performing SelfReg on Epson Device '{QueueId}' from {Request.RemoteAddress}: Invalid mode '{mode2}'");
+					if (Sioux.IsWarning) Sioux.Warning($"Error while performing SelfReg on Epson Device '{QueueId}' from {Request.RemoteAddress}: Invalid mode '{selfRegMode}'");
 					var result3 = base.Json(new { err = WesError.ConfigError("SelfReg", "Unsupported SelfReg mode.") });
 					this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result3, this.Response);
 					return Task.FromResult<DspResult>(result3);
