@@ -525,7 +525,7 @@ namespace Renvolia.WES.Web
 			var priceDisplayMode = instance.MonetaryDisplay;
 
 			//Obuscation des ids des jobs dans le zoom
-			var jobs2 = jobs.Select(j => j.GlobalId).ToList();
+			var jobIds = jobs.Select(j => j.GlobalId).ToList();
 
 			Func<Job, Authentication.Token?, PrinterQueue, bool?, bool?, int?, double> getEditedPrice = priceDisplayMode == "PRICE"
 						? (job, token, queue, forceMono, forceDuplex, nbCopies) => job.Cost(token, queue, forceMono, forceDuplex, nbCopies)
@@ -533,7 +533,7 @@ namespace Renvolia.WES.Web
 
 			// SpoolTransformationTicket falls back to JobFinishingOptions here, in JobEdit and in the
 			// job list, and JobDetails keeps a null ticket as null.
-			var j2 = new WesDetailedJob()
+			var detailedJob = new WesDetailedJob()
 			{
 				Id = job.GlobalId,
 				Key = job.Key,
@@ -566,9 +566,9 @@ namespace Renvolia.WES.Web
 				JobIdWanted = id,
 				EnableEdit = editPage,
 				PriceDisplayMode = priceDisplayMode,
-				CurrentJob = j2,
+				CurrentJob = detailedJob,
 				PageOffset = page,
-				Jobs = jobs2,
+				Jobs = jobIds,
 				JobCount = pendingJobsCount,
 				DisplayQuota = displayQuota,
 				Quota = displayQuota ? this.WesSession.Quota : null,
@@ -794,13 +794,13 @@ namespace Renvolia.WES.Web
 				{
 					model.ViewType = BillingCodesViewType.Hierarchical;
 
-					var view2 = this.WesSession.DataSourceWrapper?.UserView;
+					var userView = this.WesSession.DataSourceWrapper?.UserView;
 					switch (this.WesSession.DataSourceWrapper?.DataSource)
 					{
 						// The cases are tried in order. A source that is listable and has codes
 						// loads them all through the session, even if it is also hierarchical. If
 						// no case matches, Codes is left unset.
-						case IListableDataSource when view2.CodesCount > 0:
+						case IListableDataSource when userView.CodesCount > 0:
 						{
 							(var bCodes, _) = await this.WesSession!.GetUserCodesList(0, this.WesSession.DataSourceWrapper!.UserView.CodesCount, this.Cancellation);
 							model.Codes = bCodes;
