@@ -208,10 +208,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					try
 					{
 						var serviceInfo = this.GetDefaultServiceInfo(Oem.Wes.Xerox.PullPrintAppName, XeroxEipWesInstaller.DEFAULT_PP_ACTION_NAME);
-						var configurator2 = new XeroxEipSecurityConfigurator(this.Context, this.DeviceIp, this.QueueId, this.DeviceLogin, this.DevicePassword, this.SecureSoapCalls, this.WesInstance.SslProtocols, this.SoapPort);
+						var securityConfigurator = new XeroxEipSecurityConfigurator(this.Context, this.DeviceIp, this.QueueId, this.DeviceLogin, this.DevicePassword, this.SecureSoapCalls, this.WesInstance.SslProtocols, this.SoapPort);
 						// The report returned by the configurator replaces task. On an exception a
 						// failure report is built instead.
-						task = await configurator2.SetApplicationPathway("Services", serviceInfo.Name, serviceInfo.VendorName, false, ct);
+						task = await securityConfigurator.SetApplicationPathway("Services", serviceInfo.Name, serviceInfo.VendorName, false, ct);
 					}
 					catch (Exception ex) when (!ex.IsFatalError())
 					{
