@@ -479,9 +479,9 @@ namespace Renvolia.WES.Kyocera.HyPAS
 		protected string GetBeginPathFile(string path)
 		{
 			string str = this.Instance.IsUiV3 ? "WesKyoceraV3" : "WesKyocera";
-			string str2 = Oem.IsOem ? Oem.Code : "std";
+			string oemCode = Oem.IsOem ? Oem.Code : "std";
 
-			return $"{str}_{str2}_*";
+			return $"{str}_{oemCode}_*";
 		}
 
 		protected bool GetAppFileInfo(string path)
