@@ -605,11 +605,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			// The resource is read from the assembly that defines OpenPlatformDevice, not from
 			// this controller's assembly, so the name must match the embedded resource in that
 			// assembly exactly, namespace prefix included.
-			using (Stream stream = executingAssembly.GetManifestResourceStream("Renvolia.Watchdoc.SpoolMonitor.WES.OpenPlatform.OpenPlatformRoles.xml"))
+			using (Stream stream = executingAssembly.GetManifestResourceStream(OpenPlatformConstantes.RoleInfoFileResourceName))
 			using (StreamReader reader = new StreamReader(stream, true))
 			{
-				var content = await reader.ReadToEndAsync();
-				fileContentAsString = content;
+				fileContentAsString = await reader.ReadToEndAsync();
 			}
 			// Encoding.UTF8.GetBytes writes no byte order mark, so the device receives only the
 			// encoded characters. An empty resource gives a zero-length array rather than null.
