@@ -102,25 +102,25 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "TotalMonoPageCount":
 				{
-					int? result2;
-					if (pdu.TryGetValueAsInt32(out result2))
-						return result2;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "TotalColorPageCount":
 				{
-					int? result3;
-					if (pdu.TryGetValueAsInt32(out result3))
-						return result3;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "DuplexPageCount":
 				{
-					int? result4;
-					if (pdu.TryGetValueAsInt32(out result4))
-						return result4;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
@@ -130,49 +130,49 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "JamCount":
 				{
-					int? result5;
-					if (pdu.TryGetValueAsInt32(out result5))
-						return result5;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "MispickCount":
 				{
-					int? result6;
-					if (pdu.TryGetValueAsInt32(out result6))
-						return result6;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "SimplexOneToOneMonoPageCount":
 				{
-					int? result7;
-					if (pdu.TryGetValueAsInt32(out result7))
-						return result7;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "SimplexTwoToOneMonoPageCount":
 				{
-					int? result8;
-					if (pdu.TryGetValueAsInt32(out result8))
-						return result8;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "DuplexOneToOneMonoPageCount":
 				{
-					int? result9;
-					if (pdu.TryGetValueAsInt32(out result9))
-						return result9;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "DuplexTwoToOneMonoPageCount":
 				{
-					int? result10;
-					if (pdu.TryGetValueAsInt32(out result10))
-						return result10;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
@@ -181,9 +181,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "SupplyOutDeviceState":
 				{
-					int? result11;
-					if (pdu.TryGetValueAsInt32(out result11))
-						return result11;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
@@ -192,17 +192,17 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "PrinterCalDlsrPresent":
 				{
-					int? result12;
-					if (pdu.TryGetValueAsInt32(out result12))
-						return result12;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "PrinterCalCustomIqFactoryDefault":
 				{
-					int? result13;
-					if (pdu.TryGetValueAsInt32(out result13))
-						return result13;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
