@@ -84,19 +84,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "UsageAverageTonerCoverage":
 				{
-					double? result2;
-					if (pdu.TryGetValueAsDouble(out result2))
-						return HpHelpers.GetValueOrNull(result2);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					return null;
 				}
 
 			case "UsageStapleCount":
 				{
-					int? result3;
+					int? result;
 					// A value that is not a 32-bit integer gives null, which keeps an unread
 					// counter apart from a real zero.
-					if (pdu.TryGetValueAsInt32(out result3))
-						return result3;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
@@ -114,65 +114,65 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "PrintedModesUsageTotal":
 				{
-					int? result4;
-					if (pdu.TryGetValueAsInt32(out result4))
-						return result4;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "SourceTrayUsageTotal":
 				{
-					int? result5;
-					if (pdu.TryGetValueAsInt32(out result5))
-						return result5;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "DestinationBinUsageTotal":
 				{
-					int? result6;
-					if (pdu.TryGetValueAsInt32(out result6))
-						return result6;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "UsagePrinterMonoTotalCharge":
 				{
-					double? result7;
-					if (pdu.TryGetValueAsDouble(out result7))
-						return HpHelpers.GetValueOrNull(result7);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					return null;
 				}
 
 			case "UsagePrinterColorTotalCharge":
 				{
-					double? result8;
-					if (pdu.TryGetValueAsDouble(out result8))
-						return HpHelpers.GetValueOrNull(result8);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					return null;
 				}
 
 			case "UsagePrinterMonoSimplexTotal":
 				{
-					int? result9;
-					if (pdu.TryGetValueAsInt32(out result9))
-						return result9;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "UsagePrinterMonoDuplexTotal":
 				{
-					int? result10;
-					if (pdu.TryGetValueAsInt32(out result10))
-						return result10;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
 			case "UsagePrinterMonoDimplexTotal":
 				{
-					int? result11;
-					if (pdu.TryGetValueAsInt32(out result11))
-						return result11;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					return null;
 				}
 
