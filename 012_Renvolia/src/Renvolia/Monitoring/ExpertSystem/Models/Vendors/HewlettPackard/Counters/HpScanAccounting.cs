@@ -47,33 +47,33 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Counter
 
 			case "ScannedMediaSimplexCharge":
 				{
-					double? result2;
-					if (pdu.TryGetValueAsDouble(out result2))
-						return HpHelpers.GetValueOrNull(result2);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					break;
 				}
 
 			case "ScannedMediaDuplexCount":
 				{
-					int? result3;
-					if (pdu.TryGetValueAsInt32(out result3))
-						return result3;
+					int? result;
+					if (pdu.TryGetValueAsInt32(out result))
+						return result;
 					break;
 				}
 
 			case "ScannedMediaDuplexCharge":
 				{
-					double? result4;
-					if (pdu.TryGetValueAsDouble(out result4))
-						return HpHelpers.GetValueOrNull(result4);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					break;
 				}
 
 			case "ScannedMediaTotalCharge":
 				{
-					double? result5;
-					if (pdu.TryGetValueAsDouble(out result5))
-						return HpHelpers.GetValueOrNull(result5);
+					double? result;
+					if (pdu.TryGetValueAsDouble(out result))
+						return HpHelpers.GetValueOrNull(result);
 					break;
 				}
 
