@@ -42,9 +42,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 		/// <returns>a value</returns>
 		public static (double, double) GetMatchingChargeForHpMedia(HpMediaSize size)
 		{
-			// Only the default branch returns this pair, so an enum value missing from the switch
-			// yields (0, 0) and its pages drop out of every A4 total.
-			var (chargeRatioPerSideOrFor4Sides, chargeRatioForwithPage) = (0.0, 0.0);
+			// Only the default branch returns (0, 0), so an enum value missing from the switch
+			// yields it and its pages drop out of every A4 total.
 			switch (size)
 			{
 				// The first value is the weight relative to A4, which is 1: A3 and Ledger count 2
@@ -184,7 +183,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 					return (1, 2);
 
 				default:
-					return (chargeRatioPerSideOrFor4Sides, chargeRatioForwithPage);
+					return (0.0, 0.0);
 			}
 		}
 
