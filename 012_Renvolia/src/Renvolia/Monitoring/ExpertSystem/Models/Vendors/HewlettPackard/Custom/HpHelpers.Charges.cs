@@ -215,12 +215,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 			foreach (var merged in mergedCounters)
 			{
 				// Only the first weight is used, and the doubled second one is discarded.
-				var (inchModifier, _) = GetMatchingChargeForHpMedia(merged.HpMediaSize);
+				var (a4Weight, _) = GetMatchingChargeForHpMedia(merged.HpMediaSize);
 				// A missing counter is treated as zero, so it cannot make the running sum missing.
-				printBlankA4Equivalent += inchModifier * merged.Print.Blank.GetValueOrZero();
-				copyBlankA4Equivalent += inchModifier * merged.Copy.Blank.GetValueOrZero();
-				faxBlankA4Equivalent += inchModifier * merged.Fax.Blank.GetValueOrZero();
-				totalCounterA4Equivalent += inchModifier * merged.Total.Blank.GetValueOrZero();
+				printBlankA4Equivalent += a4Weight * merged.Print.Blank.GetValueOrZero();
+				copyBlankA4Equivalent += a4Weight * merged.Copy.Blank.GetValueOrZero();
+				faxBlankA4Equivalent += a4Weight * merged.Fax.Blank.GetValueOrZero();
+				totalCounterA4Equivalent += a4Weight * merged.Total.Blank.GetValueOrZero();
 			}
 
 			// Rounding to one decimal happens once, after summing, so each size's fraction is kept
@@ -247,12 +247,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
 			{
 				// This uses the same weighting as GetBlanksA4Equivalent, applied to the Total
 				// counters instead of the Blank ones.
-				var (inchModifier, _) = GetMatchingChargeForHpMedia(merged.HpMediaSize);
-				printTotalA4Equivalent += inchModifier * merged.Print.Total.GetValueOrZero();
-				copyTotalA4Equivalent += inchModifier * merged.Copy.Total.GetValueOrZero();
-				faxTotalA4Equivalent += inchModifier * merged.Fax.Total.GetValueOrZero();
+				var (a4Weight, _) = GetMatchingChargeForHpMedia(merged.HpMediaSize);
+				printTotalA4Equivalent += a4Weight * merged.Print.Total.GetValueOrZero();
+				copyTotalA4Equivalent += a4Weight * merged.Copy.Total.GetValueOrZero();
+				faxTotalA4Equivalent += a4Weight * merged.Fax.Total.GetValueOrZero();
 				// This reads the Total field of the Total row and weights it like the other three.
-				totalCounterA4Equivalent += inchModifier * merged.Total.Total.GetValueOrZero();
+				totalCounterA4Equivalent += a4Weight * merged.Total.Total.GetValueOrZero();
 			}
 
 			// Rounded to one decimal after the loop. Example: 10 Ledger pages (2) and 4 Statement
