@@ -599,16 +599,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						// that column. The first one that passes is returned.
 						if (modelName != null && !modelName.IsNull && modelName.Oid.IsChildOf(modelNameOids[i]))
 						{
-							var model1 = RulesHelpers.GetTrimmedStringOrEmpty(modelName).ToLowerInvariant();
-							if (model1.StartsWith("konica minolta", StringComparison.Ordinal))
+							var detectedModel = RulesHelpers.GetTrimmedStringOrEmpty(modelName).ToLowerInvariant();
+							if (detectedModel.StartsWith("konica minolta", StringComparison.Ordinal))
 							{
-								model1 = model1.Substring(14).TrimStart();
+								detectedModel = detectedModel.Substring(14).TrimStart();
 							}
-							if (model1.Contains(';'))
+							if (detectedModel.Contains(';'))
 							{
-								model1 = model1.Split(';')[0];
+								detectedModel = detectedModel.Split(';')[0];
 							}
-							return DetectedValue.MakeGoodValue(model1);
+							return DetectedValue.MakeGoodValue(detectedModel);
 						}
 					}
 
@@ -1390,7 +1390,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						var oid = result.Oid;
 						if (!oid.IsValid) continue;
 						var idx = oid.Last;
-						var idx2 = oid.NextToLast;
+						var column = oid.NextToLast;
 						// In these OIDs the last node is the scan function index used as the specs
 						// key, and the node before it is the column number. For example, an OID
 						// ending in .7.2.3.1.11.4 is column 11 for index 4.
@@ -1400,7 +1400,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						// scan otherwise. Columns 7, 8 and 11 to 14 map to faxIn for fax and to
 						// copy otherwise. 6, 8, 13 and 14 add Large, 11 and 13 add colour, 12 and
 						// 14 add monochrome. Any other column leaves counter null and is dropped.
-						switch (idx2)
+						switch (column)
 						{
 							case 5:
 								counter = Counter.Make(CounterKey.Clicks
