@@ -1471,18 +1471,16 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						// accounting total disagrees with that life count. Two nulls also compare
 						// equal here, because lifted == on nullables is true when both are null.
 						// Example: engine 5000, life count 5000, accounting 4990 gives false.
-						double? val1 = hpPrinterStatus.TotalEnginePageCount;
-						var val2 = prtMarkerLifeCount?.Value;
-						if (val1 == val2)
+						double? engineTotal = hpPrinterStatus.TotalEnginePageCount;
+						var lifeCount = prtMarkerLifeCount?.Value;
+						if (engineTotal == lifeCount)
 						{
 							if (hpPrinterAccounting != null)
 							{
-								double? val3 = hpPrinterAccounting.PrintedModesUsageTotal;
-								if (val3.HasValue)
+								double? accountingTotal = hpPrinterAccounting.PrintedModesUsageTotal;
+								if (accountingTotal.HasValue)
 								{
-									double? val4 = hpPrinterAccounting.PrintedModesUsageTotal;
-									double? val5 = prtMarkerLifeCount?.Value;
-									if (val4 == val5)
+									if (accountingTotal == lifeCount)
 									{
 										useTotalMonoColorCounter = true;
 									}
