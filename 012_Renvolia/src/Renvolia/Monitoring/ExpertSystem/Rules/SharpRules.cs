@@ -696,12 +696,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// device and derived values side by side, with no key present twice.
 					csts.AddRange(cntRes);
 					//Remove zero counters
-					var cntRes2 = new CounterMap(csts.Where(c => c.Value > 0));
+					var nonZeroCounters = new CounterMap(csts.Where(c => c.Value > 0));
 					// The total taken from the facts parameter is set after the zero filter, so
 					// that filter never applies to it.
 					var facts = param["temp.counters.totalcnt.facts"]["TotalCounter"].As<double?>();
-					cntRes2.TrySet(CounterKey.Clicks.Total(), facts, ValueFiability.fromDevice);
-					return Task.FromResult(DetectedValue.MakeGoodValue(cntRes2.GetCounters()));
+					nonZeroCounters.TrySet(CounterKey.Clicks.Total(), facts, ValueFiability.fromDevice);
+					return Task.FromResult(DetectedValue.MakeGoodValue(nonZeroCounters.GetCounters()));
 				}
 			};
 		}
