@@ -146,8 +146,8 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						// packet.
 						if (isDuplexCapable is null or false)
 						{
-							var pickFromCassettePacket2 = Oid.FromOid("1.3.6.1.4.1.1347.42.2.5");
-							pickFromCassettePacket = await ctx.Snmp.GetFirstChild(pickFromCassettePacket2, ct);
+							var pickFromCassetteOid = Oid.FromOid("1.3.6.1.4.1.1347.42.2.5");
+							pickFromCassettePacket = await ctx.Snmp.GetFirstChild(pickFromCassetteOid, ct);
 							isDuplexCapable = pickFromCassettePacket?.IsValid;
 						}
 					}
