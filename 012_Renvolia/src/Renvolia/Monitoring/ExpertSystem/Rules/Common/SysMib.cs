@@ -52,13 +52,13 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules.Common
 					}
 
 					// A missing or zero uptime gives Invalid, so a zero uptime is never stored.
-					var t2 = uptime[0].GetValueAsTimeSpan() ?? TimeSpan.Zero;
-					if (t2 == TimeSpan.Zero)
+					var uptimeValue = uptime[0].GetValueAsTimeSpan() ?? TimeSpan.Zero;
+					if (uptimeValue == TimeSpan.Zero)
 					{
 						return DetectedValue.Invalid;
 					}
 
-					sysInfos.Uptime = t2;
+					sysInfos.Uptime = uptimeValue;
 
 					return DetectedValue.MakeGoodValue(sysInfos);
 				}
