@@ -123,9 +123,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						// When the Dell-specific Lexmark data gives no model name, this falls back
 						// to the values read under the generic Lexmark keys.
-						var mpsDevice2 = param.Get<LexmarkMpsDevice>("temp.lexmark.mps.device")!;
-						var prtGenInfos2 = param.Get<LexmarkPrtGenInfos>("temp.lexmark.prtgeninfos")!;
-						modelName = LexmarkHelpers.GetModelName(mpsDevice2, prtGenInfos2);
+						var lexmarkMpsDevice = param.Get<LexmarkMpsDevice>("temp.lexmark.mps.device")!;
+						var lexmarkPrtGenInfos = param.Get<LexmarkPrtGenInfos>("temp.lexmark.prtgeninfos")!;
+						modelName = LexmarkHelpers.GetModelName(lexmarkMpsDevice, lexmarkPrtGenInfos);
 					}
 
 					if (string.IsNullOrEmpty(modelName))
@@ -243,9 +243,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					{
 						// Same fallback as for the model: the generic Lexmark keys are used only
 						// when the Dell-specific data gives no serial.
-						var mpsDevice2 = param.Get<LexmarkMpsDevice>("temp.lexmark.mps.device")!;
-						var prtGenInfos2 = param.Get<LexmarkPrtGenInfos>("temp.lexmark.prtgeninfos")!;
-						serialNumber = LexmarkHelpers.GetSerialNumber(mpsDevice2, prtGenInfos2);
+						var lexmarkMpsDevice = param.Get<LexmarkMpsDevice>("temp.lexmark.mps.device")!;
+						var lexmarkPrtGenInfos = param.Get<LexmarkPrtGenInfos>("temp.lexmark.prtgeninfos")!;
+						serialNumber = LexmarkHelpers.GetSerialNumber(lexmarkMpsDevice, lexmarkPrtGenInfos);
 					}
 
 					if (string.IsNullOrEmpty(serialNumber))
