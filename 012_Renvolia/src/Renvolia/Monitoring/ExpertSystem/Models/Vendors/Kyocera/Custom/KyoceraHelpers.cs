@@ -495,45 +495,45 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom
                     }
                 }
 
-                var currentColorCopies2 = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InColor()));
+                var currentColorCopyCounter = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InColor()));
                 // Colour copies are filled from the copy coverage sum.
-                if ((currentColorCopies2?.Value ?? 0) == 0 && currentColorCopiesClicks > 0)
+                if ((currentColorCopyCounter?.Value ?? 0) == 0 && currentColorCopiesClicks > 0)
                 {
-                    if (currentColorCopies2 == null)
+                    if (currentColorCopyCounter == null)
                     {
                         counters.Add(Counter.Make(CounterKey.Clicks.Copy().InColor(), currentColorCopiesClicks, ValueFiability.calculated));
                     }
                     else
                     {
-                        currentColorCopies2.Value = currentColorCopiesClicks;
+                        currentColorCopyCounter.Value = currentColorCopiesClicks;
                     }
                 }
 
-                var currentMonoPrints1 = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Print().InMonochrome()));
+                var currentMonoPrintCounter = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Print().InMonochrome()));
                 // Mono prints are filled from print clicks minus colour coverage.
-                if ((currentMonoPrints1?.Value ?? 0) == 0 && currentMonoPrintsClicks > 0)
+                if ((currentMonoPrintCounter?.Value ?? 0) == 0 && currentMonoPrintsClicks > 0)
                 {
-                    if (currentMonoPrints1 == null)
+                    if (currentMonoPrintCounter == null)
                     {
                         counters.Add(Counter.Make(CounterKey.Clicks.Print().InMonochrome(), currentMonoPrintsClicks, ValueFiability.calculated));
                     }
                     else
                     {
-                        currentMonoPrints1.Value = currentMonoPrintsClicks;
+                        currentMonoPrintCounter.Value = currentMonoPrintsClicks;
                     }
                 }
 
-                var currentMonoCopies1 = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InMonochrome()));
+                var currentMonoCopyCounter = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InMonochrome()));
                 // Mono copies are filled from copy clicks minus colour coverage.
-                if ((currentMonoCopies1?.Value ?? 0) == 0 && convertedMonoCopies > 0)
+                if ((currentMonoCopyCounter?.Value ?? 0) == 0 && convertedMonoCopies > 0)
                 {
-                    if (currentMonoCopies1 == null)
+                    if (currentMonoCopyCounter == null)
                     {
                         counters.Add(Counter.Make(CounterKey.Clicks.Copy().InMonochrome(), convertedMonoCopies, ValueFiability.calculated));
                     }
                     else
                     {
-                        currentMonoCopies1.Value = convertedMonoCopies;
+                        currentMonoCopyCounter.Value = convertedMonoCopies;
                     }
                 }
             }
@@ -568,31 +568,31 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.Kyocera.Custom
                     }
                 }
 
-                var currentMonoPrints2 = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Print().InMonochrome()));
+                var currentMonoPrintCounter = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Print().InMonochrome()));
                 // Mono prints on a mono device follow the same fill-only-when-missing-or-zero
                 // rule.
-                if ((currentMonoPrints2?.Value ?? 0) == 0 && currentMonoPrintsClicks > 0)
+                if ((currentMonoPrintCounter?.Value ?? 0) == 0 && currentMonoPrintsClicks > 0)
                 {
-                    if (currentMonoPrints2 == null)
+                    if (currentMonoPrintCounter == null)
                     {
                         counters.Add(Counter.Make(CounterKey.Clicks.Print().InMonochrome(), currentMonoPrintsClicks, ValueFiability.calculated));
                     }
                     else
                     {
-                        currentMonoPrints2.Value = currentMonoPrintsClicks;
+                        currentMonoPrintCounter.Value = currentMonoPrintsClicks;
                     }
                 }
 
-                var currentMonoCopies2 = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InMonochrome())); ;
-                if ((currentMonoCopies2?.Value ?? 0) == 0 && convertedMonoCopies > 0)
+                var currentMonoCopyCounter = counters.SingleOrDefault(x => x.Key.Equals(CounterKey.Clicks.Copy().InMonochrome())); ;
+                if ((currentMonoCopyCounter?.Value ?? 0) == 0 && convertedMonoCopies > 0)
                 {
-                    if (currentMonoCopies2 == null)
+                    if (currentMonoCopyCounter == null)
                     {
                         counters.Add(Counter.Make(CounterKey.Clicks.Copy().InMonochrome(), convertedMonoCopies, ValueFiability.calculated));
                     }
                     else
                     {
-                        currentMonoCopies2.Value = convertedMonoCopies;
+                        currentMonoCopyCounter.Value = convertedMonoCopies;
                     }
                 }
             }
