@@ -482,19 +482,19 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Bravevo
 			// SingleOrDefault throws if two localizations share the same index. An index with no
 			// entry falls back to the matching half of PrintMibLocale.Auto. A missing charset
 			// becomes 0, which ComputeEncoding maps to ASCII without touching the cache.
-			var general2 = localizations.SingleOrDefault(x => x.Index == generalIdx)
-				is { } general1
-					? new LocaleInfo { Language = general1.Language, Country = general1.Country, CharSet = general1.Charset ?? 0 }
+			var generalLocale = localizations.SingleOrDefault(x => x.Index == generalIdx)
+				is { } generalLocalization
+					? new LocaleInfo { Language = generalLocalization.Language, Country = generalLocalization.Country, CharSet = generalLocalization.Charset ?? 0 }
 					: PrintMibLocale.Auto.General;
 
 			var console = localizations.SingleOrDefault(x => x.Index == consoleIdx)
-				is { } console1
-					? new LocaleInfo { Language = console1.Language, Country = console1.Country, CharSet = console1.Charset ?? 0 }
+				is { } consoleLocalization
+					? new LocaleInfo { Language = consoleLocalization.Language, Country = consoleLocalization.Country, CharSet = consoleLocalization.Charset ?? 0 }
 					: PrintMibLocale.Auto.Console;
 
 			return new PrintMibLocale
 			{
-				General = general2,
+				General = generalLocale,
 				Console = console
 			};
 		}
