@@ -363,7 +363,6 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 			}
 			else
 			{
-				var id2 = host.Id;
 				Logger.Verbose($"Dead host found : {host.Id}");
 				var alerts = this.PrinterDb.GetRecentHostAlerts(host.Id);
 				// Detected values that are null are skipped, so an incomplete detection does not
@@ -380,7 +379,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 				host.UpdateScanValues(values);
 				host.UpdateErrorsFromDb(alerts);
 				host.Ip = hostValues.Ip;
-				Logger.Verbose($"Host {id2} saved on the DB");
+				Logger.Verbose($"Host {host.Id} saved on the DB");
 
 				if (autoRun)
 				{
