@@ -176,9 +176,9 @@ namespace Renvolia.Monitoring.ExpertSystem.IOManagers
 			ct.ThrowIfCancellationRequested();
 			if (tasks[0].IsCompleted && tasks[1].IsCompleted)
 			{
-				var res1 = ((Task<IPStatus>)tasks[0]).Result;
-				var res2 = ((Task<IPStatus>)tasks[1]).Result;
-				return res1 == IPStatus.Success || res2 == IPStatus.Success;
+				var firstPingStatus = ((Task<IPStatus>)tasks[0]).Result;
+				var secondPingStatus = ((Task<IPStatus>)tasks[1]).Result;
+				return firstPingStatus == IPStatus.Success || secondPingStatus == IPStatus.Success;
 			}
 			if (tasks[0].IsCompleted)
 			{
