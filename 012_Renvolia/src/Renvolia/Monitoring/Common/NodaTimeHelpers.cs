@@ -373,23 +373,23 @@ namespace Renvolia.Monitoring.Common
 						// Minute, five-minute and hour counts compare UTC clock values, so they
 						// count elapsed time. On a day when clocks jump forward, local midnight to
 						// 05:00 counts 4 hours.
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Minutes);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Minutes);
 						return (int)period.Minutes;
 					}
 				case BravevoLevel.FiveMinute:
 					{
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Minutes);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Minutes);
 						return (int)period.Minutes / 5;
 					}
 				case BravevoLevel.Hour:
 					{
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Hours);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Hours);
 						return (int)period.Hours;
 					}
 				// Day and larger units compare local wall-clock values, so they count calendar
