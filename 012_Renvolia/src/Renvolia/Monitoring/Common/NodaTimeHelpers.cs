@@ -316,9 +316,9 @@ namespace Renvolia.Monitoring.Common
 				return 5;
 
 			if (level == BravevoLevel.Week && subLevel == BravevoLevel.Day)
-				return 7;
+				return NodaConstants.DaysPerWeek;
 			if (level == BravevoLevel.Hour && subLevel == BravevoLevel.Minute)
-				return 60;
+				return NodaConstants.MinutesPerHour;
 			if (level == BravevoLevel.Year && subLevel == BravevoLevel.Month)
 				return 12;
 			if (level == BravevoLevel.Century && subLevel == BravevoLevel.Year)
@@ -548,13 +548,13 @@ namespace Renvolia.Monitoring.Common
 				case BravevoLevel.Day:
 					retDate = roundExcludedDate ? RoundFromLevel(endDate, culture, BravevoLevel.Hour) : RoundFromLevel(endDate, culture, BravevoLevel.Hour);
 					begin = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, 1);
-					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, 24 * offset);
+					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, NodaConstants.HoursPerDay * offset);
 					result = end;
 					break;
 				case BravevoLevel.Week:
 					retDate = roundExcludedDate ? RoundFromLevel(endDate, culture, BravevoLevel.Day) : RoundFromLevel(endDate, culture, BravevoLevel.Hour);
 					begin = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, 1);
-					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, 7 * offset);
+					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, NodaConstants.DaysPerWeek * offset);
 					result = end;
 					break;
 				case BravevoLevel.Month:
