@@ -310,23 +310,23 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							// This loop also covers the rows appended above, which match
 							// themselves by description.
 							int matched = ricohSupply.Count;
-							for(int i2 = 0; i2 < matched; i2++)
+							for(int i = 0; i < matched; i++)
 							{
-								RicohEngineToner ricohSupply2 = ricohSupply[i2];
+								RicohEngineToner ricohToner = ricohSupply[i];
 								// Matching is by description first and by the colour derived from
 								// the toner type only when no description matches. A Ricoh row
 								// updates a supply only when exactly one candidate is found; zero
 								// or several candidates leave the supplies untouched.
 								var detectedSupplies = supplies
-									.Where(s => s.Description==ricohSupply2.Description)
+									.Where(s => s.Description==ricohToner.Description)
 									.ToList();
 								if(detectedSupplies.Count == 0)
 								{
-									if(ricohSupply2.Type.HasValue)
+									if(ricohToner.Type.HasValue)
 									{
 										detectedSupplies = supplies
 											.Where(
-												s => s.Color == ricohSupply2.Type.Value.ConvertRicohTonerTypeToSupplyColor()).ToList();
+												s => s.Color == ricohToner.Type.Value.ConvertRicohTonerTypeToSupplyColor()).ToList();
 									}
 								}
 								DetectedSupply tmp = null;
@@ -338,9 +338,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 								{
 									// A null Ricoh level leaves the matched supply as the
 									// Printer-MIB gave it.
-									if(ricohSupply2.Level != null)
+									if(ricohToner.Level != null)
 									{
-										switch(ricohSupply2.Level.GetValueOrDefault())
+										switch(ricohToner.Level.GetValueOrDefault())
 										{
 											// Ricoh levels map by the code as follows: -100 gives
 											// Low with no level, -3 to -1 give Ok with no level, 0
@@ -364,7 +364,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 												break;
 											default:
 												tmp.State = SupplyState.Ok;
-												tmp.Level = ricohSupply2.Level;
+												tmp.Level = ricohToner.Level;
 												tmp.Unit = SupplyUnit.Percent;
 												tmp.MaxCapacity = 100;
 												break;
