@@ -1181,14 +1181,14 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					foreach (Counter item in originalCounters)
 					{
 						FunctionType ft = item.Key.Type;
-						ColorType ct2 = item.Key.Color;
+						ColorType color = item.Key.Color;
 						DuplexMode dm = item.Key.Duplex;
 						PaperSizeCategory ps = item.Key.Size;
 						CounterUnit cu = item.Key.Unit;
 
 						// The value is assigned, not added. If more than one key matches (for
 						// example, differing size or coverage), the last one in list order wins.
-						if (ft == FunctionType.total && ct2 == ColorType.all && dm == DuplexMode.both && cu == CounterUnit.click)
+						if (ft == FunctionType.total && color == ColorType.all && dm == DuplexMode.both && cu == CounterUnit.click)
 						{
 							sumBw = item.Value;
 						}
@@ -1208,24 +1208,24 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 
 						// Colour clicks from every printed function (as decided by IsPrinted) are
 						// summed. Only size-irrelevant keys count.
-						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.click && ct2 == ColorType.color)
+						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.click && color == ColorType.color)
 						{
 							prtCol += item.Value;
 						}
 
-						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.click && ct2 == ColorType.bw)
+						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.click && color == ColorType.bw)
 						{
 							prtBw += item.Value;
 						}
 
 						// This collects duplex sheets keyed over all colours. The next check
 						// collects duplex sheets keyed by a specific colour.
-						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.sheet && dm == DuplexMode.duplex && ct2 == ColorType.all)
+						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.sheet && dm == DuplexMode.duplex && color == ColorType.all)
 						{
 							prtDuplexBw += item.Value;
 						}
 
-						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.sheet && dm == DuplexMode.duplex && ct2 != ColorType.all)
+						if (item.Key.IsPrinted && ps == PaperSizeCategory.irrelevant && cu == CounterUnit.sheet && dm == DuplexMode.duplex && color != ColorType.all)
 						{
 							prtDuplexCol += item.Value;
 						}
@@ -1240,7 +1240,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							scanHDD += item.Value;
 						}
 
-						if (ft == FunctionType.scan && ct2 != ColorType.all)
+						if (ft == FunctionType.scan && color != ColorType.all)
 						{
 							scanColor += item.Value;
 						}
