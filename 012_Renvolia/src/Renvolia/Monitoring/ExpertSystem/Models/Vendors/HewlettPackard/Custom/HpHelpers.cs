@@ -52,12 +52,12 @@ namespace Renvolia.Monitoring.ExpertSystem.Models.Vendors.HewlettPackard.Custom
                 }
             }
 
-            int p1 = desc.IndexOf("HP", StringComparison.Ordinal);
-            if (p1 == -1) return null;
+            int hpIndex = desc.IndexOf("HP", StringComparison.Ordinal);
+            if (hpIndex == -1) return null;
             // Skip past the first case-sensitive "HP", so "Black HP 12A" gives "12A".
-            p1 += 2;
+            hpIndex += 2;
 
-            string r = desc.Substring(p1).Trim();
+            string r = desc.Substring(hpIndex).Trim();
             // A bare ink or cartridge is no model.
             if (r == "ink" || r == "cartridge") return null;
 
