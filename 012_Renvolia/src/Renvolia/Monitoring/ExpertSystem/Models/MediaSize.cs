@@ -65,9 +65,9 @@ namespace Renvolia.Monitoring.ExpertSystem.Models
 		{
 			// Area in cm² is mm² / 100 rounded to 5 decimals; e.g. 420 x 297 mm gives 1247.4 cm²
 			// and a ratio of about 2.0, at or above 1.92, so large format.
-			double sm2 = Math.Round((widthInMm * heightInMm) / 100, 5, MidpointRounding.AwayFromZero);
+			double surfaceCm2 = Math.Round((widthInMm * heightInMm) / 100, 5, MidpointRounding.AwayFromZero);
 			// A given ratioA4 is kept as is and drives IsLargeFormat unless large is given.
-			if (ratioA4 == null) ratioA4 = sm2 / SURFACE_A4;
+			if (ratioA4 == null) ratioA4 = surfaceCm2 / SURFACE_A4;
 			// A zero area or ratio is stored as null.
 			var size = new MediaSize()
 			{
@@ -77,7 +77,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Models
 				Names = names,
 				Width = widthInMm,
 				Height = heightInMm,
-				SurfaceCm2 = sm2 == 0 ? null : sm2,
+				SurfaceCm2 = surfaceCm2 == 0 ? null : surfaceCm2,
 				RatioA4 = ratioA4 == 0 ? null : ratioA4,
 				IsLargeFormat = large ?? ((ratioA4 ?? 0) >= DEFAULT_LARGE_TRESHOLD)
 			};
