@@ -129,18 +129,18 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			{
 				try
 				{
-					string text = SnmpNetmonProfiles.s_profileFilePath + ".new";
-					string text2 = SnmpNetmonProfiles.s_profileFilePath + ".old";
-					SnmpNetmonProfiles.s_profileXml.Save(text);
-					if (File.Exists(text2))
+					string newFilePath = SnmpNetmonProfiles.s_profileFilePath + ".new";
+					string oldFilePath = SnmpNetmonProfiles.s_profileFilePath + ".old";
+					SnmpNetmonProfiles.s_profileXml.Save(newFilePath);
+					if (File.Exists(oldFilePath))
 					{
-						File.Delete(text2);
+						File.Delete(oldFilePath);
 					}
 					if (File.Exists(SnmpNetmonProfiles.s_profileFilePath))
 					{
-						File.Move(SnmpNetmonProfiles.s_profileFilePath, text2);
+						File.Move(SnmpNetmonProfiles.s_profileFilePath, oldFilePath);
 					}
-					File.Move(text, SnmpNetmonProfiles.s_profileFilePath);
+					File.Move(newFilePath, SnmpNetmonProfiles.s_profileFilePath);
 					SnmpNetmonProfiles.s_isDirty = false;
 				}
 				catch (Exception exception) when (!exception.IsFatalError())
@@ -158,26 +158,26 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			}
 			try
 			{
-				XmlNode xmlNode = monitorConfig.SelectSingleNode("profiles");
-				if (xmlNode == null)
+				XmlNode monitorProfilesNode = monitorConfig.SelectSingleNode("profiles");
+				if (monitorProfilesNode == null)
 				{
 					return null;
 				}
-				XmlNode xmlNode2 = SnmpNetmonProfiles.s_profileXml.SelectSingleNode("/netmon/profiles");
-				foreach (XmlNode obj in xmlNode.ChildNodes)
+				XmlNode allProfilesNode = SnmpNetmonProfiles.s_profileXml.SelectSingleNode("/netmon/profiles");
+				foreach (XmlNode profileRef in monitorProfilesNode.ChildNodes)
 				{
 					// Only "profile" children are considered. Blank or whitespace-only ids are
 					// skipped.
-					if (!(obj.Name != "profile"))
+					if (!(profileRef.Name != "profile"))
 					{
-						string innerText = obj.InnerText;
+						string innerText = profileRef.InnerText;
 						if (!string.IsNullOrWhiteSpace(innerText))
 						{
 							// The id is encoded as an XPath literal so that quotes in it cannot
 							// change the query.
 							string xpath = "profile[@id=" + XPathEncoder.EncodeLiteral(innerText) + "]/" + partialxpath;
-							XmlNode xmlNode3 = xmlNode2.SelectSingleNode(xpath);
-							if (xmlNode3 != null)
+							XmlNode matchingNode = allProfilesNode.SelectSingleNode(xpath);
+							if (matchingNode != null)
 							{
 								xpath = "/netmon/profiles/" + xpath;
 								return xpath;
@@ -298,12 +298,12 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				return;
 			}
 			XmlNode node = SnmpNetmonProfiles.GetNode(xpath);
-			XmlNode xmlNode = ((node != null) ? node.ParentNode : null);
-			if (xmlNode != null)
+			XmlNode parentNode = ((node != null) ? node.ParentNode : null);
+			if (parentNode != null)
 			{
-				lock (xmlNode)
+				lock (parentNode)
 				{
-					xmlNode.RemoveChild(node);
+					parentNode.RemoveChild(node);
 				}
 			}
 		}
