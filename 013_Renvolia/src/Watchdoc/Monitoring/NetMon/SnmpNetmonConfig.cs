@@ -85,22 +85,22 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 			}
 			try
 			{
-				XmlNode xmlNode = monitorConfig.SelectSingleNode("profiles");
-				if (xmlNode == null)
+				XmlNode monitorProfilesNode = monitorConfig.SelectSingleNode("profiles");
+				if (monitorProfilesNode == null)
 				{
 					return null;
 				}
-				XmlNode xmlNode2 = SnmpNetmonConfig.s_profileXml.SelectSingleNode("/netmon/profiles");
-				foreach (XmlNode obj in xmlNode.ChildNodes)
+				XmlNode allProfilesNode = SnmpNetmonConfig.s_profileXml.SelectSingleNode("/netmon/profiles");
+				foreach (XmlNode profileRef in monitorProfilesNode.ChildNodes)
 				{
-					if (!(obj.Name != "profile"))
+					if (!(profileRef.Name != "profile"))
 					{
-						string innerText = obj.InnerText;
+						string innerText = profileRef.InnerText;
 						if (!string.IsNullOrEmpty(innerText))
 						{
 							string xpath = "profile[@id=" + XPathEncoder.EncodeLiteral(innerText) + "]/" + partialxpath;
-							XmlNode xmlNode3 = xmlNode2.SelectSingleNode(xpath);
-							if (xmlNode3 != null)
+							XmlNode matchingNode = allProfilesNode.SelectSingleNode(xpath);
+							if (matchingNode != null)
 							{
 								xpath = "/netmon/profiles/" + xpath;
 								return xpath;
