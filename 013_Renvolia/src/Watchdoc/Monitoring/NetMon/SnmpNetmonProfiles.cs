@@ -73,9 +73,9 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 				{
 					Sioux.Info("Creating new empty netmon-profile.xml file...");
 					SnmpNetmonProfiles.s_profileXml = new XmlDocument();
-					XmlElement xmlElement = (XmlElement)SnmpNetmonProfiles.s_profileXml.AppendChild(SnmpNetmonProfiles.s_profileXml.CreateElement("netmon"));
-					xmlElement.SetAttribute("updated", DateTime.Now);
-					xmlElement.AppendChild(SnmpNetmonProfiles.s_profileXml.CreateElement("profiles"));
+					XmlElement rootElement = (XmlElement)SnmpNetmonProfiles.s_profileXml.AppendChild(SnmpNetmonProfiles.s_profileXml.CreateElement("netmon"));
+					rootElement.SetAttribute("updated", DateTime.Now);
+					rootElement.AppendChild(SnmpNetmonProfiles.s_profileXml.CreateElement("profiles"));
 					// This save is outside the try. If it throws, s_loaded stays false and the
 					// next Load starts over.
 					SnmpNetmonProfiles.s_profileXml.Save(SnmpNetmonProfiles.s_profileFilePath);
