@@ -468,10 +468,10 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				// int.MinValue marks a missing value and is mapped to Unknown.
 				var printerStatus = (HrPrinterStatus)(statusRaw == int.MinValue ? (int)HrPrinterStatus.Unknown : statusRaw);
 
-				long uptime0 = pkt[3].IntData;
+				long uptimeCentiseconds = pkt[3].IntData;
 				// sysUpTime is in centiseconds: 12345 gives 123450 ms, which is 2 min 3.45 s. A
 				// negative value gives zero, which also skips the reboot test.
-				var uptime = uptime0 >= 0 ? TimeSpan.FromMilliseconds(uptime0 * 10) : TimeSpan.Zero; //note: SysUpTime is in hundreth of a second (0.01s)
+				var uptime = uptimeCentiseconds >= 0 ? TimeSpan.FromMilliseconds(uptimeCentiseconds * 10) : TimeSpan.Zero; //note: SysUpTime is in hundreth of a second (0.01s)
 
 				// Reboot test: uptime must have gone down, and either the new uptime is under 5
 				// minutes or the drop exceeds 5 minutes. For example, 2h00 to 0h03 counts, but
