@@ -33,12 +33,12 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon
 		{
 			if (Sioux.IsProfile) Sioux.Profile("Host encoding detection initialized for host: " + connection.Host);
 			// OID 1.3.6.1.2.1.43.5.1.1.2 : Printer locale, id not really well defined EG. 1.10.0.49.1.1 is English US
-			ISnmpPacket packet = connection.GetNext(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.2"));
+			ISnmpPacket currentLocalizationPacket = connection.GetNext(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.2"));
 			// OID 1.3.6.1.2.1.43.5.1.1.10 : Console Localisation, same comment
-			ISnmpPacket packet2 = connection.GetNext(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.10"));
+			ISnmpPacket consoleLocalizationPacket = connection.GetNext(Oid.FromOid("1.3.6.1.2.1.43.5.1.1.10"));
 
-			int? currentIndex = (int?)MiniPrtGeneral.GetPropertyFromPdu(packet[0], "CurrentLocalization");
-			int? consoleIndex = (int?)MiniPrtGeneral.GetPropertyFromPdu(packet2[0], "ConsoleLocalization");
+			int? currentIndex = (int?)MiniPrtGeneral.GetPropertyFromPdu(currentLocalizationPacket[0], "CurrentLocalization");
+			int? consoleIndex = (int?)MiniPrtGeneral.GetPropertyFromPdu(consoleLocalizationPacket[0], "ConsoleLocalization");
 
 			// If neither localization is readable, ASCII is used for both the general and the
 			// console texts.
