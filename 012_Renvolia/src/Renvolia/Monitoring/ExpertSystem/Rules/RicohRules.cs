@@ -211,11 +211,11 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 							// wins.
 							var fromRelevant = hosts.FirstOrDefault(x => !string.IsNullOrEmpty(x.CurrentHostName));
 							if(fromRelevant == null) return DetectedValue.Invalid;
-							var s = fromRelevant.CurrentHostName;
+							var hostName = fromRelevant.CurrentHostName;
 
-							return string.IsNullOrEmpty(s)
+							return string.IsNullOrEmpty(hostName)
 								? DetectedValue.Invalid
-								: DetectedValue.MakeGoodValue(s);
+								: DetectedValue.MakeGoodValue(hostName);
 						}
 				};
 
