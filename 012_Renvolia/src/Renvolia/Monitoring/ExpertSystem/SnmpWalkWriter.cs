@@ -428,7 +428,7 @@ namespace Renvolia.Monitoring.ExpertSystem
 					stream!.WriteWord(data.Count); // len		// note: ushort in native byte order.
 					stream.WriteByte(packet.IsValid ? (byte) 1 : (byte) 0); // valid
 					// Retries are clamped to 0..255 to fit one byte.
-					stream.WriteByte((byte) ((retries > 255) ? 255 : ((retries < 0) ? 0 : retries)));
+					stream.WriteByte((byte) ((retries > byte.MaxValue) ? byte.MaxValue : ((retries < 0) ? 0 : retries)));
 
 					long ticks = time.Ticks;
 					// Four bytes of 100 ns ticks, so times above about 429.5 seconds are stored as
