@@ -367,8 +367,8 @@ namespace Renvolia.Monitoring.ExpertSystem
 
 		private static int Utf8Prefix(byte[] bytes)
 		{
-			if (bytes.Length <= 255) return bytes.Length;
-			int len = 255;
+			if (bytes.Length <= byte.MaxValue) return bytes.Length;
+			int len = byte.MaxValue;
 			while (len > 0 && (bytes[len] & 0xC0) == 0x80) len--;
 			return len;
 		}
