@@ -330,7 +330,7 @@ namespace Renvolia.Watchdoc.Monitoring
 							else
 							{
 								buffer = Encoding.UTF8.GetBytes(value);
-								int len = Math.Min(buffer.Length, 255);
+								int len = Math.Min(buffer.Length, byte.MaxValue);
 								while (len > 0 && len < buffer.Length && (buffer[len] & 0xC0) == 0x80) --len;
 								m_stream.WriteByte((byte)len);
 								m_stream.Write(buffer, 0, len);
@@ -423,7 +423,7 @@ namespace Renvolia.Watchdoc.Monitoring
 						m_stream.WriteByte((byte)(packet.IsValid ? 1 : 0));
 
 						// number of retries
-						m_stream.WriteByte((byte)(retries > 255 ? 255 : (retries < 0 ? 0 : retries)));
+						m_stream.WriteByte((byte)(retries > byte.MaxValue ? byte.MaxValue : (retries < 0 ? 0 : retries)));
 
 						// time in ticks
 						long ticks = time.Ticks;
