@@ -282,7 +282,7 @@ namespace Renvolia.Monitoring.ExpertSystem.CoreTypes
 		{
 			foreach (var host in hosts)
 			{
-				var (h, a) = await RegisterHostAsync(host, fromScan, autoRun);
+				await RegisterHostAsync(host, fromScan, autoRun);
 
 				if (withDelay)
 				{
