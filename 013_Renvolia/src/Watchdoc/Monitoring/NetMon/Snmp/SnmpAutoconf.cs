@@ -1345,8 +1345,8 @@ namespace Renvolia.Watchdoc.Monitoring.NetMon.Snmp
 				profileNode.SetAttribute("build", SnmpNetmonConfig.Build);
 			}
 
-			var xmlRequests = profileNode.AddNode("requests");
-			var xmlMaths = profileNode.AddNode("math-ops");
+			profileNode.AddNode("requests");
+			profileNode.AddNode("math-ops");
 			var xmlGrps = profileNode.AddNode("groups");
 
 			// Order matters. Aliased entries from a later section replace earlier ones of equal or
