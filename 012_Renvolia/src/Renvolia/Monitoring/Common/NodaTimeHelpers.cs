@@ -316,9 +316,9 @@ namespace Renvolia.Monitoring.Common
 				return 5;
 
 			if (level == BravevoLevel.Week && subLevel == BravevoLevel.Day)
-				return 7;
+				return NodaConstants.DaysPerWeek;
 			if (level == BravevoLevel.Hour && subLevel == BravevoLevel.Minute)
-				return 60;
+				return NodaConstants.MinutesPerHour;
 			if (level == BravevoLevel.Year && subLevel == BravevoLevel.Month)
 				return 12;
 			if (level == BravevoLevel.Century && subLevel == BravevoLevel.Year)
@@ -373,23 +373,23 @@ namespace Renvolia.Monitoring.Common
 						// Minute, five-minute and hour counts compare UTC clock values, so they
 						// count elapsed time. On a day when clocks jump forward, local midnight to
 						// 05:00 counts 4 hours.
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Minutes);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Minutes);
 						return (int)period.Minutes;
 					}
 				case BravevoLevel.FiveMinute:
 					{
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Minutes);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Minutes);
 						return (int)period.Minutes / 5;
 					}
 				case BravevoLevel.Hour:
 					{
-						var ld1 = from.ToInstant().InUtc().LocalDateTime;
-						var ld2 = localEnd.ToInstant().InUtc().LocalDateTime;
-						var period = Period.Between(ld1, ld2, PeriodUnits.Hours);
+						var utcBegin = from.ToInstant().InUtc().LocalDateTime;
+						var utcEnd = localEnd.ToInstant().InUtc().LocalDateTime;
+						var period = Period.Between(utcBegin, utcEnd, PeriodUnits.Hours);
 						return (int)period.Hours;
 					}
 				// Day and larger units compare local wall-clock values, so they count calendar
@@ -548,13 +548,13 @@ namespace Renvolia.Monitoring.Common
 				case BravevoLevel.Day:
 					retDate = roundExcludedDate ? RoundFromLevel(endDate, culture, BravevoLevel.Hour) : RoundFromLevel(endDate, culture, BravevoLevel.Hour);
 					begin = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, 1);
-					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, 24 * offset);
+					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Hour, NodaConstants.HoursPerDay * offset);
 					result = end;
 					break;
 				case BravevoLevel.Week:
 					retDate = roundExcludedDate ? RoundFromLevel(endDate, culture, BravevoLevel.Day) : RoundFromLevel(endDate, culture, BravevoLevel.Hour);
 					begin = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, 1);
-					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, 7 * offset);
+					end = GetPreviousDateForPeriod(retDate, BravevoLevel.Day, NodaConstants.DaysPerWeek * offset);
 					result = end;
 					break;
 				case BravevoLevel.Month:
