@@ -134,7 +134,7 @@ namespace Renvolia.Web.Client
 			public bool HasCompleted => this.StatusCode != default;
 
 			/// <summary>Has completed with a failure status code</summary>
-			public bool HasFailed => this.StatusCode < (HttpStatusCode) 200 || this.StatusCode >= (HttpStatusCode) 400;
+			public bool HasFailed => this.StatusCode < HttpStatusCode.OK || this.StatusCode >= HttpStatusCode.BadRequest;
 
 			/// <summary>Informational</summary>
 			public bool IsInformationalStatusCode => ((int) this.StatusCode) / 100 == 1;
