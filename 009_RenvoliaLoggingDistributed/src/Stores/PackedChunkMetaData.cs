@@ -34,10 +34,10 @@ namespace Renvolia.Logging.Distributed.Stores
 
 			// Unix ticks / 10000 gives milliseconds. The offset is stored in minutes: 600000000
 			// ticks is one minute, so +02:00 is stored as 120.
-			writer.WriteFixed64(from.ToInstant().ToUnixTimeTicks() / 10000);
-			writer.WriteFixed16((short) (from.Offset.Ticks / 600000000));
-			writer.WriteFixed64(to.ToInstant().ToUnixTimeTicks() / 10000);
-			writer.WriteFixed16((short) (to.Offset.Ticks / 600000000));
+			writer.WriteFixed64(from.ToInstant().ToUnixTimeTicks() / NodaConstants.TicksPerMillisecond);
+			writer.WriteFixed16((short) (from.Offset.Ticks / TimeSpan.TicksPerMinute));
+			writer.WriteFixed64(to.ToInstant().ToUnixTimeTicks() / NodaConstants.TicksPerMillisecond);
+			writer.WriteFixed16((short) (to.Offset.Ticks / TimeSpan.TicksPerMinute));
 			// The count is stored in 16 bits, so it holds at most 65535 logs.
 			writer.WriteFixed16((ushort) logs.Length);
 
