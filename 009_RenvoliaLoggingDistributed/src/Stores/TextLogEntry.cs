@@ -24,7 +24,7 @@ namespace Renvolia.Logging.Distributed.Stores
 		/// <summary>
 		/// DeltaNanos holds nanoseconds. One BCL tick is 100 ns, so dividing by this gives ticks.
 		/// </summary>
-		private const ulong BCL_TICKS_PER_NANOS = 100;
+		private const ulong NANOS_PER_BCL_TICK = 100;
 
 		public readonly Slice Buffer;
 
@@ -189,7 +189,7 @@ namespace Renvolia.Logging.Distributed.Stores
 			/// </summary>
 			public byte StringDataStart;
 
-			public Duration TimeStampDelta => Duration.FromTicks((long) (this.DeltaNanos / BCL_TICKS_PER_NANOS));
+			public Duration TimeStampDelta => Duration.FromTicks((long) (this.DeltaNanos / NANOS_PER_BCL_TICK));
 
 			public Offset TimeZoneOffset => Offset.FromTicks(this.TzOffset * TimeSpan.TicksPerMinute);
 
