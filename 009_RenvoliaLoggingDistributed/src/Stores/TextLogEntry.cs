@@ -119,9 +119,9 @@ namespace Renvolia.Logging.Distributed.Stores
 			var ts = log.ServerTimeStamp;
 			// Offset.Milliseconds is the total offset; for example +05:30 is 19800000 ms, stored
 			// as 330 minutes.
-			map.TzOffset = (short) (ts.Offset.Milliseconds / (1*60*1000)); // msec / min
+			map.TzOffset = (short) (ts.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute); // msec / min
 			// For example, 1.5 s after origin is 15000000 ticks, stored as 1500000000 ns.
-			map.DeltaNanos = (ulong) ((ts.ToInstant() - origin).BclCompatibleTicks * 100);
+			map.DeltaNanos = (ulong) ((ts.ToInstant() - origin).BclCompatibleTicks * NodaConstants.NanosecondsPerTick);
 			map.ThreadSize = txtSize;
 			map.ModuleSize = modSize;
 			map.MessageSize = msgSize;
