@@ -56,7 +56,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             get
             {
                 // Read only to force loading. The value is always true.
-                var hasLoadedRelationships = m_hasLoadedRelationships.Value;
+                _ = m_hasLoadedRelationships.Value;
 
                 return m_xpsRelationshipDescriptor != null;
             }
@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         {
             get
             {
-                var hasLoadedRelationships = m_hasLoadedRelationships.Value;
+                _ = m_hasLoadedRelationships.Value;
 
                 return m_xpsRelationshipDescriptor;
             }
