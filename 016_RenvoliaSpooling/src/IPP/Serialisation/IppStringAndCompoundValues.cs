@@ -48,10 +48,10 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			//Byte Direction;
 			writer.WriteByte((byte) (date.Offset.Milliseconds >= 0 ? '+' : '-'));
 			//Byte UTCHours;
-			var offsetHours = Math.DivRem(Math.Abs(date.Offset.Milliseconds), 3600000, out int offsetRestMilliseconds);
+			var offsetHours = Math.DivRem(Math.Abs(date.Offset.Milliseconds), NodaConstants.MillisecondsPerHour, out int offsetRestMilliseconds);
 			writer.WriteByte((byte) offsetHours);
 			//Byte UTCMin;
-			writer.WriteByte((byte) (offsetRestMilliseconds / 60000));
+			writer.WriteByte((byte) (offsetRestMilliseconds / NodaConstants.MillisecondsPerMinute));
 		}
 
 		public override T As<T>()
