@@ -78,7 +78,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			       && otherDate.Hour == this.Value.Hour
 			       && otherDate.Minute == this.Value.Minute
 			       && otherDate.Second == this.Value.Second
-			       && (otherDate.Offset.Milliseconds / 60000) == (this.Value.Offset.Milliseconds / 60000);
+			       && (otherDate.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute) == (this.Value.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute);
 		}
 	}
 
