@@ -732,7 +732,7 @@ namespace Renvolia.Payment.Pmv.Sql
 					return new TransactionResult { ErrorCode = error };
 			}
 
-			double value2 = m_value;
+			double newValue = m_value;
 			// The running total grows only for positive amounts. A zero debit leaves pmvTOTALUSED
 			// unwritten. Credits never change it.
 			double? totalUsed = value > 0 ? m_totalUsed + value : null; // on débite le total (qq soit le type de balance)
@@ -740,20 +740,20 @@ namespace Renvolia.Payment.Pmv.Sql
 			// Example: a debit of 5 takes accounting 60 to 65, and a wallet from 20 to 15.
 			if (m_isAccounting)
 			{
-				value2 += value; // <=> value2 = (m_value + value)
+				newValue += value; // <=> newValue = (m_value + value)
 			}
 			else
 			{
-				value2 -= value; // <=> value2 = (m_value - value)
+				newValue -= value; // <=> newValue = (m_value - value)
 			}
 
 			try
 			{
-				InternalUpdateValue(value2, m_value, totalUsed);
+				InternalUpdateValue(newValue, m_value, totalUsed);
 			}
 			catch (Exception e)
 			{
-				Sioux.Warning($"InternalUpdateValue({value2},{m_value}, {totalUsed}) failed for Quota #{m_id}: {e.Message}");
+				Sioux.Warning($"InternalUpdateValue({newValue},{m_value}, {totalUsed}) failed for Quota #{m_id}: {e.Message}");
 
 				// on doit effacer le mouvement sur le master !
 				if (this.HasMaster)
@@ -779,7 +779,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			// The in-memory state changes only after the database write has succeeded, so a failed
 			// write leaves this object as it was read.
 			m_previousValue = m_value;
-			m_value = value2;
+			m_value = newValue;
 			if (totalUsed.HasValue) m_totalUsed = totalUsed.Value;
 
 			var result = new TransactionResult { ErrorCode = TransactionErrorCode.Success };
@@ -828,7 +828,7 @@ namespace Renvolia.Payment.Pmv.Sql
 				}
 			}
 
-			double value2 = m_value;
+			double newValue = m_value;
 			if (m_isAccounting)
 			{
 				// This check runs after the doItAnyway override, so a credit on an accounting
@@ -837,11 +837,11 @@ namespace Renvolia.Payment.Pmv.Sql
 			}
 			else
 			{
-				value2 += value;
+				newValue += value;
 				// The quota is checked again here, after the doItAnyway override. doItAnyway
 				// cannot take a wallet past its own quota. Example: value 45, quota 50, credit 10
 				// gives 55, which returns OverQuota.
-				if (m_hasQuota && value2 > m_quota)
+				if (m_hasQuota && newValue > m_quota)
 				{
 					return TransactionErrorCode.OverQuota;
 				}
@@ -849,7 +849,7 @@ namespace Renvolia.Payment.Pmv.Sql
 
 			try
 			{
-				this.InternalUpdateValue(value2, m_value);
+				this.InternalUpdateValue(newValue, m_value);
 			}
 			catch (Exception e)
 			{
@@ -858,7 +858,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			}
 
 			m_previousValue = m_value;
-			m_value = value2;
+			m_value = newValue;
 
 			return TransactionErrorCode.Success;
 		}
@@ -1157,11 +1157,11 @@ namespace Renvolia.Payment.Pmv.Sql
 
 		private TransactionErrorCode CancelAccountingDebit(double value)
 		{
-			double value2 = m_value - value;
+			double newValue = m_value - value;
 			double? totalUsed = value > 0 ? m_totalUsed - value : null;
-			InternalUpdateValue(value2, m_value, totalUsed);
+			InternalUpdateValue(newValue, m_value, totalUsed);
 			m_previousValue = m_value;
-			m_value = value2;
+			m_value = newValue;
 			if (totalUsed.HasValue) m_totalUsed = totalUsed.Value;
 			return TransactionErrorCode.Success;
 		}
