@@ -594,12 +594,12 @@ WrsTools";
 
 			// Search only Roles and if the PMV is
 			// defined for this role
-			foreach (var str2 in (from XmlNode node in Rolefilters.SelectNodes("awd:crystal/awd:filters/awd:filter", NS) select KTL.GetAttribute(node, "id", null)).Where(id => id != null && (dictionaryPMV.ContainsKey(id) || !Options.ParamIsDefined("m6")) && id.StartsWith("ROLE_")).ToList())
+			foreach (var roleFilterId in (from XmlNode node in Rolefilters.SelectNodes("awd:crystal/awd:filters/awd:filter", NS) select KTL.GetAttribute(node, "id", null)).Where(id => id != null && (dictionaryPMV.ContainsKey(id) || !Options.ParamIsDefined("m6")) && id.StartsWith("ROLE_")).ToList())
 			{
 				numbertotal++;
 				try
 				{
-					string xmlDir = proxy.AdminFilterGetInfo(sessionId, str2);
+					string xmlDir = proxy.AdminFilterGetInfo(sessionId, roleFilterId);
 					XmlDocument dirInfo = new XmlDocument();
 					dirInfo.LoadXml(xmlDir);
 					XmlNode userNode = dirInfo.SelectSingleNode("/awd:crystal/filter", NS);
@@ -617,8 +617,8 @@ WrsTools";
 
 						if (Options.ParamIsDefined("m6"))
 						{
-							row["roleId"] = Convert.ToInt32(dictionaryPMV.FirstOrDefault(x => x.Key == str2).Value.Split(',')[0]);
-							row["reload"] = Convert.ToDouble(dictionaryPMV.FirstOrDefault(x => x.Key == str2).Value.Split(',')[1]);
+							row["roleId"] = Convert.ToInt32(dictionaryPMV.FirstOrDefault(x => x.Key == roleFilterId).Value.Split(',')[0]);
+							row["reload"] = Convert.ToDouble(dictionaryPMV.FirstOrDefault(x => x.Key == roleFilterId).Value.Split(',')[1]);
 						}
 						log.Debug("insert level : " + KTL.GetTag(userNode, "filter-description", "") + " ");
 						dt.Rows.Add(row);
@@ -628,7 +628,7 @@ WrsTools";
 				}
 				catch (Exception e)
 				{
-					Console.Error.WriteLine("[ERROR] Failed to find role :" + str2 + " : " + e.Message);
+					Console.Error.WriteLine("[ERROR] Failed to find role :" + roleFilterId + " : " + e.Message);
 				}
 
 			}
@@ -730,11 +730,11 @@ WrsTools";
 		{
 			//Extract Mht to Body
 			string fileMht = File.ReadAllText(pj);
-			int break1 = fileMht.IndexOf("\r\n\r\n");
+			int headersEnd = fileMht.IndexOf("\r\n\r\n");
 			// Folded header lines (a newline followed by a tab) are joined into one line before
 			// parsing.
-			string mimeHeaders = fileMht.Substring(0, break1).Replace("\r", "").Replace("\n\t", " ");
-			string mimeBody = fileMht.Substring(break1 + 4);
+			string mimeHeaders = fileMht.Substring(0, headersEnd).Replace("\r", "").Replace("\n\t", " ");
+			string mimeBody = fileMht.Substring(headersEnd + 4);
 			var headers = mimeHeaders.Split("\n".ToCharArray())
 				.Select(header =>
 				{
