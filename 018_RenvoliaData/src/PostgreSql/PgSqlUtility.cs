@@ -173,10 +173,10 @@ namespace Renvolia.Data.PostgreSql
 		{
 			var ex = e as Npgsql.NpgsqlException;
 			if (ex == null) return e.Message;
-			var ex3 = ex as Npgsql.PostgresException;
+			var postgresException = ex as Npgsql.PostgresException;
 			// Only server errors carry SQLSTATE and severity; other Npgsql errors keep their plain
 			// message.
-			if (ex3 != null) return ex3.MessageText + " (" + ex3.SqlState + ", " + ex3.Severity + ")";
+			if (postgresException != null) return postgresException.MessageText + " (" + postgresException.SqlState + ", " + postgresException.Severity + ")";
 			return e.Message;
 		}
 
