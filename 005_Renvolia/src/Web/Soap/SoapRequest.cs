@@ -401,7 +401,7 @@ namespace Renvolia.Web.Soap
 			catch (WebException ex)
 			{ // http status code < 100 || >= 400 || Network / DNS error
 				pending = false;
-				var now2 = DateTime.UtcNow;
+				var failedAt = DateTime.UtcNow;
 
 				this.ErrorBox = ExceptionDispatchInfo.Capture(ex);
 				this.HasFailed = true;
@@ -413,11 +413,11 @@ namespace Renvolia.Web.Soap
 
 					if (this.Code == 403 && response == null && request.Proxy != null && !request.Proxy.IsBypassed(this.Uri))
 					{
-						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") via proxy {request.Proxy.GetProxy(this.Uri)} returned an HTTP code {this.Code} after {(now2 - now).TotalSeconds:N3} sec: {((HttpWebResponse)ex.Response).StatusDescription}. Check the proxy configuration!");
+						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") via proxy {request.Proxy.GetProxy(this.Uri)} returned an HTTP code {this.Code} after {(failedAt - now).TotalSeconds:N3} sec: {((HttpWebResponse)ex.Response).StatusDescription}. Check the proxy configuration!");
 					}
 					else
 					{
-						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") returned HTTP code {this.Code} after {(now2 - now).TotalSeconds:N3} sec: {((HttpWebResponse)ex.Response).StatusDescription}");
+						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") returned HTTP code {this.Code} after {(failedAt - now).TotalSeconds:N3} sec: {((HttpWebResponse)ex.Response).StatusDescription}");
 					}
 
 					return ((HttpWebResponse)ex.Response, WebExceptionStatus.ProtocolError);
@@ -425,9 +425,9 @@ namespace Renvolia.Web.Soap
 				else if (ex.Status == WebExceptionStatus.NameResolutionFailure)
 				{ // souvent d'origine DNS !
 					if (IPAddressHelpers.IsValidIP(this.Uri.Host))
-						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(now2 - now).TotalSeconds:N3} sec: {ex.Message}. Please check your Proxy settings!");
+						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(failedAt - now).TotalSeconds:N3} sec: {ex.Message}. Please check your Proxy settings!");
 					else
-						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(now2 - now).TotalSeconds:N3} sec: {ex.Message}. Please check your DNS settings!");
+						Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(failedAt - now).TotalSeconds:N3} sec: {ex.Message}. Please check your DNS settings!");
 
 					this.Code = ErrorUnknownWebException; // Internal Error
 					return (null, WebExceptionStatus.NameResolutionFailure);
@@ -436,14 +436,14 @@ namespace Renvolia.Web.Soap
 				else if (ex.Status == WebExceptionStatus.RequestCanceled)
 				{ // Timeout !
 					var where = state == "GetRequestStream" ? "connecting to the remote host" : state == "WriteRequestBody" ? "sending the request body to the remote host" : state == "GetResponse" ? "awaiting the response from the remote host" : "in state " + state;
-					Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") was cancelled after {(now2 - now).TotalSeconds:N3} secs, while {where}.");
+					Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") was cancelled after {(failedAt - now).TotalSeconds:N3} secs, while {where}.");
 
 					this.Code = ErrorThreadAborted;
 					return (null, WebExceptionStatus.RequestCanceled);
 				}
 				else
 				{
-					Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(now2 - now).TotalSeconds:N3} sec: {ex.Message}");
+					Sioux.Warning($"ExecuteSoapRequest({this.Uri}, \"{this.SoapAction}\") {ex.Status} error after {(failedAt - now).TotalSeconds:N3} sec: {ex.Message}");
 
 					this.Code = ErrorUnknownWebException;
 					return (null, ex.Status);
