@@ -69,15 +69,15 @@ namespace Renvolia.Web.DataProtection.KeyManagement
 		private KeyRingGeneration CreateNewGeneration(Instant now)
 		{
 			System.Collections.Generic.IReadOnlyCollection<IKey> allKeys = KeyManager.GetAllKeys();
-			DateTimeOffset now2 = now.ToDateTimeOffset();
+			DateTimeOffset nowDateTimeOffset = now.ToDateTimeOffset();
 			IKey fallbackKey;
 			bool shouldCreateNewKey;
 			// Order of choice: a freshly created key when the resolver asks for one, else the
 			// default key, else the fallback. With none of these the ring cannot be built.
-			IKey iKey = DefaultKeyResolver.ResolveDefaultKey(now2, allKeys, out fallbackKey, out shouldCreateNewKey);
+			IKey iKey = DefaultKeyResolver.ResolveDefaultKey(nowDateTimeOffset, allKeys, out fallbackKey, out shouldCreateNewKey);
 			if (shouldCreateNewKey)
 			{
-				iKey = KeyManager.CreateNewKey(now2, now2 + Options.NewKeyLifetime);
+				iKey = KeyManager.CreateNewKey(nowDateTimeOffset, nowDateTimeOffset + Options.NewKeyLifetime);
 			}
 			else if (iKey == null)
 			{
