@@ -309,12 +309,12 @@ namespace Renvolia.Ldap.Common
 			writer.WriteBoolean(this.TypesOnly);
 			this.Filter.SerializeTo(writer);
 			{
-				var cursor2 = writer.BeginSequence();
+				var attributesCursor = writer.BeginSequence();
 				foreach (var item in this.Attributes)
 				{
 					writer.WriteLdapString(item);
 				}
-				writer.EndSequence(cursor2);
+				writer.EndSequence(attributesCursor);
 			}
 
 			writer.EndConstructed(cursor);
