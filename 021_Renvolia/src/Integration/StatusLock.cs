@@ -67,9 +67,9 @@ namespace Renvolia.Integration
 					// Parsing ignores case because WriteState stores names in upper case, e.g.
 					// 'STARTED'. Content that does not parse also lands in the catch and is
 					// retried.
-					var state2 = (State) Enum.Parse(typeof(State), state, true);
-					if (Sioux.IsDebug) Sioux.Debug($"StatusLock.ReadState(): Previous state was {state2}");
-					return state2;
+					var previousState = (State) Enum.Parse(typeof(State), state, true);
+					if (Sioux.IsDebug) Sioux.Debug($"StatusLock.ReadState(): Previous state was {previousState}");
+					return previousState;
 				}
 				catch (Exception e)
 				{
