@@ -840,13 +840,13 @@ namespace Renvolia.Authentication.SQL
 
 				if (useRequestCache && directory.CanUseColdCacheOnFailure)
 				{
-					var user2 = GetUserFromPukCache(directory, pukCode, true);
-					if (user2 != null)
+					var cachedUser = GetUserFromPukCache(directory, pukCode, true);
+					if (cachedUser != null)
 					{
 						// return old copy of value in cache
 						fromCache = true;
 						userDir = directory.Id;
-						return user2;
+						return cachedUser;
 					}
 				}
 
