@@ -2498,8 +2498,8 @@ namespace Renvolia.Authentication.LDAP
 					var blob = sidPropColl[0] as byte[];
 					if (blob != null && blob.Length >= 8)
 					{
-						var user2 = new SecurityIdentifier(blob, 0);
-						info.Sid = user2.Value; // mise en cache si on en a besoin
+						var userSid = new SecurityIdentifier(blob, 0);
+						info.Sid = userSid.Value; // mise en cache si on en a besoin
 					}
 				}
 
