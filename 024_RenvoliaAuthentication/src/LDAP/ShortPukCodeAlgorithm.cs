@@ -111,8 +111,8 @@ namespace Renvolia.Authentication.LDAP
 			unchecked
 			{
 				uint hash = 5894;
-				string username2 = accountName.ToLowerInvariant();
-				foreach (char c in username2)
+				string lowerAccountName = accountName.ToLowerInvariant();
+				foreach (char c in lowerAccountName)
 				{
 					hash = hash * (c - 32u) + 3u;
 				}
