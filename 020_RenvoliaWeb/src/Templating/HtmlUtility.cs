@@ -25,8 +25,8 @@ namespace Renvolia.Web.Templating
 			}
 
 			// An empty encoded result writes nothing.
-			string html2 = HtmlEncoder.EncodeObject(value);
-			if (!String.IsNullOrEmpty(html2)) output.Write(html2);
+			string encodedHtml = HtmlEncoder.EncodeObject(value);
+			if (!String.IsNullOrEmpty(encodedHtml)) output.Write(encodedHtml);
 			return output;
 		}
 
