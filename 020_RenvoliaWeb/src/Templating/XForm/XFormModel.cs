@@ -333,20 +333,20 @@ namespace Renvolia.Web.Templating.XForm
 				sb.Append(']');
 			}
 
-			var first2 = true;
+			var firstChild = true;
 			// An empty children list first writes ",[" and then removes those two characters, so
 			// it comes out the same as null.
 			var children = group.Children;
 			if (children != null)
 			{
 				sb.Append(",[");
-				first2 = true;
+				firstChild = true;
 				foreach (var child in children)
 				{
-					if (first2) first2 = false; else sb.Append(',');
+					if (firstChild) firstChild = false; else sb.Append(',');
 					Javascriptify(sb, child);
 				}
-				if (first2)
+				if (firstChild)
 				{
 					sb.Length -= 2;
 				}
