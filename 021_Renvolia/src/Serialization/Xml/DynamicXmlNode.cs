@@ -343,10 +343,10 @@ namespace Renvolia.Serialization.Xml
 						for (int i = 0; i < args.Length; i++)
 						{
 							object? arg = args[i];
-							var node1 = arg as DynamicXmlNode;
-							if (node1 is not null)
+							var dynamicNode = arg as DynamicXmlNode;
+							if (dynamicNode is not null)
 							{
-								tmp[i] = node1.m_node;
+								tmp[i] = dynamicNode.m_node;
 							} 
 							else
 							{
