@@ -35,12 +35,12 @@ namespace Renvolia.FinishingEdition.SpoolEdition
 		/// </summary>
 		public override Task<DetectedValue> Action(JsonObject param, ExpertSystemRunner runner, CancellationToken ct)
 		{
-			var runner2 = runner as SpoolEditionRunner;
-			if (runner2 != null)
+			var spoolRunner = runner as SpoolEditionRunner;
+			if (spoolRunner != null)
 			{
-				if (runner2.SpoolFile == null)
+				if (spoolRunner.SpoolFile == null)
 					ThrowHelper.ThrowInvalidOperationException("SpoolFile is null for instance[" + runner.Id + "]");
-				return Task.FromResult(this.Execution(param, runner2.SpoolFile));
+				return Task.FromResult(this.Execution(param, spoolRunner.SpoolFile));
 			}
 			throw ThrowHelper.InvalidOperationException("Invalid runner type");
 		}
