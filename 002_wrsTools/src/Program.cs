@@ -2317,27 +2317,27 @@ END";
 
 										string languageParameter = "language";
 										XmlNode languageNode = null;
-										string language2 = language;
+										string languageExpression = language;
 
 										// The GUI language label becomes an RDL expression, for
 										// example "UK English" becomes ="en-GB". A label not
 										// listed is written as the raw label text.
-										switch (language2)
+										switch (languageExpression)
 										{
 											case "FR Francais":
-												language2 = "=\"fr-FR\"";
+												languageExpression = "=\"fr-FR\"";
 												break;
 											case "UK English":
-												language2 = "=\"en-GB\"";
+												languageExpression = "=\"en-GB\"";
 												break;
 											case "US English":
-												language2 = "=\"en-US\"";
+												languageExpression = "=\"en-US\"";
 												break;
 											case "DE Deutsch":
-												language2 = "=\"de-DE\"";
+												languageExpression = "=\"de-DE\"";
 												break;
 											case "RU Pусский":
-												language2 = "=\"ru-RU\"";
+												languageExpression = "=\"ru-RU\"";
 												break;
 										}
 										if (XML.SelectSingleNode("rdef2005:Report/rdef2005:ReportParameters", namespaceManager) != null)
@@ -2348,7 +2348,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2005:DefaultValue/rdef2005:Values/rdef2005:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2005:DefaultValue/rdef2005:Values/rdef2005:Value", namespaceManager).InnerText = languageExpression;
 											}
 
 										}
@@ -2360,7 +2360,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										else if (XML.SelectSingleNode("rdef2016:Report/rdef2016:ReportParameters", namespaceManager) != null)
@@ -2371,7 +2371,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2016:DefaultValue/rdef2016:Values/rdef2016:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2016:DefaultValue/rdef2016:Values/rdef2016:Value", namespaceManager).InnerText = languageExpression;
 											}
 
 										}
@@ -2382,7 +2382,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef:DefaultValue/rdef:Values/rdef:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef:DefaultValue/rdef:Values/rdef:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										else
@@ -2392,7 +2392,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										if (whitelabel.Contains("GALDABEX"))
