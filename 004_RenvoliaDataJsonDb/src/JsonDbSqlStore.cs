@@ -457,16 +457,16 @@ namespace Renvolia.Data.JsonDb
 			// the segment counts must be equal, and other segments compare ordinally and
 			// case-sensitively. Example: "*:*:*:Security" matches "a:b:c:Security" but not
 			// "a:b:Security".
-			var parts1 = patternStr.Split(':');
-			var parts2 = keyStr.Split(':');
-			if (parts1.Length != parts2.Length)
+			var patternParts = patternStr.Split(':');
+			var keyParts = keyStr.Split(':');
+			if (patternParts.Length != keyParts.Length)
 			{
 				return false;
 			}
 
-			for (int i = 0; i < parts1.Length; i++)
+			for (int i = 0; i < patternParts.Length; i++)
 			{
-				if (parts1[i] != "*" && parts1[i] != parts2[i])
+				if (patternParts[i] != "*" && patternParts[i] != keyParts[i])
 				{
 					return false;
 				}
