@@ -2319,8 +2319,8 @@ namespace Renvolia.Web.Client
 					{
 						using (var sendTimeout = TimeoutTokenSource.CreateLinkedTimeoutSource(SendTimeoutQueue, requestTimeout))
 						{
-							var buf2 = m_sendBodyBuffer ??= new byte[m_sendBodyBufferSize];
-							await cnx.SendStreamAsync(bodyStream, buf2, uploadTimeout, sendTimeout).ConfigureAwait(false);
+							var bodyBuffer = m_sendBodyBuffer ??= new byte[m_sendBodyBufferSize];
+							await cnx.SendStreamAsync(bodyStream, bodyBuffer, uploadTimeout, sendTimeout).ConfigureAwait(false);
 						}
 					}
 				}
