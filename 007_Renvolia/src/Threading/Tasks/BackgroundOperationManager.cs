@@ -138,7 +138,7 @@ namespace Renvolia.Threading.Tasks
 					task = new Task<Task<TResult>>(RunOperationAsync<TResult>, (key, action), timeout.Token);
 					newOp = task.Unwrap();
 
-					using (var lk2 = ThreadMaster.GetWriteLock(this.Lock))
+					using (var writeLock = ThreadMaster.GetWriteLock(this.Lock))
 					{
 						this.Operations[key] = newOp;
 					}
