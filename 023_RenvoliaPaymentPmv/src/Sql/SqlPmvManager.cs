@@ -744,8 +744,8 @@ namespace Renvolia.Payment.Pmv.Sql
 			sort = string.IsNullOrEmpty(sort) ? "user" : sort.ToLowerInvariant();
 
 			// 1ère étape: récupérer le nombre total d'enregistrements (pour l'algorithme de pagination)
-			var query1 = m_sqlProxy.CreateSelectQuery("count(*)", "pmv");
-			if (!String.IsNullOrEmpty(domain)) query1.AddWhereEQ("pmvDOMAIN", domain);
+			var query = m_sqlProxy.CreateSelectQuery("count(*)", "pmv");
+			if (!String.IsNullOrEmpty(domain)) query.AddWhereEQ("pmvDOMAIN", domain);
 			if (!String.IsNullOrEmpty(user))
 			{
 				// With neither domain nor full name, the user text is a pattern matched against
@@ -753,15 +753,15 @@ namespace Renvolia.Payment.Pmv.Sql
 				// login. With a domain, it must equal the login exactly.
 				if (String.IsNullOrEmpty(domain) && String.IsNullOrEmpty(fullname))
 				{
-					query1.AddWhereOR(query1.GetWhereLK("pmvUSER", SqlHelper.LikeMatch(user)), query1.GetWhereLK("pmvFULLNAME", SqlHelper.LikeMatch(user)));
+					query.AddWhereOR(query.GetWhereLK("pmvUSER", SqlHelper.LikeMatch(user)), query.GetWhereLK("pmvFULLNAME", SqlHelper.LikeMatch(user)));
 				}
 				else if (String.IsNullOrEmpty(domain))
-					query1.AddWhereLK("pmvUSER", SqlHelper.LikeMatch(user));
+					query.AddWhereLK("pmvUSER", SqlHelper.LikeMatch(user));
 				else
-					query1.AddWhereEQ("pmvUSER", user);
+					query.AddWhereEQ("pmvUSER", user);
 			}
-			if (!String.IsNullOrEmpty(fullname)) query1.AddWhereLK("pmvFULLNAME", SqlHelper.LikeMatch(fullname));
-			if (pmvCodeId > 0L) query1.AddWhereEQ("pmvCODE", pmvCodeId);
+			if (!String.IsNullOrEmpty(fullname)) query.AddWhereLK("pmvFULLNAME", SqlHelper.LikeMatch(fullname));
+			if (pmvCodeId > 0L) query.AddWhereEQ("pmvCODE", pmvCodeId);
 
 			// An unrecognised status adds no filter, so every account is listed.
 			if (!string.IsNullOrEmpty(pmvStatus))
@@ -769,63 +769,63 @@ namespace Renvolia.Payment.Pmv.Sql
 				switch (pmvStatus.ToUpper())
 				{
 					case "LOCKED":
-						query1.AddWhereEQ("pmvLOCKED", true);
+						query.AddWhereEQ("pmvLOCKED", true);
 						break;
 
 					case "UNLOCKED":
-						query1.AddWhereEQ("pmvLOCKED", false);
+						query.AddWhereEQ("pmvLOCKED", false);
 						break;
 
 					// Example: with pmvQUOTA 200, ALMOSTEMPTY keeps values up to 20 and ALMOSTFULL
 					// keeps values from 180. Rows whose quota is NULL fail these comparisons in
 					// SQL and never match.
 					case "ALMOSTEMPTY":
-						query1.AddWhereEQ("pmvMODE", "SUB");
-						query1.AddWhere("pmvVALUE <= (pmvQUOTA/10)");
+						query.AddWhereEQ("pmvMODE", "SUB");
+						query.AddWhere("pmvVALUE <= (pmvQUOTA/10)");
 						break;
 
 					case "EMPTY":
-						query1.AddWhereEQ("pmvMODE", "SUB");
-						query1.AddWhereLE("pmvVALUE", 0);
+						query.AddWhereEQ("pmvMODE", "SUB");
+						query.AddWhereLE("pmvVALUE", 0);
 						break;
 
 					case "NOTEMPTY":
-						query1.AddWhereEQ("pmvMODE", "SUB");
-						query1.AddWhereGT("pmvVALUE", 0);
-						query1.AddWhereEQ("pmvLOCKED", false);
+						query.AddWhereEQ("pmvMODE", "SUB");
+						query.AddWhereGT("pmvVALUE", 0);
+						query.AddWhereEQ("pmvLOCKED", false);
 						break;
 
 					case "FULL":
-						query1.AddWhereEQ("pmvMODE", "ADD");
-						query1.AddWhere("pmvVALUE >= pmvQUOTA");
+						query.AddWhereEQ("pmvMODE", "ADD");
+						query.AddWhere("pmvVALUE >= pmvQUOTA");
 						break;
 
 					case "ALMOSTFULL":
-						query1.AddWhereEQ("pmvMODE", "ADD");
-						query1.AddWhere("pmvVALUE >= (pmvQUOTA*9/10)");
+						query.AddWhereEQ("pmvMODE", "ADD");
+						query.AddWhere("pmvVALUE >= (pmvQUOTA*9/10)");
 						break;
 
 					// Unlike FULL and ALMOSTFULL, a NULL quota counts here as unbounded, so the
 					// account is never full.
 					case "NOTFULL":
 						// a un quota, ou bien est non borné
-						query1.AddWhere("(pmvMODE='ADD' and (pmvVALUE<pmvQUOTA or pmvQUOTA is null))");
-						query1.AddWhereEQ("pmvLOCKED", false);
+						query.AddWhere("(pmvMODE='ADD' and (pmvVALUE<pmvQUOTA or pmvQUOTA is null))");
+						query.AddWhereEQ("pmvLOCKED", false);
 						break;
 
 					case "EXPIRED":
-						query1.AddWhereLE("pmvEXPIRATIONDATE", DateTime.Now);
+						query.AddWhereLE("pmvEXPIRATIONDATE", DateTime.Now);
 						break;
 
 					case "USEDTODAY":
-						query1.AddWhereGE("pmvLASTOPERATION", DateTime.Today);
+						query.AddWhereGE("pmvLASTOPERATION", DateTime.Today);
 						break;
 				}
 			}
 
-			if (Sioux.IsDebug && IsDebugPmv) Sioux.Debug($"Quota.ListAccounts(1): {query1}");
+			if (Sioux.IsDebug && IsDebugPmv) Sioux.Debug($"Quota.ListAccounts(1): {query}");
 
-			int mustCount = SqlHelper.ObjectToInt(ExecuteScalar(query1), 0);
+			int mustCount = SqlHelper.ObjectToInt(ExecuteScalar(query), 0);
 			total = mustCount;
 
 			// total is already set, so an empty page still reports the full match count.
@@ -843,7 +843,7 @@ namespace Renvolia.Payment.Pmv.Sql
 			}
 
 			// 2ème étape : récupérer la liste, avec les mêmes critères !
-			query1.Select = "pmvID, pmvTYPE, pmvCODE, pmvMODE, pmvNAME, " +
+			query.Select = "pmvID, pmvTYPE, pmvCODE, pmvMODE, pmvNAME, " +
 				"pmvDOMAIN, pmvUSER, pmvLOCKED, pmvMASTER, pmvVALUE, pmvPREVIOUSVALUE, pmvTOTALUSED, " +
 				"pmvQUOTA, pmvMARGE, " +
 				"pmvLASTOPERATION, pmvLASTTRANSACTION, pmvLASTRESET, pmvNEXTRESET, " +
@@ -863,44 +863,44 @@ namespace Renvolia.Payment.Pmv.Sql
 			{
 				case "user":
 					{
-						query1.OrderBy = "pmvFULLNAME, pmvDOMAIN, pmvUSER, pmvCODE";
+						query.OrderBy = "pmvFULLNAME, pmvDOMAIN, pmvUSER, pmvCODE";
 						break;
 					}
 				case "value":
 					{
-						query1.OrderBy = "pmvVALUE, pmvDOMAIN, pmvUSER, pmvCODE";
+						query.OrderBy = "pmvVALUE, pmvDOMAIN, pmvUSER, pmvCODE";
 						break;
 					}
 				case "code":
 					{
-						query1.OrderBy = "pmvCODE, pmvDOMAIN, pmvUSER";
+						query.OrderBy = "pmvCODE, pmvDOMAIN, pmvUSER";
 						break;
 					}
 				case "used":
 					{
-						query1.OrderBy = "pmvTOTALUSED, pmvDOMAIN, pmvUSER, pmvCODE";
+						query.OrderBy = "pmvTOTALUSED, pmvDOMAIN, pmvUSER, pmvCODE";
 						break;
 					}
 				case "date":
 					{
-						query1.OrderBy = "pmvLASTOPERATION, pmvDOMAIN, pmvUSER, pmvCODE";
+						query.OrderBy = "pmvLASTOPERATION, pmvDOMAIN, pmvUSER, pmvCODE";
 						break;
 					}
 				default:
 					{
-						query1.OrderBy = "pmvFULLNAME, pmvDOMAIN, pmvUSER, pmvCODE";
+						query.OrderBy = "pmvFULLNAME, pmvDOMAIN, pmvUSER, pmvCODE";
 						break;
 					}
 			}
 
 			if (isReverse)
 			{
-				query1.OrderBy = SqlHelper.ReverseSortBy(query1.OrderBy);
+				query.OrderBy = SqlHelper.ReverseSortBy(query.OrderBy);
 			}
 
 			if (start > 0)
 			{
-				query1.Start = start;
+				query.Start = start;
 			}
 			if (count > 0)
 			{
@@ -909,13 +909,13 @@ namespace Renvolia.Payment.Pmv.Sql
 				{
 					count = mustCount - start;
 				}
-				query1.Count = count;
+				query.Count = count;
 			}
 
-			if (Sioux.IsDebug && IsDebugPmv) Sioux.Debug($"Quota.ListAccounts(2): {query1}");
+			if (Sioux.IsDebug && IsDebugPmv) Sioux.Debug($"Quota.ListAccounts(2): {query}");
 
 			var list = new List<IPmvAccount>();
-			using (var reader = this.ExecuteReader(query1, CommandBehavior.CloseConnection))
+			using (var reader = this.ExecuteReader(query, CommandBehavior.CloseConnection))
 			{
 				while (reader.Read())
 				{
