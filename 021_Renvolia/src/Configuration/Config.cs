@@ -540,22 +540,22 @@ namespace Renvolia.Configuration
 					// timestamped file under %data%, so the unsaved changes survive.
 					if (x is not (NullReferenceException or OperationCanceledException))
 					{ // Erreur pas très grave (le fichier n'existe pas par exemple), sauvegarder les nouvelles valeurs à l'autre endroit
-						string path1 = PathEnv.MapPath("%data%/config_crash_" + DateTime.Now.ToDateTimeString() + ".xml");
+						string backupPath = PathEnv.MapPath("%data%/config_crash_" + DateTime.Now.ToDateTimeString() + ".xml");
 						try
 						{
-							s_xmlDoc.Save(path1);
+							s_xmlDoc.Save(backupPath);
 							bContinue = true;
-							Sioux.Info("Current config has been saved to a temporary backup: " + path1);
-							Sioux.EventLog("A backup of the configuration file has been made in file " + path1, EventLogEntryType.Information);
+							Sioux.Info("Current config has been saved to a temporary backup: " + backupPath);
+							Sioux.EventLog("A backup of the configuration file has been made in file " + backupPath, EventLogEntryType.Information);
 						}
 						catch (Exception x1)
 						{
-							Sioux.Warning("Failed to save backup of config to " + path1 + ": " + x1.Message);
+							Sioux.Warning("Failed to save backup of config to " + backupPath + ": " + x1.Message);
 							try
 							{
 								// A partial crash copy is removed so that only complete copies are
 								// left behind.
-								if (File.Exists(path1)) File.Delete(path1);
+								if (File.Exists(backupPath)) File.Delete(backupPath);
 							}
 							catch
 							{
