@@ -220,23 +220,23 @@ namespace Renvolia.Data.Sqlite
 			}
 
 			// check if database already exists
-			string path1 = GetDatabasePath(path, database);
-			FileInfo f = new FileInfo(path1);
+			string databasePath = GetDatabasePath(path, database);
+			FileInfo f = new FileInfo(databasePath);
 			if (f.Exists)
 			{
-				Sioux.Verbose("The SQLite database '" + database + "' already exists on this server in '" + path1 + "'");
+				Sioux.Verbose("The SQLite database '" + database + "' already exists on this server in '" + databasePath + "'");
 
 				// A zero-length file is reused even when overwrite is false. A non-empty file is
 				// kept when overwrite is false, and the scripts then run against it.
 				if (f.Length == 0)
 				{
-					if (Sioux.IsVerbose) Sioux.Verbose("Reusing empty SQLite database '" + path1 + "' ...");
+					if (Sioux.IsVerbose) Sioux.Verbose("Reusing empty SQLite database '" + databasePath + "' ...");
 				}
 				else if (overwrite)
 				{
-					if (Sioux.IsVerbose) Sioux.Verbose("Dropping old SQLite database '" + path1 + "' ...");
-					File.Delete(path1);
-					if (Sioux.IsInfo) Sioux.Info("Previous SQLite database '" + path1 + "' has been deleted");
+					if (Sioux.IsVerbose) Sioux.Verbose("Dropping old SQLite database '" + databasePath + "' ...");
+					File.Delete(databasePath);
+					if (Sioux.IsInfo) Sioux.Info("Previous SQLite database '" + databasePath + "' has been deleted");
 				}
 			}
 
@@ -248,7 +248,7 @@ namespace Renvolia.Data.Sqlite
 			var synchronousMode = SqliteProvider.SynchronousMode.Normal;
 
 			var cnx = default(DbConnection);
-			string cnxString = GetConnectionString(path1, password, cnxTimeout, journalMode, synchronousMode, false, options);
+			string cnxString = GetConnectionString(databasePath, password, cnxTimeout, journalMode, synchronousMode, false, options);
 			try
 			{
 				cnx = SqlHelper.OpenConnection(SqlServerType.SQLite, cnxString);
@@ -259,7 +259,7 @@ namespace Renvolia.Data.Sqlite
 				// Fatal errors are rethrown without wrapping. The others get a friendlier message.
 				if (ExceptionExtensions.IsFatalError(e1)) throw;
 
-				string cnxstr = "sqlite://" + path1;
+				string cnxstr = "sqlite://" + databasePath;
 				string msg = SqlHelper.GetFriendlyConnectErrorMessage(e1, database, null, cnxstr);
 				if (String.IsNullOrEmpty(msg)) msg = "Failed to connect to the database '" + database + "' and CREATE TABLE right: " + SqlHelper.GetErrorMessage(e1);
 
