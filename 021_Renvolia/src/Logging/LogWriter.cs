@@ -459,13 +459,13 @@ namespace Renvolia.Logging
 					var name = new FileInfo(file).Name;
 
 					// compresse le fichier
-					string path2 = Path.Combine(d, name + GZIPEXTENSION);
+					string archivePath = Path.Combine(d, name + GZIPEXTENSION);
 					// An archive with the same name is replaced.
-					if (File.Exists(path2))
+					if (File.Exists(archivePath))
 					{
-						File.Delete(path2);
+						File.Delete(archivePath);
 					}
-					using (var outFile = File.Create(path2))
+					using (var outFile = File.Create(archivePath))
 					{
 						var inFile = File.OpenRead(file);
 						GZipHelper.CompressTo(inFile, outFile);
