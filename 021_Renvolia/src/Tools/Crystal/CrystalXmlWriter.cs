@@ -762,7 +762,7 @@ namespace Renvolia.Tools.Crystal
 			if (m_keepIndentation) sb.Append(XmlTokens.EndLine);
 
 			// Entries are nested one level deeper than the dictionary element.
-			var indent2 = indent + 1;
+			var entryIndent = indent + 1;
 
 			// A null or empty map still writes the opening and closing tags, giving an element
 			// with no children.
@@ -778,7 +778,7 @@ namespace Renvolia.Tools.Crystal
 					{ // pas de texte -> node auto-fermante
 						// A null value is written as an empty element <key></key> with no t
 						// attribute, so readers see it as a node with no type marker.
-						WriteTextNode(sb, key, (string)null, indent2);
+						WriteTextNode(sb, key, (string)null, entryIndent);
 					}
 					else
 					{
@@ -788,21 +788,21 @@ namespace Renvolia.Tools.Crystal
 						// 1.5 comes out as "1.5".
 						if (value is string)
 						{ // string
-							WriteTextAttributeNode(sb, key, "t", "s", (string)value, indent2);
+							WriteTextAttributeNode(sb, key, "t", "s", (string)value, entryIndent);
 						}
 						else if (value is DateTime)
 						{ // DateTime
 							DateTime t = (DateTime)value;
-							WriteTextAttributeNode(sb, key, "t", "d", Serialization.StringConverters.ToDateTimeString(t), indent2);
+							WriteTextAttributeNode(sb, key, "t", "d", Serialization.StringConverters.ToDateTimeString(t), entryIndent);
 						}
 						else if (value is bool)
 						{ // bool
 							bool b = (bool)value;
-							WriteTextAttributeNode(sb, key, "t", "b", b ? "true" : "false", indent2);
+							WriteTextAttributeNode(sb, key, "t", "b", b ? "true" : "false", entryIndent);
 						}
 						else
 						{ // "par défaut"
-							WriteTextAttributeNode(sb, key, "t", "i", Convert.ToString(value, CultureInfo.InvariantCulture), indent2);
+							WriteTextAttributeNode(sb, key, "t", "i", Convert.ToString(value, CultureInfo.InvariantCulture), entryIndent);
 						}
 					}
 				}
