@@ -646,27 +646,26 @@ namespace Renvolia.Watchdoc.Printing.Win32
 			Renvolia.Diagnostics.Contracts.Contract.NotNull(sender, nameof(sender));
 			Renvolia.Diagnostics.Contracts.Contract.NotNull(eventArgs, nameof(eventArgs));
 
-			var printer = sender;
-			if (!printer.IsRunning) return;
+			if (!sender.IsRunning) return;
 
 			if (eventArgs is JobEventArgs jobArgs)
 			{
 				if (jobArgs.Property == "Status")
-					printer.JobStatusChanged?.Invoke(printer, jobArgs);
+					sender.JobStatusChanged?.Invoke(sender, jobArgs);
 				else
-					printer.JobPropertyChanged?.Invoke(printer, jobArgs);
+					sender.JobPropertyChanged?.Invoke(sender, jobArgs);
 			}
 			else if (eventArgs is PrinterEventArgs printerArgs)
 			{
-				printer.PrinterStatusChanged?.Invoke(printer, printerArgs);
+				sender.PrinterStatusChanged?.Invoke(sender, printerArgs);
 			}
 			else if (eventArgs is PrinterSuppliesEventArgs suppliesArgs)
 			{
-				printer.PrinterSuppliesChanged?.Invoke(printer, suppliesArgs);
+				sender.PrinterSuppliesChanged?.Invoke(sender, suppliesArgs);
 			}
 			else if (eventArgs is PrinterConfigurationEventArgs configArgs)
 			{
-				printer.PrinterConfigurationChanged?.Invoke(printer, configArgs);
+				sender.PrinterConfigurationChanged?.Invoke(sender, configArgs);
 			}
 			else
 			{
