@@ -343,9 +343,8 @@ namespace Renvolia.Scheduling.Core
 				Sioux.Debug($"Waking up at {this.Clock.GetCurrentInstant()} with {tasks.Count:N0} / {this.Tasks.Count:N0} task(s) that must run at {now}");
 			}
 
-			foreach (var it in tasks)
+			foreach (var task in tasks)
 			{
-				var task = it;
 				bool removed;
 				lock (this.TasksLock)
 				{
