@@ -452,11 +452,10 @@ namespace Renvolia.Injection
 
 		private Func<ServiceProvider, object> RealizeServiceCallSite(ServiceName sn)
 		{ // called once for each new service per ServiceProvider
-			var local = sn;
 			// An unknown service caches a handler that returns null, so later requests return null
 			// without searching again. If two threads race, the first stored handler wins and both
 			// use it.
-			return GetOrUpdateRealizedService(local, ActivateService(sn) ?? ((_) => null));
+			return GetOrUpdateRealizedService(sn, ActivateService(sn) ?? ((_) => null));
 		}
 
 		private Func<ServiceProvider, object> ActivateService(ServiceName sn)
