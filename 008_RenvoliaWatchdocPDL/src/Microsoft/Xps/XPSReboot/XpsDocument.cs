@@ -49,7 +49,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         {
             get
             {
-                var hasLoad = m_hasLoadedMinimalistStructuralElements.Value;
+                _ = m_hasLoadedMinimalistStructuralElements.Value;
                 return m_contentTypes;
             }
         }
@@ -58,7 +58,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         {
             get
             {
-                var hasLoad = m_hasLoadedMinimalistStructuralElements.Value;
+                _ = m_hasLoadedMinimalistStructuralElements.Value;
 
                 return m_fixedDocumentSequence;
             }
@@ -70,7 +70,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             {
                 // Forces a full load of every package part first. The count also includes the
                 // content types entry.
-                var hasLoad = m_hasLoadedAllStructuralElements.Value;
+                _ = m_hasLoadedAllStructuralElements.Value;
 
                 return m_xpsStructuralElementByPartName.Count;
             }
@@ -80,7 +80,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         {
             get
             {
-                var hasLoad = m_hasLoadedAllStructuralElements.Value;
+                _ = m_hasLoadedAllStructuralElements.Value;
 
                 // ToList copies the values, so callers get a snapshot that later cache inserts do
                 // not change.
@@ -92,7 +92,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         public bool TryGet<TXpsElement>(string partName, XpsStructuralElement xpsElementFrom, out TXpsElement xpsElement)
             where TXpsElement : XpsStructuralElement
         {
-            var hasLoad = m_hasLoadedMinimalistStructuralElements.Value;
+            _ = m_hasLoadedMinimalistStructuralElements.Value;
 
             return TryGetInternal(partName, xpsElementFrom, out xpsElement);
         }
@@ -405,7 +405,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
             {
                 // Forces the content parse, so Content is set or known to be null before it is
                 // read.
-                var hasLoad = m_hasLoadedContent.Value;
+                _ = m_hasLoadedContent.Value;
 
                 if (Content == null)
                     return 0;
@@ -482,7 +482,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         {
             get
             {
-                var hasLoad = m_hasLoadedContent.Value;
+                _ = m_hasLoadedContent.Value;
 
                 return Content?.DocumentReferencesCount ?? 0;
             }
