@@ -56,7 +56,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			{
 				// Reading Value forces the one-time part load before the dictionary is used. The
 				// local itself is not used.
-				bool isLoaded = m_hasLoadedPackageParts.Value;
+				_ = m_hasLoadedPackageParts.Value;
 				return m_xpsPackagePartByPartName.Count;
 			}
 		}
@@ -65,7 +65,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		{
 			get
 			{
-				bool isLoaded = m_hasLoadedPackageParts.Value;
+				_ = m_hasLoadedPackageParts.Value;
 				return m_xpsPackagePartByPartName.Values.ToList();
 			}
 		}
@@ -74,7 +74,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		{
 			get
 			{
-				bool isLoaded = m_hasLoadedPackageParts.Value;
+				_ = m_hasLoadedPackageParts.Value;
 				return m_xpsDocument;
 			}
 		}
@@ -99,7 +99,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		{
 			get
 			{
-				bool isLoaded = m_hasLoadedPackageParts.Value;
+				_ = m_hasLoadedPackageParts.Value;
 				return m_xpsPackagePartByPartName;
 			}
 		}
