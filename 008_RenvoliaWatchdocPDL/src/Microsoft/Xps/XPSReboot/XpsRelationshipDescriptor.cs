@@ -20,7 +20,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			{
 				// The result is unused; the read of Value is there for its effect, which must come
 				// before Content is read. With no Content the count is 0.
-				var hasLoadedContent = m_hasLoadedContent.Value;
+				_ = m_hasLoadedContent.Value;
 
 				return Content?.RelationshipsCount ?? 0;
 			}
