@@ -14,7 +14,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		/// <summary>
 		/// Reading Value forces the one-time load before m_content is returned.
 		/// </summary>
-		public TContent Content { get { bool hasLoaded = m_hasLoadedContent.Value; return m_content; } }
+		public TContent Content { get { _ = m_hasLoadedContent.Value; return m_content; } }
 
 		bool LoadContentOnce()
 		{
