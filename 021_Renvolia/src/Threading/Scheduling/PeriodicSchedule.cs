@@ -555,9 +555,9 @@ namespace Renvolia.Threading.Scheduling
 		public PeriodicLocalTimeDailySchedule(TimeSpan period, TimeSpan precision)
 		{
 			// 10000 ticks is one millisecond.
-			if (precision.Ticks < 10000) throw new ArgumentException("Precision must be at least one millisecond", nameof(precision));
+			if (precision.Ticks < TimeSpan.TicksPerMillisecond) throw new ArgumentException("Precision must be at least one millisecond", nameof(precision));
 			m_period = period;
-			m_precision = new TimeSpan(Math.Max(precision.Ticks, 10000));
+			m_precision = new TimeSpan(Math.Max(precision.Ticks, TimeSpan.TicksPerMillisecond));
 		}
 
 		/// <summary>Tente de guesser la précision appropriée depuis une durée donnée</summary>
