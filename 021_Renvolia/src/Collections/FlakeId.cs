@@ -336,7 +336,7 @@ namespace Renvolia.Collections
 			var ticks = epoch.ToUniversalTime().Ticks;
 			// Dividing by 10,000 turns 100 ns ticks into milliseconds. Example: one second after
 			// the epoch is 10,000,000 ticks, which gives 1000.
-			return () => (HiPerfTimer.UtcNowTicks - ticks) / 10000L;
+			return () => (HiPerfTimer.UtcNowTicks - ticks) / TimeSpan.TicksPerMillisecond;
 		}
 
 		/// <summary>Builds a delegate that fetches the current system time, up to millisecond precision, relative to a custom epoch</summary>
@@ -344,7 +344,7 @@ namespace Renvolia.Collections
 		/// <returns>Delegate that return the number of milliseconds elapsed since the custom <paramref name="ticks"/></returns>
 		public static Func<long> EpochTicksGenerator(long ticks)
 		{
-			return () => (HiPerfTimer.UtcNowTicks - ticks) / 10000L;
+			return () => (HiPerfTimer.UtcNowTicks - ticks) / TimeSpan.TicksPerMillisecond;
 		}
 
 		/// <summary>Generates a new index, and writes it to the specifed arguments</summary>
