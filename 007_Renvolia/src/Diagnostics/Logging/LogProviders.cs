@@ -75,19 +75,19 @@ namespace Renvolia.Diagnostics.Logging
 		/// <param name="time">The <paramref name="time"/> should be in the local or UTC timestamp</param>
 		public static unsafe void FastFormatTimeUnsafe(char* ptr, DateTime time)
 		{
-			// Despite its name, this holds milliseconds since midnight, from 0 to 86,399,999. The
+			// This holds milliseconds since midnight, from 0 to 86,399,999. The
 			// date and sub-millisecond ticks are dropped.
-			int mod100ns = (int) ((time.Ticks / 10000L) % 86400000L); // milliseconds in the day
+			int millis = (int) ((time.Ticks / 10000L) % 86400000L); // milliseconds in the day
 
 			// The divisions are done by multiply and shift. For 13:45:30.250 (49,530,250 ms), hour
 			// is 13, leaving 2,730,250; min is 45, leaving 30,250; sec is 30, leaving 250.
-			int hour = (int) (Math.BigMul(mod100ns >> 7, 9773437) >> 38);
-			mod100ns -= 3600000 * hour;
+			int hour = (int) (Math.BigMul(millis >> 7, 9773437) >> 38);
+			millis -= 3600000 * hour;
 
-			int min = (int) (Math.BigMul(mod100ns >> 5, 2290650) >> 32);
-			mod100ns -= 60000 * min;
-			int sec = (mod100ns >> 3) * 67109 >> 23;
-			mod100ns -= 1000 * sec;
+			int min = (int) (Math.BigMul(millis >> 5, 2290650) >> 32);
+			millis -= 60000 * min;
+			int sec = (millis >> 3) * 67109 >> 23;
+			millis -= 1000 * sec;
 
 			// (n * 13) >> 7 equals n / 10 for n from 0 to 68, which covers hours, minutes,
 			// seconds, months and days. Each digit is written as its UTF-16 code, where 48 is '0'.
@@ -112,15 +112,15 @@ namespace Renvolia.Diagnostics.Logging
 
 			// Over 0..999, (n * 41) >> 12 equals n / 100 and (n * 205) >> 11 equals n / 10, giving
 			// the three millisecond digits.
-			e = (mod100ns * 41) >> 12;
+			e = (millis * 41) >> 12;
 			*(ushort*) ptr++ = (ushort) (e + 48);
 
-			mod100ns = mod100ns - 100 * e;
-			e = (mod100ns * 205) >> 11;
+			millis = millis - 100 * e;
+			e = (millis * 205) >> 11;
 			*(ushort*) ptr++ = (ushort) (e + 48);
-			mod100ns = mod100ns - 10 * e;
+			millis = millis - 10 * e;
 
-			*(ushort*) ptr = (ushort) (mod100ns + 48);
+			*(ushort*) ptr = (ushort) (millis + 48);
 		}
 
 		public static unsafe string FastFormatShortTime(DateTime time)
