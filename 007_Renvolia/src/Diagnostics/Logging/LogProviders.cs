@@ -77,7 +77,7 @@ namespace Renvolia.Diagnostics.Logging
 		{
 			// This holds milliseconds since midnight, from 0 to 86,399,999. The
 			// date and sub-millisecond ticks are dropped.
-			int millis = (int) ((time.Ticks / 10000L) % 86400000L); // milliseconds in the day
+			int millis = (int) ((time.Ticks / TimeSpan.TicksPerMillisecond) % 86400000L); // milliseconds in the day
 
 			// The divisions are done by multiply and shift. For 13:45:30.250 (49,530,250 ms), hour
 			// is 13, leaving 2,730,250; min is 45, leaving 30,250; sec is 30, leaving 250.
@@ -133,7 +133,7 @@ namespace Renvolia.Diagnostics.Logging
 
 		public static unsafe void FastFormatShortTimeUnsafe(char* ptr, DateTime time)
 		{
-			int millis = (int) ((time.Ticks / 10000L) % 86400000L); // milliseconds in the day
+			int millis = (int) ((time.Ticks / TimeSpan.TicksPerMillisecond) % 86400000L); // milliseconds in the day
 
 			int hour = (int) (Math.BigMul(millis >> 7, 9773437) >> 38);
 			int min = (int) (Math.BigMul((millis - 3600000 * hour) >> 5, 2290650) >> 32);
