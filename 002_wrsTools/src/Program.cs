@@ -594,12 +594,12 @@ WrsTools";
 
 			// Search only Roles and if the PMV is
 			// defined for this role
-			foreach (var str2 in (from XmlNode node in Rolefilters.SelectNodes("awd:crystal/awd:filters/awd:filter", NS) select KTL.GetAttribute(node, "id", null)).Where(id => id != null && (dictionaryPMV.ContainsKey(id) || !Options.ParamIsDefined("m6")) && id.StartsWith("ROLE_")).ToList())
+			foreach (var roleFilterId in (from XmlNode node in Rolefilters.SelectNodes("awd:crystal/awd:filters/awd:filter", NS) select KTL.GetAttribute(node, "id", null)).Where(id => id != null && (dictionaryPMV.ContainsKey(id) || !Options.ParamIsDefined("m6")) && id.StartsWith("ROLE_")).ToList())
 			{
 				numbertotal++;
 				try
 				{
-					string xmlDir = proxy.AdminFilterGetInfo(sessionId, str2);
+					string xmlDir = proxy.AdminFilterGetInfo(sessionId, roleFilterId);
 					XmlDocument dirInfo = new XmlDocument();
 					dirInfo.LoadXml(xmlDir);
 					XmlNode userNode = dirInfo.SelectSingleNode("/awd:crystal/filter", NS);
@@ -617,8 +617,8 @@ WrsTools";
 
 						if (Options.ParamIsDefined("m6"))
 						{
-							row["roleId"] = Convert.ToInt32(dictionaryPMV.FirstOrDefault(x => x.Key == str2).Value.Split(',')[0]);
-							row["reload"] = Convert.ToDouble(dictionaryPMV.FirstOrDefault(x => x.Key == str2).Value.Split(',')[1]);
+							row["roleId"] = Convert.ToInt32(dictionaryPMV.FirstOrDefault(x => x.Key == roleFilterId).Value.Split(',')[0]);
+							row["reload"] = Convert.ToDouble(dictionaryPMV.FirstOrDefault(x => x.Key == roleFilterId).Value.Split(',')[1]);
 						}
 						log.Debug("insert level : " + KTL.GetTag(userNode, "filter-description", "") + " ");
 						dt.Rows.Add(row);
@@ -628,7 +628,7 @@ WrsTools";
 				}
 				catch (Exception e)
 				{
-					Console.Error.WriteLine("[ERROR] Failed to find role :" + str2 + " : " + e.Message);
+					Console.Error.WriteLine("[ERROR] Failed to find role :" + roleFilterId + " : " + e.Message);
 				}
 
 			}
@@ -730,11 +730,11 @@ WrsTools";
 		{
 			//Extract Mht to Body
 			string fileMht = File.ReadAllText(pj);
-			int break1 = fileMht.IndexOf("\r\n\r\n");
+			int headersEnd = fileMht.IndexOf("\r\n\r\n");
 			// Folded header lines (a newline followed by a tab) are joined into one line before
 			// parsing.
-			string mimeHeaders = fileMht.Substring(0, break1).Replace("\r", "").Replace("\n\t", " ");
-			string mimeBody = fileMht.Substring(break1 + 4);
+			string mimeHeaders = fileMht.Substring(0, headersEnd).Replace("\r", "").Replace("\n\t", " ");
+			string mimeBody = fileMht.Substring(headersEnd + 4);
 			var headers = mimeHeaders.Split("\n".ToCharArray())
 				.Select(header =>
 				{
@@ -2317,27 +2317,27 @@ END";
 
 										string languageParameter = "language";
 										XmlNode languageNode = null;
-										string language2 = language;
+										string languageExpression = language;
 
 										// The GUI language label becomes an RDL expression, for
 										// example "UK English" becomes ="en-GB". A label not
 										// listed is written as the raw label text.
-										switch (language2)
+										switch (languageExpression)
 										{
 											case "FR Francais":
-												language2 = "=\"fr-FR\"";
+												languageExpression = "=\"fr-FR\"";
 												break;
 											case "UK English":
-												language2 = "=\"en-GB\"";
+												languageExpression = "=\"en-GB\"";
 												break;
 											case "US English":
-												language2 = "=\"en-US\"";
+												languageExpression = "=\"en-US\"";
 												break;
 											case "DE Deutsch":
-												language2 = "=\"de-DE\"";
+												languageExpression = "=\"de-DE\"";
 												break;
 											case "RU Pусский":
-												language2 = "=\"ru-RU\"";
+												languageExpression = "=\"ru-RU\"";
 												break;
 										}
 										if (XML.SelectSingleNode("rdef2005:Report/rdef2005:ReportParameters", namespaceManager) != null)
@@ -2348,7 +2348,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2005:DefaultValue/rdef2005:Values/rdef2005:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2005:DefaultValue/rdef2005:Values/rdef2005:Value", namespaceManager).InnerText = languageExpression;
 											}
 
 										}
@@ -2360,7 +2360,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										else if (XML.SelectSingleNode("rdef2016:Report/rdef2016:ReportParameters", namespaceManager) != null)
@@ -2371,7 +2371,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2016:DefaultValue/rdef2016:Values/rdef2016:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2016:DefaultValue/rdef2016:Values/rdef2016:Value", namespaceManager).InnerText = languageExpression;
 											}
 
 										}
@@ -2382,7 +2382,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef:DefaultValue/rdef:Values/rdef:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef:DefaultValue/rdef:Values/rdef:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										else
@@ -2392,7 +2392,7 @@ END";
 											if (languageNode != null)
 											{
 
-												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = language2;
+												languageNode.SelectSingleNode("rdef2010:DefaultValue/rdef2010:Values/rdef2010:Value", namespaceManager).InnerText = languageExpression;
 											}
 										}
 										if (whitelabel.Contains("GALDABEX"))

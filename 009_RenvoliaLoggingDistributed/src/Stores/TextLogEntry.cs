@@ -24,7 +24,7 @@ namespace Renvolia.Logging.Distributed.Stores
 		/// <summary>
 		/// DeltaNanos holds nanoseconds. One BCL tick is 100 ns, so dividing by this gives ticks.
 		/// </summary>
-		private const ulong BCL_TICKS_PER_NANOS = 100;
+		private const ulong NANOS_PER_BCL_TICK = 100;
 
 		public readonly Slice Buffer;
 
@@ -119,9 +119,9 @@ namespace Renvolia.Logging.Distributed.Stores
 			var ts = log.ServerTimeStamp;
 			// Offset.Milliseconds is the total offset; for example +05:30 is 19800000 ms, stored
 			// as 330 minutes.
-			map.TzOffset = (short) (ts.Offset.Milliseconds / (1*60*1000)); // msec / min
+			map.TzOffset = (short) (ts.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute); // msec / min
 			// For example, 1.5 s after origin is 15000000 ticks, stored as 1500000000 ns.
-			map.DeltaNanos = (ulong) ((ts.ToInstant() - origin).BclCompatibleTicks * 100);
+			map.DeltaNanos = (ulong) ((ts.ToInstant() - origin).BclCompatibleTicks * NodaConstants.NanosecondsPerTick);
 			map.ThreadSize = txtSize;
 			map.ModuleSize = modSize;
 			map.MessageSize = msgSize;
@@ -189,7 +189,7 @@ namespace Renvolia.Logging.Distributed.Stores
 			/// </summary>
 			public byte StringDataStart;
 
-			public Duration TimeStampDelta => Duration.FromTicks((long) (this.DeltaNanos / BCL_TICKS_PER_NANOS));
+			public Duration TimeStampDelta => Duration.FromTicks((long) (this.DeltaNanos / NANOS_PER_BCL_TICK));
 
 			public Offset TimeZoneOffset => Offset.FromTicks(this.TzOffset * TimeSpan.TicksPerMinute);
 

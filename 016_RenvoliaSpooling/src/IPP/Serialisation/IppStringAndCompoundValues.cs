@@ -48,10 +48,10 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			//Byte Direction;
 			writer.WriteByte((byte) (date.Offset.Milliseconds >= 0 ? '+' : '-'));
 			//Byte UTCHours;
-			var tmp = Math.DivRem(Math.Abs(date.Offset.Milliseconds), 3600000, out int tmp2);
-			writer.WriteByte((byte) tmp);
+			var offsetHours = Math.DivRem(Math.Abs(date.Offset.Milliseconds), NodaConstants.MillisecondsPerHour, out int offsetRestMilliseconds);
+			writer.WriteByte((byte) offsetHours);
 			//Byte UTCMin;
-			writer.WriteByte((byte) (tmp2 / 60000));
+			writer.WriteByte((byte) (offsetRestMilliseconds / NodaConstants.MillisecondsPerMinute));
 		}
 
 		public override T As<T>()
@@ -78,7 +78,7 @@ namespace Renvolia.Spooling.IPP.Serialisation
 			       && otherDate.Hour == this.Value.Hour
 			       && otherDate.Minute == this.Value.Minute
 			       && otherDate.Second == this.Value.Second
-			       && (otherDate.Offset.Milliseconds / 60000) == (this.Value.Offset.Milliseconds / 60000);
+			       && (otherDate.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute) == (this.Value.Offset.Milliseconds / NodaConstants.MillisecondsPerMinute);
 		}
 	}
 
