@@ -586,7 +586,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 					// Event 4 records the original copy count as the previous value and the new
 					// count as the value.
-					DocumentEventAddTransformationOperation(job.JobId, docID, 4, null, (int)job.CopiesTransformation, job.InCopies, inputCopies, copyPerDocumentSavings);
+					DocumentEventAddTransformationOperation(job.JobId, docID, (int)DocumentEvents_Transformation.NumCopies, null, (int)job.CopiesTransformation, job.InCopies, inputCopies, copyPerDocumentSavings);
 				}
 
 				// enregistrer le cut des pages couleurs
@@ -608,7 +608,7 @@ namespace Renvolia.Watchdoc.Statistics
 					var colorPageCutSavings = savings - newSavings;
 					savings = newSavings;
 
-					DocumentEventAddTransformationOperation(job.JobId, docID, 5, null, 1, null /* input */, job.CutPagesColorCount /* changed */, colorPageCutSavings);
+					DocumentEventAddTransformationOperation(job.JobId, docID, (int)DocumentEvents_Transformation.CutPagesColor, null, 1, null /* input */, job.CutPagesColorCount /* changed */, colorPageCutSavings);
 				}
 
 				// entrée bouton "NB>MONO"
@@ -628,7 +628,7 @@ namespace Renvolia.Watchdoc.Statistics
 					var MonoPageCutSavings = savings - newSavings;
 					savings = newSavings;
 
-					DocumentEventAddTransformationOperation(job.JobId, docID, 6, null, 1, null /* input */, job.CutPagesMonoCount /* changed */, MonoPageCutSavings);
+					DocumentEventAddTransformationOperation(job.JobId, docID, (int)DocumentEvents_Transformation.CutPagesMono, null, 1, null /* input */, job.CutPagesMonoCount /* changed */, MonoPageCutSavings);
 				}
 
 				// enregistrer la duplexisation
@@ -644,7 +644,7 @@ namespace Renvolia.Watchdoc.Statistics
 						inputCopies,
 						inputColor,
 						inputDuplex,job.MediaName,job.SurfaceRatio);
-					var docTransEventDuplex = (job.InIsDuplex ? 3 : 2);
+					var docTransEventDuplex = (int)(job.InIsDuplex ? DocumentEvents_Transformation.DuplexToSimplex : DocumentEvents_Transformation.SimplexToDuplex);
 					var duplexSavings = savings - newSavings;
 					savings = newSavings;
 
@@ -666,7 +666,7 @@ namespace Renvolia.Watchdoc.Statistics
 						inputColor,
 						inputDuplex,job.MediaName,job.SurfaceRatio);
 
-					var docTransEventMono = 1;
+					var docTransEventMono = (int)DocumentEvents_Transformation.ColorToBW;
 					var colorConversionSavings = savings - newSavings;
 					savings = newSavings;
 
@@ -688,7 +688,7 @@ namespace Renvolia.Watchdoc.Statistics
 					var copyPerDocumentSavings = savings - newSavings;
 					savings = newSavings;
 
-					DocumentEventAddTransformationOperation(job.JobId, docID, 4, null, (int)job.CopiesTransformation, job.InCopies, inputCopies, copyPerDocumentSavings);
+					DocumentEventAddTransformationOperation(job.JobId, docID, (int)DocumentEvents_Transformation.NumCopies, null, (int)job.CopiesTransformation, job.InCopies, inputCopies, copyPerDocumentSavings);
 				}
 			}
 		}
@@ -716,7 +716,7 @@ namespace Renvolia.Watchdoc.Statistics
 				q.FirstIsSeed = false;
 				q.AddValue(docID); // docevtDOCID
 				// Operation 1 marks a transformation, while the redirection insert writes 2.
-				q.AddValue(1); // docevtOPERATION
+				q.AddValue((int)DocumentEventsType.Transformation); // docevtOPERATION
 				q.AddValue(DateTime.Now); // docevtDATE
 				if (string.IsNullOrEmpty(docevtFILTER))
 					q.AddNULL(); // docevtFILTER: HAL
@@ -773,7 +773,7 @@ namespace Renvolia.Watchdoc.Statistics
 				var q = SQLProxy.CreateInsertQuery(StatCollector.Tables.DocumentsEvents);
 				q.FirstIsSeed = false;
 				q.AddValue(docID); // docevtDOCID
-				q.AddValue(2); // docevtOPERATION
+				q.AddValue((int)DocumentEventsType.Redirection); // docevtOPERATION
 				q.AddValue(DateTime.Now); // docevtDATE
 				if (string.IsNullOrEmpty(docevtFILTER))
 					q.AddNULL(); // docevtFILTER: HAL
