@@ -592,7 +592,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (!string.IsNullOrEmpty(filter.Queue))
 			{
 				// Only from database version 42 is the queue also matched against docREDIRECTED.
-				if (filter.IncludeRedirectedFrom && (int)DatabaseVersion >= 42)
+				if (filter.IncludeRedirectedFrom && DatabaseVersion >= StatDbVersion.Version42)
 				{
 					q.AddWhereOR(
 						q.GetWhereEQ("docQUEUE", filter.Queue, true),
@@ -682,7 +682,7 @@ namespace Renvolia.Watchdoc.Statistics
 				{
 					q.AddWhereNULL("docCODE");
 				}
-				else if ((int)DatabaseVersion < 51 || !SQLProxy.IsMSSQL || !Context.DataSources.HasHierarchicalBillingCodes)
+				else if (DatabaseVersion < StatDbVersion.Version51 || !SQLProxy.IsMSSQL || !Context.DataSources.HasHierarchicalBillingCodes)
 				{
 					q.AddWhereLK("docCODE", SqlHelper.LikeMatchStrict(filter.Code));
 				}

@@ -207,7 +207,7 @@ namespace Renvolia.Watchdoc.Statistics
             {
                 query.AddWhereNULL(tablePrefix + "docCODE");
             }
-            else if ((int) statistics.DatabaseVersion < 51 || !statistics.SQLProxy.IsMSSQL || !statistics.Context.DataSources.HasHierarchicalBillingCodes)
+            else if (statistics.DatabaseVersion < StatDbVersion.Version51 || !statistics.SQLProxy.IsMSSQL || !statistics.Context.DataSources.HasHierarchicalBillingCodes)
             {
                 query.AddWhereLK(tablePrefix + "docCODE", Renvolia.Data.SqlHelper.LikeMatchStrict(code));
             }

@@ -334,7 +334,7 @@ namespace Renvolia.Watchdoc.Statistics
 						int startIndex = decomposed ? 2 : 1;
 						// Databases with a version above 51 return a wider row, so the outbound
 						// columns sit further right than in the older layout.
-						bool bigRequestPages = (int)DatabaseVersion > 51;
+						bool bigRequestPages = DatabaseVersion > StatDbVersion.Version51;
 						var item = new QueueVolumetry
 						{
 							Queue = decomposed ? "" : SqlHelper.GetFieldString(rdr, 0, ""),
