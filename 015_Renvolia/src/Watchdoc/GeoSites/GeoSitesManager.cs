@@ -24,6 +24,7 @@ using Renvolia.Watchdoc.Configuration;
 using Renvolia.Watchdoc.HAL;
 using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
+using Renvolia.Watchdoc.Statistics;
 using Renvolia.Watchdoc.Statistics.Entities.V60;
 using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Text;
@@ -1148,7 +1149,7 @@ namespace Renvolia.Watchdoc.GeoSites
 
 					// Below version 60, or before the database is ready, the pass is skipped and
 					// the next wait is a full hour.
-					if (!this.Watchdoc.Statistics.IsReady || (int)this.Watchdoc.Statistics.DatabaseVersion < 60)
+					if (!this.Watchdoc.Statistics.IsReady || this.Watchdoc.Statistics.DatabaseVersion < StatDbVersion.Version60)
 					{
 						if (Sioux.IsWarning) Sioux.Warning("Cannot synchronize Locations from configuration to database : " + (this.Watchdoc.Statistics.IsReady ? "DB Version not compatible" : "Database not ready"));
 						continue;
