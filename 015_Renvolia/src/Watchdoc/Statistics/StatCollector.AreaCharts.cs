@@ -512,7 +512,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 		}
 
-		#region Replication s
+		#region Replication
 
 		public bool IsDataReplicationEnabled { get { return this.ConfigStats.GetBoolean("export/replication-enabled", false); } }
 		public bool IsDataReplicationRunning { get { return s_dataReplicationMonitor?.IsRunning ?? false; } }

@@ -26,7 +26,7 @@ namespace Renvolia.Watchdoc.Statistics
 	public partial class StatCollector
 	{
 
-		#region Instances
+		#region Report exports
 
 		/// <summary>
 		/// Builds the alert table in memory, one row per queue and consumable at or below the
