@@ -827,7 +827,7 @@ namespace Renvolia.Watchdoc.NetPod
 		private Persona InternalComputeRights(Token token)
 		{
 			// identification des droits de la personne connectée sur la queue en cours
-			var chain = m_queue.GetSecurityProfileChain("PT_QUEUE_USAGE");
+			var chain = m_queue.GetSecurityProfileChain(ProfileManager.TemplateQueueUsage);
 			return chain.ComputeUserRights(this.Context, token, m_queue);
 		}
 

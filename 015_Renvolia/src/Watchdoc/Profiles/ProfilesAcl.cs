@@ -37,7 +37,7 @@ namespace Renvolia.Watchdoc.Profiles
 		{
 			// These ids are the only ones accepted by GetDefaultProfileForTemplate and
 			// GetAclNodePrefix. The three must stay in step.
-			return new[] { "PT_QUEUE_USAGE", "PT_WEB_ADMIN", };
+			return new[] { ProfileManager.TemplateQueueUsage, ProfileManager.TemplateWebAdmin, };
 		}
 
 		/// <summary>Returns the standard profile id bound to a template</summary>
@@ -45,8 +45,8 @@ namespace Renvolia.Watchdoc.Profiles
 		{
 			switch (templateId)
 			{
-				case "PT_QUEUE_USAGE": return "PR_SRV_QUEUE_USAGE";
-				case "PT_WEB_ADMIN": return "PR_SRV_WEB_ADMIN";
+				case ProfileManager.TemplateQueueUsage: return ProfileManager.ProfileServerQueueUsage;
+				case ProfileManager.TemplateWebAdmin: return ProfileManager.ProfileServerWebAdmin;
 				default:
 					throw new ArgumentException("Profile template '" + templateId + "' not supported", nameof(templateId));
 			}
@@ -57,8 +57,8 @@ namespace Renvolia.Watchdoc.Profiles
 		{
 			switch (templateId)
 			{
-				case "PT_QUEUE_USAGE": return "acls/queue-usage/acl";
-				case "PT_WEB_ADMIN": return "acls/web-admin/acl";
+				case ProfileManager.TemplateQueueUsage: return "acls/queue-usage/acl";
+				case ProfileManager.TemplateWebAdmin: return "acls/web-admin/acl";
 				default:
 					throw new ArgumentException("Profile template '" + templateId + "' not supported", nameof(templateId));
 			}

@@ -1895,7 +1895,7 @@ namespace Renvolia.Watchdoc.Queues
 			// UNBLOCK, DELETE or ARCHIVE skips them.
 			if (continueNext)
 			{
-				var profiles = this.GetSecurityProfileChain("PT_QUEUE_USAGE");
+				var profiles = this.GetSecurityProfileChain(ProfileManager.TemplateQueueUsage);
 				var persona = profiles.ComputeUserRights(this.Context, job.Token, this, null);
 
 				// Checks run in this order: access, print, colour, large format. The first denial

@@ -604,8 +604,8 @@ namespace Renvolia.Watchdoc.Servers
 				// with no profile throws.
 				switch (templateId)
 				{
-					case "PT_QUEUE_USAGE": profile = this.Context.Profiles.GetProfile("PR_SRV_QUEUE_USAGE", false); break;
-					case "PT_WEB_ADMIN": profile = this.Context.Profiles.GetProfile("PR_SRV_WEB_ADMIN", false); break;
+					case ProfileManager.TemplateQueueUsage: profile = this.Context.Profiles.GetProfile(ProfileManager.ProfileServerQueueUsage, false); break;
+					case ProfileManager.TemplateWebAdmin: profile = this.Context.Profiles.GetProfile(ProfileManager.ProfileServerWebAdmin, false); break;
 					default: throw new ArgumentException("Profile Template '" + templateId + "' not supported", nameof(templateId));
 				}
 			}
