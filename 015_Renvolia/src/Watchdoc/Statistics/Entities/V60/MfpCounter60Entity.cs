@@ -693,5 +693,5 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			// give "alice:q1". A null part concatenates as empty text, so a null User gives ":q1".
 			return this.User + ":" + this.QueueId;
 		}
-	} // class MfpCounter
+	} // class MfpCounter60Entity
 } // namespace Renvolia.Watchdoc.Statistics.Entities.V60
