@@ -777,7 +777,7 @@ namespace Renvolia.Watchdoc.Instances
 			string useQuota = "false";
 			bool isKmOrOce = false, isIPAddress = true;
 			bool copicode = false;
-			bool luginr4 = false;
+			bool isAlreadyV3Config = false;
 			string addressType = null;
 
 			// device-type holds the legacy product. An empty value means the node is already a WES
@@ -829,7 +829,7 @@ namespace Renvolia.Watchdoc.Instances
 					{
 						isIPAddress = node.GetTagBool("device/use-ipaddress", false);
 					}
-					luginr4 = true;
+					isAlreadyV3Config = true;
 					break;
 				}
 				default:
@@ -893,7 +893,7 @@ namespace Renvolia.Watchdoc.Instances
 			// Legacy products get a rebuilt v3 document. Keyboard is enabled only when card auth
 			// is off, and card auth is always written as enabled. Device connection fields are
 			// written only for KM and Oce.
-			if (!luginr4)
+			if (!isAlreadyV3Config)
 			{ // on recrée une config à la v3
 				newConfig = new CrystalXmlBuilder();
 				newConfig.BeginElementWithAttributes("instance", 								new {id, type = wesType, wesversion = 3 })
