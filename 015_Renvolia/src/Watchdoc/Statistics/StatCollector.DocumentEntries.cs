@@ -66,7 +66,6 @@ namespace Renvolia.Watchdoc.Statistics
 			if (string.IsNullOrEmpty(log.Title)) log.Title = "No Title #" + log.JobId;
 			if (string.IsNullOrEmpty(log.Printer)) log.Printer = log.Station ?? log.Queue;
 
-			var ctxServer = Context;
 			var queue = log.Queue;
 
 			// Values are appended by position, so every AddValue/AddNULL, placeholders included,
@@ -128,7 +127,7 @@ namespace Renvolia.Watchdoc.Statistics
 			if (!string.IsNullOrEmpty(log.QueueSite)) 
 				q.AddValue(log.QueueSite); // docSITE
 			else 
-				q.AddValue(ctxServer.ServerId);
+				q.AddValue(Context.ServerId);
 			q.AddNULL(); // docGROUP
 			q.AddValue(log.UID); // docUID
 			if (!string.IsNullOrEmpty(log.Destination)) 
@@ -263,8 +262,8 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (DatabaseVersion >= StatDbVersion.V60)
 			{
-				var q1 = ctxServer.GetQueue(log.Queue);
-				var siteId = q1?.GeoSiteId;
+				var printerQueue = Context.GetQueue(log.Queue);
+				var siteId = printerQueue?.GeoSiteId;
 				if (!string.IsNullOrEmpty(siteId))
 					q.AddValue(siteId); //docGEOSITEID
 				else
