@@ -45,17 +45,17 @@ namespace Renvolia.Watchdoc.Statistics
 
 			// sum all the levels below ...
 
-			var q1 = SQLProxy.CreateSelectQuery("*", tableName);
-			q1.AddWhereGE("cntTIMESLOT", previous.Value);
-			q1.AddWhereLT("cntTIMESLOT", target.Value);
-			q1.AddWhereEQ("cntLEVEL", (int)target.Level);
-			q1.AddWhereEQ("cntSERVER", serverId, true);
+			var sumQuery = SQLProxy.CreateSelectQuery("*", tableName);
+			sumQuery.AddWhereGE("cntTIMESLOT", previous.Value);
+			sumQuery.AddWhereLT("cntTIMESLOT", target.Value);
+			sumQuery.AddWhereEQ("cntLEVEL", (int)target.Level);
+			sumQuery.AddWhereEQ("cntSERVER", serverId, true);
 			if (queueId != null)
 			{
-				q1.AddWhereEQ("cntQUEUE", queueId, true);
+				sumQuery.AddWhereEQ("cntQUEUE", queueId, true);
 				firstColumnIndex = 6;
 			}
-			q1.OrderBy = "cntTIMESLOT";
+			sumQuery.OrderBy = "cntTIMESLOT";
 
 			int rows;
 			int cols;
@@ -66,11 +66,11 @@ namespace Renvolia.Watchdoc.Statistics
 
 			if (Sioux.IsDebug && IsDebugLogger)
 			{
-				Sioux.Debug(String.Format("LevelsSum({0}) fetching values: {1}", slot, q1));
+				Sioux.Debug(String.Format("LevelsSum({0}) fetching values: {1}", slot, sumQuery));
 			}
 
 			DataTable table;
-			using (var ds = this.ExecuteDataSetQuery(q1))
+			using (var ds = this.ExecuteDataSetQuery(sumQuery))
 			{
 				table = ds.Tables[0];
 				table.TableName = tableName;
@@ -125,28 +125,28 @@ namespace Renvolia.Watchdoc.Statistics
 
 			#region check existence, delete lower levels
 
-			var q2 = SQLProxy.CreateSelectQuery("cntTIMESLOT", tableName);
-			q2.AddWhereEQ("cntTIMESLOT", slot.Value);
-			q2.AddWhereEQ("cntLEVEL", (int)slot.Level);
-			q2.AddWhereEQ("cntSERVER", serverId, true);
+			var duplicateQuery = SQLProxy.CreateSelectQuery("cntTIMESLOT", tableName);
+			duplicateQuery.AddWhereEQ("cntTIMESLOT", slot.Value);
+			duplicateQuery.AddWhereEQ("cntLEVEL", (int)slot.Level);
+			duplicateQuery.AddWhereEQ("cntSERVER", serverId, true);
 			if (!String.IsNullOrEmpty(queueId))
 			{
-				q2.AddWhereEQ("cntQUEUE", queueId, true);
+				duplicateQuery.AddWhereEQ("cntQUEUE", queueId, true);
 			}
 
 			if (Sioux.IsDebug && IsDebugLogger)
 			{
-				Sioux.Debug(String.Format("LevelsSum({0}): checking duplicate {1}", slot, q2));
+				Sioux.Debug(String.Format("LevelsSum({0}): checking duplicate {1}", slot, duplicateQuery));
 			}
 
 			// Recrunching a slot replaces its row: any existing row for the same slot, level,
 			// server and queue is deleted before the insert, so no duplicate remains.
-			if (this.ExecuteCountRows(q2) > 0)
+			if (this.ExecuteCountRows(duplicateQuery) > 0)
 			{
 				if (this.DatabaseVersion >= StatDbVersion.DS35NETSTANDARD)
 				{
-					q2.Select = "cntMOVED";
-					int moved = this.ExecuteScalarInt32(q2, 0);
+					duplicateQuery.Select = "cntMOVED";
+					int moved = this.ExecuteScalarInt32(duplicateQuery, 0);
 					// An existing row whose cntMOVED is negative or 254 and above counts as
 					// already replicated. It is left untouched and nothing is inserted.
 					if (moved < 0 || moved >= 254)
@@ -160,35 +160,35 @@ namespace Renvolia.Watchdoc.Statistics
 					}
 				}
 
-				var q3 = SQLProxy.CreateDeleteQuery(tableName);
-				q3.AddWhereEQ("cntTIMESLOT", slot.Value);
-				q3.AddWhereEQ("cntLEVEL", (int)slot.Level);
-				q3.AddWhereEQ("cntSERVER", serverId, true);
+				var deleteQuery = SQLProxy.CreateDeleteQuery(tableName);
+				deleteQuery.AddWhereEQ("cntTIMESLOT", slot.Value);
+				deleteQuery.AddWhereEQ("cntLEVEL", (int)slot.Level);
+				deleteQuery.AddWhereEQ("cntSERVER", serverId, true);
 				if (!String.IsNullOrEmpty(queueId))
 				{
-					q3.AddWhereEQ("cntQUEUE", queueId, true);
+					deleteQuery.AddWhereEQ("cntQUEUE", queueId, true);
 				}
 
 				if (Sioux.IsDebug && IsDebugLogger)
 				{
-					Sioux.Debug(String.Format("LevelsSum({0}): removing duplicate {1}", slot, q3));
+					Sioux.Debug(String.Format("LevelsSum({0}): removing duplicate {1}", slot, deleteQuery));
 				}
 
-				this.ExecuteNonQuery(q3);
+				this.ExecuteNonQuery(deleteQuery);
 			}
 			#endregion
 
 			#region insert new value
 
-			var q4 = SQLProxy.CreateInsertQuery(tableName);
-			q4.AddValue(slot.Date);
-			q4.AddValue(slot.Value);
-			q4.AddValue((int)slot.Level);
-			q4.AddValue(serverId);
+			var insertQuery = SQLProxy.CreateInsertQuery(tableName);
+			insertQuery.AddValue(slot.Date);
+			insertQuery.AddValue(slot.Value);
+			insertQuery.AddValue((int)slot.Level);
+			insertQuery.AddValue(serverId);
 			if (!String.IsNullOrEmpty(queueId))
 			{
-				q4.AddValue(queueId);
-				q4.AddValue(queueGroupId);
+				insertQuery.AddValue(queueId);
+				insertQuery.AddValue(queueGroupId);
 			}
 			for (int cell = 0; cell < results.Length; cell++)
 			{
@@ -196,11 +196,11 @@ namespace Renvolia.Watchdoc.Statistics
 				// follows it. Slots below Archive (a day) are written StillAlive and Archive gets NULL.
 				if (movedColumnIndex > 0 && cell == movedColumnIndex)
 				{
-					if (slot.Level < PrecisionLevel.Archive) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
+					if (slot.Level < PrecisionLevel.Archive) insertQuery.AddValue(DataReplicationManager.MovedFlags.StillAlive); else insertQuery.AddNULL();
 				}
 				if (results[cell] == null)
 				{
-					q4.AddNULL();
+					insertQuery.AddNULL();
 					continue;
 				}
 				// Only Int64, Double and String crunch results can be stored; any other type
@@ -209,13 +209,13 @@ namespace Renvolia.Watchdoc.Statistics
 				switch (results[cell].GetType().Name.ToLowerInvariant())
 				{
 					case "int64":
-						q4.AddValueOrNULL((long)results[cell], -1L);
+						insertQuery.AddValueOrNULL((long)results[cell], -1L);
 						break;
 					case "double":
-						q4.AddValueOrNULL((double)results[cell], -1D);
+						insertQuery.AddValueOrNULL((double)results[cell], -1D);
 						break;
 					case "string":
-						q4.AddValueOrNULL((string)results[cell], null);
+						insertQuery.AddValueOrNULL((string)results[cell], null);
 						break;
 					default:
 						throw new NotSupportedException("Type '" + results[cell].GetType().Name + "' is not supported when setting value for crunch");
@@ -223,20 +223,20 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 			// If cntMOVED is the last column, the loop never reaches its index. The count check
 			// confirms that only that one value is still missing before it is appended.
-			if (movedColumnIndex == results.Length && q4.Values.Count == cols - 1)
+			if (movedColumnIndex == results.Length && insertQuery.Values.Count == cols - 1)
 			{
-				if (slot.Level < PrecisionLevel.Archive) q4.AddValue(DataReplicationManager.MovedFlags.StillAlive); else q4.AddNULL();
+				if (slot.Level < PrecisionLevel.Archive) insertQuery.AddValue(DataReplicationManager.MovedFlags.StillAlive); else insertQuery.AddNULL();
 			}
 
 			if (Sioux.IsDebug && IsDebugLogger)
 			{
-				Sioux.Debug(String.Format("LevelsSum({0}): updating values {1}", slot, q4));
+				Sioux.Debug(String.Format("LevelsSum({0}): updating values {1}", slot, insertQuery));
 			}
-			int n = this.ExecuteNonQuery(q4);
+			int n = this.ExecuteNonQuery(insertQuery);
 			// Exactly one inserted row counts as success.
 			if (n != 1)
 			{
-				StatCollector.Sioux.Warning(string.Format("Failed to insert rows into {0} ({1} : {2}", tableName, n, q4));
+				StatCollector.Sioux.Warning(string.Format("Failed to insert rows into {0} ({1} : {2}", tableName, n, insertQuery));
 				return false;
 			}
 			else
@@ -257,18 +257,18 @@ namespace Renvolia.Watchdoc.Statistics
 			try
 			{
 				// The reader indices below follow this column order, so both must change together.
-				var q1 = SQLProxy.CreateSelectQuery("cntSHEETSTOTAL, cntSHEETSBLACK, cntSHEETSCOLOR, cntSHEETSDUPLEX, cntSHEETSA4, cntSHEETSA3, cntSHEETSPRINT, cntSHEETSCOPY,  cntSHEETSSCAN,  cntSHEETSFAX, cntSHEETSBLACKPRINT, cntSHEETSCOLORPRINT, cntSHEETSSESSION, cntSHEETSBLACKCOPY, cntSHEETSCOLORCOPY", StatCollector.Tables.QueuesCounters);
-				q1.AddWhereEQ("cntLEVEL", (int)slot.Level);
-				q1.AddWhereEQ("cntSERVER", serverId, true);
-				q1.AddWhereEQ("cntQUEUE", queue.Id, true);
+				var query = SQLProxy.CreateSelectQuery("cntSHEETSTOTAL, cntSHEETSBLACK, cntSHEETSCOLOR, cntSHEETSDUPLEX, cntSHEETSA4, cntSHEETSA3, cntSHEETSPRINT, cntSHEETSCOPY,  cntSHEETSSCAN,  cntSHEETSFAX, cntSHEETSBLACKPRINT, cntSHEETSCOLORPRINT, cntSHEETSSESSION, cntSHEETSBLACKCOPY, cntSHEETSCOLORCOPY", StatCollector.Tables.QueuesCounters);
+				query.AddWhereEQ("cntLEVEL", (int)slot.Level);
+				query.AddWhereEQ("cntSERVER", serverId, true);
+				query.AddWhereEQ("cntQUEUE", queue.Id, true);
 				// Takes the most recent row at the slot's level, whatever its time.
-				q1.OrderBy = "cntTIMESLOT DESC";
-				q1.Count = 1;
+				query.OrderBy = "cntTIMESLOT DESC";
+				query.Count = 1;
 				if (Sioux.IsDebug && IsDebugLogger)
 				{
-					Sioux.Debug("LevelsLoadPreviousValues(" + slot.ToString() + "): " + q1);
+					Sioux.Debug("LevelsLoadPreviousValues(" + slot.ToString() + "): " + query);
 				}
-				using (var r = this.ExecuteReader(q1, CommandBehavior.CloseConnection))
+				using (var r = this.ExecuteReader(query, CommandBehavior.CloseConnection))
 				{
 					// With no stored row the queue keeps its current levels, and the call still
 					// succeeds.
@@ -378,28 +378,28 @@ namespace Renvolia.Watchdoc.Statistics
 			// rows.
 			q.Count = 1;
 			q.OrderBy = "cntDATE";
-			var result = this.ExecuteXMLQuery(q, "Counters", "First", true, "cnt");
+			var firstResult = this.ExecuteXMLQuery(q, "Counters", "First", true, "cnt");
 			q.OrderBy = "cntDATE DESC";
-			var result2 = this.ExecuteXMLQuery(q, "Counters", "Last", true, "cnt");
+			var lastResult = this.ExecuteXMLQuery(q, "Counters", "Last", true, "cnt");
 
 			// Replaces the Last date read from the database with the requested DateTo, including
 			// its UTC offset.
 			if (filter.HasDateTo)
 			{ // fix last date
 				// <Last cntDATE="2016-07-16T23:59:59+03:00"></Last>
-				int n = result2.IndexOf("<Last cntDATE=", StringComparison.Ordinal);
+				int n = lastResult.IndexOf("<Last cntDATE=", StringComparison.Ordinal);
 				if (n > 0)
 				{
 
 					n += "<Last cntDATE=\"".Length;
-					int end = result2.IndexOf("\"", n, StringComparison.Ordinal);
-					string lastDate = result2.Substring(n, end - n);
-					result2 = result2.Replace(lastDate, filter.DateTo.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+					int end = lastResult.IndexOf("\"", n, StringComparison.Ordinal);
+					string lastDate = lastResult.Substring(n, end - n);
+					lastResult = lastResult.Replace(lastDate, filter.DateTo.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 				}
 			}
 
 			// The two XML fragments are returned back to back, First then Last.
-			return result + result2;
+			return firstResult + lastResult;
 		}
 
 		#region Counters By Date...
