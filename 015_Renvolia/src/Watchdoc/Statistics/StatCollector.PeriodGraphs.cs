@@ -636,19 +636,19 @@ namespace Renvolia.Watchdoc.Statistics
 		internal List<SpoolMonitor.EcoEstimator.AppConsumption> GetAppConsumptions(string date_from, string date_to)
 		{
 			Contract.NotNullOrEmpty(date_from, nameof(date_from));
-			DateTime d1 = StringConverters.ParseDateTime(date_from);
+			DateTime dateFrom = StringConverters.ParseDateTime(date_from);
 			// An empty or null date_to means up to the current time.
-			DateTime d2 = string.IsNullOrEmpty(date_to) ? DateTime.Now : StringConverters.ParseDateTime(date_to);
-			return GetAppsConsumption(d1, d2);
+			DateTime dateTo = string.IsNullOrEmpty(date_to) ? DateTime.Now : StringConverters.ParseDateTime(date_to);
+			return GetAppsConsumption(dateFrom, dateTo);
 		}
 
 		internal SpoolMonitor.EcoEstimator.Consumptions GetConsumptionsLight(string date_from, string date_to)
 		{
 			Contract.NotNullOrEmpty(date_from, nameof(date_from));
 			// date_from is required, and an empty or null date_to means up to the current time.
-			DateTime d1 = StringConverters.ParseDateTime(date_from);
-			DateTime d2 = string.IsNullOrEmpty(date_to) ? DateTime.Now : StringConverters.ParseDateTime(date_to);
-			return GetConsumptionsLight(d1, d2);
+			DateTime dateFrom = StringConverters.ParseDateTime(date_from);
+			DateTime dateTo = string.IsNullOrEmpty(date_to) ? DateTime.Now : StringConverters.ParseDateTime(date_to);
+			return GetConsumptionsLight(dateFrom, dateTo);
 		}
 
 		#endregion
