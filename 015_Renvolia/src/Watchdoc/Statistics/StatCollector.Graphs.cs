@@ -366,8 +366,8 @@ namespace Renvolia.Watchdoc.Statistics
 			Contract.NotNull(filter, nameof(filter));
 
 			GraphData graphData = null;
-			GraphData data2 = null;
-			GraphData data3 = null;
+			GraphData printedData = null;
+			GraphData colorData = null;
 
 			string cacheKeyParam = null;
 			var cached = filter.IsCachingAllowed && IsGraphCacheEnabled;
@@ -375,11 +375,11 @@ namespace Renvolia.Watchdoc.Statistics
 			{ //cache management
 				cacheKeyParam = filter.GetCachingKey("graphDailyUsages-", (pages ? "-Pages" : "-Jobs") + (perMinute ? "-Minutes" : "-Hours"));
 				graphData = GetGraphDataFromCache(cacheKeyParam + "-All");
-				data2 = GetGraphDataFromCache(cacheKeyParam + "-Printed");
-				data3 = GetGraphDataFromCache(cacheKeyParam + "-Color");
+				printedData = GetGraphDataFromCache(cacheKeyParam + "-Printed");
+				colorData = GetGraphDataFromCache(cacheKeyParam + "-Color");
 				// Only a hit on all three series returns; otherwise all three are recomputed and
 				// stored again.
-				if (graphData != null && data2 != null && data3 != null)
+				if (graphData != null && printedData != null && colorData != null)
 				{
 					if (Sioux.IsProfile)
 					{
@@ -387,7 +387,7 @@ namespace Renvolia.Watchdoc.Statistics
 					}
 
 					// En cache
-					return (graphData, data2, data3);
+					return (graphData, printedData, colorData);
 				}
 				if (Sioux.IsProfile)
 				{
@@ -402,19 +402,19 @@ namespace Renvolia.Watchdoc.Statistics
 
 			// Minute of the day: 14:37 gives 877, which the division by 15 below turns into slot
 			// 58.
-			string base1 = (perMinute ? "docCACHEHOUR*60+" + SQLProxy.KeywordMinute("docDATEOPERATION") + ", " : "docCACHEHOUR, ");
+			string selectColumns = (perMinute ? "docCACHEHOUR*60+" + SQLProxy.KeywordMinute("docDATEOPERATION") + ", " : "docCACHEHOUR, ");
 			if (pages)
 			{
 				// docPRINTED acts as a 0 or 1 factor, so data2 and data3 count printed work only;
 				// data3 keeps the colour part.
-				base1 += "sum(docLPAGES) as data1, sum(docPRINTED*docLPAGES) as data2, sum(docPRINTED*docCPAGES) as data3";
+				selectColumns += "sum(docLPAGES) as data1, sum(docPRINTED*docLPAGES) as data2, sum(docPRINTED*docCPAGES) as data3";
 			}
 			else
 			{
-				base1 += "count(*) as data1, sum(docPRINTED) as data2, sum(docCOLOR*docPRINTED) as data3";
+				selectColumns += "count(*) as data1, sum(docPRINTED) as data2, sum(docCOLOR*docPRINTED) as data3";
 			}
 
-			var q = SQLProxy.CreateSelectQuery(base1, Tables.Documents);
+			var q = SQLProxy.CreateSelectQuery(selectColumns, Tables.Documents);
 			if (filter.DateFrom != DateTime.MinValue)
 			{
 				q.AddWhereGE("docDATEOPERATION", filter.DateFrom);
@@ -465,8 +465,8 @@ namespace Renvolia.Watchdoc.Statistics
 			q.GroupBy = perMinute ? "docCACHEHOUR, " + SQLProxy.KeywordMinute("docDATEOPERATION") : "docCACHEHOUR";
 
 			graphData = new GraphData(perMinute ? 96 : 24);
-			data2 = new GraphData(perMinute ? 96 : 24);
-			data3 = new GraphData(perMinute ? 96 : 24);
+			printedData = new GraphData(perMinute ? 96 : 24);
+			colorData = new GraphData(perMinute ? 96 : 24);
 
 			using (DataSet ds = ExecuteDataSetQuery(q))
 			{
@@ -507,35 +507,35 @@ namespace Renvolia.Watchdoc.Statistics
 					}
 					graphData.Values[index].Y = value;
 					value = SqlHelper.ObjectToLong(dataRow[2], 0);
-					data2.Values[index].Y += value;
-					value = (long)data2.Values[index].Y;
+					printedData.Values[index].Y += value;
+					value = (long)printedData.Values[index].Y;
 					if (value > yMax)
 					{
 						yMax = value;
 					}
-					data2.Values[index].Y = value;
+					printedData.Values[index].Y = value;
 					value = SqlHelper.ObjectToLong(dataRow[3], 0);
-					data3.Values[index].Y += value;
-					value = (long)data3.Values[index].Y;
+					colorData.Values[index].Y += value;
+					value = (long)colorData.Values[index].Y;
 					if (value > yMax)
 					{
 						yMax = value;
 					}
-					data3.Values[index].Y = value;
+					colorData.Values[index].Y = value;
 				}
 
 				graphData.YMax = yMax;
-				data2.YMax = yMax;
-				data3.YMax = yMax;
+				printedData.YMax = yMax;
+				colorData.YMax = yMax;
 			}
 			if (cached)
 			{
 				s_graphCache.Set(cacheKeyParam + "-All", graphData, filter.CachingLifeTime);
-				s_graphCache.Set(cacheKeyParam + "-Printed", data2, filter.CachingLifeTime);
-				s_graphCache.Set(cacheKeyParam + "-Color", data3, filter.CachingLifeTime);
+				s_graphCache.Set(cacheKeyParam + "-Printed", printedData, filter.CachingLifeTime);
+				s_graphCache.Set(cacheKeyParam + "-Color", colorData, filter.CachingLifeTime);
 			}
 
-			return (graphData, data2, data3);
+			return (graphData, printedData, colorData);
 		}
 
 		private void AddFinishingFilters(SqlSelectQuery query, string filterFinishing)
