@@ -280,18 +280,18 @@ namespace Renvolia.Watchdoc.Statistics
 				SQLProxy.ApplicationName = GetApplicationName();
 			}
 
-			var config2 = this.ConfigStats.GetConfigNode("export");
+			var exportConfig = this.ConfigStats.GetConfigNode("export");
 			// Setting @version to 2 makes this upgrade run once. remote-format is forced to AUTO
 			// only when that node already exists.
-			if (config2.GetInt("@version", 1) < 2)
+			if (exportConfig.GetInt("@version", 1) < 2)
 			{
 				bool retroCompat = false;
-				if (config2.NodeExists("replication/remote-format"))
+				if (exportConfig.NodeExists("replication/remote-format"))
 				{ // Configuration pour le format AUTO
-					config2.SetString("replication/remote-format", "AUTO");
+					exportConfig.SetString("replication/remote-format", "AUTO");
 					retroCompat = true;
 				}
-				config2.SetInt("@version", 2);
+				exportConfig.SetInt("@version", 2);
 				Config.SaveLater();
 				Sioux.Info("Stats SQL configuration updated: Upgraded export version to 2 (" + (retroCompat ? "Changed remote-format to AUTO" : "No changes") + ")");
 			}
