@@ -476,7 +476,7 @@ namespace Renvolia.Watchdoc.Statistics
 		{
 			this.LogSqlQueryToDisk(query);
 			var sb = new StringBuilder(128 * 1024);
-			var start2 = HiPerfTimer.Ticks;
+			var startTicks = HiPerfTimer.Ticks;
 			try
 			{
 				using (var ds = this.GetQueryProxy(query).ExecuteDataSet(query))
@@ -583,7 +583,7 @@ namespace Renvolia.Watchdoc.Statistics
 				}
 
 				// The timing comment is added after the root element has been closed.
-				sb.Append("<!-- Time: " + HiPerfTimer.FormatDurationMs(HiPerfTimer.Ticks - start2, 1) + " -->");
+				sb.Append("<!-- Time: " + HiPerfTimer.FormatDurationMs(HiPerfTimer.Ticks - startTicks, 1) + " -->");
 				var xml = sb.ToString();
 				// The entity removal is only run when a hex entity is actually present.
 				if (xml.IndexOf("&#x", StringComparison.Ordinal) >= 0)
@@ -595,7 +595,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 			finally
 			{
-				var duration = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - start2);
+				var duration = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - startTicks);
 				if (Sioux.IsDebug)
 				{
 					if (duration.TotalSeconds >= 5 || this.IsBenchStats)
@@ -644,7 +644,7 @@ namespace Renvolia.Watchdoc.Statistics
 		private async Task<JsonObject> ExecuteJsonQueryAsync(SqlSelectQuery query, int start, int count, string tablePrefix, bool includeNulls, CancellationToken ct)
 		{
 			this.LogSqlQueryToDisk(query);
-			var start2 = HiPerfTimer.Ticks;
+			var startTicks = HiPerfTimer.Ticks;
 			var res = JsonObject.Empty;
 			try
 			{
@@ -669,14 +669,14 @@ namespace Renvolia.Watchdoc.Statistics
 
 				// Time is measured before the finally block, so it does not include the debug
 				// logging.
-				res["Time"] = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - start2);
+				res["Time"] = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - startTicks);
 				return res;
 			}
 
 			finally
 			{
 				// debug perfos stuff !
-				var duration = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - start2);
+				var duration = HiPerfTimer.GetDuration(HiPerfTimer.Ticks - startTicks);
 				if (Sioux.IsDebug)
 				{
 					if (duration.TotalSeconds >= 5 || this.IsBenchStats)
