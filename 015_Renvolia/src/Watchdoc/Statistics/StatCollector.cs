@@ -521,11 +521,11 @@ namespace Renvolia.Watchdoc.Statistics
 
 						if (Sioux.IsProfile) Sioux.Profile("Must remap DataSet because some columns are DbType.Object for query: " + query);
 
-						using (var ds2 = new DataSet(ds.DataSetName))
+						using (var newDataSet = new DataSet(ds.DataSetName))
 						{
-							ds2.Locale = ds.Locale;
+							newDataSet.Locale = ds.Locale;
 							var newTable = new DataTable(x.TableName, x.Namespace);
-							ds2.Tables.Add(newTable);
+							newDataSet.Tables.Add(newTable);
 							foreach (DataColumn column in x.Columns)
 							{
 								DataColumn newColumn;
@@ -548,7 +548,7 @@ namespace Renvolia.Watchdoc.Statistics
 							{
 								newTable.ImportRow(row);
 							}
-							ds2.WriteXml(new StringWriter(sb), XmlWriteMode.IgnoreSchema);
+							newDataSet.WriteXml(new StringWriter(sb), XmlWriteMode.IgnoreSchema);
 						}
 					}
 					else
