@@ -93,9 +93,9 @@ namespace Renvolia.Watchdoc.Statistics
 						var node = this.ConfigStats.GetConfigNode("export/replication/remotesql");
 						var sqlRemote = new Data.SqlProxy(node, this.Context.SecureConfig);
 						sqlRemote.ApplicationName = Oem.Watchdoc.Name + " Data Replication [Remote] (" + Context.ServerName + " v" + Context.ServerVersion + ")";
-						var format2 = this.ConfigStats.GetString("export/replication/remote-format", "AUTO");
+						var remoteFormat = this.ConfigStats.GetString("export/replication/remote-format", "AUTO");
 						StatDbVersion remoteDatabaseVersion;
-						switch (format2)
+						switch (remoteFormat)
 						{
 							case "41": remoteDatabaseVersion = StatDbVersion.Version41; break;
 							case "42": remoteDatabaseVersion = StatDbVersion.Version42; break;
@@ -118,7 +118,7 @@ namespace Renvolia.Watchdoc.Statistics
 								}
 								break;
 							default:
-								throw new InvalidOperationException("Remote " + Oem.Watchdoc.Name + " database format '" + format2 + "' is not supported for data replication.");
+								throw new InvalidOperationException("Remote " + Oem.Watchdoc.Name + " database format '" + remoteFormat + "' is not supported for data replication.");
 						}
 						switch (remoteDatabaseVersion)
 						{
@@ -229,7 +229,7 @@ namespace Renvolia.Watchdoc.Statistics
 							AuthenticationHandler = (q, c) => Context.MakeRemoteQuery(q)
 						};
 
-						DspQuery q2;
+						DspQuery versionCheckQuery;
 						// The 2.0 protocol is used only when the probe returns OK with a JSON body
 						// whose protocolVersion is 2. A non-OK status, an empty body or an exception keeps
 						// the 1.0 client.
@@ -238,10 +238,10 @@ namespace Renvolia.Watchdoc.Statistics
 						// try to check server version with 2.0
 						try
 						{
-							q2 = client.Get(versionCheckUrl);
-							if (q2.Response.StatusCode == System.Net.HttpStatusCode.OK)
+							versionCheckQuery = client.Get(versionCheckUrl);
+							if (versionCheckQuery.Response.StatusCode == System.Net.HttpStatusCode.OK)
 							{ // The request was successful, server is version 2.0
-								var v20 = q2.Response.GetBodyAsJson().AsObject();
+								var v20 = versionCheckQuery.Response.GetBodyAsJson().AsObject();
 								useSingleBulk = (v20 != null) && (v20.Get<int>("protocolVersion") == 2);
 							}
 						}
@@ -670,8 +670,8 @@ namespace Renvolia.Watchdoc.Statistics
 				{
 					var cts = Renvolia.Threading.Scheduling.CronTabSchedule.FromCronTabSyntax( crontab );
 					// The next run is computed from the current time.
-					var dateTime0 = cts.GetNextValidDate( DateTime.Now );
-					AggregateDatabase = Context.Scheduler.AddAlarm( dateTime0, DoDatabaseAggregation, null, null, null, dateTime0 );
+					var nextRunDate = cts.GetNextValidDate( DateTime.Now );
+					AggregateDatabase = Context.Scheduler.AddAlarm( nextRunDate, DoDatabaseAggregation, null, null, null, nextRunDate );
 
 				}
 				catch ( Exception ex )
