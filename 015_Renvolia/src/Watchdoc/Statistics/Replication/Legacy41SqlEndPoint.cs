@@ -217,7 +217,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				{
 					Sioux.Debug("GetMembersInfo: " + query.RawSql);
 				}
-				var dict2 = new Dictionary<long, List<string>>(items.Count);
+				var roleFiltersByDocId = new Dictionary<long, List<string>>(items.Count);
 				int linescount = 0;
 				using (var reader = Repository.ExecuteReader(query, CommandBehavior.Default))
 				{
@@ -241,10 +241,10 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 								}
 							}
 
-							if (!dict2.TryGetValue(docId, out var names))
+							if (!roleFiltersByDocId.TryGetValue(docId, out var names))
 							{
 								names = new List<string>();
-								dict2.Add(docId, names);
+								roleFiltersByDocId.Add(docId, names);
 							}
 							names.Add(role.Filter);
 						}
@@ -252,12 +252,12 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 				}
 				if (Sioux.IsDebug && context.Settings.LogAllRequests)
 				{
-					Sioux.Debug($"GetMembersInfo: returned {linescount} lines(s) referencing {dict2.Count} job(s)");
+					Sioux.Debug($"GetMembersInfo: returned {linescount} lines(s) referencing {roleFiltersByDocId.Count} job(s)");
 				}
-				foreach (long docId in dict2.Keys)
+				foreach (long docId in roleFiltersByDocId.Keys)
 				{
 					DocumentEntityReplicationItem<long> item = dict[docId];
-					List<string> names = dict2[docId];
+					List<string> names = roleFiltersByDocId[docId];
 
 					// Only jobs with at least one resolved role are visited, so jobs without
 					// member rows keep whatever Roles they already had.
