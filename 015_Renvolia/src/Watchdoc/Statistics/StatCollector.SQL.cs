@@ -376,11 +376,11 @@ namespace Renvolia.Watchdoc.Statistics
 			this.ExecuteNonQuery(sql);
 
 			// delete from Members
-			var sql2 = this.SQLProxy.Type.IsSQLite
+			var membersSql = this.SQLProxy.Type.IsSQLite
 				? this.SQLProxy.CreateRawQuery("DELETE FROM members WHERE rowid in (SELECT members.rowid FROM members LEFT OUTER JOIN documents ON members.mbrDOC=documents.docID WHERE documents.docID IS NULL)")
 				: this.SQLProxy.CreateRawQuery("DELETE members FROM members LEFT OUTER JOIN documents ON members.mbrDOC=documents.docID WHERE documents.docID IS NULL");
-			if (Sioux.IsDebug && IsDebugStats) Sioux.Debug(String.Format("StatCollector.DocumentClearQueue({0}) [MEMBERS] : {1}", queue, sql2));
-			this.ExecuteNonQuery(sql2);
+			if (Sioux.IsDebug && IsDebugStats) Sioux.Debug(String.Format("StatCollector.DocumentClearQueue({0}) [MEMBERS] : {1}", queue, membersSql));
+			this.ExecuteNonQuery(membersSql);
 		}
 		/// <summary>
 		/// Empty filters and MinValue/MaxValue dates add no condition, so calling it with none of
