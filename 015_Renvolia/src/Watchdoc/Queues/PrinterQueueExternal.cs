@@ -782,23 +782,23 @@ namespace Renvolia.Watchdoc.Queues
 
 			try
 			{
-				long id2 = -1;
+				long docId = -1;
 				// With a UID the existing row is updated first; a negative result falls through to
 				// a plain insert. Roles are stored only for inserted rows with a token.
 				if (!String.IsNullOrEmpty(entry.UID))
 				{ //analyzes deletion and updats entry
-					id2 = Context.Statistics.DocumentUpdateExternal(entry);
+					docId = Context.Statistics.DocumentUpdateExternal(entry);
 				}
 
-				if (id2 < 0)
+				if (docId < 0)
 				{//new entry or disk full encountered
-					id2 = Context.Statistics.DocumentAddExternal(entry);
+					docId = Context.Statistics.DocumentAddExternal(entry);
 
 					try
 					{
-						if (token != null && id2 > 0L)
+						if (token != null && docId > 0L)
 						{
-							Context.Statistics.DocumentAddRoles(id2, token);
+							Context.Statistics.DocumentAddRoles(docId, token);
 						}
 					}
 					catch (Exception e)
@@ -822,7 +822,7 @@ namespace Renvolia.Watchdoc.Queues
 					}
 				}
 
-				return id2;
+				return docId;
 			}
 			catch (Exception e)
 			{
