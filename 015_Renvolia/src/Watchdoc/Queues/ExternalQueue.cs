@@ -271,11 +271,11 @@ namespace Renvolia.Watchdoc.Queues
 
 				// only synchronize the config if we are forcing the update
 
-				var serverId2 = node.GetAttribute("item-owner");
+				var ownerServerId = node.GetAttribute("item-owner");
 				// An explicit request, or an item-owner naming a server other than this one
 				// (case-insensitive), forces the config sync; without either, UpdateInfo gets
 				// forceSync false.
-				bool forceSync = synchronize || (!String.IsNullOrEmpty(serverId2) && context.Server != null && !String.Equals(serverId2, context.Server.Id, StringComparison.OrdinalIgnoreCase));
+				bool forceSync = synchronize || (!String.IsNullOrEmpty(ownerServerId) && context.Server != null && !String.Equals(ownerServerId, context.Server.Id, StringComparison.OrdinalIgnoreCase));
 				existingQueue.UpdateInfo(node, forceSync);
 
 				created = false;
