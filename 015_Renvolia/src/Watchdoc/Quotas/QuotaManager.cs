@@ -231,7 +231,7 @@ namespace Renvolia.Watchdoc.Quotas
 							}
 						}
 
-						IPmvAccount account2 = null;
+						IPmvAccount groupAccount = null;
 						if (filter != null)
 						{
 							// The key is the upper-cased role domain and filter id, so concurrent
@@ -242,28 +242,28 @@ namespace Renvolia.Watchdoc.Quotas
 							{
 								// An existing group account for this role and code is reused,
 								// never recreated.
-								account2 = Context.Bank.Manager.GetUserPmv(FilterManager.RoleDomain, filter.Id, code.Id);
-								if (account2 == null)
+								groupAccount = Context.Bank.Manager.GetUserPmv(FilterManager.RoleDomain, filter.Id, code.Id);
+								if (groupAccount == null)
 								{
 									var roleToken = filter.GetToken();
 									// on cherche le rule a utiliser
-									var rule2 = FindUserAccountGroupPmvRule(code, roleToken);
-									if (rule2 != null)
+									var groupRule = FindUserAccountGroupPmvRule(code, roleToken);
+									if (groupRule != null)
 									{
-										string id2 = Context.Bank.Manager.CreatePmv(roleToken, code.Id, rule2, code.Name, roleToken.IsGroup);
-										// An empty id is only logged and leaves account2 null, so
+										string groupAccountId = Context.Bank.Manager.CreatePmv(roleToken, code.Id, groupRule, code.Name, roleToken.IsGroup);
+										// An empty id is only logged and leaves groupAccount null, so
 										// the user account gets no master.
-										if (string.IsNullOrEmpty(id2))
+										if (string.IsNullOrEmpty(groupAccountId))
 										{ // erreur, je ne crée pas
-											Sioux.Warning("Did not create quota '" + code.Name + "' of group '" + roleToken.Account + "' (role '" + filter.Name + "') using rule '" + rule2.Name + "' (" + rule2.Id + ")");
+											Sioux.Warning("Did not create quota '" + code.Name + "' of group '" + roleToken.Account + "' (role '" + filter.Name + "') using rule '" + groupRule.Name + "' (" + groupRule.Id + ")");
 										}
 										else
 										{
 											if (Sioux.IsInfo)
 											{
-												Sioux.Info("Created quota #" + id2 + " '" + code.Name + "' of group '" + roleToken.Account + "' (role '" + roleToken.Account + "') using rule '" + rule2.Name + "' (" + rule2.Id + ")");
+												Sioux.Info("Created quota #" + groupAccountId + " '" + code.Name + "' of group '" + roleToken.Account + "' (role '" + roleToken.Account + "') using rule '" + groupRule.Name + "' (" + groupRule.Id + ")");
 											}
-											account2 = Context.Bank.Manager.GetPmv(id2);
+											groupAccount = Context.Bank.Manager.GetPmv(groupAccountId);
 										}
 									}
 									else
@@ -276,9 +276,9 @@ namespace Renvolia.Watchdoc.Quotas
 
 						// The master is set whether the group account was just created or already
 						// existed.
-						if (account2 != null)
+						if (groupAccount != null)
 						{ // MAÎTRE
-							account.SetMaster(account2);
+							account.SetMaster(groupAccount);
 						}
 					}
 					else
