@@ -377,9 +377,9 @@ namespace Renvolia.Watchdoc.Authentication
 				// remove any backup of the file
 				try
 				{
-					string path2 = path + ".bak";
-					if (File.Exists(path2)) File.Delete(path2);
-					File.Move(path, path2);
+					string backupPath = path + ".bak";
+					if (File.Exists(backupPath)) File.Delete(backupPath);
+					File.Move(path, backupPath);
 				}
 				catch (FileNotFoundException)
 				{
