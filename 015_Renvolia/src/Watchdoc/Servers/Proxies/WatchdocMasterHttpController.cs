@@ -120,11 +120,11 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 			if (!isProbe)
 			{
 				var from = json.Get<string>("From", isMandatory: true);
-				var now2 = json.Get<DateTime>("Date", isMandatory: true);
+				var time = json.Get<DateTime>("Date", isMandatory: true);
 				version = json.Get<string>("Version");
 				var uptime = json.Get<TimeSpan?>("Uptime");
 
-				(id, version, guid, now) = this.Master.OnPing(from, now2, version, uptime);
+				(id, version, guid, now) = this.Master.OnPing(from, time, version, uptime);
 			}
 			else
 			{
@@ -426,8 +426,8 @@ namespace Renvolia.Watchdoc.Servers.Proxies
 
 			if (crc != 0)
 			{
-				long crc2 = Fnv1Hash32.FromBytes(challenge);
-				if (crc2 != crc) throw new ArgumentException("Invalid CRC");
+				long challengeCrc = Fnv1Hash32.FromBytes(challenge);
+				if (challengeCrc != crc) throw new ArgumentException("Invalid CRC");
 			}
 
 			var seed = this.Master.OnDownloadNewSlaveCredentials(id, guid, challenge, algorithm);
