@@ -937,10 +937,10 @@ namespace Renvolia.Watchdoc.Jobs
 				if (logpages > 20) logpages = 20;
 				for (int n = 1; n < logpages; n++)
 				{ // Preview de chaque page (en commencant par la seconde)
-					var prms2 = PreviewParams.Copy(prms, n);
-					if (!Context.PreviewCache.Exists(m_id, Key, prms2))
+					var pageParams = PreviewParams.Copy(prms, n);
+					if (!Context.PreviewCache.Exists(m_id, Key, pageParams))
 					{ // pas de preview => demande de cachage de ce preview
-						Context.Scheduler.DoAsync(this, Scheduling.Operation.DoCachePreview, prms2, Scheduling.Priority.Lowest);
+						Context.Scheduler.DoAsync(this, Scheduling.Operation.DoCachePreview, pageParams, Scheduling.Priority.Lowest);
 					}
 				}
 			}
