@@ -419,10 +419,10 @@ namespace Renvolia.Watchdoc.Logging
 				CompactLevels(new Timeslot(m_lastCrunch, PrecisionLevel.Crunch), ct);
 				CompactLevels(new Timeslot(m_lastArchive, PrecisionLevel.Archive), ct);
 
-				var dt2 = DateTime.Now;
-				var timeslot2 = new Timeslot(dt2, PrecisionLevel.Grab);
-				DateTime time = timeslot2.NextDate;
-				var timeSpan = time.Subtract(dt2);
+				var currentDate = DateTime.Now;
+				var grabSlot = new Timeslot(currentDate, PrecisionLevel.Grab);
+				DateTime time = grabSlot.NextDate;
+				var timeSpan = time.Subtract(currentDate);
 
 				if (ct.IsCancellationRequested)
 					return;
