@@ -654,10 +654,10 @@ namespace Renvolia.Watchdoc.Profiles
 				m_profiles.Remove(id);
 
 				// remove node from config...
-				var xn1 = profile.ConfigNode.Node;
-				if (xn1?.ParentNode != null)
+				var profileNode = profile.ConfigNode.Node;
+				if (profileNode?.ParentNode != null)
 				{
-					xn1.ParentNode.RemoveChild(xn1);
+					profileNode.ParentNode.RemoveChild(profileNode);
 					// Force save
 					Config.SaveLater();
 				}
