@@ -922,10 +922,10 @@ namespace Renvolia.Watchdoc.GeoSites
 			// Example: paths [root, world, Country, City, A] and [root, world, Country, City, B]
 			// diverge at index 4, giving 10 + 10 = 20 for two Sites. A Building under A costs only
 			// its own 1, because the shorter path is a prefix of the longer.
-			var l1 = Math.Min(from.Length, to.Length);
-			var l2 = Math.Max(from.Length, to.Length);
-			int p = l1;
-			for (int i = 0; i < l1; i++)
+			var shorterLength = Math.Min(from.Length, to.Length);
+			var longerLength = Math.Max(from.Length, to.Length);
+			int p = shorterLength;
+			for (int i = 0; i < shorterLength; i++)
 			{
 				if (from[i].Id != to[i].Id)
 				{ // path to root diverge at this location
@@ -935,7 +935,7 @@ namespace Renvolia.Watchdoc.GeoSites
 			}
 			// Same length with no divergence means both paths name the same site, so the cost is
 			// zero.
-			if (p == l1 && l1 == l2)
+			if (p == shorterLength && shorterLength == longerLength)
 			{ // per-construction of the TREE, no other possibility!
 				return 0;
 			}
@@ -1143,10 +1143,10 @@ namespace Renvolia.Watchdoc.GeoSites
 				return true;
 			}
 
-			var l1 = Math.Min(from.Length, to.Length);
-			var l2 = Math.Max(from.Length, to.Length);
-			int p = l1;
-			for (int i = 0; i < l1; i++)
+			var shorterLength = Math.Min(from.Length, to.Length);
+			var longerLength = Math.Max(from.Length, to.Length);
+			int p = shorterLength;
+			for (int i = 0; i < shorterLength; i++)
 			{
 				if (from[i].Id != to[i].Id)
 				{ // path to root diverge at this location
@@ -1154,7 +1154,7 @@ namespace Renvolia.Watchdoc.GeoSites
 					break;
 				}
 			}
-			if (p == l1 && l1 == l2)
+			if (p == shorterLength && shorterLength == longerLength)
 			{ // per-construction of the TREE, no other possibility!
 				return true;
 			}
