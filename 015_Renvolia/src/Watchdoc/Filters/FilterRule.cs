@@ -416,10 +416,10 @@ namespace Renvolia.Watchdoc.Filters
 						{
 							// DateTime.Parse follows the current culture and throws on an
 							// unreadable date. That failure is logged and rethrown like any other.
-							var d1 = DateTime.Parse(Param);
+							var date = DateTime.Parse(Param);
 							// Only the calendar day is compared; any time part of Param is
 							// ignored.
-							return (d1.Year == DateTime.Today.Year && d1.Month == DateTime.Today.Month && d1.Day == DateTime.Today.Day);
+							return (date.Year == DateTime.Today.Year && date.Month == DateTime.Today.Month && date.Day == DateTime.Today.Day);
 						}
 
 					case RuleAction.dateBefore:
