@@ -332,11 +332,11 @@ namespace Renvolia.Watchdoc.Statistics
 		public Timeslot GetLastTimeslot(PrecisionLevel scale)
 		{
 			// The later timeslot of the two counter tables is the last one crunched overall.
-			Timeslot last1 = GetRealCrunchTimeSlot(StatCollector.Tables.ServerCounters, scale);
-			Timeslot last2 = GetRealCrunchTimeSlot(StatCollector.Tables.QueuesCounters, scale);
+			Timeslot lastServerSlot = GetRealCrunchTimeSlot(StatCollector.Tables.ServerCounters, scale);
+			Timeslot lastQueueSlot = GetRealCrunchTimeSlot(StatCollector.Tables.QueuesCounters, scale);
 
 			// find out which timeslot is the last one
-			return last1 > last2 ? last1 : last2;
+			return lastServerSlot > lastQueueSlot ? lastServerSlot : lastQueueSlot;
 		}
 
 		private Timeslot GetRealCrunchTimeSlot(string tableName, PrecisionLevel scale)
