@@ -670,9 +670,9 @@ namespace Renvolia.Watchdoc.Ticketing
 			// for now, we assume that 'pages' has already factored the number of requested copies
 			// => (pages * copies) / ppm * 60 * 1000 == copies * (pages / ppm * 60 * 1000)
 
-			var mono = (cpages < pages && ppm > 0 ? (600000000L * (pages - cpages) / ppm) : 0);
+			var mono = (cpages < pages && ppm > 0 ? (TimeSpan.TicksPerMinute * (pages - cpages) / ppm) : 0);
 			// The operands are int?, so mono and col are long?. The result coalesces them to zero.
-			var col = cpages > 0 && cppm > 0 ? (600000000L * cpages / cppm) : 0;
+			var col = cpages > 0 && cppm > 0 ? (TimeSpan.TicksPerMinute * cpages / cppm) : 0;
 
 			return new TimeSpan((mono ?? 0) + (col ?? 0));
 		}
