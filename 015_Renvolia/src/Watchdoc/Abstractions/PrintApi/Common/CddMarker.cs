@@ -73,7 +73,7 @@ public sealed class CddMarker
 	public static CddMarker Ink(string vendorId, CddMarkerColor color)
 		=> new()
 		{
-			Type = "INK",
+			Type = Types.Ink,
 			VendorId = vendorId,
 			Color = color,
 		};
@@ -85,7 +85,7 @@ public sealed class CddMarker
 	public static CddMarker Toner(string vendorId, CddMarkerColor color)
 		=> new()
 		{
-			Type = "TONER",
+			Type = Types.Toner,
 			VendorId = vendorId,
 			Color = color,
 		};
@@ -96,7 +96,7 @@ public sealed class CddMarker
 	public static CddMarker Staples(string vendorId)
 		=> new()
 		{
-			Type = "STAPLES",
+			Type = Types.Staples,
 			VendorId = vendorId,
 		};
 
@@ -108,7 +108,7 @@ public sealed class CddMarker
 	public static CddMarker Custom(string vendorId, CddMarkerColor color, string displayName)
 		=> new CddMarker
 		{
-			Type = "CUSTOM",
+			Type = Types.Custom,
 			VendorId = vendorId,
 			Color = color,
 		}.WithDisplayName(displayName);
@@ -121,7 +121,7 @@ public sealed class CddMarker
 	public static CddMarker Custom(string vendorId, CddMarkerColor color, params CddLocalizedString[] displayNames)
 		=> new CddMarker
 		{
-			Type = "CUSTOM",
+			Type = Types.Custom,
 			VendorId = vendorId,
 			Color = color,
 		}.WithDisplayNameLocalized(displayNames);
