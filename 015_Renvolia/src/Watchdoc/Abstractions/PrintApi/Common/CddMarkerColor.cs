@@ -80,8 +80,7 @@ public sealed class CddMarkerColor
 		Contract.NotNullOrWhiteSpace(type);
 		// A new instance is built on every call, as in the Black, Cyan, Magenta and Yellow
 		// shortcuts below. Markers therefore share a color object only when the caller passes the
-		// same one twice. The shortcuts skip this guard and write the same strings as the matching
-		// Types constants, so changing a constant does not change them.
+		// same one twice. The shortcuts skip this guard and write the matching Types constants.
 		return new()
 		{
 			Type = type,
@@ -90,19 +89,19 @@ public sealed class CddMarkerColor
 
 	/// <summary>Creates a new color of type <see cref="Types.Black"/>.</summary>
 	/// <returns>New instance of a black color.</returns>
-	public static CddMarkerColor Black() => new() { Type = "BLACK" };
+	public static CddMarkerColor Black() => new() { Type = Types.Black };
 
 	/// <summary>Creates a new color of type <see cref="Types.Cyan"/>.</summary>
 	/// <returns>New instance of a cyan color.</returns>
-	public static CddMarkerColor Cyan() => new() { Type = "CYAN" };
+	public static CddMarkerColor Cyan() => new() { Type = Types.Cyan };
 
 	/// <summary>Creates a new color of type <see cref="Types.Magenta"/>.</summary>
 	/// <returns>New instance of a magenta color.</returns>
-	public static CddMarkerColor Magenta() => new() { Type = "MAGENTA" };
+	public static CddMarkerColor Magenta() => new() { Type = Types.Magenta };
 
 	/// <summary>Creates a new color of type <see cref="Types.Yellow"/>.</summary>
 	/// <returns>New instance of a yellow color.</returns>
-	public static CddMarkerColor Yellow() => new() { Type = "YELLOW" };
+	public static CddMarkerColor Yellow() => new() { Type = Types.Yellow };
 
 	/// <summary><code>type</code>. Type of marker color. <see cref="Types"/> for predefined values.</summary>
 	[JsonProperty("type")]
