@@ -60,24 +60,24 @@ namespace Renvolia.Watchdoc.Abstractions.PrintApi.Common
 		/// <summary>
 		/// Width comes before height, both in microns: 210 mm × 297 mm is 210000 × 297000.
 		/// </summary>
-		public static CddMediaSizeOption A6 => Create("ISO_A6", 105000, 148000);
-		public static CddMediaSizeOption A5 => Create("ISO_A5", 148000, 210000);
-		public static CddMediaSizeOption A4 => Create("ISO_A4", 210000, 297000);
-		public static CddMediaSizeOption A3 => Create("ISO_A3", 297000, 420000);
-		public static CddMediaSizeOption A2 => Create("ISO_A2", 420000, 594000);
+		public static CddMediaSizeOption A6 => Create(CddMediaSize.Names.IsoA6, 105000, 148000);
+		public static CddMediaSizeOption A5 => Create(CddMediaSize.Names.IsoA5, 148000, 210000);
+		public static CddMediaSizeOption A4 => Create(CddMediaSize.Names.IsoA4, 210000, 297000);
+		public static CddMediaSizeOption A3 => Create(CddMediaSize.Names.IsoA3, 297000, 420000);
+		public static CddMediaSizeOption A2 => Create(CddMediaSize.Names.IsoA2, 420000, 594000);
 		/// <summary>
 		/// A1 and A0 carry only a name, so their width and height stay null.
 		/// </summary>
-		public static CddMediaSizeOption A1 => Create("ISO_A1");
-		public static CddMediaSizeOption A0 => Create("ISO_A0");
+		public static CddMediaSizeOption A1 => Create(CddMediaSize.Names.IsoA1);
+		public static CddMediaSizeOption A0 => Create(CddMediaSize.Names.IsoA0);
 
 		// US sizes
-		public static CddMediaSizeOption Letter => Create("NA_LETTER", 215900, 279400);
+		public static CddMediaSizeOption Letter => Create(CddMediaSize.Names.NaLetter, 215900, 279400);
 		/// <summary>
 		/// Inch sizes use 25400 microns per inch: 8.5 × 14 in gives 215900 × 355600.
 		/// </summary>
-		public static CddMediaSizeOption Legal => Create("NA_LEGAL", 215900, 355600);
-		public static CddMediaSizeOption Ledger => Create("NA_LEDGER", 279400, 431800);
+		public static CddMediaSizeOption Legal => Create(CddMediaSize.Names.NaLegal, 215900, 355600);
+		public static CddMediaSizeOption Ledger => Create(CddMediaSize.Names.NaLedger, 279400, 431800);
 
 	}
 
