@@ -157,10 +157,10 @@ namespace Renvolia.Watchdoc.IdenticodeGenerator
 		public static readonly Dictionary<string, (int size, float fontSize, double xPercent, double yPercent)>
 			SizeDefinitions = new Dictionary<string, (int size, float fontSize, double xPercent, double yPercent)>()
 			{
-				{"sharpGalleryLarge", (122, 55, 48, 60)},
-				{"sharpGallerySmall", (94, 40, 48, 60)},
-				{"sharpPullprintSmall", (28, 16, 48, 65)},
-				{"sharpPullprintExtraSmall", (20, 9, 48, 60)},
+				{Tokens.SharpUsageGalleryLarge, (122, 55, 48, 60)},
+				{Tokens.SharpUsageGallerySmall, (94, 40, 48, 60)},
+				{Tokens.SharpUsagePullPrintSmall, (28, 16, 48, 65)},
+				{Tokens.SharpUsagePullPrintExtraSmall, (20, 9, 48, 60)},
 				{Tokens.SizeLarge, (500, 150, 48, 60)},
 				{Tokens.UsagePullPrintSmall, (28, 0, 0, 0)},
 				{Tokens.UsagePullPrintExtraSmall, (20, 0, 0, 0)},
