@@ -662,9 +662,8 @@ namespace Renvolia.Watchdoc.Queues
 
 			// The job configuration is stored as JSON metadata under "JobConfiguration", the same
 			// key ScanJobsCore reads back to rebuild jobs after a restart.
-			var createHandle = await this.ChunkedStore.CreateNewJobAsync(Id, userId, title, id, remoteJobSource, remoteJobId, spoolSize, JsonObject.Create("JobConfiguration", JsonObject.FromObject(jobConfig)), ct);
+			var handle = await this.ChunkedStore.CreateNewJobAsync(Id, userId, title, id, remoteJobSource, remoteJobId, spoolSize, JsonObject.Create("JobConfiguration", JsonObject.FromObject(jobConfig)), ct);
 
-			var handle = createHandle;
 			// The store's id replaces the requested one, so a null id gets whatever the store
 			// assigned.
 			id = handle.Id;
