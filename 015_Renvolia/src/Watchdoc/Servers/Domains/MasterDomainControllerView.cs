@@ -957,8 +957,7 @@ namespace Renvolia.Watchdoc.Servers.Domains
 				};
 			}
 
-			var pubKey = serverPrivateKey;
-			return CertificateHelper.CreateCertificate(subject, pubKey, domainCertificate, domainPrivateKey, isCA: false, validFrom, validUntil, extensions);
+			return CertificateHelper.CreateCertificate(subject, serverPrivateKey, domainCertificate, domainPrivateKey, isCA: false, validFrom, validUntil, extensions);
 		}
 
 		/// <summary>Initialize this domain as a new master domain</summary>
