@@ -867,7 +867,6 @@ namespace Renvolia.Watchdoc.NetPod
 			double blockedCost = PRICE_DISALLOWED;
 			double printMargin = 0.0;
 			double blockedBreakDownFavorCopyCost = 0.0;
-			IList<IPmvAccount> worstAccountList = null;
 
 			// On peut déclencher l'envoi d'un new login alors que l'on était loggué avant l'envoi de ce new login
 			// On ne sait pas faire plus propre protocolairement parlant
@@ -1183,8 +1182,6 @@ namespace Renvolia.Watchdoc.NetPod
 
 		private void OnUNBLOCK(string cmd, string param)
 		{
-			bool pmvWasDebited = false;
-
 			if (m_state != WesDeviceSessionState.Session)
 			{
 				SendERROR(NetPodErrorCode.InvalidState);
