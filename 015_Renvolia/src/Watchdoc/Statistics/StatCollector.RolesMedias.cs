@@ -312,7 +312,6 @@ namespace Renvolia.Watchdoc.Statistics
         {
             CheckIsReady();
 
-            string rewriter = null;
             string cacheKey = null;
             string html;
             bool enabledCache = this.IsXmlQueryCacheEnabled;
