@@ -935,7 +935,7 @@ namespace Renvolia.Watchdoc.GeoSites
 
 				// A new geosite is only appended to the XML. The in-memory cache is not updated
 				// here.
-				var node = this.ConfigGeoSites.AppendChild(elem);
+				this.ConfigGeoSites.AppendChild(elem);
 				Config.SaveLater();
 			}
 			else
