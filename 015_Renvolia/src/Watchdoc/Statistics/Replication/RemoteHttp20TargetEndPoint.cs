@@ -72,7 +72,7 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 			var path = ComputeUrl("sessionClear");
 			// Ends the server session by posting an empty JSON body along with the current session
 			// id.
-			var query = m_client.Post(path, "{}", settings);
+			m_client.Post(path, "{}", settings);
 		}
 
 	}
