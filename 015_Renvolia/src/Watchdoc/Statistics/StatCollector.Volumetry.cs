@@ -305,7 +305,6 @@ namespace Renvolia.Watchdoc.Statistics
 			string key = null;
 			// The object cache depends only on the filter and not on IsXmlQueryCacheEnabled, which
 			// gates only the XML cache.
-			bool useCache = filter.IsCachingAllowed;
 			if (filter.IsCachingAllowed)
 			{
 				key = filter.GetCachingKey("volumByQueues-", (decomposed ? "-Decomposed" : "-Combined") + "-AsObject");
