@@ -476,7 +476,7 @@ namespace Renvolia.Watchdoc.Authentication
 				case "PBKDF2":
 				case "PBKDF2-128-256":
 				{
-					var (valid, iterations) = CryptoHelper.VerifyHashedPassword(expectedHash, key, 128, 256, "SHA256");
+					var (valid, _) = CryptoHelper.VerifyHashedPassword(expectedHash, key, 128, 256, "SHA256");
 					return valid;
 				}
 
