@@ -108,13 +108,13 @@ namespace Renvolia.Watchdoc.Ticketing
 			if (thread != null && thread.ThreadState != ThreadState.Stopped)
 			{
 				var sw = Stopwatch.StartNew();
-				var t0 = DateTime.Now;
+				var startTime = DateTime.Now;
 				// Polls every 250 ms for at most 5 seconds before resorting to Abort.
 				while (thread.ThreadState != ThreadState.Stopped && sw.Elapsed.TotalSeconds < 5)
 				{
 					Thread.Sleep(250); // on attend au maximum 5 secondes pour que le thread se termine
 				}
-				var elapsed = DateTime.Now.Subtract(t0);
+				var elapsed = DateTime.Now.Subtract(startTime);
 
 				if (thread.ThreadState != ThreadState.Stopped)
 				{
