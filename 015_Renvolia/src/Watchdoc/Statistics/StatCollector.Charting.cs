@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 			// Only level 2 rows with SNMP set are summed. The F and L joins below also require
 			// level 2, so the two must stay in step.
-			subQuery.AddWhereEQ("cntLEVEL", 2);
+			subQuery.AddWhereEQ("cntLEVEL", (int)PrecisionLevel.Archive);
 			subQuery.AddWhereEQ("cntSNMP", true);
 
 			subQuery.GroupBy = "cntSERVER, cntQUEUE";
@@ -289,10 +289,10 @@ namespace Renvolia.Watchdoc.Statistics
 				.Append(this.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'avg_per_day'\r\n");
 
 			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery(sqlSelect.ToString(), sqlFrom)
-				.AddWhereEQ("F.cntLEVEL", 2)
+				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("F.cntQUEUE=D.cntQUEUE")
 				.AddWhere("F.cntTIMESLOT=D.first")
-				.AddWhereEQ("L.cntLEVEL", 2)
+				.AddWhereEQ("L.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("L.cntQUEUE=D.cntQUEUE")
 				.AddWhere("L.cntTIMESLOT=D.last")
 				.OrderedBy(CreateReportAvailabilityByDateSortKey(filter.Sort))
