@@ -377,9 +377,9 @@ namespace Renvolia.Watchdoc.Authentication
 				// remove any backup of the file
 				try
 				{
-					string path2 = path + ".bak";
-					if (File.Exists(path2)) File.Delete(path2);
-					File.Move(path, path2);
+					string backupPath = path + ".bak";
+					if (File.Exists(backupPath)) File.Delete(backupPath);
+					File.Move(path, backupPath);
 				}
 				catch (FileNotFoundException)
 				{
@@ -476,7 +476,7 @@ namespace Renvolia.Watchdoc.Authentication
 				case "PBKDF2":
 				case "PBKDF2-128-256":
 				{
-					var (valid, iterations) = CryptoHelper.VerifyHashedPassword(expectedHash, key, 128, 256, "SHA256");
+					var (valid, _) = CryptoHelper.VerifyHashedPassword(expectedHash, key, 128, 256, "SHA256");
 					return valid;
 				}
 

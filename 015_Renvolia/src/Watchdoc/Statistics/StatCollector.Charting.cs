@@ -26,7 +26,7 @@ namespace Renvolia.Watchdoc.Statistics
 	public partial class StatCollector
 	{
 
-		#region Instances
+		#region Report exports
 
 		/// <summary>
 		/// Builds the alert table in memory, one row per queue and consumable at or below the
@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.Statistics
 			}
 			// Only level 2 rows with SNMP set are summed. The F and L joins below also require
 			// level 2, so the two must stay in step.
-			subQuery.AddWhereEQ("cntLEVEL", 2);
+			subQuery.AddWhereEQ("cntLEVEL", (int)PrecisionLevel.Archive);
 			subQuery.AddWhereEQ("cntSNMP", true);
 
 			subQuery.GroupBy = "cntSERVER, cntQUEUE";
@@ -289,10 +289,10 @@ namespace Renvolia.Watchdoc.Statistics
 				.Append(this.SQLProxy.KeywordDiffDays("F.cntDATE", "L.cntDATE")).Append(" as 'avg_per_day'\r\n");
 
 			SqlSelectQuery query = this.SQLProxy.CreateSelectQuery(sqlSelect.ToString(), sqlFrom)
-				.AddWhereEQ("F.cntLEVEL", 2)
+				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("F.cntQUEUE=D.cntQUEUE")
 				.AddWhere("F.cntTIMESLOT=D.first")
-				.AddWhereEQ("L.cntLEVEL", 2)
+				.AddWhereEQ("L.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("L.cntQUEUE=D.cntQUEUE")
 				.AddWhere("L.cntTIMESLOT=D.last")
 				.OrderedBy(CreateReportAvailabilityByDateSortKey(filter.Sort))
@@ -332,11 +332,11 @@ namespace Renvolia.Watchdoc.Statistics
 		public Timeslot GetLastTimeslot(PrecisionLevel scale)
 		{
 			// The later timeslot of the two counter tables is the last one crunched overall.
-			Timeslot last1 = GetRealCrunchTimeSlot(StatCollector.Tables.ServerCounters, scale);
-			Timeslot last2 = GetRealCrunchTimeSlot(StatCollector.Tables.QueuesCounters, scale);
+			Timeslot lastServerSlot = GetRealCrunchTimeSlot(StatCollector.Tables.ServerCounters, scale);
+			Timeslot lastQueueSlot = GetRealCrunchTimeSlot(StatCollector.Tables.QueuesCounters, scale);
 
 			// find out which timeslot is the last one
-			return last1 > last2 ? last1 : last2;
+			return lastServerSlot > lastQueueSlot ? lastServerSlot : lastQueueSlot;
 		}
 
 		private Timeslot GetRealCrunchTimeSlot(string tableName, PrecisionLevel scale)

@@ -305,7 +305,6 @@ namespace Renvolia.Watchdoc.Statistics
 			string key = null;
 			// The object cache depends only on the filter and not on IsXmlQueryCacheEnabled, which
 			// gates only the XML cache.
-			bool useCache = filter.IsCachingAllowed;
 			if (filter.IsCachingAllowed)
 			{
 				key = filter.GetCachingKey("volumByQueues-", (decomposed ? "-Decomposed" : "-Combined") + "-AsObject");
@@ -334,7 +333,7 @@ namespace Renvolia.Watchdoc.Statistics
 						int startIndex = decomposed ? 2 : 1;
 						// Databases with a version above 51 return a wider row, so the outbound
 						// columns sit further right than in the older layout.
-						bool bigRequestPages = (int)DatabaseVersion > 51;
+						bool bigRequestPages = DatabaseVersion > StatDbVersion.Version51;
 						var item = new QueueVolumetry
 						{
 							Queue = decomposed ? "" : SqlHelper.GetFieldString(rdr, 0, ""),
