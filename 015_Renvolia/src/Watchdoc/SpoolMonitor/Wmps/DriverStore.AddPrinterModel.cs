@@ -37,11 +37,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				if (!string.IsNullOrEmpty(printerModel.ModelCopyQueueId))
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Creating model from queue: '" + printerModel.ModelCopyQueueId + "'. (mode : Copy existing queue) Generating config file...", nameof(AddPrinterModelOnAllServers), 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Creating model from queue: '" + printerModel.ModelCopyQueueId + "'. (mode : Copy existing queue) Generating config file...", nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 					var queue = Watchdoc.GetQueue(printerModel.ModelCopyQueueId, false);
 					if (queue == null)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unable to see queue '" + printerModel.ModelCopyQueueId + "'. Impossible to copy its configuration and create the printer Model.", nameof(AddPrinterModelOnAllServers), 2, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Unable to see queue '" + printerModel.ModelCopyQueueId + "'. Impossible to copy its configuration and create the printer Model.", nameof(AddPrinterModelOnAllServers), (int)MessageType.Failure, ct);
 						// Returning still runs the finally block, which records Failed again
 						// because operationSucces is false.
 						await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)Const.OperationStatus.Failure, ct);
@@ -54,7 +54,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						// Size is shown in KB with one decimal. Example: 2560 bytes is logged as
 						// "2.5".
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully generated config file (" + (datFile.Length / 1024f).ToString("0.0") + " kb) from queue '" + printerModel.ModelCopyQueueId + "'", nameof(AddPrinterModelOnAllServers), 4, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully generated config file (" + (datFile.Length / 1024f).ToString("0.0") + " kb) from queue '" + printerModel.ModelCopyQueueId + "'", nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 					}
 					else
 					{
@@ -75,7 +75,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// update entirely (toAdd stays false).
 							if (config.file.Checksum == checksumDat)
 							{
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Driver '{0}' already contains config file '{1}' with exact same data.", printerModel.DriverName, config.file), nameof(AddPrinterModelOnAllServers), 4, ct);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Driver '{0}' already contains config file '{1}' with exact same data.", printerModel.DriverName, config.file), nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 								toAdd = false;
 								printerModel.Configs.Add(new ConfigFileConfig()
 								{
@@ -89,7 +89,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							else
 							{
 								// If file is different, override the existing
-								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Driver '{0}' already contains config file '{1}' but the data is not the same. Overriding config '{2}' with new data...", printerModel.DriverName, config.file, config.file), nameof(AddPrinterModelOnAllServers), 4, ct);
+								await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Driver '{0}' already contains config file '{1}' but the data is not the same. Overriding config '{2}' with new data...", printerModel.DriverName, config.file, config.file), nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 								printerModel.Configs.Add(new ConfigFileConfig()
 								{
 									Id = config.file.Name,
@@ -186,7 +186,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								Name = printerModel.Name + ".dat"
 							});
 						}
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting Modify Driver operation in order to reference new config file...", nameof(AddPrinterModelOnAllServers), 4, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Starting Modify Driver operation in order to reference new config file...", nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 						var operationIdDriver = await UpdateDriverMasterCommand(updateDriverViewModel.Id, updateDriverViewModel, "pnp", ct);
 						// Waits for the driver operation to finish. Any result other than
 						// Succeeded blocks the local add.
@@ -209,7 +209,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 				else
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Creating print model (mode: self)", nameof(AddPrinterModelOnAllServers), 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Creating print model (mode: self)", nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 				}
 
 				string selfError;
@@ -242,7 +242,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Advancement = ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, error, nameof(AddDriverOnAllServers), ct);
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Add Printer Template on master '" + Watchdoc.Server.Id + "'. Reason: '" + selfError + "'. Aborting operation.", nameof(AddPrinterModelOnAllServers), 2, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Add Printer Template on master '" + Watchdoc.Server.Id + "'. Reason: '" + selfError + "'. Aborting operation.", nameof(AddPrinterModelOnAllServers), (int)MessageType.Failure, ct);
 
 				}
 
@@ -259,7 +259,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					if (!modelNameAlreadyExists)
 					{
 						// trigger on others servers
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Successfully Add Printer Template '{0}' on server master '{1}'. Now pushing the change on all other servers ({2} servers.)...", printerModel.ModelName, Watchdoc.Server.Id, slaves.Count), nameof(AddPrinterModelOnAllServers), 4, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Successfully Add Printer Template '{0}' on server master '{1}'. Now pushing the change on all other servers ({2} servers.)...", printerModel.ModelName, Watchdoc.Server.Id, slaves.Count), nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 						// Mailbox mode enqueues the operation for every slave in one call and
 						// reports n/n straight away, although nothing has run on the slaves yet.
 						if (Watchdoc.MailBoxService.IsModeMailbox)
@@ -302,12 +302,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								if (error == null)
 								{
 									succesfullyUpdatedSlaves++;
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully Add Printer Template on server '" + slave.Id + "'.", nameof(AddPrinterModelOnAllServers), 4, ct);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully Add Printer Template on server '" + slave.Id + "'.", nameof(AddPrinterModelOnAllServers), (int)MessageType.Information, ct);
 								}
 								else
 								{
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Add Printer Template on server '" + slave.Id + "'. Reason: '" + error + "'", nameof(AddPrinterModelOnAllServers), 2, ct);
-									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + slave.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + slave.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(AddPrinterModelOnAllServers), 2, ct);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to Add Printer Template on server '" + slave.Id + "'. Reason: '" + error + "'", nameof(AddPrinterModelOnAllServers), (int)MessageType.Failure, ct);
+									await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Server '" + slave.Id + "' driver store will be desynch! Manual intervention required. Copy DriverStore folder from '" + Watchdoc.Server.Id + "' and totally replace the one in server '" + slave.Id + "'. Then run reload DriverStore for this server and check synchronisation to make sure it is correctly synched.", nameof(AddPrinterModelOnAllServers), (int)MessageType.Failure, ct);
 								}
 							}
 						}
@@ -317,7 +317,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			catch (Exception ex)
 			{
 				operationSucces = false;
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while Adding Printer Template. Error was: '" + ex.Message + "'. Please check synchronisation above all servers before doing anything else.", nameof(AddPrinterModelOnAllServers), 2, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while Adding Printer Template. Error was: '" + ex.Message + "'. Please check synchronisation above all servers before doing anything else.", nameof(AddPrinterModelOnAllServers), (int)MessageType.Failure, ct);
 			}
 			finally
 			{

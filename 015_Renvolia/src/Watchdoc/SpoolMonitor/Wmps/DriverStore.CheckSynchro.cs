@@ -90,14 +90,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						};
 					}
 
-					await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), serverIds.ToArray(), 70, null, synchEventParams, ct);
+					await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), serverIds.ToArray(), Const.OP_SYNCH_DRV, null, synchEventParams, ct);
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Synch operations enqueued to be executed later locally on {serverIds.Count} servers.", nameof(DoSynchronizeServersMasterCommand), ct: ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 19, ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_SUCCESS, ct);
 				}
 				catch (Exception e)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while enqueueing Synch operations to be executed locally. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 2, ct: ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured while enqueueing Synch operations to be executed locally. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: (int)MessageType.Failure, ct: ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 				}
 			}
 			else
@@ -138,20 +138,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							}
 							else
 							{
-								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{serverId}' is either offline, desynch, or server version miss match, because synch operation cannot be started. Reason: '{reason}'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
+								await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server '{serverId}' is either offline, desynch, or server version miss match, because synch operation cannot be started. Reason: '{reason}'", nameof(DoSynchronizeServersMasterCommand), messageType: (int)MessageType.Error, ct: ct);
 								failedServers.Add(serverId);
 							}
 						}
 						catch (Exception ex)
 						{
-							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch for '{serverId}'. . Error was: '" + ex.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
+							await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch for '{serverId}'. . Error was: '" + ex.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: (int)MessageType.Error, ct: ct);
 							failedServers.Add(serverId);
 						}
 					}
 				}
 				catch (Exception e)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: 5, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoSynchronizeServersMasterCommand), messageType: (int)MessageType.Error, ct: ct);
 				}
 				finally
 				{
@@ -168,9 +168,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							? ""
 							: failedServers.Count < 10
 								? $"Servers '{String.Join(", ", failedServers)}' failed to synchronize."
-								: $"{failedServers.Count} failed to synchronize."), nameof(DoSynchronizeServersMasterCommand), failedServers.Count == 0 ? 4 : 5, ct);
+								: $"{failedServers.Count} failed to synchronize."), nameof(DoSynchronizeServersMasterCommand), failedServers.Count == 0 ? (int)MessageType.Information : (int)MessageType.Error, ct);
 
-					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, (failedServers.Count == 0 ? 19 : 20), ct);
+					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (failedServers.Count == 0 ? Const.STATUS_OP_SUCCESS : Const.STATUS_OP_FAILURE), ct);
 				}
 			}
 		}
@@ -210,8 +210,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			if (Watchdoc.MailBoxService.IsModeMailbox)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", messageType: 2, ct: ct);
-				this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Check Synchro feature is disabled in mailbox mode. You can directly use 'Synchronize' command. It will check synchronization and start synch operations if necessary.", "CheckDriverStoreSynchro", messageType: (int)MessageType.Failure, ct: ct);
+				this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 			}
 			else
 			{
@@ -250,13 +250,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 			catch (Exception e)
 			{
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoCheckSynchroMasterCommand), messageType: 5, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An unexpected exception occured while checking synch. Error was: '" + e.Message + "'", nameof(DoCheckSynchroMasterCommand), messageType: (int)MessageType.Error, ct: ct);
 				allServerSync = false;
 			}
 			finally
 			{
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"All servers have been checked.", nameof(DoCheckSynchroMasterCommand), ct: ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, (allServerSync ? 19 : 20), ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (allServerSync ? Const.STATUS_OP_SUCCESS : Const.STATUS_OP_FAILURE), ct);
 			}
 		}
 
@@ -276,7 +276,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Sioux.Error($"An error occurred while trying to get server from its id: '{serverId}'. Error was: '{error}'");
 				}
 
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while trying to get server from its id: '{serverId}' in order to check Driver Store synchronisation. Error was: '{error}'. Impossible to know if DriverStore is correctly synched.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while trying to get server from its id: '{serverId}' in order to check Driver Store synchronisation. Error was: '{error}'. Impossible to know if DriverStore is correctly synched.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Failure, ct: ct);
 				return false;
 			}
 
@@ -321,7 +321,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 				if (result == timeout)
 				{
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}'. Url: '{url}' in order to check DriverStore synch. No response received after 15 seconds.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}'. Url: '{url}' in order to check DriverStore synch. No response received after 15 seconds.", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Failure, ct: ct);
 					return false;
 				}
 
@@ -342,7 +342,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						return true;
 					}
 
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 5, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Error, ct: ct);
 					return false;
 				}
 
@@ -351,7 +351,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Sioux.Error($"An error occurred while contacting server: '{serverId}' in order to Execute driver store maintenance. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'");
 				}
 
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch. Status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Failure, ct: ct);
 				return false;
 			}
 			catch (Exception ex)
@@ -360,7 +360,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					Sioux.Error($"An error occurred while contacting server: '{serverId}' in order to execute driver store maintenance, error is: '{ex.Message}'", ex);
 				}
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch, error is: '{ex.Message}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: 2, ct: ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverId}' in order to check DriverStore synch, error is: '{ex.Message}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Failure, ct: ct);
 				return false;
 			}
 		}

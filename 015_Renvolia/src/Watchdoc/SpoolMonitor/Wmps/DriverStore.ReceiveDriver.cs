@@ -164,7 +164,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Advancement = ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressItem, "AddDriverOnAllServers", ct);
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, 20, ct);
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					return operationId;
 				}
 

@@ -247,7 +247,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
             // The operation is created before the background task starts, so the id returned to
             // the caller already refers to an existing operation that the task can log to.
-            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, 62, ct, user + ";", null, null, slaveServer.DnsAlias, slaveServerId, "Master server received Synchronize server command. Checking DriverStore cache from server '" + slaveServerId + "' against '" + Watchdoc.ServerId + "'.");
+            await Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_MAINTENANCE_DRV, ct, user + ";", null, null, slaveServer.DnsAlias, slaveServerId, "Master server received Synchronize server command. Checking DriverStore cache from server '" + slaveServerId + "' against '" + Watchdoc.ServerId + "'.");
             // Runs in the background with CancellationToken.None so the work continues after the
             // caller's request ends, and the operation id goes back at once. The wrapper logs
             // errors from the synchronization to the operation instead of leaving them in the
@@ -267,14 +267,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             catch (Exception e)
             {
                 isSuccess = false;
-                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected error occured while trying to synchronize remote server Driver Store. Error was: '" + e.Message + "'", nameof(DoSynchronizeRemoteSlaveMasterCommandAndCloseOperation), 5, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected error occured while trying to synchronize remote server Driver Store. Error was: '" + e.Message + "'", nameof(DoSynchronizeRemoteSlaveMasterCommandAndCloseOperation), (int)MessageType.Error, ct);
             }
             finally
             {
                 // Runs on both the success and the exception path. The final log level and the
                 // operation status are chosen from isSuccess.
-                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Operation completed " + (isSuccess ? "successfully" : "with error"), nameof(DoSynchronizeRemoteSlaveMasterCommandAndCloseOperation), isSuccess ? 4 : 5, ct);
-                await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, isSuccess ? 19 : 20, ct);
+                await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Operation completed " + (isSuccess ? "successfully" : "with error"), nameof(DoSynchronizeRemoteSlaveMasterCommandAndCloseOperation), isSuccess ? (int)MessageType.Information : (int)MessageType.Error, ct);
+                await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, isSuccess ? Const.STATUS_OP_SUCCESS : Const.STATUS_OP_FAILURE, ct);
             }
         }
 

@@ -185,13 +185,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			/////// EXECUTE CHANGES ON OTHER SERVER ///////
 
-			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, new int?(2), new int?(18), ct);
+			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, Const.STEP_PROC, Const.STATUS_OP_RUNNING, ct);
 			// Starts true. Each failed direct call clears it, and later failures never set it
 			// back. One failure does not stop the remaining drivers from being processed.
 			result = true;
 			// Each phase logs its count even when zero. The phases always run in the order remove,
 			// update, add.
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Removing {0} drivers...", toRemove.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Removing {0} drivers...", toRemove.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 			bool flag11 = toRemove.Count > 0;
 			if (flag11)
 			{
@@ -204,7 +204,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"': '",
 					string.Join(",", toRemove),
 					"'."
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach (string driverIdToBeRemoved in toRemove)
 				{
 					// Checked per driver. In mailbox mode the delete is only queued for the remote
@@ -218,8 +218,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							driverIdToBeRemoved,
 							"' from server ",
 							serverId
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 64, user, new JsonObject
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_DELETE_DRV, user, new JsonObject
 						{
 							{
 								"Id",
@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"' from server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 					}
 					else
@@ -244,7 +244,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							driverIdToBeRemoved,
 							"' from server ",
 							serverId
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						// A null message means success; otherwise the error is logged and the loop
 						// continues with the next driver.
 						string errorMessage = await DeleteDriverOnOtherServer(operationId, slaveServer, driverIdToBeRemoved, ct);
@@ -261,7 +261,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"'. Error was: '",
 								errorMessage,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -272,12 +272,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' called successfully to delete driver '",
 								driverIdToBeRemoved,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Updating {0} drivers...", toUpdate.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Updating {0} drivers...", toUpdate.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 			bool flag14 = toUpdate.Count > 0;
 			if (flag14)
 			{
@@ -288,10 +288,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"' DriverStore and will be updated: '",
 					string.Join(",", Enumerable.Select<ValueTuple<string, string, List<(string, string)>>, string>(toUpdate, (ValueTuple<string, string, List<(string, string)>> d) => d.Item1)),
 					"'"
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach ((string, string, List<(string, string)>) updateDriver in toUpdate)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Updating driver '" + updateDriver.Item1 + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Updating driver '" + updateDriver.Item1 + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					// Relies on every Id taken from this.Cache also being present in the
 					// GetDriversNoLock snapshot; a missing entry leaves driverView null.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == updateDriver.Item1);
@@ -369,12 +369,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						IsSecure = driverView.IsSecure,
 						CatPath = driverView.CatPath
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending update driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending update driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					bool isModeMailbox2 = Watchdoc.MailBoxService.IsModeMailbox;
 					if (isModeMailbox2)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to update driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 65, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to update driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_UPDATE_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
 							"[Mode MailBox] Successfully enqueued operation to update driver '",
@@ -382,7 +382,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"' on server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
@@ -401,7 +401,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"'. Error was: '",
 								errorMessage2,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -412,12 +412,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' called successfully to update driver '",
 								driverViewModel.Id,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Adding {0} drivers...", toAdd.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Adding {0} drivers...", toAdd.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 			bool flag19 = toAdd.Count > 0;
 			if (flag19)
 			{
@@ -428,10 +428,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"' DriverStore and will be added: '",
 					string.Join(",", toAdd),
 					"'"
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach (string addDriver in toAdd)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Adding driver '" + addDriver + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Adding driver '" + addDriver + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView2 = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == addDriver);
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel package2 = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
 					{
@@ -467,12 +467,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						IsSecure = driverView2.IsSecure,
 						CatPath = driverView2.CatPath
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel2), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel2), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					bool isModeMailbox3 = Watchdoc.MailBoxService.IsModeMailbox;
 					if (isModeMailbox3)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView2.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 63, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel2), ct, null);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView2.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_ADD_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel2), ct, null);
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
 							"[Mode MailBox] Successfully enqueued operation to add driver '",
@@ -480,7 +480,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"' on server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
@@ -498,7 +498,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"'. Error was: '",
 								errorMessage3,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -509,27 +509,27 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' called successfully to add driver '",
 								driverViewModel2.Id,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
 
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "All necessary driver synchronization have been processed. Now synchronizing Model config...", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "All necessary driver synchronization have been processed. Now synchronizing Model config...", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 			/////// TELL SYNCHRONIZE CLUSTER GROUP TASK HAS DONE SYNCHRONIZE DRIVER ///////
-			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, new int?(3), new int?(18), ct);
+			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, Const.STEP_POST_PROC, Const.STATUS_OP_RUNNING, ct);
 
 
 			// The decision was made in the locked comparison before any driver changed, and it
 			// applies whether or not driver calls failed.
 			if (!requireFullModelConfigUpdate)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Printer templates config was already synched.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Printer templates config was already synched.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 			}
 			else
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Found difference in model configuration. Overriding printer templates config on server '" + serverId + "' with model config on '" + Watchdoc.ServerId + "'...", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Found difference in model configuration. Overriding printer templates config on server '" + serverId + "' with model config on '" + Watchdoc.ServerId + "'...", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				
 				
 				//// PROCESS UPDATE OF MODEL CONFIG ON OTHER SERVER
@@ -537,7 +537,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				bool isModeMailbox4 = Watchdoc.MailBoxService.IsModeMailbox;
 				if (isModeMailbox4)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to override printer templates on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to override printer templates on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 					JsonObject modelInfosLoopkupAsJson;
 					// The lock is taken again here, so the queued config is the current
@@ -546,8 +546,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						modelInfosLoopkupAsJson = JsonObject.FromObject<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup);
 					}
-					await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 71, user, modelInfosLoopkupAsJson, ct, null);
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Successfully enqueued operation to override printer templates on server " + serverId + ". Will be executed locally later.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_OVERRIDE_CONFIG, user, modelInfosLoopkupAsJson, ct, null);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Successfully enqueued operation to override printer templates on server " + serverId + ". Will be executed locally later.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 				}
 				else
@@ -559,7 +559,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					if (errorMessage4 == null)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully pushed printer templates config to remote server '" + serverId + "'.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully pushed printer templates config to remote server '" + serverId + "'.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
@@ -571,7 +571,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"'. Error was: '",
 							errorMessage4,
 							"'"
-						}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 					}
 				}
 			}

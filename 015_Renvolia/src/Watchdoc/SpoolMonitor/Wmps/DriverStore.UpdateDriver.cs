@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 				// Runs in the finally, so the operation receives a final state even after a caught
 				// exception. The last argument depends only on operationSucces.
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, operationSucces ? 19 : 20, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, operationSucces ? Const.STATUS_OP_SUCCESS : Const.STATUS_OP_FAILURE, ct);
 			}
 		}
 
