@@ -200,10 +200,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(deleteQueueCommand.OperationId,
 					$"An error occurred while trying to get server from its id: '{serverId}' in order to delete queue with params: {deleteQueueCommand}, Error was: '{error}'",
 					nameof(DeleteQueueOnOtherServer), 
-					2, ct);
+					(int)MessageType.Failure, ct);
 				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(deleteQueueCommand.OperationId,
-					4,
-					20, ct);
+					(int)OperationStep.Completed,
+					Const.STATUS_OP_FAILURE, ct);
 
 				return;
 			}
@@ -241,10 +241,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					await this.Watchdoc.WmpsOperationService.WriteLogAsync(deleteQueueCommand.OperationId,
 						$"An error occurred while contacting server: '{deleteQueueCommand.ServerId}' in order to delete a queue, status code is: '{query.Response.StatusCode}' error is: '{query.Response.ReasonPhrase}'",
 						nameof(DeleteQueueOnOtherServer), 
-						2, ct);
+						(int)MessageType.Failure, ct);
 					await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(deleteQueueCommand.OperationId,
-						4,
-						20, ct);
+						(int)OperationStep.Completed,
+						Const.STATUS_OP_FAILURE, ct);
 				}
 			}
 			catch (Exception e)
@@ -257,10 +257,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				await this.Watchdoc.WmpsOperationService.WriteLogAsync(deleteQueueCommand.OperationId,
 					$"An error occurred while contacting server: '{deleteQueueCommand.ServerId}' in order to delete queue, error is: '{e.Message}'",
 					nameof(DeleteQueueOnOtherServer), 
-					2, ct);
+					(int)MessageType.Failure, ct);
 				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(deleteQueueCommand.OperationId,
-					4,
-					20, ct);
+					(int)OperationStep.Completed,
+					Const.STATUS_OP_FAILURE, ct);
 			}
 		}
 		private async Task DoCreateQueueOnThisServer(CreateQueueParams createQueueParameters, PowerShellFeedbackCounter feedbackCounter, CancellationToken ct)

@@ -46,7 +46,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(CreateQueueMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 						return createQueueParams.OperationId;
 					}
 				}
@@ -93,7 +93,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParams.OperationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(ModifyQueueLightMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParams.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 						return createQueueParams.OperationId;
 					}
 				}
@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					catch (Exception ex)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An unexpected exception occured when enqueueing operation to be executed later on target server. Error was: '" + ex.Message + "'", nameof(DeleteQueueMasterCommand), (int)MessageType.Failure, ct);
-						Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, new int?(20), ct);
+						Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 						return operationId;
 					}
 				}

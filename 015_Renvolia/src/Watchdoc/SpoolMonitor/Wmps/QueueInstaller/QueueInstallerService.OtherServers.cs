@@ -66,7 +66,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						{ "Id", JsonValue.FromValue(id) }
 					};
 
-					var jsonResult = await this.Watchdoc.MailBoxService.IndirectGet(operationId.ToString(), serverId, 74, null, data, ct);
+					var jsonResult = await this.Watchdoc.MailBoxService.IndirectGet(operationId.ToString(), serverId, Const.OP_GET_SAVE_AS_TEMPLATE_VM, null, data, ct);
 
 					if (jsonResult == null)
 					{ throw new InvalidOperationException("Unexpected null Indirect Get Result in order to get printer template from printer on other server"); }
@@ -656,8 +656,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						if (Sioux.IsError)
 						{ Sioux.Error(String.Format("An error occurred while contacting server: '{0}' in order to create a new queue {1}, status code is: '{2}' error is: '{3}'", createQueueParameters.Server.Id, createQueueParameters, response.Response.StatusCode, response.Response.ReasonPhrase)); }
 
-						await this.Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, String.Format("An error occurred while contacting server: '{0}' in order to create a new queue, status code is: '{1}' error is: '{2}'", createQueueParameters.Server.Id, response.Response.StatusCode, response.Response.ReasonPhrase), "CreateQueueOnOtherServer", 2, ct);
-						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, 4, 20, ct);
+						await this.Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, String.Format("An error occurred while contacting server: '{0}' in order to create a new queue, status code is: '{1}' error is: '{2}'", createQueueParameters.Server.Id, response.Response.StatusCode, response.Response.ReasonPhrase), "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					}
 				}
 			}
@@ -666,8 +666,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				if (Sioux.IsError)
 				{ Sioux.Error($"An error occurred while contacting server: '{createQueueParameters.Server.Id}' in order to create a new queue {createQueueParameters}, error is: '{e.Message}'", e); }
 
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, "An error occurred while contacting server: '" + createQueueParameters.Server.Id + "' in order to create a new queue, error is: '" + e.Message + "'", "CreateQueueOnOtherServer", 2, ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, 4, 20, ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, "An error occurred while contacting server: '" + createQueueParameters.Server.Id + "' in order to create a new queue, error is: '" + e.Message + "'", "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 			}
 		}
 
@@ -704,8 +704,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						if (Sioux.IsError)
 						{ Sioux.Error($"An error occurred while contacting server: '{createQueueParameters.Server.Id}' in order to light modify queue '{createQueueParameters}', status code is: '{response.Response.StatusCode}' error is: '{response.Response.ReasonPhrase}'"); }
 
-						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, string.Format("An error occurred while contacting server: '{0}' in order to light modify queue, status code is: '{1}' error is: '{2}'", createQueueParameters.Server.Id, response.Response.StatusCode, response.Response.ReasonPhrase), "ModifyQueueLightOnOtherServer", 2, ct);
-						await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, 4, 20, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, string.Format("An error occurred while contacting server: '{0}' in order to light modify queue, status code is: '{1}' error is: '{2}'", createQueueParameters.Server.Id, response.Response.StatusCode, response.Response.ReasonPhrase), "ModifyQueueLightOnOtherServer", (int)MessageType.Failure, ct);
+						await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					}
 				}
 			}
@@ -714,8 +714,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				if (Sioux.IsError)
 				{ Sioux.Error($"An error occurred while contacting server: '{createQueueParameters.Server.Id}' in order to light modify a new queue {createQueueParameters}, error is: '{e.Message}'", e); }
 
-				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, "An error occurred while contacting server: '" + createQueueParameters.Server.Id + "' in order to light modify a new queue, error is: '" + e.Message + "'", "ModifyQueueLightOnOtherServer", 2, ct);
-				await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, 4, 20, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(createQueueParameters.OperationId, "An error occurred while contacting server: '" + createQueueParameters.Server.Id + "' in order to light modify a new queue, error is: '" + e.Message + "'", "ModifyQueueLightOnOtherServer", (int)MessageType.Failure, ct);
+				await Watchdoc.WmpsOperationService.UpdateOperationAsync(createQueueParameters.OperationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 			}
 		}
 
