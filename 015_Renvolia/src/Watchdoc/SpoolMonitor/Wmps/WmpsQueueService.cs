@@ -133,14 +133,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						if (this.Watchdoc.Server.IsDomainMaster)
 						{
-							this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 1, ct);
+							this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_SUCCES, ct);
 						}
 					}
 					else if (task.Status == System.Threading.Tasks.TaskStatus.Faulted || task.Status == System.Threading.Tasks.TaskStatus.Canceled)
 					{
 						if (this.Watchdoc.Server.IsDomainMaster)
 						{
-							this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 2, ct);
+							this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_FAILURE, ct);
 						}
 					}
 				});
@@ -479,11 +479,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
 					{
-						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 1, ct);
+						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_SUCCES, ct);
 					}
 					else if (task.Status == System.Threading.Tasks.TaskStatus.Faulted || task.Status == System.Threading.Tasks.TaskStatus.Canceled)
 					{
-						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 2, ct);
+						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Create queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_FAILURE, ct);
 					}
 				});
 
@@ -700,7 +700,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		{
 			if (this.IsServerValidTarget().Valid)
 			{
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] Redirecting update queue (name: " + model.Name + ") command to targetted server: " + serverTarget, "UpdateQueueOnOtherServer", 4, ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] Redirecting update queue (name: " + model.Name + ") command to targetted server: " + serverTarget, "UpdateQueueOnOtherServer", (int)MessageType.Information, ct);
 			}
 			else
 			{
@@ -721,16 +721,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					else
 					{
 						if (Sioux.IsWarning) Sioux.Warning($"An error occurred while contacting server: '{serverTarget}' in order to update queue (name: {model.Name}), status code is: '{updatePrinterResult.Response.StatusCode}' error is: '{updatePrinterResult.Response.ReasonPhrase}'");
-						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverTarget}' in order to update queue (name: {model.Name}), status code is: '{updatePrinterResult.Response.StatusCode}' error is: '{updatePrinterResult.Response.ReasonPhrase}'", "CreateQueueOnOtherServer", 2, ct);
-						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverTarget}' in order to update queue (name: {model.Name}), status code is: '{updatePrinterResult.Response.StatusCode}' error is: '{updatePrinterResult.Response.ReasonPhrase}'", "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
 				if (Sioux.IsWarning) Sioux.Warning("An error occurred while contacting server: '" + serverTarget + "' in order to create a new queue (name: " + model.Name + "), error is: '" + ex.Message + "'", ex);
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An error occurred while contacting server: '" + serverTarget + "' in order to update queue (name: " + model.Name + "), error is: '" + ex.Message + "'", "CreateQueueOnOtherServer", 2, ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An error occurred while contacting server: '" + serverTarget + "' in order to update queue (name: " + model.Name + "), error is: '" + ex.Message + "'", "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 			}
 
 			return operationId;
@@ -750,7 +750,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			printer.MasterFqdn = this.Watchdoc.ServerAliasDns;
 
-			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, 4, ct, user, new Guid(printer.Id), default, printer.ServerFqdn, printer.ServerId, "Master server received Delete queue (wmpsId: '" + printer.Id + "', wdId: '" + printer.WatchdocQueueId + "', name: " + printer.Name + ", Server: " + printer.ServerName + ") command.");
+			await this.Watchdoc.WmpsOperationService.CreateOperationAsync(operationId, Const.OP_DEL_UNIT, ct, user, new Guid(printer.Id), default, printer.ServerFqdn, printer.ServerId, "Master server received Delete queue (wmpsId: '" + printer.Id + "', wdId: '" + printer.WatchdocQueueId + "', name: " + printer.Name + ", Server: " + printer.ServerName + ") command.");
 
 			if (printer.ServerId != this.Watchdoc.ServerId)
 			{
@@ -766,7 +766,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				Sioux.Info($"[NO REDIRECT] Received order to run queue deletion script on this server for operation {operationId} WMPS queue id: '{printer.Id}' WD Queue id: '{printer.WatchdocQueueId}'");
 			}
-			await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] The server targeted for queue (name: " + printer.Name + ") deletion is the master (or single) (name: " + this.Watchdoc.Server.Name + "). No redirect needed.", "CreateQueueMasterCommand", 4, ct);
+			await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[NO REDIRECT] The server targeted for queue (name: " + printer.Name + ") deletion is the master (or single) (name: " + this.Watchdoc.Server.Name + "). No redirect needed.", "CreateQueueMasterCommand", (int)MessageType.Information, ct);
 			_ = this.DeleteQueueOnThisServer(operationId, user, new Guid(printer.Id), printer, ct);
 			return operationId;
 		}
@@ -788,11 +788,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
 					{
-						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Delete queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 1, ct);
+						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Delete queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_SUCCES, ct);
 					}
 					else if (task.Status == System.Threading.Tasks.TaskStatus.Faulted || task.Status == System.Threading.Tasks.TaskStatus.Canceled)
 					{
-						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Delete queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", 2, ct);
+						this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Delete queue PowerShell execution task finished with status {task.Status}.", "CREATE_QUEUE_INFO", Const.MESSAGE_TYPE_FAILURE, ct);
 					}
 				});
 
@@ -807,7 +807,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				throw new InvalidOperationException("This server is not a valid target to receive a create queue command. The server must be single or master.");
 			}
 
-			await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] Redirecting create queue (name: " + printer.Name + ") command to targetted server: " + serverTarget, "CreateQueueOnOtherServer", 4, ct);
+			await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[REDIRECT] Redirecting create queue (name: " + printer.Name + ") command to targetted server: " + serverTarget, "CreateQueueOnOtherServer", (int)MessageType.Information, ct);
 			try
 			{
 				using (var client = this.CreateWebClient(serverTarget))
@@ -822,16 +822,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					else
 					{
 						if (Sioux.IsWarning) Sioux.Warning($"An error occurred while contacting server: '{serverTarget}' in order to delete queue (name: {printer.Name}), status code is: '{deletePrinterResult.Response.StatusCode}' error is: '{deletePrinterResult.Response.ReasonPhrase}'");
-						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverTarget}' in order to delete a queue (name: {printer.Name}), status code is: '{deletePrinterResult.Response.StatusCode}' error is: '{deletePrinterResult.Response.ReasonPhrase}'", "CreateQueueOnOtherServer", 2, ct);
-						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"An error occurred while contacting server: '{serverTarget}' in order to delete a queue (name: {printer.Name}), status code is: '{deletePrinterResult.Response.StatusCode}' error is: '{deletePrinterResult.Response.ReasonPhrase}'", "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+						await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
 				if (Sioux.IsWarning) Sioux.Warning("An error occurred while contacting server: '" + serverTarget + "' in order to delete queue (name: " + printer.Name + "), error is: '" + ex.Message + "'", ex);
-				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An error occurred while contacting server: '" + serverTarget + "' in order to create a new queue (name: " + printer.Name + "), error is: '" + ex.Message + "'", "CreateQueueOnOtherServer", 2, ct);
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, 4, 20, ct);
+				await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "An error occurred while contacting server: '" + serverTarget + "' in order to create a new queue (name: " + printer.Name + "), error is: '" + ex.Message + "'", "CreateQueueOnOtherServer", (int)MessageType.Failure, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, Const.STATUS_OP_FAILURE, ct);
 			}
 
 			return operationId;
