@@ -73,7 +73,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// Written after the operation row exists, as type 4 with source "FIRST_LOG".
 			if (!string.IsNullOrEmpty(firstMessage))
 			{
-				await WriteLogAsync(operationId, firstMessage, "FIRST_LOG", 4, ct);
+				await WriteLogAsync(operationId, firstMessage, "FIRST_LOG", Const.MESSAGE_TYPE_INFO, ct);
 			}
 		}
 		
@@ -127,7 +127,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// and any other advancement as type 2, which WriteLogAsync sends to the warning log.
 			// The entry is cut at 1020 characters, so the JSON has to fit within that to stay
 			// parseable.
-			return WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progressDetails).ToJson(CrystalJsonSettings.JsonCompact), source, progressDetails.Advancement == ItemProgress.Success ? 1 : 2, ct);
+			return WriteLogAsync(operationId, "Progress:" + JsonObject.FromObject(progressDetails).ToJson(CrystalJsonSettings.JsonCompact), source, progressDetails.Advancement == ItemProgress.Success ? Const.MESSAGE_TYPE_SUCCES : Const.MESSAGE_TYPE_FAILURE, ct);
 		}
 
 		private void ParsePrinterProgressLog(ref CreatePrinterProgressVariable createPrinterProgress, OperationLogModel log)
@@ -955,7 +955,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			}
 			catch (Exception ex)
 			{
-				await WriteLogAsync(ownOperation, $"An unexpected error occured while monitoring operation '{operationId}'. Error was: '{ex.Message}'", "monitor_external_operation", 5, ct);
+				await WriteLogAsync(ownOperation, $"An unexpected error occured while monitoring operation '{operationId}'. Error was: '{ex.Message}'", "monitor_external_operation", Const.MESSAGE_TYPE_ERROR, ct);
 				return 20;
 			}
 		}
