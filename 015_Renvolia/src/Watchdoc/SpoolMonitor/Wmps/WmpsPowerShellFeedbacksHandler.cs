@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics;
 using Renvolia.Diagnostics.Contracts;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 
 namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 {
@@ -65,16 +66,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						await Context.WmpsScriptExecutorService.DbWriteFromPowershell(powerShellFeedback.WmpsQueueId.ToString(), powerShellFeedback.OperationId, powerShellFeedback.Message, Cancellation);
 					break;
 				case FeedbackType.CreateQueueProgress:
-					await Context.WmpsOperationService.WriteLogAsync(powerShellFeedback.OperationId, $"[{powerShellFeedback.Server}] [{powerShellFeedback.Index}] {powerShellFeedback.Message}", "CREATE_QUEUE_PROGRESS", 1, Cancellation);
+					await Context.WmpsOperationService.WriteLogAsync(powerShellFeedback.OperationId, $"[{powerShellFeedback.Server}] [{powerShellFeedback.Index}] {powerShellFeedback.Message}", "CREATE_QUEUE_PROGRESS", Const.MESSAGE_TYPE_SUCCES, Cancellation);
 					// Exact matches only: 33 sets status 2, 66 sets 3, and 100 sets 4 and marks
 					// the operation complete. Any other value, null included, is only logged.
 					if (powerShellFeedback.ProgressPercentComplete == 33)
-						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, 2, default, Cancellation);
+						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, Const.STEP_PROC, default, Cancellation);
 					if (powerShellFeedback.ProgressPercentComplete == 66)
-						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, 3, default, Cancellation);
+						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, Const.STEP_POST_PROC, default, Cancellation);
 					if (powerShellFeedback.ProgressPercentComplete == 100)
 					{
-						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, 4, default, Cancellation);
+						await Context.WmpsOperationService.UpdateOperationAsync(powerShellFeedback.OperationId, (int)OperationStep.Completed, default, Cancellation);
 						OperationCompleted = true;
 					}
 					break;
