@@ -2,7 +2,9 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Diagnostics;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
+using Renvolia.Watchdoc.SpoolMonitor.Wmps;
 
 namespace Renvolia.Watchdoc.SpoolMonitor
 {
@@ -46,20 +48,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		/// <summary>Logs an information of the operation; <paramref name="endOperation"/> also ends it (step 4) with its success status</summary>
 		public async Task LogInfo(string operationId, string message, CancellationToken ct, string source = null, bool endOperation = false)
 		{
-			await WriteLog(operationId, message, source, 4, ct);
+			await WriteLog(operationId, message, source, (int)MessageType.Information, ct);
 			if (endOperation && Guid.TryParse(operationId, out var id))
 			{
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(id, 4, 19, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(id, (int)OperationStep.Completed, Const.STATUS_OP_SUCCESS, ct);
 			}
 		}
 
 		/// <summary>Logs an error of the operation; <paramref name="endOperation"/> also ends it (step 4) without its success status</summary>
 		public async Task LogFailure(string operationId, string message, CancellationToken ct, string source = null, bool endOperation = false)
 		{
-			await WriteLog(operationId, message, source, 5, ct);
+			await WriteLog(operationId, message, source, (int)MessageType.Error, ct);
 			if (endOperation && Guid.TryParse(operationId, out var id))
 			{
-				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(id, 4, null, ct);
+				await this.Watchdoc.WmpsOperationService.UpdateOperationAsync(id, (int)OperationStep.Completed, null, ct);
 			}
 		}
 
