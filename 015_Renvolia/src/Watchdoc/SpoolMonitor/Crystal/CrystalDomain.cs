@@ -6,6 +6,7 @@ using Renvolia.Serialization.Json;
 using Renvolia.Tools;
 using Renvolia.Tools.Crystal;
 using Renvolia.Watchdoc.HAL;
+using Renvolia.Watchdoc.Printing.TelemetryModel.Wmps;
 using Renvolia.Watchdoc.Servers;
 using System;
 using System.Linq;
@@ -706,7 +707,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					{
 						// send a new ConfigSync weighing a bit less than in real life
 						if (Sioux.IsInfo) Sioux.Info("Enqueueing ConfigSyncNotification and DomainMapChangedNotification for server " + slave.Id);
-						this.Context.MailBoxService.Enqueue(null, slave.Id, 76, null, null, System.Threading.CancellationToken.None);
+						this.Context.MailBoxService.Enqueue(null, slave.Id, Const.OP_CONFIG_SYNCH_NOTIFICATION, null, null, System.Threading.CancellationToken.None);
 
 						var jsonBody = new JsonObject
 						{
@@ -715,7 +716,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 						};
 
-						this.Context.MailBoxService.Enqueue(null, slave.Id, 77, null, jsonBody, System.Threading.CancellationToken.None);
+						this.Context.MailBoxService.Enqueue(null, slave.Id, Const.OP_DOMAIN_MAP_CHANGED_NOTIFICATION, null, jsonBody, System.Threading.CancellationToken.None);
 					}
 					else
 					{
