@@ -308,7 +308,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				await this.Watchdoc.MailBoxService.EnqueueMultiple(
 					id: Guid.NewGuid().ToString(),
 					serverIds: servers.Select(s => s.Id).ToArray(),
-					78,
+					Const.OP_EXEC_MAINTENANCE,
 					null,
 					data: new JsonObject
 					{
