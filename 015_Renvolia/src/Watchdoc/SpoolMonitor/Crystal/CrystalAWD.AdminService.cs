@@ -619,7 +619,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							s_builder.WriteAttribute(sb, "version", (int)status.Version);
 							// Versions below 42 are flagged as legacy. Example: 41 gives
 							// version="41" legacy="true".
-							if ((int)status.Version < 42)
+							if (status.Version < StatDbVersion.Version42)
 							{
 								s_builder.WriteAttribute(sb, "legacy", true);
 							}
