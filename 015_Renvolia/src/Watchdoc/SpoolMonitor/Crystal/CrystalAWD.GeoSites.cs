@@ -17,7 +17,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 	{
 
 		private static readonly SiouxSink Sioux = new SiouxSink("WEB", "CrystalAWD");
-		private static readonly CrystalXmlWriter s_builder = new CrystalXmlWriter("crystal", "awd", "http://www.renvolia.com/XML/Watchdoc/1.1", true);
+		private static readonly CrystalXmlWriter s_builder = new CrystalXmlWriter("crystal", "awd", XMLNSURL, true);
 
 		private static readonly char[] SectionSplitChar = { '|' };
 
