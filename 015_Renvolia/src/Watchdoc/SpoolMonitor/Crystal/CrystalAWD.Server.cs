@@ -28,154 +28,151 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		internal void OutputServerInfo(StringBuilder sb, bool extended = false)
 		{
-			var srv = this.Context;
-			var awdsrv = srv.Server;
-			// local variable helpers
-			var _builder = s_builder;
+			var awdsrv = Context.Server;
 
-			_builder.WriteLine(sb, "<awd:server>", 1);
-			_builder.WriteTextNode(sb, "id", srv.ServerId, 2);
-			_builder.WriteTextNode(sb, "name", srv.ServerName, 2);
-			_builder.WriteTextNode(sb, "version", srv.ServerVersion, 2);
-			_builder.WriteTextNode(sb, "item-guid", awdsrv.Guid, 2);	// Used to link 'sql'-ALERTLOG to a given Watchdoc Server
-			_builder.WriteTextNode(sb, "dns", srv.ServerDns, 2);
-			_builder.WriteTextNode(sb, "hostname", HardwareInfo.MachineName, 2);
-			_builder.WriteTextNode(sb, "fqdns", HardwareInfo.GetComputerNameDnsFullyQualified(), 2);
-			_builder.WriteTextNode(sb, "aliasdns", srv.ServerAliasDns, 2);
-			_builder.WriteTextNode(sb, "public-ip", srv.ServerPublicIp, 2);
-			_builder.WriteTextNode(sb, "tags", TagEvaluator.CombineTags(Context.ServerTags, false), 0);
-			_builder.WriteTextNode(sb, "systime", DateTime.Now, 0);
-			_builder.WriteTextNode(sb, "type", awdsrv.Type.ToString(), 2);
-			_builder.WriteTextNode(sb, "lang", WmlMessages.DefaultCultureCode, 2);
+			s_builder.WriteLine(sb, "<awd:server>", 1);
+			s_builder.WriteTextNode(sb, "id", Context.ServerId, 2);
+			s_builder.WriteTextNode(sb, "name", Context.ServerName, 2);
+			s_builder.WriteTextNode(sb, "version", Context.ServerVersion, 2);
+			s_builder.WriteTextNode(sb, "item-guid", awdsrv.Guid, 2);	// Used to link 'sql'-ALERTLOG to a given Watchdoc Server
+			s_builder.WriteTextNode(sb, "dns", Context.ServerDns, 2);
+			s_builder.WriteTextNode(sb, "hostname", HardwareInfo.MachineName, 2);
+			s_builder.WriteTextNode(sb, "fqdns", HardwareInfo.GetComputerNameDnsFullyQualified(), 2);
+			s_builder.WriteTextNode(sb, "aliasdns", Context.ServerAliasDns, 2);
+			s_builder.WriteTextNode(sb, "public-ip", Context.ServerPublicIp, 2);
+			s_builder.WriteTextNode(sb, "tags", TagEvaluator.CombineTags(Context.ServerTags, false), 0);
+			s_builder.WriteTextNode(sb, "systime", DateTime.Now, 0);
+			s_builder.WriteTextNode(sb, "type", awdsrv.Type.ToString(), 2);
+			s_builder.WriteTextNode(sb, "lang", WmlMessages.DefaultCultureCode, 2);
 
 
 
 			if (awdsrv.IsMemberOfDomain)
 			{
-				_builder.WriteTextNode(sb, "domain-id", awdsrv.DomainId, 2);
-				_builder.WriteTextNode(sb, "domain-master", awdsrv.IsDomainMaster, 2);
-				_builder.WriteTextNode(sb, "domain-primary", awdsrv.DomainPrimaryServer, 2);
+				s_builder.WriteTextNode(sb, "domain-id", awdsrv.DomainId, 2);
+				s_builder.WriteTextNode(sb, "domain-master", awdsrv.IsDomainMaster, 2);
+				s_builder.WriteTextNode(sb, "domain-primary", awdsrv.DomainPrimaryServer, 2);
 			}
 
-			_builder.WriteTextNode(sb, "online", srv.StatusFlags.Online, 2);
-			if (srv.StatusFlags.Starting) _builder.WriteTextNode(sb, "is-starting", true);
-			if (srv.StatusFlags.Stopping) _builder.WriteTextNode(sb, "is-stopping", true);
-			_builder.WriteTextNode(sb, "stats-active", srv.Statistics.IsReady, 2);
-			_builder.WriteTextNode(sb, "pmv-active", srv.Bank.IsReady, 2);
-			_builder.WriteTextNode(sb, "spool-active", srv.StatusFlags.SpoolerIsOnline, 2);
-			_builder.WriteTextNode(sb, "archive-active", srv.Archives?.IsActive == true, 2);
-			_builder.WriteTextNode(sb, "preview-active", srv.IsPreviewCacheEnabled, 2);
+			s_builder.WriteTextNode(sb, "online", Context.StatusFlags.Online, 2);
+			if (Context.StatusFlags.Starting) s_builder.WriteTextNode(sb, "is-starting", true);
+			if (Context.StatusFlags.Stopping) s_builder.WriteTextNode(sb, "is-stopping", true);
+			s_builder.WriteTextNode(sb, "stats-active", Context.Statistics.IsReady, 2);
+			s_builder.WriteTextNode(sb, "pmv-active", Context.Bank.IsReady, 2);
+			s_builder.WriteTextNode(sb, "spool-active", Context.StatusFlags.SpoolerIsOnline, 2);
+			s_builder.WriteTextNode(sb, "archive-active", Context.Archives?.IsActive == true, 2);
+			s_builder.WriteTextNode(sb, "preview-active", Context.IsPreviewCacheEnabled, 2);
 			// notificationns
-			_builder.WriteTextNode(sb, "mail-active", srv.Notifications.Mails.IsEnabled, 2);
-			_builder.WriteTextNode(sb, "netsend-active", srv.Notifications.NetSends.IsEnabled, 2);
-			_builder.WriteTextNode(sb, "process-active", srv.Notifications.CustomProcesses.IsEnabled, 2);
-			_builder.WriteTextNode(sb, "udp-active", false, 2);
+			s_builder.WriteTextNode(sb, "mail-active", Context.Notifications.Mails.IsEnabled, 2);
+			s_builder.WriteTextNode(sb, "netsend-active", Context.Notifications.NetSends.IsEnabled, 2);
+			s_builder.WriteTextNode(sb, "process-active", Context.Notifications.CustomProcesses.IsEnabled, 2);
+			s_builder.WriteTextNode(sb, "udp-active", false, 2);
 			// services
-			_builder.WriteTextNode(sb, "podserver-active", srv.PodServer?.IsRunning == true, 2);
-			_builder.WriteTextNode(sb, "dspserver-active", srv.HttpServer?.IsRunning == true, 2);
-			_builder.WriteTextNode(sb, "doxspooler-active", srv.Spooler != null, 2);
-			_builder.WriteTextNode(sb, "tcpconv-active", srv.TcpConvServer?.IsRunning == true, 2);
-			_builder.WriteTextNode(sb, "ldapsrv-active", srv.LdapServer?.IsRunning == true, 2);
+			s_builder.WriteTextNode(sb, "podserver-active", Context.PodServer?.IsRunning == true, 2);
+			s_builder.WriteTextNode(sb, "dspserver-active", Context.HttpServer?.IsRunning == true, 2);
+			s_builder.WriteTextNode(sb, "doxspooler-active", Context.Spooler != null, 2);
+			s_builder.WriteTextNode(sb, "tcpconv-active", Context.TcpConvServer?.IsRunning == true, 2);
+			s_builder.WriteTextNode(sb, "ldapsrv-active", Context.LdapServer?.IsRunning == true, 2);
 
 			// ricoh remote token expiration date
-			bool ricohSopEnabled = RicohSopHelper.HasSopQueues(srv);
-			_builder.WriteTextNode(sb, "has_ricoh_sop", ricohSopEnabled);
+			bool ricohSopEnabled = RicohSopHelper.HasSopQueues(Context);
+			s_builder.WriteTextNode(sb, "has_ricoh_sop", ricohSopEnabled);
 			if (ricohSopEnabled)
 			{
 				var now = DateTime.Now;
 				var exp = RicohSopHelper.RemoteTokenValidity;
-				_builder.WriteTextNode(sb, "ricoh_token_expired", exp < now);
-				_builder.WriteTextNode(sb, "ricoh_token_expires_soon", exp < now.AddDays(30));
-				_builder.WriteTextNode(sb, "ricoh_token_validity", exp.ToString("yyyyMMdd"));
+				s_builder.WriteTextNode(sb, "ricoh_token_expired", exp < now);
+				s_builder.WriteTextNode(sb, "ricoh_token_expires_soon", exp < now.AddDays(30));
+				s_builder.WriteTextNode(sb, "ricoh_token_validity", exp.ToString("yyyyMMdd"));
 			}
 
 			Watchdoc.Servers.WatchdocServerSettings awdsrvSettings = awdsrv.Settings;
 
-			_builder.WriteLine(sb, "<queue>", 2);
-			_builder.WriteTextNode(sb, "type", awdsrvSettings.QueueType.ToString(), 3);
-			_builder.WriteTextNode(sb, "color", awdsrvSettings.ConfigNode.GetString("queue/color", "auto"), 3);
-			_builder.WriteTextNode(sb, "duplex", awdsrvSettings.ConfigNode.GetString("queue/duplex", "auto"), 3);
-			_builder.WriteTextNode(sb, "large", awdsrvSettings.ConfigNode.GetString("queue/large", "auto"), 3);
-			_builder.WriteLine(sb, "</queue>", 2);
+			s_builder.WriteLine(sb, "<queue>", 2);
+			s_builder.WriteTextNode(sb, "type", awdsrvSettings.QueueType.ToString(), 3);
+			s_builder.WriteTextNode(sb, "color", awdsrvSettings.ConfigNode.GetString("queue/color", "auto"), 3);
+			s_builder.WriteTextNode(sb, "duplex", awdsrvSettings.ConfigNode.GetString("queue/duplex", "auto"), 3);
+			s_builder.WriteTextNode(sb, "large", awdsrvSettings.ConfigNode.GetString("queue/large", "auto"), 3);
+			s_builder.WriteLine(sb, "</queue>", 2);
 
 			foreach (var node in awdsrv.Settings.ConfigNode.SelectNodes("cost|checkout"))
 			{
-				_builder.WriteLine(sb, ((XmlNode)node).OuterXml, 3);
+				s_builder.WriteLine(sb, ((XmlNode)node).OuterXml, 3);
 			}
 
 			if (extended)
 			{
-				_builder.WriteTextNode(sb, "site-description", awdsrv.Description, 2);
-				_builder.WriteTextNode(sb, "site-location", awdsrv.Location, 2);
+				s_builder.WriteTextNode(sb, "site-description", awdsrv.Description, 2);
+				s_builder.WriteTextNode(sb, "site-location", awdsrv.Location, 2);
 				string geoSite = awdsrv.GeoSite;
 				if (!string.IsNullOrEmpty(geoSite))
-					_builder.WriteTextNode(sb, "geosite-id", geoSite, 2);
-				_builder.WriteTextNode(sb, "web-admin-url", srv.Notifications.UrlWebAdmin, 2);
-				_builder.WriteTextNode(sb, "web-server-id", srv.Notifications.UrlWebServerId, 2);
-				_builder.WriteTextNode(sb, "admin-name", awdsrv.AdminName, 2);
-				_builder.WriteTextNode(sb, "admin-mail", awdsrv.AdminMail, 2);
-				_builder.WriteTextNode(sb, "admin-phone", awdsrv.AdminPhone, 2);
-				_builder.WriteTextNode(sb, "trace-level", (int)SiouxLog.TraceLevel, 2);
-				_builder.WriteTextNode(sb, "pid", AWDSpoolMonitor.ServerPID, 2);
-				_builder.WriteTextNode(sb, "installmode", srv.ConfigGeneral.GetString("installmode", "STD"), 2);
-				_builder.WriteTextNode(sb, "localtime", DateTime.Now, 2);
-				_builder.WriteTextNode(sb, "load-cpu-current", Math.Round(SystemLoadManager.CurrentCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-watchdoc-current", Math.Round(SystemLoadManager.CurrentWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load", Math.Round(SystemLoadManager.AverageWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-cpu", Math.Round(SystemLoadManager.AverageCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-kernel", Math.Round(SystemLoadManager.AverageSystemLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-spooler", Math.Round(SystemLoadManager.AverageSpoolerLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-sql", Math.Round(SystemLoadManager.AverageSqlLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-ldap", Math.Round(SystemLoadManager.AverageLdapLoad, 2, MidpointRounding.AwayFromZero), 2);
+					s_builder.WriteTextNode(sb, "geosite-id", geoSite, 2);
+				s_builder.WriteTextNode(sb, "web-admin-url", Context.Notifications.UrlWebAdmin, 2);
+				s_builder.WriteTextNode(sb, "web-server-id", Context.Notifications.UrlWebServerId, 2);
+				s_builder.WriteTextNode(sb, "admin-name", awdsrv.AdminName, 2);
+				s_builder.WriteTextNode(sb, "admin-mail", awdsrv.AdminMail, 2);
+				s_builder.WriteTextNode(sb, "admin-phone", awdsrv.AdminPhone, 2);
+				s_builder.WriteTextNode(sb, "trace-level", (int)SiouxLog.TraceLevel, 2);
+				s_builder.WriteTextNode(sb, "pid", AWDSpoolMonitor.ServerPID, 2);
+				s_builder.WriteTextNode(sb, "installmode", Context.ConfigGeneral.GetString("installmode", "STD"), 2);
+				s_builder.WriteTextNode(sb, "localtime", DateTime.Now, 2);
+				s_builder.WriteTextNode(sb, "load-cpu-current", Math.Round(SystemLoadManager.CurrentCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-watchdoc-current", Math.Round(SystemLoadManager.CurrentWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load", Math.Round(SystemLoadManager.AverageWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-cpu", Math.Round(SystemLoadManager.AverageCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-kernel", Math.Round(SystemLoadManager.AverageSystemLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-spooler", Math.Round(SystemLoadManager.AverageSpoolerLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-sql", Math.Round(SystemLoadManager.AverageSqlLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-ldap", Math.Round(SystemLoadManager.AverageLdapLoad, 2, MidpointRounding.AwayFromZero), 2);
 
-				_builder.WriteTextNode(sb, "load-cpu-5min", Math.Round(SystemLoadManager.GetCpuLoad(1 /*last 5 min*/), 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-cpu-hour", Math.Round(SystemLoadManager.Average1hCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-watchdoc-hour", Math.Round(SystemLoadManager.Average1hWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-kernel-hour", Math.Round(SystemLoadManager.Average1hSystemLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-spooler-hour", Math.Round(SystemLoadManager.Average1hSpoolerLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-sql-hour", Math.Round(SystemLoadManager.Average1hSqlLoad, 2, MidpointRounding.AwayFromZero), 2);
-				_builder.WriteTextNode(sb, "load-ldap-hour", Math.Round(SystemLoadManager.Average1hLdapLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-cpu-5min", Math.Round(SystemLoadManager.GetCpuLoad(1 /*last 5 min*/), 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-cpu-hour", Math.Round(SystemLoadManager.Average1hCpuLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-watchdoc-hour", Math.Round(SystemLoadManager.Average1hWatchdocLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-kernel-hour", Math.Round(SystemLoadManager.Average1hSystemLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-spooler-hour", Math.Round(SystemLoadManager.Average1hSpoolerLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-sql-hour", Math.Round(SystemLoadManager.Average1hSqlLoad, 2, MidpointRounding.AwayFromZero), 2);
+				s_builder.WriteTextNode(sb, "load-ldap-hour", Math.Round(SystemLoadManager.Average1hLdapLoad, 2, MidpointRounding.AwayFromZero), 2);
 
-				_builder.WriteTextNode(sb, "uptime", (long)srv.ServiceUptime.TotalSeconds, 2);
-				_builder.WriteTextNode(sb, "os-uptime", (long)AWDSpoolMonitor.SystemUptime.TotalSeconds, 2);
-				_builder.WriteTextNode(sb, "memory", AWDSpoolMonitor.ServiceUsedMemory, 2);
-				_builder.WriteTextNode(sb, "archive-size", srv.Archives?.UsedSize ?? 0L, 2);
-				_builder.WriteTextNode(sb, "platform", HardwareInfo.GetPlatformType().ToString(), 2);
-				_builder.WriteTextNode(sb, "platform-name", System.Runtime.InteropServices.RuntimeInformation.OSDescription.Trim(), 2);
-				_builder.WriteTextNode(sb, "platform-info", HardwareInfo.GetOsPlatform(), 2);
-				_builder.WriteTextNode(sb, "platform-x64", HardwareInfo.OsSupports64Bits, 2);
-				_builder.WriteTextNode(sb, "runtime-name", System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription.Replace(" Framework ", " ").Trim(), 2);
-				_builder.WriteTextNode(sb, "runtime-cli", HardwareInfo.GetRuntimeCliType().ToString(), 2);
-				_builder.WriteTextNode(sb, "runtime-version", HardwareInfo.GetRuntimeCliVersion().ToString(), 2);
-				_builder.WriteTextNode(sb, "runtime-x64", HardwareInfo.Is64, 2);
-				_builder.WriteTextNode(sb, "cpu-count", HardwareInfo.GetCpuCount(), 2);
-				_builder.WriteTextNode(sb, "cpu-arch", HardwareInfo.GetProcessorArchitecture(), 2);
-				_builder.WriteTextNode(sb, "cpu-info", HardwareInfo.GetProcessorNameString(), 2);
-				_builder.WriteTextNode(sb, "avail-memory", HardwareInfo.GetAvailableMemory(), 2);
-				_builder.WriteTextNode(sb, "total-memory", HardwareInfo.GetTotalMemory(), 2);
-				_builder.WriteTextNode(sb, "avail-disk", srv.PerfCounters.StatsSpoolDiskFree?.Level, 2);
-				_builder.WriteTextNode(sb, "total-disk", srv.PrintSystem?.SpoolerDiskTotal, 2);
+				s_builder.WriteTextNode(sb, "uptime", (long)Context.ServiceUptime.TotalSeconds, 2);
+				s_builder.WriteTextNode(sb, "os-uptime", (long)AWDSpoolMonitor.SystemUptime.TotalSeconds, 2);
+				s_builder.WriteTextNode(sb, "memory", AWDSpoolMonitor.ServiceUsedMemory, 2);
+				s_builder.WriteTextNode(sb, "archive-size", Context.Archives?.UsedSize ?? 0L, 2);
+				s_builder.WriteTextNode(sb, "platform", HardwareInfo.GetPlatformType().ToString(), 2);
+				s_builder.WriteTextNode(sb, "platform-name", System.Runtime.InteropServices.RuntimeInformation.OSDescription.Trim(), 2);
+				s_builder.WriteTextNode(sb, "platform-info", HardwareInfo.GetOsPlatform(), 2);
+				s_builder.WriteTextNode(sb, "platform-x64", HardwareInfo.OsSupports64Bits, 2);
+				s_builder.WriteTextNode(sb, "runtime-name", System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription.Replace(" Framework ", " ").Trim(), 2);
+				s_builder.WriteTextNode(sb, "runtime-cli", HardwareInfo.GetRuntimeCliType().ToString(), 2);
+				s_builder.WriteTextNode(sb, "runtime-version", HardwareInfo.GetRuntimeCliVersion().ToString(), 2);
+				s_builder.WriteTextNode(sb, "runtime-x64", HardwareInfo.Is64, 2);
+				s_builder.WriteTextNode(sb, "cpu-count", HardwareInfo.GetCpuCount(), 2);
+				s_builder.WriteTextNode(sb, "cpu-arch", HardwareInfo.GetProcessorArchitecture(), 2);
+				s_builder.WriteTextNode(sb, "cpu-info", HardwareInfo.GetProcessorNameString(), 2);
+				s_builder.WriteTextNode(sb, "avail-memory", HardwareInfo.GetAvailableMemory(), 2);
+				s_builder.WriteTextNode(sb, "total-memory", HardwareInfo.GetTotalMemory(), 2);
+				s_builder.WriteTextNode(sb, "avail-disk", Context.PerfCounters.StatsSpoolDiskFree?.Level, 2);
+				s_builder.WriteTextNode(sb, "total-disk", Context.PrintSystem?.SpoolerDiskTotal, 2);
 
-				_builder.BeginNodeAttribute(sb, "ipp-server", "enabled", srv.IppServer != null ? "true" : "false", 0).CloseTag(sb);
-				_builder.BeginNodeAttribute(sb, "spl-encryption", "enabled", srv.IsSecureSpoolStorageEnabled ? "true" : "false", 0)
-					.WriteAttribute(sb, "protector", srv.SpoolStorageProtector.ToString())
-					.WriteAttribute(sb, "compression", srv.SpoolStorageCompression.ToString())
-					.WriteAttribute(sb, "size", srv.JobStore.FileStore.TotalSize)
+				s_builder.BeginNodeAttribute(sb, "ipp-server", "enabled", Context.IppServer != null ? "true" : "false", 0).CloseTag(sb);
+				s_builder.BeginNodeAttribute(sb, "spl-encryption", "enabled", Context.IsSecureSpoolStorageEnabled ? "true" : "false", 0)
+					.WriteAttribute(sb, "protector", Context.SpoolStorageProtector.ToString())
+					.WriteAttribute(sb, "compression", Context.SpoolStorageCompression.ToString())
+					.WriteAttribute(sb, "size", Context.JobStore.FileStore.TotalSize)
 					.CloseTag(sb);
-				_builder.BeginNodeAttribute(sb, "scan-encryption", "enabled", srv.IsSecureScanStorageEnabled ? "true" : "false", 0)
-					.WriteAttribute(sb, "protector", srv.ScanStorageProtector.ToString())
-					.WriteAttribute(sb, "compression", srv.ScanStorageCompression.ToString())
-					.WriteAttribute(sb, "size", srv.ScanTicketManager?.FileStore.TotalSize ?? 0L)
+				s_builder.BeginNodeAttribute(sb, "scan-encryption", "enabled", Context.IsSecureScanStorageEnabled ? "true" : "false", 0)
+					.WriteAttribute(sb, "protector", Context.ScanStorageProtector.ToString())
+					.WriteAttribute(sb, "compression", Context.ScanStorageCompression.ToString())
+					.WriteAttribute(sb, "size", Context.ScanTicketManager?.FileStore.TotalSize ?? 0L)
 					.CloseTag(sb);
-				_builder.BeginNodeAttribute(sb, "json-database", "enabled", srv.StatusFlags.JsonDbIsOnline ? "true" : "false", 0)
-					.WriteAttribute(sb, "type", srv.JsonDbQueues?.Type)
-					.WriteAttribute(sb, "last-error", srv.JsonDbQueues?.LastError)
+				s_builder.BeginNodeAttribute(sb, "json-database", "enabled", Context.StatusFlags.JsonDbIsOnline ? "true" : "false", 0)
+					.WriteAttribute(sb, "type", Context.JsonDbQueues?.Type)
+					.WriteAttribute(sb, "last-error", Context.JsonDbQueues?.LastError)
 					.CloseTag(sb);
 				//AWD server status
-				awdsrv.OutputServerStatus(_builder, sb);
+				awdsrv.OutputServerStatus(s_builder, sb);
 			}
 
-			_builder.WriteLine(sb, "</awd:server>", 1);
+			s_builder.WriteLine(sb, "</awd:server>", 1);
 		}
 
 		#endregion
@@ -187,11 +184,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				Token auth = string.IsNullOrEmpty(session_id) && !queues && !extended ? null : this.CheckSecurityIsAdmin(session_id, CrystalProducts.All);
 				if (auth == null) Sioux.Info(string.Format("AdminServiceGetInfo({0},{1},{2}) called without credentials (test?)", queues, extended, adaptors));
 
-				var srv = this.Context;
-				var _builder = s_builder;
 				var srv_messages = WmlMessages.CurrentApplication.GetLanguagePack(auth != null ? auth.Culture : null, false);
 
-				StringBuilder sb = _builder.OpenResponse();
+				StringBuilder sb = s_builder.OpenResponse();
 
 				// login + access granted to any VBA client...
 
@@ -213,29 +208,29 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				// license
 				OutputLicenseInfo(sb, true);
 
-				Queues.OutputPrintSystemInfo(sb, srv.PrintSystem);
+				Queues.OutputPrintSystemInfo(sb, Context.PrintSystem);
 
 				if (extended)
 				{
 					// global stats
 					OutputStatCollectorStatus(sb, true, auth != null ? auth.Culture : null);
 					OutputPmvStatus(sb);
-					srv.Scheduler?.OutputStatus(_builder, sb);
-					srv.Notifications.OutputStatus(_builder, sb, true);
+					Context.Scheduler?.OutputStatus(s_builder, sb);
+					Context.Notifications.OutputStatus(s_builder, sb, true);
 
 					// auth manager
 					if (Context.Directories.HasFailedDirectory())
 					{
-						_builder.WriteLine(sb, "<awd:status id=\"authmanager\">", 2);
-						_builder.WriteLine(sb, "<status>", 3);
-						_builder.WriteTextNode(sb, "has-error", true, 4);
-						_builder.WriteLine(sb, "</status>", 3);
-						_builder.WriteLine(sb, "</awd:status>", 2);
+						s_builder.WriteLine(sb, "<awd:status id=\"authmanager\">", 2);
+						s_builder.WriteLine(sb, "<status>", 3);
+						s_builder.WriteTextNode(sb, "has-error", true, 4);
+						s_builder.WriteLine(sb, "</status>", 3);
+						s_builder.WriteLine(sb, "</awd:status>", 2);
 					}
 
 					// dsp/ssl certificates
-					_builder.WriteLine(sb, "<awd:status id=\"certificates\">", 2);
-					if (srv.HttpServer?.EndPoints?.Count > 0)
+					s_builder.WriteLine(sb, "<awd:status id=\"certificates\">", 2);
+					if (Context.HttpServer?.EndPoints?.Count > 0)
 					{
 						// local utility to write a certificate state
 						void WriteStatusCertificate(CrystalXmlWriter builder, StringBuilder sb, string certId, X509Certificate2 cert)
@@ -271,7 +266,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						}
 
 						var __cert_list = new HashSet<string>(StringComparer.Ordinal); // unique certificates: avoid to log multiple times the same certificate
-						foreach (var ep in srv.HttpServer.EndPoints)
+						foreach (var ep in Context.HttpServer.EndPoints)
 						{
 							if (!ep.Secure)
 								continue;
@@ -280,10 +275,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							if (cert == null || !__cert_list.Add(ep.SslCertId))
 								continue;
 
-							WriteStatusCertificate(_builder, sb, ep.SslCertId, cert);
+							WriteStatusCertificate(s_builder, sb, ep.SslCertId, cert);
 						}
 					}
-					_builder.WriteLine(sb, "</awd:status>", 2);
+					s_builder.WriteLine(sb, "</awd:status>", 2);
 				}
 
 				#region Queues...
@@ -301,8 +296,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (adaptors && auth != null)
 				{
-					_builder.WriteLine(sb, "<awd:adaptors>", 1);
-					foreach (var adp in srv.License.ListNetworkAdaptors())
+					s_builder.WriteLine(sb, "<awd:adaptors>", 1);
+					foreach (var adp in Context.License.ListNetworkAdaptors())
 					{
 						int relevance = 1;
 						if (adp.Type == "ethernet")
@@ -310,16 +305,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						if (adp.Type == "ppp")
 							relevance = 9;
 
-						_builder.Write(sb, "<awd:adaptor", 2);
-						_builder.WriteAttribute(sb, "uid", adp.UID);
-						_builder.WriteAttribute(sb, "name", adp.Name);
-						_builder.WriteAttribute(sb, "type", adp.Type);
-						_builder.WriteAttribute(sb, "ip", adp.IP);
-						_builder.WriteAttribute(sb, "mac", adp.MACString.Replace("-", string.Empty));
-						_builder.WriteAttribute(sb, "relevance", relevance);
-						_builder.CloseTag(sb);
+						s_builder.Write(sb, "<awd:adaptor", 2);
+						s_builder.WriteAttribute(sb, "uid", adp.UID);
+						s_builder.WriteAttribute(sb, "name", adp.Name);
+						s_builder.WriteAttribute(sb, "type", adp.Type);
+						s_builder.WriteAttribute(sb, "ip", adp.IP);
+						s_builder.WriteAttribute(sb, "mac", adp.MACString.Replace("-", string.Empty));
+						s_builder.WriteAttribute(sb, "relevance", relevance);
+						s_builder.CloseTag(sb);
 					}
-					_builder.WriteLine(sb, "</awd:adaptors>", 1);
+					s_builder.WriteLine(sb, "</awd:adaptors>", 1);
 				}
 
 				#endregion
@@ -328,10 +323,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (this.Context.Server.Type == Watchdoc.HAL.WatchdocServerType.Master)
 				{
-					_builder.Write(sb, "<awd:replication", 1);
-					_builder.WriteAttribute(sb, "divisor", srv.ConfigCheckout.GetBoolean("is-global", false));
-					_builder.WriteAttribute(sb, "notification", srv.ConfigNotifications.GetBoolean("config/is-global", false));
-					_builder.CloseTag(sb);
+					s_builder.Write(sb, "<awd:replication", 1);
+					s_builder.WriteAttribute(sb, "divisor", Context.ConfigCheckout.GetBoolean("is-global", false));
+					s_builder.WriteAttribute(sb, "notification", Context.ConfigNotifications.GetBoolean("config/is-global", false));
+					s_builder.CloseTag(sb);
 				}
 
 				#endregion
@@ -608,8 +603,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			var auth = this.CheckSecurityIsAdmin(session_id, CrystalProducts.SE);
 			if (Sioux.IsInfo) Sioux.Info(string.Format("AdminDspExportDERCertificate() by {0}", auth));
 
-			var srv = this.Context;
-			var filters = srv.Filters;
+			var filters = Context.Filters;
 
 			if (!filters.CheckRole(auth, "$ROLE_ADMINSYSTEM") && !filters.CheckRole(auth, "$ROLE_ADMINSYSTEM") && auth.AuthorityId != "SYSTEMAUTH")
 			{
@@ -651,8 +645,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			var auth = this.CheckSecurityIsAdmin(session_id, CrystalProducts.SE);
 			if (Sioux.IsInfo) Sioux.Info(string.Format("AdminDspExportDERCertificate() by {0}", auth));
 
-			var srv = this.Context;
-			var filters = srv.Filters;
+			var filters = Context.Filters;
 
 			// -> uniquement pour les administrateurs système !
 			if (!filters.CheckRole(auth, "$ROLE_ADMINSYSTEM") && !filters.CheckRole(auth, "$ROLE_ADMINSYSTEM") && auth.AuthorityId != "SYSTEMAUTH")
