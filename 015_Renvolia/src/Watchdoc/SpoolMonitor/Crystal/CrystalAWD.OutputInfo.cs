@@ -106,122 +106,118 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			PricingManager Pricings = this.Context.Pricings;
 
-			var builder = CrystalAWD.s_builder;
-			builder.Write(sb, "<awd:cost", 1);
+			s_builder.Write(sb, "<awd:cost", 1);
 
 			if (instance==null)
 				instance = "$admin";
 
 			if (instance != "$admin")
 			{
-				builder.WriteAttribute(sb, "pay-for-printing", this.Context.ConfigCheckout.GetBoolean("pay-for-printing", true));
-				builder.WriteAttribute(sb, "price-unit", Pricings.PriceUnit);
-				builder.WriteAttribute(sb, "price-factor", Pricings.PriceFactor);
-				builder.WriteAttribute(sb, "price-prec", Pricings.PricePrecision);
-				builder.WriteAttribute(sb, "cost-unit", Pricings.CostUnit);
-				builder.WriteAttribute(sb, "cost-prec", Pricings.CostPrecision);
+				s_builder.WriteAttribute(sb, "pay-for-printing", this.Context.ConfigCheckout.GetBoolean("pay-for-printing", true));
+				s_builder.WriteAttribute(sb, "price-unit", Pricings.PriceUnit);
+				s_builder.WriteAttribute(sb, "price-factor", Pricings.PriceFactor);
+				s_builder.WriteAttribute(sb, "price-prec", Pricings.PricePrecision);
+				s_builder.WriteAttribute(sb, "cost-unit", Pricings.CostUnit);
+				s_builder.WriteAttribute(sb, "cost-prec", Pricings.CostPrecision);
 			}
 			else
 			{
-				builder.WriteAttribute(sb, "price-unit", Pricings.PriceUnit);
-				builder.WriteAttribute(sb, "price-factor", Pricings.PriceFactor);
-				builder.WriteAttribute(sb, "price-prec", Pricings.PricePrecision);
-				builder.WriteAttribute(sb, "cost-unit", Pricings.CostUnit);
-				builder.WriteAttribute(sb, "cost-prec", Pricings.CostPrecision);
+				s_builder.WriteAttribute(sb, "price-unit", Pricings.PriceUnit);
+				s_builder.WriteAttribute(sb, "price-factor", Pricings.PriceFactor);
+				s_builder.WriteAttribute(sb, "price-prec", Pricings.PricePrecision);
+				s_builder.WriteAttribute(sb, "cost-unit", Pricings.CostUnit);
+				s_builder.WriteAttribute(sb, "cost-prec", Pricings.CostPrecision);
 			}
 
-			builder.WriteLine(sb, "/>", 0);
+			s_builder.WriteLine(sb, "/>", 0);
 		}
 
 		internal void OutputSessionInfo(StringBuilder sb, Token token)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
-			builder.Write(sb, "<awd:token", 1);
+			s_builder.Write(sb, "<awd:token", 1);
 			if (Token.IsValidKey(token.Key))
-				builder.WriteAttribute(sb, "session_id", token.Key);
-			builder.WriteAttribute(sb, "instance", token.Instance);
+				s_builder.WriteAttribute(sb, "session_id", token.Key);
+			s_builder.WriteAttribute(sb, "instance", token.Instance);
 			if (token.Account!=null)
-				builder.WriteAttribute(sb, "account", token.Account);
+				s_builder.WriteAttribute(sb, "account", token.Account);
 			if (token.Station!=null)
-				builder.WriteAttribute(sb, "station", token.Station);
+				s_builder.WriteAttribute(sb, "station", token.Station);
 			if (token.Queue!=null)
-				builder.WriteAttribute(sb, "queue", token.Queue);
+				s_builder.WriteAttribute(sb, "queue", token.Queue);
 			if (token.Password!=null)
-				builder.WriteAttribute(sb, "password", token.Password);
+				s_builder.WriteAttribute(sb, "password", token.Password);
 			if (token.Code!=null)
-				builder.WriteAttribute(sb, "code", token.Code);
-			builder.WriteAttribute(sb, "name", token.Name);
-			builder.WriteAttribute(sb, "fullname", token.FullName);
+				s_builder.WriteAttribute(sb, "code", token.Code);
+			s_builder.WriteAttribute(sb, "name", token.Name);
+			s_builder.WriteAttribute(sb, "fullname", token.FullName);
 			if(token.AccountDisabled)
-				builder.WriteAttribute(sb, "disabled", true);
+				s_builder.WriteAttribute(sb, "disabled", true);
 			if (token.AccountExpired)
-				builder.WriteAttribute(sb, "expired", true);
+				s_builder.WriteAttribute(sb, "expired", true);
 			if (token.EMail!=null)
-				builder.WriteAttribute(sb, "email", token.EMail);
+				s_builder.WriteAttribute(sb, "email", token.EMail);
 			if (token.NickName!=null)
-				builder.WriteAttribute(sb, "pseudo", token.NickName);
-			builder.WriteAttributeOptional(sb, "puk-code", token.PukCode);
-			builder.WriteAttributeOptional(sb, "pin-code", token.PinCode);
-			builder.WriteAttributeOptional(sb, "print-password", token.PrintPassword);
-			builder.WriteAttribute(sb, "domain", token.Domain);
-			builder.WriteAttribute(sb, "ip", token.IP);
-			builder.WriteAttribute(sb, "dns", token.DNS);
+				s_builder.WriteAttribute(sb, "pseudo", token.NickName);
+			s_builder.WriteAttributeOptional(sb, "puk-code", token.PukCode);
+			s_builder.WriteAttributeOptional(sb, "pin-code", token.PinCode);
+			s_builder.WriteAttributeOptional(sb, "print-password", token.PrintPassword);
+			s_builder.WriteAttribute(sb, "domain", token.Domain);
+			s_builder.WriteAttribute(sb, "ip", token.IP);
+			s_builder.WriteAttribute(sb, "dns", token.DNS);
 			if (token.IsAdmin)
-				builder.WriteAttribute(sb, "isadmin", true);
+				s_builder.WriteAttribute(sb, "isadmin", true);
 			if (token.IsAnonymous)
-				builder.WriteAttribute(sb, "isanonymous", true);
+				s_builder.WriteAttribute(sb, "isanonymous", true);
 			if (token.IsAliased)
-				builder.WriteAttribute(sb, "isaliased", true);
-			builder.WriteAttribute(sb, "issued", token.Issued);
-			builder.WriteAttribute(sb, "expires", token.Expires);
-			builder.WriteAttribute(sb, "culture", token.Culture);
-			builder.CloseTag(sb);
+				s_builder.WriteAttribute(sb, "isaliased", true);
+			s_builder.WriteAttribute(sb, "issued", token.Issued);
+			s_builder.WriteAttribute(sb, "expires", token.Expires);
+			s_builder.WriteAttribute(sb, "culture", token.Culture);
+			s_builder.CloseTag(sb);
 		}
 
 		internal void OutputRolesInfo(StringBuilder sb, Token token)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
-			builder.Write(sb, "<awd:roles", 1);
-			builder.WriteAttribute(sb, "superuser", RolesIsAdminSystem(token));
-			builder.WriteAttribute(sb, "admincost", RolesIsAdminCost(token));
-			builder.WriteAttribute(sb, "adminusers", RolesIsAdminUsers(token));
-			builder.WriteAttribute(sb, "managepmv", RolesIsManagePMV(token));
-			builder.WriteAttribute(sb, "adminpmv", RolesIsAdminPMV(token));
-			builder.WriteAttribute(sb, "stats", RolesIsAdminStats(token));
-			builder.WriteAttribute(sb, "managequeues", RolesIsManageQueues(token));
-			builder.WriteAttribute(sb, "adminqueues", RolesIsAdminQueues(token));
-			builder.WriteAttribute(sb, "preview", RolesCanPreview(token));
-			builder.WriteAttribute(sb, "archive", RolesIsAdminArchives(token));
-			builder.WriteAttribute(sb, "viewuserprivacy", RolesIsAdminVisualisationUserPrivacy(token));
+			s_builder.Write(sb, "<awd:roles", 1);
+			s_builder.WriteAttribute(sb, "superuser", RolesIsAdminSystem(token));
+			s_builder.WriteAttribute(sb, "admincost", RolesIsAdminCost(token));
+			s_builder.WriteAttribute(sb, "adminusers", RolesIsAdminUsers(token));
+			s_builder.WriteAttribute(sb, "managepmv", RolesIsManagePMV(token));
+			s_builder.WriteAttribute(sb, "adminpmv", RolesIsAdminPMV(token));
+			s_builder.WriteAttribute(sb, "stats", RolesIsAdminStats(token));
+			s_builder.WriteAttribute(sb, "managequeues", RolesIsManageQueues(token));
+			s_builder.WriteAttribute(sb, "adminqueues", RolesIsAdminQueues(token));
+			s_builder.WriteAttribute(sb, "preview", RolesCanPreview(token));
+			s_builder.WriteAttribute(sb, "archive", RolesIsAdminArchives(token));
+			s_builder.WriteAttribute(sb, "viewuserprivacy", RolesIsAdminVisualisationUserPrivacy(token));
 			if (Context.License?.IsDemoVersion ?? false)
-				builder.WriteAttribute(sb, "demo", true);
-			builder.WriteLine(sb, "/>", 1);
+				s_builder.WriteAttribute(sb, "demo", true);
+			s_builder.WriteLine(sb, "/>", 1);
 		}
 
 		internal void OutputInstanceInfo(StringBuilder sb, string instanceId, string culture = null)
 		{
 			KTL.CheckIsValidXmlId(instanceId, null);
 
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
-			builder.Write(sb, "<awd:instance", 1);
-			builder.WriteAttribute(sb, "id", instanceId);
+			s_builder.Write(sb, "<awd:instance", 1);
+			s_builder.WriteAttribute(sb, "id", instanceId);
 
 			if (instanceId=="$admin")
 			{
-				builder.WriteAttribute(sb, "type", "web");
-				builder.WriteLine(sb, ">", 0);
+				s_builder.WriteAttribute(sb, "type", "web");
+				s_builder.WriteLine(sb, ">", 0);
 
 				if (String.IsNullOrEmpty(culture))
 					culture = WebInstance.GetSystemInstanceParam(Context, "lang-code", WmlMessages.CurrentApplication.DefaultCulture);
 				var translator = WmlMessages.CurrentApplication.GetLanguagePack(culture, false);
 
-				builder.WriteTextNode(sb, "instance-name", translator.Translate(WebInstance.GetSystemInstanceParam(Context, "instance-name", "admin")), 2);
-				builder.WriteTextNode(sb, "instance-login", WebInstance.GetSystemInstanceParam(Context, "instance-login", "FORM"), 2);
-				builder.WriteTextNode(sb, "instance-login-ntlm", WebInstance.GetSystemInstanceParam(Context, "instance-login-ntlm", "true"), 2);
-				builder.WriteTextNode(sb, "instance-login-auto", WebInstance.GetSystemInstanceParam(Context, "instance-login-auto", "false"), 2);
-				builder.WriteTextNode(sb, "title", WebInstance.GetSystemInstanceParam(Context, "title", "Admin"), 2);
-				builder.WriteTextNode(sb, "first-time", Context.IsFirstTime, 2);
-				builder.WriteTextNode(sb, "lang-code", WebInstance.GetSystemInstanceParam(Context, "lang-code", WmlMessages.CurrentApplication.DefaultCulture), 2);
+				s_builder.WriteTextNode(sb, "instance-name", translator.Translate(WebInstance.GetSystemInstanceParam(Context, "instance-name", "admin")), 2);
+				s_builder.WriteTextNode(sb, "instance-login", WebInstance.GetSystemInstanceParam(Context, "instance-login", "FORM"), 2);
+				s_builder.WriteTextNode(sb, "instance-login-ntlm", WebInstance.GetSystemInstanceParam(Context, "instance-login-ntlm", "true"), 2);
+				s_builder.WriteTextNode(sb, "instance-login-auto", WebInstance.GetSystemInstanceParam(Context, "instance-login-auto", "false"), 2);
+				s_builder.WriteTextNode(sb, "title", WebInstance.GetSystemInstanceParam(Context, "title", "Admin"), 2);
+				s_builder.WriteTextNode(sb, "first-time", Context.IsFirstTime, 2);
+				s_builder.WriteTextNode(sb, "lang-code", WebInstance.GetSystemInstanceParam(Context, "lang-code", WmlMessages.CurrentApplication.DefaultCulture), 2);
 			}
 			else
 			{
@@ -234,15 +230,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (instance==null || !instance.ConfigNode.Exists)
 				{
 					CrystalAWD.Sioux.Error("Remote call for unknown instance '" + Uri.EscapeDataString(instanceId) + "'");
-					builder.WriteAttribute(sb, "error", "notfound");
-					builder.WriteAttribute(sb, "server", Context.ServerId);
-					builder.CloseTag(sb);
+					s_builder.WriteAttribute(sb, "error", "notfound");
+					s_builder.WriteAttribute(sb, "server", Context.ServerId);
+					s_builder.CloseTag(sb);
 					return;
 				}
 
 				var node = instance.ConfigNode;
-				builder.WriteAttribute(sb, "type", node.GetString("type", "web"));
-				builder.WriteLine(sb, ">", 0);
+				s_builder.WriteAttribute(sb, "type", node.GetString("type", "web"));
+				s_builder.WriteLine(sb, ">", 0);
 
 				if (string.IsNullOrEmpty(culture)) culture = node.GetString("lang-code", WmlMessages.DefaultCultureCode);
 				var translator = WmlMessages.CurrentApplication.GetLanguagePack(culture ?? WmlMessages.CurrentApplication.DefaultCulture, false);
@@ -252,20 +248,20 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					var name = subNode.Name;
 					if (name == "instance-name")
 					{
-						builder.WriteTextNode(sb, "instance-name", translator.Translate(subNode.InnerText), 2);
+						s_builder.WriteTextNode(sb, "instance-name", translator.Translate(subNode.InnerText), 2);
 					}
 					else if (name == "title")
 					{
-						builder.WriteTextNode(sb, "title", translator.Translate(subNode.InnerText), 2);
+						s_builder.WriteTextNode(sb, "title", translator.Translate(subNode.InnerText), 2);
 					}
 					else
 					{
-						builder.WriteLine(sb, subNode.OuterXml, 2);
+						s_builder.WriteLine(sb, subNode.OuterXml, 2);
 					}
 				}
 			}
 
-			builder.WriteLine(sb, "</awd:instance>", 1);
+			s_builder.WriteLine(sb, "</awd:instance>", 1);
 		}
 
 		internal void OutputListInstancesInfo(StringBuilder sb, bool extended, WmlLanguagePack wmlPack)
@@ -273,34 +269,33 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			// on accede directement aux nodes de la configuration dans le manager
 			var nodeInstances = Context.ConfigInstances.SelectNodes("instance");
 
-			var builder = CrystalAWD.s_builder;
-			builder.WriteLine(sb, "<awd:instances>", 1);
+			s_builder.WriteLine(sb, "<awd:instances>", 1);
 
 			// on sort chaque portail
 			foreach (XmlNode nodeInstance in nodeInstances)
 			{
 				String instanceType = KTL.GetAttribute(nodeInstance, "type", "web");
-				builder.Write(sb, "<awd:instance", 2);
-				builder.WriteAttribute(sb, "id", KTL.GetAttribute(nodeInstance, "id", String.Empty));
-				builder.WriteAttribute(sb, "type", instanceType);
-				builder.WriteAttribute(sb, "scan_enabled", KTL.GetAttributeBool(KTL.SelectSingleNode(nodeInstance, "scan"), "enabled", false));
-				builder.WriteAttribute(sb, "name", wmlPack.Translate(KTL.GetTag(nodeInstance, "instance-name", String.Empty)));
+				s_builder.Write(sb, "<awd:instance", 2);
+				s_builder.WriteAttribute(sb, "id", KTL.GetAttribute(nodeInstance, "id", String.Empty));
+				s_builder.WriteAttribute(sb, "type", instanceType);
+				s_builder.WriteAttribute(sb, "scan_enabled", KTL.GetAttributeBool(KTL.SelectSingleNode(nodeInstance, "scan"), "enabled", false));
+				s_builder.WriteAttribute(sb, "name", wmlPack.Translate(KTL.GetTag(nodeInstance, "instance-name", String.Empty)));
 				if (instanceType == "netpod" || instanceType == "dsp")
-					builder.WriteAttribute(sb, "device-type", KTL.GetTag(nodeInstance, "device-type", String.Empty));
+					s_builder.WriteAttribute(sb, "device-type", KTL.GetTag(nodeInstance, "device-type", String.Empty));
 
 				// meta-datas
 				if (extended)
 				{
-					builder.WriteAttribute(sb, "item-guid", KTL.GetAttribute(nodeInstance, "item-guid", String.Empty));
-					builder.WriteAttribute(sb, "item-version", KTL.GetAttributeLong(nodeInstance, "item-version", 0L));
-					builder.WriteAttributeOptional(sb, "item-modified", KTL.GetAttributeDate(nodeInstance, "item-modified", DateTime.MinValue));
-					builder.WriteAttributeOptional(sb, "item-modified-utc", KTL.GetAttributeDate(nodeInstance, "item-modified-utc", DateTime.MinValue));
-					builder.WriteAttributeOptional(sb, "item-etag", KTL.GetAttribute(nodeInstance, "item-etag", null));
+					s_builder.WriteAttribute(sb, "item-guid", KTL.GetAttribute(nodeInstance, "item-guid", String.Empty));
+					s_builder.WriteAttribute(sb, "item-version", KTL.GetAttributeLong(nodeInstance, "item-version", 0L));
+					s_builder.WriteAttributeOptional(sb, "item-modified", KTL.GetAttributeDate(nodeInstance, "item-modified", DateTime.MinValue));
+					s_builder.WriteAttributeOptional(sb, "item-modified-utc", KTL.GetAttributeDate(nodeInstance, "item-modified-utc", DateTime.MinValue));
+					s_builder.WriteAttributeOptional(sb, "item-etag", KTL.GetAttribute(nodeInstance, "item-etag", null));
 				}
 
-				builder.WriteLine(sb, "/>", 0);
+				s_builder.WriteLine(sb, "/>", 0);
 			}
-			builder.WriteLine(sb, "</awd:instances>", 1);
+			s_builder.WriteLine(sb, "</awd:instances>", 1);
 		}
 
 		internal void OutputListFinishingTemplatesInfo(StringBuilder sb, bool extended, string specificType = null)
@@ -308,93 +303,91 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			// on accede directement aux nodes de la configuration dans le manager
 			var nodeFinishingTemplates = Context.ConfigFinishingTemplates.SelectNodes("finishing-template");
 
-			var builder = CrystalAWD.s_builder;
-			builder.WriteLine(sb, "<awd:finishing-templates>", 1);
+			s_builder.WriteLine(sb, "<awd:finishing-templates>", 1);
 			foreach (XmlNode nodeFinishingTemplate in nodeFinishingTemplates)
 			{
 				String finishingTemplateType = KTL.GetAttribute(nodeFinishingTemplate, "type", "IntputTray");
 				if (specificType != null && finishingTemplateType != specificType)
 					continue;
 
-				builder.Write(sb, "<awd:finishing-template", 2);
-				builder.WriteAttribute(sb, "id", KTL.GetAttribute(nodeFinishingTemplate, "id", String.Empty));
-				builder.WriteAttribute(sb, "type", finishingTemplateType);
-				builder.WriteAttribute(sb, "name", KTL.GetTag(nodeFinishingTemplate, "name", String.Empty));
-				builder.WriteAttribute(sb, "description", KTL.GetTag(nodeFinishingTemplate, "description", String.Empty));
+				s_builder.Write(sb, "<awd:finishing-template", 2);
+				s_builder.WriteAttribute(sb, "id", KTL.GetAttribute(nodeFinishingTemplate, "id", String.Empty));
+				s_builder.WriteAttribute(sb, "type", finishingTemplateType);
+				s_builder.WriteAttribute(sb, "name", KTL.GetTag(nodeFinishingTemplate, "name", String.Empty));
+				s_builder.WriteAttribute(sb, "description", KTL.GetTag(nodeFinishingTemplate, "description", String.Empty));
 
 				// meta-datas
 				if (extended)
 				{
-					builder.WriteAttribute(sb, "item-guid", KTL.GetAttribute(nodeFinishingTemplate, "item-guid", String.Empty));
-					builder.WriteAttribute(sb, "item-version", KTL.GetAttributeLong(nodeFinishingTemplate, "item-version", 0L));
-					builder.WriteAttributeOptional(sb, "item-modified", KTL.GetAttributeDate(nodeFinishingTemplate, "item-modified", DateTime.MinValue));
-					builder.WriteAttributeOptional(sb, "item-modified-utc", KTL.GetAttributeDate(nodeFinishingTemplate, "item-modified-utc", DateTime.MinValue));
-					builder.WriteAttributeOptional(sb, "item-etag", KTL.GetAttribute(nodeFinishingTemplate, "item-etag", null));
+					s_builder.WriteAttribute(sb, "item-guid", KTL.GetAttribute(nodeFinishingTemplate, "item-guid", String.Empty));
+					s_builder.WriteAttribute(sb, "item-version", KTL.GetAttributeLong(nodeFinishingTemplate, "item-version", 0L));
+					s_builder.WriteAttributeOptional(sb, "item-modified", KTL.GetAttributeDate(nodeFinishingTemplate, "item-modified", DateTime.MinValue));
+					s_builder.WriteAttributeOptional(sb, "item-modified-utc", KTL.GetAttributeDate(nodeFinishingTemplate, "item-modified-utc", DateTime.MinValue));
+					s_builder.WriteAttributeOptional(sb, "item-etag", KTL.GetAttribute(nodeFinishingTemplate, "item-etag", null));
 				}
 
-				builder.WriteLine(sb, "/>", 0);
+				s_builder.WriteLine(sb, "/>", 0);
 			}
-			builder.WriteLine(sb, "</awd:finishing-templates>", 1);
+			s_builder.WriteLine(sb, "</awd:finishing-templates>", 1);
 		}
 
 		internal void OutputPricingInfo(StringBuilder sb, PricingScheme scheme, bool segments, bool dependencies, WmlLanguagePack  wmlPack)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
-			builder.Write(sb, "<awd:pricing", 2);
-			builder.WriteAttribute(sb, "id", scheme.Id);
-			builder.WriteAttribute(sb, "name", wmlPack.Translate(scheme.Name));
-			builder.WriteAttribute(sb, "description", wmlPack.Translate(scheme.Description));
+			s_builder.Write(sb, "<awd:pricing", 2);
+			s_builder.WriteAttribute(sb, "id", scheme.Id);
+			s_builder.WriteAttribute(sb, "name", wmlPack.Translate(scheme.Name));
+			s_builder.WriteAttribute(sb, "description", wmlPack.Translate(scheme.Description));
 
 			if (scheme.IsComplex)
 			{
-				builder.WriteAttribute(sb, "type", "complex");
+				s_builder.WriteAttribute(sb, "type", "complex");
 				// pour pouvoir changer de nom, sans risquer de casser les scripts
-				builder.WriteAttribute(sb, "operation-units", scheme.OperationCost);
-				builder.WriteAttribute(sb, "base-units", scheme.BaseCost);
+				s_builder.WriteAttribute(sb, "operation-units", scheme.OperationCost);
+				s_builder.WriteAttribute(sb, "base-units", scheme.BaseCost);
 				if (scheme.IsColorAware)
-					builder.WriteAttribute(sb, "base-units-color", scheme.BaseColorCost);
+					s_builder.WriteAttribute(sb, "base-units-color", scheme.BaseColorCost);
 				// nouveau nom
-				builder.WriteAttribute(sb, "operation-cost", scheme.OperationCost);
-				builder.WriteAttribute(sb, "base-cost", scheme.BaseCost);
+				s_builder.WriteAttribute(sb, "operation-cost", scheme.OperationCost);
+				s_builder.WriteAttribute(sb, "base-cost", scheme.BaseCost);
 				if (scheme.IsColorAware)
-					builder.WriteAttribute(sb, "base-cost-color", scheme.BaseColorCost);
-				builder.WriteAttribute(sb, "rounded", scheme.IsRounded);
+					s_builder.WriteAttribute(sb, "base-cost-color", scheme.BaseColorCost);
+				s_builder.WriteAttribute(sb, "rounded", scheme.IsRounded);
 				if (scheme.IsRangeAware)
-					builder.WriteAttribute(sb, "range", true);
+					s_builder.WriteAttribute(sb, "range", true);
 			}
 			else
 			{
-				builder.WriteAttribute(sb, "type", "simple");
-				builder.WriteAttribute(sb, "a4bw", scheme.CostA4BW);
-				builder.WriteAttribute(sb, "a3bw", scheme.CostA3BW);
-				builder.WriteAttribute(sb, "a4col", scheme.CostA4Col);
-				builder.WriteAttribute(sb, "a3col", scheme.CostA3Col);
-				builder.WriteAttribute(sb, "a4paper", scheme.CostA4Paper);
-				builder.WriteAttribute(sb, "a3paper", scheme.CostA3Paper);
+				s_builder.WriteAttribute(sb, "type", "simple");
+				s_builder.WriteAttribute(sb, "a4bw", scheme.CostA4BW);
+				s_builder.WriteAttribute(sb, "a3bw", scheme.CostA3BW);
+				s_builder.WriteAttribute(sb, "a4col", scheme.CostA4Col);
+				s_builder.WriteAttribute(sb, "a3col", scheme.CostA3Col);
+				s_builder.WriteAttribute(sb, "a4paper", scheme.CostA4Paper);
+				s_builder.WriteAttribute(sb, "a3paper", scheme.CostA3Paper);
 				if (scheme.IsCostColorAware)
-					builder.WriteAttribute(sb, "color", true);
+					s_builder.WriteAttribute(sb, "color", true);
 				if (scheme.IsCostFormatAware)
-					builder.WriteAttribute(sb, "format", true);
+					s_builder.WriteAttribute(sb, "format", true);
 				if (scheme.IsCostPaperAware)
-					builder.WriteAttribute(sb, "paper", true);
+					s_builder.WriteAttribute(sb, "paper", true);
 			}
 
-			builder.WriteAttribute(sb, "item-guid", scheme.ItemGUID);
-			builder.WriteAttribute(sb, "item-version", scheme.ItemVersion);
-			builder.WriteAttributeOptional(sb, "item-modified", scheme.ItemLastModified);
-			builder.WriteAttributeOptional(sb, "item-modified-utc", scheme.ItemLastModifiedUtc);
-			builder.WriteAttributeOptional(sb, "item-etag", scheme.ItemEtag);
-			builder.WriteAttributeOptional(sb, "item-owner", scheme.ItemOwner);
+			s_builder.WriteAttribute(sb, "item-guid", scheme.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", scheme.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", scheme.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", scheme.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", scheme.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", scheme.ItemOwner);
 			if (!scheme.ItemScopeIsLocal)
-				builder.WriteAttribute(sb, "global", true);
+				s_builder.WriteAttribute(sb, "global", true);
 
 			if (!dependencies && !segments)
 			{
-				builder.CloseTag(sb);
+				s_builder.CloseTag(sb);
 				return;
 			}
 
-			builder.WriteLine(sb, ">", 0);
+			s_builder.WriteLine(sb, ">", 0);
 
 			if (segments && scheme.IsRangeAware)
 			{
@@ -403,22 +396,22 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{
 					foreach (XmlNode node in nodes)
 					{
-						builder.Write(sb, "<awd:segment", 3);
-						builder.WriteAttribute(sb, "pages", KTL.GetAttribute(node, "pages", String.Empty));
-						builder.WriteAttribute(sb, "coeff", KTL.GetAttribute(node, "coeff", String.Empty));
-						builder.CloseTag(sb);
+						s_builder.Write(sb, "<awd:segment", 3);
+						s_builder.WriteAttribute(sb, "pages", KTL.GetAttribute(node, "pages", String.Empty));
+						s_builder.WriteAttribute(sb, "coeff", KTL.GetAttribute(node, "coeff", String.Empty));
+						s_builder.CloseTag(sb);
 					}
 				}
 			}
 
 			if (dependencies)
 			{
-				builder.WriteLine(sb, "<awd:dependencies>", 3);
+				s_builder.WriteLine(sb, "<awd:dependencies>", 3);
 				this.OutputPricingDependenciesInfo(sb, scheme, wmlPack);
-				builder.WriteLine(sb, "</awd:dependencies>", 3);
+				s_builder.WriteLine(sb, "</awd:dependencies>", 3);
 			}
 
-			builder.WriteLine(sb, "</awd:pricing>", 2);
+			s_builder.WriteLine(sb, "</awd:pricing>", 2);
 		}
 
 		internal void OutputPricingDependenciesInfo(StringBuilder sb, PricingScheme scheme, WmlLanguagePack wmlPack)
@@ -444,44 +437,43 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		internal void OutputPmvRuleInfo(StringBuilder sb, PmvRule rule, bool withConfig, WmlLanguagePack wmlPack)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
 
-			builder.Write(sb, "<awd:account-rule", 4);
+			s_builder.Write(sb, "<awd:account-rule", 4);
 
-			builder.WriteAttribute(sb, "id", rule.Id);
-			builder.WriteAttribute(sb, "name", wmlPack.Translate(rule.Name));
-			builder.WriteAttribute(sb, "description", wmlPack.Translate(rule.Description));
-			builder.WriteAttribute(sb, "initial-value", rule.InitialValue);
+			s_builder.WriteAttribute(sb, "id", rule.Id);
+			s_builder.WriteAttribute(sb, "name", wmlPack.Translate(rule.Name));
+			s_builder.WriteAttribute(sb, "description", wmlPack.Translate(rule.Description));
+			s_builder.WriteAttribute(sb, "initial-value", rule.InitialValue);
 			if (rule.HasQuota)
-				builder.WriteAttribute(sb, "quota", rule.Quota);
+				s_builder.WriteAttribute(sb, "quota", rule.Quota);
 			if (rule.HasMargin)
-				builder.WriteAttribute(sb, "margin", rule.Margin);
-			builder.WriteAttribute(sb, "threshold", rule.Threshold);
-			builder.WriteAttribute(sb, "accounting", rule.IsAccounting);
-			builder.WriteAttribute(sb, "reset-mode", rule.ResetMode.ToString().ToUpperInvariant());
-			builder.WriteAttribute(sb, "reset-value", rule.ResetValue);
-			builder.WriteAttribute(sb, "reset-schedule", rule.ResetSchedule.ToString().ToUpperInvariant());
-			builder.WriteAttribute(sb, "reset-period", rule.ResetPeriod);
+				s_builder.WriteAttribute(sb, "margin", rule.Margin);
+			s_builder.WriteAttribute(sb, "threshold", rule.Threshold);
+			s_builder.WriteAttribute(sb, "accounting", rule.IsAccounting);
+			s_builder.WriteAttribute(sb, "reset-mode", rule.ResetMode.ToString().ToUpperInvariant());
+			s_builder.WriteAttribute(sb, "reset-value", rule.ResetValue);
+			s_builder.WriteAttribute(sb, "reset-schedule", rule.ResetSchedule.ToString().ToUpperInvariant());
+			s_builder.WriteAttribute(sb, "reset-period", rule.ResetPeriod);
 
-			builder.WriteAttribute(sb, "item-guid", rule.ItemGUID);
-			builder.WriteAttribute(sb, "item-version", rule.ItemVersion);
-			builder.WriteAttributeOptional(sb, "item-modified", rule.ItemLastModified);
-			builder.WriteAttributeOptional(sb, "item-modified-utc", rule.ItemLastModifiedUtc);
-			builder.WriteAttributeOptional(sb, "item-etag", rule.ItemEtag);
-			builder.WriteAttributeOptional(sb, "item-owner", rule.ItemOwner);
+			s_builder.WriteAttribute(sb, "item-guid", rule.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", rule.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", rule.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", rule.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", rule.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", rule.ItemOwner);
 			if (!rule.ItemScopeIsLocal)
-				builder.WriteAttribute(sb, "global", true);
+				s_builder.WriteAttribute(sb, "global", true);
 
 			if (withConfig)
 			{
-				builder.WriteLine(sb, ">", 0);
+				s_builder.WriteLine(sb, ">", 0);
 				if (rule.IsValid)
-					builder.WriteLine(sb, rule.ConfigNode.InnerXml, 5);
-				builder.Write(sb, "</awd:account-rule>", 4);
+					s_builder.WriteLine(sb, rule.ConfigNode.InnerXml, 5);
+				s_builder.Write(sb, "</awd:account-rule>", 4);
 			}
 			else
 			{
-				builder.CloseTag(sb);
+				s_builder.CloseTag(sb);
 			}
 		}
 
@@ -489,46 +481,44 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			var list = Context.Quotas.EnumPmvRules();
 
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
 
-			builder.WriteLine(sb, "<awd:account-rules>", 1);
+			s_builder.WriteLine(sb, "<awd:account-rules>", 1);
 			foreach (var def in list)
 			{
 				OutputPmvRuleInfo(sb, def, withConfig, wmlPack);
 			}
-			builder.WriteLine(sb, "</awd:account-rules>", 1);
+			s_builder.WriteLine(sb, "</awd:account-rules>", 1);
 		}
 
 		internal void OutputPmvCodeInfo(StringBuilder sb, PmvCode code, bool withConfig, WmlLanguagePack wmlPack)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
 
-			builder.Write(sb, "<awd:account-code", 4);
+			s_builder.Write(sb, "<awd:account-code", 4);
 
-			builder.WriteAttribute(sb, "id", code.Id);
-			builder.WriteAttribute(sb, "name", wmlPack.Translate(code.Name));
-			builder.WriteAttribute(sb, "description", wmlPack.Translate(code.Description));
-			builder.WriteAttribute(sb, "group", code.IsGroup);
+			s_builder.WriteAttribute(sb, "id", code.Id);
+			s_builder.WriteAttribute(sb, "name", wmlPack.Translate(code.Name));
+			s_builder.WriteAttribute(sb, "description", wmlPack.Translate(code.Description));
+			s_builder.WriteAttribute(sb, "group", code.IsGroup);
 
-			builder.WriteAttribute(sb, "item-guid", code.ItemGUID);
-			builder.WriteAttribute(sb, "item-version", code.ItemVersion);
-			builder.WriteAttributeOptional(sb, "item-modified", code.ItemLastModified);
-			builder.WriteAttributeOptional(sb, "item-modified-utc", code.ItemLastModifiedUtc);
-			builder.WriteAttributeOptional(sb, "item-etag", code.ItemEtag);
-			builder.WriteAttributeOptional(sb, "item-owner", code.ItemOwner);
+			s_builder.WriteAttribute(sb, "item-guid", code.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", code.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", code.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", code.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", code.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", code.ItemOwner);
 			if (!code.ItemScopeIsLocal)
-				builder.WriteAttribute(sb, "global", true);
+				s_builder.WriteAttribute(sb, "global", true);
 
 			if (withConfig)
 			{
-				builder.WriteLine(sb, ">", 0);
+				s_builder.WriteLine(sb, ">", 0);
 				if (code.IsValid)
-					builder.WriteLine(sb, code.ConfigNode.InnerXml, 5);
-				builder.Write(sb, "</awd:account-code>", 4);
+					s_builder.WriteLine(sb, code.ConfigNode.InnerXml, 5);
+				s_builder.Write(sb, "</awd:account-code>", 4);
 			}
 			else
 			{
-				builder.CloseTag(sb);
+				s_builder.CloseTag(sb);
 			}
 		}
 
@@ -536,47 +526,45 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		{
 			var list = Context.Quotas.EnumPmvCodes();
 
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
 
-			builder.WriteLine(sb, "<awd:account-codes>", 1);
+			s_builder.WriteLine(sb, "<awd:account-codes>", 1);
 			foreach (var code in list)
 			{
 				OutputPmvCodeInfo(sb, code, withConfig, wmlPack);
 			}
-			builder.WriteLine(sb, "</awd:account-codes>", 1);
+			s_builder.WriteLine(sb, "</awd:account-codes>", 1);
 		}
 
 		internal void OutputPmvInfo(StringBuilder sb, IPmvAccount account, WmlLanguagePack wmlPack, bool includePreAuth = false)
 		{
-			CrystalXmlWriter builder = CrystalAWD.s_builder;
 
-			builder.Write(sb, "<awd:account", 4);
+			s_builder.Write(sb, "<awd:account", 4);
 
-			builder.WriteAttribute(sb, "id", account.Id);
-			builder.WriteAttribute(sb, "name", wmlPack.Translate(account.Name));
-			builder.WriteAttribute(sb, "type", account.Rule);
-			builder.WriteAttribute(sb, "code", account.Code);
-			builder.WriteAttribute(sb, "lastop", account.LastOperation);
-			if (account.IsGroup) builder.WriteAttribute(sb, "group", true);
-			builder.WriteAttribute(sb, "value", account.Value);
-			builder.WriteAttribute(sb, "previousvalue", account.PreviousValue);
-			if (account.HasQuota) builder.WriteAttribute(sb, "quota", account.Quota);
-			if (account.HasMargin) builder.WriteAttribute(sb, "margin", account.Margin);
-			builder.WriteAttribute(sb, "preauth", account.PreAuthorizationValue);
-			builder.WriteAttribute(sb, "totalused", account.TotalUsed);
-			builder.WriteAttribute(sb, "accounting", account.IsAccounting);
-			if (account.IsLocked) builder.WriteAttribute(sb, "locked", true);
-			if (account.IsEmpty) builder.WriteAttribute(sb, account.IsAccounting ? "full" : "empty", true);
-			if (account.IsCritical) builder.WriteAttribute(sb, "critical", true);
-			builder.WriteAttribute(sb, "domain", account.UserDomain);
-			builder.WriteAttribute(sb, "user", account.UserName);
-			builder.WriteAttribute(sb, "fullname", account.FullName);
-			if (account.LastReset != DateTime.MinValue) builder.WriteAttribute(sb, "last-reset", account.LastReset);
-			if (account.NextReset != DateTime.MaxValue) builder.WriteAttribute(sb, "reset", account.NextReset);
+			s_builder.WriteAttribute(sb, "id", account.Id);
+			s_builder.WriteAttribute(sb, "name", wmlPack.Translate(account.Name));
+			s_builder.WriteAttribute(sb, "type", account.Rule);
+			s_builder.WriteAttribute(sb, "code", account.Code);
+			s_builder.WriteAttribute(sb, "lastop", account.LastOperation);
+			if (account.IsGroup) s_builder.WriteAttribute(sb, "group", true);
+			s_builder.WriteAttribute(sb, "value", account.Value);
+			s_builder.WriteAttribute(sb, "previousvalue", account.PreviousValue);
+			if (account.HasQuota) s_builder.WriteAttribute(sb, "quota", account.Quota);
+			if (account.HasMargin) s_builder.WriteAttribute(sb, "margin", account.Margin);
+			s_builder.WriteAttribute(sb, "preauth", account.PreAuthorizationValue);
+			s_builder.WriteAttribute(sb, "totalused", account.TotalUsed);
+			s_builder.WriteAttribute(sb, "accounting", account.IsAccounting);
+			if (account.IsLocked) s_builder.WriteAttribute(sb, "locked", true);
+			if (account.IsEmpty) s_builder.WriteAttribute(sb, account.IsAccounting ? "full" : "empty", true);
+			if (account.IsCritical) s_builder.WriteAttribute(sb, "critical", true);
+			s_builder.WriteAttribute(sb, "domain", account.UserDomain);
+			s_builder.WriteAttribute(sb, "user", account.UserName);
+			s_builder.WriteAttribute(sb, "fullname", account.FullName);
+			if (account.LastReset != DateTime.MinValue) s_builder.WriteAttribute(sb, "last-reset", account.LastReset);
+			if (account.NextReset != DateTime.MaxValue) s_builder.WriteAttribute(sb, "reset", account.NextReset);
 
 			if (account.HasMaster)
 			{
-				builder.WriteAttribute(sb, "slave", true);
+				s_builder.WriteAttribute(sb, "slave", true);
 
 				IPmvAccount master = null;
 				try
@@ -588,27 +576,27 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				if (master == null)
 				{
-					builder.WriteAttribute(sb, "error", "MASTERNOTFOUND");
+					s_builder.WriteAttribute(sb, "error", "MASTERNOTFOUND");
 				}
 				if (master != null)
 				{
-					builder.WriteAttribute(sb, "master-id", master.Id);
-					builder.WriteAttribute(sb, "master-type", master.Rule);
-					builder.WriteAttribute(sb, "master-lastop", master.LastOperation);
-					builder.WriteAttribute(sb, "master-value", master.Value);
-					builder.WriteAttribute(sb, "master-previousvalue", master.PreviousValue);
-					if (master.HasQuota) builder.WriteAttribute(sb, "master-quota", master.Quota);
-					if (master.HasMargin) builder.WriteAttribute(sb, "master-margin", master.Margin);
-					builder.WriteAttribute(sb, "master-totalused", master.TotalUsed);
-					builder.WriteAttribute(sb, "master-accounting", master.IsAccounting);
-					if (master.IsLocked) builder.WriteAttribute(sb, "master-locked", true);
-					if (master.IsEmpty) builder.WriteAttribute(sb, master.IsAccounting ? "master-full" : "master-empty", true);
-					if (master.IsCritical) builder.WriteAttribute(sb, "master-critical", true);
-					builder.WriteAttribute(sb, "master-domain", master.UserDomain);
-					builder.WriteAttribute(sb, "master-user", master.UserName);
-					builder.WriteAttribute(sb, "master-fullname", master.FullName);
-					if (master.LastReset != DateTime.MinValue) builder.WriteAttribute(sb, "master-last-reset", master.LastReset);
-					if (master.NextReset != DateTime.MaxValue) builder.WriteAttribute(sb, "master-reset", master.NextReset);
+					s_builder.WriteAttribute(sb, "master-id", master.Id);
+					s_builder.WriteAttribute(sb, "master-type", master.Rule);
+					s_builder.WriteAttribute(sb, "master-lastop", master.LastOperation);
+					s_builder.WriteAttribute(sb, "master-value", master.Value);
+					s_builder.WriteAttribute(sb, "master-previousvalue", master.PreviousValue);
+					if (master.HasQuota) s_builder.WriteAttribute(sb, "master-quota", master.Quota);
+					if (master.HasMargin) s_builder.WriteAttribute(sb, "master-margin", master.Margin);
+					s_builder.WriteAttribute(sb, "master-totalused", master.TotalUsed);
+					s_builder.WriteAttribute(sb, "master-accounting", master.IsAccounting);
+					if (master.IsLocked) s_builder.WriteAttribute(sb, "master-locked", true);
+					if (master.IsEmpty) s_builder.WriteAttribute(sb, master.IsAccounting ? "master-full" : "master-empty", true);
+					if (master.IsCritical) s_builder.WriteAttribute(sb, "master-critical", true);
+					s_builder.WriteAttribute(sb, "master-domain", master.UserDomain);
+					s_builder.WriteAttribute(sb, "master-user", master.UserName);
+					s_builder.WriteAttribute(sb, "master-fullname", master.FullName);
+					if (master.LastReset != DateTime.MinValue) s_builder.WriteAttribute(sb, "master-last-reset", master.LastReset);
+					if (master.NextReset != DateTime.MaxValue) s_builder.WriteAttribute(sb, "master-reset", master.NextReset);
 				}
 			}
 
@@ -618,36 +606,36 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var lstpreauth = Context.Bank.Manager.ListPreAuthorizations(account.Id);
 				if (lstpreauth != null && lstpreauth.Count > 0)
 				{
-					builder.Write(sb, ">" + Environment.NewLine, 0);
+					s_builder.Write(sb, ">" + Environment.NewLine, 0);
 
-					builder.Write(sb, "<preauthorizations", 0);
-					builder.WriteAttribute(sb, "count", lstpreauth.Count);
-					builder.WriteAttribute(sb, "total", lstpreauth.Sum(pa => pa.Amount));
-					builder.Write(sb, ">" + Environment.NewLine, 0);
+					s_builder.Write(sb, "<preauthorizations", 0);
+					s_builder.WriteAttribute(sb, "count", lstpreauth.Count);
+					s_builder.WriteAttribute(sb, "total", lstpreauth.Sum(pa => pa.Amount));
+					s_builder.Write(sb, ">" + Environment.NewLine, 0);
 
 					foreach (var item in lstpreauth)
 					{
-						builder.Write(sb, "<preauthorization", 0);
-						builder.WriteAttribute(sb, "id", item.Id);
-						builder.WriteAttribute(sb, "key", item.Key);
-						builder.WriteAttribute(sb, "date", item.Date);
-						builder.WriteAttribute(sb, "user", item.User);
-						builder.WriteAttribute(sb, "pmvid", item.PmvId);
-						builder.WriteAttribute(sb, "amount", item.Amount);
-						builder.CloseTag(sb);
+						s_builder.Write(sb, "<preauthorization", 0);
+						s_builder.WriteAttribute(sb, "id", item.Id);
+						s_builder.WriteAttribute(sb, "key", item.Key);
+						s_builder.WriteAttribute(sb, "date", item.Date);
+						s_builder.WriteAttribute(sb, "user", item.User);
+						s_builder.WriteAttribute(sb, "pmvid", item.PmvId);
+						s_builder.WriteAttribute(sb, "amount", item.Amount);
+						s_builder.CloseTag(sb);
 					}
 
-					builder.Write(sb, "</preauthorizations>", 0);
-					builder.Write(sb, "</awd:account>", 0);
+					s_builder.Write(sb, "</preauthorizations>", 0);
+					s_builder.Write(sb, "</awd:account>", 0);
 				}
 				else
 				{
-					builder.CloseTag(sb);
+					s_builder.CloseTag(sb);
 				}
 			}
 			else
 			{
-				builder.CloseTag(sb);
+				s_builder.CloseTag(sb);
 			}
 		}
 
