@@ -672,8 +672,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		internal void OutputSpeedInfo(StringBuilder sb, PrinterQueue queue)
 		{
 			// Only physical queues report speeds; any other queue produces no element.
-			var queue2 = queue as PhysicalQueue;
-			if (queue2 == null)
+			var physicalQueue = queue as PhysicalQueue;
+			if (physicalQueue == null)
 			{
 				return;
 			}
@@ -689,28 +689,28 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			int? ppmColor;
 			// A positive configured mono speed wins. The color speed then comes from config too
 			// and may be null.
-			if (queue2.PpmSimplexA4Mono is > 0)
+			if (physicalQueue.PpmSimplexA4Mono is > 0)
 			{
 				s_builder.WriteAttribute(sb, "source", "CONFIG");
-				ppm = queue2.PpmSimplexA4Mono;
-				ppmColor = queue2.PpmSimplexA4Color;
+				ppm = physicalQueue.PpmSimplexA4Mono;
+				ppmColor = physicalQueue.PpmSimplexA4Color;
 			}
-			else if (queue2.Output.PPM is > 0 and < 500)
+			else if (physicalQueue.Output.PPM is > 0 and < 500)
 			{
 				s_builder.WriteAttribute(sb, "source", "DRIVER");
-				ppmColor = ppm = queue2.Output.PPM;
+				ppmColor = ppm = physicalQueue.Output.PPM;
 			}
 			else
 			{
                 s_builder.WriteAttribute(sb, "source", "GUESS");
                 // Guessed speeds are 30 mono / 20 color for an MFP, and 10 / 8 otherwise.
-                ppm = queue2.IsMfp ? 30 : 10;
-				ppmColor = queue2.IsMfp ? 20 : 8;
+                ppm = physicalQueue.IsMfp ? 30 : 10;
+				ppmColor = physicalQueue.IsMfp ? 20 : 8;
 			}
 
 			s_builder.WriteAttribute(sb, "ppm-mono", ppm);
 			// The color speed is written only for color-capable queues.
-			if (queue2.IsColorCapable)
+			if (physicalQueue.IsColorCapable)
 			{
 				s_builder.WriteAttribute(sb, "ppm-color", ppmColor);
 			}
