@@ -50,7 +50,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			//key informations for the template:
 			StatsModel.GraphsModel graphsData = new();
 
-			JsonObject stats1 = GetValue(jsonData, "awd:stats").As<JsonObject>();
+			JsonObject statsJson = GetValue(jsonData, "awd:stats").As<JsonObject>();
 
 			// Query-string fragment shared by the graph calls. Empty values are still emitted. For
 			// example, queue "Q1", no group and role "R" give "&queue=Q1&group=&role=R".
@@ -82,9 +82,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				graphsData.DevicePropertyTypeNb = stats.DataGraphDeviceProperty(commonParams, "type-nb", dateFrom, dateTo, session.Culture);
 				graphsData.DevicePropertyBrands = stats.DataGraphDeviceProperty(commonParams, "brands", dateFrom, dateTo, session.Culture);
 				graphsData.DevicePropertyType = stats.DataGraphDeviceProperty(commonParams, "type", dateFrom, dateTo, session.Culture);
-				var topQueuesGroups = ListValues(GetValue(stats1, "TopQueueGroups", "Group"));
-				var topQueues = ListValues(GetValue(stats1, "TopQueues", "Queue"));
-				var topUsers = ListValues(GetValue(stats1, "TopUsers", "User"));
+				var topQueuesGroups = ListValues(GetValue(statsJson, "TopQueueGroups", "Group"));
+				var topQueues = ListValues(GetValue(statsJson, "TopQueues", "Queue"));
+				var topUsers = ListValues(GetValue(statsJson, "TopUsers", "User"));
 
 				//Query statistics data: pages/ jobs/...
 				//getting data for print queues:
@@ -153,8 +153,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 			}
 			
-			var firstPeriod = GetValue(stats1, "Counters", "First").As<JsonObject>();
-			var lastPeriod = GetValue(stats1, "Counters", "Last").As<JsonObject>();
+			var firstPeriod = GetValue(statsJson, "Counters", "First").As<JsonObject>();
+			var lastPeriod = GetValue(statsJson, "Counters", "Last").As<JsonObject>();
 			var monitor = GetValue(jsonData, "awd:monitors", "awd:monitor", "status");
 
 			// Grouped as (SNMP counter flag in the first or last period) OR (any monitor status
