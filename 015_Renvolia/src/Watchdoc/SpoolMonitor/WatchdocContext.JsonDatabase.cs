@@ -174,8 +174,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 		public void PeriodicStatCollectorRefreshCache(object? state)
 		{
 			// Statistics is assumed to be set; null throws here.
-			var statCollector = this.Statistics!;
-			statCollector.RefreshCache();
+			this.Statistics!.RefreshCache();
 		}
 
 		private static string FormatStatusPercent(float value)
