@@ -33,10 +33,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		public async Task AddDriverOnAllServers(Guid operationId, DriverViewModel driverViewModel, CancellationToken ct)
 		{
 			const string LoggerDomain = "AddDriverOnAllServers";
-			// Despite its name, this flag is true while the operation is succeeding. It starts
+			// This flag is true while the operation is succeeding. It starts
 			// false and is set to errorMessage == null once the master add returns. Every later
 			// step is gated on it, and its final value decides Success or Failure.
-			bool operationError = false;
+			bool operationSucces = false;
 			var slaves = GetSlaves();
 			int synchronizedCount = 0;
 			string driverName = null;
@@ -79,18 +79,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					var output = await AddDriverOnThisServer(driverViewModel, ct).ConfigureAwait(false);
 					driverInfos = output.driverInfos;
 					errorMessage = output.errorMessage;
-					operationError = errorMessage == null;
+					operationSucces = errorMessage == null;
 					#endregion
 
 					#region Infos from infs
 
 					// ReSharper disable PossibleNullReferenceException.
-					var infInfos = operationError ? driverInfos.InfInfos.FirstOrDefault() : null;
+					var infInfos = operationSucces ? driverInfos.InfInfos.FirstOrDefault() : null;
 					// The driver name and version come from the first .inf entry. A successful
 					// master add with no .inf entry is still treated as a failure.
-					if (operationError && infInfos == null)
+					if (operationSucces && infInfos == null)
 					{
-						operationError = false;
+						operationSucces = false;
 						errorMessage = "Despite Adding driver on master successfully, unable to find .inf infos in order to extract driver name and driver version.";
 					}
 					#endregion
@@ -104,15 +104,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						Key = "AddDriver",
 						Value = driverName,
-						Reason = operationError ? version : errorMessage,
-						Advancement = operationError ? ItemProgress.Success : ItemProgress.Failed,
+						Reason = operationSucces ? version : errorMessage,
+						Advancement = operationSucces ? ItemProgress.Success : ItemProgress.Failed,
 					};
 					await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp, LoggerDomain, ct).ConfigureAwait(false);
 					#endregion
 
 					#region Log on Failure
 
-					if (!operationError)
+					if (!operationSucces)
 					{
 						// ReSharper disable once PossibleNullReferenceException.
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Failed to add driver on master '" + Watchdoc.Server.Id + "'. Reason: '" + errorMessage + "'. Aborting operation.", LoggerDomain, (int)MessageType.Error, ct).ConfigureAwait(false);
@@ -122,7 +122,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 					#region Synchronize driver on slaves.
 
-					if (operationError)
+					if (operationSucces)
 					{
 						int nbSlaves = slaves.Count;
 						// Slaves receive the package by the Id recorded on the master, not by its
@@ -166,7 +166,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// Push an update for the progress.
 								synchronizedCount = 0;
 								// An enqueue failure is reported as Processing, not Invalid.
-								// operationError is left true, so the default model and universal
+								// operationSucces is left true, so the default model and universal
 								// queue are still created on the master.
 								var progressDetailsKvp2 = new ProgressDetailsKvp
 								{
@@ -229,7 +229,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					driverName = null;
 					version = null;
 					driverInfos = null;
-					operationError = false;
+					operationSucces = false;
 					var progressDetailsKvp = new ProgressDetailsKvp
 					{
 						Key = "AddDriver",
@@ -244,12 +244,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			finally
 			{
 				// The model and universal queue steps run in the finally block. Because they are
-				// gated on operationError, they only act after a successful master add.
+				// gated on operationSucces, they only act after a successful master add.
 				try
 				{
 					try
 					{
-						if (operationError)
+						if (operationSucces)
 						{
 							#region Add model for this driver.
 
@@ -299,7 +299,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// skips the universal queue.
 								var status = await Watchdoc.WmpsOperationService.AwaitForOperation(operationId, modelOpId, ct).ConfigureAwait(false);
 								// ReSharper disable once PossibleNullReferenceException.
-								operationError = status == (int)Const.OperationStatus.Succes;
+								operationSucces = status == (int)Const.OperationStatus.Succes;
 								#endregion
 
 							}
@@ -307,12 +307,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 							#region Create Universal queue.
 
-							if (operationError)
+							if (operationSucces)
 							{
 								Contract.Assert(driverName != null && version != null);
 
 								// Problems with the universal queue are reported as Processing and
-								// never change operationError. The driver and model stay added.
+								// never change operationSucces. The driver and model stay added.
 								if (!driverViewModel.CreateUniversalQueue)
 								{
 									#region Logging
@@ -470,7 +470,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					catch (Exception ex)
 					{
 						// Any exception from the model or queue steps fails the whole operation.
-						operationError = false;
+						operationSucces = false;
 						// ReSharper disable once PossibleNullReferenceException.
 						errorMessage = "An unexpected exception occured while trying to add a default model associated to this driver. Error was: '" + ex.Message + "'.";
 						#region Update progress.
@@ -494,8 +494,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					#region Push The success/failed status
 
 					// This runs on every path, including after exceptions above. The status is
-					// always Completed, with Success or Failure taken from operationError.
-					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationError ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct).ConfigureAwait(false);
+					// always Completed, with Success or Failure taken from operationSucces.
+					await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, (int)(operationSucces ? Const.OperationStatus.Succes : Const.OperationStatus.Failure), ct).ConfigureAwait(false);
 					#endregion
 				}
 			}
