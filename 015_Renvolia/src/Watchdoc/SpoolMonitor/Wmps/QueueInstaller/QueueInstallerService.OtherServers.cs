@@ -43,10 +43,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			var (receipptServer, serverUri, possibleError2) = await this.GetServer(serverId);
 			if (possibleError2 != null)
 			{
-				var serverError2 = string.Format("An error occurred while trying to get server from its id: '{0}' in order to get queue (id:'{1}';serverId:'{2}'), Error was: '{3}'", serverId, id, serverId, possibleError2);
+				var serverError = string.Format("An error occurred while trying to get server from its id: '{0}' in order to get queue (id:'{1}';serverId:'{2}'), Error was: '{3}'", serverId, id, serverId, possibleError2);
 
-				if (Sioux.IsError) { Sioux.Error(serverError2); }
-				result.Errors.Add(serverError2);
+				if (Sioux.IsError) { Sioux.Error(serverError); }
+				result.Errors.Add(serverError);
 				return result;
 			}
 
@@ -162,10 +162,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			var (receipptServer, serverUri, possibleError2) = await this.GetServer(serverId);
 			if (possibleError2 != null)
 			{
-				var serverError2 = String.Format("An error occurred while trying to {0} from server id: '{1}'. Error was: '{2}'", "GetQueuesConfigsOnOtherServer", serverId, possibleError2);
+				var serverError = String.Format("An error occurred while trying to {0} from server id: '{1}'. Error was: '{2}'", "GetQueuesConfigsOnOtherServer", serverId, possibleError2);
 
-				if (Sioux.IsError) { Sioux.Error(serverError2); }
-				result.Errors.Add(serverError2);
+				if (Sioux.IsError) { Sioux.Error(serverError); }
+				result.Errors.Add(serverError);
 				return result;
 			}
 
