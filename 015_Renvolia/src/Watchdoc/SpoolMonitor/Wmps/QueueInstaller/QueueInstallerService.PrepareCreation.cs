@@ -227,15 +227,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
             }
 
             // Send a server at random
-            var server2 = await GetAvailableServer(seed, new List<IDomainSlaveView>(servers));
-            if (server2 != null)
+            var randomServer = await GetAvailableServer(seed, new List<IDomainSlaveView>(servers));
+            if (randomServer != null)
                 return (new ServerDescription
                     {
-                        Id = server2.Id,
-                        Name = server2.Name,
-                        Uri = server2.Uri.AbsoluteUri,
-                        DnsAlias = server2.DnsAlias
-                    }, $"Found 0 server matching the best GeoSite '{bestGeoSite}' from ip '{printerIp}'. We just picked a random online server : '{server2.Id}'", null);
+                        Id = randomServer.Id,
+                        Name = randomServer.Name,
+                        Uri = randomServer.Uri.AbsoluteUri,
+                        DnsAlias = randomServer.DnsAlias
+                    }, $"Found 0 server matching the best GeoSite '{bestGeoSite}' from ip '{printerIp}'. We just picked a random online server : '{randomServer.Id}'", null);
             // Reached when no slave answered as online in any pass.
             return (null, null, $"Could not find any online server.");
         }
