@@ -38,11 +38,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						// Entries that are not DomainSlaveView are skipped, since their IPs cannot
 						// be read.
-						if ((string.Equals(livingSlave.DisplayName, serverId, StringComparison.InvariantCulture) || string.Equals(livingSlave.ServerSettingsFile?.ShortName ?? "", serverId, StringComparison.InvariantCulture)) && !(livingSlave.ExtendedHostName == serverId) && !(livingSlave.DisplayName == serverId) || !(livingSlave is DomainSlaveView slaveSlient))
+						if ((string.Equals(livingSlave.DisplayName, serverId, StringComparison.InvariantCulture) || string.Equals(livingSlave.ServerSettingsFile?.ShortName ?? "", serverId, StringComparison.InvariantCulture)) && !(livingSlave.ExtendedHostName == serverId) && !(livingSlave.DisplayName == serverId) || !(livingSlave is DomainSlaveView slaveView))
 						{
 							continue;
 						}
-						foreach (var (text, _) in this.GetIpsForClient(slaveSlient))
+						foreach (var (text, _) in this.GetIpsForClient(slaveView))
 						{
 							if (readOnlyList.Any((IDomainSlaveView x) => string.Equals(this.ExtractAddresses(x), text, StringComparison.InvariantCultureIgnoreCase)))
 							{
@@ -61,11 +61,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						// each slave's ListenIps.
 						if (this.GetIpAddressIndex(serverId) != -1)
 						{
-							foreach (IDomainSlaveView livingSlave2 in readOnlyList)
+							foreach (IDomainSlaveView livingSlave in readOnlyList)
 							{
-								if (livingSlave2 is DomainSlaveView slaveSlient2 && slaveSlient2.ListenIps.Contains(serverId))
+								if (livingSlave is DomainSlaveView slaveView && slaveView.ListenIps.Contains(serverId))
 								{
-									remoteSlave = livingSlave2;
+									remoteSlave = livingSlave;
 									break;
 								}
 							}
