@@ -228,9 +228,6 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			#endregion
 
-			var server4 = request.DeviceId;
-			var server5Timeout = NetworkConstants.GetAdjustedTimeoutInMilliseconds(120 * 1000);
-
 			var hintCopies = printerConfig.GetPrintCopiesCountHint(request.Quotas);
 			if (Sioux.IsVerbose) Sioux.Verbose($"Copies count is going to be {hintCopies}");
 
