@@ -215,9 +215,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			// These rights are for the authenticated caller only, because jobsUnblock does no
 			// impersonation. The same rights object is passed on so that releasing uses what was
 			// checked here.
-			var profile2 = profile.ComputeUserRights(this.Watchdoc, this.CurrentUser, queue);
+			var rights = profile.ComputeUserRights(this.Watchdoc, this.CurrentUser, queue);
 
-			if (!profile2.HasRight(Rights.Access))
+			if (!rights.HasRight(Rights.Access))
 			{
 				return MakeError(apiVersion, "unauthorized", "you don't have the right to access this queue");
 			}
@@ -227,7 +227,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			var report = await manager.EditPayAndUnblock(
 				jobQ,
 				this.CurrentUser,
-				profile2,
+				rights,
 				jobCommands,
 				request.ApplySuggestions,
 				this.Cancellation,
