@@ -52,8 +52,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// Categories are matched by their Category value; only the first local match
 					// is used.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory matchingCategory = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory>(this.Cache, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory c) => c.Category == category.Category);
-					bool flag = matchingCategory == null;
-					if (flag)
+					if (matchingCategory == null)
 					{
 						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
@@ -68,8 +67,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// absent here. An empty local Variants list makes All return true, so
 							// every remote variant of the category is removed.
 							bool hasSameDriver = Enumerable.All<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id != variant2.Id);
-							bool flag2 = hasSameDriver;
-							if (flag2)
+							if (hasSameDriver)
 							{
 								toRemove.Add(variant2.Id);
 							}
@@ -84,8 +82,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// Mirror pass over the local cache. A category missing on the remote adds all
 					// its variants.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory matchingCategory = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory>(slaveCache, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory c) => c.Category == category.Category);
-					bool flag3 = matchingCategory == null;
-					if (flag3)
+					if (matchingCategory == null)
 					{
 						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant3 in category.Variants)
 						{
@@ -97,8 +94,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant4 in category.Variants)
 						{
 							Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos matchingDriver = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id == variant4.Id);
-							bool flag4 = matchingDriver == null;
-							if (flag4)
+							if (matchingDriver == null)
 							{
 								toAdd.Add(variant4.Id);
 							}
@@ -108,8 +104,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// contents are checked below, and only when everything so far
 								// matches.
 								bool hasSameData = matchingDriver.Variant == variant4.Variant && matchingDriver.Package.Id == variant4.Package.Id && matchingDriver.Package.Name == variant4.Package.Name && matchingDriver.Package.Checksum == variant4.Package.Checksum && matchingDriver.InfInfos.Count == variant4.InfInfos.Count && matchingDriver.Models.Count == variant4.Models.Count && matchingDriver.CatPath == variant4.CatPath && matchingDriver.IsSecure == variant4.IsSecure;
-								bool flag5 = hasSameData;
-								if (flag5)
+								if (hasSameData)
 								{
 									foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos slaveInfInfo in matchingDriver.InfInfos)
 									{
@@ -118,14 +113,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										// that does not.
 										bool anyInfInfoFromSlaveFoundOnCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos>(variant4.InfInfos, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos i) => i.RelativePathToArchive == slaveInfInfo.RelativePathToArchive) != null;
 										hasSameData = anyInfInfoFromSlaveFoundOnCurrentCache;
-										bool flag6 = !hasSameData;
-										if (flag6)
+										if (!hasSameData)
 										{
 											break;
 										}
 									}
-									bool flag7 = !hasSameData;
-									if (flag7)
+									if (!hasSameData)
 									{
 										// Item2 and Item3 hold the remote package checksum and the
 										// remote model Id/checksum pairs. The update step compares
@@ -144,8 +137,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 											// local counterpart forces an update. With no models
 											// on either side hasSameData stays true.
 											Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel modelFromCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel>(variant4.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => m.Id == slaveModel.Id);
-											bool flag8 = modelFromCurrentCache == null;
-											if (flag8)
+											if (modelFromCurrentCache == null)
 											{
 												hasSameData = false;
 												break;
@@ -158,8 +150,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										}
 									}
 								}
-								bool flag9 = !hasSameData;
-								if (flag9)
+								if (!hasSameData)
 								{
 									toUpdate.Add((variant4.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
 								}
@@ -176,8 +167,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				// marks the full template config for a push.
 				string text = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(slaveConfig, null, null);
 				string text2 = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup, null, null);
-				bool flag10 = text2 != text;
-				if (flag10)
+				if (text2 != text)
 				{
 					requireFullModelConfigUpdate = true;
 				}
@@ -192,8 +182,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			// Each phase logs its count even when zero. The phases always run in the order remove,
 			// update, add.
 			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Removing {0} drivers...", toRemove.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-			bool flag11 = toRemove.Count > 0;
-			if (flag11)
+			if (toRemove.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -209,8 +198,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					// Checked per driver. In mailbox mode the delete is only queued for the remote
 					// server, and only the Id is sent.
-					bool isModeMailbox = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox)
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
@@ -249,8 +237,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						// continues with the next driver.
 						string errorMessage = await DeleteDriverOnOtherServer(operationId, slaveServer, driverIdToBeRemoved, ct);
 						result = result && errorMessage == null;
-						bool flag13 = errorMessage != null;
-						if (flag13)
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -278,8 +265,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 			}
 			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Updating {0} drivers...", toUpdate.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-			bool flag14 = toUpdate.Count > 0;
-			if (flag14)
+			if (toUpdate.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -310,8 +296,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						(string, string) tuple = Enumerable.FirstOrDefault<(string, string)>(updateDriver.Item3, ((string, string) c) => c.Item1 == config.Id);
 						// A default tuple (both items null) means the remote driver has no model
 						// with this config Id, so the full file must be sent.
-						bool flag15 = tuple.Item1 == null && tuple.Item2 == null;
-						if (flag15)
+						if (tuple.Item1 == null && tuple.Item2 == null)
 						{
 							// The stream is disposed as soon as its whole content has been read
 							// into memory.
@@ -331,8 +316,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// The remote copy exists but its checksum differs, so the bytes are
 							// resent. With equal checksums only the metadata goes, with FileBytes
 							// left null.
-							bool flag16 = tuple.Item2 != config.Checksum;
-							if (flag16)
+							if (tuple.Item2 != config.Checksum)
 							{
 								using (Stream modelFile = this.GetModelFile(config.Id, config.Type))
 								{
@@ -370,8 +354,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						CatPath = driverView.CatPath
 					};
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending update driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-					bool isModeMailbox2 = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox2)
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to update driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_UPDATE_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
@@ -389,8 +372,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						string errorMessage2 = await UpdateDriverOnOtherServer(operationId, driverViewModel.Id, slaveServer, driverViewModel, ct);
 						// Same accumulation rule as for removals.
 						result = result && errorMessage2 == null;
-						bool flag18 = errorMessage2 != null;
-						if (flag18)
+						if (errorMessage2 != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -418,8 +400,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 			}
 			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Adding {0} drivers...", toAdd.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-			bool flag19 = toAdd.Count > 0;
-			if (flag19)
+			if (toAdd.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -468,8 +449,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						CatPath = driverView2.CatPath
 					};
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel2), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-					bool isModeMailbox3 = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox3)
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView2.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_ADD_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel2), ct, null);
@@ -486,8 +466,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						string errorMessage3 = await AddDriverOnOtherServer(operationId, slaveServer, driverViewModel2, ct);
 						result = result && errorMessage3 == null;
-						bool flag21 = errorMessage3 != null;
-						if (flag21)
+						if (errorMessage3 != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -534,8 +513,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				
 				//// PROCESS UPDATE OF MODEL CONFIG ON OTHER SERVER
 
-				bool isModeMailbox4 = Watchdoc.MailBoxService.IsModeMailbox;
-				if (isModeMailbox4)
+				if (Watchdoc.MailBoxService.IsModeMailbox)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to override printer templates on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
