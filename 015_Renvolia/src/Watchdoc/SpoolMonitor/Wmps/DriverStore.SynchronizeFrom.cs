@@ -165,9 +165,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				driversFromCurrentServer = toUpdate.Count > 0 || toAdd.Count > 0 ? this.GetDriversNoLock() : null;
 				// Configs are compared by their serialized JSON text. Any difference in that text
 				// marks the full template config for a push.
-				string text = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(slaveConfig, null, null);
-				string text2 = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup, null, null);
-				if (text2 != text)
+				string slaveConfigJson = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(slaveConfig, null, null);
+				string masterConfigJson = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup, null, null);
+				if (masterConfigJson != slaveConfigJson)
 				{
 					requireFullModelConfigUpdate = true;
 				}
