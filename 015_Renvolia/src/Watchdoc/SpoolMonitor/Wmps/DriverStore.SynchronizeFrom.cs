@@ -61,15 +61,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					else
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant2 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
 							// True when no local variant has this Id, meaning the remote driver is
 							// absent here. An empty local Variants list makes All return true, so
 							// every remote variant of the category is removed.
-							bool hasSameDriver = Enumerable.All<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id != variant2.Id);
+							bool hasSameDriver = Enumerable.All<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id != variant.Id);
 							if (hasSameDriver)
 							{
-								toRemove.Add(variant2.Id);
+								toRemove.Add(variant.Id);
 							}
 						}
 					}
@@ -84,26 +84,26 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory matchingCategory = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory>(slaveCache, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory c) => c.Category == category.Category);
 					if (matchingCategory == null)
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant3 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
-							toAdd.Add(variant3.Id);
+							toAdd.Add(variant.Id);
 						}
 					}
 					else
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant4 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
-							Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos matchingDriver = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id == variant4.Id);
+							Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos matchingDriver = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id == variant.Id);
 							if (matchingDriver == null)
 							{
-								toAdd.Add(variant4.Id);
+								toAdd.Add(variant.Id);
 							}
 							else
 							{
 								// Only the InfInfos and Models counts are compared here. Their
 								// contents are checked below, and only when everything so far
 								// matches.
-								bool hasSameData = matchingDriver.Variant == variant4.Variant && matchingDriver.Package.Id == variant4.Package.Id && matchingDriver.Package.Name == variant4.Package.Name && matchingDriver.Package.Checksum == variant4.Package.Checksum && matchingDriver.InfInfos.Count == variant4.InfInfos.Count && matchingDriver.Models.Count == variant4.Models.Count && matchingDriver.CatPath == variant4.CatPath && matchingDriver.IsSecure == variant4.IsSecure;
+								bool hasSameData = matchingDriver.Variant == variant.Variant && matchingDriver.Package.Id == variant.Package.Id && matchingDriver.Package.Name == variant.Package.Name && matchingDriver.Package.Checksum == variant.Package.Checksum && matchingDriver.InfInfos.Count == variant.InfInfos.Count && matchingDriver.Models.Count == variant.Models.Count && matchingDriver.CatPath == variant.CatPath && matchingDriver.IsSecure == variant.IsSecure;
 								if (hasSameData)
 								{
 									foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos slaveInfInfo in matchingDriver.InfInfos)
@@ -111,7 +111,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										// Every remote INF entry must have a local one with the
 										// same RelativePathToArchive. The loop stops at the first
 										// that does not.
-										bool anyInfInfoFromSlaveFoundOnCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos>(variant4.InfInfos, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos i) => i.RelativePathToArchive == slaveInfInfo.RelativePathToArchive) != null;
+										bool anyInfInfoFromSlaveFoundOnCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos>(variant.InfInfos, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos i) => i.RelativePathToArchive == slaveInfInfo.RelativePathToArchive) != null;
 										hasSameData = anyInfInfoFromSlaveFoundOnCurrentCache;
 										if (!hasSameData)
 										{
@@ -124,7 +124,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										// remote model Id/checksum pairs. The update step compares
 										// them with local configs so that only changed or missing
 										// files carry bytes.
-										toUpdate.Add((variant4.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
+										toUpdate.Add((variant.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
 										// Skips the model comparison and the add below, so this
 										// driver is queued for update only once.
 										continue;
@@ -136,7 +136,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 											// Models are matched by Id; a remote model with no
 											// local counterpart forces an update. With no models
 											// on either side hasSameData stays true.
-											Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel modelFromCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel>(variant4.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => m.Id == slaveModel.Id);
+											Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel modelFromCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel>(variant.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => m.Id == slaveModel.Id);
 											if (modelFromCurrentCache == null)
 											{
 												hasSameData = false;
@@ -152,7 +152,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								}
 								if (!hasSameData)
 								{
-									toUpdate.Add((variant4.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
+									toUpdate.Add((variant.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
 								}
 							}
 						}
@@ -369,10 +369,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					else
 					{
-						string errorMessage2 = await UpdateDriverOnOtherServer(operationId, driverViewModel.Id, slaveServer, driverViewModel, ct);
+						string errorMessage = await UpdateDriverOnOtherServer(operationId, driverViewModel.Id, slaveServer, driverViewModel, ct);
 						// Same accumulation rule as for removals.
-						result = result && errorMessage2 == null;
-						if (errorMessage2 != null)
+						result = result && errorMessage == null;
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -381,7 +381,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' to update driver '",
 								updateDriver.Item1,
 								"'. Error was: '",
-								errorMessage2,
+								errorMessage,
 								"'"
 							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
@@ -413,50 +413,50 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				foreach (string addDriver in toAdd)
 				{
 					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Adding driver '" + addDriver + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView2 = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == addDriver);
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel package2 = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == addDriver);
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel package = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
 					{
-						Id = driverView2.Id,
-						CheckSum = driverView2.Checksum,
-						Name = driverView2.PackageName,
+						Id = driverView.Id,
+						CheckSum = driverView.Checksum,
+						Name = driverView.PackageName,
 						FileBytes = null
 					};
-					List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel> configurations2 = new List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel>();
+					List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel> configurations = new List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel>();
 					// A driver being added has nothing on the remote yet, so every config file is
 					// sent with its bytes.
-					foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigView config2 in driverView2.Configs)
+					foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigView config in driverView.Configs)
 					{
-						using (Stream modelFile = this.GetModelFile(config2.Id, config2.Type))
+						using (Stream modelFile = this.GetModelFile(config.Id, config.Type))
 						{
-							configurations2.Add(new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
+							configurations.Add(new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
 							{
-								Id = config2.Id,
-								CheckSum = config2.Checksum,
-								Name = config2.FileName + ((config2.Type == "config_xml") ? ".xml" : ".dat"),
+								Id = config.Id,
+								CheckSum = config.Checksum,
+								Name = config.FileName + ((config.Type == "config_xml") ? ".xml" : ".dat"),
 								FileBytes = (await modelFile.ReadAllSliceAsync(ct)).GetBytes()
 							});
 						}
 					}
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel driverViewModel2 = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel driverViewModel = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel
 					{
-						Id = driverView2.Id,
-						Category = driverView2.Category,
-						UnderCategory = driverView2.Variant,
-						Package = package2,
-						InfPath = driverView2.PathToInf,
-						Configurations = configurations2,
-						IsSecure = driverView2.IsSecure,
-						CatPath = driverView2.CatPath
+						Id = driverView.Id,
+						Category = driverView.Category,
+						UnderCategory = driverView.Variant,
+						Package = package,
+						InfPath = driverView.PathToInf,
+						Configurations = configurations,
+						IsSecure = driverView.IsSecure,
+						CatPath = driverView.CatPath
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel2), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView2.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_ADD_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel2), ct, null);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_ADD_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
 							"[Mode MailBox] Successfully enqueued operation to add driver '",
-							driverView2.Id,
+							driverView.Id,
 							"' on server ",
 							serverId,
 							". Will be executed locally later."
@@ -464,18 +464,18 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					else
 					{
-						string errorMessage3 = await AddDriverOnOtherServer(operationId, slaveServer, driverViewModel2, ct);
-						result = result && errorMessage3 == null;
-						if (errorMessage3 != null)
+						string errorMessage = await AddDriverOnOtherServer(operationId, slaveServer, driverViewModel, ct);
+						result = result && errorMessage == null;
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
 								"An error occured while calling server '",
 								serverId,
 								"' to add driver '",
-								driverViewModel2.Id,
+								driverViewModel.Id,
 								"'. Error was: '",
-								errorMessage3,
+								errorMessage,
 								"'"
 							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
@@ -486,7 +486,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"Server '",
 								serverId,
 								"' called successfully to add driver '",
-								driverViewModel2.Id,
+								driverViewModel.Id,
 								"'"
 							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
@@ -533,9 +533,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// In direct mode the remote push is made through OverrideConfigOnRemoteServer,
 					// which receives no config argument from here. A failure there also turns the
 					// result false.
-					string errorMessage4 = await OverrideConfigOnRemoteServer(operationId, slaveServer, ct);
+					string errorMessage = await OverrideConfigOnRemoteServer(operationId, slaveServer, ct);
 
-					if (errorMessage4 == null)
+					if (errorMessage == null)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully pushed printer templates config to remote server '" + serverId + "'.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
@@ -547,7 +547,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"An error occured while pushing printer templates config to remote server '",
 							serverId,
 							"'. Error was: '",
-							errorMessage4,
+							errorMessage,
 							"'"
 						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 					}
