@@ -459,14 +459,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 							succesfullyUpdatedSlaves = slaveCount;
 
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = "Enqueued Delete Driver Operations for other servers. Will be executed later.", Advancement = ItemProgress.Success };
-							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
+							ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = "Enqueued Delete Driver Operations for other servers. Will be executed later.", Advancement = ItemProgress.Success };
+							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(DeleteDriverOnAllServers), ct);
 						}
 						catch (Exception ex)
 						{
 							operationSucces = false;
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
-							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
+							ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
+							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(DeleteDriverOnAllServers), ct);
 						}
 
 					}

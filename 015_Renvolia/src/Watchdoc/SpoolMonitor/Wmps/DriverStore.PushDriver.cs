@@ -152,14 +152,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// later succeed. With no slaves it reads "0/0" and is Valid.
 								synchronizedCount = nbSlaves;
 								// Push an update for the operation progress.
-								var progressDetailsKvp2 = new ProgressDetailsKvp
+								var synchronizeProgress = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddDriver",
 									Value = $"{synchronizedCount}/{nbSlaves}",
 									Reason = "All synchronize operations have been enqueued, and will start shortly.",
 									Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing
 								};
-								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, LoggerDomain, ct).ConfigureAwait(false);
 							}
 							catch (Exception ex)
 							{
@@ -168,14 +168,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// An enqueue failure is reported as Processing, not Invalid.
 								// operationSucces is left true, so the default model and universal
 								// queue are still created on the master.
-								var progressDetailsKvp2 = new ProgressDetailsKvp
+								var synchronizeProgress = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddDriver",
 									Value = $"{synchronizedCount}/{nbSlaves}",
 									Reason = $"An unexpected exception occured while trying to enqueue Synchronize operations. Error was: '{ex.Message}'",
 									Advancement = ItemProgress.Processing,
 								};
-								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
+								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, LoggerDomain, ct).ConfigureAwait(false);
 							}
 						}
 						// In direct mode, ask each slave server to execute the same operation.
@@ -203,14 +203,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							}
 							#region Operation progress needs a UPDATE on slaves.
 
-							var progressDetailsKvp2 = new ProgressDetailsKvp
+							var synchronizeProgress = new ProgressDetailsKvp
 							{
 								Key = "SynchronizeAddDriver",
 								Value = $"{synchronizedCount}/{nbSlaves}",
 								Reason = synchronizedCount == nbSlaves ? null : $"Out of {nbSlaves} slave servers, failed to synchronize {nbSlaves - synchronizedCount} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.",
 								Advancement = synchronizedCount == nbSlaves ? ItemProgress.Success : ItemProgress.Processing,
 							};
-							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progressDetailsKvp2, LoggerDomain, ct).ConfigureAwait(false);
+							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, LoggerDomain, ct).ConfigureAwait(false);
 							#endregion
 						}
 						#endregion
