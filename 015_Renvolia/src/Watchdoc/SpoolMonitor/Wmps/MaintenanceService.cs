@@ -439,10 +439,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							case DevicePortType.LPT:
 							case DevicePortType.FILE:
 								// The port is not valid: we wont add it !!!
-								string err3 = string.Format("[{0}] not added: The port type: '{1}' is not standard", printer.Name, printer.PortType);
+								string invalidPortMessage = string.Format("[{0}] not added: The port type: '{1}' is not standard", printer.Name, printer.PortType);
 
-								Sioux.Info(err3);
-								result.Messages.Add(err3);
+								Sioux.Info(invalidPortMessage);
+								result.Messages.Add(invalidPortMessage);
 								break;
 							// Port names beginning with "Microsoft " or "TS" are filtered for
 							// every port type that was not rejected above.
@@ -450,17 +450,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								// Always filter the Microsoft Ports
 								if (printer.Port.StartsWith("Microsoft ", StringComparison.OrdinalIgnoreCase) || printer.Port.StartsWith("TS", StringComparison.OrdinalIgnoreCase))
 								{
-									string err4 = string.Format("[{0}] not added: The port type: '{1}' is not standard", printer.Name, printer.PortType);
+									string filteredMessage = string.Format("[{0}] not added: The port type: '{1}' is not standard", printer.Name, printer.PortType);
 
-									Sioux.Info(err4);
-									result.Messages.Add(err4);
+									Sioux.Info(filteredMessage);
+									result.Messages.Add(filteredMessage);
 								}
 								else if (printer.Brand.Equals("Microsoft", StringComparison.OrdinalIgnoreCase))
 								{
 									// This printer is probably a XPS Printer (included "Microsoft XPS Printer", Fax, PDF printers ...
-									string err4 = "[" + printer.Name + "] not added: Microsoft devices are filtered";
-									Sioux.Info(err4);
-									result.Messages.Add(err4);
+									string filteredMessage = "[" + printer.Name + "] not added: Microsoft devices are filtered";
+									Sioux.Info(filteredMessage);
+									result.Messages.Add(filteredMessage);
 								}
 								else
 								{
@@ -582,17 +582,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 														// several, the queue is still created without WES.
 														if (instances.Count == 0)
 														{
-															string err2 = "Cannot attach a WES to the printer: " + printer.Name + " because there is no instance of type " + wesType + " for this brand available !";
+															string wesMessage = "Cannot attach a WES to the printer: " + printer.Name + " because there is no instance of type " + wesType + " for this brand available !";
 
-															Sioux.Info(err2);
-															result.Messages.Add(err2);
+															Sioux.Info(wesMessage);
+															result.Messages.Add(wesMessage);
 														}
 														else if (instances.Count > 1)
 														{
-															string err2 = "Cannot attach a WES to the printer: " + printer.Name + " because there is multiple instance of type " + wesType + " for this brand available !";
+															string wesMessage = "Cannot attach a WES to the printer: " + printer.Name + " because there is multiple instance of type " + wesType + " for this brand available !";
 
-															Sioux.Info(err2);
-															result.Messages.Add(err2);
+															Sioux.Info(wesMessage);
+															result.Messages.Add(wesMessage);
 														}
 														else
 														{
@@ -633,10 +633,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 															}
 															else
 															{
-																string err2 = "Cannot attach a WES to the printer: " + printer.Name + " because the instance is invalid";
+																string wesMessage = "Cannot attach a WES to the printer: " + printer.Name + " because the instance is invalid";
 
-																Sioux.Info(err2);
-																result.Messages.Add(err2);
+																Sioux.Info(wesMessage);
+																result.Messages.Add(wesMessage);
 															}
 														}
 													}
@@ -644,17 +644,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 													{
 														if (string.IsNullOrEmpty(wesType))
 														{
-															string err2 = "There is no WES available for the device brand: '" + printer.Brand + "'";
+															string wesMessage = "There is no WES available for the device brand: '" + printer.Brand + "'";
 
-															Sioux.Info(err2);
-															result.Messages.Add(err2);
+															Sioux.Info(wesMessage);
+															result.Messages.Add(wesMessage);
 														}
 
 														if (printer.PortType == DevicePortType.WSD)
 														{
-															string err2 = "Cannot attach a WES profile: Usage of WSD ports (Web Services for Devices) can cause problems on production serveres! We recommend that you replace them by standard TCP/IP ports.";
-															Sioux.Warning(err2);
-															result.Messages.Add(err2);
+															string wesMessage = "Cannot attach a WES profile: Usage of WSD ports (Web Services for Devices) can cause problems on production serveres! We recommend that you replace them by standard TCP/IP ports.";
+															Sioux.Warning(wesMessage);
+															result.Messages.Add(wesMessage);
 														}
 													}
 												}
