@@ -285,9 +285,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				Exception e2 = e;
-				if (e is System.Security.SecurityException || !e2.IsLikelyBug())
-					Sioux.Warning($"User login failed for {domain}\\{login} from {this.Request.RemoteAddress}: [{e2.GetType().Name}] {e2.Message}");
+				if (e is System.Security.SecurityException || !e.IsLikelyBug())
+					Sioux.Warning($"User login failed for {domain}\\{login} from {this.Request.RemoteAddress}: [{e.GetType().Name}] {e.Message}");
 				else
 					Sioux.Error($"User login error for {domain}\\{login} from {this.Request.RemoteAddress}", e);
 				return false;
@@ -688,8 +687,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				Exception e2 = e;
-				if (Sioux.IsError) Sioux.Error($"Could not get the PMV account {code} for user '{token.Account}': [{e2.GetType().Name}] {e2.Message}");
+				if (Sioux.IsError) Sioux.Error($"Could not get the PMV account {code} for user '{token.Account}': [{e.GetType().Name}] {e.Message}");
 				return this.Failed(HttpStatusCode.InternalServerError, "Could not get quota");
 			}
 
