@@ -227,8 +227,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (group == null)
 					{
 						//doesn't exist
-						string result2 = this.Watchdoc.Crystal.Queues.CloneGroup(token, "default", newGroup.Key, newGroup.Value, null, false);
-						if (!string.IsNullOrEmpty(result2))
+						string newGroupId = this.Watchdoc.Crystal.Queues.CloneGroup(token, "default", newGroup.Key, newGroup.Value, null, false);
+						if (!string.IsNullOrEmpty(newGroupId))
 						{
 							createGroupsTaskToThisServer.Messages.Add($"The group {newGroup.Value} ({newGroup.Key}) has been created.");
 						}
@@ -236,9 +236,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					else
 					{
 						//already exist
-						string result2 = $"The group {newGroup.Value} ({newGroup.Key}) already exist";
-						createGroupsTaskToThisServer.Messages.Add(result2);
-						if (Sioux.IsDebug) Sioux.Debug(result2);
+						string message = $"The group {newGroup.Value} ({newGroup.Key}) already exist";
+						createGroupsTaskToThisServer.Messages.Add(message);
+						if (Sioux.IsDebug) Sioux.Debug(message);
 					}
 
 					//Role creations
