@@ -56,16 +56,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 try
                 {
                     string? fileInDirWithHash = null;
-                    foreach (var s1 in fileInDir)
+                    foreach (var filePath in fileInDir)
                     {
-                        var s2 = CATManager.GetFileHash(s1, cc.hashAlgo.Value);
-                        if (!string.Equals(s2, cc.fileHash, StringComparison.OrdinalIgnoreCase))
+                        var fileHash = CATManager.GetFileHash(filePath, cc.hashAlgo.Value);
+                        if (!string.Equals(fileHash, cc.fileHash, StringComparison.OrdinalIgnoreCase))
                             continue;
-                        fileInDirWithHash = s1.Substring(directoryPath.Length + 1);
+                        fileInDirWithHash = filePath.Substring(directoryPath.Length + 1);
                         if (!string.IsNullOrEmpty(fileInDirWithHash))
                         {
                             result.AllFiles.Add(fileInDirWithHash);
-                            alreadyProcessedPath.Add(s1);
+                            alreadyProcessedPath.Add(filePath);
                             var cabFile = fileInDirWithHash.IndexOf("__BeginCabFile__", StringComparison.Ordinal);
                             if (cabFile >= 0) //this is a cab file
                             {
