@@ -131,10 +131,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (sortOrder)
 				{
-					int count2 = sortedList.Count;
-					for (int i = 0; i < count2; i++)
+					int jobCount = sortedList.Count;
+					for (int i = 0; i < jobCount; i++)
 					{
-						Job job = sortedList[count2 - i - 1];
+						Job job = sortedList[jobCount - i - 1];
 						OutputJobInfo(sb, job, token, lp);
 						queues.Add(job.Queue);
 					}
@@ -1397,16 +1397,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (sortOrder)
 				{
-					int count2 = list.Count;
-					if (count <= 0) count = count2;
-					if (start + count > count2) count = count2 - start;
+					int jobCount = list.Count;
+					if (count <= 0) count = jobCount;
+					if (start + count > jobCount) count = jobCount - start;
 					for (int i = start; i < (start + count); i++)
 					{
-						Job? job2 = list[count2 - i - 1];
+						Job? job2 = list[jobCount - i - 1];
 
 						if (job2 == null)
 						{
-							Sioux.Warning($"Invalid job filtering: null @ {count2 - i - 1}");
+							Sioux.Warning($"Invalid job filtering: null @ {jobCount - i - 1}");
 							continue;
 						}
 
@@ -1429,9 +1429,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 				else
 				{
-					int count2 = list.Count;
-					if (count <= 0) count = count2;
-					if (start + count > count2) count = count2 - start;
+					int jobCount = list.Count;
+					if (count <= 0) count = jobCount;
+					if (start + count > jobCount) count = jobCount - start;
 					for (int i = start; i < (start + count); i++)
 					{
 						Job? job2 = list[i];
