@@ -758,17 +758,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				KTL.CreateNodeIfMissing(queueNode, "spool-transformation/dump-spool/level", "0");
 
 				//Interserver distribution poir serverside rendering enable
-				var xmlConfig2 = Watchdoc.Crystal.AdminServiceGetConfig(token, "cluster");
+				var xmlConfig = Watchdoc.Crystal.AdminServiceGetConfig(token, "cluster");
 
-				var cluster2 = new XmlDocument();
-				cluster2.LoadXml(xmlConfig2);
+				var cluster = new XmlDocument();
+				cluster.LoadXml(xmlConfig);
 
-				var clusterNode2 = cluster2.SelectSingleNode("awd:crystal/config/cluster", NS);
-				if (clusterNode2 == null)
+				var clusterNode = cluster.SelectSingleNode("awd:crystal/config/cluster", NS);
+				if (clusterNode == null)
 				{
 					throw new InvalidOperationException("Missing 'queue' node from XML template");
 				}
-				var clusterUsed = KTL.GetTagBool(clusterNode2, "enabled");
+				var clusterUsed = KTL.GetTagBool(clusterNode, "enabled");
 				if (clusterUsed)
 				{
 					targetQueueGroup = "global";
