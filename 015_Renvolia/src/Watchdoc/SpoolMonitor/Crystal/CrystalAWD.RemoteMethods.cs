@@ -246,11 +246,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					case "ServerInfos":
 					{
-						var ctx = this.Context;
-						var srv = ctx.Server;
+						var srv = Context.Server;
 						return new[]
 						{
-							ctx.ServerId,
+							Context.ServerId,
 							AWDSpoolMonitor.ServerVersion,
 							Oem.Watchdoc.Name,
 							srv.Type.ToString(),

@@ -36,8 +36,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
             {
                 if (!CheckProductFamily(CrystalProducts.TAKEAWAY)) throw new SecurityException("Invalid Product Family");
 
-                var context = this.Context;
-                var inst = context.Instances[instance];
+                var inst = Context.Instances[instance];
                 // This screen has no session, so the language comes from the instance; an unknown
                 // instance passes a null language code.
                 var lang = WmlMessages.CurrentApplication.GetLanguagePack(inst?.LanguageCode);
@@ -50,7 +49,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 //------------
                 // queues
 
-                var queues = context.SelectPrinterQueues<JobQueue>(q => q.IsVisibleByInstance(instance));
+                var queues = Context.SelectPrinterQueues<JobQueue>(q => q.IsVisibleByInstance(instance));
                 s_builder.WriteLine(xml, "<awd:queues count=\"" + queues.Count + "\">");
                 var stations = new Dictionary<string, Station>();
                 foreach (var queue in SortQueuesBy(queues, "name", "default"))
@@ -357,13 +356,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
             {
                 if (!CheckTokenIsValid(session_id)) throw new SecurityException("Identifiant de session invalide ou expiré.");
 
-                var context = this.Context;
                 var token = GetToken(session_id);
 
                 if(Sioux.IsVerbose) Sioux.Verbose($"ScreenMyAccountStats({period}, {items}, {filter_queue}, {filter_station},{filter_jobtype}) by {token}");
                 if (token.IsAnonymous) throw new SecurityException($"Anonymous access denied for {token}");
 
-                var inst = context.Instances.GetWebInstance(token.Instance);
+                var inst = Context.Instances.GetWebInstance(token.Instance);
                 // The web instance supplies the default period and queue visibility, so a missing
                 // one fails the screen.
                 if (inst == null)
@@ -405,9 +403,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 //----------
                 // accounts
 
-                if (context.Bank.IsReady)
+                if (Context.Bank.IsReady)
                 {
-                    var list = context.Quotas.GetUserAccountList(token);
+                    var list = Context.Quotas.GetUserAccountList(token);
                     s_builder.WriteLine(xml, "<awd:accounts>", 1);
                     foreach (var account in list)
                     {
@@ -424,7 +422,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                 s_builder.WriteLine(xml, "<awd:queues>", 1);
                 var canSeeQueuesViaAD = inst.CanSeeAllQueues;
-                foreach (var queue in context.EnumPrinterQueues<PrinterQueue>(false))
+                foreach (var queue in Context.EnumPrinterQueues<PrinterQueue>(false))
                 {
                     // A queue is listed when the instance sees all queues or this one in
                     // particular, and the queue also matches the user's token.
@@ -682,7 +680,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 // An empty id is refused as well as a null one, both as ArgumentNullException.
                 if (string.IsNullOrEmpty(id)) throw new ArgumentNullException(nameof(id));
 
-                var context = this.Context;
                 Token token = null;
 
                 var xml = s_builder.OpenResponse();
@@ -709,9 +706,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
                 // The language comes from the instance named in the call. It falls back to the
                 // token's culture when that instance is unknown and a session was given.
-                var lang = WmlMessages.CurrentApplication.GetLanguagePack(context.Instances.GetInstance(instance, false)?.LanguageCode ?? token?.Culture);
+                var lang = WmlMessages.CurrentApplication.GetLanguagePack(Context.Instances.GetInstance(instance, false)?.LanguageCode ?? token?.Culture);
 
-                var queue = context.GetQueue(id, false);
+                var queue = Context.GetQueue(id, false);
 
                 // As in ScreenCheckout, the queue element is left open for the jobs and device
                 // info and closed after them.
