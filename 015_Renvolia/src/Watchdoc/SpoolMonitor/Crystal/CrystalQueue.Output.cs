@@ -794,27 +794,26 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		internal void OutputJobPoolInfo(StringBuilder sb, JobPool pool, WmlLanguagePack wmlPack)
 		{
-			CrystalXmlWriter builder = s_builder;
-			builder.Write(sb, "<awd:job-pool", 2)
+			s_builder.Write(sb, "<awd:job-pool", 2)
 					.WriteAttribute(sb, "id", pool.Id)
 					.WriteAttribute(sb, "name", wmlPack.Translate(pool.Name))
 					.WriteAttribute(sb, "description", wmlPack.Translate(pool.Description))
 					.WriteAttribute(sb, "tags", pool.Tags.Text);
 
-			builder.WriteAttribute(sb, "item-guid", pool.ItemGUID);
-			builder.WriteAttribute(sb, "item-version", pool.ItemVersion);
-			builder.WriteAttributeOptional(sb, "item-modified", pool.ItemLastModified);
-			builder.WriteAttributeOptional(sb, "item-modified-utc", pool.ItemLastModifiedUtc);
-			builder.WriteAttributeOptional(sb, "item-etag", pool.ItemEtag);
-			builder.WriteAttributeOptional(sb, "item-owner", pool.ItemOwner);
+			s_builder.WriteAttribute(sb, "item-guid", pool.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", pool.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", pool.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", pool.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", pool.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", pool.ItemOwner);
 
 			// The global flag is only written for items whose scope is not local.
 			if (!pool.ItemScopeIsLocal)
 			{
-				builder.WriteAttribute(sb, "global", true);
+				s_builder.WriteAttribute(sb, "global", true);
 			}
 
-			builder.WriteAttribute(sb, "remote-queue-mode", pool.RemoteQueueMode)
+			s_builder.WriteAttribute(sb, "remote-queue-mode", pool.RemoteQueueMode)
 					.WriteAttribute(sb, "isused", pool.IsUsed())
 					.WriteAttribute(sb, "members", pool.GetMembers().Count)
 					.WriteLine(sb, "/>", 0);
