@@ -29,7 +29,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			try
 			{
 				var token = this.Crystal.CheckSecurityIsAdmin(sessionId, CrystalProducts.All);
-				CrystalXmlWriter xb = s_builder;
 
 				if (Sioux.IsDebug) Sioux.Debug($"CrystalQueue.DevicesList({mode},{filterSmart},{filterName},{filterLocation},{filterDescription},{filterBrand},{filterDriver},{filterIP},{start},{count}) by {token}");
 				var start2 = HiPerfTimer.Ticks;
@@ -41,7 +40,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				var pack = WmlMessages.CurrentApplication.GetLanguagePack(token.Culture, false);
 
-				var xo = xb.OpenResponse(null);
+				var xo = s_builder.OpenResponse(null);
 				{
 					this.Crystal.OutputSessionInfo(xo, token);
 					this.Crystal.OutputRolesInfo(xo, token);
@@ -58,29 +57,29 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					catch (Exception e) when (!e.IsFatalError())
 					{
 						Sioux.Warning("Failed to get the printing devices list", e);
-						xb.WriteTextNode(xo, "awd:error", e.Message, indent: 2);
+						s_builder.WriteTextNode(xo, "awd:error", e.Message, indent: 2);
 						devices = null;
 					}
 					var end2 = HiPerfTimer.Ticks;
 					var brands = new DistinctCounterDictionary<string>(16);
 					var drivers = new DistinctCounterDictionary<string>(32);
 
-					xb.Write(xo, "<awd:devices", 1);
-					xb.WriteAttribute(xo, "start", start);
-					if (!string.IsNullOrEmpty(filterSmart)) xb.WriteAttribute(xo, "search", filterSmart);
-					if (!string.IsNullOrEmpty(filterName)) xb.WriteAttribute(xo, "device", filterName);
-					if (!string.IsNullOrEmpty(filterBrand)) xb.WriteAttribute(xo, "brand", filterBrand);
-					if (!string.IsNullOrEmpty(filterDriver)) xb.WriteAttribute(xo, "driver", filterDriver);
+					s_builder.Write(xo, "<awd:devices", 1);
+					s_builder.WriteAttribute(xo, "start", start);
+					if (!string.IsNullOrEmpty(filterSmart)) s_builder.WriteAttribute(xo, "search", filterSmart);
+					if (!string.IsNullOrEmpty(filterName)) s_builder.WriteAttribute(xo, "device", filterName);
+					if (!string.IsNullOrEmpty(filterBrand)) s_builder.WriteAttribute(xo, "brand", filterBrand);
+					if (!string.IsNullOrEmpty(filterDriver)) s_builder.WriteAttribute(xo, "driver", filterDriver);
 					if (devices == null)
 					{ //err!
-						xb.WriteAttribute(xo, "total", 0);
-						xb.WriteAttribute(xo, "count", 0);
-						xb.WriteLine(xo, ">", 0);
-						xb.WriteLine(xo, "<awd:error>NULL</awd:error>", 0);
+						s_builder.WriteAttribute(xo, "total", 0);
+						s_builder.WriteAttribute(xo, "count", 0);
+						s_builder.WriteLine(xo, ">", 0);
+						s_builder.WriteLine(xo, "<awd:error>NULL</awd:error>", 0);
 					}
 					else
 					{
-						xb.WriteAttribute(xo, "total", devices.Length);
+						s_builder.WriteAttribute(xo, "total", devices.Length);
 
 						// extract match stats
 						foreach (var device in devices)
@@ -121,8 +120,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							}
 							devices = list.ToArray();
 						}
-						xb.WriteAttribute(xo, "count", devices.Length);
-						xb.WriteLine(xo, ">", 0);
+						s_builder.WriteAttribute(xo, "count", devices.Length);
+						s_builder.WriteLine(xo, ">", 0);
 
 						// extract info
 						foreach (var device in devices)
@@ -146,12 +145,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						}
 					}
 
-					xb.WriteLine(xo, "</awd:devices>", 1);
+					s_builder.WriteLine(xo, "</awd:devices>", 1);
 					var end3 = HiPerfTimer.Ticks;
 
 					//---
 
-					xb.WriteLine(xo, "<awd:queues>", 1);
+					s_builder.WriteLine(xo, "<awd:queues>", 1);
 					foreach (var queue in Context.EnumPrinterQueues<JobQueue>(false))
 					{
 						bool netpodEnabled = queue.IsNetPodEnabled;
@@ -169,7 +168,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								{
 									var node = queue.ConfigNode.SelectSingleNode("netpod");
 									if (token.Account != SystemAuthority.ToolAccount) node = Context.SecureConfig.GetDescendantsPasswordCensoredNode(node);
-									xb.WriteLine(xo, node.OuterXml, indent: 3);
+									s_builder.WriteLine(xo, node.OuterXml, indent: 3);
 								}
 								if (wesh != null)
 								{
@@ -177,15 +176,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								}
 							}
 
-							xb.WriteLine(xo, "</awd:queue>", 2);
+							s_builder.WriteLine(xo, "</awd:queue>", 2);
 						}
 					}
 					foreach (var queue in Context.EnumPrinterQueues<NetMonQueue>(false))
 					{
 						this.OutputQueueInfo(xo, queue, false, false, null, pack);
-						xb.WriteLine(xo, "</awd:queue>", 2);
+						s_builder.WriteLine(xo, "</awd:queue>", 2);
 					}
-					xb.WriteLine(xo, "</awd:queues>", 1);
+					s_builder.WriteLine(xo, "</awd:queues>", 1);
 
 					//--
 
@@ -194,46 +193,46 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						var pods = Context.PodServer.GetConnectedClients();
 						if (pods != null)
 						{
-							xb.Write(xo, "<awd:netpods", 1);
-							xb.WriteAttribute(xo, "count", pods.Count);
-							xb.WriteAttribute(xo, "server-port", Context.PodServer.Port);
-							xb.WriteLine(xo, ">", 0);
+							s_builder.Write(xo, "<awd:netpods", 1);
+							s_builder.WriteAttribute(xo, "count", pods.Count);
+							s_builder.WriteAttribute(xo, "server-port", Context.PodServer.Port);
+							s_builder.WriteLine(xo, ">", 0);
 							foreach (var pod in pods)
 							{
 								if (pod == null) continue;
-								xb.Write(xo, "<awd:netpod", 2);
-								xb.WriteAttribute(xo, "status", pod.State.ToString());
-								if (pod.NetPodId != null) xb.WriteAttribute(xo, "id", pod.NetPodId);
-								if (pod.QueueId != null) xb.WriteAttribute(xo, "queue", pod.QueueId);
-								if (pod.UserAgent != null) xb.WriteAttribute(xo, "version", pod.UserAgent);
-								xb.WriteAttribute(xo, "ip", pod.IpAddress);
-								if (pod.IsProxied) xb.WriteAttribute(xo, "proxied", true);
-								xb.WriteAttribute(xo, "last-action", pod.LastAction);
-								if (pod.LastError != NetPodErrorCode.Success) xb.WriteAttribute(xo, "error", pod.LastError.ToString());
+								s_builder.Write(xo, "<awd:netpod", 2);
+								s_builder.WriteAttribute(xo, "status", pod.State.ToString());
+								if (pod.NetPodId != null) s_builder.WriteAttribute(xo, "id", pod.NetPodId);
+								if (pod.QueueId != null) s_builder.WriteAttribute(xo, "queue", pod.QueueId);
+								if (pod.UserAgent != null) s_builder.WriteAttribute(xo, "version", pod.UserAgent);
+								s_builder.WriteAttribute(xo, "ip", pod.IpAddress);
+								if (pod.IsProxied) s_builder.WriteAttribute(xo, "proxied", true);
+								s_builder.WriteAttribute(xo, "last-action", pod.LastAction);
+								if (pod.LastError != NetPodErrorCode.Success) s_builder.WriteAttribute(xo, "error", pod.LastError.ToString());
 								if (pod.Token != null)
 								{
-									xb.WriteAttribute(xo, "user-account", pod.UserId);
-									xb.WriteAttribute(xo, "user-name", pod.Token.FullName);
+									s_builder.WriteAttribute(xo, "user-account", pod.UserId);
+									s_builder.WriteAttribute(xo, "user-name", pod.Token.FullName);
 								}
-								xb.WriteLine(xo, "/>", 0);
+								s_builder.WriteLine(xo, "/>", 0);
 							}
-							xb.WriteLine(xo, "</awd:netpods>", 1);
+							s_builder.WriteLine(xo, "</awd:netpods>", 1);
 						}
 					}
 
-					xb.WriteLine(xo, "<awd:drivers>", 1);
+					s_builder.WriteLine(xo, "<awd:drivers>", 1);
 					foreach (var driver in drivers.Keys)
 					{
-						xb.Write(xo, "<awd:driver", 2).WriteAttribute(xo, "name", driver).WriteAttribute(xo, "count", drivers[driver]).WriteLine(xo, "/>", 0);
+						s_builder.Write(xo, "<awd:driver", 2).WriteAttribute(xo, "name", driver).WriteAttribute(xo, "count", drivers[driver]).WriteLine(xo, "/>", 0);
 					}
-					xb.WriteLine(xo, "</awd:drivers>", 1);
+					s_builder.WriteLine(xo, "</awd:drivers>", 1);
 
-					xb.WriteLine(xo, "<awd:vendors>", 1);
+					s_builder.WriteLine(xo, "<awd:vendors>", 1);
 					foreach (var vendor in brands.Keys)
 					{
-						xb.Write(xo, "<awd:vendor", 2).WriteAttribute(xo, "id", vendor).WriteAttribute(xo, "count", brands[vendor]).WriteLine(xo, "/>", 0);
+						s_builder.Write(xo, "<awd:vendor", 2).WriteAttribute(xo, "id", vendor).WriteAttribute(xo, "count", brands[vendor]).WriteLine(xo, "/>", 0);
 					}
-					xb.WriteLine(xo, "</awd:vendors>", 1);
+					s_builder.WriteLine(xo, "</awd:vendors>", 1);
 
 					this.Crystal.OutputServerInfo(xo, true);
 					this.OutputQueueGroupsInfo(xo, false, token: token, wmlPack: pack);
@@ -247,7 +246,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 					var end4 = HiPerfTimer.Ticks;
 					//report
-					xb.WriteLine(xo, "<!-- Init:" + HiPerfTimer.FormatDurationMs(end - start2, 3) + "; EnumPrinters:" + HiPerfTimer.FormatDurationMs(end2 - end, 3) + "; DumpDevices:" + HiPerfTimer.FormatDurationMs(end3 - end2, 3) + "; Final:" + HiPerfTimer.FormatDurationMs(end4 - end3, 3) + " -->", 1);
+					s_builder.WriteLine(xo, "<!-- Init:" + HiPerfTimer.FormatDurationMs(end - start2, 3) + "; EnumPrinters:" + HiPerfTimer.FormatDurationMs(end2 - end, 3) + "; DumpDevices:" + HiPerfTimer.FormatDurationMs(end3 - end2, 3) + "; Final:" + HiPerfTimer.FormatDurationMs(end4 - end3, 3) + " -->", 1);
 
 					// warning in case of slowdown !
 					start2 = end4 - start2;
@@ -257,7 +256,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 
 				}
-				return xb.CloseResponse(xo);
+				return s_builder.CloseResponse(xo);
 			}
 			catch (Exception e)
 			{
@@ -338,8 +337,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			}
 
 			// réponse
-			CrystalXmlWriter xb = s_builder;
-			var xo = xb.OpenResponse(null);
+			var xo = s_builder.OpenResponse(null);
 			{
 				var profileVersion = q.ConfigNode.GetString("profile/system/version", string.Empty);
 				if (string.IsNullOrEmpty(profileVersion)) profileVersion = q.ConfigNode.GetString("profile/agent/version", string.Empty);
@@ -349,35 +347,35 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				string update = this.Context.ConfigRoot.GetString("agents/firmware-version", null);
 				if (!string.IsNullOrEmpty(update) && profileVersion != update)
 				{
-					xb.WriteTextNode(xo, "update", update, indent: 1);
+					s_builder.WriteTextNode(xo, "update", update, indent: 1);
 				}
 
 				//DSP server config
 
 				var server = this.Context.Server;
 
-				xb.Write(xo, "<server", 1);
-				xb.WriteAttribute(xo, "id", server.Id);
-				xb.WriteAttribute(xo, "item-guid", server.Guid);
-				xb.WriteLine(xo, ">", 0);
+				s_builder.Write(xo, "<server", 1);
+				s_builder.WriteAttribute(xo, "id", server.Id);
+				s_builder.WriteAttribute(xo, "item-guid", server.Guid);
+				s_builder.WriteLine(xo, ">", 0);
 
-				xb.WriteTextNode(xo, "site-name", server.Name, indent: 2);
-				xb.WriteTextNode(xo, "site-description", server.Description, indent: 2);
-				xb.WriteTextNode(xo, "site-location", server.Location, indent: 2);
+				s_builder.WriteTextNode(xo, "site-name", server.Name, indent: 2);
+				s_builder.WriteTextNode(xo, "site-description", server.Description, indent: 2);
+				s_builder.WriteTextNode(xo, "site-location", server.Location, indent: 2);
 				var geosite = server.GeoSite;
-				if (!string.IsNullOrEmpty(geosite)) xb.WriteTextNode(xo, "geosite-id", geosite, indent: 2);
+				if (!string.IsNullOrEmpty(geosite)) s_builder.WriteTextNode(xo, "geosite-id", geosite, indent: 2);
 
-				xb.WriteTextNode(xo, "admin-name", server.AdminName, indent: 2);
-				xb.WriteTextNode(xo, "admin-mail", server.AdminMail, indent: 2);
-				xb.WriteTextNode(xo, "admin-phone", server.AdminPhone, indent: 2);
+				s_builder.WriteTextNode(xo, "admin-name", server.AdminName, indent: 2);
+				s_builder.WriteTextNode(xo, "admin-mail", server.AdminMail, indent: 2);
+				s_builder.WriteTextNode(xo, "admin-phone", server.AdminPhone, indent: 2);
 
-				xb.WriteTextNode(xo, "server-dns", this.Context.ServerDns, indent: 2);
-				xb.WriteTextNode(xo, "server-dns-alias", this.Context.ServerAliasDns, indent: 2);
+				s_builder.WriteTextNode(xo, "server-dns", this.Context.ServerDns, indent: 2);
+				s_builder.WriteTextNode(xo, "server-dns-alias", this.Context.ServerAliasDns, indent: 2);
 
-				xb.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, false), indent: 0);
-				xb.WriteTextNode(xo, "web-url", this.Context.Notifications.ComputeUrlWebPath(this.Context.Notifications.UrlWebClient, null, null), indent: 2);
+				s_builder.WriteTextNode(xo, "server-tags", TagEvaluator.CombineTags(this.Context.ServerTags, false), indent: 0);
+				s_builder.WriteTextNode(xo, "web-url", this.Context.Notifications.ComputeUrlWebPath(this.Context.Notifications.UrlWebClient, null, null), indent: 2);
 
-				xb.WriteLine(xo, "</server>", 1);
+				s_builder.WriteLine(xo, "</server>", 1);
 
 				//get profile !
 				xo.Append(q.ConfigNode.OuterXml);
@@ -404,7 +402,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				}
 
 			}
-			return xb.CloseResponse(xo);
+			return s_builder.CloseResponse(xo);
 		}
 
 		/// <summary>
@@ -449,49 +447,48 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		internal void OutputQueueGroupInfo(StringBuilder sb, PrinterQueueGroup group, bool detailed, WmlLanguagePack wmlPack)
 		{
-			CrystalXmlWriter xb = s_builder;
 
 			if (wmlPack == null) wmlPack = WmlMessages.CurrentApplication.GetLanguagePack(WmlMessages.DefaultCultureCode, false);
-			xb.Write(sb, "<awd:queue-group", 2);
+			s_builder.Write(sb, "<awd:queue-group", 2);
 
-			xb.WriteAttribute(sb, "id", group.Id);
-			xb.WriteAttribute(sb, "name", wmlPack.Translate(group.Name));
-			xb.WriteAttribute(sb, "description", wmlPack.Translate(group.Description));
-			xb.WriteAttribute(sb, "type", group.Type.ToString());
-			if (group.IsTemplateModel) xb.WriteAttribute(sb, "is-model", true);
-			if (group.IsTemplateClone) xb.WriteAttribute(sb, "is-clone", true);
+			s_builder.WriteAttribute(sb, "id", group.Id);
+			s_builder.WriteAttribute(sb, "name", wmlPack.Translate(group.Name));
+			s_builder.WriteAttribute(sb, "description", wmlPack.Translate(group.Description));
+			s_builder.WriteAttribute(sb, "type", group.Type.ToString());
+			if (group.IsTemplateModel) s_builder.WriteAttribute(sb, "is-model", true);
+			if (group.IsTemplateClone) s_builder.WriteAttribute(sb, "is-clone", true);
 			string tmp = group.ParentGroupId;
-			if (!string.IsNullOrEmpty(tmp)) xb.WriteAttribute(sb, "parent", tmp);
+			if (!string.IsNullOrEmpty(tmp)) s_builder.WriteAttribute(sb, "parent", tmp);
 
-			xb.WriteAttribute(sb, "item-guid", group.ItemGUID);
-			xb.WriteAttribute(sb, "item-version", group.ItemVersion);
-			xb.WriteAttributeOptional(sb, "item-modified", group.ItemLastModified);
-			xb.WriteAttributeOptional(sb, "item-modified-utc", group.ItemLastModifiedUtc);
-			xb.WriteAttributeOptional(sb, "item-etag", group.ItemEtag);
-			xb.WriteAttributeOptional(sb, "item-owner", group.ItemOwner);
-			if (!group.ItemScopeIsLocal) xb.WriteAttribute(sb, "global", true);
+			s_builder.WriteAttribute(sb, "item-guid", group.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", group.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", group.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", group.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", group.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", group.ItemOwner);
+			if (!group.ItemScopeIsLocal) s_builder.WriteAttribute(sb, "global", true);
 
 			if (detailed)
 			{
-				xb.WriteAttribute(sb, "admin-name", group.ContactName);
-				xb.WriteAttribute(sb, "admin-mail", group.ContactMail);
-				xb.WriteAttribute(sb, "admin-phone", group.ContactPhone);
-				xb.WriteAttribute(sb, "admin-message", group.ContactMessage);
-				xb.WriteAttribute(sb, "vendor", group.ConfigNode.GetString("queue-vendor", "auto"));
-				xb.WriteAttribute(sb, "color", group.ConfigNode.GetString("queue-color", "auto"));
-				xb.WriteAttribute(sb, "duplex", group.ConfigNode.GetString("queue-duplex", "auto"));
-				xb.WriteAttribute(sb, "large", group.ConfigNode.GetString("queue-large", "auto"));
-				xb.WriteAttribute(sb, "geosite-id", group.GeoSite);
-				xb.WriteAttribute(sb, "members-count", this.Context.IndexQueuesByGroup.LookupCount(group.Id));
-				xb.WriteAttribute(sb, "spl-transfo-enabled", group.ConfigNode.GetBoolean("spool-transformation/enabled", true));
-				xb.WriteAttribute(sb, "cstm-splr-forced", group.ConfigNode.GetBoolean("spool-sending/cstm-splr-forced", false));
-				xb.WriteAttribute(sb, "cstm-splr-slowed", group.ConfigNode.GetBoolean("spool-sending/slow-device", false));
-				xb.WriteAttribute(sb, "wesphone-disabled", true);
+				s_builder.WriteAttribute(sb, "admin-name", group.ContactName);
+				s_builder.WriteAttribute(sb, "admin-mail", group.ContactMail);
+				s_builder.WriteAttribute(sb, "admin-phone", group.ContactPhone);
+				s_builder.WriteAttribute(sb, "admin-message", group.ContactMessage);
+				s_builder.WriteAttribute(sb, "vendor", group.ConfigNode.GetString("queue-vendor", "auto"));
+				s_builder.WriteAttribute(sb, "color", group.ConfigNode.GetString("queue-color", "auto"));
+				s_builder.WriteAttribute(sb, "duplex", group.ConfigNode.GetString("queue-duplex", "auto"));
+				s_builder.WriteAttribute(sb, "large", group.ConfigNode.GetString("queue-large", "auto"));
+				s_builder.WriteAttribute(sb, "geosite-id", group.GeoSite);
+				s_builder.WriteAttribute(sb, "members-count", this.Context.IndexQueuesByGroup.LookupCount(group.Id));
+				s_builder.WriteAttribute(sb, "spl-transfo-enabled", group.ConfigNode.GetBoolean("spool-transformation/enabled", true));
+				s_builder.WriteAttribute(sb, "cstm-splr-forced", group.ConfigNode.GetBoolean("spool-sending/cstm-splr-forced", false));
+				s_builder.WriteAttribute(sb, "cstm-splr-slowed", group.ConfigNode.GetBoolean("spool-sending/slow-device", false));
+				s_builder.WriteAttribute(sb, "wesphone-disabled", true);
 				tmp = group.AllTags;
-				if (!string.IsNullOrEmpty(tmp)) xb.WriteAttribute(sb, "tags", tmp);
+				if (!string.IsNullOrEmpty(tmp)) s_builder.WriteAttribute(sb, "tags", tmp);
 			}
 
-			xb.WriteLine(sb, "/>", 0);
+			s_builder.WriteLine(sb, "/>", 0);
 		}
 
 		internal void OutputQueueGroupsInfo(StringBuilder sb, bool detailed, Token token, WmlLanguagePack wmlPack, IEnumerable<PrinterQueueGroup> groups = null)
