@@ -349,13 +349,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteLine(sb, ">");
 				foreach (var rule in filter.Rules)
 				{
-					var r = rule;
 					s_builder.Write(sb, "<awd:rule", 3)
-						.WriteAttribute(sb, "action", r.Action.ToString())
-						.WriteAttribute(sb, "param", r.Param)
-						.WriteAttribute(sb, "yes", GetFilterTypeLiteral(r.Yes))
-						.WriteAttribute(sb, "no", GetFilterTypeLiteral(r.No))
-						.WriteAttribute(sb, "type", GetRuleTypeLiteral(r.Type))
+						.WriteAttribute(sb, "action", rule.Action.ToString())
+						.WriteAttribute(sb, "param", rule.Param)
+						.WriteAttribute(sb, "yes", GetFilterTypeLiteral(rule.Yes))
+						.WriteAttribute(sb, "no", GetFilterTypeLiteral(rule.No))
+						.WriteAttribute(sb, "type", GetRuleTypeLiteral(rule.Type))
 						.WriteLine(sb, "/>");
 				}
 				s_builder.WriteLine(sb, "</awd:filter>", 2);
