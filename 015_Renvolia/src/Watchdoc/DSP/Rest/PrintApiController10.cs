@@ -97,13 +97,12 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return MissingParameter("map.userLocation");
 			}
 
-			var location = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, false);
-			if (location == null)
+			var userSite = this.Watchdoc.GeoSitesManager.GetGeoSite(request.UserLocation, false);
+			if (userSite == null)
 			{
 				return MakeError(protocolVersion, "invalid_location", "The specified location does not exist.", new() { ["userLocation"] = request.UserLocation, ["reason"] = "not_found" }, HttpStatusCode.BadRequest);
 			}
 
-			var userSite = location;
 			GeoSite? clientSite = null;
 			string clientLocation = request.ClientLocation;
 			// The client location defaults to the user location. When both are equal, the same
