@@ -150,9 +150,8 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					// If this is a PullPrintQueue, Sources may not contains the Queue id => so we have to add all the local jobs for the target Queue
 					if (targetQueue?.Type != QueueType.Proxy && targetQueue != null && already.Add(targetQueue.Id))
 					{
-						var queue = targetQueue;
 						var queues = new List<Job>();
-						count += queue.ListJobs(token, queues, false, null, queue);
+						count += targetQueue.ListJobs(token, queues, false, null, targetQueue);
 						jobsList.AddRange(queues.Select(j => this.CheckAndSerializeJob(j, targetQueue, statusOverride, statusMessage)));
 					}
 				}
