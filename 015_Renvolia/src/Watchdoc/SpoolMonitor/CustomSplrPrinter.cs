@@ -55,8 +55,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 		public static async Task<CustomSplrPrinter> GetPrinterAsync(WatchdocContext context, RenvoliaSpooler splr, IHALDevice device, PrinterQueue queue, CancellationToken ct)
 		{
-			var info = await splr.GetOrCreateQueue(queue, ct);
-			var splQueue = info;
+			var splQueue = await splr.GetOrCreateQueue(queue, ct);
 
 			var store = splQueue.JobStore;
 

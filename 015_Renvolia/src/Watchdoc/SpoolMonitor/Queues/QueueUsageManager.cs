@@ -140,9 +140,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Queues
 		/// </summary>
 		public async Task<List<UserQueueEntry>> GetQueueUsageForUser(Token userToken, CancellationToken ct)
 		{
-			var r = await this.UserSettingsManager.GetQueueUsageFromOrigin(userToken, "WES", ct);
-
-			var usage = r;
+			var usage = await this.UserSettingsManager.GetQueueUsageFromOrigin(userToken, "WES", ct);
 			if (usage == null)
 				return null;
 			var queues = usage.GetObject("Queues");

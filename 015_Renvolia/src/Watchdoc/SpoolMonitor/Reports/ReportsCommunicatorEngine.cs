@@ -340,9 +340,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 					// at or after this start date has already been sent this period and is
 					// skipped.
 					var userSettings = await Context.UserSettings.GetUserSettingsAsync(domainUser, userUser, REPORTS_STRING, UserSettingOptions.Default, ct);
-					var data = userSettings;
-					if (data != null) {
-						DateTime maxSent = data.GetPath<DateTime?>(scheduleId + ".MaxSentPeriod", false) ?? DateTime.MinValue;
+					if (userSettings != null) {
+						DateTime maxSent = userSettings.GetPath<DateTime?>(scheduleId + ".MaxSentPeriod", false) ?? DateTime.MinValue;
 						if (startDate <= maxSent)
 							continue;
 					}
