@@ -174,8 +174,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.HP.Controllers
 			var scanReveiverUrl = this.HpDevice!.FormatUri(this.ActionUrl(nameof(Receive), new { queueId = Queue.Id, ticketId = "fakeIdForCheck" }), this.HpDevice.UseSsl);
 			var scanEventReceiverUrl = this.HpDevice!.FormatUri(this.ActionUrl(nameof(ScanEvent), new { queueId = Queue.Id, ticketId = "fakeIdForCheck" }), this.HpDevice.UseSsl);
 			var ticket =  ScanTicket.FromSelectedValues(userSelectedSettingsValues, scanEventReceiverUrl, scanReveiverUrl);
-			var sendSoapCommand = await HpDevice.SendSoapCommand(() => HPSoapMessageBuilder.ValidateScanTicket(ticket), Cancellation, 5000);
-			var soapResponse = sendSoapCommand;
+			var soapResponse = await HpDevice.SendSoapCommand(() => HPSoapMessageBuilder.ValidateScanTicket(ticket), Cancellation, 5000);
 			var result = ScanTicketValidationResult.ParseFrom(soapResponse);
 			if(result == null)
 			{
@@ -246,8 +245,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.HP.Controllers
 				return (false, "missing_ticket", "unable to find ScanTicket[" + ticketId + "]", null);
 			}
 
-			var sendSoapCommand = await HpDevice.SendSoapCommand(() => HPSoapMessageBuilder.ValidateScanTicket(ticket), this.Cancellation);
-			var response = sendSoapCommand;
+			var response = await HpDevice.SendSoapCommand(() => HPSoapMessageBuilder.ValidateScanTicket(ticket), this.Cancellation);
 
 			if(response.HasFailed || response.HasFaulted)
 			{
