@@ -222,18 +222,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Scan
 		internal static DefaultValue ReadDefaultValueNode(XmlNode node, DefaultValue defaultValueIfNotFound = null)
 		{
 			var dfltValue = defaultValueIfNotFound ?? DefaultValue.Missing;
-			var systemNode = node;
 			// With no node, the caller's fallback instance is returned as is, not a copy.
-			if (systemNode == null) return dfltValue;
+			if (node == null) return dfltValue;
 
-			var value = KTL.GetAttribute(systemNode, "value", string.Empty);
+			var value = KTL.GetAttribute(node, "value", string.Empty);
 
 			// Only the exact lower-case strings "true" and "false" become booleans. Any other text
 			// stays a string, and a missing value attribute gives an empty string.
 			var valJson = value == "true" ? JsonValue.FromValue(true) : value == "false" ? JsonValue.FromValue(false) : JsonValue.FromValue(value);
 			// A node that exists is read-only unless it says can-edit. This differs from
 			// DefaultValue.Missing, which is editable.
-			return new DefaultValue(valJson, KTL.GetAttributeBool(systemNode, "can-edit", false));
+			return new DefaultValue(valJson, KTL.GetAttributeBool(node, "can-edit", false));
 		}
 	}
 
