@@ -394,8 +394,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			var tempFile = Path.Combine(basePath, "config.dat");
 			File.WriteAllBytes(tempFile, createQueueParameters.OwnConfig);
 
-			var datFullPath = tempFile;
-
 			var stdOutBuffer = new System.Text.StringBuilder();
 			var stdErrBuffer = new System.Text.StringBuilder();
 			// Falls back to the model name when no printer name was given.
@@ -414,7 +412,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 						.Add("/n")
 						.Add(printerName)
 						.Add("/a")
-						.Add(datFullPath)
+						.Add(tempFile)
 						.Add("d")
 						.Add("g")
 						.Add("r");

@@ -77,7 +77,6 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                 await configStream.CopyToAsync(fileStream);
             }
 
-            var datFullPath = tempFile;
             var stdOutBuffer = new StringBuilder();
             var stdErrBuffer = new StringBuilder();
             // Falls back to the model name when no printer name was given. The printui call below
@@ -97,7 +96,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
                     .Add("/n")
                     .Add(printerName)
                     .Add("/a")
-                    .Add(datFullPath)
+                    .Add(tempFile)
                     .Add("d")
                     .Add("g")
                     .Add("r")

@@ -353,11 +353,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 					{
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Applying own config. Getting config file from printer '" + createQueueRequest.PrinterName + "' from '" + originServerId + "'...", nameof(this.StartCreateQueueOperation), infoLogLevel, ct);
 
-						var task = createQueueParams;
-
 						byte[] dataArray = await this.GetDatFileFromPrinter(originServerId!, createQueueRequest.PrinterName, ct);
 
-						task.OwnConfig = dataArray;
+						createQueueParams.OwnConfig = dataArray;
 
 						// Marks the driver's model description so the fetched file is treated as
 						// the printer's own configuration.
