@@ -500,14 +500,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				var token = this.CheckSecurityIsAdmin(session_id, CrystalProducts.TAKEAWAY);
 				if (Sioux.IsInfo) Sioux.Info($"AdminInstanceDelete({instance}) by {token}");
 
-				var ctx = Context;
 
 				// Delete, save, audit and notify run in this order, so change listeners are told
 				// only after the removal is on disk and audited.
-				ctx.Instances.DeleteInstance(instance);
+				Context.Instances.DeleteInstance(instance);
 				Renvolia.Configuration.Config.Save();
 				Context.AuditConfigChanged("Instance '" + instance + "' deleted", token);
-				ctx.Instances.NotifyConfigChange();
+				Context.Instances.NotifyConfigChange();
 			}
 			catch (Exception ex)
 			{
@@ -880,14 +879,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				if (Sioux.IsInfo) Sioux.Info($"AdminTemplateDelete({templateId}) by {token}");
 
-				var ctx = Context;
 
 				// The template is deleted, then the config is saved, then the deletion is audited
 				// with the raw id.
-				ctx.FinishingTemplates.DeleteTemplate(templateId);
+				Context.FinishingTemplates.DeleteTemplate(templateId);
 				Renvolia.Configuration.Config.Save();
 				Context.AuditConfigChanged("FinishingTemplate '" + templateId + "' deleted", token);
-				ctx.Instances.NotifyConfigChange();
+				Context.Instances.NotifyConfigChange();
 			}
 			catch (Exception ex)
 			{
