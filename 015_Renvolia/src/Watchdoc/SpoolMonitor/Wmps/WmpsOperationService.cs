@@ -55,10 +55,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				BeginDate = DateTime.Now,
 				OperationId = operationId,
 				DriverId = driverId,
-				StatusId = 18,
+				StatusId = Const.STATUS_OP_RUNNING,
 				ServerFqdn = serverFqdn,
 				WmpsQueueId = wmpsQueueId,
-				StepId = 1,
+				StepId = Const.STEP_PRE_PROC,
 				TypeId = operationTypeId,
 				User = user,
 				ServerId = serverId
@@ -95,11 +95,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				Source = source
 			};
 
-			if (messageType == 4 && Sioux.IsInfo)
+			if (messageType == Const.MESSAGE_TYPE_INFO && Sioux.IsInfo)
 			{
 				Sioux.Info("[" + source + "] " + message);
 			}
-			else if (messageType == 3 || messageType == 5 || messageType == 2)
+			else if (messageType == Const.MESSAGE_TYPE_WARNING || messageType == Const.MESSAGE_TYPE_ERROR || messageType == Const.MESSAGE_TYPE_FAILURE)
 			{
 				if (Sioux.IsWarning)
 				{
@@ -521,11 +521,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				// With status 19, every Waiting or Unknown slot becomes Failed. With any other
 				// status only Unknown slots do, so [Success, Unknown, Waiting] becomes [Success,
 				// Failed, Waiting].
-				if (result.Variable.StepId == 4 && partialInformation)
+				if (result.Variable.StepId == Const.STEP_END && partialInformation)
 				{
 					for (int i = 0; i < orderedProgresses.Length; i++)
 					{
-						if (result.Variable.StatusId == 19)
+						if (result.Variable.StatusId == Const.STATUS_OP_SUCCESS)
 						{
 							// In case of final success status, add missing progress with progress waiting
 							if (orderedProgresses[i].Progress == ItemProgress.Waiting || orderedProgresses[i].Progress == ItemProgress.Unknown)
@@ -673,11 +673,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					};
 				}
 
-				if (result.Variable.StepId == 4 && partialInformation)
+				if (result.Variable.StepId == Const.STEP_END && partialInformation)
 				{
 					for (int i = 0; i < orderedProgresses.Length; i++)
 					{
-						if (result.Variable.StatusId == 19)
+						if (result.Variable.StatusId == Const.STATUS_OP_SUCCESS)
 						{
 							// In case of final success status, add missing progress with progress waiting
 							if (orderedProgresses[i].Progress == ItemProgress.Waiting || orderedProgresses[i].Progress == ItemProgress.Unknown)
@@ -801,11 +801,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					};
 				}
 
-				if (result.Variable.StepId == 4 && partialInformation)
+				if (result.Variable.StepId == Const.STEP_END && partialInformation)
 				{
 					for (int i = 0; i < orderedProgresses.Length; i++)
 					{
-						if (result.Variable.StatusId == 19)
+						if (result.Variable.StatusId == Const.STATUS_OP_SUCCESS)
 						{
 							// In case of final success status, add missing progress with progress waiting
 							if (orderedProgresses[i].Progress == ItemProgress.Waiting || orderedProgresses[i].Progress == ItemProgress.Unknown)
@@ -919,7 +919,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				
 				// Step 4 is the step UpdateOperationAsync stamps an end date on; anything below
 				// keeps polling.
-				while (operation.StepId < 4)
+				while (operation.StepId < Const.STEP_END)
 				{
 					ct.ThrowIfCancellationRequested();
 
@@ -981,8 +981,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// first. NULL maps to step 1 and status 20.
 					if (firstTime)
 					{
-						result.StepId = reader.GetFieldInt(0, 1);
-						result.StatusId = reader.GetFieldInt(1, 20);
+						result.StepId = reader.GetFieldInt(0, Const.STEP_PRE_PROC);
+						result.StatusId = reader.GetFieldInt(1, Const.STATUS_OP_FAILURE);
 						result.Logs = new List<OperationLogModel>();
 
 						firstTime = false;
@@ -997,7 +997,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Id = reader.GetFieldInt(2, -1), // LogId
 						Date = reader.GetFieldDate(3),
 						Message = reader.GetFieldString(4, string.Empty),
-						MessageTypeId = reader.GetFieldInt(5, 5),
+						MessageTypeId = reader.GetFieldInt(5, Const.MESSAGE_TYPE_ERROR),
 						Source = reader.GetFieldString(6, "Unknown")
 					});
 				}
@@ -1026,8 +1026,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						OperationTypeId = reader.GetFieldInt(1, 2),
 						User = reader.GetFieldString(2, "Unknown user"),
 						StartDate = reader.GetFieldDate(3, DateTime.Now),
-						StatusId = reader.GetFieldInt(4, 20),
-						StepId = reader.GetFieldInt(5, 3)
+						StatusId = reader.GetFieldInt(4, Const.STATUS_OP_FAILURE),
+						StepId = reader.GetFieldInt(5, Const.STEP_POST_PROC)
 					});
 				}
 			}
@@ -1053,7 +1053,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						Id = reader.GetFieldInt(0, -1), // LogId
 						OperationId = reader.GetFieldGuid(1), // LogOperationId
 						Date = reader.GetFieldDate(2, DateTime.MinValue),
-						MessageTypeId = reader.GetFieldInt(3, 4),
+						MessageTypeId = reader.GetFieldInt(3, Const.MESSAGE_TYPE_INFO),
 						Message = reader.GetFieldString(4, string.Empty),
 						Source = reader.GetFieldString(5, string.Empty)
 					};
@@ -1077,8 +1077,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 			{
 				if (reader.HasRows && await reader.ReadAsync(ct))
 				{
-					result.StepId = reader.GetFieldInt(0, 1);
-					result.StatusId = reader.GetFieldInt(1, 20);
+					result.StepId = reader.GetFieldInt(0, Const.STEP_PRE_PROC);
+					result.StatusId = reader.GetFieldInt(1, Const.STATUS_OP_FAILURE);
 				}
 				else
 				{
@@ -1180,7 +1180,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		/// </summary>
 		private bool IsOperationRunningOrSucces(int statusId, int stepId, DateTime beginDate, DateTime fiftenMinutsAgo)
 		{
-			return statusId == 19 || statusId == 2 || (stepId != 4 && beginDate > fiftenMinutsAgo);
+			return statusId == Const.STATUS_OP_SUCCESS || statusId == 2 || (stepId != Const.STEP_END && beginDate > fiftenMinutsAgo);
 		}
 
 		private bool IsOperationRunningOrSucces(int statusId, int stepId, DateTime beginDate)
@@ -1245,8 +1245,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					operations.Add(new InChartOperation
 					{
 						BeginDate = reader.GetFieldDate(2),
-						StepId = reader.GetFieldInt(0, 1),
-						StatusId = reader.GetFieldInt(1, 20)
+						StepId = reader.GetFieldInt(0, Const.STEP_PRE_PROC),
+						StatusId = reader.GetFieldInt(1, Const.STATUS_OP_FAILURE)
 					});
 				}
 			}
@@ -1371,8 +1371,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							QueueName = queueName,
 							TimeElapsedSinceStarted = (DateTime.Now - beginDate),
 							TimeElapsedSinceEnded = endDate.HasValue ? (DateTime.Now - endDate.Value) : TimeSpan.Zero,
-							StepId = reader.GetFieldInt(5, 1),
-							StatusId = reader.GetFieldInt(6, 20),
+							StepId = reader.GetFieldInt(5, Const.STEP_PRE_PROC),
+							StatusId = reader.GetFieldInt(6, Const.STATUS_OP_FAILURE),
 							IsSucces = false,
 							OperationTypeId = reader.GetFieldInt(7, 1),
 						};
@@ -1440,8 +1440,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							QueueName = queueName,
 							TimeElapsedSinceStarted = (DateTime.Now - beginDate),
 							TimeElapsedSinceEnded = endDate.HasValue ? (DateTime.Now - endDate.Value) : TimeSpan.Zero,
-							StepId = reader.GetFieldInt(5, 1),
-							StatusId = reader.GetFieldInt(6, 20),
+							StepId = reader.GetFieldInt(5, Const.STEP_PRE_PROC),
+							StatusId = reader.GetFieldInt(6, Const.STATUS_OP_FAILURE),
 							IsSucces = false,
 							OperationTypeId = reader.GetFieldInt(7, 1),
 						};
@@ -1524,8 +1524,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							QueueName = queueName,
 							BeginDate = reader.GetFieldDate(3),
 							EndDate = reader.GetFieldDateNullable(4),
-							StatusId = reader.GetFieldInt(6, 20),
-							StepId = reader.GetFieldInt(5, 1),
+							StatusId = reader.GetFieldInt(6, Const.STATUS_OP_FAILURE),
+							StepId = reader.GetFieldInt(5, Const.STEP_PRE_PROC),
 							IsSucces = false,
 							OperationTypeId = reader.GetFieldInt(7, 1)
 						};
