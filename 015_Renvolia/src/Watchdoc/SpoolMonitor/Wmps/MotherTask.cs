@@ -222,7 +222,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				{
 					// A step of 4 is logged as done before a status change, and a status change
 					// before plain progress.
-					await AddMotherTaskLog(operationId, operationAdvancement.StepId, statusStr, operationAdvancement.StepId == 4 ? "Operation done" : ChildOperationAdvancements[operationId].StatusId != operationAdvancement.StatusId ? "Status changed (!)" : "Operation progress", ct);
+					await AddMotherTaskLog(operationId, operationAdvancement.StepId, statusStr, operationAdvancement.StepId == (int)OperationStep.Completed ? "Operation done" : ChildOperationAdvancements[operationId].StatusId != operationAdvancement.StatusId ? "Status changed (!)" : "Operation progress", ct);
 				}
 				ChildOperationAdvancements[operationId] = operationAdvancement;
 			}

@@ -574,7 +574,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					queuesDictionary[queueId].operations.RemoveRange(1, queuesDictionary[queueId].operations.Count - 1);
 				}
 
-				if (queuesDictionary[queueId].operations[0].StepId != 4)
+				if (queuesDictionary[queueId].operations[0].StepId != (int)OperationStep.Completed)
 				{
 					var now = DateTime.Now;
 					if (now.Subtract(queuesDictionary[queueId].operations[0].BeginDate) > TimeSpan.FromHours(1))
