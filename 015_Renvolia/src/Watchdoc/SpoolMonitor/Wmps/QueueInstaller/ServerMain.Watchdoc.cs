@@ -36,8 +36,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 			bool calculateOwnConfig)
 		{
 			// Numeric levels passed to WriteLogAsync: 4 for progress, 5 for failures.
-			const int infoLogLevel = 4;
-			const int errorLogLevel = 5;
+			const int infoLogLevel = Const.MESSAGE_TYPE_INFO;
+			const int errorLogLevel = Const.MESSAGE_TYPE_ERROR;
 
 			Contract.NotNull(createQueueRequest, nameof(createQueueRequest));
 			// A real queue needs an address; only virtual queues may omit Ip.
