@@ -119,9 +119,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						throw new InvalidOperationException("Cannot add driver, catalog path '" + driverViewModel.CatPath + "' does not designate a file inside the received package.");
 					}
 
-					var result2 = WHQLVerifier.CheckDriver(tempId, catPath, true);
+					var whqlCheck = WHQLVerifier.CheckDriver(tempId, catPath, true);
 
-					if (!result2.IsSigned || !result2.IsValid)
+					if (!whqlCheck.IsSigned || !whqlCheck.IsValid)
 					{
 						if(Sioux.IsWarning) Sioux.Warning("Driver[" + tempId + "] is not WHQL valid! deleting all files and not inserting...");
 						Directory.Delete(underCategoryPath, true);

@@ -267,28 +267,28 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							try
 							{
 								await Watchdoc.MailBoxService.EnqueueMultiple(operationId.ToString(), slaves.Select(s => s.Id).ToArray(), (int)OperationType.AddPrinterModel, null, Renvolia.Serialization.Json.JsonObject.FromObject(printerModel), ct);
-								ProgressDetailsKvp progress2 = new ProgressDetailsKvp
+								ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddModel",
 									Value = string.Format("{0}/{1}", slaveCount, slaveCount),
 									Reason = "All operations to create printer template locally have been enqueued and will be executed later.",
 									Advancement = ItemProgress.Success,
 								};
-								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(AddPrinterModelOnAllServers), ct);
+								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(AddPrinterModelOnAllServers), ct);
 							}
 							catch (Exception ex)
 							{
 								// The master already holds the template at this point. Only the
 								// synchronisation is reported as failed.
 								operationSucces = false;
-								ProgressDetailsKvp progress3 = new ProgressDetailsKvp
+								ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp
 								{
 									Key = "SynchronizeAddModel",
 									Value = string.Format("0/{0}", slaveCount),
 									Reason = "An unexpected exception occured while enqueueing operations for synchronization. Error was: '" + ex.Message + "'",
 									Advancement = ItemProgress.Failed,
 								};
-								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress3, nameof(AddPrinterModelOnAllServers), ct);
+								await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(AddPrinterModelOnAllServers), ct);
 							}
 						}
 						else

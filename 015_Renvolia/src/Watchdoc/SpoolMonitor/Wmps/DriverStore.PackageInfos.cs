@@ -395,13 +395,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 if (!operationSucces)
                 {
                     await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Failed to update driver (Security requested:{driverViewModel.IsSecure})  cat on master '{Watchdoc.Server.Id}'. Reason: '{selfError}'. Aborting operation.", nameof(UpdateDriverOnAllServers), (int)MessageType.Error, ct);
-                    var progress0 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed };
-                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress0, nameof(UpdateDriverOnAllServers), ct);
+                    var progress = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = selfError, Advancement = ItemProgress.Failed };
+                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress, nameof(UpdateDriverOnAllServers), ct);
                 }
                 if (operationSucces)
                 {
-                    var progress1 = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = null, Advancement = ItemProgress.Success };
-                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress1, nameof(UpdateDriverOnAllServers), ct);
+                    var progress = new ProgressDetailsKvp { Key = "ModifyDriver", Value = null, Reason = null, Advancement = ItemProgress.Success };
+                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress, nameof(UpdateDriverOnAllServers), ct);
                     await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Successfully update driver (Security requested:{driverViewModel.IsSecure}) on server master '{Watchdoc.Server.Id}'. Now pushing the change on all other servers ({slaves.Count} servers.)...", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
                     //mailbox
                     if (Watchdoc.MailBoxService.IsModeMailbox)
@@ -440,14 +440,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
                 if (operationSucces)
                 {
                     await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Driver cat successfully updated on master. out of {slaves.Count} slave servers, {succesfullyUpdatedSlaves} have been correctly updated.", nameof(UpdateDriverOnAllServers), (int)MessageType.Information, ct);
-                    var progress2 = new ProgressDetailsKvp
+                    var synchronizeProgress = new ProgressDetailsKvp
                     {
                         Key = "SynchronizeModifyDriver",
                         Value = $"{succesfullyUpdatedSlaves}/{slaveCount}",
                         Reason = Watchdoc.MailBoxService.IsModeMailbox ? "All synch operations have been enqueued." : succesfullyUpdatedSlaves == slaveCount ? null : $"Out of {slaveCount} slave servers, failed to synchronize {slaveCount - succesfullyUpdatedSlaves} servers. Check log to identify them and fix their issue, then use 'Synchronize Driver' functionnality.",
                         Advancement = succesfullyUpdatedSlaves == slaveCount ? ItemProgress.Success : ItemProgress.PartialSuccess
                     };
-                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, progress2, nameof(UpdateDriverOnAllServers), ct);
+                    await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(UpdateDriverOnAllServers), ct);
                 }
                 await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, (int)OperationStep.Completed, operationSucces ? (int)Const.OperationStatus.Succes : (int)Const.OperationStatus.Failure, ct);
             }
