@@ -58,7 +58,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			foreach (XmlNode child in document.SelectNodes("/config/*"))
 			{
-				var xml2 = child.InnerXml;
+				var submittedXml = child.InnerXml;
 				switch (child.Name)
 				{
 					case "general":
@@ -77,7 +77,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/general was changed", token);
 
-							serverActiveNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							serverActiveNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							var encryptionNode = KTL.SelectSingleNode(serverActiveNode, "password-encryption");
 							KTL.SetAttribute(encryptionNode, "item-owner", this.ServerId);
@@ -116,7 +116,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/spool was changed", token);
 
-							printManagerNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							printManagerNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							if (this.PrintSystem != null)
 							{
@@ -134,8 +134,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 					case "server":
 					{
-						var localNode1 = this.ConfigServer.SelectSingleNode("local");
-						var localNode2 = child.SelectSingleNode("local");
+						var currentLocalNode = this.ConfigServer.SelectSingleNode("local");
+						var submittedLocalNode = child.SelectSingleNode("local");
 						var serverNode = this.ConfigServer.Node;
 						// Captured before the replacement so the old and new geosite can be
 						// compared afterwards.
@@ -153,33 +153,33 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 								var nodeList = new List<string> { "site-mode", "remoting-ip", "remoting-port" };
 								foreach (string s in nodeList)
 								{
-									XmlNode node1 = localNode1.SelectSingleNode(s);
-									XmlNode node2 = localNode2.SelectSingleNode(s);
+									XmlNode currentNode = currentLocalNode.SelectSingleNode(s);
+									XmlNode submittedNode = submittedLocalNode.SelectSingleNode(s);
 									// A missing node compares as an empty string, so adding or
 									// removing one of these elements counts as a difference. The
 									// loop stops at the first difference, which leaves reboot
 									// true.
-									reboot |= (node1 == null ? string.Empty : node1.OuterXml) != (node2 == null ? string.Empty : node2.OuterXml);
+									reboot |= (currentNode == null ? string.Empty : currentNode.OuterXml) != (submittedNode == null ? string.Empty : submittedNode.OuterXml);
 									if (reboot) break;
 								}
 							}
 
 
-							serverNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							serverNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							// The new version comes from the server object, not from the node. For
 							// example, ItemVersion 7 is written as item-version 8.
 							long currentVersion = ((IReplicableItem) this.Server).ItemVersion;
 
 							// The InnerXml replacement discarded the old children, so the earlier
-							// localNode1 is detached and must be selected again before it is
+							// currentLocalNode is detached and must be selected again before it is
 							// stamped.
-							localNode1 = this.ConfigServer.SelectSingleNode("local");
+							currentLocalNode = this.ConfigServer.SelectSingleNode("local");
 							// trouve le premier noeud enfant de notre node, commencant pas un `local
-							KTL.SetAttribute(localNode1, "item-version", currentVersion + 1);
-							KTL.SetAttribute(localNode1, "item-modified", DateTime.Now);
-							KTL.SetAttribute(localNode1, "item-modified-utc", DateTime.UtcNow);
-							KTL.SetAttribute(localNode1, "item-etag", Guid.NewGuid().ToString());
+							KTL.SetAttribute(currentLocalNode, "item-version", currentVersion + 1);
+							KTL.SetAttribute(currentLocalNode, "item-modified", DateTime.Now);
+							KTL.SetAttribute(currentLocalNode, "item-modified-utc", DateTime.UtcNow);
+							KTL.SetAttribute(currentLocalNode, "item-etag", Guid.NewGuid().ToString());
 
 							this.Server.Update();
 
@@ -206,7 +206,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/security was changed", token);
 
-							securitysActiveNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							securitysActiveNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 						}
 						break;
 					}
@@ -219,7 +219,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/languages was changed", token);
 
-							languagesActiveNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							languagesActiveNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 						}
 						break;
 					}
@@ -230,7 +230,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						if (!KTL.DeepEquals(activeNode, child, true))
 						{ // c'est different
 							this.AuditConfigChanged("config/notifications was changed", token);
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							if (this.Server.Type == WatchdocServerType.Master)
 							{
@@ -269,7 +269,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/authentification was changed", token);
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 						}
 						break;
 					}
@@ -282,7 +282,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/checkout was changed", token);
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							if (this.Server.Type == WatchdocServerType.Master)
 							{
@@ -314,9 +314,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 								{
 									// Load the node for Stats and find <statssql> node
 									var statDoc = new System.Xml.XmlDocument();
-									// xml2 is inner XML and may hold several sibling elements, so
+									// submittedXml is inner XML and may hold several sibling elements, so
 									// it is wrapped in a single root before LoadXml.
-									statDoc.LoadXml("<stats>" + xml2 + "</stats>");
+									statDoc.LoadXml("<stats>" + submittedXml + "</stats>");
 									var statsSqlNode = statDoc.SelectSingleNode(@"stats/stats-config/statssql");
 
 									if (statsSqlNode != null)
@@ -332,7 +332,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 								Sioux.Error("Failed to save the BillingCodes database configuration as the replica of the Stats database configuration", e);
 							}
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("stats", "reboot_stat_collector", () =>
 							{
@@ -349,7 +349,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 						{ // c'est different
 							this.AuditConfigChanged("config/pmv was changed", token);
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("pmv", "reboot_pmv_manager", () =>
 							{
@@ -367,7 +367,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							this.AuditConfigChanged("config/wml was changed", token);
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("wml", "reset_wml", () =>
 							{
@@ -389,7 +389,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "netpod");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("netpod", "restart_netpod_server", () =>
 							{
@@ -409,7 +409,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "dsp");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("dsp", "restart_ipp_server", () =>
 							{
@@ -444,7 +444,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "telemetry");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 							// item-owner is set on every server type, while version stamps are
 							// written only on the master.
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
@@ -478,7 +478,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "domain");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 						}
 						break;
 					}
@@ -511,7 +511,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "paybox");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							actions.Add(("paybox", "reload_paybox", () =>
 							{
@@ -531,7 +531,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "izly");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
 							if (this.Server.Type == WatchdocServerType.Master)
 							{
@@ -557,7 +557,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							this.AuditConfigChanged("config/renvolia-spooler was changed", token);
 
 							activeNode ??= Config.CreateNode("", "renvolia-spooler");
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 						}
 						break;
@@ -572,7 +572,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 							this.AuditConfigChanged("config/scan-to-url was changed", token);
 
 							activeNode ??= Config.CreateNode("", "scan-to-url");
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 
 							// Any change to scan-to-url always requires a reboot.
 							reboot = true;
@@ -590,7 +590,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "job-pools");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 						}
 						break;
 					}
@@ -605,7 +605,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 							activeNode ??= Config.CreateNode("", "cluster");
 
-							activeNode.InnerXml = xml2; // on remplace (node conserve sa position)
+							activeNode.InnerXml = submittedXml; // on remplace (node conserve sa position)
 							KTL.SetAttribute(activeNode, "item-owner", this.ServerId);
 							if (this.Server.Type == WatchdocServerType.Master)
 							{
