@@ -90,13 +90,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				// The backup copies config.startup.bak when it exists and falls back to the live
 				// config file otherwise. The backup name carries a timestamp to the second plus
 				// the old version, e.g. config.20240101120000.7.1.5.bak.
-				var path2 = Path.Combine(Path.GetDirectoryName(Renvolia.Configuration.Config.Path), "config.startup.bak");
-				if (!File.Exists(path2)) path2 = Renvolia.Configuration.Config.Path;
+				var sourcePath = Path.Combine(Path.GetDirectoryName(Renvolia.Configuration.Config.Path), "config.startup.bak");
+				if (!File.Exists(sourcePath)) sourcePath = Renvolia.Configuration.Config.Path;
 				try
 				{
 					// File.Copy does not overwrite, so an existing target throws. Any failure is
 					// only logged and the upgrade continues without a backup.
-					File.Copy(path2, path);
+					File.Copy(sourcePath, path);
 				}
 				catch (Exception e)
 				{
