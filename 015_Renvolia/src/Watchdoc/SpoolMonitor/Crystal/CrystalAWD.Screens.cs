@@ -79,11 +79,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
                 //------
                 // stations
 
-                var list2 = SortStationsBy(stations.Values, "name");
+                var sortedStations = SortStationsBy(stations.Values, "name");
                 s_builder.Write(xml, "<awd:stations");
-                s_builder.WriteAttribute(xml, "count", list2.Count);
+                s_builder.WriteAttribute(xml, "count", sortedStations.Count);
                 s_builder.WriteLine(xml, ">", 0);
-                foreach (var s in list2)
+                foreach (var s in sortedStations)
                 {
                     OutputStationInfo(xml, s, instance);
                 }
