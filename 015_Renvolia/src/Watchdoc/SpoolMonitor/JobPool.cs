@@ -242,17 +242,17 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				if (localExisting == null)
 				{ // Create a new Job Pool
-					var xml2 = new XmlDocument();
-					xml2.LoadXml(xml);
+					var document = new XmlDocument();
+					document.LoadXml(xml);
 
 					// Unlike SetConfig, a malformed document surfaces here as the XmlException
 					// from LoadXml.
-					if (xml2.DocumentElement?.Name != "job-pool") throw new ArgumentException("Invalid XML syntax: Expecting a 'job-pool' root node but got: " + xml2.DocumentElement?.Name, nameof(xml));
-					string xmlId = KTL.GetAttribute(xml2.DocumentElement, "id", null);
+					if (document.DocumentElement?.Name != "job-pool") throw new ArgumentException("Invalid XML syntax: Expecting a 'job-pool' root node but got: " + document.DocumentElement?.Name, nameof(xml));
+					string xmlId = KTL.GetAttribute(document.DocumentElement, "id", null);
 					if (xmlId != id) throw new ArgumentException("XML document does not match expected id ('" + xmlId + "' != '" + id + "')");
 
 					//ajouter les attributs du GUID + version + propriétaire
-					var node = context.ConfigJobPools.AppendChild(xml2.DocumentElement);
+					var node = context.ConfigJobPools.AppendChild(document.DocumentElement);
 					// Looked up again by id so the ConfigNode wraps the node now inside the
 					// job-pools section.
 					var cnode = context.ConfigJobPools.GetConfigNode("job-pool[@id='" + id + "']");
