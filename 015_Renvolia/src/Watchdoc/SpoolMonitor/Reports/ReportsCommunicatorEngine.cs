@@ -599,12 +599,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				// period starts and never overlaps it.
 				DateTime backwardEnd = startDate.AddMilliseconds(-3);
 
-				var subQuery2 = Context.Statistics.SQLProxy.CreateSelectQuery(sDetailsSqlQuery, TABLE_DOCUMENTS)
+				var backwardQuery = Context.Statistics.SQLProxy.CreateSelectQuery(sDetailsSqlQuery, TABLE_DOCUMENTS)
 					.AddWhereGE("docDATEOPERATION", backwardStart)
 					.AddWhereLT("docDATEOPERATION", backwardEnd)
 					.AddWhereLT("docLPAGES", MAX_PAGES_PER_PRINT)
 					.AddWhereOR(usrFilters);
-				using (DbDataReader dr = Context.Statistics.SQLProxy.ExecuteReader(subQuery2, CommandBehavior.CloseConnection)) {
+				using (DbDataReader dr = Context.Statistics.SQLProxy.ExecuteReader(backwardQuery, CommandBehavior.CloseConnection)) {
 					if (dr.HasRows) {
 						dr.Read();
 						model.PreviousPeriod = new PrintDuringPeriod {
