@@ -431,28 +431,28 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				s_builder.WriteAttribute(sb, "default", Context.Directories.DefaultDirectory);
 				s_builder.WriteLine(sb, ">", 0);
 
-				foreach (UserDirectory directory2 in Context.Directories.EnumDirectories())
+				foreach (UserDirectory userDirectory in Context.Directories.EnumDirectories())
 				{
-					if (directory2 == dir || directory == "*")
+					if (userDirectory == dir || directory == "*")
 					{ // c'est le bon ou les détails sont demandés sur tous les annuaires.
-						OutputDirectoryInfo(sb, directory2, false, true);
-						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, indent: 3);
+						OutputDirectoryInfo(sb, userDirectory, false, true);
+						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? userDirectory.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(userDirectory.ConfigNode.Node)).InnerXml, indent: 3);
 
 						try
 						{
 							// When a login is being tested, the directory self-test is skipped if
 							// the user test already failed or the breaker would reject the call.
 							// Without a login, the test always runs, whatever the breaker state.
-							if (!testUserError && (!directory2.HasBreaker || directory2.Breaker.WillAllowNext || string.IsNullOrEmpty(login)))
-								directory2.Test();
+							if (!testUserError && (!userDirectory.HasBreaker || userDirectory.Breaker.WillAllowNext || string.IsNullOrEmpty(login)))
+								userDirectory.Test();
 							if (string.IsNullOrEmpty(login))
 							{
 								// Groups are listed only when the directory supports it and its
 								// breaker, if any, would allow the call. Otherwise "<nogroups/>"
 								// is written.
-								if (directory2.CanListGroups && (!directory2.HasBreaker || directory2.Breaker.WillAllowNext))
+								if (userDirectory.CanListGroups && (!userDirectory.HasBreaker || userDirectory.Breaker.WillAllowNext))
 								{
-									IList<GroupInfo> groups = directory2.ListGroups(null, 0, -1);
+									IList<GroupInfo> groups = userDirectory.ListGroups(null, 0, -1);
 									if (groups != null)
 									{
 										s_builder.Write(sb, "<groups", 2);
@@ -510,7 +510,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						}
 						catch (Exception ex) when (!ex.IsFatalError())
 						{
-							Sioux.Warning("Failed to list groups for User Directory '" + directory2.Id + "' : " + ex.Message, ex);
+							Sioux.Warning("Failed to list groups for User Directory '" + userDirectory.Id + "' : " + ex.Message, ex);
 							if (ex.InnerException != null)
 							{
 								s_builder.WriteTextNode(sb, "error", ex.Message + " [" + ex.InnerException.GetType().Name + "]", indent: 2);
@@ -524,8 +524,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 					}
 					else
 					{
-						OutputDirectoryInfo(sb, directory2, false, true);
-						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? directory2.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(directory2.ConfigNode.Node)).InnerXml, indent: 3);
+						OutputDirectoryInfo(sb, userDirectory, false, true);
+						s_builder.WriteLine(sb, (token.Account == SystemAuthority.ToolAccount ? userDirectory.ConfigNode.Node : Context.SecureConfig.GetDescendantsPasswordCensoredNode(userDirectory.ConfigNode.Node)).InnerXml, indent: 3);
 						s_builder.WriteLine(sb, "</awd:directory>", 2);
 					}
 				}
