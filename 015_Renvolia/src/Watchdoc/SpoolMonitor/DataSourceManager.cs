@@ -135,22 +135,22 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			{
 				if (Sioux.IsInfo) Sioux.Info("Data Sources 'DS_BILLINGCODES' is missing in the configuration!");
 
-				var node1 = this.ConfigDataSources.CreateNode("datasource");
-				node1.SetAttribute("id", "DS_BILLINGCODES");
-				node1.SetAttribute("type", "sqlhierarchical");
-				node1.AddNode("datasource-name", "$WML{datasources/datasource/DS_BILLINGCODES/datasource-name}");
-				node1.AddNode("datasource-desc", "$WML{datasources/datasource/DS_BILLINGCODES/datasource-desc}");
+				var dataSourceNode = this.ConfigDataSources.CreateNode("datasource");
+				dataSourceNode.SetAttribute("id", "DS_BILLINGCODES");
+				dataSourceNode.SetAttribute("type", "sqlhierarchical");
+				dataSourceNode.AddNode("datasource-name", "$WML{datasources/datasource/DS_BILLINGCODES/datasource-name}");
+				dataSourceNode.AddNode("datasource-desc", "$WML{datasources/datasource/DS_BILLINGCODES/datasource-desc}");
 
-				var node2 = node1.CreateNode("sql");
+				var sqlNode = dataSourceNode.CreateNode("sql");
 
 				// security-mode
-				node2.AddNode("security-mode", SecurityMode.BlackList.ToString());
+				sqlNode.AddNode("security-mode", SecurityMode.BlackList.ToString());
 
 				// sourcedb
-				var node3 = node2.CreateNode("sourcedb");
-				node3.SetAttribute("link", "stats");
-				node3.AddNode("cnxtimeout", "5");
-				node3.AddNode("cmdtimeout", "60");
+				var sourceDbNode = sqlNode.CreateNode("sourcedb");
+				sourceDbNode.SetAttribute("link", "stats");
+				sourceDbNode.AddNode("cnxtimeout", "5");
+				sourceDbNode.AddNode("cmdtimeout", "60");
 
 				// Deferred write. The node is in memory now but is persisted later.
 				Config.SaveLater();
