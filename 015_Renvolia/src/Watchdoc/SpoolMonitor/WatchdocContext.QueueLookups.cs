@@ -233,7 +233,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 				foreach (var queue in PrinterQueues.Values)
 				{
 					if (!includeGhosts && queue.IsGhost) continue;
-					if (queue is TQueue queue2) res.Add(queue2);
+					if (queue is TQueue typedQueue) res.Add(typedQueue);
 				}
 				return res;
 			}
@@ -567,13 +567,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 				lock (this.Stations)
 				{
-					if (!this.Stations.TryGetValue(computer, out var stationInfo2))
+					if (!this.Stations.TryGetValue(computer, out var existingStation))
 					{
 						this.Stations[computer] = stationInfo;
 					}
 					else
 					{
-						stationInfo = stationInfo2;
+						stationInfo = existingStation;
 					}
 				}
 			}
