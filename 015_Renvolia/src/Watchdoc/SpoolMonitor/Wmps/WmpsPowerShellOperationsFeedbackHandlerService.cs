@@ -55,9 +55,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					handlerPair.Value.OperationCompleted = false;
 				}
 			}
-			foreach(var handlerId2 in handlersToRemove)
+			foreach(var staleHandlerId in handlersToRemove)
 			{
-				HandlersByOperation.Remove(handlerId2);
+				HandlersByOperation.Remove(staleHandlerId);
 			}
 		}
 	}
