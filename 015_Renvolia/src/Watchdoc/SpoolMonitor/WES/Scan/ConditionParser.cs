@@ -357,15 +357,15 @@ public static class ConditionParser
 		var pop = stack.Pop();
 
 		// found condition on the stack, return it as is
-		if (pop is Condition c1)
+		if (pop is Condition condition)
 		{
-			return c1;
+			return condition;
 		}
 
 		// found literal on the stack, try to transform it to a condition
-		if (pop is Serialization.Json.JsonValue c2)
+		if (pop is Serialization.Json.JsonValue literal)
 		{
-			return Condition.Constant(c2);
+			return Condition.Constant(literal);
 		}
 
 		throw new FormatException($"Invalid condition expression: cannot convert stack entry '{pop}' into a condition.");
