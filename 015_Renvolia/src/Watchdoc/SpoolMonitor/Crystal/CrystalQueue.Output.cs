@@ -672,8 +672,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 		internal void OutputSpeedInfo(StringBuilder sb, PrinterQueue queue)
 		{
 			// Only physical queues report speeds; any other queue produces no element.
-			var queue2 = queue as PhysicalQueue;
-			if (queue2 == null)
+			var physicalQueue = queue as PhysicalQueue;
+			if (physicalQueue == null)
 			{
 				return;
 			}
@@ -689,28 +689,28 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			int? ppmColor;
 			// A positive configured mono speed wins. The color speed then comes from config too
 			// and may be null.
-			if (queue2.PpmSimplexA4Mono is > 0)
+			if (physicalQueue.PpmSimplexA4Mono is > 0)
 			{
 				s_builder.WriteAttribute(sb, "source", "CONFIG");
-				ppm = queue2.PpmSimplexA4Mono;
-				ppmColor = queue2.PpmSimplexA4Color;
+				ppm = physicalQueue.PpmSimplexA4Mono;
+				ppmColor = physicalQueue.PpmSimplexA4Color;
 			}
-			else if (queue2.Output.PPM is > 0 and < 500)
+			else if (physicalQueue.Output.PPM is > 0 and < 500)
 			{
 				s_builder.WriteAttribute(sb, "source", "DRIVER");
-				ppmColor = ppm = queue2.Output.PPM;
+				ppmColor = ppm = physicalQueue.Output.PPM;
 			}
 			else
 			{
                 s_builder.WriteAttribute(sb, "source", "GUESS");
                 // Guessed speeds are 30 mono / 20 color for an MFP, and 10 / 8 otherwise.
-                ppm = queue2.IsMfp ? 30 : 10;
-				ppmColor = queue2.IsMfp ? 20 : 8;
+                ppm = physicalQueue.IsMfp ? 30 : 10;
+				ppmColor = physicalQueue.IsMfp ? 20 : 8;
 			}
 
 			s_builder.WriteAttribute(sb, "ppm-mono", ppm);
 			// The color speed is written only for color-capable queues.
-			if (queue2.IsColorCapable)
+			if (physicalQueue.IsColorCapable)
 			{
 				s_builder.WriteAttribute(sb, "ppm-color", ppmColor);
 			}
@@ -794,27 +794,26 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 		internal void OutputJobPoolInfo(StringBuilder sb, JobPool pool, WmlLanguagePack wmlPack)
 		{
-			CrystalXmlWriter builder = s_builder;
-			builder.Write(sb, "<awd:job-pool", 2)
+			s_builder.Write(sb, "<awd:job-pool", 2)
 					.WriteAttribute(sb, "id", pool.Id)
 					.WriteAttribute(sb, "name", wmlPack.Translate(pool.Name))
 					.WriteAttribute(sb, "description", wmlPack.Translate(pool.Description))
 					.WriteAttribute(sb, "tags", pool.Tags.Text);
 
-			builder.WriteAttribute(sb, "item-guid", pool.ItemGUID);
-			builder.WriteAttribute(sb, "item-version", pool.ItemVersion);
-			builder.WriteAttributeOptional(sb, "item-modified", pool.ItemLastModified);
-			builder.WriteAttributeOptional(sb, "item-modified-utc", pool.ItemLastModifiedUtc);
-			builder.WriteAttributeOptional(sb, "item-etag", pool.ItemEtag);
-			builder.WriteAttributeOptional(sb, "item-owner", pool.ItemOwner);
+			s_builder.WriteAttribute(sb, "item-guid", pool.ItemGUID);
+			s_builder.WriteAttribute(sb, "item-version", pool.ItemVersion);
+			s_builder.WriteAttributeOptional(sb, "item-modified", pool.ItemLastModified);
+			s_builder.WriteAttributeOptional(sb, "item-modified-utc", pool.ItemLastModifiedUtc);
+			s_builder.WriteAttributeOptional(sb, "item-etag", pool.ItemEtag);
+			s_builder.WriteAttributeOptional(sb, "item-owner", pool.ItemOwner);
 
 			// The global flag is only written for items whose scope is not local.
 			if (!pool.ItemScopeIsLocal)
 			{
-				builder.WriteAttribute(sb, "global", true);
+				s_builder.WriteAttribute(sb, "global", true);
 			}
 
-			builder.WriteAttribute(sb, "remote-queue-mode", pool.RemoteQueueMode)
+			s_builder.WriteAttribute(sb, "remote-queue-mode", pool.RemoteQueueMode)
 					.WriteAttribute(sb, "isused", pool.IsUsed())
 					.WriteAttribute(sb, "members", pool.GetMembers().Count)
 					.WriteLine(sb, "/>", 0);

@@ -340,9 +340,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 					// at or after this start date has already been sent this period and is
 					// skipped.
 					var userSettings = await Context.UserSettings.GetUserSettingsAsync(domainUser, userUser, REPORTS_STRING, UserSettingOptions.Default, ct);
-					var data = userSettings;
-					if (data != null) {
-						DateTime maxSent = data.GetPath<DateTime?>(scheduleId + ".MaxSentPeriod", false) ?? DateTime.MinValue;
+					if (userSettings != null) {
+						DateTime maxSent = userSettings.GetPath<DateTime?>(scheduleId + ".MaxSentPeriod", false) ?? DateTime.MinValue;
 						if (startDate <= maxSent)
 							continue;
 					}
@@ -600,12 +599,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Reports
 				// period starts and never overlaps it.
 				DateTime backwardEnd = startDate.AddMilliseconds(-3);
 
-				var subQuery2 = Context.Statistics.SQLProxy.CreateSelectQuery(sDetailsSqlQuery, TABLE_DOCUMENTS)
+				var backwardQuery = Context.Statistics.SQLProxy.CreateSelectQuery(sDetailsSqlQuery, TABLE_DOCUMENTS)
 					.AddWhereGE("docDATEOPERATION", backwardStart)
 					.AddWhereLT("docDATEOPERATION", backwardEnd)
 					.AddWhereLT("docLPAGES", MAX_PAGES_PER_PRINT)
 					.AddWhereOR(usrFilters);
-				using (DbDataReader dr = Context.Statistics.SQLProxy.ExecuteReader(subQuery2, CommandBehavior.CloseConnection)) {
+				using (DbDataReader dr = Context.Statistics.SQLProxy.ExecuteReader(backwardQuery, CommandBehavior.CloseConnection)) {
 					if (dr.HasRows) {
 						dr.Read();
 						model.PreviousPeriod = new PrintDuringPeriod {

@@ -119,9 +119,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						throw new InvalidOperationException("Cannot add driver, catalog path '" + driverViewModel.CatPath + "' does not designate a file inside the received package.");
 					}
 
-					var result2 = WHQLVerifier.CheckDriver(tempId, catPath, true);
+					var whqlCheck = WHQLVerifier.CheckDriver(tempId, catPath, true);
 
-					if (!result2.IsSigned || !result2.IsValid)
+					if (!whqlCheck.IsSigned || !whqlCheck.IsValid)
 					{
 						if(Sioux.IsWarning) Sioux.Warning("Driver[" + tempId + "] is not WHQL valid! deleting all files and not inserting...");
 						Directory.Delete(underCategoryPath, true);
@@ -459,14 +459,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 							succesfullyUpdatedSlaves = slaveCount;
 
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = "Enqueued Delete Driver Operations for other servers. Will be executed later.", Advancement = ItemProgress.Success };
-							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
+							ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("{0}/{1}", succesfullyUpdatedSlaves, slaveCount), Reason = "Enqueued Delete Driver Operations for other servers. Will be executed later.", Advancement = ItemProgress.Success };
+							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(DeleteDriverOnAllServers), ct);
 						}
 						catch (Exception ex)
 						{
 							operationSucces = false;
-							ProgressDetailsKvp prog2 = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
-							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, prog2, nameof(DeleteDriverOnAllServers), ct);
+							ProgressDetailsKvp synchronizeProgress = new ProgressDetailsKvp() { Key = "SynchronizeDeleteDriver", Value = string.Format("0/{0}", slaveCount), Reason = "An unexpected exception occured while enqueueing Delete Driver Operation for other servers. Error was: '" + ex.Message + "'", Advancement = ItemProgress.Failed };
+							await Watchdoc.WmpsOperationService.WriteProgressLogAsync(operationId, synchronizeProgress, nameof(DeleteDriverOnAllServers), ct);
 						}
 
 					}

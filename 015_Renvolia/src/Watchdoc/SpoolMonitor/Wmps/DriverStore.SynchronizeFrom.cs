@@ -52,8 +52,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// Categories are matched by their Category value; only the first local match
 					// is used.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory matchingCategory = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory>(this.Cache, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory c) => c.Category == category.Category);
-					bool flag = matchingCategory == null;
-					if (flag)
+					if (matchingCategory == null)
 					{
 						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
@@ -62,16 +61,15 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					}
 					else
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant2 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
 							// True when no local variant has this Id, meaning the remote driver is
 							// absent here. An empty local Variants list makes All return true, so
 							// every remote variant of the category is removed.
-							bool hasSameDriver = Enumerable.All<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id != variant2.Id);
-							bool flag2 = hasSameDriver;
-							if (flag2)
+							bool hasSameDriver = Enumerable.All<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id != variant.Id);
+							if (hasSameDriver)
 							{
-								toRemove.Add(variant2.Id);
+								toRemove.Add(variant.Id);
 							}
 						}
 					}
@@ -84,54 +82,49 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// Mirror pass over the local cache. A category missing on the remote adds all
 					// its variants.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory matchingCategory = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory>(slaveCache, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverCategory c) => c.Category == category.Category);
-					bool flag3 = matchingCategory == null;
-					if (flag3)
+					if (matchingCategory == null)
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant3 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
-							toAdd.Add(variant3.Id);
+							toAdd.Add(variant.Id);
 						}
 					}
 					else
 					{
-						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant4 in category.Variants)
+						foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos variant in category.Variants)
 						{
-							Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos matchingDriver = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id == variant4.Id);
-							bool flag4 = matchingDriver == null;
-							if (flag4)
+							Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos matchingDriver = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos>(matchingCategory.Variants, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverInfos v) => v.Id == variant.Id);
+							if (matchingDriver == null)
 							{
-								toAdd.Add(variant4.Id);
+								toAdd.Add(variant.Id);
 							}
 							else
 							{
 								// Only the InfInfos and Models counts are compared here. Their
 								// contents are checked below, and only when everything so far
 								// matches.
-								bool hasSameData = matchingDriver.Variant == variant4.Variant && matchingDriver.Package.Id == variant4.Package.Id && matchingDriver.Package.Name == variant4.Package.Name && matchingDriver.Package.Checksum == variant4.Package.Checksum && matchingDriver.InfInfos.Count == variant4.InfInfos.Count && matchingDriver.Models.Count == variant4.Models.Count && matchingDriver.CatPath == variant4.CatPath && matchingDriver.IsSecure == variant4.IsSecure;
-								bool flag5 = hasSameData;
-								if (flag5)
+								bool hasSameData = matchingDriver.Variant == variant.Variant && matchingDriver.Package.Id == variant.Package.Id && matchingDriver.Package.Name == variant.Package.Name && matchingDriver.Package.Checksum == variant.Package.Checksum && matchingDriver.InfInfos.Count == variant.InfInfos.Count && matchingDriver.Models.Count == variant.Models.Count && matchingDriver.CatPath == variant.CatPath && matchingDriver.IsSecure == variant.IsSecure;
+								if (hasSameData)
 								{
 									foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos slaveInfInfo in matchingDriver.InfInfos)
 									{
 										// Every remote INF entry must have a local one with the
 										// same RelativePathToArchive. The loop stops at the first
 										// that does not.
-										bool anyInfInfoFromSlaveFoundOnCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos>(variant4.InfInfos, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos i) => i.RelativePathToArchive == slaveInfInfo.RelativePathToArchive) != null;
+										bool anyInfInfoFromSlaveFoundOnCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos>(variant.InfInfos, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.InfInfos i) => i.RelativePathToArchive == slaveInfInfo.RelativePathToArchive) != null;
 										hasSameData = anyInfInfoFromSlaveFoundOnCurrentCache;
-										bool flag6 = !hasSameData;
-										if (flag6)
+										if (!hasSameData)
 										{
 											break;
 										}
 									}
-									bool flag7 = !hasSameData;
-									if (flag7)
+									if (!hasSameData)
 									{
 										// Item2 and Item3 hold the remote package checksum and the
 										// remote model Id/checksum pairs. The update step compares
 										// them with local configs so that only changed or missing
 										// files carry bytes.
-										toUpdate.Add((variant4.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
+										toUpdate.Add((variant.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
 										// Skips the model comparison and the add below, so this
 										// driver is queued for update only once.
 										continue;
@@ -143,9 +136,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 											// Models are matched by Id; a remote model with no
 											// local counterpart forces an update. With no models
 											// on either side hasSameData stays true.
-											Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel modelFromCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel>(variant4.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => m.Id == slaveModel.Id);
-											bool flag8 = modelFromCurrentCache == null;
-											if (flag8)
+											Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel modelFromCurrentCache = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel>(variant.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => m.Id == slaveModel.Id);
+											if (modelFromCurrentCache == null)
 											{
 												hasSameData = false;
 												break;
@@ -158,10 +150,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 										}
 									}
 								}
-								bool flag9 = !hasSameData;
-								if (flag9)
+								if (!hasSameData)
 								{
-									toUpdate.Add((variant4.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
+									toUpdate.Add((variant.Id, matchingDriver.Package.Checksum, Enumerable.ToList<(string, string)>(Enumerable.Select<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel, (string, string)>(matchingDriver.Models, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DataModel m) => new ValueTuple<string, string>(m.Id, m.Checksum)))));
 								}
 							}
 						}
@@ -174,10 +165,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				driversFromCurrentServer = toUpdate.Count > 0 || toAdd.Count > 0 ? this.GetDriversNoLock() : null;
 				// Configs are compared by their serialized JSON text. Any difference in that text
 				// marks the full template config for a push.
-				string text = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(slaveConfig, null, null);
-				string text2 = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup, null, null);
-				bool flag10 = text2 != text;
-				if (flag10)
+				string slaveConfigJson = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(slaveConfig, null, null);
+				string masterConfigJson = CrystalJson.Serialize<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup, null, null);
+				if (masterConfigJson != slaveConfigJson)
 				{
 					requireFullModelConfigUpdate = true;
 				}
@@ -185,15 +175,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 
 			/////// EXECUTE CHANGES ON OTHER SERVER ///////
 
-			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, new int?(2), new int?(18), ct);
+			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, Const.STEP_PROC, Const.STATUS_OP_RUNNING, ct);
 			// Starts true. Each failed direct call clears it, and later failures never set it
 			// back. One failure does not stop the remaining drivers from being processed.
 			result = true;
 			// Each phase logs its count even when zero. The phases always run in the order remove,
 			// update, add.
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Removing {0} drivers...", toRemove.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-			bool flag11 = toRemove.Count > 0;
-			if (flag11)
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Removing {0} drivers...", toRemove.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+			if (toRemove.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -204,13 +193,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"': '",
 					string.Join(",", toRemove),
 					"'."
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach (string driverIdToBeRemoved in toRemove)
 				{
 					// Checked per driver. In mailbox mode the delete is only queued for the remote
 					// server, and only the Id is sent.
-					bool isModeMailbox = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox)
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
@@ -218,8 +206,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							driverIdToBeRemoved,
 							"' from server ",
 							serverId
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 64, user, new JsonObject
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_DELETE_DRV, user, new JsonObject
 						{
 							{
 								"Id",
@@ -233,7 +221,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"' from server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 					}
 					else
@@ -244,13 +232,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							driverIdToBeRemoved,
 							"' from server ",
 							serverId
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						// A null message means success; otherwise the error is logged and the loop
 						// continues with the next driver.
 						string errorMessage = await DeleteDriverOnOtherServer(operationId, slaveServer, driverIdToBeRemoved, ct);
 						result = result && errorMessage == null;
-						bool flag13 = errorMessage != null;
-						if (flag13)
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -261,7 +248,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"'. Error was: '",
 								errorMessage,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -272,14 +259,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' called successfully to delete driver '",
 								driverIdToBeRemoved,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Updating {0} drivers...", toUpdate.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-			bool flag14 = toUpdate.Count > 0;
-			if (flag14)
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Updating {0} drivers...", toUpdate.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+			if (toUpdate.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -288,10 +274,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"' DriverStore and will be updated: '",
 					string.Join(",", Enumerable.Select<ValueTuple<string, string, List<(string, string)>>, string>(toUpdate, (ValueTuple<string, string, List<(string, string)>> d) => d.Item1)),
 					"'"
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach ((string, string, List<(string, string)>) updateDriver in toUpdate)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Updating driver '" + updateDriver.Item1 + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Updating driver '" + updateDriver.Item1 + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					// Relies on every Id taken from this.Cache also being present in the
 					// GetDriversNoLock snapshot; a missing entry leaves driverView null.
 					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == updateDriver.Item1);
@@ -310,8 +296,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						(string, string) tuple = Enumerable.FirstOrDefault<(string, string)>(updateDriver.Item3, ((string, string) c) => c.Item1 == config.Id);
 						// A default tuple (both items null) means the remote driver has no model
 						// with this config Id, so the full file must be sent.
-						bool flag15 = tuple.Item1 == null && tuple.Item2 == null;
-						if (flag15)
+						if (tuple.Item1 == null && tuple.Item2 == null)
 						{
 							// The stream is disposed as soon as its whole content has been read
 							// into memory.
@@ -331,8 +316,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							// The remote copy exists but its checksum differs, so the bytes are
 							// resent. With equal checksums only the metadata goes, with FileBytes
 							// left null.
-							bool flag16 = tuple.Item2 != config.Checksum;
-							if (flag16)
+							if (tuple.Item2 != config.Checksum)
 							{
 								using (Stream modelFile = this.GetModelFile(config.Id, config.Type))
 								{
@@ -369,12 +353,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						IsSecure = driverView.IsSecure,
 						CatPath = driverView.CatPath
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending update driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-					bool isModeMailbox2 = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox2)
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending update driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to update driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 65, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to update driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_UPDATE_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
 							"[Mode MailBox] Successfully enqueued operation to update driver '",
@@ -382,15 +365,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"' on server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
-						string errorMessage2 = await UpdateDriverOnOtherServer(operationId, driverViewModel.Id, slaveServer, driverViewModel, ct);
+						string errorMessage = await UpdateDriverOnOtherServer(operationId, driverViewModel.Id, slaveServer, driverViewModel, ct);
 						// Same accumulation rule as for removals.
-						result = result && errorMessage2 == null;
-						bool flag18 = errorMessage2 != null;
-						if (flag18)
+						result = result && errorMessage == null;
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
@@ -399,9 +381,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' to update driver '",
 								updateDriver.Item1,
 								"'. Error was: '",
-								errorMessage2,
+								errorMessage,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -412,14 +394,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"' called successfully to update driver '",
 								driverViewModel.Id,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Adding {0} drivers...", toAdd.Count), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-			bool flag19 = toAdd.Count > 0;
-			if (flag19)
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Adding {0} drivers...", toAdd.Count), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+			if (toAdd.Count > 0)
 			{
 				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 				{
@@ -428,77 +409,75 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					"' DriverStore and will be added: '",
 					string.Join(",", toAdd),
 					"'"
-				}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				foreach (string addDriver in toAdd)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Adding driver '" + addDriver + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView2 = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == addDriver);
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel package2 = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Adding driver '" + addDriver + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView driverView = Enumerable.FirstOrDefault<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView>(driversFromCurrentServer, (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverView d) => d.Id == addDriver);
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel package = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
 					{
-						Id = driverView2.Id,
-						CheckSum = driverView2.Checksum,
-						Name = driverView2.PackageName,
+						Id = driverView.Id,
+						CheckSum = driverView.Checksum,
+						Name = driverView.PackageName,
 						FileBytes = null
 					};
-					List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel> configurations2 = new List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel>();
+					List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel> configurations = new List<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel>();
 					// A driver being added has nothing on the remote yet, so every config file is
 					// sent with its bytes.
-					foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigView config2 in driverView2.Configs)
+					foreach (Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.ConfigView config in driverView.Configs)
 					{
-						using (Stream modelFile = this.GetModelFile(config2.Id, config2.Type))
+						using (Stream modelFile = this.GetModelFile(config.Id, config.Type))
 						{
-							configurations2.Add(new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
+							configurations.Add(new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.FileViewModel
 							{
-								Id = config2.Id,
-								CheckSum = config2.Checksum,
-								Name = config2.FileName + ((config2.Type == "config_xml") ? ".xml" : ".dat"),
+								Id = config.Id,
+								CheckSum = config.Checksum,
+								Name = config.FileName + ((config.Type == "config_xml") ? ".xml" : ".dat"),
 								FileBytes = (await modelFile.ReadAllSliceAsync(ct)).GetBytes()
 							});
 						}
 					}
-					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel driverViewModel2 = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel
+					Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel driverViewModel = new Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel
 					{
-						Id = driverView2.Id,
-						Category = driverView2.Category,
-						UnderCategory = driverView2.Variant,
-						Package = package2,
-						InfPath = driverView2.PathToInf,
-						Configurations = configurations2,
-						IsSecure = driverView2.IsSecure,
-						CatPath = driverView2.CatPath
+						Id = driverView.Id,
+						Category = driverView.Category,
+						UnderCategory = driverView.Variant,
+						Package = package,
+						InfPath = driverView.PathToInf,
+						Configurations = configurations,
+						IsSecure = driverView.IsSecure,
+						CatPath = driverView.CatPath
 					};
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel2), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-					bool isModeMailbox3 = Watchdoc.MailBoxService.IsModeMailbox;
-					if (isModeMailbox3)
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Format("Sending Add driver command with Driver={0}", driverViewModel), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+					if (Watchdoc.MailBoxService.IsModeMailbox)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView2.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
-						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 63, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel2), ct, null);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to add driver '" + driverView.Id + "' on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
+						await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_ADD_DRV, user, JsonObject.FromObject<Renvolia.Watchdoc.Printing.TelemetryModel.Wmps.DriverViewModel>(driverViewModel), ct, null);
 						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 						{
 							"[Mode MailBox] Successfully enqueued operation to add driver '",
-							driverView2.Id,
+							driverView.Id,
 							"' on server ",
 							serverId,
 							". Will be executed locally later."
-						}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
-						string errorMessage3 = await AddDriverOnOtherServer(operationId, slaveServer, driverViewModel2, ct);
-						result = result && errorMessage3 == null;
-						bool flag21 = errorMessage3 != null;
-						if (flag21)
+						string errorMessage = await AddDriverOnOtherServer(operationId, slaveServer, driverViewModel, ct);
+						result = result && errorMessage == null;
+						if (errorMessage != null)
 						{
 							await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, string.Concat(new string[]
 							{
 								"An error occured while calling server '",
 								serverId,
 								"' to add driver '",
-								driverViewModel2.Id,
+								driverViewModel.Id,
 								"'. Error was: '",
-								errorMessage3,
+								errorMessage,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 						}
 						else
 						{
@@ -507,37 +486,36 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 								"Server '",
 								serverId,
 								"' called successfully to add driver '",
-								driverViewModel2.Id,
+								driverViewModel.Id,
 								"'"
-							}), "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+							}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 						}
 					}
 				}
 			}
 
-			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "All necessary driver synchronization have been processed. Now synchronizing Model config...", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+			await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "All necessary driver synchronization have been processed. Now synchronizing Model config...", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 			/////// TELL SYNCHRONIZE CLUSTER GROUP TASK HAS DONE SYNCHRONIZE DRIVER ///////
-			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, new int?(3), new int?(18), ct);
+			await Watchdoc.WmpsOperationService.UpdateOperationAsync(operationId, Const.STEP_POST_PROC, Const.STATUS_OP_RUNNING, ct);
 
 
 			// The decision was made in the locked comparison before any driver changed, and it
 			// applies whether or not driver calls failed.
 			if (!requireFullModelConfigUpdate)
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Printer templates config was already synched.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Printer templates config was already synched.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 			}
 			else
 			{
-				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Found difference in model configuration. Overriding printer templates config on server '" + serverId + "' with model config on '" + Watchdoc.ServerId + "'...", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+				await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Found difference in model configuration. Overriding printer templates config on server '" + serverId + "' with model config on '" + Watchdoc.ServerId + "'...", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 				
 				
 				//// PROCESS UPDATE OF MODEL CONFIG ON OTHER SERVER
 
-				bool isModeMailbox4 = Watchdoc.MailBoxService.IsModeMailbox;
-				if (isModeMailbox4)
+				if (Watchdoc.MailBoxService.IsModeMailbox)
 				{
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to override printer templates on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Enqueueing operation to override printer templates on server " + serverId, "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 					JsonObject modelInfosLoopkupAsJson;
 					// The lock is taken again here, so the queued config is the current
@@ -546,8 +524,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					{
 						modelInfosLoopkupAsJson = JsonObject.FromObject<Dictionary<string, ModelInfosLookup>>(this.ModelInfosLookup);
 					}
-					await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, 71, user, modelInfosLoopkupAsJson, ct, null);
-					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Successfully enqueued operation to override printer templates on server " + serverId + ". Will be executed locally later.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+					await Watchdoc.MailBoxService.Enqueue(operationId.ToString(), serverId, Const.OP_OVERRIDE_CONFIG, user, modelInfosLoopkupAsJson, ct, null);
+					await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "[Mode MailBox] Successfully enqueued operation to override printer templates on server " + serverId + ". Will be executed locally later.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 
 				}
 				else
@@ -555,11 +533,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// In direct mode the remote push is made through OverrideConfigOnRemoteServer,
 					// which receives no config argument from here. A failure there also turns the
 					// result false.
-					string errorMessage4 = await OverrideConfigOnRemoteServer(operationId, slaveServer, ct);
+					string errorMessage = await OverrideConfigOnRemoteServer(operationId, slaveServer, ct);
 
-					if (errorMessage4 == null)
+					if (errorMessage == null)
 					{
-						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully pushed printer templates config to remote server '" + serverId + "'.", "SynchronizeRemoteSlaveMasterCommand", 4, ct);
+						await Watchdoc.WmpsOperationService.WriteLogAsync(operationId, "Successfully pushed printer templates config to remote server '" + serverId + "'.", "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Information, ct);
 					}
 					else
 					{
@@ -569,9 +547,9 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 							"An error occured while pushing printer templates config to remote server '",
 							serverId,
 							"'. Error was: '",
-							errorMessage4,
+							errorMessage,
 							"'"
-						}), "SynchronizeRemoteSlaveMasterCommand", 5, ct);
+						}), "SynchronizeRemoteSlaveMasterCommand", (int)MessageType.Error, ct);
 					}
 				}
 			}
