@@ -696,10 +696,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void LinePath(PCLXLStack stack)
 		{
-			PCLXLValue valMod2 = stack.GetValue(PCLXLAttribute.EndPoint);
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.NumberOfPoints);
-			PCLXLValue valMod3 = stack.GetValue(PCLXLAttribute.PointType);
-			if (valMod1 != null && valMod3 != null)
+			PCLXLValue valEndPoint = stack.GetValue(PCLXLAttribute.EndPoint);
+			PCLXLValue valNumberOfPoints = stack.GetValue(PCLXLAttribute.NumberOfPoints);
+			PCLXLValue valPointType = stack.GetValue(PCLXLAttribute.PointType);
+			if (valNumberOfPoints != null && valPointType != null)
 			{
 				Slice embedded = stack.ReadEmbeddedData();
 				if (embedded.IsNull)
@@ -708,8 +708,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 					return;
 				}
 
-				int nbpoints = (int)valMod1.x;
-				int type = (int)valMod3.x;
+				int nbpoints = (int)valNumberOfPoints.x;
+				int type = (int)valPointType.x;
 				var reader = embedded.ToSliceReader();
 				for (int ptnum = 0; ptnum < nbpoints; ptnum++)
 				{
@@ -717,20 +717,20 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 					m_gs.AddLinePath(xx, yy);
 				}
 			}
-			if (valMod2 != null)
+			if (valEndPoint != null)
 			{
-				var xx = valMod2.a;
-				var yy = valMod2.b;
+				var xx = valEndPoint.a;
+				var yy = valEndPoint.b;
 				m_gs.AddLinePath(xx, yy);
 			}
 		}
 
 		private void LineRelPath(PCLXLStack stack)
 		{
-			PCLXLValue valMod2 = stack.GetValue(PCLXLAttribute.EndPoint);
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.NumberOfPoints);
-			PCLXLValue valMod3 = stack.GetValue(PCLXLAttribute.PointType);
-			if (valMod1 != null && valMod3 != null)
+			PCLXLValue valEndPoint = stack.GetValue(PCLXLAttribute.EndPoint);
+			PCLXLValue valNumberOfPoints = stack.GetValue(PCLXLAttribute.NumberOfPoints);
+			PCLXLValue valPointType = stack.GetValue(PCLXLAttribute.PointType);
+			if (valNumberOfPoints != null && valPointType != null)
 			{
 				Slice embedded = stack.ReadEmbeddedData();
 				if (embedded.IsNull)
@@ -739,8 +739,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 					return;
 				}
 
-				int nbpoints = (int)valMod1.x;
-				int type = (int)valMod3.x;
+				int nbpoints = (int)valNumberOfPoints.x;
+				int type = (int)valPointType.x;
 				float firstX = m_gs.X;
 				float firstY = m_gs.Y;
 				var reader = embedded.ToSliceReader();
@@ -752,19 +752,19 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 					m_gs.AddLinePath(firstX, firstY);
 				}
 			}
-			if (valMod2 != null)
+			if (valEndPoint != null)
 			{
-				var xx = m_gs.X + valMod2.a;
-				var yy = m_gs.Y + valMod2.b;
+				var xx = m_gs.X + valEndPoint.a;
+				var yy = m_gs.Y + valEndPoint.b;
 				m_gs.AddLinePath(xx, yy);
 			}
 		}
 
 		private void BezierPath(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.NumberOfPoints);
+			PCLXLValue valNumberOfPoints = stack.GetValue(PCLXLAttribute.NumberOfPoints);
 
-			if (valMod1 == null)
+			if (valNumberOfPoints == null)
 			{
 				var ctrlPoint1 = stack.GetValue(PCLXLAttribute.ControlPoint1);
 				var ctrlPoint2 = stack.GetValue(PCLXLAttribute.ControlPoint2);
@@ -775,12 +775,12 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 				return;
 			}
 
-			var valMod3 = stack.GetValue(PCLXLAttribute.PointType);
+			var valPointType = stack.GetValue(PCLXLAttribute.PointType);
 
 			Slice embedded = stack.ReadEmbeddedData();
 
-			int nbpoints = (int)valMod1.x;
-			int type = (int)valMod3.x;
+			int nbpoints = (int)valNumberOfPoints.x;
+			int type = (int)valPointType.x;
 
 			var reader = embedded.ToSliceReader();
 
@@ -795,8 +795,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void BezierRelPath(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.NumberOfPoints);
-			if (valMod1 == null)
+			PCLXLValue valNumberOfPoints = stack.GetValue(PCLXLAttribute.NumberOfPoints);
+			if (valNumberOfPoints == null)
 			{
 				var vc1 = stack.GetValue(PCLXLAttribute.ControlPoint1);
 				var vc2 = stack.GetValue(PCLXLAttribute.ControlPoint2);
@@ -809,12 +809,12 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 				return;
 			}
 
-			var valMod3 = stack.GetValue(PCLXLAttribute.PointType);
+			var valPointType = stack.GetValue(PCLXLAttribute.PointType);
 
 			Slice embedded = stack.ReadEmbeddedData();
 
-			int nbpoints = (int)valMod1.x;
-			int type = (int)valMod3.x;
+			int nbpoints = (int)valNumberOfPoints.x;
+			int type = (int)valPointType.x;
 
 			var reader = embedded.ToSliceReader();
 
@@ -871,52 +871,52 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private bool SetPageOrigin(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.PageOrigin);
-			m_gs.SetOrigin(valMod1.x, valMod1.y);
+			PCLXLValue valPageOrigin = stack.GetValue(PCLXLAttribute.PageOrigin);
+			m_gs.SetOrigin(valPageOrigin.x, valPageOrigin.y);
 			return true;
 		}
 
 		private bool SetPageRotation(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.PageAngle);
-			m_pageAngle = valMod1.a;
-			m_gs.SetRotation(-valMod1.a);
+			PCLXLValue valPageAngle = stack.GetValue(PCLXLAttribute.PageAngle);
+			m_pageAngle = valPageAngle.a;
+			m_gs.SetRotation(-valPageAngle.a);
 			return true;
 		}
 
 		private void SetPageScale(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.PageScale);
-			m_gs.SetScale(valMod1.a, valMod1.b);
+			PCLXLValue valPageScale = stack.GetValue(PCLXLAttribute.PageScale);
+			m_gs.SetScale(valPageScale.a, valPageScale.b);
 		}
 
 		private void SetColorSpace(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.ColorSpace);
-			PCLXLValue valMod2 = stack.GetValue(PCLXLAttribute.PaletteData);
-			PCLXLValue valMod3 = stack.GetValue(PCLXLAttribute.PaletteDepth);
+			PCLXLValue valColorSpace = stack.GetValue(PCLXLAttribute.ColorSpace);
+			PCLXLValue valPaletteData = stack.GetValue(PCLXLAttribute.PaletteData);
+			PCLXLValue valPaletteDepth = stack.GetValue(PCLXLAttribute.PaletteDepth);
 
-			m_isRGB = (valMod1.x == (int)PCLXLColorSpace.RGB);
+			m_isRGB = (valColorSpace.x == (int)PCLXLColorSpace.RGB);
 
 			Color[] palette = m_gs.Palette;
-			if (valMod1.x == (int)PCLXLColorSpace.Gray)
+			if (valColorSpace.x == (int)PCLXLColorSpace.Gray)
 			{
-				if (valMod2 != null) // Palette is supplied
+				if (valPaletteData != null) // Palette is supplied
 				{
-					if (valMod2.Count == 2 && m_gs.ROP3 == 0x88)
+					if (valPaletteData.Count == 2 && m_gs.ROP3 == 0x88)
 					{
-						int valGray0 = valMod2.GetByteAt(0);
-						int valGray1 = valMod2.GetByteAt(1);
+						int valGray0 = valPaletteData.GetByteAt(0);
+						int valGray1 = valPaletteData.GetByteAt(1);
 						palette[0] = (valGray0 == 255) ? Color.Transparent : Color.Black;
 						palette[1] = (valGray1 == 255) ? Color.Transparent : Color.Black;
 						m_gs.PaletteCount = 2;
 					}
 					else
 					{
-						int clindex = Math.Min(palette.Length, valMod2.Count);
+						int clindex = Math.Min(palette.Length, valPaletteData.Count);
 						for (int i = 0; i < clindex; ++i)
 						{
-							int themap = valMod2.GetByteAt(i);
+							int themap = valPaletteData.GetByteAt(i);
 							palette[i] = Color.FromArgb(themap, themap, themap);
 						}
 						m_gs.PaletteCount = clindex;
@@ -924,21 +924,21 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 				}
 				else
 				{
-					m_gs.PaletteCount = (valMod2 == null) ? -1 : valMod2.Count;
+					m_gs.PaletteCount = (valPaletteData == null) ? -1 : valPaletteData.Count;
 					for (int i = 0; i < 256; ++i)
 						palette[i] = Color.FromArgb(i, i, i);
 				}
 			}
-			else if (valMod1.x == (int)PCLXLColorSpace.RGB)
+			else if (valColorSpace.x == (int)PCLXLColorSpace.RGB)
 			{
-				if (valMod2 != null)
+				if (valPaletteData != null)
 				{
 					// Palette is supplied
-					int numRGBValues = valMod2.Count;
+					int numRGBValues = valPaletteData.Count;
 					if (numRGBValues == 6 && m_gs.ROP3 == 0x88)
 					{
-						int rgb0 = valMod2.GetColorAt(0);
-						int rgb1 = valMod2.GetColorAt(3);
+						int rgb0 = valPaletteData.GetColorAt(0);
+						int rgb1 = valPaletteData.GetColorAt(3);
 						palette[0] = Color.FromArgb(rgb0);
 						palette[1] = Color.FromArgb(rgb1);
 						m_gs.PaletteCount = 2;
@@ -947,7 +947,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 					{
 						int off = 0;
 						for (int i = 0; off < numRGBValues; off += 3, ++i)
-							palette[i] = Color.FromArgb(valMod2.GetColorAt(off));
+							palette[i] = Color.FromArgb(valPaletteData.GetColorAt(off));
 						m_gs.PaletteCount = numRGBValues / 3;
 					}
 				}
@@ -1005,38 +1005,38 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void SetRop(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.ROP3);
-			m_gs.SetROP((int)valMod1.x);
+			PCLXLValue valROP3 = stack.GetValue(PCLXLAttribute.ROP3);
+			m_gs.SetROP((int)valROP3.x);
 		}
 
 		private void SetCursor(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.Point);
-			m_gs.SetCursor(valMod1.a, valMod1.b);
+			PCLXLValue valPoint = stack.GetValue(PCLXLAttribute.Point);
+			m_gs.SetCursor(valPoint.a, valPoint.b);
 		}
 
 		private void SetPenSource(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			PCLXLValue valMod2;
-			PCLXLValue valMod3;
+			PCLXLValue valRGBColor;
+			PCLXLValue valGrayLevel;
+			PCLXLValue valNullPen;
 
-			valMod1 = stack.GetValue(PCLXLAttribute.RGBColor);
-			valMod2 = stack.GetValue(PCLXLAttribute.GrayLevel);
-			valMod3 = stack.GetValue(PCLXLAttribute.NullPen);
+			valRGBColor = stack.GetValue(PCLXLAttribute.RGBColor);
+			valGrayLevel = stack.GetValue(PCLXLAttribute.GrayLevel);
+			valNullPen = stack.GetValue(PCLXLAttribute.NullPen);
 
-			if (valMod3 != null)
+			if (valNullPen != null)
 			{ // transparent
 				m_gs.SetPen(null);
 			}
-			else if (valMod2 != null)
+			else if (valGrayLevel != null)
 			{ // gray
-				int clmap = (int)valMod2.x;
+				int clmap = (int)valGrayLevel.x;
 				m_gs.SetPen(new Pen(Color.FromArgb(clmap, clmap, clmap)));
 			}
-			else if (valMod1 != null)
+			else if (valRGBColor != null)
 			{ // rgb
-				m_gs.SetPen(new Pen(Color.FromArgb((int)valMod1[0], (int)valMod1[1], (int)valMod1[2])));
+				m_gs.SetPen(new Pen(Color.FromArgb((int)valRGBColor[0], (int)valRGBColor[1], (int)valRGBColor[2])));
 			}
 			else
 				m_gs.SetPen(new Pen(Color.Black));
@@ -1044,37 +1044,37 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void SetPenWidth(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			valMod1 = stack.GetValue(PCLXLAttribute.PenWidth);
-			m_gs.SetPenWidth((int)valMod1.x);
+			PCLXLValue valPenWidth;
+			valPenWidth = stack.GetValue(PCLXLAttribute.PenWidth);
+			m_gs.SetPenWidth((int)valPenWidth.x);
 		}
 
 		private void SetCharAngle(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			valMod1 = stack.GetValue(PCLXLAttribute.CharAngle);
-			m_gs.SetCharAngle(valMod1.a);
+			PCLXLValue valCharAngle;
+			valCharAngle = stack.GetValue(PCLXLAttribute.CharAngle);
+			m_gs.SetCharAngle(valCharAngle.a);
 		}
 
 		private void SetCharScale(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			valMod1 = stack.GetValue(PCLXLAttribute.CharScale);
-			m_gs.SetCharScale(valMod1.a, valMod1.b);
+			PCLXLValue valCharScale;
+			valCharScale = stack.GetValue(PCLXLAttribute.CharScale);
+			m_gs.SetCharScale(valCharScale.a, valCharScale.b);
 		}
 
 		private void SetCharShear(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			valMod1 = stack.GetValue(PCLXLAttribute.CharShear);
-			m_gs.SetCharShear(valMod1.a, valMod1.b);
+			PCLXLValue valCharShear;
+			valCharShear = stack.GetValue(PCLXLAttribute.CharShear);
+			m_gs.SetCharShear(valCharShear.a, valCharShear.b);
 		}
 
 		private void SetCharBoldValue(PCLXLStack stack)
 		{
-			PCLXLValue valMod1;
-			valMod1 = stack.GetValue(PCLXLAttribute.CharBoldValue);
-			m_gs.CharBoldValue = valMod1.a;
+			PCLXLValue valCharBoldValue;
+			valCharBoldValue = stack.GetValue(PCLXLAttribute.CharBoldValue);
+			m_gs.CharBoldValue = valCharBoldValue.a;
 		}
 
 		private void SetLineDash(PCLXLStack stack)
@@ -1093,8 +1093,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void SetFillMode(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.FillMode);
-			if (valMod1.x == 1)
+			PCLXLValue valFillMode = stack.GetValue(PCLXLAttribute.FillMode);
+			if (valFillMode.x == 1)
 				m_gs.SetFillMode(true);
 			else
 				m_gs.SetFillMode(false);
@@ -1111,33 +1111,33 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 				return;
 			}
 
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.GrayLevel);
-			PCLXLValue valMod2 = stack.GetValue(PCLXLAttribute.RGBColor);
-			PCLXLValue valMod3 = stack.GetValue(PCLXLAttribute.PrimaryArray);
-			PCLXLValue valMod4 = stack.GetValue(PCLXLAttribute.PrimaryDepth);
-			PCLXLValue valMod6 = stack.GetValue(PCLXLAttribute.PatternSelectID);
+			PCLXLValue valGrayLevel = stack.GetValue(PCLXLAttribute.GrayLevel);
+			PCLXLValue valRGBColor = stack.GetValue(PCLXLAttribute.RGBColor);
+			PCLXLValue valPrimaryArray = stack.GetValue(PCLXLAttribute.PrimaryArray);
+			PCLXLValue valPrimaryDepth = stack.GetValue(PCLXLAttribute.PrimaryDepth);
+			PCLXLValue valPatternSelectID = stack.GetValue(PCLXLAttribute.PatternSelectID);
 
-			if (valMod1 != null)
+			if (valGrayLevel != null)
 			{
-				int clmap = (int)valMod1.x;
+				int clmap = (int)valGrayLevel.x;
 				Color clr = Color.FromArgb(clmap, clmap, clmap);
 				m_gs.SetBrush(new SolidBrush(clr));
 				m_gs.SetTextColor(clr);
 			}
-			else if (valMod2 != null)
+			else if (valRGBColor != null)
 			{
-				Color clr = Color.FromArgb((int)valMod2[0], (int)valMod2[1], (int)valMod2[2]);
+				Color clr = Color.FromArgb((int)valRGBColor[0], (int)valRGBColor[1], (int)valRGBColor[2]);
 				m_gs.SetBrush(new SolidBrush(clr));
 				m_gs.SetTextColor(clr);
 			}
-			else if ((valMod3 != null) && (valMod4 != null))
+			else if ((valPrimaryArray != null) && (valPrimaryDepth != null))
 			{ // Primary array
 				Color clr;
-				if (valMod3.Count >= 3)
-					clr = Color.FromArgb((int)valMod3[0], (int)valMod3[1], (int)valMod3[2]);
-				else if (valMod3.Count == 1)
+				if (valPrimaryArray.Count >= 3)
+					clr = Color.FromArgb((int)valPrimaryArray[0], (int)valPrimaryArray[1], (int)valPrimaryArray[2]);
+				else if (valPrimaryArray.Count == 1)
 				{
-					int clv = (int)valMod3.x;
+					int clv = (int)valPrimaryArray.x;
 					clr = Color.FromArgb(clv, clv, clv);
 				}
 				else
@@ -1145,7 +1145,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 				m_gs.SetBrush(new SolidBrush(clr));
 				m_gs.SetTextColor(clr);
 			}
-			else if (valMod6 != null)
+			else if (valPatternSelectID != null)
 			{
 				// Pattern: use the palette's second color when available
 				Color clr = Color.Transparent;
@@ -1169,16 +1169,16 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void SetFont(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.FontName);
-			PCLXLValue valMod2 = stack.GetValue(PCLXLAttribute.CharSize);
-			PCLXLValue valMod3 = stack.GetValue(PCLXLAttribute.SymbolSet);
+			PCLXLValue valFontName = stack.GetValue(PCLXLAttribute.FontName);
+			PCLXLValue valCharSize = stack.GetValue(PCLXLAttribute.CharSize);
+			PCLXLValue valSymbolSet = stack.GetValue(PCLXLAttribute.SymbolSet);
 
-			string font_name = valMod1.Text;
+			string font_name = valFontName.Text;
 			if (m_currentFont?.Name != font_name)
 				m_currentFont = m_fontProcessor.GetFont(font_name);
 
-			m_gs.CharSize = valMod2.a;
-			m_gs.SymbolSet = (int)valMod3.x;
+			m_gs.CharSize = valCharSize.a;
+			m_gs.SymbolSet = (int)valSymbolSet.x;
 		}
 
 		private void Text(PCLXLStack stack)
@@ -1222,8 +1222,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void RectanglePath(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.BoundingBox);
-			m_gs.AddRectanglePath(valMod1.a, valMod1.b, valMod1.c, valMod1.d);
+			PCLXLValue valBoundingBox = stack.GetValue(PCLXLAttribute.BoundingBox);
+			m_gs.AddRectanglePath(valBoundingBox.a, valBoundingBox.b, valBoundingBox.c, valBoundingBox.d);
 		}
 
 		private void Ellipse(PCLXLStack stack)
@@ -1235,8 +1235,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 		private void EllipsePath(PCLXLStack stack)
 		{
-			PCLXLValue valMod1 = stack.GetValue(PCLXLAttribute.BoundingBox);
-			m_gs.AddEllipsePath(valMod1.a, valMod1.b, valMod1.c, valMod1.d);
+			PCLXLValue valBoundingBox = stack.GetValue(PCLXLAttribute.BoundingBox);
+			m_gs.AddEllipsePath(valBoundingBox.a, valBoundingBox.b, valBoundingBox.c, valBoundingBox.d);
 		}
 
 		private void SelfTest(PCLXLStack stack, BufferedBinaryStream stream)
@@ -1246,10 +1246,10 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 			var value = (comment == null) ? -1 : (m_renderImages ? comment.x : -1);
 			if (value == 0x68704000)
 			{
-				var valMod1 = stack.GetValue(PCLXLAttribute.SourceWidth);
-				var valMod2 = stack.GetValue(PCLXLAttribute.SourceHeight);
-				m_pxImageWidth = m_pxSourceWidth = (int)valMod1.x;
-				m_pxImageHeight = m_pxSourceHeight = (int)valMod2.x;
+				var valSourceWidth = stack.GetValue(PCLXLAttribute.SourceWidth);
+				var valSourceHeight = stack.GetValue(PCLXLAttribute.SourceHeight);
+				m_pxImageWidth = m_pxSourceWidth = (int)valSourceWidth.x;
+				m_pxImageHeight = m_pxSourceHeight = (int)valSourceHeight.x;
 			}
 			else if (value == 0x68704001)
 			{
