@@ -1082,8 +1082,8 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 			PCLXLValue valNoDash = stack.GetValue(PCLXLAttribute.SolidLine);
 			if (valNoDash == null)
 			{
-				PCLXLValue valPattern = stack.GetValue(PCLXLAttribute.LineDashStyle);
-				PCLXLValue valOffset = stack.GetValue(PCLXLAttribute.DashOffset);
+				_ = stack.GetValue(PCLXLAttribute.LineDashStyle);
+				_ = stack.GetValue(PCLXLAttribute.DashOffset);
 				m_gs.SetLineDash(true);
 			}
 			else
