@@ -958,22 +958,22 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 					m_HPGL2 = false;
 					break;
 				case Parse.PCL5Operator.DuplexPageSideSelection:
-					int ds2 = GetPCLValueInt(val, count);
-					if (ds2 == 0)
+					int ds = GetPCLValueInt(val, count);
+					if (ds == 0)
 					{
 						// Xerox can't store back/front mode in header,
 						// so we have "00" every time for front/back pages ...
-						ds2 = m_duplexSide == DUPLEXSIDE_FRONT ? DUPLEXSIDE_REAR : m_duplexSide == DUPLEXSIDE_REAR ? DUPLEXSIDE_FRONT : DUPLEXSIDE_NEXT;
+						ds = m_duplexSide == DUPLEXSIDE_FRONT ? DUPLEXSIDE_REAR : m_duplexSide == DUPLEXSIDE_REAR ? DUPLEXSIDE_FRONT : DUPLEXSIDE_NEXT;
 					}
 					// A zero left after toggling (previous side was NEXT), or a repeat of the
 					// current side, keeps the same page. Only a change of side starts a new one.
-					if (ds2 != 0 && ds2 != m_duplexSide)
+					if (ds != 0 && ds != m_duplexSide)
 					{
 						ClosePage(position, false);
 						EnterNewPage(position, "INP-DUPLEXSIDE");
 					}
 					// Assigned after EnterNewPage, because EnterNewPage resets the side to FRONT.
-					m_duplexSide = ds2;
+					m_duplexSide = ds;
 					break;
 				case Parse.PCL5Operator.PageSize:
 					PageSize(GetPCLValue(val, count));
@@ -1072,9 +1072,9 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 					m_UEL = true;
 					break;
 				case Parse.PCL5Operator.DuplexPageSideSelection:
-					int ds2 = GetPCLValueInt(val, count);
+					int ds = GetPCLValueInt(val, count);
 					EnterNewPage(position, "OOP-DUPLEXSIDE");
-					m_duplexSide = ds2 == 0 ? DUPLEXSIDE_FRONT : ds2;
+					m_duplexSide = ds == 0 ? DUPLEXSIDE_FRONT : ds;
 					break;
 				case Parse.PCL5Operator.MediaSelect:
 					break;
