@@ -959,7 +959,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 					break;
 				case Parse.PCL5Operator.DuplexPageSideSelection:
 					int ds = GetPCLValueInt(val, count);
-					if (ds == 0)
+					if (ds == DUPLEXSIDE_NEXT)
 					{
 						// Xerox can't store back/front mode in header,
 						// so we have "00" every time for front/back pages ...
@@ -967,7 +967,7 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 					}
 					// A zero left after toggling (previous side was NEXT), or a repeat of the
 					// current side, keeps the same page. Only a change of side starts a new one.
-					if (ds != 0 && ds != m_duplexSide)
+					if (ds != DUPLEXSIDE_NEXT && ds != m_duplexSide)
 					{
 						ClosePage(position, false);
 						EnterNewPage(position, "INP-DUPLEXSIDE");
