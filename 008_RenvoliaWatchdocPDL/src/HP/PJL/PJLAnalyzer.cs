@@ -348,11 +348,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 
 							case "OID_ATT_JOB_NAME":
 								{
-									string val2 = PJLParser.ExtractString(token[2]);
-									if (!string.IsNullOrWhiteSpace(val2))
+									string jobName = PJLParser.ExtractString(token[2]);
+									if (!string.IsNullOrWhiteSpace(jobName))
 									{
-										m_document.MetaSet("XEROX_OIT_ATT_JOB_NAME", val2);
-										m_document.Title = val2;
+										m_document.MetaSet("XEROX_OIT_ATT_JOB_NAME", jobName);
+										m_document.Title = jobName;
 									}
 									break;
 								}
@@ -406,11 +406,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 								if (code.StartsWith("XRX_GROUPACCT,", StringComparison.Ordinal))
 								{
 									// Fourteen characters is the length of "XRX_GROUPACCT,".
-									string code2 = code.Substring(14);
-									if (!string.IsNullOrWhiteSpace(code2))
+									string accountCode = code.Substring(14);
+									if (!string.IsNullOrWhiteSpace(accountCode))
 									{
-										m_document.MetaSetString("OID_ATT_ACCOUNTING_INFORMATION_AVP", code2);
-										m_document.Code = code2;
+										m_document.MetaSetString("OID_ATT_ACCOUNTING_INFORMATION_AVP", accountCode);
+										m_document.Code = accountCode;
 									}
 								}
 
@@ -755,9 +755,9 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 
 							if (token[3] == "USERNAME" && token[4] == "=")
 							{
-								var tmp3 = PJLParser.ExtractString(token[5]);
-								m_document.MetaSetString("TOSHIBA_EFIPJL_USERNAME", tmp3);
-								m_document.SetUserNameOrPrincipal(tmp3);
+								var userName = PJLParser.ExtractString(token[5]);
+								m_document.MetaSetString("TOSHIBA_EFIPJL_USERNAME", userName);
+								m_document.SetUserNameOrPrincipal(userName);
 								break;
 							}
 
@@ -1147,13 +1147,13 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 						{
 							if (t + 2 < n)
 							{
-								var val2 = PJLParser.ExtractString(token[t + 2]);
-								if (!string.IsNullOrWhiteSpace(val2))
+								var portName = PJLParser.ExtractString(token[t + 2]);
+								if (!string.IsNullOrWhiteSpace(portName))
 								{
-									m_document.MetaSetString("LEXMARK_APPNAME", val2);
+									m_document.MetaSetString("LEXMARK_APPNAME", portName);
 									// PORTNAME writes to LEXMARK_APPNAME too. Whichever of
 									// PORTNAME and APPNAME comes later leaves its value there.
-									m_document.MetaSetString("PORTNAME", val2);
+									m_document.MetaSetString("PORTNAME", portName);
 								}
 							}
 
@@ -1164,11 +1164,11 @@ namespace Renvolia.Watchdoc.PDL.HP.PJL
 						{
 							if (t + 2 < n)
 							{
-								var val2 = PJLParser.ExtractString(token[t + 2]).Trim();
-								if (!string.IsNullOrEmpty(val2))
+								var appName = PJLParser.ExtractString(token[t + 2]).Trim();
+								if (!string.IsNullOrEmpty(appName))
 								{
-									m_document.MetaSetString("LEXMARK_APPNAME", val2);
-									m_document.Application = val2;
+									m_document.MetaSetString("LEXMARK_APPNAME", appName);
+									m_document.Application = appName;
 								}
 							}
 
