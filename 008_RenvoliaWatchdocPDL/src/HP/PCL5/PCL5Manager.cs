@@ -217,18 +217,18 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 			using (var extractor = new PCL5MetaExtractor(document))
 			{
 				// Bytes consumed and elapsed ticks are measured only for the info log line.
-				long pos1 = stream.Position;
+				long startPos = stream.Position;
 				long tms = HiPerfTimer.Ticks;
 
 				bool ok = extractor.Exec(stream);
 
 				tms = HiPerfTimer.Ticks - tms;
-				pos1 = stream.Position - pos1;
+				startPos = stream.Position - startPos;
 
 				if (Sioux.IsInfo)
-					Sioux.Info("PCL5 analysis: " + KTL.FormatSize(pos1) +
+					Sioux.Info("PCL5 analysis: " + KTL.FormatSize(startPos) +
 						" in " + HiPerfTimer.FormatDurationMs(tms, 1) +
-						" [" + Math.Round(HiPerfTimer.BandwidthM(tms, pos1), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]" +
+						" [" + Math.Round(HiPerfTimer.BandwidthM(tms, startPos), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]" +
 						" [i/o: " + stream.ProfilingIoCount.ToString() + "; seek: " + stream.ProfilingSeekCount.ToString() + "]" +
 						" for Job[" + document.SpoolId + "]");
 
@@ -405,14 +405,14 @@ namespace Renvolia.Watchdoc.PDL.HP.PCL5
 		{
 			using (var dumper = new PCL5Disassembler(output))
 			{
-				long pos1 = stream.Position;
+				long startPos = stream.Position;
 				long tms = HiPerfTimer.Ticks;
 				dumper.Exec(stream);
 				tms = HiPerfTimer.Ticks - tms;
-				pos1 = stream.Position - pos1;
+				startPos = stream.Position - startPos;
 				if (Sioux.IsVerbose)
 					Sioux.Verbose("PCL5 Dump ticks: " + HiPerfTimer.FormatDurationMs(tms, 1)
-						+ " [" + Math.Round(HiPerfTimer.BandwidthM(tms, pos1), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]");
+						+ " [" + Math.Round(HiPerfTimer.BandwidthM(tms, startPos), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]");
 				return true;
 
 			}
