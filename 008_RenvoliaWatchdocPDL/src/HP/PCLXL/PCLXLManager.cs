@@ -72,18 +72,18 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 
 			using (var analyzer = new PCLXLAnalyzer(document))
 			{
-				long pos1 = stream.Position;
+				long startPos = stream.Position;
 				long tms = HiPerfTimer.Ticks;
 
 				bool ok = analyzer.Analyse(stream, this, document.MetaGetBool("PROFILE_SPOOL", false));
 
 				tms = HiPerfTimer.Ticks - tms;
-				pos1 = stream.Position - pos1;
+				startPos = stream.Position - startPos;
 
 				if (Sioux.IsInfo)
-					Sioux.Info("PCL-XL analysis: " + KTL.FormatSize(pos1) +
+					Sioux.Info("PCL-XL analysis: " + KTL.FormatSize(startPos) +
 						" in " + HiPerfTimer.FormatDurationMs(tms, 1) +
-						" [" + Math.Round(HiPerfTimer.BandwidthM(tms, pos1), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]" +
+						" [" + Math.Round(HiPerfTimer.BandwidthM(tms, startPos), 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) + " MBps]" +
 						" for Job[" + document.SpoolId + "]");
 
 				if (ok) document.CanPreview = PCLXLAnalyzer.CanPreview;
