@@ -350,8 +350,8 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		private void ParseElementWithAttributes(char endChar1, char endChar2, bool captureValue = false)
 		{
 			// Initialize vars on stack, to add efficacity & speed
-			int indexOfColon1;
-			CharBufferSegment name1 = ParseElementName(out indexOfColon1);
+			int indexOfColon;
+			CharBufferSegment name = ParseElementName(out indexOfColon);
 
 			SkipSpacesAndComments(m_array, ref m_position, m_eof);
 
@@ -384,19 +384,19 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 			// gives version="1.0".
 			CharBufferSegment value = captureValue ? new CharBufferSegment(m_buffer, value1Offset, value2Offset - value1Offset) : CharBufferSegment.Empty;
 
-			m_currentElementDetails.Set(name1, indexOfColon1, isEmpty, value, attributes);
+			m_currentElementDetails.Set(name, indexOfColon, isEmpty, value, attributes);
 		}
 
 		private void ParseEndElement()
 		{
 			// Initialize vars on stack, to add efficacity & speed
-			int indexOfColon1;
-			CharBufferSegment name1 = ParseElementName(out indexOfColon1);
+			int indexOfColon;
+			CharBufferSegment name = ParseElementName(out indexOfColon);
 
 			CharBufferSegment value = CharBufferSegment.Empty;
 			List<AttributeDetails> attributes = new List<AttributeDetails>();
 
-			m_currentElementDetails.Set(name1, indexOfColon1, false, value, attributes);
+			m_currentElementDetails.Set(name, indexOfColon, false, value, attributes);
 		}
 
 		private CharBufferSegment ParseElementName(out int indexOfColon)
