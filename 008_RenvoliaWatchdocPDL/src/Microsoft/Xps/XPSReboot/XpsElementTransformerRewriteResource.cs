@@ -239,11 +239,10 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
                 string newResourceName =
                     XpsRessourceRewriter.Rewrite(RessourceRewritingMode, absoluteResourceName, XpsPackageId, Directory);
 
-                var value2 = string.Format("{0}{1}{2}",
+                return string.Format("{0}{1}{2}",
                     match.Groups["beforePart"].Value,
                     newResourceName,
                     match.Groups["afterPart"].Value);
-                return value2;
             }
         }
     }
