@@ -140,8 +140,7 @@ namespace Renvolia.Watchdoc.PDL
 			// That result is null if the class is unregistered.
 			if (!IsAutoDetectEnabled)
 			{
-				var initialLanguage = DefaultInitialLanguage;
-				return GetParser(initialLanguage);
+				return GetParser(DefaultInitialLanguage);
 			}
 			// Leading zero bytes are skipped so detectors see real content. The scan is capped at
 			// 1 MiB (1048576 bytes) from the starting position. A negative FindFirstNot result
