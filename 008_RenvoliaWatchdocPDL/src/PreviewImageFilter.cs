@@ -294,7 +294,7 @@ namespace Renvolia.Watchdoc.PDL {
 
 					if (srcFormat == PixelFormat.Format24bppRgb)
 					{
-						int base1;
+						int mapBase;
 						byte l;
 						while (h-- > 0)
 						{
@@ -305,17 +305,17 @@ namespace Renvolia.Watchdoc.PDL {
 							// 0 or 32, and the index adds l >> 3 (0..31), so the highest index is
 							// 63. For example, l = 130 gives index 16 on one row parity and 48 on
 							// the other.
-							base1 = (h & 1) << 5;
+							mapBase = (h & 1) << 5;
 							w = width;
 							while (w-- > 0)
 							{
 								l = (byte)(0.299f * sptr[2] + 0.587f * sptr[1] + 0.114f * *(sptr + 0));
 								// map the luminance to the output format
-								l = levelMap[base1 + (l >> 3)];
+								l = levelMap[mapBase + (l >> 3)];
 								// Flipping the base after every pixel alternates between the two
 								// halves of the map across each row as well as down the columns.
 								// Any map passed here must therefore hold exactly 64 entries.
-								base1 ^= 0x20;
+								mapBase ^= 0x20;
 
 								*(dptr++) = l;
 								*(dptr++) = l;
@@ -330,20 +330,20 @@ namespace Renvolia.Watchdoc.PDL {
 					else
 					{
 						//alpha pixel
-						int base2;
+						int mapBase;
 						byte l;
 						while (h-- > 0)
 						{
 							byte* pstart = sptr;
 							byte* dstart = dptr;
-							base2 = (h & 1) << 5;
+							mapBase = (h & 1) << 5;
 							w = width;
 							while (w-- > 0)
 							{
 								l = (byte)(0.299f * sptr[2] + 0.587f * sptr[1] + 0.114f * *(sptr + 0));
 								// map the luminance to the output format
-								l = levelMap[base2 + (l >> 3)];
-								base2 ^= 0x20;
+								l = levelMap[mapBase + (l >> 3)];
+								mapBase ^= 0x20;
 
 								*(dptr++) = l;
 								*(dptr++) = l;
@@ -420,7 +420,7 @@ namespace Renvolia.Watchdoc.PDL {
 						// Same two-row scheme as the mapped greyscale: base 0 or 32 by row parity,
 						// then flipped per pixel. All three Pinehurst maps must therefore hold 64
 						// entries.
-						int base1 = (h & 1) << 5;
+						int mapBase = (h & 1) << 5;
 						w = width;
 
 						while (w-- > 0)
@@ -436,18 +436,18 @@ namespace Renvolia.Watchdoc.PDL {
 							// 12, 12, 12 and uses the K map for all three channels.
 							if (r != g || r != b)
 							{
-								r = s_pinehurstLCDLevelsMapC2[base1 + r];
-								g = s_pinehurstLCDLevelsMapC1[base1 + g];
-								b = s_pinehurstLCDLevelsMapC2[base1 + b];
+								r = s_pinehurstLCDLevelsMapC2[mapBase + r];
+								g = s_pinehurstLCDLevelsMapC1[mapBase + g];
+								b = s_pinehurstLCDLevelsMapC2[mapBase + b];
 							}
 							else
 							{
-								r = s_pinehurstLCDLevelsMapK[base1 + r];
-								g = s_pinehurstLCDLevelsMapK[base1 + g];
-								b = s_pinehurstLCDLevelsMapK[base1 + b];
+								r = s_pinehurstLCDLevelsMapK[mapBase + r];
+								g = s_pinehurstLCDLevelsMapK[mapBase + g];
+								b = s_pinehurstLCDLevelsMapK[mapBase + b];
 							}
 
-							base1 ^= 0x20;
+							mapBase ^= 0x20;
 
 							*(dptr++) = r;
 							*(dptr++) = g;
