@@ -798,13 +798,13 @@ namespace Renvolia.Watchdoc.PDL.HP.PCLXL
 			PCLXLValue valNumberOfPoints = stack.GetValue(PCLXLAttribute.NumberOfPoints);
 			if (valNumberOfPoints == null)
 			{
-				var vc1 = stack.GetValue(PCLXLAttribute.ControlPoint1);
-				var vc2 = stack.GetValue(PCLXLAttribute.ControlPoint2);
-				var ve = stack.GetValue(PCLXLAttribute.EndPoint);
+				var ctrlPoint1 = stack.GetValue(PCLXLAttribute.ControlPoint1);
+				var ctrlPoint2 = stack.GetValue(PCLXLAttribute.ControlPoint2);
+				var endPoint = stack.GetValue(PCLXLAttribute.EndPoint);
 
 				float firstX = m_gs.X;
 				float firstY = m_gs.Y;
-				m_gs.AddBezierPath(firstX + vc1.a, firstY + vc1.b, firstX + vc2.a, firstY + vc2.b, firstX + ve.a, firstY + ve.b);
+				m_gs.AddBezierPath(firstX + ctrlPoint1.a, firstY + ctrlPoint1.b, firstX + ctrlPoint2.a, firstY + ctrlPoint2.b, firstX + endPoint.a, firstY + endPoint.b);
 
 				return;
 			}
