@@ -100,12 +100,12 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PostScript
 		public bool Analyse(JobDocument document, BufferedBinaryStream stream)
 		{
 			// A new analyzer per call, so no parse state carries over between jobs.
-			IPostScriptAnalyzer m_analyzer = null;
+			IPostScriptAnalyzer analyzer = null;
 
-			m_analyzer = new PostScriptDSCAnalyzer(this);
+			analyzer = new PostScriptDSCAnalyzer(this);
 
 			// intialize the parser graph
-			m_analyzer.Init();
+			analyzer.Init();
 
 			// analyse the file
 			long ofs = stream.Position;
@@ -113,9 +113,9 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PostScript
 			// log line.
 			long dt = HiPerfTimer.Ticks;
 
-			m_analyzer.StartDoc(document, stream);
-			m_analyzer.ProcessDoc();
-			m_analyzer.EndDoc();
+			analyzer.StartDoc(document, stream);
+			analyzer.ProcessDoc();
+			analyzer.EndDoc();
 
 			dt = HiPerfTimer.Ticks - dt;
 			ofs = stream.Position - ofs;
