@@ -96,7 +96,6 @@ namespace Renvolia.Watchdoc.PDL.Epson.ESCP2.Parse
 
 			if (IsESCPageStreamOperator(command))
 			{
-				var position = stream.Position;
 				var length = values.GetInt(0);
 				if (length > 0)
 				{
