@@ -75,7 +75,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Emf.Parse
 		public EmrEof(EMR emr, BufferedBinaryStream bs)
 			: base(emr)
 		{
-			byte[] eof = bs.ReadBuffer(emr.nSize - 8);
+			bs.ReadBuffer(emr.nSize - 8);
 		}
 	}
 
