@@ -269,8 +269,6 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot {
         /// Each call commits its own update, so every Add rewrites the archive once.
         /// </summary>
         public void Add(string elementName, Stream elementStream) {
-            byte[] buffer = new byte[4096];
-
             m_zipFile.BeginUpdate();
             try {
                 IStaticDataSource dataSource = new StreamAdapter(elementStream);
