@@ -249,7 +249,6 @@ namespace Renvolia.Watchdoc.PDL.Zeno.Zx
 				return false;
 			}
 
-			byte[] buffer = new byte[32];
 			SDPIPE_HEADER sdPipeHeader = default(SDPIPE_HEADER);
 
 			long nPages = 0; // pages start counter
