@@ -25,8 +25,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
 		public static bool TryGet(Guid id, out XpsPackage xpsPackage)
 		{
-			bool success = PackageById.TryGetValue(id, out xpsPackage);
-			return success;
+			return PackageById.TryGetValue(id, out xpsPackage);
 		}
 	}
 }
