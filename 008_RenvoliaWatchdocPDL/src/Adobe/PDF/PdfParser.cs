@@ -346,8 +346,7 @@ namespace Renvolia.Watchdoc.PDL.Adobe.PDF
 			{
 				fixed(byte* ptr = &text.GetPinnableReference())
 				{
-					string s = Encoding.ASCII.GetString(ptr, text.Length);
-					return s;
+					return Encoding.ASCII.GetString(ptr, text.Length);
 				}
 			}
 		}
