@@ -256,8 +256,7 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 				isSync = (previousChar != '/');
 			}
 
-			string value = builder.ToString();
-			return value;
+			return builder.ToString();
 		}
 
 		/// <summary>
