@@ -509,8 +509,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 		[Obsolete("Experimental - Do Not Use")]
 		public TtGlyphRaster CreateRaster(float fontSize, float dpiX, float dpiY, Color color, TtRasterFlags flags)
 		{
-			TtGlyphRaster raster = new TtGlyphRaster(this, fontSize, dpiX, dpiY, color, flags);
-			return raster;
+			return new TtGlyphRaster(this, fontSize, dpiX, dpiY, color, flags);
 		}
 
 		public TtPoint GetPoint(int index)
