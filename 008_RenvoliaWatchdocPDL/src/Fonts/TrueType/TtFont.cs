@@ -241,8 +241,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 
 			if (charDef.Count == 0)
 			{ // empty glyph
-				TtGlyph glyph = AddGlyph(code, TtGlyph.CreateEmptyGlyph(this, -1, code, position));
-				return glyph;
+				return AddGlyph(code, TtGlyph.CreateEmptyGlyph(this, -1, code, position));
 			}
 
 			// class == 1;
@@ -258,8 +257,7 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 					{
 						int index = charDef.Substring(4, 2).ToUInt16BE();
 						// data offset
-						TtGlyph glyph = (charDef.Count == 6 ? AddGlyph(code, TtGlyph.CreateEmptyGlyph(this, index, code, position)) : LoadGlyph(index, code, charDef.Substring(6), position));
-						return glyph;
+						return (charDef.Count == 6 ? AddGlyph(code, TtGlyph.CreateEmptyGlyph(this, index, code, position)) : LoadGlyph(index, code, charDef.Substring(6), position));
 					}
 				case 0x01: // class == 0x0101; metric attributes
 					{
@@ -348,14 +346,12 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 
 		public TtFontOutline CreateOutlineInPixel(float pxWidth, float pxHeight)
 		{
-			TtFontOutline outline = new TtFontOutline(this, pxWidth, pxHeight);
-			return outline;
+			return new TtFontOutline(this, pxWidth, pxHeight);
 		}
 
 		public TtFontOutline CreateOutlineInPoint(float emSizeX, float emSizeY, float dpiX, float dpiY)
 		{
-			TtFontOutline outline = new TtFontOutline(this, emSizeX, emSizeY, dpiX, dpiY);
-			return outline;
+			return new TtFontOutline(this, emSizeX, emSizeY, dpiX, dpiY);
 		}
 
 		public TtFontOutline CreateOutlineInPoint(float emSize, float dpi)
