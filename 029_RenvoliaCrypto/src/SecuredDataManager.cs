@@ -1062,7 +1062,7 @@ namespace Renvolia.Crypto
 			{
 				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
-			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out uint checkSum1, out uint hashCode1);
+			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out _, out _);
 
 			// Read second header
 			byte[] bufferH2 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
@@ -1071,7 +1071,7 @@ namespace Renvolia.Crypto
 			{
 				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
-			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out hashCode1, out checkSum1);
+			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out _, out _);
 
 			// Some check and return the latest one
 			if (header1.Version > header2.Version)
@@ -1100,7 +1100,7 @@ namespace Renvolia.Crypto
 			{
 				throw new InvalidOperationException($"Unable to read the first header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
-			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out var checkSum1, out var hashCode1);
+			var header1 = SecuredFileHeader.Unpack(bufferH1.AsSlice(), out _, out _);
 
 			// Read second header
 			byte[] bufferH2 = new byte[SecuredFileHeader.HEADER_FIXED_LENGTH];
@@ -1109,7 +1109,7 @@ namespace Renvolia.Crypto
 			{
 				throw new InvalidOperationException($"Unable to read the second header of the secure file [{nCount}/{SecuredFileHeader.HEADER_FIXED_LENGTH}]");
 			}
-			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out hashCode1, out checkSum1);
+			var header2 = SecuredFileHeader.Unpack(bufferH2.AsSlice(), out _, out _);
 
 			// Some check and return the latest one
 			if (header1.Version > header2.Version)
