@@ -1024,11 +1024,11 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// On recupere les infos de l'utilisateur
-			bool fromCache2 = false;
+			bool infoFromCache = false;
 			// Both paths return null, or an info whose DN is null, when the entry has gone. The
 			// check below treats either as a failed logon.
-			LDAPUserInfo info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, user.ToLowerInvariant(), options, out fromCache2) : GetUserInfoEx(directory, dn, user.ToLowerInvariant(), options);
-			token.FromCache = fromCache2;
+			LDAPUserInfo info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, user.ToLowerInvariant(), options, out infoFromCache) : GetUserInfoEx(directory, dn, user.ToLowerInvariant(), options);
+			token.FromCache = infoFromCache;
 
 			if (info?.DN == null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
@@ -1486,15 +1486,15 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// On recupere les infos de l'utilisateur
-			bool fromCache2 = false;
-			var info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, name, options, out fromCache2) : GetUserInfoEx(directory, dn, name, options);
+			bool infoFromCache = false;
+			var info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, name, options, out infoFromCache) : GetUserInfoEx(directory, dn, name, options);
 			if (info?.DN is null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				throw new ArgumentException("The user '" + directory.Id + "\\" + name + "' does not exist!");
 			}
 
 			// The result is reported as cached only when both lookups came from cache.
-			if (fromCache && !fromCache2)
+			if (fromCache && !infoFromCache)
 			{ // le token vient du cache, mais la recherche du compte utilisateur ne vient pas, c'est normal ...
 				fromCache = false;
 			}
