@@ -2222,14 +2222,11 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// on va chercher l'utilisateur
-			bool fromCache2;
-			string dn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out fromCache2);
-			fromCache = fromCache2;
+			string dn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out fromCache);
 			if (dn == null) return null;
 
 			// On recupere les infos de l'utilisateur
-			var info = directory.CacheRequestEnabled ? GetCachedUserInfoEx(directory, dn, user, LoginOptions.Default, out fromCache2) : GetUserInfoEx(directory, dn, user, LoginOptions.Default);
-			fromCache = fromCache2;
+			var info = directory.CacheRequestEnabled ? GetCachedUserInfoEx(directory, dn, user, LoginOptions.Default, out fromCache) : GetUserInfoEx(directory, dn, user, LoginOptions.Default);
 			if (info?.DN == null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				return null;
