@@ -2693,14 +2693,14 @@ namespace Renvolia.Authentication.LDAP
 				// returning the same stale DN.
 				AddToDnCache(directory, cacheKey, null);
 				// on va peut etre arriver a retrouver le DN! Cela pourrait arriver si l'utilisateur a été déplacé
-				string dn2 = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out cached);
-				if (string.IsNullOrEmpty(dn2) || String.Equals(dn2, dn, StringComparison.OrdinalIgnoreCase))
+				string currentDn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out cached);
+				if (string.IsNullOrEmpty(currentDn) || String.Equals(currentDn, dn, StringComparison.OrdinalIgnoreCase))
 				{ // aucune chance, effectivement supprimé
 					cached = false;
 					return null;
 				}
 				// on a trouvé un deuxieme DN pour cet user, on retourne ce resultat a la place
-				return GetCachedUserInfoEx(directory, dn2, user, options, out cached);
+				return GetCachedUserInfoEx(directory, currentDn, user, options, out cached);
 			}
 			// on ajoute au cache!
 			if (Sioux.IsProfile && IsDebugUsers)
