@@ -1332,9 +1332,9 @@ namespace Renvolia.Authentication.LDAP
 					// indique un problème sérieux de connection
 					directory.ProfilingUpdate(t0, "ldap_bind", true);
 					// remonte à l'appelant
-					var e2 = GetLDAPRootDNError(directory, e);
-					Sioux.Error($"ListGroup('{directory.Id}','{filterName}',{start},{count}) error", e2);
-					throw e2;
+					var rootDnError = GetLDAPRootDNError(directory, e);
+					Sioux.Error($"ListGroup('{directory.Id}','{filterName}',{start},{count}) error", rootDnError);
+					throw rootDnError;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
@@ -1437,12 +1437,12 @@ namespace Renvolia.Authentication.LDAP
 						// remonte à l'appelant
 						if (e is COMException ex)
 						{
-							var e2 = GetLDAPRootDNError(directory, ex);
+							var rootDnError = GetLDAPRootDNError(directory, ex);
 							if (Sioux.IsError)
 							{
-								Sioux.Error("ListGroups(" + directory.Id + "') error while searching for '" + searcher.Filter + "'", e2);
+								Sioux.Error("ListGroups(" + directory.Id + "') error while searching for '" + searcher.Filter + "'", rootDnError);
 							}
-							throw e2;
+							throw rootDnError;
 						}
 						Sioux.Error("Internal error while listing LDAP groups for directory '" + directory.Id + "'", e);
 						throw;
@@ -1552,9 +1552,9 @@ namespace Renvolia.Authentication.LDAP
 					// indique un problème sérieux de connection
 					directory.ProfilingUpdate(t0, "test", true, ProfilingCacheability.None);
 					// remonte à l'appelant
-					var e2 = GetLDAPRootDNError(directory, e);
-					Sioux.Error("LDAP Test('" + directory.Id + "') failed: [" + e2.GetType().Name + "] " + e2.Message);
-					throw e2;
+					var rootDnError = GetLDAPRootDNError(directory, e);
+					Sioux.Error("LDAP Test('" + directory.Id + "') failed: [" + rootDnError.GetType().Name + "] " + rootDnError.Message);
+					throw rootDnError;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
