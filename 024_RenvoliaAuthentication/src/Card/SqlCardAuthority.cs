@@ -1496,7 +1496,7 @@ namespace Renvolia.Authentication.Card
 
 				if (Sioux.IsDebug && IsDebugSQL(directory)) Sioux.Debug(string.Format("UserHasActiveCard({0}, {1}) request: {2}", directory.Id, user, query));
 
-				var timestamp2 = directory.Clock.Ticks;
+				var startTicks = directory.Clock.Ticks;
 				try
 				{
 					bool hasData;
@@ -1505,7 +1505,7 @@ namespace Renvolia.Authentication.Card
 						// cardId not found?
 						hasData = reader.HasRows;
 						reader.Close();
-						directory.ProfilingUpdate(timestamp2, "db_read", false, ProfilingCacheability.Cacheable);
+						directory.ProfilingUpdate(startTicks, "db_read", false, ProfilingCacheability.Cacheable);
 					}
 					return hasData;
 				}
@@ -1513,7 +1513,7 @@ namespace Renvolia.Authentication.Card
 				{
 					if (e.IsFatalError()) throw;
 
-					directory.ProfilingUpdate(timestamp2, "db_read", true, ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(startTicks, "db_read", true, ProfilingCacheability.Cacheable);
 					if (IsHardError(e)) request.Failure();
 					Sioux.Error("Internal error while fetching infos for card '" + user + "': " + SqlHelper.GetErrorMessage(e, sql));
 					throw;
