@@ -1373,7 +1373,7 @@ namespace Renvolia.Authentication.LDAP
 				directory.ProfilingCache(hit: false);
 			}
 
-			var start2 = directory.Clock.Ticks;
+			var startTicks = directory.Clock.Ticks;
 
 			try
 			{
@@ -1383,7 +1383,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(start2, "azure_connect", true, ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(startTicks, "azure_connect", true, ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while connecting to Azure of " + this.GetServerErrorDescription(directory), e);
 				throw;
 			}
@@ -1395,14 +1395,14 @@ namespace Renvolia.Authentication.LDAP
 
 				var listGroupsResult = this.ListGroups(directory, CancellationToken.None).GetAwaiter().GetResult();
 
-				directory.ProfilingUpdate(start2, "ldap_search", false, ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(startTicks, "ldap_search", false, ProfilingCacheability.Cacheable);
 
 				List<GroupInfo> finalResult = null;
 				// A remote failure returns null, not an empty list. GetGroupsCount turns that null
 				// into -1.
 				if (listGroupsResult.HasFailed())
 				{
-					directory.ProfilingUpdate(start2, "ldap_search", true, ProfilingCacheability.Cacheable);
+					directory.ProfilingUpdate(startTicks, "ldap_search", true, ProfilingCacheability.Cacheable);
 					if (listGroupsResult.Error.HasValue)
 						Sioux.Warning($"Remote error while listing groups for directory '{directory.Id}': [#{listGroupsResult.Error.Value.Code}]:{listGroupsResult.Error.Value.Message}.");
 					else
@@ -1457,7 +1457,7 @@ namespace Renvolia.Authentication.LDAP
 			}
 			catch (Exception e) when (!e.IsFatalError())
 			{
-				directory.ProfilingUpdate(start2, "ldap_search", true, ProfilingCacheability.Cacheable);
+				directory.ProfilingUpdate(startTicks, "ldap_search", true, ProfilingCacheability.Cacheable);
 				Sioux.Error("Internal error while listing LDAP groups for directory '" + directory.Id + "'", e);
 				throw;
 			}
