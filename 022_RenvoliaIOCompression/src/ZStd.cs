@@ -196,9 +196,9 @@ namespace Renvolia.IO.Compression
 					byte* tmp = stackalloc byte[(int) maxSize];
  					// The array is sized from the byte count the native call returns, so it holds
  					// exactly the compressed bytes with no slack.
- 					byte[] tmp2 = new byte[NativeLib.Compress(new Span<byte>(tmp, (int) maxSize), source, compressionLevel)];
-					Marshal.Copy((IntPtr) tmp, tmp2, 0, tmp2.Length);
-					return tmp2;
+ 					byte[] compressed = new byte[NativeLib.Compress(new Span<byte>(tmp, (int) maxSize), source, compressionLevel)];
+					Marshal.Copy((IntPtr) tmp, compressed, 0, compressed.Length);
+					return compressed;
 				}
 			}
 
