@@ -1566,11 +1566,10 @@ END";
 									}
 									catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
-									String fichierPJM6 = rpm6_file;
 									// EnvoiMail rethrows send failures and nothing here catches
 									// them. One SMTP error ends the loop for all remaining rows
 									// and skips the m6 reset steps below.
-									EnvoiMail(smtp, userstest, fichierPJM6, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
+									EnvoiMail(smtp, userstest, rpm6_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
 									envoimail++;
 
 								}
@@ -1636,8 +1635,7 @@ END";
 										}
 										catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
-										String fichierPJM6 = rpm6_file;
-										EnvoiMail(smtp, userstest, fichierPJM6, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
+										EnvoiMail(smtp, userstest, rpm6_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
 										envoimail++;
 									}
 									else
