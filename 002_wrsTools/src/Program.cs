@@ -1722,13 +1722,12 @@ END";
 							catch (Exception e) { log.Error("[STEP 2/4] File : " + rp_file + " has been failed." + e.Message); continue; }
 
 							// Envoi
-							String fichierPJ = rp_file;
 
 							// /BDF writes the report file but sends no mail. It still counts the
 							// report as sent and stamps the user.
 							if (!Options.ParamIsDefined("BDF"))
 							{
-								EnvoiMail(smtp, userstest, fichierPJ, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, isPDF);
+								EnvoiMail(smtp, userstest, rp_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, isPDF);
 								log.Info("[STEP 3/4]  : Report has been send to " + userstest);
 							}
 							envoimail++;
