@@ -1920,7 +1920,6 @@ END";
 						credCache.Add(new Uri(rs.Url), "NTLM", new NetworkCredential(rsLogin, rsPassword));
 						rs.Credentials = credCache;
 					}
-					bool version5 = false;
 					try
 					{
 						// The header must be set before the call so the reply fills in the version
