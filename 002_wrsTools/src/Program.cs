@@ -1935,20 +1935,20 @@ END";
 					{
 						log.Warn("Folder '" + reportfolder + "' already exists? " + e.Message);
 					}
-					catch (WebException E1)
+					catch (WebException webException)
 					{
-						if (E1.Status == WebExceptionStatus.ProtocolError)
+						if (webException.Status == WebExceptionStatus.ProtocolError)
 						{
 							// A 401 is recognised by its status description text, a 404 by its
 							// status code. Any other protocol error returns without a message.
-							if (((HttpWebResponse)E1.Response).StatusDescription == "Unauthorized")
+							if (((HttpWebResponse)webException.Response).StatusDescription == "Unauthorized")
 							{
 								System.Windows.Forms.MessageBox.Show("ERROR !!! Please check your credentials to connect to reporting service website");
 								log.Error("Step 2/5 : ERROR Please check your credential fields to connect to reporting service website");
 								if (progress == null) { } else progress("Step 2/5 : ERROR Please check your credential fields to connect to reporting service website", true);
 								return;
 							}
-							else if (((HttpWebResponse)E1.Response).StatusCode == HttpStatusCode.NotFound)
+							else if (((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.NotFound)
 							{
 								System.Windows.Forms.MessageBox.Show("ERROR !!! Please check the reporting service server and instance. url to connect : " + _siteUrl);
 								log.Error("ERROR !!! Please check the reporting service server and instance. url to connect : " + _siteUrl);
@@ -1957,7 +1957,7 @@ END";
 							}
 							return;
 						}
-						else if (E1.Status == WebExceptionStatus.NameResolutionFailure)
+						else if (webException.Status == WebExceptionStatus.NameResolutionFailure)
 						{
 							System.Windows.Forms.MessageBox.Show("ERROR !!! Please check the reporting service server : " + rsServer);
 							log.Error("ERROR !!! Please check the reporting service server : " + rsServer);
@@ -2169,15 +2169,15 @@ END";
 							{
 								log.Warn("DataSource " + rsWatchdocVersion + " already exists ");
 							}
-							catch (Exception E1)
+							catch (Exception dataSourceError)
 							{
 								if (isgui)
 								{
-									System.Windows.Forms.MessageBox.Show("ERROR !!! to connect to reporting service website : " + _siteUrl + "\nDetail :" + E1.Message);
-									if (progress == null) { } else progress("Error to connect to reporting service website : " + _siteUrl + "\nError :" + E1.Message, true);
+									System.Windows.Forms.MessageBox.Show("ERROR !!! to connect to reporting service website : " + _siteUrl + "\nDetail :" + dataSourceError.Message);
+									if (progress == null) { } else progress("Error to connect to reporting service website : " + _siteUrl + "\nError :" + dataSourceError.Message, true);
 								}
 								log.Error("--ERROR-- Error to connect to reporting service website : " + _siteUrl);
-								log.Error(E1.Message);
+								log.Error(dataSourceError.Message);
 								return;
 							}
 
@@ -2443,14 +2443,14 @@ END";
 										}
 
 									}
-									catch (Exception E2)
+									catch (Exception uploadError)
 									{
 										log.Error("Failed To create the rapport : " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name));
-										log.Error("Stack : " + E2.Message);
+										log.Error("Stack : " + uploadError.Message);
 										if (isgui)
 										{
-											System.Windows.Forms.MessageBox.Show("Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "\nError :" + E2.Message);
-											if (progress == null) { } else progress("Step 5/5 : Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "Error :" + E2.Message, true);
+											System.Windows.Forms.MessageBox.Show("Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "\nError :" + uploadError.Message);
+											if (progress == null) { } else progress("Step 5/5 : Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "Error :" + uploadError.Message, true);
 										}
 										return;
 									}
