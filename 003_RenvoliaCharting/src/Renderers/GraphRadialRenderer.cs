@@ -266,7 +266,7 @@ namespace Renvolia.Charting.Renderers
 				// 0.5, 1, 2, 3 and 3.5 quarters, all at the value's radius, giving one petal per
 				// value. With count 8 the slot is 45° and the points sit at 5.6°, 11.25°, 22.5°,
 				// 33.75° and 39.4°.
-				double width2 = Math.PI * 2.0 / (4 * count);
+				double quarter = Math.PI * 2.0 / (4 * count);
 				double radius = 0.5 * m_diameter;
 				foreach (GraphValue v in graph.Values)
 				{
@@ -274,24 +274,24 @@ namespace Renvolia.Charting.Renderers
 					Double rayon = GetNormalizedValue(v.Y, max) * radius;
 					double alpha = Math.PI * 2.0 * i / count;
 
-					xx = cx - Math.Cos(alpha + 0.5 * width2) * rayon;
-					yy = cy - Math.Sin(alpha + 0.5 * width2) * rayon;
+					xx = cx - Math.Cos(alpha + 0.5 * quarter) * rayon;
+					yy = cy - Math.Sin(alpha + 0.5 * quarter) * rayon;
 					pts[5 * i] = new PointF((float)xx, (float)yy);
 
-					xx = cx - Math.Cos(alpha + 1 * width2) * rayon;
-					yy = cy - Math.Sin(alpha + 1 * width2) * rayon;
+					xx = cx - Math.Cos(alpha + 1 * quarter) * rayon;
+					yy = cy - Math.Sin(alpha + 1 * quarter) * rayon;
 					pts[5 * i + 1] = new PointF((float)xx, (float)yy);
 
-					xx = cx - Math.Cos(alpha + 2 * width2) * rayon;
-					yy = cy - Math.Sin(alpha + 2 * width2) * rayon;
+					xx = cx - Math.Cos(alpha + 2 * quarter) * rayon;
+					yy = cy - Math.Sin(alpha + 2 * quarter) * rayon;
 					pts[5 * i + 2] = new PointF((float)xx, (float)yy);
 
-					xx = cx - Math.Cos(alpha + 3 * width2) * rayon;
-					yy = cy - Math.Sin(alpha + 3 * width2) * rayon;
+					xx = cx - Math.Cos(alpha + 3 * quarter) * rayon;
+					yy = cy - Math.Sin(alpha + 3 * quarter) * rayon;
 					pts[5 * i + 3] = new PointF((float)xx, (float)yy);
 
-					xx = cx - Math.Cos(alpha + 3.5 * width2) * rayon;
-					yy = cy - Math.Sin(alpha + 3.5 * width2) * rayon;
+					xx = cx - Math.Cos(alpha + 3.5 * quarter) * rayon;
+					yy = cy - Math.Sin(alpha + 3.5 * quarter) * rayon;
 					pts[5 * i + 4] = new PointF((float)xx, (float)yy);
 
 					i++;
