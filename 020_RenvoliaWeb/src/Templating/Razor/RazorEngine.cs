@@ -712,8 +712,8 @@ namespace Renvolia.Web.Templating.Razor
 					string filePath = err.Location.SourceTree.FilePath ?? "-";
 					// Keeps the path from the "~\" segment onward, so messages show the virtual
 					// path.
-					int p2 = filePath.IndexOf("\\~\\", StringComparison.Ordinal);
-					if (p2 >= 0) filePath = filePath.Substring(p2 + 1);
+					int tildeIndex = filePath.IndexOf("\\~\\", StringComparison.Ordinal);
+					if (tildeIndex >= 0) filePath = filePath.Substring(tildeIndex + 1);
 					var lps = err.Location.GetLineSpan();
 					build.AppendLine($"* {filePath}({lps.StartLinePosition.Line},{lps.StartLinePosition.Character}): {err.Severity} {err.Id}: {err.GetMessage(CultureInfo.InvariantCulture)}");
 				}
