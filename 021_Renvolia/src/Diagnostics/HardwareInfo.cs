@@ -495,32 +495,32 @@ namespace Renvolia.Diagnostics
 
 					// pidInfo[2] = Family
 					// pidInfo[4] = Model
-					int idPart1 = StringConverters.ToInt32(pidInfo[2], 0);
+					int family = StringConverters.ToInt32(pidInfo[2], 0);
 					// Example: "x86 Family 6 Model 23 Stepping 10, GenuineIntel" splits into
 					// tokens where [2] is "6" and [4] is "23", which gives "Intel(R) Core 2 Quad
 					// (Yorkfield)".
-					int idPart2 = StringConverters.ToInt32(pidInfo[4], 0);
+					int model = StringConverters.ToInt32(pidInfo[4], 0);
 
 					if (pid.EndsWith("AuthenticAMD"))
 					{
-						switch (idPart1)
+						switch (family)
 						{
 							case 5:
 								{
 									// K6, K5 or K6-*
-									if (idPart2 < 8)
+									if (model < 8)
 									{
 										cpuName = "K6";
 									}
 									else
 									{
-										if (idPart2 == 8)
+										if (model == 8)
 										{
 											cpuName = "K6-2";
 										}
 										else
 										{
-											if (idPart2 == 9)
+											if (model == 9)
 											{
 												cpuName = "K6-3";
 											}
@@ -534,7 +534,7 @@ namespace Renvolia.Diagnostics
 								}
 							case 6:
 								{
-									switch (idPart2)
+									switch (model)
 									{
 										case 0:
 										case 1:
@@ -574,7 +574,7 @@ namespace Renvolia.Diagnostics
 								}
 							case 15:
 								{
-									switch (idPart2)
+									switch (model)
 									{
 										case 4:
 										case 12:
@@ -603,7 +603,7 @@ namespace Renvolia.Diagnostics
 					}
 					else if (pid.EndsWith("GenuineIntel"))
 					{
-						switch (idPart1)
+						switch (family)
 						{
 							case 4:
 								cpuName = "486";
@@ -615,7 +615,7 @@ namespace Renvolia.Diagnostics
 
 							case 6:
 								{
-									switch (idPart2)
+									switch (model)
 									{
 										case 0:
 										case 1:
@@ -684,7 +684,7 @@ namespace Renvolia.Diagnostics
 
 							case 15:
 								{
-									if (idPart2 == 2)
+									if (model == 2)
 									{
 										cpuName = "Celeron/Pentium 4/P4-M";
 									}
@@ -702,7 +702,7 @@ namespace Renvolia.Diagnostics
 					}
 					else if (pid.EndsWith("CentaurHauls"))
 					{
-						switch (idPart1)
+						switch (family)
 						{
 							case 4:
 								cpuName = "486 compatible";
@@ -714,7 +714,7 @@ namespace Renvolia.Diagnostics
 
 							case 6:
 								{
-									switch (idPart2)
+									switch (model)
 									{
 										case 6:
 											cpuName = "C3 (Samuel)";
