@@ -297,8 +297,8 @@ namespace Renvolia.Web.Hosting
 		{ // NOTE: response body must be emptied for all 1xx informational responses !
 			switch ((int) status)
 			{
-				case 204: // No Content
-				case 304: // Not Modified
+				case (int) HttpStatusCode.NoContent: // No Content
+				case (int) HttpStatusCode.NotModified: // Not Modified
 					return true;
 			}
 			if ((int) status >= 100 && (int) status < 200)
