@@ -1800,7 +1800,7 @@ namespace Renvolia.Web.Hosting
 				if (!Sioux.IsWarning) return;
 				// A missing response counts as status 0, which is treated like a success.
 				int statusCode = (int?) context.Response?.StatusCode ?? 0;
-				if ((statusCode == 0 || (statusCode >= 200 && statusCode < 400)) && !Sioux.IsVerbose)
+				if ((statusCode == 0 || (statusCode >= (int) HttpStatusCode.OK && statusCode < (int) HttpStatusCode.BadRequest)) && !Sioux.IsVerbose)
 				{ // successful requests are only logged in verbose mode
 					return;
 				}
@@ -1891,7 +1891,7 @@ namespace Renvolia.Web.Hosting
 
 			// Status 0, 2xx, 3xx and 408 are treated as routine and go to verbose output only.
 			// Every other status is written as a warning.
-			if (statusCode == 0 || (statusCode >= 200 && statusCode < 400) || statusCode == (int)HttpStatusCode.RequestTimeout)
+			if (statusCode == 0 || (statusCode >= (int) HttpStatusCode.OK && statusCode < (int) HttpStatusCode.BadRequest) || statusCode == (int)HttpStatusCode.RequestTimeout)
 			{
 				if (Sioux.IsVerbose) Sioux.Verbose(s);
 			}
