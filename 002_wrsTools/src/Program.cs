@@ -1495,9 +1495,8 @@ END";
 							}
 						}
 					}
-					bool action = allmail;
 					userstest = Options.GetParamAsString("emailto", mailuser);
-					if ((action && !String.IsNullOrWhiteSpace(smtpFrom)) || (Options.ParamIsDefined("emailto") && !String.IsNullOrWhiteSpace(smtpFrom)))
+					if ((allmail && !String.IsNullOrWhiteSpace(smtpFrom)) || (Options.ParamIsDefined("emailto") && !String.IsNullOrWhiteSpace(smtpFrom)))
 					{
 
 						DateTime today = DateTime.Today;
