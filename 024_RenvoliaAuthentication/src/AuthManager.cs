@@ -1214,18 +1214,18 @@ namespace Renvolia.Authentication
 			Contract.NotNull(token, nameof(token));
 			Contract.NotNullOrEmpty(group, nameof(group));
 
-			string domain = group;
-			string name = null;
+			string groupName = group;
+			string groupDomain = null;
 			// The text before '\' is the directory and the text after it is the group. In
 			// "*\Group" the '*' accepts any directory.
 			int p = group.IndexOf('\\');
 			if (p >= 0)
 			{ // remove the domain part
-				name = domain.Substring(0, p);
-				domain = domain.Substring(p + 1);
+				groupDomain = groupName.Substring(0, p);
+				groupName = groupName.Substring(p + 1);
 			}
 
-			if (!string.IsNullOrEmpty(name) && name != "*")
+			if (!string.IsNullOrEmpty(groupDomain) && groupDomain != "*")
 			{ // group sp√©cifique dans un domaine !
 
 				// on est logg√© dans un autre DOMAINE.
@@ -1234,7 +1234,7 @@ namespace Renvolia.Authentication
 				// son domaine de connection (DOMAINE\UTILISATEUR) ET dans son alias (ALIAS\UTILISATEUR)
 				// par cons√©quent, inutile de v√©rifier si le token est un alias ou pas
 
-				if (!string.Equals(name, token.Domain, StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(groupDomain, token.Domain, StringComparison.OrdinalIgnoreCase))
 				{ // pas le m√™me domaine !
 
 					// A token from another directory can only match through its aliased directory.
@@ -1242,7 +1242,7 @@ namespace Renvolia.Authentication
 					{ // pas un alias ! on ne peux donc pas √™tre dans le droupe
 						return false;
 					}
-					else if (!string.Equals(name, token.AliasedDomain, StringComparison.OrdinalIgnoreCase))
+					else if (!string.Equals(groupDomain, token.AliasedDomain, StringComparison.OrdinalIgnoreCase))
 					{ // on est bien un alias, mais pas sur le bon domaine, donc impossible d'√™tre membre de ce groupe
 						return false;
 					}
@@ -1258,11 +1258,11 @@ namespace Renvolia.Authentication
 
 			// A leading '!' or '-' inverts the test, so "!Admins" is true when the token is not a
 			// member.
-			if (domain.StartsWith("!", StringComparison.Ordinal) || domain.StartsWith("-", StringComparison.Ordinal))
+			if (groupName.StartsWith("!", StringComparison.Ordinal) || groupName.StartsWith("-", StringComparison.Ordinal))
 			{
-				return !directory.IsMemberOf(token, domain.Substring(1), options);
+				return !directory.IsMemberOf(token, groupName.Substring(1), options);
 			}
-			return directory.IsMemberOf(token, domain, options);
+			return directory.IsMemberOf(token, groupName, options);
 		}
 
 		public bool IsSameAccount(Token token, string account)
