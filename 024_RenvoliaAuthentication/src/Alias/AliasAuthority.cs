@@ -261,12 +261,11 @@ namespace Renvolia.Authentication.Alias
 				//Alias repository
 				var repo = LoadTextRepository(directory);
 
-				string repUser = user;
 				string aliasName;
 
 				bool is_bypass = false;
 
-				if (!repo.ContainsKey(repUser))
+				if (!repo.ContainsKey(user))
 				{ // no alias by that name
 					if (!CanBypassNotFound(directory)) return false;
 
@@ -285,7 +284,7 @@ namespace Renvolia.Authentication.Alias
 				else if (directory.AllowPasswords)
 				{ // check password
 					object o;
-					string[] info = repo.TryGetValue(repUser, out o) ? o as string[] : null;
+					string[] info = repo.TryGetValue(user, out o) ? o as string[] : null;
 					if (info == null)
 					{ //not found
 						return false;
@@ -322,7 +321,7 @@ namespace Renvolia.Authentication.Alias
 						return false;
 					}
 					object o;
-					aliasName = repo.TryGetValue(repUser, out o) ? o as string : null;
+					aliasName = repo.TryGetValue(user, out o) ? o as string : null;
 				}
 
 				if (aliasName == null) return false;
