@@ -474,9 +474,8 @@ namespace Renvolia.Authentication.XML
 				string id = KTL.GetAttribute(ugrp, "id", null);
 				if (!String.IsNullOrEmpty(id))
 				{
-					string name = id;
 					string desc = KTL.GetAttribute(ugrp, "description", null);
-					res.Add(new GroupInfo(id, name, desc));
+					res.Add(new GroupInfo(id, id, desc));
 				}
 			}
 
