@@ -1495,9 +1495,8 @@ END";
 							}
 						}
 					}
-					bool action = allmail;
 					userstest = Options.GetParamAsString("emailto", mailuser);
-					if ((action && !String.IsNullOrWhiteSpace(smtpFrom)) || (Options.ParamIsDefined("emailto") && !String.IsNullOrWhiteSpace(smtpFrom)))
+					if ((allmail && !String.IsNullOrWhiteSpace(smtpFrom)) || (Options.ParamIsDefined("emailto") && !String.IsNullOrWhiteSpace(smtpFrom)))
 					{
 
 						DateTime today = DateTime.Today;
@@ -1566,11 +1565,10 @@ END";
 									}
 									catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
-									String fichierPJM6 = rpm6_file;
 									// EnvoiMail rethrows send failures and nothing here catches
 									// them. One SMTP error ends the loop for all remaining rows
 									// and skips the m6 reset steps below.
-									EnvoiMail(smtp, userstest, fichierPJM6, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
+									EnvoiMail(smtp, userstest, rpm6_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
 									envoimail++;
 
 								}
@@ -1636,8 +1634,7 @@ END";
 										}
 										catch (Exception e) { log.Error("File : " + rpm6_file + " has been failed." + e.Message); continue; }
 
-										String fichierPJM6 = rpm6_file;
-										EnvoiMail(smtp, userstest, fichierPJM6, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
+										EnvoiMail(smtp, userstest, rpm6_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, false);
 										envoimail++;
 									}
 									else
@@ -1724,13 +1721,12 @@ END";
 							catch (Exception e) { log.Error("[STEP 2/4] File : " + rp_file + " has been failed." + e.Message); continue; }
 
 							// Envoi
-							String fichierPJ = rp_file;
 
 							// /BDF writes the report file but sends no mail. It still counts the
 							// report as sent and stamps the user.
 							if (!Options.ParamIsDefined("BDF"))
 							{
-								EnvoiMail(smtp, userstest, fichierPJ, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, isPDF);
+								EnvoiMail(smtp, userstest, rp_file, login, smtpFrom, smtpFrom, smtpPort, smtpLogin, smtpPassword, smptssl, isPDF);
 								log.Info("[STEP 3/4]  : Report has been send to " + userstest);
 							}
 							envoimail++;
@@ -1923,7 +1919,6 @@ END";
 						credCache.Add(new Uri(rs.Url), "NTLM", new NetworkCredential(rsLogin, rsPassword));
 						rs.Credentials = credCache;
 					}
-					bool version5 = false;
 					try
 					{
 						// The header must be set before the call so the reply fills in the version
@@ -1939,20 +1934,20 @@ END";
 					{
 						log.Warn("Folder '" + reportfolder + "' already exists? " + e.Message);
 					}
-					catch (WebException E1)
+					catch (WebException webException)
 					{
-						if (E1.Status == WebExceptionStatus.ProtocolError)
+						if (webException.Status == WebExceptionStatus.ProtocolError)
 						{
 							// A 401 is recognised by its status description text, a 404 by its
 							// status code. Any other protocol error returns without a message.
-							if (((HttpWebResponse)E1.Response).StatusDescription == "Unauthorized")
+							if (((HttpWebResponse)webException.Response).StatusDescription == "Unauthorized")
 							{
 								System.Windows.Forms.MessageBox.Show("ERROR !!! Please check your credentials to connect to reporting service website");
 								log.Error("Step 2/5 : ERROR Please check your credential fields to connect to reporting service website");
 								if (progress == null) { } else progress("Step 2/5 : ERROR Please check your credential fields to connect to reporting service website", true);
 								return;
 							}
-							else if (((HttpWebResponse)E1.Response).StatusCode == HttpStatusCode.NotFound)
+							else if (((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.NotFound)
 							{
 								System.Windows.Forms.MessageBox.Show("ERROR !!! Please check the reporting service server and instance. url to connect : " + _siteUrl);
 								log.Error("ERROR !!! Please check the reporting service server and instance. url to connect : " + _siteUrl);
@@ -1961,7 +1956,7 @@ END";
 							}
 							return;
 						}
-						else if (E1.Status == WebExceptionStatus.NameResolutionFailure)
+						else if (webException.Status == WebExceptionStatus.NameResolutionFailure)
 						{
 							System.Windows.Forms.MessageBox.Show("ERROR !!! Please check the reporting service server : " + rsServer);
 							log.Error("ERROR !!! Please check the reporting service server : " + rsServer);
@@ -2173,15 +2168,15 @@ END";
 							{
 								log.Warn("DataSource " + rsWatchdocVersion + " already exists ");
 							}
-							catch (Exception E1)
+							catch (Exception dataSourceError)
 							{
 								if (isgui)
 								{
-									System.Windows.Forms.MessageBox.Show("ERROR !!! to connect to reporting service website : " + _siteUrl + "\nDetail :" + E1.Message);
-									if (progress == null) { } else progress("Error to connect to reporting service website : " + _siteUrl + "\nError :" + E1.Message, true);
+									System.Windows.Forms.MessageBox.Show("ERROR !!! to connect to reporting service website : " + _siteUrl + "\nDetail :" + dataSourceError.Message);
+									if (progress == null) { } else progress("Error to connect to reporting service website : " + _siteUrl + "\nError :" + dataSourceError.Message, true);
 								}
 								log.Error("--ERROR-- Error to connect to reporting service website : " + _siteUrl);
-								log.Error(E1.Message);
+								log.Error(dataSourceError.Message);
 								return;
 							}
 
@@ -2447,14 +2442,14 @@ END";
 										}
 
 									}
-									catch (Exception E2)
+									catch (Exception uploadError)
 									{
 										log.Error("Failed To create the rapport : " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name));
-										log.Error("Stack : " + E2.Message);
+										log.Error("Stack : " + uploadError.Message);
 										if (isgui)
 										{
-											System.Windows.Forms.MessageBox.Show("Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "\nError :" + E2.Message);
-											if (progress == null) { } else progress("Step 5/5 : Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "Error :" + E2.Message, true);
+											System.Windows.Forms.MessageBox.Show("Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "\nError :" + uploadError.Message);
+											if (progress == null) { } else progress("Step 5/5 : Failed to upload the report " + System.IO.Path.GetFileNameWithoutExtension(rsFile.Name) + " on " + _siteUrl + "Error :" + uploadError.Message, true);
 										}
 										return;
 									}

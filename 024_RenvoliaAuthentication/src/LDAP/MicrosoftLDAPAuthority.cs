@@ -1024,11 +1024,11 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// On recupere les infos de l'utilisateur
-			bool fromCache2 = false;
+			bool infoFromCache = false;
 			// Both paths return null, or an info whose DN is null, when the entry has gone. The
 			// check below treats either as a failed logon.
-			LDAPUserInfo info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, user.ToLowerInvariant(), options, out fromCache2) : GetUserInfoEx(directory, dn, user.ToLowerInvariant(), options);
-			token.FromCache = fromCache2;
+			LDAPUserInfo info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, user.ToLowerInvariant(), options, out infoFromCache) : GetUserInfoEx(directory, dn, user.ToLowerInvariant(), options);
+			token.FromCache = infoFromCache;
 
 			if (info?.DN == null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
@@ -1332,9 +1332,9 @@ namespace Renvolia.Authentication.LDAP
 					// indique un problème sérieux de connection
 					directory.ProfilingUpdate(t0, "ldap_bind", true);
 					// remonte à l'appelant
-					var e2 = GetLDAPRootDNError(directory, e);
-					Sioux.Error($"ListGroup('{directory.Id}','{filterName}',{start},{count}) error", e2);
-					throw e2;
+					var rootDnError = GetLDAPRootDNError(directory, e);
+					Sioux.Error($"ListGroup('{directory.Id}','{filterName}',{start},{count}) error", rootDnError);
+					throw rootDnError;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
@@ -1437,12 +1437,12 @@ namespace Renvolia.Authentication.LDAP
 						// remonte à l'appelant
 						if (e is COMException ex)
 						{
-							var e2 = GetLDAPRootDNError(directory, ex);
+							var rootDnError = GetLDAPRootDNError(directory, ex);
 							if (Sioux.IsError)
 							{
-								Sioux.Error("ListGroups(" + directory.Id + "') error while searching for '" + searcher.Filter + "'", e2);
+								Sioux.Error("ListGroups(" + directory.Id + "') error while searching for '" + searcher.Filter + "'", rootDnError);
 							}
-							throw e2;
+							throw rootDnError;
 						}
 						Sioux.Error("Internal error while listing LDAP groups for directory '" + directory.Id + "'", e);
 						throw;
@@ -1486,15 +1486,15 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// On recupere les infos de l'utilisateur
-			bool fromCache2 = false;
-			var info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, name, options, out fromCache2) : GetUserInfoEx(directory, dn, name, options);
+			bool infoFromCache = false;
+			var info = directory.CacheRequestEnabled && !options.HasFlag(LoginOptions.BypassCache) ? GetCachedUserInfoEx(directory, dn, name, options, out infoFromCache) : GetUserInfoEx(directory, dn, name, options);
 			if (info?.DN is null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				throw new ArgumentException("The user '" + directory.Id + "\\" + name + "' does not exist!");
 			}
 
 			// The result is reported as cached only when both lookups came from cache.
-			if (fromCache && !fromCache2)
+			if (fromCache && !infoFromCache)
 			{ // le token vient du cache, mais la recherche du compte utilisateur ne vient pas, c'est normal ...
 				fromCache = false;
 			}
@@ -1552,9 +1552,9 @@ namespace Renvolia.Authentication.LDAP
 					// indique un problème sérieux de connection
 					directory.ProfilingUpdate(t0, "test", true, ProfilingCacheability.None);
 					// remonte à l'appelant
-					var e2 = GetLDAPRootDNError(directory, e);
-					Sioux.Error("LDAP Test('" + directory.Id + "') failed: [" + e2.GetType().Name + "] " + e2.Message);
-					throw e2;
+					var rootDnError = GetLDAPRootDNError(directory, e);
+					Sioux.Error("LDAP Test('" + directory.Id + "') failed: [" + rootDnError.GetType().Name + "] " + rootDnError.Message);
+					throw rootDnError;
 				}
 				catch (Exception e) when (!e.IsFatalError())
 				{
@@ -2222,14 +2222,11 @@ namespace Renvolia.Authentication.LDAP
 			}
 
 			// on va chercher l'utilisateur
-			bool fromCache2;
-			string dn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out fromCache2);
-			fromCache = fromCache2;
+			string dn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out fromCache);
 			if (dn == null) return null;
 
 			// On recupere les infos de l'utilisateur
-			var info = directory.CacheRequestEnabled ? GetCachedUserInfoEx(directory, dn, user, LoginOptions.Default, out fromCache2) : GetUserInfoEx(directory, dn, user, LoginOptions.Default);
-			fromCache = fromCache2;
+			var info = directory.CacheRequestEnabled ? GetCachedUserInfoEx(directory, dn, user, LoginOptions.Default, out fromCache) : GetUserInfoEx(directory, dn, user, LoginOptions.Default);
 			if (info?.DN == null)
 			{ // ne devrait pas arrivé!! ou alors, il a été supprimé pendant le logon
 				return null;
@@ -2696,14 +2693,14 @@ namespace Renvolia.Authentication.LDAP
 				// returning the same stale DN.
 				AddToDnCache(directory, cacheKey, null);
 				// on va peut etre arriver a retrouver le DN! Cela pourrait arriver si l'utilisateur a été déplacé
-				string dn2 = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out cached);
-				if (string.IsNullOrEmpty(dn2) || String.Equals(dn2, dn, StringComparison.OrdinalIgnoreCase))
+				string currentDn = FindDN(directory, user, GetPersonObjectClass(directory), false, LoginOptions.Default, out cached);
+				if (string.IsNullOrEmpty(currentDn) || String.Equals(currentDn, dn, StringComparison.OrdinalIgnoreCase))
 				{ // aucune chance, effectivement supprimé
 					cached = false;
 					return null;
 				}
 				// on a trouvé un deuxieme DN pour cet user, on retourne ce resultat a la place
-				return GetCachedUserInfoEx(directory, dn2, user, options, out cached);
+				return GetCachedUserInfoEx(directory, currentDn, user, options, out cached);
 			}
 			// on ajoute au cache!
 			if (Sioux.IsProfile && IsDebugUsers)
