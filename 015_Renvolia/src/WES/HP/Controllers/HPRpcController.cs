@@ -56,9 +56,9 @@ namespace Renvolia.WES.HP.Controllers
 			if (!Enum.TryParse<LoginMode>(args.Mode, out mode))
 			{
 				Response.StatusCode = HttpStatusCode.BadRequest;
-				var err1 = WesJson(new { error = WesError.InvalidArgument("Mode", "Invalid login mode " + args.Mode) }, null, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err1, this.Response);
-				return err1;
+				var err = WesJson(new { error = WesError.InvalidArgument("Mode", "Invalid login mode " + args.Mode) }, null, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			string login = args.Login;
@@ -68,9 +68,9 @@ namespace Renvolia.WES.HP.Controllers
 			if (string.IsNullOrEmpty(login))
 			{
 				Response.StatusCode = HttpStatusCode.BadRequest;
-				var err2 = WesJson(new { error = WesError.MissingArgument("login", "Login cannot be empty") }, null, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err2, this.Response);
-				return err2;
+				var err = WesJson(new { error = WesError.MissingArgument("login", "Login cannot be empty") }, null, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			// A password is required only in loginpwd mode, and only null is refused, so an empty
@@ -78,9 +78,9 @@ namespace Renvolia.WES.HP.Controllers
 			if (mode == LoginMode.loginpwd && pwd is null)
 			{
 				Response.StatusCode = HttpStatusCode.BadRequest;
-				var err3 = WesJson(new { error = WesError.MissingArgument("password", "Password cannot be empty") }, null, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err3, this.Response);
-				return err3;
+				var err = WesJson(new { error = WesError.MissingArgument("password", "Password cannot be empty") }, null, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			var (login_result, login_error) = await WesSession.Login(mode, login, pwd, domain, Request.RemoteAddress, Cancellation, true, false);
@@ -90,16 +90,16 @@ namespace Renvolia.WES.HP.Controllers
 			if (login_error != null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning("error [" + login_error.Code + "|" + login_error.Reason + "] while performing login on queue " + QueueId);
-				var err4  = base.Json(new { error = login_error }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err4, this.Response);
-				return err4;
+				var err = base.Json(new { error = login_error }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 			if (login_result is null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning("unknown error while performing login on queue " + QueueId);
-				var err5 = base.Json(new { error = WesError.ServerError("unknown") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err5, this.Response);
-				return err5;
+				var err = base.Json(new { error = WesError.ServerError("unknown") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			// On success the panel is sent to the Jobs page of the same queue.
@@ -142,9 +142,9 @@ namespace Renvolia.WES.HP.Controllers
 
 				if (Sioux.IsWarning) Sioux.Warning("Config Error : Trying to perform selfreg while it is disabled on queue " + QueueId);
 				Response.StatusCode = HttpStatusCode.BadRequest;
-				var err0 = base.Json(new { error = WesError.ConfigError("SelfReg", "SelfReg is disabled") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err0, this.Response);
-				return err0;
+				var err = base.Json(new { error = WesError.ConfigError("SelfReg", "SelfReg is disabled") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			dynamic args = this.BodyAsDynamic();
@@ -159,29 +159,29 @@ namespace Renvolia.WES.HP.Controllers
 			if (mode == null || !Enum.TryParse(mode, true, out loginMode))
 			{
 				// Unlike Login, these validation errors leave the status code unchanged.
-				var err1 = base.Json(new { error = WesError.InvalidArgument("mode") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err1, this.Response);
-				return err1;
+				var err = base.Json(new { error = WesError.InvalidArgument("mode") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 			if (string.IsNullOrEmpty(cardId))
 			{
-				var err2 = base.Json(new { error = WesError.MissingArgument("cardId") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err2, this.Response);
-				return err2;
+				var err = base.Json(new { error = WesError.MissingArgument("cardId") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			if (string.IsNullOrEmpty(login))
 			{
-				var err3 = base.Json(new { error = WesError.MissingArgument("login") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err3, this.Response);
-				return err3;
+				var err = base.Json(new { error = WesError.MissingArgument("login") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			if (loginMode == LoginMode.loginpwd && pwd is null)
 			{
-				var err4 = base.Json(new { error = WesError.MissingArgument("password") }, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err4, this.Response);
-				return err4;
+				var err = base.Json(new { error = WesError.MissingArgument("password") }, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
+				return err;
 			}
 
 			// The card number is converted only when a card format is configured; only the first
@@ -211,15 +211,15 @@ namespace Renvolia.WES.HP.Controllers
 						// rewording that message changes the error the panel gets.
 						if (string.Equals(err, "PUK code is invalid", StringComparison.InvariantCultureIgnoreCase))
 						{
-							var err2 = base.Json(new { error = WesError.InvalidUserCredentials(err) });
-							WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err2, this.Response);
-							return err2;
+							var invalidCredentials = base.Json(new { error = WesError.InvalidUserCredentials(err) });
+							WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, invalidCredentials, this.Response);
+							return invalidCredentials;
 						}
 						else
 						{
-							var err3 = base.Json(new { error = WesError.AccessDenied(err) });
-							WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err3, this.Response);
-							return err3;
+							var accessDenied = base.Json(new { error = WesError.AccessDenied(err) });
+							WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, accessDenied, this.Response);
+							return accessDenied;
 						}
 					}
 					break;
@@ -229,9 +229,9 @@ namespace Renvolia.WES.HP.Controllers
 					if (!WesSession.SelfReg(cardId, login, pwd, out var err))
 					{
 						if (Sioux.IsWarning) Sioux.Warning("error [" + err + "] while performing selfreg on queue " + QueueId);
-						var err2 = base.Json(new { error = WesError.ServerError(err) });
-						WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err2, this.Response);
-						return err2;
+						var serverError = base.Json(new { error = WesError.ServerError(err) });
+						WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, serverError, this.Response);
+						return serverError;
 					}
 					// In LOGINPWD mode the user is logged in under the login typed on the panel.
 					userLogin = login;
@@ -261,8 +261,8 @@ namespace Renvolia.WES.HP.Controllers
 			if (login_result is null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning("Unknown error while performing login after selfreg [login=" + userLogin + "] on queue " + QueueId);
-				var erru = Json(new { error = WesError.ServerError("unknown") });
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, erru, this.Response);
+				var err = Json(new { error = WesError.ServerError("unknown") });
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
 				return erru;
 			}
 
