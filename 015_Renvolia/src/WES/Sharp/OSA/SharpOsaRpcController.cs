@@ -332,15 +332,15 @@ namespace Renvolia.WES.Sharp.OSA
 			if (nativeRedirection)
 			{
 				// inform the device to keep the screen, if the configuration is correct, native redirection will happen
-				var res2 = WesJson(new { Success = "Success", nativeRedirection = true });
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res2, this.Response);
-				return res2;
+				var success = WesJson(new { Success = "Success", nativeRedirection = true });
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, success, this.Response);
+				return success;
 			}
 			else
 			{
-				var res2 = WesJson(new { Success = "Success", redirect = redirect });
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res2, this.Response);
-				return res2;
+				var success = WesJson(new { Success = "Success", redirect = redirect });
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, success, this.Response);
+				return success;
 			}
 		}
 
@@ -443,9 +443,9 @@ namespace Renvolia.WES.Sharp.OSA
 			#endregion
 
 			// inform the device to keep the screen, if the configuration is correct, native redirection will happen
-			var res2 = WesJson(new { Success = "Success", nativeRedirection = true });
-			WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res2, this.Response);
-			return res2;
+			var success = WesJson(new { Success = "Success", nativeRedirection = true });
+			WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, success, this.Response);
+			return success;
 		}
 
 		#endregion
@@ -691,15 +691,15 @@ namespace Renvolia.WES.Sharp.OSA
 			if (nativeRedirect)
 			{
 				// inform the device to keep the screen, if the configuration is correct, native redirection will happen
-				var res2 = WesJson(new { Success = "Success", nativeRedirection = true }, null, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res2, this.Response);
-				return res2;
+				var success = WesJson(new { Success = "Success", nativeRedirection = true }, null, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, success, this.Response);
+				return success;
 			}
 			else
 			{
-				var res2 = WesJson(new { Success = "Success", redirect = redirect }, null, JsonSettings);
-				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res2, this.Response);
-				return res2;
+				var success = WesJson(new { Success = "Success", redirect = redirect }, null, JsonSettings);
+				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, success, this.Response);
+				return success;
 			}
 		}
 
