@@ -249,9 +249,9 @@ namespace Renvolia.WES.Epson.Hello
 						var error = WesSession.LastErrorMessage;
 						if (Sioux.IsWarning) Sioux.Warning($"Error while performing PUK SelfReg on Epson Device '{QueueId}' from {Request.RemoteAddress}: " + error);
 						//On retourne le reply d'erreur
-						var result1 = base.Json(new { err = new WesError { Code = WesErrorCode.AuthenticationError, Reason = "InvalidUserCredentials", Message = error } });
-						this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result1, this.Response);
-						return Task.FromResult<DspResult>(result1);
+						var json = base.Json(new { err = new WesError { Code = WesErrorCode.AuthenticationError, Reason = "InvalidUserCredentials", Message = error } });
+						this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, json, this.Response);
+						return Task.FromResult<DspResult>(json);
 					}
 
 					// on fait le login comme pour un user qui entre son Login + password
@@ -263,9 +263,9 @@ namespace Renvolia.WES.Epson.Hello
 					if (!WesSession.SelfReg(cardId, login, password!, out var error))
 					{
 						if (Sioux.IsWarning) Sioux.Warning($"Error while performing Login+Password SelfReg on Epson Device '{QueueId}' from {Request.RemoteAddress}: " + error);
-						var result2 = base.Json(new { err = new WesError { Code = WesErrorCode.AuthenticationError, Reason = "InvalidUserCredentials", Message = error } });
-						this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result2, this.Response);
-						return Task.FromResult<DspResult>(result2);
+						var json = base.Json(new { err = new WesError { Code = WesErrorCode.AuthenticationError, Reason = "InvalidUserCredentials", Message = error } });
+						this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, json, this.Response);
+						return Task.FromResult<DspResult>(json);
 					}
 					// In LOGINPWD mode the typed login is reused and the domain stays null.
 					resultLogin = login;
@@ -277,9 +277,9 @@ namespace Renvolia.WES.Epson.Hello
 				default:
 				{
 					if (Sioux.IsWarning) Sioux.Warning($"Error while performing SelfReg on Epson Device '{QueueId}' from {Request.RemoteAddress}: Invalid mode '{selfRegMode}'");
-					var result3 = base.Json(new { err = WesError.ConfigError("SelfReg", "Unsupported SelfReg mode.") });
-					this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result3, this.Response);
-					return Task.FromResult<DspResult>(result3);
+					var json = base.Json(new { err = WesError.ConfigError("SelfReg", "Unsupported SelfReg mode.") });
+					this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, json, this.Response);
+					return Task.FromResult<DspResult>(json);
 				}
 			}
 
@@ -308,9 +308,9 @@ namespace Renvolia.WES.Epson.Hello
 			if (result is null)
 			{
 				if (Sioux.IsWarning) Sioux.Warning($"Unknown error while performing login following SelfReg for user '{login}' on Epson Device '{QueueId}' from {Request.RemoteAddress}");
-				var result1 = base.Json(new { err = WesError.ServerError("unknown") });
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, result1, this.Response);
-				return result1;
+				var res = base.Json(new { err = WesError.ServerError("unknown") });
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, res, this.Response);
+				return res;
 			}
 
 			// DeviceLogin is reached only when Login gave a result and no error.
@@ -330,14 +330,14 @@ namespace Renvolia.WES.Epson.Hello
 			// home-screen navigation below are skipped in that case.
 			if (userHasJobs)
 			{
-				var jsonResult1 = this.WesJson(new
+				var jobsRedirect = this.WesJson(new
 				{
 					success = "Success",
 					redirect = this.ActionUrl(nameof(EpsonWebController.Jobs), "EpsonWeb10", new { queueId = this.QueueId })
 				});
 
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonResult1, this.Response);
-				return jsonResult1;
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jobsRedirect, this.Response);
+				return jobsRedirect;
 			}
 
 			// FR: on enregistre les infos de l'utilisateur
@@ -348,9 +348,9 @@ namespace Renvolia.WES.Epson.Hello
 			// result is named in the error message.
 			if (result != EpsonHelloDevice.LogResult.Ok)
 			{
-				var jsonResult2 = this.Json(new { err = WesError.ServerError($"Login error {result}") });
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonResult2, this.Response);
-				return jsonResult2;
+				var loginError = this.Json(new { err = WesError.ServerError($"Login error {result}") });
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, loginError, this.Response);
+				return loginError;
 			}
 
 			var res = await device.GoToHomeScreen(this.Cancellation, true);
