@@ -263,7 +263,7 @@ namespace Renvolia.WES.HP.Controllers
 				if (Sioux.IsWarning) Sioux.Warning("Unknown error while performing login after selfreg [login=" + userLogin + "] on queue " + QueueId);
 				var err = Json(new { error = WesError.ServerError("unknown") });
 				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, err, this.Response);
-				return erru;
+				return err;
 			}
 
 			if (Sioux.IsInfo) Sioux.Info("login successfull, user is : " + UserToken.FullName + "  on queue : " + QueueId);
