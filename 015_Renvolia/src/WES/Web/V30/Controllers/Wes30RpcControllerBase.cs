@@ -1997,24 +1997,24 @@ namespace Renvolia.WES.Web.V30.Controllers
 
 			// The nonce is generated before the hook runs and reused for both replies.
 			string nonce = this.WesSession.IsBackupSecurityEnabled ? this.WesSession.GenerateNonceToken(this.UserToken.Domain, this.UserToken.Name) : null;
-			var res1 = await OnAfterBillingCodeSelection();
-			if (!res1.Success)
+			var callResponse = await OnAfterBillingCodeSelection();
+			if (!callResponse.Success)
 			{
-				return this.ToResponse(res1, callback, null, nonce);
+				return this.ToResponse(callResponse, callback, null, nonce);
 			}
 
 			// With Referer "Login" the call goes on into OnAfterLogin, using the session's HasJobs
 			// or false when unknown. Any other value just closes the modal.
 			if (referer == "Login")
 			{
-				res1 = await OnAfterLogin(this.WesSession.HasJobs ?? false);
+				callResponse = await OnAfterLogin(this.WesSession.HasJobs ?? false);
 			}
 			else
 			{
-				res1 = new RpcCallResponse{Success = true, Action = RpcAction.CloseModal };
+				callResponse = new RpcCallResponse{Success = true, Action = RpcAction.CloseModal };
 			}
 
-			var resSuccess = this.ToResponse(res1, callback, null, nonce);
+			var resSuccess = this.ToResponse(callResponse, callback, null, nonce);
 			this.Logger.DumpDspResponse(WesTraceLevel.RPC, resSuccess, this.Response);
 			return resSuccess;
 		}
