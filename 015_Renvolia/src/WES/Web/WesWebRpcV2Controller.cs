@@ -454,9 +454,9 @@ namespace Renvolia.WES.Web
 			// this job's spool was found or deleted.
 			bool result = WesSession.IsSpoolingQueueOk();
 
-			var response2 = WesJson(result, callback);
-			DumpDspResponse(response2);
-			return response2;
+			var jsonResult = WesJson(result, callback);
+			DumpDspResponse(jsonResult);
+			return jsonResult;
 		}
 
 
@@ -484,9 +484,9 @@ namespace Renvolia.WES.Web
 			// outcome of the retry.
 			bool result = WesSession.IsSpoolingQueueOk();
 
-			var response2 = WesJson(result, callback);
-			DumpDspResponse(response2);
-			return response2;
+			var jsonResult = WesJson(result, callback);
+			DumpDspResponse(jsonResult);
+			return jsonResult;
 		}
 
 		///<summary>Unblock the given jobs, applying their finishing options</summary>
