@@ -714,7 +714,7 @@ namespace Renvolia.WES
 				}
 			}
 
-			var login2 = new WesLoginResult
+			var wesLoginResult = new WesLoginResult
 			{
 				HasJobs = hasJobs.GetValueOrDefault(),
 				User = user,
@@ -741,11 +741,11 @@ namespace Renvolia.WES
 				}
 				if (wesBillingCode != null)
 				{
-					login2.CodeList = wesBillingCode.CodeList;
-					login2.BillingCode = token.Code;
-					login2.BillingCodeFormat = wesBillingCode.BillingCodeFormat;
-					login2.BillingCodeSelectMode = wesBillingCode.BillingCodeSelectMode == BillingCodeSelectionMode.None ? null : wesBillingCode.BillingCodeSelectMode.ToString();
-					login2.BillingCodeMandatory = wesBillingCode.BillingCodeMandatory;
+					wesLoginResult.CodeList = wesBillingCode.CodeList;
+					wesLoginResult.BillingCode = token.Code;
+					wesLoginResult.BillingCodeFormat = wesBillingCode.BillingCodeFormat;
+					wesLoginResult.BillingCodeSelectMode = wesBillingCode.BillingCodeSelectMode == BillingCodeSelectionMode.None ? null : wesBillingCode.BillingCodeSelectMode.ToString();
+					wesLoginResult.BillingCodeMandatory = wesBillingCode.BillingCodeMandatory;
 				}
 			}
 
@@ -763,10 +763,10 @@ namespace Renvolia.WES
 						Sioux.Info($"print all at login, report : {res}");
 					}
 				}, CancellationToken.None);
-				login2.HasJobs = false;
+				wesLoginResult.HasJobs = false;
 			}
 
-			return (login2, null);
+			return (wesLoginResult, null);
 		}
 
 		public virtual async Task BeginNewSessionAsync(string userId, Token userToken, Persona userRights, bool? hasJobs, CancellationToken ct)
@@ -889,10 +889,10 @@ namespace Renvolia.WES
 			try
 			{
 				// login
-				var password2 = (mode == LoginMode.loginpin || mode == LoginMode.loginprintpass) ? null : password;
+				var passwordToCheck = (mode == LoginMode.loginpin || mode == LoginMode.loginprintpass) ? null : password;
 				// For PIN and print-pass modes the directory login runs without a password check.
 				// The code is validated separately below.
-				if (!this.Context.Authentication.Login(token, password2 != null ? LoginOptions.CheckPassword : LoginOptions.None, login, domain, password2))
+				if (!this.Context.Authentication.Login(token, passwordToCheck != null ? LoginOptions.CheckPassword : LoginOptions.None, login, domain, passwordToCheck))
 				{
 					var msg = ((mode == LoginMode.card)?"CARD":"KEYB") + " Login failed";
 					if (token.ErrorOccured)
