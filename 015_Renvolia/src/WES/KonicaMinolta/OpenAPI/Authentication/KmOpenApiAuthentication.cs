@@ -1019,10 +1019,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					//check if there's only 1 selected code, if so, automatically selects it
 					if (count == 1)
 					{
-						var code95 = codes.FirstOrDefault();
-						if (code95 != null)
+						var singleCode = codes.FirstOrDefault();
+						if (singleCode != null)
 						{
-							code = code95.Value;
+							code = singleCode.Value;
 							shouldPromptForCode = false;
 							isCodeValid = true;
 						}
