@@ -1199,10 +1199,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 				// The device uses JobLogs for data aggregation - we simply return success and ignore this message
 				//
 
-				var res0 = new KmOpenApiRequest("DevResExtNotifyCounter", message.Version);
-				res0.AddResultSuccess();
-				res0.Body.Append("<User><ID>" + sessionId + "</ID></User>");
-				return res0;
+				var success = new KmOpenApiRequest("DevResExtNotifyCounter", message.Version);
+				success.AddResultSuccess();
+				success.Body.Append("<User><ID>" + sessionId + "</ID></User>");
+				return success;
 			}
 
 			//
