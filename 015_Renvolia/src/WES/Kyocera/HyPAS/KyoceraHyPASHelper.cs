@@ -173,7 +173,7 @@ namespace Renvolia.WES.Kyocera.HyPAS
 
 			// some scripts can be shared between protocols
 
-			var base10 = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web", typeof(KyoceraHyPASHelper).Assembly);
+			var commonProvider = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web", typeof(KyoceraHyPASHelper).Assembly);
 
 			// controller for all our app pages and api
 
@@ -200,28 +200,28 @@ namespace Renvolia.WES.Kyocera.HyPAS
 			/* PROTOCOL VERSION 3.0 */
 
 			// add support for other versions of jquery
-			controller.Publish(CreateStrictScriptBundle30("JQuery_320", new string[] { "~/V30/Content/Scripts/JQuery-3.2.0.js" }, minify, base10));
+			controller.Publish(CreateStrictScriptBundle30("JQuery_320", new string[] { "~/V30/Content/Scripts/JQuery-3.2.0.js" }, minify, commonProvider));
 			// Each jQuery version is its own bundle. "JQuery_371" is served at
 			// "~/Bundles/JQuery_371_30.js".
-			controller.Publish(CreateStrictScriptBundle30("JQuery_360", new string[] { "~/V30/Content/Scripts/JQuery-3.6.0.js" }, minify, base10));
-			controller.Publish(CreateStrictScriptBundle30("JQuery_371", new string[] { "~/V30/Content/Scripts/JQuery-3.7.1.js" }, minify, base10));
+			controller.Publish(CreateStrictScriptBundle30("JQuery_360", new string[] { "~/V30/Content/Scripts/JQuery-3.6.0.js" }, minify, commonProvider));
+			controller.Publish(CreateStrictScriptBundle30("JQuery_371", new string[] { "~/V30/Content/Scripts/JQuery-3.7.1.js" }, minify, commonProvider));
 
-			// The shared V30 paths and the device Screen.css come from different providers: base10
+			// The shared V30 paths and the device Screen.css come from different providers: commonProvider
 			// and siteRoot.
-			controller.Publish(CreateStyleBundle30("Jobs", Wes30Helper.JobsCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: base10, siteRoot));
-			controller.Publish(CreateScriptBundle30("Jobs", Wes30Helper.JobsJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: base10, siteRoot));
+			controller.Publish(CreateStyleBundle30("Jobs", Wes30Helper.JobsCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: commonProvider, siteRoot));
+			controller.Publish(CreateScriptBundle30("Jobs", Wes30Helper.JobsJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: commonProvider, siteRoot));
 
-			controller.Publish(CreateStyleBundle30("JobCutting", Wes30Helper.JobCuttingCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: base10, siteRoot));
-			controller.Publish(CreateScriptBundle30("JobCutting", Wes30Helper.JobCuttingJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: base10, siteRoot));
+			controller.Publish(CreateStyleBundle30("JobCutting", Wes30Helper.JobCuttingCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: commonProvider, siteRoot));
+			controller.Publish(CreateScriptBundle30("JobCutting", Wes30Helper.JobCuttingJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: commonProvider, siteRoot));
 
-			controller.Publish(CreateStyleBundle30("JobBrowsing", Wes30Helper.JobBrowsingCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: base10, siteRoot));
-			controller.Publish(CreateScriptBundle30("JobBrowsing", Wes30Helper.JobBrowsingJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: base10, siteRoot));
+			controller.Publish(CreateStyleBundle30("JobBrowsing", Wes30Helper.JobBrowsingCssFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), new string[] { "~/Content/V30/CSS/Screen.css" }, addCommonFiles: true, minify, commonProvider: commonProvider, siteRoot));
+			controller.Publish(CreateScriptBundle30("JobBrowsing", Wes30Helper.JobBrowsingJsFiles.Select(p => "~/V30/" + p.Substring(2)).ToArray(), null, minify, commonProvider: commonProvider, siteRoot));
 
 			// The v3.0 App makes a distinction of a common css/js files for base app and the scan app
-			controller.Publish(CreateScriptBundle30("Scan", WesScanHelper.GetScanJsFiles(), new String[] { "~/Content/V30/Scripts/CommonScan.js" }, minify, commonProvider: base10, siteRoot));
+			controller.Publish(CreateScriptBundle30("Scan", WesScanHelper.GetScanJsFiles(), new String[] { "~/Content/V30/Scripts/CommonScan.js" }, minify, commonProvider: commonProvider, siteRoot));
 			// These paths are prefixed as they are, without dropping two characters. An entry
 			// "a.css" becomes "~/Scan/a.css". The strict variant skips the shared V30 CSS files.
-			controller.Publish(StrictCreateStyleBundle30("Scan", Wes30Helper.CommonScanCssFiles.Select(p => "~/Scan/" + p), new string[] { "~/Content/V30/CSS/ScanSettings.css" }, minify, commonProvider: base10, siteRoot));
+			controller.Publish(StrictCreateStyleBundle30("Scan", Wes30Helper.CommonScanCssFiles.Select(p => "~/Scan/" + p), new string[] { "~/Content/V30/CSS/ScanSettings.css" }, minify, commonProvider: commonProvider, siteRoot));
 
 			app.Dispatcher.RegisterController(controller);
 
