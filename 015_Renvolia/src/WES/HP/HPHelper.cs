@@ -46,8 +46,8 @@ namespace Renvolia.WES.HP
         private static IDspContentBundle CreateScriptBundle20(string action, bool minify, IDspContentProvider provider)
         {
             var scriptBundle = TextFilesBundle.JavaScript("Js_" + action, "~/Bundles/" + action + ".js", minify, provider);
-            var provider2 = new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(HPHelper).Assembly);
-            scriptBundle.AddFile("~/Tools.js", provider2);
+            var scriptProvider = new global::Renvolia.Web.Hosting.EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(HPHelper).Assembly);
+            scriptBundle.AddFile("~/Tools.js", scriptProvider);
             scriptBundle.AddFiles("~/Content/V20/Scripts/Common.js", "~/Content/V20/Scripts/Layout.js");
             // The "Base" action gets only the shared scripts, with no per-screen file.
             if (action != "Base")

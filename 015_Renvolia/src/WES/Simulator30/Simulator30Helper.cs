@@ -59,8 +59,8 @@ namespace Renvolia.WES.Simulator30
 			// ConfigNoTouch.js are still added when common dependencies are on.
 			if (action.EndsWith("NoJQuery", StringComparison.OrdinalIgnoreCase))
 			{
-				var provider2 = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(Simulator30Helper).Assembly);
-				bundle.AddFile("~/Tools.js", provider2);
+				var scriptProvider = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(Simulator30Helper).Assembly);
+				bundle.AddFile("~/Tools.js", scriptProvider);
 			}
 			else if (addCommonDependencies)
 			{

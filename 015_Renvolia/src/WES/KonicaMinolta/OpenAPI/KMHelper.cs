@@ -39,10 +39,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI
 		{
 			var bundle = TextFilesBundle.JavaScript("Js_" + action, "~/Bundles/" + action + ".js", minify, provider);
 
-			var provider2 = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(KMHelper).Assembly, null, null);
+			var scriptProvider = new EmbeddedResourceContentProvider("Renvolia.Watchdoc.SpoolMonitor.WES.Web.V20.Scripts", typeof(KMHelper).Assembly, null, null);
 
-			bundle.AddFile("~/Tools.js", provider2);
-			bundle.AddFile("~/json2.js", provider2);
+			bundle.AddFile("~/Tools.js", scriptProvider);
+			bundle.AddFile("~/json2.js", scriptProvider);
 			// Files added without a provider resolve through the bundle's own provider, as do the
 			// Content paths below.
 			bundle.AddFile("~/../../../../../Scan/Constraint.js");
