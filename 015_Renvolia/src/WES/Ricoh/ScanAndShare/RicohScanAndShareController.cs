@@ -109,14 +109,14 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			if (s.StartsWith("BASIC ", StringComparison.OrdinalIgnoreCase))
 			{
 				// BASIC schema
-				var part2 = Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
-				int separator = part2.IndexOf(':');
+				var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
+				int separator = credentials.IndexOf(':');
 				if (separator < 0)
 				{
 					throw new ArgumentException("Invalid syntax in Basic mode: Separator is missing", "token");
 				}
-				id = part2.Substring(0, separator);
-				password = part2.Substring(separator + 1);
+				id = credentials.Substring(0, separator);
+				password = credentials.Substring(separator + 1);
 				return !string.IsNullOrEmpty(id);
 			}
 
