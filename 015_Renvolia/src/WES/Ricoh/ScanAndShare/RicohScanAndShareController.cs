@@ -575,8 +575,8 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				case "COPY":
 					foreach (var hashjob in hashjobs.Values)
 					{
-						var p1 = hashjob.F1 - hashjob.F2;
-						if (p1 != 0)
+						var simplexPages = hashjob.F1 - hashjob.F2;
+						if (simplexPages != 0)
 						{
 							var jobId = jobIdCounter++;
 							entries.Add(new HALLogEntry()
@@ -588,8 +588,8 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								RemoteJobId = null,
 								Type = "copy",
 								Code = !String.IsNullOrEmpty(code) ? code : null,
-								ColorPages = p1 <= hashjob.C1 ? p1 : hashjob.C1,
-								IsColor = (p1 <= hashjob.C1) ? (p1 > 0) : (hashjob.C1 > 0),
+								ColorPages = simplexPages <= hashjob.C1 ? simplexPages : hashjob.C1,
+								IsColor = (simplexPages <= hashjob.C1) ? (simplexPages > 0) : (hashjob.C1 > 0),
 								Copies = 1,
 								Date = date,
 								DateUnblocked = date,
@@ -597,11 +597,11 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								IsPrinted = true,
 								IsCompleted = true,
 								IsStapled = stappled,
-								LogicalPages = p1,
+								LogicalPages = simplexPages,
 								LoginTrusted = true,
 								Media = (0 != hashjob.Media ? hashjob.Media.ToString() : null),
 								Operation = date,
-								Pages = p1,
+								Pages = simplexPages,
 								Paper = pk.ToString(),
 								Queue = queue.Id,
 								Printer = queue.Name,
@@ -624,11 +624,11 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								RemoteJobId = null,
 								Type = "copy",
 								Code = !String.IsNullOrEmpty(code) ? code : null,
-								ColorPages = hashjob.C2 + (hashjob.C1 - ((p1 <= hashjob.C1) ? p1 : hashjob.C1)),
+								ColorPages = hashjob.C2 + (hashjob.C1 - ((simplexPages <= hashjob.C1) ? simplexPages : hashjob.C1)),
 								Copies = 1,
 								Date = date,
 								DateUnblocked = date,
-								IsColor = ((hashjob.C2 + (hashjob.C1 - ((p1 <= hashjob.C1) ? p1 : hashjob.C1))) > 0),
+								IsColor = ((hashjob.C2 + (hashjob.C1 - ((simplexPages <= hashjob.C1) ? simplexPages : hashjob.C1))) > 0),
 								IsDuplex = true,
 								IsPrinted = true,
 								IsCompleted = true,
