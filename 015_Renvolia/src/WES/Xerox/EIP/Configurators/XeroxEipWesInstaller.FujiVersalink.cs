@@ -80,12 +80,9 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				};
 				try
 				{
-					WesTaskReport wesTaskReport = await configurator.SetCasAsync(true, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct);
-					report.Subreports.Add(wesTaskReport);
+					report.Subreports.Add(await configurator.SetCasAsync(true, ct));
+					report.Subreports.Add(await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct));
+					report.Subreports.Add(await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct));
 					// The parent succeeds only if every subreport succeeded. With no subreports it
 					// stays true.
 					foreach (WesTaskReport subreport in report.Subreports)
@@ -115,15 +112,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// first flag set to true.
 					if (security == null || security.Mode == EipSecurityConfig.LockingMode.none || model != XeroxModels.C70)
 					{
-						WesTaskReport wesTaskReport = await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, true, false, false);
-						report.Subreports.Add(wesTaskReport);
+						report.Subreports.Add(await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, true, false, false));
 					}
 					else
 					{
-						WesTaskReport wesTaskReport = await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, false, false, false);
-						report.Subreports.Add(wesTaskReport);
-						wesTaskReport = await device.FeaturesAccessConfigAsync(security, ct);
-						report.Subreports.Add(wesTaskReport);
+						report.Subreports.Add(await configurator.SetPanelSecurityAsync(this.DevicePassword, ct, false, false, false));
+						report.Subreports.Add(await device.FeaturesAccessConfigAsync(security, ct));
 					}
 					foreach (WesTaskReport subreport in report.Subreports)
 					{
@@ -519,16 +513,11 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 						WesTaskReport cardReaderServiceReport = await configurator.EnableCardReaderWebServiceAsync(this.DevicePassword, ct);
 						report.Subreports.Add(cardReaderServiceReport);
 					}
-					WesTaskReport wesTaskReport = await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.SetCasAsync(true, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.SetLocalLogonVersalinkAsync(this.EnableKeyboardLogin, this.DevicePassword, ct);
-					report.Subreports.Add(wesTaskReport);
-					wesTaskReport = await configurator.SetAcctCodeVersalinkAsync(true, this.DevicePassword, ct);
-					report.Subreports.Add(wesTaskReport);
+					report.Subreports.Add(await configurator.ConfigureServerAsync(this.Server, this.m_authPath, ct));
+					report.Subreports.Add(await configurator.ConfigureLogonScrAsync(authPrompt, authTitle, ct));
+					report.Subreports.Add(await configurator.SetCasAsync(true, ct));
+					report.Subreports.Add(await configurator.SetLocalLogonVersalinkAsync(this.EnableKeyboardLogin, this.DevicePassword, ct));
+					report.Subreports.Add(await configurator.SetAcctCodeVersalinkAsync(true, this.DevicePassword, ct));
 					foreach (WesTaskReport subreport in report.Subreports)
 					{
 						report.IsSuccess = report.IsSuccess && subreport.IsSuccess;
@@ -584,15 +573,12 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 					// passes "Open" and then applies per-feature access from security.
 					if (security.Mode == EipSecurityConfig.LockingMode.none)
 					{
-						WesTaskReport wesTaskReport = await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Locked", "Services", "true", "AllUsers");
-						report.Subreports.Add(wesTaskReport);
+						report.Subreports.Add(await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Locked", "Services", "true", "AllUsers"));
 					}
 					else
 					{
-						WesTaskReport wesTaskReport = await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Open", "Services", "true", "AllUsers");
-						report.Subreports.Add(wesTaskReport);
-						wesTaskReport = await device.FeaturesAccessConfigAsync(security, ct);
-						report.Subreports.Add(wesTaskReport);
+						report.Subreports.Add(await device.SetAccessConfigurationAsync(jobRetentionDelay, ct, "Open", "Services", "true", "AllUsers"));
+						report.Subreports.Add(await device.FeaturesAccessConfigAsync(security, ct));
 					}
 					foreach (WesTaskReport subreport in report.Subreports)
 					{
