@@ -389,10 +389,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				bool jobLimitsSupported = true;
 				if (!(await configurator.IsJobLimitsWsEnabledAsync(ct)))
 				{
-					WesTaskReport wesTaskReport = await configurator.EnableJobLimitsWebServiceAsync(this.DevicePassword, ct);
-					jobLimitsSupported = wesTaskReport.IsSuccess;
-					report.Subreports.Add(wesTaskReport);
-					report.IsSuccess = wesTaskReport.IsSuccess;
+					WesTaskReport jobLimitsReport = await configurator.EnableJobLimitsWebServiceAsync(this.DevicePassword, ct);
+					jobLimitsSupported = jobLimitsReport.IsSuccess;
+					report.Subreports.Add(jobLimitsReport);
+					report.IsSuccess = jobLimitsReport.IsSuccess;
 				}
 				else
 				{

@@ -347,9 +347,9 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
                 // the four job-limit flags below all go false.
                 if (!await onprem.IsJobLimitsWsEnabledAsync(ct))
                 {
-                    var tmp = await onprem.EnableJobLimitsWebServiceAsync(DevicePassword, ct);
-                    jobLimitsSupported = tmp.IsSuccess;
-                    report.Subreports.Add(tmp);
+                    var jobLimitsReport = await onprem.EnableJobLimitsWebServiceAsync(DevicePassword, ct);
+                    jobLimitsSupported = jobLimitsReport.IsSuccess;
+                    report.Subreports.Add(jobLimitsReport);
                 }
                 else
                 {
