@@ -737,9 +737,9 @@ namespace Renvolia.WES.Lexmark.eSF
             // Custom apps come from misc/custom-apps/app entries with name and path attributes,
             // and are only used when misc/custom-apps/@enabled is true. A failure for one app is
             // reported, and the loop moves on to the next app.
-            bool? b = this.Instance?.ConfigNode.GetBoolean("misc/custom-apps/@enabled");
+            bool? customAppsEnabled = this.Instance?.ConfigNode.GetBoolean("misc/custom-apps/@enabled");
 
-            if (b.GetValueOrDefault())
+            if (customAppsEnabled.GetValueOrDefault())
             {
                 ConfigNode config = this.Instance.ConfigNode;
                 XmlNodeList customapps = config.SelectNodes("misc/custom-apps/app");
