@@ -307,36 +307,36 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			// Instance.SelfRegMode, not on this value.
 			if (string.IsNullOrEmpty(module) || !Enum.TryParse(module, true, out mode))
 			{
-				var jsonRes2 = Json(new
+				var jsonRes = Json(new
 					{
 						Error = WesError.InvalidArgument("mode")
 					},
 					JsonSettings
 				);
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes2, this.Response);
-				return jsonRes2;
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes, this.Response);
+				return jsonRes;
 			}
 			if (string.IsNullOrEmpty(cardId))
 			{
-				var jsonRes3 = Json(new
+				var jsonRes = Json(new
 					{
 						Error = WesError.MissingArgument("cardId")
 					},
 					JsonSettings
 				);
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes3, this.Response);
-				return jsonRes3;
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes, this.Response);
+				return jsonRes;
 			}
 			if (string.IsNullOrEmpty(login))
 			{
-				var jsonRes4 = Json(new
+				var jsonRes = Json(new
 					{
 						Error = WesError.MissingArgument("login")
 					},
 					JsonSettings
 				);
-				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes4, this.Response);
-				return jsonRes4;
+				this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes, this.Response);
+				return jsonRes;
 			}
 			// A password is required for both loginpwd and loginpin. Only null is rejected, so an
 			// empty string passes.
@@ -344,26 +344,26 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			{
 				if(password == null)
 				{
-					var jsonRes5 = Json(new
+					var jsonRes = Json(new
 						{
 							Error = WesError.MissingArgument("password")
 						},
 						JsonSettings
 					);
-					this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes5, this.Response);
-					return jsonRes5;
+					this.WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonRes, this.Response);
+					return jsonRes;
 				}
 			}
 
 			string mapErr = null;
 			string aliasDir = null;
 			//aliases
-			string mode2 = Instance.SelfRegMode;
+			string selfRegMode = Instance.SelfRegMode;
 			string aliasedUser;
 			// SelfRegMode is compared exactly and case-sensitively with "PUK", "LOGINPWD" and
 			// "LOGINPIN". Any other value ends in a config error. Only PUK fills aliasDir; the
 			// other paths leave it null and use the given login as the mapped user.
-			if (mode2 == "PUK")
+			if (selfRegMode == "PUK")
 			{
 				if (!WesSession.SelfReg(cardId, login, out aliasedUser, out aliasDir))
 				{
@@ -374,7 +374,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 					return jsonErrRes;
 				}
 			}
-			else if (mode2 == "LOGINPWD")
+			else if (selfRegMode == "LOGINPWD")
 			{
 				if (!WesSession.SelfReg(cardId, login, password, out mapErr))
 				{
@@ -385,7 +385,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				}
 				aliasedUser = login;
 			}
-			else if (mode2 == "LOGINPIN")
+			else if (selfRegMode == "LOGINPIN")
 			{
 				var selfReg = await this.WesSession.SelfRegLoginPIN(cardId, login, password, this.Cancellation);
 				bool opVal;
@@ -411,10 +411,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			}
 			else
 			{
-				if(Sioux.IsWarning) Sioux.Warning($"Config Error : Unknown Selfreg mode [{mode2}] for queue {this.QueueId}");
+				if(Sioux.IsWarning) Sioux.Warning($"Config Error : Unknown Selfreg mode [{selfRegMode}] for queue {this.QueueId}");
 				var jsonErrRes = Json(new
 				{
-					Error = WesError.ConfigError("SelfReg", $"unknown selfreg mode {mode2}")
+					Error = WesError.ConfigError("SelfReg", $"unknown selfreg mode {selfRegMode}")
 				}
 				);
 				WesSession.Logger.DumpDspJsonResult(WesTraceLevel.RPC, jsonErrRes, this.Response);
