@@ -38,10 +38,10 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 
 
 				SoapMessage soapMessageResult = soapRequest.ResultMessage;
-				string str1 = soapMessageResult.Method.DeviceStatus.Status;
-				string str2 = soapMessageResult.Method.PowerStatus.Status;
-				string str3 = soapMessageResult.Method.PrinterStatus.Status;
-				formatterResult = new { CommandName = "GetDeviceStatus", CommandDate = commandDate, StatusResult = "Succeed", DeviceStatus = str1, PowerStatus = str2, PrinterStatus = str3 };
+				string deviceStatus = soapMessageResult.Method.DeviceStatus.Status;
+				string powerStatus = soapMessageResult.Method.PowerStatus.Status;
+				string printerStatus = soapMessageResult.Method.PrinterStatus.Status;
+				formatterResult = new { CommandName = "GetDeviceStatus", CommandDate = commandDate, StatusResult = "Succeed", DeviceStatus = deviceStatus, PowerStatus = powerStatus, PrinterStatus = printerStatus };
 			}
 			else
 			{
