@@ -200,9 +200,9 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			OpenPlatformSessionHandler session = WesSession as OpenPlatformSessionHandler;
 			if (session == null)
 			{
-				var result0 = DspResult.MethodNotAllowed;
-				WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result0, Response);
-				return result0;
+				var result = DspResult.MethodNotAllowed;
+				WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
+				return result;
 			}
 
 			if (!session.IsUserConnected)
