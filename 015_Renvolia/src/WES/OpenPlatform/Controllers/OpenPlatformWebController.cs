@@ -167,8 +167,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				await session.BeginNewSessionAsync(username, userToken, session.ComputeUserRights(userToken), null, Cancellation);
 			}
 
-			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
-			SelfregSession selfRegSession = selfRegTask;
+			SelfregSession selfRegSession = await session.GetCurrentSelfregSession(Cancellation);
 			if (selfRegSession != null && selfRegSession.SelfRegSessionPending)
 			{
 				if (!string.IsNullOrWhiteSpace(selfRegSession.SelfRegCardId))
@@ -212,8 +211,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				return result;
 			}
 
-			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
-			SelfregSession selfRegSession = selfRegTask;
+			SelfregSession selfRegSession = await session.GetCurrentSelfregSession(Cancellation);
 			if (selfRegSession == null || !selfRegSession.SelfRegSessionPending)
 			{
 				var result = RedirectToAction("Choice", new { queueId = QueueId });
