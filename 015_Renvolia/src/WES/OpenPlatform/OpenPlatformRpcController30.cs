@@ -193,12 +193,12 @@ namespace Renvolia.WES.OpenPlatform
 			{
 				WesPrice cp = WesSession.GetPriceInfo(WesJobType.Copy);
 				WesPrice sp = WesSession.GetPriceInfo(WesJobType.Scan);
-				var resp2 = await soapDevice.SetQuotaManagementSettings(WesSession.Logger, cp, sp, this.Cancellation);
+				var quotaResp = await soapDevice.SetQuotaManagementSettings(WesSession.Logger, cp, sp, this.Cancellation);
 				// A failed price push is only logged. Login goes on, and the device keeps whatever
 				// copy and scan prices it had before.
-				if (resp2.HasFailed && Sioux.IsWarning)
+				if (quotaResp.HasFailed && Sioux.IsWarning)
 				{
-					Sioux.Warning("Queue[" + this.QueueId + "], user[" + this.UserToken.Name + "] setQuotaSettings failed " + resp2.Error?.Message + ", will use settings that were previously set.");
+					Sioux.Warning("Queue[" + this.QueueId + "], user[" + this.UserToken.Name + "] setQuotaSettings failed " + quotaResp.Error?.Message + ", will use settings that were previously set.");
 				}
 			}
 
@@ -461,8 +461,8 @@ namespace Renvolia.WES.OpenPlatform
 					{
 						Sioux.Debug("Queue[" + this.QueueId + "] card login successfull, redirecting to native copy screen");
 					}
-					var resp2 = await session.OpenPlatformDevice.RedirectToNativeScreen("Copy", WesSession.Logger, this.Cancellation);
-					if (!resp2.HasFailed)
+					var copyResp = await session.OpenPlatformDevice.RedirectToNativeScreen("Copy", WesSession.Logger, this.Cancellation);
+					if (!copyResp.HasFailed)
 					{
 						if (Sioux.IsInfo)
 						{
