@@ -405,21 +405,21 @@ namespace Renvolia.WES.OpenPlatform
 				await Task.WhenAll(toRemove.Select((id) => RemoveSuspendedJobIfMatch(id, ct)));
 			}
 
-			var response2 = await this.OpenPlatformDevice.SendSoapCommand(
+			var listResponse = await this.OpenPlatformDevice.SendSoapCommand(
 				Logger,
 				(osmb, t) => osmb.GetAllWorkflow(t),
 				ct
 			);
 			// When the full listing fails, every stored suspended job is dropped and the result is
 			// false.
-			if (response2 == null || response2.HasFailed || response2.HasFaulted || response2.HasResult == false)
+			if (listResponse == null || listResponse.HasFailed || listResponse.HasFaulted || listResponse.HasResult == false)
 			{
 				await RemoveAllSuspendedJobs(ct);
 				return false;
 			}
 
-			var msg2 = response2.ResultMessage;
-			dynamic workflowList = msg2?.Body.getAllWorkflowResponse.WorkflowList.Workflow;
+			var listMsg = listResponse.ResultMessage;
+			dynamic workflowList = listMsg?.Body.getAllWorkflowResponse.WorkflowList.Workflow;
 
 			if (workflowList != null)
 			{
