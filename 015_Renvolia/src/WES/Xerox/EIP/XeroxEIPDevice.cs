@@ -1417,10 +1417,10 @@ namespace Renvolia.WES.Xerox.EIP
 				}
 
 				var maxMediaSizeNode = scannerMediaSizeNode.SelectSingleNode($"{EIPJOBCAP}:MaxMediaSize", NS);
-				var mediaSizeCols2 = maxMediaSizeNode?.SelectNodes($"{EIPJOBCAP}:MediaSizeCol", NS);
-				if (mediaSizeCols2 != null)
+				var maxMediaSizeCols = maxMediaSizeNode?.SelectNodes($"{EIPJOBCAP}:MediaSizeCol", NS);
+				if (maxMediaSizeCols != null)
 				{
-					foreach (var mediaSizeCol in mediaSizeCols2.AsNodes())
+					foreach (var mediaSizeCol in maxMediaSizeCols.AsNodes())
 					{
 						(int? XDimension, int? YDimension, string orientation) = GetDimensionsAndOrientation(mediaSizeCol);
 
