@@ -1391,20 +1391,20 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60 {
             {
                 return true;
             }
-            var info2 = info as QueueCounter60Entity;
-            if ((object?)info2 == null)
+            var other = info as QueueCounter60Entity;
+            if ((object?)other == null)
             {
                 return false;
             }
-            if (this.Date != info2.Date)
+            if (this.Date != other.Date)
             {
                 return false;
             }
-            if (this.Timeslot != info2.Timeslot)
+            if (this.Timeslot != other.Timeslot)
             {
                 return false;
             }
-            if (this.Level != info2.Level)
+            if (this.Level != other.Level)
             {
                 return false;
             }
@@ -1836,12 +1836,12 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60 {
             {
                 return true;
             }
-            var info2 = info as QueueCounter60Entity;
-            if ((object?)info2 == null)
+            var other = info as QueueCounter60Entity;
+            if ((object?)other == null)
             {
                 return false;
             }
-            return Equals(info2);
+            return Equals(other);
         }
 
         /// <summary>Returns true if this instance is identical to another instance (by copmaring all fields)</summary>
@@ -1851,12 +1851,12 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60 {
             {
                 return true;
             }
-            var info2 = obj as QueueCounter60Entity;
-            if ((object?)info2 == null)
+            var other = obj as QueueCounter60Entity;
+            if ((object?)other == null)
             {
                 return false;
             }
-            return Equals(info2);
+            return Equals(other);
         }
 
         /// <summary>Returns true if one instance is identical to another instance (by copmaring all fields)</summary>
