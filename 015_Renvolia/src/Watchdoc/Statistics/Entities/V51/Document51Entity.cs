@@ -1054,8 +1054,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (ReferenceEquals(info, this))
 				return true;
 			
-			var tmp = info as Document51Entity;
-			return (object)tmp != null && Equals(tmp);
+			var other = info as Document51Entity;
+			return (object)other != null && Equals(other);
 		}
 		
 		/// <summary>Compares one Document51 entity with an object, for equality</summary>
@@ -1065,8 +1065,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V51
 			if (obj == this)
 				return true;
 			
-			var tmp = obj as Document51Entity;
-			return ((object)tmp != null && Equals(tmp));
+			var other = obj as Document51Entity;
+			return ((object)other != null && Equals(other));
 		}
 		
 		public static bool operator ==(Document51Entity a, Document51Entity b)
