@@ -412,7 +412,7 @@ namespace Renvolia.Watchdoc.Statistics
 		{
 			// report counters by date for all queues
 
-			var sub0 = SQLProxy.CreateSelectQuery(
+			var rangeQuery = SQLProxy.CreateSelectQuery(
 					"cntQUEUE, max(cntQGROUP) as 'qgroup', cntSERVER as 'server', min(cntTIMESLOT) as 'first', max(cntTIMESLOT) as 'last'",
 					StatCollector.Tables.QueuesCounters
 				)
@@ -465,7 +465,7 @@ namespace Renvolia.Watchdoc.Statistics
 
 			var q = SQLProxy.CreateSelectQuery(
 				sb.ToString(),
-				"\r\n\t" + sub0.ToSubQuery("D") + ",\r\n\t" + StatCollector.Tables.QueuesCounters + " as F,\r\n\t" + StatCollector.Tables.QueuesCounters + " as L\r\n"
+				"\r\n\t" + rangeQuery.ToSubQuery("D") + ",\r\n\t" + StatCollector.Tables.QueuesCounters + " as F,\r\n\t" + StatCollector.Tables.QueuesCounters + " as L\r\n"
 				)
 				.AddWhere("D.first != D.last")
 				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Archive)
