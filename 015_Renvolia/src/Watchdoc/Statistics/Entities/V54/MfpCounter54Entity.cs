@@ -459,5 +459,5 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 		{
 			return this.User + ":" + this.QueueId;
 		}
-	} // MfpCounter
+	} // MfpCounter54Entity
 }
