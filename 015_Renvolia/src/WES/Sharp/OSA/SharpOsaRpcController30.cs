@@ -492,6 +492,6 @@ namespace Renvolia.WES.Sharp.OSA
 
 		}
 
-	} // class SharpOsaRpcController.30
+	} // class SharpOsaRpcController30
 
 } // Renvolia.WES.Sharp.OSA
