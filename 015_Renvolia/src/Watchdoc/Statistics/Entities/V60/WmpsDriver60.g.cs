@@ -187,7 +187,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 		public override WmpsDriver60Entity LoadItem(System.Data.Common.DbDataReader reader)
 		{
 			return FromReader(reader);
-		} // Load
+		} // LoadItem
 		 
 		/// <summary>Charge une instance de WmpsDriver depuis un reader</summary>
 		public static WmpsDriver60Entity FromReader(DbDataReader reader)
