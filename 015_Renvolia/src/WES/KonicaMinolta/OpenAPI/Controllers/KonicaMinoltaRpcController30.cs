@@ -79,17 +79,16 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Controllers
             //Create a new session.
             WesActiveSession currentSession = await WesSession.Context.WesActiveSessionManager.AddNewSession(QueueId, UserToken, Cancellation, true);
 
-            var output = currentSession;
-            if (output == null)
+            if (currentSession == null)
             {
                 if (Sioux.IsWarning) Sioux.Warning("Error while opening session, output session is null...");
                 throw new InvalidOperationException("Could not open session...");
             }
 
-            if (Sioux.IsDebug) Sioux.Debug($"Queue[{QueueId}] Using session[{output.Id}] for user {UserToken.Name}");
+            if (Sioux.IsDebug) Sioux.Debug($"Queue[{QueueId}] Using session[{currentSession.Id}] for user {UserToken.Name}");
             
             var su = new KmOpenApiSessionController(WesSession);
-            await su.LoginAsync(output.Id, timeout: TimeSpan.FromSeconds(30), Cancellation);
+            await su.LoginAsync(currentSession.Id, timeout: TimeSpan.FromSeconds(30), Cancellation);
 
             return new RpcCallResponse { Success = true, Action = RpcAction.DoNothing };
 		}
