@@ -890,9 +890,7 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                 throw new InvalidOperationException($"Could not find {(sslEnabled ? "SSL" : "NON SSL")} port on dsp server...");
             }
 
-            var appSsl = sslEnabled;
-
-            var settings = new KmPullPrintWebDetailSettings(appHost, webPort.Value, appSsl, queue.Id, instance.UiVersion);
+            var settings = new KmPullPrintWebDetailSettings(appHost, webPort.Value, sslEnabled, queue.Id, instance.UiVersion);
 
             // KmServerSetting
             settings.SoapPrimaryAddress = appHost;
@@ -1019,12 +1017,11 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Setup
                 throw new InvalidOperationException($"Could not find {(sslEnabled ? "SSL" : "NON SSL")} port on dsp server...");
             }
 
-            var appSsl = sslEnabled;
             // SOAP security is configured separately from the web pages flag, and it also defaults
             // to true.
             var soapSslEnabled = instance.ConfigNode.GetBoolean("device/ssl-soap", true);
 
-            var settings = new KmScanWebDetailSettings(appHost, webPort.Value, appSsl, queue.Id, instance.UiVersion, serviceInfo.AppId);
+            var settings = new KmScanWebDetailSettings(appHost, webPort.Value, sslEnabled, queue.Id, instance.UiVersion, serviceInfo.AppId);
 
             // KmServerSetting
             settings.SoapPrimaryAddress = appHost;
