@@ -85,39 +85,38 @@ namespace Renvolia.WES.HP
 			var session = (HPSessionHandler)await HPHelper.GetSessionHandler(this.Watchdoc, deviceId, this.Cancellation);
 			var type = session.WesInstance.Type;
 			ViewData["QueueType"] = type;
-			var sessionHandler = session;
 
 			// The screen is detected once per session, on the first request that finds it empty.
 			// Later requests reuse the stored name.
-			if (string.IsNullOrEmpty(sessionHandler.ScreenResolution))
+			if (string.IsNullOrEmpty(session.ScreenResolution))
 			{
 				var screenDetector = new HPScreenDetector();
-				sessionHandler.ScreenResolution = screenDetector.ExtractScreenName( this.Request, "WJ15");
+				session.ScreenResolution = screenDetector.ExtractScreenName( this.Request, "WJ15");
 				if (Sioux.IsInfo)
 				{
-					Sioux.Info("Queue[" + this.QueueId + "] screen size detected, will use value : " + sessionHandler.ScreenResolution);
+					Sioux.Info("Queue[" + this.QueueId + "] screen size detected, will use value : " + session.ScreenResolution);
 				}
 			}
-			((HPViewNamesGeneratorStrategy)this.ViewNamesGenerator).UseViewPrefix(sessionHandler.ScreenResolution.ToLowerInvariant());
+			((HPViewNamesGeneratorStrategy)this.ViewNamesGenerator).UseViewPrefix(session.ScreenResolution.ToLowerInvariant());
 			// Views get the lowercase form (e.g. "wj40"), while the view-name prefix set above is
 			// upper case.
-			ViewData["screenSizeName"] = sessionHandler.ScreenResolution.ToLowerInvariant();
+			ViewData["screenSizeName"] = session.ScreenResolution.ToLowerInvariant();
 			ViewData["EnableBrowserDesktopMode"] = canUseDesktopMode;
 			ViewData["ForceErrorMessageInPopup"] = true;
 			var title = "WES / HP";
 			ViewData["title"] = title;
 
 			// Headers are stored on every request, not only when the screen is first detected.
-			await sessionHandler.HPDevice.StoreHttpHeaders(this.Request, this.Cancellation); //On stocke le HTTPHeaders de la queue
+			await session.HPDevice.StoreHttpHeaders(this.Request, this.Cancellation); //On stocke le HTTPHeaders de la queue
 
 			// The comparison ignores case, so a stored "WJ40" or "wj40" both turn off
 			// m_redirectToDetails.
-			if (string.Equals(sessionHandler.ScreenResolution, "wj40", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(session.ScreenResolution, "wj40", StringComparison.OrdinalIgnoreCase))
 			{
 				m_redirectToDetails = false;
 			}
 
-			return sessionHandler;
+			return session;
 		}
 
 		#region API's
