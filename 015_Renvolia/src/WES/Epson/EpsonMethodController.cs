@@ -95,9 +95,7 @@ namespace Renvolia.WES.Epson
 		{
 			// Each test action reads its section from the device on request, so the JSON shows the
 			// state at that moment.
-			var response = await this.WesSession.Device.GetIdCardState(this.Cancellation);
-
-			var info = response;
+			var info = await this.WesSession.Device.GetIdCardState(this.Cancellation);
 			
 			Renvolia.Diagnostics.Contracts.Contract.Debug.Requires(info != null);
 
@@ -107,9 +105,7 @@ namespace Renvolia.WES.Epson
 		[HttpGet]
 		public async Task<DspResult> DeviceCapabilities()
 		{
-			var response = await this.WesSession.Device.GetCapabilities(this.Cancellation);
-
-			var info = response;
+			var info = await this.WesSession.Device.GetCapabilities(this.Cancellation);
 			
 			Renvolia.Diagnostics.Contracts.Contract.Debug.Requires(info != null);
 
@@ -119,9 +115,7 @@ namespace Renvolia.WES.Epson
 		[HttpGet]
 		public async Task<DspResult> DeviceState()
 		{
-			var response = await this.WesSession.Device.GetState(this.Cancellation);
-
-			var info = response;
+			var info = await this.WesSession.Device.GetState(this.Cancellation);
 			
 			Renvolia.Diagnostics.Contracts.Contract.Debug.Requires(info != null);
 
@@ -131,9 +125,7 @@ namespace Renvolia.WES.Epson
 		[HttpGet]
 		public async Task<DspResult> PrintingInfo()
 		{
-			var response = await this.WesSession.Device.GetPrintingInfo(this.Cancellation);
-
-			var info = response;
+			var info = await this.WesSession.Device.GetPrintingInfo(this.Cancellation);
 			
 			Renvolia.Diagnostics.Contracts.Contract.Debug.Requires(info != null);
 
@@ -143,9 +135,7 @@ namespace Renvolia.WES.Epson
 		[HttpGet]
 		public async Task<DspResult> Authorization()
 		{
-			var response = await this.WesSession.Device.GetAutorizationState(this.Cancellation);
-
-			var info = response;
+			var info = await this.WesSession.Device.GetAutorizationState(this.Cancellation);
 			
 			Renvolia.Diagnostics.Contracts.Contract.Debug.Requires(info != null);
 
