@@ -115,8 +115,7 @@ namespace Renvolia.WES.Xerox.EIP
 
 				string? deviceIp = this.Request.RemoteAddress;
 
-				var eipSessionHandler = await XeroxEipHelper.GetSessionHandler(this.Watchdoc, this.DeviceId, this.Cancellation);
-				var wesSessionHandler = eipSessionHandler;
+				var wesSessionHandler = await XeroxEipHelper.GetSessionHandler(this.Watchdoc, this.DeviceId, this.Cancellation);
 				wesSessionHandler.NotifyDeviceActivity(this.ControllerContext.Action.FullName, deviceIp, null, null, null);
 
 				string? queueIpAddress = wesSessionHandler.Queue.GetCurrentIPAddress() ?? wesSessionHandler.Queue.IpAddress;
