@@ -350,11 +350,9 @@ namespace Renvolia.WES.Web
 			// CodesCount disables the change-code button rather than throwing.
 			jobsViewModel.CanChangeBillingCode = this.WesSession.BillingCodesEnabled && (this.WesSession.DataSourceWrapper?.UserView.CodesCount > 0);
 
-			var viewModel = jobsViewModel;
+			if (Sioux.IsProfile) Sioux.Profile($"JobsViewModel is {jobsViewModel}");
 
-			if (Sioux.IsProfile) Sioux.Profile($"JobsViewModel is {viewModel}");
-
-			var result = View(this.ViewNamesGenerator.Jobs, viewModel);
+			var result = View(this.ViewNamesGenerator.Jobs, jobsViewModel);
 			this.WesSession.Logger.DumpViewResult(TRACE_LEVEL, result, this.Response);
 			return result;
 		}
