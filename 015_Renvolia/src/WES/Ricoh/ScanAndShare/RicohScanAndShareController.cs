@@ -347,8 +347,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				throw new DspRequestAbortException(HttpStatusCode.Forbidden, "Device is disabled");
 			}
 
-			var res = queue;
-			if (res == null)
+			if (queue == null)
 			{
 				if (Sioux.IsError)
 				{
@@ -357,7 +356,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				throw new DspRequestAbortException(HttpStatusCode.Forbidden, "Device type is invalid");
 			}
 
-			return res;
+			return queue;
 		}
 
 		private Persona CheckUserRights(Token token, JobQueue queue, bool required)
