@@ -189,11 +189,10 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				var browserConfigActionName = "secondGenEIPBrowser";
 
 				{
-					var customServiceInfoPullPrintReport = new WesTaskReport
+					var report = new WesTaskReport
 					{
 						TaskName = "detect browser type",
 					};
-					var report = customServiceInfoPullPrintReport;
 
 					try
 					{
@@ -244,12 +243,11 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 				#region Pull printing
 
 				{
-					var customServiceInfoPullPrintReport = new WesTaskReport
+					var report = new WesTaskReport
 					{
 						TaskName = "pull print",
 						Subreports = new List<WesTaskReport>()
 					};
-					var report = customServiceInfoPullPrintReport;
 
 					try
 					{
@@ -328,12 +326,11 @@ namespace Renvolia.WES.Xerox.EIP.Configurators
 
 				if (this.WesInstance.IsWesScanEnabled)
 				{
-					var customServiceInfoWesScanReport = new WesTaskReport
+					var report = new WesTaskReport
 					{
 						TaskName = "WeScan",
 						Subreports = new List<WesTaskReport>()
 					};
-					var report = customServiceInfoWesScanReport;
 					var customService = GetScanServiceInfo(ScanAppName, DEFAULT_SCAN_ACTION_NAME);
 					report.IsSuccess = true;
 
