@@ -550,7 +550,7 @@ namespace Renvolia.Watchdoc.Queues
 			#endregion
 
 			// and now call the base 
-			bool b = base.OnAfterUpdateInfo(mustReboot);
+			bool rebooted = base.OnAfterUpdateInfo(mustReboot);
 
 			//Check the license
 			ClaimWESLicense();
@@ -583,7 +583,7 @@ namespace Renvolia.Watchdoc.Queues
 			#region when the device has changed that need a reboot ...
 			// in that case, we must STOP, RESTART and reinit the Monitor thread
 
-			if (b)
+			if (rebooted)
 			{ // networkMon has been stopped on the device side
 
 				// config has changed or Input/Output Device change, DO restart
@@ -661,7 +661,7 @@ namespace Renvolia.Watchdoc.Queues
 					() => this.GetCacheVersion(CacheKeys.IppModelCacheKey),
 					(version, model, capabilities) => SetCacheIppDeviceCapabilities(CacheKeys.IppModelCacheKey, version, model, capabilities), CancellationToken.None);
 			});
-			return b;
+			return rebooted;
 		}
 
 		protected override void LoadInfosCore(XmlNode nodeQueue)
