@@ -1908,13 +1908,13 @@ namespace Renvolia.Watchdoc.Queues
 			// Ticks are 100 ns, so 600,000,000 ticks is one minute and pages / ppm gives minutes.
 			// Example: 40 pages with 10 in color, mono 20 ppm and color 10 ppm gives 30 ×
 			// 600,000,000 / 20 = 900,000,000 ticks (90 s) for the mono part.
-			long tmp = cpages < pages && mono > 0 ? (TimeSpan.TicksPerMinute * (pages - cpages)) / mono.Value : 0;
+			long ticks = cpages < pages && mono > 0 ? (TimeSpan.TicksPerMinute * (pages - cpages)) / mono.Value : 0;
 			// The color part is added separately. For the same example, 10 × 600,000,000 / 10 =
 			// 600,000,000 ticks (60 s), for a total of 150 s. When every page is color, the mono
 			// term is 0.
-			tmp += cpages > 0 && color > 0 ? (TimeSpan.TicksPerMinute * cpages) / color.Value : 0;
+			ticks += cpages > 0 && color > 0 ? (TimeSpan.TicksPerMinute * cpages) / color.Value : 0;
 
-			var ts = new TimeSpan(tmp);
+			var ts = new TimeSpan(ticks);
 
 			return ts;
 		}
