@@ -894,8 +894,8 @@ namespace Renvolia.WES.Scan.Controllers
 
 			if (!res)
 			{
-				var tmp = new WesError { Code = WesErrorCode.InvalidOperation, Reason = message, Message = message };
-				return this.Error(tmp, callback);
+				var error = new WesError { Code = WesErrorCode.InvalidOperation, Reason = message, Message = message };
+				return this.Error(error, callback);
 			}
 
 			return this.WesJson(
