@@ -167,8 +167,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				await session.BeginNewSessionAsync(username, userToken, session.ComputeUserRights(userToken), null, Cancellation);
 			}
 
-			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
-			SelfregSession selfRegSession = selfRegTask;
+			SelfregSession selfRegSession = await session.GetCurrentSelfregSession(Cancellation);
 			if (selfRegSession != null && selfRegSession.SelfRegSessionPending)
 			{
 				if (!string.IsNullOrWhiteSpace(selfRegSession.SelfRegCardId))
@@ -200,9 +199,9 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 			OpenPlatformSessionHandler session = WesSession as OpenPlatformSessionHandler;
 			if (session == null)
 			{
-				var result0 = DspResult.MethodNotAllowed;
-				WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result0, Response);
-				return result0;
+				var result = DspResult.MethodNotAllowed;
+				WesSession.Logger.DumpDspResponse(WesTraceLevel.All, result, Response);
+				return result;
 			}
 
 			if (!session.IsUserConnected)
@@ -212,8 +211,7 @@ namespace Renvolia.WES.OpenPlatform.Controllers
 				return result;
 			}
 
-			var selfRegTask = await session.GetCurrentSelfregSession(Cancellation);
-			SelfregSession selfRegSession = selfRegTask;
+			SelfregSession selfRegSession = await session.GetCurrentSelfregSession(Cancellation);
 			if (selfRegSession == null || !selfRegSession.SelfRegSessionPending)
 			{
 				var result = RedirectToAction("Choice", new { queueId = QueueId });

@@ -109,14 +109,14 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 			if (s.StartsWith("BASIC ", StringComparison.OrdinalIgnoreCase))
 			{
 				// BASIC schema
-				var part2 = Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
-				int separator = part2.IndexOf(':');
+				var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring("Basic ".Length)));
+				int separator = credentials.IndexOf(':');
 				if (separator < 0)
 				{
 					throw new ArgumentException("Invalid syntax in Basic mode: Separator is missing", "token");
 				}
-				id = part2.Substring(0, separator);
-				password = part2.Substring(separator + 1);
+				id = credentials.Substring(0, separator);
+				password = credentials.Substring(separator + 1);
 				return !string.IsNullOrEmpty(id);
 			}
 
@@ -347,8 +347,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				throw new DspRequestAbortException(HttpStatusCode.Forbidden, "Device is disabled");
 			}
 
-			var res = queue;
-			if (res == null)
+			if (queue == null)
 			{
 				if (Sioux.IsError)
 				{
@@ -357,7 +356,7 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				throw new DspRequestAbortException(HttpStatusCode.Forbidden, "Device type is invalid");
 			}
 
-			return res;
+			return queue;
 		}
 
 		private Persona CheckUserRights(Token token, JobQueue queue, bool required)
@@ -575,8 +574,8 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 				case "COPY":
 					foreach (var hashjob in hashjobs.Values)
 					{
-						var p1 = hashjob.F1 - hashjob.F2;
-						if (p1 != 0)
+						var simplexPages = hashjob.F1 - hashjob.F2;
+						if (simplexPages != 0)
 						{
 							var jobId = jobIdCounter++;
 							entries.Add(new HALLogEntry()
@@ -588,8 +587,8 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								RemoteJobId = null,
 								Type = "copy",
 								Code = !String.IsNullOrEmpty(code) ? code : null,
-								ColorPages = p1 <= hashjob.C1 ? p1 : hashjob.C1,
-								IsColor = (p1 <= hashjob.C1) ? (p1 > 0) : (hashjob.C1 > 0),
+								ColorPages = simplexPages <= hashjob.C1 ? simplexPages : hashjob.C1,
+								IsColor = (simplexPages <= hashjob.C1) ? (simplexPages > 0) : (hashjob.C1 > 0),
 								Copies = 1,
 								Date = date,
 								DateUnblocked = date,
@@ -597,11 +596,11 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								IsPrinted = true,
 								IsCompleted = true,
 								IsStapled = stappled,
-								LogicalPages = p1,
+								LogicalPages = simplexPages,
 								LoginTrusted = true,
 								Media = (0 != hashjob.Media ? hashjob.Media.ToString() : null),
 								Operation = date,
-								Pages = p1,
+								Pages = simplexPages,
 								Paper = pk.ToString(),
 								Queue = queue.Id,
 								Printer = queue.Name,
@@ -624,11 +623,11 @@ namespace Renvolia.WES.Ricoh.ScanAndShare
 								RemoteJobId = null,
 								Type = "copy",
 								Code = !String.IsNullOrEmpty(code) ? code : null,
-								ColorPages = hashjob.C2 + (hashjob.C1 - ((p1 <= hashjob.C1) ? p1 : hashjob.C1)),
+								ColorPages = hashjob.C2 + (hashjob.C1 - ((simplexPages <= hashjob.C1) ? simplexPages : hashjob.C1)),
 								Copies = 1,
 								Date = date,
 								DateUnblocked = date,
-								IsColor = ((hashjob.C2 + (hashjob.C1 - ((p1 <= hashjob.C1) ? p1 : hashjob.C1))) > 0),
+								IsColor = ((hashjob.C2 + (hashjob.C1 - ((simplexPages <= hashjob.C1) ? simplexPages : hashjob.C1))) > 0),
 								IsDuplex = true,
 								IsPrinted = true,
 								IsCompleted = true,

@@ -1019,10 +1019,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 					//check if there's only 1 selected code, if so, automatically selects it
 					if (count == 1)
 					{
-						var code95 = codes.FirstOrDefault();
-						if (code95 != null)
+						var singleCode = codes.FirstOrDefault();
+						if (singleCode != null)
 						{
-							code = code95.Value;
+							code = singleCode.Value;
 							shouldPromptForCode = false;
 							isCodeValid = true;
 						}
@@ -1199,10 +1199,10 @@ namespace Renvolia.WES.KonicaMinolta.OpenAPI.Authentication
 				// The device uses JobLogs for data aggregation - we simply return success and ignore this message
 				//
 
-				var res0 = new KmOpenApiRequest("DevResExtNotifyCounter", message.Version);
-				res0.AddResultSuccess();
-				res0.Body.Append("<User><ID>" + sessionId + "</ID></User>");
-				return res0;
+				var success = new KmOpenApiRequest("DevResExtNotifyCounter", message.Version);
+				success.AddResultSuccess();
+				success.Body.Append("<User><ID>" + sessionId + "</ID></User>");
+				return success;
 			}
 
 			//
