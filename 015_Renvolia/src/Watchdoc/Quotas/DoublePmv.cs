@@ -257,7 +257,7 @@ namespace Renvolia.Watchdoc.Quotas
             {
                 // The wallet must hold at least the full value. If it does not, doItAnyway puts
                 // the entire charge on Second regardless of its balance.
-                if (izlyExtraAmount < value)
+                if ((double?)izlyExtraAmount < value)
                 {
                     if (doItAnyway)
                     {
@@ -322,7 +322,7 @@ namespace Renvolia.Watchdoc.Quotas
                 // Only the first entry of each sub-result is kept, so the list holds one entry per
                 // source in the order charged.
                 resultAccumulator.PmvAmountList.Add(firstResult.PmvAmountList.FirstOrDefault());
-                if (izlyExtraAmount >= extraAmount)
+                if ((double?)izlyExtraAmount >= extraAmount)
                 {
                     var secondAmountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount * 100, 2);
                     var secondResult = DebitFromIzly(secondAmountToPay, izlySupportCode.Value, izlySamDevice.Value);
@@ -386,7 +386,7 @@ namespace Renvolia.Watchdoc.Quotas
             // Second cannot help, so the shortfall after First goes straight to Izly.
             if (Second.IsLocked || Second.IsEmpty)
             {
-                if (izlyExtraAmount >= extraAmount1)
+                if ((double?)izlyExtraAmount >= extraAmount1)
                 {
                     var izlyAmountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount1 * 100, 2);
                     var result = DebitFromIzly(izlyAmountToPay, izlySupportCode.Value, izlySamDevice.Value);
@@ -444,7 +444,7 @@ namespace Renvolia.Watchdoc.Quotas
                 return secondResult1;
 
             resultAccumulator.PmvAmountList.Add(secondResult1.PmvAmountList.FirstOrDefault());
-            if (izlyExtraAmount >= extraAmount1)
+            if ((double?)izlyExtraAmount >= extraAmount1)
             {
                 var amountToPay = (int)Renvolia.Tools.KTL.Round2Dec(extraAmount1 * 100, 2);
                 var result = DebitFromIzly(amountToPay, izlySupportCode.Value, izlySamDevice.Value);

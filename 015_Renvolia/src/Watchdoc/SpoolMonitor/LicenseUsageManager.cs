@@ -258,7 +258,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 
 			// Infinite counters report null, and unknown categories report -1.
-			return meter.Counter.IsInfinite ? null : meter.Counter.Value;
+			return meter.Counter.IsInfinite ? null : (int?) meter.Counter.Value;
 		}
 
 		public void SetMeters(IEnumerable<KeyValuePair<string, LicenseCounter>> counters)

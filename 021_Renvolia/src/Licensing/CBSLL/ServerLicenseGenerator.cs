@@ -152,7 +152,8 @@ namespace Renvolia.Licensing.CBSLL
 
 			// create the final signedlicense.
 			var m_pfxFile = CertificateHelper.BuildP12("P12_PASSWORD_PLACEHOLDER", cert, keyValidation, IssuerParents.ToArray());
-			return new ServerLicense(m_pfxFile, unpackNow: true);
+			var sl = new ServerLicense(m_pfxFile, unpackNow: true);
+			return sl;
 		}
 	}
 }
