@@ -249,7 +249,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			}
 			catch (Exception ex)
 			{
-				Sioux.Fatal(Renvolia.Globalization.Wml.WmlMessages.CurrentApplication.GetLanguagePack(null, false).GetMessage("whiteboard/licence/invalid"), ex);
+				Sioux.Fatal(Renvolia.Globalization.Wml.WmlMessages.CurrentApplication.GetLanguagePack((string)null, false).GetMessage("whiteboard/licence/invalid"), ex);
 				try
 				{
 					Notifications.SendServiceStartedErrorEvent(ex, "Failed while checking the server license", ex.Message);
