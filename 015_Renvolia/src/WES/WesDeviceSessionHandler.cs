@@ -2930,7 +2930,7 @@ namespace Renvolia.WES
 						{
 							if (dp.First.HasMargin && dp.Second.HasMargin)
 							{
-								dp.Second.Credit(result.AmountDebited * 100);
+								dp.Second.Credit((double)(result.AmountDebited * 100));
 
 								// Si le debit est partiel , une seconde requête est fait .
 								if (Sioux.IsInfo) Sioux.Info($"User: '{user.Domain}/{user.Login}' account quota: '{dp.First.Id}' & '{dp.Second.Id}'  have been regularized with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
@@ -2938,7 +2938,7 @@ namespace Renvolia.WES
 						}
 						else if (this.PrintAccount is SqlPmvAccount sqlAccount)
 						{
-							sqlAccount.Credit(result.AmountDebited * 100);
+							sqlAccount.Credit((double)(result.AmountDebited * 100));
 							if (Sioux.IsInfo) Sioux.Info($"User: '{user.Domain}/{user.Login}' account quota: '{sqlAccount.Id}' have been regularized with Izly (debited: {Math.Abs(quotaBeforeRegul)})");
 						}
 					}
