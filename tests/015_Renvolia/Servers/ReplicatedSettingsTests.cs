@@ -56,5 +56,18 @@ namespace Renvolia.Tests.Watchdoc.Servers
 			// a channel without id is not written, so its target is lost
 			Assert.Null(copy.Events.Single(e => e.Id == "queue-error").MailTarget);
 		}
+
+		[Fact]
+		public void Notification_Settings_Send_The_Smtp_Password_As_The_Configuration_Stores_It()
+		{
+			var notifications = NotificationMetadata.FromXml(Parse(
+				"<notifications id='notifications'><config><smtp-password type='password' algo='base64'>czNjcmV0</smtp-password></config></notifications>"), SecureConfig);
+			Assert.Equal("s3cret", notifications.SmtpPassword);
+
+			string data = notifications.ItemGetData(out _);
+
+			Assert.DoesNotContain("s3cret", data);
+			Assert.Equal("s3cret", NotificationMetadata.FromXml(Parse(data), SecureConfig).SmtpPassword);
+		}
 	}
 }

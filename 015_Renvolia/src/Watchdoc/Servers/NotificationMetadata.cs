@@ -457,12 +457,10 @@ public sealed class NotificationMetadata : IReplicableItem
 		builder.WriteField("smtp-server", this.SmtpServer);
 		builder.WriteField("smtp-port", this.SmtpPort);
 		builder.WriteField("smtp-login", this.SmtpLogin);
-		// The password goes out as element text with password="plain". On reload, FromXml passes
-		// this same element to secureConfig.GetEncryptedString, so the element name must match
-		// that read.
-		builder.BeginElementWithAttributes("smtp-password", Attr.List2("password", "plain", "name", string.Empty));
-		builder.Write(this.SmtpPassword, -1);
-		builder.EndElement("smtp-password");
+		// The password goes out as the configuration stores it (encrypted, with its type and algo
+		// attributes). On reload, FromXml passes this same element to
+		// secureConfig.GetEncryptedString, so the element name must match that read.
+		builder.WriteXml(KTL.SelectSingleNode(this.Node, "config/smtp-password"), -1);
 		builder.WriteField("mail-from", this.MailFrom);
 		builder.WriteField("smtp-ssl", this.SmtpSsl);
 		builder.WriteField("mail-reply", this.MailReply);
