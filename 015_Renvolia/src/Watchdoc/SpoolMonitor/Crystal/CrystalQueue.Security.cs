@@ -472,11 +472,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				if (!string.IsNullOrEmpty(queueId))
 				{
 					// A given queueId overrides the queue picked above, and its group comes from
-					// the queue, not from groupId.
+					// the queue; groupId is used only when the queue is unknown on this server.
 					queue = Context.GetQueue(queueId, required: false);
 					group = queue?.Group;
 				}
-				else if (!string.IsNullOrEmpty(groupId))
+				if ((string.IsNullOrEmpty(queueId) || queue == null) && !string.IsNullOrEmpty(groupId))
 				{
 					queue = null; // car sinon le SELECT sur les queues ne fonctionnerait pas!
 					group = Context.GetGroup(groupId, required: false) ?? throw new ArgumentException($"The printer queue group '{groupId}' does not exist on this server", nameof(groupId));
