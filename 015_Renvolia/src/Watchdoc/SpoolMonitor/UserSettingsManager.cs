@@ -911,20 +911,25 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			Token.ParseAccount(parsedToken.Account, out string domain, out string user);
 
-			var tokens = await GetTokens<TToken>(domain, user, parsedToken.IsRefreshToken ? REFRESH_TOKENS : ACCESS_TOKENS, ct);
-			var nbRemoved = tokens.RemoveAll(item =>
+			return await MutateUserSettingsAsync(domain, user, TOKENS, (settings, created) =>
 			{
-				if (!(item is JsonObject tokenObject)) return true;
+				var tokens = settings.GetArray(parsedToken.IsRefreshToken ? REFRESH_TOKENS : ACCESS_TOKENS, false);
+				if (tokens == null) return false;
 
-				if (tokenObject != null && tokenObject.Get<string>("Id") == tokenId)
+				var nbRemoved = tokens.RemoveAll(item =>
 				{
-					return true;
-				}
+					if (!(item is JsonObject tokenObject)) return true;
 
-				return false;
-			});
+					if (tokenObject != null && tokenObject.Get<string>("Id") == tokenId)
+					{
+						return true;
+					}
 
-			return nbRemoved > 0;
+					return false;
+				});
+
+				return nbRemoved > 0;
+			}, ct);
 		}
 
 		public Task<bool> PurgeUserTokens(string domain, string login, CancellationToken ct)
