@@ -48,6 +48,17 @@ namespace Renvolia.Tests.Watchdoc.Queues
 		}
 
 		[Fact]
+		public async Task A_User_Cannot_Process_The_Pages_Of_Another_Users_Job()
+		{
+			var job = await m_server.Submit("HALL", "LAB\\alice");
+			var auth = m_server.Context.Authentication;
+			var bob = auth.CreateFakeToken("LAB", "bob");
+			auth.RegisterToken(bob);
+
+			Assert.Throws<System.Security.SecurityException>(() => m_server.Context.Crystal.JobProcess(bob.Key, job.JobId, "<Convert><toblack/></Convert>"));
+		}
+
+		[Fact]
 		public async Task A_Job_In_A_Language_The_Queue_Does_Not_Take_Stays_Held_And_Jobs_That_The_Printer_Refuses_Come_Back_In_The_Store_One_After_The_Other()
 		{
 			// the queue takes no PostScript: the release is refused and the job stays held

@@ -47,6 +47,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 				{	
 					throw new System.ArgumentException("Unknown job id '" + jobid + "'", "jobid");
 				}
+				if (!job.Queue.IsJobDeletable(token, job))
+				{
+					throw new System.Security.SecurityException(WmlMessages.CurrentApplication.GetLanguagePack(token.Culture).GetMessage("security/access/denied"));
+				}
 
 				var xdoc = new System.Xml.XmlDocument();
 				xdoc.XmlResolver = null;
