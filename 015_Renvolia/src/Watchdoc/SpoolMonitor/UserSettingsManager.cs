@@ -861,14 +861,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 			if (access != null)
 			{
 				CleanupOldTokenEntries<TToken>(access, AccessTokenDuration);
+				results.AddRange(access);
 			}
 			if (refresh != null)
 			{
 				CleanupOldTokenEntries<TToken>(refresh, RefreshTokenDuration);
+				results.AddRange(refresh);
 			}
-
-			results.AddRange(access);
-			results.AddRange(refresh);
 
 			return results;
 		}
