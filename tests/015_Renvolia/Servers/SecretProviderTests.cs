@@ -47,5 +47,23 @@ namespace Renvolia.Tests.Watchdoc.Servers
 			Assert.True(secrets.DeleteSecret("server-root"));
 			Assert.False(secrets.TryGetSecret("server-root", out X509Certificate2 _));
 		}
+
+		[Fact]
+		public void Each_Certificate_Saved_With_Its_Key_Gets_A_Password_Of_Its_Own()
+		{
+			var secrets = new SecretProvider(Config.GetOrCreateConfigNode(SecretProvider.DefaultCertificatePath));
+			var key = new RSACryptoServiceProvider(2048);
+			var cert = CertificateHelper.CreateRootCACertificate("CN=renvolia-test", key, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30));
+
+			secrets.SaveSecret("first", cert, key, null);
+			secrets.SaveSecret("second", cert, key, null);
+
+			Assert.True(secrets.TryGetSecret("first", out byte[] _, out string first));
+			Assert.True(secrets.TryGetSecret("second", out byte[] _, out string second));
+			Assert.NotEqual(first, second);
+			Assert.True(secrets.TryGetSecret("second", out X509Certificate2 found, out AsymmetricAlgorithm foundKey));
+			Assert.Equal(cert.Thumbprint, found.Thumbprint);
+			Assert.NotNull(foundKey);
+		}
 	}
 }
