@@ -5,6 +5,7 @@ using System.IO;
 using System.Security;
 using System.Xml;
 using Renvolia.Authentication;
+using Renvolia.Authentication.Tools;
 using Renvolia.Authentication.LDAP;
 using Renvolia.Configuration;
 using Renvolia.Data;
@@ -145,6 +146,16 @@ namespace Renvolia.Tests.Authentication
 				proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP TABLE " + table));
 				Directory.Delete(folder, true);
 			}
+		}
+
+		[Fact]
+		public void Encrypted_Card_Id_Reads_Back_With_The_Data_Salt()
+		{
+			var key = CryptographyHelper.InitializePrivateDbKey("card-s3cret", CryptographyHelper.CRYPTO_DEFAULT_KEY_SALT);
+			string stored = CryptographyHelper.EncryptCardId("04A1B2C3", CryptographyHelper.CRYPTO_DEFAULT_CARD_SALT, () => CryptographyHelper.BuildAesFromKeyAndIV(key));
+
+			Assert.StartsWith(CryptographyHelper.CRYPTO_ENCODED_PREFIX, stored);
+			Assert.Equal("04A1B2C3", CryptographyHelper.DecryptCardId(stored, CryptographyHelper.CRYPTO_DEFAULT_CARD_SALT, () => CryptographyHelper.BuildAesFromKeyAndIV(key)));
 		}
 
 		private static string Codes(IPinCodeAlgorithm algo, long seed)

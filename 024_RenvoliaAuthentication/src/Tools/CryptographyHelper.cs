@@ -112,7 +112,7 @@ namespace Renvolia.Authentication.Tools
 					int p = 0;
 					if (saltBytes != null && saltBytes.Length > 0)
 					{
-						if (!tmp.AsSlice(0, saltBytes.Length).Equals(saltBytes))
+						if (!tmp.AsSlice(0, saltBytes.Length).Equals(saltBytes.AsSlice()))
 						{
 							throw new CryptographicException("Message hash incorrect.");
 						}
