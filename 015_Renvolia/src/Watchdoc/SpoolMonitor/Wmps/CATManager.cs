@@ -140,6 +140,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				}
 			}
 
+			// every file of the archive must be one that the catalog lists
+			var listedFiles = new HashSet<string>(hashList.Select(h => Path.GetFullPath(Path.Combine(driverPath, h.fileName))), StringComparer.OrdinalIgnoreCase);
+			foreach (var file in Directory.EnumerateFiles(driverPath, "*", SearchOption.AllDirectories))
+			{
+				if (!listedFiles.Contains(Path.GetFullPath(file)))
+				{
+					if (Sioux.IsWarning) Sioux.Warning("Invalid catFile, " + file.Substring(driverPath.Length + 1) + " of the zip file is not listed in it");
+					return false;
+				}
+			}
 
 			return true;
 		}
