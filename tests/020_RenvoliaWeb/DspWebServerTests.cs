@@ -204,6 +204,26 @@ namespace Renvolia.Tests.Web
 		}
 	
 		[Fact]
+		public void Compressed_Body_Larger_Than_The_Maximum_Once_Expanded_Is_Refused()
+		{
+			m_server.MaxRequestContentLength = 64 * 1024;
+			var body = new MemoryStream();
+			using (var gzip = new System.IO.Compression.GZipStream(body, System.IO.Compression.CompressionMode.Compress, true))
+			{
+				var text = Encoding.ASCII.GetBytes(new string('a', 200 * 1024));
+				gzip.Write(text, 0, text.Length);
+			}
+			var request = (HttpWebRequest) WebRequest.Create(m_server.GetInternalUrl("/test/printers/42"));
+			request.Method = "PUT";
+			request.Headers["Content-Encoding"] = "gzip";
+			request.ContentLength = body.Length;
+			using (var stream = request.GetRequestStream()) body.WriteTo(stream);
+			var error = Assert.Throws<WebException>(() => request.GetResponse().Dispose());
+			// refused while decompressing, before any route answers
+			Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse) error.Response).StatusCode);
+		}
+
+		[Fact]
 		public void Profiler_Dashboard_Lists_The_Profiled_Requests()
 		{
 			Assert.Equal(HttpStatusCode.OK, Get("/test/hello/carol").Status);
