@@ -8,6 +8,9 @@ namespace Renvolia.Ldap.Server
 
 		public static readonly int DefaultHeaderLength = 2;
 
+		/// <summary>Largest request accepted, header included: a longer one is refused before its body is allocated</summary>
+		public static readonly int MaxMessageLength = 1024 * 1024;
+
 		private byte[] _header;
 
 		private int _headerBytesDone;
@@ -211,7 +214,7 @@ namespace Renvolia.Ldap.Server
 					}
 				}
 				length = length + 2 + num_length_bytes;// Type byte + Length bytes + Actual length
-				if (length > int.MaxValue)
+				if (length > MaxMessageLength)
 				{
 					throw new OverflowException("Message length exceeds the supported size.");
 				}

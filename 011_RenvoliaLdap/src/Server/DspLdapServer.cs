@@ -511,6 +511,8 @@ namespace Renvolia.Ldap.Server
 						Sioux.Warning($"ProcessReceive failed for {rwEventArgs.RemoteEndPoint}: [{e.GetType().Name}] {e.Message}");
 					}
 				}
+				// a request longer than the handler accepts is not read: its connection is closed, so that its slot is freed
+				if (e is OverflowException) this.CloseClientConnection(rwEventArgs);
 			}
 		}
 
