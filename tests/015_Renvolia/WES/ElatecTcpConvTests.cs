@@ -52,5 +52,34 @@ namespace Renvolia.Tests.WES
 			Swipe("04E5F6");
 			server.Stop();
 		}
+
+		[Fact]
+		public void A_Reader_That_Ends_Its_Badges_With_Line_Feeds_Is_Disconnected()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+			listener.Stop();
+
+			var server = new DspTcpConvListener(new DspTcpConvListenerConfig(new Responder(), new DspSocketEndPoint(IPAddress.Loopback, port, false)));
+			server.Start();
+			try
+			{
+				using (var client = new TcpClient())
+				{
+					client.Connect(IPAddress.Loopback, port);
+					var stream = client.GetStream();
+					stream.ReadTimeout = 5000;
+					// 300 badges, and no carriage return ever comes: the message is not kept growing, the connection is closed
+					var bytes = Encoding.UTF8.GetBytes(string.Concat(System.Linq.Enumerable.Repeat("04A1B2\n", 300)));
+					stream.Write(bytes, 0, bytes.Length);
+					Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+				}
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }

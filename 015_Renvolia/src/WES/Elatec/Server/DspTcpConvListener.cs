@@ -445,6 +445,12 @@ namespace Renvolia.WES.Elatec.Server
 
 					if (index == -1)
 					{
+						if (tokenInfo.Message.Length + nrOfBytes > tokenInfo.ReceiveBuffer.Length)
+						{ // a badge number is far shorter: this is no reader's message
+							if (Sioux.IsWarning) Sioux.Warning($"TCPConv message from {readEventArgs.AcceptSocket.RemoteEndPoint} has no carriage return within {tokenInfo.ReceiveBuffer.Length} bytes, closing the connection");
+							CloseClientConnection(readEventArgs);
+							return;
+						}
 						var newTokenMessage = new byte[tokenInfo.Message.Length + nrOfBytes];
 						Buffer.BlockCopy(tokenInfo.Message, 0, newTokenMessage, 0, tokenInfo.Message.Length); //copy existing user-token buffer
 						//Copies bytes from the readeventArgs buffer to the (bigger) userToken buffer
