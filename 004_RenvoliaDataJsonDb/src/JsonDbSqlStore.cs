@@ -888,6 +888,9 @@ namespace Renvolia.Data.JsonDb
 		{
 			ThrowIfDisposed();
 			ct.ThrowIfCancellationRequested();
+
+			// The cache entry is removed first, whatever the database outcome.
+			Slice cacheRes = this.Cache?.DeleteAndReturn(key, ct) ?? default;
 			try
 			{
 				var res = Execute<Slice>((cnx, trans) =>
@@ -915,7 +918,7 @@ namespace Renvolia.Data.JsonDb
 			{
 				if (CanUseCache(e))
 				{
-					return this.Cache?.Get(key, ct) ?? default;
+					return cacheRes;
 				}
 
 				throw;
@@ -928,6 +931,9 @@ namespace Renvolia.Data.JsonDb
 		{
 			ThrowIfDisposed();
 			ct.ThrowIfCancellationRequested();
+
+			// The cache entry is removed first, whatever the database outcome.
+			Slice cacheRes = this.Cache?.DeleteAndReturn(key, ct) ?? default;
 			try
 			{
 				var res = await ExecuteAsync<Slice>(async (cnx, trans) =>
@@ -964,7 +970,7 @@ namespace Renvolia.Data.JsonDb
 			{
 				if (CanUseCache(e))
 				{
-					return this.Cache?.Get(key, ct) ?? default;
+					return cacheRes;
 				}
 				
 				throw;
