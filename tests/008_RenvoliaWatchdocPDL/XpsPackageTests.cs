@@ -12,7 +12,7 @@ namespace Renvolia.Tests.PDL
 	/// <summary>XPS packages as the XPS writer zips them and the reader opens them (through the ZipStorer stand-in), parts parsed to their content</summary>
 	public class XpsPackageTests
 	{
-		private static byte[] Package(int pages)
+		private static byte[] Package(int pages, string content = "<Path Data=\"M 10,10 L 100,10 100,100 Z\" Fill=\"#FFFF0000\"/>")
 		{
 			var parts = new System.Collections.Generic.Dictionary<string, string>
 			{
@@ -29,7 +29,7 @@ namespace Renvolia.Tests.PDL
 			for (int i = 1; i <= pages; i++)
 			{
 				doc.Append("<PageContent Source=\"/Documents/1/Pages/" + i + ".fpage\"/>");
-				parts["Documents/1/Pages/" + i + ".fpage"] = "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"793.76\" Height=\"1122.56\" xml:lang=\"en-US\"><Path Data=\"M 10,10 L 100,10 100,100 Z\" Fill=\"#FFFF0000\"/></FixedPage>";
+				parts["Documents/1/Pages/" + i + ".fpage"] = "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"793.76\" Height=\"1122.56\" xml:lang=\"en-US\">" + content + "</FixedPage>";
 			}
 			parts["Documents/1/FixedDoc.fdoc"] = doc.Append("</FixedDocument>").ToString();
 
@@ -94,6 +94,30 @@ namespace Renvolia.Tests.PDL
 
 			// the job keeps its spool when its transformation fails
 			Assert.Throws<InvalidOperationException>(() => parser.Process(document, new BufferedBinaryStream(new MemoryStream(Encoding.ASCII.GetBytes("PK not a package"))), program, new MemoryStream()));
+		}
+
+		[Fact]
+		public void A_Rewritten_Page_Keeps_The_Property_Elements_Before_The_Other_Children()
+		{
+			Config.LoadEmpty();
+			var parser = new XpsManager();
+			var package = Package(1, "<Path Fill=\"#FFFF0000\"><Path.Data><PathGeometry><PathGeometry.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></PathGeometry.Transform>" +
+				"<PathFigure StartPoint=\"10,10\"><PolyLineSegment Points=\"100,10 100,100\"/></PathFigure></PathGeometry></Path.Data></Path>");
+			var document = new JobDocument("xps");
+			Assert.True(parser.Analyse(document, new BufferedBinaryStream(new MemoryStream(package))));
+			var program = new JobProcessingProgram();
+			program.AddCommand(JobProcessingCommand.ToBlack, null);
+			var output = new MemoryStream();
+			parser.Process(document, new BufferedBinaryStream(new MemoryStream(package)), program, output);
+
+			string page;
+			using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(output.ToArray())))
+			using (var reader = new StreamReader(zip.GetEntry("Documents/1/Pages/1.fpage").Open()))
+			{
+				page = reader.ReadToEnd();
+			}
+			// the schema puts the transform before the figures
+			Assert.True(page.IndexOf("<PathGeometry.Transform") < page.IndexOf("<PathFigure"), page);
 		}
 	}
 }

@@ -182,6 +182,9 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 
 		protected override IEnumerable<XpsContentElement> EnumerateSpecialChildren()
 		{
+			// This is yielded before all the figures, as the schema orders them, and it is yielded
+			// even when it is null, so consumers of this sequence must accept a null entry.
+			yield return PathGeometryTransform;
 			if (PathFigures != null)
 			{
 				foreach (XpsPathFigureContent elt in PathFigures)
@@ -189,9 +192,6 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 					yield return elt;
 				}
 			}
-			// This is yielded after all the figures, and it is yielded even when it is null, so
-			// consumers of this sequence must accept a null entry.
-			yield return PathGeometryTransform;
 		}
 	}
 
