@@ -102,7 +102,13 @@ namespace Renvolia.Tests.PDL
 			Config.LoadEmpty();
 			var parser = new XpsManager();
 			var package = Package(1, "<Path Fill=\"#FFFF0000\"><Path.Data><PathGeometry><PathGeometry.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></PathGeometry.Transform>" +
-				"<PathFigure StartPoint=\"10,10\"><PolyLineSegment Points=\"100,10 100,100\"/></PathFigure></PathGeometry></Path.Data></Path>");
+				"<PathFigure StartPoint=\"10,10\"><PolyLineSegment Points=\"100,10 100,100\"/></PathFigure></PathGeometry></Path.Data></Path>" +
+				"<Path Data=\"M 10,10 L 100,10 100,100 Z\"><Path.Fill><RadialGradientBrush Center=\"50,50\" GradientOrigin=\"50,50\" MappingMode=\"Absolute\" RadiusX=\"40\" RadiusY=\"40\">" +
+				"<RadialGradientBrush.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></RadialGradientBrush.Transform><RadialGradientBrush.GradientStops>" +
+				"<GradientStop Color=\"#FFFF0000\" Offset=\"0\"/><GradientStop Color=\"#FF0000FF\" Offset=\"1\"/></RadialGradientBrush.GradientStops></RadialGradientBrush></Path.Fill></Path>" +
+				"<Path Data=\"M 10,10 L 100,10 100,100 Z\"><Path.Fill><LinearGradientBrush StartPoint=\"0,0\" EndPoint=\"100,0\" MappingMode=\"Absolute\">" +
+				"<LinearGradientBrush.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></LinearGradientBrush.Transform><LinearGradientBrush.GradientStops>" +
+				"<GradientStop Color=\"#FFFF0000\" Offset=\"0\"/><GradientStop Color=\"#FF0000FF\" Offset=\"1\"/></LinearGradientBrush.GradientStops></LinearGradientBrush></Path.Fill></Path>");
 			var document = new JobDocument("xps");
 			Assert.True(parser.Analyse(document, new BufferedBinaryStream(new MemoryStream(package))));
 			var program = new JobProcessingProgram();
@@ -116,8 +122,10 @@ namespace Renvolia.Tests.PDL
 			{
 				page = reader.ReadToEnd();
 			}
-			// the schema puts the transform before the figures
+			// the schema puts the transform before the figures and before the gradient stops
 			Assert.True(page.IndexOf("<PathGeometry.Transform") < page.IndexOf("<PathFigure"), page);
+			Assert.True(page.IndexOf("<RadialGradientBrush.Transform") < page.IndexOf("<RadialGradientBrush.GradientStops"), page);
+			Assert.True(page.IndexOf("<LinearGradientBrush.Transform") < page.IndexOf("<LinearGradientBrush.GradientStops"), page);
 		}
 	}
 }

@@ -226,13 +226,13 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		}
 
 		/// <summary>
-		/// Gradient stops come before the transform here whatever order they were parsed in. Either
-		/// item is null when absent.
+		/// The transform comes before the gradient stops here, as the schema orders them, whatever
+		/// order they were parsed in. Either item is null when absent.
 		/// </summary>
 		protected override IEnumerable<XpsContentElement> EnumerateSpecialChildren()
 		{
-			yield return this.LinearGradientBrushGradientStops;
 			yield return this.LinearGradientBrushTransform;
+			yield return this.LinearGradientBrushGradientStops;
 		}
 	}
 }

@@ -186,9 +186,9 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
         /// </summary>
         protected override IEnumerable<XpsContentElement> EnumerateSpecialChildren()
         {
-            // Both slots are yielded even when null.
-            yield return RadialGradientBrushGradientStops;
+            // Both slots are yielded even when null, the transform first as the schema orders them.
             yield return RadialGradientBrushTransform;
+            yield return RadialGradientBrushGradientStops;
         }
 
         /// <summary>
