@@ -51,6 +51,22 @@ namespace Renvolia.Tests.Monitoring
 		}
 
 		[Fact]
+		public void A_Versus_Chart_Without_Jobs_Draws_An_Empty_Pie()
+		{
+			// a queue and the others, neither with a job in the period
+			var model = new VersusGraphModel { Color = GraphColor.DarkBlue, Label = "Pages" };
+			model.GraphCollection.Add(new GraphData(2));
+			using (var chart = new Bitmap(new MemoryStream(GraphCustom.StatsGraphVersusOthersImage(model, 200, 200, "#FFFFFF"))))
+			{
+				bool drawn = false;
+				for (int x = 0; x < chart.Width && !drawn; x++)
+					for (int y = 0; y < chart.Height && !drawn; y++)
+						drawn = chart.GetPixel(x, y).ToArgb() != Color.White.ToArgb();
+				Assert.True(drawn);
+			}
+		}
+
+		[Fact]
 		public async Task Without_The_Converter_No_Pdf_Is_Made()
 		{
 			var converter = new PdfConverter(null, null) { ToolPath = Path.Combine(Path.GetTempPath(), "renvolia-nolib-" + Guid.NewGuid().ToString("N")) };

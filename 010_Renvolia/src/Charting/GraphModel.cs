@@ -162,8 +162,8 @@ namespace Renvolia.Charting
 		{
 			var graphData = graphModel.GraphCollection[0];
 			if (graphData.IsEmpty)
-			{ // in case graph has no value, we create one and add a single null data empty, otherwise images is completely transparent
-				graphData = new GraphData(0);
+			{ // in case graph has no value, we replace it with one that holds no data, drawn as an empty pie, otherwise images is completely transparent
+				graphModel.GraphCollection[0] = new GraphData(0);
 			}
 			else
 			{
