@@ -737,14 +737,15 @@ namespace Renvolia.Watchdoc.Export
 						var exclude = new List<string>()
 						{
 							"ALTER", "DATABASE", "DROP", "DELETE", "TRUNCATE", "UPDATE", "CREATE",
-							"INSERT", "EXEC", "DBCC", "sp_", "sys.", "information_schema"
+							"INSERT", "EXEC", "DBCC", "sp_", "sys.", "information_schema",
+							"MERGE", "GRANT", "REVOKE", "RENAME", "CALL ", " INTO "
 							};
 
 						foreach (var ex in exclude)
 						{
 							if (query.SQLQuery.IndexOf(ex, StringComparison.InvariantCultureIgnoreCase) >= 0)
 							{
-								throw new System.Security.SecurityException("The command '" + ex + "' is invalid in the query because the query must not change the database in any way");
+								throw new System.Security.SecurityException("The command '" + ex.Trim() + "' is invalid in the query because the query must not change the database in any way");
 							}
 						}
 						// SQL Errors? https://mariadb.com/kb/en/mariadb-error-codes/
