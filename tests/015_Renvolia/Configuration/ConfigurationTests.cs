@@ -104,6 +104,20 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 		}
 
 		[Fact]
+		public void Two_Device_Sections_Get_Ldap_Bind_Passwords_Of_Their_Own()
+		{
+			var instances = new InstancesBuilder();
+			instances.Add(new WesOkiOpenPlatformBuilder { Id = "oki", Name = "Oki" });
+			instances.Add(new WesOkiOpenPlatformBuilder { Id = "oki2", Name = "Oki 2" });
+			Config.LoadEmpty();
+			AppendToRoot(instances);
+
+			var password = Config.GetString("instances/instance[@id='oki']/device/ldap/bindpassword");
+			Assert.Equal(32, password.Length);
+			Assert.NotEqual(password, Config.GetString("instances/instance[@id='oki2']/device/ldap/bindpassword"));
+		}
+
+		[Fact]
 		public void Instance_Template_Without_Id_Or_Name_Is_Refused()
 		{
 			var error = Assert.Throws<InvalidOperationException>(() => new WesOkiOpenPlatformBuilder().BuildXmlConfig());

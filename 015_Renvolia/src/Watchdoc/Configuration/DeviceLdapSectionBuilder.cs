@@ -19,7 +19,8 @@ namespace Renvolia.Watchdoc.Configuration
         /// </summary>
         public string BindCN { get; set; } = Oem.Watchdoc.Name.ToLowerInvariant() + "ldapuser";
 
-        public string BindPassword { get; set; } = "123456";
+        /// <summary>Random for each section; the device's installer hands it to the device.</summary>
+        public string BindPassword { get; set; } = Guid.NewGuid().ToString("N");
 
         public void AppendXml(CrystalXmlBuilder builder)
         {
