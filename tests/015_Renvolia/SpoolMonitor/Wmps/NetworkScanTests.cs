@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Renvolia.Configuration;
 using Renvolia.Data;
 using Renvolia.Monitoring.ExpertSystem;
 using Renvolia.Monitoring.ExpertSystem.CoreTypes;
@@ -15,6 +16,7 @@ using Renvolia.Monitoring.ExpertSystem.PrinterDb;
 using Renvolia.Monitoring.ExpertSystem.Rules;
 using Renvolia.Networking.Snmp;
 using Renvolia.Serialization.Json;
+using Renvolia.Watchdoc.SpoolMonitor;
 using Renvolia.Tests.Monitoring;
 using Renvolia.Tests.Monitoring.Vendors;
 using Xunit;
@@ -81,6 +83,24 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 				Thread.Sleep(500);
 			}
 			throw new TimeoutException("the discovery did not end");
+		}
+
+		[Fact]
+		public async Task The_Queue_Installers_Client_Is_Let_Into_The_Api_Of_Another_Server()
+		{
+			Config.LoadEmpty(); // the calling server, on its default settings
+			try
+			{
+				using (var server = new ServerProcess())
+				using (var client = new WatchdocContext().QueueInstallerService.CreateWebClient($"http://127.0.0.1:{server.PlainPort}"))
+				{
+					Assert.True((await client.GetJsonAsync("/api/2.0/pnp/ping", CancellationToken.None)).Response.IsSuccessStatusCode);
+				}
+			}
+			finally
+			{
+				Config.Unload();
+			}
 		}
 
 		// the account of the REST API's supervision, with the password that the server's code holds

@@ -1627,7 +1627,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					UserAgent = "WmpsQueueService/" + KTL.GetAssemblyVersion(typeof(WmpsQueueService)),
 					KeepAlive = keepAlive,
 					// tool authentication
-					AuthenticationHandler = (query, ct) => query.Request.Authorization = "Plain ID=\"SUPERVISION_ADMIN\" PWD=\"<password>\"",
+					AuthenticationHandler = (query, ct) => query.Request.Authorization = "Plain ID=\"SUPERVISION_ADMIN\" PWD=\"<SUPERVISION_ADMIN_PASSWORD>\"",
 					// we use TLS1.2
 					SecureProtocols = SslProtocols.Tls12
 				};

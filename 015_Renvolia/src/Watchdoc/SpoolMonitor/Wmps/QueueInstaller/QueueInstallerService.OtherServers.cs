@@ -383,7 +383,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps.QueueInstaller
 				client.UserAgent = "WmpsQueueService/" + KTL.GetAssemblyVersion(typeof(WmpsQueueService));
 				client.KeepAlive = KeepAlive;
 
-				client.AuthenticationHandler = (query, ct) => { query.Request.Authorization = "Plain ID=\"SUPERVISION_ADMIN\" PWD=\"<password>\""; };
+				client.AuthenticationHandler = (query, ct) => { query.Request.Authorization = "Plain ID=\"SUPERVISION_ADMIN\" PWD=\"<SUPERVISION_ADMIN_PASSWORD>\""; };
 				client.SecureProtocols = this.Watchdoc.ServerSslProtocols;
 				return client;
 			}

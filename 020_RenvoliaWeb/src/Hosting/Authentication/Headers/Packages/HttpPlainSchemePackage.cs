@@ -2,7 +2,7 @@ namespace Renvolia.Web.Hosting.Authentication.Headers.Packages
 {
 	using System.Security.Claims;
 
-	/// <summary>"Authorization: Plain user:password", the credentials in clear (for connections already secured)</summary>
+	/// <summary>"Authorization: Plain ID="user" PWD="password"" (as the servers' own clients send it) or "Plain user:password", the credentials in clear (for connections already secured)</summary>
 	public class HttpPlainSchemePackage : HttpSchemePackage
 	{
 		public HttpPlainSchemePackage()
@@ -11,6 +11,8 @@ namespace Renvolia.Web.Hosting.Authentication.Headers.Packages
 
 		protected override ClaimsIdentity ReadCredentials(string parameter)
 		{
+			if (parameter.StartsWith("ID=", System.StringComparison.OrdinalIgnoreCase))
+				return new UserNamePasswordIdentity(HttpHeader.GetTokenAttribute(parameter, "ID", string.Empty), HttpHeader.GetTokenAttribute(parameter, "PWD", string.Empty), this.Scheme);
 			return SplitCredentials(parameter, this.Scheme);
 		}
 
