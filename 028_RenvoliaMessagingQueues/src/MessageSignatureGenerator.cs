@@ -18,18 +18,22 @@ namespace Renvolia.Messaging.Queues
 		{
 			Contract.NotNull(privateKey, nameof(privateKey));
 			var formatter = new RSAPKCS1SignatureFormatter(privateKey);
-			formatter.SetHashAlgorithm(hashAlgorithm ?? "SHA1");
+			this.HashName = hashAlgorithm ?? "SHA1";
+			formatter.SetHashAlgorithm(this.HashName);
 			this.Formatter = formatter;
 		}
 
 		private AsymmetricSignatureFormatter Formatter { get; }
+
+		/// <summary>Hash algorithm that the signature is made with (SHA1 unless the key was given with another)</summary>
+		private string HashName { get; } = "SHA1";
 
 		public byte[] ComputeSignature(IMessage message)
 		{
 			Contract.NotNull(message, nameof(message));
 
 			// compute hash
-			var hash = MessageSigningHelper.ComputeMessageHash(message);
+			var hash = MessageSigningHelper.ComputeMessageHash(message, this.HashName);
 			return this.Formatter.CreateSignature(hash);
 		}
 

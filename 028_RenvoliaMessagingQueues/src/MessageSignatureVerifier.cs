@@ -19,11 +19,15 @@ namespace Renvolia.Messaging.Queues
 		{
 			Contract.NotNull(publicKey, nameof(publicKey));
 			var deformatter = new RSAPKCS1SignatureDeformatter(publicKey);
-			deformatter.SetHashAlgorithm(hashAlgorithm ?? "SHA1");
+			this.HashName = hashAlgorithm ?? "SHA1";
+			deformatter.SetHashAlgorithm(this.HashName);
 			this.Deformatter = deformatter;
 		}
 
 		private AsymmetricSignatureDeformatter Deformatter { get; }
+
+		/// <summary>Hash algorithm that the signature is made with (SHA1 unless the key was given with another)</summary>
+		private string HashName { get; } = "SHA1";
 
 		public void VerifySignature(IMessage message)
 		{
@@ -36,7 +40,7 @@ namespace Renvolia.Messaging.Queues
 				throw new SecurityException("Invalid message: Missing signature");
 			}
 
-			var hash = MessageSigningHelper.ComputeMessageHash(message);
+			var hash = MessageSigningHelper.ComputeMessageHash(message, this.HashName);
 			bool isOk;
 			try
 			{

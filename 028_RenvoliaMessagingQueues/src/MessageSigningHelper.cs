@@ -1,11 +1,12 @@
 using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Renvolia.Messaging.Queues
 {
 	internal static class MessageSigningHelper
 	{
-		public static byte[] ComputeMessageHash(IMessage message)
+		public static byte[] ComputeMessageHash(IMessage message, string hashName)
 		{
 			var s = new StringBuilder();
 			s.Append(message.Origin);
@@ -15,7 +16,10 @@ namespace Renvolia.Messaging.Queues
 			s.Append(message.Created.Ticks.ToString(CultureInfo.InvariantCulture));
 			s.Append(';');
 			s.Append(message.QueueName);
-			return Encoding.UTF8.GetBytes(s.ToString());
+			using (var hash = HashAlgorithm.Create(hashName))
+			{
+				return hash.ComputeHash(Encoding.UTF8.GetBytes(s.ToString()));
+			}
 		}
 	}
 

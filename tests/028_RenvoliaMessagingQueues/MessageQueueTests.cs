@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Security;
+using System.Security.Cryptography;
 using System.Threading;
 using Renvolia.Messaging.Queues;
+using Renvolia.Serialization.Json;
 using Xunit;
 
 namespace Renvolia.Tests.Messaging.Queues
@@ -57,6 +60,21 @@ namespace Renvolia.Tests.Messaging.Queues
 
 				Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
 				Assert.Equal(new[] { "jobs.printed:1", "jobs.deleted:3" }, received);
+			}
+		}
+
+		[Fact]
+		public void A_Signed_Message_Passes_Its_Check_As_The_Receiver_Reads_It_And_Fails_Once_Its_Queue_Is_Changed()
+		{
+			using (var key = new RSACryptoServiceProvider(1024))
+			{
+				var message = new Message { Id = Guid.NewGuid(), QueueName = "jobs", Created = DateTime.UtcNow, Origin = "srv1", Data = 3 };
+				message.Signature = new MessageSignatureGenerator(key).ComputeSignature(message);
+				// written as the sender posts it, read as the receiver does
+				string json = CrystalJson.Serialize(new List<IMessage> { message }, CrystalJsonSettings.JsonCompact.WithIso8601Dates());
+				var verifier = new MessageSignatureVerifier(key);
+				verifier.VerifySignature(CrystalJson.ParseArray(json)[0].As<Message>());
+				Assert.Throws<SecurityException>(() => verifier.VerifySignature(CrystalJson.ParseArray(json.Replace("\"jobs\"", "\"alerts\""))[0].As<Message>()));
 			}
 		}
 	}
