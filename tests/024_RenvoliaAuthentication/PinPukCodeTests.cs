@@ -147,6 +147,48 @@ namespace Renvolia.Tests.Authentication
 			}
 		}
 
+		[Fact]
+		public void Puk_Directory_Reads_The_User_Infos_Of_A_Card_Then_Keeps_Them_In_Its_Cache()
+		{
+			var settings = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("RENVOLIA_PGSQL") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=renvolia;Database=renvolia" };
+			var proxy = new SqlProxy(SqlServerType.PostgreSQL, (string) settings["Host"], int.Parse((string) settings["Port"]), null, (string) settings["Database"], (string) settings["Username"], (string) settings["Password"]);
+			string table = "cards_" + Guid.NewGuid().ToString("N");
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE " + table + " (crdCARDID varchar(64), crdDOMAIN varchar(64), crdUSER varchar(64), crdUPDATED timestamp, crdEXPIRATION timestamp, crdLOCKED int, crdEXTRA1 varchar(512))"));
+			proxy.ExecuteNonQuery(proxy.CreateRawQuery("INSERT INTO " + table + " VALUES ('1234567890', 'cards', 'jdoe', NULL, NULL, NULL, '{\"name\":\"John Doe\"}')"));
+			var folder = Path.Combine(Path.GetTempPath(), "puk-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			AuthManager auth = null;
+			try
+			{
+				var config = new XmlDocument();
+				config.LoadXml("<config><directories><directory id=\"cards\"><authority>SQLPUKAUTH</authority><sqlgen><sql>"
+					+ "<dbmtype>PGSQL</dbmtype><server>" + SecurityElement.Escape((string) settings["Host"]) + "</server><port>" + settings["Port"] + "</port>"
+					+ "<database>" + settings["Database"] + "</database><login>" + settings["Username"] + "</login><password>" + SecurityElement.Escape((string) settings["Password"]) + "</password></sql>"
+					+ "<query-userinfos-mapping>SELECT crdUSER, crdUPDATED, crdEXPIRATION, crdLOCKED, NULL, crdEXTRA1 FROM " + table + " WHERE crdCARDID=$CARD AND crdDOMAIN=$DOMAIN</query-userinfos-mapping>"
+					+ "</sqlgen><custom-properties enabled=\"true\"><fullname>name</fullname></custom-properties></directory></directories></config>");
+				var path = Path.Combine(folder, "config.xml");
+				config.Save(path);
+				Config.Load(path);
+				var services = new ServiceContainer();
+				services.AddService(typeof(IXmlSecureConfigReader), new SecureConfigurationHelper(Config.Provider.GetConfigNode("/config")));
+				auth = new AuthManager(services);
+				auth.Init();
+
+				var info = auth.GetDirectory("cards").GetUserInfo("1234567890", LoginOptions.Default);
+				Assert.Equal("John Doe", info.FullName);
+				Assert.False(info.FromCache);
+				info = auth.GetDirectory("cards").GetUserInfo("1234567890", LoginOptions.Default);
+				Assert.Equal("jdoe", info.User);
+				Assert.True(info.FromCache);
+			}
+			finally
+			{
+				auth?.Shutdown();
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("DROP TABLE " + table));
+				Directory.Delete(folder, true);
+			}
+		}
+
 		private static string Codes(IPinCodeAlgorithm algo, long seed)
 		{
 			// a 4-digit code collides for one user out of 10000: compare a few users at once

@@ -179,6 +179,7 @@ namespace Renvolia.Authentication.SQL
 				UserCacheInfo<bool>.Serialize,
 				UserCacheInfo<bool>.Deserialize
 			);
+			directory.InitializeCache(INFO_CACHE, directory.GetCacheTimeout("sqlgen/caching/timeout-fields", MAPPING_TIMEOUT, MAPPING_TIMEOUT_MIN, MAPPING_TIMEOUT_MAX), true, UserCacheInfo<UserInfo>.Serialize, UserCacheInfo<UserInfo>.Deserialize);
 			SqlProxy psql;
 			if (directory.UseStatsDb)
 			{
@@ -509,7 +510,7 @@ namespace Renvolia.Authentication.SQL
 						};
 						if (useCache)
 						{
-							AddToInfoCache(directory, puk, uinfo);
+							AddToInfoCache(directory, ComputePukCacheKey(puk), uinfo);
 						}
 
 						// note: do not add this to the cache, it won't get returned later!
@@ -1516,7 +1517,7 @@ namespace Renvolia.Authentication.SQL
 
 		protected UserInfo? GetInfoFromCache(UserDirectory directory, String key, Boolean forceCache)
 		{
-			UserInfo? uinfo;
+			UserInfo uinfo;
 			if (!directory.TryGetFromCache(INFO_CACHE, key, forceCache, out uinfo))
 				return default(UserInfo?);
 			return uinfo;
