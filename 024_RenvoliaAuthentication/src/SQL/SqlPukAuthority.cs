@@ -1088,6 +1088,7 @@ namespace Renvolia.Authentication.SQL
 			{
 				// Remove the flush from the cache if it is still here.
 				AddToMappingCache(directory, puk, null);
+				AddToInfoCache(directory, ComputePukCacheKey(puk), null);
 				RemovePuk(psql, directory, puk);
 			}
 
