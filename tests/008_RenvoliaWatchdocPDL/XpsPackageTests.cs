@@ -101,8 +101,9 @@ namespace Renvolia.Tests.PDL
 		{
 			Config.LoadEmpty();
 			var parser = new XpsManager();
-			var package = Package(1, "<Path Fill=\"#FFFF0000\"><Path.Data><PathGeometry><PathGeometry.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></PathGeometry.Transform>" +
-				"<PathFigure StartPoint=\"10,10\"><PolyLineSegment Points=\"100,10 100,100\"/></PathFigure></PathGeometry></Path.Data></Path>" +
+			var package = Package(1, "<Canvas><Canvas.Clip><PathGeometry Figures=\"M 0,0 L 200,0 200,200 Z\"/></Canvas.Clip>" +
+				"<Canvas.RenderTransform><MatrixTransform Matrix=\"1,0,0,1,2,2\"/></Canvas.RenderTransform><Path Fill=\"#FFFF0000\"><Path.Data><PathGeometry><PathGeometry.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></PathGeometry.Transform>" +
+				"<PathFigure StartPoint=\"10,10\"><PolyLineSegment Points=\"100,10 100,100\"/></PathFigure></PathGeometry></Path.Data><Path.RenderTransform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></Path.RenderTransform></Path></Canvas>" +
 				"<Path Data=\"M 10,10 L 100,10 100,100 Z\"><Path.Fill><RadialGradientBrush Center=\"50,50\" GradientOrigin=\"50,50\" MappingMode=\"Absolute\" RadiusX=\"40\" RadiusY=\"40\">" +
 				"<RadialGradientBrush.Transform><MatrixTransform Matrix=\"1,0,0,1,5,5\"/></RadialGradientBrush.Transform><RadialGradientBrush.GradientStops>" +
 				"<GradientStop Color=\"#FFFF0000\" Offset=\"0\"/><GradientStop Color=\"#FF0000FF\" Offset=\"1\"/></RadialGradientBrush.GradientStops></RadialGradientBrush></Path.Fill></Path>" +
@@ -122,7 +123,9 @@ namespace Renvolia.Tests.PDL
 			{
 				page = reader.ReadToEnd();
 			}
-			// the schema puts the transform before the figures and before the gradient stops
+			// the schema puts the transforms before the clip, the data, the figures and the gradient stops
+			Assert.InRange(page.IndexOf("<Canvas.RenderTransform"), 0, page.IndexOf("<Canvas.Clip"));
+			Assert.InRange(page.IndexOf("<Path.RenderTransform"), 0, page.IndexOf("<Path.Data"));
 			Assert.True(page.IndexOf("<PathGeometry.Transform") < page.IndexOf("<PathFigure"), page);
 			Assert.True(page.IndexOf("<RadialGradientBrush.Transform") < page.IndexOf("<RadialGradientBrush.GradientStops"), page);
 			Assert.True(page.IndexOf("<LinearGradientBrush.Transform") < page.IndexOf("<LinearGradientBrush.GradientStops"), page);

@@ -243,9 +243,9 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
        }
        /// <summary>
        /// True when any of the four slots is set, in addition to what the base reports.
-       /// EnumerateSpecialChildren yields the four slots in a fixed order (clip, opacity mask,
-       /// render transform, resources), whatever their source order, and yields null for unset
-       /// ones. A new slot needs a property, a parse case, a term here and an entry there.
+       /// EnumerateSpecialChildren yields the four slots in a fixed order (resources, render
+       /// transform, clip, opacity mask: the schema's), whatever their source order, and yields
+       /// null for unset ones. A new slot needs a property, a parse case, a term here and an entry there.
        /// </summary>
        protected override bool HaveChildren ()
        {
@@ -258,14 +258,14 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
        // Enumerate childs
        protected override IEnumerable<XpsContentElement> EnumerateSpecialChildren ()
        {
+           // Attribute : CanvasResources
+           yield return this.CanvasResources;
+           // Attribute : CanvasRenderTransform
+           yield return this.CanvasRenderTransform;
            // Attribute : CanvasClip
            yield return this.CanvasClip;
            // Attribute : CanvasOpacityMask
            yield return this.CanvasOpacityMask;
-           // Attribute : CanvasRenderTransform
-           yield return this.CanvasRenderTransform;
-           // Attribute : CanvasResources
-           yield return this.CanvasResources;
        }
        #endregion // Pre-Generated code
    }

@@ -199,15 +199,15 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		}
 
 		/// <summary>
-		/// The slots come out in this fixed order (clip, fill, opacity mask, transform) whatever
-		/// their order in the source, and null slots are yielded as well.
+		/// The slots come out in this fixed order (transform, clip, opacity mask, fill: the schema's
+		/// order) whatever their order in the source, and null slots are yielded as well.
 		/// </summary>
 		protected override IEnumerable<XpsContentElement>	EnumerateSpecialChildren()
 		{
-			yield return GlyphsClip;
-			yield return GlyphsFill;
-			yield return GlyphsOpacityMask;
 			yield return GlyphsRenderTransform;
+			yield return GlyphsClip;
+			yield return GlyphsOpacityMask;
+			yield return GlyphsFill;
 		}
 	}
 }

@@ -330,16 +330,16 @@ namespace Renvolia.Watchdoc.PDL.Microsoft.Xps.XPSReboot
 		}
 
 		/// <summary>
-		/// The yield order is fixed as clip, data, fill, opacity mask, render transform, stroke,
-		/// whatever the read order was. Unset slots yield null.
+		/// The yield order is fixed as render transform, clip, opacity mask, fill, stroke, data (the
+		/// schema's order), whatever the read order was. Unset slots yield null.
 		/// </summary>
 		protected override IEnumerable<XpsContentElement> EnumerateSpecialChildren() {
-			yield return PathClip;
-			yield return PathData;
-			yield return PathFill;
-			yield return PathOpacityMask;
 			yield return PathRenderTransform;
+			yield return PathClip;
+			yield return PathOpacityMask;
+			yield return PathFill;
 			yield return PathStroke;
+			yield return PathData;
 		}
 	}
 }
