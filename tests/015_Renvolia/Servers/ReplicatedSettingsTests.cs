@@ -58,8 +58,13 @@ namespace Renvolia.Tests.Watchdoc.Servers
 		}
 
 		[Fact]
-		public void Notification_Settings_Send_The_Smtp_Password_As_The_Configuration_Stores_It()
+		public void Replicated_Settings_Send_Their_Passwords_As_The_Configuration_Stores_Them()
 		{
+			var cluster = ClusterMetadata.FromXml(Parse("<cluster id='cluster'><sql><password type='password' algo='base64'>czNjcmV0</password></sql></cluster>"), SecureConfig);
+			string clusterData = cluster.ItemGetData(out _);
+			Assert.DoesNotContain("s3cret", clusterData);
+			Assert.Equal("s3cret", ClusterMetadata.FromXml(Parse(clusterData), SecureConfig).PasswordPlainText);
+
 			var notifications = NotificationMetadata.FromXml(Parse(
 				"<notifications id='notifications'><config><smtp-password type='password' algo='base64'>czNjcmV0</smtp-password></config></notifications>"), SecureConfig);
 			Assert.Equal("s3cret", notifications.SmtpPassword);

@@ -227,9 +227,8 @@ namespace Renvolia.Watchdoc.Servers
 			builder.WriteField("storage", Storage.ToString());
 
 			builder.BeginElement("sql");
-			builder.BeginElementWithAttributes("password", new { type = PasswordType, algo = "plain", etag = string.Empty });
-			builder.Write(PasswordPlainText, -1);
-			builder.EndElement("password");
+			// The password goes out as the configuration stores it (encrypted), not decrypted.
+			builder.WriteXml(KTL.SelectSingleNode(this.Node, "sql/password"), -1);
 			builder.WriteField("dbmtype", DbmType);
 			builder.WriteField("sspi", Sspi);
 			builder.WriteField("login", Login);
