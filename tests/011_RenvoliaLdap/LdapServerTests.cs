@@ -98,5 +98,31 @@ namespace Renvolia.Tests.Ldap
 				server.Stop();
 			}
 		}
+
+		[Fact]
+		public void Accepts_That_Fail_With_A_Socket_Error_Leave_The_Server_Taking_Clients()
+		{
+			var server = StartServer();
+			try
+			{
+				// three accepts end with a reset (of four slots), as the listener completes them
+				var completed = typeof(DspLdapServer).GetMethod("OnAcceptEventArgsCompleted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+				for (int i = 0; i < 3; i++) completed.Invoke(server, new object[] { null, new SocketAsyncEventArgs { SocketError = SocketError.ConnectionReset } });
+
+				// the next client's unbind, sent as bytes (RFC 4511, 4.3), is read and its connection closed
+				using (var device = new TcpClient())
+				{
+					device.Connect(IPAddress.Loopback, server.Endpoint.Port);
+					var stream = device.GetStream();
+					stream.ReadTimeout = 30_000;
+					stream.Write(new byte[] { 0x30, 0x05, 0x02, 0x01, 0x01, 0x42, 0x00 }, 0, 7);
+					Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+				}
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }

@@ -314,6 +314,8 @@ namespace Renvolia.Ldap.Server
 				// Verify connection has been accepted
 				if (acceptEventArgs.SocketError != SocketError.Success)
 				{
+					// The failed accept gives back its slot before the next accept takes one.
+					this._maxAcceptedConnections.Release();
 					StartAccept();
 					HandleAcceptError(acceptEventArgs);
                     return;
