@@ -35,6 +35,9 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			/// <summary>A blank PNG image of one pixel</summary>
 			public byte[] Logo { get; } = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
 
+			/// <summary>The server's statistics database, that also holds its quotas</summary>
+			public SqlProxy Statistics() => Proxy(m_database);
+
 			private SqlProxy Proxy(string database) => new SqlProxy(SqlServerType.PostgreSQL, (string) m_settings["Host"], int.Parse((string) m_settings["Port"]), null, database, (string) m_settings["Username"], (string) m_settings["Password"]);
 
 			public Server()
@@ -43,6 +46,7 @@ namespace Renvolia.Tests.Watchdoc.DSP
 				proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE DATABASE " + m_database));
 				var stats = Proxy(m_database);
 				stats.ExecuteNonQuery(stats.CreateRawQuery(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ServerProcess.ShippedConfig()), "..", "Statistics", "stats.pgsql.sql"))));
+				stats.ExecuteNonQuery(stats.CreateRawQuery(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ServerProcess.ShippedConfig()), "..", "..", "..", "..", "023_RenvoliaPaymentPmv", "sql", "pmv.pgsql.sql"))));
 				this.Printer.Start();
 				string folder = ServerProcess.NewFolder(), users = Path.Combine(folder, "users.xml"), logo = Path.Combine(folder, "logo.png");
 				File.WriteAllText(users, "<directory><users><user id=\"jdoe\"><password>s3cret</password><fullName>John Doe</fullName><email>jdoe@corp.local</email></user><user id=\"asmith\"><password>pa55</password><email>asmith@corp.local</email></user></users></directory>");
@@ -60,7 +64,9 @@ namespace Renvolia.Tests.Watchdoc.DSP
 					var extra = config.CreateDocumentFragment();
 					extra.InnerXml = "<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path><email-method>XML</email-method></directory></directories>"
 						+ "<queues>" + string.Concat(Queues.Append("desk").Select(queue => "<queue id='" + queue + "'><queue-type>Block</queue-type><queue-name>" + queue + "</queue-name><prn-shared>" + queue + "_IN</prn-shared><prn-shadow>" + queue + "_OUT</prn-shadow><queue-config><spool-sending><printer-address>127.0.0.1</printer-address><raw><port>" + ((IPEndPoint) this.Printer.LocalEndpoint).Port + "</port></raw></spool-sending></queue-config></queue>")) + "</queues>"
-						+ "<notifications><config><themes><theme id='default'><custom-logo-path>" + logo + "</custom-logo-path></theme></themes></config></notifications>";
+						+ "<notifications><config><themes><theme id='default'><custom-logo-path>" + logo + "</custom-logo-path></theme></themes></config></notifications>"
+						+ "<pmv><pmv-enabled>true</pmv-enabled><pmv-config><pmvsql><dbmtype>pgsql</dbmtype><server>" + m_settings["Host"] + "</server><port>" + m_settings["Port"] + "</port><database>" + m_database + "</database><login>" + m_settings["Username"] + "</login><password>" + m_settings["Password"] + "</password></pmvsql></pmv-config></pmv>"
+						+ "<checkout><pmv-rules><pmv-rule id='1'><name>Purse</name><initial-value>10</initial-value></pmv-rule></pmv-rules><pmv-codes><pmv-code id='7'><code-name>Print</code-name><conditions><condition filter='$ISUSER' type='1'/></conditions></pmv-code></pmv-codes></checkout>";
 					config.DocumentElement.AppendChild(extra);
 				});
 			}
@@ -227,6 +233,25 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			Assert.Equal(m_server.SecurePort.ToString(), Xml(web.Body).SelectSingleNode("web/server-port").InnerText);
 
 			Assert.Equal(HttpStatusCode.Unauthorized, Call("GET", "/restapi/1.0/ping", secure: true).Status);
+		}
+
+		[Fact]
+		public void A_Credit_Of_A_Users_Quota_Through_The_Rest_Api_Is_Logged_With_The_Balance_Before_And_After_It()
+		{
+			var http = (HttpWebRequest) WebRequest.Create($"http://127.0.0.1:{m_server.Process.PlainPort}/api/1.0/users/corp/asmith/quotas/7/credit?amount=5&details=true");
+			http.Method = "POST";
+			http.ContentLength = 0;
+			http.Accept = "text/xml";
+			// the account of the REST API's supervision, with the password that the server's code holds
+			http.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("SUPERVISION_ADMIN:<SUPERVISION_ADMIN_PASSWORD>"));
+			XmlNode operation;
+			using (var response = (HttpWebResponse) http.GetResponse())
+			using (var reader = new StreamReader(response.GetResponseStream()!)) operation = Xml(reader.ReadToEnd()).SelectSingleNode("quota/operation");
+			Assert.Equal("15", operation.Attributes["after"].Value);
+
+			var stats = m_server.Statistics();
+			// the transaction, committed before the answer, holds the balance of the quota's new account before the credit and after it
+			Assert.Equal("10:15", stats.ExecuteScalar(stats.CreateRawQuery("SELECT trbefore || ':' || trafter FROM transactions WHERE trid = " + long.Parse(operation.Attributes["tid"].Value))));
 		}
 
 		private static XmlDocument Xml(string xml)

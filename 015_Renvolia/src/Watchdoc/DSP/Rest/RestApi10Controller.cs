@@ -714,7 +714,7 @@ namespace Renvolia.Watchdoc.DSP.Rest
 					if (this.Watchdoc.Statistics.IsReady && !this.Watchdoc.Statistics.IsReadOnly)
 					{
 						tr = this.Watchdoc.Statistics.TransactionStart(account.UserDomain, account.UserName, account.FullName, source, user_sourceId,
-							amount!.Value, account.PreviousValue, account.Value, "PMV" + account.Code,
+							amount!.Value, account.Value, account.Value + amount!.Value, "PMV" + account.Code,
 							TransactionOperationCode.Gift, this.Request.RemoteAddress, "RESTAPI10");
 					}
 					err = account.Credit(amount!.Value, overdraft);
