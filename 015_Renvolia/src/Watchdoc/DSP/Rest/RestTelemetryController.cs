@@ -172,8 +172,9 @@ namespace Renvolia.Watchdoc.DSP.Rest
 				return Failed(HttpStatusCode.InternalServerError, "Telemetry Module Not Available");
 			}
 
-			var queue = telemetryModule.GenerateQueues();
-			return Json(queue);
+			PrinterQueue queue = this.Watchdoc.GetQueue(queueId, false);
+			if (queue == null) return DspResult.AsHttp(HttpStatusCode.NotFound, $"Printer queue '{queueId}' not found on this server");
+			return Json(telemetryModule.GenerateQueueModel(queue));
 		}
 
 		#endregion
