@@ -56,10 +56,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance
 			{
 				if (Sioux.IsProfile) Sioux.Profile("Resetting MVC Performance Trackers");
 				this.PerformanceTrackers.Clear();
+				// Under the same lock, so the dumper's counters are not swapped while a tracker is
+				// added; the dump itself is written by a background task.
+				this.Dumper.Dump();
 			}
-
-			// Called outside the lock, so writing the dump does not hold up adding trackers.
-			this.Dumper.Dump();
 		}
 
 		public void Shutdown()
@@ -75,9 +75,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.API.MvcPerformance
 			{
 				if (Sioux.IsProfile) Sioux.Profile($"Adding PerformanceTracker : {tracker}");
 				this.PerformanceTrackers.Add(tracker);
+				this.Dumper.AddTracker(tracker);
 			}
-
-			this.Dumper.AddTracker(tracker);
 		}
 
 		public PrintApiPerformanceStats PrintApiPerformances()
