@@ -93,6 +93,22 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		}
 
 		[Fact]
+		public async Task A_Lexmark_Printer_Skips_A_Sheet_Count_Row_Without_A_Size()
+		{
+			// the sheet count table: a Letter row of 100 sheets and a row whose size is empty
+			var sheets = Oid.FromOid("1.3.6.1.4.1.641.6.4.2.3.1");
+			var walk = Printer("1.3.6.1.4.1.641.2", "Lexmark CX725 version CXTPC.081.215", "7531ABC", 4000);
+			walk.AddRange(LexmarkDevice("Lexmark CX725", "7531ABC"));
+			walk.Add(SnmpDataBlock.CreateInteger(sheets.Add(2, 1), 8)); // Letter
+			walk.Add(SnmpDataBlock.CreateInteger(sheets.Add(5, 1), 100));
+			walk.Add(SnmpDataBlock.CreateString(sheets.Add(2, 2), ""));
+			walk.Add(SnmpDataBlock.CreateInteger(sheets.Add(5, 2), 50));
+			var counters = await Scan("cx725", "7531ABC", walk);
+
+			Assert.Equal(100, Value(counters, CounterKey.Sheets.In(PageSize.Letter)));
+		}
+
+		[Fact]
 		public async Task A_Konica_Minolta_Printer_Gives_Its_Model_From_Its_Description_And_Its_Pages_Per_Function_And_Size()
 		{
 			// the size counter table: each row's function (print 2, copy 1), paper size (A4 260, A3 259) and count

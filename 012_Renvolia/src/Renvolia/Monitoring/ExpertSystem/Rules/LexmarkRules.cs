@@ -774,7 +774,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 						CounterValue sheetSmallCntr = CounterValue.None;
 						// Sheet rows are grouped by paper size in the same way as sides, but
 						// without a mono and colour split.
-						foreach (var papersheets in papersheetscountsList.GroupBy(c => c.Size).ToDictionary(c => c.Key))
+						foreach (var papersheets in papersheetscountsList.Where(c => c.Size.HasValue).GroupBy(c => c.Size).ToDictionary(c => c.Key))
 						{
 							if (papersheets.Key.HasValue)
 							{
