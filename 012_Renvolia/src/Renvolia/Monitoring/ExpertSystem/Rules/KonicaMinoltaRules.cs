@@ -919,7 +919,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 				{
 					var counterConfig = param.Get<KmCountersConfig>("km.lifecycle.counters.config", required: true);
 					if (counterConfig.SupportedCounters.IsNullOrEmpty) return Task.FromResult(DetectedValue.Invalid);
-					return Task.FromResult(DetectedValue.MakeGoodValue((counterConfig.SupportedCounters[0] & 1) != 0));
+					return Task.FromResult(DetectedValue.MakeGoodValue(counterConfig.SupportedCounters.Count > 1 && (counterConfig.SupportedCounters[1] & 1) != 0));
 				}
 			};
 
