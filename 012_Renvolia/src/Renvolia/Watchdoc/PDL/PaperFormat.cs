@@ -801,7 +801,7 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Format US PAPERBACK (8.23x10.98in)</summary>
 		public static readonly PaperFormat Paperback = new PaperFormat(NAME_PAPERBACK, PageOrientation.Portrait);
 		/// <summary>Format US TRADE PAPBERBACK (6x9in)</summary>
-		public static readonly PaperFormat TradePaperback = new PaperFormat("TRADE PAPERBACK", PageOrientation.Portrait);
+		public static readonly PaperFormat TradePaperback = new PaperFormat("TRADEPBK", PageOrientation.Portrait);
 		/// <summary>Format US COMMERCIAL (4.125 x 9.5in)</summary>
 		public static readonly PaperFormat Com10 = new PaperFormat("COMMERCIAL10", 10.4775, 24.13);
 		/// <summary>Format d'instance C4</summary>
@@ -856,7 +856,7 @@ namespace Renvolia.Watchdoc.PDL
 		/// <summary>Format d'instance PAPERBACK en mode paysage</summary>
 		public static readonly PaperFormat PaperbackL = new PaperFormat("PAPERBACK", PageOrientation.Landscape);
 		/// <summary>Format d'instance TRADE PAPERBACK en mode paysage</summary>
-		public static readonly PaperFormat TradePaperbackL = new PaperFormat("TRADE PAPERBACK", PageOrientation.Landscape);
+		public static readonly PaperFormat TradePaperbackL = new PaperFormat("TRADEPBK", PageOrientation.Landscape);
 
 		#endregion
 
