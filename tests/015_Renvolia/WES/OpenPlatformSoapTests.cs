@@ -1,3 +1,5 @@
+using System.Net;
+using System.Threading.Tasks;
 using System.Xml;
 using Renvolia.WES.Models;
 using Renvolia.WES.OpenPlatform.SoapManagement;
@@ -5,10 +7,15 @@ using Xunit;
 
 namespace Renvolia.Tests.WES.OpenPlatform
 {
-	/// <summary>The SOAP requests that the installer sends to a Toshiba OpenPlatform device, as the device reads them</summary>
+	/// <summary>The SOAP requests that the installer sends to a Toshiba OpenPlatform device, as the device reads them, and its check of the device's configuration through the server</summary>
+	[Collection(Renvolia.Tests.WES.WesServer.Collection)]
 	public class OpenPlatformSoapTests
 	{
 		private const string NS = "http://www.toshibatec.co.jp/e-STUDIO";
+
+		private readonly Renvolia.Tests.WES.WesServer m_server;
+
+		public OpenPlatformSoapTests(Renvolia.Tests.WES.WesServer server) => m_server = server;
 
 		[Fact]
 		public void Network_Settings_Request_Asks_For_Directory_Services_And_Odca_In_The_Session()
@@ -41,6 +48,20 @@ namespace Renvolia.Tests.WES.OpenPlatform
 
 			Assert.Equal("7", xml.SelectSingleNode("//c:Scan/c:ColorScan", ns)?.InnerText);
 			Assert.Equal("2", xml.SelectSingleNode("//c:Scan/c:BlackScan", ns)?.InnerText);
+		}
+
+		[Fact]
+		public async Task Configuration_Check_Of_A_Device_That_Fails_To_Give_Its_Directory_Services_Reports_A_Wrong_Configuration()
+		{
+			// the device gives its ODCA version, then fails the read of its settings with their directory services
+			int reads = 0;
+			m_server.SoapDevice.Answers = name => name != "getNetworkSetting" ? null : ++reads == 1 ? "<NetworkSetting><Enable>true</Enable><SupportVersion>V3.0</SupportVersion></NetworkSetting>" : "";
+			try
+			{
+				var (status, page) = await m_server.Get("/dsp/OpenPlatform/2.0/SoapManager/DeviceConfigurationCheckStatus?queueId=tosh2");
+				Assert.True(status == HttpStatusCode.OK && page.Contains("Device have wrong configuration") && reads == 2, reads + " " + page);
+			}
+			finally { m_server.SoapDevice.Answers = null; }
 		}
 	}
 }

@@ -23,6 +23,8 @@ namespace Renvolia.Tests.WES
 		public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
 		/// <summary>Called with each request that the device gets, before it answers</summary>
 		public Action<string> Requested { get; set; }
+		/// <summary>Gives the fields of the answer to a method (by its name) in place of the usual ones, or null to keep them; an empty answer is sent as the device's internal error (HTTP 500)</summary>
+		public Func<string, string> Answers { get; set; }
 
 		public SoapDevice()
 		{
@@ -49,9 +51,10 @@ namespace Renvolia.Tests.WES
 				var prefixed = Regex.Match(request, "Body>\\s*<([\\w-]+):([\\w-]+)>");
 				if (prefixed.Success) (name, ns) = (prefixed.Groups[2].Value, Regex.Match(request, "xmlns:" + prefixed.Groups[1].Value + "=\"([^\"]*)\"").Groups[1].Value);
 				string answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
-				string fields = name == "login" ? "<Token><Token>" + Guid.NewGuid() + "</Token></Token>" : name.StartsWith("AppReq")
+				string fields = this.Answers?.Invoke(name) ?? (name == "login" ? "<Token><Token>" + Guid.NewGuid() + "</Token></Token>" : name.StartsWith("AppReq")
 					? "<Result><ResultInfo>1</ResultInfo></Result><OperatorInfo><AuthKey>" + Guid.NewGuid() + "</AuthKey></OperatorInfo><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
-					: "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId>";
+					: "<sessionId>" + Guid.NewGuid() + "</sessionId><expires>P1D</expires><subjectId>" + Guid.NewGuid() + "</subjectId>");
+				if (fields.Length == 0) context.Response.StatusCode = 500;
 				var bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><m:" + answer + " xmlns:m=\"" + ns + "\">" + fields + "</m:" + answer + "></s:Body></s:Envelope>");
 				context.Response.ContentType = "text/xml; charset=utf-8";
 				await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);

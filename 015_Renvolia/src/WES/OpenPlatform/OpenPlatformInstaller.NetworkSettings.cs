@@ -192,6 +192,8 @@ namespace Renvolia.WES.OpenPlatform
 
 			var networkSettings = BuildInstallNetworkSettings(dev.Context, ldapBindCn, ldapBindPassword, ldapPort, ldapSsl, dev.SoapConfiguration.GetHttpPort(), dev.SoapConfiguration.GetSslPort(), serverIp);
 			var remoteSettings = await SoapMessageParser.GetNetworkSetting(dev, logger, ct, includeDirectories: true);
+			if (remoteSettings == null)
+				return new ActionResult() { Status = ActionStatus.Failure, MessageKey = "Error while communicating with device. Please reboot it and try again.", Name = "Network settings" };
 			return CheckNetworkSettings(remoteSettings, networkSettings, out var _);
 		}
 
