@@ -92,5 +92,26 @@ namespace Renvolia.Tests.WES
 			Assert.True(status == HttpStatusCode.OK, page);
 			Assert.Contains("Jobs?queueId=" + queue, page);
 		}
+
+		[Fact]
+		public async Task Suspended_Workflow_That_The_Device_Then_Reports_Finished_Is_Dropped_And_Not_Asked_For_Again()
+		{
+			string id = new Random().Next(1000, 1000000).ToString();
+			await Event("tosh2", "workflow", "<WorkflowEvent><Name>Suspend</Name><DeviceID>TOSH02</DeviceID><WorkflowID>" + id + "</WorkflowID><WorkflowName>Scan</WorkflowName><WorkflowStatus>Suspended</WorkflowStatus><UserName>asmith</UserName><WorkflowStatusReason>Unknown</WorkflowStatusReason></WorkflowEvent>");
+			// the device now reports it finished; each login screen checks the stored suspended workflows, then the device's list
+			m_server.SoapDevice.Answers = name => name == "getWorkflow" ? "<Workflow><BasicInfo><Status>Finished</Status></BasicInfo></Workflow>" : null;
+			try
+			{
+				for (int check = 0; check < 2; check++)
+				{
+					int sent = m_server.SoapDevice.Requests.Count;
+					await m_server.Get("/dsp/OpenPlatform/2.0/Web/Login?queueId=tosh2");
+					string[] requests = null;
+					for (int i = 0; i < 100 && !(requests = m_server.SoapDevice.Requests.Skip(sent).ToArray()).Any(r => r.Contains("getAllWorkflow")); i++) await Task.Delay(100);
+					Assert.True(requests.Any(r => r.Contains("getAllWorkflow")) && requests.Any(r => r.Contains("getWorkflow") && r.Contains(">" + id + "<")) == (check == 0), string.Join("\n", requests));
+				}
+			}
+			finally { m_server.SoapDevice.Answers = null; }
+		}
 	}
 }

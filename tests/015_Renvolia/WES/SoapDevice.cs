@@ -47,8 +47,8 @@ namespace Renvolia.Tests.WES
 				// the method: the first element of the body, in its namespace; KM's OpenAPI answers an AppReq with its AppRes
 				var method = Regex.Match(request, "Body[^>]*>\\s*<(?:[\\w-]+:)?([\\w-]+)[^>]*?xmlns(?::[\\w-]+)?=\"([^\"]*)\"");
 				string name = method.Groups[1].Value, ns = method.Groups[2].Value;
-				// Toshiba's method is named with a prefix that its envelope declares
-				var prefixed = Regex.Match(request, "Body>\\s*<([\\w-]+):([\\w-]+)>");
+				// Toshiba's method is named with a prefix that its envelope declares, and may be empty
+				var prefixed = Regex.Match(request, "Body>\\s*<([\\w-]+):([\\w-]+) ?/?>");
 				if (prefixed.Success) (name, ns) = (prefixed.Groups[2].Value, Regex.Match(request, "xmlns:" + prefixed.Groups[1].Value + "=\"([^\"]*)\"").Groups[1].Value);
 				string answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
 				string fields = this.Answers?.Invoke(name) ?? (name == "login" ? "<Token><Token>" + Guid.NewGuid() + "</Token></Token>" : name.StartsWith("AppReq")

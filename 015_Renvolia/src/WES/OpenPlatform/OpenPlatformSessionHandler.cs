@@ -374,13 +374,14 @@ namespace Renvolia.WES.OpenPlatform
 					var msg = response.ResultMessage;
 					dynamic getWorkflowResponse = msg?.Body.getWorkflowResponse.Workflow;
 
-					// Only a missing workflow entry queues the id for removal. A workflow with
-					// another status is skipped and stays stored.
+					// A missing workflow entry, or one with another status, queues the id for
+					// removal.
 					if (getWorkflowResponse != null)
 					{
 						string workflowStatus = getWorkflowResponse.BasicInfo.Status;
 						if (workflowStatus != "Suspended")
 						{
+							toRemove.Add(suspended.SuspendedJobId);
 							continue;
 						}
 
