@@ -25,8 +25,8 @@ namespace Renvolia.Tests.WES
 
 			Assert.Equal("Tiff", Field(xml, "scan:basicOptions/scan:fileType"));
 			Assert.Equal("Value3", Field(xml, "scan:basicOptions/scan:darknessAdjustment"));
-			// Sharpness goes up to 4 only
-			Assert.Equal("NotApplicable", Field(xml, "scan:basicOptions/scan:sharpnessAdjustment"));
+			// Sharpness goes up to 8, as the other adjustments
+			Assert.Equal("Value6", Field(xml, "scan:basicOptions/scan:sharpnessAdjustment"));
 			Assert.Equal("On", Field(xml, "scan:basicOptions/scan:previewMode"));
 			// The progress dialog is always on; unset settings take the defaults
 			Assert.Equal("On", Field(xml, "scan:basicOptions/scan:progressDialogMode"));

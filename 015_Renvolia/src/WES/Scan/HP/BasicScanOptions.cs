@@ -275,8 +275,7 @@ namespace Renvolia.WES.Scan.HP
             // differ from the field names: EnableJobAssembly becomes jobAssemblyMode,
             // EnablePreview becomes previewMode, EnableProgressDialog becomes progressDialogMode,
             // BlankImageRemoval becomes blankImageRemovalMode, and MissfeedDetectionMode becomes
-            // misfeedDetectionMode. Sharpness is bounded at [0, 4], so a value from 5 to 8 is sent
-            // as NotApplicable. The custom length and width arguments are evaluated even when
+            // misfeedDetectionMode. The custom length and width arguments are evaluated even when
             // their field is skipped, so .Value is guarded by HasValue; without that guard a null
             // would throw before WriteFieldWhen runs. Both the opening and closing tags use the
             // same composed name, so nsName also prefixes every child.
@@ -304,7 +303,7 @@ namespace Renvolia.WES.Scan.HP
                     .WriteField(nsName + ":previewMode", this.EnablePreview.ToString())
                     .WriteField(nsName + ":progressDialogMode", this.EnableProgressDialog.ToString())
                     .WriteField(nsName + ":resolution", this.Resolution.ToString())
-                    .WriteField(nsName + ":sharpnessAdjustment", SerializeNumValueEnum(this.SharpnessAdjustment, 0, 4))
+                    .WriteField(nsName + ":sharpnessAdjustment", SerializeNumValueEnum(this.SharpnessAdjustment, 0, 8))
                     .WriteField(nsName + ":textPhotoOptimization", this.TextPhotoOptimization.ToString())
                .EndElement(nsName + ":" + rootNodeName);
         }
