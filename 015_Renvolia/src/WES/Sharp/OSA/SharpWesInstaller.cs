@@ -1332,7 +1332,7 @@ namespace Renvolia.WES.Sharp.OSA
 				this.SetModuleStatus(ModulesNames.UninstallAmx2PullPrint, success: false, message: "Could not retrieve application number from the configuration...", reports: reports);
 				return Task.FromResult(false);
 			}
-			return RemoveAmx2App(od, ModulesNames.UninstallAmx2PullPrint, reports, ct);
+			return RemoveAmx2App(od, ModulesNames.UninstallAmx2PullPrint, "osa-application-number", reports, ct);
 		}
 		private Task<bool> RemoveAmx2ScanApp(List<WesTaskReport> reports, CancellationToken ct)
 		{
@@ -1342,14 +1342,14 @@ namespace Renvolia.WES.Sharp.OSA
 				this.SetModuleStatus(ModulesNames.UninstallAmx2Scan, success: false, message: "Could not retrieve application number from the configuration...", reports: reports);
 				return Task.FromResult(false);
 			}
-			return RemoveAmx2App(od, ModulesNames.UninstallAmx2Scan, reports, ct);
+			return RemoveAmx2App(od, ModulesNames.UninstallAmx2Scan, "osa-scan-application-number", reports, ct);
 		}
 
 		/// <summary>
 		/// Maps the stored app number to the row's "n,n" form id through the list page, then posts
 		/// the delete with that id. With no queue it returns true without contacting the device.
 		/// </summary>
-		private async Task<bool> RemoveAmx2App(int osaId, string moduleName, List<WesTaskReport> reports, CancellationToken ct)
+		private async Task<bool> RemoveAmx2App(int osaId, string moduleName, string configPath, List<WesTaskReport> reports, CancellationToken ct)
 		{
 			if (string.IsNullOrEmpty(Amx2ListUrl))
 				throw new ArgumentNullException("Amx2ListUrl");
@@ -1410,7 +1410,7 @@ namespace Renvolia.WES.Sharp.OSA
 
 			if (Queue != null)
 			{
-				Queue.ConfigNode.SetString(OSA_XPATH + "/osa-application-number", string.Empty);
+				Queue.ConfigNode.SetString(OSA_XPATH + "/" + configPath, string.Empty);
 				Config.SaveLater();
 			}
 
