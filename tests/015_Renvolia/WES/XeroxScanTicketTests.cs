@@ -52,7 +52,8 @@ namespace Renvolia.Tests.WES.Xerox
 		public void Device_Capabilities_Give_The_Values_A_User_May_Choose_The_Scan_Service_Winning()
 		{
 			const string Input = "<c:Input><c:SidesCapabilities><c:SidesSupported><c:AllowedValue>OneSided</c:AllowedValue><c:AllowedValue>TwoSidedLongEdge</c:AllowedValue><c:AllowedValue>Folded</c:AllowedValue></c:SidesSupported></c:SidesCapabilities>"
-				+ "<c:ScannerColorModeCapabilities><c:ScannerColorModeSupported><c:AllowedValue>FullColor</c:AllowedValue><c:AllowedValue>GrayScale</c:AllowedValue><c:AllowedValue>BlackAndWhite</c:AllowedValue></c:ScannerColorModeSupported></c:ScannerColorModeCapabilities></c:Input>";
+				+ "<c:ScannerColorModeCapabilities><c:ScannerColorModeSupported><c:AllowedValue>FullColor</c:AllowedValue><c:AllowedValue>GrayScale</c:AllowedValue><c:AllowedValue>BlackAndWhite</c:AllowedValue></c:ScannerColorModeSupported></c:ScannerColorModeCapabilities>"
+				+ "<c:EdgeEraseCapabilities><c:ManualValueCapabilities><c:EdgeEraseValuesSupported><c:MinimumAllowedValue><c:Top>0</c:Top><c:Bottom>1</c:Bottom></c:MinimumAllowedValue><c:MaximumAllowedValue><c:Top>50</c:Top><c:Bottom>20</c:Bottom></c:MaximumAllowedValue></c:EdgeEraseValuesSupported></c:ManualValueCapabilities></c:EdgeEraseCapabilities></c:Input>";
 			const string Service = "<c:CapabilitiesByService><c:ServiceType>{0}</c:ServiceType><c:DeviceJobProcessingCapabilities><c:Input><c:ScannerColorModeCapabilities><c:ScannerColorModeSupported><c:AllowedValue>{1}</c:AllowedValue></c:ScannerColorModeSupported></c:ScannerColorModeCapabilities></c:Input></c:DeviceJobProcessingCapabilities></c:CapabilitiesByService>";
 			var doc = new XmlDocument();
 			doc.LoadXml("<c:DeviceJobProcessingCapabilities xmlns:c=\"http://schemas.xerox.com/enterprise/eipjobcap/1\">" + Input
@@ -64,6 +65,9 @@ namespace Renvolia.Tests.WES.Xerox
 			Assert.Equal(new[] { JsonValue.FromValue(Sides.OneSided), JsonValue.FromValue(Sides.TwoSidedLongEdge) }, values[Tokens.Sides].AvailableValues.Where(v => !v.IsNull));
 			// the scan service's own list replaces the general one; the copy service's is not read
 			Assert.Equal(new[] { JsonValue.FromValue(ColorMode.BlackAndWhite) }, values[Tokens.ColorMode].AvailableValues.Where(v => !v.IsNull));
+			// each side's edge erase range stands under its own name
+			Assert.Equal(50, values[Tokens.EdgeEraseTop].Max.ToInt32());
+			Assert.Equal(20, values[Tokens.EdgeEraseBottom].Max.ToInt32());
 		}
 	}
 }

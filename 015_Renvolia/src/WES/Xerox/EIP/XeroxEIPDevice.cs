@@ -1289,13 +1289,13 @@ namespace Renvolia.WES.Xerox.EIP
 							AddRangeToResult(Tokens.EdgeEraseTop, minTop, maxTop, ref result);
 
 						if (int.TryParse(minimumBottom, out int minBottom) && int.TryParse(maximumBottom, out int maxBottom))
-							AddRangeToResult(Tokens.EdgeEraseTop, minBottom, maxBottom, ref result);
+							AddRangeToResult(Tokens.EdgeEraseBottom, minBottom, maxBottom, ref result);
 
 						if (int.TryParse(minimumLeft, out int minLeft) && int.TryParse(maximumLeft, out int maxLeft))
-							AddRangeToResult(Tokens.EdgeEraseTop, minLeft, maxLeft, ref result);
+							AddRangeToResult(Tokens.EdgeEraseLeft, minLeft, maxLeft, ref result);
 
 						if (int.TryParse(minimumRight, out int minRight) && int.TryParse(maximumRight, out int maxRight))
-							AddRangeToResult(Tokens.EdgeEraseTop, minRight, maxRight, ref result);
+							AddRangeToResult(Tokens.EdgeEraseRight, minRight, maxRight, ref result);
 					}
 				}
 			}
