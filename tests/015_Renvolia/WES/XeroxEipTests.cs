@@ -1,11 +1,17 @@
 using System;
+using System.Net;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
+using Renvolia.Tests.Watchdoc.SpoolMonitor;
 using Renvolia.WES.Xerox.EIP;
 using Xunit;
 
 namespace Renvolia.Tests.WES.Xerox
 {
-	/// <summary>The AccessAllowed answer that a Xerox EIP device gets for a user that logged in</summary>
+	/// <summary>The AccessAllowed answer that a Xerox EIP device gets for a user that logged in, and the jobs read from its accounting log</summary>
 	public class XeroxEipTests
 	{
 		[Fact]
@@ -28,6 +34,29 @@ namespace Renvolia.Tests.WES.Xerox
 			Assert.Equal("1234", root["AcctUserID"].InnerText);
 			// an empty password is left out rather than sent blank
 			Assert.Null(root["NetworkPassword"]);
+		}
+
+		[Fact]
+		public async Task Accounting_Log_Of_An_A3_Page_Longer_Side_First_Is_Landscape()
+		{
+			int port = ServerProcess.FreePort();
+			using var listener = new HttpListener();
+			listener.Prefixes.Add($"http://127.0.0.1:{port}/acct/");
+			listener.Start();
+			_ = Task.Run(async () =>
+			{
+				// the device's JBA log: its record range, then one job record with its attributes; then the purge of the jobs read
+				var context = await listener.GetContextAsync();
+				var bytes = Encoding.ASCII.GetBytes("1 1 1\n\n\"jdoe\",1,\"jdoe\"\n    job-identifier=\"dev:7\"\n    jba-media-block-1=\"1,A3,420 X 297,2\"\n");
+				await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+				context.Response.Close();
+				context = await listener.GetContextAsync();
+				context.Response.Close();
+			});
+
+			var jobs = await new XeroxJbaMonitor("q1", "127.0.0.1", port, false).PollNewLogs(SslProtocols.Tls12, CancellationToken.None);
+			Assert.Equal("A3", Assert.Single(jobs).Media);
+			Assert.True(jobs[0].IsLandscape);
 		}
 
 		[Fact]

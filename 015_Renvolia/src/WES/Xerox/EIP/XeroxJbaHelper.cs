@@ -419,12 +419,12 @@ namespace Renvolia.WES.Xerox.EIP
 				case "420 X 297":
 					pageSize = "A3";
 					surface = 1247L;
-					portrait = true;
+					portrait = false;
 					break;
 				case "297 X 420":
 					pageSize = "A3";
 					surface = 1247L;
-					portrait = false;
+					portrait = true;
 					break;
 				case "216 X 279":
 					pageSize = "LETTER";
