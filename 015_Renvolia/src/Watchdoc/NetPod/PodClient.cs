@@ -1507,29 +1507,34 @@ namespace Renvolia.Watchdoc.NetPod
 				if (paymentAccount != null && cost > 0)
 				{
 					job.UnblockCost = cost;
-					double AccountValue = paymentAccount.PreviousValue;
-					if (alreadyPaid > 0)
+					double AccountValue = paymentAccount.Value;
+					// the payment keys pay the jobs in turn, the account pays what they leave of each
+					double paidByCard = Math.Min(alreadyPaid, cost);
+					alreadyPaid -= paidByCard;
+					if (paidByCard >= cost)
 					{
 						transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.Success };
 						transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", cost));
 					}
 					else
 					{
-						transactionResult = paymentAccount.DebitWithResult(cost, doItAnyway: false);
+						transactionResult = paymentAccount.DebitWithResult(cost - paidByCard, doItAnyway: false);
 						if (transactionResult.ErrorCode != TransactionErrorCode.Success)
 						{
-							if (Sioux.IsAudit) Sioux.Audit($"Debit of {cost}u failed for {m_session.UserToken} : {transactionResult.ErrorCode}", true);
+							if (Sioux.IsAudit) Sioux.Audit($"Debit of {cost - paidByCard}u failed for {m_session.UserToken} : {transactionResult.ErrorCode}", true);
 							m_queue.OnPaymentError(job, m_session.UserToken, paymentAccount, TransactionErrorCode.OperationAborted, null);
 							SendERROR(NetPodErrorCode.PaymentError);
 							return false;
 						}
+						if (paidByCard > 0) transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", paidByCard));
 					}
 
 					if (Context.Statistics.IsReady && !Context.Statistics.IsReadOnly)
 					{
 						try
 						{
-							IPaymentTransaction tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null);
+							IPaymentTransaction tid = paidByCard > 0 ? Context.Statistics.TransactionPerform(m_session.UserToken, "CARD", m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, paidByCard, 0, 0, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null) : null;
+							if (paidByCard < cost) tid = Context.Statistics.TransactionPerform(m_session.UserToken, "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, cost - paidByCard, AccountValue, paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, tid);
 							job.SetPaymentTransaction(tid);
 						}
 						catch (Exception e)
@@ -1898,11 +1903,11 @@ namespace Renvolia.Watchdoc.NetPod
 			bool dontCopyMe = false;
 			if (pagesA4_M + pagesA4_C > 0)
 			{
-				dontCopyMe = PayWithBreakdown(pagesA4_M, pagesA4_C, account, PageFormat.A4, alreadyPaid);
+				dontCopyMe = PayWithBreakdown(pagesA4_M, pagesA4_C, account, PageFormat.A4, ref alreadyPaid);
 			}
 			if (pagesA3_M + pagesA3_C > 0)
 			{
-				dontCopyMe = dontCopyMe || PayWithBreakdown(pagesA3_M, pagesA3_C, account, PageFormat.A3, alreadyPaid);
+				dontCopyMe = dontCopyMe || PayWithBreakdown(pagesA3_M, pagesA3_C, account, PageFormat.A3, ref alreadyPaid);
 			}
 			if (dontCopyMe)
 			{
@@ -1924,7 +1929,7 @@ namespace Renvolia.Watchdoc.NetPod
 			SendOK();
 		}
 
-		private bool PayWithBreakdown(int monoPages, int colorPages, IPmvAccount paymentAccount, PageFormat format, double alreadyPaid = 0.0)
+		private bool PayWithBreakdown(int monoPages, int colorPages, IPmvAccount paymentAccount, PageFormat format, ref double alreadyPaid)
 		{
 			if (m_queue == null) throw new InvalidOperationException("Required PodClient.m_queue was null!");
 			if (m_session == null) throw new InvalidOperationException("Required PodClient.m_session was null!");
@@ -1978,7 +1983,11 @@ namespace Renvolia.Watchdoc.NetPod
 
 			double AccountValue = 0;
 			TransactionResult transactionResult;
-			if (alreadyPaid > 0)
+			// the payment keys pay the formats in turn, the account pays what they leave
+			double paidByCard = Math.Min(alreadyPaid, logEntry.Cost);
+			bool byCard = alreadyPaid > 0;
+			alreadyPaid -= paidByCard;
+			if (byCard && paidByCard >= logEntry.Cost)
 			{
 				transactionResult = new TransactionResult() { ErrorCode = TransactionErrorCode.Success };
 				transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", logEntry.Cost));
@@ -1991,14 +2000,15 @@ namespace Renvolia.Watchdoc.NetPod
 				// Let's pay
 				try
 				{
-					transactionResult = paymentAccount.DebitWithResult(logEntry.Cost, true);
+					transactionResult = paymentAccount.DebitWithResult(logEntry.Cost - paidByCard, true);
 					if (transactionResult.ErrorCode != TransactionErrorCode.Success)
 					{
 						if (Sioux.IsAudit)
-							Sioux.Audit($"{m_log} Debit of {logEntry.Cost}u failed for {m_session.UserToken.Account} : {transactionResult.ErrorCode}", true);
+							Sioux.Audit($"{m_log} Debit of {logEntry.Cost - paidByCard}u failed for {m_session.UserToken.Account} : {transactionResult.ErrorCode}", true);
 						this.Context.Statistics.FailureAddDocument(externalJob, FailureCode.SystemError, FailureType.PaymentProblem, "Payment error", "Payment failed for job " + logEntry.JobId + " [" + transactionResult.ErrorCode + "]");
 						return true;
 					}
+					if (paidByCard > 0) transactionResult.PmvAmountList.Add(new Tuple<string, double>("CARD", paidByCard));
 					if (paymentAccount.IsEmpty || (!AccountIsCritical && paymentAccount.IsCritical))
 					{
 						try
@@ -2020,7 +2030,8 @@ namespace Renvolia.Watchdoc.NetPod
 			try
 			{
 				// Statistics part
-				var tid = Context.Statistics.TransactionPerform(m_session.UserToken, alreadyPaid > 0 ? "CARD" : "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, logEntry.Cost, alreadyPaid > 0 ? 0 : AccountValue, alreadyPaid > 0 ? 0 : paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null);
+				var tid = byCard ? Context.Statistics.TransactionPerform(m_session.UserToken, "CARD", m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, paidByCard, 0, 0, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, null) : null;
+				if (!byCard || paidByCard < logEntry.Cost) tid = Context.Statistics.TransactionPerform(m_session.UserToken, "PMV" + paymentAccount.Code, m_session.UserToken.Domain + "\\" + m_session.UserToken.Name, logEntry.Cost - paidByCard, AccountValue, paymentAccount.Value, "PRINTING", TransactionOperationCode.Payment, m_session.UserToken.IP, m_userAgent, tid);
 				Context.Statistics.DocumentUpdateStatus(id, DocumentStatusCode.Unblocked, 0, tid.Id, true, true, null, null, null);
 			}
 			catch (Exception e)
