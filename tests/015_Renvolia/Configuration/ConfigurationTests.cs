@@ -218,5 +218,18 @@ namespace Renvolia.Tests.Watchdoc.Configuration
 			doc.LoadXml(builder.ToString());
 			Assert.Equal("10", doc.SelectSingleNode("statssql/cnxtimeout")?.InnerText);
 		}
+
+		[Fact]
+		public void Geosite_Writes_Its_Postal_Address()
+		{
+			var site = new GeoSiteBuilder { Id = "hq", Parent = "/", Name = "Head office" }.ConfigureAddress(address => { address.Street1 = "1 Main Street"; address.City = "Lyon"; });
+			var builder = new Renvolia.Serialization.Xml.CrystalXmlBuilder();
+			site.AppendXml(builder);
+			var doc = new XmlDocument();
+			doc.LoadXml(builder.ToString());
+
+			Assert.Equal("1 Main Street", doc.SelectSingleNode("geosite/address/street1")?.InnerText);
+			Assert.Equal("Lyon", doc.SelectSingleNode("geosite/address/city")?.InnerText);
+		}
 	}
 }

@@ -205,6 +205,8 @@ namespace Renvolia.Watchdoc.Configuration
 				builder.EndElement("subnets");
 			}
 
+			this.Address?.AppendXml(builder);
+
 			builder.EndElement(TypeName);
 		}
 
