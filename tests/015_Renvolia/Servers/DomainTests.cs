@@ -94,5 +94,32 @@ namespace Renvolia.Tests.Watchdoc.Servers
 		}
 
 		private static (HttpStatusCode, string) Refusal((HttpStatusCode Status, string Reason, string Body) answer) => (answer.Status, answer.Reason);
+
+		[Fact]
+		public void An_Administrator_Joins_A_Single_Server_To_The_Domain_Of_The_Master_Whose_Address_He_Gives()
+		{
+			using (var servers = new DomainServers())
+			{
+				servers.CreateDomain();
+
+				var slave = servers.Slave.Crystal();
+				string session = slave.Login("$admin", "FORM", "root", "$MAINTENANCE", DomainServers.MaintenancePassword, null, null, null, "127.0.0.1", "tests", null);
+				Assert.Contains("<success>true</success>", slave.AdminDomainJoinAsSlave(session, "<master><address>http://127.0.0.1:" + servers.Master.PlainPort + "/watchdoc/server</address></master>"));
+				Assert.True(DomainServers.WaitFor(() => Members(servers.Master).Any(m => m.Get<string>("Id") == "SRVB")), "the master does not list the server that joined it");
+			}
+		}
+
+		[Fact]
+		public void A_Paused_Queue_Sent_As_External_Comes_In_Running_With_Its_Device_Name_And_Its_Source_Stays_As_It_Was()
+		{
+			var source = new System.Xml.XmlDocument();
+			source.LoadXml("<queue id='hall' enabled='false' paused='true' disabled-reason='Updated'><queue-type>Block</queue-type><queue-name>hall</queue-name><prn-shared>hall_IN</prn-shared></queue>");
+			var external = Renvolia.Watchdoc.Queues.ExternalQueue.ConvertToExternal(source.DocumentElement);
+
+			Assert.Equal(("true", "false", ""), (external.GetAttribute("enabled"), external.GetAttribute("paused"), external.GetAttribute("disabled-reason")));
+			Assert.Equal("hall_IN", external.SelectSingleNode("assets/device-name")?.InnerText);
+			Assert.Equal(("false", "true", "Updated"), (source.DocumentElement.GetAttribute("enabled"), source.DocumentElement.GetAttribute("paused"), source.DocumentElement.GetAttribute("disabled-reason")));
+			Assert.Null(source.DocumentElement.SelectSingleNode("assets"));
+		}
 	}
 }

@@ -182,16 +182,16 @@ namespace Renvolia.Watchdoc.Queues
 			// Read from the source node rather than the clone so this keeps the type the queue had
 			// before conversion; it is null when the source has no queue-type.
 			clone.CreateNodeIfMissing("original-queue-type", node.GetTag("queue-type", null)); // could be a physical or a redirect
-			node.SetAttribute("enabled", true);
-			node.SetAttribute("paused", false);
-			node.RemoveAttribute("disabled-reason");
-			node.SetAttribute("disabled-date", DateTime.MinValue);
-			string device = node.GetAttribute("prn-shared");
+			clone.SetAttribute("enabled", true);
+			clone.SetAttribute("paused", false);
+			clone.RemoveAttribute("disabled-reason");
+			clone.SetAttribute("disabled-date", DateTime.MinValue);
+			string device = node.GetTag("prn-shared");
 			if (!String.IsNullOrEmpty(device))
 			{ // if redirection, then save the device name
-				node.CreateNodeIfMissing("assets/device-name", device);
+				clone.CreateNodeIfMissing("assets/device-name", device);
 			}
-			node.CreateNodeIfMissing("assets/externalized-date", DateTime.Now.ToDateTimeString());
+			clone.CreateNodeIfMissing("assets/externalized-date", DateTime.Now.ToDateTimeString());
 			clone.RemoveNodeIfFound("checkout");
 			clone.RemoveNodeIfFound("security");
 			clone.RemoveNodeIfFound("events");

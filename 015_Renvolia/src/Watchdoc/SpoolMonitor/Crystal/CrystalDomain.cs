@@ -355,11 +355,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 
 				// we only handle the first domain for now
 				var domain = result.Domains[0];
-				// Case order has no effect in C#. Only the Slave role goes on to the join; every
+				// Case order has no effect in C#. Only the Master role goes on to the join; every
 				// other role, including unknown values, returns target_not_master.
 				switch (domain.Role)
 				{
-					case WatchdocServerType.Master:
+					case WatchdocServerType.Slave:
 					case WatchdocServerType.BackupMaster:
 					case WatchdocServerType.Retired:
 						if (Sioux.IsWarning) Sioux.Warning($"Cannot join domain: '{domain.Id}' as slave, target server: '{result.Name}' is not the master of the domain (his role is: '{domain.Role}')");
@@ -381,7 +381,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 						string r1 = s_builder.CloseResponse(sb);
 						return r1;
 
-					case WatchdocServerType.Slave:
+					case WatchdocServerType.Master:
 						var domainId = result.Domains[0].Id;
 
 						// id must be uppercase invariant
