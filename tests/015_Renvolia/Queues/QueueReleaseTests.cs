@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using Renvolia.Configuration;
 using Renvolia.Spooling.CoreTypes;
+using Renvolia.Tools;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Queues
@@ -79,6 +82,27 @@ namespace Renvolia.Tests.Watchdoc.Queues
 			// and the queue finds them held again when it scans its store (as it does when it starts)
 			down.CustomOutput.Scan();
 			Assert.Equal(new[] { (jobs[0].JobId, "Report", true), (jobs[1].JobId, "Other", true) }, down.CustomOutput.Jobs.Select(back => (back.JobId, back.Title, back.IsResidual)).OrderBy(back => back.Title == "Other"));
+		}
+
+		[Fact]
+		public void The_Queue_Details_Name_Its_Manager_And_Its_Quota_Contact_Each_From_Its_Own_Setting()
+		{
+			var hall = m_server.Queue("HALL");
+			var notifications = Config.SelectSingleNode("queues/queue[@id='HALL']").CreateNodeIfMissing("notifications");
+			try
+			{
+				notifications.CreateNodeIfMissing("config/mail-payment", "quota@example.org");
+				notifications.CreateNodeIfMissing("config/mail-manager", "manager@example.org");
+				hall.ResetInternalCache();
+
+				var admin = XElement.Parse(m_server.Context.Crystal.AdminQueuesGetInfo(m_server.Session(), "HALL")).Descendants().Single(e => e.Name.LocalName == "admin");
+				Assert.Equal(("manager@example.org", "quota@example.org"), ((string) admin.Attribute("manager"), (string) admin.Attribute("quota")));
+			}
+			finally
+			{
+				notifications.ParentNode.RemoveChild(notifications);
+				hall.ResetInternalCache();
+			}
 		}
 	}
 }

@@ -132,8 +132,8 @@ namespace Renvolia.Watchdoc.Queues
 
         public string ContactManager
         {
-            get => m_config.IsNotEmpty("notifications/config/mail-payment")
-                ? m_config.GetString("notifications/config/mail-payment", string.Empty)
+            get => m_config.IsNotEmpty("notifications/config/mail-manager")
+                ? m_config.GetString("notifications/config/mail-manager", string.Empty)
                 : this.Group?.ContactManager ?? string.Empty;
         }
 
