@@ -495,12 +495,12 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 									default:
 										// Only the plain "spark" style reaches this branch,
 										// because every other spark style has its own case above.
-										// The collection count is divided by 168 for month, 24 for
-										// week and 12 otherwise, and integer division truncates.
-										// For example, 48 entries in week view give 2, and fewer
-										// entries than the divisor give 0.
+										// The graph's point count is divided by 168 for month, 24
+										// for week and 12 otherwise, and integer division
+										// truncates. For example, 48 points in week view give 2,
+										// and fewer points than the divisor give 0.
 										elemsPerUnit = view == "month" ? (7 * 24) : (view == "week" ? 24 : 12);
-										image = GraphHelper.RenderSparkArea(model.GraphCollection[0], model.GraphCollection.Count / elemsPerUnit, model.Color, ctx);
+										image = GraphHelper.RenderSparkArea(model.GraphCollection[0], model.GraphCollection[0].Count / elemsPerUnit, model.Color, ctx);
 										break;
 								}
 
