@@ -589,9 +589,8 @@ namespace Renvolia.Charting
 								// other view 12.
 								int displayHours = graphs.View == "month" ? 7 * 24 : (graphs.View == "week" ? 24 : 12);
 								// Both operands are int, so the quotient is truncated before it
-								// becomes a double. For example, 50 collections in week view give
-								// 2.
-								double nbdays = graphs.GraphCollection.Count / displayHours;
+								// becomes a double. For example, 50 points in week view give 2.
+								double nbdays = graphs.GraphCollection[0].Count / displayHours;
 								img = GraphHelper.RenderSparkArea(graphs.GraphCollection[0], (int)nbdays, graphs.Color, ctx);
 								break;
 							}
