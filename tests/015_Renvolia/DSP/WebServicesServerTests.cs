@@ -249,9 +249,17 @@ namespace Renvolia.Tests.Watchdoc.DSP
 			using (var reader = new StreamReader(response.GetResponseStream()!)) operation = Xml(reader.ReadToEnd()).SelectSingleNode("quota/operation");
 			Assert.Equal("15", operation.Attributes["after"].Value);
 
-			var stats = m_server.Statistics();
 			// the transaction, committed before the answer, holds the balance of the quota's new account before the credit and after it
-			Assert.Equal("10:15", stats.ExecuteScalar(stats.CreateRawQuery("SELECT trbefore || ':' || trafter FROM transactions WHERE trid = " + long.Parse(operation.Attributes["tid"].Value))));
+			using (var cnx = m_server.Statistics().Connect(true))
+			using (var command = cnx.CreateCommand())
+			{
+				command.CommandText = "SELECT trbefore || ':' || trafter FROM transactions WHERE trid = @tid";
+				var tid = command.CreateParameter();
+				tid.ParameterName = "tid";
+				tid.Value = long.Parse(operation.Attributes["tid"].Value);
+				command.Parameters.Add(tid);
+				Assert.Equal("10:15", command.ExecuteScalar());
+			}
 		}
 
 		private static XmlDocument Xml(string xml)
