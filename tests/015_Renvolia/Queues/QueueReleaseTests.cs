@@ -104,5 +104,14 @@ namespace Renvolia.Tests.Watchdoc.Queues
 				hall.ResetInternalCache();
 			}
 		}
+
+		[Fact]
+		public void The_Devices_List_Keeps_Only_The_Devices_Its_Filters_Match()
+		{
+			var crystal = m_server.Context.Crystal;
+			// the print system's printers have no address
+			var devices = XElement.Parse(crystal.AdminAllDevicesList(m_server.Session(), "printers", null, null, null, null, null, null, "10.0.*", 0, 0)).Descendants().Single(e => e.Name.LocalName == "devices");
+			Assert.Equal("0", (string) devices.Attribute("count"));
+		}
 	}
 }

@@ -99,6 +99,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 							bool filterDriver1 = !string.IsNullOrEmpty(filterDriver);
 							bool filterLocation1 = !string.IsNullOrEmpty(filterLocation);
 							bool filterDescription1 = !string.IsNullOrEmpty(filterDescription);
+							bool filterIP1 = !string.IsNullOrEmpty(filterIP);
 
 							var list = new List<IHALDevice>(count > 0 ? count : devices.Length);
 							int n = 0;
@@ -113,6 +114,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 								if (filterDriver1 && !device.Driver.WildcardMatch(filterDriver, ignoreCase:true)) continue;
 								if (filterLocation1 && !device.Location.WildcardMatch(filterLocation, ignoreCase:true)) continue;
 								if (filterDescription1 && !device.Description.WildcardMatch(filterDescription, ignoreCase:true)) continue;
+								if (filterIP1 && !(device.GetPortInfos()?.PrinterIP).WildcardMatch(filterIP, ignoreCase:true)) continue;
 
 								if (n++ < start) continue;
 								list.Add(device);
