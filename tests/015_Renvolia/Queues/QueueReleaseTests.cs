@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Renvolia.Configuration;
@@ -9,7 +10,7 @@ using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Queues
 {
-	/// <summary>A blocking queue holds the job that comes in and, released, sends it through the server's spooler to its printer (a loopback listener on the raw port)</summary>
+	/// <summary>A blocking queue holds the job that comes in and, released, sends it through the server's spooler to its printer (a loopback listener on the raw port); the administrator lists and exports the queues and devices through Crystal</summary>
 	[Collection("PrintServer")]
 	public class QueueReleaseTests
 	{
@@ -106,12 +107,26 @@ namespace Renvolia.Tests.Watchdoc.Queues
 		}
 
 		[Fact]
-		public void The_Devices_List_Keeps_Only_The_Devices_Its_Filters_Match()
+		public void The_Queues_Export_Keeps_The_Queues_Its_Filters_Match_In_The_Order_Asked()
+		{
+			string[] Names(string filterDevice, string filterDriver, string sort) => Encoding.Default.GetString(m_server.Context.Crystal.AdminQueuesExport(m_server.Session(), filterDevice, null, filterDriver, sort, "CSV", null, null, null, "Name"))
+				.Trim().Split('\n').Skip(1).Select(row => row.Trim().Trim('"')).ToArray();
+
+			Assert.Equal(new[] { "DOWN", "FUSSY", "HALL" }, Names(null, null, "name"));
+			Assert.Equal(new[] { "HALL" }, Names("h*", null, null));
+			Assert.Empty(Names(null, "no such driver", null));
+		}
+
+		[Fact]
+		public void The_Devices_List_And_Export_Keep_Only_The_Devices_Their_Filters_Match()
 		{
 			var crystal = m_server.Context.Crystal;
 			// the print system's printers have no address
 			var devices = XElement.Parse(crystal.AdminAllDevicesList(m_server.Session(), "printers", null, null, null, null, null, null, "10.0.*", 0, 0)).Descendants().Single(e => e.Name.LocalName == "devices");
 			Assert.Equal("0", (string) devices.Attribute("count"));
+
+			var rows = Encoding.Default.GetString(crystal.AdminDevicesExport(m_server.Session(), "HALL*", null, null, null, "CSV", null, null, null)).Trim().Split('\n').Skip(1);
+			Assert.Equal(new[] { "HALL_IN", "HALL_OUT" }, rows.Select(row => row.Split(',', ';')[2].Trim('"')).OrderBy(name => name));
 		}
 	}
 }

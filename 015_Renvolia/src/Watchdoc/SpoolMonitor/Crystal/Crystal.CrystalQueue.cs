@@ -290,6 +290,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
             CsvTarget csvTarget = (CsvTarget)Enum.Parse(typeof(CsvTarget), targetParam, true);
 
             IHALDevice[] localDevices = Context.PrintSystem.EnumDevices();
+            // The filters take wildcards and match the Name, Vendor and Driver columns of a row; an
+            // empty one keeps every row.
+            bool Matches(string name, string brand, string driver) => (string.IsNullOrEmpty(filterDevice) || name.WildcardMatch(filterDevice, true))
+                && (string.IsNullOrEmpty(filterBrand) || brand.WildcardMatch(filterBrand, true))
+                && (string.IsNullOrEmpty(filterDriver) || driver.WildcardMatch(filterDriver, true));
 
             using (var memoStream = new System.IO.MemoryStream())
             using (var streamWriter = new System.IO.StreamWriter(memoStream, Encoding.Default))
@@ -303,6 +308,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
                 {
                     // [22573] Filter "Shadow" printers
                     if (dev.Name.EndsWith(" Shadow", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!Matches(dev.Name, dev.Brand, dev.Driver)) continue;
 
                     try
                     {
@@ -353,6 +359,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
 
                 foreach (var queue in Context.EnumPrinterQueues<NetMonQueue>(false))
                 {
+                    if (!Matches(queue.Name, queue.Brand, queue.Model)) continue;
                     csvWriter.Add(Context.ServerId);
                     csvWriter.Add("FIM");
                     csvWriter.Add(queue.Name);
@@ -396,6 +403,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal {
                         {
                             driverName = "INVALID (HACKED?) DRIVER"; // Hacking protection
                         }
+                        if (!Matches(KTL.GetAttribute(node, "name", string.Empty), KTL.GetAttribute(node, "brand", string.Empty), driverName)) continue;
 
                         // The node is null when the printer's driver has no entry under drivers.
                         // The three lookups below then give null, null and DateTime.MinValue.

@@ -79,7 +79,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Crystal
 			// The match is case-insensitive. An unknown name throws ArgumentException.
 			var csvTarget = (CsvTarget)Enum.Parse(typeof(CsvTarget), targetParam, true);
 
-			var printers = this.Context.EnumPrinterQueues<PrinterQueue>(false);
+			// The filters take wildcards, and an empty one keeps every queue. The sort takes the keys of
+			// CrystalAWD.SortQueuesBy ("id", "name", "jobs", "delay", "pages").
+			IList<PrinterQueue> printers = this.Context.EnumPrinterQueues<PrinterQueue>(false)
+				.Where(q => (string.IsNullOrEmpty(filterDevice) || q.Name.WildcardMatch(filterDevice, ignoreCase: true))
+					&& (string.IsNullOrEmpty(filterBrand) || q.Brand.WildcardMatch(filterBrand, ignoreCase: true))
+					&& (string.IsNullOrEmpty(filterDriver) || q.Driver.WildcardMatch(filterDriver, ignoreCase: true)))
+				.ToList();
+			if (!string.IsNullOrEmpty(sort)) printers = CrystalAWD.SortQueuesBy(printers, sort, null);
 
 			string[] headers = null;
 			if (!string.IsNullOrWhiteSpace(headersList))
