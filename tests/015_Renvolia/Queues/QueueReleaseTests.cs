@@ -28,6 +28,7 @@ namespace Renvolia.Tests.Watchdoc.Queues
 			// held in the queue, analysed, until someone releases it
 			Assert.Equal("POSTSCRIPT", job.SpoolFormat);
 			Assert.Contains(job, m_server.Queue("HALL").CustomOutput.Jobs);
+			Assert.Equal(0, m_server.Queue("HALL").CustomOutput.PagesCountColor);
 			Assert.False(m_server.Printer.Pending());
 
 			var received = Task.Run(async () =>

@@ -126,10 +126,11 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 					// Clearing the page-count cache forces PagesCount to rescan the jobs, which
 					// also fills m_cachePageCountColor as a side effect.
 					m_cachePageCount = -1;
-					if (PagesCount <= 0) return 0;
-
-					return m_cachePageCountColor < 0 ? 0 : m_cachePageCountColor;
 				}
+				// PagesCount takes the read lock itself, so it is called once this one is released.
+				if (PagesCount <= 0) return 0;
+
+				return m_cachePageCountColor < 0 ? 0 : m_cachePageCountColor;
 			}
 		}
 
