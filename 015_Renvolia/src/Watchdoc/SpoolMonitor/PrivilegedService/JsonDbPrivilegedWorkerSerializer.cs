@@ -81,7 +81,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService
         }
 
         /// <summary>
-        /// Here m_path stays empty and a null clock stays null, with no system clock in its place.
+        /// Here m_path is the folder of a disk database, and a null clock stays null, with no
+        /// system clock in its place.
         /// The database passed in is disposed by Dispose.
         /// </summary>
         public JsonDbPrivilegedWorkerSerializer(JsonDatabase db, IClock clock = null)
@@ -103,6 +104,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService
             }
             
             Clock = clock;
+            m_path = (db.Configuration as JsonDbDiskConfiguration)?.DataDirectory ?? String.Empty;
 
             Database = db;
         }
