@@ -107,8 +107,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.PrivilegedService
 				throw;
 			}
 			// The loop starts before the restore, so restored tickets can begin sending while
-			// later ones are still being staged.
-			this.RunTask = Task.Run(() => Run(ct), ct);
+			// later ones are still being staged. It lives as long as the manager, not as ct.
+			this.RunTask = Task.Run(() => Run(LifeTime.Token), LifeTime.Token);
 			if (Sioux.IsVerbose)
 				Sioux.Verbose("Looking for previous tickets to restore...");
 			List<PrivilegedWorkerTicket> allTickets = await this.Database.GetAllTickets(ct);
