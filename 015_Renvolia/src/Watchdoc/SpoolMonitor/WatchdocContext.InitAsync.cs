@@ -67,14 +67,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor
 
 			Sioux.Info(Oem.Watchdoc.Name + " is starting...");
 
+			StatusFlags = new();
 			StatusFlags.Online = false;
 			StatusFlags.Starting = true;
 
 			// register the moment we are actually started
 			// (note: needs to be set before the PostInit has been called)
 			m_lastRestartTime = DateTime.Now;
-
-			StatusFlags = new();
 
 			// threadpool
 			try
