@@ -116,9 +116,10 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						return (null, errors);
 					}
 					// The JSON is rewritten before the loose cat file is deleted, so the config
-					// always names a cat once that file is gone.
+					// always names a cat once that file is gone. A config that named no cat has
+					// no loose file to delete.
 					RemakeJsonInfo(configPath, cat);
-					File.Delete(Path.Combine(variantFullPath, config.Cat));
+					if (config.Cat != null) File.Delete(Path.Combine(variantFullPath, config.Cat));
 				}
 				catch (Exception e)
 				{
