@@ -122,7 +122,8 @@ namespace Renvolia.Watchdoc.SpoolMonitor.WES.Xerox
                     if (delayMs != 0) await Task.Delay(delayMs, ct);
 
                     var (fileContent, errorCode, fileName, fileExtension) = await eip.GetImageFileAsync(jobId, null, ct);
-                    if (string.IsNullOrEmpty(errorCode) || errorCode == "NoReadyImages")
+                    // A page may come with an empty status: only a poll with neither is empty.
+                    if ((fileContent == null && string.IsNullOrEmpty(errorCode)) || errorCode == "NoReadyImages")
                     {
                         // Backoff after a poll with no page. With min 3000 and max 60000, the
                         // waits are 3000, 6000, 12000, 24000, 48000 and then 60000. Right after a
