@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Renvolia.Serialization.Json;
 using Renvolia.Tests.Watchdoc.Events;
@@ -13,7 +14,7 @@ using Xunit;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>The server, started by its own program, with a Konica Minolta OpenAPI profile that scans (its device played by the SOAP stand-in, which uploads what it scans by WebDav as the start of its job tells it), a queue of the device 'km1' and one of the 3.0 simulator 'simu1' on it, a Folder destination (the privileged service's stand-in writes its files) and a Mail destination (a loopback SMTP listener stands for the mail server)</summary>
+	/// <summary>The server, started by its own program, with a Konica Minolta OpenAPI profile that scans (its device played by the SOAP stand-in, which uploads what it scans by WebDav as the start of its job tells it), a queue of the device 'km1' and one of the 3.0 simulator 'simu1' on it, a Xerox EIP profile whose device (the same stand-in) the server polls for the pages of a scan and its queue 'xrx1', a Folder destination (the privileged service's stand-in writes its files) and a Mail destination (a loopback SMTP listener stands for the mail server)</summary>
 	public sealed class ScanServer : WesServerBase, IDisposable
 	{
 		private readonly ServerProcess m_server;
@@ -41,17 +42,19 @@ namespace Renvolia.Tests.WES
 				extra.InnerXml = "<notifications><config><mail-enabled>true</mail-enabled><mail-from>printing@example.org</mail-from><smtp-server>127.0.0.1</smtp-server><smtp-port>" + ((IPEndPoint) this.Smtp.LocalEndpoint).Port + "</smtp-port></config></notifications>"
 					+ "<directories><default-directory>corp</default-directory><directory id='corp'><authority>XMLAUTH</authority><repository-path>" + users + "</repository-path></directory></directories>"
 					// the device reaches the server's WebDav folder at the address that the profile gives it
-					+ "<instances><instance id='km' type='WesKMOpenAPI' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth><scan enabled='true'/><device><ssl-soap>false</ssl-soap><port>" + this.Device.Port + "</port><address-type>static-address</address-type><static-address>127.0.0.1</static-address></device></instance></instances>"
+					+ "<instances><instance id='km' type='WesKMOpenAPI' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth><scan enabled='true'/><device><ssl-soap>false</ssl-soap><port>" + this.Device.Port + "</port><address-type>static-address</address-type><static-address>127.0.0.1</static-address></device></instance>"
+					// the Xerox device's scan service, which the server polls for the pages of a job
+					+ "<instance id='xerox' type='WesXeroxEIP' wesversion='4'><auth><keyb enabled='true'><loginpwd_enabled>true</loginpwd_enabled></keyb></auth><scan enabled='true'><file-polling><min-ms>100</min-ms></file-polling></scan><device><soap-port>" + this.Device.Port + "</soap-port></device></instance></instances>"
 					// the applications that the device's setup registered: authentication and scan
-					+ "<queues>" + Queue("km1", "KM01") + Queue("simu1", "SIMU01") + "</queues>"
+					+ "<queues>" + Queue("km1", "KM01") + Queue("simu1", "SIMU01") + Queue("xrx1", "XRX01", "xerox") + "</queues>"
 					+ "<scan-destinations><scan-destination id='tofolder' type='Folder'><folder><target value='" + this.Folder + "'/><sub-folder value='$ACCOUNT'/></folder></scan-destination>"
 					+ "<scan-destination id='tomail' type='Mail'><mail><to-mails can-edit='true'><mail value='jdoe@example.org'/></to-mails><mail-object value='Your scan'/><mail-body-message value='Here is your scan'/></mail></scan-destination></scan-destinations>";
 				config.DocumentElement.AppendChild(extra);
 			});
 		}
 
-		private static string Queue(string id, string boxId) => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name><device-infos><device-ip>127.0.0.1</device-ip></device-infos>"
-			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>km</netpod-profile><km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth><status-scan><app-id>WatchdocScan</app-id><app-num>3</app-num></status-scan></openapi></km></netpod></queue>";
+		private static string Queue(string id, string boxId, string profile = "km") => "<queue id='" + id + "' remote-server='REMOTE1'><queue-type>WATCHDOCGATEWAY</queue-type><queue-name>" + id + "</queue-name><device-infos><device-ip>127.0.0.1</device-ip></device-infos>"
+			+ "<netpod><box-enabled>true</box-enabled><box-id>" + boxId + "</box-id><netpod-profile>" + profile + "</netpod-profile><km><openapi><status-auth><app-name>" + SoapDevice.AuthApplication + "</app-name></status-auth><status-scan><app-id>WatchdocScan</app-id><app-num>3</app-num></status-scan></openapi></km></netpod></queue>";
 
 		public void Dispose()
 		{
@@ -164,6 +167,32 @@ namespace Renvolia.Tests.WES
 
 			// a control file for a ticket that the server did not give is refused
 			Assert.Equal(HttpStatusCode.InternalServerError, await Put(folder.Replace(ticket, "0000000000000000") + "job.kmcf", Encoding.UTF8.GetBytes("<ControlFile1><JobID>43</JobID></ControlFile1>")));
+		}
+
+		[Fact]
+		public async Task Xerox_Device_Gives_The_Page_Of_Its_Scan_Job_To_The_Server_That_Polls_It_And_The_Page_Reaches_The_Folder()
+		{
+			// the device's scan service: the job's page (its bytes in a section of the answer that its reference names), then the end of the job
+			const string Page = "a scanned page";
+			int polls = 0;
+			m_server.Device.Replies = name => name != "GetImageFileRequest" ? null : Interlocked.Increment(ref polls) == 1
+				? ("multipart/related; boundary=MIME_boundary; type=\"text/xml\"", "--MIME_boundary\r\nContent-Type: text/xml\r\n\r\n<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><GetImageFileResponse xmlns=\"http://www.xerox.com/webservices/scanservice/2\"><Image><Name>scan.jpg</Name><Bytes><Include href=\"cid:File1\"/></Bytes></Image></GetImageFileResponse></s:Body></s:Envelope>\r\n"
+					+ "--MIME_boundary\r\nContent-Type: image/jpeg\r\nContent-ID: <File1>\r\n\r\n" + Page + "\r\n--MIME_boundary--\r\n")
+				: ("application/soap+xml", "<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body><s:Fault><s:Code><s:Value>s:Receiver</s:Value><s:Subcode><s:Value>NoMoreImagesForJob</s:Value></s:Subcode></s:Code><s:Reason><s:Text>No more images</s:Text></s:Reason></s:Fault></s:Body></s:Envelope>");
+
+			var (_, body, _) = await m_server.Post("/dsp/Xerox/EIP/2.0/xrx1/Rpc/Login", "{\"Mode\":\"loginpwd\",\"Login\":\"jdoe\",\"Password\":\"s3cret\"}");
+			string nonce = await m_server.ScanScreenNonce("/dsp/Xerox/EIP/3.0/xrx1/Web/Scan");
+			(_, body, _) = await m_server.Post("/dsp/Xerox/EIP/Scan/1.0/Rpc/StartScanning?deviceId=xrx1", "{\"SelectedProfile\":\"Scan\",\"SelectedSettingsValues\":{},\"Destinations\":[" + Folder("xrx") + "]}", auth: nonce);
+			// the device is to run the ticket's job
+			string ticket = body.Get<string>("TicketId", (string) null);
+			Assert.True(ticket != null && body.Get<string>("ScanJobTicket", (string) null) != null, body.ToJson());
+
+			// the device ran the ticket's job; the user then ends his scan
+			(_, body, _) = await m_server.Post("/dsp/Xerox/EIP/Scan/1.0/Rpc/ScanStarted?deviceId=xrx1", "{\"Status\":\"Success\",\"JobId\":\"J1\",\"TicketId\":\"" + ticket + "\"}", auth: body.Get<string>("Nonce"));
+			(_, body, _) = await m_server.Post("/dsp/Xerox/EIP/Scan/1.0/Rpc/EndScanTicket?deviceId=xrx1", "{\"TicketId\":\"" + ticket + "\"}", auth: body.Get<string>("NonceToken"));
+			Assert.True(body.Get<string>("NonceToken", (string) null) != null, body.ToJson());
+
+			Assert.Equal(Encoding.UTF8.GetBytes(Page), await m_server.Arrived(Path.Combine("xrx", "Scan_1.jpg")));
 		}
 
 		/// <summary>An upload of the device to the server's WebDav folder (HTTPS, the server's own certificate)</summary>

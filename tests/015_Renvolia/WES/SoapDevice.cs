@@ -9,7 +9,7 @@ using Renvolia.Tests.Watchdoc.SpoolMonitor;
 
 namespace Renvolia.Tests.WES
 {
-	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI, Toshiba OpenPlatform; a device is not rebuilt): on loopback, it keeps each request of the server and answers it with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, for KM a success, the key of the administrator's login (the deployment's installers log in to set the applications up) and the registration of the authentication application, for Toshiba's login the token of the device's SOAP session</summary>
+	/// <summary>Stand-in for the SOAP services of a maker's device (Oki sXP-2, Sharp OSA, Konica Minolta OpenAPI, Toshiba OpenPlatform, the scan service of Xerox EIP; a device is not rebuilt): on loopback, it keeps each request of the server and answers it with the response of its method, which gives a new session (its id and duration) and the subject of the user logged in on the panel, for KM a success, the key of the administrator's login (the deployment's installers log in to set the applications up) and the registration of the authentication application, for Toshiba's login the token of the device's SOAP session</summary>
 	public sealed class SoapDevice : IDisposable
 	{
 		private readonly HttpListener m_listener = new HttpListener();
@@ -25,6 +25,8 @@ namespace Renvolia.Tests.WES
 		public Action<string> Requested { get; set; }
 		/// <summary>Gives the fields of the answer to a method (by its name) in place of the usual ones, or null to keep them; an empty answer is sent as the device's internal error (HTTP 500)</summary>
 		public Func<string, string> Answers { get; set; }
+		/// <summary>Gives the whole answer to a method (by its name), its content type and its body, in place of the envelope, or null to send the envelope</summary>
+		public Func<string, (string ContentType, string Body)?> Replies { get; set; }
 
 		public SoapDevice()
 		{
@@ -50,6 +52,15 @@ namespace Renvolia.Tests.WES
 				// Toshiba's method is named with a prefix that its envelope declares, and may be empty
 				var prefixed = Regex.Match(request, "Body>\\s*<([\\w-]+):([\\w-]+) ?/?>");
 				if (prefixed.Success) (name, ns) = (prefixed.Groups[2].Value, Regex.Match(request, "xmlns:" + prefixed.Groups[1].Value + "=\"([^\"]*)\"").Groups[1].Value);
+				var reply = this.Replies?.Invoke(name);
+				if (reply != null)
+				{
+					context.Response.ContentType = reply.Value.ContentType;
+					var raw = Encoding.UTF8.GetBytes(reply.Value.Body);
+					await context.Response.OutputStream.WriteAsync(raw, 0, raw.Length);
+					context.Response.Close();
+					continue;
+				}
 				string answer = name.StartsWith("AppReq") ? "AppRes" + name.Substring(6) : name + "Response";
 				string fields = this.Answers?.Invoke(name) ?? (name == "login" ? "<Token><Token>" + Guid.NewGuid() + "</Token></Token>" : name.StartsWith("AppReq")
 					? "<Result><ResultInfo>1</ResultInfo></Result><OperatorInfo><AuthKey>" + Guid.NewGuid() + "</AuthKey></OperatorInfo><ApplicationRegistrationList><ApplicationRegistration><Name>" + AuthApplication + "</Name><No>1</No><FunctionVersion><ApplicationType>17</ApplicationType><Major>1</Major><Minor>1</Minor><Special /></FunctionVersion></ApplicationRegistration></ApplicationRegistrationList>"
