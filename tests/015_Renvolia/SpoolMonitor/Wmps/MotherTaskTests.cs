@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 {
-	/// <summary>The mother task that creates the queues of an import one after the other, logging each in its own operation</summary>
+	/// <summary>The mother task that creates the queues of an import one after the other, logging each in its own operation; the master's check of its members' driver stores</summary>
 	public class MotherTaskTests : IDisposable
 	{
 		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "renvolia-mtk-" + Guid.NewGuid().ToString("N"));
@@ -38,8 +38,8 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 
 		private SqlProxy Proxy(string database) => new SqlProxy(SqlServerType.PostgreSQL, (string) m_settings["Host"], int.Parse((string) m_settings["Port"]), null, database, (string) m_settings["Username"], (string) m_settings["Password"]);
 
-		/// <summary>A single server whose statistics, in a database of their own, hold the shipped tables</summary>
-		private async Task<WatchdocContext> StartServerAsync()
+		/// <summary>A single server, or the master of the domain given, whose statistics, in a database of their own, hold the shipped tables</summary>
+		private async Task<WatchdocContext> StartServerAsync(string domains = null)
 		{
 			var proxy = Proxy((string) m_settings["Database"]);
 			proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE DATABASE " + m_database));
@@ -49,6 +49,7 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			var config = File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Configuration/config.xml"))
 				.Replace("<database>renvolia</database>", "<database>" + m_database + "</database>").Replace("<password>renvolia</password>", "<password>" + m_settings["Password"] + "</password>")
 				.Replace("./data/DriverStore/", Path.Combine(m_folder, "DriverStore"));
+			if (domains != null) config = config.Replace("<site-mode>SINGLE</site-mode>", "<site-mode>MASTER</site-mode>").Replace("</config>", domains + "</config>");
 			File.WriteAllText(Path.Combine(m_folder, "config.xml"), config);
 			Config.Load(Path.Combine(m_folder, "config.xml"));
 
@@ -56,7 +57,13 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			var context = new WatchdocContext();
 			context.SetupInternalConfig();
 			context.Statistics.Init();
-			context.Server = new SingleServer(context);
+			if (domains == null) context.Server = new SingleServer(context);
+			else
+			{
+				var master = new MasterServer(context);
+				master.MasterDomainController.Load();
+				context.Server = master;
+			}
 			await context.DriverStore.InitAsync(Config.GetString("general/driver-store-path"), CancellationToken.None);
 			return context;
 		}
@@ -96,6 +103,25 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 			Assert.Equal("Operation done. ", logs[logs.Count - 1].Message);
 			// the task ran to its end: closed as completed, its queues' failures being reported, not thrown
 			Assert.Equal(((int) OperationStep.Completed, Const.STATUS_OP_SUCCESS), await context.WmpsOperationService.GetOperationAdvancementTask(result.MotherOperationId, CancellationToken.None));
+		}
+
+		[Fact]
+		public async Task The_Check_Of_The_Driver_Stores_Finds_A_Member_That_Holds_The_Masters_Drivers_Synchronized()
+		{
+			// the member, started by its own program, holds the driver of the master's store
+			DriverStoreTests.WriteDriver(Path.Combine(m_folder, "DriverStore"), "Acme", "v4", "Acme Laser 4000");
+			DriverStoreTests.WriteDriver(Path.Combine(m_folder, "MemberStore"), "Acme", "v4", "Acme Laser 4000");
+			using var member = new ServerProcess(config => config.SelectSingleNode("config/general/driver-store-path").InnerText = Path.Combine(m_folder, "MemberStore"));
+			var context = await StartServerAsync("<domains><domain><domain-info id=\"DOMAIN\"><primary-server>LOCAL</primary-server></domain-info><master><slaves><slave id=\"MEMBER\" guid=\"g-1\"><uri>http://127.0.0.1:" + member.PlainPort + "/</uri></slave></slaves></master></domain></domains>");
+
+			var operationId = await context.DriverStore.CheckDriverStoreSynchroMasterCommand(false, new List<string> { "MEMBER" }, "admin", CancellationToken.None);
+
+			// the check runs in the background, until its operation is completed
+			var state = (StepId: 0, StatusId: 0);
+			for (int i = 0; i < 150 && (state = await context.WmpsOperationService.GetOperationAdvancementTask(operationId, CancellationToken.None)).StepId != (int) OperationStep.Completed; i++) await Task.Delay(200);
+			var logs = (await context.WmpsOperationService.GetLogs(operationId, CancellationToken.None)).OrderBy(l => l.Id).Select(l => l.Message).ToList();
+			Assert.True(state == ((int) OperationStep.Completed, Const.STATUS_OP_SUCCESS), string.Join("\n", logs));
+			Assert.Contains("Server: 'MEMBER' is correctly synched!", logs);
 		}
 	}
 }

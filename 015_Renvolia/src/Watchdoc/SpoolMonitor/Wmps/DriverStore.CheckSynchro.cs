@@ -261,7 +261,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		/// <summary>
-		/// Returns true only when the server replies with isSync true. It returns false when the
+		/// Returns true only when the server replies with Success true. It returns false when the
 		/// server cannot be resolved, gives no reply within 15 seconds, answers with a non-success
 		/// status, or throws.
 		/// </summary>
@@ -335,14 +335,14 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 					// The cast throws if the body is not a JSON object. The catch below then
 					// reports false.
 					var json = (JsonObject)query.Response.GetBodyAsJson();
-					var isSync = json.Get<bool>("isSync");
+					var isSync = json.Get<bool>("Success");
 					if (isSync)
 					{
 						await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is correctly synched!", nameof(CheckDriverStoreSynchroOnOtherServer), ct: ct);
 						return true;
 					}
 
-					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Error, ct: ct);
+					await this.Watchdoc.WmpsOperationService.WriteLogAsync(operationId, $"Server: '{serverId}' is not synched. Reason: '{json.Get<string>("Reason")}'", nameof(CheckDriverStoreSynchroOnOtherServer), messageType: (int)MessageType.Error, ct: ct);
 					return false;
 				}
 
