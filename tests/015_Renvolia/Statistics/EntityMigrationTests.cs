@@ -1,4 +1,5 @@
 using System;
+using Renvolia.Data.Entities;
 using Renvolia.Watchdoc.Statistics.Entities;
 using Renvolia.Watchdoc.Statistics.Entities.Legacy;
 using Renvolia.Watchdoc.Statistics.Entities.V51;
@@ -52,6 +53,15 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 			Assert.Equal("OTHER", converter.Convert<Document51Entity>(new Document41Entity { Id = 2, Queue = ".REMOTE.A" }).SpoolFormat);
 			Assert.Equal("OTHER", converter.Convert<Document51Entity>(new Document41Entity { Id = 3 }).SpoolFormat);
 			Assert.Equal(1, converter.Convert<Document51Entity>(new Document41Entity { Id = 4 }).NumCopies);
+		}
+
+		[Fact]
+		public void A_4_1_Incident_Written_With_Its_Field_Names_Is_Read_Back_Whole()
+		{
+			var incident = new Incident41Entity { Id = 7, Code = 12, DocId = 42, DateCreated = new DateTime(2024, 5, 6, 7, 9, 0), Queue = "HALL", Error = "Paper jam", DateResolved = new DateTime(2024, 5, 6, 8, 0, 0) };
+
+			var copy = BinaryEntitySerializer.Deserialize<Incident41Entity>(BinaryEntitySerializer.Serialize(incident, BinarySerializationMode.Full));
+			Assert.True(incident.Equals(copy));
 		}
 	}
 }
