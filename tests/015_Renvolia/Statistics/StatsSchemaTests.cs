@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
+using Renvolia.Watchdoc.Statistics.Entities.Legacy;
+using Renvolia.Watchdoc.Statistics.Entities.V42;
+using Renvolia.Watchdoc.Statistics.Entities.V54;
 using Renvolia.Watchdoc.Statistics.Entities.V60;
 using Xunit;
 
@@ -62,6 +65,53 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 				Assert.True(back.IsColor && back.IsDuplex && back.IsPrinted);
 				Assert.Equal(new DateTime(2024, 5, 6, 7, 9, 0), back.DateOperation);
 				Assert.Equal(0.35, back.Price);
+			}
+			finally
+			{
+				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP DATABASE " + schema + " WITH (FORCE)"));
+			}
+		}
+
+		[Fact]
+		public void The_4_1_4_2_And_5_4_Stores_Update_And_Delete_Only_The_Row_Of_The_Entity_They_Are_Given()
+		{
+			var schema = "stats_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE DATABASE " + schema));
+			try
+			{
+				var proxy = PgProxy(schema);
+				var root = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
+
+				var v54 = new Watchdoc54SqlRepository(proxy);
+				var date = new DateTime(2024, 5, 6, 7, 9, 0);
+				WmpsQueue54Entity Queue(string name) => new WmpsQueue54Entity
+				{
+					QueueId = Guid.NewGuid(), VendorId = "HP", WesId = "", ServerId = "SRV1", ServerFqdn = "srv1.lab", Name = name, Fqdn = name, IpAddress = "127.0.0.1", Location = "", Comment = "", PortName = "IP_1", QueueName = name,
+					PrintingMode = "", Quality = "", CreationDate = date, CreationOperation = Guid.NewGuid(), ModificationDate = date, ModificationOperation = Guid.NewGuid(), MoveDate = date, MoveOperation = Guid.NewGuid(),
+					SynchronisationDate = date, SynchronisationOperation = Guid.NewGuid(), DeletionDate = date, DeletionOperation = Guid.NewGuid()
+				};
+				var rows = new (IEntitySqlStore Store, IEntityInfo One, IEntityInfo Other)[]
+				{
+					(new Watchdoc41SqlRepository(proxy).Members, new Member41Entity { DocId = 1, RoleId = 2 }, new Member41Entity { DocId = 1, RoleId = 3 }),
+					(new Watchdoc42SqlRepository(proxy).Members, new Member42Entity { DocId = 1, RoleId = 2 }, new Member42Entity { DocId = 1, RoleId = 3 }),
+					(v54.Members, new Member54Entity { DocId = 1, RoleId = 2 }, new Member54Entity { DocId = 1, RoleId = 3 }),
+					(v54.DocumentsEvents, new DocumentsEvents54Entity { DocumentID = 42, EvenType = 3, EventDate = date }, new DocumentsEvents54Entity { DocumentID = 42, EvenType = 4, EventDate = date }),
+					(v54.WmpsLogs, new WmpsLog54Entity { LogId = 1, OperationId = Guid.NewGuid(), Date = date, Message = "installed", Source = "SRV1" }, new WmpsLog54Entity { LogId = 2, OperationId = Guid.NewGuid(), Date = date, Message = "shared", Source = "SRV1" }),
+					(v54.Metadatas, new Metadata54Entity { Id = "version", Value = "5.4" }, new Metadata54Entity { Id = "server", Value = "SRV1" }),
+					(v54.WmpsDrivers, new WmpsDriver54Entity { DriverId = 1, VendorId = "HP", WesId = "", Quality = "", InfPathV3 = "", InfPathV4 = "pcl.inf" }, new WmpsDriver54Entity { DriverId = 2, VendorId = "HP", WesId = "", Quality = "", InfPathV3 = "", InfPathV4 = "ps.inf" }),
+					(v54.WmpsOperations, new WmpsOperation54Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "alice" }, new WmpsOperation54Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "bob" }),
+					(v54.WmpsQueues, Queue("HALL"), Queue("LAB")),
+					(v54.WmpsQueueModels, new WmpsQueueModel54Entity { ModelId = 1, VendorId = "HP" }, new WmpsQueueModel54Entity { ModelId = 2, VendorId = "HP" }),
+				};
+				foreach (var (store, one, other) in rows)
+				{
+					store.Insert(one);
+					store.Insert(other);
+					// the first row is written back and deleted, and the other row is still there to be deleted
+					Assert.True(store.Update(one) && store.Delete(one) && store.Delete(other), store.TableName);
+				}
 			}
 			finally
 			{

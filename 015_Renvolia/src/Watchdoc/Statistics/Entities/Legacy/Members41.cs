@@ -322,7 +322,10 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			return proxy.CreateDeleteQuery(this);
+			var q = proxy.CreateDeleteQuery(this);
+			q.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			q.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
+			return q;
 		}
 
 		#endregion
@@ -360,6 +363,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.Legacy
 			}
 
 			if (!q.HasValues) return null;
+			q.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			q.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
 			return q;
 		}
 		#endregion

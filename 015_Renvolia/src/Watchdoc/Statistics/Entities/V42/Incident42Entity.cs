@@ -544,7 +544,10 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 		{
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
-			return proxy.CreateDeleteQuery(this);
+			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
+			return query;
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, Member42Entity entity)
@@ -570,6 +573,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V42
 			if (insert || entity.DocId != before.DocId) query.AddSetValueOrNULL(ColumnNameForPropertyDocId, entity.DocId, -1L);
 			if (insert || entity.RoleId != before.RoleId) query.AddSetValueOrNULL(ColumnNameForPropertyRoleId, entity.RoleId, -1L);
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
 			return query;
 		}
 

@@ -59,7 +59,11 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54 {
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
 
-			return proxy.CreateDeleteQuery(this);
+			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyDocumentID, entity.DocumentID);
+			query.AddWhereEQ(ColumnNameForPropertyEvenType, entity.EvenType);
+			query.AddWhereEQ(ColumnNameForPropertyEventDate, entity.EventDate);
+			return query;
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, DocumentsEvents54Entity entity)
@@ -142,6 +146,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54 {
 				query.AddSetValue(ColumnNameForPropertyExtra, entity.Extra);
 			}
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyDocumentID, entity.DocumentID);
+			query.AddWhereEQ(ColumnNameForPropertyEvenType, entity.EvenType);
+			query.AddWhereEQ(ColumnNameForPropertyEventDate, entity.EventDate);
 			return query;
 		}
 		#endregion

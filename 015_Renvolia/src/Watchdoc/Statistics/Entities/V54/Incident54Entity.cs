@@ -809,7 +809,10 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
 
-			return proxy.CreateDeleteQuery(this);
+			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
+			return query;
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, Member54Entity entity)
@@ -837,6 +840,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			if (all || entity.RoleId != before.RoleId) query.AddSetValueOrNULL(ColumnNameForPropertyRoleId, entity.RoleId, -1L);
 
 			// are there any modified fields ?
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
 			return query.HasValues ? query : default(SqlUpdateQuery);
 		}
 

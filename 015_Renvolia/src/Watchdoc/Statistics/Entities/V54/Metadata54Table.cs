@@ -46,7 +46,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			return proxy.CreateDeleteQuery(this);
+			var q = proxy.CreateDeleteQuery(this);
+			q.AddWhereEQ(ColumnNameForPropertyId, entity.Id, true);
+			return q;
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, Metadata54Entity entity)
@@ -78,6 +80,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
         q.AddSetValue(ColumnNameForPropertyValue, entity.Value, 255);
       }
 			if (!q.HasValues) return null;
+			q.AddWhereEQ(ColumnNameForPropertyId, entity.Id, true);
 			return q;
 		}
 

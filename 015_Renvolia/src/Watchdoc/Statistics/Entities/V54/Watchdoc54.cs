@@ -310,6 +310,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(entity, "entity");
 			
 			var stmt = proxy.CreateDeleteQuery(this);
+			stmt.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return stmt;
 		}
@@ -358,6 +359,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			if (isNew || entity.IsRaw != before.IsRaw) stmt.AddSetValue(ColumnNameForPropertyIsRaw, entity.IsRaw);
 
 			if (!stmt.HasValues) return null;
+			stmt.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return stmt;
 		}

@@ -73,6 +73,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(entity, nameof(entity));
 
 			SqlDeleteQuery query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyLogId, entity.LogId);
 
 			return query;
 		}
@@ -127,6 +128,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 
 			// ok?
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyLogId, entity.LogId);
 
 			return query;
 		}

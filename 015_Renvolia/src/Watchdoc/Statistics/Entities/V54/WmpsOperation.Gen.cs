@@ -148,7 +148,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
 
-			return proxy.CreateDeleteQuery(this);
+			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyOperationId, entity.OperationId);
+			return query;
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, WmpsOperation54Entity entity)
@@ -185,6 +187,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			if (all || entity.EndDate != before!.EndDate) query.AddSetValue("opeENDDATE", entity.EndDate);
 			if (all || entity.User != before!.User) query.AddSetValue("opeUSER", entity.User);
 
+			query.AddWhereEQ(ColumnNameForPropertyOperationId, entity.OperationId);
 			return !query.HasValues ? null : query;
 		}
 

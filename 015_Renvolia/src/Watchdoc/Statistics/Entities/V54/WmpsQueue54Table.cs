@@ -322,6 +322,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
             #endregion
 
             SqlDeleteQuery query = proxy.CreateDeleteQuery(this);
+            query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId);
 
             return query;
         }
@@ -549,6 +550,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
             // that. The full update always adds 32 values, so it never reaches this branch.
             if (!query.HasValues)
                 return null;
+            query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId);
 
             return query;
         }

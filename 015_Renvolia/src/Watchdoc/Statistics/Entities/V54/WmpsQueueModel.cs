@@ -92,7 +92,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			Contract.NotNull(proxy, nameof(proxy));
 			Contract.NotNull(entity, nameof(entity));
 
-			return proxy.CreateDeleteQuery(this);
+			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyModelId, entity.ModelId);
+			return query;
 		}
 
 		[CanBeNull]
@@ -127,6 +129,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V54
 			if (includeUnchanged || entity.CanColor != before.CanColor) query.AddSetValue(ColumnNameForPropertyCanColor, entity.CanColor);
 
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyModelId, entity.ModelId);
 			return query;
 		}
 
