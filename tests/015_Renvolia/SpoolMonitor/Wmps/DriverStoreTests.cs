@@ -77,6 +77,16 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		[Fact]
+		public async Task A_Driver_Whose_Catalog_Is_Updated_Stays_In_The_Store_With_Its_Inf()
+		{
+			WriteDriver("Acme", "v4", "Acme Laser 4000");
+			var store = await StartStoreAsync();
+
+			Assert.Null(await store.UpdateDriverCatOnThisServer("acme_v4", new DriverViewModel { Category = "Acme", UnderCategory = "v4", IsSecure = false }, CancellationToken.None));
+			Assert.Equal("x64/laser.inf", Assert.Single(store.GetDrivers()).PathToInf);
+		}
+
+		[Fact]
 		public async Task The_Backup_Of_A_Driver_Holds_The_Files_Of_Its_Folder()
 		{
 			WriteDriver("Acme", "v4", "Acme Laser 4000");

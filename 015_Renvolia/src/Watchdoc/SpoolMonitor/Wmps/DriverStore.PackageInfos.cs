@@ -525,7 +525,7 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
             }
             config.Cat = catPath;
             config.IsSecure = driverViewModel.IsSecure;
-            File.WriteAllText(configPath, CrystalJson.Serialize(new { config.InfPaths, config.IsSecure, config.Cat }));
+            File.WriteAllText(configPath, CrystalJson.Serialize(new { infpaths = config.InfPaths, isSecure = config.IsSecure, cat = config.Cat }));
             IsInit = false;
             IsInitCalled = false;
             await InitAsync(this.DriverStorePath, ct);
