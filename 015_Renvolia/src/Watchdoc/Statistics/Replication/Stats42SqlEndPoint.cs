@@ -942,8 +942,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 						SqlSelectQuery selectScs = this.Proxy.CreateSelectQuery("oid", this.Repository.ServerCounters);
 						AddFiltersToSourceQuery(selectScs, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						// This PostgreSQL path limits deletion to level-2 rows.
-						selectScs.AddWhereEQ("cntLEVEL", 2);
 						selectScs.Count = context.Settings.BatchSize;
 
 						SqlDeleteQuery deleteScs = this.Proxy.CreateDeleteQuery(this.Repository.ServerCounters);
@@ -970,7 +968,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 
 						SqlSelectQuery selectQcs = this.Proxy.CreateSelectQuery("oid", this.Repository.QueueCounters);
 						AddFiltersToSourceQuery(selectQcs, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						selectQcs.AddWhereEQ("cntLEVEL", 2);
 						selectQcs.Count = context.Settings.BatchSize;
 
 						SqlDeleteQuery deleteQcs = this.Proxy.CreateDeleteQuery(this.Repository.QueueCounters);

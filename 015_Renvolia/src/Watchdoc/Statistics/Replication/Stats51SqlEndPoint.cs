@@ -855,12 +855,10 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{
 						if (this.Proxy.IsPostgreSQL)
 						{
-							//WITH r AS (SELECT * FROM servercounters WHERE cntSERVER=@Site AND cntDATE <= @LastDate AND cntMOVED = '999' AND cntLEVEL = 2 LIMIT @BatchSize FOR UPDATE SKIP LOCKED) DELETE FROM r;
+							//WITH r AS (SELECT * FROM servercounters WHERE cntSERVER=@Site AND cntDATE <= @LastDate AND cntMOVED = '999' LIMIT @BatchSize FOR UPDATE SKIP LOCKED) DELETE FROM r;
 
 							SqlSelectQuery query = this.Proxy.CreateSelectQuery("tableoid, ctid", this.Repository.ServerCounters);
 							AddFiltersToSourceQuery(query, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-							//           AND cntLEVEL = 2
-							query.AddWhereEQ("cntLEVEL", 2);
 							query.Count = context.Settings.BatchSize;
 
 							SqlDeleteQuery delete = this.Proxy.CreateDeleteQuery(this.Repository.ServerCounters);
@@ -880,12 +878,10 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{
 						if (this.Proxy.IsPostgreSQL)
 						{
-							//WITH r AS (SELECT * FROM queuescounters WHERE cntSERVER=@Site AND cntDATE <= @LastDate AND cntMOVED = '999' AND cntLEVEL = 2 LIMIT @BatchSize FOR UPDATE SKIP LOCKED) DELETE FROM r;
+							//WITH r AS (SELECT * FROM queuescounters WHERE cntSERVER=@Site AND cntDATE <= @LastDate AND cntMOVED = '999' LIMIT @BatchSize FOR UPDATE SKIP LOCKED) DELETE FROM r;
 
 							SqlSelectQuery query = this.Proxy.CreateSelectQuery("tableoid, ctid", this.Repository.QueueCounters);
 							AddFiltersToSourceQuery(query, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-							//           AND cntLEVEL = 2
-							query.AddWhereEQ("cntLEVEL", 2);
 							query.Count = context.Settings.BatchSize;
 
 							SqlDeleteQuery delete = this.Proxy.CreateDeleteQuery(this.Repository.QueueCounters);

@@ -966,7 +966,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{ // optimized to only delete by physical address
 						var selectQuery = this.Proxy.CreateSelectQuery("tableoid, ctid", this.Repository.ServerCounters);
 						AddFiltersToSourceQuery(selectQuery, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						selectQuery.AddWhereEQ("cntLEVEL", 2);
 						selectQuery.Count = context.Settings.BatchSize;
 
 						var query = this.Proxy.CreateDeleteQuery(this.Repository.ServerCounters);
@@ -985,7 +984,6 @@ namespace Renvolia.Watchdoc.Statistics.Replication
 					{ // optimized to only delete by physical address
 						var selectQuery = this.Proxy.CreateSelectQuery("tableoid, ctid", this.Repository.QueueCounters);
 						AddFiltersToSourceQuery(selectQuery, context, "cntSERVER", "cntDATE", "cntMOVED", movedSerial);
-						selectQuery.AddWhereEQ("cntLEVEL", 2);
 						selectQuery.Count = context.Settings.BatchSize;
 
 						var query = this.Proxy.CreateDeleteQuery(this.Repository.QueueCounters);
