@@ -470,9 +470,11 @@ namespace Renvolia.Watchdoc.Statistics
 				.AddWhere("D.first != D.last")
 				.AddWhereEQ("F.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("F.cntQUEUE=D.cntQUEUE")
+				.AddWhere("F.cntSERVER=D.server")
 				.AddWhere("F.cntTIMESLOT=D.first")
 				.AddWhereEQ("L.cntLEVEL", (int)PrecisionLevel.Archive)
 				.AddWhere("L.cntQUEUE=D.cntQUEUE")
+				.AddWhere("L.cntSERVER=D.server")
 				.AddWhere("L.cntTIMESLOT=D.last")
 				.OrderedBy(GetReportCountersByDateSortKey(filter.Sort))
 				.Done()
@@ -522,7 +524,7 @@ namespace Renvolia.Watchdoc.Statistics
 			// Picks the latest date per server and queue across all levels. The join then returns
 			// every row at that date, ordered by queue and level.
 			var sub = SQLProxy.CreateSelectQuery(
-					"cntQUEUE, max(cntQGROUP) as 'qgroup', cntSERVER as 'server', max(cntDATE) as 'cntDATE'",
+					"cntQUEUE, max(cntQGROUP) as 'qgroup', cntSERVER as 'server', max(cntDATE) as 'cntdate'",
 					StatCollector.Tables.QueuesCounters
 				);
 			if (filter.HasDateFrom) sub.AddWhereGE("cntDATE", filter.DateFrom.Time0000());
@@ -536,7 +538,7 @@ namespace Renvolia.Watchdoc.Statistics
 			string filter_queue = "cntQUEUE";
 
 			var sb = new StringBuilder();
-			sb.Append("\tQ." + filter_queue + " as [queue], Q.cntQGROUP as [group], Q.cntSERVER as [server], Q.cntDATE as [date]\r\n");
+			sb.Append("\tQ." + filter_queue + " as 'queue', Q.cntQGROUP as 'group', Q.cntSERVER as 'server', Q.cntDATE as 'date'\r\n");
 			if (forExport)
 			{ // duplicate for export with standard column names
 				sb.Append("\t, Q." + filter_queue + " as 'name', Q." + filter_queue + " as 'location', Q." + filter_queue + " as 'serial_number', Q." + filter_queue + " as 'brand', Q." + filter_queue + " as 'color', Q." + filter_queue + " as 'kind', Q." + filter_queue + " as 'driver', Q." + filter_queue + " as 'ip'\r\n");
@@ -550,7 +552,8 @@ namespace Renvolia.Watchdoc.Statistics
 				"\r\n\t" + sub.ToSubQuery("T") + ",\r\n\t" + StatCollector.Tables.QueuesCounters + " as Q\r\n"
 				)
 				.AddWhere("Q.cntDATE = T.cntDATE")
-				.AddWhere("Q.cntQUEUE = T.cntQUEUE");
+				.AddWhere("Q.cntQUEUE = T.cntQUEUE")
+				.AddWhere("Q.cntSERVER = T.server");
 
 			q.OrderBy = "Q." + filter_queue + ", cntLevel";
 			return q;
