@@ -55,7 +55,7 @@ namespace Renvolia.Watchdoc.Statistics
 				else app_logicalPages = 1;
 			}
 			sql.AddSetValue(StatCollector.Fields.docLPAGES, app_logicalPages);
-			sql.AddSetValueOrNULL(StatCollector.Fields.docVCOST, job.RealCost, 0.0);
+			sql.AddSetValueOrNULL(StatCollector.Fields.docVCOST, job.InitialCost, 0.0);
 			// A job whose pages × copies is exactly 1 is never stored as duplex. This uses the raw
 			// product, not the adjusted docLPAGES value.
 			sql.AddSetValue(StatCollector.Fields.docDUPLEX, job.LogicalPages * job.Copies != 1 && job.IsDuplex);
