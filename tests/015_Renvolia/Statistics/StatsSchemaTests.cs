@@ -68,5 +68,11 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP DATABASE " + schema + " WITH (FORCE)"));
 			}
 		}
+
+		[Fact]
+		public void The_6_0_Driver_Type_Maps_An_Attribute_To_Its_Column()
+		{
+			Assert.Equal("drvLABEL", WmpsDriver60Table.MapToColumn("Label"));
+		}
 	}
 }

@@ -291,8 +291,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 		private WmpsDriver60Type() : base("WmpsDrivers", "WmpsDriver", AttributesDefinition, RelationshipsDefinition) 
 		{}
 
-		public static readonly WmpsDriver60Type Instance = new();
-
 		#region Attributes...
 
         #region AttributesDefinition
@@ -356,6 +354,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
         #region RelationshipsDefinition
 
 		internal static readonly Renvolia.Data.Entities.IEntityRelationship[] RelationshipsDefinition = new Renvolia.Data.Entities.IEntityRelationship[0];
+
+		public static readonly WmpsDriver60Type Instance = new();
 
 		#endregion
 
