@@ -74,5 +74,44 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 		{
 			Assert.Equal("drvLABEL", WmpsDriver60Table.MapToColumn("Label"));
 		}
+
+		[Fact]
+		public void A_6_0_Store_Updates_And_Deletes_Only_The_Row_Of_Its_Entity()
+		{
+			var schema = "stats_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE DATABASE " + schema));
+			try
+			{
+				var proxy = PgProxy(schema);
+				var root = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(root, "Renvolia.csproj"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery(File.ReadAllText(Path.Combine(root, "015_Renvolia/src/Watchdoc/Statistics/stats.pgsql.sql"))));
+
+				var repository = new Watchdoc60SqlRepository(proxy);
+				var date = new DateTime(2024, 5, 6, 7, 9, 0);
+				var operation = Guid.NewGuid();
+				OnlyItsRow(repository.Metadatas, new Metadata60Entity { Id = "VERSION", Value = "6.0" }, new Metadata60Entity { Id = "SITE", Value = "LAB" });
+				OnlyItsRow(repository.WmpsLogs, new WmpsLog60Entity { LogId = 1, OperationId = operation, Date = date, Message = "queue added", Source = "SRV1" }, new WmpsLog60Entity { LogId = 2, OperationId = operation, Date = date, Message = "driver added", Source = "SRV1" });
+				OnlyItsRow(repository.WmpsQueueModels, new WmpsQueueModel60Entity { ModelId = 1, DriverId = 1, VendorId = "HP", Label = "LaserJet" }, new WmpsQueueModel60Entity { ModelId = 2, DriverId = 1, VendorId = "HP", Label = "Color LaserJet", CanColor = true });
+				OnlyItsRow(repository.WmpsDrivers, new WmpsDriver60Entity { DriverId = 1, VendorId = "HP", WesId = "", Label = "PCL6", Quality = "", InfPathV3 = "", InfPathV4 = "" }, new WmpsDriver60Entity { DriverId = 2, VendorId = "HP", WesId = "", Label = "PS", Quality = "", InfPathV3 = "", InfPathV4 = "" });
+				OnlyItsRow(repository.WmpsOperations, new WmpsOperation60Entity { OperationId = operation, BeginDate = date, EndDate = date, User = "alice" }, new WmpsOperation60Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "bob" });
+				OnlyItsRow(repository.Members, new Member60Entity { DocId = 1, RoleId = 2 }, new Member60Entity { DocId = 1, RoleId = 3 });
+				OnlyItsRow(repository.DocumentsEvents, new DocumentsEvents60Entity { DocumentID = 1, EvenType = 3, EventDate = date, Text = "cancelled" }, new DocumentsEvents60Entity { DocumentID = 1, EvenType = 3, EventDate = date.AddMinutes(1), Text = "printed" });
+			}
+			finally
+			{
+				PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("DROP DATABASE " + schema + " WITH (FORCE)"));
+			}
+		}
+
+		/// <summary>Records both entities, writes the first back and deletes it: the second row stays as it was</summary>
+		private static void OnlyItsRow<T>(EntityStore<T> store, T first, T second) where T : EntityInfo
+		{
+			store.Insert(first);
+			store.Insert(second);
+			Assert.True(store.Update(first), store.TableName);
+			Assert.True(store.Delete(first), store.TableName);
+			Assert.Equal(second, Assert.Single(store.TableScan()));
+		}
 	}
 }

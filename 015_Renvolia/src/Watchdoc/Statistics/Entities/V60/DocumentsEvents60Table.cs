@@ -58,7 +58,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, "entity");
 
 			var query = proxy.CreateDeleteQuery(this);
-
+			query.AddWhereEQ(ColumnNameForPropertyDocumentID, entity.DocumentID);
+			query.AddWhereEQ(ColumnNameForPropertyEvenType, entity.EvenType);
+			query.AddWhereEQ(ColumnNameForPropertyEventDate, entity.EventDate);
 
 			return query;
 		}
@@ -147,6 +149,9 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 
 
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyDocumentID, entity.DocumentID);
+			query.AddWhereEQ(ColumnNameForPropertyEvenType, entity.EvenType);
+			query.AddWhereEQ(ColumnNameForPropertyEventDate, entity.EventDate);
 			return query;
 
 		}

@@ -304,6 +304,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, "entity");
 			var q = proxy.CreateDeleteQuery(this);
 			// KEYS(1) - [metaID] = PRIMARY
+			q.AddWhereEQ(ColumnNameForPropertyId, entity.Id, ascii: true);
 			return q;
 		}
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, Metadata60Entity entity)
@@ -329,6 +330,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 				return null;
 			}
 			// KEYS(1) - [metaID] = PRIMARY
+			q.AddWhereEQ(Metadata60Table.ColumnNameForPropertyId, entity.Id, ascii: true);
 			return q;
 		}
 		#endregion

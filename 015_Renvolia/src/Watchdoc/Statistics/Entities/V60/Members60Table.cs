@@ -45,6 +45,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 			
 			SqlDeleteQuery query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
 			return query;
 		}
 		#endregion
@@ -71,6 +73,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			query.ValuesCountHint = 2;
 			if (isNew || entity.DocId != before.DocId) query.AddSetValueOrNULL(ColumnNameForPropertyDocId, entity.DocId, -1L);
 			if (isNew || entity.RoleId != before.RoleId) query.AddSetValueOrNULL(ColumnNameForPropertyRoleId, entity.RoleId, -1L);
+			query.AddWhereEQ(ColumnNameForPropertyDocId, entity.DocId);
+			query.AddWhereEQ(ColumnNameForPropertyRoleId, entity.RoleId);
 			
 			return query.HasValues ? query : null;
 		}

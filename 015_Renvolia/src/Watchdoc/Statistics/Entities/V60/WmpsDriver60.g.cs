@@ -94,6 +94,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 
 			var q = proxy.CreateDeleteQuery(this);
+			q.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return q;
 		} // GetDeleteQuery
@@ -174,6 +175,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			{ // rien a mettre a jour!?
 				return null;
 			}
+			q.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return q;
 		} // CreateUpdateQuery

@@ -50,7 +50,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(proxy, "proxy");
 			Contract.NotNull(entity, "entity");
 
-			return proxy.CreateDeleteQuery(this);
+			return proxy.CreateDeleteQuery(this).AddWhereEQ(ColumnNameForPropertyLogId, entity.LogId);
 		}
 
 		public override SqlUpdateQuery GetUpdateAllFieldsQuery(SqlProxy proxy, WmpsLog60Entity entity)
@@ -79,6 +79,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			if (all || entity.Message != before.Message) { query.AddSetValue(ColumnNameForPropertyMessage, entity.Message); }
 			if (all || entity.Source != before.Source) { query.AddSetValue(ColumnNameForPropertySource, entity.Source); }
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyLogId, entity.LogId);
 			return query;
 		}
 

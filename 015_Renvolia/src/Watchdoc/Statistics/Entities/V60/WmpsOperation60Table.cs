@@ -107,6 +107,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 
 			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyOperationId, entity.OperationId);
 
 			return query;
 		}
@@ -144,6 +145,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			if (all || entity.User != before.User) query.AddSetValue(ColumnNameForPropertyUser, entity.User);
 
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyOperationId, entity.OperationId);
 
 			return query;
 		}

@@ -184,6 +184,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 
 			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId);
 
 			return query;
 		}
@@ -342,6 +343,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			}
 
 			if (!query.HasValues) return null;
+			query.AddWhereEQ(ColumnNameForPropertyQueueId, entity.QueueId);
 
 			return query;
 		}

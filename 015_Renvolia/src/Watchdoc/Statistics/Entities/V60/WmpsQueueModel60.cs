@@ -83,6 +83,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 
 			var query = proxy.CreateDeleteQuery(this);
+			query.AddWhereEQ(ColumnNameForPropertyModelId, entity.ModelId);
 
 			return query;
 		}
@@ -140,6 +141,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 				query.AddSetValue(ColumnNameForPropertyCanColor, entity.CanColor);
 			}
 			if (!query.HasValues) return null!;
+			query.AddWhereEQ(ColumnNameForPropertyModelId, entity.ModelId);
 			return query;
 		}
 
