@@ -38,7 +38,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			new EntityAttribute<System.String>(index: 18, name: "Printer", properties: EntityAttributeProperties.None, maxLength: 255),
 			new EntityAttribute<System.String>(index: 19, name: "Status", properties: EntityAttributeProperties.RequiredStripped | EntityAttributeProperties.Indexed, maxLength: 50),
 			new EntityAttribute<System.Boolean>(index: 20, name: "IsPrinted", properties: EntityAttributeProperties.Required, maxLength: 1),
-			new EntityAttribute<System.Nullable<System.Int64>>(index: 21, name: "TransactionId", properties: EntityAttributeProperties.NotNullable | EntityAttributeProperties.Indexed, maxLength: 8),
+			new EntityAttribute<System.Nullable<System.Int64>>(index: 21, name: "TransactionId", properties: EntityAttributeProperties.Nullable | EntityAttributeProperties.Indexed, maxLength: 8),
 			new EntityAttribute<System.Boolean>(index: 22, name: "IsColor", properties: EntityAttributeProperties.Required, maxLength: 1),
 			new EntityAttribute<System.String>(index: 23, name: "Type", properties: EntityAttributeProperties.None, maxLength: 64),
 			new EntityAttribute<System.Int32>(index: 24, name: "CacheYear", properties: EntityAttributeProperties.Required, maxLength: 4),
