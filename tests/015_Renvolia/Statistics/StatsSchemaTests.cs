@@ -73,7 +73,13 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 		}
 
 		[Fact]
-		public void The_4_1_4_2_And_5_4_Stores_Update_And_Delete_Only_The_Row_Of_The_Entity_They_Are_Given()
+		public void The_6_0_Driver_Type_Maps_An_Attribute_To_Its_Column()
+		{
+			Assert.Equal("drvLABEL", WmpsDriver60Table.MapToColumn("Label"));
+		}
+
+		[Fact]
+		public void The_Stores_Of_Each_Version_Update_And_Delete_Only_The_Row_Of_The_Entity_They_Are_Given()
 		{
 			var schema = "stats_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			PgProxy(null).ExecuteNonQuery(PgProxy(null).CreateRawQuery("CREATE DATABASE " + schema));
@@ -92,6 +98,8 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 					PrintingMode = "", Quality = "", CreationDate = date, CreationOperation = Guid.NewGuid(), ModificationDate = date, ModificationOperation = Guid.NewGuid(), MoveDate = date, MoveOperation = Guid.NewGuid(),
 					SynchronisationDate = date, SynchronisationOperation = Guid.NewGuid(), DeletionDate = date, DeletionOperation = Guid.NewGuid()
 				};
+				var v60 = new Watchdoc60SqlRepository(proxy);
+				var operation = Guid.NewGuid();
 				var rows = new (IEntitySqlStore Store, IEntityInfo One, IEntityInfo Other)[]
 				{
 					(new Watchdoc41SqlRepository(proxy).Members, new Member41Entity { DocId = 1, RoleId = 2 }, new Member41Entity { DocId = 1, RoleId = 3 }),
@@ -104,6 +112,13 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 					(v54.WmpsOperations, new WmpsOperation54Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "alice" }, new WmpsOperation54Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "bob" }),
 					(v54.WmpsQueues, Queue("HALL"), Queue("LAB")),
 					(v54.WmpsQueueModels, new WmpsQueueModel54Entity { ModelId = 1, VendorId = "HP" }, new WmpsQueueModel54Entity { ModelId = 2, VendorId = "HP" }),
+					(v60.Metadatas, new Metadata60Entity { Id = "VERSION", Value = "6.0" }, new Metadata60Entity { Id = "SITE", Value = "LAB" }),
+					(v60.WmpsLogs, new WmpsLog60Entity { LogId = 1, OperationId = operation, Date = date, Message = "queue added", Source = "SRV1" }, new WmpsLog60Entity { LogId = 2, OperationId = operation, Date = date, Message = "driver added", Source = "SRV1" }),
+					(v60.WmpsQueueModels, new WmpsQueueModel60Entity { ModelId = 1, DriverId = 1, VendorId = "HP", Label = "LaserJet" }, new WmpsQueueModel60Entity { ModelId = 2, DriverId = 1, VendorId = "HP", Label = "Color LaserJet", CanColor = true }),
+					(v60.WmpsDrivers, new WmpsDriver60Entity { DriverId = 1, VendorId = "HP", WesId = "", Label = "PCL6", Quality = "", InfPathV3 = "", InfPathV4 = "" }, new WmpsDriver60Entity { DriverId = 2, VendorId = "HP", WesId = "", Label = "PS", Quality = "", InfPathV3 = "", InfPathV4 = "" }),
+					(v60.WmpsOperations, new WmpsOperation60Entity { OperationId = operation, BeginDate = date, EndDate = date, User = "alice" }, new WmpsOperation60Entity { OperationId = Guid.NewGuid(), BeginDate = date, EndDate = date, User = "bob" }),
+					(v60.Members, new Member60Entity { DocId = 1, RoleId = 2 }, new Member60Entity { DocId = 1, RoleId = 3 }),
+					(v60.DocumentsEvents, new DocumentsEvents60Entity { DocumentID = 1, EvenType = 3, EventDate = date, Text = "cancelled" }, new DocumentsEvents60Entity { DocumentID = 1, EvenType = 3, EventDate = date.AddMinutes(1), Text = "printed" }),
 				};
 				foreach (var (store, one, other) in rows)
 				{

@@ -94,6 +94,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			Contract.NotNull(entity, nameof(entity));
 
 			var q = proxy.CreateDeleteQuery(this);
+			q.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return q;
 		} // GetDeleteQuery
@@ -174,6 +175,7 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 			{ // rien a mettre a jour!?
 				return null;
 			}
+			q.AddWhereEQ(ColumnNameForPropertyDriverId, entity.DriverId);
 
 			return q;
 		} // CreateUpdateQuery
@@ -291,8 +293,6 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
 		private WmpsDriver60Type() : base("WmpsDrivers", "WmpsDriver", AttributesDefinition, RelationshipsDefinition) 
 		{}
 
-		public static readonly WmpsDriver60Type Instance = new();
-
 		#region Attributes...
 
         #region AttributesDefinition
@@ -356,6 +356,8 @@ namespace Renvolia.Watchdoc.Statistics.Entities.V60
         #region RelationshipsDefinition
 
 		internal static readonly Renvolia.Data.Entities.IEntityRelationship[] RelationshipsDefinition = new Renvolia.Data.Entities.IEntityRelationship[0];
+
+		public static readonly WmpsDriver60Type Instance = new();
 
 		#endregion
 
