@@ -106,6 +106,22 @@ namespace Renvolia.Tests.Watchdoc.SpoolMonitor.Wmps
 		}
 
 		[Fact]
+		public async Task The_Feedbacks_Of_An_Operation_Are_Logged_In_Order_Past_One_That_Fails()
+		{
+			var context = await StartServerAsync();
+			var operationId = Guid.NewGuid();
+
+			// a task report's warning, a feedback of a type that no one handles, then an error
+			context.WmpsPsFeedbackHandlerService.ReceivePSFeedback(new PowerShellFeedback(0, operationId, "[Install] [WARNING]", "INSTALLQUEUE_INFO", "LOCAL", 4, FeedbackType.CreateQueueWarning), CancellationToken.None);
+			context.WmpsPsFeedbackHandlerService.ReceivePSFeedback(new PowerShellFeedback(1, operationId, "?", "INSTALLQUEUE_INFO", "LOCAL", 4, (FeedbackType) 99), CancellationToken.None);
+			context.WmpsPsFeedbackHandlerService.ReceivePSFeedback(new PowerShellFeedback(2, operationId, "Access denied", "INSTALLQUEUE_INFO", "LOCAL", 5, FeedbackType.CreateQueueError), CancellationToken.None);
+
+			var logs = new List<string>();
+			for (int i = 0; i < 50 && (logs = (await context.WmpsOperationService.GetLogs(operationId, CancellationToken.None)).OrderBy(l => l.Id).Select(l => l.Message).ToList()).Count < 2; i++) await Task.Delay(100);
+			Assert.Equal(new[] { "[LOCAL] [0] [Install] [WARNING]", "[LOCAL] [2] Access denied" }, logs);
+		}
+
+		[Fact]
 		public async Task The_Check_Of_The_Driver_Stores_Finds_A_Member_That_Holds_The_Masters_Drivers_Synchronized()
 		{
 			// the member, started by its own program, holds the driver of the master's store

@@ -79,12 +79,13 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 						OperationCompleted = true;
 					}
 					break;
+				case FeedbackType.CreateQueueWarning:
 				case FeedbackType.CreateQueueError:
 					await Context.WmpsOperationService.WriteLogAsync(powerShellFeedback.OperationId, $"[{powerShellFeedback.Server}] [{powerShellFeedback.Index}] {powerShellFeedback.Message}", powerShellFeedback.Source, powerShellFeedback.MessageType, Cancellation);
 					break;
 				default:
-					// The throw faults the awaited task, so CurrentFeedbackIndex is not advanced
-					// and later feedbacks stay queued.
+					// The throw is logged by HandleCurrentFeedbackIfPossible, which then goes on
+					// to the next index.
 					throw new NotImplementedException($"Unknown Powershell Feedback type '{powerShellFeedback.FeedbackType}'. Lost message was: '{powerShellFeedback.Message}'");
 			}
 		}
@@ -100,7 +101,16 @@ namespace Renvolia.Watchdoc.SpoolMonitor.Wmps
 				FeedbacksQueue.Remove(currentIndex);
 				await CurrentTask;
 				CurrentTask = HandlePSFeedback(itemToHandle);
-				await CurrentTask;
+				try
+				{
+					await CurrentTask;
+				}
+				catch (Exception e)
+				{
+					// A feedback that fails is logged and passed over, so the later ones are still handled.
+					if (Sioux.IsError) Sioux.Error($"Failed to handle feedback {currentIndex} of operation '{itemToHandle.OperationId}'", e);
+					CurrentTask = Task.CompletedTask;
+				}
 				CurrentFeedbackIndex++;
 				// Drains consecutive indices. With 0 done and 1 and 2 queued, it handles 1 then 2
 				// and stops at the first gap.
