@@ -41,6 +41,17 @@ namespace Renvolia.Tests.WES.Epson
 		}
 
 		[Fact]
+		public void A_Job_With_A_Single_Surface_Entry_Keeps_Its_Duplex_Colour_And_Media()
+		{
+			var jobs = new[] { new JobLog { sequential_number = 1, job_id = "p2", start_time = "2026-01-05 09:00:00", state = "done", job_type = "net_print", num_sheets = 1, num_impressions = 2, surfaces = new[] { Surface(true, 2) } } };
+
+			var print = EpsonHelloHelper.ReadAccounting(jobs, out _).Single();
+
+			Assert.True(print.IsDuplex && print.IsColor);
+			Assert.Equal(("a4", 210 * 297), (print.Media, print.Surface));
+		}
+
+		[Fact]
 		public void Device_Id_Is_Read_From_The_User_Agent()
 		{
 			Assert.Equal("X9K2", EpsonHelloHelper.ExtractDeviceId("Mozilla/5.0 (EpsonDevice; Model: X9K2 )"));

@@ -490,9 +490,8 @@ namespace Renvolia.WES.Epson.Hello
 						break;
 				}
 
-				// Duplex, colour, media and area come only from the first surface, and only when
-				// there are at least two surfaces.
-				if (job.surfaces != null && job.surfaces.Length > 1)
+				// Duplex, colour, media and area come only from the first surface.
+				if (job.surfaces != null && job.surfaces.Length > 0)
 				{
 					var surface = job.surfaces[0];
 					entry.IsDuplex = surface.two_sided;
