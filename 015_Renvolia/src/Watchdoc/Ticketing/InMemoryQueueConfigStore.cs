@@ -170,12 +170,15 @@ namespace Renvolia.Watchdoc.Ticketing
 		/// <inheritdoc />
 		public ValueTask<(DateTime Time, List<(string Id, string ServerId, string ETag, string Config)> Queues)> GetAllQueuesConfig(CancellationToken ct, string? serverExcluded, DateTime? since = null)
 		{
-			return new ValueTask<(DateTime LookupUtc, List<(string QueueId, string ServerId, string ETag, string SerializedConfig)> Queues)>((
-				DateTime.Now,
-				this.Data.Where((kvp) => kvp.Value.ServerId != serverExcluded)
-					.Select(kvp => (kvp.Key, kvp.Value.ServerId, kvp.Value.ETag, kvp.Value.XmlConfig))
-					.ToList()
-			));
+			lock (this.Data)
+			{
+				return new ValueTask<(DateTime LookupUtc, List<(string QueueId, string ServerId, string ETag, string SerializedConfig)> Queues)>((
+					DateTime.Now,
+					this.Data.Where((kvp) => kvp.Value.ServerId != serverExcluded)
+						.Select(kvp => (kvp.Key, kvp.Value.ServerId, kvp.Value.ETag, kvp.Value.XmlConfig))
+						.ToList()
+				));
+			}
 		}
 
 		/// <inheritdoc />
