@@ -118,6 +118,20 @@ namespace Renvolia.Tests.Web
 		}
 
 		[Fact]
+		public void Request_Sent_Right_After_A_Body_In_The_Same_Packet_Is_Answered_Too()
+		{
+			var url = new Uri(m_server.GetInternalUrl("/"));
+			using (var client = new System.Net.Sockets.TcpClient(url.Host, url.Port))
+			{
+				var stream = client.GetStream();
+				stream.ReadTimeout = 20000;
+				var requests = Encoding.ASCII.GetBytes("POST /test/hello/ann HTTP/1.1\r\nHost: test\r\nContent-Length: 3\r\n\r\nabcGET /test/hello/bob HTTP/1.1\r\nHost: test\r\nConnection: close\r\n\r\n");
+				stream.Write(requests, 0, requests.Length);
+				Assert.Contains("Hello bob", new StreamReader(stream, Encoding.ASCII).ReadToEnd());
+			}
+		}
+
+		[Fact]
 		public void Server_Stopped_And_Started_Again_Answers_Again()
 		{
 			m_server.Stop();
