@@ -2510,8 +2510,8 @@ namespace Renvolia.Web.Client
 				query.Response.ContentLength = contentLength.Value;
 				query.Response.OriginalSize = contentLength.Value;
 
-				if (contentLength.Value == 0)
-				{
+				if (contentLength.Value == 0 || query.Request.Method == DspQuery.HttpMethod.Head)
+				{ // a HEAD response gives the length of a body that it does not carry
 					query.Response.Body = Slice.Empty;
 				}
 				else
@@ -2522,7 +2522,7 @@ namespace Renvolia.Web.Client
 					}
 				}
 			}
-			else if (responseHeaders.Has("Transfer-Encoding"))
+			else if (responseHeaders.Has("Transfer-Encoding") && query.Request.Method != DspQuery.HttpMethod.Head)
 			{
 				string? transferEncoding = responseHeaders.GetAsString("Transfer-Encoding");
 				if (string.Equals("chunked", transferEncoding, StringComparison.OrdinalIgnoreCase))
