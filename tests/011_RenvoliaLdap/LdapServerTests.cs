@@ -124,5 +124,30 @@ namespace Renvolia.Tests.Ldap
 				server.Stop();
 			}
 		}
+
+		[Fact]
+		public void The_Client_That_Takes_The_Last_Connection_Slot_Is_Served()
+		{
+			var server = StartServer();
+			var idle = new TcpClient[3];
+			try
+			{
+				// three clients stay connected, the fourth of four slots sends an unbind (RFC 4511, 4.3) and sees its connection closed
+				for (int i = 0; i < idle.Length; i++) (idle[i] = new TcpClient()).Connect(IPAddress.Loopback, server.Endpoint.Port);
+				using (var device = new TcpClient())
+				{
+					device.Connect(IPAddress.Loopback, server.Endpoint.Port);
+					var stream = device.GetStream();
+					stream.ReadTimeout = 10_000;
+					stream.Write(new byte[] { 0x30, 0x05, 0x02, 0x01, 0x01, 0x42, 0x00 }, 0, 7);
+					Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+				}
+			}
+			finally
+			{
+				foreach (var client in idle) client?.Close();
+				server.Stop();
+			}
+		}
 	}
 }

@@ -262,8 +262,8 @@ namespace Renvolia.Ldap.Server
 
 		/// <summary>
 		/// Posts one accept. If Pop throws, a fresh args is built with the same handler. WaitOne
-		/// blocks the calling thread while MaxConnections clients are open, and that thread is
-		/// often the one completing the previous accept.
+		/// blocks the calling thread while MaxConnections clients are open, so after an accept it
+		/// runs on a pool thread and not on the one that serves the accepted client.
 		/// </summary>
 		internal void StartAccept()
 		{
@@ -325,7 +325,7 @@ namespace Renvolia.Ldap.Server
 				// Counts the connection before its semaphore slot can be released by
 				// CloseClientConnection.
 				Interlocked.Increment(ref this._connectedSockets);
-				StartAccept(); // prepare before giving the bad guys a chance to work...
+				ThreadPool.QueueUserWorkItem(_ => StartAccept()); // prepare before giving the bad guys a chance to work...
 
 				// Setting children's ReceiveEventArgs
 				SocketAsyncEventArgs receiveSendEventArgs = this._readWriteEventArgsPool.Pop();
