@@ -43,6 +43,15 @@ namespace Renvolia.Tests.Globalization
 		}
 
 		[Fact]
+		public void Culture_Codes_Map_To_Their_Culture_And_Back()
+		{
+			Assert.Equal("en-GB", WmlMessages.MapCodeToCulture("uk"));
+			Assert.Equal("uk-UA", WmlMessages.MapCodeToCulture("UKR"));
+			Assert.Equal("UKR", WmlMessages.MapCultureToCode(WmlMessages.MapCodeToCulture("ukr")));
+			Assert.Equal("en-US", WmlMessages.MapCodeToCulture("EN-us"));
+		}
+
+		[Fact]
 		public void Paths_Expand_Their_Date_And_Variables()
 		{
 			string today = DateTime.Now.ToString("yyyy-MM-dd");

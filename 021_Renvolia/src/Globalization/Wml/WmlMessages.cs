@@ -24,9 +24,9 @@ namespace Renvolia.Globalization.Wml
 		public static string MapCodeToCulture(string code)
 		{
 			Contract.NotNull(code);
-			// Codes longer than two characters return here. Only the "xx-yy" shape is normalized,
+			// Codes longer than three characters return here. Only the "xx-yy" shape is normalized,
 			// e.g. "EN-us" becomes "en-US".
-			if (code.Length > 2)
+			if (code.Length > 3)
 			{
 				if (code.Length == 5 && code[2] == '-')
 				{
@@ -37,7 +37,7 @@ namespace Renvolia.Globalization.Wml
 				}
 				return code;
 			}
-			// Two-letter codes match case-insensitively. Unknown ones return unchanged.
+			// Two- and three-letter codes match case-insensitively. Unknown ones return unchanged.
 			switch (code.ToUpperInvariant())
 			{
 				case "FR"   : return InitialDefaultCultureCode;
