@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -44,6 +45,15 @@ namespace Renvolia.Tests.PDL
 			{
 				Config.LoadEmpty();
 			}
+		}
+
+		[Fact]
+		public void Lines_Are_Read_Past_The_Whole_Binary_Data_Marker()
+		{
+			var stream = Stream("@PJL JOB\r\n\x1B\0\x1B\x1\x1B\x2\x1B:WDData Begin\r\n@PJL EOJ\r\n");
+			var lines = new List<string>();
+			for (string line; (line = stream.ReadLine()) != null; ) lines.Add(line);
+			Assert.Equal(new[] { "@PJL JOB", "", "", "@PJL EOJ" }, lines);
 		}
 
 		/// <summary>A ZX spool: its signature, then one section header (SDPIPE) that gives the offset of the next section</summary>

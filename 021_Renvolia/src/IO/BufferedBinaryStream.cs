@@ -528,7 +528,7 @@ namespace Renvolia.IO
 
 					if (CheckMagic("\x1B\0\x1B\x1\x1B\x2\x1B:WDData Begin"))
 					{ // WinBUG binary mode
-						Seek(9, SeekOrigin.Current);
+						Seek(20, SeekOrigin.Current);
 						return (""); // empty line (:p)
 					}
 
