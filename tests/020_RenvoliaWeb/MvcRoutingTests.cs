@@ -13,6 +13,8 @@ namespace Renvolia.Tests.Web
 	/// <summary>Registration of controllers and the URLs that their routes give back</summary>
 	public class MvcRoutingTests
 	{
+		public struct PrinterPages { public int id { get; set; } public int pages { get; set; } }
+
 		[Fact]
 		public void Route_Gives_Back_The_Url_Of_An_Action()
 		{
@@ -20,6 +22,7 @@ namespace Renvolia.Tests.Web
 			app.Dispatcher.RegisterController<GreetingController>();
 
 			Assert.Equal("~/printers/5?pages=2", app.GetActionVirtualUri("Printer", "Greeting", new { id = 5, pages = 2 }));
+			Assert.Equal("~/printers/5?pages=2", app.GetActionVirtualUri("Printer", "Greeting", new PrinterPages { id = 5, pages = 2 }));
 			Assert.Equal("/test/hello/bob", app.GenerateActionUrl("Hello", "Greeting", new { name = "bob" }));
 			// a path argument without a value cannot be formatted
 			Assert.Throws<InvalidOperationException>(() => app.GetActionVirtualUri("Hello", "Greeting", null));

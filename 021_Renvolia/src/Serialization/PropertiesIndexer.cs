@@ -17,7 +17,6 @@ namespace Renvolia.Serialization
 	/// the type is first used.
 	/// </summary>
 	public abstract class PropertiesIndexer<T> : IPropertiesIndexer<T>, IPropertiesIndexer
-		where T : class
 	{
 		/// <summary>
 		/// Built in the static initializer, so the exception for string surfaces as
@@ -69,7 +68,6 @@ namespace Renvolia.Serialization
 	}
 
 	internal sealed class ReflectionPropertiesIndexer<T> : PropertiesIndexer<T>
-		where T : class
 	{
 		private readonly PropertyInfo[] m_properties;
 		private readonly KeyValuePair<string, Func<T, object>>[] m_getters;
@@ -140,7 +138,6 @@ namespace Renvolia.Serialization
 	}
 
 	internal sealed class DictionaryIndexer<T> : PropertiesIndexer<T>
-		where T : class
 	{
 
 		public override IEnumerable<KeyValuePair<string, object>> GetValues(T value)
