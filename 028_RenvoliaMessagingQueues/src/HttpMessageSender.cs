@@ -204,9 +204,9 @@ namespace Renvolia.Messaging.Queues
 		/// <summary>Release all resources allocated by this instance</summary>
 		public void Dispose()
 		{
-			Stop();
-
 			Drain(TimeSpan.FromSeconds(5));
+
+			Stop();
 
 			lock (this)
 			{

@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Security;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using Renvolia.Messaging.Queues;
 using Renvolia.Serialization.Json;
 using Xunit;
@@ -42,6 +47,33 @@ namespace Renvolia.Tests.Messaging.Queues
 
 				dispatcher.StopSending();
 				Assert.ThrowsAny<OperationCanceledException>(() => queue.Post(5));
+			}
+		}
+
+		[Fact]
+		public void Disposing_A_Sender_Sends_The_Last_Batch_Of_A_Stopped_Dispatcher_Without_Waiting_Out_Its_Timeout()
+		{
+			var free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint) free.LocalEndpoint).Port;
+			free.Stop();
+			using (var http = new HttpListener())
+			{
+				http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+				http.Start();
+				var server = Task.Run(() => { var ctx = http.GetContext(); Thread.Sleep(500); ctx.Response.Close(); });
+				var dispatcher = new MessageDispatcher();
+				var sender = new HttpMessageSender(dispatcher, new Uri("http://127.0.0.1:" + port + "/msgq/"), SslProtocols.Tls12);
+				int sent = 0;
+				sender.OnBatchSuccess = batch => Interlocked.Add(ref sent, batch.Count);
+				sender.Start();
+				dispatcher.GetQueue("jobs").Post(1);
+				dispatcher.Dispose();
+
+				var clock = Stopwatch.StartNew();
+				sender.Dispose();
+				Assert.True(clock.Elapsed < TimeSpan.FromSeconds(4), "Dispose waited out its timeout");
+				Assert.Equal(1, sent);
 			}
 		}
 
