@@ -91,7 +91,7 @@ namespace Renvolia.Charting.Layouts
 			{
 				for (int i = 0; i < points.Length; i++)
 				{
-					// Dot and Cross share DrawDot and differ only in size, 1 versus 2.
+					// Dot, Cross and Plus share DrawDot and differ only in size, 1, 2 and 3.
 					switch (m_dotStyle)
 					{
 						case LineDotStyle.Dot:
@@ -99,6 +99,18 @@ namespace Renvolia.Charting.Layouts
 							break;
 						case LineDotStyle.Cross:
 							m_canvas.DrawDot(m_dotPen, points[i], 2);
+							break;
+						case LineDotStyle.X:
+							m_canvas.DrawLine(m_dotPen, points[i].X - 2, points[i].Y - 2, points[i].X + 2, points[i].Y + 2);
+							m_canvas.DrawLine(m_dotPen, points[i].X - 2, points[i].Y + 2, points[i].X + 2, points[i].Y - 2);
+							break;
+						case LineDotStyle.Plus:
+							m_canvas.DrawDot(m_dotPen, points[i], 3);
+							break;
+						case LineDotStyle.Triangle:
+							m_canvas.DrawLine(m_dotPen, points[i].X - 2, points[i].Y - 2, points[i].X + 2, points[i].Y - 2);
+							m_canvas.DrawLine(m_dotPen, points[i].X - 2, points[i].Y - 2, points[i].X, points[i].Y + 2);
+							m_canvas.DrawLine(m_dotPen, points[i].X + 2, points[i].Y - 2, points[i].X, points[i].Y + 2);
 							break;
 						case LineDotStyle.SmallSquare:
 							m_canvas.DrawSquare(m_dotPen, m_dotBrush, points[i], 1);

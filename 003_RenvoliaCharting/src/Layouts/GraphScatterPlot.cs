@@ -72,6 +72,18 @@ namespace Renvolia.Charting.Layouts
 					case ScatterDotStyle.Cross:
 						m_canvas.DrawDot(m_dotPen, pt, 2);
 						break;
+					case ScatterDotStyle.X:
+						m_canvas.DrawLine(m_dotPen, pt.X - 2, pt.Y - 2, pt.X + 2, pt.Y + 2);
+						m_canvas.DrawLine(m_dotPen, pt.X - 2, pt.Y + 2, pt.X + 2, pt.Y - 2);
+						break;
+					case ScatterDotStyle.Plus:
+						m_canvas.DrawDot(m_dotPen, pt, 3);
+						break;
+					case ScatterDotStyle.Triangle:
+						m_canvas.DrawLine(m_dotPen, pt.X - 2, pt.Y - 2, pt.X + 2, pt.Y - 2);
+						m_canvas.DrawLine(m_dotPen, pt.X - 2, pt.Y - 2, pt.X, pt.Y + 2);
+						m_canvas.DrawLine(m_dotPen, pt.X + 2, pt.Y - 2, pt.X, pt.Y + 2);
+						break;
 					case ScatterDotStyle.SmallSquare:
 						m_canvas.DrawSquare(m_dotPen, m_dotBrush, pt, 1);
 						break;
