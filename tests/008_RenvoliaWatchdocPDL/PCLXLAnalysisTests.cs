@@ -7,6 +7,7 @@ using System.Xml;
 using Renvolia.Configuration;
 using Renvolia.IO;
 using Renvolia.Watchdoc.PDL;
+using Renvolia.Watchdoc.PDL.Fonts.TrueType;
 using Renvolia.Watchdoc.PDL.HP.PCLXL;
 using Xunit;
 
@@ -136,6 +137,18 @@ namespace Renvolia.Tests.PDL
 			Assert.Equal(2, second.NbCopies);
 
 			Assert.Throws<NotSupportedException>(() => Processed(JobProcessingCommand.DeletePagesAfter, "1"));
+		}
+
+		[Fact]
+		public void A_Soft_Font_Compound_Glyph_Moves_Its_Component_By_Signed_Byte_Offsets()
+		{
+			// a class 0 character of glyph 3: a compound (-1 contours, its box) of glyph 1 moved by the bytes -5 and -2
+			var charDef = new byte[] { 0x01, 0x00, 0x00, 0x16, 0x00, 0x03, 0xFF, 0xFF, 0, 0, 0, 0, 0, 10, 0, 10, 0x00, 0x00, 0x00, 0x01, 0xFB, 0xFE };
+			var glyph = new TtFont("soft").LoadPCLGlyph(65, charDef.AsSlice(), 0);
+
+			Assert.True(glyph.IsValid && glyph.IsCompound);
+			Assert.Equal(-5, glyph.Components[0].Arg1);
+			Assert.Equal(-2, glyph.Components[0].Arg2);
 		}
 	}
 }

@@ -149,8 +149,8 @@ namespace Renvolia.Watchdoc.PDL.Fonts.TrueType
 					}
 					else
 					{
-						arg1 = reader.ReadByte();
-						arg2 = reader.ReadByte();
+						arg1 = (sbyte)reader.ReadByte();
+						arg2 = (sbyte)reader.ReadByte();
 					}
 					int a, b, c, d;
 					// we don't have the other flags. we put defaults
