@@ -77,27 +77,28 @@ namespace AgentAndBackendCommons.Shared.Supplies
         public int? Yield { get; set; }
 
         /// <summary>
-        /// Returns the percentage left, or null when it cannot be derived. That happens when Level
-        /// is missing, or when the unit is not percent and MaxCapacity is null or not positive.
+        /// Stores the percentage left in ValuePercent and returns it, or null when it cannot be
+        /// derived. That happens when Level is missing, or when the unit is not percent and
+        /// MaxCapacity is null or not positive.
         /// </summary>
         public double? ComputeRemainingPercent()
         {
-            if (!Level.HasValue) return null;
+            if (!Level.HasValue) return ValuePercent = null;
 
             Contract.Assert(this.Level >= 0);
 
             // An empty supply reports 0 whatever its unit or capacity.
-            if (Level == 0) return 0;
+            if (Level == 0) return ValuePercent = 0;
 
             // Level is already a percentage here and is returned as is, without checking
             // MaxCapacity.
-            if (Unit == SupplyUnit.Percent) return Level.Value;
+            if (Unit == SupplyUnit.Percent) return ValuePercent = Level.Value;
 
             // Rounds to one decimal with halves away from zero: Level 37 of 150 gives 24.666...,
             // which becomes 24.7. A null MaxCapacity fails the > 0 test and falls through to null.
-            if (MaxCapacity > 0) return Math.Round(Level.Value * 100.0 / MaxCapacity.Value, 1, MidpointRounding.AwayFromZero);
+            if (MaxCapacity > 0) return ValuePercent = Math.Round(Level.Value * 100.0 / MaxCapacity.Value, 1, MidpointRounding.AwayFromZero);
 
-            return null;
+            return ValuePercent = null;
         }
     }
 }
