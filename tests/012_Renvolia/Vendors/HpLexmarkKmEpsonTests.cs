@@ -109,6 +109,27 @@ namespace Renvolia.Tests.Monitoring.Vendors
 		}
 
 		[Fact]
+		public async Task A_Lexmark_Printer_Counts_Its_Blank_Fax_Pages_As_Received_Faxes()
+		{
+			// the paper general count table: each row's type (fax mono 0x31, blank fax 0x43), unit (sides) and count
+			var general = Oid.FromOid("1.3.6.1.4.1.641.6.4.2.1.1");
+			var walk = Printer("1.3.6.1.4.1.641.2", "Lexmark CX725 version CXTPC.081.215", "7531ABC", 4000);
+			walk.AddRange(LexmarkDevice("Lexmark CX725", "7531ABC"));
+			foreach (var (row, type, count) in new[] { (1, 0x31, 30), (2, 0x43, 5) })
+			{
+				walk.Add(SnmpDataBlock.CreateInteger(general.Add(1, row), row));
+				walk.Add(SnmpDataBlock.CreateInteger(general.Add(2, row), type));
+				walk.Add(SnmpDataBlock.CreateInteger(general.Add(3, row), 4));
+				walk.Add(SnmpDataBlock.CreateInteger(general.Add(4, row), count));
+			}
+			var counters = await Scan("cx725", "7531ABC", walk);
+
+			Assert.Equal(35, Value(counters, CounterKey.Pages.FaxIn()));
+			Assert.Equal(5, Value(counters, CounterKey.Pages.FaxIn().In(ColorType.blank)));
+			Assert.Null(Value(counters, CounterKey.Pages.FaxOut().In(ColorType.blank)));
+		}
+
+		[Fact]
 		public async Task A_Konica_Minolta_Printer_Gives_Its_Model_From_Its_Description_And_Its_Pages_Per_Function_And_Size()
 		{
 			// the size counter table: each row's function (print 2, copy 1), paper size (A4 260, A3 259) and count
@@ -124,6 +145,21 @@ namespace Renvolia.Tests.Monitoring.Vendors
 
 			Assert.Equal(700, Value(counters, CounterKey.Pages.Print().In(PageSize.A4)));
 			Assert.Equal(300, Value(counters, CounterKey.Pages.Copy().In(PageSize.A3)));
+		}
+
+		[Fact]
+		public async Task A_Konica_Minolta_Printer_Gives_Its_Received_Fax_Pages_As_Received_Fax_Clicks()
+		{
+			// the size counter table: a row of fax receive (function 4) on A4 (260)
+			var sizes = Oid.FromOid("1.3.6.1.4.1.18334.1.1.1.5.7.2.4.1");
+			var walk = Printer("1.3.6.1.4.1.18334.1.2.1.2.1.148.3.2", "KONICA MINOLTA bizhub C450i", "A7PU021001234", 1000);
+			walk.Add(SnmpDataBlock.CreateInteger(sizes.Add(3, 1).Add(1), 4));
+			walk.Add(SnmpDataBlock.CreateInteger(sizes.Add(4, 1).Add(1), 260));
+			walk.Add(SnmpDataBlock.CreateInteger(sizes.Add(5, 1).Add(1), 50));
+			var counters = await Scan("bizhub c450i", "A7PU021001234", walk);
+
+			Assert.Equal(50, Value(counters, CounterKey.Clicks.FaxIn()));
+			Assert.Null(Value(counters, CounterKey.Clicks.FaxOut()));
 		}
 
 		[Fact]

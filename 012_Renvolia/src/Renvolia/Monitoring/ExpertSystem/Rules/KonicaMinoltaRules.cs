@@ -1765,7 +1765,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 					// 1598 and 1599, now from the page-size sums. Which value remains depends on
 					// TrySet.
 					panels.TrySet(CounterKey.Clicks.Total(), specialPagesTotal, ValueFiability.calculated);
-					panels.TrySet(CounterKey.Clicks.FaxOut(), specialPagesFaxIn, ValueFiability.calculated);
+					panels.TrySet(CounterKey.Clicks.FaxIn(), specialPagesFaxIn, ValueFiability.calculated);
 					panels.TrySet(CounterKey.Clicks.Copy(), specialPagesCopies, ValueFiability.calculated);
 					panels.TrySet(CounterKey.Clicks.Print(), specialPagesPrints, ValueFiability.calculated);
 

@@ -622,7 +622,7 @@ namespace Renvolia.Monitoring.ExpertSystem.Rules
 											{
 												pagesReceivedFaxCnter += value;
 											}
-											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).FaxOut().In(ColorType.blank), value, ValueFiability.fromDevice));
+											backendCounters.Add(Counter.Make(CounterKey.In(counterUnit).FaxIn().In(ColorType.blank), value, ValueFiability.fromDevice));
 											break;
 									}
 								}
