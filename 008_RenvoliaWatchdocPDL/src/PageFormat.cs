@@ -752,8 +752,9 @@ namespace Renvolia.Watchdoc.PDL
 			// We handle directly some known cases :
 			char c = Char.ToUpper(name[0]);
 			// Only name[1], or name[2] after a space, is read. Any name starting with 'A' plus a
-			// digit, such as "A4 (210 X 297 MM)" or "A3+", gets that digit's fixed ratio.
-			if (c == 'A' && name.Length >= 2)
+			// digit, such as "A4 (210 X 297 MM)" or "A3+", gets that digit's fixed ratio; a second
+			// digit, as in "A10", takes the surface.
+			if (c == 'A' && name.Length >= 2 && !(name.Length > 2 && Char.IsDigit(name[1]) && Char.IsDigit(name[2])))
 			{
 				char ss = name[1];
 				if (ss == ' ' && name.Length == 3)

@@ -66,6 +66,15 @@ namespace Renvolia.Tests.Watchdoc.Pricings
 		}
 
 		[Fact]
+		public void An_A10_Page_Is_Not_Priced_As_A_Large_Page()
+		{
+			var pricings = Start(Simple).Pricings;
+
+			// A10 starts as A1 does, but is far smaller: its A4 price and paper
+			Assert.Equal(6, pricings["simple"].Evaluate(Log(2, 0, 1, false, "A10")));
+		}
+
+		[Fact]
 		public void Colour_Costs_As_Black_And_White_Where_The_Pricing_Ignores_It()
 		{
 			var pricings = Start("<pricing id='mono'><cost paper='false'><a4bw>2</a4bw><a4col>10</a4col></cost></pricing>"

@@ -685,10 +685,10 @@ namespace Renvolia.Watchdoc.PDL
 			// Known names get fixed ratios, not their measured area. LETTER counts as 1.0 although
 			// 21.59 × 27.94 = 603.2246 cm² is about 0.967 of an A4, and LEDGER counts as 2.0,
 			// which makes it large. Only the character after 'A' is read (the third one for "A
-			// 4"), so "A3+" also counts as 2.0.
+			// 4"), so "A3+" also counts as 2.0; a second digit, as in "A10", takes the surface.
 			char c = char.ToUpper(name[0]);
 
-			if (c == 'A' && name.Length >= 2)
+			if (c == 'A' && name.Length >= 2 && !(name.Length > 2 && char.IsDigit(name[1]) && char.IsDigit(name[2])))
 			{
 				char n = name[1];
 				if (n == ' ' && name.Length == 3)
