@@ -45,7 +45,7 @@ namespace Renvolia.Spooling.CoreTypes
 			}
 			else
 			{ // doit venir du job store
-				this.SetGetReadStream(this.GetReadStream);
+				this.SetGetReadStream(job.GetReadStream);
 				this.Source = DocumentSource.JobStore;
 			}
 

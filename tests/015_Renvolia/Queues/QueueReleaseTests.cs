@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -50,6 +51,23 @@ namespace Renvolia.Tests.Watchdoc.Queues
 			// once sent, the server counts it printed
 			for (int i = 0; i < 200 && crystal.MRTGGetValue("DOCSPRINTED") == printed; i++) await Task.Delay(50);
 			Assert.Equal(printed + 1, crystal.MRTGGetValue("DOCSPRINTED"));
+		}
+
+		[Fact]
+		public async Task A_Spool_Ticket_Made_From_A_Held_Job_Reads_The_Jobs_Document()
+		{
+			var job = await m_server.Submit("HALL", "LAB\\alice");
+			var ticket = new SpoolTicket(job.JobId, job, DateTime.Now, null, null, true, null, null);
+
+			// read on a worker thread, as a spool sender reads it
+			var reading = Task.Run(() =>
+			{
+				var bytes = new MemoryStream();
+				using (var stream = ticket.GetReadStream()) stream.CopyTo(bytes);
+				return bytes.ToArray();
+			});
+			Assert.Same(reading, await Task.WhenAny(reading, Task.Delay(10_000)));
+			Assert.Equal(PrintSystem.PostScript, reading.Result);
 		}
 
 		[Fact]
