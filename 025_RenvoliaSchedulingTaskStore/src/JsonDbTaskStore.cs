@@ -131,7 +131,7 @@ namespace Renvolia.Scheduling.TaskStore
 		/// <param name="id">Id of the task whose details will be set</param>
 		/// <param name="data">Data of the task</param>
 		/// <param name="ct">Token used to stop the task</param>
-		/// <returns>Returns true if the task isn't present in the store</returns>
+		/// <returns>Returns true once the task is stored</returns>
 		public Task<bool> SetTaskAsync(string id, JsonObject data, CancellationToken ct)
 		{
 			Contract.NotNull(data, nameof(data));
@@ -143,7 +143,7 @@ namespace Renvolia.Scheduling.TaskStore
 		/// <param name="id">Id of the task whose details will be set</param>
 		/// <param name="data">Data of the task</param>
 		/// <param name="ct">Token used to stop the task</param>
-		/// <returns>Returns true if the task isn't present in the store</returns>
+		/// <returns>Returns true once the task is stored</returns>
 		public async Task<bool> SetTaskMetadataAsync(string id, TaskMetadata data, CancellationToken ct)
 		{
 			Contract.NotNullOrEmpty(id, nameof(id));
@@ -213,7 +213,7 @@ namespace Renvolia.Scheduling.TaskStore
 			// would archive the current run and lose the previous one.
 			await this.Database.SetAsync(task, data.Properties, ct).ConfigureAwait(false);
 
-			return !exists;
+			return true;
 		}
 
 		/// <summary>Delete the details (and optionally the history) of a task</summary>

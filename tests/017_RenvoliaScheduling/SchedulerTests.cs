@@ -54,6 +54,19 @@ namespace Renvolia.Tests.Scheduling
 		}
 
 		[Fact]
+		public async Task A_Task_Scheduled_Again_Is_Reported_Scheduled_By_Either_Store()
+		{
+			foreach (ITaskStore store in new ITaskStore[] { new MemoryTaskStore(), new JsonDbTaskStore(storeTaskHistory: true, nbTaskHistory: 5, storeGlobalHistory: true, nbGlobalHistory: 10, path: null, inMemory: true) })
+			using (store)
+			using (var scheduler = new Scheduler(new EventScheduler(Duration.FromMilliseconds(100), store), store))
+			{
+				await scheduler.StartAsync(CancellationToken.None);
+				Assert.True(await scheduler.ScheduleTaskAsync("purge", new JsonObject(), true, null, "0 3 * * *", (s, ct) => Task.FromResult(s)));
+				Assert.True(await scheduler.ScheduleTaskAsync("purge", new JsonObject(), true, null, "0 4 * * *", (s, ct) => Task.FromResult(s)));
+			}
+		}
+
+		[Fact]
 		public async Task A_Task_Scheduled_Again_While_It_Runs_Starts_Anew_Only_Once_Its_Run_Has_Ended()
 		{
 			using (var store = new JsonDbTaskStore(storeTaskHistory: true, nbTaskHistory: 5, storeGlobalHistory: true, nbGlobalHistory: 10, path: null, inMemory: true))

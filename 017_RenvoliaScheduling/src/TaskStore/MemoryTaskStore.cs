@@ -54,7 +54,7 @@ namespace Renvolia.Scheduling.TaskStore
 		/// <param name="id">Id of the task</param>
 		/// <param name="task">Task state (will be dumped to JSON)</param>
 		/// <param name="ct">CancellationToken for this operation</param>
-		/// <returns>True if this is the first time the task has been stored in the backend store, otherwise false.</returns>
+		/// <returns>True once the task is stored.</returns>
 		public Task<bool> SetTaskAsync(string id, JsonObject task, CancellationToken ct)
 		{
 			Contract.NotNullOrEmpty(id, nameof(id));
@@ -64,11 +64,8 @@ namespace Renvolia.Scheduling.TaskStore
 			lock (m_lock)
 			{
 				if (ct.IsCancellationRequested) return TaskHelpers.FromCancellation<bool>(ct);
-				// The check and the write share one lock, so when two first saves of the same id
-				// race, only one returns true.
-				bool exists = m_store.ContainsKey(id);
 				m_store[id] = task;
-				return Task.FromResult(!exists);
+				return Task.FromResult(true);
 			}
 		}
 
