@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using Renvolia.Data;
 using Renvolia.Data.Entities;
+using Renvolia.Watchdoc.Statistics.Entities.V51;
 using Xunit;
 
 namespace Renvolia.Tests.Data
@@ -85,6 +86,14 @@ namespace Renvolia.Tests.Data
 			});
 		}
 
+		[Fact]
+		public void An_Entity_Type_Gives_No_Attribute_Past_Its_Last()
+		{
+			IEntityType roles = Roles51Type.Instance;
+			Assert.Equal("Description", roles.GetAttribute(3).Name);
+			Assert.Null(roles.GetAttribute(4));
+		}
+
 		/// <summary>Same fields, another entity name</summary>
 		private sealed class DynamicEntity : EntityInfo
 		{
@@ -127,9 +136,10 @@ namespace Renvolia.Tests.Data
 			{
 				System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, "stats.db"), new byte[0]); // the proxy opens existing databases only
 				var proxy = SqlProxy.NewSQLiteConnection(folder, "stats", null);
-				proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE printers (name TEXT, pages INTEGER)"));
-				proxy.ExecuteNonQuery(proxy.CreateInsertQuery("printers").AddField("name").AddValue("O'Hall").AddField("pages").AddValue(12L));
+				proxy.ExecuteNonQuery(proxy.CreateRawQuery("CREATE TABLE printers (name TEXT, pages INTEGER, warmup REAL)"));
+				proxy.ExecuteNonQuery(proxy.CreateInsertQuery("printers").AddField("name").AddValue("O'Hall").AddField("pages").AddValue(12L).AddField("warmup").AddValue(TimeSpan.FromSeconds(1.5)));
 				Assert.Equal(12, proxy.ExecuteScalarInt32(proxy.CreateSelectQuery("pages", "printers").AddWhereEQ("name", "o'hall", ignoreCase: true)));
+				Assert.Equal(1.5, Convert.ToDouble(proxy.ExecuteScalar(proxy.CreateSelectQuery("warmup", "printers"))));
 				Assert.Throws<DataException>(() => proxy.ExecuteScalar(proxy.CreateSelectQuery("count(*)", "queues")));
 			}
 			finally

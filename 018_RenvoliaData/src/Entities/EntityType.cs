@@ -71,11 +71,11 @@ namespace Renvolia.Data.Entities
 		public Type GetInstanceType() => typeof(TEntityInfo);
 
 		/// <summary>
-		/// An index outside the array throws IndexOutOfRangeException.
+		/// An index outside the array returns null.
 		/// </summary>
 		public IEntityAttributeDefinition GetAttribute(int index)
 		{
-			return m_fieldsByIndex[index];
+			return (uint) index < (uint) m_fieldsByIndex.Length ? m_fieldsByIndex[index] : null;
 		}
 
 		/// <summary>
