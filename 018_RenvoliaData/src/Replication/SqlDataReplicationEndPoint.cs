@@ -520,9 +520,9 @@ namespace Renvolia.Data.Replication.Sql
 				if (q != null)
 				{
 					m_repository.ExecuteNonQuery(q);
-					pos += x;
-					remain -= x;
 				}
+				pos += x;
+				remain -= x;
 			}
 		}
 

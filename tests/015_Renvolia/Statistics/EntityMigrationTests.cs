@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Renvolia.Data;
 using Renvolia.Data.Entities;
+using Renvolia.Data.Replication;
 using Renvolia.Watchdoc.Statistics.Entities;
 using Renvolia.Watchdoc.Statistics.Entities.Legacy;
 using Renvolia.Watchdoc.Statistics.Entities.V51;
 using Renvolia.Watchdoc.Statistics.Entities.V54;
 using Renvolia.Watchdoc.Statistics.Entities.V60;
+using Renvolia.Watchdoc.Statistics.Replication;
 using Xunit;
 
 namespace Renvolia.Tests.Watchdoc.Statistics
@@ -29,6 +34,16 @@ namespace Renvolia.Tests.Watchdoc.Statistics
 			Assert.Same(doc60, converter.Convert(doc60, typeof(Document60Entity)));
 			Assert.False(converter.TryConvert(doc54, typeof(Role60Entity), out _));
 			Assert.Throws<ArgumentException>(() => converter.Convert(doc54, typeof(Member60Entity)));
+		}
+
+		[Fact]
+		public void Documents_That_A_Migration_Could_Not_Insert_Are_Marked_Without_Hanging()
+		{
+			var source = new Stats60SqlEndPoint(new SqlProxy(SqlServerType.PostgreSQL, "127.0.0.1", 5432, null, "renvolia", "postgres", null), true);
+			var context = new DataReplicationManager().CreateContext("documents-migrate", DataSetKind.DataChronological, DataReplicationAction.Migrate);
+			var refused = new List<IDataReplicationItem> { new DocumentEntityReplicationItem<long>(new Document60Entity { Id = 42 }, "documents-migrate", 42) };
+
+			Assert.True(Task.Run(() => source.MarkDataAsCorrupted(context, refused)).Wait(10_000));
 		}
 
 		[Fact]
