@@ -273,8 +273,8 @@ namespace Renvolia.Data
 		public SqlInsertQuery AddValue(TimeSpan value)
 		{
 			if (value == TimeSpan.MinValue || value == TimeSpan.MaxValue) return AddNULL();
-			// Rounded to whole seconds away from zero: 2.5 s gives "3", and -2.5 s gives "-3".
-			return Add(Math.Round(value.TotalSeconds, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture));
+			// The fraction is kept: 1.5 s gives "1.5".
+			return Add(value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
 		}
 
 		public SqlInsertQuery AddValue(TimeSpan? value)
